@@ -1,0 +1,20 @@
+using System;
+
+namespace RALBENOR.Output.OutputDevices.Serializers
+{
+    /// <summary>
+    /// Defers packet creation to a delegate, which runs again on every Create call.
+    /// </summary>
+    internal sealed class FuncSerializer : IMessageSerializer
+    {
+        private readonly Func<byte[]> function;
+
+        public Func<byte[]> Function => function;
+
+
+        public byte[] Create()
+        {
+            return Function();
+        }
+    }
+}

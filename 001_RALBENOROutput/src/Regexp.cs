@@ -1,0 +1,11 @@
+namespace RALBENOR.Output;
+
+using System.Text.RegularExpressions;
+
+internal static partial class Regexp
+{
+    public static Regex IpAddress() => s_ipAddress();
+
+    [GeneratedRegex(@"\d{3}(|\.)\d{3}(|\.)\d{3}(|\.)\d{3}")]
+    private static partial Regex s_ipAddress();
+}

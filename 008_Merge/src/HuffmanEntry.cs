@@ -1,0 +1,6 @@
+internal struct HuffmanEntry
+{
+    public int Length;
+
+    public int Symbol;
+}

@@ -1,0 +1,9 @@
+namespace RALBENOR.Merge;
+
+/// <summary>
+/// Reports which source type and id supplied a given output channel.
+/// </summary>
+public interface ISourceSnapshot
+{
+    (SourceType source, int sourceId) GetActiveSource(int universeId, int channelId);
+}

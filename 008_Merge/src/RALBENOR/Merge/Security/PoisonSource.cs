@@ -1,0 +1,27 @@
+namespace RALBENOR.Merge.Security;
+
+/// <summary>
+/// Each integrity check that can record a failure in the poison store, one member per check.
+/// </summary>
+public enum PoisonSource
+{
+    PatchedUniverseCount,
+    SeedStoreUninitialized,
+    OutputUniverseCount,
+    DispatchDeviceCount,
+    ManufacturerNotAllowed,
+    DelayedSeedVerification,
+    MidiWithoutEntitlement,
+    VstChannelLimit,
+    LedMappingUniverseSpan,
+    RegisteredDeviceCount,
+    ManufacturerGateMismatch,
+    FaderBaseDeriveLimitFailure,
+    SeedFragmentCount,
+    /// <summary>
+    /// Recorded when the store's own state fails its check.
+    /// </summary>
+    PoisonStoreTampered,
+    TierChangeDeriveLimitFailure,
+    SignatureVerificationFailure
+}

@@ -1,0 +1,19 @@
+namespace RALBENOR.Merge;
+
+/// <summary>
+/// Source types that can own an output channel; None marks a channel with no source.
+/// </summary>
+public enum SourceType
+{
+    None,
+    FaderBase,
+    LedMapping,
+    Oscillator,
+    Midi,
+    Scene,
+    Programmer,
+    Vst,
+    Audio,
+    Submaster,
+    DmxInput
+}

@@ -1,0 +1,6 @@
+internal struct Slot
+{
+    public int Index;
+
+    public object Payload;
+}

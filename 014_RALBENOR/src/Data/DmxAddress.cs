@@ -1,0 +1,21 @@
+using System.Xml.Serialization;
+
+namespace RALBENOR.Data;
+
+public sealed record DmxAddress
+{
+    [XmlAttribute]
+    public int Start { get; init; }
+
+    [XmlAttribute]
+    public int End { get; init; }
+
+    public string ToUniverseLabel()
+    {
+        // Start is 1-based across consecutive 512-channel universes; Start 513 gives "U2:1", Start
+        // 512 gives "U1:512".
+        var universe = ((Start - 1) / 512) + 1;
+        var address = ((Start - 1) % 512) + 1;
+        return $"U{universe}:{address}";
+    }
+}

@@ -1,0 +1,15 @@
+namespace RALBENOR.Data.Fixtures.Wheels;
+
+/// <summary>
+/// The kind of element a wheel slot is — a paint, a gobo, or a prism. Controls which synthetic
+/// wheel-specific slot colors apply and how a filter or prism indicator is stamped over a slot.
+/// </summary>
+public enum WheelSlotKind
+{
+    /// <summary>
+    /// Values are explicit so they stay stable if members are reordered.
+    /// </summary>
+    Colour = 0,
+    Gobo = 1,
+    Prism = 2,
+}

@@ -1,0 +1,12 @@
+namespace RALBENOR.Data.Models;
+
+/// <summary>
+/// Screen rotation in 90-degree steps.
+/// </summary>
+public enum DisplayRotation
+{
+    None,
+    Clockwise90,
+    OneEighty,
+    CounterClockwise90
+}

@@ -1,0 +1,12 @@
+namespace RALBENOR.Data.Models.Patch;
+
+/// <summary>
+/// Custom DMX mode for a fixture.
+/// </summary>
+public sealed record CustomDmxMode
+{
+    /// <summary>
+    /// Faders for this mode.
+    /// </summary>
+    public required CustomFader[] Faders { get; init; } = [];
+}

@@ -1,0 +1,17 @@
+using RALBENOR.Data.Enums;
+
+namespace RALBENOR.Data.Models.Store.LedMapping;
+
+/// <summary>
+/// Stores only the move kind, with no position of its own.
+/// </summary>
+public sealed class RelativeMovePositionDescriptionStore : PositionDescriptionStore
+{
+    private MoveType moveType;
+
+    public MoveType Move 
+    {
+        get => moveType;
+        set => moveType = value;
+    }
+}

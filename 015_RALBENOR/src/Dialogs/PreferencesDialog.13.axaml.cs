@@ -1,0 +1,160 @@
+using System;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media.Immutable;
+using RALBENOR.Audio;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Utils;
+
+namespace RALBENOR.Dialogs;
+
+public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkaround
+{
+    private partial class XamlClosure_5
+    {
+        /// <summary>
+        /// Builds one trigger row; every binding resolves against the row's DataContext (the
+        /// trigger item) except the beat label and the remove command, which reach outside the row.
+        /// </summary>
+        public static object am(IServiceProvider serviceProvider)
+        {
+            // The name scope is captured so the beat label can locate "MainBorder" by element
+            // name; without it that binding finds nothing.
+            var nameScope = serviceProvider.GetService(typeof(INameScope)) as INameScope;
+
+            // A fully transparent background rather than none keeps the whole row hit-testable,
+            // including the gaps between cells.
+            var rowBorder = new Border
+            {
+                Margin = new Thickness(0, 4, 0, 0),
+                Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+                CornerRadius = new CornerRadius(4)
+            };
+
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("20,8,Auto,8,Auto,8,*,8,Auto,8,Auto")
+            };
+            rowBorder.Child = grid;
+
+            var colorSwatch = new Border
+            {
+                Width = 12,
+                Height = 12
+            };
+            Grid.SetColumn(colorSwatch, 0);
+            colorSwatch.Bind(Border.BackgroundProperty, new Binding("HexColor"));
+            colorSwatch.CornerRadius = new CornerRadius(3);
+            grid.Children.Add(colorSwatch);
+
+            var nameTextBox = new RalbenorTextBox();
+            AutomationProperties.SetAutomationId(nameTextBox, "Settings.Trigger.Name");
+            Grid.SetColumn(nameTextBox, 2);
+            nameTextBox.Width = 100;
+            nameTextBox.Classes.Add("sm");
+            nameTextBox.FontSize = 12;
+            nameTextBox.Style = RalbenorTextBoxStyle.Borderless;
+            // PropertyChanged pushes every keystroke to Name instead of waiting for focus to leave
+            // the box.
+            nameTextBox.Bind(TextBox.TextProperty, new Binding("Name")
+            {
+                Mode = BindingMode.TwoWay,
+                UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
+            });
+            grid.Children.Add(nameTextBox);
+
+            var frequencyPanel = new StackPanel();
+            Grid.SetColumn(frequencyPanel, 4);
+            frequencyPanel.VerticalAlignment = VerticalAlignment.Center;
+            frequencyPanel.Orientation = Orientation.Horizontal;
+            frequencyPanel.Spacing = 0;
+            grid.Children.Add(frequencyPanel);
+
+            var freqFromText = new TextBlock { FontSize = 11 };
+            freqFromText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("Text.Secondary.Brush"));
+            freqFromText.Bind(TextBlock.TextProperty, new Binding("FreqFrom") { StringFormat = "{0}Hz" });
+            frequencyPanel.Children.Add(freqFromText);
+
+            var separatorText = new TextBlock { FontSize = 11 };
+            separatorText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("Text.Secondary.Brush"));
+            separatorText.Text = " - ";
+            frequencyPanel.Children.Add(separatorText);
+
+            var freqToText = new TextBlock { FontSize = 11 };
+            freqToText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("Text.Secondary.Brush"));
+            freqToText.Bind(TextBlock.TextProperty, new Binding("FreqTo") { StringFormat = "{0}Hz" });
+            frequencyPanel.Children.Add(freqToText);
+
+            var gainSlider = new Slider();
+            AutomationProperties.SetAutomationId(gainSlider, "Settings.Trigger.Gain");
+            Grid.SetColumn(gainSlider, 6);
+            gainSlider.VerticalAlignment = VerticalAlignment.Center;
+            // Gain is shown on a 0 to 100 scale; values bound from Gain outside that range are
+            // clamped by the slider.
+            gainSlider.Maximum = 100;
+            gainSlider.Minimum = 0;
+            gainSlider.Bind(RangeBase.ValueProperty, new Binding("Gain") { Mode = BindingMode.TwoWay });
+            grid.Children.Add(gainSlider);
+
+            var modeComboBox = new RalbenorComboBox();
+            AutomationProperties.SetAutomationId(modeComboBox, "Settings.Trigger.Mode");
+            Grid.SetColumn(modeComboBox, 8);
+            modeComboBox.VerticalAlignment = VerticalAlignment.Center;
+            modeComboBox.Classes.Add("sm");
+            // The mode picker and the beat label share column 8; the opposite IsAutoBeat bindings
+            // ensure only one of them shows at a time.
+            modeComboBox.Bind(Visual.IsVisibleProperty, new Binding("!IsAutoBeat"));
+            modeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Mode") { Mode = BindingMode.TwoWay });
+            modeComboBox.Style = RalbenorComboBoxStyle.Borderless;
+            // Only Normal and Toggle are offered, so a Mode value outside these has no matching
+            // item to select.
+            modeComboBox.Items.Add(TriggerMode.Normal);
+            modeComboBox.Items.Add(TriggerMode.Toggle);
+            // Each mode entry is rendered by the sibling template factory rather than by the
+            // enum's string.
+            modeComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)an(serviceProvider));
+            grid.Children.Add(modeComboBox);
+
+            var beatText = new TextBlock();
+            Grid.SetColumn(beatText, 8);
+            beatText.VerticalAlignment = VerticalAlignment.Center;
+            beatText.FontSize = 11;
+            beatText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("Text.Secondary.Brush"));
+            beatText.Bind(Visual.IsVisibleProperty, new Binding("IsAutoBeat"));
+            // The label text comes from the dialog-level localization strings, reached through the
+            // named "MainBorder", because the row's own DataContext is the trigger.
+            beatText.Bind(TextBlock.TextProperty, new Binding("DataContext.LocalizationStrings[SettingsTriggerBeat]")
+            {
+                ElementName = "MainBorder",
+                NameScope = new WeakReference<INameScope?>(nameScope)
+            });
+            grid.Children.Add(beatText);
+
+            var removeButton = new RalbenorButton();
+            AutomationProperties.SetAutomationId(removeButton, "Settings.Trigger.Remove");
+            Grid.SetColumn(removeButton, 10);
+            removeButton.Classes.Add("sm");
+            removeButton.Classes.Add("danger");
+            // The command lives on the dialog's view model, found through the enclosing
+            // ItemsControl; the resolver maps the "local:" prefix to that type.
+            removeButton.Bind(RalbenorButton.CommandProperty, new Binding("$parent[ItemsControl].((local:PreferencesModelView)DataContext).RemoveTriggerCommand")
+            {
+                TypeResolver = (_, _) => typeof(PreferencesModelView)
+            });
+            // The row's Index is passed so the command knows which trigger to remove.
+            removeButton.Bind(RalbenorButton.CommandParameterProperty, new Binding("Index"));
+            removeButton.Icon = "fa-solid fa-xmark";
+            // Auto-beat triggers hide the remove button, so they cannot be removed from this row.
+            removeButton.Bind(Visual.IsVisibleProperty, new Binding("!IsAutoBeat"));
+            grid.Children.Add(removeButton);
+
+            return rowBorder;
+        }
+    }
+}

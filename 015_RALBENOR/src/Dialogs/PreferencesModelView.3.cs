@@ -1,0 +1,511 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Reactive.Threading.Tasks;
+using System.Threading;
+using System.Threading.Tasks;
+using DynamicData;
+using DynamicData.Binding;
+using RALBENOR.Data;
+using RALBENOR.Data.Attributes;
+using RALBENOR.Data.DebuggingOptions;
+using RALBENOR.Data.ExportData;
+using RALBENOR.Data.Footswitch;
+using RALBENOR.Data.Models.State.DevicePatch;
+using RALBENOR.Data.Network;
+using RALBENOR.Extensions;
+using RALBENOR.Output;
+using RALBENOR.Output.Footswitch;
+using RALBENOR.Output.Models;
+using RALBENOR.Utils;
+using RALBENOR.Utils.Analytics;
+using RALBENOR.Utils.Extensions;
+using RALBENOR.Utils.Models;
+using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Dialogs.Preferences;
+using RalvoVo.Contracts;
+using ReactiveUI;
+
+namespace RALBENOR.Dialogs;
+
+public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPreferencesModelView, IDebuggingOptionsViewModel
+{
+    private void BuildOutputTable()
+    {
+        // This subscription and the one below push the same value into the same settings and
+        // loggers. WhenAnyValue emits the current value on subscribe, so both run once at build
+        // time and again on every change; this one defers to the main thread, the other runs
+        // inline on the setting thread.
+        this.WhenAnyValue(o => o.OutputDebugActive)
+            .Where(_ => true)
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(x =>
+            {
+                AppSettings.OutputDebugActive = x;
+                UiLogger.LogDeviceInteropEnabled = x;
+                UiLogger.LogDeviceInteropEnabled = x;
+                RalbenorOutput.OutputHub.Logger.LogDeviceInteropEnabled = x;
+            })
+            .AddToCompositeDisposable(Disposables);
+
+        this.WhenAnyValue(o => o.OutputDebugActive)
+            .Subscribe(OnOutputDebugActiveChanged)
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    private void OnOutputDebugActiveChanged(bool x)
+    {
+        AppSettings.OutputDebugActive = x;
+        UiLogger.LogDeviceInteropEnabled = x;
+        UiLogger.LogDeviceInteropEnabled = x;
+        RalbenorOutput.OutputHub.Logger.LogDeviceInteropEnabled = x;
+    }
+
+    /// <summary>
+    /// The timestamp uses local time with millisecond precision, for example "2024.01.02
+    /// 13:04:05.123 message", so repeated presses of the same switch show distinct lines.
+    /// </summary>
+    private string GetFootswitchActionMessage(string clickFootswitchToTestMessage)
+    {
+        var internalMessage = FindLocalizedStringOrReturnTheKey(clickFootswitchToTestMessage);
+        var now = TimingProvider.GetNowUtc().ToLocalTime();
+        return $"{now:yyyy.MM.dd HH:mm:ss.fff} {internalMessage}";
+    }
+
+    private void BuildInputCommands()
+    {
+        var aDeviceId = FootswitchA.ChannelIndex;
+        // One action per click kind and switch, each rewriting that switch's message with a fresh
+        // timestamp and passing the token through to the async update. The actions are kept in
+        // fields so the same instances stay reachable after registration.
+        _actionSingleClickA = new FootswitchFuncAction(_ =>
+        {
+            FootswitchAMessage = GetFootswitchActionMessage(bax);
+            return FootswitchMessagesState.UpdateFootswitchAMessageAsync(FootswitchAMessage, _);
+        });
+        OutputService.FootswitchService.AddSingleClickAction(aDeviceId, _actionSingleClickA);
+
+        _actionDoubleClickA = new FootswitchFuncAction(_ =>
+        {
+            FootswitchAMessage = GetFootswitchActionMessage(bax);
+            return FootswitchMessagesState.UpdateFootswitchAMessageAsync(FootswitchAMessage, _);
+        });
+        OutputService.FootswitchService.AddDoubleClickAction(aDeviceId, _actionDoubleClickA);
+        _actionClickAndHoldA = new FootswitchFuncAction(_ =>
+        {
+            FootswitchAMessage = GetFootswitchActionMessage(bax);
+            return FootswitchMessagesState.UpdateFootswitchAMessageAsync(FootswitchAMessage, _);
+        });
+
+        OutputService.FootswitchService.AddClickAndHoldAction(aDeviceId, _actionClickAndHoldA);
+
+        var bDeviceId = FootswitchB.ChannelIndex;
+        _actionSingleClickB = new FootswitchFuncAction(_ =>
+            {
+                FootswitchBMessage = GetFootswitchActionMessage(bax);
+                return FootswitchMessagesState.UpdateFootswitchBMessageAsync(FootswitchBMessage, _);
+            }
+        );
+        OutputService.FootswitchService.AddSingleClickAction(bDeviceId, _actionSingleClickB);
+        _actionDoubleClickB = new FootswitchFuncAction(_ =>
+                {
+                    FootswitchBMessage = GetFootswitchActionMessage(bax);
+                    return FootswitchMessagesState.UpdateFootswitchBMessageAsync(FootswitchBMessage, _);
+                }
+        );
+        OutputService.FootswitchService.AddDoubleClickAction(bDeviceId, _actionDoubleClickB);
+        _actionClickAndHoldB = new FootswitchFuncAction(_ =>
+            {
+                FootswitchBMessage = GetFootswitchActionMessage(bax);
+                return FootswitchMessagesState.UpdateFootswitchBMessageAsync(FootswitchBMessage, _);
+            }
+        );
+
+        OutputService.FootswitchService.AddClickAndHoldAction(bDeviceId, _actionClickAndHoldB);
+    }
+
+    private void BuildTimingsObservers()
+    {
+        FootswitchA.WhenAnyPropertyChanged()
+            .Subscribe(UpdateNavigablesWithNewFootswitchSpeeds)
+            .AddToCompositeDisposable(Disposables);
+
+        FootswitchB.WhenAnyPropertyChanged()
+            .Subscribe(UpdateNavigablesWithNewFootswitchSpeeds)
+            .AddToCompositeDisposable(Disposables);
+
+        // Throttle waits until the slider has been still for InputPreviewMoveTime before pushing a
+        // timer, so dragging through 1..1000 does not reconfigure the footswitch service on every
+        // step. DistinctUntilChanged then drops a settled value equal to the last one pushed.
+        this.WhenAnyValue(o => o.FootswitchClickAndHoldTimeMs)
+            .Throttle(InputPreviewMoveTime, Services.Schedulers.Time)
+            .DistinctUntilChanged()
+            .Subscribe(_ =>
+                FootswitchMessagesState.SetFootswitchCallBackAndHoldTimerInstantly(
+                    TimeSpan.FromMilliseconds(FootswitchClickAndHoldTimeMs)))
+            .AddToCompositeDisposable(Disposables);
+
+        this.WhenAnyValue(o => o.FootswitchDoubleClickTimeMs)
+            .Throttle(InputPreviewMoveTime, Services.Schedulers.Time)
+            .DistinctUntilChanged()
+            .Subscribe(NavigableTriggerController.DoubleClickTime.OnNext)
+            .AddToCompositeDisposable(Disposables);
+
+        this.WhenAnyValue(o => o.MidiDoubleClickTimeMs)
+            .Throttle(InputPreviewMoveTime, Services.Schedulers.Time)
+            .DistinctUntilChanged()
+            .Subscribe(_ =>
+            {
+                AppSettings.MidiDoubleClickTimeMs = MidiDoubleClickTimeMs;
+                // ToArray snapshots the groups before iterating, so a group added or removed on
+                // another path does not invalidate the enumeration mid-loop. Only groups present
+                // at that moment get the new time.
+                foreach (var group in Services.MainWindowViewModel.FixtureManagerGroups.ToArray())
+                    group.MidiEventValueToClickConverter.DoubleClickTime =
+                        TimeSpan.FromMilliseconds(MidiDoubleClickTimeMs);
+            })
+            .AddToCompositeDisposable(Disposables);
+
+        this.WhenAnyValue(o => o.MidiClickAndHoldTimeMs)
+            .Throttle(InputPreviewMoveTime, Services.Schedulers.Time)
+            .DistinctUntilChanged()
+            .Subscribe(_ =>
+            {
+                AppSettings.MidiClickAndHoldTimeMs = MidiClickAndHoldTimeMs;
+                // Same snapshot as the double-click loop; every current group's converter gets the
+                // new hold time, for example 500 ms becomes TimeSpan 00:00:00.5.
+                foreach (var group in Services.MainWindowViewModel.FixtureManagerGroups.ToArray())
+                    group.MidiEventValueToClickConverter.ClickAndHoldTime =
+                        TimeSpan.FromMilliseconds(MidiClickAndHoldTimeMs);
+            })
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    private void BuildDevicePatchStateObserver()
+    {
+        Services.DevicePatchStore.StateChanged
+            .Throttle(TimeSpan.FromMilliseconds(250), Services.Schedulers.Time)
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(state => { })
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    private void SetupOutputTable()
+    {
+        // Derive table rows directly from the DevicePatchStore.
+        Services.DevicePatchStore.DeviceConfigs
+            .LeftJoin<DeviceConfigState, string, DeviceRuntimeState, string, OutputConfig>(
+                Services.DevicePatchStore.RuntimeStates,
+                static rt => rt.Key,
+                (key, config, runtimeOpt) => ProjectState(key, config, runtimeOpt))
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Bind(out bdk)
+            .Subscribe()
+            .AddToCompositeDisposable(Disposables);
+
+        // The table takes the scan-in-progress stream so it can reflect scanning; it is added to
+        // Disposables so it is released with this view model.
+        OutputTable = new OutputDeviceTableViewModel(
+            bdk,
+            this.WhenAnyValue(o => o.IsScaningForDevices),
+            FindLocalizedStringOrReturnTheKey);
+        OutputTable.AddToCompositeDisposable(Disposables);
+    }
+
+    public OutputDeviceTableViewModel OutputTable
+    {
+        get => bau;
+        private set => bau = value;
+    }
+
+    private void BuildFootswitchTypes()
+    {
+        var footswitchTypesLocalizedNamesValues = new Dictionary<string, FootswitchType>();
+        foreach (var footswitchType in Enum.GetValues<FootswitchType>())
+        {
+            var localizedName = FindLocalizedStringOrReturnTheKey(footswitchType.ToString());
+            // Localized names can collide, and a Dictionary key must be unique, so "x" is appended
+            // until the name is free; two enum values that both resolve to "Off" become "Off" and
+            // "Offx". The dropdown shows these keys, so each entry still maps back to exactly one
+            // enum value.
+            while (footswitchTypesLocalizedNamesValues.ContainsKey(localizedName))
+                localizedName += "x";
+            footswitchTypesLocalizedNamesValues.Add(localizedName, footswitchType);
+        }
+        bav = footswitchTypesLocalizedNamesValues;
+
+        var footswitchTypes = new ObservableCollection<string>(bav.Keys);
+        FootswitchTypes = new ReadOnlyObservableCollection<string>(footswitchTypes);
+
+        var actionTypesLocalizedNamesValues = new Dictionary<string, ActionType>();
+        foreach (var actionType in Enum.GetValues<ActionType>())
+        {
+            var localizedName = FindLocalizedStringOrReturnTheKey(actionType.ToString());
+            // Action names get the same de-duplication as footswitch names, for the same reason:
+            // without it Add would throw on the second colliding localized name.
+            while (actionTypesLocalizedNamesValues.ContainsKey(localizedName))
+                localizedName += "x";
+            actionTypesLocalizedNamesValues.Add(localizedName, actionType);
+        }
+        baw = actionTypesLocalizedNamesValues;
+
+        FootswitchAMessage = FindLocalizedStringOrReturnTheKey(bax);
+        FootswitchBMessage = FindLocalizedStringOrReturnTheKey(bax);
+    }
+
+    private void BuildParametersFromAppSettings()
+    {
+        OutputDebugActive = AppSettings.OutputDebugActive;
+
+
+        OutputDebugFolder = AppSettings.OutputDebugFolder;
+
+        // A null or empty stored folder falls back to a subfolder of the OS temp folder; the
+        // fallback is not written back to AppSettings here.
+        if (string.IsNullOrEmpty(OutputDebugFolder))
+            OutputDebugFolder = OsService.CombinePath(new[] { OsService.TempFolder, "RalbenorOutputDebug" });
+
+        // The range 1..1000 ms is set before the value is loaded, so a bound slider already knows
+        // its bounds when the stored time arrives.
+        ClickAndHoldTimeMsMin = 1;
+        ClickAndHoldTimeMsMax = 1000;
+        FootswitchClickAndHoldTimeMs = AppSettings.FootswitchClickAndHoldTimeMs;
+
+
+        DoubleClickTimeMsMin = 1;
+        DoubleClickTimeMsMax = 1000;
+        FootswitchDoubleClickTimeMs = AppSettings.FootswitchDoubleClickTimeMs;
+
+        MidiDoubleClickTimeMs = AppSettings.MidiDoubleClickTimeMs;
+        MidiClickAndHoldTimeMs = AppSettings.MidiClickAndHoldTimeMs;
+
+        // Channel indices 0 and 1 identify footswitch A and B; BuildInputCommands reads
+        // ChannelIndex back from these objects, so they must exist before the actions are
+        // registered.
+        FootswitchA = new FootswitchConfigViewModel(0, bav, baw);
+        FootswitchA.Config = AppSettings.FootswitchA;
+
+        FootswitchB = new FootswitchConfigViewModel(1, bav, baw);
+        FootswitchB.Config = AppSettings.FootswitchB;
+    }
+
+    private void BuildCommnads()
+    {
+        BuildStartScanningForDevicesCommand();
+
+        RealignAudioClockCommand = ReactiveCommand.Create(
+            () =>
+            {
+                RalbenorAudio.SetPendingAudioClockTimeToZero.OnNext(Unit.Default);
+                RalbenorOutput.OutputHub.OutputService.RealignAudioClock();
+            });
+
+        ChangeLicenseCommand = BuildReactiveCommand(OnChangeLicenseRequested);
+        DeactivateMachineCommand = BuildReactiveCommand(OnDeactivateMachineRequested);
+
+        BuildBrowseForOutputDebugFolderCommand();
+        BuildMidiServiceUpdateSubscriptionCommand();
+        BuildOpenProManagerCommand();
+
+        NavigateToDeviceDetailCommand = ReactiveCommand.Create<OutputConfig>(config =>
+        {
+            SelectedSubPage = PreferencesSubPageType.DeviceDetail;
+            SelectedDevice = config;
+        });
+        ToggleDeviceEnabledCommand = ReactiveCommand.Create<OutputConfig>(config =>
+        {
+        });
+        NavigateBackFromDeviceDetailCommand = ReactiveCommand.Create(() =>
+        {
+            SelectedSubPage = PreferencesSubPageType.Default;
+            SelectedDevice = null;
+        });
+
+        SelectAccountPageCommand = ReactiveCommand.Create(() =>
+        {
+            GetLocal<MainWindowModelViewBase>().SwitchRalbenorPage(PageType.Account);
+        });
+
+        DismissLicenseBannerCommand = ReactiveCommand.Create(DismissLicenseBanner);
+        ToggleChangeDetailsCommand = ReactiveCommand.Create(ToggleChangeDetails);
+        NavigateToChangeLicenseCommand = ReactiveCommand.Create(BuildChangeLicenseSubPages);
+        NavigateBackFromLicenseSubPageCommand = ReactiveCommand.Create(() =>
+        {
+            SelectedSubPage = PreferencesSubPageType.Default;
+            CloudLicensePageViewModel.RequestError = null;
+        });
+        SubmitChangeLicenseCommand = ReactiveCommand.Create(() =>
+        {
+        });
+        CheckLicenseCommand = ReactiveCommand.CreateFromTask(async () =>
+        {
+        });
+
+        BuildSaveAppSettingsCommand();
+        BuildReloadDevicesDatabaseRemoteVersionsCommand();
+        BuildDeviceDatabaseUpdateCommands();
+        BuildUpdateCurrentRalbenorVersionCommand();
+        BuildValidateArtNetConfigsCommand();
+
+        // Remote versions are loaded once as soon as the commands exist; the result flows into
+        // DeviceDatabaseUpdateDescriptions through the ToProperty binding.
+        ReloadDevicesDatabaseRemoteVersionsCommand.Execute().Subscribe()
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    private void OnChangeLicenseRequested()
+    {
+        BuildChangeLicenseSubPages();
+    }
+
+    private async Task OnDeactivateMachineRequested(CancellationToken cancellationToken)
+    {
+        await DeactivateLicenseAsync(cancellationToken);
+    }
+
+    public async Task DeactivateLicenseAsync(CancellationToken cancellationToken)
+    {
+        var ralbenorCredentials = Services.SettingsStore.ReadSettings<RalbenorCredentialsSettings>();
+        var ralbenorAccountSettings = Services.SettingsStore.ReadSettings<RalbenorAccountSettings>();
+        // Account settings are read but not checked; only missing credentials stop deactivation.
+        if (ralbenorCredentials is null)
+            return;
+
+        var m = GetLocal<MainWindowModelViewBase>();
+
+        // Deactivation is awaited before switching to the Account page, so that page opens after
+        // the account state has changed.
+        await m.DeactivateAccount();
+        m.SelectPage(PageType.Account);
+    }
+
+    private void BuildMidiServiceUpdateSubscriptionCommand()
+    {
+        var midiServiceUpdateSubscriptionCommand = ReactiveCommand.Create(() =>
+        {
+        });
+        LogExceptions(midiServiceUpdateSubscriptionCommand);
+        MidiServiceUpdateSubscriptionCommand = midiServiceUpdateSubscriptionCommand;
+    }
+
+    private void BuildStartScanningForDevicesCommand()
+    {
+        ScanForDevices = ReactiveCommand.CreateFromTask(StartScanningForDevices);
+        LogExceptions(ScanForDevices);
+        // IsExecuting feeds IsScaningForDevices, which OutputTable observes; this must run before
+        // SetupOutputTable reads that property.
+        ScanForDevices.IsExecuting.ToProperty(this, o => o.IsScaningForDevices, out bcv);
+    }
+
+    private void BuildBrowseForOutputDebugFolderCommand()
+    {
+        BrowseForOutputDebugFolderCommand = ReactiveCommand.CreateFromTask<string>(BrowseForOutputDebugFolder);
+        // Empty or whitespace results from the folder browser are ignored, so cancelling the
+        // picker keeps the current folder.
+        BrowseForOutputDebugFolderCommand
+            .Where(x => !x.IsNullOrEmptyWhiteSpace())
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(x => OutputDebugFolder = x)
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    private void BuildOpenProManagerCommand()
+    {
+        OpenProManagerDialogCommand = ReactiveCommand
+            .CreateFromTask<OutputConfig>(OpenProManagerDialog);
+        OpenProManagerDialogCommand.ThrownExceptions
+            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(OpenProManagerDialogCommand)}"); })
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    private void BuildSaveAppSettingsCommand()
+    {
+        SaveAppSettingsCommand = ReactiveCommand.Create(SaveAppSettings);
+        SaveAppSettingsCommand.ThrownExceptions
+            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(SaveAppSettingsCommand)}"); })
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    private void BuildReloadDevicesDatabaseRemoteVersionsCommand()
+    {
+        Breadcrumbs.Drop("Config", "SetupRemoteDbVersions.Start", null);
+        ReloadDevicesDatabaseRemoteVersionsCommand =
+            ReactiveCommand.CreateFromObservable(ReloadDevicesDatabaseRemoteVersions);
+        ReloadDevicesDatabaseRemoteVersionsCommand
+            .IsExecuting
+            .ToProperty(this, x => x.IsReloadingDevicesDatabaseRemoteVersions, out bbc);
+        ReloadDevicesDatabaseRemoteVersionsCommand
+            .ToProperty(this, x=>x.DeviceDatabaseUpdateDescriptions, out bbd);
+        ReloadDevicesDatabaseRemoteVersionsCommand.ThrownExceptions
+            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(ReloadDevicesDatabaseRemoteVersionsCommand)}"); })
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    private void BuildDeviceDatabaseUpdateCommands()
+    {
+        ReplaceRalbenorDatabaseCommand = ReactiveCommand.CreateFromObservable<DeviceDatabaseUpdateDescription, DeviceDatabaseUpdateDescription>(ReplaceRalbenorDatabase);
+        // Both database commands write IsDeviceDatabaseUpdating through the same backing field;
+        // the property follows whichever binding was made last.
+        ReplaceRalbenorDatabaseCommand
+            .IsExecuting
+            .ToProperty(this, x => x.IsDeviceDatabaseUpdating, out bbf);
+        ReplaceRalbenorDatabaseCommand.ThrownExceptions
+            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(ReplaceRalbenorDatabaseCommand)}"); })
+            .AddToCompositeDisposable(Disposables);
+        // After a database replace completes, the remote version list is reloaded so the shown
+        // versions match the installed database. The task is discarded, so reload failures surface
+        // only through that command's ThrownExceptions.
+        ReplaceRalbenorDatabaseCommand.SubscribeOn(RxApp.MainThreadScheduler)
+            .Subscribe(item => _ = ReloadDevicesDatabaseRemoteVersionsCommand.Execute().ToTask())
+            .AddToCompositeDisposable(Disposables);
+
+        DownloadDeviceDatabaseVersionCommand =
+            ReactiveCommand.CreateFromObservable<DeviceDatabaseUpdateDescription, DeviceDatabaseUpdateDescription>(
+                DownloadAndReplaceDeviceDatabaseVersion);
+        DownloadDeviceDatabaseVersionCommand
+            .IsExecuting
+            .ToProperty(this, x => x.IsDeviceDatabaseUpdating, out bbf);
+        DownloadDeviceDatabaseVersionCommand.ThrownExceptions
+            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(DownloadDeviceDatabaseVersionCommand)}"); })
+            .AddToCompositeDisposable(Disposables);
+        DownloadDeviceDatabaseVersionCommand
+            .Subscribe(item =>
+            {
+            }).AddToCompositeDisposable(Disposables);
+    }
+
+    private void BuildUpdateCurrentRalbenorVersionCommand()
+    {
+        // Results are delivered on the main thread because subscribers update UI-bound state.
+        UpdateCurrentRalbenorVersionCommand = ReactiveCommand.CreateFromObservable<
+                IPreferencesModelView, IPreferencesModelView
+            >(UpdateCurrentRalbenorVersion,
+            outputScheduler: RxApp.MainThreadScheduler);
+    }
+
+    private void BuildValidateArtNetConfigsCommand()
+    {
+        ValidateArtNetConfigsCommand = ReactiveCommand.Create<bool>(ValidateArtNetConfigs);
+        ValidateArtNetConfigsCommand.ThrownExceptions
+            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(ValidateArtNetConfigsCommand)}"); })
+            .AddToCompositeDisposable(Disposables);
+        // A valid Art-Net result (true) triggers a device rescan and a MIDI subscription refresh;
+        // false triggers nothing. Both calls are fire-and-forget.
+        ValidateArtNetConfigsCommand
+            .Where(x => x)
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(x => { _ = ScanForDevices.Execute().ToTask(); }).AddToCompositeDisposable(Disposables);
+        ValidateArtNetConfigsCommand
+            .Where(x => x)
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(x => { _ = MidiServiceUpdateSubscriptionCommand.Execute().ToTask(); }).AddToCompositeDisposable(Disposables);
+    }
+}

@@ -1,0 +1,19 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using ReactiveUI.Avalonia;
+using RALBENOR.Presentation.ViewModels.Pages.Device;
+
+
+namespace RALBENOR.Pages.Controls;
+
+public partial class ArtNetUniverseInputDeviceControl : UserControl
+{
+    /// <summary>
+    /// Shows the bound view model's Name and Universe separated by a dash.
+    /// </summary>
+    public ArtNetUniverseInputDeviceControl()
+    {
+        InitializeComponent();
+    }
+}

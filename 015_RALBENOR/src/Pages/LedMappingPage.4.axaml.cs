@@ -1,0 +1,18 @@
+using ReactiveUI.Avalonia;
+using RALBENOR.Avalonia.Views;
+using RALBENOR.Behaviors;
+using RALBENOR.Extensions;
+using RALBENOR.Localization;
+using RALBENOR.ViewModels;
+using ReactiveUI;
+
+namespace RALBENOR.Pages;
+
+public partial class LedMappingPage : ReactiveUserControl<LedMappingPageViewModel>
+{
+    public LedMappingPage()
+    {
+        // Builds the XAML tree; named elements exist only after this call.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+namespace RALBENOR.Utils.Automation.Events;
+
+/// <summary>
+/// Triggers automation Control to be unselected
+/// </summary>
+public sealed class UnSelectEvent : IAutomationEvent
+{
+    /// <summary>
+    /// Carries no data, so any two instances compare equal.
+    /// </summary>
+    public bool Equals(IAutomationEvent? other)
+    {
+        return other is UnSelectEvent;
+    }
+}

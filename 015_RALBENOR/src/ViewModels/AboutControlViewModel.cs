@@ -1,0 +1,43 @@
+using System;
+using RALBENOR.Data;
+using RALBENOR.DependencyInjection;
+using RALBENOR.ViewModels;
+using ReactiveUI;
+using ReactiveUI.SourceGenerators;
+
+namespace RALBENOR.ViewModels;
+
+public sealed partial class AboutControlViewModel
+    : RalbenorBaseViewModel, IAboutControlViewModel
+{
+    /// <summary>
+    /// The source generator turns this field into the public ShowThomasEditionBanner property,
+    /// which raises change notifications so the view updates when the banner decision changes.
+    /// </summary>
+    [Reactive]
+    private bool _showThomasEditionBanner;
+
+    private IAppSettings AppSettings { get; }
+
+    public string AppVersion { get; }
+
+    public AboutControlViewModel(ViewModelServices services, IAppSettings appSettings)
+        : base(services)
+    {
+        AppSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
+
+        AppVersion = AppSettings.ApplicationVersionNumber;
+
+        // Runs once at construction so the banner state is set before first display.
+        UpdateShowPelladexEditionBanner();
+    }
+
+    public void UpdateShowPelladexEditionBanner()
+    {
+        // The banner follows the licence gate at each call; callers re-run this method after a
+        // licence change.
+        bool show = Services.LicenseGate.ShowPelladexBanner;
+        Utils.ClaudeDebugLog.Write($"  [GateCheck] ShowPelladexBanner={show} caller=AboutControl");
+        ShowThomasEditionBanner = show;
+    }
+}

@@ -1,0 +1,8 @@
+namespace RALBENOR.ViewModels.DinPixieV2;
+
+public enum DinPixieV2RowKind
+{
+    Choice,
+    Number,
+    Toggle
+}

@@ -1,0 +1,792 @@
+using Avalonia;
+using Avalonia.Media;
+using RALBENOR.Data;
+using RALBENOR.Data.DTOs;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Logger;
+using RALBENOR.Data.Models;
+using RALBENOR.Data.Models.Patch;
+using RALBENOR.Data.Services;
+using RALBENOR.Dialogs;
+
+using RALBENOR.Merge;
+using RALBENOR.Merge.Security;
+using RALBENOR.Mutations;
+using RALBENOR.Output;
+using RALBENOR.Output.Network;
+using RALBENOR.Output.Transform;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.Utils.Extensions;
+using RalvoVo.Contracts.Analytics;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using ReactiveUI;
+using System.Collections.Concurrent;
+using System.Collections.Immutable;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Windows.Input;
+
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Media.Immutable;
+using RALBENOR.Fixtures.DBNew;
+using RALBENOR.Fixtures.DBNew.Queries;
+using RALBENOR.Fixtures.DBNew.Tables;
+using RALBENOR.ViewModels.Show;
+using RALBENOR.ViewModels.Show.DragDrop;
+using Uri = System.Uri;
+
+namespace RALBENOR.ViewModels;
+
+public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewModel, IFixturePatcher
+{
+    public async void CreateFinalFixtureAndReinitializeFaders(
+        FixtureRecord record,
+        int startIndex,
+        Color color)
+    {
+        await AddFinalFixtureAsync(record, startIndex, color);
+    }
+
+    public Task PatchAsync(FixtureRecord record)
+    {
+        // Universe is 1-based and each universe holds 512 channels, so universe 2 with start
+        // channel 10 gives 512 + 10 = 522. Universe 0 would give a negative index.
+        var startIndex = ((record.Universe - 1) * 512) + record.StartChannel;
+        var color = Color.FromUInt32(record.Color);
+        return AddFinalFixtureAsync(record, startIndex, color);
+    }
+
+    public async Task AddFinalFixtureAsync(
+        FixtureRecord record,
+        int startIndex,
+        Color color)
+    {
+        var mutationService = Services.Mutations;
+        var factoryResult = mutationService.FixtureFactory.FromPreferencesFactory(record, startIndex, color);
+
+        if (factoryResult.IsFailure)
+        {
+            Logger.LogError(factoryResult.Message, this);
+            return;
+        }
+
+        var fixture = factoryResult.Data;
+        if (!AppData.GetDpIsFineMode())
+        {
+            foreach (var c in record.Channels)
+            {
+                // Values are copied only when fine mode is off. Fine (16-bit low byte) and virtual
+                // channels are skipped, so only directly addressable coarse channels take the
+                // record's values.
+                var channel = fixture.Channels[c.Offset];
+                if (channel is null || channel.Metadata.Is16BitFine || channel.Metadata.IsVirtual)
+                {
+                    continue;
+                }
+
+                channel.Value = c.Value;
+            }
+        }
+
+        var pairResult = mutationService.Fixtures.Create(record);
+        if (pairResult.IsFailure)
+        {
+            Logger.LogError(pairResult.Message, this);
+            return;
+        }
+
+        var (_, presenter) = pairResult.Data;
+        fz.SeedPresenter(presenter);
+
+        // The presenter is initialised again after the fader UI rebuild, so the second pass
+        // subscribes to whichever faders exist after the rebuild. The short delay sits between the
+        // first initialisation and the rebuild.
+        await InitFixtureAsync(presenter, CancellationToken.None);
+
+        await Task.Delay(100);
+
+        await ReinitializeFadersUiAsync(CancellationToken.None);
+
+        await InitFixtureAsync(presenter, CancellationToken.None);
+
+        SelectFixtureCore(presenter);
+        ((SubjectBase<Unit>)MainWindowViewModel?.FixturesViewModel.FaderUpdates!)?.OnNext(Unit.Default);
+    }
+
+    #region FixturesAddedCommand
+
+    public ICommand FixturesAddedCommand => iz;
+
+    private Task OnFixturesAdded(CancellationToken cancellationToken)
+    {
+        // The playback snapshot is rebuilt before saving. Nothing is rebuilt when no program is
+        // selected or no show is loaded.
+        RebuildPlaybackSnapshot();
+        SaveBanksAndFixtures();
+        return Task.CompletedTask;
+    }
+
+    private void RebuildPlaybackSnapshot()
+    {
+        var faders = MainWindowViewModel.ShowManager?.LoadedShow?.Faders;
+        var selectedProgram = MainWindowViewModel.ProgramViewModel?.SelectedBank?.SelectedProgram;
+        if (selectedProgram is not null && faders is not null)
+        {
+            selectedProgram.GroupManager.Load(faders);
+        }
+    }
+
+    #endregion
+
+    /// <summary>
+    /// Initializes a fixture presenter for runtime and playback updates.
+    /// </summary>
+    public void InitFixture(FixturePresenter fixture)
+    {
+        // Fire-and-forget path for UI logic that doesn't require awaiting initialization
+        Utils.Utils.FireAndForget(InitFixtureAsync(fixture, CancellationToken.None));
+    }
+
+    /// <summary>
+    /// Initializes all presenters currently present in cache.
+    /// Caller is responsible for materializing the show graph beforehand.
+    /// </summary>
+    public void InitAllUninitializedFixtures()
+    {
+        if (fz is null)
+        {
+            return;
+        }
+
+        // Presenters are materialised first, so the loop sees every cached fixture.
+        fz.MaterializePresenters();
+
+        foreach (var fixture in fz.Presenters.Values)
+        {
+            // Only presenters not yet initialised are started, and each one runs fire-and-forget.
+            if (!fixture.IsUiInitialized)
+            {
+                InitFixture(fixture);
+            }
+        }
+    }
+
+    public async Task InitFixtureAsync(FixturePresenter fixture, CancellationToken cancellationToken)
+    {
+        // Cancellation is checked before any subscription, so a cancelled call leaves the fixture
+        // untouched.
+        cancellationToken.ThrowIfCancellationRequested();
+        if (fixture is null)
+        {
+            return;
+        }
+
+        SubscribeFixtureForUndo(fixture);
+        // The flag is set only after undo subscriptions are in place.
+        fixture.IsUiInitialized = true;
+    }
+
+    private void SubscribeFixtureChangesForUndo(FixturePresenter? fixture)
+    {
+        if (fixture is null)
+        {
+            return;
+        }
+
+        fixture.OnSelect += SelectFixtureCore;
+        fixture.OnDelete += HandleFixtureDeletion;
+        fixture.OnRename += HandleFixtureRename;
+        fixture.OnBindToVst += OnBindToVstFixture;
+        fixture.DmxAddressChanged += SetDmxAddress;
+        ja[fixture] = new CompositeDisposable();
+    }
+
+    private void UnsubscribeFixtureChangesForUndo(FixturePresenter? fixture)
+    {
+        if (fixture is null)
+        {
+            return;
+        }
+
+        fixture.OnSelect -= SelectFixtureCore;
+        fixture.OnDelete -= HandleFixtureDeletion;
+        fixture.OnRename -= HandleFixtureRename;
+        fixture.OnBindToVst -= OnBindToVstFixture;
+        fixture.DmxAddressChanged -= SetDmxAddress;
+        // The per-fixture composite is disposed only when it was still registered.
+        if (ja.TryRemove(fixture, out var composite))
+        {
+            composite?.Dispose();
+        }
+    }
+
+    internal void SubscribeFadersForUndo(FixturePresenter? fixture)
+    {
+        if (fixture is null)
+        {
+            return;
+        }
+
+        foreach (var f in fixture.Faders)
+        {
+            SubscribeFaderForUndo(f);
+        }
+    }
+
+    /// <summary>
+    /// Subscribes a fixture and its faders for undo capture.
+    /// </summary>
+    public void SubscribeFixtureForUndo(FixturePresenter fixture)
+    {
+        if (fixture is null)
+        {
+            return;
+        }
+
+        SubscribeFixtureChangesForUndo(fixture);
+        SubscribeFadersForUndo(fixture);
+    }
+
+    public void UnsubscribeFixtureForDelete(FixturePresenter fixture)
+    {
+        if (fixture is null)
+        {
+            return;
+        }
+
+        foreach (var f in fixture.Faders)
+        {
+            UnsubscribeFaderForDelete(f);
+        }
+
+        // Fader subscriptions are removed before the fixture's own handlers and mappings are
+        // removed.
+        UnsubscribeFixtureChangesForUndo(fixture);
+        foreach (var m in fixture.Mappings)
+        {
+            m.Clear();
+        }
+
+        // The flag is reset so the presenter can be initialised again later.
+        fixture.Mappings.Clear();
+        fixture.IsUiInitialized = false;
+    }
+
+    private void SetDmxAddress(object? sender, DmxAddress dmxAddress)
+    {
+        if (sender is not FixturePresenter fixture)
+        {
+            return;
+        }
+
+        // Old mappings are cleared and detached before the new range is claimed, so a moved
+        // fixture doesn't keep its previous addresses.
+        foreach (var mapping in fixture.Mappings)
+        {
+            mapping.Clear();
+        }
+
+        fixture.Mappings.Clear();
+
+        // DmxAddress is 1-based, while Mappings is indexed from zero. For example, start 5 and end
+        // 8 touch Mappings[4] to Mappings[7] and store Address values 5 to 8. DisplayFaders must
+        // hold at least End - Start + 1 entries, because j walks them in step with i.
+        var start = dmxAddress.Start - 1;
+        var end = dmxAddress.End - 1;
+        var j = 0;
+        for (int i = start; i <= end; i++)
+        {
+            var m = Mappings[i];
+            var fader = fixture.DisplayFaders[j];
+            fixture.Mappings.Add(Mappings[i]);
+            m.FriendlyName = fader.MappingName;
+            m.IsUsing = true;
+            // Brush the mapping with the patched fixture colour.
+            m.Brush = new ImmutableSolidColorBrush(fixture.Color);
+            m.Id = 0;
+            m.MappedFixture = fixture;
+            m.MappedFixtureId = fixture.FixtureId;
+            m.Address = i + 1;
+            m.IsSelected = true;
+            j++;
+        }
+    }
+
+    private FixturePresenter CrateGdtfFixtureFromDb(Tuple<Fixture, DmxMode, int> tuple, string manufacturer)
+    {
+        var fixtureId = tuple.Item1.Id;
+        var fixtureGuid = tuple.Item1.GuidId;
+        var fixtureName = tuple.Item1.Name;
+        var dmxChannels = DmxParser.Parse(tuple.Item2);
+
+        // Enrich DMX channels with the metadata of the selected mode
+        var enrichedMetadata = Services.ChannelMetadataEnricher.GetMetadataForDmxMode(tuple.Item2, fixtureId);
+        // Enriched metadata is applied only when it lines up one-to-one with the parsed channels.
+        // Otherwise the parsed channels are kept unchanged.
+        if (enrichedMetadata is not null && enrichedMetadata.Count == dmxChannels.Count)
+        {
+            for (var i = 0; i < dmxChannels.Count; i++)
+            {
+                dmxChannels[i] = dmxChannels[i].WithMetadata(enrichedMetadata[i]);
+            }
+        }
+
+        var channels = dmxChannels
+            .Select((d, i) => d.ToIndexedRecord(i))
+            .ToImmutableArray();
+
+        // Check if this fixture type is favourited
+        var isFavourite = Favourites.Any(f =>
+            f.DatabaseId == fixtureGuid);
+
+        // A database fixture is built at universe 0, channel 0 and gets a fresh Id each time. No
+        // address is assigned here.
+        var record = new FixtureRecord
+        {
+            Id = Guid.NewGuid(),
+            Name = fixtureName,
+            Universe = 0,
+            StartChannel = 0,
+            ChannelCount = (ushort)dmxChannels.Count,
+            Channels = channels,
+            Source = FixtureSource.Database,
+            DatabaseId = fixtureGuid,
+            Manufacturer = manufacturer,
+            Mode = tuple.Item2.Name,
+            IsFavourite = isFavourite,
+        };
+
+        // Only the reset callback and localization are supplied, and every other collaborator is
+        // passed as null.
+        return new FixturePresenter(
+            record,
+            null,
+            ResetFixtureOrPreset,
+            null,
+            null,
+            Localization,
+            null,
+            null,
+            null);
+    }
+
+    private void RebuildChannelTypeMap()
+    {
+        jc.Rebuild(ComputeFixtureEntries(Services.FixtureStore));
+    }
+
+    private static ChannelTypeMap.FixtureEntry[] ComputeFixtureEntries(IFixtureStore fixtureStore)
+    {
+        var fixtures = fixtureStore.GetAllFixtures();
+        var entries = new ChannelTypeMap.FixtureEntry[fixtures.Count];
+
+        var i = 0;
+        foreach (var f in fixtures)
+        {
+            // FineOffset is relative to the coarse channel. A coarse channel at offset 3 paired
+            // with a fine channel at offset 4 stores 1. Channels with no resolvable pair keep -1
+            // and HasCoarse false.
+            var chs = new (ushort Offset, ChannelType Type, bool HasCoarse, int FineOffset)[f.Channels.Length];
+
+            // If two channels share an attribute id, the later channel's offset wins.
+            var offsetByAttrib = new Dictionary<int, int>();
+            foreach (var ch in f.Channels)
+            {
+                if (ch.EnrichedMetadata?.AttribId is { } a)
+                {
+                    offsetByAttrib[a] = ch.Offset;
+                }
+            }
+
+            for (int c = 0; c < f.Channels.Length; c++)
+            {
+                var ch = f.Channels[c];
+                var hasCoarse = false;
+                var fineOffset = -1;
+
+                // A coarse channel counts as paired only when its PairedChannelId matches an
+                // attribute id that is present on this fixture.
+                if (ch.EnrichedMetadata is { Is16BitCoarse: true, PairedChannelId: { } pairId } &&
+                    offsetByAttrib.TryGetValue(pairId, out var fineOff))
+                {
+                    hasCoarse = true;
+                    fineOffset = fineOff - ch.Offset;
+                }
+
+                chs[c] = (ch.Offset, ch.Metadata.Function, hasCoarse, fineOffset);
+            }
+
+            // Store fixtures are 1-based and the map is 0-based. A value of 0 here would wrap to
+            // 65535 through the ushort cast.
+            entries[i++] = new ChannelTypeMap.FixtureEntry
+            {
+                Universe = (ushort)(f.Universe - 1),
+                StartChannel = (ushort)(f.StartChannel - 1),
+                Channels = chs,
+                HasVirtualDimmer = f.HasVirtualDimmer,
+                FixtureId = f.Id
+            };
+        }
+
+        return entries;
+    }
+
+    private void CreateFaderChangeSubject()
+    {
+        // The subject is created once and both it and its subscription belong to Disposables.
+        // Later calls only push a signal, which is throttled to at most one per 100 ms on the time
+        // scheduler.
+        if (je is null)
+        {
+            je = new Subject<Unit>();
+            je
+                .Throttle(TimeSpan.FromMilliseconds(100), Services.Schedulers.Time)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(_ =>
+                {
+                })
+                .AddToCompositeDisposable(Disposables);
+            je.AddToCompositeDisposable(Disposables);
+        }
+
+        je.OnNext(Unit.Default);
+    }
+
+    #region Send Output
+
+    /// <summary>
+    /// Creates the output service and sends output jobs to it. It controls how frequent it syncs with output services
+    /// </summary>
+    private void CreateOutputService()
+    {
+        // The previous fps subscription and sender are disposed first, so repeated calls never
+        // leave two senders running.
+        gk?.Dispose();
+        _currentSender?.Dispose();
+
+        var outputService = MainWindowViewModel.OutputService;
+        if (outputService is null)
+        {
+            return;
+        }
+
+        // If preferences are missing, the interval falls back to the one for 1 fps.
+        var computedInterval = Utils.Utils.ConvertFpsToMsInFrame(MainWindowViewModel.Preferences?.Fps ?? 1);
+        var outputTransform = new OutputTransform(jc, Services.OutputRandom);
+
+        var poison = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IPoisonStore>(App.Services);
+        jb = new SendOutputJob(
+            outputService,
+            () => MergeService!,
+            Services.ConfigurationStore,
+            outputTransform,
+            jc,
+            poison: poison,
+            computedInterval: () => AppData.FrameRate,
+            random: Services.OutputRandom,
+            clock: Services.Clock,
+            outputFrames: Services.OutputFrames,
+            fixturesSnapshotProvider: () => Services.PlaybackSnapshotBuilder.Build().Fixtures);
+
+        // The provider is read lazily, so it reports the store's fixture count at the moment it is
+        // called.
+        Services.MergeInitializationService.SetPatchedUniverseCountProvider(
+            () => Services.FixtureStore.GetAllFixtures().Count);
+
+        var senderFactory = Services.SenderFactory;
+        _currentSender = senderFactory.Create(jb, computedInterval, this);
+
+        // Subscribe to fps changes and update sender interval dynamically
+        gk = MainWindowViewModel.Preferences
+            .WhenAnyValue(p => p.Fps)
+            .Where(x => x >= 1)
+            .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
+            .Select(Utils.Utils.ConvertFpsToMsInFrame)
+            .Subscribe(newInterval =>
+            {
+                // The job and the sender both keep an interval, so both are updated together.
+                if (jb is not null)
+                {
+                    jb.IntervalMilliseconds = newInterval;
+                }
+
+                _currentSender?.UpdateSendingInterval(newInterval);
+            });
+    }
+
+    private void ToggleDmxMapping(IFaderViewModel? faderViewModel, FixturePresenter fixturePresenter)
+    {
+        if (faderViewModel is null || fixturePresenter is null)
+        {
+            return;
+        }
+
+        // The fader's address is human-readable, so it is converted to a zero-based offset. An
+        // offset outside Mappings adds no mapping, but the fader is still subscribed for undo.
+        var i = MidiUtils.ConvertHumanReadableIndexToOffset(faderViewModel.DmxAddress);
+        var mappings = Mappings;
+        if (i >= 0 && i < mappings.Count)
+        {
+            var m = mappings[i];
+            SetupDmxMapping(m, fixturePresenter, faderViewModel);
+            // Presenter mappings are expected to exist at this point. A null collection fails
+            // loudly instead of silently skipping the mapping.
+            var fixtureMappings = fixturePresenter.Mappings ?? throw new NullReferenceException("fixtureMappings should not be null here");
+            fixtureMappings.Add(m);
+        }
+
+        SubscribeFaderForUndo(faderViewModel);
+    }
+
+    #endregion
+
+    #region Subscribe Faders
+
+    public TimeSpan FaderUserValueThrottle
+    {
+        get => jg;
+        set => jg = value;
+    }
+
+    private void SubscribeFaderForUndo(IFaderViewModel? faderViewModel)
+    {
+        if (faderViewModel is null)
+        {
+            return;
+        }
+
+        // Set up notifications to various changes
+        faderViewModel.OnClick += OnClick;
+        faderViewModel.OnDoubleClick += OnDoubleClick;
+        faderViewModel.ValueMoveEvent += OnFaderProcessInput;
+
+        var disposables = new CompositeDisposable();
+        faderViewModel.WhenAnyValue(
+                o => o.UserValue,
+                o => o.IsLocked,
+                o => o.ActiveSource)
+            .Skip(1)
+            .Select(_ => faderViewModel)
+            .Subscribe(OnFaderStateChanged)
+            .AddToCompositeDisposable(disposables);
+
+        faderViewModel.WhenAnyValue(
+                o => o.SoundAttack,
+                o => o.SoundLevel,
+                o => o.SoundRelease,
+                o => o.MidiEventType,
+                o => o.MidiLearn)
+            .Skip(1)
+            .Select(_ => faderViewModel)
+            .Subscribe(OnFaderStateChanged)
+            .AddToCompositeDisposable(disposables);
+
+        // Selection is not skipped, so the current state is reported once at subscribe time.
+        faderViewModel.WhenAnyValue(o => o.IsSelected)
+            .Subscribe(OnFaderSelectionChanged)
+            .AddToCompositeDisposable(disposables);
+
+        void DragEndedHandler()
+        {
+            var thisFixtureVm = faderViewModel as FixtureChoiceViewModel;
+            RecordUndoAction($"{faderViewModel.Name} Value");
+            // Falls back to a height of 300 when the fader is not a FixtureChoiceViewModel.
+            SetFaderHeightAsync(thisFixtureVm?.FaderItemViewModel.Height ?? 300).AddToCompositeDisposable(Disposables);
+
+            if (thisFixtureVm is not null)
+            {
+                // After a drag the fader is selected only when neither Option nor Shift is held.
+                thisFixtureVm.FaderItemViewModel.IsSelected = !IsOptionKeyPressed && !IsShiftKeyPressed;
+            }
+        }
+
+        faderViewModel.DragEnded += DragEndedHandler;
+        // The handler is removed when the composite is disposed, which keeps the fader from
+        // holding this view model.
+        disposables.Add(Disposable.Create(() => faderViewModel.DragEnded -= DragEndedHandler));
+
+        // Keep the subscriptions per fader
+        if (jf.TryGetValue(faderViewModel, out var existingSubscriptions))
+        {
+            existingSubscriptions.Add(disposables);
+        }
+        else
+        {
+            jf.Add(faderViewModel, new CompositeDisposable(disposables));
+        }
+    }
+
+    #endregion
+
+    #region Edit Faders
+
+    public ICommand SetFaderValueCommand => jh;
+
+    private void SetFaderValue(IFaderViewModel? vm)
+    {
+        if (vm is null)
+        {
+            return;
+        }
+
+        OnDoubleClick(vm);
+    }
+
+    public ICommand SelectTheSameFadersCommand => ji;
+
+    private void SelectTheSameFaders(IFaderViewModel? vm)
+    {
+        if (vm is null)
+        {
+            return;
+        }
+
+        SelectTheSameFader(vm);
+    }
+
+    public ICommand BindToVstFaderCommand => jj;
+
+    private void BindToVstFader(IFaderViewModel? vm)
+    {
+        if (vm is null)
+        {
+            return;
+        }
+
+        BindFaderToVst(vm);
+    }
+
+    private void OnFaderSelectionChanged(bool isSelected)
+    {
+        hk.OnNext(Unit.Default);
+    }
+
+    public ICommand ImportCustomFixturesCommand => jk;
+
+    public ICommand OpenCustomFixtureEditorCommand => jl;
+
+    private async Task OnOpenCustomFixtureEditorAsync(CancellationToken cancellationToken)
+    {
+        var dialogResult = await ShowCustomFixtureDialogAsync(
+            new CustomFixtureDialogViewModel(Localization, Services.Clock, Services.DmxChartStore),
+            updateFixtures: true,
+            cancellationToken);
+
+        // Only a dialog result flagged for patching is placed on an address. Other results were
+        // already saved by the dialog helper.
+        if (dialogResult?.IsReallyPatch == true)
+        {
+            // This uses the same 1-based universe formula as PatchAsync.
+            var startIndex = ((dialogResult.Universe - 1) * 512) + dialogResult.StartChannel;
+            var color = Color.FromUInt32(dialogResult.Color);
+            await AddFinalFixtureAsync(dialogResult, startIndex, color);
+        }
+    }
+
+    private async Task ImportCustomFixturesAsync(CancellationToken cancellationToken)
+    {
+        var file = await CustomFixturesV2FileUtils.OpenCustomFixturesFileV2DialogueAsync();
+        var isValidFile = CustomFixturesV2FileUtils.ValidateLoadedFileV2(file);
+        if (!isValidFile)
+        {
+            return;
+        }
+
+        // Cancellation is checked after the file dialog and validation, just before saving.
+        cancellationToken.ThrowIfCancellationRequested();
+        CustomFixtureProvider.SaveCustomFixtureV2(file!);
+    }
+
+    public async Task EditCustomFixtureV2Async(
+        CustomFixtureV2 fixture,
+        CancellationToken cancellationToken)
+    {
+        var dialogResult = await ShowCustomFixtureDialogAsync(
+            new CustomFixtureDialogViewModel(
+                Localization,
+                Services.Clock,
+                Services.DmxChartStore,
+                fixture),
+            true,
+            cancellationToken);
+
+        if (dialogResult?.IsReallyPatch == true)
+        {
+            var startIndex = ((dialogResult.Universe - 1) * 512) + dialogResult.StartChannel;
+            var color = Color.FromUInt32(dialogResult.Color);
+            await AddFinalFixtureAsync(dialogResult, startIndex, color);
+        }
+    }
+
+    /// <summary>
+    /// Finds all custom fixtures whose name matches the given custom fixture.
+    /// </summary>
+    private List<CustomFixtureV2> FindFixturesByName(CustomFixtureV2 fixture)
+    {
+        return FindFixturesByName(fixture.Name);
+    }
+
+    private List<CustomFixtureV2> FindFixturesByName(string fixtureName)
+    {
+        return CustomFixtureProvider.GetAllFixturesV2()
+            .Where(f => f.Name == fixtureName)
+            .ToList();
+    }
+
+    private async Task<CustomFixtureV2> ShowCustomFixtureDialogAsync(
+        CustomFixtureDialogViewModel dialogViewModel,
+        bool updateFixtures,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var dialogResult = await ShowDialogAsync(dialogViewModel);
+
+        // A dismissed dialog returns null despite the non-null signature. Callers test the result
+        // with ?.
+        if (dialogResult is null)
+        {
+            return null!;
+        }
+
+        // The fixture is saved before existing fixtures are updated from it, so the update works
+        // from the stored definition.
+        CustomFixtureProvider.SaveCustomFixtureV2(dialogResult);
+
+        if (updateFixtures)
+        {
+            await UpdateFixturesWithChangesAsync(dialogResult, cancellationToken);
+        }
+
+        return dialogResult;
+    }
+
+    private static void TrackCustomFixtureSaved(CustomFixtureV2 fixture, bool isEdit)
+    {
+        var channelTypes = new string[fixture.Channels.Length];
+        var mappingCount = 0;
+        // The mapping count adds up the mappings across all channels. For example, channels with 2
+        // and 3 mappings give 5.
+        for (var i = 0; i < fixture.Channels.Length; i++)
+        {
+            channelTypes[i] = fixture.Channels[i].ChannelType.ToString();
+            mappingCount += fixture.Channels[i].Mappings.Length;
+        }
+
+        Track(AnalyticsEvents.CustomFixtureSaved,
+            "patch",
+            new Dictionary<string, object>
+            {
+                ["name"] = fixture.Name,
+                ["channel_count"] = fixture.Channels.Length,
+                ["channel_types"] = channelTypes,
+                ["mapping_count"] = mappingCount,
+                ["is_edit"] = isEdit
+            });
+    }
+
+    #endregion
+}

@@ -1,0 +1,263 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Threading;
+using RALBENOR.Data;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Services;
+using RALBENOR.ViewModels.Show;
+
+namespace RALBENOR.ViewModels;
+
+public partial class FixturesViewModel : 
+    RalbenorBaseViewModel,
+    IFixturesViewModel,
+    IDisposable,
+    IFixturePatcher
+{
+    /// <summary>
+    /// Imports shared custom fixtures from a file the user picks, then reports how many were added
+    /// and refreshes the panel.
+    /// </summary>
+    private async Task ImportCustomFixturesAsync(CancellationToken cancellationToken)
+    {
+        var fileName = Localization.FindLocalizedStringOrReturnTheKey("CustomFixtures");
+        var filter = _customFixtureFormat.CustomFixtureShareFileExtension;
+        var files = await Services.DialogManager.ShowBrowseFileDialogAsync(fileName, filter, cancellationToken).ConfigureAwait(false);
+        
+        // A cancelled dialog, an empty file or a result that cannot be converted ends the import
+        // with no message.
+        if (string.IsNullOrEmpty(files))
+            return;
+
+        var jsonText = await _fileSystem.ReadAllTextAsync(files, cancellationToken).ConfigureAwait(false);
+        if (string.IsNullOrEmpty(jsonText))
+            return;
+
+        var customFixtures = _customFixtureConverter.ConvertJsonToCustomFixtures(jsonText);
+        if (customFixtures == null)
+            return;
+
+        int importedCount = 0;
+        foreach (var customFixture in customFixtures)
+        {
+            // AddOrReplace lets an existing fixture be overwritten on re-import; a replaced
+            // fixture still counts as imported.
+            await CustomFixtureProvider.AddOrReplaceAsync(customFixture, cancellationToken).ConfigureAwait(false);
+            importedCount++;
+        }
+
+        await ShowCustomFixturesImportedAsync(importedCount, cancellationToken).ConfigureAwait(false);
+
+        CustomFixturesPanel.RefreshList();
+    }
+
+    /// <summary>
+    /// Builds a presenter's fader mappings the first time it is opened; calling it again once it is
+    /// initialized does nothing.
+    /// </summary>
+    private async Task OpenFixturePresenter(FixturePresenter presenter, CancellationToken cancellationToken = default)
+    {
+        if (presenter != null && !presenter.IsUiInitialized)
+        {
+            if (!Dispatcher.UIThread.CheckAccess())
+            {
+                // Re-enter on the UI thread and stop here, so the state checks and every later
+                // step run only on the dispatcher.
+                await Dispatcher.UIThread.InvokeAsync(async () => await OpenFixturePresenter(presenter, cancellationToken));
+                return;
+            }
+
+            if (!_fixturePresenterLookups.ContainsKey(presenter))
+            {
+                OpenCloseFixturePresenter(presenter);
+            }
+
+            // Resume on the UI thread, because the presenter's mappings and UniverseMappings below
+            // are UI-bound collections.
+            await DmxPropertiesInitializationTask.ConfigureAwait(true);
+            // Check again after the await, since another call may have initialized this presenter
+            // while the DMX properties were loading.
+            if (!presenter.IsUiInitialized)
+            {
+                try
+                {
+                    // Start from an empty list so that reopening a presenter never leaves
+                    // duplicate fader mappings.
+                    presenter.Mappings.Clear();
+
+                    var faders = presenter.DisplayFaders ?? [];
+                    var disabledFaders = 0;
+
+                    foreach (var fader in faders)
+                    {
+                        var faderHasMappingLimit = fader.DmxAddress.ConvertHumanReadableIndexToOffset() <
+                                                   Mappings.Count;
+
+                        AddFaderMappings(fader, presenter);
+
+                        if (faderHasMappingLimit) disabledFaders++;
+                    }
+
+                    presenter.IsUiInitialized = true;
+                    // Refresh the universe view once all faders are mapped, so it reflects the
+                    // presenter's new mappings.
+                    UniverseMappings.ReplaceAll(SelectedUniverse?.Mappings ?? []);
+                }
+                catch (Exception ex)
+                {
+                    UiLogger.LogException(ex);
+                }
+            }
+        }
+    }
+
+    public async Task<List<Node>> InitializeManufacturesAsync()
+    {
+        // Fetch manufacturers only when none are loaded yet, but apply the licence gate on every
+        // call so changes to the licence take effect.
+        if (Manufactures == null || Manufactures.Count == 0)
+        {
+            Manufactures = await FixtureService.BrowserCache.GetManufacturerNodesAsync().ConfigureAwait(false);
+        }
+
+        global::RALBENOR.Services.FixtureCategoryProvider.ApplyLicenseGate(Manufactures, Services.LicenseGate);
+
+        // The `as` cast gives null when Manufactures is not a List<Node>.
+        return Manufactures as List<Node>;
+    }
+
+    private async void OnDeleteFixturesRequested(Guid fixtureIdentifier)
+    {
+        try
+        {
+            IEnumerable<FixturePresenter> presenters = SelectedFixtures;
+
+            // With nothing selected, fall back to the fixture whose identifier came with the
+            // request.
+            if (!presenters.Any())
+            {
+                var presenter = PresenterCache?.Presenters.Values.FirstOrDefault(p => p.Identifier == fixtureIdentifier);
+                if (presenter != null)
+                    presenters = new[] { presenter };
+            }
+
+            if (!presenters.Any())
+                return;
+
+            // Take the count before deleting, since the deletion may change the selection this
+            // sequence is drawn from.
+            var count = presenters.Count();
+            await DeleteFixturesAsync(presenters).ConfigureAwait(false);
+
+            TrackFixtureEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixtureDeleted,
+                "patch", new Dictionary<string, object>
+                {
+                    ["count"] = count
+                });
+        }
+        catch (Exception ex)
+        {
+            UiLogger.LogException(ex);
+        }
+    }
+
+    private async void OnDeleteSelectedFixturesUniverseRequested()
+    {
+        var universe = SelectedUniverse;
+        if (universe == null)
+            return;
+
+        var universeFixtures = UniverseFixtures.ToList();
+        if (universeFixtures.Count == 0)
+            return;
+
+        var title = FindLocalizedStringOrReturnTheKey("DeleteConfirmation");
+        var message = string.Format(
+            FindLocalizedStringOrReturnTheKey("DeleteFixturesInUniverseConfirmation"),
+            universe.UniverseNumber);
+
+        // When the structure is not editable, no dialog is shown and the delete goes ahead as if
+        // confirmed.
+        var confirmed = !Services.ModeService.IsStructureEditable ||
+                        await Services.DialogManager.ShowConfirmationAsync(
+                            title,
+                            message,
+                            TimingProvider,
+                            CancellationToken.None,
+                            null,
+                            true,
+                            "Delete").ConfigureAwait(false);
+
+        if (confirmed)
+        {
+            // Capture the values for tracking before the fixtures are removed.
+            var count = universeFixtures.Count;
+            var universeNum = universe.UniverseNumber;
+            await DeleteFixturesAsync(universeFixtures);
+
+            TrackFixtureEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixturesInUniverseDeleted,
+                "patch", new Dictionary<string, object>
+                {
+                    ["count"] = count,
+                    ["universe_number"] = universeNum
+                });
+        }
+    }
+
+    private async void OnDeleteAllFixturesRequested()
+    {
+        var hasPresenters = PresenterCache?.Presenters.Values.Any() ?? false;
+        if (!hasPresenters)
+            return;
+
+        var title = FindLocalizedStringOrReturnTheKey("DeleteConfirmation");
+        var message = FindLocalizedStringOrReturnTheKey("DeleteAllFixturesConfirmation");
+
+        // Same rule as for a universe: the dialog is shown only when the structure is editable.
+        var confirmed = !Services.ModeService.IsStructureEditable ||
+                        await Services.DialogManager.ShowConfirmationAsync(
+                            title,
+                            message,
+                            TimingProvider,
+                            CancellationToken.None,
+                            null,
+                            true,
+                            "Delete").ConfigureAwait(false);
+
+        if (confirmed)
+        {
+            // Read the presenters again after the dialog, so the delete uses the cache as it
+            // stands now.
+            var presenters = PresenterCache?.Presenters.Values.ToList();
+            await DeleteFixturesAsync(presenters);
+        }
+    }
+
+    private async void OnDeleteFixtureRequested(FixturePresenter currentPresenter)
+    {
+        try
+        {
+            IEnumerable<FixturePresenter> presenters = SelectedFixtures;
+
+            // Fallback order is the selected fixtures, then the fixtures in the selection, then
+            // the presenter passed in.
+            if (!presenters.Any())
+                presenters = GetFixturesInSelection();
+
+            if (!presenters.Any() && currentPresenter != null)
+                presenters = new[] { currentPresenter };
+
+            if (!presenters.Any())
+                return;
+
+            await DeleteFixturesAsync(presenters).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            UiLogger.LogException(ex);
+        }
+    }
+}

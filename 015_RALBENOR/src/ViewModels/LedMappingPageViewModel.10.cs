@@ -1,0 +1,666 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using RALBENOR.Data;
+using RALBENOR.Data.Models;
+using RALBENOR.Data.Models.Fixture;
+using RALBENOR.Data.Models.Gobo;
+using RALBENOR.Data.Models.LedMapping;
+using RALBENOR.Data.Models.Stage;
+using RALBENOR.Data.Models.State;
+using RALBENOR.Data.Selectors;
+using RALBENOR.Data.Services;
+using RALBENOR.Avalonia.ViewModels.Controls.LedMapping;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Events;
+using RALBENOR.Events.Show;
+using RALBENOR.Models;
+using RALBENOR.Models.LedMapping;
+using RALBENOR.Mutations.Fixtures;
+using RALBENOR.Rendering;
+using RALBENOR.Rendering.Models;
+using RALBENOR.Rendering.Sources;
+using RALBENOR.Rendering.Sources.Rhi;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.Utils.LedMapping;
+using RALBENOR.Utils.Models;
+using RALBENOR.Utils.Selection;
+using RALBENOR.ViewModels.Controls.LedMapping;
+using RALBENOR.Avalonia.Models.LedMapping;
+using RALBENOR.ViewModels.Show;
+using System.Collections.Immutable;
+using Avalonia.Threading;
+using LiteDB;
+using Microsoft.Extensions.DependencyInjection;
+using ReactiveUI;
+using ReactiveUI.Avalonia;
+using ReactiveUI.SourceGenerators;
+using RalvoVo.Contracts.Analytics;
+
+namespace RALBENOR.ViewModels;
+
+public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
+    ILedMappingPageViewModel,
+    RALBENOR.Utils.LedMapping.IAddStripAssistant,
+    IGroupMultiSelectActions,
+    IShowSessionParticipant
+{
+    /// <summary>
+    /// Each option is a label with width and height in pixels, all in a 16:9 ratio; for example
+    /// "High" renders at 1920 by 1080.
+    /// </summary>
+    private static readonly IReadOnlyList<PreviewResolutionOption> _previewResolutionOptions =
+    [
+        new PreviewResolutionOption("Low", 854, 480),
+        new PreviewResolutionOption("Medium", 1280, 720),
+        new PreviewResolutionOption("High", 1920, 1080),
+        new PreviewResolutionOption("Very High", 2560, 1440),
+        new PreviewResolutionOption("Ultra", 3840, 2160),
+    ];
+
+    private static readonly string[] _videoFileExtensions = ["mp4", "mov", "avi"];
+
+    /// <summary>
+    /// Shared limit for operations that must not hang the page; ten seconds.
+    /// </summary>
+    private static readonly TimeSpan _operationTimeout = TimeSpan.FromSeconds(10);
+
+    [Reactive] private LedMappingSelectionManagerAdapter _selectionManager;
+    [Reactive] private SelectionRectangleState _selectionRectangleState;
+    [Reactive] private bool _isSelectedLedMappedFixturesMapped;
+    [Reactive] private int _managementTabSelectedIndex;
+    [Reactive] private int _leftPanelTabSelectedIndex;
+    [Reactive] private bool _openGlAvailable;
+    [Reactive] private bool _isPlaying;
+    [Reactive] private System.Collections.ObjectModel.ObservableCollection<MonitorInfo> _availableMonitors;
+    [Reactive] private string _playPauseText;
+    [Reactive] private string _playPauseIcon;
+    [Reactive] private bool _closeLedMappingTip;
+    [Reactive] private ISceneDescription _selectedScene;
+    [Reactive] private int _sceneSelectionTabIndex;
+    [Reactive] private bool _isSceneSelectionExpanded;
+    [Reactive] private bool _isSceneListViewMode;
+    [Reactive] private uint _gridColumns;
+    [Reactive] private uint _gridRows;
+    [Reactive] private double _previewOpacity;
+    [Reactive] private bool _showGrid;
+    [Reactive] private RhiSceneDescription _sceneDescription;
+    [Reactive] private IEnumerable<object> _points;
+    [Reactive] private bool _canUngroupSelectedFixtures;
+    [Reactive] private IFixtureLogicalGroupWithPoints _editingGroup;
+
+    private void OnRoutingProgramChanged(IProgramViewModel? value)
+    {
+        this.RaisePropertyChanged(nameof(SelectedProgramFadeIn));
+    }
+
+    private void OnRoutingProgramPropertyChanged(System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        this.RaisePropertyChanged(nameof(SelectedProgramFadeIn));
+    }
+
+    /// <summary>
+    /// Points every canvas-mode <see cref="DisplayRouting"/> at the canvas whose id is given as
+    /// a string. Does nothing when the string is not a GUID or when no routing changes.
+    /// </summary>
+    private void RetargetDisplayRoutingsByName(string? sceneName)
+    {
+        if (_sessionStore is null) return;
+        if (string.IsNullOrEmpty(sceneName)) return;
+        // A scene name that is not a GUID is ignored, so plain scene names never retarget any
+        // routing.
+        if (!Guid.TryParse(sceneName, out var sceneId)) return;
+
+        var routings = _sessionStore.Current.DisplayRoutings;
+        if (routings.Count == 0) return;
+
+        var changed = false;
+        var retargeted = new System.Collections.Generic.List<DisplayRouting>(routings.Count);
+        foreach (var routing in routings)
+        {
+            // Only canvas-mode routings that point at a different canvas are rewritten; routings
+            // in any other mode, and ones already on this canvas, are kept as they are.
+            if (routing.Mode == RoutingMode.Canvas && routing.CanvasId != sceneId)
+            {
+                // Records are copied with the new id, so the routings in the current session state
+                // are never modified in place.
+                retargeted.Add(routing with { CanvasId = sceneId });
+                changed = true;
+            }
+            else
+            {
+                retargeted.Add(routing);
+            }
+        }
+
+        // When every routing already matches, no mutation is dispatched, so no store update or
+        // downstream refresh is triggered.
+        if (!changed) return;
+
+        Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.SetDisplayRoutings(
+            new ImmutableListWithValueSemantics<DisplayRouting>(retargeted)));
+    }
+
+    private List<LedMappingUpdateData> BuildLedMappingUpdatesFromActiveCanvas()
+    {
+        var canvasState = GetActiveCanvasState();
+        if (canvasState is null) return [];
+
+        var renderCanvasId = (ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId ?? string.Empty;
+        var (scene, sceneParams) = ResolveSceneAndParams(canvasState);
+        return
+        [
+            new LedMappingUpdateData(
+                renderCanvasId,
+                scene?.Name ?? string.Empty,
+                sceneParams,
+                canvasState)
+        ];
+    }
+
+    private void ApplyLedMappingUpdatesToUi(IReadOnlyList<LedMappingUpdateData> updates)
+    {
+        if (updates.Count == 0) return;
+
+        foreach (var update in updates)
+        {
+            if (update.State is not { } state) continue;
+
+            if (!string.IsNullOrEmpty(update.SceneName))
+            {
+                var targetScene = Scenes.FirstOrDefault(s => s.Name == update.SceneName);
+                if (targetScene is not null)
+                {
+                    // Assigning a different scene lets the scene-change handling take over; when
+                    // the scene is already selected, the description or parameters are refreshed
+                    // directly instead.
+                    if (!ReferenceEquals(SelectedScene, targetScene))
+                        SelectedScene = targetScene;
+                    else if ((ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId is { } renderCanvasId
+                             && _canvasManager is not null
+                             && _canvasManager.GetCanvasSource(renderCanvasId) is RhiSceneContentSource rhiSourceAfterScene)
+                    {
+                        var scene = rhiSourceAfterScene.Scene;
+                        var variation = targetScene as SceneVariation;
+                        // A new description is built from the scene currently held by the render
+                        // source, and the variation name is taken only when the matched scene is a
+                        // SceneVariation. The loop then skips the grid and colour updates for this
+                        // entry.
+                        SceneDescription = new RhiSceneDescription(scene.Name, variation?.Name, _scenePoints);
+                        continue;
+                    }
+                    else
+                    {
+                        // Same scene but no RHI source for the canvas: only the parameters are
+                        // reloaded.
+                        ReloadSceneParameters(SceneDescription);
+                    }
+                }
+            }
+
+            // Suppresses the grid bindings so that setting these values from canvas state is not
+            // pushed back onto the canvas as a user edit. The finally block clears the flag even
+            // if a setter throws.
+            _suppressCanvasPropertyBinding = true;
+            try
+            {
+                // Only a positive square size is applied; null or zero leaves the current size.
+                if (state.LedSquareSize is > 0)
+                    LedSquareSize = state.LedSquareSize;
+                GridColumns = state.GridColumns;
+                GridRows = state.GridRows;
+            }
+            finally
+            {
+                _suppressCanvasPropertyBinding = false;
+            }
+
+            // The stored colour mode is a number cast straight to the enum, with no range check.
+            ColorMode = (PixelColorMode)state.ColorMode;
+            PixelBorderColor = state.PixelBorderColor;
+        }
+    }
+
+    private void RefreshLedMappingFromActiveCanvas()
+    {
+        var updates = BuildLedMappingUpdatesFromActiveCanvas();
+        ApplyLedMappingUpdatesToUi(updates);
+    }
+
+    /// <summary>
+    /// Applies scene parameter values for a specific canvas to the rendering source
+    /// without recreating the source or changing the displayed scene.
+    /// </summary>
+    private void ApplySceneParamsForCanvas(RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvas)
+    {
+        if (_sessionStore is null || _canvasManager is null) return;
+        var renderCanvasId = canvas.RenderCanvasId;
+        if (renderCanvasId is null) return;
+
+        var canvasState = RALBENOR.Selectors.ShowSelectors.GetCanvasById(_sessionStore.Current, canvas.Id);
+        if (canvasState is null) return;
+
+        var (_, sceneParams) = ResolveSceneAndParams(canvasState);
+        if (sceneParams.Count == 0) return;
+
+        _canvasManager.ApplySceneParameters(renderCanvasId, sceneParams);
+    }
+
+    public void SelectCanvas(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel? canvas)
+    {
+        if (canvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvasVm) return;
+        // Selecting the canvas that is already active does nothing, so no activation or refresh is
+        // repeated.
+        if (ReferenceEquals(canvas, ActiveCanvas)) return;
+
+        // The work is posted to the UI thread because the canvas context must be active on that
+        // thread before any canvas manager reads or surface access.
+        global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
+        {
+            // CUDA contexts are thread-affine; activate the cached canvas's context on this UI
+            // thread before any CanvasManager property reads (e.g. canvasVm.SelectedScene) or
+            // ApplyLedMappingUpdatesToUi, which touches the canvas SKSurface. Harmless no-op when
+            // this canvas was just created (activation-on-creation already activated it here).
+            if (_canvasManager is { } mgr)
+            {
+                var sel = await mgr.ActivateCanvasAsync(canvasVm.RenderCanvasId);
+                // If activation failed, the previous switch timings are kept unchanged and the
+                // page still applies the updates and switches canvas.
+                if (!sel.ActivationFailed)
+                {
+                    _lastSelectionSwitchOldDevice = sel.OriginDevice;
+                    _lastSelectionSwitchNewDevice = sel.ActivatedDevice;
+                    // Only stamp when a real switch happened (origin resolved); a same-device no-op
+                    // would otherwise leave a zero-duration stamp and a misleading low-number label.
+                    if (sel.OriginDevice is not null)
+                        _lastSelectionSwitchMs = sel.ElapsedMilliseconds;
+                }
+            }
+
+            ApplyLedMappingUpdatesToUi(BuildLedMappingUpdatesFromActiveCanvas());
+            // ActiveCanvas is assigned only after the updates are applied.
+            ActiveCanvas = canvasVm;
+        });
+    }
+
+    private void OnSelectedCanvasGridColumnsChanged()
+    {
+        if (ActiveCanvas is RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvasVm)
+        {
+            // Same suppression as when applying canvas state: this copies values from the canvas,
+            // and they must not be written back to it.
+            _suppressCanvasPropertyBinding = true;
+            try
+            {
+                GridColumns = canvasVm.GridColumns;
+                GridRows = canvasVm.GridRows;
+            }
+            finally
+            {
+                _suppressCanvasPropertyBinding = false;
+            }
+        }
+    }
+
+    private void OnSelectedCanvasPreviewOpacityChanged()
+    {
+        if (ActiveCanvas is RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvasVm)
+        {
+            // Uses its own flag, separate from the grid flag, so an opacity sync does not unblock
+            // or block grid bindings.
+            _suppressPreviewOpacityBinding = true;
+            try
+            {
+                PreviewOpacity = canvasVm.PreviewOpacity;
+            }
+            finally
+            {
+                _suppressPreviewOpacityBinding = false;
+            }
+        }
+    }
+
+    private void OnSelectedCanvasPauseStateChanged()
+    {
+        if (ActiveCanvas is RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvasVm)
+        {
+            var shouldPlay = !canvasVm.IsPaused;
+            UpdatePlayPause(shouldPlay);
+        }
+    }
+
+    public void RenameCanvas(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel? canvas)
+    {
+        if (canvas is null) return;
+
+        // Only one canvas can be in edit mode at a time.
+        foreach (var c in Canvases)
+        {
+            if (!ReferenceEquals(c, canvas) && c.IsRenaming)
+                c.IsRenaming = false;
+        }
+
+        canvas.EditingName = canvas.Name;
+        canvas.IsRenaming = true;
+    }
+
+    public void CommitCanvasRename(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel? canvas)
+    {
+        if (canvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvasVm) return;
+        if (!canvasVm.IsRenaming) return;
+        // Rename mode ends before any validation, so an empty or unchanged name simply cancels the
+        // edit.
+        canvasVm.IsRenaming = false;
+
+        if (_sessionStore is null) return;
+
+        var newName = (canvasVm.EditingName ?? string.Empty).Trim();
+        // The name is trimmed before comparing, and the comparison is ordinal, so a change in
+        // letter case alone counts as a rename.
+        if (string.IsNullOrEmpty(newName) || string.Equals(newName, canvasVm.Name, StringComparison.Ordinal))
+            return;
+
+        // Fire and forget: failures are caught and logged inside the async method, so nothing
+        // reaches the caller.
+        _ = MutateLedMappingCanvasAndRenderAsync(canvasVm, newName);
+    }
+
+    public void CancelCanvasRename(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel? canvas)
+    {
+        if (canvas is RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvasVm)
+            canvasVm.IsRenaming = false;
+    }
+
+    private async Task MutateLedMappingCanvasAndRenderAsync(
+        RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvasVm,
+        string newName)
+    {
+        if (_sessionStore is null) return;
+        var canvasId = canvasVm.Id;
+
+        try
+        {
+            await Services.Dispatcher.DispatchAsync(new ConfigurationMutations.LedMapping.SetLedMappingCanvasName(
+                CanvasId: canvasId,
+                Name: newName));
+        }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Debug.WriteLine($"[LedMappingPageViewModel] SetLedMappingCanvasName failed: {ex}");
+        }
+    }
+
+    public void NextCanvas()
+    {
+        // Cycling needs at least two canvases and an active one.
+        if (Canvases.Count <= 1 || ActiveCanvas is null) return;
+        var currentIndex = Canvases.IndexOf(ActiveCanvas);
+        // Wraps forward; with three canvases, index 2 goes to 0.
+        var nextIndex = (currentIndex + 1) % Canvases.Count;
+        SelectCanvas(Canvases[nextIndex]);
+    }
+
+    public void PreviousCanvas()
+    {
+        if (Canvases.Count <= 1 || ActiveCanvas is null) return;
+        var currentIndex = Canvases.IndexOf(ActiveCanvas);
+        // Adding the count keeps the value non-negative before the modulo; with three canvases,
+        // index 0 goes to (0 - 1 + 3) % 3 = 2.
+        var prevIndex = (currentIndex - 1 + Canvases.Count) % Canvases.Count;
+        SelectCanvas(Canvases[prevIndex]);
+    }
+
+    /// <summary>
+    /// Fires the close mutation for the currently-active LED mapping canvas.
+    /// </summary>
+    public async Task CloseCurrentCanvasAsync()
+    {
+        if (ActiveCanvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvasVm) return;
+        var canvasId = canvasVm.Id;
+        Debug.WriteLine($"[LedMappingCanvas] CloseCurrentCanvasAsync: id={canvasId}, isPlaying={IsPlaying}, frames={canvasVm.FrameCount}, canvases={Canvases.Count}");
+
+        await Services.Dispatcher.DispatchAsync(new ConfigurationMutations.LedMapping.RemoveLedMappingCanvas(CanvasId: canvasId));
+
+        // Checked after the awaited removal, so it reflects the list once the mutation has run.
+        if (Canvases.Count == 0)
+            CloseLedMappingTip = false;
+    }
+
+    /// <summary>
+    /// Compares a canvas view model's selected scene against the domain canvas state by
+    /// <see cref="RALBENOR.Data.Models.LedMapping.ISceneDescription.Name"/> (not identity).
+    /// </summary>
+    private bool SceneMatchesDomainState(
+        RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel? canvasVm,
+        RALBENOR.Data.Models.State.CanvasState domainState)
+    {
+        var vmScene = canvasVm?.SelectedScene;
+        if (vmScene is not null)
+        {
+            // Scenes are matched by name against the page's scene list. The result is false when
+            // either side has no scene.
+            var domainScene = domainState.SceneIn(Scenes);
+            if (domainScene is not null)
+                return string.Equals(vmScene.Name, domainScene.Name, StringComparison.Ordinal);
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Populate the LED mapping canvases from a saved state list.
+    /// </summary>
+    public Task LoadCanvasesFromStateAsync(IEnumerable<RALBENOR.Data.Models.State.CanvasState> canvasStates)
+        => LoadCanvasesFromStateInternalAsync(canvasStates, clear: true);
+
+    private async Task LoadCanvasesFromStateInternalAsync(IEnumerable<RALBENOR.Data.Models.State.CanvasState> canvasStates, bool clear)
+    {
+        if (_sessionStore is null || _canvasManager is null) return;
+
+        try
+        {
+            // This copy is used only for the log lines below.
+            var list = canvasStates?.ToList() ?? [];
+            foreach (var s in list)
+            {
+                Debug.WriteLine($"[LedMappingPageVM] load-from-state canvas id={s.Id} scene={s.SelectedSceneName} gridCols={s.GridColumns} gridRows={s.GridRows}");
+            }
+
+            await ApplyCanvasLoadAsync(canvasStates, clear);
+
+            Debug.WriteLine($"[LedMappingPageVM] AFTER apply: Canvases count={Canvases.Count}, ActiveCanvas id={(ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.Id.ToString() ?? "null"}");
+            foreach (var c in Canvases)
+            {
+                string scene = (c as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.SelectedSceneName ?? "null";
+                Debug.WriteLine($"[LedMappingPageVM]   canvas id={(c as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.Id.ToString() ?? "null"} scene={scene}");
+            }
+        }
+        catch (Exception ex)
+        {
+            Debug.WriteLine($"[LedMappingPageViewModel] OnSessionStoreChanged failed: {ex}");
+        }
+        finally
+        {
+            // A session save is requested whether or not the load succeeded.
+            TryKickSessionSave();
+        }
+    }
+
+    /// <summary>
+    /// Merges the loaded canvas states against the already-exposed <see cref="Canvases"/> list,
+    /// updating matched canvases in place and adding canvases that have no match. When
+    /// <paramref name="clear"/> is true, canvases no longer in the incoming state are removed
+    /// first, and the defaults are seeded if none remain.
+    /// </summary>
+    private async Task ApplyCanvasLoadAsync(
+        IEnumerable<RALBENOR.Data.Models.State.CanvasState>? canvasStates,
+        bool clear)
+    {
+        if (_sessionStore is null || _canvasManager is null) return;
+
+        var states = canvasStates?.ToList() ?? [];
+        Debug.WriteLine($"[LedMappingPageVM] ApplyCanvasLoad: incoming id='{_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.Id}' scene='{_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.SelectedSceneName}' grid={_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.GridColumns}x{_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.GridRows}");
+
+        // Canvases with an empty id are excluded from the match set, so when clearing, such states
+        // never keep an existing canvas alive.
+        var incomingIds = new HashSet<Guid>(states.Where(s => s.Id != Guid.Empty).Select(s => s.Id));
+
+        if (clear)
+        {
+            // Remove every existing canvas whose id is NOT in the incoming set. Iterate by index
+            // so it doesn't depend on object reference equality with the VM wrapping a row.
+            var removeIndex = 0;
+            while (removeIndex < Canvases.Count)
+            {
+                if (Canvases[removeIndex] is RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel vm
+                    && !incomingIds.Contains(vm.Id))
+                {
+                    try
+                    {
+                        // A failed remove is logged and the loop moves on without advancing. The
+                        // same canvas is then checked again, and if it was not removed the loop
+                        // can repeat on it.
+                        await Services.Dispatcher.DispatchAsync(
+                            new ConfigurationMutations.LedMapping.RemoveLedMappingCanvas(vm.Id));
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine($"[LedMappingPageVM] ApplyCanvasLoad: remove canvasId={vm.Id} dispatch failed: {ex}");
+                    }
+                    // Do not advance removeIndex: after removal the next canvas shifts into this index.
+                    continue;
+                }
+
+                removeIndex++;
+            }
+
+            // Seed the defaults so the UI never renders zero canvases for an empty incoming
+            // state. Awaited before any adds below so they cannot race the initial seed.
+            var canvasesAfterRemoval = _sessionStore.Current.ActiveCanvases;
+            // Checks the store, not Canvases, to decide whether the defaults are needed.
+            if (canvasesAfterRemoval.Count == 0)
+            {
+                try
+                {
+                    await EnsureDefaultCanvasesAsync();
+                }
+                catch (Exception ex)
+                {
+                    Trace.WriteLine($"[LedMappingPageVM] EnsureDefaultCanvases from empty state failed: {ex}");
+                }
+            }
+        }
+
+        // With no incoming states the method returns before selecting a canvas or closing the tip.
+        if (states.Count == 0)
+            return;
+
+        Trace.WriteLine("[LedMappingCanvas] Applying saved/pending canvas states");
+
+        // Apply per-row in incoming order: update existing canvases in place, or dispatch an
+        // add for new canvases.
+        RetargetDisplayRoutingsByName(states[0].SelectedSceneName);
+        uint nextCanvasNumber = 1;
+
+        foreach (var state in states)
+        {
+            var existingVm = FindCanvasViewModelForState(state);
+            if (existingVm is not null)
+            {
+                ApplyStateToCanvasViewModel(existingVm, state);
+                continue;
+            }
+
+            // Names follow the current count; with two canvases shown, the new one defaults to
+            // "Canvas 3".
+            nextCanvasNumber = (uint)Canvases.Count + 1;
+            ConfigurationMutations.LedMapping.AddLedMappingCanvas addTarget;
+            if (state.Id != Guid.Empty)
+            {
+                addTarget = new ConfigurationMutations.LedMapping.AddLedMappingCanvas(
+                    CanvasId: state.Id,
+                    DefaultName: $"Canvas {nextCanvasNumber}");
+            }
+            else
+            {
+                // State has no persisted Id; let the handler mint the id.
+                addTarget = new ConfigurationMutations.LedMapping.AddLedMappingCanvas(
+                    DefaultName: $"Canvas {nextCanvasNumber}");
+            }
+
+            await Services.Dispatcher.DispatchAsync(addTarget);
+
+            // Looked up again after the add completes. If no view model matches yet, the saved
+            // state is not applied to it.
+            var addedVm = FindCanvasViewModelForState(state);
+            if (addedVm is not null)
+                ApplyStateToCanvasViewModel(addedVm, state);
+        }
+
+        // Single set of global side effects, regardless of add/update mix.
+        if (ActiveCanvas is null && Canvases.Count > 0)
+            SelectCanvas(Canvases[0]);
+
+        CloseLedMappingTip = false;
+    }
+
+    /// <summary>
+    /// Snapshot the current canvas list (and per-canvas playback elapsed) for persistence.
+    /// </summary>
+    public IEnumerable<RALBENOR.Data.Models.State.CanvasState> SaveCanvasesToState()
+    {
+        if (_sessionStore is null)
+            return [];
+
+        var domainCanvases = _sessionStore.Current.ActiveCanvases;
+        var viewModels = Canvases.OfType<RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel>().ToList();
+        var result = new List<RALBENOR.Data.Models.State.CanvasState>();
+
+        foreach (var domainState in domainCanvases)
+        {
+            // Domain state drives the output, so a view model with no domain row is never saved. A
+            // domain row with no view model keeps its stored elapsed time.
+            var vm = viewModels.FirstOrDefault(v => v.Id == domainState.Id);
+
+            // Capture live playback elapsed for persistence
+            double elapsedSeconds = domainState.ContentElapsedTime;
+            // Live elapsed time replaces the stored value only when the canvas has a render id and
+            // a manager exists.
+            if (vm is not null && _canvasManager is not null && vm.RenderCanvasId is not null)
+            {
+                elapsedSeconds = _canvasManager.GetCanvasContentElapsedTime(vm.RenderCanvasId);
+            }
+
+            // A copy of the domain record with only the elapsed time changed, so the store itself
+            // is not modified.
+            var data = domainState with
+            {
+                ContentElapsedTime = elapsedSeconds,
+            };
+            result.Add(data);
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Analytics emission for the LED Mapping page.
+    /// </summary>
+    private void ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEventDef def, string group, Dictionary<string, object?>? extra = null)
+    {
+        try
+        {
+            var dict = new Dictionary<string, object?>
+            {
+                ["page"] = "ledmapping",
+                ["group"] = group,
+            };
+            // Extra entries are written last, so they can override "page" and "group".
+            if (extra is not null) foreach (var kv in extra) dict[kv.Key] = kv.Value;
+            // The analytics service is resolved on each call; a resolution failure is caught below
+            // like any tracking error.
+            App.Current.GetRequiredService<RALBENOR.Services.IAnalyticsService>()
+                .Track(def, dict);
+        }
+        catch { /* analytics must never throw into UI paths */ }
+    }
+}

@@ -1,0 +1,412 @@
+    using System;
+    using System.Collections.Generic;
+    using System.Collections.ObjectModel;
+    using System.Collections.Specialized;
+    using System.Linq;
+    using System.Reactive;
+    using System.Reactive.Disposables;
+    using System.Reactive.Disposables.Fluent;
+    using System.Reactive.Linq;
+    using System.Runtime.CompilerServices;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using System.Windows.Input;
+    using Avalonia.Controls;
+    using Avalonia.Media;
+    using DynamicData;
+    using RALBENOR.Avalonia.Models.LedMapping;
+    using RALBENOR.Avalonia.ViewModels.Controls.LedMapping;
+    using RALBENOR.Avalonia.ViewModels.PluginBridge;
+    using RALBENOR.Avalonia.Views.Controls;
+    using RALBENOR.Commands.Core;
+    using RALBENOR.Commands.LedMapping;
+    using RALBENOR.Data.Cloud;
+    using RALBENOR.Data.Fixtures;
+    using RALBENOR.Data.Models.LedMapping;
+    using RALBENOR.Data.Models.Selection;
+    using RALBENOR.Data.Models.State;
+    using RALBENOR.Data.Models.State.LedMapping;
+    using RALBENOR.Data.Services;
+    using RALBENOR.Input.KeyboardShortcuts;
+    using RALBENOR.Merge.Replay;
+    using RALBENOR.Models.LedMapping;
+    using RALBENOR.Rendering;
+    using RALBENOR.Rendering.Abstractions;
+    using RALBENOR.Rendering.Services;
+    using RALBENOR.Services;
+    using RALBENOR.Services.LedMapping;
+    using RALBENOR.Utils;
+    using RALBENOR.Utils.LedMapping;
+    using RALBENOR.ViewModels.Controls.LedMapping;
+    using RALBENOR.ViewModels.LedMapping;
+    using RALBENOR.ViewModels.LedMapping.Pixels;
+    using RALBENOR.ViewModels.Show;
+    using RALBENOR.ViewModels.Toast;
+    using RALBENOR.ViewModels.Utils;
+    using RalvoVo.Contracts.Analytics;
+    using ReactiveUI;
+    using Splat;
+
+    namespace RALBENOR.ViewModels;
+
+    /// <summary>
+    /// LED mapping orchestration layer: canvas lifecycle, scene selection, arrangement path
+    /// reapplication, grid size, and opacity.
+    /// </summary>
+    public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILedMappingPageViewModel,
+        IAddStripAssistant, IGroupMultiSelectActions, IShowSessionParticipant
+    {
+        private bool HasLedCanvasForActiveScene(ICanvasViewModel canvas) =>
+            !kr && canvas is CanvasViewModel cvm && !string.IsNullOrEmpty(cvm.RenderCanvasId);
+        private void SyncCanvasParametersIntoActiveCanvas(ICanvasViewModel canvas)
+        {
+            var canvasId = (canvas as CanvasViewModel)?.RenderCanvasId;
+            SyncCanvasParameters(canvasId);
+        }
+
+        // Scene / UI event handlers
+
+        private bool ShowRestore(WorkingRevert w) => !CanvasStatesEqual(w.Before.ActiveProgram?.CanvasStates, w.After.ActiveProgram?.CanvasStates);
+
+        private void OnShowRestore(WorkingRevert w) => RestoreActiveCanvases();
+
+        private void OnUndo() => _ = jpx.UndoAsync();
+
+        private void OnRedo() => _ = jpx.RedoAsync();
+
+        private Task OnManualSave(CancellationToken _) => SaveActiveProgramAsync();
+
+        /// <summary>
+        /// kh holds the inverse of the locked flag, and the change is raised under
+        /// ArePositionsLocked.
+        /// </summary>
+        private void OnPositionsLockedChanged(bool locked)
+        {
+            SetAndRaise(ref kh, !locked, nameof(ArePositionsLocked));
+        }
+
+        private bool HasScenesWithSettings(ISceneDescription scene) =>
+            scene is DefaultSceneDescription && HasSceneParameterDescriptors(scene);
+
+        private void OnSceneListViewModeToggle()
+        {
+            IsSceneListViewMode = !IsSceneListViewMode;
+            TrackUiEvent(AnalyticsEvents.SceneViewModeToggled, "scene_selection",
+                new Dictionary<string, object?> { ["mode"] = IsSceneListViewMode ? "list" : "tile" });
+        }
+
+        private void OnAutomationControlsToggle()
+        {
+            ShowAutomationControls = !ShowAutomationControls;
+            TrackUiEvent(AnalyticsEvents.AutomationControlsToggled, "scene_parameters",
+                new Dictionary<string, object?> { ["enabled"] = ShowAutomationControls });
+        }
+
+        private void OnAddCanvasTooltipChanged(IReadOnlyDictionary<string, string> _) =>
+            this.RaisePropertyChanged(nameof(AddCanvasTooltip));
+
+        /// <summary>
+        /// Collection changes affect whether canvases can be added or removed, not the tooltip
+        /// text, so only those two properties are raised.
+        /// </summary>
+        private void OnAddCanvasTooltipChanged(object? _, NotifyCollectionChangedEventArgs __)
+        {
+            this.RaisePropertyChanged(nameof(CanAddCanvas));
+            this.RaisePropertyChanged(nameof(CanRemoveCanvas));
+        }
+
+        private void OnSceneListViewModeChanged(bool value) =>
+            MainWindowViewModel.AppSettings.SceneListViewMode = value;
+
+        /// <summary>
+        /// Before jt exists, canvas changes are ignored. A null canvas clears the active canvas id.
+        /// </summary>
+        private void OnCanvasChanged(ICanvasViewModel? canvas)
+        {
+            if (jt is null) return;
+            jt.SetActiveCanvas(canvas?.Id);
+        }
+
+        private void UpdateUndoEnabled(bool hasItem) => UndoEnabled = hasItem;
+
+        private void UpdateRedoEnabled(bool hasItem) => RedoEnabled = hasItem;
+
+        private void RecompileRtAfterScene(RhiSceneDescription _) => ReapplyAllArrangements();
+
+        private void RecompileRtAfterScene(ISceneDescription _) => ReapplyAllArrangements();
+
+        private void RefreshLogicalGroups(Unit _)
+        {
+            this.RaisePropertyChanged(nameof(FixtureLogicalGroupsWithPoints));
+            this.RaisePropertyChanged(nameof(HasFixtureGroups));
+        }
+
+        /// <summary>
+        /// Every LED size change reapplies the arrangements. The analytics event fires only for the
+        /// first change, because qx is never reset here.
+        /// </summary>
+        private void RecompileRtAfterLedSize(double _)
+        {
+            ReapplyAllArrangements();
+            if (!qx)
+            {
+                qx = true;
+                TrackUiEvent(AnalyticsEvents.LedSizeChanged, "pixel_settings");
+            }
+        }
+
+        private void OnSelectionStrategyChanged(ISelectionStrategy strategy)
+        {
+            TrackUiEvent(AnalyticsEvents.SelectionStrategyChanged, "pixel_settings",
+                new Dictionary<string, object?> { ["strategy"] = strategy.DisplayName });
+        }
+
+        /// <summary>
+        /// Opacity analytics fires only once, because qy stays set after the first change.
+        /// </summary>
+        private void OnPreviewOpacityChanged(double _)
+        {
+            if (qy) return;
+            qy = true;
+            TrackUiEvent(AnalyticsEvents.PreviewOpacityChanged, "canvas_settings");
+        }
+
+        private void RecompileRtAfterColorMode(PixelColorMode _) => ReapplyAllArrangements();
+
+        private void RecompileRtAfterActiveStrategy(uint _) => ReapplyAllArrangements();
+
+        private void ReapplyArrangementPathAfterRtSwap(Unit _) => ReapplyCurrentArrangementPath();
+
+        private void StampGridSizeOnProgramSwitch(long _) => StampGridSizeFromArrangementPath();
+
+        /// <summary>
+        /// While qu is set, incoming grid sizes are ignored, so writing the grid size back from a
+        /// program switch does not loop into another reapply.
+        /// </summary>
+        private void ApplyGridSizeOnActiveCanvas((uint cols, uint rows) sz)
+        {
+            if (qu) return;
+            var (cols, rows) = sz;
+            if (ActiveCanvas is CanvasViewModel cvm) { cvm.GridColumns = cols; cvm.GridRows = rows; }
+            ReapplyAllArrangements();
+        }
+
+        /// <summary>
+        /// While le is set, opacity changes are not pushed onto the active canvas and nothing is
+        /// reapplied.
+        /// </summary>
+        private void ApplyOpacityOnActiveCanvas(double value)
+        {
+            if (le) return;
+            if (ActiveCanvas is CanvasViewModel cvm) cvm.PreviewOpacity = value;
+            ReapplyAllArrangements();
+        }
+
+        private void RebuildFromFixturesChanged(ReadOnlyObservableCollection<IFixtureLogicalGroupWithPoints> _) { _ = kn; }
+        /// <summary>
+        /// Waits 100 ms before asking for the target content source. If there is still no source,
+        /// the restore is dropped without retrying.
+        /// </summary>
+        private async void RequestRestore(ISceneDescription? scene)
+        {
+            var targetFactory = await Observable.Timer(TimeSpan.FromMilliseconds(100))
+                .Select(_ => GetTargetContentSource())
+                .Merge();
+            if (targetFactory == null) return;
+
+            var y = await targetFactory.PrimaryOutput;
+            // The node ids and node kinds are parallel lists of six entries, while the parameter
+            // list holds five values. The order of the two lists must stay matched for each node
+            // to get its kind.
+            _ = kn?.ApplyArrangementPathToCanvasAsyncV2(
+    [RLEDCanvasArrangementToSet.GroupNodeId, StrId + ".strategy", StrId + ".color-mode", StrId + ".grid-size", StrId + ".opacity", StrId + ".preview-painter"],
+            ["fixture-group", "strategy", "color-mode", "grid-size", "opacity", "preview-painter"],
+    [GetActiveSelectionStrategyID(), scene?.UniqueId ?? "SimpleColor", GridColumns, PreviewOpacity, MainWindowViewModel.AppSettings.PreviewPainter],
+    y
+            );
+        }
+
+        /// <summary>
+        /// Returns null when the pixel has no index, so callers can tell a missing pixel apart from
+        /// index zero.
+        /// </summary>
+        private int? GetPixelIndex(PixelRef pixel)
+        {
+            if (!jt.TryGetPixelIndex(pixel, out var index)) return null;
+            return index;
+        }
+
+        /// <summary>
+        /// Returns null for an unknown fixture. Otherwise it returns the absolute start and end
+        /// addresses as stored on the fixture.
+        /// </summary>
+        private (int Start, int End)? GetFixtureAddressRange(Guid fixtureId)
+        {
+            var fixture = Services.FixtureStore.GetFixture(fixtureId);
+            if (fixture is null) return null;
+            return (fixture.AbsoluteStartAddress, fixture.AbsoluteEndAddress);
+        }
+
+        private void UpdateArrangementPath(ArrangementPath path) => CurrentArrangementPath = path;
+
+        /// <summary>
+        /// Creates or removes render canvases to match the saved canvas states, then replays each
+        /// state's parameter snapshot. The kr flag is held for the whole run, and the finally block
+        /// clears it and reapplies every arrangement, even on an early return or an exception.
+        /// </summary>
+        private async Task RehydrateLedCanvasesAsync(IEnumerable<CanvasState> states)
+        {
+            // While kr is set, HasLedCanvasForActiveScene reports false, so other code treats the
+            // active scene as having no LED canvas until hydration ends.
+            kr = true;
+            try
+            {
+                if (kn == null) return;
+                // Canvases are keyed by (Width, Height). Two canvas items of the same size make
+                // ToDictionary throw before any canvas is changed.
+                var byKey = this.MainWindowViewModel.CanvasItems.OfType<CanvasViewModel>()
+                    .ToDictionary(cvm => (cvm.Width, cvm.Height));
+                var liveIds = kn.Canvases.Keys.ToHashSet();
+
+                var wanted = HydrationPlanner.PlanForScene(states, liveIds, byKey.Keys.ToHashSet());
+
+                // Removals run before creations, so a canvas whose render target is dropped is
+                // left with an empty RenderCanvasId instead of a stale one.
+                foreach (var cvmKey in wanted.LiveKeysToRemove)
+                {
+                    var target = byKey[cvmKey];
+                    if (!string.IsNullOrEmpty(target.RenderCanvasId))
+                        await kn.RemoveCanvasRenderingAsync(target.RenderCanvasId);
+                    target.RenderCanvasId = string.Empty;
+                }
+                foreach (var cvmKey in wanted.CvmKeysToCreate)
+                {
+                    var cvm = byKey[cvmKey];
+                    cvm.RenderCanvasId = await kn.CreateCanvasAsync(cvm.Width, cvm.Height);
+                }
+
+                // A state with no ParameterBytes is skipped whole, including its LED positions.
+                // The apply and position calls are not awaited, so they may still be running when
+                // the finally block reapplies the arrangements.
+                void ApplyParameterSnapshot(CanvasState state)
+                {
+                    if (state.ParameterBytes == null) return;
+                    _ = kn.ApplyArrangementPathToCanvasAsyncV2(
+                        [.. HydrationPlanner.ParameterArrangementNodeIds],
+                        [.. HydrationPlanner.ParameterArrangementNodeKinds],
+                        [.. HydrationPlanner.BuildParameterArrangementParameters(
+                            Services.FixtureStore,
+                            state.ParameterBytes)],
+                        state.CanvasId);
+                    if (state.LedPositions != null)
+                        _ = kn.UpdateLedPositionsAsync(state.CanvasId, state.LedPositions);
+                }
+                foreach (var target in wanted.CreatedOrReused)
+                    ApplyParameterSnapshot(target.State);
+            }
+            finally
+            {
+                kr = false;
+                ReapplyAllArrangements();
+            }
+        }
+
+        private void OnGroupBrushChanged(IBrush _)
+        {
+            if (ColorMode == PixelColorMode.Group) RefreshGroupColors();
+        }
+
+        /// <summary>
+        /// Falls back to an empty list when jt is not yet set.
+        /// </summary>
+        private IReadOnlyList<int> GetPixelIndicesOf(Guid fixtureId) =>
+            jt?.PixelIndicesOf(fixtureId) ?? Array.Empty<int>();
+
+        private void RefreshPixelsAfterFixtureChange(Unit _) => RefreshPixelPresentation();
+
+        private void RefreshPixelsAfterGroupChange(Unit _) => RefreshPixelPresentation();
+
+        private void RefreshPixelsAfterRoutingChange(Unit _) => RefreshPixelPresentation();
+
+        private ISceneDescription? GetDefaultScene() => Scenes.FirstOrDefault();
+
+        /// <summary>
+        /// Errors while building a content source are logged and turned into null, so a broken
+        /// scene does not end the caller.
+        /// </summary>
+        private IContentSource? CreateContentSource(ISceneDescription scene)
+        {
+            try
+            {
+                return ko?.CreateContentSource(scene);
+            }
+            catch (Exception ex)
+            {
+                UiLogger?.LogException(ex);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// This method assumes kn is already set and passes the id through unchecked, even when it
+        /// is empty.
+        /// </summary>
+        private Task RemoveCanvasRenderingAsync(CanvasViewModel canvas) =>
+            kn.RemoveCanvasRenderingAsync(canvas.RenderCanvasId);
+
+        private sealed record ProgramSwitchPlan(
+            IReadOnlyList<LedFixtureCard> FixtureCards,
+            IReadOnlyDictionary<Guid, FixturePresenter> LedMappedByFixtureId,
+            LedPixelData[] PixelArraySnapshot,
+            int PixelCount,
+            IReadOnlyList<CanvasParameterRestoration> ParameterRestorations,
+            IReadOnlyList<DisplayRouting> RoutingsToApply);
+
+        private sealed record CanvasParameterRestoration(
+            string CanvasId,
+            string TargetSceneName,
+            IReadOnlyDictionary<string, byte> TargetParameterBytes,
+            CanvasState CanvasStateSnapshot);
+
+        /// <summary>
+        /// Pairs a key with a subscription that can be swapped. Disposing it disposes only the
+        /// current subscription.
+        /// </summary>
+        private sealed class KeyedSubscription : IDisposable
+        {
+            public object Key { get; }
+
+            public IDisposable? Subscription { get; set; }
+
+            public KeyedSubscription(object key)
+            {
+                Key = key;
+            }
+
+            public void Dispose() => Subscription?.Dispose();
+        }
+
+        /// <summary>
+        /// Attaches the owner to the show in the early phase. Detaching is registered on the
+        /// session's disposables, so it runs when the session is torn down.
+        /// </summary>
+        private sealed class ShowSessionAttachment : IShowSessionParticipant
+        {
+            private LedMappingPageViewModel _owner;
+
+            public ShowSessionAttachment(LedMappingPageViewModel owner)
+            {
+                _owner = owner;
+            }
+
+            public ShowSessionPhase Phase => ShowSessionPhase.Early;
+
+            public void Attach(ShowSession session, CompositeDisposable disposables)
+            {
+                _owner.AttachShow(session.Show);
+                Disposable.Create(_owner.DetachShow).DisposeWith(disposables);
+            }
+        }
+
+        public sealed partial record PreviewResolutionOption(string Label, int Width, int Height);
+    }

@@ -1,0 +1,634 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using RALBENOR.Audio;
+using RALBENOR.Data;
+using RALBENOR.Data.Models.State;
+using RALBENOR.Models;
+using RALBENOR.Models.LedMapping;
+using RALBENOR.Mutations;
+using RALBENOR.Mutations.Scene;
+using RALBENOR.Mutations.Show;
+using RALBENOR.ViewModels.Controls.LedMapping;
+using ReactiveUI;
+using Sentry;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Numerics;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Threading.Tasks;
+using RALBENOR.Data.Services;
+using RALBENOR.Data.Models.LedMapping;
+using Ave = Avalonia;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Windows.Input;
+using System.Threading;
+
+namespace RALBENOR.ViewModels;
+public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILedMappingPageViewModel, RALBENOR.Utils.LedMapping.IAddStripAssistant, Show.IGroupMultiSelectActions, RALBENOR.Data.Services.IShowSessionParticipant
+{
+    private void ApplyMappingReadout(RALBENOR.Services.LedMapping.MappingReadout a)
+    {
+        SelectedPixelCount = a.SelectedCount;
+        int sfirstadr, slastadr;
+        (float x, float y)? sposition;
+        if (a is { FirstAddress: { } f, LastAddress: { } l })
+        {
+            sfirstadr = f; slastadr = l;
+
+            // Display 1-based universe:slot coordinates.
+            var fu = ((sfirstadr - 1) / 512) + 1; var fc = ((sfirstadr - 1) % 512) + 1;
+            var lu = ((slastadr - 1) / 512) + 1; var lc = ((slastadr - 1) % 512) + 1;
+            // A single selected address, or a range whose ends are equal, shows one coordinate
+            // instead of a "first - last" pair.
+            SelectedPixelAddressRange = sfirstadr == slastadr
+                ? $"U{fu}:{fc}"
+                : $"U{fu}:{fc} - U{lu}:{lc}";
+        }
+        else
+        {
+            // The range is cleared unless both the first and the last address are present; one end
+            // alone shows nothing.
+            SelectedPixelAddressRange = string.Empty;
+        }
+
+        sposition = a.Position;
+        SelectedPixelPosition = sposition is (float px, float py)
+            ? $"X: {px:F2}  Y: {py:F2}"
+            : string.Empty;
+        // HasSelectedPixels is derived from SelectedPixelCount and has no setter of its own, so
+        // its change is raised here by hand.
+        this.RaisePropertyChanged(nameof(HasSelectedPixels));
+    }
+
+    public void StartPlayback()
+    {
+        // Playback needs both the render service and a canvas that already has a render id; if
+        // either is missing the call does nothing and the play/pause state stays as it was.
+        if (kn == null) return;
+        if (this.ActiveCanvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel lvm || lvm.RenderCanvasId == null) return;
+        kn.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.Synergy);
+        UpdatePlayPause(isPlaying: true);
+    }
+
+    public void StopPlayback()
+    {
+        if (kn == null) return;
+        if (this.ActiveCanvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel lvm || lvm.RenderCanvasId == null) return;
+        kn.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.None);
+        UpdatePlayPause(isPlaying: false);
+    }
+
+    private void InitializeCanvasRendering()
+    {
+        try
+        {
+            UiLogger.LogInfo("InitializeCanvasRendering starting...");
+
+            ko = Services.ContentSourceFactory;
+            UiLogger.LogInfo("ContentSourceFactory created");
+
+            SubscribeFixtureGroupChanges();
+            SubscribeSelectedSceneChanges();
+
+            // Fire-and-forget: the returned task is dropped, and the method posts its work to the
+            // UI thread instead of awaiting it.
+            _ = EnsureLedMappingContributorRegisteredAsync();
+            // The play/pause state is set to playing here without setting any canvas playback
+            // mode.
+            UpdatePlayPause(isPlaying: true);
+        }
+        catch (Exception ex)
+        {
+            UiLogger.LogException(ex);
+            UiLogger.LogInfo("Canvas initialization failed: " + ex.Message);
+        }
+    }
+
+    private async Task EnsureLedMappingContributorRegisteredAsync()
+    {
+        // The ku flag allows registration only once; it is set before the posted work runs, so a
+        // second call returns early even if the posted work has not yet run.
+        if (ku) return;
+        RALBENOR.Rendering.Services.IMultiCanvasRenderService? rs = kn;
+        if (rs == null) { UiLogger.LogInfo("EnsureLedMappingContributorRegistered: Render service not ready, skipping"); return; }
+        ku = true;
+        // Background priority defers contributor setup until pending UI work is done. The cast
+        // assumes the render service is a LedSensorMergeService and throws otherwise when the
+        // lambda runs.
+        Ave.Threading.Dispatcher.UIThread.Post(() =>
+            Services.MergeInitializationService.InitializeLedMappingContributor(() => ((LedSensorMergeService)rs).MergeEngine),
+            Ave.Threading.DispatcherPriority.Background);
+        UiLogger.LogInfo("EnsureLedMappingContributorRegistered: LED mapping contributor registered (render pipeline ready)");
+    }
+
+    /// <summary>
+    /// This is the synchronous twin of the async version: it shares the ku guard and registers
+    /// inline on the calling thread.
+    /// </summary>
+    private void EnsureLedMappingContributorRegistered()
+    {
+        if (ku) return;
+        if (kn == null)
+        {
+            UiLogger.LogInfo("EnsureLedMappingContributorRegistered: Render service not ready, skipping");
+            return;
+        }
+        ku = true;
+        RALBENOR.Rendering.Services.IMultiCanvasRenderService renderService = kn;
+        Services.MergeInitializationService.InitializeLedMappingContributor(() => ((LedSensorMergeService)renderService).MergeEngine);
+        UiLogger.LogInfo("EnsureLedMappingContributorRegistered: LED mapping contributor registered (render pipeline ready)");
+    }
+
+    public void OnPageActivated()
+    {
+        // Group and fixture state is refreshed before the render-service check, so it updates even
+        // when no renderer is available.
+        ch(this.pw.Values.ToList<object>());
+        OnFixturesLogicalGroupsChanged(null);
+
+        if (kn == null) return;
+        string? vRenderCanvasId = (this.ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId;
+        if (vRenderCanvasId != null)
+            kn.SetActiveForPreview(vRenderCanvasId);
+        // Any earlier timer is disposed first so repeated activation never stacks preview pollers.
+        ny?.Dispose();
+        // A 33 ms interval gives about 30 preview refreshes per second. Ticks are marshalled to
+        // the UI thread before gj runs.
+        ny = System.Reactive.Linq.Observable.Interval(TimeSpan.FromMilliseconds(33), this.Services.Schedulers.Time).ObserveOn(RxApp.MainThreadScheduler).Subscribe(gj);
+    }
+
+    public void OnPageDeactivated()
+    {
+        ny?.Dispose();
+        ny = null;
+        // Passing null clears both the render preview target and any listener's last frame, so a
+        // stale image does not stay on screen.
+        kn?.SetActiveForPreview(null); OnPreviewFrameReady?.Invoke(null);
+    }
+
+    private void SubscribeGridSizeChanges()
+    {
+        // Skip(1) drops the initial value WhenAnyValue emits on subscribe. The 100 ms throttle
+        // collapses rapid column and row edits into one rebuild.
+        this.WhenAnyValue(x => x.GridColumns, x => x.GridRows)
+            .Skip(1)
+            .Throttle(TimeSpan.FromMilliseconds(100), Services.Schedulers.Time)
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(gk)
+            .DisposeWith(Disposables);
+    }
+
+    private void SubscribePreviewOpacityChanges()
+    {
+        this.WhenAnyValue(x => x.PreviewOpacity)
+            .Skip(1)
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(gl)
+            .DisposeWith(Disposables);
+    }
+
+    private void SubscribeFixtureGroupChanges()
+    {
+        // Null lists are filtered out before the throttle, so gm only ever receives a populated
+        // collection reference.
+        this.WhenAnyValue(x => x.FixtureLogicalGroupsWithPoints)
+            .Where(list => list != null)
+            .Throttle(TimeSpan.FromMilliseconds(100), Services.Schedulers.Time)
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(gm)
+            .DisposeWith(Disposables);
+    }
+
+    private void SubscribeSelectedSceneChanges()
+    {
+        this.WhenAnyValue(x => x.SelectedScene)
+            .Subscribe(gn)
+            .DisposeWith(Disposables);
+    }
+
+    /// <summary>
+    /// Toggling has three cases: an enabled routing is disabled, a disabled routing is re-enabled,
+    /// and a missing routing is created for the active canvas. Only the last two record analytics.
+    /// </summary>
+    private Task ExecuteSetupPoints(ExternalDisplayItemViewModel a)
+    {
+        IConfigurationStore? vStore = ag_;
+        if (vStore == null)
+        {
+            UiLogger.LogInfo("[ExternalDisplay] Toggle skipped � ConfigStore not ready.");
+            return Task.CompletedTask;
+        }
+
+        // Routings are matched by monitor index, and FirstOrDefault means only the first entry for
+        // a monitor is ever looked at.
+        ImmutableListWithValueSemantics<DisplayRouting> vPrevious = vStore.Current.DisplayRoutings;
+        DisplayRouting? vExisting = vPrevious.FirstOrDefault(r => r.MonitorIndex == a.Monitor.Index);
+        ImmutableListWithValueSemantics<DisplayRouting> vUpdated;
+        bool vShouldAddToAnalytics = false;
+
+        if (vExisting is { Enabled: true })
+        {
+            DisplayRouting vToggled = vExisting with { Enabled = false };
+            vUpdated = new ImmutableListWithValueSemantics<DisplayRouting>(
+                vPrevious.Select(r => r.MonitorIndex == a.Monitor.Index ? vToggled : r));
+        }
+        else if (vExisting is not null)
+        {
+            // When re-enabling, an Active-mode routing is retargeted to the current canvas. If the
+            // canvas id is not a valid Guid, it keeps its old CanvasId.
+            DisplayRouting vToggled = vExisting.Mode == RoutingMode.Active
+                && Guid.TryParse((this.ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId, out Guid vActiveCanvasId)
+                ? vExisting with { Enabled = true, CanvasId = vActiveCanvasId }
+                : vExisting with { Enabled = true };
+            vUpdated = new ImmutableListWithValueSemantics<DisplayRouting>(
+                vPrevious.Select(r => r.MonitorIndex == a.Monitor.Index ? vToggled : r));
+            vShouldAddToAnalytics = true;
+        }
+        else
+        {
+            // A new routing needs a parseable canvas id; without one, nothing is dispatched and no
+            // analytics are recorded.
+            if (!Guid.TryParse((this.ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId, out Guid vCanvasId))
+            {
+                UiLogger.LogInfo("[ExternalDisplay] Toggle skipped � no active canvas.");
+                return Task.CompletedTask;
+            }
+
+            DisplayRouting vNew = new()
+            {
+                CanvasId = vCanvasId,
+                MonitorIndex = a.Monitor.Index,
+                SourceRect = a.SourceRect,
+                TargetRect = a.TargetRect,
+                Rotation = a.Rotation,
+                HdrEnabled = a.HdrEnabled,
+                RenderWidth = a.SelectedResolution.Width,
+                RenderHeight = a.SelectedResolution.Height,
+                MergeAllCanvases = a.MergeAllCanvases,
+                Mode = a.FollowActive ? RoutingMode.Active : RoutingMode.Selected,
+            };
+            vUpdated = new ImmutableListWithValueSemantics<DisplayRouting>(vPrevious.Append(vNew));
+            vShouldAddToAnalytics = true;
+        }
+
+        // The new list is dispatched as a whole, replacing the previous routings in the store.
+        Services.Dispatcher.Dispatch(new SetDisplayRoutings(vUpdated));
+        if (vShouldAddToAnalytics)
+        {
+            fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.ExternalDisplayAttached, "external_displays", new System.Collections.Generic.Dictionary<string, object?>
+            {
+                ["monitor_index"] = a.Monitor.Index,
+                ["width"] = a.SelectedResolution.Width,
+                ["height"] = a.SelectedResolution.Height,
+                ["follow_active"] = a.FollowActive,
+            });
+        }
+        return Task.CompletedTask;
+    }
+
+    private void ExecuteModifyRouting(ExternalDisplayItemViewModel a)
+    {
+        IConfigurationStore? store = ag_;
+        if (store == null) return;
+
+        ImmutableListWithValueSemantics<DisplayRouting> vCurrent = store.Current.DisplayRoutings;
+        DisplayRouting? vExisting = vCurrent.FirstOrDefault(r => r.MonitorIndex == a.Monitor.Index);
+        if (vExisting == null) return;
+
+        // With FollowActive set, the routing is pointed at the active canvas. If that id cannot be
+        // parsed, the existing canvas is kept.
+        Guid vCanvasId = a.FollowActive
+            && Guid.TryParse((this.ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId, out Guid vActiveCanvasId)
+            ? vActiveCanvasId
+            : vExisting.CanvasId;
+
+        DisplayRouting vUpdatedRouting = vExisting with
+        {
+            SourceRect = a.SourceRect,
+            TargetRect = a.TargetRect,
+            Rotation = a.Rotation,
+            HdrEnabled = a.HdrEnabled,
+            RenderWidth = a.SelectedResolution.Width,
+            RenderHeight = a.SelectedResolution.Height,
+            MergeAllCanvases = a.MergeAllCanvases,
+            Mode = a.FollowActive ? RoutingMode.Active : RoutingMode.Selected,
+            CanvasId = vCanvasId,
+        };
+        // Record equality skips the dispatch when the edit changes nothing, which avoids redundant
+        // store updates.
+        if (vUpdatedRouting == vExisting) return;
+
+        ImmutableListWithValueSemantics<DisplayRouting> vUpdated = new(vCurrent.Select(r => r.MonitorIndex == a.Monitor.Index ? vUpdatedRouting : r));
+        Services.Dispatcher.Dispatch(new SetDisplayRoutings(vUpdated));
+    }
+
+    private void SaveAsAnSacnPreset(ExternalDisplayItemViewModel a)
+    {
+        try
+        {
+            // Preferences are keyed by monitor name rather than index. Only resolution and merge
+            // settings are stored.
+            MainWindowViewModel.AppSettings.SetExternalDisplayPreference(a.Monitor.Name, new ExternalDisplayPreference
+            {
+                RenderWidth = a.SelectedResolution.Width,
+                RenderHeight = a.SelectedResolution.Height,
+                MergeAllCanvases = a.MergeAllCanvases,
+            });
+        }
+        catch (Exception ex)
+        {
+            UiLogger?.LogException(ex);
+        }
+    }
+
+    /// <summary>Group color points.</summary>
+    public ReadOnlyObservableCollection<IFixtureLogicalGroupWithPoints> FixtureLogicalGroupsWithPoints => lg;
+
+    /// <summary>True when at least one group exists, used to gate UI elements.</summary>
+    public bool HasFixtureGroups => FixtureLogicalGroupsWithPoints?.Count > 0;
+
+    /// <summary>Audio-reactive triggers from the show's AudioConfig.</summary>
+    public ObservableCollection<AudioTrigger>? AudioTriggers =>
+        MainWindowViewModel?.Preferences?.AudioConfig?.Triggers;
+
+    /// <summary>
+    /// Shows/hides the Group Manip and Automation overlay panels.
+    /// </summary>
+    public bool ShowAutomationControls
+    {
+        get => lh;
+        set => this.RaiseAndSetIfChanged(ref lh, value);
+    }
+
+    public ICommand ToggleAutomationControlsCommand => li;
+
+    /// <summary>
+    /// True when at least one selected thing to lock.
+    /// </summary>
+    public bool IsSelectedPointsLockedEnabled
+    {
+        get => ll;
+        set => this.SetAndRaise(ref ll, value);
+    }
+
+    /// <summary>
+    /// True when ALL selected points are locked, shows lock state in UI.
+    /// </summary>
+    public bool IsSelectedPointsLocked => ju.AllSelectedLocked;
+
+
+    /// <summary>
+    /// Whether the shared rig layout is active, backed by the configuration store.
+    /// </summary>
+    public bool UseSharedRigLayout
+    {
+        get => ag_?.Current.UseSharedRigLayout ?? false;
+        set
+        {
+            // The early return avoids a redundant dispatch and change notification when the stored
+            // value already matches.
+            if (this.UseSharedRigLayout == value) return;
+            Services.Dispatcher.Dispatch(new SetUseSharedRigLayout(value));
+            // The getter reads the configuration store, so the notification is raised directly
+            // after dispatching instead of through a backing field.
+            RaisePropertyChangedDirect(nameof(UseSharedRigLayout));
+        }
+    }
+
+    /// <summary>
+    /// Text appears, reactive to IsSelectedPointsLocked.
+    /// </summary>
+    public string LockButtonText => IsSelectedPointsLocked ? FindLocalizedStringOrReturnTheKey("Unlock") : FindLocalizedStringOrReturnTheKey("Lock");
+    public string LockButtonIcon => IsSelectedPointsLocked ? "fas fa-unlock" : "fas fa-lock";
+
+    /// <summary>
+    /// Toolbar commands bound in the view.
+    /// </summary>
+    public ICommand IsSelectedPointsLockedOnOffCommand => lm;
+
+    /// <summary>Executes lock/unlock depending on IsSelectedPointsLocked.</summary>
+    private async void ExecuteLockSelected()
+    {
+        try
+        {
+            // The action is picked from the lock state when the command runs: if all selected
+            // points are locked it unlocks, otherwise it locks against the active canvas.
+            if (IsSelectedPointsLocked)
+            {
+                this.Services.Dispatcher.Dispatch(new UnlockSelectedPixels());
+            }
+            else
+            {
+                this.Services.Dispatcher.Dispatch(new LockSelectedPixels((this.ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId));
+            }
+
+            // Groups are saved after either dispatch, and failures are logged and reported to
+            // Sentry instead of escaping the async void method.
+            await this.SaveGroupsAsync();
+        }
+        catch (Exception ex)
+        {
+            UiLogger.LogException(ex);
+            SentrySdk.CaptureException(ex);
+        }
+    }
+
+    private IReadOnlyList<PixelRef> SelectedPixelRefs()
+    {
+        LedPixelStore store = this.Services.LedPixelStore;
+        var vRefs = new List<PixelRef>();
+        // This is a linear scan over every pixel in the store; the result preserves store order.
+        for (int i = 0; i < store.Count; i++)
+        {
+            if (!store.Pixels[i].IsSelected) continue;
+            vRefs.Add(new PixelRef(store.Pixels[i].FixtureId, store.Pixels[i].ChannelOffset));
+        }
+
+        return vRefs;
+    }
+
+    private IReadOnlyList<PixelRef> PixelRefsOfGroups(IEnumerable<Guid> ids)
+    {
+        LedPixelStore store = this.Services.LedPixelStore;
+        var vRefs = new List<PixelRef>();
+        foreach (Guid vId in ids)
+        {
+            // When jt is null, each group contributes no pixels rather than failing.
+            foreach (int vIdx in this.jt?.PixelIndicesOf(vId) ?? Array.Empty<int>())
+                vRefs.Add(new PixelRef(vId, store.Pixels[vIdx].ChannelOffset));
+        }
+
+        return vRefs;
+    }
+
+    /// <summary>
+    /// Per-floor save for the LED-page edit commands: dispatches
+    /// <c>SetFloorDescription</c> (carrying the edited floor's rigs + groups), then a
+    /// <c>FloorSaveRequested</c> for that same floor so it (and only it) is persisted.
+    /// </summary>
+    private async Task ExecuteLedEditBundleAsync(Func<Guid, LedMappingEditBundle> aBundleFactory)
+    {
+        // Without a painting floor, the bundle is built with Guid.Empty and the floor branch and
+        // save requests are both skipped.
+        Guid? vActiveFloorId = this.PaintingFloor?.Id;
+
+        // The floor is branched before its description is replaced, so the edit lands on the
+        // scene's own copy.
+        if (vActiveFloorId is not null
+            && this.MainWindowViewModel.SceneViewModel is SceneViewModel vSceneVm)
+        {
+            this.Services.Dispatcher.Dispatch(
+                new EnsureFloorBranched(vSceneVm.Description.Id, vActiveFloorId));
+        }
+
+        this.Services.Dispatcher.Dispatch(
+            new SetFloorDescription(vActiveFloorId, aBundleFactory(vActiveFloorId ?? Guid.Empty)));
+        if (vActiveFloorId is not null)
+            this.Services.Dispatcher.Dispatch(new FloorSaveRequested(vActiveFloorId));
+
+        await this.SaveGroupsWithinScopeAsync().ConfigureAwait(false);
+    }
+
+
+    public bool IsHighlightModeEnabled
+    {
+        // The state lives in kp; this property only forwards to it and raises a change
+        // notification when the value differs.
+        get => kp.IsHighlightModeEnabled;
+        set
+        {
+            if (kp.IsHighlightModeEnabled != value)
+            {
+                kp.IsHighlightModeEnabled = value;
+                this.RaisePropertyChanged();
+            }
+        }
+    }
+
+    public bool ShowDataDirection
+    {
+        get => ln;
+        set => this.SetAndRaise(ref ln, value);
+    }
+
+    public int SelectedPixelCount
+    {
+        get => lo;
+        private set => this.RaiseAndSetIfChanged(ref lo, value);
+    }
+    public bool HasSelectedPixels => SelectedPixelCount > 0;
+
+    public string SelectedPixelAddressRange { get => lp; private set => this.RaiseAndSetIfChanged(ref lp, value); }
+
+    public string SelectedPixelPosition { get => lq; private set => this.RaiseAndSetIfChanged(ref lq, value); }
+
+    public bool SnapPoints
+    {
+        get => lr;
+        set => this.RaiseAndSetIfChanged(ref lr, value);
+    }
+
+    public ICommand SnapPointsOnOffCommand => ls;
+    public ICommand HighlightModeOnOffCommand => lt;
+    public ICommand ShowDataDirectionOnOffCommand => lu;
+
+    private void ToggleSnapPoints()
+    {
+        SnapPoints = !SnapPoints;
+        fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.SnapPointsToggled, "canvas_toolbar", new System.Collections.Generic.Dictionary<string, object?>
+        {
+            ["enabled"] = SnapPoints,
+        });
+    }
+
+    private void ToggleHighlightMode()
+    {
+        IsHighlightModeEnabled = !IsHighlightModeEnabled;
+        fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.HighlightModeToggled, "canvas_toolbar", new System.Collections.Generic.Dictionary<string, object?>
+        {
+            ["enabled"] = IsHighlightModeEnabled,
+        });
+    }
+
+    private void ToggleShowDataDirection()
+    {
+        ShowDataDirection = !ShowDataDirection;
+        fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.DataOverlayToggled, "canvas_toolbar", new System.Collections.Generic.Dictionary<string, object?>
+        {
+            ["enabled"] = ShowDataDirection,
+        });
+    }
+
+    public bool SnapToGrid
+    {
+        get => lv;
+        set => this.RaiseAndSetIfChanged(ref lv, value);
+    }
+
+    public ICommand SnapToGridCommand => lw;
+
+    private void ToggleSnapToGrid()
+    {
+        SnapToGrid = !SnapToGrid;
+        fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.SnapToGridToggled, "grid_settings", new System.Collections.Generic.Dictionary<string, object?>
+        {
+            ["enabled"] = SnapToGrid,
+        });
+    }
+
+    public bool IsFullscreenMode
+    {
+        get => lx;
+        set
+        {
+            // Every layout property below is computed from IsFullscreenMode, so each needs its own
+            // change notification whenever the mode is set.
+            this.RaiseAndSetIfChanged(ref lx, value);
+            this.RaisePropertyChanged(nameof(LeftPanelWidth));
+            this.RaisePropertyChanged(nameof(RightPanelWidth));
+            this.RaisePropertyChanged(nameof(LeftPanelMinWidth));
+            this.RaisePropertyChanged(nameof(LeftPanelMaxWidth));
+            this.RaisePropertyChanged(nameof(RightPanelMinWidth));
+            this.RaisePropertyChanged(nameof(RightPanelMaxWidth));
+            this.RaisePropertyChanged(nameof(BottomRowHeight));
+            this.RaisePropertyChanged(nameof(SplitterBackground));
+        }
+    }
+
+    /// <summary>
+    /// In fullscreen the side panels collapse to 0 px; otherwise they take star sizing clamped by
+    /// the fixed min and max widths below.
+    /// </summary>
+    public GridLength LeftPanelWidth => IsFullscreenMode ? new GridLength(0, GridUnitType.Pixel) : new GridLength(1000, GridUnitType.Star);
+    public GridLength RightPanelWidth => IsFullscreenMode ? new GridLength(0, GridUnitType.Pixel) : new GridLength(1000, GridUnitType.Star);
+
+    /// <summary>
+    /// Min and max are equal, which pins the left panel at 336 px outside fullscreen.
+    /// </summary>
+    public double LeftPanelMinWidth => IsFullscreenMode ? 0 : 336;
+    public double LeftPanelMaxWidth => IsFullscreenMode ? 0 : 336;
+
+    public double RightPanelMinWidth => IsFullscreenMode ? 0 : 308;
+    public double RightPanelMaxWidth => IsFullscreenMode ? 0 : 308;
+
+    public GridLength BottomRowHeight => IsFullscreenMode ? new GridLength(0, GridUnitType.Pixel) : new GridLength(1, GridUnitType.Auto);
+    /// <summary>
+    /// If the theme resource is missing, a fixed brush is used instead: black in fullscreen, dark
+    /// gray otherwise.
+    /// </summary>
+    public IBrush SplitterBackground => IsFullscreenMode ? Application.Current?.FindResource("Surface.Base.Brush") as IBrush ?? Brushes.Black : Application.Current?.FindResource("Surface.Primary.Brush") as IBrush ?? Brushes.DarkGray;
+
+    public ICommand ToggleFullscreenCommand => ly;
+
+}

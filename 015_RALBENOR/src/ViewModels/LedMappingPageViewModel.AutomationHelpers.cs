@@ -1,0 +1,75 @@
+using RALBENOR.Avalonia.Interfaces.Services;
+using RALBENOR.Avalonia.Pages.LedMapping;
+using RALBENOR.Avalonia.Services;
+using RALBENOR.Avalonia.Services.Base;
+using RALBENOR.Avalonia.Services.Bindings;
+using RALBENOR.Avalonia.Services.Show;
+using RALBENOR.Avalonia.Services.Windowing;
+using RALBENOR.Avalonia.Utility;
+using RALBENOR.Avalonia.Utility.EventArgs;
+using RALBENOR.Avalonia.Utility.Value;
+using RALBENOR.Avalonia.ViewModels.MergeProcessor;
+using RALBENOR.Commands.Base;
+using RALBENOR.Commands.MergeProcessor;
+using RALBENOR.Commands.Specific;
+using RALBENOR.Data.Enums;
+using RALBENOR.Data.Models.LedMapping;
+using RALBENOR.Mutations.Ui;
+using RALBENOR.Services;
+using RALBENOR.Utils.LedMapping;
+using RALBENOR.Utils.OutputHandlers.MergeProcessor;
+using RALBENOR.ViewModels.Controls.LedMapping;
+using RALBENOR.ViewModels.Interfaces;
+using RALBENOR.ViewModels.Managers;
+using RALBENOR.ViewModels.MergeProcessor;
+using RALBENOR.ViewModels.Pages.LedMapping;
+using RALBENOR.ViewModels.Pages.LedMapping.LedMappingPage.Extensions;
+using RalvoVo.Contracts.Analytics;
+using RalvoVo.Contracts.FeatureFlags;
+using OxyPlot.Axes;
+using OxyPlot.Series;
+using ReactiveUI;
+
+namespace RALBENOR.ViewModels;
+
+public sealed partial class LedMappingPageViewModel {
+
+    /// <summary>
+    /// Initializes the production rendering service, sets preview resolution,
+    /// and wires up automation delegates.
+    /// </summary>
+    private async Task InitializeProductionRenderingAsync()
+    {
+        // Any failure here is logged and swallowed. The renderer then stays unstarted and the
+        // preview content is not initialized.
+        try
+        {
+            _productionRenderService = RALBENOR.App.DependencyResolver.GetRequiredService<RALBENOR.Rendering.Services.IMultiCanvasRenderService>();
+            // Resumes on the captured context because the property-change notification and preview
+            // setup below follow this await.
+            await _productionRenderService.InitializeAsync().ConfigureAwait(true);
+            this.RaisePropertyChanged(nameof(PreviewOutput));
+
+            // Resolution and merge canvases are set before Start so the first frames use them.
+            _productionRenderService.SetPreviewResolution(_previewResolution.Width, _previewResolution.Height);
+            _productionRenderService.SetPreviewMergeCanvases(_previewCanvasIds);
+            
+            var automationService = Services.SceneParameterAutomationService;
+            var automationProvider = new Func<Guid, string, byte?>(automationService.GetComputedValue);
+
+            // The render service reads live automation values through these delegates on each
+            // query, so it never holds a copy of them.
+            _productionRenderService.AutomationValueProvider = automationProvider;
+            _productionRenderService.ActiveAutomationsProvider = automationService.GetActiveAutomations;
+            _productionRenderService.Start();
+            
+            // Runs after Start, so the renderer is already producing output when preview content
+            // is built.
+            InitializePreviewContent();
+        }
+        catch (Exception ex)
+        {
+            UiLogger.LogException(ex);
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using RALBENOR.Avalonia.Application;
+using RALBENOR.Avalonia.Helpers;
+using RALBENOR.Avalonia.Interfaces.Windowing;
+using RALBENOR.Avalonia.Managers.LedMapping;
+using RALBENOR.Avalonia.Models.LedMapping;
+using RALBENOR.Avalonia.Pages;
+using RALBENOR.Avalonia.Pages.LedMapping;
+using RALBENOR.Avalonia.Pages.LedMapping.Scenes;
+using RALBENOR.Avalonia.Pages.SceneRegistry;
+using RALBENOR.Avalonia.Services;
+using RALBENOR.Avalonia.Services.Base;
+using RALBENOR.Avalonia.Services.Windowing;
+using RALBENOR.Avalonia.Utility;
+using RALBENOR.Avalonia.Utility.Converters;
+using RALBENOR.Avalonia.Utility.EventArgs;
+using RALBENOR.Avalonia.Utility.TilesAndContexts;
+using RALBENOR.Avalonia.ViewModels.Windows;
+using RALBENOR.Commands.Base;
+using RALBENOR.Commands.Specific;
+using RALBENOR.Data.Models.LedMapping;
+using RALBENOR.Mutations.Show;
+using RALBENOR.Models.LedMapping;
+using RALBENOR.Utils.LedMapping;
+using RALBENOR.Utils.MutationDebugState;
+using RALBENOR.ViewModels.Controls.LedMapping;
+using RALBENOR.ViewModels.Controls.Windows;
+using RALBENOR.ViewModels.Interfaces;
+using RALBENOR.ViewModels.Managers;
+using RALBENOR.ViewModels.Pages.LedMapping;
+using RalvoVo.Contracts.Analytics;
+using ReactiveUI;
+
+namespace RALBENOR.ViewModels;
+
+public sealed partial class LedMappingPageViewModel
+{
+    private async Task ReselectSelectedSceneTileAsync(CancellationToken token)
+    {
+        var selected = SelectedScene;
+        if (selected is null)
+            return;
+
+        // Scene tiles are searched before variation tiles, and the first tile bound to the
+        // selected description is activated.
+        var tile = _sceneTiles.FirstOrDefault(t => t.SceneDescription == selected)
+                   ?? _variationTiles.FirstOrDefault(t => t.SceneDescription == selected);
+        if (tile is null)
+            return;
+
+        await ActivateSceneTileAsync(tile, token);
+    }
+
+    private async Task DeleteSceneAsync(ISceneTileViewModel tile, CancellationToken token)
+    {
+        var description = tile.SceneDescription;
+        // Only variations and video scenes can be deleted. Any other description is ignored.
+        if (description is not SceneVariation && description is not VideoSceneDescription)
+            return;
+
+        // Selection is compared by name and captured before the delete runs, because the command
+        // may remove the selected scene.
+        var wasSelected = SelectedScene?.Name == description.Name;
+        var command = CreateDeleteSceneCommand(tile);
+        await _commandOrchestrator.ExecuteAsync(command, token);
+
+        if (wasSelected)
+            SelectedScene = _scenes.FirstOrDefault();
+
+        var sceneKind = description is VideoSceneDescription ? "video" : "variation";
+        TrackAnalyticsEvent(AnalyticsEvents.SceneDeleted, "scene_selection",
+            new Dictionary<string, object> { ["scene_kind"] = sceneKind });
+    }
+
+    private async Task QueueVideoThumbnailAsync(VideoSceneDescription video, ISceneTileViewModel tile)
+    {
+        try
+        {
+            // Extraction runs on background work. A failure is logged as info and never reaches
+            // the caller.
+            await Services.BackgroundWork.Run(() => ExtractVideoThumbnailAsync(video, tile)).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            UiLogger.LogInfo($"[VIDEO-THUMBNAIL] Failed to extract thumbnail for '{video.Name}': {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Async void: an exception thrown here is not observed by any caller.
+    /// </summary>
+    private async void OnSceneKnobEditCompleted(SceneKnobViewModel knob)
+    {
+        PendingKnobEdit pendingEdit;
+        // Removing the pending entry under the lock means only one completion handles a given
+        // edit. A second call returns early.
+        lock (_pendingKnobEditsLock)
+        {
+            if (!_pendingKnobEdits.TryGetValue(knob, out pendingEdit))
+                return;
+            _pendingKnobEdits.Remove(knob);
+        }
+
+        var oldValue = pendingEdit.StartValue;
+        var newValue = knob.Value;
+        // The pending edit is disposed before the command runs, even when no command is created.
+        pendingEdit.Dispose();
+
+        // An unchanged value, or active suppression such as replaying undo or redo, records no
+        // command. The dirty state is still refreshed.
+        if (!_commandOrchestrator.ShouldSuppressCommandCreation && !Equals(oldValue, newValue))
+        {
+            var command = new SceneParameterChangeCommand(knob, knob.Name.Translation, oldValue, newValue);
+            await _commandOrchestrator.ExecuteAsync(command, default);
+        }
+
+        RefreshSceneDirtyState();
+    }
+}

@@ -1,0 +1,396 @@
+using System.Collections.Concurrent;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Runtime.InteropServices;
+using System.Windows.Input;
+using RALBENOR.Avalonia.Dialogs;
+using RALBENOR.Avalonia.Views;
+using RALBENOR.Commands.Mutations;
+using RALBENOR.Commands.Navigation;
+using RALBENOR.Commands.RecordingToggle;
+using RALBENOR.Commands.Kernel;
+using RALBENOR.Commands.Menu;
+using RALBENOR.Constants;
+using RALBENOR.Data.Enums;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models.State;
+using RALBENOR.Data.Services;
+using RALBENOR.Data.Settings;
+using RALBENOR.Data.Types;
+using RALBENOR.Dialogs;
+using RALBENOR.Dialogs.Args;
+using RALBENOR.Drawing;
+using RALBENOR.Input;
+using RALBENOR.Input.Songs;
+using RALBENOR.Input.Clock;
+using RALBENOR.Input.Fixtures.Custom;
+using RALBENOR.Input.GroupsPanel;
+using RALBENOR.Input.Persistence;
+using RALBENOR.Input.Palettes;
+using RALBENOR.Input.Programs;
+using RALBENOR.Input.Scenes;
+using RALBENOR.InputDevices;
+using RALBENOR.ViewModels.Show.Effects;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Threading;
+using RALBENOR.ViewModels.Show.EagerLoading;
+using RALBENOR.Data.Device;
+using RALBENOR.Data.Models.Devices;
+using RALBENOR.Data.Models.Playback;
+using RALBENOR.Data.Models.State.DevicePatch;
+using RALBENOR.Data.Services.Devices;
+using RALBENOR.Merge;
+using RALBENOR.Mutations.DevicePatch;
+using RALBENOR.Mutations.Fixture;
+using RALBENOR.Output;
+using RALBENOR.Output.Firmware;
+using RALBENOR.Output.FX.Common;
+using RALBENOR.Output.ProManaged.DinPixie.V2;
+using RALBENOR.Output.ProManaged.DinPixieAccumulator;
+using RALBENOR.Services;
+using RALBENOR.Visualiser;
+using RALBENOR.ViewModels;
+using RALBENOR.Utils.Extensions;
+using System.Collections.Immutable;
+using RALBENOR.AutomationRoutes;
+using RALBENOR.Dialogs.FootswitchPreferences;
+using RALBENOR.Input.Shortcuts;
+using RALBENOR.Utils;
+using RALBENOR.Window;
+using Avalonia.Media;
+using Avalonia.Layout;
+using CommunityToolkit.Diagnostics;
+using RALBENOR.Annotations.Utils.Extensions;
+using RALBENOR.Avalonia.Panels.Types.Recording;
+using RALBENOR.AutomationRoutes.Services;
+using RALBENOR.AutomationRoutes.Services.Routes;
+using RALBENOR.CommandPalette;
+using RALBENOR.CommandPalette.Core;
+using RALBENOR.Commands.Layout;
+using RALBENOR.Commands.Presets;
+using RALBENOR.Commands.Presets.Broadcast;
+using RALBENOR.Data;
+using RALBENOR.Data.Adapters;
+using RALBENOR.Data.Constants;
+using RALBENOR.Data.FxTempo;
+using RALBENOR.Data.Migration;
+using RALBENOR.Data.Models;
+using RALBENOR.Data.Models.Events;
+using RALBENOR.Data.Models.Preferences;
+using RALBENOR.Data.Models.State.DevicePatch.FirmwareEdit;
+using RALBENOR.Data.Recording;
+using RALBENOR.Data.Services.Files;
+using RALBENOR.Data.Services.Logging;
+using RALBENOR.Data.Song;
+using RALBENOR.Data.Texts;
+using RALBENOR.GDTF;
+using RALBENOR.Input.Device;
+using RALBENOR.Live;
+using RALBENOR.Midi;
+using RALBENOR.Models.Devices;
+using RALBENOR.Output.ProManaged.MaDHaTTa.Native;
+using RALBENOR.Output.TriggerRun;
+using RALBENOR.Presentation;
+using RALBENOR.Rendering;
+using RALBENOR.Services.Tuning;
+using RALBENOR.Utils.Avalonia;
+using RALBENOR.Utils.Lifecycle;
+using RALBENOR.ViewModels.Panels;
+using RALBENOR.ViewModels.Panels.Windows;
+using RALBENOR.ViewModels.Show;
+using RALBENOR.Visualiser.Gaussian;
+using RALBENOR.Visualiser.Perlin;
+using RALBENOR.Windows;
+using RalvoVo.Contracts.Analytics;
+using ReactiveUI;
+using RALBENOR.Data.User;
+using RALBENOR.Dialogs.AppUpdater;
+using RALBENOR.Output.ProManaged.Firmware.Inspect;
+using RALBENOR.PluginInstall;
+using RALBENOR.VstPlugin.Services;
+using RALBENOR.ViewModels.Stores;
+using Velopack;
+
+namespace RALBENOR.ViewModels;
+
+public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowViewModel, IPageNavigator, IShowSessionParticipant
+{
+    private void InitializeModeCommands()
+    {
+        ToggleModeCommand = ReactiveCommand.CreateFromTask(ToggleModeAsync);
+
+        // Save is enabled only while something is dirty; the live signal is seeded with the
+        // current IsAnyDirty so the button is right before the first change arrives, and
+        // DistinctUntilChanged stops repeated identical values from re-raising CanExecuteChanged.
+        var canSave = rp.IsAnyDirtyChanged
+            .Select(IsAnyDirtyFromSignal)
+            .StartWith(rp.IsAnyDirty)
+            .DistinctUntilChanged();
+        var saveCommand = ReactiveCommand.CreateFromTask(SaveAsync, canSave);
+        this.LogExceptions(saveCommand);
+        SaveCommand = saveCommand;
+
+        DismissSaveFailedCommand = ReactiveCommand.Create(DismissSaveFailed);
+        // ub is tied to this view model's lifetime and disposed with the other subscriptions.
+        ub.AddToCompositeDisposable(Disposables);
+        this.WhenAnyValue(x => x.LastSavedText)
+            .Subscribe(OnLastSavedTextChanged)
+            .AddToCompositeDisposable(Disposables);
+
+        EnterEditCommand = ReactiveCommand.Create(EnterEdit);
+        EnterLiveCommand = ReactiveCommand.CreateFromTask(EnterLiveAsync);
+
+        // Blind can be toggled only in edit mode. The starting value comes from IsInEditMode, and
+        // the result is marshalled to the main thread because the command's CanExecute drives
+        // bound UI.
+        var canToggleBlind = ModeService.ModeChanged
+            .Select(IsEditMode)
+            .StartWith(IsInEditMode)
+            .DistinctUntilChanged()
+            .ObserveOn(RxApp.MainThreadScheduler);
+        ToggleBlindCommand = ReactiveCommand.Create(ToggleBlind, canToggleBlind);
+        DiscardAllCommand = ReactiveCommand.Create(DiscardAll);
+        DismissLiveJumpNoticeCommand = ReactiveCommand.Create(DismissLiveJumpNotice);
+        ModeService.LiveOutputJumped
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(OnLiveOutputJumped)
+            .AddToCompositeDisposable(Disposables);
+
+        ReviewChangesCommand = ReactiveCommand.CreateFromTask(ReviewChangesAsync);
+        ShowFadersCommand = ReactiveCommand.Create(ShowFaders);
+        ShowVisualiserCommand = ReactiveCommand.Create(ShowVisualiser);
+        ClearOrHomeCommand = ReactiveCommand.Create(ClearOrHome);
+
+        ModeService.ModeChanged
+            .Subscribe(OnModeChanged)
+            .AddToCompositeDisposable(Disposables);
+        Services.Dispatcher.LogChanged
+            .Subscribe(OnDispatcherLogChanged)
+            .AddToCompositeDisposable(Disposables);
+        // Skip(1) ignores the value WhenAnyValue emits on subscription, so the handler runs only
+        // when the strings actually change.
+        this.WhenAnyValue(x => x.LocalizationStrings)
+            .Skip(1)
+            .Subscribe(OnLocalizationStringsChanged)
+            .AddToCompositeDisposable(Disposables);
+
+        // Both state streams exist only when ro is present; without it no automation or fader
+        // change notifications are raised.
+        if (ro is not null)
+        {
+            // Each state change is reduced to the live automation layer, then Scan keeps the
+            // (previous, current) pair so only automation ids that differ from the last layer are
+            // handed on. The seed pairs a null previous with an empty layer, so the first real
+            // layer is compared against nothing.
+            ro.StateChanged
+                .Select(SelectLiveAutomation)
+                .DistinctUntilChanged()
+                .Scan(((LiveAutomationLayer?)null, new LiveAutomationLayer()), ShiftLiveAutomation)
+                .Select(ChangedAutomationIds)
+                .Where(HasAutomationChanges)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(OnLiveAutomationChanged)
+                .AddToCompositeDisposable(Disposables);
+
+            // Same pattern as the automation stream: the seed is a null previous list and an empty
+            // current list, Scan shifts each new fader list into the current slot, and only
+            // changed fader states reach the UI thread. Emissions with no changes are dropped
+            // before the thread hop.
+            ro.StateChanged
+                .Select(SelectFaderStates)
+                .DistinctUntilChanged()
+                .Scan(((IReadOnlyList<FaderState>?)null, (IReadOnlyList<FaderState>)Array.Empty<FaderState>()), ShiftFaderStates)
+                .Select(ChangedFaderStates)
+                .Where(HasFaderChanges)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(OnFaderStatesChanged)
+                .AddToCompositeDisposable(Disposables);
+        }
+
+        ModeService.WorkingReverted
+            .Subscribe(OnWorkingReverted)
+            .AddToCompositeDisposable(Disposables);
+        rp.IsAnyDirtyChanged
+            .Subscribe(OnIsAnyDirtyChanged)
+            .AddToCompositeDisposable(Disposables);
+
+        // The SelectionChanged handler is attached by hand, so a disposable that detaches it is
+        // added to Disposables. Disposing the view model then unhooks it together with the group
+        // projection.
+        if (jwf is not null)
+        {
+            jwf.SelectionChanged += OnFixtureSelectionChanged;
+            Disposable.Create(DetachFixtureSelection).AddToCompositeDisposable(Disposables);
+            un = new GroupSelectionProjection(jwf, GetLogicalGroups);
+            un.AddToCompositeDisposable(Disposables);
+        }
+    }
+    public ReactiveCommand<Tuple<Guid, int, string, string, string>, Unit> AddToFavouriteCommand { get => uo; private set => uo = value; }
+    public ReactiveCommand<RALBENOR.Data.Preferences, Unit> ApplyPreferencesCommand { get => up; private set => up = value; }
+    public ReactiveCommand<string, Unit> RemoveFromFavouriteCommand { get => uq; private set => uq = value; }
+    public ReactiveCommand<Unit, Unit> InitializeFootswitchCommand { get => ur; private set => ur = value; }
+    public ReactiveCommand<bool, Unit> MidiLearnCommand { get => us; private set => us = value; }
+    public ReactiveCommand<Unit, Unit> ShowPatchCommand { get => ut; private set => ut = value; }
+    public ICommand SelectTabCommand { get => uu; private set => uu = value; }
+    public ReactiveCommand<Unit, Unit> OpenDevicesIfRequiredCommand { get => uv; private set => uv = value; }
+    public ReactiveCommand<int, Unit> OpenPreferences { get => uw; private set => uw = value; }
+    public ReactiveCommand<Unit, bool> DeleteOscillation { get => ux; private set => ux = value; }
+    public ReactiveCommand<Unit, bool> PlayOscillation { get => uy; private set => uy = value; }
+    public ReactiveCommand<Unit, bool> StopOscillation { get => uz; private set => uz = value; }
+    public ReactiveCommand<Unit, Unit> StopAllOscillation { get => va; private set => va = value; }
+    public ICommand SelectBankFromBreadcrumbCommand { get => vb; private set => vb = value; }
+    public ICommand SelectProgramFromBreadcrumbCommand { get => vc; private set => vc = value; }
+    public ICommand ReloadAutomationRoutesCommand => vd;
+    public ICommand LogLicensePolicyCommand => ve;
+    private void logLicensePolicyCommand_Impl()
+    {
+        var tier = LicenseGate.CurrentTier;
+        UiLogger.LogInfo("LogLicensePolicy", new Dictionary<string, string>
+        {
+            ["LicenseTier"] = tier.ToString(),
+        });
+    }
+    private void reloadAutomationRoutesCommand_Impl()
+    {
+        // Routes are rebuilt before the state command runs, so the command sees the new set.
+        AddAutomationRoutesForPrograms();
+        CommandExecutor.ExecuteCommand(UpdateAutomationRoutesStateCommand);
+    }
+    public void AddAutomationRoutesForPrograms()
+    {
+        // Existing program routes are cleared first, so reloading does not leave duplicate MIDI
+        // controls. When ProgramViewModel is null, the routes simply end up empty.
+        ClearProgramsAutomation();
+
+        var programViewModel = ProgramViewModel;
+        if (programViewModel is not null)
+        {
+            foreach (var bankViewModel in programViewModel.Banks)
+            {
+                foreach (var programItem in bankViewModel.Programs)
+                {
+                    AddMidiControl(bankViewModel, programItem);
+                }
+            }
+        }
+    }
+    public ReactiveCommand<Unit, Unit> SetOutputDeviceLoggerToOutputServiceCommand { get => vf; private set => vf = value; }
+    public ReactiveCommand<Unit, Unit> IncreaseSpeedCommand { get => vg; private set => vg = value; }
+    public ReactiveCommand<Unit, Unit> DecreaseSpeedCommand { get => vh; private set => vh = value; }
+    public PalettesPanelViewModel Palettes => vi;
+    public GroupsPanelViewModel GroupsPanel => vj;
+    public RALBENOR.Visualiser.AimAtPoint Aim => vk;
+    public ICommand MoveGroupCommand => vl;
+    public async Task GroupNewAsync(string tip, System.Threading.CancellationToken cancellationToken)
+    {
+        await _groups.NewAsync(tip, _fixtureDrawingViewModel.SelectedFixtures, cancellationToken: cancellationToken);
+    }
+
+    public void AddGroup(string groupName, FixturePresenter[] fixtures)
+    {
+        var fixtureIds = fixtures.Select(fixture => fixture.UID).ToList();
+
+        var group = new FixtureGroupRecord
+        {
+            Id = Guid.NewGuid(),
+            Name = groupName,
+            FixtureIds = ImmutableCollectionsMarshal.AsImmutableArray(fixtureIds.ToArray())
+        };
+
+        // The group is added through an undoable bundle and not awaited. The caller returns before
+        // the dispatcher applies it, so the group is not visible right away.
+        Utils.Utils.FireAndForget(jwd.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, new MakeGroupBundle(group))));
+    }
+    public ReactiveCommand<Unit, Unit> GroupDeleteCommand { get => vm; private set => vm = value; }
+    public ReactiveCommand<Unit, Unit> UnselectAllCommand { get => vn; private set => vn = value; }
+    public ReactiveCommand<Unit, Unit> UndoCommand { get => np; private set => np = value; }
+    public ReactiveCommand<Unit, Unit> RedoCommand { get => nq; private set => nq = value; }
+    public ReactiveCommand<Unit, Unit> SelectAllFixturesCommand { get => vo; private set => vo = value; }
+    public ReactiveCommand<Unit, Unit> EscapeCommand { get => vp; private set => vp = value; }
+    public ReactiveCommand<Unit, Unit> MoveFadersUpCommand { get => vq; private set => vq = value; }
+    public ReactiveCommand<Unit, Unit> MoveFadersDownCommand { get => vr; private set => vr = value; }
+    public ICommand AddOneBeatCommand => vs;
+    private void addOneBeatCommand_Impl()
+    {
+        Master.AddOneBeat();
+        TrackEvent(AnalyticsEvents.MasterBpmTapped, "masters");
+    }
+    public IEnumerable<IFaderViewModel> GetFadersForAddOrRemoveToOscillation(IFaderViewModel fader)
+    {
+        Guard.IsNotNull(fader, nameof(fader));
+
+        var list = new List<IFaderViewModel>();
+        list.AddRange(GetFadersForOscillation());
+
+        // Fader ids that are already present are not added again. A new fader is appended only if
+        // it is eligible for oscillation.
+        var fadersToMove = (IList<IFaderViewModel>)list;
+
+        if (!fadersToMove.Contains(fader) && CanBeAddedToOscillation(fader))
+        {
+            fadersToMove.Add(fader);
+        }
+
+        return fadersToMove;
+    }
+    public ICommand AddToSelectedOscillationCommand => vu;
+    private void addToSelectedOscillationCommand_Impl(IFaderViewModel a)
+    {
+        Guard.IsNotNull(a, "fader");
+
+        var list = new List<IFaderViewModel>();
+        list.AddRange(GetFadersForAddOrRemoveToOscillation(a));
+
+        var fadersToMove = (IList<IFaderViewModel>)list;
+
+        // A fader driven by a palette is never added itself, although the other faders gathered
+        // with it still are.
+        if (a.ActiveSource == SourceType.Palette)
+        {
+            fadersToMove.Remove(a);
+        }
+
+        // If there is no manager or no selected oscillation, this is a silent no-op.
+        OscillationManager?.Selected?.AddFaders(fadersToMove);
+    }
+    public ICommand RemoveFromSelectedOscillationCommand => vv;
+    private void removeFromSelectedOscillationCommand_Impl(IFaderViewModel a)
+    {
+        Guard.IsNotNull(a, "fader");
+
+        var fadersToMove = GetFadersForAddOrRemoveToOscillation(a);
+
+        // The oscillator list is copied to an array first, because RemoveFaders may change the
+        // collection while it is being walked. A null manager yields no iterations.
+        foreach (var o in OscillationManager?.Oscillators.ToArray() ?? Array.Empty<IOscillatorViewModel>())
+        {
+            o.RemoveFaders(fadersToMove);
+        }
+    }
+    public ICommand AddOscillationToLibraryCommand => vw;
+    private async Task addOscillationToLibraryCommand_Impl(CancellationToken a)
+    {
+        await oscillationMenu.AddNewExtAsync(nameof(Localization.Oscillation), cancellationToken: a);
+    }
+    /// <summary>
+    /// The order matters here. The preferences view model must exist before the property change is
+    /// raised and before the device-preferences hook is installed. The interrogation service (ru)
+    /// must be created before the firmware notification handler that consumes it.
+    /// </summary>
+    public void CompleteDeferredInitialization()
+    {
+        sw = new RALBENOR.Dialogs.PreferencesModelView(Services, "Preferences", string.Empty, AudioControl, null, null);
+        this.RaisePropertyChanged(nameof(PreferencesViewModel));
+        Services.DialogManager.OpenPreferencesAtDevice = ShowPreferencesAtDevice;
+        StartDeferredServices();
+        ru = new RALBENOR.Output.Firmware.DeviceInterrogationService(OutputService.DeviceRegistry, Services.DevicePatchStore, Services.Dispatcher, DinPixieUnitRegistry.Instance);
+        rv = new RALBENOR.Services.FirmwareNotificationHandler(ru, Services.NotificationService, OnFirmwareNotificationAction);
+        // Connection toasts are wired only after loading is complete, and ShouldShowDeviceToast
+        // decides whether each one appears.
+        rw = new RALBENOR.Services.DeviceConnectedToasts(OutputService.DeviceRegistry, Services.NotificationService, OnConnectedDeviceToastClicked, ShouldShowDeviceToast);
+    }
+}

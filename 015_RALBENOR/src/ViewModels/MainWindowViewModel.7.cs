@@ -1,0 +1,718 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Reactive.Threading.Tasks;
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using DynamicData;
+using DynamicData.Aggregation;
+using DynamicData.Binding;
+using RALBENOR.Audio;
+using RALBENOR.Avalonia;
+using RALBENOR.Avalonia.ViewModels.Show;
+using RALBENOR.Avalonia.ViewModels.Tabs;
+using RALBENOR.Avalonia.Views;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Commands.Core;
+using RALBENOR.Commands.Operations.Show;
+using RALBENOR.Commands.Operations.Show.SetToMode;
+using RALBENOR.Data;
+using RALBENOR.Data.Footswitch;
+using RALBENOR.Data.Models.State;
+using RALBENOR.Data.Models.State.DevicePatch;
+using RALBENOR.Data.OSC;
+using RALBENOR.Data.Services;
+using RALBENOR.Data.Show;
+using RALBENOR.Data.Show.Patch;
+using RALBENOR.Data.Show.Programs.Layers;
+using RALBENOR.Dialogs;
+using RALBENOR.Evaluator;
+using RALBENOR.Extensions;
+using RALBENOR.Fixtures.DB.Utils;
+using RALBENOR.Mixing;
+using RALBENOR.Models;
+using RALBENOR.Midi;
+using RALBENOR.Models.Show;
+using RALBENOR.Mutations;
+using RALBENOR.NodeEditor.ViewModels;
+using RALBENOR.Output;
+using RALBENOR.Output.Footswitch;
+using RALBENOR.Output.OutputDevices;
+using RALBENOR.Presenters;
+using RALBENOR.Rendering.Outputs.DMX.OSC;
+using RALBENOR.Rendering.State;
+using RALBENOR.Services;
+using RALBENOR.Services.Render;
+using RALBENOR.State.Constraints;
+using RALBENOR.Utils;
+using RALBENOR.Utils.Extensions.LinqExtensions;
+using RALBENOR.Utils.Extensions.ReactiveCommandExtensions;
+using RALBENOR.ViewModels.Dialog;
+using RALBENOR.ViewModels.Dialog.BrightnessConstraints;
+using RALBENOR.ViewModels.Dialog.ExportShowFixtureMapping;
+using RALBENOR.ViewModels.Setup;
+using RALBENOR.ViewModels.Setup.Universe;
+using RALBENOR.ViewModels.Show;
+using RALBENOR.ViewModels.Tabs;
+using Microsoft.Extensions.DependencyInjection;
+using Projektanker.Icons.Avalonia;
+using ReactiveUI;
+using Serilog;
+using SkiaSharp;
+using MainMenu=RALBENOR.Avalonia.Views.Menu.MainMenu;
+namespace RALBENOR.ViewModels
+{
+    public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowViewModel, INotifyPropertyChanged, IPageNavigator, IShowSessionParticipant
+    {
+		private void cv()
+		{
+			DevicePatchState devicePatchState = Services.DevicePatchStore.Current;
+			OutputConfig[] outputConfigs = RALBENOR.Data.Adapters.OutputConfigXmlAdapter.ToXmlDtos(devicePatchState);
+
+			RALBENOR.ViewModels.Show.IShowViewModel loadedShow = ShowManager?.LoadedShow;
+			loadedShow?.AppendOutputSettings(outputConfigs, RALBENOR.Data.Adapters.OutputConfigXmlAdapter.KnownDeviceIds(devicePatchState));
+		}
+
+		private void cw(OutputConfig a)
+		{
+			// Opens preferences on tab 0 after asking for navigation to the device detail.
+			sw?.NavigateToDeviceDetailCommand.Execute(a).Subscribe();
+			cx(0);
+		}
+
+		private void cx(int a)
+		{
+			// Sets the tab only when the dialog is already open. A newly opened dialog keeps
+			// whatever tab its view model already holds.
+			IDialogService dialogService = App.g.GetRequiredService<IDialogService>();
+
+			if (dialogService.IsSingletonOpen("preferences"))
+			{
+				IPreferencesModelView sw = PreferencesViewModel;
+				if (sw != null)
+				{
+					sw.TabSelectedIndex = a;
+				}
+			}
+
+			dialogService.ShowSingletonAsync<object>(
+				"preferences",
+				() => new PreferencesDialogView
+				{
+					DataContext = PreferencesViewModel
+				});
+		}
+
+		private void cy()
+		{
+			IOutputDeviceLogger outputDeviceLogger = null;
+			Preferences preferences = Preferences;
+
+			// A logger is only created when debug output is on and has a folder. In every other
+			// case the service's logger is set back to null, which turns debug output off.
+			if (preferences != null
+				&& (preferences.OutputDebugActive && !string.IsNullOrEmpty(preferences.OutputDebugFolder)))
+			{
+				outputDeviceLogger = new FolderOutputDeviceLogger(Services.TimingProvider, Services.FilesystemProvider, preferences.OutputDebugFolder);
+			}
+
+			IOutputService outputService = OutputService;
+			if (outputService != null)
+			{
+				outputService.OutputDeviceLogger = outputDeviceLogger;
+			}
+		}
+
+		public IProgramViewModel GetCurrentProgram()
+		{
+			return ProgramViewModel?.SelectedBank?.SelectedProgram;
+		}
+
+		/// <summary>
+		/// The timing values are copied onto the service before the actions are bound and both
+		/// footswitches are configured. A and B share one action container, so an action set here
+		/// applies to both pedals.
+		/// </summary>
+		private void cz()
+		{
+			IFootswitchService footswitchService = OutputService?.FootswitchService;
+
+			if (footswitchService != null)
+			{
+				footswitchService.FootswitchClickAndHoldTimeMs = AppSettings.FootswitchClickAndHoldTimeMs;
+				footswitchService.FootswitchDoubleClickTimeMs = AppSettings.FootswitchDoubleClickTimeMs;
+
+				IFootswitchActionsContainer footswitchActionsContainer = Services.FootswitchActionsContainer;
+				// Does nothing when ProgramViewModel is null, so bank and program actions stay
+				// unbound until the view model exists.
+				db(footswitchActionsContainer);
+				da(footswitchActionsContainer);
+
+				// Menu and Step share one action that opens the menu at a fixed x of 230. The y is
+				// the placeholder row times the unit height, plus 27.
+				FootswitchFuncAction value = new FootswitchFuncAction(_ => ShowUOMenuAt(new SKPoint(230f, (float)(RALBENOR.Rendering.Placeholders.PatchPlaceholder.DisplayIndex * Fixture.UnitHeight + 27))));
+				footswitchActionsContainer.SetAction(ActionType.Menu, value);
+				footswitchActionsContainer.SetAction(ActionType.Step, value);
+
+				FootswitchFuncAction value2 = new FootswitchFuncAction(gq);
+				footswitchActionsContainer.SetAction(ActionType.Pref, value2);
+
+				footswitchService.ConfigureService(AppSettings.FootswitchA, footswitchActionsContainer);
+				footswitchService.ConfigureService(AppSettings.FootswitchB, footswitchActionsContainer);
+			}
+		}
+
+		private void da(IFootswitchActionsContainer footswitchActionsContainer)
+		{
+			IBanksProgramsViewModel banksProgramsViewModel = ProgramViewModel;
+			if (banksProgramsViewModel != null)
+			{
+				FootswitchReactiveCommandAction value = new FootswitchReactiveCommandAction(banksProgramsViewModel.NextProgramCommand);
+				footswitchActionsContainer.SetAction(ActionType.Next, value);
+				FootswitchReactiveCommandAction value2 = new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevProgramCommand);
+				footswitchActionsContainer.SetAction(ActionType.Prev, value2);
+				FootswitchReactiveCommandAction value3 = new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstProgramCommand);
+				footswitchActionsContainer.SetAction(ActionType.First, value3);
+				FootswitchReactiveCommandAction value4 = new FootswitchReactiveCommandAction(banksProgramsViewModel.LastProgramCommand);
+				footswitchActionsContainer.SetAction(ActionType.Last, value4);
+				FootswitchReactiveCommandAction value5 = new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomProgramCommand);
+				footswitchActionsContainer.SetAction(ActionType.Random, value5);
+			}
+		}
+
+		private void db(IFootswitchActionsContainer footswitchActionsContainer)
+		{
+			IBanksProgramsViewModel banksProgramsViewModel = ProgramViewModel;
+			if (banksProgramsViewModel != null)
+			{
+				FootswitchReactiveCommandAction value = new FootswitchReactiveCommandAction(banksProgramsViewModel.NextBankCommand);
+				footswitchActionsContainer.SetAction(ActionType.NextBank, value);
+				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevBankCommand);
+				footswitchActionsContainer.SetAction(ActionType.PrevBank, value);
+				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstBankCommand);
+				footswitchActionsContainer.SetAction(ActionType.FirstBank, value);
+				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.LastBankCommand);
+				footswitchActionsContainer.SetAction(ActionType.LastBank, value);
+				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomBankCommand);
+				footswitchActionsContainer.SetAction(ActionType.RandomBank, value);
+			}
+		}
+
+		private void dc()
+		{
+			// The handlers are attached here, and dc calls no detach. Calling dc twice subscribes
+			// dd and de twice.
+			Toggles[ToggleInstance.IsLocked].Changed += dd;
+			Toggles[ToggleInstance.Invert].Changed += de;
+			FlexiblePanelOrder = FlexiblePanelOrder.DefaultType;
+			// Sets the default speed slot. OscillationSpeeds must have more than 7 entries for
+			// this index to be valid.
+			OscillationSpeedIndex = 7;
+		}
+
+		private void dd(bool flag)
+		{
+			RALBENOR.ViewModels.Show.IShowViewModel loadedShow = ShowManager?.LoadedShow;
+			if (loadedShow != null)
+			{
+				if (SelectedFader != null)
+				{
+					// Every fader that shares the selected fader's group gets the same lock state,
+					// not just the selected fader.
+					loadedShow.Faders.Where((IFaderViewModel x) => x.Group == SelectedFader.Group).ForEach(delegate (IFaderViewModel x)
+					{
+						x.IsLocked = flag;
+					});
+				}
+				// Fixture presenters are only touched when the selection anchor is a fixture and
+				// not a fader's presenter. Otherwise, locking a fader group would also lock every
+				// selected fixture.
+				if (jwg.Anchor.HasValue
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == jwg.Anchor))
+				{
+					jwf?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
+					{
+						fp.SetLock(flag);
+					});
+				}
+			}
+		}
+
+		private void de(bool invert)
+		{
+			RALBENOR.ViewModels.Show.IShowViewModel loadedShow = ShowManager?.LoadedShow;
+			if (loadedShow != null)
+			{
+				if (SelectedFader != null)
+				{
+					loadedShow.Faders.Where((IFaderViewModel x) => x.Group == SelectedFader.Group).ForEach(delegate (IFaderViewModel x)
+					{
+						x.IsInverted = invert;
+					});
+				}
+				// Same anchor rule as locking: fixtures are inverted only when the anchor does not
+				// belong to a fader.
+				if (jwg.Anchor.HasValue
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == jwg.Anchor))
+				{
+					jwf?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
+					{
+						fp.SetInvert(invert);
+					});
+				}
+			}
+		}
+
+		[MemberNotNull(new string[] { "IncreaseSpeedCommand", "DecreaseSpeedCommand", "AddToFavouriteCommand", "RemoveFromFavouriteCommand", "OpenPreferences", "PlayOscillation", "StopOscillation", "DeleteOscillation", "StopAllOscillation", "ShowPatchCommand", "GroupDeleteCommand", "UnselectAllCommand", "ApplyPreferencesCommand", "InitializeFootswitchCommand", "MidiLearnCommand", "OpenDevicesIfRequiredCommand", "SelectTabCommand", "SetOutputDeviceLoggerToOutputServiceCommand" })]
+		private void df()
+		{
+			IncreaseSpeedCommand = BuildReactiveCommand(dg);
+			DecreaseSpeedCommand = BuildReactiveCommand(dh);
+			AddToFavouriteCommand = this.BuildReactiveCommand<Tuple<Guid, int, string, string, string>>(di);
+			RemoveFromFavouriteCommand = this.BuildReactiveCommand<string>(dl);
+			SelectBankFromBreadcrumbCommand = this.BuildReactiveCommand<IBankViewModel>(dj);
+			SelectProgramFromBreadcrumbCommand = this.BuildReactiveCommand<IProgramViewModel>(dk);
+			OpenPreferences = this.BuildReactiveCommand<int>(cx);
+			PlayOscillation = this.BuildReactiveCommand<Unit, bool>(dn);
+			StopOscillation = this.BuildReactiveCommand<Unit, bool>(dm);
+			DeleteOscillation = this.BuildReactiveCommand<Unit, bool>(dp);
+			StopAllOscillation = BuildReactiveCommand(dq);
+			ShowPatchCommand = BuildReactiveCommand(dr);
+			GroupDeleteCommand = BuildReactiveCommand(ds);
+			UnselectAllCommand = BuildReactiveCommand(dw);
+			// Undo and redo are only enabled while the structure is editable and the history
+			// reports that a step is available.
+			UndoCommand = ReactiveCommand.CreateFromTask(gs, WhileStructureEditable(jwd.WhenAnyValue(x => x.CanUndo)));
+			RedoCommand = ReactiveCommand.CreateFromTask(gt, WhileStructureEditable(jwd.WhenAnyValue(x => x.CanRedo)));
+			SelectAllFixturesCommand = BuildReactiveCommand(dx);
+			EscapeCommand = BuildReactiveCommand(dy);
+			MoveFadersUpCommand = BuildReactiveCommand(ea);
+			MoveFadersDownCommand = BuildReactiveCommand(eb);
+			ApplyPreferencesCommand = this.BuildReactiveCommand<Preferences>(cs);
+			InitializeFootswitchCommand = BuildReactiveCommand(cz);
+			bw();
+			bx();
+			bz();
+			by();
+		}
+
+		private void dg()
+		{
+			// Wraps to index 0 once the last speed in AppConstraints.OscillationSpeeds is reached;
+			// with 10 speeds, index 9 goes to 0 and any other index n goes to n + 1. The same
+			// index then looks up OscillationSpeedCalculated, so both tables must have at least as
+			// many entries as OscillationSpeeds.
+			int num = ((OscillationSpeedIndex >= AppConstraints.OscillationSpeeds.Count - 1) ? (OscillationSpeedIndex = 0) : (OscillationSpeedIndex + 1));
+			OscillationSpeedIndex = num;
+			IOscillatorViewModel oscillatorViewModel = OscillationManager?.Selected;
+			if (oscillatorViewModel != null)
+			{
+				oscillatorViewModel.Speed = AppConstraints.OscillationSpeedCalculated[num];
+			}
+		}
+
+		private void dh()
+		{
+			// Wraps the other way: index 0 (or anything below) goes to the last entry, Count - 1,
+			// so with 10 speeds 0 becomes 9.
+			int num = ((OscillationSpeedIndex <= 0) ? (AppConstraints.OscillationSpeeds.Count - 1) : (OscillationSpeedIndex - 1));
+			OscillationSpeedIndex = num;
+			IOscillatorViewModel oscillatorViewModel = OscillationManager?.Selected;
+			if (oscillatorViewModel != null)
+			{
+				oscillatorViewModel.Speed = AppConstraints.OscillationSpeedCalculated[num];
+			}
+		}
+
+		private void di(Tuple<Guid, int, string, string, string> fvm)
+		{
+			Log.Debug("AddToFavouriteCommand");
+		}
+
+		private void dj(IBankViewModel a)
+		{
+			if (ProgramViewModel == null)
+			{
+				return;
+			}
+			ProgramViewModel.SelectedBank = a;
+		}
+
+		private void dk(IProgramViewModel a)
+		{
+			if (ProgramViewModel?.SelectedBank == null)
+			{
+				return;
+			}
+			ProgramViewModel.SelectedBank.SelectedProgram = a;
+		}
+
+		/// <summary>
+		/// Expects the form "guid_id_name_presenter". The guid comes before the first underscore,
+		/// the int id before the second, the presenter name after the last one, and the name is
+		/// everything in between. A name may contain underscores, but a presenter name may not.
+		/// With fewer than three underscores the Substring or Parse calls throw.
+		/// </summary>
+		private void dl(string fvm)
+		{
+			int num = fvm.IndexOf("_");
+			int num2 = fvm.IndexOf("_", num + 1);
+			int num3 = fvm.LastIndexOf("_");
+			Guid groupId = Guid.Parse(fvm.AsSpan(0, num));
+			int id = int.Parse(fvm.Substring(num + 1, num2 - num - 1));
+			string name = fvm.Substring(num2 + 1, num3 - num2 - 1);
+			string presenterName = fvm.Substring(num3 + 1);
+			FixturesViewModel.OnRemoveFromFavourite(groupId, id, name, presenterName);
+			Log.Debug("RemoveFromFavouriteCommand");
+		}
+
+		private bool dm(Unit a)
+		{
+			bool? num = ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.StopSelected();
+			return num == true;
+		}
+
+		private bool dn(Unit a)
+		{
+			bool? num = ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.PlaySelected();
+			return num == true;
+		}
+
+		/// <summary>
+		/// Always reports success, even when no program is selected and nothing was deleted.
+		/// </summary>
+		private bool dp(Unit a)
+		{
+			ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.DeleteSelected();
+			return true;
+		}
+
+		private void dq()
+		{
+			ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.RunAll(flag: false);
+		}
+
+		/// <summary>
+		/// Toggles between tab 2 and tab 0. Entering tab 2 clears the node filter and selection, so
+		/// the patch view opens unfiltered.
+		/// </summary>
+		private void dr()
+		{
+			if (TabSelectedIndex != 2)
+			{
+				TabSelectedIndex = 2;
+				FixturesViewModel.NodeBrowserProvider.NameFilter = string.Empty;
+				FixturesViewModel.NodeBrowserProvider.SelectedNode = null;
+			}
+			else
+			{
+				TabSelectedIndex = 0;
+			}
+		}
+
+		private void ds()
+		{
+			GroupsPanel.DeleteSelectedGroups();
+		}
+
+		/// <summary>
+		/// An empty list opens no dialog. The confirmation lists the group names, joined with
+		/// commas.
+		/// </summary>
+		private void dt(IReadOnlyList<IFixturesLogicalGroupViewModel> a)
+		{
+			if (a.Count == 0)
+			{
+				return;
+			}
+			string okBtnText = Localization.FindLocalizedStringOrReturnTheKey("DeleteGroups");
+			string content = Localization.FindLocalizedStringOrReturnTheKey("AreYouSureYouWantToDeleteSelectedGroup") + Environment.NewLine + string.Join(", ", a.Select((IFixturesLogicalGroupViewModel x) => x.Name));
+			DialogManager.ShowConfirmation(okBtnText, content, delegate
+			{
+				GroupDelete(a);
+			}, delegate
+			{
+			}, null, "Delete", draggable: true);
+		}
+
+		public void GroupDelete(IEnumerable<IFixturesLogicalGroupViewModel> groups)
+		{
+			// The removal is only dispatched when there is at least one id, so an empty set adds
+			// no undo step.
+			List<Guid> list = groups.Select((IFixturesLogicalGroupViewModel x) => x.Id).ToList();
+			if (list.Count != 0)
+			{
+				new RALBENOR.Mutations.Fixture.RemoveGroupsBundle(list).SendAsUndoable(Services.UndoableDispatch, Services.Dispatcher);
+			}
+		}
+
+        private void du()
+        {
+            dv();
+            FixtureManagerGroups.ForEach(x => x.IsSelected = false);
+
+            // Revert all buttons
+            foreach (RalbenorKnob knob in sc.Values)
+            {
+                if (knob != null)
+                {
+                    knob.IsSelected = false;
+                }
+            }
+
+            foreach (RalbenorButton button in sd.Values)
+            {
+                if (button != null)
+                {
+                    button.IsSelected = false;
+                }
+            }
+        }
+
+		private void dv()
+        {
+            IReadOnlyList<IFaderViewModel> faders = ShowManager?.LoadedShow?.Faders;
+            if (faders != null)
+            {
+                foreach (IFaderViewModel item in faders)
+                {
+                    item.IsHighlighted = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Unlike du, this also clears the fixture selection itself, not just highlights, groups
+        /// and knob or button states.
+        /// </summary>
+        private void dw()
+        {
+            jwf?.ClearSelection();
+            dv();
+            FixtureManagerGroups.ForEach(x => x.IsSelected = false);
+
+            // Revert all buttons
+            foreach (RalbenorKnob knob in sc.Values)
+            {
+                if (knob != null)
+                {
+                    knob.IsSelected = false;
+                }
+            }
+
+            foreach (RalbenorButton button in sd.Values)
+            {
+                if (button != null)
+                {
+                    button.IsSelected = false;
+                }
+            }
+        }
+
+        private void dx()
+        {
+            if (jwf == null)
+            {
+                return;
+            }
+            // On tab 2, with a real universe selected, select-all is limited to presenters live in
+            // that universe. int.MaxValue marks a universe entry that does not filter, so in that
+            // case every address is kept in address order.
+            IReadOnlyList<Guid> readOnlyAddressOrder = jwg.AddressOrder;
+            if (TabSelectedIndex == 2 && js is FixturesViewModel fixturesViewModel)
+            {
+                UniverseViewModel selectedUniverse = fixturesViewModel.SelectedUniverse;
+                if (selectedUniverse != null && selectedUniverse.UniverseNumber != int.MaxValue)
+                {
+                    readOnlyAddressOrder = (from x in readOnlyAddressOrder
+                                            where jwf.TryGetPresenter(x, out var presenter) && presenter.State.Live.Universe == selectedUniverse.UniverseNumber
+                                            select x).ToList();
+                }
+            }
+            jwg.SelectAll(readOnlyAddressOrder);
+        }
+
+		public bool ReturnToStepSet()
+		{
+			return jwg.ReturnToStepSet();
+		}
+
+        /// <summary>
+        /// The first escape only turns off active display routings. A second escape clears the
+        /// selection, and on tab 4 also clears the LED mapping selection.
+        /// </summary>
+        private void dy()
+        {
+            if (dz())
+            {
+                return;
+            }
+            dw();
+            if (TabSelectedIndex == 4)
+            {
+                LedMappingPageViewModel?.ClearAllSelection();
+            }
+        }
+
+		/// <summary>
+		/// Returns true when at least one display routing was enabled and has now been turned off.
+		/// Escape then stops there and leaves the selection as it is. Returns false when there is
+		/// no config store or nothing was enabled, so escape goes on to clear the selection.
+		/// </summary>
+		private bool dz()
+		{
+			IConfigurationStore rawConfigStore = ro;
+			if (rawConfigStore == null)
+				return false;
+
+			var current = rawConfigStore.Current;
+			// Rebuilds the whole list in its original order, with only Enabled flipped on the
+			// enabled routings, because the mutation replaces the full routing list.
+			var disabled = new List<DisplayRouting>(current.DisplayRoutings.Count);
+			bool anyEnabled = false;
+
+			foreach (var routing in current.DisplayRoutings)
+			{
+				if (routing.Enabled)
+				{
+					disabled.Add(routing with { Enabled = false });
+					anyEnabled = true;
+				}
+				else
+				{
+					disabled.Add(routing);
+				}
+			}
+
+			// Skips the dispatch when nothing changes, so an escape with no active routing adds no
+			// mutation.
+			if (!anyEnabled)
+				return false;
+
+			Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.SetDisplayRoutings(
+				new ImmutableListWithValueSemantics<DisplayRouting>(disabled)));
+			return true;
+		}
+
+		private void ea()
+		{
+			ec(1);
+		}
+
+		private void eb()
+		{
+			ec(-1);
+		}
+
+		/// <summary>
+		/// Moves each selected fader by one user unit. Any limit on the resulting value is left to
+		/// SetFaderValueByUserAction.
+		/// </summary>
+		private void ec(int delta)
+		{
+			IEnumerable<IFaderViewModel> enumerable = FixturesViewModel?.SelectedFaders;
+			if (enumerable != null)
+			{
+				foreach (IFaderViewModel item in enumerable)
+				{
+					item.SetFaderValueByUserAction(item.UserValue + delta);
+				}
+			}
+		}
+
+        public void OnListPointerPressed()
+        {
+            jwg.ClickEmpty();
+        }
+
+        /// <summary>
+        /// The group is set as the range start before toggling, so a later range select begins from
+        /// this group. The LED mapping is then synced from the fixture selection.
+        /// </summary>
+        private void ed(IFixturesLogicalGroupViewModel a)
+        {
+            if (jwf == null)
+            {
+                return;
+            }
+            GroupsPanel?.SetRangeStart(a);
+            if (a.IsSelected)
+            {
+                jwf.DeselectGroup(a.Id);
+            }
+            else
+            {
+                jwf.SelectGroup(a.Id);
+            }
+            CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
+        }
+
+        private void ee(Guid a, string b)
+        {
+            Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Fixture.UpdateGroupMetadataMutation(a, b, null));
+        }
+
+        /// <summary>
+        /// Replaces the selection with exactly the given groups. An empty collection just clears
+        /// it.
+        /// </summary>
+        private void ef(IReadOnlyCollection<IFixturesLogicalGroupViewModel> a)
+        {
+            if (jwf == null)
+            {
+                return;
+            }
+            jwf.ClearSelection();
+            foreach (IFixturesLogicalGroupViewModel a2 in a)
+            {
+                jwf.SelectGroup(a2.Id);
+            }
+            CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
+        }
+
+        private void eg(IFixturesLogicalGroupViewModel a)
+        {
+            jwf?.SelectOnlyGroup(a.Id);
+            CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
+        }
+
+        public IEnumerable<FixturePresenter> GetFixturesFromGroup(IFixturesLogicalGroupViewModel group)
+        {
+            if (jwf != null)
+            {
+                return group.Fixtures.Select(gu).OfType<FixturePresenter>().ToArray();
+            }
+            return Array.Empty<FixturePresenter>();
+        }
+
+		/// <summary>
+		/// A tempo of zero or below from the host is ignored, so a stopped or missing transport
+		/// leaves the master speed unchanged.
+		/// </summary>
+		private void eh(TimeInfo a)
+		{
+			if (a.bpm > 0.0)
+			{
+				Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.SetMasterSpeed(a.bpm));
+			}
+		}
+
+        /// <summary>
+        /// Only a positive host tempo is sent on. The call does nothing when the merge service or
+        /// its tempo is null.
+        /// </summary>
+        public void OnVstTimeUpdate(TimeInfo time)
+        {
+            if (time.bpm > 0)
+            {
+                Services.MergeInitializationService?.DawTempo?.Play(time.bpm);
+            }
+        }
+    }
+}

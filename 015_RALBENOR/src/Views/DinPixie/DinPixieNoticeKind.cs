@@ -1,0 +1,9 @@
+namespace RALBENOR.Views.DinPixie;
+
+public enum DinPixieNoticeKind
+{
+    Warning,
+    Success,
+    Info,
+    Error
+}

@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using RALBENOR.Avalonia.Views.Primitives;
+using RALBENOR.Firmware;
+using RALBENOR.Merge;
+
+namespace RALBENOR.Views.Firmware
+{
+    public partial class FirmwarePanelView : UserControl
+    {
+    }
+}

@@ -1,0 +1,581 @@
+using System;
+using System.Collections.Generic;
+using System.Numerics;
+using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Rendering;
+using RALBENOR.Avalonia.Automation;
+using RALBENOR.Avalonia.Utils;
+using RALBENOR.Rendering.Stage;
+using RALBENOR.Rendering.Stage.Gpu;
+using RALBENOR.Rendering.Stage.Visualiser;
+using RALBENOR.Services;
+using RALBENOR.Visualiser.Pipeline;
+using Size = Avalonia.Size;
+
+namespace RALBENOR.Visualiser;
+
+public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualiserScreen, IDragSurface, IRendererDrawn, IMeasuresSteadiness
+{
+    internal Vector3? FixtureEmission(int i)
+    {
+        var d = gvj?.Drawn;
+        if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
+        {
+            var f = s.Fixtures[i];
+            return StageRenderer.Emission(ref f);
+        }
+
+        return null;
+    }
+
+    internal IReadOnlyList<Vector3>? CellEmissions(int i)
+    {
+        var d = gvj?.Drawn;
+        if (!(d is ({ } s, _)) || i < 0 || i >= s.Fixtures.Length) return null;
+
+        var f = s.Fixtures[i];
+        // Fixtures drawn without cells report one emission for the whole fixture.
+        if (!StageRenderer.DrawsCells(s, ref f)) return [StageRenderer.Emission(ref f)];
+
+        var emissions = new Vector3[f.CellCount];
+        for (var cell = 0; cell < emissions.Length; cell++)
+        {
+            var light = s.Cells[f.FirstCell + cell];
+            emissions[cell] = StageRenderer.CellEmission(ref f, ref light);
+        }
+
+        return emissions;
+    }
+
+    internal IReadOnlyList<Vector3>? CellLenses(int i)
+    {
+        var d = gvj?.Drawn;
+        if (!(d is ({ } s, _)) || i < 0 || i >= s.Fixtures.Length) return null;
+
+        var f = s.Fixtures[i];
+        // Fixtures drawn without cells have no lenses, so an empty list is returned rather than
+        // null.
+        if (!StageRenderer.DrawsCells(s, ref f)) return [];
+
+        var lenses = new Vector3[f.CellCount];
+        for (var cell = 0; cell < lenses.Length; cell++)
+            lenses[cell] = StageRenderer.CellLens(ref f, cell).Item1;
+
+        return lenses;
+    }
+
+    internal Vector3? BeamDirection(int i)
+    {
+        var d = gvj?.Drawn;
+        if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
+            return s.Fixtures[i].Pose.BeamDirection;
+
+        return null;
+    }
+
+    internal float? FixtureModelLength(int i)
+    {
+        var vm = gvj;
+        // vm.g(i) gates the lookup before the index is checked against the drawn scene.
+        if (vm is not null && vm.g(i) && vm.Drawn is ({ } scene, _) && i >= 0 && i < scene.Fixtures.Length)
+            return scene.Fixtures[i].Rig.Model.Length;
+
+        return null;
+    }
+
+    internal BeamLook? BeamLookOf(int i)
+    {
+        var d = gvj?.Drawn;
+        if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
+        {
+            var f = s.Fixtures[i];
+            // The fixture state is replaced with the state last sent, so the beam test matches
+            // what was drawn rather than the stored scene state.
+            f.State = d.SentState(i);
+            if (StageRenderer.DrawsBeam(ref f, s.Look)) return d.SentState(i).Beam;
+        }
+
+        return null;
+    }
+
+    internal Vector3? SplitColour(int i)
+    {
+        var beam = BeamLookOf(i);
+
+        // The split colour is scaled by the sent intensity. It is null unless the beam is drawn
+        // and split.
+        return beam is { IsSplit: true } b && gvj?.Drawn is { } d
+            ? b.SplitColour * d.SentState(i).Intensity
+            : null;
+    }
+
+    /// <summary>
+    /// The renderer gives a half angle, so it is doubled to give the full beam angle.
+    /// </summary>
+    internal static double BeamAngleDegrees(BeamLook beam) => 2f * StageRenderer.LightHalfAngleDegrees(ref beam);
+
+    internal static double BeamSoftness(BeamCharacter character) => character switch
+    {
+        BeamCharacter.Beam => 0.0,
+        BeamCharacter.Spot => 0.5,
+        _ => 1.0,
+    };
+
+    internal static (global::Avalonia.Media.Color Colour, double Opacity) DisplayColour(Vector3 beam)
+    {
+        beam = new Vector3(ep(beam.X), ep(beam.Y), ep(beam.Z));
+
+        // The brightest channel, clamped to 0–1, gives the opacity.
+        var strength = MathF.Max(beam.X, MathF.Max(beam.Y, beam.Z));
+
+        return (global::Avalonia.Media.Color.FromRgb(eq(beam.X), eq(beam.Y), eq(beam.Z)), Math.Clamp(strength, 0f, 1f));
+    }
+
+    internal bool IsFixtureSelected(int i)
+    {
+        var d = gvj?.Drawn;
+        if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
+        {
+            return s.Fixtures[i].Selected;
+        }
+
+        return false;
+    }
+
+    internal bool IsFixtureInStepSet(int i)
+    {
+        var d = gvj?.Drawn;
+        if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
+        {
+            return s.Fixtures[i].InStepSet;
+        }
+
+        return false;
+    }
+
+    protected override AutomationPeer OnCreateAutomationPeer() => new p(this);
+
+    internal void ClickFixture(int i, KeyModifiers k) => gvj?.ClickFixture(i, Gesture(k));
+
+    private static SelectGesture Gesture(KeyModifiers k) => PlatformShortcuts.HasPrimary(k) ? SelectGesture.Toggle :
+        k.HasFlag(KeyModifiers.Shift) ? SelectGesture.Range : SelectGesture.Plain;
+
+    private void OnDown(object? _, PointerPressedEventArgs e)
+    {
+        var button = e.GetCurrentPoint(this).Properties;
+        if (button.IsMiddleButtonPressed && !button.IsLeftButtonPressed && gvj is not null)
+        {
+            gvx = e.Pointer;
+            e.Pointer.Capture(this);
+            gvj.BeginPan(this.al(e.GetPosition(this)));
+            e.Handled = true;
+            return;
+        }
+
+        var orbitGesture = button.IsLeftButtonPressed && e.KeyModifiers.HasFlag(KeyModifiers.Alt) && gvj is { IsOrbitView: true };
+        if (gvj is not null && (orbitGesture || button.IsRightButtonPressed && !button.IsLeftButtonPressed))
+        {
+            gvy = e.Pointer;
+            gvz = e.GetPosition(this);
+            gwa = false;
+            // Only the Alt+left orbit is marked handled on press. A right press is left to bubble,
+            // because it may still end as a context click if the pointer never moves past the
+            // threshold.
+            e.Handled = orbitGesture;
+            return;
+        }
+
+        if (button.IsLeftButtonPressed && BeginGrab(e.GetPosition(this), e.KeyModifiers, e.Pointer, e.ClickCount))
+            e.Handled = true;
+    }
+
+    protected override void OnPointerMoved(PointerEventArgs e)
+    {
+        base.OnPointerMoved(e);
+
+        if (gvx is not null && e.Pointer == gvx)
+        {
+            gvj?.PanTo(this.al(e.GetPosition(this)));
+            e.Handled = true;
+            return;
+        }
+
+        if (gvy is not null && e.Pointer == gvy)
+        {
+            var at = e.GetPosition(this);
+            if (!gwa)
+            {
+                // The pointer must move at least 4 pixels on an axis before a right or Alt-left
+                // press becomes an orbit. Below that it stays a click.
+                if (Math.Abs(at.X - gvz.X) < 4 && Math.Abs(at.Y - gvz.Y) < 4) return;
+                // If the view model refuses to orbit, the pending gesture is dropped so that later
+                // moves fall through to grab tracking.
+                if (gvj?.BeginOrbit(this.al(gvz)) != true)
+                {
+                    gvy = null;
+                    return;
+                }
+
+                gwa = true;
+                // The pointer is captured only once orbiting has really begun, so an unmoved press
+                // never takes capture.
+                e.Pointer.Capture(this);
+            }
+
+            gvj?.OrbitTo(this.al(at));
+            e.Handled = true;
+            return;
+        }
+
+        if (TrackGrab(e.GetPosition(this), e.KeyModifiers))
+            e.Handled = true;
+    }
+
+    protected override void OnPointerReleased(PointerReleasedEventArgs e)
+    {
+        base.OnPointerReleased(e);
+
+        if (e.InitialPressMouseButton == MouseButton.Middle && gvx is not null)
+        {
+            ReleasePan();
+            e.Handled = true;
+            return;
+        }
+
+        if (gvy is not null && e.Pointer == gvy && (e.InitialPressMouseButton == MouseButton.Left || e.InitialPressMouseButton == MouseButton.Right))
+        {
+            // gwa is read before ReleaseOrbit clears it, because it decides whether the release is
+            // swallowed.
+            var moved = gwa; ReleaseOrbit();
+            // An unmoved right press is left unhandled so that it can still act as a plain right
+            // click. A left press that began an Alt-orbit is always handled.
+            e.Handled = moved || e.InitialPressMouseButton == MouseButton.Left;
+            return;
+        }
+
+        if (e.InitialPressMouseButton == MouseButton.Left && EndGrab(e.GetPosition(this)))
+            e.Handled = true;
+    }
+
+    private bool BeginGrab(Point p, KeyModifiers k, IPointer? pointer, int clickCount = 1)
+    {
+        if (gvj is null) return false;
+        // Any state left from an earlier grab is cleared before a new one is set up.
+        de();
+
+        // When this.f takes the press, no stage hit test is run.
+        if (this.f(p, pointer)) return true;
+
+        var hit = gvj.HitAt(this.al(p), e_);
+        if (hit is { Kind: StageHitKind.Fixture, Index: var index } && index >= 0 && index < gvj.FixtureIds.Length)
+        {
+            gvq = gvj.FixtureIds[index];
+            gvu = k;
+            gvv = p;
+        }
+        else if (hit is { Kind: StageHitKind.Floor } floor && cu(floor) && !this.av(floor.Kind, floor.Index) && clickCount >= 2)
+        {
+            bn(floor.Kind, floor.Index, KeyModifiers.None);
+            return true;
+        }
+        else if (hit is { Kind: StageHitKind.Floor } edge && cu(edge) && !this.av(edge.Kind, edge.Index) && bo(k))
+        {
+            gvm = p;
+            gvs = (edge.Kind, edge.Index);
+            gvu = k;
+        }
+        else if (hit is { } grabbed && cu(grabbed) && (grabbed.Kind != StageHitKind.Floor || this.av(grabbed.Kind, grabbed.Index)))
+        {
+            gvr = (grabbed.Kind, grabbed.Index);
+            gvu = k;
+            gvv = p;
+        }
+        else gvm = p;
+
+        gvn = pointer;
+        pointer?.Capture(this);
+        return true;
+    }
+
+    private bool TrackGrab(Point p, KeyModifiers k)
+    {
+        gvo = p;
+        var shift = k.HasFlag(KeyModifiers.Shift);
+
+        if (this.g(p, k)) { FollowPrompt(p); return true; }
+        if (gvq is { } grabbed) return TrackFixtureGrab(grabbed, p, shift);
+        if (gvr is { } surface) return TrackBlockGrab(surface.Item1, surface.Item2, p, shift);
+        if (gvm is not { } from) return false;
+        // The same 4-pixel dead zone applies here. After a box selection has started (gvp), small
+        // moves still update the rectangle.
+        if (!gvp && Math.Abs(p.X - from.X) < 4 && Math.Abs(p.Y - from.Y) < 4) return false;
+
+        gvp = true;
+        gwc = new Rect(from, p).Normalize();
+        gve.IsVisible = true;
+        InvalidateArrange();
+        return true;
+    }
+
+    private bool TrackFixtureGrab(Guid fixture, Point p, bool shift)
+    {
+        // A fixture drag starts only after 4 pixels of travel. Until then the press can still end
+        // as a click.
+        if (!gvw && Math.Abs(p.X - gvv.X) < 4 && Math.Abs(p.Y - gvv.Y) < 4) return false;
+
+        if (!gvw)
+        {
+            gvw = true;
+            // Alt blocks the move, leaving a plain click. The Shift state at press time is passed
+            // to BeginMove, and later moves use the live Shift state.
+            gwb = !gvu.HasFlag(KeyModifiers.Alt) && gvj?.IndexOf(fixture) is { } index &&
+                  gvj.BeginMove(index, this.al(gvv), gvu.HasFlag(KeyModifiers.Shift));
+        }
+
+        if (gwb)
+        {
+            gvj?.MoveTo(this.al(p), shift);
+            FollowPrompt(p);
+        }
+
+        return true;
+    }
+
+    private bool TrackBlockGrab(StageHitKind kind, int index, Point p, bool shift)
+    {
+        if (!gvw && Math.Abs(p.X - gvv.X) < 4 && Math.Abs(p.Y - gvv.Y) < 4) return false;
+
+        if (!gvw)
+        {
+            gvw = true;
+            // Block drags follow the same rules as fixture drags: no Alt, and the hit must still
+            // resolve to a block in the current list.
+            gvt = !gvu.HasFlag(KeyModifiers.Alt) && gvj is { } vm && aw(vm.Blocks, kind, index) is { } block &&
+                  vm.BeginBlockDrag(new BlockSelection(BlockKindOf(kind), block), this.al(gvv));
+        }
+
+        if (gvt)
+        {
+            gvj?.DragBlockTo(this.al(p), shift);
+            FollowPrompt(p);
+        }
+
+        return true;
+    }
+
+    private void OnKey(object? _, KeyEventArgs e)
+    {
+        // This only applies while a grab holds the pointer and a last pointer position exists to
+        // replay it from.
+        if (e.Key is not (Key.LeftShift or Key.RightShift) || gvn is null || gvo is not { } at) return;
+
+        // The Shift key itself is not yet counted in the event's modifiers when it goes down, or
+        // is still counted when it comes up. The flag is forced to match the key so that a held
+        // drag re-tracks at once with its snapping turned on or off.
+        var modifiers = e.RoutedEvent == KeyDownEvent
+            ? e.KeyModifiers | KeyModifiers.Shift
+            : e.KeyModifiers & ~KeyModifiers.Shift;
+        TrackGrab(at, modifiers);
+    }
+
+    private void FollowPrompt(Point p)
+    {
+        var label = gvj?.ShiftLabel;
+        if (label is null)
+        {
+            HidePrompt();
+            return;
+        }
+
+        ((TextBlock)gvf.Child!).Text = label;
+        gvf.IsVisible = true;
+        gvf.Measure(Size.Infinity);
+        var size = gvf.DesiredSize;
+        // The prompt sits offset from the pointer and is clamped to the control bounds. It is
+        // pinned at 0 when it is larger than the control.
+        var corner = p + gww;
+        var x = Math.Max(0, Math.Min(corner.X, Bounds.Width - size.Width));
+        var y = Math.Max(0, Math.Min(corner.Y, Bounds.Height - size.Height));
+        gvg = new Rect(x, y, size.Width, size.Height);
+        InvalidateArrange();
+    }
+
+    private void HidePrompt()
+    {
+        if (!gvf.IsVisible) return;
+        gvf.IsVisible = false;
+        InvalidateArrange();
+    }
+
+    private static BlockKind BlockKindOf(StageHitKind kind) => kind switch
+    {
+        StageHitKind.Truss => BlockKind.Truss,
+        StageHitKind.Deck => BlockKind.Deck,
+        _ => BlockKind.Floor,
+    };
+
+    private bool EndGrab(Point p)
+    {
+        // When this.h takes the release, the normal grab handling is skipped.
+        if (this.h()) return true;
+
+        if (gvr is { } block && gvj is { } vm)
+        {
+            // Grab state is copied before de() resets it, because the branches below still need
+            // it.
+            var blockMoved = gvw;
+            var dragging = gvt;
+            var blockModifiers = gvu;
+            gvt = false;
+            de();
+
+            // The drag end is fired without awaiting it, so the pointer handler returns without
+            // waiting for the async end to finish.
+            if (dragging) RALBENOR.Utils.Utils.FireAndForget(vm.EndBlockDragAsync());
+            else if (blockMoved || !this.i(p))
+            {
+                // An unmoved click on a floor without a qualifying modifier clears the selection
+                // instead of selecting the floor.
+                if (!blockMoved && block.Item1 == StageHitKind.Floor && !bo(blockModifiers)) vm.ClickEmpty();
+                else if (!blockMoved) bn(block.Item1, block.Item2, blockModifiers);
+            }
+
+            return true;
+        }
+
+        if (gvq is { } fixture && gvj is { } viewModel)
+        {
+            var fixtureMoved = gvw;
+            var moving = gwb;
+            var fixtureModifiers = gvu;
+            gwb = false;
+            de();
+
+            if (moving) RALBENOR.Utils.Utils.FireAndForget(viewModel.EndMoveAsync());
+            else if (!fixtureMoved && viewModel.IndexOf(fixture) is { } index) ClickFixture(index, fixtureModifiers);
+
+            return true;
+        }
+
+        if (gvm is not { } from || gvj is null) return false;
+
+        var boxSelecting = gvp;
+        var primed = gvs;
+        var boxModifiers = gvu;
+        de();
+
+        if (boxSelecting) gvj.BoxSelect(this.al(from), this.al(p), e_);
+        else if (!this.i(p))
+        {
+            if (primed is { } surface) bn(surface.Item1, surface.Item2, boxModifiers);
+            else gvj.ClickEmpty();
+        }
+
+        return true;
+    }
+
+    protected override void OnPointerCaptureLost(PointerCaptureLostEventArgs e)
+    {
+        base.OnPointerCaptureLost(e);
+
+        if (gvx is not null && e.Pointer == gvx)
+        {
+            gvx = null;
+            gvj?.EndPan();
+            return;
+        }
+
+        if (gvy is not null && e.Pointer == gvy)
+        {
+            ReleaseOrbit();
+            return;
+        }
+
+        // Any other capture loss cancels the grab in progress without committing it.
+        de();
+    }
+
+    private void ReleaseOrbit()
+    {
+        var op = gvy;
+        var wasMoved = gwa;
+        gvy = null;
+        gwa = false;
+
+        gvj?.EndOrbit();
+        // Capture is released only when it was taken, which happens only after the orbit actually
+        // moved.
+        if (wasMoved && op is not null)
+        {
+            op.Capture(null);
+        }
+    }
+
+    private void ReleasePan()
+    {
+        var p = gvx;
+        gvx = null;
+        gvj?.EndPan();
+        p?.Capture(null);
+    }
+
+    protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
+    {
+        base.OnPointerWheelChanged(e);
+        if (gvj is null || e.Delta.X == 0 && e.Delta.Y == 0) return;
+
+        switch (VisualiserScroll.Of(e.KeyModifiers, PlatformShortcuts.IsMac))
+        {
+            case VisualiserScrollAction.Pan:
+                gvj.PanBy(VisualiserScroll.Shift(e.Delta, Bounds.Width, Bounds.Height));
+                break;
+            case VisualiserScrollAction.Turn:
+                gvj.TurnBy(VisualiserScroll.Shift(e.Delta, Bounds.Width, Bounds.Height));
+                break;
+            default:
+                // A purely horizontal delta does not zoom.
+                if (e.Delta.Y == 0) return;
+                gvj.Zoom((float)e.Delta.Y, this.al(e.GetPosition(this)), e_);
+                break;
+        }
+        e.Handled = true;
+    }
+
+    private void OnPointerDeltaChanged(object? source, PointerDeltaEventArgs e)
+    {
+        var d = e.Delta.X;
+        // A zero delta is ignored so that no zero-step zoom is sent.
+        if (gvj is null || d <= -1 || d == 0) return;
+        // Pinch deltas are converted to wheel-style steps: each wheel step scales by 0.85, so a
+        // pinch factor of 1 + d maps to log(1 + d) / -log(0.85) steps. For example, d = 0.15 gives
+        // about -0.86 steps (a zoom-in), and d = -0.15 gives 1 step. Deltas at or below -1 would
+        // make the logarithm undefined and are dropped.
+        var steps = (float)(Math.Log(1 + d) / -Math.Log(0.85f));
+        gvj.Zoom(steps, this.al(e.GetPosition(this)), e_);
+        e.Handled = true;
+    }
+
+    Rect IDragSurface.DragArea => new(Bounds.Size);
+
+    Point? IDragSurface.SelectionGrabPoint
+    {
+        get
+        {
+            var vm = gvj;
+            if (vm is null) return null;
+            var area = new Rect(Bounds.Size);
+            foreach (Guid g in vm.SelectedFixtureIds)
+            {
+                int? i = vm.IndexOf(g);
+                Point? point = i is { } e ? bq(e) : null;
+                // The first selected fixture whose projected point is on-screen and passes this.an
+                // is used as the grab point.
+                if (point is { } p && area.Contains(p) && this.an(p, i.Value)) return p;
+            }
+            return null;
+        }
+    }
+}

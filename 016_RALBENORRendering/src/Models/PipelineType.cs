@@ -1,0 +1,18 @@
+namespace RALBENOR.Rendering.Models;
+
+/// <summary>
+/// What kind of RHI-facing surface a content source exposes, if any.
+/// </summary>
+public enum PipelineType
+{
+    /// <summary>
+    /// No RHI surface.
+    /// </summary>
+    None = 0,
+
+    /// <summary>Pixel-based source.</summary>
+    Pixel = 2,
+
+    /// <summary>Backend-generic RHI scene source.</summary>
+    Rhi = 3,
+}
