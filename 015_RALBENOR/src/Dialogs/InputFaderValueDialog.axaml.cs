@@ -10,7 +10,7 @@ using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System.Reactive.Disposables;
 
 namespace RALBENOR.Dialogs;

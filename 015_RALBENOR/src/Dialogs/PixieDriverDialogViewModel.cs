@@ -26,7 +26,7 @@ global using RALBENOR.Utils.Devices;
 global using RALBENOR.Utils.Devices.Firmwares;
 global using RALBENOR.Utils.Timing;
 global using ReactiveUI;
-global using ReactiveUI.Avalonia;
+global using Avalonia.ReactiveUI;
 global using Splat;
 using RALBENOR.Data;
 using RALBENOR.DependencyInjection;

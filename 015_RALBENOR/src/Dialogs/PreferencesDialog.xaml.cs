@@ -19,7 +19,7 @@ using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System.Net.Http;
 using System.Linq.Expressions;
 using System.Reactive.Disposables;

@@ -4,7 +4,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.ViewModels;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace RALBENOR.Pages
 {

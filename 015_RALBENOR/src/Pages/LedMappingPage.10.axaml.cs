@@ -14,7 +14,7 @@ using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Pages.Controls.LedMapping;
 using RALBENOR.ViewModels;
 using Projektanker.Icons.Avalonia;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace RALBENOR.Pages;
 

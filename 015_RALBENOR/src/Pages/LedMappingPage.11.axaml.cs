@@ -6,7 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using System.Reactive.Linq;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;

@@ -11,7 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 using OxyPlot;
 using RALBENOR.Avalonia.Fixtures;
 using RALBENOR.Avalonia.OxyPlot;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using RALBENOR.Converters;
 using RALBENOR.ViewModels;
 using OxyPlot.Annotations;

@@ -16,7 +16,7 @@ using RALBENOR.Pages.Converters;
 using RALBENOR.ViewModels;
 using Projektanker.Icons.Avalonia;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using RALBENOR.Avalonia.Localization;
 using RALBENOR.Avalonia.Views;
 

@@ -1,4 +1,4 @@
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using RALBENOR.Avalonia.Views;
 using RALBENOR.Behaviors;
 using RALBENOR.Extensions;

@@ -10,7 +10,7 @@ using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Pages.Converters;
 using RALBENOR.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace RALBENOR.Pages;
 

@@ -23,11 +23,11 @@ using Avalonia.Layout;
 using Avalonia.Styling;
 using Avalonia.Utilities;
 using RALBENOR.ViewModels;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace RALBENOR.Pages
 {
-    public partial class LedMappingPage : global::ReactiveUI.Avalonia.ReactiveUserControl<RALBENOR.ViewModels.LedMappingPageViewModel>
+    public partial class LedMappingPage : global::Avalonia.ReactiveUI.ReactiveUserControl<RALBENOR.ViewModels.LedMappingPageViewModel>
     {
         private partial class XamlClosure_37
         {

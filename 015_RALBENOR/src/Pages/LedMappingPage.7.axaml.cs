@@ -14,7 +14,7 @@ using RALBENOR.Pages.Controls.LedMapping;
 using RALBENOR.Services;
 using RALBENOR.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 
 namespace RALBENOR.Pages;
 

@@ -6,7 +6,7 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using RALBENOR.Pages.Controls.LedMapping;
 using RALBENOR.ViewModels;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System.Text.Json;
 
 namespace RALBENOR.Pages;

@@ -4,7 +4,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using RALBENOR.Pages.Controls.LedMapping;
 
 namespace RALBENOR.Pages;

@@ -10,7 +10,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using ColorPickerPopup = RALBENOR.Avalonia.Views.ColorDropdownPopup;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using RALBENOR.ViewModels;
 using RALBENOR.Utils;
 using RALBENOR.Avalonia.Views;

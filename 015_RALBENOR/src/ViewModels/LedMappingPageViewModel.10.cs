@@ -33,7 +33,7 @@ using Avalonia.Threading;
 using LiteDB;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using RalvoVo.Contracts.Analytics;
 

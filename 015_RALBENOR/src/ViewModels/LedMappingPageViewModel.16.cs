@@ -55,7 +55,7 @@ using RALBENOR.Windowing;
 using RalvoVo.Contracts.Analytics;
 using RalvoVo.Contracts.FeatureFlags;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using RALBENOR.Data.Models.LedMapping;
 using OxyPlot.Axes;
 using OxyPlot.Series;

@@ -49,7 +49,7 @@ using RALBENOR.Views.Pages;
 using RALBENOR.Views.Windows;
 using RalvoVo.Contracts.Analytics;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;

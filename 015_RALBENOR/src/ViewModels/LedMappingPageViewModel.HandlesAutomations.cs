@@ -19,7 +19,7 @@ using RALBENOR.ViewModels.Managers;
 using RALBENOR.ViewModels.Show;
 using RalvoVo.Contracts.Analytics;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using RALBENOR.Avalonia.Interfaces.LedMapping;
 using RALBENOR.Avalonia.Models.LedMapping;
 using RALBENOR.Data.Models.LedMapping;

@@ -22,7 +22,7 @@ using RALBENOR.ViewModels.Pages.LedMapping;
 using RALBENOR.ViewModels.Show;
 using RalvoVo.Contracts.Analytics;
 using ReactiveUI;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using RALBENOR.Utils;
 
 namespace RALBENOR.ViewModels;

@@ -8,7 +8,7 @@ using RALBENOR.Utils;
 using RALBENOR.Data.Services;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
-using ReactiveUI.Avalonia;
+using Avalonia.ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
