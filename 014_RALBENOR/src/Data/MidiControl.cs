@@ -3,16 +3,14 @@ using System.Reactive.Disposables;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using RALBENOR.Audio;
-using RALBENOR.Core;
-using RALBENOR.Extensions;
 
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using Serilog;
 
 namespace RALBENOR.Data;
 
-public sealed class MidiControl : ReactiveObject, IMidiControl
+public sealed partial class MidiControl : ReactiveObject, IMidiControl
 {
     readonly Action<byte> midiValueHandler;
 
@@ -58,7 +56,7 @@ public sealed class MidiControl : ReactiveObject, IMidiControl
         Text = MidiUtils.GetMidiControlName(this);
     }
 
-    [Reactive] public MidiEventType MidiEventType { get; set; }
+    [Reactive] public partial MidiEventType MidiEventType { get; set; }
     public byte MidiEventId { get; set; }
     public byte MidiEventChannel { get; set; }
 
@@ -76,7 +74,7 @@ public sealed class MidiControl : ReactiveObject, IMidiControl
         }
     }
 
-    [Reactive] public bool IsSelected { get; set; }
+    [Reactive] public partial bool IsSelected { get; set; }
 
-    [Reactive] public string Text { get; set; }
+    [Reactive] public partial string Text { get; set; }
 }
