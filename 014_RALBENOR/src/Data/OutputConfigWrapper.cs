@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Diagnostics;
-using RALBENOR.Data.Util;
-using RALBENOR.Data.Util.Memento.Recordings;
 
 namespace RALBENOR.Data
 {

@@ -1,6 +1,5 @@
 using RALBENOR.Data.Fixtures;
 using RALBENOR.ViewModels.Show;
-using RALBENOR.ViewModels.Improves;
 
 namespace RALBENOR.Data.FaderClassificators;
 

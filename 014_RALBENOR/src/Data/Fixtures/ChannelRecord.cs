@@ -1,4 +1,3 @@
-using Merge;
 
 namespace RALBENOR.Data.Fixtures;
 

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RALBENOR.Data.Domain.Patching;
 using RALBENOR.Data.Utils;
 
 namespace RALBENOR.Data.Fixtures;

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RALBENOR.Data.Domain.Patching;
 
 namespace RALBENOR.Data.Fixtures;
 

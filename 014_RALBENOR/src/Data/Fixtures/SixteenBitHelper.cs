@@ -2,7 +2,6 @@ using System;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using RALBENOR.Data.Models;
-using RALBENOR.Data.Screens.FineTuning;
 
 namespace RALBENOR.Data.Fixtures;
 

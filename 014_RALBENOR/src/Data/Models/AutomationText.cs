@@ -1,6 +1,5 @@
 using System.Globalization;
 using RALBENOR.Audio;
-using RALBENOR.Lib;
 using RALBENOR.Mutations;
 
 namespace RALBENOR.Data.Models;

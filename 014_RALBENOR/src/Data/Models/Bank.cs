@@ -1,4 +1,3 @@
-using RALBENOR.Lib;
 
 namespace RALBENOR.Data.Models;
 

@@ -1,8 +1,6 @@
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Audio;
 using RALBENOR.Data.Fixtures.Gdtf;
-using RALBENOR.Lib;
-using RALBENOR.Lib.Extensions;
 using Serilog;
 using System;
 

@@ -1,4 +1,3 @@
-using RALBENOR.Lib;
 using System;
 using System.Text.RegularExpressions;
 

@@ -1,10 +1,10 @@
 using RALBENOR.Data.ColorScience;
-using RALBENOR.Data.Engine;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Fixtures.Wheels;
 using RALBENOR.Data.Models.State.Palettes;
 using System.Collections.Immutable;
 using System.Globalization;
+using ChannelInstance = RALBENOR.Data.Palettes.LevelChannel;
 
 namespace RALBENOR.Data.Palettes;
 
@@ -20,7 +20,7 @@ public sealed class ColourTranslator : IPaletteFamilyTranslator
 
     public PaletteValue? Capture(FixtureRecord fixture, Func<Guid, byte> dmxOf)
     {
-        var channels = fixture.Channels(AttributeCategory.Colour).ToList();
+        var channels = LevelChannels.Enumerate(fixture, AttributeCategory.Colour).ToList();
         if (channels.Count == 0)
             return null;
 
@@ -100,7 +100,7 @@ public sealed class ColourTranslator : IPaletteFamilyTranslator
         if (value.Colour == null && value.Channels.Count == 0)
             return null;
 
-        var channels = fixture.Channels(AttributeCategory.Colour).ToList();
+        var channels = LevelChannels.Enumerate(fixture, AttributeCategory.Colour).ToList();
         var types = channels.Select(c => c.Type).ToHashSet();
         var hasRgb = types.Contains(ChannelType.Red) && types.Contains(ChannelType.Green) && types.Contains(ChannelType.Blue);
         var output = new Dictionary<Guid, byte>();
@@ -209,7 +209,7 @@ public sealed class ColourTranslator : IPaletteFamilyTranslator
     }
 
     /// <summary>Live level of the brightest additive emitter among the fixture's colour channels; 0 when none is lit.</summary>
-    internal static double WheelLevel(FixtureRecord fixture, Func<Guid, byte> dmxOf) => MixMaximum(fixture.Channels(AttributeCategory.Colour), dmxOf);
+    internal static double WheelLevel(FixtureRecord fixture, Func<Guid, byte> dmxOf) => MixMaximum(LevelChannels.Enumerate(fixture, AttributeCategory.Colour), dmxOf);
 
     // The brightest level among the red, green, blue and extra emitter channels.
     private static double MixMaximum(IEnumerable<ChannelInstance> channels, Func<Guid, byte> dmxOf)

@@ -46,6 +46,9 @@ internal static class LevelChannels
         }
     }
 
+    /// <summary>Writes a channel into the output (see <see cref="Write"/>).</summary>
+    public static void Send(this IDictionary<Guid, byte> target, LevelChannel channel, double value) => Write(target, channel, value);
+
     /// <summary>Reads a channel as a normalised value, combining an 8- or 16-bit pair.</summary>
     public static double Read(
         LevelChannel channel,

@@ -120,14 +120,14 @@ public static class PaletteSummary
         // A shared entry has no fixture, so its gobo cannot be named and falls back to its numeric
         // value.
         if (fixtureId is not { } id || fixtureOf(id) is not { } fixture) return null;
-        var definition = FixtureAddressing.ResolveChannels(fixture, AttributeCategory.Gobo).FirstOrDefault(e => e.PaletteChannel == channel);
+        var definition = LevelChannels.Enumerate(fixture, AttributeCategory.Gobo).FirstOrDefault(e => e.Key == channel);
         // A default tuple means the fixture defines no gobo channel matching this one.
-        if (definition.Channel is null) return null;
+        if (definition.Coarse is null) return null;
 
-        byte dmx = FixtureAddressing.Dmx(value);
+        byte dmx = LevelChannels.ToByte(value);
         // The preset is the first whose inclusive DMX range contains the converted value;
         // overlapping ranges resolve to the earlier preset.
-        return definition.Channel.EnrichedMetadata?.Presets.FirstOrDefault(p => dmx >= p.MinValue && dmx <= p.MaxValue)?.Name;
+        return definition.Coarse.EnrichedMetadata?.Presets.FirstOrDefault(p => dmx >= p.MinValue && dmx <= p.MaxValue)?.Name;
     }
 
     /// <remarks>One <see cref="PaletteSummaryKind.Colour"/> part, without a colour whenever any two fixtures' values differ.</remarks>

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using RALBENOR.ViewModels.Improves;
 
 namespace RALBENOR.Data.Models.Devices;
 

@@ -25,4 +25,7 @@ public enum MapBlockCause : byte
     /// owning program (cross-zone callers only — same-zone callers already know their own).
     /// </summary>
     OtherMap = 2,
+
+    /// <summary>The name the live-automation callers use for <see cref="OtherMap"/>.</summary>
+    OtherMapping = OtherMap,
 }

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Utils;
-using static RALBENOR.Data.Models.State.LedMappingMutations;
+using static RALBENOR.Data.Extensions.FixtureStateExtensions;
 
 namespace RALBENOR.Data.Models.State;
 
@@ -291,7 +291,7 @@ public sealed record RigLayoutState
             byPixel[position.Pixel] = position;
         }
 
-        return Apply(MovePixels(FixtureMappings, byPixel.Keys, (pixel, existing) =>
+        return Apply(IdempotentlyUpdateLedPointStates(FixtureMappings, byPixel.Keys, (pixel, existing) =>
         {
             var position = byPixel[pixel];
 
@@ -321,7 +321,7 @@ public sealed record RigLayoutState
     {
         ArgumentNullException.ThrowIfNull(pixels);
 
-        return Apply(MovePixels(FixtureMappings, pixels,
+        return Apply(IdempotentlyUpdateLedPointStates(FixtureMappings, pixels,
             (_, existing) => existing is null ? null : existing with { IsLocked = locked }));
     }
 
@@ -332,11 +332,11 @@ public sealed record RigLayoutState
     {
         ArgumentNullException.ThrowIfNull(entries);
 
-        return Apply(MoveFixtures(FixtureMappings, entries));
+        return Apply(IdempotentlyUpdateFixtures(FixtureMappings, entries));
     }
 
     /// <summary>True when the ledger holds an entry for this fixture.</summary>
-    public bool Contains(Guid fixtureId) => FindFixture(FixtureMappings, fixtureId) is not null;
+    public bool Contains(Guid fixtureId) => FindFixtureState(FixtureMappings, fixtureId) is not null;
 
     /// <summary>
     /// This reference check relies on the mutation helpers handing back the same list instance when

@@ -3,14 +3,12 @@ using RALBENOR.Data.Models.LedMapping;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Diagnostics;
-using RALBENOR.Common.Converters;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State.FixtureScoped;
 using RALBENOR.Data.Models.State.Palettes;
 using RALBENOR.Data.Models.State.Visualiser;
 using RALBENOR.Mutations.Show;
 using RALBENOR.Utils;
-using RALBENOR.Utils.Converters;
 
 namespace RALBENOR.Data.Models.State;
 

@@ -1,7 +1,6 @@
 #nullable enable
 using System;
 using System.Collections.Immutable;
-using RALBENOR.Data.Models.Configuration;
 using RALBENOR.Merge;
 
 namespace RALBENOR.Data.Models.State.DevicePatch;

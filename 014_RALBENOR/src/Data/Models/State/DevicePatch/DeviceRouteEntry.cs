@@ -1,6 +1,5 @@
 #nullable enable
 using System.Collections.Immutable;
-using RALBENOR.Data.Models.Configuration;
 using RALBENOR.Merge;
 
 namespace RALBENOR.Data.Models.State.DevicePatch;

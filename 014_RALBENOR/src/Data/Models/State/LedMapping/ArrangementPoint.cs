@@ -13,7 +13,7 @@ public sealed record ArrangementPath
     public PathType Type { get; init; }
     public ImmutableList<PathControlPoint> ControlPoints { get; init; } = ImmutableList<PathControlPoint>.Empty;
     public ArrangementTransform Transform { get; init; } = new();
-    public Avalonia.Matrix CanvasTransform { get; init; } = Avalonia.Matrix.Identity;
+    public global::Avalonia.Matrix CanvasTransform { get; init; } = global::Avalonia.Matrix.Identity;
     public double AspectRatio { get; init; } = 1.0;
     public double Radius { get; init; } = 0.25;
     public uint ColumnCount { get; init; }
@@ -27,16 +27,16 @@ public sealed record ArrangementPath
     public double FitScale { get; init; } = 1.0;
 
     /// <summary>Maps a point from layout space to canvas space.</summary>
-    public Avalonia.Point ToCanvas(Avalonia.Point layoutPoint)
+    public global::Avalonia.Point ToCanvas(global::Avalonia.Point layoutPoint)
     {
         // The canvas matrix is applied about the transform centre, not the origin, so rotation and
         // scale pivot around CenterX and CenterY.
-        var c = CanvasTransform.Transform(new Avalonia.Point(layoutPoint.X - Transform.CenterX, layoutPoint.Y - Transform.CenterY));
-        return new Avalonia.Point(Transform.CenterX + c.X, Transform.CenterY + c.Y);
+        var c = CanvasTransform.Transform(new global::Avalonia.Point(layoutPoint.X - Transform.CenterX, layoutPoint.Y - Transform.CenterY));
+        return new global::Avalonia.Point(Transform.CenterX + c.X, Transform.CenterY + c.Y);
     }
 
     /// <summary>Maps a point from canvas space back to layout space. Fails if the transform is singular.</summary>
-    public bool TryToLayout(Avalonia.Point canvasPoint, out Avalonia.Point layoutPoint)
+    public bool TryToLayout(global::Avalonia.Point canvasPoint, out global::Avalonia.Point layoutPoint)
     {
         // A singular matrix, such as one with zero scale, has no inverse, so no layout point can
         // be recovered.
@@ -48,8 +48,8 @@ public sealed record ArrangementPath
 
         // This mirrors ToCanvas in reverse: shift to the centre, apply the inverse, then shift
         // back.
-        var p = inverse.Transform(new Avalonia.Point(canvasPoint.X - Transform.CenterX, canvasPoint.Y - Transform.CenterY));
-        layoutPoint = new Avalonia.Point(Transform.CenterX + p.X, Transform.CenterY + p.Y);
+        var p = inverse.Transform(new global::Avalonia.Point(canvasPoint.X - Transform.CenterX, canvasPoint.Y - Transform.CenterY));
+        layoutPoint = new global::Avalonia.Point(Transform.CenterX + p.X, Transform.CenterY + p.Y);
         return true;
     }
 }

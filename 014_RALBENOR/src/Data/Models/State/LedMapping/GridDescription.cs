@@ -1,10 +1,10 @@
 using System.Text;
 using System.Xml.Serialization;
 using Serilog;
-using RALBENOR.Data.Generation;
-using RALBENOR.Data.Interfaces;
 using RALBENOR.Exceptions;
 using RALBENOR.Data.Enums;
+using RALBENOR.Models.Enums;
+using RALBENOR.Models.LedMapping;
 
 namespace RALBENOR.Data.Models.State.LedMapping
 {

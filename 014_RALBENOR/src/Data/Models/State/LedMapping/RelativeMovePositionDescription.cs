@@ -4,5 +4,5 @@ namespace RALBENOR.Data.Models.State.LedMapping;
 public sealed record RelativeMovePositionDescription : IPositionDescription
 {
     /// <inheritdoc />
-    public RALBENOR.Data.Enums.MoveType Move { get; init; }
+    public RALBENOR.Models.Enums.MoveType Move { get; init; }
 }

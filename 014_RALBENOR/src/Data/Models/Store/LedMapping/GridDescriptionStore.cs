@@ -1,4 +1,6 @@
 using RALBENOR.Data.Enums;
+using RALBENOR.Models.Enums;
+using RALBENOR.Models.LedMapping;
 
 namespace RALBENOR.Data.Models.Store.LedMapping
 {

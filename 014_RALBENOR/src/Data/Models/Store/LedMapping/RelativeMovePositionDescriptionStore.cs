@@ -1,4 +1,4 @@
-using RALBENOR.Data.Enums;
+using RALBENOR.Models.Enums;
 
 namespace RALBENOR.Data.Models.Store.LedMapping;
 
