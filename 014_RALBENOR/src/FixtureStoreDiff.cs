@@ -1,13 +1,15 @@
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State;
 
+namespace RALBENOR.Mutations;
+
 /// <summary>
 /// Compares two fixture-store states over a set of fixtures: a differing fixture record, or a
 /// differing group that holds one of them or is named outright, counts as a change.
 /// </summary>
-internal static class FixtureStoreDiff
+internal static class FixtureStructuralDiff
 {
-    public static bool Differs(
+    public static bool StillChanges(
         FixtureStoreState before,
         FixtureStoreState after,
         IEnumerable<Guid> fixtureIds,

@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RALBENOR.Mutations;
+
+namespace RALBENOR.Mutations;
 
 /// <summary>
 /// Narrows a performance mutation to the items whose attribute keys pass a filter.
 /// </summary>
-internal static class MutationFilter
+internal static class DivisibleShowMutations
 {
     /// <summary>
     /// Returns null when no item passes, a rebuilt mutation when only some pass, or the original mutation when all pass.
@@ -17,7 +18,7 @@ internal static class MutationFilter
     /// <param name="predicate">Decides whether a key is kept.</param>
     /// <param name="rebuild">Builds a mutation from the kept items.</param>
     /// <returns>The narrowed mutation, or null.</returns>
-    public static IPerformanceShowMutation? Narrow<TItem>(
+    public static IPerformanceShowMutation? For<TItem>(
         IPerformanceShowMutation mutation,
         IEnumerable<TItem> items,
         Func<TItem, AttributeKey> keySelector,

@@ -1,5 +1,4 @@
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.Models.System;
 
 namespace RALBENOR.Mutations;
 

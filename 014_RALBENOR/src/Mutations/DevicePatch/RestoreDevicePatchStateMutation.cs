@@ -6,7 +6,6 @@ namespace RALBENOR.Mutations.DevicePatch;
 /// Ignores the incoming state entirely and returns the snapshot, so applying it replaces every
 /// device, runtime and binding at once.
 /// </summary>
-[With]
 public sealed record RestoreDevicePatchStateMutation(DevicePatchState SnapshotState) : IDevicePatchMutation, ILockedInLiveMutation
 {
     /// <inheritdoc />

@@ -5,7 +5,6 @@ namespace RALBENOR.Mutations.DevicePatch;
 /// <summary>
 /// Mutation that updates <see cref="DeviceRuntimeState.IsConnected"/> for one or more devices.
 /// </summary>
-[With]
 public sealed record SetDeviceConnectivity(IReadOnlyList<(string DeviceId, bool IsConnected)> Changes) : IDevicePatchMutation
 {
     /// <inheritdoc />

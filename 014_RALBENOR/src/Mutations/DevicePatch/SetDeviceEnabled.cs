@@ -5,7 +5,6 @@ namespace RALBENOR.Mutations.DevicePatch;
 /// <summary>
 /// Mutation that enables or disables a runtime device.
 /// </summary>
-[With]
 public sealed record SetDeviceEnabled(string DeviceId, bool Enabled) : IDevicePatchMutation
 {
     /// <inheritdoc />

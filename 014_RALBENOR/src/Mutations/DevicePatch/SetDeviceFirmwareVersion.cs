@@ -6,7 +6,6 @@ namespace RALBENOR.Mutations.DevicePatch;
 /// <summary>
 /// Mutation that updates the <see cref="DeviceRuntimeState.Firmware"/> version reported for a device runtime.
 /// </summary>
-[With]
 public sealed record SetDeviceFirmwareVersion(string DeviceId, FirmwareVersion Firmware) : IDevicePatchMutation, IRuntimeOnlyMutation
 {
     /// <inheritdoc />

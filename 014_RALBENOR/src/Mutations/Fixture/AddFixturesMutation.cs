@@ -18,7 +18,7 @@ public sealed record AddFixturesMutation(
     public string Description => $"Add {Fixtures.Count} fixture(s)";
 
     public bool StillChanges(FixtureStoreState saved, FixtureStoreState now)
-        => SnapshotDelta.Changed(saved, now,
+        => FixtureStructuralDiff.StillChanges(saved, now,
             Fixtures.Select(static f => f.Id),
             Groups?.Select(static g => g.Id));
 

@@ -15,7 +15,7 @@ public sealed record AddGroupMutation(
     public string Description => $"Add group {Group.Name}";
 
     public bool StillChanges(FixtureStoreState saved, FixtureStoreState now)
-        => SnapshotDelta.Changed(saved, now, [], [Group.Id]);
+        => FixtureStructuralDiff.StillChanges(saved, now, [], [Group.Id]);
 
     public FixtureStoreState Apply(FixtureStoreState state)
     {

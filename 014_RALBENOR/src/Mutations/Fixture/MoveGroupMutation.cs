@@ -2,7 +2,6 @@ using System;
 using System.Collections.Immutable;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.Models.State.Show;
 using RALBENOR.Data.Models.State.Visualiser;
 
 namespace RALBENOR.Mutations.Fixture;

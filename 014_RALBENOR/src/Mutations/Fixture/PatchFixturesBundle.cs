@@ -5,7 +5,6 @@ using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Models.State.DevicePatch;
-using RALBENOR.Data.Models.State.Show;
 using RALBENOR.Data.Models.State.Visualiser;
 using RALBENOR.Mutations.Show;
 

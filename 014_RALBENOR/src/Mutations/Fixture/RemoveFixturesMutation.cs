@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.Models.State.Show;
 
 namespace RALBENOR.Mutations.Fixture;
 

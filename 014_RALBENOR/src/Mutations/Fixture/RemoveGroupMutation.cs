@@ -10,7 +10,7 @@ public sealed record RemoveGroupMutation(Guid GroupId) : IFixtureNetEffect
     public string Description => $"Remove group {GroupId}";
 
     public bool StillChanges(FixtureStoreState saved, FixtureStoreState now) =>
-        GroupNetEffect.StillChanges(saved, now, [], [GroupId]);
+        FixtureStructuralDiff.StillChanges(saved, now, [], [GroupId]);
 
     public FixtureStoreState Apply(FixtureStoreState state)
     {

@@ -1,5 +1,4 @@
 using RALBENOR.Data.Models;
-using RALBENOR.Data.Models.MixedFixtures;
 using RALBENOR.Data.Models.State;
 
 namespace RALBENOR.Mutations.Show;

@@ -1,6 +1,5 @@
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.Models.System;
 
 namespace RALBENOR.Mutations.Show;
 

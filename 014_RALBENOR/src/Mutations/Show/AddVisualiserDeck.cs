@@ -15,7 +15,7 @@ public sealed record AddVisualiserDeck (StageDeck Deck)
     /// Still a change only while the deck id is added relative to the saved state.
     /// </summary>
     public bool StillChanges (ShowState saved, ShowState now)
-        => AddVisualiserElement.Adds(saved, now, this.Deck.Id);
+        => VisualiserBlockChanges.PieceMoved(saved, now, this.Deck.Id);
 
     public ShowState Apply (ShowState state)
         => state.WithVisualiserLayout(state.VisualiserLayout.WithDeck(this.Deck));

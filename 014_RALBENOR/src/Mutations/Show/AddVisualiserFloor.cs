@@ -15,7 +15,7 @@ public sealed record AddVisualiserFloor (StageFloor Floor)
     /// Still a change only while the floor id is added relative to the saved state.
     /// </summary>
     public bool StillChanges (ShowState saved, ShowState now)
-        => AddVisualiserElement.Adds(saved, now, this.Floor.Id);
+        => VisualiserBlockChanges.PieceMoved(saved, now, this.Floor.Id);
 
     public ShowState Apply (ShowState state)
         => state.WithVisualiserLayout(state.VisualiserLayout.WithFloor(this.Floor));

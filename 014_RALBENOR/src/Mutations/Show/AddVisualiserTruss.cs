@@ -15,7 +15,7 @@ public sealed record AddVisualiserTruss (TrussPiece Truss, int? At = null)
     /// Still a change only while the truss id is added relative to the saved state.
     /// </summary>
     public bool StillChanges (ShowState saved, ShowState now)
-        => AddVisualiserElement.Adds(saved, now, this.Truss.Id);
+        => VisualiserBlockChanges.PieceMoved(saved, now, this.Truss.Id);
 
     /// <summary>
     /// With a position the truss is inserted there; without one it goes through WithTrussPiece

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;

@@ -20,7 +20,7 @@ public sealed record ChangeVisualiserDeck(
 	/// the carried fixtures' placements differ — the deck analogue of <see cref="ChangeVisualiserTruss.StillChanges"/>.
 	/// </summary>
 	public bool StillChanges(ShowState saved, ShowState now) =>
-		Moves.IsBlockChanged(saved, now, Deck.Id) || Moves.AreFixturesChanged(saved, now, Carried);
+		VisualiserBlockChanges.PieceMoved(saved, now, Deck.Id) || VisualiserBlockChanges.PlacementsChanged(saved, now, Carried);
 
 	/// <summary>Leaves the state unchanged when the deck is no longer in the layout.</summary>
 	public ShowState Apply(ShowState state)

@@ -15,7 +15,7 @@ public sealed record ChangeVisualiserFloor(
 	/// <summary>
 	/// True when the floor differs between <paramref name="saved" /> and <paramref name="now" />.
 	/// </summary>
-	public bool StillChanges(ShowState saved, ShowState now) => Moves.IsBlockChanged(saved, now, Floor.Id);
+	public bool StillChanges(ShowState saved, ShowState now) => VisualiserBlockChanges.PieceMoved(saved, now, Floor.Id);
 
 	/// <summary>Leaves the state unchanged when the floor is no longer in the layout.</summary>
 	public ShowState Apply(ShowState state)

@@ -20,7 +20,7 @@ public sealed record ChangeVisualiserTruss(
 	/// the carried fixtures' placements differ.
 	/// </summary>
 	public bool StillChanges(ShowState saved, ShowState now) =>
-		Moves.IsBlockChanged(saved, now, Truss.Id) || Moves.AreFixturesChanged(saved, now, Carried);
+		VisualiserBlockChanges.PieceMoved(saved, now, Truss.Id) || VisualiserBlockChanges.PlacementsChanged(saved, now, Carried);
 
 	/// <summary>Leaves the state unchanged when the piece is no longer in the layout.</summary>
 	public ShowState Apply(ShowState state)

@@ -42,12 +42,12 @@ public sealed record DeleteFixturesCascade(
     /// </summary>
     public ShowState Apply(ShowState state) =>
         state.WithDeletedFixtures(FixtureIds, ChannelIds, DmxAddresses,
-            FixtureRecords.MergeNotNull(Fixtures, DeletedFixtures));
+            FixtureSnapshots.WithRecords(Fixtures, DeletedFixtures));
 
     /// <summary>
     /// Compares saved and current state over the same fixture ids, channel ids and DMX addresses
     /// that Apply removes.
     /// </summary>
     public bool StillChanges(ShowState saved, ShowState now) =>
-        FixtureDeletionChanges.StillChanges(saved, now, FixtureIds, ChannelIds, DmxAddresses);
+        ShowStateHolds.EitherHoldsAnyOf(saved, now, FixtureIds, ChannelIds, DmxAddresses);
 }

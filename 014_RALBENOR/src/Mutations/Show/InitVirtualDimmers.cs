@@ -25,5 +25,5 @@ public sealed record InitVirtualDimmers(IReadOnlyDictionary<Guid, byte> Values) 
     /// An empty set never counts as still changing the saved show.
     /// </summary>
     public bool StillChanges(ShowState saved, ShowState now)
-        => Values.Count > 0 && SetupDrift.HaveDriftedValues(saved, now, Values.Keys.ToHashSet(), Array.Empty<Guid>(), Array.Empty<int>());
+        => Values.Count > 0 && ShowStateHolds.EitherHoldsAnyOf(saved, now, Values.Keys.ToHashSet(), Array.Empty<Guid>(), Array.Empty<int>());
 }

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using RALBENOR.Mutations.RevisionBoundaries;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
 

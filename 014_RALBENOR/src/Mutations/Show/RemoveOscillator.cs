@@ -1,4 +1,3 @@
-using RALBENOR.Mutations.RevisionBoundaries;
 using RALBENOR.Data.Models.State;
 
 namespace RALBENOR.Mutations.Show;

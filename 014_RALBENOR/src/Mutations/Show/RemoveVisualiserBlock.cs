@@ -24,8 +24,8 @@ public sealed record RemoveVisualiserBlock(
 	/// True when the block differs between <paramref name="saved" /> and <paramref name="now" />, or when any of
 	/// the dropped fixtures' placements differ.
 	/// </summary>
-	public bool StillChanges(ShowState saved, ShowState now) => Moves.IsBlockChanged(saved, now, BlockId) ||
-		Moves.AreFixturesChanged(saved, now, Dropped);
+	public bool StillChanges(ShowState saved, ShowState now) => VisualiserBlockChanges.PieceMoved(saved, now, BlockId) ||
+		VisualiserBlockChanges.PlacementsChanged(saved, now, Dropped);
 
 	/// <summary>
 	/// Placements are written after the block is gone, so the dropped fixtures end up with exactly

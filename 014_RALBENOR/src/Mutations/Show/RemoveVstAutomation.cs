@@ -1,5 +1,4 @@
 using System.Linq;
-using RALBENOR.Mutations.RevisionBoundaries;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
 

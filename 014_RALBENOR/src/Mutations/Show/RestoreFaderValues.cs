@@ -32,7 +32,7 @@ public sealed record RestoreFaderValues(
 
     /// <inheritdoc />
     public IPerformanceShowMutation Only(Func<AttributeKey, bool> keeps) =>
-        PerformanceShowMutationOnly.For(this, Updates, static u => u.Key, keeps, kept => this with { Updates = kept });
+        DivisibleShowMutations.For(this, Updates, static u => u.Key, keeps, kept => this with { Updates = kept });
 
     /// <summary>The live fixture index, used to unlink hand-written palette links and to
     /// re-add the saved ones.</summary>

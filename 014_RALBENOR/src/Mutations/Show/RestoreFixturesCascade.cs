@@ -58,7 +58,7 @@ public sealed record RestoreFixturesCascade(
             FixtureIds,
             ChannelIds,
             DmxAddresses,
-            RestoreFixtureValues.Merge(Fixtures, RestoredFixtures)
+            FixtureSnapshots.WithRecords(Fixtures, RestoredFixtures)
         );
     }
 }

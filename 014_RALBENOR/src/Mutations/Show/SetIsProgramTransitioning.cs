@@ -1,4 +1,3 @@
-using RALBENOR.Data.Contracts;
 using RALBENOR.Data.Models.State;
 
 namespace RALBENOR.Mutations.Show;

@@ -1,7 +1,6 @@
 using Avalonia.Media;
 using DynamicData;
 using DynamicData.Binding;
-using RALBENOR.Data.Models.Show;
 using RALBENOR.Data.ViewModels.Show;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;

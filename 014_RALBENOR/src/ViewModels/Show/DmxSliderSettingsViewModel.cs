@@ -4,13 +4,12 @@ using System.Collections.ObjectModel;
 using System.Linq.Expressions;
 
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
-using RALBENOR.Core;
 
 namespace RALBENOR.ViewModels.Show;
 
-public sealed class DmxSliderSettingsViewModel : ReactiveObject
+public sealed partial class DmxSliderSettingsViewModel : ReactiveObject
 {
     public DmxSliderSettingsViewModel()
     {
@@ -22,7 +21,7 @@ public sealed class DmxSliderSettingsViewModel : ReactiveObject
         Mappings = new ObservableCollection<DmxValueMappingViewModel>();
     }
 
-    [Reactive] public string Name { get; set; }
-    [Reactive] public string Type { get; set; }
-    [Reactive] public ObservableCollection<DmxValueMappingViewModel> Mappings { get; set; }
+    [Reactive] public partial string Name { get; set; }
+    [Reactive] public partial string Type { get; set; }
+    [Reactive] public partial ObservableCollection<DmxValueMappingViewModel> Mappings { get; set; }
 }

@@ -44,12 +44,12 @@ public interface IFixturesLogicalGroupViewModel : IMemento<FixturesLogicalGroupS
     /// <summary>
     /// Takes the pointer arguments, so that modifier keys can be read.
     /// </summary>
-    ReactiveCommand<Avalonia.Input.PointerPressedEventArgs, Unit> ClickCommand { get; }
+    ReactiveCommand<global::Avalonia.Input.PointerPressedEventArgs, Unit> ClickCommand { get; }
 
     /// <summary>
     /// Takes the pointer arguments, like ClickCommand.
     /// </summary>
-    ReactiveCommand<Avalonia.Input.PointerPressedEventArgs, Unit> DoubleClickCommand { get; }
+    ReactiveCommand<global::Avalonia.Input.PointerPressedEventArgs, Unit> DoubleClickCommand { get; }
 
     /// <summary>
     /// Asks for the group to be deleted.
@@ -87,22 +87,22 @@ public interface IFixturesLogicalGroupViewModel : IMemento<FixturesLogicalGroupS
     /// <summary>
     /// The header, border and body brushes are derived from this colour.
     /// </summary>
-    Avalonia.Media.IBrush GroupColor { get; set; }
+    global::Avalonia.Media.IBrush GroupColor { get; set; }
 
     /// <summary>
     /// The brush for the header background, derived from GroupColor.
     /// </summary>
-    Avalonia.Media.IBrush HeaderBackground { get; }
+    global::Avalonia.Media.IBrush HeaderBackground { get; }
 
     /// <summary>
     /// The brush for the border, derived from GroupColor.
     /// </summary>
-    Avalonia.Media.IBrush BorderBrush { get; }
+    global::Avalonia.Media.IBrush BorderBrush { get; }
 
     /// <summary>
     /// The brush for the body background, derived from GroupColor.
     /// </summary>
-    Avalonia.Media.IBrush BodyBackground { get; }
+    global::Avalonia.Media.IBrush BodyBackground { get; }
 
     /// <summary>
     /// The id that MIDI learn binds to.
