@@ -138,7 +138,7 @@ public static class EditChangeReviewBuilder
             }
 
             var anySpecific = false;
-            var net = NetEffect.Channels(logged.SourceMutation);
+            var net = NetEffect.TouchingFaders(logged.SourceMutation);
             foreach (var attribute in edit.Touches)
             {
                 // A touch counts as specific even when it is filtered out below as unchanged. So a

@@ -103,7 +103,7 @@ public static class NetEffect
         BulkSetFixturesToHome bulk           => bulk.Updates.ToLookup(u => u.Key, u => u.FaderId),
         RestoreFaderValues restore           => restore.Updates.ToLookup(u => u.Key, u => u.FaderId),
 
-        RestoreFaders restore                => restore.Touching(),
+        RestoreFaders restore                => restore.TouchedChannelsByKey(),
 
         FlushFadersBatch batch               =>
             batch.Flushes

@@ -40,7 +40,7 @@ public sealed record ApplyDiscoverySnapshot(
         // Copying into a fresh list keeps the new state from sharing the caller's runtime list.
         mergedRuntimes.AddRange(Runtimes);
 
-        var deviceConfigs = new ImmutableListWithValueSemantics<DeviceConfigState>([.. Devices]);
+        var deviceConfigs = new ImmutableListWithValueSemantics<DeviceConfigState>(Devices.ToArray());
         var runtimeStates = new ImmutableListWithValueSemantics<DeviceRuntimeState>(mergedRuntimes);
 
         // Returning the original instance when both lists compare equal lets callers detect that

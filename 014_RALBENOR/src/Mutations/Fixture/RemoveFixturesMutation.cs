@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
+using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State;
 
 namespace RALBENOR.Mutations.Fixture;

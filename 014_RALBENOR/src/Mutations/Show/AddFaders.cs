@@ -28,7 +28,7 @@ public sealed record AddFaders(IReadOnlyList<FaderState> Faders) : ISetupNetEffe
 
         // Guid.Empty marks a fader with no owning fixture; such owners are dropped so an unowned
         // fader doesn't match every other unowned one.
-        return AddedFaders.StillTranslates(
+        return ShowStateHolds.EitherHoldsAnyOf(
             saved,
             now,
             this.Faders.Select(fader => fader.OwnerFixtureId).Where(owner => owner != Guid.Empty)

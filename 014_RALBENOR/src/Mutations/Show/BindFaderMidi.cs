@@ -25,7 +25,7 @@ public sealed record BindFaderMidi(
 
     /// <inheritdoc />
     public IPerformanceShowMutation Only(Func<AttributeKey, bool> keeps) =>
-        this.Cardinalize(FaderTargets,
+        DivisibleShowMutations.For(this, FaderTargets,
             t => new AttributeKey(t.Id, AttributeKind.MidiBinding),
             keeps,
             kept => this with { FaderTargets = kept });

@@ -20,7 +20,7 @@ public sealed record BindVstFaders([Required] IReadOnlyList<(Guid FaderId, ushor
     
     /// <inheritdoc cref="IPerformanceShowMutation.Only"/>
     public IPerformanceShowMutation Only(Func<AttributeKey, bool> keeps)
-        => this.FilterByTouchesOrNull(Mappings, m => new AttributeKey(m.FaderId, AttributeKind.VstBinding), keeps, v => this with
+        => DivisibleShowMutations.For(this, Mappings, m => new AttributeKey(m.FaderId, AttributeKind.VstBinding), keeps, v => this with
         {
             Mappings = v,
         });

@@ -31,7 +31,7 @@ public sealed record BulkSetFixturesToHome([Required] IReadOnlyList<BulkHomeUpda
     
     /// <inheritdoc cref="IPerformanceShowMutation.Only"/>
     public IPerformanceShowMutation Only(Func<AttributeKey, bool> keeps)
-        => this.FilterByTouchesOrNull(Updates, u => u.Key, keeps, v => this with
+        => DivisibleShowMutations.For(this, Updates, u => u.Key, keeps, v => this with
         {
             Updates = v,
         });

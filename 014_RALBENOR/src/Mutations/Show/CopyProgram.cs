@@ -71,8 +71,9 @@ public sealed record CopyProgram(Guid SourceProgramId, Guid NewProgramId, string
                 Id = XorGuids(stripIdOffset, cs.Id),
             }));
 
-        return source.WithId(newId) with
+        return source with
         {
+            Id = newId,
             Name = name,
             Order = order,
             MidiEventType = midiEventType,

@@ -31,12 +31,9 @@ public sealed record DeletePalette(
         // The settle step is given the palette list from before the removal, so it can still see
         // what the deleted palette held.
         ShowState settled = PaletteLinks.SettleUnreachable(next, state.Palettes, this.Fixtures);
-        return settled with
-        {
-            ActiveProgram = settled.ActiveProgram is { } program
-                ? this.ForgetInClip(program)
-                : null
-        };
+        return settled.ActiveProgram is { } program
+                ? settled.WithProgram(this.ForgetInClip(program))
+                : settled;
     }
 
     /// <summary>

@@ -46,7 +46,7 @@ public sealed record FlushFadersBatch(
         foreach (var flush in Flushes)
         {
             // A flush is kept with its narrowed fields, and dropped once none remain.
-            var fields = flush.Fields.Only(flush.Key, keeps);
+            var fields = FaderFieldsFilter.Keep(flush.Fields, flush.Key, keeps);
             unchanged &= fields == flush.Fields;
             if (fields != FaderFields.None)
             {

@@ -33,7 +33,7 @@ public sealed record LinkPalette(
     {
         get
         {
-            IReadOnlyDictionary<Guid, FixtureRecord> fixturesById = PaletteLinks.ById(this.Fixtures);
+            IReadOnlyDictionary<Guid, FixtureRecord> fixturesById = PaletteLinks.Fold(this.Fixtures);
             // A key listed twice, or two keys naming one channel, yields each attribute key once.
             return this.Keys.Distinct().SelectMany(key => Affected(key, fixturesById)).Distinct();
         }
@@ -41,7 +41,7 @@ public sealed record LinkPalette(
 
     public IPerformanceShowMutation? Only(Func<AttributeKey, bool> keeps)
     {
-        IReadOnlyDictionary<Guid, FixtureRecord> fixturesById = PaletteLinks.ById(this.Fixtures);
+        IReadOnlyDictionary<Guid, FixtureRecord> fixturesById = PaletteLinks.Fold(this.Fixtures);
         // A link is kept only if every attribute it touches passes the filter, so a link is never
         // split across parts.
         List<PaletteLinkKey> kept = this.Keys
@@ -76,7 +76,7 @@ public sealed record LinkPalette(
         // unchanged.
         if (state.ActiveProgram is not { } program || state.Palette(this.PaletteId) is null) return state;
 
-        IReadOnlyDictionary<Guid, FixtureRecord> fixturesById = PaletteLinks.ById(this.Fixtures);
+        IReadOnlyDictionary<Guid, FixtureRecord> fixturesById = PaletteLinks.Fold(this.Fixtures);
         ImmutableDictionary<PaletteLinkKey, Guid> links = program.PaletteLinks;
         ImmutableDictionary<Guid, FaderProgramData> overrides = program.Overrides;
 
@@ -112,6 +112,6 @@ public sealed record LinkPalette(
         ProgramState next = program with { PaletteLinks = links, Overrides = overrides };
         // The linked values are played at once, so the output matches the palette straight after
         // linking.
-        return PaletteLinks.WithLinkedValuesPlayed(state with { ActiveProgram = next }, this.Fixtures);
+        return PaletteLinks.WithLinkedValuesPlayed(state.WithProgram(next), this.Fixtures);
     }
 }

@@ -97,7 +97,7 @@ public sealed record MidiMapEditBundle(
             var ids = group.ToList();
             // Faders that had no MIDI event before have their binding removed rather than rebound
             // to None.
-            if (group.Key.EventType == Data.Enums.MidiEventType.None)
+            if (group.Key.EventType == Data.MidiEventType.None)
                 members.Add(new RemoveFaderMidi(ids));
             else
                 members.Add(new BindFaderMidi(
@@ -120,7 +120,7 @@ public sealed record MidiMapEditBundle(
             var inBank = bank == null
                 ? new List<(string ProgramName, MidiMappingData Midi)>()
                 : bank.Programs
-                    .Where(p => otherTargetIds.Contains(RemoveMidiAutomation.SlotId("Program_" + p.Name + "_" + bank.Name)))
+                    .Where(p => otherTargetIds.Contains(RemoveMidiAutomation.DeriveTargetId("Program_" + p.Name + "_" + bank.Name)))
                     .Select(p => (p.Name, new MidiMappingData(
                         p.MidiEventType, p.MidiEventChannel, p.MidiEventId)))
                     .ToList();

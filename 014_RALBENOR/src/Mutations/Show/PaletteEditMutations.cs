@@ -133,21 +133,21 @@ public sealed record RestorePaletteLinks(
         get
         {
             // A key reaches attributes only through the fixtures this mutation holds.
-            var fixtures = PaletteLinks.Index(Fixtures);
+            var fixtures = PaletteLinks.Fold(Fixtures);
 
             return Keys
                 .Distinct()
-                .SelectMany(key => LinkPalette.Reaches(key, fixtures))
+                .SelectMany(key => LinkPalette.Affected(key, fixtures))
                 .Distinct();
         }
     }
 
     public IPerformanceShowMutation? Only(Func<AttributeKey, bool> keeps)
     {
-        var fixtures = PaletteLinks.Index(Fixtures);
+        var fixtures = PaletteLinks.Fold(Fixtures);
         // A key stays only if every attribute it reaches is kept. For example, with three keys
         // where one reaches a dropped attribute, two keys remain.
-        var kept = Keys.Where(key => LinkPalette.Reaches(key, fixtures).All(keeps)).ToList();
+        var kept = Keys.Where(key => LinkPalette.Affected(key, fixtures).All(keeps)).ToList();
         // Returning this when nothing is dropped keeps the instance as it was.
         if (kept.Count == Keys.Count) return this;
 
@@ -162,9 +162,9 @@ public sealed record RestorePaletteLinks(
 
         if (program is null) return state;
 
-        var restored = PaletteLinks.Restore(program, Before, Keys, state.Palettes, PaletteLinks.Index(Fixtures));
+        var restored = PaletteLinks.WithApplied(program, Before, Keys, state.Palettes, PaletteLinks.Fold(Fixtures));
 
         // When nothing changed, the same state instance is returned.
-        return ReferenceEquals(restored, program) ? state : PaletteLinks.With(state, restored);
+        return ReferenceEquals(restored, program) ? state : state.WithProgram(restored);
     }
 }

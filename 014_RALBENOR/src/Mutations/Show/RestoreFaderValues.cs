@@ -144,7 +144,7 @@ public sealed record RestoreFaderValues(
         // The program is swapped in first so the playback step sees the newly re-added links;
         // playback is given every fixture, not only the affected ones.
         return PaletteLinks.WithLinkedValuesPlayed(
-            PaletteLinks.WithActiveProgram(state, program with { PaletteLinks = dict }),
+            state.WithProgram(program with { PaletteLinks = dict }),
             Fixtures.Values.ToList()
         );
     }

@@ -55,7 +55,7 @@ public sealed record RestoreFaders(
         ProgramState? program = before.ActiveProgram;
         if (program is null) return null;
         (IReadOnlyList<FaderFlush> flushes, IReadOnlyList<VirtualDimmerFlush> dimmerFlushes) =
-            FaderEditBundle.Components(write);
+            FaderEditBundle.SplitWrite(write);
 
         var stateById = new Dictionary<Guid, FaderState>(program.States.Count);
         foreach (FaderState state in program.States) stateById[state.Id] = state;

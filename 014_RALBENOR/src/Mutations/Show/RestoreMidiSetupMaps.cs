@@ -43,10 +43,12 @@ public sealed record RestoreMidiSetupMaps(
             {
                 // The program is copied and the copy is changed, so the earlier state's program is
                 // not touched.
-                var updated = program.Copy();
-                updated.MidiEventType = data.EventType;
-                updated.MidiEventChannel = data.Channel;
-                updated.MidiEventId = data.Id;
+                var updated = program with
+                {
+                    MidiEventType = data.EventType,
+                    MidiEventChannel = data.Channel,
+                    MidiEventId = data.Id
+                };
                 return updated;
             });
         }

@@ -17,7 +17,7 @@ public sealed record RestoreOscillators(
     public IEnumerable<AttributeKey> Touches => Ids.Select(id => new AttributeKey(id, AttributeKind.Oscillator));
 
     public IPerformanceShowMutation Only(Func<AttributeKey, bool> keeps) =>
-        Divide.Only(this, Ids, id => new AttributeKey(id, AttributeKind.Oscillator), keeps, Keep);
+        DivisibleShowMutations.For(this, Ids, id => new AttributeKey(id, AttributeKind.Oscillator), keeps, Keep);
 
     /// <summary>
     /// A split keeps only the saved slots whose oscillator is still in the kept id list.

@@ -52,7 +52,7 @@ public sealed record RestorePalettes(
         // in which the reference is valid.
         var state3 = LinkedPaletteIds.Count == 0
             ? state2
-            : RestoreOwnships(state2, before, LinkedPaletteIds.ToHashSet(), PaletteLinks.IndexFixtures(Fixtures));
+            : RestoreOwnships(state2, before, LinkedPaletteIds.ToHashSet(), PaletteLinks.Fold(Fixtures));
 
         // Given the palette list from before this edit, so settling can compare what was reachable
         // then against what is now.
@@ -82,7 +82,7 @@ public sealed record RestorePalettes(
         // against palettes that exist again.
         var paletteList = state.Palettes;
 
-        return PaletteLinks.UpdateAllPrograms(state, program =>
+        return state.TransformPrograms(program =>
         {
             // A program created after Before has no earlier links to restore and is left
             // untouched.
@@ -104,7 +104,7 @@ public sealed record RestorePalettes(
             // No links leaves the program exactly as it was.
             return links.Count == 0
                 ? program
-                : PaletteLinks.WithPaletteDependencies(program, source, links, paletteList, fixtures);
+                : PaletteLinks.WithApplied(program, source, links, paletteList, fixtures);
         });
     }
 }

@@ -20,8 +20,8 @@ public sealed record UnlinkPalette(
 	{
 		get
 		{
-			var byFamily = PaletteLinks.GroupByFamily(Fixtures);
-			return Keys.Distinct().SelectMany(k => LinkPalette.AffectedAttributes(k, byFamily)).Distinct();
+			var byFamily = PaletteLinks.Fold(Fixtures);
+			return Keys.Distinct().SelectMany(k => LinkPalette.Affected(k, byFamily)).Distinct();
 		}
 	}
 
@@ -32,8 +32,8 @@ public sealed record UnlinkPalette(
 	/// </summary>
 	public IPerformanceShowMutation? Only(Func<AttributeKey, bool> keeps)
 	{
-		var byFamily = PaletteLinks.GroupByFamily(Fixtures);
-		var keys = Keys.Where(k => LinkPalette.AffectedAttributes(k, byFamily).All(keeps)).ToList();
+		var byFamily = PaletteLinks.Fold(Fixtures);
+		var keys = Keys.Where(k => LinkPalette.Affected(k, byFamily).All(keeps)).ToList();
 		if (keys.Count == Keys.Count) return this;
 		return keys.Count == 0 ? null : this with { Keys = keys };
 	}
@@ -51,6 +51,6 @@ public sealed record UnlinkPalette(
 		// With no matching key the state is returned as it was.
 		return keys.Count == 0
 			   ? state
-			   : state.WithFamiliesMadePlain(program.Id, keys, PaletteLinks.GroupByFamily(Fixtures));
+			   : state.WithFamiliesMadePlain(program.Id, keys, PaletteLinks.Fold(Fixtures));
 	}
 }

@@ -25,15 +25,17 @@ public sealed record UpdateCanvasFromUi (Guid CanvasId, string SelectedContentNa
             canvas =>
             {
                 // Edits a deep copy so the canvas held by the incoming state is left unchanged.
-                CanvasState updated = canvas.DeepCopy();
-                updated.SelectedContentName = this.SelectedContentName;
-                updated.ContentStates = this.ContentStates;
-                updated.LedSquareSize = this.LedSquareSize;
-                updated.GridColumns = this.GridColumns;
-                updated.GridRows = this.GridRows;
-                updated.PreviewOpacity = this.PreviewOpacity;
-                updated.ColorMode = this.ColorMode;
-                updated.PixelBorderColor = this.PixelBorderColor;
+                CanvasState updated = canvas with
+                {
+                    SelectedContentName = this.SelectedContentName,
+                    ContentStates = this.ContentStates,
+                    LedSquareSize = this.LedSquareSize,
+                    GridColumns = this.GridColumns,
+                    GridRows = this.GridRows,
+                    PreviewOpacity = this.PreviewOpacity,
+                    ColorMode = this.ColorMode,
+                    PixelBorderColor = this.PixelBorderColor
+                };
                 return updated;
             });
 }
