@@ -32,7 +32,7 @@ public sealed record RestoreFaderValues(
 
     /// <inheritdoc />
     public IPerformanceShowMutation Only(Func<AttributeKey, bool> keeps) =>
-        PerformanceShowMutationOnly.For(this, Updates, static u => u.Key, keeps, kept => this with { Updates = kept });
+        DivisibleShowMutations.For(this, Updates, static u => u.Key, keeps, kept => this with { Updates = kept });
 
     /// <summary>The live fixture index, used to unlink hand-written palette links and to
     /// re-add the saved ones.</summary>
@@ -144,7 +144,7 @@ public sealed record RestoreFaderValues(
         // The program is swapped in first so the playback step sees the newly re-added links;
         // playback is given every fixture, not only the affected ones.
         return PaletteLinks.WithLinkedValuesPlayed(
-            PaletteLinks.WithActiveProgram(state, program with { PaletteLinks = dict }),
+            state.WithProgram(program with { PaletteLinks = dict }),
             Fixtures.Values.ToList()
         );
     }
