@@ -4,7 +4,6 @@ using RALBENOR.Data.Logger;
 using RALBENOR.Output.Network;
 using RALBENOR.Output.OutputDevices;
 using RALBENOR.Output.OutputDevices.ESP;
-using RALBENOR.Output.OutputDevices.Rdm;
 using RALBENOR.Output.OutputDevices.Serializers;
 using RALBENOR.Output.OutputDevices.Serializers.Rdm;
 using RALBENOR.Output.ProManaged;

@@ -32,7 +32,6 @@ using RALBENOR.Output.ProManaged;
 using RALBENOR.Output.ProManaged.DinPixie;
 using RALBENOR.Output.ProManaged.DinPixie.Firmware;
 using RALBENOR.Output.ProManaged.DinPixie.V2;
-using RALBENOR.Output.ProManaged.DmxUsbMk2;
 using RALBENOR.Output.Usb;
 using RALBENOR.Output.Usb.Platform;
 using RALBENOR.Utils;

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.Models.State.Output;
 using RALBENOR.Data.Models.State.DevicePatch;
 using RALBENOR.Merge;
 using Serilog;
@@ -25,7 +24,7 @@ namespace RALBENOR.Output.Adapters
         private static readonly ILogger Logger = Log.ForContext<ArtNetOutputAdapter>();
 
         /// <summary>Protocol signature stamped at the start of every packet.</summary>
-        private static readonly byte[] ArtDmxHeader;
+        private static readonly byte[] ArtDmxHeader = "Art-Net\0"u8.ToArray();
 
         /// <summary>
         /// Every packet goes to this one device endpoint; routes differ only by universe.

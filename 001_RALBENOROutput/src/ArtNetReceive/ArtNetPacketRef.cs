@@ -75,7 +75,7 @@ namespace RALBENOR.Output.ArtNetReceive
 
             // Only ArtDmx carries a universe and channel data; every other opcode gets an empty
             // DmxData and universe 0.
-            if (opCode == ArtNetOpCodeFlags.OpDmx)
+            if (opCode == ArtNetOpCodeFlags.Dmx)
             {
                 if (raw.Length < HeaderSize)
                     return false;
@@ -110,7 +110,7 @@ namespace RALBENOR.Output.ArtNetReceive
         /// </summary>
         private static ArtNetOpCodeFlags MapOpCode(ushort decoded) => decoded switch
         {
-            OpDmx => ArtNetOpCodeFlags.OpDmx,
+            OpDmx => ArtNetOpCodeFlags.Dmx,
             OpPoll => ArtNetOpCodeFlags.Poll,
             OpPollReply => ArtNetOpCodeFlags.PollReply,
             OpSync => ArtNetOpCodeFlags.Sync,

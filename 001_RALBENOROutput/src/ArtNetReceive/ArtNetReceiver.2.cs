@@ -7,48 +7,6 @@ using RALBENOR.Utils;
 namespace RALBENOR.Output.ArtNetReceive
 {
     /// <summary>
-    /// Callback invoked once per matching datagram, on the receiver thread.
-    ///
-    /// The packet is borrowed: it points into a reused receive buffer and is
-    /// guaranteed valid only until this method returns. Do not store it, do not
-    /// marshal it across a thread or await boundary. Consumers that need the
-    /// payload beyond the call must copy it inside the handler.
-    /// </summary>
-    public delegate void ArtNetPacketHandler(in ArtNetPacketRef packet);
-
-    /// <summary>
-    /// Predicate deciding whether a subscriber wants a packet from a given remote
-    /// address.
-    /// </summary>
-    public delegate bool ArtNetSourceFilter(in IPAddress source);
-
-    /// <summary>
-    /// The single owner of the ArtNet UDP listen socket.
-    ///
-    /// Consumers subscribe by opcode and an optional source filter instead of
-    /// binding the port themselves, so every datagram is received once and
-    /// handed to each matching subscriber.
-    /// </summary>
-    public interface IArtNetReceiver : IDisposable
-    {
-        /// <summary>Starts the listener thread and binds the UDP port.</summary>
-        void Start();
-
-        void Stop();
-
-        bool IsRunning { get; }
-
-        /// <summary>
-        /// Registers interest in packets matching <paramref name="opcodes"/>.
-        /// Disposing the returned token removes the subscription.
-        /// </summary>
-        IDisposable Subscribe(
-            ArtNetOpCodeFlags opcodes,
-            ArtNetSourceFilter? sourceFilter,
-            ArtNetPacketHandler handler);
-    }
-
-    /// <summary>
     /// A live subscription to <see cref="IArtNetReceiver"/>.
     ///
     /// Disposing it removes the subscriber from the set, in either order relative

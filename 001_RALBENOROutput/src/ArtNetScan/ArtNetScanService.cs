@@ -5,12 +5,9 @@ using ArtNet.IO;
 using ArtNet.Packets;
 using RALBENOR.Data;
 using RALBENOR.Data.Logger;
-using RALBENOR.Data.ModelAdapters;
-using RALBENOR.Data.State.DevicePatch;
 using RALBENOR.Utils;
 using RALBENOR.Output.ArtNetReceive;
 using RALBENOR.Output.ArtNetSend;
-using RALBENOR.Output.AudioConverter;
 using RALBENOR.Output.DeviceRegistry;
 
 namespace RALBENOR.Output.ArtNetScan;

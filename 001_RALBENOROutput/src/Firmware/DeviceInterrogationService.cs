@@ -13,7 +13,6 @@ using RALBENOR.Data.Models.Devices;
 using RALBENOR.Data.Services;
 using RALBENOR.Mutations;
 using RALBENOR.Mutations.DevicePatch;
-using RALBENOR.Output.DORMEREL.Status;
 using RALBENOR.Output.OutputDevices.Usb.Ralbenor;
 using RALBENOR.Output.ProManaged.DinPixie.V2;
 using RALBENOR.Output.Transport;

@@ -48,7 +48,7 @@ internal sealed class Ftd2xxNetDevice : IConnectedDevice, IAsyncDisposable
     /// The D2XX wrapper instance. Volatile because the read pump thread reads it
     /// while the lifecycle thread writes it (during close/reconnect).
     /// </summary>
-    private volatile IFtdiWrapper? _ftdi;
+    private volatile IFtdi2xxWrapper? _ftdi;
 
     /// <summary>
     /// Retains an optional traffic logger for diagnostic hooks.
@@ -63,7 +63,7 @@ internal sealed class Ftd2xxNetDevice : IConnectedDevice, IAsyncDisposable
     /// <summary>
     /// Cached FTD2XX wrapper shared by all devices.
     /// </summary>
-    private static IFtdiWrapper? _wrapper;
+    private static IFtdi2xxWrapper? _wrapper;
 
     #endregion
 
@@ -379,7 +379,7 @@ internal sealed class Ftd2xxNetDevice : IConnectedDevice, IAsyncDisposable
     /// </summary>
     /// <param name="ftdi">The FTDI wrapper to open and configure; must be a valid, non-null device instance.</param>
     /// <param name="serialNumber">The device serial number (text) used to open the device via OpenBySerialNumber.</param>
-    private static void OpenAndConfigure(IFtdiWrapper ftdi, string serialNumber)
+    private static void OpenAndConfigure(IFtdi2xxWrapper ftdi, string serialNumber)
     {
         // Open the port by serial number.
         var open = ftdi.OpenBySerialNumber(serialNumber);
@@ -417,7 +417,7 @@ internal sealed class Ftd2xxNetDevice : IConnectedDevice, IAsyncDisposable
     /// </summary>
     /// <param name="ftdi">FTDI wrapper to read from.</param>
     /// <param name="cancellationToken">Token to stop the pump.</param>
-    private async Task RunReadPumpAsync(IFtdiWrapper ftdi, CancellationToken cancellationToken)
+    private async Task RunReadPumpAsync(IFtdi2xxWrapper ftdi, CancellationToken cancellationToken)
     {
         uint normRx = 0;
         try
@@ -509,7 +509,7 @@ internal sealed class Ftd2xxNetDevice : IConnectedDevice, IAsyncDisposable
     /// <param name="timingProvider">An ITimingProvider instance passed to the wrapper.</param>
     /// <param name="logger">An IRalbenorLogger for logging basic device information.</param>
     /// <returns>FTDI wrapper instance</returns>
-    private static IFtdiWrapper CreateFtdi2xxWrapper(ITimingProvider timingProvider, IRalbenorLogger logger)
+    private static IFtdi2xxWrapper CreateFtdi2xxWrapper(ITimingProvider timingProvider, IRalbenorLogger logger)
     {
         Guard.IsNotNull(timingProvider);
         Guard.IsNotNull(logger);

@@ -11,7 +11,7 @@ namespace RALBENOR.Output.FtdiInterop;
 /// Example Wrapper Class.
 /// Uses OOP Delegation to "wrap" an existing 3rd Party API inside an API that is "ready-to-use" in our environmen
 /// </summary>
-internal sealed class FtdiSample : FtdiWrapperBase
+internal class FtdiSample : FtdiWrapperBase, IFtdi2xxWrapper
 {
     public bool IsOpen => this._ftdi.IsOpen;
 

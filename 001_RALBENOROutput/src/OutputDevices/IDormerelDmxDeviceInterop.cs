@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using RALBENOR.Data.Logger;
-using RALBENOR.Output.OutputDevices.Rdm;
 using RALBENOR.Output.OutputDevices.Serializers;
 using DORMEREL.Devices;
 using DORMEREL.Devices.MessageFilters;

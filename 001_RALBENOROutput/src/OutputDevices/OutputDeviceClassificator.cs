@@ -16,7 +16,6 @@ using RALBENOR.Output.ProManaged;
 using RALBENOR.Output.ProManaged.DinPixie;
 using RALBENOR.Output.ProManaged.FirmwareConverters;
 using RALBENOR.Output.ProManaged.StandaloneShow;
-using ArtNet.Protocol;
 using Serilog;
 
 namespace RALBENOR.Output.OutputDevices;

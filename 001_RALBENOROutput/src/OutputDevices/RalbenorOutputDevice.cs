@@ -5,7 +5,6 @@ using DORMEREL.Devices;
 using Google.FlatBuffers;
 
 using RALBENOR.Data;
-using RALBENOR.Data.Artnet;
 using RALBENOR.Data.Logger;
 
 using RALBENOR.Output.Exceptions;

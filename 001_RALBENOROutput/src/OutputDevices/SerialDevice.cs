@@ -7,7 +7,6 @@ using DORMEREL.Devices.MessageFilters;
 using RALBENOR.Data.Logger;
 using System.IO.Ports;
 using System.Buffers;
-using RALBENOR.Data.Messages;
 using CommunityToolkit.Diagnostics;
 
 namespace RALBENOR.Output.OutputDevices

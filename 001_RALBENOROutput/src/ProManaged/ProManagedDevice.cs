@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json.Serialization;
-using ArtNet.Protocol;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Data;
 using RALBENOR.Data.Logger;
@@ -11,7 +10,6 @@ using RALBENOR.Output.ProManaged.FirmwareConverters;
 using DORMEREL.Devices;
 using DORMEREL.Devices.Data;
 using DORMEREL.Devices.Exceptions;
-using DORMEREL.Devices.Helpers;
 using DORMEREL.Devices.MessageFilters;
 using DORMEREL.Devices.MessageHandlers;
 using DORMEREL.Devices.Serialization;

@@ -17,5 +17,5 @@ public interface IMessageFilter : IEqualityComparer<IMessageFilter>, IEquatable<
     ///     Item1 = MessageBodyOffset, Item2 = MessageBodyLength. If the message type is unknown to the filter, Item1 will
     ///     be given the value of -1.
     /// </returns>
-    (int messageBodyOffset, int length) FindMessage(byte[] data);
+    (int start, int end) FindMessage(byte[] data);
 }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RALBENOR.Data;
-using RALBENOR.Output.Validators;
-using RALBENOR.Utils.Constants;
 
 namespace RALBENOR.Output.OutputDevices.ArtNet;
 

@@ -1,4 +1,3 @@
-using RALBENOR.Output.OutputDevices.Ralbenor;
 using DORMEREL.Devices.MessageFilters;
 
 namespace RALBENOR.Output.OutputDevices.MessageFilters

@@ -1,4 +1,3 @@
-using RALBENOR.Output.OutputDevices.Ralbenor;
 using RALBENOR.Output.OutputDevices.MessageFilters;
 using DORMEREL.Devices.MessageFilters;
 using System;

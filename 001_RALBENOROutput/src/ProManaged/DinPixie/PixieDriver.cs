@@ -7,7 +7,6 @@ using RALBENOR.Data;
 using RALBENOR.Data.Enums;
 using RALBENOR.Output.OutputDevices;
 using RALBENOR.Output.ProManaged.StandaloneShow;
-using RALBENOR.Output.ProManaged.TxRx;
 using DORMEREL.Devices.Data;
 
 namespace RALBENOR.Output.ProManaged.DinPixie

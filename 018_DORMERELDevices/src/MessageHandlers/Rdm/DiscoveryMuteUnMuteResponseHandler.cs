@@ -3,6 +3,7 @@ using RALBENOR.Data.Logger;
 namespace DORMEREL.Devices.MessageHandlers.Rdm;
 
 using DORMEREL.Devices.Data.Rdm;
+using DORMEREL.Devices.MessageFilters;
 
 /// <summary>
 /// Handles the DiscoveryMute / UnMute responses

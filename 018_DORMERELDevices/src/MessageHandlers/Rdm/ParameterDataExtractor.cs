@@ -4,7 +4,6 @@ using static System.Array;
 
 namespace DORMEREL.Devices.MessageHandlers.Rdm;
 
-using DORMEREL.Devices.Data.Rdm.ParameterResponses;
 using DORMEREL.Devices.MessageFilters;
 using DORMEREL.Devices.MessageFilters.Rdm;
 

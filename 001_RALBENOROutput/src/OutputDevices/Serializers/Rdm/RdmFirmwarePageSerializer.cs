@@ -1,4 +1,3 @@
-using DORMEREL.Devices.Data.RdmData;
 
 namespace RALBENOR.Output.OutputDevices.Serializers.Rdm
 {

@@ -1,6 +1,5 @@
 using RALBENOR.Data;
 using RALBENOR.Data.Logger;
-using RALBENOR.Output.OutputDevices.Ralbenor;
 using RALBENOR.Output.OutputDevices.Serializers;
 using DORMEREL.Devices;
 using CommunityToolkit.Diagnostics;

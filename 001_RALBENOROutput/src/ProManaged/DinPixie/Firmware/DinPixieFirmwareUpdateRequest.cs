@@ -1,4 +1,3 @@
-using RALBENOR.Output.ProManaged.DinPixie.Support;
 
 namespace RALBENOR.Output.ProManaged.DinPixie.Firmware;
 
