@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using System.Reactive.Disposables;
 using System.Runtime.InteropServices;
 using RALBENOR.Data.Logger;
+using RALBENOR.Data.Models.Network;
 using RALBENOR.Output.Network;
 using RALBENOR.Utils.Cache;
 
