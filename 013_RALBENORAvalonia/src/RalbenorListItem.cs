@@ -11,7 +11,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using RALBENOR.Avalonia.Localization;
-using RALBENOR.Avalonia.Resources;
 using RALBENOR.Avalonia.Utils;
 
 namespace RALBENOR.Avalonia;

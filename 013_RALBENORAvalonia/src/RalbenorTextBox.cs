@@ -9,6 +9,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Media;
+using RALBENOR.Avalonia.Views.Controls;
 
 namespace RALBENOR.Avalonia
 {

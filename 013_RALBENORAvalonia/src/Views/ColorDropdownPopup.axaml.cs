@@ -11,7 +11,7 @@ namespace RALBENOR.Avalonia.Views;
 /// Dropdown popup for selecting colors.
 /// Shows Default option followed by a list of predefined colors.
 /// </summary>
-public class ColorDropdownPopup : UserControl
+public partial class ColorDropdownPopup : UserControl
 {
     /// <summary>
     /// A direct property so the host can bind a callback in XAML. The callback is invoked with the

@@ -11,11 +11,8 @@ using Avalonia.Threading;
 using RALBENOR.Data;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.ReactiveObjects;
 using RALBENOR.Data.Services;
 using RALBENOR.Avalonia.Assets.Icons;
-using RALBENOR.Avalonia.Extensions;
-using RALBENOR.Avalonia.Services.Automation;
 using Projektanker.Icons.Avalonia;
 
 namespace RALBENOR.Avalonia.Views.Controls;

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Metadata;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -38,8 +39,8 @@ namespace RALBENOR.Avalonia.Views.Controls
 		public static readonly StyledProperty<string> TextProperty =
 			AvaloniaProperty.Register<RalbenorPaletteItem, string>(nameof(Text), string.Empty);
 
-		public static readonly StyledProperty<Avalonia.Media.IBrush?> SwatchProperty =
-			AvaloniaProperty.Register<RalbenorPaletteItem, Avalonia.Media.IBrush?>(nameof(Swatch));
+		public static readonly StyledProperty<global::Avalonia.Media.IBrush?> SwatchProperty =
+			AvaloniaProperty.Register<RalbenorPaletteItem, global::Avalonia.Media.IBrush?>(nameof(Swatch));
 
 		/// <summary>
 		/// Drives the lit, partial and greyed pseudo-classes through UpdatePseudoClasses.
@@ -112,7 +113,7 @@ namespace RALBENOR.Avalonia.Views.Controls
 
 		/// <summary>The colour drawn on PART_Swatch; null when the tile
 		/// draws no swatch.</summary>
-		public Avalonia.Media.IBrush? Swatch
+		public global::Avalonia.Media.IBrush? Swatch
 		{
 			get => GetValue(SwatchProperty);
 			set => SetValue(SwatchProperty, value);
@@ -460,7 +461,7 @@ namespace RALBENOR.Avalonia.Views.Controls
 			{
 				_editTextBox.Focus();
 				_editTextBox.SelectAll();
-			}, Avalonia.Threading.DispatcherPriority.Input);
+			}, global::Avalonia.Threading.DispatcherPriority.Input);
 		}
 
 		private void EditTextBox_KeyDown(object? sender, KeyEventArgs e)

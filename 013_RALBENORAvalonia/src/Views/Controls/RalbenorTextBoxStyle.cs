@@ -18,4 +18,9 @@ public enum RalbenorTextBoxStyle
     Outline,
     Transparent,
     Borderless,
+    Dark,
+    White,
+    Compact,
+    V2,
+    Inline,
 }

@@ -2,6 +2,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Media;
 
 namespace RALBENOR.Avalonia.Views.Controls.Utils {
