@@ -18,7 +18,7 @@ public interface IPixelContentSource : IContentSource, IDisposable
     /// <summary>
     /// The current raster frame, or <c>null</c> when no frame is ready yet this call.
     /// </summary>
-    PixelFrame? GetCurrentFrame();
+    PixelFrame GetCurrentFrame();
 
     /// <summary>
     /// This default implementation fixes the pipeline type for every implementer. Because it is

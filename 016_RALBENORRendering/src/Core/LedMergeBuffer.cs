@@ -1,6 +1,5 @@
 using System.Buffers;
 using System.Runtime.CompilerServices;
-using RALBENOR.Data.Enums;
 
 namespace RALBENOR.Rendering.Core;
 

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 
 using RALBENOR.Rendering.Utils;
 
-using RALBENOR.Data.Enums;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 

@@ -195,21 +195,21 @@ namespace RALBENOR.Rendering.Core
                 // The clear colour therefore has no effect here.
                 RenderPassDesc passDesc = new RenderPassDesc(
                     new RenderPassColorAttachment(
-                        textureHandle: targetTexture,
-                        loadAction: LoadAction.Load,
-                        storeAction: StoreAction.Store,
-                        clearColorR: 0.05f,  // Dark gray
-                        clearColorG: 0.05f,
-                        clearColorB: 0.05f,
-                        clearColorA: 1.0f
+                        Target: targetTexture,
+                        LoadAction: LoadAction.Load,
+                        StoreAction: StoreAction.Store,
+                        ClearR: 0.05f,  // Dark gray
+                        ClearG: 0.05f,
+                        ClearB: 0.05f,
+                        ClearA: 1.0f
                     ),
-                    depthStencilAttachment: default,
-                    depthLoadAction: LoadAction.Load,
-                    depthStoreAction: StoreAction.DontCare,
-                    clearDepth: 1.0f,
-                    clearStencil: 0,
-                    resolveTexture: default,
-                    depthResolveFilter: DepthResolveFilter.Sample0
+                    DepthStencil: default,
+                    DepthLoadAction: LoadAction.Load,
+                    DepthStoreAction: StoreAction.DontCare,
+                    ClearDepth: 1.0f,
+                    ClearStencil: 0,
+                    DepthResolveTarget: default,
+                    DepthResolveFilter: DepthResolveFilter.Sample0
                 );
 
                 // End is called inside the using block, so the encoder is ended before it is
@@ -293,21 +293,21 @@ namespace RALBENOR.Rendering.Core
                 {
                     RenderPassDesc passDesc = new RenderPassDesc(
                         new RenderPassColorAttachment(
-                            textureHandle: targetTexture,
-                            loadAction: LoadAction.Load,
-                            storeAction: StoreAction.Store,
-                            clearColorR: 0.05f,  // Dark gray
-                            clearColorG: 0.05f,
-                            clearColorB: 0.05f,
-                            clearColorA: 1.0f
+                            Target: targetTexture,
+                            LoadAction: LoadAction.Load,
+                            StoreAction: StoreAction.Store,
+                            ClearR: 0.05f,  // Dark gray
+                            ClearG: 0.05f,
+                            ClearB: 0.05f,
+                            ClearA: 1.0f
                         ),
-                        depthStencilAttachment: default,
-                        depthLoadAction: LoadAction.Load,
-                        depthStoreAction: StoreAction.DontCare,
-                        clearDepth: 1.0f,
-                        clearStencil: 0,
-                        resolveTexture: default,
-                        depthResolveFilter: DepthResolveFilter.Sample0
+                        DepthStencil: default,
+                        DepthLoadAction: LoadAction.Load,
+                        DepthStoreAction: StoreAction.DontCare,
+                        ClearDepth: 1.0f,
+                        ClearStencil: 0,
+                        DepthResolveTarget: default,
+                        DepthResolveFilter: DepthResolveFilter.Sample0
                     );
 
                     using (var encoder = m_rhi.BeginRenderPass(passDesc))

@@ -148,6 +148,7 @@ public sealed class RhiEngine : IDisposable
     /// </summary>
     private static IRhi CreateBackendForCurrentPlatform()
     {
+#if RALBENOR_RHI_BACKEND_METAL
         if (OperatingSystem.IsMacOS())
         {
             // The Metal backend requires macOS 14 or later; fail fast on older systems.
@@ -160,17 +161,22 @@ public sealed class RhiEngine : IDisposable
 
             return CreateMetalBackend();
         }
+#endif
 
-        throw new PlatformNotSupportedException(
-            $"RhiEngine currently supports only macOS (Metal). No backend for OS '{RuntimeInformation.OSDescription}'.");
+        // Without the native renderer the stand-in device runs the render stack: it keeps the
+        // resources and passes and draws nothing.
+        ClaudeDebugLog.Write($"RhiEngine: no GPU backend for OS '{RuntimeInformation.OSDescription}', using the Null stand-in.");
+        return new RALBENOR.Rendering.Rhi.Null.NullRhi();
     }
 
     /// <summary>
     /// The version check in CreateBackendForCurrentPlatform is the guard that satisfies the
     /// platform analyzer for this call.
     /// </summary>
+#if RALBENOR_RHI_BACKEND_METAL
     [System.Runtime.Versioning.SupportedOSPlatform("macos14.0")]
     private static IRhi CreateMetalBackend() => new RALBENOR.Rendering.Rhi.Metal.MetalBackend();
+#endif
 
     private void ThrowIfDisposed()
     {

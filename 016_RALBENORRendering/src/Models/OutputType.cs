@@ -19,4 +19,8 @@ public enum OutputType
     
     /// <summary>Recording/export to file.</summary>
     Recording,
+    /// <summary>A CPU-side consumer of sampled pixels.</summary>
+    SoftwareBuffer,
+    /// <summary>Shown inside the application window.</summary>
+    Internal,
 }

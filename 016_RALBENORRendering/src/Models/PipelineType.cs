@@ -15,4 +15,6 @@ public enum PipelineType
 
     /// <summary>Backend-generic RHI scene source.</summary>
     Rhi = 3,
+    /// <summary>Raster frames from an <see cref="Abstractions.IPixelContentSource"/>.</summary>
+    PixelFrame = 1,
 }

@@ -17,4 +17,12 @@ public enum PixelFormat
     Rgba16 = 20,
     Rgba16Float = 21,
     Nv12 = 30,
+    /// <summary>Upper-case name of <see cref="Nv12"/>.</summary>
+    NV12 = Nv12,
+    /// <summary>Upper-case name of <see cref="Rgba8"/>.</summary>
+    RGBA8 = Rgba8,
+    /// <summary>Upper-case name of <see cref="Bgra8"/>.</summary>
+    BGRA8 = Bgra8,
+    /// <summary>Chosen by the decoder per frame.</summary>
+    Auto = 40,
 }

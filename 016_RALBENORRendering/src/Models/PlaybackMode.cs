@@ -19,4 +19,6 @@ public enum PlaybackMode
     /// User explicitly paused the content.
     /// </summary>
     ManualPause = 2,
+    /// <summary>Plays continuously at normal speed.</summary>
+    StandardSpeed = 3,
 }

@@ -82,7 +82,7 @@ public sealed partial class LedMappingOutput : IOutputTarget, IDisposable
 
     public bool MergeAllCanvases => true;
 
-    public (int width, int height) MergedCanvasRenderFloor => (0, 0);
+    public (int Width, int Height) MergedCanvasRenderFloor => (0, 0);
     public int Priority => 0;
     public int RequestedWidth => 154;
     public int RequestedHeight => 162;

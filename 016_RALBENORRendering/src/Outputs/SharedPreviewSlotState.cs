@@ -8,5 +8,7 @@ public enum SharedPreviewSlotState
     Free,       // available to producer
     Producing,  // GPU rendering new frame; preview must not blit this slot
     PendingShow,// rendered; waiting to be shown
-    Showing,    // displayed; safe to release once next frame arrives
+    Showing,    // displayed; safe to release once next frame arrives,
+    /// <summary>Other name of <see cref="PendingShow"/>.</summary>
+    Produced = PendingShow,
 }

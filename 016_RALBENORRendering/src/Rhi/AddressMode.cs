@@ -8,4 +8,8 @@ public enum AddressMode
     ClampToEdge,
     Repeat,
     MirroredRepeat,
+    /// <summary>Short name of <see cref="ClampToEdge"/>.</summary>
+    Clamp = ClampToEdge,
+    /// <summary>Short name of <see cref="MirroredRepeat"/>.</summary>
+    Mirror = MirroredRepeat,
 }

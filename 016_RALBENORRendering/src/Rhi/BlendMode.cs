@@ -11,4 +11,10 @@ public enum BlendMode
     /// </summary>
     PremultipliedAlpha,
     Additive,
+    /// <summary>No blending, as <see cref="Opaque"/>.</summary>
+    None = Opaque,
+    /// <summary>Native name of <see cref="PremultipliedAlpha"/>.</summary>
+    Alpha = PremultipliedAlpha,
+    /// <summary>Other name of <see cref="PremultipliedAlpha"/>.</summary>
+    AlphaPremultiplied = PremultipliedAlpha,
 }

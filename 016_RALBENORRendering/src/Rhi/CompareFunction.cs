@@ -10,4 +10,5 @@ public enum CompareFunction
     LessEqual,
     Greater,
     GreaterEqual,
+    Equal,
 }

@@ -7,4 +7,8 @@ public enum DepthResolveFilter
 {
     Min,
     Max,
+    /// <summary>The depth of the first sample.</summary>
+    Sample0,
+    /// <summary>Depth is not resolved.</summary>
+    None,
 }

@@ -10,7 +10,10 @@ public static class ShaderLoader
         // The resource name depends on backend, e.g. stem "blit" on Vulkan loads "blit.spv".
         var ext = ExtensionFor(rhi.BackendKind);
         var resourceName = $"{stem}.{ext}";
-        var bytes = ReadBytes(typeof(ShaderLoader).Assembly, resourceName);
+        // The Null stand-in takes any bytecode, so shaders missing from this build load empty.
+        var bytes = rhi.BackendKind == RhiBackendKind.Null && !HasResource(resourceName)
+            ? []
+            : ReadBytes(typeof(ShaderLoader).Assembly, resourceName);
         return rhi.CreateShader(stage, bytes);
     }
 
@@ -20,6 +23,8 @@ public static class ShaderLoader
         ArgumentException.ThrowIfNullOrEmpty(stem);
 
         var ext = ExtensionFor(rhi.BackendKind);
+        if (rhi.BackendKind == RhiBackendKind.Null && !HasResource($"{stem}.{ext}"))
+            return [];
         return ReadBytes(typeof(ShaderLoader).Assembly, $"{stem}.{ext}");
     }
 
@@ -35,6 +40,9 @@ public static class ShaderLoader
         RhiBackendKind.Null   => "spv",
         _                     => throw new InvalidOperationException($"Unsupported backend kind {kind} for shader load"),
     };
+
+    private static bool HasResource(string resourceName) =>
+        typeof(ShaderLoader).Assembly.GetManifestResourceInfo(resourceName) != null;
 
     private static byte[] ReadBytes(System.Reflection.Assembly asm, string resourceName)
     {

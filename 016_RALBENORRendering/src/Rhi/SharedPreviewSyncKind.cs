@@ -8,4 +8,8 @@ public enum SharedPreviewSyncKind
     KeyedMutex = 0,
     Automatic = 1,
     Semaphores = 2,
+    /// <summary>Nothing to synchronise (one process, one device).</summary>
+    None = 3,
+    /// <summary>Synchronised by the swap chain that presents it.</summary>
+    Swapchain = 4,
 }

@@ -10,4 +10,8 @@ public enum StorageBufferUsage
 
     /// <summary>Shader may only read — e.g. a mapping or appearance input buffer.</summary>
     ShaderReadOnly,
+    /// <summary>Short name of <see cref="ShaderReadOnly"/>.</summary>
+    Read = ShaderReadOnly,
+    /// <summary>Short name of <see cref="ShaderReadWrite"/>.</summary>
+    ReadWrite = ShaderReadWrite,
 }

@@ -20,4 +20,20 @@ public enum TextureFormat
     Depth32Float,
     /// <summary> Planar YCbCr 4:2:0 bi-planar: luma plane followed by a half-width/half-height interleaved CbCr plane. </summary>
     Nv12,
+    /// <summary>Short name of <see cref="Bgra8Unorm"/>.</summary>
+    Bgra8 = Bgra8Unorm,
+    /// <summary>Short name of <see cref="Rgba8Unorm"/>.</summary>
+    Rgba8 = Rgba8Unorm,
+    /// <summary>DXGI name of <see cref="Rgba16Float"/>.</summary>
+    R16G16B16A16Float = Rgba16Float,
+    /// <summary>DXGI name of <see cref="Rgba32Float"/>.</summary>
+    R32G32B32A32Float = Rgba32Float,
+    R8Unorm,
+    Rg16Float,
+    R32Float,
+    R11G11B10Float,
+    /// <summary>DXGI name of <see cref="Depth32Float"/>.</summary>
+    D32Float = Depth32Float,
+    /// <summary>32-bit float depth with 8-bit stencil.</summary>
+    D32FloatS8X24,
 }

@@ -15,4 +15,14 @@ public enum TextureUsage
     /// Transient attachment, e.g. an MSAA color or depth buffer that never goes to main memory.
     /// </summary>
     Transient = 1 << 4,
+    /// <summary>Native name of <see cref="ShaderResource"/>.</summary>
+    Sampled = ShaderResource,
+    /// <summary>Native name of <see cref="RenderTarget"/>.</summary>
+    ColorAttachment = RenderTarget,
+    /// <summary>Native name of <see cref="Storage"/>.</summary>
+    ComputeWrite = Storage,
+    /// <summary>Backed by a texture the platform shares (IOSurface, shared handle).</summary>
+    External = 1 << 5,
+    /// <summary>Read back to the CPU.</summary>
+    HostRead = 1 << 6,
 }

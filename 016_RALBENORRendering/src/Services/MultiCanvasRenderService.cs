@@ -79,7 +79,7 @@ public sealed partial class MultiCanvasRenderService : IMultiCanvasRenderService
     private Func<Guid, string, byte?>? _automationValueProvider;
 
     // Supplies the automation values currently held, keyed by show canvas and parameter.
-    private Func<IReadOnlyCollection<KeyValuePair<(Guid ShowCanvasId, string ParameterName), byte>>>? _activeAutomationsProvider;
+    private Func<IReadOnlyCollection<KeyValuePair<(Guid CanvasId, string ParameterName), byte>>>? _activeAutomationsProvider;
 
     public MultiCanvasRenderService(
         ILoggerFactory? loggerFactory = null,
@@ -791,7 +791,7 @@ public sealed partial class MultiCanvasRenderService : IMultiCanvasRenderService
         set => _automationValueProvider = value;
     }
 
-    public Func<IReadOnlyCollection<KeyValuePair<(Guid ShowCanvasId, string ParameterName), byte>>>? ActiveAutomationsProvider
+    public Func<IReadOnlyCollection<KeyValuePair<(Guid CanvasId, string ParameterName), byte>>>? ActiveAutomationsProvider
     {
         set => _activeAutomationsProvider = value;
     }
@@ -908,7 +908,7 @@ public sealed partial class MultiCanvasRenderService : IMultiCanvasRenderService
     /// <summary>
     ///     Snapshots the canvas's current render state through the render engine.
     /// </summary>
-    public Task<CanvasRenderState> GetCanvasRenderStateAsync(string canvasId)
+    public Task<CanvasRenderState?> GetCanvasRenderStateAsync(string canvasId)
     {
         ArgumentException.ThrowIfNullOrEmpty(canvasId);
         return _engine.GetCanvasRenderStateAsync(canvasId);

@@ -17,7 +17,7 @@ namespace RALBENOR.Rendering.Utils;
 /// - ARM64: AdvSimd (128-bit, 16 bytes/op)
 /// Other hardware uses the scalar path.
 /// </summary>
-public static class SimdMergeOps
+public static partial class SimdMergeOps
 {
     /// <summary>
     /// Hardware accelerator detection result.

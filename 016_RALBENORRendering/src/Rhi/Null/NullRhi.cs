@@ -409,21 +409,21 @@ public sealed class NullRhi : IRhi
         }
         // The encoder is built outside the lock and holds a reference to this device. Its draw and
         // dispatch calls come back through RecordDraw, RecordDrawIndexed and RecordDispatch.
-        return new NullCommandEncoder(this, isCompute: false, captureConstants: _captureConstants);
+        return new NullRhiEncoder(this, isCompute: false, captureConstants: _captureConstants);
     }
 
     /// <summary>
     /// Most-recently-created Null compute <see cref="ICommandEncoder"/>. Diagnostic only;
     /// each new compute pass replaces it.
     /// </summary>
-    public NullCommandEncoder LastComputeEncoder { get; private set; }
+    public NullRhiEncoder? LastComputeEncoder { get; private set; }
 
     public ICommandEncoder BeginComputePass() {
         lock (_gate) {
             EnsureNotDisposed();
             _stats.ComputePasses++;
         }
-        var encoder = new NullCommandEncoder(this, isCompute: true, captureConstants: _captureConstants);
+        var encoder = new NullRhiEncoder(this, isCompute: true, captureConstants: _captureConstants);
         // This is set outside `_gate`; concurrent compute passes leave whichever encoder was
         // assigned last.
         LastComputeEncoder = encoder;

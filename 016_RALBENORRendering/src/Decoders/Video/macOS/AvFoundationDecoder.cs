@@ -24,7 +24,7 @@ namespace RALBENOR.Rendering.Decoders.Video.macOS;
 /// <see cref="TryAcquireCurrentGpuFrame"/> call is inside native code.
 /// </para>
 /// </remarks>
-public sealed class AvFoundationDecoder : IVideoDecoder, IDecoderResource
+public sealed class AvFoundationDecoder : IVideoDecoder, IGpuFrameSource
 {
     /// <summary>
     /// Opaque handle from evd_open. IntPtr.Zero means no native decoder is open, and every native
