@@ -19,7 +19,7 @@ public sealed class NoiseElectricRhiScene : IRhiScene, IDisposable
     public bool IsInitialized { get; private set; }
 
     // 7 API-exposed knobs as raw bytes.
-    [RALBENOR.Rendering.Core.SceneKnob(SnapOnMorph = true)]
+    [SceneKnob(SnapOnMorph = true)]
     public byte Speed { get; set; } = 35;
     public byte Intensity { get; set; } = 5;
     public byte Zoom { get; set; } = 10;

@@ -19,7 +19,7 @@ public sealed class NoiseLavaRhiScene : IRhiScene, IDisposable
     public bool IsInitialized { get; private set; }
 
     // 7 API-exposed knobs as raw bytes.
-    [RALBENOR.Rendering.Core.SceneKnob(SnapOnMorph = true)]
+    [SceneKnob(SnapOnMorph = true)]
     public byte Speed { get; set; } = 50;
     public byte Complexity { get; set; } = 35;
     public byte Force { get; set; } = 35;

@@ -2,6 +2,9 @@ namespace RALBENOR.Rendering.Services;
 
 public sealed partial class MultiCanvasRenderService
 {
+    /// <summary>Id of the preview output the service creates at initialization.</summary>
+    public const string PreviewOutputId = "preview";
+
     /// <summary>
     /// Records the show canvas a render canvas belongs to, so held automation values of that
     /// show canvas reach it. Unknown canvases are ignored.
