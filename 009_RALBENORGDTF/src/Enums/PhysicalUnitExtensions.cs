@@ -8,7 +8,7 @@ public static class PhysicalUnitExtensions
     /// <summary>
     /// Parses a PhysicalUnit from a string.
     /// </summary>
-    public static PhysicalUnit ParsePhysicalUnit(string? value)
+    public static PhysicalUnit ParsePhysicalUnit(this string? value)
     {
         // Null, empty or whitespace-only text maps to None, the same result as an unknown name.
         if (string.IsNullOrWhiteSpace(value))

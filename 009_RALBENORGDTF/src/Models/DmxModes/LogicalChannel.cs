@@ -1,3 +1,5 @@
+using RALBENOR.GDTF.Enums;
+
 namespace RALBENOR.GDTF.Models.DmxModes;
 
 /// <summary>

@@ -29,21 +29,7 @@ public static partial class RalbenorAudioInterop
 
     #region Device Enumeration
 
-    /// <summary>
-    /// Gets the number of available audio input devices.
-    /// </summary>
-    /// <returns>Device count, or -1 on error.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_get_device_count")]
-    public static partial int ralbenor_audio_get_device_count();
 
-    /// <summary>
-    /// Gets information about all available audio input devices.
-    /// </summary>
-    /// <param name="devices">Array to receive device information.</param>
-    /// <param name="maxCount">Maximum number of devices to return.</param>
-    /// <returns>Actual number of devices returned, or negative error code.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_get_devices")]
-    public static partial int ralbenor_audio_get_devices([Out] RalbenorAudioDeviceInfo[] devices, int maxCount);
 
     #endregion
 
@@ -81,38 +67,22 @@ public static partial class RalbenorAudioInterop
         }
     }
 
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_open_loopback")]
-    public static partial int ralbenor_audio_open_loopback(uint sampleRate, out nint ctx);
 
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_is_loopback")]
+    [LibraryImport(LibName, EntryPoint = "ralbenor_audio_is_loopback")]
     [return: MarshalAs(UnmanagedType.U1)]
     public static partial bool ralbenor_audio_is_loopback(nint ctx);
 
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_open")]
+    [LibraryImport(LibName, EntryPoint = "ralbenor_audio_open")]
     private static unsafe partial int ralbenor_audio_open(byte* deviceId, uint sampleRate, out nint ctx);
 
-    /// <summary>
-    /// Closes an audio capture device and releases all resources.
-    /// </summary>
-    /// <param name="ctx">Audio context handle.</param>
-    /// <returns>0 on success, negative error code on failure.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_close")]
-    public static partial int ralbenor_audio_close(nint ctx);
 
-    /// <summary>
-    /// Gets the actual sample rate being used.
-    /// </summary>
-    /// <param name="ctx">Audio context handle.</param>
-    /// <returns>Actual sample rate, or 0 on error.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_get_sample_rate")]
-    public static partial uint ralbenor_audio_get_sample_rate(nint ctx);
 
     /// <summary>
     /// Gets the number of channels.
     /// </summary>
     /// <param name="ctx">Audio context handle.</param>
     /// <returns>Number of channels, or 0 on error.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_get_channels")]
+    [LibraryImport(LibName, EntryPoint = "ralbenor_audio_get_channels")]
     public static partial ushort ralbenor_audio_get_channels(nint ctx);
 
     #endregion
@@ -124,7 +94,7 @@ public static partial class RalbenorAudioInterop
     /// </summary>
     /// <param name="ctx">Audio context handle.</param>
     /// <returns>0 on success, negative error code on failure.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_start")]
+    [LibraryImport(LibName, EntryPoint = "ralbenor_audio_start")]
     public static partial int ralbenor_audio_start(nint ctx);
 
     /// <summary>
@@ -132,67 +102,25 @@ public static partial class RalbenorAudioInterop
     /// </summary>
     /// <param name="ctx">Audio context handle.</param>
     /// <returns>0 on success, negative error code on failure.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_stop")]
+    [LibraryImport(LibName, EntryPoint = "ralbenor_audio_stop")]
     public static partial int ralbenor_audio_stop(nint ctx);
 
-    /// <summary>
-    /// Reads available audio samples into the buffer.
-    /// </summary>
-    /// <param name="ctx">Audio context handle.</param>
-    /// <param name="buffer">Output buffer for samples.</param>
-    /// <param name="sampleCount">Maximum number of samples to read.</param>
-    /// <returns>Number of samples actually read, or negative error code.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_audio_read")]
-    public static partial int ralbenor_audio_read(nint ctx, float[] buffer, int sampleCount);
 
     #endregion
 
     #region FFT
 
-    /// <summary>
-    /// Creates an FFT analysis context.
-    /// </summary>
-    /// <param name="fftSize">FFT size (must be power of 2, typically 8192).</param>
-    /// <param name="fft">Receives an FFT handle.</param>
-    /// <returns>0 on success, negative error code on failure.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_fft_create")]
-    public static partial int ralbenor_fft_create(int fftSize, out nint fft);
 
-    /// <summary>
-    /// Destroys an FFT analysis context.
-    /// </summary>
-    /// <param name="fft">FFT handle.</param>
-    /// <returns>0 on success, negative error code on failure.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_fft_destroy")]
-    public static partial int ralbenor_fft_destroy(nint fft);
 
     /// <summary>
     /// Gets the FFT size.
     /// </summary>
     /// <param name="fft">FFT handle.</param>
     /// <returns>FFT size, or 0 on error.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_fft_get_size")]
+    [LibraryImport(LibName, EntryPoint = "ralbenor_fft_get_size")]
     public static partial int ralbenor_fft_get_size(nint fft);
 
-    /// <summary>
-    /// Computes the power spectrum of the input signal.
-    /// </summary>
-    /// <param name="fft">FFT handle.</param>
-    /// <param name="signal">Input time-domain signal (fft_size samples).</param>
-    /// <param name="spectrum">Output power spectrum (fft_size/2 + 1 elements).</param>
-    /// <returns>0 on success, negative error code on failure.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_fft_power_spectrum")]
-    public static partial int ralbenor_fft_power_spectrum(nint fft, [In] float[] signal, [Out] float[] spectrum);
 
-    /// <summary>
-    /// Computes the spectral difference for beat detection onset detection.
-    /// </summary>
-    /// <param name="fft">FFT handle.</param>
-    /// <param name="signal">Input time-domain signal.</param>
-    /// <param name="csd">Output spectral difference (fft_size/2 + 1 elements).</param>
-    /// <returns>0 on success, negative error code on failure.</returns>
-    [LibraryImport("ralbenor_audio", EntryPoint = "ralbenor_fft_complex_spectral_diff")]
-    public static partial int ralbenor_fft_complex_spectral_diff(nint fft, [In] float[] signal, [Out] float[] csd);
 
     #endregion
 }
