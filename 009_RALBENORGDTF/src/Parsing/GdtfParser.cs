@@ -155,7 +155,7 @@ public static class GdtfParser
                 Name = e.Attribute("Name")?.Value ?? string.Empty,
                 Pretty = e.Attribute("Pretty")?.Value,
                 Feature = e.Attribute("Feature")?.Value,
-                PhysicalUnit = e.Attribute("PhysicalUnit")?.Value.ParsePhysicalUnit(),
+                PhysicalUnit = e.Attribute("PhysicalUnit")?.Value.ParsePhysicalUnit() ?? PhysicalUnit.None,
                 ActivationGroup = e.Attribute("ActivationGroup")?.Value,
                 MainAttribute = e.Attribute("MainAttribute")?.Value
             })

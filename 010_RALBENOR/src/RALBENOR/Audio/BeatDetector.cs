@@ -576,6 +576,81 @@ public sealed partial class BeatDetector : IBeatDetectorOutput
     /// Fold a tempo into the 80–160 BPM range by octave halving/doubling;
     /// the lag is scaled inversely.
     /// </summary>
+    /// <summary>
+    /// Causal comb filter over the onset history (BTrack-inspired): each lag in [minLag, maxLag]
+    /// is scored per band by how often an onset recurs one to CombHarmonics periods earlier
+    /// (within ±MaxFilterWidth frames), above what chance gives at that onset density, and
+    /// softly Rayleigh-weighted. The winner goes to the tempo arbiter, which decides whether the
+    /// beat period moves; the period is then folded into 80–160 BPM and blended in.
+    /// </summary>
+    private void EstimateTempo()
+    {
+        double rayleighMax = 0.0;
+        for (int n = _minLag; n <= _maxLag; n++)
+            rayleighMax = Math.Max(rayleighMax, _rayleighWeight[n]);
+
+        Span<int> onsetCounts = stackalloc int[BandCount];
+        for (int b = 0; b < BandCount; b++)
+            for (int i = 0; i < HistorySize; i++)
+                if (_onsetHistory[b, i]) onsetCounts[b]++;
+
+        double bestScore = 0.0;
+        int bestLag = 0;
+        Array.Clear(_bandPeriodicityScores);
+        for (int lag = _minLag; lag <= _maxLag; lag++)
+        {
+            double weight = rayleighMax > 0 ? 0.5 + 0.5 * _rayleighWeight[lag] / rayleighMax : 1.0;
+            double lagScore = 0.0;
+            for (int b = 0; b < BandCount; b++)
+            {
+                if (onsetCounts[b] == 0) continue;
+                int hits = 0, checks = 0;
+                for (int i = 0; i < HistorySize; i++)
+                {
+                    if (!_onsetHistory[b, (_historyPos - i + HistorySize) % HistorySize]) continue;
+                    for (int h = 1; h <= CombHarmonics; h++)
+                    {
+                        int back = i + h * lag;
+                        if (back + MaxFilterWidth >= HistorySize) break;
+                        checks++;
+                        for (int w = -MaxFilterWidth; w <= MaxFilterWidth; w++)
+                        {
+                            if (_onsetHistory[b, (_historyPos - back - w + 2 * HistorySize) % HistorySize])
+                            {
+                                hits++;
+                                break;
+                            }
+                        }
+                    }
+                }
+                if (checks == 0) continue;
+                double density = (double)onsetCounts[b] / HistorySize;
+                double chance = Math.Min(1.0, density * (2 * MaxFilterWidth + 1));
+                double bandScore = Math.Max(0.0, (double)hits / checks - chance) * density * weight;
+                _bandPeriodicityScores[b] = Math.Max(_bandPeriodicityScores[b], bandScore);
+                lagScore += bandScore;
+            }
+            if (lagScore > bestScore)
+            {
+                bestScore = lagScore;
+                bestLag = lag;
+            }
+        }
+
+        TempoVerdict verdict = _tempoArbiter.Observe(_bestLag, _bestAcfScore, bestLag, bestScore);
+        if (verdict.Action != TempoAction.Hold)
+        {
+            _bestLag = (int)Math.Round(verdict.PeriodFrames);
+            _bestAcfScore = bestScore;
+        }
+        if (_bestLag > 0)
+        {
+            var (_, foldedLag) = FoldTempo(_frameRate * 60.0 / _bestLag, _bestLag);
+            _beatPeriodFrames = _beatPeriodFrames * (1.0 - TempoBlendAlpha) + foldedLag * TempoBlendAlpha;
+        }
+        _rawConfidence = ComputeConfidence();
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static (double bpm, double lag) FoldTempo(double bpm, double lag)
     {

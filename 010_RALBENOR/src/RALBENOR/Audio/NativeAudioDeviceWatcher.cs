@@ -25,6 +25,27 @@ internal sealed class NativeAudioDeviceWatcher : IDisposable
         _handler = handler ?? throw new ArgumentNullException(nameof(handler));
     }
 
+    /// <summary>
+    /// Registers the native listener for this instance; a watcher started later replaces it.
+    /// </summary>
+    public unsafe void Start()
+    {
+        lock (s_lock)
+        {
+            if (_started) return;
+            s_instance = this;
+            delegate* unmanaged[Cdecl]<int, nint, void> callback = &OnNativeDeviceChange;
+            int rc = RalbenorAudioInterop.ralbenor_audio_set_device_change_listener((nint)callback, 0);
+            if (rc != RalbenorAudioInterop.RALBENOR_SUCCESS)
+            {
+                s_instance = null;
+                Log.Warning("[NativeAudioDeviceWatcher] native listener refused ({Rc})", rc);
+                return;
+            }
+            _started = true;
+        }
+    }
+
     public void Stop()
     {
         lock (s_lock)
