@@ -1,0 +1,49 @@
+using RALBENOR.Audio;
+using Xunit;
+
+namespace RALBENOR.Tests.Utils;
+
+/// <summary>Tempo from the audio spectrum: beat detection and the tempo arbiter's rules.</summary>
+public class AudioTempoTests
+{
+    [Fact]
+    public void BeatDetector_FindsTheTempoOfAKickDrumAt120Bpm()
+    {
+        const uint rate = 48000;
+        const int fft = 8192, hop = 256; // 187.5 frames per second
+        var detector = new BeatDetector(rate, fft, hop);
+        var quiet = new float[fft / 2 + 1];
+        var kick = new float[fft / 2 + 1];
+        for (int i = 0; i < kick.Length; i++)
+            kick[i] = i * rate / (double)fft < 150 ? 10f : 0.01f;
+        Array.Fill(quiet, 0.01f);
+
+        double framesPerBeat = rate / (double)hop * 60.0 / 120.0;
+        double next = 0;
+        for (int frame = 0; frame < 188 * 20; frame++)
+        {
+            bool onBeat = frame >= next;
+            if (onBeat) next += framesPerBeat;
+            detector.ProcessFrame(onBeat ? kick : quiet);
+        }
+
+        Assert.InRange(detector.TempoBpm, 115, 125);
+        Assert.True(detector.Confidence > 0);
+    }
+
+    [Fact]
+    public void TempoArbiter_AdoptsAtOnceWhenUnlocked_ButNeedsConfirmationToSwitch()
+    {
+        var arbiter = new TempoArbiter();
+        Assert.Equal(new TempoVerdict(TempoAction.Switch, 94), arbiter.Observe(0, 0, 94, 0.01));
+        Assert.Equal(TempoAction.Hold, arbiter.Observe(0, 0, 94, 0.001).Action);
+
+        Assert.Equal(TempoAction.Reinforce, arbiter.Observe(94, 0.01, 96, 0.01).Action);
+
+        Assert.Equal(TempoAction.Hold, arbiter.Observe(94, 0.01, 70, 0.02).Action);
+        Assert.Equal(TempoAction.Hold, arbiter.Observe(94, 0.01, 70, 0.02).Action);
+        var verdict = arbiter.Observe(94, 0.01, 70, 0.02);
+        Assert.Equal(TempoAction.Switch, verdict.Action);
+        Assert.Equal(70, verdict.PeriodFrames, 3);
+    }
+}
