@@ -20,6 +20,9 @@ public readonly record struct Contribution(
     /// </summary>
     public const int DefaultPriority = 100;
 
+    public const int PriorityProgrammer = ContributorPriority.Programmer;
+    public const int PriorityVstBase = ContributorPriority.Vst;
+
     /// <summary>
     /// Creates an LTP contribution with the default priority.
     /// </summary>

@@ -5,5 +5,5 @@ namespace RALBENOR.Merge;
 /// </summary>
 public interface ISourceSnapshot
 {
-    (SourceType source, int sourceId) GetActiveSource(int universeId, int channelId);
+    (SourceType Source, int Instance) GetActiveSource(int universeId, int channelId);
 }

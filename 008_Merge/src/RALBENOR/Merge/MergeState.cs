@@ -8,5 +8,13 @@ public enum MergeState
     Stopped,
     Initializing,
     Running,
-    Transitioning
+    Transitioning,
+    Waiting,
+    Faulted,
+    Disposing,
+    Disposed,
+    Normal = Running,
+    Live = Running,
+    Transition = Transitioning,
+    Error = Faulted
 }

@@ -23,7 +23,10 @@ public enum ContributorState
     Initializing,
     Ready,
     Transitioning,
-    Error
+    Error,
+    Active = Ready,
+    Idle,
+    NotInitialized
 }
 
 public enum BlendMode
@@ -32,7 +35,12 @@ public enum BlendMode
     Ltp,
     Add,
     Average,
-    Priority
+    Priority,
+    LTP = Ltp,
+    HTP = Htp,
+    Max = Htp,
+    LatestTouchWins = Ltp,
+    Override = Priority
 }
 
 public interface IMergeEngine

@@ -1,3 +1,5 @@
+using OutputConstants = RALBENOR.Merge.Service.ProgramFadeChannelPlan;
+
 namespace RALBENOR.Merge;
 
 /// <summary>

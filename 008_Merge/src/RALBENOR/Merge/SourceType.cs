@@ -15,5 +15,16 @@ public enum SourceType
     Vst,
     Audio,
     Submaster,
-    DmxInput
+    DmxInput,
+    Automation,
+    LiveOverride,
+    MIDI = Midi,
+    Dmx = DmxInput,
+    Manual = FaderBase,
+    Resting = FaderBase,
+    FaderOverride = Programmer,
+    GoButton = Oscillator,
+    Sound = LedMapping,
+    Playing = Scene,
+    Sum = Submaster
 }

@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 
+using OutputConstants = RALBENOR.Merge.Service.ProgramFadeChannelPlan;
+
 namespace RALBENOR.Merge;
 
 /// <summary>
@@ -165,6 +167,34 @@ public sealed class UnifiedMergeEngine : IMergeEngine, IDisposable
             contribution.BlendMode,
             contribution.Source,
             contribution.SourceInstance);
+    }
+
+    [MethodImpl(MethodImplOptions.AggressiveOptimization)]
+    public void ContributeBatch(ReadOnlySpan<Contribution> contributions)
+    {
+        for (var i = 0; i < contributions.Length; i++)
+        {
+            Contribute(in contributions[i]);
+        }
+    }
+
+    /// <summary>
+    /// Fallback values only fill channels no other source wrote this frame; any later
+    /// contribution replaces them.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.AggressiveOptimization)]
+    public void ContributeFallbackBatch(ReadOnlySpan<Contribution> contributions)
+    {
+        for (var i = 0; i < contributions.Length; i++)
+        {
+            ref readonly var c = ref contributions[i];
+            if ((uint)c.UniverseId >= (uint)_universeCount || (uint)c.ChannelId >= (uint)OutputConstants.ChannelsPerUniverse)
+            {
+                continue;
+            }
+
+            ContributeInternal(c.UniverseId, c.ChannelId, c.Value, c.Priority, c.BlendMode, c.Source, c.SourceInstance, forceTakeover: true);
+        }
     }
 
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]

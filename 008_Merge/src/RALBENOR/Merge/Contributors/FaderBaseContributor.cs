@@ -63,6 +63,33 @@ public sealed partial class FaderBaseContributor : AlwaysReadyContributorBase
     }
 
     /// <summary>
+    /// Writes every fader's value, then locks the channels of locked faders so no other source
+    /// changes them this frame.
+    /// </summary>
+    public override void Contribute(IMergeEngine engine, long timestamp)
+    {
+        var faders = _dataSource.GetFaders().Span;
+        EnsureCapacity(faders.Length);
+        int count = 0;
+        for (int i = 0; i < faders.Length; i++)
+        {
+            var fader = faders[i];
+            if (fader.DmxAddress < 0) continue;
+            _buffer[count++] = new Contribution(
+                fader.DmxAddress / 512, fader.DmxAddress % 512, fader.Value, EffectivePriority, EffectiveBlendMode, timestamp, SourceType.FaderBase, _instanceId);
+        }
+
+        if (count > 0)
+            engine.ContributeBatch(_buffer.AsSpan(0, count));
+
+        for (int i = 0; i < faders.Length; i++)
+        {
+            if (faders[i].IsLocked && faders[i].DmxAddress >= 0)
+                engine.SetChannelLocked(faders[i].DmxAddress, true);
+        }
+    }
+
+    /// <summary>
     /// Double contribution buffer capacity when a frame's faders exceed it.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

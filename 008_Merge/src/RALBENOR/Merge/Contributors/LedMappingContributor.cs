@@ -1,6 +1,5 @@
 using System;
 
-using RALBENOR.Merge.Abstractions.Configuration;
 using RALBENOR.Merge.Security;
 
 namespace RALBENOR.Merge.Contributors;
@@ -53,6 +52,27 @@ public sealed class LedMappingContributor : ContributorBase
 
     protected override void OnTransitionBeginCore() { dataSource.OnTransitionBegin(); }
     protected override void OnTransitionEndCore() { dataSource.OnTransitionEnd(); }
+    /// <summary>
+    /// Injects the LED engine output while LED mapping is active: the high byte of each 16-bit
+    /// level goes to the coarse channel, the low byte to the fine channel when there is one.
+    /// </summary>
+    public override void Contribute(IMergeEngine engine, long timestamp)
+    {
+        if (!dataSource.HasActiveLedMapping) return;
+        var outputs = dataSource.GetLedContributions().Span;
+        EnsureBuffer(outputs.Length * 2);
+        int index = 0;
+        foreach (var output in outputs)
+        {
+            InjectValue(ref index, output.DmxAddress, (byte)(output.Value >> 8), timestamp);
+            InjectValue(ref index, output.FineDmxAddress, (byte)(output.Value & 0xFF), timestamp);
+        }
+
+        sequence++;
+        if (index > 0)
+            engine.ContributeBatch(contributionBuffer.AsSpan(0, index));
+    }
+
     /// <summary>Inject a single channel into the buffer (non-hot path).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     private void InjectValue(ref int index, int dmxAddress, byte value, long timestamp)

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-using RALBENOR.Merge.Abstractions.Configuration;
 using RALBENOR.Merge.Security;
 
 namespace RALBENOR.Merge.Contributors;

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 
-using RALBENOR.Merge.Abstractions.Configuration;
 using RALBENOR.Merge.Security;
 
 namespace RALBENOR.Merge.Contributors;

@@ -72,6 +72,23 @@ public sealed class ProgrammerContributor : AlwaysReadyContributorBase
         _dataSource.OnTransitionEnd();
     }
 
+    /// <inheritdoc/>
+    public override void Contribute(IMergeEngine engine, long timestamp)
+    {
+        var faders = _dataSource.GetProgrammerFaders().Span;
+        EnsureBufferCapacity(faders.Length);
+        int written = 0;
+        foreach (var fader in faders)
+        {
+            if (fader.DmxAddress < 0) continue;
+            _contributionBuffer[written++] = new Contribution(
+                fader.DmxAddress / 512, fader.DmxAddress % 512, fader.Value, EffectivePriority, EffectiveBlendMode, timestamp, SourceType.Programmer, _instanceId);
+        }
+
+        if (written > 0)
+            engine.ContributeBatch(_contributionBuffer.AsSpan(0, written));
+    }
+
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     private void EnsureBufferCapacity(int required)
     {

@@ -105,21 +105,21 @@ public sealed class VstContributor : IContributor
             var dmxValue = MapToDmx(f);
 
             //   universe = address / width,  channel = address % width
-            int universe = f.DmxAddress / Gma64Fader.DmxUniverseWidth;
-            int channel  = f.DmxAddress % Gma64Fader.DmxUniverseWidth;
+            int universe = f.DmxAddress / 512;
+            int channel  = f.DmxAddress % 512;
 
             EnsureBufferCapacity(count + 1);
             // Every contribution gets the same priority and blend mode. Both are read again for
             // each fader, so a concurrent override can make one batch mixed.
             _buf[count++] = new Contribution(
-                universe: universe,
-                channel:  channel,
-                value:    dmxValue,
-                priority: EffectivePriority,
-                blendMode: EffectiveBlendMode,
-                timestamp: timestamp,
-                sourceType: SourceType.Vst,
-                sourceInstance: _instanceId);
+                universe,
+                channel,
+                dmxValue,
+                EffectivePriority,
+                EffectiveBlendMode,
+                timestamp,
+                SourceType.Vst,
+                _instanceId);
         }
 
         // Only the filled prefix of the reused buffer is passed. Entries from earlier frames past

@@ -8,5 +8,12 @@ public enum PoisonTarget
     ChannelMapOffset,
     OutputTimingOffset,
     UniverseDriftRate,
-    CalibrationOffset
+    CalibrationOffset,
+    UiGamma,
+    OutputPixelDrift,
+    FixtureImport,
+    Frame,
+    Speed,
+    Intensity,
+    Position
 }

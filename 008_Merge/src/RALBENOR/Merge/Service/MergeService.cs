@@ -1,7 +1,7 @@
 using System.Collections.Immutable;
 using RALBENOR.Merge.Analytics;
 using RALBENOR.Merge.Security;
-using RALBENOR.Merge.Timing;
+using RALBENOR.Rendering.Timing;
 using RALBENOR.Merge.Win32;
 using Microsoft.Extensions.Logging;
 
@@ -806,7 +806,7 @@ public sealed class MergeService : IMergeService, IDisposable
         using (_contributorLock.EnterScope())
         {
             // Return a copy to avoid holding lock during iteration
-            return new ReadOnlyArrayList<IContributor>(_capturedContributors.ToArray());
+            return Array.AsReadOnly(_capturedContributors.ToArray());
         }
     }
 

@@ -34,7 +34,7 @@ public static class OscillatorFadeExclusion
             // channel 6. Negative keys yield a negative channel.
             int universeId = channelKey / ProgramFadeChannelPlan.ChannelsPerUniverse;
             int channelId = channelKey % ProgramFadeChannelPlan.ChannelsPerUniverse;
-            (MergeSourceIndex source, _) =
+            (SourceType source, _) =
                 sourceSnapshot.GetActiveSource(universeId, channelId);
             if ((int)source == OscillatorOwnerIndex)
             {
