@@ -89,6 +89,9 @@ public enum SourceTag : Byte
     Midi       = 4,
     Audio      = 5,
     Automation = 6,
+    Osc1       = 7,
+    Osc2       = 8,
+    Osc3       = 9,
 }
 
 public enum VstMapBlock : Byte
