@@ -3,13 +3,6 @@ using Melanchall.DryWetMidi.Multimedia;
 namespace RALBENOR.Midi;
 
 /// <summary>
-/// A record structure for holding midi input device information.
-/// </summary>
-/// <param name="Identifier">An identifier to uniquely distinguish a midi input device by.</param>
-/// <param name="Name">An user-friendly display name for a midi input device.</param>
-public sealed record class MidiInputDeviceInfo (string Identifier, string Name);
-
-/// <summary>
 /// A static utility class to find and acquire a list of midi input devices via <see cref="MidiInputDeviceInfo"/> read from the system.
 /// </summary>
 public static class MidiInputList

@@ -54,7 +54,7 @@ public sealed class MidiServiceFactory : IMidiServiceFactory
         // thrown for any other provider value. Its message names DryWetMidi alone.
         return providerType switch
         {
-            MidiProviderType.CommonsMidi => new MidiService(config, this.logger, filesystemProvider, appSettings, deviceProvider, tempoCalculator),
+            MidiProviderType.RtMidi => new MidiService(config, this.logger, filesystemProvider, appSettings, deviceProvider, tempoCalculator),
             MidiProviderType.DryWetMidi => new DryWetMidiService(config, this.logger, filesystemProvider, appSettings, deviceProvider, tempoCalculator),
 
             _ => throw new NotSupportedException($"Midi provider type {providerType} is not supported. Supported types are: DryWetMidi.")

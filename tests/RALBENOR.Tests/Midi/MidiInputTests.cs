@@ -1,0 +1,45 @@
+using Melanchall.DryWetMidi.Multimedia;
+using RALBENOR.Midi;
+using Xunit;
+
+namespace RALBENOR.Tests.Midi;
+
+/// <summary>MIDI inputs listed and followed through hot-plug, over the DryWetMidi stand-in's devices.</summary>
+public class MidiInputTests
+{
+    [Fact]
+    public void Watcher_ListsInputs_AndReportsPlugAndUnplug()
+    {
+        using var keyboard = StandInInputDevices.Plug("Keyboard");
+        using var watcher = MidiDeviceWatcherFactory.Create(TimeProvider.System);
+        var changes = new List<IReadOnlyList<MidiInputDeviceInfo>>();
+        watcher.InputsChanged += changes.Add;
+
+        watcher.Start();
+        Assert.Contains(new MidiInputDeviceInfo("Keyboard", "Keyboard"), watcher.CurrentInputs);
+
+        var pads = StandInInputDevices.Plug("Pads");
+        Assert.Contains(new MidiInputDeviceInfo("Pads", "Pads"), changes.Last());
+        pads.Dispose();
+        Assert.DoesNotContain(new MidiInputDeviceInfo("Pads", "Pads"), changes.Last());
+        Assert.Equal(2, changes.Count);
+    }
+
+    [Fact]
+    public void Watcher_KeepsLastList_WhenEnumerationFailsOrNothingChanged()
+    {
+        bool fail = false;
+        var inputs = new[] { new MidiInputDeviceInfo("A", "A") };
+        using var watcher = new DryWetMidiDeviceWatcher(() => fail ? throw new InvalidOperationException() : inputs);
+        int raised = 0;
+        watcher.InputsChanged += _ => raised++;
+        watcher.Start();
+
+        watcher.Refresh();
+        fail = true;
+        watcher.Refresh();
+
+        Assert.Equal(0, raised);
+        Assert.Equal(inputs, watcher.CurrentInputs);
+    }
+}
