@@ -54,6 +54,7 @@ namespace RALBENOR
         }
 
         public static IServiceProvider ServiceProvider => ServiceProviderAccessor.Provider;
+        public static IServiceProvider Services => ServiceProvider;
 
         /// <summary>
         /// Resolves localization on every call. Per its name, FindLocalizedStringOrReturnTheKey

@@ -1,3 +1,9 @@
+using Avalonia;
+using Avalonia.ReactiveUI;
+using Projektanker.Icons.Avalonia;
+using Projektanker.Icons.Avalonia.FontAwesome;
+using ReactiveUI;
+
 namespace RALBENOR
 {
     internal static class ConstructionSetup
@@ -14,7 +20,7 @@ namespace RALBENOR
                 {
                     // Set after setup so ReactiveUI marshals main-thread work through Avalonia's
                     // dispatcher instead of its default scheduler.
-                    RxSchedulers.MainThreadScheduler = AvaloniaScheduler.Instance;
+                    RxApp.MainThreadScheduler = AvaloniaScheduler.Instance;
                 });
         }
 
