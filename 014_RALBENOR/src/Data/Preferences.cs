@@ -235,7 +235,7 @@ public partial class Preferences : ReactiveObject, IVersionedSettings
     /// The byte value representing the frame rate (FPS) for rendering the UI during a live show.
     /// This is a byte to save disk writes. 
     /// </summary>
-    public byte UiRenderingFps { get; set; } = Utils.Utils.ConvertMillisecondsToFps(50);
+    public byte UiRenderingFps { get; set; } = RALBENOR.Utils.Utils.ConvertMillisecondsToFps(50);
     
     /// <summary>
     /// The target packets per second for a given DMX port.

@@ -37,9 +37,4 @@ public enum PixelOrderingType
     WBGR,
     RGBWA,
     RGBAW,
-    Rgb = RGB,
-    Rbg = RBG,
-    Grb = GRB,
-    Gbr = GBR,
-    Bgr = BGR,
 }

@@ -1,0 +1,89 @@
+using System.Diagnostics;
+using HiResolutionTimer;
+using RALBENOR.Data;
+using RALBENOR.Data.Timers;
+using Xunit;
+
+namespace RALBENOR.Tests.DataTests;
+
+/// <summary>Tap tempo (TempoCalculator) and the high-resolution frame timer that paces output.</summary>
+public class TempoAndTimerTests
+{
+    /// <summary>A clock the test moves by hand.</summary>
+    private sealed class ManualClock : TimeProvider
+    {
+        private long _ticks;
+        public override long TimestampFrequency => TimeSpan.TicksPerSecond;
+        public override long GetTimestamp() => _ticks;
+        public void Advance(int milliseconds) => _ticks += TimeSpan.FromMilliseconds(milliseconds).Ticks;
+    }
+
+    [Fact]
+    public void TapsHalfASecondApart_Give120Bpm_AndPublishTheTempo()
+    {
+        var clock = new ManualClock();
+        var tempo = new TempoCalculator(clock);
+        var published = new List<double>();
+        using var _ = tempo.TimeUpdated.Subscribe(t => published.Add(t.bpm));
+
+        Assert.Equal(0, tempo.AddOneBeat());
+        double bpm = 0;
+        for (int i = 0; i < 4; i++)
+        {
+            clock.Advance(500);
+            bpm = tempo.AddOneBeat();
+        }
+
+        Assert.Equal(120, bpm, 6);
+        Assert.Equal(new double[] { 120, 120, 120, 120 }, published);
+    }
+
+    [Fact]
+    public void TapRules_TooFastIsIgnored_TooSlowStartsOver_AverageKeepsTheLast16()
+    {
+        var clock = new ManualClock();
+        var tempo = new TempoCalculator(clock);
+        tempo.AddOneBeat();
+        clock.Advance(500);
+        tempo.AddOneBeat();                       // 120
+        clock.Advance(1000);
+        Assert.Equal(90, tempo.AddOneBeat(), 6);  // (120 + 60) / 2
+
+        clock.Advance(30);                        // under 50 ms: ignored, the average stays
+        Assert.Equal(90, tempo.AddOneBeat(), 6);
+        clock.Advance(470);                       // measured from the last accepted tap: 500 ms
+        Assert.Equal(100, tempo.AddOneBeat(), 6); // (120 + 60 + 120) / 3
+
+        clock.Advance(3001);                      // over 3 s: the taps start over
+        Assert.Equal(0, tempo.AddOneBeat());
+        for (int i = 0; i < 16; i++)
+        {
+            clock.Advance(1000);
+            tempo.AddOneBeat();                   // sixteen taps at 60 BPM
+        }
+        for (int i = 0; i < 16; i++)
+        {
+            clock.Advance(250);
+            tempo.AddOneBeat();                   // sixteen at 240 push the 60s out
+        }
+        clock.Advance(250);
+        Assert.Equal(240, tempo.AddOneBeat(), 6);
+    }
+
+    [Fact]
+    public void PeriodicWaitTimer_TicksOncePerPeriod_AndStopReleasesTheWait()
+    {
+        using var timer = new RalbenorTimerPeriodicWait(new HighResolutionTimer());
+        timer.Start(TimeSpan.FromMilliseconds(20));
+        var sw = Stopwatch.StartNew();
+        for (int i = 0; i < 5; i++)
+            timer.WaitForTrigger();
+        sw.Stop();
+        Assert.InRange(sw.Elapsed.TotalMilliseconds, 95, 400);
+
+        timer.Stop();
+        sw.Restart();
+        timer.WaitForTrigger();
+        Assert.True(sw.Elapsed.TotalMilliseconds < 15);
+    }
+}
