@@ -218,7 +218,7 @@ public sealed class DeviceContainer : IDeviceContainer
         // replaced the entry, this pass disposes nothing.
         foreach (var kvp in _connectedDeviceContainer)
         {
-            if (kvp.Key is not UsbDescription || !MatchesAddress(kvp.Key.Endpoint, address) || !_connectedDeviceContainer.TryRemove(kvp))
+            if (kvp.Key is not DeviceEndpointDescription || !MatchesAddress(kvp.Key.Endpoint, address) || !_connectedDeviceContainer.TryRemove(kvp))
             {
                 continue;
             }
@@ -236,7 +236,7 @@ public sealed class DeviceContainer : IDeviceContainer
             // Only offline placeholders are evicted, so the next GetConnectedDevice call builds a
             // real device now that the address is live again; real connections already in the
             // cache are left alone.
-            if (kvp.Value is OfflineConnectedDevice && kvp.Key is UsbDescription && MatchesAddress(kvp.Key.Endpoint, address))
+            if (kvp.Value is OfflineConnectedDevice && kvp.Key is DeviceEndpointDescription && MatchesAddress(kvp.Key.Endpoint, address))
             {
                 _connectedDeviceContainer.TryRemove(kvp);
             }
@@ -304,7 +304,7 @@ public sealed class DeviceContainer : IDeviceContainer
             // A USB endpoint whose address is not live gets a placeholder that refuses to send, so
             // no native open is attempted on an unplugged device. Without an attached registry
             // every address counts as online.
-            var device = endpoint is UsbDescription && !IsOnlineAddress(endpoint.Endpoint)
+            var device = endpoint is DeviceEndpointDescription && !IsOnlineAddress(endpoint.Endpoint)
                 ? new OfflineConnectedDevice(endpoint.Endpoint)
                 : _deviceFactory(endpoint, logger);
 
@@ -316,7 +316,7 @@ public sealed class DeviceContainer : IDeviceContainer
 
     private IConnectedDevice CreateConnectedDevice(IDeviceEndpointDescription endpoint, IRalbenorLogger logger)
     {
-        if (endpoint is UsbDescription)
+        if (endpoint is DeviceEndpointDescription)
         {
             var devices = Volatile.Read(ref _devicePaths);
             var nativePath = devices.TryGetValue(endpoint.Endpoint, out var devicePath) ? devicePath : string.Empty;
@@ -334,7 +334,7 @@ public sealed class DeviceContainer : IDeviceContainer
                 logger);
         }
 
-        if (endpoint is SerialPortDesc)
+        if (endpoint is Ftd2xxNetDeviceEndpointDescription)
         {
             return new Ftd2xxNetDevice(endpoint, logger);
         }

@@ -42,7 +42,7 @@ public sealed class OutputFabric : IOutputFabric
         UdpHub = new UdpHub(TimingProvider, SerilogLogger.Instance);
         // OutputHub receives this instance before EspFabric and DataSerializer are assigned, so
         // anything it reads from the fabric during its own construction sees those two as null.
-        OutputHub = new OutputHub(outputFabric: this);
+        OutputHub = new OutputHub();
         EspFabric = new EspFabric();
         DataSerializer = DORMEREL.Devices.Serialization.DataSerializer.Instance;
     }

@@ -22,8 +22,8 @@ public class OutputHub(
 ) : RalbenorTimerBackgroundWorker("devices hub"), IOutputHub
 {
 
-    private readonly IOutputDeviceClassificator outputDeviceClassificator = outputDeviceClassificator ?? new DefaultOutputDeviceClassificator();
-    private readonly IDeviceContainer deviceContainer = deviceContainer ?? new ConnectedDevices();
+    private readonly IOutputDeviceClassificator outputDeviceClassificator = outputDeviceClassificator ?? new OutputDeviceClassificator();
+    private readonly IDeviceContainer deviceContainer = deviceContainer ?? DeviceContainer.Instance;
     private readonly ILockHub lockHub = lockHub ?? new LockHub();
 
     private IDeviceContainer Devices => deviceContainer;
@@ -337,11 +337,11 @@ public class OutputHub(
             // passed on as the endpoint identifier.
             var str = FtdiApplicationEnvironment.Instance.GetName(DeviceNames.FTDI).Length;
             var ftdiInfo = config.Address[str..];
-            return new FtdiDeviceEndpoint(ftdiInfo, config.Type);
+            return new Ftd2xxNetDeviceEndpointDescription(ftdiInfo, config.Type);
         }
         if (Classificator.IsUsbDevice(config))
         {
-            return new UsbDeviceEndpoint(config.Address);
+            return new DeviceEndpointDescription(config.Address);
         }
 
         // Configs that are neither FTDI nor USB devices are rejected rather than given a default

@@ -282,7 +282,7 @@ internal sealed class FootswitchService : IFootswitchService
 		// action.
 		RemoveExistingActions(channelIndex, destination, footswitchActionsContainer);
 		// ActionType.None just clears the gesture.
-		if (actionType != ActionType.None)
+		if (actionType != ActionType.NoAction)
 		{
 			var action = footswitchActionsContainer.GetAction(actionType);
 			destination[channelIndex].AddAction(action);

@@ -1,5 +1,6 @@
 namespace RALBENOR.Output.OutputDevices;
 
+using RALBENOR.Data;
 using RALBENOR.Output.Footswitch;
 using DORMEREL.Devices;
 using DORMEREL.Devices.MessageFilters;

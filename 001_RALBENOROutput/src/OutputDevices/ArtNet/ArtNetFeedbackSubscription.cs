@@ -63,7 +63,7 @@ public sealed class ArtNetFeedbackSubscription(
 		return _networkAddressClassificator.IsFromTheSameSubnet(in networkAddress, in networkMask, in sourceAddress, in sourceMask);
 	}
 	private void SetArtNetPacketHandler(in ArtNetPacketRef packetRef) {
-		if (packetRef.OpCode == ArtNetOpCode.Poll) {
+		if (packetRef.OpCode == ArtNetOpCodeFlags.Poll) {
 			ArtPollReplyPacket packet = new() {
 				LongName = _artNetDevice.Name,
 				ShortName = _artNetDevice.ShortName,
@@ -74,7 +74,7 @@ public sealed class ArtNetFeedbackSubscription(
 			// configured name, port and address.
 			_sender.SendUnicast(packet.ToArray(), packetRef.Source.Address);
 		}
-		else if (packetRef.OpCode == ArtNetOpCode.DMX) {
+		else if (packetRef.OpCode == ArtNetOpCodeFlags.Dmx) {
 			IUniverseListener? listener = UniverseListener;
 			// DMX frames that arrive with no listener attached are dropped.
 			if (listener is null) {

@@ -54,7 +54,7 @@ namespace RALBENOR.Output.OutputDevices.MessageFilters
             return result;
         }
 
-        public (int Start, int End) FindMessage(byte[] data)
+        public (int start, int end) FindMessage(byte[] data)
         {
             var (start, end) = MessageFilter.FindMessage(data);
             // The whole buffer is formatted as hex on every call, so the cost grows with the input
