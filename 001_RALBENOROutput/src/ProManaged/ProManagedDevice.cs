@@ -15,7 +15,6 @@ using DORMEREL.Devices.MessageHandlers;
 using DORMEREL.Devices.Serialization;
 using Serilog;
 using static RALBENOR.Data.Logger.SerilogLogger;
-using static RALBENOR.Output.ProManaged.Constants.Constants;
 
 namespace RALBENOR.Output.ProManaged
 {

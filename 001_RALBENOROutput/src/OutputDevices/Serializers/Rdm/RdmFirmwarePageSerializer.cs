@@ -1,3 +1,4 @@
+using static DORMEREL.Devices.Data.RdmData;
 
 namespace RALBENOR.Output.OutputDevices.Serializers.Rdm
 {

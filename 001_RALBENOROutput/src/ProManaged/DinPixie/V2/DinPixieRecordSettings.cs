@@ -2,7 +2,7 @@ using RALBENOR.Output.ProManaged.StandaloneShow;
 
 namespace RALBENOR.Output.ProManaged.DinPixie.V2;
 
-public sealed record DinPixieRecordSettings(ushort StartUniverse, int Channels, DinPixieRecordTrigger Trigger, int FramesPerSecond = DefaultFramesPerSecond) {
+public sealed record DinPixieRecordSettings(ushort StartUniverse, int Channels, DinPixieRecordTrigger Trigger, int FramesPerSecond = DinPixieRecordSettings.DefaultFramesPerSecond) {
     public const int DefaultFramesPerSecond = 44;
     public static IReadOnlyList<int> FrameRates { get; } = [DeviceSensorCommandType.PulseChannelInterval, DeviceLinkCommandType.ProbeRetryDelay, DeviceRecord.MaximumOutputFrames];
     public const int ChannelsPerUniverse = 512;
