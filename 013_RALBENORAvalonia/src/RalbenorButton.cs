@@ -8,6 +8,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using RALBENOR.Data;
 using RALBENOR.ViewModels.Show;
+using RALBENOR.Avalonia.Views.Controls;
 
 namespace RALBENOR.Avalonia;
 

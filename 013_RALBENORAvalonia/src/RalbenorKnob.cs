@@ -933,7 +933,7 @@ namespace RALBENOR.Avalonia
 
         public void RefreshMidiControlName(MidiMappingData midiMapping)
         {
-            MidiControlName = MidiUtils.GetMidiControlName(midiMapping, specifyNote: true);
+            MidiControlName = MidiUtils.GetMidiControlName(midiMapping, true);
         }
 
         static RalbenorKnob()

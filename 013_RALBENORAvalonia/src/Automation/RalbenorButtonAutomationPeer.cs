@@ -6,6 +6,8 @@ using RALBENOR.Avalonia.Views.Controls;
 
 namespace RALBENOR.Avalonia.Automation;
 
+using RalbenorButton = RALBENOR.Avalonia.Views.Controls.RalbenorButton;
+
 /// <summary>
 /// Presents <see cref="RalbenorButton"/> to UI Automation: an <see cref="IInvokeProvider"/>
 /// whose invocation is exactly a click — it calls the button's own activation path

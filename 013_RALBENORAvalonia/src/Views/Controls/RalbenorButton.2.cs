@@ -27,4 +27,7 @@ public enum RalbenorButtonStyle
     Action,
     Tile,
     Ghost,
+    Dark,
+    Blue,
+    White,
 }

@@ -295,7 +295,7 @@ public class RalbenorButton : TemplatedControl, ICompactable
     {
         // The name is recalculated only when a mapping is passed in, so callers refresh it after
         // each mapping change.
-        MidiControlName = midiMapping.GetMidiControlName(true);
+        MidiControlName = MidiUtils.GetMidiControlName(midiMapping, true);
     }
 
     #endregion
@@ -823,7 +823,7 @@ public class RalbenorButton : TemplatedControl, ICompactable
             // While detached, no subscription exists to swap. OnAttachedToLogicalTree subscribes
             // to whatever Command is current at that point, so subscribing here too would
             // subscribe twice.
-            if (IsAttachedToLogicalTree)
+            if (((global::Avalonia.LogicalTree.ILogical)this).IsAttachedToLogicalTree)
             {
                 if (change.OldValue is ICommand oldCommand)
                     oldCommand.CanExecuteChanged -= OnCanExecuteChanged;

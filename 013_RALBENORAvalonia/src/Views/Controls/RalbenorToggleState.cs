@@ -24,4 +24,6 @@ public enum RalbenorToggleState
     Active,
     Enabled,
     Disabled,
+    On,
+    Off,
 }
