@@ -1,0 +1,183 @@
+using System.Windows.Input;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using RALBENOR.Avalonia;
+using RALBENOR.Avalonia.Views.Controls;
+using Xunit;
+
+namespace RALBENOR.Tests.Controls;
+
+public class ControlsTests
+{
+    private sealed class Cmd(Func<bool>? canExecute = null) : ICommand
+    {
+        public List<object?> Runs { get; } = new();
+        public Action? OnRun { get; init; }
+        public event EventHandler? CanExecuteChanged;
+        public bool CanExecute(object? parameter) => canExecute?.Invoke() ?? true;
+        public void Execute(object? parameter) { Runs.Add(parameter); OnRun?.Invoke(); }
+        public void Raise() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private static Window Show(Control content)
+    {
+        var window = new Window { Width = 400, Height = 200, Content = content };
+        window.Show();
+        window.UpdateLayout();
+        return window;
+    }
+
+    private static Point CentreOf(Visual visual, Window window) =>
+        visual.TranslatePoint(new Point(visual.Bounds.Width / 2, visual.Bounds.Height / 2), window)!.Value;
+
+    private static void Click(Window window, Point at)
+    {
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+    }
+
+    [AvaloniaFact]
+    public void Button_ClickRunsCommandAndRaisesClick()
+    {
+        var command = new Cmd();
+        var button = new RalbenorButton { Text = "Go", Width = 80, Height = 30, Command = command, CommandParameter = 7 };
+        var clicks = 0;
+        button.Click += (_, _) => clicks++;
+        var window = Show(button);
+
+        Assert.NotNull(button.GetVisualDescendants().OfType<Border>().SingleOrDefault(b => b.Name == "PART_RootBorder"));
+        Click(window, CentreOf(button, window));
+
+        Assert.Equal(new object?[] { 7 }, command.Runs);
+        Assert.Equal(1, clicks);
+    }
+
+    [AvaloniaFact]
+    public void Button_ToggleModeFlipsStateBeforeTheCommandRuns()
+    {
+        RalbenorButton button = null!;
+        bool? seen = null;
+        var command = new Cmd { OnRun = () => seen = button.IsToggled };
+        button = new RalbenorButton { Text = "Mute", Width = 80, Height = 30, Mode = RalbenorButtonMode.Toggle, Command = command };
+        var window = Show(button);
+
+        Click(window, CentreOf(button, window));
+
+        Assert.True(button.IsToggled);
+        Assert.True(seen);
+        Assert.Equal(RalbenorToggleState.Active, button.ToggleState);
+    }
+
+    [AvaloniaFact]
+    public void Button_RefusingCommandDisablesItAndMidiLearnOnlySelects()
+    {
+        var allowed = false;
+        var command = new Cmd(() => allowed);
+        var button = new RalbenorButton { Text = "Go", Width = 80, Height = 30, Command = command };
+        var window = Show(button);
+        var centre = CentreOf(button, window);
+
+        Click(window, centre);
+        Assert.False(button.IsEffectivelyEnabled);
+        Assert.Empty(command.Runs);
+
+        allowed = true;
+        command.Raise();
+        button.CanMidiLearn = true;
+        button.MidiLearn = true;
+        Click(window, centre);
+
+        Assert.True(button.IsSelected);
+        Assert.Empty(command.Runs);
+    }
+
+    [AvaloniaFact]
+    public void NumericUpDown_UpButtonStepsTheValueAsAUserChange()
+    {
+        var box = new RalbenorNumericUpDown { Width = 120, Height = 28, Minimum = 0, Maximum = 10, Step = 2, Value = 4 };
+        var changes = new List<(double Old, double New)>();
+        box.UserValueChanged += (_, e) => changes.Add((e.OldValue, e.NewValue));
+        var window = Show(box);
+        var up = box.GetVisualDescendants().OfType<RepeatButton>().Single(b => b.Name == "PART_UpButton");
+
+        Click(window, CentreOf(up, window));
+
+        Assert.Equal(6, box.Value);
+        Assert.Equal(new[] { (4.0, 6.0) }, changes);
+    }
+
+    [AvaloniaFact]
+    public void NumericUpDown_ClampsOrWrapsAtTheBoundsAndIgnoresCodeChanges()
+    {
+        var box = new RalbenorNumericUpDown { Minimum = 0, Maximum = 10, Step = 3, Value = 9 };
+        var userChanges = 0;
+        box.UserValueChanged += (_, _) => userChanges++;
+
+        box.Increment();
+        Assert.Equal(10, box.Value);
+
+        box.Wrap = true;
+        box.Increment();
+        Assert.Equal(0, box.Value);
+        box.Decrement();
+        Assert.Equal(10, box.Value);
+        Assert.Equal(3, userChanges);
+
+        box.Value = 5;
+        Assert.Equal(3, userChanges);
+    }
+
+    [AvaloniaFact]
+    public void RangeSlider_DraggingTheUpperThumbLowersUpperValue()
+    {
+        var slider = new RalbenorRangeSlider { Width = 300, Height = 20, Minimum = 0, Maximum = 100, LowerValue = 0, UpperValue = 100 };
+        var window = Show(slider);
+        var thumb = slider.GetVisualDescendants().OfType<Border>().Single(b => b.Name == "PART_UpperThumb");
+        var start = CentreOf(thumb, window);
+
+        window.MouseDown(start, MouseButton.Left);
+        window.MouseMove(start - new Point(60, 0));
+        window.MouseUp(start - new Point(60, 0), MouseButton.Left);
+
+        Assert.InRange(slider.UpperValue, 1, 99);
+        Assert.Equal(0, slider.LowerValue);
+    }
+
+    [AvaloniaFact]
+    public void Toggle_ClickSwitchesEnabledAndReportsIt()
+    {
+        var toggle = new RalbenorToggle();
+        var reported = new List<bool>();
+        toggle.Changed += reported.Add;
+        var window = Show(toggle);
+
+        Click(window, CentreOf(toggle, window));
+
+        Assert.True(toggle.Enabled);
+        Assert.Equal(new[] { true }, reported);
+    }
+
+    [AvaloniaFact]
+    public void TutorialPopup_ArrowSideAndCloseButton()
+    {
+        var popup = new TutorialPopup { Title = "Canvas", Body = "Pick a size", ArrowSide = TutorialArrowSide.Left };
+        var closed = 0;
+        popup.CloseRequested += (_, _) => closed++;
+        var window = Show(popup);
+
+        Assert.True(popup.ShowLeftArrow);
+        popup.ArrowSide = TutorialArrowSide.Bottom;
+        Assert.False(popup.ShowLeftArrow);
+        Assert.True(popup.ShowBottomArrow);
+
+        var close = popup.GetLogicalDescendants().OfType<RalbenorButton>().Single(b => b.Name == "PART_CloseButton");
+        Click(window, CentreOf(close, window));
+        Assert.Equal(1, closed);
+    }
+}
