@@ -17,4 +17,6 @@ public enum BlendMode
     Alpha = PremultipliedAlpha,
     /// <summary>Other name of <see cref="PremultipliedAlpha"/>.</summary>
     AlphaPremultiplied = PremultipliedAlpha,
+    /// <summary>Ordinary "over" blending, as <see cref="PremultipliedAlpha"/>.</summary>
+    Normal = PremultipliedAlpha,
 }

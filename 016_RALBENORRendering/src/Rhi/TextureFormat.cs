@@ -36,4 +36,8 @@ public enum TextureFormat
     D32Float = Depth32Float,
     /// <summary>32-bit float depth with 8-bit stencil.</summary>
     D32FloatS8X24,
+    /// <summary>DXGI name of <see cref="Rgba8Unorm"/>.</summary>
+    R8G8B8A8_UNORM = Rgba8Unorm,
+    /// <summary>DXGI name of <see cref="Depth24UnormStencil8"/>.</summary>
+    D24_UNORM_S8_UINT = Depth24UnormStencil8,
 }

@@ -49,11 +49,11 @@ public sealed class TunnelDiscoRhiScene : IRhiScene
             var vs = ShaderLoader.Load(r, ShaderStage.Vertex,   "RALBENOR.Rendering.Shaders.tunnel_disco.vert.spv");
             var ps = ShaderLoader.Load(r, ShaderStage.Fragment, "RALBENOR.Rendering.Shaders.tunnel_disco.frag.spv");
             var pipeline = r.CreatePipeline(new PipelineDesc(
-                Vertex: vs,
-                Fragment: ps,
-                ColorTargetFormat: TextureFormat.Bgra8Unorm,
+                VertexShader: vs,
+                FragmentShader: ps,
+                ColorFormat: TextureFormat.Bgra8Unorm,
                 DepthFormat: TextureFormat.Unknown,
-                BlendMode: BlendMode.None,
+                Blend: BlendMode.None,
                 Depth: default,
                 Cull: CullMode.None,
                 1));
@@ -125,7 +125,7 @@ public sealed class TunnelDiscoRhiScene : IRhiScene
         encoder.SetPipeline(_pipeline);
         // The constants are copied from the stack as raw bytes, so their size must equal what the
         // pipeline expects for space 0.
-        encoder.SetConstants(space: 0, MemoryMarshal.AsBytes(new ReadOnlySpan<TunnelDiscoConstants>(in u)));
+        encoder.SetConstants(0, MemoryMarshal.AsBytes(new ReadOnlySpan<TunnelDiscoConstants>(in u)));
         // Six vertices form two triangles covering the screen; the vertex shader supplies the
         // positions.
         encoder.Draw(vertexCount: 6, instanceCount: 1);

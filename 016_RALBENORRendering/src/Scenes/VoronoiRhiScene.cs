@@ -53,11 +53,11 @@ public sealed class VoronoiRhiScene : IRhiScene
             var vs = ShaderLoader.Load(r, ShaderStage.Vertex,   "RALBENOR.Rendering.Shaders.voronoi.vert.spv");
             var ps = ShaderLoader.Load(r, ShaderStage.Fragment, "RALBENOR.Rendering.Shaders.voronoi.frag.spv");
             var pipeline = r.CreatePipeline(new PipelineDesc(
-                Vertex: vs,
-                Fragment: ps,
-                ColorTargetFormat: TextureFormat.Bgra8Unorm,
+                VertexShader: vs,
+                FragmentShader: ps,
+                ColorFormat: TextureFormat.Bgra8Unorm,
                 DepthFormat: TextureFormat.Unknown,
-                BlendMode: BlendMode.None,
+                Blend: BlendMode.None,
                 Depth: default,
                 Cull: CullMode.None,
                 1));
@@ -79,9 +79,9 @@ public sealed class VoronoiRhiScene : IRhiScene
         _noiseTexture = rhi.CreateTexture2DFromBytes(
             width: 50, height: 50,
             format: TextureFormat.Rgba8Unorm,
-            data: noiseData,
-            samplerDesc: null,
-            generateMipmaps: false);
+            pixels: noiseData,
+            samplerHint: null,
+            dynamic: false);
 
         ClaudeDebugLog.Write($"[VORONOI] init OK: Vs={_vs.Id} Ps={_ps.Id} P={_pipeline.Id} S={_sampler.Id} noise={_noiseTexture.Id} sizeof={Marshal.SizeOf<VoronoiConstants>()}");
         IsInitialized = true;
@@ -137,7 +137,7 @@ public sealed class VoronoiRhiScene : IRhiScene
         };
 
         encoder.SetPipeline(_pipeline);
-        encoder.SetConstants(space: 0, MemoryMarshal.AsBytes(new ReadOnlySpan<VoronoiConstants>(in u)));
+        encoder.SetConstants(0, MemoryMarshal.AsBytes(new ReadOnlySpan<VoronoiConstants>(in u)));
         // The noise texture is bound to fragment slot 1, which must match the binding the shader
         // reads.
         encoder.SetFragmentTexture(1, _noiseTexture, _sampler);
