@@ -453,7 +453,7 @@ namespace RALBENOR
                     logger.LogInfo("Migration backup declined — continuing without backup");
 
                 // Toast notification after backup completes
-                if (backupResult is { Outcome: MigrationBackupOutcome.Success, BackupZipPath: not null })
+                if (backupResult is { Outcome: MigrationBackupOutcome.Completed, BackupZipPath: not null })
                 {
                     ServiceProvider.GetRequiredService<INotificationService>().Notify(new AppNotification(
                         LocalizedString("MigrationBackupCompletedTitle"),

@@ -306,16 +306,15 @@ namespace RALBENOR.DependencyInjection
                 enricher.SetGdtfFixtureLookup(gdtfLookup);
                 return new ShowStateSanitizer(enricher);
             });
-            // The recycle bin is chosen per OS when it is first resolved. On other platforms the
-            // resolve throws, and so does anything that depends on it, such as storage and
-            // ShowManager.
+            // The recycle bin is chosen per OS when it is first resolved. Other platforms use the
+            // freedesktop trash.
             services.AddSingleton<ISystemRecycleBin>(_ =>
             {
                 if (OperatingSystem.IsWindows())
                     return new WindowsRecycleBin();
                 if (OperatingSystem.IsMacOS())
                     return new MacTrash();
-                throw new PlatformNotSupportedException("A deleted show goes to the Recycle Bin (Windows) or the Trash (macOS).");
+                return new XdgTrash();
             });
             services.AddSingleton<IRecycleBinWorker, StaRecycleBinWorker>();
             services.AddSingleton<IRecycleBinQueue>(sp => new RecycleBinQueue(

@@ -1047,7 +1047,7 @@ namespace RALBENOR.Models
                         return;
                     }
 
-                    if (outcome.Result == RecycleResult.Recycled)
+                    if (outcome.Result == RecycleResult.Moved)
                     {
                         // Only a recycled show updates the startup show setting.
                         this.appSettings.StartupShowName = StartupShowResolver.PinAfterDelete(this.appSettings.StartupShowName, name);
@@ -1061,13 +1061,13 @@ namespace RALBENOR.Models
                     this.ReleasePendingDelete(name, done);
                     switch (outcome.Result)
                     {
-                        case RecycleResult.Refused:
+                        case RecycleResult.InUse:
                             await this.NotifyAsync("ShowDeleteRefusedTitle", string.Format(this.Localize("ShowDeleteRefusedMessage"), name));
                             break;
                         // Only a non-permanent delete whose recycle bin is unavailable offers a
                         // permanent delete. A permanent delete that fails is reported like any
                         // other failure.
-                        case RecycleResult.Unavailable when !permanently:
+                        case RecycleResult.CantRecycle when !permanently:
                             await this.AskToDeletePermanentlyAsync(show, folder);
                             break;
                         default:

@@ -26,6 +26,8 @@ using ReactiveUI;
 using Serilog;
 using DB = RALBENOR.Fixtures.DBNew.Tables;
 using Fixture = RALBENOR.Fixtures.DBNew.Tables.Fixture;
+using DmxMode = RALBENOR.Fixtures.DBNew.Tables.DmxMode;
+using Manufacturer = RALBENOR.Fixtures.DBNew.Tables.Manufacturer;
 
 namespace RALBENOR.Utils
 {

@@ -837,7 +837,7 @@ namespace RALBENOR.ViewModels.DinPixieV2
             UiLogger.LogInfo($"DIN Pixie backup {row.Info.Path} delete: {outcome.Result}{(outcome.Reason is null ? "" : $" ({outcome.Reason})")}");
 
             // On success the listing is refreshed again, unless the view is disposed.
-            if (outcome.Result == RecycleResult.Completed)
+            if (outcome.Result == RecycleResult.Moved)
             {
                 if (!scope.IsCancellationRequested)
                     await RefreshAsync();
@@ -856,7 +856,7 @@ namespace RALBENOR.ViewModels.DinPixieV2
             {
                 // When the recycle bin cannot take the file, the user is asked once before a
                 // permanent delete; a failed permanent delete is only reported.
-                if (outcome.Result == RecycleResult.NotEmptyPrompt && !permanent)
+                if (outcome.Result == RecycleResult.CantRecycle && !permanent)
                 {
                     await ConfirmPermanentDeleteAsync(row);
                     return;

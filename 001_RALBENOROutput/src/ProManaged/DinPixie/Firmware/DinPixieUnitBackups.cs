@@ -227,7 +227,7 @@ public sealed partial class DinPixieUnitBackups : IDinPixieUnitBackups
     var outcome = await removed.ConfigureAwait(false);
     // The pending marker is cleared only when the copy was actually removed; any other outcome
     // keeps it, because the file may still be there.
-    if (outcome.Result == RecycleResult.Removed)
+    if (outcome.Result == RecycleResult.Moved)
       ClearIfReferencedBy(path);
     return outcome;
   }

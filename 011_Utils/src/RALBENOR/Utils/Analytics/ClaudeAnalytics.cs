@@ -253,7 +253,7 @@ namespace RALBENOR.Utils.Analytics
             [CallerLineNumber] int line = 0)
         {
             // Allocation tracking is always on for profiled blocks.
-            return new ProfileScope(methodName, file, line, trackAllocations: true);
+            return new ProfileScope(methodName, file, line);
         }
 
         internal static void RecordMethodTiming(string methodName, string file, int line, double elapsedMs)

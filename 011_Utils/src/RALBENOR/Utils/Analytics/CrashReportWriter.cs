@@ -67,6 +67,16 @@ public static class CrashReportWriter
     }
 
     /// <summary>
+    /// Prepares crash reporting at start-up: takes the application version when one is given
+    /// (otherwise the one set before, or "Unknown", stays).
+    /// </summary>
+    public static void Initialize(string? appVersion)
+    {
+        if (!string.IsNullOrEmpty(appVersion))
+            SetAppVersion(appVersion);
+    }
+
+    /// <summary>
     /// Writes a freeze report to disk.
     /// </summary>
     /// <param name="args">Freeze detection event arguments</param>

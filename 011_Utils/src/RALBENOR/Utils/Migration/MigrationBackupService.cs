@@ -119,19 +119,19 @@ public sealed class MigrationBackupService : IMigrationBackupService
                 }
 
                 var manifest = new BackupManifest(
-                    BackupFormatVersion: 1,
-                    Reason: "migration",
-                    Description: "Format change to v2; backup taken before first save on new build.",
-                    CreatedUtc: DateTime.UtcNow,
+                    SchemaVersion: 1,
+                    BackupType: "migration",
+                    Reason: "Format change to v2; backup taken before first save on new build.",
+                    CreatedAtUtc: DateTime.UtcNow,
                     Ralbenor: new BackupRalbenorInfo(
-                        RalbenorVersion: typeof(MigrationBackupService).Assembly.GetName().Version?.ToString() ?? "unknown",
+                        Version: typeof(MigrationBackupService).Assembly.GetName().Version?.ToString() ?? "unknown",
                         FormatVersion: 2,
-                        ManifestSchemaVersion: 1,
-                        OsFingerprint: Environment.OSVersion.Platform.ToString()),
+                        PreviousFormatVersion: 1,
+                        Platform: Environment.OSVersion.Platform.ToString()),
                     Source: new BackupSourceInfo(
                         ShowsFolder: showsFolder,
                         FileCount: files.Count,
-                        ZippedBytes: totalBytes),
+                        TotalSizeBytes: totalBytes),
                     Files: entries);
 
                 var manifestEntry = zip.CreateEntry("backup-manifest.json", CompressionLevel.Optimal);
