@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using RALBENOR.Data;
 using RALBENOR.Utils.Licensing;
 
+using License = RALBENOR.Data.License;
+
 namespace RALBENOR.Utils.Licensing;
 
 /// <summary>
