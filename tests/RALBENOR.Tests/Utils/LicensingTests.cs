@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using RALBENOR.Data;
+using RALBENOR.Data.Models.Licensing;
+using RALBENOR.Utils.Licensing;
+using Xunit;
+
+namespace RALBENOR.Tests.Utils;
+
+/// <summary>The entitlement cache and the tier-limit derivation the licence checks rest on.</summary>
+public class LicensingTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("ralbenor-licence-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private sealed class Machine(string id) : IHardwareIdProvider
+    {
+        public string GetHardwareId() => id;
+    }
+
+    private sealed class Clock(DateTimeOffset now) : ITimingProvider
+    {
+        public DateTimeOffset GetNowUtc() => now;
+        public Task<double> GetCpuUsageForProcessInPercentAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+        public long GetRamUsedSizeInBytes() => throw new NotSupportedException();
+        public Task DelayAsync(TimeSpan timeSpan, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task DelayAsync(int millisecondsDelay) => throw new NotSupportedException();
+        public Task ExecuteInUIThreadAsync(Action action, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public void ExecuteInUIThread(Action action) => throw new NotSupportedException();
+        public bool CheckUiThread() => throw new NotSupportedException();
+        public DateTimeOffset ConvertToLocalTime(DateTimeOffset dateTimeOffset) => throw new NotSupportedException();
+        public bool IsWindowsPlatform() => throw new NotSupportedException();
+        public bool IsMacOSPlatform() => throw new NotSupportedException();
+        public string GetOSVersion() => throw new NotSupportedException();
+        public void ThreadSleep(int milliseconds) => throw new NotSupportedException();
+        public void WaitExactly(Stopwatch sw, int waitIntervalMilliseconds) => throw new NotSupportedException();
+        public void WaitExactly(Stopwatch sw, int waitIntervalMilliseconds, double waitOneCoefficientMacOS, double waitOneCoefficientWindows) => throw new NotSupportedException();
+    }
+
+    private static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
+
+    private static CachedEntitlement Entry(string hwId, int graceDays = 14, DateTimeOffset? expiry = null, DateTimeOffset? serverTime = null) => new()
+    {
+        Entitlement = new LicenseEntitlement { Tier = "Pro", OfflineGraceDays = graceDays, EntitlementExpiry = expiry },
+        HardwareId = hwId,
+        ServerTimestamp = serverTime ?? Now.AddDays(-1),
+        LocalTimestamp = Now.AddDays(-1),
+    };
+
+    private EntitlementCache Cache(string hwId, DateTimeOffset now) =>
+        new(new Machine(hwId), new Clock(now), Path.Combine(_dir, "entitlement.enc"));
+
+    [Fact]
+    public void EntitlementCache_SavesEncrypted_LoadsOnTheSameMachine_AndClears()
+    {
+        var cache = Cache("machine-a", Now);
+        cache.Save(Entry("machine-a"));
+
+        Assert.DoesNotContain("Pro", File.ReadAllText(Path.Combine(_dir, "entitlement.enc")));
+        Assert.Equal("Pro", cache.Load()!.Entitlement.Tier);
+
+        cache.Clear();
+        Assert.Null(cache.Load());
+    }
+
+    [Fact]
+    public void EntitlementCache_RefusesOtherMachine_ClockRollback_GraceOverrun_AndExpiry()
+    {
+        Cache("machine-a", Now).Save(Entry("machine-a"));
+        Assert.Null(Cache("machine-b", Now).Load());
+        Assert.Null(Cache("machine-a", Now.AddDays(-2)).Load());
+        Assert.Null(Cache("machine-a", Now.AddDays(20)).Load());
+
+        Cache("machine-a", Now).Save(Entry("machine-a", graceDays: 365, serverTime: Now.AddDays(-91)));
+        Assert.Null(Cache("machine-a", Now).Load());
+
+        Cache("machine-a", Now).Save(Entry("machine-a", expiry: Now.AddHours(-1)));
+        Assert.Null(Cache("machine-a", Now).Load());
+    }
+
+    [Fact]
+    public void DeriveLimit_OpensOnlyTheBlobOfItsOwnSeedCalibrationAndRestriction()
+    {
+        byte[] seed = [1, 2, 3, 4], calibration = [9, 8, 7];
+        var blob = DeriveLimit.EncryptBlob(seed, calibration, RestrictionId.MaxUniverses, 4);
+
+        Assert.Equal(4, DeriveLimit.Compute(seed, calibration, RestrictionId.MaxUniverses, blob));
+        Assert.Equal(-1, DeriveLimit.Compute(seed, calibration, RestrictionId.MaxVstDevices, blob));
+        Assert.Equal(-1, DeriveLimit.Compute([1, 2, 3, 5], calibration, RestrictionId.MaxUniverses, blob));
+        blob[^1] ^= 0xFF;
+        Assert.Equal(-1, DeriveLimit.Compute(seed, calibration, RestrictionId.MaxUniverses, blob));
+        Assert.Equal(-1, DeriveLimit.Compute(seed, calibration, RestrictionId.MaxUniverses, new byte[31]));
+    }
+}
