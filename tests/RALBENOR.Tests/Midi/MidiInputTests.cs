@@ -1,4 +1,5 @@
 using Melanchall.DryWetMidi.Multimedia;
+using RALBENOR.Data;
 using RALBENOR.Midi;
 using Xunit;
 
@@ -41,5 +42,24 @@ public class MidiInputTests
 
         Assert.Equal(0, raised);
         Assert.Equal(inputs, watcher.CurrentInputs);
+    }
+
+    [Fact]
+    public void Converter_MapsRawBytesToEvents()
+    {
+        var converter = new MidiConverter();
+
+        var cc = converter.ParseMidiData(new byte[] { 0xB2, 7, 100 }).Single();
+        Assert.Equal((MidiEventType.ControlChange, (byte)2, (byte)7, (byte)100), (cc.Type, cc.Channel, cc.Id, cc.Value));
+        var note = converter.ParseMidiData(new byte[] { 0x90, 60, 127 }).Single();
+        Assert.Equal((MidiEventType.NoteOn, (byte)0, (byte)60, (byte)127), (note.Type, note.Channel, note.Id, note.Value));
+        Assert.Equal(MidiEventType.Clock, converter.ParseMidiData(new byte[] { 0xF8, 0, 0 }).Single().Type);
+        Assert.Equal(MidiEventType.Unknown, converter.ParseMidiData(new byte[] { 0xE0, 0, 64 }).Single().Type);
+    }
+
+    [Fact]
+    public void Converter_RejectsMessagesThatAreNotThreeBytes()
+    {
+        Assert.Throws<ArgumentException>(() => new MidiConverter().ParseMidiData(new byte[] { 0x90, 60 }).ToList());
     }
 }
