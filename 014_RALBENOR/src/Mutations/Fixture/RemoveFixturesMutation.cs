@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
+using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.Models.State.Show;
 
 namespace RALBENOR.Mutations.Fixture;
 

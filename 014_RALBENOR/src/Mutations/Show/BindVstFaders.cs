@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
@@ -19,7 +20,7 @@ public sealed record BindVstFaders([Required] IReadOnlyList<(Guid FaderId, ushor
     
     /// <inheritdoc cref="IPerformanceShowMutation.Only"/>
     public IPerformanceShowMutation Only(Func<AttributeKey, bool> keeps)
-        => this.FilterByTouchesOrNull(Mappings, m => new AttributeKey(m.FaderId, AttributeKind.VstBinding), keeps, v => this with
+        => DivisibleShowMutations.For(this, Mappings, m => new AttributeKey(m.FaderId, AttributeKind.VstBinding), keeps, v => this with
         {
             Mappings = v,
         });
