@@ -12,7 +12,6 @@ using RALBENOR.Data.Models.State;
 using RALBENOR.Utils.LedMapping;
 using RALBENOR.ViewModels;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 
 namespace RALBENOR.Dialogs;
 
@@ -47,7 +46,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
     /// <summary>
     /// Indicates if we can fulfil the strip creation.
     /// </summary>
-    [Reactive]
     public bool CanAddStrip
     {
         get => _canAddStrip;
@@ -156,7 +154,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
 
     private string _name;
 
-    [Reactive]
     public string Name
     {
         get => _name;
@@ -165,7 +162,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
 
     private LocalizedValue<PixelOrderingType> _pixelOrderingSelected;
 
-    [Reactive]
     public LocalizedValue<PixelOrderingType> PixelOrderingSelected
     {
         get => _pixelOrderingSelected;
@@ -176,7 +172,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
 
     private LocalizedValue<FaderSize> _faderSizeSelected;
 
-    [Reactive]
     public LocalizedValue<FaderSize> FaderSizeSelected
     {
         get => _faderSizeSelected;
@@ -195,7 +190,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
     /// <summary>
     /// The minimum possible number of pixels.
     /// </summary>
-    [Reactive]
     public uint PixelCountMin
     {
         get => _pixelCountMin;
@@ -211,7 +205,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
     /// <summary>
     /// The maximum possible number of pixels.
     /// </summary>
-    [Reactive]
     public uint PixelCountMax
     {
         get => _pixelCountMax;
@@ -225,7 +218,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
     /// <summary>
     /// The current selection of the user.
     /// </summary>
-    [Reactive]
     public uint PixelCount
     {
         get => _pixelCount;
@@ -243,7 +235,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
     /// The count of ledstrips required. <br />
     /// When this is set, we increase or decrease <see cref="PixelCount"/>.
     /// </summary>
-    [Reactive]
     public uint LedStripCount
     {
         get => _ledStripCount;
@@ -256,7 +247,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
     /// <summary>
     /// The minimum possible number of ledstrips.
     /// </summary>
-    [Reactive]
     public uint LedStripCountMin
     {
         get => _ledStripCountMin;
@@ -268,7 +258,6 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
     /// <summary>
     /// The maximum possible number of ledstrips.
     /// </summary>
-    [Reactive]
     public uint LedStripCountMax
     {
         get => _ledStripCountMax;

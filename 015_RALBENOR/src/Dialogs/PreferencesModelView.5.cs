@@ -1,3 +1,4 @@
+using ReactiveUI.SourceGenerators;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

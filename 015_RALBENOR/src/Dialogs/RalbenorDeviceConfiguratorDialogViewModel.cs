@@ -662,7 +662,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// Should the led color selector be visible.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public bool IsLedColorSelectorVisible
     {
         get { return m_isLedColorSelectorVisible; }
@@ -682,7 +681,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// DmxRepeatRate maximum value.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public byte DmxRepeatRateMax
     {
         get { return m_dmxRepeatRateMax; }
@@ -763,7 +761,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// FirmwareId of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string FirmwareId
     {
         get { return m_firmwareId; }
@@ -774,7 +771,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// FirmwareVersion of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string FirmwareVersion
     {
         get { return m_firmwareVersion; }
@@ -785,7 +781,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// BootId of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string BootId
     {
         get { return m_bootId; }
@@ -796,7 +791,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// BootIdVersion of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string BootIdVersion
     {
         get { return m_bootIdVersion; }
@@ -807,7 +801,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// CurrentIp of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string CurrentIp
     {
         get { return m_currentIp; }
@@ -818,7 +811,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// CurrentGateway of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string CurrentGateway
     {
         get { return m_currentGateway; }
@@ -829,7 +821,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// MacAddress of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string MacAddress
     {
         get { return m_macAddress; }
@@ -840,7 +831,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// LinkSpeed of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string LinkSpeed
     {
         get { return m_linkSpeed; }
@@ -851,7 +841,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// Eth3V3ReadingMillivolts of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string Eth3V3ReadingMillivolts
     {
         get { return m_eth3V3ReadingMillivolts; }
@@ -862,7 +851,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// VBusReadingMillivolts of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string VBusReadingMillivolts
     {
         get { return m_vBusReadingMillivolts; }
@@ -873,7 +861,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// VUsbReadingMillivolts of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string VUsbReadingMillivolts
     {
         get { return m_vUsbReadingMillivolts; }
@@ -884,7 +871,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// VUsb3v3ReadingMillivolts of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string VUsb3v3ReadingMillivolts
     {
         get { return m_vUsb3v3ReadingMillivolts; }
@@ -895,7 +881,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// RxMsgFramingErrors of selected device.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public ushort RxMsgFramingErrors
     {
         get { return m_rxMsgFramingErrors; }
@@ -915,7 +900,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// Is QueryHwInfo currently in progress.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public bool IsQueryHwInfo
     {
         get { return m_isQueryHwInfo; }
@@ -926,7 +910,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// Is QueryConfig currently in progress.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public bool IsQueryConfig
     {
         get { return m_isQueryConfig; }
@@ -937,7 +920,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// Is SetConfig currently in progress.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public bool IsSettingConfig
     {
         get { return m_isSettingConfig; }
@@ -948,7 +930,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// Is FactoryReset currently in progress.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public bool IsFactoryResetting
     {
         get { return m_isFactoryResetting; }
@@ -959,7 +940,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// Is any operation in progress.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public bool IsBusy
     {
         get { return m_isBusy; }
@@ -978,7 +958,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// RalbenorLedFadeType default value.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string RalbenorLedFadeTypeDefault
     {
         get { return m_ralbenorLedFadeTypeDefault; }
@@ -989,7 +968,6 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     /// <summary>
     /// RalbenorLedColour default value.
     /// </summary>
-    [ReactiveUI.Fody.Helpers.ReactiveAttribute]
     public string RalbenorLedColorDefault
     {
         get { return m_ralbenorLedColorDefault; }

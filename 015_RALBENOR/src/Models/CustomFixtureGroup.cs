@@ -1,3 +1,4 @@
+using ReactiveUI.SourceGenerators;
 using System.Collections.ObjectModel;
 using RALBENOR.Data.Models.Patch;
 

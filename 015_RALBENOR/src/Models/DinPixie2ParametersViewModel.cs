@@ -1,3 +1,4 @@
+using ReactiveUI.SourceGenerators;
 namespace RALBENOR.Models;
 
 public sealed partial class DinPixie2ParametersViewModel : PixieDriverParametersViewModel, IDinPixie2ParametersViewModel

@@ -3,7 +3,7 @@ using System.Reactive;
 using System.Windows.Input;
 using System.Reactive.Linq;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using RALBENOR.Data;
 using RALBENOR.Utils.Licensing;
 using RALBENOR.Utils.Extensions;
@@ -26,16 +26,16 @@ namespace RALBENOR.ViewModels
         private ObservableAsPropertyHelper<bool> downloadOfflineLicenseCommandExecuting;
 
         [Reactive]
-        public string OfflineLicense { get; set; }
+        public partial string OfflineLicense { get; set; }
 
         [Reactive]
-        public OfflineLicense OfflineLicenseProps { get; set; }
+        public partial OfflineLicense OfflineLicenseProps { get; set; }
 
         [Reactive]
-        public bool LicenseValid { get; private set; }
+        public partial bool LicenseValid { get; private set; }
 
         [Reactive]
-        public bool HardwareIdCorrect { get; private set; }
+        public partial bool HardwareIdCorrect { get; private set; }
 
         public bool ShowDownloadButton => showDownloadButton;
         public ICommand UpdateLicenseCommand => updateLicenseCommand;

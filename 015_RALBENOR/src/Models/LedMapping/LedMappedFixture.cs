@@ -10,14 +10,14 @@ using RALBENOR.Data.Models.State;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Show;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using System.Reactive.Linq;
 using System.Windows.Input;
 using RALBENOR.Utils;
 
 namespace RALBENOR.Models.LedMapping;
 
-public sealed class LedMappedFixture : RalbenorBaseViewModel, ILedMappedFixture, ILedMappingFixturePlaceholder, IMemento<FixtureLedMappingState>
+public sealed partial class LedMappedFixture : RalbenorBaseViewModel, ILedMappedFixture, ILedMappingFixturePlaceholder, IMemento<FixtureLedMappingState>
 {
     private readonly ILedMappedFixture  selfAssistant;
     private readonly ICommand           selectCommand;
@@ -94,10 +94,14 @@ public sealed class LedMappedFixture : RalbenorBaseViewModel, ILedMappedFixture,
               || this.Fixture.Faders.Any(fader => fader.Settings?.Type == "B");
 
     [Reactive]
-    public bool IsSelected { get; set; }
+    public partial bool IsSelected { get; set; }
     
-    [Reactive]
-    public string Description { get; private set; } = string.Empty;
+    private string _description = string.Empty;
+    public string Description
+    {
+        get => _description;
+        private set => this.RaiseAndSetIfChanged(ref _description, value);
+    }
     
     public void UpdateDescription()
     {

@@ -5,7 +5,7 @@ using RALBENOR.Data.Models.State;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Show;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using System;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
@@ -13,7 +13,7 @@ using System.Linq;
 
 namespace RALBENOR.Models.LedMapping;
 
-public sealed class OpenGlSceneParameterViewModel : ReactiveObject, IOpenGlSceneParameterViewModel, IDisposable
+public sealed partial class OpenGlSceneParameterViewModel : ReactiveObject, IOpenGlSceneParameterViewModel, IDisposable
 {
     private bool disposed;
     private readonly CompositeDisposable disposables;
@@ -113,7 +113,7 @@ public sealed class OpenGlSceneParameterViewModel : ReactiveObject, IOpenGlScene
     public byte MaxValue { get => this.maxValue; }
 
     [Reactive]
-    public int ManagedByDmxAddress { get; set; }
+    public partial int ManagedByDmxAddress { get; set; }
 
     public int MinDmxAddress { get => this.minDmxAddress; }
     public int MaxDmxAddress { get => this.maxDmxAddress; }

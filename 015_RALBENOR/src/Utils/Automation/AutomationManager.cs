@@ -17,7 +17,6 @@ using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Show;
 
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 
 namespace RALBENOR.Utils.Automation;
 
@@ -74,7 +73,6 @@ public sealed class AutomationManager : RalbenorBaseViewModel, IAutomationManage
 
     #region IsEnabled
 
-    [Reactive]
     private bool IsEnabled
     {
         get => _isEnabled;
@@ -161,7 +159,6 @@ public sealed class AutomationManager : RalbenorBaseViewModel, IAutomationManage
 
     public ReadOnlyObservableCollection<IAutomationRouteFullDescription> Routes => _readOnlyRoutes;
 
-    [Reactive]
     public ObservableCollection<IAutomationRouteFullDescription> SelectedRoutes
     {
         get => _selectedRoutes;

@@ -1,7 +1,7 @@
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Utils.Automation.Events;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 
 namespace RALBENOR.Utils.Automation
 {
@@ -9,7 +9,7 @@ namespace RALBENOR.Utils.Automation
     /// Selectable list item for a route; IsSelected raises change notifications so the list view
     /// stays in sync.
     /// </summary>
-    public sealed class AutomationRouteFullDescription : ReactiveObject, IAutomationRouteFullDescription
+    public sealed partial class AutomationRouteFullDescription : ReactiveObject, IAutomationRouteFullDescription
     {
         private readonly IAutomationEvent automationEvent;
         private readonly IAutomationAction automationAction;
@@ -37,6 +37,6 @@ namespace RALBENOR.Utils.Automation
         public IAutomationRouteDescription Description => automationRouteDescription;
 
         [Reactive]
-        public bool IsSelected { get; set; }
+        public partial bool IsSelected { get; set; }
     }
 }

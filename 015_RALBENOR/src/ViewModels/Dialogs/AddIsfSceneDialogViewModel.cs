@@ -3,7 +3,6 @@ using System.Reactive.Disposables;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Utils.LedMapping;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 
 namespace RALBENOR.ViewModels.Dialogs
 {
@@ -49,28 +48,24 @@ namespace RALBENOR.ViewModels.Dialogs
                 .DisposeWith(Disposables);
         }
 
-        [Reactive]
         public string SceneName
         {
             get => _sceneName;
             set => this.RaiseAndSetIfChanged(ref _sceneName, value);
         }
 
-        [Reactive]
         public string FragmentShader
         {
             get => _fragmentShader;
             set => this.RaiseAndSetIfChanged(ref _fragmentShader, value);
         }
 
-        [Reactive]
         public bool CanAddScene
         {
             get => _canAddScene;
             private set => this.RaiseAndSetIfChanged(ref _canAddScene, value);
         }
 
-        [Reactive]
         public string Error
         {
             get => _error;

@@ -7,13 +7,13 @@ using RALBENOR.Data.Models.State.LedMapping;
 using RALBENOR.Utils;
 using RALBENOR.Utils.LedMapping.Arrange;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using System.Reactive.Linq;
 using System.Windows.Input;
 
 namespace RALBENOR.ViewModels.Controls.LedMapping;
 
-public sealed class CircleArrangerControlViewModel : ArrangerControlViewModel<CirclePositionDescription>
+public sealed partial class CircleArrangerControlViewModel : ArrangerControlViewModel<CirclePositionDescription>
 {
     private readonly IRotationViewModel _rotation;
     private readonly ILedMappingAssistant _ledMappingAssistant;
@@ -59,7 +59,7 @@ public sealed class CircleArrangerControlViewModel : ArrangerControlViewModel<Ci
     public uint RadiusStep { get; }
 
     [Reactive]
-    public uint RadiusPercent { get; set; }
+    public partial uint RadiusPercent { get; set; }
 
     private double GetNewPosition(bool rightOrDown, double currentPosition)
     {

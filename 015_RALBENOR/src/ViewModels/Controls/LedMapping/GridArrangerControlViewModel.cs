@@ -6,7 +6,6 @@ using System.Reactive.Disposables;
 using System.Windows.Input;
 
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
 
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models;
@@ -181,14 +180,12 @@ public sealed class GridArrangerControlViewModel : ArrangerControlViewModel<Grid
     
     public uint ColumnRowStep => columnRowCountStep;
     
-    [Reactive]
     public uint ColunmCount
     {
         get => colunmCount;
         set => this.RaiseAndSetIfChanged(ref colunmCount, value);
     }
     
-    [Reactive]
     public uint RowCount
     {
         get => rowCount;
@@ -201,14 +198,12 @@ public sealed class GridArrangerControlViewModel : ArrangerControlViewModel<Grid
     
     public uint ColumnRowSpacingStep => columnRowSpacingStep;
     
-    [Reactive]
     public uint ColumnSpacing
     {
         get => columnSpacing;
         set => this.RaiseAndSetIfChanged(ref columnSpacing, value);
     }
     
-    [Reactive]
     public uint RowSpacing
     {
         get => rowSpacing;
@@ -217,7 +212,6 @@ public sealed class GridArrangerControlViewModel : ArrangerControlViewModel<Grid
 
     public IEnumerable<LocalizedValue<FirstRowDirection>> FirstRowDirections => firstRowDirections;
 
-    [Reactive]
     public LocalizedValue<FirstRowDirection> FirstRowDirection
     {
         get => firstRowDirection;
@@ -226,7 +220,6 @@ public sealed class GridArrangerControlViewModel : ArrangerControlViewModel<Grid
     
     public IEnumerable<LocalizedValue<NextRowsDirection>> NextRowsDirections => nextRowsDirections;
 
-    [Reactive]
     public LocalizedValue<NextRowsDirection> NextRowsDirection
     {
         get => nextRowsDirection;
@@ -235,7 +228,6 @@ public sealed class GridArrangerControlViewModel : ArrangerControlViewModel<Grid
     
     public IEnumerable<LocalizedValue<Order>> PixelOrders => pixelOrders;
 
-    [Reactive]
     public LocalizedValue<Order> PixelOrder
     {
         get => pixelOrder;

@@ -3,14 +3,14 @@ using RALBENOR.Data;
 using RALBENOR.Data.Models.State.LedMapping;
 using RALBENOR.Utils.LedMapping.Arrange;
 using ReactiveUI;
-using ReactiveUI.Fody.Helpers;
+using ReactiveUI.SourceGenerators;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Windows.Input;
 
 namespace RALBENOR.ViewModels.Controls.LedMapping
 {
-	public sealed class LineArrangerControlViewModel : ArrangerControlViewModel<LinePositionDescription>
+	public sealed partial class LineArrangerControlViewModel : ArrangerControlViewModel<LinePositionDescription>
 	{
 		private readonly ICommand _moveLeftCommand;
 		private readonly ICommand _moveRightCommand;
@@ -116,7 +116,7 @@ namespace RALBENOR.ViewModels.Controls.LedMapping
 		public int RotateStep => _rotateStep;
 
 		[Reactive]
-		public int Rotate { get; set; }
+		public partial int Rotate { get; set; }
 
 		/// <summary>
 		/// Hides the base Arranger so callers get the line-typed arranger.
