@@ -1,6 +1,7 @@
-// Stand-in for the RalvoVo cloud feedback function (the server RalvoVoClient posts feedback to).
-// Listens on 127.0.0.1 only, takes POST {base}/feedback as multipart form data, keeps what it got
-// and answers with a FeedbackResponse JSON ({ id, status }).
+// Stand-in for the RalvoVo cloud: the feedback function (RalvoVoClient posts feedback to it) and
+// the analytics intake (AnalyticsService posts event batches to it). Listens on 127.0.0.1 only,
+// takes POST {base}/feedback (multipart form data) and POST {base}/analytics (JSON), keeps what it
+// got and answers with JSON ({ id, status }).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -19,7 +20,7 @@ public sealed class FeedbackStubServer : IDisposable
 
     public string BaseUrl { get; }
 
-    /// <summary>Raw multipart bodies received, in order.</summary>
+    /// <summary>Raw bodies received, in order, each prefixed by its path.</summary>
     public ConcurrentQueue<string> Received { get; } = new();
 
     /// <summary>While false, every submission is answered 503.</summary>
@@ -39,7 +40,7 @@ public sealed class FeedbackStubServer : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch (Exception) { return; }
             var response = context.Response;
-            if (context.Request.HttpMethod != "POST" || context.Request.Url?.AbsolutePath != "/feedback")
+            if (context.Request.HttpMethod != "POST" || context.Request.Url?.AbsolutePath is not ("/feedback" or "/analytics"))
             {
                 response.StatusCode = 404;
             }
@@ -50,7 +51,7 @@ public sealed class FeedbackStubServer : IDisposable
             else
             {
                 using var reader = new StreamReader(context.Request.InputStream, Encoding.Latin1);
-                Received.Enqueue(await reader.ReadToEndAsync());
+                Received.Enqueue(context.Request.Url!.AbsolutePath + "\n" + await reader.ReadToEndAsync());
                 var body = Encoding.UTF8.GetBytes($"{{\"id\":\"{Guid.NewGuid()}\",\"status\":\"received\"}}");
                 response.ContentType = "application/json";
                 await response.OutputStream.WriteAsync(body);

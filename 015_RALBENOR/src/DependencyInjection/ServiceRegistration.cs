@@ -252,7 +252,7 @@ namespace RALBENOR.DependencyInjection
                 ITimingProvider timingProvider = sp.GetRequiredService<ITimingProvider>();
                 IAppSettings settingsHandler = sp.GetRequiredService<IAppSettings>();
 
-                return new RalbenorLogger(timingProvider, settingsHandler);
+                return new AppLogger(timingProvider, settingsHandler);
             });
             services.AddSingleton<IRalbenorDataConverter, RalbenorDataConverter>();
             services.AddSingleton<ISentryContextManager, SentryContextManager>(sp => new SentryContextManager(
@@ -685,7 +685,7 @@ namespace RALBENOR.DependencyInjection
             services.AddSingleton<IThumbnailStorageService, ThumbnailStorageService>();
             services.AddSingleton<ISceneVariationLibrary, SceneVariationLibrary>();
             services.AddSingleton<IShowArchive, ShowArchive>();
-            services.AddSingleton<IPreviewCaptureService, PreviewScreenshotService>();
+            services.AddSingleton<IPreviewCaptureService, RALBENOR.Avalonia.Rendering.PreviewCaptureService>();
             services.AddSingleton<IFootswitchActionsContainer, FootswitchActionsContainer>();
             // The fabric is filled by setting properties after construction, so every member it
             // holds is resolved as the fabric is first resolved.
@@ -712,7 +712,7 @@ namespace RALBENOR.DependencyInjection
                 return new Assistant(avaloniaFabric, dialogManager);
             });
             services.AddSingleton<IHardwareIdProvider>(sp => new HardwareIdProvider(
-                new HardwareIdSource(),
+                new DeviceIdHardwareIdProvider(),
                 sp.GetRequiredService<IRalbenorLogger>(),
                 sp.GetRequiredService<IAppSettings>()));
 
@@ -948,8 +948,8 @@ namespace RALBENOR.DependencyInjection
                 ?? throw new InvalidOperationException(
                     "IMainWindowViewModel has not been set yet. " +
                     "Ensure MainWindowViewModel is created before resolving this service."));
-            services.AddSingleton<IPageNavigator, PageNavigator>();
-            services.AddSingleton<IFixturePatcher, FixturePatcher>();
+            services.AddSingleton<IPageNavigator, AvaloniaPageNavigator>();
+            services.AddSingleton<IFixturePatcher, AvaloniaFixturePatcher>();
             // Output configs are taken from the preferences object current when the output service
             // is first resolved.
             services.AddSingleton<IOutputService, OutputService>(sp =>
