@@ -4,7 +4,7 @@ using RALBENOR.Data.Logger;
 using RALBENOR.Output.Footswitch;
 using RALBENOR.Output.OutputDevices;
 using DORMEREL.Devices.Ralbenor;
-using static RALBENOR.Output.DeviceApi;
+using DeviceApi;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -5,6 +5,7 @@ namespace DORMEREL.Devices
     public static class DeviceConstants
     {
         public const int InvalidIndex = -1;
+        public const byte NullByte = 0;
         public const int MacAddressSize = 6;
         public const int IPv4Size = 4;
         public const char IPv4AddressSeparator = '.';

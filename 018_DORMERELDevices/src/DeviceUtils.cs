@@ -6,6 +6,19 @@ namespace DORMEREL.Devices;
 
 public static class DeviceUtils
 {
+    /// <summary>
+    /// Builds a byte run: <paramref name="repeated"/> written <paramref name="count"/> times, then
+    /// <paramref name="tail"/>; e.g. an RDM discovery preamble of seven 0xFE and the 0xAA separator.
+    /// </summary>
+    public static byte[] BuildDataRaw(byte[] repeated, int count, byte[] tail)
+    {
+        var result = new byte[repeated.Length * count + tail.Length];
+        for (var i = 0; i < count; i++)
+            repeated.CopyTo(result, i * repeated.Length);
+        tail.CopyTo(result, repeated.Length * count);
+        return result;
+    }
+
     public static string ConvertIPv4ToString(byte[] ip)
     {
         Guard.HasSizeEqualTo(ip, 4);

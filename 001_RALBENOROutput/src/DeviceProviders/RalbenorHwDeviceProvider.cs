@@ -7,7 +7,7 @@ using DORMEREL.Devices.Ralbenor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static RALBENOR.Output.DeviceApi;
+using DeviceApi;
 
 namespace RALBENOR.Output.DeviceProviders
 {

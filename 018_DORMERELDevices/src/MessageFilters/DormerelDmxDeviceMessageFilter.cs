@@ -11,7 +11,7 @@ using DORMEREL.Devices.Data;
 public sealed class DormerelDmxDeviceMessageFilter : BorderMessageFilter
 {
     /// <inheritdoc />
-    public DormerelDmxDeviceMessageFilter() : base(DmxUsbProConstants.StartByte, DmxUsbProConstants.EndByte)
+    public DormerelDmxDeviceMessageFilter() : base(DmxUsbProConstants.DMX_START_CODE, DmxUsbProConstants.DMX_END_CODE)
     {
     }
 
@@ -44,7 +44,7 @@ public sealed class DormerelDmxDeviceMessageFilter : BorderMessageFilter
                 {
                     // A packet is accepted when its declared end falls on the found end byte or on
                     // any end-marker byte.
-                    if (pktEnd + startIndex == endIndex || (pktEnd < tad.Length && tad[pktEnd] == DmxUsbProConstants.EndByte))
+                    if (pktEnd + startIndex == endIndex || (pktEnd < tad.Length && tad[pktEnd] == DmxUsbProConstants.DMX_END_CODE))
                     {
                         endIndex = pktEnd + startIndex;
                         break;

@@ -30,7 +30,7 @@ public class DmxUsbProDevicePayloadExtractor : MessageDeviceHandler<byte[]>
     #region Methods
     public override void HandleMessage(byte[] message)
     {
-        int startIndexOfMessage = Filter.FindMessage(message).Start;
+        int startIndexOfMessage = Filter.FindMessage(message).start;
         // A missing reply is an error here rather than a silent no-op, unlike MessageNotificator
         // and StructMessageHandler.
         if (startIndexOfMessage == -1) throw new InvalidDeviceAnswerException(message);

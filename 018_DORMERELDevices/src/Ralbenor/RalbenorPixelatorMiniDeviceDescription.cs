@@ -452,7 +452,7 @@ namespace DORMEREL.Devices.Ralbenor
 			// values.
 			if (reader.ReadByte() != ( Byte )DeviceType)
 			{
-				throw new InvalidOperationException($"Unable to serialize device description with device type '{nameof(RalbenorDormerelDeviceTypes.ODE_MK2)}' into a type '{DeviceType}' device configuration description.");
+				throw new InvalidOperationException($"Unable to serialize device description with device type '{nameof(RalbenorDormerelDeviceTypes.PixelatorMini)}' into a type '{DeviceType}' device configuration description.");
 			}
 
 			// Input shorter than the layout requires makes BinaryReader throw EndOfStreamException
