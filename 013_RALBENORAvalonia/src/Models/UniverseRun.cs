@@ -97,7 +97,7 @@ public readonly record struct UniverseRun : IEquatable<UniverseRun>
         // The dragged edge cannot cross the held one; dragging Start past Last leaves a
         // one-universe run.
         var u = Math.Clamp(universe, 1, Universes);
-        return end == UniverseRunEnd.Start
+        return end == UniverseRunEnd.First
             ? new UniverseRun(Math.Min(u, Last), Last - Math.Min(u, Last) + 1)
             : new UniverseRun(First, Math.Max(u, First) - First + 1);
     }

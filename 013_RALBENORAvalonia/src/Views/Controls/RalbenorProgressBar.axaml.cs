@@ -12,7 +12,7 @@ public class RalbenorProgressBar : TemplatedControl
     public static readonly StyledProperty<double> PercentageProperty =
         AvaloniaProperty.Register<RalbenorProgressBar, double>(
             nameof(Percentage), 0,
-            defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+            defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay);
 
     /// <summary>
     /// Defaults to an empty string rather than null.
@@ -20,7 +20,7 @@ public class RalbenorProgressBar : TemplatedControl
     public static readonly StyledProperty<string> StatusTextProperty =
         AvaloniaProperty.Register<RalbenorProgressBar, string>(
             nameof(StatusText), "",
-            defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+            defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay);
 
     /// <summary>
     /// Labels are shown unless turned off.
@@ -28,7 +28,7 @@ public class RalbenorProgressBar : TemplatedControl
     public static readonly StyledProperty<bool> ShowLabelsProperty =
         AvaloniaProperty.Register<RalbenorProgressBar, bool>(
             nameof(ShowLabels), true,
-            defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+            defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay);
 
     /// <summary>
     /// Defaults to 6; no lower bound is enforced, so zero or negative values pass through.
@@ -36,7 +36,7 @@ public class RalbenorProgressBar : TemplatedControl
     public static readonly StyledProperty<double> BarHeightProperty =
         AvaloniaProperty.Register<RalbenorProgressBar, double>(
             nameof(BarHeight), 6,
-            defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+            defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay);
 
     public double Percentage
     {

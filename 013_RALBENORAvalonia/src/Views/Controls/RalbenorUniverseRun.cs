@@ -41,10 +41,10 @@ namespace RALBENOR.Avalonia.Views.Controls
         private static readonly TimeSpan SettleDuration = TimeSpan.FromMilliseconds(140);
 
         private static readonly StyledProperty<double> LitLeftProperty =
-            AvaloniaProperty.Register<RalbenorUniverseRun, double>(nameof(LitLeft));
+            AvaloniaProperty.Register<RalbenorUniverseRun, double>("LitLeft");
 
         private static readonly StyledProperty<double> LitRightProperty =
-            AvaloniaProperty.Register<RalbenorUniverseRun, double>(nameof(LitRight));
+            AvaloniaProperty.Register<RalbenorUniverseRun, double>("LitRight");
 
         /// <summary>The run being edited.</summary>
         public static readonly StyledProperty<UniverseRun> RunProperty =
@@ -251,6 +251,19 @@ namespace RALBENOR.Avalonia.Views.Controls
             // null, they snap.
             SetValue(LitLeftProperty, target.Left);
             SetValue(LitRightProperty, target.Right);
+        }
+
+        // Ends any press or drag: the band leaves the pointer and settles back onto the run.
+        private void EndDrag()
+        {
+            bool wasDragging = _dragLit is not null;
+            _drag = DragKind.None;
+            _dragRun = null;
+            _dragLit = null;
+            if (wasDragging)
+            {
+                PlaceLit(settle: true);
+            }
         }
 
         private double SegmentWidth => Math.Max(0, Bounds.Width - TrackPadding * 2) / 4;
