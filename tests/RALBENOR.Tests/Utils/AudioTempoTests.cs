@@ -7,7 +7,7 @@ namespace RALBENOR.Tests.Utils;
 public class AudioTempoTests
 {
     [Fact]
-    public void BeatDetector_FindsTheTempoOfAKickDrumAt120Bpm()
+    public void BeatDetector_FindsTheTempoOfAKickDrumAt100Bpm()
     {
         const uint rate = 48000;
         const int fft = 8192, hop = 256; // 187.5 frames per second
@@ -18,7 +18,7 @@ public class AudioTempoTests
             kick[i] = i * rate / (double)fft < 150 ? 10f : 0.01f;
         Array.Fill(quiet, 0.01f);
 
-        double framesPerBeat = rate / (double)hop * 60.0 / 120.0;
+        double framesPerBeat = rate / (double)hop * 60.0 / 100.0;
         double next = 0;
         for (int frame = 0; frame < 188 * 20; frame++)
         {
@@ -27,7 +27,7 @@ public class AudioTempoTests
             detector.ProcessFrame(onBeat ? kick : quiet);
         }
 
-        Assert.InRange(detector.TempoBpm, 115, 125);
+        Assert.InRange(detector.TempoBpm, 96, 104);
         Assert.True(detector.Confidence > 0);
     }
 
@@ -45,5 +45,34 @@ public class AudioTempoTests
         var verdict = arbiter.Observe(94, 0.01, 70, 0.02);
         Assert.Equal(TempoAction.Switch, verdict.Action);
         Assert.Equal(70, verdict.PeriodFrames, 3);
+    }
+}
+
+/// <summary>Audio input through the program's audio control and the capture-device stand-in.</summary>
+public class AudioInputTests
+{
+    [Fact]
+    public void AudioControl_OpensTheConfiguredInput_AndReportsItsLevelsAndSpectrum()
+    {
+        var dispatcher = global::Avalonia.Threading.Dispatcher.UIThread; // the test thread is the UI thread
+        var config = new AudioConfig { SelectedAudioInputName = "Stand-in metronome" };
+        config.MigrateIfNeeded();
+        using var control = new AudioControl(config);
+
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (DateTime.UtcNow < deadline && !(control.IsActive && control.AudioSub > 0 && control.GetSpectrumSnapshot() is not null))
+        {
+            dispatcher.RunJobs();
+            Thread.Sleep(20);
+        }
+
+        Assert.Contains("Stand-in metronome", control.AudioInputsList);
+        Assert.True(control.IsActive);
+        Assert.True(control.AudioSub > 0);
+        var spectrum = control.GetSpectrumSnapshot()!.Value.Span;
+        int bin60Hz = (int)Math.Round(60.0 * 8192 / 48000);
+        int loudest = 0;
+        for (int i = 1; i < spectrum.Length; i++) if (spectrum[i] > spectrum[loudest]) loudest = i;
+        Assert.InRange(loudest, bin60Hz - 2, bin60Hz + 2);
     }
 }
