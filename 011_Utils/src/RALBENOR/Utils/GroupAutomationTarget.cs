@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State;
 
