@@ -51,10 +51,10 @@ public class AudioTempoTests
 /// <summary>Audio input through the program's audio control and the capture-device stand-in.</summary>
 public class AudioInputTests
 {
-    [Fact]
+    [global::Avalonia.Headless.XUnit.AvaloniaFact]
     public void AudioControl_OpensTheConfiguredInput_AndReportsItsLevelsAndSpectrum()
     {
-        var dispatcher = global::Avalonia.Threading.Dispatcher.UIThread; // the test thread is the UI thread
+        var dispatcher = global::Avalonia.Threading.Dispatcher.UIThread;
         var config = new AudioConfig { SelectedAudioInputName = "Stand-in metronome" };
         config.MigrateIfNeeded();
         using var control = new AudioControl(config);
