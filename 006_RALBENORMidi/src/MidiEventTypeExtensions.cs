@@ -14,8 +14,6 @@ public static class MidiEventTypeExtensions
         RALBENOR.Data.MidiEventType.Clock => DryWetMidiEventType.TimingClock,
         RALBENOR.Data.MidiEventType.Continue => DryWetMidiEventType.Continue,
         RALBENOR.Data.MidiEventType.ActiveSensing => DryWetMidiEventType.ActiveSensing,
-        RALBENOR.Data.MidiEventType.Start => DryWetMidiEventType.Start,
-        RALBENOR.Data.MidiEventType.Stop => DryWetMidiEventType.Stop,
         _ => null,
     };
 }

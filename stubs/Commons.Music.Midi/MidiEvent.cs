@@ -48,7 +48,6 @@ public readonly struct MidiEvent
         Lsb = lsb;
     }
 
-    public byte StatusByte => _status;
     /// <summary>Message type: the high nibble for channel messages, the whole byte for system ones.</summary>
     public byte EventType => _status >= 0xF0 ? _status : (byte)(_status & 0xF0);
     public byte Channel => (byte)(_status & 0x0F);
@@ -78,7 +77,7 @@ public readonly struct MidiEvent
         }
     }
 
-    public static int FixedDataSize(byte statusByte) => (statusByte & 0xF0) switch
+    private static int FixedDataSize(byte statusByte) => (statusByte & 0xF0) switch
     {
         0xF0 => statusByte switch { MtcQuarterFrame or SongSelect => 1, SongPositionPointer => 2, _ => 0 },
         Program or CAf => 1,

@@ -10,10 +10,6 @@ public enum MidiEventType : byte
     TimingClock,
     Continue,
     ActiveSensing,
-    Start,
-    Stop,
-    PitchBend,
-    NormalSysEx,
 }
 
 public abstract class MidiEvent
@@ -24,9 +20,6 @@ public abstract class MidiEvent
 
     public override string ToString() => EventType.ToString();
 }
-
-/// <summary>A system real-time or system common event (clock, start, stop, ...).</summary>
-public sealed class SystemRealTimeEvent(MidiEventType eventType) : MidiEvent(eventType);
 
 public sealed class NoteOnEvent(byte noteNumber, byte velocity) : MidiEvent(MidiEventType.NoteOn)
 {
