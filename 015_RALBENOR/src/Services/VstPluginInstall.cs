@@ -51,10 +51,10 @@ public sealed class VstPluginInstall
         // Any result not listed here, including Failed, is reported as an error.
         var (key, level) = result switch
         {
-            VstDeployResult.Installed  => ("SettingsVstInstalled", NotificationLevel.Success),
-            VstDeployResult.Declined   => ("SettingsVstCancelled", NotificationLevel.Warning),
+            VstDeployResult.Success    => ("SettingsVstInstalled", NotificationLevel.Success),
+            VstDeployResult.UserDeclined => ("SettingsVstCancelled", NotificationLevel.Warning),
             VstDeployResult.InUse      => ("VstPluginInUse", NotificationLevel.Warning),
-            VstDeployResult.NotBundled => ("SettingsVstNoPlugins", NotificationLevel.Warning),
+            VstDeployResult.NoBundledPlugins => ("SettingsVstNoPlugins", NotificationLevel.Warning),
             _                          => ("VstDeployFailed", NotificationLevel.Error),
         };
         // Keys fall back to their own text, so a missing translation still gives a visible
