@@ -35,5 +35,5 @@ public sealed record BindFaderMidi(
     /// nothing.
     /// </summary>
     public ShowState Apply(ShowState state) =>
-        state.WithMidiMapping(FaderTargets.ToArray(), MidiData);
+        MidiLearnApplier.Apply(state, FaderTargets.ToArray(), MidiData);
 }

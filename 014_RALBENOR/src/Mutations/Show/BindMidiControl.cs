@@ -18,5 +18,5 @@ public sealed record BindMidiControl(
     /// step.
     /// </summary>
     public ShowState Apply(ShowState state) =>
-        state.WithMidiMapping(Targets.ToArray(), MidiData);
+        MidiLearnApplier.Apply(state, Targets.ToArray(), MidiData);
 }

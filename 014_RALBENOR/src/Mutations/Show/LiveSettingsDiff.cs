@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.State.Mutation;
 
 namespace RALBENOR.Mutations.Show
 {
