@@ -16,8 +16,8 @@ namespace DORMEREL.Devices
         /// <summary>
         /// Sentinel pair compared by value against a filter's result to mean no message was found.
         /// </summary>
-        public static readonly (int startIndex, int endIndex) InvalidIndexes =
-            (startIndex: InvalidIndex, endIndex: InvalidIndex);
+        public static readonly (int start, int end) InvalidIndexes =
+            (start: InvalidIndex, end: InvalidIndex);
 
         public static readonly TimeSpan NetworkTimeout = TimeSpan.FromSeconds(2);
 

@@ -42,6 +42,10 @@ public static class DmxUsbProConstants
     public const byte SET_RECEIVE_DMX_ON_CHANGE_LABEL = 0x08;
     public const byte GET_WIDGET_SERIAL_NUMBER_LABEL = 0x0A;
     public const byte SEND_RDM_DISCOVERY_REQUEST = 0x0B;
+
+    // The labels of RDM traffic, by what it carries.
+    public const byte RdmPacket = SEND_RDM_PACKET_REQUEST_LABEL;
+    public const byte UniqueBranch = SEND_RDM_DISCOVERY_REQUEST;
     public const byte RDM_CONTROLLER_RECEIVE_TIMEOUT = 0x0C;
     public const byte QUERY_HARDWARE_VERSION_LABEL = 0x0E;
     public const byte FOOTSWITCH_LABEL = 0x0F;

@@ -131,7 +131,7 @@ public sealed class MacOsUsbDeviceWatcher : IUsbDeviceWatcher
             // IOKit arms a matching notification only after its iterator has been drained once,
             // and that first pass also yields every device already attached, so skipping this step
             // would mean no callbacks and no initial arrivals.
-            DrainIterator(_addedIterator, UsbDeviceEventType.Added);
+            DrainIterator(_addedIterator, UsbDeviceEventType.Attached);
 
             var terminatedKey = MacNativeMethods.IOServiceMatching(MacNativeMethods.kIOUSBHostDeviceClassName);
             kr = MacNativeMethods.IOServiceAddMatchingNotification(
@@ -140,7 +140,7 @@ public sealed class MacOsUsbDeviceWatcher : IUsbDeviceWatcher
             // A failed removal registration is tolerated: arrivals still work and the watcher
             // reports ready, but removals are never reported.
             if (kr == MacNativeMethods.kIOReturnSuccess)
-                DrainIterator(_removedIterator, UsbDeviceEventType.Removed);
+                DrainIterator(_removedIterator, UsbDeviceEventType.Detached);
 
             _ready.Set();
             MacNativeMethods.CFRunLoopRun();
@@ -158,13 +158,13 @@ public sealed class MacOsUsbDeviceWatcher : IUsbDeviceWatcher
         // Callbacks can still fire while Dispose is stopping the run loop; the flag keeps them
         // from publishing into a disposed replay.
         if (_disposed) return;
-        DrainIterator(iterator, UsbDeviceEventType.Added);
+        DrainIterator(iterator, UsbDeviceEventType.Attached);
     }
 
     private void OnRemoved(IntPtr refcon, uint iterator)
     {
         if (_disposed) return;
-        DrainIterator(iterator, UsbDeviceEventType.Removed);
+        DrainIterator(iterator, UsbDeviceEventType.Detached);
     }
 
     private void DrainIterator(uint iterator, UsbDeviceEventType type)
@@ -176,7 +176,7 @@ public sealed class MacOsUsbDeviceWatcher : IUsbDeviceWatcher
             {
                 if (!TryGetRegistryId(service, out var id))
                     continue;
-                if (type == UsbDeviceEventType.Added)
+                if (type == UsbDeviceEventType.Attached)
                 {
                     var evt = BuildEvent(service);
                     if (evt != null) _replay.Publish(id, evt);
@@ -237,7 +237,7 @@ public sealed class MacOsUsbDeviceWatcher : IUsbDeviceWatcher
         // A service without a class name gives no event, so the callers skip it.
         if (string.IsNullOrEmpty(name)) return null;
         var path = BuildIdentityPath(vid, usbSessionId, name);
-        return new UsbDeviceEvent(vid, pid, manufacturer, product, name, UsbDeviceEventType.Added, path);
+        return new UsbDeviceEvent(vid, pid, manufacturer, product, name, UsbDeviceEventType.Attached, path);
     }
 
     /// <summary>

@@ -229,7 +229,7 @@ public sealed class WindowsUsbDeviceWatcher : IUsbDeviceWatcher, IDisposable
                     productName,
                     iInstance,
                     portName,
-                    UsbDeviceEventType.Arrival,
+                    UsbDeviceEventType.Attached,
                     portPath));
             }
         }
@@ -315,7 +315,7 @@ public sealed class WindowsUsbDeviceWatcher : IUsbDeviceWatcher, IDisposable
                     "",
                     iInstance,
                     "",
-                    UsbDeviceEventType.Removal,
+                    UsbDeviceEventType.Detached,
                     ""));
             }
         }
@@ -386,7 +386,7 @@ public sealed class WindowsUsbDeviceWatcher : IUsbDeviceWatcher, IDisposable
             productName,
             iInstance,
             portName,
-            UsbDeviceEventType.Arrival,
+            UsbDeviceEventType.Attached,
             portPath));
     }
 

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using DORMEREL.Devices.Data;
 using DORMEREL.Devices.MessageFilters.Rdm;
 using RALBENOR.Data.Logger;
 

@@ -3,6 +3,7 @@ using RALBENOR.Data.Logger;
 
 namespace DORMEREL.Devices.MessageHandlers.Rdm;
 
+using DORMEREL.Devices.Data;
 using DORMEREL.Devices.MessageFilters;
 
 /// <summary>

@@ -4,6 +4,7 @@ using static System.Array;
 
 namespace DORMEREL.Devices.MessageHandlers.Rdm;
 
+using DORMEREL.Devices.Data;
 using DORMEREL.Devices.MessageFilters;
 using DORMEREL.Devices.MessageFilters.Rdm;
 
@@ -49,23 +50,23 @@ public sealed partial class ParameterDataExtractor : MessageDeviceHandler<byte[]
         {
             // Everything before the first response byte is dropped, so the fixed offsets below
             // count from that byte.
-            var rdmResponsePlaceholder = Array.FindIndex(payload, a => a == RdmConstants.ResponseByte);
+            var rdmResponsePlaceholder = Array.FindIndex(payload, a => a == RdmConstants.SC_RDM_1);
             if (rdmResponsePlaceholder != -1)
             {
                 payload = payload[rdmResponsePlaceholder..];
 
                 // start code, sub start code, sub device and message count
-                bool check = payload.Length >= RdmConstants.ParameterDataOffset
-                    && payload[RdmConstants.ResponseOffset] == RdmConstants.ResponseByte
-                    && payload[RdmConstants.ResponseOffset + 1] == 0x01
-                    && payload[RdmConstants.SubDeviceOffset] == 0
-                    && payload[RdmConstants.SubDeviceOffset + 1] == 0
-                    && payload[RdmConstants.MessageCountOffset] == 0;
+                bool check = payload.Length >= RdmConstants.PARAMETER_DATA_SLOT
+                    && payload[RdmConstants.START_CODE_SLOT] == RdmConstants.SC_RDM_1
+                    && payload[RdmConstants.START_CODE_SLOT + 1] == 0x01
+                    && payload[RdmConstants.SUB_DEVICE_MSB_SLOT] == 0
+                    && payload[RdmConstants.SUB_DEVICE_MSB_SLOT + 1] == 0
+                    && payload[RdmConstants.MESSAGE_COUNT_SLOT] == 0;
 
                 // command class
                 if (check)
                 {
-                    var commandClass = payload[RdmConstants.CommandResponseOffset];
+                    var commandClass = payload[RdmConstants.COMMAND_CLASS_SLOT];
                     // Only the command class pairs 0x10–0x11, 0x20–0x21 and 0x30–0x31 are
                     // accepted.
                     check = commandClass is (>= 0x10 and <= 0x11) or (>= 0x20 and <= 0x21) or (>= 0x30 and <= 0x31);
@@ -74,7 +75,7 @@ public sealed partial class ParameterDataExtractor : MessageDeviceHandler<byte[]
                 // parameter id
                 if (check)
                 {
-                    var responseParameterData = payload[RdmConstants.ParameterIdOffset..(RdmConstants.ParameterIdOffset + 2)];
+                    var responseParameterData = payload[RdmConstants.PARAMETER_ID_MSB_SLOT..(RdmConstants.PARAMETER_ID_MSB_SLOT + 2)];
                     // The parameter id is big-endian; a reply for any other parameter raises
                     // nothing.
                     var responseParameterId = (ushort)((responseParameterData[0] << 8) | responseParameterData[1]);
@@ -83,8 +84,8 @@ public sealed partial class ParameterDataExtractor : MessageDeviceHandler<byte[]
 
                 if (check)
                 {
-                    var pdl = payload[RdmConstants.PdlOffset];
-                    var pdlStart = RdmConstants.ParameterDataOffset;
+                    var pdl = payload[RdmConstants.PARAMETER_DATA_LENGTH_SLOT];
+                    var pdlStart = RdmConstants.PARAMETER_DATA_SLOT;
                     var pdlEnd = pdlStart + pdl;
                     // A length byte claiming more data than the payload holds is dropped instead
                     // of overrunning it.
