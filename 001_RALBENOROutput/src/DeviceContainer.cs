@@ -181,7 +181,7 @@ public sealed class DeviceContainer : IDeviceContainer
         {
             // Offline devices and entries lacking an address or path are left out, so a lookup
             // miss falls back to a path built from the address.
-            if (device.ConnectionState == DeviceConnectionState.Offline ||
+            if (device.ConnectionState == DeviceConnectionState.Disconnected ||
                 string.IsNullOrEmpty(device.Address) ||
                 string.IsNullOrEmpty(device.DevicePath))
             {
@@ -199,7 +199,7 @@ public sealed class DeviceContainer : IDeviceContainer
         var builder = ImmutableHashSet.CreateBuilder<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var device in snapshot.Devices)
         {
-            if (device.ConnectionState == DeviceConnectionState.Offline || string.IsNullOrEmpty(device.Address))
+            if (device.ConnectionState == DeviceConnectionState.Disconnected || string.IsNullOrEmpty(device.Address))
             {
                 continue;
             }

@@ -26,7 +26,7 @@ public sealed class ArtNetScanService : IDisposable
 
     /// <summary>
     /// When set, ArtPollReply packets are forwarded as
-    /// RALBENOR.Data.Models.Devices.DeviceEvidence (DiscoverySource.Scan) to the registry.
+    /// RALBENOR.Data.Models.Devices.DeviceEvidence (DiscoverySource.ArtNet) to the registry.
     /// Cleared by <see cref="StopScan"/>.
     /// </summary>
     public IDeviceRegistry? ScanRegistry { get; set; }
@@ -149,7 +149,7 @@ public sealed class ArtNetScanService : IDisposable
             // Reads the registry once so a concurrent StopScan clearing it cannot turn the null
             // check and the call into a race.
             var registry = ScanRegistry;
-            registry?.SubmitEvidence(EvidenceAdapters.FromOutputConfig(config, Data.Models.Devices.DiscoverySource.Scan));
+            registry?.SubmitEvidence(EvidenceAdapters.FromOutputConfig(config, Data.Models.Devices.DiscoverySource.ArtNet));
         }
         catch (Exception ex)
         {
