@@ -197,7 +197,7 @@ public sealed partial class UiAutomation : IUiAutomation
     /// </summary>
     private static void Holding(TopLevel window, KeyModifiers keys, Action act)
     {
-        var (presses, releases) = KeyChord.Holding(keys);
+        var (presses, releases) = KeyChord.Holding((RawInputModifiers)keys);
         foreach (var (physical, raw, isDown) in presses)
             Stroke(window, physical, raw, isDown);
         // The releases run in the finally, so a throw from the action never leaves a modifier held
@@ -1183,18 +1183,18 @@ public sealed partial class UiAutomation : IUiAutomation
             // locale.
             return new UiElement(UiTree.IdOf(control), NameOf(control, peer), control.GetType().Name, peer.IsEnabled(),
                 ActionsOf(peer),
-                Value: numeric.Value?.ToString(System.Globalization.CultureInfo.InvariantCulture), Toggle: null, Selected: null,
+                Value: numeric.Value?.ToString(System.Globalization.CultureInfo.InvariantCulture), Toggle: null, IsSelected: null,
                 Minimum: (double)numeric.Minimum, Maximum: (double)numeric.Maximum,
-                Tip: TipOf(control));
+                ToolTip: TipOf(control));
         }
         return new UiElement(UiTree.IdOf(control), NameOf(control, peer), control.GetType().Name, peer.IsEnabled(),
             ActionsOf(peer),
             Value: range?.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)
                    ?? peer.GetProvider<IValueProvider>()?.Value,
             Toggle: toggle?.ToggleState.ToString(),
-            Selected: SelectedLookOf(control) ?? peer.GetProvider<ISelectionItemProvider>()?.IsSelected,
+            IsSelected: SelectedLookOf(control) ?? peer.GetProvider<ISelectionItemProvider>()?.IsSelected,
             Minimum: range?.Minimum, Maximum: range?.Maximum,
-            Tip: TipOf(control));
+            ToolTip: TipOf(control));
     }
 
     /// <summary>
