@@ -40,4 +40,12 @@ public enum TextureFormat
     R8G8B8A8_UNORM = Rgba8Unorm,
     /// <summary>DXGI name of <see cref="Depth24UnormStencil8"/>.</summary>
     D24_UNORM_S8_UINT = Depth24UnormStencil8,
+    /// <summary>DXGI name of <see cref="Bgra8Unorm"/>.</summary>
+    B8G8R8A8_UNORM = Bgra8Unorm,
+    /// <summary>Other spelling of <see cref="B8G8R8A8_UNORM"/>.</summary>
+    B8G8R8A8_UNorm = Bgra8Unorm,
+    /// <summary>Other spelling of <see cref="B8G8R8A8_UNORM"/>.</summary>
+    BGRA8_UNorm = Bgra8Unorm,
+    /// <summary>No format, as <see cref="Unknown"/>.</summary>
+    Undefined = Unknown,
 }
