@@ -48,4 +48,8 @@ public enum TextureFormat
     BGRA8_UNorm = Bgra8Unorm,
     /// <summary>No format, as <see cref="Unknown"/>.</summary>
     Undefined = Unknown,
+    /// <summary>No format, as <see cref="Unknown"/>.</summary>
+    None = Unknown,
+    /// <summary>The colour format scenes draw into, as <see cref="Bgra8Unorm"/>.</summary>
+    Color = Bgra8Unorm,
 }

@@ -101,13 +101,13 @@ public sealed class ColorGridRhiScene : IRhiScene, IDisposable
 
             var pipe = r.CreatePipeline(new PipelineDesc(
                 VertexShader: vs,
-                PixelShader: ps,
+                FragmentShader: ps,
                 DepthFormat: TextureFormat.Unknown,
                 ColorFormat: TextureFormat.BGRA8_UNorm,
-                BlendMode: BlendMode.None,
-                DepthState: default,
-                CullMode: CullMode.None,
-                PrimitiveTopologyCount: 1));
+                Blend: BlendMode.None,
+                Depth: default,
+                Cull: CullMode.None,
+                SampleCount: 1));
 
             var samp = r.CreateSampler(new SamplerDesc(
         MinFilter: FilterMode.Linear,
@@ -159,7 +159,7 @@ public sealed class ColorGridRhiScene : IRhiScene, IDisposable
         // threads.
         if (Interlocked.Increment(ref _renderCount) == 1)
         {
-            Utils.ClaudeDebugLog.Write($"ColorGridRhiScene pipeline={_pipeline.Id} genericConstants={Marshal.SizeOf<ColorGridConstants>()}");
+            RALBENOR.Utils.ClaudeDebugLog.Write($"ColorGridRhiScene pipeline={_pipeline.Id} genericConstants={Marshal.SizeOf<ColorGridConstants>()}");
         }
 
         encoder.SetPipeline(_pipeline);

@@ -63,13 +63,13 @@ public sealed class EnergyRipplesRhiScene : IRhiScene, IDisposable
 
             var pipe = r.CreatePipeline(new PipelineDesc(
                 VertexShader: vs,
-                PixelShader: ps,
+                FragmentShader: ps,
                 DepthFormat: TextureFormat.Unknown,
                 ColorFormat: TextureFormat.BGRA8_UNorm,
-                BlendMode: BlendMode.None,
-                DepthState: default,
-                CullMode: CullMode.None,
-                PrimitiveTopologyCount: 1));
+                Blend: BlendMode.None,
+                Depth: default,
+                Cull: CullMode.None,
+                SampleCount: 1));
 
             var samp = r.CreateSampler(new SamplerDesc(
         MinFilter: FilterMode.Linear,
@@ -110,7 +110,7 @@ public sealed class EnergyRipplesRhiScene : IRhiScene, IDisposable
 
         if (Interlocked.Increment(ref _renderCount) == 1)
         {
-            Utils.ClaudeDebugLog.Write($"EnergyRipplesRhiScene pipeline={_pipeline.Id} res={width}x{height} genericConstants={Marshal.SizeOf<EnergyRipplesConstants>()}");
+            RALBENOR.Utils.ClaudeDebugLog.Write($"EnergyRipplesRhiScene pipeline={_pipeline.Id} res={width}x{height} genericConstants={Marshal.SizeOf<EnergyRipplesConstants>()}");
         }
 
         encoder.SetPipeline(_pipeline);

@@ -70,19 +70,19 @@ public sealed class RadialParticlesRhiScene : IRhiScene
                 ShaderHandle sharedVs = ShaderLoader.Load(r, ShaderStage.Vertex, "particles.vert.spv");
                 ShaderHandle sharedPs = ShaderLoader.Load(r, ShaderStage.Pixel, "particles.frag.spv");
                 PipelineHandle sharedPipeline = r.CreatePipeline(new PipelineDesc(
-                    Vs: sharedVs,
-                    Ps: sharedPs,
+                    VertexShader: sharedVs,
+                    FragmentShader: sharedPs,
                     ColorFormat: TextureFormat.Bgra8UnormSrgb,
                     DepthFormat: TextureFormat.Undefined,
                     Blend: BlendMode.None,
                     Depth: default,
                     Cull: CullMode.None));
                 SamplerHandle sharedSampler = r.CreateSampler(new SamplerDesc(
-                    Min: FilterMode.Linear,
-                    Mag: FilterMode.Linear,
-                    U: AddressMode.ClampToEdge,
-                    V: AddressMode.ClampToEdge,
-                    W: AddressMode.ClampToEdge));
+                    MinFilter: FilterMode.Linear,
+                    MagFilter: FilterMode.Linear,
+                    AddressU: AddressMode.ClampToEdge,
+                    AddressV: AddressMode.ClampToEdge,
+                    AddressW: AddressMode.ClampToEdge));
                 return new SceneSharedResourceSet(sharedVs, sharedPs, sharedPipeline, sharedSampler);
             });
         vs = res.Vs;

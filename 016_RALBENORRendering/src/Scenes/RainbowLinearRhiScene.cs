@@ -126,8 +126,8 @@ public sealed class RainbowLinearRhiScene : IRhiScene, IDisposable
             var vs = ShaderLoader.Load(r, ShaderStage.Vertex, "Scenes.Generated.Sources.FullscreenTriangle.vs.glsl");
             var fs = ShaderLoader.Load(r, ShaderStage.Fragment, "Scenes.Generated.Sources.RainbowLinear.fs.glsl");
             var pipeline = r.CreatePipeline(new PipelineDesc(
-                Vs: vs,
-                Fs: fs,
+                VertexShader: vs,
+                FragmentShader: fs,
                 ColorFormat: TextureFormat.Color,
                 DepthFormat: TextureFormat.None,
                 Blend: BlendMode.None,
@@ -137,9 +137,9 @@ public sealed class RainbowLinearRhiScene : IRhiScene, IDisposable
             var sampler = r.CreateSampler(new SamplerDesc(
                 MinFilter: FilterMode.Linear,
                 MagFilter: FilterMode.Linear,
-                WrapU: AddressMode.Repeat,
-                WrapV: AddressMode.Repeat,
-                WrapW: AddressMode.Repeat));
+                AddressU: AddressMode.Repeat,
+                AddressV: AddressMode.Repeat,
+                AddressW: AddressMode.Repeat));
             return new SceneSharedResourceSet(vs, fs, pipeline, sampler);
         });
         vs = shared.Vs;

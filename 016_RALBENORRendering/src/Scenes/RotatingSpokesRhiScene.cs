@@ -111,9 +111,9 @@ public sealed class RotatingSpokesRhiScene : IRhiScene, IDisposable
                 // Target format, no depth and single sampling must match the target the scene is
                 // drawn into, since the pipeline is shared.
                 var pipeline = r.CreatePipeline(new PipelineDesc(
-                    Vs: vs,
-                    Ps: ps,
-                    RenderTargetFormat: TextureFormat.B8G8R8A8_UNorm,
+                    VertexShader: vs,
+                    FragmentShader: ps,
+                    ColorFormat: TextureFormat.B8G8R8A8_UNorm,
                     DepthFormat: TextureFormat.Unknown,
                     Blend: BlendMode.None,
                     Depth: default,

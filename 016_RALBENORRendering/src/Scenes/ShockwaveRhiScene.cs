@@ -81,14 +81,14 @@ namespace RALBENOR.Rendering.Scenes
                     var vs = ShaderLoader.Load(r, ShaderStage.FragmentFullscreen, "Shaders/shockwave.vert.spv");
                     var fs = ShaderLoader.Load(r, ShaderStage.Fragment, "Shaders/shockwave.frag.spv");
                     var pipeline = r.CreatePipeline(new PipelineDesc(
-                        vertexShader: vs,
-                        fragmentShader: fs,
-                        colorFormat: TextureFormat.Bgra8Unorm,
-                        depthFormat: TextureFormat.Depth32Float,
-                        blendMode: BlendMode.Normal,
-                        depth: default,
-                        cullMode: CullMode.None,
-                        vertexBufferCount: 1));
+                        VertexShader: vs,
+                        FragmentShader: fs,
+                        ColorFormat: TextureFormat.Bgra8Unorm,
+                        DepthFormat: TextureFormat.Depth32Float,
+                        Blend: BlendMode.Normal,
+                        Depth: default,
+                        Cull: CullMode.None,
+                        SampleCount: 1));
                     var sampler = r.CreateSampler(new SamplerDesc(
                         FilterMode.Linear, FilterMode.Linear,
                         AddressMode.Repeat, AddressMode.Repeat, AddressMode.Repeat));
