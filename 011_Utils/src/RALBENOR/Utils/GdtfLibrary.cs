@@ -56,18 +56,18 @@ public sealed class GdtfLibrary : IFixtureLibrary
             channels.Add(new ChannelRecord(
                 Id: Guid.Empty,
                 Offset: (ushort)i,
-                Data: new LedChannelMetadata
+                Metadata: new LedChannelMetadata
                 {
                     Name = ch.Name,
                     Function = ch.ChannelType,
                     DefaultValue = ch.DefaultValue
                 },
-                OriginalName: ch.Name,
-                Metadata: meta,
-                Is16Bit: false,
-                IsSigned: false,
-                MinValue: 0d,
-                MaxValue: 255d,
+                MappingName: ch.Name,
+                EnrichedMetadata: meta,
+                Inverted: false,
+                IsLocked: false,
+                Minimum: 0d,
+                Maximum: 255d,
                 0,
                 255));
         }
