@@ -148,7 +148,7 @@ public sealed class MacTrash : ISystemRecycleBin
                 {
                     // These were deleted, with no Trash to return them from.
                     // Say how far it went.
-                    outcome.Reason += $" Already deleted: {QuoteList(full, i)}.";
+                    outcome = outcome with { Reason = outcome.Reason + $" Already deleted: {QuoteList(full, i)}." };
                 }
 
                 // Only trashed items can be put back; deletions are reported but never undone.
