@@ -1,4 +1,8 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using BabylonLicenseStub;
+using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data;
 using RALBENOR.Data.Models.Licensing;
 using RALBENOR.Utils.Licensing;
@@ -90,5 +94,47 @@ public class LicensingTests : IDisposable
         blob[^1] ^= 0xFF;
         Assert.Equal(-1, DeriveLimit.Compute(seed, calibration, RestrictionId.MaxUniverses, blob));
         Assert.Equal(-1, DeriveLimit.Compute(seed, calibration, RestrictionId.MaxUniverses, new byte[31]));
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static BabylonClient Client(string baseUrl) =>
+        new(new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), baseUrl);
+
+    private static readonly LicenseValidateRequest Request = new()
+    {
+        HardwareId = "machine-a", VoucherCode = "VOUCHER", Email = "user@example.org", AppVersion = "1.0.0", AppChannel = "stable",
+    };
+
+    [Fact]
+    public async Task LicenceServer_StandIn_RefusesValidationAndDeactivation_ButIsReachable()
+    {
+        using var server = new LicenseStubServer(FreePort());
+        server.Start();
+        var client = Client(server.BaseUrl);
+
+        var result = await client.ValidateAsync(Request);
+
+        var fail = Assert.IsType<BabylonResult.Fail>(result);
+        Assert.Equal("license_not_found", fail.Error.Error);
+        Assert.False(await client.DeactivateAsync("machine-a", "VOUCHER", "user@example.org"));
+        Assert.True(await client.IsReachableAsync());
+        Assert.Contains(server.Received, r => r.Path == "/api/ralbenor/v2/validate" && r.Body.Contains("\"hardware_id\":\"machine-a\""));
+    }
+
+    [Fact]
+    public async Task LicenceServer_NotListening_IsUnreachable()
+    {
+        var client = Client($"http://127.0.0.1:{FreePort()}/");
+
+        Assert.IsType<BabylonResult.Unreachable>(await client.ValidateAsync(Request));
+        Assert.False(await client.IsReachableAsync());
     }
 }
