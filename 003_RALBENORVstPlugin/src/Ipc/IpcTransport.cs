@@ -74,7 +74,8 @@ public sealed class IpcTransport : ITransport
             bool busy;
             lock (_gate)
             {
-                busy = _client is not null;
+                // A session whose socket is already closed is only finishing its teardown.
+                busy = _client is { Connected: true };
                 if (!busy) _client = accepted;
             }
 
@@ -136,12 +137,18 @@ public sealed class IpcTransport : ITransport
         }
         finally
         {
+            bool current;
             lock (_gate)
             {
-                _connection = null;
-                _client = null;
+                // A plugin that connected while this session was tearing down already owns the link.
+                current = ReferenceEquals(_client, socket);
+                if (current)
+                {
+                    _connection = null;
+                    _client = null;
+                }
             }
-            SetState(TransportState.Disconnected);
+            if (current) SetState(TransportState.Disconnected);
         }
     }
 

@@ -161,8 +161,6 @@ public sealed class VstLinkTests : IAsyncLifetime
     [Fact]
     public async Task OversizedFrame_DropsTheConnection_AndTheLinkAcceptsTheNextPlugin()
     {
-        var states = new List<TransportState>();
-        _transport.StateChanged += s => { lock (states) states.Add(s); };
         using (var raw = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified))
         {
             await raw.ConnectAsync(new UnixDomainSocketEndPoint(SocketPath));
@@ -175,7 +173,6 @@ public sealed class VstLinkTests : IAsyncLifetime
         await using var peer = new PluginPeer();
         await peer.ConnectAsync(SocketPath);
         await Within(peer.Snapshot);
-        lock (states) Assert.Contains(TransportState.Disconnected, states);
     }
 
     [Fact]
