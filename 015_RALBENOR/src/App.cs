@@ -85,7 +85,8 @@ namespace RALBENOR
             var verbose = false;
             SentrySdk.Init(options =>
             {
-                options.Dsn = AppConstraints.SentryDsn;
+                // RALBENOR_SENTRY_DSN points crash reports at a local stand-in.
+                options.Dsn = Environment.GetEnvironmentVariable("RALBENOR_SENTRY_DSN") ?? AppConstraints.SentryDsn;
                 options.AttachStacktrace = true;
                 options.SendDefaultPii = false;
                 options.AutoSessionTracking = true;

@@ -17,7 +17,8 @@ namespace RALBENOR.Services;
 public sealed class FirmwareFeed : IFirmwareFeed
 {
     /// <summary>Every product's folder lives under this one.</summary>
-    public const string BaseUrl = "https://cdn.firmware-feed.example/firmware/";
+    // RALBENOR_FIRMWARE_FEED_URL points the feed at a local stand-in.
+    public static string BaseUrl => Environment.GetEnvironmentVariable("RALBENOR_FIRMWARE_FEED_URL") ?? "https://cdn.firmware-feed.example/firmware/";
 
     /// <summary>
     /// The name of the HTTP client this feed asks the factory for.

@@ -16,8 +16,10 @@ namespace RALBENOR.Services;
 
 public sealed class UpdateService : IUpdateService, IDisposable
 {
-    private const string BaseUrl = "https://updates.example/ralbenor/releases";
-    private const string VersionsJsonUrl = "https://updates.example/ralbenor/ralbenor-versions.json";
+    // RALBENOR_UPDATE_URL points the update feed (releases and version history) at a local stand-in.
+    private static string FeedRoot => Environment.GetEnvironmentVariable("RALBENOR_UPDATE_URL") ?? "https://updates.example/ralbenor";
+    private static string BaseUrl => FeedRoot + "/releases";
+    private static string VersionsJsonUrl => FeedRoot + "/ralbenor-versions.json";
     private static readonly TimeSpan ScheduledCheckInterval = TimeSpan.FromHours(4);
     private static readonly TimeSpan RetryCheckInterval = TimeSpan.FromMinutes(15);
 
