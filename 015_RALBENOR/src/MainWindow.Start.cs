@@ -1,0 +1,170 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia.Utils;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Commands.Core;
+using RALBENOR.Data;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.DependencyInjection;
+using RALBENOR.Services;
+using RALBENOR.ViewModels;
+using RALBENOR.Visualiser.FaderPopup;
+using RalvoVo.Contracts.Analytics;
+
+namespace RALBENOR;
+
+/// <summary>
+/// The window's constructor and the members the current code-behind pieces (.axaml.cs, .2, .3)
+/// call, joined over this version's fields.
+/// </summary>
+public partial class MainWindow : Window
+{
+    // The .2 and .3 pieces name this version's fields otherwise.
+    private MainWindowViewModel gmc => viewModel;
+    private IAppSettings gmg => _settings;
+    private IAppSettings _appSettings => _settings;
+    private IKeyboardAssistant gmj => _keyboardAssistant!;
+    private ShortcutService? gml => _shortcutService;
+    private VisualiserFaderPopupView? gmq => _faderPopupView;
+    private int gmt;
+    private int gmu;
+    // Set once closing is confirmed (quit during a firmware update, or a close without prompts).
+    private bool gmv;
+    private bool _quitConfirmed { get => gmv; set => gmv = value; }
+    private bool gmw;
+    private bool gmx { get => _isClosing; set => _isClosing = value; }
+    private Task<ShowWithBanksState>? _pendingShowLoad;
+    private readonly ViewModelServices _localizationSource;
+    private bool _sliderGestureOpen;
+
+    public MainWindow()
+    {
+        _settings = App.Services.GetRequiredService<IAppSettings>();
+        _commandManager = App.Services.GetRequiredService<ICommandManager>();
+        _keyboardAssistant = AvaloniaKeyboardProvider.Instance;
+        _localizationSource = App.Services.GetRequiredService<ViewModelServices>();
+
+        InitializeComponent();
+
+        DataContextChanged += OnDataContextChanged;
+        Opened += OnWindowOpened;
+        Activated += OnMainWindowActivated;
+        Activated += OnWindowActivated;
+        Deactivated += OnDeactivated;
+        Deactivated += OnWindowDeactivated;
+        Closing += OnWindowClosing;
+    }
+
+    private MainWindowViewModel GetMainViewModel() => DataContext as MainWindowViewModel ?? viewModel;
+
+    private void ApplyViewModel(MainWindowViewModel vm)
+    {
+        LateBoundServices.MainWindowViewModel = vm;
+        DataContext = vm;
+    }
+
+    /// <summary>
+    /// Wires the controls that need no view model: the groups list keys and the automation
+    /// targets (knobs, navigation buttons, program and bank selectors).
+    /// </summary>
+    private void InitializeControlBindings()
+    {
+        InitializeGroupsListKeyNav();
+        SetupAutomationWiring();
+    }
+
+    /// <summary>
+    /// Keyboard and pointer handling that works on the view model, attached once it exists.
+    /// </summary>
+    private void AttachKeyboardNavigation()
+    {
+        LateBoundServices.MainWindowViewModel = viewModel;
+        KeyDown += OnKeyDown;
+        KeyUp += OnKeyUp;
+        AddHandler(InputElement.KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(InputElement.PointerPressedEvent, OnWindowPointerPressedReleaseTextFocus, RoutingStrategies.Tunnel, handledEventsToo: true);
+        AddHandler(InputElement.PointerPressedEvent, OnGroupMembersEditorOutsidePointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
+    }
+
+    private void AttachTabAnalytics(RalbenorAttributeTabControl tabControl, AnalyticsEventDef attributePickedEvent, string tabKind)
+        => SetupAnalyticsTracking(tabControl, attributePickedEvent, tabKind);
+
+    /// <summary>
+    /// Applies the show load started before the window existed (if any), then selects the
+    /// startup show. Runs without blocking the caller; failures are logged.
+    /// </summary>
+    private async void LoadInitialShowInBackground()
+    {
+        var generation = ++_loadGeneration;
+        try
+        {
+            if (_initialShowEarlyTask is { } early)
+                await ApplyPreloadedShowAsync(early).ConfigureAwait(true);
+            if (generation != _loadGeneration)
+                return;
+            await SelectStartupShowAsync().ConfigureAwait(true);
+            _earlyLoadCompleted = true;
+        }
+        catch (Exception ex)
+        {
+            App.Logger.LogException(ex);
+        }
+    }
+
+    private Task ConfirmCloseDuringFirmwareUpdateAsync(ITimingProvider timingProvider) => ConfirmQuitAsync(timingProvider);
+
+    /// <summary>
+    /// Owned windows (dialogs, tool windows) stay above the main window only while it is active,
+    /// so they do not cover other applications.
+    /// </summary>
+    private void UpdateOwnedWindowState(bool active)
+    {
+        foreach (var owned in OwnedWindows)
+            owned.Topmost = active;
+    }
+
+    private void OnDockedVisualiserDataContextChanged(object? sender, EventArgs e)
+    {
+        if (sender is RALBENOR.Overlays.VisualiserOverlay { ViewModel: { } vm } overlay)
+        {
+            overlay.DataContextChanged -= OnDockedVisualiserDataContextChanged;
+            vm.Loaded += OnDockedVisualiserLoaded;
+        }
+    }
+
+    /// <summary>
+    /// Once the docked visualiser has loaded, the preview runs unless the window is closing.
+    /// </summary>
+    private void OnDockedVisualiserLoaded(object? sender, EventArgs e)
+    {
+        if (!_isClosing && !_visualiserLoadingCancel.IsCancellationRequested)
+            SetPreviewPaused(false);
+    }
+
+    /// <summary>
+    /// A press on a slider opens one undo gesture; its release (or lost capture) closes it, so a
+    /// whole drag undoes as one step.
+    /// </summary>
+    private void OnUndoableSliderPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (_sliderGestureOpen || e.Source is not Visual source || source.FindAncestorOfType<Slider>(true) is null)
+            return;
+        App.Services.GetService<RALBENOR.Mutations.IUndoableDispatch>()?.BeginGesture();
+        _sliderGestureOpen = true;
+    }
+
+    private void OnUndoableSliderPointerReleased(object? sender, RoutedEventArgs e)
+    {
+        if (!_sliderGestureOpen)
+            return;
+        _sliderGestureOpen = false;
+        App.Services.GetService<RALBENOR.Mutations.IUndoableDispatch>()?.EndGesture();
+    }
+}
