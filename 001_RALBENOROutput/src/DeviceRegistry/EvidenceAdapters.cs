@@ -19,17 +19,17 @@ public static class EvidenceAdapters
 		// The gateway id is always empty here, so evidence from stored config never names a parent
 		// gateway.
 		return new DeviceEvidence(
-			ipv4Address: config.Address ?? string.Empty,
-			macAddress: config.MacAddress ?? string.Empty,
-			displayName: config.Name ?? string.Empty,
-			type: config.Type,
-			outputMethod: config.Method,
-			source: source,
-			universeCount: config.UniverseCount,
-			outputUniverseNumbers: config.OutputUniverseNumbers.ToImmutableArray(),
-			serialNumber: config.SerialNumber ?? string.Empty,
-			networkMask: config.NetworkMask ?? string.Empty,
-			isConfigurable: config.IsConfigurable,
-			ralbenorHwGatewayDeviceId: string.Empty);
+			RawAddress: config.Address ?? string.Empty,
+			RawMacAddress: config.MacAddress ?? string.Empty,
+			RawName: config.Name ?? string.Empty,
+			Type: config.Type,
+			OutputMethod: config.Method,
+			Source: source,
+			UniverseCount: config.UniverseCount,
+			OutputUniverseNumbers: config.OutputUniverseNumbers.ToImmutableArray(),
+			SerialNumber: config.SerialNumber ?? string.Empty,
+			NetworkMask: config.NetworkMask ?? string.Empty,
+			IsConfigurable: config.IsConfigurable,
+			ParentDeviceId: string.Empty);
 	}
 }
