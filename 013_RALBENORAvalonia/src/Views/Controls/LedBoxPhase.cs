@@ -8,4 +8,4 @@ namespace RALBENOR.Avalonia.Views.Controls;
 /// <summary>
 /// Start begins a box run and Continue extends it.
 /// </summary>
-public enum LedBoxPhase { None, Start, Continue }
+public enum LedBoxPhase { None, Start, Continue, Begin = Start }
