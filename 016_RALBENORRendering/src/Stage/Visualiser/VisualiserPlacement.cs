@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Numerics;
 using RALBENOR.Data.Models.Patch;
 using RALBENOR.Data.Models.State.Visualiser;
-using RALBENOR.Data.Models.State.Visualiser.Elements;
 
 namespace RALBENOR.Rendering.Stage.Visualiser;
 
