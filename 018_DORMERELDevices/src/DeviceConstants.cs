@@ -5,6 +5,7 @@ namespace DORMEREL.Devices
     public static class DeviceConstants
     {
         public const int InvalidIndex = -1;
+        public const byte NullByte = 0;
         public const int MacAddressSize = 6;
         public const int IPv4Size = 4;
         public const char IPv4AddressSeparator = '.';
@@ -15,8 +16,8 @@ namespace DORMEREL.Devices
         /// <summary>
         /// Sentinel pair compared by value against a filter's result to mean no message was found.
         /// </summary>
-        public static readonly (int startIndex, int endIndex) InvalidIndexes =
-            (startIndex: InvalidIndex, endIndex: InvalidIndex);
+        public static readonly (int start, int end) InvalidIndexes =
+            (start: InvalidIndex, end: InvalidIndex);
 
         public static readonly TimeSpan NetworkTimeout = TimeSpan.FromSeconds(2);
 
