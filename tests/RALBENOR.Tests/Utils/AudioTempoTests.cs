@@ -4,6 +4,7 @@ using Xunit;
 namespace RALBENOR.Tests.Utils;
 
 /// <summary>Tempo from the audio spectrum: beat detection and the tempo arbiter's rules.</summary>
+[Collection(CpuHeavyCollection.Name)]
 public class AudioTempoTests
 {
     [Fact]
@@ -49,6 +50,7 @@ public class AudioTempoTests
 }
 
 /// <summary>Audio input through the program's audio control and the capture-device stand-in.</summary>
+[Collection(CpuHeavyCollection.Name)]
 public class AudioInputTests
 {
     [global::Avalonia.Headless.XUnit.AvaloniaFact]

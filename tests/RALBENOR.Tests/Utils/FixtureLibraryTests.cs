@@ -9,6 +9,7 @@ using Xunit;
 namespace RALBENOR.Tests.Utils;
 
 /// <summary>Browsing the fixture library database and importing GDTF files.</summary>
+[Collection(CpuHeavyCollection.Name)]
 public class FixtureLibraryTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ralbenor-fixtures-").FullName;

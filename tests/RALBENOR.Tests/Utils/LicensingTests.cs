@@ -11,6 +11,7 @@ using Xunit;
 namespace RALBENOR.Tests.Utils;
 
 /// <summary>The entitlement cache and the tier-limit derivation the licence checks rest on.</summary>
+[Collection(CpuHeavyCollection.Name)]
 public class LicensingTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ralbenor-licence-").FullName;
