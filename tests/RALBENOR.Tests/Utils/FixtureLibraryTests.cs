@@ -26,7 +26,7 @@ public class FixtureLibraryTests : IDisposable
         var file = Path.Combine(_dir, "emudb");
         Assert.True(GenericFixtureDatabase.EnsureCreated(file));
 
-        using var context = new FixtureContext(_dir, file);
+        using var context = new FixtureContextLite(_dir, file);
         var manufacturer = Assert.Single(context.FixtureManufactures.ToList());
         Assert.Equal("Generic", manufacturer.ShortName);
 
