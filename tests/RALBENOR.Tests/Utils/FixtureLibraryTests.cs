@@ -3,7 +3,10 @@ using System.Text;
 using Microsoft.EntityFrameworkCore;
 using RALBENOR.Fixtures.DBNew;
 using RALBENOR.GDTF;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.GDTF.Conversion;
 using RALBENOR.GDTF.Enums;
+using RALBENOR.Utils;
 using Xunit;
 
 namespace RALBENOR.Tests.Utils;
@@ -132,6 +135,27 @@ public class FixtureLibraryTests : IDisposable
         Assert.Equal(RelationType.Override, Assert.Single(mode.Relations).Type);
         Assert.Equal(PhysicalUnit.Angle, ft.GetAttribute("Pan")!.PhysicalUnit);
         Assert.NotNull(gdtf.GetThumbnail());
+    }
+
+    [Fact]
+    public void GdtfImport_ConvertsIntoALibraryFixtureThatResolvesForPatching()
+    {
+        var path = Path.Combine(_dir, "test.gdtf");
+        File.WriteAllBytes(path, MakeGdtf(Description));
+        var store = new GdtfLibraryStore(Path.Combine(_dir, "gdtf-library.emulib"));
+
+        using (var gdtf = GdtfFile.Load(path))
+            store.AddOrUpdate(GdtfToRalbenorConverter.Convert(gdtf));
+
+        var fixture = Assert.Single(store.Search("Test Spot"));
+        Assert.Equal(Guid.Parse("11111111-2222-3333-4444-555555555555"), fixture.FixtureTypeId);
+        var mode = Assert.Single(fixture.Modes);
+        Assert.Equal(3, mode.ChannelCount);
+        Assert.Contains(mode.Channels, c => c.ChannelType == ChannelType.Dimmer);
+
+        var entry = new GdtfLibrary(store).Resolve(fixture.FixtureTypeId, "Standard")!;
+        Assert.Equal("Acme", entry.Manufacturer);
+        Assert.Equal(mode.Channels.Count, entry.Channels.Length);
     }
 
     [Fact]
