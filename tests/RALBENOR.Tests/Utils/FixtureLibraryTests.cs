@@ -3,12 +3,16 @@ using System.Text;
 using Microsoft.EntityFrameworkCore;
 using RALBENOR.Fixtures.DBNew;
 using RALBENOR.GDTF;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.GDTF.Conversion;
 using RALBENOR.GDTF.Enums;
+using RALBENOR.Utils;
 using Xunit;
 
 namespace RALBENOR.Tests.Utils;
 
 /// <summary>Browsing the fixture library database and importing GDTF files.</summary>
+[Collection(CpuHeavyCollection.Name)]
 public class FixtureLibraryTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ralbenor-fixtures-").FullName;
@@ -25,7 +29,7 @@ public class FixtureLibraryTests : IDisposable
         var file = Path.Combine(_dir, "emudb");
         Assert.True(GenericFixtureDatabase.EnsureCreated(file));
 
-        using var context = new FixtureContext(_dir, file);
+        using var context = new FixtureContextLite(_dir, file);
         var manufacturer = Assert.Single(context.FixtureManufactures.ToList());
         Assert.Equal("Generic", manufacturer.ShortName);
 
@@ -131,6 +135,27 @@ public class FixtureLibraryTests : IDisposable
         Assert.Equal(RelationType.Override, Assert.Single(mode.Relations).Type);
         Assert.Equal(PhysicalUnit.Angle, ft.GetAttribute("Pan")!.PhysicalUnit);
         Assert.NotNull(gdtf.GetThumbnail());
+    }
+
+    [Fact]
+    public void GdtfImport_ConvertsIntoALibraryFixtureThatResolvesForPatching()
+    {
+        var path = Path.Combine(_dir, "test.gdtf");
+        File.WriteAllBytes(path, MakeGdtf(Description));
+        var store = new GdtfLibraryStore(Path.Combine(_dir, "gdtf-library.emulib"));
+
+        using (var gdtf = GdtfFile.Load(path))
+            store.AddOrUpdate(GdtfToRalbenorConverter.Convert(gdtf));
+
+        var fixture = Assert.Single(store.Search("Test Spot"));
+        Assert.Equal(Guid.Parse("11111111-2222-3333-4444-555555555555"), fixture.FixtureTypeId);
+        var mode = Assert.Single(fixture.Modes);
+        Assert.Equal(3, mode.ChannelCount);
+        Assert.Contains(mode.Channels, c => c.ChannelType == ChannelType.Dimmer);
+
+        var entry = new GdtfLibrary(store).Resolve(fixture.FixtureTypeId, "Standard")!;
+        Assert.Equal("Acme", entry.Manufacturer);
+        Assert.Equal(mode.Channels.Count, entry.Channels.Length);
     }
 
     [Fact]
