@@ -54,7 +54,7 @@ public sealed partial class FixtureBrowserProvider : RalbenorBaseViewModel,
             .DisposeWith(Disposables);
     }
 
-    [ReactiveUI.SourceGenerators.Reactive(SuppressTransferAttributes = true)]
+    [ReactiveUI.SourceGenerators.Reactive]
     IFixtureBrowserViewModel? fixtureBrowser = null;
     private readonly IFixturesViewModel fixturesViewModel;
 
@@ -130,34 +130,34 @@ public sealed partial class FixtureBrowserProvider : RalbenorBaseViewModel,
     string savedFixtureFilter = string.Empty;
     string savedModeFilter = string.Empty;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     bool isSwitchDisplayModeLeftEnabled; 
     
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     bool isSwitchDisplayModeRightEnabled;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     Node? selectedManufactureNode;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     Node? selectedLightNode;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     Node? selectedModeNode;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     string nameFilter = string.Empty;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     string displayModeTitle = string.Empty;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     string searchTitle = string.Empty;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     string searchToolTip = string.Empty;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     SelectionMode listBoxSelectionMode = SelectionMode.Toggle;
 
     public ISelectionManager SelectionManager
@@ -331,10 +331,10 @@ public sealed partial class FixtureBrowserProvider : RalbenorBaseViewModel,
             _ => throw new NotImplementedException(DisplayModeTitle)
         };
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     private Node? selectedNode;
 
-    [Reactive(SuppressTransferAttributes = true)]
+    [Reactive]
     private FixturesControlDisplayMode currentDisplayMode;
 
     /// <summary>
