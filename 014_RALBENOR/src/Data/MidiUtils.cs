@@ -43,4 +43,10 @@ public static class MidiUtils
         return $"{eventTypeName}{channelNumber}:{mapping.Id}";
     }
 
+    /// <summary>
+    /// The name of the MIDI event a control is bound to, in the form of
+    /// <see cref="GetMidiControlName(MidiMappingData?, bool)"/>.
+    /// </summary>
+    public static string GetMidiControlName(IMidiControl control, bool shortFormat = true) =>
+        GetMidiControlName(new MidiMappingData(control.MidiEventType, control.MidiEventChannel, control.MidiEventId), shortFormat);
 }

@@ -152,7 +152,7 @@ namespace RALBENOR.Data
         {
             // The universe number is human-readable, so it is converted to an offset before
             // scaling; each universe takes UniverseLength bytes in the shared buffer.
-            var offset = universeNumber.ConvertHumanReadableIndexToOffset() * RALBENOR.Constants.UniverseLength;
+            var offset = MidiUtils.ConvertHumanReadableIndexToOffset(universeNumber) * RALBENOR.Constants.UniverseLength;
             var end = offset + RALBENOR.Constants.UniverseLength;
 
             // The buffer must reach the end of the requested universe, otherwise the guard throws

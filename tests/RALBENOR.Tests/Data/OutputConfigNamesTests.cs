@@ -38,5 +38,7 @@ public class OutputConfigNamesTests
         Assert.Equal("ControlChange", MidiEventType.CC.ToString());
         Assert.Equal("RALBENOR_EQLN_HW", DeviceType.RalbenorHw.ToString());
         Assert.Equal("PixelUsbLedDriver", DeviceType.DinPixie.ToString());
+        Assert.Equal("Red", RALBENOR.Data.Fixtures.ChannelType.ColorR.ToString());
+        Assert.Equal("Uv", RALBENOR.Data.Fixtures.ChannelType.UV.ToString());
     }
 }

@@ -113,7 +113,7 @@ public sealed class FaderByChannelTypeAndResolutionClassificator : IFaderClassif
         if (!string.IsNullOrEmpty(channelName))
         {
             // No fixture name is passed, so the parser sees only the channel name.
-            ChannelType fromParser = ChannelTypeParser.Parse(fixtureName: null, channelName!);
+            ChannelType fromParser = ChannelTypeParser.Parse(typeName: null, channelName!);
             if (fromParser != ChannelType.Unknown)
             {
                 return fromParser;

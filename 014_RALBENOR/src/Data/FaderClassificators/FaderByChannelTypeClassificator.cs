@@ -81,7 +81,7 @@ public sealed class FaderByChannelTypeClassificator : IFaderClassificator
         string? channelName = config.Name;
         if (!string.IsNullOrEmpty(channelName))
         {
-            ChannelType inferredType = ChannelTypeParser.Parse(fixtureName: null, channelName!);
+            ChannelType inferredType = ChannelTypeParser.Parse(typeName: null, channelName!);
             if (inferredType != ChannelType.Unknown)
             {
                 // Width is ignored here, so coarse and fine variants of the configured type both
@@ -96,7 +96,7 @@ public sealed class FaderByChannelTypeClassificator : IFaderClassificator
         // only when the channel name gave no type.
         if (!string.IsNullOrEmpty(mappingName) && mappingName != channelName)
         {
-            ChannelType inferredMappingType = ChannelTypeParser.Parse(fixtureName: null, mappingName!);
+            ChannelType inferredMappingType = ChannelTypeParser.Parse(typeName: null, mappingName!);
             if (inferredMappingType != ChannelType.Unknown)
             {
                 return FaderChannelTypeMatches(inferredMappingType, this.ChannelType);

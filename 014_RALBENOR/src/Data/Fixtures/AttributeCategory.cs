@@ -11,5 +11,8 @@ public enum AttributeCategory
     Colour = 3,
     Gobo = 4,
     Beam = 5,
-    Control = 6
+    Control = 6,
+
+    /// <summary>No palette family (the name some callers use for <see cref="Unknown"/>).</summary>
+    None = Unknown
 }

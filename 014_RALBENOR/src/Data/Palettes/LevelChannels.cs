@@ -1,3 +1,4 @@
+using RALBENOR.Data.Fixtures;
 using System.Collections.Immutable;
 
 namespace RALBENOR.Data.Palettes;

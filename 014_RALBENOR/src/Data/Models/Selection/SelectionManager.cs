@@ -1,5 +1,4 @@
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using Avalonia.Metadata;
 using RALBENOR.Data.Extensions;
 using ReactiveUI;
