@@ -91,7 +91,7 @@ public sealed class ColourTranslator : IPaletteFamilyTranslator
             : null;
     }
 
-    public PaletteValue? SharedOf(IReadOnlyList<PaletteValue> captured) => PaletteAggregation.Shared(captured);
+    public PaletteValue? SharedOf(IReadOnlyList<PaletteValue> captured) => Shared.JointOf(captured);
 
     public IReadOnlyDictionary<Guid, byte>? Apply(PaletteValue value, FixtureRecord fixture, out ApplyQuality quality)
     {

@@ -12,7 +12,7 @@ public sealed class PositionTranslator(
     public bool CanShare => true;
 
     public PaletteValue? Capture(FixtureRecord fixture, Func<Guid, byte> dmxOf) =>
-        z.e(fixture, Family, type => type is ChannelType.Pan or ChannelType.Tilt, dmxOf);
+        LevelChannels.CaptureFamily(fixture, Family, type => type is ChannelType.Pan or ChannelType.Tilt, dmxOf);
 
     public PaletteValue? SharedOf(IReadOnlyList<PaletteValue> captured) => Shared.JointOf(captured);
 
@@ -22,7 +22,7 @@ public sealed class PositionTranslator(
         quality = ApplyQuality.Exact;
 
         Dictionary<Guid, byte> writes = [];
-        z.f(value, fixture, Family, type => type is ChannelType.Pan or ChannelType.Tilt, writes);
+        LevelChannels.ApplyFamily(value, fixture, Family, type => type is ChannelType.Pan or ChannelType.Tilt, writes);
 
         // Null, not an empty map, when the fixture has none of the value's channels.
         return writes.Count > 0 ? writes : null;

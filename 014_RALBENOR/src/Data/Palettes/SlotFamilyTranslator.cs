@@ -31,7 +31,7 @@ public sealed class SlotFamilyTranslator(
     public bool CanShare => false;
 
     public PaletteValue? Capture(FixtureRecord fixture, Func<Guid, byte> dmxOf) =>
-        z.e(fixture, Family, _ => true, dmxOf);
+        LevelChannels.CaptureFamily(fixture, Family, _ => true, dmxOf);
 
     /// <summary>
     /// Always null: no shared layer exists for slot families, whatever is captured.
@@ -43,7 +43,7 @@ public sealed class SlotFamilyTranslator(
         quality = ApplyQuality.Exact;
 
         Dictionary<Guid, byte> writes = [];
-        z.f(value, fixture, Family, _ => true, writes);
+        LevelChannels.ApplyFamily(value, fixture, Family, _ => true, writes);
         return writes.Count > 0 ? writes : null;
     }
 }
