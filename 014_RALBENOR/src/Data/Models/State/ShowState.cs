@@ -489,7 +489,7 @@ public sealed record ShowState {
         ArgumentNullException.ThrowIfNull(pixels);
         // Unmapping a pixel that has no point returns null, so no point is created; mapping a
         // missing pixel adds a centred point at 0.5, 0.5.
-        return MutatePixels(canvasId, mappings => global::FixtureMappingEdits.WithPoints(mappings, pixels, (pixel, point) => point is not null
+        return MutatePixels(canvasId, mappings => RALBENOR.Data.Extensions.FixtureStateExtensions.IdempotentlyUpdateLedPointStates(mappings, pixels, (pixel, point) => point is not null
             ? point with { IsMapped = mapped, IsVisible = mapped }
             : !mapped ? null : new LedPointState {
                 ChannelOffset = pixel.ChannelOffset,
@@ -507,7 +507,7 @@ public sealed record ShowState {
         var targets = new Dictionary<PixelRef, PixelPosition>();
         // With duplicate pixels, the last position given wins.
         foreach (var position in positions) targets[position.Pixel] = position;
-        return MutatePixels(canvasId, mappings => global::FixtureMappingEdits.WithPoints(mappings, targets.Keys, (pixel, point) => {
+        return MutatePixels(canvasId, mappings => RALBENOR.Data.Extensions.FixtureStateExtensions.IdempotentlyUpdateLedPointStates(mappings, targets.Keys, (pixel, point) => {
             var position = targets[pixel];
             return point is not null
                 ? point with { HorizontalRelativeCenter = position.X, VerticalRelativeCenter = position.Y }
@@ -530,7 +530,7 @@ public sealed record ShowState {
         // Pixels whose fixture the shared rig holds are left to WithRigPixelsLocked; only the rest
         // are locked on the canvas.
         var refs = pixels.Where(p => !WithinRigOf(p.FixtureId)).ToList();
-        return refs.Count == 0 ? this : MutatePixels(canvasId, mappings => global::FixtureMappingEdits.WithPoints(mappings, refs, (pixel, point) => point is not null
+        return refs.Count == 0 ? this : MutatePixels(canvasId, mappings => RALBENOR.Data.Extensions.FixtureStateExtensions.IdempotentlyUpdateLedPointStates(mappings, refs, (pixel, point) => point is not null
             ? point with { IsLocked = locked }
             // lock only mutates existing points
             : null));
@@ -546,7 +546,7 @@ public sealed record ShowState {
     public ShowState WithCanvasFixtureEntries(Guid canvasId, IReadOnlyList<FixtureMappingEntry> entries) {
         ArgumentNullException.ThrowIfNull(entries);
         return WithUpdatedCanvasInAnyProgram(canvasId, c => {
-            var updated = global::FixtureMappingEdits.WithEntries(c.FixtureMappings, entries);
+            var updated = RALBENOR.Data.Extensions.FixtureStateExtensions.IdempotentlyUpdateFixtures(c.FixtureMappings, entries);
             return !ReferenceEquals(updated, c.FixtureMappings) ? c with { FixtureMappings = updated } : c;
         });
     }
@@ -566,7 +566,7 @@ public sealed record ShowState {
         foreach (var canvas in program.CanvasStates) {
             if (canvas.Id != canvasId) continue;
             return fixtureIds.Select(id => new FixtureMappingEntry(
-                id, global::FixtureMappingEdits.OneById(canvas.FixtureMappings, id))).ToList();
+                id, RALBENOR.Data.Extensions.FixtureStateExtensions.FindFixtureState(canvas.FixtureMappings, id))).ToList();
         }
         return Array.Empty<FixtureMappingEntry>();
     }
@@ -574,7 +574,7 @@ public sealed record ShowState {
     /// The rig layout's record for each fixture.
     public IReadOnlyList<FixtureMappingEntry> RigFixtureEntries(IReadOnlyList<Guid> fixtureIds) {
         ArgumentNullException.ThrowIfNull(fixtureIds);
-        return fixtureIds.Select(id => new FixtureMappingEntry(id, global::FixtureMappingEdits.OneById(RigLayout.FixtureMappings, id))).ToList();
+        return fixtureIds.Select(id => new FixtureMappingEntry(id, RALBENOR.Data.Extensions.FixtureStateExtensions.FindFixtureState(RigLayout.FixtureMappings, id))).ToList();
     }
 
     /// The asked pixels whose points a canvas edit leaves in place.
