@@ -6,6 +6,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
@@ -30,6 +31,9 @@ public class ControlsTests
         var window = new Window { Width = 400, Height = 200, Content = content };
         window.Show();
         window.UpdateLayout();
+        // One rendered frame, so hit testing sees what layout just placed.
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
         return window;
     }
 
@@ -179,5 +183,31 @@ public class ControlsTests
         var close = popup.GetLogicalDescendants().OfType<RalbenorButton>().Single(b => b.Name == "PART_CloseButton");
         Click(window, CentreOf(close, window));
         Assert.Equal(1, closed);
+    }
+
+    [AvaloniaFact]
+    public void AttributeTabs_SelectingATabShowsItsContent()
+    {
+        var colour = new TextBlock { Text = "colour faders" };
+        var beam = new TextBlock { Text = "beam faders" };
+        var tabs = new RalbenorAttributeTabControl
+        {
+            Items =
+            {
+                new RalbenorAttributeTabItem { Title = "Colour", Content = colour },
+                new RalbenorAttributeTabItem { Title = "Beam", Content = beam },
+            },
+        };
+        Show(tabs);
+        Assert.Equal(0, tabs.SelectedIndex);
+        Assert.Same(colour, tabs.SelectedContent);
+
+        var beamTab = tabs.GetVisualDescendants().OfType<RalbenorAttributeTabItem>().Single(t => t.Title == "Beam");
+        // What a press on the tab does (its pointer handler calls this).
+        Assert.True(beamTab.SelectFromUser());
+
+        Assert.Equal(1, tabs.SelectedIndex);
+        Assert.Same(beam, tabs.SelectedContent);
+        Assert.True(beam.IsEffectivelyVisible);
     }
 }
