@@ -12,7 +12,7 @@ namespace RALBENOR.Dialogs;
 /// Dialog for editing patching text; OK, Apply and Enter raise events carrying the edited text,
 /// Cancel and Escape raise none.
 /// </summary>
-public class ChannelPatchingDialog : Window, IAvaloniaDialogWindowSizeWorkaround
+public partial class ChannelPatchingDialog : Window, IAvaloniaDialogWindowSizeWorkaround
 {
     public double HardcodedHeight => 500;
     public double HardcodedWidth => 700;

@@ -10,7 +10,7 @@ using Avalonia.Markup.Xaml;
 
 namespace RALBENOR.Dialogs
 {
-    public class ChooseDmxAddressDialog : Window,IAvaloniaDialogWindowSizeWorkaround
+    public partial class ChooseDmxAddressDialog : Window,IAvaloniaDialogWindowSizeWorkaround
     {
         public delegate void OkPressedHandler();
         public delegate void DmxAddressChangedHandler(DmxAddress address);

@@ -13,7 +13,7 @@ namespace RALBENOR.Dialogs
     /// Dialog that lets the user pick a fixture from a manufacturer tree; OK or Enter raises
     /// OkPressed with the selection, Cancel or Escape closes without raising it.
     /// </summary>
-    public class ChooseDmxFixtureDialog : Window, RALBENOR.Utils.IAvaloniaDialogWindowSizeWorkaround
+    public partial class ChooseDmxFixtureDialog : Window, RALBENOR.Utils.IAvaloniaDialogWindowSizeWorkaround
     {
         public double HardcodedHeight => 500f;
 

@@ -12,7 +12,7 @@ namespace RALBENOR.Dialogs;
 /// <summary>
 /// Avalonia dialog with YES/NO/CANCEL.
 /// </summary>
-public class ConfirmationDialog : Window
+public partial class ConfirmationDialog : Window
 {
 	public delegate void OkPressedHandler();
 	public delegate void CancelPressedHandler();

@@ -19,7 +19,7 @@ namespace RALBENOR.Dialogs;
 /// Modal dialog whose lifetime owns its view model: closing disposes it, and confirming the command
 /// closes the window.
 /// </summary>
-public class InputFaderValueDialog : ReactiveWindow<InputFaderValueDialogViewModel>
+public partial class InputFaderValueDialog : ReactiveWindow<InputFaderValueDialogViewModel>
 {
     private CompositeDisposable cc_ { get; } = new();
 

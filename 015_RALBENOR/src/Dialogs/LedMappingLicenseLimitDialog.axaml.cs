@@ -8,7 +8,7 @@ using RALBENOR.ViewModels.Dialogs;
 
 namespace RALBENOR.Dialogs;
 
-public class LedMappingLicenseLimitDialog : Window
+public partial class LedMappingLicenseLimitDialog : Window
 {
     public LedMappingLicenseLimitDialog()
     {

@@ -7,7 +7,7 @@ using RALBENOR.Avalonia.Views.Controls;
 
 namespace RALBENOR.Dialogs;
 
-public class LedStripDialog : Window
+public partial class LedStripDialog : Window
 {
     public LedStripDialog()
     {

@@ -15,7 +15,7 @@ namespace RALBENOR.Dialogs;
 /// Borderless login dialog for email, password and optional license ID; size comes from the
 /// hardcoded values below rather than from layout.
 /// </summary>
-public class LicenseInputDialog : Window, IAvaloniaDialogWindowSizeWorkaround
+public partial class LicenseInputDialog : Window, IAvaloniaDialogWindowSizeWorkaround
 {
     private RalbenorTextBox _inputEmail;
     private RalbenorTextBox _inputVoucher;

@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace RALBENOR.Dialogs;
 
 
-public class ManageShowDialog: Window, IAvaloniaDialogWindowSizeWorkaround
+public partial class ManageShowDialog: Window, IAvaloniaDialogWindowSizeWorkaround
 {
     public double HardcodedHeight => 500;
     public double HardcodedWidth => 500;

@@ -9,7 +9,7 @@ using RALBENOR.Avalonia.Views.Services;
 
 namespace RALBENOR.Dialogs;
 
-public class MapParamsDialog : Window
+public partial class MapParamsDialog : Window
 {
     public delegate void MapPressedHandler();
     private MapPressedHandler? _onMapPressed;

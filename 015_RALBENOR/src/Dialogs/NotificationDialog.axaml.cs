@@ -14,7 +14,7 @@ namespace RALBENOR.Dialogs;
 /// <summary>
 /// Borderless modal notice; only OK or Enter raises OkPressed.
 /// </summary>
-public class NotificationDialog : Window
+public partial class NotificationDialog : Window
 {
     public delegate void OkPressedHandler();
     // Custom event that other classes can subscribe to

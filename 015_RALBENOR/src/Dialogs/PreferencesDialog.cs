@@ -18,7 +18,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace RALBENOR.Dialogs
 {
-    public class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkaround
+    public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkaround
     {
         public event OkPressedHandler OkPressed;
 

@@ -6,7 +6,7 @@ using global::Avalonia.Markup.Xaml;
 
 namespace RALBENOR.Dialogs;
 
-public class SavePaletteDialog : Window
+public partial class SavePaletteDialog : Window
 {
     public SavePaletteDialog()
     {

@@ -8,7 +8,7 @@ using RALBENOR.Utils.Extensions;
 
 namespace RALBENOR.Dialogs;
 
-public class ShowAddFixtureConfirmationDialog : Window, IAvaloniaDialogWindowSizeWorkaround
+public partial class ShowAddFixtureConfirmationDialog : Window, IAvaloniaDialogWindowSizeWorkaround
 {
     /// <summary>
     /// numberOfInstances comes from the spinner, bounded by 1 and MaxInstances in the markup.

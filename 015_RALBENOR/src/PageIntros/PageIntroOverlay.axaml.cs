@@ -43,8 +43,8 @@ namespace RALBENOR.PageIntros
       {
         Classes.Add("still");
       }
-      FindControl<RalbenorButton>("GotItButton")!.Click += (_, _) => Dismiss();
-      FindControl<Border>("Dim")!.PointerPressed += (_, e) =>
+      this.FindControl<RalbenorButton>("GotItButton")!.Click += (_, _) => Dismiss();
+      this.FindControl<Border>("Dim")!.PointerPressed += (_, e) =>
       {
         // Marking the press handled stops the click from reaching controls behind the veil.
         e.Handled = true;

@@ -34,7 +34,7 @@ namespace RALBENOR.Windows
         /// </summary>
         private void OnOuterKeyDown(object? sender, KeyEventArgs e)
         {
-            if (e.Key == Avalonia.Input.Key.Escape)
+            if (e.Key == Key.Escape)
             {
                 Accepted = false;
                 Close();

@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace RALBENOR.Windows;
 
-public class MigrationBackupWindow : Window
+public partial class MigrationBackupWindow : Window
 {
   private readonly MigrationBackupViewModel _vm = new();
   private readonly IMigrationBackupService _backupService;

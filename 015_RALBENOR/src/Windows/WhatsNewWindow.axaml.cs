@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using RALBENOR.Avalonia.Services;
 using RALBENOR.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 
