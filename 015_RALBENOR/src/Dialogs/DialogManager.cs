@@ -18,7 +18,6 @@ using RALBENOR.Utils;
 using RALBENOR.Utils.LedMapping;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Show;
-using RALBENOR.Utils.Global;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using CommunityToolkit.Diagnostics;

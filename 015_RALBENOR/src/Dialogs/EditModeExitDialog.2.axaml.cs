@@ -14,9 +14,7 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Styling;
 using RALBENOR.Avalonia.Rendering;
-using RALBENOR.Avalonia.Services;
 using RALBENOR.Avalonia.Views.Controls;
-using RALBENOR.Attributes;
 
 namespace RALBENOR.Dialogs;
 

@@ -2,7 +2,6 @@ using Avalonia.Data.Converters;
 
 using RALBENOR.Data;
 using RALBENOR.Models;
-using RALBENOR.Pages.ViewModels;
 
 namespace RALBENOR.Dialogs
 {

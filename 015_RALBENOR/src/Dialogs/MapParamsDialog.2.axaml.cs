@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.DependencyInjection;
-using RALBENOR.Localization.Wrapper;
 using RALBENOR.ViewModels;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;

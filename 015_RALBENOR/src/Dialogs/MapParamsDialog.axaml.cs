@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.DependencyInjection;
-using RALBENOR.Avalonia.Views.Services;
 
 namespace RALBENOR.Dialogs;
 

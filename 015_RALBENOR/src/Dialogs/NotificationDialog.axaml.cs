@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.DependencyInjection;
-using RALBENOR.Resources.Localization;
 using RALBENOR.Utils.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;

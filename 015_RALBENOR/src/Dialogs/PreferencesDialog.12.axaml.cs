@@ -9,7 +9,6 @@ using Avalonia.Platform.Storage;
 using RALBENOR.Models;
 using RALBENOR.Utils;
 using OxyPlot;
-using OxyPlot.Avalonia;
 using OxyPlot.Series;
 using ReactiveUI;
 using System;

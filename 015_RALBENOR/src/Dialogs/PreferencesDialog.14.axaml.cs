@@ -5,18 +5,12 @@ using Avalonia.Threading;
 
 using RALBENOR.Audio;
 using RALBENOR.Data;
-using RALBENOR.Data.GlobalEvents;
-using RALBENOR.Interfaces;
 using RALBENOR.Midi;
 using RALBENOR.Models;
 using RALBENOR.Pages.Controls;
-using RALBENOR.Pages.Controls.Library;
 using RALBENOR.Pages.Controls.Merge;
 using RALBENOR.Pages.Converters;
-using RALBENOR.Pages.ViewModels;
 using RALBENOR.Services;
-using RALBENOR.Services.Library;
-using RALBENOR.Services.Merge;
 using RALBENOR.Utils;
 
 using Projektanker.Icons.Avalonia;

@@ -2,10 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using RALBENOR.Avalonia.Services;
-using RALBENOR.Avalonia.ViewModels.Application;
-using RALBENOR.Avalonia.ViewModels.Dialogs;
-using RALBENOR.Data.Preferences;
 using RALBENOR.Localization;
 using RALBENOR.Utils;
 

@@ -9,8 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using AvaloniaProgressRing;
 using RALBENOR.Avalonia.Views.Controls;
-using RALBENOR.Output.PixelOutput;
-using RALBENOR.Output.ProtocolParameters;
 using RALBENOR.Pages;
 using RALBENOR.Utils;
 

@@ -7,7 +7,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.Media.Imaging;
 using RALBENOR.Merge;
-using RALBENOR.ModelView;
 
 using System.Runtime.InteropServices;
 using Avalonia;

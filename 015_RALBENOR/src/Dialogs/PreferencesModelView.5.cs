@@ -27,18 +27,15 @@ using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Models;
 using RALBENOR.Data;
 using RALBENOR.Dialogs;
-using RALBENOR.Dialogs.InterfaceManagement;
 using RALBENOR.Merge.AudioClock;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
-using RALBENOR.Utils.Helpers;
 using RALBENOR.Utils.Models;
 using RALBENOR.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using Sentry;
-using TinyLogger;
 
 namespace RALBENOR.Dialogs;
 

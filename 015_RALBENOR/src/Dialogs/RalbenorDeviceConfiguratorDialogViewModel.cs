@@ -17,7 +17,6 @@ using RALBENOR.Output;
 using RALBENOR.Output.OutputDevices;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
-using RALBENOR.Utils.Helper;
 using RALBENOR.ViewModels;
 using ReactiveUI;
 using RALBENOR.Utils.Devices.Firmwares;

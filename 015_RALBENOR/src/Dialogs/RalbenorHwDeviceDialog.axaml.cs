@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.ReactiveUI;
-using RALBENOR.RalbenorHw.DmxUsbProMkII;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
 

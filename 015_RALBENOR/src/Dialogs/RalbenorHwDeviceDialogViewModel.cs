@@ -7,7 +7,6 @@ using RALBENOR.Data.Fixtures;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Output;
 using RALBENOR.Output.OutputDevices.Usb.Ralbenor;
-using RALBENOR.Resources.Culture.Dialogs.Devices;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
 using RALBENOR.ViewModels.Firmware;
