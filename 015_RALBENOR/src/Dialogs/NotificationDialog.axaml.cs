@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.DependencyInjection;
-using RALBENOR.Resources.Localization;
 using RALBENOR.Utils.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
@@ -14,7 +13,7 @@ namespace RALBENOR.Dialogs;
 /// <summary>
 /// Borderless modal notice; only OK or Enter raises OkPressed.
 /// </summary>
-public class NotificationDialog : Window
+public partial class NotificationDialog : Window
 {
     public delegate void OkPressedHandler();
     // Custom event that other classes can subscribe to
