@@ -1,3 +1,5 @@
+using ReactiveUI;
+using RALBENOR.Data.ViewModels;
 using ReactiveUI.SourceGenerators;
 using System.Collections.ObjectModel;
 using RALBENOR.Data.Models.Patch;

@@ -1,3 +1,4 @@
+using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;

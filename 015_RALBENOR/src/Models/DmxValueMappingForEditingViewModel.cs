@@ -1,3 +1,4 @@
+using RALBENOR.Data.ViewModels;
 using RALBENOR.ViewModels.Show;
 using RALBENOR.Models;
 

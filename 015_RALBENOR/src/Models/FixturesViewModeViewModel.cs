@@ -1,3 +1,4 @@
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Data.Models;
 using RALBENOR.Models.Enums;
 

@@ -1,3 +1,4 @@
+using RALBENOR.Models;
 using System.Diagnostics;
 
 using RALBENOR.Data.ViewModels;

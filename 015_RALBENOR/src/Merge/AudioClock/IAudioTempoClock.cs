@@ -1,16 +1,5 @@
 namespace RALBENOR.Merge.AudioClock;
 
-/// <summary>
-/// Searching before lock, Locked while tracking the audio clock, Freewheeling when holding tempo
-/// after the signal is lost.
-/// </summary>
-public enum AudioClockLockState
-{
-    Searching,
-    Locked,
-    Freewheeling
-}
-
 public interface IAudioClockSource
 {
     /// <summary>

@@ -1,3 +1,4 @@
+using RALBENOR.Data.Models.State.LedMapping;
 using System;
 using System.Collections.Generic;
 using System.Text;

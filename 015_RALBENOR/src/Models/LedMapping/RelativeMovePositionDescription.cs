@@ -1,3 +1,4 @@
+using RALBENOR.Data.Models.State.LedMapping;
 using System.Diagnostics.CodeAnalysis;
 
 using RALBENOR.Models.Enums;

@@ -1,3 +1,4 @@
+using RALBENOR.Data.ViewModels;
 namespace RALBENOR.Models.Universe
 {
     /// <summary>Class SelectableDeviceOutputUniverseDescription.</summary>

@@ -1,7 +1,6 @@
 using Avalonia.Media;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
-using RALBENOR.Avalonia.Views.Themes;
 using RALBENOR.Services;
 using ReactiveUI;
 

@@ -1,3 +1,4 @@
+using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using RALBENOR.Data.Fixtures;
 

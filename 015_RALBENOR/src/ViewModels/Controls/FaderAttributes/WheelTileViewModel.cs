@@ -1,3 +1,5 @@
+using ReactiveUI;
+using ReactiveUI.SourceGenerators;
 using System.Windows.Input;
 using RALBENOR.Avalonia.Views.Controls;
 

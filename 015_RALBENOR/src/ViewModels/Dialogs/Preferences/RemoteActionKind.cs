@@ -1,6 +1,4 @@
 using RALBENOR.Data.Models;
-using RALBENOR.Data.Models.State.Remote;
-using RALBENOR.Utils.Midi;
 
 namespace RALBENOR.ViewModels.Dialogs.Preferences;
 
