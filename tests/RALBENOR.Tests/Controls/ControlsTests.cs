@@ -210,4 +210,31 @@ public class ControlsTests
         Assert.Same(beam, tabs.SelectedContent);
         Assert.True(beam.IsEffectivelyVisible);
     }
+
+    private sealed class Tile(string name) : IWheelTileItem
+    {
+        public Cmd Select { get; } = new();
+        public string Name => name;
+        public int Index => 0;
+        public byte[]? ImageData => null;
+        public int? FacetCount => null;
+        public bool HasImage => false;
+        public bool IsSelected => false;
+        public ICommand SelectCommand => Select;
+    }
+
+    [AvaloniaFact]
+    public void WheelControl_PressingATileRunsThatSlotsSelectCommand()
+    {
+        var open = new Tile("Open");
+        var red = new Tile("Red");
+        var wheel = new RalbenorWheelControl { ItemsSource = new[] { open, red } };
+        var window = Show(wheel);
+
+        var redTile = wheel.GetVisualDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) as string == "Red");
+        Click(window, CentreOf(redTile, window));
+
+        Assert.Single(red.Select.Runs);
+        Assert.Empty(open.Select.Runs);
+    }
 }
