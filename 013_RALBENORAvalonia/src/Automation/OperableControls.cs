@@ -30,7 +30,7 @@ public static class OperableControls
         typeof(RalbenorKnob),
         typeof(RalbenorRangeSlider),
         typeof(RalbenorNumericUpDown),
-        typeof(RalbenorColorWheel),
+        typeof(Views.Controls.ColorTools.ColorWheel),
         typeof(RalbenorWheelControl),
         typeof(RalbenorUniverseRun),
         typeof(RalbenorAttributeTabItem),

@@ -4,6 +4,7 @@ using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using RALBENOR.Avalonia.Views.Controls;
+using RalbenorColorWheel = RALBENOR.Avalonia.Views.Controls.ColorTools.ColorWheel;
 
 namespace RALBENOR.Avalonia.Automation;
 

@@ -55,6 +55,13 @@ namespace RALBENOR.Avalonia.Views.Controls.ColorTools {
 
         public bool IsDragging => _isDragging;
 
+        /// <summary>The low and high colours picked on the wheel (default until it has a colour manager).</summary>
+        public (Color Low, Color Hi) PickedColors =>
+            _colorManager is { } cm ? (cm.LowCurrentColor, cm.HiCurrentColor) : default;
+
+        protected override global::Avalonia.Automation.Peers.AutomationPeer OnCreateAutomationPeer() =>
+            new Automation.RalbenorColorWheelAutomationPeer(this);
+
         /// <summary>
         /// The spectrum bitmap is rebuilt on every arrange so that it matches the current size of
         /// the ellipse.
