@@ -117,7 +117,7 @@ public sealed class SavePaletteDialogViewModel : ReactiveObject
                 .Where(f => f.IsTicked)
                 .Select(f => f.Family)
                 .ToList(),
-            CanSaveSpot && PositionAsSpot ? PalettePositionAs.Spot : PalettePositionAs.PerFixture);
+            CanSaveSpot && PositionAsSpot ? PalettePositionAs.Spot : PalettePositionAs.EachFixture);
         CloseRequested?.Invoke(this, EventArgs.Empty);
     }
 
@@ -132,7 +132,7 @@ public sealed class SavePaletteDialogViewModel : ReactiveObject
     {
         [AttributeCategory.Intensity] = ("MainAttributesIntensity", "fa-light fa-sun"),
         [AttributeCategory.Position] = ("MainAttributesPosition", "fa-thin fa-arrows-up-down-left-right"),
-        [AttributeCategory.Color]    = ("MainAttributesColour", "fa-solid fa-palette"),
+        [AttributeCategory.Colour]   = ("MainAttributesColour", "fa-solid fa-palette"),
         [AttributeCategory.Gobo]     = ("MainAttributesGobo", "fa-circle-nodes"),
         [AttributeCategory.Beam]     = ("MainAttributesBeam", "fa-arrows-to-circle"),
     };

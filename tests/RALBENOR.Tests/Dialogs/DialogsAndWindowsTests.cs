@@ -9,6 +9,9 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Services;
+using RALBENOR.Dialogs;
 using RALBENOR.Data.Models;
 using RALBENOR.PageIntros;
 using RALBENOR.ViewModels;
@@ -86,5 +89,42 @@ public class DialogsAndWindowsTests
     {
         var window = new Window { Content = new TextBlock() };
         Assert.Null(PageIntroOverlay.Show(window, PageIntroRegistry.All[0], new KeyLocalization(), ImmediateScheduler.Instance, reduceMotion: true));
+    }
+
+    private static SavePaletteDialogViewModel SavePalette(bool canSaveSpot, params PaletteDraftFamily[] families) =>
+        new(new PaletteDraft(families, canSaveSpot), "  Warm  ", new Dictionary<string, string>());
+
+    [Fact]
+    public void Save_palette_answers_the_trimmed_name_ticked_families_and_position_choice()
+    {
+        var vm = SavePalette(true, new(AttributeCategory.Colour, true), new(AttributeCategory.Position, true), new(AttributeCategory.Beam, false));
+        var closed = 0;
+        vm.CloseRequested += (_, _) => closed++;
+        Assert.True(vm.ShowsPositionChoice);
+        vm.PositionAsEachFixture = true;
+
+        vm.SaveCommand.Execute().Subscribe();
+
+        Assert.Equal(1, closed);
+        Assert.Equal("Warm", vm.Result.Name);
+        Assert.Equal(new[] { AttributeCategory.Colour, AttributeCategory.Position }, vm.Result.Families);
+        Assert.Equal(PalettePositionAs.EachFixture, vm.Result.PositionAs);
+    }
+
+    [Fact]
+    public void Save_palette_needs_a_name_and_a_family_and_cancel_answers_nothing()
+    {
+        var vm = SavePalette(false, new(AttributeCategory.Position, false));
+        bool? canSave = null;
+        vm.SaveCommand.CanExecute.Subscribe(v => canSave = v);
+        Assert.False(canSave);
+        Assert.False(vm.ShowsPositionChoice);
+        vm.Families[0].IsTicked = true;
+        Assert.True(canSave);
+        vm.Name = " ";
+        Assert.False(canSave);
+
+        vm.CancelCommand.Execute().Subscribe();
+        Assert.Null(vm.Result);
     }
 }
