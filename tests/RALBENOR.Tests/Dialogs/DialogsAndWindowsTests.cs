@@ -114,7 +114,7 @@ public class DialogsAndWindowsTests
     [Fact]
     public void Save_palette_needs_a_name_and_a_family_and_cancel_answers_nothing()
     {
-        var vm = SavePalette(false, new(AttributeCategory.Position, false));
+        var vm = SavePalette(false, new PaletteDraftFamily(AttributeCategory.Position, false));
         bool? canSave = null;
         vm.SaveCommand.CanExecute.Subscribe(v => canSave = v);
         Assert.False(canSave);
