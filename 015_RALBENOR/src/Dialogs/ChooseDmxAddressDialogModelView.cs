@@ -45,8 +45,8 @@ namespace RALBENOR.Dialogs
             {
                 Background = new SolidColorBrush(Color.Parse("#151618")),
                 Height = 30,
-                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
+                VerticalContentAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
                 Content = $"{a}"
             }).ToList();
             // IndexOf gives -1 when start is not in the list. The setter ignores negative values,
