@@ -5,11 +5,10 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.DependencyInjection;
-using RALBENOR.Avalonia.Views.Services;
 
 namespace RALBENOR.Dialogs;
 
-public class MapParamsDialog : Window
+public partial class MapParamsDialog : Window
 {
     public delegate void MapPressedHandler();
     private MapPressedHandler? _onMapPressed;

@@ -7,7 +7,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform;
 using Avalonia.Media.Imaging;
 using RALBENOR.Merge;
-using RALBENOR.ModelView;
 
 using System.Runtime.InteropServices;
 using Avalonia;
@@ -18,7 +17,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace RALBENOR.Dialogs
 {
-    public class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkaround
+    public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkaround
     {
         public event OkPressedHandler OkPressed;
 

@@ -6,6 +6,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
@@ -30,6 +31,9 @@ public class ControlsTests
         var window = new Window { Width = 400, Height = 200, Content = content };
         window.Show();
         window.UpdateLayout();
+        // One rendered frame, so hit testing sees what layout just placed.
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
         return window;
     }
 
@@ -179,5 +183,58 @@ public class ControlsTests
         var close = popup.GetLogicalDescendants().OfType<RalbenorButton>().Single(b => b.Name == "PART_CloseButton");
         Click(window, CentreOf(close, window));
         Assert.Equal(1, closed);
+    }
+
+    [AvaloniaFact]
+    public void AttributeTabs_SelectingATabShowsItsContent()
+    {
+        var colour = new TextBlock { Text = "colour faders" };
+        var beam = new TextBlock { Text = "beam faders" };
+        var tabs = new RalbenorAttributeTabControl
+        {
+            Items =
+            {
+                new RalbenorAttributeTabItem { Title = "Colour", Content = colour },
+                new RalbenorAttributeTabItem { Title = "Beam", Content = beam },
+            },
+        };
+        Show(tabs);
+        Assert.Equal(0, tabs.SelectedIndex);
+        Assert.Same(colour, tabs.SelectedContent);
+
+        var beamTab = tabs.GetVisualDescendants().OfType<RalbenorAttributeTabItem>().Single(t => t.Title == "Beam");
+        // What a press on the tab does (its pointer handler calls this).
+        Assert.True(beamTab.SelectFromUser());
+
+        Assert.Equal(1, tabs.SelectedIndex);
+        Assert.Same(beam, tabs.SelectedContent);
+        Assert.True(beam.IsEffectivelyVisible);
+    }
+
+    private sealed class Tile(string name) : IWheelTileItem
+    {
+        public Cmd Select { get; } = new();
+        public string Name => name;
+        public int Index => 0;
+        public byte[]? ImageData => null;
+        public int? FacetCount => null;
+        public bool HasImage => false;
+        public bool IsSelected => false;
+        public ICommand SelectCommand => Select;
+    }
+
+    [AvaloniaFact]
+    public void WheelControl_PressingATileRunsThatSlotsSelectCommand()
+    {
+        var open = new Tile("Open");
+        var red = new Tile("Red");
+        var wheel = new RalbenorWheelControl { ItemsSource = new[] { open, red } };
+        var window = Show(wheel);
+
+        var redTile = wheel.GetVisualDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) as string == "Red");
+        Click(window, CentreOf(redTile, window));
+
+        Assert.Single(red.Select.Runs);
+        Assert.Empty(open.Select.Runs);
     }
 }
