@@ -476,7 +476,7 @@ namespace RALBENOR.DependencyInjection
                 TimeProvider clock = sp.GetRequiredService<TimeProvider>();
                 // IFrameDriver is not registered in this method. GetService therefore returns null
                 // and the merge runs without a driver, unless an override adds one.
-                return new MergeService(32, logger: null, nowMs: () => RalbenorClock.NowMs(clock), driver: sp.GetService<IFrameDriver>());
+                return new MergeService(32, logger: null, nowMs: () => RalbenorClock.NowMs(clock), frameDriver: sp.GetService<IFrameDriver>());
             });
 
             // ── Art-Net node (the app's default transport) ─────
@@ -961,13 +961,13 @@ namespace RALBENOR.DependencyInjection
                     sp.GetRequiredService<IMutationDispatcher>(),
                     sp.GetRequiredService<INotificationService>(),
                     sp.GetRequiredService<IAppSettings>().Preferences.OutputConfigs,
-                    sessionDevices: null,
-                    classificator: null,
-                    hub: null,
+                    outputDeviceRegistry: null,
+                    deviceClassificator: null,
+                    outputHub: null,
                     dataFabric: null,
                     artNetReceiver: sp.GetRequiredService<IArtNetReceiver>(),
                     artNetSender: sp.GetRequiredService<IArtNetSender>(),
-                    arScanService: sp.GetRequiredService<ArtNetScanService>());
+                    artNetScanService: sp.GetRequiredService<ArtNetScanService>());
             });
             services.AddSingleton<IMidiDeviceWatcher>(sp => MidiDeviceWatcherFactory.Create(sp.GetRequiredService<TimeProvider>()));
             services.AddSingleton<IMidiServiceFactory, MidiServiceFactory>(sp => new MidiServiceFactory(
