@@ -20,6 +20,6 @@ public static class MutationBundleExtensions
         if (undoable == null)
             dispatcher.Dispatch(bundle);
         else
-            undoable.DispatchAsync(bundle).FireAndForget();
+            RALBENOR.Utils.Utils.FireAndForget(undoable.DispatchAsync(bundle));
     }
 }

@@ -35,7 +35,7 @@ public sealed class IntensityTranslator : IPaletteFamilyTranslator
 
     public Models.State.Palettes.PaletteValue? SharedOf(IReadOnlyList<Models.State.Palettes.PaletteValue> captured)
     {
-        return captured.IntensitySharedOf();
+        return Shared.JointOf(captured);
     }
 
     /// <summary>Applies a value to a fixture, the tagged level reaching that fixture's virtual dimmer.</summary>

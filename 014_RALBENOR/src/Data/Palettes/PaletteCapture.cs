@@ -60,7 +60,7 @@ public static class PaletteCapture
             // folded in, since the shared value is recomputed below.
             if (!first.Contains(item2))
             {
-                Models.State.Palettes.PaletteValue? paletteValue = current.Shared.Inherit(item3);
+                Models.State.Palettes.PaletteValue? paletteValue = Shared.Reaffirm(current.Shared, item3);
                 if (paletteValue != null)
                 {
                     list2.Add((item2, paletteValue));

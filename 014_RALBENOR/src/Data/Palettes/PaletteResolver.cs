@@ -51,7 +51,7 @@ public static class PaletteResolver
         Models.State.Palettes.PaletteValue? paletteValue = paletteFamilyValues.PerFixture.GetValueOrDefault(fixture.Id) ?? PaletteResolver.FromSiblings(paletteFamilyValues, fixture, fixtures);
         // The shared value is layered under the per-fixture value, so shared channels reach even
         // fixtures with no per-fixture entry.
-        return paletteFamilyValues.Shared.Inherit(paletteValue);
+        return Shared.Reaffirm(paletteFamilyValues.Shared, paletteValue);
     }
 
     /// <summary>Resolves a fixture not yet in the values from its saved siblings, none if they disagree.</summary>
@@ -75,7 +75,7 @@ public static class PaletteResolver
             }
             // A sibling that holds only shared deltas and nothing of its own stops inference
             // outright rather than being skipped.
-            Models.State.Palettes.PaletteValue? own = paletteValue.WithoutSharedDeltas();
+            Models.State.Palettes.PaletteValue? own = Shared.ControlOf(paletteValue);
             if (own == null)
             {
                 return null;

@@ -67,7 +67,7 @@ public static class PaletteSummary
 
         // Per-fixture entries whose flattened value is null drop out, so a fixture without its own
         // value for this family leaves the summary unchanged.
-        return values.PerFixture.Select(e => ((Guid?) e.Key, PaletteArithmetic.Flatten(values.Shared, e.Value))).Where(e => e.Item2 is not null)
+        return values.PerFixture.Select(e => ((Guid?) e.Key, Shared.Reaffirm(values.Shared, e.Value))).Where(e => e.Item2 is not null)
             .Select(e => (e.Item1, e.Item2!)).ToList();
     }
 

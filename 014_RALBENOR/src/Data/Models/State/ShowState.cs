@@ -31,7 +31,7 @@ public sealed record ShowState {
         Guid programId,
         IReadOnlyCollection<PaletteLinkKey> keys,
         IReadOnlyCollection<FixtureRecord> fixtures) =>
-        WithFamiliesMadePlain(programId, keys, PaletteLinks.Index(fixtures));
+        WithFamiliesMadePlain(programId, keys, PaletteLinks.Fold(fixtures));
 
     /// Makes the given links' palette families plain in the program.
     public ShowState WithFamiliesMadePlain(
@@ -42,10 +42,10 @@ public sealed record ShowState {
         // The palette list is captured before the lambda, so links resolve against this show's
         // palettes.
         var palettes = Palettes;
-        return PaletteLinks.MapFamilyMembers(
+        return PaletteLinks.TransformPrograms(
             this,
             p => p.Id == programId
-                ? PaletteLinks.WithFamiliesMadePlain(p, keys, fixtures, (link, fixtureId)
+                ? PaletteLinks.WithKeysMadePlain(p, keys, fixtures, (link, fixtureId)
                     => PaletteLinks.Resolve(palettes, fixtureId, link.Family, fixtures[link.FixtureId], fixtures))
                 : p);
     }
@@ -775,7 +775,7 @@ public sealed record ShowState {
                     prog,
                     (acc, shape) => shape.Restore(acc, snapshotProg, removals));
                 // Links are restored against the post-restore palettes, not the current ones.
-                restoredProgram = PaletteLinks.RestoreRemovedLinks(restoredProgram, palettes);
+                restoredProgram = PaletteLinks.WithCleanedPalettes(restoredProgram, palettes);
                 if (relinked is not null)
                     restoredProgram = ResolveProgramRestoration(restoredProgram, snapshotProg, relinked, fixtureIds, palettes, fixtures!);
                 if (!ReferenceEquals(restoredProgram, prog)) {
@@ -820,10 +820,10 @@ public sealed record ShowState {
             if (!restoredFixtures.Contains(key.FixtureId)
                 && fixtures.TryGetValue(key.FixtureId, out var fixture)
                 && palettes.Any(p => p.Id == familyId)
-                && !PaletteLinks.Holds(snapshot, after, key, fixture)
-                && PaletteLinks.Holds(restored, after, key, fixture)) gone.Add(key);
+                && !PaletteLinks.IsEquallyLinked(snapshot, after, key, fixture)
+                && PaletteLinks.IsEquallyLinked(restored, after, key, fixture)) gone.Add(key);
         }
-        return gone.Count == 0 ? restored : PaletteLinks.WithLinks(restored, snapshot, gone, palettes, fixtures);
+        return gone.Count == 0 ? restored : PaletteLinks.WithApplied(restored, snapshot, gone, palettes, fixtures);
     }
 
     /// Puts the snapshot's placements of restored fixtures back at their former index, unless the fixture is
@@ -898,7 +898,7 @@ public sealed record ShowState {
                 "Deleting fixtures that palettes hold, in a show with palette links, needs the fixtures; dispatch it through the mutation dispatcher.");
         // Survivors are the fixtures outside the deleted set, used for relinking.
         var survivors = fixtures.Where(f => !deletedFixtures.Contains(f.Key)).ToDictionary(f => f.Key, f => f.Value);
-        return PaletteLinks.RelinkRemovedFixtures(next, Palettes, fixtures, survivors);
+        return PaletteLinks.WithPalettesReplayed(next, Palettes, fixtures, survivors);
     }
 
     /// The deletion without relinking palette links: the new show, and the deleted fixtures.
@@ -993,7 +993,7 @@ public sealed record ShowState {
         if (!visualiserChanged) return this;
         var result = this with { Banks = banks.ToImmutableList().WithValueSemantics(), VisualiserLayout = visualiserLayout };
         // Links are cloned against this show's palettes, before the clone.
-        return PaletteLinks.WithFixtureCloningLinks(result, Palettes, PaletteLinks.Index(fixtures), clones);
+        return PaletteLinks.WithClonesReplayed(result, Palettes, PaletteLinks.Fold(fixtures), clones);
     }
 
     private static ProgramState WithCloned(ProgramState program, IReadOnlyList<FixtureCloneMap> clones) {
@@ -1008,7 +1008,7 @@ public sealed record ShowState {
 
         // The fixture index is built only when the active program has palette links.
         var index = !activeProgram.PaletteLinks.IsEmpty
-            ? PaletteLinks.Index(fixtures)
+            ? PaletteLinks.Fold(fixtures)
             : ImmutableDictionary<Guid, FixtureRecord>.Empty;
         var values = new ProgramChannelValues(activeProgram, Palettes, index);
         var states = new List<FaderState>();

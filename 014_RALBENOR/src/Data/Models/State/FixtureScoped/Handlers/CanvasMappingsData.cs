@@ -122,10 +122,10 @@ public sealed class CanvasMappingsData : IFixtureScopedProgramData
                 added ??= [];
                 // The copy keeps the source layout but drops fader ids, so the clone's LEDs do not
                 // follow the source faders.
-                added.Add(sourceMapping.Value with
+                added.Add(sourceMapping with
                 {
                     FixtureInstanceId = remap.Value,
-                    LedPoints = StripFaderParticipation(sourceMapping.Value.LedPoints)
+                    LedPoints = StripFaderParticipation(sourceMapping.LedPoints)
                 });
             }
 
