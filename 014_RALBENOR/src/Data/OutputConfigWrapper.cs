@@ -152,8 +152,8 @@ namespace RALBENOR.Data
         {
             // The universe number is human-readable, so it is converted to an offset before
             // scaling; each universe takes UniverseLength bytes in the shared buffer.
-            var offset = MidiUtils.ConvertHumanReadableIndexToOffset(universeNumber) * RALBENOR.Constants.UniverseLength;
-            var end = offset + RALBENOR.Constants.UniverseLength;
+            var offset = MidiUtils.ConvertHumanReadableIndexToOffset(universeNumber) * AppConstraints.UniverseSize;
+            var end = offset + AppConstraints.UniverseSize;
 
             // The buffer must reach the end of the requested universe, otherwise the guard throws
             // instead of returning a short slice.
