@@ -22,6 +22,7 @@ public interface IAppSettings
     string GetWritableDatabaseFullFileName();
     string FixturesDatabaseFolder { get; set; }
     bool OutputDebugActive { get; set; }
+    bool KeepWorkingInBackground { get; }
     string OutputDebugFolder { get; set; }
     FootswitchConfig FootswitchA { get; set; }
     FootswitchConfig FootswitchB { get; set; }
