@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data;
+using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Logger;
 using RALBENOR.Data.Models.State;
 using RALBENOR.Merge;
