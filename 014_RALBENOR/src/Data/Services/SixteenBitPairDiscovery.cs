@@ -102,10 +102,10 @@ public static class SixteenBitPairDiscovery
          ushort combined = (ushort)((coarseValue << 8) | fineValue);
 
          var pair = new SixteenBitPair(
-            GroupId: fader.Universe,
-            CoarseBufferIndex: coarseBufferIdx,
-            FineBufferIndex: fineBufferIdx,
-            PerceivedValue: combined);
+            Universe: fader.Universe,
+            CoarseChannel: coarseBufferIdx,
+            FineChannel: fineBufferIdx,
+            FromValue16: combined);
 
          pairsBuilder.Add(pair);
       }
