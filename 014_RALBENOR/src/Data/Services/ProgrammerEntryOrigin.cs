@@ -15,4 +15,8 @@ public enum ProgrammerEntryOrigin : byte
     /// Pasted in from a program for editing; it is dropped on the way back to Live.
     /// </summary>
     Edit,
+    /// <summary>A knob value received over Art-Net (Artnet mode).</summary>
+    ReceivedArtNet,
+    /// <summary>A knob grab in the browser UI (any mode but Artnet).</summary>
+    Browser,
 }

@@ -293,6 +293,7 @@ namespace RALBENOR.ViewModels.Show
     }
 
     public Guid? VirtualDimmerFixtureId => _virtualDimmerFixtureId;
+    public bool IsVirtual => VirtualDimmerFixtureId is not null;
 
     public int DmxAddress
     {
@@ -546,7 +547,7 @@ namespace RALBENOR.ViewModels.Show
             {
                 _cachedState = _cachedState with { Minimum = value };
                 this.RaisePropertyChanged();
-                FlushToConfigStore(FaderFields.Bounds);
+                FlushToConfigStore(FaderFields.Range);
             }
         }
     }
@@ -560,7 +561,7 @@ namespace RALBENOR.ViewModels.Show
             {
                 _cachedState = _cachedState with { Maximum = value };
                 this.RaisePropertyChanged();
-                FlushToConfigStore(FaderFields.Bounds);
+                FlushToConfigStore(FaderFields.Range);
             }
         }
     }
@@ -589,7 +590,7 @@ namespace RALBENOR.ViewModels.Show
             {
                 _cachedState = _cachedState with { UpperBound = value };
                 // Range bounds are flushed without a property notification.
-                FlushToConfigStore(FaderFields.Bounds);
+                FlushToConfigStore(FaderFields.Range);
             }
         }
     }
@@ -603,7 +604,7 @@ namespace RALBENOR.ViewModels.Show
             if (_cachedState.LowerBound != value)
             {
                 _cachedState = _cachedState with { LowerBound = value };
-                FlushToConfigStore(FaderFields.Bounds);
+                FlushToConfigStore(FaderFields.Range);
             }
         }
     }

@@ -268,13 +268,13 @@ public sealed class FixturePresenter : ReactiveObject, IWeight, ISelectionDispla
             };
             var dimmerFader = new FaderViewModel(
                 faderIndex: -1,
-                state: dimmerState,
-                fixtureState: dimmerWrapper,
-                converter: _converter,
-                localizationViewModel: _localization,
-                configurationStore: ConfigStore,
+                runtimeState: dimmerState,
+                structure: dimmerWrapper,
+                ralbenorDataConverter: _converter,
+                localization: _localization,
+                configStore: ConfigStore,
                 programmerState: ProgrammerState,
-                syntheticOwnerFixtureId: _record.Id);
+                virtualDimmerFixtureId: _record.Id);
             dimmerFader.Dispatcher = Dispatcher;
             dimmerFader.Resolver = Resolver;
             dimmerFader.ModeService = ModeService;

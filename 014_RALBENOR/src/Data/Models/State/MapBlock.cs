@@ -28,6 +28,18 @@ public sealed record MapBlock(MapBlockCause Cause, LiveAutomationKind? OtherKind
     }
 
     /// <summary>
+    /// The readable reason of the block (null when clear); a program name picks the named text.
+    /// </summary>
+    public string? Describe(Func<string, string> localize, string? programName) => Cause switch
+    {
+        MapBlockCause.None => null,
+        MapBlockCause.LiveChange when programName is null => localize(ConstStrings.Fader_MapBlockedLiveChange),
+        MapBlockCause.LiveChange => string.Format(localize(ConstStrings.Fader_MapBlockedLiveChangeNamed), programName),
+        _ when programName is null => string.Format(localize(ConstStrings.Fader_MapBlocked), OtherKind),
+        _ => string.Format(localize(ConstStrings.Fader_MapBlockedNamed), programName, OtherKind),
+    };
+
+    /// <summary>
     /// True when the programmer holds a value on the fader's channel.
     /// </summary>
     public static bool HasLiveChange(IProgrammerState? programmer, Guid faderId) =>
