@@ -2,7 +2,6 @@ using RALBENOR.ViewModels.Show;
 using RALBENOR.Data;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.Output.LedMapping;
 
 namespace RALBENOR.Avalonia.Utils.LedMapping;
 
