@@ -2,7 +2,6 @@ using CommunityToolkit.Diagnostics;
 using RALBENOR.Avalonia.Utils.Faders;
 using RALBENOR.Data;
 using RALBENOR.Data.FaderSelectors;
-using RALBENOR.Models.Consts;
 using RALBENOR.ViewModels.Show;
 using System;
 using System.Collections.Generic;
@@ -107,7 +106,7 @@ public sealed class ProportionalSpreadBetweenFaders : IFaderMover
 
         foreach (var slice in fixtureSlices)
         {
-            var handlers = _handlerFabric.Create(slice.SelectedFaders);
+            var handlers = _handlerFabric.Create(slice.Faders);
 
             allHandlers.AddRange(handlers);
         }

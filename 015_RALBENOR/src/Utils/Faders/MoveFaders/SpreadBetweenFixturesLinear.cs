@@ -1,7 +1,6 @@
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Avalonia.Utils.Faders;
 using RALBENOR.Data;
-using RALBENOR.Models.Consts;
 using RALBENOR.ViewModels.Show;
 using System;
 using System.Collections.Generic;
@@ -84,7 +83,7 @@ public sealed class SpreadBetweenFixturesLinear : IFaderMover
         _handlerFabric = handlerFabric;
 
         var allHandlers = fixtureSlices
-            .Select(a => handlerFabric.Create(a.SelectedFaders).ToImmutableArray())
+            .Select(a => handlerFabric.Create(a.Faders).ToImmutableArray())
             .Where(a => a.Length > 0)
             .ToList();
 
