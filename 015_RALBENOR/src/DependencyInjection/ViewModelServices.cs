@@ -1,5 +1,4 @@
 using RALBENOR.Avalonia;
-using RALBENOR.Avalonia.Controls.FaderBank;
 using RALBENOR.Avalonia.Utils.Faders;
 using RALBENOR.Avalonia.Utils.Threading;
 using RALBENOR.Audio;
@@ -24,13 +23,11 @@ using RALBENOR.Services.LedMapping;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Interfaces;
 using RALBENOR.Utils.LedMapping;
-using RALBENOR.Utils.NotificationSystem;
 using RALBENOR.Utils.Selection;
 using RALBENOR.VstPlugin;
 using RALBENOR.ViewModels;
 using RALBENOR.Visualiser;
 using DORMEREL.Devices;
-using RALBENOR.Layout.DataGridViews;
 
 namespace RALBENOR.DependencyInjection;
 
