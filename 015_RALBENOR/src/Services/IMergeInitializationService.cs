@@ -1,5 +1,4 @@
 using System;
-using RALBENOR.Avalonia.Midi;
 using RALBENOR.Audio;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Merge;
@@ -8,7 +7,6 @@ using RALBENOR.Merge.Contributors;
 using RALBENOR.Models;
 using RALBENOR.Output.MidiInput;
 using RALBENOR.Output.VstInput;
-using RALBENOR.Rendering.Common;
 using RALBENOR.Rendering.Core;
 using RALBENOR.ViewModels.Show;
 using RALBENOR.VstPlugin;

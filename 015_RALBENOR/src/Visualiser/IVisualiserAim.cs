@@ -5,21 +5,13 @@ using Avalonia.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using RALBENOR.Data.ConstraintSystem.DMX.Alcore;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Models.State.Visualiser;
 using RALBENOR.Data.Services;
-using RALBENOR.Data.TagsSystem;
-using RALBENOR.Data.Widgets;
-using RALBENOR.Data.XML;
 using RALBENOR.Output.Models;
 using RALBENOR.Rendering;
-using RALBENOR.Rendering.ContentViewNodes;
-using RALBENOR.Rendering.ContentViewNodes.Axis;
-using RALBENOR.Rendering.ContentViewNodes.Curves;
-using RALBENOR.Rendering.ContentViewNodes.Shapes;
 
 namespace RALBENOR.Visualiser
 {
