@@ -4,7 +4,6 @@ using RALBENOR.Data;
 using RALBENOR.Data.Logger;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Localization;
-using RALBENOR.Data.Enum;
 using Projektanker.Icons.Avalonia;
 using RALBENOR.Output.Exceptions;
 using RALBENOR.Utils.Extensions;
