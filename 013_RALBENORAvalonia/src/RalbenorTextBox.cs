@@ -11,7 +11,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using RALBENOR.Avalonia.Views.Controls;
 
-namespace RALBENOR.Avalonia
+namespace RALBENOR.Avalonia.Views.Controls
 {
     /// <summary>
     /// Pseudo-classes styles can target; :dark and :white follow Style, :selected follows
@@ -354,9 +354,8 @@ namespace RALBENOR.Avalonia
 
             IsValidationErrorVisible = !string.IsNullOrEmpty(ValidationError);
             
-            // Sets the :error and :success classes through Classes, not PseudoClasses; exactly one
-            // of the two is always set.
-            var pseudoClasses = Classes;
+            // Sets the :error and :success pseudo-classes; exactly one of the two is always set.
+            var pseudoClasses = PseudoClasses;
             pseudoClasses.Set(":error", !string.IsNullOrEmpty(ValidationError));
             pseudoClasses.Set(":success", string.IsNullOrEmpty(ValidationError));
         }
@@ -479,7 +478,7 @@ namespace RALBENOR.Avalonia
             // so a binding error alone does not set :error.
             if (property == TextBox.TextProperty)
             {
-                var pseudoClasses = Classes;
+                var pseudoClasses = PseudoClasses;
                 pseudoClasses.Set(
                     ":error", !string.IsNullOrEmpty(ValidationError));
                 pseudoClasses.Set(

@@ -22,7 +22,7 @@ public partial class SavePaletteDialog : Window
         {
             // Looked up on Opened so the named box exists and can take focus; select-all lets
             // typing replace the suggested name at once.
-            var nameInput = this.FindControl<RALBENOR.Avalonia.RalbenorTextBox>("NameTextBox");
+            var nameInput = this.FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorTextBox>("NameTextBox");
             if (nameInput is not null)
             {
                 nameInput.Focus();

@@ -237,4 +237,81 @@ public class ControlsTests
         Assert.Single(red.Select.Runs);
         Assert.Empty(open.Select.Runs);
     }
+
+    [AvaloniaFact]
+    public void Knob_VerticalDragAndArrowKeysChangeTheValueInSteps()
+    {
+        var knob = new RalbenorKnob { Width = 60, Height = 60, Minimum = 0, Maximum = 100, Value = 50, Step = 1 };
+        var reported = new List<double>();
+        knob.UserValueChanged += reported.Add;
+        var window = Show(knob);
+        var centre = CentreOf(knob, window);
+
+        Assert.NotEmpty(knob.GetVisualDescendants().OfType<Canvas>().Single(c => c.Name == "PART_canvas").Children);
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseMove(centre - new Point(0, 10), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(centre - new Point(0, 10), MouseButton.Left);
+        Assert.Equal(60, knob.Value);
+        Assert.Equal(60, reported[^1]);
+
+        knob.Focus();
+        window.KeyReleaseQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
+        Assert.Equal(59, knob.Value);
+    }
+
+    [AvaloniaFact]
+    public void Knob_InMidiLearnAClickOnlySelectsAndKeysAreIgnored()
+    {
+        var knob = new RalbenorKnob { Width = 60, Height = 60, Maximum = 100, Value = 20, CanMidiLearn = true, MidiLearn = true };
+        var window = Show(knob);
+
+        Click(window, CentreOf(knob, window));
+        knob.Focus();
+        window.KeyReleaseQwerty(PhysicalKey.ArrowUp, RawInputModifiers.None);
+
+        Assert.True(knob.IsSelected);
+        Assert.Equal(20, knob.Value);
+        Assert.True(knob.IsMidiTooltipVisible);
+    }
+
+    [AvaloniaFact]
+    public void TextBox_TypingValidatesAndEnterRunsItsCommand()
+    {
+        var enter = new Cmd();
+        var box = new RalbenorTextBox
+        {
+            Width = 120, ValidationFunc = s => !s.Contains(' '), ValidationMessage = "no spaces",
+            LinkedValues = new List<string> { "taken" }, EnterPressedCommand = enter
+        };
+        var window = Show(box);
+        box.Focus();
+
+        window.KeyTextInput("taken");
+        Assert.Equal("value is not unique", box.ValidationError);
+        window.KeyTextInput(" x");
+        Assert.Equal("no spaces", box.ValidationError);
+        Assert.True(box.IsValidationErrorVisible);
+
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        Assert.Single(enter.Runs);
+        Assert.Equal("taken x", box.Text);
+    }
+
+    [AvaloniaFact]
+    public void TextBox_ReadOnlyShowsPlainTextAndDoubleClickRunsItsCommand()
+    {
+        var doubleClick = new Cmd();
+        var box = new RalbenorTextBox { Width = 120, Text = "Show 1", IsReadOnly = true, DoubleClickCommand = doubleClick, DoubleClickCommandParameter = "rename" };
+        var window = Show(box);
+
+        var plain = box.GetVisualDescendants().OfType<TextBlock>().Single(b => b.Name == "PART_TextBox");
+        Assert.True(plain.IsVisible);
+        var centre = CentreOf(plain, window);
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+
+        Assert.Equal(new object?[] { "rename" }, doubleClick.Runs);
+    }
 }

@@ -12,4 +12,9 @@ public enum AutomationScope
     Show,
     Program,
     Fader,
+    System,
+    Bank,
+    Channel,
+    Fixture,
+    RealTimeControlSurface,
 }
