@@ -12,6 +12,11 @@ namespace RALBENOR.Avalonia;
 
 public partial class AutomationListControl : UserControl
 {
+  public AutomationListControl()
+  {
+    InitializeComponent();
+  }
+
   public static readonly StyledProperty<IEnumerable?> ItemsSourceProperty =
     AvaloniaProperty.Register<AutomationListControl, IEnumerable?>(nameof(ItemsSource));
 

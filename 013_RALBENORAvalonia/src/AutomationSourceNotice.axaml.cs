@@ -13,6 +13,11 @@ namespace RALBENOR.Avalonia;
 
 public partial class AutomationSourceNotice: UserControl
 {
+    public AutomationSourceNotice()
+    {
+        InitializeComponent();
+    }
+
     /// <summary>
     /// A null CloseCommand also hides the close button, since its visibility is bound to this value
     /// being non-null.

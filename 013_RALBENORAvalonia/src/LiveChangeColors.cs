@@ -10,11 +10,11 @@ namespace RALBENOR.Avalonia;
 public static class LiveChangeColors
 {
     public static readonly Color Unselected = Color.FromUInt32 (
-        FaderLookPalette.Of ( FaderLook.LiveChange ).Unselected
+        FaderLookPalette.Of ( FaderLook.LiveOverride ).Unselected
     );
 
     public static readonly Color Selected = Color.FromUInt32 (
-        FaderLookPalette.Of ( FaderLook.LiveChange ).Selected
+        FaderLookPalette.Of ( FaderLook.LiveOverride ).Selected
     );
 
     /// <summary>

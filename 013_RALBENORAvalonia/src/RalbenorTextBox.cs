@@ -225,6 +225,22 @@ namespace RALBENOR.Avalonia.Views.Controls
             set => SetAndRaise(ApplyCommandProperty, ref _applyCommand, value);
         }
 
+        /// <summary>
+        /// A FontAwesome icon shown before the text, such as a magnifier on a search box.
+        /// </summary>
+        public static readonly StyledProperty<string?> IconProperty =
+            AvaloniaProperty.Register<RalbenorTextBox, string?>(nameof(Icon));
+
+        public string? Icon { get => GetValue(IconProperty); set => SetValue(IconProperty, value); }
+
+        /// <summary>
+        /// Shows a button after the text that empties the box.
+        /// </summary>
+        public static readonly StyledProperty<bool> ShowClearButtonProperty =
+            AvaloniaProperty.Register<RalbenorTextBox, bool>(nameof(ShowClearButton));
+
+        public bool ShowClearButton { get => GetValue(ShowClearButtonProperty); set => SetValue(ShowClearButtonProperty, value); }
+
         public static readonly StyledProperty<bool> IsMidiLearnProperty =
             AvaloniaProperty.Register<RalbenorTextBox, bool>(nameof(IsMidiLearn));
 
@@ -279,6 +295,11 @@ namespace RALBENOR.Avalonia.Views.Controls
             _textBlock = e.NameScope.Get<TextBlock>("PART_TextBox");
 
             _textBlock.IsEnabled = CanSelect;
+
+            if (e.NameScope.Find<Button>("PART_ClearButton") is { } clearButton)
+            {
+                clearButton.Click += (_, _) => Clear();
+            }
             
             base.OnApplyTemplate(e);
 

@@ -110,7 +110,7 @@ public class RalbenorTrack : Track
     /// Turns a drag distance in pixels into a value change over the track length minus the thumb.
     /// With width 200, thumb 20 and range 100, a drag of 18 pixels adds 10.
     /// </summary>
-    private void ThumbDragged ( object? sender, VectorEventArgs e )
+    private void ThumbDragged ( object? sender, global::Avalonia.Input.VectorEventArgs e )
     {
         var trackRange = Maximum - Minimum;
         var offset = Value;

@@ -20,7 +20,7 @@ public sealed class NotificationLevelToBrushConverter : IValueConverter
         {
             string resourceKey = level switch
             {
-                NotificationLevel.Info => "Notification.Info.Border.Brush",
+                NotificationLevel.Information => "Notification.Info.Border.Brush",
                 NotificationLevel.Success => "Notification.Success.Border.Brush",
                 NotificationLevel.Warning => "Notification.Warning.Border.Brush",
                 NotificationLevel.Error => "Notification.Error.Border.Brush",

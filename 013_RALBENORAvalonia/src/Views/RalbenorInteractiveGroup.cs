@@ -1382,6 +1382,24 @@ public partial class RalbenorInteractiveGroup : HeaderedContentControl, IHeaderB
         }
     }
 
+    /// <summary>
+    /// Follows the content's size on every layout pass while auto-fit is on, and stops when it is
+    /// turned off.
+    /// </summary>
+    private void SetupContentSizeMonitoring()
+    {
+        if (AutoAdjustMaxHeightToContent && !_isMonitoringContentSize)
+        {
+            LayoutUpdated += OnContentSizeLayoutUpdated;
+            _isMonitoringContentSize = true;
+        }
+        else if (!AutoAdjustMaxHeightToContent && _isMonitoringContentSize)
+        {
+            LayoutUpdated -= OnContentSizeLayoutUpdated;
+            _isMonitoringContentSize = false;
+        }
+    }
+
     private void OnContentSizeLayoutUpdated(object? sender, EventArgs e)
     {
         // Auto-fit needs the option on and both template parts present; otherwise the container

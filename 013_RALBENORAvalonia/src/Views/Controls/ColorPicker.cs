@@ -400,7 +400,7 @@ namespace RALBENOR.Avalonia.Views.Controls
                     // Differences below four digits of precision are ignored. This stops the
                     // slider and the picker from pushing the same value back and forth through
                     // OnPropertyChanged.
-                    if (!Utils.Utils.Equals4DigitPrecision(HiRed, rangeSlider.UpperSelectedValue))
+                    if (!RALBENOR.Utils.Utils.Equals4DigitPrecision(HiRed, rangeSlider.UpperSelectedValue))
                     {
                         HiRed = rangeSlider.UpperSelectedValue;
                         // After an upper value is taken over, the lower check is skipped for this
@@ -413,7 +413,7 @@ namespace RALBENOR.Avalonia.Views.Controls
                 // slider's lower value changed.
                 if (e.Property.Name.Equals(nameof(RalbenorRangeSlider.LowerSelectedValue)) || e.Property.Equals(RalbenorRangeSlider.LowerSelectedValueProperty))
                 {
-                    if (!Utils.Utils.Equals4DigitPrecision(LowRed, rangeSlider.LowerSelectedValue))
+                    if (!RALBENOR.Utils.Utils.Equals4DigitPrecision(LowRed, rangeSlider.LowerSelectedValue))
                         LowRed = rangeSlider.LowerSelectedValue;
                 }
             }
@@ -429,7 +429,7 @@ namespace RALBENOR.Avalonia.Views.Controls
             {
                 if (e.Property.Name.Equals(nameof(RalbenorRangeSlider.UpperSelectedValue)) || e.Property.Equals(RalbenorRangeSlider.UpperSelectedValueProperty))
                 {
-                    if (!Utils.Utils.Equals4DigitPrecision(HiGreen, rangeSlider.UpperSelectedValue))
+                    if (!RALBENOR.Utils.Utils.Equals4DigitPrecision(HiGreen, rangeSlider.UpperSelectedValue))
                     {
                         HiGreen = rangeSlider.UpperSelectedValue;
                         return;
@@ -438,7 +438,7 @@ namespace RALBENOR.Avalonia.Views.Controls
 
                 if (e.Property.Name.Equals(nameof(RalbenorRangeSlider.LowerSelectedValue)) || e.Property.Equals(RalbenorRangeSlider.LowerSelectedValueProperty))
                 {
-                    if (!Utils.Utils.Equals4DigitPrecision(LowGreen, rangeSlider.LowerSelectedValue))
+                    if (!RALBENOR.Utils.Utils.Equals4DigitPrecision(LowGreen, rangeSlider.LowerSelectedValue))
                         LowGreen = rangeSlider.LowerSelectedValue;
                 }
             }
@@ -454,7 +454,7 @@ namespace RALBENOR.Avalonia.Views.Controls
             {
                 if (e.Property.Name.Equals(nameof(RalbenorRangeSlider.UpperSelectedValue)) || e.Property.Equals(RalbenorRangeSlider.UpperSelectedValueProperty))
                 {
-                    if (!Utils.Utils.Equals4DigitPrecision(HiBlue, rangeSlider.UpperSelectedValue))
+                    if (!RALBENOR.Utils.Utils.Equals4DigitPrecision(HiBlue, rangeSlider.UpperSelectedValue))
                     {
                         HiBlue = rangeSlider.UpperSelectedValue;
                         return;
@@ -463,7 +463,7 @@ namespace RALBENOR.Avalonia.Views.Controls
 
                 if (e.Property.Name.Equals(nameof(RalbenorRangeSlider.LowerSelectedValue)) || e.Property.Equals(RalbenorRangeSlider.LowerSelectedValueProperty))
                 {
-                    if (!Utils.Utils.Equals4DigitPrecision(LowBlue, rangeSlider.LowerSelectedValue))
+                    if (!RALBENOR.Utils.Utils.Equals4DigitPrecision(LowBlue, rangeSlider.LowerSelectedValue))
                         LowBlue = rangeSlider.LowerSelectedValue;
                 }
             }

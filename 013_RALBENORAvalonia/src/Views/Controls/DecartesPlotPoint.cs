@@ -8,7 +8,6 @@ using RALBENOR.Utils;
 using ReactiveUI;
 using System;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows.Input;
 
 namespace RALBENOR.Avalonia.Views.Controls

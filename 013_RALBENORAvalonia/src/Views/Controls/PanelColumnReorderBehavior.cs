@@ -3,6 +3,7 @@ using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
@@ -368,6 +369,19 @@ public sealed partial class PanelColumnReorderBehavior : Behavior<StackPanel>
 
     // Offset of the floating chip from the pointer.
     private static readonly Point ChipOffset = new(12, 14);
+
+    /// <summary>Places the floating chip at the pointer, in the ghost canvas's coordinates.</summary>
+    private void MoveChip(PointerEventArgs e, Canvas ghostCanvas)
+    {
+        if (_chip is null)
+        {
+            return;
+        }
+
+        var position = e.GetPosition(ghostCanvas) + ChipOffset;
+        Canvas.SetLeft(_chip, position.X);
+        Canvas.SetTop(_chip, position.Y);
+    }
 
     private static Border BuildChip(RalbenorInteractiveGroup group)
     {

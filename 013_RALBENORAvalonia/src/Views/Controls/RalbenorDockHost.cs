@@ -366,6 +366,9 @@ public partial class RalbenorDockHost : TemplatedControl {
 
     // -- Panel registry & visibility ----------------------------------------
 
+    /// A panel is open while it sits in one of the zones.
+    private bool IsPanelOpen(string dockId) => FindPanelSlot(dockId) is not null;
+
     /// Opens a panel (if closed) or closes it (if open) - the panels menu's toggle action.
     private void TogglePanel(string dockId) {
         if (IsPanelOpen(dockId)) HidePanel(dockId);

@@ -157,9 +157,8 @@ public sealed partial class BankViewModel : ReactiveObject, INamed, IBankViewMod
         // to the plain dispatcher, and if that is null too, only the local name changes.
         if (this.AvaloniaFabric.UndoableDispatch is { } undoableDispatch)
         {
-            undoableDispatch
-                .DispatchAsync(renameBundle)
-                .FireAndForget();
+            Utils.Utils.FireAndForget(undoableDispatch
+                .DispatchAsync(renameBundle));
         }
         else
         {
@@ -757,11 +756,11 @@ public sealed partial class BankViewModel : ReactiveObject, INamed, IBankViewMod
                                 capturedToProgram);
                             capturedDispatcher?.Dispatch(
                                 new SetProgramFade(fadeState),
-                                origin: IntentSource.Internal);
+                                intent: IntentSource.Engine);
                         }
                         else
                         {
-                            capturedDispatcher?.Dispatch(new ClearProgramFade(), origin: IntentSource.Internal);
+                            capturedDispatcher?.Dispatch(new ClearProgramFade(), intent: IntentSource.Engine);
                         }
 
                         // Commit the deferred mutations AFTER the transition ends and

@@ -12,7 +12,6 @@ using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Midi;
 using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Services;
-using RALBENOR.Data.Styling;
 using RALBENOR.Data.ViewModels;
 using RALBENOR.Utils;
 using ReactiveUI;
@@ -22,7 +21,6 @@ using System.Collections.Immutable;
 using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using static RALBENOR.Avalonia.Styles.Colors.AppColors;
 
 namespace RALBENOR.ViewModels.Show;
 
@@ -388,7 +386,7 @@ public sealed partial class FixturesLogicalGroupViewModel : ReactiveObject, IFix
 
 		var target = new LearnTarget(
 			LearnTargetId, Name, "Groups",
-			AutomationScope.Show, AutomatableKind.FixtureGroup);
+			AutomationScope.Show, AutomatableKind.Group);
 
 		svc.BeginLearn([target]);
 	}
@@ -401,7 +399,7 @@ public sealed partial class FixturesLogicalGroupViewModel : ReactiveObject, IFix
 		// Only mappings that target this group's Id with the FixtureGroup kind count; one group
 		// can show MIDI, VST and audio indicators at once.
 		var groupMappings = configStore.Current.ShowAutomations
-			.Where(m => m.TargetId == LearnTargetId && m.TargetKind == AutomatableKind.FixtureGroup)
+			.Where(m => m.TargetId == LearnTargetId && m.TargetKind == AutomatableKind.Group)
 			.ToList();
 
 		HasMidi   = groupMappings.Any(m => m.SourceType == AutomationSourceType.Midi);

@@ -52,7 +52,7 @@ namespace RALBENOR.ViewModels.Show
             OscillationFunc.Sine => Sine,
             OscillationFunc.Square => Square,
             OscillationFunc.Triangle => Triangle,
-            OscillationFunc.RampDown => RampDown,
+            OscillationFunc.RampDn => RampDown,
             OscillationFunc.RampUp => RampUp,
             _ => throw new ArgumentOutOfRangeException(nameof(oscillation)),
         };

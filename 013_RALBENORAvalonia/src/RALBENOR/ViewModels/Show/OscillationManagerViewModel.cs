@@ -127,7 +127,7 @@ public sealed partial class OscillationManagerViewModel : ReactiveObject, IOscil
 
         var program = ShowSelectors.GetProgramById(store.Current, _programId);
         var stateOscillators =
-            program?.GroupManager.Oscillators ?? Array.Empty<OscillatorState>();
+            program?.GroupManager.Oscillators ?? new ImmutableListWithValueSemantics<OscillatorState>();
 
         // Live automation values are layered over the stored oscillators, so the set of ids
         // reconciled below can differ from the stored list.

@@ -8,7 +8,6 @@ using System.Timers;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Data;
 using RALBENOR.Data.Extensions;
-using RALBENOR.Data.Interfaces;
 using RALBENOR.Data.Logger;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
@@ -18,7 +17,6 @@ using RALBENOR.Mutations.Show;
 using RALBENOR.Selectors;
 using RALBENOR.Utils;
 using ReactiveUI;
-using static RALBENOR.Data.Services.StreamEx;
 
 namespace RALBENOR.ViewModels.Show;
 
@@ -170,7 +168,7 @@ public sealed class OscillatorViewModel : ReactiveObject, IOscillatorViewModel
     /// A function that takes the current <see cref="OscillatorState"/> and returns an updated version with changes applied.
     /// </param>
     /// <param name="intent">
-    /// The intent source driving this change, or null when none applies. Pass <see cref="IntentSource.Derived"/>
+    /// The intent source driving this change, or null when none applies. Pass <see cref="IntentSource.Engine"/>
     /// for changes to derived state such as the oscillator's composed name.
     /// </param>
     /// <param name="property">
@@ -279,7 +277,7 @@ public sealed class OscillatorViewModel : ReactiveObject, IOscillatorViewModel
 
     public OscillationFunc Func
     {
-        get => GetCurrentOscillator()?.Func ?? OscillationFunc.Cosine;
+        get => GetCurrentOscillator()?.Func ?? OscillationFunc.Sine;
         set
         {
             if (Func == value) return;
@@ -454,7 +452,7 @@ public sealed class OscillatorViewModel : ReactiveObject, IOscillatorViewModel
                 FadersIds.Remove(invalidFaderId);
             }
 
-            SyncFaderIdsToConfigStore(IntentSource.Derived);
+            SyncFaderIdsToConfigStore(IntentSource.Engine);
         }
         else if (invalidFaderIds.Count > 0)
         {
@@ -527,11 +525,11 @@ public sealed class OscillatorViewModel : ReactiveObject, IOscillatorViewModel
     /// <summary>
     /// Name propagation triggered by a programmatic rebuild (e.g. during <c>LoadFaders</c>).
     /// The name reflects what the oscillator is currently targeting rather than an explicit
-    /// user action, so it is dispatched as a <see cref="IntentSource.Derived"/> intent.
+    /// user action, so it is dispatched as a <see cref="IntentSource.Engine"/> intent.
     /// </summary>
     private void UpdateNameDerived()
     {
-        SetName(GetUpdatedName(), IntentSource.Derived);
+        SetName(GetUpdatedName(), IntentSource.Engine);
     }
 
     private string GetUpdatedName() =>

@@ -109,7 +109,7 @@ public sealed partial class ProgramViewModel : ReactiveObject, IProgramViewModel
             _storeFollow.Disposable = value is null
                 ? null
                 : value.StateChanged
-                    .Select(state => state.GetProgramById(_programId))
+                    .Select(state => ShowSelectors.GetProgramById(state, _programId))
                     .WhereNotNull()
                     .DistinctUntilChanged(p => (p.FadeIn, p.Name, p.MidiEventType, p.MidiEventChannel, p.MidiEventId))
                     .ObserveOn(RxApp.MainThreadScheduler)
@@ -141,10 +141,10 @@ public sealed partial class ProgramViewModel : ReactiveObject, IProgramViewModel
         // begins registers under a different id on the next learn.
         var target = new LearnTarget(
             Id: ProgramTriggerMapping.IdFor(Name, ParentBank?.Name),
-            Label: Name,
+            Name: Name,
             Path: $"Banks/{ParentBank?.Name ?? "Unknown"}/Programs",
             Scope: AutomationScope.Bank,
-            Kind: AutomatableKind.ProgramTrigger);
+            Kind: AutomatableKind.Program);
 
         midiLearnService.BeginLearn([target]);
     }

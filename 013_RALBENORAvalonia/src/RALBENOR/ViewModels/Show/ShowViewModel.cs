@@ -366,7 +366,7 @@ public sealed partial class ShowViewModel : ReactiveObject, IShowViewModel, IMem
                   && !string.Equals(record.Manufacturer, "DORMEREL", StringComparison.OrdinalIgnoreCase);
         // The `is ... or ...` pattern binds tighter than &&, so the check reads as (source is
         // CustomAdHoc or InMemoryFromGdtf) and (no database id or no mode).
-        var isActiveLeak = record.Source is FixtureSource.CustomAdHoc or FixtureSource.InMemoryFromGdtf
+        var isActiveLeak = record.Source is FixtureSource.Manual or FixtureSource.Gdtf
                   && (record.DatabaseId == Guid.Empty || string.IsNullOrEmpty(record.Mode));
         // An Unknown source with an empty manufacturer, or with DORMEREL in any casing, is not
         // counted as a downgrade.
