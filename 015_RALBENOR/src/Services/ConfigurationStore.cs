@@ -351,7 +351,7 @@ public sealed class ConfigurationStore
         using Lock.Scope __ = this._stateLock.EnterScope();
 
         // Apply to the working state first; committed and the live baseline are updated separately below.
-        ShowState newState = ApplyTreeScoped(mutation, this._state, ShowTree.Live);
+        ShowState newState = ApplyTreeScoped(mutation, this._state, ShowTree.Working);
         // A mutation that returns the same instance is a no-op: no version bump and no publish.
         if (ReferenceEquals(newState, this._state))
         {
@@ -415,7 +415,7 @@ public sealed class ConfigurationStore
 
             if (rideBaseline)
             {
-                ShowState newBaseline = ApplyTreeScoped(mutation, this._liveBaseline!, ShowTree.Baseline);
+                ShowState newBaseline = ApplyTreeScoped(mutation, this._liveBaseline!, ShowTree.LiveBaseline);
                 if (this._liveBaseline!.ActiveProgramId != newBaseline.ActiveProgramId
                     || this._liveBaseline.ActiveBankId != newBaseline.ActiveBankId)
                 {

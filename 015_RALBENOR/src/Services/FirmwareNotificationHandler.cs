@@ -35,7 +35,7 @@ public sealed class FirmwareNotificationHandler : IDisposable
             "FirmwareUpdateAvailable",
             "FirmwareUpdateAvailableDescription",
             Level: NotificationLevel.Information,
-            Duration: TimeSpan.FromSeconds(30),
+            Expiration: TimeSpan.FromSeconds(30),
             MessageArgs: [info.DisplayName, info.Current.ToString(), info.Latest.ToString()],
             Actions: new List<NotificationAction>
             {

@@ -340,7 +340,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
     //
     // UI session state. When a session's lifetime ends, the next attach rebuilds the presenters
     // from the store and carries the old selection over for the new session.
-    public ShowSessionPhase Phase => ShowSessionPhase.UIState;
+    public ShowSessionPhase Phase => ShowSessionPhase.Presenters;
 
     public void Attach(ShowSession session, CompositeDisposable sessionLifetime)
     {

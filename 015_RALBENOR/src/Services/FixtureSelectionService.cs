@@ -263,7 +263,7 @@ public sealed class FixtureSelectionService : IFixtureSelection, IShowSessionPar
 
     // --- session binding -------------------------------------------------
 
-    public ShowSessionPhase Phase => ShowSessionPhase.Session;
+    public ShowSessionPhase Phase => ShowSessionPhase.UiSelection;
 
     /// <summary>Bind to the entered session: no anchor and no open cycle.</summary>
     public void Attach(ShowSession session, CompositeDisposable sessionLifetime)

@@ -99,7 +99,7 @@ public static class LegacyMigrationService
                     await new NotificationDialog(
                         Loc("LegacyMigrationRemovedTitle"),
                         Loc("LegacyMigrationRemovedMessage"),
-                        level: Data.Services.NotificationLevel.Info)
+                        level: Data.Services.NotificationLevel.Information)
                         .ShowDialog(parentWindow);
                     break;
 
@@ -108,7 +108,7 @@ public static class LegacyMigrationService
                     await new NotificationDialog(
                         Loc("LegacyMigrationSkippedTitle"),
                         Loc("LegacyMigrationSkippedMessage"),
-                        level: Data.Services.NotificationLevel.Info)
+                        level: Data.Services.NotificationLevel.Information)
                         .ShowDialog(parentWindow);
                     break;
 
@@ -118,7 +118,7 @@ public static class LegacyMigrationService
                     await new NotificationDialog(
                         Loc("LegacyMigrationManualTitle"),
                         Loc("LegacyMigrationManualMessage"),
-                        level: Data.Services.NotificationLevel.Info)
+                        level: Data.Services.NotificationLevel.Information)
                         .ShowDialog(parentWindow);
                     break;
 
@@ -128,7 +128,7 @@ public static class LegacyMigrationService
                     await new NotificationDialog(
                         Loc("LegacyMigrationFailedTitle"),
                         Loc("LegacyMigrationFailedMessage"),
-                        level: Data.Services.NotificationLevel.Info)
+                        level: Data.Services.NotificationLevel.Information)
                         .ShowDialog(parentWindow);
                     break;
             }

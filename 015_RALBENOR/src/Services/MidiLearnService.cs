@@ -102,7 +102,7 @@ public sealed class MidiLearnService : IMidiLearnService, IShowSessionParticipan
         }
     }
 
-    public ShowSessionPhase Phase => ShowSessionPhase.DataApplied;
+    public ShowSessionPhase Phase => ShowSessionPhase.DataProjections;
 
     public void Attach(ShowSession session, CompositeDisposable sessionLifetime)
     {

@@ -242,7 +242,7 @@ public sealed class MidiPlugInToasts : IDisposable
     {
         var titleKey = "MidiPluggedInTitle";
         var messageCode = priorDeviceName is null ? "MidiPluggedInConnect" : "MidiPluggedInSwitch";
-        var level = NotificationLevel.Progress;
+        var level = NotificationLevel.Midi;
         // The second argument is an empty string for a first connection, so the format always
         // receives two arguments.
         object[] args = [deviceName, priorDeviceName ?? string.Empty];

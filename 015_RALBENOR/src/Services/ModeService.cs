@@ -684,7 +684,7 @@ namespace RALBENOR.Services
             _merge.SetPublishPaused(on);
         }
 
-        ShowSessionPhase IShowSessionParticipant.Phase => ShowSessionPhase.Core;
+        ShowSessionPhase IShowSessionParticipant.Phase => ShowSessionPhase.DataProjections;
 
         void IShowSessionParticipant.Attach(ShowSession session, CompositeDisposable disposables)
         {

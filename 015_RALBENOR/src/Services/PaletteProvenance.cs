@@ -141,7 +141,7 @@ public sealed class PaletteProvenance : RALBENOR.Data.Services.IPaletteProvenanc
             .ToList();
     }
 
-    public RALBENOR.Data.Services.ShowSessionPhase Phase => RALBENOR.Data.Services.ShowSessionPhase.Always;
+    public RALBENOR.Data.Services.ShowSessionPhase Phase => RALBENOR.Data.Services.ShowSessionPhase.DataProjections;
 
     /// <summary>Session-start reset: a new show session starts with no
     /// associations.</summary>
@@ -232,6 +232,6 @@ public sealed class PaletteProvenance : RALBENOR.Data.Services.IPaletteProvenanc
         // A channel counts only when its function maps to the key's family and its id is in the
         // set. The dimmer set lets a dimmer key carry over without naming a dimmer channel.
         return fixture.Channels.Any(c => RALBENOR.Data.Fixtures.ChannelKinds.PaletteFamily(c.Metadata.Function) == key.Family && channelIds.Contains(c.Id))
-            || (key.Family == RALBENOR.Data.Fixtures.AttributeCategory.Dimmer && dimmerFixtureIds.Contains(fixture.Id));
+            || (key.Family == RALBENOR.Data.Fixtures.AttributeCategory.Intensity && dimmerFixtureIds.Contains(fixture.Id));
     }
 }

@@ -153,7 +153,7 @@ public sealed class ProgrammerState : IProgrammerState, IDisposable
         {
             // Live-input entries are removed outright; only other origins remain visible as
             // released values.
-            if (current.Origin == ProgrammerEntryOrigin.LiveInput)
+            if (current.Origin == ProgrammerEntryOrigin.ReceivedArtNet)
             {
                 _entries.TryRemove(target, out _);
             }
@@ -170,7 +170,7 @@ public sealed class ProgrammerState : IProgrammerState, IDisposable
 
     /// <summary>
     /// Remove only entries whose <see cref="ProgrammerEntryOrigin"/> is
-    /// <see cref="ProgrammerEntryOrigin.EditValue"/>. All other entries are
+    /// <see cref="ProgrammerEntryOrigin.Edit"/>. All other entries are
     /// kept.
     /// </summary>
     public void ClearEditOriginEntries()
@@ -178,7 +178,7 @@ public sealed class ProgrammerState : IProgrammerState, IDisposable
         // Bumps Version even when no EditValue entries exist.
         foreach (KeyValuePair<ChannelTarget, ProgrammerEntry> pair in this._entries)
         {
-            if (pair.Value.Origin == ProgrammerEntryOrigin.EditValue)
+            if (pair.Value.Origin == ProgrammerEntryOrigin.Edit)
             {
                 _ = this._entries.TryRemove(pair.Key, out _);
             }

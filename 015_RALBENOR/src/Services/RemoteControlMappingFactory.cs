@@ -44,7 +44,7 @@ public static class RemoteControlMappingFactory
         TargetKind = kind,
         TargetName = targetName,
         TargetPath = "RemoteControl",
-        SourceType = AutomationSourceType.DMX,
+        SourceType = AutomationSourceType.Dmx,
         Dmx = new DmxMappingData(universe, channel, null),
     };
 

@@ -62,7 +62,7 @@ public sealed class RemoteControlStartupInitializer(
                 var existing = automation.FindMappingByTargetName(def.Name);
                 // Only mappings whose source is DMX are removed. A mapping of another source type
                 // on the same name is kept.
-                if (existing is { SourceType: AutomationSourceType.DMX })
+                if (existing is { SourceType: AutomationSourceType.Dmx })
                     automation.RemoveMappingByName(def.Name);
             }
         }

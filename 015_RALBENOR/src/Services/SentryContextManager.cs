@@ -122,7 +122,7 @@ public sealed class SentryContextManager : ISentryContextManager
                     IpAddress = "{{auto}}",
                 };
 
-                scope.Release = _appVersion;
+                scope.SetTag("release", _appVersion);
                 scope.Environment = _environment;
                 scope.SetTag("os", _platform);
                 scope.SetTag("ralbenor.version", _appVersion);

@@ -84,7 +84,7 @@ public sealed class TouchedAttributes : ITouchedAttributes, IShowSessionParticip
         if (changed) _changed.OnNext(Unit.Default);
     }
 
-    public ShowSessionPhase Phase => ShowSessionPhase.Lifecycle;
+    public ShowSessionPhase Phase => ShowSessionPhase.DataProjections;
 
     public void Attach(ShowSession session, CompositeDisposable sessionLifetime)
     {

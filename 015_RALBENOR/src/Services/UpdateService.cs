@@ -285,8 +285,8 @@ public sealed class UpdateService : IUpdateService, IDisposable
     internal static AppNotification UpdateAvailableNotification(string version, Action onDownload) =>
         new("UpdateAvailable",
             "UpdateAvailableNotDownloaded",
-            NotificationLevel.Info,
-            Args: [version],
+            NotificationLevel.Information,
+            MessageArgs: [version],
             Actions:
             [
                 new("UpdateLater",
@@ -301,9 +301,9 @@ public sealed class UpdateService : IUpdateService, IDisposable
     private void ShowUpdateReadyNotification(string version, int toastDismissMode) =>
         _notifications.Notify(new("UpdateReady",
             toastDismissMode == 0 ? "UpdateReadyDescription" : "UpdateReadyManualDescription",
-            NotificationLevel.Info,
-            ReactionWindow: toastDismissMode == 0 ? TimeSpan.FromSeconds(30) : (TimeSpan?)null,
-            Args: [version],
+            NotificationLevel.Information,
+            Expiration: toastDismissMode == 0 ? TimeSpan.FromSeconds(30) : (TimeSpan?)null,
+            MessageArgs: [version],
             Actions:
             [
                 new("UpdateLater",
@@ -374,7 +374,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
             if (update is null)
             {
                 _logger.LogInfo($"UpdateService: version {targetVersion} not found in manifest");
-                SetState(new ErrorState("UpdateVersionNotFound", targetVersion));
+                SetState(new ErrorState("UpdateVersionNotFound", [targetVersion]));
                 return;
             }
 
@@ -399,7 +399,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
                 // A checksum failure leaves unusable *.nupkg.partial files. They are removed so
                 // the next attempt starts fresh.
                 PurgePartialDownloads();
-                SetState(new ErrorState("UpdateDownloadCorrupted", targetVersion));
+                SetState(new ErrorState("UpdateDownloadCorrupted", [targetVersion]));
                 return;
             }
 
@@ -410,7 +410,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
                 "UpdateReady",
                 "PerpetualVersionReady",
                 NotificationLevel.Success,
-                Args: [targetVersion],
+                MessageArgs: [targetVersion],
                 Actions:
                 [
                     new("UpdateLater", () => { }, IsPrimary: false),
@@ -424,7 +424,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
         catch (Exception ex)
         {
             _logger.LogException(ex);
-            SetState(new ErrorState("UpdateVersionDownloadFailed", targetVersion, ex.Message));
+            SetState(new ErrorState("UpdateVersionDownloadFailed", [targetVersion, ex.Message]));
         }
     }
 
@@ -516,7 +516,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
         {
             _logger.LogInfo($"Update checksum failed: {ex.Message}");
             PurgePartialDownloads();
-            SetState(new ErrorState("UpdateDownloadCorrupted", version));
+            SetState(new ErrorState("UpdateDownloadCorrupted", [version]));
             if (toastDismissMode == 0)
                 ScheduleRetryCheck();
             return;
@@ -529,7 +529,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
             _notifications.Notify(new("UpdateDownloadFailed",
                 toastDismissMode == 0 ? "UpdateDownloadFailedDescription" : "UpdateDownloadFailedManualDescription",
                 NotificationLevel.Error,
-                Args: [version]));
+                MessageArgs: [version]));
             if (toastDismissMode == 0)
                 ScheduleRetryCheck();
             return;
@@ -549,7 +549,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
     }
 
     private static ErrorState ErrorStateFor(Exception ex) =>
-        new ErrorState("UpdateError", ex.Message);
+        new ErrorState("UpdateError", [ex.Message]);
 
     private void ScheduleRetryCheck()
     {

@@ -39,7 +39,7 @@ public sealed class VstPluginInstall
         // Both notifications share one title, so the outcome follows the "Installing…" notice
         // under the same heading.
         string title = Local("SettingsVstPluginsTitle");
-        notifications.Notify(title, Local("SettingsVstInstalling"), NotificationLevel.Info);
+        notifications.Notify(title, Local("SettingsVstInstalling"), NotificationLevel.Information);
 
         // Failed is the starting value, so the error message is shown if the work finishes without
         // assigning a result.

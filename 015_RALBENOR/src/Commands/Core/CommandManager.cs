@@ -211,7 +211,7 @@ public sealed class CommandManager : ReactiveObject, ICommandManager, IShowSessi
                 // Inside a compound operation the command joins the pending compound and is not
                 // merged. The undo stack and the undo/redo properties stay unchanged until the
                 // outermost scope ends.
-                _activeCompoundCommand.AddCommand(command);
+                _activeCompoundCommand.Add(command);
             }
             else
             {
@@ -375,7 +375,7 @@ public sealed class CommandManager : ReactiveObject, ICommandManager, IShowSessi
 
         if (_activeCompoundCommand == null)
         {
-            _activeCompoundCommand = new CompoundCommand(description);
+            _activeCompoundCommand = new CompoundCommand(description, []);
             _logger.LogDebug($"Started compound operation: {description}");
         }
 
@@ -383,7 +383,7 @@ public sealed class CommandManager : ReactiveObject, ICommandManager, IShowSessi
         return new CompoundOperationScope(this, description);
     }
 
-    ShowSessionPhase IShowSessionParticipant.Phase => ShowSessionPhase.Environment;
+    ShowSessionPhase IShowSessionParticipant.Phase => ShowSessionPhase.DataProjections;
 
     void IShowSessionParticipant.Attach(RALBENOR.Data.Services.ShowSession session, CompositeDisposable d)
     {

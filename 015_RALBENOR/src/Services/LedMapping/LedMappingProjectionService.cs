@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using RALBENOR.Data.Fixtures;
@@ -60,7 +59,7 @@ public sealed class LedMappingProjectionService : IShowSessionParticipant
     public CanvasFixtureProjection? Projection { get; private set; }
 
     /// <inheritdoc />
-    public ShowSessionPhase Phase => ShowSessionPhase.Pre;
+    public ShowSessionPhase Phase => ShowSessionPhase.DataProjections;
 
     /// <inheritdoc />
     public void Attach(ShowSession session, CompositeDisposable sessionLifetime)
