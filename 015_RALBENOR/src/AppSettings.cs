@@ -126,6 +126,12 @@ private string _tempDatabaseName => "ralbenor_db.tmp";
         }
     }
 
+    /// <summary>
+    /// Whether the background workers keep their precise (CPU-heavy) timing; the preferences file
+    /// holds no such entry, so it lives for the session and starts off.
+    /// </summary>
+    public bool KeepWorkingInBackground { get; set; }
+
     public string OutputDebugFolder
     {
         get => _preferences.OutputDebugFolder;
@@ -787,13 +793,11 @@ private string _tempDatabaseName => "ralbenor_db.tmp";
 
 
     /// <summary>
-    /// A stored None reads as Search, so an unset preference defaults to search mode.
+    /// Read and written straight through; an unset preference holds the Preferences default.
     /// </summary>
     public ProgramSelectionMode ProgramSelectionMode
     {
-        get => _preferences.ProgramSelectionMode == ProgramSelectionMode.None
-            ? ProgramSelectionMode.Search
-            : _preferences.ProgramSelectionMode;
+        get => _preferences.ProgramSelectionMode;
         set
         {
             if (_preferences.ProgramSelectionMode == value)

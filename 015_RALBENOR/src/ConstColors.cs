@@ -1,3 +1,7 @@
+using Avalonia.Threading;
+using Avalonia.Controls;
+using Avalonia.Media;
+
 namespace RALBENOR;
 
 /// <summary>
@@ -81,24 +85,24 @@ public class ConstColors
         // When a key is missing or GetBrush yields null, the brush created by the property
         // initializer is kept, so these properties are never null.
         if (app.TryFindResource("Text.Primary.Brush", theme, out var textPrimaryBrushObj))
-            TextPrimaryBrush = textPrimaryBrushObj.GetBrush() ?? TextPrimaryBrush;
+            TextPrimaryBrush = Avalonia.AvaloniaColors.GetBrush(textPrimaryBrushObj) ?? TextPrimaryBrush;
 
         if (app.TryFindResource("Text.Secondary.Brush", theme, out var textSecondaryBrushObj))
-            TextSecondaryBrush = textSecondaryBrushObj.GetBrush() ?? TextSecondaryBrush;
+            TextSecondaryBrush = Avalonia.AvaloniaColors.GetBrush(textSecondaryBrushObj) ?? TextSecondaryBrush;
 
         if (app.TryFindResource("Text.Bleak.Brush", theme, out var textBleakBrushObj))
-            TextBleakBrush = textBleakBrushObj.GetBrush() ?? TextBleakBrush;
+            TextBleakBrush = Avalonia.AvaloniaColors.GetBrush(textBleakBrushObj) ?? TextBleakBrush;
 
         if (app.TryFindResource("Surface.Base.Brush", theme, out var surfaceBaseBrushObj))
-            SurfaceBaseBrush = surfaceBaseBrushObj.GetBrush() ?? SurfaceBaseBrush;
+            SurfaceBaseBrush = Avalonia.AvaloniaColors.GetBrush(surfaceBaseBrushObj) ?? SurfaceBaseBrush;
 
         if (app.TryFindResource("Surface.Primary.Brush", theme, out var surfacePrimaryBrushObj))
-            SurfacePrimaryBrush = surfacePrimaryBrushObj.GetBrush() ?? SurfacePrimaryBrush;
+            SurfacePrimaryBrush = Avalonia.AvaloniaColors.GetBrush(surfacePrimaryBrushObj) ?? SurfacePrimaryBrush;
 
         if (app.TryFindResource("Surface.Elevated.Brush", theme, out var surfaceElevatedBrushObj))
-            SurfaceElevatedBrush = surfaceElevatedBrushObj.GetBrush() ?? SurfaceElevatedBrush;
+            SurfaceElevatedBrush = Avalonia.AvaloniaColors.GetBrush(surfaceElevatedBrushObj) ?? SurfaceElevatedBrush;
 
         if (app.TryFindResource("Accent.Primary.Brush", theme, out var accentPrimaryBrushObj))
-            AccentPrimaryBrush = accentPrimaryBrushObj.GetBrush() ?? AccentPrimaryBrush;
+            AccentPrimaryBrush = Avalonia.AvaloniaColors.GetBrush(accentPrimaryBrushObj) ?? AccentPrimaryBrush;
     }
 }

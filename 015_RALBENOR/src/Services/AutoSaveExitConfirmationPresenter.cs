@@ -22,6 +22,6 @@ public sealed class AutoSaveExitConfirmationPresenter : IExitConfirmationPresent
             .ToList();
 
         // Completes at once with no UI, because the changes are already saved.
-        return Task.FromResult(new EditExitDecision(ExitAction.KeepChanges, selections));
+        return Task.FromResult(new EditExitDecision(ExitAction.Save, selections));
     }
 }

@@ -35,7 +35,7 @@ public static class FixtureRecordFactory
         var fixtures = ImmutableArray.CreateBuilder<FixtureRecord>(config.PixelCount);
         var fixtureIds = ImmutableArray.CreateBuilder<Guid>(config.PixelCount);
 
-        var currentChannel = config.StartChannel;
+        var currentChannel = (int)config.StartChannel;
         var currentUniverse = config.StartUniverse;
 
         // A pixel never straddles two universes; when it would pass channel 512 the whole pixel
@@ -136,7 +136,7 @@ public static class FixtureRecordFactory
         }
         else if (state.DatabaseId != Guid.Empty)
         {
-            source = FixtureSource.Imported;
+            source = FixtureSource.Database;
         }
         else if (channels.All(c => c.Metadata.IsColorChannel))
         {
@@ -160,13 +160,13 @@ public static class FixtureRecordFactory
 
             if (recovered is not null)
             {
-                source = FixtureSource.Imported;
+                source = FixtureSource.Database;
                 databaseId = recovered.LibraryId;
                 mode = recovered.Mode;
             }
             else
             {
-                source = FixtureSource.Generic;
+                source = FixtureSource.Manual;
             }
         }
 
@@ -307,8 +307,8 @@ public static class FixtureRecordFactory
                 Id: channelId,
                 Offset: (ushort)i,
                 Metadata: metadata,
-                Name: fader.MappingName,
-                SemanticMetadata: existingMetadata));
+                MappingName: fader.MappingName,
+                EnrichedMetadata: existingMetadata));
         }
 
         return builder.ToImmutable();
@@ -324,7 +324,7 @@ public static class FixtureRecordFactory
         ColorOrder.BGR => [LedChannelMetadata.Blue, LedChannelMetadata.Green, LedChannelMetadata.Red],
         ColorOrder.RGBW => [LedChannelMetadata.Red, LedChannelMetadata.Green, LedChannelMetadata.Blue, LedChannelMetadata.White],
         ColorOrder.RGBWA => [LedChannelMetadata.Red, LedChannelMetadata.Green, LedChannelMetadata.Blue, LedChannelMetadata.White, LedChannelMetadata.Amber],
-        ColorOrder.RGBWAUV => [LedChannelMetadata.Red, LedChannelMetadata.Green, LedChannelMetadata.Blue, LedChannelMetadata.White, LedChannelMetadata.Amber, LedChannelMetadata.UV],
+        ColorOrder.RGBWAU => [LedChannelMetadata.Red, LedChannelMetadata.Green, LedChannelMetadata.Blue, LedChannelMetadata.White, LedChannelMetadata.Amber, LedChannelMetadata.UV],
         _ => [LedChannelMetadata.Red, LedChannelMetadata.Green, LedChannelMetadata.Blue]
     };
 

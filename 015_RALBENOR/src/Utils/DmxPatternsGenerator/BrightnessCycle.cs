@@ -1,4 +1,3 @@
-using RALBENOR.Misc;
 using System;
 using System.Buffers;
 

@@ -66,7 +66,7 @@ public sealed class PatternGenerator : IPatternGenerator
 
     private int DmxSize => dmxSize;
     private PatternGeneratorPatterns Pattern => pattern;
-    private IDmxPattern PatternGenerator => patternGenerator;
+    private IDmxPattern Generator => patternGenerator;
 
     public byte[] GetNextDmxFrame(long elapsedMs)
     {
@@ -74,7 +74,7 @@ public sealed class PatternGenerator : IPatternGenerator
         // the frame, leave every other channel at 0.
         byte[] frame = new byte[DmxSize];
 
-        PatternGenerator.FillDmxFrame(frame, elapsedMs);
+        Generator.FillDmxFrame(frame, elapsedMs);
 
         return frame;
     }
