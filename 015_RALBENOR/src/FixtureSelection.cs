@@ -35,7 +35,7 @@ internal sealed class FixtureSelection
             : null;
     }
 
-    public al Replace(
+    public SelectionDelta Replace(
         IReadOnlyList<System.Guid> fixtureIds)
     {
         return Commit(() => {
@@ -60,7 +60,7 @@ internal sealed class FixtureSelection
         });
     }
 
-    public al Add(
+    public SelectionDelta Add(
         IReadOnlyList<System.Guid> fixtureIds)
     {
         return Commit(() => {
@@ -69,7 +69,7 @@ internal sealed class FixtureSelection
         });
     }
 
-    public al Toggle(
+    public SelectionDelta Toggle(
         System.Guid fixtureId)
     {
         return Commit(() => {
@@ -78,7 +78,7 @@ internal sealed class FixtureSelection
         });
     }
 
-    public al Remove(
+    public SelectionDelta Remove(
         IReadOnlyCollection<System.Guid> fixtureIds)
     {
         return Commit(() => {
@@ -87,12 +87,12 @@ internal sealed class FixtureSelection
         });
     }
 
-    public al Clear()
+    public SelectionDelta Clear()
     {
         return Commit(ClearEntries);
     }
 
-    public al SelectPixels(
+    public SelectionDelta SelectPixels(
         IReadOnlyList<RALBENOR.Data.Models.LedMapping.PixelRef> pixels,
         RALBENOR.Data.Models.LedMapping.PixelSelectMode mode)
     {
@@ -151,7 +151,7 @@ internal sealed class FixtureSelection
                   .ToList();
     }
 
-    public al RestoreSnapshot(
+    public SelectionDelta RestoreSnapshot(
         object snapshot,
         IReadOnlyList<RALBENOR.Data.Models.LedMapping.PixelRef> pixels)
     {
@@ -200,7 +200,7 @@ internal sealed class FixtureSelection
         return copy;
     }
 
-    public al SelectFromSources(
+    public SelectionDelta SelectFromSources(
         IReadOnlyList<(System.Guid, System.Guid)> sourcedFixtures,
         bool additive)
     {
@@ -213,7 +213,7 @@ internal sealed class FixtureSelection
         });
     }
 
-    public al ToggleSource(
+    public SelectionDelta ToggleSource(
         System.Guid source,
         System.Guid fixtureId)
     {
@@ -231,7 +231,7 @@ internal sealed class FixtureSelection
         });
     }
 
-    public al SelectAsSources(
+    public SelectionDelta SelectAsSources(
         IReadOnlyCollection<System.Guid> fixtureIds)
     {
         return Commit(() => {
@@ -289,7 +289,7 @@ internal sealed class FixtureSelection
         entriesById.Clear();
     }
 
-    private al Commit(
+    private SelectionDelta Commit(
         System.Action change)
     {
         // Both snapshots are taken and compared inside one call, so the reported delta covers
@@ -328,7 +328,7 @@ internal sealed class FixtureSelection
                                || !current.HasSameContent(old))
                   .ToList();
 
-        return new al(
+        return new SelectionDelta(
             afterIds.Where(id => !beforeSet.Contains(id)).ToList(),
             beforeIds.Where(id => !afterSet.Contains(id)).ToList(),
             changed,

@@ -112,7 +112,6 @@ public sealed record ViewModelServices(
     IBackgroundWork BackgroundWork,
     INetworkUniverseBackgroundSenderFactory SenderFactory,
     Random OutputRandom,
-    OutputFrameTap OutputFrames,
     // Program-window services.
     Lazy<IMainWindowViewModel> MainWindowViewModelLazy,
     Lazy<GdtfLibraryStore> GdtfLibraryStoreLazy,

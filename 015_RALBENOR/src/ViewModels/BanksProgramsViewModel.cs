@@ -36,7 +36,6 @@ using RALBENOR.Models;
 using RALBENOR.Mutations;
 using RALBENOR.Mutations.Show;
 using RALBENOR.Services;
-using RALBENOR.Tabs.ShowTab;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
 using RALBENOR.Utils.Interfaces;

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Media;
 using RALBENOR.Data;
-using RALBENOR.Data.DTOs;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Logger;
 using RALBENOR.Data.Models;
@@ -33,10 +32,8 @@ using System.Windows.Input;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media.Immutable;
 using RALBENOR.Fixtures.DBNew;
-using RALBENOR.Fixtures.DBNew.Queries;
 using RALBENOR.Fixtures.DBNew.Tables;
 using RALBENOR.ViewModels.Show;
-using RALBENOR.ViewModels.Show.DragDrop;
 using Uri = System.Uri;
 
 namespace RALBENOR.ViewModels;

@@ -1,3 +1,4 @@
+using RALBENOR.Data.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -3,7 +3,6 @@ using System.Windows.Input;
 using RALBENOR.Models;
 using RALBENOR.Models.Devices;
 using RALBENOR.Models.Universe;
-using RALBENOR.Rendering.Common;
 
 namespace RALBENOR.ViewModels;
 

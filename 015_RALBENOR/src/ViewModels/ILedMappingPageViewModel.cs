@@ -11,6 +11,7 @@ namespace RALBENOR.ViewModels
     using global::Avalonia.Media;
     using global::Avalonia.Media.Imaging;
     using DynamicData;
+    using RALBENOR.Data.ViewModels;
     using RALBENOR.Avalonia.ViewModels.Controls.LedMapping;
     using RALBENOR.Avalonia.Views.Controls;
     using RALBENOR.Data.Models;

@@ -18,7 +18,6 @@ namespace RALBENOR.ViewModels
     using RALBENOR.Models;
     using RALBENOR.Output;
     using RALBENOR.Services;
-    using RALBENOR.Utils.Fixtures;
     using RALBENOR.ViewModels.Show;
     using RALBENOR.VstPlugin;
     using ReactiveUI;

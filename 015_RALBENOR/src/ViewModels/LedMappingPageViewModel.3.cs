@@ -8,7 +8,6 @@ using RALBENOR.Data.Models.State;
 using RALBENOR.Models;
 using RALBENOR.Models.LedMapping;
 using RALBENOR.Mutations;
-using RALBENOR.Mutations.Scene;
 using RALBENOR.Mutations.Show;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using ReactiveUI;

@@ -28,7 +28,6 @@ using RALBENOR.Utils.Analytics;
 using RALBENOR.Utils.LedMapping;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using RALBENOR.ViewModels.Show;
-using Logging;
 using ReactiveUI;
 
 namespace RALBENOR.ViewModels;

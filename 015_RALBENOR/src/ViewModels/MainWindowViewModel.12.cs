@@ -7,7 +7,6 @@ using RALBENOR.Data;
 using RALBENOR.Data.Services;
 using RALBENOR.Services;
 using RALBENOR.Utils.Analytics;
-using RALBENOR.Utils.Services;
 using RALBENOR.ViewModels.Show;
 using Microsoft.Extensions.Logging;
 

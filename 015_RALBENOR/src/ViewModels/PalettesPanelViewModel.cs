@@ -11,7 +11,6 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RALBENOR.Data;
-using RALBENOR.Avalonia.Enums;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State.Palettes;

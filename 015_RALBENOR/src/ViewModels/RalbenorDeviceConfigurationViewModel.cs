@@ -1,5 +1,4 @@
 using Avalonia.Media;
-using RALBENOR.Data.Enum;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Data;
 using RALBENOR.Models;
-using RALBENOR.Resources;
 using RALBENOR.Services;
 
 namespace RALBENOR.ViewModels;

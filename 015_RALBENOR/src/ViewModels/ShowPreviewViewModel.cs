@@ -14,7 +14,6 @@ using CommunityToolkit.Diagnostics;
 using RALBENOR.Data;
 using RALBENOR.Data.Services;
 using RALBENOR.Models;
-using RALBENOR.Resources;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels.Show;

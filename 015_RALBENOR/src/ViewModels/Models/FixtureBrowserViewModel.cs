@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Utils;
+using ReactiveUI.SourceGenerators;
 
 namespace RALBENOR.ViewModels.Models;
 

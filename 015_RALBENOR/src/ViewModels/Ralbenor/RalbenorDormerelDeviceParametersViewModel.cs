@@ -1,5 +1,4 @@
 using System.Net;
-using RALBENOR.Abstractions.Commands;
 using RALBENOR.Commands;
 using DORMEREL.Devices.Ralbenor;
 

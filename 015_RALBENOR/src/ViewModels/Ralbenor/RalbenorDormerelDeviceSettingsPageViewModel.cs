@@ -11,7 +11,6 @@ using System.Windows.Input;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Data;
 using RALBENOR.DependencyInjection;
-using RALBENOR.Rendering.Localization;
 using RALBENOR.Data.Models.State.DevicePatch;
 using RALBENOR.Output;
 using RALBENOR.Output.OutputDevices;

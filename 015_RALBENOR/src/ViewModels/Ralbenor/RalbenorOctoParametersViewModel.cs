@@ -9,7 +9,6 @@ using RALBENOR.Data;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models;
 using RALBENOR.DependencyInjection;
-using RALBENOR.Rendering.Localization;
 using RALBENOR.Utils;
 using DORMEREL.Devices.Ralbenor;
 using ReactiveUI;
