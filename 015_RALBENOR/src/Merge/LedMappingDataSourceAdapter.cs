@@ -237,11 +237,11 @@ public sealed class LedMappingDataSourceAdapter : ILedMappingDataSource, ITransi
         int count = Math.Min(snapshot.Count, pixelCount);
 
         // Local spans for fast indexed access
-        var rSpan = snapshot.R.Span;
+        var rSpan = snapshot.Red.Span;
         // The three colour spans are indexed up to count as well, which assumes the snapshot's R,
         // G and B arrays each hold at least snapshot.Count entries.
-        var gSpan = snapshot.G.Span;
-        var bSpan = snapshot.B.Span;
+        var gSpan = snapshot.Green.Span;
+        var bSpan = snapshot.Blue.Span;
         var hasSpan = snapshot.HasContributions.Span;
 
         // Stack-allocated buffer for LED color levels - no heap alloc

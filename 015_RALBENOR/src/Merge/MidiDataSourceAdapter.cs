@@ -175,9 +175,7 @@ namespace RALBENOR.Merge
                 {
                     // The snapshot is copied, changed and written back, so only entries whose
                     // value or presence changed are rewritten.
-                    var newVal = old;
-                    newVal.MidiValue = rawVal;
-                    newVal.HasMidiValue = hasVal;
+                    var newVal = old with { MidiValue = rawVal, HasMidiValue = hasVal };
                     _reusedList[i] = newVal;
                 }
             }

@@ -128,7 +128,7 @@ namespace RALBENOR.Merge
 
                 foreach (var o in oscs)
                 {
-                    if (o.IsRunning && o.Func != OscillationFunc.None)
+                    if (o.IsRunning && o.Func != OscillationFunc.Off)
                         return true;
                 }
 
@@ -191,7 +191,7 @@ namespace RALBENOR.Merge
             foreach (var oscState in oscillators)
             {
                 // Stopped oscillators and those with no function are left out entirely.
-                if (!oscState.IsRunning || oscState.Func == OscillationFunc.None)
+                if (!oscState.IsRunning || oscState.Func == OscillationFunc.Off)
                     continue;
 
                 _snapshotBuffer.Clear();
@@ -270,9 +270,9 @@ namespace RALBENOR.Merge
             OscillationFunc.Sine => OscillatorFunc.Sine,
             OscillationFunc.Square => OscillatorFunc.Square,
             OscillationFunc.Triangle => OscillatorFunc.Triangle,
-            OscillationFunc.Ramp => OscillatorFunc.Ramp,
-            OscillationFunc.Random => OscillatorFunc.Random,
-            _ => OscillatorFunc.None
+            OscillationFunc.RampUp => OscillatorFunc.RampUp,
+            OscillationFunc.RampDn => OscillatorFunc.RampDn,
+            _ => OscillatorFunc.Off
         };
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

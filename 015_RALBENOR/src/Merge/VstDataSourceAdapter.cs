@@ -217,9 +217,7 @@ public sealed class VstDataSourceAdapter : IVstDataSource, ITransitionAware, IDi
             // Writes back only on change, skipping a struct copy for unchanged faders.
             if (fader.VstValue != value || fader.HasVstValue != hasValue)
             {
-                VstFaderSnapshot updated = fader;
-                updated.VstValue = value;
-                updated.HasVstValue = hasValue;
+                VstFaderSnapshot updated = fader with { VstValue = value, HasVstValue = hasValue };
                 _cachedContributor[i] = updated;
             }
         }

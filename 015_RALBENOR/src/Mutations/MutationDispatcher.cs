@@ -210,7 +210,7 @@ namespace RALBENOR.Mutations
 
         private static bool WritesSession(IntentSource intent)
         {
-            return intent == IntentSource.Live || intent == IntentSource.Performance;
+            return intent == IntentSource.User;
         }
 
         /// <summary>In Live, a user write of a live-override mutation changes only the live layer.</summary>
@@ -295,18 +295,18 @@ namespace RALBENOR.Mutations
                     {
                         // isFirstUserDispatch is false for every live-layer write; the one user
                         // action may expand into several store dispatches.
-                        _configStore.Dispatch(
+                        _configStore.ApplyMutation(
                             new Mutations.Show.SetLiveBind(target.Id, LiveBindEntry.SetMidi(add.MidiData)),
-                            isFirstUserDispatch: false);
+                            applyPendingToCommitted: false);
                     }
                     return true;
 
                 case Mutations.Show.RemoveFaderMidi remove:
                     foreach (var id in remove.FaderIds)
                     {
-                        _configStore.Dispatch(
+                        _configStore.ApplyMutation(
                             new Mutations.Show.ClearLiveBind(id, LiveAutomationKind.Midi),
-                            isFirstUserDispatch: false);
+                            applyPendingToCommitted: false);
                     }
                     return true;
 
@@ -314,51 +314,51 @@ namespace RALBENOR.Mutations
                     foreach (var m in vstBind.Mappings)
                     {
                         // A VST value of zero clears the binding instead of setting it.
-                        _configStore.Dispatch(m.Item2 != 0
+                        _configStore.ApplyMutation(m.Item2 != 0
                                 ? (IShowMutation)new Mutations.Show.SetLiveBind(m.Item1,
                                     LiveBindEntry.SetVst(m.Item2))
                                 : new Mutations.Show.ClearLiveBind(m.Item1, LiveAutomationKind.Vst),
-                            isFirstUserDispatch: false);
+                            applyPendingToCommitted: false);
                     }
                     return true;
 
                 case Mutations.Show.SetFaderAudioBinding setAudio:
-                    _configStore.Dispatch(
+                    _configStore.ApplyMutation(
                         setAudio.SoundLevel <= 0
                             ? (IShowMutation)new Mutations.Show.ClearLiveBind(setAudio.FaderId,
                                 LiveAutomationKind.Audio)
                             : new Mutations.Show.SetLiveBind(setAudio.FaderId, LiveBindEntry.SetAudio(
                                 new Data.Models.State.AudioBindingPayload(setAudio.SoundLevel,
                                     setAudio.SoundAttack, setAudio.SoundRelease, setAudio.SoundBandIndex))),
-                        isFirstUserDispatch: false);
+                        applyPendingToCommitted: false);
                     return true;
 
                 case Mutations.Show.RemoveAudioAutomation removeAudio:
                     foreach (var id in removeAudio.TargetIds)
                     {
-                        _configStore.Dispatch(
+                        _configStore.ApplyMutation(
                             new Mutations.Show.ClearLiveBind(id, LiveAutomationKind.Audio),
-                            isFirstUserDispatch: false);
+                            applyPendingToCommitted: false);
                     }
                     return true;
 
                 case Mutations.Show.AddOscillator add:
-                    _configStore.Dispatch(new Mutations.Show.SetLiveOscillator(add.State), isFirstUserDispatch: false);
+                    _configStore.ApplyMutation(new Mutations.Show.SetLiveOscillator(add.State), applyPendingToCommitted: false);
                     return true;
 
                 case Mutations.Show.SetOscillatorState set:
-                    _configStore.Dispatch(new Mutations.Show.SetLiveOscillator(set.NewState), isFirstUserDispatch: false);
+                    _configStore.ApplyMutation(new Mutations.Show.SetLiveOscillator(set.NewState), applyPendingToCommitted: false);
                     return true;
 
                 case Mutations.Show.RemoveOscillator remove:
-                    _configStore.Dispatch(new Mutations.Show.RemoveLiveOscillator(remove.OscillatorId),
-                        isFirstUserDispatch: false);
+                    _configStore.ApplyMutation(new Mutations.Show.RemoveLiveOscillator(remove.OscillatorId),
+                        applyPendingToCommitted: false);
                     return true;
 
                 case Mutations.Show.ClearAllOscillators:
-                    _configStore.Dispatch(
+                    _configStore.ApplyMutation(
                         new Mutations.Show.ClearLiveOscillators(_configStore.Committed.ActiveOscillationManager
-                            ?.Oscillators.Select(o => o.Id).ToList() ?? new List<Guid>()), isFirstUserDispatch: false);
+                            ?.Oscillators.Select(o => o.Id).ToList() ?? new List<Guid>()), applyPendingToCommitted: false);
                     return true;
 
                 default:
@@ -425,7 +425,7 @@ namespace RALBENOR.Mutations
                 // Captured inside the lock, before dispatch, so the entry's before-state matches
                 // the state this mutation was applied to.
                 var showBefore = _configStore.Current;
-                isShowMutation = _configStore.Dispatch(mutation, reachesShow, out pendingState);
+                isShowMutation = _configStore.ApplyMutation(mutation, reachesShow, out pendingState);
 
                 if (isShowMutation && writesLog)
                 {
@@ -765,7 +765,7 @@ namespace RALBENOR.Mutations
 
             // Rebuilt only when the slot actually differs, so an unchanged show keeps its
             // reference and the net-effect cache stays valid.
-            return _configStore.Rebuild(show with { ActiveBankId = bankId, ActiveProgramId = programId });
+            return _configStore.WithAllFixtureStates(show with { ActiveBankId = bankId, ActiveProgramId = programId });
         }
 
         // Ids of every fixture, channel, program and canvas that currently exists; null without a fixture store.
@@ -922,7 +922,7 @@ namespace RALBENOR.Mutations
             var savedIntent = _hydrationIntent.Value;
             // The intent is set per async flow, so only dispatches in this flow and its children
             // see the hydration intent.
-            _hydrationIntent.Value = IntentSource.Repair;
+            _hydrationIntent.Value = IntentSource.Hydration;
 
             lock (_dirtyLock)
             {
@@ -1084,7 +1084,7 @@ namespace RALBENOR.Mutations
             var showsBefore = _configStore.Current;
             var fixturesBefore = _fixtureStore?.Current;
 
-            if (!_patchStore.Dispatch(mutation, isFirstUserDispatch: true))
+            if (!_patchStore.Mutate(mutation, markClean: false))
             {
                 return;
             }
@@ -1131,7 +1131,7 @@ namespace RALBENOR.Mutations
             var showsBefore = _configStore.Current;
             var fixturesBefore = _fixtureStore.Current;
 
-            bool wasApplied = _fixtureStore.Apply(mutation, isFirstUserDispatch: true);
+            bool wasApplied = _fixtureStore.ExecuteMutation(mutation, commit: false);
             Breadcrumbs.Drop("Show", "Dispatcher.Fixture.Applied", $"{mutation.GetType().Name} emitted={wasApplied} intent={resolvedIntent} thr={Thread.CurrentThread.ManagedThreadId}");
 
             if (!wasApplied)
@@ -1181,7 +1181,7 @@ namespace RALBENOR.Mutations
 
             // Only the order of the three groups changes; mutations within a group keep their
             // order.
-            if (bundle.DispatchOrder == BundleDispatchOrder.ShowStateThenPatchState)
+            if (bundle.DispatchOrder == BundleDispatchOrder.ShowFirst)
             {
                 foreach (var showMutation in bundle.ShowMutations)
                 {

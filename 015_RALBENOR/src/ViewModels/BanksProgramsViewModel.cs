@@ -27,7 +27,6 @@ using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -508,7 +507,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         Disposable.Create(Detach).DisposeWith(sessionLifetime);
     }
 
-    public ShowSessionPhase Phase => ShowSessionPhase.Completed;
+    public ShowSessionPhase Phase => ShowSessionPhase.BanksAndPrograms;
 
     private void Detach()
     {

@@ -28,7 +28,7 @@ public sealed partial class DinPixieV2LoadingPageViewModel : ReactiveObject, IDi
 
         // Wire up to the operation's three notifications. Each subscribe
         // is delivered on the UI scheduler.
-        _disposables.AddToCompositeDisposable(
+        _disposables.Add(
             Observable
                 .FromEventPattern(
                     h => operation.ProgressChanged += h,
@@ -36,7 +36,7 @@ public sealed partial class DinPixieV2LoadingPageViewModel : ReactiveObject, IDi
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ => Progress = operation.Progress));
 
-        _disposables.AddToCompositeDisposable(
+        _disposables.Add(
             Observable
                 .FromEventPattern(
                     h => operation.BecameLinkLost += h,
@@ -45,7 +45,7 @@ public sealed partial class DinPixieV2LoadingPageViewModel : ReactiveObject, IDi
                 .Subscribe(_ => IsLinkLost = true));
 
         // Operation completion drives the Done button visibility.
-        _disposables.AddToCompositeDisposable(
+        _disposables.Add(
             Observable
                 .FromAsync(() => operation.Completion)
                 .ObserveOn(RxApp.MainThreadScheduler)

@@ -28,7 +28,7 @@ public sealed partial class DinPixieV2StatusPanelViewModel : ReactiveObject, IDi
     {
         ArgumentNullException.ThrowIfNull(unit);
 
-        _disposables.AddToCompositeDisposable(
+        _disposables.Add(
             Observable
                 .FromEventPattern(
                     handler => unit.Changed += handler,

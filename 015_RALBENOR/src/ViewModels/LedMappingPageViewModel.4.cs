@@ -664,7 +664,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		this.RaisePropertyChanged(nameof(SelectUnselectAllFixturesText));
 	}
 
-	public ShowSessionPhase Phase => ShowSessionPhase.Live;
+	public ShowSessionPhase Phase => ShowSessionPhase.Pages;
 
 	private int CurrentSessionNumber => ((IShowSessionHost)Services.ShowManager).CurrentSession?.Number ?? 0;
 

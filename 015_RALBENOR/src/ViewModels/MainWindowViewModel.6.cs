@@ -20,7 +20,6 @@ using RALBENOR.ViewModels.Dialogs;
 using RALBENOR.ViewModels.Show;
 using RALBENOR.Avalonia.ViewModels.Show;
 using ReactiveUI;
-using System.Reactive.Disposables.Fluent;
 using System;
 using System.Collections.Generic;
 using System.IO;

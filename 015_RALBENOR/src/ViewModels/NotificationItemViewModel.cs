@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Avalonia.Threading;
@@ -151,7 +150,7 @@ public sealed class NotificationItemViewModel : ReactiveObject, IDisposable
     /// <summary>Primary buttons align left rather than stretching wide.</summary>
     public bool ActionsAlignLeft => _hasActions;
 
-    public bool IsInfo => Level == NotificationLevel.Info;
+    public bool IsInfo => Level == NotificationLevel.Information;
     public bool IsSuccess => Level == NotificationLevel.Success;
     public bool IsWarning => Level == NotificationLevel.Warning;
     public bool IsError => Level == NotificationLevel.Error;
@@ -172,7 +171,7 @@ public sealed class NotificationItemViewModel : ReactiveObject, IDisposable
     /// <summary>Custom SVG effect shown instead of the level icon and progress bar.</summary>
     public string? Svg => _svg;
 
-    public NotificationMode Mode => Svg is null ? NotificationMode.Classic : NotificationMode.Svg;
+    public NotificationMode Mode => Svg is null ? NotificationMode.Icon : NotificationMode.Svg;
     public bool IsSvg => Mode == NotificationMode.Svg;
 
     /// <summary>Switches the card to its slide-out animation before it is removed.</summary>

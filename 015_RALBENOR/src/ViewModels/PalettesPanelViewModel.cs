@@ -298,7 +298,7 @@ public sealed class PalettesPanelViewModel : ReactiveObject, IPaletteTileHost, I
 		NotificationAction[]? actions = notInPalette.Count > 0
 			? new[] { new NotificationAction(Localize("PaletteUpdate"), () => RALBENOR.Utils.Utils.FireAndForget(RunUpdateAsync(paletteId)), true, false) }
 			: null;
-		return new AppNotification(report.PaletteName, String.Join("\n", lines), NotificationLevel.Info, null, null, actions);
+		return new AppNotification(report.PaletteName, String.Join("\n", lines), NotificationLevel.Information, null, null, actions);
 	}
 
 	/// <summary>Detaches the tile from its palette.</summary>

@@ -15,7 +15,6 @@ using RalvoVo.Contracts;
 using RALBENOR.Models;
 using System.Reactive.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using RALBENOR.Data.Models;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

@@ -4,36 +4,6 @@ using ReactiveUI.SourceGenerators;
 
 namespace RALBENOR.ViewModels;
 
-/// <summary>
-/// Settings of one output device: network addressing, DMX signal timing, LED colour and fade, and
-/// footswitch.
-/// </summary>
-public interface IRalbenorDeviceConfigurationViewModel
-{
-    IIpv4AddressControlViewModel StaticGatewayViewModel { get; }
-    IIpv4AddressControlViewModel StaticIpViewModel { get; }
-    IIpv4AddressControlViewModel StaticNetmaskViewModel { get; }
-    bool DhcpEnabled { get; set; }
-    bool DhcpServerEnabled { get; set; }
-    /// <summary>
-    /// DMX MAB and break times are held as 16-bit values and the repeat rate as 8-bit; the units
-    /// are not set here.
-    /// </summary>
-    ushort DmxMabTime { get; set; }
-    ushort DmxOutputBreakTime { get; set; }
-    byte DmxRepeatRate { get; set; }
-    Color RalbenorLedColor { get; set; }
-    /// <summary>
-    /// Index fields hold a selection position in a list, not the value itself.
-    /// </summary>
-    int RalbenorLedColourIndex { get; set; }
-    int RalbenorLedFadeTypeIndex { get; set; }
-    bool FootswitchEnabled { get; set; }
-    bool FootswitchInverted { get; set; }
-    byte LedFadeSpeed { get; set; }
-    int PortAssignmentIndex { get; set; }
-}
-
 internal partial class RalbenorDeviceConfigurationViewModel : ReactiveObject, IRalbenorDeviceConfigurationViewModel
 {
     [Reactive] private bool _dhcpEnabled;

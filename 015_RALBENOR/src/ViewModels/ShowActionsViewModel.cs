@@ -1,6 +1,5 @@
 using System.Collections.Specialized;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Windows.Input;
@@ -95,7 +94,7 @@ public sealed class ShowActionsViewModel : RalbenorBaseViewModel, IShowSessionPa
         _loadedShow.DisposeWith(Disposables);
     }
 
-    public ShowSessionPhase Phase => ShowSessionPhase.StructureEditable;
+    public ShowSessionPhase Phase => ShowSessionPhase.Pages;
 
     public void Attach(ShowSession session, CompositeDisposable sessionLifetime)
     {
@@ -191,7 +190,7 @@ public sealed class ShowActionsViewModel : RalbenorBaseViewModel, IShowSessionPa
             target.Name);
         bool confirmed = await Services.DialogManager.ShowConfirmationAsync(
             title, message, TimingProvider,
-            cancellation, confirmLabelKey: "Delete").ConfigureAwait(true);
+            cancellation, yesButtonText: FindLocalizedStringOrReturnTheKey("Delete")).ConfigureAwait(true);
         if (!confirmed) return;
 
         await ShowManager.DeleteAsync(target.Name).ConfigureAwait(true);
@@ -202,7 +201,7 @@ public sealed class ShowActionsViewModel : RalbenorBaseViewModel, IShowSessionPa
         string? name = await PromptForNameAsync(string.Empty, cancellation).ConfigureAwait(true);
         // A null name means the input dialog was dismissed. The name is validated before asking to
         // leave the current show, so an invalid name never triggers that prompt.
-        if (name == null || !ShowManager.IsValidShowName(name, excludeName: null)) return;
+        if (name == null || !ShowManager.IsValidShowName(name, renaming: null)) return;
         // Leaving the currently loaded show is destructive; confirm before auto-loading the new one.
         if (!await _unsavedShow.ConfirmLeavingCurrentShowAsync(cancellation).ConfigureAwait(true)) return;
         await ShowManager.AddAsync(name).ConfigureAwait(true);
@@ -217,7 +216,7 @@ public sealed class ShowActionsViewModel : RalbenorBaseViewModel, IShowSessionPa
         string? newName = await PromptForNameAsync(target.Name, cancellation).ConfigureAwait(true);
         // Excluding the current name lets it pass validation, so the show's own name does not
         // count as a clash.
-        if (newName == null || !ShowManager.IsValidShowName(newName, excludeName: target.Name)) return;
+        if (newName == null || !ShowManager.IsValidShowName(newName, renaming: target.Name)) return;
         await ShowManager.RenameAsync(target.Name, newName).ConfigureAwait(true);
     }
 
@@ -228,7 +227,7 @@ public sealed class ShowActionsViewModel : RalbenorBaseViewModel, IShowSessionPa
         string? newName = await PromptForNameAsync(string.Empty, cancellation).ConfigureAwait(true);
         // A duplicate must not reuse any existing name, including the source's, hence no
         // exclusion.
-        if (newName == null || !ShowManager.IsValidShowName(newName, excludeName: null)) return;
+        if (newName == null || !ShowManager.IsValidShowName(newName, renaming: null)) return;
         // If the duplicate will be loaded on disk, confirm leaving the currently loaded show first.
         if (!await _unsavedShow.ConfirmLeavingCurrentShowAsync(cancellation).ConfigureAwait(true)) return;
         await ShowManager.DuplicateAsync(target.Name, newName).ConfigureAwait(true);
@@ -312,7 +311,7 @@ public sealed class ShowActionsViewModel : RalbenorBaseViewModel, IShowSessionPa
             name => captured = name,
             () => { },
             cancellation,
-            confirmLabelKey: "Create").ConfigureAwait(true);
+            okButtonText: FindLocalizedStringOrReturnTheKey("Create")).ConfigureAwait(true);
 
         return captured;
     }

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -57,7 +56,7 @@ public sealed partial class ShowPreviewViewModel : RalbenorBaseViewModel, IShowS
         _showManager.Register(this).DisposeWith(Disposables);
     }
 
-    public ShowSessionPhase Phase => ShowSessionPhase.Preview;
+    public ShowSessionPhase Phase => ShowSessionPhase.Pages;
 
     public void Attach(ShowSession session, CompositeDisposable sessionLifetime)
     {
@@ -71,7 +70,7 @@ public sealed partial class ShowPreviewViewModel : RalbenorBaseViewModel, IShowS
             return;
         }
 
-        Services.UiThreadScheduler.RunOnUiThreadAsync(ApplyLoadedShow).FireAndForget();
+        Utils.Utils.FireAndForget(Services.UiThreadScheduler.RunOnUiThreadAsync(ApplyLoadedShow));
 
         void ApplyLoadedShow()
         {
@@ -102,9 +101,9 @@ public sealed partial class ShowPreviewViewModel : RalbenorBaseViewModel, IShowS
         // The collection may change off the UI thread, so the handler only posts the work to the
         // UI scheduler.
         NotifyCollectionChangedEventHandler onShowsChanged = (_, _) => Services.UiThreadScheduler.Post(OnCollectionChanged);
-        currentShows.CollectionChanged += onShowsChanged;
+        ((INotifyCollectionChanged)currentShows).CollectionChanged += onShowsChanged;
 
-        Disposable.Create(() => currentShows.CollectionChanged -= onShowsChanged).DisposeWith(Disposables);
+        Disposable.Create(() => ((INotifyCollectionChanged)currentShows).CollectionChanged -= onShowsChanged).DisposeWith(Disposables);
 
         void OnCollectionChanged()
         {
@@ -174,8 +173,8 @@ public sealed partial class ShowPreviewViewModel : RalbenorBaseViewModel, IShowS
                 if (PreviewReadFailed)
                 {
                     await Services.DialogManager.ShowNotificationAsync(
-                        FindLocalizedStringOrReturnTheKey(nameof(UiStrings.Warning)),
-                        FindLocalizedStringOrReturnTheKey(nameof(UiStrings.PreviewedShowCouldNotBeLoaded)),
+                        FindLocalizedStringOrReturnTheKey("Warning"),
+                        FindLocalizedStringOrReturnTheKey("PreviewedShowCouldNotBeLoaded"),
                         cancellationToken);
                 }
                 else

@@ -17,7 +17,10 @@ public enum AudioClockLockState
     Locked,
 
     /// <summary>Music stopped or became noise; clock holds the last good tempo and phase.</summary>
-    Freewheeling
+    Freewheeling,
+
+    /// <summary>Clock engaged and converging on a changed tempo; treated like Locked.</summary>
+    Slewing
 }
 
 /// <summary>

@@ -1,3 +1,4 @@
+using RALBENOR.DependencyInjection;
 using System;
 using System.Reactive.Disposables;
 using CommunityToolkit.Diagnostics;
@@ -20,8 +21,9 @@ namespace RALBENOR.ViewModels.Dialogs
         private string _error;
 
         public AddIsfSceneDialogViewModel(
+            ViewModelServices services,
             IAddIsfSceneAssistant addIsfSceneAssistant,
-            IAddIsfSceneDialogViewModel selfAssistant = null)
+            IAddIsfSceneDialogViewModel selfAssistant = null) : base(services)
         {
             // Set before the subscription below, which reads both values immediately and would
             // otherwise trim null.

@@ -1,3 +1,4 @@
+using RALBENOR.DependencyInjection;
 using System.Windows.Input;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Utils.LedMapping;
@@ -12,7 +13,7 @@ namespace RALBENOR.ViewModels.Dialogs
         private readonly ILedMappingLicenseDialogActions _actions;
         private readonly ICommand _continueCommand;
 
-        public LedMappingLicenseLimitDialogViewModel(ILedMappingLicenseDialogActions actions)
+        public LedMappingLicenseLimitDialogViewModel(ViewModelServices services, ILedMappingLicenseDialogActions actions) : base(services)
         {
             Guard.IsNotNull(actions, nameof(actions));
             _actions = actions;

@@ -1,3 +1,4 @@
+using ReactiveUI;
 using System.Collections.ObjectModel;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Utils;

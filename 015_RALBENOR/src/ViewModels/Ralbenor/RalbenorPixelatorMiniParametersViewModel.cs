@@ -197,8 +197,8 @@ public sealed partial class RalbenorPixelatorMiniParametersViewModel : RalbenorD
     public RalbenorPixelatorMiniParametersViewModel(ViewModelServices services)
         : base(services)
     {
-        PixelProtocols = LocalizeAllValues<LedStripType2>(ignoreEnumMemberAttribute: true);
-        PixelOrderings = LocalizeAllValues<PixelOrderingType>(ignoreEnumMemberAttribute: false);
+        PixelProtocols = LocalizeAllValues<LedStripType2>();
+        PixelOrderings = LocalizeAllValues<PixelOrderingType>();
         
         // First throws if the enum yields no localized entries; otherwise the first entry becomes
         // the default before any description is loaded.

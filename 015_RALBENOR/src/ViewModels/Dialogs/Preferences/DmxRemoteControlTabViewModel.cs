@@ -284,7 +284,7 @@ public sealed partial class DmxRemoteControlTabViewModel : ReactiveObject, IDisp
         {
             // Only OnOff rows map to Fader; every row here is Knob, so all current rows build
             // Material mappings.
-            var kind = row.Kind == RemoteActionKind.OnOff ? AutomatableKind.Fader : AutomatableKind.Material;
+            var kind = row.Kind == RemoteActionKind.Button ? AutomatableKind.Fader : AutomatableKind.Knob;
             var mapping = RemoteControlMappingFactory.Build(row.TargetName, kind, Universe, ch);
             ClaudeDebugLog.Write($"[RemoteCtrl] SetMapping kind={mapping.TargetKind} u={mapping.Dmx.Universe} ch={mapping.Dmx.Channel} trigger={mapping.Dmx.TriggerValue}");
             _automation.SetMapping(mapping);
