@@ -81,9 +81,7 @@ public sealed class ObveZaHost : ReactiveObject, IDisposable
 			return frame;
 
 		// Rests the cone but keeps its hue.
-		StageFrame blackedOut = frame;
-		// StageFrame is changed in place on the copy, so this relies on it being a mutable struct.
-		blackedOut.Intensity = 0d;
+		StageFrame blackedOut = frame with { Intensity = 0d };
 		return blackedOut;
 	}
 

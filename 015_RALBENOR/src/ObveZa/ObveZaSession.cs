@@ -49,13 +49,15 @@ public sealed class ObveZaSession : System.IDisposable
 
 		// A copy of the show's services, pointed at this session's store, dispatcher and
 		// programmer. Analytics are swapped for a null service, and settings are wrapped.
-		ViewModelServices view = showServices.WithPart();
-		view.ConfigurationStore = _store;
-		view.Dispatcher = dispatcher;
-		view.ProgrammerState = _programmer;
-		view.AppSettings = new WindowedAppSettings(showServices.AppSettings);
-		view.AnalyticsLazy = new System.Lazy<IAnalyticsService>(() => new NullAnalyticsService());
-		view.ColorEngineServiceLazy = new System.Lazy<RALBENOR.Services.ColorEngineService>(() => _colorEngine);
+		ViewModelServices view = showServices with
+		{
+			ConfigurationStore = _store,
+			Dispatcher = dispatcher,
+			ProgrammerState = _programmer,
+			AppSettings = new WindowedAppSettings(showServices.AppSettings),
+			AnalyticsLazy = new System.Lazy<IAnalyticsService>(() => new NoAnalyticsService()),
+			ColorEngineServiceLazy = new System.Lazy<RALBENOR.Services.ColorEngineService>(() => _colorEngine),
+		};
 
 		// The faders are read from the store right after it is seeded, so they are the ones
 		// created above.

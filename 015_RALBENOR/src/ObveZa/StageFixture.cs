@@ -46,7 +46,7 @@ internal static class StageFixture
 			StartChannel = 1,
 			ChannelCount = (ushort)cs.Length,
 			Channels = cs,
-			Source = RALBENOR.Data.Fixtures.FixtureSource.LuaDefined
+			Source = RALBENOR.Data.Fixtures.FixtureSource.Manual
 		};
 	}
 

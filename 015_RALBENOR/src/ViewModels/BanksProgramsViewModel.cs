@@ -1563,7 +1563,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
             var p = new Dictionary<string, object?> { ["page"] = "main", ["group"] = group };
             // Caller properties are added after page and group, so they can override them.
             if (props != null) foreach (var kv in props) p[kv.Key] = kv.Value;
-            App.Composition.GetRequiredService<IAnalyticsService>().Track(evt, p);
+            App.Services.GetRequiredService<IAnalyticsService>().Track(evt, p);
         }
         catch { }
     }

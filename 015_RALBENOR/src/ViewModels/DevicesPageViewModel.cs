@@ -509,7 +509,7 @@ namespace RALBENOR.ViewModels
                     : Localization.FindLocalizedStringOrReturnTheKey(key: "DevicesOpenDeviceSettingsToolTip")
                 : "";
 
-            var node = new Node(key: config.DeviceId)
+            var node = new Node(value: config.DeviceId)
             {
                 Name = config.DisplayName + " (" + displayAddress + ")",
                 Tooltip = config.Address,
@@ -527,7 +527,7 @@ namespace RALBENOR.ViewModels
             // The node key is the description itself. The cache key selector casts Value to
             // DevicesOutputUniverseDescription, so every node put in that cache must be built
             // here.
-            var node = new Node(key: new DevicesOutputUniverseDescription(universeNumber, this))
+            var node = new Node(value: new DevicesOutputUniverseDescription(universeNumber, this))
             {
                 Name = $"{universeString} {universeNumber}"
             };
@@ -536,7 +536,7 @@ namespace RALBENOR.ViewModels
 
         private static IReadOnlyList<ushort> GetOutputUniverseNumbers(DeviceConfigState config)
         {
-            var universes = config.OutputUniverseNumbers;
+            IReadOnlyList<ushort> universes = config.OutputUniverseNumbers;
             // When no universes are listed, network devices use 0 to UniverseCount-1 (none if the
             // count is 0). Other devices use that range if the count is positive, else just [1].
             if (universes.Count == 0)
@@ -801,7 +801,7 @@ namespace RALBENOR.ViewModels
                     var sourceUniverse = universeDescriptions.Descriptions.ElementAt(i);
                     bindingsToAdd[i] = (candidate.UniverseNumber, sourceUniverse.UniverseNumber);
                 }
-                Services.Dispatcher.Dispatch(new AddBindings(device.DeviceId, bindingsToAdd));
+                Services.Dispatcher.Dispatch(new AddBindings(device.DeviceId, bindingsToAdd, true, true));
 
                 for (var i = 0; i < candidates.Length; i++)
                 {
@@ -846,7 +846,7 @@ namespace RALBENOR.ViewModels
 
                 Services.Dispatcher.Dispatch(new AddBindings(device.DeviceId, [
                     (universe.UniverseNumber, outputUniverse)
-                ]));
+                ], true, true));
 
                 UpdateRequiredFields(device);
                 CommandExecutor.ExecuteCommand(MainWindowViewModel.SaveOutputConfigsCommand);
@@ -1004,7 +1004,7 @@ namespace RALBENOR.ViewModels
                 {
                     Services.Dispatcher.Dispatch(new AddBindings(device.DeviceId, [
                         (SelectedRalbenorUniverseNumber, SelectedDeviceOutputUniverseNumber)
-                    ]));
+                    ], true, true));
                 }
 
                 UpdateRequiredFields(device);
