@@ -73,7 +73,7 @@ public sealed class ObveZaSession : System.IDisposable
 			null);
 
 		_attributes = new RALBENOR.ViewModels.Controls.FaderAttributes.FaderAttributeViewModel(view);
-		_attributes.ChangeFaders(new Some<FixturePresenter>(presenter));
+		_attributes.ChangeFaders([presenter]);
 
 		System.Guid[] channelIds = [.. fixture.Channels.Select(c => c.Id)];
 		// The ids are captured once; DistinctUntilChanged stops repeat frames when a store change

@@ -56,6 +56,9 @@ public static partial class StageIdleSwing
     /// </summary>
     public static MovingHeadState Rest { get; } = StageLightState.Home.ToHeadState();
 
+    /// <summary>The rest pose with the pan turned by the swing after the given time.</summary>
+    public static MovingHeadState At(TimeSpan elapsed) => Rest with { PanDegrees = Rest.PanDegrees + Swing(elapsed) };
+
     /// <summary>
     /// One pose per tick of the given scheduler, the elapsed time taken as the
     /// number of ticks so far times the frame length.
@@ -63,5 +66,5 @@ public static partial class StageIdleSwing
     public static IObservable<MovingHeadState> Swing(IScheduler clock, TimeSpan frame) =>
         global::System.Reactive.Linq.Observable
             .Interval(frame, clock)
-            .Select(i => PoseAt(TimeSpan.FromTicks(frame.Ticks * (i + 1))));
+            .Select(i => At(TimeSpan.FromTicks(frame.Ticks * (i + 1))));
 }

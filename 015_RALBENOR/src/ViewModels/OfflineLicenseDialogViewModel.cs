@@ -44,12 +44,35 @@ namespace RALBENOR.ViewModels
         public bool DownloadOfflineLicenseCommandExecuting => downloadOfflineLicenseCommandExecuting.Value;
         public ICommand SetHardwareIdCorrectCommand => setHardwareIdCorrectCommand;
 
+        public OfflineLicenseDialogViewModel(
+            DependencyInjection.ViewModelServices services,
+            ILicenseDecryptor licenseDecryptor,
+            ILicenseSerializer licenseSerializer,
+            IOfflineLicenseProvider offlineLicenseProvider,
+            bool showDownloadButton = true) : base(services)
+        {
+            appSettings = services.AppSettings;
+            this.licenseDecryptor = licenseDecryptor;
+            this.licenseSerializer = licenseSerializer;
+            this.offlineLicenseProvider = offlineLicenseProvider;
+            this.showDownloadButton = showDownloadButton;
+
+            updateLicenseCommand = BuildUpdateLicenseCommand();
+            openOfflineLicenseCommand = BuildOpenOfflineLicenseCommand();
+            downloadOfflineLicenseCommand = BuildDownloadOfflineLicenseCommand();
+            setHardwareIdCorrectCommand = BuildSetHardwareIdCorrectCommand();
+
+            // Each change of the text re-parses it, and each parsed licence rechecks the hardware ID.
+            this.WhenAnyValue(x => x.OfflineLicense).Subscribe(OnOfflineLicenseChanged).AddToCompositeDisposable(Disposables);
+            this.WhenAnyValue(x => x.OfflineLicenseProps).Subscribe(OnOfflineLicensePropsChanged).AddToCompositeDisposable(Disposables);
+        }
+
         #pragma warning disable
 
         /// <summary>
         /// Parameterless constructor that passes null to the other constructor.
         /// </summary>
-        public OfflineLicenseDialogViewModel() : this(null)
+        public OfflineLicenseDialogViewModel() : this(null, null, null, null)
         {
         }
 
@@ -64,13 +87,13 @@ namespace RALBENOR.ViewModels
         {
             // Rechecks the hardware ID every time the parsed licence changes, including when it is
             // cleared to null.
-            Fabric.ExecuteCommand(SetHardwareIdCorrectCommand);
+            SetHardwareIdCorrectCommand.Execute(null);
         }
 
         private void OnOfflineLicenseChanged(string offlineLicense)
         {
             // Every edit or download of the licence text re-parses it.
-            Fabric.ExecuteCommand(OpenOfflineLicenseCommand);
+            OpenOfflineLicenseCommand.Execute(null);
         }
 
         private ICommand BuildUpdateLicenseCommand()
@@ -105,7 +128,7 @@ namespace RALBENOR.ViewModels
             LicenseValid = false;
 
             Message = FindLocalizedStringOrReturnTheKey("message.offlineLicenseInvalid");
-            ConsoleLogger.LogException(ex);
+            UiLogger.LogException(ex);
         }
 
         private void OpenOfflineLicense()
@@ -146,7 +169,7 @@ namespace RALBENOR.ViewModels
 
             // Exposes whether a download is running, starting at false, so the view can show
             // progress.
-            command.IsExecuting.ToProperty(this, x => x.DownloadOfflineLicenseCommandExecuting, out downloadOfflineLicenseCommandExecuting, false).AddToCompositeDisposable(Disposables);
+            command.IsExecuting.ToProperty(this, x => x.DownloadOfflineLicenseCommandExecuting, out downloadOfflineLicenseCommandExecuting, initialValue: false).AddToCompositeDisposable(Disposables);
 
             return command;
         }
