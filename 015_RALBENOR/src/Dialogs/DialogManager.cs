@@ -249,7 +249,7 @@ namespace RALBENOR.Dialogs
             
             // The cast must match the view model type passed on the next lines; a mismatch yields
             // null and the guard throws.
-            var dialog = dialogObject as Avalonia.ReactiveUI.ReactiveWindow<InputFaderValueDialogViewModel>;
+            var dialog = dialogObject as global::Avalonia.ReactiveUI.ReactiveWindow<InputFaderValueDialogViewModel>;
             Guard.IsNotNull(dialog, nameof(dialog));
             
             InputFaderValueDialogViewModel vm = new InputFaderValueDialogViewModel(viewModelServices, faders);

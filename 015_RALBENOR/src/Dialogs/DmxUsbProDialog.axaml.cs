@@ -11,7 +11,7 @@ using Serilog;
 
 namespace RALBENOR.Dialogs
 {
-    public class DmxUsbProDialog : Avalonia.ReactiveUI.ReactiveWindow<DmxUsbProDialogViewModel>, IAvaloniaDialogWindowSizeWorkaround
+    public class DmxUsbProDialog : global::Avalonia.ReactiveUI.ReactiveWindow<DmxUsbProDialogViewModel>, IAvaloniaDialogWindowSizeWorkaround
     {
         /// <summary>
         /// Fixed height of 480 (80 * 6) consumed by the dialog size workaround interface.
@@ -45,7 +45,7 @@ namespace RALBENOR.Dialogs
             }
         }
 
-        public void CloseButton_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        public void CloseButton_Click(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
         {
             Close();
         }

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
 using RALBENOR.Avalonia.Views.Controls;
+using RalbenorTextBox = RALBENOR.Avalonia.RalbenorTextBox;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Localization;
 using RALBENOR.ViewModels;

@@ -1,6 +1,7 @@
 using System.Reactive;
 using Avalonia.Input;
 using RALBENOR.Avalonia.Views.Controls;
+using RalbenorTextBox = RALBENOR.Avalonia.RalbenorTextBox;
 using RALBENOR.DependencyInjection;
 using RALBENOR.ViewModels;
 using ReactiveUI;

@@ -27,7 +27,7 @@ public partial class NotificationDialog : Window
     }
 
     public NotificationDialog(string title, string outputMessage, string? moreInfoUrl = null,
-        NotificationLevel level = NotificationLevel.Info)
+        NotificationLevel level = NotificationLevel.Information)
         : this()
     {
         var viewModel =

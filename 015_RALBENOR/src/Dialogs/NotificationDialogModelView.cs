@@ -38,7 +38,7 @@ public partial class NotificationDialogModelView : RalbenorBaseViewModel
     /// fixed at construction, so the Is* flags and icon never change and raise no change
     /// notifications.
     /// </summary>
-    public NotificationDialogModelView(ViewModelServices services, string title, string outputMessage, string moreInfoUrl, NotificationLevel level = NotificationLevel.Info)
+    public NotificationDialogModelView(ViewModelServices services, string title, string outputMessage, string moreInfoUrl, NotificationLevel level = NotificationLevel.Information)
         : base(services)
     {
         _level = level;
@@ -49,7 +49,7 @@ public partial class NotificationDialogModelView : RalbenorBaseViewModel
 
     public NotificationLevel Level => _level;
 
-    public bool IsInfo => _level == NotificationLevel.Info;
+    public bool IsInfo => _level == NotificationLevel.Information;
 
     public bool IsSuccess => _level == NotificationLevel.Success;
 

@@ -28,23 +28,23 @@ public partial class OfflineLicenseDialog  : ReactiveWindow<OfflineLicenseDialog
     /// Both bottom buttons, close and report, use this handler, so either one closes the window and
     /// disposes the view model.
     /// </summary>
-    public void CloseButtonClicked(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+    public void CloseButtonClicked(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
         Close();
         ViewModel!.Dispose();
     }
     
-    public void KeyDownEventHandler(object? sender, Avalonia.Input.KeyEventArgs e)
+    public void KeyDownEventHandler(object? sender, global::Avalonia.Input.KeyEventArgs e)
     {
         switch (e.Key)
         {
-            case Avalonia.Input.Key.Enter:
+            case global::Avalonia.Input.Key.Enter:
                 // The window closes straight after the command is started.
                 ViewModel!.Fabric.ExecuteCommand(ViewModel.UpdateLicenseCommand);
                 e.Handled = true;
                 Close();
                 break;
-            case Avalonia.Input.Key.Escape:
+            case global::Avalonia.Input.Key.Escape:
                 Close();
                 e.Handled = true;
                 break;

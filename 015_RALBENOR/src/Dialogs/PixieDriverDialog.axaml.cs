@@ -39,7 +39,7 @@ public partial class PixieDriverDialog : ReactiveWindow<PixieDriverDialogViewMod
 		}
 	}
 
-	public void CloseButton_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+	public void CloseButton_Click(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
 	{
 		this.Close();
 	}
