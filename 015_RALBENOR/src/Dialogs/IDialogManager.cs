@@ -282,7 +282,7 @@ public interface IPixieDriverDialogViewModel : IProManagerDialogViewModel
     /// <summary>
     /// Tuple selects the tab to show; its meaning is fixed by the implementing view model.
     /// </summary>
-    public void SetSelectedTabIndex((int, int, byte) value);
+    public void SetSelectedTabIndex((int MajorVersion, int MinorVersion, byte HwVersion) value);
 }
 
 /// <summary>

@@ -7,6 +7,7 @@ using Avalonia.Markup.Xaml;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Models;
+using RALBENOR.Utils;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace RALBENOR.Dialogs;

@@ -35,7 +35,6 @@ using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Firmware;
 using Projektanker.Icons.Avalonia;
 using ReactiveUI;
-using static RALBENOR.Rendering.Gdtf.GdtfDataCalculator;
 using Path = System.IO.Path;
 
 namespace RALBENOR.Dialogs;

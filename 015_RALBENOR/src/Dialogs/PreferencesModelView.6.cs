@@ -18,6 +18,29 @@ namespace RALBENOR.Dialogs;
 
 public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPreferencesModelView, IDebuggingOptionsViewModel
 {
+    private string? _expiryText;
+    private string? _currentLicensePolicyName;
+    private string? _licenseMessage;
+    private string? _licenseEmail;
+    private string? _licenseId;
+    private string? _licenseManageUrl;
+    private string? _licenseDisplayName;
+    private string? _licenseInitial;
+    private string? _validUntilText;
+    private string? _daysRemainingText;
+    private string? _perpetualVersionText;
+    private string? _licenseStartedText;
+    private string? _licenseBannerTitle;
+    private string? _midiLastEventType;
+    private string? _licenseBannerDescription;
+    private string? _validUntilLabel;
+    private string? _perpetualBonusTitle;
+    private string? _perpetualBonusDescription;
+    private string? _licenseEndedText;
+    private string? _rawMidiEvent;
+    private string? _programChangeLastEventType;
+    private string? _outputMessage;
+
     public string? MidiLastEventType
     {
         get => _midiLastEventType;

@@ -23,9 +23,7 @@ using RALBENOR.Utils.Models;
 using System.Reactive.Linq;
 using DynamicData;
 using RalvoVo.Contracts.Analytics;
-using DmxAdapters = RALBENOR.Output.ProManaged.Dmx.Adapters;
 using ReactiveUI;
-using RalvoVo.Contracts.Licensing;
 
 public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPreferencesModelView, IDebuggingOptionsViewModel
 {

@@ -368,7 +368,6 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     private readonly int _maximumRefreshRate;
 
-    [Reactive]
     private Preferences _preferences;
 
     private IOutputService _outputService;
@@ -379,7 +378,6 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     private ReactiveCommand<Unit, Unit> audioPlayback;
 
-    [Reactive]
     private IMidiService _midiService;
 
     [Reactive]
@@ -399,7 +397,6 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     private string _lastReceivedMidiMessage;
 
-    [Reactive]
     private string _hardwareId;
 
     [Reactive]

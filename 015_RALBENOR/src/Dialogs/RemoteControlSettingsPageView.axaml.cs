@@ -4,23 +4,13 @@ using Avalonia.Markup.Xaml.XamlIl.Runtime;
 
 namespace RALBENOR.Dialogs
 {
-    public class RemoteControlSettingsPageView : global::Avalonia.Controls.UserControl
+    public partial class RemoteControlSettingsPageView : global::Avalonia.Controls.UserControl
     {
         public RemoteControlSettingsPageView()
         {
             // Loads the paired AXAML, which builds the DMX tab and binds its view to the Dmx
             // property of the RemoteControlSettingsPageViewModel data context.
             InitializeComponent();
-        }
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.23.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }
