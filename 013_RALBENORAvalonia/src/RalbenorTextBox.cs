@@ -479,7 +479,7 @@ namespace RALBENOR.Avalonia
             // so a binding error alone does not set :error.
             if (property == TextBox.TextProperty)
             {
-                var pseudoClasses = Classes;
+                var pseudoClasses = PseudoClasses;
                 pseudoClasses.Set(
                     ":error", !string.IsNullOrEmpty(ValidationError));
                 pseudoClasses.Set(
