@@ -1,7 +1,6 @@
 using Avalonia.ReactiveUI;
 using RALBENOR.Avalonia.Views;
 using RALBENOR.Behaviors;
-using RALBENOR.Extensions;
 using RALBENOR.Localization;
 using RALBENOR.ViewModels;
 using ReactiveUI;

@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using RALBENOR.Avalonia.Controls;
 using RALBENOR.Pages.Controls;
 using RALBENOR.Pages.Controls.LedMapping;
 using RALBENOR.Services;

@@ -16,8 +16,6 @@ using RALBENOR.Data;
 using RALBENOR.Avalonia.ViewModels.Show;
 using RALBENOR.Avalonia.ViewModels;
 using RALBENOR.Data.Fixtures;
-using RALBENOR.Messages;
-using RALBENOR.Messages.Abstracts;
 using ReactiveUI;
 using System;
 using System.Reactive.Linq;

@@ -3,11 +3,9 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Interactivity;
-using RALBENOR.Effects;
 using RALBENOR.Models;
 using RALBENOR.Services;
 using RALBENOR.Rendering;
-using RALBENOR.Rendering.Scripting;
 
 namespace RALBENOR.Pages;
 

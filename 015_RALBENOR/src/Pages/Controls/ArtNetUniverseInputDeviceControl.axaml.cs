@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.ReactiveUI;
-using RALBENOR.Presentation.ViewModels.Pages.Device;
 
 
 namespace RALBENOR.Pages.Controls;

@@ -2,19 +2,19 @@
 
 namespace RALBENOR.Pages.Controls
 {
-    using Avalonia;
-    using Avalonia.Controls;
-    using Avalonia.Controls.Primitives;
-    using Avalonia.Input;
-    using Avalonia.Markup.Xaml;
-    using Avalonia.Media;
-    using Avalonia.Media.TextFormatting;
-    using Avalonia.Styling;
+    using global::Avalonia;
+    using global::Avalonia.Controls;
+    using global::Avalonia.Controls.Primitives;
+    using global::Avalonia.Input;
+    using global::Avalonia.Markup.Xaml;
+    using global::Avalonia.Media;
+    using global::Avalonia.Media.TextFormatting;
+    using global::Avalonia.Styling;
     using RALBENOR.Avalonia.Views.Controls;
     using RALBENOR.Avalonia;
     
     
-    public class EshowParametersControl : UserControl
+    public partial class EshowParametersControl : UserControl
     {
         public EshowParametersControl()
         {
@@ -24,16 +24,6 @@ namespace RALBENOR.Pages.Controls
         private void InitializeComponent()
         {
             AvaloniaXamlLoader.Load(this);
-        }
-        
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.23.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute()]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

@@ -14,8 +14,6 @@ using Avalonia.Styling;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data.Models.Selection;
-using RALBENOR.Extensions;
-using RALBENOR.Avalonia.Extensions;
 using Projektanker.Icons.Avalonia;
 using RALBENOR.Data.Fixtures;
 

@@ -1,12 +1,12 @@
 namespace RALBENOR.Pages.Controls
 {
-    using Avalonia;
-    using Avalonia.Automation;
-    using Avalonia.Controls;
-    using Avalonia.Data;
-    using Avalonia.Interactivity;
-    using Avalonia.Markup.Xaml;
-    using Avalonia.Styling;
+    using global::Avalonia;
+    using global::Avalonia.Automation;
+    using global::Avalonia.Controls;
+    using global::Avalonia.Data;
+    using global::Avalonia.Interactivity;
+    using global::Avalonia.Markup.Xaml;
+    using global::Avalonia.Styling;
     using RALBENOR.Models;
 
     public partial class RdmControl : UserControl

@@ -14,30 +14,13 @@ using RALBENOR.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using Avalonia.Threading;
-using RALBENOR.Context;
-using RALBENOR.Content;
-using RALBENOR.Controls;
 using RALBENOR.Data;
-using RALBENOR.Destinations;
-using RALBENOR.DeviceManagement;
-using RALBENOR.DeviceManagement.Devices;
-using RALBENOR.DeviceManagement.Devices.DMX;
-using RALBENOR.DeviceManagement.Devices.Midi;
-using RALBENOR.DeviceManagement.Drivers;
-using RALBENOR.ExternalModel;
 using RALBENOR.Fixtures;
 using RALBENOR.Fixtures.DBNew;
 using RALBENOR.GDTF;
-using RALBENOR.GDTF.Compatibility;
-using RALBENOR.Halo;
-using RALBENOR.Interfaces;
-using RALBENOR.IO;
 using RALBENOR.Midi;
 using RALBENOR.Rendering;
-using RALBENOR.Sources;
-using RALBENOR.Timing;
 using Avalonia.Controls.Notifications;
-using RALBENOR.Translations;
 using RALBENOR.Utils;
 using LiteDB;
 using WindowNotificationManager = Avalonia.Controls.Notifications.WindowNotificationManager;
@@ -86,9 +69,4 @@ public partial class StandaloneShowControl : UserControl
         return dockPanel;
     });
 
-    public StandaloneShowControl()
-    {
-        this.InitializeComponent();
-    }
-    
 }

@@ -9,11 +9,6 @@ namespace RALBENOR.Pages.Controls;
 
 public partial class UpdatesControl : UserControl
 {
-    public UpdatesControl()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildContentPresenter()
     {
         var presenter = new ContentPresenter();

@@ -24,11 +24,6 @@ namespace RALBENOR.Pages.Controls
 {
     public partial class UpdatesControl : UserControl
     {
-        public UpdatesControl()
-        {
-            this.InitializeComponent();
-        }
-
         private partial class TemplateFactory
         {
             public static object BuildVersionEntry(IServiceProvider serviceProvider)

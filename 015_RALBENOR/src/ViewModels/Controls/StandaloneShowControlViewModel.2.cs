@@ -1,10 +1,5 @@
 namespace RALBENOR.ViewModels.Controls;
 
-using RALBENOR.Rendering.Standalone;
-using RALBENOR.Rendering.Standalone.Commands;
-using RALBENOR.Rendering.Standalone.Models;
-using RALBENOR.Rendering.Standalone.Services.Interfaces;
-using RALBENOR.Rendering.Standalone.StandaloneState;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;

@@ -8,7 +8,6 @@ using System.Reactive.Linq;
 using System.Windows.Input;
 using RALBENOR.Data.Faders;
 using RALBENOR.Data.Fixtures;
-using RALBENOR.Data.Interfaces;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Services;
 using RALBENOR.Mutations;

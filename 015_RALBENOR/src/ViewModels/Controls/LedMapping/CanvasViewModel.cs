@@ -1,5 +1,4 @@
 using CommunityToolkit.Diagnostics;
-using RALBENOR.Data.IDs;
 using RALBENOR.Data;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State;
