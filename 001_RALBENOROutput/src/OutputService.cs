@@ -38,6 +38,7 @@ using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
 using DORMEREL.Devices;
 using ReactiveUI;
+using IArtNetReceiver = RALBENOR.Output.ArtNetReceive.IArtNetReceiver;
 
 namespace RALBENOR.Output;
 

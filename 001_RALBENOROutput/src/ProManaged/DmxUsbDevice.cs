@@ -18,7 +18,6 @@ using RALBENOR.Output.Exceptions;
 using RALBENOR.Output.Network;
 using RALBENOR.Output.OutputDevices;
 using RALBENOR.Output.OutputDevices.MessageFilters;
-using RALBENOR.Output.OutputDevices.MessageHandlers;
 using RALBENOR.Utils.Extensions;
 
 

@@ -100,14 +100,14 @@ namespace RALBENOR.Output.ProManaged.DinPixie
         {
             CommonParameters = new PixieDriverSetParameters()
             {
-                BoardPersonality = BoardPersonality.ONE_PORT_RUNS,
+                BoardPersonality = BoardPersonality.BasicCombined,
                 LedStripPixelGroupSize = 1,
                 OutputPixelOrder = PixelOrderingType.RGB,
                 LedStripType = 2,
-                StartStoredShowOnLossOfDmx = NoYesType.NO,
+                StartStoredShowOnLossOfDmx = NoYesType.No,
                 Dmx1StartAddress = 0,
                 Dmx2StartAddress = 0,
-                BlackoutAllLedStripsOnLossOfDmx = NoYesType.NO,
+                BlackoutAllLedStripsOnLossOfDmx = NoYesType.No,
                 DmxPixelCountForOutput1 = 160,
                 DmxPixelCountForOutput2 = 160,
             }
@@ -180,14 +180,14 @@ namespace RALBENOR.Output.ProManaged.DinPixie
                 {
                     CommonParameters = new PixieDriverSetParameters()
                     {
-                        BoardPersonality = BoardPersonality.ONE_PORT_RUNS,
+                        BoardPersonality = BoardPersonality.BasicCombined,
                         LedStripPixelGroupSize = 1,
                         OutputPixelOrder = PixelOrderingType.RGB,
                         LedStripType = 0x0c, // WS2812
-                        StartStoredShowOnLossOfDmx = NoYesType.NO,
+                        StartStoredShowOnLossOfDmx = NoYesType.No,
                         Dmx1StartAddress = 0,
                         Dmx2StartAddress = 0,
-                        BlackoutAllLedStripsOnLossOfDmx = NoYesType.NO,
+                        BlackoutAllLedStripsOnLossOfDmx = NoYesType.No,
                         DmxPixelCountForOutput1 = 160,
                         DmxPixelCountForOutput2 = 160,
                     }
