@@ -21,7 +21,7 @@ internal sealed class DeviceContainerDinPixieEndpoints : IDinPixieEndpoints
     /// <summary>
     /// Wraps the raw address in AddressOutputDevice for the container lookup.
     /// </summary>
-    public IConnectedDevice Device(string address) => _container.GetConnectedDevice(new AddressOutputDevice(address), _logger);
+    public IConnectedDevice Device(string address) => _container.GetConnectedDevice(new DeviceEndpointDescription(address), _logger);
 
     public IOutputDeviceLocker Locker(string address) => _container.GetOutputDeviceLocker(address);
 }

@@ -277,7 +277,7 @@ public sealed class OutputFabric : IOutputFabric
         out IMessageDeviceHandler<byte[]> messageHandler)
     {
         var returnAllMessageFilter = new ReturnAllMessageFilter();
-        messageFilter = new MessageBufferLoggerMessageFilter(
+        messageFilter = new OutputDevices.MessageFilters.LogMessageFilter(
             returnAllMessageFilter, 
             SerilogLogger.Instance);
         messageHandler =
@@ -318,7 +318,7 @@ public sealed class OutputFabric : IOutputFabric
     {
         var messageFilter = new DormerelDmxDeviceMessageFilter();
         var labelMessageFilter = new LabelMessageFilter(
-            messageFilter: messageFilter,
+            borderFinder: messageFilter,
             labelOffset: labelOffset,
             label: label);
 
@@ -332,7 +332,7 @@ public sealed class OutputFabric : IOutputFabric
     {
         var messageFilter = new DormerelDmxDeviceMessageFilter();
         var labelMessageFilter = new LabelMessageFilter(
-            messageFilter: messageFilter,
+            borderFinder: messageFilter,
             labelOffset: labelOffset,
             label: label);
 

@@ -24,7 +24,7 @@ public class OutputHub(
 
     private readonly IOutputDeviceClassificator outputDeviceClassificator = outputDeviceClassificator ?? new OutputDeviceClassificator();
     private readonly IDeviceContainer deviceContainer = deviceContainer ?? DeviceContainer.Instance;
-    private readonly ILockHub lockHub = lockHub ?? new LockHub();
+    private readonly ILockHub lockHub = lockHub ?? new LockHub(deviceContainer ?? DeviceContainer.Instance);
 
     private IDeviceContainer Devices => deviceContainer;
     private ILockHub Locks => lockHub;

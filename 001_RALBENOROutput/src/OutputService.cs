@@ -96,7 +96,6 @@ public sealed class OutputService : ReactiveObject, IOutputService
     private CompositeDisposable compositeDisposable = [];
     private CompositeDisposable compositeMidiDisposable = [];
     private readonly IUsbDeviceWatcher usbDeviceWatcher;
-    private readonly UsbWatcherBridge usbWatcherBridge;
     private readonly IArtNetReceiver artNetReceiver;
     private readonly IArtNetSender artNetSender;
     private readonly ArtNetScanService artNetScanService;
@@ -168,7 +167,7 @@ public sealed class OutputService : ReactiveObject, IOutputService
         this.artNetScanService.RalbenorLogger = ralbenorLogger;
         previousOutputConfigs = [];
         deviceRegistry = new DeviceRegistry.DeviceRegistry(timingProvider);
-        usbWatcherBridge = new UsbWatcherBridge(usbDeviceWatcher, DeviceRegistry, ralbenorLogger);
+        // UsbWatcherBridge (hot-plug -> registry) stays out of the build: it rests on universe counts and serial markers the tree does not hold.
 
         // Attach the shared registry to the per-device statics.
         DeviceContainer.Instance.AttachDeviceRegistry(DeviceRegistry);
@@ -652,9 +651,9 @@ public sealed class OutputService : ReactiveObject, IOutputService
                 notificationService.Notify(
                     new AppNotification(
                         Title: "ArtNet output could not start",
-                        MessageTemplate: "ArtNet output could not use port {Port}. Close the application using that port, then try again.",
+                        Message: "ArtNet output could not use port {Port}. Close the application using that port, then try again.",
                         Level: NotificationLevel.Error,
-                        TokenArguments: [artNetSendFromPort]));
+                        MessageArgs: [artNetSendFromPort]));
                 return null;
             }
 
@@ -726,7 +725,7 @@ public sealed class OutputService : ReactiveObject, IOutputService
 
             if (oldAdapter is DmxOutputProManagedDeviceAdapter proManagedAdapter)
             {
-                IProManagedDevice driver = proManagedAdapter.Driver;
+                IProManagedDevice driver = proManagedAdapter.ProDevice;
 
                 // Only device types that support per-universe addressing and have a Pixie driver
                 // get the Pixie adapter. Other managed drivers send everything on universe 0.
@@ -772,7 +771,7 @@ public sealed class OutputService : ReactiveObject, IOutputService
                 return CreateUsbDmxAdapter(config);
             }
 
-            IProManagedDevice driver = proManagedAdapter.Driver;
+            IProManagedDevice driver = proManagedAdapter.ProDevice;
             IRalbenorHwDevice ralbenorHwDevice = OutputDeviceClassificator.GetRalbenorHwDevice(outputConfig, OutputHub);
 
             return new RalbenorHwConnectionAdapter(
@@ -883,7 +882,7 @@ public sealed class OutputService : ReactiveObject, IOutputService
 
         if (outputDeviceClassificator.IsRalbenorHwDevice(config))
         {
-            var midi = new RalbenorHwDevice();
+            var midi = new RalbenorHwDeviceMidi();
             var adapter = new RalbenorHwDeviceMidiAdapter(config, midi, outputHub, DeviceFabric.Instance);
             compositeMidiDisposable.Add(adapter);
 
@@ -1014,8 +1013,8 @@ public sealed class OutputService : ReactiveObject, IOutputService
                 }
 
                 dispatcher.Dispatch(
-                    new ApplyDiscoverySnapshot(configStates, runtimeStates, pruneMissing: true),
-                    IntentSource.System);
+                    new ApplyDiscoverySnapshot(configStates, runtimeStates, PreserveStoreIsEnabled: false),
+                    IntentSource.Engine);
             }
             catch (Exception exception)
             {
@@ -1133,12 +1132,10 @@ public sealed class OutputService : ReactiveObject, IOutputService
 
         return deviceDescription switch
         {
-            ArtNetDeviceDescription artNetDeviceDescription => new ArtNetFeedbackSubscription(
-                artNetDeviceDescription,
-                new UniverseDeserializer(),
-                TimingProvider,
-                new NetworkAddressClassificator(),
-                artNetReceiver, artNetSender),
+            // ArtNetFeedbackSubscription needs a NetworkAddressClassificator, which rests on hidden
+            // values (bb/bc) and stays out of the build.
+            ArtNetDeviceDescription artNetDeviceDescription => throw new NotSupportedException(
+                $"{artNetDeviceDescription.Name}: Art-Net feedback needs the network address classificator, which is not in the build"),
             DmxInputDeviceDescription dmxInputDeviceDescription =>
                 CreateReceiver(outputDeviceClassificator.IsDmxUsbProMk2(dmxInputDeviceDescription.Config)
                     ? new DmxUsbProMk2Device(outputDeviceClassificator, dmxInputDeviceDescription.Config, outputHub)
@@ -1325,11 +1322,8 @@ public sealed class OutputService : ReactiveObject, IOutputService
             return new WindowsUsbDeviceWatcher();
         }
 
-        if (OperatingSystem.IsMacOS())
-        {
-            return new MacOsUsbDeviceWatcher();
-        }
-
+        // MacOsUsbDeviceWatcher stays out of the build (MacNativeMethods and UsbDeviceBroadcastReplay
+        // are not in the tree), so macOS falls back to the null watcher.
         return new NullUsbDeviceWatcher();
     }
 

@@ -80,14 +80,11 @@ public sealed class RalbenorHwGatewayListener : IDisposable
 		DeviceType type;
 		switch (description.DeviceType)
 		{
-			case RalbenorDormerelDeviceTypes.RalbenorDormerelOctoDevice:
+			case RalbenorDormerelDeviceTypes.OCTO:
 				type = DeviceType.OCTO;
 				break;
-			case RalbenorDormerelDeviceTypes.RalbenorDormerelOdeDevice:
+			case RalbenorDormerelDeviceTypes.ODE:
 				type = DeviceType.ODE;
-				break;
-			case RalbenorDormerelDeviceTypes.RalbenorDormerelDmxDevice:
-				type = DeviceType.DMX_BASIC;
 				break;
 			// Unknown device types are recorded as OCTO.
 			default:
@@ -95,23 +92,23 @@ public sealed class RalbenorHwGatewayListener : IDisposable
 				break;
 		}
 
-		// Only plain DMX devices are marked non-configurable.
-		bool isConfigurable = description.DeviceType != RalbenorDormerelDeviceTypes.RalbenorDormerelDmxDevice;
+		// Only plain DMX devices would be non-configurable; the gateway protocol (018) describes no DMX child.
+		bool isConfigurable = true;
 		System.Collections.Immutable.ImmutableArray<ushort> universes = CollectUniverses(description);
 
 		return new DeviceEvidence(
-			ipv4Address: description.Ipv4Address.ToString(),
-			macAddress: string.Empty,
-			displayName: description.DeviceType.ToString(),
-			type: type,
-			outputMethod: OutputMethod.DORMEREL,
-			source: DiscoverySource.RALBENOR_HW,
-			universeCount: Convert.ToUInt16(universes.Length),
-			outputUniverseNumbers: universes,
-			serialNumber: string.Empty,
-			networkMask: string.Empty,
-			isConfigurable: isConfigurable,
-			ralbenorHwGatewayDeviceId: _parentDeviceId);
+			RawAddress: description.Ipv4Address.ToString(),
+			RawMacAddress: string.Empty,
+			RawName: description.DeviceType.ToString(),
+			Type: type,
+			OutputMethod: OutputMethod.DORMEREL,
+			Source: DiscoverySource.RalbenorHwGateway,
+			UniverseCount: Convert.ToUInt16(universes.Length),
+			OutputUniverseNumbers: universes,
+			SerialNumber: string.Empty,
+			NetworkMask: string.Empty,
+			IsConfigurable: isConfigurable,
+			ParentDeviceId: _parentDeviceId);
 	}
 
 	private static System.Collections.Immutable.ImmutableArray<ushort> CollectUniverses(IRalbenorDormerelDeviceDescription description)
@@ -195,18 +192,18 @@ public sealed class RalbenorHwGatewayListener : IDisposable
 		}
 
 		return new DeviceEvidence(
-			ipv4Address: description.Ipv4Address.ToString(),
-			macAddress: string.Empty,
-			displayName: description.ShortName,
-			type: DeviceType.ARTNET_NODE,
-			outputMethod: OutputMethod.DORMEREL,
-			source: DiscoverySource.RALBENOR_HW,
-			universeCount: Convert.ToUInt16(universes.Length),
-			outputUniverseNumbers: universes,
-			serialNumber: string.Empty,
-			networkMask: string.Empty,
-			isConfigurable: false,
-			ralbenorHwGatewayDeviceId: _parentDeviceId);
+			RawAddress: description.Ipv4Address.ToString(),
+			RawMacAddress: string.Empty,
+			RawName: description.ShortName,
+			Type: DeviceType.ARTNET_NODE,
+			OutputMethod: OutputMethod.DORMEREL,
+			Source: DiscoverySource.RalbenorHwGateway,
+			UniverseCount: Convert.ToUInt16(universes.Length),
+			OutputUniverseNumbers: universes,
+			SerialNumber: string.Empty,
+			NetworkMask: string.Empty,
+			IsConfigurable: false,
+			ParentDeviceId: _parentDeviceId);
 	}
 
 	/// <summary>

@@ -5,7 +5,7 @@ namespace RALBENOR.Output.OutputDevices;
 /// <summary>
 /// Universe capabilities per device kind.
 /// </summary>
-public static class DeviceUniverseCapabilities
+public static partial class DeviceUniverseCapabilities
 {
     /// <summary>
     /// Both belt kinds share one count, and any kind not listed gets the basic pro-managed count.
@@ -29,13 +29,5 @@ public static class DeviceUniverseCapabilities
                 break;
         }
         return result;
-    }
-
-    /// <summary>
-    /// Only DinPixieV1 addresses each universe separately.
-    /// </summary>
-    public static bool SupportsPerUniverseAddressing(DeviceType deviceType)
-    {
-        return deviceType == DeviceType.DinPixieV1;
     }
 }

@@ -71,6 +71,16 @@ namespace RALBENOR.Output.ProManaged
 
         public ushort ShowSlotsPerFrame { get { return 36; } }
 
+        public DmxUsbProMk2Device(OutputDevices.IOutputDeviceClassificator deviceClassificator, OutputConfig config, IOutputHub outputHub)
+            : base(deviceClassificator, config, outputHub)
+        {
+            _showDevice = deviceClassificator.CreateStandaloneShowDevice(config);
+            // The port status reply (label 116) carries the port 1 and port 2 flags.
+            _portStatusFilter = new DORMEREL.Devices.MessageFilters.LabelMessageFilter(BorderFilter, Constants.Dormerel.DmxUsb.Ports.FirstPort, 116);
+            _portStatusHandler = new DORMEREL.Devices.MessageHandlers.DeviceMessageTypeHandler<(bool port1Enable, bool port2Enable)>(_portStatusFilter, ReadGetPortStatusResponseData);
+        }
+
+
 
 
         /// <summary>
@@ -102,7 +112,7 @@ namespace RALBENOR.Output.ProManaged
         public Task SetParametersForPort2Async(DmxUsbProSetParamsType dmxParameters, CancellationToken cancellationToken)
         {
             const byte label = 119;
-            return SetParametersAsync(dmxParameters, label, cancellationToken: cancellationToken);
+            return SetParametersAsync(dmxParameters, label, null, cancellationToken);
         }
 
         public Task<uint> GetMemorySizeInBytesAsync(CancellationToken cancellationToken){

@@ -20,6 +20,8 @@ namespace RALBENOR.Output.ProManaged
 {
     public abstract class ProManagedDevice : IProManagedDevice
     {
+        /// <summary>The label a DMX frame is sent with (send DMX packet request).</summary>
+        protected const byte DmxChannelsMsg = DmxUsbProConstants.SEND_DMX_PACKET_REQUEST_LABEL;
         private readonly IOutputDeviceClassificator _deviceClassificator;
         private readonly IOutputHub _outputHub;
         private readonly IDeviceEndpointDescription _endpointDescription;
@@ -75,7 +77,7 @@ namespace RALBENOR.Output.ProManaged
                 // lifetime. A failed read leaves the cache empty, so the next call tries again.
                 if (!SerialNumber.HasValue)
                 {
-                    var requestLabel = (byte)GetDeviceSerialRequest;
+                    var requestLabel = DmxUsbProConstants.GET_WIDGET_SERIAL_NUMBER_LABEL;
                     var deviceSerialNumber =
                         await DeviceInterop
                             .SendRequestAsync<DmxSerialNumberResponse>(LabelOffset, requestLabel, deviceLocker, cancellationToken)
@@ -110,7 +112,7 @@ namespace RALBENOR.Output.ProManaged
             // on every call.
             if (_hardwareVersion == 0)
             {
-                var requestLabel = (byte)ProExtraReadSettings;
+                var requestLabel = DmxUsbProConstants.QUERY_HARDWARE_VERSION_LABEL;
                 hardwareVersion = await
                     DeviceInterop
                     .SendRequestAsync<byte>(LabelOffset, requestLabel, deviceLocker, cancellationToken)
@@ -149,7 +151,7 @@ namespace RALBENOR.Output.ProManaged
                     throw new InvalidOperationException("V4 pixie require additional firmware");
             }
 
-            reportPhase?.Invoke(ProFirmwareUpdatePhase.Init);
+            reportPhase?.Invoke(ProFirmwareUpdatePhase.Preparing);
 
             // Conversion happens before the lock is taken, so a conversion failure never leaves
             // the endpoint locked.
@@ -164,11 +166,11 @@ namespace RALBENOR.Output.ProManaged
             var logger = Instance;
             try
             {
-                reportPhase?.Invoke(ProFirmwareUpdatePhase.LockSent);
+                reportPhase?.Invoke(ProFirmwareUpdatePhase.EnteringUpdateMode);
                 await EnterFlasherMode(locker, cancellationToken).
                     ConfigureAwait(false);
 
-                reportPhase?.Invoke(ProFirmwareUpdatePhase.DataWriting);
+                reportPhase?.Invoke(ProFirmwareUpdatePhase.Writing);
 
                 int pageSize = FirmwareConverter.PageSize;
                 // Integer division: a trailing partial page (firmware.Length not a multiple of
@@ -317,7 +319,7 @@ namespace RALBENOR.Output.ProManaged
         public virtual async ValueTask SendDmxAsync(byte[] dmx, CancellationToken cancellationToken)
         {
             await DeviceInterop
-                .TrySendFrameAsync(DevicePlugin.DefaultDmxUsbGetStatusReply, dmx, cancellationToken)
+                .TrySendFrameAsync(DmxChannelsMsg, dmx, cancellationToken)
                 .ConfigureAwait(false);
         }
         /// <summary>

@@ -18,14 +18,8 @@ public static class DeviceTransportFactory
     /// <returns>A fresh, unopened transport.</returns>
     public static IDeviceTransport Create(string? devicePath)
     {
-        // macOS with an explicit USB host path -> USB host transport.
-        if (OperatingSystem.IsMacOS() && UsbHostPath.IsUsbHost(devicePath))
-        {
-            // The macOS USB host transport is used only when the path is recognised as a USB host
-            // path; every other macOS path falls through to the serial transport.
-            return new MacOsUsbHostTransport();
-        }
-
+        // The macOS USB host transport (MacOsUsbHostTransport, UsbHostPath) is not in the tree; on
+        // macOS every path takes the serial transport.
         return Create();
     }
 
@@ -43,16 +37,9 @@ public static class DeviceTransportFactory
     {
         // Windows is tested before macOS; any host that is neither gets the stub, so this never
         // returns null.
-        if (OperatingSystem.IsWindows())
-        {
-            return new WindowsSerialTransport();
-        }
-
-        if (OperatingSystem.IsMacOS())
-        {
-            return new MacOsSerialTransport();
-        }
-
+        // WindowsSerialTransport and MacOsSerialTransport stay out of the build: their native
+        // interop tables (NativeMethods; DispatchNativeMethods, UnixNativeMethods) are not in the
+        // tree. Until they are, every host gets the stub.
         return new NullDeviceTransport();
     }
 }

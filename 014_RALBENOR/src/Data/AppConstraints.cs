@@ -28,6 +28,8 @@ public static class AppConstraints
     public const int DefaultUpdateRate = 33; // ms
     public const int OscDefaultPort = 57110;
     public const int UniverseSize = 512;
+    /// <summary>ConfigureAwait argument: continue on the thread pool, not on the captured (UI) context.</summary>
+    public const bool NotOnMainThread = false;
     public const int UniverseCount = 32;
     public const int UniversesSpaceSize = UniverseCount * UniverseSize;
     public const ushort UniverseFirstChannelUserId = 1;

@@ -38,6 +38,16 @@ public abstract class RalbenorTimerBackgroundWorker : BackgroundWorkerBase
         };
     }
 
+    /// <summary>
+    /// A worker on the system timing provider and the application log, ticking at the 60 fps
+    /// update interval; its thread carries <paramref name="name"/>.
+    /// </summary>
+    protected RalbenorTimerBackgroundWorker(string name)
+        : this(new TimingProvider(), SerilogLogger.Instance, AppConstraints.UpdateIntervalMillisecondsFor60Fps)
+    {
+        _thread.Name = name;
+    }
+
     private Thread Thread => _thread;
 
     /// <summary>

@@ -107,8 +107,8 @@ public sealed partial class RalbenorHwDevice
             .ConfigureAwait(false);
 
         return new FirmwareDescription(
-            Firmware: result.Firmware,
-            BetaVersion: result.BetaVersion);
+            firmwareVersionType: result.Firmware,
+            betaNumber: result.BetaVersion);
     }
 
     #region Manage Other Devices (Dormerel Artnet, USB-only)
@@ -145,7 +145,6 @@ public sealed partial class RalbenorHwDevice
 		var deviceType = ralbenorDormerelDeviceDescription.DeviceType switch
 		{
 			RalbenorDormerelDeviceTypes.ODE => DeviceType.Ode,
-			RalbenorDormerelDeviceTypes.DMX_USB_PRO => DeviceType.DmxUsbPro,
 			RalbenorDormerelDeviceTypes.OCTO => DeviceType.Octo,
 			_ => throw new ArgumentException($"Я не поддерживаю Dormerel-устройства этого типа: {ralbenorDormerelDeviceDescription.DeviceType}!")
 		};
@@ -154,7 +153,6 @@ public sealed partial class RalbenorHwDevice
 		var isConfigurable = ralbenorDormerelDeviceDescription.DeviceType switch
 		{
 			RalbenorDormerelDeviceTypes.ODE => true,
-			RalbenorDormerelDeviceTypes.DMX_USB_PRO => true,
 			RalbenorDormerelDeviceTypes.OCTO => false,
 			_ => false
 		};

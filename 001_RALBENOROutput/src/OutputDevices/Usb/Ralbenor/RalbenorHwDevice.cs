@@ -14,7 +14,7 @@ namespace RALBENOR.Output.OutputDevices.Usb.Ralbenor;
 
 public sealed partial class RalbenorHwDevice : ProManagedDevice, IRalbenorHwDevice
 {
-	private readonly IRalbenorLogger Logger = RalbenorLogger.ForContext<RalbenorHwDevice>();
+	private readonly IRalbenorLogger Logger = SerilogLogger.Instance;
 	private readonly IGenericDataSerializer<ushort> _uint16Serializer;
 	private readonly IGenericDataSerializer<IPAddress> _ipAddressSerializer;
 	private readonly IMessageDeviceHandler<byte[]> _artNetDevicesMessageHandler;

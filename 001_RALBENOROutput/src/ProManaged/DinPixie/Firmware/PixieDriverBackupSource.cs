@@ -1,5 +1,3 @@
-using RALBENOR.Output.ProManaged.esACN.DinPixe;
-using v1 = ArtNet.Protocol.v1;
 
 namespace RALBENOR.Output.ProManaged.DinPixie.Firmware;
 
@@ -29,7 +27,7 @@ public sealed class PixieDriverBackupSource : IDinPixieV1BackupSource
 
         // Progress callbacks are ignored.
         var header = await standalone.ShowReadAsync(
-            static (_, _) => Task.CompletedTask, (uint)v1.token_type.SHOW_HEADER, ct).ConfigureAwait(false);
+            static (_, _) => Task.CompletedTask, standalone.ShowHeaderSize, ct).ConfigureAwait(false);
         if (_driver.EshowSerializer.TryDeserializeHeader(header).Status != default)
             return null!;
 
