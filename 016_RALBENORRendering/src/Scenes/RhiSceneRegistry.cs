@@ -12,34 +12,31 @@ public static class RhiSceneRegistry
     /// Lookups ignore case, so "plasma" and "PLASMA" both resolve. Two keys that differ only by
     /// case would make the building dictionary throw when this class is first used.
     /// </summary>
+    // Keyed by the SceneTypeEnum member names, which is what the content source factory looks up.
     private static readonly ImmutableDictionary<string, Func<IRhiScene>> _factories =
         new Dictionary<string, Func<IRhiScene>>(StringComparer.OrdinalIgnoreCase)
         {
-            ["Checkerboard"] = () => new CheckerboardRhiScene(),
-            ["Radiant Auroras"] = () => new AurorasRhiScene(),
-            ["Neon Orbs"] = () => new BallsNeonRhiScene(),
-            ["Concentric Echoes"] = () => new CirclesRhiScene(),
-            ["Diamonds"] = () => new ColorfulTrisRhiScene(),
-            ["Colour Grid"] = () => new ColorGridRhiScene(),
-            ["Colorful Voronoi"] = () => new ColorfulVoronoiRhiScene(),
-            ["Energy Ripples"] = () => new EnergyRipplesRhiScene(),
+            ["Auroras"] = () => new AurorasRhiScene(),
+            ["Circles"] = () => new CirclesRhiScene(),
+            ["ColorfulTris"] = () => new ColorfulTrisRhiScene(),
+            ["ColorGrid"] = () => new ColorGridRhiScene(),
+            ["ColorfulVoronoi"] = () => new ColorfulVoronoiRhiScene(),
+            ["EnergyRipples"] = () => new EnergyRipplesRhiScene(),
             ["Fireworks"] = () => new FireworksRhiScene(),
             ["Kaleidoscope"] = () => new KaleidoscopeRhiScene(),
             ["Lines"] = () => new LinesRhiScene(),
-            ["Noise Electric"] = () => new NoiseElectricRhiScene(),
-            ["Noise Lava"] = () => new NoiseLavaRhiScene(),
-            ["Particles Party"] = () => new ParticlesPartyRhiScene(),
+            ["NoiseElectric"] = () => new NoiseElectricRhiScene(),
+            ["NoiseLava"] = () => new NoiseLavaRhiScene(),
+            ["ParticlesParty"] = () => new ParticlesPartyRhiScene(),
             ["Plasma"] = () => new PlasmaRhiScene(),
-            ["Radial Particles"] = () => new RadialParticlesRhiScene(),
-            ["Radiant Waves (Linear Rainbow)"] = () => new RainbowLinearRhiScene(),
-            ["Warped Grid"] = () => new RotatingGridRhiScene(),
-            ["Fractal Spokes"] = () => new RotatingSpokesRhiScene(),
+            ["RadialParticles"] = () => new RadialParticlesRhiScene(),
+            ["RainbowLinear"] = () => new RainbowLinearRhiScene(),
+            ["RotatingGrid"] = () => new RotatingGridRhiScene(),
+            ["RotatingSpokes"] = () => new RotatingSpokesRhiScene(),
             ["Shockwave"] = () => new ShockwaveRhiScene(),
-            ["Sine Wave"] = () => new SineWaveRhiScene(),
+            ["SineWave"] = () => new SineWaveRhiScene(),
             ["Squares"] = () => new SquaresRhiScene(),
-            ["Starfield Warp"] = () => new StarfieldWarpRhiScene(),
-            ["Travelling The Space"] = () => new TravellingTheSpaceRhiScene(),
-            ["Tunnel Disco"] = () => new TunnelDiscoRhiScene(),
+            ["TunnelDisco"] = () => new TunnelDiscoRhiScene(),
             ["Voronoi"] = () => new VoronoiRhiScene(),
         }.ToImmutableDictionary(StringComparer.OrdinalIgnoreCase);
 
