@@ -3,13 +3,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using RALBENOR.Data;
-using RALBENOR.Data.Group;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State.Visualiser;
 using RALBENOR.Data.Services;
 using RALBENOR.Data.ViewModels;
 using RALBENOR.Models;
-using RALBENOR.Utils.Common;
 using Projektanker.Icons.Avalonia;
 
 namespace RALBENOR.Visualiser;

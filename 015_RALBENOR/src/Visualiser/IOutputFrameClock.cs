@@ -10,21 +10,9 @@ using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Models.State.LedMapping;
 using RALBENOR.Data.Models.State.Visualiser;
 using RALBENOR.Data.Services;
-using RALBENOR.Data.TagsSystem;
 using RALBENOR.Data.ViewModels;
-using RALBENOR.Data.Widgets;
-using RALBENOR.Data.XML;
 using RALBENOR.Output.Models;
-using RALBENOR.Output.SendingError;
-using RALBENOR.Output.SendingError.Providers;
 using RALBENOR.Rendering;
-using RALBENOR.Rendering.ContentViewNodes;
-using RALBENOR.Rendering.ContentViewNodes.Axis;
-using RALBENOR.Rendering.ContentViewNodes.Axis.Colors;
-using RALBENOR.Rendering.ContentViewNodes.Axis.Scenes;
-using RALBENOR.Rendering.ContentViewNodes.ComponentsFilter;
-using RALBENOR.Rendering.ContentViewNodes.Curves;
-using RALBENOR.Rendering.ContentViewNodes.Shapes;
 
 namespace RALBENOR.Visualiser;
 

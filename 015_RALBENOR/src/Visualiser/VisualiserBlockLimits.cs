@@ -2,17 +2,10 @@ using System.Numerics;
 using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Models.State.Visualiser;
 using RALBENOR.Data.Services;
-using RALBENOR.Data.TagsSystem;
 using RALBENOR.Data.ViewModels;
 using RALBENOR.Models;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using RALBENOR.Data.Widgets;
-using RALBENOR.Data.XML;
-using RALBENOR.Rendering.ContentViewNodes;
-using RALBENOR.Rendering.ContentViewNodes.Axis;
-using RALBENOR.Rendering.ContentViewNodes.Curves;
-using RALBENOR.Rendering.ContentViewNodes.Shapes;
 
 namespace RALBENOR.Visualiser;
 

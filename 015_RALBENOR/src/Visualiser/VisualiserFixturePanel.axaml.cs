@@ -3,7 +3,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using RALBENOR.Output.Strip;
 
 namespace RALBENOR.Visualiser;
 

@@ -11,4 +11,8 @@ public enum BeamCharacter
     Spot,
     Wash,
     Par,
+    Beam,
+    Cone,
+    Hard,
+    Soft,
 }

@@ -16,4 +16,5 @@ public enum ColourModel
 
     /// <summary>Subtractive Cyan/Magenta/Yellow channels.</summary>
     Cmy,
+    Mono,
 }

@@ -48,7 +48,7 @@ public static partial class FixtureProfileBuilder
 		{
 			if (ToChannelRef(ChannelType.ColourAdd_W, takeShadowFine: false) is { } w)
 			{
-				colourModel = ColourModel.RgbW;
+				colourModel = ColourModel.Rgbw;
 				channelRefs = ImmutableArray.Create(r, g, b, w);
 			}
 			else

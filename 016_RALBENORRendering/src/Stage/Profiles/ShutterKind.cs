@@ -11,4 +11,5 @@ public enum ShutterKind
     Open,
     Closed,
     Strobe,
+    Off,
 }
