@@ -193,15 +193,13 @@ public sealed class DisplayController : IDisplayController, IDisposable
                     // The stored routing is updated before ApplyRouting so the next diff compares
                     // against what was applied.
                     existing.Routing = routing;
-                    existing.Output.ApplyRouting(routing);
+                    existing.Output.Routing = routing;
                     continue;
                 }
 
-                // Ensures the shared target canvas exists before the new output is attached to it
-                // as a render target.
-                _ = _renderService.GetOrCreateCanvas(Services.MultiCanvasRenderService.TargetCanvasId);
+                // The output is attached to the routed canvas, whose render id is its show canvas id.
                 var output = _outputFactory(routing);
-                var subscription = _renderService.AddRenderTarget(Services.MultiCanvasRenderService.TargetCanvasId, output);
+                var subscription = await _renderService.AddOutputTargetAsync(routing.CanvasId.ToString(), output, ct).ConfigureAwait(false);
                 _outputs[routingId] = new DisplayEntry
                 {
                     Output = output,
