@@ -1,0 +1,163 @@
+using System.Reflection;
+using RALBENOR.Data.Models;
+using RALBENOR.Data.Models.LedMapping;
+using RALBENOR.Data.Models.State;
+using RALBENOR.Data.Services;
+using RALBENOR.Mutations;
+using RALBENOR.Rendering.Abstractions;
+using RALBENOR.Rendering.Core;
+using RALBENOR.Rendering.Models;
+using RALBENOR.Rendering.Outputs;
+using RALBENOR.Rendering.Rhi.Null;
+using RALBENOR.Rendering.Scenes;
+using RALBENOR.Rendering.Services;
+using RALBENOR.Rendering.Sources.Rhi;
+using RALBENOR.Visualiser;
+using SkiaSharp;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+public sealed class RenderingTests : IDisposable
+{
+    private readonly ManualRenderLoopDriver _driver = new();
+    private readonly MultiCanvasRenderService _service;
+
+    public RenderingTests() => _service = new MultiCanvasRenderService(renderLoopDriver: _driver);
+
+    public void Dispose() => _service.Dispose();
+
+    private static RenderConfiguration Config => new() { Width = 320, Height = 180 };
+
+    private void Step(int frames)
+    {
+        for (int i = 0; i < frames; i++)
+            Assert.True(_driver.Step(1.0 / 60));
+    }
+
+    // Work queued for the render thread runs on each step of the manual driver.
+    private async Task Pump(Task task)
+    {
+        for (int i = 0; i < 1000 && !task.IsCompleted; i++)
+        {
+            _driver.Step(1.0 / 60);
+            await Task.Delay(1);
+        }
+
+        await task;
+    }
+
+    [Fact]
+    public async Task Scene_registry_resolves_the_stored_scene_type_names_and_the_scene_renders_on_the_null_device()
+    {
+        // The content source factory looks scenes up by the SceneTypeEnum member name.
+        Assert.All(RhiSceneRegistry.AvailableNames, n => Assert.True(Enum.TryParse<SceneTypeEnum>(n, out _), n));
+        Assert.True(RhiSceneRegistry.Contains(nameof(SceneTypeEnum.Lines)));
+        Assert.True(RhiSceneRegistry.Contains("rotatinggrid"));
+
+        await _service.InitializeAsync();
+        IRhiScene scene = RhiSceneRegistry.Create(nameof(SceneTypeEnum.Kaleidoscope));
+        await _service.CreateCanvasRenderingAsync("c1", "Canvas", Guid.NewGuid(), Config,
+            initialSource: new RhiSceneContentSource("scene", scene));
+        _service.Start();
+        Step(2);
+
+        var rhi = Assert.IsType<NullRhi>(_service.RhiEngine.Rhi);
+        Assert.True(scene.IsInitialized);
+        Assert.True(rhi.Stats.DrawCalls >= 2);
+    }
+
+    [Fact]
+    public void Scene_registry_refuses_unknown_names()
+    {
+        Assert.False(RhiSceneRegistry.Contains("Neon Orbs"));
+        Assert.Null(RhiSceneRegistry.TryCreate("Neon Orbs"));
+        var error = Assert.Throws<KeyNotFoundException>(() => RhiSceneRegistry.Create("Neon Orbs"));
+        Assert.Contains("Plasma", error.Message);
+    }
+
+    [Fact]
+    public async Task Display_routing_attaches_an_output_to_its_canvas_and_a_disabled_routing_removes_it()
+    {
+        await _service.InitializeAsync();
+        Guid canvas = Guid.NewGuid();
+        await _service.CreateCanvasRenderingAsync(canvas.ToString(), "Canvas", canvas, Config,
+            initialSource: new RhiSceneContentSource("scene", RhiSceneRegistry.Create("Plasma")));
+        var made = new List<DisplayOutput>();
+        using var controller = new DisplayController(_service,
+            DispatchProxy.Create<IConfigurationStore, Unused>(), DispatchProxy.Create<IMutationDispatcher, Unused>(),
+            r =>
+            {
+                var output = new DisplayOutput { Id = $"ext-display-{r.Id}", MonitorIndex = r.MonitorIndex, Routing = r };
+                made.Add(output);
+                return output;
+            },
+            () => new HashSet<int> { 0 });
+        var routing = new DisplayRouting { CanvasId = canvas, MonitorIndex = 0 };
+        _service.Start();
+
+        await Pump(controller.ApplyRoutingsAsync([routing, routing with { Id = Guid.NewGuid(), MonitorIndex = 2 }]));
+        int before = made[0].Frames;
+        Step(2);
+
+        // Only the routing to a present monitor gets an output, and it is fed the routed canvas.
+        DisplayOutput shown = Assert.Single(made);
+        Assert.Same(shown, controller.ActiveOutputs[routing.Id]);
+        Assert.Equal(before + 2, shown.Frames);
+
+        var moved = routing with { TargetRect = new NormalizedRect(0, 0, 0.5f, 0.5f) };
+        await Pump(controller.ApplyRoutingsAsync([moved]));
+        Assert.Same(moved, shown.Routing);
+        Assert.Single(made);
+
+        await Pump(controller.ApplyRoutingsAsync([moved with { Enabled = false }]));
+        Assert.Empty(controller.ActiveOutputs);
+        Assert.True(shown.Disposed);
+    }
+
+    [Fact]
+    public void Gobo_image_decodes_into_a_halving_mip_chain()
+    {
+        using var bitmap = new SKBitmap(16, 16);
+        bitmap.Erase(SKColors.White);
+        using var png = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Png, 100);
+
+        byte[][] chain = GoboImageDecoder.DecodeMipChain(png.ToArray(), 8);
+
+        Assert.Equal(new[] { 8 * 8 * 4, 4 * 4 * 4, 2 * 2 * 4, 4 }, chain.Select(l => l.Length));
+        Assert.Equal(new byte[] { 255, 255, 255, 255 }, chain[^1]);
+        Assert.Null(GoboImageDecoder.DecodeMipChain([1, 2, 3], 8));
+        Assert.Throws<ArgumentOutOfRangeException>(() => GoboImageDecoder.DecodeMipChain([], 6));
+    }
+
+    public class Unused : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
+            throw new InvalidOperationException($"{targetMethod?.Name} is not used by routing.");
+    }
+
+    private sealed class DisplayOutput : IPlatformDisplayOutput
+    {
+        public int Frames;
+        public bool Disposed;
+        public required string Id { get; init; }
+        public OutputType Type => OutputType.ExternalDisplay;
+        public bool IsActive => true;
+        public bool IsVisible => true;
+        public int Priority => 0;
+        public int RequestedWidth => 320;
+        public int RequestedHeight => 180;
+        public bool MergeAllCanvases => false;
+        public (int Width, int Height) MergedCanvasRenderFloor => (0, 0);
+        public int DisplayWidth { get; set; }
+        public int DisplayHeight { get; set; }
+        public int MonitorIndex { get; init; }
+        public bool IsFullscreen { get; set; }
+        public DisplayRouting Routing { get; set; } = null!;
+        public void Initialize() { }
+        public void ConsumeSurface(ICanvasSurface surface) => Frames++;
+        public void Show() { }
+        public void Hide() { }
+        public void Dispose() => Disposed = true;
+    }
+}
