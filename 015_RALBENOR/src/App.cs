@@ -68,6 +68,7 @@ namespace RALBENOR
 
         // Process start time (UTC).
         public static DateTimeOffset StartedAtUtc { get; private set; } = DateTimeOffset.UtcNow;
+        public static DateTimeOffset StartTime => StartedAtUtc;
 
         public override void Initialize()
         {
@@ -586,7 +587,7 @@ namespace RALBENOR
                     ServiceProvider.GetRequiredService<INotificationService>().Notify(new AppNotification(
                         LocalizedString("VstDeployPromptTitle"),
                         LocalizedString("VstDeployPromptMessage"),
-                        NotificationLevel.Info,
+                        NotificationLevel.Information,
                         TimeSpan.FromSeconds(30),
                         null,
                         new[]

@@ -84,7 +84,11 @@ namespace RALBENOR
             {
                 // Copied to a local so the lambda captures this definition's command.
                 var cmd = def.Command;
-                wiring.RegisterButton(def.Name, () => cmd());
+                wiring.RegisterButton(def.Name, () =>
+                {
+                    if ((DataContext as MainWindowViewModel)?.ProgramViewModel is { } programs)
+                        cmd(programs).Execute().Subscribe();
+                });
             }
             wiring.SelectProgramByIndex = OnSelectProgramByIndex;
             wiring.OnAttributeRangeMappingDiscovered = OnAttributeRangeMappingDiscovered;

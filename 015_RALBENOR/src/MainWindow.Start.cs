@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reactive.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -12,10 +14,15 @@ using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Commands.Core;
 using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Logger;
+using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
+using RALBENOR.Dialogs;
 using RALBENOR.Services;
 using RALBENOR.ViewModels;
+using RALBENOR.Visualiser;
 using RALBENOR.Visualiser.FaderPopup;
+using RALBENOR.Windows;
 using RalvoVo.Contracts.Analytics;
 
 namespace RALBENOR;
@@ -166,5 +173,88 @@ public partial class MainWindow : Window
             return;
         _sliderGestureOpen = false;
         App.Services.GetService<RALBENOR.Mutations.IUndoableDispatch>()?.EndGesture();
+    }
+
+    /// <summary>
+    /// The visualiser's block editor, which the shortcut table asks for its truss and deck keys.
+    /// </summary>
+    private VisualiserBlockEditor FixtureGroupOverlay => App.Services.GetRequiredService<VisualiserViewModel>().BlockEditor;
+
+    /// <summary>
+    /// Mac keyboards have no forward Delete key; there Backspace runs the Delete shortcuts first,
+    /// so the ones bound to Delete only (such as removing automation) are reachable.
+    /// </summary>
+    private bool TryHandleBackspace(KeyEventArgs e)
+    {
+        if (!PlatformShortcuts.IsMac || gml is null)
+            return false;
+        var asDelete = new KeyEventArgs
+        {
+            RoutedEvent = e.RoutedEvent,
+            Source = e.Source,
+            Key = Key.Delete,
+            KeyModifiers = e.KeyModifiers,
+        };
+        if (!gml.TryExecuteShortcut(asDelete, (TabsType)gmc.TabSelectedIndex))
+            return false;
+        e.Handled = true;
+        return true;
+    }
+
+    /// <summary>
+    /// Find: brings the Faders page forward and goes to the target of the selected automation
+    /// mapping there.
+    /// </summary>
+    private async Task HandleFindShortcutAsync()
+    {
+        if (gmc.TabSelectedIndex != (int)TabsType.Faders)
+            await gmc.SelectTabAsync((int)TabsType.Faders, CancellationToken.None).ConfigureAwait(true);
+        if (gmc.FindSelectedMidiMappingCommand.CanExecute(null))
+            gmc.FindSelectedMidiMappingCommand.Execute(null);
+    }
+
+    /// <summary>
+    /// Closing with unsaved work: Yes saves and then closes, No closes without saving, Cancel
+    /// keeps the window open.
+    /// </summary>
+    private async void PromptUnsavedChangesBeforeClose()
+    {
+        var localization = _localizationSource.Localization;
+        var result = await App.Services.GetRequiredService<IDialogManager>().ShowYesNoCancelDialogAsync(
+            localization.FindLocalizedStringOrReturnTheKey("SaveShow"),
+            localization.FindLocalizedStringOrReturnTheKey("OverwriteCurrentShowBeforeExit"),
+            CancellationToken.None,
+            true).ConfigureAwait(true);
+        if (result is DialogResult.Yes)
+        {
+            await gmc.SaveForCloseAsync().ConfigureAwait(true);
+            Close();
+        }
+        else if (result is DialogResult.No)
+        {
+            CloseWithoutPrompt();
+        }
+    }
+
+    private Task RunBackgroundTasksAsync() => RunStartupPopupsAsync();
+
+    /// <summary>
+    /// Shows the release notes of a version not seen yet, once no other dialog is open. Failures
+    /// are logged; they never stop the window.
+    /// </summary>
+    public async Task RunStartupPopupsAsync()
+    {
+        try
+        {
+            var notes = await App.Services.GetRequiredService<IWhatsNewService>()
+                .FindNotesToShowAsync(CancellationToken.None).ConfigureAwait(true);
+            if (notes != null)
+                await App.Services.GetRequiredService<IDialogService>()
+                    .ShowWhenIdleAsync(new WhatsNewWindow(new WhatsNewWindowViewModel(notes))).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            App.Services.GetRequiredService<IRalbenorLogger>().LogException(ex);
+        }
     }
 }

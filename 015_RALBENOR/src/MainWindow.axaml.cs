@@ -181,7 +181,7 @@ public partial class MainWindow : Window
                 new object[] { 6454 }));
 
         // DMX input is stopped when the window begins closing; the returned task is not awaited.
-        Closing += (_, _) => dmxInput.StopAsync(default);
+        Closing += (_, _) => dmxInput.StopAsync();
 
         // First-run walkthrough: each page's intro fires once when that page first becomes visible.
         _pageIntroPresenter = new RALBENOR.PageIntros.PageIntroPresenter(
@@ -189,7 +189,7 @@ public partial class MainWindow : Window
             localization,
             App.Services.GetRequiredService<RALBENOR.Data.Time.IRalbenorSchedulers>().Time,
             App.Services.GetRequiredService<RALBENOR.Platform.IMotionPreference>(),
-            motion: null);
+            intros: null);
         // The tab stream is cast to TabsType, so tab indices must match that enum's order. Intros
         // wait on the initial-show task, which completes in LoadInitialShowAsync.
         _pageIntroPresenter.Attach(

@@ -264,7 +264,7 @@ namespace RALBENOR
                 folder.Show is null
                     ? string.Format(localization.FindLocalizedStringOrReturnTheKey("ShowFolderRenamedMessage"), folder.OldName, folder.NewName)
                     : string.Format(localization.FindLocalizedStringOrReturnTheKey("BankFolderRenamedMessage"), folder.OldName, folder.NewName, folder.Show),
-                timeout: TimeSpan.FromSeconds(15)));
+                Expiration: TimeSpan.FromSeconds(15)));
         }
 
     }

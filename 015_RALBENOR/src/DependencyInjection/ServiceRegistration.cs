@@ -55,7 +55,6 @@ using RALBENOR.Rendering.Stage.Visualiser;
 using RALBENOR.Services;
 using RALBENOR.Services.Cloud;
 using RALBENOR.Services.LedMapping;
-using RALBENOR.Services.Upgrade;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Analytics;
 using RALBENOR.Utils.Faders;

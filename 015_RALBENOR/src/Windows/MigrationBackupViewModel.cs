@@ -12,10 +12,10 @@ namespace RALBENOR.Windows;
 public sealed partial class MigrationBackupViewModel : ReactiveObject
 {
     /// <summary>
-    /// Resolved from the app-wide service provider when the view model is built, so App.s_services
+    /// Resolved from the app-wide service provider when the view model is built, so App.Services
     /// must already be set; GetRequiredService throws if no ILocalizationViewModel is registered.
     /// </summary>
-    private readonly ILocalizationViewModel _localization = App.s_services.GetRequiredService<ILocalizationViewModel>();
+    private readonly ILocalizationViewModel _localization = App.Services.GetRequiredService<ILocalizationViewModel>();
 
     /// <summary>
     /// The Reactive attribute has the source generator make public properties that raise change
