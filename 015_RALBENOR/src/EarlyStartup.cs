@@ -13,6 +13,7 @@ using RALBENOR.Merge;
 using RALBENOR.Models;
 using RALBENOR.Pages;
 using RALBENOR.Utils;
+using RALBENOR.Utils.Interfaces;
 
 namespace RALBENOR
 {
