@@ -31,7 +31,7 @@ public class StartTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static void Press(MigrationBackupWindow window, string name) =>
+    private static void Press(Window window, string name) =>
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(window.FindControl<RalbenorButton>(name)!)).Invoke();
 
     [AvaloniaFact]
@@ -69,6 +69,27 @@ public class StartTests : IDisposable
         Assert.False(window.IsVisible);
         Assert.True(window.UserDeclined);
         Assert.Null(window.Result);
+    }
+
+    [AvaloniaFact]
+    public void Whats_new_window_shows_the_release_and_closes_on_got_it_or_the_close_button()
+    {
+        var release = new VersionHistoryEntry("2026.1", "Stable", "2026-01-15",
+            new ReleaseNotes("", new[] { new NoteEntry("Visualiser") }, Array.Empty<NoteEntry>(), Array.Empty<NoteEntry>()));
+
+        foreach (var button in new[] { "GotItButton", "CloseButton" })
+        {
+            var viewModel = new WhatsNewWindowViewModel(release);
+            var window = new WhatsNewWindow(viewModel);
+            window.Show();
+            Assert.Same(viewModel, window.DataContext);
+            Assert.True(viewModel.HasFeatures);
+            Assert.False(viewModel.HasFixes);
+            Assert.NotNull(viewModel.Localization);
+
+            Press(window, button);
+            Assert.False(window.IsVisible);
+        }
     }
 
     /// <summary>Hands back the key, as the program's localization does for a key it has no text for.</summary>

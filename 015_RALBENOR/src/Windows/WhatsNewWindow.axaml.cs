@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using RALBENOR.DependencyInjection;
 using RALBENOR.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -22,7 +23,7 @@ public partial class WhatsNewWindow : Window {
     public WhatsNewWindow(WhatsNewWindowViewModel viewModel) : this() {
         // Section labels and the acknowledge button bind through Localization, so fall back to the
         // app-wide instance when the caller left it unset.
-        viewModel.Localization ??= App.Services.GetRequiredService<ILocalizationViewModel>();
+        viewModel.Localization ??= ServiceProviderAccessor.Provider.GetRequiredService<ILocalizationViewModel>();
         DataContext = viewModel;
     }
 
