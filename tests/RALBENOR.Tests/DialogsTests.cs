@@ -29,7 +29,7 @@ public class DialogsTests
         var window = new SavePaletteDialog(vm);
         window.Show();
 
-        Find<RALBENOR.Avalonia.RalbenorTextBox>(window, "PaletteSave.Name").Text = "Cool";
+        Find<RALBENOR.Avalonia.Views.Controls.RalbenorTextBox>(window, "PaletteSave.Name").Text = "Cool";
         Press(Find<RalbenorButton>(window, "PaletteSave.Ok"));
 
         Assert.Equal("Cool", vm.Result.Name);
