@@ -27,7 +27,6 @@ using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -36,7 +35,6 @@ using RALBENOR.Models;
 using RALBENOR.Mutations;
 using RALBENOR.Mutations.Show;
 using RALBENOR.Services;
-using RALBENOR.Tabs.ShowTab;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
 using RALBENOR.Utils.Interfaces;
@@ -509,7 +507,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         Disposable.Create(Detach).DisposeWith(sessionLifetime);
     }
 
-    public ShowSessionPhase Phase => ShowSessionPhase.Completed;
+    public ShowSessionPhase Phase => ShowSessionPhase.BanksAndPrograms;
 
     private void Detach()
     {
@@ -1565,7 +1563,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
             var p = new Dictionary<string, object?> { ["page"] = "main", ["group"] = group };
             // Caller properties are added after page and group, so they can override them.
             if (props != null) foreach (var kv in props) p[kv.Key] = kv.Value;
-            App.Composition.GetRequiredService<IAnalyticsService>().Track(evt, p);
+            App.Services.GetRequiredService<IAnalyticsService>().Track(evt, p);
         }
         catch { }
     }
