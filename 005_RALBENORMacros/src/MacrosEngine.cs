@@ -72,7 +72,7 @@ public class MacrosEngine
             var f = _faders.FirstOrDefault(x => x.DmxAddress == ch);
             if (f is not null)
             {
-                if (val) f.Select(); else f.Unselect();
+                f.IsSelected = val;
                 return true;
             }
             return false;

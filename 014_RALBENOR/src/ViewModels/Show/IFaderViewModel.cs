@@ -16,7 +16,7 @@ namespace RALBENOR.ViewModels.Show;
 /// One fader's view model, scoped to the show: its value, bounds, bindings and events.
 /// </summary>
 [ShowScoped]
-public interface IFaderViewModel : INotifyPropertyChanged
+public interface IFaderViewModel : INotifyPropertyChanged, IMidiControl
 {
     /// <summary>
     /// The fader's id in the state tree.
@@ -249,8 +249,7 @@ public interface IFaderViewModel : INotifyPropertyChanged
 
     // LIVE fixture fader - one DMX channel, DMX value = calculated percentage.
     // Bank/program dimensions are carried by the state tree, not by ref-counted subscriptions
-    // on the fader (design.md §5, §6, §34)
-    bool IsSelected { get; }
+    // on the fader (design.md §5, §6, §34); its selection is IMidiControl's IsSelected.
 
     /// <summary>
     /// The selection before the current change, used for range selection.

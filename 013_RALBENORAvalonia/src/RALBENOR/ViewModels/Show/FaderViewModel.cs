@@ -848,6 +848,43 @@ namespace RALBENOR.ViewModels.Show
 
     public bool HasMidiAutomation() => MidiEventType != MidiEventType.None;
 
+    /// <summary>
+    /// As a MIDI control, the selection is the fader's shown selection.
+    /// </summary>
+    bool IMidiControl.IsSelected { get => IsSelected; set => IsSelected = value; }
+
+    /// <summary>
+    /// In learn mode a selected fader takes the event as its binding; otherwise an event matching
+    /// the binding moves the fader.
+    /// </summary>
+    public void OnMidiEvent(MidiEventRalbenor e)
+    {
+        if (MidiLearn && IsSelected)
+        {
+            MidiEventId = e.Id;
+            MidiEventChannel = e.Channel;
+            MidiEventType = e.Type;
+            UpdateAutomationInfo();
+        }
+        else if (MidiEventType != MidiEventType.None && MidiEventId == e.Id && MidiEventType == e.Type && MidiEventChannel == e.Channel)
+        {
+            OnMidiEvent(e.Value);
+        }
+    }
+
+    /// <summary>
+    /// A MIDI value (0..127) moves the fader over its whole range (0..255), as a hand would.
+    /// </summary>
+    public void OnMidiEvent(byte midiValue)
+    {
+        SetFaderValueByUserAction(Math.Round(Math.Min(midiValue, MidiUtils.MidiMaxValue) * 255d / MidiUtils.MidiMaxValue));
+    }
+
+    /// <summary>
+    /// The binding shown on the fader follows its MIDI fields.
+    /// </summary>
+    public void UpdateAutomationInfo() => NotifyEffectiveBindingsChanged();
+
     public void RemoveAutomation()
     {
         FaderState old = _cachedState;
