@@ -223,7 +223,7 @@ public sealed class VstConnector : IVstConnector, IDisposable, IVstMessageSource
 
         _transport.StateChanged += (state) =>
         {
-            if (state == TransportState.Connected)
+            if (state == RALBENOR.VstPlugin.Ipc.TransportState.Connected)
             {
                 // Only the mismatch note is reset here. The connected flag is raised later, in
                 // OnHandshakeComplete, so nothing is published before the handshake ends.

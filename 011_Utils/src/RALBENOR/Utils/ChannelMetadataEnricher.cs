@@ -434,10 +434,10 @@ public sealed class ChannelMetadataEnricher : IChannelMetadataEnricher
             MaxValue = (byte)Math.Clamp(talvoliaPreset.Max, 0, 255),
             // Non-positive attrib ids are normalized to null; positive values are preserved.
             AttribId = talvoliaPreset.AttribId > 0 ? talvoliaPreset.AttribId : null,
+            // Every preset starts out as Parameter; CategorizeChannelFunctions assigns the real
+            // categories afterwards.
+            Category = ChannelFunctionCategory.Parameter,
         };
-        // Every preset starts out as Parameter; CategorizeChannelFunctions assigns the real
-        // categories afterwards.
-        metadata.Category = ChannelFunctionCategory.Parameter;
 
         return metadata;
     }

@@ -28,6 +28,9 @@ using DB = RALBENOR.Fixtures.DBNew.Tables;
 using Fixture = RALBENOR.Fixtures.DBNew.Tables.Fixture;
 using DmxMode = RALBENOR.Fixtures.DBNew.Tables.DmxMode;
 using Manufacturer = RALBENOR.Fixtures.DBNew.Tables.Manufacturer;
+using Channel = RALBENOR.Fixtures.DBNew.Tables.Channel;
+using Preset = RALBENOR.Fixtures.DBNew.Tables.Preset;
+using File = System.IO.File;
 
 namespace RALBENOR.Utils
 {

@@ -25,7 +25,7 @@ public sealed class TalvoliaLibrary : IFixtureLibrary
         _enricher = enricher;
     }
 
-    public FixtureSource Source => FixtureSource.Talvolia;
+    public FixtureSource Source => FixtureSource.Database;
 
     public bool CanResolve(Guid libraryId, string mode)
     {
