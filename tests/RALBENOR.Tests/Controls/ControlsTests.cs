@@ -314,4 +314,26 @@ public class ControlsTests
 
         Assert.Equal(new object?[] { "rename" }, doubleClick.Runs);
     }
+
+    [Fact]
+    public void FaderAsMidiControl_ARouteBindsAndMovesIt_LearnTakesTheNextEvent()
+    {
+        var fader = new RALBENOR.ViewModels.Show.FaderViewModel(
+            new RALBENOR.Data.Models.State.FixtureFaderState { Id = Guid.NewGuid(), DmxAddress = 1, Maximum = 255 }, null!, null!);
+        var cc = new RALBENOR.Data.MidiEventRalbenor { Type = RALBENOR.Data.MidiEventType.Controller, Channel = 2, Id = 7, Value = 127 };
+
+        new RALBENOR.Utils.Automation.MidiToFaderAction(fader).DoAction(new RALBENOR.Utils.Automation.Events.MidiEvent(cc));
+        Assert.Equal((RALBENOR.Data.MidiEventType.Controller, (byte)2, (byte)7), (fader.MidiEventType, fader.MidiEventChannel, fader.MidiEventId));
+        Assert.Equal(255, fader.UserValue);
+
+        fader.OnMidiEvent(cc with { Id = 8, Value = 0 });
+        Assert.Equal(255, fader.UserValue);
+
+        RALBENOR.Data.IMidiControl control = fader;
+        control.MidiLearn = true;
+        control.IsSelected = true;
+        fader.OnMidiEvent(cc with { Id = 9, Value = 0 });
+        Assert.Equal((byte)9, fader.MidiEventId);
+        Assert.Equal(255, fader.UserValue);
+    }
 }

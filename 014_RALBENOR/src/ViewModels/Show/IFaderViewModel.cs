@@ -323,6 +323,11 @@ public interface IFaderViewModel : INotifyPropertyChanged, IMidiControl
     void SetSoundAutomation(FaderState state);  // Engage path - writes bind+Level together
 
     /// <summary>
+    /// Binds the fader to the MIDI event: its type, note or controller and channel.
+    /// </summary>
+    void SetAutomation(MidiEventRalbenor midiEvent);
+
+    /// <summary>
     /// The VST parameter id that is bound to the fader.
     /// </summary>
     ushort VstId { get; set; }

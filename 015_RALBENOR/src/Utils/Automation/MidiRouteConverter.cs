@@ -63,7 +63,7 @@ namespace RALBENOR.Utils.Automation
                 NoteControl = noteControl,
                 Min = string.Empty,
                 Max = string.Empty,
-                ActionType = AutomationRouteActionType.MidiToFader,
+                ActionType = AutomationRouteActionType.Fader,
                 EventType = AutomationRouteEventType.Midi
             };
             return desc;
@@ -114,7 +114,7 @@ namespace RALBENOR.Utils.Automation
             IFaderViewModel? fader = null;
             Guard.IsNotNull(automationRouteDescription);
 
-            if (automationRouteDescription.ActionType == AutomationRouteActionType.MidiToFader)
+            if (automationRouteDescription.ActionType == AutomationRouteActionType.Fader)
             {
                 var actionPath = automationRouteDescription.ActionPath;
                 Guard.IsNotNull(faders);

@@ -726,6 +726,28 @@ namespace RALBENOR.ViewModels.Show
         if (old.SoundBandIndex != state.SoundBandIndex) this.RaisePropertyChanged(nameof(BandIndex));
     }
 
+    /// <summary>
+    /// Takes the event's type, id and channel as the MIDI binding, written to the store once.
+    /// </summary>
+    public void SetAutomation(MidiEventRalbenor midiEvent)
+    {
+        FaderState old = _cachedState;
+        _cachedState = _cachedState with
+        {
+            MidiEventType = midiEvent.Type,
+            MidiEventId = midiEvent.Id,
+            MidiEventChannel = midiEvent.Channel,
+        };
+        if (old.MidiEventType == _cachedState.MidiEventType && old.MidiEventId == _cachedState.MidiEventId
+            && old.MidiEventChannel == _cachedState.MidiEventChannel)
+            return;
+        this.RaisePropertyChanged(nameof(MidiEventType));
+        this.RaisePropertyChanged(nameof(MidiEventId));
+        this.RaisePropertyChanged(nameof(MidiEventChannel));
+        FlushToConfigStore(FaderFields.Midi);
+        NotifyEffectiveBindingsChanged();
+    }
+
     public ushort VstId
     {
         get => _cachedState.VstId;
