@@ -922,6 +922,30 @@ public partial class RalbenorInteractiveGroup : HeaderedContentControl, IHeaderB
         return null;
     }
 
+    /// <summary>
+    /// Takes the template's parts and brings them in line with the current header, corners,
+    /// height and header editor.
+    /// </summary>
+    protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+    {
+        base.OnApplyTemplate(e);
+
+        CleanupHeaderEditEventHandlers();
+        _outerBorder = e.NameScope.Find<Border>("GroupBorder");
+        _headerBackground = e.NameScope.Find<Border>("PART_HeaderBackground");
+        _groupGrid = e.NameScope.Find<Grid>("GroupGrid");
+        _headerPresenter = e.NameScope.Find<ContentPresenter>("PART_GroupHeader");
+        _contentContainer = e.NameScope.Find<Grid>("PART_ContentContainer");
+        _scrollableContent = e.NameScope.Find<ScrollViewer>("PART_ScrollableContent");
+        _scrollableContentPresenter = e.NameScope.Find<ContentPresenter>("PART_ContentPresenter");
+        _headerEditTextBox = e.NameScope.Find<TextBox>("PART_HeaderEditTextBox");
+        SetupHeaderEditEventHandlers();
+
+        UpdateHeader();
+        UpdateHeaderCorners();
+        UpdateContentContainerHeight();
+    }
+
     private void UpdateHeader()
     {
         // Without a HeaderTemplate the built-in grid header is shown; with one, the presenter is

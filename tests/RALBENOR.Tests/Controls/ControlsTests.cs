@@ -336,4 +336,25 @@ public class ControlsTests
         Assert.Equal((byte)9, fader.MidiEventId);
         Assert.Equal(255, fader.UserValue);
     }
+
+    [AvaloniaFact]
+    public void InteractiveGroup_ChevronCollapsesAndHeaderButtonRunsItsCommand()
+    {
+        var command = new Cmd();
+        var group = new RALBENOR.Avalonia.Views.RalbenorInteractiveGroup
+        {
+            Header = "Fixtures", ShowCollapseChevron = true, ShowContent = true, Content = new TextBlock { Text = "body" },
+            Width = 300, Height = 150,
+        };
+        group.HeaderButtons.Add(new RALBENOR.Avalonia.Views.HeaderButtonViewModel { FontAwesomeIcon = "fa-solid fa-plus", Command = command, CommandParameter = "add" });
+        var window = Show(group);
+
+        var chevron = group.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "ChevronClickArea");
+        Click(window, CentreOf(chevron, window));
+        Assert.False(group.ShowContent);
+
+        var button = group.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "HeaderButtonClickArea");
+        Click(window, CentreOf(button, window));
+        Assert.Equal(new object?[] { "add" }, command.Runs);
+    }
 }
