@@ -357,4 +357,36 @@ public class ControlsTests
         Click(window, CentreOf(button, window));
         Assert.Equal(new object?[] { "add" }, command.Runs);
     }
+
+    [AvaloniaFact]
+    public void DockHost_ClosingAPanelHidesItWithAToastWhoseUndoBringsItBack()
+    {
+        var host = new RalbenorDockHost { Width = 400, Height = 200, PageId = "page", ToastScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance,
+            PanelHiddenHintText = "See Panels", CenterContent = new TextBlock { Text = "centre" } };
+        host.RegisterPanel("fixtures", new TextBlock { Text = "F" }, "Fixtures", RALBENOR.Data.Models.Store.DockLayout.DockZonePosition.Left);
+        host.RegisterPanel("groups", new TextBlock { Text = "G" }, "Groups", RALBENOR.Data.Models.Store.DockLayout.DockZonePosition.Left);
+        var window = Show(host);
+        host.ResetToDefaultLayout();
+        window.UpdateLayout();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+
+        var leftZone = host.GetVisualDescendants().OfType<StackPanel>().Single(p => p.Name == "PART_LeftZone");
+        Assert.Equal(2, leftZone.Children.Count);
+        var close = leftZone.Children[0].GetVisualDescendants().OfType<Control>().First(c => c.Name == "HeaderButtonClickArea");
+        Click(window, CentreOf(close, window));
+
+        Assert.Single(leftZone.Children);
+        Assert.Equal("fixtures", host.JustHiddenPanelId);
+        Assert.Equal("fixtures", Assert.Single(host.GetClosedPanels()).DockId);
+        var undo = host.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "PART_ToastUndo");
+        window.UpdateLayout();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        Click(window, CentreOf(undo, window));
+
+        Assert.Empty(host.GetClosedPanels());
+        Assert.Equal(2, leftZone.Children.Count);
+        Assert.Null(host.JustHiddenPanelId);
+    }
 }
