@@ -389,4 +389,19 @@ public class ControlsTests
         Assert.Equal(2, leftZone.Children.Count);
         Assert.Null(host.JustHiddenPanelId);
     }
+
+    [AvaloniaFact]
+    public void FixturePanel_ClickingTheNameSelectsTheFixture()
+    {
+        var select = new Cmd();
+        var id = Guid.NewGuid();
+        var panel = new FixturePanel { FixtureName = "Spot 1", DmxAddress = "1.001", Guid = id, SelectionCommand = select, Width = 200, Height = 120 };
+        var window = Show(panel);
+
+        var name = panel.GetVisualDescendants().OfType<TextBlock>().Single(b => b.Name == "FixtureName");
+        Click(window, CentreOf(name, window));
+
+        var click = Assert.IsType<RALBENOR.ViewModels.Show.FixtureClick>(Assert.Single(select.Runs));
+        Assert.Equal(id, click.Fixture);
+    }
 }
