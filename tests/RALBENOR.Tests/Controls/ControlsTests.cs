@@ -404,4 +404,30 @@ public class ControlsTests
         var click = Assert.IsType<RALBENOR.ViewModels.Show.FixtureClick>(Assert.Single(select.Runs));
         Assert.Equal(id, click.Fixture);
     }
+
+    [AvaloniaFact]
+    public async Task UiAutomation_ListsInvokesAndSetsControlsByAutomationId()
+    {
+        var go = new Cmd();
+        var button = new RalbenorButton { Text = "Go", Width = 80, Height = 30, Command = go };
+        global::Avalonia.Automation.AutomationProperties.SetAutomationId(button, "Test.Go");
+        var knob = new RalbenorKnob { Width = 60, Height = 60, Maximum = 100, Value = 10 };
+        global::Avalonia.Automation.AutomationProperties.SetAutomationId(knob, "Test.Level");
+        var window = Show(new StackPanel { Children = { button, knob } });
+        var automation = new RALBENOR.Avalonia.Automation.UiAutomation(() => window);
+
+        var listed = await automation.ListAsync(null, null, 50);
+        Assert.Contains(listed, e => e.AutomationId == "Test.Go");
+        Assert.Contains(listed, e => e.AutomationId == "Test.Level");
+
+        await automation.InvokeAsync(new RALBENOR.Data.Services.UiTarget("Test.Go"));
+        Assert.Single(go.Runs);
+
+        var level = await automation.SetValueAsync(new RALBENOR.Data.Services.UiTarget("Test.Level"), "40");
+        Assert.Equal(40, knob.Value);
+        Assert.Equal(100, level.Maximum);
+
+        await Assert.ThrowsAsync<RALBENOR.Data.Services.UiAutomationException>(
+            () => automation.InvokeAsync(new RALBENOR.Data.Services.UiTarget("Test.Missing")));
+    }
 }
