@@ -544,8 +544,8 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 
 				// On an empty click, the rectangle is always cleared. The selection itself is
 				// cleared only if neither the Command key nor Shift was held.
-				if (!Utils.KeyboardUtility.CommandKeyPressed(_emptyPressModifiers) &&
-				    !Utils.KeyboardUtility.ShiftKeyPressed(_emptyPressModifiers))
+				if (!RALBENOR.Avalonia.Utils.KeyboardUtility.CommandKeyPressed(_emptyPressModifiers) &&
+				    !RALBENOR.Avalonia.Utils.KeyboardUtility.ShiftKeyPressed(_emptyPressModifiers))
 				{
 					LedSelectionRequested?.Invoke(this, new LedSelectionRequest(Array.Empty<PixelRef>(), PixelSelectMode.Replace, true, LedBoxPhase.None));
 				}
@@ -639,7 +639,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 						var ddy = Math.Abs(pixel.Y - unsnappedPosition.Vertical);
 						if (ddx > threshold || ddy > thresholdY) continue;
 						var pixelPos = new PointRelativePosition { Horizontal = (double)pixel.X, Vertical = (double)pixel.Y };
-						var snappedPosOpt = _snappingService.CalculatePointSnapPosition(unsnappedPosition, pixelPos, snapConfig, isHolding: false);
+						var snappedPosOpt = _snappingService.CalculatePointSnapPosition(unsnappedPosition, pixelPos, snapConfig, isCurrentlySnapped: false);
 						if (snappedPosOpt != null)
 						{
 							var snappedPos = snappedPosOpt.Value;
@@ -675,7 +675,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 						GridHeight = gridHeight,
 						LedWidth = LedWidth
 					};
-					var snappedPosOpt = _snappingService.CalculateGridSnapPosition(unsnappedPosition, gridConfig, isHolding: false);
+					var snappedPosOpt = _snappingService.CalculateGridSnapPosition(unsnappedPosition, gridConfig, isCurrentlySnapped: false);
 					if (snappedPosOpt != null)
 					{
 						// Without a pointer position, the unsnapped relative position is converted
@@ -830,8 +830,8 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 					// immediately.
 					var hitPixels = PixelStore;
 					var isMultiSelectGesture =
-						Utils.KeyboardUtility.CommandKeyPressed(modifiers)
-						|| Utils.KeyboardUtility.ShiftKeyPressed(modifiers);
+						RALBENOR.Avalonia.Utils.KeyboardUtility.CommandKeyPressed(modifiers)
+						|| RALBENOR.Avalonia.Utils.KeyboardUtility.ShiftKeyPressed(modifiers);
 
 					if (isMultiSelectGesture)
 					{
@@ -1236,8 +1236,8 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			else
 			{
 				// Per US-117.4/US-117.5: Cmd/Shift disable cursor handle feedback.
-				if (!Utils.KeyboardUtility.CommandKeyPressed(modifiers)
-					&& !Utils.KeyboardUtility.ShiftKeyPressed(modifiers))
+				if (!RALBENOR.Avalonia.Utils.KeyboardUtility.CommandKeyPressed(modifiers)
+					&& !RALBENOR.Avalonia.Utils.KeyboardUtility.ShiftKeyPressed(modifiers))
 				{
 					// Check if hovering over origin handle
 					if (GetPathHandleAtPosition(currentPosition) != -1)
@@ -1258,6 +1258,15 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		}
 
 		UpdateView();
+	}
+
+	/// <summary>
+	/// The pointer counts as over the editor while it is inside the canvas.
+	/// </summary>
+	private void CheckIsPointerOver(Point position)
+	{
+		var (width, height) = GetActualCanvasSize();
+		_isPonterOver = new Rect(0, 0, width, height).Contains(position);
 	}
 
 	private void SetCursor()
