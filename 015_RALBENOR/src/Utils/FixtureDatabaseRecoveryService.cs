@@ -11,7 +11,8 @@ namespace RALBENOR.Utils;
 
 /// <summary>
 /// When the fixture library fails to load, the file it was loaded from is replaced by a fresh copy
-/// of the database shipped with the program, at the same path, so the library can be loaded again.
+/// of the database shipped beside the program (the file the writable copy is seeded from at start),
+/// at the same path, so the library can be loaded again.
 /// </summary>
 public sealed class FixtureDatabaseRecoveryService : IFixtureDatabaseRecoveryService
 {
@@ -20,26 +21,29 @@ public sealed class FixtureDatabaseRecoveryService : IFixtureDatabaseRecoverySer
     private readonly IDevicesDatabaseUpdater databaseUpdater;
     private readonly INotificationService notifications;
     private readonly IRalbenorLogger logger;
+    private readonly string shippedDatabasePath;
 
     public FixtureDatabaseRecoveryService(
         IAppSettings appSettings,
         IDevicesDatabaseProvider databaseProvider,
         IDevicesDatabaseUpdater databaseUpdater,
         INotificationService notifications,
-        IRalbenorLogger logger)
+        IRalbenorLogger logger,
+        string? shippedDatabasePath = null)
     {
         this.appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
         this.databaseProvider = databaseProvider ?? throw new ArgumentNullException(nameof(databaseProvider));
         this.databaseUpdater = databaseUpdater ?? throw new ArgumentNullException(nameof(databaseUpdater));
         this.notifications = notifications ?? throw new ArgumentNullException(nameof(notifications));
         this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
+        this.shippedDatabasePath = shippedDatabasePath ?? Path.Combine(AppContext.BaseDirectory, AppConstraints.RalbenorDatabaseFile);
     }
 
     public async Task<bool> OnLibraryFaultedAsync(string connectionString, Exception exception)
     {
         logger.LogException(exception);
         string faulted = new SqliteConnectionStringBuilder(connectionString).DataSource;
-        string shipped = appSettings.GetDatabaseFullFileName();
+        string shipped = shippedDatabasePath;
 
         // The shipped copy itself cannot be restored from anything.
         if (string.IsNullOrEmpty(faulted) || !File.Exists(shipped)

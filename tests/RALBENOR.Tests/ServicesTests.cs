@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using RALBENOR;
+using RALBENOR.Data;
+using RALBENOR.Data.Models.Store.DockLayout;
+using RALBENOR.Data.Services;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.Utils.DmxPatternsGenerator;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+public sealed class ServicesTests : IDisposable
+{
+    private readonly string dir = Path.Combine(Path.GetTempPath(), "ralbenor-services-" + Guid.NewGuid().ToString("N"));
+
+    public ServicesTests() => Directory.CreateDirectory(dir);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(dir, recursive: true); } catch (IOException) { }
+    }
+
+    private AppSettings NewSettings() =>
+        new(DataFabric.Instance, new Preferences(), new SceneLibrary(),
+            Path.Combine(dir, "preferences.json"), Path.Combine(dir, "scenes.json"));
+
+    [Fact]
+    public void DockLayout_SavedOnFlush_ReadBackByNextStart_ResetGivesDefault()
+    {
+        string file = Path.Combine(dir, "dock-layouts.xml");
+        var first = new DockLayoutService(file);
+        var layout = new DockPageLayout { PageId = "Fixtures" };
+        layout.RightZone.Size = 321;
+        layout.RightZone.Panels.Add(new DockPanelState { PanelId = "Groups", Collapsed = true });
+        first.SavePageLayout(layout);
+        Assert.False(File.Exists(file));
+        first.Flush();
+
+        var second = new DockLayoutService(file);
+        var defaultLayout = new DockPageLayout { PageId = "Fixtures" };
+        second.RegisterDefaultLayout("Fixtures", defaultLayout);
+        DockPageLayout read = second.GetPageLayout("Fixtures");
+        Assert.Equal(321, read.RightZone.Size);
+        Assert.True(read.RightZone.Panels.Single().Collapsed);
+
+        Assert.Same(defaultLayout, second.ResetPageLayout("Fixtures"));
+        second.Flush();
+        Assert.Equal("Unknown", new DockLayoutService(file).GetPageLayout("Unknown").PageId);
+        Assert.Equal(250, new DockLayoutService(file).GetPageLayout("Fixtures").RightZone.Size);
+    }
+
+    [Fact]
+    public void VisibleFaderTracker_VisibleHiddenAndPinnedAddresses()
+    {
+        var tracker = new VisibleFaderTracker();
+        var a = Guid.NewGuid();
+        tracker.OnFixtureBecameVisible(a, [1, 2, 3]);
+        tracker.OnFixtureBecameVisible(Guid.NewGuid(), [3, 4]);
+        Assert.Equal(4, tracker.VisibleFaderCount);
+
+        tracker.OnFixtureBecameHidden(a);
+        Assert.False(tracker.IsVisible(1));
+        Assert.True(tracker.IsVisible(3));
+
+        using (tracker.Pin([9]))
+        {
+            tracker.ClearAll();
+            Assert.False(tracker.HasVisibleFaders);
+            Assert.True(tracker.IsVisible(9));
+        }
+        Assert.False(tracker.IsVisible(9));
+    }
+
+    [Fact]
+    public async Task FixtureLibrary_FaultedCopyIsRestoredFromTheShippedDatabase()
+    {
+        string shipped = Path.Combine(dir, "emudb");
+        string writable = Path.Combine(dir, "user", "emudb");
+        File.WriteAllText(shipped, "shipped library");
+        Directory.CreateDirectory(Path.GetDirectoryName(writable)!);
+        File.WriteAllText(writable, "broken");
+        var notifications = new NotificationService();
+        var seen = new List<AppNotification>();
+        using IDisposable _ = notifications.Notifications.Subscribe(seen.Add);
+        var settings = NewSettings();
+        var recovery = new FixtureDatabaseRecoveryService(settings,
+            new DevicesDatabaseProvider(new InternetProvider(), new FilesystemProvider(), settings),
+            new DevicesDatabaseUpdater(() => false), notifications,
+            DataFabric.Instance.GetSerilogLogger(), shipped);
+
+        Assert.True(await recovery.OnLibraryFaultedAsync($"Data Source={writable}", new InvalidDataException()));
+        Assert.Equal("shipped library", File.ReadAllText(writable));
+        Assert.Equal(NotificationLevel.Warning, seen.Last().Level);
+
+        // The shipped file has nothing to be restored from.
+        Assert.False(await recovery.OnLibraryFaultedAsync($"Data Source={shipped}", new InvalidDataException()));
+        Assert.Equal(NotificationLevel.Error, seen.Last().Level);
+    }
+
+    [Fact]
+    public void DatabaseProvider_CredentialsNeedVoucherAndEmail()
+    {
+        var settings = NewSettings();
+        var provider = new DevicesDatabaseProvider(new InternetProvider(), new FilesystemProvider(), settings);
+        var updater = new DevicesDatabaseUpdater(() => provider.RalvoVoCredentialsAreValid);
+        settings.LicenseVoucher = "VOUCHER";
+        Assert.False(updater.IsDownloadAllowed);
+        settings.LicenseEmail = "user@example.invalid";
+        Assert.True(updater.IsDownloadAllowed);
+    }
+
+    [Fact]
+    public void TestPatterns_FillTheFrameWithTheChosenColour()
+    {
+        byte[] red = new PatternGenerator(8, 4, PatternGeneratorPatterns.AllLedsToRed).GetNextDmxFrame(0);
+        Assert.Equal(new byte[] { 255, 0, 0, 0, 255, 0, 0, 0 }, red);
+
+        byte[] rainbow = new PatternGenerator(30, 3, PatternGeneratorPatterns.RainbowScroll).GetNextDmxFrame(0);
+        Assert.Equal(new byte[] { 255, 0, 0, 255, 128, 0 }, rainbow.Take(6));
+        Assert.Throws<NotSupportedException>(() => new PatternGenerator(30, 5, PatternGeneratorPatterns.RainbowScroll));
+    }
+}
