@@ -31,6 +31,13 @@ namespace RALBENOR.Utils
         public Task WriteAllDataAsync(string path, byte[] data, CancellationToken cancellationToken)
             => File.WriteAllBytesAsync(path, data, cancellationToken);
 
+        public async Task<string> CreateTempFileAsync(byte[] data, CancellationToken cancellationToken)
+        {
+            string path = Path.GetTempFileName();
+            await File.WriteAllBytesAsync(path, data, cancellationToken).ConfigureAwait(false);
+            return path;
+        }
+
         public IEnumerable<string> EnumerateDirectories(string path) => Directory.EnumerateDirectories(path);
 
         /// <summary>

@@ -18,6 +18,8 @@ namespace RALBENOR.Utils
         void WriteAllText(string path, string contents);
         Task<byte[]> ReadAllBytesAsync(string path, CancellationToken cancellationToken);
         Task WriteAllDataAsync(string path, byte[] data, CancellationToken cancellationToken);
+        /// <summary>Writes the data to a new temporary file and returns its path.</summary>
+        Task<string> CreateTempFileAsync(byte[] data, CancellationToken cancellationToken);
         IEnumerable<string> EnumerateDirectories(string path);
         IEnumerable<string> GetAllFiles(ref string folder, ref string searchPattern);
     }

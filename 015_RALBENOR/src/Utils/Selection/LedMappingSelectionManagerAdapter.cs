@@ -16,7 +16,7 @@ public sealed class LedMappingSelectionManagerAdapter : IDisposable
         _selectionManager = selectionManager;
         // Forces single selection on the shared manager as soon as the adapter is built, replacing
         // whatever method it had.
-        _selectionManager.CurrentMethod = SelectionMethod.Single;
+        _selectionManager.CurrentMethod = SelectionMethod.Standard;
     }
 
     public ISelectionManager SelectionManager => _selectionManager;
