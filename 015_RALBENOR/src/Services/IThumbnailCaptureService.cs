@@ -1,6 +1,7 @@
-using Avalonia.Media.Imaging;
-using Avalonia.OpenGL;
+using global::Avalonia.Media.Imaging;
+using global::Avalonia.OpenGL;
 using RALBENOR.Avalonia.Models.LedMapping;
+using RALBENOR.Data.Models.LedMapping;
 
 namespace RALBENOR.Services;
 

@@ -1,7 +1,7 @@
 namespace RALBENOR.Services;
 
-using Avalonia;
-using Avalonia.Controls.ApplicationLifetimes;
+using global::Avalonia;
+using global::Avalonia.Controls.ApplicationLifetimes;
 
 using RALBENOR.Data.Logger;
 using RALBENOR.Utils.RecycleBin;

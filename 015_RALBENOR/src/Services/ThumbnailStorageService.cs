@@ -2,7 +2,7 @@ namespace RALBENOR.Services;
 
 using Data.Logger;
 using Data.Models.LedMapping;
-using Avalonia.Media.Imaging;
+using global::Avalonia.Media.Imaging;
 using System.Reflection;
 using System.Collections.Concurrent;
 using SkiaSharp;

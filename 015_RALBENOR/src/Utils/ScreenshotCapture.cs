@@ -53,7 +53,7 @@ public static class ScreenshotCapture
     /// </summary>
     private static List<ControlsWindow> GetWindowsToCapture(ControlsWindow window)
 {
-    var desktopApp = Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+    var desktopApp = global::Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
     
     if (desktopApp != null)
     {
@@ -96,7 +96,7 @@ public static class ScreenshotCapture
     /// </summary>
     private static Task<byte[]?> CaptureMultipleWindows(List<ControlsWindow> windows)
     {
-        var renderedWindows = new List<(RenderTargetBitmap Bitmap, Point Position, Avalonia.Size Size)>();
+        var renderedWindows = new List<(RenderTargetBitmap Bitmap, Point Position, global::Avalonia.Size Size)>();
         
         foreach (var win in windows)
         {
@@ -114,7 +114,7 @@ public static class ScreenshotCapture
                 
                 // Size is taken from the truncated pixel size so the drawn rect matches the
                 // rendered bitmap exactly.
-                renderedWindows.Add((renderTarget, position, new Avalonia.Size(pixelSize.Width, pixelSize.Height)));
+                renderedWindows.Add((renderTarget, position, new global::Avalonia.Size(pixelSize.Width, pixelSize.Height)));
             }
         }
         
@@ -143,7 +143,7 @@ public static class ScreenshotCapture
         var composite = new WindowCompositeControl(renderedWindows, minX, minY, totalWidth, totalHeight);
         // Measure and Arrange must run before Render, otherwise the control has no bounds and
         // draws nothing.
-        composite.Measure(new Avalonia.Size(totalWidth, totalHeight));
+        composite.Measure(new global::Avalonia.Size(totalWidth, totalHeight));
         composite.Arrange(new Rect(0, 0, totalWidth, totalHeight));
         
         var result = new RenderTargetBitmap(new PixelSize(totalWidth, totalHeight));
@@ -160,11 +160,11 @@ public static class ScreenshotCapture
     /// </summary>
     private sealed class WindowCompositeControl : Control
     {
-        private readonly List<(RenderTargetBitmap Bitmap, Point Position, Avalonia.Size Size)> _windows;
+        private readonly List<(RenderTargetBitmap Bitmap, Point Position, global::Avalonia.Size Size)> _windows;
         private readonly double _offsetX;
         private readonly double _offsetY;
         
-        public WindowCompositeControl(List<(RenderTargetBitmap, Point, Avalonia.Size)> windows, double offsetX, double offsetY, int width, int height)
+        public WindowCompositeControl(List<(RenderTargetBitmap, Point, global::Avalonia.Size)> windows, double offsetX, double offsetY, int width, int height)
         {
             _windows = windows;
             _offsetX = offsetX;

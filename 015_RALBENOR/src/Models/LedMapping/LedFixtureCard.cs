@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Media;
 using RALBENOR.Data.Models.LedMapping;
-using RALBENOR.Data.Services.Inventory;
 using RALBENOR.ViewModels.Show;
 using ReactiveUI;
 using System;
