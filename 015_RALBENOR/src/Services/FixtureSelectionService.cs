@@ -185,6 +185,34 @@ public sealed class FixtureSelectionService : IFixtureSelection, IShowSessionPar
         Picked?.Invoke();
     }
 
+    /// <summary>
+    /// One gesture on a set of fixtures (a stage pick on an overlapping team): a plain pick
+    /// replaces the selection with the set, a shift-pick adds it, a ctrl- or alt-pick deselects
+    /// the set when all of it is selected and adds it otherwise. The first fixture with a
+    /// presenter becomes the anchor.
+    /// </summary>
+    public void Click(IReadOnlyList<System.Guid> fixtures, SelectGesture gesture)
+    {
+        switch (gesture)
+        {
+            case SelectGesture.Toggle:
+                var selected = _cache.SelectedFixtureIds;
+                if (fixtures.All(selected.Contains))
+                    foreach (var id in fixtures.Distinct()) _cache.ToggleSelect(id);
+                else
+                    _cache.Select(fixtures, additive: true);
+                break;
+            case SelectGesture.Range:
+                _cache.Select(fixtures, additive: true);
+                break;
+            default:
+                _cache.Select(fixtures, additive: false);
+                break;
+        }
+        Anchor = fixtures.Where(_cache.Presenters.ContainsKey).Select(id => (System.Guid?)id).FirstOrDefault();
+        Picked?.Invoke();
+    }
+
     /// <summary>Grow the applied set by a box match (ctrl+drag marquee).</summary>
     public void BoxSelect(IReadOnlyList<System.Guid> fixtures)
     {
