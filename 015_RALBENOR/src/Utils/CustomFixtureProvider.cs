@@ -258,6 +258,9 @@ namespace RALBENOR.Utils
             }
             return result;
         }
+        public CustomFixture ConvertToCustomFixture(RALBENOR.Data.Models.State.FixtureGroupState fixture)
+            => this.Converter.ConvertToCustomFixture(fixture);
+
         public FixturePresenter ConvertToFixture(CustomFixture fixture, ILocalizationViewModel localization)
         {
             Guard.IsNotNull(fixture);

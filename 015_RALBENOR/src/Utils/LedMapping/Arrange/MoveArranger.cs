@@ -5,6 +5,7 @@ using CommunityToolkit.Diagnostics;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State.LedMapping;
+using RALBENOR.Models.Enums;
 
 namespace RALBENOR.Utils.LedMapping.Arrange
 {

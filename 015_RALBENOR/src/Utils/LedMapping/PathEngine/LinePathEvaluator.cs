@@ -16,7 +16,7 @@ namespace RALBENOR.Utils.LedMapping.PathEngine
     public sealed class LinePathEvaluator : IPathEvaluator
     {
         /// <inheritdoc />
-        public (double X, double Y) Evaluate(ArrangementPath path, double t)
+        public (double x, double y) Evaluate(ArrangementPath path, double t)
         {
             var pts = path.ControlPoints;
             // With fewer than two control points there is no segment, so every t maps to the
