@@ -6,7 +6,9 @@ using System.Threading.Tasks;
 using RALBENOR;
 using RALBENOR.Data;
 using RALBENOR.Data.Models.Store.DockLayout;
+using RALBENOR.Data.Footswitch;
 using RALBENOR.Data.Services;
+using RALBENOR.Mutations;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.Utils.DmxPatternsGenerator;
@@ -123,5 +125,35 @@ public sealed class ServicesTests : IDisposable
         byte[] rainbow = new PatternGenerator(30, 3, PatternGeneratorPatterns.RainbowScroll).GetNextDmxFrame(0);
         Assert.Equal(new byte[] { 255, 0, 0, 255, 128, 0 }, rainbow.Take(6));
         Assert.Throws<NotSupportedException>(() => new PatternGenerator(30, 5, PatternGeneratorPatterns.RainbowScroll));
+    }
+
+    [Fact]
+    public void Programmer_ReleasedArtNetInputLeaves_EditEntriesClearOnTheWayBackToLive()
+    {
+        var programmer = new ProgrammerState();
+        ChannelTarget knob = new(Guid.NewGuid()), artNet = new(Guid.NewGuid()), edit = new(Guid.NewGuid());
+        programmer.MarkGrabbed(knob, 10, ProgrammerEntryOrigin.Live);
+        programmer.MarkGrabbed(artNet, 20, ProgrammerEntryOrigin.ReceivedArtNet);
+        programmer.MarkGrabbed(edit, 30, ProgrammerEntryOrigin.Edit);
+
+        programmer.MarkReleased(knob);
+        programmer.MarkReleased(artNet);
+        Assert.True(programmer.TryGetEntry(knob, out var released));
+        Assert.False(released.IsActivelyGrabbed);
+        Assert.False(programmer.IsInProgrammerState(artNet));
+
+        programmer.ClearEditOriginEntries();
+        Assert.False(programmer.IsInProgrammerState(edit));
+        Assert.True(programmer.IsInProgrammerState(knob));
+    }
+
+    [Fact]
+    public void Settings_FootswitchesAlwaysReadOnTheirOwnChannel()
+    {
+        var settings = NewSettings();
+        settings.FootswitchA = new FootswitchConfig { ChannelIndex = 1 };
+        settings.FootswitchB = new FootswitchConfig { ChannelIndex = 0 };
+        Assert.Equal(FootswitchChannelIndex.ChannelA, settings.FootswitchA.ChannelIndex);
+        Assert.Equal(FootswitchChannelIndex.ChannelB, settings.FootswitchB.ChannelIndex);
     }
 }
