@@ -85,8 +85,8 @@ public sealed class MidiLearnService : IMidiLearnService, IShowSessionParticipan
     }
 
     private static bool IsClearable(LearnTarget target) =>
-        target.Kind is AutomatableKind.Executor or AutomatableKind.FixtureGroup
-            or AutomatableKind.DesignPreset or AutomatableKind.Fixture;
+        target.Kind is AutomatableKind.Program or AutomatableKind.Group
+            or AutomatableKind.AttributeRange or AutomatableKind.Fader;
 
     public void BeginLearn(IEnumerable<LearnTarget> targets)
     {
@@ -145,7 +145,7 @@ public sealed class MidiLearnService : IMidiLearnService, IShowSessionParticipan
         }
 
         var any = false;
-        foreach (var target in armed.Where(static t => t.Scope == AutomationScope.RealTimeControlSurface))
+        foreach (var target in armed.Where(static t => t.Scope == AutomationScope.Global))
         {
             if (globalAutomationService.FindMappingByTargetId(target.Id) != null)
             {
@@ -155,7 +155,7 @@ public sealed class MidiLearnService : IMidiLearnService, IShowSessionParticipan
         }
 
         var userSurfaceTargets = armed.Where(static t =>
-            t.Scope != AutomationScope.RealTimeControlSurface).ToArray();
+            t.Scope != AutomationScope.Global).ToArray();
         if (userSurfaceTargets.Length > 0)
         {
             var snapshot = configStore.Current;
@@ -211,7 +211,7 @@ public sealed class MidiLearnService : IMidiLearnService, IShowSessionParticipan
         mappingData = new MidiMappingData(midiEvent.Type, midiEvent.Channel, midiEvent.Id);
 
         // Apply MIDI mapping
-        foreach (var target in targets.Where(static t => t.Scope == AutomationScope.RealTimeControlSurface).ToArray())
+        foreach (var target in targets.Where(static t => t.Scope == AutomationScope.Global).ToArray())
         {
             var mapping = new AutomationMapping
             {
@@ -228,18 +228,18 @@ public sealed class MidiLearnService : IMidiLearnService, IShowSessionParticipan
 
         LearnTarget[] userMappables =
         [
-            .. targets.Where(static t => t.Scope != AutomationScope.RealTimeControlSurface)
+            .. targets.Where(static t => t.Scope != AutomationScope.Global)
         ];
         ShowState show = configStore.Current;
         LearnTarget[] visibleForBind =
         [
             .. userMappables.Where(t =>
-                t.Scope == AutomationScope.Fixture &&
+                t.Scope == AutomationScope.Fader &&
                 !MapBlock.For(show, programmerState, t.Id, LiveAutomationKind.Midi).IsBlocked)
         ];
         // Everything else that is neither real-time nor fixture scope is passed to Bind
         // separately, without the block check.
-        LearnTarget[] bindChecks = [.. userMappables.Where(static t => t.Scope != AutomationScope.Fixture)];
+        LearnTarget[] bindChecks = [.. userMappables.Where(static t => t.Scope != AutomationScope.Fader)];
 
         // No mutation is dispatched when nothing is left to bind, but MidiMappingCaptured still
         // fires below.

@@ -26,10 +26,10 @@ public static class RemoteControlMappingFactory
     /// </summary>
     public static IReadOnlyList<TargetDefinition> Targets { get; } = new[]
     {
-        new TargetDefinition("ProgramSelect", AutomatableKind.Parameter),
-        new TargetDefinition("BankSelect", AutomatableKind.Parameter),
-        new TargetDefinition("MasterLevel", AutomatableKind.Parameter),
-        new TargetDefinition("MasterSpeed", AutomatableKind.Parameter),
+        new TargetDefinition("ProgramSelect", AutomatableKind.Knob),
+        new TargetDefinition("BankSelect", AutomatableKind.Knob),
+        new TargetDefinition("MasterLevel", AutomatableKind.Knob),
+        new TargetDefinition("MasterSpeed", AutomatableKind.Knob),
     };
 
     /// <summary>
