@@ -8,7 +8,10 @@ using RALBENOR.Data;
 using RALBENOR.Data.Models.Store.DockLayout;
 using RALBENOR.Data.Footswitch;
 using RALBENOR.Data.Services;
+using RALBENOR.Data.Models.State;
 using RALBENOR.Mutations;
+using RALBENOR.Output.ArtNetReceive;
+using RALBENOR.Output.DmxInput;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.Utils.DmxPatternsGenerator;
@@ -155,5 +158,31 @@ public sealed class ServicesTests : IDisposable
         settings.FootswitchB = new FootswitchConfig { ChannelIndex = 0 };
         Assert.Equal(FootswitchChannelIndex.ChannelA, settings.FootswitchA.ChannelIndex);
         Assert.Equal(FootswitchChannelIndex.ChannelB, settings.FootswitchB.ChannelIndex);
+    }
+
+    [Fact]
+    public void RemoteControl_DmxChannelsInPreferencesBecomeKnobMappings_DisablingRemovesThem()
+    {
+        var settings = NewSettings();
+        settings.Preferences.RemoteControl = new RemoteControlPreferences
+        {
+            DmxEnabled = true, DmxUniverse = 2, MasterLevelChannel = 10, ProgramSelectChannel = 11,
+        };
+        using var automation = new GlobalAutomationService(Path.Combine(dir, "GlobalAutomations.json"));
+        using var dmx = new DmxInputService(new ArtNetReceiver());
+        var remote = new RemoteControlStartupInitializer(settings, dmx, automation);
+
+        remote.RestoreMappings();
+        AutomationMapping level = automation.FindMappingByTargetName("MasterLevel")!;
+        Assert.Equal(AutomatableKind.Knob, level.TargetKind);
+        Assert.Equal(AutomationSourceType.Dmx, level.SourceType);
+        Assert.Equal((ushort)2, level.Dmx!.Universe);
+        Assert.Equal((ushort)10, level.Dmx.Channel);
+        Assert.NotNull(automation.FindMappingByTargetName("ProgramSelect"));
+        Assert.Null(automation.FindMappingByTargetName("BankSelect"));
+
+        settings.Preferences.RemoteControl = settings.Preferences.RemoteControl with { DmxEnabled = false };
+        remote.RestoreMappings();
+        Assert.Null(automation.FindMappingByTargetName("MasterLevel"));
     }
 }
