@@ -162,7 +162,7 @@ namespace RALBENOR.Behaviors
             var keyboardModifiers = default(KeyboardModifiers);
             if (mods.HasFlag(KeyModifiers.Control))
             {
-                keyboardModifiers |= KeyboardModifiers.Control;
+                keyboardModifiers |= KeyboardModifiers.Command;
             }
             if (mods.HasFlag(KeyModifiers.Shift))
             {
@@ -174,7 +174,7 @@ namespace RALBENOR.Behaviors
             }
             if (mods.HasFlag(KeyModifiers.Meta))
             {
-                keyboardModifiers |= KeyboardModifiers.Meta;
+                keyboardModifiers |= KeyboardModifiers.Command;
             }
 
             // Range selection: Shift-select address range between anchor and this address.

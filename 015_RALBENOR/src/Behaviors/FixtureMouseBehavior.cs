@@ -132,7 +132,7 @@ public class FixtureMouseBehavior : Behavior<Control>
         // The platform's primary shortcut modifier maps to Primary.
         KeyboardModifiers modifiers = KeyboardModifiers.None;
         if (PlatformShortcuts.HasPrimary(mods))
-            modifiers |= KeyboardModifiers.Primary;
+            modifiers |= KeyboardModifiers.Command;
         if (mods.HasFlag(KeyModifiers.Shift))
             modifiers |= KeyboardModifiers.Shift;
         if (mods.HasFlag(KeyModifiers.Alt))
