@@ -5,7 +5,6 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RALBENOR.ViewModels;
-using RALBENOR.ViewModels.Controls.Interfaces;
 using ReactiveUI.SourceGenerators;
 using Avalonia.Controls;
 using CommunityToolkit.Diagnostics;

@@ -6,7 +6,6 @@ using RALBENOR.Data.Enums;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Services;
-using RALBENOR.Data.Abstractions;
 using RALBENOR.Merge.Security;
 using RALBENOR.Mutations;
 using RALBENOR.Utils.Licensing;

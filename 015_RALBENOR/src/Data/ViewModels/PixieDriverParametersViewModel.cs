@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models;
-using RALBENOR.Output.Common;
 using RALBENOR.Output.ProManaged.DinPixie;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;

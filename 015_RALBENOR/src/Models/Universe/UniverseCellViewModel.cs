@@ -6,7 +6,6 @@ using ReactiveUI.SourceGenerators;
 using Splat;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Data.Models.State.DevicePatch;
-using RALBENOR.Localization.Interfaces;
 using RALBENOR.ViewModels;
 
 namespace RALBENOR.Models.Universe
