@@ -1,9 +1,17 @@
 using System;
+using System.Collections.Immutable;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models;
+using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Services;
+using RALBENOR.Merge;
+using RALBENOR.Merge.Contributors;
+using RALBENOR.Services;
+using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Models;
 using Xunit;
@@ -82,5 +90,50 @@ public class ViewModelTests
         time.AdvanceBy(TimeSpan.FromSeconds(2));
         Assert.True(dismissed);
         Assert.Equal("Still connected", toast.Message);
+    }
+
+    private static ImmutableListWithValueSemantics<T> List<T>(params T[] items) => ImmutableList.Create(items).WithValueSemantics();
+
+    private static (ConfigurationStore Store, FaderState Fader) ShowWithOscillators(params OscillatorState[] oscillators)
+    {
+        var fader = new FaderState { Id = oscillators[0].FadersIds[0], DmxAddress = 5, Value = 120 };
+        var store = new ConfigurationStore();
+        store.SetState(new ShowState
+        {
+            Banks = List(new BankState { Programs = List(new ProgramState { States = List(fader), GroupManager = new OscillationManagerState { Oscillators = List(oscillators) } }) }),
+        });
+        return (store, fader);
+    }
+
+    [Fact]
+    public void Oscillator_adapter_hands_the_merge_the_running_oscillators_of_the_active_program()
+    {
+        var faderId = Guid.NewGuid();
+        var running = new OscillatorState { Id = Guid.NewGuid(), IsRunning = true, Func = OscillationFunc.RampDn, Speed = 2, Phase = 50, FadersIds = List(faderId) };
+        var off = running with { Id = Guid.NewGuid(), Func = OscillationFunc.Off };
+        var (store, fader) = ShowWithOscillators(running, off);
+        var adapter = new OscillatorDataSourceAdapter(store);
+
+        Assert.True(adapter.HasActiveOscillators);
+        var snapshot = Assert.Single(adapter.GetOscillators());
+        Assert.Equal(running.Id, snapshot.Id);
+        Assert.Equal(OscillatorFunc.RampDn, snapshot.Func);
+        Assert.Equal(0.5, snapshot.PhaseNormalized);
+        var data = Assert.Single(snapshot.Faders);
+        // The merge addresses channels from zero; the show counts them from one.
+        Assert.Equal(fader.DmxAddress - 1, data.DmxAddress);
+        Assert.Equal(fader.Value, data.BaseValue);
+    }
+
+    [Fact]
+    public void Oscillator_adapter_is_idle_when_oscillators_are_switched_off_in_the_show()
+    {
+        var running = new OscillatorState { Id = Guid.NewGuid(), IsRunning = true, Func = OscillationFunc.Sine, FadersIds = List(Guid.NewGuid()) };
+        var (store, _) = ShowWithOscillators(running);
+        var adapter = new OscillatorDataSourceAdapter(store);
+
+        store.SetState(store.Current with { IsOscillatorEnabled = false });
+
+        Assert.False(adapter.HasActiveOscillators);
     }
 }
