@@ -91,7 +91,7 @@ public class ShortcutService
         public void Execute(object? parameter) => viz.NudgeAsync(dx, dy, big).FireAndForget();
     }
 
-    private readonly MainWindowViewModel vm;
+    private readonly IMainWindowViewModel vm;
     private readonly Func<VisualiserBlockEditor>? visualiserBlocks;
     private readonly Func<VisualiserViewModel?>? visualiser;
     private readonly List<ShortcutDefinition> allShortCuts;
@@ -128,7 +128,7 @@ public class ShortcutService
     /// Both factory arguments are optional; without them every visualiser shortcut resolves to no
     /// command and the same gesture falls through to the next definition.
     /// </summary>
-    public ShortcutService(MainWindowViewModel viewModel, Func<VisualiserBlockEditor>? visualiserBlocks = null, Func<VisualiserViewModel?>? visualiser = null)
+    public ShortcutService(IMainWindowViewModel viewModel, Func<VisualiserBlockEditor>? visualiserBlocks = null, Func<VisualiserViewModel?>? visualiser = null)
     {
         vm = viewModel;
         this.visualiserBlocks = visualiserBlocks;

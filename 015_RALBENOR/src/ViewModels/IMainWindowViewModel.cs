@@ -137,6 +137,21 @@ namespace RALBENOR.ViewModels
         /// </summary>
         ShortcutService ShortcutService { get; set; }
 
+        // Read by the shortcut service, which takes the main window through this interface.
+        IDevicesPageViewModel DevicesPageViewModel { get; }
+        bool IsVisualiserVisible { get; }
+        bool HasArmedMidiTargetToClear { get; }
+        ICommand ClearArmedMidiMappingCommand { get; }
+        ICommand? EnterEditCommand { get; }
+        ICommand? EnterLiveCommand { get; }
+        ICommand? ToggleBlindCommand { get; }
+        ReactiveCommand<Unit, Unit> EscapeCommand { get; }
+        ReactiveCommand<Unit, Unit> UndoCommand { get; }
+        ReactiveCommand<Unit, Unit> RedoCommand { get; }
+        ReactiveCommand<Unit, Unit> SelectAllFixturesCommand { get; }
+        ReactiveCommand<Unit, Unit> MoveFadersUpCommand { get; }
+        ReactiveCommand<Unit, Unit> MoveFadersDownCommand { get; }
+
         Data.Services.IFixtureLayoutService FixtureLayoutService { get; }
 
         IVisibleFaderTracker VisibleFaderTracker { get; }
