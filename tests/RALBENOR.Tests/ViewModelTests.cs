@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Immutable;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using System.Reactive.Subjects;
 using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models;
@@ -13,6 +15,7 @@ using RALBENOR.Merge.Contributors;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Dialogs.Preferences;
 using RALBENOR.ViewModels.Models;
 using Xunit;
 
@@ -135,5 +138,42 @@ public class ViewModelTests
         store.SetState(store.Current with { IsOscillatorEnabled = false });
 
         Assert.False(adapter.HasActiveOscillators);
+    }
+
+    private static OutputConfig Output(string id, string name) => new() { DeviceId = id, DeviceName = name, Name = name, IsConnected = true };
+
+    [Fact]
+    public void Output_table_rescan_highlights_the_device_that_appeared_and_then_rests()
+    {
+        var outputs = new ObservableCollection<OutputConfig> { Output("usb-1", "Pro 1") };
+        var scanning = new BehaviorSubject<bool>(false);
+        var time = new HistoricalScheduler();
+        using var table = new OutputDeviceTableViewModel(new ReadOnlyObservableCollection<OutputConfig>(outputs), scanning, key => key, time);
+
+        scanning.OnNext(true);
+        outputs.Add(Output("usb-2", "Pro 2"));
+        scanning.OnNext(false);
+        time.AdvanceBy(TimeSpan.FromMilliseconds(300));
+
+        Assert.Equal(2, table.Rows.Count);
+        Assert.Equal(["usb-2"], table.Rows.Where(r => r.IsNew).Select(r => r.Config.DeviceId));
+        Assert.Equal("OutputsRescanNewFound", table.RescanText);
+
+        time.AdvanceBy(TimeSpan.FromSeconds(3));
+        Assert.Equal("RescanForDevicesButton", table.RescanText);
+    }
+
+    [Fact]
+    public void Output_table_search_filters_the_rows_and_reports_no_match()
+    {
+        var outputs = new ObservableCollection<OutputConfig> { Output("usb-1", "Pro 1"), Output("usb-2", "Node 2") };
+        using var table = new OutputDeviceTableViewModel(new ReadOnlyObservableCollection<OutputConfig>(outputs), new BehaviorSubject<bool>(false), key => key, new HistoricalScheduler());
+
+        table.SearchText = "node";
+        Assert.Equal(["usb-2"], table.Rows.Select(r => r.Config.DeviceId));
+
+        table.SearchText = "nothing like it";
+        Assert.Empty(table.Rows);
+        Assert.True(table.HasNoMatches);
     }
 }
