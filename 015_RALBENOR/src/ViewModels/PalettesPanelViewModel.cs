@@ -99,7 +99,7 @@ public sealed class PalettesPanelViewModel : ReactiveObject, IPaletteTileHost, I
 		// instance, so the tiles are reconciled only when a new list arrives. ObserveOn moves the
 		// work onto the UI scheduler because it edits the bound collections.
 		_subscriptions.Add(
-			show.StateChanged.Select(s => s.Palettes).DistinctUntilChanged(ReferenceEqualityComparer.Instance).ObserveOn(uiScheduler).Subscribe(ReconcilePalettes));
+			show.StateChanged.Select(s => s.Palettes).DistinctUntilChanged<ImmutableListWithValueSemantics<PaletteState>>(ReferenceEqualityComparer.Instance).ObserveOn(uiScheduler).Subscribe(ReconcilePalettes));
 		_subscriptions.Add(
 			_palettes.Changed.ObserveOn(uiScheduler).Subscribe(RefreshTiles));
 		// Skip(1) drops the current Strings value replayed on subscription. The chip labels were
@@ -555,7 +555,7 @@ public sealed class PalettesPanelViewModel : ReactiveObject, IPaletteTileHost, I
 			// A NegativeCloseGel part that directly follows a CloseGel part is appended to that
 			// piece. For example, "CTO 1/2" and "Minus 1/4" become one piece joined by a space,
 			// not two joined by " · ".
-			if (parts[i].Kind is PaletteSummaryKind.NegativeCloseGel && i > 0 && parts[i - 1].Kind is PaletteSummaryKind.CloseGel)
+			if (parts[i].Channel is ChannelType.NegativeCloseGelColourTemperatureMired && i > 0 && parts[i - 1].Channel is ChannelType.CloseGelColourTemperatureMired)
 			{
 				pieces[^1] += " " + text;
 			}
@@ -575,11 +575,9 @@ public sealed class PalettesPanelViewModel : ReactiveObject, IPaletteTileHost, I
 		}
 		var family = part.Kind switch
 		{
-			PaletteSummaryKind.Level => AttributeFamilyShortName(AttributeCategory.Intensity),
-			PaletteSummaryKind.CloseGel => CompareLabel(ChannelType.CloseGelColourTemperatureMired),
-			PaletteSummaryKind.NegativeCloseGel => CompareLabel(ChannelType.NegativeCloseGelColourTemperatureMired),
+			PaletteSummaryKind.Intensity => AttributeFamilyShortName(AttributeCategory.Intensity),
 			PaletteSummaryKind.Gobo => AttributeFamilyShortName(AttributeCategory.Gobo),
-			PaletteSummaryKind.WheelChoice => part.Channel is { } channel ? CompareLabel(channel) : AttributeFamilyShortName(AttributeCategory.Beam),
+			PaletteSummaryKind.Beam => part.Channel is { } channel ? CompareLabel(channel) : AttributeFamilyShortName(AttributeCategory.Beam),
 			_ => AttributeFamilyShortName(AttributeCategory.Colour),
 		};
 		var name = part.Number is { } number ? family + " " + number.ToString(CultureInfo.CurrentCulture) : family;
