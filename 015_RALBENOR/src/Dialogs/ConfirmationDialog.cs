@@ -30,7 +30,6 @@ public partial class ConfirmationDialog : Window
 	public ConfirmationDialog()
 	{
 		InitializeComponent();
-		this.AttachDevTools();
 	}
 
 	public ConfirmationDialogModelView ViewModel

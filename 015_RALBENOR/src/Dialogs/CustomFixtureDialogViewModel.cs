@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Reactive;
@@ -6,6 +7,7 @@ using System.Windows.Input;
 using RALBENOR.Behaviors;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.Patch;
+using RALBENOR.Avalonia.Utils;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using ReactiveUI;
@@ -329,6 +331,7 @@ public sealed partial class CustomFixtureDialogViewModel : ReactiveObject
                 Id = m.ExistingId ?? default,
                 Name = FixtureName,
                 Channels = ToChannelArray(m.Channels),
+                Version = 2,
             }).ToList();
 
         // Copies the deleted ids into a new collection so later edits to the dialog's list do not
@@ -346,6 +349,26 @@ public sealed partial class CustomFixtureDialogViewModel : ReactiveObject
     }).ToArray();
 
     /// <summary>
+    /// Exports the family being edited to a file the user picks. Nothing is written when no mode
+    /// has a usable name (it becomes the suggested file name) or the picker is cancelled.
+    /// </summary>
+    public async Task ExportInDialog()
+    {
+        var family = BuildFamily();
+        if (family.Length == 0 || string.IsNullOrWhiteSpace(family[0].Name))
+            return;
+
+        var extension = (App.Services.GetService(typeof(IAssistant)) as IAssistant)?.CustomFixtureShareFileExtension ?? "femu";
+        var title = Localization?.FindLocalizedStringOrReturnTheKey("CustomFixtureExportTitle") ?? "Export Custom Fixture";
+        var dialogManager = (IDialogManager)App.Services.GetService(typeof(IDialogManager))!;
+        var path = await dialogManager.ShowSaveFileDialogAsync(title, extension, family[0].Name, CancellationToken.None);
+        if (string.IsNullOrEmpty(path))
+            return;
+
+        await File.WriteAllTextAsync(path, JsonSerializer.Serialize(family, new JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    /// <summary>
     /// Editor-preview family — every non-empty mode of the family as a
     /// <see cref="CustomFixtureV2"/>, so a tab-bar mode switch changes the previewed fixture too.
     /// </summary>
@@ -361,6 +384,7 @@ public sealed partial class CustomFixtureDialogViewModel : ReactiveObject
                 Id = m.ExistingId ?? Guid.NewGuid(),
                 Name = FixtureName,
                 Channels = ToChannelArray(m.Channels),
+                Version = 2,
             }).ToArray();
     }
 

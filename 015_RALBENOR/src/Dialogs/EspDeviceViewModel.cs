@@ -44,7 +44,7 @@ namespace RALBENOR.Dialogs
                 var command = BuildReactiveCommand(GetDescriptionAsync);
                 command
                     .IsExecuting
-                    .ToProperty(this, o => o.GettingDescription, out _gettingDescription, false);
+                    .ToProperty(this, o => o.GettingDescription, out _gettingDescription, initialValue: false);
                 // Failures surface as a localized message on the UI thread; the exception itself
                 // is not rethrown here.
                 command
@@ -100,7 +100,7 @@ namespace RALBENOR.Dialogs
                 var command = BuildReactiveCommand(SendFactoryResetRequestAsync, hasMac);
                 command
                     .IsExecuting
-                    .ToProperty(this, o => o.SendingFactoryReset, out _sendingFactoryReset, false);
+                    .ToProperty(this, o => o.SendingFactoryReset, out _sendingFactoryReset, initialValue: false);
                 command
                     .ThrownExceptions
                     .ObserveOn(RxApp.MainThreadScheduler)

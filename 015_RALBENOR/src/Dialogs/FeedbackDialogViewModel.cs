@@ -213,7 +213,7 @@ public sealed partial class FeedbackDialogViewModel : ReactiveObject
                 _notificationService.Notify(
                     _localization.FindLocalizedStringOrReturnTheKey("FeedbackSavedTitle"),
                     _localization.FindLocalizedStringOrReturnTheKey("FeedbackSavedMessage"),
-                    NotificationLevel.Info);
+                    NotificationLevel.Information);
             }
 
             // Set on both the delivered and the queued path, so the dialog closes either way; only

@@ -78,7 +78,7 @@ namespace RALBENOR.Dialogs
         {
             // App.AppHost must be built before this dialog is created, or the service lookup
             // throws.
-            var viewModelServices = App.AppHost.Services.GetRequiredService<ViewModelServices>(); //Store the ViewModelServices
+            var viewModelServices = App.Services.GetRequiredService<ViewModelServices>(); //Store the ViewModelServices
 
             DataContext = new InputDialogModelView(viewModelServices, title,
                                                            string.Empty, string.Empty, inputTextBox);
@@ -92,7 +92,7 @@ namespace RALBENOR.Dialogs
         /// <param name="tip">Tip message</param> 
         public InputDialog(string title, string inputMessage, string tip, string okButtonText="Create") : this()
         {
-            ViewModelServices viewModelServices = App.AppHost.Services.GetRequiredService<ViewModelServices>();
+            ViewModelServices viewModelServices = App.Services.GetRequiredService<ViewModelServices>();
             var dialogModel = new InputDialogModelView(viewModelServices, title, inputMessage,
                                                                tip, inputTextBox, okButtonText);
             DataContext = dialogModel;

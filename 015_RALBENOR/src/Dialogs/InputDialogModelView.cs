@@ -66,7 +66,7 @@ public partial class InputDialogModelView : RalbenorBaseViewModel
     /// label, so the default shows "Create".
     /// </summary>
     public void SetOkButtonTitle(string resourceName) =>
-        OkButtonTitle = Localization.Localization.FindLocalizedStringOrReturnTheKey(resourceName);
+        OkButtonTitle = Localization.FindLocalizedStringOrReturnTheKey(resourceName);
 
     public event KeyDownHandler OnKeyDown;
 

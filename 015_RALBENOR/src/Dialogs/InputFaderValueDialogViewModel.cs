@@ -87,7 +87,7 @@ public sealed partial class InputFaderValueDialogViewModel : RalbenorBaseViewMod
         // An empty selection is rejected; otherwise First() below would throw.
         if (SelectedFaders.Any() == false)
         {
-            throw new ArgumentException(Localization.FindLocalizedStringOrReturnTheKey(nameof(ViewModelResources.NoSelectedFaders)), nameof(faders));
+            throw new ArgumentException(Localization.FindLocalizedStringOrReturnTheKey(ConstStrings.NoSelectedFaders), nameof(faders));
         }
 
         // Runs before any command is executed; the constructor's later steps depend on all three
@@ -102,7 +102,7 @@ public sealed partial class InputFaderValueDialogViewModel : RalbenorBaseViewMod
         // whether it is read as a percentage or as a raw 0–255 level.
         if (SelectedFaders.Any(f => f.ShowPercent != FaderValueInPercent))
         {
-            throw new ArgumentException(Localization.FindLocalizedStringOrReturnTheKey(nameof(ViewModelResources.IsPercentageIsNotConsistentForSelectedFaders)), nameof(faders));
+            throw new ArgumentException(Localization.FindLocalizedStringOrReturnTheKey(ConstStrings.IsPercentageIsNotConsistentForSelectedFaders), nameof(faders));
         }
 
         // Fills MinFaderValue and MaxFaderValue through the subscription made in
@@ -176,7 +176,7 @@ public sealed partial class InputFaderValueDialogViewModel : RalbenorBaseViewMod
             return canExecute;
         }
 
-        var errorMessage = FindLocalizedStringOrReturnTheKey(nameof(ViewModelResources.ValueShouldBeInRange));
+        var errorMessage = FindLocalizedStringOrReturnTheKey(ConstStrings.ValueShouldBeInRange);
         // The message text ends with the bounds, for example " (0, 100)." in percent mode.
         errorMessage += $" ({faderValueMin}, {faderValueMax}).";
 

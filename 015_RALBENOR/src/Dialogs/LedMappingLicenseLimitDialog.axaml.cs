@@ -45,7 +45,7 @@ public partial class LedMappingLicenseLimitDialog : Window
         {
             // The command runs through Fabric rather than being invoked directly. The dialog
             // closes whether or not the data context is this view model.
-            viewModel.Fabric.ExecuteCommand(viewModel.ContinueCommand);
+            RALBENOR.Utils.CommandExecutor.ExecuteCommand(viewModel.ContinueCommand);
         }
         Close();
     }

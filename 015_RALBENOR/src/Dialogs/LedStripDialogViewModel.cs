@@ -42,10 +42,10 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
             .WhenAnyValue(o => o.PixelCount, o => o.GroupName)
             .Select(_ => CalculateCanAddStrip());
         _addStripCommand = BuildReactiveCommand(AddStripAsync, canAddStrip);
-        PixelOrderings = LocalizeAllValues<PixelOrderingType>(useDefaultValue: false);
+        PixelOrderings = LocalizeAllValues<PixelOrderingType>(false);
         PixelOrderingSelected = PixelOrderings.First();
 
-        FaderSizes = LocalizeAllValues<FaderSize>(useDefaultValue: true);
+        FaderSizes = LocalizeAllValues<FaderSize>(true);
         FaderSizeSelected = FaderSizes.First();
         Name = Localization.FindLocalizedStringOrReturnTheKey("LedStipe");
 

@@ -79,9 +79,9 @@ public partial class MapParamsDialog : Window
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
-        FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("MapButton").Click += MapButtonClick;
-        FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("UnmapButton").Click += UnmapButtonClick;
-        FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("CloseButton").Click += CloseButtonClick;
+        this.FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("MapButton").Click += MapButtonClick;
+        this.FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("UnmapButton").Click += UnmapButtonClick;
+        this.FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("CloseButton").Click += CloseButtonClick;
     }
     private void CloseButtonClick(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
@@ -106,9 +106,9 @@ public partial class MapParamsDialog : Window
     {
         base.OnClosed(e);
         // Detaches the Click handlers attached in InitializeComponent once the window is gone.
-        FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("MapButton").Click -= MapButtonClick;
-        FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("UnmapButton").Click -= UnmapButtonClick;
-        FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("CloseButton").Click -= CloseButtonClick;
+        this.FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("MapButton").Click -= MapButtonClick;
+        this.FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("UnmapButton").Click -= UnmapButtonClick;
+        this.FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("CloseButton").Click -= CloseButtonClick;
     }
 
     protected override void OnApplyTemplate(global::Avalonia.Controls.Primitives.TemplateAppliedEventArgs e)

@@ -31,7 +31,7 @@ public partial class NotificationDialog : Window
         : this()
     {
         var viewModel =
-            new NotificationDialogModelView(App.Current.Services.GetRequiredService<ViewModelServices>(), title,
+            new NotificationDialogModelView(App.Services.GetRequiredService<ViewModelServices>(), title,
                 outputMessage, moreInfoUrl ?? string.Empty, level);
         DataContext = viewModel;
     }

@@ -40,7 +40,7 @@ public partial class OfflineLicenseDialog  : ReactiveWindow<OfflineLicenseDialog
         {
             case global::Avalonia.Input.Key.Enter:
                 // The window closes straight after the command is started.
-                ViewModel!.Fabric.ExecuteCommand(ViewModel.UpdateLicenseCommand);
+                CommandExecutor.ExecuteCommand(ViewModel!.UpdateLicenseCommand);
                 e.Handled = true;
                 Close();
                 break;

@@ -315,7 +315,7 @@ namespace RALBENOR.Dialogs
         {
             // Throws if no IAppSettings is registered; the null-forgiving operator assumes the
             // service provider was built before any dialog is opened.
-            var preferencesService = App.ServiceProvider2!.GetRequiredService<IAppSettings>();
+            var preferencesService = App.ServiceProvider!.GetRequiredService<IAppSettings>();
             var prefs = preferencesService.Preferences;
             
             // A stored size at or below the minimum, including zero for an unset value, is ignored
@@ -330,7 +330,7 @@ namespace RALBENOR.Dialogs
 
         private void SaveWindowSize()
         {
-            var preferencesService = App.ServiceProvider2!.GetRequiredService<IAppSettings>();
+            var preferencesService = App.ServiceProvider!.GetRequiredService<IAppSettings>();
             var prefs = preferencesService.Preferences;
             prefs.SettingsDialogWidth = Width;
             prefs.SettingsDialogHeight = Height;
