@@ -4,7 +4,6 @@ using System.ComponentModel;
 using Avalonia.Controls;
 
 using RALBENOR.Avalonia.Views.Controls;
-using RalbenorTextBox = RALBENOR.Avalonia.RalbenorTextBox;
 
 namespace RALBENOR.Dialogs;
 

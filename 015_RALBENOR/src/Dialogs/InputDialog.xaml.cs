@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using RALBENOR.Avalonia.Views.Controls;
-using RalbenorTextBox = RALBENOR.Avalonia.RalbenorTextBox;
 using RALBENOR.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using System;

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
 using RALBENOR.Avalonia.Views.Controls;
-using RalbenorTextBox = RALBENOR.Avalonia.RalbenorTextBox;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Localization;
 using RALBENOR.ViewModels;

@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using RALBENOR.Avalonia.Views.Controls;
-using RalbenorTextBox = RALBENOR.Avalonia.RalbenorTextBox;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;

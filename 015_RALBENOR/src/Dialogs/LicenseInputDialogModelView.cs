@@ -1,7 +1,6 @@
 using System.Reactive;
 using Avalonia.Input;
 using RALBENOR.Avalonia.Views.Controls;
-using RalbenorTextBox = RALBENOR.Avalonia.RalbenorTextBox;
 using RALBENOR.DependencyInjection;
 using RALBENOR.ViewModels;
 using ReactiveUI;
