@@ -62,4 +62,10 @@ public partial class NotificationDialogModelView : RalbenorBaseViewModel
     /// level.
     /// </summary>
     public string LevelIcon => NotificationItemViewModel.IconFor(_level);
+
+    /// <summary>
+    /// Opens the more-info link in the platform browser; the button is only shown when there is a link.
+    /// </summary>
+    [ReactiveCommand]
+    private Task OpenMoreInfoAsync(string url) => Services.DialogManager.OpenUriWithPlatformBrowserAsync(url, CancellationToken.None);
 }
