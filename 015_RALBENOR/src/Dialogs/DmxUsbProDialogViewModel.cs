@@ -259,7 +259,7 @@ public partial class DmxUsbProDialogViewModel : ProManagerDialogViewModel<IDmxUs
     /// </summary>
     public void ReportRdmFirmwareUpdatingProgress(int progress)
     {
-        TimingProvider.ExecuteInUIThreadAsync(() => { _rdmCvc4FirmwareSelectorViewModel.UpdatingFirmwareProgress = progress; });
+        TimingProvider.ExecuteInUIThreadAsync(() => { _rdmCvc4FirmwareSelectorViewModel.UpdatingFirmwareProgress = progress; }, CancellationToken.None);
     }
 
     private void SubscribeRdmEnabled()

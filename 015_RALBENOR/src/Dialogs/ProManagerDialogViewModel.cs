@@ -165,32 +165,32 @@ namespace RALBENOR.Dialogs
 			{
 				firmwares.Add(
 					new ResourceFirmwareDescription(
-						name: "Firmware 1.44 (DMX) - recommended",
-						relativeName: "RALBENOR.Assets.Firmwares.dmx_usb_pro.fw_dmx_144.bin", 1, 44));
+						Name: "Firmware 1.44 (DMX) - recommended",
+						AddressToFirmwareFile: "RALBENOR.Assets.Firmwares.dmx_usb_pro.fw_dmx_144.bin", 1, 44));
 
 				firmwares.Add(
 					new ResourceFirmwareDescription(
-						name: "Firmware 2.4 (DMX/RDM)",
-						relativeName: "RALBENOR.Assets.Firmwares.dmx_usb_pro.fw_rdm_204.bin", 2, 4));
+						Name: "Firmware 2.4 (DMX/RDM)",
+						AddressToFirmwareFile: "RALBENOR.Assets.Firmwares.dmx_usb_pro.fw_rdm_204.bin", 2, 4));
 			}
 			else if (OutputDeviceClassificator.IsDmxUsbProMk2(Config))
 			{
 				firmwares.Add(
 					new ResourceFirmwareDescription(
-						name: "Firmware 4.18",
-						relativeName: "RALBENOR.Assets.Firmwares.dmx_usb_pro_mk2.pro_mk2_4.18.bin", 4, 18));
+						Name: "Firmware 4.18",
+						AddressToFirmwareFile: "RALBENOR.Assets.Firmwares.dmx_usb_pro_mk2.pro_mk2_4.18.bin", 4, 18));
 
 				firmwares.Add(
 					new ResourceFirmwareDescription(
-						name: "Firmware 4.19",
-						relativeName: "RALBENOR.Assets.Firmwares.dmx_usb_pro_mk2.pro_mk2_4.19.bin", 4, 19));
+						Name: "Firmware 4.19",
+						AddressToFirmwareFile: "RALBENOR.Assets.Firmwares.dmx_usb_pro_mk2.pro_mk2_4.19.bin", 4, 19));
 			}
 			else if (OutputDeviceClassificator.IsPixieDriver(Config))
 			{
 				firmwares.Add(
 					new ResourceFirmwareDescription(
-						name: "Firmware 1.20",
-						relativeName: "RALBENOR.Assets.Firmwares.pixie_driver.73539_DIN_PIXIE_FW_v1-20.bin", 1, 20));
+						Name: "Firmware 1.20",
+						AddressToFirmwareFile: "RALBENOR.Assets.Firmwares.pixie_driver.73539_DIN_PIXIE_FW_v1-20.bin", 1, 20));
 			}
 
 			FirmwareSelectorViewModel.AddFirmwaresForSelection(firmwares);
@@ -241,7 +241,7 @@ namespace RALBENOR.Dialogs
 			TimingProvider.ExecuteInUIThreadAsync(() =>
 			{
 				FirmwareSelectorViewModel.UpdatingFirmwareProgress = progress;
-			});
+			}, CancellationToken.None);
 		}
 
 		public string FirmwareBetaVersion

@@ -285,7 +285,7 @@ public sealed partial class RalbenorHwDeviceDialogViewModel : ProManagerDialogVi
         HasPackagedShow = false;
         ShowPackageStatus = true;
         PackageProgress = 0;
-        PackageStatusMessage = FindLocalizedStringOrReturnTheKey(nameof(showing.SettingsPackageBuildingChannelMap));
+        PackageStatusMessage = FindLocalizedStringOrReturnTheKey(ConstStrings.SettingsPackageBuildingChannelMap);
 
         try
         {
@@ -300,13 +300,13 @@ public sealed partial class RalbenorHwDeviceDialogViewModel : ProManagerDialogVi
                 // Progress moves in fixed steps (0, 30, 90, 100) rather than measured work; they
                 // mark the stage being entered.
                 PackageProgress = 30;
-                PackageStatusMessage = FindLocalizedStringOrReturnTheKey(nameof(showing.SettingsPackageEncodingPrograms));
+                PackageStatusMessage = FindLocalizedStringOrReturnTheKey(ConstStrings.SettingsPackageEncodingPrograms);
 
                 var result = Data.Services.ShowPackage.ShowPackageSerializer.Serialize(
                     config, fixtures, deviceState, null, null);
 
                 PackageProgress = 90;
-                PackageStatusMessage = FindLocalizedStringOrReturnTheKey(nameof(showing.SettingsPackageComputingChecksum));
+                PackageStatusMessage = FindLocalizedStringOrReturnTheKey(ConstStrings.SettingsPackageComputingChecksum);
                 // The bytes are stored here and read after the await, so a failed serialise leaves
                 // any earlier package in place while HasPackagedShow stays false.
                 _packagedShowData = result.Data;
@@ -316,14 +316,14 @@ public sealed partial class RalbenorHwDeviceDialogViewModel : ProManagerDialogVi
             PackageProgress = 100;
             // Whole kilobytes, rounded down: for example 5,000 bytes gives 4.
             int totalSize = (_packagedShowData?.Length ?? 0) / 1024;
-            PackageStatusMessage = string.Format(FindLocalizedStringOrReturnTheKey(nameof(showing.SettingsPackageComplete)),
+            PackageStatusMessage = string.Format(FindLocalizedStringOrReturnTheKey(ConstStrings.SettingsPackageComplete),
                 (_packagedShowData?.Length ?? 0).ToString("N0"),
                 totalSize);
             HasPackagedShow = true;
         }
         catch (Exception ex)
         {
-            PackageStatusMessage = string.Format(FindLocalizedStringOrReturnTheKey(nameof(showing.SettingsPackageError)), ex.Message);
+            PackageStatusMessage = string.Format(FindLocalizedStringOrReturnTheKey(ConstStrings.SettingsPackageError), ex.Message);
         }
         finally
         {
@@ -351,7 +351,7 @@ public sealed partial class RalbenorHwDeviceDialogViewModel : ProManagerDialogVi
 
             string? fileName = await Services.DialogManager
                 .ShowSaveFileDialogAsync(
-                    FindLocalizedStringOrReturnTheKey(nameof(showing.SettingsSaveShowPackageTitle)),
+                    FindLocalizedStringOrReturnTheKey(ConstStrings.SettingsSaveShowPackageTitle),
                     defaultExtension: RalbenorHwBinFileExtension,
                     suggestedFileName: defaultName + RalbenorHwBinFileExtension)
                 .ConfigureAwait(true);
@@ -369,12 +369,12 @@ public sealed partial class RalbenorHwDeviceDialogViewModel : ProManagerDialogVi
             await IO.File.WriteAllBytesAsync(fileName, _packagedShowData).ConfigureAwait(true);
 
             PackageStatusMessage = string.Format(
-                FindLocalizedStringOrReturnTheKey(nameof(showing.SettingsPackageSavedTo)), IO.Path.GetFileName(fileName));
+                FindLocalizedStringOrReturnTheKey(ConstStrings.SettingsPackageSavedTo), IO.Path.GetFileName(fileName));
         }
         catch (Exception ex)
         {
             PackageStatusMessage = string.Format(
-                FindLocalizedStringOrReturnTheKey(nameof(showing.SettingsPackageError)), ex.Message);
+                FindLocalizedStringOrReturnTheKey(ConstStrings.SettingsPackageError), ex.Message);
         }
     }
 }
