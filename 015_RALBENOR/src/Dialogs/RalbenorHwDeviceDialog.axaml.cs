@@ -8,7 +8,7 @@ using RALBENOR.Utils.Extensions;
 
 namespace RALBENOR.Dialogs;
 
-public partial class RalbenorHwDeviceDialog : ReactiveWindow<PixieDriverDialogViewModel>, IAvaloniaDialogWindowSizeWorkaround
+public partial class RalbenorHwDeviceDialog : ReactiveWindow<RalbenorHwDeviceDialogViewModel>, IAvaloniaDialogWindowSizeWorkaround
 {
     /// <summary>
     /// Mirrors the Height and Width set in the XAML; change both together.
