@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using RALBENOR.Avalonia.Views.Controls;
-using RalbenorTextBox = RALBENOR.Avalonia.RalbenorTextBox;
 using RALBENOR.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -78,7 +77,7 @@ namespace RALBENOR.Dialogs
         {
             // App.AppHost must be built before this dialog is created, or the service lookup
             // throws.
-            var viewModelServices = App.AppHost.Services.GetRequiredService<ViewModelServices>(); //Store the ViewModelServices
+            var viewModelServices = App.Services.GetRequiredService<ViewModelServices>(); //Store the ViewModelServices
 
             DataContext = new InputDialogModelView(viewModelServices, title,
                                                            string.Empty, string.Empty, inputTextBox);
@@ -92,7 +91,7 @@ namespace RALBENOR.Dialogs
         /// <param name="tip">Tip message</param> 
         public InputDialog(string title, string inputMessage, string tip, string okButtonText="Create") : this()
         {
-            ViewModelServices viewModelServices = App.AppHost.Services.GetRequiredService<ViewModelServices>();
+            ViewModelServices viewModelServices = App.Services.GetRequiredService<ViewModelServices>();
             var dialogModel = new InputDialogModelView(viewModelServices, title, inputMessage,
                                                                tip, inputTextBox, okButtonText);
             DataContext = dialogModel;
