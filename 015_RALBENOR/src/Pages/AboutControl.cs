@@ -6,7 +6,7 @@ namespace RALBENOR.Pages;
 /// <summary>
 /// Markup in AboutControl.axaml binds to an AboutPage data context.
 /// </summary>
-public class AboutControl : UserControl
+public partial class AboutControl : UserControl
 {
     public AboutControl()
         => this.InitializeComponent();

@@ -30,7 +30,7 @@ namespace RALBENOR.Pages.Controls;
 
 public partial class StandaloneShowControl : UserControl
 {
-    internal static readonly FuncControlTemplate<TabControl> TabControlTemplate = new((tabControl, scope) =>
+    public static readonly FuncControlTemplate<TabControl> TabControlTemplate = new((tabControl, scope) =>
     {
         var dockPanel = new DockPanel();
 
