@@ -22,7 +22,7 @@ public sealed class AnimationWheelViewModel : WheelAttributeViewModelBase {
     /// The order here is the order the modes are offered; each entry's category picks the branch
     /// taken in the apply methods.
     /// </summary>
-    protected override IReadOnlyList<(string Name, ChannelFunctionCategory Category)> ModeOrder => [("Index", ChannelFunctionCategory.AnimationFunction), ("AttributeModeRotate", ChannelFunctionCategory.SpeedFunction), ("AttributeModeShake", ChannelFunctionCategory.ShakeFunction), ("AttributeModeBounce", ChannelFunctionCategory.BounceFunction), ("AttributeModeRandom", ChannelFunctionCategory.RandomFunction)];
+    protected override IReadOnlyList<(string ModeName, ChannelFunctionCategory Category)> ModeOrder => [("Index", ChannelFunctionCategory.AnimationFunction), ("AttributeModeRotate", ChannelFunctionCategory.SpeedFunction), ("AttributeModeShake", ChannelFunctionCategory.ShakeFunction), ("AttributeModeBounce", ChannelFunctionCategory.BounceFunction), ("AttributeModeRandom", ChannelFunctionCategory.RandomFunction)];
     protected override ChannelFunctionCategory TileCategory => ChannelFunctionCategory.AnimationFunction;
     protected override ChannelFunctionCategory StopCategory => ChannelFunctionCategory.AnimationFunction;
     protected override IEnumerable<ChannelFunctionCategory> SpeedCategories => [ChannelFunctionCategory.SpeedFunction, ChannelFunctionCategory.StopFunction];

@@ -28,7 +28,7 @@ public sealed class GoboWheelViewModel : WheelAttributeViewModelBase
     /// Only the category is used to pick a branch in ApplyModeToFixtures; the key is just the
     /// label. Changing a category here changes which switch case a mode runs.
     /// </summary>
-    protected override IReadOnlyList<(string AttributeKey, ChannelFunctionCategory Category)> ModeOrder =>
+    protected override IReadOnlyList<(string ModeName, ChannelFunctionCategory Category)> ModeOrder =>
     [
         ("AttributeModeSpin", ChannelFunctionCategory.Shake),
         ("Index", ChannelFunctionCategory.Speed),

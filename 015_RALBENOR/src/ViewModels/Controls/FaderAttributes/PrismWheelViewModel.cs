@@ -28,7 +28,7 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
     }
 
     // Prism is emitted first so the rendered strip's leftmost button is the prism state.
-    protected override IReadOnlyList<(string LabelKey, RALBENOR.Data.Fixtures.ChannelFunctionCategory Category)> ModeOrder =>
+    protected override IReadOnlyList<(string ModeName, RALBENOR.Data.Fixtures.ChannelFunctionCategory Category)> ModeOrder =>
         new[]
         {
             ("Index",               RALBENOR.Data.Fixtures.ChannelFunctionCategory.PrismEffects),
