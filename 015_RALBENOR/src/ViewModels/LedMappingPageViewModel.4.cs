@@ -3,50 +3,34 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Controls.PanAndZoom;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Skia.Helpers;
 using Avalonia.Threading;
-using RALBENOR.Assets;
 using RALBENOR.Avalonia.Models.LedMapping;
 using RALBENOR.Avalonia.Views.Controls;
-using RALBENOR.ComponentModel;
 using RALBENOR.Commands;
 using RALBENOR.Commands.Core;
 using RALBENOR.Data;
-using RALBENOR.Data.Models.DMX;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State;
-using RALBENOR.Data.Models.System;
 using RALBENOR.Data.Services;
 using RALBENOR.Data.Utils;
 using RALBENOR.Models.LedMapping;
 using RALBENOR.Mutations.Show;
-using RALBENOR.Models.Logging;
 using RALBENOR.Rendering.Models;
-using RALBENOR.Rendering.Utils.FixtureRenderers;
 using RALBENOR.Rendering.Utils.Windows;
 using RALBENOR.Rendering.Utils.macOS;
 using RALBENOR.Services;
 using RALBENOR.Services.LedMapping;
-using RALBENOR.Services.Update;
 using RALBENOR.Utils;
-using RALBENOR.Utils.Announcements;
-using RALBENOR.Utils.Cloud;
 using RALBENOR.Utils.Extensions;
 using System.Windows.Input;
 using RALBENOR.Utils.LedMapping;
 using RALBENOR.ViewModels.Controls.LedMapping;
-using RALBENOR.ViewModels.Controls.Pages;
 using RALBENOR.ViewModels.Dialogs;
-using RALBENOR.ViewModels.Routes;
 using RALBENOR.ViewModels.Show;
-using RALBENOR.ViewModels.Windows;
-using RALBENOR.Views.Dialogs;
-using RALBENOR.Views.Pages;
-using RALBENOR.Views.Windows;
 using RalvoVo.Contracts.Analytics;
 using ReactiveUI;
 using Avalonia.ReactiveUI;
@@ -57,7 +41,6 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using RALBENOR.Data.Models.LedMapping.Incremental;
 using SkiaSharp;
 
 namespace RALBENOR.ViewModels;
@@ -681,7 +664,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		this.RaisePropertyChanged(nameof(SelectUnselectAllFixturesText));
 	}
 
-	public ShowSessionPhase Phase => ShowSessionPhase.Live;
+	public ShowSessionPhase Phase => ShowSessionPhase.Pages;
 
 	private int CurrentSessionNumber => ((IShowSessionHost)Services.ShowManager).CurrentSession?.Number ?? 0;
 

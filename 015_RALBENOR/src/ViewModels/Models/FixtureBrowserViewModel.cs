@@ -1,6 +1,8 @@
+using ReactiveUI;
 using System.Collections.ObjectModel;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Utils;
+using ReactiveUI.SourceGenerators;
 
 namespace RALBENOR.ViewModels.Models;
 
