@@ -20,20 +20,8 @@ using Projektanker.Icons.Avalonia;
 
 namespace RALBENOR.Pages.Controls;
 
-public class FavouritesPanel : UserControl
+public partial class FavouritesPanel : UserControl
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.23.0")]
-    internal global::Avalonia.Controls.UserControl Root;
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.23.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true) {
-        if (loadXaml) {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        Root = this.FindControl<global::Avalonia.Controls.UserControl>("Root");
-    }
-
     public FavouritesPanel()
     {
         InitializeComponent();

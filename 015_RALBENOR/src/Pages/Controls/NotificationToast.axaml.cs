@@ -8,7 +8,7 @@ namespace RALBENOR.Pages.Controls;
 /// <summary>
 /// Notification card view.
 /// </summary>
-public class NotificationToast : UserControl
+public partial class NotificationToast : UserControl
 {
     public NotificationToast()
     {
@@ -19,7 +19,4 @@ public class NotificationToast : UserControl
             && Content is Panel toast)
             toast.Classes.Add("still");
     }
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true) { if (loadXaml) AvaloniaXamlLoader.Load(this); }
 }
