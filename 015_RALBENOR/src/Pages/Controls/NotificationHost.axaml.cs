@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using Avalonia.Controls;
 using Avalonia.Layout;
@@ -112,7 +111,7 @@ public partial class NotificationHost : UserControl, IDisposable
             actions!,
             _timeScheduler,
             svg: notification.Svg,
-            connectingText: strings.TryGetValue("DeviceConnectedOpening", out var opening)
+            openingText: strings.TryGetValue("DeviceConnectedOpening", out var opening)
                 ? opening
                 : null,
             icon: notification.Icon,
