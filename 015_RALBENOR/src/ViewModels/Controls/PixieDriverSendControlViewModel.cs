@@ -156,7 +156,7 @@ public sealed partial class PixieDriverSendControlViewModel : RalbenorBaseViewMo
             .DisposeWith(Disposables);
     }
 
-    public void UpdateOutputDisabledMessage((bool wasOutputEnabled, bool sendingDisabled) value) => UpdateOutputDisabledMessage();
+    public void UpdateOutputDisabledMessage((bool hasOutputSections, bool hasOutputSectionsPerOutput) value) => UpdateOutputDisabledMessage();
 
     public void UpdateOutputDisabledMessage()
     {
