@@ -234,7 +234,7 @@ namespace RALBENOR.Output.DeviceProviders
                 .Where(config => !previousConfigs
                     .Any(device => device.Config.Address == config.Address)).ToArray();
 
-            configs1 = _selfAssistant.GetAddedConfigs(configs1);
+            configs1 = _selfAssistant.GetAddedConfigs(configs1).ToArray();
 
             return configs1;
         }

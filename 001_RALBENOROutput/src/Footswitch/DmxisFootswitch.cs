@@ -5,6 +5,7 @@ using CommunityToolkit.Diagnostics;
 using RALBENOR.Data;
 using RALBENOR.Data.Logger;
 using DORMEREL.Devices;
+using DORMEREL.Devices.Data;
 using DORMEREL.Devices.MessageFilters;
 using DORMEREL.Devices.MessageHandlers;
 
@@ -73,7 +74,7 @@ public sealed class DmxisFootswitchAdapter : IDisposable
 
         // When no filter is given, the default passes only messages whose label equals
         // DmxIsFootswitch.
-        this.filter = messageFilter ?? new LabelMessageFilter(new DormerelDmxDeviceMessageFilter(), 1, (byte)MessageLabels.DmxIsFootswitch);
+        this.filter = messageFilter ?? new LabelMessageFilter(new DormerelDmxDeviceMessageFilter(), 1, DmxUsbProConstants.DMXIS_LABEL);
         // The default handler uses the same filter instance, so the filter given to the hub and
         // the one the handler uses are always the same object.
         this.handler = messageHandler ?? new DmxUsbProDeviceMessageStructHandler<DmxisFootswitchMessage>(filter);

@@ -12,7 +12,7 @@ public sealed class FootswitchActionsContainer : IFootswitchActionsContainer
 		// A key bound to null counts as missing, so callers never get null back.
 		if (!_actions.ContainsKey(actionType) || _actions[actionType] == null)
 		{
-			throw new FootswitchActionNotFoundException(actionType);
+			throw new FootswitchActionNotFoundException(actionType.ToString());
 		}
 		return _actions[actionType]!;
 	}

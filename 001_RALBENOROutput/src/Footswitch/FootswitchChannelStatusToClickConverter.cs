@@ -1,5 +1,4 @@
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Data.Footswitch;
@@ -96,8 +95,8 @@ public sealed class FootswitchChannelStatusToClickConverter : IFootswitchChannel
         // subscription through OnError.
         return type switch
         {
-            FootswitchType.Micromuse => status,
-            FootswitchType.Bucket => !status,
+            FootswitchType.NormallyOpen => status,
+            FootswitchType.NormallyClosed => !status,
             _ => throw new NotSupportedException($"Not supported: {type}")
         };
     }

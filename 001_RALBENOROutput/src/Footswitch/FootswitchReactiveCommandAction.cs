@@ -1,5 +1,6 @@
 using ReactiveUI;
 using System.Reactive;
+using System.Reactive.Linq;
 
 namespace RALBENOR.Output.Footswitch;
 

@@ -66,7 +66,7 @@ namespace RALBENOR.Output.OutputDevices
             while (!cancellationToken.IsCancellationRequested)
             {
                 // Re-arms change reporting for universe one every 191 ms while running.
-                await _dmxDevice.SetReceiveDmxOnChangeAsync(ReceiveDmxOnChangeOptions.UniverseOne, cancellationToken).ConfigureAwait(false);
+                await _dmxDevice.SetReceiveDmxOnChangeAsync(ReceiveDmxOnChangeOptions.SendOnChangeOnly, cancellationToken).ConfigureAwait(false);
                 await Task.Delay(191, cancellationToken).ConfigureAwait(false);
             }
         }

@@ -500,11 +500,16 @@ public sealed class OutputDeviceClassificator : IOutputDeviceClassificator
 
         Guard.IsNotNull(outputDeviceChecker);
 
-        var comparer = new SubnetComparer(outputDeviceChecker);
-
-        // The query is deferred, so grouping runs again on each enumeration. Configs that the
-        // comparer treats as equal end up in the same ArtNetSubnet.
-        var subnets = GetArtNetConfigs(configs, outputDeviceChecker).GroupBy(config => config, comparer).Select(group => new ArtNetSubnet() { OutputConfigs = group }); ;
+        // Configs the checker places in the same subnet end up in the same ArtNetSubnet, each
+        // compared with the first config of a group. (The subnet comparer, SameArtNetSubnetComparer,
+        // rests on hidden values and stays out of the build.)
+        var groups = new List<List<OutputConfig>>();
+        foreach (var config in GetArtNetConfigs(configs, outputDeviceChecker))
+        {
+            var group = groups.FirstOrDefault(g => outputDeviceChecker.IsFromTheSameSubnet(g[0], config));
+            if (group is null) groups.Add([config]); else group.Add(config);
+        }
+        var subnets = groups.Select(group => new ArtNetSubnet() { OutputConfigs = group });
 
         return subnets;
     }
@@ -541,7 +546,7 @@ public sealed class OutputDeviceClassificator : IOutputDeviceClassificator
         {
             // The MK2 signature is used both for the file and for the header serializer, with a
             // header offset of 0.
-            fileSerializer = new EshowSerializer(HardwareConstants.DmxUsbProMk2FileSignature, "RALBENOR", new DmxUsbProMk2FrameSerializer(), new HeaderSerializer(HardwareConstants.DmxUsbProMk2FileSignature, 0, new DmxUsbProMk2HeaderControlByteSerializer()));
+            fileSerializer = new EshowSerializer(HeaderSerializer.DmxUsbProMk2HeaderFormatVersionString, "RALBENOR", new DmxUsbProMk2FrameSerializer(), new HeaderSerializer(HeaderSerializer.DmxUsbProMk2HeaderFormatVersionString, 0, new DmxUsbProMk2HeaderControlByteSerializer()));
         }
         else
         {

@@ -172,7 +172,7 @@ public sealed class OutputDeviceInterop : IOutputDeviceInterop
 
             // The response is read only after the handler reported MessageReady, so it holds the
             // data filled in by HandleMessage.
-            return messageHandler.Response;
+            return messageHandler.GetLastMessage();
         }
         finally
         {

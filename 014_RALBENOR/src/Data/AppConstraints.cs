@@ -37,6 +37,8 @@ public static class AppConstraints
     public const string CustomFixtureDbFilename = "CustomFixtures.litedb";
     public const double UiUpdateIntervalMilliseconds = 50;
     public const int UpdateIntervalMillisecondsFor60Fps = 17;
+    /// <summary>The shorter of the 60 fps update interval and the default update rate (ms): how often device reads are polled.</summary>
+    public const int MinOfUpdateMscOrMin = UpdateIntervalMillisecondsFor60Fps < DefaultUpdateRate ? UpdateIntervalMillisecondsFor60Fps : DefaultUpdateRate;
     public const int CountOfClicksForEasterFunction = 3;
     public const string MasterSpeedFormat = "0";
     public const string MasterSpeedKnobFormat = "0:0";

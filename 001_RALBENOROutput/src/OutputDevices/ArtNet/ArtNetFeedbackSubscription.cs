@@ -22,13 +22,13 @@ public sealed class ArtNetFeedbackSubscription(
 	IUniverseDeserializer deserializer,
 	ITimingProvider timingProvider,
 	INetworkAddressClassificator networkAddressClassificator,
-	IArtNetReceiver receiver,
+	RALBENOR.Output.ArtNetReceive.IArtNetReceiver receiver,
 	IArtNetSender sender) : IUniverseReceiver, IDisposable {
 	private readonly ArtNetDeviceDescription _artNetDevice = artNetDevice ?? throw new ArgumentNullException(nameof(artNetDevice));
 	private readonly IUniverseDeserializer _deserializer = deserializer ?? throw new ArgumentNullException(nameof(deserializer));
 	private readonly ITimingProvider _timingProvider = timingProvider ?? throw new ArgumentNullException(nameof(timingProvider));
 	private readonly INetworkAddressClassificator _networkAddressClassificator = networkAddressClassificator ?? throw new ArgumentNullException(nameof(networkAddressClassificator));
-	private readonly IArtNetReceiver _receiver = receiver ?? throw new ArgumentNullException(nameof(receiver));
+	private readonly RALBENOR.Output.ArtNetReceive.IArtNetReceiver _receiver = receiver ?? throw new ArgumentNullException(nameof(receiver));
 	private readonly IArtNetSender _sender = sender ?? throw new ArgumentNullException(nameof(sender));
 	/// <summary>
 	/// Parse throws for a malformed NetworkAddress, so construction fails rather than failing later
@@ -67,7 +67,7 @@ public sealed class ArtNetFeedbackSubscription(
 			ArtPollReplyPacket packet = new() {
 				LongName = _artNetDevice.Name,
 				ShortName = _artNetDevice.ShortName,
-				Port = _artNetDevice.Port,
+				Port = (short)_artNetDevice.Port,
 				IpAddress = _address.GetAddressBytes()
 			};
 			// The reply goes back unicast to the poll's sender and advertises the device's

@@ -17,5 +17,11 @@ public enum DiscoverySource
     BuiltIn,
 
     /// <summary>RALBENOR-HW WiFi gateway reached by polling (same text-probe mechanics as <see cref="Esp"/>; tags and reports as RALBENOR-HW).</summary>
-    RalbenorHwGateway
+    RalbenorHwGateway,
+
+    /// <summary>ESP-poll reply from a network node (NET or sACN type).</summary>
+    Net,
+
+    /// <summary>ESP-poll reply from any other node type.</summary>
+    Service
 }
