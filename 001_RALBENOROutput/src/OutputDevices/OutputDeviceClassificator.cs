@@ -540,7 +540,9 @@ public sealed class OutputDeviceClassificator : IOutputDeviceClassificator
         // types throw here, before an endpoint description is created.
         if (IsPixieDriver(config))
         {
-            fileSerializer = new DinPixieEshowSerializer();
+            // The $ON5 codec of DinPixieEshowSerializer (DinPixieShowCodec) is not in the tree; the
+            // PSA1 serializers of the tree write and read the DinPixie show.
+            fileSerializer = new EshowSerializer(PixieDriver.StandaloneShowFileFormatVersion, PixieDriver.StandaloneShowFileExtension, new PixieDriverFrameSerializer(), new HeaderSerializer(PixieDriver.StandaloneShowFileFormatVersion, 0, new DinPixieHeaderControlByteSerializer()));
         }
         else if (IsDmxUsbProMk2(config))
         {

@@ -65,7 +65,7 @@ namespace RALBENOR.Output.ProManaged
             UniqueBranchDescription targetDevice,
             CancellationToken cancellationToken)
         {
-            return await SendDiscoveryMuteUnMuteAsync(locker, targetDevice, DiscoveryMuteUnMuteType.MUTE, cancellationToken).ConfigureAwait(false);
+            return await SendDiscoveryMuteUnMuteAsync(locker, targetDevice, DiscoveryMuteUnMuteType.Mute, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -83,11 +83,11 @@ namespace RALBENOR.Output.ProManaged
             ushort parameterId = DiscoveryMuteUnMuteResponseHandler.GetParameterId(muteType);
             byte[] target = targetDevice.ToBytes();
             var serializer = OutputFabric.CreateDormerelDmxUsbProRdmMessageSerializer(
-                (byte)DiscoveryMuteUnMuteResponseHandler.CommandClass,
+                DmxUsbProConstants.RdmPacket,
                 target,
                 source,
                 _transactionNumber++,
-                (byte)RdmConstants.ResponseType.Ack,
+                RdmConstants.RESPONSE_TYPE_ACK,
                 (byte)0x10,
                 parameterId
             );
@@ -103,7 +103,7 @@ namespace RALBENOR.Output.ProManaged
             CancellationToken cancellationToken)
         {
             await SendDiscoveryMuteUnMuteAsync(locker, new UniqueBranchDescription(RdmConstants.BroadcastUid),
-                DiscoveryMuteUnMuteType.UN_MUTE, cancellationToken).ConfigureAwait(false);
+                DiscoveryMuteUnMuteType.UnMute, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task SendRdmDiscoveryUnmuteCommandAsync(
@@ -415,7 +415,7 @@ namespace RALBENOR.Output.ProManaged
 
             OutputHub.AddIncomedMessageHandler(description, handler.Filter, handler);
 
-            await DeviceInterop.SendDataAsync(DmxUsbProApiLabels.Discovery, dataFrame, locker, cancellationToken)
+            await DeviceInterop.SendDataAsync(DmxUsbProConstants.UniqueBranch, dataFrame, locker, cancellationToken)
                 .ConfigureAwait(false);
 
             var attempts = 0;
@@ -472,7 +472,7 @@ namespace RALBENOR.Output.ProManaged
             while (!cancellationToken.IsCancellationRequested)
             {
                 await TimingProvider.DelayAsync(TimeSpan.FromMilliseconds(100), cancellationToken).ConfigureAwait(false);
-                await DeviceInterop.SendDataAsync(DmxUsbProApiLabels.TransmitIdleTraffic, Array.Empty<byte>(),
+                await DeviceInterop.SendDataAsync(DmxUsbProConstants.RdmPacket, Array.Empty<byte>(),
                     locker, cancellationToken).ConfigureAwait(false);
             }
         }
@@ -490,11 +490,11 @@ namespace RALBENOR.Output.ProManaged
             var sourceDevice = SourceUid;
 
             var requestSerializer = OutputFabric.CreateDormerelDmxUsbProRdmMessageSerializer(
-                (byte)GetDeviceInfoResponseHandler.CommandClass,
+                DmxUsbProConstants.RdmPacket,
                 branchAddress,
                 sourceDevice,
                 _transactionNumber++,
-                (byte)RdmConstants.ResponseType.Ack,
+                RdmConstants.RESPONSE_TYPE_ACK,
                 (byte)0x20,
                 parameterId
             );
@@ -526,7 +526,7 @@ namespace RALBENOR.Output.ProManaged
         {
             var branchAddress = targetDevice.ToBytes();
 
-            var parameterId = (ushort)RdmConstants.ParameterDescription.DEVICE_LABEL;
+            var parameterId = RdmConstants.DEVICE_MODEL_DESCRIPTION;
             Logger.LogDeviceInterop($"[RDM] GetDeviceDescriptionAsync to {BitConverter.ToString(branchAddress)} => {parameterId}");
 
             var result = await GetLabelAsync(targetDevice, parameterId, cancellationToken).ConfigureAwait(false);
@@ -556,7 +556,7 @@ namespace RALBENOR.Output.ProManaged
         {
             var branchAddress = targetDevice.ToBytes();
 
-            var parameterId = (ushort)RdmConstants.ParameterDescription.DEVICE_SOFTWARE_VERSION_LABEL;
+            var parameterId = RdmConstants.SOFTWARE_VERSION_LABEL;
             Logger.LogDeviceInterop($"[RDM] GetSoftwareVersionLabelAsync to {BitConverter.ToString(branchAddress)} => {parameterId}");
 
             var result = await GetLabelAsync(targetDevice, parameterId, cancellationToken).ConfigureAwait(false);
@@ -576,12 +576,12 @@ namespace RALBENOR.Output.ProManaged
             // Pages are fixed-size blocks of the PROXY_FIRMWARE_SM800 value. The image must split
             // into whole pages with at least one page, so an empty array or a short last page is
             // rejected.
-            DataSelector.SplitToPages(firmware, (int)RdmConstants.ParameterDescription.PROXY_FIRMWARE_SM800,
+            DataSelector.SplitToPages(firmware, RdmConstants.FIRMWARE_PAGE_SIZE,
                 out int numPages, out int pageRemainder);
             if (pageRemainder != 0 || numPages == 0)
             {
                 throw new ArgumentException(
-                    $"Firmware page remainder must be zero for {(int)RdmConstants.ParameterDescription.PROXY_FIRMWARE_SM800} (SM800) page lengths.",
+                    $"Firmware page remainder must be zero for {RdmConstants.FIRMWARE_PAGE_SIZE} (SM800) page lengths.",
                     nameof(firmware));
             }
 
@@ -594,8 +594,8 @@ namespace RALBENOR.Output.ProManaged
             for (var p = 0; p < numPages; p++)
             {
                 // Page p covers bytes [p*size, (p+1)*size), with the page index sent as a ushort.
-                int offset = p * (int)RdmConstants.ParameterDescription.PROXY_FIRMWARE_SM800;
-                int end = offset + (int)RdmConstants.ParameterDescription.PROXY_FIRMWARE_SM800;
+                int offset = p * RdmConstants.FIRMWARE_PAGE_SIZE;
+                int end = offset + RdmConstants.FIRMWARE_PAGE_SIZE;
                 byte[] page = DataSelector.GetPage(firmware, offset, end);
 
                 var sendSerializer = OutputFabric.CreateDormerelDmxUsbProRdmFirmwarePageSerializer(
@@ -646,7 +646,7 @@ namespace RALBENOR.Output.ProManaged
                 source,
                 _transactionNumber++,
                 0x01,
-                (byte)RdmConstants.ParameterDescription.DEVICE_RESET,
+                RdmConstants.SET_COMMAND,
                 0x0011,
                 parameters
             );
@@ -658,7 +658,7 @@ namespace RALBENOR.Output.ProManaged
             // The RDM frame is wrapped in a device-level message under the TransmitIdleTraffic
             // label instead of being sent directly.
             IMessageSerializer dataToSend =
-                OutputFabric.CreateDormerelDmxDeviceSerializer((byte)DmxUsbProApiLabels.TransmitIdleTraffic, serializedFrame);
+                OutputFabric.CreateDormerelDmxDeviceSerializer(DmxUsbProConstants.RdmPacket, serializedFrame);
 
             await DeviceInterop.SendRequestAsync(dataToSend, resetHandler.Filter, resetHandler, cancellationToken)
                 .ConfigureAwait(false);

@@ -129,7 +129,7 @@ public sealed class DormerelStandaloneShowDevice : IStandaloneShowDevice {
         var blockNumberBytes = DmxUsbDevice.ConvertUInt16ToBytes(blockIndex);
 
         eraseData.AddRange(blockNumberBytes);
-        await DeviceInterop.SendDataAsync(eraseDataType, eraseData.ToArray(), deviceLocker: deviceLocker, cancellationToken).ConfigureAwait(false);
+        await DeviceInterop.SendDataAsync(eraseDataType, eraseData.ToArray(), locker: deviceLocker, cancellationToken).ConfigureAwait(false);
         await WaitForEraseToCompleteAsync(deviceLocker, cancellationToken).ConfigureAwait(false);
     }
 
@@ -198,10 +198,10 @@ public sealed class DormerelStandaloneShowDevice : IStandaloneShowDevice {
             // The first page is already read, so only the rest of the memory is still owed.
             remainingLength -= rawDataPage.Length;
             var showResult = EshowSerializer.TryDeserializeHeader(rawDataPage);
-            if (showResult.Status == StandaloneShowDeserializerResultStatus.MissingEshowMagic) {
-                Log.Warning(Strings.DormerelStandaloneShowDevice_ArtNetResponse, EndpointDescription, showResult.Diagnostic);
+            if (showResult.Status == StandaloneShowHeaderStatus.Malformed) {
+                Log.Warning("{Endpoint}: the standalone show header could not be read: {Diagnostic}", EndpointDescription, showResult.Diagnostic);
             }
-            else if (showResult.Status == StandaloneShowDeserializerResultStatus.Success) {
+            else if (showResult.Status == StandaloneShowHeaderStatus.Valid) {
 #pragma warning disable CA1031 // Do not catch general exception types
                 try {
                     var parameters = showResult.Parameters!;
@@ -272,7 +272,7 @@ public sealed class DormerelStandaloneShowDevice : IStandaloneShowDevice {
                 // length, and the result is trimmed to that. Any parse failure keeps the length
                 // worked out from the packets.
                 var headerReadResult = EshowSerializer.TryDeserializeHeader(rawData);
-                if (headerReadResult.Status == StandaloneShowDeserializerResultStatus.Success) {
+                if (headerReadResult.Status == StandaloneShowHeaderStatus.Valid) {
 #pragma warning disable CA1031 // Do not catch general exception types
                     try {
                         var show = EshowSerializer.Deserialize(rawData);
@@ -330,7 +330,7 @@ public sealed class DormerelStandaloneShowDevice : IStandaloneShowDevice {
     }
     public ValueTask ShowStopAsync(CancellationToken cancellationToken) {
         var bytesToSend = DmxUsbDevice.ConvertStringToBytes("STANDLONE_SHOW_STOP");
-        return DeviceInterop.SendDataAsync(ShowStopLabel, bytesToSend!, deviceLocker: null, cancellationToken);
+        return DeviceInterop.SendDataAsync(ShowStopLabel, bytesToSend!, locker: null, cancellationToken);
     }
 
     public async Task ShowWriteAsync(byte[] showData, Func<int, CancellationToken, Task>? reportProgress, CancellationToken cancellationToken) {

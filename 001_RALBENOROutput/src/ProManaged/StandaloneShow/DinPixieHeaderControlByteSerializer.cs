@@ -35,11 +35,12 @@ public sealed class DinPixieHeaderControlByteSerializer : IHeaderControlByteSeri
         }
 
         // Works on a clone, so the caller's parameters object is left unchanged.
-        var newParameters = parameters.Clone();
-
-        newParameters.StartOnPowerup = startOnPowerup;
-        newParameters.OutputPortNumber = outputPortNumber;
-        newParameters.OutputPortBackup = Pixie != 0; //NOTE: default is no
+        var newParameters = new EshowParameters(parameters)
+        {
+            StartOnPowerup = startOnPowerup,
+            OutputPortNumber = outputPortNumber,
+            OutputPortBackup = Pixie != 0 //NOTE: default is no
+        };
 
         return newParameters;
     }

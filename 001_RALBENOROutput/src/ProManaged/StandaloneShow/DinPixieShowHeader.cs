@@ -10,5 +10,5 @@ public sealed record DinPixieShowHeader (string Name, uint SceneCount, ushort Fr
     /// <summary>
     /// A header with no output configuration byte is the simple format.
     /// </summary>
-    public DinPixieShowFormat Format => OutputConfig.HasValue == true ? DinPixieShowFormat.Pixel : DinPixieShowFormat.Simple;
+    public DinPixieShowFormat Format => OutputConfig.HasValue == true ? DinPixieShowFormat.Psa2 : DinPixieShowFormat.Psa1;
 }

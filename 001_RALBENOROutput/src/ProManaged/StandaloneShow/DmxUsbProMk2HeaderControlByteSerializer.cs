@@ -30,20 +30,20 @@ public class DmxUsbProMk2HeaderControlByteSerializer : IHeaderControlByteSeriali
 	{
 		// Bit layout: bit 0 selects port 1, bit 5 selects port 2, bit 1 is start on power-up, bit
 		// 2 is port backup. Other bits are ignored.
-		bool outputPortBackup = controlByte.GetBit(2);
+		bool outputPortBackup = global::RALBENOR.Utils.Utils.GetBit(controlByte, 2);
 
 		byte outputPortNumber;
 		// Bit 5 takes priority, so bit 5 decodes as port 2 whatever bit 0 holds.
-		if (controlByte.GetBit(5))
+		if (global::RALBENOR.Utils.Utils.GetBit(controlByte, 5))
 		{
 			outputPortNumber = 2;
 		}
 		else
 		{
-			outputPortNumber = (byte)(controlByte.GetBit(0) ? 1 : 0);
+			outputPortNumber = (byte)(global::RALBENOR.Utils.Utils.GetBit(controlByte, 0) ? 1 : 0);
 		}
 
-		bool startOnPowerup = controlByte.GetBit(1);
+		bool startOnPowerup = global::RALBENOR.Utils.Utils.GetBit(controlByte, 1);
 
 		return new(outputPortNumber, startOnPowerup, outputPortBackup);
 	}
@@ -57,22 +57,22 @@ public class DmxUsbProMk2HeaderControlByteSerializer : IHeaderControlByteSeriali
 		// A port number other than 0, 1 or 2 sets no port bit and reads back as port 0.
 		if (parameters.OutputPortNumber == 0)
 		{
-			result = result.SetBit(0, false);
+			result = global::RALBENOR.Utils.Utils.SetBit(result, 0, false);
 		}
 		else if (parameters.OutputPortNumber == 1)
 		{
-			result = result.SetBit(0, true);
+			result = global::RALBENOR.Utils.Utils.SetBit(result, 0, true);
 		}
 		else if (parameters.OutputPortNumber == 2)
 		{
-			result = result.SetBit(5, true);
+			result = global::RALBENOR.Utils.Utils.SetBit(result, 5, true);
 		}
 
 		bool startOnPowerup = parameters.StartOnPowerup;
-		result = result.SetBit(1, startOnPowerup);
+		result = global::RALBENOR.Utils.Utils.SetBit(result, 1, startOnPowerup);
 
 		bool outputPortBackup = parameters.OutputPortBackup;
-		result = result.SetBit(2, outputPortBackup);
+		result = global::RALBENOR.Utils.Utils.SetBit(result, 2, outputPortBackup);
 
 		return result;
 	}
