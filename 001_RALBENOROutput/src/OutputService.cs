@@ -171,7 +171,7 @@ public sealed class OutputService : ReactiveObject, IOutputService
 
         // Attach the shared registry to the per-device statics.
         DeviceContainer.Instance.AttachDeviceRegistry(DeviceRegistry);
-        DinPixieUnitRegistry.Instance.AttachDeviceRegistry(DeviceRegistry);
+        // DinPixieUnitRegistry (DinPixie V2 units) stays out of the build with the V2 session.
 
         var deviceDetector = OutputFabric.Instance.GetEspDeviceDetector(ralbenorLogger);
         deviceScanOrchestrator = new DeviceScanOrchestrator(DeviceRegistry, this.artNetScanService, deviceDetector, timingProvider, ralbenorLogger, usbDeviceWatcher);
@@ -732,11 +732,9 @@ public sealed class OutputService : ReactiveObject, IOutputService
                 if (DeviceUniverseCapabilities.SupportsPerUniverseAddressing(config.Type) &&
                     driver is IPixieDriver pixieDriver)
                 {
-                    return new DinPixieOutputAdapter(
-                        config.Address,
-                        pixieDriver,
-                        DinPixieUnitRegistry.Instance,
-                        firmwareUpdates: () => DinPixieFirmwareUpdates.IfCreated);
+                    // DinPixieOutputAdapter (V1 or V2 by the unit registry) stays out of the build with
+                    // the DinPixie V2 session; its V1 path is this patched-universe adapter.
+                    return new UsbDmxOutputAdapter(config.Address, pixieDriver.SendPatchedUniverseAsync, true);
                 }
 
                 // The universe argument is ignored, and every frame goes to driver universe 0.
