@@ -37,7 +37,7 @@ namespace RALBENOR.Output.OutputDevices.Serializers
         public byte[] Create()
         {
             //prepare the send data
-            var dataSize = 11 + Data.Length;
+            var dataSize = 5 + Data.Length;
 
             var packet = new byte[dataSize];
             packet[0] = 0x7e; //Start of message delimiter
@@ -47,11 +47,11 @@ namespace RALBENOR.Output.OutputDevices.Serializers
             // The length is forced into little-endian order so byte 0 is always the low byte.
             if (!BitConverter.IsLittleEndian) Array.Reverse(length);
 
-            packet[4] = length[0]; //Data length LSB
-            packet[5] = length[1]; //Data length MSB
+            packet[2] = length[0]; //Data length LSB
+            packet[3] = length[1]; //Data length MSB
 
-            // Bytes written from offset 15 on must fit before the end delimiter in the last byte.
-            Buffer.BlockCopy(Data, 0, packet, 15, Data.Length);
+            // The payload sits between the 4-byte header and the end delimiter in the last byte.
+            Buffer.BlockCopy(Data, 0, packet, 4, Data.Length);
 
             packet[dataSize - 1] = 0xe7; //End of message delimiter
 

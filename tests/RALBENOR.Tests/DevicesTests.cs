@@ -1,0 +1,137 @@
+using DmxUsbWidget;
+using DORMEREL.Devices.Data;
+using RALBENOR.Data;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Merge;
+using RALBENOR.Output;
+using RALBENOR.Output.OutputDevices;
+using RALBENOR.Output.ProManaged;
+using RALBENOR.Output.ProManaged.FirmwareConverters;
+using RALBENOR.Output.Transform;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+/// <summary>
+/// USB DMX widget through the program's own FTDI path (classificator → hub → device container →
+/// Ftd2xxNetDevice → FTD2XX_NET stand-in → widget stand-in on 127.0.0.1).
+/// </summary>
+[Collection(nameof(DevicesTests))]
+public sealed class DevicesTests : IDisposable
+{
+    // FTDI configs keep a 7-character location prefix in front of the serial (OutputHub strips it).
+    private const string Serial = "EN055123";
+    private readonly WidgetStandIn _widget = new(0x01020304, 1, 0x0144);
+
+    public DevicesTests()
+    {
+        _widget.Start();
+        Environment.SetEnvironmentVariable("FTD2XX_STANDIN", $"{Serial}@127.0.0.1:{_widget.Port}");
+    }
+
+    public void Dispose() => _widget.Dispose();
+
+    private static IDmxUsbDevice CreateWidget() =>
+        (IDmxUsbDevice)new OutputDeviceClassificator().CreateProManagedDevice(
+            OutputFabric.Instance.OutputHub,
+            new OutputConfig { Address = "LUSB-01" + Serial, Type = DeviceType.DMX_USB_PRO, DeviceName = "DMX USB PRO", Method = OutputMethod.Usb });
+
+    [Fact]
+    public async Task UsbWidget_ParametersRoundTrip_AndDmxFrameReachesTheWidget()
+    {
+        var device = CreateWidget();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        await device.SetParametersForPort1Async(new DmxUsbProSetParamsType { BreakTime = 12, MaBTime = 3, RefreshRate = 30 }, timeout.Token);
+        var read = await device.GetParametersForPort1Async(timeout.Token);
+        Assert.Equal((12, 3, 30), (read.BreakTime, read.MaBTime, read.RefreshRate));
+        Assert.Equal(0x0144, read.Firmware.FirmwareLSB | read.Firmware.FirmwareMSB << 8);
+
+        var dmx = new byte[512];
+        dmx[0] = 255;
+        dmx[511] = 7;
+        await ((IProManagedDevice)device).SendDmxAsync(dmx, timeout.Token);
+        await WaitUntil(() => _widget.DmxFrameCount > 0, timeout.Token);
+        // Label 6 carries the start code (0) and then the channels.
+        Assert.Equal(513, _widget.LastDmx.Length);
+        Assert.Equal((0, 255, 7), (_widget.LastDmx[0], _widget.LastDmx[1], _widget.LastDmx[512]));
+    }
+
+    [Fact]
+    public async Task UsbWidget_RefusesAFrameShorterThanTheDmxMinimum()
+    {
+        var device = (IProManagedDevice)CreateWidget();
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => device.SendDmxAsync(new byte[10], CancellationToken.None).AsTask());
+    }
+
+    private static async Task WaitUntil(Func<bool> done, CancellationToken token)
+    {
+        while (!done()) await Task.Delay(20, token);
+    }
+}
+
+/// <summary>The output transform: grand master and virtual dimmers act on intensity channels only.</summary>
+public sealed class OutputTransformTests
+{
+    private static ChannelTypeMap.FixtureEntry Rgbd(Guid id, ushort start, bool virtualDimmer) => new()
+    {
+        Universe = 0,
+        StartChannel = start,
+        Channels = [(0, ChannelType.Dimmer, false, -1), (1, ChannelType.Red, false, -1), (2, ChannelType.Green, false, -1)],
+        HasVirtualDimmer = virtualDimmer,
+        FixtureId = id,
+    };
+
+    [Fact]
+    public void MasterAndVirtualDimmer_ScaleDimmers_AndLeaveColoursAlone()
+    {
+        var a = Guid.NewGuid();
+        var b = Guid.NewGuid();
+        var map = new ChannelTypeMap();
+        map.Rebuild([Rgbd(a, 0, true), Rgbd(b, 10, false)]);
+        var frame = new byte[512];
+        frame[0] = 200; frame[1] = 100; frame[10] = 200; frame[11] = 100;
+        var snapshot = new OutputSnapshot(0, 1, frame, 1);
+        var output = new byte[512];
+        var mapSnapshot = map.GetSnapshot();
+
+        new OutputTransform(map, new Random(1)).Apply(snapshot, 0, output, 0.5, mapSnapshot,
+            map.GetVirtualDimmersForUniverse(mapSnapshot, 0), new Dictionary<Guid, byte> { [a] = 0 });
+
+        Assert.Equal(1, map.GetPatchedUniverseCount());
+        Assert.Equal(0, output[0]);            // master 0.5 and virtual dimmer 0
+        Assert.InRange(output[10], 100, 101);  // master 0.5 only (dithered)
+        Assert.Equal((100, 100), (output[1], output[11]));
+    }
+
+    [Fact]
+    public void Poison_ShiftsTheUniverseByTheCalibrationOffset()
+    {
+        var map = new ChannelTypeMap();
+        var frame = new byte[512];
+        frame[0] = 50;
+        var output = new byte[512];
+        var mapSnapshot = map.GetSnapshot();
+
+        new OutputTransform(map, new Random(1)).Apply(new OutputSnapshot(0, 1, frame, 1), 0, output, 1.0, mapSnapshot,
+            map.GetVirtualDimmersForUniverse(mapSnapshot, 0), new Dictionary<Guid, byte>(), new OutputPoison { CalibrationOffset = 3 });
+
+        Assert.Equal((0, 50), (output[0], output[3]));
+    }
+}
+
+/// <summary>Firmware images are laid out on the widget's flash pages.</summary>
+public sealed class FirmwareConverterTests
+{
+    [Fact]
+    public async Task DmxProImage_IsPaddedToTheFlash_AndATooLargeImageIsRefused()
+    {
+        var converter = new OutputDeviceClassificator().GetFirmwareConverter(DeviceType.DMX_USB_PRO, 1, null);
+        var laid = await converter.PrepareFirmwareForDeviceAsync([1, 2, 3], CancellationToken.None);
+
+        Assert.Equal(converter.CountOfFirmwarePages * converter.PageSize, laid.Length);
+        Assert.Equal(new byte[] { 1, 2, 3, 0xFF }, laid[..4]);
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            converter.PrepareFirmwareForDeviceAsync(new byte[laid.Length + 1], CancellationToken.None));
+    }
+}
