@@ -3,6 +3,8 @@
 // to it when the program opens the widget's serial number (setting FTD2XX_STANDIN=SERIAL@127.0.0.1:PORT).
 // It answers the labels the program sends: 3 (get params), 4 (set params), 6 (send DMX),
 // 8 (receive DMX on change), 10 (serial number), 14 (hardware version), and emits 5 (received DMX).
+// As a DinPixie it also keeps the parameter block the host writes (message 0x0F) and answers a
+// parameter request (message 5 from the host): firmware, beta number, dropped-update count, block.
 using System.Net;
 using System.Net.Sockets;
 
@@ -19,6 +21,8 @@ public sealed class WidgetStandIn : IDisposable
     public const byte ReceiveOnChangeLabel = 8;
     public const byte SerialNumberLabel = 10;
     public const byte HardwareVersionLabel = 14;
+    public const byte PixieGetParamsMessage = 5;
+    public const byte PixieSetParamsMessage = 0x0F;
 
     private TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly object _gate = new();
@@ -44,6 +48,9 @@ public sealed class WidgetStandIn : IDisposable
     /// <summary>The data of the last label-6 frame (start code then channels).</summary>
     public byte[] LastDmx { get; private set; } = [];
     public int DmxFrameCount { get; private set; }
+
+    /// <summary>The DinPixie parameter block last written with message 0x0F.</summary>
+    public byte[] PixieParameters { get; private set; } = [];
 
     /// <summary>Every frame the host sent, as (label, data).</summary>
     public List<(byte Label, byte[] Data)> Received { get; } = new();
@@ -157,6 +164,12 @@ public sealed class WidgetStandIn : IDisposable
                 break;
             case HardwareVersionLabel:
                 Send(host, HardwareVersionLabel, [HardwareVersion]);
+                break;
+            case PixieSetParamsMessage:
+                PixieParameters = data;
+                break;
+            case PixieGetParamsMessage:
+                Send(host, PixieGetParamsMessage, [(byte)FirmwareVersion, (byte)(FirmwareVersion >> 8), 0, 0, 0, .. PixieParameters]);
                 break;
         }
 

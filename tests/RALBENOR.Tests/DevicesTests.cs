@@ -6,6 +6,8 @@ using RALBENOR.Merge;
 using RALBENOR.Output;
 using RALBENOR.Output.OutputDevices;
 using RALBENOR.Output.ProManaged;
+using RALBENOR.Output.ProManaged.DinPixie;
+using RALBENOR.Data.Enums;
 using RALBENOR.Output.ProManaged.FirmwareConverters;
 using RALBENOR.Output.Transform;
 using Xunit;
@@ -31,10 +33,19 @@ public sealed class DevicesTests : IDisposable
 
     public void Dispose() => _widget.Dispose();
 
+    private static readonly OutputConfig WidgetConfig =
+        new() { Address = "LUSB-01" + Serial, Type = DeviceType.DMX_USB_PRO, DeviceName = "DMX USB PRO", Method = OutputMethod.Usb };
+
     private static IDmxUsbDevice CreateWidget() =>
-        (IDmxUsbDevice)new OutputDeviceClassificator().CreateProManagedDevice(
-            OutputFabric.Instance.OutputHub,
-            new OutputConfig { Address = "LUSB-01" + Serial, Type = DeviceType.DMX_USB_PRO, DeviceName = "DMX USB PRO", Method = OutputMethod.Usb });
+        (IDmxUsbDevice)new OutputDeviceClassificator().CreateProManagedDevice(OutputFabric.Instance.OutputHub, WidgetConfig);
+
+    /// <summary>
+    /// The FTDI wrapper is one handle shared by every FTDI device, so a device's read pump is
+    /// stopped before the next test opens another one.
+    /// </summary>
+    private static ValueTask ReleaseAsync(OutputConfig config) =>
+        DeviceContainer.Instance.GetConnectedDevice(
+            OutputFabric.Instance.OutputHub.CreateDeviceEndpointDescription(config), RALBENOR.Data.Logger.SerilogLogger.Instance).DisposeAsync();
 
     [Fact]
     public async Task UsbWidget_ParametersRoundTrip_AndDmxFrameReachesTheWidget()
@@ -55,6 +66,7 @@ public sealed class DevicesTests : IDisposable
         // Label 6 carries the start code (0) and then the channels.
         Assert.Equal(513, _widget.LastDmx.Length);
         Assert.Equal((0, 255, 7), (_widget.LastDmx[0], _widget.LastDmx[1], _widget.LastDmx[512]));
+        await ReleaseAsync(WidgetConfig);
     }
 
     [Fact]
@@ -62,6 +74,34 @@ public sealed class DevicesTests : IDisposable
     {
         var device = (IProManagedDevice)CreateWidget();
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => device.SendDmxAsync(new byte[10], CancellationToken.None).AsTask());
+    }
+
+    [Fact]
+    public async Task DinPixie2_ParametersWrittenAreReadBack()
+    {
+        using var pixie = new WidgetStandIn(0x0A0B0C0D, PixieDriver.DinPixie2HardwareVersion, 0x0203);
+        pixie.Start();
+        const string pixieSerial = "EN077001";
+        Environment.SetEnvironmentVariable("FTD2XX_STANDIN", $"{pixieSerial}@127.0.0.1:{pixie.Port}");
+        var config = new OutputConfig { Address = "LUSB-02" + pixieSerial, Type = DeviceType.PixelUsbLedDriver, DeviceName = "DinPixie", Method = OutputMethod.Usb };
+        var driver = (IPixieDriver)new OutputDeviceClassificator().CreateProManagedDevice(OutputFabric.Instance.OutputHub, config);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        // Hardware version 0x32 switches the driver to the full DinPixie 2 parameter layout.
+        Assert.Equal(PixieDriver.DinPixie2HardwareVersion, await driver.QueryHardwareVersionAsync(timeout.Token));
+        var wanted = driver.DefaultParameters;
+        wanted.CommonParameters.OutputPixelOrder = PixelOrderingType.GRB;
+        wanted.CommonParameters.Dmx1StartAddress = 9;
+        wanted.CommonParameters.DmxPixelCountForOutput2 = 170;
+        wanted.CustomProtocolEnabled = (byte)NoYesType.Yes;
+        wanted.CustomResetTime = 80000;
+
+        var read = await driver.SetParametersAsync(wanted, timeout.Token);
+
+        Assert.Equal(wanted, read.Parameters);
+        Assert.Equal(0x0203, read.Firmware.FirmwareLSB | read.Firmware.FirmwareMSB << 8);
+        Assert.Equal(read, driver.CurrentParameters);
+        await ReleaseAsync(config);
     }
 
     private static async Task WaitUntil(Func<bool> done, CancellationToken token)
