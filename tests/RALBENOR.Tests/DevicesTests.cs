@@ -175,3 +175,46 @@ public sealed class FirmwareConverterTests
             converter.PrepareFirmwareForDeviceAsync(new byte[laid.Length + 1], CancellationToken.None));
     }
 }
+
+/// <summary>Footswitch reports from a RalbenorHw unit become click actions.</summary>
+public sealed class FootswitchTests
+{
+    private sealed class CountingAction : RALBENOR.Output.Footswitch.IFootswitchAction
+    {
+        public int Count;
+        public Task ExecuteActionAsync(CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Count);
+            return Task.CompletedTask;
+        }
+    }
+
+    private static void Report(RALBENOR.Output.Footswitch.RalbenorHwFootswitch footswitch, byte number, byte state) =>
+        footswitch.ProcessFootswitchData(new RALBENOR.Output.OutputDevices.Usb.Ralbenor.RalbenorHwFootswitchParameters { FootswitchNumber = number, FootswitchState = state });
+
+    [Fact]
+    public async Task PressAndRelease_RunsTheSingleClickActionOfThatPedalOnly()
+    {
+        var footswitch = new RALBENOR.Output.Footswitch.RalbenorHwFootswitch();
+        var service = new RALBENOR.Output.Footswitch.FootswitchService();
+        service.UseFootswitch(footswitch);
+        var pedal0 = new CountingAction();
+        var pedal1 = new CountingAction();
+        service.AddSingleClickAction(0, pedal0);
+        service.AddSingleClickAction(1, pedal1);
+
+        Report(footswitch, 0, 1);
+        Report(footswitch, 0, 0);
+
+        for (var i = 0; i < 100 && pedal0.Count == 0; i++) await Task.Delay(20);
+        Assert.Equal(1, pedal0.Count);
+        Assert.Equal(0, pedal1.Count);
+    }
+
+    [Fact]
+    public void ReportForAPedalTheUnitDoesNotHave_IsRefused()
+    {
+        var footswitch = new RALBENOR.Output.Footswitch.RalbenorHwFootswitch();
+        Assert.ThrowsAny<ArgumentException>(() => Report(footswitch, RALBENOR.Output.Footswitch.RalbenorHwFootswitch.FootswitchCount, 1));
+    }
+}
