@@ -11,7 +11,7 @@ using DORMEREL.Devices.MessageFilters;
 /// </summary>
 public abstract class OutputDevice : IOutputDevice
 {
-    private readonly IMessageBuffer _inputMessageBuffer = new MessageBuffer( 200 );
+    private readonly IMessageBuffer _inputMessageBuffer = new MessageBuffer( nameof(OutputDevice) );
 
     private DataReceivedHandler _DataReceived;
     private DeviceType _DeviceType = DeviceType.Unknown;
