@@ -5,6 +5,9 @@
 // 8 (receive DMX on change), 10 (serial number), 14 (hardware version), and emits 5 (received DMX).
 // As a DinPixie it also keeps the parameter block the host writes (message 0x0F) and answers a
 // parameter request (message 5 from the host): firmware, beta number, dropped-update count, block.
+// As a DMX USB Pro Mk2 it holds a standalone-show memory: label 0xE8 carries "ERB"+block (erase a
+// 256-byte block), "WRB"+position+data (write) and the start/stop words, 0xE9 asks for the memory
+// size and busy flag, 0xEA reads length bytes at a position (answered with position + data).
 using System.Net;
 using System.Net.Sockets;
 
@@ -23,6 +26,10 @@ public sealed class WidgetStandIn : IDisposable
     public const byte HardwareVersionLabel = 14;
     public const byte PixieGetParamsMessage = 5;
     public const byte PixieSetParamsMessage = 0x0F;
+    public const byte ShowControlLabel = 0xE8;
+    public const byte ShowQueryLabel = 0xE9;
+    public const byte ShowReadLabel = 0xEA;
+    public const int ShowBlockSize = 256;
 
     private TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly object _gate = new();
@@ -51,6 +58,9 @@ public sealed class WidgetStandIn : IDisposable
 
     /// <summary>The DinPixie parameter block last written with message 0x0F.</summary>
     public byte[] PixieParameters { get; private set; } = [];
+
+    /// <summary>The standalone-show memory (erased bytes read 0xFF).</summary>
+    public byte[] ShowMemory { get; } = Enumerable.Repeat((byte)0xFF, 64 * 1024).ToArray();
 
     /// <summary>Every frame the host sent, as (label, data).</summary>
     public List<(byte Label, byte[] Data)> Received { get; } = new();
@@ -167,6 +177,20 @@ public sealed class WidgetStandIn : IDisposable
                 break;
             case PixieSetParamsMessage:
                 PixieParameters = data;
+                break;
+            case ShowControlLabel when data.Length >= 5 && data[0] == (byte)'E' && data[1] == (byte)'R' && data[2] == (byte)'B':
+                Array.Fill(ShowMemory, (byte)0xFF, BitConverter.ToUInt16(data, 3) * ShowBlockSize, ShowBlockSize);
+                break;
+            case ShowControlLabel when data.Length >= 7 && data[0] == (byte)'W' && data[1] == (byte)'R' && data[2] == (byte)'B':
+                data.AsSpan(7).CopyTo(ShowMemory.AsSpan(BitConverter.ToInt32(data, 3)));
+                break;
+            case ShowQueryLabel:
+                Send(host, ShowQueryLabel, [.. BitConverter.GetBytes((uint)ShowMemory.Length), 0]);
+                break;
+            case ShowReadLabel when data.Length >= 6:
+                var position = BitConverter.ToInt32(data, 0);
+                var length = Math.Min(BitConverter.ToUInt16(data, 4), ShowMemory.Length - position);
+                Send(host, ShowReadLabel, [.. BitConverter.GetBytes(position), .. ShowMemory.AsSpan(position, length)]);
                 break;
             case PixieGetParamsMessage:
                 Send(host, PixieGetParamsMessage, [(byte)FirmwareVersion, (byte)(FirmwareVersion >> 8), 0, 0, 0, .. PixieParameters]);

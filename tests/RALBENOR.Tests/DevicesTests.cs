@@ -104,6 +104,33 @@ public sealed class DevicesTests : IDisposable
         await ReleaseAsync(config);
     }
 
+    [Fact]
+    public async Task Mk2StandaloneShow_WrittenShowIsReadBack()
+    {
+        using var mk2 = new WidgetStandIn(0x0E0F1011, 2, 0x0210);
+        mk2.Start();
+        const string mk2Serial = "EN099002";
+        Environment.SetEnvironmentVariable("FTD2XX_STANDIN", $"{mk2Serial}@127.0.0.1:{mk2.Port}");
+        var config = new OutputConfig { Address = "LUSB-03" + mk2Serial, Type = DeviceType.DMX_USB_PRO_MK2, DeviceName = "DMX USB PRO MK2", Method = OutputMethod.Usb };
+        var device = (IDmxUsbProMk2Device)new OutputDeviceClassificator().CreateProManagedDevice(OutputFabric.Instance.OutputHub, config);
+        var start = DateTimeOffset.UnixEpoch;
+        var frames = Enumerable.Range(0, 3).Select(i => new RALBENOR.Output.ProManaged.StandaloneShow.StandaloneShowFrame
+        {
+            ReceivedAtUtc = start.AddMilliseconds(40 * i),
+            Universes = [Enumerable.Repeat((byte)(10 * (i + 1)), 512)],
+        }).ToList();
+        var show = device.EshowSerializer!.Serialize(new RALBENOR.Output.Models.EshowParameters { Name = "Loop", FramesCount = 3 }, frames, start.AddMilliseconds(120));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        await device.ShowWriteAsync(show, static (_, _) => Task.CompletedTask, timeout.Token);
+        var read = await device.ShowReadAsync(static (_, _) => Task.CompletedTask, timeout.Token);
+
+        Assert.Equal(show, read);
+        var back = device.EshowSerializer.Deserialize(read);
+        Assert.Equal(3, back.Frames.Count());
+        await ReleaseAsync(config);
+    }
+
     private static async Task WaitUntil(Func<bool> done, CancellationToken token)
     {
         while (!done()) await Task.Delay(20, token);

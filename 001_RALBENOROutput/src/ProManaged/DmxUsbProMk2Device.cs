@@ -289,17 +289,17 @@ namespace RALBENOR.Output.ProManaged
         }
 
         /// <summary>
-        /// Returns the payload that starts at offset 15. It is cut to the length the message
-        /// reports, but never beyond the packet's end. For example, a reported length of 4 gives
-        /// bytes 15..18 when the packet is long enough.
+        /// Returns the payload that starts after the 4-byte header (start, label, length). It is cut
+        /// to the length the message reports, but never beyond the packet's end. For example, a
+        /// reported length of 4 gives bytes 4..7 when the packet is long enough.
         /// </summary>
         public static byte[] GetPacketData(byte[] devicePacket)
         {
             Guard.IsNotNull(devicePacket, nameof(devicePacket));
-            const int STARTCODE_OFS = 15;
+            const int STARTCODE_OFS = DmxUsbProConstants.PacketDataStartPosition;
             var datalength = DmxUsbProUtils.GetMessageDataLength(devicePacket) + STARTCODE_OFS;
-            // Clamping stops the range from running past a short packet. A packet shorter than 15
-            // bytes still throws.
+            // Clamping stops the range from running past a short packet. A packet shorter than the
+            // header still throws.
             var maxLength = Math.Min(datalength, devicePacket.Length);
             // remove the message header and the leading STARTCODE that is also in the packet.
             var data = devicePacket[STARTCODE_OFS..maxLength];
