@@ -18,7 +18,7 @@ public sealed class EspFabric : IEspFabric {
 		// Every ESP packet built here starts with the same ASCII identifier. EspMessageFilter
 		// relies on that prefix to recognise replies.
 		EspConstants.EspPollType espPoll = new() {
-			Identifier = "Art-Net".ToCharArray(),
+			Identifier = EspConstants.PollIdentifier.ToCharArray(),
 			Type = pollType
 		};
 		return espPoll;
@@ -37,7 +37,7 @@ public sealed class EspFabric : IEspFabric {
 		// The MAC string is converted by DeviceUtils. What it accepts or rejects is decided there.
 		byte[] mac = DeviceUtils.ConvertMacAddressToBytes(macAddress);
 		EspConstants.EsFirmwareForceUpdatePacket espPacket = new() {
-			Identifier = "Art-Net".ToCharArray(),
+			Identifier = EspConstants.ResetIdentifier.ToCharArray(),
 			Mac = mac,
 			Type = nodeType
 		};
@@ -56,7 +56,7 @@ public sealed class EspFabric : IEspFabric {
 		byte[] macAddress = new byte[33];
 		byte[] outputThing = new byte[4];
 		EspConstants.EsFirmwareForceUpdatePacket espPacket = new() {
-			Identifier = "Art-Net".ToCharArray(),
+			Identifier = EspConstants.ResetIdentifier.ToCharArray(),
 			Mac = macAddress,
 			Type = outputThing
 		};
@@ -70,7 +70,7 @@ public sealed class EspFabric : IEspFabric {
 	/// <returns>new EspPollReplyType0 struct</returns>
 	public EspConstants.EspPollReplyType0 GetEspPollReplyType0() {
 		EspConstants.EspPollReplyType0 type0 = new() {
-			Identifier = "Art-Net".ToCharArray()
+			Identifier = EspConstants.ReplyIdentifier.ToCharArray()
 		};
 		return type0;
 	}
@@ -82,7 +82,7 @@ public sealed class EspFabric : IEspFabric {
 	/// <returns>new EspPollReplyType1 struct</returns>
 	public EspConstants.EspPollReplyType1 GetEspPollReplyType1() {
 		EspConstants.EspPollReplyType1 type1 = new() {
-			Identifier = "Art-Net".ToCharArray()
+			Identifier = EspConstants.ReplyIdentifier.ToCharArray()
 		};
 		return type1;
 	}
@@ -117,7 +117,7 @@ public sealed class EspFabric : IEspFabric {
 		// The filter's required length is the serialized size of the default struct. A reply of
 		// any other length is ignored by this handler.
 		byte[] testBytes = GetEspReplyTestBytes(replyType);
-		return new EspMessageFilter("Art-Net", testBytes.Length);
+		return new EspMessageFilter(EspConstants.ReplyIdentifier, testBytes.Length);
 	}
 
 	/// <summary>
