@@ -1,0 +1,247 @@
+using DmxUsbWidget;
+using DORMEREL.Devices.Data;
+using RALBENOR.Data;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Merge;
+using RALBENOR.Output;
+using RALBENOR.Output.OutputDevices;
+using RALBENOR.Output.ProManaged;
+using RALBENOR.Output.ProManaged.DinPixie;
+using RALBENOR.Data.Enums;
+using RALBENOR.Output.ProManaged.FirmwareConverters;
+using RALBENOR.Output.Transform;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+/// <summary>
+/// USB DMX widget through the program's own FTDI path (classificator → hub → device container →
+/// Ftd2xxNetDevice → FTD2XX_NET stand-in → widget stand-in on 127.0.0.1).
+/// </summary>
+[Collection(nameof(DevicesTests))]
+public sealed class DevicesTests : IDisposable
+{
+    // FTDI configs keep a 7-character location prefix in front of the serial (OutputHub strips it).
+    private const string Serial = "EN055123";
+    private readonly WidgetStandIn _widget = new(0x01020304, 1, 0x0144);
+
+    public DevicesTests()
+    {
+        _widget.Start();
+        Environment.SetEnvironmentVariable("FTD2XX_STANDIN", $"{Serial}@127.0.0.1:{_widget.Port}");
+    }
+
+    public void Dispose() => _widget.Dispose();
+
+    private static readonly OutputConfig WidgetConfig =
+        new() { Address = "LUSB-01" + Serial, Type = DeviceType.DMX_USB_PRO, DeviceName = "DMX USB PRO", Method = OutputMethod.Usb };
+
+    private static IDmxUsbDevice CreateWidget() =>
+        (IDmxUsbDevice)new OutputDeviceClassificator().CreateProManagedDevice(OutputFabric.Instance.OutputHub, WidgetConfig);
+
+    /// <summary>
+    /// The FTDI wrapper is one handle shared by every FTDI device, so a device's read pump is
+    /// stopped before the next test opens another one.
+    /// </summary>
+    private static ValueTask ReleaseAsync(OutputConfig config) =>
+        DeviceContainer.Instance.GetConnectedDevice(
+            OutputFabric.Instance.OutputHub.CreateDeviceEndpointDescription(config), RALBENOR.Data.Logger.SerilogLogger.Instance).DisposeAsync();
+
+    [Fact]
+    public async Task UsbWidget_ParametersRoundTrip_AndDmxFrameReachesTheWidget()
+    {
+        var device = CreateWidget();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        await device.SetParametersForPort1Async(new DmxUsbProSetParamsType { BreakTime = 12, MaBTime = 3, RefreshRate = 30 }, timeout.Token);
+        var read = await device.GetParametersForPort1Async(timeout.Token);
+        Assert.Equal((12, 3, 30), (read.BreakTime, read.MaBTime, read.RefreshRate));
+        Assert.Equal(0x0144, read.Firmware.FirmwareLSB | read.Firmware.FirmwareMSB << 8);
+
+        var dmx = new byte[512];
+        dmx[0] = 255;
+        dmx[511] = 7;
+        await ((IProManagedDevice)device).SendDmxAsync(dmx, timeout.Token);
+        await WaitUntil(() => _widget.DmxFrameCount > 0, timeout.Token);
+        // Label 6 carries the start code (0) and then the channels.
+        Assert.Equal(513, _widget.LastDmx.Length);
+        Assert.Equal((0, 255, 7), (_widget.LastDmx[0], _widget.LastDmx[1], _widget.LastDmx[512]));
+        await ReleaseAsync(WidgetConfig);
+    }
+
+    [Fact]
+    public async Task UsbWidget_RefusesAFrameShorterThanTheDmxMinimum()
+    {
+        var device = (IProManagedDevice)CreateWidget();
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => device.SendDmxAsync(new byte[10], CancellationToken.None).AsTask());
+    }
+
+    [Fact]
+    public async Task DinPixie2_ParametersWrittenAreReadBack()
+    {
+        using var pixie = new WidgetStandIn(0x0A0B0C0D, PixieDriver.DinPixie2HardwareVersion, 0x0203);
+        pixie.Start();
+        const string pixieSerial = "EN077001";
+        Environment.SetEnvironmentVariable("FTD2XX_STANDIN", $"{pixieSerial}@127.0.0.1:{pixie.Port}");
+        var config = new OutputConfig { Address = "LUSB-02" + pixieSerial, Type = DeviceType.PixelUsbLedDriver, DeviceName = "DinPixie", Method = OutputMethod.Usb };
+        var driver = (IPixieDriver)new OutputDeviceClassificator().CreateProManagedDevice(OutputFabric.Instance.OutputHub, config);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        // Hardware version 0x32 switches the driver to the full DinPixie 2 parameter layout.
+        Assert.Equal(PixieDriver.DinPixie2HardwareVersion, await driver.QueryHardwareVersionAsync(timeout.Token));
+        var wanted = driver.DefaultParameters;
+        wanted.CommonParameters.OutputPixelOrder = PixelOrderingType.GRB;
+        wanted.CommonParameters.Dmx1StartAddress = 9;
+        wanted.CommonParameters.DmxPixelCountForOutput2 = 170;
+        wanted.CustomProtocolEnabled = (byte)NoYesType.Yes;
+        wanted.CustomResetTime = 80000;
+
+        var read = await driver.SetParametersAsync(wanted, timeout.Token);
+
+        Assert.Equal(wanted, read.Parameters);
+        Assert.Equal(0x0203, read.Firmware.FirmwareLSB | read.Firmware.FirmwareMSB << 8);
+        Assert.Equal(read, driver.CurrentParameters);
+        await ReleaseAsync(config);
+    }
+
+    [Fact]
+    public async Task Mk2StandaloneShow_WrittenShowIsReadBack()
+    {
+        using var mk2 = new WidgetStandIn(0x0E0F1011, 2, 0x0210);
+        mk2.Start();
+        const string mk2Serial = "EN099002";
+        Environment.SetEnvironmentVariable("FTD2XX_STANDIN", $"{mk2Serial}@127.0.0.1:{mk2.Port}");
+        var config = new OutputConfig { Address = "LUSB-03" + mk2Serial, Type = DeviceType.DMX_USB_PRO_MK2, DeviceName = "DMX USB PRO MK2", Method = OutputMethod.Usb };
+        var device = (IDmxUsbProMk2Device)new OutputDeviceClassificator().CreateProManagedDevice(OutputFabric.Instance.OutputHub, config);
+        var start = DateTimeOffset.UnixEpoch;
+        var frames = Enumerable.Range(0, 3).Select(i => new RALBENOR.Output.ProManaged.StandaloneShow.StandaloneShowFrame
+        {
+            ReceivedAtUtc = start.AddMilliseconds(40 * i),
+            Universes = [Enumerable.Repeat((byte)(10 * (i + 1)), 512)],
+        }).ToList();
+        var show = device.EshowSerializer!.Serialize(new RALBENOR.Output.Models.EshowParameters { Name = "Loop", FramesCount = 3 }, frames, start.AddMilliseconds(120));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        await device.ShowWriteAsync(show, static (_, _) => Task.CompletedTask, timeout.Token);
+        var read = await device.ShowReadAsync(static (_, _) => Task.CompletedTask, timeout.Token);
+
+        Assert.Equal(show, read);
+        var back = device.EshowSerializer.Deserialize(read);
+        Assert.Equal(3, back.Frames.Count());
+        await ReleaseAsync(config);
+    }
+
+    private static async Task WaitUntil(Func<bool> done, CancellationToken token)
+    {
+        while (!done()) await Task.Delay(20, token);
+    }
+}
+
+/// <summary>The output transform: grand master and virtual dimmers act on intensity channels only.</summary>
+public sealed class OutputTransformTests
+{
+    private static ChannelTypeMap.FixtureEntry Rgbd(Guid id, ushort start, bool virtualDimmer) => new()
+    {
+        Universe = 0,
+        StartChannel = start,
+        Channels = [(0, ChannelType.Dimmer, false, -1), (1, ChannelType.Red, false, -1), (2, ChannelType.Green, false, -1)],
+        HasVirtualDimmer = virtualDimmer,
+        FixtureId = id,
+    };
+
+    [Fact]
+    public void MasterAndVirtualDimmer_ScaleDimmers_AndLeaveColoursAlone()
+    {
+        var a = Guid.NewGuid();
+        var b = Guid.NewGuid();
+        var map = new ChannelTypeMap();
+        map.Rebuild([Rgbd(a, 0, true), Rgbd(b, 10, false)]);
+        var frame = new byte[512];
+        frame[0] = 200; frame[1] = 100; frame[10] = 200; frame[11] = 100;
+        var snapshot = new OutputSnapshot(0, 1, frame, 1);
+        var output = new byte[512];
+        var mapSnapshot = map.GetSnapshot();
+
+        new OutputTransform(map, new Random(1)).Apply(snapshot, 0, output, 0.5, mapSnapshot,
+            map.GetVirtualDimmersForUniverse(mapSnapshot, 0), new Dictionary<Guid, byte> { [a] = 0 });
+
+        Assert.Equal(1, map.GetPatchedUniverseCount());
+        Assert.Equal(0, output[0]);            // master 0.5 and virtual dimmer 0
+        Assert.InRange(output[10], 100, 101);  // master 0.5 only (dithered)
+        Assert.Equal((100, 100), (output[1], output[11]));
+    }
+
+    [Fact]
+    public void Poison_ShiftsTheUniverseByTheCalibrationOffset()
+    {
+        var map = new ChannelTypeMap();
+        var frame = new byte[512];
+        frame[0] = 50;
+        var output = new byte[512];
+        var mapSnapshot = map.GetSnapshot();
+
+        new OutputTransform(map, new Random(1)).Apply(new OutputSnapshot(0, 1, frame, 1), 0, output, 1.0, mapSnapshot,
+            map.GetVirtualDimmersForUniverse(mapSnapshot, 0), new Dictionary<Guid, byte>(), new OutputPoison { CalibrationOffset = 3 });
+
+        Assert.Equal((0, 50), (output[0], output[3]));
+    }
+}
+
+/// <summary>Firmware images are laid out on the widget's flash pages.</summary>
+public sealed class FirmwareConverterTests
+{
+    [Fact]
+    public async Task DmxProImage_IsPaddedToTheFlash_AndATooLargeImageIsRefused()
+    {
+        var converter = new OutputDeviceClassificator().GetFirmwareConverter(DeviceType.DMX_USB_PRO, 1, null);
+        var laid = await converter.PrepareFirmwareForDeviceAsync([1, 2, 3], CancellationToken.None);
+
+        Assert.Equal(converter.CountOfFirmwarePages * converter.PageSize, laid.Length);
+        Assert.Equal(new byte[] { 1, 2, 3, 0xFF }, laid[..4]);
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            converter.PrepareFirmwareForDeviceAsync(new byte[laid.Length + 1], CancellationToken.None));
+    }
+}
+
+/// <summary>Footswitch reports from a RalbenorHw unit become click actions.</summary>
+public sealed class FootswitchTests
+{
+    private sealed class CountingAction : RALBENOR.Output.Footswitch.IFootswitchAction
+    {
+        public int Count;
+        public Task ExecuteActionAsync(CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Count);
+            return Task.CompletedTask;
+        }
+    }
+
+    private static void Report(RALBENOR.Output.Footswitch.RalbenorHwFootswitch footswitch, byte number, byte state) =>
+        footswitch.ProcessFootswitchData(new RALBENOR.Output.OutputDevices.Usb.Ralbenor.RalbenorHwFootswitchParameters { FootswitchNumber = number, FootswitchState = state });
+
+    [Fact]
+    public async Task PressAndRelease_RunsTheSingleClickActionOfThatPedalOnly()
+    {
+        var footswitch = new RALBENOR.Output.Footswitch.RalbenorHwFootswitch();
+        var service = new RALBENOR.Output.Footswitch.FootswitchService();
+        service.UseFootswitch(footswitch);
+        var pedal0 = new CountingAction();
+        var pedal1 = new CountingAction();
+        service.AddSingleClickAction(0, pedal0);
+        service.AddSingleClickAction(1, pedal1);
+
+        Report(footswitch, 0, 1);
+        Report(footswitch, 0, 0);
+
+        for (var i = 0; i < 100 && pedal0.Count == 0; i++) await Task.Delay(20);
+        Assert.Equal(1, pedal0.Count);
+        Assert.Equal(0, pedal1.Count);
+    }
+
+    [Fact]
+    public void ReportForAPedalTheUnitDoesNotHave_IsRefused()
+    {
+        var footswitch = new RALBENOR.Output.Footswitch.RalbenorHwFootswitch();
+        Assert.ThrowsAny<ArgumentException>(() => Report(footswitch, RALBENOR.Output.Footswitch.RalbenorHwFootswitch.FootswitchCount, 1));
+    }
+}
