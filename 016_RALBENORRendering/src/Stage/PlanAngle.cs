@@ -7,6 +7,9 @@ public static class PlanAngle
 {
     public const float DegToRad = MathF.PI / 180f;
 
+    /// <summary>A half turn, in degrees: the heading of the reverse direction is the heading plus this.</summary>
+    public const float HalfTurn = 180f;
+
     /// <summary>
     /// Normalises <paramref name="degrees" /> into the half-open interval
     /// <c>[0, 360)</c>.

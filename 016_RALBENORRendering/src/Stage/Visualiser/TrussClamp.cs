@@ -29,7 +29,7 @@ public static class TrussClamp
     /// <param name="trussHeading">The truss's heading, in degrees</param>
     /// <param name="rotation">The yaw the strip is hung at</param>
     public static ClampTurn Facing(float trussHeading, float rotation) =>
-        Aligned(trussHeading, rotation) == PlanAngle.Wrap(trussHeading) ? ClampTurn.Same : ClampTurn.Opposite;
+        Aligned(trussHeading, rotation) == PlanAngle.Wrap(trussHeading) ? ClampTurn.WithTheTruss : ClampTurn.Reversed;
 
     /// <summary>
     /// Which face of the truss a strip is held to
@@ -56,5 +56,5 @@ public static class TrussClamp
     /// <param name="clamp">Which of the truss's two faces is chosen</param>
     /// <param name="trussHeading">The truss's heading, in degrees</param>
     public static float HeadingOf(ClampTurn clamp, float trussHeading) =>
-        PlanAngle.Wrap(clamp == ClampTurn.Opposite ? trussHeading + PlanAngle.HalfTurn : trussHeading);
+        PlanAngle.Wrap(clamp == ClampTurn.Reversed ? trussHeading + PlanAngle.HalfTurn : trussHeading);
 }
