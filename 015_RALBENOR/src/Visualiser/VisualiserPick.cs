@@ -17,5 +17,6 @@ public enum VisualiserPick
 {
     Fixture,
     Box,
-    Empty
+    Empty,
+    Click
 }

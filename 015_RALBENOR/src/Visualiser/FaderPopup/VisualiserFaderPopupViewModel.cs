@@ -233,6 +233,13 @@ public sealed partial class VisualiserFaderPopupViewModel : ReactiveObject, ISho
         FollowSelection();
     }
 
+    /// <summary>Moves the card to the last picked pieces; when none of them is a patched fixture the card stays as it was.</summary>
+    private void FollowSelection()
+    {
+        if (!OpenResolved(vis.LastClickedPiece))
+            RaiseState();
+    }
+
     /// <summary>Following just began: a card already open stays where it is; otherwise it follows the selection.</summary>
     private void OnFollowingStarted()
     {
@@ -266,9 +273,9 @@ public sealed partial class VisualiserFaderPopupViewModel : ReactiveObject, ISho
         // ids did not. FixtureId and IsOpen stay the same, so only the list-derived properties are
         // raised.
         Retrack();
-        RaisePropertyChanged(nameof(Fixture));
-        RaisePropertyChanged(nameof(Fixtures));
-        RaisePropertyChanged(nameof(ShowsOnePanel));
+        this.RaisePropertyChanged(nameof(Fixture));
+        this.RaisePropertyChanged(nameof(Fixtures));
+        this.RaisePropertyChanged(nameof(ShowsOnePanel));
     }
 
     /// <summary>Zoomed ids → the patched presenters the card shows; unknown and unpatched ids drop silently.</summary>
@@ -314,13 +321,13 @@ public sealed partial class VisualiserFaderPopupViewModel : ReactiveObject, ISho
     /// <summary>Raises every derived property the card binds to.</summary>
     private void RaiseState()
     {
-        RaisePropertyChanged(nameof(FixtureId));
-        RaisePropertyChanged(nameof(Fixture));
-        RaisePropertyChanged(nameof(Fixtures));
-        RaisePropertyChanged(nameof(IsOpen));
-        RaisePropertyChanged(nameof(ShowsOnePanel));
-        RaisePropertyChanged(nameof(IsFollowing));
-        RaisePropertyChanged(nameof(ShowsPickHint));
-        RaisePropertyChanged(nameof(IsCardShown));
+        this.RaisePropertyChanged(nameof(FixtureId));
+        this.RaisePropertyChanged(nameof(Fixture));
+        this.RaisePropertyChanged(nameof(Fixtures));
+        this.RaisePropertyChanged(nameof(IsOpen));
+        this.RaisePropertyChanged(nameof(ShowsOnePanel));
+        this.RaisePropertyChanged(nameof(IsFollowing));
+        this.RaisePropertyChanged(nameof(ShowsPickHint));
+        this.RaisePropertyChanged(nameof(IsCardShown));
     }
 }
