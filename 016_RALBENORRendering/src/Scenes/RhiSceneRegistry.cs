@@ -36,6 +36,7 @@ public static class RhiSceneRegistry
             ["Shockwave"] = () => new ShockwaveRhiScene(),
             ["SineWave"] = () => new SineWaveRhiScene(),
             ["Squares"] = () => new SquaresRhiScene(),
+            ["StarfieldWarp"] = () => new StarfieldWarpRhiScene(),
             ["TunnelDisco"] = () => new TunnelDiscoRhiScene(),
             ["Voronoi"] = () => new VoronoiRhiScene(),
         }.ToImmutableDictionary(StringComparer.OrdinalIgnoreCase);
