@@ -6,11 +6,13 @@ using RALBENOR.Data.Services;
 using RALBENOR.Mutations;
 using RALBENOR.Rendering.Abstractions;
 using RALBENOR.Rendering.Core;
+using RALBENOR.Rendering.Decoders.Video;
 using RALBENOR.Rendering.Models;
 using RALBENOR.Rendering.Outputs;
 using RALBENOR.Rendering.Rhi.Null;
 using RALBENOR.Rendering.Scenes;
 using RALBENOR.Rendering.Services;
+using RALBENOR.Rendering.Sources.Pixel;
 using RALBENOR.Rendering.Sources.Rhi;
 using RALBENOR.Visualiser;
 using SkiaSharp;
@@ -128,6 +130,30 @@ public sealed class RenderingTests : IDisposable
         Assert.Equal(new byte[] { 255, 255, 255, 255 }, chain[^1]);
         Assert.Null(GoboImageDecoder.DecodeMipChain([1, 2, 3], 8));
         Assert.Throws<ArgumentOutOfRangeException>(() => GoboImageDecoder.DecodeMipChain([], 6));
+    }
+
+    [Fact]
+    public async Task Video_source_refuses_a_missing_file_and_one_that_is_not_a_movie_before_decoding()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            string text = Path.Combine(dir, "clip.mp4");
+            await File.WriteAllTextAsync(text, "not a movie at all");
+            VideoSource Source(string path) => new(VideoDecoderFactory.Create()) { Id = "video-1", Name = "Clip", FilePath = path };
+
+            using (var missing = Source(Path.Combine(dir, "gone.mp4")))
+                await Assert.ThrowsAsync<FileNotFoundException>(missing.InitializeAsync);
+            using (var renamed = Source(text))
+            {
+                var error = await Assert.ThrowsAsync<InvalidDataException>(renamed.InitializeAsync);
+                Assert.Contains("Not a video file", error.Message);
+            }
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
     }
 
     public class Unused : DispatchProxy

@@ -12,5 +12,6 @@ public enum SourceType
     Shader,
     Video,
     NDI,
-    Image
+    Image,
+    Pixel
 }
