@@ -133,6 +133,32 @@ public sealed class RenderingTests : IDisposable
     }
 
     [Fact]
+    public async Task Video_source_opens_a_movie_through_the_decoder_stand_in_and_serves_frames_of_its_size()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"clip-{Guid.NewGuid():N}.mp4");
+        // A 64x48 video track of 50 samples over 1200 / 600 = 2 seconds.
+        await File.WriteAllBytesAsync(path, [.. Box("ftyp", "isom"u8.ToArray(), U32(512)), .. Box("moov",
+            Box("mvhd", new byte[100]),
+            Box("trak", Box("tkhd", new byte[76], U32(64 << 16), U32(48 << 16)), Box("mdia",
+                Box("mdhd", U32(0), U32(0), U32(0), U32(600), U32(1200), U32(0)),
+                Box("hdlr", U32(0), U32(0), "vide"u8.ToArray(), new byte[13]),
+                Box("minf", Box("stbl", Box("stsd", U32(0), U32(1), Box("avc1", new byte[78])), Box("stts", U32(0), U32(1), U32(50), U32(24)))))))]);
+        using var video = new VideoSource(VideoDecoderFactory.Create()) { Id = "video-1", Name = "Clip", FilePath = path };
+
+        await video.InitializeAsync();
+
+        Assert.Equal((64, 48, 2.0, 25.0), (video.Width, video.Height, video.DurationSeconds, video.FramesPerSecond));
+        Assert.True(video.FirstFrameReady);
+        Assert.Equal((64, 48, 64 * 48 * 4), (video.GetCurrentFrame().Width, video.GetCurrentFrame().Height, video.GetCurrentFrame().Pixels.Length));
+        File.Delete(path);
+    }
+
+    private static byte[] U32(uint value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
+
+    private static byte[] Box(string type, params byte[][] content) =>
+        [.. U32((uint)(8 + content.Sum(c => c.Length))), .. System.Text.Encoding.ASCII.GetBytes(type), .. content.SelectMany(c => c)];
+
+    [Fact]
     public async Task Video_source_refuses_a_missing_file_and_one_that_is_not_a_movie_before_decoding()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;

@@ -18,9 +18,10 @@ public static class VideoDecoderFactory
 
     /// <summary>
     /// Creates a video decoder for the current platform. The device handle is not used by this decoder.
+    /// Without the native AVFoundation decoder (any system but macOS) the stand-in reads the file's metadata only.
     /// </summary>
     public static IVideoDecoder Create(nint sharedD3D11Device)
     {
-        return new AvFoundationDecoder();
+        return OperatingSystem.IsMacOS() ? new AvFoundationDecoder() : new NullVideoDecoder();
     }
 }
