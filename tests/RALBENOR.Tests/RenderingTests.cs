@@ -1,4 +1,6 @@
 using System.Reflection;
+using RALBENOR.Avalonia.Models.LedMapping;
+using RALBENOR.Data.Logger;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State;
@@ -50,22 +52,24 @@ public sealed class RenderingTests : IDisposable
     }
 
     [Fact]
-    public async Task Scene_registry_resolves_the_stored_scene_type_names_and_the_scene_renders_on_the_null_device()
+    public async Task Scene_description_becomes_its_registered_scene_and_renders_on_the_null_device()
     {
-        // The content source factory looks scenes up by the SceneTypeEnum member name.
+        var factory = new ContentSourceFactory(DispatchProxy.Create<IRalbenorLogger, Quiet>());
+        // The registry is keyed by the scene type names the factory looks up.
         Assert.All(RhiSceneRegistry.AvailableNames, n => Assert.True(Enum.TryParse<SceneTypeEnum>(n, out _), n));
-        Assert.True(RhiSceneRegistry.Contains(nameof(SceneTypeEnum.Lines)));
-        Assert.True(RhiSceneRegistry.Contains("rotatinggrid"));
+
+        var source = Assert.IsType<RhiSceneContentSource>(factory.CreateContentSource(new SceneVariation(SceneTypeEnum.Kaleidoscope, "Slow")));
+        // A scene type with no scene of its own falls back to the Lines scene.
+        var fallback = Assert.IsType<RhiSceneContentSource>(factory.CreateContentSource(new SceneVariation(SceneTypeEnum.VideoScene, "Clip")));
+        Assert.Equal(("Kaleidoscope", "Lines"), (source.Name, fallback.Name));
 
         await _service.InitializeAsync();
-        IRhiScene scene = RhiSceneRegistry.Create(nameof(SceneTypeEnum.Kaleidoscope));
-        await _service.CreateCanvasRenderingAsync("c1", "Canvas", Guid.NewGuid(), Config,
-            initialSource: new RhiSceneContentSource("scene", scene));
+        await _service.CreateCanvasRenderingAsync("c1", "Canvas", Guid.NewGuid(), Config, initialSource: source);
         _service.Start();
         Step(2);
 
         var rhi = Assert.IsType<NullRhi>(_service.RhiEngine.Rhi);
-        Assert.True(scene.IsInitialized);
+        Assert.True(source.Scene.IsInitialized);
         Assert.True(rhi.Stats.DrawCalls >= 2);
     }
 
@@ -133,7 +137,7 @@ public sealed class RenderingTests : IDisposable
     }
 
     [Fact]
-    public async Task Video_source_opens_a_movie_through_the_decoder_stand_in_and_serves_frames_of_its_size()
+    public async Task Video_scene_becomes_a_video_source_opened_by_the_decoder_stand_in_with_frames_of_its_size()
     {
         string path = Path.Combine(Path.GetTempPath(), $"clip-{Guid.NewGuid():N}.mp4");
         // A 64x48 video track of 50 samples over 1200 / 600 = 2 seconds.
@@ -143,7 +147,8 @@ public sealed class RenderingTests : IDisposable
                 Box("mdhd", U32(0), U32(0), U32(0), U32(600), U32(1200), U32(0)),
                 Box("hdlr", U32(0), U32(0), "vide"u8.ToArray(), new byte[13]),
                 Box("minf", Box("stbl", Box("stsd", U32(0), U32(1), Box("avc1", new byte[78])), Box("stts", U32(0), U32(1), U32(50), U32(24)))))))]);
-        using var video = new VideoSource(VideoDecoderFactory.Create()) { Id = "video-1", Name = "Clip", FilePath = path };
+        var factory = new ContentSourceFactory(DispatchProxy.Create<IRalbenorLogger, Quiet>());
+        using var video = Assert.IsType<VideoSource>(factory.CreateContentSource(new VideoSceneDescription(path)));
 
         await video.InitializeAsync();
 
@@ -180,6 +185,11 @@ public sealed class RenderingTests : IDisposable
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    public class Quiet : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => null;
     }
 
     public class Unused : DispatchProxy

@@ -32,7 +32,7 @@ public sealed class VideoSceneDescription : ISceneDescription, IMemento<VideoSce
     /// Checked against the disk on every read, so the result can change between calls.
     /// </summary>
     public bool IsFileMissing => !File.Exists(FilePath);
-    public SceneTypeEnum SceneType => SceneTypeEnum.Video;
+    public SceneTypeEnum SceneType => SceneTypeEnum.VideoScene;
 
     public void UpdateFilePath(string newFilePath)
     {
