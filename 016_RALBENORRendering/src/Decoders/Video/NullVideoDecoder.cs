@@ -17,11 +17,11 @@ public sealed class NullVideoDecoder : IVideoDecoder
 
     public void Initialize(string filePath)
     {
-        byte[] file = File.ReadAllBytes(filePath);
+        byte[] moov = ReadMovieBox(filePath);
         Track? video = null;
-        foreach (var trak in Boxes(file, 0, file.Length, "moov", "trak"))
+        foreach (var trak in Boxes(moov, 0, moov.Length, "trak"))
         {
-            var track = ReadTrack(file, trak.Start, trak.End);
+            var track = ReadTrack(moov, trak.Start, trak.End);
             if (track is { Handler: "vide" })
             {
                 video = track;
@@ -90,6 +90,43 @@ public sealed class NullVideoDecoder : IVideoDecoder
         var stsd = Boxes(file, start, end, "mdia", "minf", "stbl", "stsd").FirstOrDefault();
         string codec = stsd.End - stsd.Start >= 16 ? Encoding.ASCII.GetString(file, stsd.Start + 12, 4) : "";
         return new Track(handler, width, height, timeScale, duration, samples, codec);
+    }
+
+    // The contents of the file's top-level movie box, which holds the metadata; the media data around it is skipped,
+    // not read.
+    private static byte[] ReadMovieBox(string filePath)
+    {
+        using FileStream stream = File.OpenRead(filePath);
+        Span<byte> header = stackalloc byte[16];
+        while (stream.Length - stream.Position >= 8)
+        {
+            stream.ReadExactly(header[..8]);
+            long size = BinaryPrimitives.ReadUInt32BigEndian(header);
+            int headerSize = 8;
+            if (size == 1)
+            {
+                stream.ReadExactly(header[8..16]);
+                size = (long)BinaryPrimitives.ReadUInt64BigEndian(header[8..]);
+                headerSize = 16;
+            }
+            else if (size == 0)
+            {
+                size = stream.Length - stream.Position + 8;
+            }
+
+            if (size < headerSize)
+                break;
+            if (header[4..8].SequenceEqual("moov"u8))
+            {
+                var content = new byte[size - headerSize];
+                stream.ReadExactly(content);
+                return content;
+            }
+
+            stream.Seek(size - headerSize, SeekOrigin.Current);
+        }
+
+        return [];
     }
 
     // The contents (after the size and type) of every box reached by the given path of box types.
