@@ -39,23 +39,8 @@ namespace RALBENOR
     /// Initialize, then runs the whole startup sequence (splash, licence, show preload, main
     /// window, prompts, analytics) in OnFrameworkInitializationCompleted.
     /// </summary>
-    internal class App : Application
+    internal partial class App : Application
     {
-        public static Window? MainWindow;
-
-        private static IRalbenorLogger? _logger;
-        /// <summary>
-        /// Returns null until the internal setter has been called.
-        /// </summary>
-        public static IRalbenorLogger Logger
-        {
-            get => _logger;
-            internal set => _logger = value;
-        }
-
-        public static IServiceProvider ServiceProvider => ServiceProviderAccessor.Provider;
-        public static IServiceProvider Services => ServiceProvider;
-
         /// <summary>
         /// Resolves localization on every call. Per its name, FindLocalizedStringOrReturnTheKey
         /// returns the key itself when no translation is found.
@@ -65,10 +50,6 @@ namespace RALBENOR
             return ServiceProvider.GetRequiredService<ILocalizationViewModel>()
                 .FindLocalizedStringOrReturnTheKey(key);
         }
-
-        // Process start time (UTC).
-        public static DateTimeOffset StartedAtUtc { get; private set; } = DateTimeOffset.UtcNow;
-        public static DateTimeOffset StartTime => StartedAtUtc;
 
         public override void Initialize()
         {

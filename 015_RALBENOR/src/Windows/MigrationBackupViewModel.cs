@@ -1,4 +1,3 @@
-using RALBENOR.DependencyInjection;
 using RALBENOR.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
@@ -13,10 +12,10 @@ namespace RALBENOR.Windows;
 public sealed partial class MigrationBackupViewModel : ReactiveObject
 {
     /// <summary>
-    /// Resolved from the app-wide service provider when the view model is built, so the provider in
-    /// ServiceProviderAccessor must already be set; GetRequiredService throws if no ILocalizationViewModel is registered.
+    /// Resolved from the app-wide service provider when the view model is built, so App.Services
+    /// must already be set; GetRequiredService throws if no ILocalizationViewModel is registered.
     /// </summary>
-    private readonly ILocalizationViewModel _localization = ServiceProviderAccessor.Provider.GetRequiredService<ILocalizationViewModel>();
+    private readonly ILocalizationViewModel _localization = App.Services.GetRequiredService<ILocalizationViewModel>();
 
     /// <summary>
     /// The Reactive attribute has the source generator make public properties that raise change

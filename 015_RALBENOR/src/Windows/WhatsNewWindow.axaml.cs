@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using RALBENOR.DependencyInjection;
 using RALBENOR.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -23,7 +22,7 @@ public partial class WhatsNewWindow : Window {
     public WhatsNewWindow(WhatsNewWindowViewModel viewModel) : this() {
         // Section labels and the acknowledge button bind through Localization, so fall back to the
         // app-wide instance when the caller left it unset.
-        viewModel.Localization ??= ServiceProviderAccessor.Provider.GetRequiredService<ILocalizationViewModel>();
+        viewModel.Localization ??= App.Services.GetRequiredService<ILocalizationViewModel>();
         DataContext = viewModel;
     }
 
