@@ -1,4 +1,6 @@
 using System.Reflection;
+using RALBENOR.Avalonia.Models.LedMapping;
+using RALBENOR.Data.Logger;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State;
@@ -6,11 +8,13 @@ using RALBENOR.Data.Services;
 using RALBENOR.Mutations;
 using RALBENOR.Rendering.Abstractions;
 using RALBENOR.Rendering.Core;
+using RALBENOR.Rendering.Decoders.Video;
 using RALBENOR.Rendering.Models;
 using RALBENOR.Rendering.Outputs;
 using RALBENOR.Rendering.Rhi.Null;
 using RALBENOR.Rendering.Scenes;
 using RALBENOR.Rendering.Services;
+using RALBENOR.Rendering.Sources.Pixel;
 using RALBENOR.Rendering.Sources.Rhi;
 using RALBENOR.Visualiser;
 using SkiaSharp;
@@ -48,22 +52,24 @@ public sealed class RenderingTests : IDisposable
     }
 
     [Fact]
-    public async Task Scene_registry_resolves_the_stored_scene_type_names_and_the_scene_renders_on_the_null_device()
+    public async Task Scene_description_becomes_its_registered_scene_and_renders_on_the_null_device()
     {
-        // The content source factory looks scenes up by the SceneTypeEnum member name.
+        var factory = new ContentSourceFactory(DispatchProxy.Create<IRalbenorLogger, Quiet>());
+        // The registry is keyed by the scene type names the factory looks up.
         Assert.All(RhiSceneRegistry.AvailableNames, n => Assert.True(Enum.TryParse<SceneTypeEnum>(n, out _), n));
-        Assert.True(RhiSceneRegistry.Contains(nameof(SceneTypeEnum.Lines)));
-        Assert.True(RhiSceneRegistry.Contains("rotatinggrid"));
+
+        var source = Assert.IsType<RhiSceneContentSource>(factory.CreateContentSource(new SceneVariation(SceneTypeEnum.Kaleidoscope, "Slow")));
+        // A scene type with no scene of its own falls back to the Lines scene.
+        var fallback = Assert.IsType<RhiSceneContentSource>(factory.CreateContentSource(new SceneVariation(SceneTypeEnum.VideoScene, "Clip")));
+        Assert.Equal(("Kaleidoscope", "Lines"), (source.Name, fallback.Name));
 
         await _service.InitializeAsync();
-        IRhiScene scene = RhiSceneRegistry.Create(nameof(SceneTypeEnum.Kaleidoscope));
-        await _service.CreateCanvasRenderingAsync("c1", "Canvas", Guid.NewGuid(), Config,
-            initialSource: new RhiSceneContentSource("scene", scene));
+        await _service.CreateCanvasRenderingAsync("c1", "Canvas", Guid.NewGuid(), Config, initialSource: source);
         _service.Start();
         Step(2);
 
         var rhi = Assert.IsType<NullRhi>(_service.RhiEngine.Rhi);
-        Assert.True(scene.IsInitialized);
+        Assert.True(source.Scene.IsInitialized);
         Assert.True(rhi.Stats.DrawCalls >= 2);
     }
 
@@ -128,6 +134,62 @@ public sealed class RenderingTests : IDisposable
         Assert.Equal(new byte[] { 255, 255, 255, 255 }, chain[^1]);
         Assert.Null(GoboImageDecoder.DecodeMipChain([1, 2, 3], 8));
         Assert.Throws<ArgumentOutOfRangeException>(() => GoboImageDecoder.DecodeMipChain([], 6));
+    }
+
+    [Fact]
+    public async Task Video_scene_becomes_a_video_source_opened_by_the_decoder_stand_in_with_frames_of_its_size()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"clip-{Guid.NewGuid():N}.mp4");
+        // A 64x48 video track of 50 samples over 1200 / 600 = 2 seconds.
+        await File.WriteAllBytesAsync(path, [.. Box("ftyp", "isom"u8.ToArray(), U32(512)), .. Box("moov",
+            Box("mvhd", new byte[100]),
+            Box("trak", Box("tkhd", new byte[76], U32(64 << 16), U32(48 << 16)), Box("mdia",
+                Box("mdhd", U32(0), U32(0), U32(0), U32(600), U32(1200), U32(0)),
+                Box("hdlr", U32(0), U32(0), "vide"u8.ToArray(), new byte[13]),
+                Box("minf", Box("stbl", Box("stsd", U32(0), U32(1), Box("avc1", new byte[78])), Box("stts", U32(0), U32(1), U32(50), U32(24)))))))]);
+        var factory = new ContentSourceFactory(DispatchProxy.Create<IRalbenorLogger, Quiet>());
+        using var video = Assert.IsType<VideoSource>(factory.CreateContentSource(new VideoSceneDescription(path)));
+
+        await video.InitializeAsync();
+
+        Assert.Equal((64, 48, 2.0, 25.0), (video.Width, video.Height, video.DurationSeconds, video.FramesPerSecond));
+        Assert.True(video.FirstFrameReady);
+        Assert.Equal((64, 48, 64 * 48 * 4), (video.GetCurrentFrame().Width, video.GetCurrentFrame().Height, video.GetCurrentFrame().Pixels.Length));
+        File.Delete(path);
+    }
+
+    private static byte[] U32(uint value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
+
+    private static byte[] Box(string type, params byte[][] content) =>
+        [.. U32((uint)(8 + content.Sum(c => c.Length))), .. System.Text.Encoding.ASCII.GetBytes(type), .. content.SelectMany(c => c)];
+
+    [Fact]
+    public async Task Video_source_refuses_a_missing_file_and_one_that_is_not_a_movie_before_decoding()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            string text = Path.Combine(dir, "clip.mp4");
+            await File.WriteAllTextAsync(text, "not a movie at all");
+            VideoSource Source(string path) => new(VideoDecoderFactory.Create()) { Id = "video-1", Name = "Clip", FilePath = path };
+
+            using (var missing = Source(Path.Combine(dir, "gone.mp4")))
+                await Assert.ThrowsAsync<FileNotFoundException>(missing.InitializeAsync);
+            using (var renamed = Source(text))
+            {
+                var error = await Assert.ThrowsAsync<InvalidDataException>(renamed.InitializeAsync);
+                Assert.Contains("Not a video file", error.Message);
+            }
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    public class Quiet : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => null;
     }
 
     public class Unused : DispatchProxy

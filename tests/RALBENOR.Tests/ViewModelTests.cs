@@ -1,10 +1,21 @@
 using System;
+using System.Collections.Immutable;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models;
+using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Services;
+using RALBENOR.Merge;
+using RALBENOR.Merge.Contributors;
+using RALBENOR.Services;
+using RALBENOR.Utils;
 using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Dialogs.Preferences;
 using RALBENOR.ViewModels.Models;
 using Xunit;
 
@@ -82,5 +93,87 @@ public class ViewModelTests
         time.AdvanceBy(TimeSpan.FromSeconds(2));
         Assert.True(dismissed);
         Assert.Equal("Still connected", toast.Message);
+    }
+
+    private static ImmutableListWithValueSemantics<T> List<T>(params T[] items) => ImmutableList.Create(items).WithValueSemantics();
+
+    private static (ConfigurationStore Store, FaderState Fader) ShowWithOscillators(params OscillatorState[] oscillators)
+    {
+        var fader = new FaderState { Id = oscillators[0].FadersIds[0], DmxAddress = 5, Value = 120 };
+        var store = new ConfigurationStore();
+        store.SetState(new ShowState
+        {
+            Banks = List(new BankState { Programs = List(new ProgramState { States = List(fader), GroupManager = new OscillationManagerState { Oscillators = List(oscillators) } }) }),
+        });
+        return (store, fader);
+    }
+
+    [Fact]
+    public void Oscillator_adapter_hands_the_merge_the_running_oscillators_of_the_active_program()
+    {
+        var faderId = Guid.NewGuid();
+        var running = new OscillatorState { Id = Guid.NewGuid(), IsRunning = true, Func = OscillationFunc.RampDn, Speed = 2, Phase = 50, FadersIds = List(faderId) };
+        var off = running with { Id = Guid.NewGuid(), Func = OscillationFunc.Off };
+        var (store, fader) = ShowWithOscillators(running, off);
+        var adapter = new OscillatorDataSourceAdapter(store);
+
+        Assert.True(adapter.HasActiveOscillators);
+        var snapshot = Assert.Single(adapter.GetOscillators());
+        Assert.Equal(running.Id, snapshot.Id);
+        Assert.Equal(OscillatorFunc.RampDn, snapshot.Func);
+        Assert.Equal(0.5, snapshot.PhaseNormalized);
+        var data = Assert.Single(snapshot.Faders);
+        // The merge addresses channels from zero; the show counts them from one.
+        Assert.Equal(fader.DmxAddress - 1, data.DmxAddress);
+        Assert.Equal(fader.Value, data.BaseValue);
+    }
+
+    [Fact]
+    public void Oscillator_adapter_is_idle_when_oscillators_are_switched_off_in_the_show()
+    {
+        var running = new OscillatorState { Id = Guid.NewGuid(), IsRunning = true, Func = OscillationFunc.Sine, FadersIds = List(Guid.NewGuid()) };
+        var (store, _) = ShowWithOscillators(running);
+        var adapter = new OscillatorDataSourceAdapter(store);
+
+        store.SetState(store.Current with { IsOscillatorEnabled = false });
+
+        Assert.False(adapter.HasActiveOscillators);
+    }
+
+    private static OutputConfig Output(string id, string name) => new() { DeviceId = id, DeviceName = name, Name = name, IsConnected = true };
+
+    [Fact]
+    public void Output_table_rescan_highlights_the_device_that_appeared_and_then_rests()
+    {
+        var outputs = new ObservableCollection<OutputConfig> { Output("usb-1", "Pro 1") };
+        var scanning = new BehaviorSubject<bool>(false);
+        var time = new HistoricalScheduler();
+        using var table = new OutputDeviceTableViewModel(new ReadOnlyObservableCollection<OutputConfig>(outputs), scanning, key => key, time);
+
+        scanning.OnNext(true);
+        outputs.Add(Output("usb-2", "Pro 2"));
+        scanning.OnNext(false);
+        time.AdvanceBy(TimeSpan.FromMilliseconds(300));
+
+        Assert.Equal(2, table.Rows.Count);
+        Assert.Equal(["usb-2"], table.Rows.Where(r => r.IsNew).Select(r => r.Config.DeviceId));
+        Assert.Equal("OutputsRescanNewFound", table.RescanText);
+
+        time.AdvanceBy(TimeSpan.FromSeconds(3));
+        Assert.Equal("RescanForDevicesButton", table.RescanText);
+    }
+
+    [Fact]
+    public void Output_table_search_filters_the_rows_and_reports_no_match()
+    {
+        var outputs = new ObservableCollection<OutputConfig> { Output("usb-1", "Pro 1"), Output("usb-2", "Node 2") };
+        using var table = new OutputDeviceTableViewModel(new ReadOnlyObservableCollection<OutputConfig>(outputs), new BehaviorSubject<bool>(false), key => key, new HistoricalScheduler());
+
+        table.SearchText = "node";
+        Assert.Equal(["usb-2"], table.Rows.Select(r => r.Config.DeviceId));
+
+        table.SearchText = "nothing like it";
+        Assert.Empty(table.Rows);
+        Assert.True(table.HasNoMatches);
     }
 }
