@@ -430,4 +430,22 @@ public class ControlsTests
         await Assert.ThrowsAsync<RALBENOR.Data.Services.UiAutomationException>(
             () => automation.InvokeAsync(new RALBENOR.Data.Services.UiTarget("Test.Missing")));
     }
+
+    [AvaloniaFact]
+    public void ColorPicker_PickingOnTheWheelSetsTheRgbRanges()
+    {
+        var picker = new RALBENOR.Avalonia.Views.Controls.ColorPicker { Width = 200, MaximumRed = 255, MaximumGreen = 255, MaximumBlue = 255 };
+        var window = Show(picker);
+        var wheel = picker.GetVisualDescendants().OfType<RALBENOR.Avalonia.Views.Controls.ColorTools.ColorWheel>().Single();
+        var before = (picker.LowRed, picker.LowGreen, picker.LowBlue);
+
+        var at = wheel.TranslatePoint(new Point(wheel.Bounds.Width * 0.85, wheel.Bounds.Height / 2), window)!.Value;
+        Click(window, at);
+        Dispatcher.UIThread.RunJobs();
+
+        var (low, _) = wheel.PickedColors;
+        Assert.NotEqual(before, (picker.LowRed, picker.LowGreen, picker.LowBlue));
+        Assert.InRange(picker.LowRed, low.R - 1, low.R + 1);
+        Assert.True(picker.LowRed > picker.LowGreen);
+    }
 }

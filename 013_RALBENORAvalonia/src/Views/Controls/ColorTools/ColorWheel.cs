@@ -44,6 +44,27 @@ namespace RALBENOR.Avalonia.Views.Controls.ColorTools {
             SetCursors(lowColor, _lowEllipse, hiColor, _hiEllipse);
         }
 
+        public ColorWheel() {
+            PointerPressed += ColorWheel_PointerPressed;
+            PointerMoved += ColorWheel_PointerMoved;
+            PointerReleased += ColorWheel_PointerReleased;
+        }
+
+        /// <summary>
+        /// Takes the spectrum, the two colour cursors and the line between them from the template,
+        /// and places the cursors on the current colours.
+        /// </summary>
+        protected override void OnApplyTemplate(TemplateAppliedEventArgs e) {
+            base.OnApplyTemplate(e);
+            _spectrumEllipse = e.NameScope.Find<Ellipse>("PART_Spectrum");
+            _lowEllipse = e.NameScope.Find<Ellipse>("PART_LowCursor");
+            _hiEllipse = e.NameScope.Find<Ellipse>("PART_HiCursor");
+            _line = e.NameScope.Find<Line>("PART_Line");
+            if (_colorManager is { } cm) {
+                SetCursors(cm.LowCurrentColor, _lowEllipse, cm.HiCurrentColor, _hiEllipse);
+            }
+        }
+
         public void Init(IColorManager colorManager) {
             _colorManager = colorManager;
         }
