@@ -295,6 +295,13 @@ public class ControlsTests
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         Assert.Single(enter.Runs);
         Assert.Equal("taken x", box.Text);
+
+        box.ShowClearButton = true;
+        window.UpdateLayout();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        var clear = box.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "PART_ClearButton");
+        Click(window, CentreOf(clear, window));
+        Assert.Equal("", box.Text ?? "");
     }
 
     [AvaloniaFact]
