@@ -2,6 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Reactive.Linq;
+using System.Text;
+using System.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Data.Enums;
+using RALBENOR.Data.Models;
+using RALBENOR.Data.Models.Licensing;
 using System.Threading.Tasks;
 using RALBENOR;
 using RALBENOR.Data;
@@ -184,5 +193,74 @@ public sealed class ServicesTests : IDisposable
         settings.Preferences.RemoteControl = settings.Preferences.RemoteControl with { DmxEnabled = false };
         remote.RestoreMappings();
         Assert.Null(automation.FindMappingByTargetName("MasterLevel"));
+    }
+
+    /// <summary>A run without a licence: the Free tier, no update entitlement.</summary>
+    private sealed class FreeTierLicence : ILicenseService
+    {
+        public IObservable<LicenseTier> Tier => Observable.Return(LicenseTier.Free);
+        public IObservable<LicenseEntitlement> CurrentEntitlement => Observable.Empty<LicenseEntitlement>();
+        public LicenseTier CurrentTier => LicenseTier.Free;
+        public IObservable<bool> AppUpdateEntitled => Observable.Return(false);
+        public bool CurrentAppUpdateEntitled => false;
+        public IObservable<bool> FixtureLibraryEntitled => Observable.Return(false);
+        public bool CurrentFixtureLibraryEntitled => false;
+        public Task ValidateAsync(CancellationToken ct = default) => Task.CompletedTask;
+        public Task<(bool success, string errorMessage)> ActivateVoucherAsync(string voucherCode, string email, CancellationToken ct = default) => Task.FromResult((false, "refused"));
+        public Task<bool> DeactivateAsync(CancellationToken ct = default) => Task.FromResult(false);
+        public Task<bool> IsServerReachableAsync(CancellationToken ct = default) => Task.FromResult(false);
+        public Task<(bool valid, string reason)> CheckLicenseAsync(CancellationToken ct = default) => Task.FromResult((false, "refused"));
+    }
+
+    [Fact]
+    public async Task Updates_VersionHistoryReadFromTheLocalFeed_FreeTierIsNotEntitled()
+    {
+        int port;
+        using (var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0))
+        {
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+        using var feed = new HttpListener();
+        feed.Prefixes.Add($"http://127.0.0.1:{port}/");
+        feed.Start();
+        _ = Task.Run(async () =>
+        {
+            while (feed.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await feed.GetContextAsync(); } catch { return; }
+                byte[] body = ctx.Request.Url!.AbsolutePath.EndsWith("/ralbenor-versions.json")
+                    ? Encoding.UTF8.GetBytes("{\"versions\":[{\"version\":\"2026.2.0\",\"channel\":\"stable\"},{\"version\":\"2026.1.0\",\"channel\":\"stable\"}]}")
+                    : [];
+                ctx.Response.StatusCode = body.Length > 0 ? 200 : 404;
+                await ctx.Response.OutputStream.WriteAsync(body);
+                ctx.Response.Close();
+            }
+        });
+
+        string? previous = Environment.GetEnvironmentVariable("RALBENOR_UPDATE_URL");
+        Environment.SetEnvironmentVariable("RALBENOR_UPDATE_URL", $"http://127.0.0.1:{port}/ralbenor");
+        try
+        {
+            // The program's start runs this before any update manager is built.
+            Velopack.VelopackApp.Build().Run();
+            var services = new ServiceCollection();
+            services.AddHttpClient("UpdateService");
+            using var provider = services.BuildServiceProvider();
+            using var updates = new UpdateService(NewSettings(), new NotificationService(),
+                provider.GetRequiredService<IHttpClientFactory>(), DataFabric.Instance.GetSerilogLogger(), new FreeTierLicence());
+
+            IReadOnlyList<VersionHistoryEntry>? history = await updates.StartupVersionHistory.WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal(["2026.2.0", "2026.1.0"], history!.Select(v => v.Version));
+            // A Free-tier run has no update entitlement: checks are blocked and the state says so.
+            Assert.IsType<UpdateNotEntitledState>(updates.CurrentState);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RALBENOR_UPDATE_URL", previous);
+            feed.Stop();
+        }
     }
 }
