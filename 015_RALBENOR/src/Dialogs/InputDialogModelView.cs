@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
 using RALBENOR.Avalonia.Views.Controls;
-using RalbenorTextBox = RALBENOR.Avalonia.RalbenorTextBox;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Localization;
 using RALBENOR.ViewModels;
@@ -66,7 +65,7 @@ public partial class InputDialogModelView : RalbenorBaseViewModel
     /// label, so the default shows "Create".
     /// </summary>
     public void SetOkButtonTitle(string resourceName) =>
-        OkButtonTitle = Localization.Localization.FindLocalizedStringOrReturnTheKey(resourceName);
+        OkButtonTitle = Localization.FindLocalizedStringOrReturnTheKey(resourceName);
 
     public event KeyDownHandler OnKeyDown;
 

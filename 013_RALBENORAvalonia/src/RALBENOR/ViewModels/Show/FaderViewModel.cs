@@ -726,6 +726,28 @@ namespace RALBENOR.ViewModels.Show
         if (old.SoundBandIndex != state.SoundBandIndex) this.RaisePropertyChanged(nameof(BandIndex));
     }
 
+    /// <summary>
+    /// Takes the event's type, id and channel as the MIDI binding, written to the store once.
+    /// </summary>
+    public void SetAutomation(MidiEventRalbenor midiEvent)
+    {
+        FaderState old = _cachedState;
+        _cachedState = _cachedState with
+        {
+            MidiEventType = midiEvent.Type,
+            MidiEventId = midiEvent.Id,
+            MidiEventChannel = midiEvent.Channel,
+        };
+        if (old.MidiEventType == _cachedState.MidiEventType && old.MidiEventId == _cachedState.MidiEventId
+            && old.MidiEventChannel == _cachedState.MidiEventChannel)
+            return;
+        this.RaisePropertyChanged(nameof(MidiEventType));
+        this.RaisePropertyChanged(nameof(MidiEventId));
+        this.RaisePropertyChanged(nameof(MidiEventChannel));
+        FlushToConfigStore(FaderFields.Midi);
+        NotifyEffectiveBindingsChanged();
+    }
+
     public ushort VstId
     {
         get => _cachedState.VstId;
@@ -847,6 +869,43 @@ namespace RALBENOR.ViewModels.Show
     }
 
     public bool HasMidiAutomation() => MidiEventType != MidiEventType.None;
+
+    /// <summary>
+    /// As a MIDI control, the selection is the fader's shown selection.
+    /// </summary>
+    bool IMidiControl.IsSelected { get => IsSelected; set => IsSelected = value; }
+
+    /// <summary>
+    /// In learn mode a selected fader takes the event as its binding; otherwise an event matching
+    /// the binding moves the fader.
+    /// </summary>
+    public void OnMidiEvent(MidiEventRalbenor e)
+    {
+        if (MidiLearn && IsSelected)
+        {
+            MidiEventId = e.Id;
+            MidiEventChannel = e.Channel;
+            MidiEventType = e.Type;
+            UpdateAutomationInfo();
+        }
+        else if (MidiEventType != MidiEventType.None && MidiEventId == e.Id && MidiEventType == e.Type && MidiEventChannel == e.Channel)
+        {
+            OnMidiEvent(e.Value);
+        }
+    }
+
+    /// <summary>
+    /// A MIDI value (0..127) moves the fader over its whole range (0..255), as a hand would.
+    /// </summary>
+    public void OnMidiEvent(byte midiValue)
+    {
+        SetFaderValueByUserAction(Math.Round(Math.Min(midiValue, MidiUtils.MidiMaxValue) * 255d / MidiUtils.MidiMaxValue));
+    }
+
+    /// <summary>
+    /// The binding shown on the fader follows its MIDI fields.
+    /// </summary>
+    public void UpdateAutomationInfo() => NotifyEffectiveBindingsChanged();
 
     public void RemoveAutomation()
     {
