@@ -1,3 +1,4 @@
+using RALBENOR.Data.ViewModels;
 using ReactiveUI.SourceGenerators;
 namespace RALBENOR.Models;
 

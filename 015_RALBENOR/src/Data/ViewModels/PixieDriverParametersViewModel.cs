@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models;
+using RALBENOR.Models;
 using RALBENOR.Output.ProManaged.DinPixie;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;

@@ -5,6 +5,7 @@ using System.Reactive.Linq;
 using CommunityToolkit.Diagnostics;
 
 using RALBENOR.Data.ViewModels;
+using RALBENOR.Models;
 
 using DORMEREL.Devices.Data.Rdm;
 
