@@ -314,7 +314,7 @@ public class FixtureMouseBehavior : Behavior<Control>
             else if (control.DataContext is vm.FixturePresenter fixture)
             {
                 // Dragging from a fixture presenter
-                var fixturesVM = App.g.GetService(typeof(RALBENOR.ViewModels.IFixturesViewModel)) as RALBENOR.ViewModels.IFixturesViewModel;
+                var fixturesVM = App.Services.GetService(typeof(RALBENOR.ViewModels.IFixturesViewModel)) as RALBENOR.ViewModels.IFixturesViewModel;
                 fixturesVM?.OnGetInformation(null, new vm.FixtureInformationEventArgs(fixture.FixtureName, fixture.DisplayFaders.Select(x => x.MappingName).ToArray(), fixture.FixtureId));
 
                 var fixtureData = new DataObject();

@@ -140,7 +140,7 @@ public static class LegacyMigrationService
     /// to be built before the first dialog.
     /// </summary>
     private static string Loc(string key)
-        => App.g.Services.GetRequiredService<ILocalizationViewModel>()
+        => App.Services.GetRequiredService<ILocalizationViewModel>()
                         .FindLocalizedStringOrReturnTheKey(key);
 
     /// <summary>
