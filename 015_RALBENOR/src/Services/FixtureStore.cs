@@ -220,7 +220,7 @@ public sealed class FixtureStore : IFixtureStore, IDisposable
     public FixtureStoreChange AddBatch(
         IReadOnlyList<FixtureRecord> fixtures,
         IReadOnlyList<FixtureGroupRecord> groups = null,
-        FixtureAddReason reason = FixtureAddReason.UserExplicitAction)
+        FixtureAddReason reason = FixtureAddReason.UserPatch)
     {
         var added = ImmutableArray.CreateBuilder<Guid>();
         var rejected = ImmutableArray.CreateBuilder<FixtureRecord>();
@@ -262,7 +262,7 @@ public sealed class FixtureStore : IFixtureStore, IDisposable
 
                 // The licence check applies only to imported fixtures added by explicit user
                 // action. Other reasons and sources skip the manufacturer check.
-                if (reason == FixtureAddReason.UserExplicitAction
+                if (reason == FixtureAddReason.UserPatch
                     && placed.Source == FixtureSource.Imported
                     && !_licenseGate.CanPatchManufacturer(placed.Manufacturer))
                 {

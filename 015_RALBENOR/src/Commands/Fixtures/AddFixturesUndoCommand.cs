@@ -77,7 +77,7 @@ public sealed class AddFixturesUndoCommand : IUndoableCommand
             }
         }
 
-        store.AddBatch(this.fixtures, this.groups, FixtureAddReason.UserAction);
+        store.AddBatch(this.fixtures, this.groups, FixtureAddReason.UserPatch);
         return Task.CompletedTask;
     }
 

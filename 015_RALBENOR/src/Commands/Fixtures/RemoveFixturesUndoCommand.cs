@@ -108,7 +108,7 @@ public sealed class RemoveFixturesUndoCommand : IUndoableCommand
 
         // All groups in the snapshot are re-added, including those execute kept, so the store must
         // accept groups that are already present.
-        store.AddBatch(this.fixtureSnapshot, this.groupSnapshot, FixtureAddReason.UndoRestore);
+        store.AddBatch(this.fixtureSnapshot, this.groupSnapshot, FixtureAddReason.Restore);
         return Task.CompletedTask;
     }
 }
