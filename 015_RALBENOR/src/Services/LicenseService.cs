@@ -143,7 +143,7 @@ namespace RALBENOR.Services
             ResetRefreshTimer();
         }
 
-        public async Task<(bool Success, string? ErrorMessage)> ActivateVoucherAsync(
+        public async Task<(bool success, string errorMessage)> ActivateVoucherAsync(
             string voucherCode,
             string email,
             CancellationToken ct = default)
@@ -550,7 +550,7 @@ namespace RALBENOR.Services
             _refreshTimer = new Timer(OnRefreshTimerTick, null, _refreshInterval, _refreshInterval);
         }
 
-        public async Task<(bool Valid, string? ErrorMessage)> CheckLicenseAsync(CancellationToken ct = default)
+        public async Task<(bool valid, string reason)> CheckLicenseAsync(CancellationToken ct = default)
         {
             var voucher = _settings.LicenseVoucher;
             var email = _settings.LicenseEmail;
