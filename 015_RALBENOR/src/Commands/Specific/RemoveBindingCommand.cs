@@ -51,7 +51,7 @@ namespace RALBENOR.Commands.Specific
             for (int i = 0; i < bindingsToRemove.Count; i++)
             {
                 var b = bindingsToRemove[i];
-                keys[i] = new BindingKey(b.DeviceId, b.RalbenorUniverseNumber);
+                keys[i] = new BindingKey(b.DeviceId, b.RalbenorUniverseNumber, b.OutputUniverseNumber);
             }
 
             dispatcher.Dispatch(new RemoveBindings(keys));
