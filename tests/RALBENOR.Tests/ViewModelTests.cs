@@ -12,6 +12,7 @@ using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Services;
 using RALBENOR.Merge;
 using RALBENOR.Merge.Contributors;
+using RALBENOR.Output.MidiInput;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
@@ -138,6 +139,26 @@ public class ViewModelTests
         store.SetState(store.Current with { IsOscillatorEnabled = false });
 
         Assert.False(adapter.HasActiveOscillators);
+    }
+
+    [Fact]
+    public void Midi_adapter_passes_a_controller_move_to_its_mapped_fader()
+    {
+        var fader = new FaderState { Id = Guid.NewGuid(), DmxAddress = 3, MidiEventType = MidiEventType.ControlChange, MidiEventChannel = 1, MidiEventId = 7 };
+        var store = new ConfigurationStore();
+        store.SetState(new ShowState { Banks = List(new BankState { Programs = List(new ProgramState { States = List(fader) }) }) });
+        using var midi = new MidiInputService();
+        using var adapter = new MidiDataSourceAdapter(() => midi, store);
+
+        Assert.True(adapter.HasActiveMidiFaders);
+        Assert.False(Assert.Single(adapter.GetMidiFaders()).HasMidiValue);
+
+        // The show state is unchanged, so only the live value is refreshed.
+        midi.Inject(new MidiEventRalbenor { Type = MidiEventType.ControlChange, Channel = 1, Id = 7, Value = 127 });
+        var moved = Assert.Single(adapter.GetMidiFaders());
+        Assert.True(moved.HasMidiValue);
+        Assert.Equal(MidiValueMath.Scale(127), moved.MidiValue);
+        Assert.Equal(fader.DmxAddress - 1, moved.DmxAddress);
     }
 
     private static OutputConfig Output(string id, string name) => new() { DeviceId = id, DeviceName = name, Name = name, IsConnected = true };
