@@ -314,4 +314,120 @@ public class ControlsTests
 
         Assert.Equal(new object?[] { "rename" }, doubleClick.Runs);
     }
+
+    [Fact]
+    public void FaderAsMidiControl_ARouteBindsAndMovesIt_LearnTakesTheNextEvent()
+    {
+        var fader = new RALBENOR.ViewModels.Show.FaderViewModel(
+            new RALBENOR.Data.Models.State.FixtureFaderState { Id = Guid.NewGuid(), DmxAddress = 1, Maximum = 255 }, null!, null!);
+        var cc = new RALBENOR.Data.MidiEventRalbenor { Type = RALBENOR.Data.MidiEventType.Controller, Channel = 2, Id = 7, Value = 127 };
+
+        new RALBENOR.Utils.Automation.MidiToFaderAction(fader).DoAction(new RALBENOR.Utils.Automation.Events.MidiEvent(cc));
+        Assert.Equal((RALBENOR.Data.MidiEventType.Controller, (byte)2, (byte)7), (fader.MidiEventType, fader.MidiEventChannel, fader.MidiEventId));
+        Assert.Equal(255, fader.UserValue);
+
+        fader.OnMidiEvent(cc with { Id = 8, Value = 0 });
+        Assert.Equal(255, fader.UserValue);
+
+        RALBENOR.Data.IMidiControl control = fader;
+        control.MidiLearn = true;
+        control.IsSelected = true;
+        fader.OnMidiEvent(cc with { Id = 9, Value = 0 });
+        Assert.Equal((byte)9, fader.MidiEventId);
+        Assert.Equal(255, fader.UserValue);
+    }
+
+    [AvaloniaFact]
+    public void InteractiveGroup_ChevronCollapsesAndHeaderButtonRunsItsCommand()
+    {
+        var command = new Cmd();
+        var group = new RALBENOR.Avalonia.Views.RalbenorInteractiveGroup
+        {
+            Header = "Fixtures", ShowCollapseChevron = true, ShowContent = true, Content = new TextBlock { Text = "body" },
+            Width = 300, Height = 150,
+        };
+        group.HeaderButtons.Add(new RALBENOR.Avalonia.Views.HeaderButtonViewModel { FontAwesomeIcon = "fa-solid fa-plus", Command = command, CommandParameter = "add" });
+        var window = Show(group);
+
+        var chevron = group.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "ChevronClickArea");
+        Click(window, CentreOf(chevron, window));
+        Assert.False(group.ShowContent);
+
+        var button = group.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "HeaderButtonClickArea");
+        Click(window, CentreOf(button, window));
+        Assert.Equal(new object?[] { "add" }, command.Runs);
+    }
+
+    [AvaloniaFact]
+    public void DockHost_ClosingAPanelHidesItWithAToastWhoseUndoBringsItBack()
+    {
+        var host = new RalbenorDockHost { Width = 400, Height = 200, PageId = "page", ToastScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance,
+            PanelHiddenHintText = "See Panels", CenterContent = new TextBlock { Text = "centre" } };
+        host.RegisterPanel("fixtures", new TextBlock { Text = "F" }, "Fixtures", RALBENOR.Data.Models.Store.DockLayout.DockZonePosition.Left);
+        host.RegisterPanel("groups", new TextBlock { Text = "G" }, "Groups", RALBENOR.Data.Models.Store.DockLayout.DockZonePosition.Left);
+        var window = Show(host);
+        host.ResetToDefaultLayout();
+        window.UpdateLayout();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+
+        var leftZone = host.GetVisualDescendants().OfType<StackPanel>().Single(p => p.Name == "PART_LeftZone");
+        Assert.Equal(2, leftZone.Children.Count);
+        var close = leftZone.Children[0].GetVisualDescendants().OfType<Control>().First(c => c.Name == "HeaderButtonClickArea");
+        Click(window, CentreOf(close, window));
+
+        Assert.Single(leftZone.Children);
+        Assert.Equal("fixtures", host.JustHiddenPanelId);
+        Assert.Equal("fixtures", Assert.Single(host.GetClosedPanels()).DockId);
+        var undo = host.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "PART_ToastUndo");
+        window.UpdateLayout();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        Click(window, CentreOf(undo, window));
+
+        Assert.Empty(host.GetClosedPanels());
+        Assert.Equal(2, leftZone.Children.Count);
+        Assert.Null(host.JustHiddenPanelId);
+    }
+
+    [AvaloniaFact]
+    public void FixturePanel_ClickingTheNameSelectsTheFixture()
+    {
+        var select = new Cmd();
+        var id = Guid.NewGuid();
+        var panel = new FixturePanel { FixtureName = "Spot 1", DmxAddress = "1.001", Guid = id, SelectionCommand = select, Width = 200, Height = 120 };
+        var window = Show(panel);
+
+        var name = panel.GetVisualDescendants().OfType<TextBlock>().Single(b => b.Name == "FixtureName");
+        Click(window, CentreOf(name, window));
+
+        var click = Assert.IsType<RALBENOR.ViewModels.Show.FixtureClick>(Assert.Single(select.Runs));
+        Assert.Equal(id, click.Fixture);
+    }
+
+    [AvaloniaFact]
+    public async Task UiAutomation_ListsInvokesAndSetsControlsByAutomationId()
+    {
+        var go = new Cmd();
+        var button = new RalbenorButton { Text = "Go", Width = 80, Height = 30, Command = go };
+        global::Avalonia.Automation.AutomationProperties.SetAutomationId(button, "Test.Go");
+        var knob = new RalbenorKnob { Width = 60, Height = 60, Maximum = 100, Value = 10 };
+        global::Avalonia.Automation.AutomationProperties.SetAutomationId(knob, "Test.Level");
+        var window = Show(new StackPanel { Children = { button, knob } });
+        var automation = new RALBENOR.Avalonia.Automation.UiAutomation(() => window);
+
+        var listed = await automation.ListAsync(null, null, 50);
+        Assert.Contains(listed, e => e.AutomationId == "Test.Go");
+        Assert.Contains(listed, e => e.AutomationId == "Test.Level");
+
+        await automation.InvokeAsync(new RALBENOR.Data.Services.UiTarget("Test.Go"));
+        Assert.Single(go.Runs);
+
+        var level = await automation.SetValueAsync(new RALBENOR.Data.Services.UiTarget("Test.Level"), "40");
+        Assert.Equal(40, knob.Value);
+        Assert.Equal(100, level.Maximum);
+
+        await Assert.ThrowsAsync<RALBENOR.Data.Services.UiAutomationException>(
+            () => automation.InvokeAsync(new RALBENOR.Data.Services.UiTarget("Test.Missing")));
+    }
 }
