@@ -3,7 +3,10 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using RALBENOR.Avalonia.Views;
+using RALBENOR.Data.Models.Store.DockLayout;
 using RALBENOR.Pages;
+using RALBENOR.Services;
 using RALBENOR.ViewModels;
 using RALBENOR.Views;
 using Xunit;
@@ -52,5 +55,46 @@ public class PagesTests
         Assert.False(locator.Match(new object()));
         Assert.False(locator.Match(null));
         Assert.Null(locator.Build("not a view model"));
+    }
+
+    private static StackPanel RightColumn() => new()
+    {
+        Children = { new RalbenorInteractiveGroup { DockId = "Groups" }, new RalbenorInteractiveGroup { DockId = "Programs" },
+                     new RalbenorInteractiveGroup { DockId = "Palettes" } }
+    };
+
+    [AvaloniaFact]
+    public void MainRightColumn_MovedPanelOrderIsSavedAndRestoredWhenTheColumnIsBuiltAgain()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"dock-{Guid.NewGuid():N}.xml");
+        try
+        {
+            var service = new DockLayoutService(file);
+            using (var layout = new MainRightColumnLayout(service, RightColumn()))
+            {
+                Assert.True(layout.Move("Groups", 1));
+                Assert.Equal(["Programs", "Groups", "Palettes"], layout.Order);
+                Assert.False(layout.IsDefault);
+                Assert.False(layout.CanMove("Palettes", 1));
+            }
+
+            var column = RightColumn();
+            using var restored = new MainRightColumnLayout(service, column);
+            Assert.Equal(["Programs", "Groups", "Palettes"], column.Children.OfType<RalbenorInteractiveGroup>().Select(g => g.DockId));
+
+            restored.Reset();
+            Assert.Equal(["Groups", "Programs", "Palettes"], restored.Order);
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void MainRightColumn_SavedOrderDropsUnknownAndRepeatedPanelsAndAppendsNewOnes()
+    {
+        var saved = new[] { "Old", "Palettes", "Palettes", "Groups" }.Select(id => new DockPanelState { PanelId = id });
+
+        var order = MainRightColumnLayout.Reconcile(saved, ["Groups", "Programs", "Palettes"]);
+
+        Assert.Equal(["Palettes", "Groups", "Programs"], order.Select(s => s.PanelId));
     }
 }
