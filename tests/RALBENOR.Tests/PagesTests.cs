@@ -4,10 +4,12 @@ using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using RALBENOR.Avalonia.Views;
+using RALBENOR.Data.Models.State.LedMapping;
 using RALBENOR.Data.Models.Store.DockLayout;
 using RALBENOR.Pages;
 using RALBENOR.Services;
 using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Controls.LedMapping;
 using RALBENOR.Views;
 using Xunit;
 
@@ -96,5 +98,20 @@ public class PagesTests
         var order = MainRightColumnLayout.Reconcile(saved, ["Groups", "Programs", "Palettes"]);
 
         Assert.Equal(["Palettes", "Groups", "Programs"], order.Select(s => s.PanelId));
+    }
+
+    [Fact]
+    public void GridWiringTile_SitsInTheCatalogGridShowsItsPatternAndSelectsItsWiring()
+    {
+        var snake = new GridWiring(GridCorner.TopLeft, GridAxis.Rows, Serpentine: true);
+        GridWiring? chosen = null;
+
+        var tile = new GridWiringOptionViewModel(snake, 5, w => chosen = w);
+        tile.SelectCommand.Execute(null);
+
+        Assert.Equal((1, 1), (tile.TileRow, tile.TileColumn));
+        Assert.EndsWith("/URLR-Inactive.svg", tile.IconSource);
+        Assert.Equal("URRR", GridWiringOptionViewModel.IconFileName(snake with { Serpentine = false }));
+        Assert.Equal(snake, chosen);
     }
 }

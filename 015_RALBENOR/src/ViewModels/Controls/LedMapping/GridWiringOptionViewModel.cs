@@ -69,7 +69,7 @@ public sealed partial class GridWiringOptionViewModel : ReactiveObject
     /// </summary>
     internal static string IconFileName(GridWiring w)
     {
-        var horizontal = w.Axis == GridAxis.Horizontal;
+        var horizontal = w.Axis == GridAxis.Rows;
         var start = horizontal
             ? (w.StartsBottom ? 'D' : 'U')
             : (w.StartsRight ? 'R' : 'L');
@@ -104,8 +104,8 @@ public sealed partial class GridWiringOptionViewModel : ReactiveObject
 
         // The walk: snake or straight, along rows or columns.
         var walk = localize(w.Serpentine
-            ? (w.Axis == GridAxis.Horizontal ? "GridWiringSnakeRows" : "GridWiringSnakeColumns")
-            : (w.Axis == GridAxis.Horizontal ? "GridWiringStraightRows" : "GridWiringStraightColumns"));
+            ? (w.Axis == GridAxis.Rows ? "GridWiringSnakeRows" : "GridWiringSnakeColumns")
+            : (w.Axis == GridAxis.Rows ? "GridWiringStraightRows" : "GridWiringStraightColumns"));
         // The walk translation is used as a format string with the corner as {0}, so every
         // translated walk string must keep that placeholder and must not contain stray braces.
         return string.Format(walk, start);
