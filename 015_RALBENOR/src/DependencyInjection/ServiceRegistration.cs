@@ -917,7 +917,6 @@ namespace RALBENOR.DependencyInjection
                     sp.GetRequiredService<IBackgroundWork>(),
                     sp.GetRequiredService<INetworkUniverseBackgroundSenderFactory>(),
                     sp.GetRequiredService<Random>(),
-                    sp.GetRequiredService<OutputFrameTap>(),
                     new Lazy<IMainWindowViewModel>(() => sp.GetRequiredService<IMainWindowViewModel>()),
                     sp.GetRequiredService<Lazy<GdtfLibraryStore>>(),
                     sp.GetRequiredService<Lazy<IAnalyticsService>>(),
