@@ -28,4 +28,16 @@ public enum IntentSource
     /// A write that came in from another editor over the network.
     /// </summary>
     Network,
+    /// <summary>
+    /// An automatic system action (same handling as Engine).
+    /// </summary>
+    System = Engine,
+    /// <summary>
+    /// The active fader states rebuilt after fixtures were remapped.
+    /// </summary>
+    Remapping,
+    /// <summary>
+    /// An edit that only fills defaults of an inactive slider.
+    /// </summary>
+    InactiveSlider,
 }

@@ -21,4 +21,13 @@ public enum FixtureAddReason
 
     /// <summary>A duplication of an existing fixture - the original is already baselined before the store or DMX image changes.</summary>
     Duplicate = 3,
+
+    /// <summary>A patch by explicit user action; the same as <see cref="UserPatch"/>.</summary>
+    UserExplicitAction = UserPatch,
+
+    /// <summary>A user add command; the same as <see cref="UserPatch"/>.</summary>
+    UserAction = UserPatch,
+
+    /// <summary>An undo putting removed fixtures back; the same as <see cref="Restore"/>.</summary>
+    UndoRestore = Restore,
 }

@@ -20,5 +20,6 @@ public enum FaderFields
     Midi        = 1 << 4,
     Vst         = 1 << 5,
     Audio       = 1 << 6,
+    Switches    = IsLocked | Inverted,
     All         = Value | IsLocked | Inverted | Range | Midi | Vst | Audio
 }

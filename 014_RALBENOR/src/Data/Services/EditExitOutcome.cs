@@ -14,5 +14,11 @@ public enum EditExitOutcome
     Saved,
     Discarded,
     PartiallySaved,
-    Cancelled
+    Cancelled,
+    /// <summary>Every listed change was kept, or there was nothing to keep.</summary>
+    Clean,
+    /// <summary>No listed change was kept; the edits were swept away.</summary>
+    Swept,
+    /// <summary>Some but not all listed changes were kept.</summary>
+    Partial,
 }

@@ -7,5 +7,7 @@ public enum ExitAction
 {
     Save,
     Discard,
-    Stay
+    Stay,
+    /// <summary>A prompt closed without a decision; like Stay, the user stays in the editor.</summary>
+    Cancel = Stay,
 }

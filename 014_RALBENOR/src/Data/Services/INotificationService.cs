@@ -9,7 +9,7 @@ namespace RALBENOR.Data.Services;
 /// Midi is a level of its own beside the usual severities, so MIDI notices can be told apart from
 /// them.
 /// </summary>
-public enum NotificationLevel { Information, Success, Warning, Error, Midi }
+public enum NotificationLevel { Information, Success, Warning, Error, Midi, Info = Information }
 
 public enum NotificationMode { Icon, Svg }
 

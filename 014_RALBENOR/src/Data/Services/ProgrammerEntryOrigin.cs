@@ -19,4 +19,6 @@ public enum ProgrammerEntryOrigin : byte
     ReceivedArtNet,
     /// <summary>A knob grab in the browser UI (any mode but Artnet).</summary>
     Browser,
+    /// <summary>An entry the operator set on the programmer; the same as <see cref="Live"/>.</summary>
+    Programmer = Live,
 }

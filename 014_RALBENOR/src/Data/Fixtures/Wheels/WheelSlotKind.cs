@@ -12,4 +12,5 @@ public enum WheelSlotKind
     Colour = 0,
     Gobo = 1,
     Prism = 2,
+    Effect = 3,
 }
