@@ -11,4 +11,10 @@ public enum RoutingMode
 
     /// <summary>Follow the device that sits in the dashboard as the active/established frame.</summary>
     FollowActive,
+
+    /// <summary>Follows the active canvas; the same as <see cref="FollowActive"/>.</summary>
+    Active = FollowActive,
+
+    /// <summary>Stays on the selected canvas; the same as <see cref="Pinned"/>.</summary>
+    Selected = Pinned,
 }

@@ -9,6 +9,9 @@ namespace RALBENOR.Data.Models.State.LedMapping
         Rows = 0,
 
         /// <summary>Each fixture is a column LED, index-ed top→bottom (pixel 0 at top).</summary>
-        Columns = 1
+        Columns = 1,
+
+        /// <summary>Horizontal reading; the same as <see cref="Rows"/>.</summary>
+        Horizontal = Rows
     }
 }
