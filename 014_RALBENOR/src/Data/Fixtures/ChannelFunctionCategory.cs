@@ -228,5 +228,19 @@ public enum ChannelFunctionCategory
     WheelShake = 197,
     WheelSlot = 198,
     WheelSpinSlowToFast = 199,
-    WheelStop = 200
+    WheelStop = 200,
+    // Function kinds the fader attribute panels name, numbered on from 201.
+    AnimationRotationCW = 201,
+    AttributeModeRotate = 202,
+    AttributeModeShake = 203,
+    AttributeModeSpin = 204,
+    GoboWheel = 205,
+    NoFunction = 206,
+    PrismEffects = 207,
+    PrismIndex = 208,
+    PrismOpen = 209,
+    PrismRotationCCW = 210,
+    PrismRotationCW = 211,
+    WheelRotationCCW = 212,
+    WheelRotationCW = 213
 }

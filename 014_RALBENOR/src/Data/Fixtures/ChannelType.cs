@@ -199,4 +199,7 @@ public enum ChannelType
     PrismIndex = 253,
     ColorsAdd_R = 276,
     CTB = Ctb,
+    /// <summary>No channel type assigned; the same as <see cref="Unknown"/>.</summary>
+    Unmapped = Unknown,
+    WheelRotation = 289,
 }

@@ -13,4 +13,8 @@ public enum WheelSlotKind
     Gobo = 1,
     Prism = 2,
     Effect = 3,
+    /// <summary>A physical wheel's slots (gobo and animation wheels); the same as <see cref="Gobo"/>.</summary>
+    Wheel = Gobo,
+    /// <summary>Prism positions; the same as <see cref="Prism"/>.</summary>
+    Position = Prism,
 }
