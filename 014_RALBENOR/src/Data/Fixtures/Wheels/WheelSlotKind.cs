@@ -12,4 +12,9 @@ public enum WheelSlotKind
     Colour = 0,
     Gobo = 1,
     Prism = 2,
+    Effect = 3,
+    /// <summary>A physical wheel's slots (gobo and animation wheels); the same as <see cref="Gobo"/>.</summary>
+    Wheel = Gobo,
+    /// <summary>Prism positions; the same as <see cref="Prism"/>.</summary>
+    Position = Prism,
 }
