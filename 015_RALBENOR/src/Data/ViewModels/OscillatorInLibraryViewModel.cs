@@ -4,6 +4,7 @@ using CommunityToolkit.Diagnostics;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
 using RALBENOR.DependencyInjection;
+using RALBENOR.Models;
 using RALBENOR.ViewModels;
 using ReactiveUI.SourceGenerators;
 
