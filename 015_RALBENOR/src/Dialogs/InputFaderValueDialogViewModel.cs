@@ -154,7 +154,7 @@ public sealed partial class InputFaderValueDialogViewModel : RalbenorBaseViewMod
 
         // Each value this command calculates is passed on to SetSelectedFadersValueCommand, so
         // running this command also applies the value to the faders.
-        CalculateFaderValueCommand.Subscribe(value => CommandExecutor.ExecuteCommandAsync<byte, Unit>(SetSelectedFadersValueCommand, value)).AddToCompositeDisposable(Disposables);
+        CalculateFaderValueCommand.Subscribe(value => CommandExecutor.ExecuteCommand(SetSelectedFadersValueCommand, value)).AddToCompositeDisposable(Disposables);
     }
 
     /// <summary>

@@ -352,8 +352,9 @@ public sealed partial class RalbenorHwDeviceDialogViewModel : ProManagerDialogVi
             string? fileName = await Services.DialogManager
                 .ShowSaveFileDialogAsync(
                     FindLocalizedStringOrReturnTheKey(ConstStrings.SettingsSaveShowPackageTitle),
-                    defaultExtension: RalbenorHwBinFileExtension,
-                    suggestedFileName: defaultName + RalbenorHwBinFileExtension)
+                    expectedExtension: RalbenorHwBinFileExtension,
+                    initialFilename: defaultName + RalbenorHwBinFileExtension,
+                    cancellationToken: CancellationToken.None)
                 .ConfigureAwait(true);
 
             // A cancelled save dialog returns null or empty; nothing is written and the status
