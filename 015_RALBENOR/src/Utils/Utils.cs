@@ -21,7 +21,7 @@ public static partial class Utils
         _activeByLocation.Where(pair => pair.Value > 0).ToDictionary(pair => pair.Key, pair => pair.Value);
 
     /// <summary>Lets <paramref name="task"/> run without awaiting it; a failure is logged.</summary>
-    public static async void FireAndForget(Task task,
+    public static async void FireAndForget(this Task task,
         [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
     {
         var location = $"{Path.GetFileName(file)}:{line}";
