@@ -138,7 +138,7 @@ public sealed class ConfigurationStore
         this._stateChanged.OnNext(state);
     }
 
-    internal void ModifyState(Func<ShowState, ShowState> updater)
+    public void Update(Func<ShowState, ShowState> updater)
     {
         ArgumentNullException.ThrowIfNull(updater);
 

@@ -51,6 +51,9 @@ public interface IConfigurationStore : IMemento<ShowState>
     /// </summary>
     void SetState(ShowState newState);
 
+    /// <summary>Replaces Current with what <paramref name="updater"/> makes of it.</summary>
+    void Update(Func<ShowState, ShowState> updater);
+
     /// <summary>
     /// Emissions are held until the handle is disposed; dispose it or subscribers go stale.
     /// </summary>
