@@ -30,4 +30,7 @@ public enum AutomatableKind
     ///                                                    used by mode 1, ignored by mode 0
     /// </summary>
     Program = 5,
+
+    /// <summary>A migrated target whose kind its path does not tell.</summary>
+    Unknown = 6,
 }

@@ -45,6 +45,17 @@ public sealed class VisualiserLayoutStore
     [XmlArray("Floors"), XmlArrayItem("StageFloor")]
     public List<VisualiserFloorStore> Floors { get; set; } = new();
 
+    /// <summary>The on-disk shape of <paramref name="layout"/>; <see cref="Resolve"/> reads it back.</summary>
+    public static VisualiserLayoutStore FromState(VisualiserLayout layout) => new()
+    {
+        RigTrussAt = layout.RigTrussAt ?? 0,
+        RigTrussAtSpecified = layout.RigTrussAt.HasValue,
+        Placements = layout.Placements.Select(VisualiserPlacementStore.FromState).ToList(),
+        Truss = layout.Truss.Select(VisualiserTrussStore.FromState).ToList(),
+        Decks = layout.Decks.Select(VisualiserDeckStore.FromState).ToList(),
+        Floors = layout.Floors.Select(VisualiserFloorStore.FromState).ToList()
+    };
+
     public static VisualiserLayout Resolve(VisualiserLayoutStore? stored)
     {
         if (stored == null) return VisualiserLayout.Empty;
@@ -182,6 +193,52 @@ public sealed class VisualiserPlacementStore
                 System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : float.NaN;
         // XmlConvert writes culture-invariant text, matching the invariant parse in the getter.
         set => OffsetText = System.Xml.XmlConvert.ToString(value);
+    }
+
+    public static VisualiserPlacementStore FromState(FixturePlacement p)
+    {
+        var store = new VisualiserPlacementStore
+        {
+            FixtureInstanceId = p.FixtureId,
+            X = p.Position.X, Y = p.Position.Y, Z = p.Position.Z,
+            RotationDegrees = p.RotationDegrees, TiltDegrees = p.TiltDegrees,
+            Locked = p.Locked, TurnDegrees = p.TurnDegrees,
+            ShapeText = p.Shape?.ToText(),
+            ClampText = p.Clamp?.ToString(),
+            LengthMetres = p.LengthMetres ?? 0f, LengthMetresSpecified = p.LengthMetres.HasValue,
+            BeamDegrees = p.BeamDegrees ?? 0f, BeamDegreesSpecified = p.BeamDegrees.HasValue
+        };
+        // The mount kinds as ToState reads them back; an unrecognised kind keeps its raw text.
+        switch (p.Mount)
+        {
+            case FixtureMount.OnTruss truss:
+                store.Mount = VisualiserLayoutStore.TrussMount;
+                store.MountId = truss.TrussId;
+                store.Offset = truss.Offset;
+                store.Standing = truss.Standing;
+                break;
+            case FixtureMount.OnDeck deck:
+                store.Mount = VisualiserLayoutStore.DeckMount;
+                store.MountId = deck.DeckId;
+                break;
+            case FixtureMount.OnRig rig:
+                store.Mount = VisualiserLayoutStore.RigMount;
+                store.Standing = rig.Standing;
+                break;
+            case FixtureMount.FreeMount free:
+                store.Mount = VisualiserLayoutStore.FreeMount;
+                store.Standing = free.Standing;
+                break;
+            case FixtureMount.Other other:
+                store.Mount = other.Kind;
+                store.MountIdText = other.MountId;
+                store.OffsetText = other.Offset;
+                break;
+            default:
+                store.Mount = VisualiserLayoutStore.FloorMount;
+                break;
+        }
+        return store;
     }
 
     internal FixturePlacement? ToState()

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Immutable;
+using System.IO;
+using System.IO.Compression;
+using System.Numerics;
+using RALBENOR.Data;
+using RALBENOR.Data.Models.State.Visualiser;
+using RALBENOR.Data.Models.Store;
+using RALBENOR.Utils;
+using RALBENOR.Utils.RecycleBin;
+using Xunit;
+
+namespace RALBENOR.Tests.Utils;
+
+/// <summary>The show storage's visualiser sidecar and its guarded zip extraction.</summary>
+public sealed class StorageServiceTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("ralbenor-storage").FullName;
+    private readonly StaRecycleBinWorker worker = new();
+
+    public void Dispose()
+    {
+        worker.Dispose();
+        Directory.Delete(dir, true);
+    }
+
+    private StorageService NewStorage()
+    {
+        var storage = new StorageService(new ShowStateSanitizer(), new FilesystemProvider(),
+            DataFabric.Instance.GetSerilogLogger(), new RecycleBinQueue(new XdgTrash(Path.Combine(dir, "trash")), worker));
+        storage.Initialize();
+        return storage;
+    }
+
+    [Fact]
+    public void Visualiser_layout_written_through_storage_reads_back_with_every_mount()
+    {
+        var truss = new TrussPiece(Guid.NewGuid(), new Vector3(0, 5, 0), new Vector3(4, 5, 0), "Box");
+        var placements = ImmutableArray.Create(
+            new FixturePlacement(Guid.NewGuid(), new Vector3(1, 5, 0), 90f, new FixtureMount.OnTruss(truss.Id, 1.5f, true)),
+            new FixturePlacement(Guid.NewGuid(), new Vector3(2, 0, 1), 0f, FixtureMount.Floor, LengthMetres: 1.2f, Clamp: ClampTurn.Reversed),
+            new FixturePlacement(Guid.NewGuid(), Vector3.Zero, 0f, FixtureMount.FreeStanding, BeamDegrees: 25f),
+            new FixturePlacement(Guid.NewGuid(), Vector3.One, 0f, new FixtureMount.Other("Pole", "p1", "0.5")));
+        var layout = (VisualiserLayout.Empty with { Placements = placements, Truss = ImmutableArray.Create(truss) }).WithRigTrussAt(0);
+        var storage = NewStorage();
+        var path = Path.Combine(dir, "visualiser.xml");
+
+        storage.Serialize(VisualiserLayoutStore.FromState(layout), path);
+        var back = VisualiserLayoutStore.Resolve(storage.Deserialize<VisualiserLayoutStore>(path));
+
+        Assert.Equal(layout.Placements.ToArray(), back.Placements.ToArray());
+        Assert.Equal(layout.Truss.ToArray(), back.Truss.ToArray());
+        Assert.Equal(0, back.RigTrussAt);
+    }
+
+    [Fact]
+    public void Zip_extraction_counts_files_and_refuses_an_entry_outside_the_folder()
+    {
+        var good = Path.Combine(dir, "good.zip");
+        using (var zip = ZipFile.Open(good, ZipArchiveMode.Create))
+        {
+            zip.CreateEntry("Show/");
+            using (var w = new StreamWriter(zip.CreateEntry("Show/banks/a.xml").Open())) w.Write("<a/>");
+            using (var w = new StreamWriter(zip.CreateEntry("Show/b.xml").Open())) w.Write("<b/>");
+        }
+        var bad = Path.Combine(dir, "bad.zip");
+        using (var zip = ZipFile.Open(bad, ZipArchiveMode.Create))
+        {
+            using var w = new StreamWriter(zip.CreateEntry("../escaped.xml").Open());
+            w.Write("<x/>");
+        }
+
+        Assert.Equal(2, ZipSafe.ExtractToDirectory(good, Path.Combine(dir, "out")));
+        Assert.True(File.Exists(Path.Combine(dir, "out", "Show", "banks", "a.xml")));
+        Assert.Throws<IOException>(() => ZipSafe.ExtractToDirectory(bad, Path.Combine(dir, "out2")));
+        Assert.False(File.Exists(Path.Combine(dir, "escaped.xml")));
+    }
+}
