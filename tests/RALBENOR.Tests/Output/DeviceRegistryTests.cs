@@ -10,25 +10,6 @@ namespace RALBENOR.Tests.Output;
 /// <summary>The device registry that scans and gateways report into.</summary>
 public sealed class DeviceRegistryTests
 {
-    private sealed class Clock : ITimingProvider
-    {
-        public DateTimeOffset GetNowUtc() => new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
-        public Task<double> GetCpuUsageForProcessInPercentAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public long GetRamUsedSizeInBytes() => throw new NotSupportedException();
-        public Task DelayAsync(TimeSpan timeSpan, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task DelayAsync(int millisecondsDelay) => throw new NotSupportedException();
-        public Task ExecuteInUIThreadAsync(Action action, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public void ExecuteInUIThread(Action action) => throw new NotSupportedException();
-        public bool CheckUiThread() => throw new NotSupportedException();
-        public DateTimeOffset ConvertToLocalTime(DateTimeOffset dateTimeOffset) => throw new NotSupportedException();
-        public bool IsWindowsPlatform() => throw new NotSupportedException();
-        public bool IsMacOSPlatform() => throw new NotSupportedException();
-        public string GetOSVersion() => throw new NotSupportedException();
-        public void ThreadSleep(int milliseconds) => throw new NotSupportedException();
-        public void WaitExactly(Stopwatch sw, int waitIntervalMilliseconds) => throw new NotSupportedException();
-        public void WaitExactly(Stopwatch sw, int waitIntervalMilliseconds, double waitOneCoefficientMacOS, double waitOneCoefficientWindows) => throw new NotSupportedException();
-    }
-
     private static DeviceEvidence ArtNetNode(string address, string mac) =>
         EvidenceAdapters.FromOutputConfig(new OutputConfig
         {
@@ -39,7 +20,7 @@ public sealed class DeviceRegistryTests
     [Fact]
     public void Scan_ConnectsHeardDevices_AndDisconnectsSilentOnesAtTheNextScan()
     {
-        var registry = new DeviceRegistry(new Clock());
+        var registry = new DeviceRegistry(new FixedClock(new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero)));
         var published = new List<DeviceSnapshot>();
         registry.SnapshotChanged += published.Add;
 
@@ -61,7 +42,7 @@ public sealed class DeviceRegistryTests
     [Fact]
     public void SavedDevice_KeepsItsEnabledFlag_AndAnOverridePinsTheUniverseCount()
     {
-        var registry = new DeviceRegistry(new Clock());
+        var registry = new DeviceRegistry(new FixedClock(new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero)));
         registry.LoadSavedPreferences([new OutputConfig
         {
             Name = "Saved", Address = "10.0.0.5", MacAddress = "00:11:22:33:44:55", Type = DeviceType.ArtNet, Method = OutputMethod.ArtNetDmx, IsEnabled = true,

@@ -23,25 +23,6 @@ public class LicensingTests : IDisposable
         public string GetHardwareId() => id;
     }
 
-    private sealed class Clock(DateTimeOffset now) : ITimingProvider
-    {
-        public DateTimeOffset GetNowUtc() => now;
-        public Task<double> GetCpuUsageForProcessInPercentAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
-        public long GetRamUsedSizeInBytes() => throw new NotSupportedException();
-        public Task DelayAsync(TimeSpan timeSpan, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public Task DelayAsync(int millisecondsDelay) => throw new NotSupportedException();
-        public Task ExecuteInUIThreadAsync(Action action, CancellationToken cancellationToken) => throw new NotSupportedException();
-        public void ExecuteInUIThread(Action action) => throw new NotSupportedException();
-        public bool CheckUiThread() => throw new NotSupportedException();
-        public DateTimeOffset ConvertToLocalTime(DateTimeOffset dateTimeOffset) => throw new NotSupportedException();
-        public bool IsWindowsPlatform() => throw new NotSupportedException();
-        public bool IsMacOSPlatform() => throw new NotSupportedException();
-        public string GetOSVersion() => throw new NotSupportedException();
-        public void ThreadSleep(int milliseconds) => throw new NotSupportedException();
-        public void WaitExactly(Stopwatch sw, int waitIntervalMilliseconds) => throw new NotSupportedException();
-        public void WaitExactly(Stopwatch sw, int waitIntervalMilliseconds, double waitOneCoefficientMacOS, double waitOneCoefficientWindows) => throw new NotSupportedException();
-    }
-
     private static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
 
     private static CachedEntitlement Entry(string hwId, int graceDays = 14, DateTimeOffset? expiry = null, DateTimeOffset? serverTime = null) => new()
@@ -53,7 +34,7 @@ public class LicensingTests : IDisposable
     };
 
     private EntitlementCache Cache(string hwId, DateTimeOffset now) =>
-        new(new Machine(hwId), new Clock(now), Path.Combine(_dir, "entitlement.enc"));
+        new(new Machine(hwId), new FixedClock(now), Path.Combine(_dir, "entitlement.enc"));
 
     [Fact]
     public void EntitlementCache_SavesEncrypted_LoadsOnTheSameMachine_AndClears()
