@@ -54,18 +54,6 @@ public class DialogsAndWindowsTests
         Assert.False(window.IsVisible);
     }
 
-    /// <summary>Hands back the key, as the program's localization does for a key it has no text for.</summary>
-    private sealed class KeyLocalization : ILocalizationViewModel
-    {
-        public event PropertyChangedEventHandler? PropertyChanged { add { } remove { } }
-        public ReadOnlyObservableCollection<string> Languages { get; } = new(new ObservableCollection<string>());
-        public string SelectedLanguage { get; set; } = "";
-        public IReadOnlyDictionary<string, string> Strings { get; } = new Dictionary<string, string>();
-        public string FindLocalizedStringOrReturnTheKey(string key) => key;
-        public LocalizedValue<T> Localize<T>(T enumValue, bool includeTypeName = true) where T : Enum => throw new NotSupportedException();
-        public ReadOnlyObservableCollection<LocalizedValue<T>> LocalizeAllValues<T>(bool includeEnumTypeName = true) where T : Enum => throw new NotSupportedException();
-    }
-
     [AvaloniaFact]
     public void Page_intro_shows_over_a_panel_and_is_dismissed_once_by_its_button()
     {
