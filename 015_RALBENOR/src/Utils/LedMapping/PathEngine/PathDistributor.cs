@@ -29,7 +29,7 @@ namespace RALBENOR.Utils.LedMapping.PathEngine
             // Closed: [0, 1) — endpoints are shared with first/last LEDs so they are excluded
             // and spacing is computed as 1/N.
             // Open: [0, 1] — both ends are distinct LED positions so both are included.
-            double divisor = path.Type == PathType.Polygon ? count : count - 1;
+            double divisor = path.Type is PathType.Polygon or PathType.Circle or PathType.Ellipse ? count : count - 1;
             for (var i = 0; i < count; i++)
             {
                 var t = i / divisor;
