@@ -192,23 +192,7 @@ namespace RALBENOR
             // Escape is consumed by the first active mode in this order: obveza, the gmq
             // overlay, aiming, returning to the step set, then the group members editor.
             // Reordering changes which one closes first.
-            if (e.Key == Key.Escape && gmc.ObveZa.IsActive)
-            {
-                e.Handled = true;
-                gmc.ObveZa.End();
-                return;
-            }
-            if (e.Key == Key.Escape && (gmq?.CloseIfOpen() ?? false))
-            {
-                e.Handled = true;
-                return;
-            }
-            if (e.Key == Key.Escape && gmc.Aim.IsAiming)
-            {
-                e.Handled = true;
-                gmc.Aim.End();
-                return;
-            }
+            // The 3-D visualiser is out of the build.
             // Only unmodified Escape returns to the step set; ReturnToStepSet reports whether it
             // did anything.
             if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && gmc.ReturnToStepSet())

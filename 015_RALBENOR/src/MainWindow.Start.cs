@@ -20,8 +20,6 @@ using RALBENOR.DependencyInjection;
 using RALBENOR.Dialogs;
 using RALBENOR.Services;
 using RALBENOR.ViewModels;
-using RALBENOR.Visualiser;
-using RALBENOR.Visualiser.FaderPopup;
 using RALBENOR.Windows;
 using RalvoVo.Contracts.Analytics;
 
@@ -39,7 +37,7 @@ public partial class MainWindow : Window
     private IAppSettings _appSettings => _settings;
     private IKeyboardAssistant gmj => _keyboardAssistant!;
     private ShortcutService? gml => _shortcutService;
-    private VisualiserFaderPopupView? gmq => _faderPopupView;
+    // The 3-D visualiser is out of the build.
     private int gmt;
     private int gmu;
     // Set once closing is confirmed (quit during a firmware update, or a close without prompts).
@@ -137,24 +135,6 @@ public partial class MainWindow : Window
             owned.Topmost = active;
     }
 
-    private void OnDockedVisualiserDataContextChanged(object? sender, EventArgs e)
-    {
-        if (sender is RALBENOR.Overlays.VisualiserOverlay { ViewModel: { } vm } overlay)
-        {
-            overlay.DataContextChanged -= OnDockedVisualiserDataContextChanged;
-            vm.Loaded += OnDockedVisualiserLoaded;
-        }
-    }
-
-    /// <summary>
-    /// Once the docked visualiser has loaded, the preview runs unless the window is closing.
-    /// </summary>
-    private void OnDockedVisualiserLoaded(object? sender, EventArgs e)
-    {
-        if (!_isClosing && !_visualiserLoadingCancel.IsCancellationRequested)
-            SetPreviewPaused(false);
-    }
-
     /// <summary>
     /// A press on a slider opens one undo gesture; its release (or lost capture) closes it, so a
     /// whole drag undoes as one step.
@@ -174,11 +154,6 @@ public partial class MainWindow : Window
         _sliderGestureOpen = false;
         App.Services.GetService<RALBENOR.Mutations.IUndoableDispatch>()?.EndGesture();
     }
-
-    /// <summary>
-    /// The visualiser's block editor, which the shortcut table asks for its truss and deck keys.
-    /// </summary>
-    private VisualiserBlockEditor FixtureGroupOverlay => App.Services.GetRequiredService<VisualiserViewModel>().BlockEditor;
 
     /// <summary>
     /// Mac keyboards have no forward Delete key; there Backspace runs the Delete shortcuts first,

@@ -21,7 +21,6 @@ using RALBENOR.Services;
 using RALBENOR.Utils.Extensions;
 using RALBENOR.ViewModels.Controls.FaderAttributes;
 using RALBENOR.Views;
-using RALBENOR.Visualiser.FaderPopup;
 using RALBENOR.Windows;
 using RalvoVo.Contracts.Analytics;
 using Microsoft.Extensions.DependencyInjection;
@@ -63,7 +62,7 @@ public partial class MainWindow : Window
     private MainRightColumnLayout? _rightColumnLayout;
     private readonly TaskCompletionSource _initialShowSource = new();
     private readonly CancellationTokenSource _visualiserLoadingCancel = new();
-    private readonly VisualiserFaderPopupView _faderPopupView;
+    // The 3-D visualiser is out of the build.
     private Task<RALBENOR.Data.Fixtures.ShowWithBanksState>? _initialShowEarlyTask;
     private ListBox? _groupsList;
     private int _previousTabIndex;
@@ -130,10 +129,9 @@ public partial class MainWindow : Window
         if (_midiControls.TryGetValue("SoundRelease", out var soundRelease))
             soundRelease.UserValueChanged += vm.AssignDawColorDelay;
 
+        // The 3-D visualiser is out of the build.
         _shortcutService = new ShortcutService(
-            vm,
-            () => FixtureGroupOverlay,
-            () => visualiserOverlay.ViewModel);
+            vm);
         vm.ShortcutService = _shortcutService;
 
         // Mirrors the main tab index into the visualiser tab index for as long as the disposables
@@ -247,11 +245,7 @@ public partial class MainWindow : Window
     public async Task LoadInitialShowAsync()
         => await Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            if (this.FindControl<RALBENOR.Overlays.VisualiserOverlay>("dockedOverlay") is { } dopen)
-            {
-                if (dopen.ViewModel != null) dopen.ViewModel.Loaded += OnDockedVisualiserLoaded;
-                else dopen.DataContextChanged += OnDockedVisualiserDataContextChanged;
-            }
+            // The 3-D visualiser is out of the build.
 
             // Completing this releases the page intros that wait on the initial show; TrySetResult
             // makes a repeated call harmless.

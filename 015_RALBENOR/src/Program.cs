@@ -2,7 +2,9 @@ using System;
 using Avalonia;
 using RALBENOR.DependencyInjection;
 
-namespace RALBENOR
+// Not in namespace RALBENOR: a RALBENOR.Program there would hide RALBENOR.Data.Models.Program
+// (the show's program record) from every RALBENOR.* namespace.
+namespace RALBENOR.Desktop
 {
     /// <summary>
     /// Process entry: crash reporting first, then the service provider, then Avalonia with App on

@@ -45,7 +45,6 @@ using RALBENOR.Platform;
 using RALBENOR.Rendering;
 using RALBENOR.Rendering.Core;
 using RALBENOR.Rendering.Outputs;
-using RALBENOR.Rendering.Outputs.macOS;
 using RALBENOR.Rendering.Presentation;
 using RALBENOR.Rendering.Services;
 using RALBENOR.Audio;
@@ -65,7 +64,6 @@ using RALBENOR.Utils.RecycleBin;
 using RALBENOR.Utils.LedMapping;
 using RALBENOR.Utils.MacOS;
 using RALBENOR.Utils.Selection;
-using RALBENOR.Utils.Win32;
 using RALBENOR.ViewModels;
 using RALBENOR.Visualiser;
 using RALBENOR.Visualiser.FaderPopup;
@@ -125,85 +123,19 @@ namespace RALBENOR.DependencyInjection
             services.AddSingleton<IBackgroundWork, TaskRunBackgroundWork>();
 
             // ── Visualiser ────────────────────────────────────────────────────
-            // The library opens the bundled fixture models, so it is built once here — every view
-            // that stages fixtures resolves it from this shared singleton.
-            services.AddSingleton<FixtureModelLibrary>(sp =>
-                new FixtureModelLibrary(FixtureModelLibrary.OpenEmbedded,
-                    sp.GetRequiredService<IRalbenorLogger>()));
-            // The picture renderer depends on the render service and the model library, so
-            // resolving it builds both.
-            services.AddSingleton<ModelPictures>(sp =>
-                new ModelPictures(
-                    sp.GetRequiredService<IMultiCanvasRenderService>(),
-                    sp.GetRequiredService<FixtureModelLibrary>(),
-                    sp.GetRequiredService<ILoggerFactory>().CreateLogger<ModelPictures>()));
+            // The 3-D visualiser is out of the build.
             services.AddSingleton<ITempoCalculator>(sp =>
                 new TempoCalculator(sp.GetRequiredService<TimeProvider>()));
-            services.AddSingleton<INetworkUniverseBackgroundSenderFactory>(sp =>
-                new NetworkUniverseBackgroundSenderFactory(sp.GetRequiredService<ITimingProvider>()));
+            // NetworkUniverseBackgroundSenderFactory is out of the build (it rests on hidden constants).
 
             // The shared Random is registered as a service so an override can put a seeded one in
             // its place.
             services.AddSingleton(Random.Shared);
 
-            // The OUTPUT mirror reads its own tap.
-            services.AddSingleton<OutputFrameTap>(sp =>
-                new OutputFrameTap(sp.GetRequiredService<IRalbenorLogger>()));
-            services.AddSingleton(sp =>
-                new OutputFrameMirror(sp.GetRequiredService<OutputFrameTap>()));
+            // The OUTPUT mirror and its tap are out of the build (they rest on hidden constants).
             // This instance is created when Build runs, not on first resolve.
             services.AddSingleton<IScreenCatchUp>(new ScreenCatchUp());
-            services.AddSingleton<VisualiserViewModel>(sp =>
-                new VisualiserViewModel(
-                    sp.GetRequiredService<IShowManager>(),
-                    sp.GetRequiredService<IFixtureStore>(),
-                    sp.GetRequiredService<IFixturePresenterCache>(),
-                    sp.GetRequiredService<IFixtureSelection>(),
-                    sp.GetRequiredService<OutputFrameMirror>(),
-                    sp.GetRequiredService<FixtureModelLibrary>(),
-                    RxApp.MainThreadScheduler,
-                    sp.GetRequiredService<IScreenCatchUp>(),
-                    sp.GetRequiredService<IBackgroundWork>(),
-                    new MergeOutputFrameClock(
-                        sp.GetRequiredService<IMergeService>(),
-                        sp.GetRequiredService<INetworkUniverseBackgroundSenderFactory>()),
-                    sp.GetRequiredService<IConfigurationStore>(),
-                    sp.GetRequiredService<IUndoableDispatch>(),
-                    sp.GetRequiredService<IModeService>(),
-                    sp.GetRequiredService<ILocalizationViewModel>(),
-                    sp.GetRequiredService<IAppSettings>(),
-                    sp.GetRequiredService<IDialogManager>(),
-                    sp.GetRequiredService<ITimingProvider>(),
-                    sp.GetRequiredService<GdtfLibraryStore>(),
-                    sp.GetRequiredService<ModelPictures>(),
-                    sp.GetRequiredService<StageAsShown>()));
-            // The aim interface is resolved from VisualiserViewModel only when Value is first
-            // read, so building VisualiserOnScreen does not construct the view model.
-            services.AddSingleton(sp => new VisualiserOnScreen(
-                new Lazy<IVisualiserAim>(() => sp.GetRequiredService<VisualiserViewModel>()),
-                sp.GetRequiredService<IScreenCatchUp>()));
-            // VisualiserViewModel is deferred the same way as in VisualiserOnScreen.
-            services.AddSingleton(sp => new AimAtPoint(
-                new Lazy<IVisualiserAim>(() => sp.GetRequiredService<VisualiserViewModel>()),
-                sp.GetRequiredService<IFixturePresenterCache>(),
-                sp.GetRequiredService<ILocalizationViewModel>(),
-                sp.GetRequiredService<VisualiserOnScreen>()));
-            // The view model is deferred the same way here too.
-            services.AddSingleton(sp => new SpotAim(
-                new Lazy<IVisualiserAim>(() => sp.GetRequiredService<VisualiserViewModel>()),
-                sp.GetRequiredService<IFixturePresenterCache>(),
-                sp.GetRequiredService<VisualiserOnScreen>()));
-            // VisualiserViewModel is resolved eagerly here. Both arguments come from the same
-            // singleton, so IsActive is observed on the instance passed in last.
-            services.AddSingleton(sp => new VisualiserFaderPopupViewModel(
-                sp.GetRequiredService<IShowManager>(),
-                sp.GetRequiredService<IFixturePresenterCache>(),
-                sp.GetRequiredService<IVisibleFaderTracker>(),
-                sp.GetRequiredService<VisualiserViewModel>().WhenAnyValue(v => v.IsActive),
-                Observable.Defer(() => sp
-                    .GetRequiredService<IMainWindowViewModel>()
-                    .WhenAnyValue(v => v.AutomationLearning)),
-                sp.GetRequiredService<VisualiserViewModel>()));
+            // The 3-D visualiser is out of the build.
             services.AddSingleton<INotificationService, NotificationService>();
             services.AddSingleton<IDialogService, DialogService>();
             services.AddSingleton<IAppShutdown, ProcessAppShutdown>();
@@ -309,8 +241,7 @@ namespace RALBENOR.DependencyInjection
             // freedesktop trash.
             services.AddSingleton<ISystemRecycleBin>(_ =>
             {
-                if (OperatingSystem.IsWindows())
-                    return new WindowsRecycleBin();
+                // WindowsRecycleBin (RALBENOR.Utils.Win32) is out of the build.
                 if (OperatingSystem.IsMacOS())
                     return new MacTrash();
                 return new XdgTrash();
@@ -345,7 +276,7 @@ namespace RALBENOR.DependencyInjection
             services.AddSingleton<IDevicePatchStore>(sp => sp.GetRequiredService<DevicePatchStore>());
 
             // The composition stage stands on the mutation path.
-            services.AddSingleton<StageAsShown>();
+            // The 3-D visualiser is out of the build.
 
             // This factory takes the concrete stores, which forward to the same instances that the
             // interface registrations use.
@@ -357,8 +288,8 @@ namespace RALBENOR.DependencyInjection
 
                 // Lazily resolved: IModeService also depends on IMutationDispatcher -> eager injection would recurse.
                 return new MutationDispatcher(configStore, devicePatchStore, fixtureStore,
-                    new Lazy<IModeService>(sp.GetRequiredService<IModeService>),
-                    sp.GetRequiredService<StageAsShown>());
+                    new Lazy<IModeService>(sp.GetRequiredService<IModeService>));
+                    // The 3-D visualiser is out of the build.
             });
             // This forwards to the single MutationDispatcher built above, which is registered
             // concretely so its factory can take the concrete stores.
@@ -432,9 +363,8 @@ namespace RALBENOR.DependencyInjection
                     sp.GetRequiredService<IPaletteProvenance>(),
                     sp.GetRequiredService<IMutationDispatcher>(),
                     sp.GetRequiredService<IUndoableDispatch>(),
-                    sp.GetRequiredService<ILocalizationViewModel>(),
-                    sp.GetRequiredService<AimAtPoint>(),
-                    sp.GetRequiredService<SpotAim>()));
+                    sp.GetRequiredService<ILocalizationViewModel>()));
+                    // The 3-D visualiser is out of the build.
 
             services.AddSingleton<LedPixelStore>();
             services.AddSingleton<LedPixelIndex>();
@@ -539,16 +469,7 @@ namespace RALBENOR.DependencyInjection
                         // On macOS each routed display gets a Metal output whose id is derived
                         // from the routing id, for example "ext-display-3" for a routing with Id
                         // 3.
-                        if (OperatingSystem.IsMacOS())
-                        {
-                            return new MetalDisplayOutput
-                            {
-                                Id = $"ext-display-{routing.Id}",
-                                MonitorIndex = routing.MonitorIndex,
-                                RenderWidth = routing.RenderWidth,
-                                RenderHeight = routing.RenderHeight,
-                            };
-                        }
+                        // MetalDisplayOutput (RALBENOR.Rendering.Outputs.macOS) is out of the build.
                         // On Windows the external output shares the render service's RhiEngine
                         // rather than creating its own.
                         if (OperatingSystem.IsWindows())
@@ -840,8 +761,7 @@ namespace RALBENOR.DependencyInjection
                 ISceneVariationLibrary sceneVariationLibrary = capturedSp.GetRequiredService<ISceneVariationLibrary>();
                 IPaletteService paletteService = capturedSp.GetRequiredService<IPaletteService>();
                 IPaletteSavePrompt paletteSavePrompt = capturedSp.GetRequiredService<IPaletteSavePrompt>();
-                AimAtPoint aimAtPoint = capturedSp.GetRequiredService<AimAtPoint>();
-                VisualiserOnScreen visualiserOnScreen = capturedSp.GetRequiredService<VisualiserOnScreen>();
+                // The 3-D visualiser is out of the build.
                 ISentryContextManager sentryContextManager = capturedSp.GetRequiredService<ISentryContextManager>();
                 return new ViewModelServices(
                     dialogManager,
@@ -892,8 +812,6 @@ namespace RALBENOR.DependencyInjection
                     sceneVariationLibrary,
                     paletteService,
                     paletteSavePrompt,
-                    aimAtPoint,
-                    visualiserOnScreen,
                     new Lazy<ISceneLoader>(sp.GetRequiredService<ISceneLoader>),
                     new Lazy<IThumbnailStorageService>(sp.GetRequiredService<IThumbnailStorageService>),
                     sp.GetRequiredService<Lazy<IPreviewCaptureService>>(),
@@ -915,27 +833,16 @@ namespace RALBENOR.DependencyInjection
                     sp.GetRequiredService<IRalbenorSchedulers>(),
                     sp.GetRequiredService<TimeProvider>(),
                     sp.GetRequiredService<IBackgroundWork>(),
-                    sp.GetRequiredService<INetworkUniverseBackgroundSenderFactory>(),
+                    // The sender factory's implementation is out of the build (hidden constants).
+                    sp.GetService<INetworkUniverseBackgroundSenderFactory>()!,
                     sp.GetRequiredService<Random>(),
                     new Lazy<IMainWindowViewModel>(() => sp.GetRequiredService<IMainWindowViewModel>()),
                     sp.GetRequiredService<Lazy<GdtfLibraryStore>>(),
                     sp.GetRequiredService<Lazy<IAnalyticsService>>(),
                     sp.GetRequiredService<IUndoableDispatch>(),
-                    channel => {
-                        // This runs per call, so the current visualiser model choice and size in
-                        // settings are read each time a footprint width is asked for, not captured
-                        // once.
-                        IAppSettings settings = capturedSp.GetRequiredService<IAppSettings>();
-                        string typeKey = RALBENOR.Visualiser.FixtureTypeKey.Of(channel);
-                        FixtureModelChoice choice = settings.VisualiserModelChoiceOf(typeKey);
-                        FixtureProfile profile = FixtureProfileBuilder.Build(channel, capturedSp.GetRequiredService<GdtfLibraryStore>(), FixtureModelLibrary.KindOf(choice));
-                        float hungOverhang = capturedSp.GetRequiredService<FixtureModelLibrary>().ModelsFor(profile.Kind, choice, settings.VisualiserModelSizeOf(typeKey)).Hung;
-                        // The returned value is the width of the fixture's footprint, built from
-                        // the hung overhang and the default length for the profile kind and cell
-                        // count.
-                        return FixtureFootprint.Of(hungOverhang, FixtureKindClassifier.DefaultLengthOf(profile.Kind, profile.Cells.Length)).Width;
-                    },
-                    new Lazy<IVisualiserPlacing>(() => capturedSp.GetRequiredService<VisualiserViewModel>()),
+                    // The 3-D visualiser is out of the build.
+                    null,
+                    null,
                     sp.GetRequiredService<IRecycleBinQueue>());
             });
             // This reads a main-window view model that is set outside the container. Resolving it

@@ -86,8 +86,7 @@ public sealed record ViewModelServices(
     ISceneVariationLibrary SceneVariationLibrary,
     IPaletteService PaletteService,
     IPaletteSavePrompt PaletteSavePrompt,
-    AimAtPoint AimAtPoint,
-    VisualiserOnScreen VisualiserOnScreen,
+    // The 3-D visualiser is out of the build.
     Lazy<ISceneLoader> SceneLoaderLazy,
     Lazy<IThumbnailStorageService> ThumbnailStorageServiceLazy,
     Lazy<IPreviewCaptureService> PreviewCaptureServiceLazy,
