@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -280,7 +279,7 @@ public sealed partial class GdtfLibraryBrowserProvider : RalbenorBaseViewModel
 							StartChannel = 0,
 							ChannelCount = (ushort)mode.ChannelCount,
 							Channels = channels,
-							Source = FixtureSource.ImportedGDTF,
+							Source = FixtureSource.Gdtf,
 						};
 
 						var presenter = new FixturePresenter(record, Services.RalbenorDataConverter, null, null, Localization);
@@ -401,20 +400,20 @@ public sealed partial class GdtfLibraryBrowserProvider : RalbenorBaseViewModel
 	private static ChannelRecord CreateChannelRecord(GdtfChannelDefinition e, int i)
 	{
 		// For these channel types, presets are dropped and the channel gets an empty preset list.
-		var presets = IsVirtualChannel(e.ChannelType)
+		IReadOnlyList<ChannelPreset> presets = IsVirtualChannel(e.ChannelType)
 			? Array.Empty<ChannelPreset>()
 			: e.Presets;
 
 		return new ChannelRecord(
-			DefaultId: Guid.NewGuid(),
+			Id: Guid.NewGuid(),
 			Offset: (ushort)i,
-			Info: new LedChannelMetadata {
+			Metadata: new LedChannelMetadata {
 				Name = e.Name,
 				Function = e.Is16BitFine ? (e.ChannelType.FineVariant() ?? e.ChannelType) : e.ChannelType,
 				DefaultValue = e.DefaultValue,
 			},
-			Name: e.Name,
-			Metadata: new ChannelMetadata {
+			MappingName: e.Name,
+			EnrichedMetadata: new ChannelMetadata {
 				Name = e.Name,
 				ChannelType = e.ChannelType,
 				DefaultValue = e.DefaultValue,
@@ -424,12 +423,10 @@ public sealed partial class GdtfLibraryBrowserProvider : RalbenorBaseViewModel
 				PairedChannelId = e.PairedSlotIndex.HasValue ? e.PairedSlotIndex.Value + 1 : null,
 				Presets = presets,
 			},
-			IsGlobal: false,
-			IsPersisted: false,
-			MinValue: 0,
-			MaxValue: 255,
-			LTPValue: 0,
-			HTPValue: 255
+			Minimum: 0,
+			Maximum: 255,
+			LowerBound: 0,
+			UpperBound: 255
 		);
 	}
 
