@@ -353,6 +353,16 @@ public static class AnalyticsEvents
         Description: "Switched to a tab inside the Automation panel",
         Properties: new[] { new AnalyticsPropertyDef("tab", EnumKeysOnly: true) });
 
+    /// <summary>
+    /// Sent with every attribute-tab switch after the tab kind's own picked event.
+    /// </summary>
+    public static readonly AnalyticsEventDef TabSwitched = new(
+        Name: "tab_switched",
+        Section: AnalyticsSection.AttributeMgr,
+        Display: "Switched tab",
+        Description: "Switched an attribute tab; carries the tab kind and the picked attribute",
+        Properties: new[] { new AnalyticsPropertyDef("tab", EnumKeysOnly: true), new AnalyticsPropertyDef("attribute") });
+
     public static readonly AnalyticsEventDef AttributeEdited = new(
         Name: "attribute_edited",
         Section: AnalyticsSection.AttributeMgr,
