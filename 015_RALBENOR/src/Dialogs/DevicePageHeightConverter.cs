@@ -13,7 +13,8 @@ public sealed class DevicePageHeightConverter : IMultiValueConverter
     {
         // Only the three device view models get a fixed height; any other content gets NaN, which
         // leaves the height unset.
-        if (values.Count < 2 || values[1] is not (PixieDriverDialogViewModel or RALBENOR.ViewModels.DinPixieV2.DinPixieDeviceHostViewModel or DmxUsbProDialogViewModel))
+        // The Pixie driver dialog and the DinPixie V2 host are out of the build.
+        if (values.Count < 2 || values[1] is not DmxUsbProDialogViewModel)
             return double.NaN;
 
         if (values[0] is not double availableHeight || double.IsNaN(availableHeight) || availableHeight <= 0)

@@ -12,7 +12,8 @@ public sealed class DeviceScrollBarVisibilityConverter : IValueConverter
     /// content keeps scrolling with the bar hidden.
     /// </summary>
     public object Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
-        => value is PixieDriverDialogViewModel or RALBENOR.ViewModels.DinPixieV2.DinPixieDeviceHostViewModel or DmxUsbProDialogViewModel
+        // The Pixie driver dialog and the DinPixie V2 host are out of the build.
+        => value is DmxUsbProDialogViewModel
             ? ScrollBarVisibility.Disabled
             : ScrollBarVisibility.Hidden;
 

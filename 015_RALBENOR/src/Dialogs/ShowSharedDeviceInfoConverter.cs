@@ -1,7 +1,6 @@
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using RALBENOR.Dialogs;
-using RALBENOR.ViewModels.DinPixieV2;
 using System;
 using System.Globalization;
 
@@ -20,9 +19,8 @@ public sealed class ShowSharedDeviceInfoConverter : IValueConverter
         // Every value that is not one of these four dialog models, including null, shows the
         // shared info.
         return value is not RalbenorHwDeviceDialogViewModel
-               && value is not DmxUsbProDialogViewModel
-               && value is not PixieDriverDialogViewModel
-               && value is not DinPixieDeviceHostViewModel;
+               && value is not DmxUsbProDialogViewModel;
+        // The Pixie driver dialog and the DinPixie V2 host are out of the build.
     }
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

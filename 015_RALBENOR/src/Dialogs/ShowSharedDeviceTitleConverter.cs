@@ -1,7 +1,6 @@
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using RALBENOR.Dialogs;
-using RALBENOR.ViewModels.DinPixieV2;
 using System;
 using System.Globalization;
 
@@ -19,9 +18,8 @@ public sealed class ShowSharedDeviceTitleConverter : IValueConverter
     {
         // Only three types are listed here; the hardware device dialog still shows the title while
         // its shared info is hidden by the sibling converter.
-        return !(value is PixieDriverDialogViewModel
-                 || value is DinPixieDeviceHostViewModel
-                 || value is DmxUsbProDialogViewModel);
+        // The Pixie driver dialog and the DinPixie V2 host are out of the build.
+        return !(value is DmxUsbProDialogViewModel);
     }
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
