@@ -1,4 +1,5 @@
 using RALBENOR.Data.Models.State.DevicePatch;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Models;
 using RALBENOR.Mutations.DevicePatch;

@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using RALBENOR.Avalonia;
+using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.ViewModels.Dialogs;
 
 namespace RALBENOR.Dialogs;

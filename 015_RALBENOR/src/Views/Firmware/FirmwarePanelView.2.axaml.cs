@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using RALBENOR.Avalonia.Views.Primitives;
-using RALBENOR.Firmware;
 using RALBENOR.Merge;
 
 namespace RALBENOR.Views.Firmware
