@@ -21,7 +21,7 @@ using Button = Avalonia.Controls.Button;
 using ListBox = Avalonia.Controls.ListBox;
 using TextBox = Avalonia.Controls.TextBox;
 using TextBlock = Avalonia.Controls.TextBlock;
-using RalbenorComboBox = RALBENOR.Controls.RalbenorComboBox;
+using RalbenorComboBox = RALBENOR.Avalonia.Views.Controls.RalbenorComboBox;
 using RALBENOR.Avalonia;
 using DeviceId;
 using DORMEREL.Devices;
