@@ -45,6 +45,8 @@ namespace RALBENOR.Dialogs
 {
     public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPreferencesModelView, IDebuggingOptionsViewModel
     {
+        private CompositeDisposable _midiDisposables;
+
         private void InitializeAndObserveMidiEvents()
         {
             // Any earlier subscriptions are disposed first, so calling this again does not deliver
@@ -208,12 +210,14 @@ namespace RALBENOR.Dialogs
             }
         }
 
+        private int _deviceDatabaseDownloadingProgress;
         public int DeviceDatabaseDownloadingProgress
         {
             get { return _deviceDatabaseDownloadingProgress; }
             set { this.RaiseAndSetIfChanged(ref _deviceDatabaseDownloadingProgress, value); }
         }
 
+        private IAboutControlViewModel _aboutViewModel;
         public IAboutControlViewModel AboutViewModel
         {
             get { return _aboutViewModel; }
@@ -224,6 +228,7 @@ namespace RALBENOR.Dialogs
             get { return _updatesViewModel; }
         }
 
+        private RemoteControlSettingsPageViewModel _remoteControlSettingsPageViewModel;
         public RemoteControlSettingsPageViewModel RemoteControlPage
         {
             get { return _remoteControlSettingsPageViewModel; }
@@ -673,30 +678,35 @@ namespace RALBENOR.Dialogs
         }
 
 
+        private ReadOnlyObservableCollection<string> _footswitchTypes;
         public ReadOnlyObservableCollection<string> FootswitchTypes
         {
             get { return _footswitchTypes; }
             private set { _footswitchTypes = value; }
         }
 
+        private int _doubleClickTimeMsMin;
         public int DoubleClickTimeMsMin
         {
             get { return _doubleClickTimeMsMin; }
             private set { _doubleClickTimeMsMin = value; }
         }
 
+        private int _doubleClickTimeMsMax;
         public int DoubleClickTimeMsMax
         {
             get { return _doubleClickTimeMsMax; }
             private set { _doubleClickTimeMsMax = value; }
         }
 
+        private int _clickAndHoldTimeMsMin;
         public int ClickAndHoldTimeMsMin
         {
             get { return _clickAndHoldTimeMsMin; }
             private set { _clickAndHoldTimeMsMin = value; }
         }
 
+        private int _clickAndHoldTimeMsMax;
         public int ClickAndHoldTimeMsMax
         {
             get { return _clickAndHoldTimeMsMax; }
@@ -708,17 +718,20 @@ namespace RALBENOR.Dialogs
             get { return _loaderIsScaning.Value; }
         }
 
+        private ReadOnlyObservableCollection<MidiProgramChangeDescription> _midiProgramChangeDescriptions;
         public ReadOnlyObservableCollection<MidiProgramChangeDescription> MidiProgramChangeDescriptions
         {
             get { return _midiProgramChangeDescriptions; }
         }
 
 
+        private int _fpsMin;
         public int FpsMin
         {
             get { return _fpsMin; }
         }
 
+        private int _fpsMax;
         public int FpsMax
         {
             get { return _fpsMax; }
@@ -730,6 +743,7 @@ namespace RALBENOR.Dialogs
             set { this.RaiseAndSetIfChanged(ref _outputService, value); }
         }
 
+        private ReadOnlyObservableCollection<OutputConfig> _devicesViewModel;
         public ReadOnlyObservableCollection<OutputConfig> OutputConfigs
         {
             get { return _devicesViewModel; }
@@ -792,6 +806,7 @@ namespace RALBENOR.Dialogs
             }
         }
 
+        private string _licensePassword;
         public string LicensePassword
         {
             get { return _licensePassword; }

@@ -48,30 +48,35 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _midiLastEventType, value);
     }
 
+    private int _midiLastEventChannel;
     public int MidiLastEventChannel
     {
         get => _midiLastEventChannel;
         set => this.RaiseAndSetIfChanged(ref _midiLastEventChannel, value);
     }
 
+    private byte _midiLastEventId;
     public byte MidiLastEventId
     {
         get => _midiLastEventId;
         set => this.RaiseAndSetIfChanged(ref _midiLastEventId, value);
     }
 
+    private byte _midiLastEventValue;
     public byte MidiLastEventValue
     {
         get => _midiLastEventValue;
         set => this.RaiseAndSetIfChanged(ref _midiLastEventValue, value);
     }
 
+    private DateTimeOffset _midiLastEventReceivedAt;
     public DateTimeOffset MidiLastEventReceivedAt
     {
         get => _midiLastEventReceivedAt;
         set => this.RaiseAndSetIfChanged(ref _midiLastEventReceivedAt, value);
     }
 
+    private DateTimeOffset _rawMidiLastEventReceivedAt;
     public DateTimeOffset RawMidiLastEventReceivedAt
     {
         get => _rawMidiLastEventReceivedAt;
@@ -85,6 +90,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _rawMidiEvent, value);
     }
 
+    private DateTimeOffset _programChangeLastReceivedAt;
     public DateTimeOffset ProgramChangeLastReceivedAt
     {
         get => _programChangeLastReceivedAt;
@@ -98,6 +104,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _programChangeLastEventType, value);
     }
 
+    private byte _programChangeLastValue;
     public byte ProgramChangeLastValue
     {
         get => _programChangeLastValue;
@@ -149,6 +156,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _currentLicensePolicyName, value);
     }
 
+    private bool _canDeactivateMachine;
     public bool CanDeactivateMachine
     {
         get => _canDeactivateMachine;
@@ -183,6 +191,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _licenseManageUrl, value);
     }
 
+    private bool _licenseShowHardwareIdNotification;
     public bool LicenseShowHardwareIdNotification
     {
         get => _licenseShowHardwareIdNotification;
@@ -217,24 +226,28 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _daysRemainingText, value);
     }
 
+    private double _licenseProgressPercentage;
     public double LicenseProgressPercentage
     {
         get => _licenseProgressPercentage;
         set => this.RaiseAndSetIfChanged(ref _licenseProgressPercentage, value);
     }
 
+    private bool _isChangeDetailsExpanded;
     public bool IsChangeDetailsExpanded
     {
         get => _isChangeDetailsExpanded;
         set => this.RaiseAndSetIfChanged(ref _isChangeDetailsExpanded, value);
     }
 
+    private bool _isLicenseBannerVisible;
     public bool IsLicenseBannerVisible
     {
         get => _isLicenseBannerVisible;
         set => this.RaiseAndSetIfChanged(ref _isLicenseBannerVisible, value);
     }
 
+    private bool _isPerpetual;
     public bool IsPerpetual
     {
         get => _isPerpetual;
@@ -276,12 +289,14 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _validUntilLabel, value);
     }
 
+    private bool _isUpfront;
     public bool IsUpfront
     {
         get => _isUpfront;
         set => this.RaiseAndSetIfChanged(ref _isUpfront, value);
     }
 
+    private bool _showPerpetualBonusCard;
     public bool ShowPerpetualBonusCard
     {
         get => _showPerpetualBonusCard;
@@ -309,11 +324,14 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _licenseEndedText, value);
     }
 
+    private bool _isMidiPremiumLocked;
     public bool IsMidiPremiumLocked
     {
         get => _isMidiPremiumLocked;
         set => this.RaiseAndSetIfChanged(ref _isMidiPremiumLocked, value);
     }
+
+    private bool _isUpdatingSelectedPage;
 
     /// <summary>
     /// A page change is accepted only when a page is given and no tab/page sync is already in
