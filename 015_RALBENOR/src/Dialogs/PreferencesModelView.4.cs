@@ -506,14 +506,7 @@ namespace RALBENOR.Dialogs
             }
             else if (ActiveDeviceTypes.IsPixieDriver(outputConfig))
             {
-                DeviceDetailViewModel = new DinPixieDeviceHostViewModel(
-                    Services,
-                    uiDeviceConfig,
-                    DinPixieUnitRegistry.Instance,
-                    DinPixieFirmwareUpdates.Instance,
-                    openParentOverview: () => TryOpenDinPixieParentOverview(uiDeviceConfig),
-                    navigateToSubDevice: (parentUnit, childNodeId) => TryNavigateToDinPixieChildSettings(childNodeId, parentUnit),
-                    navigateToSubDeviceByRouteId: childNodeId => TryNavigateToDinPixieChildSettings(childNodeId));
+                // The DinPixie V2 UI is out of the build.
             }
             else if (ActiveDeviceTypes.IsRalbenorHwDevice(outputConfig))
             {
