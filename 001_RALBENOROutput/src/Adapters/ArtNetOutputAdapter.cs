@@ -9,6 +9,7 @@ using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Models.State.DevicePatch;
 using RALBENOR.Merge;
 using Serilog;
+using ILogger = Serilog.ILogger;
 
 namespace RALBENOR.Output.Adapters
 {

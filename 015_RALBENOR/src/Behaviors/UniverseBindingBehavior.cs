@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Xaml.Interactivity;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Models;
 using RALBENOR.Models.Universe;
 using System;

@@ -14,6 +14,7 @@ using RALBENOR.Utils;
 using System;
 using RALBENOR.Avalonia.Utils;
 using Microsoft.Extensions.DependencyInjection;
+using SelectionMode = RALBENOR.Data.ViewModels.Show.SelectionMode;
 
 namespace RALBENOR.Behaviors;
 

@@ -6,7 +6,6 @@ using Avalonia.Input;
 using RALBENOR.ViewModels;
 using RALBENOR.Data;
 using RALBENOR.Utils;
-using RALBENOR.Visualiser;
 
 namespace RALBENOR.Services;
 
@@ -32,107 +31,19 @@ public class ShortcutService
         public const string DeletePieces = "Delete the selected truss pieces, decks and floors";
     }
 
-    /// <summary>
-    /// Built fresh for each key press after CanStep was checked, so CanExecute is always true and
-    /// CanExecuteChanged has nothing to raise.
-    /// </summary>
-    private sealed class StepCommand : ICommand
-    {
-        private readonly VisualiserViewModel viz;
-        private readonly int direction;
-
-        public StepCommand(VisualiserViewModel viz, int direction)
-        {
-            this.viz = viz;
-            this.direction = direction;
-        }
-
-        public event EventHandler? CanExecuteChanged
-        {
-            add { }
-            remove { }
-        }
-
-        public bool CanExecute(object? parameter) => true;
-
-        public void Execute(object? parameter) => viz.Step(direction);
-    }
-
-    /// <summary>
-    /// Like StepCommand, created only after CanNudge was checked. The nudge is asynchronous and not
-    /// awaited, so Execute returns before the move finishes.
-    /// </summary>
-    private sealed class NudgeCommand : ICommand
-    {
-        private readonly VisualiserViewModel viz;
-        private readonly int dx;
-        private readonly int dy;
-        private readonly bool big;
-
-        public NudgeCommand(VisualiserViewModel viz, int dx, int dy, bool big)
-        {
-            this.viz = viz;
-            this.dx = dx;
-            this.dy = dy;
-            this.big = big;
-        }
-
-        public event EventHandler? CanExecuteChanged
-        {
-            add { }
-            remove { }
-        }
-
-        public bool CanExecute(object? parameter) => true;
-
-        /// <summary>
-        /// FireAndForget lets key handling return at once instead of blocking on the async nudge.
-        /// </summary>
-        public void Execute(object? parameter) => viz.NudgeAsync(dx, dy, big).FireAndForget();
-    }
-
+    // The 3-D visualiser is out of the build.
     private readonly IMainWindowViewModel vm;
-    private readonly Func<VisualiserBlockEditor>? visualiserBlocks;
-    private readonly Func<VisualiserViewModel?>? visualiser;
     private readonly List<ShortcutDefinition> allShortCuts;
     private readonly List<PointerShortcutDefinition> allPointerShortcuts;
-
-    /// <summary>
-    /// Arrow keys without modifiers step through the selection only while the visualiser is visible
-    /// and can step; otherwise the factory returns null and the Faders Up/Down fader moves listed
-    /// after it get the key.
-    /// </summary>
-    private ShortcutDefinition StepVisualiserSelection(Key key, int direction) => new(
-        key,
-        KeyModifiers.None,
-        direction > 0 ? "Select the next of the selected fixtures in the visualiser" : "Select the previous of the selected fixtures in the visualiser",
-        () => vm.IsVisualiserVisible && visualiser?.Invoke() is { CanStep: true } viz
-            ? new StepCommand(viz, direction)
-            : null,
-        TabsType.Faders);
-
-    /// <summary>
-    /// Direction is in screen terms with y pointing up: Up passes dy = 1, Down passes dy = -1.
-    /// Shift gives a small nudge, Alt+Shift a big one.
-    /// </summary>
-    private ShortcutDefinition NudgeVisualiserSelection(Key key, KeyModifiers modifiers, int dx, int dy, bool big) => new(
-        key,
-        modifiers,
-        big ? "Nudge the selected fixtures and pieces in the visualiser a big step" : "Nudge the selected fixtures and pieces in the visualiser",
-        () => vm.IsVisualiserVisible && visualiser?.Invoke() is { CanNudge: true } viz
-            ? new NudgeCommand(viz, dx, dy, big)
-            : null,
-        TabsType.Faders);
 
     /// <summary>
     /// Both factory arguments are optional; without them every visualiser shortcut resolves to no
     /// command and the same gesture falls through to the next definition.
     /// </summary>
-    public ShortcutService(IMainWindowViewModel viewModel, Func<VisualiserBlockEditor>? visualiserBlocks = null, Func<VisualiserViewModel?>? visualiser = null)
+    public ShortcutService(IMainWindowViewModel viewModel)
     {
+        // The 3-D visualiser is out of the build.
         vm = viewModel;
-        this.visualiserBlocks = visualiserBlocks;
-        this.visualiser = visualiser;
         // Lists are built once; entries capture the factories and read the view model's state only
         // when a key is pressed.
         allShortCuts = GetAllShortcuts();
@@ -174,65 +85,13 @@ public class ShortcutService
         new ShortcutDefinition(Gestures.EnterLive, "Enter Live mode", () => vm.EnterLiveCommand),
         new ShortcutDefinition(Gestures.ToggleBlind, "Toggle Blind (Edit mode only)", () => vm.ToggleBlindCommand),
 
-        // Visualiser
-        new ShortcutDefinition(
-            Key.L,
-            KeyModifiers.None,
-            "Lock/Unlock what is selected in the visualiser",
-            () => !vm.IsVisualiserVisible
-                ? null
-                : visualiser?.Invoke() is not { BlockEditor.HasSelection: var hasBlockSelection } viz
-                    ? null
-                    : hasBlockSelection ? viz.BlockEditor.ToggleLock : viz.FixtureEditor.IsShown ? viz.FixtureEditor.ToggleLock : null,
-            TabsType.Faders),
-        StepVisualiserSelection(Key.Right, 1),
-        StepVisualiserSelection(Key.Down, 1),
-        StepVisualiserSelection(Key.Left, -1),
-        StepVisualiserSelection(Key.Up, -1),
-        NudgeVisualiserSelection(Key.Left, KeyModifiers.Shift, -1, 0, false),
-        NudgeVisualiserSelection(Key.Right, KeyModifiers.Shift, 1, 0, false),
-        NudgeVisualiserSelection(Key.Up, KeyModifiers.Shift, 0, 1, false),
-        NudgeVisualiserSelection(Key.Down, KeyModifiers.Shift, 0, -1, false),
-        NudgeVisualiserSelection(Key.Left, KeyModifiers.Alt | KeyModifiers.Shift, -1, 0, true),
-        NudgeVisualiserSelection(Key.Right, KeyModifiers.Alt | KeyModifiers.Shift, 1, 0, true),
-        NudgeVisualiserSelection(Key.Up, KeyModifiers.Alt | KeyModifiers.Shift, 0, 1, true),
-        NudgeVisualiserSelection(Key.Down, KeyModifiers.Alt | KeyModifiers.Shift, 0, -1, true),
+        // The 3-D visualiser is out of the build.
 
         // Faders page
         new ShortcutDefinition(Key.Up, KeyModifiers.None, "Move selected faders up", () => vm.MoveFadersUpCommand, TabsType.Faders),
         new ShortcutDefinition(Key.Down, KeyModifiers.None, "Move selected faders down", () => vm.MoveFadersDownCommand, TabsType.Faders),
 
-        // Visualiser — visualiser blocks
-        new ShortcutDefinition(
-            Key.Delete,
-            KeyModifiers.None,
-            Descriptions.DeletePieces,
-            () => vm.IsVisualiserVisible && visualiserBlocks?.Invoke() is { HasSelection: true } editor ? editor.DeleteKey : null,
-            TabsType.Faders),
-        new ShortcutDefinition(
-            Key.Back,
-            KeyModifiers.None,
-            Descriptions.DeletePieces,
-            () => vm.IsVisualiserVisible && visualiserBlocks?.Invoke() is { HasSelection: true } editor ? editor.DeleteKey : null,
-            TabsType.Faders),
-        new ShortcutDefinition(
-            Key.C,
-            KeyModifiers.Control,
-            "Copy the selected truss pieces, decks and floors",
-            () => vm.IsVisualiserVisible && visualiserBlocks?.Invoke() is { HasSelection: true } editor ? editor.CopyKey : null,
-            TabsType.Faders),
-        new ShortcutDefinition(
-            Key.V,
-            KeyModifiers.Control,
-            "Paste the truss piece, deck or floor copied, after the selected one",
-            () => vm.IsVisualiserVisible && visualiserBlocks?.Invoke() is { HasCopy: true } editor ? editor.PasteKey : null,
-            TabsType.Faders),
-        new ShortcutDefinition(
-            Key.D,
-            KeyModifiers.Control,
-            "Duplicate the selected truss pieces, decks and floors",
-            () => vm.IsVisualiserVisible && visualiserBlocks?.Invoke() is { HasSelection: true } editor ? editor.DuplicateKey : null,
-            TabsType.Faders),
+        // The 3-D visualiser is out of the build.
 
         // MIDI mapping
         new ShortcutDefinition(Key.Delete, KeyModifiers.None, Descriptions.ClearArmedMidi, () => vm.HasArmedMidiTargetToClear ? vm.ClearArmedMidiMappingCommand : null, TabsType.Faders),

@@ -9,6 +9,7 @@ using RALBENOR.Rendering.Rhi;
 using RALBENOR.Rendering.Sources.Rhi;
 using RALBENOR.Rendering.Timing;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace RALBENOR.Rendering.Core;
 

@@ -8,9 +8,11 @@ namespace RALBENOR.Models.Devices;
 public sealed partial class DeviceListItemViewModel(
     ViewModelServices services,
     DeviceConfigState config,
-    [property: Reactive] DeviceRuntimeState runtimeState
+    DeviceRuntimeState runtimeState
 ) : RalbenorBaseViewModel(services), IDeviceListItemViewModel
 {
+    [Reactive] private DeviceRuntimeState _runtimeState = runtimeState;
+
     public string DeviceId => Config.DeviceId;
 
     /// <summary>

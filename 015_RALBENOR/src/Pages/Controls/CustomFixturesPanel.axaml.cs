@@ -12,6 +12,7 @@ using RALBENOR.Avalonia.Localization;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Behaviors;
 using RALBENOR.Data.Models.Patch;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Models;
 using RALBENOR.Utils;
 using Projektanker.Icons.Avalonia;

@@ -18,15 +18,17 @@ public partial class FixtureBrowserPanel : UserControl
     // Feedback opens the user's default mail client pre-filled.
     private const string FeedbackMailtoUrl = "mailto:support@vendor.example?subject=RALBENOR%20fixture%20request";
 
-    public FixtureBrowserPanel()
-    {
-        InitializeComponent();
-    }
-
     // Stop PointerPressed at the SearchTextBox from bubbling up to the ListBox above it.
     private void SearchTextBox_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
         // Marking the event handled keeps clicks on the search box from reaching parent handlers.
+        e.Handled = true;
+    }
+
+    // A group header is no fixture: stop its press from bubbling up and selecting the header's
+    // list entry.
+    private void OnGroupHeaderPressed(object? sender, PointerPressedEventArgs e)
+    {
         e.Handled = true;
     }
 

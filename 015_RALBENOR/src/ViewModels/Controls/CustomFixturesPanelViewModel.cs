@@ -6,6 +6,7 @@ using RALBENOR.Models;
 using RALBENOR.Mutations;
 using RALBENOR.Utils;
 using RALBENOR.Data.Services;
+using RALBENOR.Data.ViewModels;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using Avalonia.ReactiveUI;

@@ -11,7 +11,6 @@ using RALBENOR.DependencyInjection;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels.Show;
 using JetBrains.Annotations;
-using PropertyChanged;
 using ReactiveUI;
 
 namespace RALBENOR.ViewModels.Controls.FaderAttributes
@@ -49,7 +48,6 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes
 
         private readonly ICommand _changeResetHomeCommand;
 
-        [SuppressPropertyChangedWarnings]
         private bool _isAvailable;
 
         /// <summary>
