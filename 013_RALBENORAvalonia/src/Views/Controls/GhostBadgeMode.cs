@@ -16,5 +16,7 @@ namespace RALBENOR.Avalonia.Views.Controls;
 public enum GhostBadgeMode
 {
     Universe,
-    Channel
+    Channel,
+    /// <summary>The badge names the start address the ghost would land on.</summary>
+    UniverseChannel
 }
