@@ -433,7 +433,7 @@ public class UniverseGridItemsControlDragDropBehavior : Behavior<Control>
                     index++;
                     // Each moved cell raises a selection event. The last one is raised again after
                     // saving so that selection ends on it.
-                    firstMapping.OnSelectEvent(new FixtureSelectionEventArgs(SelectionMode.SelectOne));
+                    firstMapping.OnSelectEvent(new FixtureSelectionEventArgs(SelectionMode.Single));
 
                 }
 
@@ -444,7 +444,7 @@ public class UniverseGridItemsControlDragDropBehavior : Behavior<Control>
                 // stored state is complete.
                 CommandExecutor.ExecuteReactiveCommandWithDefaultUnit(vm.SaveBanksAndFixturesCommand);
 
-                var selectionMode = SelectionMode.SelectOne;
+                var selectionMode = SelectionMode.Single;
                 firstMapping?.OnSelectEvent(new FixtureSelectionEventArgs(selectionMode));
             }
             else

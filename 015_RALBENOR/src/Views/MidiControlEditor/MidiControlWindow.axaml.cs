@@ -86,7 +86,7 @@ namespace RALBENOR.Views.MidiControlEditor
                         $"{paramName} {zoneSuffix}",
                         $"Attributes/{attributeName}",
                         AutomationScope.Show,
-                        AutomatableKind.ContinuousContinuous);
+                        AutomatableKind.AttributeRange);
 
                     midiLearnService.BeginLearn([target]);
                 })

@@ -11,6 +11,7 @@ using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 
 using static RALBENOR.Mutations.FaderDispatchExtensions;
+using RALBENOR.Views.MidiControlEditor;
 
 namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 
@@ -878,13 +879,13 @@ public sealed partial class ColorWheelViewModel : ReactiveObject, IDisposable
     }
 
     private void SetupMidiLearn() =>
-        MidiZoneBinding.SetupMidiLearn(MidiLow, MidiMedium, MidiHi, midiLearnService, ChannelType.ToString(), WheelName, disposables);
+        MidiControlWindowSubscriptions.Param(MidiLow, MidiMedium, MidiHi, midiLearnService, ChannelType.ToString(), WheelName, disposables);
 
     private void SetupMidiSync() =>
-        MidiZoneBinding.SetupMidiSync(MidiLow, MidiMedium, MidiHi, midiLearnService, configStore, ChannelType.ToString(), disposables);
+        MidiControlWindowSubscriptions.Preset(MidiLow, MidiMedium, MidiHi, midiLearnService, configStore, ChannelType.ToString(), disposables);
 
     private void RefreshMidiZones() =>
-        MidiZoneBinding.RefreshMidiZones(MidiLow, MidiMedium, MidiHi, configStore, ChannelType.ToString());
+        MidiControlWindowSubscriptions.RefreshPresetDisplay(MidiLow, MidiMedium, MidiHi, configStore, ChannelType.ToString());
 
     private void SelectCw()
     {

@@ -23,6 +23,7 @@ using ReactiveUI.SourceGenerators;
 using RALBENOR.DependencyInjection;
 using RalvoVo.Contracts;
 using RalvoVo.Contracts.Analytics;
+using RALBENOR.Views.MidiControlEditor;
 
 namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 
@@ -750,13 +751,13 @@ public class FaderRangeAttributeViewModel
     #endregion
 
     private void InitHoverBinding()
-        => FaderAttributeMidiZones.InitMidiZone(MidiLow, MidiMedium, MidiHi, Services.MidiLearnService, ChannelType.ToString(), Name, Disposables);
+        => MidiControlWindowSubscriptions.Param(MidiLow, MidiMedium, MidiHi, Services.MidiLearnService, ChannelType.ToString(), Name, Disposables);
 
     private void InitContextMenu()
-        => FaderAttributeMidiZones.InitAttributeContextMenu(MidiLow, MidiMedium, MidiHi, Services.MidiLearnService, Services.ConfigurationStore, ChannelType.ToString(), Disposables);
+        => MidiControlWindowSubscriptions.Preset(MidiLow, MidiMedium, MidiHi, Services.MidiLearnService, Services.ConfigurationStore, ChannelType.ToString(), Disposables);
 
     private void InitTours()
-        => FaderAttributeMidiZones.InitAttributeTours(MidiLow, MidiMedium, MidiHi, Services.ConfigurationStore, ChannelType.ToString());
+        => MidiControlWindowSubscriptions.RefreshPresetDisplay(MidiLow, MidiMedium, MidiHi, Services.ConfigurationStore, ChannelType.ToString());
 
     public override void Dispose()
     {

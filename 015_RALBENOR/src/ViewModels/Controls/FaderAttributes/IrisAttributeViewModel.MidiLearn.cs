@@ -1,4 +1,4 @@
-using static MidiLearnZoneHelper;
+using static RALBENOR.Views.MidiControlEditor.MidiControlWindowSubscriptions;
 
 namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 
@@ -8,13 +8,13 @@ public sealed partial class IrisAttributeViewModel
     {
         // "Iris" must match the id used for persistence and for UpdateMidiZones, or learned
         // mappings are not found again.
-        RegisterMidiLearnZoneCallbacks(
+        Param(
             MidiLow,
             MidiMedium,
             MidiHi,
             midiLearnService,
-            controlId: "Iris",
-            controlDescription: "Iris",
+            attributeName: "Iris",
+            paramName: "Iris",
             disposables);
     }
 
@@ -25,13 +25,13 @@ public sealed partial class IrisAttributeViewModel
     {
         // Mappings learned in any zone are written to the configuration store under the same
         // "Iris" id.
-        RegisterPersistMidiLearnZoneCallbacks(
+        Preset(
             MidiLow,
             MidiMedium,
             MidiHi,
             midiLearnService,
             configStore,
-            controlId: "Iris",
+            attributeName: "Iris",
             disposables);
     }
 
@@ -41,6 +41,6 @@ public sealed partial class IrisAttributeViewModel
     private void UpdateMidiZones()
     {
         // Runs on every fixture change, so the zones reflect the stored mappings for "Iris".
-        UpdateMidiZonesFromConfig(MidiLow, MidiMedium, MidiHi, configStore, controlId: "Iris");
+        RefreshPresetDisplay(MidiLow, MidiMedium, MidiHi, configStore, attributeName: "Iris");
     }
 }

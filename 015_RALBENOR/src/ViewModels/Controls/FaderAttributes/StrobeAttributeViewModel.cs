@@ -16,6 +16,7 @@ using RALBENOR.ViewModels.Show;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using Splat;
+using RALBENOR.Views.MidiControlEditor;
 
 namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 
@@ -562,13 +563,13 @@ public sealed partial class StrobeAttributeViewModel : ReactiveObject, IStrobeAt
     public MidiZoneState MidiHi => midiHiState;
 
     private void SetupLowMidiLearnBindings() =>
-        MidiZoneBindingExtensions.SetupMidiLearnBindings(MidiLow, MidiMedium, MidiHi, midiLearnService, "Shutter", "Strobe", disposables);
+        MidiControlWindowSubscriptions.Param(MidiLow, MidiMedium, MidiHi, midiLearnService, "Shutter", "Strobe", disposables);
 
     private void SetupDeleteBindings() =>
-        MidiZoneBindingExtensions.SetupMidiDeleteBindings(MidiLow, MidiMedium, MidiHi, midiLearnService, configStore, "Shutter", disposables);
+        MidiControlWindowSubscriptions.Preset(MidiLow, MidiMedium, MidiHi, midiLearnService, configStore, "Shutter", disposables);
 
     private void UpdateMidiZoneStateActionTypeName() =>
-        MidiZoneBindingExtensions.UpdateMidiActionTypeNames(MidiLow, MidiMedium, MidiHi, configStore, "Shutter");
+        MidiControlWindowSubscriptions.RefreshPresetDisplay(MidiLow, MidiMedium, MidiHi, configStore, "Shutter");
 
     private void Dispose(bool disposing)
     {

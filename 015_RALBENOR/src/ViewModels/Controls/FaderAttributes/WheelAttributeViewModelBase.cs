@@ -13,6 +13,7 @@ using RALBENOR.Data.Services;
 using RALBENOR.Mutations;
 using RALBENOR.ViewModels.Show;
 using RALBENOR.Utils;
+using RALBENOR.Views.MidiControlEditor;
 
 namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 
@@ -1381,17 +1382,17 @@ public abstract partial class WheelAttributeViewModelBase : ReactiveObject, IDis
     {
         // The speed channel type's name is the key shared by learning, persistence and restore, so
         // all three must use the same value.
-        MidiZoneLearning.Initialize(MidiLow, MidiMedium, MidiHi, _midiLearnService, SpeedChannelType.ToString(), WheelName, _disposables);
+        MidiControlWindowSubscriptions.Param(MidiLow, MidiMedium, MidiHi, _midiLearnService, SpeedChannelType.ToString(), WheelName, _disposables);
     }
 
     private void InitializeMidiPersistence()
     {
-        MidiZoneLearning.ConnectConfiguration(MidiLow, MidiMedium, MidiHi, _midiLearnService, _configStore, SpeedChannelType.ToString(), _disposables);
+        MidiControlWindowSubscriptions.Preset(MidiLow, MidiMedium, MidiHi, _midiLearnService, _configStore, SpeedChannelType.ToString(), _disposables);
     }
 
     private void RestoreMidiLearnState()
     {
-        MidiZoneLearning.Restore(MidiLow, MidiMedium, MidiHi, _configStore, SpeedChannelType.ToString());
+        MidiControlWindowSubscriptions.RefreshPresetDisplay(MidiLow, MidiMedium, MidiHi, _configStore, SpeedChannelType.ToString());
     }
 
     #endregion
