@@ -914,7 +914,7 @@ namespace RALBENOR.ViewModels.Controls
             // nothing.
             switch (headerResult.Status)
             {
-                case StandaloneShowHeaderStatus.Ok:
+                case StandaloneShowHeaderStatus.Valid:
                     SetShowParametersValues(ShowOnDeviceParameters, headerResult.Parameters);
                     await TimingProvider.ExecuteInUIThreadAsync(() =>
                     {
@@ -922,7 +922,7 @@ namespace RALBENOR.ViewModels.Controls
                     }, currentTaskToken).ConfigureAwait(false);
                     break;
 
-                case StandaloneShowHeaderStatus.Unreadable:
+                case StandaloneShowHeaderStatus.Malformed:
                     UiLogger.LogInfo($"Standalone show header on the device is unreadable: {headerResult.Diagnostic}");
                     break;
             }

@@ -18,6 +18,7 @@ using RALBENOR.Data.Models;
 using RALBENOR.Data.Services;
 using RALBENOR.Utils;
 using RALBENOR.Visualiser;
+using RALBENOR.Views.MidiControlEditor;
 
 namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 
@@ -102,7 +103,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
         // Snap is the starting mode until the restore command below replaces it with the stored
         // setting. Single throws if the localized list does not contain exactly one Snap entry.
         _modes = LocalizeAllValues<FaderMoveMode>(true);
-        MoveMode = Modes.Single(x => x.InitialValue.Equals(FaderMoveMode.Snap));
+        MoveMode = Modes.Single(x => x.InitialValue.Equals(FaderMoveMode.Linear));
 
         _changeFadersCommand = BuildReactiveCommand(ApplyFaderChange);
         _showFaderAttributeWindowCommand = BuildReactiveCommand(RestoreDefaultSettings);
@@ -344,7 +345,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
 
         foreach (FaderRangeAttributeViewModel fader in RangeAttributes)
         {
-            MidiShortcutHelper.SetMidiShortcut(
+            MidiControlWindowSubscriptions.RefreshPresetDisplay(
                 fader.MidiLow,
                 fader.MidiMedium,
                 fader.MidiHi,
@@ -354,7 +355,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
 
         foreach (FaderRangeAttributeViewModel fader in GoboAttributes)
         {
-            MidiShortcutHelper.SetMidiShortcut(
+            MidiControlWindowSubscriptions.RefreshPresetDisplay(
                 fader.MidiLow,
                 fader.MidiMedium,
                 fader.MidiHi,
@@ -364,7 +365,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
 
         foreach (FaderRangeAttributeViewModel fader in BeamAttributes)
         {
-            MidiShortcutHelper.SetMidiShortcut(
+            MidiControlWindowSubscriptions.RefreshPresetDisplay(
                 fader.MidiLow,
                 fader.MidiMedium,
                 fader.MidiHi,
@@ -374,7 +375,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
 
         foreach (FaderRangeAttributeViewModel fader in MiscAttributes)
         {
-            MidiShortcutHelper.SetMidiShortcut(
+            MidiControlWindowSubscriptions.RefreshPresetDisplay(
                 fader.MidiLow,
                 fader.MidiMedium,
                 fader.MidiHi,
@@ -385,7 +386,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
         foreach (var fader in ((FaderColorAttributeViewModel)RgbManager).ColorFaders)
         {
             var rangeFader = (FaderRangeAttributeViewModel)fader.Fader;
-            MidiShortcutHelper.SetMidiShortcut(
+            MidiControlWindowSubscriptions.RefreshPresetDisplay(
                 rangeFader.MidiLow,
                 rangeFader.MidiMedium,
                 rangeFader.MidiHi,
@@ -395,13 +396,13 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
 
         var panRange = (FaderRangeAttributeViewModel)PanTiltAttributeManager.PanViewModel;
         var tiltRange = (FaderRangeAttributeViewModel)PanTiltAttributeManager.TiltViewModel;
-        MidiShortcutHelper.SetMidiShortcut(
+        MidiControlWindowSubscriptions.RefreshPresetDisplay(
             panRange.MidiLow,
             panRange.MidiMedium,
             panRange.MidiHi,
             configurationStore,
             panRange.ChannelType.ToString());
-        MidiShortcutHelper.SetMidiShortcut(
+        MidiControlWindowSubscriptions.RefreshPresetDisplay(
             tiltRange.MidiLow,
             tiltRange.MidiMedium,
             tiltRange.MidiHi,
@@ -409,14 +410,14 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
             tiltRange.ChannelType.ToString());
 
         var strobeManager = (StrobeAttributeViewModel)StrobeManager;
-        MidiShortcutHelper.SetMidiShortcut(
+        MidiControlWindowSubscriptions.RefreshPresetDisplay(
             strobeManager.MidiLow,
             strobeManager.MidiMedium,
             strobeManager.MidiHi,
             configurationStore,
             "Shutter");
 
-        MidiShortcutHelper.SetMidiShortcut(
+        MidiControlWindowSubscriptions.RefreshPresetDisplay(
             IrisManager.MidiLow,
             IrisManager.MidiMedium,
             IrisManager.MidiHi,
@@ -431,7 +432,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
     public void ChangeFaders(IEnumerable<FixturePresenter> fixtures)
     {
         _fixtures = fixtures;
-        var moveMode = MoveMode?.InitialValue ?? FaderMoveMode.Snap;
+        var moveMode = MoveMode?.InitialValue ?? FaderMoveMode.Linear;
         // Lists are reused as they are; any other sequence is materialised once, so the several
         // passes below do not re-enumerate a lazy query. Classification runs once and is shared by
         // the intensity, gobo, pan/tilt and colour sections.
@@ -592,7 +593,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
             .Where(f =>
             {
                 var channelType = f?.Settings?.ChannelType ?? ChannelType.Unknown;
-                return channelType.GetCategory() == AttributeCategory.EffectBank || IsLegacyMiscFader(f, channelType);
+                return channelType.GetCategory() == AttributeCategory.Control || IsLegacyMiscFader(f, channelType);
             })
             .GroupBy(f => f?.Settings?.Name, StringComparer.OrdinalIgnoreCase)
             .Where(g => !string.IsNullOrEmpty(g.Key))
@@ -618,7 +619,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
             var faderRange = new FaderRangeAttributeViewModel(
                 Services,
                 faderSelector: faderSelector,
-                name: name,
+                resourceNameForName: name,
                 channelType: ChannelType.Unknown);
             faderRange.ChangeFaders(fixtures, moveMode);
             _miscAttributes.Add(faderRange);

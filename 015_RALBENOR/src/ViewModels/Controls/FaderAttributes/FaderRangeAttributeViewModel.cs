@@ -390,7 +390,7 @@ public class FaderRangeAttributeViewModel
 
         switch (zone)
         {
-            case RangeZone.Lower: SetPercentRange(val, _percentHi); break;
+            case RangeZone.Low: SetPercentRange(val, _percentHi); break;
             // Any zone other than Lower or Medium sets the high end.
             default: SetPercentRange(_percentLow, val); break;
         }
@@ -438,9 +438,9 @@ public class FaderRangeAttributeViewModel
         IFaderMover? mover = FaderSelector.Select(fixturesList.SelectMany(x => x.Faders)).Any()
             ? moveMode switch
               {
-                  FaderMoveMode.ProportionalSpreadBetweenFaders
+                  FaderMoveMode.Proportional
                       => new ProportionalSpreadBetweenFaders(fixturesList, FaderSelector, new FaderValueConverter(), valueHandlerFabric),
-                  FaderMoveMode.SpreadBetweenFixtures
+                  FaderMoveMode.Linear
                       => new SpreadBetweenFixturesLinear(fixturesList, new FaderValueConverter(), FaderSelector, valueHandlerFabric),
                   _ => throw new NotSupportedException(moveMode.ToString()),
               }
@@ -467,9 +467,9 @@ public class FaderRangeAttributeViewModel
             ? null
             : moveMode switch
             {
-                FaderMoveMode.ProportionalSpreadBetweenFaders
+                FaderMoveMode.Proportional
                     => new ProportionalSpreadBetweenFaders(slices, new FaderValueConverter(), valueHandlerFabric),
-                FaderMoveMode.SpreadBetweenFixtures
+                FaderMoveMode.Linear
                     => new SpreadBetweenFixturesLinear(slices, new FaderValueConverter(), valueHandlerFabric),
                 _ => throw new NotSupportedException(moveMode.ToString()),
             };

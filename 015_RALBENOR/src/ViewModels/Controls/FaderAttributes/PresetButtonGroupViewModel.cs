@@ -87,8 +87,8 @@ public sealed partial class PresetButtonGroupViewModel : ReactiveObject, IPreset
             ChannelTarget target = new ChannelTarget(fader.Id);
             // Live mode records the entry as direct; every other mode records it as manual.
             ProgrammerEntryOrigin origin = _modeService.CurrentMode == Data.Enums.RalbenorMode.Live
-                ? ProgrammerEntryOrigin.Direct
-                : ProgrammerEntryOrigin.Manual;
+                ? ProgrammerEntryOrigin.Live
+                : ProgrammerEntryOrigin.Edit;
 
             // Grab must precede the value change so the programmer attributes it to this origin,
             // and release follows so the fader is not held.

@@ -398,7 +398,7 @@ public sealed partial class StrobeAttributeViewModel : ReactiveObject, IStrobeAt
             {
                 // The percent is stored as ShadowValue on each fader so it can be restored on the
                 // next selection change.
-                _ = FaderDispatchExtensions.DispatchFaderUpdate(fader, f => f with { ShadowValue = percent });
+                FaderDispatchExtensions.DispatchFaderUpdate(fader, f => f with { ShadowValue = percent });
             }
         }
 
