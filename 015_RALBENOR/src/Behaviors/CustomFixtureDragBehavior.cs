@@ -103,7 +103,7 @@ namespace RALBENOR.Behaviors
             // The fixture editor is primed with this fixture's name, fader mapping names and id
             // before the drag begins.
             var fixture = Provider.ConvertV2ToFixture(v2, Localization);
-            (App.MainWindow.GetService(typeof(IFixturesViewModel)) as IFixturesViewModel)
+            (App.Services.GetService(typeof(IFixturesViewModel)) as IFixturesViewModel)
                 ?.OnGetInformation(null, new FixtureInformationEventArgs(fixture.FixtureName,
                     fixture.DisplayFaders.Select(f => f.MappingName).ToArray(), fixture.FixtureId, false));
 

@@ -162,7 +162,7 @@ public sealed class UniversesBindingBehavior: Behavior<ItemsControl>
 
     // Read once at attach; if the view model is not yet available, 100 ms is used and a later
     // value is not picked up.
-    var throttle = DevicesPageViewModel?.Fabric.UserInteractionThrottle ?? TimeSpan.FromMilliseconds(100);
+    var throttle = DevicesPageViewModel is not null ? RALBENOR.Data.AppConstraints.UserInteractionThrottle : TimeSpan.FromMilliseconds(100);
     // Drops a subscription left from an earlier attach before creating a new one.
     _disposable.Dispose();
     // Throttle emits on a timer thread, so Preview is only written on the UI scheduler.

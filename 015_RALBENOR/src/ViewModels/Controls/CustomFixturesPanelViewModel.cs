@@ -228,7 +228,7 @@ public sealed partial class CustomFixturesPanelViewModel : ReactiveObject
         var deleteCommand = new DeleteCustomFixturesCommand(_customFixtureProvider, models, RefreshList);
         // A null result means no patched instance of these fixtures has to be unpatched, so the
         // delete runs alone.
-        IUndoableCommand? unpatch = _fixtureStore.BuildUnpatchForFixtures(models.Select(m => m.Id).ToList(), _dispatcher);
+        IUndoableCommand? unpatch = UnpatchFixtureDefinitions.CreateCommand(_fixtureStore, models.Select(m => m.Id).ToList(), _dispatcher);
 
         if (unpatch is null)
         {
@@ -240,8 +240,7 @@ public sealed partial class CustomFixturesPanelViewModel : ReactiveObject
         // fixture definitions still exist, and both are undone together as one step.
         var compound = new CompoundCommand(
             $"Delete {models.Count} custom fixture(s) and unpatch their patched instances",
-            unpatch,
-            deleteCommand);
+            [unpatch, deleteCommand]);
         await _commandManager.ExecuteAsync(compound, ct);
     }
 

@@ -12,6 +12,7 @@ using DynamicData.Binding;
 using RALBENOR.Data;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Dialogs;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Models;
@@ -369,7 +370,7 @@ public partial class OscillationLibraryViewModel : RalbenorBaseViewModel, IOscil
                 OkPressed,
                 static () => { },
                 cancellationToken,
-                positiveButtonText: "Create").ConfigureAwait(false);
+                okButtonText: "Create").ConfigureAwait(false);
 
             void OkPressed(string result)
             {
@@ -393,7 +394,7 @@ public partial class OscillationLibraryViewModel : RalbenorBaseViewModel, IOscil
             OkPressed,
             static () => { },
             cancellationToken,
-            positiveButtonText: "Create").ConfigureAwait(false);
+            okButtonText: "Create").ConfigureAwait(false);
 
         void OkPressed(string result)
         {

@@ -1279,6 +1279,19 @@ namespace RALBENOR.ViewModels.Controls
             return command;
         }
 
+        private ICommand CreateShowWriteShowDataToDeviceCommand()
+        {
+            var canExecute = this.WhenAnyValue(
+                o => o.RecordedBytes,
+                o => o.ProManagerViewModel.IsWorkingWithDevice,
+                CanWriteShowDataToDevice);
+            var command = ReactiveCommand.CreateFromTask(PerformWriteShowDataToDeviceTaskAsync, canExecute);
+            command.IsExecuting.ToProperty(this, x => x.ShowWriteShowDataToDeviceExecuting, out showWriteShowDataToDeviceExecuting)
+                .AddToCompositeDisposable(Disposables);
+            this.LogExceptions(command);
+            return command;
+        }
+
         private static bool CanWriteShowDataToDevice(byte[]? showData, bool isWorkingWithDevice)
         {
             // Writing needs non-empty bytes and an idle device.

@@ -15,4 +15,7 @@ public sealed partial class DmxValueMappingViewModel : ReactiveObject
     [Reactive] public partial double Minimum { get; set; }
     [Reactive] public partial double Maximum { get; set; } = 255;
     [Reactive] public partial string Value { get; set; } = string.Empty;
+
+    /// <summary>True for the one range the fixture editor has selected.</summary>
+    [Reactive] public partial bool IsSelected { get; set; }
 }
