@@ -364,7 +364,22 @@ public sealed class AutomationListService : IAutomationListService, IDisposable
         }
     }
 
-    private (string Name, string Path) FaderNameAndPath(FaderState fader) => RALBENOR.Rendering.FixturePresenter.HumanNameAndPath(presenters, fader);
+    private (string Name, string Path) FaderNameAndPath(FaderState fader) => HumanNameAndPath(presenters, fader);
+
+    /// <summary>
+    /// The fader's mapping name and, as its path, the name of the fixture that owns it; a fader
+    /// whose fixture is not among the presenters is named by its DMX address, without a path.
+    /// </summary>
+    private static (string Name, string Path) HumanNameAndPath(IFixturePresenterCache presenters, FaderState fader)
+    {
+        if (presenters.Presenters.TryGetValue(fader.OwnerFixtureId, out var presenter))
+        {
+            var mappingName = presenter.Faders.FirstOrDefault(f => f.Id == fader.Id)?.MappingName;
+            return (string.IsNullOrEmpty(mappingName) ? fader.DmxAddress.ToString() : mappingName, presenter.FixtureName);
+        }
+
+        return (fader.DmxAddress.ToString(), string.Empty);
+    }
 
     /// <summary>MIDI-faithful presentation of a binding-address row — one shared <see cref="AutomationText"/> grammar for the automation list, the Value-Fields binding list and the MIDI/Audio/VST map dialogs.</summary>
     private string FormatMidiDetails(MidiEventType type, byte channel, byte id) => AutomationText.Midi(type, channel, id, localize);

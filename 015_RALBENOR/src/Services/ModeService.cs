@@ -261,7 +261,7 @@ namespace RALBENOR.Services
                 // needs it non-null, so it must exist before the first carried dispatch.
                 _carryOverRecorder = new CarryOverRecorder(_config.Current.ActiveProgramId);
                 foreach (var t in cvFader)
-                    DispatchCarried(new SetFaderValue(t.FaderId, t.Value, AttributeKey: t.Attr));
+                    DispatchCarried(new SetFaderValue(t.FaderId, t.Value, Key: t.Attr));
                 foreach (var t in cvVdim)
                     DispatchCarried(new SetVirtualDimmerValue(t.FixtureId, t.Value));
                 foreach (var m in cvWindow)
@@ -587,7 +587,7 @@ namespace RALBENOR.Services
         }
 
         private static IReadOnlyCollection<ChangeSelection> ToSelections(IEnumerable<Guid> programs) =>
-            programs.Select(p => new ChangeSelection(p)).ToArray();
+            programs.Select(p => new ChangeSelection(p, null)).ToArray();
 
         /// <summary>
         /// Clean when everything (or nothing to begin with) was kept, Swept when nothing
@@ -609,7 +609,7 @@ namespace RALBENOR.Services
                 // A change counts as kept if it is selected on its own key or its whole program is
                 // selected.
                 bool kept = keepSet.Contains(new ChangeSelection(change.ProgramId, change.Key))
-                            || keepSet.Contains(new ChangeSelection(change.ProgramId));
+                            || keepSet.Contains(new ChangeSelection(change.ProgramId, null));
                 if (kept) keptCount++;
             }
             if (keptCount == 0)

@@ -160,9 +160,9 @@ public sealed class OutputDisplayRefresher : IDisposable
 
         // Only the overlap is copied; extra snapshot entries or store pixels are ignored.
         int transferredPixelCount = Math.Min(snapshot.Count, ledCount);
-        var red = snapshot.R.Span;
-        var green = snapshot.G.Span;
-        var blue = snapshot.B.Span;
+        var red = snapshot.Red.Span;
+        var green = snapshot.Green.Span;
+        var blue = snapshot.Blue.Span;
         var hasContributions = snapshot.HasContributions.Span;
 
         for (int i = 0; i < transferredPixelCount; i++)

@@ -283,13 +283,13 @@ namespace RALBENOR.Utils
                     Function = ChannelType.Red,
                 },
                 MappingName: f.MappingName,
-                ChannelMetadata: null,
+                EnrichedMetadata: null,
                 Inverted: false,
-                Blackout: false,
-                MinValue: 0.0,
-                MaxValue: 255.0,
-                DefaultValue: 0,
-                GridValue: 255)).ToImmutableArray();
+                IsLocked: false,
+                Minimum: 0.0,
+                Maximum: 255.0,
+                LowerBound: 0,
+                UpperBound: 255)).ToImmutableArray();
 
             // Universe and StartChannel start at 0, ready for patching. DatabaseId is set to the
             // stored Id so that IsCustomFixture can find the fixture again.
@@ -301,7 +301,7 @@ namespace RALBENOR.Utils
                 StartChannel = 0,
                 ChannelCount = (ushort)faderVMs.Count,
                 Channels = channelRecords,
-                Source = FixtureSource.Custom,
+                Source = FixtureSource.Manual,
                 DatabaseId = fixture.Id,
                 Mode = numberOfChannelsDescription,
             };
@@ -430,13 +430,13 @@ namespace RALBENOR.Utils
                     DefaultValue = ch.DefaultValue,
                 },
                 MappingName: ch.Name,
-                ChannelMetadata: ChannelMetadataEnricher.BuildChannelMetadataFromV2(fixture, i),
+                EnrichedMetadata: ChannelMetadataEnricher.BuildChannelMetadataFromV2(fixture, i),
                 Inverted: false,
-                Blackout: false,
-                MinValue: 0.0,
-                MaxValue: 255.0,
-                DefaultValue: 0,
-                GridValue: 255)).ToImmutableArray();
+                IsLocked: false,
+                Minimum: 0.0,
+                Maximum: 255.0,
+                LowerBound: 0,
+                UpperBound: 255)).ToImmutableArray();
 
             var record = new FixtureRecord
             {
@@ -446,7 +446,7 @@ namespace RALBENOR.Utils
                 StartChannel = 0,
                 ChannelCount = (ushort)fixture.Channels.Length,
                 Channels = channelRecords,
-                Source = FixtureSource.Custom,
+                Source = FixtureSource.Manual,
                 DatabaseId = fixture.Id,
                 Mode = numberOfChannelsDescription,
             };
