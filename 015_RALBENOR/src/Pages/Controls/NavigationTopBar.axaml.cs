@@ -196,7 +196,6 @@ namespace RALBENOR.Pages.Controls
             }
         }
 
-        private static object CreateEnumToVisibilityConverter() => new EnumToVisibilityConverter();
         private static object CreateActiveColorConverter()
         {
             return new GenericBooleanConverter()
