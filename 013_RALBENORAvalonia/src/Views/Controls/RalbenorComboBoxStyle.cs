@@ -14,5 +14,9 @@ public enum RalbenorComboBoxStyle
 {
     Default,
     Outline,
-    Transparent
+    Transparent,
+    Borderless,
+    Minimal,
+    Compact,
+    SettingInputBlock
 }

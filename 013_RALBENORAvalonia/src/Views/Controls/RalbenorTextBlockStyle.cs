@@ -13,4 +13,6 @@ public enum RalbenorTextBlockStyle
     Default,
     Outline,
     Transparent,
+    Label,
+    Body,
 }
