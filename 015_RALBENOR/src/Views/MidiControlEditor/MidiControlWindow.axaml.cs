@@ -9,7 +9,6 @@ using RALBENOR.ViewModels.Controls.FaderAttributes;
 using ReactiveUI;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using System.Reactive.Disposables.Fluent;
 
 
 namespace RALBENOR.Views.MidiControlEditor

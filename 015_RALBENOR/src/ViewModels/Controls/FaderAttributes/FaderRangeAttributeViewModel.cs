@@ -3,7 +3,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows.Input;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.ViewModels.Show;

@@ -94,14 +94,14 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
         if (open is not null)
         {
             var (thumb, ball) = ResolveWheelSlotVisuals(open);
-            _tiles.Add(new WheelTileViewModel(open.Name, switchIndex: 0, dmxValue: open.MidpointValue,
-                onSelected: OnTileSelected, thumbnailRgb: thumb, ballIndex: ball,
-                isOpenTile: true, wheelSlotIndex: open.WheelSlotIndex));
+            _tiles.Add(new WheelTileViewModel(open.Name, index: 0, dmxValue: open.MidpointValue,
+                selectAction: OnTileSelected, imageData: thumb, facetCount: ball,
+                isOpen: true, wheelSlotIndex: open.WheelSlotIndex));
         }
         else
         {
-            _tiles.Add(new WheelTileViewModel(Localize("AttributeOpen"), switchIndex: 0, dmxValue: 0,
-                onSelected: OnTileSelected, thumbnailRgb: null, ballIndex: null, isOpenTile: true));
+            _tiles.Add(new WheelTileViewModel(Localize("AttributeOpen"), index: 0, dmxValue: 0,
+                selectAction: OnTileSelected, imageData: null, facetCount: null, isOpen: true));
         }
 
         // Duplicate presets for one wheel slot collapse to the first; grouping uses the slot index
@@ -117,9 +117,9 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
         {
             var preset = gobos[i];
             var (thumb, ball) = ResolveWheelSlotVisuals(preset);
-            _tiles.Add(new WheelTileViewModel(preset.Name, switchIndex: i, dmxValue: preset.MidpointValue,
-                onSelected: OnTileSelected, thumbnailRgb: thumb, ballIndex: ball,
-                isOpenTile: false, wheelSlotIndex: preset.WheelSlotIndex));
+            _tiles.Add(new WheelTileViewModel(preset.Name, index: i, dmxValue: preset.MidpointValue,
+                selectAction: OnTileSelected, imageData: thumb, facetCount: ball,
+                isOpen: false, wheelSlotIndex: preset.WheelSlotIndex));
         }
 
         IsAvailable = _tiles.Count > 0;
