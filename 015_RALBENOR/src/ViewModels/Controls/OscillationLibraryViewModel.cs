@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Reactive;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Windows.Input;
@@ -12,6 +11,7 @@ using DynamicData.Binding;
 using RALBENOR.Data;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Dialogs;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Models;
@@ -369,7 +369,7 @@ public partial class OscillationLibraryViewModel : RalbenorBaseViewModel, IOscil
                 OkPressed,
                 static () => { },
                 cancellationToken,
-                positiveButtonText: "Create").ConfigureAwait(false);
+                okButtonText: "Create").ConfigureAwait(false);
 
             void OkPressed(string result)
             {
@@ -393,7 +393,7 @@ public partial class OscillationLibraryViewModel : RalbenorBaseViewModel, IOscil
             OkPressed,
             static () => { },
             cancellationToken,
-            positiveButtonText: "Create").ConfigureAwait(false);
+            okButtonText: "Create").ConfigureAwait(false);
 
         void OkPressed(string result)
         {

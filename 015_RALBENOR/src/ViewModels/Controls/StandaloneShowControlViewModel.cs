@@ -24,7 +24,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Reactive;
-using System.Reactive.Disposables.Fluent;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -914,7 +914,7 @@ namespace RALBENOR.ViewModels.Controls
             // nothing.
             switch (headerResult.Status)
             {
-                case StandaloneShowHeaderStatus.Ok:
+                case StandaloneShowHeaderStatus.Valid:
                     SetShowParametersValues(ShowOnDeviceParameters, headerResult.Parameters);
                     await TimingProvider.ExecuteInUIThreadAsync(() =>
                     {
@@ -922,7 +922,7 @@ namespace RALBENOR.ViewModels.Controls
                     }, currentTaskToken).ConfigureAwait(false);
                     break;
 
-                case StandaloneShowHeaderStatus.Unreadable:
+                case StandaloneShowHeaderStatus.Malformed:
                     UiLogger.LogInfo($"Standalone show header on the device is unreadable: {headerResult.Diagnostic}");
                     break;
             }
@@ -1274,6 +1274,19 @@ namespace RALBENOR.ViewModels.Controls
             var canExecute = ProManagerViewModel.WhenAnyValue(o => o.IsWorkingWithDevice).Select(isWorking => !isWorking);
             var command = ReactiveCommand.CreateFromTask(PerformImportFromDeviceTaskAsync, canExecute);
             command.IsExecuting.ToProperty(this, x => x.ShowImportFromDeviceCommandExecuting, out showImportFromDeviceCommandExecuting)
+                .AddToCompositeDisposable(Disposables);
+            this.LogExceptions(command);
+            return command;
+        }
+
+        private ICommand CreateShowWriteShowDataToDeviceCommand()
+        {
+            var canExecute = this.WhenAnyValue(
+                o => o.RecordedBytes,
+                o => o.ProManagerViewModel.IsWorkingWithDevice,
+                CanWriteShowDataToDevice);
+            var command = ReactiveCommand.CreateFromTask(PerformWriteShowDataToDeviceTaskAsync, canExecute);
+            command.IsExecuting.ToProperty(this, x => x.ShowWriteShowDataToDeviceExecuting, out showWriteShowDataToDeviceExecuting)
                 .AddToCompositeDisposable(Disposables);
             this.LogExceptions(command);
             return command;

@@ -3,7 +3,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Windows.Input;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.ViewModels.Show;
@@ -23,6 +22,7 @@ using ReactiveUI.SourceGenerators;
 using RALBENOR.DependencyInjection;
 using RalvoVo.Contracts;
 using RalvoVo.Contracts.Analytics;
+using RALBENOR.Views.MidiControlEditor;
 
 namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 
@@ -389,7 +389,7 @@ public class FaderRangeAttributeViewModel
 
         switch (zone)
         {
-            case RangeZone.Lower: SetPercentRange(val, _percentHi); break;
+            case RangeZone.Low: SetPercentRange(val, _percentHi); break;
             // Any zone other than Lower or Medium sets the high end.
             default: SetPercentRange(_percentLow, val); break;
         }
@@ -437,9 +437,9 @@ public class FaderRangeAttributeViewModel
         IFaderMover? mover = FaderSelector.Select(fixturesList.SelectMany(x => x.Faders)).Any()
             ? moveMode switch
               {
-                  FaderMoveMode.ProportionalSpreadBetweenFaders
+                  FaderMoveMode.Proportional
                       => new ProportionalSpreadBetweenFaders(fixturesList, FaderSelector, new FaderValueConverter(), valueHandlerFabric),
-                  FaderMoveMode.SpreadBetweenFixtures
+                  FaderMoveMode.Linear
                       => new SpreadBetweenFixturesLinear(fixturesList, new FaderValueConverter(), FaderSelector, valueHandlerFabric),
                   _ => throw new NotSupportedException(moveMode.ToString()),
               }
@@ -466,9 +466,9 @@ public class FaderRangeAttributeViewModel
             ? null
             : moveMode switch
             {
-                FaderMoveMode.ProportionalSpreadBetweenFaders
+                FaderMoveMode.Proportional
                     => new ProportionalSpreadBetweenFaders(slices, new FaderValueConverter(), valueHandlerFabric),
-                FaderMoveMode.SpreadBetweenFixtures
+                FaderMoveMode.Linear
                     => new SpreadBetweenFixturesLinear(slices, new FaderValueConverter(), valueHandlerFabric),
                 _ => throw new NotSupportedException(moveMode.ToString()),
             };
@@ -750,13 +750,13 @@ public class FaderRangeAttributeViewModel
     #endregion
 
     private void InitHoverBinding()
-        => FaderAttributeMidiZones.InitMidiZone(MidiLow, MidiMedium, MidiHi, Services.MidiLearnService, ChannelType.ToString(), Name, Disposables);
+        => MidiControlWindowSubscriptions.Param(MidiLow, MidiMedium, MidiHi, Services.MidiLearnService, ChannelType.ToString(), Name, Disposables);
 
     private void InitContextMenu()
-        => FaderAttributeMidiZones.InitAttributeContextMenu(MidiLow, MidiMedium, MidiHi, Services.MidiLearnService, Services.ConfigurationStore, ChannelType.ToString(), Disposables);
+        => MidiControlWindowSubscriptions.Preset(MidiLow, MidiMedium, MidiHi, Services.MidiLearnService, Services.ConfigurationStore, ChannelType.ToString(), Disposables);
 
     private void InitTours()
-        => FaderAttributeMidiZones.InitAttributeTours(MidiLow, MidiMedium, MidiHi, Services.ConfigurationStore, ChannelType.ToString());
+        => MidiControlWindowSubscriptions.RefreshPresetDisplay(MidiLow, MidiMedium, MidiHi, Services.ConfigurationStore, ChannelType.ToString());
 
     public override void Dispose()
     {

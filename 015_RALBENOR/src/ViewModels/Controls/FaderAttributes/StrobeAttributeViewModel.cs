@@ -16,6 +16,7 @@ using RALBENOR.ViewModels.Show;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 using Splat;
+using RALBENOR.Views.MidiControlEditor;
 
 namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 
@@ -397,7 +398,7 @@ public sealed partial class StrobeAttributeViewModel : ReactiveObject, IStrobeAt
             {
                 // The percent is stored as ShadowValue on each fader so it can be restored on the
                 // next selection change.
-                _ = FaderDispatchExtensions.DispatchFaderUpdate(fader, f => f with { ShadowValue = percent });
+                FaderDispatchExtensions.DispatchFaderUpdate(fader, f => f with { ShadowValue = percent });
             }
         }
 
@@ -562,13 +563,13 @@ public sealed partial class StrobeAttributeViewModel : ReactiveObject, IStrobeAt
     public MidiZoneState MidiHi => midiHiState;
 
     private void SetupLowMidiLearnBindings() =>
-        MidiZoneBindingExtensions.SetupMidiLearnBindings(MidiLow, MidiMedium, MidiHi, midiLearnService, "Shutter", "Strobe", disposables);
+        MidiControlWindowSubscriptions.Param(MidiLow, MidiMedium, MidiHi, midiLearnService, "Shutter", "Strobe", disposables);
 
     private void SetupDeleteBindings() =>
-        MidiZoneBindingExtensions.SetupMidiDeleteBindings(MidiLow, MidiMedium, MidiHi, midiLearnService, configStore, "Shutter", disposables);
+        MidiControlWindowSubscriptions.Preset(MidiLow, MidiMedium, MidiHi, midiLearnService, configStore, "Shutter", disposables);
 
     private void UpdateMidiZoneStateActionTypeName() =>
-        MidiZoneBindingExtensions.UpdateMidiActionTypeNames(MidiLow, MidiMedium, MidiHi, configStore, "Shutter");
+        MidiControlWindowSubscriptions.RefreshPresetDisplay(MidiLow, MidiMedium, MidiHi, configStore, "Shutter");
 
     private void Dispose(bool disposing)
     {
