@@ -401,6 +401,16 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     }
 
     /// <summary>
+    /// Selects the custom fixtures manufacturer node; with changeDisplayMode the browser also
+    /// switches to the Lights view.
+    /// </summary>
+    public Task OpenCustomFixturesNodeAsync(bool changeDisplayMode, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return ShowHideCustomFixtures(changeDisplayMode);
+    }
+
+    /// <summary>
     /// Finds the custom fixtures node among the manufacturers.
     /// </summary>
     public Node GetCustomFixturesNode()

@@ -287,7 +287,6 @@ namespace RALBENOR.ViewModels {
             RebuildFavouriteGroups();
         }
 
-        [MemberNotNull(nameof(ChangeLicenseCommand))]
         [MemberNotNull(nameof(RemoveAllSliders))]
         [MemberNotNull(nameof(ResetAllSlidersCommand))]
         [MemberNotNull(nameof(SetFavouriteCommand))]
@@ -296,7 +295,7 @@ namespace RALBENOR.ViewModels {
         [MemberNotNull(nameof(SaveBanksAndFixturesCommand))]
         [MemberNotNull(nameof(DeleteFixturesInUniverseCommand))]
         private void InitializeCommands() {
-            InitializeSetFixturesToAverageSizeCommand();
+            // SetFixturesToAverageSizeCommand: neither the command, its SetFixturesToAverageSize action nor a binding exists; leftover left out.
 
             // Both commands share the name ResetAllSliders but call different overloads. The one
             // here resets the faders chosen by HandleFaderOperationAsync, and the next one resets
@@ -311,14 +310,6 @@ namespace RALBENOR.ViewModels {
             SelectUniverseViewCommand = BuildReactiveCommand(() => FixturesViewDisplayMode = FixturesViewDisplayMode.Universe);
             SelectChannelViewCommand = BuildReactiveCommand(() => FixturesViewDisplayMode = FixturesViewDisplayMode.Channel);
             DeleteFixturesInUniverseCommand = BuildReactiveCommand(DeleteFixturesInUniverse);
-        }
-
-        [MemberNotNull(nameof(SetFixturesToAverageSizeCommand))]
-        private void InitializeSetFixturesToAverageSizeCommand() {
-            var cmd = ReactiveCommand.Create(SetFixturesToAverageSize);
-            LogExceptions(cmd);
-
-            SetFixturesToAverageSizeCommand = cmd;
         }
 
         [MemberNotNull(nameof(SaveBanksAndFixturesCommand))]

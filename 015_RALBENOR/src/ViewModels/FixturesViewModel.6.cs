@@ -21,7 +21,6 @@ using RALBENOR.Data.Models.State;
 using RALBENOR.Data.Services;
 using RALBENOR.Dialogs;
 using Sentry;
-using Notification = RALBENOR.Dialogs.Models.Notification;
 using RALBENOR.Midi;
 using RALBENOR.Models;
 using RALBENOR.Models.Enums;

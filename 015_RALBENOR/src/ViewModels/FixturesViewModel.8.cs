@@ -18,43 +18,6 @@ public partial class FixturesViewModel :
     IFixturePatcher
 {
     /// <summary>
-    /// Imports shared custom fixtures from a file the user picks, then reports how many were added
-    /// and refreshes the panel.
-    /// </summary>
-    private async Task ImportCustomFixturesAsync(CancellationToken cancellationToken)
-    {
-        var fileName = Localization.FindLocalizedStringOrReturnTheKey("CustomFixtures");
-        var filter = _customFixtureFormat.CustomFixtureShareFileExtension;
-        var files = await Services.DialogManager.ShowBrowseFileDialogAsync(fileName, filter, cancellationToken).ConfigureAwait(false);
-        
-        // A cancelled dialog, an empty file or a result that cannot be converted ends the import
-        // with no message.
-        if (string.IsNullOrEmpty(files))
-            return;
-
-        var jsonText = await _fileSystem.ReadAllTextAsync(files, cancellationToken).ConfigureAwait(false);
-        if (string.IsNullOrEmpty(jsonText))
-            return;
-
-        var customFixtures = _customFixtureConverter.ConvertJsonToCustomFixtures(jsonText);
-        if (customFixtures == null)
-            return;
-
-        int importedCount = 0;
-        foreach (var customFixture in customFixtures)
-        {
-            // AddOrReplace lets an existing fixture be overwritten on re-import; a replaced
-            // fixture still counts as imported.
-            await CustomFixtureProvider.AddOrReplaceAsync(customFixture, cancellationToken).ConfigureAwait(false);
-            importedCount++;
-        }
-
-        await ShowCustomFixturesImportedAsync(importedCount, cancellationToken).ConfigureAwait(false);
-
-        CustomFixturesPanel.RefreshList();
-    }
-
-    /// <summary>
     /// Builds a presenter's fader mappings the first time it is opened; calling it again once it is
     /// initialized does nothing.
     /// </summary>

@@ -210,6 +210,16 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         LogInfo(message);
     }
 
+    /// <summary>
+    /// Implementation of IRalbenorLogger interface - the ids of the given faders, joined by "; "
+    /// </summary>
+    public string ConvertFadersToMessage(IEnumerable<IFaderViewModel> faders)
+    {
+        Guard.IsNotNull(faders);
+
+        return string.Join("; ", faders.Select(f => f.Id.ToString()));
+    }
+
     private void FixtureClickCommand_Execute(FixtureClick obj) => ga.Click(obj.Fixture, KindOfSelect(obj.Modifiers));
     
     /// <summary>

@@ -77,8 +77,7 @@ namespace RALBENOR.ViewModels
 			IFaderAttributeViewModel FaderAttributeViewModel =>
 				tj;
 
-		public RALBENOR.ObveZa.ObveZaHost? ObveZa =>
-			tk;
+		// The 3-D visualiser is out of the build.
 
 		public RALBENOR.ViewModels.Controls.IOscillationLibraryViewModel
 			OscillationLibrary =>
@@ -574,8 +573,9 @@ namespace RALBENOR.ViewModels
 		/// <summary>
 		/// True while any DinPixie firmware update is running.
 		/// </summary>
+		// The DinPixie V2 / firmware types are out of the build.
 		public bool IsDinPixieFirmwareUpdateRunning =>
-			sa?.IsAnyRunning == true;
+			false;
 
 		public ICommand ClearOrHomeCommand
 		{

@@ -23,7 +23,6 @@ using RALBENOR.Mutations.DevicePatch;
 using RALBENOR.Mutations.Fixture;
 using RALBENOR.Output;
 using RALBENOR.Output.Firmware;
-using RALBENOR.Output.ProManaged.DinPixie.V2;
 using RALBENOR.Services;
 using RALBENOR.Visualiser;
 using RALBENOR.ViewModels;
@@ -215,7 +214,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ReactiveCommand<Unit, Unit> DecreaseSpeedCommand { get => vh; private set => vh = value; }
     public PalettesPanelViewModel Palettes => vi;
     public GroupsPanelViewModel GroupsPanel => vj;
-    public RALBENOR.Visualiser.AimAtPoint Aim => vk;
+    // The 3-D visualiser is out of the build.
     public ICommand MoveGroupCommand => vl;
     public async Task GroupNewAsync(string tip, System.Threading.CancellationToken cancellationToken)
     {
@@ -319,8 +318,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         this.RaisePropertyChanged(nameof(PreferencesViewModel));
         Services.DialogManager.OpenPreferencesAtDevice = ShowPreferencesAtDevice;
         StartDeferredServices();
-        ru = new RALBENOR.Output.Firmware.DeviceInterrogationService(OutputService.DeviceRegistry, Services.DevicePatchStore, Services.Dispatcher, DinPixieUnitRegistry.Instance);
-        rv = new RALBENOR.Services.FirmwareNotificationHandler(ru, Services.NotificationService, OnFirmwareNotificationAction);
+        // The DinPixie V2 / firmware types are out of the build (the device interrogation service and its firmware notification handler).
         // Connection toasts are wired only after loading is complete, and ShouldShowDeviceToast
         // decides whether each one appears.
         rw = new RALBENOR.Services.DeviceConnectedToasts(OutputService.DeviceRegistry, Services.NotificationService, OnConnectedDeviceToastClicked, ShouldShowDeviceToast);

@@ -331,7 +331,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
     {
         // Per-show UI state is reset before the new show is attached, so nothing from the previous
         // show carries over.
-        ObveZa.End();
+        // The 3-D visualiser is out of the build.
         SelectedFader = null;
         Palettes?.StartFresh();
         GroupsPanel?.StartFresh();

@@ -170,7 +170,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         (_outputService as IDisposable)?.Dispose();
         AudioControl?.Dispose();
         (_audioSubscriptions as IDisposable)?.Dispose();
-        ObveZa.Dispose();
+        // The 3-D visualiser is out of the build.
         FaderAttributeViewModel.Dispose();
         _audioOutputSubscription?.Dispose();
         _panAndTiltSubscription?.Dispose();
@@ -178,8 +178,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         _timerMessageSubscription?.Dispose();
         _scriptLogSubscription?.Dispose();
         _consoleLogSubscription?.Dispose();
-        (_dinPixieFirmwareUpdates as ProManaged.DinPixie.Firmware.DinPixieFirmwareUpdates)?.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        ProManaged.DinPixie.V2.DinPixieShowRecordings.IfCreated?.Dispose();
+        // The DinPixie V2 / firmware types are out of the build.
         OutputService?.OutputHub.Dispose();
         _automationListViewModelLogsSubscription?.Dispose();
 

@@ -39,7 +39,6 @@ using Projektanker.Icons.Avalonia;
 using ReactiveUI;
 using Serilog;
 using SkiaSharp;
-using MainMenu=RALBENOR.Avalonia.Views.Menu.MainMenu;
 namespace RALBENOR.ViewModels
 {
     public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowViewModel, INotifyPropertyChanged, IPageNavigator, IShowSessionParticipant

@@ -36,22 +36,13 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     #region Reactive state
 
     [Reactive]
-    private IShowManager _showManager;
-
-    [Reactive]
     private ObservableCollection<IFixturesLogicalGroupViewModel> _fixtureManagerGroups;
-
-    [Reactive]
-    private Preferences _preferences;
 
     [Reactive]
     private int _selectedOscillationTabIndex;
 
     [Reactive]
     private bool _showLedMappingTab;
-
-    [Reactive]
-    private IFaderViewModel _selectedFader;
 
     [Reactive]
     private bool _artNetEnabled;
@@ -156,57 +147,6 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         fader.IsMoved = true;
         fader.SetFaderValueByUserAction(value);
         fader.IsMoved = false;
-    }
-
-    /// <summary>
-    /// This is an async void entry point for event handlers. The awaited task already catches its
-    /// own exceptions, so nothing escapes here.
-    /// </summary>
-    public async void OnVstProgramChange(ProgramChange change)
-    {
-        await OnVstProgramChangeAsync(change);
-    }
-
-    public async Task OnVstProgramChangeAsync(ProgramChange change)
-    {
-        Breadcrumbs.Drop(
-            "MIDI",
-            "VstProgramChange",
-            $"bank={change.Bank},program={change.Program}"
-        );
-
-        try
-        {
-            Services.VstPluginService?.UpdateClients();
-
-            // Marking presets stale runs on the thread pool. It must finish before the state
-            // restore so that the capture trigger after the restore sees the stale flag.
-            await Task.Run(() => Services.PresetCaptureController?.MarkPresetsStale());
-
-            await RestoreState();
-
-            await RestorePresetLedState();
-
-            // A capture failure is kept separate so that it does not count as a program change
-            // failure. The finally block still runs either way.
-            try
-            {
-                Services.PresetCaptureController?.TriggerCaptureIfStale();
-            }
-            catch (Exception ex)
-            {
-                Console.Error.WriteLine($"[UI] TriggerCaptureIfStale error: {ex.Message}");
-            }
-        }
-        catch (Exception ex)
-        {
-            Console.Error.WriteLine($"[UI] VST program change error: {ex.Message}");
-        }
-        finally
-        {
-            // ProgramChanged is always cleared on the UI thread, even when the restore fails.
-            await Dispatcher.UIThread.InvokeAsync(() => ProgramChanged = false);
-        }
     }
 
     /// <summary>

@@ -60,13 +60,11 @@ namespace RALBENOR.ViewModels
         private readonly IVisibleFaderTracker _visibleFaderTracker;
         private readonly RALBENOR.Utils.IRalbenorDataConverter _dataConverter;
         private readonly IAutomationListService _automationListService;
-        private RALBENOR.Output.Firmware.DeviceInterrogationService? _deviceInterrogationService;
-        private FirmwareNotificationHandler? _firmwareNotificationHandler;
+        // The DinPixie V2 / firmware types are out of the build.
         private DeviceConnectedToasts? _deviceConnectedToasts;
         private MidiPlugInToasts? _midiPlugInToasts;
         private RALBENOR.Utils.Devices.MidiDeviceProvider? _midiDeviceProvider;
-        private RALBENOR.Output.ProManaged.DinPixie.Firmware.DinPixieFirmwareHistoryRecorder? _dinPixieFirmwareHistoryRecorder;
-        private RALBENOR.Output.ProManaged.DinPixie.Firmware.DinPixieFirmwareUpdates? _dinPixieFirmwareUpdates;
+        // The DinPixie V2 / firmware types are out of the build.
         private long _lastUiTick;
         private readonly Dictionary<string, RalbenorKnob> _midiControls = new();
 
@@ -135,7 +133,7 @@ namespace RALBENOR.ViewModels
         private readonly ISentryContextManager _sentryContextManager;
         private readonly ITempoCalculator _tempoCalculator;
         private readonly RALBENOR.ViewModels.Controls.FaderAttributes.IFaderAttributeViewModel _faderAttributeViewModel;
-        private readonly RALBENOR.ObveZa.ObveZaHost _obveZaHost;
+        // The 3-D visualiser is out of the build.
 
         [Reactive]
         private RALBENOR.ViewModels.Controls.FaderAttributes.IFaderAttributeViewModel? _activeFaderAttribute;
@@ -209,7 +207,7 @@ namespace RALBENOR.ViewModels
         private ReactiveCommand<Unit, Unit>? _mergeShowCommand;
         private readonly PalettesPanelViewModel _palettesPanelViewModel;
         private readonly GroupsPanelViewModel _groupsPanelViewModel;
-        private readonly RALBENOR.Visualiser.AimAtPoint _aimAtPoint;
+        // The 3-D visualiser is out of the build.
         private readonly ICommand _aimAtPointCommand;
         private ReactiveCommand<Unit, Unit>? _nextProgramCommand;
         private ReactiveCommand<Unit, Unit>? _previousProgramCommand;
@@ -251,7 +249,7 @@ namespace RALBENOR.ViewModels
 
         private ICommand? _openVisualiserCommand;
         private ICommand? _closeVisualiserCommand;
-        private RALBENOR.Visualiser.VisualiserOnScreen? _visualiserOnScreen;
+        // The 3-D visualiser is out of the build.
         private readonly ICommand _selectNextFaderCommand;
         private readonly ICommand _selectPreviousFaderCommand;
         private readonly ICommand _raiseFaderCommand;
