@@ -43,11 +43,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
 	public async Task Undo()
 	{
-		await _history.UndoAsync();
+		await _commandManager.UndoAsync();
 	}
 
 	public async Task Redo()
 	{
-		await _history.RedoAsync();
+		await _commandManager.RedoAsync();
 	}
 }

@@ -19,9 +19,9 @@ namespace RALBENOR.ViewModels
 	{
 		public FlexiblePanelOrder FlexiblePanelOrder
 		{
-			get => rd;
+			get => _panelOrder;
 			set =>
-				this.RaiseAndSetIfChanged(ref rd, value);
+				this.RaiseAndSetIfChanged(ref _panelOrder, value);
 		}
 
 		public bool ShowPercent
@@ -57,38 +57,38 @@ namespace RALBENOR.ViewModels
 
 					AppSettings.HideLedMappedFixtures = value;
 
-					sj
+					_fixtureLayoutService
 						?.UpdateHideLedMapped(value);
 				}
 			}
 		}
 
 		public RALBENOR.Data.IAppSettings AppSettings =>
-			jwk;
+			_appSettings;
 
 		private RALBENOR.Services.ISentryContextManager
 			SentryContextManager =>
-				th;
+				_sentryContextManager;
 
 		private RALBENOR.Data.ITempoCalculator TempoCalculator =>
-			ti;
+			_tempoCalculator;
 
 		public RALBENOR.ViewModels.Controls.FaderAttributes.
 			IFaderAttributeViewModel FaderAttributeViewModel =>
-				tj;
+				_faderAttributeViewModel;
 
 		// The 3-D visualiser is out of the build.
 
 		public RALBENOR.ViewModels.Controls.IOscillationLibraryViewModel
 			OscillationLibrary =>
-			tn;
+			_oscillationLibraryViewModel;
 
 		/// <summary>
 		/// Holds only while a live store exists; with no store every override flag reads false.
 		/// </summary>
 		private bool IsLiveOverride(
 			RALBENOR.Mutations.ILiveOverrideMutation mut) =>
-			ro is { } store
+			_configStore is { } store
 			&& RALBENOR.Mutations.LiveOverride.IsHeld(Services.ModeService.CurrentMode, mut, store.Current, store.Committed);
 
 		public bool IsOscillatorLiveOverride =>
@@ -117,12 +117,12 @@ namespace RALBENOR.ViewModels
 		{
 			// With no store the switch reads as enabled, and the setter then does nothing, so a
 			// bound toggle cannot drift from the store.
-			get => ro?.Current.IsOscillatorEnabled ?? true;
+			get => _configStore?.Current.IsOscillatorEnabled ?? true;
 			set
 			{
 				// The write is skipped when the value is unchanged, which keeps redundant bindings
 				// from pushing empty undo steps or duplicate analytics events.
-				if (ro is { } store
+				if (_configStore is { } store
 					&& store.Current.IsOscillatorEnabled != value)
 				{
 					ApplyAutomationSwitch(
@@ -146,10 +146,10 @@ namespace RALBENOR.ViewModels
 
 		public bool IsAudioEnabled
 		{
-			get => ro?.Current.IsAudioEnabled ?? true;
+			get => _configStore?.Current.IsAudioEnabled ?? true;
 			set
 			{
-				if (ro is { } store
+				if (_configStore is { } store
 					&& store.Current.IsAudioEnabled != value)
 				{
 					ApplyAutomationSwitch(
@@ -171,10 +171,10 @@ namespace RALBENOR.ViewModels
 
 		public bool IsMidiEnabled
 		{
-			get => ro?.Current.IsMidiEnabled ?? true;
+			get => _configStore?.Current.IsMidiEnabled ?? true;
 			set
 			{
-				if (ro is { } store
+				if (_configStore is { } store
 					&& store.Current.IsMidiEnabled != value)
 				{
 					ApplyAutomationSwitch(
@@ -196,10 +196,10 @@ namespace RALBENOR.ViewModels
 
 		public bool IsVstEnabled
 		{
-			get => ro?.Current.IsVstEnabled ?? true;
+			get => _configStore?.Current.IsVstEnabled ?? true;
 			set
 			{
-				if (ro is { } store
+				if (_configStore is { } store
 					&& store.Current.IsVstEnabled != value)
 				{
 					ApplyAutomationSwitch(
@@ -555,7 +555,7 @@ namespace RALBENOR.ViewModels
 
 		/// <summary>True when any program document is dirty. Drives pill visibility.</summary>
 		public bool IsAnyDirty =>
-			rp.IsAnyDirty;
+			_showPersistenceService.IsAnyDirty;
 
 		/// <summary>
 		/// Unsaved pill visible whenever there are dirty programs in edit mode.
@@ -587,7 +587,7 @@ namespace RALBENOR.ViewModels
 		/// Number of fixtures currently selected.
 		/// </summary>
 		public int SelectedFixtureCount =>
-			jwf
+			_fixturePresenterCache
 				?.SelectedFixtureIds.Count
 			?? 0;
 

@@ -57,9 +57,9 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // Save is enabled only while something is dirty; the live signal is seeded with the
         // current IsAnyDirty so the button is right before the first change arrives, and
         // DistinctUntilChanged stops repeated identical values from re-raising CanExecuteChanged.
-        var canSave = rp.IsAnyDirtyChanged
+        var canSave = _showPersistenceService.IsAnyDirtyChanged
             .Select(IsAnyDirtyFromSignal)
-            .StartWith(rp.IsAnyDirty)
+            .StartWith(_showPersistenceService.IsAnyDirty)
             .DistinctUntilChanged();
         var saveCommand = ReactiveCommand.CreateFromTask(SaveAsync, canSave);
         this.LogExceptions(saveCommand);
@@ -111,13 +111,13 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
         // Both state streams exist only when ro is present; without it no automation or fader
         // change notifications are raised.
-        if (ro is not null)
+        if (_configStore is not null)
         {
             // Each state change is reduced to the live automation layer, then Scan keeps the
             // (previous, current) pair so only automation ids that differ from the last layer are
             // handed on. The seed pairs a null previous with an empty layer, so the first real
             // layer is compared against nothing.
-            ro.StateChanged
+            _configStore.StateChanged
                 .Select(SelectLiveAutomation)
                 .DistinctUntilChanged()
                 .Scan(((LiveAutomationLayer?)null, new LiveAutomationLayer()), ShiftLiveAutomation)
@@ -131,7 +131,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             // current list, Scan shifts each new fader list into the current slot, and only
             // changed fader states reach the UI thread. Emissions with no changes are dropped
             // before the thread hop.
-            ro.StateChanged
+            _configStore.StateChanged
                 .Select(SelectFaderStates)
                 .DistinctUntilChanged()
                 .Scan(((IReadOnlyList<FaderState>?)null, (IReadOnlyList<FaderState>)Array.Empty<FaderState>()), ShiftFaderStates)
@@ -145,18 +145,18 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         ModeService.WorkingReverted
             .Subscribe(OnWorkingReverted)
             .AddToCompositeDisposable(Disposables);
-        rp.IsAnyDirtyChanged
+        _showPersistenceService.IsAnyDirtyChanged
             .Subscribe(OnIsAnyDirtyChanged)
             .AddToCompositeDisposable(Disposables);
 
         // The SelectionChanged handler is attached by hand, so a disposable that detaches it is
         // added to Disposables. Disposing the view model then unhooks it together with the group
         // projection.
-        if (jwf is not null)
+        if (_fixturePresenterCache is not null)
         {
-            jwf.SelectionChanged += OnFixtureSelectionChanged;
+            _fixturePresenterCache.SelectionChanged += OnFixtureSelectionChanged;
             Disposable.Create(DetachFixtureSelection).AddToCompositeDisposable(Disposables);
-            un = new GroupSelectionProjection(jwf, GetLogicalGroups);
+            un = new GroupSelectionProjection(_fixturePresenterCache, FixtureManagerGroupsCompat);
             un.AddToCompositeDisposable(Disposables);
         }
     }
@@ -212,8 +212,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ReactiveCommand<Unit, Unit> SetOutputDeviceLoggerToOutputServiceCommand { get => vf; private set => vf = value; }
     public ReactiveCommand<Unit, Unit> IncreaseSpeedCommand { get => vg; private set => vg = value; }
     public ReactiveCommand<Unit, Unit> DecreaseSpeedCommand { get => vh; private set => vh = value; }
-    public PalettesPanelViewModel Palettes => vi;
-    public GroupsPanelViewModel GroupsPanel => vj;
+    public PalettesPanelViewModel Palettes => _palettesPanelViewModel;
+    public GroupsPanelViewModel GroupsPanel => _groupsPanelViewModel;
     // The 3-D visualiser is out of the build.
     public ICommand MoveGroupCommand => vl;
     public async Task GroupNewAsync(string tip, System.Threading.CancellationToken cancellationToken)
@@ -234,7 +234,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
         // The group is added through an undoable bundle and not awaited. The caller returns before
         // the dispatcher applies it, so the group is not visible right away.
-        Utils.Utils.FireAndForget(jwd.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, new MakeGroupBundle(group))));
+        Utils.Utils.FireAndForget(_commandManager.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, new MakeGroupBundle(group))));
     }
     public ReactiveCommand<Unit, Unit> GroupDeleteCommand { get => vm; private set => vm = value; }
     public ReactiveCommand<Unit, Unit> UnselectAllCommand { get => vn; private set => vn = value; }
@@ -314,7 +314,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     /// </summary>
     public void CompleteDeferredInitialization()
     {
-        sw = new RALBENOR.Dialogs.PreferencesModelView(Services, "Preferences", string.Empty, AudioControl, null, null);
+        _preferencesViewModelView = new RALBENOR.Dialogs.PreferencesModelView(Services, "Preferences", string.Empty, AudioControl, null, null);
         this.RaisePropertyChanged(nameof(PreferencesViewModel));
         Services.DialogManager.OpenPreferencesAtDevice = ShowPreferencesAtDevice;
         StartDeferredServices();

@@ -48,7 +48,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
     {
         Guard.IsNotNull(name);
         Guard.IsNotNull(knob);
-        sc.Add(name, knob);
+        _midiControls.Add(name, knob);
     }
 
     public string GetMidiControlName(IBankViewModel bank, IProgramViewModel program)
@@ -223,8 +223,8 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
         // Faders are re-read from the show state after dispatch so the rows show the stored
         // bindings, not only the values set on the view model.
-        ShowState? appState = ro?.Current;
-        FaderRefresh.FromShowState(faders, appState, rq.Current.Fixtures);
+        ShowState? appState = _configStore?.Current;
+        FaderRefresh.FromShowState(faders, appState, _fixtureStore.Current.Fixtures);
     }
 
     private void FaderSettingsHandler(object? sender, EventArgs eventArgs)
@@ -282,7 +282,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
     private void SubscribeForLastMidiReceivedChanged()
     {
-        rr.MidiMappingCaptured.ObserveOn(RxApp.MainThreadScheduler)
+        _midiLearnService.MidiMappingCaptured.ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(_ => UpdateAutomationRoutesAction())
             .DisposeWith(Disposables);
     }
@@ -311,7 +311,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
         sf = true;
         try
         {
-            foreach (RalbenorKnob knob in sc.Values)
+            foreach (RalbenorKnob knob in _midiControls.Values)
             {
                 if (knob != null)
                 {
@@ -319,7 +319,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
                 }
             }
 
-            foreach (RalbenorButton button in sd.Values)
+            foreach (RalbenorButton button in _midiButtons.Values)
             {
                 if (button != null)
                 {
@@ -339,7 +339,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
     /// </summary>
     private void OnFaderStatesUpdated(IReadOnlyList<FaderState> faderStates)
     {
-        if (jwf == null)
+        if (_fixturePresenterCache == null)
         {
             return;
         }
@@ -353,7 +353,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
         }
 
         // Rows with no reported state are left as they are.
-        foreach (IFaderViewModel row in jwf.AllFaders)
+        foreach (IFaderViewModel row in _fixturePresenterCache.AllFaders)
         {
             if (byId.TryGetValue(row.Id, out FaderState? fader))
             {
@@ -370,14 +370,14 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
     /// </summary>
     private void OnFaderStatesRefreshed(IReadOnlySet<Guid> changedIds)
     {
-        if (jwf == null)
+        if (_fixturePresenterCache == null)
         {
             return;
         }
 
-        ShowState? state = ro?.Current;
+        ShowState? state = _configStore?.Current;
 
-        foreach (IFaderViewModel row in jwf.AllFaders)
+        foreach (IFaderViewModel row in _fixturePresenterCache.AllFaders)
         {
             if (!changedIds.Contains(row.Id))
             {
@@ -503,20 +503,20 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
     private void RefreshFadersFromShowState()
     {
-        IFixturePresenterCache? cache = jwf;
+        IFixturePresenterCache? cache = _fixturePresenterCache;
         if (cache == null)
         {
             return;
         }
 
-        ShowState? appState = ro?.Current;
+        ShowState? appState = _configStore?.Current;
 
-        FaderRefresh.FromShowState(cache.AllFaders, appState, rq.Current.Fixtures);
+        FaderRefresh.FromShowState(cache.AllFaders, appState, _fixtureStore.Current.Fixtures);
     }
 
     private void SetupAutomationButtonsSelectionHandling()
     {
-        foreach (KeyValuePair<string, RalbenorKnob> item in sc)
+        foreach (KeyValuePair<string, RalbenorKnob> item in _midiControls)
         {
             // Null entries in the map are skipped here, as they are in the reset loop.
             if (item.Value is not RalbenorKnob knob)
@@ -531,7 +531,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
                 .DisposeWith(Disposables);
         }
 
-        foreach (KeyValuePair<string, RalbenorButton> item in sd)
+        foreach (KeyValuePair<string, RalbenorButton> item in _midiButtons)
         {
             if (item.Value is not RalbenorButton btn)
             {
@@ -577,7 +577,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
     private void ReinitializeAutomationLearning()
     {
-        IMidiLearnService learnService = rr;
+        IMidiLearnService learnService = _midiLearnService;
         LearnTarget[] knobs = GetSelectedAutomationControlsKnobs();
         LearnTarget[] buttons = GetSelectedAutomationControls();
         LearnTarget[] combined = knobs.Concat(buttons).ToArray();
@@ -592,7 +592,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
     private LearnTarget[] GetSelectedAutomationControls()
     {
         List<LearnTarget> items = new List<LearnTarget>();
-        foreach (KeyValuePair<string, RalbenorButton> item in sd)
+        foreach (KeyValuePair<string, RalbenorButton> item in _midiButtons)
         {
             if (item.Value is not { IsSelected: true })
             {
@@ -612,7 +612,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
     private LearnTarget[] GetSelectedAutomationControlsKnobs()
     {
         List<LearnTarget> items = new List<LearnTarget>();
-        foreach (KeyValuePair<string, RalbenorKnob> item in sc)
+        foreach (KeyValuePair<string, RalbenorKnob> item in _midiControls)
         {
             if (item.Value is not { IsSelected: true })
             {
@@ -710,13 +710,13 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
             // Turning learning on targets the faders selected at that moment; later selection
             // changes restart it from the fader selection handler.
             LearnTarget[] targets = GetSelectedFaders(FixturesViewModel.SelectedFaders);
-            rr.BeginLearn(targets);
+            _midiLearnService.BeginLearn(targets);
             CommandExecutor.ExecuteCommand(ReloadAutomationRoutesCommand);
             CommandExecutor.ExecuteCommand(SetControlsForAutomationLearningCommand);
         }
         else
         {
-            rr.CancelLearn();
+            _midiLearnService.CancelLearn();
             CommandExecutor.ExecuteCommand(ReloadAutomationRoutesCommand);
             CommandExecutor.ExecuteCommand(UpdateAutomationRoutesStateCommand);
         }
@@ -743,12 +743,12 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
         // is removed on disposal.
         vy.DisposeWith(Disposables);
 
-        if (ro != null)
+        if (_configStore != null)
         {
             // Mode changes are throttled to 50 ms and filtered before handling, so a burst of
             // state changes gives one call, and state changes that echo a route update are
             // dropped.
-            ro.StateChanged
+            _configStore.StateChanged
                 .Throttle(TimeSpan.FromMilliseconds(50), Services.Schedulers.Time)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Where(OnModesChanged_FilterUpdateRoutesEcho)
@@ -756,12 +756,12 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
             // Unlike the mode handler, generation changes get every state change without
             // throttling.
-            ro.StateChanged
+            _configStore.StateChanged
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(OnGenerationChanged)
                 .DisposeWith(Disposables);
 
-            LiveOverride.Changes(ro, Services.ModeService)
+            LiveOverride.Changes(_configStore, Services.ModeService)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ => DevicesPageViewModel.LiveOverrideChanged())
                 .DisposeWith(Disposables);
@@ -774,7 +774,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
         if (AutomationLearning)
         {
             LearnTarget[] targets = GetSelectedFaders(faders);
-            rr.BeginLearn(targets);
+            _midiLearnService.BeginLearn(targets);
         }
         SetSelectedSoundAutomation(faders);
         // faders may be null here. The null-conditional passes null, which clears the note and

@@ -85,24 +85,24 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             // Drops the previous provider's device watcher and toast subscriptions before new ones
             // are created, so switching provider repeatedly never leaves two watchers or two toast
             // sources alive.
-            _midiDeviceWatcherSubscription?.Dispose();
-            _midiPluginToasts?.Dispose();
+            _midiDeviceProvider?.Dispose();
+            _midiPlugInToasts?.Dispose();
             MidiDeviceProvider newProvider = new(OutputService, new OutputDeviceClassificator(),
               Services.DevicePatchStore,
-              App.g.GetRequiredService<IMidiDeviceWatcher>());
+              App.ServiceProvider.GetRequiredService<IMidiDeviceWatcher>());
             // The provider itself is the disposable held for the watcher, so the next call to this
             // method disposes it.
-            _midiDeviceWatcherSubscription = newProvider;
+            _midiDeviceProvider = newProvider;
             var midiService = Services.MidiServiceFactory.Create(selectedMidiProvider1, midiConfig, newProvider);
             // Both the preferences page and this view model receive the same instance, so they
             // always talk to one MIDI service.
             PreferencesViewModel.MidiService = midiService;
             MidiService = midiService;
 
-            _midiPluginToasts = new MidiPlugInToasts(midiService, Services.NotificationService,
+            _midiPlugInToasts = new MidiPlugInToasts(midiService, Services.NotificationService,
               () => SyncFixturesFromCache());
 
-            var midiInput = App.g.GetRequiredService<IMidiInputService>();
+            var midiInput = App.ServiceProvider.GetRequiredService<IMidiInputService>();
             // The cast yields null when the created service is not a message source, and that null
             // is what is handed to the input service.
             midiInput.SetSource(midiService as IMidiMessageSource);
@@ -128,7 +128,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
                 IReadOnlyList<FixturePresenter> selectedFixtures = selectedFP as IReadOnlyList<FixturePresenter> ??
                                                                    selectedFP.ToList();
                 FaderRefresh.FromShowState(selectedFixtures.SelectMany(fp => fp.AllFadersForAttributes),
-                  _extensionsCanvasPlanner?.Current, _renderStateHistoryStore.Current.Fixtures);
+                  _extensionsCanvasPlanner?.Current, _fixtureStore.Current.Fixtures);
                 FaderAttributeViewModel.ChangeFaders(selectedFixtures);
             }
         }
@@ -364,7 +364,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // loading.
         try
         {
-            var analytics = App.g.GetRequiredService<IAnalyticsService>();
+            var analytics = App.ServiceProvider.GetRequiredService<IAnalyticsService>();
             int programCount = 0;
             foreach (var b in bpvm.Banks) programCount += b.Programs.Count;
             analytics.Track(AnalyticsEvents.ShowLoaded, new Dictionary<string, object>
@@ -374,8 +374,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
                 ["program_count"] = programCount
             });
 
-            App.g.GetRequiredService<ProjectLoader>().TrackProjectMetrics(
-                _renderStateHistoryStore.GetAllFixtures());
+            App.ServiceProvider.GetRequiredService<ProjectLoader>().TrackProjectMetrics(
+                _fixtureStore.GetAllFixtures());
         }
         catch { }
     }
@@ -419,7 +419,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
               .Subscribe(_ => RemoveEmptyGroups())
               .DisposeWith(sessionLifetime);
 
-            var existingGroups = _renderStateHistoryStore.GetAllGroups();
+            var existingGroups = _fixtureStore.GetAllGroups();
             ClaudeDebugLog.Write($"[AttachShow] Populating FixtureManagerGroups from store: {existingGroups.Count} groups");
             foreach (FixtureGroupRecord group in existingGroups)
             {
@@ -434,7 +434,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             RebuildGroupLearnTargets();
 
             // Keep the group view models in sync with the store's group changes.
-            _renderStateHistoryStore.StateChanged
+            _fixtureStore.StateChanged
               .WithDiff()
               .Where(diff => diff.Groups.Removed.Length > 0
                           || diff.Groups.Updated.Length > 0
@@ -489,7 +489,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // Additions: build a view model for any group id not already mirrored.
         if (!groups.AddedGroups.IsDefaultOrEmpty)
             foreach (Guid id in groups.AddedGroups)
-                if (!fixtureGroups.Any(vm => vm.Id == id) && _renderStateHistoryStore.GetGroup(id) is { } rec)
+                if (!fixtureGroups.Any(vm => vm.Id == id) && _fixtureStore.GetGroup(id) is { } rec)
                 {
                     var vm = new FixturesLogicalGroupViewModel(rec);
                     AttachGroupEvents(vm);
@@ -511,7 +511,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         if (!groups.UpdatedGroups.IsDefaultOrEmpty)
             foreach (Guid id in groups.UpdatedGroups)
             {
-                FixtureGroupRecord? rec = _renderStateHistoryStore.GetGroup(id);
+                FixtureGroupRecord? rec = _fixtureStore.GetGroup(id);
                 IFixturesLogicalGroupViewModel? vm = fixtureGroups.FirstOrDefault(g => g.Id == id);
                 // An update is ignored unless both the store record and its view model exist.
                 if (rec is not null && vm is not null) { vm.Name = rec.Name; vm.Fixtures = rec.FixtureIds; }
@@ -530,7 +530,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
     /// </summary>
     private void ReorderGroupViewModels(ObservableCollection<IFixturesLogicalGroupViewModel> fixtureGroups)
     {
-        IReadOnlyCollection<FixtureGroupRecord> orderedGroups = _renderStateHistoryStore.GetAllGroups();
+        IReadOnlyCollection<FixtureGroupRecord> orderedGroups = _fixtureStore.GetAllGroups();
         int targetIndex = 0;
         foreach (FixtureGroupRecord group in orderedGroups)
         {
@@ -586,7 +586,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
 
     private void RebuildGroupLearnTargets()
     {
-        var wiring = App.g.GetRequiredService<AutomationWiringService>();
+        var wiring = App.ServiceProvider.GetRequiredService<AutomationWiringService>();
         // The targets are rebuilt from scratch, so removed groups leave no stale targets behind.
         wiring.ClearGroupTargets();
         foreach (IFixturesLogicalGroupViewModel group in FixtureManagerGroups)

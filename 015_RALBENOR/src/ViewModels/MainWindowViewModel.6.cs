@@ -166,8 +166,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         base.Dispose();
         VstConnector?.Dispose();
         FixturesViewModel.Dispose();
-        _layoutService?.Dispose();
-        (_outputService as IDisposable)?.Dispose();
+        _fixtureLayoutService?.Dispose();
+        (OutputService as IDisposable)?.Dispose();
         AudioControl?.Dispose();
         (_audioSubscriptions as IDisposable)?.Dispose();
         // The 3-D visualiser is out of the build.
@@ -388,7 +388,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             {
                 case AutomatableKind.Knob:
                     // Highlight the matching pan/tilt knob (yellow border)
-                    if (_panAndTiltByName.TryGetValue(entry.Name, out var knob) && knob is not null)
+                    if (_midiControls.TryGetValue(entry.Name, out var knob) && knob is not null)
                     {
                         knob.IsSelected = true;
                     }
@@ -396,7 +396,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
                 case AutomatableKind.Button:
                     // Highlight the matching preset button (yellow border)
-                    if (_presetButtonByName.TryGetValue(entry.Name, out var button) && button is not null)
+                    if (_midiButtons.TryGetValue(entry.Name, out var button) && button is not null)
                     {
                         button.IsSelected = true;
                     }
@@ -466,14 +466,14 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                 switch (entry.Kind)
                 {
                     case AutomatableKind.Knob:
-                        if (_panAndTiltByName.TryGetValue(entry.Name, out var knob) && knob is not null)
+                        if (_midiControls.TryGetValue(entry.Name, out var knob) && knob is not null)
                         {
                             knob.IsSelected = true;
                         }
                         break;
 
                     case AutomatableKind.Button:
-                        if (_presetButtonByName.TryGetValue(entry.Name, out var button) && button is not null)
+                        if (_midiButtons.TryGetValue(entry.Name, out var button) && button is not null)
                         {
                             button.IsSelected = true;
                         }
@@ -708,7 +708,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // The page name comes from the enum member name in lower case. Renaming a TabsType member
         // changes the analytics page value.
         var screenName = ((TabsType)newTabIndex).ToString().ToLowerInvariant();
-        _viewTracking.SetPage(screenName);
+        _sentryContextManager.SetPage(screenName);
         try
         {
             App.ServiceProvider.GetRequiredService<RALBENOR.Services.IAnalyticsService>()
@@ -746,7 +746,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         {
             // Visible-fader tracking is reset whenever the Faders tab is left, so stale visibility
             // is not kept while it is hidden.
-            _fadersVisibilityTracker.ClearAll();
+            _visibleFaderTracker.ClearAll();
         }
     }
 
@@ -824,7 +824,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         }
 
         // Null entries in the knob map are tolerated and skipped.
-        foreach (var knob in _panAndTiltByName)
+        foreach (var knob in _midiControls)
         {
             if (knob.Value != null)
             {

@@ -55,7 +55,7 @@ namespace RALBENOR.ViewModels
 		private void cw(OutputConfig a)
 		{
 			// Opens preferences on tab 0 after asking for navigation to the device detail.
-			sw?.NavigateToDeviceDetailCommand.Execute(a).Subscribe();
+			_preferencesViewModelView?.NavigateToDeviceDetailCommand.Execute(a).Subscribe();
 			cx(0);
 		}
 
@@ -63,7 +63,7 @@ namespace RALBENOR.ViewModels
 		{
 			// Sets the tab only when the dialog is already open. A newly opened dialog keeps
 			// whatever tab its view model already holds.
-			IDialogService dialogService = App.g.GetRequiredService<IDialogService>();
+			IDialogService dialogService = App.ServiceProvider.GetRequiredService<IDialogService>();
 
 			if (dialogService.IsSingletonOpen("preferences"))
 			{
@@ -206,10 +206,10 @@ namespace RALBENOR.ViewModels
 				// Fixture presenters are only touched when the selection anchor is a fixture and
 				// not a fader's presenter. Otherwise, locking a fader group would also lock every
 				// selected fixture.
-				if (jwg.Anchor.HasValue
-					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == jwg.Anchor))
+				if (_fixtureSelection.Anchor.HasValue
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == _fixtureSelection.Anchor))
 				{
-					jwf?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
+					_fixturePresenterCache?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
 					{
 						fp.SetLock(flag);
 					});
@@ -231,10 +231,10 @@ namespace RALBENOR.ViewModels
 				}
 				// Same anchor rule as locking: fixtures are inverted only when the anchor does not
 				// belong to a fader.
-				if (jwg.Anchor.HasValue
-					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == jwg.Anchor))
+				if (_fixtureSelection.Anchor.HasValue
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == _fixtureSelection.Anchor))
 				{
-					jwf?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
+					_fixturePresenterCache?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
 					{
 						fp.SetInvert(invert);
 					});
@@ -261,18 +261,18 @@ namespace RALBENOR.ViewModels
 			UnselectAllCommand = BuildReactiveCommand(dw);
 			// Undo and redo are only enabled while the structure is editable and the history
 			// reports that a step is available.
-			UndoCommand = ReactiveCommand.CreateFromTask(gs, WhileStructureEditable(jwd.WhenAnyValue(x => x.CanUndo)));
-			RedoCommand = ReactiveCommand.CreateFromTask(gt, WhileStructureEditable(jwd.WhenAnyValue(x => x.CanRedo)));
+			UndoCommand = ReactiveCommand.CreateFromTask(Undo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanUndo)));
+			RedoCommand = ReactiveCommand.CreateFromTask(Redo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanRedo)));
 			SelectAllFixturesCommand = BuildReactiveCommand(dx);
 			EscapeCommand = BuildReactiveCommand(dy);
 			MoveFadersUpCommand = BuildReactiveCommand(ea);
 			MoveFadersDownCommand = BuildReactiveCommand(eb);
 			ApplyPreferencesCommand = this.BuildReactiveCommand<Preferences>(cs);
 			InitializeFootswitchCommand = BuildReactiveCommand(cz);
-			bw();
-			bx();
-			bz();
-			by();
+			InitializeMidiLearnCommand();
+			InitializeOpenDevicesIfRequiredCommand();
+			InitializeSelectTabCommand();
+			InitializeSetOutputDeviceLoggerToOutputServiceCommand();
 		}
 
 		private void dg()
@@ -431,7 +431,7 @@ namespace RALBENOR.ViewModels
             FixtureManagerGroups.ForEach(x => x.IsSelected = false);
 
             // Revert all buttons
-            foreach (RalbenorKnob knob in sc.Values)
+            foreach (RalbenorKnob knob in _midiControls.Values)
             {
                 if (knob != null)
                 {
@@ -439,7 +439,7 @@ namespace RALBENOR.ViewModels
                 }
             }
 
-            foreach (RalbenorButton button in sd.Values)
+            foreach (RalbenorButton button in _midiButtons.Values)
             {
                 if (button != null)
                 {
@@ -466,12 +466,12 @@ namespace RALBENOR.ViewModels
         /// </summary>
         private void dw()
         {
-            jwf?.ClearSelection();
+            _fixturePresenterCache?.ClearSelection();
             dv();
             FixtureManagerGroups.ForEach(x => x.IsSelected = false);
 
             // Revert all buttons
-            foreach (RalbenorKnob knob in sc.Values)
+            foreach (RalbenorKnob knob in _midiControls.Values)
             {
                 if (knob != null)
                 {
@@ -479,7 +479,7 @@ namespace RALBENOR.ViewModels
                 }
             }
 
-            foreach (RalbenorButton button in sd.Values)
+            foreach (RalbenorButton button in _midiButtons.Values)
             {
                 if (button != null)
                 {
@@ -490,30 +490,30 @@ namespace RALBENOR.ViewModels
 
         private void dx()
         {
-            if (jwf == null)
+            if (_fixturePresenterCache == null)
             {
                 return;
             }
             // On tab 2, with a real universe selected, select-all is limited to presenters live in
             // that universe. int.MaxValue marks a universe entry that does not filter, so in that
             // case every address is kept in address order.
-            IReadOnlyList<Guid> readOnlyAddressOrder = jwg.AddressOrder;
-            if (TabSelectedIndex == 2 && js is FixturesViewModel fixturesViewModel)
+            IReadOnlyList<Guid> readOnlyAddressOrder = _fixtureSelection.AddressOrder;
+            if (TabSelectedIndex == 2 && _fixturesViewModel is FixturesViewModel fixturesViewModel)
             {
                 UniverseViewModel selectedUniverse = fixturesViewModel.SelectedUniverse;
                 if (selectedUniverse != null && selectedUniverse.UniverseNumber != int.MaxValue)
                 {
                     readOnlyAddressOrder = (from x in readOnlyAddressOrder
-                                            where jwf.TryGetPresenter(x, out var presenter) && presenter.State.Live.Universe == selectedUniverse.UniverseNumber
+                                            where _fixturePresenterCache.TryGetPresenter(x, out var presenter) && presenter.State.Live.Universe == selectedUniverse.UniverseNumber
                                             select x).ToList();
                 }
             }
-            jwg.SelectAll(readOnlyAddressOrder);
+            _fixtureSelection.SelectAll(readOnlyAddressOrder);
         }
 
 		public bool ReturnToStepSet()
 		{
-			return jwg.ReturnToStepSet();
+			return _fixtureSelection.ReturnToStepSet();
 		}
 
         /// <summary>
@@ -540,7 +540,7 @@ namespace RALBENOR.ViewModels
 		/// </summary>
 		private bool dz()
 		{
-			IConfigurationStore rawConfigStore = ro;
+			IConfigurationStore rawConfigStore = _configStore;
 			if (rawConfigStore == null)
 				return false;
 
@@ -601,7 +601,7 @@ namespace RALBENOR.ViewModels
 
         public void OnListPointerPressed()
         {
-            jwg.ClickEmpty();
+            _fixtureSelection.ClickEmpty();
         }
 
         /// <summary>
@@ -610,18 +610,18 @@ namespace RALBENOR.ViewModels
         /// </summary>
         private void ed(IFixturesLogicalGroupViewModel a)
         {
-            if (jwf == null)
+            if (_fixturePresenterCache == null)
             {
                 return;
             }
             GroupsPanel?.SetRangeStart(a);
             if (a.IsSelected)
             {
-                jwf.DeselectGroup(a.Id);
+                _fixturePresenterCache.DeselectGroup(a.Id);
             }
             else
             {
-                jwf.SelectGroup(a.Id);
+                _fixturePresenterCache.SelectGroup(a.Id);
             }
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
@@ -637,27 +637,27 @@ namespace RALBENOR.ViewModels
         /// </summary>
         private void ef(IReadOnlyCollection<IFixturesLogicalGroupViewModel> a)
         {
-            if (jwf == null)
+            if (_fixturePresenterCache == null)
             {
                 return;
             }
-            jwf.ClearSelection();
+            _fixturePresenterCache.ClearSelection();
             foreach (IFixturesLogicalGroupViewModel a2 in a)
             {
-                jwf.SelectGroup(a2.Id);
+                _fixturePresenterCache.SelectGroup(a2.Id);
             }
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
 
         private void eg(IFixturesLogicalGroupViewModel a)
         {
-            jwf?.SelectOnlyGroup(a.Id);
+            _fixturePresenterCache?.SelectOnlyGroup(a.Id);
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
 
         public IEnumerable<FixturePresenter> GetFixturesFromGroup(IFixturesLogicalGroupViewModel group)
         {
-            if (jwf != null)
+            if (_fixturePresenterCache != null)
             {
                 return group.Fixtures.Select(gu).OfType<FixturePresenter>().ToArray();
             }

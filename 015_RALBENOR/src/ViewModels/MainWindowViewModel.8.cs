@@ -228,7 +228,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
                 foreach (var target in learnTargets.Where(t => t.IsButton))
                 {
-                    foreach (var (knobName, knob) in _knobControls)
+                    foreach (var (knobName, knob) in _midiControls)
                     {
                         // Knob names are turned into ids so they can be compared with the learned
                         // target. Only the first matching knob is relabelled.
@@ -410,11 +410,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
     private void InitializeAutomationMappings()
     {
-        _automationMappings.LoadAsync().ContinueWith(OnAutomationMappingsLoaded);
+        _globalAutomationService.LoadAsync().ContinueWith(OnAutomationMappingsLoaded);
 
         // A burst of mapping changes within 50 ms collapses into one refresh, which is then
         // applied on the UI thread.
-        _automationMappings
+        _globalAutomationService
             .MappingsChanged.Throttle(
                 TimeSpan.FromMilliseconds(50),
                 Services.Schedulers.Time
@@ -430,21 +430,21 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     /// </summary>
     private void RefreshMidiControlNames()
     {
-        foreach (var (knobName, knob) in _knobControls)
+        foreach (var (knobName, knob) in _midiControls)
         {
             if (knob is null)
                 continue;
 
-            var mapping = _automationMappings.FindMappingByTargetName(knobName);
+            var mapping = _globalAutomationService.FindMappingByTargetName(knobName);
             knob.RefreshMidiControlName(mapping?.Midi);
         }
 
-        foreach (var (buttonName, button) in _buttonControls)
+        foreach (var (buttonName, button) in _midiButtons)
         {
             if (button is null)
                 continue;
 
-            var mapping = _automationMappings.FindMappingByTargetName(buttonName);
+            var mapping = _globalAutomationService.FindMappingByTargetName(buttonName);
             button.RefreshMidiControlName(mapping?.Midi);
         }
     }

@@ -53,7 +53,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void NotifyRefusedMaps(IReadOnlyList<RefusedMap> refusedMaps)
   {
-    var config = ro.Current;
+    var config = _configStore.Current;
     // Maps the describer can't name are dropped, and repeated names are merged. An empty result
     // shows no warning at all.
     var names = refusedMaps.Select(map => DescribeRefusedMap(config, map)).OfType<string>().Distinct().ToList();
@@ -89,7 +89,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private bool HasUnsavedChanges(Unit _)
   {
-    return rp.IsAnyDirty;
+    return _showPersistenceService.IsAnyDirty;
   }
 
   private void DismissSaveFailedPill()
@@ -154,7 +154,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   {
     // The presenter cache is viewed through ISelectionView. When nothing is selected, null is
     // passed so Clear gets no fixture list instead of an empty one.
-    var selectedIds = ((ISelectionView)jwf)?.SelectedFixtureIds;
+    var selectedIds = ((ISelectionView)_fixturePresenterCache)?.SelectedFixtureIds;
     var ids = selectedIds != null && selectedIds.Count > 0 ? selectedIds : null;
     ModeService.Clear(ids);
   }
@@ -233,7 +233,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void UnsubscribeFixturePresenterCache()
   {
-    jwf.SelectionChanged -= OnSelectionChanged;
+    _fixturePresenterCache.SelectionChanged -= OnSelectionChanged;
   }
 
   private IEnumerable<IFixturesLogicalGroupViewModel> FixtureManagerGroupsCompat()
@@ -339,7 +339,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   {
     // The enum is stored as its int value, and OscillationType is raised only when the value
     // actually changes.
-    this.RaiseAndSetIfChanged(ref rg, (int)func, nameof(OscillationType));
+    this.RaiseAndSetIfChanged(ref _oscillationType, (int)func, nameof(OscillationType));
   }
 
   private void HandleOnFixtureFunctionValueChanged(int obj)
@@ -406,7 +406,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private FixturePresenter? FindPresenter(Guid id)
   {
-    return jwf.Presenters.GetValueOrDefault(id);
+    return _fixturePresenterCache.Presenters.GetValueOrDefault(id);
   }
 
   private void OnStartupCompleted(Task _)
