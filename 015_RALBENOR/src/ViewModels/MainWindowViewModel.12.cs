@@ -46,7 +46,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                 var programs = bankVm.Programs;
                 if (programChange.ProgramChangeType == Data.ProgramChangeType.Program)
                 {
-                    var selectedProgram = FindProgramByValue(programChange, programs);
+                    var selectedProgram = PreselectProgram(programChange, programs);
                     if (selectedProgram != null)
                     {
                         Breadcrumbs.Drop("MIDI", "ChangeBankOrProgram.SelectProgram");
@@ -159,7 +159,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         var listService = AutomationListService;
         if (listService == null) return;
         
-        var toRemove = GetSelectedVstEntryIds(parameter, listService.SelectedVstEntries);
+        var toRemove = TargetIdsOf(parameter, listService.SelectedVstEntries);
     
         if (toRemove.Count > 0)
         {

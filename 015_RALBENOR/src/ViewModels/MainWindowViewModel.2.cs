@@ -379,7 +379,7 @@ namespace RALBENOR.ViewModels
 
 		public ICommand HoldMidiTurnedOnNotice =>
 			ui ??= ReactiveCommand.Create<bool>(
-				HoldNotice
+				PauseOrResumeMidiNotice
 			);
 
 		private void SetupVstLearnWorkaroundSubscription()
@@ -393,7 +393,7 @@ namespace RALBENOR.ViewModels
 
 			learnService.MapsRefused
 				.ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
-				.Subscribe(LogRefusedMaps)
+				.Subscribe(NotifyRefusedMaps)
 				.AddToCompositeDisposable(Disposables);
 		}
 
@@ -443,7 +443,7 @@ namespace RALBENOR.ViewModels
 			ud.Disposable = Observable
 				.Timer(delay, Services.Schedulers.Time)
 				.ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
-				.Subscribe(OnNoticeCountdownElapsed);
+				.Subscribe(OnMidiTurnedOnNoticeTimerElapsed);
 		}
 
 		private void DismissNotice()
@@ -488,7 +488,7 @@ namespace RALBENOR.ViewModels
 					TimeSpan.FromSeconds(2), Services.Schedulers.Time)
 				.ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
 				.Subscribe(
-					RevertSavedPill
+					OnSavedPillTimerElapsed
 				);
 		}
 

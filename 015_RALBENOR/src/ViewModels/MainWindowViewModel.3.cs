@@ -52,28 +52,28 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 {
     private void InitializeModeCommands()
     {
-        ToggleModeCommand = ReactiveCommand.CreateFromTask(ToggleModeAsync);
+        ToggleModeCommand = ReactiveCommand.CreateFromTask(ToggleEditModeAsync);
 
         // Save is enabled only while something is dirty; the live signal is seeded with the
         // current IsAnyDirty so the button is right before the first change arrives, and
         // DistinctUntilChanged stops repeated identical values from re-raising CanExecuteChanged.
         var canSave = _showPersistenceService.IsAnyDirtyChanged
-            .Select(IsAnyDirtyFromSignal)
+            .Select(HasUnsavedChanges)
             .StartWith(_showPersistenceService.IsAnyDirty)
             .DistinctUntilChanged();
-        var saveCommand = ReactiveCommand.CreateFromTask(SaveAsync, canSave);
+        var saveCommand = ReactiveCommand.CreateFromTask(SaveState, canSave);
         this.LogExceptions(saveCommand);
         SaveCommand = saveCommand;
 
-        DismissSaveFailedCommand = ReactiveCommand.Create(DismissSaveFailed);
+        DismissSaveFailedCommand = ReactiveCommand.Create(DismissSaveFailedPill);
         // ub is tied to this view model's lifetime and disposed with the other subscriptions.
         ub.AddToCompositeDisposable(Disposables);
         this.WhenAnyValue(x => x.LastSavedText)
-            .Subscribe(OnLastSavedTextChanged)
+            .Subscribe(OnSaveShortcutChanged)
             .AddToCompositeDisposable(Disposables);
 
-        EnterEditCommand = ReactiveCommand.Create(EnterEdit);
-        EnterLiveCommand = ReactiveCommand.CreateFromTask(EnterLiveAsync);
+        EnterEditCommand = ReactiveCommand.Create(EnterEditMode);
+        EnterLiveCommand = ReactiveCommand.CreateFromTask(ConfirmExitEditorAsync);
 
         // Blind can be toggled only in edit mode. The starting value comes from IsInEditMode, and
         // the result is marshalled to the main thread because the command's CanExecute drives
@@ -88,7 +88,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         DismissLiveJumpNoticeCommand = ReactiveCommand.Create(DismissLiveJumpNotice);
         ModeService.LiveOutputJumped
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnLiveOutputJumped)
+            .Subscribe(ShowLiveJumpNotice)
             .AddToCompositeDisposable(Disposables);
 
         ReviewChangesCommand = ReactiveCommand.CreateFromTask(ReviewChangesAsync);
@@ -100,13 +100,13 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             .Subscribe(OnModeChanged)
             .AddToCompositeDisposable(Disposables);
         Services.Dispatcher.LogChanged
-            .Subscribe(OnDispatcherLogChanged)
+            .Subscribe(OnCarryQueueChanged)
             .AddToCompositeDisposable(Disposables);
         // Skip(1) ignores the value WhenAnyValue emits on subscription, so the handler runs only
         // when the strings actually change.
         this.WhenAnyValue(x => x.LocalizationStrings)
             .Skip(1)
-            .Subscribe(OnLocalizationStringsChanged)
+            .Subscribe(OnLocalizationChanged)
             .AddToCompositeDisposable(Disposables);
 
         // Both state streams exist only when ro is present; without it no automation or fader
@@ -146,7 +146,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             .Subscribe(OnWorkingReverted)
             .AddToCompositeDisposable(Disposables);
         _showPersistenceService.IsAnyDirtyChanged
-            .Subscribe(OnIsAnyDirtyChanged)
+            .Subscribe(OnDirtyProgramsChanged)
             .AddToCompositeDisposable(Disposables);
 
         // The SelectionChanged handler is attached by hand, so a disposable that detaches it is
@@ -154,8 +154,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // projection.
         if (_fixturePresenterCache is not null)
         {
-            _fixturePresenterCache.SelectionChanged += OnFixtureSelectionChanged;
-            Disposable.Create(DetachFixtureSelection).AddToCompositeDisposable(Disposables);
+            _fixturePresenterCache.SelectionChanged += OnSelectionChanged;
+            Disposable.Create(UnsubscribeFixturePresenterCache).AddToCompositeDisposable(Disposables);
             un = new GroupSelectionProjection(_fixturePresenterCache, FixtureManagerGroupsCompat);
             un.AddToCompositeDisposable(Disposables);
         }

@@ -284,7 +284,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // learning state and the visualiser switch.
         RALBENOR.Visualiser.MainAreaVisibility d = RALBENOR.Visualiser.MainAreaVisibility.Decide(
           isFaderTab: TabSelectedIndex == 0,
-          hasFixtures: (_presenterList?.Count ?? 0) > 0,
+          hasFixtures: (_fixturePresenterCache?.Count ?? 0) > 0,
           automationLearning: AutomationLearning,
           visualiserSwitchedOn: AppSettings.ShowVisualiser);
 
@@ -292,14 +292,13 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         IsVisualiserVisible = d.Visualiser;
         IsQuickStartGridVisible = d.QuickStart;
         IsMainViewSwitchVisible = d.SwitchShown;
-        CanShowVisualiser = RALBENOR.Visualiser.MainAreaVisibility.CanShowVisualiser(hasFixtures: (_presenterList?.Count ?? 0) > 0);
+        CanShowVisualiser = RALBENOR.Visualiser.MainAreaVisibility.CanShowVisualiser(hasFixtures: (_fixturePresenterCache?.Count ?? 0) > 0);
 
         // Once the visualiser is hidden, the active aim is ended and the visualiser is told it is
         // hidden.
         if (!d.Visualiser)
         {
-            Aim?.End();
-            Visualiser?.Hidden();
+            // The 3-D visualiser is out of the build.
         }
     }
 
@@ -398,18 +397,18 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
 
         if (loadedShow is not null)
         {
-            if (_presenterList is not null && _visualizeFixturesTimer is not null)
+            if (_fixturePresenterCache is not null && _uiTickService is not null)
             {
                 // Setting the version to -1 forces the first frame to sync, because no real
                 // version equals it.
                 _lastRenderedPresenterListVersion = -1;
-                _visualizeFixturesTimer.OnFrame(SyncFixturesFromCache).DisposeWith(sessionLifetime);
+                _uiTickService.OnFrame(SyncFixturesFromCache).DisposeWith(sessionLifetime);
             }
             string midiMappingPath = Path.Combine(AppConstraints.ShowsPath, loadedShow.Name, AppConstraints.MidiMappingPath);
             // The legacy mapping file is optional; a missing, empty or unreadable result skips the
             // migration.
             MidiControlState[]? midiControls = File.Exists(midiMappingPath) ? _showSerializer?.Deserialize<MidiControlState[]>(midiMappingPath) : null;
-            if (midiControls is { Length: > 0 }) MidiMappingStore.MigrateLegacyMappings(midiControls);
+            if (midiControls is { Length: > 0 }) _globalAutomationService.MigrateLegacyMappings(midiControls);
 
             // Throttled to 25 ms so that a burst of fader count changes cleans empty groups only
             // once.
@@ -430,7 +429,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             }
             ClaudeDebugLog.Write($"[AttachShow] FixtureManagerGroups.Count = {FixtureManagerGroups.Count}");
 
-            _visualizeFixturesResetCache?.RefreshAll();
+            un?.RefreshAll();
             RebuildGroupLearnTargets();
 
             // Keep the group view models in sync with the store's group changes.
@@ -460,13 +459,13 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
 
     private void SyncFixturesFromCache()
     {
-        if (_presenterList is null) return;
-        long v = _presenterList.Version;
+        if (_fixturePresenterCache is null) return;
+        long v = _fixturePresenterCache.Version;
         // Version check: the per-frame callback does nothing unless the presenter list has changed
         // since the last sync.
         if (v == _lastRenderedPresenterListVersion) return;
         _lastRenderedPresenterListVersion = v;
-        FixturePresenterSnapshot snap = _presenterList.CurrentSnapshot;
+        FixturePresenterSnapshot snap = _fixturePresenterCache.CurrentSnapshot;
         // Initialise presenters whose faders are materialised but whose UI is not yet set up.
         foreach (RALBENOR.ViewModels.Show.FixturePresenter fp in snap.Presenters.Values)
         {
@@ -520,7 +519,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // Runs after adds and removes so that the order of the view models matches the store.
         ReorderGroupViewModels(fixtureGroups);
         RebuildGroupLearnTargets();
-        _visualizeFixturesResetCache?.RefreshAll();
+        un?.RefreshAll();
     }
 
     /// <summary>

@@ -74,8 +74,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // Output is reconfigured on the UI thread whenever a config object is replaced.
         // WhenAnyValue also delivers the current value at once, so the initial config is applied
         // here too.
-        Preferences.WhenAnyValue(p => p.AudioConfig).ObserveOn(RxApp.MainThreadScheduler).Subscribe(c => ConfigureOutputForAudio(c));
-        Preferences.WhenAnyValue(p => p.MidiConfig).ObserveOn(RxApp.MainThreadScheduler).Subscribe(c => ConfigureOutputForMidi(c)).AddToCompositeDisposable(Disposables);
+        Preferences.WhenAnyValue(p => p.AudioConfig).ObserveOn(RxApp.MainThreadScheduler).Subscribe(c => HandleAudioConfigState(c));
+        Preferences.WhenAnyValue(p => p.MidiConfig).ObserveOn(RxApp.MainThreadScheduler).Subscribe(c => HandleMidiConfigSwap(c)).AddToCompositeDisposable(Disposables);
         // These two logging subscriptions have no ObserveOn and run on whichever thread raises the
         // property change.
         Preferences.WhenAnyValue(o => o.OutputDebugActive).Subscribe(isDebug => Log.Information(isDebug ? "Debug console active" : "Debug console inactive")).AddToCompositeDisposable(Disposables);
@@ -204,7 +204,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     [MemberNotNull(nameof(SetOutputDeviceLoggerToOutputServiceCommand))]
     private void InitializeSetOutputDeviceLoggerToOutputServiceCommand()
     {
-        SetOutputDeviceLoggerToOutputServiceCommand = ReactiveCommand.Create(SetOutputDeviceLoggerToOutputServiceCommandImplementation);
+        SetOutputDeviceLoggerToOutputServiceCommand = ReactiveCommand.Create(cy);
         LogExceptions(SetOutputDeviceLoggerToOutputServiceCommand);
     }
     
@@ -313,7 +313,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         }
         catch (Exception ex)
         {
-            RALBENOR.App.Log.LogException(ex);
+            UiLogger.LogException(ex);
         }
     }
     #region Automation List — Right-click "Remove" on Midi/Audio tabs
@@ -326,7 +326,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     /// button stays greyed out when there's nothing to clear, instead of
     /// relying on a tap-time disable check.
     /// </summary>
-    public bool HasArmedMidiTargetToClear => AutomationLearning && _automationLearning.HasArmedClearableTargets;
+    public bool HasArmedMidiTargetToClear => AutomationLearning && _midiLearnService.HasArmedClearableTargets;
 
     /// <summary>
     /// RALBENOR-Professional: clears any armed Min / Max bindings on the
@@ -579,7 +579,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // The selection is cleared after removal because its entries may refer to mappings that
         // are now gone. The routes refresh last so the UI reflects the removed mappings.
         automationService.SelectedMidiEntries.Clear();
-        TriggerAutomationRoutesRefresh();
+        UpdateAutomationRoutesAction();
     }
     
     private void ClearMidiSelection()
@@ -600,7 +600,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         if (targetIds.Count <= 0) return;
         automationService.RemoveAudioAutomation(targetIds);
         automationService.SelectedAudioEntries.Clear();
-        TriggerAutomationRoutesRefresh();
+        UpdateAutomationRoutesAction();
     }  
     
     private void ClearAudioSelection()
@@ -641,7 +641,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // clearing them just removes the orange "selected for VST mapping" highlight. The
         // underlying automation entry survives; only the plugin reference goes away.
         automationService.SelectedVstEntries.Clear();
-        TriggerAutomationRoutesRefresh();
+        UpdateAutomationRoutesAction();
     }
 
     private void ClearVstSelection()
@@ -669,7 +669,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     private void ClearAutomationSelectionAndLearning()
     {
         // Clear only armed targets, not entire SelectedMapping lists.
-        _automationLearning.ClearArmedMappings();
+        _midiLearnService.ClearArmedMappings();
     }
 
     private static void ClearSelectionControlsOn(IEnumerable<IFaderViewModel>? faders)

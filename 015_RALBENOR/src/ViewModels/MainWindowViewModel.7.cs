@@ -133,7 +133,7 @@ namespace RALBENOR.ViewModels
 				footswitchActionsContainer.SetAction(ActionType.Menu, value);
 				footswitchActionsContainer.SetAction(ActionType.Step, value);
 
-				FootswitchFuncAction value2 = new FootswitchFuncAction(gq);
+				FootswitchFuncAction value2 = new FootswitchFuncAction(_ => { cx(0); return Task.CompletedTask; });
 				footswitchActionsContainer.SetAction(ActionType.Pref, value2);
 
 				footswitchService.ConfigureService(AppSettings.FootswitchA, footswitchActionsContainer);
@@ -267,7 +267,7 @@ namespace RALBENOR.ViewModels
 			EscapeCommand = BuildReactiveCommand(dy);
 			MoveFadersUpCommand = BuildReactiveCommand(ea);
 			MoveFadersDownCommand = BuildReactiveCommand(eb);
-			ApplyPreferencesCommand = this.BuildReactiveCommand<Preferences>(cs);
+			ApplyPreferencesCommand = this.BuildReactiveCommand<Preferences>(_ => ApplyPreferences());
 			InitializeFootswitchCommand = BuildReactiveCommand(cz);
 			InitializeMidiLearnCommand();
 			InitializeOpenDevicesIfRequiredCommand();
@@ -659,7 +659,7 @@ namespace RALBENOR.ViewModels
         {
             if (_fixturePresenterCache != null)
             {
-                return group.Fixtures.Select(gu).OfType<FixturePresenter>().ToArray();
+                return group.Fixtures.Select(FindPresenter).OfType<FixturePresenter>().ToArray();
             }
             return Array.Empty<FixturePresenter>();
         }

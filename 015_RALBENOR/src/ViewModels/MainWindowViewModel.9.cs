@@ -48,7 +48,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
       ud.Disposable = Disposable.Empty;
       return;
     }
-    StartMidiTurnedOnNoticeTimer();
+    StartNoticeCountdown();
   }
 
   private void NotifyRefusedMaps(IReadOnlyList<RefusedMap> refusedMaps)
@@ -68,7 +68,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void OnMidiTurnedOnNoticeTimerElapsed(long _)
   {
-    HideMidiTurnedOnNotice();
+    DismissNotice();
   }
 
   private void OnSavedPillTimerElapsed(long _)
@@ -258,7 +258,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void HandleFirmwareRequested(string host)
   {
-    sw?.NavigateToDeviceFirmware(host);
+    _preferencesViewModelView?.NavigateToDeviceFirmware(host);
   }
 
   private void HandleDeviceEditRequested(ResolvedDevice device)
@@ -274,7 +274,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   private bool HasFirmwareUpdateRunning(string hostKey)
   {
     // With no tracker or no record for the host, this counts as not running.
-    return sa?.Latest(hostKey)?.IsRunning ?? false;
+    // The DinPixie V2 / firmware types are out of the build: no DinPixie firmware update can run.
+    return false;
   }
 
   private void OnAudioStateChanged(Unit _)
@@ -284,7 +285,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void UpdateAudioMapNote()
   {
-    AudioMapNote = GetAudioMapNote();
+    AudioMapNote = SelectedAudioMapBlockReason();
   }
 
   /// <summary>
@@ -332,7 +333,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void SelectThirdTab()
   {
-    SelectTab(2);
+    Utils.Utils.FireAndForget(SelectTabAsync(2, CancellationToken.None));
   }
 
   private void OnOscillationFuncChanged(OscillationFunc func)

@@ -338,7 +338,7 @@ namespace RALBENOR.ViewModels
             {
                 // The tab change is started but not awaited, so the view-mode change below can run
                 // before the tab switch has finished.
-                Utils.Utils.FireAndForget(SelectTabAsync((int)tab));
+                Utils.Utils.FireAndForget(SelectTabAsync((int)tab, System.Threading.CancellationToken.None));
                 
                 // Driver-page sub-views: the fixtures tab hosts both the
                 // universe and the channel view. Selecting Channels lands on
