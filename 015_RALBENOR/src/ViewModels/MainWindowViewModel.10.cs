@@ -34,11 +34,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
 			UiLogger.LogException(ex);
-			ShowWarpErrorDialog(ex.Message);
+			ShowSaveFailedPill(ex.Message);
 			return;
 		}
 
-		ShowSaveCompletedDialog(editorWasOpen, pendingPrograms);
+		ShowSavedPill(editorWasOpen, pendingPrograms);
 	}
 
 	public async Task Undo()

@@ -167,7 +167,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             // valid during removal.
             await listService.RemoveVstAutomationAsync(toRemove);
             listService.SelectedVstEntries.Clear();
-            RefreshAutomationAsync();
+            UpdateAutomationRoutesAction();
         }
     }
 

@@ -132,7 +132,7 @@ namespace RALBENOR.ViewModels
 					// Raised by hand because the value lives in the store rather than in a backing
 					// field.
 					this.RaisePropertyChanged(nameof(IsOscillatorEnabled));
-					LogAnalyticsEvent(AnalyticsEvents.AutomationToggled,
+					TrackEvent(AnalyticsEvents.AutomationToggled,
 						"automation",
 						new Dictionary<string, object?>
 						{
@@ -157,7 +157,7 @@ namespace RALBENOR.ViewModels
 						value
 					);
 					this.RaisePropertyChanged(nameof(IsAudioEnabled));
-					LogAnalyticsEvent(AnalyticsEvents.AutomationToggled,
+					TrackEvent(AnalyticsEvents.AutomationToggled,
 						"automation",
 						new Dictionary<string, object?>
 						{
@@ -182,7 +182,7 @@ namespace RALBENOR.ViewModels
 						value
 					);
 					this.RaisePropertyChanged(nameof(IsMidiEnabled));
-					LogAnalyticsEvent(AnalyticsEvents.AutomationToggled,
+					TrackEvent(AnalyticsEvents.AutomationToggled,
 						"automation",
 						new Dictionary<string, object?>
 						{
@@ -207,7 +207,7 @@ namespace RALBENOR.ViewModels
 						value
 					);
 					this.RaisePropertyChanged(nameof(IsVstEnabled));
-					LogAnalyticsEvent(AnalyticsEvents.AutomationToggled,
+					TrackEvent(AnalyticsEvents.AutomationToggled,
 						"automation",
 						new Dictionary<string, object?>
 						{

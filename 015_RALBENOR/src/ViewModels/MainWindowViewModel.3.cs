@@ -94,7 +94,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         ReviewChangesCommand = ReactiveCommand.CreateFromTask(ReviewChangesAsync);
         ShowFadersCommand = ReactiveCommand.Create(ShowFaders);
         ShowVisualiserCommand = ReactiveCommand.Create(ShowVisualiser);
-        ClearOrHomeCommand = ReactiveCommand.Create(ClearOrHome);
+        ClearOrHomeCommand = ReactiveCommand.Create(ClearFaderState);
 
         ModeService.ModeChanged
             .Subscribe(OnModeChanged)
@@ -316,7 +316,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     {
         _preferencesViewModelView = new RALBENOR.Dialogs.PreferencesModelView(Services, "Preferences", string.Empty, AudioControl, null, null);
         this.RaisePropertyChanged(nameof(PreferencesViewModel));
-        Services.DialogManager.OpenPreferencesAtDevice = ShowPreferencesAtDevice;
+        Services.DialogManager.OpenPreferencesAtDevice = HandleDeviceEditRequested;
         StartDeferredServices();
         // The DinPixie V2 / firmware types are out of the build (the device interrogation service and its firmware notification handler).
         // Connection toasts are wired only after loading is complete, and ShouldShowDeviceToast

@@ -104,7 +104,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
         // Analytics is sent for any property name, including ones that matched no branch above and
         // changed nothing.
-        TrackAnalytics(AnalyticsEvents.AudioTriggerConfigured, "automation",
+        TrackEvent(AnalyticsEvents.AudioTriggerConfigured, "automation",
             new Dictionary<string, object?> { ["property"] = property, ["value"] = value },
             "audio:" + property);
     }

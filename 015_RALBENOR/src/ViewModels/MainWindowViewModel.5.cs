@@ -564,23 +564,23 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
 
     private void AttachGroupEvents(IFixturesLogicalGroupViewModel group)
     {
-        group.OnClick += GroupViewModel_OnClick;
-        group.OnDoubleClick += GroupViewModel_OnDoubleClick;
+        group.OnClick += ed;
+        group.OnDoubleClick += eg;
         group.OnDelete += RemoveFixturesGroup;
-        group.OnRenameCommitted += GroupViewModel_OnRenameCommitted;
+        group.OnRenameCommitted += ee;
     }
 
     private void DetachGroupEvents(IFixturesLogicalGroupViewModel group)
     {
-        group.OnClick -= GroupViewModel_OnClick;
-        group.OnDoubleClick -= GroupViewModel_OnDoubleClick;
+        group.OnClick -= ed;
+        group.OnDoubleClick -= eg;
         group.OnDelete -= RemoveFixturesGroup;
-        group.OnRenameCommitted -= GroupViewModel_OnRenameCommitted;
+        group.OnRenameCommitted -= ee;
     }
 
     private void RemoveFixturesGroup(IFixturesLogicalGroupViewModel settingElem)
     {
-        Remove([settingElem]);
+        dt([settingElem]);
     }
 
     private void RebuildGroupLearnTargets()

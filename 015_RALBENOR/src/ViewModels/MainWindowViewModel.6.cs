@@ -809,7 +809,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         if (isEnabled && !IsMidiEnabled)
         {
             IsMidiEnabled = true;
-            UpdateMidiSubscriptions();
+            UnsubscribeFromMidi();
         }
 
         var loadedShow = ShowManager?.LoadedShow;

@@ -136,7 +136,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     var choice = await ModeService.ReviewChangesAsync();
     // Only positive choices are applied. Zero or negative values leave the mode unchanged.
     if (choice > 0) {
-      ApplyExitChoice(true, choice);
+      ShowSavedPill(true, choice);
     }
   }
 
@@ -213,7 +213,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void OnWorkingReverted(WorkingRevert _)
   {
-    ReloadAfterRevert();
+    RefreshFadersFromShowState();
   }
 
   private void OnDirtyProgramsChanged(Unit _)
@@ -248,7 +248,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   /// </summary>
   private void HandleDeviceEditRequested(DeviceConfigState configState, DeviceRuntimeState runtimeState, IOutputService? outputService)
   {
-    SetShowOutputConfig(new OutputConfig {
+    cw(new OutputConfig {
       DeviceName = configState.DisplayName,
       Address = configState.Address,
       Type = configState.Type,
@@ -263,7 +263,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void HandleDeviceEditRequested(ResolvedDevice device)
   {
-    SetShowOutputConfig(new OutputConfig {
+    cw(new OutputConfig {
       DeviceName = device.DisplayName,
       Address = device.Address,
       Type = device.DeviceType,
@@ -362,10 +362,10 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     // If we are already on the UI thread, handle the change at once. Posting would delay it until
     // after the current dispatcher work finishes.
     if (Dispatcher.UIThread.CheckAccess()) {
-      HandleFixtureStoreChange(change);
+      ApplyStoreGroupChange(change);
     }
     else {
-      Dispatcher.UIThread.Post(() => HandleFixtureStoreChange(change));
+      Dispatcher.UIThread.Post(() => ApplyStoreGroupChange(change));
     }
   }
 

@@ -10,11 +10,19 @@ using RALBENOR.Avalonia.ViewModels.Show;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Services;
+using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
 using RALBENOR.ViewModels.Controls;
 using RALBENOR.ViewModels.Controls.FaderAttributes;
 using RALBENOR.ViewModels.Show;
 using ReactiveUI;
+using ReactiveUI.SourceGenerators;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using RALBENOR.Data.Enums;
+using RALBENOR.Data.Models.State;
 
 namespace RALBENOR.ViewModels;
 
@@ -98,6 +106,31 @@ public partial class MainWindowViewModel
     private long _lastRenderedPresenterListVersion = -1;
     private CompositeDisposable? _midiSubscriptions;
 
+    // Commands of the automation list (Midi / Audio / VST tabs).
+    private readonly ICommand _removeOscillationsCommand;
+    private readonly ICommand _removeMidiMappingsCommand;
+    private readonly ICommand _clearMidiSelectionCommand;
+    private readonly ICommand _removeAudioMappingsCommand;
+    private readonly ICommand _clearAudioSelectionCommand;
+    private readonly ICommand _removeVstMappingsCommand;
+    private readonly ICommand _clearVstSelectionCommand;
+    private readonly ICommand _removeAutomationFromAllSelectedItemsCommand;
+    private readonly ICommand _clearArmedMidiMappingCommand;
+    private readonly ICommand _navigateToAutomationTargetCommand;
+    private readonly ICommand _syncFadersFromListCommand;
+    private readonly ICommand _findSelectedMidiMappingCommand;
+    private readonly ICommand _saveOutputConfigsCommand;
+
+    // Main-area switches set by SetFadersGridVisibility, and the wave name of the selected oscillator.
+    [Reactive]
+    private bool _canShowVisualiser;
+
+    [Reactive]
+    private bool _isMainViewSwitchVisible;
+
+    [Reactive]
+    private string? _selectedWaveForm;
+
     public MainWindowViewModel(
         ViewModelServices services,
         IDictionary<ToggleInstance, RalbenorToggle> toggles,
@@ -144,6 +177,22 @@ public partial class MainWindowViewModel
         vu = ReactiveCommand.Create<IFaderViewModel>(addToSelectedOscillationCommand_Impl);
         vv = ReactiveCommand.Create<IFaderViewModel>(removeFromSelectedOscillationCommand_Impl);
         vw = ReactiveCommand.CreateFromTask<CancellationToken>(addOscillationToLibraryCommand_Impl);
+        UpdateMidiSubscriptionsCommand = ReactiveCommand.Create(UnsubscribeFromMidi);
+        UpdateAutomationRoutesStateCommand = ReactiveCommand.Create(UpdateRoutesLightColors);
+        SetControlsForAutomationLearningCommand = ReactiveCommand.Create(SetControlsForAutomationLearning);
+        _removeOscillationsCommand = ReactiveCommand.Create<object?>(RemoveOscillations);
+        _removeMidiMappingsCommand = ReactiveCommand.Create<object?>(RemoveMidiMappings);
+        _clearMidiSelectionCommand = ReactiveCommand.Create(ClearMidiSelection);
+        _removeAudioMappingsCommand = ReactiveCommand.Create<object?>(RemoveAudioMappings);
+        _clearAudioSelectionCommand = ReactiveCommand.Create(ClearAudioSelection);
+        _removeVstMappingsCommand = ReactiveCommand.CreateFromTask<object?>(RemoveVstMappingsAsync);
+        _clearVstSelectionCommand = ReactiveCommand.Create(ClearVstSelection);
+        _removeAutomationFromAllSelectedItemsCommand = ReactiveCommand.Create(ClearAutomationSelectionAndLearning);
+        _clearArmedMidiMappingCommand = ReactiveCommand.Create(() => { _midiLearnService.ClearArmedMappings(); });
+        _navigateToAutomationTargetCommand = ReactiveCommand.Create<RALBENOR.Data.Services.IAutomationEntry?>(NavigateToAutomationTargetImpl);
+        _syncFadersFromListCommand = ReactiveCommand.Create<object?>(SyncFadersFromListImpl);
+        _findSelectedMidiMappingCommand = ReactiveCommand.Create(FindSelectedMidiMapping_Executed);
+        _saveOutputConfigsCommand = BuildReactiveCommand<RALBENOR.Data.Preferences>(SaveOutputConfigsImplementationAsync);
 
         // Child view models; each receives this view model as its main window.
         _fixtureLayoutService = new FixtureLayoutService(_fixturePresenterCache, services.UiThreadScheduler.Scheduler);
@@ -174,5 +223,129 @@ public partial class MainWindowViewModel
             .AddToCompositeDisposable(Disposables);
         OscillationSpeedIndex = 0;
         _isInitialised = true;
+    }
+
+    private static bool IsEditMode(RalbenorMode mode) => mode == RalbenorMode.Edit;
+
+    // Live-automation stream: the layer of each state, paired with the one before it.
+    private static LiveAutomationLayer SelectLiveAutomation(ShowState state) => state.LiveAutomation;
+
+    private static (LiveAutomationLayer? Previous, LiveAutomationLayer Current) ShiftLiveAutomation(
+        (LiveAutomationLayer? Previous, LiveAutomationLayer Current) pair, LiveAutomationLayer next) => (pair.Current, next);
+
+    /// <summary>
+    /// Ids of the faders whose live binds differ between the two layers (all binds of the
+    /// current layer when there is no previous one).
+    /// </summary>
+    private static IReadOnlySet<Guid> ChangedAutomationIds((LiveAutomationLayer? Previous, LiveAutomationLayer Current) pair)
+    {
+        var previous = pair.Previous?.Binds ?? [];
+        var current = pair.Current.Binds;
+        var ids = new HashSet<Guid>();
+        foreach (var bind in current)
+        {
+            if (!previous.Contains(bind)) ids.Add(bind.FaderId);
+        }
+        foreach (var bind in previous)
+        {
+            if (!current.Contains(bind)) ids.Add(bind.FaderId);
+        }
+        return ids;
+    }
+
+    private static bool HasAutomationChanges(IReadOnlySet<Guid> ids) => ids.Count > 0;
+
+    private void OnLiveAutomationChanged(IReadOnlySet<Guid> ids) => OnFaderStatesRefreshed(ids);
+
+    // Fader-state stream: the active program's fader states, paired with the ones before them.
+    private static IReadOnlyList<FaderState> SelectFaderStates(ShowState state) => state.ActiveFaders;
+
+    private static (IReadOnlyList<FaderState>? Previous, IReadOnlyList<FaderState> Current) ShiftFaderStates(
+        (IReadOnlyList<FaderState>? Previous, IReadOnlyList<FaderState> Current) pair, IReadOnlyList<FaderState> next) => (pair.Current, next);
+
+    /// <summary>
+    /// The fader states that are new or differ from the previous list (all of them when there
+    /// is no previous list).
+    /// </summary>
+    private static IReadOnlyList<FaderState> ChangedFaderStates((IReadOnlyList<FaderState>? Previous, IReadOnlyList<FaderState> Current) pair)
+    {
+        if (pair.Previous is null) return pair.Current;
+        var previousById = new Dictionary<Guid, FaderState>(pair.Previous.Count);
+        foreach (var fader in pair.Previous) previousById[fader.Id] = fader;
+        return pair.Current
+            .Where(f => !previousById.TryGetValue(f.Id, out var before) || !Equals(before, f))
+            .ToArray();
+    }
+
+    private static bool HasFaderChanges(IReadOnlyList<FaderState> faders) => faders.Count > 0;
+
+    private void OnFaderStatesChanged(IReadOnlyList<FaderState> faders) => OnFaderStatesUpdated(faders);
+
+    // Save-and-leave paths of the edit pill.
+    private void SaveEdits(bool exitToLive)
+    {
+        ModeService.Save();
+        if (exitToLive)
+        {
+            Utils.Utils.FireAndForget(ModeService.RequestExitAsync());
+        }
+    }
+
+    private void ShowFaders() => SetVisualiserVisibility(false);
+
+    private void ShowVisualiser() => SetVisualiserVisibility(true);
+
+    private void RefreshAudioState()
+    {
+        this.RaisePropertyChanged(nameof(IsAudioEnabled));
+        this.RaisePropertyChanged(nameof(IsAudioLiveOverride));
+        UpdateAudioMapNote();
+    }
+
+    /// <summary>
+    /// Creates a group of the selected fixtures under the name typed in the input dialog.
+    /// </summary>
+    private void CreateNodeGroup(string groupName)
+    {
+        var selected = _fixturePresenterCache?.SelectedFixtures?.ToArray() ?? Array.Empty<FixturePresenter>();
+        if (string.IsNullOrWhiteSpace(groupName) || selected.Length == 0) return;
+        AddGroup(groupName, selected);
+    }
+
+    /// <summary>
+    /// Removes the highlight (yellow border) of every automation knob and button.
+    /// </summary>
+    private void ClearAllFaderHighlights()
+    {
+        foreach (var knob in _midiControls.Values)
+        {
+            if (knob != null) knob.IsSelected = false;
+        }
+        foreach (var button in _midiButtons.Values)
+        {
+            if (button != null) button.IsSelected = false;
+        }
+    }
+
+    private void OnAutomationMappingsLoaded(Task load)
+    {
+        if (load.Exception is { } e) UiLogger.LogException(e);
+        global::Avalonia.Threading.Dispatcher.UIThread.Post(UpdateAutomationRoutesAction);
+    }
+
+    private void OnAutomationMappingsChanged(Unit _) => UpdateAutomationRoutesAction();
+
+    private IObservable<bool> WhileStructureEditable(IObservable<bool> canExecute) =>
+        canExecute.CombineLatest(ModeService.StructureEditable.StartWith(ModeService.IsStructureEditable), (can, editable) => can && editable);
+
+    /// <summary>
+    /// The services started once the window has loaded: the deferred property subscriptions, the
+    /// MIDI service and the output-device logger.
+    /// </summary>
+    private void StartDeferredServices()
+    {
+        SubscribeForPropertiesDeferred();
+        SetMidiService();
+        CommandExecutor.ExecuteCommand(SetOutputDeviceLoggerToOutputServiceCommand);
     }
 }
