@@ -36,7 +36,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                     {
                         Breadcrumbs.Drop("MIDI", "ChangeBankOrProgram.SelectBank");
                         await TimingProvider.ExecuteInUIThreadAsync(
-                            () => programVm.SelectedBank = selectedBank);
+                            () => programVm.SelectedBank = selectedBank, CancellationToken.None);
                         Breadcrumbs.Drop("MIDI", "ChangeBankOrProgram.BankSelected");
                     }
                 }
@@ -51,7 +51,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                     {
                         Breadcrumbs.Drop("MIDI", "ChangeBankOrProgram.SelectProgram");
                         await TimingProvider.ExecuteInUIThreadAsync(
-                            () => bankVm.SelectedProgram = selectedProgram);
+                            () => bankVm.SelectedProgram = selectedProgram, CancellationToken.None);
                         Breadcrumbs.Drop("MIDI", "ChangeBankOrProgram.ProgramSelected");
                     }
                 }
@@ -95,8 +95,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         var notificationText = Localization.FindLocalizedStringOrReturnTheKey("EnterNewGroupName");
         await Services.DialogManager.ShowInputAsync(
             title: notificationText,
-            inputDefaultText: string.Empty,
-            watermark: watermark,
+            message: string.Empty,
+            tip: watermark,
             okPressed: CreateNodeGroup,
             cancelPressed: dialogParams => {},
             cancellationToken: token,
@@ -186,7 +186,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
         Breadcrumbs.Drop("MIDI", "ProgramTrigger.Select", source ?? selectedProgram.Name);
         await TimingProvider.ExecuteInUIThreadAsync(
-            () => bankVm.SelectedProgram = selectedProgram).ConfigureAwait(false);
+            () => bankVm.SelectedProgram = selectedProgram, CancellationToken.None).ConfigureAwait(false);
         Breadcrumbs.Drop("MIDI", "ProgramTrigger.Selected");
     }
 

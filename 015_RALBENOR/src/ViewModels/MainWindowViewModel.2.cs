@@ -316,19 +316,19 @@ namespace RALBENOR.ViewModels
 		public string LiveTooltip =>
 			FormatShortcutTooltip(
 				"LiveEditPillLiveTooltip",
-				ShortcutService.Gestures.EnterLive
+				RALBENOR.Services.ShortcutService.Gestures.EnterLive
 			);
 
 		public string EditTooltip =>
 			FormatShortcutTooltip(
 				"LiveEditPillEditTooltip",
-				ShortcutService.Gestures.EnterEdit
+				RALBENOR.Services.ShortcutService.Gestures.EnterEdit
 			);
 
 		public string BlindTooltip =>
 			FormatShortcutTooltip(
 				"LiveEditBlindTooltip",
-				ShortcutService.Gestures.ToggleBlind
+				RALBENOR.Services.ShortcutService.Gestures.ToggleBlind
 			);
 
 		public string SaveFailedTooltip =>

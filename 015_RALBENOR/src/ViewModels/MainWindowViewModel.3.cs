@@ -218,12 +218,12 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ICommand MoveGroupCommand => vl;
     public async Task GroupNewAsync(string tip, System.Threading.CancellationToken cancellationToken)
     {
-        await _groups.NewAsync(tip, _fixtureDrawingViewModel.SelectedFixtures, cancellationToken: cancellationToken);
+        await OnCreateGroupFromSelected(cancellationToken, tip);
     }
 
     public void AddGroup(string groupName, FixturePresenter[] fixtures)
     {
-        var fixtureIds = fixtures.Select(fixture => fixture.UID).ToList();
+        var fixtureIds = fixtures.Select(fixture => fixture.FixtureId).ToList();
 
         var group = new FixtureGroupRecord
         {

@@ -603,7 +603,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
             // The target id is derived from the control name, so the same control gets the same id
             // every time it is learned.
             items.Add(new LearnTarget(GuidHelper.FromString(name), name, GetNavigationPath(name),
-                AutomationScope.Global, AutomatableKind.Navigation));
+                AutomationScope.Global, AutomatableKind.Button));
         }
 
         return items.ToArray();
@@ -621,7 +621,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
             string name = item.Key;
             items.Add(new LearnTarget(GuidHelper.FromString(name), name, GetControlPath(name),
-                AutomationScope.Global, AutomatableKind.Control));
+                AutomationScope.Global, AutomatableKind.Knob));
         }
 
         return items.ToArray();
@@ -665,9 +665,9 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
     private static LearnTarget[] GetSelectedFaders(IEnumerable<IFaderViewModel> faders)
     {
-        return faders.Select(f => new LearnTarget(f.Id, f.Identifier,
-            GetControlPath(f.Identifier),
-            AutomationScope.Fader)).ToArray();
+        return faders.Select(f => new LearnTarget(f.Id, f.MappingName,
+            GetControlPath(f.MappingName),
+            AutomationScope.Fader, AutomatableKind.Fader)).ToArray();
     }
 
     private void SubscribeSelectedMidiProviderChanged()

@@ -402,7 +402,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                     }
                     break;
 
-                case AutomatableKind.Slider:
+                case AutomatableKind.Fader:
                     // Highlight the matching fader control on the Faders tab
                     var faderVm = ShowManager?.LoadedShow?.Faders.FirstOrDefault(f => f.Id == entry.TargetId);
                     if (faderVm is not null)
@@ -411,7 +411,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                     }
                     break;
 
-                case AutomatableKind.Combo:
+                case AutomatableKind.Group:
                     // Highlight the matching fixture group (the FixtureListItemData displayed
                     // in the Faders / Fixtures tab fixture list)
                     var group = FixtureManagerGroups.FirstOrDefault(g => g.Id == entry.TargetId);
@@ -479,7 +479,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                         }
                         break;
 
-                    case AutomatableKind.Slider:
+                    case AutomatableKind.Fader:
                         var faderVm = ShowManager?.LoadedShow?.Faders.FirstOrDefault(f => f.Id == entry.TargetId);
                         if (faderVm is not null)
                         {
@@ -487,7 +487,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                         }
                         break;
 
-                    case AutomatableKind.Combo:
+                    case AutomatableKind.Group:
                         var group = FixtureManagerGroups.FirstOrDefault(g => g.Id == entry.TargetId);
                         if (group is not null)
                         {

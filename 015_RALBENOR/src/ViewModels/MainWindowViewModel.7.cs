@@ -127,14 +127,8 @@ namespace RALBENOR.ViewModels
 				db(footswitchActionsContainer);
 				da(footswitchActionsContainer);
 
-				// Menu and Step share one action that opens the menu at a fixed x of 230. The y is
-				// the placeholder row times the unit height, plus 27.
-				FootswitchFuncAction value = new FootswitchFuncAction(_ => ShowUOMenuAt(new SKPoint(230f, (float)(RALBENOR.Rendering.Placeholders.PatchPlaceholder.DisplayIndex * Fixture.UnitHeight + 27))));
-				footswitchActionsContainer.SetAction(ActionType.Menu, value);
-				footswitchActionsContainer.SetAction(ActionType.Step, value);
-
-				FootswitchFuncAction value2 = new FootswitchFuncAction(_ => { cx(0); return Task.CompletedTask; });
-				footswitchActionsContainer.SetAction(ActionType.Pref, value2);
+				// ActionType has no Menu, Step or Pref entry (nor the menu placeholder they used), so
+				// those footswitch actions are not set.
 
 				footswitchService.ConfigureService(AppSettings.FootswitchA, footswitchActionsContainer);
 				footswitchService.ConfigureService(AppSettings.FootswitchB, footswitchActionsContainer);
@@ -147,15 +141,15 @@ namespace RALBENOR.ViewModels
 			if (banksProgramsViewModel != null)
 			{
 				FootswitchReactiveCommandAction value = new FootswitchReactiveCommandAction(banksProgramsViewModel.NextProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.Next, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadNextPreset, value);
 				FootswitchReactiveCommandAction value2 = new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.Prev, value2);
+				footswitchActionsContainer.SetAction(ActionType.LoadPreviousPreset, value2);
 				FootswitchReactiveCommandAction value3 = new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.First, value3);
+				footswitchActionsContainer.SetAction(ActionType.LoadFirstPreset, value3);
 				FootswitchReactiveCommandAction value4 = new FootswitchReactiveCommandAction(banksProgramsViewModel.LastProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.Last, value4);
+				footswitchActionsContainer.SetAction(ActionType.LoadLastPreset, value4);
 				FootswitchReactiveCommandAction value5 = new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.Random, value5);
+				footswitchActionsContainer.SetAction(ActionType.LoadRandomPreset, value5);
 			}
 		}
 
@@ -165,15 +159,15 @@ namespace RALBENOR.ViewModels
 			if (banksProgramsViewModel != null)
 			{
 				FootswitchReactiveCommandAction value = new FootswitchReactiveCommandAction(banksProgramsViewModel.NextBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.NextBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadNextBank, value);
 				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.PrevBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadPreviousBank, value);
 				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.FirstBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadFirstBank, value);
 				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.LastBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.LastBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadLastBank, value);
 				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.RandomBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadRandomBank, value);
 			}
 		}
 

@@ -136,7 +136,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     private void ApplyFaderValueFromAutomation(Guid faderId, byte value)
     {
         var fader = _fixturePresenterCache?.AllFaders.FirstOrDefault(f =>
-            f.RalbenorCoreFader.Id == faderId
+            f.Id == faderId
         );
 
         if (fader == null)
@@ -162,16 +162,16 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     {
         var mode =
             AppSettings?.ProgramSelectionMode
-            ?? ProgramSelectionMode.RememberLastOrProgramNumber;
+            ?? ProgramSelectionMode.IdWithFallback;
 
         if (
             mode
-            is ProgramSelectionMode.RememberLast
-                or ProgramSelectionMode.RememberLastOrProgramNumber
+            is ProgramSelectionMode.Id
+                or ProgramSelectionMode.IdWithFallback
         )
         {
             var rememberedId = _configStore
-                ?.Current?.ActiveBank?.Programs.FirstOrDefault(p => p.Index == change.Value)
+                ?.Current?.ActiveBank?.Programs.ElementAtOrDefault(change.Value)
                 ?.Id;
 
             // An empty id means no program was remembered, so it is treated the same as a missing
@@ -183,7 +183,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                     return remembered;
             }
 
-            if (mode == ProgramSelectionMode.RememberLast)
+            if (mode == ProgramSelectionMode.Id)
                 return null;
         }
 
@@ -215,18 +215,18 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                 if (faders is not null)
                 {
                     var mappedIds = learnTargets
-                        .Where(t => t.IsFader)
+                        .Where(t => t.Kind == AutomatableKind.Fader)
                         .Select(t => t.Id)
                         .ToHashSet();
 
                     FaderRefresh.FromShowState(
-                        faders.Where(f => mappedIds.Contains(f.FaderId)),
+                        faders.Where(f => mappedIds.Contains(f.Id)),
                         _configStore?.Current,
                         _fixtureStore.Current.Fixtures
                     );
                 }
 
-                foreach (var target in learnTargets.Where(t => t.IsButton))
+                foreach (var target in learnTargets.Where(t => t.Kind == AutomatableKind.Button))
                 {
                     foreach (var (knobName, knob) in _midiControls)
                     {

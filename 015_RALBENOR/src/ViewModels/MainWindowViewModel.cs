@@ -351,16 +351,16 @@ namespace RALBENOR.ViewModels
                     // "channel-view" both pick the channel view; any unknown key leaves the
                     // current view mode unchanged.
                     var key = view.Trim().ToLowerInvariant();
-                    Models.Enums.FixturesViewMode? mode = key switch
+                    global::RALBENOR.Models.Enums.FixturesViewMode? mode = key switch
                     {
-                        "channel" or "channel_view" or "channel-view" or "channels" => Models.Enums.FixturesViewMode.ChannelView,
-                        "universe" or "universe_view" or "universe-view" or "universes" => Models.Enums.FixturesViewMode.UniverseView,
+                        "channel" or "channel_view" or "channel-view" or "channels" => global::RALBENOR.Models.Enums.FixturesViewMode.ChannelView,
+                        "universe" or "universe_view" or "universe-view" or "universes" => global::RALBENOR.Models.Enums.FixturesViewMode.UniverseView,
                         _ => null
                     };
                     if (mode is { } target)
                     {
                         var match = FixturesViewModel.ViewModes
-                            .FirstOrDefault(v => v.ViewMode == target);
+                            .FirstOrDefault(v => v.Value.InitialValue == target);
                         // If the fixtures view lists no entry for that mode, the selection is left
                         // as it was.
                         if (match is not null)
