@@ -98,7 +98,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             message: string.Empty,
             tip: watermark,
             okPressed: CreateNodeGroup,
-            cancelPressed: dialogParams => {},
+            cancelPressed: () => {},
             cancellationToken: token,
             okButtonText: "Create"
         ).ConfigureAwait(false);

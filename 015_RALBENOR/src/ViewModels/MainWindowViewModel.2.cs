@@ -7,6 +7,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Windows.Input;
 using RALBENOR.Avalonia.Views;
+using RALBENOR.Mutations;
 using RALBENOR.Mutations.Show;
 using RALBENOR.Utils.Extensions;
 using RalvoVo.Contracts.Analytics;

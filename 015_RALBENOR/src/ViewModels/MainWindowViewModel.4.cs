@@ -215,7 +215,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
         // The gesture key is built from the sorted ids of all passed faders plus the property, so
         // repeated edits of the same selection and property share one key whatever the selection
         // order. Faders skipped above still count in the key.
-        string gestureKey = EditGestureKey.For(undoable,
+        EditGestureKey gestureKey = EditGestureKey.For(undoable,
             string.Join(",",
                 faders.Select(f => f.Id).OrderBy(g => g)), property);
         AudioMapEditBundle.Set("Audio " + property, changes, gestureKey)
@@ -751,19 +751,19 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
             _configStore.StateChanged
                 .Throttle(TimeSpan.FromMilliseconds(50), Services.Schedulers.Time)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Where(OnModesChanged_FilterUpdateRoutesEcho)
-                .Subscribe(OnModesChanged).DisposeWith(Disposables);
+                .Where(CanChangeFadersForAttributes)
+                .Subscribe(ChangeFadersForAttributes).DisposeWith(Disposables);
 
             // Unlike the mode handler, generation changes get every state change without
             // throttling.
             _configStore.StateChanged
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(OnGenerationChanged)
+                .Subscribe(RefreshTabsFromRalbenorState)
                 .DisposeWith(Disposables);
 
             LiveOverride.Changes(_configStore, Services.ModeService)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(_ => DevicesPageViewModel.LiveOverrideChanged())
+                .Subscribe(RefreshOverrideTracking)
                 .DisposeWith(Disposables);
         }
     }

@@ -283,10 +283,10 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // Which main-area panels are shown is decided in one place from the tab, fixture presence,
         // learning state and the visualiser switch.
         RALBENOR.Visualiser.MainAreaVisibility d = RALBENOR.Visualiser.MainAreaVisibility.Decide(
-          isFaderTab: TabSelectedIndex == 0,
+          onMain: TabSelectedIndex == 0,
           hasFixtures: (_fixturePresenterCache?.Count ?? 0) > 0,
           automationLearning: AutomationLearning,
-          visualiserSwitchedOn: AppSettings.ShowVisualiser);
+          visualiserWanted: AppSettings.ShowVisualiser);
 
         IsFadersGridVisible = d.Faders;
         IsVisualiserVisible = d.Visualiser;
@@ -592,7 +592,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         {
             // A local copy is captured, so each registered callback refers to its own group.
             IFixturesLogicalGroupViewModel capturedGroup = group;
-            wiring.RegisterGroup(group.LearnTargetId, () => EnsureGroupLearnRoute(capturedGroup));
+            wiring.RegisterGroup(group.LearnTargetId, () => ed(capturedGroup));
         }
     }
 

@@ -33,6 +33,7 @@ using RALBENOR.Output.Footswitch;
 using RALBENOR.Output.OutputDevices;
 using RALBENOR.Services;
 using RALBENOR.Utils;
+using RALBENOR.Utils.Extensions;
 using RALBENOR.ViewModels.Show;
 using Microsoft.Extensions.DependencyInjection;
 using Projektanker.Icons.Avalonia;

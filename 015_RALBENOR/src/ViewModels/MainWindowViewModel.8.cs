@@ -250,37 +250,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         }
     }
 
-    internal async void RefreshVstWindowConditional(int renderType, string? data = null)
-    {
-        try
-        {
-            await Task.Run(() => Services.PresetCaptureController?.MarkPresetsStale());
-
-            // Only render type 2 carries a key request. A zero Guid result means nothing was
-            // resolved, so no feed refresh is sent.
-            if (renderType == 2 && data != null)
-            {
-                var resultGuid = Services.ShowKeyHandler.Request(data, originator: "Vst");
-
-                if (
-                    resultGuid
-                    != Guid.Parse("00000000-0000-0000-0000-000000000000")
-                )
-                    RefreshFeedAndSendToUsb(resultGuid);
-            }
-        }
-        catch (Exception e)
-        {
-            Breadcrumbs.DropError(
-                e,
-                new()
-                {
-                    ["Class"] = nameof(MainWindowViewModel),
-                    ["Method"] = nameof(RefreshVstWindowConditional),
-                }
-            );
-        }
-    }
+    // RefreshVstWindowConditional (another version's VST window refresh: PresetCaptureController,
+    // ShowKeyHandler and RefreshFeedAndSendToUsb exist nowhere, and nothing calls it) is left out.
 
     internal void RefreshAttributeValueAndFader(
         AutomationWiringService wiring,
@@ -504,14 +475,14 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
             switch (f.Source)
             {
-                case FixtureSource.Library:
-                case FixtureSource.LocalDatabase:
+                case FixtureSource.Gdtf:
+                case FixtureSource.Database:
                     extra["database_id"] = f.DatabaseId.ToString();
                     extra["manufacturer"] = f.Manufacturer;
                     extra["mode"] = f.Mode;
                     break;
 
-                case FixtureSource.RdmDiscovery:
+                case FixtureSource.Manual:
                     extra["name"] = f.Name;
                     extra["channel_types"] = f.Channels
                         .Select(c => c.Metadata.Function.ToString())

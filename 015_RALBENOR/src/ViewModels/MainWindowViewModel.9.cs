@@ -355,9 +355,9 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   private void OnFixtureRepositoryChangeOnControlLoop(FixtureStoreDiff diff)
   {
     var change = new FixtureStoreChange {
-      AddedGroups = diff.AddedGroups.Select(g => g.OpenAtoms.Id).ToImmutableArray(),
-      RemovedGroups = diff.RemovedGroups.Select(g => g.OpenAtoms.Id).ToImmutableArray(),
-      UpdatedGroups = diff.UpdatedGroups.Select(g => g.OpenAtoms.Id).ToImmutableArray(),
+      AddedGroups = diff.AddedGroups.Select(g => g.Id).ToImmutableArray(),
+      RemovedGroups = diff.RemovedGroups.Select(g => g.Id).ToImmutableArray(),
+      UpdatedGroups = diff.UpdatedGroups.Select(g => g.Id).ToImmutableArray(),
     };
     // If we are already on the UI thread, handle the change at once. Posting would delay it until
     // after the current dispatcher work finishes.

@@ -16,6 +16,7 @@ using RALBENOR.ViewModels.Controls;
 using RALBENOR.ViewModels.Controls.FaderAttributes;
 using RALBENOR.ViewModels.Show;
 using ReactiveUI;
+using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI.SourceGenerators;
 using System.Linq;
 using System.Reactive.Linq;
@@ -106,6 +107,16 @@ public partial class MainWindowViewModel
     private long _lastRenderedPresenterListVersion = -1;
     private CompositeDisposable? _midiSubscriptions;
 
+    // Subscriptions the Dispose of the sixth piece releases.
+    private IDisposable? _audioSubscriptions;
+    private IDisposable? _audioOutputSubscription;
+    private IDisposable? _panAndTiltSubscription;
+    private IDisposable? _denProtocolSubscription;
+    private IDisposable? _timerMessageSubscription;
+    private IDisposable? _scriptLogSubscription;
+    private IDisposable? _consoleLogSubscription;
+    private IDisposable? _automationListViewModelLogsSubscription;
+
     // Commands of the automation list (Midi / Audio / VST tabs).
     private readonly ICommand _removeOscillationsCommand;
     private readonly ICommand _removeMidiMappingsCommand;
@@ -180,6 +191,7 @@ public partial class MainWindowViewModel
         UpdateMidiSubscriptionsCommand = ReactiveCommand.Create(UnsubscribeFromMidi);
         UpdateAutomationRoutesStateCommand = ReactiveCommand.Create(UpdateRoutesLightColors);
         SetControlsForAutomationLearningCommand = ReactiveCommand.Create(SetControlsForAutomationLearning);
+        ChangeFadersForAttributesViewModelCommand = ReactiveCommand.Create(ChangeFadersForAttributes);
         _removeOscillationsCommand = ReactiveCommand.Create<object?>(RemoveOscillations);
         _removeMidiMappingsCommand = ReactiveCommand.Create<object?>(RemoveMidiMappings);
         _clearMidiSelectionCommand = ReactiveCommand.Create(ClearMidiSelection);
@@ -348,4 +360,18 @@ public partial class MainWindowViewModel
         SetMidiService();
         CommandExecutor.ExecuteCommand(SetOutputDeviceLoggerToOutputServiceCommand);
     }
+
+    /// <summary>
+    /// Starts listening for the DMX remote control on the interface the preferences name.
+    /// </summary>
+    private void InitializeRemoteCtrlServer()
+    {
+        App.ServiceProvider.GetRequiredService<RemoteControlStartupInitializer>().Initialize();
+    }
+
+    /// <summary>
+    /// The localized reason a VST map was refused, naming the active program.
+    /// </summary>
+    private string? DescribeRefusedMap(ShowState config, RefusedMap map)
+        => map.Block.Describe(Localization.FindLocalizedStringOrReturnTheKey, config?.ActiveProgram?.Name);
 }
