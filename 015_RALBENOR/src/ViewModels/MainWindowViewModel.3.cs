@@ -247,7 +247,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ICommand AddOneBeatCommand => vs;
     private void addOneBeatCommand_Impl()
     {
-        Master.AddOneBeat();
+        TempoCalculator.AddOneBeat();
         TrackEvent(AnalyticsEvents.MasterBpmTapped, "masters");
     }
     public IEnumerable<IFaderViewModel> GetFadersForAddOrRemoveToOscillation(IFaderViewModel fader)
@@ -305,7 +305,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ICommand AddOscillationToLibraryCommand => vw;
     private async Task addOscillationToLibraryCommand_Impl(CancellationToken a)
     {
-        await oscillationMenu.AddNewExtAsync(nameof(Localization.Oscillation), cancellationToken: a);
+        // The selected oscillation goes into the library under a name asked for in a dialog.
+        if (OscillationManager?.Selected is { } selected)
+        {
+            await OscillationLibrary.AddAsync(selected, a);
+        }
     }
     /// <summary>
     /// The order matters here. The preferences view model must exist before the property change is

@@ -127,8 +127,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
                 // for both the refresh and ChangeFaders.
                 IReadOnlyList<FixturePresenter> selectedFixtures = selectedFP as IReadOnlyList<FixturePresenter> ??
                                                                    selectedFP.ToList();
-                FaderRefresh.FromShowState(selectedFixtures.SelectMany(fp => fp.AllFadersForAttributes),
-                  _extensionsCanvasPlanner?.Current, _fixtureStore.Current.Fixtures);
+                FaderRefresh.FromShowState(selectedFixtures.SelectMany(fp => fp.Faders),
+                  _configStore?.Current, _fixtureStore.Current.Fixtures);
                 FaderAttributeViewModel.ChangeFaders(selectedFixtures);
             }
         }
@@ -210,10 +210,10 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(SelectedOscillationChanged),
           manager.WhenAnyValue(o => o.Selected)
-            .Select(osc => osc != null ? osc.WhenAnyValue(o => o.Waveform) : Observable.Return<OscillationFunc?>(null))
+            .Select(osc => osc != null ? osc.WhenAnyValue(o => o.Func).Select(f => (OscillationFunc?)f) : Observable.Return<OscillationFunc?>(null))
             .Switch()
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(wave => SelectedWaveForm = wave?.Name),
+            .Subscribe(wave => SelectedWaveForm = wave?.ToString()),
           manager.WhenAnyValue(o => o.Selected)
             .Select(osc => osc != null ? osc.WhenAnyValue(o => o.Speed).Select(s => (double?)s) : Observable.Return<double?>(null))
             .Switch()
@@ -373,8 +373,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
                 ["program_count"] = programCount
             });
 
-            App.ServiceProvider.GetRequiredService<ProjectLoader>().TrackProjectMetrics(
-                _fixtureStore.GetAllFixtures());
+            // ProjectLoader (and its TrackProjectMetrics) exists in no file of the tree; that metric is not sent.
         }
         catch { }
     }
@@ -407,7 +406,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             string midiMappingPath = Path.Combine(AppConstraints.ShowsPath, loadedShow.Name, AppConstraints.MidiMappingPath);
             // The legacy mapping file is optional; a missing, empty or unreadable result skips the
             // migration.
-            MidiControlState[]? midiControls = File.Exists(midiMappingPath) ? _showSerializer?.Deserialize<MidiControlState[]>(midiMappingPath) : null;
+            MidiControlState[]? midiControls = File.Exists(midiMappingPath) ? (_storageService as RALBENOR.Utils.StorageService)?.Deserialize<MidiControlState[]>(midiMappingPath) : null;
             if (midiControls is { Length: > 0 }) _globalAutomationService.MigrateLegacyMappings(midiControls);
 
             // Throttled to 25 ms so that a burst of fader count changes cleans empty groups only
@@ -435,10 +434,10 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             // Keep the group view models in sync with the store's group changes.
             _fixtureStore.StateChanged
               .WithDiff()
-              .Where(diff => diff.Groups.Removed.Length > 0
-                          || diff.Groups.Updated.Length > 0
-                          || diff.GroupMembershipChanged)
-              .Subscribe(diff => ApplyStoreGroupChange(diff.Groups))
+              .Where(diff => diff.AddedGroups.Count > 0
+                          || diff.RemovedGroups.Count > 0
+                          || diff.UpdatedGroups.Count > 0)
+              .Subscribe(OnFixtureRepositoryChangeOnControlLoop)
               .DisposeWith(sessionLifetime);
         }
 

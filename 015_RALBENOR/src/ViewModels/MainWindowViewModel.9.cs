@@ -402,7 +402,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private Task RunOnBeatGridChecks(CancellationToken cancellationToken)
   {
-    return Services.BackgroundWork.Run(() => _onBeatGrid.AddOneBeat());
+    return Services.BackgroundWork.Run(() => TempoCalculator.AddOneBeat());
   }
 
   private FixturePresenter? FindPresenter(Guid id)

@@ -191,7 +191,7 @@ public partial class MainWindowViewModel
         UpdateMidiSubscriptionsCommand = ReactiveCommand.Create(UnsubscribeFromMidi);
         UpdateAutomationRoutesStateCommand = ReactiveCommand.Create(UpdateRoutesLightColors);
         SetControlsForAutomationLearningCommand = ReactiveCommand.Create(SetControlsForAutomationLearning);
-        ChangeFadersForAttributesViewModelCommand = ReactiveCommand.Create(ChangeFadersForAttributes);
+        ChangeFadersForAttributesViewModelCommand = ReactiveCommand.Create(ChangeFadersForAttributesViewModel);
         _removeOscillationsCommand = ReactiveCommand.Create<object?>(RemoveOscillations);
         _removeMidiMappingsCommand = ReactiveCommand.Create<object?>(RemoveMidiMappings);
         _clearMidiSelectionCommand = ReactiveCommand.Create(ClearMidiSelection);
