@@ -223,44 +223,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         CommandExecutor.ExecuteCommand(ReloadAutomationRoutesCommand);
     }
 
-    void ReLinkAutomations(IBanksProgramsViewModel programsViewModel, CompositeDisposable disposables)
-    {
-        Guard.IsNotNull(programsViewModel);
-        // Route subscriptions are held in a SerialDisposable owned by the caller's disposables, so
-        // they are all released together with them.
-        var bankRouteAssignmentSubscriberComplete = new SerialDisposable().DisposeWith(disposables);
-
-        void ProcessRoutes()
-        {
-            Log.Information("ProcessRoutes");
-            // With no banks, no route handlers are attached at all.
-            if (programsViewModel.Banks.Count == 0)
-                return;
-
-            // Only routes whose GenerationType is None get a handler. Generated routes are
-            // ignored.
-            foreach (var fixtureRoute in programsViewModel.Routes.Items.Where(r => r.GenerationType == GenerationTypes.None))
-            {
-                var (programViewModels, names) = GetProgramFromRoute(fixtureRoute);
-
-                _ = fixtureRoute
-                    .PropertyChanged
-                    .Subscribe(e =>
-                    {
-                        // Ignores every property change except SelectedFaders. A null property
-                        // name, which signals that all properties changed, is also ignored.
-                        if (e.PropertyName is null or not nameof(Route.SelectedFaders))
-                            return;
-                        // Always uses the first program name returned for the route. An empty
-                        // names list would throw here.
-                        MapButtonName(names[0], fixtureRoute.SelectedFaders);
-                    })
-                    .DisposeWith(bankRouteAssignmentSubscriberComplete);
-            }
-        }
-
-        ProcessRoutes();
-    }
+    // ReLinkAutomations (another version: IBanksProgramsViewModel.Routes, GenerationTypes, Route and
+    // GetProgramFromRoute exist nowhere; nothing calls it) is left out.
     private void MapButtonName(string programName, IReadOnlyList<IFaderViewModel>? faders)
     {
         // Null or empty fader lists log nothing.
@@ -301,15 +265,15 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         var loadedShow = ShowManager?.LoadedShow;
         // Nothing is saved until both a show and a video service are present. Save errors are
         // logged and never reach the caller.
-        if (loadedShow == null || _videoService == null)
+        if (loadedShow == null || _storageService is not RALBENOR.Utils.StorageService videoService)
             return;
 
         try
         {
             // Scenes are written under the shows folder, in a subfolder named after the show.
             var showFolder = Path.Combine(AppConstraints.ShowsPath, loadedShow.Name);
-            var memento = ((IMemento<Show>)loadedShow).CreateMemento();
-            _videoService.SaveVideoScenes(memento, showFolder);
+            var memento = ((IMemento<RALBENOR.Data.Fixtures.Show>)loadedShow).CreateMemento();
+            videoService.SaveVideoScenes(memento, showFolder);
         }
         catch (Exception ex)
         {
@@ -609,40 +573,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         AutomationListService?.SelectedAudioEntries.Clear();
     }
 
-    /// <summary>
-    /// RALBENOR-VstPlugin: removes a plugin from the per-program wiring and clears the
-    /// selected entries. PID-only entries (the user picked a preset with no plugin
-    /// match) keep their automation — there is no plugin to remove from.
-    /// </summary>
-    private async Task RemoveVstMappingsAsync(object? parameter)
-    {
-        // RALBENOR-#252 lockstep: collect plugin names from selected entries.
-        var automationService = AutomationListService;
-        if (automationService is null)
-            return;
-
-        // Plugin names are de-duplicated, and null or empty names are dropped. Entries without a
-        // plugin therefore cause no removal call.
-        var pluginNames = (parameter switch
-        {
-            IRalbenorVstEntry entry => new HashSet<string> { entry.PluginName },
-            System.Collections.IEnumerable items => items.OfType<IRalbenorVstEntry>().Select(m => m.PluginName).ToHashSet(),
-            _ => automationService.SelectedVstEntries.Select(m => m.PluginName).ToHashSet()
-        }).Where(p => !string.IsNullOrEmpty(p)).ToList();
-
-        if (pluginNames.Count <= 0) return;
-
-        // Removals are awaited one at a time, never in parallel. If one throws, the later plugins
-        // are not removed and the selection is not cleared.
-        foreach (var pluginName in pluginNames)
-            await _programVstService.RemovePluginFromCurrentProgramAsync(pluginName);
-
-        // SelectedVstEntries are existing fixture Slider/Knob IAutomationEntry instances —
-        // clearing them just removes the orange "selected for VST mapping" highlight. The
-        // underlying automation entry survives; only the plugin reference goes away.
-        automationService.SelectedVstEntries.Clear();
-        UpdateAutomationRoutesAction();
-    }
+    // RemoveVstMappingsAsync (another version: IRalbenorVstEntry and the program VST service exist
+    // nowhere) is left out; RemoveVstMappingsCommand runs OnVideoScreenSelectOneVideoEzouSyncClicked.
 
     private void ClearVstSelection()
     {
@@ -754,53 +686,9 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     
     #region OutputConfig
 
-    /// <summary>
-    /// The Preferences argument is ignored. Preferences are saved through _preferencesService
-    /// instead.
-    /// </summary>
-    private async Task SaveOutputConfigsImplementationAsync(Preferences _, CancellationToken cancellationToken)
-    {
-        try
-        {
-            // Persist Preferences through the mode-aware PreferencesService (RALBENOR-#352 Phase 2).
-            // PreferenceManager is gone; ISettingsMemento.ModePreferences owns both ensemble
-            // and advanced preferences depending on RALBENOR-Professional\ralbenor.txt mode flag.
-            _preferencesService.Save();
-    
-            // Save all other settings with error handling
-            await TrySaveConfigurationAsync("OutputConfig", () => _outputConfigPersistence?.Save(SortedRalbenorOutputConfigs));
-            // Each section goes through TrySaveConfigurationAsync and is saved in a fixed order. A
-            // null persistence object just skips its save.
-            await TrySaveConfigurationAsync("OutputDevice", () => OutputDevicesPersistence?.Save(SortedRalbenorOutputDevices));
-            await TrySaveConfigurationAsync("DmxUpdateRateSetting", () => _dmxUpdateRatePersistence?.Save(_outputServiceOptions));
-            await TrySaveConfigurationAsync("FixtureGateway", () => _fixtureGatewayConfigPersistence?.Save(FixtureGatewayConfig));
-            await TrySaveConfigurationAsync("PixieDinPii", () => PixieDinPiiPersistence?.Save());
-
-            // Mapping status, shows and per-protocol lists are written only when professional
-            // features are on.
-            if (this.HasProfessionalFeatures)
-            {
-                await TrySaveConfigurationAsync("MidiMappingStatus", () => 
-                    _midiMappingConfigPersistence?.Save(_midiMappingController.MappingEnabled));
-                await TrySaveConfigurationAsync("RalbenorShows", () => 
-                    _mainShowManagerPersistence?.Save(ShowManager?.CreateMemento()));
-                
-                // Fixture Library & Addressing are now saved when Preferences are saved (above)
-                // via Preferences.AddresserConfigsJson / Preferences.RalbenorAddressingState.
-                
-                // Persist per-protocol lists for all enabled protocols
-                await PersistEnabledProtocolsAsync();
-            }
-            
-            Log.Information("Configuration saved successfully");
-        }
-        catch (Exception ex)
-        {
-            // Logged here, then rethrown unchanged for the caller.
-            Log.Error(ex, "Critical error during save");
-            throw; // Re-throw for outer error handling
-        }
-    }
+    // SaveOutputConfigsImplementationAsync (another version: its persistence objects, option
+    // sets and HasProfessionalFeatures exist nowhere) is left out; SaveOutputConfigsCommand runs cv,
+    // which writes the device patch into the loaded show.
 
     private void EnableMidiLearnOption(bool isEnabled)
     {

@@ -77,7 +77,7 @@ namespace RALBENOR.ViewModels
 
 			dialogService.ShowSingletonAsync<object>(
 				"preferences",
-				() => new PreferencesDialogView
+				() => new PreferencesDialog
 				{
 					DataContext = PreferencesViewModel
 				});
@@ -178,7 +178,7 @@ namespace RALBENOR.ViewModels
 			// dd and de twice.
 			Toggles[ToggleInstance.IsLocked].Changed += dd;
 			Toggles[ToggleInstance.Invert].Changed += de;
-			FlexiblePanelOrder = FlexiblePanelOrder.DefaultType;
+			FlexiblePanelOrder = FlexiblePanelOrder.ByFillingSpace;
 			// Sets the default speed slot. OscillationSpeeds must have more than 7 entries for
 			// this index to be valid.
 			OscillationSpeedIndex = 7;
@@ -363,7 +363,7 @@ namespace RALBENOR.ViewModels
 
 		private void dq()
 		{
-			ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.RunAll(flag: false);
+			ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.RunAll(isRunning: false);
 		}
 
 		/// <summary>
@@ -406,7 +406,7 @@ namespace RALBENOR.ViewModels
 				GroupDelete(a);
 			}, delegate
 			{
-			}, null, "Delete", draggable: true);
+			}, null, "Delete");
 		}
 
 		public void GroupDelete(IEnumerable<IFixturesLogicalGroupViewModel> groups)
@@ -423,7 +423,7 @@ namespace RALBENOR.ViewModels
         private void du()
         {
             dv();
-            FixtureManagerGroups.ForEach(x => x.IsSelected = false);
+            // A group's IsSelected is read-only: it follows the fixture selection (GroupSelectionProjection).
 
             // Revert all buttons
             foreach (RalbenorKnob knob in _midiControls.Values)
@@ -463,7 +463,7 @@ namespace RALBENOR.ViewModels
         {
             _fixturePresenterCache?.ClearSelection();
             dv();
-            FixtureManagerGroups.ForEach(x => x.IsSelected = false);
+            // A group's IsSelected is read-only: it follows the fixture selection (GroupSelectionProjection).
 
             // Revert all buttons
             foreach (RalbenorKnob knob in _midiControls.Values)
@@ -495,11 +495,11 @@ namespace RALBENOR.ViewModels
             IReadOnlyList<Guid> readOnlyAddressOrder = _fixtureSelection.AddressOrder;
             if (TabSelectedIndex == 2 && _fixturesViewModel is FixturesViewModel fixturesViewModel)
             {
-                UniverseViewModel selectedUniverse = fixturesViewModel.SelectedUniverse;
+                RALBENOR.Models.Universe.FixturesUniverseDescription selectedUniverse = fixturesViewModel.SelectedUniverse;
                 if (selectedUniverse != null && selectedUniverse.UniverseNumber != int.MaxValue)
                 {
                     readOnlyAddressOrder = (from x in readOnlyAddressOrder
-                                            where _fixturePresenterCache.TryGetPresenter(x, out var presenter) && presenter.State.Live.Universe == selectedUniverse.UniverseNumber
+                                            where _fixturePresenterCache.Presenters.TryGetValue(x, out var presenter) && presenter.Record.Universe == selectedUniverse.UniverseNumber
                                             select x).ToList();
                 }
             }

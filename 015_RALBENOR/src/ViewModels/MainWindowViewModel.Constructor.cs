@@ -197,14 +197,14 @@ public partial class MainWindowViewModel
         _clearMidiSelectionCommand = ReactiveCommand.Create(ClearMidiSelection);
         _removeAudioMappingsCommand = ReactiveCommand.Create<object?>(RemoveAudioMappings);
         _clearAudioSelectionCommand = ReactiveCommand.Create(ClearAudioSelection);
-        _removeVstMappingsCommand = ReactiveCommand.CreateFromTask<object?>(RemoveVstMappingsAsync);
+        _removeVstMappingsCommand = ReactiveCommand.CreateFromTask<object>(OnVideoScreenSelectOneVideoEzouSyncClicked);
         _clearVstSelectionCommand = ReactiveCommand.Create(ClearVstSelection);
         _removeAutomationFromAllSelectedItemsCommand = ReactiveCommand.Create(ClearAutomationSelectionAndLearning);
         _clearArmedMidiMappingCommand = ReactiveCommand.Create(() => { _midiLearnService.ClearArmedMappings(); });
         _navigateToAutomationTargetCommand = ReactiveCommand.Create<RALBENOR.Data.Services.IAutomationEntry?>(NavigateToAutomationTargetImpl);
         _syncFadersFromListCommand = ReactiveCommand.Create<object?>(SyncFadersFromListImpl);
         _findSelectedMidiMappingCommand = ReactiveCommand.Create(FindSelectedMidiMapping_Executed);
-        _saveOutputConfigsCommand = BuildReactiveCommand<RALBENOR.Data.Preferences>(SaveOutputConfigsImplementationAsync);
+        _saveOutputConfigsCommand = ReactiveCommand.Create<RALBENOR.Data.Preferences>(_ => cv());
 
         // Child view models; each receives this view model as its main window.
         _fixtureLayoutService = new FixtureLayoutService(_fixturePresenterCache, services.UiThreadScheduler.Scheduler);
