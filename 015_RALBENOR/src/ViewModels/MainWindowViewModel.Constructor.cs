@@ -16,6 +16,8 @@ using RALBENOR.ViewModels.Controls;
 using RALBENOR.ViewModels.Controls.FaderAttributes;
 using RALBENOR.ViewModels.Show;
 using ReactiveUI;
+using DynamicData;
+using DynamicData.Binding;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI.SourceGenerators;
 using System.Linq;
@@ -374,4 +376,38 @@ public partial class MainWindowViewModel
     /// </summary>
     private string? DescribeRefusedMap(ShowState config, RefusedMap map)
         => map.Block.Describe(Localization.FindLocalizedStringOrReturnTheKey, config?.ActiveProgram?.Name);
+
+    /// <summary>
+    /// Hands the app-side VST mapping of each fader (its index in the show and its parameter id) to
+    /// the plugin, so a freshly introduced bundled plugin starts with the same mapping.
+    /// </summary>
+    private void PublishCuratedLocalMappings()
+    {
+        var faders = ShowManager?.LoadedShow?.Faders;
+        if (faders is null) return;
+        var updates = faders
+            .Select((fader, index) => (FaderIndex: (ushort)index, VstParamId: fader.EffectiveVstId))
+            .Where(update => update.VstParamId != 0)
+            .ToArray();
+        if (updates.Length > 0)
+        {
+            VstConnector.SendMappingChanges(updates);
+        }
+    }
+
+    /// <summary>
+    /// Ties the automation routes to the loaded show's programs for the session: the routes are
+    /// built now and rebuilt whenever a bank's program list changes.
+    /// </summary>
+    private Task InitializePlaybackManagerAsync(IBanksProgramsViewModel programs, CompositeDisposable sessionLifetime)
+    {
+        foreach (var bank in programs.Banks)
+        {
+            bank.Programs.ToObservableChangeSet()
+                .Subscribe(OnShowProgramsChanged)
+                .AddToCompositeDisposable(sessionLifetime);
+        }
+        AddAutomationRoutesForPrograms();
+        return Task.CompletedTask;
+    }
 }
