@@ -116,7 +116,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         this.mainWindowViewModel = mainWindowViewModel;
         storageService = services.StorageService;
         ralbenorAvaloniaFabric = services.RalbenorAvaloniaFabric;
-        ledMappingAssistant = new LedMappingAssistant(Services, this.mainWindowViewModel.LedMappingPageViewModel, services.DataFabric);
+        ledMappingAssistant = new LedMappingAssistant(Services, services.DataFabric);
         uiThreadScheduler = services.UiThreadScheduler;
         configurationStore = services.ConfigurationStore;
         mutationDispatcher = services.Dispatcher;

@@ -313,7 +313,7 @@ public sealed partial class FirmwareSelectorViewModel : RalbenorBaseViewModel, I
 
     private void SendFirmwareToUpdate(string firmwareFilename)
     {
-        CommandExecutor.ExecuteCommandAsync(_updateFirmwareCommand, firmwareFilename);
+        CommandExecutor.ExecuteCommand(_updateFirmwareCommand, firmwareFilename);
     }
 
     private async Task<bool> UpdateFirmware(string filename, CancellationToken cancellationToken)
