@@ -211,8 +211,10 @@ public partial class MainWindowViewModel
         // Child view models; each receives this view model as its main window.
         _fixtureLayoutService = new FixtureLayoutService(_fixturePresenterCache, services.UiThreadScheduler.Scheduler);
         FixtureManagerGroups = new ObservableCollection<IFixturesLogicalGroupViewModel>();
-        FixturesViewModel = new FixturesViewModel(services, this);
+        // The programs come first (the fixtures view model subscribes to the selected bank), and the
+        // LED mapping page after the fixtures (it takes the fixtures view model).
         ProgramViewModel = new BanksProgramsViewModel(services, this);
+        FixturesViewModel = new FixturesViewModel(services, this);
         _ledMappingPageViewModel = new LedMappingPageViewModel(services, this);
         _faderAttributeViewModel = new FaderAttributeViewModel(services);
         _oscillationLibraryViewModel = new OscillationLibraryViewModel(services, this);
