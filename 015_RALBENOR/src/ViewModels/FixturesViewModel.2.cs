@@ -113,7 +113,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     public IEnumerable<IFaderViewModel> GetAllFadersFromFixtures(IEnumerable<IFaderViewModel> faders)
     {
         var result = Enumerable.Empty<IFaderViewModel>();
-        var presenters = fz?.Presenters.Values;
+        var presenters = _fixturePresenterCache?.Presenters.Values;
         if (faders != null && presenters != null)
         {
             result = presenters.Where(p => p.Sliders.Any(faders.Contains)).SelectMany(p => p.Sliders);
@@ -147,15 +147,15 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
             // `GetUniverseNumber` takes one-based addresses, so the candidate's first address is
             // offset + 1 and its last is offset + size.
-            var currentUniverseNumber = aa_.GetUniverseNumber(offset + 1);
-            var proposedEndUniverseNumber = aa_.GetUniverseNumber(offset + size);
+            var currentUniverseNumber = _assistant.GetUniverseNumber(offset + 1);
+            var proposedEndUniverseNumber = _assistant.GetUniverseNumber(offset + size);
 
             // A fixture may not span two universes. When the candidate would cross the boundary,
             // the search jumps to the value returned for the current universe's last address and
             // scans on from there.
             if (currentUniverseNumber != proposedEndUniverseNumber)
             {
-                offset = aa_.GetLastAbsoluteAddressInUniverse(currentUniverseNumber);
+                offset = _assistant.GetLastAbsoluteAddressInUniverse(currentUniverseNumber);
                 i = offset + 1;
 
                 continue;
@@ -179,8 +179,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         for (var offset = 0; offset < MappingsCount; offset++)
         {
             var address = MidiUtils.ConvertOffsetToHumanReadableIndex(offset);
-            var addressInUniverse = aa_.GetAddressInUniverse(address);
-            var universeNumber = aa_.GetUniverseNumber(address);
+            var addressInUniverse = _assistant.GetAddressInUniverse(address);
+            var universeNumber = _assistant.GetUniverseNumber(address);
 
             var mapping = new DmxAddressMappingViewModel
             {
@@ -215,14 +215,14 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         if (sender is not DmxAddressMappingViewModel mapping)
             return;
 
-        if (mapping.MappedFixture is not FixturePresenter presenter || fz == null)
+        if (mapping.MappedFixture is not FixturePresenter presenter || _fixturePresenterCache == null)
             return;
 
         // Only single selection replaces the fixture selection. Other modes leave it unchanged but
         // still refresh the duplicate command.
         if (e.SelectionMode == SelectionMode.Single)
         {
-            fz.Select([presenter.FixtureId], false);
+            _fixturePresenterCache.Select([presenter.FixtureId], false);
         }
 
         RaiseDuplicateSelectedFixturesCommandCanExecute();
@@ -230,13 +230,13 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     public void ApplyFixtureSelection(IReadOnlyList<Guid> selectedIds, bool additive = false)
     {
-        fz?.Select(selectedIds, additive);
+        _fixturePresenterCache?.Select(selectedIds, additive);
         RaiseDuplicateSelectedFixturesCommandCanExecute();
     }
 
     public void ClearFixtureSelection()
     {
-        fz?.ClearSelection();
+        _fixturePresenterCache?.ClearSelection();
         RaiseDuplicateSelectedFixturesCommandCanExecute();
     }
 
@@ -298,7 +298,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     {
         var fixtureId = FixtureInformation?.FixtureId;
         var presenter = fixtureId.HasValue
-            ? fz?.Presenters.Values.FirstOrDefault(p => p.Id == fixtureId)
+            ? _fixturePresenterCache?.Presenters.Values.FirstOrDefault(p => p.Id == fixtureId)
             : null;
         SetFixtureToFixtureEditor(presenter);
     }
@@ -306,13 +306,13 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     public void SetFixtureToFixtureEditor(FixturePresenter? newFixture)
     {
         var fixture = newFixture == null
-            ? aa_.CreateFixture(Localization, ad_)
-            : aa_.CreateFixture(newFixture, Localization, ad_, false);
+            ? _assistant.CreateFixture(Localization, RalbenorDataConverter)
+            : _assistant.CreateFixture(newFixture, Localization, RalbenorDataConverter, false);
         FillSelectedNodePath(fixture);
         FixtureEditor.Fixture = fixture;
     }
 
-    public IFixtureEditorViewModel FixtureEditor => hw;
+    public IFixtureEditorViewModel FixtureEditor => _fixtureEditorViewModel;
 
     public ICommand RemoveAllSliders
     {
@@ -542,7 +542,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     private void SetCanMakeNewFixtureFromSelectedDmxMappings()
     {
-        var selectedMappings = jjd.GetSelectedMappingsWithoutWindow(Mappings);
+        var selectedMappings = _ledMappingAssistant.GetSelectedMappingsWithoutWindow(Mappings);
         // Building a new fixture from mappings is enabled only when more than one mapping comes
         // back.
         var canExecute = selectedMappings.Count() > 1;
@@ -664,7 +664,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                             Color = favourite.Color,
                             IsFavourite = true
                         },
-                        ad_,
+                        RalbenorDataConverter,
                         null,
                         null,
                         Localization,
@@ -727,7 +727,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return record;
         }
 
-        var presenters = fz?.Presenters.Values;
+        var presenters = _fixturePresenterCache?.Presenters.Values;
         // An exact match on database id and mode (case-insensitive) is preferred. Only if none
         // exists is any presenter with the same database id used.
         var match = presenters?.FirstOrDefault(p =>

@@ -97,7 +97,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         var (_, presenter) = pairResult.Data;
-        fz.SeedPresenter(presenter);
+        _fixturePresenterCache.SeedPresenter(presenter);
 
         // The presenter is initialised again after the fader UI rebuild, so the second pass
         // subscribes to whichever faders exist after the rebuild. The short delay sits between the
@@ -154,15 +154,15 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// </summary>
     public void InitAllUninitializedFixtures()
     {
-        if (fz is null)
+        if (_fixturePresenterCache is null)
         {
             return;
         }
 
         // Presenters are materialised first, so the loop sees every cached fixture.
-        fz.MaterializePresenters();
+        _fixturePresenterCache.MaterializePresenters();
 
-        foreach (var fixture in fz.Presenters.Values)
+        foreach (var fixture in _fixturePresenterCache.Presenters.Values)
         {
             // Only presenters not yet initialised are started, and each one runs fire-and-forget.
             if (!fixture.IsUiInitialized)
@@ -463,7 +463,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // The previous fps subscription and sender are disposed first, so repeated calls never
         // leave two senders running.
         gk?.Dispose();
-        _currentSender?.Dispose();
+        _networkOutputSender?.Dispose();
 
         var outputService = MainWindowViewModel.OutputService;
         if (outputService is null)
@@ -495,7 +495,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             () => Services.FixtureStore.GetAllFixtures().Count);
 
         var senderFactory = Services.SenderFactory;
-        _currentSender = senderFactory.Create(jb, computedInterval, this);
+        _networkOutputSender = senderFactory.Create(jb, computedInterval, this);
 
         // Subscribe to fps changes and update sender interval dynamically
         gk = MainWindowViewModel.Preferences
@@ -511,7 +511,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                     jb.IntervalMilliseconds = newInterval;
                 }
 
-                _currentSender?.UpdateSendingInterval(newInterval);
+                _networkOutputSender?.UpdateSendingInterval(newInterval);
             });
     }
 

@@ -197,7 +197,7 @@ namespace RALBENOR.ViewModels {
         public void UnsubscribeFromAllTheFaders() {
             // The keys are copied first, because UnsubscribeFromFader removes entries from this
             // dictionary while it is being walked.
-            foreach (IFaderViewModel fader in faderSubscriptions.Keys.ToArray()) {
+            foreach (IFaderViewModel fader in jf.Keys.ToArray()) {
                 UnsubscribeFromFader(fader);
             }
         }
@@ -206,7 +206,7 @@ namespace RALBENOR.ViewModels {
             fader.OnClick -= OnFaderClick;
             fader.OnDoubleClick -= OnFaderDoubleClick;
             fader.ValueMoveEvent -= OnFaderValueMove;
-            if (faderSubscriptions.Remove(fader, out var subscriptions)) {
+            if (jf.Remove(fader, out var subscriptions)) {
                 subscriptions.Dispose();
             }
         }

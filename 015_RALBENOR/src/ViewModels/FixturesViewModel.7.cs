@@ -116,7 +116,7 @@ namespace RALBENOR.ViewModels
                 fixtures.Select(f => f.Id)
             );
 
-            await gg.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, bundle));
+            await _commandManager.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, bundle));
             // Saving comes after the undoable unpatch so the persisted patch matches the new
             // state.
             SaveBanksAndFixtures();
@@ -221,7 +221,7 @@ namespace RALBENOR.ViewModels
                 Services.VisualiserWidthOf);
             var positions = Services.VisualiserPlacing?.PlacesForCopies(clonePairs);
 
-            await gg.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher,
+            await _commandManager.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher,
                 new PatchFixturesBundle(newRecords, null, fixtureClonePlacesMap, positions)));
 
             // Selection moves to the new fixtures so a repeated duplicate works on the latest

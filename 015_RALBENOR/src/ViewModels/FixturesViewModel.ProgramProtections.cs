@@ -220,14 +220,14 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         return string.Join("; ", faders.Select(f => f.Id.ToString()));
     }
 
-    private void FixtureClickCommand_Execute(FixtureClick obj) => ga.Click(obj.Fixture, KindOfSelect(obj.Modifiers));
+    private void FixtureClickCommand_Execute(FixtureClick obj) => _fixtureSelection.Click(obj.Fixture, KindOfSelect(obj.Modifiers));
     
     /// <summary>
     /// Handles a click on a fixture card, using the grid order for range selection.
     /// </summary>
     public void ClickSpan(Guid fixture, global::Avalonia.Input.KeyModifiers modifiers, IReadOnlyList<Guid> gridOrder)
     {
-        ga.Click(fixture, KindOfSelect(modifiers), gridOrder);
+        _fixtureSelection.Click(fixture, KindOfSelect(modifiers), gridOrder);
 
         // Selection changes affect whether duplication is allowed, so the command state is
         // refreshed after each click.
@@ -255,7 +255,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     public Task UnpatchAsync(Guid fixtureId)
     {
         // This does nothing when the presenter map is absent or no presenter has this id.
-        FixturePresenter? fixture = (fz?.Presenters.Values.FirstOrDefault(f => f.FixtureId == fixtureId));
+        FixturePresenter? fixture = (_fixturePresenterCache?.Presenters.Values.FirstOrDefault(f => f.FixtureId == fixtureId));
         if (fixture != null)
         {
             return DeleteFixturesAsync([fixture]);
@@ -324,7 +324,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             })
             .ToArray();
         
-        var result = await gg.ExecuteAsync(
+        var result = await _commandManager.ExecuteAsync(
             new RemoveFixturesAndRebuildStatesCommand(this.Services, presenterFixtures), CancellationToken.None);
         return result.Success;
     }
@@ -685,14 +685,14 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return Task.CompletedTask;
         }
 
-        return gg.ExecuteAsync(
+        return _commandManager.ExecuteAsync(
             new BundleUndoCommand(this.Services.Dispatcher, new RenameFixtureBundle(guid, newName)),
             CancellationToken.None);
     }
     
     private void MapMultipleFadersViaVst(Guid chosenId)
     {
-        IReadOnlyList<IFaderViewModel> selection = fz?.SelectedFixtures
+        IReadOnlyList<IFaderViewModel> selection = _fixturePresenterCache?.SelectedFixtures
             .SelectMany(f => f.DisplayFaders)
             .ToArray() ?? [];
         if (selection.Any())
@@ -779,7 +779,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         {
 
             // select this fader and unselect the others
-            fz?.SelectFaders([fader.Id], true);
+            _fixturePresenterCache?.SelectFaders([fader.Id], true);
 
             // Property value changed of selected, update the UI, there should only be one at this point.
             selectedValues = faderAssignmentControl.SelectFadersToSetValue(SelectedFaders);
@@ -802,7 +802,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        var fixtures = fz.Presenters.Values;
+        var fixtures = _fixturePresenterCache.Presenters.Values;
         // LED strips group with all LED strips. A fixture with no database id stands alone, and
         // any other fixture groups with fixtures of the same database id.
         IEnumerable<FixturePresenter> totalRestore = fixture.IsPureLedStrip
@@ -820,7 +820,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // The clicked fader is placed first, followed by the other selected fixtures' faders of
         // the same kind in card order. Passing false here, unlike the exclusive select in the
         // pointer handler, is what sets this gesture apart from that one.
-        fz.SelectFaders([.. new Guid[] { selected.Id }.Concat(chestedFixtureFaders)], false);
+        _fixturePresenterCache.SelectFaders([.. new Guid[] { selected.Id }.Concat(chestedFixtureFaders)], false);
 
         MainWindowViewModel.SelectedFader = selected;
 

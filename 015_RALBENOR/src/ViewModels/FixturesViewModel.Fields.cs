@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Subjects;
+using System.Windows.Input;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Output.Network;
+using RALBENOR.Output.Transform;
+using RALBENOR.ViewModels.Show;
+
+namespace RALBENOR.ViewModels;
+
+/// <summary>
+/// The backing fields the pieces of FixturesViewModel use under their short names.
+/// </summary>
+public partial class FixturesViewModel
+{
+    // Browser preview cache (by fixture index) and the light node it was built for.
+    private readonly Dictionary<int, FixturePresenter> fy = new();
+    private int? gj;
+
+    // Output-error notice shown (HandleOutputError), and the bank's program-changing subscription.
+    private bool gi;
+    private IDisposable gq = Disposable.Empty;
+    private IDisposable? gk;
+
+    // Change signals: hk and hl are raised after patch changes, hr re-evaluates the duplicate command.
+    private readonly Subject<Unit> hk = new();
+    private readonly Subject<Unit> hl = new();
+    private readonly Subject<bool> hr = new();
+    private Subject<Unit>? je;
+
+    // Per-fixture and per-fader subscriptions.
+    private readonly ConcurrentDictionary<FixturePresenter, CompositeDisposable> ja = new();
+    private readonly Dictionary<IFaderViewModel, CompositeDisposable> jf = new();
+
+    // Output: the send job and the channel-type map of the patched fixtures.
+    private ISendOutputJob? jb;
+    private readonly ChannelTypeMap jc = new();
+
+    private FixturePresenter hu;
+    private FixtureInformationEventArgs? ii;
+    private TimeSpan jg;
+    private bool jo;
+
+    // Backing fields of the command properties declared in the other pieces.
+    private ICommand hm;
+    private ICommand hn;
+    private ICommand ho;
+    private ICommand hp;
+    private ICommand hq;
+    private ICommand hv;
+    private ICommand io;
+    private ICommand ip;
+    private ICommand iq;
+    private ICommand ir;
+    private ICommand @is;
+    private ICommand it;
+    private ICommand iu;
+    private ICommand iv;
+    private ICommand iw;
+    private ICommand ix;
+    private ICommand iy;
+    private ICommand iz;
+    private ICommand jh;
+    private ICommand ji;
+    private ICommand jj;
+    private ICommand jk;
+    private ICommand jl;
+}
