@@ -74,12 +74,12 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     private Task DuplicateSelectedFixturesOnceAsync(CancellationToken cancellationToken)
     {
-        return DuplicateSelectedFixturesAsync(1, cancellationToken);
+        return DuplicateSelectedFixturesPressedAsync(1);
     }
 
     private Task DuplicateSelectedFixturesByAmountAsync(CancellationToken cancellationToken)
     {
-        return DuplicateSelectedFixturesAsync(DuplicateAmount, cancellationToken);
+        return DuplicateSelectedFixturesPressedAsync(DuplicateAmount);
     }
 
     /// <summary>

@@ -557,7 +557,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         // Set up notifications to various changes
-        faderViewModel.OnClick += OnClick;
+        faderViewModel.OnClick += HandleFaderClick;
         faderViewModel.OnDoubleClick += OnDoubleClick;
         faderViewModel.ValueMoveEvent += OnFaderProcessInput;
 
@@ -642,7 +642,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        SelectTheSameFader(vm);
+        SelectTheSameFaders(vm);
     }
 
     public ICommand BindToVstFaderCommand => jj;
@@ -654,7 +654,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        BindFaderToVst(vm);
+        MapFaderViaVst(vm);
     }
 
     private void OnFaderSelectionChanged(bool isSelected)
@@ -773,7 +773,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             mappingCount += fixture.Channels[i].Mappings.Length;
         }
 
-        Track(AnalyticsEvents.CustomFixtureSaved,
+        TrackFaderGroupEvent(AnalyticsEvents.CustomFixtureSaved,
             "patch",
             new Dictionary<string, object>
             {

@@ -203,7 +203,7 @@ namespace RALBENOR.ViewModels {
         }
 
         private void UnsubscribeFromFader(IFaderViewModel fader) {
-            fader.OnClick -= OnFaderClick;
+            fader.OnClick -= HandleFaderClick;
             fader.OnDoubleClick -= OnFaderDoubleClick;
             fader.ValueMoveEvent -= OnFaderValueMove;
             if (jf.Remove(fader, out var subscriptions)) {
@@ -304,7 +304,7 @@ namespace RALBENOR.ViewModels {
             ResetAllSlidersCommand = BuildReactiveCommand(async (t) => ResetAllSliders(await GetSelectedFaders(t)));
             SetFavouriteCommand = ReactiveCommand.Create<Node>(OnFavouriteClick);
             RemoveFromFavouritesCommand = ReactiveCommand.Create<FixturePresenter>(OnRemoveFromFavourite);
-            DeleteFixtureCommand = ReactiveCommand.Create<FixturePresenter>(OnDeleteFixture);
+            DeleteFixtureCommand = ReactiveCommand.Create<FixturePresenter>(OnDeleteFixtureRequested);
             InitializeCreateNewFixtureFromSelectedDmxMappingsCommands();
             SelectUniverseCommand = ReactiveCommand.Create<FixturesUniverseDescription>(OnSelectUniverse);
             SelectUniverseViewCommand = BuildReactiveCommand(() => FixturesViewDisplayMode = FixturesViewDisplayMode.Universe);
@@ -411,7 +411,7 @@ namespace RALBENOR.ViewModels {
         private void SubscribeToPropertyChanged(bool throttle) {
             // Skip(1) drops the value WhenAnyValue sends at once on subscribing, so only real
             // scale changes are handled.
-            this.WhenAnyValue(v => v.FaderScale).Skip(1).Subscribe(OnFaderScaleChanged).DisposeWith(Disposables);
+            this.WhenAnyValue(v => v.FaderScale).Skip(1).Subscribe(HandleFaderHeightChanged).DisposeWith(Disposables);
             Services.ConfigurationStore.StateChanged.ObserveOn(RxApp.MainThreadScheduler).Subscribe(OnStateChanged).DisposeWith(Disposables);
 
             var selectedDmxMappingsPropertyChangedObservable = dmxSelectionChanged.AsObservable();
@@ -449,7 +449,7 @@ namespace RALBENOR.ViewModels {
                 }
             }
 
-            this.WhenAnyValue(o => o.FixtureInformation).Subscribe(OnFixtureInformationChanged).DisposeWith(Disposables);
+            this.WhenAnyValue(o => o.FixtureInformation).Subscribe(HandleFixtureInformationUpdated).DisposeWith(Disposables);
         }
 
         private void OnCacheSelectionChanged(FixtureSelectionChangedEventArgs e) {

@@ -234,7 +234,7 @@ namespace RALBENOR.ViewModels
             
             RaiseDuplicateSelectedFixturesCommandCanExecute();
             
-            cs(AnalyticsEvents.FixtureDuplicated, "patch", new Dictionary<string, object>
+            TrackFaderGroupEvent(AnalyticsEvents.FixtureDuplicated, "patch", new Dictionary<string, object>
             {
                 ["source_count"] = sourceUnsorted.Length,
                 ["amount"] = amount,

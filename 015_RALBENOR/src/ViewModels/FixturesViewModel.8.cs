@@ -115,7 +115,7 @@ public partial class FixturesViewModel :
             var count = presenters.Count();
             await DeleteFixturesAsync(presenters).ConfigureAwait(false);
 
-            TrackFixtureEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixtureDeleted,
+            TrackFaderGroupEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixtureDeleted,
                 "patch", new Dictionary<string, object>
                 {
                     ["count"] = count
@@ -161,7 +161,7 @@ public partial class FixturesViewModel :
             var universeNum = universe.UniverseNumber;
             await DeleteFixturesAsync(universeFixtures);
 
-            TrackFixtureEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixturesInUniverseDeleted,
+            TrackFaderGroupEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixturesInUniverseDeleted,
                 "patch", new Dictionary<string, object>
                 {
                     ["count"] = count,
@@ -208,7 +208,7 @@ public partial class FixturesViewModel :
             // Fallback order is the selected fixtures, then the fixtures in the selection, then
             // the presenter passed in.
             if (!presenters.Any())
-                presenters = GetFixturesInSelection();
+                presenters = GetSelectedFixtures();
 
             if (!presenters.Any() && currentPresenter != null)
                 presenters = new[] { currentPresenter };

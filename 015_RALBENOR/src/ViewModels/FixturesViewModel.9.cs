@@ -34,7 +34,7 @@ namespace RALBENOR.ViewModels
 		[ReactiveCommand]
 		private async Task OpenCustomFixturesEditor(CancellationToken ct)
 		{
-			InvokeAnalyticsEvent(AnalyticsEvents.CustomFixtureEditorOpened, "patch", null);
+			TrackFaderGroupEvent(AnalyticsEvents.CustomFixtureEditorOpened, "patch", null);
 
 			CustomFixtureDialogViewModel dialogViewModel = await Services.DialogManager.ShowCustomFixtureDialogAsync(CustomFixtureProvider, ct).ConfigureAwait(true);
 			await HandleCustomFixtureDialogResultAsync(dialogViewModel, false, ct).ConfigureAwait(true);

@@ -404,7 +404,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         CopyFixtureCommand = BuildReactiveCommand(CopyFixtureCommandTask);
         ExportFixtureCommand = BuildReactiveCommand(ExportFixtureCommandTask);
 
-        DuplicateWithAmountCommand = BuildReactiveCommand(makeCopyWithAmountCommandTask);
+        DuplicateWithAmountCommand = BuildReactiveCommand(DuplicateSelectedFixturesByAmountAsync);
         _fixtureManipulationActionsActivatedCommand = BuildReactiveCommand<IFaderViewModel>(FixtureManipulationActionsActivatedCommandTask);
         _moveFixtureForwardCommand = BuildReactiveCommand<IFaderViewModel>(MoveFixtureForward);
         _moveFixtureBackwardCommand = BuildReactiveCommand<IFaderViewModel>(MoveFixtureBackward);
@@ -417,7 +417,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             .AddToCompositeDisposable(Disposables);
 
         MainWindowViewModel.ProgramViewModel.WhenAnyValue(viewModel => viewModel.SelectedBank)
-            .Subscribe(OnSelectedBankChanged)
+            .Subscribe(SubscribeToBankEvents)
             .AddToCompositeDisposable(Disposables);
 
         // The task is stored but not awaited, so node list initialization continues after the
@@ -438,14 +438,14 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     {
         SelectedViewMode = ViewModes.FirstOrDefault(v => v.Value?.InitialValue == FixturesViewMode.DmxView);
 
-        TrackUserAction(AnalyticsEvents.UniverseViewOpened, "view_toggle", null);
+        TrackFaderGroupEvent(AnalyticsEvents.UniverseViewOpened, "view_toggle", null);
     }
 
     private void SwitchToViewingSelectionView()
     {
         SelectedViewMode = ViewModes.FirstOrDefault(v => v.Value?.InitialValue == FixturesViewMode.ChannelView);
 
-        TrackUserAction(AnalyticsEvents.ChannelViewOpened, "view_toggle", null);
+        TrackFaderGroupEvent(AnalyticsEvents.ChannelViewOpened, "view_toggle", null);
     }
 
     #endregion
@@ -468,6 +468,6 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // analytics events.
         SwitchToViewingSelectionView();
 
-        TrackUserAction(AnalyticsEvents.NavigateToUniverse, "patch", new Dictionary<string, object> { ["universe_number"] = universeNumber });
+        TrackFaderGroupEvent(AnalyticsEvents.NavigateToUniverse, "patch", new Dictionary<string, object> { ["universe_number"] = universeNumber });
     }
 }
