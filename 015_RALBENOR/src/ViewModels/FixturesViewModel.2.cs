@@ -43,7 +43,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         var node = NodeBrowserProvider.SelectedManufactureNode;
         if (node != null)
         {
-            global::w.a([node], Services.LicenseGate);
+            NodeActivationExtensions.ActivateNodes([node], Services.LicenseGate);
         }
 
         CommandExecutor.ExecuteCommand(NodeBrowserProvider.UpdateBindingsCommand);
