@@ -111,9 +111,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             {
                 // With no selected universe every presenter is listed; otherwise only those
                 // targeting the selected universe's index.
-                return SelectedUniverse == null || fixtureView.TargetUniverseIndex == SelectedUniverse.Index;
+                return SelectedUniverse == null || fixtureView.Record.Universe == SelectedUniverse.UniverseNumber;
             })
-            .OrderBy(fixtureView => fixtureView.StartDmxAddress ?? 0)
+            .OrderBy(fixtureView => fixtureView.Record.StartChannel)
             .ToArray() ?? [];
 
     public ICustomFixtureProvider CustomFixtureProvider => _customFixtureProvider;
@@ -366,7 +366,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         _fixtureEditorViewModel = new FixtureEditorViewModel(Services, this);
 
         _filesystemProvider = services.FilesystemProvider;
-        NodeBrowserProvider = new Models.FixtureBrowserProvider(Services, this);
+        NodeBrowserProvider = new global::RALBENOR.Models.FixtureBrowserProvider(Services, this);
         GdtfLibraryBrowserProvider = new GdtfLibraryBrowserProvider(Services, this);
 
         _keyboardProvider = services.RalbenorAvaloniaFabric.GetKeyboardProvider();
@@ -375,45 +375,20 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         SelectedViewMode = ViewModes.First();
         InitializeUniverseViews();
 
-        _testCommand = CreateTestCommand();
-
-        _makeNewChannelsRangeCommand = BuildReactiveCommand(MakeNewChannelsRange);
-
-        _arnoldTranslateToMathrayCommand = BuildReactiveCommand(ArnoldTranslateToMathray);
-
-        // Saving a new custom fixture needs both a usable DMX mapping selection and permission to
-        // edit custom fixtures.
-        IObservable<bool> canSaveNewCustomFixture =
-            this
-            .WhenAnyValue(o => o.CanMakeNewFixtureFromSelectedDmxMappings, o => o.AllowCustomFixturesEdit)
-            .Select(values => values.Item1 && values.Item2);
-
-        _saveNewCustomFixtureFromSelectedDmxMappingsCommand = BuildReactiveCommand(
-            SaveNewCustomFixtureFromSelectedDmxMappingsCommandTask,
-            canSaveNewCustomFixture
-            );
-
-        _triggerReallocationCommand = BuildReactiveCommand(TriggerReallocation);
-
-        _importFixtureCommand = BuildReactiveCommand(ImportClipboardAsFixtureCommand);
-
-        _removeSelectedFixtureCommand = BuildReactiveCommand(RemoveSelectedFixtureCommandTask, this.WhenAnyValue(v => v.AllowCustomFixturesEdit));
-
-        _openPropertiesViewCommand = BuildReactiveCommand(OpenPropertiesViewCommandTask);
+        // The private commands of another version (test, channel range, Arnold/Mathray translation,
+        // save new custom fixture from DMX mappings, reallocation, clipboard import, remove selected,
+        // properties view, fixture manipulation, move forward/backward, name-add-host) are left
+        // out: nothing exposes or binds them and their actions exist in no file.
 
         CopyFixtureCommand = BuildReactiveCommand(CopyFixtureCommandTask);
         ExportFixtureCommand = BuildReactiveCommand(ExportFixtureCommandTask);
 
         DuplicateWithAmountCommand = BuildReactiveCommand(DuplicateSelectedFixturesByAmountAsync);
-        _fixtureManipulationActionsActivatedCommand = BuildReactiveCommand<IFaderViewModel>(FixtureManipulationActionsActivatedCommandTask);
-        _moveFixtureForwardCommand = BuildReactiveCommand<IFaderViewModel>(MoveFixtureForward);
-        _moveFixtureBackwardCommand = BuildReactiveCommand<IFaderViewModel>(MoveFixtureBackward);
-        _nameAddHostFixtureAndSelectCommand = BuildReactiveCommand(NameAddHostFixtureAndSelectCommandTask);
 
         InitKeyboardShortcuts(useUiUpdateDelays);
 
         Services.LicenseGate.TierChanged
-            .Subscribe(ApplyLicenseTier)
+            .Subscribe(_ => Utils.Utils.FireAndForget(ApplyLicenseNodeBrowserFilterAsync(CancellationToken.None)))
             .AddToCompositeDisposable(Disposables);
 
         MainWindowViewModel.ProgramViewModel.WhenAnyValue(viewModel => viewModel.SelectedBank)
@@ -422,7 +397,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // The task is stored but not awaited, so node list initialization continues after the
         // constructor returns.
-        _nodeListViewInitialize = InitializeNodeListViewAsync();
+        _nodeListViewInitialize = InitializeManufacturesAsync();
 
         InitializePatcher();
 
@@ -436,7 +411,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     #region ViewModes Logic
     private void SwitchToUniverseView()
     {
-        SelectedViewMode = ViewModes.FirstOrDefault(v => v.Value?.InitialValue == FixturesViewMode.DmxView);
+        SelectedViewMode = ViewModes.FirstOrDefault(v => v.Value?.InitialValue == FixturesViewMode.UniverseView);
 
         TrackFaderGroupEvent(AnalyticsEvents.UniverseViewOpened, "view_toggle", null);
     }
@@ -459,7 +434,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // An index with no matching universe leaves the current selection unchanged, but the view
         // still switches and the event is still tracked.
-        if (Universes.FirstOrDefault(universeDescription => universeDescription.Number == universeNumber) is { } universeDescription)
+        if (Universes.FirstOrDefault(universeDescription => universeDescription.UniverseNumber == universeNumber) is { } universeDescription)
         {
             SelectedUniverse = universeDescription;
         }
