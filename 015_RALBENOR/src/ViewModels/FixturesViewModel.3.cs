@@ -195,9 +195,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         fixture.OnSelect += SelectFixtureCore;
-        fixture.OnDelete += HandleFixtureDeletion;
-        fixture.OnRename += HandleFixtureRename;
-        fixture.OnBindToVst += OnBindToVstFixture;
+        fixture.OnDelete += OnDeleteFixturesRequested;
+        fixture.OnRename += RenameFixture;
+        fixture.OnBindToVst += MapMultipleFadersViaVst;
         fixture.DmxAddressChanged += SetDmxAddress;
         ja[fixture] = new CompositeDisposable();
     }
@@ -210,9 +210,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         fixture.OnSelect -= SelectFixtureCore;
-        fixture.OnDelete -= HandleFixtureDeletion;
-        fixture.OnRename -= HandleFixtureRename;
-        fixture.OnBindToVst -= OnBindToVstFixture;
+        fixture.OnDelete -= OnDeleteFixturesRequested;
+        fixture.OnRename -= RenameFixture;
+        fixture.OnBindToVst -= MapMultipleFadersViaVst;
         fixture.DmxAddressChanged -= SetDmxAddress;
         // The per-fixture composite is disposed only when it was still registered.
         if (ja.TryRemove(fixture, out var composite))
@@ -568,7 +568,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                 o => o.ActiveSource)
             .Skip(1)
             .Select(_ => faderViewModel)
-            .Subscribe(OnFaderStateChanged)
+            .Subscribe(OnPropertyChanged)
             .AddToCompositeDisposable(disposables);
 
         faderViewModel.WhenAnyValue(
@@ -579,7 +579,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                 o => o.MidiLearn)
             .Skip(1)
             .Select(_ => faderViewModel)
-            .Subscribe(OnFaderStateChanged)
+            .Subscribe(OnPropertyChanged)
             .AddToCompositeDisposable(disposables);
 
         // Selection is not skipped, so the current state is reported once at subscribe time.

@@ -796,7 +796,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     private void OnFaderAction(IFaderViewModel selected)
     {
-        FixturePresenter? fixture = GetFixturePresenter(selected);
+        FixturePresenter? fixture = FindPresenterForFader(selected);
         if (fixture is null)
         {
             return;
