@@ -102,7 +102,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         try
         {
             // Only updates the info line when ci() returns exactly 1 and this fader is selected.
-            if (ci() != 1 || !fader.IsSelected)
+            if (GetSelectedFadersCount() != 1 || !fader.IsSelected)
             {
                 return;
             }

@@ -57,7 +57,7 @@ namespace RALBENOR.ViewModels {
         /// </summary>
         public async Task UpdateFixturesCacheAsync(IEnumerable<Node> nodes, CancellationToken cancellationToken = default) {
             ArgumentNullException.ThrowIfNull(nodes);
-            if (FixtureCache is null)
+            if (_fixturePresenterCache is null)
                 return;
 
             var sw = Stopwatch.StartNew();
@@ -66,7 +66,7 @@ namespace RALBENOR.ViewModels {
             // The snapshot carries both the version it was built from and the next one, for
             // example from 4 to 5, so the cache can tell which state the snapshot was built from
             // when it applies it.
-            long currentVersion = FixtureCache.Version;
+            long currentVersion = _fixturePresenterCache.Version;
             long newVersion = currentVersion + 1;
 
             // CPU-bound construction — safe off the main thread.
@@ -75,7 +75,7 @@ namespace RALBENOR.ViewModels {
 
             // Publish on main thread — the dictionary swap + AvaloniaList sync + RaisePropertyChanged.
             await TimingProvider.ExecuteInUIThreadAsync(() => {
-                FixtureCache.ApplySnapshotFromBackground(snapshot);
+                _fixturePresenterCache.ApplySnapshotFromBackground(snapshot);
             });
 
             sw.Stop();
@@ -252,7 +252,7 @@ namespace RALBENOR.ViewModels {
         }
 
         public void OnFavouriteClick(FixturePresenter fixture, PointerPressedEventArgs e) {
-            FixtureCache?.Select([fixture.InstanceId]);
+            _fixturePresenterCache?.Select([fixture.InstanceId]);
             SelectedFavouriteFixture = fixture;
             NodeBrowserProvider.SelectedNode = null;
         }
@@ -262,7 +262,7 @@ namespace RALBENOR.ViewModels {
 
             // Presenters are unflagged by id, name and mode, while the favourites list is filtered
             // by instance id, so every instance of the same definition loses its flag.
-            FixtureCache
+            _fixturePresenterCache
                 ?.Presenters.Values.Where(f => f.ID == id && f.FriendlyName == name && f.Mode == mode)
                 .ForEach(f => f.IsFavourite = false);
 
@@ -307,8 +307,8 @@ namespace RALBENOR.ViewModels {
             DeleteFixtureCommand = ReactiveCommand.Create<FixturePresenter>(OnDeleteFixtureRequested);
             InitializeCreateNewFixtureFromSelectedDmxMappingsCommands();
             SelectUniverseCommand = ReactiveCommand.Create<FixturesUniverseDescription>(OnSelectUniverse);
-            SelectUniverseViewCommand = BuildReactiveCommand(() => FixturesViewDisplayMode = FixturesViewDisplayMode.Universe);
-            SelectChannelViewCommand = BuildReactiveCommand(() => FixturesViewDisplayMode = FixturesViewDisplayMode.Channel);
+            SelectUniverseViewCommand = BuildReactiveCommand(SwitchToUniverseView);
+            SelectChannelViewCommand = BuildReactiveCommand(() => SelectedViewMode = ViewModes.FirstOrDefault(v => v.Value?.InitialValue == FixturesViewMode.ChannelView));
             DeleteFixturesInUniverseCommand = BuildReactiveCommand(DeleteFixturesInUniverse);
         }
 
@@ -352,7 +352,7 @@ namespace RALBENOR.ViewModels {
         private void RemoveFixtureFromFavourites(Node node) {
             node.IsFavourite = false;
             // The indexer lookup needs the node's id to be in the presenter cache.
-            var fixture = PresenterCache[node.Id];
+            var fixture = fy[node.Id];
             OnRemoveFromFavourite(fixture);
         }
 
@@ -437,14 +437,14 @@ namespace RALBENOR.ViewModels {
             }
 
             {
-                if (FixtureCache is not null) {
-                    FixtureCache.SelectionChanged += OnCacheSelectionChanged;
-                    if (AudioManager is not null) {
+                if (_fixturePresenterCache is not null) {
+                    _fixturePresenterCache.SelectionChanged += OnCacheSelectionChanged;
+                    if (_uiTickService is not null) {
                         // Setting this to -1 makes the first frame callback always differ from the
                         // cache version, so the first diff runs even when the cache has never been
                         // rebuilt.
                         lastSelectionVersion = -1;
-                        selectionEffectRegistration = AudioManager.OnFrame(OnSelectionVersionChanged);
+                        selectionEffectRegistration = _uiTickService.OnFrame(OnSelectionVersionChanged);
                     }
                 }
             }
@@ -490,19 +490,19 @@ namespace RALBENOR.ViewModels {
         }
 
         private void OnSelectionVersionChanged() {
-            if (FixtureCache is null)
+            if (_fixturePresenterCache is null)
                 return;
 
             // This runs on every audio frame, so an unchanged cache version returns at once and no
             // snapshot diff is done per frame.
-            long version = FixtureCache.Version;
+            long version = _fixturePresenterCache.Version;
             if (version == lastSelectionVersion)
                 return;
 
             lastSelectionVersion = version;
 
             // Diff snapshots: added/removed fixtures are those whose presenter reference differs or is absent.
-            FixturePresenterSnapshot currentSnapshot = FixtureCache.CurrentSnapshot;
+            FixturePresenterSnapshot currentSnapshot = _fixturePresenterCache.CurrentSnapshot;
 
             List<Guid>? removed = null;
             List<FixturePresenter>? addedPresenters = null;
@@ -577,7 +577,7 @@ namespace RALBENOR.ViewModels {
         }
 
         private void OnFixtureSelectionOnPatchChanged() {
-            var selectionView = FixtureCache as ISelectionView;
+            var selectionView = _fixturePresenterCache as ISelectionView;
             var selectedIds = selectionView?.SelectedFixtureIds;
             if (selectedIds is null)
                 return;

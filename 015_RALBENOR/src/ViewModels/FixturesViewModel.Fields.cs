@@ -45,6 +45,11 @@ public partial class FixturesViewModel
     private TimeSpan jg;
     private bool jo;
 
+    // Selection effects: the presenter cache version last seen on a frame and the presenters selected then.
+    private long lastSelectionVersion = -1;
+    private readonly Dictionary<Guid, FixturePresenter> lastSelectionSnapshot = new();
+    private IDisposable? selectionEffectRegistration;
+
     // Backing fields of the command properties declared in the other pieces.
     private ICommand hm;
     private ICommand hn;

@@ -446,8 +446,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         int endOffset = startOffset + mappingSize - 1;
         int startAddress = MidiUtils.ConvertOffsetToHumanReadableIndex(startOffset);
         int endAddress = MidiUtils.ConvertOffsetToHumanReadableIndex(endOffset);
-        int startUniverse = faderAssignmentControl.GetUniverseNumber(startAddress);
-        int endUniverse = faderAssignmentControl.GetUniverseNumber(endAddress);
+        int startUniverse = _assistant.GetUniverseNumber(startAddress);
+        int endUniverse = _assistant.GetUniverseNumber(endAddress);
 
         // The range is free only if it stays inside one universe and ends before the last cell;
         // any other case counts as busy without scanning. Example: startOffset 510 with size 4
@@ -782,7 +782,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             _fixturePresenterCache?.SelectFaders([fader.Id], true);
 
             // Property value changed of selected, update the UI, there should only be one at this point.
-            selectedValues = faderAssignmentControl.SelectFadersToSetValue(SelectedFaders);
+            selectedValues = _assistant.SelectFadersToSetValue(SelectedFaders);
             if (selectedValues.Any())
             {
                 Services.DialogManager.ShowInputFaderValueDialog(selectedValues);
@@ -830,7 +830,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             oscillationManager.Selected = null;
         }
 
-        MainWindowViewModel.OscillationType = OscillationTrackingType.None;
+        MainWindowViewModel.OscillationType = 0;
     }
 
     private void MapFaderViaVst(IFaderViewModel fader)
