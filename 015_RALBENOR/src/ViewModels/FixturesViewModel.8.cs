@@ -102,7 +102,7 @@ public partial class FixturesViewModel :
             // request.
             if (!presenters.Any())
             {
-                var presenter = fy?.Presenters.Values.FirstOrDefault(p => p.Identifier == fixtureIdentifier);
+                var presenter = _fixturePresenterCache?.Presenters.Values.FirstOrDefault(p => p.Identifier == fixtureIdentifier);
                 if (presenter != null)
                     presenters = new[] { presenter };
             }
@@ -172,7 +172,7 @@ public partial class FixturesViewModel :
 
     private async void OnDeleteAllFixturesRequested()
     {
-        var hasPresenters = fy?.Presenters.Values.Any() ?? false;
+        var hasPresenters = _fixturePresenterCache?.Presenters.Values.Any() ?? false;
         if (!hasPresenters)
             return;
 
@@ -194,7 +194,7 @@ public partial class FixturesViewModel :
         {
             // Read the presenters again after the dialog, so the delete uses the cache as it
             // stands now.
-            var presenters = fy?.Presenters.Values.ToList();
+            var presenters = _fixturePresenterCache?.Presenters.Values.ToList();
             await DeleteFixturesAsync(presenters);
         }
     }
