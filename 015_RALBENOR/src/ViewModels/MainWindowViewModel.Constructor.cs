@@ -226,6 +226,7 @@ public partial class MainWindowViewModel
             ef, dt, _fixtureLayoutService);
         HideLedMappedFixtures = _appSettings.HideLedMappedFixtures;
 
+        Preferences = _appSettings.Preferences;
         SetupAudioControl();
         df();
         InitializeModeCommands();
@@ -237,7 +238,8 @@ public partial class MainWindowViewModel
         Services.LicenseGate.TierChanged
             .Subscribe(SubscribeForLicenseChanged)
             .AddToCompositeDisposable(Disposables);
-        OscillationSpeedIndex = 0;
+        // The default speed slot, as dc sets it.
+        OscillationSpeedIndex = 7;
         _isInitialised = true;
     }
 
