@@ -185,7 +185,14 @@ public partial class MainWindowViewModel
         // Commands whose actions are plain methods of the pieces.
         vd = ReactiveCommand.Create(reloadAutomationRoutesCommand_Impl);
         ve = ReactiveCommand.Create(logLicensePolicyCommand_Impl);
-        vl = ReactiveCommand.Create<(Guid groupId, int toIndex)>(x => MoveGroup(x.groupId, x.toIndex));
+        // A tile move reorders a logical group; other tile items are not reordered.
+        vl = ReactiveCommand.Create<TileMove>(move =>
+        {
+            if (move.Item is IFixturesLogicalGroupViewModel group)
+            {
+                MoveGroup(group.Id, move.ToIndex);
+            }
+        });
         vs = ReactiveCommand.Create(addOneBeatCommand_Impl);
         vu = ReactiveCommand.Create<IFaderViewModel>(addToSelectedOscillationCommand_Impl);
         vv = ReactiveCommand.Create<IFaderViewModel>(removeFromSelectedOscillationCommand_Impl);
@@ -224,7 +231,8 @@ public partial class MainWindowViewModel
         _groupsPanelViewModel = new GroupsPanelViewModel(FixtureManagerGroups, _fixtureStore, services.Dispatcher,
             services.UndoableDispatch, _fixturePresenterCache, Localization, services.UiThreadScheduler.Scheduler,
             ef, dt, _fixtureLayoutService);
-        HideLedMappedFixtures = _appSettings.HideLedMappedFixtures;
+        rc = _appSettings.HideLedMappedFixtures;
+        _fixtureLayoutService.UpdateHideLedMapped(rc);
 
         Preferences = _appSettings.Preferences;
         SetupAudioControl();
