@@ -613,7 +613,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
         else
         {
-            jf.Add(faderViewModel, new CompositeDisposable(disposables));
+            jf.Add(faderViewModel, new CompositeDisposable((IEnumerable<IDisposable>)disposables));
         }
     }
 

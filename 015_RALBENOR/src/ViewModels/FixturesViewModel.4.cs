@@ -457,7 +457,7 @@ namespace RALBENOR.ViewModels {
             // thread. Exceptions from that update are not passed back to the caller.
             Utils.Utils.FireAndForget(TimingProvider.ExecuteInUIThreadAsync(() => {
                 UpdateFaderViewModelFaders();
-            }));
+            }, CancellationToken.None));
         }
 
         private void UpdateFaderViewModelFaders() {
@@ -485,7 +485,7 @@ namespace RALBENOR.ViewModels {
             var fixture = primary.Record;
             FixtureDisplayName = $"{primary.FriendlyName} ({fixture.ChannelCount}CH)";
             FixtureAddressDisplay = $"U{fixture.Universe}:{fixture.StartChannel}";
-            IsCustomFixture = fixture.Source == FixtureSource.Custom;
+            IsCustomFixture = fixture.Source == FixtureSource.Manual;
             ChannelItems = fixture.Channels.Select(c => new FixtureChannelItemViewModel(c)).ToList();
         }
 

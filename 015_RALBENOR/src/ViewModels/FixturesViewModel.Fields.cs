@@ -18,7 +18,8 @@ namespace RALBENOR.ViewModels;
 public partial class FixturesViewModel
 {
     // Browser preview cache (by fixture index) and the light node it was built for.
-    private readonly Dictionary<int, FixturePresenter> fy = new();
+    // Static: the static cache helpers of the second piece (GetFixtureFromCache, SetFixtureInCache) use it.
+    private static readonly Dictionary<int, FixturePresenter> fy = new();
     private int? gj;
 
     // Output-error notice shown (HandleOutputError), and the bank's program-changing subscription.
