@@ -97,7 +97,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         var (_, presenter) = pairResult.Data;
-        fz.SeedPresenter(presenter);
+        _fixturePresenterCache.SeedPresenter(presenter);
 
         // The presenter is initialised again after the fader UI rebuild, so the second pass
         // subscribes to whichever faders exist after the rebuild. The short delay sits between the
@@ -154,15 +154,15 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// </summary>
     public void InitAllUninitializedFixtures()
     {
-        if (fz is null)
+        if (_fixturePresenterCache is null)
         {
             return;
         }
 
         // Presenters are materialised first, so the loop sees every cached fixture.
-        fz.MaterializePresenters();
+        _fixturePresenterCache.MaterializePresenters();
 
-        foreach (var fixture in fz.Presenters.Values)
+        foreach (var fixture in _fixturePresenterCache.Presenters.Values)
         {
             // Only presenters not yet initialised are started, and each one runs fire-and-forget.
             if (!fixture.IsUiInitialized)
@@ -195,9 +195,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         fixture.OnSelect += SelectFixtureCore;
-        fixture.OnDelete += HandleFixtureDeletion;
-        fixture.OnRename += HandleFixtureRename;
-        fixture.OnBindToVst += OnBindToVstFixture;
+        fixture.OnDelete += OnDeleteFixturesRequested;
+        fixture.OnRename += RenameFixture;
+        fixture.OnBindToVst += MapMultipleFadersViaVst;
         fixture.DmxAddressChanged += SetDmxAddress;
         ja[fixture] = new CompositeDisposable();
     }
@@ -210,9 +210,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         fixture.OnSelect -= SelectFixtureCore;
-        fixture.OnDelete -= HandleFixtureDeletion;
-        fixture.OnRename -= HandleFixtureRename;
-        fixture.OnBindToVst -= OnBindToVstFixture;
+        fixture.OnDelete -= OnDeleteFixturesRequested;
+        fixture.OnRename -= RenameFixture;
+        fixture.OnBindToVst -= MapMultipleFadersViaVst;
         fixture.DmxAddressChanged -= SetDmxAddress;
         // The per-fixture composite is disposed only when it was still registered.
         if (ja.TryRemove(fixture, out var composite))
@@ -463,7 +463,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // The previous fps subscription and sender are disposed first, so repeated calls never
         // leave two senders running.
         gk?.Dispose();
-        _currentSender?.Dispose();
+        _networkOutputSender?.Dispose();
 
         var outputService = MainWindowViewModel.OutputService;
         if (outputService is null)
@@ -495,7 +495,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             () => Services.FixtureStore.GetAllFixtures().Count);
 
         var senderFactory = Services.SenderFactory;
-        _currentSender = senderFactory.Create(jb, computedInterval, this);
+        _networkOutputSender = senderFactory.Create(jb, computedInterval, this);
 
         // Subscribe to fps changes and update sender interval dynamically
         gk = MainWindowViewModel.Preferences
@@ -511,7 +511,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                     jb.IntervalMilliseconds = newInterval;
                 }
 
-                _currentSender?.UpdateSendingInterval(newInterval);
+                _networkOutputSender?.UpdateSendingInterval(newInterval);
             });
     }
 
@@ -557,7 +557,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         // Set up notifications to various changes
-        faderViewModel.OnClick += OnClick;
+        faderViewModel.OnClick += HandleFaderClick;
         faderViewModel.OnDoubleClick += OnDoubleClick;
         faderViewModel.ValueMoveEvent += OnFaderProcessInput;
 
@@ -568,7 +568,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                 o => o.ActiveSource)
             .Skip(1)
             .Select(_ => faderViewModel)
-            .Subscribe(OnFaderStateChanged)
+            .Subscribe(OnPropertyChanged)
             .AddToCompositeDisposable(disposables);
 
         faderViewModel.WhenAnyValue(
@@ -579,7 +579,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                 o => o.MidiLearn)
             .Skip(1)
             .Select(_ => faderViewModel)
-            .Subscribe(OnFaderStateChanged)
+            .Subscribe(OnPropertyChanged)
             .AddToCompositeDisposable(disposables);
 
         // Selection is not skipped, so the current state is reported once at subscribe time.
@@ -613,7 +613,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
         else
         {
-            jf.Add(faderViewModel, new CompositeDisposable(disposables));
+            jf.Add(faderViewModel, new CompositeDisposable((IEnumerable<IDisposable>)disposables));
         }
     }
 
@@ -642,7 +642,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        SelectTheSameFader(vm);
+        SelectTheSameFaders(vm);
     }
 
     public ICommand BindToVstFaderCommand => jj;
@@ -654,7 +654,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        BindFaderToVst(vm);
+        MapFaderViaVst(vm);
     }
 
     private void OnFaderSelectionChanged(bool isSelected)
@@ -773,7 +773,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             mappingCount += fixture.Channels[i].Mappings.Length;
         }
 
-        Track(AnalyticsEvents.CustomFixtureSaved,
+        TrackFaderGroupEvent(AnalyticsEvents.CustomFixtureSaved,
             "patch",
             new Dictionary<string, object>
             {

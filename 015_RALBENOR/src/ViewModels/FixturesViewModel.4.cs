@@ -57,7 +57,7 @@ namespace RALBENOR.ViewModels {
         /// </summary>
         public async Task UpdateFixturesCacheAsync(IEnumerable<Node> nodes, CancellationToken cancellationToken = default) {
             ArgumentNullException.ThrowIfNull(nodes);
-            if (FixtureCache is null)
+            if (_fixturePresenterCache is null)
                 return;
 
             var sw = Stopwatch.StartNew();
@@ -66,7 +66,7 @@ namespace RALBENOR.ViewModels {
             // The snapshot carries both the version it was built from and the next one, for
             // example from 4 to 5, so the cache can tell which state the snapshot was built from
             // when it applies it.
-            long currentVersion = FixtureCache.Version;
+            long currentVersion = _fixturePresenterCache.Version;
             long newVersion = currentVersion + 1;
 
             // CPU-bound construction — safe off the main thread.
@@ -75,7 +75,7 @@ namespace RALBENOR.ViewModels {
 
             // Publish on main thread — the dictionary swap + AvaloniaList sync + RaisePropertyChanged.
             await TimingProvider.ExecuteInUIThreadAsync(() => {
-                FixtureCache.ApplySnapshotFromBackground(snapshot);
+                _fixturePresenterCache.ApplySnapshotFromBackground(snapshot);
             });
 
             sw.Stop();
@@ -197,16 +197,16 @@ namespace RALBENOR.ViewModels {
         public void UnsubscribeFromAllTheFaders() {
             // The keys are copied first, because UnsubscribeFromFader removes entries from this
             // dictionary while it is being walked.
-            foreach (IFaderViewModel fader in faderSubscriptions.Keys.ToArray()) {
+            foreach (IFaderViewModel fader in jf.Keys.ToArray()) {
                 UnsubscribeFromFader(fader);
             }
         }
 
         private void UnsubscribeFromFader(IFaderViewModel fader) {
-            fader.OnClick -= OnFaderClick;
+            fader.OnClick -= HandleFaderClick;
             fader.OnDoubleClick -= OnFaderDoubleClick;
             fader.ValueMoveEvent -= OnFaderValueMove;
-            if (faderSubscriptions.Remove(fader, out var subscriptions)) {
+            if (jf.Remove(fader, out var subscriptions)) {
                 subscriptions.Dispose();
             }
         }
@@ -252,7 +252,7 @@ namespace RALBENOR.ViewModels {
         }
 
         public void OnFavouriteClick(FixturePresenter fixture, PointerPressedEventArgs e) {
-            FixtureCache?.Select([fixture.InstanceId]);
+            _fixturePresenterCache?.Select([fixture.InstanceId]);
             SelectedFavouriteFixture = fixture;
             NodeBrowserProvider.SelectedNode = null;
         }
@@ -262,7 +262,7 @@ namespace RALBENOR.ViewModels {
 
             // Presenters are unflagged by id, name and mode, while the favourites list is filtered
             // by instance id, so every instance of the same definition loses its flag.
-            FixtureCache
+            _fixturePresenterCache
                 ?.Presenters.Values.Where(f => f.ID == id && f.FriendlyName == name && f.Mode == mode)
                 .ForEach(f => f.IsFavourite = false);
 
@@ -287,7 +287,6 @@ namespace RALBENOR.ViewModels {
             RebuildFavouriteGroups();
         }
 
-        [MemberNotNull(nameof(ChangeLicenseCommand))]
         [MemberNotNull(nameof(RemoveAllSliders))]
         [MemberNotNull(nameof(ResetAllSlidersCommand))]
         [MemberNotNull(nameof(SetFavouriteCommand))]
@@ -296,7 +295,7 @@ namespace RALBENOR.ViewModels {
         [MemberNotNull(nameof(SaveBanksAndFixturesCommand))]
         [MemberNotNull(nameof(DeleteFixturesInUniverseCommand))]
         private void InitializeCommands() {
-            InitializeSetFixturesToAverageSizeCommand();
+            // SetFixturesToAverageSizeCommand: neither the command, its SetFixturesToAverageSize action nor a binding exists; leftover left out.
 
             // Both commands share the name ResetAllSliders but call different overloads. The one
             // here resets the faders chosen by HandleFaderOperationAsync, and the next one resets
@@ -305,20 +304,12 @@ namespace RALBENOR.ViewModels {
             ResetAllSlidersCommand = BuildReactiveCommand(async (t) => ResetAllSliders(await GetSelectedFaders(t)));
             SetFavouriteCommand = ReactiveCommand.Create<Node>(OnFavouriteClick);
             RemoveFromFavouritesCommand = ReactiveCommand.Create<FixturePresenter>(OnRemoveFromFavourite);
-            DeleteFixtureCommand = ReactiveCommand.Create<FixturePresenter>(OnDeleteFixture);
+            DeleteFixtureCommand = ReactiveCommand.Create<FixturePresenter>(OnDeleteFixtureRequested);
             InitializeCreateNewFixtureFromSelectedDmxMappingsCommands();
             SelectUniverseCommand = ReactiveCommand.Create<FixturesUniverseDescription>(OnSelectUniverse);
-            SelectUniverseViewCommand = BuildReactiveCommand(() => FixturesViewDisplayMode = FixturesViewDisplayMode.Universe);
-            SelectChannelViewCommand = BuildReactiveCommand(() => FixturesViewDisplayMode = FixturesViewDisplayMode.Channel);
+            SelectUniverseViewCommand = BuildReactiveCommand(SwitchToUniverseView);
+            SelectChannelViewCommand = BuildReactiveCommand(() => SelectedViewMode = ViewModes.FirstOrDefault(v => v.Value?.InitialValue == FixturesViewMode.ChannelView));
             DeleteFixturesInUniverseCommand = BuildReactiveCommand(DeleteFixturesInUniverse);
-        }
-
-        [MemberNotNull(nameof(SetFixturesToAverageSizeCommand))]
-        private void InitializeSetFixturesToAverageSizeCommand() {
-            var cmd = ReactiveCommand.Create(SetFixturesToAverageSize);
-            LogExceptions(cmd);
-
-            SetFixturesToAverageSizeCommand = cmd;
         }
 
         [MemberNotNull(nameof(SaveBanksAndFixturesCommand))]
@@ -361,7 +352,7 @@ namespace RALBENOR.ViewModels {
         private void RemoveFixtureFromFavourites(Node node) {
             node.IsFavourite = false;
             // The indexer lookup needs the node's id to be in the presenter cache.
-            var fixture = PresenterCache[node.Id];
+            var fixture = fy[node.Id];
             OnRemoveFromFavourite(fixture);
         }
 
@@ -420,7 +411,7 @@ namespace RALBENOR.ViewModels {
         private void SubscribeToPropertyChanged(bool throttle) {
             // Skip(1) drops the value WhenAnyValue sends at once on subscribing, so only real
             // scale changes are handled.
-            this.WhenAnyValue(v => v.FaderScale).Skip(1).Subscribe(OnFaderScaleChanged).DisposeWith(Disposables);
+            this.WhenAnyValue(v => v.FaderScale).Skip(1).Subscribe(HandleFaderHeightChanged).DisposeWith(Disposables);
             Services.ConfigurationStore.StateChanged.ObserveOn(RxApp.MainThreadScheduler).Subscribe(OnStateChanged).DisposeWith(Disposables);
 
             var selectedDmxMappingsPropertyChangedObservable = dmxSelectionChanged.AsObservable();
@@ -446,19 +437,19 @@ namespace RALBENOR.ViewModels {
             }
 
             {
-                if (FixtureCache is not null) {
-                    FixtureCache.SelectionChanged += OnCacheSelectionChanged;
-                    if (AudioManager is not null) {
+                if (_fixturePresenterCache is not null) {
+                    _fixturePresenterCache.SelectionChanged += OnCacheSelectionChanged;
+                    if (_uiTickService is not null) {
                         // Setting this to -1 makes the first frame callback always differ from the
                         // cache version, so the first diff runs even when the cache has never been
                         // rebuilt.
                         lastSelectionVersion = -1;
-                        selectionEffectRegistration = AudioManager.OnFrame(OnSelectionVersionChanged);
+                        selectionEffectRegistration = _uiTickService.OnFrame(OnSelectionVersionChanged);
                     }
                 }
             }
 
-            this.WhenAnyValue(o => o.FixtureInformation).Subscribe(OnFixtureInformationChanged).DisposeWith(Disposables);
+            this.WhenAnyValue(o => o.FixtureInformation).Subscribe(HandleFixtureInformationUpdated).DisposeWith(Disposables);
         }
 
         private void OnCacheSelectionChanged(FixtureSelectionChangedEventArgs e) {
@@ -466,7 +457,7 @@ namespace RALBENOR.ViewModels {
             // thread. Exceptions from that update are not passed back to the caller.
             Utils.Utils.FireAndForget(TimingProvider.ExecuteInUIThreadAsync(() => {
                 UpdateFaderViewModelFaders();
-            }));
+            }, CancellationToken.None));
         }
 
         private void UpdateFaderViewModelFaders() {
@@ -494,24 +485,24 @@ namespace RALBENOR.ViewModels {
             var fixture = primary.Record;
             FixtureDisplayName = $"{primary.FriendlyName} ({fixture.ChannelCount}CH)";
             FixtureAddressDisplay = $"U{fixture.Universe}:{fixture.StartChannel}";
-            IsCustomFixture = fixture.Source == FixtureSource.Custom;
+            IsCustomFixture = fixture.Source == FixtureSource.Manual;
             ChannelItems = fixture.Channels.Select(c => new FixtureChannelItemViewModel(c)).ToList();
         }
 
         private void OnSelectionVersionChanged() {
-            if (FixtureCache is null)
+            if (_fixturePresenterCache is null)
                 return;
 
             // This runs on every audio frame, so an unchanged cache version returns at once and no
             // snapshot diff is done per frame.
-            long version = FixtureCache.Version;
+            long version = _fixturePresenterCache.Version;
             if (version == lastSelectionVersion)
                 return;
 
             lastSelectionVersion = version;
 
             // Diff snapshots: added/removed fixtures are those whose presenter reference differs or is absent.
-            FixturePresenterSnapshot currentSnapshot = FixtureCache.CurrentSnapshot;
+            FixturePresenterSnapshot currentSnapshot = _fixturePresenterCache.CurrentSnapshot;
 
             List<Guid>? removed = null;
             List<FixturePresenter>? addedPresenters = null;
@@ -586,7 +577,7 @@ namespace RALBENOR.ViewModels {
         }
 
         private void OnFixtureSelectionOnPatchChanged() {
-            var selectionView = FixtureCache as ISelectionView;
+            var selectionView = _fixturePresenterCache as ISelectionView;
             var selectedIds = selectionView?.SelectedFixtureIds;
             if (selectedIds is null)
                 return;

@@ -18,43 +18,6 @@ public partial class FixturesViewModel :
     IFixturePatcher
 {
     /// <summary>
-    /// Imports shared custom fixtures from a file the user picks, then reports how many were added
-    /// and refreshes the panel.
-    /// </summary>
-    private async Task ImportCustomFixturesAsync(CancellationToken cancellationToken)
-    {
-        var fileName = Localization.FindLocalizedStringOrReturnTheKey("CustomFixtures");
-        var filter = _customFixtureFormat.CustomFixtureShareFileExtension;
-        var files = await Services.DialogManager.ShowBrowseFileDialogAsync(fileName, filter, cancellationToken).ConfigureAwait(false);
-        
-        // A cancelled dialog, an empty file or a result that cannot be converted ends the import
-        // with no message.
-        if (string.IsNullOrEmpty(files))
-            return;
-
-        var jsonText = await _fileSystem.ReadAllTextAsync(files, cancellationToken).ConfigureAwait(false);
-        if (string.IsNullOrEmpty(jsonText))
-            return;
-
-        var customFixtures = _customFixtureConverter.ConvertJsonToCustomFixtures(jsonText);
-        if (customFixtures == null)
-            return;
-
-        int importedCount = 0;
-        foreach (var customFixture in customFixtures)
-        {
-            // AddOrReplace lets an existing fixture be overwritten on re-import; a replaced
-            // fixture still counts as imported.
-            await CustomFixtureProvider.AddOrReplaceAsync(customFixture, cancellationToken).ConfigureAwait(false);
-            importedCount++;
-        }
-
-        await ShowCustomFixturesImportedAsync(importedCount, cancellationToken).ConfigureAwait(false);
-
-        CustomFixturesPanel.RefreshList();
-    }
-
-    /// <summary>
     /// Builds a presenter's fader mappings the first time it is opened; calling it again once it is
     /// initialized does nothing.
     /// </summary>
@@ -139,7 +102,7 @@ public partial class FixturesViewModel :
             // request.
             if (!presenters.Any())
             {
-                var presenter = PresenterCache?.Presenters.Values.FirstOrDefault(p => p.Identifier == fixtureIdentifier);
+                var presenter = _fixturePresenterCache?.Presenters.Values.FirstOrDefault(p => p.Identifier == fixtureIdentifier);
                 if (presenter != null)
                     presenters = new[] { presenter };
             }
@@ -152,7 +115,7 @@ public partial class FixturesViewModel :
             var count = presenters.Count();
             await DeleteFixturesAsync(presenters).ConfigureAwait(false);
 
-            TrackFixtureEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixtureDeleted,
+            TrackFaderGroupEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixtureDeleted,
                 "patch", new Dictionary<string, object>
                 {
                     ["count"] = count
@@ -198,7 +161,7 @@ public partial class FixturesViewModel :
             var universeNum = universe.UniverseNumber;
             await DeleteFixturesAsync(universeFixtures);
 
-            TrackFixtureEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixturesInUniverseDeleted,
+            TrackFaderGroupEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixturesInUniverseDeleted,
                 "patch", new Dictionary<string, object>
                 {
                     ["count"] = count,
@@ -209,7 +172,7 @@ public partial class FixturesViewModel :
 
     private async void OnDeleteAllFixturesRequested()
     {
-        var hasPresenters = PresenterCache?.Presenters.Values.Any() ?? false;
+        var hasPresenters = _fixturePresenterCache?.Presenters.Values.Any() ?? false;
         if (!hasPresenters)
             return;
 
@@ -231,7 +194,7 @@ public partial class FixturesViewModel :
         {
             // Read the presenters again after the dialog, so the delete uses the cache as it
             // stands now.
-            var presenters = PresenterCache?.Presenters.Values.ToList();
+            var presenters = _fixturePresenterCache?.Presenters.Values.ToList();
             await DeleteFixturesAsync(presenters);
         }
     }
@@ -245,7 +208,7 @@ public partial class FixturesViewModel :
             // Fallback order is the selected fixtures, then the fixtures in the selection, then
             // the presenter passed in.
             if (!presenters.Any())
-                presenters = GetFixturesInSelection();
+                presenters = GetSelectedFixtures();
 
             if (!presenters.Any() && currentPresenter != null)
                 presenters = new[] { currentPresenter };

@@ -210,14 +210,24 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         LogInfo(message);
     }
 
-    private void FixtureClickCommand_Execute(FixtureClick obj) => ga.Click(obj.Fixture, KindOfSelect(obj.Modifiers));
+    /// <summary>
+    /// Implementation of IRalbenorLogger interface - the ids of the given faders, joined by "; "
+    /// </summary>
+    public string ConvertFadersToMessage(IEnumerable<IFaderViewModel> faders)
+    {
+        Guard.IsNotNull(faders);
+
+        return string.Join("; ", faders.Select(f => f.Id.ToString()));
+    }
+
+    private void FixtureClickCommand_Execute(FixtureClick obj) => _fixtureSelection.Click(obj.Fixture, KindOfSelect(obj.Modifiers));
     
     /// <summary>
     /// Handles a click on a fixture card, using the grid order for range selection.
     /// </summary>
     public void ClickSpan(Guid fixture, global::Avalonia.Input.KeyModifiers modifiers, IReadOnlyList<Guid> gridOrder)
     {
-        ga.Click(fixture, KindOfSelect(modifiers), gridOrder);
+        _fixtureSelection.Click(fixture, KindOfSelect(modifiers), gridOrder);
 
         // Selection changes affect whether duplication is allowed, so the command state is
         // refreshed after each click.
@@ -245,7 +255,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     public Task UnpatchAsync(Guid fixtureId)
     {
         // This does nothing when the presenter map is absent or no presenter has this id.
-        FixturePresenter? fixture = (fz?.Presenters.Values.FirstOrDefault(f => f.FixtureId == fixtureId));
+        FixturePresenter? fixture = (_fixturePresenterCache?.Presenters.Values.FirstOrDefault(f => f.FixtureId == fixtureId));
         if (fixture != null)
         {
             return DeleteFixturesAsync([fixture]);
@@ -314,7 +324,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             })
             .ToArray();
         
-        var result = await gg.ExecuteAsync(
+        var result = await _commandManager.ExecuteAsync(
             new RemoveFixturesAndRebuildStatesCommand(this.Services, presenterFixtures), CancellationToken.None);
         return result.Success;
     }
@@ -436,8 +446,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         int endOffset = startOffset + mappingSize - 1;
         int startAddress = MidiUtils.ConvertOffsetToHumanReadableIndex(startOffset);
         int endAddress = MidiUtils.ConvertOffsetToHumanReadableIndex(endOffset);
-        int startUniverse = faderAssignmentControl.GetUniverseNumber(startAddress);
-        int endUniverse = faderAssignmentControl.GetUniverseNumber(endAddress);
+        int startUniverse = _assistant.GetUniverseNumber(startAddress);
+        int endUniverse = _assistant.GetUniverseNumber(endAddress);
 
         // The range is free only if it stays inside one universe and ends before the last cell;
         // any other case counts as busy without scanning. Example: startOffset 510 with size 4
@@ -675,14 +685,14 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return Task.CompletedTask;
         }
 
-        return gg.ExecuteAsync(
+        return _commandManager.ExecuteAsync(
             new BundleUndoCommand(this.Services.Dispatcher, new RenameFixtureBundle(guid, newName)),
             CancellationToken.None);
     }
     
     private void MapMultipleFadersViaVst(Guid chosenId)
     {
-        IReadOnlyList<IFaderViewModel> selection = fz?.SelectedFixtures
+        IReadOnlyList<IFaderViewModel> selection = _fixturePresenterCache?.SelectedFixtures
             .SelectMany(f => f.DisplayFaders)
             .ToArray() ?? [];
         if (selection.Any())
@@ -769,10 +779,10 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         {
 
             // select this fader and unselect the others
-            fz?.SelectFaders([fader.Id], true);
+            _fixturePresenterCache?.SelectFaders([fader.Id], true);
 
             // Property value changed of selected, update the UI, there should only be one at this point.
-            selectedValues = faderAssignmentControl.SelectFadersToSetValue(SelectedFaders);
+            selectedValues = _assistant.SelectFadersToSetValue(SelectedFaders);
             if (selectedValues.Any())
             {
                 Services.DialogManager.ShowInputFaderValueDialog(selectedValues);
@@ -786,13 +796,13 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     private void OnFaderAction(IFaderViewModel selected)
     {
-        FixturePresenter? fixture = GetFixturePresenter(selected);
+        FixturePresenter? fixture = FindPresenterForFader(selected);
         if (fixture is null)
         {
             return;
         }
 
-        var fixtures = fz.Presenters.Values;
+        var fixtures = _fixturePresenterCache.Presenters.Values;
         // LED strips group with all LED strips. A fixture with no database id stands alone, and
         // any other fixture groups with fixtures of the same database id.
         IEnumerable<FixturePresenter> totalRestore = fixture.IsPureLedStrip
@@ -810,7 +820,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // The clicked fader is placed first, followed by the other selected fixtures' faders of
         // the same kind in card order. Passing false here, unlike the exclusive select in the
         // pointer handler, is what sets this gesture apart from that one.
-        fz.SelectFaders([.. new Guid[] { selected.Id }.Concat(chestedFixtureFaders)], false);
+        _fixturePresenterCache.SelectFaders([.. new Guid[] { selected.Id }.Concat(chestedFixtureFaders)], false);
 
         MainWindowViewModel.SelectedFader = selected;
 
@@ -820,7 +830,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             oscillationManager.Selected = null;
         }
 
-        MainWindowViewModel.OscillationType = OscillationTrackingType.None;
+        MainWindowViewModel.OscillationType = 0;
     }
 
     private void MapFaderViaVst(IFaderViewModel fader)

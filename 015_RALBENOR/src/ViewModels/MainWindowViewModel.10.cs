@@ -34,20 +34,20 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
 			UiLogger.LogException(ex);
-			ShowWarpErrorDialog(ex.Message);
+			ShowSaveFailedPill(ex.Message);
 			return;
 		}
 
-		ShowSaveCompletedDialog(editorWasOpen, pendingPrograms);
+		ShowSavedPill(editorWasOpen, pendingPrograms);
 	}
 
 	public async Task Undo()
 	{
-		await _history.UndoAsync();
+		await _commandManager.UndoAsync();
 	}
 
 	public async Task Redo()
 	{
-		await _history.RedoAsync();
+		await _commandManager.RedoAsync();
 	}
 }

@@ -36,7 +36,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                     {
                         Breadcrumbs.Drop("MIDI", "ChangeBankOrProgram.SelectBank");
                         await TimingProvider.ExecuteInUIThreadAsync(
-                            () => programVm.SelectedBank = selectedBank);
+                            () => programVm.SelectedBank = selectedBank, CancellationToken.None);
                         Breadcrumbs.Drop("MIDI", "ChangeBankOrProgram.BankSelected");
                     }
                 }
@@ -46,12 +46,12 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                 var programs = bankVm.Programs;
                 if (programChange.ProgramChangeType == Data.ProgramChangeType.Program)
                 {
-                    var selectedProgram = FindProgramByValue(programChange, programs);
+                    var selectedProgram = PreselectProgram(programChange, programs);
                     if (selectedProgram != null)
                     {
                         Breadcrumbs.Drop("MIDI", "ChangeBankOrProgram.SelectProgram");
                         await TimingProvider.ExecuteInUIThreadAsync(
-                            () => bankVm.SelectedProgram = selectedProgram);
+                            () => bankVm.SelectedProgram = selectedProgram, CancellationToken.None);
                         Breadcrumbs.Drop("MIDI", "ChangeBankOrProgram.ProgramSelected");
                     }
                 }
@@ -95,10 +95,10 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         var notificationText = Localization.FindLocalizedStringOrReturnTheKey("EnterNewGroupName");
         await Services.DialogManager.ShowInputAsync(
             title: notificationText,
-            inputDefaultText: string.Empty,
-            watermark: watermark,
+            message: string.Empty,
+            tip: watermark,
             okPressed: CreateNodeGroup,
-            cancelPressed: dialogParams => {},
+            cancelPressed: () => {},
             cancellationToken: token,
             okButtonText: "Create"
         ).ConfigureAwait(false);
@@ -159,7 +159,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         var listService = AutomationListService;
         if (listService == null) return;
         
-        var toRemove = GetSelectedVstEntryIds(parameter, listService.SelectedVstEntries);
+        var toRemove = TargetIdsOf(parameter, listService.SelectedVstEntries);
     
         if (toRemove.Count > 0)
         {
@@ -167,7 +167,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             // valid during removal.
             await listService.RemoveVstAutomationAsync(toRemove);
             listService.SelectedVstEntries.Clear();
-            RefreshAutomationAsync();
+            UpdateAutomationRoutesAction();
         }
     }
 
@@ -186,7 +186,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
         Breadcrumbs.Drop("MIDI", "ProgramTrigger.Select", source ?? selectedProgram.Name);
         await TimingProvider.ExecuteInUIThreadAsync(
-            () => bankVm.SelectedProgram = selectedProgram).ConfigureAwait(false);
+            () => bankVm.SelectedProgram = selectedProgram, CancellationToken.None).ConfigureAwait(false);
         Breadcrumbs.Drop("MIDI", "ProgramTrigger.Selected");
     }
 

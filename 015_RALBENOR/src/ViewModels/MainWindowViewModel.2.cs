@@ -7,6 +7,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Windows.Input;
 using RALBENOR.Avalonia.Views;
+using RALBENOR.Mutations;
 using RALBENOR.Mutations.Show;
 using RALBENOR.Utils.Extensions;
 using RalvoVo.Contracts.Analytics;
@@ -19,9 +20,9 @@ namespace RALBENOR.ViewModels
 	{
 		public FlexiblePanelOrder FlexiblePanelOrder
 		{
-			get => rd;
+			get => _panelOrder;
 			set =>
-				this.RaiseAndSetIfChanged(ref rd, value);
+				this.RaiseAndSetIfChanged(ref _panelOrder, value);
 		}
 
 		public bool ShowPercent
@@ -57,39 +58,38 @@ namespace RALBENOR.ViewModels
 
 					AppSettings.HideLedMappedFixtures = value;
 
-					sj
+					_fixtureLayoutService
 						?.UpdateHideLedMapped(value);
 				}
 			}
 		}
 
 		public RALBENOR.Data.IAppSettings AppSettings =>
-			jwk;
+			_appSettings;
 
 		private RALBENOR.Services.ISentryContextManager
 			SentryContextManager =>
-				th;
+				_sentryContextManager;
 
 		private RALBENOR.Data.ITempoCalculator TempoCalculator =>
-			ti;
+			_tempoCalculator;
 
 		public RALBENOR.ViewModels.Controls.FaderAttributes.
 			IFaderAttributeViewModel FaderAttributeViewModel =>
-				tj;
+				_faderAttributeViewModel;
 
-		public RALBENOR.ObveZa.ObveZaHost? ObveZa =>
-			tk;
+		// The 3-D visualiser is out of the build.
 
 		public RALBENOR.ViewModels.Controls.IOscillationLibraryViewModel
 			OscillationLibrary =>
-			tn;
+			_oscillationLibraryViewModel;
 
 		/// <summary>
 		/// Holds only while a live store exists; with no store every override flag reads false.
 		/// </summary>
 		private bool IsLiveOverride(
 			RALBENOR.Mutations.ILiveOverrideMutation mut) =>
-			ro is { } store
+			_configStore is { } store
 			&& RALBENOR.Mutations.LiveOverride.IsHeld(Services.ModeService.CurrentMode, mut, store.Current, store.Committed);
 
 		public bool IsOscillatorLiveOverride =>
@@ -118,12 +118,12 @@ namespace RALBENOR.ViewModels
 		{
 			// With no store the switch reads as enabled, and the setter then does nothing, so a
 			// bound toggle cannot drift from the store.
-			get => ro?.Current.IsOscillatorEnabled ?? true;
+			get => _configStore?.Current.IsOscillatorEnabled ?? true;
 			set
 			{
 				// The write is skipped when the value is unchanged, which keeps redundant bindings
 				// from pushing empty undo steps or duplicate analytics events.
-				if (ro is { } store
+				if (_configStore is { } store
 					&& store.Current.IsOscillatorEnabled != value)
 				{
 					ApplyAutomationSwitch(
@@ -133,7 +133,7 @@ namespace RALBENOR.ViewModels
 					// Raised by hand because the value lives in the store rather than in a backing
 					// field.
 					this.RaisePropertyChanged(nameof(IsOscillatorEnabled));
-					LogAnalyticsEvent(AnalyticsEvents.AutomationToggled,
+					TrackEvent(AnalyticsEvents.AutomationToggled,
 						"automation",
 						new Dictionary<string, object?>
 						{
@@ -147,10 +147,10 @@ namespace RALBENOR.ViewModels
 
 		public bool IsAudioEnabled
 		{
-			get => ro?.Current.IsAudioEnabled ?? true;
+			get => _configStore?.Current.IsAudioEnabled ?? true;
 			set
 			{
-				if (ro is { } store
+				if (_configStore is { } store
 					&& store.Current.IsAudioEnabled != value)
 				{
 					ApplyAutomationSwitch(
@@ -158,7 +158,7 @@ namespace RALBENOR.ViewModels
 						value
 					);
 					this.RaisePropertyChanged(nameof(IsAudioEnabled));
-					LogAnalyticsEvent(AnalyticsEvents.AutomationToggled,
+					TrackEvent(AnalyticsEvents.AutomationToggled,
 						"automation",
 						new Dictionary<string, object?>
 						{
@@ -172,10 +172,10 @@ namespace RALBENOR.ViewModels
 
 		public bool IsMidiEnabled
 		{
-			get => ro?.Current.IsMidiEnabled ?? true;
+			get => _configStore?.Current.IsMidiEnabled ?? true;
 			set
 			{
-				if (ro is { } store
+				if (_configStore is { } store
 					&& store.Current.IsMidiEnabled != value)
 				{
 					ApplyAutomationSwitch(
@@ -183,7 +183,7 @@ namespace RALBENOR.ViewModels
 						value
 					);
 					this.RaisePropertyChanged(nameof(IsMidiEnabled));
-					LogAnalyticsEvent(AnalyticsEvents.AutomationToggled,
+					TrackEvent(AnalyticsEvents.AutomationToggled,
 						"automation",
 						new Dictionary<string, object?>
 						{
@@ -197,10 +197,10 @@ namespace RALBENOR.ViewModels
 
 		public bool IsVstEnabled
 		{
-			get => ro?.Current.IsVstEnabled ?? true;
+			get => _configStore?.Current.IsVstEnabled ?? true;
 			set
 			{
-				if (ro is { } store
+				if (_configStore is { } store
 					&& store.Current.IsVstEnabled != value)
 				{
 					ApplyAutomationSwitch(
@@ -208,7 +208,7 @@ namespace RALBENOR.ViewModels
 						value
 					);
 					this.RaisePropertyChanged(nameof(IsVstEnabled));
-					LogAnalyticsEvent(AnalyticsEvents.AutomationToggled,
+					TrackEvent(AnalyticsEvents.AutomationToggled,
 						"automation",
 						new Dictionary<string, object?>
 						{
@@ -317,19 +317,19 @@ namespace RALBENOR.ViewModels
 		public string LiveTooltip =>
 			FormatShortcutTooltip(
 				"LiveEditPillLiveTooltip",
-				ShortcutService.Gestures.EnterLive
+				RALBENOR.Services.ShortcutService.Gestures.EnterLive
 			);
 
 		public string EditTooltip =>
 			FormatShortcutTooltip(
 				"LiveEditPillEditTooltip",
-				ShortcutService.Gestures.EnterEdit
+				RALBENOR.Services.ShortcutService.Gestures.EnterEdit
 			);
 
 		public string BlindTooltip =>
 			FormatShortcutTooltip(
 				"LiveEditBlindTooltip",
-				ShortcutService.Gestures.ToggleBlind
+				RALBENOR.Services.ShortcutService.Gestures.ToggleBlind
 			);
 
 		public string SaveFailedTooltip =>
@@ -380,7 +380,7 @@ namespace RALBENOR.ViewModels
 
 		public ICommand HoldMidiTurnedOnNotice =>
 			ui ??= ReactiveCommand.Create<bool>(
-				HoldNotice
+				PauseOrResumeMidiNotice
 			);
 
 		private void SetupVstLearnWorkaroundSubscription()
@@ -394,7 +394,7 @@ namespace RALBENOR.ViewModels
 
 			learnService.MapsRefused
 				.ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
-				.Subscribe(LogRefusedMaps)
+				.Subscribe(NotifyRefusedMaps)
 				.AddToCompositeDisposable(Disposables);
 		}
 
@@ -444,7 +444,7 @@ namespace RALBENOR.ViewModels
 			ud.Disposable = Observable
 				.Timer(delay, Services.Schedulers.Time)
 				.ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
-				.Subscribe(OnNoticeCountdownElapsed);
+				.Subscribe(OnMidiTurnedOnNoticeTimerElapsed);
 		}
 
 		private void DismissNotice()
@@ -489,7 +489,7 @@ namespace RALBENOR.ViewModels
 					TimeSpan.FromSeconds(2), Services.Schedulers.Time)
 				.ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
 				.Subscribe(
-					RevertSavedPill
+					OnSavedPillTimerElapsed
 				);
 		}
 
@@ -556,7 +556,7 @@ namespace RALBENOR.ViewModels
 
 		/// <summary>True when any program document is dirty. Drives pill visibility.</summary>
 		public bool IsAnyDirty =>
-			rp.IsAnyDirty;
+			_showPersistenceService.IsAnyDirty;
 
 		/// <summary>
 		/// Unsaved pill visible whenever there are dirty programs in edit mode.
@@ -574,8 +574,9 @@ namespace RALBENOR.ViewModels
 		/// <summary>
 		/// True while any DinPixie firmware update is running.
 		/// </summary>
+		// The DinPixie V2 / firmware types are out of the build.
 		public bool IsDinPixieFirmwareUpdateRunning =>
-			sa?.IsAnyRunning == true;
+			false;
 
 		public ICommand ClearOrHomeCommand
 		{
@@ -587,7 +588,7 @@ namespace RALBENOR.ViewModels
 		/// Number of fixtures currently selected.
 		/// </summary>
 		public int SelectedFixtureCount =>
-			jwf
+			_fixturePresenterCache
 				?.SelectedFixtureIds.Count
 			?? 0;
 

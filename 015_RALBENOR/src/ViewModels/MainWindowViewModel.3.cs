@@ -23,7 +23,6 @@ using RALBENOR.Mutations.DevicePatch;
 using RALBENOR.Mutations.Fixture;
 using RALBENOR.Output;
 using RALBENOR.Output.Firmware;
-using RALBENOR.Output.ProManaged.DinPixie.V2;
 using RALBENOR.Services;
 using RALBENOR.Visualiser;
 using RALBENOR.ViewModels;
@@ -53,28 +52,28 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 {
     private void InitializeModeCommands()
     {
-        ToggleModeCommand = ReactiveCommand.CreateFromTask(ToggleModeAsync);
+        ToggleModeCommand = ReactiveCommand.CreateFromTask(ToggleEditModeAsync);
 
         // Save is enabled only while something is dirty; the live signal is seeded with the
         // current IsAnyDirty so the button is right before the first change arrives, and
         // DistinctUntilChanged stops repeated identical values from re-raising CanExecuteChanged.
-        var canSave = rp.IsAnyDirtyChanged
-            .Select(IsAnyDirtyFromSignal)
-            .StartWith(rp.IsAnyDirty)
+        var canSave = _showPersistenceService.IsAnyDirtyChanged
+            .Select(HasUnsavedChanges)
+            .StartWith(_showPersistenceService.IsAnyDirty)
             .DistinctUntilChanged();
-        var saveCommand = ReactiveCommand.CreateFromTask(SaveAsync, canSave);
+        var saveCommand = ReactiveCommand.CreateFromTask(SaveState, canSave);
         this.LogExceptions(saveCommand);
         SaveCommand = saveCommand;
 
-        DismissSaveFailedCommand = ReactiveCommand.Create(DismissSaveFailed);
+        DismissSaveFailedCommand = ReactiveCommand.Create(DismissSaveFailedPill);
         // ub is tied to this view model's lifetime and disposed with the other subscriptions.
         ub.AddToCompositeDisposable(Disposables);
         this.WhenAnyValue(x => x.LastSavedText)
-            .Subscribe(OnLastSavedTextChanged)
+            .Subscribe(OnSaveShortcutChanged)
             .AddToCompositeDisposable(Disposables);
 
-        EnterEditCommand = ReactiveCommand.Create(EnterEdit);
-        EnterLiveCommand = ReactiveCommand.CreateFromTask(EnterLiveAsync);
+        EnterEditCommand = ReactiveCommand.Create(EnterEditMode);
+        EnterLiveCommand = ReactiveCommand.CreateFromTask(ConfirmExitEditorAsync);
 
         // Blind can be toggled only in edit mode. The starting value comes from IsInEditMode, and
         // the result is marshalled to the main thread because the command's CanExecute drives
@@ -89,36 +88,36 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         DismissLiveJumpNoticeCommand = ReactiveCommand.Create(DismissLiveJumpNotice);
         ModeService.LiveOutputJumped
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnLiveOutputJumped)
+            .Subscribe(ShowLiveJumpNotice)
             .AddToCompositeDisposable(Disposables);
 
         ReviewChangesCommand = ReactiveCommand.CreateFromTask(ReviewChangesAsync);
         ShowFadersCommand = ReactiveCommand.Create(ShowFaders);
         ShowVisualiserCommand = ReactiveCommand.Create(ShowVisualiser);
-        ClearOrHomeCommand = ReactiveCommand.Create(ClearOrHome);
+        ClearOrHomeCommand = ReactiveCommand.Create(ClearFaderState);
 
         ModeService.ModeChanged
             .Subscribe(OnModeChanged)
             .AddToCompositeDisposable(Disposables);
         Services.Dispatcher.LogChanged
-            .Subscribe(OnDispatcherLogChanged)
+            .Subscribe(OnCarryQueueChanged)
             .AddToCompositeDisposable(Disposables);
         // Skip(1) ignores the value WhenAnyValue emits on subscription, so the handler runs only
         // when the strings actually change.
         this.WhenAnyValue(x => x.LocalizationStrings)
             .Skip(1)
-            .Subscribe(OnLocalizationStringsChanged)
+            .Subscribe(OnLocalizationChanged)
             .AddToCompositeDisposable(Disposables);
 
         // Both state streams exist only when ro is present; without it no automation or fader
         // change notifications are raised.
-        if (ro is not null)
+        if (_configStore is not null)
         {
             // Each state change is reduced to the live automation layer, then Scan keeps the
             // (previous, current) pair so only automation ids that differ from the last layer are
             // handed on. The seed pairs a null previous with an empty layer, so the first real
             // layer is compared against nothing.
-            ro.StateChanged
+            _configStore.StateChanged
                 .Select(SelectLiveAutomation)
                 .DistinctUntilChanged()
                 .Scan(((LiveAutomationLayer?)null, new LiveAutomationLayer()), ShiftLiveAutomation)
@@ -132,7 +131,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             // current list, Scan shifts each new fader list into the current slot, and only
             // changed fader states reach the UI thread. Emissions with no changes are dropped
             // before the thread hop.
-            ro.StateChanged
+            _configStore.StateChanged
                 .Select(SelectFaderStates)
                 .DistinctUntilChanged()
                 .Scan(((IReadOnlyList<FaderState>?)null, (IReadOnlyList<FaderState>)Array.Empty<FaderState>()), ShiftFaderStates)
@@ -146,18 +145,18 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         ModeService.WorkingReverted
             .Subscribe(OnWorkingReverted)
             .AddToCompositeDisposable(Disposables);
-        rp.IsAnyDirtyChanged
-            .Subscribe(OnIsAnyDirtyChanged)
+        _showPersistenceService.IsAnyDirtyChanged
+            .Subscribe(OnDirtyProgramsChanged)
             .AddToCompositeDisposable(Disposables);
 
         // The SelectionChanged handler is attached by hand, so a disposable that detaches it is
         // added to Disposables. Disposing the view model then unhooks it together with the group
         // projection.
-        if (jwf is not null)
+        if (_fixturePresenterCache is not null)
         {
-            jwf.SelectionChanged += OnFixtureSelectionChanged;
-            Disposable.Create(DetachFixtureSelection).AddToCompositeDisposable(Disposables);
-            un = new GroupSelectionProjection(jwf, GetLogicalGroups);
+            _fixturePresenterCache.SelectionChanged += OnSelectionChanged;
+            Disposable.Create(UnsubscribeFixturePresenterCache).AddToCompositeDisposable(Disposables);
+            un = new GroupSelectionProjection(_fixturePresenterCache, FixtureManagerGroupsCompat);
             un.AddToCompositeDisposable(Disposables);
         }
     }
@@ -213,18 +212,18 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ReactiveCommand<Unit, Unit> SetOutputDeviceLoggerToOutputServiceCommand { get => vf; private set => vf = value; }
     public ReactiveCommand<Unit, Unit> IncreaseSpeedCommand { get => vg; private set => vg = value; }
     public ReactiveCommand<Unit, Unit> DecreaseSpeedCommand { get => vh; private set => vh = value; }
-    public PalettesPanelViewModel Palettes => vi;
-    public GroupsPanelViewModel GroupsPanel => vj;
-    public RALBENOR.Visualiser.AimAtPoint Aim => vk;
+    public PalettesPanelViewModel Palettes => _palettesPanelViewModel;
+    public GroupsPanelViewModel GroupsPanel => _groupsPanelViewModel;
+    // The 3-D visualiser is out of the build.
     public ICommand MoveGroupCommand => vl;
     public async Task GroupNewAsync(string tip, System.Threading.CancellationToken cancellationToken)
     {
-        await _groups.NewAsync(tip, _fixtureDrawingViewModel.SelectedFixtures, cancellationToken: cancellationToken);
+        await OnCreateGroupFromSelected(cancellationToken, tip);
     }
 
     public void AddGroup(string groupName, FixturePresenter[] fixtures)
     {
-        var fixtureIds = fixtures.Select(fixture => fixture.UID).ToList();
+        var fixtureIds = fixtures.Select(fixture => fixture.FixtureId).ToList();
 
         var group = new FixtureGroupRecord
         {
@@ -235,7 +234,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
         // The group is added through an undoable bundle and not awaited. The caller returns before
         // the dispatcher applies it, so the group is not visible right away.
-        Utils.Utils.FireAndForget(jwd.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, new MakeGroupBundle(group))));
+        Utils.Utils.FireAndForget(_commandManager.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, new MakeGroupBundle(group))));
     }
     public ReactiveCommand<Unit, Unit> GroupDeleteCommand { get => vm; private set => vm = value; }
     public ReactiveCommand<Unit, Unit> UnselectAllCommand { get => vn; private set => vn = value; }
@@ -248,7 +247,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ICommand AddOneBeatCommand => vs;
     private void addOneBeatCommand_Impl()
     {
-        Master.AddOneBeat();
+        TempoCalculator.AddOneBeat();
         TrackEvent(AnalyticsEvents.MasterBpmTapped, "masters");
     }
     public IEnumerable<IFaderViewModel> GetFadersForAddOrRemoveToOscillation(IFaderViewModel fader)
@@ -306,7 +305,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ICommand AddOscillationToLibraryCommand => vw;
     private async Task addOscillationToLibraryCommand_Impl(CancellationToken a)
     {
-        await oscillationMenu.AddNewExtAsync(nameof(Localization.Oscillation), cancellationToken: a);
+        // The selected oscillation goes into the library under a name asked for in a dialog.
+        if (OscillationManager?.Selected is { } selected)
+        {
+            await OscillationLibrary.AddAsync(selected, a);
+        }
     }
     /// <summary>
     /// The order matters here. The preferences view model must exist before the property change is
@@ -315,12 +318,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     /// </summary>
     public void CompleteDeferredInitialization()
     {
-        sw = new RALBENOR.Dialogs.PreferencesModelView(Services, "Preferences", string.Empty, AudioControl, null, null);
+        _preferencesViewModelView = new RALBENOR.Dialogs.PreferencesModelView(Services, "Preferences", string.Empty, AudioControl, null, null);
         this.RaisePropertyChanged(nameof(PreferencesViewModel));
-        Services.DialogManager.OpenPreferencesAtDevice = ShowPreferencesAtDevice;
+        Services.DialogManager.OpenPreferencesAtDevice = HandleDeviceEditRequested;
         StartDeferredServices();
-        ru = new RALBENOR.Output.Firmware.DeviceInterrogationService(OutputService.DeviceRegistry, Services.DevicePatchStore, Services.Dispatcher, DinPixieUnitRegistry.Instance);
-        rv = new RALBENOR.Services.FirmwareNotificationHandler(ru, Services.NotificationService, OnFirmwareNotificationAction);
+        // The DinPixie V2 / firmware types are out of the build (the device interrogation service and its firmware notification handler).
         // Connection toasts are wired only after loading is complete, and ShouldShowDeviceToast
         // decides whether each one appears.
         rw = new RALBENOR.Services.DeviceConnectedToasts(OutputService.DeviceRegistry, Services.NotificationService, OnConnectedDeviceToastClicked, ShouldShowDeviceToast);

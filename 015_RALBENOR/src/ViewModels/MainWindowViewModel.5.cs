@@ -85,24 +85,24 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             // Drops the previous provider's device watcher and toast subscriptions before new ones
             // are created, so switching provider repeatedly never leaves two watchers or two toast
             // sources alive.
-            _midiDeviceWatcherSubscription?.Dispose();
-            _midiPluginToasts?.Dispose();
+            _midiDeviceProvider?.Dispose();
+            _midiPlugInToasts?.Dispose();
             MidiDeviceProvider newProvider = new(OutputService, new OutputDeviceClassificator(),
               Services.DevicePatchStore,
-              App.g.GetRequiredService<IMidiDeviceWatcher>());
+              App.ServiceProvider.GetRequiredService<IMidiDeviceWatcher>());
             // The provider itself is the disposable held for the watcher, so the next call to this
             // method disposes it.
-            _midiDeviceWatcherSubscription = newProvider;
+            _midiDeviceProvider = newProvider;
             var midiService = Services.MidiServiceFactory.Create(selectedMidiProvider1, midiConfig, newProvider);
             // Both the preferences page and this view model receive the same instance, so they
             // always talk to one MIDI service.
             PreferencesViewModel.MidiService = midiService;
             MidiService = midiService;
 
-            _midiPluginToasts = new MidiPlugInToasts(midiService, Services.NotificationService,
+            _midiPlugInToasts = new MidiPlugInToasts(midiService, Services.NotificationService,
               () => SyncFixturesFromCache());
 
-            var midiInput = App.g.GetRequiredService<IMidiInputService>();
+            var midiInput = App.ServiceProvider.GetRequiredService<IMidiInputService>();
             // The cast yields null when the created service is not a message source, and that null
             // is what is handed to the input service.
             midiInput.SetSource(midiService as IMidiMessageSource);
@@ -127,8 +127,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
                 // for both the refresh and ChangeFaders.
                 IReadOnlyList<FixturePresenter> selectedFixtures = selectedFP as IReadOnlyList<FixturePresenter> ??
                                                                    selectedFP.ToList();
-                FaderRefresh.FromShowState(selectedFixtures.SelectMany(fp => fp.AllFadersForAttributes),
-                  _extensionsCanvasPlanner?.Current, _renderStateHistoryStore.Current.Fixtures);
+                FaderRefresh.FromShowState(selectedFixtures.SelectMany(fp => fp.Faders),
+                  _configStore?.Current, _fixtureStore.Current.Fixtures);
                 FaderAttributeViewModel.ChangeFaders(selectedFixtures);
             }
         }
@@ -210,10 +210,10 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(SelectedOscillationChanged),
           manager.WhenAnyValue(o => o.Selected)
-            .Select(osc => osc != null ? osc.WhenAnyValue(o => o.Waveform) : Observable.Return<OscillationFunc?>(null))
+            .Select(osc => osc != null ? osc.WhenAnyValue(o => o.Func).Select(f => (OscillationFunc?)f) : Observable.Return<OscillationFunc?>(null))
             .Switch()
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(wave => SelectedWaveForm = wave?.Name),
+            .Subscribe(wave => SelectedWaveForm = wave?.ToString()),
           manager.WhenAnyValue(o => o.Selected)
             .Select(osc => osc != null ? osc.WhenAnyValue(o => o.Speed).Select(s => (double?)s) : Observable.Return<double?>(null))
             .Switch()
@@ -283,23 +283,22 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // Which main-area panels are shown is decided in one place from the tab, fixture presence,
         // learning state and the visualiser switch.
         RALBENOR.Visualiser.MainAreaVisibility d = RALBENOR.Visualiser.MainAreaVisibility.Decide(
-          isFaderTab: TabSelectedIndex == 0,
-          hasFixtures: (_presenterList?.Count ?? 0) > 0,
+          onMain: TabSelectedIndex == 0,
+          hasFixtures: (_fixturePresenterCache?.Count ?? 0) > 0,
           automationLearning: AutomationLearning,
-          visualiserSwitchedOn: AppSettings.ShowVisualiser);
+          visualiserWanted: AppSettings.ShowVisualiser);
 
         IsFadersGridVisible = d.Faders;
         IsVisualiserVisible = d.Visualiser;
         IsQuickStartGridVisible = d.QuickStart;
         IsMainViewSwitchVisible = d.SwitchShown;
-        CanShowVisualiser = RALBENOR.Visualiser.MainAreaVisibility.CanShowVisualiser(hasFixtures: (_presenterList?.Count ?? 0) > 0);
+        CanShowVisualiser = RALBENOR.Visualiser.MainAreaVisibility.CanShowVisualiser(hasFixtures: (_fixturePresenterCache?.Count ?? 0) > 0);
 
         // Once the visualiser is hidden, the active aim is ended and the visualiser is told it is
         // hidden.
         if (!d.Visualiser)
         {
-            Aim?.End();
-            Visualiser?.Hidden();
+            // The 3-D visualiser is out of the build.
         }
     }
 
@@ -331,7 +330,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
     {
         // Per-show UI state is reset before the new show is attached, so nothing from the previous
         // show carries over.
-        ObveZa.End();
+        // The 3-D visualiser is out of the build.
         SelectedFader = null;
         Palettes?.StartFresh();
         GroupsPanel?.StartFresh();
@@ -364,7 +363,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // loading.
         try
         {
-            var analytics = App.g.GetRequiredService<IAnalyticsService>();
+            var analytics = App.ServiceProvider.GetRequiredService<IAnalyticsService>();
             int programCount = 0;
             foreach (var b in bpvm.Banks) programCount += b.Programs.Count;
             analytics.Track(AnalyticsEvents.ShowLoaded, new Dictionary<string, object>
@@ -374,8 +373,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
                 ["program_count"] = programCount
             });
 
-            App.g.GetRequiredService<ProjectLoader>().TrackProjectMetrics(
-                _renderStateHistoryStore.GetAllFixtures());
+            // ProjectLoader (and its TrackProjectMetrics) exists in no file of the tree; that metric is not sent.
         }
         catch { }
     }
@@ -398,18 +396,18 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
 
         if (loadedShow is not null)
         {
-            if (_presenterList is not null && _visualizeFixturesTimer is not null)
+            if (_fixturePresenterCache is not null && _uiTickService is not null)
             {
                 // Setting the version to -1 forces the first frame to sync, because no real
                 // version equals it.
                 _lastRenderedPresenterListVersion = -1;
-                _visualizeFixturesTimer.OnFrame(SyncFixturesFromCache).DisposeWith(sessionLifetime);
+                _uiTickService.OnFrame(SyncFixturesFromCache).DisposeWith(sessionLifetime);
             }
             string midiMappingPath = Path.Combine(AppConstraints.ShowsPath, loadedShow.Name, AppConstraints.MidiMappingPath);
             // The legacy mapping file is optional; a missing, empty or unreadable result skips the
             // migration.
-            MidiControlState[]? midiControls = File.Exists(midiMappingPath) ? _showSerializer?.Deserialize<MidiControlState[]>(midiMappingPath) : null;
-            if (midiControls is { Length: > 0 }) MidiMappingStore.MigrateLegacyMappings(midiControls);
+            MidiControlState[]? midiControls = File.Exists(midiMappingPath) ? (_storageService as RALBENOR.Utils.StorageService)?.Deserialize<MidiControlState[]>(midiMappingPath) : null;
+            if (midiControls is { Length: > 0 }) _globalAutomationService.MigrateLegacyMappings(midiControls);
 
             // Throttled to 25 ms so that a burst of fader count changes cleans empty groups only
             // once.
@@ -419,7 +417,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
               .Subscribe(_ => RemoveEmptyGroups())
               .DisposeWith(sessionLifetime);
 
-            var existingGroups = _renderStateHistoryStore.GetAllGroups();
+            var existingGroups = _fixtureStore.GetAllGroups();
             ClaudeDebugLog.Write($"[AttachShow] Populating FixtureManagerGroups from store: {existingGroups.Count} groups");
             foreach (FixtureGroupRecord group in existingGroups)
             {
@@ -430,16 +428,16 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             }
             ClaudeDebugLog.Write($"[AttachShow] FixtureManagerGroups.Count = {FixtureManagerGroups.Count}");
 
-            _visualizeFixturesResetCache?.RefreshAll();
+            un?.RefreshAll();
             RebuildGroupLearnTargets();
 
             // Keep the group view models in sync with the store's group changes.
-            _renderStateHistoryStore.StateChanged
+            _fixtureStore.StateChanged
               .WithDiff()
-              .Where(diff => diff.Groups.Removed.Length > 0
-                          || diff.Groups.Updated.Length > 0
-                          || diff.GroupMembershipChanged)
-              .Subscribe(diff => ApplyStoreGroupChange(diff.Groups))
+              .Where(diff => diff.AddedGroups.Count > 0
+                          || diff.RemovedGroups.Count > 0
+                          || diff.UpdatedGroups.Count > 0)
+              .Subscribe(OnFixtureRepositoryChangeOnControlLoop)
               .DisposeWith(sessionLifetime);
         }
 
@@ -460,13 +458,13 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
 
     private void SyncFixturesFromCache()
     {
-        if (_presenterList is null) return;
-        long v = _presenterList.Version;
+        if (_fixturePresenterCache is null) return;
+        long v = _fixturePresenterCache.Version;
         // Version check: the per-frame callback does nothing unless the presenter list has changed
         // since the last sync.
         if (v == _lastRenderedPresenterListVersion) return;
         _lastRenderedPresenterListVersion = v;
-        FixturePresenterSnapshot snap = _presenterList.CurrentSnapshot;
+        FixturePresenterSnapshot snap = _fixturePresenterCache.CurrentSnapshot;
         // Initialise presenters whose faders are materialised but whose UI is not yet set up.
         foreach (RALBENOR.ViewModels.Show.FixturePresenter fp in snap.Presenters.Values)
         {
@@ -489,7 +487,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // Additions: build a view model for any group id not already mirrored.
         if (!groups.AddedGroups.IsDefaultOrEmpty)
             foreach (Guid id in groups.AddedGroups)
-                if (!fixtureGroups.Any(vm => vm.Id == id) && _renderStateHistoryStore.GetGroup(id) is { } rec)
+                if (!fixtureGroups.Any(vm => vm.Id == id) && _fixtureStore.GetGroup(id) is { } rec)
                 {
                     var vm = new FixturesLogicalGroupViewModel(rec);
                     AttachGroupEvents(vm);
@@ -511,7 +509,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         if (!groups.UpdatedGroups.IsDefaultOrEmpty)
             foreach (Guid id in groups.UpdatedGroups)
             {
-                FixtureGroupRecord? rec = _renderStateHistoryStore.GetGroup(id);
+                FixtureGroupRecord? rec = _fixtureStore.GetGroup(id);
                 IFixturesLogicalGroupViewModel? vm = fixtureGroups.FirstOrDefault(g => g.Id == id);
                 // An update is ignored unless both the store record and its view model exist.
                 if (rec is not null && vm is not null) { vm.Name = rec.Name; vm.Fixtures = rec.FixtureIds; }
@@ -520,7 +518,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // Runs after adds and removes so that the order of the view models matches the store.
         ReorderGroupViewModels(fixtureGroups);
         RebuildGroupLearnTargets();
-        _visualizeFixturesResetCache?.RefreshAll();
+        un?.RefreshAll();
     }
 
     /// <summary>
@@ -530,7 +528,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
     /// </summary>
     private void ReorderGroupViewModels(ObservableCollection<IFixturesLogicalGroupViewModel> fixtureGroups)
     {
-        IReadOnlyCollection<FixtureGroupRecord> orderedGroups = _renderStateHistoryStore.GetAllGroups();
+        IReadOnlyCollection<FixtureGroupRecord> orderedGroups = _fixtureStore.GetAllGroups();
         int targetIndex = 0;
         foreach (FixtureGroupRecord group in orderedGroups)
         {
@@ -565,35 +563,35 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
 
     private void AttachGroupEvents(IFixturesLogicalGroupViewModel group)
     {
-        group.OnClick += GroupViewModel_OnClick;
-        group.OnDoubleClick += GroupViewModel_OnDoubleClick;
+        group.OnClick += ed;
+        group.OnDoubleClick += eg;
         group.OnDelete += RemoveFixturesGroup;
-        group.OnRenameCommitted += GroupViewModel_OnRenameCommitted;
+        group.OnRenameCommitted += ee;
     }
 
     private void DetachGroupEvents(IFixturesLogicalGroupViewModel group)
     {
-        group.OnClick -= GroupViewModel_OnClick;
-        group.OnDoubleClick -= GroupViewModel_OnDoubleClick;
+        group.OnClick -= ed;
+        group.OnDoubleClick -= eg;
         group.OnDelete -= RemoveFixturesGroup;
-        group.OnRenameCommitted -= GroupViewModel_OnRenameCommitted;
+        group.OnRenameCommitted -= ee;
     }
 
     private void RemoveFixturesGroup(IFixturesLogicalGroupViewModel settingElem)
     {
-        Remove([settingElem]);
+        dt([settingElem]);
     }
 
     private void RebuildGroupLearnTargets()
     {
-        var wiring = App.g.GetRequiredService<AutomationWiringService>();
+        var wiring = App.ServiceProvider.GetRequiredService<AutomationWiringService>();
         // The targets are rebuilt from scratch, so removed groups leave no stale targets behind.
         wiring.ClearGroupTargets();
         foreach (IFixturesLogicalGroupViewModel group in FixtureManagerGroups)
         {
             // A local copy is captured, so each registered callback refers to its own group.
             IFixturesLogicalGroupViewModel capturedGroup = group;
-            wiring.RegisterGroup(group.LearnTargetId, () => EnsureGroupLearnRoute(capturedGroup));
+            wiring.RegisterGroup(group.LearnTargetId, () => ed(capturedGroup));
         }
     }
 

@@ -74,8 +74,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // Output is reconfigured on the UI thread whenever a config object is replaced.
         // WhenAnyValue also delivers the current value at once, so the initial config is applied
         // here too.
-        Preferences.WhenAnyValue(p => p.AudioConfig).ObserveOn(RxApp.MainThreadScheduler).Subscribe(c => ConfigureOutputForAudio(c));
-        Preferences.WhenAnyValue(p => p.MidiConfig).ObserveOn(RxApp.MainThreadScheduler).Subscribe(c => ConfigureOutputForMidi(c)).AddToCompositeDisposable(Disposables);
+        Preferences.WhenAnyValue(p => p.AudioConfig).ObserveOn(RxApp.MainThreadScheduler).Subscribe(c => HandleAudioConfigState(c));
+        Preferences.WhenAnyValue(p => p.MidiConfig).ObserveOn(RxApp.MainThreadScheduler).Subscribe(c => HandleMidiConfigSwap(c)).AddToCompositeDisposable(Disposables);
         // These two logging subscriptions have no ObserveOn and run on whichever thread raises the
         // property change.
         Preferences.WhenAnyValue(o => o.OutputDebugActive).Subscribe(isDebug => Log.Information(isDebug ? "Debug console active" : "Debug console inactive")).AddToCompositeDisposable(Disposables);
@@ -166,11 +166,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         base.Dispose();
         VstConnector?.Dispose();
         FixturesViewModel.Dispose();
-        _layoutService?.Dispose();
-        (_outputService as IDisposable)?.Dispose();
+        _fixtureLayoutService?.Dispose();
+        (OutputService as IDisposable)?.Dispose();
         AudioControl?.Dispose();
         (_audioSubscriptions as IDisposable)?.Dispose();
-        ObveZa.Dispose();
+        // The 3-D visualiser is out of the build.
         FaderAttributeViewModel.Dispose();
         _audioOutputSubscription?.Dispose();
         _panAndTiltSubscription?.Dispose();
@@ -178,8 +178,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         _timerMessageSubscription?.Dispose();
         _scriptLogSubscription?.Dispose();
         _consoleLogSubscription?.Dispose();
-        (_dinPixieFirmwareUpdates as ProManaged.DinPixie.Firmware.DinPixieFirmwareUpdates)?.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        ProManaged.DinPixie.V2.DinPixieShowRecordings.IfCreated?.Dispose();
+        // The DinPixie V2 / firmware types are out of the build.
         OutputService?.OutputHub.Dispose();
         _automationListViewModelLogsSubscription?.Dispose();
 
@@ -205,7 +204,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     [MemberNotNull(nameof(SetOutputDeviceLoggerToOutputServiceCommand))]
     private void InitializeSetOutputDeviceLoggerToOutputServiceCommand()
     {
-        SetOutputDeviceLoggerToOutputServiceCommand = ReactiveCommand.Create(SetOutputDeviceLoggerToOutputServiceCommandImplementation);
+        SetOutputDeviceLoggerToOutputServiceCommand = ReactiveCommand.Create(cy);
         LogExceptions(SetOutputDeviceLoggerToOutputServiceCommand);
     }
     
@@ -224,44 +223,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         CommandExecutor.ExecuteCommand(ReloadAutomationRoutesCommand);
     }
 
-    void ReLinkAutomations(IBanksProgramsViewModel programsViewModel, CompositeDisposable disposables)
-    {
-        Guard.IsNotNull(programsViewModel);
-        // Route subscriptions are held in a SerialDisposable owned by the caller's disposables, so
-        // they are all released together with them.
-        var bankRouteAssignmentSubscriberComplete = new SerialDisposable().DisposeWith(disposables);
-
-        void ProcessRoutes()
-        {
-            Log.Information("ProcessRoutes");
-            // With no banks, no route handlers are attached at all.
-            if (programsViewModel.Banks.Count == 0)
-                return;
-
-            // Only routes whose GenerationType is None get a handler. Generated routes are
-            // ignored.
-            foreach (var fixtureRoute in programsViewModel.Routes.Items.Where(r => r.GenerationType == GenerationTypes.None))
-            {
-                var (programViewModels, names) = GetProgramFromRoute(fixtureRoute);
-
-                _ = fixtureRoute
-                    .PropertyChanged
-                    .Subscribe(e =>
-                    {
-                        // Ignores every property change except SelectedFaders. A null property
-                        // name, which signals that all properties changed, is also ignored.
-                        if (e.PropertyName is null or not nameof(Route.SelectedFaders))
-                            return;
-                        // Always uses the first program name returned for the route. An empty
-                        // names list would throw here.
-                        MapButtonName(names[0], fixtureRoute.SelectedFaders);
-                    })
-                    .DisposeWith(bankRouteAssignmentSubscriberComplete);
-            }
-        }
-
-        ProcessRoutes();
-    }
+    // ReLinkAutomations (another version: IBanksProgramsViewModel.Routes, GenerationTypes, Route and
+    // GetProgramFromRoute exist nowhere; nothing calls it) is left out.
     private void MapButtonName(string programName, IReadOnlyList<IFaderViewModel>? faders)
     {
         // Null or empty fader lists log nothing.
@@ -302,19 +265,19 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         var loadedShow = ShowManager?.LoadedShow;
         // Nothing is saved until both a show and a video service are present. Save errors are
         // logged and never reach the caller.
-        if (loadedShow == null || _videoService == null)
+        if (loadedShow == null || _storageService is not RALBENOR.Utils.StorageService videoService)
             return;
 
         try
         {
             // Scenes are written under the shows folder, in a subfolder named after the show.
             var showFolder = Path.Combine(AppConstraints.ShowsPath, loadedShow.Name);
-            var memento = ((IMemento<Show>)loadedShow).CreateMemento();
-            _videoService.SaveVideoScenes(memento, showFolder);
+            var memento = ((IMemento<RALBENOR.Data.Fixtures.Show>)loadedShow).CreateMemento();
+            videoService.SaveVideoScenes(memento, showFolder);
         }
         catch (Exception ex)
         {
-            RALBENOR.App.Log.LogException(ex);
+            UiLogger.LogException(ex);
         }
     }
     #region Automation List — Right-click "Remove" on Midi/Audio tabs
@@ -327,7 +290,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     /// button stays greyed out when there's nothing to clear, instead of
     /// relying on a tap-time disable check.
     /// </summary>
-    public bool HasArmedMidiTargetToClear => AutomationLearning && _automationLearning.HasArmedClearableTargets;
+    public bool HasArmedMidiTargetToClear => AutomationLearning && _midiLearnService.HasArmedClearableTargets;
 
     /// <summary>
     /// RALBENOR-Professional: clears any armed Min / Max bindings on the
@@ -389,7 +352,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             {
                 case AutomatableKind.Knob:
                     // Highlight the matching pan/tilt knob (yellow border)
-                    if (_panAndTiltByName.TryGetValue(entry.Name, out var knob) && knob is not null)
+                    if (_midiControls.TryGetValue(entry.Name, out var knob) && knob is not null)
                     {
                         knob.IsSelected = true;
                     }
@@ -397,13 +360,13 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
                 case AutomatableKind.Button:
                     // Highlight the matching preset button (yellow border)
-                    if (_presetButtonByName.TryGetValue(entry.Name, out var button) && button is not null)
+                    if (_midiButtons.TryGetValue(entry.Name, out var button) && button is not null)
                     {
                         button.IsSelected = true;
                     }
                     break;
 
-                case AutomatableKind.Slider:
+                case AutomatableKind.Fader:
                     // Highlight the matching fader control on the Faders tab
                     var faderVm = ShowManager?.LoadedShow?.Faders.FirstOrDefault(f => f.Id == entry.TargetId);
                     if (faderVm is not null)
@@ -412,7 +375,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                     }
                     break;
 
-                case AutomatableKind.Combo:
+                case AutomatableKind.Group:
                     // Highlight the matching fixture group (the FixtureListItemData displayed
                     // in the Faders / Fixtures tab fixture list)
                     var group = FixtureManagerGroups.FirstOrDefault(g => g.Id == entry.TargetId);
@@ -467,20 +430,20 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                 switch (entry.Kind)
                 {
                     case AutomatableKind.Knob:
-                        if (_panAndTiltByName.TryGetValue(entry.Name, out var knob) && knob is not null)
+                        if (_midiControls.TryGetValue(entry.Name, out var knob) && knob is not null)
                         {
                             knob.IsSelected = true;
                         }
                         break;
 
                     case AutomatableKind.Button:
-                        if (_presetButtonByName.TryGetValue(entry.Name, out var button) && button is not null)
+                        if (_midiButtons.TryGetValue(entry.Name, out var button) && button is not null)
                         {
                             button.IsSelected = true;
                         }
                         break;
 
-                    case AutomatableKind.Slider:
+                    case AutomatableKind.Fader:
                         var faderVm = ShowManager?.LoadedShow?.Faders.FirstOrDefault(f => f.Id == entry.TargetId);
                         if (faderVm is not null)
                         {
@@ -488,7 +451,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                         }
                         break;
 
-                    case AutomatableKind.Combo:
+                    case AutomatableKind.Group:
                         var group = FixtureManagerGroups.FirstOrDefault(g => g.Id == entry.TargetId);
                         if (group is not null)
                         {
@@ -580,7 +543,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // The selection is cleared after removal because its entries may refer to mappings that
         // are now gone. The routes refresh last so the UI reflects the removed mappings.
         automationService.SelectedMidiEntries.Clear();
-        TriggerAutomationRoutesRefresh();
+        UpdateAutomationRoutesAction();
     }
     
     private void ClearMidiSelection()
@@ -601,7 +564,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         if (targetIds.Count <= 0) return;
         automationService.RemoveAudioAutomation(targetIds);
         automationService.SelectedAudioEntries.Clear();
-        TriggerAutomationRoutesRefresh();
+        UpdateAutomationRoutesAction();
     }  
     
     private void ClearAudioSelection()
@@ -610,40 +573,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         AutomationListService?.SelectedAudioEntries.Clear();
     }
 
-    /// <summary>
-    /// RALBENOR-VstPlugin: removes a plugin from the per-program wiring and clears the
-    /// selected entries. PID-only entries (the user picked a preset with no plugin
-    /// match) keep their automation — there is no plugin to remove from.
-    /// </summary>
-    private async Task RemoveVstMappingsAsync(object? parameter)
-    {
-        // RALBENOR-#252 lockstep: collect plugin names from selected entries.
-        var automationService = AutomationListService;
-        if (automationService is null)
-            return;
-
-        // Plugin names are de-duplicated, and null or empty names are dropped. Entries without a
-        // plugin therefore cause no removal call.
-        var pluginNames = (parameter switch
-        {
-            IRalbenorVstEntry entry => new HashSet<string> { entry.PluginName },
-            System.Collections.IEnumerable items => items.OfType<IRalbenorVstEntry>().Select(m => m.PluginName).ToHashSet(),
-            _ => automationService.SelectedVstEntries.Select(m => m.PluginName).ToHashSet()
-        }).Where(p => !string.IsNullOrEmpty(p)).ToList();
-
-        if (pluginNames.Count <= 0) return;
-
-        // Removals are awaited one at a time, never in parallel. If one throws, the later plugins
-        // are not removed and the selection is not cleared.
-        foreach (var pluginName in pluginNames)
-            await _programVstService.RemovePluginFromCurrentProgramAsync(pluginName);
-
-        // SelectedVstEntries are existing fixture Slider/Knob IAutomationEntry instances —
-        // clearing them just removes the orange "selected for VST mapping" highlight. The
-        // underlying automation entry survives; only the plugin reference goes away.
-        automationService.SelectedVstEntries.Clear();
-        TriggerAutomationRoutesRefresh();
-    }
+    // RemoveVstMappingsAsync (another version: IRalbenorVstEntry and the program VST service exist
+    // nowhere) is left out; RemoveVstMappingsCommand runs OnVideoScreenSelectOneVideoEzouSyncClicked.
 
     private void ClearVstSelection()
     {
@@ -670,7 +601,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     private void ClearAutomationSelectionAndLearning()
     {
         // Clear only armed targets, not entire SelectedMapping lists.
-        _automationLearning.ClearArmedMappings();
+        _midiLearnService.ClearArmedMappings();
     }
 
     private static void ClearSelectionControlsOn(IEnumerable<IFaderViewModel>? faders)
@@ -709,7 +640,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // The page name comes from the enum member name in lower case. Renaming a TabsType member
         // changes the analytics page value.
         var screenName = ((TabsType)newTabIndex).ToString().ToLowerInvariant();
-        _viewTracking.SetPage(screenName);
+        _sentryContextManager.SetPage(screenName);
         try
         {
             App.ServiceProvider.GetRequiredService<RALBENOR.Services.IAnalyticsService>()
@@ -747,7 +678,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         {
             // Visible-fader tracking is reset whenever the Faders tab is left, so stale visibility
             // is not kept while it is hidden.
-            _fadersVisibilityTracker.ClearAll();
+            _visibleFaderTracker.ClearAll();
         }
     }
 
@@ -755,53 +686,9 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     
     #region OutputConfig
 
-    /// <summary>
-    /// The Preferences argument is ignored. Preferences are saved through _preferencesService
-    /// instead.
-    /// </summary>
-    private async Task SaveOutputConfigsImplementationAsync(Preferences _, CancellationToken cancellationToken)
-    {
-        try
-        {
-            // Persist Preferences through the mode-aware PreferencesService (RALBENOR-#352 Phase 2).
-            // PreferenceManager is gone; ISettingsMemento.ModePreferences owns both ensemble
-            // and advanced preferences depending on RALBENOR-Professional\ralbenor.txt mode flag.
-            _preferencesService.Save();
-    
-            // Save all other settings with error handling
-            await TrySaveConfigurationAsync("OutputConfig", () => _outputConfigPersistence?.Save(SortedRalbenorOutputConfigs));
-            // Each section goes through TrySaveConfigurationAsync and is saved in a fixed order. A
-            // null persistence object just skips its save.
-            await TrySaveConfigurationAsync("OutputDevice", () => OutputDevicesPersistence?.Save(SortedRalbenorOutputDevices));
-            await TrySaveConfigurationAsync("DmxUpdateRateSetting", () => _dmxUpdateRatePersistence?.Save(_outputServiceOptions));
-            await TrySaveConfigurationAsync("FixtureGateway", () => _fixtureGatewayConfigPersistence?.Save(FixtureGatewayConfig));
-            await TrySaveConfigurationAsync("PixieDinPii", () => PixieDinPiiPersistence?.Save());
-
-            // Mapping status, shows and per-protocol lists are written only when professional
-            // features are on.
-            if (this.HasProfessionalFeatures)
-            {
-                await TrySaveConfigurationAsync("MidiMappingStatus", () => 
-                    _midiMappingConfigPersistence?.Save(_midiMappingController.MappingEnabled));
-                await TrySaveConfigurationAsync("RalbenorShows", () => 
-                    _mainShowManagerPersistence?.Save(ShowManager?.CreateMemento()));
-                
-                // Fixture Library & Addressing are now saved when Preferences are saved (above)
-                // via Preferences.AddresserConfigsJson / Preferences.RalbenorAddressingState.
-                
-                // Persist per-protocol lists for all enabled protocols
-                await PersistEnabledProtocolsAsync();
-            }
-            
-            Log.Information("Configuration saved successfully");
-        }
-        catch (Exception ex)
-        {
-            // Logged here, then rethrown unchanged for the caller.
-            Log.Error(ex, "Critical error during save");
-            throw; // Re-throw for outer error handling
-        }
-    }
+    // SaveOutputConfigsImplementationAsync (another version: its persistence objects, option
+    // sets and HasProfessionalFeatures exist nowhere) is left out; SaveOutputConfigsCommand runs cv,
+    // which writes the device patch into the loaded show.
 
     private void EnableMidiLearnOption(bool isEnabled)
     {
@@ -810,7 +697,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         if (isEnabled && !IsMidiEnabled)
         {
             IsMidiEnabled = true;
-            UpdateMidiSubscriptions();
+            UnsubscribeFromMidi();
         }
 
         var loadedShow = ShowManager?.LoadedShow;
@@ -825,7 +712,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         }
 
         // Null entries in the knob map are tolerated and skipped.
-        foreach (var knob in _panAndTiltByName)
+        foreach (var knob in _midiControls)
         {
             if (knob.Value != null)
             {

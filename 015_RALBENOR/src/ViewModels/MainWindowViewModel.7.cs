@@ -33,13 +33,13 @@ using RALBENOR.Output.Footswitch;
 using RALBENOR.Output.OutputDevices;
 using RALBENOR.Services;
 using RALBENOR.Utils;
+using RALBENOR.Utils.Extensions;
 using RALBENOR.ViewModels.Show;
 using Microsoft.Extensions.DependencyInjection;
 using Projektanker.Icons.Avalonia;
 using ReactiveUI;
 using Serilog;
 using SkiaSharp;
-using MainMenu=RALBENOR.Avalonia.Views.Menu.MainMenu;
 namespace RALBENOR.ViewModels
 {
     public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowViewModel, INotifyPropertyChanged, IPageNavigator, IShowSessionParticipant
@@ -56,7 +56,7 @@ namespace RALBENOR.ViewModels
 		private void cw(OutputConfig a)
 		{
 			// Opens preferences on tab 0 after asking for navigation to the device detail.
-			sw?.NavigateToDeviceDetailCommand.Execute(a).Subscribe();
+			_preferencesViewModelView?.NavigateToDeviceDetailCommand.Execute(a).Subscribe();
 			cx(0);
 		}
 
@@ -64,7 +64,7 @@ namespace RALBENOR.ViewModels
 		{
 			// Sets the tab only when the dialog is already open. A newly opened dialog keeps
 			// whatever tab its view model already holds.
-			IDialogService dialogService = App.g.GetRequiredService<IDialogService>();
+			IDialogService dialogService = App.ServiceProvider.GetRequiredService<IDialogService>();
 
 			if (dialogService.IsSingletonOpen("preferences"))
 			{
@@ -77,7 +77,7 @@ namespace RALBENOR.ViewModels
 
 			dialogService.ShowSingletonAsync<object>(
 				"preferences",
-				() => new PreferencesDialogView
+				() => new PreferencesDialog
 				{
 					DataContext = PreferencesViewModel
 				});
@@ -128,14 +128,8 @@ namespace RALBENOR.ViewModels
 				db(footswitchActionsContainer);
 				da(footswitchActionsContainer);
 
-				// Menu and Step share one action that opens the menu at a fixed x of 230. The y is
-				// the placeholder row times the unit height, plus 27.
-				FootswitchFuncAction value = new FootswitchFuncAction(_ => ShowUOMenuAt(new SKPoint(230f, (float)(RALBENOR.Rendering.Placeholders.PatchPlaceholder.DisplayIndex * Fixture.UnitHeight + 27))));
-				footswitchActionsContainer.SetAction(ActionType.Menu, value);
-				footswitchActionsContainer.SetAction(ActionType.Step, value);
-
-				FootswitchFuncAction value2 = new FootswitchFuncAction(gq);
-				footswitchActionsContainer.SetAction(ActionType.Pref, value2);
+				// ActionType has no Menu, Step or Pref entry (nor the menu placeholder they used), so
+				// those footswitch actions are not set.
 
 				footswitchService.ConfigureService(AppSettings.FootswitchA, footswitchActionsContainer);
 				footswitchService.ConfigureService(AppSettings.FootswitchB, footswitchActionsContainer);
@@ -148,15 +142,15 @@ namespace RALBENOR.ViewModels
 			if (banksProgramsViewModel != null)
 			{
 				FootswitchReactiveCommandAction value = new FootswitchReactiveCommandAction(banksProgramsViewModel.NextProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.Next, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadNextPreset, value);
 				FootswitchReactiveCommandAction value2 = new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.Prev, value2);
+				footswitchActionsContainer.SetAction(ActionType.LoadPreviousPreset, value2);
 				FootswitchReactiveCommandAction value3 = new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.First, value3);
+				footswitchActionsContainer.SetAction(ActionType.LoadFirstPreset, value3);
 				FootswitchReactiveCommandAction value4 = new FootswitchReactiveCommandAction(banksProgramsViewModel.LastProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.Last, value4);
+				footswitchActionsContainer.SetAction(ActionType.LoadLastPreset, value4);
 				FootswitchReactiveCommandAction value5 = new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.Random, value5);
+				footswitchActionsContainer.SetAction(ActionType.LoadRandomPreset, value5);
 			}
 		}
 
@@ -166,15 +160,15 @@ namespace RALBENOR.ViewModels
 			if (banksProgramsViewModel != null)
 			{
 				FootswitchReactiveCommandAction value = new FootswitchReactiveCommandAction(banksProgramsViewModel.NextBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.NextBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadNextBank, value);
 				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.PrevBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadPreviousBank, value);
 				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.FirstBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadFirstBank, value);
 				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.LastBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.LastBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadLastBank, value);
 				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.RandomBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadRandomBank, value);
 			}
 		}
 
@@ -184,7 +178,7 @@ namespace RALBENOR.ViewModels
 			// dd and de twice.
 			Toggles[ToggleInstance.IsLocked].Changed += dd;
 			Toggles[ToggleInstance.Invert].Changed += de;
-			FlexiblePanelOrder = FlexiblePanelOrder.DefaultType;
+			FlexiblePanelOrder = FlexiblePanelOrder.ByFillingSpace;
 			// Sets the default speed slot. OscillationSpeeds must have more than 7 entries for
 			// this index to be valid.
 			OscillationSpeedIndex = 7;
@@ -207,10 +201,10 @@ namespace RALBENOR.ViewModels
 				// Fixture presenters are only touched when the selection anchor is a fixture and
 				// not a fader's presenter. Otherwise, locking a fader group would also lock every
 				// selected fixture.
-				if (jwg.Anchor.HasValue
-					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == jwg.Anchor))
+				if (_fixtureSelection.Anchor.HasValue
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == _fixtureSelection.Anchor))
 				{
-					jwf?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
+					_fixturePresenterCache?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
 					{
 						fp.SetLock(flag);
 					});
@@ -232,10 +226,10 @@ namespace RALBENOR.ViewModels
 				}
 				// Same anchor rule as locking: fixtures are inverted only when the anchor does not
 				// belong to a fader.
-				if (jwg.Anchor.HasValue
-					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == jwg.Anchor))
+				if (_fixtureSelection.Anchor.HasValue
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == _fixtureSelection.Anchor))
 				{
-					jwf?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
+					_fixturePresenterCache?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
 					{
 						fp.SetInvert(invert);
 					});
@@ -262,18 +256,18 @@ namespace RALBENOR.ViewModels
 			UnselectAllCommand = BuildReactiveCommand(dw);
 			// Undo and redo are only enabled while the structure is editable and the history
 			// reports that a step is available.
-			UndoCommand = ReactiveCommand.CreateFromTask(gs, WhileStructureEditable(jwd.WhenAnyValue(x => x.CanUndo)));
-			RedoCommand = ReactiveCommand.CreateFromTask(gt, WhileStructureEditable(jwd.WhenAnyValue(x => x.CanRedo)));
+			UndoCommand = ReactiveCommand.CreateFromTask(Undo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanUndo)));
+			RedoCommand = ReactiveCommand.CreateFromTask(Redo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanRedo)));
 			SelectAllFixturesCommand = BuildReactiveCommand(dx);
 			EscapeCommand = BuildReactiveCommand(dy);
 			MoveFadersUpCommand = BuildReactiveCommand(ea);
 			MoveFadersDownCommand = BuildReactiveCommand(eb);
-			ApplyPreferencesCommand = this.BuildReactiveCommand<Preferences>(cs);
+			ApplyPreferencesCommand = this.BuildReactiveCommand<Preferences>(_ => ApplyPreferences());
 			InitializeFootswitchCommand = BuildReactiveCommand(cz);
-			bw();
-			bx();
-			bz();
-			by();
+			InitializeMidiLearnCommand();
+			InitializeOpenDevicesIfRequiredCommand();
+			InitializeSelectTabCommand();
+			InitializeSetOutputDeviceLoggerToOutputServiceCommand();
 		}
 
 		private void dg()
@@ -369,7 +363,7 @@ namespace RALBENOR.ViewModels
 
 		private void dq()
 		{
-			ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.RunAll(flag: false);
+			ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.RunAll(isRunning: false);
 		}
 
 		/// <summary>
@@ -412,7 +406,7 @@ namespace RALBENOR.ViewModels
 				GroupDelete(a);
 			}, delegate
 			{
-			}, null, "Delete", draggable: true);
+			}, null, "Delete");
 		}
 
 		public void GroupDelete(IEnumerable<IFixturesLogicalGroupViewModel> groups)
@@ -429,10 +423,10 @@ namespace RALBENOR.ViewModels
         private void du()
         {
             dv();
-            FixtureManagerGroups.ForEach(x => x.IsSelected = false);
+            // A group's IsSelected is read-only: it follows the fixture selection (GroupSelectionProjection).
 
             // Revert all buttons
-            foreach (RalbenorKnob knob in sc.Values)
+            foreach (RalbenorKnob knob in _midiControls.Values)
             {
                 if (knob != null)
                 {
@@ -440,7 +434,7 @@ namespace RALBENOR.ViewModels
                 }
             }
 
-            foreach (RalbenorButton button in sd.Values)
+            foreach (RalbenorButton button in _midiButtons.Values)
             {
                 if (button != null)
                 {
@@ -467,12 +461,12 @@ namespace RALBENOR.ViewModels
         /// </summary>
         private void dw()
         {
-            jwf?.ClearSelection();
+            _fixturePresenterCache?.ClearSelection();
             dv();
-            FixtureManagerGroups.ForEach(x => x.IsSelected = false);
+            // A group's IsSelected is read-only: it follows the fixture selection (GroupSelectionProjection).
 
             // Revert all buttons
-            foreach (RalbenorKnob knob in sc.Values)
+            foreach (RalbenorKnob knob in _midiControls.Values)
             {
                 if (knob != null)
                 {
@@ -480,7 +474,7 @@ namespace RALBENOR.ViewModels
                 }
             }
 
-            foreach (RalbenorButton button in sd.Values)
+            foreach (RalbenorButton button in _midiButtons.Values)
             {
                 if (button != null)
                 {
@@ -491,30 +485,30 @@ namespace RALBENOR.ViewModels
 
         private void dx()
         {
-            if (jwf == null)
+            if (_fixturePresenterCache == null)
             {
                 return;
             }
             // On tab 2, with a real universe selected, select-all is limited to presenters live in
             // that universe. int.MaxValue marks a universe entry that does not filter, so in that
             // case every address is kept in address order.
-            IReadOnlyList<Guid> readOnlyAddressOrder = jwg.AddressOrder;
-            if (TabSelectedIndex == 2 && js is FixturesViewModel fixturesViewModel)
+            IReadOnlyList<Guid> readOnlyAddressOrder = _fixtureSelection.AddressOrder;
+            if (TabSelectedIndex == 2 && _fixturesViewModel is FixturesViewModel fixturesViewModel)
             {
-                UniverseViewModel selectedUniverse = fixturesViewModel.SelectedUniverse;
+                RALBENOR.Models.Universe.FixturesUniverseDescription selectedUniverse = fixturesViewModel.SelectedUniverse;
                 if (selectedUniverse != null && selectedUniverse.UniverseNumber != int.MaxValue)
                 {
                     readOnlyAddressOrder = (from x in readOnlyAddressOrder
-                                            where jwf.TryGetPresenter(x, out var presenter) && presenter.State.Live.Universe == selectedUniverse.UniverseNumber
+                                            where _fixturePresenterCache.Presenters.TryGetValue(x, out var presenter) && presenter.Record.Universe == selectedUniverse.UniverseNumber
                                             select x).ToList();
                 }
             }
-            jwg.SelectAll(readOnlyAddressOrder);
+            _fixtureSelection.SelectAll(readOnlyAddressOrder);
         }
 
 		public bool ReturnToStepSet()
 		{
-			return jwg.ReturnToStepSet();
+			return _fixtureSelection.ReturnToStepSet();
 		}
 
         /// <summary>
@@ -541,7 +535,7 @@ namespace RALBENOR.ViewModels
 		/// </summary>
 		private bool dz()
 		{
-			IConfigurationStore rawConfigStore = ro;
+			IConfigurationStore rawConfigStore = _configStore;
 			if (rawConfigStore == null)
 				return false;
 
@@ -602,7 +596,7 @@ namespace RALBENOR.ViewModels
 
         public void OnListPointerPressed()
         {
-            jwg.ClickEmpty();
+            _fixtureSelection.ClickEmpty();
         }
 
         /// <summary>
@@ -611,18 +605,18 @@ namespace RALBENOR.ViewModels
         /// </summary>
         private void ed(IFixturesLogicalGroupViewModel a)
         {
-            if (jwf == null)
+            if (_fixturePresenterCache == null)
             {
                 return;
             }
             GroupsPanel?.SetRangeStart(a);
             if (a.IsSelected)
             {
-                jwf.DeselectGroup(a.Id);
+                _fixturePresenterCache.DeselectGroup(a.Id);
             }
             else
             {
-                jwf.SelectGroup(a.Id);
+                _fixturePresenterCache.SelectGroup(a.Id);
             }
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
@@ -638,29 +632,29 @@ namespace RALBENOR.ViewModels
         /// </summary>
         private void ef(IReadOnlyCollection<IFixturesLogicalGroupViewModel> a)
         {
-            if (jwf == null)
+            if (_fixturePresenterCache == null)
             {
                 return;
             }
-            jwf.ClearSelection();
+            _fixturePresenterCache.ClearSelection();
             foreach (IFixturesLogicalGroupViewModel a2 in a)
             {
-                jwf.SelectGroup(a2.Id);
+                _fixturePresenterCache.SelectGroup(a2.Id);
             }
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
 
         private void eg(IFixturesLogicalGroupViewModel a)
         {
-            jwf?.SelectOnlyGroup(a.Id);
+            _fixturePresenterCache?.SelectOnlyGroup(a.Id);
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
 
         public IEnumerable<FixturePresenter> GetFixturesFromGroup(IFixturesLogicalGroupViewModel group)
         {
-            if (jwf != null)
+            if (_fixturePresenterCache != null)
             {
-                return group.Fixtures.Select(gu).OfType<FixturePresenter>().ToArray();
+                return group.Fixtures.Select(FindPresenter).OfType<FixturePresenter>().ToArray();
             }
             return Array.Empty<FixturePresenter>();
         }

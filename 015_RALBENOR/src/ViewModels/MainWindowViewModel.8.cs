@@ -36,22 +36,13 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     #region Reactive state
 
     [Reactive]
-    private IShowManager _showManager;
-
-    [Reactive]
     private ObservableCollection<IFixturesLogicalGroupViewModel> _fixtureManagerGroups;
-
-    [Reactive]
-    private Preferences _preferences;
 
     [Reactive]
     private int _selectedOscillationTabIndex;
 
     [Reactive]
     private bool _showLedMappingTab;
-
-    [Reactive]
-    private IFaderViewModel _selectedFader;
 
     [Reactive]
     private bool _artNetEnabled;
@@ -145,7 +136,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     private void ApplyFaderValueFromAutomation(Guid faderId, byte value)
     {
         var fader = _fixturePresenterCache?.AllFaders.FirstOrDefault(f =>
-            f.RalbenorCoreFader.Id == faderId
+            f.Id == faderId
         );
 
         if (fader == null)
@@ -156,57 +147,6 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         fader.IsMoved = true;
         fader.SetFaderValueByUserAction(value);
         fader.IsMoved = false;
-    }
-
-    /// <summary>
-    /// This is an async void entry point for event handlers. The awaited task already catches its
-    /// own exceptions, so nothing escapes here.
-    /// </summary>
-    public async void OnVstProgramChange(ProgramChange change)
-    {
-        await OnVstProgramChangeAsync(change);
-    }
-
-    public async Task OnVstProgramChangeAsync(ProgramChange change)
-    {
-        Breadcrumbs.Drop(
-            "MIDI",
-            "VstProgramChange",
-            $"bank={change.Bank},program={change.Program}"
-        );
-
-        try
-        {
-            Services.VstPluginService?.UpdateClients();
-
-            // Marking presets stale runs on the thread pool. It must finish before the state
-            // restore so that the capture trigger after the restore sees the stale flag.
-            await Task.Run(() => Services.PresetCaptureController?.MarkPresetsStale());
-
-            await RestoreState();
-
-            await RestorePresetLedState();
-
-            // A capture failure is kept separate so that it does not count as a program change
-            // failure. The finally block still runs either way.
-            try
-            {
-                Services.PresetCaptureController?.TriggerCaptureIfStale();
-            }
-            catch (Exception ex)
-            {
-                Console.Error.WriteLine($"[UI] TriggerCaptureIfStale error: {ex.Message}");
-            }
-        }
-        catch (Exception ex)
-        {
-            Console.Error.WriteLine($"[UI] VST program change error: {ex.Message}");
-        }
-        finally
-        {
-            // ProgramChanged is always cleared on the UI thread, even when the restore fails.
-            await Dispatcher.UIThread.InvokeAsync(() => ProgramChanged = false);
-        }
     }
 
     /// <summary>
@@ -222,16 +162,16 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     {
         var mode =
             AppSettings?.ProgramSelectionMode
-            ?? ProgramSelectionMode.RememberLastOrProgramNumber;
+            ?? ProgramSelectionMode.IdWithFallback;
 
         if (
             mode
-            is ProgramSelectionMode.RememberLast
-                or ProgramSelectionMode.RememberLastOrProgramNumber
+            is ProgramSelectionMode.Id
+                or ProgramSelectionMode.IdWithFallback
         )
         {
             var rememberedId = _configStore
-                ?.Current?.ActiveBank?.Programs.FirstOrDefault(p => p.Index == change.Value)
+                ?.Current?.ActiveBank?.Programs.ElementAtOrDefault(change.Value)
                 ?.Id;
 
             // An empty id means no program was remembered, so it is treated the same as a missing
@@ -243,7 +183,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                     return remembered;
             }
 
-            if (mode == ProgramSelectionMode.RememberLast)
+            if (mode == ProgramSelectionMode.Id)
                 return null;
         }
 
@@ -275,20 +215,20 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
                 if (faders is not null)
                 {
                     var mappedIds = learnTargets
-                        .Where(t => t.IsFader)
+                        .Where(t => t.Kind == AutomatableKind.Fader)
                         .Select(t => t.Id)
                         .ToHashSet();
 
                     FaderRefresh.FromShowState(
-                        faders.Where(f => mappedIds.Contains(f.FaderId)),
+                        faders.Where(f => mappedIds.Contains(f.Id)),
                         _configStore?.Current,
                         _fixtureStore.Current.Fixtures
                     );
                 }
 
-                foreach (var target in learnTargets.Where(t => t.IsButton))
+                foreach (var target in learnTargets.Where(t => t.Kind == AutomatableKind.Button))
                 {
-                    foreach (var (knobName, knob) in _knobControls)
+                    foreach (var (knobName, knob) in _midiControls)
                     {
                         // Knob names are turned into ids so they can be compared with the learned
                         // target. Only the first matching knob is relabelled.
@@ -310,37 +250,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         }
     }
 
-    internal async void RefreshVstWindowConditional(int renderType, string? data = null)
-    {
-        try
-        {
-            await Task.Run(() => Services.PresetCaptureController?.MarkPresetsStale());
-
-            // Only render type 2 carries a key request. A zero Guid result means nothing was
-            // resolved, so no feed refresh is sent.
-            if (renderType == 2 && data != null)
-            {
-                var resultGuid = Services.ShowKeyHandler.Request(data, originator: "Vst");
-
-                if (
-                    resultGuid
-                    != Guid.Parse("00000000-0000-0000-0000-000000000000")
-                )
-                    RefreshFeedAndSendToUsb(resultGuid);
-            }
-        }
-        catch (Exception e)
-        {
-            Breadcrumbs.DropError(
-                e,
-                new()
-                {
-                    ["Class"] = nameof(MainWindowViewModel),
-                    ["Method"] = nameof(RefreshVstWindowConditional),
-                }
-            );
-        }
-    }
+    // RefreshVstWindowConditional (another version's VST window refresh: PresetCaptureController,
+    // ShowKeyHandler and RefreshFeedAndSendToUsb exist nowhere, and nothing calls it) is left out.
 
     internal void RefreshAttributeValueAndFader(
         AutomationWiringService wiring,
@@ -470,11 +381,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
     private void InitializeAutomationMappings()
     {
-        _automationMappings.LoadAsync().ContinueWith(OnAutomationMappingsLoaded);
+        _globalAutomationService.LoadAsync().ContinueWith(OnAutomationMappingsLoaded);
 
         // A burst of mapping changes within 50 ms collapses into one refresh, which is then
         // applied on the UI thread.
-        _automationMappings
+        _globalAutomationService
             .MappingsChanged.Throttle(
                 TimeSpan.FromMilliseconds(50),
                 Services.Schedulers.Time
@@ -490,21 +401,21 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     /// </summary>
     private void RefreshMidiControlNames()
     {
-        foreach (var (knobName, knob) in _knobControls)
+        foreach (var (knobName, knob) in _midiControls)
         {
             if (knob is null)
                 continue;
 
-            var mapping = _automationMappings.FindMappingByTargetName(knobName);
+            var mapping = _globalAutomationService.FindMappingByTargetName(knobName);
             knob.RefreshMidiControlName(mapping?.Midi);
         }
 
-        foreach (var (buttonName, button) in _buttonControls)
+        foreach (var (buttonName, button) in _midiButtons)
         {
             if (button is null)
                 continue;
 
-            var mapping = _automationMappings.FindMappingByTargetName(buttonName);
+            var mapping = _globalAutomationService.FindMappingByTargetName(buttonName);
             button.RefreshMidiControlName(mapping?.Midi);
         }
     }
@@ -564,14 +475,14 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
             switch (f.Source)
             {
-                case FixtureSource.Library:
-                case FixtureSource.LocalDatabase:
+                case FixtureSource.Gdtf:
+                case FixtureSource.Database:
                     extra["database_id"] = f.DatabaseId.ToString();
                     extra["manufacturer"] = f.Manufacturer;
                     extra["mode"] = f.Mode;
                     break;
 
-                case FixtureSource.RdmDiscovery:
+                case FixtureSource.Manual:
                     extra["name"] = f.Name;
                     extra["channel_types"] = f.Channels
                         .Select(c => c.Metadata.Function.ToString())

@@ -48,12 +48,12 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
       ud.Disposable = Disposable.Empty;
       return;
     }
-    StartMidiTurnedOnNoticeTimer();
+    StartNoticeCountdown();
   }
 
   private void NotifyRefusedMaps(IReadOnlyList<RefusedMap> refusedMaps)
   {
-    var config = ro.Current;
+    var config = _configStore.Current;
     // Maps the describer can't name are dropped, and repeated names are merged. An empty result
     // shows no warning at all.
     var names = refusedMaps.Select(map => DescribeRefusedMap(config, map)).OfType<string>().Distinct().ToList();
@@ -68,7 +68,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void OnMidiTurnedOnNoticeTimerElapsed(long _)
   {
-    HideMidiTurnedOnNotice();
+    DismissNotice();
   }
 
   private void OnSavedPillTimerElapsed(long _)
@@ -89,7 +89,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private bool HasUnsavedChanges(Unit _)
   {
-    return rp.IsAnyDirty;
+    return _showPersistenceService.IsAnyDirty;
   }
 
   private void DismissSaveFailedPill()
@@ -136,7 +136,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     var choice = await ModeService.ReviewChangesAsync();
     // Only positive choices are applied. Zero or negative values leave the mode unchanged.
     if (choice > 0) {
-      ApplyExitChoice(true, choice);
+      ShowSavedPill(true, choice);
     }
   }
 
@@ -154,7 +154,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   {
     // The presenter cache is viewed through ISelectionView. When nothing is selected, null is
     // passed so Clear gets no fixture list instead of an empty one.
-    var selectedIds = ((ISelectionView)jwf)?.SelectedFixtureIds;
+    var selectedIds = ((ISelectionView)_fixturePresenterCache)?.SelectedFixtureIds;
     var ids = selectedIds != null && selectedIds.Count > 0 ? selectedIds : null;
     ModeService.Clear(ids);
   }
@@ -213,7 +213,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void OnWorkingReverted(WorkingRevert _)
   {
-    ReloadAfterRevert();
+    RefreshFadersFromShowState();
   }
 
   private void OnDirtyProgramsChanged(Unit _)
@@ -233,7 +233,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void UnsubscribeFixturePresenterCache()
   {
-    jwf.SelectionChanged -= OnSelectionChanged;
+    _fixturePresenterCache.SelectionChanged -= OnSelectionChanged;
   }
 
   private IEnumerable<IFixturesLogicalGroupViewModel> FixtureManagerGroupsCompat()
@@ -248,7 +248,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   /// </summary>
   private void HandleDeviceEditRequested(DeviceConfigState configState, DeviceRuntimeState runtimeState, IOutputService? outputService)
   {
-    SetShowOutputConfig(new OutputConfig {
+    cw(new OutputConfig {
       DeviceName = configState.DisplayName,
       Address = configState.Address,
       Type = configState.Type,
@@ -258,12 +258,12 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void HandleFirmwareRequested(string host)
   {
-    sw?.NavigateToDeviceFirmware(host);
+    _preferencesViewModelView?.NavigateToDeviceFirmware(host);
   }
 
   private void HandleDeviceEditRequested(ResolvedDevice device)
   {
-    SetShowOutputConfig(new OutputConfig {
+    cw(new OutputConfig {
       DeviceName = device.DisplayName,
       Address = device.Address,
       Type = device.DeviceType,
@@ -274,7 +274,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   private bool HasFirmwareUpdateRunning(string hostKey)
   {
     // With no tracker or no record for the host, this counts as not running.
-    return sa?.Latest(hostKey)?.IsRunning ?? false;
+    // The DinPixie V2 / firmware types are out of the build: no DinPixie firmware update can run.
+    return false;
   }
 
   private void OnAudioStateChanged(Unit _)
@@ -284,7 +285,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void UpdateAudioMapNote()
   {
-    AudioMapNote = GetAudioMapNote();
+    AudioMapNote = SelectedAudioMapBlockReason();
   }
 
   /// <summary>
@@ -332,14 +333,14 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void SelectThirdTab()
   {
-    SelectTab(2);
+    Utils.Utils.FireAndForget(SelectTabAsync(2, CancellationToken.None));
   }
 
   private void OnOscillationFuncChanged(OscillationFunc func)
   {
     // The enum is stored as its int value, and OscillationType is raised only when the value
     // actually changes.
-    this.RaiseAndSetIfChanged(ref rg, (int)func, nameof(OscillationType));
+    this.RaiseAndSetIfChanged(ref _oscillationType, (int)func, nameof(OscillationType));
   }
 
   private void HandleOnFixtureFunctionValueChanged(int obj)
@@ -354,17 +355,17 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   private void OnFixtureRepositoryChangeOnControlLoop(FixtureStoreDiff diff)
   {
     var change = new FixtureStoreChange {
-      AddedGroups = diff.AddedGroups.Select(g => g.OpenAtoms.Id).ToImmutableArray(),
-      RemovedGroups = diff.RemovedGroups.Select(g => g.OpenAtoms.Id).ToImmutableArray(),
-      UpdatedGroups = diff.UpdatedGroups.Select(g => g.OpenAtoms.Id).ToImmutableArray(),
+      AddedGroups = diff.AddedGroups.Select(g => g.Id).ToImmutableArray(),
+      RemovedGroups = diff.RemovedGroups.Select(g => g.Id).ToImmutableArray(),
+      UpdatedGroups = diff.UpdatedGroups.Select(g => g.Id).ToImmutableArray(),
     };
     // If we are already on the UI thread, handle the change at once. Posting would delay it until
     // after the current dispatcher work finishes.
     if (Dispatcher.UIThread.CheckAccess()) {
-      HandleFixtureStoreChange(change);
+      ApplyStoreGroupChange(change);
     }
     else {
-      Dispatcher.UIThread.Post(() => HandleFixtureStoreChange(change));
+      Dispatcher.UIThread.Post(() => ApplyStoreGroupChange(change));
     }
   }
 
@@ -401,12 +402,12 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private Task RunOnBeatGridChecks(CancellationToken cancellationToken)
   {
-    return Services.BackgroundWork.Run(() => _onBeatGrid.AddOneBeat());
+    return Services.BackgroundWork.Run(() => TempoCalculator.AddOneBeat());
   }
 
   private FixturePresenter? FindPresenter(Guid id)
   {
-    return jwf.Presenters.GetValueOrDefault(id);
+    return _fixturePresenterCache.Presenters.GetValueOrDefault(id);
   }
 
   private void OnStartupCompleted(Task _)

@@ -60,13 +60,11 @@ namespace RALBENOR.ViewModels
         private readonly IVisibleFaderTracker _visibleFaderTracker;
         private readonly RALBENOR.Utils.IRalbenorDataConverter _dataConverter;
         private readonly IAutomationListService _automationListService;
-        private RALBENOR.Output.Firmware.DeviceInterrogationService? _deviceInterrogationService;
-        private FirmwareNotificationHandler? _firmwareNotificationHandler;
+        // The DinPixie V2 / firmware types are out of the build.
         private DeviceConnectedToasts? _deviceConnectedToasts;
         private MidiPlugInToasts? _midiPlugInToasts;
         private RALBENOR.Utils.Devices.MidiDeviceProvider? _midiDeviceProvider;
-        private RALBENOR.Output.ProManaged.DinPixie.Firmware.DinPixieFirmwareHistoryRecorder? _dinPixieFirmwareHistoryRecorder;
-        private RALBENOR.Output.ProManaged.DinPixie.Firmware.DinPixieFirmwareUpdates? _dinPixieFirmwareUpdates;
+        // The DinPixie V2 / firmware types are out of the build.
         private long _lastUiTick;
         private readonly Dictionary<string, RalbenorKnob> _midiControls = new();
 
@@ -135,7 +133,7 @@ namespace RALBENOR.ViewModels
         private readonly ISentryContextManager _sentryContextManager;
         private readonly ITempoCalculator _tempoCalculator;
         private readonly RALBENOR.ViewModels.Controls.FaderAttributes.IFaderAttributeViewModel _faderAttributeViewModel;
-        private readonly RALBENOR.ObveZa.ObveZaHost _obveZaHost;
+        // The 3-D visualiser is out of the build.
 
         [Reactive]
         private RALBENOR.ViewModels.Controls.FaderAttributes.IFaderAttributeViewModel? _activeFaderAttribute;
@@ -209,7 +207,7 @@ namespace RALBENOR.ViewModels
         private ReactiveCommand<Unit, Unit>? _mergeShowCommand;
         private readonly PalettesPanelViewModel _palettesPanelViewModel;
         private readonly GroupsPanelViewModel _groupsPanelViewModel;
-        private readonly RALBENOR.Visualiser.AimAtPoint _aimAtPoint;
+        // The 3-D visualiser is out of the build.
         private readonly ICommand _aimAtPointCommand;
         private ReactiveCommand<Unit, Unit>? _nextProgramCommand;
         private ReactiveCommand<Unit, Unit>? _previousProgramCommand;
@@ -251,7 +249,7 @@ namespace RALBENOR.ViewModels
 
         private ICommand? _openVisualiserCommand;
         private ICommand? _closeVisualiserCommand;
-        private RALBENOR.Visualiser.VisualiserOnScreen? _visualiserOnScreen;
+        // The 3-D visualiser is out of the build.
         private readonly ICommand _selectNextFaderCommand;
         private readonly ICommand _selectPreviousFaderCommand;
         private readonly ICommand _raiseFaderCommand;
@@ -340,7 +338,7 @@ namespace RALBENOR.ViewModels
             {
                 // The tab change is started but not awaited, so the view-mode change below can run
                 // before the tab switch has finished.
-                Utils.Utils.FireAndForget(SelectTabAsync((int)tab));
+                Utils.Utils.FireAndForget(SelectTabAsync((int)tab, System.Threading.CancellationToken.None));
                 
                 // Driver-page sub-views: the fixtures tab hosts both the
                 // universe and the channel view. Selecting Channels lands on
@@ -353,16 +351,16 @@ namespace RALBENOR.ViewModels
                     // "channel-view" both pick the channel view; any unknown key leaves the
                     // current view mode unchanged.
                     var key = view.Trim().ToLowerInvariant();
-                    Models.Enums.FixturesViewMode? mode = key switch
+                    global::RALBENOR.Models.Enums.FixturesViewMode? mode = key switch
                     {
-                        "channel" or "channel_view" or "channel-view" or "channels" => Models.Enums.FixturesViewMode.ChannelView,
-                        "universe" or "universe_view" or "universe-view" or "universes" => Models.Enums.FixturesViewMode.UniverseView,
+                        "channel" or "channel_view" or "channel-view" or "channels" => global::RALBENOR.Models.Enums.FixturesViewMode.ChannelView,
+                        "universe" or "universe_view" or "universe-view" or "universes" => global::RALBENOR.Models.Enums.FixturesViewMode.UniverseView,
                         _ => null
                     };
                     if (mode is { } target)
                     {
                         var match = FixturesViewModel.ViewModes
-                            .FirstOrDefault(v => v.ViewMode == target);
+                            .FirstOrDefault(v => v.Value.InitialValue == target);
                         // If the fixtures view lists no entry for that mode, the selection is left
                         // as it was.
                         if (match is not null)

@@ -1,0 +1,425 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Runtime.InteropServices;
+using System.Windows.Input;
+using RALBENOR.Avalonia;
+using RALBENOR.Avalonia.ViewModels.Show;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.DependencyInjection;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.Utils.Extensions;
+using RALBENOR.ViewModels.Controls;
+using RALBENOR.ViewModels.Controls.FaderAttributes;
+using RALBENOR.ViewModels.Show;
+using ReactiveUI;
+using DynamicData;
+using DynamicData.Binding;
+using Microsoft.Extensions.DependencyInjection;
+using ReactiveUI.SourceGenerators;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using RALBENOR.Data.Enums;
+using RALBENOR.Data.Models.State;
+
+namespace RALBENOR.ViewModels;
+
+/// <summary>
+/// The constructor of the main window's view model (as MainWindow.CreateViewModel calls it) and
+/// the backing fields the other pieces use under their short names.
+/// </summary>
+public partial class MainWindowViewModel
+{
+    // Backing fields of the properties and commands declared in the other pieces.
+    private bool rb;
+    private bool rc;
+    private ICommand? tp;
+    private ICommand? tq;
+    private ICommand? tr;
+    private ICommand? ts;
+    private ICommand? tt;
+    private ICommand? ua;
+    private ICommand? uh;
+    private ICommand? ui;
+    private ICommand uj;
+    private ICommand uk;
+    private ICommand ul;
+    private ICommand um;
+    private ReactiveCommand<Tuple<Guid, int, string, string, string>, Unit> uo;
+    private ReactiveCommand<RALBENOR.Data.Preferences, Unit> up;
+    private ReactiveCommand<string, Unit> uq;
+    private ReactiveCommand<Unit, Unit> ur;
+    private ReactiveCommand<bool, Unit> us;
+    private ReactiveCommand<Unit, Unit> ut;
+    private ICommand uu;
+    private ReactiveCommand<Unit, Unit> uv;
+    private ReactiveCommand<int, Unit> uw;
+    private ReactiveCommand<Unit, bool> ux;
+    private ReactiveCommand<Unit, bool> uy;
+    private ReactiveCommand<Unit, bool> uz;
+    private ReactiveCommand<Unit, Unit> va;
+    private ICommand vb;
+    private ICommand vc;
+    private readonly ICommand vd;
+    private readonly ICommand ve;
+    private ReactiveCommand<Unit, Unit> vf;
+    private ReactiveCommand<Unit, Unit> vg;
+    private ReactiveCommand<Unit, Unit> vh;
+    private readonly ICommand vl;
+    private ReactiveCommand<Unit, Unit> vm;
+    private ReactiveCommand<Unit, Unit> vn;
+    private ReactiveCommand<Unit, Unit> np;
+    private ReactiveCommand<Unit, Unit> nq;
+    private ReactiveCommand<Unit, Unit> vo;
+    private ReactiveCommand<Unit, Unit> vp;
+    private ReactiveCommand<Unit, Unit> vq;
+    private ReactiveCommand<Unit, Unit> vr;
+    private readonly ICommand vs;
+    private readonly ICommand vu;
+    private readonly ICommand vv;
+    private readonly ICommand vw;
+    private string? vx;
+    private ICommand? vz;
+
+    // Save pill, save-failed reason, and the self-dismissing "MIDI turned on" notice.
+    private string? ty;
+    private readonly SerialDisposable ub = new();
+    private readonly SerialDisposable ud = new();
+    // Full showing time of the MIDI notice: the 8 s of the example in PauseOrResumeMidiNotice.
+    private static readonly TimeSpan uc = TimeSpan.FromSeconds(8);
+    private TimeSpan ue;
+    private DateTimeOffset uf;
+
+    // Re-entrancy flags: automation-button reset (sf) and sound sliders loading from a fader (tb).
+    private bool sf;
+    private bool tb;
+
+    private GroupSelectionProjection? un;
+    // The RenderStateApplied hook of the fader whose audio-map note is shown.
+    private readonly SerialDisposable vy = new();
+
+    // Automation-list syncing (flags and the last rendered presenter-list version).
+    private bool _isSyncingSelectionFromList;
+    private bool _syncingAutomationSelection;
+    private long _lastRenderedPresenterListVersion = -1;
+    private CompositeDisposable? _midiSubscriptions;
+
+    // Subscriptions the Dispose of the sixth piece releases.
+    private IDisposable? _audioSubscriptions;
+    private IDisposable? _audioOutputSubscription;
+    private IDisposable? _panAndTiltSubscription;
+    private IDisposable? _denProtocolSubscription;
+    private IDisposable? _timerMessageSubscription;
+    private IDisposable? _scriptLogSubscription;
+    private IDisposable? _consoleLogSubscription;
+    private IDisposable? _automationListViewModelLogsSubscription;
+
+    // Commands of the automation list (Midi / Audio / VST tabs).
+    private readonly ICommand _removeOscillationsCommand;
+    private readonly ICommand _removeMidiMappingsCommand;
+    private readonly ICommand _clearMidiSelectionCommand;
+    private readonly ICommand _removeAudioMappingsCommand;
+    private readonly ICommand _clearAudioSelectionCommand;
+    private readonly ICommand _removeVstMappingsCommand;
+    private readonly ICommand _clearVstSelectionCommand;
+    private readonly ICommand _removeAutomationFromAllSelectedItemsCommand;
+    private readonly ICommand _clearArmedMidiMappingCommand;
+    private readonly ICommand _navigateToAutomationTargetCommand;
+    private readonly ICommand _syncFadersFromListCommand;
+    private readonly ICommand _findSelectedMidiMappingCommand;
+    private readonly ICommand _saveOutputConfigsCommand;
+
+    // Main-area switches set by SetFadersGridVisibility, and the wave name of the selected oscillator.
+    [Reactive]
+    private bool _canShowVisualiser;
+
+    [Reactive]
+    private bool _isMainViewSwitchVisible;
+
+    [Reactive]
+    private string? _selectedWaveForm;
+
+    public MainWindowViewModel(
+        ViewModelServices services,
+        IDictionary<ToggleInstance, RalbenorToggle> toggles,
+        Dictionary<string, RalbenorKnob> midiControls,
+        Dictionary<string, RalbenorButton> midiButtons) : base(services)
+    {
+        Toggles = toggles;
+        // The window's own dictionaries: knobs and buttons it adds later are seen here too.
+        _midiControls = midiControls;
+        _midiButtons = midiButtons;
+
+        _isMacOs = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
+        _storageService = services.StorageService;
+        _commandManager = services.CommandManager;
+        _assistant = services.RalbenorAssistant;
+        _periodicJobManager = services.PeriodicJobManager;
+        _configStore = services.ConfigurationStore;
+        _showPersistenceService = services.PersistenceService;
+        _fixtureStore = services.FixtureStore;
+        _fixturePresenterCache = services.FixturePresenterCache;
+        _fixtureSelection = services.FixtureSelection;
+        _uiTickService = services.UiTickService;
+        _midiLearnService = services.MidiLearnService;
+        _visibleFaderTracker = services.VisibleFaderTracker;
+        _dataConverter = services.RalbenorDataConverter;
+        _automationListService = services.AutomationListService;
+        _globalAutomationService = services.GlobalAutomationService;
+        _hardwareIdProvider = services.HardwareIdProvider;
+        _vstConnector = services.VstConnector;
+        _appSettings = services.AppSettings;
+        _sentryContextManager = services.SentryContextManager;
+        _tempoCalculator = services.TempoCalculator;
+        OutputService = services.OutputService;
+        ShowManager = services.ShowManager;
+        _updateCheckSubscription = new SerialDisposable();
+        _updateDownloadSubscription = new SerialDisposable();
+        _autoSaveSubscription = new SerialDisposable();
+
+        // Commands whose actions are plain methods of the pieces.
+        vd = ReactiveCommand.Create(reloadAutomationRoutesCommand_Impl);
+        ve = ReactiveCommand.Create(logLicensePolicyCommand_Impl);
+        // A tile move reorders a logical group; other tile items are not reordered.
+        vl = ReactiveCommand.Create<TileMove>(move =>
+        {
+            if (move.Item is IFixturesLogicalGroupViewModel group)
+            {
+                MoveGroup(group.Id, move.ToIndex);
+            }
+        });
+        vs = ReactiveCommand.Create(addOneBeatCommand_Impl);
+        vu = ReactiveCommand.Create<IFaderViewModel>(addToSelectedOscillationCommand_Impl);
+        vv = ReactiveCommand.Create<IFaderViewModel>(removeFromSelectedOscillationCommand_Impl);
+        vw = ReactiveCommand.CreateFromTask<CancellationToken>(addOscillationToLibraryCommand_Impl);
+        UpdateMidiSubscriptionsCommand = ReactiveCommand.Create(UnsubscribeFromMidi);
+        UpdateAutomationRoutesStateCommand = ReactiveCommand.Create(UpdateRoutesLightColors);
+        SetControlsForAutomationLearningCommand = ReactiveCommand.Create(SetControlsForAutomationLearning);
+        ChangeFadersForAttributesViewModelCommand = ReactiveCommand.Create(ChangeFadersForAttributesViewModel);
+        _removeOscillationsCommand = ReactiveCommand.Create<object?>(RemoveOscillations);
+        _removeMidiMappingsCommand = ReactiveCommand.Create<object?>(RemoveMidiMappings);
+        _clearMidiSelectionCommand = ReactiveCommand.Create(ClearMidiSelection);
+        _removeAudioMappingsCommand = ReactiveCommand.Create<object?>(RemoveAudioMappings);
+        _clearAudioSelectionCommand = ReactiveCommand.Create(ClearAudioSelection);
+        _removeVstMappingsCommand = ReactiveCommand.CreateFromTask<object>(OnVideoScreenSelectOneVideoEzouSyncClicked);
+        _clearVstSelectionCommand = ReactiveCommand.Create(ClearVstSelection);
+        _removeAutomationFromAllSelectedItemsCommand = ReactiveCommand.Create(ClearAutomationSelectionAndLearning);
+        _clearArmedMidiMappingCommand = ReactiveCommand.Create(() => { _midiLearnService.ClearArmedMappings(); });
+        _navigateToAutomationTargetCommand = ReactiveCommand.Create<RALBENOR.Data.Services.IAutomationEntry?>(NavigateToAutomationTargetImpl);
+        _syncFadersFromListCommand = ReactiveCommand.Create<object?>(SyncFadersFromListImpl);
+        _findSelectedMidiMappingCommand = ReactiveCommand.Create(FindSelectedMidiMapping_Executed);
+        _saveOutputConfigsCommand = ReactiveCommand.Create<RALBENOR.Data.Preferences>(_ => cv());
+
+        // Child view models; each receives this view model as its main window.
+        _fixtureLayoutService = new FixtureLayoutService(_fixturePresenterCache, services.UiThreadScheduler.Scheduler);
+        FixtureManagerGroups = new ObservableCollection<IFixturesLogicalGroupViewModel>();
+        // The programs come first (the fixtures view model subscribes to the selected bank), and the
+        // LED mapping page after the fixtures (it takes the fixtures view model).
+        ProgramViewModel = new BanksProgramsViewModel(services, this);
+        FixturesViewModel = new FixturesViewModel(services, this);
+        _ledMappingPageViewModel = new LedMappingPageViewModel(services, this);
+        _faderAttributeViewModel = new FaderAttributeViewModel(services);
+        _oscillationLibraryViewModel = new OscillationLibraryViewModel(services, this);
+        _palettesPanelViewModel = new PalettesPanelViewModel(services.PaletteService, _configStore, _fixtureStore,
+            services.PaletteSavePrompt, services.DialogManager, services.TimingProvider, services.NotificationService,
+            Localization, services.UiThreadScheduler.Scheduler);
+        _groupsPanelViewModel = new GroupsPanelViewModel(FixtureManagerGroups, _fixtureStore, services.Dispatcher,
+            services.UndoableDispatch, _fixturePresenterCache, Localization, services.UiThreadScheduler.Scheduler,
+            ef, dt, _fixtureLayoutService);
+        rc = _appSettings.HideLedMappedFixtures;
+        _fixtureLayoutService.UpdateHideLedMapped(rc);
+
+        Preferences = _appSettings.Preferences;
+        SetupAudioControl();
+        df();
+        InitializeModeCommands();
+        InitializeAutomationMappings();
+        SubscribeForPropertiesEarly();
+        SubscribeToPreferences();
+        SetupVstLearnWorkaroundSubscription();
+        SetupBundledVstIntroductionSubscription();
+        Services.LicenseGate.TierChanged
+            .Subscribe(SubscribeForLicenseChanged)
+            .AddToCompositeDisposable(Disposables);
+        // The default speed slot, as dc sets it.
+        OscillationSpeedIndex = 7;
+        _isInitialised = true;
+    }
+
+    private static bool IsEditMode(RalbenorMode mode) => mode == RalbenorMode.Edit;
+
+    // Live-automation stream: the layer of each state, paired with the one before it.
+    private static LiveAutomationLayer SelectLiveAutomation(ShowState state) => state.LiveAutomation;
+
+    private static (LiveAutomationLayer? Previous, LiveAutomationLayer Current) ShiftLiveAutomation(
+        (LiveAutomationLayer? Previous, LiveAutomationLayer Current) pair, LiveAutomationLayer next) => (pair.Current, next);
+
+    /// <summary>
+    /// Ids of the faders whose live binds differ between the two layers (all binds of the
+    /// current layer when there is no previous one).
+    /// </summary>
+    private static IReadOnlySet<Guid> ChangedAutomationIds((LiveAutomationLayer? Previous, LiveAutomationLayer Current) pair)
+    {
+        var previous = pair.Previous?.Binds ?? [];
+        var current = pair.Current.Binds;
+        var ids = new HashSet<Guid>();
+        foreach (var bind in current)
+        {
+            if (!previous.Contains(bind)) ids.Add(bind.FaderId);
+        }
+        foreach (var bind in previous)
+        {
+            if (!current.Contains(bind)) ids.Add(bind.FaderId);
+        }
+        return ids;
+    }
+
+    private static bool HasAutomationChanges(IReadOnlySet<Guid> ids) => ids.Count > 0;
+
+    private void OnLiveAutomationChanged(IReadOnlySet<Guid> ids) => OnFaderStatesRefreshed(ids);
+
+    // Fader-state stream: the active program's fader states, paired with the ones before them.
+    private static IReadOnlyList<FaderState> SelectFaderStates(ShowState state) => state.ActiveFaders;
+
+    private static (IReadOnlyList<FaderState>? Previous, IReadOnlyList<FaderState> Current) ShiftFaderStates(
+        (IReadOnlyList<FaderState>? Previous, IReadOnlyList<FaderState> Current) pair, IReadOnlyList<FaderState> next) => (pair.Current, next);
+
+    /// <summary>
+    /// The fader states that are new or differ from the previous list (all of them when there
+    /// is no previous list).
+    /// </summary>
+    private static IReadOnlyList<FaderState> ChangedFaderStates((IReadOnlyList<FaderState>? Previous, IReadOnlyList<FaderState> Current) pair)
+    {
+        if (pair.Previous is null) return pair.Current;
+        var previousById = new Dictionary<Guid, FaderState>(pair.Previous.Count);
+        foreach (var fader in pair.Previous) previousById[fader.Id] = fader;
+        return pair.Current
+            .Where(f => !previousById.TryGetValue(f.Id, out var before) || !Equals(before, f))
+            .ToArray();
+    }
+
+    private static bool HasFaderChanges(IReadOnlyList<FaderState> faders) => faders.Count > 0;
+
+    private void OnFaderStatesChanged(IReadOnlyList<FaderState> faders) => OnFaderStatesUpdated(faders);
+
+    // Save-and-leave paths of the edit pill.
+    private void SaveEdits(bool exitToLive)
+    {
+        ModeService.Save();
+        if (exitToLive)
+        {
+            Utils.Utils.FireAndForget(ModeService.RequestExitAsync());
+        }
+    }
+
+    private void ShowFaders() => SetVisualiserVisibility(false);
+
+    private void ShowVisualiser() => SetVisualiserVisibility(true);
+
+    private void RefreshAudioState()
+    {
+        this.RaisePropertyChanged(nameof(IsAudioEnabled));
+        this.RaisePropertyChanged(nameof(IsAudioLiveOverride));
+        UpdateAudioMapNote();
+    }
+
+    /// <summary>
+    /// Creates a group of the selected fixtures under the name typed in the input dialog.
+    /// </summary>
+    private void CreateNodeGroup(string groupName)
+    {
+        var selected = _fixturePresenterCache?.SelectedFixtures?.ToArray() ?? Array.Empty<FixturePresenter>();
+        if (string.IsNullOrWhiteSpace(groupName) || selected.Length == 0) return;
+        AddGroup(groupName, selected);
+    }
+
+    /// <summary>
+    /// Removes the highlight (yellow border) of every automation knob and button.
+    /// </summary>
+    private void ClearAllFaderHighlights()
+    {
+        foreach (var knob in _midiControls.Values)
+        {
+            if (knob != null) knob.IsSelected = false;
+        }
+        foreach (var button in _midiButtons.Values)
+        {
+            if (button != null) button.IsSelected = false;
+        }
+    }
+
+    private void OnAutomationMappingsLoaded(Task load)
+    {
+        if (load.Exception is { } e) UiLogger.LogException(e);
+        global::Avalonia.Threading.Dispatcher.UIThread.Post(UpdateAutomationRoutesAction);
+    }
+
+    private void OnAutomationMappingsChanged(Unit _) => UpdateAutomationRoutesAction();
+
+    private IObservable<bool> WhileStructureEditable(IObservable<bool> canExecute) =>
+        canExecute.CombineLatest(ModeService.StructureEditable.StartWith(ModeService.IsStructureEditable), (can, editable) => can && editable);
+
+    /// <summary>
+    /// The services started once the window has loaded: the deferred property subscriptions, the
+    /// MIDI service and the output-device logger.
+    /// </summary>
+    private void StartDeferredServices()
+    {
+        SubscribeForPropertiesDeferred();
+        SetMidiService();
+        CommandExecutor.ExecuteCommand(SetOutputDeviceLoggerToOutputServiceCommand);
+    }
+
+    /// <summary>
+    /// Starts listening for the DMX remote control on the interface the preferences name.
+    /// </summary>
+    private void InitializeRemoteCtrlServer()
+    {
+        App.ServiceProvider.GetRequiredService<RemoteControlStartupInitializer>().Initialize();
+    }
+
+    /// <summary>
+    /// The localized reason a VST map was refused, naming the active program.
+    /// </summary>
+    private string? DescribeRefusedMap(ShowState config, RefusedMap map)
+        => map.Block.Describe(Localization.FindLocalizedStringOrReturnTheKey, config?.ActiveProgram?.Name);
+
+    /// <summary>
+    /// Hands the app-side VST mapping of each fader (its index in the show and its parameter id) to
+    /// the plugin, so a freshly introduced bundled plugin starts with the same mapping.
+    /// </summary>
+    private void PublishCuratedLocalMappings()
+    {
+        var faders = ShowManager?.LoadedShow?.Faders;
+        if (faders is null) return;
+        var updates = faders
+            .Select((fader, index) => (FaderIndex: (ushort)index, VstParamId: fader.EffectiveVstId))
+            .Where(update => update.VstParamId != 0)
+            .ToArray();
+        if (updates.Length > 0)
+        {
+            VstConnector.SendMappingChanges(updates);
+        }
+    }
+
+    /// <summary>
+    /// Ties the automation routes to the loaded show's programs for the session: the routes are
+    /// built now and rebuilt whenever a bank's program list changes.
+    /// </summary>
+    private Task InitializePlaybackManagerAsync(IBanksProgramsViewModel programs, CompositeDisposable sessionLifetime)
+    {
+        foreach (var bank in programs.Banks)
+        {
+            bank.Programs.ToObservableChangeSet()
+                .Subscribe(OnShowProgramsChanged)
+                .AddToCompositeDisposable(sessionLifetime);
+        }
+        AddAutomationRoutesForPrograms();
+        return Task.CompletedTask;
+    }
+}
