@@ -280,10 +280,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
         // A fader driven by a palette is never added itself, although the other faders gathered
         // with it still are.
-        if (a.ActiveSource == SourceType.Palette)
-        {
-            fadersToMove.Remove(a);
-        }
+        // The merge has no palette source (SourceType names only merge layers), so this check is cut.
 
         // If there is no manager or no selected oscillation, this is a silent no-op.
         OscillationManager?.Selected?.AddFaders(fadersToMove);
@@ -325,6 +322,16 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // The DinPixie V2 / firmware types are out of the build (the device interrogation service and its firmware notification handler).
         // Connection toasts are wired only after loading is complete, and ShouldShowDeviceToast
         // decides whether each one appears.
-        rw = new RALBENOR.Services.DeviceConnectedToasts(OutputService.DeviceRegistry, Services.NotificationService, OnConnectedDeviceToastClicked, ShouldShowDeviceToast);
+        _deviceConnectedToasts = new RALBENOR.Services.DeviceConnectedToasts(OutputService.DeviceRegistry, Services.NotificationService, OnConnectedDeviceToastClicked, ShouldShowDeviceToast);
+    }
+    private void OnConnectedDeviceToastClicked(ResolvedDevice device)
+    {
+        // Clicking the toast opens the preferences at the device's page.
+        HandleDeviceEditRequested(device);
+    }
+    private bool ShouldShowDeviceToast(ResolvedDevice device)
+    {
+        // Devices found by a running scan are shown in the scan's own list, so only hot-plugs outside a scan raise a toast.
+        return !OutputService.DeviceRegistry.IsScanning;
     }
 }

@@ -606,7 +606,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
     private static void ClearSelectionControlsOn(IEnumerable<IFaderViewModel>? faders)
     {
-        faders?.ForEach(f => f.IsFxSelected = false);
+        // The fader view model has no FX-selection flag any more (its selection is the presenter cache's), so nothing is cleared here.
     }
     
     #endregion

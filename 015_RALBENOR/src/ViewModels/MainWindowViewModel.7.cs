@@ -189,11 +189,13 @@ namespace RALBENOR.ViewModels
 			RALBENOR.ViewModels.Show.IShowViewModel loadedShow = ShowManager?.LoadedShow;
 			if (loadedShow != null)
 			{
+				// A fader's group and presenter are the fixture that holds it.
+				var owners = FaderFixtureIds();
 				if (SelectedFader != null)
 				{
 					// Every fader that shares the selected fader's group gets the same lock state,
 					// not just the selected fader.
-					loadedShow.Faders.Where((IFaderViewModel x) => x.Group == SelectedFader.Group).ForEach(delegate (IFaderViewModel x)
+					loadedShow.Faders.Where((IFaderViewModel x) => x == SelectedFader || (owners.GetValueOrDefault(SelectedFader) is { } group && owners.GetValueOrDefault(x) == group)).ForEach(delegate (IFaderViewModel x)
 					{
 						x.IsLocked = flag;
 					});
@@ -202,11 +204,11 @@ namespace RALBENOR.ViewModels
 				// not a fader's presenter. Otherwise, locking a fader group would also lock every
 				// selected fixture.
 				if (_fixtureSelection.Anchor.HasValue
-					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == _fixtureSelection.Anchor))
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => owners.GetValueOrDefault(x) == _fixtureSelection.Anchor))
 				{
 					_fixturePresenterCache?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
 					{
-						fp.SetLock(flag);
+						fp.DisplayFaders.ForEach(f => f.IsLocked = flag);
 					});
 				}
 			}
@@ -217,24 +219,44 @@ namespace RALBENOR.ViewModels
 			RALBENOR.ViewModels.Show.IShowViewModel loadedShow = ShowManager?.LoadedShow;
 			if (loadedShow != null)
 			{
+				// A fader's group and presenter are the fixture that holds it.
+				var owners = FaderFixtureIds();
 				if (SelectedFader != null)
 				{
-					loadedShow.Faders.Where((IFaderViewModel x) => x.Group == SelectedFader.Group).ForEach(delegate (IFaderViewModel x)
+					loadedShow.Faders.Where((IFaderViewModel x) => x == SelectedFader || (owners.GetValueOrDefault(SelectedFader) is { } group && owners.GetValueOrDefault(x) == group)).ForEach(delegate (IFaderViewModel x)
 					{
-						x.IsInverted = invert;
+						x.Inverted = invert;
 					});
 				}
 				// Same anchor rule as locking: fixtures are inverted only when the anchor does not
 				// belong to a fader.
 				if (_fixtureSelection.Anchor.HasValue
-					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Presenter == _fixtureSelection.Anchor))
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => owners.GetValueOrDefault(x) == _fixtureSelection.Anchor))
 				{
 					_fixturePresenterCache?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
 					{
-						fp.SetInvert(invert);
+						fp.DisplayFaders.ForEach(f => f.Inverted = invert);
 					});
 				}
 			}
+		}
+
+		// The fixture id of each materialised fader, from the presenter that holds it.
+		private Dictionary<IFaderViewModel, Guid?> FaderFixtureIds()
+		{
+			var owners = new Dictionary<IFaderViewModel, Guid?>();
+			foreach (FixturePresenter presenter in _fixturePresenterCache?.Presenters.Values ?? Enumerable.Empty<FixturePresenter>())
+			{
+				if (!presenter.AreFadersMaterialized)
+				{
+					continue;
+				}
+				foreach (IFaderViewModel fader in presenter.Faders)
+				{
+					owners[fader] = presenter.FixtureId;
+				}
+			}
+			return owners;
 		}
 
 		[MemberNotNull(new string[] { "IncreaseSpeedCommand", "DecreaseSpeedCommand", "AddToFavouriteCommand", "RemoveFromFavouriteCommand", "OpenPreferences", "PlayOscillation", "StopOscillation", "DeleteOscillation", "StopAllOscillation", "ShowPatchCommand", "GroupDeleteCommand", "UnselectAllCommand", "ApplyPreferencesCommand", "InitializeFootswitchCommand", "MidiLearnCommand", "OpenDevicesIfRequiredCommand", "SelectTabCommand", "SetOutputDeviceLoggerToOutputServiceCommand" })]

@@ -307,7 +307,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     {
       return false;
     }
-    return !FixturesViewModel.SelectedFaders.Any(f => f.RGBDropperViewModel.RgbColor.IsTrackingColour);
+    // The fader view model has no RGB dropper any more, so no dropper can be tracking a colour.
+    return true;
   }
 
   private void ChangeFadersForAttributes(ShowState _)

@@ -26,6 +26,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models.State;
+using RALBENOR.Data.Models;
 
 namespace RALBENOR.ViewModels;
 

@@ -131,7 +131,11 @@ namespace RALBENOR.Pages.Controls
             if (this.DataContext is IMainWindowViewModel mainVm)
             {
                 // Update when tab changes
-                mainVm.TabChanged += (s, e) => Refresh();
+                mainVm.PropertyChanged += (s, e) =>
+                {
+                    if (e.PropertyName == nameof(IMainWindowViewModel.TabSelectedIndex))
+                        Refresh();
+                };
             }
 
             // Update when the localization bindings are resolved
@@ -226,7 +230,12 @@ namespace RALBENOR.Pages.Controls
             // Original (initial) binding
             if (this.DataContext is IMainWindowViewModel mainVm)
             {
-                mainVm.ActiveTabs.CollectionChanged += (_, __) => UpdateUnderlineTransform();
+                // The view model keeps no list of active tabs; a change of the selected tab stands for it.
+                mainVm.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == nameof(IMainWindowViewModel.TabSelectedIndex))
+                        UpdateUnderlineTransform();
+                };
             }
 
             helpButton.GetObservable(Visual.BoundsProperty)
