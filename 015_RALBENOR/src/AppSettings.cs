@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Threading;
 using RALBENOR.Data;
+using License = RALBENOR.Data.License;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Faders;
 using RALBENOR.Data.Logger;

@@ -30,7 +30,7 @@ namespace RALBENOR.Mutations
         private readonly DevicePatchStore? _patchStore;
         private readonly FixtureStore? _fixtureStore;
         private readonly Lazy<IModeService>? _mode;
-        private readonly StageAsShown? _stage;
+        // The 3-D visualiser is out of the build.
 
         private int _hydrationDepth;
 
@@ -100,7 +100,7 @@ namespace RALBENOR.Mutations
             _mode = mode;
         }
 
-        public MutationDispatcher(ConfigurationStore configStore, DevicePatchStore patchStore, FixtureStore fixtureStore, Lazy<IModeService> mode, StageAsShown? stage = null)
+        public MutationDispatcher(ConfigurationStore configStore, DevicePatchStore patchStore, FixtureStore fixtureStore, Lazy<IModeService> mode)
         {
             configStore = configStore ?? throw new ArgumentNullException(nameof(configStore));
             patchStore = patchStore ?? throw new ArgumentNullException(nameof(patchStore));
@@ -111,7 +111,7 @@ namespace RALBENOR.Mutations
             _patchStore = patchStore;
             _fixtureStore = fixtureStore;
             _mode = mode;
-            _stage = stage;
+            // The 3-D visualiser is out of the build.
         }
 
         /// <summary>
@@ -1055,8 +1055,8 @@ namespace RALBENOR.Mutations
         // The staging before a change, when it differs from the show's own layout.
         private VisualiserLayout? StageBefore(ShowState before)
         {
-            var stage = _stage?.Of(before.VisualiserLayout);
-            return stage is null || ReferenceEquals(stage, before.VisualiserLayout) ? null : stage;
+            // The 3-D visualiser is out of the build.
+            return null;
         }
 
         /// <summary>

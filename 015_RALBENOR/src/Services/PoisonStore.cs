@@ -142,6 +142,36 @@ public sealed class PoisonStore : IPoisonStore
     }
 
     /// <summary>
+    /// The derived value for <paramref name="target"/>: for every source latched on it, its budget
+    /// times the stage effect of the minutes since that latch, summed and capped at the target's
+    /// <see cref="PoisonBudget.MaxTotal"/> times <see cref="PoisonBudget.EscalationCap"/>. Zero
+    /// while the store is clean.
+    /// </summary>
+    public double Read(PoisonTarget target)
+    {
+        if (this._isClean)
+        {
+            return 0d;
+        }
+
+        DateTimeOffset now = this._timing.GetNowUtc();
+        double total = 0d;
+        for (int s = 0; s < PoisonStore.SourceCount; s++)
+        {
+            PoisonEntry? entry = Volatile.Read(ref this._slots[this.SlotIndex((PoisonSource)s, target)]);
+            if (entry is null)
+            {
+                continue;
+            }
+
+            double elapsed = (now - entry.PoisonedAt).TotalMinutes;
+            total += entry.BudgetMs * this.StageEffect(elapsed);
+        }
+
+        return Math.Min(total, PoisonBudget.MaxTotal(target) * PoisonBudget.EscalationCap);
+    }
+
+    /// <summary>
     /// Maps elapsed-since-poisoned time to an effect level along the stage
     /// curve: nothing before the first sampled boundary, then linear ramps
     /// 0 → 0.3, 0.3 → 1 and 1 → 3 across the following stages, and finally

@@ -29,6 +29,8 @@ using Serilog;
 
 namespace RALBENOR.Utils
 {
+    using Program = RALBENOR.Data.Models.Program;
+
     /// <summary>
     /// Storage service for loading and saving data.
     /// </summary>

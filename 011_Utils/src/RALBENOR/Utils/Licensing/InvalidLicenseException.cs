@@ -1,5 +1,6 @@
 using System;
 using RALBENOR.Data;
+using License = RALBENOR.Data.License;
 
 namespace RALBENOR.Utils.Licensing;
 

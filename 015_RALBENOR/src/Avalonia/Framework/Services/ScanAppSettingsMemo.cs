@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RALBENOR.Data;
+using License = RALBENOR.Data.License;
 using RALBENOR.Data.Faders;
 using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.Devices;
