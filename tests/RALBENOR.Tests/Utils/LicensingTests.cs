@@ -1,10 +1,14 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reactive.Subjects;
 using BabylonLicenseStub;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data;
+using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models.Licensing;
+using RALBENOR.Merge.Security;
+using RALBENOR.Services;
 using RALBENOR.Utils.Licensing;
 using Xunit;
 
@@ -76,6 +80,45 @@ public class LicensingTests : IDisposable
         blob[^1] ^= 0xFF;
         Assert.Equal(-1, DeriveLimit.Compute(seed, calibration, RestrictionId.MaxUniverses, blob));
         Assert.Equal(-1, DeriveLimit.Compute(seed, calibration, RestrictionId.MaxUniverses, new byte[31]));
+    }
+
+    private sealed class NoLicence : ILicenseService
+    {
+        private readonly BehaviorSubject<LicenseTier> _tier = new(LicenseTier.Free);
+        public IObservable<LicenseTier> Tier => _tier;
+        public IObservable<LicenseEntitlement> CurrentEntitlement => new BehaviorSubject<LicenseEntitlement>(null!);
+        public LicenseTier CurrentTier => _tier.Value;
+        public IObservable<bool> AppUpdateEntitled => new BehaviorSubject<bool>(true);
+        public bool CurrentAppUpdateEntitled => true;
+        public IObservable<bool> FixtureLibraryEntitled => new BehaviorSubject<bool>(false);
+        public bool CurrentFixtureLibraryEntitled => false;
+        public Task ValidateAsync(CancellationToken ct = default) => Task.CompletedTask;
+        public Task<(bool success, string errorMessage)> ActivateVoucherAsync(string voucherCode, string email, CancellationToken ct = default) => Task.FromResult((false, ""));
+        public Task<bool> DeactivateAsync(CancellationToken ct = default) => Task.FromResult(true);
+        public Task<bool> IsServerReachableAsync(CancellationToken ct = default) => Task.FromResult(false);
+        public Task<(bool valid, string reason)> CheckLicenseAsync(CancellationToken ct = default) => Task.FromResult((false, ""));
+    }
+
+    [Fact]
+    public void LicenseGate_WithoutLicence_GivesTheFreeMinimum_AndTheStoreLatchesOnlyAFailedCheck()
+    {
+        var seeds = new SeedStore();
+        var poison = new PoisonStore(new FixedClock(Now));
+        using var gate = new LicenseGate(new NoLicence(), seeds, poison);
+
+        Assert.Equal((LicenseTier.Free, (ushort)1, 16u, 1u), (gate.CurrentTier, gate.MaxUniverses, gate.MaxVstChannels, gate.InputChannelsForSelection));
+        Assert.False(gate.CanUseMidi || gate.CanEditCustomFixtures || gate.CanSwitchVstBanksAndPrograms || gate.ShowPelladexBanner);
+        Assert.True(poison.IsClean);
+        Assert.All(Enum.GetValues<PoisonTarget>(), t => Assert.Equal(0d, poison.Read(t)));
+
+        // A blob sealed for this seed opens; the tree holds none, so each limit falls back to the minimum.
+        byte[] seed = seeds.Reconstruct(SeedType.Primary);
+        var blob = DeriveLimit.EncryptBlob(seed, SecurityConstants.BuildCalibration, RestrictionId.MaxUniverses, 4);
+        Assert.Equal(4, DeriveLimit.Compute(seeds.Reconstruct(), SecurityConstants.BuildCalibration, RestrictionId.MaxUniverses, blob));
+        Assert.Empty(SecurityConstants.GetBlobForSeed(seed, RestrictionId.MaxUniverses, LicenseTier.Free));
+
+        poison.Poison(PoisonSource.CrossTargetFlood);
+        Assert.False(poison.IsClean);
     }
 
     private static int FreePort()
