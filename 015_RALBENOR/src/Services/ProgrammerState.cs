@@ -307,6 +307,38 @@ public sealed class ProgrammerState : IProgrammerState, IDisposable
     }
 
     /// <summary>
+    /// Removes every programmer entry whose channel resolves, through the injected
+    /// <see cref="IChannelKindResolver"/>, to one of the supplied zero-based DMX addresses.
+    /// Removes nothing when no resolver was supplied at construction.
+    /// </summary>
+    public void ClearAddresses(IEnumerable<int>? dmxAddresses)
+    {
+        if (dmxAddresses == null)
+        {
+            return;
+        }
+
+        HashSet<int> addressSet = new HashSet<int>(dmxAddresses);
+        if (addressSet.Count == 0)
+        {
+            return;
+        }
+
+        foreach (ChannelTarget key in _entries.Keys)
+        {
+            // The resolver gives one-based addresses, as the programmer adapter reads them.
+            int? address = this._resolver?.ResolveDmxAddress(key);
+
+            if (address.HasValue && addressSet.Contains(address.Value - 1))
+            {
+                _entries.TryRemove(key, out ProgrammerEntry _);
+            }
+        }
+
+        this.BumpVersion();
+    }
+
+    /// <summary>
     /// Moves the current programmer edits into the stash and clears them.
     /// The stash is kept until <see cref="RestoreFromStash"/> or
     /// <see cref="DropStash"/> releases it.

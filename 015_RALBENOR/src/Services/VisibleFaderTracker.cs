@@ -17,6 +17,8 @@ public sealed class VisibleFaderTracker : IVisibleFaderTracker
     private readonly List<IReadOnlyList<int>> pins = new();
     private IReadOnlySet<int> visibleAddresses = new HashSet<int>();
 
+    public event Action<IReadOnlySet<int>>? VisibilityChanged;
+
     public IReadOnlySet<int> VisibleDmxAddresses
     {
         get { lock (gate) return visibleAddresses; }
@@ -35,41 +37,49 @@ public sealed class VisibleFaderTracker : IVisibleFaderTracker
     public void OnFixtureBecameVisible(Guid fixtureInstanceId, IEnumerable<int> dmxAddresses)
     {
         ArgumentNullException.ThrowIfNull(dmxAddresses);
+        IReadOnlySet<int> changed;
         lock (gate)
         {
             visibleFixtures[fixtureInstanceId] = dmxAddresses.ToArray();
-            Rebuild();
+            changed = Rebuild();
         }
+        RaiseVisibilityChanged(changed);
     }
 
     public void OnFixtureBecameHidden(Guid fixtureInstanceId)
     {
+        IReadOnlySet<int> changed = new HashSet<int>();
         lock (gate)
         {
             if (visibleFixtures.Remove(fixtureInstanceId))
-                Rebuild();
+                changed = Rebuild();
         }
+        RaiseVisibilityChanged(changed);
     }
 
     public void SetVisibleFixtures(IDictionary<Guid, IReadOnlyList<int>> fixtures)
     {
         ArgumentNullException.ThrowIfNull(fixtures);
+        IReadOnlySet<int> changed;
         lock (gate)
         {
             visibleFixtures.Clear();
             foreach (KeyValuePair<Guid, IReadOnlyList<int>> pair in fixtures)
                 visibleFixtures[pair.Key] = pair.Value.ToArray();
-            Rebuild();
+            changed = Rebuild();
         }
+        RaiseVisibilityChanged(changed);
     }
 
     public void ClearAll()
     {
+        IReadOnlySet<int> changed;
         lock (gate)
         {
             visibleFixtures.Clear();
-            Rebuild();
+            changed = Rebuild();
         }
+        RaiseVisibilityChanged(changed);
     }
 
     public IDisposable Pin(IReadOnlyList<int> dmxAddresses)
@@ -99,6 +109,20 @@ public sealed class VisibleFaderTracker : IVisibleFaderTracker
     }
 
     // Readers get a fresh set on every change, so a set they hold never changes under them.
-    private void Rebuild() =>
+    // Returns the addresses that became visible or hidden.
+    private IReadOnlySet<int> Rebuild()
+    {
+        IReadOnlySet<int> previous = visibleAddresses;
         visibleAddresses = visibleFixtures.Values.SelectMany(a => a).ToHashSet();
+        HashSet<int> changed = previous.ToHashSet();
+        changed.SymmetricExceptWith(visibleAddresses);
+        return changed;
+    }
+
+    // Raised outside the lock, so handlers may read the tracker.
+    private void RaiseVisibilityChanged(IReadOnlySet<int> changed)
+    {
+        if (changed.Count > 0)
+            VisibilityChanged?.Invoke(changed);
+    }
 }

@@ -48,6 +48,11 @@ public interface IProgrammerState
     void ClearFixtures(IEnumerable<Guid> fixtureIds);
 
     /// <summary>
+    /// Removes the entries whose channel is patched at one of these zero-based DMX addresses.
+    /// </summary>
+    void ClearAddresses(IEnumerable<int> dmxAddresses);
+
+    /// <summary>
     /// The stash holds one saved set: RestoreFromStash brings it back, and DropStash throws it
     /// away.
     /// </summary>

@@ -15,6 +15,11 @@ public interface IVisibleFaderTracker
     int VisibleFaderCount { get; }
 
     /// <summary>
+    /// Raised with the addresses that became visible or hidden.
+    /// </summary>
+    event Action<IReadOnlySet<int>>? VisibilityChanged;
+
+    /// <summary>
     /// Adds the fixture's addresses to the visible set.
     /// </summary>
     void OnFixtureBecameVisible(Guid fixtureInstanceId, IEnumerable<int> dmxAddresses);

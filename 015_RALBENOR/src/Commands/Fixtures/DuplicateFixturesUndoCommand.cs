@@ -138,7 +138,10 @@ public sealed class DuplicateFixturesUndoCommand : IUndoableCommand
     {
         // Order matters: cloned data must be in place before dimmers check for existing values and
         // before faders read overrides.
-        ShowState result = state.WithClonedFixtureData(this.cloneMaps);
+        // Palette links are replayed against the clones and the fixtures already in the store, as
+        // the CloneFixtureShowData mutation does.
+        ShowState result = state.WithClonedFixtureData(
+            this.cloneMaps, this.clonedRecords.Concat(this.fixtureStore.GetAllFixtures()).ToList());
         result = this.ApplyVirtualDimmers(result);
         return result.WithAddedFaders(this.BuildClonedFaders(result));
     }

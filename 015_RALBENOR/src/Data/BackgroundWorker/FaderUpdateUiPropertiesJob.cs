@@ -271,9 +271,9 @@ public class FaderUpdateUiPropertiesJob : IJob
 
 		// Compute min count, convert USHORT→byte in-place
 		int ledCount = Math.Min(snapshot.Count, count);
-		var r16 = snapshot.R.Span;
-		var g16 = snapshot.G.Span;
-		var b16 = snapshot.B.Span;
+		var r16 = snapshot.Red.Span;
+		var g16 = snapshot.Green.Span;
+		var b16 = snapshot.Blue.Span;
 		var hasContrib = snapshot.HasContributions.Span;
 		
 		for (int i = 0; i < ledCount; i++)
