@@ -54,7 +54,7 @@ namespace RALBENOR.Dialogs
             if (addButton != null)
                 addButton.Command = ReactiveCommand.Create(() => Continue());
 
-            var cancelButton = this.FindControl<RALBENOR.Avalonia.RalbenorButton>("CancelButton");
+            var cancelButton = this.FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("CancelButton");
             if (cancelButton != null)
                 cancelButton.Click += (sender, e) => Close();
         }

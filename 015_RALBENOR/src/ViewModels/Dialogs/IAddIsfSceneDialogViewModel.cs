@@ -13,5 +13,7 @@ namespace RALBENOR.ViewModels.Dialogs
         void CheckSceneName(string name);
 
         void CheckIsf(string isf);
+
+        RALBENOR.Avalonia.Models.LedMapping.IsfSceneDescription CreateIsfSceneDescription();
     }
 }

@@ -279,7 +279,7 @@ public sealed partial class FirmwarePanelViewModel : RalbenorBaseViewModel
     /// </summary>
     public string? TargetVersion => HasOptions ? SelectedOption?.Version : Current.TargetVersion;
 
-    public bool IsAvailable => State == FirmwareRingState.Available;
+    public bool IsAvailable => State == FirmwareRingState.UpdateAvailable;
 
     public bool IsUpdating => State == FirmwareRingState.Updating;
 
@@ -304,8 +304,8 @@ public sealed partial class FirmwarePanelViewModel : RalbenorBaseViewModel
     /// </summary>
     public string Title => State switch
     {
-        FirmwareRingState.Available when HasOptions => Reading("Firmware_ChooseTitle", DeviceName),
-        FirmwareRingState.Available => Reading("Firmware_UpdateTitle", DeviceName),
+        FirmwareRingState.UpdateAvailable when HasOptions => Reading("Firmware_ChooseTitle", DeviceName),
+        FirmwareRingState.UpdateAvailable => Reading("Firmware_UpdateTitle", DeviceName),
         FirmwareRingState.UpToDate when IsSwitch => Reading("Firmware_SwitchTitle", DeviceName, SelectedOption!.Label),
         FirmwareRingState.UpToDate when HasOptions => Reading("Firmware_OnVersionTitle", DeviceName, InstalledVersion ?? string.Empty),
         FirmwareRingState.UpToDate => Reading("Firmware_UpToDateTitle", DeviceName),

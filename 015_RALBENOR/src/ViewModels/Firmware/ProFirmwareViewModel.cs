@@ -270,7 +270,7 @@ public sealed partial class ProFirmwareViewModel : RalbenorBaseViewModel
     private static int StepIndex(ProFirmwareUpdatePhase phase) => phase switch
     {
         ProFirmwareUpdatePhase.Preparing => PreparingStepIndex,
-        ProFirmwareUpdatePhase.Switching => SwitchingStepIndex,
+        ProFirmwareUpdatePhase.EnteringUpdateMode => SwitchingStepIndex,
         _ => InstallingStepIndex,
     };
 
@@ -322,7 +322,7 @@ public sealed partial class ProFirmwareViewModel : RalbenorBaseViewModel
         if (_chosen is { } chosen)
         {
             return new FirmwarePanelState(
-                FirmwareRingState.CanUpdate,
+                FirmwareRingState.UpdateAvailable,
                 installedVersion,
                 chosen.Name,
                 LocFormat("DmxUsbProFw_FromFile", chosen.Name),
@@ -340,7 +340,7 @@ public sealed partial class ProFirmwareViewModel : RalbenorBaseViewModel
         if (_line.Images.Any(image => image.Option.Version == installedVersion))
         {
             return new FirmwarePanelState(
-                FirmwareRingState.CantUpdate,
+                FirmwareRingState.UpToDate,
                 installedVersion,
                 null,
                 Loc(_line.OffersAChoice ? "DmxUsbProFw_ChooseBody" : "Firmware_NoUpdateNeeded"),
@@ -356,7 +356,7 @@ public sealed partial class ProFirmwareViewModel : RalbenorBaseViewModel
         if (!_line.OffersAChoice)
         {
             return new FirmwarePanelState(
-                FirmwareRingState.CanUpdate,
+                FirmwareRingState.UpdateAvailable,
                 installedVersion,
                 _line.Images[0].Option.Version,
                 Loc("Firmware_NewVersionReady"),
@@ -370,7 +370,7 @@ public sealed partial class ProFirmwareViewModel : RalbenorBaseViewModel
         }
 
         return new FirmwarePanelState(
-            FirmwareRingState.CanUpdate,
+            FirmwareRingState.UpdateAvailable,
             installedVersion,
             null,
             Loc("DmxUsbProFw_ChooseBody"),
@@ -400,12 +400,12 @@ public sealed partial class ProFirmwareViewModel : RalbenorBaseViewModel
             // Steps before Current are done and steps after it pending. The current one reads
             // failed or in progress, so a failure marks exactly one step.
             FirmwareStepStatus status = index < attempt.Current
-                ? FirmwareStepStatus.Completed
+                ? FirmwareStepStatus.Done
                 : index > attempt.Current
                     ? FirmwareStepStatus.Pending
                     : attempt.Failed
                         ? FirmwareStepStatus.Failed
-                        : FirmwareStepStatus.InProgress;
+                        : FirmwareStepStatus.Current;
 
             // The percentage is shown only while installing is the live, unfailed step.
             string? detail = index == InstallingStepIndex

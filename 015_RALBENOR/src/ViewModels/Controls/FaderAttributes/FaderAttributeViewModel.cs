@@ -109,7 +109,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
         _showFaderAttributeWindowCommand = BuildReactiveCommand(RestoreDefaultSettings);
 
         InitFaderMoveReactions();
-        InitAimAtPointReaction();
+        // The 3-D visualiser is out of the build.
 
         // This runs after the reactions are wired, so the move-mode subscription sees the restored
         // value. It then writes nothing back, because the value already equals the setting.
@@ -178,18 +178,6 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
             .DisposeWith(Disposables);
     }
 
-    private void InitAimAtPointReaction()
-    {
-        // The position section also counts as present while aiming, so a change in aiming state
-        // must recompute the section flags. The initial value is skipped because the constructor
-        // path already computes them.
-        Services.AimAtPoint
-            .WhenAnyValue(o => o.IsAiming)
-            .Skip(1)
-            .Subscribe(_ => UpdateCommandAvailability())
-            .DisposeWith(Disposables);
-    }
-
     public ReadOnlyObservableCollection<LocalizedValue<FaderMoveMode>> Modes => _modes;
 
     /// <summary>
@@ -211,8 +199,8 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
         HasPosition = isMidiMappingActive ||
                       PanTiltAttributeManager.PanViewModel.IsAvailable ||
                       PanTiltAttributeManager.TiltViewModel.IsAvailable ||
-                      PanTiltAttributeManager.SpeedViewModel.IsAvailable ||
-                      Services.AimAtPoint.IsAiming;
+                      PanTiltAttributeManager.SpeedViewModel.IsAvailable;
+                      // The 3-D visualiser is out of the build.
         HasColour = isMidiMappingActive ||
                     rgbManager.IsAvailable ||
                     rgbManager.HasColorWheel ||
