@@ -260,10 +260,10 @@ public sealed class FixtureStore : IFixtureStore, IDisposable
                     StartChannel = (ushort)(((f.StartChannel - 1 + poison) % 512 + 512) % 512 + 1)
                 });
 
-                // The licence check applies only to imported fixtures added by explicit user
+                // The licence check applies only to library fixtures added by explicit user
                 // action. Other reasons and sources skip the manufacturer check.
                 if (reason == FixtureAddReason.UserPatch
-                    && placed.Source == FixtureSource.Imported
+                    && placed.Source == FixtureSource.Database
                     && !_licenseGate.CanPatchManufacturer(placed.Manufacturer))
                 {
                     rejected.Add(placed);

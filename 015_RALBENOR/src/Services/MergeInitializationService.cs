@@ -263,6 +263,7 @@ public class MergeInitializationService : IMergeInitializationService, IDisposab
         {
             _audioAdapter = new AudioDataSourceAdapter(
                 _audioControlProvider.Get,
+                () => _appSettings.Preferences.AudioConfig,
                 configStore,
                 securityContext);
             _audioContributor = new AudioContributor(_audioAdapter);
@@ -560,7 +561,7 @@ public class MergeInitializationService : IMergeInitializationService, IDisposab
                 }
                 else
                 {
-                    await vstLearnService.ApplyMappingAsync([faderId], chanIdx, persist: false);
+                    await vstLearnService.ApplyMappingAsync([faderId], chanIdx, useRange: false);
                 }
             }
         }

@@ -7,6 +7,8 @@ public interface IFixtureService
 {
     IFixtureBrowserCache BrowserCache { get; }
 
+    void Initialize();
+
     string GetDatabaseVersion();
 
     List<Tuple<Fixture, DmxMode, int>> GetFixtureAndDmxModeFromDbByModeId(List<int> ids);

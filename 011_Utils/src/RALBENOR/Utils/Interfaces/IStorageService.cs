@@ -10,6 +10,8 @@ namespace RALBENOR.Utils.Interfaces;
 /// <summary>Shows on disk: list, create, load, save, rename, duplicate, export and import.</summary>
 public interface IStorageService
 {
+    void Initialize();
+
     IEnumerable<string> GetShowNames();
 
     string ShowFolderFor(string name);
