@@ -434,7 +434,7 @@ namespace RALBENOR
             {
                 return;
             }
-            (DataContext as MainWindowViewModel)?.SelectProgram(value - 1, null);
+            (DataContext as MainWindowViewModel)?.OnProgramTriggered(value - 1, null);
         }
 
         private void OnBankSelectKnob(byte value)
@@ -460,12 +460,12 @@ namespace RALBENOR
 
         private void OnSelectProgramByIndex(int index)
         {
-            (DataContext as MainWindowViewModel)?.SelectProgram(index, null);
+            (DataContext as MainWindowViewModel)?.OnProgramTriggered(index, null);
         }
 
         private void OnAttributeRangeMappingDiscovered(AutomationWiringService wiring, Guid id)
         {
-            (DataContext as MainWindowViewModel)?.HandleAttributeRangeMappingDiscovered(wiring, id);
+            (DataContext as MainWindowViewModel)?.RefreshAttributeValueAndFader(wiring, id);
         }
 
         private void ShutdownServices()

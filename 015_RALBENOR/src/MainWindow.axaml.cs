@@ -134,11 +134,7 @@ public partial class MainWindow : Window
             vm);
         vm.ShortcutService = _shortcutService;
 
-        // Mirrors the main tab index into the visualiser tab index for as long as the disposables
-        // live.
-        vm.WhenAnyValue(o => o.TabSelectedIndex)
-            .Subscribe(index => vm.SelectedVisualiserTabIndex = index)
-            .AddToCompositeDisposable(visibilityDisposables);
+        // The 3-D visualiser is out of the build.
 
         // Parameter mapping: each contributor bridges its feature's state into the parameter sources.
         var mergeInit = App.Services.GetRequiredService<RALBENOR.Services.IMergeInitializationService>();

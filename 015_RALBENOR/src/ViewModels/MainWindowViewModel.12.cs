@@ -171,7 +171,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         }
     }
 
-    private async void OnProgramTriggered(int programIndex, string? source)
+    public async void OnProgramTriggered(int programIndex, string? source)
     {
         var bankVm = ProgramViewModel?.SelectedBank;
         if (bankVm == null) return;
