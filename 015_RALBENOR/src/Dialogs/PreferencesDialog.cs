@@ -56,15 +56,8 @@ namespace RALBENOR.Dialogs
             DataContext = _preferencesModelView;
             System.Diagnostics.Debug.WriteLine($"PreferencesDialog: Setting TabSelectedIndex to {tabSelectedIndex}");
 
-            var spectrumAnalyzer = this.FindControl<RALBENOR.Avalonia.Views.Controls.SpectrumAnalyzerControl>("SpectrumAnalyzer");
-            var beatPulse = this.FindControl<RALBENOR.Avalonia.Views.Controls.BeatPulseControl>("BeatPulseCompact");
-            // Meters are only fed audio when the view model is the concrete PreferencesModelView;
-            // other IPreferencesModelView implementations leave them without a source.
-            if (viewModel is PreferencesModelView preferencesModelView)
-            {
-                spectrumAnalyzer?.SetAudioSource(preferencesModelView.AudioControl);
-                beatPulse?.SetAudioSource(preferencesModelView.AudioControl);
-            }
+            // The spectrum analyzer and beat pulse meters (SpectrumAnalyzerControl, BeatPulseControl)
+            // are nowhere in the tree and the current markup hosts neither, so no audio source is set.
         }
 
         private void InitializeComponent()

@@ -144,7 +144,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
 		// The first page (Output) is the default selection. This runs after the list is built so
 		// index 0 exists.
-		baa = SidebarPages[0];
+		SelectedPage = SidebarPages[0];
     }
 
     /// <summary>
@@ -163,62 +163,37 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         SelectedPage = AccountPage;
     }
 
-    public ReactiveCommand<Unit, Unit> SelectAccountPageCommand
-    {
-        get => baq;
-        private set => baq = value;
-    }
+    public ReactiveCommand<Unit, Unit> SelectAccountPageCommand { get; private set; }
 
     // ── License banner ───────────────────────────────────────────────
-    public ReactiveCommand<Unit, Unit> DismissLicenseBannerCommand
-    {
-        get => bar;
-        private set => bar = value;
-    }
+    public ReactiveCommand<Unit, Unit> DismissLicenseBannerCommand { get; private set; }
 
-    public ReactiveCommand<Unit, Unit> ToggleChangeDetailsCommand
-    {
-        get => bas;
-        private set => bas = value;
-    }
+    public ReactiveCommand<Unit, Unit> ToggleChangeDetailsCommand { get; private set; }
 
-    public ReactiveCommand<Unit, Unit> CheckLicenseCommand
-    {
-        get => bat;
-        private set => bat = value;
-    }
+    public ReactiveCommand<Unit, Unit> CheckLicenseCommand { get; private set; }
 
     private void SetupPageSelection()
     {
-        // Skip(1) ignores the initial value, so only selections made after setup are notified.
+        // The page/tab handlers are the guarded pairs of PreferencesModelView.6. The page-selection
+        // notice and the remembered non-account page of another version have no handlers in any
+        // piece and are not subscribed.
         this.WhenAnyValue(o => o.SelectedPage)
-            .Skip(1)
-            .Where(IsValidPageSelection)
-            .Subscribe(NotifyPageSelection)
-            .AddToCompositeDisposable(Disposables);
-
-        this.WhenAnyValue(o => o.SelectedPage)
-            .Where(IsNonAccountPage)
-            .Subscribe(RememberNonAccountPage)
+            .Subscribe(RefreshSelectedPageState)
             .AddToCompositeDisposable(Disposables);
 
         this.WhenAnyValue(o => o.SelectedPage)
-            .Subscribe(SyncTabIndexWithSelectedPage)
+            .Where(CanExecuteSelectedSubpageChange)
+            .Subscribe(ExecuteSelectedPageAssignment)
             .AddToCompositeDisposable(Disposables);
 
         this.WhenAnyValue(o => o.TabSelectedIndex)
-            .Where(ShouldHandleTabIndex)
-            .Subscribe(HandleTabIndex)
+            .Where(CanExecuteSubPageChange)
+            .Subscribe(ApplySubPageChange)
             .AddToCompositeDisposable(Disposables);
 
         this.WhenAnyValue(o => o.TabSelectedIndex)
-            .Where(ShouldRefreshForTabIndex)
-            .Subscribe(RefreshForTabIndex)
-            .AddToCompositeDisposable(Disposables);
-
-        this.WhenAnyValue(o => o.TabSelectedIndex)
-            .Where(ShouldSyncPageForTabIndex)
-            .Subscribe(SyncPageForTabIndex)
+            .Where(CanExecuteTabSelectionCommand)
+            .Subscribe(ApplySelectedTabIndex)
             .AddToCompositeDisposable(Disposables);
 
         // The search is throttled to 200 ms so the sidebar filters once per typing pause rather
@@ -257,26 +232,20 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         }
     }
 
-    private void AddDefaultProgramChanges()
-    {
-        AddProgramChange(new ProgramChange { ProgramChangeType = ProgramChangeType.Bank, Value = 0 });
-        AddProgramChange(new ProgramChange { ProgramChangeType = ProgramChangeType.Bank, Value = 1 });
-        AddProgramChange(new ProgramChange { ProgramChangeType = ProgramChangeType.Program, Value = 2 });
-        AddProgramChange(new ProgramChange { ProgramChangeType = ProgramChangeType.Program, Value = 3 });
-        AddProgramChange(new ProgramChange { ProgramChangeType = ProgramChangeType.Program, Value = 4 });
-    }
+    // AddDefaultProgramChanges (AddProgramChange of another version, which no piece holds) is cut;
+    // nothing calls it.
 
     private void SetupProperties()
 	{
 		SetupPageSelection();
-		SetupPresetRepository();
+		// SetupPresetRepository (presets of another version) is nowhere; not called.
 
-		this.WhenAnyValue(o => o.LastDownloadedDeviceDatabaseUpdateDescription).Subscribe(tryAndUpdateDevicesDatabase);
-		this.WhenAnyValue(o => o.DeviceDatabaseUpdateDescriptions).Subscribe(u => InitializeDeviceDatabaseUpdateTimer());
+		this.WhenAnyValue(o => o.LastDownloadedDeviceDatabaseUpdateDescription).Where(d => d is not null).Subscribe(ReplaceDownloadedDatabase).AddToCompositeDisposable(Disposables);
+		this.WhenAnyValue(o => o.DeviceDatabaseUpdateDescriptions).Subscribe(u => HighlightCurrentlyUsedDatabase(u, CurrentRalbenorDatabaseVersion)).AddToCompositeDisposable(Disposables);
 		// Checking for database updates is allowed only while neither a remote version reload nor
 		// an update is running. The initial value is false.
 		this.WhenAnyValue(o => o.IsReloadingDevicesDatabaseRemoteVersions, o => o.IsDeviceDatabaseUpdating, (a, b) => a || b)
-			.Select(o => !o).ToProperty(this, o => o.CanCheckDeviceDatabaseUpdate, out bbg, false);
+			.Select(o => !o).ToProperty(this, o => o.CanCheckDeviceDatabaseUpdate, out _canCheckDeviceDatabaseUpdate, initialValue: false);
 
 		// Refresh the MIDI lock whenever the Services.LicenseGate's cached tier flips.
 		Services.LicenseGate.TierChanged
@@ -286,24 +255,26 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
 		// Every license property is sourced from the cached entitlement,
 		// refreshed again whenever the localization changes.
-		azx.CurrentEntitlement
+		_licenseService.CurrentEntitlement
 			.CombineLatest(this.WhenAnyValue(o => o.LocalizationStrings), (e, _) => e)
 			.ObserveOn(RxApp.MainThreadScheduler)
 			.Subscribe(UpdateCurrentSubscriptionTierState)
 			.AddToCompositeDisposable(Disposables);
 
 		this.WhenAnyValue(o => o.LicenseEmail)
-			.Subscribe(v => LicenseEmail = v)
+			.Skip(1)
+			.Subscribe(PersistLicenseEmail)
 			.AddToCompositeDisposable(Disposables);
 		this.WhenAnyValue(o => o.LicenseId)
-			.Subscribe(v => LicenseId = v)
+			.Skip(1)
+			.Subscribe(PersistLicenseKey)
 			.AddToCompositeDisposable(Disposables);
 
-		SetupMidiOutputDevicesOutputTab();
+		// SetupMidiOutputDevicesOutputTab (MIDI output tab of another version) is nowhere; not called.
 
 		try
 		{
-			this.WhenAnyValue(o => o.OutputDebugFolder).Subscribe(a => ApplicationSettings.OutputDebugFolder= a).AddToCompositeDisposable(Disposables);
+			this.WhenAnyValue(o => o.OutputDebugFolder).Subscribe(PersistDebugFolder).AddToCompositeDisposable(Disposables);
 		}
 		catch (Exception ex)
 		{
@@ -317,13 +288,12 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
             .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(HandleFootswitchEnabled)
-            .DisposeWith(Disposables);
+            .AddToCompositeDisposable(Disposables);
 
-		SetupAboutTab();
-		SetupFixturesTab();
-		SetupDataRecieversTab();
+		// SetupAboutTab, SetupFixturesTab, SetupDataRecieversTab and WhenLocalizationStringsChanged
+		// (tabs of another version) are nowhere; the about, fixtures and remote pages are their own
+		// view models here, and the sidebar re-localizes itself in GeneratePages.
 		SetupMidiServiceInspection();
-		WhenLocalizationStringsChanged();
     }
 
     private void HandleFootswitchEnabled(bool enabled)
@@ -368,11 +338,11 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         // An upfront payment is named as perpetual whatever the tier. Tiers not listed fall back
         // to the enum name.
         CurrentLicensePolicyName = IsUpfront
-            ? LocalizationHandler.GetLocalizedString("LicensePolicyTypePerpetual")
+            ? FindLocalizedStringOrReturnTheKey("LicensePolicyTypePerpetual")
             : tier switch
             {
-                LicenseTier.Full => LocalizationHandler.GetLocalizedString("LicensePolicyTypeFull"),
-                LicenseTier.Pelladex => LocalizationHandler.GetLocalizedString("LicensePolicyTypePelladexEdition"),
+                LicenseTier.Full => FindLocalizedStringOrReturnTheKey("LicensePolicyTypeFull"),
+                LicenseTier.Pelladex => FindLocalizedStringOrReturnTheKey("LicensePolicyTypePelladexEdition"),
                 _ => tier.ToString()
             };
 
@@ -380,19 +350,19 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         {
             // "current" stands in when the entitlement carries no perpetual version.
             var v = e?.PerpetualVersion ?? "current";
-            LicenseBannerTitle = LocalizationHandler.GetLocalizedString(
+            LicenseBannerTitle = FindLocalizedStringOrReturnTheKey(
                 "SettingsLicenseBannerPerpetualTitle");
             LicenseBannerDescription = string.Format(
-                LocalizationHandler.GetLocalizedString(
+                FindLocalizedStringOrReturnTheKey(
                     "SettingsLicenseBannerPerpetualDescription"), v);
             PerpetualVersionText = v;
         }
         else
         {
-            LicenseBannerTitle = LocalizationHandler.GetLocalizedString(
+            LicenseBannerTitle = FindLocalizedStringOrReturnTheKey(
                 "SettingsLicenseBannerPremiumTitle");
             LicenseBannerDescription = string.Format(
-                LocalizationHandler.GetLocalizedString(
+                FindLocalizedStringOrReturnTheKey(
                     "SettingsLicenseBannerPremiumDescription"), 32);
         }
 
@@ -406,9 +376,9 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
             var v = e?.PerpetualVersion ?? "current";
             PerpetualVersionText = v;
             PerpetualBonusTitle = string.Format(
-                LocalizationHandler.GetLocalizedString("SettingsPerpetualBonusTitle"), v);
+                FindLocalizedStringOrReturnTheKey("SettingsPerpetualBonusTitle"), v);
             PerpetualBonusDescription = string.Format(
-                LocalizationHandler.GetLocalizedString("SettingsPerpetualBonusDescription"),
+                FindLocalizedStringOrReturnTheKey("SettingsPerpetualBonusDescription"),
                 e?.MonthsPaid ?? 12, v);
             if (e?.OrderDate is { } bun)
                 LicenseStartedText = bun.ToLocalTime().ToString("d MMMM yyyy");
@@ -475,8 +445,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
         // Column label: perpetual shows "PERPETUAL VERSION UNTIL", otherwise "VALID UNTIL".
         ValidUntilLabel = IsPerpetual
-            ? LocalizationHandler.GetLocalizedString("SettingsUpdatesUntil") // "Perpetual version until"
-            : LocalizationHandler.GetLocalizedString("SettingsValidUntil");
+            ? FindLocalizedStringOrReturnTheKey("SettingsUpdatesUntil") // "Perpetual version until"
+            : FindLocalizedStringOrReturnTheKey("SettingsValidUntil");
 
         var autoRenew = e?.AutoRenew ?? false;
         var nextDate = ResolveNextDate(e);
@@ -490,7 +460,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
             // With auto-renew on the label reads "renews"; otherwise it reads the valid-until or
             // perpetual label chosen above.
             var dateLabel = autoRenew
-                ? LocalizationHandler.GetLocalizedString("SettingsRenews")
+                ? FindLocalizedStringOrReturnTheKey("SettingsRenews")
                 : ValidUntilLabel;
 
             ValidUntilText = $"{dateLabel} {nextFormatted:d MMM yyyy}";
@@ -499,7 +469,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
             // past date shows 0 rather than a negative count. For example, 3.9 days ahead shows 3.
             var daysRemaining = Math.Max(0, (int)(nextLocal - DateTimeOffset.Now).TotalDays);
             DaysRemainingText = string.Format(
-                LocalizationHandler.GetLocalizedString("SettingsDaysRemaining"),
+                FindLocalizedStringOrReturnTheKey("SettingsDaysRemaining"),
                 daysRemaining);
 
             // Progress bar from the last payment (or order date) to the next date.
@@ -585,7 +555,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     private void SetupMidiServiceInspection()
     {
-        this.WhenAnyValue(o => o.MidiService).Subscribe(HandleMidiServiceChange).AddToCompositeDisposable(Disposables);
+        this.WhenAnyValue(o => o.MidiService).Subscribe(_ => InitializeAndObserveMidiEvents()).AddToCompositeDisposable(Disposables);
     }
 
 	private void SetupAdvanced()

@@ -47,7 +47,6 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
                 AppSettings.OutputDebugActive = x;
                 UiLogger.LogDeviceInteropEnabled = x;
                 UiLogger.LogDeviceInteropEnabled = x;
-                RalbenorOutput.OutputHub.Logger.LogDeviceInteropEnabled = x;
             })
             .AddToCompositeDisposable(Disposables);
 
@@ -61,7 +60,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         AppSettings.OutputDebugActive = x;
         UiLogger.LogDeviceInteropEnabled = x;
         UiLogger.LogDeviceInteropEnabled = x;
-        RalbenorOutput.OutputHub.Logger.LogDeviceInteropEnabled = x;
+        // The output hub's own logger (RalbenorOutput.OutputHub) is nowhere in this version.
     }
 
     /// <summary>
@@ -75,52 +74,61 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         return $"{now:yyyy.MM.dd HH:mm:ss.fff} {internalMessage}";
     }
 
+    private IFootswitchAction _actionSingleClickA;
+    private IFootswitchAction _actionDoubleClickA;
+    private IFootswitchAction _actionClickAndHoldA;
+    private IFootswitchAction _actionSingleClickB;
+    private IFootswitchAction _actionDoubleClickB;
+    private IFootswitchAction _actionClickAndHoldB;
+
     private void BuildInputCommands()
     {
-        var aDeviceId = FootswitchA.ChannelIndex;
+        // Channel indices 0 and 1 identify footswitch A and B (the per-channel config view model,
+        // FootswitchConfigViewModel, is another version's and stays out of the build).
+        var aDeviceId = 0;
         // One action per click kind and switch, each rewriting that switch's message with a fresh
         // timestamp and passing the token through to the async update. The actions are kept in
         // fields so the same instances stay reachable after registration.
         _actionSingleClickA = new FootswitchFuncAction(_ =>
         {
-            FootswitchAMessage = GetFootswitchActionMessage(bax);
-            return FootswitchMessagesState.UpdateFootswitchAMessageAsync(FootswitchAMessage, _);
+            FootswitchAMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
+            return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchAMessage)), _);
         });
         OutputService.FootswitchService.AddSingleClickAction(aDeviceId, _actionSingleClickA);
 
         _actionDoubleClickA = new FootswitchFuncAction(_ =>
         {
-            FootswitchAMessage = GetFootswitchActionMessage(bax);
-            return FootswitchMessagesState.UpdateFootswitchAMessageAsync(FootswitchAMessage, _);
+            FootswitchAMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
+            return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchAMessage)), _);
         });
         OutputService.FootswitchService.AddDoubleClickAction(aDeviceId, _actionDoubleClickA);
         _actionClickAndHoldA = new FootswitchFuncAction(_ =>
         {
-            FootswitchAMessage = GetFootswitchActionMessage(bax);
-            return FootswitchMessagesState.UpdateFootswitchAMessageAsync(FootswitchAMessage, _);
+            FootswitchAMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
+            return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchAMessage)), _);
         });
 
         OutputService.FootswitchService.AddClickAndHoldAction(aDeviceId, _actionClickAndHoldA);
 
-        var bDeviceId = FootswitchB.ChannelIndex;
+        var bDeviceId = 1;
         _actionSingleClickB = new FootswitchFuncAction(_ =>
             {
-                FootswitchBMessage = GetFootswitchActionMessage(bax);
-                return FootswitchMessagesState.UpdateFootswitchBMessageAsync(FootswitchBMessage, _);
+                FootswitchBMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
+                return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchBMessage)), _);
             }
         );
         OutputService.FootswitchService.AddSingleClickAction(bDeviceId, _actionSingleClickB);
         _actionDoubleClickB = new FootswitchFuncAction(_ =>
                 {
-                    FootswitchBMessage = GetFootswitchActionMessage(bax);
-                    return FootswitchMessagesState.UpdateFootswitchBMessageAsync(FootswitchBMessage, _);
+                    FootswitchBMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
+                    return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchBMessage)), _);
                 }
         );
         OutputService.FootswitchService.AddDoubleClickAction(bDeviceId, _actionDoubleClickB);
         _actionClickAndHoldB = new FootswitchFuncAction(_ =>
             {
-                FootswitchBMessage = GetFootswitchActionMessage(bax);
-                return FootswitchMessagesState.UpdateFootswitchBMessageAsync(FootswitchBMessage, _);
+                FootswitchBMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
+                return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchBMessage)), _);
             }
         );
 
@@ -129,33 +137,26 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     private void BuildTimingsObservers()
     {
-        FootswitchA.WhenAnyPropertyChanged()
-            .Subscribe(UpdateNavigablesWithNewFootswitchSpeeds)
-            .AddToCompositeDisposable(Disposables);
-
-        FootswitchB.WhenAnyPropertyChanged()
-            .Subscribe(UpdateNavigablesWithNewFootswitchSpeeds)
-            .AddToCompositeDisposable(Disposables);
+        // The per-channel footswitch config view models (FootswitchConfigViewModel, another
+        // version's vocabulary) stay out of the build, so only the shared timings are watched.
 
         // Throttle waits until the slider has been still for InputPreviewMoveTime before pushing a
         // timer, so dragging through 1..1000 does not reconfigure the footswitch service on every
         // step. DistinctUntilChanged then drops a settled value equal to the last one pushed.
         this.WhenAnyValue(o => o.FootswitchClickAndHoldTimeMs)
-            .Throttle(InputPreviewMoveTime, Services.Schedulers.Time)
+            .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
             .DistinctUntilChanged()
-            .Subscribe(_ =>
-                FootswitchMessagesState.SetFootswitchCallBackAndHoldTimerInstantly(
-                    TimeSpan.FromMilliseconds(FootswitchClickAndHoldTimeMs)))
+            .Subscribe(_ => UpdateAppSettingsJoystickValues())
             .AddToCompositeDisposable(Disposables);
 
         this.WhenAnyValue(o => o.FootswitchDoubleClickTimeMs)
-            .Throttle(InputPreviewMoveTime, Services.Schedulers.Time)
+            .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
             .DistinctUntilChanged()
-            .Subscribe(NavigableTriggerController.DoubleClickTime.OnNext)
+            .Subscribe(_ => UpdateAppSettingsJoystickValues())
             .AddToCompositeDisposable(Disposables);
 
         this.WhenAnyValue(o => o.MidiDoubleClickTimeMs)
-            .Throttle(InputPreviewMoveTime, Services.Schedulers.Time)
+            .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
             .DistinctUntilChanged()
             .Subscribe(_ =>
             {
@@ -170,7 +171,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
             .AddToCompositeDisposable(Disposables);
 
         this.WhenAnyValue(o => o.MidiClickAndHoldTimeMs)
-            .Throttle(InputPreviewMoveTime, Services.Schedulers.Time)
+            .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
             .DistinctUntilChanged()
             .Subscribe(_ =>
             {
@@ -189,7 +190,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         Services.DevicePatchStore.StateChanged
             .Throttle(TimeSpan.FromMilliseconds(250), Services.Schedulers.Time)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(state => { })
+            .Subscribe(PersistAfterDevicesChange)
             .AddToCompositeDisposable(Disposables);
     }
 
@@ -199,17 +200,17 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         Services.DevicePatchStore.DeviceConfigs
             .LeftJoin<DeviceConfigState, string, DeviceRuntimeState, string, OutputConfig>(
                 Services.DevicePatchStore.RuntimeStates,
-                static rt => rt.Key,
-                (key, config, runtimeOpt) => ProjectState(key, config, runtimeOpt))
+                static rt => rt.DeviceId,
+                (key, config, runtimeOpt) => MapOutputConfigFromState(key, config, runtimeOpt))
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Bind(out bdk)
+            .Bind(out _devicesViewModel)
             .Subscribe()
             .AddToCompositeDisposable(Disposables);
 
         // The table takes the scan-in-progress stream so it can reflect scanning; it is added to
         // Disposables so it is released with this view model.
         OutputTable = new OutputDeviceTableViewModel(
-            bdk,
+            _devicesViewModel,
             this.WhenAnyValue(o => o.IsScaningForDevices),
             FindLocalizedStringOrReturnTheKey);
         OutputTable.AddToCompositeDisposable(Disposables);
@@ -217,8 +218,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     public OutputDeviceTableViewModel OutputTable
     {
-        get => bau;
-        private set => bau = value;
+        get => _outputDeviceTableViewModel;
+        private set => _outputDeviceTableViewModel = value;
     }
 
     private void BuildFootswitchTypes()
@@ -235,9 +236,9 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
                 localizedName += "x";
             footswitchTypesLocalizedNamesValues.Add(localizedName, footswitchType);
         }
-        bav = footswitchTypesLocalizedNamesValues;
+        availableFootswitchTypes = footswitchTypesLocalizedNamesValues;
 
-        var footswitchTypes = new ObservableCollection<string>(bav.Keys);
+        var footswitchTypes = new ObservableCollection<string>(availableFootswitchTypes.Keys);
         FootswitchTypes = new ReadOnlyObservableCollection<string>(footswitchTypes);
 
         var actionTypesLocalizedNamesValues = new Dictionary<string, ActionType>();
@@ -250,10 +251,10 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
                 localizedName += "x";
             actionTypesLocalizedNamesValues.Add(localizedName, actionType);
         }
-        baw = actionTypesLocalizedNamesValues;
+        availableActionTypes = actionTypesLocalizedNamesValues;
 
-        FootswitchAMessage = FindLocalizedStringOrReturnTheKey(bax);
-        FootswitchBMessage = FindLocalizedStringOrReturnTheKey(bax);
+        FootswitchAMessage = FindLocalizedStringOrReturnTheKey(ClickOnFootswitchKey);
+        FootswitchBMessage = FindLocalizedStringOrReturnTheKey(ClickOnFootswitchKey);
     }
 
     private void BuildParametersFromAppSettings()
@@ -266,7 +267,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         // A null or empty stored folder falls back to a subfolder of the OS temp folder; the
         // fallback is not written back to AppSettings here.
         if (string.IsNullOrEmpty(OutputDebugFolder))
-            OutputDebugFolder = OsService.CombinePath(new[] { OsService.TempFolder, "RalbenorOutputDebug" });
+            OutputDebugFolder = Path.Combine(Path.GetTempPath(), "RalbenorOutputDebug");
 
         // The range 1..1000 ms is set before the value is loaded, so a bound slider already knows
         // its bounds when the stored time arrives.
@@ -282,14 +283,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         MidiDoubleClickTimeMs = AppSettings.MidiDoubleClickTimeMs;
         MidiClickAndHoldTimeMs = AppSettings.MidiClickAndHoldTimeMs;
 
-        // Channel indices 0 and 1 identify footswitch A and B; BuildInputCommands reads
-        // ChannelIndex back from these objects, so they must exist before the actions are
-        // registered.
-        FootswitchA = new FootswitchConfigViewModel(0, bav, baw);
-        FootswitchA.Config = AppSettings.FootswitchA;
-
-        FootswitchB = new FootswitchConfigViewModel(1, bav, baw);
-        FootswitchB.Config = AppSettings.FootswitchB;
+        // FootswitchA/B (FootswitchConfigViewModel over AppSettings.FootswitchA/B) are not built:
+        // that view model is another version's footswitch vocabulary and stays out of the build.
     }
 
     private void BuildCommnads()
@@ -299,8 +294,10 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         RealignAudioClockCommand = ReactiveCommand.Create(
             () =>
             {
-                RalbenorAudio.SetPendingAudioClockTimeToZero.OnNext(Unit.Default);
-                RalbenorOutput.OutputHub.OutputService.RealignAudioClock();
+                // The audio tempo clock re-aligns itself on request; without a clock there is
+                // nothing to realign.
+                _audioTempoClock?.RequestRealign();
+                RaiseAudioClockPropertiesChanged();
             });
 
         ChangeLicenseCommand = BuildReactiveCommand(OnChangeLicenseRequested);
@@ -308,41 +305,21 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
         BuildBrowseForOutputDebugFolderCommand();
         BuildMidiServiceUpdateSubscriptionCommand();
-        BuildOpenProManagerCommand();
+        // The pro-manager device window of another version is cut: device settings open as the
+        // embedded DeviceDetailViewModel page.
 
-        NavigateToDeviceDetailCommand = ReactiveCommand.Create<OutputConfig>(config =>
-        {
-            SelectedSubPage = PreferencesSubPageType.DeviceDetail;
-            SelectedDevice = config;
-        });
-        ToggleDeviceEnabledCommand = ReactiveCommand.Create<OutputConfig>(config =>
-        {
-        });
-        NavigateBackFromDeviceDetailCommand = ReactiveCommand.Create(() =>
-        {
-            SelectedSubPage = PreferencesSubPageType.Default;
-            SelectedDevice = null;
-        });
+        NavigateToDeviceDetailCommand = ReactiveCommand.Create<OutputConfig>(NavigateToDeviceDetail);
+        ToggleDeviceEnabledCommand = ReactiveCommand.Create<OutputConfig>(ExecuteSaveDeviceConfig);
+        NavigateBackFromDeviceDetailCommand = ReactiveCommand.Create(NavigateBackFromDeviceDetail);
 
-        SelectAccountPageCommand = ReactiveCommand.Create(() =>
-        {
-            GetLocal<MainWindowModelViewBase>().SwitchRalbenorPage(PageType.Account);
-        });
+        SelectAccountPageCommand = ReactiveCommand.Create(SelectAccountPage);
 
         DismissLicenseBannerCommand = ReactiveCommand.Create(DismissLicenseBanner);
         ToggleChangeDetailsCommand = ReactiveCommand.Create(ToggleChangeDetails);
-        NavigateToChangeLicenseCommand = ReactiveCommand.Create(BuildChangeLicenseSubPages);
-        NavigateBackFromLicenseSubPageCommand = ReactiveCommand.Create(() =>
-        {
-            SelectedSubPage = PreferencesSubPageType.Default;
-            CloudLicensePageViewModel.RequestError = null;
-        });
-        SubmitChangeLicenseCommand = ReactiveCommand.Create(() =>
-        {
-        });
-        CheckLicenseCommand = ReactiveCommand.CreateFromTask(async () =>
-        {
-        });
+        NavigateToChangeLicenseCommand = ReactiveCommand.Create(NavigateToChangeLicense);
+        NavigateBackFromLicenseSubPageCommand = ReactiveCommand.Create(NavigateBackFromLicenseSubPage);
+        SubmitChangeLicenseCommand = ReactiveCommand.Create(ChangeLicenseCommandImplementation);
+        CheckLicenseCommand = BuildReactiveCommand(_ => CheckLicenseAndNotifyAsync());
 
         BuildSaveAppSettingsCommand();
         BuildReloadDevicesDatabaseRemoteVersionsCommand();
@@ -358,28 +335,20 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     private void OnChangeLicenseRequested()
     {
-        BuildChangeLicenseSubPages();
+        NavigateToChangeLicense();
     }
 
     private async Task OnDeactivateMachineRequested(CancellationToken cancellationToken)
     {
-        await DeactivateLicenseAsync(cancellationToken);
+        await DeactivateVoucherAsync(cancellationToken);
     }
 
     public async Task DeactivateLicenseAsync(CancellationToken cancellationToken)
     {
-        var ralbenorCredentials = Services.SettingsStore.ReadSettings<RalbenorCredentialsSettings>();
-        var ralbenorAccountSettings = Services.SettingsStore.ReadSettings<RalbenorAccountSettings>();
-        // Account settings are read but not checked; only missing credentials stop deactivation.
-        if (ralbenorCredentials is null)
-            return;
-
-        var m = GetLocal<MainWindowModelViewBase>();
-
-        // Deactivation is awaited before switching to the Account page, so that page opens after
-        // the account state has changed.
-        await m.DeactivateAccount();
-        m.SelectPage(PageType.Account);
+        // Deactivation goes through the licence service (ExecuteDialogAsync); it is awaited before
+        // switching to the Account page, so that page opens after the account state has changed.
+        await ExecuteDialogAsync(cancellationToken);
+        SelectAccountPage();
     }
 
     private void BuildMidiServiceUpdateSubscriptionCommand()
@@ -393,39 +362,30 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     private void BuildStartScanningForDevicesCommand()
     {
-        ScanForDevices = ReactiveCommand.CreateFromTask(StartScanningForDevices);
+        ScanForDevices = ReactiveCommand.CreateFromTask(ScanForDevicesCommandImplementationAsync);
         LogExceptions(ScanForDevices);
         // IsExecuting feeds IsScaningForDevices, which OutputTable observes; this must run before
         // SetupOutputTable reads that property.
-        ScanForDevices.IsExecuting.ToProperty(this, o => o.IsScaningForDevices, out bcv);
+        ScanForDevices.IsExecuting.ToProperty(this, o => o.IsScaningForDevices, out _loaderIsScaning);
     }
 
     private void BuildBrowseForOutputDebugFolderCommand()
     {
-        BrowseForOutputDebugFolderCommand = ReactiveCommand.CreateFromTask<string>(BrowseForOutputDebugFolder);
+        BrowseForOutputDebugFolderCommand = ReactiveCommand.CreateFromTask<string>(BrowseFolderDialog);
         // Empty or whitespace results from the folder browser are ignored, so cancelling the
         // picker keeps the current folder.
         BrowseForOutputDebugFolderCommand
-            .Where(x => !x.IsNullOrEmptyWhiteSpace())
+            .Where(x => !string.IsNullOrWhiteSpace(x))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(x => OutputDebugFolder = x)
             .AddToCompositeDisposable(Disposables);
     }
 
-    private void BuildOpenProManagerCommand()
-    {
-        OpenProManagerDialogCommand = ReactiveCommand
-            .CreateFromTask<OutputConfig>(OpenProManagerDialog);
-        OpenProManagerDialogCommand.ThrownExceptions
-            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(OpenProManagerDialogCommand)}"); })
-            .AddToCompositeDisposable(Disposables);
-    }
-
     private void BuildSaveAppSettingsCommand()
     {
-        SaveAppSettingsCommand = ReactiveCommand.Create(SaveAppSettings);
+        SaveAppSettingsCommand = ReactiveCommand.Create(AppSettings.Save);
         SaveAppSettingsCommand.ThrownExceptions
-            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(SaveAppSettingsCommand)}"); })
+            .Subscribe(ex => { UiLogger.LogInfo($"Error on {nameof(SaveAppSettingsCommand)}"); UiLogger.LogException(ex); })
             .AddToCompositeDisposable(Disposables);
     }
 
@@ -436,11 +396,11 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
             ReactiveCommand.CreateFromObservable(ReloadDevicesDatabaseRemoteVersions);
         ReloadDevicesDatabaseRemoteVersionsCommand
             .IsExecuting
-            .ToProperty(this, x => x.IsReloadingDevicesDatabaseRemoteVersions, out bbc);
+            .ToProperty(this, x => x.IsReloadingDevicesDatabaseRemoteVersions, out _deviceDatabaseUpdateLoader2);
         ReloadDevicesDatabaseRemoteVersionsCommand
-            .ToProperty(this, x=>x.DeviceDatabaseUpdateDescriptions, out bbd);
+            .ToProperty(this, x=>x.DeviceDatabaseUpdateDescriptions, out _deviceDatabaseUpdateDescriptionsLoader2);
         ReloadDevicesDatabaseRemoteVersionsCommand.ThrownExceptions
-            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(ReloadDevicesDatabaseRemoteVersionsCommand)}"); })
+            .Subscribe(ex => { UiLogger.LogInfo($"Error on {nameof(ReloadDevicesDatabaseRemoteVersionsCommand)}"); UiLogger.LogException(ex); })
             .AddToCompositeDisposable(Disposables);
     }
 
@@ -451,9 +411,9 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         // the property follows whichever binding was made last.
         ReplaceRalbenorDatabaseCommand
             .IsExecuting
-            .ToProperty(this, x => x.IsDeviceDatabaseUpdating, out bbf);
+            .ToProperty(this, x => x.IsDeviceDatabaseUpdating, out _isDeviceDatabaseUpdatingLoader2);
         ReplaceRalbenorDatabaseCommand.ThrownExceptions
-            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(ReplaceRalbenorDatabaseCommand)}"); })
+            .Subscribe(ex => { UiLogger.LogInfo($"Error on {nameof(ReplaceRalbenorDatabaseCommand)}"); UiLogger.LogException(ex); })
             .AddToCompositeDisposable(Disposables);
         // After a database replace completes, the remote version list is reloaded so the shown
         // versions match the installed database. The task is discarded, so reload failures surface
@@ -467,14 +427,12 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
                 DownloadAndReplaceDeviceDatabaseVersion);
         DownloadDeviceDatabaseVersionCommand
             .IsExecuting
-            .ToProperty(this, x => x.IsDeviceDatabaseUpdating, out bbf);
+            .ToProperty(this, x => x.IsDeviceDatabaseUpdating, out _isDeviceDatabaseUpdatingLoader2);
         DownloadDeviceDatabaseVersionCommand.ThrownExceptions
-            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(DownloadDeviceDatabaseVersionCommand)}"); })
+            .Subscribe(ex => { UiLogger.LogInfo($"Error on {nameof(DownloadDeviceDatabaseVersionCommand)}"); UiLogger.LogException(ex); })
             .AddToCompositeDisposable(Disposables);
         DownloadDeviceDatabaseVersionCommand
-            .Subscribe(item =>
-            {
-            }).AddToCompositeDisposable(Disposables);
+            .Subscribe(SetLastDownloadedDatabase).AddToCompositeDisposable(Disposables);
     }
 
     private void BuildUpdateCurrentRalbenorVersionCommand()
@@ -482,15 +440,16 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         // Results are delivered on the main thread because subscribers update UI-bound state.
         UpdateCurrentRalbenorVersionCommand = ReactiveCommand.CreateFromObservable<
                 IPreferencesModelView, IPreferencesModelView
-            >(UpdateCurrentRalbenorVersion,
+            >(ImportConfig,
             outputScheduler: RxApp.MainThreadScheduler);
     }
 
     private void BuildValidateArtNetConfigsCommand()
     {
-        ValidateArtNetConfigsCommand = ReactiveCommand.Create<bool>(ValidateArtNetConfigs);
+        ValidateArtNetConfigsCommand = ReactiveCommand.Create(ValidateAndUpdateOutputConfig,
+            Observable.Return(_outputConfigsValidator is not null));
         ValidateArtNetConfigsCommand.ThrownExceptions
-            .Subscribe(ex => { _logger.Error(ex, $"Error on {nameof(ValidateArtNetConfigsCommand)}"); })
+            .Subscribe(ex => { UiLogger.LogInfo($"Error on {nameof(ValidateArtNetConfigsCommand)}"); UiLogger.LogException(ex); })
             .AddToCompositeDisposable(Disposables);
         // A valid Art-Net result (true) triggers a device rescan and a MIDI subscription refresh;
         // false triggers nothing. Both calls are fire-and-forget.
@@ -501,6 +460,6 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         ValidateArtNetConfigsCommand
             .Where(x => x)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(x => { _ = MidiServiceUpdateSubscriptionCommand.Execute().ToTask(); }).AddToCompositeDisposable(Disposables);
+            .Subscribe(x => { CommandExecutor.ExecuteCommand(MidiServiceUpdateSubscriptionCommand); }).AddToCompositeDisposable(Disposables);
     }
 }

@@ -30,6 +30,7 @@ using RALBENOR.Output.ProManaged.DinPixie.Firmware;
 using RALBENOR.Output.ProManaged.DinPixie.V2;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Analytics;
+using RALBENOR.Utils.Interfaces;
 using RALBENOR.Utils.Models;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Controls;
@@ -46,6 +47,10 @@ namespace RALBENOR.Dialogs
     public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPreferencesModelView, IDebuggingOptionsViewModel
     {
         private CompositeDisposable _midiDisposables;
+
+        // The MIDI input service is app-wide; it is resolved from the same container as the DMX
+        // input service in the constructor.
+        private IMidiInputService _midiInputService => App.ServiceProvider.GetRequiredService<IMidiInputService>();
 
         private void InitializeAndObserveMidiEvents()
         {
@@ -92,7 +97,7 @@ namespace RALBENOR.Dialogs
             string eventTypeString = GetProgramChangeTypeName(progamChange.ProgramChangeType);
             // The offset is turned into the number a user sees before it is narrowed to a byte.
             // Convert.ToByte throws OverflowException if the result falls outside 0 to 255.
-            byte value = Convert.ToByte(progamChange.Value.ConvertOffsetToHumanReadableIndex());
+            byte value = Convert.ToByte(MidiUtils.ConvertOffsetToHumanReadableIndex(progamChange.Value));
             var description = new MidiProgramChangeDescription(receivedAtLocal, eventTypeString, value);
 
             ProgramChangeLastReceivedAt = receivedAtLocal;
@@ -102,7 +107,7 @@ namespace RALBENOR.Dialogs
             // The collection is kept newest first and capped at four entries. It is reversed so
             // the new event can be appended at the end and the oldest dropped from the front, then
             // reversed back before the whole range is replaced in one step.
-            List<MidiProgramChangeDescription> items = _midiProgramChangeDescriptionsSource.ToList();
+            List<MidiProgramChangeDescription> items = _mappings.ToList();
             items.Reverse();
             items.Add(description);
             // The limit is four entries. A fifth event pushes out the oldest.
@@ -112,7 +117,7 @@ namespace RALBENOR.Dialogs
             }
 
             items.Reverse();
-            _midiProgramChangeDescriptionsSource.ReplaceRange(items);
+            _mappings.ReplaceRange(items);
         }
 
         private string GetProgramChangeTypeName(ProgramChangeType programChangeType)
@@ -136,7 +141,7 @@ namespace RALBENOR.Dialogs
             var utcNow = TimingProvider.GetNowUtc();
             MidiLastEventReceivedAt = TimingProvider.ConvertToLocalTime(utcNow);
             MidiLastEventType = GetMidiTypeName(midiEventRalbenor.Type);
-            MidiLastEventChannel = midiEventRalbenor.Channel.ConvertOffsetToHumanReadableIndex();
+            MidiLastEventChannel = MidiUtils.ConvertOffsetToHumanReadableIndex(midiEventRalbenor.Channel);
             MidiLastEventId = midiEventRalbenor.Id;
             MidiLastEventValue = midiEventRalbenor.Value;
         }
@@ -178,6 +183,16 @@ namespace RALBENOR.Dialogs
 
         private TimeSpan lastEventTime { get; set; }
 
+        private int lastGuardIncrement;
+
+        private int lastGuardDecrement;
+
+        private ObservableAsPropertyHelper<bool> _deviceDatabaseUpdateLoader2;
+        private ObservableAsPropertyHelper<IEnumerable<DeviceDatabaseUpdateDescription>> _deviceDatabaseUpdateDescriptionsLoader2;
+        private ObservableAsPropertyHelper<bool> _isDeviceDatabaseUpdatingLoader2;
+        private ObservableAsPropertyHelper<bool> _canCheckDeviceDatabaseUpdate;
+        private ObservableAsPropertyHelper<bool> _loaderIsScaning;
+
 
 
         private async void DeviceDatabaseDownloadProgress(int integerValue)
@@ -187,7 +202,7 @@ namespace RALBENOR.Dialogs
             // A report of zero or less is applied as is and starts no stall timer.
             if (integerValue > 0)
             {
-                var timeNow = TimingProvider.GetTimeNow();
+                var timeNow = TimingProvider.GetNowUtc().TimeOfDay;
                 this.lastEventTime = timeNow;
                 this.lastGuardIncrement = DeviceDatabaseDownloadingProgress;
                 // Each positive progress report stamps lastEventTime and then waits 20 seconds.
@@ -217,10 +232,9 @@ namespace RALBENOR.Dialogs
             set { this.RaiseAndSetIfChanged(ref _deviceDatabaseDownloadingProgress, value); }
         }
 
-        private IAboutControlViewModel _aboutViewModel;
         public IAboutControlViewModel AboutViewModel
         {
-            get { return _aboutViewModel; }
+            get { return _aboutControlViewModel; }
         }
 
         public IUpdatesViewModel UpdatesViewModel
@@ -228,10 +242,9 @@ namespace RALBENOR.Dialogs
             get { return _updatesViewModel; }
         }
 
-        private RemoteControlSettingsPageViewModel _remoteControlSettingsPageViewModel;
         public RemoteControlSettingsPageViewModel RemoteControlPage
         {
-            get { return _remoteControlSettingsPageViewModel; }
+            get { return _remoteControlSettingsViewModel; }
         }
 
 
@@ -244,18 +257,15 @@ namespace RALBENOR.Dialogs
         private bool ValidateAndUpdateOutputConfig()
         {
             var outputConfigs = OutputConfigXmlAdapter.ToXmlDtos(Services.DevicePatchStore.Current);
-            bool deviceSetupIsValid = _configValidator.Validate(outputConfigs);
+            bool deviceSetupIsValid = _outputConfigsValidator.Validate(outputConfigs);
             return deviceSetupIsValid;
         }
 
         private void UpdateAppSettingsJoystickValues()
         {
-            var footswitchATest = FootswitchA.Config;
-            var footswitchBTest = FootswitchB.Config;
             // Saved settings and the live footswitch service are both updated, so new timings take
-            // effect without a restart.
-            AppSettings.FootswitchA = footswitchATest;
-            AppSettings.FootswitchB = footswitchBTest;
+            // effect without a restart. (The per-channel configs come from FootswitchConfigViewModel,
+            // which stays out of the build; AppSettings.FootswitchA/B keep their stored values.)
 
             AppSettings.FootswitchClickAndHoldTimeMs = FootswitchClickAndHoldTimeMs;
             OutputService.FootswitchService.FootswitchClickAndHoldTimeMs = FootswitchClickAndHoldTimeMs;
@@ -263,10 +273,8 @@ namespace RALBENOR.Dialogs
             OutputService.FootswitchService.FootswitchDoubleClickTimeMs = FootswitchDoubleClickTimeMs;
         }
 
-        private IObservable<DeviceDatabaseUpdateDescription> GetCorrectDeviceTypeUpdateVersion(DeviceDatabaseUpdateDescription input)
-        {
-            return Observable.Start(() => InnerGetCorrectDeviceTypeUpdateVersion(input));
-        }
+        // GetCorrectDeviceTypeUpdateVersion (its inner per-device-type lookup is nowhere and
+        // nothing calls it) is cut.
 
         private IObservable<DeviceDatabaseUpdateDescription> DownloadVersion(DeviceDatabaseUpdateDescription input)
         {
@@ -284,14 +292,14 @@ namespace RALBENOR.Dialogs
             // settings are rebuilt from that.
             DbPathSettings testDbPathSettings = new DbPathSettings(AppSettings.FixturesDatabaseFolder, UiLogger);
             var finalDatabasePath = testDbPathSettings.DatabasePath;
-            var canCreateCurrentDbFolder = DriveInfoServiceMock.CheckFolderAvailableToWrite(finalDatabasePath);
+            var canCreateCurrentDbFolder = CheckFolderAvailableToWrite(finalDatabasePath);
             if (canCreateCurrentDbFolder == false)
             {
                 var dbFolders = testDbPathSettings.PossibleDbFolders;
                 var writableFolderFound = false;
                 foreach (var dbFolder in dbFolders)
                 {
-                    if (DriveInfoServiceMock.CheckFolderAvailableToWrite(dbFolder))
+                    if (CheckFolderAvailableToWrite(dbFolder))
                     {
                         AppSettings.FixturesDatabaseFolder = dbFolder;
                         writableFolderFound = true;
@@ -316,17 +324,8 @@ namespace RALBENOR.Dialogs
             return AppSettings.GetRalbenorDatabaseDownloadFullName();
         }
 
-        private async Task InnerSaveDevicePatch(OutputConfig outputConfig, CancellationToken cancellationToken)
-        {
-            // The lookup and upsert run on the main thread. The method contains no await, so the
-            // returned task completes as soon as the work is posted.
-            InvokeOnMainThread(
-                () =>
-                {
-                    (DeviceConfigState uiDeviceConfig, DeviceRuntimeState uiDeviceRuntime) = GetUiDeviceState(outputConfig);
-                    Preferences.UpsertDeviceById(uiDeviceConfig, uiDeviceRuntime);
-                });
-        }
+        // InnerSaveDevicePatch (Preferences.UpsertDeviceById of another version; nothing calls it)
+        // is cut: device edits go through the DevicePatchStore mutations (ExecuteSaveDeviceConfig).
 
         /// <summary>
         /// This method converts the OutputConfig to a device config and runtime state.
@@ -339,10 +338,10 @@ namespace RALBENOR.Dialogs
             // An existing device is matched by its unique id. In that case its stored config is
             // returned and no new instance is made. A missing runtime state is replaced by a blank
             // one with the same id.
-            DeviceConfigState deviceConfig = currentDevicePatch.Devices.FirstOrDefault(x => x.DeviceId == outputConfig.UniqueDeviceId);
+            DeviceConfigState deviceConfig = currentDevicePatch.Devices.FirstOrDefault(x => x.DeviceId == outputConfig.DeviceId);
             if (deviceConfig != null)
             {
-                DeviceRuntimeState deviceRuntimeState = currentDevicePatch.RuntimeStates.FirstOrDefault(x => x.DeviceId == outputConfig.UniqueDeviceId) ?? new DeviceRuntimeState()
+                DeviceRuntimeState deviceRuntimeState = currentDevicePatch.RuntimeStates.FirstOrDefault(x => x.DeviceId == outputConfig.DeviceId) ?? new DeviceRuntimeState()
                 {
                     DeviceId = deviceConfig.DeviceId
                 };
@@ -410,15 +409,15 @@ namespace RALBENOR.Dialogs
                 string currentRalbenorDatabaseVersion = default;
                 try
                 {
-                    Breadcrumbs.Drop("Config", nameof(IDeviceDatabaseService.GetDatabaseVersion) + ".Start");
+                    Breadcrumbs.Drop("Config", nameof(IFixtureService.GetDatabaseVersion) + ".Start");
 
-                    currentRalbenorDatabaseVersion = DeviceDatabaseService.GetDatabaseVersion();
-                    Breadcrumbs.Drop("Config", nameof(IDeviceDatabaseService.GetDatabaseVersion) + ".End", currentRalbenorDatabaseVersion);
+                    currentRalbenorDatabaseVersion = _fixtureService.GetDatabaseVersion();
+                    Breadcrumbs.Drop("Config", nameof(IFixtureService.GetDatabaseVersion) + ".End", currentRalbenorDatabaseVersion);
                     return currentRalbenorDatabaseVersion;
                 }
                 catch (Exception e)
                 {
-                    Breadcrumbs.Drop("Config", nameof(IDeviceDatabaseService.GetDatabaseVersion) + ".Error", e.Message);
+                    Breadcrumbs.Drop("Config", nameof(IFixtureService.GetDatabaseVersion) + ".Error", e.Message);
                     UiLogger.LogException(e);
                 }
 
@@ -488,27 +487,27 @@ namespace RALBENOR.Dialogs
             // The order of these checks matters where a device matches more than one type test.
             // The first match decides the view model. Art-Net unicast devices reuse the ESP view
             // model.
-            if (ActiveDeviceTypes.IsEspDevice(outputConfig))
+            if (_outputClassificator.IsEspDevice(outputConfig))
             {
                 DeviceDetailViewModel = new EspDeviceViewModel(Services, OutputService, uiDeviceConfig, uiDeviceRuntime);
             }
-            else if (ActiveDeviceTypes.IsRalbenorOdeDevice(outputConfig))
+            else if (_outputClassificator.IsRalbenorOdeDevice(outputConfig))
             {
                 DeviceDetailViewModel = new RalbenorOdeSettingsPageViewModel(Services, uiDeviceConfig, uiDeviceRuntime);
             }
-            else if (ActiveDeviceTypes.IsRalbenorOctoDevice(outputConfig))
+            else if (_outputClassificator.IsRalbenorOctoDevice(outputConfig))
             {
                 DeviceDetailViewModel = new RalbenorOctoSettingsPageViewModel(Services, uiDeviceConfig, uiDeviceRuntime);
             }
-            else if (ActiveDeviceTypes.IsDmxUsbProMk2(outputConfig))
+            else if (_outputClassificator.IsDmxUsbProMk2(outputConfig))
             {
                 DeviceDetailViewModel = new DmxUsbProMk2SettingsDialogViewModel(Services, OutputService, uiDeviceConfig, uiDeviceRuntime);
             }
-            else if (ActiveDeviceTypes.IsPixieDriver(outputConfig))
+            else if (_outputClassificator.IsPixieDriver(outputConfig))
             {
                 // The DinPixie V2 UI is out of the build.
             }
-            else if (ActiveDeviceTypes.IsRalbenorHwDevice(outputConfig))
+            else if (_outputClassificator.IsRalbenorHwDevice(outputConfig))
             {
                 RalbenorHwDeviceDialogViewModel parentDialog = new RalbenorHwDeviceDialogViewModel(Services, OutputService, uiDeviceConfig, uiDeviceRuntime)
                 {
@@ -516,11 +515,11 @@ namespace RALBENOR.Dialogs
                 };
                 DeviceDetailViewModel = parentDialog;
             }
-            else if (ActiveDeviceTypes.IsProManagable(outputConfig))
+            else if (_outputClassificator.IsProManagable(outputConfig))
             {
                 DeviceDetailViewModel = new DmxUsbProDialogViewModel(Services, OutputService, uiDeviceConfig, uiDeviceRuntime);
             }
-            else if (ActiveDeviceTypes.IsArtNetUnicastDevice(outputConfig))
+            else if (_outputClassificator.IsArtNetUnicastDevice(outputConfig))
             {
                 DeviceDetailViewModel = new EspDeviceViewModel(Services, OutputService, uiDeviceConfig, uiDeviceRuntime);
             }
@@ -596,11 +595,11 @@ namespace RALBENOR.Dialogs
             ClearSubDevice();
             SubDevicePageTitle = device.DisplayName;
 
-            if (ActiveDeviceTypes.IsRalbenorOdeDevice(device))
+            if (_outputClassificator.IsRalbenorOdeDevice(device))
             {
                 SubDeviceDetailViewModel = new RalbenorOdeSettingsPageViewModel(Services, device, runtime);
             }
-            else if (ActiveDeviceTypes.IsRalbenorOctoDevice(device))
+            else if (_outputClassificator.IsRalbenorOctoDevice(device))
             {
                 SubDeviceDetailViewModel = new RalbenorOctoSettingsPageViewModel(Services, device, runtime);
             }
@@ -633,42 +632,9 @@ namespace RALBENOR.Dialogs
             SubPageTitle = null;
         }
 
-        private async void SubmitChangeLicense()
-        {
-            IsSubmitting = true;
-            try
-            {
-                // The async void method catches nothing. A fault thrown here escapes after the
-                // finally block has reset IsSubmitting.
-                IRalbenorActivationResult activationResult = await Services.LicenseManagementService.MigrateToCurrentHardwareAsync(
-                    ChangeLicenseEmail, ChangeLicenseVoucher);
-
-                if (activationResult.IsValid)
-                {
-                    RalbenorLicense license = Services.LicenseManagementService.GetCurrentLicense();
-                    LicenseEmail = license?.Email;
-                    LicenseId = license?.LicenseId;
-                    OwnerName = license?.OwnerName;
-                    ExpiryLabel = Services.LicenseManagementService.GetExpiryLabel();
-                    // HardwareId has no setter that raises a change notification, so bindings are
-                    // told about it here once a migration succeeds.
-                    this.RaisePropertyChanged(nameof(HardwareId));
-                    MigrationResultMessage = activationResult.Message;
-                    MigrationResultIsSuccess = true;
-                    SelectedLicenseSubPage = LicenseSubPage.None;
-                    SubPageTitle = null;
-                }
-                else
-                {
-                    MigrationResultMessage = activationResult.Message;
-                    MigrationResultIsSuccess = false;
-                }
-            }
-            finally
-            {
-                IsSubmitting = false;
-            }
-        }
+        // SubmitChangeLicense (another product's LicenseManagementService, RalbenorLicense and
+        // migration result) is cut: the change form submits through ChangeLicenseCommandImplementation
+        // over ILicenseService.
 
 
         private ReadOnlyObservableCollection<string> _footswitchTypes;
@@ -761,7 +727,7 @@ namespace RALBENOR.Dialogs
 
                 // A missing snapshot, or any state other than Locked or Freewheeling, is shown as
                 // searching.
-                return _audioClockSnapshot?.LockState switch
+                return _audioTempoClock?.LockState switch
                 {
                     AudioClockLockState.Locked => FindLocalizedStringOrReturnTheKey("SettingsAudioClockLocked"),
                     AudioClockLockState.Freewheeling => FindLocalizedStringOrReturnTheKey("SettingsAudioClockFreewheeling"),
@@ -776,7 +742,7 @@ namespace RALBENOR.Dialogs
             {
                 // Engaged means enabled and either locked or freewheeling.
                 return IsAudioClockEnabled &&
-                       _audioClockSnapshot?.LockState is AudioClockLockState.Locked or AudioClockLockState.Freewheeling;
+                       _audioTempoClock?.LockState is AudioClockLockState.Locked or AudioClockLockState.Freewheeling;
             }
         }
 
@@ -786,18 +752,11 @@ namespace RALBENOR.Dialogs
         {
             // Clock state events may come from another thread, so publishing is posted to the UI
             // thread.
-            Dispatcher.UIThread.Post(PublishAudioClockState);
+            Dispatcher.UIThread.Post(RaiseAudioClockPropertiesChanged);
         }
 
-        private void OnCalnoRioAudioClockPropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            // Only LockState changes refresh the two derived clock properties.
-            if (e.PropertyName == nameof(RALBENOR.Audio.CalnoRioAudioClock.LockState))
-            {
-                this.RaisePropertyChanged(nameof(AudioClockStateText));
-                this.RaisePropertyChanged(nameof(IsAudioClockEngaged));
-            }
-        }
+        // OnCalnoRioAudioClockPropertyChanged (another product's CalnoRioAudioClock) is cut; the
+        // clock's LockStateChanged event reaches OnAudioClockStateChanged.
 
         private string _licensePassword;
         public string LicensePassword

@@ -64,10 +64,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     public ReactiveCommand<IPreferencesModelView, IPreferencesModelView> UpdateCurrentRalbenorVersionCommand { get; private set; }
 
-    /// <summary>
-    /// Command to open pro manager dialog
-    /// </summary>
-    public ReactiveCommand<OutputConfig, Unit> OpenProManagerDialogCommand { get; private set; }
+    // OpenProManagerDialogCommand (the device window of another version) is cut: device settings
+    // open as the embedded DeviceDetailViewModel page.
 
     /// <summary>
     /// Command to save the app settings
@@ -82,9 +80,9 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     /// <summary>
     /// Command to copy the hardware id to clipboard
     /// </summary>
-    public ICommand CopyHardwareIdCommand { get; }
+    public ICommand CopyHardwareIdCommand { get; private set; }
 
-    public ICommand CopyVoucherCodeCommand { get; }
+    public ICommand CopyVoucherCodeCommand { get; private set; }
 
     public bool CopyHardwareIdCommandExecuting => _copyHardwareIdCommandExecuting.Value;
 
@@ -97,11 +95,11 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
         ReactiveCommand<Unit, Unit> command = ReactiveCommand.CreateFromTask(async _ => {
             // A null hardware id copies an empty string instead of failing the command.
-            string? hardwareId = LicenseService.GetHardwareId();
+            string? hardwareId = _hardwareIdProvider.GetHardwareId();
 
             // Providing a default empty string if hardwareId is null, assuming EnsureClipboardContext expects a string
-            await new Avalonia.Input.Platform.Clipboard().SetTextAsync(hardwareId ?? string.Empty);
-            RalbenorLogger.Debug(T("License_ClipboardCopied"));
+            await _platformInteropProvider.CopyToClipboardAsync(hardwareId ?? string.Empty, _);
+            UiLogger.LogDebug(FindLocalizedStringOrReturnTheKey("License_ClipboardCopied"));
         });
         // Command exceptions are logged here rather than thrown into the UI.
         this.LogExceptions(command);
@@ -118,8 +116,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
             // Copies whatever voucher is currently typed in, so an empty field copies an empty
             // string.
             string? licenseCode = ChangeLicenseVoucher;
-            await new Avalonia.Input.Platform.Clipboard().SetTextAsync(licenseCode ?? string.Empty);
-            RalbenorLogger.Debug(T("License_ClipboardCopied"));
+            await _platformInteropProvider.CopyToClipboardAsync(licenseCode ?? string.Empty, _);
+            UiLogger.LogDebug(FindLocalizedStringOrReturnTheKey("License_ClipboardCopied"));
         });
 
         _ = command.IsExecuting.ToProperty(this, o => o.CopyVoucherCodeCommandExecuting, out _copyVoucherCodeCommandExecuting).AddToCompositeDisposable(Disposables);
@@ -129,7 +127,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     /// <summary>
     /// Command to copy Offline Hardware Id to clipboard
     /// </summary>
-    public ICommand CopyOfflineHardwareIdCommand { get; }
+    public ICommand CopyOfflineHardwareIdCommand { get; private set; }
 
     public bool CopyOfflineHardwareIdCommandExecuting => _copyOfflineHardwareIdCommandExecuting.Value;
 
@@ -295,16 +293,17 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     /// each that differs.
     /// </summary>
     public override void Dispose() {
-        if (MidiSubscriptionManager != null) {
-            MidiSubscriptionManager.LockStateChanged -= OnLockStateChanged_Subscriptions;
+        // The MIDI subscription manager of another version is nowhere; the audio clock handler the
+        // constructor attached is the one to unhook here.
+        if (_audioTempoClock != null) {
+            _audioTempoClock.LockStateChanged -= OnAudioClockStateChanged;
         }
         if (Preferences?.AudioConfig is { } ac) {
             ac.PropertyChanged -= OnAudioConfigPropertyChanged;
         }
-        SaveChangesService instance = App.GlobalServiceProvider.GetRequiredService<SaveChangesService>();
-        if (instance.SaveIfNecessary()) {
-            RalbenorLogger.Info("@UI_Dialogs_PreferencesView_View_InvalidGDTFFiles", 2);
-        }
+        _midiDisposables?.Dispose();
+        // Pending settings are written through the app settings' own debounced save.
+        AppSettings.FlushPendingSave();
 
         // Track settings changes on dialog close
         try {

@@ -118,15 +118,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _outputMessage, value);
     }
 
-    /// <summary>
-    /// The log arguments are not read; any output log entry just rebuilds the status text and
-    /// refreshes the audio clock text.
-    /// </summary>
-    private void EmitOutputLog(IReadOnlyDictionary<string, string> args)
-    {
-        BuildOutputStatusText();
-        this.RaisePropertyChanged(nameof(AudioClockStateText));
-    }
+    // EmitOutputLog (output status text of another version; BuildOutputStatusText is nowhere and
+    // nothing calls it) is cut.
 
     public Preferences Preferences
     {
@@ -358,7 +351,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     {
         // A null page compares unequal to the account index, so clearing the selection also clears
         // IsAccountSelected.
-        IsAccountSelected = page?.TabIndex == (int)PreferencesLeftPanel.Account;
+        IsAccountSelected = page?.TabIndex == AccountTabIndex;
 
         if (IsAccountSelected)
         {
@@ -404,21 +397,13 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     /// </summary>
     private void ApplySubPageChange(int value)
     {
-        ResetSubPage();
+        ClearHomeDevice();
         SelectedOutputDevice = null;
         SubPageTitle = null!;
     }
 
-    /// <summary>
-    /// FAQs open only when not already targeting the FAQs sub page and not on the general license
-    /// sub page.
-    /// </summary>
-    private bool CanExecuteOpenFaqs(int parameter) => parameter != (int)LicenseSubPage.Faqs && SelectedLicenseSubPage != LicenseSubPage.General;
-
-    private void ApplyOpenFaqs(int parameter)
-    {
-        OpenFaqs();
-    }
+    // CanExecuteOpenFaqs/ApplyOpenFaqs (FAQ and general licence sub pages of another version;
+    // LicenseSubPage holds neither and OpenFaqs is nowhere) are cut.
 
     /// <summary>
     /// The update description is not used; any applied device database update simply re-reads the
@@ -426,7 +411,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     /// </summary>
     private void UpdateDeviceDatabaseAfterApply(DeviceDatabaseUpdateDescription updateDescription)
     {
-        CommandExecutor.ExecuteCommandAsync(UpdateCurrentRalbenorVersionCommand, this);
+        CommandExecutor.ExecuteCommand(UpdateCurrentRalbenorVersionCommand, this);
     }
 
     /// <summary>
@@ -435,7 +420,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     /// </summary>
     private void UpdateDeviceDatabaseAfterUpgrade(IEnumerable<DeviceDatabaseUpdateDescription> installedRalbenorVersions)
     {
-        CommandExecutor.ExecuteCommandAsync(UpdateCurrentRalbenorVersionCommand, this);
+        CommandExecutor.ExecuteCommand(UpdateCurrentRalbenorVersionCommand, this);
     }
 
     private void PersistLicenseEmail(string value)
@@ -466,57 +451,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         ShowDebugOptions = value;
     }
 
-    /// <summary>
-    /// Each footswitch mode handler marshals its message update onto the UI thread, since the bound
-    /// message property must change there; cancellation is passed through to the dispatch.
-    /// </summary>
-    private Task ApplyFootswitchALatch(CancellationToken cancellationToken) =>
-        TimingProvider.ExecuteInUIThreadAsync(ExecuteApplyFootswitchALatch, cancellationToken);
-
-    private void ExecuteApplyFootswitchALatch()
-    {
-        FootswitchAMessage = Localize(KeyOnLatch);
-    }
-
-    private Task ApplyFootswitchAMomentary(CancellationToken cancellationToken) =>
-        TimingProvider.ExecuteInUIThreadAsync(ExecuteApplyFootswitchAMomentary, cancellationToken);
-
-    private void ExecuteApplyFootswitchAMomentary()
-    {
-        FootswitchAMessage = Localize(KeyOnMomentary);
-    }
-
-    private Task ApplyFootswitchAToggle(CancellationToken cancellationToken) =>
-        TimingProvider.ExecuteInUIThreadAsync(ExecuteApplyFootswitchAToggle, cancellationToken);
-
-    private void ExecuteApplyFootswitchAToggle()
-    {
-        FootswitchAMessage = Localize(KeyOnToggle);
-    }
-
-    private Task ApplyFootswitchBLatch(CancellationToken cancellationToken) =>
-        TimingProvider.ExecuteInUIThreadAsync(ExecuteApplyFootswitchBLatch, cancellationToken);
-
-    private void ExecuteApplyFootswitchBLatch()
-    {
-        FootswitchBMessage = Localize(KeyOnLatch);
-    }
-
-    private Task ApplyFootswitchBMomentary(CancellationToken cancellationToken) =>
-        TimingProvider.ExecuteInUIThreadAsync(ExecuteApplyFootswitchBMomentary, cancellationToken);
-
-    private void ExecuteApplyFootswitchBMomentary()
-    {
-        FootswitchBMessage = Localize(KeyOnMomentary);
-    }
-
-    private Task ApplyFootswitchBToggle(CancellationToken cancellationToken) =>
-        TimingProvider.ExecuteInUIThreadAsync(ExecuteApplyFootswitchBToggle, cancellationToken);
-
-    private void ExecuteApplyFootswitchBToggle()
-    {
-        FootswitchBMessage = Localize(KeyOnToggle);
-    }
+    // The footswitch latch/momentary/toggle message handlers (footswitch modes of another
+    // version; their KeyOn* message keys are nowhere and nothing calls them) are cut.
 
     /// <summary>
     /// Any change to a footswitch latch or to the main stage or quick output preset writes the app
@@ -547,7 +483,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     /// </summary>
     private void PersistAfterDevicesChange(DevicePatchState state)
     {
-        CommandExecutor.ExecuteCommandAsync(ValidateArtNetConfigsCommand, Unit.Default);
+        CommandExecutor.ExecuteCommand(ValidateArtNetConfigsCommand, Unit.Default);
     }
 
     /// <summary>
@@ -588,11 +524,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         };
     }
 
-    private void PersistPreferencesAfterDestinationDesigner()
-    {
-        // Only asks the monitor to realign; when no monitor exists this does nothing.
-        _destinationDesignerMonitor?.RequestRealign();
-    }
+    // PersistPreferencesAfterDestinationDesigner (destination designer monitor of another version,
+    // nowhere in the tree) is cut.
 
     /// <summary>
     /// Saving a device config only dispatches its enabled flag; other edited fields are not sent

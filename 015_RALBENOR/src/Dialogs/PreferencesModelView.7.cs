@@ -33,7 +33,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     /// </summary>
     private async Task CheckLicenseAndNotifyAsync()
     {
-        var (entitled, errorMessage) = await this.licenseService.CheckLicenseAsync();
+        var (entitled, errorMessage) = await this._licenseService.CheckLicenseAsync();
         if (errorMessage is not null)
         {
             this.Services.NotificationService.Notify("LicenseChecked", errorMessage, NotificationLevel.Error);
@@ -43,10 +43,10 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         // The tier is read after the await, so the message reflects the state the check just
         // produced; entitled and locked use different localized formats with the tier as the only
         // argument.
-        var tier = this.licenseService.CurrentTier;
+        var tier = this._licenseService.CurrentTier;
         var msg = entitled
-            ? string.Format(this.FindLocalizedStringOrReturnTheKey(nameof(LocalizedKeys.SettingsLicenseConfirmedEntitled)), tier)
-            : string.Format(this.FindLocalizedStringOrReturnTheKey(nameof(LocalizedKeys.SettingsLicenseConfirmedLocked)), tier);
+            ? string.Format(this.FindLocalizedStringOrReturnTheKey("SettingsLicenseConfirmedEntitled"), tier)
+            : string.Format(this.FindLocalizedStringOrReturnTheKey("SettingsLicenseConfirmedLocked"), tier);
         this.Services.NotificationService.Notify("LicenseChecked", msg, NotificationLevel.Info);
     }
 
@@ -89,7 +89,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     {
         // Fire-and-forget: the returned task is discarded, so failures surface only through the
         // command's own error handling, not here.
-        _ = CommandExecutor.ExecuteCommandAsync(this.ReplaceRalbenorDatabaseCommand, updateDescription);
+        CommandExecutor.ExecuteCommand(this.ReplaceRalbenorDatabaseCommand, updateDescription);
     }
 
     private void LogDatabaseReplaceError(Exception error)
@@ -121,7 +121,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     {
         if (!string.IsNullOrEmpty(this.LicenseId))
         {
-            await this.clipboardService.CopyToClipboardAsync(this.LicenseId, cancellationToken).ConfigureAwait(false);
+            await this._platformInteropProvider.CopyToClipboardAsync(this.LicenseId, cancellationToken).ConfigureAwait(false);
             // Keeps the command busy for a short period after copying, so it cannot be re-run
             // immediately; cancellation ends the wait early.
             await this.TimingProvider.DelayAsync(AppConstraints.UsbDeviceReadWriteTimeout, cancellationToken).ConfigureAwait(false);
@@ -142,7 +142,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
             // the list.
             if (ac.FindTriggerByIndex(-1) is null)
             {
-                ac.Triggers.Insert(0, this.CreateManualTrigger());
+                ac.Triggers.Insert(0, CreateAutoBeatTrigger());
             }
         }
         else

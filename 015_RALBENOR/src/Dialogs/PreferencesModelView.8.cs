@@ -32,7 +32,7 @@ namespace RALBENOR.Dialogs
         {
             // The validator's result is written back on the UI thread so the bound flag only
             // changes there.
-            var closeAttempted = await this.licenseValidator.DeactivateAsync(ct).ConfigureAwait(false);
+            var closeAttempted = await this._licenseService.DeactivateAsync(ct).ConfigureAwait(false);
             await TimingProvider.ExecuteInUIThreadAsync(() =>
             {
                 this.isLicenseDeactivated = closeAttempted;
@@ -59,20 +59,11 @@ namespace RALBENOR.Dialogs
             await this.DeactivateLicenseAsync(ct).ConfigureAwait(false);
         }
 
-        private async Task OpenProManagerDialogCommandImplementationAsync(
-            RALBENOR.Data.OutputConfig outputConfig,
-            CancellationToken cancellationToken)
-        {
-            this.UiLogger.LogInfo($"OpenProManagerDialogCommandImplementationAsync: {outputConfig}");
-            var (deviceConfigState, deviceRuntimeState) = this.GetDeviceStates(outputConfig);
+        private bool isLicenseDeactivated;
 
-            await this.deviceDialogService.OpenConfigureDeviceDialogAsync(
-                    deviceConfigState,
-                    deviceRuntimeState,
-                    this.OutputService,
-                    cancellationToken)
-                .ConfigureAwait(false);
-        }
+        // OpenProManagerDialogCommandImplementationAsync (the device window of another version and
+        // its device dialog service, nowhere in the tree) is cut; devices open as the embedded
+        // DeviceDetailViewModel page.
 
         private async Task ScanForDevicesCommandImplementationAsync(
             CancellationToken cancellationToken)
@@ -85,23 +76,7 @@ namespace RALBENOR.Dialogs
             this.ScanForDevicesExecutionCount++;
         }
 
-        /// <summary>
-        /// async void, so nothing awaits it; the catch is the only place its exceptions are seen.
-        /// </summary>
-        private async void DisplayUiLogsInLogTab(int containerId)
-        {
-            try
-            {
-                await TimingProvider.ExecuteInUIThreadAsync(() =>
-                {
-                    this.DialogAnimationDurectionInMs = (byte)0;
-                }).ConfigureAwait(false);
-            }
-            catch (Exception ex)
-            {
-                UiLogger.LogException(ex);
-            }
-        }
+        // DisplayUiLogsInLogTab (log tab and dialog animation of another version) is cut.
 
         /// <summary>
         /// Resolves the regional store link from IP geolocation.
@@ -147,7 +122,7 @@ namespace RALBENOR.Dialogs
             }
 
             // CancellationToken.None: activation cannot be cancelled once started.
-            var (success, validatorFailureMessage) = await this.licenseValidator
+            var (success, validatorFailureMessage) = await this._licenseService
                 .ActivateVoucherAsync(newVoucher, newEmail, CancellationToken.None);
 
             if (success)
@@ -158,7 +133,8 @@ namespace RALBENOR.Dialogs
                 this.AppSettings.LicenseEmail = newEmail;
                 this.LicenseId = newVoucher;
                 this.AppSettings.LicenseVoucher = newVoucher;
-                this.OnLicenseActivationCompleted();
+                this.NavigateBackFromLicenseSubPage();
+                this.ResolveLicenseState();
             }
             else
             {
@@ -171,7 +147,8 @@ namespace RALBENOR.Dialogs
                 await this.Services.DialogManager.ShowConfirmationAsync(
                         this.FindLocalizedStringOrReturnTheKey("SettingsActivationFailedTitle"),
                         displayedMessage,
-                        this.TimingProvider);
+                        this.TimingProvider,
+                        CancellationToken.None);
             }
         }
     }

@@ -24,6 +24,7 @@ using RALBENOR.Output.OutputDevices.ArtNet;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Analytics;
+using RALBENOR.Utils.Extensions;
 using RALBENOR.Utils.Interfaces;
 using RALBENOR.Utils.Models;
 using RALBENOR.ViewModels;
@@ -78,24 +79,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         set => this.RaiseAndSetIfChanged(ref _selectedPage, value);
     }
 
-    public int ProgramSelectionIndex {
-        // The getter derives its value from AppSettings instead of a backing field, so the index
-        // stays in step with the stored mode even when AppSettings changes elsewhere.
-        get => (AppSettings.ProgramSelectionMode == ProgramSelectionMode.Ordered) ? 1 : 0;
-        set {
-            var programSelectionMode = (value == 1) ? ProgramSelectionMode.Ordered : ProgramSelectionMode.Sequential;
-            if (value < 0 || AppSettings.ProgramSelectionMode == programSelectionMode) {
-                // Index 1 maps to Ordered; every other index maps to Sequential. Negative values
-                // are ignored so a cleared selection, which reports -1, leaves the stored mode
-                // unchanged. Setting the index that matches the current mode raises no
-                // notification.
-                return;
-            }
-
-            AppSettings.ProgramSelectionMode = programSelectionMode;
-            this.RaisePropertyChanged(nameof(ProgramSelectionIndex));
-        }
-    }
+    // ProgramSelectionIndex (Ordered/Sequential modes of another version; ProgramSelectionMode holds
+    // neither, and the current markup does not bind it) is cut.
 
     [Reactive] private bool _isBusyWorking;
 
@@ -531,7 +516,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         // throttling timeout. Only an explicit value overrides it, and zero counts as an explicit
         // value.
         if (settingsUpdateThrottlingTimeout.HasValue) {
-            SettingsUpdateThrottlingTimeout = settingsUpdateThrottlingTimeout.Value;
+            _settingsUpdateThrottlingTimeout = settingsUpdateThrottlingTimeout.Value;
         }
 
         // The read-only wrapper is built over the same collection, so range updates made to
@@ -569,9 +554,10 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         _filesystemProvider = Services.FilesystemProvider;
         // The validator and checker share this classificator instance, which is a different
         // instance from _outputClassificator. The checker is given null as its second argument.
-        var classificator = new OutputDeviceClassificator();
-        var checker = new OutputDeviceChecker(classificator, null);
-        _outputConfigsValidator = new ArtNetConfigsValidator(classificator,checker);
+        // The Art-Net config check needs OutputDeviceChecker, which stays out of the build (it
+        // rests on hidden values); without it the validator stays null and the validate command
+        // cannot execute.
+        _outputConfigsValidator = null;
         _aboutControlViewModel = new AboutControlViewModel(Services,AppSettings);
         _updatesViewModel = new UpdatesViewModel(Services);
         // IDmxInputService is resolved from the app-wide container instead of Services, so
@@ -579,7 +565,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         // GetRequiredService throws if the service is not registered.
         _remoteControlSettingsViewModel = new RemoteControlSettingsPageViewModel(Services.AppSettings, Services.GlobalAutomationService, App.ServiceProvider.GetRequiredService<IDmxInputService>(), GetAvailableNetworkInterfaces,Services.Localization);
         _hardwareIdProvider = Services.HardwareIdProvider;
-        _platformInteropProvider = new PlatformSpecificProvider();
+        _platformInteropProvider = new PlatformInteropProvider();
         _appSettingsViewModel = new AppSettingsViewModel(Services,Services.OutputFabric);
         _ralbenorAssistant = Services.RalbenorAssistant;
         _licenseService = Services.LicenseService;
@@ -590,11 +576,11 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         _audioTempoClock = Services.MergeInitializationService.AudioTempoClock;
         if(_audioTempoClock != null)
         {
-            _audioTempoClock.LockStateChanged += OnAudioClockLockStateChanged;
+            _audioTempoClock.LockStateChanged += OnAudioClockStateChanged;
         }
         // This handler is attached to the shared AudioConfig instance, so it remains attached for
         // as long as that object lives unless it is removed.
-        Preferences.AudioConfig.PropertyChanged += SignalInitialTriggerModeChange;
+        Preferences.AudioConfig.PropertyChanged += OnAudioConfigPropertyChanged;
 
         Breadcrumbs.Drop("UI", "PreferencesModelView.GettingHardwareId");
         // The hardware ID is read once and kept in a readonly field. Later mismatch checks compare
@@ -612,9 +598,8 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         Breadcrumbs.Drop("UI", "PreferencesModelView.CreatingCommands");
         CreateCommands();
 
-        showMIDIBufferWindowCommand = CreateShowMidiBufferWindowCommand();
-        showTimecodeRouterWindowCommand = CreateShowTimecodeRouterWindowCommand();
-        buildAndAccountCommand = CreateBuildAndAccountCommand();
+        // The MIDI buffer window, timecode router window and build-and-account commands belong to
+        // another version: their builders and windows are nowhere and the markup binds none of them.
 
         Breadcrumbs.Drop("UI", "PreferencesModelView.RestoringSettings");
         // Values are restored only after the commands exist and before the sidebar is built.
@@ -633,6 +618,203 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         SubscribeToProperties();
 
         Breadcrumbs.Drop("UI", "PreferencesModelView.Ctor.End");
+    }
+
+    // ── Constructor steps ────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Collections and lists the commands and bindings read: the MIDI program-change list over
+    /// _mappings and the localized footswitch/action type maps.
+    /// </summary>
+    private void InitializeReactives()
+    {
+        _midiProgramChangeDescriptions = _mappingsReadonly;
+        BuildFootswitchTypes();
+    }
+
+    /// <summary>
+    /// The commands the pages bind, built over the pieces' handlers.
+    /// </summary>
+    private void CreateCommands()
+    {
+        BuildCommnads();
+        CopyHardwareIdCommand = CopyHardwareIdCommandBack();
+        CopyVoucherCodeCommand = CopyVoucherCodeCommandBack();
+        CopyOfflineHardwareIdCommand = CopyOfflineHardwareIdCommandBack();
+    }
+
+    /// <summary>
+    /// Values read back from the settings they persist to, before any watcher is attached.
+    /// </summary>
+    private void RestoreValues()
+    {
+        BuildParametersFromAppSettings();
+        FootswitchEnabled = OutputService.FootswitchEnabled;
+        _hardwareId = _currentHardwareId;
+        // Baselines of the settings Dispose reports as changed.
+        _analyticsLanguage = _initialLanguage;
+        _analyticsUpdateChannel = _initialUpdateChannel;
+        _analyticsAutoDownload = _initialAutoDownloadUpdates;
+    }
+
+    private void InitializeSidebar()
+    {
+        GeneratePages();
+    }
+
+    /// <summary>
+    /// Watchers of the properties whose changes persist or apply; the output table and footswitch
+    /// actions need the restored footswitch configs and the scan command, so they start here.
+    /// </summary>
+    private void SubscribeToProperties()
+    {
+        SetupOutputTable();
+        BuildOutputTable();
+        BuildInputCommands();
+        BuildTimingsObservers();
+        BuildDevicePatchStateObserver();
+        SetupProperties();
+        SetupAdvanced();
+        WireAudioConfig();
+    }
+
+    /// <summary>
+    /// The Art-Net check's result sets or clears the output message.
+    /// </summary>
+    private void SetupArtNetConfigs()
+    {
+        ValidateArtNetConfigsCommand
+            .Where(valid => !valid)
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(ShowArtNetConfigsInvalidMessage)
+            .AddToCompositeDisposable(Disposables);
+        ValidateArtNetConfigsCommand
+            .Where(valid => valid)
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(ClearOutputMessage)
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    /// <summary>
+    /// The audio clock texts read AudioConfig.IsAudioClockEnabled, so a change of it refreshes them.
+    /// </summary>
+    private void OnAudioConfigPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(AudioConfig.IsAudioClockEnabled))
+        {
+            RaiseAudioClockPropertiesChanged();
+        }
+    }
+
+    /// <summary>
+    /// Re-validates the licence; the entitlement the service publishes repaints the account page.
+    /// </summary>
+    private async void ResolveLicenseState()
+    {
+        try
+        {
+            await _licenseService.ValidateAsync();
+        }
+        catch (Exception e)
+        {
+            UiLogger.LogException(e);
+        }
+
+        this.RaisePropertyChanged(nameof(HardwareId));
+    }
+
+    /// <summary>
+    /// The machine's IPv4 interfaces (loopback first) for the remote-control page's NIC list.
+    /// </summary>
+    private static IReadOnlyList<NicOption> GetAvailableNetworkInterfaces()
+    {
+        var options = new List<NicOption>();
+        foreach (var nic in NetworkUtils.GetNetworkInterfaces())
+        {
+            options.Add(new NicOption(nic.Name, nic.IpAddress, nic.NetworkMask));
+        }
+
+        return options;
+    }
+
+    /// <summary>
+    /// A folder is writable when it can be created and a probe file written to and deleted from it.
+    /// </summary>
+    private static bool CheckFolderAvailableToWrite(string folder)
+    {
+        try
+        {
+            System.IO.Directory.CreateDirectory(folder);
+            var probe = System.IO.Path.Combine(folder, System.IO.Path.GetRandomFileName());
+            System.IO.File.WriteAllBytes(probe, Array.Empty<byte>());
+            System.IO.File.Delete(probe);
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The remote list of fixture database versions has no source in this tree (no feed client or
+    /// address), so the reload lists nothing and says so in the log.
+    /// </summary>
+    private IObservable<IEnumerable<DeviceDatabaseUpdateDescription>> ReloadDevicesDatabaseRemoteVersions()
+    {
+        return Observable.Defer(() =>
+        {
+            UiLogger.LogInfo("No remote fixture database version source is configured.");
+            return Observable.Empty<IEnumerable<DeviceDatabaseUpdateDescription>>();
+        });
+    }
+
+    private IObservable<DeviceDatabaseUpdateDescription> DownloadAndReplaceDeviceDatabaseVersion(DeviceDatabaseUpdateDescription input)
+    {
+        return DownloadVersion(input);
+    }
+
+    /// <summary>
+    /// Downloads the version's file to the database download name; only while the stored
+    /// credentials allow a library download.
+    /// </summary>
+    private async System.Threading.Tasks.Task<DeviceDatabaseUpdateDescription> InnerDownloadVersion(DeviceDatabaseUpdateDescription input, System.Threading.CancellationToken ct, string fullName)
+    {
+        if (!_devicesDatabaseUpdater.IsDownloadAllowed)
+        {
+            throw new InvalidOperationException("Fixture database download is not allowed with the stored credentials.");
+        }
+
+        using var httpClient = new System.Net.Http.HttpClient();
+        await using var source = await httpClient.GetStreamAsync(input.Uri, ct);
+        await using var target = System.IO.File.Create(fullName);
+        await source.CopyToAsync(target, ct);
+        return input;
+    }
+
+    /// <summary>
+    /// Puts the downloaded database in place of the writable database file.
+    /// </summary>
+    private IObservable<DeviceDatabaseUpdateDescription> ReplaceRalbenorDatabase(DeviceDatabaseUpdateDescription input)
+    {
+        return Observable.Start(() =>
+        {
+            System.IO.File.Copy(AppSettings.GetRalbenorDatabaseDownloadFullName(), AppSettings.GetWritableDatabaseFullFileName(), true);
+            return input;
+        });
+    }
+
+    /// <summary>
+    /// Re-reads the installed database version and marks it in the version list.
+    /// </summary>
+    private IPreferencesModelView InnerImportConfig(IPreferencesModelView inputViewModel)
+    {
+        TimingProvider.ExecuteInUIThread(() =>
+        {
+            this.RaisePropertyChanged(nameof(CurrentRalbenorDatabaseVersion));
+            HighlightCurrentlyUsedDatabase(DeviceDatabaseUpdateDescriptions, CurrentRalbenorDatabaseVersion);
+        });
+        return inputViewModel;
     }
 
     /// <summary>
