@@ -91,21 +91,21 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         // fields so the same instances stay reachable after registration.
         _actionSingleClickA = new FootswitchFuncAction(_ =>
         {
-            FootswitchAMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
-            return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchAMessage)), _);
+            var message = GetFootswitchActionMessage(ClickOnFootswitchKey);
+            return TimingProvider.ExecuteInUIThreadAsync(() => FootswitchAMessage = message, _);
         });
         OutputService.FootswitchService.AddSingleClickAction(aDeviceId, _actionSingleClickA);
 
         _actionDoubleClickA = new FootswitchFuncAction(_ =>
         {
-            FootswitchAMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
-            return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchAMessage)), _);
+            var message = GetFootswitchActionMessage(ClickOnFootswitchKey);
+            return TimingProvider.ExecuteInUIThreadAsync(() => FootswitchAMessage = message, _);
         });
         OutputService.FootswitchService.AddDoubleClickAction(aDeviceId, _actionDoubleClickA);
         _actionClickAndHoldA = new FootswitchFuncAction(_ =>
         {
-            FootswitchAMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
-            return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchAMessage)), _);
+            var message = GetFootswitchActionMessage(ClickOnFootswitchKey);
+            return TimingProvider.ExecuteInUIThreadAsync(() => FootswitchAMessage = message, _);
         });
 
         OutputService.FootswitchService.AddClickAndHoldAction(aDeviceId, _actionClickAndHoldA);
@@ -113,22 +113,22 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         var bDeviceId = 1;
         _actionSingleClickB = new FootswitchFuncAction(_ =>
             {
-                FootswitchBMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
-                return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchBMessage)), _);
+                var message = GetFootswitchActionMessage(ClickOnFootswitchKey);
+                return TimingProvider.ExecuteInUIThreadAsync(() => FootswitchBMessage = message, _);
             }
         );
         OutputService.FootswitchService.AddSingleClickAction(bDeviceId, _actionSingleClickB);
         _actionDoubleClickB = new FootswitchFuncAction(_ =>
                 {
-                    FootswitchBMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
-                    return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchBMessage)), _);
+                    var message = GetFootswitchActionMessage(ClickOnFootswitchKey);
+                    return TimingProvider.ExecuteInUIThreadAsync(() => FootswitchBMessage = message, _);
                 }
         );
         OutputService.FootswitchService.AddDoubleClickAction(bDeviceId, _actionDoubleClickB);
         _actionClickAndHoldB = new FootswitchFuncAction(_ =>
             {
-                FootswitchBMessage = GetFootswitchActionMessage(ClickOnFootswitchKey);
-                return TimingProvider.ExecuteInUIThreadAsync(() => this.RaisePropertyChanged(nameof(FootswitchBMessage)), _);
+                var message = GetFootswitchActionMessage(ClickOnFootswitchKey);
+                return TimingProvider.ExecuteInUIThreadAsync(() => FootswitchBMessage = message, _);
             }
         );
 
@@ -348,7 +348,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         // Deactivation goes through the licence service (ExecuteDialogAsync); it is awaited before
         // switching to the Account page, so that page opens after the account state has changed.
         await ExecuteDialogAsync(cancellationToken);
-        SelectAccountPage();
+        await TimingProvider.ExecuteInUIThreadAsync(SelectAccountPage, cancellationToken);
     }
 
     private void BuildMidiServiceUpdateSubscriptionCommand()
