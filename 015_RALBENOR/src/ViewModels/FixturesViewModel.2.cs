@@ -68,7 +68,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     {
         // Each `OnNext` on `hr` re-runs `cx`, so the duplicate command's can-execute state is
         // refreshed whenever selection changes.
-        var canExecute = hr.AsObservable().Select(cx);
+        var canExecute = hr.AsObservable().Select(_ => IsFaderSetFree());
         return BuildReactiveCommand(DuplicateSelectedFixturesOnceAsync, canExecute);
     }
 
@@ -101,8 +101,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         if (selectedFixtures.Length == 0)
             return false;
 
-        var minOffset = selectedFixtures.Min(x => x.Offset);
-        var maxOffset = selectedFixtures.Max(x => x.Offset);
+        // Offsets are zero-based: one less than the fixture's absolute start address.
+        var minOffset = selectedFixtures.Min(x => x.Record.AbsoluteStartAddress - 1);
+        var maxOffset = selectedFixtures.Max(x => x.Record.AbsoluteStartAddress - 1);
         // The block spans the lowest to the highest selected offset, including any gaps. For
         // example, offsets 10 and 14 give size 5.
         var size = maxOffset - minOffset + 1;
@@ -116,7 +117,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         var presenters = _fixturePresenterCache?.Presenters.Values;
         if (faders != null && presenters != null)
         {
-            result = presenters.Where(p => p.Sliders.Any(faders.Contains)).SelectMany(p => p.Sliders);
+            result = presenters.Where(p => p.Faders.Any(faders.Contains)).SelectMany(p => p.Faders);
         }
 
         return result;
@@ -200,7 +201,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     private void InitializeMappings(List<DmxAddressMappingViewModel> mappings)
     {
         Mappings = new(mappings);
-        Universes = [.. CreateUniverses()];
+        Universes = [.. CreateUniverseDescriptions()];
         // `First()` throws if `CreateUniverses` yields nothing, so at least one universe is
         // expected here.
         SelectedUniverse = Universes.First();
@@ -298,7 +299,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     {
         var fixtureId = FixtureInformation?.FixtureId;
         var presenter = fixtureId.HasValue
-            ? _fixturePresenterCache?.Presenters.Values.FirstOrDefault(p => p.Id == fixtureId)
+            ? _fixturePresenterCache?.Presenters.Values.FirstOrDefault(p => p.FixtureId == fixtureId)
             : null;
         SetFixtureToFixtureEditor(presenter);
     }
@@ -449,14 +450,10 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         bool restricted = allowed.Count > 0;
         return TimingProvider.ExecuteInUIThreadAsync(delegate
         {
-            // The custom, GDTF, LED and meta nodes are never removed. Other nodes are removed only
-            // when the allow-list is non-empty and does not allow the node's name.
-            Node.RemoveNodes(NodeBrowserProvider.GetInputCandidateNodes(), (Node? node, Node? parent) =>
-                !CustomFixtureProvider.IsCustomFixturesNode(node) &&
-                    !CustomFixtureProvider.IsGdtfFixturesNode(node) &&
-                    !CustomFixtureProvider.IsLedFixturesNode(node) &&
-                    !CustomFixtureProvider.IsMetaFixturesNode(node) &&
-                    ((! restricted || ManufacturerAccess.IsManufacturerAllowed(node?.Name, allowed))));
+            // The custom fixtures node is never gated. Other manufacturer nodes are made inactive
+            // when the allow-list is non-empty and does not allow the node's name (the license
+            // gate's own test, which also lets everything through for an empty list, restricted false).
+            Manufactures.Where(node => !CustomFixtureProvider.IsCustomFixturesNode(node)).ActivateNodes(Services.LicenseGate);
         }, token);
     }
 
@@ -617,14 +614,13 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return null;
         }
 
-        // Built-in and stock fixtures come straight from the fixture database.
-        if (source == FixtureSource.BuiltIn ||
-            source == FixtureSource.Stock)
+        // Database fixtures come straight from the fixture database.
+        if (source == FixtureSource.Database)
         {
             var built = FixtureService.GetFixtureAndDmxModeByGuidAndModeName(databaseId, mode);
             if (built is not null)
             {
-                return BuildPresenterFromFixtureAndMode(built, manufacturer);
+                return CrateGdtfFixtureFromDb(built, manufacturer);
             }
         }
 
@@ -641,12 +637,15 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                     // GDTF channels are numbered from 1 in metadata order, and a channel without a
                     // name becomes "Channel n". Defaults start empty.
                     var channels = metadata
-                        .Select((ch, i) => new ChannelRecord
-                        {
-                            Number = (ushort)(i + 1),
-                            Name = ch.Name ?? $"Channel {i + 1}",
-                            AttributeDefaults = ImmutableDictionary<string, ushort>.Empty
-                        })
+                        .Select((ch, i) => new ChannelRecord(
+                            Guid.NewGuid(),
+                            (ushort)i,
+                            new LedChannelMetadata
+                            {
+                                Name = ch.Name ?? $"Channel {i + 1}",
+                                Function = ch.ChannelType
+                            },
+                            EnrichedMetadata: ch))
                         .ToImmutableArray();
                     var presenter = new FixturePresenter(
                         new FixtureRecord
@@ -677,12 +676,12 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         // Every other source falls back to a database lookup.
-        if (source != FixtureSource.Stock)
+        if (source != FixtureSource.Database)
         {
             var fixtureAndMode = FixtureService.GetFixtureAndDmxModeByGuidAndModeName(databaseId, mode);
             if (fixtureAndMode is not null)
             {
-              return BuildPresenterFromFixtureAndMode(fixtureAndMode, manufacturer);
+              return CrateGdtfFixtureFromDb(fixtureAndMode, manufacturer);
             }
         }
 
@@ -711,7 +710,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return null;
         }
 
-        return BuildPresenterFromFixtureAndMode(fixtureAndMode, manufacturer);
+        return CrateGdtfFixtureFromDb(fixtureAndMode, manufacturer);
     }
 
     /// <summary>
@@ -720,9 +719,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// </summary>
     private FixtureRecord EnrichFixtureRecord(FixtureRecord record)
     {
-        // A record whose channels all have attribute defaults needs no enrichment and is returned
+        // A record whose channels all carry enriched metadata needs no enrichment and is returned
         // as is.
-        if (!record.Channels.Any(channel => channel.AttributeDefaults.IsEmpty))
+        if (!record.Channels.Any(channel => channel.EnrichedMetadata is null))
         {
             return record;
         }

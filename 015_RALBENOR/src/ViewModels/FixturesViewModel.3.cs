@@ -10,7 +10,9 @@ using RALBENOR.Dialogs;
 
 using RALBENOR.Merge;
 using RALBENOR.Merge.Security;
+using RALBENOR.Commands.Mutations;
 using RALBENOR.Mutations;
+using RALBENOR.Mutations.Fixture;
 using RALBENOR.Output;
 using RALBENOR.Output.Network;
 using RALBENOR.Output.Transform;
@@ -62,42 +64,32 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         int startIndex,
         Color color)
     {
-        var mutationService = Services.Mutations;
-        var factoryResult = mutationService.FixtureFactory.FromPreferencesFactory(record, startIndex, color);
-
-        if (factoryResult.IsFailure)
+        // The record is placed at the 1-based absolute start address (universe 1 channel 1 is
+        // 1, absolute 513 is universe 2 channel 1) with the chosen colour, and patched through
+        // the undoable fixture bundle; the presenter cache then holds its presenter.
+        var placed = record with
         {
-            Logger.LogError(factoryResult.Message, this);
+            Universe = (ushort)((startIndex - 1) / 512 + 1),
+            StartChannel = (ushort)((startIndex - 1) % 512 + 1),
+            Color = color.ToUInt32()
+        };
+
+        try
+        {
+            await _commandManager.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher,
+                new PatchFixturesBundle(new[] { placed })));
+        }
+        catch (Exception ex)
+        {
+            UiLogger.LogException(ex);
             return;
         }
 
-        var fixture = factoryResult.Data;
-        if (!AppData.GetDpIsFineMode())
+        _fixturePresenterCache?.MaterializePresenters();
+        if (_fixturePresenterCache is null || !_fixturePresenterCache.Presenters.TryGetValue(placed.Id, out var presenter))
         {
-            foreach (var c in record.Channels)
-            {
-                // Values are copied only when fine mode is off. Fine (16-bit low byte) and virtual
-                // channels are skipped, so only directly addressable coarse channels take the
-                // record's values.
-                var channel = fixture.Channels[c.Offset];
-                if (channel is null || channel.Metadata.Is16BitFine || channel.Metadata.IsVirtual)
-                {
-                    continue;
-                }
-
-                channel.Value = c.Value;
-            }
-        }
-
-        var pairResult = mutationService.Fixtures.Create(record);
-        if (pairResult.IsFailure)
-        {
-            Logger.LogError(pairResult.Message, this);
             return;
         }
-
-        var (_, presenter) = pairResult.Data;
-        _fixturePresenterCache.SeedPresenter(presenter);
 
         // The presenter is initialised again after the fader UI rebuild, so the second pass
         // subscribes to whichever faders exist after the rebuild. The short delay sits between the
@@ -111,7 +103,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         await InitFixtureAsync(presenter, CancellationToken.None);
 
         SelectFixtureCore(presenter);
-        ((SubjectBase<Unit>)MainWindowViewModel?.FixturesViewModel.FaderUpdates!)?.OnNext(Unit.Default);
+        hk.OnNext(Unit.Default);
     }
 
     #region FixturesAddedCommand
@@ -257,7 +249,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         foreach (var f in fixture.Faders)
         {
-            UnsubscribeFaderForDelete(f);
+            UnsubscribeFromFader(f);
         }
 
         // Fader subscriptions are removed before the fixture's own handlers and mappings are
@@ -318,22 +310,19 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         var fixtureId = tuple.Item1.Id;
         var fixtureGuid = tuple.Item1.GuidId;
         var fixtureName = tuple.Item1.Name;
-        var dmxChannels = DmxParser.Parse(tuple.Item2);
-
-        // Enrich DMX channels with the metadata of the selected mode
-        var enrichedMetadata = Services.ChannelMetadataEnricher.GetMetadataForDmxMode(tuple.Item2, fixtureId);
-        // Enriched metadata is applied only when it lines up one-to-one with the parsed channels.
-        // Otherwise the parsed channels are kept unchanged.
-        if (enrichedMetadata is not null && enrichedMetadata.Count == dmxChannels.Count)
-        {
-            for (var i = 0; i < dmxChannels.Count; i++)
-            {
-                dmxChannels[i] = dmxChannels[i].WithMetadata(enrichedMetadata[i]);
-            }
-        }
+        // Channels of the selected mode come from its enriched metadata (as the Talvolia library
+        // bridge builds them): offsets follow metadata order from 0, names and functions are
+        // copied into the channel template.
+        var enrichedMetadata = Services.ChannelMetadataEnricher.GetMetadataForDmxMode(tuple.Item2, fixtureId) ?? [];
+        var dmxChannels = enrichedMetadata;
 
         var channels = dmxChannels
-            .Select((d, i) => d.ToIndexedRecord(i))
+            .Select((d, i) => new ChannelRecord(
+                Guid.NewGuid(),
+                (ushort)i,
+                new LedChannelMetadata { Name = d.Name ?? string.Empty, Function = d.ChannelType, DefaultValue = d.DefaultValue },
+                d.Name ?? string.Empty,
+                d))
             .ToImmutableArray();
 
         // Check if this fixture type is favourited
@@ -357,18 +346,14 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             IsFavourite = isFavourite,
         };
 
-        // Only the reset callback and localization are supplied, and every other collaborator is
-        // passed as null.
+        // Only the converter, configuration, programmer state and localization are supplied;
+        // the presenter is a browser preview, not a patched fixture.
         return new FixturePresenter(
             record,
-            null,
-            ResetFixtureOrPreset,
-            null,
-            null,
-            Localization,
-            null,
-            null,
-            null);
+            RalbenorDataConverter,
+            Services.ConfigurationStore,
+            Services.ProgrammerState,
+            Localization);
     }
 
     private void RebuildChannelTypeMap()
@@ -473,29 +458,18 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // If preferences are missing, the interval falls back to the one for 1 fps.
         var computedInterval = Utils.Utils.ConvertFpsToMsInFrame(MainWindowViewModel.Preferences?.Fps ?? 1);
-        var outputTransform = new OutputTransform(jc, Services.OutputRandom);
-
-        var poison = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IPoisonStore>(App.Services);
-        jb = new SendOutputJob(
-            outputService,
-            () => MergeService!,
-            Services.ConfigurationStore,
-            outputTransform,
-            jc,
-            poison: poison,
-            computedInterval: () => AppData.FrameRate,
-            random: Services.OutputRandom,
-            clock: Services.Clock,
-            outputFrames: Services.OutputFrames,
-            fixturesSnapshotProvider: () => Services.PlaybackSnapshotBuilder.Build().Fixtures);
+        // SendOutputJob (001) is out of the build for good (it rests on hidden constants), so no send job is made here.
 
         // The provider is read lazily, so it reports the store's fixture count at the moment it is
         // called.
         Services.MergeInitializationService.SetPatchedUniverseCountProvider(
             () => Services.FixtureStore.GetAllFixtures().Count);
 
-        var senderFactory = Services.SenderFactory;
-        _networkOutputSender = senderFactory.Create(jb, computedInterval, this);
+        // The network sender is built only around a send job, which is out of the build (see above).
+        if (jb is not null)
+        {
+            _networkOutputSender = Services.SenderFactory.Create(jb, computedInterval, this);
+        }
 
         // Subscribe to fps changes and update sender interval dynamically
         gk = MainWindowViewModel.Preferences
@@ -529,7 +503,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         if (i >= 0 && i < mappings.Count)
         {
             var m = mappings[i];
-            SetupDmxMapping(m, fixturePresenter, faderViewModel);
+            ApplyMappingToFixture(m, fixturePresenter, faderViewModel);
             // Presenter mappings are expected to exist at this point. A null collection fails
             // loudly instead of silently skipping the mapping.
             var fixtureMappings = fixturePresenter.Mappings ?? throw new NullReferenceException("fixtureMappings should not be null here");
@@ -558,8 +532,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // Set up notifications to various changes
         faderViewModel.OnClick += HandleFaderClick;
-        faderViewModel.OnDoubleClick += OnDoubleClick;
-        faderViewModel.ValueMoveEvent += OnFaderProcessInput;
+        faderViewModel.OnDoubleClick += OnFaderDoubleClick;
+        faderViewModel.ValueMoveEvent += OnFaderValueMove;
 
         var disposables = new CompositeDisposable();
         faderViewModel.WhenAnyValue(
@@ -589,16 +563,10 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         void DragEndedHandler()
         {
-            var thisFixtureVm = faderViewModel as FixtureChoiceViewModel;
-            RecordUndoAction($"{faderViewModel.Name} Value");
-            // Falls back to a height of 300 when the fader is not a FixtureChoiceViewModel.
-            SetFaderHeightAsync(thisFixtureVm?.FaderItemViewModel.Height ?? 300).AddToCompositeDisposable(Disposables);
-
-            if (thisFixtureVm is not null)
-            {
-                // After a drag the fader is selected only when neither Option nor Shift is held.
-                thisFixtureVm.FaderItemViewModel.IsSelected = !IsOptionKeyPressed && !IsShiftKeyPressed;
-            }
+            // Fader value edits are recorded by the mutation dispatcher as they are made; the
+            // other version's choice-item undo recording and height reset (FixtureChoiceViewModel)
+            // exist in no file. A finished drag only signals the change.
+            hk.OnNext(Unit.Default);
         }
 
         faderViewModel.DragEnded += DragEndedHandler;
@@ -630,7 +598,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        OnDoubleClick(vm);
+        OnFaderDoubleClick(vm);
     }
 
     public ICommand SelectTheSameFadersCommand => ji;
@@ -662,61 +630,19 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         hk.OnNext(Unit.Default);
     }
 
-    public ICommand ImportCustomFixturesCommand => jk;
+    // Import goes through the custom fixtures panel's import (the file utilities of the other
+    // version's ImportCustomFixturesAsync exist in no file).
+    public ICommand ImportCustomFixturesCommand => CustomFixturesPanel.ImportCommand;
 
-    public ICommand OpenCustomFixtureEditorCommand => jl;
-
-    private async Task OnOpenCustomFixtureEditorAsync(CancellationToken cancellationToken)
-    {
-        var dialogResult = await ShowCustomFixtureDialogAsync(
-            new CustomFixtureDialogViewModel(Localization, Services.Clock, Services.DmxChartStore),
-            updateFixtures: true,
-            cancellationToken);
-
-        // Only a dialog result flagged for patching is placed on an address. Other results were
-        // already saved by the dialog helper.
-        if (dialogResult?.IsReallyPatch == true)
-        {
-            // This uses the same 1-based universe formula as PatchAsync.
-            var startIndex = ((dialogResult.Universe - 1) * 512) + dialogResult.StartChannel;
-            var color = Color.FromUInt32(dialogResult.Color);
-            await AddFinalFixtureAsync(dialogResult, startIndex, color);
-        }
-    }
-
-    private async Task ImportCustomFixturesAsync(CancellationToken cancellationToken)
-    {
-        var file = await CustomFixturesV2FileUtils.OpenCustomFixturesFileV2DialogueAsync();
-        var isValidFile = CustomFixturesV2FileUtils.ValidateLoadedFileV2(file);
-        if (!isValidFile)
-        {
-            return;
-        }
-
-        // Cancellation is checked after the file dialog and validation, just before saving.
-        cancellationToken.ThrowIfCancellationRequested();
-        CustomFixtureProvider.SaveCustomFixtureV2(file!);
-    }
+    public ICommand OpenCustomFixtureEditorCommand => OpenCustomFixturesEditorCommand;
 
     public async Task EditCustomFixtureV2Async(
         CustomFixtureV2 fixture,
         CancellationToken cancellationToken)
     {
-        var dialogResult = await ShowCustomFixtureDialogAsync(
-            new CustomFixtureDialogViewModel(
-                Localization,
-                Services.Clock,
-                Services.DmxChartStore,
-                fixture),
-            true,
-            cancellationToken);
-
-        if (dialogResult?.IsReallyPatch == true)
-        {
-            var startIndex = ((dialogResult.Universe - 1) * 512) + dialogResult.StartChannel;
-            var color = Color.FromUInt32(dialogResult.Color);
-            await AddFinalFixtureAsync(dialogResult, startIndex, color);
-        }
+        // The editor opens on the fixture's family; the result is saved by the shared dialog
+        // result handling.
+        await OpenCustomFixtureDialogAsync(fixture, cancellationToken);
     }
 
     /// <summary>
@@ -732,33 +658,6 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         return CustomFixtureProvider.GetAllFixturesV2()
             .Where(f => f.Name == fixtureName)
             .ToList();
-    }
-
-    private async Task<CustomFixtureV2> ShowCustomFixtureDialogAsync(
-        CustomFixtureDialogViewModel dialogViewModel,
-        bool updateFixtures,
-        CancellationToken cancellationToken)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        var dialogResult = await ShowDialogAsync(dialogViewModel);
-
-        // A dismissed dialog returns null despite the non-null signature. Callers test the result
-        // with ?.
-        if (dialogResult is null)
-        {
-            return null!;
-        }
-
-        // The fixture is saved before existing fixtures are updated from it, so the update works
-        // from the stored definition.
-        CustomFixtureProvider.SaveCustomFixtureV2(dialogResult);
-
-        if (updateFixtures)
-        {
-            await UpdateFixturesWithChangesAsync(dialogResult, cancellationToken);
-        }
-
-        return dialogResult;
     }
 
     private static void TrackCustomFixtureSaved(CustomFixtureV2 fixture, bool isEdit)

@@ -354,9 +354,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         _ledMappingAssistant = new LedMappingAssistant(services, services.DataFabric);
         // This provider is built with its own filesystem provider and data converter and is tied
         // to the preferences folder. It does not use the instances taken from services.
-        _customFixtureProvider = new CustomFixtureProvider(new FilesystemProvider(), AppConstraints.PreferencesFolder, new RalbenorDataConverter());
+        _customFixtureProvider = new CustomFixtureProvider(new FilesystemProvider(), AppConstraints.PreferencesFolder, new RalbenorDataConverter(), null!);
         _customFixturesPanel = new CustomFixturesPanelViewModel(CustomFixtureProvider, _commandManager, Services.DialogManager, Localization, AssistantService.CustomFixtureShareFileExtension,
-            PersistCustomFixtureAsync, Services.FixtureStore, Services.Dispatcher);
+            HandleOpenCustomFixtureAsync, Services.FixtureStore, Services.Dispatcher);
         // The cast requires the custom fixture provider to also implement ICustomFixtureV2Lookup;
         // otherwise construction throws InvalidCastException.
         services.ChannelMetadataEnricher.SetCustomFixtureV2Lookup((ICustomFixtureV2Lookup)CustomFixtureProvider);
