@@ -19,7 +19,9 @@ using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.Patch;
 using RALBENOR.Data.Services;
+using RALBENOR.Commands.Fixtures;
 using RALBENOR.Models;
+using RALBENOR.Models.Enums;
 using RALBENOR.Models.Universe;
 using RALBENOR.Services;
 using RALBENOR.Utils;
@@ -51,77 +53,31 @@ namespace RALBENOR.ViewModels {
         }
 
         /// <summary>
-        /// Async rebuild — used from background thread contexts (boot scan).
-        /// Runs the snapshot construction on the thread pool and publishes the result
-        /// via the main-thread-affine <see cref="FixtureCache"/> publisher.
+        /// Async rebuild of the browser preview cache for the given mode nodes, used from the
+        /// mode loader. The presenter cache of the show keeps itself current from the store.
         /// </summary>
         public async Task UpdateFixturesCacheAsync(IEnumerable<Node> nodes, CancellationToken cancellationToken = default) {
             ArgumentNullException.ThrowIfNull(nodes);
-            if (_fixturePresenterCache is null)
-                return;
+            cancellationToken.ThrowIfCancellationRequested();
 
             var sw = Stopwatch.StartNew();
             UiLogger.LogInfo("Starting async fixture cache rebuild.");
 
-            // The snapshot carries both the version it was built from and the next one, for
-            // example from 4 to 5, so the cache can tell which state the snapshot was built from
-            // when it applies it.
-            long currentVersion = _fixturePresenterCache.Version;
-            long newVersion = currentVersion + 1;
-
-            // CPU-bound construction — safe off the main thread.
-            // We only read IsUiInitialized (atomic per-fixture flag) and build an immutable snapshot.
-            var snapshot = new FixturePresenterSnapshot(nodes, this, currentVersion, newVersion);
-
-            // Publish on main thread — the dictionary swap + AvaloniaList sync + RaisePropertyChanged.
-            await TimingProvider.ExecuteInUIThreadAsync(() => {
-                _fixturePresenterCache.ApplySnapshotFromBackground(snapshot);
-            });
+            await UpdateFixturesCacheAsync(nodes);
 
             sw.Stop();
-            UiLogger.LogInfo($"Fixture cache rebuilt in {sw.ElapsedMilliseconds}ms with {snapshot.Presenters.Count} fixtures.");
+            UiLogger.LogInfo($"Fixture cache rebuilt in {sw.ElapsedMilliseconds}ms with {fy.Count} fixtures.");
         }
 
         /// <summary>
-        /// Deletes all MSC fixture definition files for the given custom fixture, including its default mode file.
-        /// Raises <see cref="CustomFixtureDefinitionDeleted"/> for each removed file, then <see cref="CustomFixtureDeleted"/>.
+        /// Deletes the custom fixture through the undoable custom-fixture delete command, which
+        /// refreshes the custom fixtures panel when done.
         /// </summary>
         public async Task DeleteCustomFixtureV2Async(CustomFixtureV2 fixture, CancellationToken cancellationToken) {
-            var normalizedKey = FixtureSourceKey.NormalizeFileRelativePath(fixture.FileRelativePath);
-            var defaultMode = fixture.GetDefaultMode();
-
-            // Without a default mode there are no mode files to discover, so only the fixture's
-            // own normalised file is deleted.
-            var mscFiles = defaultMode is not null
-                ? fixture.DiscoverMscFiles(out _)
-                : [normalizedKey];
-
-            // The extra slot holds the default mode file, which is added after the discovered
-            // files.
-            var filesToDelete = new List<string>(mscFiles.Count + 1);
-            foreach (var rel in mscFiles) {
-                filesToDelete.Add(Path.Combine(CustomMscProvider.FixturesFolderPath, rel));
-            }
-
-            if (defaultMode?.MscRelativePath is { Length: > 0 } modePath) {
-                filesToDelete.Add(Path.Combine(CustomMscProvider.FixturesFolderPath, modePath));
-            }
-
-            await Task.Run(() => {
-                // Distinct stops a default mode file that discovery also returned from being
-                // deleted twice or reported twice.
-                foreach (string fullPath in filesToDelete.Distinct()) {
-                    IFixtureProviderV2.DeleteFixtureDefinition(fullPath);
-                    // Listeners get the path relative to the fixtures folder, in the same form the
-                    // discovered paths had.
-                    CustomFixtureDefinitionDeleted?.Invoke(fixture, Path.GetRelativePath(CustomMscProvider.FixturesFolderPath, fullPath));
-                    UiLogger.LogInfo($"Deleted MSC file: {fullPath}");
-                }
-            });
-
-            // CustomFixtureDeleted is raised once, after every definition file has been handled,
-            // and back on the awaiting context.
-            CustomFixtureDeleted?.Invoke(fixture);
+            await _commandManager.ExecuteAsync(
+                new DeleteCustomFixturesCommand(CustomFixtureProvider, [fixture], CustomFixturesPanel.RefreshList),
+                cancellationToken);
+            UiLogger.LogInfo($"Deleted custom fixture: {fixture.Name}");
         }
 
         public void FillSelectedNodePath(FixturePresenter fixture) {
@@ -263,7 +219,7 @@ namespace RALBENOR.ViewModels {
             // Presenters are unflagged by id, name and mode, while the favourites list is filtered
             // by instance id, so every instance of the same definition loses its flag.
             _fixturePresenterCache
-                ?.Presenters.Values.Where(f => f.ID == id && f.FriendlyName == name && f.Mode == mode)
+                ?.Presenters.Values.Where(f => f.FriendlyName == name && f.Mode == mode)
                 .ForEach(f => f.IsFavourite = false);
 
             IEnumerable<FixturePresenter> favourites = Favourites.RemoveWhere(e => e.InstanceId == guid);
@@ -275,12 +231,7 @@ namespace RALBENOR.ViewModels {
             if (prefs is not null) {
                 // Preferences keep only the identifying fields of each favourite, and the whole
                 // list is written on every removal.
-                prefs.Favourites = Favourites.Select(r => new FavouriteEntry {
-                    HashId = r.HashId,
-                    FriendlyName = r.FriendlyName,
-                    InstanceId = r.InstanceId,
-                    FixtureId = r.FixtureId
-                }).ToList();
+                prefs.Favourites = Favourites.Select(r => r.ToFavouriteEntry()).ToList();
                 SettingsFileService.Save(prefs, AppConstraints.PreferencesPath);
             }
 
@@ -301,7 +252,7 @@ namespace RALBENOR.ViewModels {
             // here resets the faders chosen by HandleFaderOperationAsync, and the next one resets
             // the selected faders.
             RemoveAllSliders = BuildReactiveCommand(ResetAllSliders);
-            ResetAllSlidersCommand = BuildReactiveCommand(async (t) => ResetAllSliders(await GetSelectedFaders(t)));
+            ResetAllSlidersCommand = BuildReactiveCommand(() => ResetAllSliders(SelectedFaders));
             SetFavouriteCommand = ReactiveCommand.Create<Node>(OnFavouriteClick);
             RemoveFromFavouritesCommand = ReactiveCommand.Create<FixturePresenter>(OnRemoveFromFavourite);
             DeleteFixtureCommand = ReactiveCommand.Create<FixturePresenter>(OnDeleteFixtureRequested);
@@ -328,8 +279,9 @@ namespace RALBENOR.ViewModels {
             await HandleFaderOperationAsync(ResetAllSliders, "ResetAllSliders");
         }
 
-        private async void DeleteFixturesInUniverse() {
-            await HandleFaderOperationAsync(DeleteFixturesInUniverse, "DeleteFixturesInUniverse");
+        private void DeleteFixturesInUniverse() {
+            // Deletes the fixtures of the selected universe, after the confirmation.
+            OnDeleteSelectedFixturesUniverseRequested();
         }
 
         public void ResetAllSliders(IEnumerable<IFaderViewModel> faders) {
@@ -344,7 +296,7 @@ namespace RALBENOR.ViewModels {
 
         private void OnFavouriteClick(Node node) {
             if (!node.IsFavourite)
-                AddFixtureToFavourites(node);
+                OnAddToFavourite(node);
             else
                 RemoveFixtureFromFavourites(node);
         }
@@ -361,12 +313,7 @@ namespace RALBENOR.ViewModels {
 
             var updatedFavourites = new ObservableCollection<FixturePresenter>(favourites);
             Favourites = updatedFavourites;
-            List<FavouriteEntry> dtoList = Favourites.Select(r => new FavouriteEntry {
-                HashId = r.HashId,
-                FriendlyName = r.FriendlyName,
-                InstanceId = r.InstanceId,
-                FixtureId = r.FixtureId
-            }).ToList();
+            List<FavouriteEntry> dtoList = Favourites.Select(r => r.ToFavouriteEntry()).ToList();
 
             Preferences? prefs = MainWindowViewModel.Preferences;
             if (prefs is not null) {
@@ -400,7 +347,7 @@ namespace RALBENOR.ViewModels {
             var grouped = Favourites
                 .GroupBy(f => f.Manufacturer)
                 .OrderBy(g => g.Key)
-                .Select(g => new FavouriteManufacturerGroup(g.Key, g))
+                .Select(g => new FavouriteManufacturerGroup(g.Key, new ObservableCollection<FixturePresenter>(g)))
                 .ToList();
 
             FavouritesByManufacturer = new ObservableCollection<FavouriteManufacturerGroup>(grouped);
@@ -412,7 +359,7 @@ namespace RALBENOR.ViewModels {
             // Skip(1) drops the value WhenAnyValue sends at once on subscribing, so only real
             // scale changes are handled.
             this.WhenAnyValue(v => v.FaderScale).Skip(1).Subscribe(HandleFaderHeightChanged).DisposeWith(Disposables);
-            Services.ConfigurationStore.StateChanged.ObserveOn(RxApp.MainThreadScheduler).Subscribe(OnStateChanged).DisposeWith(Disposables);
+            Services.ConfigurationStore.StateChanged.ObserveOn(RxApp.MainThreadScheduler).Subscribe(HandleShowStateChanged).DisposeWith(Disposables);
 
             var selectedDmxMappingsPropertyChangedObservable = dmxSelectionChanged.AsObservable();
             if (throttle) {
@@ -435,6 +382,8 @@ namespace RALBENOR.ViewModels {
             if (throttle) {
                 faderUserValueChangedObservable = faderUserValueChangedObservable.Throttle(FaderUserValueThrottle, Services.Schedulers.Time);
             }
+
+            faderUserValueChangedObservable.Subscribe(OnFaderValueChanged).DisposeWith(Disposables);
 
             {
                 if (_fixturePresenterCache is not null) {
@@ -548,7 +497,7 @@ namespace RALBENOR.ViewModels {
                             UnsubscribeFromFader(fader);
                     }
 
-                    ReleaseFixture(presenter);
+                    UnsubscribeFixtureForDelete(presenter);
                 }
 
                 // This set matches by reference, so a new presenter with the same identity is not

@@ -35,52 +35,21 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 {
     private void OnAfterMapModalOpened(string id, Show.IFaderViewModel fader, IEnumerable<IFaderViewModel> newFaders)
     {
-        var linkedCount = 0;
-        var linkV2 = false;
         var faderIds = newFaders.Select(f => f.Id).ToList();
-        Services.DialogManager.ShowMapParamsDialog(id, string.Empty, newFaders.Count(),
-            link =>
-            {
-                // The link setting is read when the dialog invokes the callback, not when the
-                // dialog opens, so a configuration change made in between takes effect.
-                linkV2 = Services.ConfigurationStore?.Current.LinkV2Enabled == true;
-                foreach (var f in newFaders)
-                {
-                    if (linkV2) f.LinkGroupLeaderV2 = link;
-                    else f.LinkGroup = link;
-                }
-                // The link command carries the fader ids captured before the dialog opened, and
-                // the same list is used for every message below.
-                Services.StateBridge.Send(new SetFaderLinkCommand(faderIds, link));
-                // The returned count is the number of faders whose link flag for the active mode
-                // is now set, which is the value the dialog receives back.
-                linkedCount = newFaders.Count(f => linkV2 ? f.LinkGroupLeaderV2 : f.LinkGroup);
-                return linkedCount;
-            },
+        // The dialog reports the chosen VST parameter and range mode as they change; Map and
+        // Unmap then apply or clear the mapping of every fader captured before the dialog opened
+        // through the VST learn service.
+        ushort vstParam = fader.EffectiveVstId;
+        var useRange = false;
+        Services.DialogManager.ShowMapParamsDialog(id, string.Empty, faderIds.Count,
+            _ => fader.EffectiveVstId,
             MainWindowViewModel,
-            (List<Models.Midi.ParameterMidiMapChannel> list, bool _) =>
+            () => Utils.Utils.FireAndForget(Services.VstLearnService.ApplyMappingAsync(faderIds, vstParam, useRange)),
+            () => Utils.Utils.FireAndForget(Services.VstLearnService.ClearMappingAsync(faderIds)),
+            (param, range) =>
             {
-                // Every fader in the batch is assumed to share the program of the first one; an
-                // empty batch would make First() throw.
-                var msg = new BulkSetParameterMapsMessage(newFaders.First().ProgramId, faderIds);
-                list.ForEach(channel => msg.Channels.Add(channel.ToMessage()));
-                Services.Publisher.PublishAsync(msg)
-                    .OutcomeTracked(Services.OutcomeTracker, MutationLifecycle.SetParameterMaps, $"faders={faderIds.Count}");
-            },
-            () =>
-            {
-                var msg = new BulkClearParameterMapsMessage(newFaders.First().ProgramId, faderIds);
-                Services.Publisher.PublishAsync(msg)
-                    .OutcomeTracked(Services.OutcomeTracker, MutationLifecycle.ClearParameterMaps, $"faders={faderIds.Count}");
-            },
-            group =>
-            {
-                var members = group.ToMembers();
-                // A group with no members sends no command.
-                if (members.Count == 0) return;
-                var msg = new SetParamGroupCommand(group.Id, group.StableKey, group.Severity, members);
-                Services.Publisher.PublishAsync(msg)
-                    .OutcomeTracked(Services.OutcomeTracker, MutationLifecycle.SetParamGroup, $"faders={faderIds.Count}");
+                vstParam = param;
+                useRange = range;
             });
     }
 
@@ -96,16 +65,16 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // Pointer handlers run on the UI thread, so process-global Avalonia key flags are safe to snapshot here.
         return new TrackedKeyboardState
         {
-            CommandPressed = KeyboardStateTracker.CommandKeyPressed,
-            ShiftPressed = KeyboardStateTracker.ShiftKeyPressed,
-            AltPressed = KeyboardStateTracker.AltKeyPressed,
+            CommandPressed = _keyboardProvider.CommandKeyPressed,
+            ShiftPressed = _keyboardProvider.ShiftKeyPressed,
+            AltPressed = _keyboardProvider.AltKeyPressed,
         };
     }
 
     private void HandleFaderClick(Show.IFaderViewModel fader, FaderClick click)
     {
         var modifiers = click.Modifiers;
-        var controlPressed = modifiers.HasFlag(CoreController);
+        var controlPressed = modifiers.HasFlag(PlatformKeyModifiers);
         var shiftPressed = modifiers.HasFlag(KeyModifiers.Shift);
 
         if (click.IsPress)
@@ -184,12 +153,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                     _fixturePresenterCache?.ClearSelection();
             }
 
-            if (!shiftPressed)
-            {
-                // Shift state is refreshed on every loaded fader only when Shift is not held, so a
-                // range selection in progress keeps its state.
-                MainWindowViewModel.ShowManager?.LoadedShow?.Faders.ForEach(fader => fader.RefreshShift());
-            }
+            // The per-fader shift refresh of the other version is gone: current faders keep no
+            // shift state (IFaderViewModel has none).
         }
 
         // Toggles mirror the lock and invert flags of the clicked fader only while it ends up
@@ -214,7 +179,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         if (selectedOscillator != null)
             selectedOscillator.GroupManager.Selected = null;
 
-        MainWindowViewModel.OscillationType = Models.OscillationType.None;
+        MainWindowViewModel.OscillationType = 0;
     }
 
     private void OnAddToFavourite(Node node)
@@ -226,7 +191,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                               $"0, {fixture.FixtureName}, {fixture.Mode}, {fixture.Manufacturer})");
 
             // Check if already in favorites
-            if (Favourites.Any(f => f.Id == fixture.Id))
+            if (Favourites.Any(f => f.InstanceId == fixture.InstanceId))
                 return;
 
             node.IsFavourite = true;
@@ -242,7 +207,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             // full from the current list each time one is added.
             if (preferences is not null)
                 preferences.Favourites = Favourites
-                    .Select(f => new FavouriteEntry(f.ManufacturerKey, f.FixtureKey, f.ModeName))
+                    .Select(f => f.ToFavouriteEntry())
                     .ToList();
             // This save runs even when Preferences is null.
             SettingsFileService.Save(MainWindowViewModel.Preferences, AppConstraints.PreferencesPath);
@@ -254,35 +219,35 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     {
         // Returns the first presenter whose fader ids include this fader, or null when there is no
         // cache or no match.
-        return _fixturePresenterCache?.Presenters.Values.FirstOrDefault(presenter => presenter.FaderIds.Contains(fader.Id));
+        return _fixturePresenterCache?.Presenters.Values.FirstOrDefault(presenter => presenter.AreFadersMaterialized && presenter.Faders.Any(f => f.Id == fader.Id));
     }
 
     public override void Dispose()
     {
-        // The selection handler and the open subscription are released before base.Dispose, and
-        // the fader subscriptions and selection workbench subscriptions after it.
-        _loadChannelsCts?.Dispose();
-
+        // The selection handler, the frame registration and the store, bank and output
+        // subscriptions are released before base.Dispose, and the fader and per-fixture
+        // subscriptions after it.
         if (_fixturePresenterCache is not null)
-            _fixturePresenterCache.SelectionChanged -= OnFixtureSelectionChanged;
+            _fixturePresenterCache.SelectionChanged -= OnCacheSelectionChanged;
 
-        _openSubscription?.Dispose();
-        _openSubscription = null;
+        selectionEffectRegistration?.Dispose();
+        selectionEffectRegistration = null;
+        _fixtureStoreSubscription?.Dispose();
+        gq.Dispose();
+        gk?.Dispose();
+        _networkOutputSender?.Dispose();
         GC.SuppressFinalize(this);
         // Dispose ViewModel and then any remaining disposables
         base.Dispose();
         UnsubscribeFromAllTheFaders();
 
-        // Each workbench subscription is disposed before the dictionary is cleared, so none
+        // Each per-fixture subscription is disposed before the dictionary is cleared, so none
         // remains live.
-        foreach (var kvp in _selectionWorkbenchSubscriptions)
+        foreach (var kvp in ja)
         {
             kvp.Value.Dispose();
         }
-        _selectionWorkbenchSubscriptions.Clear();
-
-        _fixtureIdToDisplayMode.Clear();
-        _keyboardShortcutChangesProxy?.Dispose();
+        ja.Clear();
     }
 
     /// <summary>

@@ -193,7 +193,7 @@ namespace RALBENOR.ViewModels
 			RALBENOR.Utils.ClaudeDebugLog.Write($"  [GateCheck] CanEditCustomFixtures={gateResult} caller=SetAllowCustomFixtureEdit");
 			await this.TimingProvider.ExecuteInUIThreadAsync(() =>
 			{
-				this.AllowCustomFixtureEdit = gateResult;
+				this.AllowCustomFixturesEdit = gateResult;
 			}, ct).ConfigureAwait(false);
 		}
 	}

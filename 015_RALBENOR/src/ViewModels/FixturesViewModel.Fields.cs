@@ -33,6 +33,10 @@ public partial class FixturesViewModel
     private readonly Subject<bool> hr = new();
     private Subject<Unit>? je;
 
+    // DMX mapping selection changes and user fader value changes (throttled in SubscribeToPropertyChanged).
+    private readonly Subject<Unit> dmxSelectionChanged = new();
+    private readonly Subject<IFaderViewModel> faderUserValueChanged = new();
+
     // Per-fixture and per-fader subscriptions.
     private readonly ConcurrentDictionary<FixturePresenter, CompositeDisposable> ja = new();
     private readonly Dictionary<IFaderViewModel, CompositeDisposable> jf = new();

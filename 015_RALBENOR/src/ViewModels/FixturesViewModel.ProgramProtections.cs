@@ -724,6 +724,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             // attempt to update fixtures faders to reflect current selection since they only exist in here.
             hl.OnNext(Unit.Default);
         }
+
+        faderUserValueChanged.OnNext(arg);
     }
 
     /// <summary>
