@@ -46,7 +46,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             {
                 // ConfigureAwait(true) keeps the continuation on the captured context, since the
                 // provider's selection is assigned after these awaits.
-                List<Node> manufacturerNodes = await bt().ConfigureAwait(true);
+                List<Node> manufacturerNodes = await InitializeManufacturesAsync().ConfigureAwait(true);
 
                 foreach (Node manufacturerNode in manufacturerNodes)
                 {
@@ -73,8 +73,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
             foreach (Tuple<Fixture, DmxMode, int> fixture in fixtures)
             {
-                string presenterName = bs(fixture);
-                FixturePresenter presenter = ae(fixture, presenterName);
+                string presenterName = GetManufacturerName(fixture);
+                FixturePresenter presenter = CrateGdtfFixtureFromDb(fixture, presenterName);
                 // Keyed by the tuple's third item, so a duplicate key from the query makes Add
                 // throw and ends the rebuild through the catch.
                 fy.Add(fixture.Item3, presenter);

@@ -45,7 +45,7 @@ namespace RALBENOR.ViewModels
             SelectedUniverse = universe;
         }
 
-		private void HandlePatchChanged() => UpdateChannelView();
+		private void HandlePatchChanged() => UpdateFaderViewModelFaders();
 
 		private void HandleFaderHeightChanged(double height)
 		{
@@ -64,8 +64,8 @@ namespace RALBENOR.ViewModels
 			this.RaisePropertyChanged(nameof(SelectedFixtures));
 			this.RaisePropertyChanged(nameof(SelectedFaders));
 
-			SetFaderSelection();
-			SelectChipInCurrentTopCue();
+			OnFixtureSelectionOnPatchChanged();
+			// The other version's cue chip selection (SelectChipInCurrentTopCue) exists in no file; cue chips are not part of this page.
 		}
 
         /// <summary>
@@ -117,11 +117,11 @@ namespace RALBENOR.ViewModels
             // result handling relies on.
             var vm = toEdit is not null
                 ? await Services.DialogManager.ShowCustomFixtureDialogAsync(
-                    CustomFixtureProvider, GetCustomFixturesExcept(toEdit), cancellationToken).ConfigureAwait(true)
+                    CustomFixtureProvider, FindFixturesByName(toEdit), cancellationToken).ConfigureAwait(true)
                 : await Services.DialogManager.ShowCustomFixtureDialogAsync(
                     CustomFixtureProvider, cancellationToken).ConfigureAwait(true);
 
-            return await ResolveCustomFixtureDialogResultAsync(
+            return await HandleCustomFixtureDialogResultAsync(
                 vm, toEdit is not null, cancellationToken).ConfigureAwait(true);
         }
     }

@@ -41,7 +41,7 @@ namespace RALBENOR.ViewModels
                 return true;
             }
 
-            var canChange = await bw(entries);
+            var canChange = await CanChangeFixtureLocksAsync(entries);
 
             if (!canChange)
             {
@@ -57,7 +57,7 @@ namespace RALBENOR.ViewModels
                 {
                     try
                     {
-                        await by(entries);
+                        await ToggleFixtureLocksAsync(entries);
                         completion.SetResult(true);
                     }
                     catch (Exception ex)
@@ -69,7 +69,7 @@ namespace RALBENOR.ViewModels
             }
             else
             {
-                await by(entries);
+                await ToggleFixtureLocksAsync(entries);
             }
 
             return true;
@@ -78,7 +78,7 @@ namespace RALBENOR.ViewModels
         public async Task DeleteSelectedFixturesPressedAsync(List<FixturePresenter> fixtures)
         {
             var store = Services.FixtureStore;
-            var lockedFixtures = bx(fixtures);
+            var lockedFixtures = GetLockedFixtures(fixtures);
             if (lockedFixtures.Count > 0)
             {
                 var messageKey = lockedFixtures.Count == 1
@@ -113,7 +113,7 @@ namespace RALBENOR.ViewModels
             // it is executed.
             var bundle = UnpatchFixturesBundle.For(
                 store.Current,
-                fixtures.Select(f => f.Id)
+                fixtures.Select(f => f.FixtureId)
             );
 
             await _commandManager.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, bundle));
@@ -171,14 +171,13 @@ namespace RALBENOR.ViewModels
                     ushort newUniverse = (ushort)((newAbsoluteStart - 1) / 512 + 1);
                     ushort newStartChannel = (ushort)((newAbsoluteStart - 1) % 512 + 1);
 
+                    var color = ConstColors.Instance.GetRandomColor();
                     var recordWithNewIds = source.Record.CloneWithNewIds() with
                     {
                         Universe = newUniverse,
-                        StartChannel = newStartChannel
+                        StartChannel = newStartChannel,
+                        Color = color.ToUInt32()
                     };
-
-                    var color = ConstColors.Instance.GetRandomColor();
-                    recordWithNewIds.Color = color.ToUInt32();
 
                     copyRecords.Add(recordWithNewIds);
                 }
@@ -246,11 +245,11 @@ namespace RALBENOR.ViewModels
         {
             var dialogVm = await Services.DialogManager.ShowCustomFixtureDialogAsync(
                 CustomFixtureProvider,
-                @as(fixture),
+                FindFixturesByName(fixture),
                 cancellationToken
             ).ConfigureAwait(true);
 
-            await au(
+            await HandleCustomFixtureDialogResultAsync(
                 dialogVm,
                 true,
                 cancellationToken
@@ -269,10 +268,10 @@ namespace RALBENOR.ViewModels
             }
 
             var customFixturesV2 = CustomFixtureProvider.GetAllFixturesV2();
-            // Version 2 definitions sharing a FixtureId are grouped under one node named by that
-            // id, while older definitions each get their own node.
+            // Version 2 definitions sharing a name (the modes of one family) are grouped under
+            // one node named by it, while older definitions each get their own node.
             var groupedNodes = customFixturesV2
-                .GroupBy(f => f.FixtureId)
+                .GroupBy(f => f.Name)
                 .Select(g => new Node(g.ToList())
                 {
                     Name = g.Key

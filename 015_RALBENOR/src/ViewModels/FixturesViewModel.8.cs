@@ -33,14 +33,15 @@ public partial class FixturesViewModel :
                 return;
             }
 
-            if (!_fixturePresenterLookups.ContainsKey(presenter))
+            // A presenter without its per-fixture subscriptions gets them first.
+            if (!ja.ContainsKey(presenter))
             {
-                OpenCloseFixturePresenter(presenter);
+                SubscribeFixtureChangesForUndo(presenter);
             }
 
-            // Resume on the UI thread, because the presenter's mappings and UniverseMappings below
-            // are UI-bound collections.
-            await DmxPropertiesInitializationTask.ConfigureAwait(true);
+            // The DMX mappings are built in the constructor (InitializeUniverseViews), so there is
+            // no initialization left to wait for; yielding keeps this on the UI thread.
+            await Task.Yield();
             // Check again after the await, since another call may have initialized this presenter
             // while the DMX properties were loading.
             if (!presenter.IsUiInitialized)
@@ -56,10 +57,10 @@ public partial class FixturesViewModel :
 
                     foreach (var fader in faders)
                     {
-                        var faderHasMappingLimit = fader.DmxAddress.ConvertHumanReadableIndexToOffset() <
+                        var faderHasMappingLimit = MidiUtils.ConvertHumanReadableIndexToOffset(fader.DmxAddress) <
                                                    Mappings.Count;
 
-                        AddFaderMappings(fader, presenter);
+                        ToggleDmxMapping(fader, presenter);
 
                         if (faderHasMappingLimit) disabledFaders++;
                     }
@@ -86,7 +87,7 @@ public partial class FixturesViewModel :
             Manufactures = await FixtureService.BrowserCache.GetManufacturerNodesAsync().ConfigureAwait(false);
         }
 
-        global::RALBENOR.Services.FixtureCategoryProvider.ApplyLicenseGate(Manufactures, Services.LicenseGate);
+        Manufactures.Where(node => !CustomFixtureProvider.IsCustomFixturesNode(node)).ActivateNodes(Services.LicenseGate);
 
         // The `as` cast gives null when Manufactures is not a List<Node>.
         return Manufactures as List<Node>;
@@ -102,7 +103,7 @@ public partial class FixturesViewModel :
             // request.
             if (!presenters.Any())
             {
-                var presenter = _fixturePresenterCache?.Presenters.Values.FirstOrDefault(p => p.Identifier == fixtureIdentifier);
+                var presenter = _fixturePresenterCache?.Presenters.Values.FirstOrDefault(p => p.FixtureId == fixtureIdentifier);
                 if (presenter != null)
                     presenters = new[] { presenter };
             }

@@ -51,7 +51,7 @@ namespace RALBENOR.ViewModels
 			string requestedExistingName = dialogViewModel.RequestedOpenExistingName;
 			if (requestedExistingName != null)
 			{
-				var requestedFixtures = GetCustomFixtures(requestedExistingName);
+				var requestedFixtures = FindFixturesByName(requestedExistingName);
 				if (requestedFixtures.Count > 0)
 				{
 					CustomFixtureDialogViewModel editDialogViewModel = await Services.DialogManager.ShowCustomFixtureDialogAsync(CustomFixtureProvider, requestedFixtures, ct).ConfigureAwait(true);
@@ -79,18 +79,24 @@ namespace RALBENOR.ViewModels
 				// through the undo manager so that removing the deleted modes from the show can be
 				// undone.
 				CustomFixtureProvider.SaveFamilyV2(result.Modes, result.DeletedModeIds);
-				var v2DeleteCmd = FixtureDeletionCommandFactory.Create(Services.FixtureStore, result.DeletedModeIds, Services.Dispatcher);
-				// The factory can return null, for example when no modes were deleted, and then no
-				// command is queued.
-				if (v2DeleteCmd != null)
-					await UndoManager.ExecuteAsync(v2DeleteCmd, ct).ConfigureAwait(true);
+				// Patched fixtures made from a deleted mode (manual source, database id = the mode id)
+				// are unpatched in one undoable bundle. With no such fixtures, for example when no
+				// modes were deleted, no command is queued.
+				var deletedModeIds = result.DeletedModeIds.ToHashSet();
+				var v2DeletedFixtureIds = Services.FixtureStore.GetAllFixtures()
+					.Where(f => f.Source == FixtureSource.Manual && deletedModeIds.Contains(f.DatabaseId))
+					.Select(f => f.Id)
+					.ToList();
+				if (v2DeletedFixtureIds.Count > 0)
+					await _commandManager.ExecuteAsync(new RALBENOR.Commands.Mutations.BundleUndoCommand(Services.Dispatcher,
+						RALBENOR.Mutations.Fixture.UnpatchFixturesBundle.For(Services.FixtureStore.Current, v2DeletedFixtureIds)), ct).ConfigureAwait(true);
 				// The list is refreshed only after the save and the deletions, so it shows the
 				// final state.
 				CustomFixturesPanel.RefreshList();
 
 				foreach (var mode in result.Modes)
 				{
-					CustomFixtureTelemetry_FixtureSaved(mode, wasAdded);
+					TrackCustomFixtureSaved(mode, wasAdded);
 				}
 			}
 		}
@@ -139,7 +145,7 @@ namespace RALBENOR.ViewModels
 		{
 			// The selection count decides both the dialog wording and the scope: one or more
 			// selected clears just those fixtures, none clears every presenter in the show.
-			var count = ((RALBENOR.Data.Models.LedMapping.ISelectionView)this.showViewModel)?.SelectedFixtureIds.Count ?? 0;
+			var count = ((RALBENOR.Data.Models.LedMapping.ISelectionView?)_fixturePresenterCache)?.SelectedFixtureIds.Count ?? 0;
 			bool clearSelectedOnly = count > 0;
 			string clearTitle;
 			string clearPrompt;
@@ -169,16 +175,16 @@ namespace RALBENOR.ViewModels
 			{
 				// The targets are collected before the UI-thread hop, so the list is fixed at
 				// confirmation time. With no show view model there is nothing to clear.
-				IFaderViewModel[] targets = ((this.showViewModel != null)
-					? (clearSelectedOnly ? (IEnumerable<FixturePresenter>)this.showViewModel.SelectedFixtures : this.showViewModel.Presenters.Values)
-					: Array.Empty<FixturePresenter>()).SelectMany<FixturePresenter, IFaderViewModel>(static p => p.Faders.Values).ToArray();
+				IFaderViewModel[] targets = ((_fixturePresenterCache != null)
+					? (clearSelectedOnly ? (IEnumerable<FixturePresenter>)_fixturePresenterCache.SelectedFixtures : _fixturePresenterCache.Presenters.Values)
+					: Array.Empty<FixturePresenter>()).SelectMany<FixturePresenter, IFaderViewModel>(static p => p.Faders).ToArray();
 				await TimingProvider.ExecuteInUIThreadAsync(delegate
 				{
 					for (int i = 0; i < targets.Length; i++)
 					{
-						if (targets[i].CurrentValue > 0.0)
+						if (targets[i].UserValue > 0.0)
 						{
-							targets[i].CurrentValue = 0.0;
+							targets[i].SetFaderValueByUserAction(0.0);
 						}
 					}
 				}, ct).ConfigureAwait(false);
