@@ -73,7 +73,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
             foreach (Tuple<Fixture, DmxMode, int> fixture in fixtures)
             {
-                string presenterName = GetManufacturerName(fixture);
+                string presenterName = GetSelectedManufacturerName(fixture);
                 FixturePresenter presenter = CrateGdtfFixtureFromDb(fixture, presenterName);
                 // Keyed by the tuple's third item, so a duplicate key from the query makes Add
                 // throw and ends the rebuild through the catch.

@@ -102,7 +102,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         await InitFixtureAsync(presenter, CancellationToken.None);
 
-        SelectFixtureCore(presenter);
+        ApplyFixtureSelection([presenter.FixtureId]);
         hk.OnNext(Unit.Default);
     }
 
@@ -186,7 +186,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        fixture.OnSelect += SelectFixtureCore;
+        fixture.OnSelect += FixtureClickCommand_Execute;
         fixture.OnDelete += OnDeleteFixturesRequested;
         fixture.OnRename += RenameFixture;
         fixture.OnBindToVst += MapMultipleFadersViaVst;
@@ -201,7 +201,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        fixture.OnSelect -= SelectFixtureCore;
+        fixture.OnSelect -= FixtureClickCommand_Execute;
         fixture.OnDelete -= OnDeleteFixturesRequested;
         fixture.OnRename -= RenameFixture;
         fixture.OnBindToVst -= MapMultipleFadersViaVst;
@@ -532,7 +532,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // Set up notifications to various changes
         faderViewModel.OnClick += HandleFaderClick;
-        faderViewModel.OnDoubleClick += OnFaderDoubleClick;
+        faderViewModel.OnDoubleClick += OnPointerPressedDataTemplate;
         faderViewModel.ValueMoveEvent += OnFaderValueMove;
 
         var disposables = new CompositeDisposable();
@@ -598,7 +598,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        OnFaderDoubleClick(vm);
+        OnPointerPressedDataTemplate(vm);
     }
 
     public ICommand SelectTheSameFadersCommand => ji;

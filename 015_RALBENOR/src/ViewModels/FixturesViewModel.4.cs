@@ -160,7 +160,7 @@ namespace RALBENOR.ViewModels {
 
         private void UnsubscribeFromFader(IFaderViewModel fader) {
             fader.OnClick -= HandleFaderClick;
-            fader.OnDoubleClick -= OnFaderDoubleClick;
+            fader.OnDoubleClick -= OnPointerPressedDataTemplate;
             fader.ValueMoveEvent -= OnFaderValueMove;
             if (jf.Remove(fader, out var subscriptions)) {
                 subscriptions.Dispose();

@@ -79,17 +79,11 @@ namespace RALBENOR.ViewModels
 				// through the undo manager so that removing the deleted modes from the show can be
 				// undone.
 				CustomFixtureProvider.SaveFamilyV2(result.Modes, result.DeletedModeIds);
-				// Patched fixtures made from a deleted mode (manual source, database id = the mode id)
-				// are unpatched in one undoable bundle. With no such fixtures, for example when no
-				// modes were deleted, no command is queued.
-				var deletedModeIds = result.DeletedModeIds.ToHashSet();
-				var v2DeletedFixtureIds = Services.FixtureStore.GetAllFixtures()
-					.Where(f => f.Source == FixtureSource.Manual && deletedModeIds.Contains(f.DatabaseId))
-					.Select(f => f.Id)
-					.ToList();
-				if (v2DeletedFixtureIds.Count > 0)
-					await _commandManager.ExecuteAsync(new RALBENOR.Commands.Mutations.BundleUndoCommand(Services.Dispatcher,
-						RALBENOR.Mutations.Fixture.UnpatchFixturesBundle.For(Services.FixtureStore.Current, v2DeletedFixtureIds)), ct).ConfigureAwait(true);
+				var v2DeleteCmd = UnpatchFixtureDefinitions.CreateCommand(Services.FixtureStore, result.DeletedModeIds, Services.Dispatcher);
+				// The factory can return null, for example when no modes were deleted, and then no
+				// command is queued.
+				if (v2DeleteCmd != null)
+					await _commandManager.ExecuteAsync(v2DeleteCmd, ct).ConfigureAwait(true);
 				// The list is refreshed only after the save and the deletions, so it shows the
 				// final state.
 				CustomFixturesPanel.RefreshList();

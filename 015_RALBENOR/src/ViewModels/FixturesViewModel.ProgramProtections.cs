@@ -84,21 +84,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
     }
 
-    /// <summary>
-    /// Loads manufacturers from the per-table ralbenor.db store and materializes the navigation tree.
-    /// </summary>
-    private async Task<List<Node>> GetFixtures()
-    {
-        var oDMX = Services.Configuration.GetOffsetKind(OffsetKind.oDMX);
-        var store = this.Services.StoreProvider.GetFixtureStore();
-        var manufactures = await this.Services.FixtureNavigation
-            .BuildManufacturesAsync(
-                store,
-                fy,
-                NodeBrowserProvider.BrowserLoaders.ToList(),
-                oDMX);
-        return manufactures.ToList();
-    }
+    // GetFixtures (manufacturers from another version's per-table store, navigation service and
+    // browser loaders) is left out: InitializeManufacturesAsync loads them from the fixture
+    // service's browser cache, and nothing calls it.
 
     public ILicenseGate GetLicenseGate()
     {
@@ -240,7 +228,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     private static SelectGesture KindOfSelect(global::Avalonia.Input.KeyModifiers modifiers)
     {
         // Toggle is checked before Range, so Ctrl+Shift toggles instead of extending the range.
-        if (modifiers.HasFlag(CtrlAltGrKeyModifiers))
+        if (modifiers.HasFlag(PlatformKeyModifiers))
             return SelectGesture.Toggle;
 
         if (modifiers.HasFlag(global::Avalonia.Input.KeyModifiers.Shift))
@@ -281,12 +269,10 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // Build the list of protected fixtures by checking canvas mappings
         HashSet<Guid> protectedFixtureIds = BuildProtectedFixtureIds(fixturesList);
 
-        // Record the intent in the program protection flow without
-        // changing the delete operation itself.
-        ClearProgramProtectionPendingIfNoProtectedFixtures();
         // The protection check runs after the empty-list early return, so an empty delete never
-        // shows the dialog. A false result means the user cancelled, and nothing is removed.
-        if (!await FixturesViewModel.CheckProgramProtectionsAsync(GetLicenseGate(), LogException))
+        // shows the dialog. Fixtures with locked LED points are protected: deleting them needs a
+        // confirmation, and a false result means the user cancelled, and nothing is removed.
+        if (!await CheckProgramProtectionsAsync(protectedFixtureIds))
         {
             // User cancelled the dialog - don't proceed with removal
             return false;
@@ -315,18 +301,19 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// <returns><see langword="true"/> when the deletion command succeeds; otherwise <see langword="false"/>.</returns>
     private async Task<bool> DeleteFixturesStoreDrivenAsync(IReadOnlyList<FixturePresenter> fixtures)
     {
-        // Convert neutral fixture state to legacy presenter instances for backward compatibility
-        FixturePresenter[] presenterFixtures = fixtures
-            .Select(liveFixture =>
-            {
-                var presenter = CreatePresenterFromLiveFixture(liveFixture);
-                return presenter;
-            })
-            .ToArray();
-        
-        var result = await _commandManager.ExecuteAsync(
-            new RemoveFixturesAndRebuildStatesCommand(this.Services, presenterFixtures), CancellationToken.None);
-        return result.Success;
+        // Subscriptions are dropped before the unpatch runs so presenters do not react to the
+        // removal of their own records; the bundle is built from the current store state.
+        foreach (var presenter in fixtures)
+        {
+            UnsubscribeFixtureForDelete(presenter);
+        }
+
+        var bundle = UnpatchFixturesBundle.For(
+            this.Services.FixtureStore.Current,
+            fixtures.Select(f => f.FixtureId));
+        await _commandManager.ExecuteAsync(
+            new BundleUndoCommand(this.Services.Dispatcher, bundle), CancellationToken.None);
+        return true;
     }
 
     private HashSet<Guid> BuildProtectedFixtureIds(IReadOnlyCollection<FixturePresenter> fixtures)
@@ -365,69 +352,15 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         return protectedFixtureIds;
     }
 
-    /// <summary>
-    /// This is async void, so exceptions raised after an await cannot be observed by callers.
-    /// </summary>
-    private async void UnprotectFixtureAsync(Guid fixtureId)
-    {
-        var normalizer = this.Services?.Local.GetService<RALBENOR.Utils.IHardwareStateNormalizer>();
-        var orchestrator = this.Services?.Local.GetService<RALBENOR.Command.Orchestration.ISimpleProgramOrchestrationCoordinator>();
-
-        if (normalizer == null)
-        {
-            Serilog.Log.Error($"[FixtureProtection] Cannot unprotect fixture {fixtureId} - HardwareStateNormalizer not available");
-            return;
-        }
-
-        // Get the canvas for each fixture's mapping
-        var configuration = this.Services.ConfigurationStore.Current;
-
-        var canvases = configuration.ActiveCanvases;
-
-        foreach (var canvas in canvases)
-        {
-            var mapping = canvas.FixtureMappings.FirstOrDefault(m => m.FixtureInstanceId == fixtureId);
-            if (mapping == null)
-            {
-                continue;
-            }
-
-            // Check if fixture has locked LEDs
-            var lockedPoints = mapping.LedPoints.Where(p => p.IsLocked).ToList();
-            if (lockedPoints.Count == 0)
-            {
-                continue;
-            }
-
-            // UNLOCK: Remove Main band contribution from Normalizer
-            var defaultSnapshot = new RALBENOR.Utils.HardwareStateSnapshot(
-                BitDepth.Bit8,
-                new Utils.SecondaryState(false, false),
-                DmxSource.None);
-
-            // This resets the fixture's playback contribution on this canvas to an 8-bit default
-            // with no DMX source. It is applied once for each canvas that holds locked LED points
-            // for the fixture.
-            normalizer.UpdatePlaybackState(
-                canvas.Id,
-                RALBENOR.Data.Models.Playback.PlaybackType.FixtureLed,
-                fixtureId.ToString(),
-                defaultSnapshot);
-
-            // FORCE: Tell Orchestrator to immediately sync with the updated Normalizer state
-            if (orchestrator != null)
-            {
-                global::Services.RalbenorEnvironment.ForceImmediateRead();
-            }
-        }
-    }
+    // UnprotectFixtureAsync (another version's hardware state normalizer and orchestration
+    // coordinator) is left out: neither exists in the tree and nothing calls it.
 
     /// <summary>
     /// Gets the distinct selected fixtures that are mapped to DMX cells.
     /// </summary>
     private IEnumerable<FixturePresenter> GetSelectedFixtures()
     {
-        IEnumerable<FixturePresenter?> map = Mappings.Where(m => m.IsMapped)
+        IEnumerable<FixturePresenter?> map = Mappings.Where(m => m.MappedFixture != null)
             .Select(m => m.MappedFixture as FixturePresenter)
             .Where(m => m?.IsSelected == true);
         // Distinct is needed because a fixture spans several cells and would otherwise appear once
@@ -590,7 +523,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// <returns>All custom fixtures.</returns>
     public async Task<IEnumerable<Node>> GetAllCustomFixturesAsync(CancellationToken cancellationToken)
     {
-        return await CustomFixtureProvider.GetAllCustomFixturesAsync(cancellationToken);
+        return await GetCustomFixtureNodesAsync(cancellationToken);
     }
     
     /// <summary>
@@ -667,8 +600,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             Localization.FindLocalizedStringOrReturnTheKey("FixtureRenameTitle"),
             string.Empty,
             Localization.FindLocalizedStringOrReturnTheKey("FixtureRenamePrompt"),
-            (dialog) => _ = RenameFixtureAsync(guid, dialog.Text),
-            (dialog) => { },
+            (text) => _ = RenameFixtureAsync(guid, text),
+            () => { },
             null,
             "Create");
     }
@@ -698,7 +631,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         if (selection.Any())
         {
             string title = FindLocalizedStringOrReturnTheKey("MapFixturesToVST");
-            StartVstFaderMappingAsync(title, selection[0], selection);
+            OnAfterMapModalOpened(title, selection[0], selection);
         }
     }
 
@@ -748,7 +681,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     private async void HandleFaderSelectionChangedAsync(IFaderViewModel faderViewModel)
     {
         // Check if the selected program is changing state
-        var handled = await ProgramProtectionCoordinator.Current.HandleFaderSelectionChangedAsync();
+        var handled = await Task.FromResult(GetSelectedProgramIsChanging());
 
         // Fixture faders are refreshed only when the protection coordinator has not already
         // handled the change.
@@ -815,7 +748,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         var chestedFixtureFaders = totalRestore
             .Where(f => f.IsSelected)
-            .OrderBy(f => f.CardOrder)
+            .OrderBy(f => f.Weight)
             .SelectMany(f => f.DisplayFaders)
             .Where(f => f != selected)
             .Select(f => f.Id);
@@ -837,9 +770,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     private void MapFaderViaVst(IFaderViewModel fader)
     {
-        IShowViewModel? loadedShow = MainWindowViewModel.ShowManager?.LoadedShow;
-        List<IFaderViewModel> selectedFixtureFaders = loadedShow?.Faders
-            .Where(f => f.IsTargetFixture)
+        List<IFaderViewModel> selectedFixtureFaders = _fixturePresenterCache?.SelectedFixtures
+            .SelectMany(f => f.DisplayFaders)
             .ToList() ?? [];
 
         // The clicked fader is always included, even if it is not a fixture target.
@@ -851,7 +783,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         if (selectedFixtureFaders.Any())
         {
             string title = FindLocalizedStringOrReturnTheKey("MapFadersToVST");
-            StartVstFaderMappingAsync(title, fader, selectedFixtureFaders);
+            OnAfterMapModalOpened(title, fader, selectedFixtureFaders);
         }
     }
 }
