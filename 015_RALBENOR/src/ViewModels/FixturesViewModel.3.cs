@@ -472,7 +472,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         // Subscribe to fps changes and update sender interval dynamically
-        gk = MainWindowViewModel.Preferences
+        gk = MainWindowViewModel.Preferences?
             .WhenAnyValue(p => p.Fps)
             .Where(x => x >= 1)
             .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
@@ -610,7 +610,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             return;
         }
 
-        SelectTheSameFaders(vm);
+        // Selects the faders of the same kind: the clicked one first, then those of the other
+        // selected fixtures of the same definition.
+        OnFaderAction(vm);
     }
 
     public ICommand BindToVstFaderCommand => jj;

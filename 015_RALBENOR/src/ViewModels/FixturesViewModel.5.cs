@@ -339,13 +339,13 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     private FixturePresenter _selectedFavouriteFixture;
 
     [Reactive]
-    private ObservableCollection<DmxAddressMappingViewModel> _mappings;
+    private ObservableCollection<DmxAddressMappingViewModel> _mappings = [];
 
     [Reactive]
-    private ObservableCollection<FixturePresenter> _favourites;
+    private ObservableCollection<FixturePresenter> _favourites = [];
 
     [Reactive]
-    private ObservableCollection<FavouriteManufacturerGroup> _favouritesByManufacturer;
+    private ObservableCollection<FavouriteManufacturerGroup> _favouritesByManufacturer = [];
 
     [Reactive]
     private bool _canMakeNewFixtureFromSelectedDmxMappings;
