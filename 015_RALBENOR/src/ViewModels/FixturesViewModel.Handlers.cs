@@ -5,7 +5,9 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using RALBENOR.Data.Models.State;
+using RALBENOR.Models.Enums;
 using RALBENOR.Models.Universe;
 using RALBENOR.Mutations.Fixture;
 using RALBENOR.Utils;
@@ -51,6 +53,7 @@ public partial class FixturesViewModel
         jj = BuildReactiveCommand<IFaderViewModel?>(BindToVstFader);
 
         SubscribeToPropertyChanged(useUiUpdateDelays);
+        SubscribePatchPageBindings();
     }
 
     /// <summary>
@@ -213,4 +216,46 @@ public partial class FixturesViewModel
             true,
             "Delete").ConfigureAwait(true);
     }
+
+    #region Patch page bindings (FixturesUserControl.xaml)
+
+    /// <summary>
+    /// The page shows the devices page in the universe view and the DMX channel grid in the
+    /// channel view.
+    /// </summary>
+    public bool IsUniverseView => SelectedViewMode?.Value?.InitialValue == FixturesViewMode.UniverseView;
+
+    public bool IsChannelView => SelectedViewMode?.Value?.InitialValue == FixturesViewMode.ChannelView;
+
+    public ICommand ShowUniverseViewCommand => SelectUniverseViewCommand;
+
+    public ICommand ShowChannelViewCommand => SelectChannelViewCommand;
+
+    /// <summary>
+    /// Opens the custom fixture editor on a new fixture; custom fixtures are licence-gated.
+    /// </summary>
+    public ICommand CreateCustomFixtureCommand => OpenCustomFixturesEditorCommand;
+
+    public bool CanCreateCustomFixtures => AllowCustomFixturesEdit;
+
+    public bool IsDuplicatePanelVisible => HasSelectedFixture;
+
+    private void SubscribePatchPageBindings()
+    {
+        this.WhenAnyValue(o => o.SelectedViewMode)
+            .Subscribe(_ =>
+            {
+                this.RaisePropertyChanged(nameof(IsUniverseView));
+                this.RaisePropertyChanged(nameof(IsChannelView));
+            })
+            .AddToCompositeDisposable(Disposables);
+        this.WhenAnyValue(o => o.AllowCustomFixturesEdit)
+            .Subscribe(_ => this.RaisePropertyChanged(nameof(CanCreateCustomFixtures)))
+            .AddToCompositeDisposable(Disposables);
+        this.WhenAnyValue(o => o.HasSelectedFixture)
+            .Subscribe(_ => this.RaisePropertyChanged(nameof(IsDuplicatePanelVisible)))
+            .AddToCompositeDisposable(Disposables);
+    }
+
+    #endregion
 }
