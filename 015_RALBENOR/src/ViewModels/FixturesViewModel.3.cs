@@ -175,6 +175,12 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         SubscribeFixtureForUndo(fixture);
+        // A patched fixture takes its cells of the DMX channel grid (once the grid exists).
+        if (fixture.IsPatched && Mappings.Count > 0)
+        {
+            RestoreFixtureMappings(fixture);
+        }
+
         // The flag is set only after undo subscriptions are in place.
         fixture.IsUiInitialized = true;
     }

@@ -194,9 +194,10 @@ namespace RALBENOR.ViewModels {
             fixture.Mappings.Clear();
             foreach (var fader in fixture.DisplayFaders) {
                 // The fader's DMX address is human-readable and goes through MidiUtils to get the
-                // mapping offset. Faders whose offset is past the end of Mappings get no mapping.
+                // mapping offset. Faders whose offset is outside Mappings (unaddressed, or past the
+                // end) get no mapping.
                 int presentationIndex = MidiUtils.ConvertHumanReadableIndexToOffset(fader.DmxAddress);
-                if (presentationIndex < Mappings.Count) {
+                if (presentationIndex >= 0 && presentationIndex < Mappings.Count) {
                     var mapping = Mappings[presentationIndex];
                     ApplyMappingToFixture(mapping, fixture, fader);
                     fixture.Mappings.Add(mapping);

@@ -31,6 +31,15 @@ public partial class FixturesViewModel
     {
         InitializeMappings(CreateDMXMappings());
         UniverseDescriptor = Universes;
+
+        // Presenters initialised before the grid existed take their cells now.
+        foreach (var presenter in _fixturePresenterCache?.Presenters.Values ?? [])
+        {
+            if (presenter.IsUiInitialized && presenter.IsPatched)
+            {
+                RestoreFixtureMappings(presenter);
+            }
+        }
     }
 
     /// <summary>
