@@ -501,7 +501,7 @@ namespace RALBENOR.Dialogs
             }
             else if (_outputClassificator.IsDmxUsbProMk2(outputConfig))
             {
-                DeviceDetailViewModel = new DmxUsbProMk2SettingsDialogViewModel(Services, OutputService, uiDeviceConfig, uiDeviceRuntime);
+                // The Mk2 settings page is out of the build: its output-type byte values are not in the tree.
             }
             else if (_outputClassificator.IsPixieDriver(outputConfig))
             {
