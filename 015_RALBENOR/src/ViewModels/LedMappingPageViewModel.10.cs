@@ -58,24 +58,19 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     /// </summary>
     private static readonly TimeSpan _operationTimeout = TimeSpan.FromSeconds(10);
 
-    [Reactive] private LedMappingSelectionManagerAdapter _selectionManager;
-    [Reactive] private SelectionRectangleState _selectionRectangleState;
     [Reactive] private bool _isSelectedLedMappedFixturesMapped;
     [Reactive] private int _managementTabSelectedIndex;
     [Reactive] private int _leftPanelTabSelectedIndex;
     [Reactive] private bool _openGlAvailable;
     [Reactive] private bool _isPlaying;
-    [Reactive] private System.Collections.ObjectModel.ObservableCollection<MonitorInfo> _availableMonitors;
     [Reactive] private string _playPauseText;
     [Reactive] private string _playPauseIcon;
     [Reactive] private bool _closeLedMappingTip;
-    [Reactive] private ISceneDescription _selectedScene;
     [Reactive] private int _sceneSelectionTabIndex;
     [Reactive] private bool _isSceneSelectionExpanded;
     [Reactive] private bool _isSceneListViewMode;
     [Reactive] private uint _gridColumns;
     [Reactive] private uint _gridRows;
-    [Reactive] private double _previewOpacity;
     [Reactive] private bool _showGrid;
     [Reactive] private RhiSceneDescription _sceneDescription;
     [Reactive] private IEnumerable<object> _points;
@@ -133,6 +128,16 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.SetDisplayRoutings(
             new ImmutableListWithValueSemantics<DisplayRouting>(retargeted)));
     }
+
+    /// <summary>
+    /// One canvas's state as it is pushed to the page: the render canvas it belongs to, its scene
+    /// name, the scene parameter values and the canvas state they were read from.
+    /// </summary>
+    private sealed record LedMappingUpdateData(
+        string RenderCanvasId,
+        string SceneName,
+        IReadOnlyDictionary<string, byte> SceneParameters,
+        CanvasState? State);
 
     private List<LedMappingUpdateData> BuildLedMappingUpdatesFromActiveCanvas()
     {

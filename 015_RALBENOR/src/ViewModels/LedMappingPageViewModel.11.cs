@@ -399,5 +399,4 @@
             }
         }
 
-        public sealed partial record PreviewResolutionOption(string Label, int Width, int Height);
     }

@@ -76,7 +76,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         }
     }
 
-    private async Task AddCanvasAsync(CancellationToken cancellationToken)
+    public async Task AddCanvasAsync(CancellationToken cancellationToken = default)
     {
         // A program holds at most 16 canvases. Past that, the request is logged and ignored.
         if (Canvases.Count >= 16)

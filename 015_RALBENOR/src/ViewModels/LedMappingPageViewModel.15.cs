@@ -14,7 +14,6 @@ using RALBENOR.ViewModels.Controls;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using RALBENOR.ViewModels.Show;
 using RALBENOR.Utils.LedMapping;
-using MenuItem = RALBENOR.Models.Menu.MenuItem;
 using Avalonia.Layout;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -119,7 +118,7 @@ namespace RALBENOR.ViewModels
         /// Async void because it is fire-and-forget; every failure is caught and logged below so no
         /// exception escapes to the caller's context.
         /// </summary>
-        private async void CommitFixtureDrag()
+        public async void CommitFixtureDrag()
         {
             if (!_hasPendingFixtureDrag || _pendingDragOrigins == null || _pendingDragIndices == null)
                 return;

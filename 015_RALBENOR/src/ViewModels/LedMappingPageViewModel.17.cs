@@ -19,7 +19,6 @@ using RALBENOR.ViewModels.Controls;
 using RALBENOR.ViewModels.Show;
 using Splat;
 using RALBENOR.ViewModels.Controls.LedMapping;
-using LedMappingRenderer = RALBENOR.Rendering.Renderers.Led.LedMappingRenderer;
 using ReactiveUI;
 using System.Reactive;
 using System.Reactive.Concurrency;
@@ -29,22 +28,15 @@ using System.Threading;
 using RALBENOR.Rendering.Models;
 using RALBENOR.Utils.Analytics;
 using RALBENOR.Utils.LedMapping;
-using MouseButton = RALBENOR.Rendering.Models.MouseButton;
-using KeyModifiers = RALBENOR.Rendering.Models.KeyModifiers;
 using SkiaSharp;
 using RALBENOR.Data.Services;
-using Key = Avalonia.Input.Key;
+using Key = global::Avalonia.Input.Key;
 using Timer = System.Timers.Timer;
 using OxyPlot;
 using OxyPlot.Series;
-using static Avalonia.Threading.Dispatcher;
-using static RALBENOR.Data.Models.KeyFramableEnums;
-using static RALBENOR.Data.Models.Led.Effects.KeyframableProperties;
-using MidiHelper = RALBENOR.Midi.MidiHelper;
-using MidiMessageType = RALBENOR.Data.Models.Midi.MidiMessageType;
+using static global::Avalonia.Threading.Dispatcher;
 using Projektanker.Icons.Avalonia;
 using RalvoVo.Contracts.Analytics;
-using EpmDataController = RALBENOR.Rendering.Renderers.Epm.EpmDataController;
 
 public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, RALBENOR.ViewModels.Show.IGroupMultiSelectActions, RALBENOR.Data.Services.IShowSessionParticipant, ILedMappingPageViewModel, RALBENOR.Utils.LedMapping.IAddStripAssistant
 {

@@ -26,7 +26,6 @@ using RALBENOR.Rendering.Utils;
 using RALBENOR.ViewModels.Show;
 using RalvoVo.Contracts.Analytics;
 using ReactiveUI;
-using VideoSourceFactory = RALBENOR.Audio.Analysis.LiveData.VideoSourceFactory;
 
 namespace RALBENOR.ViewModels
 {
@@ -172,7 +171,7 @@ namespace RALBENOR.ViewModels
             }
         }
 
-        private async Task RemoveCanvasAsync(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel canvas)
+        public async Task RemoveCanvasAsync(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel canvas)
         {
             // At least one canvas always remains.
             if (Canvases.Count <= 1)

@@ -32,7 +32,6 @@ public sealed partial class LedMappingPageViewModel
     private long _readoutGeneration = -1;
     private int _latestSceneParameterUpdateRequest = -1;
     private readonly Dictionary<SceneKnobViewModel, object> _sceneParameterOldValues = new();
-    private readonly Dictionary<SceneKnobViewModel, RenderParameterState> _handleStates = new();
     private readonly object _handleSnapshotSyncLock = new();
     private readonly Subject<Unit> _sceneParametersUpdateTrigger = new();
     private readonly ObservableCollection<ICanvasViewModel> _canvases = [];

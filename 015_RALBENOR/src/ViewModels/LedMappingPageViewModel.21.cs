@@ -29,7 +29,6 @@ using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
-using CloudPreviewProto = RalvoVo.Contracts.Preview;
 using OxyPlot;
 
 namespace RALBENOR.ViewModels;

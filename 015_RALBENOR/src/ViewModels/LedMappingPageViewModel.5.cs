@@ -38,7 +38,6 @@ using RALBENOR.ViewModels.Show;
 using RalvoVo.Contracts.Analytics;
 using ReactiveUI;
 using Splat;
-using CanvasManagement = RALBENOR.Rendering.Commands.CanvasManagement;
 
 namespace RALBENOR.ViewModels;
 

@@ -36,8 +36,6 @@ using RALBENOR.Selectors;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using RALBENOR.Data.Models.Store;
 using Avalonia.Threading;
-using MIDI = RALBENOR.Avalonia.MIDI;
-using DesignTimeDataService = RALBENOR.Avalonia.Services.DesignTimeDataService;
 namespace RALBENOR.ViewModels
 {
     public sealed partial class LedMappingPageViewModel : 
@@ -599,16 +597,6 @@ namespace RALBENOR.ViewModels
         tileViewModel.ImageDataBytes = outputPixelImageData;
     }
 
-    public System.Threading.Tasks.Task AddCanvasAsync(CancellationToken cancellationToken = default)
-    {
-        return canvasLifecycle.AddCanvasAsync(cancellationToken);
-    }
-
-    public System.Threading.Tasks.Task RemoveCanvasAsync(ICanvasViewModel canvas)
-    {
-        return canvasLifecycle.RemoveCanvasAsync(canvas);
-    }
-
     private async Task AddSceneToCanvasAsync(CanvasViewModel canvasViewModel, ISceneDescription sceneDescription)
     {
         if (sceneDescription == null || canvasViewModel == null)
@@ -780,39 +768,6 @@ namespace RALBENOR.ViewModels
         ArrangeDraggedFixtures(relativeX, relativeY);
     }
 
-    /// <summary>
-    /// Commits the current drag position as the new fixture positions.
-    /// </summary>
-    public async void CommitFixtureDrag()
-    {
-        // This method is async void, so nothing awaits it. The flag is cleared before the first
-        // await, so a second call during the await returns here instead of applying coordinates
-        // twice.
-        if (!ke || kd == null) return;
-        
-        ke = false;
-        
-        var ledStore = this.Services.LedPixelStore;
-        
-        var activeCanvasState = ActiveCanvas?.ToCanvasState();
-
-        var applyPixelCoordinatesEnum = 
-            ZENLELIN.Canvas.ApplyPixelCoordinatesUseCase.ApplyPixelCoordinates(
-                ledStore, 
-                MainWindowViewModel.RigDescription, 
-                ZENLELIN.Helpers.SafeLedCouncil(_ledCouncil), 
-                activeCanvasState);
-
-        await Dev.Execute("ZENLELIN.ViewModels.LedMappingPageViewModel.CommitFixtureDrag.ApplyPixelCoordinatesEnum",
-            async () => await applyPixelCoordinatesEnum);
-
-        // kc and kd are released only after the coordinates are applied, so the drag data stays
-        // available while the apply runs.
-        kc = null;
-        kd = null;
-    }
-
-    
     /// <summary>
     /// Cancels the drag and restores original positions.
     /// </summary>
