@@ -109,7 +109,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// dialog's start address, and sent as a single undoable command. Any failure is logged and
     /// nothing is patched.
     /// </summary>
-    public async Task AddStripAsync(ILedStripDialogViewModel addStripViewModel)
+    public async Task AddStripAsync(ILedStripDialogViewModel addStripViewModel, CancellationToken cancellationToken = default)
     {
         Guard.IsNotNull(addStripViewModel, "addStripViewModel");
         try

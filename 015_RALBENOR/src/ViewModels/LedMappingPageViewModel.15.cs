@@ -114,6 +114,11 @@ namespace RALBENOR.ViewModels
             await RemoveCanvasAsync(ActiveCanvas);
         }
 
+        // The drag that BeginFixtureDrag started and this commit applies.
+        private bool _hasPendingFixtureDrag;
+        private int[]? _pendingDragIndices;
+        private (int PixelIndex, float X, float Y, LedPixelFlags Flags)[]? _pendingDragOrigins;
+
         /// <summary>
         /// Async void because it is fire-and-forget; every failure is caught and logged below so no
         /// exception escapes to the caller's context.

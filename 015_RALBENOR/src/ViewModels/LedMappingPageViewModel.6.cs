@@ -94,6 +94,15 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
     public IPathDragHandler? PathDragHandler => ArrangerViewModel as IPathDragHandler;
 
+    /// <summary>
+    /// Positions changed when pointers are moved around by user dragging them; the visible
+    /// points are worked out again, as after any other move of pixels.
+    /// </summary>
+    public void OnLedPositionsChangedByDrag()
+    {
+        _visiblePointsChanged.OnNext(Unit.Default);
+    }
+
     public ArrangementPath? CurrentArrangementPath
     {
         get => _currentArrangementPath;

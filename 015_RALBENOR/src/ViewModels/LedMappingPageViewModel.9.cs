@@ -759,6 +759,47 @@ namespace RALBENOR.ViewModels
         return selected.ToArray();
     }
     
+    // Fixture drag state: ke is true while a drag runs, kd holds the dragged pixel indices, kc
+    // their positions and flags from before the drag, and kf/kg the canvas size the relative
+    // coordinates are scaled by.
+    private bool ke;
+    private int[]? kd;
+    private (int PixelIndex, float X, float Y, LedPixelFlags Flags)[]? kc;
+    private double kf = 1;
+    private double kg = 1;
+
+    /// <summary>
+    /// Starts dragging the pixels of the given fixtures: their positions and flags are saved so a
+    /// cancel can restore them, and they are laid out around the pointer at once.
+    /// </summary>
+    public void BeginFixtureDrag(Guid[] fixtureIds, double relativeX, double relativeY, double canvasWidth, double canvasHeight)
+    {
+        if (fixtureIds == null || fixtureIds.Length == 0) return;
+
+        var ledStore = this.Services.LedPixelStore;
+        var progs = ledStore.Pixels;
+        var ids = new HashSet<Guid>(fixtureIds);
+        var indices = new List<int>();
+        for (var i = 0; i < ledStore.Count; i++)
+        {
+            if (ids.Contains(progs[i].FixtureId))
+                indices.Add(i);
+        }
+        if (indices.Count == 0) return;
+
+        kd = indices.ToArray();
+        kc = kd.Select(i => (i, progs[i].X, progs[i].Y, progs[i].Flags)).ToArray();
+        kf = Math.Max(canvasWidth, 1);
+        kg = Math.Max(canvasHeight, 1);
+        ke = true;
+        // The commit reads the same drag through its own fields.
+        _hasPendingFixtureDrag = true;
+        _pendingDragIndices = kd;
+        _pendingDragOrigins = kc;
+
+        ArrangeDraggedFixtures(relativeX, relativeY);
+    }
+
     /// <summary>
     /// Updates the positions of selected fixtures based on relative mouse coordinates.
     /// </summary>
