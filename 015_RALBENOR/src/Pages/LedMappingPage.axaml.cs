@@ -375,8 +375,8 @@ namespace RALBENOR.Pages
                     current = current.GetVisualParent();
                 }
             }
-            if (item.ToggleCommand.CanExecute(null))
-                item.ToggleCommand.Execute(null);
+            if (((System.Windows.Input.ICommand)item.ToggleCommand).CanExecute(null))
+                ((System.Windows.Input.ICommand)item.ToggleCommand).Execute(null);
         }
 
         private void OnPixelBorderColorPreviewClicked(object? sender, PointerPressedEventArgs e)

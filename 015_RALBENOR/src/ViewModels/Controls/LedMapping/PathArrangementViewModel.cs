@@ -11,7 +11,6 @@ using System;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Windows.Input;
 

@@ -9,7 +9,6 @@ using RALBENOR.Data.Models.LedMapping;
 using ReactiveUI;
 using System.Windows.Input;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using ReactiveUI.SourceGenerators;
 
 namespace RALBENOR.ViewModels.Controls.LedMapping;
