@@ -45,7 +45,7 @@ public sealed partial class SceneTileViewModel : ReactiveObject, ISceneTileViewM
         // until that stream emits. The helper is disposed with the tile.
         _isEditingHelper = editingTileObservable
             .Select(editingTile => editingTile == this)
-            .ToProperty(this, x => x.IsEditing, false)
+            .ToProperty(this, x => x.IsEditing, initialValue: false)
             .DisposeWith(_disposables);
 
         // BackgroundBrush and BorderBrush are computed properties with no backing field, so they
