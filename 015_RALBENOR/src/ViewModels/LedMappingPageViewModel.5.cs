@@ -135,7 +135,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         return selected;
     }
 
-    public ICommand PlayPauseCommand => _playPauseCommand;
+    public ICommand PlayPauseCommand => _togglePlaybackCommand;
 
     private void TogglePlayPause()
     {
@@ -303,7 +303,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         set => this.RaiseAndSetIfChanged(ref _selectedExternalMonitor, value, nameof(SelectedExternalMonitor));
     }
 
-    public ObservableCollection<ExternalDisplayItemViewModel> ExternalDisplayItems => _externalDisplayItems;
+    public ObservableCollection<ExternalDisplayItemViewModel> ExternalDisplayItems => _externalDisplays;
 
     public void OnLedPointsSelectedChanged(Unit unit = default)
     {

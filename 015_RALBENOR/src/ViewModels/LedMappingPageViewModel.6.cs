@@ -199,13 +199,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     /// </summary>
     public PixelColorMode ColorMode
     {
-        get => _colorMode;
+        get => _pixelColorMode;
         set
         {
             // The change is captured before assignment because RaiseAndSetIfChanged overwrites the
             // field, and analytics should only fire on a real change.
-            var changed = _colorMode != value;
-            this.RaiseAndSetIfChanged(ref _colorMode, value);
+            var changed = _pixelColorMode != value;
+            this.RaiseAndSetIfChanged(ref _pixelColorMode, value);
             this.RaisePropertyChanged(nameof(IsGlobalColorMode));
             RefreshPerPixelColors();
 
@@ -271,13 +271,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     /// </summary>
     public double LedSquareSize
     {
-        get => _ledSquareSize;
+        get => _squareSize;
         set
         {
             // Out-of-range sizes are clamped rather than rejected; for example 80 is stored as 50
             // and 2 as 5.
             var clamped = Math.Clamp(value, 5.0, 50.0);
-            this.RaiseAndSetIfChanged(ref _ledSquareSize, clamped);
+            this.RaiseAndSetIfChanged(ref _squareSize, clamped);
         }
     }
 
