@@ -656,7 +656,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             if (extra is not null) foreach (var kv in extra) dict[kv.Key] = kv.Value;
             // The analytics service is resolved on each call; a resolution failure is caught below
             // like any tracking error.
-            App.Current.GetRequiredService<RALBENOR.Services.IAnalyticsService>()
+            App.Services.GetRequiredService<RALBENOR.Services.IAnalyticsService>()
                 .Track(def, dict);
         }
         catch { /* analytics must never throw into UI paths */ }

@@ -82,14 +82,14 @@
         private void OnSceneListViewModeToggle()
         {
             IsSceneListViewMode = !IsSceneListViewMode;
-            TrackUiEvent(AnalyticsEvents.SceneViewModeToggled, "scene_selection",
+            ReportLedMappingEvent(AnalyticsEvents.SceneViewModeToggled, "scene_selection",
                 new Dictionary<string, object?> { ["mode"] = IsSceneListViewMode ? "list" : "tile" });
         }
 
         private void OnAutomationControlsToggle()
         {
             ShowAutomationControls = !ShowAutomationControls;
-            TrackUiEvent(AnalyticsEvents.AutomationControlsToggled, "scene_parameters",
+            ReportLedMappingEvent(AnalyticsEvents.AutomationControlsToggled, "scene_parameters",
                 new Dictionary<string, object?> { ["enabled"] = ShowAutomationControls });
         }
 
@@ -142,13 +142,13 @@
             if (!qx)
             {
                 qx = true;
-                TrackUiEvent(AnalyticsEvents.LedSizeChanged, "pixel_settings");
+                ReportLedMappingEvent(AnalyticsEvents.LedSizeChanged, "pixel_settings");
             }
         }
 
         private void OnSelectionStrategyChanged(ISelectionStrategy strategy)
         {
-            TrackUiEvent(AnalyticsEvents.SelectionStrategyChanged, "pixel_settings",
+            ReportLedMappingEvent(AnalyticsEvents.SelectionStrategyChanged, "pixel_settings",
                 new Dictionary<string, object?> { ["strategy"] = strategy.DisplayName });
         }
 
@@ -159,7 +159,7 @@
         {
             if (qy) return;
             qy = true;
-            TrackUiEvent(AnalyticsEvents.PreviewOpacityChanged, "canvas_settings");
+            ReportLedMappingEvent(AnalyticsEvents.PreviewOpacityChanged, "canvas_settings");
         }
 
         private void RecompileRtAfterColorMode(PixelColorMode _) => ReapplyAllArrangements();

@@ -96,7 +96,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     {
         string tip = Localization.FindLocalizedStringOrReturnTheKey("AddGroupFromPointsTip");
         await MainWindowViewModel.GroupNewAsync(tip, cancellationToken).ConfigureAwait(false);
-        TrackAnalytics(AnalyticsEvents.GroupCreated, "groups", null);
+        ReportLedMappingEvent(AnalyticsEvents.GroupCreated, "groups", null);
     }
 
     private async Task OpenAddStripDialogAsync(CancellationToken cancellationToken)
@@ -200,7 +200,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             {
                 _selection.ApplyFixtureSelection(fixtures.Select(fixture => fixture.Id).ToArray(), false);
             }
-            TrackAnalytics(AnalyticsEvents.FixtureAdded, "fixtures", new Dictionary<string, object>()
+            ReportLedMappingEvent(AnalyticsEvents.FixtureAdded, "fixtures", new Dictionary<string, object>()
             {
                 ["fixture_kind"] = "led_strip",
                 ["pixel_count"] = totalPixels,
@@ -268,7 +268,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             catch
             {
             }
-            TrackAnalytics(AnalyticsEvents.VideoAdded, "scene_selection", new Dictionary<string, object>()
+            ReportLedMappingEvent(AnalyticsEvents.VideoAdded, "scene_selection", new Dictionary<string, object>()
             {
                 ["size_mb"] = Math.Round(size / (1024.0 * 1024.0), 2),
                 ["format"] = (Path.GetExtension(file) ?? "").TrimStart('.').ToLowerInvariant()

@@ -206,7 +206,7 @@ namespace RALBENOR.ViewModels
 
             // Analytics is only tracked once the delete call returns without throwing.
             await _fixtureService.DeleteFixturesAsync([presenter]).ConfigureAwait(false);
-            TrackEvent(AnalyticsEvents.FixtureDeleted, "fixtures", null);
+            ReportLedMappingEvent(AnalyticsEvents.FixtureDeleted, "fixtures", null);
         }
 
         private async Task DeleteGroupAsync(IFixtureLogicalGroupWithPoints groupWithPoints, CancellationToken cancellationToken)
@@ -278,7 +278,7 @@ namespace RALBENOR.ViewModels
             // The group is removed only after its fixtures are handled, so it never disappears
             // while fixture deletion is still pending.
             Services.Dispatcher.Dispatch(new RemoveGroupMutation(group.Id));
-            TrackEvent(AnalyticsEvents.GroupDeleted, "groups", new Dictionary<string, object>
+            ReportLedMappingEvent(AnalyticsEvents.GroupDeleted, "groups", new Dictionary<string, object>
             {
                 ["fixtures_deleted"] = deletedCount
             });

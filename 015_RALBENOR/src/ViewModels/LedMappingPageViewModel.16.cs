@@ -109,7 +109,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             // The list refresh and analytics run only after the rename succeeds. A failure is
             // logged and does not reach the caller.
             RefreshCanvasList();
-            TrackAnalyticsEvent(AnalyticsEvents.CanvasRenamed, "canvas_settings", null);
+            ReportLedMappingEvent(AnalyticsEvents.CanvasRenamed, "canvas_settings", null);
         }
         catch (Exception ex)
         {

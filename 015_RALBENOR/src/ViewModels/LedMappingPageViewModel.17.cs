@@ -54,7 +54,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, RAL
         var locked = !IsSelectedPointsLocked;
         await ApplySelectedPointsEditAsync(canvasId => BuildSelectedPointsLockEdit(canvasId, locked));
 
-        TrackAnalyticsEvent(AnalyticsEvents.PixelLockToggled, "canvas_toolbar", new Dictionary<string, object>
+        ReportLedMappingEvent(AnalyticsEvents.PixelLockToggled, "canvas_toolbar", new Dictionary<string, object>
         {
             ["enabled"] = locked,
         });

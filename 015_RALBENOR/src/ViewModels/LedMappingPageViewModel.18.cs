@@ -31,7 +31,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
             // The event is recorded before the capture starts, so it is logged even when the
             // capture later times out or throws.
-            Track(AnalyticsEvents.SceneThumbnailCaptured, "scene_selection");
+            ReportLedMappingEvent(AnalyticsEvents.SceneThumbnailCaptured, "scene_selection");
 
             // Ensure the scene is actually rendered in the preview by triggering a scene switch
             if (SelectedScene != scene)
@@ -248,7 +248,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             VideoSceneDescription => "video",
             _ => "unknown"
         };
-        Track(AnalyticsEvents.SceneApplied, "scene_selection", new Dictionary<string, object?>
+        ReportLedMappingEvent(AnalyticsEvents.SceneApplied, "scene_selection", new Dictionary<string, object?>
         {
             ["scene_kind"] = kind,
             ["scene_id"] = sceneTile.SceneDescription?.SceneType.ToString() ?? "unknown",

@@ -105,7 +105,7 @@ public sealed partial class LedMappingPageViewModel
         // Throws ArgumentNullException when the main window view model is missing, before any
         // member is read from it.
         Guard.IsNotNull(mainWindowViewModel, nameof(mainWindowViewModel));
-        this.mainWindowViewModel = mainWindowViewModel;
+        _mainWindowViewModel = mainWindowViewModel;
         _sceneParameterSelectorUtil = new LedMappingSceneParameterSelector();
         _sceneStateConverter = new LedMappingSceneStateConverter();
         _ledMappingAssistant =

@@ -50,7 +50,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 	private void ToggleFullscreenMode()
 	{
 		IsFullscreenMode = !IsFullscreenMode;
-		TrackLedMappingFeature(AnalyticsEvents.FullscreenToggled, "canvas_toolbar", new Dictionary<string, object?> { ["enabled"] = IsFullscreenMode });
+		ReportLedMappingEvent(AnalyticsEvents.FullscreenToggled, "canvas_toolbar", new Dictionary<string, object?> { ["enabled"] = IsFullscreenMode });
 	}
 
 	public ICommand RefreshMonitorsCommand => refreshMonitorsCommand;

@@ -201,7 +201,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             }
 
             MainWindowViewModel.AppSettings.PreviewMergeCanvases = value;
-            TrackAnalytics(AnalyticsEvents.MergeCanvasesToggled, "canvas_settings", new Dictionary<string, object>
+            ReportLedMappingEvent(AnalyticsEvents.MergeCanvasesToggled, "canvas_settings", new Dictionary<string, object>
             {
                 ["enabled"] = value
             });
@@ -225,7 +225,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             ApplyPreviewResolution(value);
             MainWindowViewModel.AppSettings.PreviewResolutionWidth = value.Width;
             MainWindowViewModel.AppSettings.PreviewResolutionHeight = value.Height;
-            TrackAnalytics(AnalyticsEvents.PreviewResolutionChanged, "canvas_settings", new Dictionary<string, object>
+            ReportLedMappingEvent(AnalyticsEvents.PreviewResolutionChanged, "canvas_settings", new Dictionary<string, object>
             {
                 ["width"] = value.Width,
                 ["height"] = value.Height
@@ -409,7 +409,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             string arrangementType = selectedArrangeAsOption.InitialValue.ToString().ToLowerInvariant();
             if (arrangementType != "none")
             {
-                TrackAnalytics(AnalyticsEvents.ArrangementTypeSelected, "movement_controls", new Dictionary<string, object>
+                ReportLedMappingEvent(AnalyticsEvents.ArrangementTypeSelected, "movement_controls", new Dictionary<string, object>
                 {
                     ["type"] = arrangementType
                 });

@@ -211,7 +211,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
             if (changed)
             {
-                FireAnalytics(AnalyticsEvents.PixelColorModeChanged, "pixel_settings", new Dictionary<string, object>
+                ReportLedMappingEvent(AnalyticsEvents.PixelColorModeChanged, "pixel_settings", new Dictionary<string, object>
                 {
                     ["mode"] = value.ToString().ToLowerInvariant()
                 });

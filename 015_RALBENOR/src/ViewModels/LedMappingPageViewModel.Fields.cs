@@ -19,6 +19,7 @@ using RALBENOR.Rendering.Services;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.Utils.LedMapping;
+using RALBENOR.Utils.Selectors;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using ReactiveUI;
 
@@ -53,6 +54,24 @@ public sealed partial class LedMappingPageViewModel
     private ICommandManager _commandRunner => _commandManager;
 
     private IFixturePresenterCache _presenterCache => _fixturePresenterCache;
+
+    private IRalbenorAssistant _ralbenorAssistant
+    {
+        get => _assistant as IRalbenorAssistant;
+        set => _assistant = value;
+    }
+
+    private ILedMappingSceneParameterSelector _sceneParameterSelectorUtil
+    {
+        get => _sceneParameterSelector;
+        set => _sceneParameterSelector = value;
+    }
+
+    private ILedMappingLicenseDialogActions _licenseDialogActions
+    {
+        get => _ledMappingLicenseDialogActions;
+        set => _ledMappingLicenseDialogActions = value;
+    }
 
     /// <summary>
     /// Removing canvases shares the page's limit for operations that must not hang it.

@@ -45,7 +45,7 @@ public sealed partial class LedMappingPageViewModel
             SelectedScene = _scenes.FirstOrDefault();
 
         var sceneKind = description is VideoSceneDescription ? "video" : "variation";
-        TrackAnalyticsEvent(AnalyticsEvents.SceneDeleted, "scene_selection",
+        ReportLedMappingEvent(AnalyticsEvents.SceneDeleted, "scene_selection",
             new Dictionary<string, object> { ["scene_kind"] = sceneKind });
     }
 

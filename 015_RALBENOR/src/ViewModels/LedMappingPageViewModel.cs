@@ -52,9 +52,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private readonly IFixturePresenterCache _fixturePresenterCache;
     private CanvasFixtureProjection _renderProjection;
     private readonly IUiTickService _uiTickService;
-    private readonly ILedMappingLicenseDialogActions _ledMappingLicenseDialogActions;
+    private ILedMappingLicenseDialogActions _ledMappingLicenseDialogActions;
     private readonly ISceneLoader _sceneLoader;
-    private readonly IAssistant _assistant;
+    private IAssistant _assistant;
     private readonly IKeyboardProvider _keyboardProvider;
     private readonly ICommandManager _commandManager;
     /// <summary>
@@ -163,7 +163,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private Rect _arrangeBounds;
     private readonly ILedMappingSceneStateConverter _sceneStateConverter;
     private bool _isApplyingSceneState;
-    private readonly ILedMappingSceneParameterSelector _sceneParameterSelector;
+    private ILedMappingSceneParameterSelector _sceneParameterSelector;
     private readonly ObservableCollection<ISceneDescription> _scenes;
     private readonly ObservableCollection<ISceneTileViewModel> _sceneTiles;
     private readonly ObservableCollection<ISceneTileViewModel> _favoriteSceneTiles;
