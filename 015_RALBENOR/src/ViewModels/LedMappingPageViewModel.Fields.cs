@@ -43,6 +43,8 @@ public sealed partial class LedMappingPageViewModel
     private IMultiCanvasRenderService _renderService => _multiCanvasRenderService;
     private IMultiCanvasRenderService _renderingController => _multiCanvasRenderService;
     private IMultiCanvasRenderService _renderEngine => _multiCanvasRenderService;
+    private IMultiCanvasRenderService multiCanvasRenderService => _multiCanvasRenderService;
+    private IMultiCanvasRenderService kn => _multiCanvasRenderService;
 
     // The show's configuration store.
     private IConfigurationStore _store => Services.ConfigurationStore;
@@ -54,6 +56,12 @@ public sealed partial class LedMappingPageViewModel
     private ICommandManager _commandRunner => _commandManager;
 
     private IFixturePresenterCache _presenterCache => _fixturePresenterCache;
+    private IFixturePresenterCache fixturePresenterCache => _fixturePresenterCache;
+
+    // The scene library and its tiles.
+    private ObservableCollection<ISceneDescription> oe => _scenes;
+    private ObservableCollection<ISceneTileViewModel> og => _sceneTiles;
+    private ObservableCollection<ISceneTileViewModel> sceneTiles => _sceneTiles;
 
     private IRalbenorAssistant _ralbenorAssistant
     {
