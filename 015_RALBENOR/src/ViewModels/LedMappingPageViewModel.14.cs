@@ -66,7 +66,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 _renderService.SetActiveForPreview(canvas.RenderCanvasId);
                 // Any playback mode other than Paused counts as playing for the play/pause
                 // control.
-                bool isPlaying = _renderService.GetCanvasPlaybackMode(canvas.RenderCanvasId) != PlaybackMode.Paused;
+                bool isPlaying = _renderService.GetCanvasPlaybackMode(canvas.RenderCanvasId) != PlaybackMode.ManualPause;
                 UpdatePlayPause(isPlaying);
             }
         }

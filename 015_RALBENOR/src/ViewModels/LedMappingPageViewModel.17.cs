@@ -367,7 +367,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, RAL
         // Playback is forced on only when initialization assigned a render id.
         if (_renderingController != null && canvas.RenderCanvasId != null)
         {
-            _renderingController.SetCanvasPlaybackMode(canvas.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.Play);
+            _renderingController.SetCanvasPlaybackMode(canvas.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.ManualPlay);
             UpdatePlayPause(true);
         }
 

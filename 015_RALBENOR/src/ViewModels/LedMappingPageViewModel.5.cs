@@ -154,8 +154,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
         // The engine's own playback mode is the source of truth; the canvas flag and the button
         // are brought in line with it afterwards.
-        bool wasPaused = _renderEngine.GetCanvasPlaybackMode(canvasId) == PlaybackMode.Paused;
-        PlaybackMode newMode = wasPaused ? PlaybackMode.Playing : PlaybackMode.Paused;
+        bool wasPaused = _renderEngine.GetCanvasPlaybackMode(canvasId) == PlaybackMode.ManualPause;
+        PlaybackMode newMode = wasPaused ? PlaybackMode.ManualPlay : PlaybackMode.ManualPause;
         _renderEngine.SetCanvasPlaybackMode(canvasId, newMode);
         canvas.IsPaused = !wasPaused;
         // After the toggle the canvas plays exactly when it was paused before, so the old paused

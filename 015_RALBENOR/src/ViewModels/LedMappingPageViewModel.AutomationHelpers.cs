@@ -23,15 +23,15 @@ public sealed partial class LedMappingPageViewModel {
         // preview content is not initialized.
         try
         {
-            _productionRenderService = RALBENOR.App.DependencyResolver.GetRequiredService<RALBENOR.Rendering.Services.IMultiCanvasRenderService>();
+            _productionRenderService = RALBENOR.App.Services.GetRequiredService<RALBENOR.Rendering.Services.IMultiCanvasRenderService>();
             // Resumes on the captured context because the property-change notification and preview
             // setup below follow this await.
             await _productionRenderService.InitializeAsync().ConfigureAwait(true);
             this.RaisePropertyChanged(nameof(PreviewOutput));
 
             // Resolution and merge canvases are set before Start so the first frames use them.
-            _productionRenderService.SetPreviewResolution(_previewResolution.Width, _previewResolution.Height);
-            _productionRenderService.SetPreviewMergeCanvases(_previewCanvasIds);
+            _productionRenderService.SetPreviewResolution(_selectedPreviewResolution.Width, _selectedPreviewResolution.Height);
+            _productionRenderService.SetPreviewMergeCanvases(_previewMergeCanvases);
             
             var automationService = Services.SceneParameterAutomationService;
             var automationProvider = new Func<Guid, string, byte?>(automationService.GetComputedValue);

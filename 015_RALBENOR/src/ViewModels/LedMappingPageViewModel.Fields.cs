@@ -58,6 +58,8 @@ public sealed partial class LedMappingPageViewModel
     private IFixturePresenterCache _presenterCache => _fixturePresenterCache;
     private IFixturePresenterCache fixturePresenterCache => _fixturePresenterCache;
 
+    private ObservableCollection<ICanvasViewModel> kq => _canvases;
+
     // The scene library and its tiles.
     private ObservableCollection<ISceneDescription> oe => _scenes;
     private ObservableCollection<ISceneTileViewModel> og => _sceneTiles;
@@ -164,6 +166,7 @@ public sealed partial class LedMappingPageViewModel
     private bool _suppressWatchStore;
     private bool _isActivated;
     private Guid? _lastLoadedRhiCanvasId;
+    private bool _previewMergeCanvases;
 
     // State behind the page's properties.
     private bool _isSceneParametersVisible;
