@@ -264,7 +264,7 @@ namespace RALBENOR.ViewModels
             dx(newVariationDescription);
             // Switches the scene selection view to tab index 1.
             SceneSelectionTabIndex = 1;
-            fg(AnalyticsEvents.SceneSavedAsVariation, "scene_selection", new Dictionary<string, object>
+            ReportLedMappingEvent(AnalyticsEvents.SceneSavedAsVariation, "scene_selection", new Dictionary<string, object>
             {
                 ["source_scene_type"] = baseScene.SceneType.ToString()
             });

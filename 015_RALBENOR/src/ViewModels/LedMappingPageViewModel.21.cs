@@ -45,7 +45,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         private async void UngroupFixturesCommonInternal(IFixtureLogicalGroupWithPoints group)
         {
             this.ej(group.Group);
-            this.fg(AnalyticsEvents.GroupUngrouped, "groups", null);
+            ReportLedMappingEvent(AnalyticsEvents.GroupUngrouped, "groups", null);
         }
 
         public async Task<bool> RouteCrossfadeAsync(IReadOnlyList<CanvasState> newStates)

@@ -284,7 +284,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         Services.Dispatcher.Dispatch(new SetDisplayRoutings(vUpdated));
         if (vShouldAddToAnalytics)
         {
-            fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.ExternalDisplayAttached, "external_displays", new System.Collections.Generic.Dictionary<string, object?>
+            ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.ExternalDisplayAttached, "external_displays", new System.Collections.Generic.Dictionary<string, object?>
             {
                 ["monitor_index"] = a.Monitor.Index,
                 ["width"] = a.SelectedResolution.Width,
@@ -544,7 +544,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private void ToggleSnapPoints()
     {
         SnapPoints = !SnapPoints;
-        fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.SnapPointsToggled, "canvas_toolbar", new System.Collections.Generic.Dictionary<string, object?>
+        ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.SnapPointsToggled, "canvas_toolbar", new System.Collections.Generic.Dictionary<string, object?>
         {
             ["enabled"] = SnapPoints,
         });
@@ -553,7 +553,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private void ToggleHighlightMode()
     {
         IsHighlightModeEnabled = !IsHighlightModeEnabled;
-        fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.HighlightModeToggled, "canvas_toolbar", new System.Collections.Generic.Dictionary<string, object?>
+        ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.HighlightModeToggled, "canvas_toolbar", new System.Collections.Generic.Dictionary<string, object?>
         {
             ["enabled"] = IsHighlightModeEnabled,
         });
@@ -562,7 +562,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private void ToggleShowDataDirection()
     {
         ShowDataDirection = !ShowDataDirection;
-        fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.DataOverlayToggled, "canvas_toolbar", new System.Collections.Generic.Dictionary<string, object?>
+        ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.DataOverlayToggled, "canvas_toolbar", new System.Collections.Generic.Dictionary<string, object?>
         {
             ["enabled"] = ShowDataDirection,
         });
@@ -579,7 +579,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private void ToggleSnapToGrid()
     {
         SnapToGrid = !SnapToGrid;
-        fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.SnapToGridToggled, "grid_settings", new System.Collections.Generic.Dictionary<string, object?>
+        ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.SnapToGridToggled, "grid_settings", new System.Collections.Generic.Dictionary<string, object?>
         {
             ["enabled"] = SnapToGrid,
         });

@@ -1035,7 +1035,7 @@ namespace RALBENOR.ViewModels
                 async () => await fixtureMutation);
 
             UiLogger?.LogInfo(Logging.LedMapping.LedMappingEvents.FixtureGroupCreated("fixture group", fixtureIds.Length));
-            fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.GroupCreated, "groups", fixtureIds.Length);
+            ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.GroupCreated, "groups", fixtureIds.Length);
         }
         catch (Exception ex)
         {
@@ -1079,7 +1079,7 @@ namespace RALBENOR.ViewModels
         this.jpx.ExecuteAsync(command);
 
         EditingGroup = null;
-        fg(RalvoVo.Contracts.Analytics.AnalyticsEvents.GroupRenamed, "groups");
+        ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.GroupRenamed, "groups");
     }
 
     private void CancelGroupRename()

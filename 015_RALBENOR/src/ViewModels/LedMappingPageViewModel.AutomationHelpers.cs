@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Commands.Specific;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models.LedMapping;

@@ -21,6 +21,7 @@ using RALBENOR.Utils;
 using RALBENOR.Utils.LedMapping;
 using RALBENOR.Utils.Selectors;
 using RALBENOR.ViewModels.Controls.LedMapping;
+using RALBENOR.ViewModels.Show;
 using ReactiveUI;
 
 namespace RALBENOR.ViewModels;
@@ -57,6 +58,20 @@ public sealed partial class LedMappingPageViewModel
 
     private IFixturePresenterCache _presenterCache => _fixturePresenterCache;
     private IFixturePresenterCache fixturePresenterCache => _fixturePresenterCache;
+
+    /// <summary>
+    /// The pixel and fixture selection the canvas shows is held by the presenter cache.
+    /// </summary>
+    private IFixturePresenterCache CanvasControl => _fixturePresenterCache;
+
+    // Scene thumbnails on disk.
+    private IThumbnailStorageService kk => _thumbnailStorageService;
+    private IThumbnailStorageService _sceneThumbnailProvider => _thumbnailStorageService;
+
+    /// <summary>
+    /// The LED-mapped fixtures by fixture id.
+    /// </summary>
+    private readonly Dictionary<Guid, FixturePresenter> ledMappedFixtures = new();
 
     private ObservableCollection<ICanvasViewModel> kq => _canvases;
 
