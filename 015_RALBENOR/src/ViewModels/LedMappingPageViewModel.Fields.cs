@@ -51,6 +51,7 @@ public sealed partial class LedMappingPageViewModel
     private IConfigurationStore _store => Services.ConfigurationStore;
     private IConfigurationStore _sessionStore => Services.ConfigurationStore;
     private IConfigurationStore _showSessionStore => Services.ConfigurationStore;
+    private IConfigurationStore ag_ => Services.ConfigurationStore;
 
     // The undoable command manager.
     private ICommandManager _commandOrchestrator => _commandManager;
