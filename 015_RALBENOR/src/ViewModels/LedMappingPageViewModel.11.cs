@@ -39,6 +39,8 @@
     using Splat;
 
     namespace RALBENOR.ViewModels;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
     /// <summary>
     /// LED mapping orchestration layer: canvas lifecycle, scene selection, arrangement path

@@ -8,6 +8,7 @@ using CommunityToolkit.Diagnostics;
 using RALBENOR.Avalonia.Utils;
 using RALBENOR.Commands.Core;
 using RALBENOR.Data;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Services;
 using RALBENOR.Models;
@@ -24,6 +25,8 @@ using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 
 namespace RALBENOR.ViewModels;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 public sealed partial class LedMappingPageViewModel
     : RalbenorBaseViewModel, ILedMappingPageViewModel, IAddStripAssistant, IGroupMultiSelectActions, IShowSessionParticipant
@@ -129,7 +132,7 @@ public sealed partial class LedMappingPageViewModel
         SelectionManager = services.LedMappingSelectionAdapter;
         _thumbnailStorageService = services.ThumbnailStorageService;
         _sceneVariationLibrary = services.SceneVariationLibrary;
-        _sceneVariationLibrary.Added += OnSceneVariationLibraryAdded;
+        _sceneVariationLibrary.Added += AddSceneVariationsFromStore;
         _previewCaptureService = services.PreviewCaptureService;
 
         // Switch keeps only the newest ProgramViewModel's SelectedProgram stream, so a replaced
@@ -137,10 +140,10 @@ public sealed partial class LedMappingPageViewModel
         // thread.
         mainWindowViewModel.WhenAnyValue(x => x.ProgramViewModel)
             .WhereNotNull()
-            .Select(x => x.WhenAnyValue(o => o.SelectedProgram))
+            .Select(x => x.WhenAnyValue(o => o.SelectedBank!.SelectedProgram))
             .Switch()
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnSelectedProgramChanged)
+            .Subscribe(OnRoutingProgramChanged)
             .DisposeWith(Disposables);
 
         // Follows the SelectedProgram object's own PropertyChanged, not the selection itself. The
@@ -150,7 +153,7 @@ public sealed partial class LedMappingPageViewModel
         // program is selected again. Only changes named SelectedProgram get through.
         mainWindowViewModel.WhenAnyValue(x => x.ProgramViewModel)
             .WhereNotNull()
-            .Select(x => x.WhenAnyValue(o => o.SelectedProgram))
+            .Select(x => x.WhenAnyValue(o => o.SelectedBank!.SelectedProgram))
             .Switch()
             .Select(program => program is null
                 ? Observable.Empty<PropertyChangedEventArgs>()
@@ -158,9 +161,9 @@ public sealed partial class LedMappingPageViewModel
                     h => program.PropertyChanged += h,
                     h => program.PropertyChanged -= h).Select(e => e.EventArgs))
             .Switch()
-            .Where(pc => pc != null && pc.PropertyName == nameof(IProgramViewModel.SelectedProgram))
+            .Where(pc => pc != null && pc.PropertyName == nameof(IProgramViewModel.FadeIn))
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnSelectedProgramPropertyChanged)
+            .Subscribe(OnRoutingProgramPropertyChanged)
             .DisposeWith(Disposables);
 
         // Skip(1) drops the value WhenAnyValue emits on subscribe, so only real switches reach
@@ -174,8 +177,8 @@ public sealed partial class LedMappingPageViewModel
 
         Services.ModeService.WorkingReverted
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Where(ShouldHandleWorkingRevert)
-            .Subscribe(OnWorkingReverted)
+            .Where(ShowRestore)
+            .Subscribe(OnShowRestore)
             .DisposeWith(Disposables);
 
         // Fixtures is a read-only view over this backing list. Changes must go through the backing
@@ -192,6 +195,9 @@ public sealed partial class LedMappingPageViewModel
         _allSceneTilesReadOnly = new ReadOnlyObservableCollection<ISceneTileViewModel>(_allSceneTiles);
         _filteredSceneTilesReadOnly = new ReadOnlyObservableCollection<ISceneTileViewModel>(_filteredSceneTiles);
         _pinnedSceneTilesReadOnly = new ReadOnlyObservableCollection<ISceneTileViewModel>(_pinnedSceneTiles);
+        // The other pieces name the loaded scenes and all tiles _scenes and _sceneTiles.
+        _scenes = _loadedScenes;
+        _sceneTiles = _allSceneTiles;
 
         InitializeObservableCollections();
         _arrangeAsOptions = Localization.LocalizeAllValues<ArrangeAsOptions>(true);
@@ -200,8 +206,8 @@ public sealed partial class LedMappingPageViewModel
         // structure is editable.
         _undoCommand = BuildReactiveCommand(OnUndo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanUndo)));
         _redoCommand = BuildReactiveCommand(OnRedo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanRedo)));
-        _refreshScenesCommand = BuildReactiveCommand(RefreshScenesAsync);
-        _arrangeLedsCommand = BuildReactiveCommand(ArrangeLedsAsync, LedPositionsEditable);
+        _refreshScenesCommand = BuildReactiveCommand(HandleReinitializeScenesAsync);
+        _arrangeLedsCommand = BuildReactiveCommand(_ => ArrangeSelectedPointsAsync(), LedPositionsEditable);
         _flipLedsHorizontallyCommand = BuildReactiveCommand(FlipLedsHorizontally, LedPositionsEditable);
         _flipLedsVerticallyCommand = BuildReactiveCommand(FlipLedsVertically, LedPositionsEditable);
         _rotateLedsClockwiseCommand = BuildReactiveCommand(RotateLedsClockwise, LedPositionsEditable);
@@ -220,38 +226,38 @@ public sealed partial class LedMappingPageViewModel
         _saveSceneAsCommand = BuildReactiveCommand(SaveSceneAs, neverExecutable);
         _deleteSceneCommand = BuildReactiveCommand(DeleteSceneAsync, neverExecutable);
         _saveSceneCommand = BuildReactiveCommand(SaveSceneAsync, hasSelectedScene);
-        _selectSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(SelectSceneTile);
-        _openSceneTileCommand = ReactiveCommand.CreateFromTask<ISceneTileViewModel>(OpenSceneTileAsync);
-        _importSceneCommand = BuildReactiveCommand(ImportSceneAsync);
-        _duplicateSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(DuplicateSceneTile);
-        _removeSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(RemoveSceneTile);
+        _selectSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(OnSceneTileApplyRequested);
+        _openSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(EditScene);
+        _importSceneCommand = BuildReactiveCommand(ImportVideoScenesAsync);
+        _duplicateSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(DuplicateScene);
+        _removeSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(DeleteScene);
         _clearSceneSearchCommand = ReactiveCommand.Create(ClearSceneSearch);
         _openSceneFolderCommand = ReactiveCommand.CreateFromTask(OpenSceneFolderAsync);
-        _toggleSceneViewModeCommand = ReactiveCommand.Create(ToggleSceneViewMode);
+        _toggleSceneViewModeCommand = ReactiveCommand.Create(OnSceneListViewModeToggle);
         _toggleExternalDisplaysCommand = BuildReactiveCommand(ToggleExternalDisplays);
         _refreshMonitorsCommand = BuildReactiveCommand(RefreshMonitors);
-        _selectAllCommand = BuildReactiveCommand(SelectAll);
-        _clearSelectionCommand = BuildReactiveCommand(ClearSelection);
+        _selectAllCommand = BuildReactiveCommand(SelectAllLedFixturePoints);
+        _clearSelectionCommand = BuildReactiveCommand(ClearAllSelection);
         _invertSelectionCommand = BuildReactiveCommand(InvertSelection);
         _zoomInCommand = BuildReactiveCommand(ZoomIn);
         _zoomOutCommand = BuildReactiveCommand(ZoomOut);
         _resetZoomCommand = BuildReactiveCommand(ResetZoom);
         _fitToViewCommand = BuildReactiveCommand(FitToView);
         _closeTipCommand = BuildReactiveCommand(CloseTip);
-        _groupSelectionCommand = BuildReactiveCommand(GroupSelection, StructureEditable);
-        _ungroupSelectionCommand = BuildReactiveCommand(UngroupSelection);
+        _groupSelectionCommand = BuildReactiveCommand(CreateGroupAsync, StructureEditable);
+        _ungroupSelectionCommand = BuildReactiveCommand(UngroupSelectedFixtures);
         _toggleGroupModeCommand = BuildReactiveCommand(ToggleGroupMode);
         _selectFixtureCommand = BuildReactiveCommand<object>(SelectFixture);
         _deselectFixtureCommand = BuildReactiveCommand<object>(DeselectFixture);
-        _addFixtureGroupCommand = BuildReactiveCommand(AddFixtureGroupAsync);
+        _addFixtureGroupCommand = BuildReactiveCommand(CreateGroupAsync);
         _clearFixtureGroupsCommand = BuildReactiveCommand(ClearFixtureGroups);
-        _removeFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(RemoveFixtureGroup, StructureEditable);
-        _removeItemCommand = BuildReactiveCommand<object>(RemoveItem, StructureEditable);
-        _selectFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(SelectFixtureGroup);
+        _removeFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(DeleteGroupAsync, StructureEditable);
+        _removeItemCommand = BuildReactiveCommand<object>((item, _) => DeleteFixtureAsync(item), StructureEditable);
+        _selectFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(SelectGroup);
         _filterFixtureGroupsCommand = BuildReactiveCommand<string>(FilterFixtureGroups);
-        _selectAllFixtureGroupsCommand = BuildReactiveCommand(SelectAllFixtureGroups);
+        _selectAllFixtureGroupsCommand = BuildReactiveCommand(SelectDeselectAllGroups);
         _toggleFixtureGroupVisibilityCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(ToggleFixtureGroupVisibility);
-        _editFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(EditFixtureGroupAsync);
+        _editFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(EditFixtureLedGroupMappingAsync);
         _dropCommand = BuildReactiveCommand<object>(DropAsync);
         _buildLayoutCommand = BuildReactiveCommand(BuildLayoutAsync);
         AddCanvasCommand = BuildReactiveCommand(AddCanvasAsync, StructureEditable);
@@ -260,7 +266,7 @@ public sealed partial class LedMappingPageViewModel
         // present at construction.
         this.WhenAnyValue(x => x.LocalizationStrings)
             .Skip(1)
-            .Subscribe(OnLocalizationStringsChanged)
+            .Subscribe(OnAddCanvasTooltipChanged)
             .DisposeWith(Disposables);
 
         RemoveCanvasCommand = ReactiveCommand.CreateFromTask<ICanvasViewModel>(RemoveCanvasAsync, StructureEditable);
@@ -270,7 +276,7 @@ public sealed partial class LedMappingPageViewModel
         PreviousCanvasCommand = ReactiveCommand.Create(PreviousCanvas);
         CloseCurrentCanvasCommand = ReactiveCommand.CreateFromTask(CloseCurrentCanvasAsync, StructureEditable);
 
-        Canvases.CollectionChanged += OnCanvasesCollectionChanged;
+        Canvases.CollectionChanged += OnAddCanvasTooltipChanged;
 
         // The zoom is reset before the grid size is set, so the view starts from the default zoom.
         ResetZoom();
@@ -285,7 +291,7 @@ public sealed partial class LedMappingPageViewModel
         CloseLedMappingTip = MainWindowViewModel.AppSettings.CloseLedMappingTip;
         this.WhenAnyValue(o => o.CloseLedMappingTip)
             .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
-            .Subscribe(SaveCloseLedMappingTip)
+            .Subscribe(SetCloseLedMappingTip)
             .DisposeWith(Disposables);
 
         // Skip(1) keeps the value just restored from settings from being written back. Only user
@@ -293,7 +299,7 @@ public sealed partial class LedMappingPageViewModel
         IsSceneListViewMode = MainWindowViewModel.AppSettings.SceneListViewMode;
         this.WhenAnyValue(o => o.IsSceneListViewMode)
             .Skip(1)
-            .Subscribe(SaveSceneListViewMode)
+            .Subscribe(OnSceneListViewModeChanged)
             .DisposeWith(Disposables);
 
         var previewWidth = MainWindowViewModel.AppSettings.PreviewResolutionWidth;
@@ -329,22 +335,22 @@ public sealed partial class LedMappingPageViewModel
         }
 
         this.WhenAnyValue(x => x.ActiveCanvas)
-            .Subscribe(OnActiveCanvasChanged)
+            .Subscribe(OnCanvasChanged)
             .DisposeWith(Disposables);
 
         // The presenter cache can be null, and then external selection changes are not followed.
         if(_fixturePresenterCache is not null)
-            _fixturePresenterCache.SelectionChanged += OnExternalFixtureSelectionChanged;
+            _fixturePresenterCache.SelectionChanged += OnFixtureSelectionChanged;
 
         // CanUndo and CanRedo may change off the UI thread, so the handlers are moved onto the UI
         // thread.
         _commandManager.WhenAnyValue(x => x.CanUndo)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnCanUndoChanged)
+            .Subscribe(UpdateUndoEnabled)
             .DisposeWith(Disposables);
         _commandManager.WhenAnyValue(x => x.CanRedo)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnCanRedoChanged)
+            .Subscribe(UpdateRedoEnabled)
             .DisposeWith(Disposables);
 
         // The order of these SelectedScene and SceneDescription subscriptions matters.
@@ -353,19 +359,19 @@ public sealed partial class LedMappingPageViewModel
         // react only to later changes. OnSelectedSceneReplaced also ignores a scene cleared to
         // null.
         this.WhenAnyValue(a => a.SelectedScene)
-            .Subscribe(OnSelectedSceneChanged)
+            .Subscribe(SwitchCanvasSceneAsync)
             .DisposeWith(Disposables);
         this.WhenAnyValue(o => o.SceneDescription)
             .Subscribe(ReloadSceneParameters)
             .DisposeWith(Disposables);
         this.WhenAnyValue(o => o.SceneDescription)
             .Skip(1)
-            .Subscribe(OnSceneDescriptionChanged)
+            .Subscribe(RecompileRtAfterScene)
             .DisposeWith(Disposables);
         this.WhenAnyValue(a => a.SelectedScene)
             .Skip(1)
             .Where(scene => scene is not null)
-            .Subscribe(OnSelectedSceneReplaced)
+            .Subscribe(RecompileRtAfterScene)
             .DisposeWith(Disposables);
 
         // Refresh requests are coalesced by the throttle, so a burst of requests rebuilds external
@@ -378,7 +384,7 @@ public sealed partial class LedMappingPageViewModel
 
         this.WhenAnyValue(x => x.LedSquareSize)
             .Skip(1)
-            .Subscribe(OnLedSquareSizeChanged)
+            .Subscribe(RecompileRtAfterLedSize)
             .DisposeWith(Disposables);
 
         // The initial strategy and null strategies are ignored. The handler sees only real
@@ -397,7 +403,7 @@ public sealed partial class LedMappingPageViewModel
             .DisposeWith(Disposables);
         this.WhenAnyValue(x => x.ColorMode)
             .Skip(1)
-            .Subscribe(OnColorModeChanged)
+            .Subscribe(RecompileRtAfterColorMode)
             .DisposeWith(Disposables);
         this.WhenAnyValue(x => x.PixelBorderColor)
             .Skip(1)
@@ -409,7 +415,7 @@ public sealed partial class LedMappingPageViewModel
         _sceneParametersUpdateTrigger
             .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnSceneParametersUpdateRequested)
+            .Subscribe(_ => PropagateSelectedCanvasToStore())
             .DisposeWith(Disposables);
 
         // These run after every subscription above is in place, so the state they load reaches
@@ -418,7 +424,7 @@ public sealed partial class LedMappingPageViewModel
         InitializeViewportState();
         InitializeSelectionSubscriptions();
 
-        ((IShowSessionHost)services.ShowManager).Register(new LedMappingShowParticipant(this)).DisposeWith(Disposables);
+        ((IShowSessionHost)services.ShowManager).Register(new ShowSessionAttachment(this)).DisposeWith(Disposables);
         ((IShowSessionHost)services.ShowManager).Register(this).DisposeWith(Disposables);
     }
 }

@@ -33,6 +33,8 @@ using System.Windows.Input;
 using System.Threading;
 
 namespace RALBENOR.ViewModels;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILedMappingPageViewModel, RALBENOR.Utils.LedMapping.IAddStripAssistant, Show.IGroupMultiSelectActions, RALBENOR.Data.Services.IShowSessionParticipant
 {
     private void ApplyMappingReadout(RALBENOR.Services.LedMapping.MappingReadout a)

@@ -44,6 +44,8 @@ using System.Reactive.Subjects;
 using SkiaSharp;
 
 namespace RALBENOR.ViewModels;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILedMappingPageViewModel, IAddStripAssistant, IGroupMultiSelectActions, RALBENOR.Data.Services.IShowSessionParticipant
 {

@@ -16,6 +16,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using DynamicData;
 using RALBENOR.Data.Enums;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Data.Extensions;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models;
@@ -39,6 +40,8 @@ using ReactiveUI;
 using Splat;
 
 namespace RALBENOR.ViewModels;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     ILedMappingPageViewModel,

@@ -119,7 +119,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
     #region Scene Collections
 
-    public ReadOnlyObservableCollection<ISceneDescription> Scenes => _scenes;
+    public ReadOnlyObservableCollection<ISceneDescription> Scenes => _loadedScenesReadOnly;
     public ReadOnlyObservableCollection<ISceneTileViewModel> DefaultScenes => _defaultScenes;
     public ReadOnlyObservableCollection<ISceneTileViewModel> CustomScenes => _customScenes;
     public ReadOnlyObservableCollection<ISceneTileViewModel> VideoScenes => _videoScenes;

@@ -12,6 +12,7 @@ using CommunityToolkit.Diagnostics;
 using RALBENOR.Avalonia.Models.LedMapping;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data.Enums;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State;
@@ -30,6 +31,8 @@ using RALBENOR.ViewModels.Show;
 using ReactiveUI;
 
 namespace RALBENOR.ViewModels;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILedMappingPageViewModel, IAddStripAssistant, IGroupMultiSelectActions, IShowSessionParticipant
 {

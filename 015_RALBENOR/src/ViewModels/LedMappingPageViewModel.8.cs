@@ -13,6 +13,8 @@ using RALBENOR.ViewModels.Controls.LedMapping;
 using ReactiveUI;
 
 namespace RALBENOR.ViewModels;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 /// <summary>
 /// LED mapping page of the application

@@ -7,6 +7,9 @@ using ReactiveUI;
 
 namespace RALBENOR.ViewModels.Dialogs
 {
+    // Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+    using System.Reactive.Disposables.Fluent;
+
     /// <summary>
     /// Validates name and shader before a scene is added. Checks go through the self-reference so a
     /// substitute can replace them.

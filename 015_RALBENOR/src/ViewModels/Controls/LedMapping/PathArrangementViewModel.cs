@@ -15,6 +15,8 @@ using System.Reactive.Linq;
 using System.Windows.Input;
 
 namespace RALBENOR.ViewModels.Controls.LedMapping;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 public sealed partial class PathArrangementViewModel : RalbenorBaseViewModel, IPointArrangerControlViewModel, IPathDragHandler
 {

@@ -14,6 +14,8 @@ using ReactiveUI.SourceGenerators;
 using System.Numerics;
 
 namespace RALBENOR.ViewModels.Controls.LedMapping;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 public sealed partial class SceneKnobViewModel : ReactiveObject, IDisposable
 {

@@ -12,6 +12,8 @@ using System.Reactive.Disposables;
 using ReactiveUI.SourceGenerators;
 
 namespace RALBENOR.ViewModels.Controls.LedMapping;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 /// <summary>
 /// ViewModel for an individual scene tile in the grid

@@ -1,0 +1,328 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia.Models.LedMapping;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Dialogs;
+using RALBENOR.Data.Models.LedMapping;
+using RALBENOR.Data.Models.State;
+using RALBENOR.Models.LedMapping;
+using RALBENOR.Mutations.Show;
+using RALBENOR.Services;
+using RALBENOR.ViewModels.Controls.LedMapping;
+using ReactiveUI;
+
+namespace RALBENOR.ViewModels;
+
+/// <summary>
+/// Handlers the constructor wires to commands and streams that no other piece holds under any
+/// name. Each works over the state and services the other pieces already keep.
+/// </summary>
+public sealed partial class LedMappingPageViewModel
+{
+    private const int ZoomStepPercent = 10;
+    private const int MinZoomPercent = 10;
+    private const int MaxZoomPercent = 800;
+
+    /// <summary>
+    /// Zoom of the stage in percent; starts at <see cref="DefaultZoomPercent"/>.
+    /// </summary>
+    private int _zoomPercent = DefaultZoomPercent;
+
+    public int ZoomPercent
+    {
+        get => _zoomPercent;
+        private set => this.RaiseAndSetIfChanged(ref _zoomPercent, Math.Clamp(value, MinZoomPercent, MaxZoomPercent));
+    }
+
+    /// <summary>
+    /// Names of the fixture groups hidden on the stage.
+    /// </summary>
+    private readonly HashSet<Guid> _hiddenFixtureGroupIds = new();
+
+    private string _fixtureGroupFilter = string.Empty;
+
+    // Undo and redo change the mapping behind the page, so the page re-reads the active canvas.
+    private void OnCommandHistoryChanged(object? sender, EventArgs e)
+    {
+        UpdateUndoEnabled(_commandManager.CanUndo);
+        UpdateRedoEnabled(_commandManager.CanRedo);
+        RefreshLedMappingFromActiveCanvas();
+    }
+
+    // Canvas switches made while canvases load or while a switch is in progress are the page's
+    // own and are not handled again.
+    private bool ShouldHandleActiveCanvasSwitch(ICanvasViewModel? canvas) =>
+        canvas is not null && !_isLoadingCanvases && !_isSwitchingCanvas;
+
+    private void OnActiveCanvasSwitched(ICanvasViewModel? canvas)
+    {
+        if (canvas is not null)
+            SyncCanvasParametersIntoActiveCanvas(canvas);
+        RefreshLedMappingFromActiveCanvas();
+    }
+
+    // The tile lists shown by the scene selector are views over the scene tiles, split by the kind
+    // of scene each tile holds.
+    private void InitializeObservableCollections()
+    {
+        _defaultScenes = new ReadOnlyObservableCollection<ISceneTileViewModel>(new ObservableCollection<ISceneTileViewModel>());
+        _customScenes = new ReadOnlyObservableCollection<ISceneTileViewModel>(new ObservableCollection<ISceneTileViewModel>());
+        _videoScenes = new ReadOnlyObservableCollection<ISceneTileViewModel>(new ObservableCollection<ISceneTileViewModel>());
+        _sceneTiles.CollectionChanged += (_, _) => RebuildSceneTileViews();
+    }
+
+    private void RebuildSceneTileViews()
+    {
+        var defaults = new ObservableCollection<ISceneTileViewModel>(_sceneTiles.Where(t => t.SceneDescription is DefaultSceneDescription));
+        var customs = new ObservableCollection<ISceneTileViewModel>(_sceneTiles.Where(t => t.SceneDescription is SceneVariation));
+        var videos = new ObservableCollection<ISceneTileViewModel>(_sceneTiles.Where(t => t.SceneDescription is VideoSceneDescription));
+        _defaultScenes = new ReadOnlyObservableCollection<ISceneTileViewModel>(defaults);
+        _customScenes = new ReadOnlyObservableCollection<ISceneTileViewModel>(customs);
+        _videoScenes = new ReadOnlyObservableCollection<ISceneTileViewModel>(videos);
+        this.RaisePropertyChanged(nameof(DefaultScenes));
+        this.RaisePropertyChanged(nameof(CustomScenes));
+        this.RaisePropertyChanged(nameof(VideoScenes));
+    }
+
+    private void OnLedPositionsEditableChanged(bool editable) =>
+        SetAndRaise(ref _arePositionsLocked, !editable, nameof(ArePositionsLocked));
+
+    /// <summary>
+    /// Moves the selected pixels of the active canvas by <paramref name="transform"/>, which maps a
+    /// pixel position relative to the selection's centre to its new relative position. The move is
+    /// one undo step.
+    /// </summary>
+    private Task TransformSelectedPixelsAsync(Func<double, double, (double X, double Y)> transform)
+    {
+        var store = Services.LedPixelStore;
+        var selected = new List<(PixelRef Pixel, double X, double Y)>();
+        for (var i = 0; i < store.Count; i++)
+        {
+            if (!store.Pixels[i].IsSelected) continue;
+            selected.Add((new PixelRef(store.Pixels[i].FixtureId, store.Pixels[i].ChannelOffset), store.Pixels[i].X, store.Pixels[i].Y));
+        }
+
+        if (selected.Count == 0)
+            return Task.CompletedTask;
+
+        var centreX = (selected.Min(p => p.X) + selected.Max(p => p.X)) / 2d;
+        var centreY = (selected.Min(p => p.Y) + selected.Max(p => p.Y)) / 2d;
+        var positions = selected.Select(p =>
+        {
+            var (x, y) = transform(p.X - centreX, p.Y - centreY);
+            return new PixelPosition(p.Pixel, centreX + x, centreY + y);
+        }).ToList();
+
+        return ExecuteActiveCanvasBundleAsync(canvasId => LedMappingEditBundle.Move(canvasId, positions));
+    }
+
+    private Task FlipLedsHorizontally(CancellationToken _) => TransformSelectedPixelsAsync((x, y) => (-x, y));
+
+    private Task FlipLedsVertically(CancellationToken _) => TransformSelectedPixelsAsync((x, y) => (x, -y));
+
+    private Task RotateLedsClockwise(CancellationToken _) => TransformSelectedPixelsAsync((x, y) => (-y, x));
+
+    private Task RotateLedsCounterClockwise(CancellationToken _) => TransformSelectedPixelsAsync((x, y) => (y, -x));
+
+    private void ZoomIn() => ZoomPercent += ZoomStepPercent;
+
+    private void ZoomOut() => ZoomPercent -= ZoomStepPercent;
+
+    private void ResetZoom() => ZoomPercent = DefaultZoomPercent;
+
+    /// <summary>
+    /// Zooms so that the arranged canvas area fills the preview viewport. Without a known area or
+    /// viewport the zoom goes back to its default.
+    /// </summary>
+    private void FitToView()
+    {
+        if (_canvasBounds.Width <= 0 || _canvasBounds.Height <= 0 || _previewViewportWidth <= 0 || _previewViewportHeight <= 0)
+        {
+            ResetZoom();
+            return;
+        }
+
+        var scale = Math.Min(_previewViewportWidth / _canvasBounds.Width, _previewViewportHeight / _canvasBounds.Height);
+        ZoomPercent = (int)Math.Floor(scale * 100d);
+    }
+
+    private void ResetView()
+    {
+        ResetZoom();
+        ClearAllSelection();
+    }
+
+    /// <summary>
+    /// Writes the canvases (layout, scenes and their parameters) to a JSON file the user picks.
+    /// </summary>
+    private async Task ExportAsync(CancellationToken cancellationToken)
+    {
+        var picker = App.Services.GetService<ISystemFilePicker>();
+        if (picker is null) return;
+        var path = await picker.PickFileToSaveAsync(FindLocalizedStringOrReturnTheKey("Export"), "json", "led-mapping.json");
+        if (string.IsNullOrEmpty(path)) return;
+
+        await using var stream = File.Create(path);
+        await JsonSerializer.SerializeAsync(stream, SaveCanvasesToState().ToList(), cancellationToken: cancellationToken);
+    }
+
+    /// <summary>
+    /// Reads canvases written by <see cref="ExportAsync"/> and loads them in place of the current
+    /// ones.
+    /// </summary>
+    private async Task ImportAsync(CancellationToken cancellationToken)
+    {
+        var picker = App.Services.GetService<ISystemFilePicker>();
+        if (picker is null) return;
+        var path = await picker.PickFileToOpenAsync(FindLocalizedStringOrReturnTheKey("Import"), "json");
+        if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
+
+        await using var stream = File.OpenRead(path);
+        var states = await JsonSerializer.DeserializeAsync<List<CanvasState>>(stream, cancellationToken: cancellationToken);
+        if (states is null || states.Count == 0) return;
+        await LoadCanvasesFromStateAsync(states);
+    }
+
+    private Task CaptureThumbnailAsync(CancellationToken _)
+    {
+        var tile = _sceneTiles.FirstOrDefault(t => t.SceneDescription == SelectedScene);
+        if (tile is not null)
+            CaptureThumbnailHandler(tile);
+        return Task.CompletedTask;
+    }
+
+    private bool CanSaveScene(ISceneDescription? scene) => scene is not null && HasSceneParams(scene);
+
+    private Task SaveSceneAs(CancellationToken _) =>
+        SelectedScene is DefaultSceneDescription baseScene
+            ? SaveCurrentStateAsVariationAsync(baseScene)
+            : Task.CompletedTask;
+
+    private Task SaveSceneAsync(CancellationToken _)
+    {
+        SaveCurrentSceneParametersToCanvas();
+        if (SelectedScene is SceneVariation)
+            SaveSceneVariations();
+        return Task.CompletedTask;
+    }
+
+    private Task DeleteSceneAsync(CancellationToken token)
+    {
+        var tile = _sceneTiles.FirstOrDefault(t => t.SceneDescription == SelectedScene);
+        return tile is null ? Task.CompletedTask : DeleteSceneAsync(tile, token);
+    }
+
+    private void ClearSceneSearch()
+    {
+        _filteredSceneTiles.Clear();
+        foreach (var tile in _sceneTiles)
+            _filteredSceneTiles.Add(tile);
+    }
+
+    /// <summary>
+    /// Opens the folder holding the selected video scene's file.
+    /// </summary>
+    private Task OpenSceneFolderAsync()
+    {
+        if (SelectedScene is not VideoSceneDescription video || string.IsNullOrEmpty(video.FilePath))
+            return Task.CompletedTask;
+        var folder = Path.GetDirectoryName(video.FilePath);
+        if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
+            return Task.CompletedTask;
+        OpenUriCommand.Execute(new Uri(folder).AbsoluteUri).Subscribe();
+        return Task.CompletedTask;
+    }
+
+    // Turns the active external displays off; with none active, turns every display on.
+    private void ToggleExternalDisplays()
+    {
+        var active = ExternalDisplayItems.Where(d => d.IsActive).ToList();
+        var toToggle = active.Count > 0 ? active : ExternalDisplayItems.ToList();
+        foreach (var display in toToggle)
+            display.ToggleCommand.Execute().Subscribe();
+    }
+
+    private void OnExternalDisplayRefreshRequested(Unit _) => RefreshMonitors();
+
+    private void LoadExternalDisplaysConfiguration() => RefreshMonitors();
+
+    private void InvertSelection()
+    {
+        var store = Services.LedPixelStore;
+        var all = new List<PixelRef>(store.Count);
+        for (var i = 0; i < store.Count; i++)
+            all.Add(new PixelRef(store.Pixels[i].FixtureId, store.Pixels[i].ChannelOffset));
+        RequestSelection(new LedSelectionRequest(all, PixelSelectMode.Toggle, false, LedBoxPhase.None));
+    }
+
+    private void CloseTip() => CloseLedMappingTip = true;
+
+    private void ToggleGroupMode() =>
+        ColorMode = ColorMode == PixelColorMode.Global ? PixelColorMode.Group : PixelColorMode.Global;
+
+    private void DeselectFixture(object? item)
+    {
+        if (item is null || !IsLedMappingItemSelected(item)) return;
+        SelectLedMappingItem(item);
+    }
+
+    private void ClearFixtureGroups()
+    {
+        // A group's selection follows its points, so clearing the selection clears the groups.
+        ClearAllSelection();
+        ResetSelectionForLogicalGroupsIfTheirPointsNotSelected();
+    }
+
+    private void FilterFixtureGroups(string? filter)
+    {
+        _fixtureGroupFilter = filter ?? string.Empty;
+        this.RaisePropertyChanged(nameof(FixtureLogicalGroupsWithPoints));
+    }
+
+    private void ToggleFixtureGroupVisibility(IFixtureLogicalGroupWithPoints group)
+    {
+        if (group?.Group is null) return;
+        if (!_hiddenFixtureGroupIds.Remove(group.Group.Id))
+            _hiddenFixtureGroupIds.Add(group.Group.Id);
+        _visiblePointsChanged.OnNext(Unit.Default);
+    }
+
+    private Task DropAsync(object item, CancellationToken _)
+    {
+        HandleLedMappingDragComplete(item, true);
+        return Task.CompletedTask;
+    }
+
+    private Task BuildLayoutAsync(CancellationToken _)
+    {
+        RefreshLedMappingFromActiveCanvas();
+        ReapplyAllArrangements();
+        return Task.CompletedTask;
+    }
+
+    private void OnPixelBorderColorChanged(uint _) => PropagateCanvasToStore();
+
+    private void InitializeViewportState()
+    {
+        ResetZoom();
+        _canvasBounds = default;
+    }
+
+    private void InitializeSelectionSubscriptions()
+    {
+        SubscribeGroupColors();
+    }
+
+    private void AttachShow(Show.IShowViewModel show) => LoadScenesFromShow(show);
+
+    private void DetachShow() => ClearSceneTiles();
+}
