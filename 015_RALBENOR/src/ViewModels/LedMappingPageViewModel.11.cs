@@ -50,36 +50,40 @@ using System.Reactive.Disposables.Fluent;
         IAddStripAssistant, IGroupMultiSelectActions, IShowSessionParticipant
     {
         private bool HasLedCanvasForActiveScene(ICanvasViewModel canvas) =>
-            !kr && canvas is CanvasViewModel cvm && !string.IsNullOrEmpty(cvm.RenderCanvasId);
+            !_isLoadingCanvases && canvas is CanvasViewModel cvm && !string.IsNullOrEmpty(cvm.RenderCanvasId);
         private void SyncCanvasParametersIntoActiveCanvas(ICanvasViewModel canvas)
         {
-            var canvasId = (canvas as CanvasViewModel)?.RenderCanvasId;
-            SyncCanvasParameters(canvasId);
+            if (canvas is CanvasViewModel cvm)
+                ApplySceneParamsForCanvas(cvm);
         }
 
         // Scene / UI event handlers
 
-        private bool ShowRestore(WorkingRevert w) => !CanvasStatesEqual(w.Before.ActiveProgram?.CanvasStates, w.After.ActiveProgram?.CanvasStates);
+        private bool ShowRestore(WorkingRevert w) => !AreCanvasStatesEquivalent(w.Before.ActiveProgram?.CanvasStates, w.After.ActiveProgram?.CanvasStates);
 
-        private void OnShowRestore(WorkingRevert w) => RestoreActiveCanvases();
+        private void OnShowRestore(WorkingRevert w) => ResyncCanvasesFromStore();
 
-        private void OnUndo() => _ = jpx.UndoAsync();
+        private void OnUndo() => _ = _commandManager.UndoAsync();
 
-        private void OnRedo() => _ = jpx.RedoAsync();
+        private void OnRedo() => _ = _commandManager.RedoAsync();
 
-        private Task OnManualSave(CancellationToken _) => SaveActiveProgramAsync();
+        private Task OnManualSave(CancellationToken _)
+        {
+            SaveCanvasesToCurrentProgram();
+            return Task.CompletedTask;
+        }
 
         /// <summary>
-        /// kh holds the inverse of the locked flag, and the change is raised under
+        /// The locked flag is kept in _arePositionsLocked, and the change is raised under
         /// ArePositionsLocked.
         /// </summary>
         private void OnPositionsLockedChanged(bool locked)
         {
-            SetAndRaise(ref kh, !locked, nameof(ArePositionsLocked));
+            SetAndRaise(ref _arePositionsLocked, locked, nameof(ArePositionsLocked));
         }
 
         private bool HasScenesWithSettings(ISceneDescription scene) =>
-            scene is DefaultSceneDescription && HasSceneParameterDescriptors(scene);
+            scene is DefaultSceneDescription && HasSceneParams(scene);
 
         private void OnSceneListViewModeToggle()
         {
@@ -112,12 +116,12 @@ using System.Reactive.Disposables.Fluent;
             MainWindowViewModel.AppSettings.SceneListViewMode = value;
 
         /// <summary>
-        /// Before jt exists, canvas changes are ignored. A null canvas clears the active canvas id.
+        /// Before _renderProjection exists, canvas changes are ignored. A null canvas clears the active canvas id.
         /// </summary>
         private void OnCanvasChanged(ICanvasViewModel? canvas)
         {
-            if (jt is null) return;
-            jt.SetActiveCanvas(canvas?.Id);
+            if (_renderProjection is null) return;
+            _renderProjection.SetActiveCanvas(canvas?.Id);
         }
 
         private void UpdateUndoEnabled(bool hasItem) => UndoEnabled = hasItem;
@@ -136,14 +140,14 @@ using System.Reactive.Disposables.Fluent;
 
         /// <summary>
         /// Every LED size change reapplies the arrangements. The analytics event fires only for the
-        /// first change, because qx is never reset here.
+        /// first change, because _ledSizeChangeReported is never reset here.
         /// </summary>
         private void RecompileRtAfterLedSize(double _)
         {
             ReapplyAllArrangements();
-            if (!qx)
+            if (!_ledSizeChangeReported)
             {
-                qx = true;
+                _ledSizeChangeReported = true;
                 ReportLedMappingEvent(AnalyticsEvents.LedSizeChanged, "pixel_settings");
             }
         }
@@ -155,12 +159,12 @@ using System.Reactive.Disposables.Fluent;
         }
 
         /// <summary>
-        /// Opacity analytics fires only once, because qy stays set after the first change.
+        /// Opacity analytics fires only once, because _previewOpacityChangeReported stays set after the first change.
         /// </summary>
         private void OnPreviewOpacityChanged(double _)
         {
-            if (qy) return;
-            qy = true;
+            if (_previewOpacityChangeReported) return;
+            _previewOpacityChangeReported = true;
             ReportLedMappingEvent(AnalyticsEvents.PreviewOpacityChanged, "canvas_settings");
         }
 
@@ -173,51 +177,29 @@ using System.Reactive.Disposables.Fluent;
         private void StampGridSizeOnProgramSwitch(long _) => StampGridSizeFromArrangementPath();
 
         /// <summary>
-        /// While qu is set, incoming grid sizes are ignored, so writing the grid size back from a
+        /// While _suppressCanvasPropertyBinding is set, incoming grid sizes are ignored, so writing the grid size back from a
         /// program switch does not loop into another reapply.
         /// </summary>
         private void ApplyGridSizeOnActiveCanvas((uint cols, uint rows) sz)
         {
-            if (qu) return;
+            if (_suppressCanvasPropertyBinding) return;
             var (cols, rows) = sz;
             if (ActiveCanvas is CanvasViewModel cvm) { cvm.GridColumns = cols; cvm.GridRows = rows; }
             ReapplyAllArrangements();
         }
 
         /// <summary>
-        /// While le is set, opacity changes are not pushed onto the active canvas and nothing is
+        /// While _suppressPreviewOpacityBinding is set, opacity changes are not pushed onto the active canvas and nothing is
         /// reapplied.
         /// </summary>
         private void ApplyOpacityOnActiveCanvas(double value)
         {
-            if (le) return;
+            if (_suppressPreviewOpacityBinding) return;
             if (ActiveCanvas is CanvasViewModel cvm) cvm.PreviewOpacity = value;
             ReapplyAllArrangements();
         }
 
-        private void RebuildFromFixturesChanged(ReadOnlyObservableCollection<IFixtureLogicalGroupWithPoints> _) { _ = kn; }
-        /// <summary>
-        /// Waits 100 ms before asking for the target content source. If there is still no source,
-        /// the restore is dropped without retrying.
-        /// </summary>
-        private async void RequestRestore(ISceneDescription? scene)
-        {
-            var targetFactory = await Observable.Timer(TimeSpan.FromMilliseconds(100))
-                .Select(_ => GetTargetContentSource())
-                .Merge();
-            if (targetFactory == null) return;
-
-            var y = await targetFactory.PrimaryOutput;
-            // The node ids and node kinds are parallel lists of six entries, while the parameter
-            // list holds five values. The order of the two lists must stay matched for each node
-            // to get its kind.
-            _ = kn?.ApplyArrangementPathToCanvasAsyncV2(
-    [RLEDCanvasArrangementToSet.GroupNodeId, StrId + ".strategy", StrId + ".color-mode", StrId + ".grid-size", StrId + ".opacity", StrId + ".preview-painter"],
-            ["fixture-group", "strategy", "color-mode", "grid-size", "opacity", "preview-painter"],
-    [GetActiveSelectionStrategyID(), scene?.UniqueId ?? "SimpleColor", GridColumns, PreviewOpacity, MainWindowViewModel.AppSettings.PreviewPainter],
-    y
-            );
-        }
+        private void RebuildFromFixturesChanged(ReadOnlyObservableCollection<IFixtureLogicalGroupWithPoints> _) => RefreshPixelPresentation();
 
         /// <summary>
         /// Returns null when the pixel has no index, so callers can tell a missing pixel apart from
@@ -225,7 +207,7 @@ using System.Reactive.Disposables.Fluent;
         /// </summary>
         private int? GetPixelIndex(PixelRef pixel)
         {
-            if (!jt.TryGetPixelIndex(pixel, out var index)) return null;
+            if (!_renderProjection.TryGetPixelIndex(pixel, out var index)) return null;
             return index;
         }
 
@@ -242,78 +224,16 @@ using System.Reactive.Disposables.Fluent;
 
         private void UpdateArrangementPath(ArrangementPath path) => CurrentArrangementPath = path;
 
-        /// <summary>
-        /// Creates or removes render canvases to match the saved canvas states, then replays each
-        /// state's parameter snapshot. The kr flag is held for the whole run, and the finally block
-        /// clears it and reapplies every arrangement, even on an early return or an exception.
-        /// </summary>
-        private async Task RehydrateLedCanvasesAsync(IEnumerable<CanvasState> states)
-        {
-            // While kr is set, HasLedCanvasForActiveScene reports false, so other code treats the
-            // active scene as having no LED canvas until hydration ends.
-            kr = true;
-            try
-            {
-                if (kn == null) return;
-                // Canvases are keyed by (Width, Height). Two canvas items of the same size make
-                // ToDictionary throw before any canvas is changed.
-                var byKey = this.MainWindowViewModel.CanvasItems.OfType<CanvasViewModel>()
-                    .ToDictionary(cvm => (cvm.Width, cvm.Height));
-                var liveIds = kn.Canvases.Keys.ToHashSet();
-
-                var wanted = HydrationPlanner.PlanForScene(states, liveIds, byKey.Keys.ToHashSet());
-
-                // Removals run before creations, so a canvas whose render target is dropped is
-                // left with an empty RenderCanvasId instead of a stale one.
-                foreach (var cvmKey in wanted.LiveKeysToRemove)
-                {
-                    var target = byKey[cvmKey];
-                    if (!string.IsNullOrEmpty(target.RenderCanvasId))
-                        await kn.RemoveCanvasRenderingAsync(target.RenderCanvasId);
-                    target.RenderCanvasId = string.Empty;
-                }
-                foreach (var cvmKey in wanted.CvmKeysToCreate)
-                {
-                    var cvm = byKey[cvmKey];
-                    cvm.RenderCanvasId = await kn.CreateCanvasAsync(cvm.Width, cvm.Height);
-                }
-
-                // A state with no ParameterBytes is skipped whole, including its LED positions.
-                // The apply and position calls are not awaited, so they may still be running when
-                // the finally block reapplies the arrangements.
-                void ApplyParameterSnapshot(CanvasState state)
-                {
-                    if (state.ParameterBytes == null) return;
-                    _ = kn.ApplyArrangementPathToCanvasAsyncV2(
-                        [.. HydrationPlanner.ParameterArrangementNodeIds],
-                        [.. HydrationPlanner.ParameterArrangementNodeKinds],
-                        [.. HydrationPlanner.BuildParameterArrangementParameters(
-                            Services.FixtureStore,
-                            state.ParameterBytes)],
-                        state.CanvasId);
-                    if (state.LedPositions != null)
-                        _ = kn.UpdateLedPositionsAsync(state.CanvasId, state.LedPositions);
-                }
-                foreach (var target in wanted.CreatedOrReused)
-                    ApplyParameterSnapshot(target.State);
-            }
-            finally
-            {
-                kr = false;
-                ReapplyAllArrangements();
-            }
-        }
-
         private void OnGroupBrushChanged(IBrush _)
         {
-            if (ColorMode == PixelColorMode.Group) RefreshGroupColors();
+            if (ColorMode == PixelColorMode.Group) RefreshPerPixelColors();
         }
 
         /// <summary>
-        /// Falls back to an empty list when jt is not yet set.
+        /// Falls back to an empty list when _renderProjection is not yet set.
         /// </summary>
         private IReadOnlyList<int> GetPixelIndicesOf(Guid fixtureId) =>
-            jt?.PixelIndicesOf(fixtureId) ?? Array.Empty<int>();
+            _renderProjection?.PixelIndicesOf(fixtureId) ?? Array.Empty<int>();
 
         private void RefreshPixelsAfterFixtureChange(Unit _) => RefreshPixelPresentation();
 
@@ -331,7 +251,7 @@ using System.Reactive.Disposables.Fluent;
         {
             try
             {
-                return ko?.CreateContentSource(scene);
+                return _contentSourceFactory?.CreateContentSource(scene);
             }
             catch (Exception ex)
             {

@@ -20,14 +20,6 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 {
     public sealed record PreviewResolutionOption(string Label, int Width, int Height);
 
-    private async Task LoadShowAndSceneAsync(IEnumerable<CanvasState> canvases)
-    {
-        // Canvases must be synced to displays before the scene reloads, otherwise the reload would
-        // target canvases not yet routed.
-        await SyncCanvasesToExternalDisplaysAsync(canvases, false).ConfigureAwait(true);
-        ReloadScene();
-    }
-
     /// <summary>
     /// Async void: callers cannot observe completion, so failures past this point are only logged
     /// in the catch below.
@@ -82,7 +74,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         if (sceneDescription is null)
         {
             SceneDescription = null;
-            _canvasSourceService.SetCanvasPlaybackMode(renderCanvasId, PlaybackMode.Stopped);
+            _canvasSourceService.SetCanvasPlaybackMode(renderCanvasId, PlaybackMode.ManualPause);
             // The source clear is not awaited, so this method returns before the canvas source is
             // actually removed.
             _ = _canvasSourceService.SetCanvasSourceAsync(renderCanvasId, null);

@@ -42,7 +42,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // ConfigureAwait(true) resumes on the captured context, which is the UI thread when this
         // is called from the page. Code after this await can then touch view-model state without
         // dispatching. The call is flagged as user-initiated.
-        await AddChildviewModelAsync(canvas, user: true).ConfigureAwait(true);
+        await global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => SelectCanvas(canvas));
         // The null-conditional skips logging when UiLogger is null, and selection still succeeds.
         // Reading canvas.Name here assumes canvas is non-null; a null canvas would fail at this
         // line unless the add call already threw.

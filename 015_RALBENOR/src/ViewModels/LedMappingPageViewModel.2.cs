@@ -261,6 +261,13 @@ public sealed partial class LedMappingPageViewModel
         _dropCommand = BuildReactiveCommand<object>(DropAsync);
         _buildLayoutCommand = BuildReactiveCommand(BuildLayoutAsync);
         AddCanvasCommand = BuildReactiveCommand(AddCanvasAsync, StructureEditable);
+        _toggleAutomationControlsCommand = BuildReactiveCommand(OnAutomationControlsToggle);
+        _isSelectedPointsLockedOnOffCommand = BuildReactiveCommand(ToggleSelectedPointsLocked, LedPositionsEditable);
+        _snapPointsOnOffCommand = BuildReactiveCommand(ToggleSnapPoints);
+        _highlightModeOnOffCommand = BuildReactiveCommand(ToggleHighlightMode);
+        _showDataDirectionOnOffCommand = BuildReactiveCommand(ToggleShowDataDirection);
+        _snapToGridCommand = BuildReactiveCommand(ToggleSnapToGrid);
+        _toggleFullscreenCommand = BuildReactiveCommand(ToggleFullscreenMode);
 
         // Skip(1) reacts only to a later change of localization strings, not to the strings
         // present at construction.

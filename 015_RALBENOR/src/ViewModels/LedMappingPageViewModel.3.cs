@@ -77,7 +77,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // either is missing the call does nothing and the play/pause state stays as it was.
         if (kn == null) return;
         if (this.ActiveCanvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel lvm || lvm.RenderCanvasId == null) return;
-        kn.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.Synergy);
+        kn.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.ManualPlay);
         UpdatePlayPause(isPlaying: true);
     }
 
@@ -85,7 +85,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     {
         if (kn == null) return;
         if (this.ActiveCanvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel lvm || lvm.RenderCanvasId == null) return;
-        kn.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.None);
+        kn.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.ManualPause);
         UpdatePlayPause(isPlaying: false);
     }
 
@@ -95,7 +95,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         {
             UiLogger.LogInfo("InitializeCanvasRendering starting...");
 
-            ko = Services.ContentSourceFactory;
+            _contentSourceFactory = Services.ContentSourceFactory;
             UiLogger.LogInfo("ContentSourceFactory created");
 
             SubscribeFixtureGroupChanges();
@@ -117,36 +117,36 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     private async Task EnsureLedMappingContributorRegisteredAsync()
     {
-        // The ku flag allows registration only once; it is set before the posted work runs, so a
+        // The _ledMappingContributorRegistered flag allows registration only once; it is set before the posted work runs, so a
         // second call returns early even if the posted work has not yet run.
-        if (ku) return;
+        if (_ledMappingContributorRegistered) return;
         RALBENOR.Rendering.Services.IMultiCanvasRenderService? rs = kn;
         if (rs == null) { UiLogger.LogInfo("EnsureLedMappingContributorRegistered: Render service not ready, skipping"); return; }
-        ku = true;
+        _ledMappingContributorRegistered = true;
         // Background priority defers contributor setup until pending UI work is done. The cast
         // assumes the render service is a LedSensorMergeService and throws otherwise when the
         // lambda runs.
         Ave.Threading.Dispatcher.UIThread.Post(() =>
-            Services.MergeInitializationService.InitializeLedMappingContributor(() => ((LedSensorMergeService)rs).MergeEngine),
+            Services.MergeInitializationService.InitializeLedMappingContributor(() => rs.LedMergeEngine),
             Ave.Threading.DispatcherPriority.Background);
         UiLogger.LogInfo("EnsureLedMappingContributorRegistered: LED mapping contributor registered (render pipeline ready)");
     }
 
     /// <summary>
-    /// This is the synchronous twin of the async version: it shares the ku guard and registers
+    /// This is the synchronous twin of the async version: it shares the _ledMappingContributorRegistered guard and registers
     /// inline on the calling thread.
     /// </summary>
     private void EnsureLedMappingContributorRegistered()
     {
-        if (ku) return;
+        if (_ledMappingContributorRegistered) return;
         if (kn == null)
         {
             UiLogger.LogInfo("EnsureLedMappingContributorRegistered: Render service not ready, skipping");
             return;
         }
-        ku = true;
+        _ledMappingContributorRegistered = true;
         RALBENOR.Rendering.Services.IMultiCanvasRenderService renderService = kn;
-        Services.MergeInitializationService.InitializeLedMappingContributor(() => ((LedSensorMergeService)renderService).MergeEngine);
+        Services.MergeInitializationService.InitializeLedMappingContributor(() => renderService.LedMergeEngine);
         UiLogger.LogInfo("EnsureLedMappingContributorRegistered: LED mapping contributor registered (render pipeline ready)");
     }
 
@@ -154,7 +154,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     {
         // Group and fixture state is refreshed before the render-service check, so it updates even
         // when no renderer is available.
-        ch(this.pw.Values.ToList<object>());
+        RebuildFixtureCards(_fixturePresenterCache.Presenters.Values.ToList<object>());
         OnFixturesLogicalGroupsChanged(null);
 
         if (kn == null) return;
@@ -162,16 +162,16 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         if (vRenderCanvasId != null)
             kn.SetActiveForPreview(vRenderCanvasId);
         // Any earlier timer is disposed first so repeated activation never stacks preview pollers.
-        ny?.Dispose();
+        _previewPollTimer?.Dispose();
         // A 33 ms interval gives about 30 preview refreshes per second. Ticks are marshalled to
-        // the UI thread before gj runs.
-        ny = System.Reactive.Linq.Observable.Interval(TimeSpan.FromMilliseconds(33), this.Services.Schedulers.Time).ObserveOn(RxApp.MainThreadScheduler).Subscribe(gj);
+        // the UI thread before OnPreviewTick runs.
+        _previewPollTimer = System.Reactive.Linq.Observable.Interval(TimeSpan.FromMilliseconds(33), this.Services.Schedulers.Time).ObserveOn(RxApp.MainThreadScheduler).Subscribe(OnPreviewTick);
     }
 
     public void OnPageDeactivated()
     {
-        ny?.Dispose();
-        ny = null;
+        _previewPollTimer?.Dispose();
+        _previewPollTimer = null;
         // Passing null clears both the render preview target and any listener's last frame, so a
         // stale image does not stay on screen.
         kn?.SetActiveForPreview(null); OnPreviewFrameReady?.Invoke(null);
@@ -185,7 +185,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             .Skip(1)
             .Throttle(TimeSpan.FromMilliseconds(100), Services.Schedulers.Time)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(gk)
+            .Subscribe(ApplyGridSizeOnActiveCanvas)
             .DisposeWith(Disposables);
     }
 
@@ -194,26 +194,26 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         this.WhenAnyValue(x => x.PreviewOpacity)
             .Skip(1)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(gl)
+            .Subscribe(ApplyOpacityOnActiveCanvas)
             .DisposeWith(Disposables);
     }
 
     private void SubscribeFixtureGroupChanges()
     {
-        // Null lists are filtered out before the throttle, so gm only ever receives a populated
+        // Null lists are filtered out before the throttle, so RebuildFromFixturesChanged only ever receives a populated
         // collection reference.
         this.WhenAnyValue(x => x.FixtureLogicalGroupsWithPoints)
             .Where(list => list != null)
             .Throttle(TimeSpan.FromMilliseconds(100), Services.Schedulers.Time)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(gm)
+            .Subscribe(RebuildFromFixturesChanged)
             .DisposeWith(Disposables);
     }
 
     private void SubscribeSelectedSceneChanges()
     {
         this.WhenAnyValue(x => x.SelectedScene)
-            .Subscribe(gn)
+            .Subscribe(RecompileRtAfterScene)
             .DisposeWith(Disposables);
     }
 
@@ -353,7 +353,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     }
 
     /// <summary>Group color points.</summary>
-    public ReadOnlyObservableCollection<IFixtureLogicalGroupWithPoints> FixtureLogicalGroupsWithPoints => lg;
+    public ReadOnlyObservableCollection<IFixtureLogicalGroupWithPoints> FixtureLogicalGroupsWithPoints => _fixtureLogicalGroupsReadOnly;
 
     /// <summary>True when at least one group exists, used to gate UI elements.</summary>
     public bool HasFixtureGroups => FixtureLogicalGroupsWithPoints?.Count > 0;
@@ -367,25 +367,25 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// </summary>
     public bool ShowAutomationControls
     {
-        get => lh;
-        set => this.RaiseAndSetIfChanged(ref lh, value);
+        get => _showAutomationControls;
+        set => this.RaiseAndSetIfChanged(ref _showAutomationControls, value);
     }
 
-    public ICommand ToggleAutomationControlsCommand => li;
+    public ICommand ToggleAutomationControlsCommand => _toggleAutomationControlsCommand;
 
     /// <summary>
     /// True when at least one selected thing to lock.
     /// </summary>
     public bool IsSelectedPointsLockedEnabled
     {
-        get => ll;
-        set => this.SetAndRaise(ref ll, value);
+        get => _isSelectedPointsLockedEnabled;
+        set => this.SetAndRaise(ref _isSelectedPointsLockedEnabled, value);
     }
 
     /// <summary>
     /// True when ALL selected points are locked, shows lock state in UI.
     /// </summary>
-    public bool IsSelectedPointsLocked => ju.AllSelectedLocked;
+    public bool IsSelectedPointsLocked => _readout.AllSelectedLocked;
 
 
     /// <summary>
@@ -415,34 +415,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// <summary>
     /// Toolbar commands bound in the view.
     /// </summary>
-    public ICommand IsSelectedPointsLockedOnOffCommand => lm;
-
-    /// <summary>Executes lock/unlock depending on IsSelectedPointsLocked.</summary>
-    private async void ExecuteLockSelected()
-    {
-        try
-        {
-            // The action is picked from the lock state when the command runs: if all selected
-            // points are locked it unlocks, otherwise it locks against the active canvas.
-            if (IsSelectedPointsLocked)
-            {
-                this.Services.Dispatcher.Dispatch(new UnlockSelectedPixels());
-            }
-            else
-            {
-                this.Services.Dispatcher.Dispatch(new LockSelectedPixels((this.ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId));
-            }
-
-            // Groups are saved after either dispatch, and failures are logged and reported to
-            // Sentry instead of escaping the async void method.
-            await this.SaveGroupsAsync();
-        }
-        catch (Exception ex)
-        {
-            UiLogger.LogException(ex);
-            SentrySdk.CaptureException(ex);
-        }
-    }
+    public ICommand IsSelectedPointsLockedOnOffCommand => _isSelectedPointsLockedOnOffCommand;
 
     private IReadOnlyList<PixelRef> SelectedPixelRefs()
     {
@@ -464,53 +437,25 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         var vRefs = new List<PixelRef>();
         foreach (Guid vId in ids)
         {
-            // When jt is null, each group contributes no pixels rather than failing.
-            foreach (int vIdx in this.jt?.PixelIndicesOf(vId) ?? Array.Empty<int>())
+            // When _renderProjection is null, each group contributes no pixels rather than failing.
+            foreach (int vIdx in this._renderProjection?.PixelIndicesOf(vId) ?? Array.Empty<int>())
                 vRefs.Add(new PixelRef(vId, store.Pixels[vIdx].ChannelOffset));
         }
 
         return vRefs;
     }
 
-    /// <summary>
-    /// Per-floor save for the LED-page edit commands: dispatches
-    /// <c>SetFloorDescription</c> (carrying the edited floor's rigs + groups), then a
-    /// <c>FloorSaveRequested</c> for that same floor so it (and only it) is persisted.
-    /// </summary>
-    private async Task ExecuteLedEditBundleAsync(Func<Guid, LedMappingEditBundle> aBundleFactory)
-    {
-        // Without a painting floor, the bundle is built with Guid.Empty and the floor branch and
-        // save requests are both skipped.
-        Guid? vActiveFloorId = this.PaintingFloor?.Id;
-
-        // The floor is branched before its description is replaced, so the edit lands on the
-        // scene's own copy.
-        if (vActiveFloorId is not null
-            && this.MainWindowViewModel.SceneViewModel is SceneViewModel vSceneVm)
-        {
-            this.Services.Dispatcher.Dispatch(
-                new EnsureFloorBranched(vSceneVm.Description.Id, vActiveFloorId));
-        }
-
-        this.Services.Dispatcher.Dispatch(
-            new SetFloorDescription(vActiveFloorId, aBundleFactory(vActiveFloorId ?? Guid.Empty)));
-        if (vActiveFloorId is not null)
-            this.Services.Dispatcher.Dispatch(new FloorSaveRequested(vActiveFloorId));
-
-        await this.SaveGroupsWithinScopeAsync().ConfigureAwait(false);
-    }
-
 
     public bool IsHighlightModeEnabled
     {
-        // The state lives in kp; this property only forwards to it and raises a change
+        // The state lives in _ledHighlightService; this property only forwards to it and raises a change
         // notification when the value differs.
-        get => kp.IsHighlightModeEnabled;
+        get => _ledHighlightService.IsHighlightModeEnabled;
         set
         {
-            if (kp.IsHighlightModeEnabled != value)
+            if (_ledHighlightService.IsHighlightModeEnabled != value)
             {
-                kp.IsHighlightModeEnabled = value;
+                _ledHighlightService.IsHighlightModeEnabled = value;
                 this.RaisePropertyChanged();
             }
         }
@@ -518,30 +463,30 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     public bool ShowDataDirection
     {
-        get => ln;
-        set => this.SetAndRaise(ref ln, value);
+        get => _showDataDirection;
+        set => this.SetAndRaise(ref _showDataDirection, value);
     }
 
     public int SelectedPixelCount
     {
-        get => lo;
-        private set => this.RaiseAndSetIfChanged(ref lo, value);
+        get => _selectedPixelCount;
+        private set => this.RaiseAndSetIfChanged(ref _selectedPixelCount, value);
     }
     public bool HasSelectedPixels => SelectedPixelCount > 0;
 
-    public string SelectedPixelAddressRange { get => lp; private set => this.RaiseAndSetIfChanged(ref lp, value); }
+    public string SelectedPixelAddressRange { get => _selectedPixelAddressRange; private set => this.RaiseAndSetIfChanged(ref _selectedPixelAddressRange, value); }
 
-    public string SelectedPixelPosition { get => lq; private set => this.RaiseAndSetIfChanged(ref lq, value); }
+    public string SelectedPixelPosition { get => _selectedPixelPosition; private set => this.RaiseAndSetIfChanged(ref _selectedPixelPosition, value); }
 
     public bool SnapPoints
     {
-        get => lr;
-        set => this.RaiseAndSetIfChanged(ref lr, value);
+        get => _snapPoints;
+        set => this.RaiseAndSetIfChanged(ref _snapPoints, value);
     }
 
-    public ICommand SnapPointsOnOffCommand => ls;
-    public ICommand HighlightModeOnOffCommand => lt;
-    public ICommand ShowDataDirectionOnOffCommand => lu;
+    public ICommand SnapPointsOnOffCommand => _snapPointsOnOffCommand;
+    public ICommand HighlightModeOnOffCommand => _highlightModeOnOffCommand;
+    public ICommand ShowDataDirectionOnOffCommand => _showDataDirectionOnOffCommand;
 
     private void ToggleSnapPoints()
     {
@@ -572,11 +517,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     public bool SnapToGrid
     {
-        get => lv;
-        set => this.RaiseAndSetIfChanged(ref lv, value);
+        get => _snapToGrid;
+        set => this.RaiseAndSetIfChanged(ref _snapToGrid, value);
     }
 
-    public ICommand SnapToGridCommand => lw;
+    public ICommand SnapToGridCommand => _snapToGridCommand;
 
     private void ToggleSnapToGrid()
     {
@@ -589,12 +534,12 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     public bool IsFullscreenMode
     {
-        get => lx;
+        get => _isFullscreenMode;
         set
         {
             // Every layout property below is computed from IsFullscreenMode, so each needs its own
             // change notification whenever the mode is set.
-            this.RaiseAndSetIfChanged(ref lx, value);
+            this.RaiseAndSetIfChanged(ref _isFullscreenMode, value);
             this.RaisePropertyChanged(nameof(LeftPanelWidth));
             this.RaisePropertyChanged(nameof(RightPanelWidth));
             this.RaisePropertyChanged(nameof(LeftPanelMinWidth));
@@ -629,6 +574,6 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// </summary>
     public IBrush SplitterBackground => IsFullscreenMode ? Application.Current?.FindResource("Surface.Base.Brush") as IBrush ?? Brushes.Black : Application.Current?.FindResource("Surface.Primary.Brush") as IBrush ?? Brushes.DarkGray;
 
-    public ICommand ToggleFullscreenCommand => ly;
+    public ICommand ToggleFullscreenCommand => _toggleFullscreenCommand;
 
 }

@@ -71,18 +71,18 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             // The old arranger must be unhooked before the field is replaced, or it keeps raising
             // PixelsRearranged into this page after being swapped out.
             if (_arrangerViewModel != null)
-                _arrangerViewModel.PixelsRearranged -= OnPixelsRearranged;
+                _arrangerViewModel.PixelsRearranged -= OnLedPositionsChangedByDrag;
 
             this.RaiseAndSetIfChanged(ref _arrangerViewModel, value);
 
             if (value != null)
-                value.PixelsRearranged += OnPixelsRearranged;
+                value.PixelsRearranged += OnLedPositionsChangedByDrag;
 
             // Only a PathArrangementViewModel has a path to follow; any other arranger clears
             // CurrentArrangementPath so a stale path is not left drawn.
             _arrangerPathSubscription?.Dispose();
             if (value is PathArrangementViewModel pathVm)
-                _arrangerPathSubscription = pathVm.WhenAnyValue(x => x.Path).Subscribe(OnArrangementPathChanged);
+                _arrangerPathSubscription = pathVm.WhenAnyValue(x => x.Path).Subscribe(UpdateArrangementPath);
             else
                 CurrentArrangementPath = null;
 

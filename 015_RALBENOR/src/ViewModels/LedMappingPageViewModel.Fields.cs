@@ -216,4 +216,27 @@ public sealed partial class LedMappingPageViewModel
     private readonly Subject<Unit> _pixelsUnmappedSubject = new();
     private readonly ReplaySubject<Unit> _pixelsMappedReplaySubject = new(1);
     private readonly ReplaySubject<Unit> _pixelsUnmappedReplaySubject = new(1);
+
+    // Toolbar and sidebar state behind the page's properties (LedMappingPageViewModel.3.cs).
+    private bool _ledMappingContributorRegistered;
+    // Analytics for LED size and preview opacity are sent on the first change only.
+    private bool _ledSizeChangeReported;
+    private bool _previewOpacityChangeReported;
+    private IDisposable? _previewPollTimer;
+    private bool _showAutomationControls;
+    private bool _isSelectedPointsLockedEnabled;
+    private bool _showDataDirection;
+    private int _selectedPixelCount;
+    private string _selectedPixelAddressRange = string.Empty;
+    private string _selectedPixelPosition = string.Empty;
+    private bool _snapPoints;
+    private bool _snapToGrid;
+    private bool _isFullscreenMode;
+    private ICommand _toggleAutomationControlsCommand;
+    private ICommand _isSelectedPointsLockedOnOffCommand;
+    private ICommand _snapPointsOnOffCommand;
+    private ICommand _highlightModeOnOffCommand;
+    private ICommand _showDataDirectionOnOffCommand;
+    private ICommand _snapToGridCommand;
+    private ICommand _toggleFullscreenCommand;
 }

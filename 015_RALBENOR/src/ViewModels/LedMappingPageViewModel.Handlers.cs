@@ -311,6 +311,41 @@ public sealed partial class LedMappingPageViewModel
 
     private void OnPixelBorderColorChanged(uint _) => PropagateCanvasToStore();
 
+    /// <summary>
+    /// Shows the selected arranger's path again, so the drawn path follows the pixels after a
+    /// change that moved or re-coloured them.
+    /// </summary>
+    private void ReapplyCurrentArrangementPath()
+    {
+        if (ArrangerViewModel is PathArrangementViewModel pathArranger && pathArranger.Path is not null)
+            CurrentArrangementPath = pathArranger.Path;
+    }
+
+    private void ReapplyAllArrangements()
+    {
+        ReapplyCurrentArrangementPath();
+        RefreshPixelPresentation();
+    }
+
+    // Pixel colours and the visible points are worked out again from the current state.
+    private void RefreshPixelPresentation()
+    {
+        RefreshPerPixelColors();
+        _visiblePointsChanged.OnNext(Unit.Default);
+    }
+
+    // A grid arranger's column and row counts become the canvas grid size.
+    private void StampGridSizeFromArrangementPath()
+    {
+        if (ArrangerViewModel is not PathArrangementViewModel { IsGrid: true } gridArranger) return;
+        if (gridArranger.ColumnCount == 0 || gridArranger.RowCount == 0) return;
+        GridColumns = gridArranger.ColumnCount;
+        GridRows = gridArranger.RowCount;
+    }
+
+    // Each preview poll tick tells the stage that a newer frame may be waiting in the preview output.
+    private void OnPreviewTick(long _) => PreviewFrameVersion++;
+
     private void InitializeViewportState()
     {
         ResetZoom();

@@ -134,7 +134,8 @@ namespace RALBENOR.ViewModels.Dialogs
             // Reads CanAddScene through the self-reference so a substitute's state decides.
             if (_self.CanAddScene)
             {
-                var isfScene = _self.CreateIsfSceneDescription();
+                // The dialog interface holds the checks only; the scene is built here.
+                var isfScene = CreateIsfSceneDescription();
                 _assistant.AddIsfScene(isfScene);
             }
         }

@@ -58,15 +58,17 @@ public sealed class ExternalDisplayItemViewModel : ReactiveObject, IDisposable
     }
 
     /// <summary>
-    /// Stream displays use screen-record and screen-share icons; every other kind falls through to
-    /// the monitor icons.
+    /// Built-in displays use the laptop icons and projectors the projector icons; every other kind
+    /// falls through to the desktop monitor icons.
     /// </summary>
     public IconType Icon => (Kind, IsActive) switch
     {
-        (DisplayKind.Stream, true) => IconType.ScreenRecord,
-        (DisplayKind.Stream, false) => IconType.ScreenShare,
-        (_, true) => IconType.Monitor,
-        (_, false) => IconType.MonitorOff,
+        (DisplayKind.Builtin, true) => IconType.DisplayLaptopActive,
+        (DisplayKind.Builtin, false) => IconType.DisplayLaptopEnabled,
+        (DisplayKind.Projector, true) => IconType.DisplayProjectorActive,
+        (DisplayKind.Projector, false) => IconType.DisplayProjectorEnabled,
+        (_, true) => IconType.DisplayDesktopActive,
+        (_, false) => IconType.DisplayDesktopEnabled,
     };
 
     public LedMappingPageViewModel.PreviewResolutionOption SelectedResolution
