@@ -262,6 +262,9 @@ public sealed partial class LedMappingPageViewModel
         _buildLayoutCommand = BuildReactiveCommand(BuildLayoutAsync);
         AddCanvasCommand = BuildReactiveCommand(AddCanvasAsync, StructureEditable);
         _toggleAutomationControlsCommand = BuildReactiveCommand(OnAutomationControlsToggle);
+        fixtureReloadCommand = BuildReactiveCommand(_ => ResetOnUiThreadAsync());
+        selectFixturesCommand = BuildReactiveCommand<IEnumerable<object>>(SelectFixtures);
+        _addStripCommand = BuildReactiveCommand(OpenAddStripDialogAsync, StructureEditable);
         _isSelectedPointsLockedOnOffCommand = BuildReactiveCommand(ToggleSelectedPointsLocked, LedPositionsEditable);
         _snapPointsOnOffCommand = BuildReactiveCommand(ToggleSnapPoints);
         _highlightModeOnOffCommand = BuildReactiveCommand(ToggleHighlightMode);

@@ -540,7 +540,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     private void CaptureSceneParameterValues()
     {
         Dictionary<string, object> valuesByName = new Dictionary<string, object>(StringComparer.Ordinal);
-        foreach (SceneKnobViewModel knob in _sceneKnobs)
+        foreach (SceneKnobViewModel knob in sceneKnobs)
         {
             string name = knob.Name?.InitialValue;
             if (!string.IsNullOrEmpty(name))

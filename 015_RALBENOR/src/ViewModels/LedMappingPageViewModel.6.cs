@@ -516,7 +516,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
         // Knobs without a name are skipped. When names repeat, the later knob's value wins.
         var dict = new Dictionary<string, byte>(StringComparer.Ordinal);
-        foreach (var knob in _sceneKnobs)
+        foreach (var knob in sceneKnobs)
         {
             var name = knob.Name?.InitialValue;
             if (string.IsNullOrEmpty(name)) continue;
@@ -748,7 +748,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     private ImmutableListWithValueSemantics<LedMappingSceneParameterState> BuildSceneParameters()
     {
         return RALBENOR.Utils.Utils.WithValueSemantics(
-            _sceneKnobs.Select(static knob => knob.ToParameterState()).ToImmutableList());
+            sceneKnobs.Select(static knob => knob.ToParameterState()).ToImmutableList());
     }
 
     /// <summary>

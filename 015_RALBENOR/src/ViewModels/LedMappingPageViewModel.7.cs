@@ -60,13 +60,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ =>
                 {
-                    Services.SceneDescription?.OnPhantomModeChanged();
-                    foreach (var vm in this.LedMappingView.CanvasViewModel.SceneEditorVisabilityTacker.GroupViewModels)
-                    {
-                        // Assigns the same value back to the property, so the block state is
-                        // pushed again without changing it.
-                        vm.DraggableBlocks = vm.DraggableBlocks;
-                    }
+                    // The group blocks on the stage are worked out again with the new colour.
+                    _visiblePointsChanged.OnNext(Unit.Default);
                 })
                 .DisposeWith(groupSubscriptions);
 
@@ -76,7 +71,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             group.WhenAnyValue(g => g.GroupColor)
                 .Throttle(TimeSpan.FromMilliseconds(50), this.Services.Schedulers.Time)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(OnGroupColorChanged)
+                .Subscribe(OnGroupBrushChanged)
                 .DisposeWith(groupSubscriptions);
         }
     }
@@ -133,17 +128,17 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     }
 
     public ICommand ReloadFixturesCommand => fixtureReloadCommand;
-    public ICommand AddStripCommand => addStripCmd;
+    public ICommand AddStripCommand => _addStripCommand;
 
     private static ColorOrder ToColorOrder(PixelOrderingType ordering) => ordering switch
     {
-        PixelOrderingType.Rgb => ColorOrder.RGB,
-        PixelOrderingType.Rbg => ColorOrder.RBG,
-        PixelOrderingType.Bgr => ColorOrder.BGR,
-        PixelOrderingType.Bgbr => ColorOrder.BRG,
-        PixelOrderingType.Grb => ColorOrder.GRB,
-        PixelOrderingType.Gbr => ColorOrder.GBR,
-        PixelOrderingType.Br => ColorOrder.BR,
+        PixelOrderingType.RGB => ColorOrder.RGB,
+        PixelOrderingType.RBG => ColorOrder.RBG,
+        PixelOrderingType.BGR => ColorOrder.BGR,
+        PixelOrderingType.BRG => ColorOrder.BRG,
+        PixelOrderingType.GRB => ColorOrder.GRB,
+        PixelOrderingType.GBR => ColorOrder.GBR,
+        PixelOrderingType.RGBW => ColorOrder.RGBW,
         _ => ColorOrder.RGB
     };
 
@@ -156,7 +151,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // at or after startAddress. A fixture that begins earlier but runs past startAddress adds
         // nothing.
         var fixtures = (fixturePresenterCache?.Presenters.Values ?? Enumerable.Empty<FixturePresenter>())
-            .Where(p => p.Record.AutoIdGenerate == false)
+            .Where(p => p.Record.IsColorFixture)
             .Where(fr => (int)startAddress <= fr.DmxAddress.Start);
 
         uint total = 0;
@@ -190,7 +185,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         int universeEnd = universeNumber * 512;
 
         var used = fixturePresenterCache?.Presenters.Values
-            .Where(p => p.Record.AutoIdGenerate == false)
+            .Where(p => p.Record.IsColorFixture)
             .Aggregate(0u, (current, fixture) =>
             {
                 int fixtureStart = fixture.DmxAddress.Start;
@@ -246,7 +241,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     public uint FindFirstAvailableDmxAddressFromAllFixtures(uint minChannels = 3u)
     {
         var presenters = fixturePresenterCache?.Presenters.Values ?? Enumerable.Empty<FixturePresenter>();
-        return ledAssistant.FindFirstAvailableDmxAddress(presenters, minChannels);
+        return _ledMappingAssistant.FindFirstAvailableDmxAddress(presenters, minChannels);
     }
 
     /// <summary>
@@ -260,11 +255,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // The fixtures are sorted by start address. This lets the scan push proposedStart past
         // each clash in address order, so a gap is never skipped over.
         var fixturesInUniverse = (fixturePresenterCache?.Presenters.Values ?? Enumerable.Empty<FixturePresenter>())
-            .Where(p => p.Record.AutoIdGenerate == false) // Only color-changing fixtures
+            .Where(p => p.Record.IsColorFixture) // Only color-changing fixtures
             .OrderBy(p => p.DmxAddress.Start)
             .ToList();
 
-        int universeEnd = addressAssistant.GetLastAbsoluteAddressInUniverse(currentUniverse);
+        int universeEnd = _assistant.GetLastAbsoluteAddressInUniverse(currentUniverse);
 
         foreach (var fixture in fixturesInUniverse)
         {
@@ -330,7 +325,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
         while (size == 0 && pixelsLeft > 0)
         {
-            int currentUniverse = addressAssistant.GetUniverseNumber(Convert.ToInt32(proposedStart));
+            int currentUniverse = _assistant.GetUniverseNumber(Convert.ToInt32(proposedStart));
 
             // Validate the universe number
             if (currentUniverse > 32)
@@ -345,8 +340,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             proposedStart = FindNextAvailableAddressForStrip(proposedStart, channelsNeeded, currentUniverse);
 
             // Calculate how many channels are available in current universe
-            currentUniverse = addressAssistant.GetUniverseNumber(Convert.ToInt32(proposedStart));
-            int currentUniverseEnd = addressAssistant.GetLastAbsoluteAddressInUniverse(currentUniverse);
+            currentUniverse = _assistant.GetUniverseNumber(Convert.ToInt32(proposedStart));
+            int currentUniverseEnd = _assistant.GetLastAbsoluteAddressInUniverse(currentUniverse);
 
             // Calculate available size
             uint availableInUniverse = Convert.ToUInt32(currentUniverseEnd - proposedStart) + 1;
@@ -365,7 +360,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     private void RequestReload()
     {
-        UpdateSelectionState();
+        OnLedPointsSelectedChanged(Unit.Default);
     }
 
     public IEnumerable<object> GetLedMappedFixtures()
@@ -389,14 +384,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             yield return presenter;
         }
 
-        UiLogger.LogGroupExtractionDiagnostics(
-            new
-            {
-                sourceFromSession = false,
-                sessionVersion = fixturePresenterCache?.Version ?? -1,
-                source = "private-fallback",
-                fixtureCount = count
-            });
+        UiLogger.LogInfo($"Group extraction: source=private-fallback, sessionVersion={fixturePresenterCache?.Version ?? -1}, fixtureCount={count}");
     }
 
     public IEnumerable<object> GetSelectedLedMappedFixtures()
@@ -498,8 +486,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private void RebuildFixtureCards(IReadOnlyList<object> _ /* presenters – unused here, kept for call-site symmetry */)
     {
         var cards = CreateFixtureCards(ledMappedFixtures);
-        fixtureCards.Clear();
-        fixtureCards.AddRange(cards);
+        _toggleSelectionButtonsBackingList.Clear();
+        _toggleSelectionButtonsBackingList.AddRange(cards);
     }
 
     /// <summary>
@@ -548,8 +536,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         Points = Array.Empty<object>();
         groupByFixtureId.Clear();
         InvalidatePointsViewCache();
-        fixtureCards.Clear();
-        fixtureCards.AddRange(CreateFixtureCards(ledMappedFixtures));
+        _toggleSelectionButtonsBackingList.Clear();
+        _toggleSelectionButtonsBackingList.AddRange(CreateFixtureCards(ledMappedFixtures));
 
         // Restart the license prompt timer so the prompt does not pop up mid-session-swap.
         CommandExecutor.ExecuteCommand(RestartLicenseTimerCommand);
@@ -571,14 +559,14 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // update. Selection visuals are still refreshed.
         if (!change.SelectionOnly)
         {
-            foreach (var cardObj in fixtureCards)
+            foreach (var cardObj in _toggleSelectionButtonsBackingList)
                 if (cardObj is LedFixtureCard card) card.NotifyPixelsChanged();
 
             foreach (var wrapper in FixtureLogicalGroupsWithPoints.OfType<FixtureLogicalGroupWithPoints>())
                 wrapper.NotifyPixelsChanged();
 
             EvaluateAndShowLicensePrompt();
-            ScheduleGlSceneDescriptionUpdate();
+            _sceneParametersUpdateTrigger.OnNext(Unit.Default);
         }
         OnLedPointsSelectedChanged(Unit.Default);
         SelectionRectangleState.RequestUpdate();
@@ -593,16 +581,16 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         {
             // Fixtures with no pixels get no card.
             if (FixturePixels.Count(presenter.Record) == 0) continue;
-            var card = new LedFixtureCard(presenter, GetSelectedPixelIndices, store);
+            var card = new LedFixtureCard(presenter, GetPixelIndicesOf, store);
             card.IsPositionedInRig = IsFixturePositionedInRig(card.Presenter.InstanceId);
             cards.Add(card);
         }
 
-        // Cards are sorted by SortLayer first, with Boundaries breaking ties.
+        // Cards are sorted by DMX start address, with the fixture name breaking ties.
         cards.Sort(static (a, b) =>
         {
-            int c = a.SortLayer.CompareTo(b.SortLayer);
-            return c != 0 ? c : BoundariesComparer.Default.Compare(a.Boundaries, b.Boundaries);
+            int c = a.Presenter.DmxAddress.Start.CompareTo(b.Presenter.DmxAddress.Start);
+            return c != 0 ? c : string.Compare(a.Presenter.FixtureName, b.Presenter.FixtureName, StringComparison.CurrentCulture);
         });
 
         return cards;
@@ -616,7 +604,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         isReloadingScene = true;
         try
         {
-            ReloadSceneCore();
+            SwitchCanvasSceneAsync(SelectedScene);
         }
         finally
         {
@@ -643,7 +631,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         sceneParameterSubscriptions = new CompositeDisposable();
 
         var sceneName = SelectedScene?.Name ?? string.Empty;
-        var sceneParameters = LoadSceneParameterStates(sceneName);
+        var sceneParameters = GetStoredSceneParameters(sceneName);
         Dictionary<string, byte>? restoredVariationKnobs = null;
         if (SelectedScene is SceneVariation variation)
         {
@@ -651,9 +639,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             if (restoredVariationKnobs is { Count: > 0 } && sceneParameters.Any() is false)
                 sceneParameters = restoredVariationKnobs.Select(pair => new LedMappingSceneParameterState
                 {
-                    SceneName = pair.Key,
-                    IntensityValue = (double)pair.Value / byte.MaxValue,
-                    ControllerIds = [ControllerProfileIds.Midi]
+                    Name = pair.Key,
+                    Value = pair.Value,
                 });
         }
 
@@ -671,16 +658,14 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             runtimeTargetForMigration = multiCanvasRenderService.GetCanvasColorGrade(renderCanvasId);
         }
 
-        IReadOnlyList<LedMappingSceneParameterState> sceneParameterList = SceneParameterStateMigrator.MigrateLegacyStates(sceneParameters.ToList(), runtimeTargetForMigration, out var migatedStates);
-        if (migatedStates)
-        {
-            UiLogger.LogInfo($"Migrated scene parameters from legacy byte format for scene {sceneName}");
-        }
+        // The stored states are taken as they are; the knobs read their values through
+        // NormalizeVariationValue.
+        IReadOnlyList<LedMappingSceneParameterState> sceneParameterList = sceneParameters.ToList();
 
         SceneKnobViewModel?[] newKnobs;
         if (runtimeTargetForMigration != null)
         {
-            newKnobs = CreateSceneKnobs(
+            newKnobs = BuildSceneParams(
                 sceneParameterList,
                 runtimeTargetForMigration,
                 restoredVariationKnobs);
@@ -716,11 +701,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                     // Breadcrumb so a post-GC "can't select" hang is diagnosable in manual testing.
                     Breadcrumbs.Drop("Knob", "valueChanged:" + controlName, $"value={value:F2}");
 
-                    Services.QueueGlSceneUpdate();
+                    _sceneParametersUpdateTrigger.OnNext(Unit.Default);
                 }).DisposeWith(sceneParameterSubscriptions);
         }
 
-        OnSceneParametersReloaded();
+        SyncSceneParametersToRenderer();
         Breadcrumbs.Drop("UI", "ReloadSceneParameters.Done", $"knobs={newKnobs.Length}");
     }
 }

@@ -13,6 +13,7 @@ using RALBENOR.Commands.Core;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State.LedMapping;
 using RALBENOR.Data.Services;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Models.LedMapping;
 using RALBENOR.Rendering.Models;
 using RALBENOR.Rendering.Services;
@@ -239,4 +240,20 @@ public sealed partial class LedMappingPageViewModel
     private ICommand _showDataDirectionOnOffCommand;
     private ICommand _snapToGridCommand;
     private ICommand _toggleFullscreenCommand;
+
+    // Fixture cards, group lookup and scene knobs (LedMappingPageViewModel.7.cs).
+    private readonly Dictionary<Guid, IFixturesLogicalGroupViewModel?> groupByFixtureId = new();
+    private SelectableItem<SceneKnobViewModel>[] sceneParameterItems = [];
+    private SceneKnobViewModel?[] sceneKnobs = [];
+    private ReadOnlyObservableCollection<object> fixtureCardsView;
+    private ICommand fixtureReloadCommand;
+    private ICommand selectFixturesCommand;
+    private CompositeDisposable groupSubscriptions = new();
+    private CompositeDisposable sceneParameterSubscriptions = new();
+    private long lastPresenterVersion = -1;
+    private int lastFixtureGroupHash;
+    private readonly Dictionary<Guid, IDisposable> fixtureSubscriptions = new();
+    private readonly List<object> changedPointList = new();
+    private bool allowWithoutCanvas;
+    private bool isReloadingScene;
 }
