@@ -49,7 +49,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             }
             ActiveCanvas = canvas;
             canvas.IsActive = true;
-            await LoadActiveCanvasAsync().ConfigureAwait(true);
+            RefreshLedMappingFromActiveCanvas();
             if (scene != null)
             {
                 SelectedScene = scene;
@@ -57,10 +57,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             else
             {
                 // When the caller passes no scene, the canvas falls back to its default scene.
-                SelectDefaultScene();
+                SelectedScene = GetDefaultScene();
             }
-            UpdateCanvasBindings();
-            UpdateSceneBindings();
+            OnSelectedCanvasGridColumnsChanged();
+            OnSelectedCanvasPreviewOpacityChanged();
+            ApplySceneParamsForCanvas(canvas);
             if (_renderService != null && canvas.RenderCanvasId != null)
             {
                 _renderService.SetActiveForPreview(canvas.RenderCanvasId);
@@ -84,11 +85,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             UiLogger?.LogInfo($"Cannot add more than {16} canvases per program");
             return;
         }
-        if (_program == null)
+        if (_store == null)
         {
             return;
         }
-        AddCanvasCommand command = new AddCanvasCommand(_program, Services.Dispatcher, _renderService, _ledMergeEngine, GetDefaultScene, GetRenderConfiguration, ActivateCanvasAsync, HandleCanvasRemovedAsync, CreateContentSource);
+        AddCanvasCommand command = new AddCanvasCommand(_store, Services.Dispatcher, _renderService, _ledHighlightService, GetDefaultScene, CreateRenderConfiguration, ActivateCanvasAsync, RemoveCanvasRenderingAsync, CreateContentSource);
         await _commandRunner.ExecuteAsync(command, cancellationToken);
     }
 
@@ -101,7 +102,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     private async Task OpenAddStripDialogAsync(CancellationToken cancellationToken)
     {
-        await _dialogService.ShowAddStripDialogAsync(this, cancellationToken).ConfigureAwait(false);
+        await _dialogManager.ShowAddStripDialogAsync(this, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -120,13 +121,15 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             int pixelsPerGroup = (int)(addStripViewModel.PixelCount * addStripViewModel.LedStripCount);
             int groupCount = (int)addStripViewModel.GroupsNumber;
             int totalPixels = pixelsPerGroup * groupCount;
-            LedStripConfig config = new LedStripConfig();
-            config.PixelCount = totalPixels;
-            config.ColorOrder = ToColorOrder(addStripViewModel.PixelOrderingSelected.InitialValue);
-            config.StartUniverse = (ushort)addStripViewModel.UniverseStartNumber;
-            config.StartChannel = (ushort)addStripViewModel.StartDmxAddressInUniverse;
-            config.GroupName = addStripViewModel.GroupName;
-            config.Is16Bit = addStripViewModel.FaderSizeSelected.InitialValue == FaderSize.SixteenBit;
+            LedStripConfig config = new LedStripConfig
+            {
+                PixelCount = totalPixels,
+                ColorOrder = ToColorOrder(addStripViewModel.PixelOrderingSelected.InitialValue),
+                StartUniverse = (ushort)addStripViewModel.UniverseStartNumber,
+                StartChannel = (ushort)addStripViewModel.StartDmxAddressInUniverse,
+                GroupName = addStripViewModel.GroupName,
+                Is16Bit = addStripViewModel.FaderSizeSelected.InitialValue == FaderSize.SixteenBit,
+            };
             uint pixelSize = addStripViewModel.GetPixelFullSize();
             ImmutableArray<FixtureRecord>.Builder builder = ImmutableArray.CreateBuilder<FixtureRecord>(totalPixels);
             uint address = addStripViewModel.StartDmxAddress;
@@ -145,8 +148,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 ImmutableArray<FixtureRecord> strip = FixtureRecordFactory.CreateLedStrip(config with
                 {
                     PixelCount = (int)count,
-                    StartUniverse = (ushort)_dmxAddressing.GetUniverseNumber((int)start),
-                    StartChannel = (ushort)_dmxAddressing.GetAddressInUniverse((int)start)
+                    StartUniverse = (ushort)_assistant.GetUniverseNumber((int)start),
+                    StartChannel = (ushort)_assistant.GetAddressInUniverse((int)start)
                 }).Item1;
                 builder.AddRange(strip);
                 // The next run starts right after the last pixel of this run. The address moves on
@@ -198,7 +201,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             await _commandRunner.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, new PatchFixturesBundle(fixtures, groups, null, placements)), default(CancellationToken));
             if (!placements.IsEmpty)
             {
-                _selection.ApplyFixtureSelection(fixtures.Select(fixture => fixture.Id).ToArray(), false);
+                _fixturePresenterCache.Select(fixtures.Select(fixture => fixture.Id).ToArray(), additive: false);
             }
             ReportLedMappingEvent(AnalyticsEvents.FixtureAdded, "fixtures", new Dictionary<string, object>()
             {
@@ -222,7 +225,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// </summary>
     private async Task ImportVideoScenesAsync(CancellationToken cancellationToken)
     {
-        IReadOnlyList<string> files = await _dialogService.ShowBrowseFilesDialogAsync(FindLocalizedStringOrReturnTheKey("LedSelectVideoFilesTitle"), VideoFileFilters, cancellationToken);
+        IReadOnlyList<string> files = await _dialogManager.ShowBrowseFilesDialogAsync(FindLocalizedStringOrReturnTheKey("LedSelectVideoFilesTitle"), _videoFileExtensions, cancellationToken);
         if (files.Count == 0)
         {
             return;
@@ -256,7 +259,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 continue;
             }
             VideoSceneDescription scene = new VideoSceneDescription(file);
-            AddScene(scene);
+            AddOrReplaceVideoScene(scene);
             added++;
             // The size is used only for analytics. If reading it fails, it is reported as 0
             // instead of stopping the import.
@@ -302,6 +305,6 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // If any file was unsupported, the dialog uses the unsupported title instead of the plain
         // summary title.
         string title = unsupported.Count > 0 ? FindLocalizedStringOrReturnTheKey("LedVideoImportUnsupportedTitle") : FindLocalizedStringOrReturnTheKey("LedVideoImportSummaryTitle");
-        await _dialogService.ShowNotificationAsync(title, string.Join("\n", lines), cancellationToken);
+        await _dialogManager.ShowNotificationAsync(title, string.Join("\n", lines), cancellationToken);
     }
 }

@@ -42,7 +42,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 await Task.Delay(TimeSpan.FromMilliseconds(200), Services.Clock); // Give scene time to load and render
             }
             
-            WriteableBitmap? thumbnail = await renderPipelineService.CaptureCurrentFrameAsync();
+            WriteableBitmap? thumbnail = await (_multiCanvasRenderService?.PreviewOutput?.CaptureCurrentFrameAsync() ?? Task.FromResult<WriteableBitmap?>(null));
             
             if (thumbnail != null)
             {
@@ -53,7 +53,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
                 // The tile already shows the new thumbnail and is flagged as custom before this
                 // call. Saving is not awaited, so it proceeds in the background.
-                PersistCustomThumbnail(scene, sceneTile, thumbnail);
+                _ = _thumbnailStorageService.SaveThumbnailAsync(scene, thumbnail);
             }
             else
             {
@@ -73,13 +73,14 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     private async void OnAddVideoSceneRequested()
     {
-        // Passing null delegates the choice of file to AddVideoSceneAsync.
-        await AddVideoSceneAsync(null);
+        // The files are chosen in the import dialog.
+        await ImportVideoScenesAsync(CancellationToken.None);
     }
 
     private async void OnUpdateVideoThumbnail(ISceneTileViewModel sceneTile)
     {
-        await UpdateVideoThumbnailAsync(sceneTile, CancellationToken.None);
+        if (sceneTile.SceneDescription is VideoSceneDescription video)
+            await QueueVideoThumbnailAsync(video, sceneTile);
     }
 
     /// <summary>
@@ -106,13 +107,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             // ConfigureAwait(false) means the code after this await may not run on the UI thread.
             // That covers the scene mutation, the tile refresh and the SelectedScene reassignment
             // below.
-            var files = await fileDialogService.ShowBrowseFilesDialogAsync(
+            var files = await _dialogManager.ShowBrowseFilesDialogAsync(
                 title,
-                FileTypeFilterLedImages,
+                _videoFileExtensions,
                 CancellationToken.None)
                 .ConfigureAwait(false);
 
-            if (files.Count == 0)
+            if (files is null || files.Count == 0)
                 return; // cancelled
 
             // Only the first selected file is used when several are returned.
@@ -121,7 +122,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             // Reject a still-missing target — relinking to another missing file is pointless.
             if (!File.Exists(chosen))
             {
-                await fileDialogService.ShowNotificationAsync(
+                await _dialogManager.ShowNotificationAsync(
                     FindLocalizedStringOrReturnTheKey("LedFileNotFoundTitle"),
                     FindLocalizedStringOrReturnTheKey("LedFileNotFoundMessage"),
                     CancellationToken.None).ConfigureAwait(false);
@@ -137,7 +138,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
             if (!validation.IsValid)
             {
-                await fileDialogService.ShowNotificationAsync(
+                await _dialogManager.ShowNotificationAsync(
                     FindLocalizedStringOrReturnTheKey("LedInvalidVideoTitle"),
                     validation.ErrorMessage ?? FindLocalizedStringOrReturnTheKey("LedInvalidVideoMessage"),
                     CancellationToken.None)
@@ -152,7 +153,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             sceneTile.RefreshFileMissingState();
 
             // Fresh thumbnail for the new file.
-            _ = ScheduleVideoThumbnailAsync(video, sceneTile);
+            _ = QueueVideoThumbnailAsync(video, sceneTile);
 
             // The new path is saved before the preview is refreshed.
             SaveVideoScenes();
@@ -184,14 +185,14 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             
             // The result reports whether a custom thumbnail existed and was removed. When it is
             // false, the tile and its flag are left alone.
-            var deleted = await thumbnailManager.RestoreDefaultThumbnailAsync(scene);
+            var deleted = await _thumbnailStorageService.RestoreDefaultThumbnailAsync(scene);
             
             if (deleted)
             {
                 UiLogger.LogInfo($"Custom thumbnail deleted for scene: {scene.Name}");
                 // The thumbnail is loaded again after the delete so that the default one is picked
                 // up.
-                var defaultThumbnail = await thumbnailManager.LoadThumbnailAsync(scene);
+                var defaultThumbnail = await _thumbnailStorageService.LoadThumbnailAsync(scene);
                 sceneTile.UpdateThumbnail(defaultThumbnail);
                 sceneTile.SetHasCustomThumbnail(false);
                 UiLogger.LogInfo($"✓ Successfully restored default thumbnail for scene: {scene.Name}");
@@ -211,7 +212,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     private async void OnRefreshVideoScenesRequested()
     {
-        await RefreshVideoScenesAsync(CancellationToken.None);
+        await RefreshVideoScenesAsync();
     }
 
     private async void OnSceneTileApplyRequested(ISceneTileViewModel sceneTile)
@@ -223,7 +224,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         {
             // This path has no try/catch. A throwing notification escapes this async void handler
             // unhandled, unlike the handlers above.
-            await fileDialogService.ShowNotificationAsync(
+            await _dialogManager.ShowNotificationAsync(
                 FindLocalizedStringOrReturnTheKey("LedVideoMissingTitle"),
                 string.Format(
                     CultureInfo.CurrentCulture,
@@ -236,7 +237,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
         // The other selections are cleared before SelectedScene changes. Tracking runs only after
         // the preview switch, so a missing-file rejection is never recorded as an applied scene.
-        UnselectFixtureGroupsTimelinesAndSceneTiles();
+        ClearAllSelection();
         SelectedScene = sceneTile.SceneDescription;
 
         // Track which scene engagements the user actually produces — scene_kind and

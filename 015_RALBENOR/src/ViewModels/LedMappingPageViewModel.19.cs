@@ -42,12 +42,12 @@ namespace RALBENOR.ViewModels
                 return true;
 
             var existingScene = oe.FirstOrDefault(s => s.Name == newName);
-            // A name held by another variation of the same base scene does not block the rename;
+            // A name held by another variation _sceneTiles the same base scene does not block the rename;
             // any other scene with that name does.
             if (existingScene != null && !(existingScene is RALBENOR.Avalonia.Models.LedMapping.SceneVariation existingVariation &&
                 existingVariation.BaseScene == variation.BaseScene))
             {
-                await jq.ShowNotificationAsync(
+                await _dialogManager.ShowNotificationAsync(
                     FindLocalizedStringOrReturnTheKey("LedRenameFailedTitle"),
                     string.Format(System.Globalization.CultureInfo.CurrentCulture, FindLocalizedStringOrReturnTheKey("LedRenameDuplicateMessage"), newName),
                     CancellationToken.None).ConfigureAwait(true);
@@ -58,17 +58,17 @@ namespace RALBENOR.ViewModels
             // The renamed entry is looked up again by name rather than trusted from the call, and
             // a default result (null Variation) is treated as a failed rename.
             var renamed = SceneVariationManager.GetAllVariations()
-                .FirstOrDefault(v => v.Variation == newName);
-            if (renamed.Variation == null)
+                .FirstOrDefault(v => v.variationName == newName);
+            if (renamed.variationName == null)
             {
-                await jq.ShowNotificationAsync(
+                await _dialogManager.ShowNotificationAsync(
                     FindLocalizedStringOrReturnTheKey("LedRenameFailedTitle"),
                     FindLocalizedStringOrReturnTheKey("LedRenameVariationFailedMessage"),
                     CancellationToken.None).ConfigureAwait(true);
                 return false;
             }
 
-            var renamedDescription = new RALBENOR.Avalonia.Models.LedMapping.SceneVariation(renamed.SceneType, renamed.Variation);
+            var renamedDescription = new RALBENOR.Avalonia.Models.LedMapping.SceneVariation(renamed.sceneType, renamed.variationName);
             var oldDescription = new RALBENOR.Avalonia.Models.LedMapping.SceneVariation(variation.BaseScene, variation.Name);
             // The thumbnail is moved to the new description before the old entries are removed, so
             // the recreated tile can load it.
@@ -82,16 +82,16 @@ namespace RALBENOR.ViewModels
             var tileIndex = sceneTileViewModel != null ? og.IndexOf(sceneTileViewModel) : -1;
             var sceneIndex = oe.IndexOf(variation);
 
-            // The old description is removed rather than edited in place, so observers of the
+            // The old description is removed rather than edited in place, so observers _sceneTiles the
             // collection see a remove and an insert.
             oe.Remove(variation);
             if (sceneTileViewModel != null)
             {
                 og.Remove(sceneTileViewModel);
-                cx(sceneTileViewModel);
+                DetachTileEvents(sceneTileViewModel);
                 sceneTileViewModel.Dispose();
             }
-            // A variation missing from the list (index -1) is appended instead of inserted.
+            // A variation missing from the list (index -1) is appended instead _sceneTiles inserted.
             if (sceneIndex >= 0)
             {
                 oe.Insert(sceneIndex, renamedDescription);
@@ -102,7 +102,7 @@ namespace RALBENOR.ViewModels
             }
             // The tile is always recreated, even when no old tile existed, and then goes back to
             // the old tile index or to the end.
-            var recreatedTileVm = df(cy(renamedDescription));
+            var recreatedTileVm = NewSceneTileViewModel(CreateVariationTileViewModel(renamedDescription, null));
             if (tileIndex >= 0)
             {
                 og.Insert(tileIndex, recreatedTileVm);
@@ -146,14 +146,14 @@ namespace RALBENOR.ViewModels
         }
         /// <summary>
         /// Thumbnails load one at a time, first for the scene list and then for the tiles. An
-        /// exception stops the rest of the refresh and is only logged.
+        /// exception stops the rest _sceneTiles the refresh and is only logged.
         /// </summary>
         private async Task RefreshAllSceneThumbnailsAsync()
         {
             try
             {
                 UiLogger.LogInfo("Refreshing all scene thumbnails...");
-                foreach (var sceneViewModel in of)
+                foreach (var sceneViewModel in _sceneTiles)
                 {
                     var thumbnail = await kk.LoadThumbnailAsync(sceneViewModel.SceneDescription).ConfigureAwait(true);
                     sceneViewModel.UpdateThumbnail(thumbnail);
@@ -187,16 +187,16 @@ namespace RALBENOR.ViewModels
             if (ag_ == null)
                 return;
             // Removal goes through the command executor so that it can be undone.
-            var removeCanvasCommand = new RemoveCanvasCommand(canvasViewModel, ag_, Services.Dispatcher, kn, kp, aw, eq, er);
-            await jpx.ExecuteAsync(removeCanvasCommand).ConfigureAwait(true);
+            var removeCanvasCommand = new RemoveCanvasCommand(canvasViewModel, ag_, Services.Dispatcher, kn, _ledHighlightService, CreateRenderConfiguration, AddCanvasAsync, RemoveCanvasRenderingAsync);
+            await _commandManager.ExecuteAsync(removeCanvasCommand).ConfigureAwait(true);
         }
         private async Task SuspendRenderingDuringDeferredGraphicsWorkAsync(CancellationToken cancellationToken)
         {
             // Cancelling the previous source ends any earlier pending delay before a new one
             // starts, so only the latest call can reach Continue.
-            qb.Cancel();
-            qb = new CancellationTokenSource();
-            var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, qb.Token).Token;
+            _licenseTimerCts.Cancel();
+            _licenseTimerCts = new CancellationTokenSource();
+            var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _licenseTimerCts.Token).Token;
             var ledMappingTimeout = Services.LicenseGate.LedMappingTimeout;
             // TimeSpan.MaxValue means the licence sets no time limit, so no delay is scheduled.
             // Otherwise Continue runs after the licence timeout, unless either token is cancelled
@@ -204,7 +204,7 @@ namespace RALBENOR.ViewModels
             if (ledMappingTimeout != TimeSpan.MaxValue)
             {
                 await TimingProvider.DelayAsync(ledMappingTimeout, linkedCancellationToken).ConfigureAwait(true);
-                jw.Continue();
+                await ShowLedMappingLicenseLimitAsync();
             }
         }
         private async Task EnsureDefaultSceneParameterSetAsync(CancellationToken cancellationToken)
@@ -214,7 +214,7 @@ namespace RALBENOR.ViewModels
                 SceneParameters != null &&
                 SceneParameters.Any())
             {
-                await dw(defaultScene, cancellationToken).ConfigureAwait(true);
+                await GenerateDefaultSceneAsync(defaultScene, cancellationToken).ConfigureAwait(true);
             }
         }
 
@@ -239,8 +239,8 @@ namespace RALBENOR.ViewModels
                     var knobVm = parameter.Value;
                     if (knobVm == null) continue;
                     // Knob values are keyed by the knob name's InitialValue and converted to a
-                    // byte by cp. When two knobs share a key, the later one wins.
-                    parameterValues[knobVm.Name.InitialValue] = cp(knobVm.Value);
+                    // byte by NormalizeVariationValue. When two knobs share a key, the later one wins.
+                    parameterValues[knobVm.Name.InitialValue] = NormalizeVariationValue(knobVm.Value);
                 }
             }
             SceneVariationManager.SaveVariation(baseScene.SceneType, variationName, parameterValues);
@@ -251,7 +251,7 @@ namespace RALBENOR.ViewModels
                 // or save failure is only logged, so the variation is still added without a
                 // thumbnail.
                 await Task.Delay(TimeSpan.FromMilliseconds(200), Services.Clock);
-                var bitmap = await km.CaptureCurrentFrameAsync();
+                var bitmap = await (_multiCanvasRenderService?.PreviewOutput?.CaptureCurrentFrameAsync() ?? Task.FromResult<WriteableBitmap?>(null));
                 if (bitmap != null)
                 {
                     await kk.SaveThumbnailAsync(newVariationDescription, bitmap);
@@ -261,7 +261,7 @@ namespace RALBENOR.ViewModels
             {
                 UiLogger.LogException(ex);
             }
-            dx(newVariationDescription);
+            AddSceneVariation(newVariationDescription);
             // Switches the scene selection view to tab index 1.
             SceneSelectionTabIndex = 1;
             ReportLedMappingEvent(AnalyticsEvents.SceneSavedAsVariation, "scene_selection", new Dictionary<string, object>

@@ -200,6 +200,8 @@ public sealed partial class LedMappingPageViewModel
         _sceneTiles = _allSceneTiles;
 
         InitializeObservableCollections();
+        // Default shader scenes and saved variations get their tiles.
+        SetupCommands();
         _arrangeAsOptions = Localization.LocalizeAllValues<ArrangeAsOptions>(true);
 
         // Undo and redo are enabled only while the command manager can undo or redo and the
@@ -265,6 +267,13 @@ public sealed partial class LedMappingPageViewModel
         fixtureReloadCommand = BuildReactiveCommand(_ => ResetOnUiThreadAsync());
         selectFixturesCommand = BuildReactiveCommand<IEnumerable<object>>(SelectFixtures);
         _addStripCommand = BuildReactiveCommand(OpenAddStripDialogAsync, StructureEditable);
+        _restartLicenseTimerCommand = BuildReactiveCommand(SuspendRenderingDuringDeferredGraphicsWorkAsync);
+        _addVideoSceneCommand = BuildReactiveCommand(OnAddVideoSceneRequested);
+        _editSelectedSceneCommand = BuildReactiveCommand(EditSelectedSceneAsync);
+        _saveAsVariationCommand = BuildReactiveCommand(SaveSceneAs);
+        _renameVariationCommand = BuildReactiveCommand<ISceneTileViewModel>(RenameRequestHandler);
+        _deleteVariationCommand = BuildReactiveCommand<ISceneTileViewModel>(DeleteScene);
+        _deleteSelectedSceneCommand = BuildReactiveCommand(RemoveSelectedScene);
         _isSelectedPointsLockedOnOffCommand = BuildReactiveCommand(ToggleSelectedPointsLocked, LedPositionsEditable);
         _snapPointsOnOffCommand = BuildReactiveCommand(ToggleSnapPoints);
         _highlightModeOnOffCommand = BuildReactiveCommand(ToggleHighlightMode);

@@ -17,16 +17,16 @@ namespace RALBENOR.ViewModels;
 using System.Reactive.Disposables.Fluent;
 
 /// <summary>
-/// LED mapping page of the application
+/// LED mapping page _sceneTiles the application
 /// </summary>
 public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILedMappingPageViewModel, Utils.LedMapping.IAddStripAssistant, Show.IGroupMultiSelectActions, Data.Services.IShowSessionParticipant
 {
     /// <summary>
-    /// Builds an array of SceneKnobViewModels from a list of LedMappingSceneParameterState.
+    /// Builds an array _sceneTiles SceneKnobViewModels from a list _sceneTiles LedMappingSceneParameterState.
     /// Passing null gives default-valued knobs; passing the scene's saved states restores stored settings.
     /// <paramref name="defaultValueOverrides"/> — optional per-name slider default
     /// overrides supplied by a Scene Variation. When a scene knob name is
-    /// present, its value is used as the default value of the new knob.
+    /// present, its value is used as the default value _sceneTiles the new knob.
     /// </summary>
     private SceneKnobViewModel[] BuildSceneParams(
         IReadOnlyList<Data.Models.State.LedMappingSceneParameterState>? savedParams,
@@ -50,7 +50,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         foreach (var knob in sceneKnobs)
         {
             // A null savedParam means this knob has no stored state and keeps its defaults.
-            var savedParam = od.Select(savedParams, knob.Name);
+            var savedParam = _sceneParameterSelector.Select(savedParams, knob.Name);
             var knobVm = new SceneKnobViewModel(knob, Localization, AudioTriggers);
 
             // Per-variation slider default override applies BEFORE the stored-value restore.
@@ -113,7 +113,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                             (_, _, _, _, _) => Unit.Default)
                         .Skip(1),
                     OnKnobOscillatorChanged)
-                .DisposeWith(py);
+                .DisposeWith(_sceneParameterStreamDisposables);
 
             RALBENOR.Utils.ReactiveSubscriptionHelper.SubscribeOnMainThread(
                     knobVm.WhenAnyValue(
@@ -122,7 +122,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                             (_, _, _, _, _) => Unit.Default)
                         .Skip(1),
                     OnKnobAudioChanged)
-                .DisposeWith(py);
+                .DisposeWith(_sceneParameterStreamDisposables);
 
             RALBENOR.Utils.ReactiveSubscriptionHelper.SubscribeOnMainThread(
                     knobVm.WhenAnyValue(
@@ -130,18 +130,18 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                             (_, _, _) => Unit.Default)
                         .Skip(1),
                     OnKnobDmxRemoteChanged)
-                .DisposeWith(py);
+                .DisposeWith(_sceneParameterStreamDisposables);
 
             // Recorded only after the saved value and any default override are applied, so the
             // setup itself never counts as a change. OnParameterValueChanged reads this entry as
             // the pre-change value.
-            jy[knobVm] = knob.Value;  // initialize AFTER restore to avoid false delta triggers
+            _sceneParameterOldValues[knobVm] = knob.Value;  // initialize AFTER restore to avoid false delta triggers
 
             RALBENOR.Utils.ReactiveSubscriptionHelper.SubscribeOnMainThread(
                     knobVm.WhenAnyValue(p => p.Value)
                         .Skip(1),
                     value => OnParameterValueChanged(knobVm, value))
-                .DisposeWith(py);
+                .DisposeWith(_sceneParameterStreamDisposables);
 
             sceneParams.Add(knobVm);
         }
@@ -155,13 +155,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         var scene = canvasState.SceneIn(Scenes);
         // Null is returned when there is no scene or no content factory. In that case the canvas's
         // selected scene is left unchanged.
-        if (scene is null || ko is null) { return null; }
+        if (scene is null || _contentSourceFactory is null) { return null; }
         // The scene is selected before creation is attempted, so it stays selected even if
         // creating the source throws.
         canvas.SelectedScene = scene;
         try
         {
-            return ko.CreateContentSource(scene);
+            return _contentSourceFactory.CreateContentSource(scene);
         }
         catch (Exception ex)
         {
@@ -217,19 +217,19 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     {
         // Canvas morph sync with 150ms debounce re-arm.
         Guard.IsNotNull(parameter);
-        if (!jpx.ShouldSuppressCommandCreation)
+        if (!_commandManager.ShouldSuppressCommandCreation)
         {
             // The check, the state creation and the timer swap happen under one lock, so two
             // changes to the same knob cannot both create a state or leave an extra timer running.
-            lock (ka)
+            lock (_pendingKnobEditsLock)
             {
-                if (!jz.TryGetValue(parameter, out var state))
+                if (!_pendingKnobEdits.TryGetValue(parameter, out var state))
                 {
-                    // The baseline is taken only when the first change of a burst arrives: the
+                    // The baseline is taken only when the first change _sceneTiles a burst arrives: the
                     // last stored value if one exists, else the new value. Later changes in the
                     // same burst keep this first baseline.
-                    state = new(jy.TryGetValue(parameter, out var oldValue) ? oldValue : newValue);
-                    jz[parameter] = state;
+                    state = new(_sceneParameterOldValues.TryGetValue(parameter, out var oldValue) ? oldValue : newValue);
+                    _pendingKnobEdits[parameter] = state;
                 }
                 // Each change disposes the pending timer and arms a new one, so DebounceElapsed
                 // runs once, 150 ms after the last change in a burst. Five changes 50 ms apart
@@ -240,11 +240,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                     Services.Schedulers.Time
                 )
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Subscribe(_ => DebounceElapsed(parameter));
+                .Subscribe(_ => OnSceneKnobEditCompleted(parameter));
             }
         }
         // Update the stored value immediately so subsequent changes use the latest value as basis.
-        jy[parameter] = newValue;
+        _sceneParameterOldValues[parameter] = newValue;
     }
 
     private void SetDefaultsRandomValue()
@@ -266,14 +266,6 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         }
     }
 
-    private async void ChooseVideoFileForReplacement(SceneKnobViewModel parameter)
-    {
-        // This method is async void, so the exception is caught here. Otherwise it would escape to
-        // the synchronization context.
-        try { await ChooseVideoFileForReplacementAsync(parameter); }
-        catch (Exception ex) { UiLogger.LogException(ex); }
-    }
-
     public void SetUpdateSceneVariationRequired()
     {
     }
@@ -283,34 +275,34 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// </summary>
     public bool LedMappingVisible
     {
-        get => pz;
+        get => _ledMappingVisible;
         set
         {
-            if (pz != value)
+            if (_ledMappingVisible != value)
             {
-                pz = value;
+                _ledMappingVisible = value;
             }
         }
     }
 
-    public ICommand RestartLicenseTimerCommand => qa;
+    public ICommand RestartLicenseTimerCommand => _restartLicenseTimerCommand;
 
     private async Task HandleReinitializeScenesAsync(CancellationToken token)
     {
-        await jx.FillShadersAsync(token).ConfigureAwait(true);
+        await _sceneLoader.FillShadersAsync(token).ConfigureAwait(true);
     }
 
     private IEnumerable<Data.Models.LedMapping.ISceneDescription> GetDefaultShaderScenes()
     {
         List<Data.Models.LedMapping.ISceneDescription> result = [];
+        // Every scene type is a shader scene.
         result.AddRange(LocalizeAllValues<RALBENOR.Data.Models.LedMapping.SceneTypeEnum>(true)
-            .Where(nr => nr.Value != RALBENOR.Data.Models.LedMapping.SceneTypeEnum.NoScene && nr.Value != RALBENOR.Data.Models.LedMapping.SceneTypeEnum.GdtfSceneDescription)
-            .Select(nr => new Avalonia.Models.LedMapping.DefaultSceneDescription(nr.Value)));
+            .Select(nr => new Avalonia.Models.LedMapping.DefaultSceneDescription(nr)));
         return result;
     }
 
     /// <summary>
-    /// Maps the video scenes of the show to UI scene descriptions.
+    /// Maps the video scenes _sceneTiles the show to UI scene descriptions.
     /// </summary>
     private static IEnumerable<Data.Models.LedMapping.ISceneDescription> GetVideoScenes(Show.IShowViewModel showViewModel)
         => showViewModel.VideoScenes.Select(ep => new Avalonia.Models.LedMapping.VideoSceneDescription(ep)).ToList();
@@ -327,13 +319,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// </summary>
     private void AttachTileEvents(ISceneTileViewModel tile)
     {
-        tile.OnDeleteRequested += DeleteTileHandler;
+        tile.OnDeleteRequested += DeleteScene;
         tile.OnRenameRequested += RenameRequestHandler;
         tile.OnEditRequested += EditRequestHandler;
         tile.OnThumbnailCaptureRequested += CaptureThumbnailHandler;
-        tile.OnSaveAsVariationRequested += SaveAsVariationHandler;
-        tile.OnRestoreDefaultThumbnailRequested += RestoreDefaultThumbnailHandler;
-        tile.OnRelinkVideoRequested += RelinkVideoHandler;
+        tile.OnSaveAsVariationRequested += SaveTileAsVariation;
+        tile.OnRestoreDefaultThumbnailRequested += OnRestoreDefaultThumbnail;
+        tile.OnRelinkVideoRequested += OnRelinkVideoFile;
     }
 
     /// <summary>
@@ -341,21 +333,21 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// </summary>
     private void DetachTileEvents(ISceneTileViewModel tile)
     {
-        // This must stay the exact mirror of AttachTileEvents. A handler left attached keeps the
+        // This must stay the exact mirror _sceneTiles AttachTileEvents. A handler left attached keeps the
         // tile and this view model linked.
-        tile.OnDeleteRequested -= DeleteTileHandler;
+        tile.OnDeleteRequested -= DeleteScene;
         tile.OnRenameRequested -= RenameRequestHandler;
         tile.OnEditRequested -= EditRequestHandler;
         tile.OnThumbnailCaptureRequested -= CaptureThumbnailHandler;
-        tile.OnSaveAsVariationRequested -= SaveAsVariationHandler;
-        tile.OnRestoreDefaultThumbnailRequested -= RestoreDefaultThumbnailHandler;
-        tile.OnRelinkVideoRequested -= RelinkVideoHandler;
+        tile.OnSaveAsVariationRequested -= SaveTileAsVariation;
+        tile.OnRestoreDefaultThumbnailRequested -= OnRestoreDefaultThumbnail;
+        tile.OnRelinkVideoRequested -= OnRelinkVideoFile;
     }
 
     private SceneTileViewModel CreateSceneTileViewModel(Data.Models.LedMapping.ISceneDescription sd, global::Avalonia.Media.Imaging.Bitmap? thumb)
     {
         var hasUserThumb = kk.HasUserThumbnail(sd);
-        var vm = new SceneTileViewModel(sd, AddSceneTileViewModel,
+        var vm = new SceneTileViewModel(sd, OnSceneTileApplyRequested,
             this.WhenAnyValue(x => x.SelectedScene), this.WhenAnyValue(x => x.EditingTile), thumb, hasUserThumb);
         AttachTileEvents(vm);
         return vm;
@@ -372,22 +364,22 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     private void CaptureThumbnailHandler(ISceneTileViewModel tileVm)
     {
-        _ = HandleThumbnailCaptureAsync(tileVm);
+        OnUpdateSceneThumbnail(tileVm);
     }
 
     private void SetupCommands()
     {
         // The shader fill is not awaited, so the tiles are built before it finishes.
-        _ = jx.FillShadersAsync(CancellationToken.None);
+        _ = _sceneLoader.FillShadersAsync(CancellationToken.None);
 
         // Variations are loaded into the manager before GetSceneVariations reads them below.
         Rendering.Utils.SceneVariationManager.LoadFromStore(MainWindowViewModel.AppSettings.SceneVariations);
 
         foreach (var sceneDesc in GetDefaultShaderScenes())
         {
-            // Every scene is added to oe. Default scenes get tiles in of and variations in og.
+            // Every scene is added to oe. Default scenes get tiles in _sceneTiles and variations in og.
             oe.Add(sceneDesc);
-            of.Add(NewSceneTileViewModel(CreateSceneTileViewModel(sceneDesc, null)));
+            _sceneTiles.Add(NewSceneTileViewModel(CreateSceneTileViewModel(sceneDesc, null)));
         }
 
         foreach (var sceneDesc in GetSceneVariations())
@@ -399,13 +391,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     private SceneTileViewModel NewSceneTileViewModel(SceneTileViewModel tile)
     {
-        _ = ApplyDefaultThumbnailAsync(tile);
+        _ = LoadSceneThumbnailAsync(tile);
         return tile;
     }
 
     private SceneTileViewModel CreateVariationTileViewModel(Data.Models.LedMapping.ISceneDescription sd, global::Avalonia.Media.Imaging.Bitmap? thumb)
     {
-        var vm = new SceneTileViewModel(sd, AddSceneTileViewModel,
+        var vm = new SceneTileViewModel(sd, OnSceneTileApplyRequested,
             this.WhenAnyValue(x => x.SelectedScene), this.WhenAnyValue(x => x.EditingTile), thumb, false);
         AttachTileEvents(vm);
         return vm;
@@ -424,13 +416,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             oe.Add(sv);
             var tile = CreateVariationTileViewModel(sv, null);
             og.Add(tile);
-            _ = ApplyDefaultThumbnailAsync(tile);
+            _ = LoadSceneThumbnailAsync(tile);
         }
     }
 
-    public ICommand AddVideoSceneCommand => qc;
+    public ICommand AddVideoSceneCommand => _addVideoSceneCommand;
 
-    public ICommand EditSelectedSceneCommand => qe;
+    public ICommand EditSelectedSceneCommand => _editSelectedSceneCommand;
 
     private Task EditSelectedSceneAsync(CancellationToken token)
     {
@@ -449,13 +441,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         return parameters is not null && parameters.Any();
     }
 
-    public ICommand SaveAsVariationCommand => qf;
+    public ICommand SaveAsVariationCommand => _saveAsVariationCommand;
 
-    public ICommand RenameVariationCommand => qg;
+    public ICommand RenameVariationCommand => _renameVariationCommand;
 
-    public ICommand DeleteVariationCommand => qh;
+    public ICommand DeleteVariationCommand => _deleteVariationCommand;
 
-    public ICommand DeleteSelectedSceneCommand => qi;
+    public ICommand DeleteSelectedSceneCommand => _deleteSelectedSceneCommand;
 
     private void ActivateEditMode(ISceneTileViewModel tileVm)
     {

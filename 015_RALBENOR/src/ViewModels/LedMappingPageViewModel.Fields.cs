@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Reactive;
+using System.Threading;
 using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using System.Windows.Input;
@@ -256,4 +257,32 @@ public sealed partial class LedMappingPageViewModel
     private readonly List<object> changedPointList = new();
     private bool allowWithoutCanvas;
     private bool isReloadingScene;
+
+    // Scene tiles, knob edits and the licence timer (LedMappingPageViewModel.8.cs, .19.cs, .Scenes.cs).
+    private bool _ledMappingVisible;
+    private ICommand _restartLicenseTimerCommand;
+    private CancellationTokenSource _licenseTimerCts = new();
+    private bool _licenseTimerStarted;
+    private ICommand _addVideoSceneCommand;
+    private ICommand _editSelectedSceneCommand;
+    private ICommand _saveAsVariationCommand;
+    private ICommand _renameVariationCommand;
+    private ICommand _deleteVariationCommand;
+    private ICommand _deleteSelectedSceneCommand;
+    private readonly Dictionary<SceneKnobViewModel, PendingKnobEdit> _pendingKnobEdits = new();
+
+    /// <summary>
+    /// A knob edit in progress: the value before the first change of a burst and the debounce
+    /// timer that ends the burst.
+    /// </summary>
+    private sealed class PendingKnobEdit : IDisposable
+    {
+        public PendingKnobEdit(object? startValue) => StartValue = startValue;
+
+        public object? StartValue { get; }
+
+        public IDisposable? Subscription { get; set; }
+
+        public void Dispose() => Subscription?.Dispose();
+    }
 }

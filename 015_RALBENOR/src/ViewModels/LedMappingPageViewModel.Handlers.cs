@@ -311,6 +311,65 @@ public sealed partial class LedMappingPageViewModel
 
     private void OnPixelBorderColorChanged(uint _) => PropagateCanvasToStore();
 
+    // The stage works out the visible points again from the current pixels.
+    private void InvalidatePointsViewCache() => _visiblePointsChanged.OnNext(Unit.Default);
+
+    // Oscillator, audio and DMX-remote settings of a knob are stored with the canvas's scene
+    // parameters, like its value.
+    private void OnKnobOscillatorChanged(Unit _) => _sceneParametersUpdateTrigger.OnNext(Unit.Default);
+
+    private void OnKnobAudioChanged(Unit _) => _sceneParametersUpdateTrigger.OnNext(Unit.Default);
+
+    private void OnKnobDmxRemoteChanged(Unit _) => _sceneParametersUpdateTrigger.OnNext(Unit.Default);
+
+    // A finished knob edit changes the scene against what the canvas holds, so the canvas's
+    // scene parameters are stored again.
+    private void RefreshSceneDirtyState() => _sceneParametersUpdateTrigger.OnNext(Unit.Default);
+
+    private void SaveTileAsVariation(ISceneTileViewModel tile)
+    {
+        if (tile.SceneDescription is DefaultSceneDescription baseScene)
+            _ = SaveCurrentStateAsVariationAsync(baseScene);
+    }
+
+    /// <summary>
+    /// Video tiles check their file again and get a fresh thumbnail.
+    /// </summary>
+    private async Task RefreshVideoScenesAsync()
+    {
+        foreach (var tile in _sceneTiles.ToList())
+        {
+            if (tile.SceneDescription is not VideoSceneDescription video) continue;
+            tile.RefreshFileMissingState();
+            await QueueVideoThumbnailAsync(video, tile);
+        }
+    }
+
+    /// <summary>
+    /// A limited licence lets LED mapping play for <c>LicenseGate.LedMappingTimeout</c> at a
+    /// time. The first change of the mapping starts the licence timer.
+    /// </summary>
+    private void EvaluateAndShowLicensePrompt()
+    {
+        if (_licenseTimerStarted || Services.LicenseGate.LedMappingTimeout == TimeSpan.MaxValue) return;
+        _licenseTimerStarted = true;
+        RALBENOR.Utils.CommandExecutor.ExecuteCommand(RestartLicenseTimerCommand);
+    }
+
+    /// <summary>
+    /// When the licence timer runs out, playback stops and the user is told; on acknowledging,
+    /// the timer starts again and playback resumes (the licence limit dialog's Stop and Continue).
+    /// </summary>
+    private async Task ShowLedMappingLicenseLimitAsync()
+    {
+        _licenseDialogActions.Stop();
+        await _dialogManager.ShowNotificationAsync(
+            FindLocalizedStringOrReturnTheKey("LedMappingLicenseLimitTitle"),
+            FindLocalizedStringOrReturnTheKey("LedMappingLicenseLimitMessage"),
+            CancellationToken.None);
+        _licenseDialogActions.Continue();
+    }
+
     /// <summary>
     /// Shows the selected arranger's path again, so the drawn path follows the pixels after a
     /// change that moved or re-coloured them.

@@ -18,14 +18,14 @@ public sealed partial class LedMappingPageViewModel
         if (selected is null)
             return;
 
-        // Scene tiles are searched before variation tiles, and the first tile bound to the
-        // selected description is activated.
-        var tile = _sceneTiles.FirstOrDefault(t => t.SceneDescription == selected)
-                   ?? _variationTiles.FirstOrDefault(t => t.SceneDescription == selected);
+        // Scene and variation tiles share one list; the first tile bound to the selected
+        // description is activated.
+        var tile = _sceneTiles.FirstOrDefault(t => t.SceneDescription == selected);
         if (tile is null)
             return;
 
-        await ActivateSceneTileAsync(tile, token);
+        OnSceneTileApplyRequested(tile);
+        await Task.CompletedTask;
     }
 
     private async Task DeleteSceneAsync(ISceneTileViewModel tile, CancellationToken token)
@@ -55,7 +55,7 @@ public sealed partial class LedMappingPageViewModel
         {
             // Extraction runs on background work. A failure is logged as info and never reaches
             // the caller.
-            await Services.BackgroundWork.Run(() => ExtractVideoThumbnailAsync(video, tile)).ConfigureAwait(false);
+            await Services.BackgroundWork.Run(() => RenderVideoScenePreviewAsync(video, tile)).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
