@@ -207,16 +207,6 @@ namespace RALBENOR.ViewModels
                 await ShowLedMappingLicenseLimitAsync();
             }
         }
-        private async Task EnsureDefaultSceneParameterSetAsync(CancellationToken cancellationToken)
-        {
-            // Only a default scene that has at least one parameter gets a parameter set.
-            if (SelectedScene is RALBENOR.Avalonia.Models.LedMapping.DefaultSceneDescription defaultScene &&
-                SceneParameters != null &&
-                SceneParameters.Any())
-            {
-                await GenerateDefaultSceneAsync(defaultScene, cancellationToken).ConfigureAwait(true);
-            }
-        }
 
         private async Task SaveCurrentStateAsVariationAsync(RALBENOR.Avalonia.Models.LedMapping.DefaultSceneDescription baseScene)
         {

@@ -274,6 +274,16 @@ public sealed partial class LedMappingPageViewModel
         _renameVariationCommand = BuildReactiveCommand<ISceneTileViewModel>(RenameRequestHandler);
         _deleteVariationCommand = BuildReactiveCommand<ISceneTileViewModel>(DeleteScene);
         _deleteSelectedSceneCommand = BuildReactiveCommand(RemoveSelectedScene);
+        _removeSelectedSceneCommand = _deleteSelectedSceneCommand;
+        _addGroupCommand = BuildReactiveCommand(CreateGroupAsync, StructureEditable);
+        _ungroupSelectedFixturesCommand = BuildReactiveCommand(UngroupSelectedFixtures, StructureEditable);
+        _renameGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(BeginGroupRename);
+        _commitGroupRenameCommand = BuildReactiveCommand<string>(CommitGroupRename);
+        _cancelGroupRenameCommand = BuildReactiveCommand(CancelGroupRename);
+        _ungroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(UngroupFixturesCommonInternal, StructureEditable);
+        _deleteGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(DeleteGroupAsync, StructureEditable);
+        _deleteFixtureCommand = BuildReactiveCommand<object>((item, _) => DeleteFixtureAsync(item), StructureEditable);
+        _deleteSelectedCommand = BuildReactiveCommand(DeleteSelectedFixtureGroupsAsync, StructureEditable);
         _isSelectedPointsLockedOnOffCommand = BuildReactiveCommand(ToggleSelectedPointsLocked, LedPositionsEditable);
         _snapPointsOnOffCommand = BuildReactiveCommand(ToggleSnapPoints);
         _highlightModeOnOffCommand = BuildReactiveCommand(ToggleHighlightMode);

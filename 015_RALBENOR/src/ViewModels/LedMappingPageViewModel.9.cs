@@ -53,11 +53,11 @@ namespace RALBENOR.ViewModels
             var loadedShow = MainWindowViewModel.ShowManager?.LoadedShow;
             if (loadedShow == null) return;
 
-            var videoSceneStores = oh
+            var videoSceneStores = _sceneTiles
                 .Select(t => t.SceneDescription)
                 .OfType<VideoSceneDescription>()
                 .ToList()
-                .Select(v => v.ToStore())
+                .Select(v => v.CreateMemento())
                 .ToArray();
 
             loadedShow.VideoScenes = videoSceneStores;
@@ -76,7 +76,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return qj;
+            return _removeSelectedSceneCommand;
         }
     }
 
@@ -84,7 +84,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return qk;
+            return _addGroupCommand;
         }
     }
 
@@ -92,7 +92,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return qm;
+            return _ungroupSelectedFixturesCommand;
         }
     }
 
@@ -100,7 +100,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return qn;
+            return _renameGroupCommand;
         }
     }
 
@@ -108,7 +108,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return qo;
+            return _commitGroupRenameCommand;
         }
     }
 
@@ -116,7 +116,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return qp;
+            return _cancelGroupRenameCommand;
         }
     }
 
@@ -124,7 +124,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return qr;
+            return _ungroupCommand;
         }
     }
 
@@ -132,7 +132,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return qs;
+            return _deleteGroupCommand;
         }
     }
 
@@ -140,7 +140,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return iu;
+            return _deleteFixtureCommand;
         }
     }
 
@@ -148,7 +148,7 @@ namespace RALBENOR.ViewModels
     {
         get
         {
-            return qt;
+            return _deleteSelectedCommand;
         }
     }
 
@@ -169,9 +169,9 @@ namespace RALBENOR.ViewModels
             if (tileToRemove != null)
             {
                 og.Remove(tileToRemove);
-                // cx runs before Dispose while the tile is still usable. The same order is used in
+                // DetachTileEvents runs before Dispose while the tile is still usable. The same order is used in
                 // AddOrReplaceVideoScene.
-                cx(tileToRemove);
+                DetachTileEvents(tileToRemove);
                 tileToRemove.Dispose();
             }
             
@@ -198,7 +198,7 @@ namespace RALBENOR.ViewModels
 
     public bool CheckAllFixturesSelected(IFixtureLogicalGroupWithPoints fixtureLogicalGroupWithPoints)
     {
-        return jps?.IsGroupFullySelected(fixtureLogicalGroupWithPoints.Group.Id) == true;
+        return _fixturePresenterCache?.IsGroupFullySelected(fixtureLogicalGroupWithPoints.Group.Id) == true;
     }
     
     public bool CheckSceneExists(string name)
@@ -216,162 +216,12 @@ namespace RALBENOR.ViewModels
         });
     }
 
-    private async Task<bool> RegenerateVariationAsync(SceneVariation variation, string baseSceneName)
-    {
-        var created = false;
-        await Dev.Execute(nameof(RegenerateVariationAsync), async () =>
-        {
-            // Enum.Parse throws when BaseScene is not a ScenePresetType member. Dev.Execute
-            // receives that exception, and created stays false.
-            var baseSceneType = Enum.Parse<ScenePresetType>(variation.BaseScene);
-            var input = SceneEffectInputModel.FromEffectSettings(
-                variation.EffectSettings,
-                IictavElementConstants.LoadIcTypeIdForPage(baseSceneType));
-
-            // Only values that differ from their defaults are passed on. HueShift and Ratio are
-            // sent when above 0, and AnimationSpeed when it is not 1.
-            var parameters = new Dictionary<string, object>();
-            if (input.HueShift > 0)
-                parameters["HueShift"] = input.HueShift;
-            if (input.Ratio > 0)
-                parameters["Ratio"] = input.Ratio;
-            if (input.AnimationSpeed != 1f)
-                parameters["AnimationSpeed"] = input.AnimationSpeed;
-
-            await Task.Delay(300);
-
-            var (outputPath, isVideo) = await GenerateSceneOutputForVariationAsync(
-                this.Services, 
-                baseSceneName,
-                variation.EffectType,
-                parameters);
-
-            await Task.Delay(200);
-            // Both a video flag and a non-blank path are required. Otherwise nothing is added and
-            // a failure is logged.
-            if (isVideo && outputPath.Trim().Length > 0)
-            {
-                var icon = IconProvider.Current.PlusIcon;
-                var resampledPath = outputPath;
-
-                var videoScene = new VideoSceneDescription(variation.Name, icon, resampledPath, input);
-                oe.Add(videoScene);
-                
-                var tileViewModel = df(cy(videoScene, null));
-                    
-                og.Add(tileViewModel);
-                SaveVideoScenes();
-                created = true;
-                UiLogger?.LogInfo(Logging.LedMapping.LedMappingEvents.SceneCreationSuccessfulWithName(variation.Name));
-            }
-            else
-            {
-                UiLogger?.LogError(Logging.LedMapping.LedMappingEvents.VideoGenerationFailedWithDetails($"Failed to generate video output at path: {outputPath}"));
-            }
-        });
-        return created;
-    }
-
-    private async Task RegenerateTilePreviewAsync(ISceneTileViewModel tileViewModel, CancellationToken token)
-    {
-        await Dev.Execute(nameof(RegenerateTilePreviewAsync), async () =>
-        {
-            if (tileViewModel.SceneDescription is not VideoSceneDescription videoScene) return;
-
-            var voltage = tileViewModel.Voltage;
-            // Without a stored effect input, a single "Parameter" entry taken from the tile
-            // voltage drives the render.
-            var values = videoScene.SceneEffectInput?.Extract() ?? new Dictionary<string, double> { { "Parameter", voltage } };
-            // The DMX output goes to a sibling file next to the content. For example, clip.mp4
-            // becomes clip_output.dmx.
-            var tempDmxPath = Path.ChangeExtension(videoScene.ContentFilePath, null) + "_output.dmx";
-
-            var baseImage = tileViewModel.ImageDataBytes;
-            
-            // The same bytes are cleared and then set back, so the preview sees a change even
-            // though the image is the same. The short delay between the two steps lets the cleared
-            // state be observed.
-            tileViewModel.ImageDataBytes = null;
-            await Task.Delay(50);
-
-            tileViewModel.ImageDataBytes = baseImage;
-
-            using var _ = IDisposableExtensions.Let(
-                this.Services.LedPixelStore.EnterTransientScope(tempDmxPath, null),
-                storeScope => false.ToTemp());
-
-            await Task.Delay(100);
-
-            var dims = await Task.Run(async () =>
-            {
-                int w = 0, h = 0;
-                
-                var ext = Path.GetExtension(videoScene.ContentFilePath).ToLowerInvariant();
-                
-                // For still images the dimensions are read from the file itself. Other content
-                // first uses the tile's current preview bytes, then the cached video metadata.
-                if (ext is ".jpg" or ".jpeg" or ".png" or ".bmp" or ".tif" or ".tiff" or ".webp" or ".gif" or ".hdr" or ".hdri")
-                {
-                    var bytes = await File.ReadAllBytesAsync(videoScene.ContentFilePath);
-                    var info = ImageExtractionHelper.GetImageDimensions(bytes);
-                    w = info.Width;
-                    h = info.Height;
-                }
-                else if (tileViewModel.ImageDataBytes is { Length: > 0 } imgBytes)
-                {
-                    await Task.Run(() =>
-                    {
-                        using var ms = new MemoryStream(imgBytes);
-                        var info = ImageExtractionHelper.GetImageDimensions(ms.ToArray());
-                        w = info.Width;
-                        h = info.Height;
-                    });
-                }
-                else
-                {
-                    VideoFileMetadataPreloader.LoadFromDiskCache(videoScene.ContentFilePath, out var loadedWidth, out var loadedHeight);
-                    w = loadedWidth;
-                    h = loadedHeight;
-                }
-                
-                return (width: w, height: h);
-            });
-
-            var effectType = videoScene.GetEffectType();
-            var parameters = EffectParameterConstants.Instance.BuildParametersFromDict(values);
-            
-            var result = ivIsm.WithSceneEffectInput.GenerateDmxFromItmAsync(
-                videoScene.ContentFilePath,
-                tempDmxPath,
-                effectType,
-                parameters,
-                ledCouncil: _ledCouncil,
-                squareSize: LedSquareSize,
-                normalizedY: 1.0,
-                widthPixels: dims.width,
-                heightPixels: dims.height,
-                encoderParam: values.GetValueOrDefault(SceneEffectInputKeys.Encoder, IictavElementConstants.DefaultEncoder),
-                threshold: values.GetValueOrDefault(SceneEffectInputKeys.Threshold, 105.0));
-
-            // Sampling reads tempDmxPath, so the generation must finish before it.
-            await result;
-
-            var response = await Services.PixelSamplingService.SamplePixelsAsync(
-                "pixel_sampler",
-                tempDmxPath,
-                timestamp: 0.0);
-
-            var pixelsCopy = response.Pixels;
-            tileViewModel.ImageDataBytes = await this.Services.PixelDataImageProvider.CreateOutputDataImageAsync(pixelsCopy, ZENLELIN.Helpers.SafeLedCouncil(_ledCouncil));
-        });
-    }
-
     private DeleteSceneCommand CreateDeleteSceneCommand(ISceneTileViewModel sceneViewModel)
     {
         return new DeleteSceneCommand(sceneViewModel,
-            oe, og, oh, kk,
+            oe, og, _sceneTiles, kk,
             SaveSceneVariations, SaveVideoScenes,
-            cw, cx, RemoveSceneFromCanvases);
+            AttachTileEvents, DetachTileEvents, RemoveSceneFromCanvases);
     }
 
     internal void RemoveSceneFromCanvases(string str)
@@ -387,7 +237,7 @@ namespace RALBENOR.ViewModels
             
             // Only the states that reference the removed scene are dropped. The other states keep
             // their order.
-            var filteredStates = ImmutableList.ToImmutableList(fileCanvasState.ContentStates.Where(cs => cs.SceneDescription != str)).WithValueSemantics();
+            var filteredStates = ImmutableList.ToImmutableList(fileCanvasState.ContentStates.Where(cs => cs.Name != str)).WithValueSemantics();
             // The mutation is dispatched only when something was removed, so canvases that do not
             // use the scene are left untouched.
             if (filteredStates.Count != fileCanvasState.ContentStates.Count)
@@ -397,97 +247,13 @@ namespace RALBENOR.ViewModels
         }
     }
 
-    private async Task GenerateSelectedSceneAsync(CancellationToken token)
-    {
-        await Dev.Execute(nameof(GenerateSelectedSceneAsync), async () =>
-        {
-            token.ThrowIfCancellationRequested();
-            
-        if (SelectedScene is not DefaultSceneDescription d) return;
-
-        await GenerateDefaultSceneAsync(d, token);
-        });
-    }
-
-    private async Task GenerateDefaultSceneAsync(DefaultSceneDescription scene, CancellationToken token)
-    {
-        await Dev.Execute(nameof(GenerateDefaultSceneAsync), async () =>
-        {
-            token.ThrowIfCancellationRequested();
-            var processingSceneState = new ProcessingSceneState(
-                scene,
-                NewUuidState(),
-                (int)kf,
-                (int)kg
-            );
-
-            // Send priority runs this ahead of queued UI work, so the loading thumbnail appears
-            // before the long delay begins.
-            Dispatcher.UIThread.Post(() =>
-            {
-                this.Services.Dispatcher.Dispatch(new AddLoadingThumbnail(processingSceneState));
-            }, DispatcherPriority.Send);
-
-            // The previous value is restored in finally rather than forced to false, so a
-            // generation that started earlier still shows as running when this one ends.
-            var oldIsGeneratingCanvas = MainWindowViewModel.IsGeneratingCanvas;
-            MainWindowViewModel.IsGeneratingCanvas = true;
-            try
-            {
-                // If the token is cancelled during this delay, the exception goes to the catch
-                // below and is logged as a generation failure. Cleanup in finally still runs.
-                await Task.Delay(scene.DurationMs, token);
-
-                var renderResult = await GenerateSceneOutputAsync(this.Services, scene.Name);
-                var outputPath = renderResult.outputPath;
-                var isVideo = renderResult.isVideo;
-
-                if (isVideo && outputPath.Trim().Length > 0)
-                {
-                    SceneEffectInput? augInput = null;
-                    var baseSceneType = scene.BaseSceneType;
-                    // The augmentation is applied only when both checks pass. Otherwise augInput
-                    // stays null and the variation is created without it.
-                    if (AugmentedSceneRequest.IchTl(baseSceneType) &&
-                        LedMappingAugmentationBinding.Represent(scene.Name, baseSceneType, out var augmentation))
-                    {
-                        augmentation.ApplyTo(scene, out var _, out augInput);
-                    }
-                    var createdScene = new SceneVariation(scene.Name, scene.DefaultColor, "Color", new Dictionary<string, object>(), false, "pixel_sampler", outputPath, scene.BaseSceneType, augInput);
-                    AddSceneVariation(createdScene);
-                    await RegenerateTilePreviewAsync(new SceneTileViewModel(createdScene, SelectSceneTile), token);
-                }
-                else
-                {
-                    UiLogger?.LogError(Logging.LedMapping.LedMappingEvents.VideoGenerationFailedWithDetails($"Failed to generate video output at path: {outputPath}"));
-                }
-            }
-            catch (Exception ex)
-            {
-                UiLogger?.LogError(Logging.LedMapping.LedMappingEvents.VideoGenerationFailedWithDetails(ex.Message));
-            }
-            finally
-            {
-                var finalIsGeneratingCanvas = oldIsGeneratingCanvas;
-                MainWindowViewModel.IsGeneratingCanvas = finalIsGeneratingCanvas;
-                // The loading thumbnail added at the start is always removed here, whether the run
-                // succeeded, failed or was cancelled. Both dispatches use the same
-                // processingSceneState.Id.
-                Dispatcher.UIThread.Post(() =>
-                {
-                    this.Services.Dispatcher.Dispatch(new RemoveLoadingThumbnail(processingSceneState.Id));
-                }, DispatcherPriority.Send);
-            }
-        });
-    }
-
     private void AddSceneVariation(SceneVariation sceneVariation)
     {
         oe.Add(sceneVariation);
         
         SelectedScene = sceneVariation;
 
-        og.Add(df(cy(sceneVariation, null)));
+        og.Add(NewSceneTileViewModel(CreateVariationTileViewModel(sceneVariation, null)));
         SaveSceneVariations();
     }
 
@@ -508,15 +274,15 @@ namespace RALBENOR.ViewModels
                 oe[index] = videoScene;
                 SelectedScene = videoScene;
                 
-                var existingTileViewModel = oh.FirstOrDefault(vm => vm.Name == videoScene.Name);
+                var existingTileViewModel = _sceneTiles.FirstOrDefault(vm => vm.SceneDescription.Name == videoScene.Name);
                 if (existingTileViewModel != null)
                 {
-                    var tileIndex = oh.IndexOf(existingTileViewModel);
-                    // The old tile is passed to cx and disposed before its slot is reused. Its
+                    var tileIndex = _sceneTiles.IndexOf(existingTileViewModel);
+                    // The old tile is passed to DetachTileEvents and disposed before its slot is reused. Its
                     // replacement comes from df(cy(...)), as for new tiles.
-                    cx(existingTileViewModel);
+                    DetachTileEvents(existingTileViewModel);
                     existingTileViewModel.Dispose();
-                    oh[tileIndex] = df(cy(videoScene, null));
+                    _sceneTiles[tileIndex] = NewSceneTileViewModel(CreateSceneTileViewModel(videoScene, null));
                 }
             }
         }
@@ -525,141 +291,18 @@ namespace RALBENOR.ViewModels
             oe.Add(videoScene);
             SelectedScene = videoScene;
 
-            var tileViewModel = df(cy(videoScene, null));
-            oh.Add(tileViewModel);
+            var tileViewModel = NewSceneTileViewModel(CreateSceneTileViewModel(videoScene, null));
+            _sceneTiles.Add(tileViewModel);
             SceneSelectionTabIndex = 2;
-            // The preview render runs without being awaited. Exceptions it raises are not observed
-            // here, and the tile shows its image only once the render finishes. A replaced scene
-            // does not get a new render here.
-            _ = RenderVideoScenePreviewAsync(videoScene, tileViewModel);
+            // The thumbnail is queued without being awaited; the tile shows it once it is loaded.
+            // A replaced scene does not get a new thumbnail here.
+            _ = QueueVideoThumbnailAsync(videoScene, tileViewModel);
         }
 
         // Both branches save, so the stored video scenes always follow this change.
         SaveVideoScenes();
     }
     
-    private async Task RenderVideoScenePreviewAsync(VideoSceneDescription scene, ISceneTileViewModel tileViewModel)
-    {
-        var dims = await Task.Run(async () =>
-        {
-            int w = 0, h = 0;
-            var ext = Path.GetExtension(scene.ContentFilePath).ToLowerInvariant();
-            if (ext is ".jpg" or ".jpeg" or ".png" or ".bmp" or ".tif" or ".tiff" or ".webp" or ".gif" or ".hdr" or ".hdri")
-            {
-                var bytes = await File.ReadAllBytesAsync(scene.ContentFilePath);
-                var info = ImageExtractionHelper.GetImageDimensions(bytes);
-                w = info.Width;
-                h = info.Height;
-            }
-            else
-            {
-                VideoFileMetadataPreloader.LoadFromDiskCache(scene.ContentFilePath, out var loadedWidth, out var loadedHeight);
-                w = loadedWidth;
-                h = loadedHeight;
-            }
-            return (width: w, height: h);
-        });
-
-        var effectType = scene.GetEffectType();
-        var vals = scene.SceneEffectInput?.Extract() ?? new Dictionary<string, double> { { "Parameter", scene.Voltage } };
-        var parameters = EffectParameterConstants.Instance.BuildParametersFromDict(vals);
-        
-        await RALBENOR.Rendering.Utils.ivIsm.WithSceneEffectInput.GenerateDmxFromItmAsync(
-            scene.ContentFilePath,
-            scene.ContentFilePath,
-            effectType,
-            parameters,
-            ledCouncil: _ledCouncil,
-            squareSize: LedSquareSize,
-            normalizedY: ConstantsNormalize.HeightToLedSpace(_ledCouncil!.HeightInMetres),
-            widthPixels: dims.width,
-            heightPixels: dims.height,
-            sceneEffectInput: scene.SceneEffectInput);
-
-        var res = await Services.PixelSamplingService.SamplePixelsAsync(
-            "pixel_sampler",
-            scene.ContentFilePath,
-            timestamp: 0.0);
-
-        var pixelDataStruct = res.Pixels;
-        var outputPixelImageData = await this.Services.PixelDataImageProvider.CreateOutputDataImageAsync(pixelDataStruct, ZENLELIN.Helpers.SafeLedCouncil(_ledCouncil));
-
-        var currentTileViewModelUpdate = tileViewModel as SceneTileViewModel;
-        if (currentTileViewModelUpdate != null)
-        {
-            currentTileViewModelUpdate.Voltage = scene.Voltage;
-            // Intensity is normalised by ByteMaxFloat and clamped to 0..1. A Light value equal to
-            // ByteMaxFloat gives 1, and a larger one is held at 1.
-            if (parameters.ContainsKey(SceneEffectInputKeys.Light) && parameters[SceneEffectInputKeys.Light] is float intensity)
-                currentTileViewModelUpdate.Intensity = System.Math.Clamp(intensity / ConstantsBytes.ByteMaxFloat, 0f, 1f);
-        }
-
-        tileViewModel.ImageDataBytes = outputPixelImageData;
-    }
-
-    private async Task AddSceneToCanvasAsync(CanvasViewModel canvasViewModel, ISceneDescription sceneDescription)
-    {
-        if (sceneDescription == null || canvasViewModel == null)
-        {
-            return;
-        }
-
-        try
-        {
-            // Clone the scene to avoid reference the same mutable object across multiple canvases
-            var sceneClone = sceneDescription.Clone();
-            
-            await Task.Delay(ConstantsAnimation.LedMappingCanvasDataLoadDelayMs);
-            
-            var renderingSettings = this.MainWindowViewModel.ApplicationSettingsManager.GetRenderingSettings();
-            var sceneState = ContentDataComposite.CreateSafeDefaultSceneDescription(sceneClone, renderingSettings);
-            
-            // The assignment is posted to the UI thread because this continuation may run
-            // elsewhere after the delay.
-            Dispatcher.UIThread.Post(() =>
-            {
-                this.Services.Dispatcher.Dispatch(new AssignSceneToCanvas(
-                    canvasViewModel.Id,
-                    sceneState));
-            });
-            
-            // Status update
-            var statusMessage = Logging.LedMapping.LedMappingEvents.SceneAddedToCanvasSuccessful(sceneClone.Name);
-            
-            UiLogger?.LogInfo(statusMessage);
-        }
-        catch (Exception ex)
-        {
-            UiLogger?.LogError(Logging.LedMapping.LedMappingEvents.FailedToAddSceneToCanvasWithName(sceneDescription.Name, ex.Message));
-        }
-    }
-
-    private Task RemoveCanvasInternal(CanvasViewModel canvas)
-    {
-        // The canvas is removed first so that FirstOrDefault cannot pick it again as the next
-        // active canvas.
-        Canvases.Remove(canvas);
-        if (ActiveCanvas == canvas)
-        {
-            var nextCanvas = Canvases.FirstOrDefault();
-            if (nextCanvas != null)
-            {
-                SelectCanvas(nextCanvas);
-            }
-            else
-            {
-                ActiveCanvas = null;
-            }
-        }
-
-        // Disposal comes after any reselection, so the canvas is never active while disposed. Its
-        // Name and Id are still read for the log line below.
-        canvas.Dispose();
-        this.RaisePropertyChanged(nameof(CanAddCanvas));
-        this.RaisePropertyChanged(nameof(CanRemoveCanvas));
-        UiLogger?.LogInfo($"Removed canvas '{canvas.Name}' (ID: {canvas.Id})");
-        return Task.CompletedTask;
-    }
 
     public void SelectFixtures(IEnumerable<object> ledPoints)
     {
@@ -731,8 +374,8 @@ namespace RALBENOR.ViewModels
     public Guid[] GetSelectedFixtureCardIds()
     {
         var selected = new List<Guid>();
-        // This reads pp, not Fixtures. Only cards whose presenter is selected are returned.
-        foreach (var item in pp)
+        // This reads _toggleSelectionButtonsBackingList, not Fixtures. Only cards whose presenter is selected are returned.
+        foreach (var item in _toggleSelectionButtonsBackingList)
         {
             if(item is LedFixtureCard { Presenter.IsSelected: true } fc)
                 selected.Add(fc.Presenter.FixtureId);
@@ -916,53 +559,7 @@ namespace RALBENOR.ViewModels
         }
     }
 
-    private async Task ApplyFixturesLogicalGroupMutationAsync(IFixtureLogicalGroupWithPoints group, CancellationToken ct)
-    {
-        try
-        {
-            // Empty fixture ids are dropped and duplicates merged before counting.
-            var fixtureIds = group.Points
-                .Select(p => p.View.PixelData.FixtureId)
-                .Where(f => f != Guid.Empty)
-                .Distinct()
-                .ToList();
-
-            if (fixtureIds.Count == 0)
-            {
-                UiLogger?.LogInfo("No valid fixture instances found in fixture to create group");
-                return;
-            }
-
-            var groupName = $"Fixture Group {DateTime.Now:yyyy-MM-dd HH:mm:ss}";
-
-            await Task.Delay(50, ct);
-            
-            UiLogger?.LogInfo(Logging.LedMapping.LedMappingEvents.FixtureGroupCreated(groupName, fixtureIds.Count));
-        }
-        catch (Exception ex)
-        {
-            UiLogger?.LogError(Logging.LedMapping.LedMappingEvents.FailedToApplyFixtureMutationToGroup(ex.Message));
-        }
-    }
     
-    private async Task ApplyFixtureMutationAsync(object item, CancellationToken ct)
-    {
-        try
-        {
-            if (item is not IFixtureLogicalGroupWithPoints group)
-                return;
-
-            var groupName = $"Fixture Group {DateTime.Now:yyyy-MM-dd HH:mm:ss}";
-
-            await Task.Delay(50, ct);
-            
-            UiLogger?.LogInfo(Logging.LedMapping.LedMappingEvents.FixtureInstanceApplyMutationSuccessful(groupName));
-        }
-        catch (Exception ex)
-        {
-            UiLogger?.LogError(Logging.LedMapping.LedMappingEvents.FailedToApplyFixtureMutationToGroup(ex.Message));
-        }
-    }
 
     private void UngroupSelectedFixtures()
     {
@@ -971,7 +568,7 @@ namespace RALBENOR.ViewModels
         if (selectedGroup is null)
             return;
 
-        MainWindowViewModel.GroupDelete(new(selectedGroup));
+        MainWindowViewModel.GroupDelete(new[] { selectedGroup });
     }
 
     public void UpdateCanUngroupSelectedFixtures()
@@ -1006,43 +603,6 @@ namespace RALBENOR.ViewModels
         return null;
     }
 
-    /// <summary>
-    /// This is async void. Failures are caught and logged here because no caller awaits the task.
-    /// </summary>
-    async void CreateGroupFromPoints(IFixtureLogicalGroupWithPoints group)
-    {
-        try
-        {
-            var fixtureIds = group.Points
-                .Select(p => p.View.PixelData.FixtureId)
-                .Where(f => f != Guid.Empty)
-                .Distinct()
-                .ToArray();
-
-            // A group needs at least two distinct, non-empty fixture ids. Points repeating one
-            // fixture count once.
-            if (fixtureIds.Length < 2)
-            {
-                UiLogger?.LogInfo(Logging.LedMapping.LedMappingEvents.CannotRenameTooFewFixtures(fixtureIds.Length));
-                return;
-            }
-            
-            var fixtureMutation = 
-                ApplyFixtureIdsAsGroupMutationUseCase.Execute(
-                    this.Services!, fixtureIds);
-
-            await Dev.Execute("ApplyFixtureIdsAsGroupMutationUseCase.ExecuteInLedMapping",
-                async () => await fixtureMutation);
-
-            UiLogger?.LogInfo(Logging.LedMapping.LedMappingEvents.FixtureGroupCreated("fixture group", fixtureIds.Length));
-            ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.GroupCreated, "groups", fixtureIds.Length);
-        }
-        catch (Exception ex)
-        {
-            UiLogger?.LogError(Logging.LedMapping.LedMappingEvents.FailedToAddFixtureGroup(ex.Message));
-        }
-    }
-
     private void BeginGroupRename(IFixtureLogicalGroupWithPoints group)
     {
         EditingGroup = group;
@@ -1073,10 +633,10 @@ namespace RALBENOR.ViewModels
         var command = new PropertyChangeCommand<string>(
             $"Rename Group to '{newName}'",
             () => groupViewModel.Name,
-            name => MainWindowViewModel.FixtureGroupRename(new global::h<string>(name), new global::h<Guid>(groupId)),
+            name => groupViewModel.CommitRenameCommand.Execute(name).Subscribe(),
             oldName,
             newName);
-        this.jpx.ExecuteAsync(command);
+        _ = this._commandManager.ExecuteAsync(command);
 
         EditingGroup = null;
         ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.GroupRenamed, "groups");
@@ -1096,10 +656,10 @@ namespace RALBENOR.ViewModels
     {
         try
         {
-            var selectedCards = GetSelectedLedMappedFixtures();
-            if (selectedCards.Length == 0)
+            var selectedCards = GetSelectedLedMappedFixtures().OfType<FixturePresenter>().ToList();
+            if (selectedCards.Count == 0)
             {
-                UiLogger?.LogInfo(Logging.LedMapping.LedMappingEvents.NoFixtureCardsSelected());
+                UiLogger?.LogInfo("No fixture cards selected");
                 return;
             }
 
@@ -1108,7 +668,7 @@ namespace RALBENOR.ViewModels
             {
                 // The ids are gathered in a set, so cards sharing an underlying fixture count once
                 // in the log total.
-                fixtureIds.Add(card.FixtureUnderlyingDataId);
+                fixtureIds.Add(card.FixtureId);
             }
 
             var groupsToDelete = new HashSet<IFixturesLogicalGroupViewModel>();
@@ -1130,22 +690,22 @@ namespace RALBENOR.ViewModels
 
             if (groupsToDelete.Count == 0)
             {
-                UiLogger?.LogInfo(Logging.LedMapping.LedMappingEvents.NoLogicalGroupsFoundForFixtures());
+                UiLogger?.LogInfo("No logical groups found for the selected fixtures");
                 return;
             }
 
             var deletedCount = 0;
             foreach (var group in groupsToDelete)
             {
-                MainWindowViewModel.GroupDelete(new(group));
+                MainWindowViewModel.GroupDelete(new[] { group });
                 deletedCount++;
             }
 
-            UiLogger?.LogInfo(Logging.LedMapping.LedMappingEvents.RemovedLogicalFixtureGroup(deletedCount, fixtureIds.Count));
+            UiLogger?.LogInfo($"Removed {deletedCount} logical fixture group(s) for {fixtureIds.Count} fixture(s)");
         }
         catch (Exception ex)
         {
-            UiLogger?.LogError(Logging.LedMapping.LedMappingEvents.FailedToUngroupFixtures(ex.Message));
+            UiLogger?.LogException(ex);
         }
     }
 }

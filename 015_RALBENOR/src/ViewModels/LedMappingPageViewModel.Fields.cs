@@ -285,4 +285,13 @@ public sealed partial class LedMappingPageViewModel
 
         public void Dispose() => Subscription?.Dispose();
     }
+
+    // Scene and group commands (LedMappingPageViewModel.9.cs).
+    private ICommand _removeSelectedSceneCommand;
+    private ICommand _addGroupCommand;
+    private ICommand _ungroupSelectedFixturesCommand;
+    private ICommand _commitGroupRenameCommand;
+    private ICommand _cancelGroupRenameCommand;
+    private ICommand _deleteFixtureCommand;
+    private ICommand _deleteSelectedCommand;
 }

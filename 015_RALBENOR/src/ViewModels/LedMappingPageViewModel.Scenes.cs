@@ -53,9 +53,10 @@ public sealed partial class LedMappingPageViewModel
     {
         try
         {
-            // Extraction runs on background work. A failure is logged as info and never reaches
+            // The stored or default thumbnail is loaded. A failure is logged as info and never reaches
             // the caller.
-            await Services.BackgroundWork.Run(() => RenderVideoScenePreviewAsync(video, tile)).ConfigureAwait(false);
+            var thumbnail = await _thumbnailStorageService.LoadThumbnailAsync(video).ConfigureAwait(false);
+            await global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => tile.UpdateThumbnail(thumbnail));
         }
         catch (Exception ex)
         {
