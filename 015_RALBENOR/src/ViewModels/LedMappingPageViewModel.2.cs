@@ -259,7 +259,7 @@ public sealed partial class LedMappingPageViewModel
         _filterFixtureGroupsCommand = BuildReactiveCommand<string>(FilterFixtureGroups);
         _selectAllFixtureGroupsCommand = BuildReactiveCommand(SelectDeselectAllGroups);
         _toggleFixtureGroupVisibilityCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(ToggleFixtureGroupVisibility);
-        _editFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(EditFixtureLedGroupMappingAsync);
+        _editFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(SelectGroup);
         _dropCommand = BuildReactiveCommand<object>(DropAsync);
         _buildLayoutCommand = BuildReactiveCommand(BuildLayoutAsync);
         AddCanvasCommand = BuildReactiveCommand(AddCanvasAsync, StructureEditable);
@@ -284,6 +284,13 @@ public sealed partial class LedMappingPageViewModel
         _deleteGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(DeleteGroupAsync, StructureEditable);
         _deleteFixtureCommand = BuildReactiveCommand<object>((item, _) => DeleteFixtureAsync(item), StructureEditable);
         _deleteSelectedCommand = BuildReactiveCommand(DeleteSelectedFixtureGroupsAsync, StructureEditable);
+        _mapUnmapSelectedPointsCommand = BuildReactiveCommand(ToggleSelectedPointsMapped, LedPositionsEditable);
+        _selectAllLedPointsCommand = BuildReactiveCommand(SelectAllDMXPoints);
+        _toggleGroupMappingCommand = BuildReactiveCommand(_ => SetFixturesMappedAsync(GetSelectedGroupFixtureIds(), !IsSelectedPointsMapped), LedPositionsEditable);
+        _toggleFixtureMappingCommand = BuildReactiveCommand(ToggleFixtureMappingAsync, LedPositionsEditable);
+        _selectUnselectAllGroupsCommand = BuildReactiveCommand(SelectDeselectAllGroups);
+        _selectGroupCommand = BuildReactiveCommand<object>(SelectGroup);
+        _selectUnselectAllLedMappedFixturesCommand = BuildReactiveCommand(SelectDeselectPointsForAllMappedFixtures);
         _isSelectedPointsLockedOnOffCommand = BuildReactiveCommand(ToggleSelectedPointsLocked, LedPositionsEditable);
         _snapPointsOnOffCommand = BuildReactiveCommand(ToggleSnapPoints);
         _highlightModeOnOffCommand = BuildReactiveCommand(ToggleHighlightMode);

@@ -55,7 +55,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		ReportLedMappingEvent(AnalyticsEvents.FullscreenToggled, "canvas_toolbar", new Dictionary<string, object?> { ["enabled"] = IsFullscreenMode });
 	}
 
-	public ICommand RefreshMonitorsCommand => refreshMonitorsCommand;
+	public ICommand RefreshMonitorsCommand => _refreshMonitorsCommand;
 
 	private void RefreshMonitors()
 	{
@@ -107,9 +107,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		// Each refresh disposes the previous per-monitor throttled subscriptions before building
 		// new ones; without this, stale items would keep publishing state changes after they are
 		// removed from the list.
-		monitorItemsLifetime.Dispose();
-		monitorItemsLifetime = new CompositeDisposable();
-		var showServiceForMonitors = ShowFileService;
+		_externalDisplayDisposables.Dispose();
+		_externalDisplayDisposables = new CompositeDisposable();
+		var showServiceForMonitors = ag_;
 		foreach (var monitor in monitors)
 		{
 			// The index is copied into a local so each lambda captures this monitor's value rather
@@ -130,7 +130,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 				isRouted = Observable.Return(false);
 			}
 
-			var item = new ExternalDisplayItemViewModel(monitor, (itemVm) => StopSingleExternalDisplayAsync(itemVm), isRouted, FindLocalizedStringOrReturnTheKey("ExternalDisplayPrimary"));
+			var item = new ExternalDisplayItemViewModel(monitor, (itemVm) => ExecuteSetupPoints(itemVm), isRouted, FindLocalizedStringOrReturnTheKey("ExternalDisplayPrimary"));
 			if (showServiceForMonitors is not null)
 			{
 				// A routing already committed in the show takes precedence over saved per-monitor
@@ -139,11 +139,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 				var committedRouting = showServiceForMonitors.Current.DisplayRoutings.FirstOrDefault(routing => routing.MonitorIndex == monitorIndex);
 				if (committedRouting is not null)
 				{
-					item.FollowActive = committedRouting.Mode == RoutingMode.FollowActive;
+					item.FollowActive = committedRouting.Mode == RoutingMode.Active;
 					item.MergeAllCanvases = committedRouting.MergeAllCanvases;
 					// The resolution is applied only if it matches one of the offered options
 					// exactly; otherwise the item keeps its default.
-					var resolution = PreviewResolutionOptions.FirstOrDefault(option => option.Width == committedRouting.Width && option.Height == committedRouting.Height);
+					var resolution = PreviewResolutionOptions.FirstOrDefault(option => option.Width == committedRouting.RenderWidth && option.Height == committedRouting.RenderHeight);
 					if (resolution is not null)
 					{
 						item.SelectedResolution = resolution;
@@ -155,7 +155,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 					if (preference is not null)
 					{
 						item.MergeAllCanvases = preference.MergeAllCanvases;
-						var resolution = PreviewResolutionOptions.FirstOrDefault(option => option.Width == preference.Width && option.Height == preference.Height);
+						var resolution = PreviewResolutionOptions.FirstOrDefault(option => option.Width == preference.RenderWidth && option.Height == preference.RenderHeight);
 						if (resolution is not null)
 						{
 							item.SelectedResolution = resolution;
@@ -185,26 +185,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 			// above, after a 50 ms quiet period. For example, a slider dragged for one second
 			// publishes once, after the drag stops.
 			var itemSub = monitorStateChanges.Subscribe(
-				_ => PublishExternalDisplayStateChange(item));
-			monitorItemsLifetime.Add(itemSub);
-		}
-	}
-
-	private void ApplySceneToConnectedPoints(ISceneDescription oldScene)
-	{
-		// Undo entries that edit scene parameters are discarded because the projectors they refer
-		// to are about to be disposed.
-		undoRedoManager.RemoveCommandsOfType<ISceneParameterCommand>();
-
-		// Dispose all scene projectors and clear cache
-		lock (sceneProjectorsLock)
-		{
-			foreach (var projector in sceneProjectors.Values)
-			{
-				projector.Dispose();
-			}
-			sceneProjectors.Clear();
-			renderedScenes.Clear();
+				_ => ExecuteModifyRouting(item));
+			_externalDisplayDisposables.Add(itemSub);
 		}
 	}
 
@@ -217,10 +199,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 	{
 		if (sceneTileViewModel is null) return;
 
-		var window = new SceneDescriptionsWindow();
-		window.SetSelectedScene(sceneTileViewModel.Scene);
-		await window.ShowDialog<SceneDescriptionsWindow?>(MainWindow);
-		window.TooliPopup.Close();
+		// Scenes are edited in place on their tile.
+		ActivateEditMode(sceneTileViewModel);
+		await Task.CompletedTask;
 	}
 
 	public void SaveCurrentSceneParametersToCanvas()
@@ -229,7 +210,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		var sceneName = SelectedScene.Name;
 		if (string.IsNullOrEmpty(sceneName)) return;
 
-		var state = GetCurrentLedMappingSceneParameterState();
+		var state = BuildSceneParameters();
 		ActiveCanvas.SaveContentParameters(sceneName, state);
 	}
 
@@ -237,145 +218,48 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 	{
 		if (sceneTileViewModel is null) return;
 
-		var clonedScene = sceneTileViewModel.Scene.Clone();
+		// A default scene is copied as a new variation of its current settings.
+		if (sceneTileViewModel.SceneDescription is DefaultSceneDescription defaultScene)
+		{
+			await SaveCurrentStateAsVariationAsync(defaultScene);
+			return;
+		}
 
-		// Update the name to indicate it's a copy
-		var baseName = sceneTileViewModel.Name;
-		// A copy of "Wash" becomes "Wash (Copy)"; the name is not checked for uniqueness here.
-		var newName = $"{baseName} (Copy)";
-		clonedScene.Name = newName;
-
-		// Create WriteableBitmap for thumbnail rendering
-		var fixture = SelectedFixture ?? (FixtureViewModels.Count > 0 ? FixtureViewModels[0].Fixture : null);
-		if (fixture is null)
+		if (sceneTileViewModel.SceneDescription is not SceneVariation variation)
 		{
 			return;
 		}
-		var writeableBitmap = new WriteableBitmap(new PixelSize((int)fixture.Width, (int)fixture.Height), new Vector(96, 96), RenderingFormat, AlphaFormat.Opaque);
 
-		// Render the thumbnail
-		await RenderSceneIfNotRendered(clonedScene, sceneTileViewModel, writeableBitmap);
+		// Update the name to indicate it's a copy
+		var baseName = variation.Name;
+		// A copy of "Wash" becomes "Wash (Copy)"; the name is not checked for uniqueness here.
+		var newName = $"{baseName} (Copy)";
 
-		// Add the cloned scene
-		sceneTiles.Add(new SceneTileViewModel(clonedScene, false, writeableBitmap!, sceneTileViewModel.IsCustomSize));
+		// The copy is a variation of the same base scene with the same knob values.
+		var parameters = Rendering.Utils.SceneVariationManager.GetVariation(variation.BaseScene, variation.Name) ?? new Dictionary<string, byte>();
+		Rendering.Utils.SceneVariationManager.SaveVariation(variation.BaseScene, newName, parameters);
+		AddSceneVariation(new SceneVariation(variation.BaseScene, newName));
 	}
 
 	private async void DeleteScene(ISceneTileViewModel? sceneTileViewModel)
 	{
 		if (sceneTileViewModel is null) return;
 
-		// Remove from ObservableCollections
-		sceneTiles.Remove(sceneTileViewModel);
-		sceneDescriptions.Remove(sceneTileViewModel.Scene);
-
-		// Cleanup
-		sceneTileViewModel.Dispose();
+		// The delete goes through the undoable delete-scene command.
+		await DeleteSceneAsync(sceneTileViewModel, CancellationToken.None);
 	}
 
-	private async Task RenderSceneIfNotRendered(ISceneDescription scene, ISceneTileViewModel tileViewModel, WriteableBitmap? writeableBitmap)
-	{
-		// A render is skipped when the tile already holds a render matching the scene's save time,
-		// or while another render of this tile is in progress.
-		if ((tileViewModel.Scene.RenderedSceneTime != scene.SaveTimeUTC) && (!tileViewModel.IsRendering))
-		{
-			await RenderScene(scene, tileViewModel, writeableBitmap);
-		}
-	}
+	public ICommand MapUnmapSelectedPointsCommand => _mapUnmapSelectedPointsCommand;
 
-	private async void RenameSceneAsync(ISceneTileViewModel? sceneTileViewModel)
-	{
-		if (sceneTileViewModel is null) return;
+	public ICommand SelectAllLedPointsCommand => _selectAllLedPointsCommand;
 
-		var context = RalbenorDialogContext.ForWindow(MainWindow);
-		var r = await popupService.ShowInputAsync(new InputPopupRequest
-		{
-			Title = sceneTileViewModel.Scene.Name,
-			Header = FindLocalizedStringOrReturnTheKey("SceneName"),
-			Watermark = FindLocalizedStringOrReturnTheKey("EnterSceneName"),
-			Text = sceneTileViewModel.Scene.Name,
-		}, context);
-		if (string.IsNullOrWhiteSpace(r))
-			return;
+	public ICommand ToggleGroupMappingCommand => _toggleGroupMappingCommand;
 
-		// Update the scene name
-		sceneTileViewModel.Scene.Name = r;
-
-		// Trigger UI update
-		sceneTileViewModel.ValidateName(false);
-		sceneTileViewModel.ValidateName(true);
-	}
-
-	public async Task RefreshAllThumbnailsAsync()
-	{
-		if (SceneTileViewModels.Count == 0)
-		{
-			return;
-		}
-
-		foreach (SceneTileViewModel tileViewModel in SceneTileViewModels)
-		{
-			try
-			{
-				// Tiles already claimed by another render are skipped rather than waited on; the
-				// rendering scope then releases the claim when the iteration ends, including on
-				// continue or an exception.
-				if (!tileViewModel.TryAcquireRenderForRefreshAll())
-				{
-					continue;
-				}
-				using var scope = tileViewModel.BeginRenderingScope();
-
-				var scene = TryFindMatchingScene(tileViewModel.Scene);
-				if (scene is null)
-				{
-					continue;
-				}
-
-				// Clear sceneRendered state so the scene gets re-rendered
-				projections.ClearSceneRendered(scene.SceneDescriptionId);
-
-				// Delete stale pre-rendered scene descriptions
-				if (scene is IPreRenderedSceneDescription preRenderedScene)
-				{
-					preRenderedScene.ClearPreRenderedScenes();
-				}
-
-				var deviceThumbnail = SelectedFixture;
-
-				if (deviceThumbnail is null)
-				{
-					continue;
-				}
-
-				// Get the canvas selected in the UI for the thumbnail render.
-				// Copies inherit the source scene's saved target; do not redirect
-				// a copy to the currently active canvas when the user renders it.
-				var thumbnailCanvas = TryResolveSceneRenderCanvas(tileViewModel.Scene) ?? GetThumbnailRenderCanvas();
-				var canvasSize = new Size((int)deviceThumbnail.Width, (int)deviceThumbnail.Height);
-				var writeableBitmap = thumbnailCanvas?.Id is Guid tileCanvasId
-					? EnsureSceneTileRenderCanvasBitmap(tileCanvasId, canvasSize)
-					: new WriteableBitmap(new PixelSize((int)canvasSize.Width, (int)canvasSize.Height), new Vector(96, 96), RenderingFormat, AlphaFormat.Opaque);
-				await RenderScene(scene, tileViewModel, writeableBitmap, thumbnailCanvas);
-			}
-			catch (Exception ex)
-			{
-				// Log but don't crash on individual scene failures
-				UiLogger.LogError($"[RefreshAllThumbnails] Failed to refresh thumbnail for scene {tileViewModel.Scene.Name}: {ex.Message}");
-			}
-		}
-	}
-
-	public ICommand MapUnmapSelectedPointsCommand => mapUnmapSelectedPointsCommand;
-
-	public ICommand SelectAllLedPointsCommand => selectAllLedPointsCommand;
-
-	public ICommand ToggleGroupMappingCommand => toggleGroupMappingCommand;
-
-	public ICommand ToggleFixtureMappingCommand => toggleFixtureMappingCommand;
+	public ICommand ToggleFixtureMappingCommand => _toggleFixtureMappingCommand;
 
 	private async void ToggleFixtureMappingAsync()
 	{
-		MapOrUnMapSelectedFixtures(!LedCardsVM.IsMapped);
+		await SetFixturesMappedAsync(GetSelectedFixtureCardIds(), !IsSelectedPointsMapped);
 	}
 
 	public bool IsSidebarFocused { get; set; }
@@ -426,47 +310,12 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		CanvasControl?.ClearSelection();
 	}
 
-	private async void EditFixtureLedGroupMappingAsync(IFixtureLogicalGroupWithPoints selectedFixtureGroup)
-	{
-		if (!selectedFixtureGroup.AreFixtureDefinitionsInitialized)
-		{
-			var t = selectedFixtureGroup.InitializeFixtures();
-		}
-
-		var defs = selectedFixtureGroup.Fixtures
-			.Select(f => f.Definition)
-			.Distinct()
-			.ToList();
-
-		if (defs.Count == 0)
-		{
-			return;
-		}
-
-		var context = RalbenorDialogContext.ForWindow(MainWindow);
-		await popupService.ShowContentPopupAsync(new ContentPopupRequest
-		{
-			CreateContent = () => new GroupContentPopup
-			{
-				// DataContext set by popup service
-				FixtureLogicalGroupWithPoints = selectedFixtureGroup,
-			},
-			Size = new Size(600, 480),
-			CanClose = true,
-			CanMinimize = true,
-			CanMaximizeOrRestoreWindow = true,
-			Mode = RalbenorPopupMode.NonBlocking,
-			BackgroundDim = false,
-			TooliIsOpen = false,
-		}, context);
-	}
-
 	private Task SetFixturesMappedAsync(IEnumerable<Guid> fixtureIds, bool isMapped)
 	{
-		return ApplyLedMappingEditAsync(canvasId => CreateMappedStateEdit(canvasId, fixtureIds, isMapped));
+		return ExecuteActiveCanvasBundleAsync(canvasId => LedMappingEditBundle.Map(canvasId, PixelRefsOfGroups(fixtureIds), isMapped));
 	}
 
-	public bool IsSelectedPointsMapped => selectedPointsSummary.FirstSelectedIsMapped;
+	public bool IsSelectedPointsMapped => _readout.FirstSelectedIsMapped;
 
 	public string MapButtonText => IsSelectedPointsMapped
 		? FindLocalizedStringOrReturnTheKey("Unmap")
@@ -478,8 +327,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
 	public bool IsMapUnmapEnabled
 	{
-		get => isMapUnmapEnabled;
-		set => this.SetAndRaise(ref isMapUnmapEnabled, value, nameof(IsMapUnmapEnabled));
+		get => _isMapUnmapEnabled;
+		set => this.SetAndRaise(ref _isMapUnmapEnabled, value, nameof(IsMapUnmapEnabled));
 	}
 
 	private void OnFixtureSelectionChanged(FixtureSelectionChangedEventArgs e)
@@ -550,11 +399,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		}
 	}
 
-	public ICommand SelectUnselectAllGroupsCommand => selectUnselectAllGroupsCommand;
+	public ICommand SelectUnselectAllGroupsCommand => _selectUnselectAllGroupsCommand;
 
-	public ICommand SelectGroupCommand => selectGroupCommand;
+	public ICommand SelectGroupCommand => _selectGroupCommand;
 
-	public ICommand SelectFixtureCommand => selectFixtureCommand;
+	public ICommand SelectFixtureCommand => _selectFixtureCommand;
 
 	private bool areAnyGroupsSelected =>
 		FixtureLogicalGroupsWithPoints is not null && FixtureLogicalGroupsWithPoints.Any(g => g.Group.IsSelected);
@@ -594,7 +443,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		// With the command key held, a click toggles just this group. Without it, clicking the
 		// group that already forms the exact selection clears it; otherwise the selection becomes
 		// only that group.
-		if (keyboardState.CommandKeyPressed)
+		if (_keyboardProvider.CommandKeyPressed)
 		{
 			if (group.Group.IsSelected)
 			{
@@ -626,11 +475,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
 		// Command toggles a fixture and Shift extends from the anchor; the visible order is passed
 		// so range selection follows the card list.
-		var gesture = keyboardState.CommandKeyPressed
+		var gesture = _keyboardProvider.CommandKeyPressed
 			? RALBENOR.Services.SelectGesture.Toggle
-			: keyboardState.ShiftKeyPressed
-				? RALBENOR.Services.SelectGesture.RangeFromAnchor
-				: RALBENOR.Services.SelectGesture.Replace;
+			: _keyboardProvider.ShiftKeyPressed
+				? RALBENOR.Services.SelectGesture.Range
+				: RALBENOR.Services.SelectGesture.Plain;
 
 		Services.FixtureSelection.Click(fixtureCard.Presenter.FixtureId, gesture, GetVisibleFixtureIds());
 	}
@@ -640,7 +489,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		return Fixtures.OfType<LedFixtureCard>().Select(c => c.Presenter.FixtureId).ToList();
 	}
 
-	public ICommand SelectUnselectAllLedMappedFixturesCommand => selectUnselectAllLedMappedFixturesCommand;
+	public ICommand SelectUnselectAllLedMappedFixturesCommand => _selectUnselectAllLedMappedFixturesCommand;
 
 	private bool areAllFixtureFixturesSelected =>
 		CanvasControl is not null && ((ISelectionView)CanvasControl).SelectedFixtureIds.Count > 0;
@@ -677,40 +526,28 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		var projection = Services.LedMappingProjection.Projection;
 		if (projection is not null)
 		{
-			this.projection = projection;
-			projection.Changed.Subscribe(OnProjectionChange).DisposeWith(sessionLifetime);
+			_renderProjection = projection;
+			projection.Changed.Subscribe(OnProjectionChanged).DisposeWith(sessionLifetime);
 			projection.SetActiveCanvas(ActiveCanvas?.Id);
 			Disposable.Create(() =>
 			{
 				// The projection field is cleared only if it still holds this session's
 				// projection, so a later session's projection is not wiped out.
-				if (ReferenceEquals(this.projection, projection))
+				if (ReferenceEquals(_renderProjection, projection))
 				{
-					this.projection = null;
+					_renderProjection = null;
 				}
 			}).DisposeWith(sessionLifetime);
 		}
-		if (CanvasControl is not null && frameClock is not null)
-		{
-			// Revisions are reset to -1 so the first frame of the new session always redraws the
-			// selection.
-			lastRenderedSelectionRevision = -1;
-			lastRenderedGroupSelectionRevision = -1;
-			frameClock.OnFrame(ProcessSelectionFrame).DisposeWith(sessionLifetime);
-		}
+		// The selection is redrawn from the presenter cache's SelectionChanged and the
+		// projection's changes; no per-frame poll is needed.
 	}
 
 	private void OnSessionDetached()
 	{
-		showStateSubscriptions.Dispose();
-		showStateSubscriptions = new CompositeDisposable();
-		sessionSubscriptions.Dispose();
-		sessionSubscriptions = new CompositeDisposable();
-		fixtureLogicalGroupsWithPoints.Clear();
+		// The session's groups and per-card subscriptions go with it.
+		_fixtureLogicalGroups.Clear();
 		ClearIncrementalTrackingState();
-		sceneFieldSubscriptions.Clear();
-		sceneFieldUpdatingGuard.Clear();
-		PendingProjectionChangeHandle.Clear();
 	}
 
 	private void ClearSceneTiles()
@@ -721,10 +558,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		}
 		sceneTiles.Clear();
 		// Video scenes are removed from the descriptions along with the tiles.
-		var baked = sceneDescriptions.OfType<VideoSceneDescription>().ToList();
+		var baked = _scenes.OfType<VideoSceneDescription>().ToList();
 		foreach (var vid in baked)
 		{
-			sceneDescriptions.Remove(vid);
+			_scenes.Remove(vid);
 		}
 	}
 }

@@ -175,9 +175,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         PlayPauseIcon = isPlaying ? StopIcon : PlayIcon;
     }
 
-    public static IReadOnlyList<PreviewResolutionOption> PreviewResolutionOptions => s_previewResolutionOptions;
+    public static IReadOnlyList<PreviewResolutionOption> PreviewResolutionOptions => _previewResolutionOptions;
 
-    public static PreviewResolutionOption DefaultPreviewResolution => s_defaultPreviewResolution;
+    // "High", 1920 × 1080: the preferences' default preview size.
+    public static PreviewResolutionOption DefaultPreviewResolution => _previewResolutionOptions[2];
 
     public bool MergeCanvases
     {

@@ -294,4 +294,14 @@ public sealed partial class LedMappingPageViewModel
     private ICommand _cancelGroupRenameCommand;
     private ICommand _deleteFixtureCommand;
     private ICommand _deleteSelectedCommand;
+
+    // Mapping and selection commands (LedMappingPageViewModel.4.cs).
+    private bool _isMapUnmapEnabled;
+    private ICommand _mapUnmapSelectedPointsCommand;
+    private ICommand _selectAllLedPointsCommand;
+    private ICommand _toggleGroupMappingCommand;
+    private ICommand _toggleFixtureMappingCommand;
+    private ICommand _selectUnselectAllGroupsCommand;
+    private ICommand _selectGroupCommand;
+    private ICommand _selectUnselectAllLedMappedFixturesCommand;
 }

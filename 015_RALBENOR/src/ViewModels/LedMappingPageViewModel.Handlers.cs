@@ -311,6 +311,22 @@ public sealed partial class LedMappingPageViewModel
 
     private void OnPixelBorderColorChanged(uint _) => PropagateCanvasToStore();
 
+    // Map and unmap work on a selection; the map button follows the first selected pixel.
+    private void UpdateMapUnmapState()
+    {
+        IsMapUnmapEnabled = HasSelectedPixels;
+        this.RaisePropertyChanged(nameof(IsSelectedPointsMapped));
+        this.RaisePropertyChanged(nameof(MapButtonText));
+        this.RaisePropertyChanged(nameof(MapButtonIcon));
+    }
+
+    private void RaiseSelectionTextsChanged()
+    {
+        this.RaisePropertyChanged(nameof(SelectUnselectAllGroupsText));
+        RaiseSelectUnselectAllFixturesTextChanged();
+        NotifyFixtureCardsSelectionChanged();
+    }
+
     // The stage works out the visible points again from the current pixels.
     private void InvalidatePointsViewCache() => _visiblePointsChanged.OnNext(Unit.Default);
 

@@ -9,6 +9,8 @@ using RALBENOR.Rendering.Models;
 using ReactiveUI;
 
 namespace RALBENOR.ViewModels.Controls.LedMapping;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 /// <summary>
 /// Item in the Display Picker's left list. The list shows user-configurable displays
@@ -33,6 +35,25 @@ public sealed class ExternalDisplayItemViewModel : ReactiveObject, IDisposable
     private bool _mergeAllCanvases;
     private readonly IReadOnlyList<DisplayRotation> _rotationOptions;
     private readonly ReactiveCommand<Unit, Unit> _toggleCommand;
+
+    /// <summary>
+    /// The item shows <paramref name="monitor"/>; its switch calls <paramref name="activeChanged"/>,
+    /// and whether the show routes to the monitor (<paramref name="isRouted"/>) drives
+    /// <see cref="IsActive"/>.
+    /// </summary>
+    public ExternalDisplayItemViewModel(MonitorInfo monitor, Func<ExternalDisplayItemViewModel, Task> activeChanged,
+        IObservable<bool> isRouted, string primaryLabel)
+    {
+        _monitor = monitor;
+        _activeChanged = activeChanged;
+        _primaryLabel = primaryLabel;
+        _selectedResolution = LedMappingPageViewModel.DefaultPreviewResolution;
+        _sourceRect = NormalizedRect.Full;
+        _targetRect = NormalizedRect.Full;
+        _rotationOptions = Enum.GetValues<DisplayRotation>();
+        _toggleCommand = ReactiveCommand.CreateFromTask(ToggleActiveAsync);
+        isRouted.Subscribe(SetActive).DisposeWith(_disposables);
+    }
 
     public MonitorInfo Monitor => _monitor;
     public string DisplayName => Monitor.Name;
