@@ -108,7 +108,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         {
             // Only canvas-mode routings that point at a different canvas are rewritten; routings
             // in any other mode, and ones already on this canvas, are kept as they are.
-            if (routing.Mode == RoutingMode.Canvas && routing.CanvasId != sceneId)
+            if (routing.Mode == RoutingMode.Active && routing.CanvasId != sceneId)
             {
                 // Records are copied with the new id, so the routings in the current session state
                 // are never modified in place.
@@ -145,13 +145,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         if (canvasState is null) return [];
 
         var renderCanvasId = (ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId ?? string.Empty;
-        var (scene, sceneParams) = ResolveSceneAndParams(canvasState);
+        var (scene, sceneParams) = ResolveScene(canvasState);
         return
         [
             new LedMappingUpdateData(
                 renderCanvasId,
                 scene?.Name ?? string.Empty,
-                sceneParams,
+                sceneParams ?? new Dictionary<string, byte>(),
                 canvasState)
         ];
     }
@@ -184,7 +184,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                         // source, and the variation name is taken only when the matched scene is a
                         // SceneVariation. The loop then skips the grid and colour updates for this
                         // entry.
-                        SceneDescription = new RhiSceneDescription(scene.Name, variation?.Name, _scenePoints);
+                        SceneDescription = new RhiSceneDescription(scene.Name, variation?.Name, SceneParameters);
                         continue;
                     }
                     else
@@ -238,8 +238,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         var canvasState = RALBENOR.Selectors.ShowSelectors.GetCanvasById(_sessionStore.Current, canvas.Id);
         if (canvasState is null) return;
 
-        var (_, sceneParams) = ResolveSceneAndParams(canvasState);
-        if (sceneParams.Count == 0) return;
+        var (_, sceneParams) = ResolveScene(canvasState);
+        if (sceneParams is null || sceneParams.Count == 0) return;
 
         _canvasManager.ApplySceneParameters(renderCanvasId, sceneParams);
     }
@@ -255,25 +255,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         // thread before any canvas manager reads or surface access.
         global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            // CUDA contexts are thread-affine; activate the cached canvas's context on this UI
-            // thread before any CanvasManager property reads (e.g. canvasVm.SelectedScene) or
-            // ApplyLedMappingUpdatesToUi, which touches the canvas SKSurface. Harmless no-op when
-            // this canvas was just created (activation-on-creation already activated it here).
+            // The canvas becomes the preview's canvas on this UI thread before
+            // ApplyLedMappingUpdatesToUi touches its surface.
             if (_canvasManager is { } mgr)
             {
-                var sel = await mgr.ActivateCanvasAsync(canvasVm.RenderCanvasId);
-                // If activation failed, the previous switch timings are kept unchanged and the
-                // page still applies the updates and switches canvas.
-                if (!sel.ActivationFailed)
-                {
-                    _lastSelectionSwitchOldDevice = sel.OriginDevice;
-                    _lastSelectionSwitchNewDevice = sel.ActivatedDevice;
-                    // Only stamp when a real switch happened (origin resolved); a same-device no-op
-                    // would otherwise leave a zero-duration stamp and a misleading low-number label.
-                    if (sel.OriginDevice is not null)
-                        _lastSelectionSwitchMs = sel.ElapsedMilliseconds;
-                }
+                mgr.SetActiveForPreview(canvasVm.RenderCanvasId);
             }
+            await Task.CompletedTask;
 
             ApplyLedMappingUpdatesToUi(BuildLedMappingUpdatesFromActiveCanvas());
             // ActiveCanvas is assigned only after the updates are applied.
@@ -378,9 +366,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
         try
         {
-            await Services.Dispatcher.DispatchAsync(new ConfigurationMutations.LedMapping.SetLedMappingCanvasName(
-                CanvasId: canvasId,
-                Name: newName));
+            Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.RenameCanvas(canvasId, newName));
+            await Task.CompletedTask;
         }
         catch (Exception ex)
         {
@@ -415,9 +402,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     {
         if (ActiveCanvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvasVm) return;
         var canvasId = canvasVm.Id;
-        Debug.WriteLine($"[LedMappingCanvas] CloseCurrentCanvasAsync: id={canvasId}, isPlaying={IsPlaying}, frames={canvasVm.FrameCount}, canvases={Canvases.Count}");
+        Debug.WriteLine($"[LedMappingCanvas] CloseCurrentCanvasAsync: id={canvasId}, isPlaying={IsPlaying}, canvases={Canvases.Count}");
 
-        await Services.Dispatcher.DispatchAsync(new ConfigurationMutations.LedMapping.RemoveLedMappingCanvas(CanvasId: canvasId));
+        Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.RemoveCanvas(canvasId));
+        await Task.CompletedTask;
 
         // Checked after the awaited removal, so it reflects the list once the mutation has run.
         if (Canvases.Count == 0)
@@ -460,7 +448,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             var list = canvasStates?.ToList() ?? [];
             foreach (var s in list)
             {
-                Debug.WriteLine($"[LedMappingPageVM] load-from-state canvas id={s.Id} scene={s.SelectedSceneName} gridCols={s.GridColumns} gridRows={s.GridRows}");
+                Debug.WriteLine($"[LedMappingPageVM] load-from-state canvas id={s.Id} scene={s.SelectedContentName} gridCols={s.GridColumns} gridRows={s.GridRows}");
             }
 
             await ApplyCanvasLoadAsync(canvasStates, clear);
@@ -468,7 +456,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             Debug.WriteLine($"[LedMappingPageVM] AFTER apply: Canvases count={Canvases.Count}, ActiveCanvas id={(ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.Id.ToString() ?? "null"}");
             foreach (var c in Canvases)
             {
-                string scene = (c as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.SelectedSceneName ?? "null";
+                string scene = (c as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.SelectedContentName ?? "null";
                 Debug.WriteLine($"[LedMappingPageVM]   canvas id={(c as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.Id.ToString() ?? "null"} scene={scene}");
             }
         }
@@ -479,7 +467,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         finally
         {
             // A session save is requested whether or not the load succeeded.
-            TryKickSessionSave();
+            SaveCanvasesToCurrentProgram();
         }
     }
 
@@ -496,7 +484,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         if (_sessionStore is null || _canvasManager is null) return;
 
         var states = canvasStates?.ToList() ?? [];
-        Debug.WriteLine($"[LedMappingPageVM] ApplyCanvasLoad: incoming id='{_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.Id}' scene='{_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.SelectedSceneName}' grid={_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.GridColumns}x{_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.GridRows}");
+        Debug.WriteLine($"[LedMappingPageVM] ApplyCanvasLoad: incoming id='{_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.Id}' scene='{_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.SelectedContentName}' grid={_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.GridColumns}x{_sessionStore.Current.ActiveCanvases.FirstOrDefault()?.GridRows}");
 
         // Canvases with an empty id are excluded from the match set, so when clearing, such states
         // never keep an existing canvas alive.
@@ -517,8 +505,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                         // A failed remove is logged and the loop moves on without advancing. The
                         // same canvas is then checked again, and if it was not removed the loop
                         // can repeat on it.
-                        await Services.Dispatcher.DispatchAsync(
-                            new ConfigurationMutations.LedMapping.RemoveLedMappingCanvas(vm.Id));
+                        Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.RemoveCanvas(vm.Id));
                     }
                     catch (Exception ex)
                     {
@@ -539,7 +526,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             {
                 try
                 {
-                    await EnsureDefaultCanvasesAsync();
+                    await AddCanvasAsync();
                 }
                 catch (Exception ex)
                 {
@@ -556,7 +543,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
         // Apply per-row in incoming order: update existing canvases in place, or dispatch an
         // add for new canvases.
-        RetargetDisplayRoutingsByName(states[0].SelectedSceneName);
+        RetargetDisplayRoutingsByName(states[0].SelectedContentName);
         uint nextCanvasNumber = 1;
 
         foreach (var state in states)
@@ -571,21 +558,19 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             // Names follow the current count; with two canvases shown, the new one defaults to
             // "Canvas 3".
             nextCanvasNumber = (uint)Canvases.Count + 1;
-            ConfigurationMutations.LedMapping.AddLedMappingCanvas addTarget;
+            RALBENOR.Mutations.Show.AddCanvas addTarget;
+            var defaultName = string.IsNullOrEmpty(state.Name) ? $"Canvas {nextCanvasNumber}" : state.Name;
             if (state.Id != Guid.Empty)
             {
-                addTarget = new ConfigurationMutations.LedMapping.AddLedMappingCanvas(
-                    CanvasId: state.Id,
-                    DefaultName: $"Canvas {nextCanvasNumber}");
+                addTarget = new RALBENOR.Mutations.Show.AddCanvas(state with { Name = defaultName });
             }
             else
             {
-                // State has no persisted Id; let the handler mint the id.
-                addTarget = new ConfigurationMutations.LedMapping.AddLedMappingCanvas(
-                    DefaultName: $"Canvas {nextCanvasNumber}");
+                // State has no persisted Id; a new one is minted here.
+                addTarget = new RALBENOR.Mutations.Show.AddCanvas(state with { Id = Guid.NewGuid(), Name = defaultName });
             }
 
-            await Services.Dispatcher.DispatchAsync(addTarget);
+            Services.Dispatcher.Dispatch(addTarget);
 
             // Looked up again after the add completes. If no view model matches yet, the saved
             // state is not applied to it.

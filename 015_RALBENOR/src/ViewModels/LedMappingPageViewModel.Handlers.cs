@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia.Models.LedMapping;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Dialogs;
+
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State;
 using RALBENOR.Models.LedMapping;
@@ -310,6 +311,24 @@ public sealed partial class LedMappingPageViewModel
     }
 
     private void OnPixelBorderColorChanged(uint _) => PropagateCanvasToStore();
+
+    private CanvasViewModel? FindCanvasViewModelForState(CanvasState state) =>
+        Canvases.OfType<CanvasViewModel>().FirstOrDefault(canvas => canvas.Id == state.Id);
+
+    // The saved canvas's name, layout, look and scene are put onto its view model.
+    private static void ApplyStateToCanvasViewModel(CanvasViewModel canvas, CanvasState state)
+    {
+        if (!string.IsNullOrEmpty(state.Name))
+            canvas.Name = state.Name;
+        canvas.Order = state.Order;
+        if (state.LedSquareSize > 0)
+            canvas.LedSquareSize = state.LedSquareSize;
+        canvas.GridColumns = state.GridColumns;
+        canvas.GridRows = state.GridRows;
+        canvas.PreviewOpacity = state.PreviewOpacity;
+        canvas.IsPaused = state.IsPaused;
+        canvas.SelectedContentName = state.SelectedContentName;
+    }
 
     // Map and unmap work on a selection; the map button follows the first selected pixel.
     private void UpdateMapUnmapState()
