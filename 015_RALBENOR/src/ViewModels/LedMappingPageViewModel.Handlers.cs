@@ -312,6 +312,14 @@ public sealed partial class LedMappingPageViewModel
 
     private void OnPixelBorderColorChanged(uint _) => PropagateCanvasToStore();
 
+    // Ungrouping removes the group and keeps its fixtures (from LedMappingPageViewModel.21.cs,
+    // which stays out of the build).
+    private void UngroupFixturesCommonInternal(IFixtureLogicalGroupWithPoints group)
+    {
+        MainWindowViewModel.GroupDelete(new[] { group.Group });
+        ReportLedMappingEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.GroupUngrouped, "groups", null);
+    }
+
     private CanvasViewModel? FindCanvasViewModelForState(CanvasState state) =>
         Canvases.OfType<CanvasViewModel>().FirstOrDefault(canvas => canvas.Id == state.Id);
 
