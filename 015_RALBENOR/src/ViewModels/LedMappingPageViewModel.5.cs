@@ -51,10 +51,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 {
     private void LoadScenesFromShow(IShowViewModel show)
     {
-        foreach (ISceneDescription scene in GetShowSceneDescriptions(show))
+        foreach (ISceneDescription scene in GetVideoScenes(show))
         {
-            _sceneDescriptions.Add(scene);
-            _sceneTiles.Add((ISceneTileViewModel)RegisterSceneTile(CreateSceneTile(scene, null)));
+            _scenes.Add(scene);
+            _sceneTiles.Add(NewSceneTileViewModel(CreateSceneTileViewModel(scene, null)));
         }
     }
 
@@ -63,10 +63,12 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         IReadOnlyCollection<FixtureGroupRecord> groupRecords = Services.FixtureStore.GetAllGroups();
         Dictionary<Guid, IFixturesLogicalGroupViewModel> existingById =
             MainWindowViewModel.FixtureManagerGroups.ToDictionary(group => group.Id);
-        // Group view models are reused by id where they already exist, so selection state on
-        // existing groups survives a rebuild.
+        // Group view models are the fixture manager's, reused by id, so selection state on
+        // existing groups survives a rebuild; a stored group the manager has no view model for yet
+        // is left out until it has one.
         IList<IFixturesLogicalGroupViewModel> groups = groupRecords
-            .Select(record => GetOrCreateLogicalGroupViewModel(record, existingById))
+            .Where(record => existingById.ContainsKey(record.Id))
+            .Select(record => existingById[record.Id])
             .ToList();
 
         // Old selection subscriptions are disposed before new ones are made, so a group dropped
@@ -84,14 +86,14 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         // Groups for which no points can be built come back as null and are dropped here.
         List<FixtureLogicalGroupWithPoints> groupsWithPoints = groups
             .AsEnumerable()
-            .Select(CreateLogicalGroupWithPoints)
+            .Select(group => new FixtureLogicalGroupWithPoints(group, Services.LedPixelStore))
             .ToArray()
             .Where(groupWithPoints => groupWithPoints != null)
             .ToList();
 
         // The collection is replaced as a whole, and the property is raised as well so bindings
         // that read the wrapper refresh too.
-        _fixtureLogicalGroupsWithPoints.ReplaceRange(groupsWithPoints);
+        _fixtureLogicalGroups.ReplaceRange(groupsWithPoints);
         this.RaisePropertyChanged(nameof(FixtureLogicalGroupsWithPoints));
     }
 
@@ -102,8 +104,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
     public IEnumerable<object> GetGroupFixtures(IFixturesLogicalGroupViewModel logicalGroup)
     {
-        return _fixturePresenters
-            .Where(pair => logicalGroup.FixtureIds.Contains(pair.Key))
+        return ledMappedFixtures
+            .Where(pair => logicalGroup.Fixtures.Contains(pair.Key))
             .Select(pair => pair.Value);
     }
 
@@ -314,11 +316,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         LedPixelStore store = Services.LedPixelStore;
         // Without both a layout and a pixel patch there is nothing to read, so the empty readout
         // yields a zero selected count and disables lock and map.
-        _mappingReadout = _ledLayout == null || _pixelPatch == null
+        _readout = _renderProjection == null || _fixturePresenterCache is not ISelectionView selection
             ? MappingReadout.Empty
-            : MappingReadout.Compute(store, _pixelPatch, GetPixelAddress, GetFixtureAddressRange);
+            : MappingReadout.Compute(store, selection, GetPixelIndex, fixtureId => GetFixtureAddressRange(fixtureId));
 
-        bool hasSelection = _mappingReadout.SelectedCount > 0;
+        bool hasSelection = _readout.SelectedCount > 0;
         IsSelectedPointsLockedEnabled = hasSelection;
         IsMapUnmapEnabled = hasSelection;
         this.RaisePropertyChanged(nameof(IsSelectedPointsLocked));
@@ -352,9 +354,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                 option => option.InitialValue == RALBENOR.Models.Enums.ArrangeAsOptions.None);
         }
 
-        ApplyMappingReadout(_mappingReadout);
+        ApplyMappingReadout(_readout);
         UpdateCanUngroupSelectedFixtures();
-        UpdateSelectionDependentCommands();
+        NotifyFixtureCardsSelectionChanged();
         this.RaisePropertyChanged(nameof(SelectUnselectAllFixturesText));
     }
 
@@ -490,9 +492,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     private IReadOnlyList<PixelPosition> GetChangedPixelPositions()
     {
         Guid? canvasId = ActiveCanvas?.Id;
-        if (_ledLayout == null
+        if (_renderProjection == null
             || !canvasId.HasValue
-            || !_ledLayout.CanvasArrays.TryGetValue(canvasId.GetValueOrDefault(), out LedPixelStore canvasArray))
+            || !_renderProjection.CanvasArrays.TryGetValue(canvasId.GetValueOrDefault(), out LedPixelStore canvasArray))
         {
             return Array.Empty<PixelPosition>();
         }
@@ -519,18 +521,18 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         // thread cannot add a subscription in between.
         lock (_fixtureSubscriptionsLock)
         {
-            foreach (FixtureSubscription subscription in _fixtureSubscriptions.Values)
+            foreach (IDisposable subscription in fixtureSubscriptions.Values)
             {
                 subscription.Dispose();
             }
 
-            _fixtureSubscriptions.Clear();
+            fixtureSubscriptions.Clear();
             CaptureSceneParameterValues();
         }
 
         // Presenters and groups are refreshed outside the lock to avoid holding it during view
         // updates.
-        RefreshFixturePresenters();
+        SyncFixturePresenters();
         OnFixturesLogicalGroupsChanged(null);
     }
 

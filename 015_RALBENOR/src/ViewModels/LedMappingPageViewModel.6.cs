@@ -334,7 +334,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         for (var i = 0; i < count; i++)
         {
             // The colours array is indexed the same way as store.Pixels, one entry per pixel.
-            var group = GroupById(pixels[i].FixtureId);
+            var group = FindGroupForFixture(pixels[i].FixtureId);
             colors[i] = GetGroupBorderUint(group, fallback);
         }
 
@@ -384,7 +384,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         // The originating group is excluded because it already holds the colour; null groups are
         // dropped too.
         var targets = FixtureLogicalGroupsWithPoints
-            .Select(static wp => wp.LogicalGroup)
+            .Select(static wp => wp.Group)
             .Where(g => g != null && !ReferenceEquals(g, originatingGroup))
             .ToArray();
 
@@ -470,22 +470,22 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     {
         // Store-restore and scene-library handlers are detached first so no undo, redo or library
         // event can reach the page while it tears down.
-        _commandManager.UndoCompleted -= OnStoreRestored;
-        _sceneLibrary.Added -= OnSceneVariationsAdded;
-        _commandManager.RedoCompleted -= OnStoreRestored;
+        _commandManager.UndoCompleted -= OnCommandHistoryChanged;
+        _sceneVariationLibrary.Added -= AddSceneVariationsFromStore;
+        _commandManager.RedoCompleted -= OnCommandHistoryChanged;
 
         // Render contexts are released before the Rx subscriptions so no subscription callback can
         // render into a disposed context.
         FlushRenderContexts();
 
         // Disconnect Rx subscriptions
-        _disposables.Dispose();
+        Disposables.Dispose();
         _pixelStoreDisposables.Dispose();
         _backgroundOperation?.Dispose();
 
         if (_presenterCache != null)
         {
-            _presenterCache.SelectionChanged -= OnPresenterSelectionChanged;
+            _presenterCache.SelectionChanged -= OnFixtureSelectionChanged;
         }
 
         // Clear out subjects/observables
@@ -520,7 +520,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         {
             var name = knob.Name?.InitialValue;
             if (string.IsNullOrEmpty(name)) continue;
-            dict[name] = ByteValue(knob.Value);
+            dict[name] = NormalizeVariationValue(knob.Value);
         }
 
         // Nothing is sent when no knob has a name.
@@ -559,9 +559,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             }
         }
 
-        // Unmapping is only checked for fixtures tracked in _pixelToFixture; untracked fixtures
+        // Unmapping is only checked for the LED-mapped fixtures the page tracks; untracked fixtures
         // keep whatever flag they had.
-        foreach (var fixtureId in _pixelToFixture.Keys)
+        foreach (var fixtureId in ledMappedFixtures.Keys)
         {
             if (nowMapped.Contains(fixtureId)) continue;
             var fixture = fixtureStore.GetFixture(fixtureId);
@@ -572,7 +572,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         }
 
         if (writes.Count > 0)
-            Services.Dispatcher.Dispatch(new UpdateFixturesBatchMutation(writes), Mutations.IntentSource.State);
+            Services.Dispatcher.Dispatch(new UpdateFixturesBatchMutation(writes), Mutations.IntentSource.System);
     }
 
     public bool IsFixturePositionedInRig(Guid fixtureId)
@@ -593,7 +593,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
         foreach (var mapping in showState.RigLayout.FixtureMappings)
             if (fixtures.Contains(mapping.FixtureInstanceId) &&
-                mapping.LedPoints.Any(point => point.HasValidPosition))
+                mapping.LedPoints.Any(point => point.IsMapped))
                 result.Add(mapping.FixtureInstanceId);
 
         return result;
@@ -631,7 +631,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         if (canvasStates is null) return;
 
         Breadcrumbs.Drop("UI", "LoadCanvases.ResyncFromStore");
-        RALBENOR.Utils.Utils.FireAndForget(LoadCanvasesSerializedAsync(canvasStates));
+        RALBENOR.Utils.Utils.FireAndForget(LoadCanvasesFromStateAsync(canvasStates));
     }
 
     /// <summary>

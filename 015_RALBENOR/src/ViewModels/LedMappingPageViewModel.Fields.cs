@@ -304,4 +304,9 @@ public sealed partial class LedMappingPageViewModel
     private ICommand _selectUnselectAllGroupsCommand;
     private ICommand _selectGroupCommand;
     private ICommand _selectUnselectAllLedMappedFixturesCommand;
+
+    // Grid size limits: the column and row range the grid arranger offers
+    // (PathArrangementViewModel.ColumnRowCountMin/Max).
+    private readonly uint _gridMin = 1;
+    private readonly uint _gridMax = 999;
 }

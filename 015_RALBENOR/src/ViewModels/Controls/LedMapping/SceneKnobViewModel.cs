@@ -402,6 +402,29 @@ public sealed partial class SceneKnobViewModel : ReactiveObject, IDisposable
     /// </summary>
     public bool HasAutomation => HasOscillator || HasAudio || HasDmxRemote;
 
+    /// <summary>
+    /// The knob as it is stored with a canvas's scene: its value and its oscillator, audio and
+    /// DMX-remote settings, under the knob's name (the name the restore looks up).
+    /// </summary>
+    public RALBENOR.Data.Models.State.LedMappingSceneParameterState ToParameterState() => new()
+    {
+        Name = Knob.Name,
+        Value = Value,
+        OscillatorFunc = OscillatorFunc,
+        OscillatorSpeed = OscillatorSpeed,
+        OscillatorAmount = OscillatorAmount,
+        OscillatorPhase = OscillatorPhase,
+        OscillatorShape = OscillatorShape,
+        AudioEnabled = AudioEnabled,
+        AudioBandIndex = AudioBandIndex,
+        AudioLevel = AudioLevel,
+        AudioAttack = AudioAttack,
+        AudioRelease = AudioRelease,
+        DmxRemoteEnabled = DmxRemoteEnabled,
+        DmxRemoteUniverse = DmxRemoteUniverse,
+        DmxRemoteChannel = DmxRemoteChannel,
+    };
+
     /// <summary>Fires PropertyChanged for every typed accessor (FloatValue, IntValue, Vector2Value, etc.).
     /// Called from the Value setter and SetUiValueOnly so all bindings update, regardless of type.
     /// </summary>
