@@ -102,7 +102,10 @@ namespace RALBENOR.ViewModels
             // Layout is computed against the current canvas size, then the resulting positions are
             // written back before the selection rectangle is refreshed to enclose them.
             arranger.Arrange(CanvasBounds.Width, CanvasBounds.Height, indices);
-            await ApplyArrangedPositionsAsync(arranger);
+            // The arranged positions become one undoable move on the active canvas.
+            var moved = GetChangedPixelPositions();
+            if (moved.Count > 0)
+                await ExecuteActiveCanvasBundleAsync(canvasId => LedMappingEditBundle.Move(canvasId, moved));
             SelectionRectangleState.RequestUpdate();
         }
 
@@ -141,17 +144,17 @@ namespace RALBENOR.ViewModels
                 var pixels = Services.LedPixelStore.Pixels;
                 // Positions are read from the store after the drag, so they hold the final dropped
                 // coordinates, one per dragged index.
-                var positions = indices.Select(i => new PixelPosition(pixels[i].X, pixels[i].Y)).ToList();
                 // Refs are built from each origin's first item, an index into the store, and
-                // identify each pixel by fixture id and local index rather than store position.
-                var refs = origins.Select(o => new PixelRef(pixels[o.Item1].FixtureId, pixels[o.Item1].LocalIndex)).ToList();
+                // identify each pixel by fixture id and channel offset rather than store position.
+                var refs = origins.Select(o => new PixelRef(pixels[o.Item1].FixtureId, pixels[o.Item1].ChannelOffset)).ToList();
+                var positions = indices.Select((i, n) => new PixelPosition(refs[n], pixels[i].X, pixels[i].Y)).ToList();
 
                 // All moved pixels go into one bundle so the drag is a single undoable edit.
-                await ApplyEditAsync(sessionId => new LedMappingEditBundle(sessionId, refs, positions));
+                await ExecuteActiveCanvasBundleAsync(canvasId => LedMappingEditBundle.Move(canvasId, positions));
 
                 // Reselects each touched fixture once, since several dragged pixels can share a
                 // fixture.
-                _fixtureSelection?.Select(refs.Select(r => r.FixtureId).Distinct().ToList(), false);
+                _fixturePresenterCache?.Select(refs.Select(r => r.FixtureId).Distinct().ToList(), false);
             }
             catch (Exception ex)
             {
@@ -159,28 +162,18 @@ namespace RALBENOR.ViewModels
             }
         }
 
-        private async Task ApplyToSelectionAsync(object value)
-        {
-            var selection = GetEditableSelection();
-            // An empty selection produces no edit.
-            if (selection.Count <= 0)
-                return;
-
-            await ApplyEditAsync(sessionId => new LedMappingEditBundle(sessionId, selection, value));
-        }
-
         private async Task CommitSceneRenameAsync()
         {
             // A blank or whitespace-only name cancels the rename instead of saving an empty name.
             if (EditingTile == null || string.IsNullOrWhiteSpace(EditingName))
             {
-                CancelSceneRename();
+                DecommissionTileEditor();
                 return;
             }
 
             if (EditingTile.SceneDescription is not SceneVariation variation)
             {
-                CancelSceneRename();
+                DecommissionTileEditor();
                 return;
             }
 
@@ -189,7 +182,7 @@ namespace RALBENOR.ViewModels
             var newName = EditingName.Trim();
             EditingTile = null;
             EditingName = string.Empty;
-            await RenameSceneVariationAsync(variation, newName);
+            await RenameSceneVariationAsync(newName, variation);
         }
 
         private async Task DeleteFixtureAsync(object parameter)
@@ -205,7 +198,7 @@ namespace RALBENOR.ViewModels
                 return;
 
             // Analytics is only tracked once the delete call returns without throwing.
-            await _fixtureService.DeleteFixturesAsync([presenter]).ConfigureAwait(false);
+            await _fixturesViewModel.DeleteFixturesAsync([presenter]).ConfigureAwait(false);
             ReportLedMappingEvent(AnalyticsEvents.FixtureDeleted, "fixtures", null);
         }
 
@@ -222,13 +215,13 @@ namespace RALBENOR.ViewModels
             // analytics event.
             if (fixtures.Count == 0)
             {
-                RemoveEmptyGroup(group);
+                RemoveGroup(group);
                 return;
             }
 
             var otherGroups = allGroups.Where(g => g.Id != group.Id).ToList();
             // A fixture is shared when any other group also contains it.
-            var sharedFixtures = fixtures.Where(f => otherGroups.Any(g => g.Fixtures.Contains(f))).ToList();
+            var sharedFixtures = fixtures.Where(f => otherGroups.Any(g => g.Fixtures.Contains(f.FixtureId))).ToList();
             var exclusiveFixtures = fixtures.Except(sharedFixtures).ToList();
 
             // With no shared fixtures every fixture is deleted without asking.
@@ -271,7 +264,7 @@ namespace RALBENOR.ViewModels
             {
                 deletedCount = fixturesToDelete.Count();
                 // If the fixture delete reports failure the group is kept and no event is tracked.
-                if (!await _fixtureService.DeleteFixturesAsync(fixturesToDelete).ConfigureAwait(false))
+                if (!await _fixturesViewModel.DeleteFixturesAsync(fixturesToDelete).ConfigureAwait(false))
                     return;
             }
 
