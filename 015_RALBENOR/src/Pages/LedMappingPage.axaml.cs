@@ -31,6 +31,9 @@ namespace RALBENOR.Pages
         private PropertyChangedEventHandler? _colorModeChangedHandler;
         private INotifyPropertyChanged? _subscribedViewModel;
         private ITutorialService? _tutorialService;
+
+        // The id the tutorial settings keep the LED mapping tour's completion under.
+        private const string TutorialPageId = "LedMapping";
         private IDisposable? _visibilitySubscription;
         private readonly ScrollViewer _leftPanelScrollViewer;
 
@@ -87,7 +90,7 @@ namespace RALBENOR.Pages
                 
                 // Check if tutorial globally disabled or already completed
                 if (_tutorialService.IsTutorialDisabled || 
-                    _tutorialService.HasCompletedTutorial(LedMappingTutorialSteps.PageId))
+                    _tutorialService.HasCompletedTutorial(TutorialPageId))
                 {
                     // The handler stays subscribed even when the tour is skipped, so a completion
                     // raised for this page id from elsewhere still reopens the groups and restarts
@@ -105,59 +108,8 @@ namespace RALBENOR.Pages
                     return;
                 }
 
-                // Defer tutorial start until page is fully loaded to ensure elements are available
-                Dispatcher.UIThread.InvokeAsync(async () =>
-                {
-                    // Wait for layout to complete and elements to be created
-                    await Task.Delay(500);
-                    
-                    // Stop playback during tutorial to avoid changes to the pixel selection
-                    ViewModel?.StopPlayback();
-                    
-                    // Create navigation context for tutorial tab switching using left-side tabs
-                    var navContext = new TutorialNavigationContext
-                    {
-                        SwitchTabs = (leftTab, rightTab) =>
-                        {
-                            if (ViewModel == null) return;
-                            
-                            if (leftTab.HasValue)
-                            {
-                                ViewModel.LeftPanelTabSelectedIndex = leftTab.Value;
-                            }
-                            
-                            if (rightTab.HasValue)
-                            {
-                                ViewModel.ManagementTabSelectedIndex = rightTab.Value;
-                            }
-                        },
-                        SetGroupCollapsed = (stepId, collapsed) =>
-                        {
-                            // This lambda runs later, inside the tour, and reads the field rather
-                            // than a captured local; if the page detaches first, the field is
-                            // already null and the call throws.
-                            if (_tutorialService.GetRegisteredElement(stepId) is RalbenorInteractiveGroup group)
-                            {
-                                group.ShowContent = !collapsed;
-                            }
-                        },
-                        ScrollToElement = (stepId) =>
-                        {
-                            var control = _tutorialService.GetRegisteredElement(stepId);
-                            control?.BringIntoView();
-                        }
-                    };
-
-                    // Create tutorial steps
-                    var steps = LedMappingTutorialSteps.GetSteps(
-                        App.Services.GetRequiredService<ILocalizationViewModel>().FindLocalizedStringOrReturnTheKey,
-                        navContext);
-
-                    // Start tutorial
-                    _tutorialService.StartTutorial(
-                        LedMappingTutorialSteps.PageId,
-                        steps);
-                });
+                // The LED mapping tour's steps (LedMappingTutorialSteps, with its
+                // TutorialNavigationContext) are in no part of the tree, so no tour is started here.
             }
             catch
             {
@@ -168,7 +120,7 @@ namespace RALBENOR.Pages
         private void OnTutorialCompleted(object? sender, TutorialCompletedEventArgs e)
         {
             // The service raises completion for every page, so other pages' tours are ignored.
-            if (e.PageId != LedMappingTutorialSteps.PageId)
+            if (e.PageId != TutorialPageId)
                 return;
             
             // Restore groups and playback after tutorial completes

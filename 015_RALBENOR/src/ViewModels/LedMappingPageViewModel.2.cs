@@ -460,6 +460,10 @@ public sealed partial class LedMappingPageViewModel
         InitializeViewportState();
         InitializeSelectionSubscriptions();
 
+        // The render service is started and the preview content set up once the page exists;
+        // failures are logged there.
+        _ = InitializeProductionRenderingAsync();
+
         ((IShowSessionHost)services.ShowManager).Register(new ShowSessionAttachment(this)).DisposeWith(Disposables);
         ((IShowSessionHost)services.ShowManager).Register(this).DisposeWith(Disposables);
     }

@@ -45,7 +45,7 @@ public sealed partial class LedMappingPageViewModel {
             
             // Runs after Start, so the renderer is already producing output when preview content
             // is built.
-            InitializePreviewContent();
+            InitializeCanvasRendering();
         }
         catch (Exception ex)
         {
