@@ -69,6 +69,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         IList<IFixturesLogicalGroupViewModel> groups = groupRecords
             .Where(record => existingById.ContainsKey(record.Id))
             .Select(record => existingById[record.Id])
+            .Where(group => string.IsNullOrEmpty(_fixtureGroupFilter)
+                            || group.Name.Contains(_fixtureGroupFilter, StringComparison.CurrentCultureIgnoreCase))
             .ToList();
 
         // Old selection subscriptions are disposed before new ones are made, so a group dropped

@@ -8,16 +8,12 @@ using System.Reactive.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia.Models.LedMapping;
 using RALBENOR.Avalonia.Views.Controls;
-using RALBENOR.Dialogs;
-
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Models.State;
 using RALBENOR.Models.LedMapping;
 using RALBENOR.Mutations.Show;
-using RALBENOR.Services;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using ReactiveUI;
 
@@ -45,10 +41,8 @@ public sealed partial class LedMappingPageViewModel
     }
 
     /// <summary>
-    /// Names of the fixture groups hidden on the stage.
+    /// Text the group list is filtered by; empty shows every group.
     /// </summary>
-    private readonly HashSet<Guid> _hiddenFixtureGroupIds = new();
-
     private string _fixtureGroupFilter = string.Empty;
 
     // Undo and redo change the mapping behind the page, so the page re-reads the active canvas.
@@ -108,7 +102,8 @@ public sealed partial class LedMappingPageViewModel
         var selected = new List<(PixelRef Pixel, double X, double Y)>();
         for (var i = 0; i < store.Count; i++)
         {
-            if (!store.Pixels[i].IsSelected) continue;
+            // Locked selected pixels keep their positions, as in the arrangers.
+            if (!store.Pixels[i].IsSelected || store.Pixels[i].IsLocked) continue;
             selected.Add((new PixelRef(store.Pixels[i].FixtureId, store.Pixels[i].ChannelOffset), store.Pixels[i].X, store.Pixels[i].Y));
         }
 
@@ -167,9 +162,7 @@ public sealed partial class LedMappingPageViewModel
     /// </summary>
     private async Task ExportAsync(CancellationToken cancellationToken)
     {
-        var picker = App.Services.GetService<ISystemFilePicker>();
-        if (picker is null) return;
-        var path = await picker.PickFileToSaveAsync(FindLocalizedStringOrReturnTheKey("Export"), "json", "led-mapping.json");
+        var path = await _dialogManager.ShowSaveFileDialogAsync(FindLocalizedStringOrReturnTheKey("Export"), "json", "led-mapping.json", cancellationToken);
         if (string.IsNullOrEmpty(path)) return;
 
         await using var stream = File.Create(path);
@@ -182,9 +175,7 @@ public sealed partial class LedMappingPageViewModel
     /// </summary>
     private async Task ImportAsync(CancellationToken cancellationToken)
     {
-        var picker = App.Services.GetService<ISystemFilePicker>();
-        if (picker is null) return;
-        var path = await picker.PickFileToOpenAsync(FindLocalizedStringOrReturnTheKey("Import"), "json");
+        var path = await _dialogManager.ShowBrowseFileDialogAsync(FindLocalizedStringOrReturnTheKey("Import"), "json", cancellationToken);
         if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
 
         await using var stream = File.OpenRead(path);
@@ -283,18 +274,26 @@ public sealed partial class LedMappingPageViewModel
         ResetSelectionForLogicalGroupsIfTheirPointsNotSelected();
     }
 
+    // The group list is rebuilt with only the groups whose name holds the filter text.
     private void FilterFixtureGroups(string? filter)
     {
         _fixtureGroupFilter = filter ?? string.Empty;
-        this.RaisePropertyChanged(nameof(FixtureLogicalGroupsWithPoints));
+        OnFixturesLogicalGroupsChanged(null);
     }
 
+    /// <summary>
+    /// A group is shown on the active canvas when its pixels are mapped there: a group with any
+    /// mapped pixel is unmapped, otherwise it is mapped.
+    /// </summary>
     private void ToggleFixtureGroupVisibility(IFixtureLogicalGroupWithPoints group)
     {
         if (group?.Group is null) return;
-        if (!_hiddenFixtureGroupIds.Remove(group.Group.Id))
-            _hiddenFixtureGroupIds.Add(group.Group.Id);
-        _visiblePointsChanged.OnNext(Unit.Default);
+        var fixtureIds = group.Group.Fixtures.ToHashSet();
+        var store = Services.LedPixelStore;
+        var anyMapped = false;
+        for (var i = 0; i < store.Count && !anyMapped; i++)
+            anyMapped = store.Pixels[i].IsMapped && fixtureIds.Contains(store.Pixels[i].FixtureId);
+        _ = SetFixturesMappedAsync(fixtureIds, !anyMapped);
     }
 
     private Task DropAsync(object item, CancellationToken _)
