@@ -263,8 +263,11 @@ public sealed partial class LedMappingPageViewModel
 
     private void DeselectFixture(object? item)
     {
-        if (item is null || !IsLedMappingItemSelected(item)) return;
-        SelectLedMappingItem(item);
+        if (item is null || !IsLedMappingItemSelected(item) || _fixturePresenterCache is null) return;
+        if (item is LedFixtureCard card)
+            _fixturePresenterCache.ToggleSelect(card.Presenter.FixtureId);
+        else if (item is IFixtureLogicalGroupWithPoints group)
+            _fixturePresenterCache.DeselectGroup(group.Group.Id);
     }
 
     private void ClearFixtureGroups()
@@ -296,10 +299,18 @@ public sealed partial class LedMappingPageViewModel
         _ = SetFixturesMappedAsync(fixtureIds, !anyMapped);
     }
 
+    // A fixture card or a group dropped on the stage gets its fixtures mapped on the active canvas.
     private Task DropAsync(object item, CancellationToken _)
     {
         HandleLedMappingDragComplete(item, true);
-        return Task.CompletedTask;
+        IEnumerable<Guid> fixtureIds = item switch
+        {
+            LedFixtureCard card => new[] { card.Presenter.FixtureId },
+            IFixtureLogicalGroupWithPoints group => group.Group.Fixtures,
+            _ => Array.Empty<Guid>(),
+        };
+        var ids = fixtureIds.ToList();
+        return ids.Count == 0 ? Task.CompletedTask : SetFixturesMappedAsync(ids, true);
     }
 
     private Task BuildLayoutAsync(CancellationToken _)
