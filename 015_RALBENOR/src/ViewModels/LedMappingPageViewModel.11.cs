@@ -261,11 +261,11 @@ using System.Reactive.Disposables.Fluent;
         }
 
         /// <summary>
-        /// This method assumes kn is already set and passes the id through unchecked, even when it
+        /// This method assumes _multiCanvasRenderService is already set and passes the id through unchecked, even when it
         /// is empty.
         /// </summary>
         private Task RemoveCanvasRenderingAsync(CanvasViewModel canvas) =>
-            kn.RemoveCanvasRenderingAsync(canvas.RenderCanvasId);
+            _multiCanvasRenderService.RemoveCanvasRenderingAsync(canvas.RenderCanvasId);
 
         private sealed record ProgramSwitchPlan(
             IReadOnlyList<LedFixtureCard> FixtureCards,

@@ -41,7 +41,7 @@ namespace RALBENOR.ViewModels
             if (newName == variation.Name)
                 return true;
 
-            var existingScene = oe.FirstOrDefault(s => s.Name == newName);
+            var existingScene = _scenes.FirstOrDefault(s => s.Name == newName);
             // A name held by another variation _sceneTiles the same base scene does not block the rename;
             // any other scene with that name does.
             if (existingScene != null && !(existingScene is RALBENOR.Avalonia.Models.LedMapping.SceneVariation existingVariation &&
@@ -72,44 +72,44 @@ namespace RALBENOR.ViewModels
             var oldDescription = new RALBENOR.Avalonia.Models.LedMapping.SceneVariation(variation.BaseScene, variation.Name);
             // The thumbnail is moved to the new description before the old entries are removed, so
             // the recreated tile can load it.
-            await kk.RenameThumbnailAsync(oldDescription, renamedDescription).ConfigureAwait(true);
+            await _thumbnailStorageService.RenameThumbnailAsync(oldDescription, renamedDescription).ConfigureAwait(true);
 
             SaveSceneVariations();
             // Selection, tile index and scene index are captured before removal, because the
             // removals change or lose them.
             var wasSelected = ReferenceEquals(SelectedScene, variation);
-            var sceneTileViewModel = og.FirstOrDefault(t => ReferenceEquals(t.SceneDescription, variation));
-            var tileIndex = sceneTileViewModel != null ? og.IndexOf(sceneTileViewModel) : -1;
-            var sceneIndex = oe.IndexOf(variation);
+            var sceneTileViewModel = _sceneTiles.FirstOrDefault(t => ReferenceEquals(t.SceneDescription, variation));
+            var tileIndex = sceneTileViewModel != null ? _sceneTiles.IndexOf(sceneTileViewModel) : -1;
+            var sceneIndex = _scenes.IndexOf(variation);
 
             // The old description is removed rather than edited in place, so observers _sceneTiles the
             // collection see a remove and an insert.
-            oe.Remove(variation);
+            _scenes.Remove(variation);
             if (sceneTileViewModel != null)
             {
-                og.Remove(sceneTileViewModel);
+                _sceneTiles.Remove(sceneTileViewModel);
                 DetachTileEvents(sceneTileViewModel);
                 sceneTileViewModel.Dispose();
             }
             // A variation missing from the list (index -1) is appended instead _sceneTiles inserted.
             if (sceneIndex >= 0)
             {
-                oe.Insert(sceneIndex, renamedDescription);
+                _scenes.Insert(sceneIndex, renamedDescription);
             }
             else
             {
-                oe.Add(renamedDescription);
+                _scenes.Add(renamedDescription);
             }
             // The tile is always recreated, even when no old tile existed, and then goes back to
             // the old tile index or to the end.
             var recreatedTileVm = NewSceneTileViewModel(CreateVariationTileViewModel(renamedDescription, null));
             if (tileIndex >= 0)
             {
-                og.Insert(tileIndex, recreatedTileVm);
+                _sceneTiles.Insert(tileIndex, recreatedTileVm);
             }
             else
             {
-                og.Add(recreatedTileVm);
+                _sceneTiles.Add(recreatedTileVm);
             }
             // Selection is restored on the new tile only when the renamed variation was the
             // selected scene.
@@ -125,13 +125,13 @@ namespace RALBENOR.ViewModels
         {
             try
             {
-                var saved = await kk.SaveThumbnailAsync(description, bitmap).ConfigureAwait(true);
+                var saved = await _thumbnailStorageService.SaveThumbnailAsync(description, bitmap).ConfigureAwait(true);
                 if (!saved)
                 {
                     UiLogger.LogInfo($"? Failed to save thumbnail for scene: {description.Name}");
                     return;
                 }
-                var thumbnail = await kk.LoadThumbnailAsync(description).ConfigureAwait(true);
+                var thumbnail = await _thumbnailStorageService.LoadThumbnailAsync(description).ConfigureAwait(true);
                 if (thumbnail != null)
                 {
                     // The tile update is marshalled to the UI thread.
@@ -155,12 +155,12 @@ namespace RALBENOR.ViewModels
                 UiLogger.LogInfo("Refreshing all scene thumbnails...");
                 foreach (var sceneViewModel in _sceneTiles)
                 {
-                    var thumbnail = await kk.LoadThumbnailAsync(sceneViewModel.SceneDescription).ConfigureAwait(true);
+                    var thumbnail = await _thumbnailStorageService.LoadThumbnailAsync(sceneViewModel.SceneDescription).ConfigureAwait(true);
                     sceneViewModel.UpdateThumbnail(thumbnail);
                 }
-                foreach (var sceneTile in og)
+                foreach (var sceneTile in _sceneTiles)
                 {
-                    var thumbnail = await kk.LoadThumbnailAsync(sceneTile.SceneDescription).ConfigureAwait(true);
+                    var thumbnail = await _thumbnailStorageService.LoadThumbnailAsync(sceneTile.SceneDescription).ConfigureAwait(true);
                     sceneTile.UpdateThumbnail(thumbnail);
                 }
                 UiLogger.LogInfo("Finished refreshing all scene thumbnails");
@@ -184,10 +184,10 @@ namespace RALBENOR.ViewModels
                 UiLogger?.LogInfo("Cannot remove canvas: invalid type");
                 return;
             }
-            if (ag_ == null)
+            if (_store == null)
                 return;
             // Removal goes through the command executor so that it can be undone.
-            var removeCanvasCommand = new RemoveCanvasCommand(canvasViewModel, ag_, Services.Dispatcher, kn, _ledHighlightService, CreateRenderConfiguration, AddCanvasAsync, RemoveCanvasRenderingAsync);
+            var removeCanvasCommand = new RemoveCanvasCommand(canvasViewModel, _store, Services.Dispatcher, _multiCanvasRenderService, _ledHighlightService, CreateRenderConfiguration, AddCanvasAsync, RemoveCanvasRenderingAsync);
             await _commandManager.ExecuteAsync(removeCanvasCommand).ConfigureAwait(true);
         }
         private async Task SuspendRenderingDuringDeferredGraphicsWorkAsync(CancellationToken cancellationToken)
@@ -244,7 +244,7 @@ namespace RALBENOR.ViewModels
                 var bitmap = await (_multiCanvasRenderService?.PreviewOutput?.CaptureCurrentFrameAsync() ?? Task.FromResult<WriteableBitmap?>(null));
                 if (bitmap != null)
                 {
-                    await kk.SaveThumbnailAsync(newVariationDescription, bitmap);
+                    await _thumbnailStorageService.SaveThumbnailAsync(newVariationDescription, bitmap);
                 }
             }
             catch (Exception ex)

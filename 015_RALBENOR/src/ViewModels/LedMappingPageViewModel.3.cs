@@ -75,17 +75,17 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     {
         // Playback needs both the render service and a canvas that already has a render id; if
         // either is missing the call does nothing and the play/pause state stays as it was.
-        if (kn == null) return;
+        if (_multiCanvasRenderService == null) return;
         if (this.ActiveCanvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel lvm || lvm.RenderCanvasId == null) return;
-        kn.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.ManualPlay);
+        _multiCanvasRenderService.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.ManualPlay);
         UpdatePlayPause(isPlaying: true);
     }
 
     public void StopPlayback()
     {
-        if (kn == null) return;
+        if (_multiCanvasRenderService == null) return;
         if (this.ActiveCanvas is not RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel lvm || lvm.RenderCanvasId == null) return;
-        kn.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.ManualPause);
+        _multiCanvasRenderService.SetCanvasPlaybackMode(lvm.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.ManualPause);
         UpdatePlayPause(isPlaying: false);
     }
 
@@ -120,7 +120,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // The _ledMappingContributorRegistered flag allows registration only once; it is set before the posted work runs, so a
         // second call returns early even if the posted work has not yet run.
         if (_ledMappingContributorRegistered) return;
-        RALBENOR.Rendering.Services.IMultiCanvasRenderService? rs = kn;
+        RALBENOR.Rendering.Services.IMultiCanvasRenderService? rs = _multiCanvasRenderService;
         if (rs == null) { UiLogger.LogInfo("EnsureLedMappingContributorRegistered: Render service not ready, skipping"); return; }
         _ledMappingContributorRegistered = true;
         // Background priority defers contributor setup until pending UI work is done. The cast
@@ -139,13 +139,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private void EnsureLedMappingContributorRegistered()
     {
         if (_ledMappingContributorRegistered) return;
-        if (kn == null)
+        if (_multiCanvasRenderService == null)
         {
             UiLogger.LogInfo("EnsureLedMappingContributorRegistered: Render service not ready, skipping");
             return;
         }
         _ledMappingContributorRegistered = true;
-        RALBENOR.Rendering.Services.IMultiCanvasRenderService renderService = kn;
+        RALBENOR.Rendering.Services.IMultiCanvasRenderService renderService = _multiCanvasRenderService;
         Services.MergeInitializationService.InitializeLedMappingContributor(() => renderService.LedMergeEngine);
         UiLogger.LogInfo("EnsureLedMappingContributorRegistered: LED mapping contributor registered (render pipeline ready)");
     }
@@ -157,10 +157,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         RebuildFixtureCards(_fixturePresenterCache.Presenters.Values.ToList<object>());
         OnFixturesLogicalGroupsChanged(null);
 
-        if (kn == null) return;
+        if (_multiCanvasRenderService == null) return;
         string? vRenderCanvasId = (this.ActiveCanvas as RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel)?.RenderCanvasId;
         if (vRenderCanvasId != null)
-            kn.SetActiveForPreview(vRenderCanvasId);
+            _multiCanvasRenderService.SetActiveForPreview(vRenderCanvasId);
         // Any earlier timer is disposed first so repeated activation never stacks preview pollers.
         _previewPollTimer?.Dispose();
         // A 33 ms interval gives about 30 preview refreshes per second. Ticks are marshalled to
@@ -174,7 +174,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         _previewPollTimer = null;
         // Passing null clears both the render preview target and any listener's last frame, so a
         // stale image does not stay on screen.
-        kn?.SetActiveForPreview(null); OnPreviewFrameReady?.Invoke(null);
+        _multiCanvasRenderService?.SetActiveForPreview(null); OnPreviewFrameReady?.Invoke(null);
     }
 
     private void SubscribeGridSizeChanges()
@@ -223,7 +223,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// </summary>
     private Task ExecuteSetupPoints(ExternalDisplayItemViewModel a)
     {
-        IConfigurationStore? vStore = ag_;
+        IConfigurationStore? vStore = _store;
         if (vStore == null)
         {
             UiLogger.LogInfo("[ExternalDisplay] Toggle skipped � ConfigStore not ready.");
@@ -299,7 +299,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     private void ExecuteModifyRouting(ExternalDisplayItemViewModel a)
     {
-        IConfigurationStore? store = ag_;
+        IConfigurationStore? store = _store;
         if (store == null) return;
 
         ImmutableListWithValueSemantics<DisplayRouting> vCurrent = store.Current.DisplayRoutings;
@@ -393,7 +393,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// </summary>
     public bool UseSharedRigLayout
     {
-        get => ag_?.Current.UseSharedRigLayout ?? false;
+        get => _store?.Current.UseSharedRigLayout ?? false;
         set
         {
             // The early return avoids a redundant dispatch and change notification when the stored

@@ -109,7 +109,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 		// removed from the list.
 		_externalDisplayDisposables.Dispose();
 		_externalDisplayDisposables = new CompositeDisposable();
-		var showServiceForMonitors = ag_;
+		var showServiceForMonitors = _store;
 		foreach (var monitor in monitors)
 		{
 			// The index is copied into a local so each lambda captures this monitor's value rather

@@ -39,7 +39,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // If the active canvas has a morph in flight, saved values are restored to the UI only, so
         // the running transition is not disturbed.
         var morphInFlight = !string.IsNullOrEmpty(morphCanvasId) &&
-                            (kn?.IsTransitionInFlight(morphCanvasId!) ?? false);
+                            (_multiCanvasRenderService?.IsTransitionInFlight(morphCanvasId!) ?? false);
 
         Breadcrumbs.Drop(
             "UI",
@@ -346,7 +346,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
     private SceneTileViewModel CreateSceneTileViewModel(Data.Models.LedMapping.ISceneDescription sd, global::Avalonia.Media.Imaging.Bitmap? thumb)
     {
-        var hasUserThumb = kk.HasUserThumbnail(sd);
+        var hasUserThumb = _thumbnailStorageService.HasUserThumbnail(sd);
         var vm = new SceneTileViewModel(sd, OnSceneTileApplyRequested,
             this.WhenAnyValue(x => x.SelectedScene), this.WhenAnyValue(x => x.EditingTile), thumb, hasUserThumb);
         AttachTileEvents(vm);
@@ -377,15 +377,15 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
         foreach (var sceneDesc in GetDefaultShaderScenes())
         {
-            // Every scene is added to oe. Default scenes get tiles in _sceneTiles and variations in og.
-            oe.Add(sceneDesc);
+            // Every scene is added to _scenes. Default scenes get tiles in _sceneTiles and variations in _sceneTiles.
+            _scenes.Add(sceneDesc);
             _sceneTiles.Add(NewSceneTileViewModel(CreateSceneTileViewModel(sceneDesc, null)));
         }
 
         foreach (var sceneDesc in GetSceneVariations())
         {
-            oe.Add(sceneDesc);
-            og.Add(NewSceneTileViewModel(CreateVariationTileViewModel(sceneDesc, null)));
+            _scenes.Add(sceneDesc);
+            _sceneTiles.Add(NewSceneTileViewModel(CreateVariationTileViewModel(sceneDesc, null)));
         }
     }
 
@@ -413,9 +413,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             Rendering.Utils.SceneVariationManager.SaveVariation(sceneType, variation.VariationName,
                 variation.Parameters.ToDictionary(p => p.Name, p => p.Value));
             var sv = new Avalonia.Models.LedMapping.SceneVariation(sceneType, variation.VariationName);
-            oe.Add(sv);
+            _scenes.Add(sv);
             var tile = CreateVariationTileViewModel(sv, null);
-            og.Add(tile);
+            _sceneTiles.Add(tile);
             _ = LoadSceneThumbnailAsync(tile);
         }
     }

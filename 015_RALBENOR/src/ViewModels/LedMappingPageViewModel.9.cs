@@ -158,17 +158,17 @@ namespace RALBENOR.ViewModels
         if (selectedScene != null)
         {
             // Remove from observable collection
-            var sceneToRemove = oe.FirstOrDefault(s => s == selectedScene);
+            var sceneToRemove = _scenes.FirstOrDefault(s => s == selectedScene);
             if (sceneToRemove != null)
             {
-                oe.Remove(sceneToRemove);
+                _scenes.Remove(sceneToRemove);
             }
 
             // Also remove from corresponding tile collection
-            var tileToRemove = og.FirstOrDefault(t => t.SceneDescription == selectedScene);
+            var tileToRemove = _sceneTiles.FirstOrDefault(t => t.SceneDescription == selectedScene);
             if (tileToRemove != null)
             {
-                og.Remove(tileToRemove);
+                _sceneTiles.Remove(tileToRemove);
                 // DetachTileEvents runs before Dispose while the tile is still usable. The same order is used in
                 // AddOrReplaceVideoScene.
                 DetachTileEvents(tileToRemove);
@@ -187,7 +187,7 @@ namespace RALBENOR.ViewModels
             }
 
             // Select the first available scene or null if none remain
-            SelectedScene = oe.FirstOrDefault();
+            SelectedScene = _scenes.FirstOrDefault();
         }
     }
     
@@ -219,7 +219,7 @@ namespace RALBENOR.ViewModels
     private DeleteSceneCommand CreateDeleteSceneCommand(ISceneTileViewModel sceneViewModel)
     {
         return new DeleteSceneCommand(sceneViewModel,
-            oe, og, _sceneTiles, kk,
+            _scenes, _sceneTiles, _sceneTiles, _thumbnailStorageService,
             SaveSceneVariations, SaveVideoScenes,
             AttachTileEvents, DetachTileEvents, RemoveSceneFromCanvases);
     }
@@ -227,12 +227,12 @@ namespace RALBENOR.ViewModels
     internal void RemoveSceneFromCanvases(string str)
     {
         // Without the current show state there are no canvas states to filter.
-        if (ag_ == null) return;
+        if (_store == null) return;
         var affectedCanvases = Canvases.OfType<CanvasViewModel>();
         foreach (var affectedCanvas in affectedCanvases)
         {
             var canvasId = affectedCanvas.Id;
-            var fileCanvasState = ShowSelectors.GetCanvasById(ag_.Current, canvasId);
+            var fileCanvasState = ShowSelectors.GetCanvasById(_store.Current, canvasId);
             if (fileCanvasState == null) continue;
             
             // Only the states that reference the removed scene are dropped. The other states keep
@@ -249,11 +249,11 @@ namespace RALBENOR.ViewModels
 
     private void AddSceneVariation(SceneVariation sceneVariation)
     {
-        oe.Add(sceneVariation);
+        _scenes.Add(sceneVariation);
         
         SelectedScene = sceneVariation;
 
-        og.Add(NewSceneTileViewModel(CreateVariationTileViewModel(sceneVariation, null)));
+        _sceneTiles.Add(NewSceneTileViewModel(CreateVariationTileViewModel(sceneVariation, null)));
         SaveSceneVariations();
     }
 
@@ -261,17 +261,17 @@ namespace RALBENOR.ViewModels
     {
         // Only video scenes take part in matching by name. A variation or default scene with the
         // same name never counts as a match.
-        var existingScene = oe.FirstOrDefault(scene => scene.Name == videoScene.Name && scene is VideoSceneDescription);
+        var existingScene = _scenes.FirstOrDefault(scene => scene.Name == videoScene.Name && scene is VideoSceneDescription);
 
         if (existingScene != null)
         {
-            var existingVideoScene = oe.OfType<VideoSceneDescription>().FirstOrDefault(v => v.Name == videoScene.Name);
+            var existingVideoScene = _scenes.OfType<VideoSceneDescription>().FirstOrDefault(v => v.Name == videoScene.Name);
             if (existingVideoScene != null)
             {
                 // Replacing in place keeps the scene's position in the list and in the tile
                 // collection.
-                var index = oe.IndexOf(existingVideoScene);
-                oe[index] = videoScene;
+                var index = _scenes.IndexOf(existingVideoScene);
+                _scenes[index] = videoScene;
                 SelectedScene = videoScene;
                 
                 var existingTileViewModel = _sceneTiles.FirstOrDefault(vm => vm.SceneDescription.Name == videoScene.Name);
@@ -288,7 +288,7 @@ namespace RALBENOR.ViewModels
         }
         else
         {
-            oe.Add(videoScene);
+            _scenes.Add(videoScene);
             SelectedScene = videoScene;
 
             var tileViewModel = NewSceneTileViewModel(CreateSceneTileViewModel(videoScene, null));

@@ -47,13 +47,11 @@ public sealed partial class LedMappingPageViewModel
     private IMultiCanvasRenderService _renderingController => _multiCanvasRenderService;
     private IMultiCanvasRenderService _renderEngine => _multiCanvasRenderService;
     private IMultiCanvasRenderService multiCanvasRenderService => _multiCanvasRenderService;
-    private IMultiCanvasRenderService kn => _multiCanvasRenderService;
 
     // The show's configuration store.
     private IConfigurationStore _store => Services.ConfigurationStore;
     private IConfigurationStore _sessionStore => Services.ConfigurationStore;
     private IConfigurationStore _showSessionStore => Services.ConfigurationStore;
-    private IConfigurationStore ag_ => Services.ConfigurationStore;
 
     // The undoable command manager.
     private ICommandManager _commandOrchestrator => _commandManager;
@@ -68,7 +66,6 @@ public sealed partial class LedMappingPageViewModel
     private IFixturePresenterCache CanvasControl => _fixturePresenterCache;
 
     // Scene thumbnails on disk.
-    private IThumbnailStorageService kk => _thumbnailStorageService;
     private IThumbnailStorageService _sceneThumbnailProvider => _thumbnailStorageService;
 
     /// <summary>
@@ -76,11 +73,8 @@ public sealed partial class LedMappingPageViewModel
     /// </summary>
     private readonly Dictionary<Guid, FixturePresenter> ledMappedFixtures = new();
 
-    private ObservableCollection<ICanvasViewModel> kq => _canvases;
 
     // The scene library and its tiles.
-    private ObservableCollection<ISceneDescription> oe => _scenes;
-    private ObservableCollection<ISceneTileViewModel> og => _sceneTiles;
     private ObservableCollection<ISceneTileViewModel> sceneTiles => _sceneTiles;
 
     private IRalbenorAssistant _ralbenorAssistant

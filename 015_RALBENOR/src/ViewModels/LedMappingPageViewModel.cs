@@ -232,7 +232,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private bool _isLoadingLayout;
 
     public bool ArePositionsLocked => _arePositionsLocked;
-    public ObservableCollection<ICanvasViewModel> Canvases => kq;
+    public ObservableCollection<ICanvasViewModel> Canvases => _canvases;
     public ICanvasViewModel ActiveCanvas
     {
         get => _activeCanvas;
