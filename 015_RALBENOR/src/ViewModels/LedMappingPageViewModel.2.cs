@@ -267,7 +267,7 @@ public sealed partial class LedMappingPageViewModel
         fixtureReloadCommand = BuildReactiveCommand(_ => ResetOnUiThreadAsync());
         selectFixturesCommand = BuildReactiveCommand<IEnumerable<object>>(SelectFixtures);
         _addStripCommand = BuildReactiveCommand(OpenAddStripDialogAsync, StructureEditable);
-        _restartLicenseTimerCommand = BuildReactiveCommand(SuspendRenderingDuringDeferredGraphicsWorkAsync);
+        _restartLicenseTimerCommand = BuildReactiveCommand(RestartLicenseTimer);
         _addVideoSceneCommand = BuildReactiveCommand(OnAddVideoSceneRequested);
         _editSelectedSceneCommand = BuildReactiveCommand(EditSelectedSceneAsync);
         _saveAsVariationCommand = BuildReactiveCommand(SaveSceneAs);

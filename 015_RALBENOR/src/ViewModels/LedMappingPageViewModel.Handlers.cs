@@ -410,6 +410,12 @@ public sealed partial class LedMappingPageViewModel
     }
 
     /// <summary>
+    /// The licence timer runs apart from the command, so the command is free again at once and a
+    /// restart while the timer waits cancels that wait and starts a new one.
+    /// </summary>
+    private void RestartLicenseTimer() => _ = SuspendRenderingDuringDeferredGraphicsWorkAsync(CancellationToken.None);
+
+    /// <summary>
     /// When the licence timer runs out, playback stops and the user is told; on acknowledging,
     /// the timer starts again and playback resumes (the licence limit dialog's Stop and Continue).
     /// </summary>
