@@ -26,7 +26,6 @@ using RALBENOR.Rendering.Utils;
 using RALBENOR.ViewModels.Show;
 using RalvoVo.Contracts.Analytics;
 using ReactiveUI;
-using VideoSourceFactory = RALBENOR.Audio.Analysis.LiveData.VideoSourceFactory;
 
 namespace RALBENOR.ViewModels
 {
@@ -42,13 +41,13 @@ namespace RALBENOR.ViewModels
             if (newName == variation.Name)
                 return true;
 
-            var existingScene = oe.FirstOrDefault(s => s.Name == newName);
-            // A name held by another variation of the same base scene does not block the rename;
+            var existingScene = _scenes.FirstOrDefault(s => s.Name == newName);
+            // A name held by another variation _sceneTiles the same base scene does not block the rename;
             // any other scene with that name does.
             if (existingScene != null && !(existingScene is RALBENOR.Avalonia.Models.LedMapping.SceneVariation existingVariation &&
                 existingVariation.BaseScene == variation.BaseScene))
             {
-                await jq.ShowNotificationAsync(
+                await _dialogManager.ShowNotificationAsync(
                     FindLocalizedStringOrReturnTheKey("LedRenameFailedTitle"),
                     string.Format(System.Globalization.CultureInfo.CurrentCulture, FindLocalizedStringOrReturnTheKey("LedRenameDuplicateMessage"), newName),
                     CancellationToken.None).ConfigureAwait(true);
@@ -59,58 +58,58 @@ namespace RALBENOR.ViewModels
             // The renamed entry is looked up again by name rather than trusted from the call, and
             // a default result (null Variation) is treated as a failed rename.
             var renamed = SceneVariationManager.GetAllVariations()
-                .FirstOrDefault(v => v.Variation == newName);
-            if (renamed.Variation == null)
+                .FirstOrDefault(v => v.variationName == newName);
+            if (renamed.variationName == null)
             {
-                await jq.ShowNotificationAsync(
+                await _dialogManager.ShowNotificationAsync(
                     FindLocalizedStringOrReturnTheKey("LedRenameFailedTitle"),
                     FindLocalizedStringOrReturnTheKey("LedRenameVariationFailedMessage"),
                     CancellationToken.None).ConfigureAwait(true);
                 return false;
             }
 
-            var renamedDescription = new RALBENOR.Avalonia.Models.LedMapping.SceneVariation(renamed.SceneType, renamed.Variation);
+            var renamedDescription = new RALBENOR.Avalonia.Models.LedMapping.SceneVariation(renamed.sceneType, renamed.variationName);
             var oldDescription = new RALBENOR.Avalonia.Models.LedMapping.SceneVariation(variation.BaseScene, variation.Name);
             // The thumbnail is moved to the new description before the old entries are removed, so
             // the recreated tile can load it.
-            await kk.RenameThumbnailAsync(oldDescription, renamedDescription).ConfigureAwait(true);
+            await _thumbnailStorageService.RenameThumbnailAsync(oldDescription, renamedDescription).ConfigureAwait(true);
 
             SaveSceneVariations();
             // Selection, tile index and scene index are captured before removal, because the
             // removals change or lose them.
             var wasSelected = ReferenceEquals(SelectedScene, variation);
-            var sceneTileViewModel = og.FirstOrDefault(t => ReferenceEquals(t.SceneDescription, variation));
-            var tileIndex = sceneTileViewModel != null ? og.IndexOf(sceneTileViewModel) : -1;
-            var sceneIndex = oe.IndexOf(variation);
+            var sceneTileViewModel = _sceneTiles.FirstOrDefault(t => ReferenceEquals(t.SceneDescription, variation));
+            var tileIndex = sceneTileViewModel != null ? _sceneTiles.IndexOf(sceneTileViewModel) : -1;
+            var sceneIndex = _scenes.IndexOf(variation);
 
-            // The old description is removed rather than edited in place, so observers of the
+            // The old description is removed rather than edited in place, so observers _sceneTiles the
             // collection see a remove and an insert.
-            oe.Remove(variation);
+            _scenes.Remove(variation);
             if (sceneTileViewModel != null)
             {
-                og.Remove(sceneTileViewModel);
-                cx(sceneTileViewModel);
+                _sceneTiles.Remove(sceneTileViewModel);
+                DetachTileEvents(sceneTileViewModel);
                 sceneTileViewModel.Dispose();
             }
-            // A variation missing from the list (index -1) is appended instead of inserted.
+            // A variation missing from the list (index -1) is appended instead _sceneTiles inserted.
             if (sceneIndex >= 0)
             {
-                oe.Insert(sceneIndex, renamedDescription);
+                _scenes.Insert(sceneIndex, renamedDescription);
             }
             else
             {
-                oe.Add(renamedDescription);
+                _scenes.Add(renamedDescription);
             }
             // The tile is always recreated, even when no old tile existed, and then goes back to
             // the old tile index or to the end.
-            var recreatedTileVm = df(cy(renamedDescription));
+            var recreatedTileVm = NewSceneTileViewModel(CreateVariationTileViewModel(renamedDescription, null));
             if (tileIndex >= 0)
             {
-                og.Insert(tileIndex, recreatedTileVm);
+                _sceneTiles.Insert(tileIndex, recreatedTileVm);
             }
             else
             {
-                og.Add(recreatedTileVm);
+                _sceneTiles.Add(recreatedTileVm);
             }
             // Selection is restored on the new tile only when the renamed variation was the
             // selected scene.
@@ -126,13 +125,13 @@ namespace RALBENOR.ViewModels
         {
             try
             {
-                var saved = await kk.SaveThumbnailAsync(description, bitmap).ConfigureAwait(true);
+                var saved = await _thumbnailStorageService.SaveThumbnailAsync(description, bitmap).ConfigureAwait(true);
                 if (!saved)
                 {
                     UiLogger.LogInfo($"? Failed to save thumbnail for scene: {description.Name}");
                     return;
                 }
-                var thumbnail = await kk.LoadThumbnailAsync(description).ConfigureAwait(true);
+                var thumbnail = await _thumbnailStorageService.LoadThumbnailAsync(description).ConfigureAwait(true);
                 if (thumbnail != null)
                 {
                     // The tile update is marshalled to the UI thread.
@@ -147,21 +146,21 @@ namespace RALBENOR.ViewModels
         }
         /// <summary>
         /// Thumbnails load one at a time, first for the scene list and then for the tiles. An
-        /// exception stops the rest of the refresh and is only logged.
+        /// exception stops the rest _sceneTiles the refresh and is only logged.
         /// </summary>
         private async Task RefreshAllSceneThumbnailsAsync()
         {
             try
             {
                 UiLogger.LogInfo("Refreshing all scene thumbnails...");
-                foreach (var sceneViewModel in of)
+                foreach (var sceneViewModel in _sceneTiles)
                 {
-                    var thumbnail = await kk.LoadThumbnailAsync(sceneViewModel.SceneDescription).ConfigureAwait(true);
+                    var thumbnail = await _thumbnailStorageService.LoadThumbnailAsync(sceneViewModel.SceneDescription).ConfigureAwait(true);
                     sceneViewModel.UpdateThumbnail(thumbnail);
                 }
-                foreach (var sceneTile in og)
+                foreach (var sceneTile in _sceneTiles)
                 {
-                    var thumbnail = await kk.LoadThumbnailAsync(sceneTile.SceneDescription).ConfigureAwait(true);
+                    var thumbnail = await _thumbnailStorageService.LoadThumbnailAsync(sceneTile.SceneDescription).ConfigureAwait(true);
                     sceneTile.UpdateThumbnail(thumbnail);
                 }
                 UiLogger.LogInfo("Finished refreshing all scene thumbnails");
@@ -172,7 +171,7 @@ namespace RALBENOR.ViewModels
             }
         }
 
-        private async Task RemoveCanvasAsync(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel canvas)
+        public async Task RemoveCanvasAsync(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel canvas)
         {
             // At least one canvas always remains.
             if (Canvases.Count <= 1)
@@ -185,19 +184,19 @@ namespace RALBENOR.ViewModels
                 UiLogger?.LogInfo("Cannot remove canvas: invalid type");
                 return;
             }
-            if (ag_ == null)
+            if (_store == null)
                 return;
             // Removal goes through the command executor so that it can be undone.
-            var removeCanvasCommand = new RemoveCanvasCommand(canvasViewModel, ag_, Services.Dispatcher, kn, kp, aw, eq, er);
-            await jpx.ExecuteAsync(removeCanvasCommand).ConfigureAwait(true);
+            var removeCanvasCommand = new RemoveCanvasCommand(canvasViewModel, _store, Services.Dispatcher, _multiCanvasRenderService, _ledHighlightService, CreateRenderConfiguration, AddCanvasAsync, RemoveCanvasRenderingAsync);
+            await _commandManager.ExecuteAsync(removeCanvasCommand).ConfigureAwait(true);
         }
         private async Task SuspendRenderingDuringDeferredGraphicsWorkAsync(CancellationToken cancellationToken)
         {
             // Cancelling the previous source ends any earlier pending delay before a new one
             // starts, so only the latest call can reach Continue.
-            qb.Cancel();
-            qb = new CancellationTokenSource();
-            var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, qb.Token).Token;
+            _licenseTimerCts.Cancel();
+            _licenseTimerCts = new CancellationTokenSource();
+            var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _licenseTimerCts.Token).Token;
             var ledMappingTimeout = Services.LicenseGate.LedMappingTimeout;
             // TimeSpan.MaxValue means the licence sets no time limit, so no delay is scheduled.
             // Otherwise Continue runs after the licence timeout, unless either token is cancelled
@@ -205,17 +204,7 @@ namespace RALBENOR.ViewModels
             if (ledMappingTimeout != TimeSpan.MaxValue)
             {
                 await TimingProvider.DelayAsync(ledMappingTimeout, linkedCancellationToken).ConfigureAwait(true);
-                jw.Continue();
-            }
-        }
-        private async Task EnsureDefaultSceneParameterSetAsync(CancellationToken cancellationToken)
-        {
-            // Only a default scene that has at least one parameter gets a parameter set.
-            if (SelectedScene is RALBENOR.Avalonia.Models.LedMapping.DefaultSceneDescription defaultScene &&
-                SceneParameters != null &&
-                SceneParameters.Any())
-            {
-                await dw(defaultScene, cancellationToken).ConfigureAwait(true);
+                await ShowLedMappingLicenseLimitAsync();
             }
         }
 
@@ -240,8 +229,8 @@ namespace RALBENOR.ViewModels
                     var knobVm = parameter.Value;
                     if (knobVm == null) continue;
                     // Knob values are keyed by the knob name's InitialValue and converted to a
-                    // byte by cp. When two knobs share a key, the later one wins.
-                    parameterValues[knobVm.Name.InitialValue] = cp(knobVm.Value);
+                    // byte by NormalizeVariationValue. When two knobs share a key, the later one wins.
+                    parameterValues[knobVm.Name.InitialValue] = NormalizeVariationValue(knobVm.Value);
                 }
             }
             SceneVariationManager.SaveVariation(baseScene.SceneType, variationName, parameterValues);
@@ -252,20 +241,20 @@ namespace RALBENOR.ViewModels
                 // or save failure is only logged, so the variation is still added without a
                 // thumbnail.
                 await Task.Delay(TimeSpan.FromMilliseconds(200), Services.Clock);
-                var bitmap = await km.CaptureCurrentFrameAsync();
+                var bitmap = await (_multiCanvasRenderService?.PreviewOutput?.CaptureCurrentFrameAsync() ?? Task.FromResult<WriteableBitmap?>(null));
                 if (bitmap != null)
                 {
-                    await kk.SaveThumbnailAsync(newVariationDescription, bitmap);
+                    await _thumbnailStorageService.SaveThumbnailAsync(newVariationDescription, bitmap);
                 }
             }
             catch (Exception ex)
             {
                 UiLogger.LogException(ex);
             }
-            dx(newVariationDescription);
+            AddSceneVariation(newVariationDescription);
             // Switches the scene selection view to tab index 1.
             SceneSelectionTabIndex = 1;
-            fg(AnalyticsEvents.SceneSavedAsVariation, "scene_selection", new Dictionary<string, object>
+            ReportLedMappingEvent(AnalyticsEvents.SceneSavedAsVariation, "scene_selection", new Dictionary<string, object>
             {
                 ["source_scene_type"] = baseScene.SceneType.ToString()
             });

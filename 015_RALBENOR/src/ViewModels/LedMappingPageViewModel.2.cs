@@ -8,6 +8,7 @@ using CommunityToolkit.Diagnostics;
 using RALBENOR.Avalonia.Utils;
 using RALBENOR.Commands.Core;
 using RALBENOR.Data;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Data.Models.LedMapping;
 using RALBENOR.Data.Services;
 using RALBENOR.Models;
@@ -24,6 +25,8 @@ using ReactiveUI;
 using ReactiveUI.SourceGenerators;
 
 namespace RALBENOR.ViewModels;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 public sealed partial class LedMappingPageViewModel
     : RalbenorBaseViewModel, ILedMappingPageViewModel, IAddStripAssistant, IGroupMultiSelectActions, IShowSessionParticipant
@@ -32,7 +35,6 @@ public sealed partial class LedMappingPageViewModel
     private long _readoutGeneration = -1;
     private int _latestSceneParameterUpdateRequest = -1;
     private readonly Dictionary<SceneKnobViewModel, object> _sceneParameterOldValues = new();
-    private readonly Dictionary<SceneKnobViewModel, RenderParameterState> _handleStates = new();
     private readonly object _handleSnapshotSyncLock = new();
     private readonly Subject<Unit> _sceneParametersUpdateTrigger = new();
     private readonly ObservableCollection<ICanvasViewModel> _canvases = [];
@@ -106,7 +108,7 @@ public sealed partial class LedMappingPageViewModel
         // Throws ArgumentNullException when the main window view model is missing, before any
         // member is read from it.
         Guard.IsNotNull(mainWindowViewModel, nameof(mainWindowViewModel));
-        this.mainWindowViewModel = mainWindowViewModel;
+        _mainWindowViewModel = mainWindowViewModel;
         _sceneParameterSelectorUtil = new LedMappingSceneParameterSelector();
         _sceneStateConverter = new LedMappingSceneStateConverter();
         _ledMappingAssistant =
@@ -130,7 +132,7 @@ public sealed partial class LedMappingPageViewModel
         SelectionManager = services.LedMappingSelectionAdapter;
         _thumbnailStorageService = services.ThumbnailStorageService;
         _sceneVariationLibrary = services.SceneVariationLibrary;
-        _sceneVariationLibrary.Added += OnSceneVariationLibraryAdded;
+        _sceneVariationLibrary.Added += AddSceneVariationsFromStore;
         _previewCaptureService = services.PreviewCaptureService;
 
         // Switch keeps only the newest ProgramViewModel's SelectedProgram stream, so a replaced
@@ -138,10 +140,10 @@ public sealed partial class LedMappingPageViewModel
         // thread.
         mainWindowViewModel.WhenAnyValue(x => x.ProgramViewModel)
             .WhereNotNull()
-            .Select(x => x.WhenAnyValue(o => o.SelectedProgram))
+            .Select(x => x.WhenAnyValue(o => o.SelectedBank!.SelectedProgram))
             .Switch()
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnSelectedProgramChanged)
+            .Subscribe(OnRoutingProgramChanged)
             .DisposeWith(Disposables);
 
         // Follows the SelectedProgram object's own PropertyChanged, not the selection itself. The
@@ -151,7 +153,7 @@ public sealed partial class LedMappingPageViewModel
         // program is selected again. Only changes named SelectedProgram get through.
         mainWindowViewModel.WhenAnyValue(x => x.ProgramViewModel)
             .WhereNotNull()
-            .Select(x => x.WhenAnyValue(o => o.SelectedProgram))
+            .Select(x => x.WhenAnyValue(o => o.SelectedBank!.SelectedProgram))
             .Switch()
             .Select(program => program is null
                 ? Observable.Empty<PropertyChangedEventArgs>()
@@ -159,9 +161,9 @@ public sealed partial class LedMappingPageViewModel
                     h => program.PropertyChanged += h,
                     h => program.PropertyChanged -= h).Select(e => e.EventArgs))
             .Switch()
-            .Where(pc => pc != null && pc.PropertyName == nameof(IProgramViewModel.SelectedProgram))
+            .Where(pc => pc != null && pc.PropertyName == nameof(IProgramViewModel.FadeIn))
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnSelectedProgramPropertyChanged)
+            .Subscribe(OnRoutingProgramPropertyChanged)
             .DisposeWith(Disposables);
 
         // Skip(1) drops the value WhenAnyValue emits on subscribe, so only real switches reach
@@ -175,8 +177,8 @@ public sealed partial class LedMappingPageViewModel
 
         Services.ModeService.WorkingReverted
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Where(ShouldHandleWorkingRevert)
-            .Subscribe(OnWorkingReverted)
+            .Where(ShowRestore)
+            .Subscribe(OnShowRestore)
             .DisposeWith(Disposables);
 
         // Fixtures is a read-only view over this backing list. Changes must go through the backing
@@ -193,16 +195,21 @@ public sealed partial class LedMappingPageViewModel
         _allSceneTilesReadOnly = new ReadOnlyObservableCollection<ISceneTileViewModel>(_allSceneTiles);
         _filteredSceneTilesReadOnly = new ReadOnlyObservableCollection<ISceneTileViewModel>(_filteredSceneTiles);
         _pinnedSceneTilesReadOnly = new ReadOnlyObservableCollection<ISceneTileViewModel>(_pinnedSceneTiles);
+        // The other pieces name the loaded scenes and all tiles _scenes and _sceneTiles.
+        _scenes = _loadedScenes;
+        _sceneTiles = _allSceneTiles;
 
         InitializeObservableCollections();
+        // Default shader scenes and saved variations get their tiles.
+        SetupCommands();
         _arrangeAsOptions = Localization.LocalizeAllValues<ArrangeAsOptions>(true);
 
         // Undo and redo are enabled only while the command manager can undo or redo and the
         // structure is editable.
         _undoCommand = BuildReactiveCommand(OnUndo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanUndo)));
         _redoCommand = BuildReactiveCommand(OnRedo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanRedo)));
-        _refreshScenesCommand = BuildReactiveCommand(RefreshScenesAsync);
-        _arrangeLedsCommand = BuildReactiveCommand(ArrangeLedsAsync, LedPositionsEditable);
+        _refreshScenesCommand = BuildReactiveCommand(HandleReinitializeScenesAsync);
+        _arrangeLedsCommand = BuildReactiveCommand(_ => ArrangeSelectedPointsAsync(), LedPositionsEditable);
         _flipLedsHorizontallyCommand = BuildReactiveCommand(FlipLedsHorizontally, LedPositionsEditable);
         _flipLedsVerticallyCommand = BuildReactiveCommand(FlipLedsVertically, LedPositionsEditable);
         _rotateLedsClockwiseCommand = BuildReactiveCommand(RotateLedsClockwise, LedPositionsEditable);
@@ -221,47 +228,81 @@ public sealed partial class LedMappingPageViewModel
         _saveSceneAsCommand = BuildReactiveCommand(SaveSceneAs, neverExecutable);
         _deleteSceneCommand = BuildReactiveCommand(DeleteSceneAsync, neverExecutable);
         _saveSceneCommand = BuildReactiveCommand(SaveSceneAsync, hasSelectedScene);
-        _selectSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(SelectSceneTile);
-        _openSceneTileCommand = ReactiveCommand.CreateFromTask<ISceneTileViewModel>(OpenSceneTileAsync);
-        _importSceneCommand = BuildReactiveCommand(ImportSceneAsync);
-        _duplicateSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(DuplicateSceneTile);
-        _removeSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(RemoveSceneTile);
+        _selectSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(OnSceneTileApplyRequested);
+        _openSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(EditScene);
+        _importSceneCommand = BuildReactiveCommand(ImportVideoScenesAsync);
+        _duplicateSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(DuplicateScene);
+        _removeSceneTileCommand = ReactiveCommand.Create<ISceneTileViewModel>(DeleteScene);
         _clearSceneSearchCommand = ReactiveCommand.Create(ClearSceneSearch);
         _openSceneFolderCommand = ReactiveCommand.CreateFromTask(OpenSceneFolderAsync);
-        _toggleSceneViewModeCommand = ReactiveCommand.Create(ToggleSceneViewMode);
+        _toggleSceneViewModeCommand = ReactiveCommand.Create(OnSceneListViewModeToggle);
         _toggleExternalDisplaysCommand = BuildReactiveCommand(ToggleExternalDisplays);
         _refreshMonitorsCommand = BuildReactiveCommand(RefreshMonitors);
-        _selectAllCommand = BuildReactiveCommand(SelectAll);
-        _clearSelectionCommand = BuildReactiveCommand(ClearSelection);
+        _selectAllCommand = BuildReactiveCommand(SelectAllLedFixturePoints);
+        _clearSelectionCommand = BuildReactiveCommand(ClearAllSelection);
         _invertSelectionCommand = BuildReactiveCommand(InvertSelection);
         _zoomInCommand = BuildReactiveCommand(ZoomIn);
         _zoomOutCommand = BuildReactiveCommand(ZoomOut);
         _resetZoomCommand = BuildReactiveCommand(ResetZoom);
         _fitToViewCommand = BuildReactiveCommand(FitToView);
         _closeTipCommand = BuildReactiveCommand(CloseTip);
-        _groupSelectionCommand = BuildReactiveCommand(GroupSelection, StructureEditable);
-        _ungroupSelectionCommand = BuildReactiveCommand(UngroupSelection);
+        _groupSelectionCommand = BuildReactiveCommand(CreateGroupAsync, StructureEditable);
+        _ungroupSelectionCommand = BuildReactiveCommand(UngroupSelectedFixtures);
         _toggleGroupModeCommand = BuildReactiveCommand(ToggleGroupMode);
         _selectFixtureCommand = BuildReactiveCommand<object>(SelectFixture);
         _deselectFixtureCommand = BuildReactiveCommand<object>(DeselectFixture);
-        _addFixtureGroupCommand = BuildReactiveCommand(AddFixtureGroupAsync);
+        _addFixtureGroupCommand = BuildReactiveCommand(CreateGroupAsync);
         _clearFixtureGroupsCommand = BuildReactiveCommand(ClearFixtureGroups);
-        _removeFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(RemoveFixtureGroup, StructureEditable);
-        _removeItemCommand = BuildReactiveCommand<object>(RemoveItem, StructureEditable);
-        _selectFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(SelectFixtureGroup);
+        _removeFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(DeleteGroupAsync, StructureEditable);
+        _removeItemCommand = BuildReactiveCommand<object>((item, _) => DeleteFixtureAsync(item), StructureEditable);
+        _selectFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(SelectGroup);
         _filterFixtureGroupsCommand = BuildReactiveCommand<string>(FilterFixtureGroups);
-        _selectAllFixtureGroupsCommand = BuildReactiveCommand(SelectAllFixtureGroups);
+        _selectAllFixtureGroupsCommand = BuildReactiveCommand(SelectDeselectAllGroups);
         _toggleFixtureGroupVisibilityCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(ToggleFixtureGroupVisibility);
-        _editFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(EditFixtureGroupAsync);
+        _editFixtureGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(SelectGroup);
         _dropCommand = BuildReactiveCommand<object>(DropAsync);
         _buildLayoutCommand = BuildReactiveCommand(BuildLayoutAsync);
         AddCanvasCommand = BuildReactiveCommand(AddCanvasAsync, StructureEditable);
+        _toggleAutomationControlsCommand = BuildReactiveCommand(OnAutomationControlsToggle);
+        fixtureReloadCommand = BuildReactiveCommand(_ => ResetOnUiThreadAsync());
+        selectFixturesCommand = BuildReactiveCommand<IEnumerable<object>>(SelectFixtures);
+        _addStripCommand = BuildReactiveCommand(OpenAddStripDialogAsync, StructureEditable);
+        _restartLicenseTimerCommand = BuildReactiveCommand(RestartLicenseTimer);
+        _addVideoSceneCommand = BuildReactiveCommand(OnAddVideoSceneRequested);
+        _editSelectedSceneCommand = BuildReactiveCommand(EditSelectedSceneAsync);
+        _saveAsVariationCommand = BuildReactiveCommand(SaveSceneAs);
+        _renameVariationCommand = BuildReactiveCommand<ISceneTileViewModel>(RenameRequestHandler);
+        _deleteVariationCommand = BuildReactiveCommand<ISceneTileViewModel>(DeleteScene);
+        _deleteSelectedSceneCommand = BuildReactiveCommand(RemoveSelectedScene);
+        _removeSelectedSceneCommand = _deleteSelectedSceneCommand;
+        _addGroupCommand = BuildReactiveCommand(CreateGroupAsync, StructureEditable);
+        _ungroupSelectedFixturesCommand = BuildReactiveCommand(UngroupSelectedFixtures, StructureEditable);
+        _renameGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(BeginGroupRename);
+        _commitGroupRenameCommand = BuildReactiveCommand<string>(CommitGroupRename);
+        _cancelGroupRenameCommand = BuildReactiveCommand(CancelGroupRename);
+        _ungroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(UngroupFixturesCommonInternal, StructureEditable);
+        _deleteGroupCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>(DeleteGroupAsync, StructureEditable);
+        _deleteFixtureCommand = BuildReactiveCommand<object>((item, _) => DeleteFixtureAsync(item), StructureEditable);
+        _deleteSelectedCommand = BuildReactiveCommand(DeleteSelectedFixtureGroupsAsync, StructureEditable);
+        _mapUnmapSelectedPointsCommand = BuildReactiveCommand(ToggleSelectedPointsMapped, LedPositionsEditable);
+        _selectAllLedPointsCommand = BuildReactiveCommand(SelectAllDMXPoints);
+        _toggleGroupMappingCommand = BuildReactiveCommand(_ => SetFixturesMappedAsync(GetSelectedGroupFixtureIds(), !IsSelectedPointsMapped), LedPositionsEditable);
+        _toggleFixtureMappingCommand = BuildReactiveCommand(ToggleFixtureMappingAsync, LedPositionsEditable);
+        _selectUnselectAllGroupsCommand = BuildReactiveCommand(SelectDeselectAllGroups);
+        _selectGroupCommand = BuildReactiveCommand<object>(SelectGroup);
+        _selectUnselectAllLedMappedFixturesCommand = BuildReactiveCommand(SelectDeselectPointsForAllMappedFixtures);
+        _isSelectedPointsLockedOnOffCommand = BuildReactiveCommand(ToggleSelectedPointsLocked, LedPositionsEditable);
+        _snapPointsOnOffCommand = BuildReactiveCommand(ToggleSnapPoints);
+        _highlightModeOnOffCommand = BuildReactiveCommand(ToggleHighlightMode);
+        _showDataDirectionOnOffCommand = BuildReactiveCommand(ToggleShowDataDirection);
+        _snapToGridCommand = BuildReactiveCommand(ToggleSnapToGrid);
+        _toggleFullscreenCommand = BuildReactiveCommand(ToggleFullscreenMode);
 
         // Skip(1) reacts only to a later change of localization strings, not to the strings
         // present at construction.
         this.WhenAnyValue(x => x.LocalizationStrings)
             .Skip(1)
-            .Subscribe(OnLocalizationStringsChanged)
+            .Subscribe(OnAddCanvasTooltipChanged)
             .DisposeWith(Disposables);
 
         RemoveCanvasCommand = ReactiveCommand.CreateFromTask<ICanvasViewModel>(RemoveCanvasAsync, StructureEditable);
@@ -271,7 +312,7 @@ public sealed partial class LedMappingPageViewModel
         PreviousCanvasCommand = ReactiveCommand.Create(PreviousCanvas);
         CloseCurrentCanvasCommand = ReactiveCommand.CreateFromTask(CloseCurrentCanvasAsync, StructureEditable);
 
-        Canvases.CollectionChanged += OnCanvasesCollectionChanged;
+        Canvases.CollectionChanged += OnAddCanvasTooltipChanged;
 
         // The zoom is reset before the grid size is set, so the view starts from the default zoom.
         ResetZoom();
@@ -286,7 +327,7 @@ public sealed partial class LedMappingPageViewModel
         CloseLedMappingTip = MainWindowViewModel.AppSettings.CloseLedMappingTip;
         this.WhenAnyValue(o => o.CloseLedMappingTip)
             .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
-            .Subscribe(SaveCloseLedMappingTip)
+            .Subscribe(SetCloseLedMappingTip)
             .DisposeWith(Disposables);
 
         // Skip(1) keeps the value just restored from settings from being written back. Only user
@@ -294,7 +335,7 @@ public sealed partial class LedMappingPageViewModel
         IsSceneListViewMode = MainWindowViewModel.AppSettings.SceneListViewMode;
         this.WhenAnyValue(o => o.IsSceneListViewMode)
             .Skip(1)
-            .Subscribe(SaveSceneListViewMode)
+            .Subscribe(OnSceneListViewModeChanged)
             .DisposeWith(Disposables);
 
         var previewWidth = MainWindowViewModel.AppSettings.PreviewResolutionWidth;
@@ -330,22 +371,22 @@ public sealed partial class LedMappingPageViewModel
         }
 
         this.WhenAnyValue(x => x.ActiveCanvas)
-            .Subscribe(OnActiveCanvasChanged)
+            .Subscribe(OnCanvasChanged)
             .DisposeWith(Disposables);
 
         // The presenter cache can be null, and then external selection changes are not followed.
         if(_fixturePresenterCache is not null)
-            _fixturePresenterCache.SelectionChanged += OnExternalFixtureSelectionChanged;
+            _fixturePresenterCache.SelectionChanged += OnFixtureSelectionChanged;
 
         // CanUndo and CanRedo may change off the UI thread, so the handlers are moved onto the UI
         // thread.
         _commandManager.WhenAnyValue(x => x.CanUndo)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnCanUndoChanged)
+            .Subscribe(UpdateUndoEnabled)
             .DisposeWith(Disposables);
         _commandManager.WhenAnyValue(x => x.CanRedo)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnCanRedoChanged)
+            .Subscribe(UpdateRedoEnabled)
             .DisposeWith(Disposables);
 
         // The order of these SelectedScene and SceneDescription subscriptions matters.
@@ -354,19 +395,19 @@ public sealed partial class LedMappingPageViewModel
         // react only to later changes. OnSelectedSceneReplaced also ignores a scene cleared to
         // null.
         this.WhenAnyValue(a => a.SelectedScene)
-            .Subscribe(OnSelectedSceneChanged)
+            .Subscribe(SwitchCanvasSceneAsync)
             .DisposeWith(Disposables);
         this.WhenAnyValue(o => o.SceneDescription)
             .Subscribe(ReloadSceneParameters)
             .DisposeWith(Disposables);
         this.WhenAnyValue(o => o.SceneDescription)
             .Skip(1)
-            .Subscribe(OnSceneDescriptionChanged)
+            .Subscribe(RecompileRtAfterScene)
             .DisposeWith(Disposables);
         this.WhenAnyValue(a => a.SelectedScene)
             .Skip(1)
             .Where(scene => scene is not null)
-            .Subscribe(OnSelectedSceneReplaced)
+            .Subscribe(RecompileRtAfterScene)
             .DisposeWith(Disposables);
 
         // Refresh requests are coalesced by the throttle, so a burst of requests rebuilds external
@@ -379,7 +420,7 @@ public sealed partial class LedMappingPageViewModel
 
         this.WhenAnyValue(x => x.LedSquareSize)
             .Skip(1)
-            .Subscribe(OnLedSquareSizeChanged)
+            .Subscribe(RecompileRtAfterLedSize)
             .DisposeWith(Disposables);
 
         // The initial strategy and null strategies are ignored. The handler sees only real
@@ -398,7 +439,7 @@ public sealed partial class LedMappingPageViewModel
             .DisposeWith(Disposables);
         this.WhenAnyValue(x => x.ColorMode)
             .Skip(1)
-            .Subscribe(OnColorModeChanged)
+            .Subscribe(RecompileRtAfterColorMode)
             .DisposeWith(Disposables);
         this.WhenAnyValue(x => x.PixelBorderColor)
             .Skip(1)
@@ -410,7 +451,7 @@ public sealed partial class LedMappingPageViewModel
         _sceneParametersUpdateTrigger
             .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(OnSceneParametersUpdateRequested)
+            .Subscribe(_ => PropagateSelectedCanvasToStore())
             .DisposeWith(Disposables);
 
         // These run after every subscription above is in place, so the state they load reaches
@@ -419,7 +460,11 @@ public sealed partial class LedMappingPageViewModel
         InitializeViewportState();
         InitializeSelectionSubscriptions();
 
-        ((IShowSessionHost)services.ShowManager).Register(new LedMappingShowParticipant(this)).DisposeWith(Disposables);
+        // The render service is started and the preview content set up once the page exists;
+        // failures are logged there.
+        _ = InitializeProductionRenderingAsync();
+
+        ((IShowSessionHost)services.ShowManager).Register(new ShowSessionAttachment(this)).DisposeWith(Disposables);
         ((IShowSessionHost)services.ShowManager).Register(this).DisposeWith(Disposables);
     }
 }

@@ -7,7 +7,6 @@ using System.Linq.Expressions;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Runtime.InteropServices;
@@ -17,6 +16,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using DynamicData;
 using RALBENOR.Data.Enums;
+using RALBENOR.Data.ViewModels;
 using RALBENOR.Data.Extensions;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models;
@@ -38,9 +38,10 @@ using RALBENOR.ViewModels.Show;
 using RalvoVo.Contracts.Analytics;
 using ReactiveUI;
 using Splat;
-using CanvasManagement = RALBENOR.Rendering.Commands.CanvasManagement;
 
 namespace RALBENOR.ViewModels;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     ILedMappingPageViewModel,
@@ -50,10 +51,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 {
     private void LoadScenesFromShow(IShowViewModel show)
     {
-        foreach (ISceneDescription scene in GetShowSceneDescriptions(show))
+        foreach (ISceneDescription scene in GetVideoScenes(show))
         {
-            _sceneDescriptions.Add(scene);
-            _sceneTiles.Add((ISceneTileViewModel)RegisterSceneTile(CreateSceneTile(scene, null)));
+            _scenes.Add(scene);
+            _sceneTiles.Add(NewSceneTileViewModel(CreateSceneTileViewModel(scene, null)));
         }
     }
 
@@ -62,10 +63,14 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         IReadOnlyCollection<FixtureGroupRecord> groupRecords = Services.FixtureStore.GetAllGroups();
         Dictionary<Guid, IFixturesLogicalGroupViewModel> existingById =
             MainWindowViewModel.FixtureManagerGroups.ToDictionary(group => group.Id);
-        // Group view models are reused by id where they already exist, so selection state on
-        // existing groups survives a rebuild.
+        // Group view models are the fixture manager's, reused by id, so selection state on
+        // existing groups survives a rebuild; a stored group the manager has no view model for yet
+        // is left out until it has one.
         IList<IFixturesLogicalGroupViewModel> groups = groupRecords
-            .Select(record => GetOrCreateLogicalGroupViewModel(record, existingById))
+            .Where(record => existingById.ContainsKey(record.Id))
+            .Select(record => existingById[record.Id])
+            .Where(group => string.IsNullOrEmpty(_fixtureGroupFilter)
+                            || group.Name.Contains(_fixtureGroupFilter, StringComparison.CurrentCultureIgnoreCase))
             .ToList();
 
         // Old selection subscriptions are disposed before new ones are made, so a group dropped
@@ -83,14 +88,14 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         // Groups for which no points can be built come back as null and are dropped here.
         List<FixtureLogicalGroupWithPoints> groupsWithPoints = groups
             .AsEnumerable()
-            .Select(CreateLogicalGroupWithPoints)
+            .Select(group => new FixtureLogicalGroupWithPoints(group, Services.LedPixelStore))
             .ToArray()
             .Where(groupWithPoints => groupWithPoints != null)
             .ToList();
 
         // The collection is replaced as a whole, and the property is raised as well so bindings
         // that read the wrapper refresh too.
-        _fixtureLogicalGroupsWithPoints.ReplaceRange(groupsWithPoints);
+        _fixtureLogicalGroups.ReplaceRange(groupsWithPoints);
         this.RaisePropertyChanged(nameof(FixtureLogicalGroupsWithPoints));
     }
 
@@ -101,8 +106,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
     public IEnumerable<object> GetGroupFixtures(IFixturesLogicalGroupViewModel logicalGroup)
     {
-        return _fixturePresenters
-            .Where(pair => logicalGroup.FixtureIds.Contains(pair.Key))
+        return ledMappedFixtures
+            .Where(pair => logicalGroup.Fixtures.Contains(pair.Key))
             .Select(pair => pair.Value);
     }
 
@@ -137,7 +142,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         return selected;
     }
 
-    public ICommand PlayPauseCommand => _playPauseCommand;
+    public ICommand PlayPauseCommand => _togglePlaybackCommand;
 
     private void TogglePlayPause()
     {
@@ -156,8 +161,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
         // The engine's own playback mode is the source of truth; the canvas flag and the button
         // are brought in line with it afterwards.
-        bool wasPaused = _renderEngine.GetCanvasPlaybackMode(canvasId) == PlaybackMode.Paused;
-        PlaybackMode newMode = wasPaused ? PlaybackMode.Playing : PlaybackMode.Paused;
+        bool wasPaused = _renderEngine.GetCanvasPlaybackMode(canvasId) == PlaybackMode.ManualPause;
+        PlaybackMode newMode = wasPaused ? PlaybackMode.ManualPlay : PlaybackMode.ManualPause;
         _renderEngine.SetCanvasPlaybackMode(canvasId, newMode);
         canvas.IsPaused = !wasPaused;
         // After the toggle the canvas plays exactly when it was paused before, so the old paused
@@ -174,9 +179,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         PlayPauseIcon = isPlaying ? StopIcon : PlayIcon;
     }
 
-    public static IReadOnlyList<PreviewResolutionOption> PreviewResolutionOptions => s_previewResolutionOptions;
+    public static IReadOnlyList<PreviewResolutionOption> PreviewResolutionOptions => _previewResolutionOptions;
 
-    public static PreviewResolutionOption DefaultPreviewResolution => s_defaultPreviewResolution;
+    // "High", 1920 × 1080: the preferences' default preview size.
+    public static PreviewResolutionOption DefaultPreviewResolution => _previewResolutionOptions[2];
 
     public bool MergeCanvases
     {
@@ -203,7 +209,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             }
 
             MainWindowViewModel.AppSettings.PreviewMergeCanvases = value;
-            TrackAnalytics(AnalyticsEvents.MergeCanvasesToggled, "canvas_settings", new Dictionary<string, object>
+            ReportLedMappingEvent(AnalyticsEvents.MergeCanvasesToggled, "canvas_settings", new Dictionary<string, object>
             {
                 ["enabled"] = value
             });
@@ -227,7 +233,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             ApplyPreviewResolution(value);
             MainWindowViewModel.AppSettings.PreviewResolutionWidth = value.Width;
             MainWindowViewModel.AppSettings.PreviewResolutionHeight = value.Height;
-            TrackAnalytics(AnalyticsEvents.PreviewResolutionChanged, "canvas_settings", new Dictionary<string, object>
+            ReportLedMappingEvent(AnalyticsEvents.PreviewResolutionChanged, "canvas_settings", new Dictionary<string, object>
             {
                 ["width"] = value.Width,
                 ["height"] = value.Height
@@ -305,18 +311,18 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         set => this.RaiseAndSetIfChanged(ref _selectedExternalMonitor, value, nameof(SelectedExternalMonitor));
     }
 
-    public ObservableCollection<ExternalDisplayItemViewModel> ExternalDisplayItems => _externalDisplayItems;
+    public ObservableCollection<ExternalDisplayItemViewModel> ExternalDisplayItems => _externalDisplays;
 
     public void OnLedPointsSelectedChanged(Unit unit = default)
     {
         LedPixelStore store = Services.LedPixelStore;
         // Without both a layout and a pixel patch there is nothing to read, so the empty readout
         // yields a zero selected count and disables lock and map.
-        _mappingReadout = _ledLayout == null || _pixelPatch == null
+        _readout = _renderProjection == null || _fixturePresenterCache is not ISelectionView selection
             ? MappingReadout.Empty
-            : MappingReadout.Compute(store, _pixelPatch, GetPixelAddress, GetFixtureAddressRange);
+            : MappingReadout.Compute(store, selection, GetPixelIndex, fixtureId => GetFixtureAddressRange(fixtureId));
 
-        bool hasSelection = _mappingReadout.SelectedCount > 0;
+        bool hasSelection = _readout.SelectedCount > 0;
         IsSelectedPointsLockedEnabled = hasSelection;
         IsMapUnmapEnabled = hasSelection;
         this.RaisePropertyChanged(nameof(IsSelectedPointsLocked));
@@ -350,9 +356,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                 option => option.InitialValue == RALBENOR.Models.Enums.ArrangeAsOptions.None);
         }
 
-        ApplyMappingReadout(_mappingReadout);
+        ApplyMappingReadout(_readout);
         UpdateCanUngroupSelectedFixtures();
-        UpdateSelectionDependentCommands();
+        NotifyFixtureCardsSelectionChanged();
         this.RaisePropertyChanged(nameof(SelectUnselectAllFixturesText));
     }
 
@@ -411,7 +417,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             string arrangementType = selectedArrangeAsOption.InitialValue.ToString().ToLowerInvariant();
             if (arrangementType != "none")
             {
-                TrackAnalytics(AnalyticsEvents.ArrangementTypeSelected, "movement_controls", new Dictionary<string, object>
+                ReportLedMappingEvent(AnalyticsEvents.ArrangementTypeSelected, "movement_controls", new Dictionary<string, object>
                 {
                     ["type"] = arrangementType
                 });
@@ -488,9 +494,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     private IReadOnlyList<PixelPosition> GetChangedPixelPositions()
     {
         Guid? canvasId = ActiveCanvas?.Id;
-        if (_ledLayout == null
+        if (_renderProjection == null
             || !canvasId.HasValue
-            || !_ledLayout.CanvasArrays.TryGetValue(canvasId.GetValueOrDefault(), out LedPixelStore canvasArray))
+            || !_renderProjection.CanvasArrays.TryGetValue(canvasId.GetValueOrDefault(), out LedPixelStore canvasArray))
         {
             return Array.Empty<PixelPosition>();
         }
@@ -517,18 +523,18 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         // thread cannot add a subscription in between.
         lock (_fixtureSubscriptionsLock)
         {
-            foreach (FixtureSubscription subscription in _fixtureSubscriptions.Values)
+            foreach (IDisposable subscription in fixtureSubscriptions.Values)
             {
                 subscription.Dispose();
             }
 
-            _fixtureSubscriptions.Clear();
+            fixtureSubscriptions.Clear();
             CaptureSceneParameterValues();
         }
 
         // Presenters and groups are refreshed outside the lock to avoid holding it during view
         // updates.
-        RefreshFixturePresenters();
+        SyncFixturePresenters();
         OnFixturesLogicalGroupsChanged(null);
     }
 
@@ -539,7 +545,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     private void CaptureSceneParameterValues()
     {
         Dictionary<string, object> valuesByName = new Dictionary<string, object>(StringComparer.Ordinal);
-        foreach (SceneKnobViewModel knob in _sceneKnobs)
+        foreach (SceneKnobViewModel knob in sceneKnobs)
         {
             string name = knob.Name?.InitialValue;
             if (!string.IsNullOrEmpty(name))

@@ -71,18 +71,18 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             // The old arranger must be unhooked before the field is replaced, or it keeps raising
             // PixelsRearranged into this page after being swapped out.
             if (_arrangerViewModel != null)
-                _arrangerViewModel.PixelsRearranged -= OnPixelsRearranged;
+                _arrangerViewModel.PixelsRearranged -= OnLedPositionsChangedByDrag;
 
             this.RaiseAndSetIfChanged(ref _arrangerViewModel, value);
 
             if (value != null)
-                value.PixelsRearranged += OnPixelsRearranged;
+                value.PixelsRearranged += OnLedPositionsChangedByDrag;
 
             // Only a PathArrangementViewModel has a path to follow; any other arranger clears
             // CurrentArrangementPath so a stale path is not left drawn.
             _arrangerPathSubscription?.Dispose();
             if (value is PathArrangementViewModel pathVm)
-                _arrangerPathSubscription = pathVm.WhenAnyValue(x => x.Path).Subscribe(OnArrangementPathChanged);
+                _arrangerPathSubscription = pathVm.WhenAnyValue(x => x.Path).Subscribe(UpdateArrangementPath);
             else
                 CurrentArrangementPath = null;
 
@@ -93,6 +93,15 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     }
 
     public IPathDragHandler? PathDragHandler => ArrangerViewModel as IPathDragHandler;
+
+    /// <summary>
+    /// Positions changed when pointers are moved around by user dragging them; the visible
+    /// points are worked out again, as after any other move of pixels.
+    /// </summary>
+    public void OnLedPositionsChangedByDrag()
+    {
+        _visiblePointsChanged.OnNext(Unit.Default);
+    }
 
     public ArrangementPath? CurrentArrangementPath
     {
@@ -110,7 +119,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
     #region Scene Collections
 
-    public ReadOnlyObservableCollection<ISceneDescription> Scenes => _scenes;
+    public ReadOnlyObservableCollection<ISceneDescription> Scenes => _loadedScenesReadOnly;
     public ReadOnlyObservableCollection<ISceneTileViewModel> DefaultScenes => _defaultScenes;
     public ReadOnlyObservableCollection<ISceneTileViewModel> CustomScenes => _customScenes;
     public ReadOnlyObservableCollection<ISceneTileViewModel> VideoScenes => _videoScenes;
@@ -190,19 +199,19 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     /// </summary>
     public PixelColorMode ColorMode
     {
-        get => _colorMode;
+        get => _pixelColorMode;
         set
         {
             // The change is captured before assignment because RaiseAndSetIfChanged overwrites the
             // field, and analytics should only fire on a real change.
-            var changed = _colorMode != value;
-            this.RaiseAndSetIfChanged(ref _colorMode, value);
+            var changed = _pixelColorMode != value;
+            this.RaiseAndSetIfChanged(ref _pixelColorMode, value);
             this.RaisePropertyChanged(nameof(IsGlobalColorMode));
             RefreshPerPixelColors();
 
             if (changed)
             {
-                FireAnalytics(AnalyticsEvents.PixelColorModeChanged, "pixel_settings", new Dictionary<string, object>
+                ReportLedMappingEvent(AnalyticsEvents.PixelColorModeChanged, "pixel_settings", new Dictionary<string, object>
                 {
                     ["mode"] = value.ToString().ToLowerInvariant()
                 });
@@ -262,13 +271,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     /// </summary>
     public double LedSquareSize
     {
-        get => _ledSquareSize;
+        get => _squareSize;
         set
         {
             // Out-of-range sizes are clamped rather than rejected; for example 80 is stored as 50
             // and 2 as 5.
             var clamped = Math.Clamp(value, 5.0, 50.0);
-            this.RaiseAndSetIfChanged(ref _ledSquareSize, clamped);
+            this.RaiseAndSetIfChanged(ref _squareSize, clamped);
         }
     }
 
@@ -325,7 +334,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         for (var i = 0; i < count; i++)
         {
             // The colours array is indexed the same way as store.Pixels, one entry per pixel.
-            var group = GroupById(pixels[i].FixtureId);
+            var group = FindGroupForFixture(pixels[i].FixtureId);
             colors[i] = GetGroupBorderUint(group, fallback);
         }
 
@@ -375,7 +384,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         // The originating group is excluded because it already holds the colour; null groups are
         // dropped too.
         var targets = FixtureLogicalGroupsWithPoints
-            .Select(static wp => wp.LogicalGroup)
+            .Select(static wp => wp.Group)
             .Where(g => g != null && !ReferenceEquals(g, originatingGroup))
             .ToArray();
 
@@ -461,22 +470,22 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     {
         // Store-restore and scene-library handlers are detached first so no undo, redo or library
         // event can reach the page while it tears down.
-        _commandManager.UndoCompleted -= OnStoreRestored;
-        _sceneLibrary.Added -= OnSceneVariationsAdded;
-        _commandManager.RedoCompleted -= OnStoreRestored;
+        _commandManager.UndoCompleted -= OnCommandHistoryChanged;
+        _sceneVariationLibrary.Added -= AddSceneVariationsFromStore;
+        _commandManager.RedoCompleted -= OnCommandHistoryChanged;
 
         // Render contexts are released before the Rx subscriptions so no subscription callback can
         // render into a disposed context.
         FlushRenderContexts();
 
         // Disconnect Rx subscriptions
-        _disposables.Dispose();
+        Disposables.Dispose();
         _pixelStoreDisposables.Dispose();
         _backgroundOperation?.Dispose();
 
         if (_presenterCache != null)
         {
-            _presenterCache.SelectionChanged -= OnPresenterSelectionChanged;
+            _presenterCache.SelectionChanged -= OnFixtureSelectionChanged;
         }
 
         // Clear out subjects/observables
@@ -507,11 +516,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
         // Knobs without a name are skipped. When names repeat, the later knob's value wins.
         var dict = new Dictionary<string, byte>(StringComparer.Ordinal);
-        foreach (var knob in _sceneKnobs)
+        foreach (var knob in sceneKnobs)
         {
             var name = knob.Name?.InitialValue;
             if (string.IsNullOrEmpty(name)) continue;
-            dict[name] = ByteValue(knob.Value);
+            dict[name] = NormalizeVariationValue(knob.Value);
         }
 
         // Nothing is sent when no knob has a name.
@@ -550,9 +559,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             }
         }
 
-        // Unmapping is only checked for fixtures tracked in _pixelToFixture; untracked fixtures
+        // Unmapping is only checked for the LED-mapped fixtures the page tracks; untracked fixtures
         // keep whatever flag they had.
-        foreach (var fixtureId in _pixelToFixture.Keys)
+        foreach (var fixtureId in ledMappedFixtures.Keys)
         {
             if (nowMapped.Contains(fixtureId)) continue;
             var fixture = fixtureStore.GetFixture(fixtureId);
@@ -563,7 +572,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         }
 
         if (writes.Count > 0)
-            Services.Dispatcher.Dispatch(new UpdateFixturesBatchMutation(writes), Mutations.IntentSource.State);
+            Services.Dispatcher.Dispatch(new UpdateFixturesBatchMutation(writes), Mutations.IntentSource.System);
     }
 
     public bool IsFixturePositionedInRig(Guid fixtureId)
@@ -584,7 +593,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
         foreach (var mapping in showState.RigLayout.FixtureMappings)
             if (fixtures.Contains(mapping.FixtureInstanceId) &&
-                mapping.LedPoints.Any(point => point.HasValidPosition))
+                mapping.LedPoints.Any(point => point.IsMapped))
                 result.Add(mapping.FixtureInstanceId);
 
         return result;
@@ -622,7 +631,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         if (canvasStates is null) return;
 
         Breadcrumbs.Drop("UI", "LoadCanvases.ResyncFromStore");
-        RALBENOR.Utils.Utils.FireAndForget(LoadCanvasesSerializedAsync(canvasStates));
+        RALBENOR.Utils.Utils.FireAndForget(LoadCanvasesFromStateAsync(canvasStates));
     }
 
     /// <summary>
@@ -739,7 +748,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     private ImmutableListWithValueSemantics<LedMappingSceneParameterState> BuildSceneParameters()
     {
         return RALBENOR.Utils.Utils.WithValueSemantics(
-            _sceneKnobs.Select(static knob => knob.ToParameterState()).ToImmutableList());
+            sceneKnobs.Select(static knob => knob.ToParameterState()).ToImmutableList());
     }
 
     /// <summary>

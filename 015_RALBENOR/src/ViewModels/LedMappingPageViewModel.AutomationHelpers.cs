@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Commands.Specific;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models.LedMapping;
@@ -23,15 +24,15 @@ public sealed partial class LedMappingPageViewModel {
         // preview content is not initialized.
         try
         {
-            _productionRenderService = RALBENOR.App.DependencyResolver.GetRequiredService<RALBENOR.Rendering.Services.IMultiCanvasRenderService>();
+            _productionRenderService = RALBENOR.App.Services.GetRequiredService<RALBENOR.Rendering.Services.IMultiCanvasRenderService>();
             // Resumes on the captured context because the property-change notification and preview
             // setup below follow this await.
             await _productionRenderService.InitializeAsync().ConfigureAwait(true);
             this.RaisePropertyChanged(nameof(PreviewOutput));
 
             // Resolution and merge canvases are set before Start so the first frames use them.
-            _productionRenderService.SetPreviewResolution(_previewResolution.Width, _previewResolution.Height);
-            _productionRenderService.SetPreviewMergeCanvases(_previewCanvasIds);
+            _productionRenderService.SetPreviewResolution(_selectedPreviewResolution.Width, _selectedPreviewResolution.Height);
+            _productionRenderService.SetPreviewMergeCanvases(_previewMergeCanvases);
             
             var automationService = Services.SceneParameterAutomationService;
             var automationProvider = new Func<Guid, string, byte?>(automationService.GetComputedValue);
@@ -44,7 +45,7 @@ public sealed partial class LedMappingPageViewModel {
             
             // Runs after Start, so the renderer is already producing output when preview content
             // is built.
-            InitializePreviewContent();
+            InitializeCanvasRendering();
         }
         catch (Exception ex)
         {

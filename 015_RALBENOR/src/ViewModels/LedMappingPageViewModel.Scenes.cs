@@ -18,14 +18,14 @@ public sealed partial class LedMappingPageViewModel
         if (selected is null)
             return;
 
-        // Scene tiles are searched before variation tiles, and the first tile bound to the
-        // selected description is activated.
-        var tile = _sceneTiles.FirstOrDefault(t => t.SceneDescription == selected)
-                   ?? _variationTiles.FirstOrDefault(t => t.SceneDescription == selected);
+        // Scene and variation tiles share one list; the first tile bound to the selected
+        // description is activated.
+        var tile = _sceneTiles.FirstOrDefault(t => t.SceneDescription == selected);
         if (tile is null)
             return;
 
-        await ActivateSceneTileAsync(tile, token);
+        OnSceneTileApplyRequested(tile);
+        await Task.CompletedTask;
     }
 
     private async Task DeleteSceneAsync(ISceneTileViewModel tile, CancellationToken token)
@@ -45,7 +45,7 @@ public sealed partial class LedMappingPageViewModel
             SelectedScene = _scenes.FirstOrDefault();
 
         var sceneKind = description is VideoSceneDescription ? "video" : "variation";
-        TrackAnalyticsEvent(AnalyticsEvents.SceneDeleted, "scene_selection",
+        ReportLedMappingEvent(AnalyticsEvents.SceneDeleted, "scene_selection",
             new Dictionary<string, object> { ["scene_kind"] = sceneKind });
     }
 
@@ -53,9 +53,10 @@ public sealed partial class LedMappingPageViewModel
     {
         try
         {
-            // Extraction runs on background work. A failure is logged as info and never reaches
+            // The stored or default thumbnail is loaded. A failure is logged as info and never reaches
             // the caller.
-            await Services.BackgroundWork.Run(() => ExtractVideoThumbnailAsync(video, tile)).ConfigureAwait(false);
+            var thumbnail = await _thumbnailStorageService.LoadThumbnailAsync(video).ConfigureAwait(false);
+            await global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => tile.UpdateThumbnail(thumbnail));
         }
         catch (Exception ex)
         {

@@ -7,6 +7,9 @@ using ReactiveUI;
 
 namespace RALBENOR.ViewModels.Dialogs
 {
+    // Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+    using System.Reactive.Disposables.Fluent;
+
     /// <summary>
     /// Validates name and shader before a scene is added. Checks go through the self-reference so a
     /// substitute can replace them.
@@ -131,7 +134,8 @@ namespace RALBENOR.ViewModels.Dialogs
             // Reads CanAddScene through the self-reference so a substitute's state decides.
             if (_self.CanAddScene)
             {
-                var isfScene = _self.CreateIsfSceneDescription();
+                // The dialog interface holds the checks only; the scene is built here.
+                var isfScene = CreateIsfSceneDescription();
                 _assistant.AddIsfScene(isfScene);
             }
         }

@@ -11,11 +11,12 @@ using System;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Windows.Input;
 
 namespace RALBENOR.ViewModels.Controls.LedMapping;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 public sealed partial class PathArrangementViewModel : RalbenorBaseViewModel, IPointArrangerControlViewModel, IPathDragHandler
 {

@@ -9,10 +9,11 @@ using RALBENOR.Data.Models.LedMapping;
 using ReactiveUI;
 using System.Windows.Input;
 using System.Reactive.Disposables;
-using System.Reactive.Disposables.Fluent;
 using ReactiveUI.SourceGenerators;
 
 namespace RALBENOR.ViewModels.Controls.LedMapping;
+// Nearer than the global usings, which bring in two DisposeWith extensions (ReactiveUI's and Rx's).
+using System.Reactive.Disposables.Fluent;
 
 /// <summary>
 /// ViewModel for an individual scene tile in the grid
@@ -46,7 +47,7 @@ public sealed partial class SceneTileViewModel : ReactiveObject, ISceneTileViewM
         // until that stream emits. The helper is disposed with the tile.
         _isEditingHelper = editingTileObservable
             .Select(editingTile => editingTile == this)
-            .ToProperty(this, x => x.IsEditing, false)
+            .ToProperty(this, x => x.IsEditing, initialValue: false)
             .DisposeWith(_disposables);
 
         // BackgroundBrush and BorderBrush are computed properties with no backing field, so they
