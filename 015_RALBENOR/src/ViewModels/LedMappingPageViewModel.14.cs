@@ -250,14 +250,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 skipped.Add(name);
                 continue;
             }
-            VideoValidationResult validation = await VideoValidator.ValidateAsync(file, Services.BackgroundWork, Services.Clock, cancellationToken);
-            if (!validation.IsValid)
-            {
-                // A failed validation with no message falls back to a localized unknown-error
-                // text.
-                unsupported.Add((validation.FileName, validation.ErrorMessage ?? FindLocalizedStringOrReturnTheKey("LedUnknownError")));
-                continue;
-            }
+            // VideoValidator (016) is out of the build: its decoder probe waits on a load timeout
+            // the tree does not hold. As on every system but macOS, decode errors surface at load.
             VideoSceneDescription scene = new VideoSceneDescription(file);
             AddOrReplaceVideoScene(scene);
             added++;

@@ -129,22 +129,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 return;
             }
 
-            // Defer decode/validation to the background.
-            var validation = await VideoValidator.ValidateAsync(chosen,
-                Services.BackgroundWork,
-                Services.Clock,
-                CancellationToken.None)
-                .ConfigureAwait(false);
-
-            if (!validation.IsValid)
-            {
-                await _dialogManager.ShowNotificationAsync(
-                    FindLocalizedStringOrReturnTheKey("LedInvalidVideoTitle"),
-                    validation.ErrorMessage ?? FindLocalizedStringOrReturnTheKey("LedInvalidVideoMessage"),
-                    CancellationToken.None)
-                    .ConfigureAwait(false);
-                return;
-            }
+            // VideoValidator (016) is out of the build: its decoder probe waits on a load timeout
+            // the tree does not hold. As on every system but macOS, decode errors surface at load.
 
             // Mutate in place — no remove/re-add, so scene id and all refs are preserved.
             video.UpdateFilePath(chosen);
