@@ -39,7 +39,7 @@ using DockLayoutService = RALBENOR.Data.Services.IDockLayoutService;
 
 namespace RALBENOR.Pages;
 
-public class FixturesUserControl : UserControl
+public partial class FixturesUserControl : UserControl
 {
     #region Disposable
 
