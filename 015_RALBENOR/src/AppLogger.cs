@@ -16,14 +16,14 @@ internal sealed class AppLogger : BaseRalbenorLogger
         List<IRalbenorLogger> loggers = [DataFabric.Instance.GetSerilogLogger()];
 
         if (appSettings is not null)
-        {
-            // Set through the property so the flag also reaches every logger already in the list.
-            LogDeviceInteropEnabled = appSettings.OutputDebugActive;
             loggers.Add(new SentryLogger(appSettings));
-        }
 
         // Fixed after construction; loggers cannot be added later.
         Loggers = loggers.ToArray();
+
+        // Set through the property once the list exists, so the flag reaches every logger in it.
+        if (appSettings is not null)
+            LogDeviceInteropEnabled = appSettings.OutputDebugActive;
     }
 
     public override bool LogDeviceInteropEnabled

@@ -1,5 +1,6 @@
 using System;
 using Avalonia;
+using Velopack;
 using RALBENOR.DependencyInjection;
 
 // Not in namespace RALBENOR: a RALBENOR.Program there would hide RALBENOR.Data.Models.Program
@@ -15,6 +16,8 @@ namespace RALBENOR.Desktop
         [STAThread]
         public static int Main(string[] args)
         {
+            // The update manager needs the installer's hooks and locator set up before anything else.
+            VelopackApp.Build().Run();
             App.EarlyInitSentry();
             ServiceProviderAccessor.Provider = ServiceRegistration.Build();
             return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
