@@ -79,6 +79,17 @@ public partial class FixturesUserControl : UserControl
 
     #endregion
 
+    public FixturesUserControl()
+    {
+        _timingProvider = App.ServiceProvider.GetRequiredService<Data.ITimingProvider>();
+        Disposables = new System.Reactive.Disposables.CompositeDisposable();
+        InitializeComponent();
+        _channelSpanOverlay = this.FindControl<ChannelSpanOverlay>("ChannelSpanOverlay");
+        _channelGridDropTarget = this.FindControl<Grid>("ChannelGridDropTarget");
+        _dockHost = this.FindControl<RalbenorDockHost>("ChannelViewDockHost");
+        _spanDragGhostOverlay = this.FindControl<Canvas>("SpanDragGhostOverlay");
+    }
+
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
