@@ -3,11 +3,17 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data;
 using RALBENOR.Data.Models.State.LedMapping;
 using RALBENOR.Data.Models.Store.DockLayout;
+using RALBENOR.DependencyInjection;
 using RALBENOR.Pages;
 using RALBENOR.Services;
+using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using RALBENOR.Views;
@@ -113,5 +119,52 @@ public class PagesTests
         Assert.EndsWith("/URLR-Inactive.svg", tile.IconSource);
         Assert.Equal("URRR", GridWiringOptionViewModel.IconFileName(snake with { Serpentine = false }));
         Assert.Equal(snake, chosen);
+    }
+
+    [AvaloniaFact]
+    public void FixturesTab_ShowsTheDevicesPageInTheUniverseView_AndTheChannelGridInTheChannelView()
+    {
+        // The program's services and main view model, over a user whose data goes to a temporary folder.
+        var home = Directory.CreateTempSubdirectory("ralbenor-fixtures-").FullName;
+        foreach (var folder in new[] { "Documents", ".config", ".local/share" })
+            Directory.CreateDirectory(Path.Combine(home, folder));
+        // Nothing the services reach leaves this machine.
+        string[] variables = ["HOME", "RALBENOR_UPDATE_URL", "RALBENOR_FIRMWARE_FEED_URL"];
+        var previous = variables.Select(Environment.GetEnvironmentVariable).ToArray();
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("RALBENOR_UPDATE_URL", "http://127.0.0.1:9/ralbenor");
+        Environment.SetEnvironmentVariable("RALBENOR_FIRMWARE_FEED_URL", "http://127.0.0.1:9/firmware/");
+        try
+        {
+            // The data root is fixed once per run: the temporary home's, or the run's own folder where
+            // an earlier test fixed it already; never a real user's documents.
+            var root = AppConstraints.RalbenorFolder;
+            Assert.True(!Path.IsPathRooted(root) || root.StartsWith(Path.GetTempPath()), root);
+            // Program.Main's steps before the app: the updater's hooks, then the services.
+            Velopack.VelopackApp.Build().Run();
+            ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+            var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
+                new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
+            LateBoundServices.MainWindowViewModel = main;
+            var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
+
+            var page = new FixturesUserControl { DataContext = fixtures };
+            var window = Show(page);
+            var devices = page.GetLogicalDescendants().OfType<DevicesPage>().Single();
+            Assert.Same(main.DevicesPageViewModel, devices.DataContext);
+            Assert.True(devices.IsEffectivelyVisible);
+            Assert.Equal(32, devices.FindControl<ListBox>("UniverseCellsList")!.ItemCount);
+
+            CommandExecutor.ExecuteCommand(fixtures.ShowChannelViewCommand);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(devices.IsEffectivelyVisible);
+            Assert.True(page.FindControl<RalbenorDockHost>("ChannelViewDockHost")!.IsEffectivelyVisible);
+            window.Close();
+        }
+        finally
+        {
+            for (var i = 0; i < variables.Length; i++)
+                Environment.SetEnvironmentVariable(variables[i], previous[i]);
+        }
     }
 }
