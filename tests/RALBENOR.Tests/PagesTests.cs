@@ -13,6 +13,7 @@ using RALBENOR.Data.Models.Store.DockLayout;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Pages;
 using RALBENOR.Services;
+using RALBENOR.Tests.Utils;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Controls.LedMapping;
@@ -120,7 +121,15 @@ public class PagesTests
         Assert.Equal("URRR", GridWiringOptionViewModel.IconFileName(snake with { Serpentine = false }));
         Assert.Equal(snake, chosen);
     }
+}
 
+/// <summary>
+/// The Fixtures tab's page over the program's own services and view models. It sets the process's
+/// HOME and server addresses for a while, so it runs alone.
+/// </summary>
+[Collection(CpuHeavyCollection.Name)]
+public class FixturesPageTests
+{
     [AvaloniaFact]
     public void FixturesTab_ShowsTheDevicesPageInTheUniverseView_AndTheChannelGridInTheChannelView()
     {
@@ -149,7 +158,9 @@ public class PagesTests
             var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
 
             var page = new FixturesUserControl { DataContext = fixtures };
-            var window = Show(page);
+            var window = new Window { Width = 1400, Height = 900, Content = page };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
             var devices = page.GetLogicalDescendants().OfType<DevicesPage>().Single();
             Assert.Same(main.DevicesPageViewModel, devices.DataContext);
             Assert.True(devices.IsEffectivelyVisible);
