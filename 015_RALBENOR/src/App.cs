@@ -293,11 +293,8 @@ namespace RALBENOR
                 logger.LogInfo("Startup arg --fullscreen detected; WindowState=Maximized set pre-Show.");
             }
 
-            App.MainWindow.Show();
-
-            EarlyStartup.LogMergeProbe(ServiceProvider, mainWindow);
-
-            // Wait for the first layout pass so we can fade the main window in.
+            // Wait for the first layout pass so we can fade the main window in. Subscribed before Show,
+            // because Show runs the initial layout pass itself.
             var firstPaint = new TaskCompletionSource();
             void OnFirstLayoutUpdated(object? sender, EventArgs e)
             {
@@ -307,6 +304,11 @@ namespace RALBENOR
                 firstPaint.TrySetResult();
             }
             mainWindow.LayoutUpdated += OnFirstLayoutUpdated;
+
+            App.MainWindow.Show();
+
+            EarlyStartup.LogMergeProbe(ServiceProvider, mainWindow);
+
             await firstPaint.Task.ConfigureAwait(true);
 
             mainWindow.Opacity = 1;
