@@ -67,7 +67,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     #region Title
 
-    private readonly ObservableCollection<SettingsPageItem> _sidebarPages;
+    private readonly ObservableCollection<SettingsPageItem> _sidebarPages = [];
     public ObservableCollection<SettingsPageItem> SidebarPages => _sidebarPages;
 
     public SettingsPageItem AccountPage { get; private set; }
