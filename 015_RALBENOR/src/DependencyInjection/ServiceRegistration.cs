@@ -636,8 +636,9 @@ namespace RALBENOR.DependencyInjection
                 sp.GetRequiredService<IAppSettings>()));
 
             services.AddHttpClient("BabylonClient");
+            // RALBENOR_LICENSE_URL points the licence server (validate, deactivate) at a local stand-in.
             services.AddSingleton<IBabylonClient>(sp => new BabylonClient(
-                sp.GetRequiredService<IHttpClientFactory>(), AppConstraints.BabylonBaseUrl));
+                sp.GetRequiredService<IHttpClientFactory>(), Environment.GetEnvironmentVariable("RALBENOR_LICENSE_URL") ?? AppConstraints.BabylonBaseUrl));
             services.AddSingleton<IEntitlementCache>(sp => new EntitlementCache(
                 sp.GetRequiredService<IHardwareIdProvider>(), sp.GetRequiredService<ITimingProvider>(),
                 AppConstraints.LicenseCachePath, AppConstraints.LegacyLicenseCachePath));
