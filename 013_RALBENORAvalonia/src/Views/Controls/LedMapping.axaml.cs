@@ -381,6 +381,17 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	private readonly IPointPositionManager _pointPositionManager;
 	private readonly ILedSnappingService _snappingService;
 	private readonly IKeyboardProvider _keyboardProvider;
+
+	/// <summary>
+	/// The position, snapping and keyboard helpers come from the app's Avalonia fabric.
+	/// </summary>
+	public LedMapping()
+	{
+		IRalbenorAvaloniaFabric fabric = AvaloniaServiceAccessor.RalbenorAvaloniaFabric;
+		_pointPositionManager = fabric.CreatePointPositionManager();
+		_snappingService = fabric.CreateLedSnappingService();
+		_keyboardProvider = fabric.GetKeyboardProvider();
+	}
 	private Rect? _selectionRectangleOnClickBounds;
 	private double _selectionRectangleOnClickAngle;
 	private ResizeMode _selectionRectangleResizeMode = ResizeMode.None;
