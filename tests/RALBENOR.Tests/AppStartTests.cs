@@ -56,6 +56,7 @@ public class AppStartTests
         AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(home, true); } catch (Exception) { } };
         Environment.SetEnvironmentVariable("RALBENOR_UPDATE_URL", "http://127.0.0.1:9/ralbenor");
         Environment.SetEnvironmentVariable("RALBENOR_FIRMWARE_FEED_URL", "http://127.0.0.1:9/firmware/");
+        Environment.SetEnvironmentVariable("RALBENOR_LICENSE_URL", "http://127.0.0.1:9/");
     }
 
     [AvaloniaFact]
