@@ -66,7 +66,8 @@ public class AppStartTests
         try
         {
             Assert.StartsWith(Environment.GetEnvironmentVariable("HOME")!, AppConstraints.RalbenorFolder);
-            Assert.False(File.Exists(AppConstraints.PreferencesPath));
+            // A first launch: no preferences yet (other tests of the run may have saved some).
+            File.Delete(AppConstraints.PreferencesPath);
 
             // Program.Main's steps, apart from crash reporting (its DSN is not on this machine), and
             // what its app builder adds to Avalonia's set-up (icons, ReactiveUI on the dispatcher).

@@ -124,58 +124,38 @@ public class PagesTests
 }
 
 /// <summary>
-/// The Fixtures tab's page over the program's own services and view models. It sets the process's
-/// HOME and server addresses for a while, so it runs alone.
+/// The Fixtures tab's page over the program's own services and view models, in the test run's
+/// temporary home (AppStartTests). It shares the start test's group: both build the program's services.
 /// </summary>
-[Collection(CpuHeavyCollection.Name)]
+[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
 public class FixturesPageTests
 {
     [AvaloniaFact]
     public void FixturesTab_ShowsTheDevicesPageInTheUniverseView_AndTheChannelGridInTheChannelView()
     {
-        // The program's services and main view model, over a user whose data goes to a temporary folder.
-        var home = Directory.CreateTempSubdirectory("ralbenor-fixtures-").FullName;
-        foreach (var folder in new[] { "Documents", ".config", ".local/share" })
-            Directory.CreateDirectory(Path.Combine(home, folder));
-        // Nothing the services reach leaves this machine.
-        string[] variables = ["HOME", "RALBENOR_UPDATE_URL", "RALBENOR_FIRMWARE_FEED_URL"];
-        var previous = variables.Select(Environment.GetEnvironmentVariable).ToArray();
-        Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("RALBENOR_UPDATE_URL", "http://127.0.0.1:9/ralbenor");
-        Environment.SetEnvironmentVariable("RALBENOR_FIRMWARE_FEED_URL", "http://127.0.0.1:9/firmware/");
-        try
-        {
-            // The data root is fixed once per run: the temporary home's, or the run's own folder where
-            // an earlier test fixed it already; never a real user's documents.
-            var root = AppConstraints.RalbenorFolder;
-            Assert.True(!Path.IsPathRooted(root) || root.StartsWith(Path.GetTempPath()), root);
-            // Program.Main's steps before the app: the updater's hooks, then the services.
-            Velopack.VelopackApp.Build().Run();
-            ServiceProviderAccessor.Provider = ServiceRegistration.Build();
-            var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
-                new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
-            LateBoundServices.MainWindowViewModel = main;
-            var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
+        // The program's services and main view model, over the test run's temporary home.
+        Assert.StartsWith(Environment.GetEnvironmentVariable("HOME")!, AppConstraints.RalbenorFolder);
+        // Program.Main's steps before the app: the updater's hooks, then the services.
+        Velopack.VelopackApp.Build().Run();
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
+            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
+        LateBoundServices.MainWindowViewModel = main;
+        var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
 
-            var page = new FixturesUserControl { DataContext = fixtures };
-            var window = new Window { Width = 1400, Height = 900, Content = page };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            var devices = page.GetLogicalDescendants().OfType<DevicesPage>().Single();
-            Assert.Same(main.DevicesPageViewModel, devices.DataContext);
-            Assert.True(devices.IsEffectivelyVisible);
-            Assert.Equal(32, devices.FindControl<ListBox>("UniverseCellsList")!.ItemCount);
+        var page = new FixturesUserControl { DataContext = fixtures };
+        var window = new Window { Width = 1400, Height = 900, Content = page };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var devices = page.GetLogicalDescendants().OfType<DevicesPage>().Single();
+        Assert.Same(main.DevicesPageViewModel, devices.DataContext);
+        Assert.True(devices.IsEffectivelyVisible);
+        Assert.Equal(32, devices.FindControl<ListBox>("UniverseCellsList")!.ItemCount);
 
-            CommandExecutor.ExecuteCommand(fixtures.ShowChannelViewCommand);
-            Dispatcher.UIThread.RunJobs();
-            Assert.False(devices.IsEffectivelyVisible);
-            Assert.True(page.FindControl<RalbenorDockHost>("ChannelViewDockHost")!.IsEffectivelyVisible);
-            window.Close();
-        }
-        finally
-        {
-            for (var i = 0; i < variables.Length; i++)
-                Environment.SetEnvironmentVariable(variables[i], previous[i]);
-        }
+        CommandExecutor.ExecuteCommand(fixtures.ShowChannelViewCommand);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(devices.IsEffectivelyVisible);
+        Assert.True(page.FindControl<RalbenorDockHost>("ChannelViewDockHost")!.IsEffectivelyVisible);
+        window.Close();
     }
 }
