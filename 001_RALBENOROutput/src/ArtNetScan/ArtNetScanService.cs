@@ -9,6 +9,7 @@ using RALBENOR.Utils;
 using RALBENOR.Output.ArtNetReceive;
 using RALBENOR.Output.ArtNetSend;
 using RALBENOR.Output.DeviceRegistry;
+using RALBENOR.Output.Network;
 
 namespace RALBENOR.Output.ArtNetScan;
 
@@ -54,6 +55,13 @@ public sealed class ArtNetScanService : IDisposable
 
         // One packet buffer is built once and reused for every interface broadcast.
         var buf = new ArtPollPacket().ToArray();
+
+        // With a scan address set, the poll goes to that address only.
+        if (NetworkConstants.ScanAddress is { } scanAddress)
+        {
+            _sender.SendBroadcast(buf, IPAddress.Parse(scanAddress));
+            return;
+        }
 
         foreach (var networkInterface in NetworkUtils.GetNetworkInterfaces())
         {

@@ -1,6 +1,7 @@
 using RALBENOR.Data;
 using RALBENOR.Data.Logger;
 using RALBENOR.Output.ArtNetScan;
+using RALBENOR.Output.Network;
 using RALBENOR.Output.OutputDevices.ESP;
 using RALBENOR.Output.OutputDevices.Usb.Ralbenor;
 using RALBENOR.Output.Usb;
@@ -91,6 +92,8 @@ public sealed class DeviceScanOrchestrator
 		List<NetworkInterfaceMeta> interfaces = NetworkUtils.GetNetworkInterfaces ();
 		IEnumerable<(string Broadcast, string NetworkMask, string MacAddress)> eligible = interfaces
 			.Where(i => i.IpAddress != NetworkUtils.LOCALHOST)
+			// With a scan address set, only the interface whose broadcast it is stays a target.
+			.Where(i => NetworkConstants.ScanAddress is null || i.Broadcast == NetworkConstants.ScanAddress)
 			.Select(i => (i.Broadcast, i.NetworkMask, i.MacAddress));
 		_registry.SeedNicBroadcasts(eligible);
 	}
