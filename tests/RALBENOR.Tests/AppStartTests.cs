@@ -57,6 +57,7 @@ public class AppStartTests
         Environment.SetEnvironmentVariable("RALBENOR_UPDATE_URL", "http://127.0.0.1:9/ralbenor");
         Environment.SetEnvironmentVariable("RALBENOR_FIRMWARE_FEED_URL", "http://127.0.0.1:9/firmware/");
         Environment.SetEnvironmentVariable("RALBENOR_LICENSE_URL", "http://127.0.0.1:9/");
+        Environment.SetEnvironmentVariable("RALBENOR_SCAN_ADDRESS", "127.0.0.1");
     }
 
     [AvaloniaFact]

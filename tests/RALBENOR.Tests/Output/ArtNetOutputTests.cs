@@ -6,6 +6,9 @@ using RALBENOR.Data.Models.State.DevicePatch;
 using RALBENOR.Merge;
 using RALBENOR.Output.Adapters;
 using RALBENOR.Output.ArtNetReceive;
+using RALBENOR.Output.ArtNetScan;
+using RALBENOR.Output.ArtNetSend;
+using RALBENOR.Output.Network;
 using Xunit;
 
 namespace RALBENOR.Tests.Output;
@@ -74,5 +77,23 @@ public sealed class ArtNetOutputTests : IDisposable
 
         _node.ReceiveTimeout = 300;
         Assert.Throws<SocketException>(() => ReceiveArtDmx());
+    }
+
+    [Fact]
+    public void Scan_WithScanAddressOnLoopback_PollsOnlyThere()
+    {
+        Environment.SetEnvironmentVariable("RALBENOR_SCAN_ADDRESS", "127.0.0.1");
+        using var receiver = new ArtNetReceiver();
+        using var sender = new ArtNetSender();
+        using var scan = new ArtNetScanService(receiver, sender);
+
+        scan.SendArtPoll();
+
+        var buffer = new byte[1500];
+        EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+        var n = _node.ReceiveFrom(buffer, ref from);
+        Assert.True(ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet));
+        Assert.Equal(ArtNetOpCodeFlags.Poll, packet.OpCode);
+        Assert.Equal(IPAddress.Loopback, NetworkConstants.BroadcastAddress);
     }
 }
