@@ -1,0 +1,116 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia;
+using RALBENOR.Data;
+using RALBENOR.Data.Enums;
+using RALBENOR.Data.Services;
+using RALBENOR.DependencyInjection;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.ViewModels;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+/// <summary>The main window's view model over the program's show manager: banks, programs, edit mode and saving.</summary>
+[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
+public class MainWindowShowTests
+{
+    private static Window window = null!;
+
+    /// <summary>The program's services and main view model, with the first listed show opened as the window opens it.</summary>
+    private static (MainWindowViewModel Main, BanksProgramsViewModel Banks, IConfigurationStore Store) OpenMain()
+    {
+        Velopack.VelopackApp.Build().Run();
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
+            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
+        LateBoundServices.MainWindowViewModel = main;
+        // The window is the frame clock of the UI tick service the bank view models follow the show state by.
+        window = new Window { Width = 400, Height = 300 };
+        window.Show();
+        ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(window);
+        main.AttachInitialProgrammerState();
+        EarlyStartup.InitializeUserFixtureShowService(App.ServiceProvider);
+        main.ShowManager!.Select(main.ShowManager.Shows[0].Name);
+        Frame();
+        return (main, Assert.IsType<BanksProgramsViewModel>(main.ProgramViewModel),
+            App.ServiceProvider.GetRequiredService<IConfigurationStore>());
+    }
+
+    /// <summary>Runs what is queued and renders two frames: the one a request arms and the one after it.</summary>
+    private static void Frame()
+    {
+        for (var i = 0; i < 2; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            window.InvalidateVisual();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Run(System.Windows.Input.ICommand? command)
+    {
+        CommandExecutor.ExecuteCommand(command!);
+        Frame();
+    }
+
+    [AvaloniaFact]
+    public void ProgramChosenByIndex_AndNextPreviousProgramAndBank_MoveTheShowsActiveProgramAndBank()
+    {
+        var (main, banks, store) = OpenMain();
+        var bank = banks.SelectedBank!;
+        var before = bank.Programs.Count;
+        Run(banks.CreateNewProgramCommand);
+        Run(banks.CreateNewProgramCommand);
+        Assert.Equal(before + 2, bank.Programs.Count);
+
+        main.OnProgramTriggered(0, "test");
+        Frame();
+        Assert.Same(bank.Programs[0], bank.SelectedProgram);
+        Assert.Equal(bank.Programs[0].Name, store.Current.ActiveProgram!.Name);
+
+        Run(banks.NextProgramCommand);
+        Assert.Equal(bank.Programs[1].Name, store.Current.ActiveProgram!.Name);
+        Assert.EndsWith("|" + bank.Programs[1].Name, main.ProgramFullName);
+        Run(banks.PrevProgramCommand);
+        Assert.Equal(bank.Programs[0].Name, store.Current.ActiveProgram!.Name);
+
+        Run(banks.CreateNewBankCommand);
+        var added = banks.SelectedBank!;
+        Assert.NotSame(bank, added);
+        Assert.Equal(added.Name, store.Current.ActiveBank!.Name);
+        Run(banks.PrevBankCommand);
+        Assert.Same(bank, banks.SelectedBank);
+        Assert.Equal(bank.Name, store.Current.ActiveBank!.Name);
+        Run(banks.NextBankCommand);
+        Assert.Equal(added.Name, store.Current.ActiveBank!.Name);
+    }
+
+    [AvaloniaFact]
+    public void ShowEditedInEditMode_IsMarkedChangedUntilSaved_AndTheModeSwitchesBetweenLiveAndEdit()
+    {
+        var (main, banks, store) = OpenMain();
+        Run(main.EnterLiveCommand);
+        Assert.True(main.IsInLiveMode);
+        Run(main.EnterEditCommand);
+        Assert.True(main.IsInEditMode);
+        Assert.False(main.IsAnyDirty);
+        Assert.False(main.SaveCommand!.CanExecute(null));
+
+        Run(banks.CreateNewProgramCommand);
+        Assert.True(main.IsAnyDirty);
+        Assert.True(main.IsUnsavedPillVisible);
+        Assert.True(main.SaveCommand.CanExecute(null));
+
+        Run(main.SaveCommand);
+        Assert.False(main.IsAnyDirty);
+        Assert.False(main.SaveCommand.CanExecute(null));
+        var saved = Directory.GetFiles(Path.Combine(AppConstraints.ShowsPath, main.ShowManager!.LoadedShow!.Name), "*", SearchOption.AllDirectories);
+        Assert.Contains(saved, f => File.ReadAllText(f).Contains(store.Current.ActiveProgram!.Name));
+    }
+}
