@@ -1,13 +1,16 @@
+using Avalonia.Automation;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
-using RALBENOR.Data;
-using RALBENOR.Data.Enums;
 using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
+using RALBENOR.Dialogs;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
@@ -89,28 +92,45 @@ public class MainWindowShowTests
         Assert.Equal(bank.Name, store.Current.ActiveBank!.Name);
         Run(banks.NextBankCommand);
         Assert.Equal(added.Name, store.Current.ActiveBank!.Name);
+        window.Close();
     }
 
     [AvaloniaFact]
-    public void ShowEditedInEditMode_IsMarkedChangedUntilSaved_AndTheModeSwitchesBetweenLiveAndEdit()
+    public void ProgramEditedInEditMode_IsChangedUntilSavedOrDiscardedThroughTheExitPrompt()
     {
-        var (main, banks, store) = OpenMain();
-        Run(main.EnterLiveCommand);
-        Assert.True(main.IsInLiveMode);
+        var (main, _, store) = OpenMain();
+        var dialogs = (DialogService)App.ServiceProvider.GetRequiredService<IDialogService>();
+        dialogs.OnMainWindowReady(window);
         Run(main.EnterEditCommand);
         Assert.True(main.IsInEditMode);
-        Assert.False(main.IsAnyDirty);
-        Assert.False(main.SaveCommand!.CanExecute(null));
+        var fadeIn = main.SelectedProgramFadeIn;
 
-        Run(banks.CreateNewProgramCommand);
+        // An edit of the program marks the show changed; leaving edit mode asks, and Discard drops it.
+        main.SelectedProgramFadeIn = fadeIn + 1.5;
+        Frame();
         Assert.True(main.IsAnyDirty);
         Assert.True(main.IsUnsavedPillVisible);
-        Assert.True(main.SaveCommand.CanExecute(null));
+        Assert.True(main.SaveCommand!.CanExecute(null));
+        Run(main.EnterLiveCommand);
+        var prompt = Assert.IsType<EditModeExitDialog>(dialogs.ForegroundWindow);
+        var discard = prompt.GetVisualDescendants().OfType<Control>().First(c => AutomationProperties.GetAutomationId(c) == "ExitDialog.Discard");
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(discard)).Invoke();
+        Frame();
+        Assert.True(main.IsInLiveMode);
+        Assert.False(main.IsAnyDirty);
+        Assert.Equal(fadeIn, main.SelectedProgramFadeIn);
 
+        // Edited again and saved: the change is the saved state, and leaving asks nothing.
+        Run(main.EnterEditCommand);
+        main.SelectedProgramFadeIn = fadeIn + 2.5;
+        Frame();
         Run(main.SaveCommand);
         Assert.False(main.IsAnyDirty);
         Assert.False(main.SaveCommand.CanExecute(null));
-        var saved = Directory.GetFiles(Path.Combine(AppConstraints.ShowsPath, main.ShowManager!.LoadedShow!.Name), "*", SearchOption.AllDirectories);
-        Assert.Contains(saved, f => File.ReadAllText(f).Contains(store.Current.ActiveProgram!.Name));
+        Assert.Equal(fadeIn + 2.5, store.Committed.ActiveProgram!.FadeIn);
+        Run(main.EnterLiveCommand);
+        Assert.True(main.IsInLiveMode);
+        Assert.IsNotType<EditModeExitDialog>(dialogs.ForegroundWindow);
+        window.Close();
     }
 }
