@@ -8,6 +8,7 @@ using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data;
+using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State.LedMapping;
 using RALBENOR.Data.Models.Store.DockLayout;
 using RALBENOR.DependencyInjection;
@@ -157,5 +158,89 @@ public class FixturesPageTests
         Assert.False(devices.IsEffectivelyVisible);
         Assert.True(page.FindControl<RalbenorDockHost>("ChannelViewDockHost")!.IsEffectivelyVisible);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PatchingALibraryFixture_ShowsItInTheStoreGridAndFaders_UndoRedoAndDeleteTakeItOut()
+    {
+        Velopack.VelopackApp.Build().Run();
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        // App's first step: service locators, the seeded fixture library, the core services.
+        EarlyStartup.Bootstrap(App.ServiceProvider);
+        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
+            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
+        LateBoundServices.MainWindowViewModel = main;
+        var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
+        var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
+        var store = services.FixtureStore;
+        // The UI frame clock the main window gives the tick service, here one frame per step.
+        Action<TimeSpan>? nextFrame = null;
+        ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(frame => nextFrame = frame);
+        void Frame()
+        {
+            Dispatcher.UIThread.RunJobs();
+            var frame = nextFrame;
+            nextFrame = null;
+            frame?.Invoke(TimeSpan.Zero);
+        }
+        void Until(Func<bool> done)
+        {
+            for (var i = 0; i < 500 && !done(); i++)
+            {
+                Frame();
+                Thread.Sleep(10);
+            }
+        }
+
+        // The library browser walked as the user does: a manufacturer the licence lets this run
+        // patch, an RGB fixture, its first mode; that mode dropped on universe 1 channel 1 as the
+        // channel grid's drop does (a fresh instance of the browser's presenter record).
+        var browser = fixtures.NodeBrowserProvider;
+        CommandExecutor.ExecuteCommand(browser.UpdateBindingsCommand);
+        Node Pick(FixturesControlDisplayMode step, Func<Node, bool> which)
+        {
+            Until(() => browser.CurrentDisplayMode == step && (browser.FixtureBrowser?.SourceNodes.Any(which) ?? false));
+            return browser.FixtureBrowser!.SourceNodes.First(which);
+        }
+        browser.SelectedNode = Pick(FixturesControlDisplayMode.Manufactures, m => m.Active && services.LicenseGate.CanPatchManufacturer(m.Name));
+        browser.SelectedNode = Pick(FixturesControlDisplayMode.Lights, n => n.Name.Contains("RGB", StringComparison.OrdinalIgnoreCase));
+        var mode = Pick(FixturesControlDisplayMode.Modes, _ => true);
+        var record = FixturesViewModel.GetFixtureFromCache(mode.Id)!.Record with { Id = Guid.NewGuid() };
+        await fixtures.AddFinalFixtureAsync(record, 1, global::Avalonia.Media.Colors.Red);
+        Frame();
+
+        // In the show's fixture store, in the channel grid's cells, as one fader per channel.
+        void AssertPatched()
+        {
+            Assert.Equal(record.Id, store.GetFixtureAtAddress(1, 1)?.Id);
+            var presenter = Assert.Single(fixtures.UniverseFixtures);
+            Assert.Equal(Enumerable.Range(1, record.ChannelCount), presenter.Faders.Select(f => f.DmxAddress));
+            Assert.All(fixtures.Mappings.Take(record.ChannelCount + 1), (m, i) => Assert.Equal(i < record.ChannelCount ? record.Id : null, m.MappedFixtureId));
+        }
+        void AssertGone()
+        {
+            Assert.Empty(store.GetAllFixtures());
+            Assert.Empty(fixtures.UniverseFixtures);
+            Assert.All(fixtures.Mappings.Take(record.ChannelCount), m => Assert.Null(m.MappedFixtureId));
+        }
+        Assert.True(record.ChannelCount > 1);
+        AssertPatched();
+        Assert.Same(fixtures.UniverseFixtures.Single(), Assert.Single(fixtures.SelectedFixtures));
+
+        await main.Undo();
+        Until(() => fixtures.Mappings[0].MappedFixtureId is null);
+        AssertGone();
+        await main.Redo();
+        Until(() => fixtures.Mappings[0].MappedFixtureId is not null);
+        AssertPatched();
+
+        // The Delete key's command takes the selected fixture out; undo puts it back.
+        fixtures.ApplyFixtureSelection([record.Id]);
+        CommandExecutor.ExecuteCommand(fixtures.DeleteFixtureCommand);
+        Until(() => store.GetAllFixtures().Count == 0 && fixtures.Mappings[0].MappedFixtureId is null);
+        AssertGone();
+        await main.Undo();
+        Until(() => fixtures.Mappings[0].MappedFixtureId is not null);
+        AssertPatched();
     }
 }
