@@ -80,6 +80,10 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // property change.
         Preferences.WhenAnyValue(o => o.OutputDebugActive).Subscribe(isDebug => Log.Information(isDebug ? "Debug console active" : "Debug console inactive")).AddToCompositeDisposable(Disposables);
         Preferences.WhenAnyValue(o => o.OutputDebugFolder).Subscribe(debugFolderPath => Log.Information("Debug folder path is {debugFolderPath}", debugFolderPath)).AddToCompositeDisposable(Disposables);
+        // A later change of either re-sets the output service's device logger (the start sets it
+        // once in StartDeferredServices).
+        Preferences.WhenAnyValue(o => o.OutputDebugActive).Skip(1).Subscribe(HandleLoggerConfigurationChanged).AddToCompositeDisposable(Disposables);
+        Preferences.WhenAnyValue(o => o.OutputDebugFolder).Skip(1).Subscribe(HandleLoggerConfigurationWasRemoved).AddToCompositeDisposable(Disposables);
     }
 
     public ICommand UpdateMidiSubscriptionsCommand { get; private set; }

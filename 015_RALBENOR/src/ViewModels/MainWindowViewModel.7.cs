@@ -62,8 +62,8 @@ namespace RALBENOR.ViewModels
 
 		private void cx(int a)
 		{
-			// Sets the tab only when the dialog is already open. A newly opened dialog keeps
-			// whatever tab its view model already holds.
+			// Sets the tab when the dialog is already open; a newly opened dialog is given the tab
+			// through its view-model constructor (which the dialog's close also needs).
 			IDialogService dialogService = App.ServiceProvider.GetRequiredService<IDialogService>();
 
 			if (dialogService.IsSingletonOpen("preferences"))
@@ -77,10 +77,7 @@ namespace RALBENOR.ViewModels
 
 			dialogService.ShowSingletonAsync<object>(
 				"preferences",
-				() => new PreferencesDialog
-				{
-					DataContext = PreferencesViewModel
-				});
+				() => new PreferencesDialog(PreferencesViewModel, a));
 		}
 
 		private void cy()

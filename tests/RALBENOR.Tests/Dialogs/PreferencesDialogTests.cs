@@ -1,0 +1,81 @@
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data;
+using RALBENOR.DependencyInjection;
+using RALBENOR.Dialogs;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.ViewModels;
+using Xunit;
+
+namespace RALBENOR.Tests.Dialogs;
+
+/// <summary>
+/// The Preferences dialog as the main view model opens it, over the program's services in the test
+/// run's temporary home (AppStartTests); it shares the start test's group: both build the services.
+/// </summary>
+[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
+public class PreferencesDialogTests
+{
+    /// <summary>Runs the UI thread's jobs until the probe holds (about 10 s at most).</summary>
+    private static async Task<T> Until<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 500; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (probe() is { } found)
+                return found;
+            await Task.Delay(20);
+        }
+        throw new TimeoutException();
+    }
+
+    [AvaloniaFact]
+    public async Task Opened_on_a_page_the_changed_timings_and_debug_output_are_applied_saved_and_reloaded()
+    {
+        Velopack.VelopackApp.Build().Run();
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
+            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
+        LateBoundServices.MainWindowViewModel = main;
+        main.CompleteDeferredInitialization();
+        var owner = new Window();
+        owner.Show();
+        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
+        dialogs.OnMainWindowReady(owner);
+
+        // The premium upsell's button opens the preferences on the account page.
+        CommandExecutor.ExecuteCommand(main.OpenPreferences, PreferencesModelView.AccountTabIndex);
+        var dialog = await Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var preferences = Assert.IsType<PreferencesModelView>(dialog.DataContext);
+        Assert.Same(main.PreferencesViewModel, preferences);
+        Assert.Equal(PreferencesModelView.AccountTabIndex, dialog.FindControl<TabControl>("PagesTabControl")!.SelectedIndex);
+        Assert.Same(preferences.AccountPage, preferences.SelectedPage);
+
+        // The footswitch and MIDI timings and the debug output, changed as their pages change them.
+        preferences.FootswitchClickAndHoldTimeMs = 777;
+        preferences.MidiDoubleClickTimeMs = 420;
+        preferences.OutputDebugActive = true;
+        var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
+        await Until(() => settings.FootswitchClickAndHoldTimeMs == 777 && settings.MidiDoubleClickTimeMs == 420 ? settings : null);
+        Assert.Equal(777, main.OutputService.FootswitchService.FootswitchClickAndHoldTimeMs);
+        Assert.True(settings.OutputDebugActive);
+        Assert.NotNull(main.OutputService.OutputDeviceLogger);
+
+        // Closing the dialog writes the preferences file; a reload reads the changes back.
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(dialog.FindControl<RalbenorButton>("CloseButton")!)).Invoke();
+        await Until(() => dialogs.IsSingletonOpen("preferences") ? null : dialog);
+        Assert.False(dialog.IsVisible);
+        var reloaded = SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath);
+        Assert.Equal(777, reloaded.ClickAndHoldTimeSetting);
+        Assert.Equal(420, reloaded.MidiDoubleClickHoldTimeSetting);
+        Assert.True(reloaded.OutputDebugActive);
+        owner.Close();
+    }
+}
