@@ -249,6 +249,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   private void HandleDeviceEditRequested(DeviceConfigState configState, DeviceRuntimeState runtimeState, IOutputService? outputService)
   {
     cw(new OutputConfig {
+      DeviceId = configState.DeviceId,
       DeviceName = configState.DisplayName,
       Address = configState.Address,
       Type = configState.Type,
@@ -264,6 +265,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   private void HandleDeviceEditRequested(ResolvedDevice device)
   {
     cw(new OutputConfig {
+      DeviceId = device.DeviceId,
       DeviceName = device.DisplayName,
       Address = device.Address,
       Type = device.DeviceType,

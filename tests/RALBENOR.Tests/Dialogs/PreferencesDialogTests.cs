@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data;
+using RALBENOR.Data.Models.State.DevicePatch;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Dialogs;
 using RALBENOR.Services;
@@ -76,6 +77,44 @@ public class PreferencesDialogTests
         Assert.Equal(777, reloaded.ClickAndHoldTimeSetting);
         Assert.Equal(420, reloaded.MidiDoubleClickHoldTimeSetting);
         Assert.True(reloaded.OutputDebugActive);
+        owner.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Opened_at_a_device_its_page_shows_the_stored_device_and_its_enabled_switch_reaches_the_patch()
+    {
+        Velopack.VelopackApp.Build().Run();
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
+        var main = new MainWindowViewModel(services, new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
+        LateBoundServices.MainWindowViewModel = main;
+        main.CompleteDeferredInitialization();
+        var owner = new Window();
+        owner.Show();
+        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
+        dialogs.OnMainWindowReady(owner);
+        var esp = new DeviceConfigState
+        {
+            DeviceId = "esp-7", DisplayName = "Stage left", Address = "127.0.0.1", MacAddress = "02:00:00:00:00:07",
+            Type = DeviceType.DISHOPPER_2DO, Method = OutputMethod.ARTNET_UNICAST, UniverseCount = 2,
+        };
+        var runtime = new DeviceRuntimeState { DeviceId = esp.DeviceId, IsConnected = true };
+
+        // The program's configure-device path (Assistant.OpenConfigureDeviceDialogAsync) calls the
+        // dialog manager's device hook, which the main view model sets.
+        services.DialogManager.OpenPreferencesAtDevice(esp, runtime, main.OutputService);
+        var dialog = await Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var preferences = Assert.IsType<PreferencesModelView>(dialog.DataContext);
+        Assert.Equal(PreferencesModelView.DevicesTabIndex, preferences.TabSelectedIndex);
+        Assert.IsType<EspDeviceViewModel>(preferences.DeviceDetailViewModel);
+        Assert.Equal(esp.DeviceId, preferences.SelectedOutputDevice.DeviceId);
+
+        // The device as the show's patch holds it (set once the start has settled), switched on.
+        services.DevicePatchStore.SetState(new DevicePatchState { Devices = new(new[] { esp }), RuntimeStates = new(new[] { runtime }) });
+        preferences.SelectedOutputDevice.IsEnabled = true;
+        CommandExecutor.ExecuteCommand(preferences.ToggleDeviceEnabledCommand, preferences.SelectedOutputDevice);
+        Assert.True(services.DevicePatchStore.Current.RuntimeStates.Single(r => r.DeviceId == esp.DeviceId).IsEnabled);
+        dialog.Close();
         owner.Close();
     }
 }
