@@ -139,6 +139,8 @@ public class FixturesPageTests
         // Program.Main's steps before the app: the updater's hooks, then the services.
         Velopack.VelopackApp.Build().Run();
         ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        // The program's first start step: core services and the user's fixture library.
+        EarlyStartup.Bootstrap(App.ServiceProvider);
         var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
             new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
         LateBoundServices.MainWindowViewModel = main;

@@ -42,6 +42,8 @@ public class PreferencesDialogTests
     {
         Velopack.VelopackApp.Build().Run();
         ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        // The program's first start step: core services and the user's fixture library.
+        EarlyStartup.Bootstrap(App.ServiceProvider);
         var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
             new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
         LateBoundServices.MainWindowViewModel = main;
@@ -85,6 +87,8 @@ public class PreferencesDialogTests
     {
         Velopack.VelopackApp.Build().Run();
         ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        // The program's first start step: core services and the user's fixture library.
+        EarlyStartup.Bootstrap(App.ServiceProvider);
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
         var main = new MainWindowViewModel(services, new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
         LateBoundServices.MainWindowViewModel = main;
