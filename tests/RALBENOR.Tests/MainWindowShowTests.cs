@@ -27,13 +27,7 @@ public class MainWindowShowTests
     /// <summary>The program's services and main view model, with the first listed show opened as the window opens it.</summary>
     private static (MainWindowViewModel Main, BanksProgramsViewModel Banks, IConfigurationStore Store) OpenMain()
     {
-        Velopack.VelopackApp.Build().Run();
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
-        // The program's first start step: core services and the user's fixture library.
-        EarlyStartup.Bootstrap(App.ServiceProvider);
-        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
-            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
-        LateBoundServices.MainWindowViewModel = main;
+        var main = ProgramServices.OpenMain();
         // The window is the frame clock of the UI tick service the bank view models follow the show state by.
         window = new Window { Width = 400, Height = 300 };
         window.Show();

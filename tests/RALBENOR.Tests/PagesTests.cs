@@ -136,14 +136,7 @@ public class FixturesPageTests
     {
         // The program's services and main view model, over the test run's temporary home.
         Assert.StartsWith(Environment.GetEnvironmentVariable("HOME")!, AppConstraints.RalbenorFolder);
-        // Program.Main's steps before the app: the updater's hooks, then the services.
-        Velopack.VelopackApp.Build().Run();
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
-        // The program's first start step: core services and the user's fixture library.
-        EarlyStartup.Bootstrap(App.ServiceProvider);
-        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
-            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
-        LateBoundServices.MainWindowViewModel = main;
+        var main = ProgramServices.OpenMain();
         var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
 
         var page = new FixturesUserControl { DataContext = fixtures };
@@ -165,13 +158,7 @@ public class FixturesPageTests
     [AvaloniaFact]
     public async Task PatchingALibraryFixture_ShowsItInTheStoreGridAndFaders_UndoRedoAndDeleteTakeItOut()
     {
-        Velopack.VelopackApp.Build().Run();
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
-        // App's first step: service locators, the seeded fixture library, the core services.
-        EarlyStartup.Bootstrap(App.ServiceProvider);
-        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
-            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
-        LateBoundServices.MainWindowViewModel = main;
+        var main = ProgramServices.OpenMain();
         var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
         var store = services.FixtureStore;

@@ -40,13 +40,7 @@ public class PreferencesDialogTests
     [AvaloniaFact]
     public async Task Opened_on_a_page_the_changed_timings_and_debug_output_are_applied_saved_and_reloaded()
     {
-        Velopack.VelopackApp.Build().Run();
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
-        // The program's first start step: core services and the user's fixture library.
-        EarlyStartup.Bootstrap(App.ServiceProvider);
-        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
-            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
-        LateBoundServices.MainWindowViewModel = main;
+        var main = ProgramServices.OpenMain();
         main.CompleteDeferredInitialization();
         var owner = new Window();
         owner.Show();
@@ -85,13 +79,8 @@ public class PreferencesDialogTests
     [AvaloniaFact]
     public async Task Opened_at_a_device_its_page_shows_the_stored_device_and_its_enabled_switch_reaches_the_patch()
     {
-        Velopack.VelopackApp.Build().Run();
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
-        // The program's first start step: core services and the user's fixture library.
-        EarlyStartup.Bootstrap(App.ServiceProvider);
+        var main = ProgramServices.OpenMain();
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
-        var main = new MainWindowViewModel(services, new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
-        LateBoundServices.MainWindowViewModel = main;
         main.CompleteDeferredInitialization();
         var owner = new Window();
         owner.Show();

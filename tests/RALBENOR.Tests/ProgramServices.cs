@@ -1,0 +1,22 @@
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia;
+using RALBENOR.DependencyInjection;
+using RALBENOR.ViewModels;
+
+namespace RALBENOR.Tests;
+
+/// <summary>The program's services and main view model, as Program.Main and App's first step join them.</summary>
+internal static class ProgramServices
+{
+    public static MainWindowViewModel OpenMain()
+    {
+        Velopack.VelopackApp.Build().Run();
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        // App's first step: service locators, the seeded fixture library, the core services.
+        EarlyStartup.Bootstrap(App.ServiceProvider);
+        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
+            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
+        LateBoundServices.MainWindowViewModel = main;
+        return main;
+    }
+}
