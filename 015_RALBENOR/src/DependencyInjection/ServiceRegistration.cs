@@ -853,6 +853,9 @@ namespace RALBENOR.DependencyInjection
                 ?? throw new InvalidOperationException(
                     "IMainWindowViewModel has not been set yet. " +
                     "Ensure MainWindowViewModel is created before resolving this service."));
+            // The fixture drag behaviours look the fixtures page up by type; it is the one the main
+            // window view model holds, so it resolves only once that is set.
+            services.AddSingleton<IFixturesViewModel>(sp => sp.GetRequiredService<IMainWindowViewModel>().FixturesViewModel);
             services.AddSingleton<IPageNavigator, AvaloniaPageNavigator>();
             services.AddSingleton<IFixturePatcher, AvaloniaFixturePatcher>();
             // Output configs are taken from the preferences object current when the output service
@@ -907,6 +910,9 @@ namespace RALBENOR.DependencyInjection
                     return new AudioControl(new RALBENOR.Audio.AudioConfig());
                 }
             });
+            // This forwards to the AudioControl singleton, which the main window's merge set-up
+            // reads as the audio level source.
+            services.AddSingleton<IAudioLevelSource>(sp => sp.GetRequiredService<AudioControl>());
 
             // Overrides run after every default registration. The container resolves a single
             // service from the last registration of its type, so a test or host can replace any
