@@ -34,7 +34,7 @@ public class ServiceRegistrationTests
     [AvaloniaFact]
     public void EveryRegisteredService_AndEveryServiceTheProgramLooksUpByType_Resolves()
     {
-        var (_, registered) = OpenMain();
+        var (main, registered) = OpenMain();
         // Besides the registrations: what the main window's merge set-up and the fixture drag behaviours look up.
         var looked = new[] { typeof(IAudioLevelSource), typeof(IFixturesViewModel) };
         var failed = new List<string>();
@@ -51,6 +51,7 @@ public class ServiceRegistrationTests
             }
         }
         Assert.Empty(failed);
+        Assert.Same(main.FixturesViewModel, App.ServiceProvider.GetService<IFixturesViewModel>());
     }
 
     /// <summary>A start: the program's services, the shows listed from disk, and the named show opened.</summary>
