@@ -247,6 +247,11 @@ public partial class MainWindowViewModel
         Services.LicenseGate.TierChanged
             .Subscribe(SubscribeForLicenseChanged)
             .AddToCompositeDisposable(Disposables);
+        // Every UI frame copies the merged output into the faders while their tab shows, and into
+        // the LED preview while the LED tab shows.
+        new OutputDisplayRefresher(_uiTickService, services.ShowManager, this, () => services.MergeService,
+            () => services.MergeInitializationService.LedMergeEngineProvider?.Invoke(), _visibleFaderTracker, services.LedPixelStore)
+            .AddToCompositeDisposable(Disposables);
         // The default speed slot, as dc sets it.
         OscillationSpeedIndex = 7;
         _isInitialised = true;
