@@ -48,14 +48,26 @@ public class StartedServicesTests
         Assert.Equal([1, 2], faders.Select(f => f.DmxAddress));
         services.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 200, ProgrammerEntryOrigin.Live);
 
-        for (var i = 0; i < 300 && services.MergeService.GetDisplaySnapshot().GetValue(0, 0) != 200; i++)
-            Thread.Sleep(10);
-        Assert.Equal(200, services.MergeService.GetDisplaySnapshot().GetValue(0, 0));
-        Assert.Equal(0, faders[0].DisplayValue);
-        Frame();
-        Frame();
+        void Merged(byte value)
+        {
+            for (var i = 0; i < 300 && services.MergeService.GetDisplaySnapshot().GetValue(0, 0) != value; i++)
+                Thread.Sleep(10);
+            Assert.Equal(value, services.MergeService.GetDisplaySnapshot().GetValue(0, 0));
+            Frame();
+            Frame();
+        }
+        Merged(200);
         Assert.Equal(0, main.TabSelectedIndex);
         Assert.Equal(200, faders[0].DisplayValue);
         Assert.Equal(0, faders[1].DisplayValue);
+
+        // On another tab the faders keep what they showed; back on theirs they catch up.
+        await main.SelectTabAsync(1, CancellationToken.None);
+        services.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 100, ProgrammerEntryOrigin.Live);
+        Merged(100);
+        Assert.Equal(200, faders[0].DisplayValue);
+        await main.SelectTabAsync(0, CancellationToken.None);
+        Frame();
+        Assert.Equal(100, faders[0].DisplayValue);
     }
 }
