@@ -5,10 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
-using RALBENOR.Merge;
 using RALBENOR.Mutations;
 using RALBENOR.Services;
-using RALBENOR.ViewModels;
 using Xunit;
 
 namespace RALBENOR.Tests;
