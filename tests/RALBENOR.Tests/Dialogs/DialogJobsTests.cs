@@ -1,0 +1,128 @@
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data.Services;
+using RALBENOR.Dialogs;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.ViewModels;
+using Xunit;
+
+namespace RALBENOR.Tests.Dialogs;
+
+/// <summary>
+/// The program's small dialogs, opened where the program opens them (mostly through its dialog
+/// manager, from a view model's command) and answered with their own buttons.
+/// </summary>
+[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
+public class DialogJobsTests
+{
+    private static Window window = null!;
+    private static DialogService dialogs = null!;
+
+    /// <summary>The program's services and main view model with the first show open, as in MainWindowShowTests.</summary>
+    private static (MainWindowViewModel Main, BanksProgramsViewModel Banks) OpenMain()
+    {
+        var main = ProgramServices.OpenMain();
+        window = new Window { Width = 400, Height = 300 };
+        window.Show();
+        ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(window);
+        dialogs = (DialogService)App.ServiceProvider.GetRequiredService<IDialogService>();
+        dialogs.OnMainWindowReady(window);
+        main.AttachInitialProgrammerState();
+        EarlyStartup.InitializeUserFixtureShowService(App.ServiceProvider);
+        main.ShowManager!.Select(main.ShowManager.Shows[0].Name);
+        Frame();
+        return (main, Assert.IsType<BanksProgramsViewModel>(main.ProgramViewModel));
+    }
+
+    private static void Frame()
+    {
+        for (var i = 0; i < 3; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            window.InvalidateVisual();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Runs the UI thread's jobs until the probe holds (about 10 s at most).</summary>
+    private static async Task<T> Until<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 500; i++)
+        {
+            Frame();
+            if (probe() is { } found)
+                return found;
+            await Task.Delay(20);
+        }
+        throw new TimeoutException();
+    }
+
+    /// <summary>Waits for the dialog of the type on top, then presses its button of that name.</summary>
+    private static async Task<T> Answer<T>(string button) where T : Window
+    {
+        var dialog = await Until(() => dialogs.ForegroundWindow as T);
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(dialog.FindControl<RalbenorButton>(button)!)).Invoke();
+        Frame();
+        Assert.False(dialog.IsVisible);
+        return dialog;
+    }
+
+    [AvaloniaFact]
+    public async Task Deleting_a_bank_asks_to_confirm_and_the_last_bank_is_kept_with_a_notice()
+    {
+        var (_, banks) = OpenMain();
+        Assert.Single(banks.Banks);
+        CommandExecutor.ExecuteCommand(banks.DeleteBankCommand);
+        await Answer<NotificationDialog>("OkButton");
+        Assert.Single(banks.Banks);
+
+        CommandExecutor.ExecuteCommand(banks.CreateNewBankCommand);
+        Frame();
+        Assert.Equal(2, banks.Banks.Count);
+        CommandExecutor.ExecuteCommand(banks.DeleteBankCommand);
+        await Answer<ConfirmationDialog>("CancelButton");
+        Assert.Equal(2, banks.Banks.Count);
+        CommandExecutor.ExecuteCommand(banks.DeleteBankCommand);
+        await Answer<ConfirmationDialog>("YesButton");
+        Assert.Single(banks.Banks);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_new_show_takes_its_name_from_the_input_and_asks_about_unsaved_changes()
+    {
+        var (main, banks) = OpenMain();
+        var shows = main.ShowManager!;
+        CommandExecutor.ExecuteCommand(main.EnterEditCommand);
+        main.SelectedProgramFadeIn += 1.5;
+        Frame();
+        Assert.True(banks.ShowChangeViewModel.IsAnyDirty);
+
+        // Cancelled at the save prompt (its close button): no show is added.
+        CommandExecutor.ExecuteCommand(banks.ShowActions.New);
+        var input = await Until(() => dialogs.ForegroundWindow as InputDialog);
+        input.FindControl<RalbenorTextBox>("InputTextBox")!.Text = "Second show";
+        await Answer<InputDialog>("OkButton");
+        var prompt = await Answer<ConfirmationDialog>("CloseButton");
+        Assert.Equal(DialogResult.Cancel, prompt.ViewModel.Result);
+        Assert.DoesNotContain(shows.Shows, s => s.Name == "Second show");
+
+        // No: the show is added without saving the changes.
+        CommandExecutor.ExecuteCommand(banks.ShowActions.New);
+        input = await Until(() => dialogs.ForegroundWindow as InputDialog);
+        input.FindControl<RalbenorTextBox>("InputTextBox")!.Text = "Second show";
+        await Answer<InputDialog>("OkButton");
+        await Answer<ConfirmationDialog>("NoButton");
+        await Until(() => shows.Shows.FirstOrDefault(s => s.Name == "Second show"));
+        window.Close();
+    }
+}
