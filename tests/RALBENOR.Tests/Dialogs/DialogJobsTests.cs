@@ -1,9 +1,11 @@
+using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
@@ -66,11 +68,17 @@ public class DialogJobsTests
         throw new TimeoutException();
     }
 
+    private static T Find<T>(Window window, string automationId) where T : Control =>
+        window.GetVisualDescendants().OfType<T>().First(c => AutomationProperties.GetAutomationId(c) == automationId);
+
+    private static void Press(Control button) =>
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+
     /// <summary>Waits for the dialog of the type on top, then presses its button of that name.</summary>
     private static async Task<T> Answer<T>(string button) where T : Window
     {
         var dialog = await Until(() => dialogs.ForegroundWindow as T);
-        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(dialog.FindControl<RalbenorButton>(button)!)).Invoke();
+        Press(dialog.FindControl<RalbenorButton>(button)!);
         Frame();
         Assert.False(dialog.IsVisible);
         return dialog;
@@ -123,6 +131,22 @@ public class DialogJobsTests
         await Answer<InputDialog>("OkButton");
         await Answer<ConfirmationDialog>("NoButton");
         await Until(() => shows.Shows.FirstOrDefault(s => s.Name == "Second show"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_custom_fixture_named_and_given_a_channel_in_its_editor_is_saved_to_the_library()
+    {
+        var (main, _) = OpenMain();
+        var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
+        CommandExecutor.ExecuteCommand(fixtures.OpenCustomFixtureEditorCommand);
+        var editor = await Until(() => dialogs.ForegroundWindow as CustomFixtureDialog);
+        Find<RalbenorTextBox>(editor, "CustomFixture.Name").Text = "Test par";
+        Press(Find<RalbenorButton>(editor, "CustomFixture.AddChannel"));
+        Frame();
+        await Answer<CustomFixtureDialog>("SaveButton");
+        var saved = await Until(() => fixtures.CustomFixtureProvider.GetAllFixturesV2().FirstOrDefault(f => f.Name == "Test par"));
+        Assert.Single(saved.Channels);
         window.Close();
     }
 }
