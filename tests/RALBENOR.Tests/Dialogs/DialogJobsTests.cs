@@ -9,6 +9,7 @@ using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Services;
 using RALBENOR.Dialogs;
 using RALBENOR.Services;
@@ -32,6 +33,8 @@ public class DialogJobsTests
     private static (MainWindowViewModel Main, BanksProgramsViewModel Banks) OpenMain()
     {
         var main = ProgramServices.OpenMain();
+        // The program's app builder takes UseReactiveUI (ConstructionSetup), which lets ReactiveWindow dialogs open.
+        Splat.Locator.CurrentMutable.Register(() => new global::Avalonia.ReactiveUI.AvaloniaActivationForViewFetcher(), typeof(ReactiveUI.IActivationForViewFetcher));
         window = new Window { Width = 400, Height = 300 };
         window.Show();
         ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(window);
@@ -147,6 +150,29 @@ public class DialogJobsTests
         await Answer<CustomFixtureDialog>("SaveButton");
         var saved = await Until(() => fixtures.CustomFixtureProvider.GetAllFixturesV2().FirstOrDefault(f => f.Name == "Test par"));
         Assert.Single(saved.Channels);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_faders_value_typed_in_its_dialog_reaches_the_fader()
+    {
+        var (main, _) = OpenMain();
+        var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
+        var dimmer = new FixtureRecord
+        {
+            Id = Guid.NewGuid(), Name = "Dimmer", Universe = 1, StartChannel = 1, ChannelCount = 1, Source = FixtureSource.Manual,
+            Channels = [new ChannelRecord(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer })],
+        };
+        await fixtures.AddFinalFixtureAsync(dimmer, 1, global::Avalonia.Media.Colors.Red);
+        Frame();
+        var fader = Assert.Single(fixtures.UniverseFixtures).Faders[0];
+
+        // The fader's "set value" action (its double click) opens the dialog on it.
+        CommandExecutor.ExecuteCommand(fixtures.SetFaderValueCommand, fader);
+        var dialog = await Until(() => dialogs.ForegroundWindow as InputFaderValueDialog);
+        dialog.ViewModel!.FaderValue = 40;
+        await Answer<InputFaderValueDialog>("OkButton");
+        Assert.Equal(fader.ShowPercent ? 40 * 255 / 100 : 40, (int)fader.UserValue);
         window.Close();
     }
 }
