@@ -15,6 +15,7 @@ using RALBENOR.Dialogs;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Show;
 using Xunit;
 
 namespace RALBENOR.Tests.Dialogs;
@@ -153,8 +154,8 @@ public class DialogJobsTests
         window.Close();
     }
 
-    [AvaloniaFact]
-    public async Task A_faders_value_typed_in_its_dialog_reaches_the_fader()
+    /// <summary>A one-channel dimmer patched on universe 1 as the fixtures page patches it; its fader.</summary>
+    private static async Task<(FixturesViewModel, IFaderViewModel)> PatchADimmer()
     {
         var (main, _) = OpenMain();
         var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
@@ -165,14 +166,35 @@ public class DialogJobsTests
         };
         await fixtures.AddFinalFixtureAsync(dimmer, 1, global::Avalonia.Media.Colors.Red);
         Frame();
-        var fader = Assert.Single(fixtures.UniverseFixtures).Faders[0];
+        return (fixtures, Assert.Single(fixtures.UniverseFixtures).Faders[0]);
+    }
 
+    [AvaloniaFact]
+    public async Task A_faders_value_typed_in_its_dialog_reaches_the_fader()
+    {
+        var (fixtures, fader) = await PatchADimmer();
         // The fader's "set value" action (its double click) opens the dialog on it.
         CommandExecutor.ExecuteCommand(fixtures.SetFaderValueCommand, fader);
         var dialog = await Until(() => dialogs.ForegroundWindow as InputFaderValueDialog);
         dialog.ViewModel!.FaderValue = 40;
         await Answer<InputFaderValueDialog>("OkButton");
         Assert.Equal(fader.ShowPercent ? 40 * 255 / 100 : 40, (int)fader.UserValue);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_fader_is_mapped_to_the_vst_parameter_chosen_in_its_dialog_and_unmapped()
+    {
+        var (fixtures, fader) = await PatchADimmer();
+        CommandExecutor.ExecuteCommand(fixtures.BindToVstFaderCommand, fader);
+        var dialog = await Until(() => dialogs.ForegroundWindow as MapParamsDialog);
+        Assert.IsType<MapParamsDialogModelView>(dialog.DataContext).SelectedIndex = 5;
+        await Answer<MapParamsDialog>("MapButton");
+        await Until(() => fader.EffectiveVstId == 5 ? fader : null);
+
+        CommandExecutor.ExecuteCommand(fixtures.BindToVstFaderCommand, fader);
+        await Answer<MapParamsDialog>("UnmapButton");
+        await Until(() => fader.EffectiveVstId == 0 ? fader : null);
         window.Close();
     }
 }
