@@ -12,6 +12,7 @@ using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Services;
 using RALBENOR.Dialogs;
+using RALBENOR.DependencyInjection;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
@@ -195,6 +196,22 @@ public class DialogJobsTests
         CommandExecutor.ExecuteCommand(fixtures.BindToVstFaderCommand, fader);
         await Answer<MapParamsDialog>("UnmapButton");
         await Until(() => fader.EffectiveVstId == 0 ? fader : null);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task An_led_strip_set_up_in_its_dialog_is_patched_as_one_group_of_pixels()
+    {
+        var (main, _) = OpenMain();
+        var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().FixtureStore;
+        CommandExecutor.ExecuteCommand(main.LedMappingPageViewModel.AddStripCommand);
+        var dialog = await Until(() => dialogs.ForegroundWindow as LedStripDialog);
+        var strip = Assert.IsType<LedStripDialogViewModel>(dialog.DataContext);
+        strip.PixelCount = 10;
+        strip.GroupName = "Strip A";
+        await Answer<LedStripDialog>("AddButton");
+        await Until(() => store.GetAllFixtures().Count() == 10 ? store : null);
+        Assert.Equal("Strip A", Assert.Single(store.GetAllGroups()).Name);
         window.Close();
     }
 }
