@@ -9,6 +9,8 @@ using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data;
+using RALBENOR.Data.Enums;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Services;
 using RALBENOR.Dialogs;
@@ -212,6 +214,26 @@ public class DialogJobsTests
         await Answer<LedStripDialog>("AddButton");
         await Until(() => store.GetAllFixtures().Count() == 10 ? store : null);
         Assert.Equal("Strip A", Assert.Single(store.GetAllGroups()).Name);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_licence_the_server_does_not_grant_is_refused_and_the_run_stays_free()
+    {
+        var (main, _) = OpenMain();
+        main.CompleteDeferredInitialization();
+        var preferences = Assert.IsType<PreferencesModelView>(main.PreferencesViewModel);
+        var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
+        CommandExecutor.ExecuteCommand(preferences.NavigateToChangeLicenseCommand);
+        preferences.ChangeLicenseEmail = "user@example.com";
+        preferences.ChangeLicenseVoucher = "NOT-A-VOUCHER";
+        CommandExecutor.ExecuteCommand(preferences.SubmitChangeLicenseCommand);
+
+        // The licence server (here unreachable) grants nothing: the failure is shown, nothing is kept.
+        await Answer<ConfirmationDialog>("YesButton");
+        Assert.Equal(LicenseTier.Free, App.ServiceProvider.GetRequiredService<ILicenseService>().CurrentTier);
+        Assert.True(string.IsNullOrEmpty(settings.LicenseVoucher));
+        Assert.Equal(LicenseSubPage.ChangeLicense, preferences.SelectedLicenseSubPage);
         window.Close();
     }
 }
