@@ -2,6 +2,8 @@ using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.LogicalTree;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -19,6 +21,7 @@ using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Show;
+using RALBENOR.Windows;
 using Xunit;
 
 namespace RALBENOR.Tests.Dialogs;
@@ -235,5 +238,39 @@ public class DialogJobsTests
         Assert.True(string.IsNullOrEmpty(settings.LicenseVoucher));
         Assert.Equal(LicenseSubPage.ChangeLicense, preferences.SelectedLicenseSubPage);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Feedback_sent_from_the_top_bar_while_offline_is_queued_and_told_in_a_toast_its_button_dismisses()
+    {
+        var (main, _) = OpenMain();
+        // The program's app builder posts ReactiveUI's main-thread work to Avalonia's dispatcher (ConstructionSetup).
+        var scheduler = ReactiveUI.RxApp.MainThreadScheduler;
+        ReactiveUI.RxApp.MainThreadScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance;
+        try
+        {
+            var topBar = new RALBENOR.Pages.Controls.NavigationTopBar { DataContext = main };
+            window.Content = topBar;
+            // The toast layer as the main window starts it.
+            var toasts = new ToastLayerWindow(window);
+            toasts.Start(App.ServiceProvider.GetRequiredService<INotificationService>(), main.Localization,
+                App.ServiceProvider.GetRequiredService<RALBENOR.Data.Time.IRalbenorSchedulers>().Time);
+            var queue = App.ServiceProvider.GetRequiredService<RALBENOR.Services.Cloud.PendingFeedbackQueue>();
+            var queued = queue.PendingCount;
+
+            Press(topBar.FindControl<Popup>("HelpPopup")!.Child!.GetLogicalDescendants().OfType<Button>().Single());
+            var dialog = await Until(() => dialogs.ForegroundWindow as FeedbackDialog);
+            Find<RalbenorTextBox>(dialog, "Feedback.Description").Text = "The faders lag";
+            Press(Find<RalbenorButton>(dialog, "Feedback.Bug"));
+            Press(Find<RalbenorButton>(dialog, "Feedback.Submit"));
+            await Until(() => dialog.IsVisible ? null : dialog);
+            Assert.Equal(queued + 1, queue.PendingCount);
+
+            await Until(() => toasts.IsVisible ? toasts : null);
+            Press(Find<Control>(toasts, "Notification.Dismiss"));
+            await Until(() => toasts.IsVisible ? null : toasts);
+            window.Close();
+        }
+        finally { ReactiveUI.RxApp.MainThreadScheduler = scheduler; }
     }
 }

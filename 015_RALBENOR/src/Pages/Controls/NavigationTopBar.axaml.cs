@@ -210,7 +210,7 @@ namespace RALBENOR.Pages.Controls
         }
         private void VmTransform(Button helpButton, ContinuousTabBorder underlineBorder)
         {
-            var underlineTransform = (TransformOperations.Parse(""));
+            var underlineTransform = (TransformOperations.Parse("none"));
             underlineBorder.RenderTransform = underlineTransform;
 
             void UpdateUnderlineTransform()
