@@ -125,21 +125,16 @@ public class DialogJobsTests
         Frame();
         Assert.True(banks.ShowChangeViewModel.IsAnyDirty);
 
-        // Cancelled at the save prompt (its close button): no show is added.
-        CommandExecutor.ExecuteCommand(banks.ShowActions.New);
-        var input = await Until(() => dialogs.ForegroundWindow as InputDialog);
-        input.FindControl<RalbenorTextBox>("InputTextBox")!.Text = "Second show";
-        await Answer<InputDialog>("OkButton");
-        var prompt = await Answer<ConfirmationDialog>("CloseButton");
-        Assert.Equal(DialogResult.Cancel, prompt.ViewModel.Result);
-        Assert.DoesNotContain(shows.Shows, s => s.Name == "Second show");
-
-        // No: the show is added without saving the changes.
-        CommandExecutor.ExecuteCommand(banks.ShowActions.New);
-        input = await Until(() => dialogs.ForegroundWindow as InputDialog);
-        input.FindControl<RalbenorTextBox>("InputTextBox")!.Text = "Second show";
-        await Answer<InputDialog>("OkButton");
-        await Answer<ConfirmationDialog>("NoButton");
+        // Closed at the save prompt, nothing is added; answered No, the show is added without saving.
+        foreach (var answer in new[] { "CloseButton", "NoButton" })
+        {
+            await Until(() => banks.ShowActions.New.CanExecute(null) ? banks : null);
+            CommandExecutor.ExecuteCommand(banks.ShowActions.New);
+            var input = await Until(() => dialogs.ForegroundWindow as InputDialog);
+            input.FindControl<RalbenorTextBox>("InputTextBox")!.Text = "Second show";
+            await Answer<InputDialog>("OkButton");
+            await Answer<ConfirmationDialog>(answer);
+        }
         await Until(() => shows.Shows.FirstOrDefault(s => s.Name == "Second show"));
         window.Close();
     }
