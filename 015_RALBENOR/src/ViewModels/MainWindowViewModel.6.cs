@@ -637,9 +637,10 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     /// </summary>
     public Task SelectTabAsync(int newTabIndex, CancellationToken cancellationToken)
     {
-        // Captured before the index changes, so the FxLooks enter and leave transition can be
-        // detected below. Re-selecting FxLooks while already on it calls neither hook.
-        var wasFxLooks = TabSelectedIndex == (int)TabsType.FxLooks;
+        // Captured before the index changes, so the LED mapping page's enter and leave transition
+        // can be detected below (its tab is 4, as the window's focus hooks read it). Re-selecting
+        // it while already on it calls neither hook.
+        var wasFxLooks = TabSelectedIndex == (int)TabsType.LedMapping;
         TabSelectedIndex = newTabIndex;
         // The page name comes from the enum member name in lower case. Renaming a TabsType member
         // changes the analytics page value.
@@ -653,7 +654,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         }
         catch { /* analytics is best-effort */ }
 
-        var isFxLooks = newTabIndex == (int)TabsType.FxLooks;
+        var isFxLooks = newTabIndex == (int)TabsType.LedMapping;
         if (wasFxLooks && !isFxLooks)
             LedMappingPageViewModel.OnPageDeactivated();
         else if (!wasFxLooks && isFxLooks)

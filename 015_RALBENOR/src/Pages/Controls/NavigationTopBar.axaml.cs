@@ -210,7 +210,8 @@ namespace RALBENOR.Pages.Controls
         }
         private void VmTransform(Button helpButton, ContinuousTabBorder underlineBorder)
         {
-            var underlineTransform = (TransformOperations.Parse(""));
+            // An empty string is no transform to the parser (it throws); "none" is the identity.
+            var underlineTransform = (TransformOperations.Parse("none"));
             underlineBorder.RenderTransform = underlineTransform;
 
             void UpdateUnderlineTransform()
