@@ -2,12 +2,19 @@ using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia;
 using RALBENOR.Data;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Services;
 using RALBENOR.Pages.Controls;
+using RALBENOR.Services;
 using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Show;
 using Xunit;
 
 namespace RALBENOR.Tests;
@@ -25,6 +32,46 @@ public class PageJobsTests
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
+    }
+
+    private static Window window = null!;
+
+    /// <summary>The program's main view model with the first listed show opened as the window opens it.</summary>
+    private static MainWindowViewModel OpenShow()
+    {
+        var main = ProgramServices.OpenMain();
+        window = Show(new Panel());
+        ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(window);
+        main.AttachInitialProgrammerState();
+        EarlyStartup.InitializeUserFixtureShowService(App.ServiceProvider);
+        main.ShowManager!.Select(main.ShowManager.Shows[0].Name);
+        Frame();
+        return main;
+    }
+
+    private static void Frame()
+    {
+        for (var i = 0; i < 2; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            window.InvalidateVisual();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>A one-channel dimmer patched at universe 1 channel 1 through the fixtures page, and selected.</summary>
+    private static async Task<FixtureRecord> PatchDimmer(FixturesViewModel fixtures)
+    {
+        var record = new FixtureRecord
+        {
+            Id = Guid.NewGuid(), Name = "Dimmer", Universe = 1, StartChannel = 1, ChannelCount = 1, Source = FixtureSource.Manual,
+            Channels = [new ChannelRecord(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer })],
+        };
+        await fixtures.AddFinalFixtureAsync(record, 1, global::Avalonia.Media.Colors.White);
+        fixtures.ApplyFixtureSelection([record.Id]);
+        Frame();
+        return record;
     }
 
     private static void Press(Control root, string name)
@@ -63,6 +110,46 @@ public class PageJobsTests
         Assert.Equal(1.0, bar.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == "EditModeButton").Opacity);
         Press(bar, "LiveModeButton");
         Assert.True(main.IsInLiveMode);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task FadersTab_NewGroupOfTheSelectedFixture_IsNamedInItsRowAndListedAsAGroupOfThatFixture()
+    {
+        var main = OpenShow();
+        var record = await PatchDimmer((FixturesViewModel)main.FixturesViewModel);
+        var groups = main.GroupsPanel;
+        Assert.True(groups.CanAdd);
+
+        // The toolbar's new button adds a row being named; committing the name makes the group.
+        groups.NewCommand.Execute().Subscribe();
+        var pending = Assert.IsType<FixturesLogicalGroupViewModel>(groups.ListItems.Last());
+        Assert.True(pending.IsNaming);
+        pending.CommitRenameCommand.Execute("Front wash").Subscribe();
+        Frame();
+
+        var group = Assert.Single(groups.ShownGroups, g => g.Name == "Front wash");
+        Assert.Equal([record.Id], group.Fixtures);
+        Assert.Contains(group, groups.ListItems);
+        Assert.Contains(group, main.FixtureManagerGroups);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void FadersTab_MasterLevelKnob_SetsTheShowsMasterAndFollowsIt()
+    {
+        var main = OpenShow();
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        var store = App.ServiceProvider.GetRequiredService<IConfigurationStore>();
+        var raised = 0;
+        fixtures.PropertyChanged += (_, e) => raised += e.PropertyName == nameof(FixturesViewModel.MasterLevel) ? 1 : 0;
+
+        // The knob shows a percentage; the show keeps a fraction.
+        fixtures.MasterLevel = 40;
+        Frame();
+        Assert.Equal(0.4, store.Current.MasterLevel, 6);
+        Assert.Equal(40, fixtures.MasterLevel, 6);
+        Assert.True(raised > 0);
         window.Close();
     }
 }
