@@ -10,9 +10,11 @@ using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models.Patch;
 using RALBENOR.Data.Services;
 using RALBENOR.Pages.Controls;
 using RALBENOR.Services;
+using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Show;
 using Xunit;
@@ -72,6 +74,16 @@ public class PageJobsTests
         fixtures.ApplyFixtureSelection([record.Id]);
         Frame();
         return record;
+    }
+
+    private static void Until(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++)
+        {
+            Frame();
+            Thread.Sleep(10);
+        }
+        Assert.True(done());
     }
 
     private static void Press(Control root, string name)
@@ -150,6 +162,42 @@ public class PageJobsTests
         Assert.Equal(0.4, store.Current.MasterLevel, 6);
         Assert.Equal(40, fixtures.MasterLevel, 6);
         Assert.True(raised > 0);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CustomFixtures_DuplicateListsACopy_DeleteAlsoUnpatchesItsInstance_UndoBringsBothBack()
+    {
+        var main = OpenShow();
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        var panel = fixtures.CustomFixturesPanel;
+        var store = App.ServiceProvider.GetRequiredService<IFixtureStore>();
+        // A fixture as the custom fixture editor stores it.
+        var custom = panel.CustomFixtureProvider.AddOrReplaceV2(new CustomFixtureV2
+        {
+            Id = Guid.NewGuid(), Name = $"Par {Guid.NewGuid():N}", Version = 2,
+            Channels = [new CustomFixtureChannel { Name = "Dimmer", ChannelType = ChannelType.Dimmer, DefaultValue = 0, Mappings = [] }],
+        });
+        panel.RefreshList();
+        RALBENOR.Data.ViewModels.SelectableItem<CustomFixtureV2>? Mode(string name) => panel.FixtureGroups.SingleOrDefault(g => g.Name == name)?.Modes.Single();
+
+        // The row's check box selects the mode; duplicate lists a copy beside it.
+        Mode(custom.Name)!.IsSelected = true;
+        Assert.Equal(1, panel.SelectedCount);
+        CommandExecutor.ExecuteCommand(panel.DuplicateSelectedCommand);
+        Assert.NotNull(Mode(custom.Name + " (Copy)"));
+
+        // Patched as its drag onto the channel grid patches it; deleting the fixture unpatches that instance.
+        var record = panel.CustomFixtureProvider.ConvertV2ToFixture(custom, panel.Localization).Record with { Id = Guid.NewGuid() };
+        await fixtures.AddFinalFixtureAsync(record, 1, global::Avalonia.Media.Colors.White);
+        Frame();
+        Assert.Equal(record.Id, store.GetFixtureAtAddress(1, 1)?.Id);
+        Mode(custom.Name)!.IsSelected = true;
+        CommandExecutor.ExecuteCommand(panel.DeleteSelectedCommand);
+        Until(() => Mode(custom.Name) is null && store.GetFixtureAtAddress(1, 1) is null);
+
+        await main.Undo();
+        Until(() => Mode(custom.Name) is not null && store.GetFixtureAtAddress(1, 1)?.Id == record.Id);
         window.Close();
     }
 }
