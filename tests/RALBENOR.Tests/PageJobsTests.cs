@@ -1,3 +1,4 @@
+using System.Reactive.Concurrency;
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
@@ -17,6 +18,7 @@ using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Show;
+using RALBENOR.Windows;
 using Xunit;
 
 namespace RALBENOR.Tests;
@@ -199,5 +201,39 @@ public class PageJobsTests
         await main.Undo();
         Until(() => Mode(custom.Name) is not null && store.GetFixtureAtAddress(1, 1)?.Id == record.Id);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Notifications_ShowOverTheMainWindow_AtMostThree_AndLeaveWhenTheyExpire()
+    {
+        ProgramServices.OpenMain();
+        var owner = Show(new Panel());
+        var time = new HistoricalScheduler();
+        // The toast layer as the main window starts it, over the program's notification service.
+        var layer = new ToastLayerWindow(owner);
+        layer.Start(App.ServiceProvider.GetRequiredService<INotificationService>(),
+            App.ServiceProvider.GetRequiredService<ILocalizationViewModel>(), time);
+        var notifications = App.ServiceProvider.GetRequiredService<INotificationService>();
+
+        for (var i = 1; i <= 4; i++)
+        {
+            notifications.Notify(new AppNotification("Saved", "Show {0} saved", MessageArgs: [i]));
+        }
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(layer.IsVisible);
+        Assert.Equal(["Show 1 saved", "Show 2 saved", "Show 3 saved", "Show 4 saved"], layer.Host.Toasts.Select(t => t.Message));
+        Assert.Equal([true, false, false, false], layer.Host.Toasts.Select(t => t.IsLeaving));
+
+        // The oldest leaves after its collapse; the rest when their showing time is up.
+        time.AdvanceBy(TimeSpan.FromSeconds(1));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(3, layer.Host.Toasts.Count());
+        time.AdvanceBy(TimeSpan.FromSeconds(10));
+        Dispatcher.UIThread.RunJobs();
+        time.AdvanceBy(TimeSpan.FromSeconds(1));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(layer.Host.Toasts);
+        Assert.False(layer.Host.HasToasts);
+        owner.Close();
     }
 }
