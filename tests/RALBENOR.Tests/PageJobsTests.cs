@@ -17,6 +17,7 @@ using RALBENOR.Pages.Controls;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Controls;
 using RALBENOR.ViewModels.Show;
 using RALBENOR.Windows;
 using Xunit;
@@ -235,5 +236,27 @@ public class PageJobsTests
         Assert.Empty(layer.Host.Toasts);
         Assert.False(layer.Host.HasToasts);
         owner.Close();
+    }
+
+    [AvaloniaFact]
+    public void UpdatesPage_CheckOnAFreeTierRunSaysUpdatesAreNotIncluded_AndTheChosenChannelIsSaved()
+    {
+        ProgramServices.OpenMain();
+        // As the preferences page makes it.
+        var updates = new UpdatesViewModel(App.ServiceProvider.GetRequiredService<RALBENOR.DependencyInjection.ViewModelServices>());
+        var page = new UpdatesControl { DataContext = updates };
+        window = Show(page);
+        Control Named(string name) => page.GetLogicalDescendants().OfType<Control>().Single(c => c.Name == name);
+
+        Press(page, "CheckForUpdatesButton");
+        Until(() => !updates.IsChecking);
+        Assert.Equal(updates.FindLocalizedStringOrReturnTheKey("UpdatesNotEntitled"), ((TextBlock)Named("StatusText")).Text);
+        Assert.False(Named("DownloadButton").IsVisible || Named("RestartButton").IsVisible || Named("UpToDateText").IsVisible);
+
+        ((ComboBox)Named("StageCombo")).SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(RalbenorStage.Preview, App.ServiceProvider.GetRequiredService<IAppSettings>().SelectedUpdateChannel);
+        ((ComboBox)Named("StageCombo")).SelectedIndex = 0;
+        window.Close();
     }
 }
