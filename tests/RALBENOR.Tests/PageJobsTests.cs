@@ -91,7 +91,7 @@ public class PageJobsTests
 
     private static void Press(Control root, string name)
     {
-        var button = root.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == name);
+        var button = root.GetLogicalDescendants().OfType<Control>().Single(b => b.Name == name || AutomationProperties.GetAutomationId(b) == name);
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
         Dispatcher.UIThread.RunJobs();
     }
@@ -257,6 +257,27 @@ public class PageJobsTests
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(RalbenorStage.Preview, App.ServiceProvider.GetRequiredService<IAppSettings>().SelectedUpdateChannel);
         ((ComboBox)Named("StageCombo")).SelectedIndex = 0;
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task FixtureInformation_ShowsTheSelectedFixture_ItsButtonsDuplicateItAndExportItAsACustomFixture()
+    {
+        var main = OpenShow();
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        var store = App.ServiceProvider.GetRequiredService<IFixtureStore>();
+        var record = await PatchDimmer(fixtures);
+        var panel = new FixtureInformationPanel { DataContext = fixtures };
+        window.Content = panel;
+        Until(() => fixtures.FixtureAddressDisplay == "U1:1");
+        Assert.StartsWith(record.Name, fixtures.FixtureDisplayName);
+        Assert.Single(fixtures.ChannelItems);
+
+        Press(panel, "FixtureInfo.Duplicate");
+        Until(() => store.GetFixtureAtAddress(1, 2) is not null);
+        fixtures.ApplyFixtureSelection([record.Id]);
+        Press(panel, "FixtureInfo.Export");
+        Until(() => fixtures.CustomFixturesPanel.FixtureGroups.Any(g => g.Name == record.Name));
         window.Close();
     }
 }

@@ -6,6 +6,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using RALBENOR.Data.Models.Patch;
 using RALBENOR.Data.Models.State;
 using RALBENOR.Models.Enums;
 using RALBENOR.Models.Universe;
@@ -136,16 +137,32 @@ public partial class FixturesViewModel
     }
 
     /// <summary>
-    /// Export stores each selected fixture as a custom fixture.
+    /// Export stores each selected fixture as a custom fixture, in the form the custom fixtures
+    /// panel lists and the custom fixture editor saves (the presenter form went to the assistant,
+    /// which this page's provider does not have, and the panel does not list it).
     /// </summary>
-    private async Task ExportFixtureCommandTask(CancellationToken cancellationToken)
+    private Task ExportFixtureCommandTask(CancellationToken cancellationToken)
     {
         foreach (var fixture in SelectedFixtures.ToArray())
         {
-            await CustomFixtureProvider.AddOrReplaceAsync(fixture, cancellationToken).ConfigureAwait(true);
+            cancellationToken.ThrowIfCancellationRequested();
+            CustomFixtureProvider.AddOrReplaceV2(new CustomFixtureV2
+            {
+                Id = Guid.NewGuid(),
+                Name = fixture.Record.Name,
+                Channels = [.. fixture.Record.Channels.Select(c => new CustomFixtureChannel
+                {
+                    Name = c.Metadata.Name,
+                    ChannelType = c.Metadata.Function,
+                    DefaultValue = c.Metadata.DefaultValue,
+                    Mappings = [],
+                })],
+                Version = 2,
+            });
         }
 
         CustomFixturesPanel.RefreshList();
+        return Task.CompletedTask;
     }
 
     private void SetShowManufacturesLicenseTip()
