@@ -13,6 +13,7 @@ using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.Patch;
 using RALBENOR.Data.Services;
+using RALBENOR.Dialogs;
 using RALBENOR.Pages.Controls;
 using RALBENOR.Services;
 using RALBENOR.Utils;
@@ -278,6 +279,31 @@ public class PageJobsTests
         fixtures.ApplyFixtureSelection([record.Id]);
         Press(panel, "FixtureInfo.Export");
         Until(() => fixtures.CustomFixturesPanel.FixtureGroups.Any(g => g.Name == record.Name));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PalettesPanel_NewPaletteFromTheSelection_IsSavedThroughItsPrompt_AndApplyingItRestoresTheValue()
+    {
+        var main = OpenShow();
+        ((DialogService)App.ServiceProvider.GetRequiredService<IDialogService>()).OnMainWindowReady(window);
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        await PatchDimmer(fixtures);
+        var fader = fixtures.UniverseFixtures.Single().Faders[0];
+        fader.SetFaderValueByUserAction(200);
+        Frame();
+        var palettes = main.Palettes;
+        var before = palettes.Tiles.Count;
+
+        palettes.NewCommand.Execute().Subscribe();
+        Until(() => App.ServiceProvider.GetRequiredService<IDialogService>().ForegroundWindow is SavePaletteDialog);
+        Press((Control)App.ServiceProvider.GetRequiredService<IDialogService>().ForegroundWindow!, "PaletteSave.Ok");
+        Until(() => palettes.Tiles.Count == before + 1);
+
+        fader.SetFaderValueByUserAction(0);
+        Frame();
+        await palettes.ApplyAsync(palettes.Tiles.Last());
+        Until(() => fader.UserValue == 200);
         window.Close();
     }
 }
