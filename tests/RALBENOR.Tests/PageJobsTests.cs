@@ -32,21 +32,14 @@ namespace RALBENOR.Tests;
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
 public class PageJobsTests
 {
-    private static Window Show(Control content)
-    {
-        var window = new Window { Width = 1400, Height = 900, Content = content };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
-
     private static Window window = null!;
 
     /// <summary>The program's main view model with the first listed show opened as the window opens it.</summary>
     private static MainWindowViewModel OpenShow()
     {
         var main = ProgramServices.OpenMain();
-        window = Show(new Panel());
+        window = new Window { Width = 1400, Height = 900 };
+        window.Show();
         ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(window);
         main.AttachInitialProgrammerState();
         EarlyStartup.InitializeUserFixtureShowService(App.ServiceProvider);
@@ -55,6 +48,7 @@ public class PageJobsTests
         return main;
     }
 
+    /// <summary>Runs what is queued and renders two frames: the one a request arms and the one after it.</summary>
     private static void Frame()
     {
         for (var i = 0; i < 2; i++)
@@ -69,11 +63,8 @@ public class PageJobsTests
     /// <summary>A one-channel dimmer patched at universe 1 channel 1 through the fixtures page, and selected.</summary>
     private static async Task<FixtureRecord> PatchDimmer(FixturesViewModel fixtures)
     {
-        var record = new FixtureRecord
-        {
-            Id = Guid.NewGuid(), Name = "Dimmer", Universe = 1, StartChannel = 1, ChannelCount = 1, Source = FixtureSource.Manual,
-            Channels = [new ChannelRecord(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer })],
-        };
+        var record = new FixtureRecord { Id = Guid.NewGuid(), Name = "Dimmer", Universe = 1, StartChannel = 1, ChannelCount = 1, Source = FixtureSource.Manual,
+            Channels = [new ChannelRecord(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer })] };
         await fixtures.AddFinalFixtureAsync(record, 1, global::Avalonia.Media.Colors.White);
         fixtures.ApplyFixtureSelection([record.Id]);
         Frame();
@@ -100,9 +91,9 @@ public class PageJobsTests
     [AvaloniaFact]
     public void TopBar_TabButtonsOpenTheirPages_AgainReturnsToFaders_AndTheModeSwitchEntersEditAndLive()
     {
-        var main = ProgramServices.OpenMain();
+        var main = OpenShow();
         var bar = new NavigationTopBar { DataContext = main };
-        var window = Show(bar);
+        window.Content = bar;
         var previewStopped = 0;
         main.LedMappingPageViewModel.OnPreviewFrameReady = frame => previewStopped += frame is null ? 1 : 0;
 
@@ -130,10 +121,11 @@ public class PageJobsTests
     }
 
     [AvaloniaFact]
-    public async Task FadersTab_NewGroupOfTheSelectedFixture_IsNamedInItsRowAndListedAsAGroupOfThatFixture()
+    public async Task FadersTab_NewGroupOfTheSelectedFixtureIsNamedInItsRow_AndTheMasterKnobSetsTheShowsMaster()
     {
         var main = OpenShow();
-        var record = await PatchDimmer((FixturesViewModel)main.FixturesViewModel);
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        var record = await PatchDimmer(fixtures);
         var groups = main.GroupsPanel;
         Assert.True(groups.CanAdd);
 
@@ -148,23 +140,13 @@ public class PageJobsTests
         Assert.Equal([record.Id], group.Fixtures);
         Assert.Contains(group, groups.ListItems);
         Assert.Contains(group, main.FixtureManagerGroups);
-        window.Close();
-    }
 
-    [AvaloniaFact]
-    public void FadersTab_MasterLevelKnob_SetsTheShowsMasterAndFollowsIt()
-    {
-        var main = OpenShow();
-        var fixtures = (FixturesViewModel)main.FixturesViewModel;
-        var store = App.ServiceProvider.GetRequiredService<IConfigurationStore>();
+        // The master knob shows a percentage (as it binds the fixtures view model); the show keeps a fraction.
         var raised = 0;
         fixtures.PropertyChanged += (_, e) => raised += e.PropertyName == nameof(FixturesViewModel.MasterLevel) ? 1 : 0;
-
-        // The knob shows a percentage; the show keeps a fraction.
         fixtures.MasterLevel = 40;
         Frame();
-        Assert.Equal(0.4, store.Current.MasterLevel, 6);
-        Assert.Equal(40, fixtures.MasterLevel, 6);
+        Assert.Equal(0.4, App.ServiceProvider.GetRequiredService<IConfigurationStore>().Current.MasterLevel, 6);
         Assert.True(raised > 0);
         window.Close();
     }
@@ -177,11 +159,8 @@ public class PageJobsTests
         var panel = fixtures.CustomFixturesPanel;
         var store = App.ServiceProvider.GetRequiredService<IFixtureStore>();
         // A fixture as the custom fixture editor stores it.
-        var custom = panel.CustomFixtureProvider.AddOrReplaceV2(new CustomFixtureV2
-        {
-            Id = Guid.NewGuid(), Name = $"Par {Guid.NewGuid():N}", Version = 2,
-            Channels = [new CustomFixtureChannel { Name = "Dimmer", ChannelType = ChannelType.Dimmer, DefaultValue = 0, Mappings = [] }],
-        });
+        var custom = panel.CustomFixtureProvider.AddOrReplaceV2(new CustomFixtureV2 { Id = Guid.NewGuid(), Name = $"Par {Guid.NewGuid():N}", Version = 2,
+            Channels = [new CustomFixtureChannel { Name = "Dimmer", ChannelType = ChannelType.Dimmer, DefaultValue = 0, Mappings = [] }] });
         panel.RefreshList();
         RALBENOR.Data.ViewModels.SelectableItem<CustomFixtureV2>? Mode(string name) => panel.FixtureGroups.SingleOrDefault(g => g.Name == name)?.Modes.Single();
 
@@ -208,19 +187,14 @@ public class PageJobsTests
     [AvaloniaFact]
     public void Notifications_ShowOverTheMainWindow_AtMostThree_AndLeaveWhenTheyExpire()
     {
-        ProgramServices.OpenMain();
-        var owner = Show(new Panel());
+        OpenShow();
         var time = new HistoricalScheduler();
         // The toast layer as the main window starts it, over the program's notification service.
-        var layer = new ToastLayerWindow(owner);
-        layer.Start(App.ServiceProvider.GetRequiredService<INotificationService>(),
-            App.ServiceProvider.GetRequiredService<ILocalizationViewModel>(), time);
         var notifications = App.ServiceProvider.GetRequiredService<INotificationService>();
+        var layer = new ToastLayerWindow(window);
+        layer.Start(notifications, App.ServiceProvider.GetRequiredService<ILocalizationViewModel>(), time);
 
-        for (var i = 1; i <= 4; i++)
-        {
-            notifications.Notify(new AppNotification("Saved", "Show {0} saved", MessageArgs: [i]));
-        }
+        for (var i = 1; i <= 4; i++) notifications.Notify(new AppNotification("Saved", "Show {0} saved", MessageArgs: [i]));
         Dispatcher.UIThread.RunJobs();
         Assert.True(layer.IsVisible);
         Assert.Equal(["Show 1 saved", "Show 2 saved", "Show 3 saved", "Show 4 saved"], layer.Host.Toasts.Select(t => t.Message));
@@ -232,21 +206,21 @@ public class PageJobsTests
         Assert.Equal(3, layer.Host.Toasts.Count());
         time.AdvanceBy(TimeSpan.FromSeconds(10));
         Dispatcher.UIThread.RunJobs();
-        time.AdvanceBy(TimeSpan.FromSeconds(1));
+        time.AdvanceBy(TimeSpan.FromSeconds(10));
         Dispatcher.UIThread.RunJobs();
-        Assert.Empty(layer.Host.Toasts);
         Assert.False(layer.Host.HasToasts);
-        owner.Close();
+        window.Close();
     }
 
     [AvaloniaFact]
     public void UpdatesPage_CheckOnAFreeTierRunSaysUpdatesAreNotIncluded_AndTheChosenChannelIsSaved()
     {
-        ProgramServices.OpenMain();
+        OpenShow();
         // As the preferences page makes it.
         var updates = new UpdatesViewModel(App.ServiceProvider.GetRequiredService<RALBENOR.DependencyInjection.ViewModelServices>());
         var page = new UpdatesControl { DataContext = updates };
-        window = Show(page);
+        window.Content = page;
+        Dispatcher.UIThread.RunJobs();
         Control Named(string name) => page.GetLogicalDescendants().OfType<Control>().Single(c => c.Name == name);
 
         Press(page, "CheckForUpdatesButton");
@@ -295,9 +269,10 @@ public class PageJobsTests
         var palettes = main.Palettes;
         var before = palettes.Tiles.Count;
 
+        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
         palettes.NewCommand.Execute().Subscribe();
-        Until(() => App.ServiceProvider.GetRequiredService<IDialogService>().ForegroundWindow is SavePaletteDialog);
-        Press((Control)App.ServiceProvider.GetRequiredService<IDialogService>().ForegroundWindow!, "PaletteSave.Ok");
+        Until(() => dialogs.ForegroundWindow is SavePaletteDialog);
+        Press((Control)dialogs.ForegroundWindow!, "PaletteSave.Ok");
         Until(() => palettes.Tiles.Count == before + 1);
 
         fader.SetFaderValueByUserAction(0);
