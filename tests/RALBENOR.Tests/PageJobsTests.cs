@@ -7,6 +7,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.Data;
@@ -199,11 +200,16 @@ public class PageJobsTests
         Assert.True(layer.IsVisible);
         Assert.Equal(["Show 1 saved", "Show 2 saved", "Show 3 saved", "Show 4 saved"], layer.Host.Toasts.Select(t => t.Message));
         Assert.Equal([true, false, false, false], layer.Host.Toasts.Select(t => t.IsLeaving));
+        // Each card shows its level's icon; its close button dismisses it.
+        var card = layer.GetVisualDescendants().OfType<NotificationToast>().Last();
+        Assert.Equal(NotificationItemViewModel.IconFor(NotificationLevel.Information), card.GetVisualDescendants().OfType<Projektanker.Icons.Avalonia.Icon>().First().Value);
+        Press(card, "Notification.Dismiss");
+        Assert.True(layer.Host.Toasts.Last().IsLeaving);
 
-        // The oldest leaves after its collapse; the rest when their showing time is up.
+        // The oldest and the dismissed one leave after their collapse; the rest when their showing time is up.
         time.AdvanceBy(TimeSpan.FromSeconds(1));
         Dispatcher.UIThread.RunJobs();
-        Assert.Equal(3, layer.Host.Toasts.Count());
+        Assert.Equal(["Show 2 saved", "Show 3 saved"], layer.Host.Toasts.Select(t => t.Message));
         time.AdvanceBy(TimeSpan.FromSeconds(10));
         Dispatcher.UIThread.RunJobs();
         time.AdvanceBy(TimeSpan.FromSeconds(10));
