@@ -287,4 +287,30 @@ public class PageJobsTests
         Until(() => fader.UserValue == 200);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void ProgramsTab_BankAndProgramChosenInTheirLists_BecomeTheShowsActiveOnes()
+    {
+        var main = OpenShow();
+        var banks = Assert.IsType<BanksProgramsViewModel>(main.ProgramViewModel);
+        var store = App.ServiceProvider.GetRequiredService<IConfigurationStore>();
+        var first = banks.SelectedBank!;
+        CommandExecutor.ExecuteCommand(banks.CreateNewBankCommand);
+        Frame();
+        CommandExecutor.ExecuteCommand(banks.CreateNewProgramCommand);
+        Frame();
+        // A new bank comes with its first program.
+        var added = banks.SelectedBank!;
+        Assert.Equal(2, added.Programs.Count);
+
+        // As the lists' selections set them.
+        banks.SelectedBank = first;
+        Frame();
+        Assert.Equal(first.Name, store.Current.ActiveBank!.Name);
+        banks.SelectedBank = added;
+        added.SelectedProgram = added.Programs[0];
+        Frame();
+        Assert.Equal((added.Name, added.Programs[0].Name), (store.Current.ActiveBank!.Name, store.Current.ActiveProgram!.Name));
+        window.Close();
+    }
 }

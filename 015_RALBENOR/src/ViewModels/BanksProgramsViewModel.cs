@@ -930,7 +930,9 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
             Autorun = selectedBank?.Autorun ?? 0,
             Looped = selectedBank?.Looped ?? false,
             Patching = selectedBank?.Patching ?? string.Empty,
-            Programs = [newProgramState]
+            // Not a collection expression: it builds this list through Add, which returns a new
+            // list, so the bank came out without its program.
+            Programs = new(new[] { newProgramState })
         };
 
         // Use mutation to add bank
@@ -965,15 +967,15 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
             Order = this.Services.ConfigurationStore?.Current.Banks is { Count: > 0 }
                 ? this.Services.ConfigurationStore.Current.Banks.Max(b => b.Order) + 1
                 : 0,
-            Programs = [
-                ..sourceBankState.Programs.Select(p => p with
+            Programs = new(
+                sourceBankState.Programs.Select(p => p with
                 {
                     Id = Guid.NewGuid(),
-                    CanvasStates = [
-                        ..p.CanvasStates.Select(c => c with { Id = Guid.NewGuid() })
-                    ]
+                    CanvasStates = new(
+                        p.CanvasStates.Select(c => c with { Id = Guid.NewGuid() })
+                    )
                 })
-            ]
+            )
         };
 
         // Use mutation
@@ -1480,8 +1482,8 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         // Create updated show state with merged fixtures
         var updatedShow = showWithBanks.Show with
         {
-            Fixtures = [
-                ..mergedFixtures.Distinct().OrderBy(f => f.DmxAddress?.Start ?? 0)]
+            Fixtures = new(
+                mergedFixtures.Distinct().OrderBy(f => f.DmxAddress?.Start ?? 0))
         };
         
         // Persist the updated show to disk

@@ -51,10 +51,12 @@ public sealed record CopyProgram(Guid SourceProgramId, Guid NewProgramId, string
         var rebuilt = CopyProgramState(source, created.Id, created.Name, created.Order, created.MidiEventType, created.MidiEventChannel, created.MidiEventId);
         return state with
         {
-            Banks = [.. state.Banks.Select(bank => bank with
+            // Not collection expressions: they build these lists through Add, which returns a new
+            // list, so the show came out without banks.
+            Banks = new(state.Banks.Select(bank => bank with
             {
-                Programs = [.. bank.Programs.Select(program => program.Id == created.Id ? rebuilt : program)],
-            })],
+                Programs = new(bank.Programs.Select(program => program.Id == created.Id ? rebuilt : program)),
+            })),
         };
     }
 
