@@ -210,6 +210,7 @@ namespace RALBENOR.Pages.Controls
         }
         private void VmTransform(Button helpButton, ContinuousTabBorder underlineBorder)
         {
+            // An empty string is no transform to the parser (it throws); "none" is the identity.
             var underlineTransform = (TransformOperations.Parse("none"));
             underlineBorder.RenderTransform = underlineTransform;
 
