@@ -145,9 +145,9 @@ public class PageJobsTests
         // The master knob shows a percentage (as it binds the fixtures view model); the show keeps a fraction.
         var raised = 0;
         fixtures.PropertyChanged += (_, e) => raised += e.PropertyName == nameof(FixturesViewModel.MasterLevel) ? 1 : 0;
-        fixtures.MasterLevel = 40;
+        fixtures.MasterLevel = 65;
         Frame();
-        Assert.Equal(0.4, App.ServiceProvider.GetRequiredService<IConfigurationStore>().Current.MasterLevel, 6);
+        Assert.Equal(0.65, App.ServiceProvider.GetRequiredService<IConfigurationStore>().Current.MasterLevel, 6);
         Assert.True(raised > 0);
         window.Close();
     }
