@@ -7,7 +7,6 @@ namespace RALBENOR.Data;
 /// </summary>
 public enum DeviceType
 {
-    DormerelNode = 28,
     RalbenorHwArtNet = 25,
     DMX_USB_PRO_MK2 = 5,
     ArtNetSingle = 32,
@@ -17,6 +16,7 @@ public enum DeviceType
     MidiStageBox = 38,
     DISHOPPER_2DO = 17,
     RALBENOR_EQLN_HW = 19,
+    DormerelNode = RALBENOR_EQLN_HW,
     SACN = 36,
     ShowtechBelt2 = 15,
     ARTNET_NODE = 31,

@@ -19,7 +19,7 @@ public sealed partial class RalbenorHwDevice : ProManagedDevice, IRalbenorHwDevi
 	private readonly IGenericDataSerializer<IPAddress> _ipAddressSerializer;
 	private readonly IMessageDeviceHandler<byte[]> _artNetDevicesMessageHandler;
 	private readonly IMessageDeviceHandler<byte[]> _dormerelDevicesMessageHandler;
-	private IEnumerable<IRalbenorDormerelDeviceDescription> _dormerelDevices;
+	private IEnumerable<IRalbenorDormerelDeviceDescription> _dormerelDevices = [];
 	public event EventHandler<IEnumerable<IRalbenorDormerelDeviceDescription>>? DormerelDevicesChanged;
 	private RalbenorArtNetDeviceDescriptions _RalbenorArtNetDeviceDescriptions;
 	public event EventHandler<RalbenorArtNetDeviceDescriptions>? RalbenorArtNetDeviceDescriptionsChanged;
@@ -99,7 +99,7 @@ public sealed partial class RalbenorHwDevice : ProManagedDevice, IRalbenorHwDevi
 	}
 
 	/// <summary>
-	/// Stays null until the first list of nodes has arrived.
+	/// Empty until the first list of nodes has arrived (its readers enumerate it at once).
 	/// </summary>
 	public IEnumerable<IRalbenorDormerelDeviceDescription> DormerelDevices
 	{ get => _dormerelDevices; private set => _dormerelDevices = value; }
