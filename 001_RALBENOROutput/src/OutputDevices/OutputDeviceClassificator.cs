@@ -34,6 +34,7 @@ public sealed class OutputDeviceClassificator : IOutputDeviceClassificator
             DeviceType.DORMEREL_ODE => true,
             DeviceType.PixelUsbLedDriver => true,
             DeviceType.DORMEREL_OCTO => true,
+            DeviceType.RALBENOR_EQLN_HW => true,
             _ => false,
         };
     }
@@ -646,6 +647,7 @@ public sealed class OutputDeviceClassificator : IOutputDeviceClassificator
             DeviceType.DORMEREL_ODE => true,
             DeviceType.DORMEREL_OCTO => true,
             DeviceType.PixelUsbLedDriver => true,
+            DeviceType.RALBENOR_EQLN_HW => true,
             _ => false,
         };
     }

@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data;
+using RALBENOR.Data.Enums;
 using RALBENOR.Data.Models.State.DevicePatch;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Dialogs;
@@ -11,6 +12,7 @@ using RALBENOR.Output.OutputDevices.Usb.Ralbenor;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Controls;
 using RALBENOR.ViewModels.Ralbenor;
 using DORMEREL.Devices.Ralbenor;
 using Xunit;
@@ -36,8 +38,8 @@ public class DeviceSettingsPagesTests
         throw new TimeoutException();
     }
 
-    /// <summary>Opens Preferences at the device as the configure-device path does.</summary>
-    private static async Task<(PreferencesModelView Preferences, PreferencesDialog Dialog)> OpenAtDevice(DeviceConfigState device)
+    /// <summary>Opens Preferences on a page (the main view model's command) or at a device (the configure-device path).</summary>
+    private static async Task<(PreferencesModelView Preferences, PreferencesDialog Dialog)> Open(int tab, DeviceConfigState? device = null, params DeviceConfigState[] patch)
     {
         var main = ProgramServices.OpenMain();
         main.CompleteDeferredInitialization();
@@ -45,30 +47,35 @@ public class DeviceSettingsPagesTests
         owner.Show();
         var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
         dialogs.OnMainWindowReady(owner);
-        App.ServiceProvider.GetRequiredService<ViewModelServices>().DialogManager
-            .OpenPreferencesAtDevice(device, new DeviceRuntimeState { DeviceId = device.DeviceId, IsConnected = true }, main.OutputService);
+        var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
+        if (patch.Length > 0)
+            services.DevicePatchStore.SetState(new DevicePatchState { Devices = new(patch), RuntimeStates = new(patch.Select(d => new DeviceRuntimeState { DeviceId = d.DeviceId })) });
+        if (device is null)
+            CommandExecutor.ExecuteCommand(main.OpenPreferences, tab);
+        else
+            services.DialogManager.OpenPreferencesAtDevice(device, new DeviceRuntimeState { DeviceId = device.DeviceId, IsConnected = true }, main.OutputService);
         var dialog = await Until(() => dialogs.ForegroundWindow as PreferencesDialog);
         return ((PreferencesModelView)dialog.DataContext!, dialog);
     }
 
-    private static DeviceConfigState Node(string id, DeviceType type) => new()
+    private static DeviceConfigState Node(string id, DeviceType type, string address, string parent = "") => new()
     {
-        DeviceId = id, DisplayName = id, Address = "10.0.0.5::RALBENOR HW::usb-1:", Type = type, Method = OutputMethod.DORMEREL,
+        DeviceId = id, DisplayName = id, Address = address, Type = type, Method = OutputMethod.DORMEREL, ParentDeviceId = parent,
     };
 
     [AvaloniaFact]
     public async Task Ode_page_says_it_cannot_read_before_the_gateway_lists_nodes_then_reads_its_node()
     {
-        var (preferences, dialog) = await OpenAtDevice(Node("ode-1", DeviceType.RALBENOR_EQLN_ODE));
+        var (preferences, dialog) = await Open(0, Node("ode-1", DeviceType.RALBENOR_EQLN_ODE, "127.0.0.2"));
         var page = Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.DeviceDetailViewModel);
         // No node list has come from the gateway yet: the page says it cannot read the parameters.
         await Until(() => page.Message is { Length: > 0 } ? page : null);
 
-        var ode = new RalbenorOdeDeviceDescription { Ipv4Address = IPAddress.Parse("10.0.0.5"), UniverseCountForPort1 = 1, UniverseCountForPort2 = 1, UniverseNumberForPort1 = 3, UniverseNumberForPort2 = 4 };
+        var ode = new RalbenorOdeDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.2"), UniverseCountForPort1 = 1, UniverseCountForPort2 = 1, UniverseNumberForPort1 = 3, UniverseNumberForPort2 = 4 };
         ((RalbenorHwDevice)page.Device).DormerelDevicesMessageHandler([1, .. ode.ToBytes()]);
         await CommandExecutor.ExecuteCommandAsync(page.WaitAndGetParametersCommand);
         await Until(() => page.Parameters.UniverseNumberForPort2 == 4 ? page : null);
-        Assert.Equal("10.0.0.5", page.Parameters.IpAddress.IpAddress);
+        Assert.Equal("127.0.0.2", page.Parameters.IpAddress.IpAddress);
         Assert.Equal(string.Empty, page.Message);
         dialog.Close();
     }
@@ -76,12 +83,93 @@ public class DeviceSettingsPagesTests
     [AvaloniaFact]
     public async Task Octo_page_reads_the_node_the_gateway_lists()
     {
-        var (preferences, dialog) = await OpenAtDevice(Node("octo-1", DeviceType.RALBENOR_EQLN_OCTO));
+        var (preferences, dialog) = await Open(0, Node("octo-1", DeviceType.RALBENOR_EQLN_OCTO, "127.0.0.3"));
         var page = Assert.IsType<RalbenorOctoSettingsPageViewModel>(preferences.DeviceDetailViewModel);
-        var octo = new RalbenorOctoDeviceDescription { Ipv4Address = IPAddress.Parse("10.0.0.5") };
+        var octo = new RalbenorOctoDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.3") };
         ((RalbenorHwDevice)page.Device).DormerelDevicesMessageHandler([1, .. octo.ToBytes()]);
         await CommandExecutor.ExecuteCommandAsync(page.WaitAndGetParametersCommand);
-        await Until(() => page.Parameters.IpAddress.IpAddress == "10.0.0.5" ? page : null);
+        await Until(() => page.Parameters.IpAddress.IpAddress == "127.0.0.3" ? page : null);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Ralbenor_hw_page_lists_the_nodes_behind_it_and_opens_a_node_as_its_sub_page()
+    {
+        var hw = new DeviceConfigState { DeviceId = "hw-1", DisplayName = "RALBENOR HW", Address = "LUSB-01EN05HW01", Type = DeviceType.RALBENOR_EQLN_HW, Method = OutputMethod.Serial };
+        // An Ode node as RalbenorHwGatewayListener reports it: typed ODE, its parent the HW.
+        var ode = Node("ode-2", DeviceType.ODE, "127.0.0.4", hw.DeviceId);
+        var (preferences, dialog) = await Open(0, ode, hw, ode);
+        var hwPage = Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
+        Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.SubDeviceDetailViewModel);
+
+        // Back leaves the node's page for the HW's, whose list of connected devices opens it again.
+        CommandExecutor.ExecuteCommand(preferences.NavigateBackFromDeviceDetailCommand);
+        Assert.Null(preferences.SubDeviceDetailViewModel);
+        // The patch as it stands once the start has settled; the HW page follows the patch store.
+        var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().DevicePatchStore;
+        store.SetState(store.Current with { Devices = new(new[] { hw, ode }) });
+        await Until(() => hwPage.ConnectedDevices.Count == 1 ? hwPage : null);
+        CommandExecutor.ExecuteCommand(hwPage.ConnectedDevices[0].ConfigureCommand);
+        Assert.Equal(ode.DeviceId, Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.SubDeviceDetailViewModel).Config.DeviceId);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task App_settings_page_writes_a_changed_setting()
+    {
+        var (preferences, dialog) = await Open(9);
+        var page = Assert.IsType<AppSettingsViewModel>(preferences.SettingsViewModel);
+        var shown = !page.Settings.ShowListOfDevicesAtStartup;
+        page.ShowListOfDevicesAtStartup = shown;
+        Assert.Equal(shown, App.ServiceProvider.GetRequiredService<IAppSettings>().ShowListOfDevicesAtStartup);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Remote_control_page_saves_the_dmx_choice_and_maps_the_channel()
+    {
+        var (preferences, dialog) = await Open(7);
+        var dmx = preferences.RemoteControlPage.Dmx;
+        dmx.Universe = 2;
+        dmx.Rows[2].Channel = 5;
+        dmx.IsEnabled = true;
+        var saved = App.ServiceProvider.GetRequiredService<IAppSettings>().Preferences.RemoteControl;
+        Assert.Equal((true, (ushort)2, (ushort?)5), (saved.DmxEnabled, saved.DmxUniverse, saved.MasterLevelChannel));
+        Assert.NotNull(App.ServiceProvider.GetRequiredService<ViewModelServices>().GlobalAutomationService.FindMappingByDmx(2, 5));
+        dmx.IsEnabled = false;
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Updates_page_check_on_a_free_tier_run_offers_no_update()
+    {
+        var (preferences, dialog) = await Open(PreferencesModelView.UpdatesTabIndex);
+        var page = Assert.IsType<UpdatesViewModel>(preferences.UpdatesViewModel);
+        CommandExecutor.ExecuteCommand(page.CheckForUpdatesCommand);
+        await Until(() => page.IsChecking || page.StatusText.Length == 0 ? null : page);
+        Assert.False(page.IsUpdateAvailable || page.IsDownloading || page.IsUpdateReady);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Licence_change_without_a_valid_licence_is_refused_and_the_run_stays_free_tier()
+    {
+        var (preferences, dialog) = await Open(PreferencesModelView.AccountTabIndex);
+        var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
+        var licence = App.ServiceProvider.GetRequiredService<ViewModelServices>().LicenseService;
+        var tier = licence.CurrentTier;
+        CommandExecutor.ExecuteCommand(preferences.NavigateToChangeLicenseCommand);
+        preferences.ChangeLicenseEmail = "someone@example.com";
+        preferences.ChangeLicenseVoucher = "NOT-A-VOUCHER";
+        CommandExecutor.ExecuteCommand(preferences.SubmitChangeLicenseCommand);
+
+        // The refusal is shown; the form stays open and nothing is stored.
+        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
+        (await Until(() => dialogs.ForegroundWindow as ConfirmationDialog)).Close();
+        Assert.Equal(LicenseSubPage.ChangeLicense, preferences.SelectedLicenseSubPage);
+        Assert.NotEqual("NOT-A-VOUCHER", settings.LicenseVoucher);
+        Assert.Equal(tier, licence.CurrentTier);
+        Assert.DoesNotContain(licence.CurrentTier, new[] { LicenseTier.Full, LicenseTier.Pelladex });
         dialog.Close();
     }
 }

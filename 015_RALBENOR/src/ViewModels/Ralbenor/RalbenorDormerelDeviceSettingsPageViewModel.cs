@@ -46,11 +46,11 @@ public partial class RalbenorDormerelDeviceSettingsPageViewModel<TParams, TDescr
         this.Parameters.IsSubDevice = this.IsSubDevice;
         _outputService = this.Services.OutputService;
         // This config always addresses the unit as a UDP Dormerel node and is only used to resolve
-        // the hardware device below.
+        // the hardware device below, which the classificator gives for the RALBENOR HW type only.
         var outputConfig = new OutputConfig
         {
             Address = config.Address,
-            Type = DeviceType.DormerelNode,
+            Type = DeviceType.RALBENOR_EQLN_HW,
             Method = OutputMethod.Udp,
             Name = config.DisplayName
         };
