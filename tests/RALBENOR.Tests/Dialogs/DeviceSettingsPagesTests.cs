@@ -93,24 +93,41 @@ public class DeviceSettingsPagesTests
     }
 
     [AvaloniaFact]
-    public async Task Ralbenor_hw_page_lists_the_nodes_behind_it_and_opens_a_node_as_its_sub_page()
+    public async Task Outputs_page_lists_the_patch_opens_the_hw_page_and_its_node_and_scans()
     {
+        var (preferences, dialog) = await Open(PreferencesModelView.DevicesTabIndex);
+        // The patch once the start has settled: a RALBENOR HW and an Ode node that its gateway
+        // reports (RalbenorHwGatewayListener types it ODE, its parent the HW).
         var hw = new DeviceConfigState { DeviceId = "hw-1", DisplayName = "RALBENOR HW", Address = "LUSB-01EN05HW01", Type = DeviceType.RALBENOR_EQLN_HW, Method = OutputMethod.Serial };
-        // An Ode node as RalbenorHwGatewayListener reports it: typed ODE, its parent the HW.
         var ode = Node("ode-2", DeviceType.ODE, "127.0.0.4", hw.DeviceId);
-        var (preferences, dialog) = await Open(0, ode, hw, ode);
-        var hwPage = Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
-        Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.SubDeviceDetailViewModel);
-
-        // Back leaves the node's page for the HW's, whose list of connected devices opens it again.
-        CommandExecutor.ExecuteCommand(preferences.NavigateBackFromDeviceDetailCommand);
-        Assert.Null(preferences.SubDeviceDetailViewModel);
-        // The patch as it stands once the start has settled; the HW page follows the patch store.
         var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().DevicePatchStore;
         store.SetState(store.Current with { Devices = new(new[] { hw, ode }) });
+        var row = await Until(() => preferences.OutputConfigs.FirstOrDefault(o => o.DeviceId == hw.DeviceId));
+
+        CommandExecutor.ExecuteCommand(preferences.NavigateToDeviceDetailCommand, row);
+        var hwPage = Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
         await Until(() => hwPage.ConnectedDevices.Count == 1 ? hwPage : null);
         CommandExecutor.ExecuteCommand(hwPage.ConnectedDevices[0].ConfigureCommand);
         Assert.Equal(ode.DeviceId, Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.SubDeviceDetailViewModel).Config.DeviceId);
+
+        // Back leaves the node's page, then the HW's; a scan from the list runs to its end.
+        CommandExecutor.ExecuteCommand(preferences.NavigateBackFromDeviceDetailCommand);
+        Assert.Same(hwPage, preferences.DeviceDetailViewModel);
+        CommandExecutor.ExecuteCommand(preferences.NavigateBackFromDeviceDetailCommand);
+        Assert.Null(preferences.DeviceDetailViewModel);
+        CommandExecutor.ExecuteCommand(preferences.ScanForDevices, System.Reactive.Unit.Default);
+        await Until(() => preferences.ScanForDevicesExecutionCount == 1 ? preferences : null);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Opened_at_a_node_behind_a_hw_the_hw_page_opens_with_the_node_as_its_sub_page()
+    {
+        var hw = new DeviceConfigState { DeviceId = "hw-2", DisplayName = "RALBENOR HW", Address = "LUSB-01EN05HW02", Type = DeviceType.RALBENOR_EQLN_HW, Method = OutputMethod.Serial };
+        var octo = Node("octo-2", DeviceType.OCTO, "127.0.0.5", hw.DeviceId);
+        var (preferences, dialog) = await Open(0, octo, hw, octo);
+        Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
+        Assert.IsType<RalbenorOctoSettingsPageViewModel>(preferences.SubDeviceDetailViewModel);
         dialog.Close();
     }
 
@@ -141,13 +158,17 @@ public class DeviceSettingsPagesTests
     }
 
     [AvaloniaFact]
-    public async Task Updates_page_check_on_a_free_tier_run_offers_no_update()
+    public async Task Updates_page_switches_the_channel_and_saves_auto_download()
     {
         var (preferences, dialog) = await Open(PreferencesModelView.UpdatesTabIndex);
         var page = Assert.IsType<UpdatesViewModel>(preferences.UpdatesViewModel);
-        CommandExecutor.ExecuteCommand(page.CheckForUpdatesCommand);
-        await Until(() => page.IsChecking || page.StatusText.Length == 0 ? null : page);
-        Assert.False(page.IsUpdateAvailable || page.IsDownloading || page.IsUpdateReady);
+        var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
+        var before = page.SelectedStage;
+        page.SelectedStage = page.Stages.First(s => s.InitialValue != settings.SelectedUpdateChannel);
+        Assert.Equal((page.SelectedStage.InitialValue, true), (settings.SelectedUpdateChannel, settings.HasConfiguredUpdateChannel));
+        page.AutoDownloadUpdates = !page.AutoDownloadUpdates;
+        Assert.Equal(page.AutoDownloadUpdates, settings.AutoDownloadUpdates);
+        page.SelectedStage = before;
         dialog.Close();
     }
 
