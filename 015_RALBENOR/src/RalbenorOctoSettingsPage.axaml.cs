@@ -9,7 +9,7 @@ using RALBENOR.ViewModels.Ralbenor;
 
 namespace RALBENOR;
 
-public partial class RalbenorOctoSettingsPage : ReactiveWindow<RalbenorOctoParametersViewModel>, IAvaloniaDialogWindowSizeWorkaround
+public partial class RalbenorOctoSettingsPage : ReactiveWindow<RalbenorOctoSettingsPageViewModel>, IAvaloniaDialogWindowSizeWorkaround
 {
     public RalbenorOctoSettingsPage()
     {

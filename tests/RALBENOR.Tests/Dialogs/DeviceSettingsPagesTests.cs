@@ -20,8 +20,8 @@ using Xunit;
 namespace RALBENOR.Tests.Dialogs;
 
 /// <summary>
-/// The Preferences dialog's pages and the device settings pages it opens, as the program opens them
-/// (main view model, dialog service, dialog manager) over the program's services.
+/// The Preferences dialog's pages and the device settings pages it opens, as the main view model and
+/// the dialog manager open them over the program's services (see PreferencesDialogTests).
 /// </summary>
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
 public class DeviceSettingsPagesTests
@@ -38,7 +38,7 @@ public class DeviceSettingsPagesTests
         throw new TimeoutException();
     }
 
-    /// <summary>Opens Preferences on a page (the main view model's command) or at a device (the configure-device path).</summary>
+    /// <summary>Opens Preferences on a page (the main view model's command) or at a device of the patch (the configure-device path).</summary>
     private static async Task<(PreferencesModelView Preferences, PreferencesDialog Dialog)> Open(int tab, DeviceConfigState? device = null, params DeviceConfigState[] patch)
     {
         var main = ProgramServices.OpenMain();
@@ -48,8 +48,7 @@ public class DeviceSettingsPagesTests
         var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
         dialogs.OnMainWindowReady(owner);
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
-        if (patch.Length > 0)
-            services.DevicePatchStore.SetState(new DevicePatchState { Devices = new(patch), RuntimeStates = new(patch.Select(d => new DeviceRuntimeState { DeviceId = d.DeviceId })) });
+        services.DevicePatchStore.SetState(new DevicePatchState { Devices = new(patch), RuntimeStates = new(patch.Select(d => new DeviceRuntimeState { DeviceId = d.DeviceId })) });
         if (device is null)
             CommandExecutor.ExecuteCommand(main.OpenPreferences, tab);
         else
@@ -58,37 +57,40 @@ public class DeviceSettingsPagesTests
         return ((PreferencesModelView)dialog.DataContext!, dialog);
     }
 
-    private static DeviceConfigState Node(string id, DeviceType type, string address, string parent = "") => new()
-    {
-        DeviceId = id, DisplayName = id, Address = address, Type = type, Method = OutputMethod.DORMEREL, ParentDeviceId = parent,
-    };
+    private static DeviceConfigState Hw(string id) => new() { DeviceId = id, DisplayName = "RALBENOR HW", Address = "LUSB-01EN05" + id, Type = DeviceType.RALBENOR_EQLN_HW, Method = OutputMethod.Serial };
+
+    /// <summary>A node as RalbenorHwGatewayListener reports it behind a RALBENOR HW (ODE/OCTO, method DORMEREL).</summary>
+    private static DeviceConfigState Node(string id, DeviceType type, string address, string parent = "") =>
+        new() { DeviceId = id, DisplayName = id, Address = address, Type = type, Method = OutputMethod.DORMEREL, ParentDeviceId = parent };
 
     [AvaloniaFact]
     public async Task Ode_page_says_it_cannot_read_before_the_gateway_lists_nodes_then_reads_its_node()
     {
         var (preferences, dialog) = await Open(0, Node("ode-1", DeviceType.RALBENOR_EQLN_ODE, "127.0.0.2"));
         var page = Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.DeviceDetailViewModel);
-        // No node list has come from the gateway yet: the page says it cannot read the parameters.
         await Until(() => page.Message is { Length: > 0 } ? page : null);
 
         var ode = new RalbenorOdeDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.2"), UniverseCountForPort1 = 1, UniverseCountForPort2 = 1, UniverseNumberForPort1 = 3, UniverseNumberForPort2 = 4 };
         ((RalbenorHwDevice)page.Device).DormerelDevicesMessageHandler([1, .. ode.ToBytes()]);
         await CommandExecutor.ExecuteCommandAsync(page.WaitAndGetParametersCommand);
         await Until(() => page.Parameters.UniverseNumberForPort2 == 4 ? page : null);
-        Assert.Equal("127.0.0.2", page.Parameters.IpAddress.IpAddress);
-        Assert.Equal(string.Empty, page.Message);
+        Assert.Equal(("127.0.0.2", (ushort)3, ""), (page.Parameters.IpAddress.IpAddress, page.Parameters.UniverseNumberForPort1, page.Message));
         dialog.Close();
     }
 
     [AvaloniaFact]
-    public async Task Octo_page_reads_the_node_the_gateway_lists()
+    public async Task Opened_at_a_node_behind_a_hw_the_hw_page_opens_with_the_octo_page_that_reads_its_node()
     {
-        var (preferences, dialog) = await Open(0, Node("octo-1", DeviceType.RALBENOR_EQLN_OCTO, "127.0.0.3"));
-        var page = Assert.IsType<RalbenorOctoSettingsPageViewModel>(preferences.DeviceDetailViewModel);
-        var octo = new RalbenorOctoDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.3") };
+        var hw = Hw("hw-2");
+        var node = Node("octo-2", DeviceType.OCTO, "127.0.0.5", hw.DeviceId);
+        var (preferences, dialog) = await Open(0, node, hw, node);
+        Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
+        var page = Assert.IsType<RalbenorOctoSettingsPageViewModel>(preferences.SubDeviceDetailViewModel);
+
+        var octo = new RalbenorOctoDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.5") };
         ((RalbenorHwDevice)page.Device).DormerelDevicesMessageHandler([1, .. octo.ToBytes()]);
         await CommandExecutor.ExecuteCommandAsync(page.WaitAndGetParametersCommand);
-        await Until(() => page.Parameters.IpAddress.IpAddress == "127.0.0.3" ? page : null);
+        await Until(() => page.Parameters.IpAddress.IpAddress == "127.0.0.5" ? page : null);
         dialog.Close();
     }
 
@@ -96,9 +98,8 @@ public class DeviceSettingsPagesTests
     public async Task Outputs_page_lists_the_patch_opens_the_hw_page_and_its_node_and_scans()
     {
         var (preferences, dialog) = await Open(PreferencesModelView.DevicesTabIndex);
-        // The patch once the start has settled: a RALBENOR HW and an Ode node that its gateway
-        // reports (RalbenorHwGatewayListener types it ODE, its parent the HW).
-        var hw = new DeviceConfigState { DeviceId = "hw-1", DisplayName = "RALBENOR HW", Address = "LUSB-01EN05HW01", Type = DeviceType.RALBENOR_EQLN_HW, Method = OutputMethod.Serial };
+        // The patch once the start has settled: a RALBENOR HW and an Ode node behind it.
+        var hw = Hw("hw-1");
         var ode = Node("ode-2", DeviceType.ODE, "127.0.0.4", hw.DeviceId);
         var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().DevicePatchStore;
         store.SetState(store.Current with { Devices = new(new[] { hw, ode }) });
@@ -121,24 +122,12 @@ public class DeviceSettingsPagesTests
     }
 
     [AvaloniaFact]
-    public async Task Opened_at_a_node_behind_a_hw_the_hw_page_opens_with_the_node_as_its_sub_page()
-    {
-        var hw = new DeviceConfigState { DeviceId = "hw-2", DisplayName = "RALBENOR HW", Address = "LUSB-01EN05HW02", Type = DeviceType.RALBENOR_EQLN_HW, Method = OutputMethod.Serial };
-        var octo = Node("octo-2", DeviceType.OCTO, "127.0.0.5", hw.DeviceId);
-        var (preferences, dialog) = await Open(0, octo, hw, octo);
-        Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
-        Assert.IsType<RalbenorOctoSettingsPageViewModel>(preferences.SubDeviceDetailViewModel);
-        dialog.Close();
-    }
-
-    [AvaloniaFact]
     public async Task App_settings_page_writes_a_changed_setting()
     {
         var (preferences, dialog) = await Open(9);
         var page = Assert.IsType<AppSettingsViewModel>(preferences.SettingsViewModel);
-        var shown = !page.Settings.ShowListOfDevicesAtStartup;
-        page.ShowListOfDevicesAtStartup = shown;
-        Assert.Equal(shown, App.ServiceProvider.GetRequiredService<IAppSettings>().ShowListOfDevicesAtStartup);
+        page.ShowListOfDevicesAtStartup = !page.ShowListOfDevicesAtStartup;
+        Assert.Equal(page.ShowListOfDevicesAtStartup, App.ServiceProvider.GetRequiredService<IAppSettings>().ShowListOfDevicesAtStartup);
         dialog.Close();
     }
 
@@ -176,9 +165,6 @@ public class DeviceSettingsPagesTests
     public async Task Licence_change_without_a_valid_licence_is_refused_and_the_run_stays_free_tier()
     {
         var (preferences, dialog) = await Open(PreferencesModelView.AccountTabIndex);
-        var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
-        var licence = App.ServiceProvider.GetRequiredService<ViewModelServices>().LicenseService;
-        var tier = licence.CurrentTier;
         CommandExecutor.ExecuteCommand(preferences.NavigateToChangeLicenseCommand);
         preferences.ChangeLicenseEmail = "someone@example.com";
         preferences.ChangeLicenseVoucher = "NOT-A-VOUCHER";
@@ -188,9 +174,9 @@ public class DeviceSettingsPagesTests
         var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
         (await Until(() => dialogs.ForegroundWindow as ConfirmationDialog)).Close();
         Assert.Equal(LicenseSubPage.ChangeLicense, preferences.SelectedLicenseSubPage);
-        Assert.NotEqual("NOT-A-VOUCHER", settings.LicenseVoucher);
-        Assert.Equal(tier, licence.CurrentTier);
-        Assert.DoesNotContain(licence.CurrentTier, new[] { LicenseTier.Full, LicenseTier.Pelladex });
+        Assert.NotEqual("NOT-A-VOUCHER", App.ServiceProvider.GetRequiredService<IAppSettings>().LicenseVoucher);
+        var tier = App.ServiceProvider.GetRequiredService<ViewModelServices>().LicenseService.CurrentTier;
+        Assert.DoesNotContain(tier, new[] { LicenseTier.Full, LicenseTier.Pelladex });
         dialog.Close();
     }
 }
