@@ -1,0 +1,182 @@
+using System.Net;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Data;
+using RALBENOR.Data.Enums;
+using RALBENOR.Data.Models.State.DevicePatch;
+using RALBENOR.DependencyInjection;
+using RALBENOR.Dialogs;
+using RALBENOR.Output.OutputDevices.Usb.Ralbenor;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Controls;
+using RALBENOR.ViewModels.Ralbenor;
+using DORMEREL.Devices.Ralbenor;
+using Xunit;
+
+namespace RALBENOR.Tests.Dialogs;
+
+/// <summary>
+/// The Preferences dialog's pages and the device settings pages it opens, as the main view model and
+/// the dialog manager open them over the program's services (see PreferencesDialogTests).
+/// </summary>
+[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
+public class DeviceSettingsPagesTests
+{
+    private static async Task<T> Until<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 500; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (probe() is { } found)
+                return found;
+            await Task.Delay(20);
+        }
+        throw new TimeoutException();
+    }
+
+    /// <summary>Opens Preferences on a page (the main view model's command) or at a device of the patch (the configure-device path).</summary>
+    private static async Task<(PreferencesModelView Preferences, PreferencesDialog Dialog)> Open(int tab, DeviceConfigState? device = null, params DeviceConfigState[] patch)
+    {
+        var main = ProgramServices.OpenMain();
+        main.CompleteDeferredInitialization();
+        var owner = new Window();
+        owner.Show();
+        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
+        dialogs.OnMainWindowReady(owner);
+        var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
+        services.DevicePatchStore.SetState(new DevicePatchState { Devices = new(patch), RuntimeStates = new(patch.Select(d => new DeviceRuntimeState { DeviceId = d.DeviceId })) });
+        if (device is null)
+            CommandExecutor.ExecuteCommand(main.OpenPreferences, tab);
+        else
+            services.DialogManager.OpenPreferencesAtDevice(device, new DeviceRuntimeState { DeviceId = device.DeviceId, IsConnected = true }, main.OutputService);
+        var dialog = await Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        return ((PreferencesModelView)dialog.DataContext!, dialog);
+    }
+
+    private static DeviceConfigState Hw(string id) => new() { DeviceId = id, DisplayName = "RALBENOR HW", Address = "LUSB-01EN05" + id, Type = DeviceType.RALBENOR_EQLN_HW, Method = OutputMethod.Serial };
+
+    /// <summary>A node as RalbenorHwGatewayListener reports it behind a RALBENOR HW (ODE/OCTO, method DORMEREL).</summary>
+    private static DeviceConfigState Node(string id, DeviceType type, string address, string parent = "") =>
+        new() { DeviceId = id, DisplayName = id, Address = address, Type = type, Method = OutputMethod.DORMEREL, ParentDeviceId = parent };
+
+    [AvaloniaFact]
+    public async Task Ode_page_says_it_cannot_read_before_the_gateway_lists_nodes_then_reads_its_node()
+    {
+        var (preferences, dialog) = await Open(0, Node("ode-1", DeviceType.RALBENOR_EQLN_ODE, "127.0.0.2"));
+        var page = Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.DeviceDetailViewModel);
+        await Until(() => page.Message is { Length: > 0 } ? page : null);
+
+        var ode = new RalbenorOdeDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.2"), UniverseCountForPort1 = 1, UniverseCountForPort2 = 1, UniverseNumberForPort1 = 3, UniverseNumberForPort2 = 4 };
+        ((RalbenorHwDevice)page.Device).DormerelDevicesMessageHandler([1, .. ode.ToBytes()]);
+        await CommandExecutor.ExecuteCommandAsync(page.WaitAndGetParametersCommand);
+        await Until(() => page.Parameters.UniverseNumberForPort2 == 4 ? page : null);
+        Assert.Equal(("127.0.0.2", (ushort)3, ""), (page.Parameters.IpAddress.IpAddress, page.Parameters.UniverseNumberForPort1, page.Message));
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Opened_at_a_node_behind_a_hw_the_hw_page_opens_with_the_octo_page_that_reads_its_node()
+    {
+        var hw = Hw("hw-2");
+        var node = Node("octo-2", DeviceType.OCTO, "127.0.0.5", hw.DeviceId);
+        var (preferences, dialog) = await Open(0, node, hw, node);
+        Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
+        var page = Assert.IsType<RalbenorOctoSettingsPageViewModel>(preferences.SubDeviceDetailViewModel);
+
+        var octo = new RalbenorOctoDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.5") };
+        ((RalbenorHwDevice)page.Device).DormerelDevicesMessageHandler([1, .. octo.ToBytes()]);
+        await CommandExecutor.ExecuteCommandAsync(page.WaitAndGetParametersCommand);
+        await Until(() => page.Parameters.IpAddress.IpAddress == "127.0.0.5" ? page : null);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Outputs_page_lists_the_patch_opens_the_hw_page_and_its_node_and_scans()
+    {
+        var (preferences, dialog) = await Open(PreferencesModelView.DevicesTabIndex);
+        // The patch once the start has settled: a RALBENOR HW and an Ode node behind it.
+        var hw = Hw("hw-1");
+        var ode = Node("ode-2", DeviceType.ODE, "127.0.0.4", hw.DeviceId);
+        var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().DevicePatchStore;
+        store.SetState(store.Current with { Devices = new(new[] { hw, ode }) });
+        var row = await Until(() => preferences.OutputConfigs.FirstOrDefault(o => o.DeviceId == hw.DeviceId));
+
+        CommandExecutor.ExecuteCommand(preferences.NavigateToDeviceDetailCommand, row);
+        var hwPage = Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
+        await Until(() => hwPage.ConnectedDevices.Count == 1 ? hwPage : null);
+        CommandExecutor.ExecuteCommand(hwPage.ConnectedDevices[0].ConfigureCommand);
+        Assert.Equal(ode.DeviceId, Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.SubDeviceDetailViewModel).Config.DeviceId);
+
+        // Back leaves the node's page, then the HW's; a scan from the list runs to its end.
+        CommandExecutor.ExecuteCommand(preferences.NavigateBackFromDeviceDetailCommand);
+        Assert.Same(hwPage, preferences.DeviceDetailViewModel);
+        CommandExecutor.ExecuteCommand(preferences.NavigateBackFromDeviceDetailCommand);
+        Assert.Null(preferences.DeviceDetailViewModel);
+        CommandExecutor.ExecuteCommand(preferences.ScanForDevices, System.Reactive.Unit.Default);
+        await Until(() => preferences.ScanForDevicesExecutionCount == 1 ? preferences : null);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task App_settings_page_writes_a_changed_setting()
+    {
+        var (preferences, dialog) = await Open(9);
+        var page = Assert.IsType<AppSettingsViewModel>(preferences.SettingsViewModel);
+        page.ShowListOfDevicesAtStartup = !page.ShowListOfDevicesAtStartup;
+        Assert.Equal(page.ShowListOfDevicesAtStartup, App.ServiceProvider.GetRequiredService<IAppSettings>().ShowListOfDevicesAtStartup);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Remote_control_page_saves_the_dmx_choice_and_maps_the_channel()
+    {
+        var (preferences, dialog) = await Open(7);
+        var dmx = preferences.RemoteControlPage.Dmx;
+        dmx.Universe = 2;
+        dmx.Rows[2].Channel = 5;
+        dmx.IsEnabled = true;
+        var saved = App.ServiceProvider.GetRequiredService<IAppSettings>().Preferences.RemoteControl;
+        Assert.Equal((true, (ushort)2, (ushort?)5), (saved.DmxEnabled, saved.DmxUniverse, saved.MasterLevelChannel));
+        Assert.NotNull(App.ServiceProvider.GetRequiredService<ViewModelServices>().GlobalAutomationService.FindMappingByDmx(2, 5));
+        dmx.IsEnabled = false;
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Updates_page_switches_the_channel_and_saves_auto_download()
+    {
+        var (preferences, dialog) = await Open(PreferencesModelView.UpdatesTabIndex);
+        var page = Assert.IsType<UpdatesViewModel>(preferences.UpdatesViewModel);
+        var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
+        var before = page.SelectedStage;
+        page.SelectedStage = page.Stages.First(s => s.InitialValue != settings.SelectedUpdateChannel);
+        Assert.Equal((page.SelectedStage.InitialValue, true), (settings.SelectedUpdateChannel, settings.HasConfiguredUpdateChannel));
+        page.AutoDownloadUpdates = !page.AutoDownloadUpdates;
+        Assert.Equal(page.AutoDownloadUpdates, settings.AutoDownloadUpdates);
+        page.SelectedStage = before;
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Licence_change_without_a_valid_licence_is_refused_and_the_run_stays_free_tier()
+    {
+        var (preferences, dialog) = await Open(PreferencesModelView.AccountTabIndex);
+        CommandExecutor.ExecuteCommand(preferences.NavigateToChangeLicenseCommand);
+        preferences.ChangeLicenseEmail = "someone@example.com";
+        preferences.ChangeLicenseVoucher = "NOT-A-VOUCHER";
+        CommandExecutor.ExecuteCommand(preferences.SubmitChangeLicenseCommand);
+
+        // The refusal is shown; the form stays open and nothing is stored.
+        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
+        (await Until(() => dialogs.ForegroundWindow as ConfirmationDialog)).Close();
+        Assert.Equal(LicenseSubPage.ChangeLicense, preferences.SelectedLicenseSubPage);
+        Assert.NotEqual("NOT-A-VOUCHER", App.ServiceProvider.GetRequiredService<IAppSettings>().LicenseVoucher);
+        var tier = App.ServiceProvider.GetRequiredService<ViewModelServices>().LicenseService.CurrentTier;
+        Assert.DoesNotContain(tier, new[] { LicenseTier.Full, LicenseTier.Pelladex });
+        dialog.Close();
+    }
+}
