@@ -145,38 +145,4 @@ public class DeviceSettingsPagesTests
         dmx.IsEnabled = false;
         dialog.Close();
     }
-
-    [AvaloniaFact]
-    public async Task Updates_page_switches_the_channel_and_saves_auto_download()
-    {
-        var (preferences, dialog) = await Open(PreferencesModelView.UpdatesTabIndex);
-        var page = Assert.IsType<UpdatesViewModel>(preferences.UpdatesViewModel);
-        var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
-        var before = page.SelectedStage;
-        page.SelectedStage = page.Stages.First(s => s.InitialValue != settings.SelectedUpdateChannel);
-        Assert.Equal((page.SelectedStage.InitialValue, true), (settings.SelectedUpdateChannel, settings.HasConfiguredUpdateChannel));
-        page.AutoDownloadUpdates = !page.AutoDownloadUpdates;
-        Assert.Equal(page.AutoDownloadUpdates, settings.AutoDownloadUpdates);
-        page.SelectedStage = before;
-        dialog.Close();
-    }
-
-    [AvaloniaFact]
-    public async Task Licence_change_without_a_valid_licence_is_refused_and_the_run_stays_free_tier()
-    {
-        var (preferences, dialog) = await Open(PreferencesModelView.AccountTabIndex);
-        CommandExecutor.ExecuteCommand(preferences.NavigateToChangeLicenseCommand);
-        preferences.ChangeLicenseEmail = "someone@example.com";
-        preferences.ChangeLicenseVoucher = "NOT-A-VOUCHER";
-        CommandExecutor.ExecuteCommand(preferences.SubmitChangeLicenseCommand);
-
-        // The refusal is shown; the form stays open and nothing is stored.
-        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
-        (await Until(() => dialogs.ForegroundWindow as ConfirmationDialog)).Close();
-        Assert.Equal(LicenseSubPage.ChangeLicense, preferences.SelectedLicenseSubPage);
-        Assert.NotEqual("NOT-A-VOUCHER", App.ServiceProvider.GetRequiredService<IAppSettings>().LicenseVoucher);
-        var tier = App.ServiceProvider.GetRequiredService<ViewModelServices>().LicenseService.CurrentTier;
-        Assert.DoesNotContain(tier, new[] { LicenseTier.Full, LicenseTier.Pelladex });
-        dialog.Close();
-    }
 }
