@@ -196,6 +196,16 @@ namespace RALBENOR.ViewModels
 
         public ICommand SetHistoryWindowSizeCommand { get; private set; }
 
+        /// <summary>
+        /// The standard Art-Net port, shown as the default by the input device settings.
+        /// </summary>
+        public ushort ArtNetDefaultPort => ArtNetPort;
+
+        /// <summary>
+        /// Puts the selected Art-Net input device's port back to <see cref="ArtNetDefaultPort"/>.
+        /// </summary>
+        public ICommand SetArtNetDefaultPortToSelectedInputDeviceCommand { get; private set; }
+
         public ICommand SetShowSelectChannelsCountTipCommand => _setShowSelectChannelsCountTipCommand;
 
         public ICommand UpdateSelectedChannelValuesCommand { get; private set; }
@@ -526,6 +536,7 @@ namespace RALBENOR.ViewModels
             CreateSetHistoryPlotWindowFromSecondsCommand();
             CreateSetHistoryWindowSizeCommand();
             CreateUpdateSelectedChannelsCommand();
+            CreateSetArtNetDefaultPortToSelectedInputDeviceCommand();
         }
 
         private ICommand CreateChangeColorForSelectedUniverseChannelsCommand()
@@ -652,6 +663,19 @@ namespace RALBENOR.ViewModels
             });
             LogExceptions(m);
             SetHistoryPlotWindowFromSecondsCommand = m;
+        }
+
+        private void CreateSetArtNetDefaultPortToSelectedInputDeviceCommand()
+        {
+            var m = ReactiveCommand.Create(() =>
+            {
+                if (SelectedUniverseInputDeviceDescription is ArtNetUniverseInputDeviceDescription artNetDescription)
+                {
+                    artNetDescription.Port = ArtNetPort;
+                }
+            });
+            LogExceptions(m);
+            SetArtNetDefaultPortToSelectedInputDeviceCommand = m;
         }
 
         private void CreateFillUniverseCommand()

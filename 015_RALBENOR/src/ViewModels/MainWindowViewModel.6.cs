@@ -170,6 +170,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         base.Dispose();
         VstConnector?.Dispose();
         FixturesViewModel.Dispose();
+        _artNetDmxReceivePageViewModel?.Dispose();
         _fixtureLayoutService?.Dispose();
         (OutputService as IDisposable)?.Dispose();
         AudioControl?.Dispose();

@@ -105,6 +105,7 @@ namespace RALBENOR.ViewModels
         private IPreferencesModelView _preferencesViewModelView;
         private readonly ILedMappingPageViewModel _ledMappingPageViewModel;
         private IDevicesPageViewModel? _devicesPageViewModel;
+        private IArtNetDmxReceivePageViewModel? _artNetDmxReceivePageViewModel;
 
         [Reactive]
         private bool _isVisualiserVisible;
@@ -669,6 +670,12 @@ namespace RALBENOR.ViewModels
                 return devicesPageViewModel;
             }
         }
+        /// <summary>
+        /// The Art-Net receive page's view model, made on first read: its constructor takes this
+        /// view model from the services, which hold it only once this one is built.
+        /// </summary>
+        public IArtNetDmxReceivePageViewModel ArtNetDmxReceivePageViewModel =>
+            _artNetDmxReceivePageViewModel ??= new ArtNetDmxReceivePageViewModel(Services);
         #endregion
     }
 }
