@@ -117,7 +117,9 @@ public partial class MainWindow : Window
     /// </summary>
     private void AttachViewModelHandlers(ViewModels.MainWindowViewModel vm)
     {
-        DataContext = vm;
+        // The services hold the view model before the bindings read it: the Art-Net receive
+        // page's view model, made on the page's binding, takes it from them.
+        ApplyViewModel(vm);
         AttachSliderGestureRecorder();
 
         // Knobs are looked up by name, and a missing entry simply leaves that DAW assignment
