@@ -68,7 +68,7 @@ public class AppStartTests
         {
             Assert.StartsWith(Environment.GetEnvironmentVariable("HOME")!, AppConstraints.RalbenorFolder);
             // A first launch: no preferences yet (other tests of the run may have saved some).
-            File.Delete(AppConstraints.PreferencesPath);
+            if (File.Exists(AppConstraints.PreferencesPath)) File.Delete(AppConstraints.PreferencesPath);
 
             // Program.Main's steps, apart from crash reporting (its DSN is not on this machine), and
             // what its app builder adds to Avalonia's set-up (icons, ReactiveUI on the dispatcher).
