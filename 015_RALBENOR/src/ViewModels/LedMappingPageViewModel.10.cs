@@ -511,6 +511,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                     {
                         Trace.WriteLine($"[LedMappingPageVM] ApplyCanvasLoad: remove canvasId={vm.Id} dispatch failed: {ex}");
                     }
+                    // The canvas leaves the list with its render canvas (the store does not hold
+                    // the page's list).
+                    if (_renderingController != null && vm.RenderCanvasId != null)
+                        await RemoveCanvasRenderingAsync(vm);
+                    await RemoveCanvasInternal(vm);
                     // Do not advance removeIndex: after removal the next canvas shifts into this index.
                     continue;
                 }
@@ -570,11 +575,17 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                 addTarget = new RALBENOR.Mutations.Show.AddCanvas(state with { Id = Guid.NewGuid(), Name = defaultName });
             }
 
-            Services.Dispatcher.Dispatch(addTarget);
+            // A canvas the store already holds (the program's own canvases, on a program switch)
+            // is not added to it again.
+            if (!_sessionStore.Current.ActiveCanvases.Any(s => s.Id == addTarget.State.Id))
+                Services.Dispatcher.Dispatch(addTarget);
+
+            // The canvas gets its view model and render canvas with its scene.
+            await AddCanvasAsync(new RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel(addTarget.State, _sessionStore, Services.Dispatcher), state.SceneIn(Scenes));
 
             // Looked up again after the add completes. If no view model matches yet, the saved
             // state is not applied to it.
-            var addedVm = FindCanvasViewModelForState(state);
+            var addedVm = FindCanvasViewModelForState(addTarget.State);
             if (addedVm is not null)
                 ApplyStateToCanvasViewModel(addedVm, state);
         }

@@ -77,6 +77,12 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         }
     }
 
+    private async Task AddAndActivateCanvasAsync(CanvasViewModel canvas, ISceneDescription scene)
+    {
+        await AddCanvasAsync(canvas, scene);
+        await ActivateCanvasAsync(canvas, scene);
+    }
+
     public async Task AddCanvasAsync(CancellationToken cancellationToken = default)
     {
         // A program holds at most 16 canvases. Past that, the request is logged and ignored.
@@ -89,7 +95,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         {
             return;
         }
-        AddCanvasCommand command = new AddCanvasCommand(_store, Services.Dispatcher, _renderService, _ledHighlightService, GetDefaultScene, CreateRenderConfiguration, ActivateCanvasAsync, RemoveCanvasRenderingAsync, CreateContentSource);
+        // The new canvas joins the page's list and becomes the active one; undo takes it out again.
+        AddCanvasCommand command = new AddCanvasCommand(_store, Services.Dispatcher, _renderService, _ledHighlightService, GetDefaultScene, CreateRenderConfiguration, AddAndActivateCanvasAsync, RemoveCanvasInternal, CreateContentSource);
         await _commandRunner.ExecuteAsync(command, cancellationToken);
     }
 

@@ -92,13 +92,19 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, RAL
         // initialization fails to assign a render id.
         Canvases.Add(canvas);
         // The canvas gets its render canvas (its own id unless the renderer already uses it) with
-        // the scene as its first source.
-        if (_renderingController != null)
+        // the scene as its first source. A canvas the canvas commands built already has its render
+        // canvas.
+        if (_renderingController != null && !(canvas.RenderCanvasId is { } renderCanvasId && _renderingController.IsCanvasIdInUse(renderCanvasId)))
         {
             var canvasIdString = canvas.Id.ToString();
             canvas.RenderCanvasId = _renderingController.IsCanvasIdInUse(canvasIdString) ? Guid.NewGuid().ToString() : canvasIdString;
             await _renderingController.CreateCanvasRenderingAsync(canvas.RenderCanvasId, canvas.Name, canvas.Id,
                 CreateRenderConfiguration(), _ledHighlightService, CreateContentSource(sceneDescription)).ConfigureAwait(true);
+        }
+        else if (_renderingController != null && sceneDescription != null && _renderingController.GetCanvasSource(canvas.RenderCanvasId) is null)
+        {
+            // A render canvas restored without content (a removal's undo) gets the scene's.
+            await _renderingController.SetCanvasSourceAsync(canvas.RenderCanvasId, CreateContentSource(sceneDescription)).ConfigureAwait(true);
         }
         canvas.SelectedScene = sceneDescription;
 

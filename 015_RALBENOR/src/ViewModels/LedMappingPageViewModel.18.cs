@@ -225,6 +225,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // the preview switch, so a missing-file rejection is never recorded as an applied scene.
         ClearAllSelection();
         SelectedScene = sceneTile.SceneDescription;
+        // The active canvas's scene goes into the show, which the program's load reads back.
+        PropagateCanvasToStore();
 
         // Track which scene engagements the user actually produces — scene_kind and
         // view_mode only; never the scene's name/path.

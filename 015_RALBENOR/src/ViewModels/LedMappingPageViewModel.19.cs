@@ -187,8 +187,38 @@ namespace RALBENOR.ViewModels
             if (_store == null)
                 return;
             // Removal goes through the command executor so that it can be undone.
-            var removeCanvasCommand = new RemoveCanvasCommand(canvasViewModel, _store, Services.Dispatcher, _multiCanvasRenderService, _ledHighlightService, CreateRenderConfiguration, AddCanvasAsync, RemoveCanvasRenderingAsync);
+            var removeCanvasCommand = new RemoveCanvasCommand(canvasViewModel, _store, Services.Dispatcher, _multiCanvasRenderService, _ledHighlightService, CreateRenderConfiguration, AddCanvasAsync, RemoveCanvasInternal);
             await _commandManager.ExecuteAsync(removeCanvasCommand).ConfigureAwait(true);
+        }
+        /// <summary>
+        /// The canvas commands' removal handler: the canvas leaves the page's list, and the next
+        /// one becomes active when it was the active one.
+        /// </summary>
+        private Task RemoveCanvasInternal(CanvasViewModel canvas)
+        {
+            // The canvas is removed first so that FirstOrDefault cannot pick it again as the next
+            // active canvas.
+            Canvases.Remove(canvas);
+            if (ActiveCanvas == canvas)
+            {
+                var nextCanvas = Canvases.FirstOrDefault();
+                if (nextCanvas != null)
+                {
+                    SelectCanvas(nextCanvas);
+                }
+                else
+                {
+                    ActiveCanvas = null;
+                }
+            }
+
+            // Disposal comes after any reselection, so the canvas is never active while disposed. Its
+            // Name and Id are still read for the log line below.
+            canvas.Dispose();
+            this.RaisePropertyChanged(nameof(CanAddCanvas));
+            this.RaisePropertyChanged(nameof(CanRemoveCanvas));
+            UiLogger?.LogInfo($"Removed canvas '{canvas.Name}' (ID: {canvas.Id})");
+            return Task.CompletedTask;
         }
         private async Task SuspendRenderingDuringDeferredGraphicsWorkAsync(CancellationToken cancellationToken)
         {

@@ -514,34 +514,6 @@ public sealed partial class LedMappingPageViewModel
     }
 
     // From LedMappingPageViewModel.9.cs
-    private Task RemoveCanvasInternal(CanvasViewModel canvas)
-    {
-        // The canvas is removed first so that FirstOrDefault cannot pick it again as the next
-        // active canvas.
-        Canvases.Remove(canvas);
-        if (ActiveCanvas == canvas)
-        {
-            var nextCanvas = Canvases.FirstOrDefault();
-            if (nextCanvas != null)
-            {
-                SelectCanvas(nextCanvas);
-            }
-            else
-            {
-                ActiveCanvas = null;
-            }
-        }
-
-        // Disposal comes after any reselection, so the canvas is never active while disposed. Its
-        // Name and Id are still read for the log line below.
-        canvas.Dispose();
-        this.RaisePropertyChanged(nameof(CanAddCanvas));
-        this.RaisePropertyChanged(nameof(CanRemoveCanvas));
-        UiLogger?.LogInfo($"Removed canvas '{canvas.Name}' (ID: {canvas.Id})");
-        return Task.CompletedTask;
-    }
-
-    // From LedMappingPageViewModel.9.cs
     private async Task ApplyFixturesLogicalGroupMutationAsync(IFixtureLogicalGroupWithPoints group, CancellationToken ct)
     {
         try
