@@ -1,14 +1,12 @@
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using RALBENOR.Avalonia;
 using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
-using RALBENOR.Models;
-using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Controls.LedMapping;
+using RALBENOR.ViewModels.Show;
 using Xunit;
 
 namespace RALBENOR.Tests;
@@ -27,31 +25,36 @@ public class LedMappingPageTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    [AvaloniaFact]
-    public async Task AddedCanvas_WithAChosenScene_LandsInTheShow_AndUndoTakesItBack()
+    /// <summary>The program's services with the first listed show opened as the window opens it, and the LED page on it.</summary>
+    private static async Task<(MainWindowViewModel Main, LedMappingPageViewModel Page, IConfigurationStore Store)> OpenPage()
     {
-        Velopack.VelopackApp.Build().Run();
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
-        var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
-            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
-        LateBoundServices.MainWindowViewModel = main;
-        // The window's start steps: register with the show session host, open the first show.
+        var main = ProgramServices.OpenMain();
         main.AttachInitialProgrammerState();
         EarlyStartup.InitializeUserFixtureShowService(App.ServiceProvider);
         main.ShowManager!.Select(main.ShowManager.Shows[0].Name);
-        var store = App.ServiceProvider.GetRequiredService<IConfigurationStore>();
         var page = Assert.IsType<LedMappingPageViewModel>(main.LedMappingPageViewModel);
         await Settle(() => page.ActiveCanvas is not null);
+        return (main, page, App.ServiceProvider.GetRequiredService<IConfigurationStore>());
+    }
+
+    /// <summary>The page shows the show's canvases, each once, in the show's order.</summary>
+    private static void AssertInStep(LedMappingPageViewModel page, IConfigurationStore store) =>
+        Assert.Equal(store.Current.ActiveCanvases.Select(c => c.Id), page.Canvases.Select(c => c.Id));
+
+    [AvaloniaFact]
+    public async Task AddedCanvas_WithAChosenScene_LandsInTheShow_AndUndoTakesItBack()
+    {
+        var (_, page, store) = await OpenPage();
 
         // The opened program's canvas is on the page once, and in the show once.
         var first = Assert.Single(store.Current.ActiveCanvases);
-        Assert.Equal(first.Id, Assert.Single(page.Canvases).Id);
+        AssertInStep(page, store);
         Assert.Same(page.Canvases[0], page.ActiveCanvas);
 
         page.AddCanvasCommand.Execute(null);
         await Settle(() => store.Current.ActiveCanvases.Count == 2 && page.Canvases.Count == 2);
         var added = store.Current.ActiveCanvases[1];
-        Assert.Equal(new[] { first.Id, added.Id }, page.Canvases.Select(c => c.Id));
+        AssertInStep(page, store);
         Assert.Equal(added.Id, page.ActiveCanvas!.Id);
 
         // A scene tile picked for the new canvas becomes its scene, in the show too.
@@ -64,8 +67,72 @@ public class LedMappingPageTests
 
         page.UndoCommand.Execute(null);
         await Settle(() => store.Current.ActiveCanvases.Count == 1 && page.ActiveCanvas?.Id == first.Id);
-        Assert.Equal(first.Id, Assert.Single(store.Current.ActiveCanvases).Id);
-        Assert.Equal(first.Id, Assert.Single(page.Canvases).Id);
+        AssertInStep(page, store);
         Assert.Equal(first.Id, page.ActiveCanvas!.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task ProgramSwitchAndBack_KeepsThePagesCanvasesInStepWithTheShow()
+    {
+        var (main, page, store) = await OpenPage();
+        var bank = Assert.IsType<BanksProgramsViewModel>(main.ProgramViewModel).SelectedBank!;
+        var program = bank.SelectedProgram!;
+        page.AddCanvasCommand.Execute(null);
+        await Settle(() => page.Canvases.Count == 2);
+        var canvases = store.Current.ActiveCanvases.Select(c => c.Id).ToList();
+        Assert.Equal(2, canvases.Count);
+
+        // A new program brings its own canvas; the page drops the old program's and takes it.
+        CommandExecutor.ExecuteCommand(((BanksProgramsViewModel)main.ProgramViewModel!).CreateNewProgramCommand);
+        await Settle(() => store.Current.ActiveProgram!.Name != program.Name && page.Canvases.Count == 1);
+        Assert.NotEqual(program.Name, store.Current.ActiveProgram!.Name);
+        AssertInStep(page, store);
+        Assert.Empty(page.Canvases.Select(c => c.Id).Intersect(canvases));
+
+        // Back on the first program, its two canvases are on the page again, each once.
+        bank.SelectedProgram = program;
+        await Settle(() => store.Current.ActiveProgram!.Name == program.Name && page.Canvases.Count == 2);
+        Assert.Equal(canvases, store.Current.ActiveCanvases.Select(c => c.Id));
+        AssertInStep(page, store);
+        Assert.Equal(canvases[0], page.ActiveCanvas!.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task PixelsMovedOnTheStage_OrFlippedByTheArranger_LandInTheShow()
+    {
+        var (main, page, store) = await OpenPage();
+        // Pixels are placed in Edit mode (Live refuses changes to the show's structure).
+        CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
+        await Settle(() => main.IsInEditMode);
+        var strip = new RALBENOR.Dialogs.LedStripDialogViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(), page) { PixelCount = 4 };
+        strip.AddStipeCommand.Execute(null);
+        var pixels = page.LedPixelStore;
+        await Settle(() => pixels.Count == 4);
+        var canvasId = page.ActiveCanvas!.Id;
+        (double X, double Y) InShow(int i) => store.Current.ActiveCanvases.Single(c => c.Id == canvasId).FixtureMappings
+            .Single(m => m.FixtureInstanceId == pixels.Pixels[i].FixtureId).LedPoints
+            .Select(p => (p.HorizontalRelativeCenter, p.VerticalRelativeCenter)).Single();
+
+        // The stage's drag writes the pixel store and then tells the page that the drag is done.
+        pixels.Pixels[0].X = 0.2f;
+        pixels.Pixels[1].X = 0.6f;
+        page.OnLedPositionsChangedByDrag();
+        await Settle(() => store.Current.ActiveCanvases[0].FixtureMappings.Count == 2);
+        Assert.Equal(0.2, InShow(0).X, 5);
+        Assert.Equal(0.6, InShow(1).X, 5);
+
+        // The move arranger flips the two pixels about their middle.
+        page.SelectedArrangeAsOption = page.ArrangeAsOptions!.First(o => o.InitialValue == RALBENOR.Models.Enums.ArrangeAsOptions.None);
+        var arranger = Assert.IsType<MoveArrangerControlViewModel>(page.ArrangerViewModel);
+        arranger.Arrange(1, 1, [0, 1]);
+        arranger.FlipXCommand.Execute(null);
+        await Settle(() => Math.Abs(InShow(0).X - 0.6) < 1e-5);
+        Assert.Equal(0.6, InShow(0).X, 5);
+        Assert.Equal(0.2, InShow(1).X, 5);
+
+        // The move is one undo step on the page.
+        page.UndoCommand.Execute(null);
+        await Settle(() => Math.Abs(InShow(0).X - 0.2) < 1e-5);
+        Assert.Equal(0.2, InShow(0).X, 5);
     }
 }

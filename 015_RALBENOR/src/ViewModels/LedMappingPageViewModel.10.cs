@@ -512,9 +512,12 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                         Trace.WriteLine($"[LedMappingPageVM] ApplyCanvasLoad: remove canvasId={vm.Id} dispatch failed: {ex}");
                     }
                     // The canvas leaves the list with its render canvas (the store does not hold
-                    // the page's list).
+                    // the page's list). The load runs inside the bank's program switch, which
+                    // awaits it: the render canvas goes after the render work queued before it
+                    // (its own creation among it), not awaited here, so a switch never waits on
+                    // the render loop's frames.
                     if (_renderingController != null && vm.RenderCanvasId != null)
-                        await RemoveCanvasRenderingAsync(vm);
+                        _canvasRenderingWork = RemoveCanvasRenderingAfterAsync(_canvasRenderingWork, vm);
                     await RemoveCanvasInternal(vm);
                     // Do not advance removeIndex: after removal the next canvas shifts into this index.
                     continue;
@@ -580,8 +583,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             if (!_sessionStore.Current.ActiveCanvases.Any(s => s.Id == addTarget.State.Id))
                 Services.Dispatcher.Dispatch(addTarget);
 
-            // The canvas gets its view model and render canvas with its scene.
-            await AddCanvasAsync(new RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel(addTarget.State, _sessionStore, Services.Dispatcher), state.SceneIn(Scenes));
+            // The canvas gets its view model at once, and its render canvas with its scene once
+            // the render loop has made it (not awaited, as for the removals above).
+            _canvasRenderingWork = Task.WhenAll(_canvasRenderingWork,
+                AddCanvasAsync(new RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel(addTarget.State, _sessionStore, Services.Dispatcher), state.SceneIn(Scenes)));
 
             // Looked up again after the add completes. If no view model matches yet, the saved
             // state is not applied to it.
@@ -595,6 +600,24 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             SelectCanvas(Canvases[0]);
 
         CloseLedMappingTip = false;
+    }
+
+    /// <summary>
+    /// The render canvases' creations and removals the canvas loads started, in order.
+    /// </summary>
+    private Task _canvasRenderingWork = Task.CompletedTask;
+
+    private async Task RemoveCanvasRenderingAfterAsync(Task before, RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvas)
+    {
+        try
+        {
+            await before;
+        }
+        catch (Exception ex)
+        {
+            Trace.WriteLine($"[LedMappingPageVM] ApplyCanvasLoad: render work before removing canvasId={canvas.Id} failed: {ex}");
+        }
+        await RemoveCanvasRenderingAsync(canvas);
     }
 
     /// <summary>

@@ -95,11 +95,16 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     public IPathDragHandler? PathDragHandler => ArrangerViewModel as IPathDragHandler;
 
     /// <summary>
-    /// Positions changed when pointers are moved around by user dragging them; the visible
-    /// points are worked out again, as after any other move of pixels.
+    /// Positions changed when pointers are moved around by user dragging them (or by an
+    /// arranger's nudge, flip or shape change, which edit the pixel store in place): the moved
+    /// pixels go into the show as one undoable move on the active canvas, as an arrangement does,
+    /// and the visible points are worked out again, as after any other move of pixels.
     /// </summary>
     public void OnLedPositionsChangedByDrag()
     {
+        var moved = GetChangedPixelPositions();
+        if (moved.Count > 0)
+            RALBENOR.Utils.Utils.FireAndForget(ExecuteActiveCanvasBundleAsync(canvasId => LedMappingEditBundle.Move(canvasId, moved)));
         _visiblePointsChanged.OnNext(Unit.Default);
     }
 
