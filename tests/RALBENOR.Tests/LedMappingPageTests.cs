@@ -3,6 +3,7 @@ using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
+using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Controls.LedMapping;
@@ -20,6 +21,7 @@ public class LedMappingPageTests
         for (var i = 0; i < 100 && !done(); i++)
         {
             Dispatcher.UIThread.RunJobs();
+            global::Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             await Task.Delay(10);
         }
         Dispatcher.UIThread.RunJobs();
@@ -75,6 +77,10 @@ public class LedMappingPageTests
     public async Task ProgramSwitchAndBack_KeepsThePagesCanvasesInStepWithTheShow()
     {
         var (main, page, store) = await OpenPage();
+        // The window is the frame clock of the UI tick service the bank view models follow the show state by.
+        var window = new global::Avalonia.Controls.Window { Width = 400, Height = 300 };
+        window.Show();
+        ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(window);
         var bank = Assert.IsType<BanksProgramsViewModel>(main.ProgramViewModel).SelectedBank!;
         var program = bank.SelectedProgram!;
         page.AddCanvasCommand.Execute(null);
@@ -95,6 +101,7 @@ public class LedMappingPageTests
         Assert.Equal(canvases, store.Current.ActiveCanvases.Select(c => c.Id));
         AssertInStep(page, store);
         Assert.Equal(canvases[0], page.ActiveCanvas!.Id);
+        window.Close();
     }
 
     [AvaloniaFact]
@@ -108,31 +115,33 @@ public class LedMappingPageTests
         strip.AddStipeCommand.Execute(null);
         var pixels = page.LedPixelStore;
         await Settle(() => pixels.Count == 4);
-        var canvasId = page.ActiveCanvas!.Id;
-        (double X, double Y) InShow(int i) => store.Current.ActiveCanvases.Single(c => c.Id == canvasId).FixtureMappings
+        // The show places pixels in its shared rig layout, which every canvas shows.
+        Assert.True(store.Current.UseSharedRigLayout);
+        (double X, double Y) InShow(int i) => store.Current.RigLayout.FixtureMappings
             .Single(m => m.FixtureInstanceId == pixels.Pixels[i].FixtureId).LedPoints
             .Select(p => (p.HorizontalRelativeCenter, p.VerticalRelativeCenter)).Single();
 
-        // The stage's drag writes the pixel store and then tells the page that the drag is done.
+        // The move arranger flips two pixels of the stage about their middle.
         pixels.Pixels[0].X = 0.2f;
         pixels.Pixels[1].X = 0.6f;
-        page.OnLedPositionsChangedByDrag();
-        await Settle(() => store.Current.ActiveCanvases[0].FixtureMappings.Count == 2);
-        Assert.Equal(0.2, InShow(0).X, 5);
-        Assert.Equal(0.6, InShow(1).X, 5);
-
-        // The move arranger flips the two pixels about their middle.
         page.SelectedArrangeAsOption = page.ArrangeAsOptions!.First(o => o.InitialValue == RALBENOR.Models.Enums.ArrangeAsOptions.None);
         var arranger = Assert.IsType<MoveArrangerControlViewModel>(page.ArrangerViewModel);
         arranger.Arrange(1, 1, [0, 1]);
         arranger.FlipXCommand.Execute(null);
-        await Settle(() => Math.Abs(InShow(0).X - 0.6) < 1e-5);
+        await Settle(() => store.Current.RigLayout.FixtureMappings.Count == 2);
         Assert.Equal(0.6, InShow(0).X, 5);
         Assert.Equal(0.2, InShow(1).X, 5);
 
-        // The move is one undo step on the page.
+        // The stage's drag writes the pixel store and then tells the page that the drag is done.
+        pixels.Pixels[0].X = 0.3f;
+        page.OnLedPositionsChangedByDrag();
+        await Settle(() => Math.Abs(InShow(0).X - 0.3) < 1e-5);
+        Assert.Equal(0.3, InShow(0).X, 5);
+        Assert.Equal(0.2, InShow(1).X, 5);
+
+        // Each move is one undo step on the page.
         page.UndoCommand.Execute(null);
-        await Settle(() => Math.Abs(InShow(0).X - 0.2) < 1e-5);
-        Assert.Equal(0.2, InShow(0).X, 5);
+        await Settle(() => Math.Abs(InShow(0).X - 0.6) < 1e-5);
+        Assert.Equal(0.6, InShow(0).X, 5);
     }
 }
