@@ -94,6 +94,8 @@ public class LedMappingPageTests
         Assert.NotEqual(program.Name, store.Current.ActiveProgram!.Name);
         AssertInStep(page, store);
         Assert.Empty(page.Canvases.Select(c => c.Id).Intersect(canvases));
+        // The switch back comes once the switch has settled (its transition committed).
+        await Settle(() => bank.WhenProgramSwitchSettled().IsCompleted);
 
         // Back on the first program, its two canvases are on the page again, each once.
         bank.SelectedProgram = program;

@@ -502,9 +502,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                 {
                     try
                     {
-                        // A failed remove is logged and the loop moves on without advancing. The
-                        // same canvas is then checked again, and if it was not removed the loop
-                        // can repeat on it.
+                        // A failed remove is logged; the canvas still leaves the page's list
+                        // below, so the loop never checks it again.
                         Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.RemoveCanvas(vm.Id));
                     }
                     catch (Exception ex)
