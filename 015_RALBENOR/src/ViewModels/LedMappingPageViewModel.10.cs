@@ -502,15 +502,22 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                 {
                     try
                     {
-                        // A failed remove is logged and the loop moves on without advancing. The
-                        // same canvas is then checked again, and if it was not removed the loop
-                        // can repeat on it.
+                        // A failed remove is logged; the canvas still leaves the page's list
+                        // below, so the loop never checks it again.
                         Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.RemoveCanvas(vm.Id));
                     }
                     catch (Exception ex)
                     {
                         Trace.WriteLine($"[LedMappingPageVM] ApplyCanvasLoad: remove canvasId={vm.Id} dispatch failed: {ex}");
                     }
+                    // The canvas leaves the list with its render canvas (the store does not hold
+                    // the page's list). The load runs inside the bank's program switch, which
+                    // awaits it: the render canvas goes after the render work queued before it
+                    // (its own creation among it), not awaited here, so a switch never waits on
+                    // the render loop's frames.
+                    if (_renderingController != null && vm.RenderCanvasId != null)
+                        _canvasRenderingWork = RemoveCanvasRenderingAfterAsync(_canvasRenderingWork, vm);
+                    await RemoveCanvasInternal(vm);
                     // Do not advance removeIndex: after removal the next canvas shifts into this index.
                     continue;
                 }
@@ -570,11 +577,19 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                 addTarget = new RALBENOR.Mutations.Show.AddCanvas(state with { Id = Guid.NewGuid(), Name = defaultName });
             }
 
-            Services.Dispatcher.Dispatch(addTarget);
+            // A canvas the store already holds (the program's own canvases, on a program switch)
+            // is not added to it again.
+            if (!_sessionStore.Current.ActiveCanvases.Any(s => s.Id == addTarget.State.Id))
+                Services.Dispatcher.Dispatch(addTarget);
+
+            // The canvas gets its view model at once, and its render canvas with its scene once
+            // the render loop has made it (not awaited, as for the removals above).
+            _canvasRenderingWork = Task.WhenAll(_canvasRenderingWork,
+                AddCanvasAsync(new RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel(addTarget.State, _sessionStore, Services.Dispatcher), state.SceneIn(Scenes)));
 
             // Looked up again after the add completes. If no view model matches yet, the saved
             // state is not applied to it.
-            var addedVm = FindCanvasViewModelForState(state);
+            var addedVm = FindCanvasViewModelForState(addTarget.State);
             if (addedVm is not null)
                 ApplyStateToCanvasViewModel(addedVm, state);
         }
@@ -584,6 +599,24 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             SelectCanvas(Canvases[0]);
 
         CloseLedMappingTip = false;
+    }
+
+    /// <summary>
+    /// The render canvases' creations and removals the canvas loads started, in order.
+    /// </summary>
+    private Task _canvasRenderingWork = Task.CompletedTask;
+
+    private async Task RemoveCanvasRenderingAfterAsync(Task before, RALBENOR.ViewModels.Controls.LedMapping.CanvasViewModel canvas)
+    {
+        try
+        {
+            await before;
+        }
+        catch (Exception ex)
+        {
+            Trace.WriteLine($"[LedMappingPageVM] ApplyCanvasLoad: render work before removing canvasId={canvas.Id} failed: {ex}");
+        }
+        await RemoveCanvasRenderingAsync(canvas);
     }
 
     /// <summary>
