@@ -24,10 +24,12 @@ public partial class OscillatorPopup : UserControl, INotifyPropertyChanged
 
     public OscillatorPopup()
     {
-        InitializeComponent();
-        
+        // The commands exist before the markup loads: the speed buttons bind them once, and the
+        // properties raise no change afterwards.
         _increaseSpeedCommand = ReactiveCommand.Create(IncreaseSpeed);
         _decreaseSpeedCommand = ReactiveCommand.Create(DecreaseSpeed);
+
+        InitializeComponent();
                 
         // The toggle's binding is OneWay, so user clicks reach the view model only through this
         // handler.
