@@ -247,7 +247,13 @@ namespace RALBENOR.ViewModels
                 device.Selected = false;
 
             if (selectedDevice != null)
+            {
                 selectedDevice.Selected = true;
+                // Device and universe cell selections are exclusive (the patch detail shows one of
+                // them), also for a device picked straight from the page's device list.
+                _patchCanvas.SelectedCellIndex = -1;
+                SelectedUniverseCell = null;
+            }
 
             // The selected-device binding list, the universes, the RALBENOR universes and the output
             // picker are all refreshed; this matches UpdateRequiredFields.
