@@ -329,6 +329,9 @@ namespace RALBENOR.ViewModels
                         config,
                         runtime: runtime.HasValue ? runtime.Value : new DeviceRuntimeState { DeviceId = config.DeviceId }))
                 .Filter(t => t.config.Method == OutputMethod.E131 || t.config.Method == OutputMethod.ArtNet || t.config.Method == OutputMethod.Dmx)
+                // The store re-sends every row on each update; a row equal to the one listed keeps
+                // its item, so the device list's selection (SelectedDevice) is not dropped.
+                .IgnoreUpdateWhen((current, previous) => current.Equals(previous))
                 .Transform(t => (IDeviceListItemViewModel)new DeviceListItemViewModel(Services, t.config, t.runtime))
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Bind(out _devices)

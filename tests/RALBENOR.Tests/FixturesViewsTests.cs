@@ -1,0 +1,129 @@
+using Avalonia.Automation;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Avalonia.LogicalTree;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data;
+using RALBENOR.Data.Models.State.DevicePatch;
+using RALBENOR.Dialogs;
+using RALBENOR.DependencyInjection;
+using RALBENOR.Pages;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.ViewModels;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+/// <summary>The rows the Fixtures tab's views draw: the custom fixture editor's lists and the devices page's patch detail.</summary>
+[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
+public class FixturesViewsTests
+{
+    /// <summary>The UI thread's jobs and a render tick, which lays out what became visible.</summary>
+    private static void Frame()
+    {
+        Dispatcher.UIThread.RunJobs();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Until(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++)
+        {
+            Frame();
+            Thread.Sleep(10);
+        }
+        Frame();
+    }
+
+    private static T Find<T>(Control root, string id) where T : Control =>
+        root.GetLogicalDescendants().OfType<T>().First(c => AutomationProperties.GetAutomationId(c) == id);
+
+    private static void Press(Control root, string id)
+    {
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(Find<Control>(root, id))).Invoke();
+        Frame();
+    }
+
+    private static string?[] Texts(Control list) => list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToArray();
+
+    [AvaloniaFact]
+    public void The_custom_fixture_editor_draws_a_row_per_channel_and_mapping_and_a_chip_per_mode()
+    {
+        var main = ProgramServices.OpenMain();
+        var window = new Window();
+        window.Show();
+        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
+        dialogs.OnMainWindowReady(window);
+        CommandExecutor.ExecuteCommand(((FixturesViewModel)main.FixturesViewModel).OpenCustomFixtureEditorCommand);
+        Until(() => dialogs.ForegroundWindow is CustomFixtureDialog);
+        var editor = (CustomFixtureDialog)dialogs.ForegroundWindow!;
+        Press(editor, "CustomFixture.AddChannel");
+        Press(editor, "CustomFixture.AddChannel");
+        var channels = Find<ListBox>(editor, "CustomFixture.Channels");
+        Assert.Equal(2, channels.GetVisualDescendants().OfType<RalbenorListItem>().Count(i => i.Text == "New Channel"));
+        Find<RalbenorTextBox>(editor, "CustomFixture.Value.Name").Text = "Open";
+        Press(editor, "CustomFixture.AddValue");
+        Assert.Contains("Open", Texts(Find<ListBox>(editor, "CustomFixture.Values")));
+        Press(editor, "CustomFixture.RemoveValue");
+        Assert.DoesNotContain("Open", Texts(Find<ListBox>(editor, "CustomFixture.Values")));
+
+        // A second mode starts empty; the first mode's chip brings its two channels back.
+        var vm = (CustomFixtureDialogViewModel)editor.DataContext!;
+        Press(editor, "CustomFixture.AddMode");
+        Assert.Equal(2, editor.GetVisualDescendants().Count(c => AutomationProperties.GetAutomationId(c) == "CustomFixture.Mode"));
+        Assert.Empty(vm.Channels);
+        Assert.Contains(vm.Modes[0].Label, Texts(editor));
+        Press(editor, "CustomFixture.Mode");
+        Assert.Equal(2, channels.GetVisualDescendants().OfType<RalbenorListItem>().Count());
+        editor.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void The_patch_detail_lists_the_selected_devices_universes_and_the_selected_cells_devices()
+    {
+        var main = ProgramServices.OpenMain();
+        var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().DevicePatchStore;
+        var node = new DeviceConfigState { DeviceId = "node-1", DisplayName = "Test node", Address = "127.0.0.1", Type = DeviceType.ArtNetSingle, Method = OutputMethod.ArtNet, UniverseCount = 2 };
+        var devices = (DevicesPageViewModel)main.DevicesPageViewModel;
+        var page = new DevicesPage { DataContext = devices };
+        var window = new Window { Width = 1400, Height = 900, Content = page };
+        window.Show();
+        Frame();
+        store.SetState(store.Current with { Devices = new(new[] { node }), RuntimeStates = new(new[] { new DeviceRuntimeState { DeviceId = node.DeviceId, IsEnabled = true } }),
+            Bindings = new(new[] { new UniverseBindingState { DeviceId = node.DeviceId, RalbenorUniverseNumber = 1, OutputUniverseNumber = 0 } }) });
+        // A device bound on RALBENOR universe 1 is given a second binding, on universe 3, with the page's Add.
+        Until(() => devices.Devices.Count == 1);
+        devices.SelectedDevice = devices.Devices[0];
+        devices.SelectedRalbenorUniverseNumber = 3;
+        CommandExecutor.ExecuteCommand(devices.AddUniverseBindingCommand);
+        Until(() => devices.DeviceUniverseBindings.Any(b => b.RalbenorUniverse == 3));
+        var deviceUniverses = Find<ListBox>(page, "PatchDetail.DeviceUniverses");
+        // A row per binding: its RALBENOR universe and its output universe.
+        Assert.Equal(["1", "0", "3", "1"], Texts(deviceUniverses).Where(t => !string.IsNullOrEmpty(t)));
+
+        // The cell of universe 3 lists the device bound to it, in place of the device's universes.
+        devices.PatchCanvas.SelectedCellIndex = devices.PatchCanvas.Cells.ToList().FindIndex(c => c.UniverseNumber == 3);
+        Until(() => devices.UniverseDeviceBindings.Count == 1);
+        var universeDevices = Find<ListBox>(page, "PatchDetail.UniverseDevices");
+        Assert.Contains("Test node", Texts(universeDevices));
+        Assert.True(universeDevices.IsEffectivelyVisible);
+        Assert.False(deviceUniverses.IsEffectivelyVisible);
+
+        // The device picked again from the page's list shows its universes, not the cell's devices.
+        devices.SelectedDevice = devices.Devices[0];
+        Frame();
+        Assert.True(deviceUniverses.IsEffectivelyVisible);
+        Assert.False(universeDevices.IsEffectivelyVisible);
+        window.Close();
+    }
+}
