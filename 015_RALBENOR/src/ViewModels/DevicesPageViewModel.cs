@@ -247,7 +247,13 @@ namespace RALBENOR.ViewModels
                 device.Selected = false;
 
             if (selectedDevice != null)
+            {
                 selectedDevice.Selected = true;
+                // Device and universe cell selections are exclusive (the patch detail shows one of
+                // them), also for a device picked straight from the page's device list.
+                _patchCanvas.SelectedCellIndex = -1;
+                SelectedUniverseCell = null;
+            }
 
             // The selected-device binding list, the universes, the RALBENOR universes and the output
             // picker are all refreshed; this matches UpdateRequiredFields.
@@ -323,6 +329,9 @@ namespace RALBENOR.ViewModels
                         config,
                         runtime: runtime.HasValue ? runtime.Value : new DeviceRuntimeState { DeviceId = config.DeviceId }))
                 .Filter(t => t.config.Method == OutputMethod.E131 || t.config.Method == OutputMethod.ArtNet || t.config.Method == OutputMethod.Dmx)
+                // The store re-sends every row on each update; a row equal to the one listed keeps
+                // its item, so the device list's selection (SelectedDevice) is not dropped.
+                .IgnoreUpdateWhen((current, previous) => current.Equals(previous))
                 .Transform(t => (IDeviceListItemViewModel)new DeviceListItemViewModel(Services, t.config, t.runtime))
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Bind(out _devices)
