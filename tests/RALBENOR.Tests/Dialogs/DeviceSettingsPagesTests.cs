@@ -97,6 +97,11 @@ public class DeviceSettingsPagesTests
     [AvaloniaFact]
     public async Task Outputs_page_lists_the_patch_opens_the_hw_page_and_its_node_and_scans()
     {
+        // The program's app builder posts ReactiveUI's main-thread work to Avalonia's dispatcher (ConstructionSetup):
+        // the scan button's command tells its end there (the test default would tell it on the scan's thread, where the button refuses it).
+        var scheduler = ReactiveUI.RxApp.MainThreadScheduler;
+        ReactiveUI.RxApp.MainThreadScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance;
+        using var restore = System.Reactive.Disposables.Disposable.Create(() => ReactiveUI.RxApp.MainThreadScheduler = scheduler);
         var (preferences, dialog) = await Open(PreferencesModelView.DevicesTabIndex);
         // The patch once the start has settled: a RALBENOR HW and an Ode node behind it.
         var hw = Hw("hw-1");
@@ -116,8 +121,8 @@ public class DeviceSettingsPagesTests
         Assert.Same(hwPage, preferences.DeviceDetailViewModel);
         CommandExecutor.ExecuteCommand(preferences.NavigateBackFromDeviceDetailCommand);
         Assert.Null(preferences.DeviceDetailViewModel);
-        CommandExecutor.ExecuteCommand(preferences.ScanForDevices, System.Reactive.Unit.Default);
-        await Until(() => preferences.ScanForDevicesExecutionCount == 1 ? preferences : null);
+        await CommandExecutor.ExecuteCommandAsync(preferences.ScanForDevices).WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((1, false), (preferences.ScanForDevicesExecutionCount, preferences.IsScaningForDevices));
         dialog.Close();
     }
 
