@@ -345,7 +345,7 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Removes the highlight (yellow border) of every automation knob and button.
+    /// Removes the highlight (yellow border) of every automation knob, button, fader and group.
     /// </summary>
     private void ClearAllFaderHighlights()
     {
@@ -357,6 +357,14 @@ public partial class MainWindowViewModel
         {
             if (button != null) button.IsSelected = false;
         }
+        foreach (var fader in ShowManager?.LoadedShow?.Faders ?? [])
+        {
+            fader.IsHighlighted = false;
+        }
+        foreach (var group in FixtureManagerGroups)
+        {
+            group.IsHighlighted = false;
+        }
     }
 
     private void OnAutomationMappingsLoaded(Task load)
@@ -366,9 +374,6 @@ public partial class MainWindowViewModel
     }
 
     private void OnAutomationMappingsChanged(Unit _) => UpdateAutomationRoutesAction();
-
-    private IObservable<bool> WhileStructureEditable(IObservable<bool> canExecute) =>
-        canExecute.CombineLatest(ModeService.StructureEditable.StartWith(ModeService.IsStructureEditable), (can, editable) => can && editable);
 
     /// <summary>
     /// The services started once the window has loaded: the deferred property subscriptions, the
@@ -401,10 +406,11 @@ public partial class MainWindowViewModel
     /// </summary>
     private void PublishCuratedLocalMappings()
     {
-        var faders = ShowManager?.LoadedShow?.Faders;
-        if (faders is null) return;
-        var updates = faders
-            .Select((fader, index) => (FaderIndex: (ushort)index, VstParamId: fader.EffectiveVstId))
+        // The plugin indexes faders by their place in the active program's states.
+        var state = _configStore?.Current;
+        if (state is null) return;
+        var updates = state.ActiveFaders
+            .Select((fader, index) => (FaderIndex: (ushort)index, VstParamId: EffectiveFaderBinding.EffectiveVstId(fader, state.LiveAutomation)))
             .Where(update => update.VstParamId != 0)
             .ToArray();
         if (updates.Length > 0)
