@@ -198,6 +198,8 @@ public partial class MainWindowViewModel
         vu = ReactiveCommand.Create<IFaderViewModel>(addToSelectedOscillationCommand_Impl);
         vv = ReactiveCommand.Create<IFaderViewModel>(removeFromSelectedOscillationCommand_Impl);
         vw = ReactiveCommand.CreateFromTask<CancellationToken>(addOscillationToLibraryCommand_Impl);
+        // The MIDI provider chosen in the preferences (re)creates the MIDI service.
+        vz = BuildReactiveCommand(SetMidiService);
         UpdateMidiSubscriptionsCommand = ReactiveCommand.Create(UnsubscribeFromMidi);
         UpdateAutomationRoutesStateCommand = ReactiveCommand.Create(UpdateRoutesLightColors);
         SetControlsForAutomationLearningCommand = ReactiveCommand.Create(SetControlsForAutomationLearning);
@@ -376,13 +378,12 @@ public partial class MainWindowViewModel
     private void OnAutomationMappingsChanged(Unit _) => UpdateAutomationRoutesAction();
 
     /// <summary>
-    /// The services started once the window has loaded: the deferred property subscriptions, the
-    /// MIDI service and the output-device logger.
+    /// The services started once the window has loaded: the deferred property subscriptions (the
+    /// provider subscription starts the MIDI service at once) and the output-device logger.
     /// </summary>
     private void StartDeferredServices()
     {
         SubscribeForPropertiesDeferred();
-        SetMidiService();
         CommandExecutor.ExecuteCommand(SetOutputDeviceLoggerToOutputServiceCommand);
     }
 
