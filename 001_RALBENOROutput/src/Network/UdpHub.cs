@@ -188,7 +188,8 @@ public sealed class UdpHub : IUdpHub
     {
         // The loop runs only while the port's client is still registered. RemoveListenerAsync and
         // Dispose close the client, which ends the pending ReceiveAsync with
-        // ObjectDisposedException, so the next check exits the loop.
+        // ObjectDisposedException (on Linux, a SocketException with OperationAborted), so the next
+        // check exits the loop.
         while (SenderClients.TryGetValue(port, out var receiveClient))
         {
             try
@@ -234,6 +235,9 @@ public sealed class UdpHub : IUdpHub
                 }
             }
             catch (ObjectDisposedException)
+            {
+            }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.OperationAborted)
             {
             }
             catch (Exception e)
