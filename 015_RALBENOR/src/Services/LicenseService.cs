@@ -408,7 +408,8 @@ namespace RALBENOR.Services
         private void WarnIfCacheVanished()
         {
             var lastKnownTier = _settings.LastKnownLicenseTier;
-            if (lastKnownTier == LicenseTier.Free)
+            // None is what a first launch holds: no tier was known, so nothing paid can have vanished.
+            if (lastKnownTier is LicenseTier.Free or LicenseTier.None)
             {
                 return;
             }
