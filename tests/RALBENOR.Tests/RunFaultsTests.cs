@@ -1,0 +1,51 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using DORMEREL.Devices.MessageHandlers;
+using RALBENOR.Data.Logger;
+using RALBENOR.Output;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+/// <summary>Faults met while running the program as a user would.</summary>
+public class RunFaultsTests
+{
+    /// <summary>
+    /// A device scan listens on a port and then removes its listener, which closes the port's
+    /// client under the pending receive. That ends the receive loop; it is no error to log.
+    /// </summary>
+    [Fact]
+    public async Task Removing_the_last_listener_of_a_port_ends_its_receive_without_an_error()
+    {
+        var fabric = new OutputFabric();
+        var logger = DispatchProxy.Create<IRalbenorLogger, Recording>();
+        fabric.UdpHub.Logger = logger;
+        var handler = DispatchProxy.Create<ISourceMessageHandler, Recording>();
+        ushort port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            port = (ushort)((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        }
+
+        fabric.UdpHub.AddListener(port, handler);
+        await Task.Delay(200);
+        await fabric.UdpHub.RemoveListenerAsync(port, handler, CancellationToken.None);
+
+        Assert.DoesNotContain(nameof(IRalbenorLogger.LogException), ((Recording)(object)logger).Calls);
+    }
+
+    public class Recording : DispatchProxy
+    {
+        public ConcurrentQueue<string> Calls { get; } = new();
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            Calls.Enqueue(targetMethod!.Name);
+            return targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void)
+                ? Activator.CreateInstance(targetMethod.ReturnType)
+                : null;
+        }
+    }
+}
