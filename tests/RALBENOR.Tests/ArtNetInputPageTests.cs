@@ -68,6 +68,10 @@ public class ArtNetInputPageTests
             window.Close();
             vm.Dispose();
             receiver.Stop();
+            // A tick of the page's timer or a packet already received still runs on the task pool;
+            // it ends here, not while the next test's UI dispatcher is being set up.
+            Thread.Sleep(200);
+            Dispatcher.UIThread.RunJobs();
         }
     }
 }
