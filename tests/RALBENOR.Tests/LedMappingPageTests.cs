@@ -18,7 +18,7 @@ public class LedMappingPageTests
 {
     private static async Task Settle(Func<bool> done)
     {
-        for (var i = 0; i < 100 && !done(); i++)
+        for (var i = 0; i < 500 && !done(); i++)
         {
             Dispatcher.UIThread.RunJobs();
             global::Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();

@@ -55,7 +55,19 @@ public class MainWindowShowTests
     private static void Run(System.Windows.Input.ICommand? command)
     {
         CommandExecutor.ExecuteCommand(command!);
+        Settled();
+    }
+
+    /// <summary>Frames until the selected bank's program switch is done (a new program's first canvas waits on the render loop).</summary>
+    private static void Settled()
+    {
         Frame();
+        var banks = (BanksProgramsViewModel)LateBoundServices.MainWindowViewModel!.ProgramViewModel;
+        for (var i = 0; i < 200 && banks.SelectedBank?.WhenProgramSwitchSettled().IsCompleted == false; i++)
+        {
+            Thread.Sleep(5);
+            Frame();
+        }
     }
 
     [AvaloniaFact]
@@ -69,7 +81,7 @@ public class MainWindowShowTests
         Assert.Equal(before + 2, bank.Programs.Count);
 
         main.OnProgramTriggered(0, "test");
-        Frame();
+        Settled();
         Assert.Same(bank.Programs[0], bank.SelectedProgram);
         Assert.Equal(bank.Programs[0].Name, store.Current.ActiveProgram!.Name);
 
