@@ -19,4 +19,17 @@ internal static class ProgramServices
         LateBoundServices.MainWindowViewModel = main;
         return main;
     }
+
+    /// <summary>Runs the UI thread's jobs until the probe holds (about 10 s at most).</summary>
+    public static async Task<T> Until<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 500; i++)
+        {
+            global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            if (probe() is { } found)
+                return found;
+            await Task.Delay(20);
+        }
+        throw new TimeoutException();
+    }
 }

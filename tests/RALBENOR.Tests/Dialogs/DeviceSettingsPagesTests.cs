@@ -26,18 +26,6 @@ namespace RALBENOR.Tests.Dialogs;
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
 public class DeviceSettingsPagesTests
 {
-    private static async Task<T> Until<T>(Func<T?> probe) where T : class
-    {
-        for (var i = 0; i < 500; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (probe() is { } found)
-                return found;
-            await Task.Delay(20);
-        }
-        throw new TimeoutException();
-    }
-
     /// <summary>Opens Preferences on a page (the main view model's command) or at a device of the patch (the configure-device path).</summary>
     private static async Task<(PreferencesModelView Preferences, PreferencesDialog Dialog)> Open(int tab, DeviceConfigState? device = null, params DeviceConfigState[] patch)
     {
@@ -53,7 +41,7 @@ public class DeviceSettingsPagesTests
             CommandExecutor.ExecuteCommand(main.OpenPreferences, tab);
         else
             services.DialogManager.OpenPreferencesAtDevice(device, new DeviceRuntimeState { DeviceId = device.DeviceId, IsConnected = true }, main.OutputService);
-        var dialog = await Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
         return ((PreferencesModelView)dialog.DataContext!, dialog);
     }
 
@@ -68,12 +56,12 @@ public class DeviceSettingsPagesTests
     {
         var (preferences, dialog) = await Open(0, Node("ode-1", DeviceType.RALBENOR_EQLN_ODE, "127.0.0.2"));
         var page = Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.DeviceDetailViewModel);
-        await Until(() => page.Message is { Length: > 0 } ? page : null);
+        await ProgramServices.Until(() => page.Message is { Length: > 0 } ? page : null);
 
         var ode = new RalbenorOdeDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.2"), UniverseCountForPort1 = 1, UniverseCountForPort2 = 1, UniverseNumberForPort1 = 3, UniverseNumberForPort2 = 4 };
         ((RalbenorHwDevice)page.Device).DormerelDevicesMessageHandler([1, .. ode.ToBytes()]);
         await CommandExecutor.ExecuteCommandAsync(page.WaitAndGetParametersCommand);
-        await Until(() => page.Parameters.UniverseNumberForPort2 == 4 ? page : null);
+        await ProgramServices.Until(() => page.Parameters.UniverseNumberForPort2 == 4 ? page : null);
         Assert.Equal(("127.0.0.2", (ushort)3, ""), (page.Parameters.IpAddress.IpAddress, page.Parameters.UniverseNumberForPort1, page.Message));
         dialog.Close();
     }
@@ -90,7 +78,7 @@ public class DeviceSettingsPagesTests
         var octo = new RalbenorOctoDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.5") };
         ((RalbenorHwDevice)page.Device).DormerelDevicesMessageHandler([1, .. octo.ToBytes()]);
         await CommandExecutor.ExecuteCommandAsync(page.WaitAndGetParametersCommand);
-        await Until(() => page.Parameters.IpAddress.IpAddress == "127.0.0.5" ? page : null);
+        await ProgramServices.Until(() => page.Parameters.IpAddress.IpAddress == "127.0.0.5" ? page : null);
         dialog.Close();
     }
 
@@ -108,11 +96,11 @@ public class DeviceSettingsPagesTests
         var ode = Node("ode-2", DeviceType.ODE, "127.0.0.4", hw.DeviceId);
         var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().DevicePatchStore;
         store.SetState(store.Current with { Devices = new(new[] { hw, ode }) });
-        var row = await Until(() => preferences.OutputConfigs.FirstOrDefault(o => o.DeviceId == hw.DeviceId));
+        var row = await ProgramServices.Until(() => preferences.OutputConfigs.FirstOrDefault(o => o.DeviceId == hw.DeviceId));
 
         CommandExecutor.ExecuteCommand(preferences.NavigateToDeviceDetailCommand, row);
         var hwPage = Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
-        await Until(() => hwPage.ConnectedDevices.Count == 1 ? hwPage : null);
+        await ProgramServices.Until(() => hwPage.ConnectedDevices.Count == 1 ? hwPage : null);
         CommandExecutor.ExecuteCommand(hwPage.ConnectedDevices[0].ConfigureCommand);
         Assert.Equal(ode.DeviceId, Assert.IsType<RalbenorOdeSettingsPageViewModel>(preferences.SubDeviceDetailViewModel).Config.DeviceId);
 

@@ -24,19 +24,6 @@ namespace RALBENOR.Tests.Dialogs;
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
 public class PreferencesDialogTests
 {
-    /// <summary>Runs the UI thread's jobs until the probe holds (about 10 s at most).</summary>
-    private static async Task<T> Until<T>(Func<T?> probe) where T : class
-    {
-        for (var i = 0; i < 500; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (probe() is { } found)
-                return found;
-            await Task.Delay(20);
-        }
-        throw new TimeoutException();
-    }
-
     [AvaloniaFact]
     public async Task Opened_on_a_page_the_changed_timings_and_debug_output_are_applied_saved_and_reloaded()
     {
@@ -49,7 +36,7 @@ public class PreferencesDialogTests
 
         // The premium upsell's button opens the preferences on the account page.
         CommandExecutor.ExecuteCommand(main.OpenPreferences, PreferencesModelView.AccountTabIndex);
-        var dialog = await Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
         var preferences = Assert.IsType<PreferencesModelView>(dialog.DataContext);
         Assert.Same(main.PreferencesViewModel, preferences);
         Assert.Equal(PreferencesModelView.AccountTabIndex, dialog.FindControl<TabControl>("PagesTabControl")!.SelectedIndex);
@@ -60,14 +47,14 @@ public class PreferencesDialogTests
         preferences.MidiDoubleClickTimeMs = 420;
         preferences.OutputDebugActive = true;
         var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
-        await Until(() => settings.FootswitchClickAndHoldTimeMs == 777 && settings.MidiDoubleClickTimeMs == 420 ? settings : null);
+        await ProgramServices.Until(() => settings.FootswitchClickAndHoldTimeMs == 777 && settings.MidiDoubleClickTimeMs == 420 ? settings : null);
         Assert.Equal(777, main.OutputService.FootswitchService.FootswitchClickAndHoldTimeMs);
         Assert.True(settings.OutputDebugActive);
         Assert.NotNull(main.OutputService.OutputDeviceLogger);
 
         // Closing the dialog writes the preferences file; a reload reads the changes back.
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(dialog.FindControl<RalbenorButton>("CloseButton")!)).Invoke();
-        await Until(() => dialogs.IsSingletonOpen("preferences") ? null : dialog);
+        await ProgramServices.Until(() => dialogs.IsSingletonOpen("preferences") ? null : dialog);
         Assert.False(dialog.IsVisible);
         var reloaded = SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath);
         Assert.Equal(777, reloaded.ClickAndHoldTimeSetting);
@@ -96,7 +83,7 @@ public class PreferencesDialogTests
         // The program's configure-device path (Assistant.OpenConfigureDeviceDialogAsync) calls the
         // dialog manager's device hook, which the main view model sets.
         services.DialogManager.OpenPreferencesAtDevice(esp, runtime, main.OutputService);
-        var dialog = await Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
         var preferences = Assert.IsType<PreferencesModelView>(dialog.DataContext);
         Assert.Equal(PreferencesModelView.DevicesTabIndex, preferences.TabSelectedIndex);
         Assert.IsType<EspDeviceViewModel>(preferences.DeviceDetailViewModel);
