@@ -677,7 +677,9 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
                 {
                     var selectedProgram = programs[programIndex];
                     
-                    if (!ReferenceEquals(selectedBank.SelectedProgram, selectedProgram))
+                    // A switch chosen in the bank is still loading: the store names the program before it.
+                    if (!ReferenceEquals(selectedBank.SelectedProgram, selectedProgram)
+                        && selectedBank.WhenProgramSwitchSettled().IsCompleted)
                     {
                         UiLogger.LogInfo($"ConfigStore sync: Changing program from '{selectedBank.SelectedProgram?.Name}' to '{selectedProgram.Name}' (programId={programId})");
                         selectedBank.SelectedProgram = selectedProgram;
