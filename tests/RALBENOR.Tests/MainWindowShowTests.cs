@@ -30,11 +30,7 @@ public class MainWindowShowTests
         var main = ProgramServices.OpenMain();
         // The window is the frame clock of the UI tick service the bank view models follow the show state by.
         window = new Window { Width = 400, Height = 300 };
-        window.Show();
-        ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(window);
-        main.AttachInitialProgrammerState();
-        EarlyStartup.InitializeUserFixtureShowService(App.ServiceProvider);
-        main.ShowManager!.Select(main.ShowManager.Shows[0].Name);
+        ProgramServices.OpenFirstShow(main, window);
         Frame();
         return (main, Assert.IsType<BanksProgramsViewModel>(main.ProgramViewModel),
             App.ServiceProvider.GetRequiredService<IConfigurationStore>());

@@ -40,11 +40,7 @@ public class PageJobsTests
     {
         var main = ProgramServices.OpenMain();
         window = new Window { Width = 1400, Height = 900 };
-        window.Show();
-        ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(window);
-        main.AttachInitialProgrammerState();
-        EarlyStartup.InitializeUserFixtureShowService(App.ServiceProvider);
-        main.ShowManager!.Select(main.ShowManager.Shows[0].Name);
+        ProgramServices.OpenFirstShow(main, window);
         Frame();
         return main;
     }

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.DependencyInjection;
+using RALBENOR.Services;
 using RALBENOR.ViewModels;
 
 namespace RALBENOR.Tests;
@@ -18,6 +19,16 @@ internal static class ProgramServices
             new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
         LateBoundServices.MainWindowViewModel = main;
         return main;
+    }
+
+    /// <summary>The first listed show opened as the window opens it; the window is the frame clock of the UI tick service the bank view models follow the show state by.</summary>
+    public static void OpenFirstShow(MainWindowViewModel main, global::Avalonia.Controls.Window window)
+    {
+        window.Show();
+        ((UiTickService)App.ServiceProvider.GetRequiredService<IUiTickService>()).Attach(window);
+        main.AttachInitialProgrammerState();
+        EarlyStartup.InitializeUserFixtureShowService(App.ServiceProvider);
+        main.ShowManager!.Select(main.ShowManager.Shows[0].Name);
     }
 
     /// <summary>Runs the UI thread's jobs until the probe holds (about 10 s at most).</summary>
