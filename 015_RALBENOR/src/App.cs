@@ -542,6 +542,7 @@ namespace RALBENOR
             Breadcrumbs.Drop("UI", "OpenRequiredDialog.Done", null);
 
             EarlyStartup.AutoFocusMainWindow(mainWindow);
+            ServiceProviderSetup.RunStartupPopups(mainWindow);
 
             // Background tasks (can overlap each other)
             _ = Task.Run(async () =>

@@ -37,6 +37,8 @@ namespace RALBENOR
                 services.GetRequiredService<IAppSettings>(),
                 services.GetRequiredService<ITimingProvider>());
 
+            // The instance id is made before the Sentry context manager reads it.
+            services.GetRequiredService<IAppSettings>().EnsureApplicationInstanceId();
             // Resolve the Sentry context manager eagerly so it is constructed at startup.
             services.GetRequiredService<ISentryContextManager>();
 
