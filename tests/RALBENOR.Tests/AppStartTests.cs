@@ -95,6 +95,9 @@ public class AppStartTests
             var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
             await Until(() => settings.EulaAcceptedVersion == "2026.1" ? settings : null);
             Assert.Contains("2026.1", File.ReadAllText(AppConstraints.PreferencesPath));
+            // The start made this install's id and saved it.
+            Assert.NotEqual(Guid.Empty, settings.Preferences.ApplicationInstanceId);
+            Assert.Contains(settings.ApplicationInstanceId, File.ReadAllText(AppConstraints.PreferencesPath));
 
             var mainWindow = Assert.IsType<MainWindow>(lifetime.MainWindow);
             Assert.True(mainWindow.IsVisible);

@@ -213,7 +213,7 @@ public sealed class ServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task Updates_VersionHistoryReadFromTheLocalFeed_FreeTierIsNotEntitled()
+    public async Task Updates_VersionHistoryReadFromTheLocalFeed_FreeTierIsNotEntitled_WhatsNewShownOnce()
     {
         int port;
         using (var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0))
@@ -232,7 +232,7 @@ public sealed class ServicesTests : IDisposable
                 HttpListenerContext ctx;
                 try { ctx = await feed.GetContextAsync(); } catch { return; }
                 byte[] body = ctx.Request.Url!.AbsolutePath.EndsWith("/ralbenor-versions.json")
-                    ? Encoding.UTF8.GetBytes("{\"versions\":[{\"version\":\"2026.2.0\",\"channel\":\"stable\"},{\"version\":\"2026.1.0\",\"channel\":\"stable\"}]}")
+                    ? Encoding.UTF8.GetBytes("{\"versions\":[{\"version\":\"2026.2.0\",\"channel\":\"stable\",\"showPopup\":true,\"releaseNotes\":{\"summary\":\"\",\"features\":[\"Visualiser\"],\"improvements\":[],\"fixes\":[]}},{\"version\":\"2026.1.0\",\"channel\":\"stable\"}]}")
                     : [];
                 ctx.Response.StatusCode = body.Length > 0 ? 200 : 404;
                 await ctx.Response.OutputStream.WriteAsync(body);
@@ -249,13 +249,22 @@ public sealed class ServicesTests : IDisposable
             var services = new ServiceCollection();
             services.AddHttpClient("UpdateService");
             using var provider = services.BuildServiceProvider();
-            using var updates = new UpdateService(NewSettings(), new NotificationService(),
+            var settings = NewSettings();
+            using var updates = new UpdateService(settings, new NotificationService(),
                 provider.GetRequiredService<IHttpClientFactory>(), DataFabric.Instance.GetSerilogLogger(), new FreeTierLicence());
 
             IReadOnlyList<VersionHistoryEntry>? history = await updates.StartupVersionHistory.WaitAsync(TimeSpan.FromSeconds(20));
             Assert.Equal(["2026.2.0", "2026.1.0"], history!.Select(v => v.Version));
             // A Free-tier run has no update entitlement: checks are blocked and the state says so.
             Assert.IsType<UpdateNotEntitledState>(updates.CurrentState);
+
+            // The notes of a version not yet shown come once; not again, nor after a restart that reads the saved settings.
+            var whatsNew = new WhatsNewService(updates, settings, "2026.2.0");
+            Assert.Equal("2026.2.0", (await whatsNew.FindNotesToShowAsync(CancellationToken.None))?.Version);
+            Assert.Null(await whatsNew.FindNotesToShowAsync(CancellationToken.None));
+            var restarted = new AppSettings(DataFabric.Instance, SettingsFileService.Load<Preferences>(Path.Combine(dir, "preferences.json")),
+                new SceneLibrary(), Path.Combine(dir, "preferences.json"), Path.Combine(dir, "scenes.json"));
+            Assert.Null(await new WhatsNewService(updates, restarted, "2026.2.0").FindNotesToShowAsync(CancellationToken.None));
         }
         finally
         {
