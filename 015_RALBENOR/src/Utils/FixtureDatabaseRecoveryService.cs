@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using Microsoft.Data.Sqlite;
 using RALBENOR.Data;
 using RALBENOR.Data.Logger;
 using RALBENOR.Data.Services;
@@ -39,10 +38,10 @@ public sealed class FixtureDatabaseRecoveryService : IFixtureDatabaseRecoverySer
         this.shippedDatabasePath = shippedDatabasePath ?? Path.Combine(AppContext.BaseDirectory, AppConstraints.RalbenorDatabaseFile);
     }
 
-    public async Task<bool> OnLibraryFaultedAsync(string connectionString, Exception exception)
+    public async Task<bool> OnLibraryFaultedAsync(string databaseFullname, Exception exception)
     {
         logger.LogException(exception);
-        string faulted = new SqliteConnectionStringBuilder(connectionString).DataSource;
+        string faulted = databaseFullname;
         string shipped = shippedDatabasePath;
 
         // The shipped copy itself cannot be restored from anything.
@@ -60,6 +59,12 @@ public sealed class FixtureDatabaseRecoveryService : IFixtureDatabaseRecoverySer
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(faulted))!);
                 File.Copy(shipped, faulted, overwrite: true);
+                // The broken copy's WAL index and pages would be read over the restored file: the
+                // shipped WAL file takes their place, if there is one.
+                File.Delete(faulted + "-shm");
+                File.Delete(faulted + "-wal");
+                if (File.Exists(shipped + "-wal"))
+                    File.Copy(shipped + "-wal", faulted + "-wal");
             }).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

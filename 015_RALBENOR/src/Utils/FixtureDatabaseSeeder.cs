@@ -22,6 +22,9 @@ public static class FixtureDatabaseSeeder
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination))!);
             File.Copy(source, destination);
+            // A database in WAL mode keeps its latest pages in the "-wal" file beside it.
+            if (File.Exists(source + "-wal"))
+                File.Copy(source + "-wal", destination + "-wal");
             logger?.LogInfo($"Fixture database seeded from '{source}' to '{destination}'");
         }
         else if (GenericFixtureDatabase.EnsureCreated(destination))
