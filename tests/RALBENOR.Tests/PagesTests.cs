@@ -2,6 +2,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
@@ -160,6 +161,13 @@ public class FixturesPageTests
     {
         var main = ProgramServices.OpenMain();
         var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
+        // The channel grid shown, at a width that leaves less than a cell's room past its last column.
+        var page = new FixturesUserControl { DataContext = fixtures };
+        new Window { Width = 1400, Height = 900, Content = page }.Show();
+        CommandExecutor.ExecuteCommand(fixtures.ShowChannelViewCommand);
+        page.FindControl<Grid>("ChannelGridDropTarget")!.Width = 10 * 46 - 2;
+        var overlay = page.FindControl<ChannelSpanOverlay>("ChannelSpanOverlay")!;
+        var cells = page.FindControl<ItemsRepeater>("UniversesControl")!;
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
         var store = services.FixtureStore;
         // The UI frame clock the main window gives the tick service, here one frame per step.
@@ -182,7 +190,7 @@ public class FixturesPageTests
         }
 
         // The library browser walked as the user does: a manufacturer the licence lets this run
-        // patch, an RGB fixture, its first mode; that mode dropped on universe 1 channel 1 as the
+        // patch, an RGB fixture, its first mode; that mode dropped on universe 1 channel 9 as the
         // channel grid's drop does (a fresh instance of the browser's presenter record).
         var browser = fixtures.NodeBrowserProvider;
         CommandExecutor.ExecuteCommand(browser.UpdateBindingsCommand);
@@ -195,41 +203,49 @@ public class FixturesPageTests
         browser.SelectedNode = Pick(FixturesControlDisplayMode.Lights, n => n.Name.Contains("RGB", StringComparison.OrdinalIgnoreCase));
         var mode = Pick(FixturesControlDisplayMode.Modes, _ => true);
         var record = FixturesViewModel.GetFixtureFromCache(mode.Id)!.Record with { Id = Guid.NewGuid() };
-        await fixtures.AddFinalFixtureAsync(record, 1, global::Avalonia.Media.Colors.Red);
+        await fixtures.AddFinalFixtureAsync(record, 9, global::Avalonia.Media.Colors.Red);
         Frame();
 
-        // In the show's fixture store, in the channel grid's cells, as one fader per channel.
+        // In the show's fixture store, in the channel grid's cells, as one fader per channel; its
+        // span drawn over the cells the grid lays those channels out on.
         void AssertPatched()
         {
-            Assert.Equal(record.Id, store.GetFixtureAtAddress(1, 1)?.Id);
+            Assert.Equal(record.Id, store.GetFixtureAtAddress(1, 9)?.Id);
             var presenter = Assert.Single(fixtures.UniverseFixtures);
-            Assert.Equal(Enumerable.Range(1, record.ChannelCount), presenter.Faders.Select(f => f.DmxAddress));
-            Assert.All(fixtures.Mappings.Take(record.ChannelCount + 1), (m, i) => Assert.Equal(i < record.ChannelCount ? record.Id : null, m.MappedFixtureId));
+            Assert.Equal(Enumerable.Range(9, record.ChannelCount), presenter.Faders.Select(f => f.DmxAddress));
+            Assert.All(fixtures.Mappings.Skip(8).Take(record.ChannelCount + 1), (m, i) => Assert.Equal(i < record.ChannelCount ? record.Id : null, m.MappedFixtureId));
+            Dispatcher.UIThread.RunJobs();
+            var span = Assert.Single(overlay.CurrentSpans);
+            Assert.Equal((8, record.ChannelCount), (span.FirstCell, span.ChannelCount));
+            for (var i = 8; i < 8 + record.ChannelCount; i++)
+                Assert.Equal(i, overlay.GetChannelAtPoint(cells.TryGetElement(i)!.TranslatePoint(new(21, 21), overlay)!.Value));
         }
         void AssertGone()
         {
             Assert.Empty(store.GetAllFixtures());
             Assert.Empty(fixtures.UniverseFixtures);
-            Assert.All(fixtures.Mappings.Take(record.ChannelCount), m => Assert.Null(m.MappedFixtureId));
+            Assert.All(fixtures.Mappings.Skip(8).Take(record.ChannelCount), m => Assert.Null(m.MappedFixtureId));
+            Dispatcher.UIThread.RunJobs();
+            Assert.Empty(overlay.CurrentSpans);
         }
         Assert.True(record.ChannelCount > 1);
         AssertPatched();
         Assert.Same(fixtures.UniverseFixtures.Single(), Assert.Single(fixtures.SelectedFixtures));
 
         await main.Undo();
-        Until(() => fixtures.Mappings[0].MappedFixtureId is null);
+        Until(() => fixtures.Mappings[8].MappedFixtureId is null);
         AssertGone();
         await main.Redo();
-        Until(() => fixtures.Mappings[0].MappedFixtureId is not null);
+        Until(() => fixtures.Mappings[8].MappedFixtureId is not null);
         AssertPatched();
 
         // The Delete key's command takes the selected fixture out; undo puts it back.
         fixtures.ApplyFixtureSelection([record.Id]);
         CommandExecutor.ExecuteCommand(fixtures.DeleteFixtureCommand);
-        Until(() => store.GetAllFixtures().Count == 0 && fixtures.Mappings[0].MappedFixtureId is null);
+        Until(() => store.GetAllFixtures().Count == 0 && fixtures.Mappings[8].MappedFixtureId is null);
         AssertGone();
         await main.Undo();
-        Until(() => fixtures.Mappings[0].MappedFixtureId is not null);
+        Until(() => fixtures.Mappings[8].MappedFixtureId is not null);
         AssertPatched();
     }
 }

@@ -91,32 +91,6 @@ public sealed class ServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task FixtureLibrary_FaultedCopyIsRestoredFromTheShippedDatabase()
-    {
-        string shipped = Path.Combine(dir, "emudb");
-        string writable = Path.Combine(dir, "user", "emudb");
-        File.WriteAllText(shipped, "shipped library");
-        Directory.CreateDirectory(Path.GetDirectoryName(writable)!);
-        File.WriteAllText(writable, "broken");
-        var notifications = new NotificationService();
-        var seen = new List<AppNotification>();
-        using IDisposable _ = notifications.Notifications.Subscribe(seen.Add);
-        var settings = NewSettings();
-        var recovery = new FixtureDatabaseRecoveryService(settings,
-            new DevicesDatabaseProvider(new InternetProvider(), new FilesystemProvider(), settings),
-            new DevicesDatabaseUpdater(() => false), notifications,
-            DataFabric.Instance.GetSerilogLogger(), shipped);
-
-        Assert.True(await recovery.OnLibraryFaultedAsync($"Data Source={writable}", new InvalidDataException()));
-        Assert.Equal("shipped library", File.ReadAllText(writable));
-        Assert.Equal(NotificationLevel.Warning, seen.Last().Level);
-
-        // The shipped file has nothing to be restored from.
-        Assert.False(await recovery.OnLibraryFaultedAsync($"Data Source={shipped}", new InvalidDataException()));
-        Assert.Equal(NotificationLevel.Error, seen.Last().Level);
-    }
-
-    [Fact]
     public void DatabaseProvider_CredentialsNeedVoucherAndEmail()
     {
         var settings = NewSettings();

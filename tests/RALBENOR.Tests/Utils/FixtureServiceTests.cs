@@ -1,6 +1,9 @@
 using System.Reflection;
 using RALBENOR.Data;
 using RALBENOR.Data.Logger;
+using RALBENOR.Data.Services;
+using RALBENOR.Services;
+using Microsoft.Data.Sqlite;
 using RALBENOR.Fixtures.DBNew;
 using RALBENOR.Utils;
 using Xunit;
@@ -47,5 +50,52 @@ public sealed class FixtureServiceTests : IDisposable
         Assert.Equal(new[] { "Red", "Green", "Blue" }, mode.Channels.OrderBy(c => c.AttribId).Select(c => c.Name));
 
         Assert.Null(service.GetFixtureAndDmxModeByGuidAndModeName(Guid.NewGuid(), "3 Channel"));
+    }
+
+    private static IRalbenorLogger Logger => DispatchProxy.Create<IRalbenorLogger, Settings>();
+
+    [Fact]
+    public async Task FirstStart_SeedsTheUserCopyOfAShippedDatabaseInWalMode()
+    {
+        string shipped = Path.Combine(_dir, "shipped", AppConstraints.RalbenorDatabaseFile);
+        Assert.True(GenericFixtureDatabase.EnsureCreated(shipped));
+        // While a connection holds it open, a database in WAL mode keeps its pages in "-wal".
+        using var open = new SqliteConnection("Data Source=" + shipped);
+        open.Open();
+        Assert.True(new FileInfo(shipped + "-wal").Length > 0);
+
+        Settings.Folder = Path.Combine(_dir, "user");
+        FixtureDatabaseSeeder.EnsureSeeded(shipped, Path.Combine(Settings.Folder, AppConstraints.RalbenorDatabaseFile), Logger);
+
+        var library = new FixtureService(Logger, DispatchProxy.Create<IAppSettings, Settings>()).BrowserCache;
+        Assert.Equal("Generic", Assert.Single(await library.GetManufacturerNodesAsync()).Name);
+    }
+
+    [Fact]
+    public async Task BrokenUserCopy_IsRestoredFromTheShippedDatabase_WithANotification_TheShippedFileItselfIsNot()
+    {
+        string shipped = Path.Combine(_dir, "shipped", AppConstraints.RalbenorDatabaseFile);
+        Assert.True(GenericFixtureDatabase.EnsureCreated(shipped));
+        File.WriteAllText(Path.Combine(_dir, AppConstraints.RalbenorDatabaseFile), "broken");
+        var notifications = new NotificationService();
+        var seen = new List<AppNotification>();
+        using IDisposable _ = notifications.Notifications.Subscribe(seen.Add);
+        var settings = DispatchProxy.Create<IAppSettings, Settings>();
+        var recovery = new FixtureDatabaseRecoveryService(settings,
+            new DevicesDatabaseProvider(new InternetProvider(), new FilesystemProvider(), settings),
+            new DevicesDatabaseUpdater(() => false), notifications, Logger, shipped);
+
+        Settings.Folder = _dir;
+        var library = new FixtureService(Logger, settings, recovery).BrowserCache;
+        Assert.Empty(await library.GetManufacturerNodesAsync());
+        Assert.Equal(NotificationLevel.Warning, Assert.Single(seen).Level);
+        Assert.Equal("Generic", Assert.Single(await library.GetManufacturerNodesAsync()).Name);
+
+        // The shipped file has nothing to be restored from.
+        SqliteConnection.ClearAllPools();
+        File.WriteAllText(shipped, "broken");
+        Settings.Folder = Path.GetDirectoryName(shipped)!;
+        Assert.Empty(await new FixtureService(Logger, settings, recovery).BrowserCache.GetManufacturerNodesAsync());
+        Assert.Equal(NotificationLevel.Error, seen.Last().Level);
     }
 }
