@@ -24,7 +24,7 @@ public sealed class SendOutputJob : ISendOutputJob
     private readonly ChannelTypeMap channelTypeMap;
     private readonly IPoisonStore? poisonStore;
     private readonly Func<int>? expectedMaxUniversesProvider;
-    private readonly OutputFrameTap? frameTap;
+    // The output frame tap (OutputFrameTap) is out of the build (it rests on hidden constants).
 
     private long frameCounter;
     /// <summary>
@@ -62,7 +62,7 @@ public sealed class SendOutputJob : ISendOutputJob
         Func<int>? expectedMaxUniversesProvider = null,
         Random? random = null,
         TimeProvider? clock = null,
-        OutputFrameTap? frameTap = null,
+        // The output frame tap is out of the build.
         Func<IReadOnlyDictionary<Guid, RALBENOR.Data.Fixtures.FixtureRecord>>? fixtures = null)
     {
         this.fixtures = fixtures;
@@ -75,7 +75,6 @@ public sealed class SendOutputJob : ISendOutputJob
         this.channelTypeMap = channelTypeMap;
         this.poisonStore = poisonStore;
         this.expectedMaxUniversesProvider = expectedMaxUniversesProvider;
-        this.frameTap = frameTap;
 
         // Allocated once and reused every frame. The published view wraps these same arrays, so
         // readers see each frame written in place. Use Clone for a copy that stays fixed.
@@ -213,8 +212,7 @@ public sealed class SendOutputJob : ISendOutputJob
                 poisonStore.Poison(PoisonSource.IntentionalUniverseDrift);
         }
 
-        // The tap receives the live shared buffers, not a copy.
-        frameTap?.Publish(published, clock.GetUtcNow());
+        // The output frame tap, which received the live shared buffers, is out of the build.
 
         await outputService.DispatchFrameAsync(published, cancellationToken).ConfigureAwait(false);
 

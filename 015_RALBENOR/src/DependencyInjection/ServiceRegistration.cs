@@ -126,7 +126,8 @@ namespace RALBENOR.DependencyInjection
             // The 3-D visualiser is out of the build.
             services.AddSingleton<ITempoCalculator>(sp =>
                 new TempoCalculator(sp.GetRequiredService<TimeProvider>()));
-            // NetworkUniverseBackgroundSenderFactory is out of the build (it rests on hidden constants).
+            services.AddSingleton<INetworkUniverseBackgroundSenderFactory>(sp =>
+                new NetworkUniverseTimerSenderFactory(sp.GetRequiredService<ITimingProvider>()));
 
             // The shared Random is registered as a service so an override can put a seeded one in
             // its place.
@@ -834,8 +835,7 @@ namespace RALBENOR.DependencyInjection
                     sp.GetRequiredService<IRalbenorSchedulers>(),
                     sp.GetRequiredService<TimeProvider>(),
                     sp.GetRequiredService<IBackgroundWork>(),
-                    // The sender factory's implementation is out of the build (hidden constants).
-                    sp.GetService<INetworkUniverseBackgroundSenderFactory>()!,
+                    sp.GetRequiredService<INetworkUniverseBackgroundSenderFactory>(),
                     sp.GetRequiredService<Random>(),
                     new Lazy<IMainWindowViewModel>(() => sp.GetRequiredService<IMainWindowViewModel>()),
                     sp.GetRequiredService<Lazy<GdtfLibraryStore>>(),

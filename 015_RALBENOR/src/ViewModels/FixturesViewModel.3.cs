@@ -464,22 +464,34 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // If preferences are missing, the interval falls back to the one for 1 fps.
         var computedInterval = Utils.Utils.ConvertFpsToMsInFrame(MainWindowViewModel.Preferences?.Fps ?? 1);
-        // SendOutputJob (001) is out of the build for good (it rests on hidden constants), so no send job is made here.
+        var outputTransform = new OutputTransform(jc, Services.OutputRandom);
+
+        var poison = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IPoisonStore>(App.Services);
+        // The output frame tap is out of the build. The start's frame-rate argument names no
+        // parameter of the job (its interval is set below), so the universe-limit provider stays
+        // at its default.
+        jb = new SendOutputJob(
+            outputService,
+            () => Services.MergeService,
+            Services.ConfigurationStore,
+            outputTransform,
+            jc,
+            poisonStore: poison,
+            random: Services.OutputRandom,
+            clock: Services.Clock,
+            fixtures: () => Services.FixtureStore.Current.Fixtures);
 
         // The provider is read lazily, so it reports the store's fixture count at the moment it is
         // called.
         Services.MergeInitializationService.SetPatchedUniverseCountProvider(
             () => Services.FixtureStore.GetAllFixtures().Count);
 
-        // The network sender is built only around a send job, which is out of the build (see above).
-        if (jb is not null)
-        {
-            _networkOutputSender = Services.SenderFactory.Create(jb, computedInterval, this);
-        }
+        _networkOutputSender = Services.SenderFactory.Create(jb, computedInterval, this);
 
-        // Subscribe to fps changes and update sender interval dynamically
-        gk = MainWindowViewModel.Preferences?
-            .WhenAnyValue(p => p.Fps)
+        // Subscribe to fps changes and update sender interval dynamically; the main view model
+        // takes its preferences after this view model is made, so the chain follows them there.
+        gk = MainWindowViewModel
+            .WhenAnyValue(m => m.Preferences.Fps)
             .Where(x => x >= 1)
             .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
             .Select(Utils.Utils.ConvertFpsToMsInFrame)

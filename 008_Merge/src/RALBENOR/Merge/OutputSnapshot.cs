@@ -13,6 +13,17 @@ public sealed class OutputSnapshot : IOutputSnapshot
     /// </summary>
     public static readonly OutputSnapshot Empty = new(0, 0, Array.Empty<byte>(), 0);
 
+    /// <summary>
+    /// The most universes an output frame carries: the program registers its merge service with 32
+    /// and routes RALBENOR universes 1 to 32 to devices.
+    /// </summary>
+    public const int MaxUniverseCount = 32;
+
+    /// <summary>
+    /// DMX channels of one universe, as the engine lays them out.
+    /// </summary>
+    public const int UniverseChannelCount = OutputConstants.ChannelsPerUniverse;
+
     public long Timestamp { get; }
     public int FrameNumber { get; }
     public int UniverseCount => _universeCount;
