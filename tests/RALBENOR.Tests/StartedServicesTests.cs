@@ -1,12 +1,23 @@
 using System.Collections.Immutable;
+using System.Net;
+using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models;
+using RALBENOR.Data.Models.State.DevicePatch;
 using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Mutations;
+using RALBENOR.Data.Models.Devices;
+using RALBENOR.Output.ArtNetReceive;
+using RALBENOR.Output.DeviceRegistry;
+using RALBENOR.Utils;
 using RALBENOR.Services;
+using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Show;
 using Xunit;
 
 namespace RALBENOR.Tests;
@@ -15,10 +26,12 @@ namespace RALBENOR.Tests;
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
 public class StartedServicesTests
 {
-    [AvaloniaFact]
-    public async Task FadersTab_ShowsTheMergedOutputOfEachFadersChannel()
+    /// <summary>
+    /// The program's services and main view model with the first show open and the merge running,
+    /// a two-channel fixture patched on universe 1 channel 1; the faders and a UI frame step.
+    /// </summary>
+    private static async Task<(MainWindowViewModel Main, ViewModelServices Services, IReadOnlyList<IFaderViewModel> Faders, Action Frame)> OpenWithFixturePatched()
     {
-        // The program's services and main view model with the first show open and the merge running.
         var main = ProgramServices.OpenMain();
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
         Action<TimeSpan>? nextFrame = null;
@@ -35,7 +48,6 @@ public class StartedServicesTests
             frame?.Invoke(TimeSpan.Zero);
         }
 
-        // A two-channel fixture patched on universe 1 channel 1, its first channel grabbed at 200.
         var channels = Enumerable.Range(0, 2).Select(i => new ChannelRecord(Guid.NewGuid(), (ushort)i,
             new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer })).ToImmutableArray();
         var record = new FixtureRecord { Id = Guid.NewGuid(), Name = "Par", Universe = 1, StartChannel = 1,
@@ -44,6 +56,14 @@ public class StartedServicesTests
         Frame();
         var faders = main.ShowManager.LoadedShow!.Faders;
         Assert.Equal([1, 2], faders.Select(f => f.DmxAddress));
+        return (main, services, faders, Frame);
+    }
+
+    [AvaloniaFact]
+    public async Task FadersTab_ShowsTheMergedOutputOfEachFadersChannel()
+    {
+        // The fixture's first channel grabbed at 200.
+        var (main, services, faders, Frame) = await OpenWithFixturePatched();
         services.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 200, ProgrammerEntryOrigin.Live);
 
         void Merged(byte value)
@@ -67,5 +87,53 @@ public class StartedServicesTests
         await main.SelectTabAsync(0, CancellationToken.None);
         Frame();
         Assert.Equal(100, faders[0].DisplayValue);
+    }
+
+    [AvaloniaFact]
+    public async Task PatchedValue_ReachesAnArtNetNodeOnLoopback_UntilTheMainViewModelIsDisposed()
+    {
+        using var node = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        node.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        node.Bind(new IPEndPoint(IPAddress.Loopback, 6454));
+        var (main, services, faders, _) = await OpenWithFixturePatched();
+        // The node found as a scan finds it (after the show's opening scan, whose poll it gets),
+        // then bound on the Devices page: RALBENOR universe 1 to its output universe 0.
+        var buffer = new byte[1500];
+        await ProgramServices.Until(() => node.Available > 0 ? node : null);
+        var registry = services.OutputService.DeviceRegistry;
+        await ProgramServices.Until(() => registry.IsScanning ? null : registry);
+        registry.BeginScan();
+        registry.SubmitEvidence(EvidenceAdapters.FromOutputConfig(new OutputConfig { Name = "Node", Address = "127.0.0.1", Type = DeviceType.ArtNet,
+            Method = OutputMethod.Ethernet, UniverseCount = 1, OutputUniverseNumbers = [0] }, DiscoverySource.ArtNet));
+        registry.EndScan();
+        var devices = (DevicesPageViewModel)main.DevicesPageViewModel;
+        devices.SelectedDevice = await ProgramServices.Until(() => devices.Devices.FirstOrDefault());
+        devices.SelectedRalbenorUniverseNumber = 1;
+        CommandExecutor.ExecuteCommand(devices.AddUniverseBindingCommand);
+        services.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 200, ProgrammerEntryOrigin.Live);
+
+        // The fixtures view model's sender sends each merged frame as ArtDmx to the node (a scan's
+        // ArtPoll may come between); the UI thread runs its jobs meanwhile.
+        var dmx = await ProgramServices.Until(() =>
+        {
+            byte[]? last = null;
+            while (node.Available > 0)
+            {
+                EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                var n = node.ReceiveFrom(buffer, ref from);
+                if (ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx && packet.Universe == 0)
+                    last = packet.DmxData.ToArray();
+            }
+            return last?[0] == 200 ? last : null;
+        });
+        Assert.Equal(0, dmx[1]);
+
+        // Disposed as the program's exit disposes it, the sender stops.
+        main.Dispose();
+        Thread.Sleep(200);
+        node.ReceiveTimeout = 300;
+        while (node.Available > 0)
+            node.Receive(buffer);
+        Assert.Throws<SocketException>(() => node.Receive(buffer));
     }
 }
