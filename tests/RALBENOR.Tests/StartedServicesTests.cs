@@ -90,7 +90,7 @@ public class StartedServicesTests
     }
 
     [AvaloniaFact]
-    public async Task PatchedValue_ReachesAnArtNetNodeOnLoopback_UntilTheMainViewModelIsDisposed()
+    public async Task PatchedValue_ReachesAnArtNetNodeOnLoopback_UntilItsOwnerIsDisposed()
     {
         using var node = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         node.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -128,8 +128,9 @@ public class StartedServicesTests
         });
         Assert.Equal(0, dmx[1]);
 
-        // Disposed as the program's exit disposes it, the sender stops.
-        main.Dispose();
+        // Disposed as the program's exit disposes it (the main view model disposes the fixtures
+        // view model, the sender's owner), the sender stops.
+        main.FixturesViewModel.Dispose();
         Thread.Sleep(200);
         node.ReceiveTimeout = 300;
         while (node.Available > 0)

@@ -96,5 +96,7 @@ public class PreferencesDialogTests
         Assert.True(services.DevicePatchStore.Current.RuntimeStates.Single(r => r.DeviceId == esp.DeviceId).IsEnabled);
         dialog.Close();
         owner.Close();
+        // The output sender stops sending to the device switched on (127.0.0.1:6454), as on exit.
+        main.FixturesViewModel.Dispose();
     }
 }
