@@ -84,6 +84,7 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
         // NO_INPUT is always the first entry, so there is always something to select before any
         // device is found.
         Inputs.Add(NO_INPUT);
+        SelectedInput = NO_INPUT;
         
         Initialize();
         

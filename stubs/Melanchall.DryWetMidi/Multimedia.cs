@@ -1,5 +1,10 @@
 // Stand-in for Melanchall.DryWetMidi.Multimedia: input devices and the hot-plug watcher, over
 // stand-in devices plugged in through StandInInputDevices (no MIDI hardware on this machine).
+// A run plugs its ports from the setting MIDI_STANDIN (environment variable):
+//   NAME@127.0.0.1:PORT[;NAME2@127.0.0.1:PORT2...]
+// each port plays the MIDI channel messages (raw bytes, one a datagram) sent to its UDP endpoint.
+using System.Net;
+using System.Net.Sockets;
 using Melanchall.DryWetMidi.Core;
 
 namespace Melanchall.DryWetMidi.Multimedia;
@@ -72,7 +77,32 @@ public sealed class DevicesWatcher
 /// </summary>
 public static class StandInInputDevices
 {
+    /// <summary>Name of the setting that lists a run's stand-in ports.</summary>
+    public const string PortsSetting = "MIDI_STANDIN";
+
     private static readonly List<Port> s_ports = new();
+
+    static StandInInputDevices()
+    {
+        foreach (var entry in (Environment.GetEnvironmentVariable(PortsSetting) ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var at = entry.LastIndexOf('@');
+            var port = new Port(entry[..at]);
+            s_ports.Add(port);
+            var socket = new UdpClient(IPEndPoint.Parse(entry[(at + 1)..]));
+            new Thread(() => { while (true) if (Parse(socket.ReceiveAsync().Result.Buffer) is { } e) port.Play(e); }) { IsBackground = true }.Start();
+        }
+    }
+
+    /// <summary>A channel message's bytes as the event DryWetMidi reads from them (status, data 1, data 2).</summary>
+    private static MidiEvent? Parse(byte[] m) => (m[0] & 0xF0) switch
+    {
+        0x90 when m[2] > 0 => new NoteOnEvent(m[1], m[2]) { Channel = (byte)(m[0] & 0x0F) },
+        0x80 or 0x90 => new NoteOffEvent(m[1], m[2]) { Channel = (byte)(m[0] & 0x0F) },
+        0xB0 => new ControlChangeEvent(m[1], m[2]) { Channel = (byte)(m[0] & 0x0F) },
+        0xC0 => new ProgramChangeEvent(m[1]) { Channel = (byte)(m[0] & 0x0F) },
+        _ => null, // other messages are not played
+    };
 
     internal static IReadOnlyList<Port> Ports { get { lock (s_ports) return s_ports.ToArray(); } }
 

@@ -12,6 +12,8 @@ internal static class ProgramServices
     public static MainWindowViewModel OpenMain()
     {
         Velopack.VelopackApp.Build().Run();
+        // The app builder's UseReactiveUI (ConstructionSetup), which lets the ReactiveWindow pages open.
+        Splat.Locator.CurrentMutable.Register(() => new global::Avalonia.ReactiveUI.AvaloniaActivationForViewFetcher(), typeof(ReactiveUI.IActivationForViewFetcher));
         ServiceProviderAccessor.Provider = ServiceRegistration.Build();
         // App's first step: service locators, the seeded fixture library, the core services.
         EarlyStartup.Bootstrap(App.ServiceProvider);

@@ -174,6 +174,8 @@ namespace RALBENOR.DependencyInjection
             services.AddSingleton<IAppSettings>(sp =>
             {
                 Preferences prefs = preferences ?? SettingsFileService.Load<Preferences>(prefsPath);
+                // The loader's step: legacy band values (or none, on a first start) become the audio triggers.
+                prefs.AudioConfig?.MigrateIfNeeded();
                 SceneLibrary library = sceneLibrary ?? SettingsFileService.Load<SceneLibrary>(libraryPath);
                 return new AppSettings(sp.GetRequiredService<IDataFabric>(), prefs, library, prefsPath, libraryPath);
             });

@@ -390,9 +390,17 @@ namespace RALBENOR.Dialogs
             }
         }
 
+        /// <inheritdoc />
+        public Task ShowDeviceDialogAsync(RalbenorBaseViewModel viewModel)
+        {
+            string windowName = viewModel.GetType().Name[..^"ViewModel".Length];
+            Type windowType = typeof(DialogManager).Assembly.GetTypes()
+                .First(t => t.Name == windowName && typeof(Window).IsAssignableFrom(t));
+            return ShowDialogAsync(windowType, viewModel);
+        }
+
         /// <summary>
-        /// This path does not register the window in localObjectWindows, so duplicates are not
-        /// prevented. Handler still runs on close and removes nothing that is missing.
+        /// The window is registered for its view model's type, so CloseWindow(viewModel) closes it.
         /// </summary>
         private static async Task ShowDialogAsync(Type objectType, RalbenorBaseViewModel viewModel)
         {
@@ -400,13 +408,7 @@ namespace RALBENOR.Dialogs
             {
                 CreateDialogObject(objectType, out Window? dialogObject);
 
-                PropertyInfo? dataContextProperty = objectType.GetProperty("DataContext");
-                Guard.IsNotNull(dataContextProperty, nameof(dataContextProperty));
-
-                dataContextProperty.SetValue(dialogObject, viewModel);
-
-                dialogObject!.Closed += Handler;
-                await ShowDialogAsync(dialogObject!).ConfigureAwait(true);
+                await ShowDialogAsync(dialogObject!, viewModel).ConfigureAwait(true);
             }
             catch (Exception ex)
             {

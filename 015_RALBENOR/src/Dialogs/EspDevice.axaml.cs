@@ -11,9 +11,6 @@ namespace RALBENOR.Dialogs;
 
 public partial class EspDevice : ReactiveWindow<EspDeviceViewModel>
 {
-    /// <summary>
-    /// Mirrors the Height="80" set in the XAML; keep both values in step.
-    /// </summary>
     public double HardcodedHeight => 80;
     public double HardcodedWidth => 79;
 

@@ -127,6 +127,9 @@ public interface IDialogManager
     /// manager.
     /// </summary>
     Action<DeviceConfigState, DeviceRuntimeState, IOutputService> OpenPreferencesAtDevice { get; set; }
+
+    /// <summary>Shows the device page (a window named as its view model, less "ViewModel") until it is closed.</summary>
+    Task ShowDeviceDialogAsync(RalbenorBaseViewModel viewModel);
 }
 
 /// <summary>

@@ -14,6 +14,8 @@ using RALBENOR.Data;
 using RALBENOR.Utils;
 using RALBENOR.Utils.Extensions;
 using Microsoft.Extensions.DependencyInjection;
+using System.Reactive.Linq;
+using ReactiveUI;
 
 namespace RALBENOR.Dialogs
 {
@@ -54,6 +56,21 @@ namespace RALBENOR.Dialogs
             _preferencesModelView = viewModel;
             _preferencesModelView.TabSelectedIndex = tabSelectedIndex;
             DataContext = _preferencesModelView;
+
+            // Each device page is a window: the dialog manager shows the one the detail's view
+            // model names over this dialog, and closing it goes back (a node's page to its
+            // gateway's, then to the list).
+            IDisposable devicePages = null;
+            Opened += (_, _) => devicePages = viewModel
+                .WhenAnyValue(o => o.DeviceDetailViewModel, o => o.SubDeviceDetailViewModel, (home, sub) => sub ?? home)
+                .OfType<RALBENOR.ViewModels.RalbenorBaseViewModel>()
+                .Subscribe(async page =>
+                {
+                    await App.ServiceProvider.GetRequiredService<IDialogManager>().ShowDeviceDialogAsync(page);
+                    if (ReferenceEquals(page, viewModel.SubDeviceDetailViewModel ?? viewModel.DeviceDetailViewModel))
+                        viewModel.NavigateBackFromDeviceDetailCommand.Execute().Subscribe();
+                });
+            Closed += (_, _) => devicePages?.Dispose();
             System.Diagnostics.Debug.WriteLine($"PreferencesDialog: Setting TabSelectedIndex to {tabSelectedIndex}");
 
             // The spectrum analyzer and beat pulse meters (SpectrumAnalyzerControl, BeatPulseControl)

@@ -305,9 +305,6 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
         BuildBrowseForOutputDebugFolderCommand();
         BuildMidiServiceUpdateSubscriptionCommand();
-        // The pro-manager device window of another version is cut: device settings open as the
-        // embedded DeviceDetailViewModel page.
-
         NavigateToDeviceDetailCommand = ReactiveCommand.Create<OutputConfig>(NavigateToDeviceDetail);
         ToggleDeviceEnabledCommand = ReactiveCommand.Create<OutputConfig>(ExecuteSaveDeviceConfig);
         NavigateBackFromDeviceDetailCommand = ReactiveCommand.Create(NavigateBackFromDeviceDetail);

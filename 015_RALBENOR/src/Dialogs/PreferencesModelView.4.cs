@@ -576,6 +576,7 @@ namespace RALBENOR.Dialogs
             // disposed view model.
             object disposableDevice = DeviceDetailViewModel;
             DeviceDetailViewModel = null;
+            CloseDevicePage(disposableDevice);
             (disposableDevice as IDisposable)?.Dispose();
         }
 
@@ -583,9 +584,17 @@ namespace RALBENOR.Dialogs
         {
             object disposable = SubDeviceDetailViewModel;
             SubDeviceDetailViewModel = null;
+            CloseDevicePage(disposable);
 
             SubDevicePageTitle = null;
             (disposable as IDisposable)?.Dispose();
+        }
+
+        /// <summary>A page left by Back (not by closing its window) closes its window.</summary>
+        private void CloseDevicePage(object page)
+        {
+            if (page is RalbenorBaseViewModel viewModel)
+                Services.DialogManager.CloseWindow(viewModel);
         }
 
         private void HandleNavigateToSubDevice(DeviceConfigState device, DeviceRuntimeState runtime)

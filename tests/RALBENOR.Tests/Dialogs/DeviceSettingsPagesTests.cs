@@ -15,6 +15,8 @@ using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Controls;
 using RALBENOR.ViewModels.Ralbenor;
 using DORMEREL.Devices.Ralbenor;
+using Melanchall.DryWetMidi.Core;
+using Melanchall.DryWetMidi.Multimedia;
 using Xunit;
 
 namespace RALBENOR.Tests.Dialogs;
@@ -41,7 +43,7 @@ public class DeviceSettingsPagesTests
             CommandExecutor.ExecuteCommand(main.OpenPreferences, tab);
         else
             services.DialogManager.OpenPreferencesAtDevice(device, new DeviceRuntimeState { DeviceId = device.DeviceId, IsConnected = true }, main.OutputService);
-        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var dialog = await ProgramServices.Until(() => owner.OwnedWindows.OfType<PreferencesDialog>().FirstOrDefault());
         return ((PreferencesModelView)dialog.DataContext!, dialog);
     }
 
@@ -74,6 +76,9 @@ public class DeviceSettingsPagesTests
         var (preferences, dialog) = await Open(0, node, hw, node);
         Assert.IsType<RalbenorHwDeviceDialogViewModel>(preferences.DeviceDetailViewModel);
         var page = Assert.IsType<RalbenorOctoSettingsPageViewModel>(preferences.SubDeviceDetailViewModel);
+        // The node's page opens as its window over the HW's.
+        var window = await ProgramServices.Until(() => App.ServiceProvider.GetRequiredService<IDialogService>().ForegroundWindow as RalbenorOctoSettingsPage);
+        Assert.Same(page, window.DataContext);
 
         var octo = new RalbenorOctoDeviceDescription { Ipv4Address = IPAddress.Parse("127.0.0.5") };
         ((RalbenorHwDevice)page.Device).DormerelDevicesMessageHandler([1, .. octo.ToBytes()]);
@@ -115,9 +120,66 @@ public class DeviceSettingsPagesTests
     }
 
     [AvaloniaFact]
-    public async Task App_settings_page_writes_a_changed_setting()
+    public async Task A_found_node_opens_its_settings_window_and_closing_it_goes_back_to_the_list()
+    {
+        var (preferences, dialog) = await Open(PreferencesModelView.DevicesTabIndex);
+        // An Art-Net node as the scan enters it in the patch once the start has settled.
+        var node = new DeviceConfigState { DeviceId = "node-1", DisplayName = "StandNode", Address = "127.0.0.1", Type = DeviceType.DISHOPPER_2DO, Method = OutputMethod.ARTNET_UNICAST };
+        var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().DevicePatchStore;
+        store.SetState(store.Current with { Devices = new(new[] { node }) });
+        var row = await ProgramServices.Until(() => preferences.OutputConfigs.FirstOrDefault(o => o.DeviceId == node.DeviceId));
+
+        CommandExecutor.ExecuteCommand(preferences.NavigateToDeviceDetailCommand, row);
+        var window = await ProgramServices.Until(() => App.ServiceProvider.GetRequiredService<IDialogService>().ForegroundWindow as EspDevice);
+        Assert.Same(preferences.DeviceDetailViewModel, window.DataContext);
+        window.Close();
+        await ProgramServices.Until(() => preferences.DeviceDetailViewModel is null ? preferences : null);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Midi_page_lists_the_stand_in_port_and_the_chosen_port_shows_its_last_event_behind_the_free_tier_lock()
+    {
+        using var keyboard = StandInInputDevices.Plug("Keys");
+        var (preferences, dialog) = await Open(PreferencesModelView.MidiTabIndex);
+        dialog.FindControl<Button>("MidiScanButton")!.Command!.Execute(null);
+        dialog.FindControl<ComboBox>("MidiInputCombo")!.SelectedItem = preferences.MidiService.Inputs.Single(p => p.Name == "Keys");
+
+        keyboard.Play(new ControlChangeEvent(7, 100) { Channel = 1 });
+        await ProgramServices.Until(() => preferences.MidiLastEventId == 7 ? preferences : null);
+        Assert.Equal(("Keys", (byte)100), (App.ServiceProvider.GetRequiredService<IAppSettings>().MidiConfig.SelectedInputName, preferences.MidiLastEventValue));
+        // A Free-tier run: the gate gives no MIDI control, and the page shows the lock.
+        Assert.False(App.ServiceProvider.GetRequiredService<ViewModelServices>().LicenseGate.CanUseMidi);
+        Assert.True(preferences.IsMidiPremiumLocked);
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Audio_page_opens_the_chosen_stand_in_input_whose_levels_show_and_the_led_page_lists_the_bands()
+    {
+        var (preferences, dialog) = await Open(1);
+        var audio = await ProgramServices.Until(() => preferences.AudioControl.AudioInputsList.Contains("Stand-in metronome") ? preferences.AudioControl : null);
+        dialog.FindControl<ComboBox>("AudioInputCombo")!.SelectedIndex = audio.AudioInputsList.IndexOf("Stand-in metronome");
+        await ProgramServices.Until(() => audio.AudioSub + audio.AudioLow + audio.AudioMid + audio.AudioHi > 0 ? audio : null);
+        var main = (MainWindowViewModel)LateBoundServices.MainWindowViewModel!;
+        Assert.Equal(["Sub", "Low", "Mid", "High"], ((LedMappingPageViewModel)main.LedMappingPageViewModel).AudioTriggers!.Select(t => t.Name));
+        dialog.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task App_settings_page_scrolls_to_its_last_section_and_writes_a_changed_setting()
     {
         var (preferences, dialog) = await Open(9);
+        // The page as App.xaml's view locator shows it, in a window lower than the page (headless text
+        // is small): the page scrolls to its last section.
+        var scroll = dialog.FindControl<ScrollViewer>("AdvancedScroll")!;
+        ((ContentControl)scroll.Content!).ContentTemplate = new RALBENOR.Views.ViewLocator();
+        dialog.MinHeight = 0;
+        dialog.Height = 200;
+        await ProgramServices.Until(() => scroll.Extent.Height > scroll.Viewport.Height ? scroll : null);
+        scroll.ScrollToEnd();
+        dialog.UpdateLayout();
+        Assert.Equal(scroll.Extent.Height - scroll.Viewport.Height, scroll.Offset.Y, 1);
         var page = Assert.IsType<AppSettingsViewModel>(preferences.SettingsViewModel);
         page.ShowListOfDevicesAtStartup = !page.ShowListOfDevicesAtStartup;
         Assert.Equal(page.ShowListOfDevicesAtStartup, App.ServiceProvider.GetRequiredService<IAppSettings>().ShowListOfDevicesAtStartup);

@@ -83,7 +83,7 @@ public class PreferencesDialogTests
         // The program's configure-device path (Assistant.OpenConfigureDeviceDialogAsync) calls the
         // dialog manager's device hook, which the main view model sets.
         services.DialogManager.OpenPreferencesAtDevice(esp, runtime, main.OutputService);
-        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var dialog = await ProgramServices.Until(() => owner.OwnedWindows.OfType<PreferencesDialog>().FirstOrDefault());
         var preferences = Assert.IsType<PreferencesModelView>(dialog.DataContext);
         Assert.Equal(PreferencesModelView.DevicesTabIndex, preferences.TabSelectedIndex);
         Assert.IsType<EspDeviceViewModel>(preferences.DeviceDetailViewModel);
