@@ -1,4 +1,6 @@
 using System.Net;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -157,13 +159,21 @@ public class DeviceSettingsPagesTests
     [AvaloniaFact]
     public async Task Audio_page_opens_the_chosen_stand_in_input_whose_levels_show_and_the_led_page_lists_the_bands()
     {
+        // The program's ReactiveUI main thread is Avalonia's (ConstructionSetup): the levels reach the meters there.
+        var scheduler = ReactiveUI.RxApp.MainThreadScheduler;
+        ReactiveUI.RxApp.MainThreadScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance;
+        using var restore = System.Reactive.Disposables.Disposable.Create(() => ReactiveUI.RxApp.MainThreadScheduler = scheduler);
         var (preferences, dialog) = await Open(1);
         var audio = await ProgramServices.Until(() => preferences.AudioControl.AudioInputsList.Contains("Stand-in metronome") ? preferences.AudioControl : null);
         dialog.FindControl<ComboBox>("AudioInputCombo")!.SelectedIndex = audio.AudioInputsList.IndexOf("Stand-in metronome");
         await ProgramServices.Until(() => audio.AudioSub + audio.AudioLow + audio.AudioMid + audio.AudioHi > 0 ? audio : null);
         var main = (MainWindowViewModel)LateBoundServices.MainWindowViewModel!;
         Assert.Equal(["Sub", "Low", "Mid", "High"], ((LedMappingPageViewModel)main.LedMappingPageViewModel).AudioTriggers!.Select(t => t.Name));
-        dialog.Close();
+        dialog.FindControl<ComboBox>("AudioInputCombo")!.SelectedIndex = 0;
+        // Closed again, and the dialog closed as a user does, which saves the preferences: later starts open no input.
+        await ProgramServices.Until(() => audio.AudioConfig.SelectedAudioInputName == RALBENOR.Audio.AudioConfig.NoInputName && !audio.IsActive ? audio : null);
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(dialog.FindControl<RALBENOR.Avalonia.Views.Controls.RalbenorButton>("CloseButton")!)).Invoke();
+        await ProgramServices.Until(() => SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath).AudioConfig.SelectedAudioInputName == RALBENOR.Audio.AudioConfig.NoInputName ? audio : null);
     }
 
     [AvaloniaFact]
