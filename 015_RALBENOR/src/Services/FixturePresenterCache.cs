@@ -127,7 +127,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
     public bool IsFaderSelected(Guid faderId) => selectionState.SelectedFaderIds.Contains(faderId);
 
     /// <summary>The selected pixels of a fixture. See SelectionViewModel.</summary>
-    public IReadOnlySet<ushort> SelectedPixelSubset(Guid fixtureId) => selectionState.GetPixelSubset(fixtureId);
+    public IReadOnlySet<ushort>? SelectedPixelSubset(Guid fixtureId) => selectionState.GetPixelSubset(fixtureId);
 
     public void SelectPixels(IReadOnlyList<PixelRef> pixels, PixelSelectMode mode)
     {

@@ -39,7 +39,6 @@ internal sealed class SelectionViewModel
     private readonly HashSet<Guid> fixtures = [];
     private readonly Dictionary<Guid, Guid> faderOwners = [];
     private readonly Dictionary<Guid, HashSet<ushort>> pixels = [];
-    private static readonly IReadOnlySet<ushort> NoPixels = new HashSet<ushort>();
 
     public IReadOnlyList<Guid> SelectedFixtureIds => fixtureOrder;
 
@@ -47,9 +46,9 @@ internal sealed class SelectionViewModel
 
     public bool IsSelected(Guid fixtureId) => fixtures.Contains(fixtureId);
 
-    /// <summary>The selected pixels of a fixture; empty when none of its pixels is picked.</summary>
-    public IReadOnlySet<ushort> GetPixelSubset(Guid fixtureId) =>
-        pixels.TryGetValue(fixtureId, out HashSet<ushort>? subset) ? subset : NoPixels;
+    /// <summary>The picked pixels of a fixture; null when the whole fixture is selected (none of its pixels picked alone).</summary>
+    public IReadOnlySet<ushort>? GetPixelSubset(Guid fixtureId) =>
+        pixels.TryGetValue(fixtureId, out HashSet<ushort>? subset) ? subset : null;
 
     /// <summary>Appends the fixtures not selected yet, keeping the given order.</summary>
     public ShowSelectionChange Add(IReadOnlyList<Guid> fixtureIds)

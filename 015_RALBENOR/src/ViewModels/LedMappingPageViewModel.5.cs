@@ -383,7 +383,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                     arranger = new PathArrangementViewModel(Services, PathType.Line);
                     break;
                 case RALBENOR.Models.Enums.ArrangeAsOptions.Ellipse:
-                    arranger = new PathArrangementViewModel(Services, PathType.Ellipse);
+                    arranger = new PathArrangementViewModel(Services, PathType.Circle);
                     break;
                 case RALBENOR.Models.Enums.ArrangeAsOptions.Grid:
                     arranger = new PathArrangementViewModel(Services, PathType.Grid);
@@ -425,7 +425,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         }
     }
 
-    public ICommand ApplyArrangementCommand => _applyArrangementCommand;
+    public ICommand ApplyArrangementCommand => _arrangeLedsCommand;
 
     public ICommand ApplyNoneArrangementCommand => _applyNoneArrangementCommand;
 

@@ -240,7 +240,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   {
     // Merges the fixture manager groups with the LED mapping groups. When the LED page or its list
     // is missing, it adds nothing. Distinct removes a group that appears in both.
-    return FixtureManagerGroups.Concat(LedMappingPageViewModel?.FixtureLogicalGroupsWithPoints?.Select(fg => (IFixturesLogicalGroupViewModel)fg) ?? Array.Empty<IFixturesLogicalGroupViewModel>()).Distinct();
+    return FixtureManagerGroups.Concat(LedMappingPageViewModel?.FixtureLogicalGroupsWithPoints?.Select(fg => fg.Group) ?? Array.Empty<IFixturesLogicalGroupViewModel>()).Distinct();
   }
 
   /// <summary>

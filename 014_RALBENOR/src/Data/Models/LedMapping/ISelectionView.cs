@@ -17,5 +17,5 @@ public interface ISelectionView
     /// <summary>
     /// Subset of pixel indices for one fixture; ushort indices cap a fixture at 65,536 pixels.
     /// </summary>
-    IReadOnlySet<ushort> SelectedPixelSubset(Guid fixtureId);
+    IReadOnlySet<ushort>? SelectedPixelSubset(Guid fixtureId);
 }
