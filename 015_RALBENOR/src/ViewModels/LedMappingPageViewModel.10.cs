@@ -264,7 +264,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             await Task.CompletedTask;
 
             ApplyLedMappingUpdatesToUi(BuildLedMappingUpdatesFromActiveCanvas());
-            // ActiveCanvas is assigned only after the updates are applied.
+            // ActiveCanvas is assigned only after the updates are applied; the canvases' active
+            // flags follow it, as ActivateCanvasAsync keeps them (the scene switch and the tab
+            // bar read them).
+            if (ActiveCanvas is { } previous) previous.IsActive = false;
+            canvasVm.IsActive = true;
             ActiveCanvas = canvasVm;
         });
     }
