@@ -351,8 +351,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             return;
 
         // Fire and forget: failures are caught and logged inside the async method, so nothing
-        // reaches the caller.
-        _ = MutateLedMappingCanvasAndRenderAsync(canvasVm, newName);
+        // reaches the caller. The rename is one undoable step that names the canvas on the page
+        // and in the show (the show's mutation alone left the tab's name as it was).
+        _ = RenameCanvasAsync(canvasVm, newName);
     }
 
     public void CancelCanvasRename(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel? canvas)
