@@ -1,13 +1,23 @@
+using Avalonia.Automation;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
+using RALBENOR.Pages;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using RALBENOR.ViewModels.Show;
+using ReactiveUI;
+using Splat;
 using Xunit;
 
 namespace RALBENOR.Tests;
@@ -38,6 +48,22 @@ public class LedMappingPageTests
         await Settle(() => page.ActiveCanvas is not null);
         return (main, page, App.ServiceProvider.GetRequiredService<IConfigurationStore>());
     }
+
+    /// <summary>The LED page shown in the main window's place over the program's view model, with the first show opened as the window opens it.</summary>
+    private static async Task<(MainWindowViewModel Main, LedMappingPageViewModel Page, LedMappingPage View, IConfigurationStore Store)> ShowPage()
+    {
+        // The program's app builder step (UseReactiveUI) that lets a ReactiveUserControl page activate.
+        Locator.CurrentMutable.RegisterConstant(new AvaloniaActivationForViewFetcher(), typeof(IActivationForViewFetcher));
+        var main = ProgramServices.OpenMain();
+        var page = Assert.IsType<LedMappingPageViewModel>(main.LedMappingPageViewModel);
+        var view = new LedMappingPage { DataContext = page };
+        ProgramServices.OpenFirstShow(main, new Window { Width = 1200, Height = 800, Content = view });
+        await Settle(() => page.ActiveCanvas is not null && page.SceneParameters.Length > 0);
+        return (main, page, view, App.ServiceProvider.GetRequiredService<IConfigurationStore>());
+    }
+
+    private static IEnumerable<T> Find<T>(ILogical root, string automationId) where T : Control =>
+        root.GetLogicalDescendants().OfType<T>().Where(c => AutomationProperties.GetAutomationId(c) == automationId);
 
     /// <summary>The page shows the show's canvases, each once, in the show's order.</summary>
     private static void AssertInStep(LedMappingPageViewModel page, IConfigurationStore store) =>
@@ -145,5 +171,97 @@ public class LedMappingPageTests
         page.UndoCommand.Execute(null);
         await Settle(() => Math.Abs(InShow(0).X - 0.6) < 1e-5);
         Assert.Equal(0.6, InShow(0).X, 5);
+    }
+
+    [AvaloniaFact]
+    public async Task AStripAddedAndItsGroupMapped_IsLaidOutByEachArrangerTheListOffers()
+    {
+        var (main, page, _, store) = await ShowPage();
+        CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
+        await Settle(() => main.IsInEditMode);
+        new RALBENOR.Dialogs.LedStripDialogViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(), page) { PixelCount = 4, GroupName = "Strip A" }
+            .AddStipeCommand.Execute(null);
+        await Settle(() => main.FixtureManagerGroups.Count == 1);
+        // The window activates the page when its tab shows; the strip's group is then listed.
+        page.OnPageActivated();
+        var pixels = page.LedPixelStore;
+
+        // Picking the group selects all its pixels; mapping places them on the stage.
+        page.SelectGroupCommand.Execute(Assert.Single(page.FixtureLogicalGroupsWithPoints));
+        await Settle(() => page.IsMapUnmapEnabled);
+        Assert.Equal(4, page.SelectedPixelCount);
+        page.MapUnmapSelectedPointsCommand.Execute(null);
+        await Settle(() => pixels.Pixels[0].IsVisible);
+
+        // Each path arranger spreads the four pixels, in the show too (the stage's size as its binding hands it on).
+        page.CanvasBounds = new global::Avalonia.Rect(0, 0, 800, 600);
+        int Places() => store.Current.RigLayout.FixtureMappings.SelectMany(m => m.LedPoints)
+            .Select(p => (Math.Round(p.HorizontalRelativeCenter, 3), Math.Round(p.VerticalRelativeCenter, 3))).Distinct().Count();
+        foreach (var option in page.ArrangeAsOptions.Where(o => o.InitialValue != RALBENOR.Models.Enums.ArrangeAsOptions.None))
+        {
+            page.SelectedArrangeAsOption = option;
+            Assert.IsType<PathArrangementViewModel>(page.ArrangerViewModel);
+            await Settle(() => Places() == 4 && pixels.Pixels[0].X != 0.5f);
+            Assert.Equal(4, Places());
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task CanvasTabs_SelectTheCanvas_AndRenameItThroughTheTabsBox_AnEmptyNameKeepingTheOld()
+    {
+        var (_, page, view, store) = await ShowPage();
+        page.AddCanvasCommand.Execute(null);
+        await Settle(() => page.Canvases.Count == 2 && page.ActiveCanvas == page.Canvases[1]);
+
+        // One tab per canvas (the stage holds the only tab bar); a click on the first selects it.
+        var tabs = Find<Button>(view, "Led.CanvasTab.Open").ToList();
+        Assert.Equal(2, tabs.Count);
+        ControlAutomationPeer.CreatePeerForElement(tabs[0]).GetProvider<IInvokeProvider>()!.Invoke();
+        await Settle(() => page.ActiveCanvas == page.Canvases[0]);
+        Assert.True(page.Canvases[0].IsActive);
+        Assert.False(page.Canvases[1].IsActive);
+
+        async Task Rename(string text)
+        {
+            page.RenameCanvasCommand.Execute(page.Canvases[0]);
+            await Settle(() => Find<TextBox>(view, "Led.CanvasTab.EditBox").Any(b => b.IsVisible && b.IsFocused));
+            var box = Find<TextBox>(view, "Led.CanvasTab.EditBox").Single(b => b.IsVisible);
+            box.Text = text;
+            box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            await Settle(() => !page.Canvases[0].IsRenaming && store.Current.ActiveCanvases[0].Name == page.Canvases[0].Name);
+        }
+        await Rename("Stage Left");
+        Assert.Equal("Stage Left", page.Canvases[0].Name);
+        Assert.Equal("Stage Left", store.Current.ActiveCanvases[0].Name);
+        await Rename("  ");
+        Assert.Equal("Stage Left", page.Canvases[0].Name);
+        Assert.Equal("Stage Left", store.Current.ActiveCanvases[0].Name);
+    }
+
+    [AvaloniaFact]
+    public async Task ASceneFromTheLibrary_ShowsItsKnobs_AndUndoNamesAndRestoresTheKnobDragged()
+    {
+        var (_, page, view, store) = await ShowPage();
+        var commands = App.ServiceProvider.GetRequiredService<RALBENOR.Commands.Core.ICommandManager>();
+        // Another scene and back: each lands on the canvas in the show, and the knobs are the chosen scene's.
+        foreach (var tile in new[] { page.DefaultScenes[1], page.DefaultScenes[0] })
+        {
+            tile.SelectCommand.Execute(null);
+            await Settle(() => store.Current.ActiveCanvases[0].SelectedContentName == tile.SceneDescription.Name);
+        }
+        await Settle(() => page.SceneParameters.Any(k => k.Value!.Name.InitialValue == "Thickness"));
+        // Showing the knobs' sliders changes no knob.
+        Assert.Null(commands.UndoDescription);
+
+        var thickness = page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Thickness").Value!;
+        var before = thickness.Value;
+        var slider = view.GetLogicalDescendants().OfType<Slider>().Single(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k && k.Value == thickness);
+        slider.Value = 100;
+        await Settle(() => commands.UndoDescription is not null);
+        Assert.Equal("Change Thickness", commands.UndoDescription);
+
+        page.UndoCommand.Execute(null);
+        await Settle(() => Equals(page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Thickness").Value!.Value, before));
+        Assert.Equal(before, page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Thickness").Value!.Value);
     }
 }
