@@ -49,6 +49,9 @@ public class LedMappingPageTests
         return (main, page, App.ServiceProvider.GetRequiredService<IConfigurationStore>());
     }
 
+    /// <summary>The window the LED page is shown in; each test closes it.</summary>
+    private static Window? shown;
+
     /// <summary>The LED page shown in the main window's place over the program's view model, with the first show opened as the window opens it.</summary>
     private static async Task<(MainWindowViewModel Main, LedMappingPageViewModel Page, LedMappingPage View, IConfigurationStore Store)> ShowPage()
     {
@@ -58,6 +61,7 @@ public class LedMappingPageTests
         var page = Assert.IsType<LedMappingPageViewModel>(main.LedMappingPageViewModel);
         var view = new LedMappingPage { DataContext = page };
         ProgramServices.OpenFirstShow(main, new Window { Width = 1200, Height = 800, Content = view });
+        shown = (Window)view.Parent!;
         await Settle(() => page.ActiveCanvas is not null && page.SceneParameters.Length > 0);
         return (main, page, view, App.ServiceProvider.GetRequiredService<IConfigurationStore>());
     }
@@ -204,6 +208,7 @@ public class LedMappingPageTests
             await Settle(() => Places() == 4 && pixels.Pixels[0].X != 0.5f);
             Assert.Equal(4, Places());
         }
+        shown!.Close();
     }
 
     [AvaloniaFact]
@@ -236,6 +241,7 @@ public class LedMappingPageTests
         await Rename("  ");
         Assert.Equal("Stage Left", page.Canvases[0].Name);
         Assert.Equal("Stage Left", store.Current.ActiveCanvases[0].Name);
+        shown!.Close();
     }
 
     [AvaloniaFact]
@@ -263,5 +269,6 @@ public class LedMappingPageTests
         page.UndoCommand.Execute(null);
         await Settle(() => Equals(page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Thickness").Value!.Value, before));
         Assert.Equal(before, page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Thickness").Value!.Value);
+        shown!.Close();
     }
 }
