@@ -263,12 +263,17 @@ public class LedMappingPageTests
         var before = thickness.Value;
         var slider = view.GetLogicalDescendants().OfType<Slider>().Single(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k && k.Value == thickness);
         slider.Value = 100;
-        await Settle(() => commands.UndoDescription is not null);
+        object? Stored() => store.Current.ActiveCanvases[0].ContentStates.Single(c => c.Name == page.SelectedScene!.Name)
+            .Parameters.Single(p => p.Name == "Thickness").Value;
+        // The drag is one undo step under the knob's name, and the show holds the dragged value.
+        await Settle(() => commands.UndoDescription is not null && !Equals(Stored(), before));
         Assert.Equal("Change Thickness", commands.UndoDescription);
+        Assert.NotEqual(before, Stored());
 
         page.UndoCommand.Execute(null);
-        await Settle(() => Equals(page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Thickness").Value!.Value, before));
+        await Settle(() => Equals(Stored(), before));
         Assert.Equal(before, page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Thickness").Value!.Value);
+        Assert.Equal(before, Stored());
         shown!.Close();
     }
 }

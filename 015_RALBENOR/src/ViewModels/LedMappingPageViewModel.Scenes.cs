@@ -88,10 +88,22 @@ public sealed partial class LedMappingPageViewModel
         // command. The dirty state is still refreshed.
         if (!_commandOrchestrator.ShouldSuppressCommandCreation && !Equals(oldValue, newValue))
         {
-            var command = new SceneParameterChangeCommand(knob, knob.Name.Translation, oldValue, newValue);
+            var command = new SceneParameterChangeCommand(knob, knob.Name.Translation, oldValue, newValue, ApplyKnobValue);
             await _commandOrchestrator.ExecuteAsync(command, default);
         }
 
         RefreshSceneDirtyState();
+    }
+
+    /// <summary>
+    /// A knob edit, or its undo or redo, lands on the knob of that name the page shows now and in
+    /// the show at once: every change of the command history rebuilds the knobs from the show, so
+    /// the show has to hold the value first (the edit's knob may be one a rebuild has replaced).
+    /// </summary>
+    private void ApplyKnobValue(SceneKnobViewModel knob, object? value)
+    {
+        var shown = sceneKnobs.FirstOrDefault(k => k?.Knob.Name == knob.Knob.Name) ?? knob;
+        shown.Value = value;
+        PropagateSelectedCanvasToStore();
     }
 }

@@ -17,33 +17,49 @@ public class SceneParameterChangeCommand : ISceneParameterCommand
     private readonly object? oldValue;
     private readonly object? newValue;
 
+    /// <summary>
+    /// Where the owner puts a value (the knob it shows now, and the show); without it the knob
+    /// takes the value itself.
+    /// </summary>
+    private readonly Action<SceneKnobViewModel, object?>? apply;
+
     public string Description { get; }
 
     public SceneParameterChangeCommand(
         SceneKnobViewModel parameter,
         string parameterName,
         object? oldValue,
-        object? newValue)
+        object? newValue,
+        Action<SceneKnobViewModel, object?>? apply = null)
     {
         this.parameter = parameter ?? throw new ArgumentNullException(nameof(parameter));
         this.oldValue = oldValue;
         this.newValue = newValue;
-        // The name only feeds the description; the knob itself is the only target.
+        this.apply = apply;
+        // The name only feeds the description.
         this.Description = $"Change {parameterName}";
     }
 
     public Task ExecuteAsync(CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        parameter.Value = newValue;
+        Apply(newValue);
         return Task.CompletedTask;
     }
 
     public Task UndoAsync(CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
-        parameter.Value = oldValue;
+        Apply(oldValue);
         return Task.CompletedTask;
+    }
+
+    private void Apply(object? value)
+    {
+        if (apply is null)
+            parameter.Value = value;
+        else
+            apply(parameter, value);
     }
 
     /// <summary>
