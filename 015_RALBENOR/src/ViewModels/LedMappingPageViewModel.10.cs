@@ -264,7 +264,11 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             await Task.CompletedTask;
 
             ApplyLedMappingUpdatesToUi(BuildLedMappingUpdatesFromActiveCanvas());
-            // ActiveCanvas is assigned only after the updates are applied.
+            // ActiveCanvas is assigned only after the updates are applied; the canvases' active
+            // flags follow it, as ActivateCanvasAsync keeps them (the scene switch and the tab
+            // bar read them).
+            if (ActiveCanvas is { } previous) previous.IsActive = false;
+            canvasVm.IsActive = true;
             ActiveCanvas = canvasVm;
         });
     }
@@ -347,8 +351,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             return;
 
         // Fire and forget: failures are caught and logged inside the async method, so nothing
-        // reaches the caller.
-        _ = MutateLedMappingCanvasAndRenderAsync(canvasVm, newName);
+        // reaches the caller. The rename is one undoable step that names the canvas on the page
+        // and in the show (the show's mutation alone left the tab's name as it was).
+        _ = RenameCanvasAsync(canvasVm, newName);
     }
 
     public void CancelCanvasRename(RALBENOR.ViewModels.Controls.LedMapping.ICanvasViewModel? canvas)
