@@ -156,6 +156,35 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Enter in a naming box commits the typed name (a new group's, a bank's or a program's being
+    /// renamed); Escape leaves the name as it was. A group's empty name falls back as its panel says.
+    /// </summary>
+    private void OnRenameBoxKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (sender is not TextBox box || e.Key is not (Key.Enter or Key.Escape))
+            return;
+        e.Handled = true;
+        var commit = e.Key == Key.Enter;
+        switch (box.DataContext)
+        {
+            case RALBENOR.ViewModels.Show.FixturesLogicalGroupViewModel group when commit:
+                group.CommitRenameCommand.Execute(box.Text ?? string.Empty).Subscribe();
+                break;
+            case RALBENOR.ViewModels.Show.FixturesLogicalGroupViewModel group:
+                group.CancelNamingCommand.Execute().Subscribe();
+                break;
+            case RALBENOR.ViewModels.Show.IBankViewModel bank:
+                if (commit) bank.RenameCommand.Execute(box.Text);
+                bank.IsRenaming = false;
+                break;
+            case RALBENOR.ViewModels.Show.IProgramViewModel program:
+                if (commit) program.RenameCommand.Execute(box.Text);
+                program.IsRenaming = false;
+                break;
+        }
+    }
+
+    /// <summary>
     /// Mac keyboards have no forward Delete key; there Backspace runs the Delete shortcuts first,
     /// so the ones bound to Delete only (such as removing automation) are reachable.
     /// </summary>

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -503,6 +504,9 @@ public partial class MainWindow : Window
         _enable = this.FindControl<RalbenorToggle>("SliderIsLocked");
         App.Logger.LogInfo($"_enable: {_enable}");
         _invert = this.FindControl<RalbenorToggle>("SliderInvert");
+        // The view model follows the lock and invert toggles and sets them from the selected fader.
+        _toggles.Add(ViewModels.ToggleInstance.IsLocked, _enable!);
+        _toggles.Add(ViewModels.ToggleInstance.Invert, _invert!);
         _artNetDmxReceivePage = this.FindControl<ArtNetDmxReceivePage>("ArtNetDmxReceivePage");
         App.Logger.LogInfo($"_artNetDmxReceivePage: {_artNetDmxReceivePage}");
 
@@ -524,6 +528,10 @@ public partial class MainWindow : Window
 
         AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs"), AnalyticsEvents.AttributeTabSelected, "attribute_manager");
         AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AutomationTabs"), AnalyticsEvents.AutomationTabSelected, "automation");
+        // Palette tiles and attribute rows are built in code.
+        this.FindControl<ItemsControl>("PaletteTiles")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePaletteTile(), true);
+        foreach (var name in new[] { "IntensityAttributes", "BeamAttributes", "GoboAttributes" })
+            this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAttributeRangeRow(), true);
         InitializeControlBindings();
     }
 }

@@ -16,9 +16,23 @@ internal static class ProgramServices
         // App's first step: service locators, the seeded fixture library, the core services.
         EarlyStartup.Bootstrap(App.ServiceProvider);
         var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
-            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
+            new Dictionary<ToggleInstance, RalbenorToggle> { [ToggleInstance.IsLocked] = new(), [ToggleInstance.Invert] = new() }, new(), new());
         LateBoundServices.MainWindowViewModel = main;
         return main;
+    }
+
+    /// <summary>The program's main window over its services, with its view model and the first listed show opened.</summary>
+    public static async Task<MainWindow> OpenWindow()
+    {
+        Velopack.VelopackApp.Build().Run();
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        EarlyStartup.Bootstrap(App.ServiceProvider);
+        // The app builder's UseReactiveUI step, which lets the window's ReactiveUserControl pages activate.
+        Splat.Locator.CurrentMutable.Register(() => new global::Avalonia.ReactiveUI.AvaloniaActivationForViewFetcher(), typeof(ReactiveUI.IActivationForViewFetcher));
+        var window = new MainWindow { Width = 1400, Height = 900 };
+        await window.CreateViewModelAsync();
+        OpenFirstShow(window.ViewModel, window);
+        return window;
     }
 
     /// <summary>The first listed show opened as the window opens it; the window is the frame clock of the UI tick service the bank view models follow the show state by.</summary>

@@ -26,7 +26,7 @@ public class ServiceRegistrationTests
         ServiceProviderAccessor.Provider = ServiceRegistration.Build(overrides: s => registered = s.ToList());
         EarlyStartup.Bootstrap(App.ServiceProvider);
         var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
-            new Dictionary<ToggleInstance, RalbenorToggle>(), new(), new());
+            new Dictionary<ToggleInstance, RalbenorToggle> { [ToggleInstance.IsLocked] = new(), [ToggleInstance.Invert] = new() }, new(), new());
         LateBoundServices.MainWindowViewModel = main;
         return (main, registered);
     }

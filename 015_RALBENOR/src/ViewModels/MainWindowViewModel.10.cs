@@ -44,10 +44,13 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 	public async Task Undo()
 	{
 		await _commandManager.UndoAsync();
+		// The fader state stream refreshes bindings only; the undone values are read back here.
+		RefreshFadersFromShowState();
 	}
 
 	public async Task Redo()
 	{
 		await _commandManager.RedoAsync();
+		RefreshFadersFromShowState();
 	}
 }

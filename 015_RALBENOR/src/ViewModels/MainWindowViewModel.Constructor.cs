@@ -254,8 +254,8 @@ public partial class MainWindowViewModel
         new OutputDisplayRefresher(_uiTickService, services.ShowManager, this, () => services.MergeService,
             () => services.MergeInitializationService.LedMergeEngineProvider?.Invoke(), _visibleFaderTracker, services.LedPixelStore)
             .AddToCompositeDisposable(Disposables);
-        // The default speed slot, as dc sets it.
-        OscillationSpeedIndex = 7;
+        // The lock and invert toggles, and the default speed slot.
+        dc();
         _isInitialised = true;
     }
 

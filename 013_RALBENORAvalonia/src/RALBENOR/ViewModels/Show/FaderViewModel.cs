@@ -364,8 +364,8 @@ namespace RALBENOR.ViewModels.Show
     /// <summary>Pushes display + source in one shot and raises the redraw event once.</summary>
     public void ApplyRenderState(double displayValue, SourceType activeSource)
     {
-        // Fields are written directly, without property notifications. Listeners repaint once on
-        // RenderStateApplied instead of once per property.
+        // Fields are written directly; listeners repaint once on RenderStateApplied instead of once
+        // per property, and the bound readout once on DisplayText.
         bool valueChanged = !RALBENOR.Utils.Utils.Equals4DigitPrecision(DisplayValue, displayValue);
         bool sourceChanged = _activeSource != activeSource;
         if (!valueChanged && !sourceChanged)
@@ -375,6 +375,8 @@ namespace RALBENOR.ViewModels.Show
         if (sourceChanged)
             _activeSource = activeSource;
         RenderStateApplied?.Invoke();
+        if (valueChanged)
+            this.RaisePropertyChanged(nameof(DisplayText));
     }
 
     private double _dragValue;
