@@ -198,10 +198,10 @@ namespace RALBENOR.ViewModels
 					});
 				}
 				// Fixture presenters are only touched when the selection anchor is a fixture and
-				// not a fader's presenter. Otherwise, locking a fader group would also lock every
+				// not a fader. Otherwise, locking a fader group would also lock every
 				// selected fixture.
 				if (_fixtureSelection.Anchor.HasValue
-					&& !loadedShow.Faders.Any((IFaderViewModel x) => owners.GetValueOrDefault(x) == _fixtureSelection.Anchor))
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Id == _fixtureSelection.Anchor))
 				{
 					_fixturePresenterCache?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
 					{
@@ -228,7 +228,7 @@ namespace RALBENOR.ViewModels
 				// Same anchor rule as locking: fixtures are inverted only when the anchor does not
 				// belong to a fader.
 				if (_fixtureSelection.Anchor.HasValue
-					&& !loadedShow.Faders.Any((IFaderViewModel x) => owners.GetValueOrDefault(x) == _fixtureSelection.Anchor))
+					&& !loadedShow.Faders.Any((IFaderViewModel x) => x.Id == _fixtureSelection.Anchor))
 				{
 					_fixturePresenterCache?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
 					{
