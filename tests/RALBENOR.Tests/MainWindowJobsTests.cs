@@ -190,4 +190,5 @@ public class MainWindowJobsTests
         Assert.Equal(2, banks.Banks.Count);
         window.Close();
     }
+
 }
