@@ -21,29 +21,6 @@ internal static class ProgramServices
         return main;
     }
 
-    /// <summary>The program's main window over its services, with its view model and the first listed show opened.</summary>
-    public static async Task<MainWindow> OpenWindow()
-    {
-        Velopack.VelopackApp.Build().Run();
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
-        EarlyStartup.Bootstrap(App.ServiceProvider);
-        // The app builder's UseReactiveUI step, which lets the window's ReactiveUserControl pages activate
-        Splat.Locator.CurrentMutable.Register(() => new global::Avalonia.ReactiveUI.AvaloniaActivationForViewFetcher(), typeof(ReactiveUI.IActivationForViewFetcher));
-        // and runs the view models' main-thread work on the window's dispatcher (the knobs are touched there).
-        var previous = ReactiveUI.RxApp.MainThreadScheduler;
-        ReactiveUI.RxApp.MainThreadScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance;
-        var window = new MainWindow { Width = 1400, Height = 900 };
-        await window.CreateViewModelAsync();
-        // Closed, the window's view model ends its subscriptions, as the program's shutdown ends them.
-        window.Closed += (_, _) =>
-        {
-            window.ViewModel.Dispose();
-            ReactiveUI.RxApp.MainThreadScheduler = previous;
-        };
-        OpenFirstShow(window.ViewModel, window);
-        return window;
-    }
-
     /// <summary>The first listed show opened as the window opens it; the window is the frame clock of the UI tick service the bank view models follow the show state by.</summary>
     public static void OpenFirstShow(MainWindowViewModel main, global::Avalonia.Controls.Window window)
     {
