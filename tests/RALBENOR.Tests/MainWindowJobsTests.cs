@@ -1,0 +1,87 @@
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models.Patch;
+using RALBENOR.Data.Services;
+using RALBENOR.Mutations;
+using RALBENOR.Services;
+using RALBENOR.Utils;
+using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Show;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+/// <summary>The faders page's jobs over the main window's view model, as its fixture panels and toggles reach them.</summary>
+[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
+public class MainWindowJobsTests
+{
+    private static Window window = null!;
+
+    private static void Frame()
+    {
+        for (var i = 0; i < 3; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The main view model with the first show open and two dimmers patched at channels 1 and 2, none selected.</summary>
+    private static async Task<(MainWindowViewModel Main, IFaderViewModel[] Faders)> OpenWithTwoDimmers()
+    {
+        var main = ProgramServices.OpenMain();
+        window = new Window { Width = 400, Height = 300 };
+        ProgramServices.OpenFirstShow(main, window);
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        for (var n = 1; n <= 2; n++)
+            await fixtures.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = $"Dimmer {n}", Universe = 1, StartChannel = (ushort)n, ChannelCount = 1,
+                Source = FixtureSource.Manual, Channels = [new ChannelRecord(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer })] }, n, global::Avalonia.Media.Colors.White);
+        fixtures.ApplyFixtureSelection([]);
+        Frame();
+        return (main, fixtures.UniverseFixtures.OrderBy(f => f.FixtureName).Select(f => f.Faders[0]).ToArray());
+    }
+
+    [AvaloniaFact]
+    public async Task AFaderDraggedInEditMode_SetsTheShowsValue_AndUndoPutsTheFaderBack()
+    {
+        var (main, faders) = await OpenWithTwoDimmers();
+        CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
+        Frame();
+        // A drag as the window records it: one gesture around the slider's writes.
+        var undoable = App.ServiceProvider.GetRequiredService<IUndoableDispatch>();
+        undoable.BeginGesture();
+        faders[1].UserValue = 120;
+        faders[1].UserValue = 255;
+        undoable.EndGesture();
+        Frame();
+        var store = App.ServiceProvider.GetRequiredService<IConfigurationStore>();
+        Assert.Equal(255, store.Current.ActiveFaders.Single(f => f.Id == faders[1].Id).Value);
+        await main.Undo();
+        Frame();
+        Assert.Equal(0, store.Current.ActiveFaders.Single(f => f.Id == faders[1].Id).Value);
+        Assert.Equal(0, faders[1].UserValue);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task LockAndInvertToggles_ActOnTheFadersOfTheFixtureSelectedByItsHeader()
+    {
+        var (main, faders) = await OpenWithTwoDimmers();
+        // The header's click goes to the selection.
+        var first = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single(p => p.FixtureName == "Dimmer 1");
+        App.ServiceProvider.GetRequiredService<IFixtureSelection>().Click(first.FixtureId, SelectGesture.Plain);
+        Frame();
+        foreach (var toggle in new[] { ToggleInstance.IsLocked, ToggleInstance.Invert })
+            ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(main.Toggles[toggle])).Toggle();
+        Frame();
+        Assert.Equal((true, true, false, false), (faders[0].IsLocked, faders[0].Inverted, faders[1].IsLocked, faders[1].Inverted));
+        window.Close();
+    }
+}
