@@ -142,7 +142,7 @@ namespace RALBENOR.Avalonia
                 (o, v) => o.Step = v,
                 unsetValue: 1d);
         
-        private double _step;
+        private double _step = 1d;
 
         public double Step
         {

@@ -241,7 +241,7 @@ public class ControlsTests
     [AvaloniaFact]
     public void Knob_VerticalDragAndArrowKeysChangeTheValueInSteps()
     {
-        var knob = new RalbenorKnob { Width = 60, Height = 60, Minimum = 0, Maximum = 100, Value = 50, Step = 1 };
+        var knob = new RalbenorKnob { Width = 60, Height = 60, Minimum = 0, Maximum = 100, Value = 50 }; // Step left at its default, as the main window's knobs leave it
         var reported = new List<double>();
         knob.UserValueChanged += reported.Add;
         var window = Show(knob);
