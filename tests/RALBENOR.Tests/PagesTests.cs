@@ -203,6 +203,9 @@ public class FixturesPageTests
         browser.SelectedNode = Pick(FixturesControlDisplayMode.Lights, n => n.Name.Contains("RGB", StringComparison.OrdinalIgnoreCase));
         var mode = Pick(FixturesControlDisplayMode.Modes, _ => true);
         var record = FixturesViewModel.GetFixtureFromCache(mode.Id)!.Record with { Id = Guid.NewGuid() };
+        // The shipped library's 8-bit channels keep their own type (a fine byte is no intensity, so
+        // the master would pass it by).
+        Assert.DoesNotContain(record.Channels, c => c.Metadata.Function.IsFineVariant());
         await fixtures.AddFinalFixtureAsync(record, 9, global::Avalonia.Media.Colors.Red);
         Frame();
 
@@ -212,7 +215,9 @@ public class FixturesPageTests
         {
             Assert.Equal(record.Id, store.GetFixtureAtAddress(1, 9)?.Id);
             var presenter = Assert.Single(fixtures.UniverseFixtures);
-            Assert.Equal(Enumerable.Range(9, record.ChannelCount), presenter.Faders.Select(f => f.DmxAddress));
+            // One fader a channel, and the virtual dimmer's (no address) of an RGB fixture with no dimmer.
+            Assert.True(record.HasVirtualDimmer);
+            Assert.Equal(Enumerable.Range(9, record.ChannelCount).Append(-1), presenter.Faders.Select(f => f.DmxAddress));
             Assert.All(fixtures.Mappings.Skip(8).Take(record.ChannelCount + 1), (m, i) => Assert.Equal(i < record.ChannelCount ? record.Id : null, m.MappedFixtureId));
             Dispatcher.UIThread.RunJobs();
             var span = Assert.Single(overlay.CurrentSpans);
