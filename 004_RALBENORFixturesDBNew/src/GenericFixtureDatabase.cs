@@ -87,6 +87,9 @@ namespace RALBENOR.Fixtures.DBNew
                             AttribId = i + 1,
                             Type = types[channels[i].Type],
                             Default = 0,
+                            // 8-bit channels: neither byte of a 16-bit pair is set.
+                            LowByte = -1,
+                            HighByte = -1,
                             Presets = new List<Preset>()
                         };
 
