@@ -212,7 +212,7 @@ public class LedMappingPageTests
     }
 
     [AvaloniaFact]
-    public async Task CanvasTabs_SelectTheCanvas_AndRenameItThroughTheTabsBox_AnEmptyNameKeepingTheOld()
+    public async Task CanvasTabs_SelectTheCanvas_AndRenameItThroughTheTabsBox_AnEmptyNameKeepingTheOld_AndASaveKeepsIt()
     {
         var (_, page, view, store) = await ShowPage();
         page.AddCanvasCommand.Execute(null);
@@ -228,19 +228,23 @@ public class LedMappingPageTests
 
         async Task Rename(string text)
         {
-            page.RenameCanvasCommand.Execute(page.Canvases[0]);
+            page.RenameCanvasCommand.Execute(page.Canvases[1]);
             await Settle(() => Find<TextBox>(view, "Led.CanvasTab.EditBox").Any(b => b.IsVisible && b.IsFocused));
             var box = Find<TextBox>(view, "Led.CanvasTab.EditBox").Single(b => b.IsVisible);
             box.Text = text;
             box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
-            await Settle(() => !page.Canvases[0].IsRenaming && store.Current.ActiveCanvases[0].Name == page.Canvases[0].Name);
+            await Settle(() => !page.Canvases[1].IsRenaming && store.Current.ActiveCanvases[1].Name == page.Canvases[1].Name);
         }
         await Rename("Stage Left");
-        Assert.Equal("Stage Left", page.Canvases[0].Name);
-        Assert.Equal("Stage Left", store.Current.ActiveCanvases[0].Name);
+        Assert.Equal("Stage Left", page.Canvases[1].Name);
+        Assert.Equal("Stage Left", store.Current.ActiveCanvases[1].Name);
         await Rename("  ");
-        Assert.Equal("Stage Left", page.Canvases[0].Name);
-        Assert.Equal("Stage Left", store.Current.ActiveCanvases[0].Name);
+        Assert.Equal("Stage Left", page.Canvases[1].Name);
+        Assert.Equal("Stage Left", store.Current.ActiveCanvases[1].Name);
+
+        // The first save after the canvas was added (Ctrl+S) keeps its new name in the show.
+        await App.ServiceProvider.GetRequiredService<RALBENOR.Data.Services.IModeService>().SaveAsync();
+        Assert.Equal("Stage Left", store.Committed.ActiveCanvases[1].Name);
         shown!.Close();
     }
 
