@@ -114,6 +114,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, RAL
             _renderingController.SetCanvasPlaybackMode(canvas.RenderCanvasId, RALBENOR.Rendering.Models.PlaybackMode.ManualPlay);
             UpdatePlayPause(true);
         }
+        // A scene applied to the active canvas before its render canvas was made found no source
+        // to take its knobs from; they are taken now.
+        if (canvas.IsActive)
+            ReloadSceneParameters(SceneDescription);
 
         this.RaisePropertyChanged(nameof(CanAddCanvas));
         this.RaisePropertyChanged(nameof(CanRemoveCanvas));
