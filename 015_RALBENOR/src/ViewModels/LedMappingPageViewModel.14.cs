@@ -261,6 +261,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             // the tree does not hold. As on every system but macOS, decode errors surface at load.
             VideoSceneDescription scene = new VideoSceneDescription(file);
             AddOrReplaceVideoScene(scene);
+            // The added video is the active canvas's scene now, in the show too (as a tile's pick).
+            PropagateCanvasToStore();
             added++;
             // The size is used only for analytics. If reading it fails, it is reported as 0
             // instead of stopping the import.
