@@ -242,8 +242,9 @@ public class LedMappingPageTests
         Assert.Equal("Stage Left", page.Canvases[1].Name);
         Assert.Equal("Stage Left", store.Current.ActiveCanvases[1].Name);
 
-        // The first save after the canvas was added (Ctrl+S) keeps its new name in the show.
-        await App.ServiceProvider.GetRequiredService<RALBENOR.Data.Services.IModeService>().SaveAsync();
+        // The first save after the canvas was added commits the edits as Ctrl+S does, its new name with them.
+        var dispatcher = (RALBENOR.Mutations.MutationDispatcher)App.ServiceProvider.GetRequiredService<RALBENOR.Mutations.IMutationDispatcher>();
+        dispatcher.Commit(dispatcher.DirtyPrograms());
         Assert.Equal("Stage Left", store.Committed.ActiveCanvases[1].Name);
         shown!.Close();
     }
