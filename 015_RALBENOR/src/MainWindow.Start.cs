@@ -185,6 +185,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// A click on the tab strip selects the page through the view model, as the top bar's buttons do,
+    /// so the page hooks (LED page entry and exit, fader visibility, attribute lists) run.
+    /// </summary>
+    private void OnTabsSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (e.Source == sender && sender is TabControl tabs && DataContext is RALBENOR.ViewModels.MainWindowViewModel vm
+            && tabs.SelectedIndex >= 0 && tabs.SelectedIndex != vm.TabSelectedIndex)
+            vm.SelectTabAsync(tabs.SelectedIndex, CancellationToken.None);
+    }
+
+    /// <summary>
     /// Mac keyboards have no forward Delete key; there Backspace runs the Delete shortcuts first,
     /// so the ones bound to Delete only (such as removing automation) are reachable.
     /// </summary>
