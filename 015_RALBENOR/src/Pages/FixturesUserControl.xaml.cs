@@ -905,9 +905,9 @@ public partial class FixturesUserControl : UserControl
         {
             var brush = _dragGhostBrush as SolidColorBrush;
             var color = brush?.Color ?? ConstColors.Instance.GetRandomColor();
-            // The library record gets a fresh Id so that each dropped fixture becomes its own
-            // instance, not a shared one.
-            var freshRecord = fixture.Record with { Id = Guid.NewGuid() };
+            // The library record gets fresh Ids, its channels' too, so that each dropped fixture
+            // becomes its own instance, not a shared one.
+            var freshRecord = fixture.Record.CloneWithNewIds();
             // The view model takes a 1-based global start channel. Index 0 in universe 2 becomes 0
             // + 1 + 512 = 513.
             vm.CreateFinalFixtureAndReinitializeFaders(freshRecord, channelIndex + 1 + currentOffset, color);
