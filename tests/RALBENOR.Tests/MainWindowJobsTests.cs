@@ -76,7 +76,7 @@ public class MainWindowJobsTests
         var (main, faders) = await OpenWithTwoDimmers();
         // The header's click goes to the selection.
         var first = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single(p => p.FixtureName == "Dimmer 1");
-        App.ServiceProvider.GetRequiredService<IFixtureSelection>().Click(first.FixtureId, SelectGesture.Plain);
+        first.SelectionCommand.Execute(new FixtureClick(first.FixtureId, global::Avalonia.Input.KeyModifiers.None)).Subscribe();
         Frame();
         foreach (var toggle in new[] { ToggleInstance.IsLocked, ToggleInstance.Invert })
             ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(main.Toggles[toggle])).Toggle();

@@ -187,7 +187,10 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     private void SubscribeFixtureChangesForUndo(FixturePresenter? fixture)
     {
-        if (fixture is null)
+        // A fixture already subscribed is left as it is: each later init (a patch inits its
+        // presenter twice, a fader rebuild inits them all) added the handlers again, so one
+        // header click selected the fixture and the next handler cleared it again.
+        if (fixture is null || ja.ContainsKey(fixture))
         {
             return;
         }
