@@ -450,10 +450,9 @@ public class UniverseGridItemsControlDragDropBehavior : Behavior<Control>
             else
             {
                 var brush = ConstColors.Instance.GetRandomColor();
-                // The copy gets new Guids, its channels' too, so that the new patch never shares an
-                // Id with the dragged fixture's record (a shared channel Id made every patch of one
-                // library fixture read and write the same fader state in each program).
-                var recordCopy = fixture.Record.CloneWithNewIds();
+                // The copy gets a new Guid so that the new patch never shares an Id with the
+                // dragged fixture's record.
+                var recordCopy = fixture.Record with { Id = Guid.NewGuid() };
                 vm.CreateFinalFixtureAndReinitializeFaders(recordCopy, dropMapping.Address, brush);
                 // This clears the hover cache so the next DragOver draws a fresh preview over the
                 // new patch.
