@@ -45,4 +45,12 @@ internal static class ProgramServices
         }
         throw new TimeoutException();
     }
+
+    /// <summary>ReactiveUI's main-thread work goes to Avalonia's dispatcher, as the program's app builder sets it (ConstructionSetup), until disposed.</summary>
+    public static IDisposable OnAvaloniaMainThread()
+    {
+        var scheduler = ReactiveUI.RxApp.MainThreadScheduler;
+        ReactiveUI.RxApp.MainThreadScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance;
+        return System.Reactive.Disposables.Disposable.Create(() => ReactiveUI.RxApp.MainThreadScheduler = scheduler);
+    }
 }

@@ -92,11 +92,8 @@ public class DeviceSettingsPagesTests
     [AvaloniaFact]
     public async Task Outputs_page_lists_the_patch_opens_the_hw_page_and_its_node_and_scans()
     {
-        // The program's app builder posts ReactiveUI's main-thread work to Avalonia's dispatcher (ConstructionSetup):
-        // the scan button's command tells its end there (the test default would tell it on the scan's thread, where the button refuses it).
-        var scheduler = ReactiveUI.RxApp.MainThreadScheduler;
-        ReactiveUI.RxApp.MainThreadScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance;
-        using var restore = System.Reactive.Disposables.Disposable.Create(() => ReactiveUI.RxApp.MainThreadScheduler = scheduler);
+        // The scan button's command tells its end on the program's main thread (the test default would tell it on the scan's thread, where the button refuses it).
+        using var mainThread = ProgramServices.OnAvaloniaMainThread();
         var (preferences, dialog) = await Open(PreferencesModelView.DevicesTabIndex);
         // The patch once the start has settled: a RALBENOR HW and an Ode node behind it.
         var hw = Hw("hw-1");
@@ -159,10 +156,8 @@ public class DeviceSettingsPagesTests
     [AvaloniaFact]
     public async Task Audio_page_opens_the_chosen_stand_in_input_whose_levels_show_and_the_led_page_lists_the_bands()
     {
-        // The program's ReactiveUI main thread is Avalonia's (ConstructionSetup): the levels reach the meters there.
-        var scheduler = ReactiveUI.RxApp.MainThreadScheduler;
-        ReactiveUI.RxApp.MainThreadScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance;
-        using var restore = System.Reactive.Disposables.Disposable.Create(() => ReactiveUI.RxApp.MainThreadScheduler = scheduler);
+        // The levels reach the meters on the program's main thread.
+        using var mainThread = ProgramServices.OnAvaloniaMainThread();
         var (preferences, dialog) = await Open(1);
         var audio = await ProgramServices.Until(() => preferences.AudioControl.AudioInputsList.Contains("Stand-in metronome") ? preferences.AudioControl : null);
         dialog.FindControl<ComboBox>("AudioInputCombo")!.SelectedIndex = audio.AudioInputsList.IndexOf("Stand-in metronome");
