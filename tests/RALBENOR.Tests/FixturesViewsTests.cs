@@ -1,9 +1,12 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Avalonia.LogicalTree;
@@ -124,6 +127,38 @@ public class FixturesViewsTests
         Frame();
         Assert.True(deviceUniverses.IsEffectivelyVisible);
         Assert.False(universeDevices.IsEffectivelyVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_device_dragged_from_the_list_onto_universe_2_marks_the_universes_it_takes_and_is_bound_there_on_drop()
+    {
+        var main = ProgramServices.OpenMain();
+        var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().DevicePatchStore;
+        var node = new DeviceConfigState { DeviceId = "node-2", DisplayName = "Test node", Address = "127.0.0.1", Type = DeviceType.ArtNetSingle, Method = OutputMethod.ArtNet, UniverseCount = 2 };
+        var devices = (DevicesPageViewModel)main.DevicesPageViewModel;
+        var page = new DevicesPage { DataContext = devices };
+        var window = new Window { Width = 1400, Height = 900, Content = page };
+        window.Show();
+        Frame();
+        // Output 0 bound on universe 1 by the page's form; output 1 is free.
+        store.SetState(store.Current with { Devices = new(new[] { node }), RuntimeStates = new(new[] { new DeviceRuntimeState { DeviceId = node.DeviceId, IsEnabled = true } }),
+            Bindings = new(new[] { new UniverseBindingState { DeviceId = node.DeviceId, RalbenorUniverseNumber = 1, OutputUniverseNumber = 0 } }) });
+        Until(() => devices.Devices.Count == 1);
+        Point Centre(Control c) => c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), window)!.Value;
+        var u2 = Centre(page.FindControl<ListBox>("UniverseCellsList")!.ContainerFromIndex(1)!);
+        // The data the device list's drag carries (ListItemDragBehavior); the headless platform runs no drag loop.
+        var data = new DataObject();
+        data.Set(ConstStrings.DeviceListItemViewModel, devices.Devices[0]);
+
+        // Over universe 2 the one universe its free output takes is marked; dropped there, the output is bound to it.
+        window.DragDrop(u2, RawDragEventType.DragEnter, data, DragDropEffects.Move);
+        window.DragDrop(u2, RawDragEventType.DragOver, data, DragDropEffects.Move);
+        Assert.Equal([2], devices.Universes.Where(u => u.Preview).Select(u => (int)u.UniverseNumber));
+        window.DragDrop(u2, RawDragEventType.Drop, data, DragDropEffects.Move);
+        Until(() => store.Current.Bindings.Count == 2);
+        Assert.Contains(store.Current.Bindings, b => b.DeviceId == node.DeviceId && b.RalbenorUniverseNumber == 2 && b.OutputUniverseNumber == 1);
+        Assert.DoesNotContain(devices.Universes, u => u.Preview);
         window.Close();
     }
 }

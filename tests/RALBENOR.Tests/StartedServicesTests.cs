@@ -1,6 +1,9 @@
 using System.Collections.Immutable;
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,6 +13,8 @@ using RALBENOR.Data.Models;
 using RALBENOR.Data.Models.State.DevicePatch;
 using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
+using RALBENOR.Dialogs;
+using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Mutations;
 using RALBENOR.Data.Models.Devices;
 using RALBENOR.Output.ArtNetReceive;
@@ -89,16 +94,21 @@ public class StartedServicesTests
         Assert.Equal(100, faders[0].DisplayValue);
     }
 
-    [AvaloniaFact]
-    public async Task PatchedValue_ReachesAnArtNetNodeOnLoopback_UntilItsOwnerIsDisposed()
+    /// <summary>A node stand-in listening on 127.0.0.1:6454, where the program's scans and outputs go.</summary>
+    private static Socket Node()
     {
-        using var node = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        var node = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         node.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         node.Bind(new IPEndPoint(IPAddress.Loopback, 6454));
-        var (main, services, faders, _) = await OpenWithFixturePatched();
-        // The node found as a scan finds it (after the show's opening scan, whose poll it gets),
-        // then bound on the Devices page: RALBENOR universe 1 to its output universe 0.
-        var buffer = new byte[1500];
+        return node;
+    }
+
+    /// <summary>
+    /// The node found as a scan finds it (after the show's opening scan, whose poll it gets), then
+    /// bound on the Devices page: RALBENOR universe 1 to its output universe 0.
+    /// </summary>
+    private static async Task BindNode(Socket node, MainWindowViewModel main, ViewModelServices services)
+    {
         await ProgramServices.Until(() => node.Available > 0 ? node : null);
         var registry = services.OutputService.DeviceRegistry;
         await ProgramServices.Until(() => registry.IsScanning ? null : registry);
@@ -110,6 +120,15 @@ public class StartedServicesTests
         devices.SelectedDevice = await ProgramServices.Until(() => devices.Devices.FirstOrDefault());
         devices.SelectedRalbenorUniverseNumber = 1;
         CommandExecutor.ExecuteCommand(devices.AddUniverseBindingCommand);
+    }
+
+    [AvaloniaFact]
+    public async Task PatchedValue_ReachesAnArtNetNodeOnLoopback_UntilItsOwnerIsDisposed()
+    {
+        using var node = Node();
+        var (main, services, faders, _) = await OpenWithFixturePatched();
+        await BindNode(node, main, services);
+        var buffer = new byte[1500];
         services.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 200, ProgrammerEntryOrigin.Live);
 
         // The fixtures view model's sender sends each merged frame as ArtDmx to the node (a scan's
@@ -136,5 +155,60 @@ public class StartedServicesTests
         while (node.Available > 0)
             node.Receive(buffer);
         Assert.Throws<SocketException>(() => node.Receive(buffer));
+    }
+
+    [AvaloniaFact]
+    public async Task FrameRate_SetOnThePreferencesOutputPage_ChangesTheNodesPacketRateAtOnce_StaysWithin1To60_AndIsSaved()
+    {
+        using var node = Node();
+        var (main, services, _, _) = await OpenWithFixturePatched();
+        await BindNode(node, main, services);
+        int ArtDmxInTwoSeconds()
+        {
+            var buffer = new byte[1500];
+            Thread.Sleep(300);
+            while (node.Available > 0)
+                node.Receive(buffer);
+            var count = 0;
+            for (var until = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < until; Thread.Sleep(5))
+                while (node.Available > 0)
+                {
+                    EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                    var n = node.ReceiveFrom(buffer, ref from);
+                    count += ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx ? 1 : 0;
+                }
+            return count;
+        }
+
+        // The Preferences dialog on its output page, as Ctrl+, opens it.
+        main.CompleteDeferredInitialization();
+        var owner = new Window();
+        owner.Show();
+        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
+        dialogs.OnMainWindowReady(owner);
+        CommandExecutor.ExecuteCommand(main.OpenPreferences, PreferencesModelView.DevicesTabIndex);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var fps = dialog.FindControl<Slider>("FpsSlider")!;
+        fps.Value = 44;
+        var at44 = ArtDmxInTwoSeconds();
+        fps.Value = 20;
+        var at20 = ArtDmxInTwoSeconds();
+        Assert.InRange(at20, 30, 44);
+        Assert.True(at44 >= 1.7 * at20, $"{at44} packets at 44 fps, {at20} at 20");
+
+        // Values outside 1..60 are not taken.
+        fps.Value = 100;
+        Assert.Equal(60, main.Preferences.Fps);
+        fps.Value = 0;
+        Assert.Equal(1, main.Preferences.Fps);
+        fps.Value = 20;
+        Assert.Equal("20", dialog.FindControl<TextBlock>("FpsValueTextBlock")!.Text);
+
+        // Closing the dialog writes the preferences file; a restart reads 20 back.
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(dialog.FindControl<RalbenorButton>("CloseButton")!)).Invoke();
+        await ProgramServices.Until(() => dialogs.IsSingletonOpen("preferences") ? null : dialog);
+        Assert.Equal(20, SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath).Fps);
+        owner.Close();
+        main.FixturesViewModel.Dispose();
     }
 }

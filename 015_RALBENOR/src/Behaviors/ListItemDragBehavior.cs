@@ -133,7 +133,7 @@ namespace RALBENOR.Behaviors
                                 draggedItem.Set("IFaderInFixtureViewModel", fader);
                                 break;
                             case IDeviceListItemViewModel deviceListItemViewModel:
-                                draggedItem.Set("DeviceListItemViewModel", deviceListItemViewModel);
+                                draggedItem.Set(ConstStrings.DeviceListItemViewModel, deviceListItemViewModel);
                                 break;
                             default:
                                 // An item with no data context starts no drag at all.

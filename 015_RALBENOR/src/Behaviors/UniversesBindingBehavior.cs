@@ -64,7 +64,7 @@ public sealed class UniversesBindingBehavior: Behavior<ItemsControl>
     if (e.Source is not Control control || control.DataContext is not RalbenorUniverseDescription universe)
       return;
 
-    switch (e.Data.Get(nameof(IDeviceListItemViewModel)))
+    switch (e.Data.Get(ConstStrings.DeviceListItemViewModel))
     {
       case IDeviceListItemViewModel device: candidates = devicesPageViewModel.GetBindingUniverseCandidates(universe, device);
         break;
@@ -77,7 +77,7 @@ public sealed class UniversesBindingBehavior: Behavior<ItemsControl>
             break;
 
           default:
-            switch (e.Data.Get(nameof(OutputUniverseDescriptions)))
+            switch (e.Data.Get(ConstStrings.UniverseDescriptions))
             {
               case OutputUniverseDescriptions outputPort: candidates = devicesPageViewModel.GetBindingUniverseCandidates(universe, outputPort);
                 break;
@@ -110,7 +110,7 @@ public sealed class UniversesBindingBehavior: Behavior<ItemsControl>
     if (e.Source is not Control control || control.DataContext is not RalbenorUniverseDescription universe)
       return;
 
-    switch (e.Data.Get(nameof(IDeviceListItemViewModel)))
+    switch (e.Data.Get(ConstStrings.DeviceListItemViewModel))
     {
       case IDeviceListItemViewModel device: devicesPageViewModel.BindFromUniverse(universe, device);
         break;
@@ -122,7 +122,7 @@ public sealed class UniversesBindingBehavior: Behavior<ItemsControl>
             break;
 
           default:
-            switch (e.Data.Get(nameof(OutputUniverseDescriptions)))
+            switch (e.Data.Get(ConstStrings.UniverseDescriptions))
             {
               case OutputUniverseDescriptions outputPort: devicesPageViewModel.BindFromUniverse(universe, outputPort);
                 break;

@@ -693,13 +693,13 @@ namespace RALBENOR.Dialogs
         }
 
 
-        private int _fpsMin;
+        private int _fpsMin = AppConstraints.FpsMin;
         public int FpsMin
         {
             get { return _fpsMin; }
         }
 
-        private int _fpsMax;
+        private int _fpsMax = AppConstraints.FpsMax;
         public int FpsMax
         {
             get { return _fpsMax; }
