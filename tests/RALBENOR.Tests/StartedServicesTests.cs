@@ -90,6 +90,37 @@ public class StartedServicesTests
     }
 
     [AvaloniaFact]
+    public async Task ProgramSwitchWithAFade_BlendsTheOutputIntoTheProgram_AndItsFadersShowIt()
+    {
+        // The first program holds 200 on the fixture's first channel (its fader's value) and fades in
+        // over a second; a new program holds nothing.
+        var (main, services, faders, Frame) = await OpenWithFixturePatched();
+        var banks = (BanksProgramsViewModel)main.ProgramViewModel;
+        var bank = banks.SelectedBank!;
+        var first = bank.SelectedProgram!;
+        faders[0].UserValue = 200;
+        main.SelectedProgramFadeIn = 1;
+        await ProgramServices.Until(() => { Frame(); return services.MergeService.GetSnapshot().GetValue(0, 0) == 200 ? bank : null; });
+        CommandExecutor.ExecuteCommand(banks.CreateNewProgramCommand);
+        await ProgramServices.Until(() => { Frame(); return bank.WhenProgramSwitchSettled().IsCompleted && bank.SelectedProgram != first && services.MergeService.GetSnapshot().GetValue(0, 0) == 0 ? bank : null; });
+
+        // Switched back, the output passes values between the two on its way to the program's.
+        bank.SelectedProgram = first;
+        var seen = new List<byte>();
+        for (var end = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < end; await Task.Delay(10))
+        {
+            Frame();
+            seen.Add(services.MergeService.GetSnapshot().GetValue(0, 0));
+        }
+        Assert.Contains(seen, value => value is > 0 and < 200);
+        Assert.Equal(200, seen[^1]);
+        Frame();
+        Frame();
+        Assert.Equal(200, faders[0].UserValue);
+        Assert.Equal(200, faders[0].DisplayValue);
+    }
+
+    [AvaloniaFact]
     public async Task PatchedValue_ReachesAnArtNetNodeOnLoopback_UntilItsOwnerIsDisposed()
     {
         using var node = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);

@@ -414,6 +414,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             loadedShow.WhenAnyValue(x => x.Faders.Count)
               .Throttle(TimeSpan.FromMilliseconds(25),
                 Services.Schedulers.Time)
+              .ObserveOn(RxApp.MainThreadScheduler)
               .Subscribe(_ => RemoveEmptyGroups())
               .DisposeWith(sessionLifetime);
 

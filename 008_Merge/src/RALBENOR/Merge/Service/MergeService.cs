@@ -185,10 +185,10 @@ public sealed class MergeService : IMergeService, IDisposable
         _nowMs = nowMs ?? (static () => Environment.TickCount64);
         _frameDriver = frameDriver;
         _engine = new(universeCount, _nowMs);
-        // Sized at 170 bytes per universe, e.g. 60 universes give 10,200 bytes. ApplyProgramFade
+        // Sized at 512 bytes per universe, the slots ProgramFadeBlend writes. ApplyProgramFade
         // grows the buffers if the snapshot reports more universes.
-        _fadeBufferA = new byte[universeCount * 170];
-        _fadeBufferB = new byte[universeCount * 170];
+        _fadeBufferA = new byte[universeCount * ProgramFadeChannelPlan.ChannelsPerUniverse];
+        _fadeBufferB = new byte[universeCount * ProgramFadeChannelPlan.ChannelsPerUniverse];
         _logger.LogInformation("MergeService created with {UniverseCount} universes", universeCount);
     }
 
@@ -332,7 +332,7 @@ public sealed class MergeService : IMergeService, IDisposable
             return fadeBSnapshot;
         }
 
-        int bufSize = uCount * 170;
+        int bufSize = uCount * ProgramFadeChannelPlan.ChannelsPerUniverse;
         if (_fadeBufferA.Length < bufSize)
         {
             _fadeBufferA = new byte[bufSize];
