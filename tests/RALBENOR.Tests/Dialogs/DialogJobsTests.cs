@@ -179,7 +179,7 @@ public class DialogJobsTests
         var dialog = await Until(() => dialogs.ForegroundWindow as InputFaderValueDialog);
         dialog.ViewModel!.FaderValue = 40;
         await Answer<InputFaderValueDialog>("OkButton");
-        Assert.Equal(fader.ShowPercent ? 40 * 255 / 100 : 40, (int)fader.UserValue);
+        await Until(() => (int)fader.UserValue == (fader.ShowPercent ? 40 * 255 / 100 : 40) ? fader : null);
         window.Close();
     }
 
