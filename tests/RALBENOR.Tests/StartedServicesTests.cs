@@ -109,7 +109,10 @@ public class StartedServicesTests
         CommandExecutor.ExecuteCommand(banks.CreateNewProgramCommand);
         await ProgramServices.Until(() => { Frame(); return bank.WhenProgramSwitchSettled().IsCompleted && bank.SelectedProgram != first && services.MergeService.GetSnapshot().GetValue(0, 0) == 0 ? bank : null; });
 
-        // Switched back, the output passes values between the two on its way to the program's.
+        // Switched back, the output passes values between the two on its way to the program's, and the
+        // Fade knob is told to read the program's fade again.
+        var fadeTold = 0;
+        main.PropertyChanged += (_, e) => fadeTold += e.PropertyName == nameof(main.SelectedProgramFadeIn) ? 1 : 0;
         bank.SelectedProgram = first;
         var seen = new List<byte>();
         for (var end = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < end; await Task.Delay(10))
@@ -123,6 +126,7 @@ public class StartedServicesTests
         Frame();
         Assert.Equal(200, faders[0].UserValue);
         Assert.Equal(200, faders[0].DisplayValue);
+        Assert.True(fadeTold > 0);
     }
 
     /// <summary>A node stand-in listening on 127.0.0.1:6454, where the program's scans and outputs go.</summary>

@@ -347,6 +347,12 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
               oscSubscription.Disposable = WireOscillationState(osc);
           })
           .DisposeWith(sessionLifetime);
+        // The oscillation manager and the Fade readout read through the selected program, so a switch
+        // of bank or program, or a new fade on the program, tells both again.
+        this.WhenAnyValue(v => v.ProgramViewModel!.SelectedBank!.SelectedProgram, v => v.ProgramViewModel!.SelectedBank!.SelectedProgram!.FadeIn)
+          .ObserveOn(RxApp.MainThreadScheduler)
+          .Subscribe(_ => { this.RaisePropertyChanged(nameof(OscillationManager)); this.RaisePropertyChanged(nameof(SelectedProgramFadeIn)); })
+          .DisposeWith(sessionLifetime);
         IBanksProgramsViewModel? programManager = ProgramViewModel;
         if (programManager != null)
         {
