@@ -84,4 +84,19 @@ public class MainWindowJobsTests
         Assert.Equal((true, true, false, false), (faders[0].IsLocked, faders[0].Inverted, faders[1].IsLocked, faders[1].Inverted));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task SelectingAFixture_ShowsTheIntensityRow_AndItsRangeMovesTheDimmer()
+    {
+        var (main, faders) = await OpenWithTwoDimmers();
+        var intensity = main.FaderAttributeViewModel.RangeAttributes.Single();
+        var second = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single(p => p.FixtureName == "Dimmer 2");
+        second.SelectionCommand.Execute(new FixtureClick(second.FixtureId, global::Avalonia.Input.KeyModifiers.None)).Subscribe();
+        Frame();
+        Assert.True(intensity.IsAvailable);
+        intensity.PercentRange = new(100, 100);
+        Frame();
+        Assert.Equal((0, 255), (faders[0].UserValue, faders[1].UserValue));
+        window.Close();
+    }
 }

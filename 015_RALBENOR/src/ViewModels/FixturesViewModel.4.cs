@@ -407,6 +407,7 @@ namespace RALBENOR.ViewModels {
             // thread. Exceptions from that update are not passed back to the caller.
             Utils.Utils.FireAndForget(TimingProvider.ExecuteInUIThreadAsync(() => {
                 UpdateFaderViewModelFaders();
+                HandleSelectedFixturesChanged();
             }, CancellationToken.None));
         }
 

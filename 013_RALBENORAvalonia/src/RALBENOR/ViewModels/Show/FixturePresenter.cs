@@ -159,7 +159,7 @@ public sealed class FixturePresenter : ReactiveObject, IWeight, ISelectionDispla
             var channel = _record.Channels[ci];
             // Virtual channels in the record get no DMX fader; the virtual dimmer, when present,
             // is added separately after this loop.
-            if (channel.Metadata.Function == ChannelType.Virtual) continue;
+            if (channel.Metadata.Function == ChannelType.VirtualDimmer) continue;
 
             // The fader id uses the channel's position in the record, skipped virtual channels
             // included, so ids stay stable whatever the channel types.
@@ -261,7 +261,7 @@ public sealed class FixturePresenter : ReactiveObject, IWeight, ISelectionDispla
                     Metadata = new ChannelMetadata
                     {
                         Name = "Virtual Dimmer",
-                        ChannelType = ChannelType.Virtual,
+                        ChannelType = ChannelType.VirtualDimmer,
                         DefaultValue = 255,
                     },
                 },
@@ -617,7 +617,7 @@ public sealed class FixturePresenter : ReactiveObject, IWeight, ISelectionDispla
     {
         // Exclude virtual dimmer channels — they are not patched.
         var names = _record.Channels
-            .Where(c => c.Metadata.Function != ChannelType.Virtual)
+            .Where(c => c.Metadata.Function != ChannelType.VirtualDimmer)
             .Select(c => c.MappingName.Length > 0 ? c.MappingName : c.Metadata.Name)
             .ToArray();
         return new FavouriteEntry

@@ -118,7 +118,7 @@ public sealed partial class FaderAttributeViewModel : RalbenorBaseViewModel, IFa
 
     private void InitRangeAttributes()
     {
-        List<ChannelType> channelTypes = [ChannelType.Intensity];
+        List<ChannelType> channelTypes = [ChannelType.Dimmer];
         foreach (var channelType in channelTypes)
         {
             var faderRange = new FaderRangeAttributeViewModel(Services, channelType);
