@@ -33,9 +33,10 @@ public class StartedServicesTests
 {
     /// <summary>
     /// The program's services and main view model with the first show open and the merge running,
-    /// a two-channel fixture patched on universe 1 channel 1; the faders and a UI frame step.
+    /// a two-channel fixture patched on universe 1 channel 1 (unless the show was saved with it); the
+    /// faders and a UI frame step.
     /// </summary>
-    private static async Task<(MainWindowViewModel Main, ViewModelServices Services, IReadOnlyList<IFaderViewModel> Faders, Action Frame)> OpenWithFixturePatched()
+    private static async Task<(MainWindowViewModel Main, ViewModelServices Services, IReadOnlyList<IFaderViewModel> Faders, Action Frame)> OpenWithFixturePatched(bool patch = true)
     {
         var main = ProgramServices.OpenMain();
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
@@ -57,7 +58,8 @@ public class StartedServicesTests
             new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer })).ToImmutableArray();
         var record = new FixtureRecord { Id = Guid.NewGuid(), Name = "Par", Universe = 1, StartChannel = 1,
             ChannelCount = 2, Channels = channels, Source = FixtureSource.Manual };
-        await main.FixturesViewModel.AddFinalFixtureAsync(record, 1, global::Avalonia.Media.Colors.Red);
+        if (patch)
+            await main.FixturesViewModel.AddFinalFixtureAsync(record, 1, global::Avalonia.Media.Colors.Red);
         Frame();
         var faders = main.ShowManager.LoadedShow!.Faders;
         Assert.Equal([1, 2], faders.Select(f => f.DmxAddress));
@@ -103,11 +105,8 @@ public class StartedServicesTests
         return node;
     }
 
-    /// <summary>
-    /// The node found as a scan finds it (after the show's opening scan, whose poll it gets), then
-    /// bound on the Devices page: RALBENOR universe 1 to its output universe 0.
-    /// </summary>
-    private static async Task BindNode(Socket node, MainWindowViewModel main, ViewModelServices services)
+    /// <summary>The node found as a scan finds it (after the show's opening scan, whose poll it gets).</summary>
+    private static async Task FindNode(Socket node, ViewModelServices services)
     {
         await ProgramServices.Until(() => node.Available > 0 ? node : null);
         var registry = services.OutputService.DeviceRegistry;
@@ -116,6 +115,12 @@ public class StartedServicesTests
         registry.SubmitEvidence(EvidenceAdapters.FromOutputConfig(new OutputConfig { Name = "Node", Address = "127.0.0.1", Type = DeviceType.ArtNet,
             Method = OutputMethod.Ethernet, UniverseCount = 1, OutputUniverseNumbers = [0] }, DiscoverySource.ArtNet));
         registry.EndScan();
+    }
+
+    /// <summary>The node found, then bound on the Devices page: RALBENOR universe 1 to its output universe 0.</summary>
+    private static async Task BindNode(Socket node, MainWindowViewModel main, ViewModelServices services)
+    {
+        await FindNode(node, services);
         var devices = (DevicesPageViewModel)main.DevicesPageViewModel;
         devices.SelectedDevice = await ProgramServices.Until(() => devices.Devices.FirstOrDefault());
         devices.SelectedRalbenorUniverseNumber = 1;
@@ -155,6 +160,53 @@ public class StartedServicesTests
         while (node.Available > 0)
             node.Receive(buffer);
         Assert.Throws<SocketException>(() => node.Receive(buffer));
+    }
+
+    [AvaloniaFact]
+    public async Task NodeBoundToU1_AndTheShowSavedOnClose_IsBoundAgainAfterARestartsScan_AndGetsTheFixturesValue()
+    {
+        using var node = Node();
+        var (main, services, _, _) = await OpenWithFixturePatched();
+        // The show folder as it was, put back afterwards for the other tests.
+        var folder = Path.Combine(AppConstraints.ShowsPath, main.ShowManager!.LoadedShow!.Name);
+        var before = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes);
+        try
+        {
+            await BindNode(node, main, services);
+            // Closed as the close prompt's Yes closes it: the show saved, the sender stopped.
+            await main.SaveForCloseAsync();
+            main.FixturesViewModel.Dispose();
+
+            // Started again on the saved show: once the scan finds the node, it is shown bound to U1
+            // and gets the fixture's fader value, with no binding made by hand.
+            var (again, servicesAgain, faders, _) = await OpenWithFixturePatched(patch: false);
+            await FindNode(node, servicesAgain);
+            var devices = (DevicesPageViewModel)again.DevicesPageViewModel;
+            var span = await ProgramServices.Until(() => devices.PatchCanvas.DeviceSpans.FirstOrDefault());
+            Assert.Equal((ushort)1, span.StartUniverse);
+            Assert.Equal(span.DeviceId, Assert.Single(devices.Devices).DeviceId);
+            servicesAgain.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 150, ProgrammerEntryOrigin.Live);
+            var buffer = new byte[1500];
+            await ProgramServices.Until(() =>
+            {
+                var got = false;
+                while (node.Available > 0)
+                {
+                    EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                    var n = node.ReceiveFrom(buffer, ref from);
+                    got |= ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx && packet.DmxData[0] == 150;
+                }
+                return got ? node : null;
+            });
+            again.FixturesViewModel.Dispose();
+        }
+        finally
+        {
+            foreach (var file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+                File.Delete(file);
+            foreach (var (file, bytes) in before)
+                File.WriteAllBytes(file, bytes);
+        }
     }
 
     [AvaloniaFact]
