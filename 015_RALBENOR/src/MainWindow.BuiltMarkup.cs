@@ -105,13 +105,14 @@ public partial class MainWindow
         AutomationProperties.SetAutomationId(input, automationId);
         input.Bind(TemplatedControl.ForegroundProperty, input.GetResourceObservable("Text.Secondary.Brush"));
         // Explicit trigger: typing does not update the source; the text is pushed only when the
-        // box's binding is updated explicitly, so partial input is not converted on every
-        // keystroke.
-        input.Bind(TextBox.TextProperty, new Binding(valuePath, BindingMode.TwoWay)
+        // box's binding is updated explicitly (on Enter), so partial input is not converted on
+        // every keystroke.
+        var text = input.Bind(TextBox.TextProperty, new Binding(valuePath, BindingMode.TwoWay)
         {
             UpdateSourceTrigger = UpdateSourceTrigger.Explicit,
             Converter = PercentTextConverter.Instance
         });
+        input.EnterPressedCommand = ReactiveUI.ReactiveCommand.Create(text.UpdateSource);
         panel.Children.Add(input);
 
         var unit = new TextBlock

@@ -94,9 +94,12 @@ public class MainWindowJobsTests
         second.SelectionCommand.Execute(new FixtureClick(second.FixtureId, global::Avalonia.Input.KeyModifiers.None)).Subscribe();
         Frame();
         Assert.True(intensity.IsAvailable);
+        // The fader's thumb, bound as the fixture panel binds it.
+        var thumb = new Slider { Maximum = 255, DataContext = faders[1] };
+        thumb.Bind(Slider.ValueProperty, new global::Avalonia.Data.Binding(nameof(IFaderViewModel.UserValue)));
         intensity.PercentRange = new(100, 100);
         Frame();
-        Assert.Equal((0, 255), (faders[0].UserValue, faders[1].UserValue));
+        Assert.Equal((0, 255, 255), (faders[0].UserValue, faders[1].UserValue, thumb.Value));
         window.Close();
     }
 }

@@ -499,6 +499,12 @@ public class FaderRangeAttributeViewModel
         }
 
         Mover = mover;
+        // The move's batch holds back the faders' UserValue notices; their thumbs follow once it is sent.
+        mover.OnBatchCompleted = () =>
+        {
+            foreach (var fader in mover.Handlers.SelectMany(h => h.Faders).OfType<IReactiveObject>())
+                fader.RaisePropertyChanged(nameof(IFaderViewModel.UserValue));
+        };
         // Reset is done with the gate closed, so the 0..100 limits and the collapsed range are not
         // pushed to the new mover's faders before the real values are read back from them.
         _applying = false;
