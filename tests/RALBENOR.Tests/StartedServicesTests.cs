@@ -250,14 +250,14 @@ public class StartedServicesTests
         using var node = Node();
         var (main, services, _, _) = await OpenWithFixturePatched();
         await BindNode(node, main, services);
-        int ArtDmxInTwoSeconds()
+        int ArtDmxIn(double seconds)
         {
             var buffer = new byte[1500];
             Thread.Sleep(300);
             while (node.Available > 0)
                 node.Receive(buffer);
             var count = 0;
-            for (var until = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < until; Thread.Sleep(5))
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(5))
                 while (node.Available > 0)
                 {
                     EndPoint from = new IPEndPoint(IPAddress.Any, 0);
@@ -277,9 +277,11 @@ public class StartedServicesTests
         var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
         var fps = dialog.FindControl<Slider>("FpsSlider")!;
         fps.Value = 44;
-        var at44 = ArtDmxInTwoSeconds();
+        // The binding reaches the sender through the UI thread, which the counting below holds.
+        await ProgramServices.Until(() => ArtDmxIn(0.1) > 0 ? node : null);
+        var at44 = ArtDmxIn(2);
         fps.Value = 20;
-        var at20 = ArtDmxInTwoSeconds();
+        var at20 = ArtDmxIn(2);
         Assert.InRange(at20, 30, 44);
         Assert.True(at44 >= 1.7 * at20, $"{at44} packets at 44 fps, {at20} at 20");
 
