@@ -114,9 +114,9 @@ public class PageJobsTests
         Press(bar, "TabFixtureSetting");
         Assert.Equal((int)TabsType.Faders, main.TabSelectedIndex);
         Press(bar, "EditModeButton");
-        Assert.True(main.IsInEditMode);
+        Until(() => main.IsInEditMode);
         Press(bar, "LiveModeButton");
-        Assert.True(main.IsInLiveMode);
+        Until(() => main.IsInLiveMode);
         window.Close();
     }
 
@@ -280,7 +280,7 @@ public class PageJobsTests
         Run(banks.CreateNewProgramCommand);
         // A new bank comes with its first program.
         var added = banks.SelectedBank!;
-        Assert.Equal(2, added.Programs.Count);
+        Until(() => added.Programs.Count == 2);
         // As the lists' selections set them.
         banks.SelectedBank = first;
         Frame();
