@@ -14,9 +14,11 @@ using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data;
+using RALBENOR.Data.Models.Devices;
 using RALBENOR.Data.Models.State.DevicePatch;
 using RALBENOR.Dialogs;
 using RALBENOR.DependencyInjection;
+using RALBENOR.Output.DeviceRegistry;
 using RALBENOR.Pages;
 using RALBENOR.Services;
 using RALBENOR.Utils;
@@ -135,16 +137,20 @@ public class FixturesViewsTests
     {
         var main = ProgramServices.OpenMain();
         var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().DevicePatchStore;
-        var node = new DeviceConfigState { DeviceId = "node-2", DisplayName = "Test node", Address = "127.0.0.1", Type = DeviceType.ArtNetSingle, Method = OutputMethod.ArtNet, UniverseCount = 2 };
         var devices = (DevicesPageViewModel)main.DevicesPageViewModel;
         var page = new DevicesPage { DataContext = devices };
         var window = new Window { Width = 1400, Height = 900, Content = page };
         window.Show();
         Frame();
-        // Output 0 bound on universe 1 by the page's form; output 1 is free.
-        store.SetState(store.Current with { Devices = new(new[] { node }), RuntimeStates = new(new[] { new DeviceRuntimeState { DeviceId = node.DeviceId, IsEnabled = true } }),
-            Bindings = new(new[] { new UniverseBindingState { DeviceId = node.DeviceId, RalbenorUniverseNumber = 1, OutputUniverseNumber = 0 } }) });
+        // The node as a scan finds it: the registry's snapshots, which replace the store's devices from a timer, hold it.
+        var registry = main.OutputService.DeviceRegistry;
+        registry.BeginScan();
+        registry.SubmitEvidence(EvidenceAdapters.FromOutputConfig(new OutputConfig { Name = "Test node", Address = "127.0.0.1", Type = DeviceType.ArtNetSingle, Method = OutputMethod.ArtNet, UniverseCount = 2 }, DiscoverySource.ArtNet));
+        registry.EndScan();
         Until(() => devices.Devices.Count == 1);
+        var node = devices.Devices[0].Config;
+        // Output 0 bound on universe 1 by the page's form; output 1 is free.
+        store.SetState(store.Current with { Bindings = new(new[] { new UniverseBindingState { DeviceId = node.DeviceId, RalbenorUniverseNumber = 1, OutputUniverseNumber = 0 } }) });
         Point Centre(Control c) => c.TranslatePoint(new Point(c.Bounds.Width / 2, c.Bounds.Height / 2), window)!.Value;
         var u2 = Centre(page.FindControl<ListBox>("UniverseCellsList")!.ContainerFromIndex(1)!);
         // The data the device list's drag carries (ListItemDragBehavior); the headless platform runs no drag loop.
