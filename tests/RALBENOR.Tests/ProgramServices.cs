@@ -14,8 +14,6 @@ internal static class ProgramServices
         Velopack.VelopackApp.Build().Run();
         // The app builder's UseReactiveUI (ConstructionSetup), which lets the ReactiveWindow pages open.
         Splat.Locator.CurrentMutable.Register(() => new global::Avalonia.ReactiveUI.AvaloniaActivationForViewFetcher(), typeof(ReactiveUI.IActivationForViewFetcher));
-        // Its ReactiveUI main thread is Avalonia's dispatcher: a throttled timer's work lands there, not on the timer's thread.
-        ReactiveUI.RxApp.MainThreadScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance;
         ServiceProviderAccessor.Provider = ServiceRegistration.Build();
         // App's first step: service locators, the seeded fixture library, the core services.
         EarlyStartup.Bootstrap(App.ServiceProvider);
