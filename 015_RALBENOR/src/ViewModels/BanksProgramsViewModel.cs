@@ -547,8 +547,8 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         if (configurationStore?.StateChanged == null) return;
 
         // Only the active ids and indices feed this path. DistinctUntilChanged drops repeats, and
-        // the 16 ms throttle collapses a burst of changes so only the last selection is applied on
-        // the UI thread.
+        // the 16 ms throttle collapses a burst of changes. The selection applied on the UI thread is
+        // the store's when the apply runs, so a queued apply never turns back a switch made since.
         configurationStore.StateChanged
             .Select(s => (
                 s.ActiveBankId,
@@ -558,11 +558,11 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
             .DistinctUntilChanged()
             .Throttle(TimeSpan.FromMilliseconds(16), Services.Schedulers.Time)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(state => ApplyConfigSelection(
-                state.Item1,
-                state.Item2,
-                state.Item3,
-                state.Item4))
+            .Subscribe(_ => ApplyConfigSelection(
+                configurationStore.Current.ActiveBankId,
+                configurationStore.Current.ActiveProgramId,
+                configurationStore.Current.ActiveBankIndex,
+                configurationStore.Current.ActiveProgramIndex))
             .DisposeWith(sessionLifetime);
 
         // The bank list is resynced only when a bank's id, name or order changes, not on every
