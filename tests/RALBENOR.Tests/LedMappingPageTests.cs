@@ -97,6 +97,8 @@ public class LedMappingPageTests
         Assert.Same(tile.SceneDescription, ((CanvasViewModel)page.ActiveCanvas).SelectedScene);
         Assert.Equal(tile.SceneDescription.Name, store.Current.ActiveCanvases[1].SelectedContentName);
 
+        // Undo, once its button is on (the add is an undo step once its canvas is made).
+        await Settle(() => page.UndoCommand.CanExecute(null));
         page.UndoCommand.Execute(null);
         await Settle(() => store.Current.ActiveCanvases.Count == 1 && page.ActiveCanvas?.Id == first.Id);
         AssertInStep(page, store);
@@ -260,13 +262,14 @@ public class LedMappingPageTests
             tile.SelectCommand.Execute(null);
             await Settle(() => store.Current.ActiveCanvases[0].SelectedContentName == tile.SceneDescription.Name);
         }
-        await Settle(() => page.SceneParameters.Any(k => k.Value!.Name.InitialValue == "Thickness"));
+        Slider? Knob() => view.GetLogicalDescendants().OfType<Slider>().SingleOrDefault(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k
+            && k.Value == page.SceneParameters.SingleOrDefault(p => p.Value!.Name.InitialValue == "Thickness")?.Value);
+        await Settle(() => Knob() is not null);
         // Showing the knobs' sliders changes no knob.
         Assert.Null(commands.UndoDescription);
 
-        var thickness = page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Thickness").Value!;
-        var before = thickness.Value;
-        var slider = view.GetLogicalDescendants().OfType<Slider>().Single(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k && k.Value == thickness);
+        var slider = Knob()!;
+        var before = ((RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel>)slider.DataContext!).Value!.Value;
         slider.Value = 100;
         object? Stored() => store.Current.ActiveCanvases[0].ContentStates.Single(c => c.Name == page.SelectedScene!.Name)
             .Parameters.Single(p => p.Name == "Thickness").Value;
