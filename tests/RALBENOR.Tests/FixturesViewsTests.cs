@@ -130,6 +130,8 @@ public class FixturesViewsTests
         Assert.True(deviceUniverses.IsEffectivelyVisible);
         Assert.False(universeDevices.IsEffectivelyVisible);
         window.Close();
+        // The output sender stops sending to the node (127.0.0.1:6454), as on exit.
+        main.FixturesViewModel.Dispose();
     }
 
     [AvaloniaFact]
@@ -166,5 +168,6 @@ public class FixturesViewsTests
         Assert.Contains(store.Current.Bindings, b => b.DeviceId == node.DeviceId && b.RalbenorUniverseNumber == 2 && b.OutputUniverseNumber == 1);
         Assert.DoesNotContain(devices.Universes, u => u.Preview);
         window.Close();
+        main.FixturesViewModel.Dispose();
     }
 }

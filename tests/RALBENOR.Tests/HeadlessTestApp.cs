@@ -1,3 +1,5 @@
+using System.Reactive.Concurrency;
+using System.Reactive.Disposables;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
@@ -17,5 +19,28 @@ public class HeadlessTestApp : Application
     {
         Styles.Add(new FluentTheme());
         Resources.MergedDictionaries.Add(new RalbenorControlThemes());
+        // Each test's ReactiveUI main thread is its UI dispatcher, as the program's app builder makes it Avalonia's (ConstructionSetup).
+        ReactiveUI.RxApp.MainThreadScheduler = new UiDispatcherScheduler(global::Avalonia.Threading.Dispatcher.UIThread);
     }
 }
+
+/// <summary>
+/// Avalonia's scheduler (work on the UI thread runs at once, other work is posted to it) for one
+/// test's dispatcher, made on its UI thread: work that a test's timers leave for later goes to
+/// that test's dispatcher, never to the next test's while the headless session sets it up.
+/// </summary>
+internal sealed class UiDispatcherScheduler(global::Avalonia.Threading.Dispatcher dispatcher) : LocalScheduler
+{
+    private readonly Thread _uiThread = Thread.CurrentThread;
+
+    public override IDisposable Schedule<TState>(TState state, TimeSpan dueTime, Func<IScheduler, TState, IDisposable> action)
+    {
+        if (dueTime <= TimeSpan.Zero && Thread.CurrentThread == _uiThread)
+            return action(this, state);
+        var work = new SerialDisposable();
+        var wait = Scheduler.Default.Schedule(dueTime, () =>
+            dispatcher.Post(() => { if (!work.IsDisposed) work.Disposable = action(this, state); }));
+        return new CompositeDisposable(wait, work);
+    }
+}
+

@@ -1,5 +1,3 @@
-using System.Reactive.Concurrency;
-using System.Reactive.Disposables;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.DependencyInjection;
@@ -16,8 +14,6 @@ internal static class ProgramServices
         Velopack.VelopackApp.Build().Run();
         // The app builder's UseReactiveUI (ConstructionSetup), which lets the ReactiveWindow pages open.
         Splat.Locator.CurrentMutable.Register(() => new global::Avalonia.ReactiveUI.AvaloniaActivationForViewFetcher(), typeof(ReactiveUI.IActivationForViewFetcher));
-        // Its ReactiveUI main thread is this test's UI dispatcher, as the app builder's is Avalonia's.
-        ReactiveUI.RxApp.MainThreadScheduler = new UiDispatcherScheduler(global::Avalonia.Threading.Dispatcher.UIThread);
         ServiceProviderAccessor.Provider = ServiceRegistration.Build();
         // App's first step: service locators, the seeded fixture library, the core services.
         EarlyStartup.Bootstrap(App.ServiceProvider);
@@ -48,31 +44,5 @@ internal static class ProgramServices
             await Task.Delay(20);
         }
         throw new TimeoutException();
-    }
-
-    /// <summary>ReactiveUI's main-thread work goes to Avalonia's dispatcher, as the program's app builder sets it (ConstructionSetup), until disposed.</summary>
-    public static IDisposable OnAvaloniaMainThread()
-    {
-        var scheduler = ReactiveUI.RxApp.MainThreadScheduler;
-        ReactiveUI.RxApp.MainThreadScheduler = new UiDispatcherScheduler(global::Avalonia.Threading.Dispatcher.UIThread);
-        return Disposable.Create(() => ReactiveUI.RxApp.MainThreadScheduler = scheduler);
-    }
-
-    /// <summary>
-    /// Avalonia's scheduler (work on the UI thread runs at once, other work is posted to it) for one
-    /// test's dispatcher: work that a test's timers leave for later goes to that test's dispatcher,
-    /// never to the next test's while the headless session sets it up.
-    /// </summary>
-    private sealed class UiDispatcherScheduler(global::Avalonia.Threading.Dispatcher dispatcher) : LocalScheduler
-    {
-        public override IDisposable Schedule<TState>(TState state, TimeSpan dueTime, Func<IScheduler, TState, IDisposable> action)
-        {
-            if (dueTime <= TimeSpan.Zero && dispatcher.CheckAccess())
-                return action(this, state);
-            var work = new SerialDisposable();
-            var wait = Scheduler.Default.Schedule(dueTime, () =>
-                dispatcher.Post(() => { if (!work.IsDisposed) work.Disposable = action(this, state); }));
-            return new CompositeDisposable(wait, work);
-        }
     }
 }

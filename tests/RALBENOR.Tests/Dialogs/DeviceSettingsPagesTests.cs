@@ -92,8 +92,6 @@ public class DeviceSettingsPagesTests
     [AvaloniaFact]
     public async Task Outputs_page_lists_the_patch_opens_the_hw_page_and_its_node_and_scans()
     {
-        // The scan button's command tells its end on the program's main thread (the test default would tell it on the scan's thread, where the button refuses it).
-        using var mainThread = ProgramServices.OnAvaloniaMainThread();
         var (preferences, dialog) = await Open(PreferencesModelView.DevicesTabIndex);
         // The patch once the start has settled: a RALBENOR HW and an Ode node behind it.
         var hw = Hw("hw-1");
@@ -156,8 +154,6 @@ public class DeviceSettingsPagesTests
     [AvaloniaFact]
     public async Task Audio_page_opens_the_chosen_stand_in_input_whose_levels_show_and_the_led_page_lists_the_bands()
     {
-        // The levels reach the meters on the program's main thread.
-        using var mainThread = ProgramServices.OnAvaloniaMainThread();
         var (preferences, dialog) = await Open(1);
         var audio = await ProgramServices.Until(() => preferences.AudioControl.AudioInputsList.Contains("Stand-in metronome") ? preferences.AudioControl : null);
         dialog.FindControl<ComboBox>("AudioInputCombo")!.SelectedIndex = audio.AudioInputsList.IndexOf("Stand-in metronome");

@@ -239,33 +239,26 @@ public class DialogJobsTests
     public async Task Feedback_sent_from_the_top_bar_while_offline_is_queued_and_told_in_a_toast_its_button_dismisses()
     {
         var (main, _) = OpenMain();
-        // The program's app builder posts ReactiveUI's main-thread work to Avalonia's dispatcher (ConstructionSetup).
-        var scheduler = ReactiveUI.RxApp.MainThreadScheduler;
-        ReactiveUI.RxApp.MainThreadScheduler = global::Avalonia.ReactiveUI.AvaloniaScheduler.Instance;
-        try
-        {
-            var topBar = new RALBENOR.Pages.Controls.NavigationTopBar { DataContext = main };
-            window.Content = topBar;
-            // The toast layer as the main window starts it.
-            var toasts = new ToastLayerWindow(window);
-            toasts.Start(App.ServiceProvider.GetRequiredService<INotificationService>(), main.Localization,
-                App.ServiceProvider.GetRequiredService<RALBENOR.Data.Time.IRalbenorSchedulers>().Time);
-            var queue = App.ServiceProvider.GetRequiredService<RALBENOR.Services.Cloud.PendingFeedbackQueue>();
-            var queued = queue.PendingCount;
+        var topBar = new RALBENOR.Pages.Controls.NavigationTopBar { DataContext = main };
+        window.Content = topBar;
+        // The toast layer as the main window starts it.
+        var toasts = new ToastLayerWindow(window);
+        toasts.Start(App.ServiceProvider.GetRequiredService<INotificationService>(), main.Localization,
+            App.ServiceProvider.GetRequiredService<RALBENOR.Data.Time.IRalbenorSchedulers>().Time);
+        var queue = App.ServiceProvider.GetRequiredService<RALBENOR.Services.Cloud.PendingFeedbackQueue>();
+        var queued = queue.PendingCount;
 
-            Press(topBar.FindControl<Popup>("HelpPopup")!.Child!.GetLogicalDescendants().OfType<Button>().Single());
-            var dialog = await Until(() => dialogs.ForegroundWindow as FeedbackDialog);
-            Find<RalbenorTextBox>(dialog, "Feedback.Description").Text = "The faders lag";
-            Press(Find<RalbenorButton>(dialog, "Feedback.Bug"));
-            Press(Find<RalbenorButton>(dialog, "Feedback.Submit"));
-            await Until(() => dialog.IsVisible ? null : dialog);
-            Assert.Equal(queued + 1, queue.PendingCount);
+        Press(topBar.FindControl<Popup>("HelpPopup")!.Child!.GetLogicalDescendants().OfType<Button>().Single());
+        var dialog = await Until(() => dialogs.ForegroundWindow as FeedbackDialog);
+        Find<RalbenorTextBox>(dialog, "Feedback.Description").Text = "The faders lag";
+        Press(Find<RalbenorButton>(dialog, "Feedback.Bug"));
+        Press(Find<RalbenorButton>(dialog, "Feedback.Submit"));
+        await Until(() => dialog.IsVisible ? null : dialog);
+        Assert.Equal(queued + 1, queue.PendingCount);
 
-            await Until(() => toasts.IsVisible ? toasts : null);
-            Press(Find<Control>(toasts, "Notification.Dismiss"));
-            await Until(() => toasts.IsVisible ? null : toasts);
-            window.Close();
-        }
-        finally { ReactiveUI.RxApp.MainThreadScheduler = scheduler; }
+        await Until(() => toasts.IsVisible ? toasts : null);
+        Press(Find<Control>(toasts, "Notification.Dismiss"));
+        await Until(() => toasts.IsVisible ? null : toasts);
+        window.Close();
     }
 }
