@@ -43,4 +43,3 @@ internal sealed class UiDispatcherScheduler(global::Avalonia.Threading.Dispatche
         return new CompositeDisposable(wait, work);
     }
 }
-

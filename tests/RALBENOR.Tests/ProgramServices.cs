@@ -33,6 +33,17 @@ internal static class ProgramServices
         main.ShowManager!.Select(main.ShowManager.Shows[0].Name);
     }
 
+    /// <summary>The window the dialogs open over, handed to the dialog service as the main window's opening hands it, once the start's deferred steps have run.</summary>
+    public static (global::Avalonia.Controls.Window Owner, IDialogService Dialogs) ShowDialogOwner(MainWindowViewModel main)
+    {
+        main.CompleteDeferredInitialization();
+        var owner = new global::Avalonia.Controls.Window();
+        owner.Show();
+        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
+        dialogs.OnMainWindowReady(owner);
+        return (owner, dialogs);
+    }
+
     /// <summary>Runs the UI thread's jobs until the probe holds (about 10 s at most).</summary>
     public static async Task<T> Until<T>(Func<T?> probe) where T : class
     {

@@ -268,11 +268,7 @@ public class StartedServicesTests
         }
 
         // The Preferences dialog on its output page, as Ctrl+, opens it.
-        main.CompleteDeferredInitialization();
-        var owner = new Window();
-        owner.Show();
-        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
-        dialogs.OnMainWindowReady(owner);
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
         CommandExecutor.ExecuteCommand(main.OpenPreferences, PreferencesModelView.DevicesTabIndex);
         var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
         var fps = dialog.FindControl<Slider>("FpsSlider")!;

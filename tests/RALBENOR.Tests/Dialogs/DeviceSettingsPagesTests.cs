@@ -34,11 +34,7 @@ public class DeviceSettingsPagesTests
     private static async Task<(PreferencesModelView Preferences, PreferencesDialog Dialog)> Open(int tab, DeviceConfigState? device = null, params DeviceConfigState[] patch)
     {
         var main = ProgramServices.OpenMain();
-        main.CompleteDeferredInitialization();
-        var owner = new Window();
-        owner.Show();
-        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
-        dialogs.OnMainWindowReady(owner);
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
         services.DevicePatchStore.SetState(new DevicePatchState { Devices = new(patch), RuntimeStates = new(patch.Select(d => new DeviceRuntimeState { DeviceId = d.DeviceId })) });
         if (device is null)

@@ -28,11 +28,7 @@ public class PreferencesDialogTests
     public async Task Opened_on_a_page_the_changed_timings_and_debug_output_are_applied_saved_and_reloaded()
     {
         var main = ProgramServices.OpenMain();
-        main.CompleteDeferredInitialization();
-        var owner = new Window();
-        owner.Show();
-        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
-        dialogs.OnMainWindowReady(owner);
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
 
         // The premium upsell's button opens the preferences on the account page.
         CommandExecutor.ExecuteCommand(main.OpenPreferences, PreferencesModelView.AccountTabIndex);
@@ -68,11 +64,7 @@ public class PreferencesDialogTests
     {
         var main = ProgramServices.OpenMain();
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();
-        main.CompleteDeferredInitialization();
-        var owner = new Window();
-        owner.Show();
-        var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
-        dialogs.OnMainWindowReady(owner);
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
         var esp = new DeviceConfigState
         {
             DeviceId = "esp-7", DisplayName = "Stage left", Address = "127.0.0.1", MacAddress = "02:00:00:00:00:07",
