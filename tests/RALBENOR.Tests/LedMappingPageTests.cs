@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
@@ -282,6 +283,34 @@ public class LedMappingPageTests
         await Settle(() => Equals(Stored(), before));
         Assert.Equal(before, page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Thickness").Value!.Value);
         Assert.Equal(before, Stored());
+        shown!.Close();
+    }
+    [AvaloniaFact]
+    public async Task AKnobOfTheDefaultScene_IsTheOneChangeLiveReviews_AsThatScenesSettings()
+    {
+        var (main, page, view, store) = await ShowPage();
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        // The page fills in the default scene's content after the show opens in Edit; that alone is no
+        // change, so Live opens no review. Back in Edit the canvas is as committed, without that content.
+        await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Count > 0);
+        CommandExecutor.ExecuteCommand(main.EnterLiveCommand!);
+        await Settle(() => main.IsInLiveMode);
+        Assert.True(main.IsInLiveMode);
+        CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
+        await Settle(() => main.IsInEditMode);
+        Assert.Empty(store.Current.ActiveCanvases[0].ContentStates);
+        var slider = view.GetLogicalDescendants().OfType<Slider>().First(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel>);
+        slider.Value = 100;
+        await Settle(() => App.ServiceProvider.GetRequiredService<RALBENOR.Commands.Core.ICommandManager>().UndoDescription is not null);
+        CommandExecutor.ExecuteCommand(main.EnterLiveCommand!);
+        var dialog = Assert.IsType<RALBENOR.Dialogs.EditModeExitDialog>(await ProgramServices.Until(() => dialogs.ForegroundWindow as RALBENOR.Dialogs.EditModeExitDialog));
+        Dispatcher.UIThread.RunJobs();
+        var texts = dialog.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Single(texts, t => t == "Canvas 1");
+        Assert.Contains("Default scene settings", texts);
+        Assert.DoesNotContain("Canvas settings", texts);
+        dialog.Close();
+        owner.Close();
         shown!.Close();
     }
 }

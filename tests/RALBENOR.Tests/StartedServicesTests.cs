@@ -5,6 +5,7 @@ using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data;
@@ -19,6 +20,7 @@ using RALBENOR.Mutations;
 using RALBENOR.Data.Models.Devices;
 using RALBENOR.Output.ArtNetReceive;
 using RALBENOR.Output.DeviceRegistry;
+using RALBENOR.Pages.Controls;
 using RALBENOR.Utils;
 using RALBENOR.Services;
 using RALBENOR.ViewModels;
@@ -129,6 +131,54 @@ public class StartedServicesTests
         Assert.Equal(200, faders[0].UserValue);
         Assert.Equal(200, faders[0].DisplayValue);
         Assert.True(fadeTold > 0);
+    }
+
+    /// <summary>The fixture selected by its header, and both its channels set to 30 % through the Intensity row.</summary>
+    private static void SetByTheIntensityRow(MainWindowViewModel main, Action Frame)
+    {
+        var presenter = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single();
+        ((FixturesViewModel)main.FixturesViewModel).ApplyFixtureSelection([]);
+        presenter.SelectionCommand.Execute(new FixtureClick(presenter.FixtureId, global::Avalonia.Input.KeyModifiers.None)).Subscribe();
+        Frame();
+        main.FaderAttributeViewModel.RangeAttributes.Single().PercentRange = new(30, 30);
+        Frame();
+    }
+
+    private static Task Output(ViewModelServices services, Action Frame, int channel, double value) =>
+        ProgramServices.Until(() => { Frame(); return services.MergeService.GetSnapshot().GetValue(0, channel) == value ? services : null; });
+
+    [AvaloniaFact]
+    public async Task AFaderSetByTheIntensityRow_FollowsTheFixturePanelsSlider_AndThenTheProgramSwitch()
+    {
+        var (main, services, faders, Frame) = await OpenWithFixturePatched();
+        SetByTheIntensityRow(main, Frame);
+        await Output(services, Frame, 0, faders[0].UserValue);
+        // The fixture panel's slider, bound as the panel binds it, dragged to 200.
+        var slider = new Slider { Maximum = 255, DataContext = faders[0] };
+        slider.Bind(Slider.ValueProperty, new global::Avalonia.Data.Binding(nameof(IFaderViewModel.UserValue)) { Mode = global::Avalonia.Data.BindingMode.TwoWay });
+        slider.Value = 200;
+        await Output(services, Frame, 0, 200);
+        Assert.Equal(200, faders[0].UserValue);
+        // A new program holds nothing on that channel, and the output goes there.
+        CommandExecutor.ExecuteCommand(((BanksProgramsViewModel)main.ProgramViewModel).CreateNewProgramCommand);
+        await Output(services, Frame, 0, 0);
+    }
+
+    [AvaloniaFact]
+    public async Task TopBarsClear_ReleasesWhatTheProgrammerHoldsForTheSelection()
+    {
+        var (main, services, faders, Frame) = await OpenWithFixturePatched();
+        SetByTheIntensityRow(main, Frame);
+        await Output(services, Frame, 0, faders[0].UserValue);
+        Assert.True(faders[0].UserValue > 0);
+        var window = new Window { Content = new NavigationTopBar { DataContext = main } };
+        window.Show();
+        var clear = window.GetLogicalDescendants().OfType<Button>().Single(b => b.Name == "ClearButton");
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(clear)).Invoke();
+        await Output(services, Frame, 0, 0);
+        Assert.False(services.ProgrammerState.HasActiveEntries);
+        await ProgramServices.Until(() => { Frame(); return faders[0].UserValue == 0 ? faders : null; });
+        window.Close();
     }
 
     /// <summary>A node stand-in listening on 127.0.0.1:6454, where the program's scans and outputs go.</summary>

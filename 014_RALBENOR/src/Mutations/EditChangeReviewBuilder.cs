@@ -526,7 +526,9 @@ public static class EditChangeReviewBuilder
         ? null
         : string.IsNullOrEmpty(canvas.SelectedContentName) ? ReviewWords.DefaultScene : ReviewText.Literal(canvas.SelectedContentName);
 
-    private static CanvasContentState? ContentState(CanvasState? canvas) => canvas?.ContentStates.FirstOrDefault(s => s.Name == canvas.SelectedContentName);
+    // A canvas that names no scene shows the default scene, whose content the page keeps first.
+    private static CanvasContentState? ContentState(CanvasState? canvas) => canvas?.ContentStates.FirstOrDefault(s =>
+        s.Name == canvas.SelectedContentName || string.IsNullOrEmpty(canvas.SelectedContentName));
 
     /// <summary>
     /// A fixture's touched channels are reduced to the one with the lowest offset. For example, ids

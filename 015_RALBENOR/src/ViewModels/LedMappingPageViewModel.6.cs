@@ -686,11 +686,19 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         var parameters = BuildSceneParameters();
 
         // A canvas missing from the store is treated as having no content states.
-        var currentContentStates = ShowSelectors.GetCanvasById(_store.Current, activeCanvasId)?.ContentStates
+        var currentCanvas = ShowSelectors.GetCanvasById(_store.Current, activeCanvasId);
+        var currentContentStates = currentCanvas?.ContentStates
                                    ?? new ImmutableListWithValueSemantics<CanvasContentState>();
         var updatedContentStates = AlignContentStatesToScenes(currentContentStates, sceneName, parameters);
 
-        Services.Dispatcher.Dispatch(new SetCanvasContentStates(activeCanvasId, updatedContentStates));
+        // A write that only fills in the default scene's defaults (its knobs untouched) is
+        // dispatched as inactive-slider intent, as PropagateCanvasToStore does.
+        var onlyFillsDefaults = currentCanvas is not null
+            && sceneKnobs.All(static knob => knob.IsAtDefaultValue && !knob.HasAutomation)
+            && (currentCanvas with { ContentStates = updatedContentStates })
+                .OnlyFillsDefaultsOf(currentCanvas, Scenes.FirstOrDefault()?.Name);
+        Services.Dispatcher.Dispatch(new SetCanvasContentStates(activeCanvasId, updatedContentStates),
+            onlyFillsDefaults ? IntentSource.InactiveSlider : default(IntentSource?));
         SyncSceneParametersToRenderer();
         OnPixelsMapped();
     }

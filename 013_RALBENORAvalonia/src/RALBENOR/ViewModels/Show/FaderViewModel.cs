@@ -409,9 +409,15 @@ namespace RALBENOR.ViewModels.Show
                 if (!FaderBatchUpdateContext.IsBatchUpdating)
                     this.RaisePropertyChanged(nameof(UserValue));
                 FlushToConfigStore(FaderFields.Value);
+                // A direct write, such as the fixture panel's slider, takes the channel back from
+                // the programmer, so the written value reaches the output; a user action holds it.
+                if (!_writingByUserAction)
+                    ProgrammerState?.ClearTargets([new ChannelTarget(Id)]);
             }
         }
     }
+
+    private bool _writingByUserAction;
 
     /// <summary>
     /// Set while a drag is in flight (mouse/finger down).
@@ -475,7 +481,11 @@ namespace RALBENOR.ViewModels.Show
         if (_isMoved)
             _dragValue = normalizedValue;
         else
+        {
+            _writingByUserAction = true;
             UserValue = normalizedValue;
+            _writingByUserAction = false;
+        }
         // The programmer overlay is updated on every user move, including mid-drag, even though
         // the store is not.
         RegisterProgrammerOverlay((byte)Math.Clamp(normalizedValue, 0, 255));
