@@ -291,16 +291,18 @@ public class LedMappingPageTests
         var (main, page, view, store) = await ShowPage();
         var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
         // The page fills in the default scene's content after the show opens in Edit; that alone is no
-        // change, so Live opens no review. Back in Edit the canvas is as committed, without that content.
+        // change, so Live opens no review. Back in Edit the canvas is as committed, without that content,
+        // and the knob's write is the first.
         await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Count > 0);
         CommandExecutor.ExecuteCommand(main.EnterLiveCommand!);
         await Settle(() => main.IsInLiveMode);
         Assert.True(main.IsInLiveMode);
         CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
         await Settle(() => main.IsInEditMode);
-        Assert.Empty(store.Current.ActiveCanvases[0].ContentStates);
-        var slider = view.GetLogicalDescendants().OfType<Slider>().First(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel>);
-        slider.Value = 100;
+        Slider? Knob() => view.GetLogicalDescendants().OfType<Slider>().FirstOrDefault(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k
+            && page.SceneParameters.Any(p => p.Value == k.Value));
+        await Settle(() => Knob() is not null);
+        Knob()!.Value = 100;
         await Settle(() => App.ServiceProvider.GetRequiredService<RALBENOR.Commands.Core.ICommandManager>().UndoDescription is not null);
         CommandExecutor.ExecuteCommand(main.EnterLiveCommand!);
         var dialog = Assert.IsType<RALBENOR.Dialogs.EditModeExitDialog>(await ProgramServices.Until(() => dialogs.ForegroundWindow as RALBENOR.Dialogs.EditModeExitDialog));

@@ -115,9 +115,6 @@ public class PageJobsTests
         Assert.Equal((int)TabsType.Faders, main.TabSelectedIndex);
         Press(bar, "EditModeButton");
         Until(() => main.IsInEditMode);
-        // The LED page fills in its canvas's default scene once Edit has reverted it: no edit, so Live opens no review.
-        var store = App.ServiceProvider.GetRequiredService<IConfigurationStore>();
-        Until(() => store.Current.ActiveProgram!.CanvasStates.Any(c => c.ContentStates.Count > 0));
         Press(bar, "LiveModeButton");
         Until(() => main.IsInLiveMode);
         window.Close();
