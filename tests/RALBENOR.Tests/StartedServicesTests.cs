@@ -323,8 +323,13 @@ public class StartedServicesTests
         var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
         var fps = dialog.FindControl<Slider>("FpsSlider")!;
         fps.Value = 44;
-        // The binding reaches the sender through the UI thread, which the counting below holds.
-        await ProgramServices.Until(() => ArtDmxIn(0.1) > 0 ? node : null);
+        // The binding reaches the sender through the UI thread, which the counting below holds: each
+        // try runs the UI thread's jobs first, and the wait yields to nothing else.
+        for (var i = 0; i < 25; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (ArtDmxIn(0.1) > 0) break;
+        }
         var at44 = ArtDmxIn(2);
         fps.Value = 20;
         var at20 = ArtDmxIn(2);
