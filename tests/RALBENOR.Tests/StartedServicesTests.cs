@@ -6,6 +6,7 @@ using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data;
@@ -181,6 +182,42 @@ public class StartedServicesTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task InEdit_AWholeClear_AndASaveThatLeavesTheFadersChangeOut_TakeItsThumbAlong()
+    {
+        // The program starts in Edit. Dragged, then Clear with nothing selected homes the channel.
+        var (main, services, faders, Frame) = await OpenWithFixturePatched();
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        ((FixturesViewModel)main.FixturesViewModel).ApplyFixtureSelection([]);
+        faders[0].UserValue = 120;
+        await Output(services, Frame, 0, 120);
+        CommandExecutor.ExecuteCommand(main.ClearOrHomeCommand);
+        await Output(services, Frame, 0, 0);
+        Assert.Equal(0, faders[0].UserValue);
+
+        // Saved, Live, Clear (the working show is the saved one, as after a start), Edit, dragged, then
+        // Live, and the review's Save with the change unticked.
+        await WithTheShowFolderPutBack(main, async () =>
+        {
+            CommandExecutor.ExecuteCommand(main.SaveCommand!);
+            CommandExecutor.ExecuteCommand(main.EnterLiveCommand!);
+            CommandExecutor.ExecuteCommand(main.ClearOrHomeCommand);
+            CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
+            faders[0].UserValue = 90;
+            await Output(services, Frame, 0, 90);
+            CommandExecutor.ExecuteCommand(main.EnterLiveCommand!);
+            var review = await ProgramServices.Until(() => dialogs.ForegroundWindow as EditModeExitDialog);
+            foreach (var keep in review.GetVisualDescendants().OfType<RalbenorCheckBox>())
+                keep.IsChecked = false;
+            ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(review.GetVisualDescendants().OfType<Control>()
+                .First(c => global::Avalonia.Automation.AutomationProperties.GetAutomationId(c) == "ExitDialog.Save"))).Invoke();
+            await ProgramServices.Until(() => main.IsInLiveMode ? main : null);
+            await Output(services, Frame, 0, 0);
+            Assert.Equal(0, faders[0].UserValue);
+        });
+        owner.Close();
+    }
+
     /// <summary>A node stand-in listening on 127.0.0.1:6454, where the program's scans and outputs go.</summary>
     private static Socket Node()
     {
@@ -252,10 +289,7 @@ public class StartedServicesTests
     {
         using var node = Node();
         var (main, services, _, _) = await OpenWithFixturePatched();
-        // The show folder as it was, put back afterwards for the other tests.
-        var folder = Path.Combine(AppConstraints.ShowsPath, main.ShowManager!.LoadedShow!.Name);
-        var before = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes);
-        try
+        await WithTheShowFolderPutBack(main, async () =>
         {
             await BindNode(node, main, services);
             // Closed as the close prompt's Yes closes it: the show saved, the sender stopped.
@@ -284,6 +318,17 @@ public class StartedServicesTests
                 return got ? node : null;
             });
             again.FixturesViewModel.Dispose();
+        });
+    }
+
+    /// <summary>Runs a job that saves the show, then puts the show folder back as it was for the other tests.</summary>
+    private static async Task WithTheShowFolderPutBack(MainWindowViewModel main, Func<Task> job)
+    {
+        var folder = Path.Combine(AppConstraints.ShowsPath, main.ShowManager!.LoadedShow!.Name);
+        var before = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes);
+        try
+        {
+            await job();
         }
         finally
         {

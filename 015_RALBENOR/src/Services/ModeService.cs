@@ -484,7 +484,11 @@ namespace RALBENOR.Services
         private void SaveKeeping(IReadOnlyCollection<ChangeSelection> keep)
         {
             Breadcrumbs.Drop("UI", "ModeSave", $"keep={keep.Count}");
+            var before = _config.Current;
             CommitKeeping(keep);
+            // The commit reverts the changes left out of the selection, so listeners are told as after a discard.
+            if (!ReferenceEquals(before, _config.Current))
+                PublishWorkingRevert(before);
         }
 
         private void CommitKeeping(IReadOnlyCollection<ChangeSelection> keep)
@@ -673,6 +677,7 @@ namespace RALBENOR.Services
             // programmer entries are cleared.
             if (scopedSet is null) _programmerState.Clear();
             else _programmerState.ClearFixtures(scopedSet);
+            PublishWorkingRevert(before);
         }
 
         public void SetBlind(bool on)

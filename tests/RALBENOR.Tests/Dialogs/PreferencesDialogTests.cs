@@ -43,7 +43,8 @@ public class PreferencesDialogTests
         preferences.MidiDoubleClickTimeMs = 420;
         preferences.OutputDebugActive = true;
         var settings = App.ServiceProvider.GetRequiredService<IAppSettings>();
-        await ProgramServices.Until(() => settings.FootswitchClickAndHoldTimeMs == 777 && settings.MidiDoubleClickTimeMs == 420 ? settings : null);
+        await ProgramServices.Until(() => settings.FootswitchClickAndHoldTimeMs == 777 && settings.MidiDoubleClickTimeMs == 420
+            && main.OutputService.FootswitchService.FootswitchClickAndHoldTimeMs == 777 ? settings : null);
         Assert.Equal(777, main.OutputService.FootswitchService.FootswitchClickAndHoldTimeMs);
         Assert.True(settings.OutputDebugActive);
         Assert.NotNull(main.OutputService.OutputDeviceLogger);
