@@ -315,4 +315,95 @@ public class LedMappingPageTests
         owner.Close();
         shown!.Close();
     }
+
+    /// <summary>Leaves Edit through the review and presses Discard all in it.</summary>
+    private static async Task DiscardAll(MainWindowViewModel main, IDialogService dialogs)
+    {
+        CommandExecutor.ExecuteCommand(main.EnterLiveCommand!);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as RALBENOR.Dialogs.EditModeExitDialog);
+        var discard = dialog.GetVisualDescendants().OfType<Control>().First(c => AutomationProperties.GetAutomationId(c) == "ExitDialog.Discard");
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(discard)).Invoke();
+        await Settle(() => main.IsInLiveMode);
+    }
+
+    [AvaloniaFact]
+    public async Task DiscardAll_BringsThePageBackToTheKnobAndTheSceneItShowedBefore()
+    {
+        var (main, page, view, store) = await ShowPage();
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Count > 0);
+        var scene = page.SelectedScene;
+        object? Speed() => page.SceneParameters.FirstOrDefault(k => k.Value!.Name.InitialValue == "Speed")?.Value!.Value;
+        var before = Speed();
+
+        // A knob of the shown scene turned in Edit and discarded: the page shows the knob as it was.
+        Slider? Knob() => view.GetLogicalDescendants().OfType<Slider>().FirstOrDefault(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k
+            && k.Value == page.SceneParameters.SingleOrDefault(p => p.Value!.Name.InitialValue == "Speed")?.Value);
+        await Settle(() => Knob() is not null);
+        Knob()!.Value = 100;
+        await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Any(c => c.Parameters.Any(p => p.Name == "Speed" && !Equals(p.Value, before))));
+        Assert.NotEqual(before, Speed());
+        await DiscardAll(main, dialogs);
+        await Settle(() => Equals(Speed(), before));
+        Assert.Equal(before, Speed());
+
+        // Another scene picked in Edit and discarded: the page shows the scene before, with its knobs.
+        CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
+        await Settle(() => main.IsInEditMode);
+        var tile = page.DefaultScenes[4];
+        var knobs = page.SceneParameters;
+        tile.SelectCommand.Execute(null);
+        await Settle(() => store.Current.ActiveCanvases[0].SelectedContentName == tile.SceneDescription.Name && page.SceneParameters != knobs);
+        Assert.Same(tile.SceneDescription, page.SelectedScene);
+        await DiscardAll(main, dialogs);
+        await Settle(() => page.SelectedScene == scene && Equals(Speed(), before));
+        Assert.Same(scene, page.SelectedScene);
+        Assert.Equal(before, Speed());
+        owner.Close();
+        shown!.Close();
+    }
+    /// <summary>The slider the page shows for the named knob of its scene.</summary>
+    private static Slider? KnobSlider(LedMappingPage view, LedMappingPageViewModel page, string name) =>
+        view.GetLogicalDescendants().OfType<Slider>().FirstOrDefault(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k
+            && k.Value == page.SceneParameters.SingleOrDefault(p => p.Value!.Name.InitialValue == name)?.Value);
+
+    [AvaloniaFact]
+    public async Task ASceneTilePicked_IsKeptWithItsOwnKnobsAtTheirDefaults_NotWithTheKnobsShownBefore()
+    {
+        var (_, page, view, store) = await ShowPage();
+        // The default scene's Speed turned first, so the knobs shown before the pick are not at their defaults.
+        await Settle(() => KnobSlider(view, page, "Speed") is not null);
+        KnobSlider(view, page, "Speed")!.Value = 100;
+        var turned = page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Speed").Value!.Value;
+        await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Any(c => c.Parameters.Any(p => p.Name == "Speed" && Equals(p.Value, turned))));
+
+        var tile = page.DefaultScenes[4];
+        var knobs = page.SceneParameters;
+        tile.SelectCommand.Execute(null);
+        // The picked scene's content in the show is its own knobs as the page shows them, each at its default.
+        IEnumerable<RALBENOR.Data.Models.State.LedMappingSceneParameterState>? Kept() => store.Current.ActiveCanvases[0].ContentStates
+            .FirstOrDefault(c => c.Name == tile.SceneDescription.Name)?.Parameters;
+        await Settle(() => page.SceneParameters != knobs && Kept() is { } kept
+            && kept.SequenceEqual(page.SceneParameters.Select(k => k.Value!.ToParameterState())));
+        Assert.Equal(tile.SceneDescription.Name, store.Current.ActiveCanvases[0].SelectedContentName);
+        Assert.Equal(page.SceneParameters.Select(k => k.Value!.ToParameterState()), Kept()!);
+        Assert.All(page.SceneParameters, k => Assert.True(k.Value!.IsAtDefaultValue, k.Value.Name.InitialValue));
+        shown!.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AKnobTheShowHolds_ReadsBackFromTheShowsFileAsTheSameKnob()
+    {
+        var (_, page, view, store) = await ShowPage();
+        await Settle(() => KnobSlider(view, page, "Speed") is not null);
+        KnobSlider(view, page, "Speed")!.Value = 100;
+        var turned = page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Speed").Value!.Value;
+        await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Any(c => c.Parameters.Any(p => p.Name == "Speed" && Equals(p.Value, turned))));
+
+        // The canvas as the show's file keeps it and a start reads it back: the same knobs, so the
+        // review, which compares them whole, finds no change where nothing was touched.
+        var canvas = store.Current.ActiveCanvases[0];
+        Assert.Equal(canvas.ContentStates, RALBENOR.Data.Models.Store.CanvasStore.FromState(canvas).ToState().ContentStates);
+        shown!.Close();
+    }
 }

@@ -564,6 +564,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             if (existingVm is not null)
             {
                 ApplyStateToCanvasViewModel(existingVm, state);
+                // The active canvas shows the loaded scene and knobs again (a revert keeps the canvas).
+                if (ReferenceEquals(existingVm, ActiveCanvas))
+                    RefreshLedMappingFromActiveCanvas();
                 continue;
             }
 

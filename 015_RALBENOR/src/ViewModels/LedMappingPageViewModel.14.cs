@@ -262,7 +262,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             VideoSceneDescription scene = new VideoSceneDescription(file);
             AddOrReplaceVideoScene(scene);
             // The added video is the active canvas's scene now, in the show too (as a tile's pick).
-            PropagateCanvasToStore();
+            PropagateCanvasToStore(withKnobs: false);
             added++;
             // The size is used only for analytics. If reading it fails, it is reported as 0
             // instead of stopping the import.

@@ -225,8 +225,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // the preview switch, so a missing-file rejection is never recorded as an applied scene.
         ClearAllSelection();
         SelectedScene = sceneTile.SceneDescription;
-        // The active canvas's scene goes into the show, which the program's load reads back.
-        PropagateCanvasToStore();
+        // The active canvas's scene goes into the show, which the program's load reads back. The knobs
+        // shown are still the previous scene's: the scene's own go to the show once they are built.
+        PropagateCanvasToStore(withKnobs: false);
 
         // Track which scene engagements the user actually produces — scene_kind and
         // view_mode only; never the scene's name/path.

@@ -622,8 +622,6 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     /// </summary>
     private void ResyncCanvasesFromStore()
     {
-        if (!_isActivated) return;
-
         // A resync that arrives during a load is remembered and not started, so two loads never
         // run at once.
         if (_isLoadingCanvases)
@@ -655,13 +653,15 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             return false;
 
         // Entries that only fill in the first scene's defaults count as equal in either direction,
-        // so a freshly defaulted canvas does not register as a change.
+        // so a freshly defaulted canvas does not register as a change; appended content is such a
+        // fill only while the page's knobs are untouched, as for the page's writes.
         var defaultSceneName = Scenes.FirstOrDefault()?.Name;
+        var knobsUntouched = sceneKnobs.All(static knob => knob.IsAtDefaultValue && !knob.HasAutomation);
         for (var i = 0; i < left.Count; i++)
         {
             if (!Equals(left[i], right[i])
-                && !left[i].OnlyFillsDefaultsOf(right[i], defaultSceneName)
-                && !right[i].OnlyFillsDefaultsOf(left[i], defaultSceneName))
+                && !(knobsUntouched && left[i].OnlyFillsDefaultsOf(right[i], defaultSceneName))
+                && !(knobsUntouched && right[i].OnlyFillsDefaultsOf(left[i], defaultSceneName)))
                 return false;
         }
 
@@ -705,8 +705,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
     /// <summary>
     /// Pushes the active canvas's scene, parameters and display settings into ShowState in one dispatch.
+    /// Without knobs the scene's stored content is left as it is (a picked scene's knobs are built later).
     /// </summary>
-    private void PropagateCanvasToStore()
+    private void PropagateCanvasToStore(bool withKnobs = true)
     {
         if (_isLoadingCanvases || _suppressWatchStore || _store is null)
             return;
@@ -716,7 +717,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         var activeCanvasId = activeCanvas.Id;
 
         var sceneName = SelectedScene?.Name;
-        var parameters = BuildSceneParameters();
+        var parameters = withKnobs ? BuildSceneParameters() : new();
 
         var currentCanvas = ShowSelectors.GetCanvasById(_store.Current, activeCanvasId);
         if (currentCanvas is null)

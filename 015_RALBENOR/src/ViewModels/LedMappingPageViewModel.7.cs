@@ -707,6 +707,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         }
 
         SyncSceneParametersToRenderer();
+        // The new knobs' values go to the show as a knob's change does (untouched defaults as a fill).
+        _sceneParametersUpdateTrigger.OnNext(Unit.Default);
         Breadcrumbs.Drop("UI", "ReloadSceneParameters.Done", $"knobs={newKnobs.Length}");
     }
 }

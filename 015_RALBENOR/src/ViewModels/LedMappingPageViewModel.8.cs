@@ -62,7 +62,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 knobVm.OverrideDefaultValue(overrideVal);
             }
 
-            if (savedParam?.Value is { } savedValue)
+            // A knob the show holds no value for takes its default, not what the running scene
+            // shows (a revert keeps the scene's source, with the discarded values in it).
+            if ((savedParam?.Value ?? knobVm.DefaultValue) is { } savedValue)
             {
                 try
                 {

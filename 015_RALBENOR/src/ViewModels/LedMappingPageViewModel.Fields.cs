@@ -176,7 +176,6 @@ public sealed partial class LedMappingPageViewModel
     private bool _suppressCanvasPropertyBinding;
     private bool _suppressPreviewOpacityBinding;
     private bool _suppressWatchStore;
-    private bool _isActivated;
     private Guid? _lastLoadedRhiCanvasId;
     private bool _previewMergeCanvases;
 

@@ -404,12 +404,14 @@ public sealed partial class SceneKnobViewModel : ReactiveObject, IDisposable
 
     /// <summary>
     /// The knob as it is stored with a canvas's scene: its value and its oscillator, audio and
-    /// DMX-remote settings, under the knob's name (the name the restore looks up).
+    /// DMX-remote settings, under the knob's name (the name the restore looks up), stamped with
+    /// the format version the restore gives every knob, so a restored knob equals the page's own.
     /// </summary>
     public RALBENOR.Data.Models.State.LedMappingSceneParameterState ToParameterState() => new()
     {
         Name = Knob.Name,
         Value = Value,
+        FormatVersion = 1,
         OscillatorFunc = OscillatorFunc,
         OscillatorSpeed = OscillatorSpeed,
         OscillatorAmount = OscillatorAmount,
