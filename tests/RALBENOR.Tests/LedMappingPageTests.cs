@@ -337,10 +337,8 @@ public class LedMappingPageTests
         var before = Speed();
 
         // A knob of the shown scene turned in Edit and discarded: the page shows the knob as it was.
-        Slider? Knob() => view.GetLogicalDescendants().OfType<Slider>().FirstOrDefault(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k
-            && k.Value == page.SceneParameters.SingleOrDefault(p => p.Value!.Name.InitialValue == "Speed")?.Value);
-        await Settle(() => Knob() is not null);
-        Knob()!.Value = 100;
+        await Settle(() => KnobSlider(view, page, "Speed") is not null);
+        KnobSlider(view, page, "Speed")!.Value = 100;
         await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Any(c => c.Parameters.Any(p => p.Name == "Speed" && !Equals(p.Value, before))));
         Assert.NotEqual(before, Speed());
         await DiscardAll(main, dialogs);
@@ -362,6 +360,7 @@ public class LedMappingPageTests
         owner.Close();
         shown!.Close();
     }
+
     /// <summary>The slider the page shows for the named knob of its scene.</summary>
     private static Slider? KnobSlider(LedMappingPage view, LedMappingPageViewModel page, string name) =>
         view.GetLogicalDescendants().OfType<Slider>().FirstOrDefault(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k
