@@ -366,15 +366,21 @@ public class LedMappingPageTests
         view.GetLogicalDescendants().OfType<Slider>().FirstOrDefault(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k
             && k.Value == page.SceneParameters.SingleOrDefault(p => p.Value!.Name.InitialValue == name)?.Value);
 
+    /// <summary>The shown scene's Speed slider moved to 100, and its value in the show.</summary>
+    private static async Task TurnSpeed(LedMappingPage view, LedMappingPageViewModel page, IConfigurationStore store)
+    {
+        await Settle(() => KnobSlider(view, page, "Speed") is not null);
+        KnobSlider(view, page, "Speed")!.Value = 100;
+        var turned = page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Speed").Value!.Value;
+        await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Any(c => c.Parameters.Any(p => p.Name == "Speed" && Equals(p.Value, turned))));
+    }
+
     [AvaloniaFact]
     public async Task ASceneTilePicked_IsKeptWithItsOwnKnobsAtTheirDefaults_NotWithTheKnobsShownBefore()
     {
         var (_, page, view, store) = await ShowPage();
         // The default scene's Speed turned first, so the knobs shown before the pick are not at their defaults.
-        await Settle(() => KnobSlider(view, page, "Speed") is not null);
-        KnobSlider(view, page, "Speed")!.Value = 100;
-        var turned = page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Speed").Value!.Value;
-        await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Any(c => c.Parameters.Any(p => p.Name == "Speed" && Equals(p.Value, turned))));
+        await TurnSpeed(view, page, store);
 
         var tile = page.DefaultScenes[4];
         var knobs = page.SceneParameters;
@@ -394,10 +400,7 @@ public class LedMappingPageTests
     public async Task AKnobTheShowHolds_ReadsBackFromTheShowsFileAsTheSameKnob()
     {
         var (_, page, view, store) = await ShowPage();
-        await Settle(() => KnobSlider(view, page, "Speed") is not null);
-        KnobSlider(view, page, "Speed")!.Value = 100;
-        var turned = page.SceneParameters.Single(k => k.Value!.Name.InitialValue == "Speed").Value!.Value;
-        await Settle(() => store.Current.ActiveCanvases[0].ContentStates.Any(c => c.Parameters.Any(p => p.Name == "Speed" && Equals(p.Value, turned))));
+        await TurnSpeed(view, page, store);
 
         // The canvas as the show's file keeps it and a start reads it back: the same knobs, so the
         // review, which compares them whole, finds no change where nothing was touched.
