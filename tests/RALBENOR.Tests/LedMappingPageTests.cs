@@ -140,6 +140,24 @@ public class LedMappingPageTests
     }
 
     [AvaloniaFact]
+    public async Task ANewShow_AndTheFirstOpenedBack_ListEveryBuiltInScene()
+    {
+        var (main, page, _) = await OpenPage();
+        var shows = main.ShowManager!;
+        var first = shows.LoadedShow!.Name;
+        var builtIn = page.DefaultScenes.Select(t => t.SceneDescription.Name).ToList();
+        Assert.NotEmpty(builtIn);
+
+        // A show switch replaces the show's video scenes alone; the built-in scenes stay listed.
+        await shows.AddAsync("Scenes show");
+        await Settle(() => shows.LoadedShow?.Name == "Scenes show" && page.DefaultScenes.Count == builtIn.Count);
+        Assert.Equal(builtIn, page.DefaultScenes.Select(t => t.SceneDescription.Name));
+        shows.Select(first);
+        await Settle(() => shows.LoadedShow?.Name == first && page.DefaultScenes.Count == builtIn.Count);
+        Assert.Equal(builtIn, page.DefaultScenes.Select(t => t.SceneDescription.Name));
+    }
+
+    [AvaloniaFact]
     public async Task PixelsMovedOnTheStage_OrFlippedByTheArranger_LandInTheShow()
     {
         var (main, page, store) = await OpenPage();

@@ -552,12 +552,12 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
 	private void ClearSceneTiles()
 	{
-		foreach (var tile in sceneTiles)
+		// Only the show's video scenes go, tiles and descriptions; built-in scenes and variations stay.
+		foreach (var tile in sceneTiles.Where(t => t.SceneDescription is VideoSceneDescription).ToList())
 		{
 			tile.Dispose();
+			sceneTiles.Remove(tile);
 		}
-		sceneTiles.Clear();
-		// Video scenes are removed from the descriptions along with the tiles.
 		var baked = _scenes.OfType<VideoSceneDescription>().ToList();
 		foreach (var vid in baked)
 		{
