@@ -218,6 +218,25 @@ public class StartedServicesTests
         owner.Close();
     }
 
+    [AvaloniaFact]
+    public async Task InEdit_AFaderChangeAndAPatch_AreBothListedInTheReviewOnTheWayToLive()
+    {
+        // The program starts in Edit: the fixture patched there, then its fader dragged, then Live.
+        var (main, services, faders, Frame) = await OpenWithFixturePatched();
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        faders[0].UserValue = 90;
+        await Output(services, Frame, 0, 90);
+        CommandExecutor.ExecuteCommand(main.EnterLiveCommand!);
+        var review = await ProgramServices.Until(() => dialogs.ForegroundWindow as EditModeExitDialog);
+        Control[] Rows(string id) => review.GetVisualDescendants().OfType<Control>()
+            .Where(c => global::Avalonia.Automation.AutomationProperties.GetAutomationId(c) == id).ToArray();
+        Assert.Single(Rows("ExitDialog.Row"));
+        Assert.Contains(Rows("ExitDialog.SetupRow").OfType<TextBlock>(), row => row.Text == "Fixture patched: Par at U1:1");
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(Rows("ExitDialog.Discard")[0])).Invoke();
+        await ProgramServices.Until(() => main.IsInLiveMode ? main : null);
+        owner.Close();
+    }
+
     /// <summary>A node stand-in listening on 127.0.0.1:6454, where the program's scans and outputs go.</summary>
     private static Socket Node()
     {

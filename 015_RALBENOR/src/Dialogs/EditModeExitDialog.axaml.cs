@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 
 namespace RALBENOR.Dialogs
@@ -9,7 +10,11 @@ namespace RALBENOR.Dialogs
         /// <summary>
         /// Parameterless constructor leaves DataContext unset.
         /// </summary>
-        public EditModeExitDialog() => InitializeComponent();
+        public EditModeExitDialog()
+        {
+            InitializeComponent();
+            SetupList.ItemTemplate = new FuncDataTemplate<string>((_, _) => CreateSetupRow());
+        }
 
         /// <summary>
         /// Wires the view model as DataContext so bindings resolve, and closes the window when the

@@ -27,6 +27,10 @@ public sealed class EditModeExitDialogViewModel : ReactiveObject
         Classifications = review.Changes
             .Select(change => new AttributeChangeRow(change, Localize))
             .ToList();
+        // Setup changes have no Keep tick; each key resolves with its arguments as the labels do.
+        SetupChanges = review.SetupChanges
+            .Select(setup => Localize(new ReviewText(setup.ToString(), setup.ResourceKey, setup.Args.Select(ReviewText.Literal).ToList())))
+            .ToList();
 
         SaveSelectedCommand = ReactiveCommand.Create(SaveSelected);
         DiscardAllCommand = ReactiveCommand.Create(DiscardAll);
@@ -38,6 +42,9 @@ public sealed class EditModeExitDialogViewModel : ReactiveObject
 
     /// <summary>The pending changes, all ticked to keep at first.</summary>
     public IReadOnlyList<AttributeChangeRow> Classifications { get; }
+
+    /// <summary>The setup changes (patches, deletes, renames), one text each.</summary>
+    public IReadOnlyList<string> SetupChanges { get; }
 
     public string SaveLabel => T(ConstStrings.Save);
     public string DiscardLabel => T(ConstStrings.LiveEditDiscardAll);
