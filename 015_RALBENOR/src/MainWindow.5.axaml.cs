@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using RALBENOR.Avalonia.Views.Controls;
@@ -10,9 +9,12 @@ namespace RALBENOR
 {
     public partial class MainWindow : Window
     {
+        /// <summary>The window, whose view model holds the groups panel's shared commands and the localized strings.</summary>
+        private static readonly RelativeSource OwnerWindow = new(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) };
+
         /// <summary>
         /// Builds one group entry; bindings without a source resolve against the item's
-        /// DataContext, the group view model, while "$parent[Window]" paths reach the window's view
+        /// DataContext, the group view model, while OwnerWindow paths reach the window's view
         /// model for shared panel commands and localized strings.
         /// </summary>
         private static Control CreateGroupItem()
@@ -25,10 +27,10 @@ namespace RALBENOR
             item.Bind(RalbenorGroupItem.CancelNamingCommandProperty, new Binding("CancelNamingCommand", BindingMode.OneWay));
             item.Bind(RalbenorGroupItem.CommitRenameCommandProperty, new Binding("CommitRenameCommand", BindingMode.OneWay));
             item.Bind(RalbenorGroupItem.DeleteCommandProperty, new Binding("DeleteCommand", BindingMode.OneWay));
-            item.Bind(RalbenorGroupItem.ExclusiveSelectCommandProperty, new Binding("$parent[Window].DataContext.GroupsPanel.SelectOnlyCommand", BindingMode.OneWay));
-            item.Bind(RalbenorGroupItem.EditFixturesCommandProperty, new Binding("$parent[Window].DataContext.GroupsPanel.EditFixturesCommand", BindingMode.OneWay));
-            item.Bind(RalbenorGroupItem.EditFixturesTextProperty, new Binding("$parent[Window].DataContext.LocalizationStrings[GroupsMenuEditFixtures]", BindingMode.OneWay));
-            item.Bind(RalbenorGroupItem.RangeSelectCommandProperty, new Binding("$parent[Window].DataContext.GroupsPanel.RangeSelectCommand", BindingMode.OneWay));
+            item.Bind(RalbenorGroupItem.ExclusiveSelectCommandProperty, new Binding("DataContext.GroupsPanel.SelectOnlyCommand", BindingMode.OneWay) { RelativeSource = OwnerWindow });
+            item.Bind(RalbenorGroupItem.EditFixturesCommandProperty, new Binding("DataContext.GroupsPanel.EditFixturesCommand", BindingMode.OneWay) { RelativeSource = OwnerWindow });
+            item.Bind(RalbenorGroupItem.EditFixturesTextProperty, new Binding("DataContext.LocalizationStrings[GroupsMenuEditFixtures]", BindingMode.OneWay) { RelativeSource = OwnerWindow });
+            item.Bind(RalbenorGroupItem.RangeSelectCommandProperty, new Binding("DataContext.GroupsPanel.RangeSelectCommand", BindingMode.OneWay) { RelativeSource = OwnerWindow });
             item.Bind(RalbenorGroupItem.GroupColorProperty, new Binding("GroupColor"));
             item.Bind(RalbenorGroupItem.HasAudioProperty, new Binding("HasAudio", BindingMode.OneWay));
             item.Bind(RalbenorGroupItem.HasMidiProperty, new Binding("HasMidi", BindingMode.OneWay));
@@ -36,12 +38,13 @@ namespace RALBENOR
             item.Bind(RalbenorGroupItem.HasVstProperty, new Binding("HasVst", BindingMode.OneWay));
             // Dragging is allowed only while the search text is null or empty; if the path cannot
             // resolve, the fallback keeps the item draggable.
-            item.Bind(RalbenorGroupItem.IsDraggableProperty, new Binding("$parent[Window].DataContext.GroupsPanel.SearchText")
+            item.Bind(RalbenorGroupItem.IsDraggableProperty, new Binding("DataContext.GroupsPanel.SearchText")
             {
+                RelativeSource = OwnerWindow,
                 Converter = StringConverters.IsNullOrEmpty,
                 FallbackValue = "True"
             });
-            item.Bind(RalbenorGroupItem.IsMidiLearnActiveProperty, new Binding("$parent[Window].DataContext.AutomationLearning", BindingMode.OneWay));
+            item.Bind(RalbenorGroupItem.IsMidiLearnActiveProperty, new Binding("DataContext.AutomationLearning", BindingMode.OneWay) { RelativeSource = OwnerWindow });
             item.IsMidiLearnEnabled = true;
             // TwoWay so the control can mark or clear itself as the MIDI learn target and write
             // that back to the group.
@@ -50,9 +53,9 @@ namespace RALBENOR
             item.Bind(RalbenorGroupItem.IsSelectedProperty, new Binding("IsSelected", BindingMode.OneWay));
             item.Bind(RalbenorGroupItem.IsHighlightedProperty, new Binding("IsHighlighted", BindingMode.OneWay));
             item.Bind(RalbenorGroupItem.MidiAssignmentProperty, new Binding("MidiAssignment", BindingMode.OneWay));
-            item.Bind(RalbenorGroupItem.DeleteTextProperty, new Binding("$parent[Window].DataContext.LocalizationStrings[Delete]", BindingMode.OneWay));
+            item.Bind(RalbenorGroupItem.DeleteTextProperty, new Binding("DataContext.LocalizationStrings[Delete]", BindingMode.OneWay) { RelativeSource = OwnerWindow });
             item.Bind(RalbenorGroupItem.SelectCommandProperty, new Binding("ClickCommand", BindingMode.OneWay));
-            item.Bind(RalbenorGroupItem.RenameTextProperty, new Binding("$parent[Window].DataContext.LocalizationStrings[Rename]", BindingMode.OneWay));
+            item.Bind(RalbenorGroupItem.RenameTextProperty, new Binding("DataContext.LocalizationStrings[Rename]", BindingMode.OneWay) { RelativeSource = OwnerWindow });
             item.Bind(RalbenorGroupItem.TextProperty, new Binding("Name"));
             // Relative to the item itself, not its data: the tooltip is disabled while the name is
             // being edited.
@@ -69,13 +72,6 @@ namespace RALBENOR
 
             item.EndInit();
             return item;
-        }
-
-        private static IDataTemplate CreateGroupMemberRowTemplate()
-        {
-            // Every member row gets the same view; the row instance is ignored, and the trailing
-            // true enables recycling of created controls.
-            return new FuncDataTemplate<GroupMemberRow>((row, scope) => CreateGroupMemberRowView(), true);
         }
     }
 }

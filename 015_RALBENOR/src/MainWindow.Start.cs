@@ -156,8 +156,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Enter in a naming box commits the typed name (a new group's, a bank's or a program's being
-    /// renamed); Escape leaves the name as it was. A group's empty name falls back as its panel says.
+    /// Enter in a naming box commits the typed name (a bank's or a program's being renamed); Escape
+    /// leaves the name as it was.
     /// </summary>
     private void OnRenameBoxKeyDown(object? sender, KeyEventArgs e)
     {
@@ -167,12 +167,6 @@ public partial class MainWindow : Window
         var commit = e.Key == Key.Enter;
         switch (box.DataContext)
         {
-            case RALBENOR.ViewModels.Show.FixturesLogicalGroupViewModel group when commit:
-                group.CommitRenameCommand.Execute(box.Text ?? string.Empty).Subscribe();
-                break;
-            case RALBENOR.ViewModels.Show.FixturesLogicalGroupViewModel group:
-                group.CancelNamingCommand.Execute().Subscribe();
-                break;
             case RALBENOR.ViewModels.Show.IBankViewModel bank:
                 if (commit) bank.RenameCommand.Execute(box.Text);
                 bank.IsRenaming = false;

@@ -528,8 +528,9 @@ public partial class MainWindow : Window
 
         AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs"), AnalyticsEvents.AttributeTabSelected, "attribute_manager");
         AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AutomationTabs"), AnalyticsEvents.AutomationTabSelected, "automation");
-        // Palette tiles and attribute rows are built in code.
+        // Palette tiles, group rows and attribute rows are built in code.
         this.FindControl<ItemsControl>("PaletteTiles")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePaletteTile(), true);
+        this.FindControl<ListBox>("ListGroups")!.DataTemplates.Add(new FuncDataTemplate<ViewModels.Show.IFixturesLogicalGroupViewModel>((_, _) => CreateGroupItem(), true));
         foreach (var name in new[] { "IntensityAttributes", "BeamAttributes", "GoboAttributes" })
             this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAttributeRangeRow(), true);
         InitializeControlBindings();

@@ -1,10 +1,13 @@
+using Avalonia;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.Patch;
 using RALBENOR.Data.Services;
@@ -82,6 +85,30 @@ public class MainWindowJobsTests
             ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(main.Toggles[toggle])).Toggle();
         Frame();
         Assert.Equal((true, true, false, false), (faders[0].IsLocked, faders[0].Inverted, faders[1].IsLocked, faders[1].Inverted));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AGroupsRowClickedInTheWindowsGroupList_SelectsTheGroupsFixtures()
+    {
+        var (main, _) = await OpenWithTwoDimmers();
+        var presenters = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>();
+        var second = presenters.Presenters.Values.Single(p => p.FixtureName == "Dimmer 2").FixtureId;
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        fixtures.ApplyFixtureSelection([second]);
+        main.GroupsPanel.NewCommand.Execute().Subscribe();
+        ((FixturesLogicalGroupViewModel)main.GroupsPanel.ListItems.Last()).CommitRenameCommand.Execute("Second").Subscribe();
+        fixtures.ApplyFixtureSelection([]);
+        // Shown unactivated: the window's activation handler reads the view model the program's start makes.
+        var mainWindow = new MainWindow { DataContext = main, Width = 1400, Height = 900, ShowActivated = false };
+        mainWindow.Show();
+        Frame();
+        var row = mainWindow.GetVisualDescendants().OfType<RalbenorGroupItem>().Single(r => r.Text == "Second");
+        var middle = row.TranslatePoint(new(row.Bounds.Width / 2, row.Bounds.Height / 2), mainWindow)!.Value;
+        mainWindow.MouseDown(middle, global::Avalonia.Input.MouseButton.Left);
+        mainWindow.MouseUp(middle, global::Avalonia.Input.MouseButton.Left);
+        Frame();
+        Assert.Equal([second], presenters.SelectedFixtureIds);
         window.Close();
     }
 
