@@ -39,13 +39,7 @@ public class MainWindowJobsTests
         var main = ProgramServices.OpenMain();
         window = new Window { Width = 400, Height = 300 };
         ProgramServices.OpenFirstShow(main, window);
-        var fixtures = (FixturesViewModel)main.FixturesViewModel;
-        for (var n = 1; n <= 2; n++)
-            await fixtures.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = $"Dimmer {n}", Universe = 1, StartChannel = (ushort)n, ChannelCount = 1,
-                Source = FixtureSource.Manual, Channels = [new ChannelRecord(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer })] }, n, global::Avalonia.Media.Colors.White);
-        fixtures.ApplyFixtureSelection([]);
-        Frame();
-        return (main, fixtures.UniverseFixtures.OrderBy(f => f.FixtureName).Select(f => f.Faders[0]).ToArray());
+        return (main, await ProgramServices.PatchDimmers(main, 2, Frame));
     }
 
     [AvaloniaFact]

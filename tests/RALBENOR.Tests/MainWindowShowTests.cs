@@ -4,10 +4,16 @@ using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Avalonia.Xaml.Interactivity;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
+using RALBENOR.Behaviors;
+using RALBENOR.Data;
 using RALBENOR.Data.Services;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Dialogs;
@@ -97,6 +103,64 @@ public class MainWindowShowTests
         Run(banks.NextBankCommand);
         Assert.Equal(added.Name, store.Current.ActiveBank!.Name);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ProgramRenamedAsItsNamingBoxCommits_KeepsItsNameForAnEmptyBlankOrTakenName_AndTakesAFreeOne()
+    {
+        var (_, banks, store) = OpenMain();
+        Run(banks.CreateNewProgramCommand);
+        var (program, name) = (banks.SelectedBank!.SelectedProgram!, banks.SelectedBank.SelectedProgram!.Name);
+        foreach (var (typed, kept) in new[] { ("", name), ("   ", name), (banks.SelectedBank.Programs[0].Name.ToUpperInvariant(), name), ("Opener", "Opener") })
+        {
+            // The naming box's Enter (MainWindow.OnRenameBoxKeyDown) hands the typed text to the program's rename.
+            program.RenameCommand.Execute(typed);
+            Frame();
+            Assert.Equal((kept, kept), (program.Name, store.Current.ActiveProgram!.Name));
+        }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task BankDroppedOnAnotherShowsRow_IsCopiedIntoThatShow_WithItsProgramsAndFaderValues()
+    {
+        var (main, banks, store) = OpenMain();
+        await main.ShowManager!.AddAsync("Bank copy target");
+        var target = main.ShowManager.LoadedShow!;
+        await main.ShowManager.AddAsync("Bank copy source");
+        Settled();
+        var fader = (await ProgramServices.PatchDimmers(main, 1, Frame))[0];
+        Run(main.EnterEditCommand);
+        fader.UserValue = 200;
+        Run(banks.CreateNewProgramCommand);
+        fader.UserValue = 90;
+        Run(main.SaveCommand);
+
+        // The target's row in the show list, with the drop behaviour the window's markup gives it, and the
+        // data the bank row's drag carries (ListItemDragBehavior); the headless platform runs no drag loop.
+        var row = new Panel { DataContext = target, Background = Brushes.Transparent };
+        DragDrop.SetAllowDrop(row, true);
+        Interaction.GetBehaviors(row).Add(new ShowListItemDropBehavior { ViewModel = banks });
+        window.Content = row;
+        Frame();
+        var data = new DataObject();
+        data.Set("Bank", banks.SelectedBank!);
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
+            window.DragDrop(new(200, 150), step, data, DragDropEffects.Copy);
+        try
+        {
+            await ProgramServices.Until(() => main.ShowManager.LoadedShow == target ? target : null);
+            Settled();
+            var copy = store.Current.Banks.Single(b => b.Programs.Count == 2);
+            Assert.Equal([200d, 90d], copy.Programs.Select(p => p.States.Single(f => f.Id == fader.Id).Value));
+        }
+        finally
+        {
+            // The other tests open the first listed show: these two leave the list.
+            window.Close();
+            foreach (var show in new[] { "Bank copy target", "Bank copy source" })
+                Directory.Delete(Path.Combine(AppConstraints.ShowsPath, show), true);
+        }
     }
 
     [AvaloniaFact]

@@ -1,8 +1,11 @@
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models.Patch;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Services;
 using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Show;
 
 namespace RALBENOR.Tests;
 
@@ -42,6 +45,18 @@ internal static class ProgramServices
         var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
         dialogs.OnMainWindowReady(owner);
         return (owner, dialogs);
+    }
+
+    /// <summary>Dimmers patched into the open show at channels 1, 2, ..., none selected; their faders in that order, once the frames have run.</summary>
+    public static async Task<IFaderViewModel[]> PatchDimmers(MainWindowViewModel main, int count, Action frame)
+    {
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        for (var n = 1; n <= count; n++)
+            await fixtures.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = $"Dimmer {n}", Universe = 1, StartChannel = (ushort)n, ChannelCount = 1,
+                Source = FixtureSource.Manual, Channels = [new ChannelRecord(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer })] }, n, global::Avalonia.Media.Colors.White);
+        fixtures.ApplyFixtureSelection([]);
+        frame();
+        return fixtures.UniverseFixtures.OrderBy(f => f.FixtureName).Select(f => f.Faders[0]).ToArray();
     }
 
     /// <summary>Runs the UI thread's jobs until the probe holds (about 10 s at most).</summary>

@@ -1497,8 +1497,10 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         // Apply merged show state to runtime so the content is visible on target switch.
         ((IMemento<RALBENOR.Data.Fixtures.Show>)targetShow).SetMemento(updatedShow);
 
-        // Create bank copy
-        var bankState = ((IMemento<BankState>)bank).CreateMemento();
+        // Create bank copy from the store, which holds the programs' current fader values (the bank's
+        // memento keeps those its programs were loaded with), as the duplicate does
+        var bankState = configurationStore?.Current.Banks.FirstOrDefault(b => b.Id == bank.Id)
+            ?? ((IMemento<BankState>)bank).CreateMemento();
 
         // Handle name conflicts in target show
         if (showWithBanks.Banks.Any(b => b.Name == bankState.Name))

@@ -56,7 +56,8 @@ public sealed partial class ProgramViewModel : ReactiveObject, IProgramViewModel
         States = Enumerable.Empty<FaderState>();
         LinkedValues = [];
 
-        RenameCommand = ReactiveCommand.Create<string>(newName => Name = newName);
+        // A name the bank's validation refuses (it tells why) leaves the name as it is, as a bank's rename does.
+        RenameCommand = ReactiveCommand.Create<string>(newName => { if (ValidationFunc?.Invoke(newName) != false) Name = newName; });
 
         // Only the transition to true registers; setting false does not cancel a learn already
         // started with the service.
