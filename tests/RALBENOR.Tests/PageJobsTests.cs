@@ -36,9 +36,9 @@ public class PageJobsTests
     private static Window window = null!;
 
     /// <summary>The program's main view model with the first listed show opened as the window opens it.</summary>
-    private static MainWindowViewModel OpenShow()
+    private static MainWindowViewModel OpenShow(Action<IServiceCollection>? overrides = null)
     {
-        var main = ProgramServices.OpenMain();
+        var main = ProgramServices.OpenMain(overrides);
         window = new Window { Width = 1400, Height = 900 };
         ProgramServices.OpenFirstShow(main, window);
         Frame();
@@ -176,6 +176,50 @@ public class PageJobsTests
         await main.Undo();
         Until(() => Mode(custom.Name) is not null && store.GetFixtureAtAddress(1, 1)?.Id == record.Id);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void CustomFixtures_ImportClickedBesideTheLongCountText_ListsTheFileFixtures_AFileThatIsNotJsonChangesNothing()
+    {
+        var picked = new PickedFile { Path = System.IO.Path.GetTempFileName() };
+        var name = $"Wash {Guid.NewGuid():N}";
+        File.WriteAllText(picked.Path, $$"""[{"Id":"{{Guid.NewGuid()}}","Name":"{{name}}","Version":2,"Channels":[{"Name":"Dimmer","ChannelType":1,"DefaultValue":0,"Mappings":[]}]}]""");
+        var main = OpenShow(s => s.AddSingleton<ISystemFilePicker>(picked));
+        var list = ((FixturesViewModel)main.FixturesViewModel).CustomFixturesPanel;
+        var panel = new CustomFixturesPanel { DataContext = list };
+        // The bound list changes on the UI thread only (off it, the rows came twice).
+        var offUiThread = 0;
+        list.FixtureGroups.CollectionChanged += (_, _) => offUiThread += Dispatcher.UIThread.CheckAccess() ? 0 : 1;
+        // As narrow as the fixtures page's side column.
+        window.Width = 270;
+        window.Content = panel;
+        Frame();
+        void ClickImport()
+        {
+            var import = panel.GetLogicalDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == "CustomFixtures.Import");
+            var at = global::Avalonia.VisualExtensions.TranslatePoint(import, new global::Avalonia.Point(14, 14), window)!.Value;
+            window.MouseDown(at, global::Avalonia.Input.MouseButton.Left);
+            window.MouseUp(at, global::Avalonia.Input.MouseButton.Left);
+        }
+        ClickImport();
+        Until(() => panel.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == name));
+        File.WriteAllText(picked.Path, "not json");
+        ClickImport();
+        Frame();
+        Assert.Single(panel.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == name);
+        Assert.Equal(0, offUiThread);
+        File.Delete(picked.Path);
+        window.Close();
+    }
+
+    /// <summary>The system's file dialog with a path typed in.</summary>
+    private sealed class PickedFile : ISystemFilePicker
+    {
+        public string Path = "";
+        public Task<string?> PickFileToOpenAsync(string title, string extension) => Task.FromResult<string?>(Path);
+        public Task<IReadOnlyList<string>?> PickFilesToOpenAsync(string title, IReadOnlyList<string> extensions) => throw new NotSupportedException();
+        public Task<string?> PickFileToSaveAsync(string title, string extension, string initialFileName) => throw new NotSupportedException();
+        public Task<string?> PickFolderAsync() => throw new NotSupportedException();
     }
 
     [AvaloniaFact]

@@ -9,12 +9,12 @@ namespace RALBENOR.Tests;
 /// <summary>The program's services and main view model, as Program.Main and App's first step join them.</summary>
 internal static class ProgramServices
 {
-    public static MainWindowViewModel OpenMain()
+    public static MainWindowViewModel OpenMain(Action<IServiceCollection>? overrides = null)
     {
         Velopack.VelopackApp.Build().Run();
         // The app builder's UseReactiveUI (ConstructionSetup), which lets the ReactiveWindow pages open.
         Splat.Locator.CurrentMutable.Register(() => new global::Avalonia.ReactiveUI.AvaloniaActivationForViewFetcher(), typeof(ReactiveUI.IActivationForViewFetcher));
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build(overrides: overrides);
         // App's first step: service locators, the seeded fixture library, the core services.
         EarlyStartup.Bootstrap(App.ServiceProvider);
         var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),

@@ -303,22 +303,29 @@ public sealed partial class CustomFixturesPanelViewModel : ReactiveObject
     private async Task OnImport(CancellationToken ct)
     {
         string localized = _localization.FindLocalizedStringOrReturnTheKey("CustomFixtures");
-        string fileName = await _dialogManager.ShowBrowseFileDialogAsync(localized, _femuExtension, ct).ConfigureAwait(false);
+        string fileName = await _dialogManager.ShowBrowseFileDialogAsync(localized, _femuExtension, ct).ConfigureAwait(true);
 
         if (string.IsNullOrEmpty(fileName))
         {
             return;
         }
 
-        string json = await File.ReadAllTextAsync(fileName, ct).ConfigureAwait(false);
+        string json = await File.ReadAllTextAsync(fileName, ct).ConfigureAwait(true);
         if (string.IsNullOrEmpty(json))
         {
             return;
         }
 
-        // The file must hold a JSON array of fixtures; a literal null gives null here and the
-        // import stops.
-        CustomFixtureV2[]? installedFixtures = JsonSerializer.Deserialize<CustomFixtureV2[]>(json);
+        // The file must hold a JSON array of fixtures; a literal null, or a file that is not such
+        // JSON, gives null here and the import stops.
+        CustomFixtureV2[]? installedFixtures = null;
+        try
+        {
+            installedFixtures = JsonSerializer.Deserialize<CustomFixtureV2[]>(json);
+        }
+        catch (JsonException)
+        {
+        }
         if (installedFixtures is null)
         {
             return;
@@ -330,8 +337,7 @@ public sealed partial class CustomFixturesPanelViewModel : ReactiveObject
             _customFixtureProvider.AddOrReplaceV2(installedFixture);
         }
 
-        // OnImport resumed with ConfigureAwait(false), so this rebuild of the bound collection may
-        // run off the UI thread.
+        // OnImport resumes on the UI thread, where the bound collection is rebuilt.
         RefreshList();
     }
 
