@@ -1011,7 +1011,7 @@ public sealed class OutputService : ReactiveObject, IOutputService
                 }
 
                 dispatcher.Dispatch(
-                    new ApplyDiscoverySnapshot(configStates, runtimeStates, PreserveStoreIsEnabled: false),
+                    new ApplyDiscoverySnapshot(configStates, runtimeStates, PreserveStoreIsEnabled: true),
                     IntentSource.Engine);
             }
             catch (Exception exception)

@@ -228,13 +228,13 @@ public class StartedServicesTests
     }
 
     /// <summary>The node found as a scan finds it (after the show's opening scan, whose poll it gets).</summary>
-    private static async Task FindNode(Socket node, ViewModelServices services)
+    private static async Task FindNode(Socket node, ViewModelServices services, string name = "Node")
     {
         await ProgramServices.Until(() => node.Available > 0 ? node : null);
         var registry = services.OutputService.DeviceRegistry;
         await ProgramServices.Until(() => registry.IsScanning ? null : registry);
         registry.BeginScan();
-        registry.SubmitEvidence(EvidenceAdapters.FromOutputConfig(new OutputConfig { Name = "Node", Address = "127.0.0.1", Type = DeviceType.ArtNet,
+        registry.SubmitEvidence(EvidenceAdapters.FromOutputConfig(new OutputConfig { Name = name, Address = "127.0.0.1", Type = DeviceType.ArtNet,
             Method = OutputMethod.Ethernet, UniverseCount = 1, OutputUniverseNumbers = [0] }, DiscoverySource.ArtNet));
         registry.EndScan();
     }
@@ -305,20 +305,44 @@ public class StartedServicesTests
             Assert.Equal((ushort)1, span.StartUniverse);
             Assert.Equal(span.DeviceId, Assert.Single(devices.Devices).DeviceId);
             servicesAgain.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 150, ProgrammerEntryOrigin.Live);
-            var buffer = new byte[1500];
-            await ProgramServices.Until(() =>
-            {
-                var got = false;
-                while (node.Available > 0)
-                {
-                    EndPoint from = new IPEndPoint(IPAddress.Any, 0);
-                    var n = node.ReceiveFrom(buffer, ref from);
-                    got |= ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx && packet.DmxData[0] == 150;
-                }
-                return got ? node : null;
-            });
+            await NodeGets(node, 150);
             again.FixturesViewModel.Dispose();
         });
+    }
+
+    /// <summary>Waits until the node gets an ArtDmx whose first channel holds the value.</summary>
+    private static Task<Socket> NodeGets(Socket node, byte value)
+    {
+        var buffer = new byte[1500];
+        return ProgramServices.Until(() =>
+        {
+            var got = false;
+            while (node.Available > 0)
+            {
+                EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                var n = node.ReceiveFrom(buffer, ref from);
+                got |= ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx && packet.DmxData[0] == value;
+            }
+            return got ? node : null;
+        });
+    }
+
+    [AvaloniaFact]
+    public async Task NodeBoundToU1_FoundAgainByALaterScan_StaysOn_AndGetsANewValue()
+    {
+        using var node = Node();
+        var (main, services, faders, _) = await OpenWithFixturePatched();
+        await BindNode(node, main, services);
+        services.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 200, ProgrammerEntryOrigin.Live);
+        await NodeGets(node, 200);
+
+        // Scanned again (the node answers under a new name, which the show's device patch takes once the
+        // scan's snapshot is in): the binding's enabled bit stays, and a new value reaches the node.
+        await FindNode(node, services, "Node again");
+        await ProgramServices.Until(() => services.DevicePatchStore.Current.Devices.FirstOrDefault(d => d.DisplayName == "Node again"));
+        services.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 150, ProgrammerEntryOrigin.Live);
+        await NodeGets(node, 150);
+        main.FixturesViewModel.Dispose();
     }
 
     /// <summary>Runs a job that saves the show, then puts the show folder back as it was for the other tests.</summary>
