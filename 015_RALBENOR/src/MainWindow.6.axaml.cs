@@ -29,14 +29,16 @@ namespace RALBENOR
 
         /// <summary>
         /// Binds to a member of the enclosing ItemsControl's DataContext, so per-item rows reach
-        /// commands and strings owned by the list's view model rather than by the item.
+        /// commands and strings owned by the list's view model rather than by the item. The logical tree
+        /// is searched, as the row's trigger actions, which are no visuals, sit in it too.
         /// </summary>
         private static Binding ItemsControlContext(string member) =>
             new Binding("DataContext." + member)
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
-                    AncestorType = typeof(ItemsControl)
+                    AncestorType = typeof(ItemsControl),
+                    Tree = TreeType.Logical
                 }
             };
 

@@ -107,6 +107,37 @@ public class MainWindowJobsTests
     }
 
     [AvaloniaFact]
+    public async Task AGroupsEditFixtures_ListsTheStageSelection_AndAStageRowClickedJoinsTheGroup()
+    {
+        var (main, _) = await OpenWithTwoDimmers();
+        var presenters = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>();
+        var (first, second) = (presenters.Presenters.Values.Single(p => p.FixtureName == "Dimmer 1").FixtureId,
+            presenters.Presenters.Values.Single(p => p.FixtureName == "Dimmer 2").FixtureId);
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        fixtures.ApplyFixtureSelection([first]);
+        main.GroupsPanel.NewCommand.Execute().Subscribe();
+        ((FixturesLogicalGroupViewModel)main.GroupsPanel.ListItems.Last()).CommitRenameCommand.Execute("Front").Subscribe();
+        fixtures.ApplyFixtureSelection([second]);
+        var mainWindow = new MainWindow { DataContext = main, Width = 1400, Height = 900, ShowActivated = false };
+        mainWindow.Show();
+        Frame();
+        // The row's menu item "Edit fixtures", then the stage row of the selected dimmer.
+        var row = mainWindow.GetVisualDescendants().OfType<RalbenorGroupItem>().Single(r => r.Text == "Front");
+        row.ContextMenu!.Items.OfType<MenuItem>().Single(m => (string?)m.Header == row.EditFixturesText)
+            .RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Frame();
+        var card = mainWindow.FindControl<global::Avalonia.Controls.Primitives.Popup>("GroupMembersPopup")!.Child!;
+        var stageRow = card.GetVisualDescendants().OfType<Button>().Single(b => (b.DataContext as GroupMemberRow)?.FixtureId == second);
+        var popupRoot = TopLevel.GetTopLevel(stageRow)!;
+        var middle = stageRow.TranslatePoint(new(stageRow.Bounds.Width / 2, stageRow.Bounds.Height / 2), popupRoot)!.Value;
+        popupRoot.MouseDown(middle, global::Avalonia.Input.MouseButton.Left);
+        popupRoot.MouseUp(middle, global::Avalonia.Input.MouseButton.Left);
+        Frame();
+        Assert.Equal(new[] { first, second }.Order(), main.GroupsPanel.ShownGroups.Single(g => g.Name == "Front").Fixtures.Order());
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task SelectingAFixture_ShowsTheIntensityRow_AndItsRangeMovesTheDimmer()
     {
         var (main, faders) = await OpenWithTwoDimmers();
