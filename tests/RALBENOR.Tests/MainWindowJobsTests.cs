@@ -106,6 +106,71 @@ public class MainWindowJobsTests
         window.Close();
     }
 
+    /// <summary>The main window over the view model, shown unactivated (its activation handler reads the view model the program's start makes).</summary>
+    private static MainWindow ShowMainWindow(MainWindowViewModel main)
+    {
+        var mainWindow = new MainWindow { DataContext = main, Width = 1400, Height = 900, ShowActivated = false };
+        // The tiles' background, as the app's resources give it: a press hits a tile where it is drawn.
+        mainWindow.Resources["Surface.Dark.Brush"] = global::Avalonia.Media.Brushes.DimGray;
+        mainWindow.Show();
+        Frame();
+        return mainWindow;
+    }
+
+    /// <summary>A left-button drag in the window from the middle of one row to the middle of another.</summary>
+    private static void Drag(Window window, Control from, Control onto)
+    {
+        Point Middle(Control c) => c.TranslatePoint(new(c.Bounds.Width / 2, c.Bounds.Height / 2), window)!.Value;
+        var (start, end) = (Middle(from), Middle(onto));
+        window.MouseDown(start, global::Avalonia.Input.MouseButton.Left);
+        for (var step = 1; step <= 4; step++)
+        {
+            window.MouseMove(start + (end - start) * step / 4, global::Avalonia.Input.RawInputModifiers.LeftMouseButton);
+            Frame();
+        }
+        window.MouseUp(end, global::Avalonia.Input.MouseButton.Left);
+        Frame();
+    }
+
+    [AvaloniaFact]
+    public async Task AGroupRowDraggedAboveTheFirstInTheWindowsGroupList_MovesTheStoredGroup()
+    {
+        var (main, _) = await OpenWithTwoDimmers();
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        fixtures.ApplyFixtureSelection([App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.First().FixtureId]);
+        foreach (var name in new[] { "Stage Left", "Back", "Par" })
+        {
+            main.GroupsPanel.NewCommand.Execute().Subscribe();
+            ((FixturesLogicalGroupViewModel)main.GroupsPanel.ListItems.Last()).CommitRenameCommand.Execute(name).Subscribe();
+            Frame();
+        }
+        fixtures.ApplyFixtureSelection([]);
+        var mainWindow = ShowMainWindow(main);
+        var rows = mainWindow.GetVisualDescendants().OfType<RalbenorGroupItem>().ToList();
+        Drag(mainWindow, rows.Single(r => r.Text == "Par"), rows.Single(r => r.Text == "Stage Left"));
+        var store = App.ServiceProvider.GetRequiredService<IFixtureStore>();
+        Assert.Equal(["Par", "Stage Left", "Back"], store.GetAllGroups().Select(g => g.Name));
+        Assert.IsType<GroupsToolbarItem>(main.GroupsPanel.ListItems[0]);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task APaletteTileDraggedBeforeTheFirstInTheWindowsPaletteList_MovesTheStoredPalette()
+    {
+        var (main, _) = await OpenWithTwoDimmers();
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        fixtures.ApplyFixtureSelection([App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.First().FixtureId]);
+        var palettes = App.ServiceProvider.GetRequiredService<IPaletteService>();
+        palettes.Save("Magenta", [AttributeCategory.Intensity]);
+        palettes.Save("Lime", [AttributeCategory.Intensity]);
+        var mainWindow = ShowMainWindow(main);
+        var tiles = mainWindow.GetVisualDescendants().OfType<RalbenorPaletteItem>().ToList();
+        Drag(mainWindow, tiles.Single(t => t.Text == "Lime"), tiles.Single(t => t.Text == "Magenta"));
+        var store = App.ServiceProvider.GetRequiredService<IConfigurationStore>();
+        Assert.Equal(["Lime", "Magenta"], store.Current.Palettes.OrderBy(p => p.Position).Select(p => p.Name));
+        window.Close();
+    }
+
     [AvaloniaFact]
     public async Task SelectingAFixture_ShowsTheIntensityRow_AndItsRangeMovesTheDimmer()
     {
