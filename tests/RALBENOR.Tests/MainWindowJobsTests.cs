@@ -110,8 +110,9 @@ public class MainWindowJobsTests
     private static MainWindow ShowMainWindow(MainWindowViewModel main)
     {
         var mainWindow = new MainWindow { DataContext = main, Width = 1400, Height = 900, ShowActivated = false };
-        // The tiles' background, as the app's resources give it: a press hits a tile where it is drawn.
-        mainWindow.Resources["Surface.Dark.Brush"] = global::Avalonia.Media.Brushes.DimGray;
+        // The tiles' and selected rows' backgrounds, as the app's resources give them: a press hits a row where it is drawn.
+        foreach (var brush in new[] { "Surface.Dark.Brush", "Surface.Active.Brush" })
+            mainWindow.Resources[brush] = global::Avalonia.Media.Brushes.DimGray;
         mainWindow.Show();
         Frame();
         return mainWindow;
@@ -133,7 +134,7 @@ public class MainWindowJobsTests
     }
 
     [AvaloniaFact]
-    public async Task AGroupRowDraggedAboveTheFirstInTheWindowsGroupList_MovesTheStoredGroup()
+    public async Task AGroupRowDraggedAboveTheFirstInTheWindowsGroupList_MovesTheStoredGroup_ButNotWhenReleasedOutsideTheList()
     {
         var (main, _) = await OpenWithTwoDimmers();
         var fixtures = (FixturesViewModel)main.FixturesViewModel;
@@ -146,11 +147,14 @@ public class MainWindowJobsTests
         }
         fixtures.ApplyFixtureSelection([]);
         var mainWindow = ShowMainWindow(main);
-        var rows = mainWindow.GetVisualDescendants().OfType<RalbenorGroupItem>().ToList();
-        Drag(mainWindow, rows.Single(r => r.Text == "Par"), rows.Single(r => r.Text == "Stage Left"));
+        RalbenorGroupItem Row(string name) => mainWindow.GetVisualDescendants().OfType<RalbenorGroupItem>().Single(r => r.Text == name);
+        Drag(mainWindow, Row("Par"), Row("Stage Left"));
         var store = App.ServiceProvider.GetRequiredService<IFixtureStore>();
         Assert.Equal(["Par", "Stage Left", "Back"], store.GetAllGroups().Select(g => g.Name));
         Assert.IsType<GroupsToolbarItem>(main.GroupsPanel.ListItems[0]);
+        // Released outside the list (over the palettes below it), a drag moves nothing.
+        Drag(mainWindow, Row("Par"), mainWindow.FindControl<ListBox>("PaletteTiles")!);
+        Assert.Equal(["Par", "Stage Left", "Back"], store.GetAllGroups().Select(g => g.Name));
         window.Close();
     }
 

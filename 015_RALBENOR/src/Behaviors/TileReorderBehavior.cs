@@ -174,8 +174,11 @@ public class TileReorderBehavior : Behavior<ListBox>
 
     private void OnPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
-        if (IsDragging)
+        // A release outside the list gives the drag up: nothing moves.
+        if (IsDragging && AssociatedObject is { } list && new Rect(list.Bounds.Size).Contains(e.GetPosition(list)))
             CompleteDrag();
+        else if (IsDragging)
+            CancelDrag();
         // Runs on every release, so a press that never passed the threshold still clears its
         // pending state.
         ResetState();
