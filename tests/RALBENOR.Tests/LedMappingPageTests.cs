@@ -426,4 +426,65 @@ public class LedMappingPageTests
         Assert.Equal(canvas.ContentStates, RALBENOR.Data.Models.Store.CanvasStore.FromState(canvas).ToState().ContentStates);
         shown!.Close();
     }
+
+    /// <summary>Opens the control's menu, as a right click does, and runs its item of that automation id.</summary>
+    private static async Task RunMenuItem(Control control, string automationId)
+    {
+        control.ContextMenu!.Open(control);
+        await Settle(() => control.ContextMenu.IsOpen);
+        var item = control.ContextMenu.Items.OfType<MenuItem>().Single(m => AutomationProperties.GetAutomationId(m) == automationId);
+        Assert.True(item.Command!.CanExecute(item.CommandParameter));
+        item.Command.Execute(item.CommandParameter);
+        control.ContextMenu.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ABuiltInScenesTile_SavesItAsAVariation_WhoseOwnTileDeletesIt()
+    {
+        var (_, page, view, _) = await ShowPage();
+        var settings = App.ServiceProvider.GetRequiredService<RALBENOR.Data.IAppSettings>();
+        RALBENOR.Pages.Controls.LedMapping.SceneSelectionItem? Tile(string name) => view.GetLogicalDescendants()
+            .OfType<RALBENOR.Pages.Controls.LedMapping.SceneSelectionItem>().SingleOrDefault(t => t.DisplayName == name);
+        var scene = page.DefaultScenes[0].DisplayName;
+
+        // The saved variation gets its tile in the saved list, and the settings keep it.
+        await RunMenuItem(Tile(scene)!, "Led.Scene.Menu.SaveAsVariation");
+        await Settle(() => page.CustomScenes.Count == 1 && Tile(page.CustomScenes[0].DisplayName) is not null);
+        var variation = Assert.Single(page.CustomScenes).DisplayName;
+        Assert.StartsWith(scene, variation);
+        Assert.Contains(settings.SceneVariations, v => v.VariationName == variation);
+
+        // Its tile's Delete takes it from the list and from the settings.
+        await RunMenuItem(Tile(variation)!, "Led.Scene.Menu.Delete");
+        await Settle(() => page.CustomScenes.Count == 0 && Tile(variation) is null);
+        Assert.Empty(page.CustomScenes);
+        Assert.DoesNotContain(settings.SceneVariations, v => v.VariationName == variation);
+        shown!.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AGroupRowsRename_NamesTheGroupAsTyped()
+    {
+        var (main, page, view, _) = await ShowPage();
+        CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
+        await Settle(() => main.IsInEditMode);
+        new RALBENOR.Dialogs.LedStripDialogViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(), page) { PixelCount = 4, GroupName = "Strip A" }
+            .AddStipeCommand.Execute(null);
+        await Settle(() => main.FixtureManagerGroups.Count == 1);
+        page.OnPageActivated();
+        await Settle(() => Find<RALBENOR.Avalonia.Views.RalbenorInteractiveGroup>(view, "Led.Group").Any());
+
+        // The row's Rename opens its name box; Enter there names the group.
+        var row = Find<RALBENOR.Avalonia.Views.RalbenorInteractiveGroup>(view, "Led.Group").Single();
+        await RunMenuItem(row, "Led.Group.Menu.Rename");
+        await Settle(() => row.GetVisualDescendants().OfType<TextBox>().Any(b => b.Name == "PART_HeaderEditTextBox" && b.IsEffectivelyVisible));
+        var box = row.GetVisualDescendants().OfType<TextBox>().Single(b => b.Name == "PART_HeaderEditTextBox");
+        box.Text = "Front strips";
+        box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        await Settle(() => main.FixtureManagerGroups[0].Name == "Front strips");
+        Assert.Equal("Front strips", main.FixtureManagerGroups[0].Name);
+        Assert.Equal("Front strips", row.Header);
+        Assert.False(row.IsHeaderEditing);
+        shown!.Close();
+    }
 }

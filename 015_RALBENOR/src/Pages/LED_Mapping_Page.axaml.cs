@@ -23,6 +23,9 @@ namespace RALBENOR.Pages
             return panel;
         }
 
+        // A group's pixel is shown as its circle.
+        private static Control BuildPixelItem() => BuildPixelCircle();
+
         private static PixelCircle BuildPixelCircle()
         {
             var circle = new PixelCircle

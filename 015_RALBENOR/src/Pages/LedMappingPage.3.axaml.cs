@@ -24,12 +24,6 @@ namespace RALBENOR.Pages;
 
 public partial class LedMappingPage : ReactiveUserControl<LedMappingPageViewModel>
 {
-    public LedMappingPage()
-    {
-        AvaloniaXamlLoader.Load(this);
-    
-    }
-
     /// <summary>
     /// Group cards are built in code rather than inside the page's own scope, so page-level members
     /// are reached through the nearest UserControl ancestor instead of the card's DataContext,
@@ -38,7 +32,8 @@ public partial class LedMappingPage : ReactiveUserControl<LedMappingPageViewMode
     private static Binding UserControlBinding(string path, BindingMode mode = BindingMode.OneWay) =>
         new Binding(path, mode)
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+            // The logical tree also leads from a card's menu, which opens in its own popup, to the page.
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl), Tree = TreeType.Logical }
         };
 
     /// <summary>
@@ -59,6 +54,13 @@ public partial class LedMappingPage : ReactiveUserControl<LedMappingPageViewMode
         menuItem.Icon = new Icon { Value = icon };
         return menuItem;
     }
+
+    /// <summary>
+    /// Header buttons and behaviours are in no tree, so their bindings resolve from the card they
+    /// sit on.
+    /// </summary>
+    private static void BindFromCard(AvaloniaObject target, AvaloniaProperty property, IBinding binding, Control card) =>
+        BindingOperations.Apply(target, property, binding.Initiate(target, property, card)!, card);
 
     /// <summary>
     /// Each call builds a new control tree, so no card shares controls, menus or header buttons
@@ -102,27 +104,27 @@ public partial class LedMappingPage : ReactiveUserControl<LedMappingPageViewMode
         contextMenu.Items.Add(CreateGroupMenuItem("Led.Group.Menu.Delete", "DeleteGroupCommand", "Delete", "fa-solid fa-trash"));
 
         var paletteButton = new HeaderButtonViewModel { FontAwesomeIcon = "fa-solid fa-palette" };
-        paletteButton.Bind(HeaderButtonViewModel.ToolTipProperty, UserControlBinding("DataContext.LocalizationStrings[LedOpenColorPaletteToolTip]"));
+        BindFromCard(paletteButton, HeaderButtonViewModel.ToolTipProperty, UserControlBinding("DataContext.LocalizationStrings[LedOpenColorPaletteToolTip]"), group);
         paletteButton.Type = HeaderButtonType.Palette;
         group.HeaderButtons.Add(paletteButton);
 
         var visibilityButton = new HeaderButtonViewModel { AutomationId = "Led.Group.Visible" };
         // The visibility command also takes the group item as its parameter, so the toggle acts on
         // this group only.
-        visibilityButton.Bind(HeaderButtonViewModel.CommandProperty, UserControlBinding("DataContext.ToggleGroupMappingCommand", BindingMode.Default));
-        visibilityButton.Bind(HeaderButtonViewModel.CommandParameterProperty, new Binding());
+        BindFromCard(visibilityButton, HeaderButtonViewModel.CommandProperty, UserControlBinding("DataContext.ToggleGroupMappingCommand", BindingMode.Default), group);
+        BindFromCard(visibilityButton, HeaderButtonViewModel.CommandParameterProperty, new Binding(), group);
         visibilityButton.FontAwesomeIcon = "fa-solid fa-eye";
         // ToggleState follows HasVisiblePoints one way; the toggled icon is shown by that state,
         // not by the click, so the eye icon updates only once the view model changes
         // HasVisiblePoints.
-        visibilityButton.Bind(HeaderButtonViewModel.ToggleStateProperty, new Binding("HasVisiblePoints", BindingMode.OneWay));
+        BindFromCard(visibilityButton, HeaderButtonViewModel.ToggleStateProperty, new Binding("HasVisiblePoints", BindingMode.OneWay), group);
         visibilityButton.ToggledIcon = "fa-solid fa-eye-slash";
-        visibilityButton.Bind(HeaderButtonViewModel.ToolTipProperty, UserControlBinding("DataContext.LocalizationStrings[LedToggleVisibilityToolTip]"));
-        visibilityButton.Type = HeaderButtonType.Toggle;
+        BindFromCard(visibilityButton, HeaderButtonViewModel.ToolTipProperty, UserControlBinding("DataContext.LocalizationStrings[LedToggleVisibilityToolTip]"), group);
+        visibilityButton.Type = HeaderButtonType.Eye;
         group.HeaderButtons.Add(visibilityButton);
 
         var menuButton = new HeaderButtonViewModel { FontAwesomeIcon = "fa-solid fa-bars" };
-        menuButton.Bind(HeaderButtonViewModel.ToolTipProperty, UserControlBinding("DataContext.LocalizationStrings[LedMoreOptionsToolTip]"));
+        BindFromCard(menuButton, HeaderButtonViewModel.ToolTipProperty, UserControlBinding("DataContext.LocalizationStrings[LedMoreOptionsToolTip]"), group);
         menuButton.Type = HeaderButtonType.Menu;
         group.HeaderButtons.Add(menuButton);
 
@@ -150,7 +152,7 @@ public partial class LedMappingPage : ReactiveUserControl<LedMappingPageViewMode
         var dragBehavior = new ListItemDragBehavior();
         // The drag behavior gets the page view model directly because the card's own DataContext
         // is the group item.
-        dragBehavior.Bind(ListItemDragBehavior.LedMappingPageViewModelProperty, UserControlBinding("DataContext"));
+        BindFromCard(dragBehavior, ListItemDragBehavior.LedMappingPageViewModelProperty, UserControlBinding("DataContext"), group);
         Interaction.GetBehaviors(group).Add(dragBehavior);
 
         var pixels = new ItemsControl

@@ -50,14 +50,14 @@ public partial class LedMappingPage : ReactiveUserControl<LedMappingPageViewMode
         // The rename commands and EditingName resolve against the page's view model, not the
         // tile's item, so the tile must sit inside a UserControl whose DataContext carries them;
         // all other bindings read the scene or variation item.
-        item.Bind(SceneSelectionItem.CancelRenameCommandProperty, new Binding("$parent[UserControl].DataContext.CancelRenameCommand"));
+        item.Bind(SceneSelectionItem.CancelRenameCommandProperty, UserControlBinding("DataContext.CancelRenameCommand"));
         item.Bind(SceneSelectionItem.CaptureThumbnailCommandProperty, new Binding("CaptureThumbnailCommand"));
-        item.Bind(SceneSelectionItem.CommitRenameCommandProperty, new Binding("$parent[UserControl].DataContext.CommitRenameCommand"));
+        item.Bind(SceneSelectionItem.CommitRenameCommandProperty, UserControlBinding("DataContext.CommitRenameCommand"));
         item.Bind(SceneSelectionItem.DeleteVariationCommandProperty, new Binding("DeleteCommand"));
         item.Bind(SceneSelectionItem.DisplayNameProperty, new Binding("DisplayName"));
         // TwoWay so text typed in the tile flows back to the page-level EditingName; only one
         // rename can be edited at a time since every tile shares it.
-        item.Bind(SceneSelectionItem.EditingNameProperty, new Binding("$parent[UserControl].DataContext.EditingName") { Mode = BindingMode.TwoWay });
+        item.Bind(SceneSelectionItem.EditingNameProperty, UserControlBinding("DataContext.EditingName", BindingMode.TwoWay));
         item.Bind(SceneSelectionItem.IsEditingProperty, new Binding("IsEditing"));
         item.Bind(SceneSelectionItem.IsSelectedProperty, new Binding("IsSelected"));
         item.Bind(SceneSelectionItem.IsVariationProperty, new Binding("IsVariation"));

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Threading;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -49,6 +50,11 @@ namespace RALBENOR.Pages
             _leftPanelScrollViewer = this.FindControl<ScrollViewer>("LeftPanelScrollViewer");
             _leftPanelScrollViewer.GotFocus += OnSidebarGotFocus;
             _leftPanelScrollViewer.LostFocus += OnSidebarLostFocus;
+
+            // The scene tiles and the group rows are built in code.
+            foreach (var name in new[] { "DefaultScenesList", "CustomScenesList", "VideoScenesList" })
+                this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSceneGridTile(), true);
+            this.FindControl<ItemsControl>("GroupsList")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildGroupItem(), true);
         }
 
         protected override void OnDataContextChanged(EventArgs e)

@@ -5,6 +5,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using CommunityToolkit.Diagnostics;
+using DynamicData.Binding;
 using RALBENOR.Avalonia.Utils;
 using RALBENOR.Commands.Core;
 using RALBENOR.Data;
@@ -187,6 +188,12 @@ public sealed partial class LedMappingPageViewModel
         _toggleSelectionButtonsBackingList = fixturesBackingList;
         Fixtures = new ReadOnlyObservableCollection<object>(fixturesBackingList);
         _fixtureLogicalGroupsReadOnly = new ReadOnlyObservableCollection<IFixtureLogicalGroupWithPoints>(_fixtureLogicalGroups);
+        // The group list follows the fixture manager's groups, so an ungrouped or deleted group
+        // leaves it at once.
+        mainWindowViewModel.FixtureManagerGroups.ToObservableChangeSet()
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(OnFixturesLogicalGroupsChanged)
+            .DisposeWith(Disposables);
         _loadedScenes = new ObservableCollection<ISceneDescription>();
         _allSceneTiles = new ObservableCollection<ISceneTileViewModel>();
         _filteredSceneTiles = new ObservableCollection<ISceneTileViewModel>();
@@ -272,6 +279,8 @@ public sealed partial class LedMappingPageViewModel
         _editSelectedSceneCommand = BuildReactiveCommand(EditSelectedSceneAsync);
         _saveAsVariationCommand = BuildReactiveCommand(SaveSceneAs);
         _renameVariationCommand = BuildReactiveCommand<ISceneTileViewModel>(RenameRequestHandler);
+        _commitRenameCommand = BuildReactiveCommand(_ => CommitSceneRenameAsync());
+        _cancelRenameCommand = BuildReactiveCommand(DecommissionTileEditor);
         _deleteVariationCommand = BuildReactiveCommand<ISceneTileViewModel>(DeleteScene);
         _deleteSelectedSceneCommand = BuildReactiveCommand(RemoveSelectedScene);
         _removeSelectedSceneCommand = _deleteSelectedSceneCommand;
@@ -286,7 +295,8 @@ public sealed partial class LedMappingPageViewModel
         _deleteSelectedCommand = BuildReactiveCommand(DeleteSelectedFixtureGroupsAsync, StructureEditable);
         _mapUnmapSelectedPointsCommand = BuildReactiveCommand(ToggleSelectedPointsMapped, LedPositionsEditable);
         _selectAllLedPointsCommand = BuildReactiveCommand(SelectAllDMXPoints);
-        _toggleGroupMappingCommand = BuildReactiveCommand(_ => SetFixturesMappedAsync(GetSelectedGroupFixtureIds(), !IsSelectedPointsMapped), LedPositionsEditable);
+        // A group row's mapping toggle maps or unmaps that group's points.
+        _toggleGroupMappingCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>((group, _) => SetFixturesMappedAsync(group.Group.Fixtures, !group.HasMappedPoints), LedPositionsEditable);
         _toggleFixtureMappingCommand = BuildReactiveCommand(ToggleFixtureMappingAsync, LedPositionsEditable);
         _selectUnselectAllGroupsCommand = BuildReactiveCommand(SelectDeselectAllGroups);
         _selectGroupCommand = BuildReactiveCommand<object>(SelectGroup);
