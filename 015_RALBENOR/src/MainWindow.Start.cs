@@ -156,29 +156,6 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Enter in a naming box commits the typed name (a bank's or a program's being renamed); Escape
-    /// leaves the name as it was.
-    /// </summary>
-    private void OnRenameBoxKeyDown(object? sender, KeyEventArgs e)
-    {
-        if (sender is not TextBox box || e.Key is not (Key.Enter or Key.Escape))
-            return;
-        e.Handled = true;
-        var commit = e.Key == Key.Enter;
-        switch (box.DataContext)
-        {
-            case RALBENOR.ViewModels.Show.IBankViewModel bank:
-                if (commit) bank.RenameCommand.Execute(box.Text);
-                bank.IsRenaming = false;
-                break;
-            case RALBENOR.ViewModels.Show.IProgramViewModel program:
-                if (commit) program.RenameCommand.Execute(box.Text);
-                program.IsRenaming = false;
-                break;
-        }
-    }
-
-    /// <summary>
     /// A click on the tab strip selects the page through the view model, as the top bar's buttons do,
     /// so the page hooks (LED page entry and exit, fader visibility, attribute lists) run.
     /// </summary>

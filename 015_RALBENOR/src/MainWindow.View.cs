@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -60,6 +61,8 @@ public partial class MainWindow : Window {
             // just reflect the view model.
             item.Bind(RalbenorListItem.IsMidiLearnTargetProperty, new Binding("IsMidiLearnTarget") { Mode = BindingMode.TwoWay });
             item.IsRenameable = true;
+            // The page's Rename asks for the naming box through the program's IsRenaming.
+            item.Bind(RalbenorListItem.IsEditingProperty, new Binding("IsRenaming") { Mode = BindingMode.TwoWay });
             item.Bind(RalbenorListItem.IsSelectedProperty, new Binding("Selected") { Mode = BindingMode.OneWay });
             item.Bind(RalbenorListItem.MidiAssignmentProperty, new Binding("Midi.Text") { Mode = BindingMode.OneWay });
             item.Bind(RalbenorListItem.TextProperty, new Binding("Name"));

@@ -533,6 +533,7 @@ public partial class MainWindow : Window
         this.FindControl<ListBox>("ListGroups")!.DataTemplates.Add(new FuncDataTemplate<ViewModels.Show.IFixturesLogicalGroupViewModel>((_, _) => CreateGroupItem(), true));
         foreach (var name in new[] { "IntensityAttributes", "BeamAttributes", "GoboAttributes" })
             this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAttributeRangeRow(), true);
+        this.FindControl<ListBox>("ProgramsList")!.ItemTemplate = ListTemplates.ProgramListItemTemplate;
         InitializeControlBindings();
     }
 }

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
@@ -72,6 +73,36 @@ public class MainWindowShowTests
         }
     }
 
+    /// <summary>The main window over the view model, on its Programs page.</summary>
+    private static MainWindow OpenProgramsPage(MainWindowViewModel main)
+    {
+        // Shown unactivated: the window's activation handler reads the view model the program's start makes.
+        var mainWindow = new MainWindow { DataContext = main, Width = 1400, Height = 900, ShowActivated = false };
+        mainWindow.Show();
+        main.SelectTabAsync((int)TabsType.Programs, CancellationToken.None);
+        Frame();
+        return mainWindow;
+    }
+
+    /// <summary>A row of the named list taken by its drag handle and let go over another row.</summary>
+    private static void DragRow(MainWindow mainWindow, string list, int from, int to)
+    {
+        var rows = mainWindow.FindControl<ListBox>(list)!;
+        var handle = rows.ContainerFromIndex(from)!.GetVisualDescendants().OfType<Panel>().Single(p => p.Name == "PART_DragHandle");
+        var start = handle.TranslatePoint(new(handle.Bounds.Width / 2, handle.Bounds.Height / 2), mainWindow)!.Value;
+        var target = rows.ContainerFromIndex(to)!;
+        var end = target.TranslatePoint(new(0, target.Bounds.Height / 2), mainWindow)!.Value.Y;
+        mainWindow.MouseDown(start, MouseButton.Left);
+        // The drag starts past its threshold (6), where the row's ghost is taken up.
+        foreach (var y in new[] { start.Y + Math.Sign(end - start.Y) * 7, (start.Y + end) / 2, end })
+        {
+            mainWindow.MouseMove(start.WithY(y));
+            Frame();
+        }
+        mainWindow.MouseUp(start.WithY(end), MouseButton.Left);
+        Settled();
+    }
+
     [AvaloniaFact]
     public void ProgramChosenByIndex_AndNextPreviousProgramAndBank_MoveTheShowsActiveProgramAndBank()
     {
@@ -113,12 +144,70 @@ public class MainWindowShowTests
         var (program, name) = (banks.SelectedBank!.SelectedProgram!, banks.SelectedBank.SelectedProgram!.Name);
         foreach (var (typed, kept) in new[] { ("", name), ("   ", name), (banks.SelectedBank.Programs[0].Name.ToUpperInvariant(), name), ("Opener", "Opener") })
         {
-            // The naming box's Enter (MainWindow.OnRenameBoxKeyDown) hands the typed text to the program's rename.
+            // The row's naming box (RalbenorListItem) commits the typed text through its CommitRenameCommand, the program's rename.
             program.RenameCommand.Execute(typed);
             Frame();
             Assert.Equal((kept, kept), (program.Name, store.Current.ActiveProgram!.Name));
         }
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ProgramDraggedByItsHandleToTheTop_ComesFirstInTheBank_AndTheNextProgramFollowsTheNewOrder()
+    {
+        var (main, banks, store) = OpenMain();
+        var bank = banks.SelectedBank!;
+        Run(banks.CreateNewProgramCommand);
+        Run(banks.CreateNewProgramCommand);
+        var names = bank.Programs.Select(p => p.Name).ToList();
+        var mainWindow = OpenProgramsPage(main);
+        DragRow(mainWindow, "ProgramsList", names.Count - 1, 0);
+        string[] moved = [names[^1], .. names[..^1]];
+        Assert.Equal(moved, bank.Programs.Select(p => p.Name));
+        Assert.Equal(moved, store.Current.ActiveBank!.Programs.Select(p => p.Name));
+        bank.SelectedProgram = bank.Programs[0];
+        Settled();
+        Run(banks.NextProgramCommand);
+        Assert.Equal(names[0], store.Current.ActiveProgram!.Name);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void BankDraggedByItsHandleAboveTheFirst_ComesFirstInTheShow_AndTheNextBankFollowsTheNewOrder()
+    {
+        var (main, banks, store) = OpenMain();
+        Run(banks.CreateNewBankCommand);
+        var names = banks.Banks.Select(b => b.Name).ToList();
+        var mainWindow = OpenProgramsPage(main);
+        DragRow(mainWindow, "BanksList", names.Count - 1, 0);
+        string[] moved = [names[^1], .. names[..^1]];
+        Assert.Equal(moved, banks.Banks.Select(b => b.Name));
+        Assert.Equal(moved, store.Current.Banks.Select(b => b.Name));
+        banks.SelectedBank = banks.Banks[0];
+        Settled();
+        Run(banks.NextBankCommand);
+        Assert.Equal(names[0], store.Current.ActiveBank!.Name);
+        window.Close();
+    }
+
+    /// <summary>
+    /// The selected bank dropped on the target's row in the show list, with the drop behaviour the window's markup gives it
+    /// and the data the bank row's drag carries (ListItemDragBehavior; the headless platform runs no drag loop), until the
+    /// copy has opened the target.
+    /// </summary>
+    private static async Task DropSelectedBankOnShowRow(MainWindowViewModel main, RALBENOR.ViewModels.Show.IShowViewModel target)
+    {
+        var row = new Panel { DataContext = target, Background = Brushes.Transparent };
+        DragDrop.SetAllowDrop(row, true);
+        Interaction.GetBehaviors(row).Add(new ShowListItemDropBehavior { ViewModel = main.ProgramViewModel });
+        window.Content = row;
+        Frame();
+        var data = new DataObject();
+        data.Set("Bank", main.ProgramViewModel.SelectedBank!);
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
+            window.DragDrop(new(200, 150), step, data, DragDropEffects.Copy);
+        await ProgramServices.Until(() => main.ShowManager!.LoadedShow == target ? target : null);
+        Settled();
     }
 
     [AvaloniaFact]
@@ -136,21 +225,9 @@ public class MainWindowShowTests
         fader.UserValue = 90;
         Run(main.SaveCommand);
 
-        // The target's row in the show list, with the drop behaviour the window's markup gives it, and the
-        // data the bank row's drag carries (ListItemDragBehavior); the headless platform runs no drag loop.
-        var row = new Panel { DataContext = target, Background = Brushes.Transparent };
-        DragDrop.SetAllowDrop(row, true);
-        Interaction.GetBehaviors(row).Add(new ShowListItemDropBehavior { ViewModel = banks });
-        window.Content = row;
-        Frame();
-        var data = new DataObject();
-        data.Set("Bank", banks.SelectedBank!);
-        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
-            window.DragDrop(new(200, 150), step, data, DragDropEffects.Copy);
         try
         {
-            await ProgramServices.Until(() => main.ShowManager.LoadedShow == target ? target : null);
-            Settled();
+            await DropSelectedBankOnShowRow(main, target);
             var copy = store.Current.Banks.Single(b => b.Programs.Count == 2);
             Assert.Equal([200d, 90d], copy.Programs.Select(p => p.States.Single(f => f.Id == fader.Id).Value));
         }
@@ -159,6 +236,45 @@ public class MainWindowShowTests
             // The other tests open the first listed show: these two leave the list.
             window.Close();
             foreach (var show in new[] { "Bank copy target", "Bank copy source" })
+                Directory.Delete(Path.Combine(AppConstraints.ShowsPath, show), true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task BankDroppedThreeTimesOnAnotherShow_AddsItsFixturesOnce_AndComesUnderAFreeNameEachTime()
+    {
+        var (main, banks, store) = OpenMain();
+        await main.ShowManager!.AddAsync("Bank copies target");
+        var target = main.ShowManager.LoadedShow!;
+        await main.ShowManager.AddAsync("Bank copies source");
+        var source = main.ShowManager.LoadedShow!;
+        Settled();
+        await ProgramServices.PatchDimmers(main, 1, Frame);
+        Run(main.EnterEditCommand);
+        Run(banks.CreateNewBankCommand);
+        Run(banks.CreateNewProgramCommand);
+        Run(main.SaveCommand);
+        var name = banks.SelectedBank!.Name;
+        try
+        {
+            for (var drop = 0; drop < 3; drop++)
+            {
+                main.ShowManager.Load(source);
+                await ProgramServices.Until(() => banks.Banks.FirstOrDefault(b => b.Name == name));
+                banks.SelectedBank = banks.Banks.Single(b => b.Name == name);
+                Settled();
+                await DropSelectedBankOnShowRow(main, target);
+            }
+            // The target's file holds the source's one dimmer once.
+            var saved = await App.ServiceProvider.GetRequiredService<RALBENOR.Utils.Interfaces.IStorageService>()
+                .LoadShowStateAsync(target.Name, RALBENOR.Data.Logger.SerilogLogger.Instance, CancellationToken.None);
+            Assert.Single(saved.Show.Fixtures);
+            Assert.Equal([name, name + "(1)", name + "(2)"], store.Current.Banks.Select(b => b.Name).Where(n => n.StartsWith(name)).Order());
+        }
+        finally
+        {
+            window.Close();
+            foreach (var show in new[] { "Bank copies target", "Bank copies source" })
                 Directory.Delete(Path.Combine(AppConstraints.ShowsPath, show), true);
         }
     }

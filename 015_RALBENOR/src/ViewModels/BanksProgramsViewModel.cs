@@ -1306,15 +1306,17 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         return $"{baseName}({(ints.Any() ? ints.Last()+1 : 1)})";
     }
     
-    public string GetNextDuplicatedBankName(string name)
+    /// <summary>The next free numbered copy of the name among the given bank names (the open show's banks when none are given).</summary>
+    public string GetNextDuplicatedBankName(string name, IEnumerable<string>? bankNames = null)
     {
+        var names = (bankNames ?? Banks.Select(x => x.Name)).ToList();
         var nonDupName = name.TrimEnd();
         var baseName = Regex.Split(nonDupName, ProgramNameRegex).First();
         var baseNameEscaped = Regex.Escape(baseName);
         var regex = baseNameEscaped + ProgramNameRegex;
         
-        int[] ints = Banks
-            .Select(n => Trim(n.Name))
+        int[] ints = names
+            .Select(Trim)
             .Where(n => Regex.IsMatch(n, regex))
             .Select(n => int.Parse(Regex.Matches(n, regex).First().Groups[1].Value))
             .OrderBy(n => n)
@@ -1322,7 +1324,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         
         // FirstFree starts at the highest suffix plus one and moves past any name already in use,
         // using the folder name comparison.
-        return FolderNames.FirstFree(Banks.Select(x => x.Name), i => $"{baseName}({i})", ints.Any() ? ints.Last()+1 : 1);
+        return FolderNames.FirstFree(names, i => $"{baseName}({i})", ints.Any() ? ints.Last()+1 : 1);
     }
 
     private int GetNextBankIndex()
@@ -1478,14 +1480,14 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         var mergedFixtures = showWithBanks.Show.Fixtures.ToList();
         var donorFixtures = sourceShowState.Fixtures.ToList();
         
-        // Add donor fixtures; duplicates are removed below
+        // Add donor fixtures; duplicates (the same fixture id, the target's record kept) are removed below
         mergedFixtures.AddRange(donorFixtures);
         
         // Create updated show state with merged fixtures
         var updatedShow = showWithBanks.Show with
         {
             Fixtures = new(
-                mergedFixtures.Distinct().OrderBy(f => f.DmxAddress?.Start ?? 0))
+                mergedFixtures.DistinctBy(f => f.Guid).OrderBy(f => f.DmxAddress?.Start ?? 0))
         };
         
         // Persist the updated show to disk
@@ -1505,7 +1507,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         // Handle name conflicts in target show
         if (showWithBanks.Banks.Any(b => b.Name == bankState.Name))
         {
-            var newName = GetNextDuplicatedBankName(bankState.Name);
+            var newName = GetNextDuplicatedBankName(bankState.Name, showWithBanks.Banks.Select(b => b.Name));
             bankState = bankState with { Name = newName };
         }
 
