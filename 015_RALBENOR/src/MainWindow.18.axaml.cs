@@ -81,13 +81,14 @@ public partial class MainWindow : Window
         removeButton.Classes.Add("rowRemove");
         // The command lives on the window's DataContext, not the row item, so the binding climbs
         // to the ancestor Window; the row's DataContext is the oscillator.
-        removeButton.Bind(RalbenorButton.CommandProperty, new Binding("$parent[Window].DataContext.RemoveOscillationsCommand"));
+        removeButton.Bind(RalbenorButton.CommandProperty, new Binding("DataContext.RemoveOscillationsCommand") { RelativeSource = OwnerWindow });
         // CommandParameter with an empty binding passes the row's own DataContext, so the window
         // command receives the oscillator item to remove.
         removeButton.Bind(RalbenorButton.CommandParameterProperty, new Binding());
         // OneWay, since a tooltip never writes back to the localization strings.
-        removeButton.Bind(ToolTip.TipProperty, new Binding("$parent[Window].DataContext.LocalizationStrings[RemoveThisOscillation]")
+        removeButton.Bind(ToolTip.TipProperty, new Binding("DataContext.LocalizationStrings[RemoveThisOscillation]")
         {
+            RelativeSource = OwnerWindow,
             Mode = BindingMode.OneWay
         });
 
@@ -104,7 +105,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             FontSize = 10d
         };
-        icon.Bind(Icon.ForegroundProperty, icon.GetResourceObservable("Mode.Oscillator.Brush"));
+        icon.Bind(Projektanker.Icons.Avalonia.Icon.ForegroundProperty, icon.GetResourceObservable("Mode.Oscillator.Brush"));
         icon.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
         icon.Value = value;
         return icon;

@@ -62,9 +62,9 @@ public partial class MainWindow : Window
         // Commands come from the window's data context, so the row holds no reference to the
         // library view model. They act on the selected oscillation, not on this row's item.
         item.Bind(RalbenorListItem.DeleteCommandProperty,
-            new Binding("$parent[Window].DataContext.OscillationLibrary.DeleteSelectedOscillationCommand"));
+            new Binding("DataContext.OscillationLibrary.DeleteSelectedOscillationCommand") { RelativeSource = OwnerWindow });
         item.Bind(RalbenorListItem.DeleteTextProperty,
-            new Binding("$parent[Window].DataContext.LocalizationStrings[Delete]") { Mode = BindingMode.OneWay });
+            new Binding("DataContext.LocalizationStrings[Delete]") { RelativeSource = OwnerWindow, Mode = BindingMode.OneWay });
         item.Bind(RalbenorListItem.IsSelectedProperty, new Binding("IsSelected"));
         item.Bind(RalbenorListItem.TextProperty, new Binding("Value.Name"));
 
@@ -78,14 +78,14 @@ public partial class MainWindow : Window
         applyButton.Classes.Add("xs");
         applyButton.Classes.Add("active");
         applyButton.Bind(RalbenorButton.CommandProperty,
-            new Binding("$parent[Window].DataContext.OscillationLibrary.ApplySelectedOscillationCommand") { Mode = BindingMode.OneWay });
+            new Binding("DataContext.OscillationLibrary.ApplySelectedOscillationCommand") { RelativeSource = OwnerWindow, Mode = BindingMode.OneWay });
         // The apply button shows only on the selected row, matching the command that applies the
         // selected oscillation.
         applyButton.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
         applyButton.Bind(RalbenorButton.TextProperty,
-            new Binding("$parent[Window].DataContext.Localization.Strings[Apply]") { Mode = BindingMode.OneWay });
+            new Binding("DataContext.Localization.Strings[Apply]") { RelativeSource = OwnerWindow, Mode = BindingMode.OneWay });
         applyButton.Bind(ToolTip.TipProperty,
-            new Binding("$parent[Window].DataContext.Localization.Strings[ApplySelectedOscillationInTheLibrary]") { Mode = BindingMode.OneWay });
+            new Binding("DataContext.Localization.Strings[ApplySelectedOscillationInTheLibrary]") { RelativeSource = OwnerWindow, Mode = BindingMode.OneWay });
 
         var grid = new Grid
         {

@@ -531,6 +531,11 @@ public partial class MainWindow : Window
         // Palette tiles, group rows and attribute rows are built in code.
         this.FindControl<ItemsControl>("PaletteTiles")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePaletteTile(), true);
         this.FindControl<ListBox>("ListGroups")!.DataTemplates.Add(new FuncDataTemplate<ViewModels.Show.IFixturesLogicalGroupViewModel>((_, _) => CreateGroupItem(), true));
+        // Oscillator and library rows are built in code; the wave shapes are OscillationFunc's values, in its order.
+        this.FindControl<ListBox>("Oscillators")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateOscillatorRow(), true);
+        this.FindControl<ListBox>("OscillatorLibrary")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildOscillatorLibraryItem(), true);
+        foreach (var name in new[] { "OscillationType", "LibraryOscillationType" })
+            this.FindControl<ComboBox>(name)!.ItemsSource = Enum.GetValues<RALBENOR.Data.Models.OscillationFunc>();
         foreach (var name in new[] { "IntensityAttributes", "BeamAttributes", "GoboAttributes" })
             this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAttributeRangeRow(), true);
         InitializeControlBindings();

@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
@@ -11,7 +12,9 @@ using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.Patch;
 using RALBENOR.Data.Services;
+using RALBENOR.DependencyInjection;
 using RALBENOR.Mutations;
+using RALBENOR.Output.ArtNetReceive;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
@@ -122,5 +125,117 @@ public class MainWindowJobsTests
         Frame();
         Assert.Equal((0, 255, 255), (faders[0].UserValue, faders[1].UserValue, thumb.Value));
         window.Close();
+    }
+
+    /// <summary>
+    /// The window shown over the main view model (unactivated: the activation handler reads what the program's start makes),
+    /// the first dimmer selected by its header and its fader by its menu's Select the same.
+    /// </summary>
+    private static MainWindow ShowWindowWithTheFirstDimmersFaderSelected(MainWindowViewModel main, IFaderViewModel fader)
+    {
+        var first = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single(p => p.FixtureName == "Dimmer 1");
+        first.SelectionCommand.Execute(new FixtureClick(first.FixtureId, global::Avalonia.Input.KeyModifiers.None)).Subscribe();
+        var mainWindow = new MainWindow { DataContext = main, Width = 1400, Height = 900, ShowActivated = false };
+        mainWindow.Show();
+        Frame();
+        ChooseInFadersMenu(mainWindow, fader, "Fader.Menu.SelectTheSame");
+        return mainWindow;
+    }
+
+    /// <summary>Opens the fader's menu in its fixture panel, as a right click opens it, and clicks the item.</summary>
+    private static void ChooseInFadersMenu(MainWindow mainWindow, IFaderViewModel fader, string item)
+    {
+        var control = mainWindow.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == fader && c.ContextMenu is not null);
+        control.ContextMenu!.Open(control);
+        Frame();
+        var menuItem = control.ContextMenu.Items.OfType<MenuItem>().Single(i => AutomationProperties.GetAutomationId(i) == item);
+        Assert.True(menuItem.IsEffectivelyEnabled);
+        menuItem.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        control.ContextMenu.Close();
+        Frame();
+    }
+
+    /// <summary>Picks a wave shape in the window's oscillator area.</summary>
+    private static void PickWave(MainWindow mainWindow, RALBENOR.Data.Models.OscillationFunc wave)
+    {
+        mainWindow.FindControl<ComboBox>("OscillationType")!.SelectedItem = wave;
+        Frame();
+    }
+
+    [AvaloniaFact]
+    public async Task AWaveShapePickedWithAFaderSelected_ListsAnOscillatorOnIt_AndTheNodesValueMoves()
+    {
+        using var node = StartedServicesTests.Node();
+        var (main, faders) = await OpenWithTwoDimmers();
+        EarlyStartup.InitializeMerge(App.ServiceProvider);
+        await StartedServicesTests.BindNode(node, main, App.ServiceProvider.GetRequiredService<ViewModelServices>());
+        var mainWindow = ShowWindowWithTheFirstDimmersFaderSelected(main, faders[0]);
+        PickWave(mainWindow, RALBENOR.Data.Models.OscillationFunc.Sine);
+        var listed = Assert.Single(mainWindow.FindControl<ListBox>("Oscillators")!.Items.Cast<IOscillatorViewModel>());
+        Assert.Equal([faders[0].Id], listed.FadersIds);
+        // The node gets the first channel at several values over time.
+        var seen = new HashSet<byte>();
+        var buffer = new byte[1500];
+        await ProgramServices.Until(() =>
+        {
+            while (node.Available > 0)
+            {
+                var n = node.Receive(buffer);
+                if (ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 6454), out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx)
+                    seen.Add(packet.DmxData[0]);
+            }
+            Frame();
+            return seen.Count >= 3 ? seen : null;
+        });
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AFadersMenu_AddToOscillator_PutsItsFaderIntoTheSelectedOscillator()
+    {
+        var (main, faders) = await OpenWithTwoDimmers();
+        var mainWindow = ShowWindowWithTheFirstDimmersFaderSelected(main, faders[0]);
+        PickWave(mainWindow, RALBENOR.Data.Models.OscillationFunc.Sine);
+        ChooseInFadersMenu(mainWindow, faders[1], "Fader.Menu.AddToOscillator");
+        Assert.Equal([faders[0].Id, faders[1].Id], main.OscillationManager!.Selected.FadersIds);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AnOscillatorAddedToTheLibrary_IsListedInFxLooks_AndApplyPutsItOnAnotherSelection()
+    {
+        var (main, faders) = await OpenWithTwoDimmers();
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        var mainWindow = ShowWindowWithTheFirstDimmersFaderSelected(main, faders[0]);
+        PickWave(mainWindow, RALBENOR.Data.Models.OscillationFunc.Square);
+        main.OscillationManager!.Selected.Phase = 25;
+        Press(mainWindow.FindControl<RalbenorButton>("OscToLibrary")!);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as RALBENOR.Dialogs.InputDialog);
+        Frame();
+        var name = $"Wave {Guid.NewGuid():N}";
+        dialog.GetVisualDescendants().OfType<TextBox>().Single(t => AutomationProperties.GetAutomationId(t) == "Input.Text").Text = name;
+        Press(dialog.GetVisualDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == "Input.Ok"));
+        // The second dimmer's fader selected; the library, in Fx/Looks, lists the entry and applies it from its row.
+        var second = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single(p => p.FixtureName == "Dimmer 2");
+        second.SelectionCommand.Execute(new FixtureClick(second.FixtureId, global::Avalonia.Input.KeyModifiers.None)).Subscribe();
+        Frame();
+        ChooseInFadersMenu(mainWindow, faders[1], "Fader.Menu.SelectTheSame");
+        Press(mainWindow.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "TabFixtureSetting"));
+        var library = mainWindow.FindControl<ListBox>("OscillatorLibrary")!;
+        var entry = await ProgramServices.Until(() => library.Items.OfType<SelectableOscillatorInLibrary>().SingleOrDefault(e => e.Value!.Name == name));
+        library.SelectedItem = entry;
+        Frame();
+        Press(library.GetVisualDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == "Oscillators.Library.Apply" && c.IsEffectivelyVisible));
+        var applied = main.OscillationManager.Oscillators.Single(o => o.FadersIds.Contains(faders[1].Id));
+        Assert.Equal((RALBENOR.Data.Models.OscillationFunc.Square, 25d, name), (applied.Func, applied.Phase, applied.BaseName));
+        ((RALBENOR.ViewModels.Controls.OscillationLibraryViewModel)main.OscillationLibrary).DeleteSelectedOscillationCommand.Execute(null);
+        owner.Close();
+        window.Close();
+    }
+
+    private static void Press(Control button)
+    {
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+        Frame();
     }
 }

@@ -238,7 +238,7 @@ public class StartedServicesTests
     }
 
     /// <summary>A node stand-in listening on 127.0.0.1:6454, where the program's scans and outputs go.</summary>
-    private static Socket Node()
+    internal static Socket Node()
     {
         var node = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         node.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -247,7 +247,7 @@ public class StartedServicesTests
     }
 
     /// <summary>The node found as a scan finds it (after the show's opening scan, whose poll it gets).</summary>
-    private static async Task FindNode(Socket node, ViewModelServices services, string name = "Node")
+    internal static async Task FindNode(Socket node, ViewModelServices services, string name = "Node")
     {
         await ProgramServices.Until(() => node.Available > 0 ? node : null);
         var registry = services.OutputService.DeviceRegistry;
@@ -259,7 +259,7 @@ public class StartedServicesTests
     }
 
     /// <summary>The node found, then bound on the Devices page: RALBENOR universe 1 to its output universe 0.</summary>
-    private static async Task BindNode(Socket node, MainWindowViewModel main, ViewModelServices services)
+    internal static async Task BindNode(Socket node, MainWindowViewModel main, ViewModelServices services)
     {
         await FindNode(node, services);
         var devices = (DevicesPageViewModel)main.DevicesPageViewModel;

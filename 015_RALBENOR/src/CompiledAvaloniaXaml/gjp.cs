@@ -2,13 +2,20 @@ using System.ComponentModel;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views;
 
 namespace CompiledAvaloniaXaml {
 
+    /// <summary>The fixture rows' item template (FixturePanelTemplate): a panel built by gjp.bj.c per fixture.</summary>
+    public sealed class FixturePanelBuilderTemplate() : FuncDataTemplate<RALBENOR.ViewModels.Show.FixturePresenter>((_, _) => (Control)gjp.BuildFixturePanel());
+
     public partial class gjp {
+
+        internal static object BuildFixturePanel() => bj.c(null!);
 
         private partial class bj {
 
@@ -44,11 +51,13 @@ namespace CompiledAvaloniaXaml {
                 HeaderButtonViewModel menuButton = new HeaderButtonViewModel();
                 menuButton.AutomationId = "Fixture.Menu";
                 menuButton.FontAwesomeIcon = "fa-solid fa-bars";
-                // The header button sits in the panel's visual tree, so a plain ancestor search
-                // reaches the window here.
-                menuButton.Bind(HeaderButtonViewModel.ToolTipProperty, new Binding("DataContext.LocalizationStrings[MoreOptionsToolTip]") {
+                // The header button is no control, so its ancestor search starts at the panel
+                // (the anchor) and reaches the window from there.
+#pragma warning disable CS0618 // Initiate is the binding's way to take an anchor
+                BindingOperations.Apply(menuButton, HeaderButtonViewModel.ToolTipProperty, new Binding("DataContext.LocalizationStrings[MoreOptionsToolTip]") {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
-                });
+                }.Initiate(menuButton, HeaderButtonViewModel.ToolTipProperty, panel)!);
+#pragma warning restore CS0618
                 menuButton.Type = HeaderButtonType.Menu;
                 panel.HeaderButtons.Add(menuButton);
 
