@@ -187,6 +187,8 @@ public class MainWindowJobsTests
             Frame();
             return seen.Count >= 3 ? seen : null;
         });
+        // The sender stops, as on exit, so no later test's node gets the oscillator's frames.
+        main.FixturesViewModel.Dispose();
         window.Close();
     }
 
