@@ -198,10 +198,9 @@ public class LedMappingPageTests
         Assert.Equal(0.6, InShow(0).X, 5);
     }
 
-    [AvaloniaFact]
-    public async Task AStripAddedAndItsGroupMapped_IsLaidOutByEachArrangerTheListOffers()
+    // In Edit, a strip of four pixels added through the strip dialog's view model, its group listed.
+    private static async Task AddStripInEdit(MainWindowViewModel main, LedMappingPageViewModel page)
     {
-        var (main, page, _, store) = await ShowPage();
         CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
         await Settle(() => main.IsInEditMode);
         new RALBENOR.Dialogs.LedStripDialogViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(), page) { PixelCount = 4, GroupName = "Strip A" }
@@ -209,6 +208,13 @@ public class LedMappingPageTests
         await Settle(() => main.FixtureManagerGroups.Count == 1);
         // The window activates the page when its tab shows; the strip's group is then listed.
         page.OnPageActivated();
+    }
+
+    [AvaloniaFact]
+    public async Task AStripAddedAndItsGroupMapped_IsLaidOutByEachArrangerTheListOffers()
+    {
+        var (main, page, _, store) = await ShowPage();
+        await AddStripInEdit(main, page);
         var pixels = page.LedPixelStore;
 
         // Picking the group selects all its pixels; mapping places them on the stage.
@@ -466,12 +472,7 @@ public class LedMappingPageTests
     public async Task AGroupRowsRename_NamesTheGroupAsTyped()
     {
         var (main, page, view, _) = await ShowPage();
-        CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
-        await Settle(() => main.IsInEditMode);
-        new RALBENOR.Dialogs.LedStripDialogViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(), page) { PixelCount = 4, GroupName = "Strip A" }
-            .AddStipeCommand.Execute(null);
-        await Settle(() => main.FixtureManagerGroups.Count == 1);
-        page.OnPageActivated();
+        await AddStripInEdit(main, page);
         await Settle(() => Find<RALBENOR.Avalonia.Views.RalbenorInteractiveGroup>(view, "Led.Group").Any());
 
         // The row's Rename opens its name box; Enter there names the group.
