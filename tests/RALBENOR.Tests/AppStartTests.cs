@@ -73,10 +73,12 @@ public class AppStartTests
             // Program.Main's steps, apart from crash reporting (its DSN is not on this machine), and
             // what its app builder adds to Avalonia's set-up (icons, ReactiveUI on the dispatcher).
             VelopackApp.Build().Run();
-            ServiceProviderAccessor.Provider = ServiceRegistration.Build();
+            ServiceProviderAccessor.Provider = ServiceRegistration.Build(overrides: ProgramServices.OnThisTestsDispatcher);
             var builder = RALBENOR.Desktop.Program.BuildAvaloniaApp();
             builder.AfterPlatformServicesSetupCallback(builder);
             builder.AfterSetupCallback(builder);
+            // ReactiveUI's main thread stays this test's dispatcher (Avalonia's, on the same thread): the program stays up after the test.
+            RxApp.MainThreadScheduler = previousScheduler;
             using var lifetime = new ClassicDesktopStyleApplicationLifetime();
             var app = new App { ApplicationLifetime = lifetime };
             app.Initialize();

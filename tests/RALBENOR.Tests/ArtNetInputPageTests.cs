@@ -66,6 +66,8 @@ public class ArtNetInputPageTests
         finally
         {
             window.Close();
+            // The page lets go of the view model: what a tick of its timer still sets on the task pool reaches no binding (one would go to Avalonia's UI thread from there).
+            page.DataContext = null;
             vm.Dispose();
             receiver.Stop();
             // A tick of the page's timer or a packet already received still runs on the task pool;

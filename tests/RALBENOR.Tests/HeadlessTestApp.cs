@@ -3,6 +3,7 @@ using System.Reactive.Disposables;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
 using RALBENOR.Avalonia.Themes;
 
 [assembly: AvaloniaTestApplication(typeof(RALBENOR.Tests.HeadlessTestApp))]
@@ -41,5 +42,55 @@ internal sealed class UiDispatcherScheduler(global::Avalonia.Threading.Dispatche
         var wait = Scheduler.Default.Schedule(dueTime, () =>
             dispatcher.Post(() => { if (!work.IsDisposed) work.Disposable = action(this, state); }));
         return new CompositeDisposable(wait, work);
+    }
+}
+
+/// <summary>
+/// The program's UI-thread services (its timing provider and UI-thread scheduler, AvaloniaTimingProvider and
+/// AvaloniaUiThreadScheduler) held, as <see cref="UiDispatcherScheduler"/> holds ReactiveUI's, to one test's
+/// dispatcher, made on its UI thread: what a test's services go on doing after it (a device scan's end, a page's
+/// plot timer, a show preview's load) is posted to that test's dispatcher. Through Avalonia's UI-thread dispatcher
+/// it would, from a timer thread while the headless session sets up the next test, make that test's dispatcher
+/// with no platform under it, and the next test would fail at once with PlatformNotSupportedException.
+/// </summary>
+internal sealed class UiDispatcherThread(Dispatcher dispatcher) : RALBENOR.Data.TimingProvider, RALBENOR.Avalonia.Utils.Threading.IUiThreadScheduler
+{
+    private readonly Thread _uiThread = Thread.CurrentThread;
+
+    public IScheduler Scheduler { get; } = ReactiveUI.RxApp.MainThreadScheduler;
+
+    public bool CheckAccess() => Thread.CurrentThread == _uiThread;
+
+    public override bool CheckUiThread() => CheckAccess();
+
+    public void Post(Action action) => dispatcher.Post(action);
+
+    public override void ExecuteInUIThread(Action action)
+    {
+        if (CheckAccess())
+            action();
+        else
+            dispatcher.Post(action, DispatcherPriority.Send);
+    }
+
+    public override Task ExecuteInUIThreadAsync(Action action, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return dispatcher.InvokeAsync(action, DispatcherPriority.Render, cancellationToken).GetTask();
+    }
+
+    public Task RunOnUiThreadAsync(Action action) => RunOnUiThreadAsync(() => { action(); return 0; });
+
+    public Task<T> RunOnUiThreadAsync<T>(Func<T> func)
+    {
+        if (CheckAccess())
+            return Task.FromResult(func());
+        var done = new TaskCompletionSource<T>();
+        dispatcher.Post(() =>
+        {
+            try { done.SetResult(func()); }
+            catch (Exception exception) { done.SetException(exception); }
+        }, DispatcherPriority.Send);
+        return done.Task;
     }
 }

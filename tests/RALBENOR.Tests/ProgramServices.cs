@@ -17,13 +17,20 @@ internal static class ProgramServices
         Velopack.VelopackApp.Build().Run();
         // The app builder's UseReactiveUI (ConstructionSetup), which lets the ReactiveWindow pages open.
         Splat.Locator.CurrentMutable.Register(() => new global::Avalonia.ReactiveUI.AvaloniaActivationForViewFetcher(), typeof(ReactiveUI.IActivationForViewFetcher));
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build(overrides: overrides);
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build(overrides: s => { OnThisTestsDispatcher(s); overrides?.Invoke(s); });
         // App's first step: service locators, the seeded fixture library, the core services.
         EarlyStartup.Bootstrap(App.ServiceProvider);
         var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
             new Dictionary<ToggleInstance, RalbenorToggle> { [ToggleInstance.IsLocked] = new(), [ToggleInstance.Invert] = new() }, new(), new());
         LateBoundServices.MainWindowViewModel = main;
         return main;
+    }
+
+    /// <summary>The services' UI-thread work held to this test's dispatcher (see <see cref="UiDispatcherThread"/>).</summary>
+    public static void OnThisTestsDispatcher(IServiceCollection services)
+    {
+        var uiThread = new UiDispatcherThread(global::Avalonia.Threading.Dispatcher.UIThread);
+        services.AddSingleton<RALBENOR.Data.ITimingProvider>(uiThread).AddSingleton<RALBENOR.Avalonia.Utils.Threading.IUiThreadScheduler>(uiThread);
     }
 
     /// <summary>The first listed show opened as the window opens it; the window is the frame clock of the UI tick service the bank view models follow the show state by.</summary>

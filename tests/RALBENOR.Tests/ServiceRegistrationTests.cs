@@ -23,7 +23,7 @@ public class ServiceRegistrationTests
     {
         IReadOnlyList<ServiceDescriptor> registered = [];
         Velopack.VelopackApp.Build().Run();
-        ServiceProviderAccessor.Provider = ServiceRegistration.Build(overrides: s => registered = s.ToList());
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build(overrides: s => { registered = s.ToList(); ProgramServices.OnThisTestsDispatcher(s); });
         EarlyStartup.Bootstrap(App.ServiceProvider);
         var main = new MainWindowViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(),
             new Dictionary<ToggleInstance, RalbenorToggle> { [ToggleInstance.IsLocked] = new(), [ToggleInstance.Invert] = new() }, new(), new());

@@ -372,7 +372,7 @@ public partial class MainWindowViewModel
     private void OnAutomationMappingsLoaded(Task load)
     {
         if (load.Exception is { } e) UiLogger.LogException(e);
-        global::Avalonia.Threading.Dispatcher.UIThread.Post(UpdateAutomationRoutesAction);
+        Services.UiThreadScheduler.Post(UpdateAutomationRoutesAction);
     }
 
     private void OnAutomationMappingsChanged(Unit _) => UpdateAutomationRoutesAction();
