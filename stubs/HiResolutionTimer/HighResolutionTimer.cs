@@ -1,6 +1,6 @@
 // Stand-in for the "HiResolutionTimer" package: a periodic timer whose WaitForTrigger blocks until
 // the next period boundary, measured on a Stopwatch (blocking wait for most of the time, spinning
-// for the last millisecond).
+// for the last millisecond); Start, Stop and SetPeriod may come from another thread than the waits.
 using System.Diagnostics;
 
 namespace HiResolutionTimer
@@ -17,8 +17,13 @@ namespace HiResolutionTimer
     {
         private readonly Stopwatch _stopwatch = new();
         private readonly ManualResetEventSlim _stopped = new(true);
+        // Set by each Start and Stop, so a wait begun before either ends at once (a restart on
+        // another thread would otherwise leave it waiting for a boundary of the old run).
+        private readonly ManualResetEventSlim _changed = new(false);
+        private readonly object _gate = new();
         private long _periodTicks;
         private long _nextTrigger;
+        private int _run;
         private bool _disposed;
 
         public void SetPeriod(int milliseconds)
@@ -33,15 +38,25 @@ namespace HiResolutionTimer
             ObjectDisposedException.ThrowIf(_disposed, this);
             if (_periodTicks <= 0)
                 throw new InvalidOperationException("SetPeriod must be called before Start.");
-            _stopped.Reset();
-            _stopwatch.Restart();
-            _nextTrigger = _periodTicks;
+            lock (_gate)
+            {
+                _stopped.Reset();
+                _stopwatch.Restart();
+                _nextTrigger = _periodTicks;
+                _run++;
+                _changed.Set();
+            }
         }
 
         public void Stop()
         {
-            _stopwatch.Stop();
-            _stopped.Set();
+            lock (_gate)
+            {
+                _stopwatch.Stop();
+                _stopped.Set();
+                _run++;
+                _changed.Set();
+            }
         }
 
         /// <summary>
@@ -50,23 +65,31 @@ namespace HiResolutionTimer
         /// </summary>
         public void WaitForTrigger()
         {
-            if (_stopped.IsSet)
-                return;
-            long now = _stopwatch.ElapsedTicks;
-            if (now >= _nextTrigger)
-                _nextTrigger += ((now - _nextTrigger) / _periodTicks + 1) * _periodTicks;
+            long trigger;
+            int run;
+            lock (_gate)
+            {
+                if (_stopped.IsSet)
+                    return;
+                long now = _stopwatch.ElapsedTicks;
+                if (now >= _nextTrigger)
+                    _nextTrigger += ((now - _nextTrigger) / _periodTicks + 1) * _periodTicks;
+                trigger = _nextTrigger;
+                _nextTrigger += _periodTicks;
+                run = _run;
+                _changed.Reset();
+            }
             while (true)
             {
-                long remaining = _nextTrigger - _stopwatch.ElapsedTicks;
-                if (remaining <= 0 || _stopped.IsSet)
+                long remaining = trigger - _stopwatch.ElapsedTicks;
+                if (remaining <= 0 || Volatile.Read(ref _run) != run)
                     break;
                 int milliseconds = (int)(remaining * 1000 / Stopwatch.Frequency);
                 if (milliseconds > 1)
-                    _stopped.Wait(milliseconds - 1);
+                    _changed.Wait(milliseconds - 1);
                 else
                     Thread.SpinWait(50);
             }
-            _nextTrigger += _periodTicks;
         }
 
         public void Dispose()
@@ -75,6 +98,7 @@ namespace HiResolutionTimer
                 return;
             Stop();
             _stopped.Dispose();
+            _changed.Dispose();
             _disposed = true;
         }
     }
