@@ -229,7 +229,7 @@ public class MainWindowJobsTests
 
     /// <summary>
     /// The window shown over the main view model (unactivated: the activation handler reads what the program's start makes),
-    /// the first dimmer selected by its header and its fader by its menu's Select the same.
+    /// the first dimmer selected by its header and its fader by a click on its slider's thumb in the fixture panel.
     /// </summary>
     private static MainWindow ShowWindowWithTheFirstDimmersFaderSelected(MainWindowViewModel main, IFaderViewModel fader)
     {
@@ -238,7 +238,14 @@ public class MainWindowJobsTests
         var mainWindow = new MainWindow { DataContext = main, Width = 1400, Height = 900, ShowActivated = false };
         mainWindow.Show();
         Frame();
-        ChooseInFadersMenu(mainWindow, fader, "Fader.Menu.SelectTheSame");
+        var thumb = mainWindow.GetVisualDescendants().OfType<Slider>().First(s => s.DataContext == fader).GetVisualDescendants().OfType<global::Avalonia.Controls.Primitives.Thumb>().Single();
+        thumb.BringIntoView();
+        Frame();
+        var middle = thumb.TranslatePoint(new(thumb.Bounds.Width / 2, thumb.Bounds.Height / 2), mainWindow)!.Value;
+        mainWindow.MouseDown(middle, global::Avalonia.Input.MouseButton.Left);
+        mainWindow.MouseUp(middle, global::Avalonia.Input.MouseButton.Left);
+        Frame();
+        Assert.Equal([fader], main.FixturesViewModel.SelectedFaders);
         return mainWindow;
     }
 
