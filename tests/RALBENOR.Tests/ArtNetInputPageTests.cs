@@ -49,7 +49,10 @@ public class ArtNetInputPageTests
             using var node = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
             var channels = page.FindControl<ItemsControl>("ChannelsList")!;
             UniverseChannel Channel(int index) => (UniverseChannel)channels.ItemsSource!.Cast<object>().ElementAt(index);
-            for (var i = 0; i < 200 && Channel(2).Value != 200; i++)
+            // The first node seen is selected on a timer tick, and the history cleared for it on the
+            // task pool, which may come after that tick's entry: the wait is for a later tick's too.
+            bool InHistory() => vm.History.ToArray().Any(universe => universe.Id == 0x123 && universe.Channels[2] == 200);
+            for (var i = 0; i < 200 && (Channel(2).Value != 200 || !InHistory()); i++)
             {
                 node.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, 6454));
                 Thread.Sleep(25);
