@@ -39,13 +39,14 @@ public class FixturesViewsTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    private static void Until(Func<bool> done)
+    private static void Until(Func<bool> done, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(done))] string what = "")
     {
         for (var i = 0; i < 300 && !done(); i++)
         {
             Frame();
             Thread.Sleep(10);
         }
+        Assert.True(done(), $"waited for {what}");
         Frame();
     }
 

@@ -1,12 +1,14 @@
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using RALBENOR.Avalonia.Themes;
 
 [assembly: AvaloniaTestApplication(typeof(RALBENOR.Tests.HeadlessTestApp))]
+[assembly: RALBENOR.Tests.CloseWindowsAfterTest]
 
 namespace RALBENOR.Tests;
 
@@ -16,12 +18,36 @@ public class HeadlessTestApp : Application
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
+    /// <summary>The test's UI thread, and the windows opened on it that are still open.</summary>
+    internal readonly Thread UiThread = Thread.CurrentThread;
+    internal readonly List<Window> OpenWindows = [];
+
     public override void Initialize()
     {
+        Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => OpenWindows.Add(window));
+        Window.WindowClosedEvent.AddClassHandler<Window>((window, _) => OpenWindows.Remove(window));
         Styles.Add(new FluentTheme());
         Resources.MergedDictionaries.Add(new RalbenorControlThemes());
         // Each test's ReactiveUI main thread is its UI dispatcher, as the program's app builder makes it Avalonia's (ConstructionSetup).
         ReactiveUI.RxApp.MainThreadScheduler = new UiDispatcherScheduler(global::Avalonia.Threading.Dispatcher.UIThread);
+    }
+}
+
+/// <summary>
+/// Takes the pages out of the windows a UI test left open, passed or failed (closing them would run the main
+/// window's exit, which saves and shuts the program's services down): a page left shown goes on working (the LED canvas refreshes through the UI-thread dispatcher from the thread pool
+/// 24 times a second), and a call to Avalonia's UI-thread dispatcher from another thread while the headless
+/// session sets up the next test makes that test's dispatcher with no platform under it (PlatformNotSupportedException).
+/// </summary>
+internal sealed class CloseWindowsAfterTestAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+{
+    public override void After(System.Reflection.MethodInfo methodUnderTest)
+    {
+        if (Application.Current is not HeadlessTestApp app || app.UiThread != Thread.CurrentThread)
+            return;
+        foreach (var window in app.OpenWindows.ToArray())
+            window.Content = null;
+        Dispatcher.UIThread.RunJobs();
     }
 }
 

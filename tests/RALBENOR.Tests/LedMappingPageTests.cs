@@ -27,7 +27,7 @@ namespace RALBENOR.Tests;
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
 public class LedMappingPageTests
 {
-    private static async Task Settle(Func<bool> done)
+    private static async Task Settle(Func<bool> done, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(done))] string what = "")
     {
         for (var i = 0; i < 500 && !done(); i++)
         {
@@ -35,6 +35,7 @@ public class LedMappingPageTests
             global::Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
             await Task.Delay(10);
         }
+        Assert.True(done(), $"waited for {what}");
         Dispatcher.UIThread.RunJobs();
     }
 
@@ -232,7 +233,7 @@ public class LedMappingPageTests
         {
             page.SelectedArrangeAsOption = option;
             Assert.IsType<PathArrangementViewModel>(page.ArrangerViewModel);
-            await Settle(() => Places() == 4 && pixels.Pixels[0].X != 0.5f);
+            await Settle(() => Places() == 4);
             Assert.Equal(4, Places());
         }
         shown!.Close();

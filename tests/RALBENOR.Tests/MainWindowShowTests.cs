@@ -66,11 +66,18 @@ public class MainWindowShowTests
     {
         Frame();
         var banks = (BanksProgramsViewModel)LateBoundServices.MainWindowViewModel!.ProgramViewModel;
-        for (var i = 0; i < 200 && banks.SelectedBank?.WhenProgramSwitchSettled().IsCompleted == false; i++)
+        Until(() => banks.SelectedBank?.WhenProgramSwitchSettled().IsCompleted != false);
+    }
+
+    /// <summary>Frames until the condition holds; fails naming it when it does not within about 5 s.</summary>
+    private static void Until(Func<bool> done, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(done))] string what = "")
+    {
+        for (var i = 0; i < 500 && !done(); i++)
         {
             Thread.Sleep(5);
             Frame();
         }
+        Assert.True(done(), $"waited for {what}");
     }
 
     /// <summary>The main window over the view model, on its Programs page.</summary>
@@ -296,11 +303,11 @@ public class MainWindowShowTests
         Assert.True(main.IsUnsavedPillVisible);
         Assert.True(main.SaveCommand!.CanExecute(null));
         Run(main.EnterLiveCommand);
+        Until(() => dialogs.ForegroundWindow is EditModeExitDialog);
         var prompt = Assert.IsType<EditModeExitDialog>(dialogs.ForegroundWindow);
         var discard = prompt.GetVisualDescendants().OfType<Control>().First(c => AutomationProperties.GetAutomationId(c) == "ExitDialog.Discard");
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(discard)).Invoke();
-        Frame();
-        Assert.True(main.IsInLiveMode);
+        Until(() => main.IsInLiveMode);
         Assert.False(main.IsAnyDirty);
         Assert.Equal(fadeIn, main.SelectedProgramFadeIn);
 
@@ -313,7 +320,7 @@ public class MainWindowShowTests
         Assert.False(main.SaveCommand.CanExecute(null));
         Assert.Equal(fadeIn + 2.5, store.Committed.ActiveProgram!.FadeIn);
         Run(main.EnterLiveCommand);
-        Assert.True(main.IsInLiveMode);
+        Until(() => main.IsInLiveMode);
         Assert.IsNotType<EditModeExitDialog>(dialogs.ForegroundWindow);
         window.Close();
     }

@@ -180,13 +180,14 @@ public class FixturesPageTests
             nextFrame = null;
             frame?.Invoke(TimeSpan.Zero);
         }
-        void Until(Func<bool> done)
+        void Until(Func<bool> done, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(done))] string what = "")
         {
             for (var i = 0; i < 500 && !done(); i++)
             {
                 Frame();
                 Thread.Sleep(10);
             }
+            Assert.True(done(), $"waited for {what}");
         }
 
         // The library browser walked as the user does: a manufacturer the licence lets this run

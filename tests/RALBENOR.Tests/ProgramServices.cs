@@ -67,7 +67,7 @@ internal static class ProgramServices
     }
 
     /// <summary>Runs the UI thread's jobs until the probe holds (about 10 s at most).</summary>
-    public static async Task<T> Until<T>(Func<T?> probe) where T : class
+    public static async Task<T> Until<T>(Func<T?> probe, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(probe))] string what = "") where T : class
     {
         for (var i = 0; i < 500; i++)
         {
@@ -76,6 +76,6 @@ internal static class ProgramServices
                 return found;
             await Task.Delay(20);
         }
-        throw new TimeoutException();
+        throw new TimeoutException($"waited for {what}");
     }
 }

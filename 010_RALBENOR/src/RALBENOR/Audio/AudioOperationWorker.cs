@@ -15,7 +15,7 @@ namespace RALBENOR.Audio;
 ///
 /// Engine and device state lives ONLY on the worker thread; results are
 /// posted back via <c>onDevicesEnumerated</c> / <c>onActiveEngineChanged</c>
-/// through <c>Dispatcher.UIThread</c>, matching the AudioControl ownership
+/// through the UI thread's dispatcher, matching the AudioControl ownership
 /// model (worker never touches VM state directly).
 /// </summary>
 internal sealed class AudioOperationWorker : IAudioOperationWorker
@@ -49,6 +49,8 @@ internal sealed class AudioOperationWorker : IAudioOperationWorker
     private bool _disposed;
 
     private readonly BlockingCollection<AudioOp> _queue = new(new ConcurrentQueue<AudioOp>());
+    // The UI thread's dispatcher, taken on the thread that makes the worker (the UI thread).
+    private readonly Dispatcher _uiThread = Dispatcher.UIThread;
 
     public AudioOperationWorker(
         AudioConfig config,
@@ -296,12 +298,12 @@ internal sealed class AudioOperationWorker : IAudioOperationWorker
     {
         // The UI callback can run after the worker has moved on; it gets the list as it was when
         // enumerated.
-        Dispatcher.UIThread.Post(() => _onDevicesEnumerated(devices));
+        _uiThread.Post(() => _onDevicesEnumerated(devices));
     }
 
     private void PostActiveEngine(NativeAudioEngine? engine, string displayName, AudioEngineChange change)
     {
-        Dispatcher.UIThread.Post(() => _onActiveEngineChanged(engine, displayName, change));
+        _uiThread.Post(() => _onActiveEngineChanged(engine, displayName, change));
     }
 
     // ── Hotplug (listener thread) ─────────────────────────────────────────────
