@@ -25,7 +25,7 @@ namespace RALBENOR.Tests;
 
 /// <summary>The faders page's jobs over the main window's view model, as its fixture panels and toggles reach them.</summary>
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
-public class MainWindowJobsTests
+public partial class MainWindowJobsTests
 {
     private static Window window = null!;
 

@@ -103,9 +103,13 @@ internal sealed class SelectionViewModel
 
     public ShowSelectionChange Clear() => ReplaceWith([]);
 
-    /// <summary>Selects faders; without <paramref name="additive"/> every other fader is deselected.</summary>
+    /// <summary>
+    /// Selects faders and their fixtures; without <paramref name="additive"/> every other fader is
+    /// deselected.
+    /// </summary>
     public ShowSelectionChange SelectFaders(IReadOnlyList<(Guid FaderId, Guid FixtureId)> faders, bool additive)
     {
+        ShowSelectionChange owners = Add([.. faders.Select(f => f.FixtureId).Distinct()]);
         var wanted = faders.Select(f => f.FaderId).ToHashSet();
         List<Guid> deselected = additive ? [] : [.. faderOwners.Keys.Where(id => !wanted.Contains(id))];
         foreach (Guid id in deselected)
@@ -114,7 +118,7 @@ internal sealed class SelectionViewModel
         foreach ((Guid faderId, Guid fixtureId) in faders)
             if (faderOwners.TryAdd(faderId, fixtureId))
                 selected.Add(faderId);
-        return new([], [], selected, deselected);
+        return new(owners.FixturesSelected, [], selected, deselected);
     }
 
     public ShowSelectionChange ToggleFader(Guid faderId, Guid fixtureId) =>

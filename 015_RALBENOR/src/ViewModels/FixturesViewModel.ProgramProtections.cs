@@ -714,7 +714,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         {
 
             // select this fader and unselect the others
-            _fixturePresenterCache?.SelectFaders([fader.Id], true);
+            _fixturePresenterCache?.SelectFaders([fader.Id], false);
 
             // Property value changed of selected, update the UI, there should only be one at this point.
             selectedValues = _assistant.SelectFadersToSetValue(SelectedFaders);
@@ -753,8 +753,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             .Where(f => f != selected)
             .Select(f => f.Id);
         // The clicked fader is placed first, followed by the other selected fixtures' faders of
-        // the same kind in card order. Passing false here, unlike the exclusive select in the
-        // pointer handler, is what sets this gesture apart from that one.
+        // the same kind in card order.
         _fixturePresenterCache.SelectFaders([.. new Guid[] { selected.Id }.Concat(chestedFixtureFaders)], false);
 
         MainWindowViewModel.SelectedFader = selected;
