@@ -154,6 +154,7 @@ public partial class MainWindowJobsTests
         Drag(mainWindow, Row("Par"), Row("Stage Left"));
         var store = App.ServiceProvider.GetRequiredService<IFixtureStore>();
         Assert.Equal(["Par", "Stage Left", "Back"], store.GetAllGroups().Select(g => g.Name));
+        Assert.Empty(App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().SelectedFixtureIds);
         Assert.IsType<GroupsToolbarItem>(main.GroupsPanel.ListItems[0]);
         // Released outside the list (over the palettes below it), a drag moves nothing.
         Drag(mainWindow, Row("Par"), mainWindow.FindControl<ListBox>("PaletteTiles")!);
