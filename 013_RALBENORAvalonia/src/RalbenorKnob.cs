@@ -943,6 +943,7 @@ namespace RALBENOR.Avalonia
             // Learn mode switches the arc color, so the arc is redrawn.
             MidiLearnProperty.Changed.AddClassHandler<RalbenorKnob>((x, e) => x.SetAngle(x.Value));
             CanMidiLearnProperty.Changed.AddClassHandler<RalbenorKnob>((x, e) => x.SetAngle(x.Value));
+            DoubleTappedEvent.AddClassHandler<RalbenorKnob>((x, e) => x.OnKnobDoubleTapped(x, e));
         }
     }
 }
