@@ -365,7 +365,7 @@ public class StartedServicesTests
     }
 
     /// <summary>Runs a job that saves the show, then puts the show folder back as it was for the other tests.</summary>
-    private static async Task WithTheShowFolderPutBack(MainWindowViewModel main, Func<Task> job)
+    internal static async Task WithTheShowFolderPutBack(MainWindowViewModel main, Func<Task> job)
     {
         var folder = Path.Combine(AppConstraints.ShowsPath, main.ShowManager!.LoadedShow!.Name);
         var before = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes);

@@ -819,11 +819,12 @@ namespace RALBENOR.Mutations
             {
                 touchesAny = true;
 
-                // Any key without a fixture, on a palette or group, or on an existing fixture
-                // keeps the mutation; it returns false at the first such key.
+                // Any key without a fixture, on a palette, group or oscillator, or on an existing
+                // fixture keeps the mutation; it returns false at the first such key.
                 if (key.FixtureId == Guid.Empty
                     || key.Kind == AttributeKind.Palette
                     || key.Kind == AttributeKind.Group
+                    || key.Kind == AttributeKind.Oscillator
                     || liveIds.Contains(key.FixtureId))
                 {
                     return false;
