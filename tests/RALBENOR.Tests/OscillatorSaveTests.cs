@@ -14,7 +14,7 @@ using Xunit;
 
 namespace RALBENOR.Tests;
 
-/// <summary>The window's oscillators in Edit: saved with the program.</summary>
+/// <summary>The window's oscillators in Edit: saved with the program, and the shape box following the selected one.</summary>
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
 public class OscillatorSaveTests
 {
@@ -79,6 +79,24 @@ public class OscillatorSaveTests
             Assert.Equal(OscillationFunc.Square, listed.Func);
             Assert.Equal([faders[0].Id], listed.FadersIds);
         });
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ARowSelectedInTheOscillatorList_ShowsItsShapeInTheShapeBox_AndChangesNoOscillator()
+    {
+        var (main, mainWindow, faders) = await OpenInEdit(2);
+        PickWaveOn(mainWindow, faders[0], OscillationFunc.Square);
+        PickWaveOn(mainWindow, faders[1], OscillationFunc.Sine);
+        var list = mainWindow.FindControl<ListBox>("Oscillators")!;
+        var box = mainWindow.FindControl<ComboBox>("OscillationType")!;
+        foreach (var (row, wave) in new[] { (0, OscillationFunc.Square), (1, OscillationFunc.Sine) })
+        {
+            list.SelectedIndex = row;
+            Frame();
+            Assert.Equal(wave, box.SelectedItem);
+        }
+        Assert.Equal([OscillationFunc.Square, OscillationFunc.Sine], main.OscillationManager!.Oscillators.Select(o => o.Func));
         window.Close();
     }
 }

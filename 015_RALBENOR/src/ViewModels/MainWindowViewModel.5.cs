@@ -213,7 +213,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             .Select(osc => osc != null ? osc.WhenAnyValue(o => o.Func).Select(f => (OscillationFunc?)f) : Observable.Return<OscillationFunc?>(null))
             .Switch()
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(wave => SelectedWaveForm = wave?.ToString()),
+            .Subscribe(wave => { SelectedWaveForm = wave?.ToString(); if (wave is { } func) OnOscillationFuncChanged(func); }),
           manager.WhenAnyValue(o => o.Selected)
             .Select(osc => osc != null ? osc.WhenAnyValue(o => o.Speed).Select(s => (double?)s) : Observable.Return<double?>(null))
             .Switch()
