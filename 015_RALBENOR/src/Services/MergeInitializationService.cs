@@ -486,6 +486,9 @@ public class MergeInitializationService : IMergeInitializationService, IDisposab
 
         if (_vstInputServiceProvider is not null)
             _vstInputServiceProvider.Set(vstInputServiceProvider);
+        // The connector hands the host's automated parameters to the input service, which the VST
+        // contributor and the live overlay read.
+        vstInputServiceProvider().SetSource(vstConnectorProvider() as IVstMessageSource);
 
         SetupVstMappingSync(vstConnectorProvider, configStore);
     }

@@ -246,6 +246,11 @@ public partial class MainWindowViewModel
         SubscribeToPreferences();
         SetupVstLearnWorkaroundSubscription();
         SetupBundledVstIntroductionSubscription();
+        // A fader dragged in the plug-in moves the program's fader, as a hand on it would.
+        VstConnector.FaderDraggedInPlugin
+            .ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(drag => ShowManager?.LoadedShow?.Faders.FirstOrDefault(f => f.Id == drag.FaderGuid)?.SetFaderValueByUserAction(drag.PlaySide))
+            .AddToCompositeDisposable(Disposables);
         Services.LicenseGate.TierChanged
             .Subscribe(SubscribeForLicenseChanged)
             .AddToCompositeDisposable(Disposables);

@@ -57,7 +57,7 @@ public sealed class VstLinkTests : IAsyncLifetime
             VstId = f.VstId,
             VstValue = doc.Values.FaderValues[f.Index],
             HasVstValue = doc.Values.FaderSources[f.Index] != SourceTag.Unknown,
-            LowerBound = 0, UpperBound = 128, Minimum = 0, Maximum = 128,
+            LowerBound = 0, UpperBound = 255, Minimum = 0, Maximum = 255,
             DmxAddress = f.DmxAddress,
         });
         public void OnTransitionBegin() { }

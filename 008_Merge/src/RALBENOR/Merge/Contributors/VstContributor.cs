@@ -7,7 +7,7 @@ namespace RALBENOR.Merge.Contributors;
 
 /// <summary>
 /// Per-VST-instance input contributor. Reads the bridge state via <see cref="IVstDataSource"/>,
-/// maps each fader's 0..128 VST value through <c>[Lower, Upper]</c> bounds (and
+/// maps each fader's 0..255 VST value through <c>[Lower, Upper]</c> bounds (and
 /// <c>[Minimum, Maximum]</c> clamps), applies the Inverted flag, and emits one
 /// contribution per DMX touch point.
 /// </summary>
@@ -154,16 +154,16 @@ public sealed class VstContributor : IContributor
     // ---- Math helpers --------------------------------------------------------
 
     /// <summary>
-    /// Maps a fader's hardware-side 0..128 value through its per-fader bounds and
+    /// Maps a fader's hardware-side 0..255 value through its per-fader bounds and
     /// output clamp range, then optionally inverts. Pure function — no IO.
     /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     private static byte MapToDmx(VstFaderSnapshot f)
     {
-        // 0..128 → lower..upper
-        double normalized = f.VstValue / 128.0;
+        // 0..255 → lower..upper
+        double normalized = f.VstValue / 255.0;
         double span       = f.UpperBound - f.LowerBound;
-        // Example: a VST value of 64 with bounds 10..110 gives 10 + 0.5 × 100 = 60.
+        // Example: a VST value of 51 with bounds 10..110 gives 10 + 0.2 × 100 = 30.
         double postBounds = f.LowerBound + normalized * span;
 
         // Apply Inverted: out = Maximum - (post-bounds value)
@@ -173,7 +173,7 @@ public sealed class VstContributor : IContributor
         double clamped    = Math.Clamp(inverted, f.Minimum, f.Maximum);
 
         // Final clamp to DMX byte range
-        return (byte)Math.Clamp(clamped, 0, 128);
+        return (byte)Math.Clamp(clamped, 0, 255);
     }
 
     // ---- Buffer growth ------------------------------------------------------
