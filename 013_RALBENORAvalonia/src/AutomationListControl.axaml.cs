@@ -15,6 +15,9 @@ public partial class AutomationListControl : UserControl
   public AutomationListControl()
   {
     InitializeComponent();
+    // The list box shows the filtered list, which is only ever refilled; the selection joins it once loaded.
+    FilteredItems = _filtered;
+    Loaded += OnLoaded;
   }
 
   public static readonly StyledProperty<IEnumerable?> ItemsSourceProperty =

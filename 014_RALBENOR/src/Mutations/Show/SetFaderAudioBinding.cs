@@ -22,7 +22,7 @@ public sealed record SetFaderAudioBinding(
 		// Only a positive level is blocked, so a zero or negative level still goes through while
 		// another source holds the fader; the whole binding is then left unchanged, attack,
 		// release and band included.
-		if (SoundLevel > 0 && SingleAutomationSource.BlockingSource(state, FaderId, LiveAutomationKind.Fader).HasValue)
+		if (SoundLevel > 0 && SingleAutomationSource.BlockingSource(state, FaderId, LiveAutomationKind.Audio).HasValue)
 			return state;
 		return state.WithFaderUpdate(FaderId, f => f with
 		{
