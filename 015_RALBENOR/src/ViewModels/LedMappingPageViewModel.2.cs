@@ -306,6 +306,7 @@ public sealed partial class LedMappingPageViewModel
         _highlightModeOnOffCommand = BuildReactiveCommand(ToggleHighlightMode);
         _showDataDirectionOnOffCommand = BuildReactiveCommand(ToggleShowDataDirection);
         _snapToGridCommand = BuildReactiveCommand(ToggleSnapToGrid);
+        _togglePlaybackCommand = BuildReactiveCommand(TogglePlayPause);
         _toggleFullscreenCommand = BuildReactiveCommand(ToggleFullscreenMode);
 
         // Skip(1) reacts only to a later change of localization strings, not to the strings
@@ -355,7 +356,7 @@ public sealed partial class LedMappingPageViewModel
         // DefaultPreviewResolution. Only the backing field is set here, so no change notification
         // is raised during construction.
         _selectedPreviewResolution = PreviewResolutionOptions.FirstOrDefault(o => o.Width == previewWidth && o.Height == previewHeight) ?? DefaultPreviewResolution;
-        _previewMergeCanvases = MainWindowViewModel.AppSettings.PreviewMergeCanvases;
+        _mergeCanvases = MainWindowViewModel.AppSettings.PreviewMergeCanvases;
 
         this.WhenAnyValue(o => o.SelectedArrangeAsOption)
             .Subscribe(OnSelectedArrangeAsOptionChanged)

@@ -32,7 +32,7 @@ public sealed partial class LedMappingPageViewModel {
 
             // Resolution and merge canvases are set before Start so the first frames use them.
             _productionRenderService.SetPreviewResolution(_selectedPreviewResolution.Width, _selectedPreviewResolution.Height);
-            _productionRenderService.SetPreviewMergeCanvases(_previewMergeCanvases);
+            _productionRenderService.SetPreviewMergeCanvases(_mergeCanvases);
             
             var automationService = Services.SceneParameterAutomationService;
             var automationProvider = new Func<Guid, string, byte?>(automationService.GetComputedValue);

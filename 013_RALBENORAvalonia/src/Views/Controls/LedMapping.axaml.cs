@@ -2150,6 +2150,9 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			var ledPixelOverlay = _ledPixelOverlay;
 			if (ledPixelOverlay is not null)
 			{
+				// The overlay draws the pixels at this control's LED width, and the grid as set here.
+				ledPixelOverlay.LedWidth = LedWidth;
+				ledPixelOverlay.SetGrid(ShowGrid, GridColumns, GridRows, GridBrush);
 				var (canvasHeight, canvasWidth) = GetActualCanvasSize();
 				// Nothing is handed to the overlay until the control has a non-zero size.
 				if (canvasWidth > 0 && canvasHeight > 0)

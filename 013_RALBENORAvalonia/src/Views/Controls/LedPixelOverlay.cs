@@ -56,9 +56,43 @@ public class LedPixelOverlay : Control
         InvalidateVisual();
     }
 
+    /// <summary>
+    /// The editor's grid, drawn under the pixels: its lines split the whole overlay into
+    /// <paramref name="columns"/> by <paramref name="rows"/> cells, so each crossing is a point
+    /// that the editor's snap to grid lands a pixel's centre on.
+    /// </summary>
+    public void SetGrid(bool show, uint columns, uint rows, IBrush? brush)
+    {
+        _showGrid = show;
+        _gridColumns = columns;
+        _gridRows = rows;
+        _gridBrush = brush;
+        InvalidateVisual();
+    }
+
+    private bool _showGrid;
+    private uint _gridColumns;
+    private uint _gridRows;
+    private IBrush? _gridBrush;
+
     public override void Render(DrawingContext context)
     {
         base.Render(context);
+        if (_showGrid && _gridColumns > 0 && _gridRows > 0)
+        {
+            var gridPen = new Pen(_gridBrush ?? Brushes.White, 1);
+            for (var column = 0; column <= _gridColumns; column++)
+            {
+                var x = Bounds.Width * column / _gridColumns;
+                context.DrawLine(gridPen, new Point(x, 0), new Point(x, Bounds.Height));
+            }
+            for (var row = 0; row <= _gridRows; row++)
+            {
+                var y = Bounds.Height * row / _gridRows;
+                context.DrawLine(gridPen, new Point(0, y), new Point(Bounds.Width, y));
+            }
+        }
+
         var canvasSize = LedCanvasSpace.GetCanvasSize(Bounds.Size);
         if (_count == 0 || canvasSize.Width <= 0 || canvasSize.Height <= 0)
             return;
