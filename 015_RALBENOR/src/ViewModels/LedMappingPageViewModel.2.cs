@@ -297,7 +297,8 @@ public sealed partial class LedMappingPageViewModel
         _selectAllLedPointsCommand = BuildReactiveCommand(SelectAllDMXPoints);
         // A group row's mapping toggle maps or unmaps that group's points.
         _toggleGroupMappingCommand = BuildReactiveCommand<IFixtureLogicalGroupWithPoints>((group, _) => SetFixturesMappedAsync(group.Group.Fixtures, !group.HasMappedPoints), LedPositionsEditable);
-        _toggleFixtureMappingCommand = BuildReactiveCommand(ToggleFixtureMappingAsync, LedPositionsEditable);
+        // A fixture row's mapping toggle maps or unmaps that fixture's points.
+        _toggleFixtureMappingCommand = BuildReactiveCommand<LedFixtureCard>((card, _) => SetFixturesMappedAsync([card.Presenter.FixtureId], !card.HasVisiblePixels), LedPositionsEditable);
         _selectUnselectAllGroupsCommand = BuildReactiveCommand(SelectDeselectAllGroups);
         _selectGroupCommand = BuildReactiveCommand<object>(SelectGroup);
         _selectUnselectAllLedMappedFixturesCommand = BuildReactiveCommand(SelectDeselectPointsForAllMappedFixtures);
@@ -388,6 +389,12 @@ public sealed partial class LedMappingPageViewModel
         // The presenter cache can be null, and then external selection changes are not followed.
         if(_fixturePresenterCache is not null)
             _fixturePresenterCache.SelectionChanged += OnFixtureSelectionChanged;
+        // A fixture added or deleted reaches the fixture list and the groups when the cache changes.
+        if (_fixturePresenterCache is { } presenterCache)
+            Observable.FromEvent(h => presenterCache.Changed += h, h => presenterCache.Changed -= h)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(_ => OnFixturesChanged(presenterCache, EventArgs.Empty))
+                .DisposeWith(Disposables);
 
         // CanUndo and CanRedo may change off the UI thread, so the handlers are moved onto the UI
         // thread.
