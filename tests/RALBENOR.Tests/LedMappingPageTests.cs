@@ -25,7 +25,7 @@ namespace RALBENOR.Tests;
 
 /// <summary>The LED-mapping page's view model as the main window's view model makes it, over the program's show.</summary>
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
-public class LedMappingPageTests
+public partial class LedMappingPageTests
 {
     private static async Task Settle(Func<bool> done)
     {
@@ -482,8 +482,11 @@ public class LedMappingPageTests
         var box = row.GetVisualDescendants().OfType<TextBox>().Single(b => b.Name == "PART_HeaderEditTextBox");
         box.Text = "Front strips";
         box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
-        await Settle(() => main.FixtureManagerGroups[0].Name == "Front strips");
+        // The renamed group's row (the list follows the fixtures' changes, so it may be a new row).
+        RALBENOR.Avalonia.Views.RalbenorInteractiveGroup? Renamed() => Find<RALBENOR.Avalonia.Views.RalbenorInteractiveGroup>(view, "Led.Group").SingleOrDefault();
+        await Settle(() => main.FixtureManagerGroups[0].Name == "Front strips" && Renamed()?.Header is "Front strips");
         Assert.Equal("Front strips", main.FixtureManagerGroups[0].Name);
+        row = Renamed()!;
         Assert.Equal("Front strips", row.Header);
         Assert.False(row.IsHeaderEditing);
         shown!.Close();

@@ -59,9 +59,12 @@ public partial class LedMappingPage : ReactiveUserControl<LedMappingPageViewMode
         // rename can be edited at a time since every tile shares it.
         item.Bind(SceneSelectionItem.EditingNameProperty, UserControlBinding("DataContext.EditingName", BindingMode.TwoWay));
         item.Bind(SceneSelectionItem.IsEditingProperty, new Binding("IsEditing"));
+        item.Bind(SceneSelectionItem.IsFileMissingProperty, new Binding("IsFileMissing"));
         item.Bind(SceneSelectionItem.IsSelectedProperty, new Binding("IsSelected"));
         item.Bind(SceneSelectionItem.IsVariationProperty, new Binding("IsVariation"));
+        item.Bind(SceneSelectionItem.RelinkVideoCommandProperty, new Binding("RelinkVideoCommand"));
         item.Bind(SceneSelectionItem.RenameVariationCommandProperty, new Binding("RenameCommand"));
+        item.Bind(SceneSelectionItem.RestoreDefaultThumbnailCommandProperty, new Binding("RestoreDefaultThumbnailCommand"));
         item.Bind(SceneSelectionItem.SaveAsVariationCommandProperty, new Binding("SaveAsVariationCommand"));
         item.Bind(SceneSelectionItem.SelectCommandProperty, new Binding("SelectCommand"));
         item.Bind(SceneSelectionItem.ThumbnailBrushProperty, new Binding("ThumbnailBrush"));

@@ -12,6 +12,7 @@ using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using ColorPickerPopup = RALBENOR.Avalonia.Views.ColorDropdownPopup;
 using Avalonia.ReactiveUI;
+using ReactiveUI;
 using RALBENOR.ViewModels;
 using RALBENOR.Utils;
 using RALBENOR.Avalonia.Views;
@@ -52,9 +53,17 @@ namespace RALBENOR.Pages
             _leftPanelScrollViewer.LostFocus += OnSidebarLostFocus;
 
             // The scene tiles and the group rows are built in code.
-            foreach (var name in new[] { "DefaultScenesList", "CustomScenesList", "VideoScenesList" })
-                this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSceneGridTile(), true);
+            ShowScenesAsList(false);
             this.FindControl<ItemsControl>("GroupsList")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildGroupItem(), true);
+        }
+
+        private IDisposable? _sceneViewModeSubscription;
+
+        /// <summary>The scene lists' tiles as list rows or as grid tiles, as the page's view mode says.</summary>
+        private void ShowScenesAsList(bool asList)
+        {
+            foreach (var name in new[] { "DefaultScenesList", "CustomScenesList", "VideoScenesList" })
+                this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => asList ? CreateSceneListTile() : CreateSceneGridTile(), true);
         }
 
         protected override void OnDataContextChanged(EventArgs e)
@@ -64,6 +73,9 @@ namespace RALBENOR.Pages
             {
                 // Reload fixture configuration
                 CommandExecutor.ExecuteCommand(ViewModel.ReloadFixturesCommand);
+
+                _sceneViewModeSubscription?.Dispose();
+                _sceneViewModeSubscription = ViewModel.WhenAnyValue(vm => vm.IsSceneListViewMode).Subscribe(ShowScenesAsList);
                 
                 // Set initial visibility
                 SetLedMappingVisible(IsVisible);
