@@ -104,14 +104,13 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 FindLocalizedStringOrReturnTheKey("LedLocateVideoFileTitle"),
                 video.Name);
 
-            // ConfigureAwait(false) means the code after this await may not run on the UI thread.
-            // That covers the scene mutation, the tile refresh and the SelectedScene reassignment
-            // below.
+            // The scene mutation, the tile refresh (which the tile's menu follows) and the
+            // SelectedScene reassignment below run back on the UI thread.
             var files = await _dialogManager.ShowBrowseFilesDialogAsync(
                 title,
                 _videoFileExtensions,
                 CancellationToken.None)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
 
             if (files is null || files.Count == 0)
                 return; // cancelled
