@@ -170,4 +170,41 @@ public class FixturesViewsTests
         window.Close();
         main.FixturesViewModel.Dispose();
     }
+    [AvaloniaFact]
+    public async Task The_channel_view_draws_the_loaded_shows_fixtures_after_a_show_switch()
+    {
+        var main = ProgramServices.OpenMain();
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        var page = new FixturesUserControl { DataContext = fixtures };
+        var window = new Window { Width = 1400, Height = 900, Content = page };
+        ProgramServices.OpenFirstShow(main, window);
+        CommandExecutor.ExecuteCommand(fixtures.ShowChannelViewCommand);
+        var overlay = page.FindControl<ChannelSpanOverlay>("ChannelSpanOverlay")!;
+        var shows = main.ShowManager!;
+        string[] names = ["Channel view two dimmers", "Channel view one dimmer"];
+        try
+        {
+            foreach (var (name, count) in names.Zip(new[] { 2, 1 }))
+            {
+                await shows.AddAsync(name);
+                Until(() => shows.LoadedShow?.Name == name);
+                await ProgramServices.PatchDimmers(main, count, Frame);
+                CommandExecutor.ExecuteCommand(main.SaveCommand!);
+                Frame();
+            }
+            // Each show loaded in turn: the grid draws a span per dimmer of that show.
+            foreach (var (name, count) in names.Zip(new[] { 2, 1 }).Concat(names.Zip(new[] { 2, 1 })))
+            {
+                shows.Load(shows.Shows.Single(s => s.Name == name));
+                Until(() => overlay.CurrentSpans.Count == count);
+                Assert.Equal(Enumerable.Range(1, count).Select(n => $"Dimmer {n}"), overlay.CurrentSpans.Select(s => s.FixtureName));
+            }
+        }
+        finally
+        {
+            window.Close();
+            foreach (var name in names)
+                Directory.Delete(Path.Combine(AppConstraints.ShowsPath, name), true);
+        }
+    }
 }

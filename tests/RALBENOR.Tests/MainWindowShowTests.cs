@@ -269,7 +269,8 @@ public class MainWindowShowTests
             var saved = await App.ServiceProvider.GetRequiredService<RALBENOR.Utils.Interfaces.IStorageService>()
                 .LoadShowStateAsync(target.Name, RALBENOR.Data.Logger.SerilogLogger.Instance, CancellationToken.None);
             Assert.Single(saved.Show.Fixtures);
-            Assert.Equal([name, name + "(1)", name + "(2)"], store.Current.Banks.Select(b => b.Name).Where(n => n.StartsWith(name)).Order());
+            // The target (no bank of its own on disk), opened from its files, lists each copy after the one before.
+            Assert.Equal([name, name + "(1)", name + "(2)"], store.Current.Banks.Select(b => b.Name));
         }
         finally
         {

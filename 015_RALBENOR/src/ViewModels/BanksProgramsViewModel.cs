@@ -1511,6 +1511,9 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
             bankState = bankState with { Name = newName };
         }
 
+        // The copy goes after the target's banks (it kept the source bank's place)
+        bankState = bankState with { Order = showWithBanks.Banks.Count > 0 ? showWithBanks.Banks.Max(b => b.Order) + 1 : 0 };
+
         // Persist bank file to disk
         this.storageService.SaveBank(bankState, targetShow.Name);
         

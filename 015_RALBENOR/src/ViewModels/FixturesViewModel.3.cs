@@ -262,9 +262,10 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         }
 
         // Fader subscriptions are removed before the fixture's own handlers and mappings are
-        // removed.
+        // removed. A cell another presenter has taken since (the next show's fixture at that
+        // address, or this fixture's new presenter) stays with it.
         UnsubscribeFixtureChangesForUndo(fixture);
-        foreach (var m in fixture.Mappings)
+        foreach (var m in fixture.Mappings.Where(m => ReferenceEquals(m.MappedFixture, fixture)))
         {
             m.Clear();
         }
