@@ -25,7 +25,7 @@ namespace RALBENOR.Tests;
 
 /// <summary>The LED-mapping page's view model as the main window's view model makes it, over the program's show.</summary>
 [Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
-public class LedMappingPageTests
+public partial class LedMappingPageTests
 {
     private static async Task Settle(Func<bool> done)
     {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -379,10 +380,19 @@ public sealed partial class LedMappingPageViewModel
     // scene parameters are stored again.
     private void RefreshSceneDirtyState() => _sceneParametersUpdateTrigger.OnNext(Unit.Default);
 
-    private void SaveTileAsVariation(ISceneTileViewModel tile)
+    private async void SaveTileAsVariation(ISceneTileViewModel tile)
     {
-        if (tile.SceneDescription is DefaultSceneDescription baseScene)
-            _ = SaveCurrentStateAsVariationAsync(baseScene);
+        if (tile.SceneDescription is not DefaultSceneDescription baseScene)
+            return;
+        // The save reads the picked scene's knobs and the preview: a tile that is not the picked
+        // scene is picked first, as Take thumbnail does, and saved once its knobs are built.
+        if (SelectedScene != baseScene)
+        {
+            var knobsBuilt = this.WhenAnyValue(x => x.SceneParameters).Skip(1).FirstAsync().ToTask();
+            SelectedScene = baseScene;
+            await knobsBuilt;
+        }
+        await SaveCurrentStateAsVariationAsync(baseScene);
     }
 
     /// <summary>
