@@ -528,8 +528,11 @@ public partial class MainWindow : Window
 
         AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs"), AnalyticsEvents.AttributeTabSelected, "attribute_manager");
         AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AutomationTabs"), AnalyticsEvents.AutomationTabSelected, "automation");
-        // Palette tiles, group rows and attribute rows are built in code.
+        // Palette tiles and filter chips, group rows and attribute rows are built in code.
         this.FindControl<ItemsControl>("PaletteTiles")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePaletteTile(), true);
+        var paletteFilters = this.FindControl<ItemsControl>("PaletteFilters")!;
+        paletteFilters.ItemTemplate = ListTemplates.PaletteFilterTemplate;
+        paletteFilters.ItemsPanel = ListTemplates.WrapItemsPanel;
         this.FindControl<ListBox>("ListGroups")!.DataTemplates.Add(new FuncDataTemplate<ViewModels.Show.IFixturesLogicalGroupViewModel>((_, _) => CreateGroupItem(), true));
         // Oscillator and library rows are built in code; the wave shapes are OscillationFunc's values, in its order.
         this.FindControl<ListBox>("Oscillators")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateOscillatorRow(), true);
