@@ -195,6 +195,8 @@ public partial class MainWindowViewModel
             }
         });
         vs = ReactiveCommand.Create(addOneBeatCommand_Impl);
+        // A tempo from the taps or the MIDI clock becomes the show's master speed (eh).
+        TempoCalculator.TimeUpdated.Subscribe(eh).AddToCompositeDisposable(Disposables);
         vu = ReactiveCommand.Create<IFaderViewModel>(addToSelectedOscillationCommand_Impl);
         vv = ReactiveCommand.Create<IFaderViewModel>(removeFromSelectedOscillationCommand_Impl);
         vw = ReactiveCommand.CreateFromTask<CancellationToken>(addOscillationToLibraryCommand_Impl);

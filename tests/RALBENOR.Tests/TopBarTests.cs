@@ -1,0 +1,148 @@
+using Avalonia.Automation;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Data;
+using RALBENOR.Mutations;
+using RALBENOR.Utils;
+using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Show;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+/// <summary>The top bar's edit and save pills and the Programs page's tap tempo, as the main window shows them.</summary>
+[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
+public class TopBarTests
+{
+    private static Window window = null!;
+
+    private static void Frame()
+    {
+        for (var i = 0; i < 3; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The main window over the first show with two dimmers patched and saved, shown unactivated (its activation handler reads what the program's start makes).</summary>
+    private static async Task<(MainWindowViewModel Main, IFaderViewModel[] Faders, MainWindow MainWindow)> OpenWindowWithTwoDimmers()
+    {
+        var main = ProgramServices.OpenMain();
+        window = new Window { Width = 400, Height = 300 };
+        ProgramServices.OpenFirstShow(main, window);
+        var faders = await ProgramServices.PatchDimmers(main, 2, Frame);
+        // The patch saved, so that Edit's changes are the faders' alone.
+        await main.SaveState();
+        var mainWindow = new MainWindow { DataContext = main, Width = 1400, Height = 900, ShowActivated = false };
+        mainWindow.Show();
+        Frame();
+        return (main, faders, mainWindow);
+    }
+
+    private static Control Find(MainWindow mainWindow, string id) =>
+        mainWindow.GetVisualDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == id || c.Name == id);
+
+    private static void Press(Control button)
+    {
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+        Frame();
+    }
+
+    /// <summary>A fader dragged as the window records it: one gesture around the slider's write.</summary>
+    private static void Drag(IFaderViewModel fader, int value)
+    {
+        var undoable = App.ServiceProvider.GetRequiredService<IUndoableDispatch>();
+        undoable.BeginGesture();
+        fader.UserValue = value;
+        undoable.EndGesture();
+        Frame();
+    }
+
+    [AvaloniaFact]
+    public async Task FadersMovedInEdit_ThePillCountsEachChange_AndDiscardAllRevertsThemAndHidesThePill()
+    {
+        var (main, faders, mainWindow) = await OpenWindowWithTwoDimmers();
+        Press(Find(mainWindow, "EditModeButton"));
+        var pill = Find(mainWindow, "Unsaved.Pill");
+        string PillText() => pill.GetVisualDescendants().OfType<TextBlock>().First().Text!;
+        Drag(faders[0], 200);
+        await ProgramServices.Until(() => pill.IsEffectivelyVisible ? pill : null);
+        Assert.Equal(string.Format(main.FindLocalizedStringOrReturnTheKey("LiveEditUnsavedChanges_One"), 1), PillText());
+        Drag(faders[1], 90);
+        await ProgramServices.Until(() => PillText() == string.Format(main.FindLocalizedStringOrReturnTheKey("LiveEditUnsavedChanges_Many"), 2) ? pill : null);
+        Press(Find(mainWindow, "Edit.DiscardAll"));
+        await ProgramServices.Until(() => pill.IsEffectivelyVisible ? null : pill);
+        Assert.Equal((0, 0, true), (faders[0].UserValue, faders[1].UserValue, main.IsInEditMode));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ASaveThatFails_ShowsTheFailedPillWithItsReason_RetrySavesOnceTheFolderIsBack_AndCloseHidesIt()
+    {
+        var (main, faders, mainWindow) = await OpenWindowWithTwoDimmers();
+        Press(Find(mainWindow, "EditModeButton"));
+        Drag(faders[0], 200);
+        // The show's folder replaced by a file: the save can't write into it.
+        var folder = Path.Combine(AppConstraints.ShowsPath, main.ShowManager!.LoadedShow!.Name);
+        var aside = folder + ".aside";
+        Directory.Move(folder, aside);
+        File.WriteAllText(folder, "");
+        try
+        {
+            CommandExecutor.ExecuteCommand(main.SaveCommand!);
+            var failed = await ProgramServices.Until(() => Find(mainWindow, "Save.Retry").Parent is Control { IsEffectivelyVisible: true } p ? p : null);
+            Assert.Contains(folder, failed.GetVisualDescendants().OfType<TextBlock>().First().Text);
+            File.Delete(folder);
+            Directory.Move(aside, folder);
+            Press(Find(mainWindow, "Save.Retry"));
+            var saved = Find(mainWindow, "Saved.Pill");
+            await ProgramServices.Until(() => saved.IsEffectivelyVisible ? saved : null);
+            Assert.False(failed.IsEffectivelyVisible);
+            Assert.False(main.IsAnyDirty);
+            // A second failure, closed.
+            Drag(faders[1], 90);
+            Directory.Move(folder, aside);
+            File.WriteAllText(folder, "");
+            CommandExecutor.ExecuteCommand(main.SaveCommand!);
+            await ProgramServices.Until(() => failed.IsEffectivelyVisible ? failed : null);
+            Press(Find(mainWindow, "Save.Failed.Dismiss"));
+            Assert.False(failed.IsEffectivelyVisible);
+        }
+        finally
+        {
+            if (File.Exists(folder))
+            {
+                File.Delete(folder);
+                Directory.Move(aside, folder);
+            }
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task FourTapsOnTheTapButton_SetTheTempoBoxToTheirPace()
+    {
+        var (main, _, mainWindow) = await OpenWindowWithTwoDimmers();
+        await main.SelectTabAsync((int)TabsType.Programs, CancellationToken.None);
+        Frame();
+        var tap = Find(mainWindow, "TapTempo");
+        for (var beat = 0; beat < 4; beat++)
+        {
+            if (beat > 0)
+                await Task.Delay(600);
+            Press(tap);
+        }
+        var box = (TextBox)Find(mainWindow, "TempoBpm");
+        // About 100 BPM; the box is read until it shows it.
+        await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && bpm is > 90 and < 110 ? box : null);
+        window.Close();
+    }
+}
