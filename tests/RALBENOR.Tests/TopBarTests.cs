@@ -99,7 +99,7 @@ public class TopBarTests
         {
             CommandExecutor.ExecuteCommand(main.SaveCommand!);
             var failed = await ProgramServices.Until(() => Find(mainWindow, "Save.Retry").Parent is Control { IsEffectivelyVisible: true } p ? p : null);
-            Assert.Contains(folder, failed.GetVisualDescendants().OfType<TextBlock>().First().Text);
+            Assert.Contains(folder, (string?)ToolTip.GetTip(failed.GetVisualDescendants().OfType<TextBlock>().First()));
             File.Delete(folder);
             Directory.Move(aside, folder);
             Press(Find(mainWindow, "Save.Retry"));
