@@ -32,12 +32,16 @@ public class TopBarTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>The main window over the first show with two dimmers patched and saved, shown unactivated (its activation handler reads what the program's start makes).</summary>
+    /// <summary>The main window over a new show with two dimmers patched and saved, shown unactivated (its activation handler reads what the program's start makes).</summary>
     private static async Task<(MainWindowViewModel Main, IFaderViewModel[] Faders, MainWindow MainWindow)> OpenWindowWithTwoDimmers()
     {
         var main = ProgramServices.OpenMain();
         window = new Window { Width = 400, Height = 300 };
         ProgramServices.OpenFirstShow(main, window);
+        // A show of its own, which Close deletes: the other tests open the first listed show as it was.
+        await main.ShowManager!.AddAsync(ShowName);
+        await ProgramServices.Until(() => main.ShowManager.LoadedShow?.Name == ShowName ? main : null);
+        Frame();
         var faders = await ProgramServices.PatchDimmers(main, 2, Frame);
         // The patch saved, so that Edit's changes are the faders' alone.
         await main.SaveState();
@@ -45,6 +49,14 @@ public class TopBarTests
         mainWindow.Show();
         Frame();
         return (main, faders, mainWindow);
+    }
+
+    private const string ShowName = "Top bar";
+
+    private static void Close()
+    {
+        window.Close();
+        Directory.Delete(Path.Combine(AppConstraints.ShowsPath, ShowName), true);
     }
 
     private static Control Find(MainWindow mainWindow, string id) =>
@@ -70,18 +82,24 @@ public class TopBarTests
     public async Task FadersMovedInEdit_ThePillCountsEachChange_AndDiscardAllRevertsThemAndHidesThePill()
     {
         var (main, faders, mainWindow) = await OpenWindowWithTwoDimmers();
-        Press(Find(mainWindow, "EditModeButton"));
-        var pill = Find(mainWindow, "Unsaved.Pill");
-        string PillText() => pill.GetVisualDescendants().OfType<TextBlock>().First().Text!;
-        Drag(faders[0], 200);
-        await ProgramServices.Until(() => pill.IsEffectivelyVisible ? pill : null);
-        Assert.Equal(string.Format(main.FindLocalizedStringOrReturnTheKey("LiveEditUnsavedChanges_One"), 1), PillText());
-        Drag(faders[1], 90);
-        await ProgramServices.Until(() => PillText() == string.Format(main.FindLocalizedStringOrReturnTheKey("LiveEditUnsavedChanges_Many"), 2) ? pill : null);
-        Press(Find(mainWindow, "Edit.DiscardAll"));
-        await ProgramServices.Until(() => pill.IsEffectivelyVisible ? null : pill);
-        Assert.Equal((0, 0, true), (faders[0].UserValue, faders[1].UserValue, main.IsInEditMode));
-        window.Close();
+        try
+        {
+            Press(Find(mainWindow, "EditModeButton"));
+            var pill = Find(mainWindow, "Unsaved.Pill");
+            string PillText() => pill.GetVisualDescendants().OfType<TextBlock>().First().Text!;
+            Drag(faders[0], 200);
+            await ProgramServices.Until(() => pill.IsEffectivelyVisible ? pill : null);
+            Assert.Equal(string.Format(main.FindLocalizedStringOrReturnTheKey("LiveEditUnsavedChanges_One"), 1), PillText());
+            Drag(faders[1], 90);
+            await ProgramServices.Until(() => PillText() == string.Format(main.FindLocalizedStringOrReturnTheKey("LiveEditUnsavedChanges_Many"), 2) ? pill : null);
+            Press(Find(mainWindow, "Edit.DiscardAll"));
+            await ProgramServices.Until(() => pill.IsEffectivelyVisible ? null : pill);
+            Assert.Equal((0, 0, true), (faders[0].UserValue, faders[1].UserValue, main.IsInEditMode));
+        }
+        finally
+        {
+            Close();
+        }
     }
 
     [AvaloniaFact]
@@ -123,7 +141,7 @@ public class TopBarTests
                 File.Delete(folder);
                 Directory.Move(aside, folder);
             }
-            window.Close();
+            Close();
         }
     }
 
@@ -131,18 +149,24 @@ public class TopBarTests
     public async Task FourTapsOnTheTapButton_SetTheTempoBoxToTheirPace()
     {
         var (main, _, mainWindow) = await OpenWindowWithTwoDimmers();
-        await main.SelectTabAsync((int)TabsType.Programs, CancellationToken.None);
-        Frame();
-        var tap = Find(mainWindow, "TapTempo");
-        for (var beat = 0; beat < 4; beat++)
+        try
         {
-            if (beat > 0)
-                await Task.Delay(600);
-            Press(tap);
+            await main.SelectTabAsync((int)TabsType.Programs, CancellationToken.None);
+            Frame();
+            var tap = Find(mainWindow, "TapTempo");
+            for (var beat = 0; beat < 4; beat++)
+            {
+                if (beat > 0)
+                    await Task.Delay(600);
+                Press(tap);
+            }
+            var box = (TextBox)Find(mainWindow, "TempoBpm");
+            // About 100 BPM; the box is read until it shows it.
+            await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && bpm is > 90 and < 110 ? box : null);
         }
-        var box = (TextBox)Find(mainWindow, "TempoBpm");
-        // About 100 BPM; the box is read until it shows it.
-        await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && bpm is > 90 and < 110 ? box : null);
-        window.Close();
+        finally
+        {
+            Close();
+        }
     }
 }
