@@ -24,10 +24,6 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
         /// </summary>
         public static object am(IServiceProvider serviceProvider)
         {
-            // The name scope is captured so the beat label can locate "MainBorder" by element
-            // name; without it that binding finds nothing.
-            var nameScope = serviceProvider.GetService(typeof(INameScope)) as INameScope;
-
             // A fully transparent background rather than none keeps the whole row hit-testable,
             // including the gaps between cells.
             var rowBorder = new Border
@@ -53,13 +49,12 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
             colorSwatch.CornerRadius = new CornerRadius(3);
             grid.Children.Add(colorSwatch);
 
-            var nameTextBox = new RalbenorTextBox();
+            var nameTextBox = new TextBox();
             AutomationProperties.SetAutomationId(nameTextBox, "Settings.Trigger.Name");
             Grid.SetColumn(nameTextBox, 2);
             nameTextBox.Width = 100;
             nameTextBox.Classes.Add("sm");
             nameTextBox.FontSize = 12;
-            nameTextBox.Style = RalbenorTextBoxStyle.Borderless;
             // PropertyChanged pushes every keystroke to Name instead of waiting for focus to leave
             // the box.
             nameTextBox.Bind(TextBox.TextProperty, new Binding("Name")
@@ -102,7 +97,7 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
             gainSlider.Bind(RangeBase.ValueProperty, new Binding("Gain") { Mode = BindingMode.TwoWay });
             grid.Children.Add(gainSlider);
 
-            var modeComboBox = new RalbenorComboBox();
+            var modeComboBox = new ComboBox();
             AutomationProperties.SetAutomationId(modeComboBox, "Settings.Trigger.Mode");
             Grid.SetColumn(modeComboBox, 8);
             modeComboBox.VerticalAlignment = VerticalAlignment.Center;
@@ -111,11 +106,9 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
             // ensure only one of them shows at a time.
             modeComboBox.Bind(Visual.IsVisibleProperty, new Binding("!IsAutoBeat"));
             modeComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Mode") { Mode = BindingMode.TwoWay });
-            modeComboBox.Style = RalbenorComboBoxStyle.Borderless;
-            // Only Normal and Toggle are offered, so a Mode value outside these has no matching
-            // item to select.
-            modeComboBox.Items.Add(TriggerMode.Normal);
-            modeComboBox.Items.Add(TriggerMode.Toggle);
+            // The engine's two modes: a level follower, or a beat detector on the trigger's band.
+            modeComboBox.Items.Add(TriggerMode.Level);
+            modeComboBox.Items.Add(TriggerMode.Beat);
             // Each mode entry is rendered by the sibling template factory rather than by the
             // enum's string.
             modeComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)an(serviceProvider));
@@ -128,11 +121,10 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
             beatText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("Text.Secondary.Brush"));
             beatText.Bind(Visual.IsVisibleProperty, new Binding("IsAutoBeat"));
             // The label text comes from the dialog-level localization strings, reached through the
-            // named "MainBorder", because the row's own DataContext is the trigger.
+            // dialog window, because the row's own DataContext is the trigger.
             beatText.Bind(TextBlock.TextProperty, new Binding("DataContext.LocalizationStrings[SettingsTriggerBeat]")
             {
-                ElementName = "MainBorder",
-                NameScope = new WeakReference<INameScope?>(nameScope)
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
             });
             grid.Children.Add(beatText);
 
@@ -145,16 +137,26 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
             // ItemsControl; the resolver maps the "local:" prefix to that type.
             removeButton.Bind(RalbenorButton.CommandProperty, new Binding("$parent[ItemsControl].((local:PreferencesModelView)DataContext).RemoveTriggerCommand")
             {
-                TypeResolver = (_, _) => typeof(PreferencesModelView)
+                TypeResolver = (_, name) => name == nameof(ItemsControl) ? typeof(ItemsControl) : typeof(PreferencesModelView)
             });
             // The row's Index is passed so the command knows which trigger to remove.
             removeButton.Bind(RalbenorButton.CommandParameterProperty, new Binding("Index"));
             removeButton.Icon = "fa-solid fa-xmark";
+            // The icon draws no glyph here (the icon package's stand-in), so the button shows a text.
+            removeButton.Text = "x";
             // Auto-beat triggers hide the remove button, so they cannot be removed from this row.
             removeButton.Bind(Visual.IsVisibleProperty, new Binding("!IsAutoBeat"));
             grid.Children.Add(removeButton);
 
             return rowBorder;
+        }
+
+        /// <summary>One mode entry of a trigger row's mode choice: the mode's name.</summary>
+        public static object an(IServiceProvider serviceProvider)
+        {
+            var modeText = new TextBlock { FontSize = 12 };
+            modeText.Bind(TextBlock.TextProperty, new Binding("."));
+            return modeText;
         }
     }
 }

@@ -40,11 +40,6 @@ public partial class PreferencesDialog : Window, RALBENOR.Utils.IAvaloniaDialogW
 			// grid's fixed 34 height.
 			root.Children.Add(row);
 
-			var opacityBinding = Reflect("Config.IsConnected", serviceProvider, BindingMode.OneWay);
-			// The converter is fetched from resources at build time rather than looked up through
-			// a dynamic resource, so it must already exist in scope when the template is built.
-			opacityBinding.Converter = (IValueConverter)new StaticResourceExtension("EnabledToOpacityConverter").ProvideValue(serviceProvider);
-			row.Bind(Visual.OpacityProperty, opacityBinding);
 
 			var rowTint = new Border();
 			row.Children.Add(rowTint);
@@ -57,16 +52,16 @@ public partial class PreferencesDialog : Window, RALBENOR.Utils.IAvaloniaDialogW
 			// clicks meant for the button and the toggle.
 			rowTint.IsHitTestVisible = false;
 
-			var deviceName = new RalbenorMarqueeTextBlock();
+			var deviceName = new TextBlock();
 			row.Children.Add(deviceName);
 			Grid.SetColumn(deviceName, 0);
 			deviceName.Margin = new Thickness(16D, 0D, 12D, 0D);
 			deviceName.HorizontalAlignment = HorizontalAlignment.Stretch;
 			deviceName.VerticalAlignment = VerticalAlignment.Center;
-			deviceName.Bind(TemplatedControl.FontFamilyProperty, Resource("UiFont", serviceProvider));
+			deviceName.Bind(TextBlock.FontFamilyProperty, Resource("UiFont", serviceProvider));
 			deviceName.FontSize = 12D;
-			deviceName.Bind(RalbenorMarqueeTextBlock.ForegroundProperty, Resource("Text.Primary.Brush", serviceProvider));
-			deviceName.Bind(RalbenorMarqueeTextBlock.TextProperty, Reflect("Config.DeviceName", serviceProvider, BindingMode.OneWay));
+			deviceName.Bind(TextBlock.ForegroundProperty, Resource("Text.Primary.Brush", serviceProvider));
+			deviceName.Bind(TextBlock.TextProperty, Reflect("Config.DeviceName", serviceProvider, BindingMode.OneWay));
 			deviceName.TextAlignment = TextAlignment.Left;
 
 			var outputMethod = new TextBlock();
@@ -128,19 +123,19 @@ public partial class PreferencesDialog : Window, RALBENOR.Utils.IAvaloniaDialogW
 			return root;
 		}
 
+		// The row is built in code, with no markup name scope: the dialog's view model ("MainBorder"'s
+		// DataContext) is reached through the window the row is shown in.
 		private static Binding Reflect(string path, IServiceProvider serviceProvider, BindingMode mode = BindingMode.Default, string elementName = null)
 		{
-			var extension = new ReflectionBindingExtension(path)
-			{
-				Mode = mode,
-				ElementName = elementName
-			};
-			return extension.ProvideValue(serviceProvider);
+			var binding = new Binding(path, mode);
+			if (elementName != null)
+				binding.RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) };
+			return binding;
 		}
 
 		private static IBinding Resource(string key, IServiceProvider serviceProvider)
 		{
-			return new DynamicResourceExtension(key).ProvideValue(serviceProvider);
+			return new DynamicResourceExtension(key);
 		}
 	}
 }
