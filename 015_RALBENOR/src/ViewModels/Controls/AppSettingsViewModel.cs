@@ -1,3 +1,4 @@
+using RALBENOR.Utils.Extensions;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Data;
 using RALBENOR.Data.Enums;
@@ -49,10 +50,30 @@ public sealed partial class AppSettingsViewModel : RalbenorBaseViewModel, IAppSe
         // initial value each property already holds when subscribed, and loading first means that
         // value is the stored one.
         CommandExecutor.ExecuteCommand(LoadFromSettingsCommand);
+        this.WhenAnyValue(x => x.Message).Subscribe(_ => this.RaisePropertyChanged(nameof(StatusMessage))).AddToCompositeDisposable(Disposables);
         RegisterSubscriptions();
     }
 
     public ICommand ReinstallVstPluginsCommand { get; }
+
+    /// <summary>Opens a folder (the page's Open logs: the logs folder) as the program opens its other folders.</summary>
+    public ICommand OpenFolderCommand => _openFolderCommand ??= BuildOpenFolderCommand();
+    private ICommand? _openFolderCommand;
+
+    /// <summary>The page's status line: the view model's message.</summary>
+    public string StatusMessage => Message;
+
+    private ReactiveCommand<string, Unit> BuildOpenFolderCommand()
+    {
+        var cmd = ReactiveCommand.CreateFromTask<string>((folder, ct) => Services.DialogManager.OpenUriWithPlatformBrowserAsync(new Uri(folder).AbsoluteUri, ct));
+        // A folder that cannot be opened is logged and told on the status line, as the page's other command does.
+        cmd.ThrownExceptions.ObserveOn(RxApp.MainThreadScheduler).Subscribe(exception =>
+        {
+            UiLogger?.LogException(exception);
+            Message = FindLocalizedStringOrReturnTheKey("ErrorFindDetailsInLogs");
+        });
+        return cmd;
+    }
 
     private Task InstallSupportingAppAsync(CancellationToken _)
     {
