@@ -39,7 +39,7 @@ public class StartedServicesTests
     /// a two-channel fixture patched on universe 1 channel 1 (unless the show was saved with it); the
     /// faders and a UI frame step.
     /// </summary>
-    private static async Task<(MainWindowViewModel Main, ViewModelServices Services, IReadOnlyList<IFaderViewModel> Faders, Action Frame)> OpenWithFixturePatched(bool patch = true)
+    internal static async Task<(MainWindowViewModel Main, ViewModelServices Services, IReadOnlyList<IFaderViewModel> Faders, Action Frame)> OpenWithFixturePatched(bool patch = true)
     {
         var main = ProgramServices.OpenMain();
         var services = App.ServiceProvider.GetRequiredService<ViewModelServices>();

@@ -1,7 +1,7 @@
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
-using Avalonia.Headless.XUnit;
+using global::Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
@@ -13,6 +13,12 @@ using RALBENOR.Dialogs;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
+using Avalonia.Automation;
+using Avalonia;
+using Avalonia.VisualTree;
+using RALBENOR.Audio;
+using RALBENOR.Output.ArtNetReceive;
+using RALBENOR.ViewModels.Dialogs.Preferences;
 using Xunit;
 
 namespace RALBENOR.Tests.Dialogs;
@@ -91,5 +97,108 @@ public class PreferencesDialogTests
         owner.Close();
         // The output sender stops sending to the device switched on (127.0.0.1:6454), as on exit.
         main.FixturesViewModel.Dispose();
+    }
+
+    private static T Find<T>(Control root, string automationId, Func<object?, bool> row) where T : Control
+        => Rendered(root).GetVisualDescendants().OfType<T>().First(c => AutomationProperties.GetAutomationId(c) == automationId && row(c.DataContext));
+
+    /// <summary>The window laid out as a frame lays it out.</summary>
+    private static Control Rendered(Control root)
+    {
+        Dispatcher.UIThread.RunJobs();
+        global::Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        return root;
+    }
+
+    /// <summary>A mouse click on the control's middle, as a user clicks it.</summary>
+    private static void Click(Window window, Control control)
+    {
+        control.BringIntoView();
+        var middle = Rendered(control).TranslatePoint(new global::Avalonia.Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        global::Avalonia.Headless.HeadlessWindowExtensions.MouseDown(window, middle, global::Avalonia.Input.MouseButton.Left);
+        global::Avalonia.Headless.HeadlessWindowExtensions.MouseUp(window, middle, global::Avalonia.Input.MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Whether an ArtDmx frame for the node's universe 0 arrives within the time.</summary>
+    private static async Task<bool> DmxArrives(System.Net.Sockets.Socket node, TimeSpan within)
+    {
+        var buffer = new byte[1500];
+        var end = DateTime.UtcNow + within;
+        while (DateTime.UtcNow < end)
+        {
+            while (node.Available > 0)
+            {
+                var n = node.Receive(buffer);
+                if (ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 6454), out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx && packet.Universe == 0)
+                    return true;
+            }
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        return false;
+    }
+
+    [AvaloniaFact]
+    public async Task A_device_rows_switch_turned_off_stops_the_nodes_frames_and_on_again_resumes_them()
+    {
+        using var node = RALBENOR.Tests.StartedServicesTests.Node();
+        var (main, services, _, _) = await RALBENOR.Tests.StartedServicesTests.OpenWithFixturePatched();
+        await RALBENOR.Tests.StartedServicesTests.BindNode(node, main, services);
+        Assert.True(await DmxArrives(node, TimeSpan.FromSeconds(5)));
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        CommandExecutor.ExecuteCommand(main.OpenPreferences, PreferencesModelView.DevicesTabIndex);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+
+        // The node's row in the device table, its switch clicked as a user clicks it.
+        bool IsNode(object? row) => row is OutputDeviceRow { Config.Address: "127.0.0.1" };
+        var toggle = await ProgramServices.Until(() => Rendered(dialog).GetVisualDescendants().OfType<RalbenorToggle>()
+            .FirstOrDefault(t => AutomationProperties.GetAutomationId(t) == "Settings.Device.Enabled" && IsNode(t.DataContext) && t.IsChecked == true));
+        Click(dialog, toggle);
+        await ProgramServices.Until(() => services.DevicePatchStore.Current.RuntimeStates.Any(r => !r.IsEnabled) ? services : null);
+        // The frames already on their way drained, no more come (a second with none, within 10 s).
+        var stopped = false;
+        for (var until = DateTime.UtcNow.AddSeconds(10); !stopped && DateTime.UtcNow < until;)
+            stopped = !await DmxArrives(node, TimeSpan.FromSeconds(1));
+        Assert.True(stopped);
+
+        // On again (the row rebuilt from the patch), the frames resume.
+        toggle = await ProgramServices.Until(() => Rendered(dialog).GetVisualDescendants().OfType<RalbenorToggle>()
+            .FirstOrDefault(t => AutomationProperties.GetAutomationId(t) == "Settings.Device.Enabled" && IsNode(t.DataContext) && t.IsChecked == false));
+        Click(dialog, toggle);
+        Assert.True(await DmxArrives(node, TimeSpan.FromSeconds(5)));
+        dialog.Close();
+        owner.Close();
+        main.FixturesViewModel.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task A_trigger_added_on_the_audio_page_is_named_and_banded_in_its_row_and_removed_by_its_button()
+    {
+        var main = ProgramServices.OpenMain();
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        CommandExecutor.ExecuteCommand(main.OpenPreferences, 1);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var preferences = (PreferencesModelView)dialog.DataContext!;
+        var audio = preferences.Preferences.AudioConfig;
+
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(Find<Button>(dialog, "Settings.Trigger.Add", _ => true))).Invoke();
+        var trigger = await ProgramServices.Until(() => audio.Triggers.LastOrDefault(t => t.Name.StartsWith("Trigger ")));
+        var list = dialog.FindControl<ListBox>("TriggersList")!;
+        list.ScrollIntoView(trigger);
+        var nameBox = await ProgramServices.Until(() => Rendered(dialog).GetVisualDescendants().OfType<TextBox>()
+            .FirstOrDefault(t => AutomationProperties.GetAutomationId(t) == "Settings.Trigger.Name" && t.DataContext == trigger));
+        nameBox.Text = "Snare";
+        list.SelectedItem = trigger;
+        Dispatcher.UIThread.RunJobs();
+        dialog.FindControl<NumericUpDown>("TriggerFreqFrom")!.Value = 200;
+        dialog.FindControl<NumericUpDown>("TriggerFreqTo")!.Value = 400;
+        Assert.Equal(("Snare", 200, 400, trigger.Index), (trigger.Name, trigger.FreqFrom, trigger.FreqTo, preferences.SelectedTriggerIndex));
+
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(Find<RalbenorButton>(dialog, "Settings.Trigger.Remove", row => row == trigger))).Invoke();
+        await ProgramServices.Until(() => audio.Triggers.Contains(trigger) ? null : audio);
+        dialog.Close();
+        owner.Close();
     }
 }
