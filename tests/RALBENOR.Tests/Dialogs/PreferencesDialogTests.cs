@@ -201,4 +201,42 @@ public class PreferencesDialogTests
         dialog.Close();
         owner.Close();
     }
+
+    [AvaloniaFact]
+    public async Task The_remote_pages_switch_and_universe_reach_the_dmx_remote_view_model()
+    {
+        var main = ProgramServices.OpenMain();
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        CommandExecutor.ExecuteCommand(main.OpenPreferences, 7);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var dmx = ((PreferencesModelView)dialog.DataContext!).RemoteControlPage.Dmx;
+        Assert.False(dmx.IsEnabled);
+
+        Click(dialog, Find<RalbenorToggle>(dialog, "Remote.Dmx.Enabled", _ => true));
+        Find<RalbenorNumericUpDown>(dialog, "Remote.Dmx.Universe", _ => true).Value = 3;
+        await ProgramServices.Until(() => dmx.IsEnabled && dmx.Universe == 3 ? dmx : null);
+        Assert.NotEmpty(dialog.GetVisualDescendants().OfType<RalbenorNumericUpDown>().Where(c => AutomationProperties.GetAutomationId(c) == "Remote.Action.Channel"));
+        Click(dialog, Find<RalbenorToggle>(dialog, "Remote.Dmx.Enabled", _ => true));
+        await ProgramServices.Until(() => dmx.IsEnabled ? null : dmx);
+        dialog.Close();
+        owner.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task The_midi_pages_program_change_channel_reaches_the_midi_service_and_its_config()
+    {
+        var main = ProgramServices.OpenMain();
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        CommandExecutor.ExecuteCommand(main.OpenPreferences, PreferencesModelView.MidiTabIndex);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var midi = Assert.IsAssignableFrom<RALBENOR.Midi.MidiServiceBase>(((PreferencesModelView)dialog.DataContext!).MidiService);
+
+        Find<ComboBox>(dialog, "Settings.Midi.ProgramChannel", _ => true).SelectedIndex = 2;
+        var config = App.ServiceProvider.GetRequiredService<IAppSettings>().MidiConfig;
+        await ProgramServices.Until(() => config.SelectedProgramChangeChannel == 2 ? config : null);
+        Assert.Equal(2, midi.SelectedProgramChangeChannel);
+        Find<ComboBox>(dialog, "Settings.Midi.ProgramChannel", _ => true).SelectedIndex = 0;
+        dialog.Close();
+        owner.Close();
+    }
 }
