@@ -285,6 +285,10 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
         _midiLearnService.MidiMappingCaptured.ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(_ => UpdateAutomationRoutesAction())
             .DisposeWith(Disposables);
+        // The MIDI tab's Clear follows each arm and disarm (learning turned on or off arms or disarms).
+        _midiLearnService.IsLearningChanged.ObserveOn(RxApp.MainThreadScheduler)
+            .Subscribe(_ => this.RaisePropertyChanged(nameof(HasArmedMidiTargetToClear)))
+            .DisposeWith(Disposables);
     }
 
     private void UpdateAutomationRoutesAction()
