@@ -421,10 +421,13 @@ public partial class AutomationListControl : UserControl
   {
     // The same collection instance is cleared and refilled rather than replaced, so anything bound
     // to it keeps its reference.
+    var hadSelection = HasSelection;
     _filtered.Clear();
     foreach (var entry in ItemsSource?.OfType<IAutomationEntry>() ?? [])
       if (Matches(entry)) _filtered.Add(entry);
     UpdateListState();
+    // The clear drops the list box's selection without a SelectionChanged; the host hears of it here.
+    if (hadSelection && !HasSelection) SelectionSyncCommand?.Execute(_listBox?.SelectedItems);
   }
 
   private void UpdateListState()

@@ -102,7 +102,7 @@ public class AutomationTabsTests
     }
 
     [AvaloniaFact]
-    public async Task AnAudioMap_IsListedOnTheAudioTab_AndItsRowsRemoveTakesItOff()
+    public async Task AnAudioMap_IsListedOnTheAudioTab_ItsRowPickedHighlightsItsFader_AndItsRowsRemoveTakesItOff()
     {
         var (main, faders, mainWindow) = await ShowWithTheFirstFaderSelected();
         // The Level knob turned to 80 (its turn goes to AssignedDawMaster).
@@ -111,9 +111,18 @@ public class AutomationTabsTests
         var list = mainWindow.FindControl<AutomationListControl>("AudioMappings")!;
         var row = await ProgramServices.Until(() => { Frame(); return list.FilteredItems!.SingleOrDefault(); });
         Assert.Equal(faders[0].Id, row.TargetId);
-        // The row's Remove button, in the list as the tab shows it.
         mainWindow.FindControl<RalbenorAttributeTabControl>("AutomationTabs")!.SelectedIndex = 1;
         Frame();
+        // The row picked in the tab's list: its fader's column in the fixture panel is highlighted.
+        list.GetVisualDescendants().OfType<ListBox>().Single().SelectedItem = row;
+        Frame();
+        var column = mainWindow.GetVisualDescendants().OfType<DockPanel>().Single(d => d.DataContext == faders[0] && d.Parent is global::Avalonia.Controls.Presenters.ContentPresenter);
+        Assert.True(column.Classes.Contains("highlighted"));
+        // The level turned again: the list is rebuilt without the picked row, and the highlight goes with it.
+        main.AssignedDawMaster(60);
+        await ProgramServices.Until(() => { Frame(); return list.FilteredItems!.SingleOrDefault(r => r.Details.Contains("60")); });
+        Assert.False(column.Classes.Contains("highlighted"));
+        // The row's Remove button, in the list as the tab shows it.
         Press(list.GetVisualDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == "AutomationList.Remove"));
         await ProgramServices.Until(() => { Frame(); return list.FilteredItems!.Count == 0 ? list : null; });
         Assert.Equal((0, 0), (faders[0].SoundLevel, StoredLevel(faders[0].Id)));
