@@ -299,7 +299,6 @@ public sealed class DmxInputService : IDmxInputService, RALBENOR.Merge.Contribut
         if (subsArray.Length == 0)
             return;
 
-        var cache = subs.LastValues;
         for (int i = 0; i < subsArray.Length; i++)
         {
             var key = subsArray[i];
@@ -307,22 +306,16 @@ public sealed class DmxInputService : IDmxInputService, RALBENOR.Merge.Contribut
             // Short packets treat missing channels as 0, matching how the snapshot pads them.
             var newVal = channel < data.Length ? data[channel] : (byte)0;
 
-            // LastValues starts at zero, so a channel whose first value is 0 raises no callback.
-            if (newVal != cache[channel])
+            // Each subscriber keeps the last value it was given, so one that subscribes after
+            // another on the same channel still gets the value the channel holds. It starts at
+            // zero, so a channel whose first value is 0 raises no callback.
+            if (newVal != key.LastValue)
             {
+                key.LastValue = newVal;
                 // Callbacks run on the receive thread, so a slow subscriber delays packet
                 // handling.
                 key.Callback(channel, newVal);
             }
-        }
-
-        // Update cache with the new values of all watched channels
-        for (int i = 0; i < subsArray.Length; i++)
-        {
-            var channel = subsArray[i].Channel;
-            // Cache is updated after all callbacks so duplicate subscribers on one channel all see
-            // the change.
-            cache[channel] = channel < data.Length ? data[channel] : (byte)0;
         }
     }
 
@@ -496,7 +489,7 @@ public sealed class DmxInputService : IDmxInputService, RALBENOR.Merge.Contribut
     }
 
     /// <summary>
-    /// Subscribers of one universe and the last seen values of their channels.
+    /// Subscribers of one universe.
     /// </summary>
     private sealed class UniverseSubscriptions
     {
@@ -504,8 +497,6 @@ public sealed class DmxInputService : IDmxInputService, RALBENOR.Merge.Contribut
         /// Replaced, never mutated, so readers can take a consistent copy without locking.
         /// </summary>
         public ImmutableArray<ChannelSubscriberKey> Array = ImmutableArray<ChannelSubscriberKey>.Empty;
-        // Last seen per-channel values, used for diff-detection in RaiseChanges
-        public readonly byte[] LastValues = new byte[DmxInputService.SnapshotSize];
     }
 
     /// <summary>
@@ -524,6 +515,8 @@ public sealed class DmxInputService : IDmxInputService, RALBENOR.Merge.Contribut
         public readonly ushort Universe;
         public readonly ushort Channel;
         public readonly Action<ushort, byte> Callback;
+        // The value last given to this subscriber, for diff-detection in RaiseChanges.
+        public byte LastValue;
     }
 
     private sealed class Subscription(DmxInputService? service, ChannelSubscriberKey key) : IDisposable

@@ -53,6 +53,23 @@ public sealed class ArtNetInputTests : IDisposable
     }
 
     [Fact]
+    public async Task ChannelSubscriberAddedLater_GetsTheValueTheChannelHolds()
+    {
+        // The remote page's row subscribes at once, the automation wiring 50 ms later: a knob
+        // mapped while a sender holds its channel still follows it.
+        using var input = new DmxInputService(_receiver);
+        input.AddListeningInterface(IPAddress.Loopback, IPAddress.Any);
+        byte first = 0, later = 0;
+        using var row = input.Subscribe(3, 4, (_, v) => first = v);
+        SendToReceiver(ArtDmx(3, 0, 0, 0, 0, 150));
+        Assert.True(await Eventually(() => first == 150));
+
+        using var wiring = input.Subscribe(3, 4, (_, v) => later = v);
+        SendToReceiver(ArtDmx(3, 0, 0, 0, 0, 150));
+        Assert.True(await Eventually(() => later == 150));
+    }
+
+    [Fact]
     public async Task Receiver_DropsDatagramsWithoutArtNetId_AndHonoursSubnetFilter()
     {
         var seen = new List<ushort>();
