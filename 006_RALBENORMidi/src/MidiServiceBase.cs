@@ -407,7 +407,9 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
             return;
         }
 
-        if (midiEvent.Type == MidiEventType.ProgramChange)
+        // A program change is taken on the chosen program change channel, or on any with OMNI (0).
+        if (midiEvent.Type == MidiEventType.ProgramChange
+            && (SelectedProgramChangeChannel is 0 || SelectedProgramChangeChannel == humanReadableIndex))
         {
             _programChanged.OnNext(new ProgramChange
             {

@@ -235,6 +235,14 @@ public class PreferencesDialogTests
         var config = App.ServiceProvider.GetRequiredService<IAppSettings>().MidiConfig;
         await ProgramServices.Until(() => config.SelectedProgramChangeChannel == 2 ? config : null);
         Assert.Equal(2, midi.SelectedProgramChangeChannel);
+        // A program change counts on channel 2 (offset 1) only.
+        var changes = new List<ProgramChange>();
+        using (midi.ProgramChanged.Subscribe(changes.Add))
+        {
+            midi.ProcessEvent(new MidiEventRalbenor { Type = MidiEventType.ProgramChange, Channel = 0, Value = 3 });
+            midi.ProcessEvent(new MidiEventRalbenor { Type = MidiEventType.ProgramChange, Channel = 1, Value = 4 });
+        }
+        Assert.Equal(4, Assert.Single(changes).Value);
         Find<ComboBox>(dialog, "Settings.Midi.ProgramChannel", _ => true).SelectedIndex = 0;
         dialog.Close();
         owner.Close();
