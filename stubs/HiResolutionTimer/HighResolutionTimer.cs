@@ -73,9 +73,17 @@ namespace HiResolutionTimer
                     return;
                 long now = _stopwatch.ElapsedTicks;
                 if (now >= _nextTrigger)
+                {
+                    // A caller late for its tick gets it at once, as from a periodic timer's signalled event;
+                    // the ticks it missed beyond that one are dropped, and the next is the boundary after now.
+                    trigger = now;
                     _nextTrigger += ((now - _nextTrigger) / _periodTicks + 1) * _periodTicks;
-                trigger = _nextTrigger;
-                _nextTrigger += _periodTicks;
+                }
+                else
+                {
+                    trigger = _nextTrigger;
+                    _nextTrigger += _periodTicks;
+                }
                 run = _run;
                 _changed.Reset();
             }
