@@ -303,12 +303,14 @@ public class MainWindowShowTests
         Assert.True(main.IsAnyDirty);
         Assert.True(main.IsUnsavedPillVisible);
         Assert.True(main.SaveCommand!.CanExecute(null));
-        Run(main.EnterLiveCommand);
+        // Leaving ends once the prompt is answered; Edit is entered again only after it has ended.
+        var leaving = CommandExecutor.ExecuteCommandAsync(main.EnterLiveCommand);
         Until(() => dialogs.ForegroundWindow is EditModeExitDialog);
         var prompt = Assert.IsType<EditModeExitDialog>(dialogs.ForegroundWindow);
         var discard = prompt.GetVisualDescendants().OfType<Control>().First(c => AutomationProperties.GetAutomationId(c) == "ExitDialog.Discard");
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(discard)).Invoke();
-        Until(() => main.IsInLiveMode);
+        Until(() => leaving.IsCompleted);
+        Assert.True(main.IsInLiveMode);
         Assert.False(main.IsAnyDirty);
         Assert.Equal(fadeIn, main.SelectedProgramFadeIn);
 
@@ -316,7 +318,9 @@ public class MainWindowShowTests
         Run(main.EnterEditCommand);
         main.SelectedProgramFadeIn = fadeIn + 2.5;
         Frame();
-        Run(main.SaveCommand);
+        // The save ends once the show is written; leaving Edit waits for that, as the next step of a user does.
+        var saving = CommandExecutor.ExecuteCommandAsync(main.SaveCommand);
+        Until(() => saving.IsCompleted);
         Assert.False(main.IsAnyDirty);
         Assert.False(main.SaveCommand.CanExecute(null));
         Assert.Equal(fadeIn + 2.5, store.Committed.ActiveProgram!.FadeIn);
