@@ -35,25 +35,18 @@ public class HeadlessTestApp : Application
 
 /// <summary>
 /// After each UI test, passed or failed, takes the pages out of the windows it left open (closing them would run
-/// the main window's exit, which saves and shuts the program's services down) and disposes its output sender's
-/// owner: a page left shown goes on working (the LED canvas refreshes through the UI-thread dispatcher from the thread pool
+/// the main window's exit, which saves and shuts the program's services down): a page left shown goes on working (the LED canvas refreshes through the UI-thread dispatcher from the thread pool
 /// 24 times a second), and a call to Avalonia's UI-thread dispatcher from another thread while the headless
 /// session sets up the next test makes that test's dispatcher with no platform under it (PlatformNotSupportedException).
 /// </summary>
 internal sealed class CloseWindowsAfterTestAttribute : Xunit.Sdk.BeforeAfterTestAttribute
 {
-    private static RALBENOR.ViewModels.MainWindowViewModel? lastMain;
-
     public override void After(System.Reflection.MethodInfo methodUnderTest)
     {
         if (Application.Current is not HeadlessTestApp app || app.UiThread != Thread.CurrentThread)
             return;
         foreach (var window in app.OpenWindows.ToArray())
             window.Content = null;
-        // As the program's exit disposes the main view model's fixtures view model, the output sender's owner, so a
-        // test's sender stops with it, passed or failed, and sends nothing to a later test's node on 127.0.0.1:6454.
-        if (RALBENOR.DependencyInjection.LateBoundServices.MainWindowViewModel is RALBENOR.ViewModels.MainWindowViewModel main && main != lastMain)
-            (lastMain = main).FixturesViewModel.Dispose();
         Dispatcher.UIThread.RunJobs();
     }
 }
