@@ -21,21 +21,8 @@ using Xunit;
 namespace RALBENOR.Tests;
 
 /// <summary>The Faders page's automation tabs (Audio, MIDI, VST) and the audio knobs of its top bar.</summary>
-[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
-public class AutomationTabsTests
+public partial class MainWindowJobsTests
 {
-    private static Window window = null!;
-
-    private static void Frame()
-    {
-        for (var i = 0; i < 3; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
-
     /// <summary>The main window over the first show with two dimmers patched, the first dimmer's fader selected.</summary>
     private static async Task<(MainWindowViewModel Main, IFaderViewModel[] Faders, MainWindow Window)> ShowWithTheFirstFaderSelected()
     {
@@ -69,12 +56,6 @@ public class AutomationTabsTests
 
     private static int StoredLevel(Guid fader) =>
         App.ServiceProvider.GetRequiredService<IConfigurationStore>().Current.ActiveFaders.Single(f => f.Id == fader).SoundLevel;
-
-    private static void Press(Control button)
-    {
-        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
-        Frame();
-    }
 
     [AvaloniaFact]
     public async Task TheLevelKnobDraggedInSeveralSteps_StoresTheLastStepsLevel_AndTheKnobsShowEachSelectedFadersValues()

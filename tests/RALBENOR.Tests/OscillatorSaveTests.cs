@@ -15,21 +15,8 @@ using Xunit;
 namespace RALBENOR.Tests;
 
 /// <summary>The window's oscillators in Edit: saved with the program, and the shape box following the selected one.</summary>
-[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
-public class OscillatorSaveTests
+public partial class MainWindowJobsTests
 {
-    private static Window window = null!;
-
-    private static void Frame()
-    {
-        for (var i = 0; i < 3; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
-
     /// <summary>
     /// The first show open in Edit with dimmers patched, all selected by their headers, and the main window shown over it
     /// (unactivated: the activation handler reads what the program's start makes).

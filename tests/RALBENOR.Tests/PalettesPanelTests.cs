@@ -21,21 +21,8 @@ using Xunit;
 namespace RALBENOR.Tests;
 
 /// <summary>The faders page's palettes panel: its search, family chips and the acts on picked palettes, as the main window shows them.</summary>
-[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
-public class PalettesPanelTests
+public partial class MainWindowJobsTests
 {
-    private static Window window = null!;
-
-    private static void Frame()
-    {
-        for (var i = 0; i < 3; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
-
     /// <summary>
     /// The main window over the first show with a dimmer and an RGB wash patched and selected, and the palettes
     /// "Magenta" and "Lime" (colour) and "Open" (intensity) stored from them; shown unactivated (its activation
@@ -66,12 +53,6 @@ public class PalettesPanelTests
 
     private static Control Find(Control root, string id) =>
         root.GetVisualDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == id);
-
-    private static void Press(Control button)
-    {
-        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
-        Frame();
-    }
 
     private static string[] ShownTiles(MainWindow mainWindow) =>
         mainWindow.FindControl<ListBox>("PaletteTiles")!.GetVisualDescendants().OfType<RalbenorPaletteItem>().Select(t => t.Text!).Order().ToArray();

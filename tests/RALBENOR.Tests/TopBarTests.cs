@@ -17,21 +17,8 @@ using Xunit;
 namespace RALBENOR.Tests;
 
 /// <summary>The top bar's edit and save pills and the Programs page's tap tempo, as the main window shows them.</summary>
-[Collection(RALBENOR.Tests.Output.ArtNetPortCollection.Name)]
-public class TopBarTests
+public partial class MainWindowJobsTests
 {
-    private static Window window = null!;
-
-    private static void Frame()
-    {
-        for (var i = 0; i < 3; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
-
     /// <summary>The main window over a new show with two dimmers patched and saved, shown unactivated (its activation handler reads what the program's start makes).</summary>
     private static async Task<(MainWindowViewModel Main, IFaderViewModel[] Faders, MainWindow MainWindow)> OpenWindowWithTwoDimmers()
     {
@@ -61,12 +48,6 @@ public class TopBarTests
 
     private static Control Find(MainWindow mainWindow, string id) =>
         mainWindow.GetVisualDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == id || c.Name == id);
-
-    private static void Press(Control button)
-    {
-        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
-        Frame();
-    }
 
     /// <summary>A fader dragged as the window records it: one gesture around the slider's write.</summary>
     private static void Drag(IFaderViewModel fader, int value)
