@@ -198,7 +198,10 @@ public class PreferencesDialogTests
 
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(Find<RalbenorButton>(dialog, "Settings.Trigger.Remove", row => row == trigger))).Invoke();
         await ProgramServices.Until(() => audio.Triggers.Contains(trigger) ? null : audio);
-        dialog.Close();
+        // Closed as a user closes it, which saves the preferences: a save while the trigger was there
+        // (the dialog's pending debounced save) would otherwise leave it to the next start.
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(dialog.FindControl<RalbenorButton>("CloseButton")!)).Invoke();
+        await ProgramServices.Until(() => SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath).AudioConfig.Triggers.Any(t => t.Index == trigger.Index) ? null : audio);
         owner.Close();
     }
 
