@@ -60,8 +60,8 @@ namespace HiResolutionTimer
         }
 
         /// <summary>
-        /// Blocks until the next period boundary; returns at once when the timer is stopped. A late
-        /// caller skips the boundaries already passed.
+        /// Blocks until the next period boundary; returns at once when the timer is stopped, or when
+        /// the boundary has already passed.
         /// </summary>
         public void WaitForTrigger()
         {
@@ -71,19 +71,10 @@ namespace HiResolutionTimer
             {
                 if (_stopped.IsSet)
                     return;
-                long now = _stopwatch.ElapsedTicks;
-                if (now >= _nextTrigger)
-                {
-                    // A caller late for its tick gets it at once, as from a periodic timer's signalled event;
-                    // the ticks it missed beyond that one are dropped, and the next is the boundary after now.
-                    trigger = now;
-                    _nextTrigger += ((now - _nextTrigger) / _periodTicks + 1) * _periodTicks;
-                }
-                else
-                {
-                    trigger = _nextTrigger;
-                    _nextTrigger += _periodTicks;
-                }
+                // A caller late for its ticks (its thread held off the processor) gets each one at once, one
+                // a call, so a run triggers once a period on average however late its thread was scheduled.
+                trigger = _nextTrigger;
+                _nextTrigger += _periodTicks;
                 run = _run;
                 _changed.Reset();
             }
