@@ -47,7 +47,8 @@ public partial class LedMappingPageTests
         EarlyStartup.InitializeUserFixtureShowService(App.ServiceProvider);
         main.ShowManager!.Select(main.ShowManager.Shows[0].Name);
         var page = Assert.IsType<LedMappingPageViewModel>(main.LedMappingPageViewModel);
-        await Settle(() => page.ActiveCanvas is not null);
+        // The page is ready once its canvas shows the scene's knobs (the renderer has taken the scene).
+        await Settle(() => page.ActiveCanvas is not null && page.SceneParameters.Length > 0);
         return (main, page, App.ServiceProvider.GetRequiredService<IConfigurationStore>());
     }
 

@@ -97,6 +97,10 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
             _contentSourceFactory = Services.ContentSourceFactory;
             UiLogger.LogInfo("ContentSourceFactory created");
+            // A scene picked before the factory was there (a show opened while the renderer
+            // started) found nothing to make its source with; it is applied now.
+            if (SelectedScene is not null)
+                SwitchCanvasSceneAsync(SelectedScene);
 
             SubscribeFixtureGroupChanges();
             SubscribeSelectedSceneChanges();
