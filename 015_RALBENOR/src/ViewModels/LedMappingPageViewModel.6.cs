@@ -682,7 +682,9 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
             return;
         var activeCanvasId = activeCanvas.Id;
 
-        var sceneName = SelectedScene?.Name;
+        // The knobs are kept under the scene they belong to: a throttled write that comes while a
+        // newly picked scene's knobs are still being built does not give them to that scene.
+        var sceneName = knobsSceneName;
         var parameters = BuildSceneParameters();
 
         // A canvas missing from the store is treated as having no content states.

@@ -631,7 +631,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         sceneParameterSubscriptions.Dispose();
         sceneParameterSubscriptions = new CompositeDisposable();
 
-        var sceneName = SelectedScene?.Name ?? string.Empty;
+        var sceneName = knobsSceneName = SelectedScene?.Name ?? string.Empty;
         var sceneParameters = GetStoredSceneParameters(sceneName);
         Dictionary<string, byte>? restoredVariationKnobs = null;
         if (SelectedScene is SceneVariation variation)

@@ -239,6 +239,8 @@ public sealed partial class LedMappingPageViewModel
     private readonly Dictionary<Guid, IFixturesLogicalGroupViewModel?> groupByFixtureId = new();
     private SelectableItem<SceneKnobViewModel>[] sceneParameterItems = [];
     private SceneKnobViewModel?[] sceneKnobs = [];
+    // The scene the knobs were built for (the picked scene may already be another one while they are rebuilt).
+    private string knobsSceneName = string.Empty;
     private ReadOnlyObservableCollection<object> fixtureCardsView;
     private ICommand fixtureReloadCommand;
     private ICommand selectFixturesCommand;
