@@ -135,15 +135,22 @@ public partial class MainWindowJobsTests
             await main.SelectTabAsync((int)TabsType.Programs, CancellationToken.None);
             Frame();
             var tap = Find(mainWindow, "TapTempo");
+            // About 100 BPM; the pace is taken from the taps as they were made (a busy machine may delay one).
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var paces = new List<double>();
             for (var beat = 0; beat < 4; beat++)
             {
                 if (beat > 0)
+                {
                     await Task.Delay(600);
+                    paces.Add(60000 / clock.Elapsed.TotalMilliseconds);
+                }
+                clock.Restart();
                 Press(tap);
             }
             var box = (TextBox)Find(mainWindow, "TempoBpm");
-            // About 100 BPM; the box is read until it shows it.
-            await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && bpm is > 90 and < 110 ? box : null);
+            // The box is read until it shows the taps' pace.
+            await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && Math.Abs(bpm - paces.Average()) < 2 ? box : null);
         }
         finally
         {
