@@ -286,8 +286,9 @@ public partial class LedMappingPageTests
         // Another scene and back: each lands on the canvas in the show, and the knobs are the chosen scene's.
         foreach (var tile in new[] { page.DefaultScenes[1], page.DefaultScenes[0] })
         {
+            var knobs = page.SceneParameters;
             tile.SelectCommand.Execute(null);
-            await Settle(() => store.Current.ActiveCanvases[0].SelectedContentName == tile.SceneDescription.Name);
+            await Settle(() => store.Current.ActiveCanvases[0].SelectedContentName == tile.SceneDescription.Name && page.SceneParameters != knobs);
         }
         Slider? Knob() => view.GetLogicalDescendants().OfType<Slider>().SingleOrDefault(s => s.DataContext is RALBENOR.Data.ViewModels.SelectableItem<SceneKnobViewModel> k
             && k.Value == page.SceneParameters.SingleOrDefault(p => p.Value!.Name.InitialValue == "Thickness")?.Value);
