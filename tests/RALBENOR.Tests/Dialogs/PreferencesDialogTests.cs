@@ -145,6 +145,9 @@ public class PreferencesDialogTests
     {
         using var node = RALBENOR.Tests.StartedServicesTests.Node();
         var (main, services, _, _) = await RALBENOR.Tests.StartedServicesTests.OpenWithFixturePatched();
+        // Disposed however the test ends, as the program's exit disposes it: its sender, left
+        // sending to 127.0.0.1:6454, would reach the next tests' node.
+        using var fixtures = main.FixturesViewModel;
         await RALBENOR.Tests.StartedServicesTests.BindNode(node, main, services);
         Assert.True(await DmxArrives(node, TimeSpan.FromSeconds(5)));
         var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
@@ -155,8 +158,9 @@ public class PreferencesDialogTests
         bool IsNode(object? row) => row is OutputDeviceRow { Config.Address: "127.0.0.1" };
         var toggle = await ProgramServices.Until(() => Rendered(dialog).GetVisualDescendants().OfType<RalbenorToggle>()
             .FirstOrDefault(t => AutomationProperties.GetAutomationId(t) == "Settings.Device.Enabled" && IsNode(t.DataContext) && t.IsChecked == true));
+        var deviceId = ((OutputDeviceRow)toggle.DataContext!).Config.DeviceId;
         Click(dialog, toggle);
-        await ProgramServices.Until(() => services.DevicePatchStore.Current.RuntimeStates.Any(r => !r.IsEnabled) ? services : null);
+        await ProgramServices.Until(() => services.DevicePatchStore.Current.RuntimeStates.Single(r => r.DeviceId == deviceId).IsEnabled ? null : services);
         // The frames already on their way drained, no more come (a second with none, within 10 s).
         var stopped = false;
         for (var until = DateTime.UtcNow.AddSeconds(10); !stopped && DateTime.UtcNow < until;)
@@ -170,7 +174,6 @@ public class PreferencesDialogTests
         Assert.True(await DmxArrives(node, TimeSpan.FromSeconds(5)));
         dialog.Close();
         owner.Close();
-        main.FixturesViewModel.Dispose();
     }
 
     [AvaloniaFact]
