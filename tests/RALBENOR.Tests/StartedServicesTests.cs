@@ -387,6 +387,8 @@ public class StartedServicesTests
     {
         using var node = Node();
         var (main, services, _, _) = await OpenWithFixturePatched();
+        // Disposed however the test ends: its sender, left sending to 127.0.0.1:6454, would reach the next tests' node.
+        using var fixtures = main.FixturesViewModel;
         await BindNode(node, main, services);
         int ArtDmxIn(double seconds)
         {
@@ -437,6 +439,5 @@ public class StartedServicesTests
         await ProgramServices.Until(() => dialogs.IsSingletonOpen("preferences") ? null : dialog);
         Assert.Equal(20, SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath).Fps);
         owner.Close();
-        main.FixturesViewModel.Dispose();
     }
 }
