@@ -86,6 +86,19 @@ public partial class MainWindowJobsTests
     }
 
     [AvaloniaFact]
+    public async Task ShowPercentOnTheFadersToolbar_ShowsTheFadersValueInPercent()
+    {
+        var (main, faders) = await OpenWithTwoDimmers();
+        var mainWindow = ShowMainWindow(main);
+        ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(mainWindow.GetVisualDescendants().OfType<Control>()
+            .Single(c => AutomationProperties.GetAutomationId(c) == "Faders.ShowPercent"))).Toggle();
+        Frame();
+        // The fader at 0 reads 0 in percent (it read 0).
+        Assert.Contains(mainWindow.GetVisualDescendants().OfType<TextBlock>(), t => t.DataContext == faders[0] && t.Text == 0.0.ToString("P0"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AGroupsRowClickedInTheWindowsGroupList_SelectsTheGroupsFixtures()
     {
         var (main, _) = await OpenWithTwoDimmers();

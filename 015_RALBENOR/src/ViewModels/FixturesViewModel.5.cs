@@ -318,7 +318,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     private bool _isSwitchDisplayModeRightEnabled;
 
     [Reactive]
-    private double _faderScale;
+    private double _faderScale = RALBENOR.Avalonia.FixturePanelMetrics.DefaultFaderScale;
 
     [Reactive]
     private string _searchTitle;
