@@ -144,6 +144,27 @@ public class MainWindowShowTests
     }
 
     [AvaloniaFact]
+    public void LoopOnTheBankToolbar_TakesNextProgramFromTheLastToTheFirst_AndOffStaysOnTheLast()
+    {
+        var (main, banks, store) = OpenMain();
+        var bank = banks.SelectedBank!;
+        Run(banks.CreateNewProgramCommand);
+        Run(banks.CreateNewProgramCommand);
+        var mainWindow = OpenProgramsPage(main);
+        var loop = (IToggleProvider)ControlAutomationPeer.CreatePeerForElement(
+            mainWindow.GetVisualDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == "Banks.Loop"));
+        foreach (var (looped, next) in new[] { (true, 0), (false, bank.Programs.Count - 1) })
+        {
+            loop.Toggle();
+            bank.SelectedProgram = bank.Programs[^1];
+            Settled();
+            Run(banks.NextProgramCommand);
+            Assert.Equal((looped, bank.Programs[next].Name), (store.Current.ActiveBank!.Looped, store.Current.ActiveProgram!.Name));
+        }
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void ProgramRenamedAsItsNamingBoxCommits_KeepsItsNameForAnEmptyBlankOrTakenName_AndTakesAFreeOne()
     {
         var (_, banks, store) = OpenMain();
