@@ -8,6 +8,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Data;
+using RALBENOR.Data.Services;
 using RALBENOR.Mutations;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
@@ -122,6 +123,35 @@ public partial class MainWindowJobsTests
                 File.Delete(folder);
                 Directory.Move(aside, folder);
             }
+            Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task CarryOverOn_EditStartsWithTheValueSetOnTheProgrammerInLive_AndLiveTurnsItOff()
+    {
+        var (main, faders, mainWindow) = await OpenWindowWithTwoDimmers();
+        try
+        {
+            // A value set on the programmer in Live, as a preset button sets it.
+            var programmer = App.ServiceProvider.GetRequiredService<IProgrammerState>();
+            var target = new ChannelTarget(faders[0].Id);
+            programmer.MarkGrabbed(target, 150, ProgrammerEntryOrigin.Live);
+            faders[0].SetFaderValueByUserAction(150);
+            programmer.MarkReleased(target);
+            Frame();
+            ((IToggleProvider)ControlAutomationPeer.CreatePeerForElement(Find(mainWindow, "TopBar.CarryOver"))).Toggle();
+            Press(Find(mainWindow, "EditModeButton"));
+            var store = App.ServiceProvider.GetRequiredService<IConfigurationStore>();
+            await ProgramServices.Until(() => main.IsInEditMode ? main : null);
+            Assert.Equal((150d, 150d), (faders[0].UserValue, (double)store.Current.ActiveFaders.Single(f => f.Id == faders[0].Id).Value));
+            Press(Find(mainWindow, "Edit.DiscardAll"));
+            Press(Find(mainWindow, "LiveModeButton"));
+            await ProgramServices.Until(() => main.IsInEditMode ? null : main);
+            Assert.False(main.CarryOverEdits);
+        }
+        finally
+        {
             Close();
         }
     }
