@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Presenters;
@@ -93,7 +94,7 @@ namespace RALBENOR
             btn.BindClass("selected", new global::Avalonia.Data.Binding("IsSelected"), null);
             btn.Bind(
                 global::Avalonia.Controls.Button.CommandProperty,
-                new global::Avalonia.Data.Binding("DataContext.DisplayedAttributes.RgbManager.VirtualColorWheel.SelectSwatchCommand")
+                new global::Avalonia.Data.Binding("DataContext.FaderAttributeViewModel.RgbManager.VirtualColorWheel.SelectSwatchCommand")
                 {
                     // The command lives on the window's view model, not on the item, so the
                     // binding walks up to the enclosing Window and reads its DataContext; the item
@@ -146,7 +147,7 @@ namespace RALBENOR
             btn.Classes.Add("xs");
             btn.Bind(
                 global::RALBENOR.Avalonia.Views.Controls.RalbenorButton.CommandProperty,
-                new global::Avalonia.Data.Binding("DataContext.DisplayedAttributes.RgbManager.VirtualColorWheel.SelectSwatchCommand")
+                new global::Avalonia.Data.Binding("DataContext.FaderAttributeViewModel.RgbManager.VirtualColorWheel.SelectSwatchCommand")
                 {
                     RelativeSource = new global::Avalonia.Data.RelativeSource(global::Avalonia.Data.RelativeSourceMode.FindAncestor)
                     {
@@ -187,7 +188,7 @@ namespace RALBENOR
             btn.Classes.Add("xs");
             btn.Bind(
                 global::RALBENOR.Avalonia.Views.Controls.RalbenorButton.CommandProperty,
-                new global::Avalonia.Data.Binding("DataContext.DisplayedAttributes.RgbManager.VirtualColorWheel.SelectSwatchCommand")
+                new global::Avalonia.Data.Binding("DataContext.FaderAttributeViewModel.RgbManager.VirtualColorWheel.SelectSwatchCommand")
                 {
                     RelativeSource = new global::Avalonia.Data.RelativeSource(global::Avalonia.Data.RelativeSourceMode.FindAncestor)
                     {

@@ -539,8 +539,27 @@ public partial class MainWindow : Window
         this.FindControl<ListBox>("OscillatorLibrary")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildOscillatorLibraryItem(), true);
         foreach (var name in new[] { "OscillationType", "LibraryOscillationType" })
             this.FindControl<ComboBox>(name)!.ItemsSource = Enum.GetValues<RALBENOR.Data.Models.OscillationFunc>();
-        foreach (var name in new[] { "IntensityAttributes", "BeamAttributes", "GoboAttributes" })
+        foreach (var name in new[] { "IntensityAttributes", "BeamAttributes", "GoboAttributes", "MiscAttributes" })
             this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAttributeRangeRow(), true);
+        foreach (var name in new[] { "PanAttribute", "TiltAttribute", "PanTiltSpeedAttribute" })
+            this.FindControl<ContentControl>(name)!.ContentTemplate = new FuncDataTemplate<object>((_, _) => BuildAttributeRangeRow(), true);
+        // A colour row is its fader's row.
+        this.FindControl<ItemsControl>("ColourAttributes")!.ItemTemplate = new FuncDataTemplate<object>((_, _) =>
+        {
+            var row = BuildAttributeRangeRow();
+            row[!DataContextProperty] = new global::Avalonia.Data.Binding(nameof(ColorFaderInfo.Fader));
+            return row;
+        }, true);
+        foreach (var (name, panel, swatch) in new (string, Func<Control>, Func<Control>)[] { ("GelSwatches", BuildGelSwatchesPanel, BuildGelSwatch),
+                     ("MulticolourSwatches", BuildMulticolourPanel, BuildMulticolourButton), ("UserColourSwatches", BuildUserColourPanel, BuildUserColourButton) })
+        {
+            var swatches = this.FindControl<ItemsControl>(name)!;
+            swatches.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)panel());
+            swatches.ItemTemplate = new FuncDataTemplate<object>((_, _) => swatch(), true);
+        }
+        var presets = this.FindControl<ItemsControl>("MiscPresets")!;
+        presets.ItemsPanel = PresetGroupsPanelTemplate;
+        presets.ItemTemplate = PresetGroupTemplate;
         this.FindControl<ListBox>("ProgramsList")!.ItemTemplate = ListTemplates.ProgramListItemTemplate;
         InitializeControlBindings();
     }

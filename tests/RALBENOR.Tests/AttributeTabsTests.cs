@@ -1,0 +1,69 @@
+using Avalonia.Automation;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models.Patch;
+using RALBENOR.DependencyInjection;
+using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Show;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+/// <summary>The attribute panel's Colour and Position tabs, each shown for a selection with its channels, setting the selection's channels at the output.</summary>
+public partial class MainWindowJobsTests
+{
+    /// <summary>
+    /// The two dimmers (channels 1 and 2), then one fixture a channel list at each start channel given, the merge running,
+    /// the added fixtures selected and the window shown.
+    /// </summary>
+    private static async Task<(MainWindowViewModel Main, MainWindow Window, ViewModelServices Services)> ShowWithSelected(ChannelType[] channels, params ushort[] starts)
+    {
+        var (main, _) = await OpenWithTwoDimmers();
+        EarlyStartup.InitializeMerge(App.ServiceProvider);
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        foreach (var start in starts)
+            await fixtures.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = $"Head {start}", Universe = 1, StartChannel = start, ChannelCount = (ushort)channels.Length,
+                Source = FixtureSource.Manual, Channels = [.. channels.Select((c, i) => new ChannelRecord(Guid.NewGuid(), (ushort)i, new LedChannelMetadata { Name = c.ToString(), Function = c }))] },
+                start, global::Avalonia.Media.Colors.White);
+        fixtures.ApplyFixtureSelection([.. fixtures.UniverseFixtures.Where(f => f.FixtureName.StartsWith("Head")).Select(f => f.FixtureId)]);
+        return (main, ShowMainWindow(main), App.ServiceProvider.GetRequiredService<ViewModelServices>());
+    }
+
+    /// <summary>The tab chosen as a user chooses it, once it shows; then the range of its row for the attribute dragged to the value.</summary>
+    private static async Task DragRow(MainWindow mainWindow, string tabId, object attribute, double percent)
+    {
+        var tab = await ProgramServices.Until(() => mainWindow.GetVisualDescendants().OfType<RalbenorAttributeTabItem>()
+            .SingleOrDefault(t => AutomationProperties.GetAutomationId(t) == tabId && t.IsVisible));
+        ((ISelectionItemProvider)ControlAutomationPeer.CreatePeerForElement(tab)).Select();
+        var slider = await ProgramServices.Until(() => { Frame(); return mainWindow.GetVisualDescendants().OfType<RalbenorRangeSlider>().FirstOrDefault(s => s.DataContext == attribute && s.IsEffectivelyVisible); });
+        slider.SelectedRange = new(percent, percent);
+    }
+
+    private static Task Output(ViewModelServices services, int channel, byte value) =>
+        ProgramServices.Until(() => { Frame(); return services.MergeService.GetSnapshot().GetValue(0, channel) == value ? services : null; });
+
+    [AvaloniaFact]
+    public async Task TwoRgbParsSelected_TheColourTabsRedAt100_PutsBothParsRedAt255()
+    {
+        var (main, mainWindow, services) = await ShowWithSelected([ChannelType.Red, ChannelType.Green, ChannelType.Blue], 3, 6);
+        await DragRow(mainWindow, "Attributes.ColourTab", main.FaderAttributeViewModel.RgbManager.Red, 100);
+        await Output(services, 2, 255);
+        await Output(services, 5, 255);
+        Assert.Equal(0, services.MergeService.GetSnapshot().GetValue(0, 3));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AMovingHeadSelected_ThePositionTabsPanAt25_PutsItsPanAt64()
+    {
+        var (main, mainWindow, services) = await ShowWithSelected([ChannelType.Pan, ChannelType.Tilt], 3);
+        await DragRow(mainWindow, "Attributes.PositionTab", main.FaderAttributeViewModel.PanTiltAttributeManager.PanViewModel, 25);
+        await Output(services, 2, 64);
+        window.Close();
+    }
+}
