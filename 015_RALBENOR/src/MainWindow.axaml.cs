@@ -526,7 +526,18 @@ public partial class MainWindow : Window
         foreach (var target in NavigationAutomationTargets.All)
             _midiButtons.Add(target.Name, this.FindControl<RalbenorButton>(target.Name));
 
-        AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs"), AnalyticsEvents.AttributeTabSelected, "attribute_manager");
+        var attributeTabs = this.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs")!;
+        AttachTabAnalytics(attributeTabs, AnalyticsEvents.AttributeTabSelected, "attribute_manager");
+        // An attribute tab hides while the selection lacks its attributes; the open one hiding gives way to the first shown,
+        // and with none shown (nothing selected) the panel hides.
+        foreach (var tab in attributeTabs.Items.OfType<Control>())
+            tab.GetObservable(IsVisibleProperty).Subscribe(_ =>
+            {
+                var shown = attributeTabs.Items.OfType<Control>().FirstOrDefault(t => t.IsVisible);
+                if (attributeTabs.SelectedItem is Control { IsVisible: false } && shown is not null)
+                    attributeTabs.SelectedItem = shown;
+                attributeTabs.IsVisible = shown is not null;
+            });
         AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AutomationTabs"), AnalyticsEvents.AutomationTabSelected, "automation");
         // Palette tiles and filter chips, group rows and attribute rows are built in code.
         this.FindControl<ItemsControl>("PaletteTiles")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePaletteTile(), true);

@@ -18,31 +18,42 @@ namespace RALBENOR.Tests;
 public partial class MainWindowJobsTests
 {
     /// <summary>
-    /// The two dimmers (channels 1 and 2), then one fixture a channel list at each start channel given, the merge running,
+    /// The two dimmers (channels 1 and 2), then one fixture of the channels at each start channel given, the merge running,
     /// the added fixtures selected and the window shown.
     /// </summary>
-    private static async Task<(MainWindowViewModel Main, MainWindow Window, ViewModelServices Services)> ShowWithSelected(ChannelType[] channels, params ushort[] starts)
+    private static async Task<(MainWindowViewModel Main, MainWindow Window, ViewModelServices Services)> ShowWithSelected(Func<ChannelRecord[]> channels, params ushort[] starts)
     {
         var (main, _) = await OpenWithTwoDimmers();
         EarlyStartup.InitializeMerge(App.ServiceProvider);
         var fixtures = (FixturesViewModel)main.FixturesViewModel;
         foreach (var start in starts)
-            await fixtures.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = $"Head {start}", Universe = 1, StartChannel = start, ChannelCount = (ushort)channels.Length,
-                Source = FixtureSource.Manual, Channels = [.. channels.Select((c, i) => new ChannelRecord(Guid.NewGuid(), (ushort)i, new LedChannelMetadata { Name = c.ToString(), Function = c }))] },
-                start, global::Avalonia.Media.Colors.White);
+        {
+            var records = channels();
+            await fixtures.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = $"Head {start}", Universe = 1, StartChannel = start, ChannelCount = (ushort)records.Length,
+                Source = FixtureSource.Manual, Channels = [.. records] }, start, global::Avalonia.Media.Colors.White);
+        }
         fixtures.ApplyFixtureSelection([.. fixtures.UniverseFixtures.Where(f => f.FixtureName.StartsWith("Head")).Select(f => f.FixtureId)]);
         return (main, ShowMainWindow(main), App.ServiceProvider.GetRequiredService<ViewModelServices>());
     }
 
-    /// <summary>The tab chosen as a user chooses it, once it shows; then the range of its row for the attribute dragged to the value.</summary>
-    private static async Task DragRow(MainWindow mainWindow, string tabId, object attribute, double percent)
+    /// <summary>The tab chosen as a user chooses it, once it shows.</summary>
+    private static async Task ShowTab(MainWindow mainWindow, string tabId)
     {
         var tab = await ProgramServices.Until(() => mainWindow.GetVisualDescendants().OfType<RalbenorAttributeTabItem>()
             .SingleOrDefault(t => AutomationProperties.GetAutomationId(t) == tabId && t.IsVisible));
         ((ISelectionItemProvider)ControlAutomationPeer.CreatePeerForElement(tab)).Select();
+    }
+
+    /// <summary>The tab shown, then the range of its row for the attribute dragged to the value.</summary>
+    private static async Task DragRow(MainWindow mainWindow, string tabId, object attribute, double percent)
+    {
+        await ShowTab(mainWindow, tabId);
         var slider = await ProgramServices.Until(() => { Frame(); return mainWindow.GetVisualDescendants().OfType<RalbenorRangeSlider>().FirstOrDefault(s => s.DataContext == attribute && s.IsEffectivelyVisible); });
         slider.SelectedRange = new(percent, percent);
     }
+
+    private static Func<ChannelRecord[]> Channels(params ChannelType[] types) =>
+        () => [.. types.Select((c, i) => new ChannelRecord(Guid.NewGuid(), (ushort)i, new LedChannelMetadata { Name = c.ToString(), Function = c }))];
 
     private static Task Output(ViewModelServices services, int channel, byte value) =>
         ProgramServices.Until(() => { Frame(); return services.MergeService.GetSnapshot().GetValue(0, channel) == value ? services : null; });
@@ -50,7 +61,7 @@ public partial class MainWindowJobsTests
     [AvaloniaFact]
     public async Task TwoRgbParsSelected_TheColourTabsRedAt100_PutsBothParsRedAt255()
     {
-        var (main, mainWindow, services) = await ShowWithSelected([ChannelType.Red, ChannelType.Green, ChannelType.Blue], 3, 6);
+        var (main, mainWindow, services) = await ShowWithSelected(Channels(ChannelType.Red, ChannelType.Green, ChannelType.Blue), 3, 6);
         await DragRow(mainWindow, "Attributes.ColourTab", main.FaderAttributeViewModel.RgbManager.Red, 100);
         await Output(services, 2, 255);
         await Output(services, 5, 255);
@@ -61,9 +72,22 @@ public partial class MainWindowJobsTests
     [AvaloniaFact]
     public async Task AMovingHeadSelected_ThePositionTabsPanAt25_PutsItsPanAt64()
     {
-        var (main, mainWindow, services) = await ShowWithSelected([ChannelType.Pan, ChannelType.Tilt], 3);
+        var (main, mainWindow, services) = await ShowWithSelected(Channels(ChannelType.Pan, ChannelType.Tilt), 3);
         await DragRow(mainWindow, "Attributes.PositionTab", main.FaderAttributeViewModel.PanTiltAttributeManager.PanViewModel, 25);
         await Output(services, 2, 64);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AFixturesControlChannelSelected_TheMiscTabsPreset_PutsTheChannelInItsRange()
+    {
+        var presets = new ChannelPreset[] { new() { Name = "Idle", MinValue = 0, MaxValue = 99 }, new() { Name = "Lamp on", MinValue = 100, MaxValue = 199 } };
+        var (_, mainWindow, services) = await ShowWithSelected(() => [new(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Control", Function = ChannelType.Control },
+            EnrichedMetadata: new ChannelMetadata { Name = "Control", ChannelType = ChannelType.Control, Presets = presets })], 3);
+        await ShowTab(mainWindow, "Attributes.MiscTab");
+        Press(await ProgramServices.Until(() => { Frame(); return mainWindow.GetVisualDescendants().OfType<RalbenorButton>()
+            .FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == "Attributes.Preset" && b.Text == "Lamp on" && b.IsEffectivelyVisible); }));
+        await Output(services, 2, 149);
         window.Close();
     }
 }

@@ -55,8 +55,9 @@ public sealed partial class PresetButtonGroupViewModel : ReactiveObject, IPreset
     public IReadOnlyList<IPresetButtonViewModel> Presets => _presetButtonVmList;
 
     /// <summary>
-    /// Keeps only faders whose channel type is unknown or uncategorised and whose setting name
-    /// matches the channel name ignoring case; moveMode is not used here.
+    /// Keeps only faders whose channel type is unknown, uncategorised or a control channel (as the
+    /// misc section groups them) and whose setting name matches the channel name ignoring case;
+    /// moveMode is not used here.
     /// </summary>
     public void ChangeFaders(IEnumerable<FixturePresenter> fixtures, FaderMoveMode moveMode)
     {
@@ -140,8 +141,8 @@ public sealed partial class PresetButtonGroupViewModel : ReactiveObject, IPreset
     private bool IsFaderRelevantForPreset(IFaderViewModel? faderVM)
     {
         ChannelType channelType = faderVM?.Settings?.ChannelType ?? ChannelType.Unknown;
-        // Faders with a known attribute category are excluded, even if the name matches.
-        return channelType == ChannelType.Unknown || channelType.GetCategory() is Data.Fixtures.AttributeCategory.Unknown
+        // Faders with another attribute category are excluded, even if the name matches.
+        return channelType == ChannelType.Unknown || channelType.GetCategory() is Data.Fixtures.AttributeCategory.Unknown or Data.Fixtures.AttributeCategory.Control
             ? string.Equals(faderVM?.Settings?.Name, _channelName, StringComparison.OrdinalIgnoreCase)
             : false;
     }
