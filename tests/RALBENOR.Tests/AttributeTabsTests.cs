@@ -1,6 +1,7 @@
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,7 +15,7 @@ using Xunit;
 
 namespace RALBENOR.Tests;
 
-/// <summary>The attribute panel's Colour and Position tabs, each shown for a selection with its channels, setting the selection's channels at the output.</summary>
+/// <summary>The attribute panel's Colour, Position and Misc tabs, each shown for a selection with their channels, setting the selection's channels at the output.</summary>
 public partial class MainWindowJobsTests
 {
     /// <summary>
@@ -88,6 +89,21 @@ public partial class MainWindowJobsTests
         Press(await ProgramServices.Until(() => { Frame(); return mainWindow.GetVisualDescendants().OfType<RalbenorButton>()
             .FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == "Attributes.Preset" && b.Text == "Lamp on" && b.IsEffectivelyVisible); }));
         await Output(services, 2, 149);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AColourWheelWithColourSlotsSelected_AGelSwatchOfTheColourTab_PutsTheWheelOnItsSlot()
+    {
+        var presets = new ChannelPreset[] { new() { Name = "Open", MinValue = 0, MaxValue = 9, Category = ChannelFunctionCategory.WheelSlot },
+            new() { Name = "Red", MinValue = 10, MaxValue = 19, Category = ChannelFunctionCategory.Color, ColorHex = "#FF0000" },
+            new() { Name = "Blue", MinValue = 20, MaxValue = 29, Category = ChannelFunctionCategory.Color, ColorHex = "#0000FF" } };
+        var (_, mainWindow, services) = await ShowWithSelected(() => [new(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Colour wheel", Function = ChannelType.ColorWheel },
+            EnrichedMetadata: new ChannelMetadata { Name = "Colour wheel", ChannelType = ChannelType.ColorWheel, Presets = presets })], 3);
+        await ShowTab(mainWindow, "Attributes.ColourTab");
+        Press(await ProgramServices.Until(() => { Frame(); return mainWindow.GetVisualDescendants().OfType<Button>()
+            .FirstOrDefault(b => AutomationProperties.GetAutomationId(b) == "Attributes.GelSwatch" && (string?)ToolTip.GetTip(b) == "Blue" && b.IsEffectivelyVisible); }));
+        await Output(services, 2, 24);
         window.Close();
     }
 }
