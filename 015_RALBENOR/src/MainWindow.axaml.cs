@@ -526,7 +526,18 @@ public partial class MainWindow : Window
         foreach (var target in NavigationAutomationTargets.All)
             _midiButtons.Add(target.Name, this.FindControl<RalbenorButton>(target.Name));
 
-        AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs"), AnalyticsEvents.AttributeTabSelected, "attribute_manager");
+        var attributeTabs = this.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs")!;
+        AttachTabAnalytics(attributeTabs, AnalyticsEvents.AttributeTabSelected, "attribute_manager");
+        // An attribute tab hides while the selection lacks its attributes; the open one hiding gives way to the first shown,
+        // and with none shown (nothing selected) the panel hides.
+        foreach (var tab in attributeTabs.Items.OfType<Control>())
+            tab.GetObservable(IsVisibleProperty).Subscribe(_ =>
+            {
+                var shown = attributeTabs.Items.OfType<Control>().FirstOrDefault(t => t.IsVisible);
+                if (attributeTabs.SelectedItem is Control { IsVisible: false } && shown is not null)
+                    attributeTabs.SelectedItem = shown;
+                attributeTabs.IsVisible = shown is not null;
+            });
         AttachTabAnalytics(this.FindControl<RalbenorAttributeTabControl>("AutomationTabs"), AnalyticsEvents.AutomationTabSelected, "automation");
         // Palette tiles and filter chips, group rows and attribute rows are built in code.
         this.FindControl<ItemsControl>("PaletteTiles")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreatePaletteTile(), true);
@@ -539,8 +550,27 @@ public partial class MainWindow : Window
         this.FindControl<ListBox>("OscillatorLibrary")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildOscillatorLibraryItem(), true);
         foreach (var name in new[] { "OscillationType", "LibraryOscillationType" })
             this.FindControl<ComboBox>(name)!.ItemsSource = Enum.GetValues<RALBENOR.Data.Models.OscillationFunc>();
-        foreach (var name in new[] { "IntensityAttributes", "BeamAttributes", "GoboAttributes" })
+        foreach (var name in new[] { "IntensityAttributes", "BeamAttributes", "GoboAttributes", "MiscAttributes" })
             this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAttributeRangeRow(), true);
+        foreach (var name in new[] { "PanAttribute", "TiltAttribute", "PanTiltSpeedAttribute" })
+            this.FindControl<ContentControl>(name)!.ContentTemplate = new FuncDataTemplate<object>((_, _) => BuildAttributeRangeRow(), true);
+        // A colour row is its fader's row.
+        this.FindControl<ItemsControl>("ColourAttributes")!.ItemTemplate = new FuncDataTemplate<object>((_, _) =>
+        {
+            var row = BuildAttributeRangeRow();
+            row[!DataContextProperty] = new global::Avalonia.Data.Binding(nameof(ColorFaderInfo.Fader));
+            return row;
+        }, true);
+        foreach (var (name, panel, swatch) in new (string, Func<Control>, Func<Control>)[] { ("GelSwatches", BuildGelSwatchesPanel, BuildGelSwatch),
+                     ("MulticolourSwatches", BuildMulticolourPanel, BuildMulticolourButton), ("UserColourSwatches", BuildUserColourPanel, BuildUserColourButton) })
+        {
+            var swatches = this.FindControl<ItemsControl>(name)!;
+            swatches.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)panel());
+            swatches.ItemTemplate = new FuncDataTemplate<object>((_, _) => swatch(), true);
+        }
+        var presets = this.FindControl<ItemsControl>("MiscPresets")!;
+        presets.ItemsPanel = PresetGroupsPanelTemplate;
+        presets.ItemTemplate = PresetGroupTemplate;
         this.FindControl<ListBox>("ProgramsList")!.ItemTemplate = ListTemplates.ProgramListItemTemplate;
         InitializeControlBindings();
     }
