@@ -11,7 +11,7 @@ namespace RALBENOR;
 
 public partial class MainWindow : Window
 {
-    private class ModeTemplates
+    internal class ModeTemplates
     {
         public static object CreateModeButtonGrid(IServiceProvider serviceProvider)
         {

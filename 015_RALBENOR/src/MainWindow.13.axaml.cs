@@ -13,8 +13,8 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// Builds the wheel attribute panel in code. Relative bindings resolve against the selected
-    /// attribute's view model, inherited as DataContext. Paths starting with $parent[Window] reach
-    /// the window's view model instead.
+    /// attribute's view model, inherited as DataContext. FromWindow bindings reach the window's
+    /// view model instead.
     /// </summary>
     private static Control CreateWheelAttributesPanel()
     {
@@ -52,10 +52,10 @@ public partial class MainWindow : Window
         modes.Margin = new Thickness(-5, 4, 0, 4);
         modes.Bind(Visual.IsVisibleProperty, new Binding("HasModeButtons"));
         modes.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableModes"));
-        modes.ItemsPanel = new FuncTemplate<Panel>(CreateModeItemsPanel);
+        modes.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ModeTemplates.CreateModeButtonGrid(null!));
         // The template ignores its data item. Each generated control binds through the DataContext
         // of its mode item.
-        modes.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateModeItemTemplate());
+        modes.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)ModeTemplates.CreateModeButton(null!));
 
         var speedPanel = new StackPanel();
         panel.Children.Add(speedPanel);
@@ -95,10 +95,10 @@ public partial class MainWindow : Window
         Grid.SetRow(speedSlider, 0);
         Grid.SetColumn(speedSlider, 1);
         speedSlider.Margin = new Thickness(4, 0, 4, 0);
-        // $parent[Window] resolves only once the panel is attached to a Window. Until then the
+        // The window's bindings resolve only once the panel is attached to a Window. Until then the
         // header and learn state stay unset.
-        speedSlider.Bind(RalbenorRangeSlider.HeaderTextProperty, new Binding("$parent[Window].DataContext.LocalizationStrings[MidiHeader]") { Mode = BindingMode.OneWay });
-        speedSlider.Bind(RalbenorRangeSlider.IsMidiLearnProperty, new Binding("$parent[Window].DataContext.AutomationLearning") { Mode = BindingMode.OneWay });
+        speedSlider.Bind(RalbenorRangeSlider.HeaderTextProperty, FromWindow("LocalizationStrings[MidiHeader]"));
+        speedSlider.Bind(RalbenorRangeSlider.IsMidiLearnProperty, FromWindow("AutomationLearning"));
         // The MIDI bindings below are TwoWay, so choosing a learn target or editing its text on
         // the slider writes back into MidiHi, MidiMedium and MidiLow.
         speedSlider.Bind(RalbenorRangeSlider.IsMidiMaximumSelectedProperty, new Binding("MidiHi.IsSelected") { Mode = BindingMode.TwoWay });
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
         cwButton.Bind(RalbenorButton.CommandProperty, new Binding("SelectCwCommand"));
         cwButton.Bind(RalbenorButton.IsToggledProperty, new Binding("IsCwSelected"));
         cwButton.Mode = RalbenorButtonMode.Toggle;
-        cwButton.Bind(RalbenorButton.TextProperty, new Binding("$parent[Window].DataContext.LocalizationStrings[MainAttributesWheelCw]") { Mode = BindingMode.OneWay });
+        cwButton.Bind(RalbenorButton.TextProperty, FromWindow("LocalizationStrings[MainAttributesWheelCw]"));
 
         var ccwButton = new RalbenorButton();
         directionPanel.Children.Add(ccwButton);
@@ -161,8 +161,18 @@ public partial class MainWindow : Window
         // model's commands must change IsCwSelected.
         ccwButton.Bind(RalbenorButton.IsToggledProperty, new Binding("!IsCwSelected"));
         ccwButton.Mode = RalbenorButtonMode.Toggle;
-        ccwButton.Bind(RalbenorButton.TextProperty, new Binding("$parent[Window].DataContext.LocalizationStrings[MainAttributesWheelCcw]") { Mode = BindingMode.OneWay });
+        ccwButton.Bind(RalbenorButton.TextProperty, FromWindow("LocalizationStrings[MainAttributesWheelCcw]"));
 
         return panel;
     }
+
+    /// <summary>
+    /// A one-way binding to the window's DataContext (a "$parent[Window]" path has no type resolver
+    /// in code).
+    /// </summary>
+    private static Binding FromWindow(string path) => new Binding("DataContext." + path)
+    {
+        Mode = BindingMode.OneWay,
+        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+    };
 }

@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(5, 0, 5, 0),
             FontSize = 12,
             [!RalbenorButton.CommandProperty] =
-                new Binding("DataContext.DisplayedAttributes.IrisManager.SelectModeCommand")
+                new Binding("DataContext.FaderAttributeViewModel.IrisManager.SelectModeCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {

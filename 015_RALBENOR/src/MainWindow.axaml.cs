@@ -541,6 +541,13 @@ public partial class MainWindow : Window
             this.FindControl<ComboBox>(name)!.ItemsSource = Enum.GetValues<RALBENOR.Data.Models.OscillationFunc>();
         foreach (var name in new[] { "IntensityAttributes", "BeamAttributes", "GoboAttributes" })
             this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAttributeRangeRow(), true);
+        // Strobe and iris mode buttons, and the wheel panels of the gobo, prism, animation and colour wheels.
+        this.FindControl<ItemsControl>("StrobeModes")!.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ModeTemplates.CreateModeButtonGrid(null!));
+        this.FindControl<ItemsControl>("IrisModes")!.ItemsPanel = IrisModesPanelTemplate;
+        this.FindControl<ItemsControl>("IrisModes")!.ItemTemplate = IrisModeTemplate;
+        foreach (var name in new[] { "GoboWheels", "PrismWheels", "AnimationWheels" })
+            this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateWheelAttributesPanel(), true);
+        this.FindControl<ItemsControl>("ColourWheels")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => new RALBENOR.Avalonia.Views.Editor.Attributes.AttributesWheelView(), true);
         this.FindControl<ListBox>("ProgramsList")!.ItemTemplate = ListTemplates.ProgramListItemTemplate;
         InitializeControlBindings();
     }

@@ -15,7 +15,6 @@ using Avalonia.Media;
 
 using RALBENOR.Avalonia.Views.Controls;
 
-using static RALBENOR.Avalonia.Constants.Editor;
 
 namespace RALBENOR.Avalonia.Views.Editor.Attributes;
 
@@ -53,8 +52,8 @@ public partial class AttributesWheelView : StackPanel {
 		// with the header text.
 		var modes = new ItemsControl {
 			Margin = new Thickness(-5, 4, 0, 4),
-			ItemsPanel = new FuncTemplate<Panel>(CreateModeItemsPanel),
-			ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateModeItem())
+			ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)MainWindow.ModeTemplates.CreateModeButtonGrid(null!)),
+			ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)MainWindow.ModeTemplates.CreateModeButton(null!))
 		};
 		modes[!IsVisibleProperty] = new Binding("HasModeButtons");
 		modes[!ItemsControl.ItemsSourceProperty] = new Binding("AvailableModes");
@@ -99,8 +98,8 @@ public partial class AttributesWheelView : StackPanel {
 		Grid.SetColumn(speedSlider, 1);
 		// Localized strings and the MIDI learn flag come from the window's data context, not this
 		// panel's, so these bindings walk up to the Window.
-		speedSlider[!RalbenorRangeSlider.HeaderTextProperty] = new Binding("$parent[Window].DataContext.LocalizationStrings[MidiHeader]") { Mode = BindingMode.OneWay };
-		speedSlider[!RalbenorRangeSlider.IsMidiLearnProperty] = new Binding("$parent[Window].DataContext.AutomationLearning") { Mode = BindingMode.OneWay };
+		speedSlider[!RalbenorRangeSlider.HeaderTextProperty] = new Binding("DataContext.LocalizationStrings[MidiHeader]") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } };
+		speedSlider[!RalbenorRangeSlider.IsMidiLearnProperty] = new Binding("DataContext.AutomationLearning") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } };
 		// The three MIDI assignments are two-way so selecting or typing on the slider writes back
 		// into the low, medium and high entries.
 		speedSlider[!RalbenorRangeSlider.IsMidiMaximumSelectedProperty] = new Binding("MidiHi.IsSelected") { Mode = BindingMode.TwoWay };
@@ -154,7 +153,7 @@ public partial class AttributesWheelView : StackPanel {
 		// state comes from the view model.
 		cwButton[!RalbenorButton.CommandProperty] = new Binding("SelectCwCommand");
 		cwButton[!RalbenorButton.IsToggledProperty] = new Binding("IsCwSelected");
-		cwButton[!RalbenorButton.TextProperty] = new Binding("$parent[Window].DataContext.LocalizationStrings[MainAttributesWheelCw]") { Mode = BindingMode.OneWay };
+		cwButton[!RalbenorButton.TextProperty] = new Binding("DataContext.LocalizationStrings[MainAttributesWheelCw]") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } };
 		direction.Children.Add(cwButton);
 
 		var ccwButton = new RalbenorButton {
@@ -168,7 +167,7 @@ public partial class AttributesWheelView : StackPanel {
 		// The "!" negates IsCwSelected, so exactly one of the two direction toggles shows as
 		// pressed at any time.
 		ccwButton[!RalbenorButton.IsToggledProperty] = new Binding("!IsCwSelected");
-		ccwButton[!RalbenorButton.TextProperty] = new Binding("$parent[Window].DataContext.LocalizationStrings[MainAttributesWheelCcw]") { Mode = BindingMode.OneWay };
+		ccwButton[!RalbenorButton.TextProperty] = new Binding("DataContext.LocalizationStrings[MainAttributesWheelCcw]") { Mode = BindingMode.OneWay, RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } };
 		direction.Children.Add(ccwButton);
 
 		Children.Add(direction);

@@ -1,0 +1,63 @@
+using System.Collections.Immutable;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models.Patch;
+using RALBENOR.DependencyInjection;
+using RALBENOR.Services;
+using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Show;
+using Xunit;
+
+namespace RALBENOR.Tests;
+
+/// <summary>The attribute panel's wheel panels, as a user drives them in the window.</summary>
+public partial class MainWindowJobsTests
+{
+    private static ChannelPreset Preset(string name, byte min, byte max, ChannelFunctionCategory category) =>
+        new() { Name = name, MinValue = min, MaxValue = max, Category = category };
+
+    /// <summary>
+    /// A small hand-made spot at channel 11: a gobo wheel (two slots) that turns CW at 64..159 and
+    /// CCW at 160..255, in the preset categories the gobo manager reads.
+    /// </summary>
+    private static ChannelRecord GoboWheel() => new(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Gobo 1", Function = ChannelType.Gobo },
+        EnrichedMetadata: new ChannelMetadata { Name = "Gobo 1", ChannelType = ChannelType.Gobo, Presets =
+        [
+            Preset("Open", 0, 9, ChannelFunctionCategory.Gobo), Preset("Star", 10, 19, ChannelFunctionCategory.Gobo),
+            Preset("Gobo wheel", 20, 63, ChannelFunctionCategory.GoboWheel),
+            Preset("Rotate CW", 64, 159, ChannelFunctionCategory.Rotation), Preset("Rotate CCW", 160, 255, ChannelFunctionCategory.Rotation),
+        ] });
+
+    [AvaloniaFact]
+    public async Task TheGoboTabsWheelPanel_CwAndCcw_PutTheWheelsChannelInItsCwAndCcwRangesAtTheOutput()
+    {
+        var (main, _) = await OpenWithTwoDimmers();
+        EarlyStartup.InitializeMerge(App.ServiceProvider);
+        await main.FixturesViewModel.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = "Wheel Spot", Universe = 1, StartChannel = 11, ChannelCount = 1,
+            Source = FixtureSource.Manual, Channels = [GoboWheel()] }, 11, global::Avalonia.Media.Colors.White);
+        Frame();
+        var spot = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single(p => p.FixtureName == "Wheel Spot");
+        ((FixturesViewModel)main.FixturesViewModel).ApplyFixtureSelection([spot.FixtureId]);
+        var mainWindow = ShowMainWindow(main);
+        var wheels = mainWindow.FindControl<ItemsControl>("GoboWheels")!;
+        var tabs = mainWindow.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs")!;
+        tabs.SelectedItem = wheels.FindLogicalAncestorOfType<RalbenorAttributeTabItem>();
+        Frame();
+        Control Shown(string automationId) => wheels.GetVisualDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == automationId && c.IsEffectivelyVisible);
+        // The wheel's spin mode, then a direction: the wheel's channel goes into that direction's range.
+        Press(Shown("Attributes.Wheel.Mode"));
+        var merge = App.ServiceProvider.GetRequiredService<ViewModelServices>().MergeService;
+        Press(Shown("Attributes.Wheel.Ccw"));
+        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 10) is >= 160 and <= 255 ? merge : null);
+        Press(Shown("Attributes.Wheel.Cw"));
+        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 10) is >= 64 and <= 159 ? merge : null);
+        main.FixturesViewModel.Dispose();
+        window.Close();
+    }
+}
