@@ -10,13 +10,14 @@ using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.Patch;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Services;
+using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Show;
 using Xunit;
 
 namespace RALBENOR.Tests;
 
-/// <summary>The attribute panel's wheel panels, as a user drives them in the window.</summary>
+/// <summary>The attribute panel's wheel panels and shutter, as a user drives them in the window.</summary>
 public partial class MainWindowJobsTests
 {
     private static ChannelPreset Preset(string name, byte min, byte max, ChannelFunctionCategory category) =>
@@ -57,6 +58,36 @@ public partial class MainWindowJobsTests
         await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 10) is >= 160 and <= 255 ? merge : null);
         Press(Shown("Attributes.Wheel.Cw"));
         await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 10) is >= 64 and <= 159 ? merge : null);
+        main.FixturesViewModel.Dispose();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TheIntensityTabsShutterAndStrobe_PutTheShutterChannelInItsOpenClosedAndStrobeRangesAtTheOutput()
+    {
+        var (main, _) = await OpenWithTwoDimmers();
+        EarlyStartup.InitializeMerge(App.ServiceProvider);
+        // The fixture library's shutter channel: Closed 0..9, Open 10..19, Strobe 20..255, categorized as the library does.
+        var presets = new List<ChannelPreset> { Preset("Closed", 0, 9, default), Preset("Open", 10, 19, default), Preset("Strobe", 20, 255, default) };
+        ChannelFunctionCategorizer.CategorizeChannelFunctions(presets, ChannelType.Shutter);
+        await main.FixturesViewModel.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = "Head", Universe = 1, StartChannel = 21, ChannelCount = 1, Source = FixtureSource.Manual,
+            Channels = [new(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Shutter", Function = ChannelType.Shutter }, EnrichedMetadata: new ChannelMetadata { Name = "Shutter", ChannelType = ChannelType.Shutter, Presets = presets })] },
+            21, global::Avalonia.Media.Colors.White);
+        Frame();
+        var head = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single(p => p.FixtureName == "Head");
+        ((FixturesViewModel)main.FixturesViewModel).ApplyFixtureSelection([head.FixtureId]);
+        var mainWindow = ShowMainWindow(main);
+        var merge = App.ServiceProvider.GetRequiredService<ViewModelServices>().MergeService;
+        Task Output(int low, int high) => ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 20) is var v && v >= low && v <= high ? merge : null);
+        var shutter = mainWindow.FindControl<RalbenorButton>("Shutter")!;
+        Press(shutter);
+        await Output(10, 19);
+        Press(shutter);
+        await Output(0, 9);
+        // The strobe mode with a speed: the channel goes into the strobe range.
+        Press(mainWindow.GetVisualDescendants().OfType<RalbenorButton>().Single(b => AutomationProperties.GetAutomationId(b) == "Attributes.StrobeMode"));
+        mainWindow.FindControl<Slider>("StrobeSpeed")!.Value = 50;
+        await Output(20, 255);
         main.FixturesViewModel.Dispose();
         window.Close();
     }

@@ -27,12 +27,13 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 /// </summary>
 public sealed partial class StrobeAttributeViewModel : ReactiveObject, IStrobeAttributeViewModel, IDisposable
 {
+    // The categories the fixture library gives a shutter channel's strobe presets.
     private static readonly (ChannelFunctionCategory Category, string LocalizationKey)[] ModeDefinitions =
     [
-        (ChannelFunctionCategory.Strobe, "Strobe"),
-        (ChannelFunctionCategory.AttributeModePulse, "AttributeModePulse"),
-        (ChannelFunctionCategory.AttributeModeRandom, "AttributeModeRandom"),
-        (ChannelFunctionCategory.AttributeModeRandomPulse, "AttributeModeRandomPulse")
+        (ChannelFunctionCategory.ShutterStrobe, "Strobe"),
+        (ChannelFunctionCategory.ShutterPulse, "AttributeModePulse"),
+        (ChannelFunctionCategory.ShutterRandom, "AttributeModeRandom"),
+        (ChannelFunctionCategory.ShutterRandomPulse, "AttributeModeRandomPulse")
     ];
 
     private readonly IMidiLearnService midiLearnService;
@@ -252,11 +253,11 @@ public sealed partial class StrobeAttributeViewModel : ReactiveObject, IStrobeAt
 
     private bool HasChannelFunction(ChannelFunctionCategory category)
     {
-        // Only DMX faders with a preset of the category count. A match on any one selected fixture
-        // is enough.
+        // Only shutter faders with a preset of the category count. A match on any one selected
+        // fixture is enough.
         return selectedFixtures.Any(f => f.Faders.Any(fader =>
         {
-            if (fader.Settings?.ChannelType != ChannelType.DMX)
+            if (fader.Settings?.ChannelType != ChannelType.Shutter)
             {
                 return false;
             }
@@ -267,11 +268,11 @@ public sealed partial class StrobeAttributeViewModel : ReactiveObject, IStrobeAt
     }
 
     /// <summary>
-    /// The first DMX fader of a fixture is taken as its strobe/shutter channel.
+    /// The first shutter fader of a fixture is taken as its strobe/shutter channel.
     /// </summary>
     private IFaderViewModel? FindFaderForFixture(FixturePresenter fixture)
     {
-        return fixture.Faders.FirstOrDefault(f => f.Settings?.ChannelType == ChannelType.DMX);
+        return fixture.Faders.FirstOrDefault(f => f.Settings?.ChannelType == ChannelType.Shutter);
     }
 
     private void UpdateCurrentState()
@@ -350,7 +351,7 @@ public sealed partial class StrobeAttributeViewModel : ReactiveObject, IStrobeAt
 
             var currentDmxValue = firstFader.DisplayValue;
             // With no mode selected the percent is read against the Strobe ranges.
-            var activeCategory = SelectedMode?.Category ?? ChannelFunctionCategory.Strobe;
+            var activeCategory = SelectedMode?.Category ?? ChannelFunctionCategory.ShutterStrobe;
 
             var ranges = GetPresetRanges(firstFader, activeCategory);
             var consecutivePercent = 0.0;

@@ -15,7 +15,6 @@ using Avalonia.Media;
 
 using RALBENOR.Avalonia.Views.Controls;
 
-
 namespace RALBENOR.Avalonia.Views.Editor.Attributes;
 
 public partial class AttributesWheelView : StackPanel {
