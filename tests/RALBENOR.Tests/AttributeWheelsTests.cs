@@ -91,4 +91,32 @@ public partial class MainWindowJobsTests
         main.FixturesViewModel.Dispose();
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task TheColourTabsWheelPanel_ASegmentPicked_PutsTheWheelsChannelOnThatSlotAtTheOutput()
+    {
+        var (main, _) = await OpenWithTwoDimmers();
+        EarlyStartup.InitializeMerge(App.ServiceProvider);
+        // A hand-made colour wheel at channel 31: White 0..9, Red 10..19, in the preset categories the colour manager reads.
+        ChannelPreset Slot(string name, byte min, byte max, string hex) => Preset(name, min, max, ChannelFunctionCategory.ColorMix) with { ColorHex = hex };
+        await main.FixturesViewModel.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = "Wheel", Universe = 1, StartChannel = 31, ChannelCount = 1, Source = FixtureSource.Manual,
+            Channels = [new(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Colour wheel", Function = ChannelType.ColorWheel }, EnrichedMetadata: new ChannelMetadata { Name = "Colour wheel", ChannelType = ChannelType.ColorWheel,
+                Presets = [Slot("White", 0, 9, "#FFFFFF"), Slot("Red", 10, 19, "#FF0000"), Preset("Macro", 20, 255, ChannelFunctionCategory.ColorMacro)] })] },
+            31, global::Avalonia.Media.Colors.White);
+        Frame();
+        var wheel = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single(p => p.FixtureName == "Wheel");
+        ((FixturesViewModel)main.FixturesViewModel).ApplyFixtureSelection([wheel.FixtureId]);
+        var mainWindow = ShowMainWindow(main);
+        var wheels = mainWindow.FindControl<ItemsControl>("ColourWheels")!;
+        var tabs = mainWindow.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs")!;
+        tabs.SelectedItem = wheels.FindLogicalAncestorOfType<RalbenorAttributeTabItem>();
+        Frame();
+        // The ring's press on the second segment runs its command with that segment's index.
+        var ring = wheels.GetVisualDescendants().OfType<RalbenorColorWheelRing>().Single(r => r.IsEffectivelyVisible);
+        ring.SelectSegmentCommand!.Execute(1);
+        var merge = App.ServiceProvider.GetRequiredService<ViewModelServices>().MergeService;
+        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 30) is >= 10 and <= 19 ? merge : null);
+        main.FixturesViewModel.Dispose();
+        window.Close();
+    }
 }
