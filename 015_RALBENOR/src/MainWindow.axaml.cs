@@ -571,6 +571,13 @@ public partial class MainWindow : Window
         var presets = this.FindControl<ItemsControl>("MiscPresets")!;
         presets.ItemsPanel = PresetGroupsPanelTemplate;
         presets.ItemTemplate = PresetGroupTemplate;
+        // Strobe and iris mode buttons, and the wheel panels of the gobo, prism, animation and colour wheels.
+        this.FindControl<ItemsControl>("StrobeModes")!.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ModeTemplates.CreateModeButtonGrid(null!));
+        this.FindControl<ItemsControl>("IrisModes")!.ItemsPanel = IrisModesPanelTemplate;
+        this.FindControl<ItemsControl>("IrisModes")!.ItemTemplate = IrisModeTemplate;
+        foreach (var name in new[] { "GoboWheels", "PrismWheels", "AnimationWheels" })
+            this.FindControl<ItemsControl>(name)!.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateWheelAttributesPanel(), true);
+        this.FindControl<ItemsControl>("ColourWheels")!.ItemTemplate = new FuncDataTemplate<object>((_, _) => new RALBENOR.Avalonia.Views.Editor.Attributes.AttributesWheelView(), true);
         this.FindControl<ListBox>("ProgramsList")!.ItemTemplate = ListTemplates.ProgramListItemTemplate;
         InitializeControlBindings();
     }
