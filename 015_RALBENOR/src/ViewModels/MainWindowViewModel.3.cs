@@ -319,6 +319,9 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         this.RaisePropertyChanged(nameof(PreferencesViewModel));
         Services.DialogManager.OpenPreferencesAtDevice = HandleDeviceEditRequested;
         StartDeferredServices();
+        // The start's end: the DMX remote-control mappings come from the preferences once the saved
+        // mappings have loaded (a load after them would replace them).
+        _automationMappingsLoad.ContinueWith(OnStartupCompleted);
         // The DinPixie V2 / firmware types are out of the build (the device interrogation service and its firmware notification handler).
         // Connection toasts are wired only after loading is complete, and ShouldShowDeviceToast
         // decides whether each one appears.

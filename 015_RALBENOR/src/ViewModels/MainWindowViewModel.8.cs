@@ -379,9 +379,12 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
     private void CheckForTurnedOnMidi() { }
 
+    // The global mappings' load; the remote-control mappings are restored after it (see CompleteDeferredInitialization).
+    private Task _automationMappingsLoad = Task.CompletedTask;
+
     private void InitializeAutomationMappings()
     {
-        _globalAutomationService.LoadAsync().ContinueWith(OnAutomationMappingsLoaded);
+        _automationMappingsLoad = _globalAutomationService.LoadAsync().ContinueWith(OnAutomationMappingsLoaded);
 
         // A burst of mapping changes within 50 ms collapses into one refresh, which is then
         // applied on the UI thread.
