@@ -21,12 +21,22 @@ public sealed partial class AboutControlViewModel
 
     public string AppVersion { get; }
 
+    /// <summary>The website button's text and the links' tooltips, from their localization keys.</summary>
+    public sealed record PlainTexts(string WebsiteText, string InstagramTooltip, string FacebookTooltip);
+
+    public PlainTexts RALBENORVersionPlainText { get; }
+
+    /// <summary>The bar above the copyright line: the code holds no text for it.</summary>
+    public string CopyrightText => string.Empty;
+
     public AboutControlViewModel(ViewModelServices services, IAppSettings appSettings)
         : base(services)
     {
         AppSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
 
         AppVersion = AppSettings.ApplicationVersionNumber;
+        RALBENORVersionPlainText = new(FindLocalizedStringOrReturnTheKey(ConstStrings.Website),
+            FindLocalizedStringOrReturnTheKey(ConstStrings.Instagram), FindLocalizedStringOrReturnTheKey(ConstStrings.Facebook));
 
         // Runs once at construction so the banner state is set before first display.
         UpdateShowPelladexEditionBanner();
