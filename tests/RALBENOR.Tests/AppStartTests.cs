@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using Avalonia;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
@@ -7,10 +10,12 @@ using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Data;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Services;
+using RALBENOR.Utils;
 using RALBENOR.ViewModels;
 using RALBENOR.Windows;
 using ReactiveUI;
@@ -60,6 +65,83 @@ public class AppStartTests
         Environment.SetEnvironmentVariable("RALBENOR_SCAN_ADDRESS", "127.0.0.1");
     }
 
+    /// <summary>
+    /// Program.Main's steps, apart from crash reporting (its DSN is not on this machine), and what its
+    /// app builder adds to Avalonia's set-up (icons, ReactiveUI on the dispatcher).
+    /// </summary>
+    private static ClassicDesktopStyleApplicationLifetime StartTheProgram()
+    {
+        var scheduler = RxApp.MainThreadScheduler;
+        VelopackApp.Build().Run();
+        ServiceProviderAccessor.Provider = ServiceRegistration.Build(overrides: ProgramServices.OnThisTestsDispatcher);
+        var builder = RALBENOR.Desktop.Program.BuildAvaloniaApp();
+        builder.AfterPlatformServicesSetupCallback(builder);
+        builder.AfterSetupCallback(builder);
+        // ReactiveUI's main thread stays this test's dispatcher (Avalonia's, on the same thread): the program stays up after the test.
+        RxApp.MainThreadScheduler = scheduler;
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        var app = new App { ApplicationLifetime = lifetime };
+        app.Initialize();
+        app.OnFrameworkInitializationCompleted();
+        return lifetime;
+    }
+
+    [AvaloniaFact]
+    public async Task Dmx_remote_kept_in_the_preferences_moves_the_master_after_each_start()
+    {
+        var previousScheduler = RxApp.MainThreadScheduler;
+        // The user's remote control, kept in the preferences: universe 3, Master on channel 5 (its
+        // index 4), listened for on this machine; the licence agreement accepted. No saved mappings:
+        // the remote comes from the preferences.
+        var preferences = SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath);
+        preferences.EulaAcceptedVersion = "2026.1";
+        preferences.RemoteControl = new RemoteControlPreferences { DmxEnabled = true, DmxUniverse = 3, MasterLevelChannel = 4, DmxNetworkAddress = "127.0.0.1", DmxNetworkMask = "255.255.255.255" };
+        SettingsFileService.Save(preferences, AppConstraints.PreferencesPath);
+        var savedMappings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RALBENOR", "GlobalAutomations.json");
+        if (File.Exists(savedMappings)) File.Delete(savedMappings);
+        using var node = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        void Send(short universe, byte value)
+        {
+            var packet = RALBENOR.Tests.Output.ArtNetInputTests.ArtDmx(universe, 0, 0, 0, 0, value);
+            node.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, 6454));
+        }
+
+        // The program started, then started again (a restart) on the same preferences.
+        foreach (var (value, other) in new[] { ((byte)64, (byte)30), ((byte)90, (byte)20) })
+        {
+            try
+            {
+                using var lifetime = StartTheProgram();
+                var dialogs = App.ServiceProvider.GetRequiredService<IDialogService>();
+                var master = await Until(() =>
+                {
+                    // The user backs the shows up if asked.
+                    if (dialogs.ForegroundWindow is MigrationBackupWindow { IsVisible: true } backup && backup.FindControl<RalbenorButton>("AcceptButton")!.IsEnabled)
+                        Press(backup, "AcceptButton");
+                    return (lifetime.MainWindow as MainWindow)?.FindControl<RalbenorKnob>("MasterLevel") is { } knob
+                        && App.ServiceProvider.GetRequiredService<ViewModelServices>().GlobalAutomationService.FindMappingByDmx(3, 4) is not null ? knob : null;
+                });
+                var seen = new List<double>();
+                using var _ = master.GetObservable(RalbenorKnob.ValueProperty).Subscribe(seen.Add);
+
+                // Channel 5 of universe 2 does nothing; of universe 3, it moves the Master knob (sent
+                // until it does: the mapping's wiring follows it by a moment).
+                await Until(() =>
+                {
+                    Send(2, other);
+                    Send(3, value);
+                    return master.Value == value ? master : null;
+                });
+                Assert.DoesNotContain(other, seen);
+            }
+            finally
+            {
+                ServiceProviderAccessor.Provider?.GetService<RALBENOR.Output.ArtNetReceive.IArtNetReceiver>()?.Stop();
+                RxApp.MainThreadScheduler = previousScheduler;
+            }
+        }
+    }
+
     [AvaloniaFact]
     public async Task First_launch_accepts_the_eula_and_shows_the_main_window_on_the_faders_tab()
     {
@@ -70,19 +152,7 @@ public class AppStartTests
             // A first launch: no preferences yet (other tests of the run may have saved some).
             if (File.Exists(AppConstraints.PreferencesPath)) File.Delete(AppConstraints.PreferencesPath);
 
-            // Program.Main's steps, apart from crash reporting (its DSN is not on this machine), and
-            // what its app builder adds to Avalonia's set-up (icons, ReactiveUI on the dispatcher).
-            VelopackApp.Build().Run();
-            ServiceProviderAccessor.Provider = ServiceRegistration.Build(overrides: ProgramServices.OnThisTestsDispatcher);
-            var builder = RALBENOR.Desktop.Program.BuildAvaloniaApp();
-            builder.AfterPlatformServicesSetupCallback(builder);
-            builder.AfterSetupCallback(builder);
-            // ReactiveUI's main thread stays this test's dispatcher (Avalonia's, on the same thread): the program stays up after the test.
-            RxApp.MainThreadScheduler = previousScheduler;
-            using var lifetime = new ClassicDesktopStyleApplicationLifetime();
-            var app = new App { ApplicationLifetime = lifetime };
-            app.Initialize();
-            app.OnFrameworkInitializationCompleted();
+            using var lifetime = StartTheProgram();
 
             // The prompts come up over the main window; the user backs the shows up if asked, and
             // accepts the licence agreement.

@@ -24,7 +24,7 @@ public sealed class ArtNetInputTests : IDisposable
 
     private void SendToReceiver(byte[] datagram) => _node.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, 6454));
 
-    private static byte[] ArtDmx(short universe, params byte[] channels)
+    internal static byte[] ArtDmx(short universe, params byte[] channels)
     {
         var data = new byte[512];
         channels.CopyTo(data, 0);
