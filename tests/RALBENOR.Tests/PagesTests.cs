@@ -1,9 +1,13 @@
 using Avalonia.Automation;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Markup.Xaml;
 using Avalonia;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using RALBENOR.Avalonia;
 using RALBENOR.Avalonia.Views;
@@ -14,6 +18,7 @@ using RALBENOR.Data.Models.State.LedMapping;
 using RALBENOR.Data.Models.Store.DockLayout;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Pages;
+using RALBENOR.Pages.Controls;
 using RALBENOR.Services;
 using RALBENOR.Tests.Utils;
 using RALBENOR.Utils;
@@ -253,5 +258,40 @@ public class FixturesPageTests
         await main.Undo();
         Until(() => fixtures.Mappings[8].MappedFixtureId is not null);
         AssertPatched();
+    }
+
+    [AvaloniaFact]
+    public async Task LibraryModeRowsStar_MakesTheModeAFavourite_KeptInThePreferences()
+    {
+        var main = ProgramServices.OpenMain();
+        var fixtures = Assert.IsType<FixturesViewModel>(main.FixturesViewModel);
+        var page = new FixturesUserControl { DataContext = fixtures };
+        // The Favourites panel's rows read converters as static resources, which App.xaml gives.
+        if (!Application.Current!.TryGetResource("LockedToOpacityConverter", null, out _))
+            Application.Current.Resources.MergedDictionaries.Add((IResourceProvider)AvaloniaXamlLoader.Load(new Uri("avares://RALBENOR/Styles/AppResources.axaml")));
+        new Window { Width = 1400, Height = 900, Content = page }.Show();
+        CommandExecutor.ExecuteCommand(fixtures.ShowChannelViewCommand);
+        var rows = (await ProgramServices.Until(() => page.GetVisualDescendants().OfType<FixtureBrowserPanel>().FirstOrDefault())).FindControl<ListBox>("NodesListBox")!;
+
+        // The fixture library walked to the generic RGB LED Par's modes.
+        var browser = fixtures.NodeBrowserProvider;
+        CommandExecutor.ExecuteCommand(browser.UpdateBindingsCommand);
+        Task<Node> Pick(FixturesControlDisplayMode step, string? name) => ProgramServices.Until(() => browser.CurrentDisplayMode == step
+            ? browser.FixtureBrowser?.Nodes.FirstOrDefault(n => name is null || n.Name == name) : null);
+        browser.SelectedNode = await Pick(FixturesControlDisplayMode.Manufactures, "Generic");
+        browser.SelectedNode = await Pick(FixturesControlDisplayMode.Lights, "RGB LED Par");
+        var mode = await Pick(FixturesControlDisplayMode.Modes, null);
+
+        // Its row's star pressed: the mode is a favourite, in the Favourites panel's list and the
+        // preferences file, and its star is the filled one.
+        var star = await ProgramServices.Until(() => rows.ContainerFromItem(mode)?.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Name == "SetFavouriteButton"));
+        Assert.True(star.IsEffectivelyVisible);
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(star)).Invoke();
+        Assert.True(mode.IsFavourite);
+        var favourite = Assert.Single(fixtures.Favourites);
+        Assert.Equal(("RGB LED Par", mode.Name), (favourite.FixtureName, favourite.Mode));
+        Assert.Contains(SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath).Favourites, f => (f.FixtureName, f.Mode) == ("RGB LED Par", mode.Name));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("fa-solid fa-star", star.GetVisualDescendants().OfType<Projektanker.Icons.Avalonia.Icon>().Single(i => i.IsVisible).Value);
     }
 }
