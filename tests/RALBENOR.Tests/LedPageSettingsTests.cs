@@ -5,6 +5,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Utils;
+using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using Xunit;
 
@@ -110,4 +113,44 @@ public partial class LedMappingPageTests
         Assert.Equal(Convert.ToDouble(speed.DefaultValue), KnobSlider(view, page, "Speed")!.Value);
         shown!.Close();
     }
+
+    /// <summary>A new show opened on the shown page, in Edit; its folder goes when the test ends.</summary>
+    private static async Task<(MainWindowViewModel Main, LedMappingPageViewModel Page, RALBENOR.Pages.LedMappingPage View, RALBENOR.Data.Services.IConfigurationStore Store)> InANewShowInEdit(string name)
+    {
+        var opened = await ShowPage();
+        var (main, page, _, _) = opened;
+        await main.ShowManager!.AddAsync(name);
+        await Settle(() => main.ShowManager.LoadedShow?.Name == name && page.ActiveCanvas is not null && page.SceneParameters.Length > 0);
+        CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
+        await Settle(() => main.IsInEditMode);
+        return opened;
+    }
+
+    private static async Task Save(MainWindowViewModel main)
+    {
+        CommandExecutor.ExecuteCommand(main.SaveCommand!);
+        await Settle(() => !main.IsAnyDirty);
+    }
+
+    [AvaloniaFact]
+    public async Task GridRowsChangedAlone_ReachTheSavedShow()
+    {
+        try
+        {
+            var (main, _, view, store) = await InANewShowInEdit("Grid rows show");
+            Find<NumericUpDown>(view, "Led.GridRows").Single().Value = 5;
+            await Settle(() => store.Current.ActiveCanvases[0].GridRows == 5 && main.IsUnsavedPillVisible);
+
+            await Save(main);
+            var saved = await App.ServiceProvider.GetRequiredService<RALBENOR.Utils.Interfaces.IStorageService>()
+                .LoadShowStateAsync("Grid rows show", RALBENOR.Data.Logger.SerilogLogger.Instance, CancellationToken.None);
+            Assert.Equal(5u, saved.Banks[0].Programs[0].CanvasStates[0].GridRows);
+        }
+        finally
+        {
+            shown!.Close();
+            Directory.Delete(Path.Combine(RALBENOR.Data.AppConstraints.ShowsPath, "Grid rows show"), true);
+        }
+    }
+
 }

@@ -139,12 +139,14 @@ using System.Reactive.Disposables.Fluent;
         }
 
         /// <summary>
-        /// Every LED size change reapplies the arrangements. The analytics event fires only for the
-        /// first change, because _ledSizeChangeReported is never reset here.
+        /// Every LED size change reapplies the arrangements; one not read from canvas state goes into the
+        /// show. The analytics event fires only for the first change, because _ledSizeChangeReported is
+        /// never reset here.
         /// </summary>
         private void RecompileRtAfterLedSize(double _)
         {
             ReapplyAllArrangements();
+            if (!_suppressCanvasPropertyBinding) PropagateCanvasToStore(withKnobs: false);
             if (!_ledSizeChangeReported)
             {
                 _ledSizeChangeReported = true;
@@ -178,7 +180,7 @@ using System.Reactive.Disposables.Fluent;
 
         /// <summary>
         /// While _suppressCanvasPropertyBinding is set, incoming grid sizes are ignored, so writing the grid size back from a
-        /// program switch does not loop into another reapply.
+        /// program switch does not loop into another reapply. Other grid sizes go into the show.
         /// </summary>
         private void ApplyGridSizeOnActiveCanvas((uint cols, uint rows) sz)
         {
@@ -186,17 +188,19 @@ using System.Reactive.Disposables.Fluent;
             var (cols, rows) = sz;
             if (ActiveCanvas is CanvasViewModel cvm) { cvm.GridColumns = cols; cvm.GridRows = rows; }
             ReapplyAllArrangements();
+            PropagateCanvasToStore(withKnobs: false);
         }
 
         /// <summary>
         /// While _suppressPreviewOpacityBinding is set, opacity changes are not pushed onto the active canvas and nothing is
-        /// reapplied.
+        /// reapplied. An opacity read from canvas state (_suppressCanvasPropertyBinding) is not written back to the show.
         /// </summary>
         private void ApplyOpacityOnActiveCanvas(double value)
         {
             if (_suppressPreviewOpacityBinding) return;
             if (ActiveCanvas is CanvasViewModel cvm) cvm.PreviewOpacity = value;
             ReapplyAllArrangements();
+            if (!_suppressCanvasPropertyBinding) PropagateCanvasToStore(withKnobs: false);
         }
 
         private void RebuildFromFixturesChanged(ReadOnlyObservableCollection<IFixtureLogicalGroupWithPoints> _) => RefreshPixelPresentation();

@@ -102,6 +102,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             if (SelectedScene is not null)
                 SwitchCanvasSceneAsync(SelectedScene);
 
+            SubscribeGridSizeChanges();
+            SubscribePreviewOpacityChanges();
             SubscribeFixtureGroupChanges();
             SubscribeSelectedSceneChanges();
 
