@@ -153,4 +153,37 @@ public partial class LedMappingPageTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task APreviewOpacitySaved_ShowsOnThePage_WhenTheShowIsOpenedAgain()
+    {
+        string[] names = ["Opacity show", "Opacity other show"];
+        try
+        {
+            var (main, page, view, store) = await InANewShowInEdit(names[0]);
+            var opacity = Find<Slider>(view, "Led.PreviewOpacity").Single();
+            // The show keeps a scene of its own, so opening it again switches the page's scene.
+            var tile = page.DefaultScenes[4];
+            tile.SelectCommand.Execute(null);
+            await Settle(() => store.Current.ActiveCanvases[0].SelectedContentName == tile.SceneDescription.Name);
+            opacity.Value = 0.23;
+            await Settle(() => store.Current.ActiveCanvases[0].PreviewOpacity == 0.23);
+            await Save(main);
+
+            // Another show saved at another opacity, and the first show opened again from its file.
+            await main.ShowManager!.AddAsync(names[1]);
+            await Settle(() => main.ShowManager.LoadedShow?.Name == names[1] && page.ActiveCanvas?.Id == store.Current.ActiveCanvases[0].Id);
+            opacity.Value = 0.8;
+            await Settle(() => store.Current.ActiveCanvases[0].PreviewOpacity == 0.8);
+            await Save(main);
+            main.ShowManager.Select(names[0]);
+            await Settle(() => main.ShowManager.LoadedShow?.Name == names[0] && page.PreviewOpacity == 0.23);
+            Assert.Equal(0.23, opacity.Value);
+        }
+        finally
+        {
+            shown!.Close();
+            foreach (var name in names)
+                Directory.Delete(Path.Combine(RALBENOR.Data.AppConstraints.ShowsPath, name), true);
+        }
+    }
 }

@@ -207,6 +207,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
                     LedSquareSize = state.LedSquareSize;
                 GridColumns = state.GridColumns;
                 GridRows = state.GridRows;
+                PreviewOpacity = state.PreviewOpacity;
             }
             finally
             {
