@@ -5,6 +5,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using RALBENOR.Utils;
+using RALBENOR.ViewModels;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using Xunit;
 
@@ -109,5 +112,78 @@ public partial class LedMappingPageTests
         Assert.Equal(speed.DefaultValue, speed.Value);
         Assert.Equal(Convert.ToDouble(speed.DefaultValue), KnobSlider(view, page, "Speed")!.Value);
         shown!.Close();
+    }
+
+    /// <summary>A new show opened on the shown page, in Edit; its folder goes when the test ends.</summary>
+    private static async Task<(MainWindowViewModel Main, LedMappingPageViewModel Page, RALBENOR.Pages.LedMappingPage View, RALBENOR.Data.Services.IConfigurationStore Store)> InANewShowInEdit(string name)
+    {
+        var opened = await ShowPage();
+        var (main, page, _, _) = opened;
+        await main.ShowManager!.AddAsync(name);
+        await Settle(() => main.ShowManager.LoadedShow?.Name == name && page.ActiveCanvas is not null && page.SceneParameters.Length > 0);
+        CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
+        await Settle(() => main.IsInEditMode);
+        return opened;
+    }
+
+    private static async Task Save(MainWindowViewModel main)
+    {
+        CommandExecutor.ExecuteCommand(main.SaveCommand!);
+        await Settle(() => !main.IsAnyDirty);
+    }
+
+    [AvaloniaFact]
+    public async Task GridRowsChangedAlone_ReachTheSavedShow()
+    {
+        try
+        {
+            var (main, _, view, store) = await InANewShowInEdit("Grid rows show");
+            Find<NumericUpDown>(view, "Led.GridRows").Single().Value = 5;
+            await Settle(() => store.Current.ActiveCanvases[0].GridRows == 5 && main.IsUnsavedPillVisible);
+
+            await Save(main);
+            var saved = await App.ServiceProvider.GetRequiredService<RALBENOR.Utils.Interfaces.IStorageService>()
+                .LoadShowStateAsync("Grid rows show", RALBENOR.Data.Logger.SerilogLogger.Instance, CancellationToken.None);
+            Assert.Equal(5u, saved.Banks[0].Programs[0].CanvasStates[0].GridRows);
+        }
+        finally
+        {
+            shown!.Close();
+            Directory.Delete(Path.Combine(RALBENOR.Data.AppConstraints.ShowsPath, "Grid rows show"), true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task APreviewOpacitySaved_ShowsOnThePage_WhenTheShowIsOpenedAgain()
+    {
+        string[] names = ["Opacity show", "Opacity other show"];
+        try
+        {
+            var (main, page, view, store) = await InANewShowInEdit(names[0]);
+            var opacity = Find<Slider>(view, "Led.PreviewOpacity").Single();
+            // The show keeps a scene of its own, so opening it again switches the page's scene.
+            var tile = page.DefaultScenes[4];
+            tile.SelectCommand.Execute(null);
+            await Settle(() => store.Current.ActiveCanvases[0].SelectedContentName == tile.SceneDescription.Name);
+            opacity.Value = 0.23;
+            await Settle(() => store.Current.ActiveCanvases[0].PreviewOpacity == 0.23);
+            await Save(main);
+
+            // Another show saved at another opacity, and the first show opened again from its file.
+            await main.ShowManager!.AddAsync(names[1]);
+            await Settle(() => main.ShowManager.LoadedShow?.Name == names[1] && page.ActiveCanvas?.Id == store.Current.ActiveCanvases[0].Id);
+            opacity.Value = 0.8;
+            await Settle(() => store.Current.ActiveCanvases[0].PreviewOpacity == 0.8);
+            await Save(main);
+            main.ShowManager.Select(names[0]);
+            await Settle(() => main.ShowManager.LoadedShow?.Name == names[0] && page.PreviewOpacity == 0.23);
+            Assert.Equal(0.23, opacity.Value);
+        }
+        finally
+        {
+            shown!.Close();
+            foreach (var name in names)
+                Directory.Delete(Path.Combine(RALBENOR.Data.AppConstraints.ShowsPath, name), true);
+        }
     }
 }
