@@ -1,4 +1,4 @@
-using System.Collections.Immutable;
+using System.IO.Compression;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -24,40 +24,72 @@ public partial class MainWindowJobsTests
         new() { Name = name, MinValue = min, MaxValue = max, Category = category };
 
     /// <summary>
-    /// A small hand-made spot at channel 11: a gobo wheel (two slots) that turns CW at 64..159 and
-    /// CCW at 160..255, in the preset categories the gobo manager reads.
+    /// A small hand-made GDTF spot: a colour wheel with coloured slots (Open, Red, Blue at 0, 10, 20), a gobo wheel and
+    /// the gobo's index/rotation channel, that turns CW at 128..189 and CCW at 194..255 (the signs of its physical speeds).
     /// </summary>
-    private static ChannelRecord GoboWheel() => new(Guid.NewGuid(), 0, new LedChannelMetadata { Name = "Gobo 1", Function = ChannelType.Gobo },
-        EnrichedMetadata: new ChannelMetadata { Name = "Gobo 1", ChannelType = ChannelType.Gobo, Presets =
-        [
-            Preset("Open", 0, 9, ChannelFunctionCategory.Gobo), Preset("Star", 10, 19, ChannelFunctionCategory.Gobo),
-            Preset("Gobo wheel", 20, 63, ChannelFunctionCategory.GoboWheel),
-            Preset("Rotate CW", 64, 159, ChannelFunctionCategory.Rotation), Preset("Rotate CCW", 160, 255, ChannelFunctionCategory.Rotation),
-        ] });
+    private const string WheelSpotGdtf = """
+        <?xml version="1.0" encoding="UTF-8"?>
+        <GDTF DataVersion="1.2"><FixtureType Name="Wheel Spot" ShortName="WSpot" Manufacturer="Handmade" FixtureTypeID="7A3C0D2E-1B4F-4C6A-9E8D-2F5B7C9A1E03">
+          <Wheels>
+            <Wheel Name="Color1"><Slot Name="Open" Color="0.3127,0.3290,100" /><Slot Name="Red" Color="0.64,0.33,21.26" /><Slot Name="Blue" Color="0.15,0.06,7.22" /></Wheel>
+            <Wheel Name="Gobo1"><Slot Name="Open" /><Slot Name="Star" /></Wheel>
+          </Wheels>
+          <DMXModes><DMXMode Name="Standard" Geometry="Body"><DMXChannels>
+            <DMXChannel Offset="1" Geometry="Body"><LogicalChannel Attribute="Color1"><ChannelFunction Name="Color1" Attribute="Color1" DMXFrom="0/1" Wheel="Color1">
+              <ChannelSet Name="Open" DMXFrom="0/1" WheelSlotIndex="1" /><ChannelSet Name="Red" DMXFrom="10/1" WheelSlotIndex="2" /><ChannelSet Name="Blue" DMXFrom="20/1" WheelSlotIndex="3" />
+            </ChannelFunction></LogicalChannel></DMXChannel>
+            <DMXChannel Offset="2" Geometry="Body"><LogicalChannel Attribute="Gobo1"><ChannelFunction Name="Gobo1" Attribute="Gobo1" DMXFrom="0/1" Wheel="Gobo1">
+              <ChannelSet Name="Open" DMXFrom="0/1" WheelSlotIndex="1" /><ChannelSet Name="Star" DMXFrom="10/1" WheelSlotIndex="2" />
+            </ChannelFunction></LogicalChannel></DMXChannel>
+            <DMXChannel Offset="3" Geometry="Body"><LogicalChannel Attribute="Gobo1PosRotate">
+              <ChannelFunction Name="Gobo1Pos" Attribute="Gobo1Pos" DMXFrom="0/1" PhysicalFrom="0" PhysicalTo="360" />
+              <ChannelFunction Name="Gobo1PosRotate" Attribute="Gobo1PosRotate" DMXFrom="128/1" PhysicalFrom="-120" PhysicalTo="120">
+                <ChannelSet Name="Rotate CW" DMXFrom="128/1" PhysicalFrom="-120" PhysicalTo="-1" /><ChannelSet Name="Stop" DMXFrom="190/1" /><ChannelSet Name="Rotate CCW" DMXFrom="194/1" PhysicalFrom="1" PhysicalTo="120" />
+              </ChannelFunction></LogicalChannel></DMXChannel>
+          </DMXChannels></DMXMode></DMXModes>
+        </FixtureType></GDTF>
+        """;
 
     [AvaloniaFact]
-    public async Task TheGoboTabsWheelPanel_CwAndCcw_PutTheWheelsChannelInItsCwAndCcwRangesAtTheOutput()
+    public async Task AHandMadeGdtfSpotImportedAndPatched_ItsColourWheelSegmentAndTheGoboTabsCwAndCcw_PutItsWheelAndRotationChannelsInTheirRangesAtTheOutput()
     {
         var (main, _) = await OpenWithTwoDimmers();
         EarlyStartup.InitializeMerge(App.ServiceProvider);
-        await main.FixturesViewModel.AddFinalFixtureAsync(new FixtureRecord { Id = Guid.NewGuid(), Name = "Wheel Spot", Universe = 1, StartChannel = 11, ChannelCount = 1,
-            Source = FixtureSource.Manual, Channels = [GoboWheel()] }, 11, global::Avalonia.Media.Colors.White);
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        // The file imported as the GDTF library panel's import does, then its mode picked in that panel and patched at channel 11.
+        var path = Path.Combine(Directory.CreateTempSubdirectory("ralbenor-gdtf-").FullName, "wheelspot.gdtf");
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+        using (var description = new StreamWriter(zip.CreateEntry("description.xml").Open()))
+            description.Write(WheelSpotGdtf);
+        Assert.NotNull(App.ServiceProvider.GetRequiredService<GdtfImportService>().Import(path));
+        var browser = fixtures.GdtfLibraryBrowserProvider;
+        CommandExecutor.ExecuteCommand(browser.SwitchDisplayModeLeft);
+        Task<Node> Pick(Func<Node, bool> which) => ProgramServices.Until(() => { Frame(); return browser.FixtureBrowser?.SourceNodes.FirstOrDefault(which); });
+        browser.SelectedNode = await Pick(n => n.Name == "Handmade");
+        browser.SelectedNode = await Pick(n => n.Name == "Wheel Spot");
+        var record = FixturesViewModel.GetFixtureFromCache((await Pick(n => n.Name.StartsWith("Standard"))).Id)!.Record with { Id = Guid.NewGuid() };
+        await fixtures.AddFinalFixtureAsync(record, 11, global::Avalonia.Media.Colors.White);
         Frame();
-        var spot = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().Presenters.Values.Single(p => p.FixtureName == "Wheel Spot");
-        ((FixturesViewModel)main.FixturesViewModel).ApplyFixtureSelection([spot.FixtureId]);
+        fixtures.ApplyFixtureSelection([fixtures.UniverseFixtures.Single(p => p.FixtureName == "Wheel Spot").FixtureId]);
         var mainWindow = ShowMainWindow(main);
-        var wheels = mainWindow.FindControl<ItemsControl>("GoboWheels")!;
+        var merge = App.ServiceProvider.GetRequiredService<ViewModelServices>().MergeService;
         var tabs = mainWindow.FindControl<RalbenorAttributeTabControl>("AttributeManagerTabs")!;
+        // The Colour tab's ring, its Red segment picked: the colour wheel's channel on Red's slot.
+        var colourWheels = mainWindow.FindControl<ItemsControl>("ColourWheels")!;
+        tabs.SelectedItem = colourWheels.FindLogicalAncestorOfType<RalbenorAttributeTabItem>();
+        Frame();
+        colourWheels.GetVisualDescendants().OfType<RalbenorColorWheelRing>().Single(r => r.IsEffectivelyVisible).SelectSegmentCommand!.Execute(1);
+        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 10) is >= 10 and <= 19 ? merge : null);
+        // The Gobo tab's wheel panel: its spin mode, then a direction puts the rotation channel in that direction's range.
+        var wheels = mainWindow.FindControl<ItemsControl>("GoboWheels")!;
         tabs.SelectedItem = wheels.FindLogicalAncestorOfType<RalbenorAttributeTabItem>();
         Frame();
         Control Shown(string automationId) => wheels.GetVisualDescendants().OfType<Control>().Single(c => AutomationProperties.GetAutomationId(c) == automationId && c.IsEffectivelyVisible);
-        // The wheel's spin mode, then a direction: the wheel's channel goes into that direction's range.
         Press(Shown("Attributes.Wheel.Mode"));
-        var merge = App.ServiceProvider.GetRequiredService<ViewModelServices>().MergeService;
         Press(Shown("Attributes.Wheel.Ccw"));
-        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 10) is >= 160 and <= 255 ? merge : null);
+        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 12) is >= 194 and <= 255 ? merge : null);
         Press(Shown("Attributes.Wheel.Cw"));
-        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 10) is >= 64 and <= 159 ? merge : null);
+        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 12) is >= 128 and <= 189 ? merge : null);
         main.FixturesViewModel.Dispose();
         window.Close();
     }

@@ -445,7 +445,6 @@ public sealed partial class GdtfLibraryBrowserProvider : RalbenorBaseViewModel
 		ChannelType.Zoom or
 		ChannelType.ZoomSpeed or
 		ChannelType.Iris or
-		ChannelType.Gobo or
 		ChannelType.GoboPos or
 		ChannelType.GoboPosRotate or
 		ChannelType.GoboPosShake or
@@ -463,7 +462,6 @@ public sealed partial class GdtfLibraryBrowserProvider : RalbenorBaseViewModel
 		ChannelType.ColorsDirect_Tint or
 		ChannelType.ColorSaturation or
 		ChannelType.Pan or ChannelType.Tilt or
-		ChannelType.ColorMacro or
 		ChannelType.CalibrationLED => true,
 		_ => false,
 	};

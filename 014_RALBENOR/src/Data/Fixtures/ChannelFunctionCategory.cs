@@ -96,10 +96,10 @@ public enum ChannelFunctionCategory
     Color = 65,
     ColorDmxWheel = 66,
     ColorMacroWheel = 67,
-    ColorMix = 68,
+    ColorMix = ColorWheelSelect,
     ColorMixRandom = 69,
     ColorMixTable = 70,
-    ColorPre = 71,
+    ColorPre = ColorWheelSelect,
     ColorWheel = 72,
     ColorWheelColor = 73,
     ColorWheelRotation = 74,
@@ -125,7 +125,7 @@ public enum ChannelFunctionCategory
     FrostIntensity = 94,
     FrostOn = 95,
     FrostRampUp = 96,
-    Gobo = 97,
+    Gobo = WheelSelect,
     GoboIndex = 98,
     GoboPersistingColor = 99,
     GoboPersistingColorMotion = 100,
@@ -181,7 +181,7 @@ public enum ChannelFunctionCategory
     RightShutter = 150,
     RotateClockwise = 151,
     RotateCounter = 152,
-    Rotation = 153,
+    Rotation = PosRotate,
     RotationCw = 154,
     ScanMotion = 155,
     SelectShake = 156,
@@ -222,6 +222,7 @@ public enum ChannelFunctionCategory
     VectorRotation = 191,
     VectorSpin = 192,
     WheelIndex = 193,
+    WheelRotationCCW = PosRotate,
     WheelIndexPosition = 194,
     WheelIndexRandom = 195,
     WheelSelect = 196,
@@ -229,18 +230,21 @@ public enum ChannelFunctionCategory
     WheelSlot = 198,
     WheelSpinSlowToFast = 199,
     WheelStop = 200,
-    // Function kinds the fader attribute panels name, numbered on from 201.
+    // Function kinds the fader attribute panels name, numbered on from 201. Where the panels read a
+    // kind the GDTF import gives under another name (Gobo, GoboWheel: WheelSelect; Rotation,
+    // WheelRotationCW/CCW: PosRotate; ColorMix, ColorPre: ColorWheelSelect), the panels' name is an
+    // alias of the import's. WheelRotationCCW stands among the Wheel members above: that order
+    // keeps the names ToString gives.
     AnimationRotationCW = 201,
     AttributeModeRotate = 202,
     AttributeModeShake = 203,
     AttributeModeSpin = 204,
-    GoboWheel = 205,
+    GoboWheel = WheelSelect,
     NoFunction = 206,
     PrismEffects = 207,
     PrismIndex = 208,
     PrismOpen = 209,
     PrismRotationCCW = 210,
     PrismRotationCW = 211,
-    WheelRotationCCW = 212,
-    WheelRotationCW = 213
+    WheelRotationCW = PosRotate
 }

@@ -92,7 +92,9 @@ public enum ChannelType
     VirtualDimmer = 130,
 
     // Members the GDTF import, the fixture editor and the stage profiles name. Their spellings of the
-    // colour members above are aliases; the others are their own kinds, from 200 on. The order makes
+    // colour members above are aliases, and so are the import's wheel channels the attribute panels
+    // read under the names above (ColorMacro: ColorWheel, GoboWheel: Gobo, GoboIndex and
+    // WheelRotation: GoboRotation); the others are their own kinds, from 200 on. The order makes
     // ToString, Enum.GetName and XML give the canonical name of each value.
     StrobeLogic = 262,
     UVFine = UvFine,
@@ -126,18 +128,17 @@ public enum ChannelType
     AnimationIndex = 201,
     Blanking = 288,
     Effects = 224,
+    GoboIndex = GoboRotation,
     FocusFine = 225,
     Cue = 219,
     Colour1 = 216,
     None = 248,
-    GoboIndex = 231,
     ColorUV = Uv,
     ZoomSpeed = 265,
     Animation = 200,
     DMX = 220,
     Generic = 228,
     ColorsDirect_CTB = 278,
-    GoboWheel = 237,
     ColorsAdd_B = 272,
     GoboPos = 232,
     DeepRed = 221,
@@ -159,7 +160,6 @@ public enum ChannelType
     ColorRGB_Red = 271,
     MacroValue = 246,
     ColorRGB_Blue = 269,
-    ColorMacro = 211,
     Gobo1 = 230,
     Hue = 239,
     CloseGelColourTemperatureMired = 207,
@@ -184,7 +184,9 @@ public enum ChannelType
     ColorsAdd_Y = 277,
     ColourSub_Y = Yellow,
     BladeRot = 204,
+    ColorMacro = ColorWheel,
     Intensity = 243,
+    GoboWheel = Gobo,
     ZoomFine = 264,
     Saturation = 257,
     Rotation = 256,
@@ -201,5 +203,5 @@ public enum ChannelType
     CTB = Ctb,
     /// <summary>No channel type assigned; the same as <see cref="Unknown"/>.</summary>
     Unmapped = Unknown,
-    WheelRotation = 289,
+    WheelRotation = GoboRotation,
 }
