@@ -94,6 +94,27 @@ public partial class LedMappingPageTests
     }
 
     [AvaloniaFact]
+    public async Task AFixtureMappedByItsRowsBox_IsLedMapped_SoHideLedMappedTakesItsFaderPanelAway()
+    {
+        var (main, page, view, _) = await ShowPage();
+        await AddStripInEdit(main, page);
+        var fixture = main.FixtureManagerGroups[0].Fixtures.First();
+        bool Panel() => main.FixtureLayoutService.Rows.SelectMany(r => r.Fixtures).OfType<RALBENOR.ViewModels.Show.FixturePresenter>().Any(p => p.FixtureId == fixture);
+        CheckBox? Box() => Find<CheckBox>(view, "Led.Fixture.Visible").SingleOrDefault(b => b.DataContext is RALBENOR.Models.LedMapping.LedFixtureCard c && c.Presenter.FixtureId == fixture);
+        await Settle(() => Box() is not null);
+        main.HideLedMappedFixtures = true;
+        await Settle(() => Panel());
+
+        // The row's box maps the fixture; the page stamps it LED-mapped, so its panel goes, and is back with the switch off.
+        Box()!.Command!.Execute(Box()!.CommandParameter);
+        await Settle(() => !Panel());
+        Assert.False(Panel());
+        main.HideLedMappedFixtures = false;
+        await Settle(() => Panel());
+        shown!.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AKnobsReset_PutsItsDefaultBack_InTheShowToo()
     {
         var (_, page, view, store) = await ShowPage();

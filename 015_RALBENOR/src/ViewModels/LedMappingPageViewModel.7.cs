@@ -556,8 +556,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private void OnProjectionChanged(ProjectionChange change)
     {
         PixelStoreVersion++;
-        // A selection-only change skips pixel notifications, the licence check and the GL scene
-        // update. Selection visuals are still refreshed.
+        // A selection-only change skips pixel notifications, the licence check, the GL scene
+        // update and the fixtures' LED-mapped flags. Selection visuals are still refreshed.
         if (!change.SelectionOnly)
         {
             foreach (var cardObj in _toggleSelectionButtonsBackingList)
@@ -568,6 +568,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
 
             EvaluateAndShowLicensePrompt();
             _sceneParametersUpdateTrigger.OnNext(Unit.Default);
+            StampMappedFlags();
         }
         OnLedPointsSelectedChanged(Unit.Default);
         SelectionRectangleState.RequestUpdate();
