@@ -310,7 +310,9 @@ namespace RALBENOR.ViewModels {
         }
 
         private void OnRemoveFromFavourite(FixturePresenter fixture) {
-            IEnumerable<FixturePresenter> favourites = Favourites.RemoveWhere(e => e.InstanceId == fixture.InstanceId);
+            // A favourite is told by database id and mode, as the library marks its stars: the
+            // favourites loaded from the preferences are copies with ids of their own.
+            IEnumerable<FixturePresenter> favourites = Favourites.RemoveWhere(e => IsSameFavourite(e, fixture));
 
             var updatedFavourites = new ObservableCollection<FixturePresenter>(favourites);
             Favourites = updatedFavourites;
@@ -330,13 +332,16 @@ namespace RALBENOR.ViewModels {
             // is cleared there, on the first node that matches.
             if (nodes is not null && NodeBrowserProvider.CurrentDisplayMode is FixturesControlDisplayMode.Modes) {
                 foreach (var node in nodes) {
-                    if (GetFixtureFromCache(node.Id)?.InstanceId == fixture.InstanceId) {
+                    if (GetFixtureFromCache(node.Id) is { } cached && IsSameFavourite(cached, fixture)) {
                         node.IsFavourite = false;
                         break;
                     }
                 }
             }
         }
+
+        private static bool IsSameFavourite(FixturePresenter a, FixturePresenter b) =>
+            a.DatabaseId == b.DatabaseId && string.Equals(a.Mode, b.Mode, StringComparison.Ordinal);
 
         public void RebuildFavouriteGroups() {
             foreach (var fixture in Favourites) {

@@ -377,6 +377,47 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     }
     #endregion
 
+    /// <summary>
+    /// The favourites kept in the preferences become the Favourites panel's presenters, as the
+    /// first commit's preferences load did (PreferencesScope.CreatePresenter, FavouritesLoadScope.Apply).
+    /// </summary>
+    private void LoadFavourites(RALBENOR.Data.Preferences preferences)
+    {
+        // Favourites are detached copies: each gets a fresh Guid, universe 0 and start
+        // channel 0, so it never matches a patched fixture by id or address.
+        FixturesViewModel.Favourites = new ObservableCollection<FixturePresenter>((preferences.Favourites ?? []).Select(entry => new FixturePresenter(
+                                new FixtureRecord
+                                {
+                                    Id = Guid.NewGuid(),
+                                    Name = entry.FixtureName,
+                                    Universe = 0,
+                                    Manufacturer = entry.Manufacturer,
+                                    Mode = entry.Mode,
+                                    Color = entry.Color,
+                                    DatabaseId = entry.DatabaseId,
+                                    IsFavourite = true,
+                                    StartChannel = 0,
+                                    ChannelCount = entry.ChannelCount > 0 ? entry.ChannelCount : (ushort)entry.ChannelNames.Length,
+                                    Channels = System.Collections.Immutable.ImmutableArray.ToImmutableArray(entry.ChannelNames.Select((name, i) => new ChannelRecord(Guid.NewGuid(), (ushort)i, new LedChannelMetadata { Name = name, Function = ChannelType.Unknown }, name))),
+                                    Source = entry.Source,
+                                },
+                                null,
+                                _dataConverter,
+                                null,
+                                null,
+                                Localization,
+                                null,
+                                null,
+                                null)));
+        // Groups are rebuilt after the new collection is assigned, because they are
+        // derived from the current Favourites.
+        FixturesViewModel.RebuildFavouriteGroups();
+        foreach (var p in FixturesViewModel.Favourites)
+        {
+            p.OnClick += FixturesViewModel.OnFavouriteClick;
+        }
+    }
+
     private void CheckForTurnedOnMidi() { }
 
     // The global mappings' load; the remote-control mappings are restored after it (see CompleteDeferredInitialization).

@@ -240,6 +240,7 @@ public partial class MainWindowViewModel
         _fixtureLayoutService.UpdateHideLedMapped(rc);
 
         Preferences = _appSettings.Preferences;
+        LoadFavourites(Preferences);
         SetupAudioControl();
         df();
         InitializeModeCommands();
