@@ -293,5 +293,20 @@ public class FixturesPageTests
         Assert.Contains(SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath).Favourites, f => (f.FixtureName, f.Mode) == ("RGB LED Par", mode.Name));
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("fa-solid fa-star", star.GetVisualDescendants().OfType<Projektanker.Icons.Avalonia.Icon>().Single(i => i.IsVisible).Value);
+
+        // The program started again on the same preferences: the mode is in the Favourites list and
+        // its library row starred; removed from the list, the row's star clears.
+        fixtures = Assert.IsType<FixturesViewModel>(ProgramServices.OpenMain().FixturesViewModel);
+        favourite = Assert.Single(fixtures.Favourites);
+        Assert.Equal(("RGB LED Par", mode.Name), (favourite.FixtureName, favourite.Mode));
+        browser = fixtures.NodeBrowserProvider;
+        CommandExecutor.ExecuteCommand(browser.UpdateBindingsCommand);
+        browser.SelectedNode = await Pick(FixturesControlDisplayMode.Manufactures, "Generic");
+        browser.SelectedNode = await Pick(FixturesControlDisplayMode.Lights, "RGB LED Par");
+        mode = await Pick(FixturesControlDisplayMode.Modes, mode.Name);
+        Assert.True(mode.IsFavourite);
+        CommandExecutor.ExecuteCommand(fixtures.RemoveFromFavouritesCommand, favourite);
+        Assert.False(mode.IsFavourite);
+        Assert.Empty(SettingsFileService.Load<Preferences>(AppConstraints.PreferencesPath).Favourites);
     }
 }
