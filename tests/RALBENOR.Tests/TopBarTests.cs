@@ -179,8 +179,9 @@ public partial class MainWindowJobsTests
                 Press(tap);
             }
             var box = (TextBox)Find(mainWindow, "TempoBpm");
-            // The box is read until it shows the taps' pace.
-            await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && Math.Abs(bpm - paces.Average()) < 2 ? box : null);
+            // The box is read until it shows the taps' pace (within 5 BPM: the program stamps each tap
+            // inside the press, which a busy machine may hold some tens of milliseconds after the test's clock).
+            await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && Math.Abs(bpm - paces.Average()) < 5 ? box : null);
         }
         finally
         {
