@@ -402,7 +402,8 @@ public class StartedServicesTests
                 {
                     EndPoint from = new IPEndPoint(IPAddress.Any, 0);
                     var n = node.ReceiveFrom(buffer, ref from);
-                    count += ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx ? 1 : 0;
+                    // U1's frames only: a binding a show kept from an earlier test may add the node's other universes.
+                    count += ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx && packet.Universe == 0 ? 1 : 0;
                 }
             return count;
         }

@@ -165,23 +165,25 @@ public partial class MainWindowJobsTests
             await main.SelectTabAsync((int)TabsType.Programs, CancellationToken.None);
             Frame();
             var tap = Find(mainWindow, "TapTempo");
-            // About 100 BPM; the pace is taken from the taps as they were made (a busy machine may delay one).
+            // About 100 BPM. The program stamps each tap inside its press, so each interval lies between
+            // the presses' starts and ends as the test's clock saw them (a busy machine may hold a press).
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            var paces = new List<double>();
+            var starts = new List<double>();
+            var ends = new List<double>();
             for (var beat = 0; beat < 4; beat++)
             {
                 if (beat > 0)
-                {
                     await Task.Delay(600);
-                    paces.Add(60000 / clock.Elapsed.TotalMilliseconds);
-                }
-                clock.Restart();
+                starts.Add(clock.Elapsed.TotalMilliseconds);
                 Press(tap);
+                ends.Add(clock.Elapsed.TotalMilliseconds);
             }
+            double Pace(Func<int, double> interval) => Enumerable.Range(1, 3).Average(k => 60000 / interval(k));
+            var slowest = Pace(k => ends[k] - starts[k - 1]);
+            var fastest = Pace(k => starts[k] - ends[k - 1]);
             var box = (TextBox)Find(mainWindow, "TempoBpm");
-            // The box is read until it shows the taps' pace (within 5 BPM: the program stamps each tap
-            // inside the press, which a busy machine may hold some tens of milliseconds after the test's clock).
-            await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && Math.Abs(bpm - paces.Average()) < 5 ? box : null);
+            // The box is read until it shows the taps' pace (to a whole BPM).
+            await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && bpm > slowest - 1 && bpm < fastest + 1 ? box : null);
         }
         finally
         {
