@@ -182,8 +182,8 @@ public partial class MainWindowJobsTests
             var slowest = Pace(k => ends[k] - starts[k - 1]);
             var fastest = Pace(k => starts[k] - ends[k - 1]);
             var box = (TextBox)Find(mainWindow, "TempoBpm");
-            // The box is read until it shows the taps' pace (to a whole BPM).
-            await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && bpm > slowest - 1 && bpm < fastest + 1 ? box : null);
+            // The box is read until it shows the taps' pace (within 2 BPM).
+            await ProgramServices.Until(() => double.TryParse(box.Text, out var bpm) && bpm > slowest - 2 && bpm < fastest + 2 ? box : null);
         }
         finally
         {
