@@ -408,12 +408,12 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         var ledLength = PixelOrderingTypeCharLength(PixelOrderingSelected.InitialValue);
         var pixelLength = FaderSizeSelected.InitialValue switch
         {
-            FaderSize.NoFader => 1,
-            FaderSize.TwoColors => 2,
+            FaderSize.Single => 1,
+            FaderSize.Double => 2,
             _ => throw new NotSupportedException($"FaderSize: {FaderSizeSelected.InitialValue}")
         };
 
-        // With a three-letter ordering and two-colour faders, one pixel takes 3 × 2 = 6 channels.
+        // With a three-letter ordering and Double faders, one pixel takes 3 × 2 = 6 channels.
         return (ledLength) * (uint)pixelLength;
     }
 

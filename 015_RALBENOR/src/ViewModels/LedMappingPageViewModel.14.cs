@@ -135,7 +135,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 StartUniverse = (ushort)addStripViewModel.UniverseStartNumber,
                 StartChannel = (ushort)addStripViewModel.StartDmxAddressInUniverse,
                 GroupName = addStripViewModel.GroupName,
-                Is16Bit = addStripViewModel.FaderSizeSelected.InitialValue == FaderSize.SixteenBit,
+                Is16Bit = addStripViewModel.FaderSizeSelected.InitialValue == FaderSize.Double,
             };
             uint pixelSize = addStripViewModel.GetPixelFullSize();
             ImmutableArray<FixtureRecord>.Builder builder = ImmutableArray.CreateBuilder<FixtureRecord>(totalPixels);
