@@ -935,7 +935,7 @@ namespace RALBENOR.Models
                 {
                     foreach (var canvas in program.CanvasStates)
                     {
-                        foreach (var mapping in canvas.FixtureMappings)
+                        foreach (var mapping in canvas.FixtureMappings.Where(m => m.LedPoints.Any(point => point.IsMapped)))
                         {
                             mapped.Add(mapping.FixtureInstanceId);
                         }

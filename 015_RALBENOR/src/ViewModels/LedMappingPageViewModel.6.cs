@@ -548,7 +548,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
         // counts as mapped.
         var nowMapped = new HashSet<Guid>();
         foreach (var canvasState in _store.Current.ActiveCanvases)
-            foreach (var mapping in canvasState.FixtureMappings)
+            foreach (var mapping in canvasState.FixtureMappings.Where(m => m.LedPoints.Any(point => point.IsMapped)))
                 nowMapped.Add(mapping.FixtureInstanceId);
 
         var writes = new List<FixtureRecord>();
