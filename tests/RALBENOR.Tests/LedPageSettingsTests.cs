@@ -97,7 +97,7 @@ public partial class LedMappingPageTests
     }
 
     [AvaloniaFact]
-    public async Task AFixtureMappedByItsRowsBox_IsLedMapped_SoHideLedMappedTakesItsFaderPanelAway()
+    public async Task AFixtureMappedByItsRowsBox_IsLedMapped_SoHideLedMappedTakesItsFaderPanelAway_AndItsUntickBringsItBack()
     {
         var (main, page, view, _) = await ShowPage();
         await AddStripInEdit(main, page);
@@ -112,8 +112,10 @@ public partial class LedMappingPageTests
         Box()!.Command!.Execute(Box()!.CommandParameter);
         await Settle(() => !Panel());
         Assert.False(Panel());
-        main.HideLedMappedFixtures = false;
+        // The untick keeps the fixture's mapping with its points unmapped: no longer LED-mapped, its panel is back.
+        Box()!.Command!.Execute(Box()!.CommandParameter);
         await Settle(() => Panel());
+        Assert.False(App.ServiceProvider.GetRequiredService<RALBENOR.DependencyInjection.ViewModelServices>().FixtureStore.GetFixture(fixture)!.IsLedMapped);
         shown!.Close();
     }
 

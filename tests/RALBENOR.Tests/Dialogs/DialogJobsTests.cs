@@ -200,18 +200,26 @@ public class DialogJobsTests
     }
 
     [AvaloniaFact]
-    public async Task An_led_strip_set_up_in_its_dialog_is_patched_as_one_group_of_pixels()
+    public async Task An_led_strip_set_up_in_its_dialog_is_patched_as_one_group_of_pixels_and_the_dialog_opens_again_with_its_size()
     {
         var (main, _) = OpenMain();
         var store = App.ServiceProvider.GetRequiredService<ViewModelServices>().FixtureStore;
         CommandExecutor.ExecuteCommand(main.LedMappingPageViewModel.AddStripCommand);
         var dialog = await Until(() => dialogs.ForegroundWindow as LedStripDialog);
         var strip = Assert.IsType<LedStripDialogViewModel>(dialog.DataContext);
+        strip.FaderSizeSelected = Assert.Single(strip.FaderSizes, s => s.InitialValue == FaderSize.Double);
         strip.PixelCount = 10;
         strip.GroupName = "Strip A";
         await Answer<LedStripDialog>("AddButton");
         await Until(() => store.GetAllFixtures().Count() == 10 ? store : null);
         Assert.Equal("Strip A", Assert.Single(store.GetAllGroups()).Name);
+        // Double is 16 bit: an RGB pixel takes coarse and fine of each colour.
+        Assert.All(store.GetAllFixtures(), f => Assert.Equal(6, f.ChannelCount));
+
+        await Until(() => main.LedMappingPageViewModel.AddStripCommand.CanExecute(null) ? main : null);
+        CommandExecutor.ExecuteCommand(main.LedMappingPageViewModel.AddStripCommand);
+        var again = await Until(() => dialogs.ForegroundWindow is LedStripDialog d && d != dialog ? d : null);
+        Assert.Equal(FaderSize.Double, Assert.IsType<LedStripDialogViewModel>(again.DataContext).FaderSizeSelected.InitialValue);
         window.Close();
     }
 
