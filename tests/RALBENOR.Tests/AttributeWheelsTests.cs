@@ -25,7 +25,8 @@ public partial class MainWindowJobsTests
 
     /// <summary>
     /// A small hand-made GDTF spot: a colour wheel with coloured slots (Open, Red, Blue at 0, 10, 20), a gobo wheel and
-    /// the gobo's index/rotation channel, that turns CW at 128..189 and CCW at 194..255 (the signs of its physical speeds).
+    /// the gobo's index/rotation channel, that turns CW at 128..189 and CCW at 194..255 (the signs of its physical speeds),
+    /// then a prism (Open, 3-Facet at 0, 20) and its index/rotation channel, turning as the gobo's.
     /// </summary>
     private const string WheelSpotGdtf = """
         <?xml version="1.0" encoding="UTF-8"?>
@@ -33,6 +34,7 @@ public partial class MainWindowJobsTests
           <Wheels>
             <Wheel Name="Color1"><Slot Name="Open" Color="0.3127,0.3290,100" /><Slot Name="Red" Color="0.64,0.33,21.26" /><Slot Name="Blue" Color="0.15,0.06,7.22" /></Wheel>
             <Wheel Name="Gobo1"><Slot Name="Open" /><Slot Name="Star" /></Wheel>
+            <Wheel Name="Prism1"><Slot Name="Open" /><Slot Name="3-Facet"><Facet Color="0.3127,0.3290,100" Rotation="{1,0,0}{0,1,0}{0,0,1}" /></Slot></Wheel>
           </Wheels>
           <DMXModes><DMXMode Name="Standard" Geometry="Body"><DMXChannels>
             <DMXChannel Offset="1" Geometry="Body"><LogicalChannel Attribute="Color1"><ChannelFunction Name="Color1" Attribute="Color1" DMXFrom="0/1" Wheel="Color1">
@@ -44,6 +46,14 @@ public partial class MainWindowJobsTests
             <DMXChannel Offset="3" Geometry="Body"><LogicalChannel Attribute="Gobo1PosRotate">
               <ChannelFunction Name="Gobo1Pos" Attribute="Gobo1Pos" DMXFrom="0/1" PhysicalFrom="0" PhysicalTo="360" />
               <ChannelFunction Name="Gobo1PosRotate" Attribute="Gobo1PosRotate" DMXFrom="128/1" PhysicalFrom="-120" PhysicalTo="120">
+                <ChannelSet Name="Rotate CW" DMXFrom="128/1" PhysicalFrom="-120" PhysicalTo="-1" /><ChannelSet Name="Stop" DMXFrom="190/1" /><ChannelSet Name="Rotate CCW" DMXFrom="194/1" PhysicalFrom="1" PhysicalTo="120" />
+              </ChannelFunction></LogicalChannel></DMXChannel>
+            <DMXChannel Offset="4" Geometry="Body"><LogicalChannel Attribute="Prism1"><ChannelFunction Name="Prism1" Attribute="Prism1" DMXFrom="0/1" Wheel="Prism1">
+              <ChannelSet Name="Open" DMXFrom="0/1" WheelSlotIndex="1" /><ChannelSet Name="3-Facet" DMXFrom="20/1" WheelSlotIndex="2" />
+            </ChannelFunction></LogicalChannel></DMXChannel>
+            <DMXChannel Offset="5" Geometry="Body"><LogicalChannel Attribute="Prism1PosRotate">
+              <ChannelFunction Name="Prism1Pos" Attribute="Prism1Pos" DMXFrom="0/1" PhysicalFrom="0" PhysicalTo="360" />
+              <ChannelFunction Name="Prism1PosRotate" Attribute="Prism1PosRotate" DMXFrom="128/1" PhysicalFrom="-120" PhysicalTo="120">
                 <ChannelSet Name="Rotate CW" DMXFrom="128/1" PhysicalFrom="-120" PhysicalTo="-1" /><ChannelSet Name="Stop" DMXFrom="190/1" /><ChannelSet Name="Rotate CCW" DMXFrom="194/1" PhysicalFrom="1" PhysicalTo="120" />
               </ChannelFunction></LogicalChannel></DMXChannel>
           </DMXChannels></DMXMode></DMXModes>
@@ -90,6 +100,13 @@ public partial class MainWindowJobsTests
         await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 12) is >= 194 and <= 255 ? merge : null);
         Press(Shown("Attributes.Wheel.Cw"));
         await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 12) is >= 128 and <= 189 ? merge : null);
+        // The prism panel below it: the 3-facet tile, its rotate mode and CCW put the prism and its rotation channel in their ranges.
+        wheels = mainWindow.FindControl<ItemsControl>("PrismWheels")!;
+        Press(wheels.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == "3-Facet"));
+        Frame();
+        Press(Shown("Attributes.Wheel.Mode"));
+        Press(Shown("Attributes.Wheel.Ccw"));
+        await ProgramServices.Until(() => merge.GetSnapshot() is var s && s.GetValue(0, 13) is >= 20 && s.GetValue(0, 14) is >= 194 and <= 255 ? merge : null);
         main.FixturesViewModel.Dispose();
         window.Close();
     }

@@ -75,7 +75,7 @@ public enum ChannelFunctionCategory
 
     // Function kinds the GDTF import and the fixture editor name, numbered on from 46.
     AmbienceSize = 46,
-    AnimationFunction = 47,
+    AnimationFunction = AnimationWheelInsertion,
     AnimationGoboSelector = 48,
     AnimationPosShake = 49,
     AnimationSelectShake = 50,
@@ -163,7 +163,7 @@ public enum ChannelFunctionCategory
     PosRotate = 132,
     PosShake = 133,
     PowerOff = 134,
-    Prism = 135,
+    Prism = PrismSelect,
     PrismBounce = 136,
     PrismGobo = 137,
     PrismIndexPosition = 138,
@@ -176,7 +176,7 @@ public enum ChannelFunctionCategory
     Rainbow = 145,
     RampUp = 146,
     Random = 147,
-    RandomFunction = 148,
+    RandomFunction = AnimationWheelRandom,
     RandomMotion = 149,
     RightShutter = 150,
     RotateClockwise = 151,
@@ -189,7 +189,7 @@ public enum ChannelFunctionCategory
     SelectableSpeed = 158,
     SelectableSpin = 159,
     Shake = 160,
-    ShakeFunction = 161,
+    ShakeFunction = AnimationSelectShake,
     ShakeMotion = 162,
     Shutter = 163,
     ShutterFast = 164,
@@ -202,7 +202,7 @@ public enum ChannelFunctionCategory
     Sound = 171,
     SoundActive = 172,
     Speed = 173,
-    SpeedFunction = 174,
+    SpeedFunction = AnimationWheelSpin,
     Static = 175,
     Stop = 176,
     StopCountRotation = 177,
@@ -233,18 +233,21 @@ public enum ChannelFunctionCategory
     // Function kinds the fader attribute panels name, numbered on from 201. Where the panels read a
     // kind the GDTF import gives under another name (Gobo, GoboWheel: WheelSelect; Rotation,
     // WheelRotationCW/CCW: PosRotate; ColorMix, ColorPre: ColorWheelSelect), the panels' name is an
-    // alias of the import's. WheelRotationCCW stands among the Wheel members above: that order
-    // keeps the names ToString gives.
-    AnimationRotationCW = 201,
-    AttributeModeRotate = 202,
-    AttributeModeShake = 203,
-    AttributeModeSpin = 204,
+    // alias of the import's. So are the prism and animation wheel panels' names (Prism: PrismSelect;
+    // PrismRotationCW/CCW, AttributeModeRotate: PrismRotate; AttributeModeShake: PrismSelectShake;
+    // AttributeModeSpin: SelectSpin; AnimationFunction: AnimationWheelInsertion; AnimationRotationCW,
+    // SpeedFunction: AnimationWheelSpin; ShakeFunction: AnimationSelectShake; RandomFunction:
+    // AnimationWheelRandom). ToString may give any one of a value's names: nothing reads them.
+    AnimationRotationCW = AnimationWheelSpin,
+    AttributeModeRotate = PrismRotate,
+    AttributeModeShake = PrismSelectShake,
+    AttributeModeSpin = SelectSpin,
     GoboWheel = WheelSelect,
     NoFunction = 206,
     PrismEffects = 207,
     PrismIndex = 208,
     PrismOpen = 209,
-    PrismRotationCCW = 210,
-    PrismRotationCW = 211,
+    PrismRotationCCW = PrismRotate,
+    PrismRotationCW = PrismRotate,
     WheelRotationCW = PosRotate
 }

@@ -135,7 +135,6 @@ public enum ChannelType
     None = 248,
     ColorUV = Uv,
     ZoomSpeed = 265,
-    Animation = 200,
     DMX = 220,
     Generic = 228,
     ColorsDirect_CTB = 278,
@@ -187,6 +186,8 @@ public enum ChannelType
     ColorMacro = ColorWheel,
     Intensity = 243,
     GoboWheel = Gobo,
+    /// <summary>The animation wheel as the Gobo tab's animation panel names it.</summary>
+    Animation = AnimationWheel,
     ZoomFine = 264,
     Saturation = 257,
     Rotation = 256,
@@ -198,7 +199,8 @@ public enum ChannelType
     Wheel = 263,
     ColorMint = Mint,
     ColorSaturation = 214,
-    PrismIndex = 253,
+    /// <summary>The GDTF import's prism index/rotation channel: the prism wheel's rotation channel.</summary>
+    PrismIndex = PrismRotation,
     ColorsAdd_R = 276,
     CTB = Ctb,
     /// <summary>No channel type assigned; the same as <see cref="Unknown"/>.</summary>

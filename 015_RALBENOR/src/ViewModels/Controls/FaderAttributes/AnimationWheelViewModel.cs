@@ -13,10 +13,10 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes;
 /// </summary>
 public sealed class AnimationWheelViewModel : WheelAttributeViewModelBase {
     /// <summary>
-    /// Both channel types passed to the base are Shutter, so the selection fader and the speed
-    /// fader looked up by IsSpeedFader are matched against the same channel type.
+    /// Both channel types passed to the base are the animation wheel's own, so the selection fader
+    /// and the speed fader looked up by IsSpeedFader are the same channel.
     /// </summary>
-    public AnimationWheelViewModel(string wheelName, string channelName, IEnumerable<FixturePresenter> fixtures, IMidiLearnService midiLearnService, IConfigurationStore configStore, ILocalizationViewModel localization, GdtfLibraryStore? gdtfStore = null) : base(wheelName, channelName, ChannelType.Shutter, ChannelType.Shutter, fixtures, midiLearnService, configStore, localization, gdtfStore) { }
+    public AnimationWheelViewModel(string wheelName, string channelName, IEnumerable<FixturePresenter> fixtures, IMidiLearnService midiLearnService, IConfigurationStore configStore, ILocalizationViewModel localization, GdtfLibraryStore? gdtfStore = null) : base(wheelName, channelName, ChannelType.Animation, ChannelType.Animation, fixtures, midiLearnService, configStore, localization, gdtfStore) { }
 
     /// <summary>
     /// The order here is the order the modes are offered; each entry's category picks the branch

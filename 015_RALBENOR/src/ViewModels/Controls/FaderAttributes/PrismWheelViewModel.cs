@@ -38,7 +38,7 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
         };
 
     protected override RALBENOR.Data.Fixtures.ChannelFunctionCategory TileCategory =>
-        RALBENOR.Data.Fixtures.ChannelFunctionCategory.WheelIndex;
+        RALBENOR.Data.Fixtures.ChannelFunctionCategory.Prism;
 
     protected override RALBENOR.Data.Fixtures.ChannelFunctionCategory StopCategory =>
         RALBENOR.Data.Fixtures.ChannelFunctionCategory.NoFunction;
@@ -72,7 +72,7 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
                 && IsMatchingChannel(f)
                 && f.Settings?.Metadata?.Presets != null
                 && f.Settings.Metadata.Presets.Any(p =>
-                       p.Category == RALBENOR.Data.Fixtures.ChannelFunctionCategory.WheelIndex
+                       p.Category == RALBENOR.Data.Fixtures.ChannelFunctionCategory.Prism
                        || p.Category == RALBENOR.Data.Fixtures.ChannelFunctionCategory.NoFunction));
 
         // With no qualifying selection fader every control flag is turned off and no tiles are
@@ -107,7 +107,7 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
         // Duplicate presets for one wheel slot collapse to the first; grouping uses the slot index
         // as text, or the name when the slot is null, ignoring case. Two slotless presets named
         // "Prism" and "prism" give one tile.
-        var gobos = presets.Where(p => p.Category == RALBENOR.Data.Fixtures.ChannelFunctionCategory.WheelIndex)
+        var gobos = presets.Where(p => p.Category == RALBENOR.Data.Fixtures.ChannelFunctionCategory.Prism)
                            .GroupBy(p => p.WheelSlotIndex?.ToString() ?? p.Name, StringComparer.OrdinalIgnoreCase)
                            .Select(g => g.First())
                            .ToList();
@@ -171,7 +171,7 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
         }
         else
         {
-            ApplyTilePreset(tile, RALBENOR.Data.Fixtures.ChannelFunctionCategory.WheelIndex);
+            ApplyTilePreset(tile, RALBENOR.Data.Fixtures.ChannelFunctionCategory.Prism);
         }
         // Mode buttons reappear only for a real wheel tile and only when at least one mode was
         // detected.
@@ -208,7 +208,7 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
             {
                 // No mode preset for this tile: keep the tile's wheel position and carry
                 // the mode on the speed channel instead.
-                var tilePreset = PresetForTile(presets, selectedTile, RALBENOR.Data.Fixtures.ChannelFunctionCategory.WheelIndex);
+                var tilePreset = PresetForTile(presets, selectedTile, RALBENOR.Data.Fixtures.ChannelFunctionCategory.Prism);
                 if (tilePreset is not null) selFader!.SetFaderValueByUserAction(tilePreset.MidpointValue);
                 ApplyModeDirectional(p, mode.Category);
             }

@@ -1278,6 +1278,7 @@ public abstract partial class WheelAttributeViewModelBase : ReactiveObject, IDis
     protected virtual bool IsSpinCategory(ChannelFunctionCategory category) => category is
         ChannelFunctionCategory.Level or
         ChannelFunctionCategory.Rotation or
+        ChannelFunctionCategory.AttributeModeRotate or
         ChannelFunctionCategory.Dimmer or
         ChannelFunctionCategory.Effect or
         ChannelFunctionCategory.Shutter or
