@@ -60,7 +60,7 @@ internal static class GdtfAttributeMap
     internal static readonly FrozenDictionary<string, ChannelType> ExactMatch = new Dictionary<string, ChannelType>(StringComparer.Ordinal)
     {
         ["Dimmer"] = ChannelType.Dimmer,
-        ["Shutter1"] = ChannelType.Strobe,
+        ["Shutter1"] = ChannelType.Shutter,
         ["Pan"] = ChannelType.Pan,
         ["Tilt"] = ChannelType.Tilt,
         ["ColorAdd_R"] = ChannelType.ColorR,
@@ -201,7 +201,7 @@ internal static class GdtfAttributeMap
     private static ChannelFunctionCategory GetDefaultCategory(ChannelType channelType) =>
         channelType switch
         {
-            ChannelType.Strobe => ChannelFunctionCategory.StrobeShutter,
+            ChannelType.Shutter => ChannelFunctionCategory.StrobeShutter,
             ChannelType.GoboWheel => ChannelFunctionCategory.WheelSelect,
             ChannelType.GoboIndex => ChannelFunctionCategory.WheelIndexPosition,
             ChannelType.ColorMacro => ChannelFunctionCategory.ColorWheelSelect,

@@ -438,13 +438,11 @@ public sealed partial class GdtfLibraryBrowserProvider : RalbenorBaseViewModel
 		ChannelType.Level or
 		ChannelType.ColorIntensity or
 		ChannelType.Brightness or
-		ChannelType.Shutter or
 		ChannelType.Rotation or
 		ChannelType.Index or
 		ChannelType.IndexRotate or
 		ChannelType.Zoom or
 		ChannelType.ZoomSpeed or
-		ChannelType.Iris or
 		ChannelType.GoboPos or
 		ChannelType.GoboPosRotate or
 		ChannelType.GoboPosShake or

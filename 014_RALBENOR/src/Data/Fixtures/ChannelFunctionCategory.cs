@@ -73,7 +73,13 @@ public enum ChannelFunctionCategory
     // Effect / Macro function
     EffectPreset = 45,
 
-    // Function kinds the GDTF import and the fixture editor name, numbered on from 46.
+    // Function kinds the GDTF import and the fixture editor name, numbered on from 46. Where the strobe,
+    // iris and colour wheel panels (and the library's categorizer) read a kind the import gives under another
+    // name (ShutterPulse, ShutterRandom, ShutterRandomPulse: StrobePulse, StrobeRandom, StrobeRandomPulse;
+    // Iris: IrisClose; IrisCloseToOpen, IrisOpenToClose: IrisPulseOpen, IrisPulseClose; RotationCw:
+    // ColorWheelSpin; ColorMixRandom: ColorWheelRandom), the panels' name is an alias of the import's; the
+    // import's StrobeSlowToFast is an alias of the first ShutterStrobe. ShutterRandom, ShutterPulse and Iris
+    // stand where they do: that order keeps the names ToString gives.
     AmbienceSize = 46,
     AnimationFunction = 47,
     AnimationGoboSelector = 48,
@@ -97,7 +103,7 @@ public enum ChannelFunctionCategory
     ColorDmxWheel = 66,
     ColorMacroWheel = 67,
     ColorMix = ColorWheelSelect,
-    ColorMixRandom = 69,
+    ColorMixRandom = ColorWheelRandom,
     ColorMixTable = 70,
     ColorPre = ColorWheelSelect,
     ColorWheel = 72,
@@ -138,15 +144,17 @@ public enum ChannelFunctionCategory
     GoboWheelRotation = 107,
     ImagingGobo1 = 108,
     ImagingGobo2 = 109,
+    ShutterRandom = StrobeRandom,
+    ShutterPulse = StrobePulse,
     Index = 110,
     IndexRotate = 111,
     IndexRotation = 112,
     IntensityControl = 113,
-    Iris = 114,
     IrisClose = 115,
-    IrisCloseToOpen = 116,
+    IrisCloseToOpen = IrisPulseOpen,
     IrisEffectsFrequencyRandom = 117,
-    IrisOpenToClose = 118,
+    IrisOpenToClose = IrisPulseClose,
+    Iris = IrisClose,
     IrisPulse = 119,
     IrisRandom = 120,
     LeftShutter = 121,
@@ -182,7 +190,7 @@ public enum ChannelFunctionCategory
     RotateClockwise = 151,
     RotateCounter = 152,
     Rotation = PosRotate,
-    RotationCw = 154,
+    RotationCw = ColorWheelSpin,
     ScanMotion = 155,
     SelectShake = 156,
     SelectSpin = 157,
@@ -194,9 +202,7 @@ public enum ChannelFunctionCategory
     Shutter = 163,
     ShutterFast = 164,
     ShutterMedium = 165,
-    ShutterPulse = 166,
-    ShutterRandom = 167,
-    ShutterRandomPulse = 168,
+    ShutterRandomPulse = StrobeRandomPulse,
     ShutterSlow = 169,
     SinWave = 170,
     Sound = 171,
@@ -217,7 +223,7 @@ public enum ChannelFunctionCategory
     StrobeRandom = 186,
     StrobeRandomPulse = 187,
     StrobeShutter = 188,
-    StrobeSlowToFast = 189,
+    StrobeSlowToFast = ShutterStrobe,
     SymmetryChange = 190,
     VectorRotation = 191,
     VectorSpin = 192,
