@@ -12,6 +12,7 @@ using RALBENOR.DependencyInjection;
 using RALBENOR.Services;
 using RALBENOR.Utils;
 using RALBENOR.ViewModels;
+using RALBENOR.ViewModels.Controls.FaderAttributes;
 using RALBENOR.ViewModels.Show;
 using Xunit;
 
@@ -25,7 +26,8 @@ public partial class MainWindowJobsTests
 
     /// <summary>
     /// A small hand-made GDTF spot: a colour wheel with coloured slots (Open, Red, Blue at 0, 10, 20), a gobo wheel and
-    /// the gobo's index/rotation channel, that turns CW at 128..189 and CCW at 194..255 (the signs of its physical speeds).
+    /// the gobo's index/rotation channel, that turns CW at 128..189 and CCW at 194..255 (the signs of its physical speeds),
+    /// a shutter (Closed, Open, Strobe 20..99, Pulse 100..149, RandomStrobe 150..255) and an iris (Iris 0..99, PulseOpen, PulseClose).
     /// </summary>
     private const string WheelSpotGdtf = """
         <?xml version="1.0" encoding="UTF-8"?>
@@ -46,12 +48,19 @@ public partial class MainWindowJobsTests
               <ChannelFunction Name="Gobo1PosRotate" Attribute="Gobo1PosRotate" DMXFrom="128/1" PhysicalFrom="-120" PhysicalTo="120">
                 <ChannelSet Name="Rotate CW" DMXFrom="128/1" PhysicalFrom="-120" PhysicalTo="-1" /><ChannelSet Name="Stop" DMXFrom="190/1" /><ChannelSet Name="Rotate CCW" DMXFrom="194/1" PhysicalFrom="1" PhysicalTo="120" />
               </ChannelFunction></LogicalChannel></DMXChannel>
+            <DMXChannel Offset="4" Geometry="Body"><LogicalChannel Attribute="Shutter1">
+              <ChannelFunction Name="Closed" Attribute="Shutter1" DMXFrom="0/1" /><ChannelFunction Name="Open" Attribute="Shutter1" DMXFrom="10/1" />
+              <ChannelFunction Name="Strobe" Attribute="Shutter1Strobe" DMXFrom="20/1" /><ChannelFunction Name="Pulse" Attribute="Shutter1StrobePulse" DMXFrom="100/1" />
+              <ChannelFunction Name="RandomStrobe" Attribute="Shutter1StrobeRandom" DMXFrom="150/1" /></LogicalChannel></DMXChannel>
+            <DMXChannel Offset="5" Geometry="Body"><LogicalChannel Attribute="Iris">
+              <ChannelFunction Name="Iris" Attribute="Iris" DMXFrom="0/1" /><ChannelFunction Name="PulseOpen" Attribute="IrisPulseOpen" DMXFrom="100/1" />
+              <ChannelFunction Name="PulseClose" Attribute="IrisPulseClose" DMXFrom="180/1" /></LogicalChannel></DMXChannel>
           </DMXChannels></DMXMode></DMXModes>
         </FixtureType></GDTF>
         """;
 
     [AvaloniaFact]
-    public async Task AHandMadeGdtfSpotImportedAndPatched_ItsColourWheelSegmentAndTheGoboTabsCwAndCcw_PutItsWheelAndRotationChannelsInTheirRangesAtTheOutput()
+    public async Task AHandMadeGdtfSpotImportedAndPatched_ItsColourSegmentGoboCwAndCcwStrobePulseAndIrisLevel_PutItsChannelsInTheirFunctionsRangesAtTheOutput()
     {
         var (main, _) = await OpenWithTwoDimmers();
         EarlyStartup.InitializeMerge(App.ServiceProvider);
@@ -90,6 +99,19 @@ public partial class MainWindowJobsTests
         await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 12) is >= 194 and <= 255 ? merge : null);
         Press(Shown("Attributes.Wheel.Cw"));
         await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 12) is >= 128 and <= 189 ? merge : null);
+        // The Intensity tab's Pulse strobe mode with a speed: the shutter in the Pulse function's range.
+        var strobeModes = mainWindow.FindControl<ItemsControl>("StrobeModes")!;
+        tabs.SelectedItem = strobeModes.FindLogicalAncestorOfType<RalbenorAttributeTabItem>();
+        Frame();
+        Press(strobeModes.GetVisualDescendants().OfType<RalbenorButton>().Single(b => b.DataContext is StrobeModeOption { Category: ChannelFunctionCategory.StrobePulse }));
+        mainWindow.FindControl<Slider>("StrobeSpeed")!.Value = 50;
+        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 13) is >= 100 and <= 149 ? merge : null);
+        // The Beam tab's iris level at half: the iris in the Iris function's range, not over the pulse ranges.
+        var iris = mainWindow.FindControl<Slider>("Iris")!;
+        tabs.SelectedItem = iris.FindLogicalAncestorOfType<RalbenorAttributeTabItem>();
+        Frame();
+        iris.Value = 50;
+        await ProgramServices.Until(() => merge.GetSnapshot().GetValue(0, 14) is >= 40 and <= 60 ? merge : null);
         main.FixturesViewModel.Dispose();
         window.Close();
     }
