@@ -78,8 +78,7 @@ public enum ChannelFunctionCategory
     // name (ShutterPulse, ShutterRandom, ShutterRandomPulse: StrobePulse, StrobeRandom, StrobeRandomPulse;
     // Iris: IrisClose; IrisCloseToOpen, IrisOpenToClose: IrisPulseOpen, IrisPulseClose; RotationCw:
     // ColorWheelSpin; ColorMixRandom: ColorWheelRandom), the panels' name is an alias of the import's; the
-    // import's StrobeSlowToFast is an alias of the first ShutterStrobe. ShutterRandom, ShutterPulse and Iris
-    // stand where they do: that order keeps the names ToString gives.
+    // import's StrobeSlowToFast is an alias of the first ShutterStrobe.
     AmbienceSize = 46,
     AnimationFunction = AnimationWheelInsertion,
     AnimationGoboSelector = 48,
