@@ -209,6 +209,7 @@ public class DialogJobsTests
         var strip = Assert.IsType<LedStripDialogViewModel>(dialog.DataContext);
         strip.FaderSizeSelected = Assert.Single(strip.FaderSizes, s => s.InitialValue == FaderSize.Double);
         strip.PixelCount = 10;
+        strip.StartDmxAddress = 2;
         strip.GroupName = "Strip A";
         await Answer<LedStripDialog>("AddButton");
         await Until(() => store.GetAllFixtures().Count() == 10 ? store : null);
@@ -220,6 +221,8 @@ public class DialogJobsTests
         CommandExecutor.ExecuteCommand(main.LedMappingPageViewModel.AddStripCommand);
         var again = await Until(() => dialogs.ForegroundWindow is LedStripDialog d && d != dialog ? d : null);
         Assert.Equal(FaderSize.Double, Assert.IsType<LedStripDialogViewModel>(again.DataContext).FaderSizeSelected.InitialValue);
+        // The one-channel hole at U1:1 is too short; the proposal goes on after the strip (2-61), in the same universe.
+        Assert.Equal(62u, Assert.IsType<LedStripDialogViewModel>(again.DataContext).StartDmxAddress);
         window.Close();
     }
 

@@ -104,7 +104,8 @@ public sealed class LedMappingAssistant : ILedMappingAssistant
                 uint free = limit - candidate + 1;
                 if (free >= minChannels)
                     return new DmxAddressGap(candidate, free);
-                if (acrossUniverses)
+                // A run closed by the next fixture goes on after that fixture; one closed by the universe's end, in the next universe.
+                if (acrossUniverses || limit == start - 1)
                     break;
                 candidate = UniverseEnd(candidate) + 1;
             }
