@@ -137,9 +137,9 @@ namespace RALBENOR.Output.Adapters
             ImmutableArray<DeviceRouteEntry> routes,
             CancellationToken cancellationToken)
         {
-            // No routes means there is nothing to carry on any path. This also skips the firmware
-            // and unit lookups.
-            if (_closed || routes.Length == 0) return default;
+            // An empty route list still goes through, so ports whose routes were removed are
+            // zeroed on either path.
+            if (_closed) return default;
 
             try
             {
