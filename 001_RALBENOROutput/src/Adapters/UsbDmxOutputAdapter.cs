@@ -109,7 +109,10 @@ public sealed class UsbDmxOutputAdapter : IOutputAdapter, IDisposable
 
             // The same scratch array is passed for every route and overwritten by the next copy.
             // The delegate must finish with it before its task completes.
-            await _sendDelegate!(route.OutputUniverseNumber, _scratch, cancellationToken).ConfigureAwait(false);
+            if (_sendDelegate is not null)
+            {
+                await _sendDelegate(route.OutputUniverseNumber, _scratch, cancellationToken).ConfigureAwait(false);
+            }
         }
     }
 
