@@ -123,17 +123,17 @@ namespace RALBENOR.Output
         /// </summary>
         public async Task StartScanAsync()
         {
+            // A second call while a scan runs returns at once. The check and set are not
+            // atomic, so two callers on different threads can both start.
+            if (IsScanning)
+            {
+                return;
+            }
+
+            IsScanning = true;
+
             try
             {
-                // A second call while a scan runs returns at once. The check and set are not
-                // atomic, so two callers on different threads can both start.
-                if (IsScanning)
-                {
-                    return;
-                }
-
-                IsScanning = true;
-
                 RalbenorLogger?.LogInfo("Starting ArtNet scan");
 
                 // Devices is cleared up front and only refilled in FillDevices, so it stays empty
@@ -227,11 +227,12 @@ namespace RALBENOR.Output
         {
             try
             {
-                if (e.Packet.OpCode == ArtNetOpCodes.Poll)
+                if (e.Packet.OpCode == ArtNetOpCodes.Poll && !(sender is ArtNetSocket receivingSocket && _receivingSockets.Values.Contains(receivingSocket)))
                 {
                     var endpoint = new IPEndPoint(e.Source.Address, e.Source.Port);
 
-                    // Poll packets from an endpoint that has registered receivers are forwarded to
+                    // Poll packets from an endpoint that has registered receivers, arriving on a
+                    // scan socket rather than a receiving socket, are forwarded to
                     // them. ToArray snapshots the matches first so a receiver that changes
                     // registrations does not break the enumeration.
                     foreach (var items in _universeReceivers.Where(o => o.Key.Equals(endpoint)).Select(o => o.Value).ToArray())
