@@ -182,9 +182,9 @@ public sealed class FolderOutputDeviceLogger: IOutputDeviceLogger, IDisposable
         // Each invalid character becomes "_", so device "Port/1" gives "Port_1". A null name makes
         // Regex.Replace throw ArgumentNullException.
         var safe = _invalidRegStr.Replace(deviceName, "_");
-        // The time is printed in the offset the timestamp carries. hh is the 12-hour hour with no
-        // AM/PM marker, and seconds are the finest unit.
-        return $"{timestamp:yyyy.MM.dd_hh.mm.ss}_{safe}";
+        // The time is printed in the offset the timestamp carries. HH is the 24-hour hour, and
+        // ten-millionths of a second are the finest unit.
+        return $"{timestamp:yyyy.MM.dd_HH.mm.ss.fffffff}_{safe}";
     }
 
     /// <summary>
