@@ -61,7 +61,7 @@ internal sealed class Ftd2xxNetDevice : IConnectedDevice, IAsyncDisposable
     private int _disposedFlag;
 
     /// <summary>
-    /// Cached FTD2XX wrapper shared by all devices.
+    /// Most recently created FTD2XX wrapper.
     /// </summary>
     private static IFtdi2xxWrapper? _wrapper;
 
@@ -231,7 +231,15 @@ internal sealed class Ftd2xxNetDevice : IConnectedDevice, IAsyncDisposable
             // unopened wrapper and IsConnected reports false. A later connect then replaces it.
             _ftdi = ftdi;            
 
-            OpenAndConfigure(ftdi, Endpoint.Endpoint);
+            try
+            {
+                OpenAndConfigure(ftdi, Endpoint.Endpoint);
+            }
+            catch
+            {
+                ftdi.Close();
+                throw;
+            }
 
             // The connection source is linked to the lifetime source, so disposal stops the pump
             // even without a separate close.
@@ -504,7 +512,7 @@ internal sealed class Ftd2xxNetDevice : IConnectedDevice, IAsyncDisposable
     }
 
     /// <summary>
-    /// Creates or returns the cached FTDI D2XX wrapper, falls back to <see cref="FtdiSample"/> on Windows when no devices are found, and logs the device count.
+    /// Creates a new FTDI D2XX wrapper, falls back to <see cref="FtdiSample"/> on Windows when no devices are found, and logs the device count.
     /// </summary>
     /// <param name="timingProvider">An ITimingProvider instance passed to the wrapper.</param>
     /// <param name="logger">An IRalbenorLogger for logging basic device information.</param>
@@ -516,15 +524,11 @@ internal sealed class Ftd2xxNetDevice : IConnectedDevice, IAsyncDisposable
 
         // An empty path is passed when the entry assembly or its directory cannot be found.
         var pathOfExecutable = Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location) ?? string.Empty;
-        // The static cache has no lock. Two devices that connect at the same time on separate
-        // instances can each build a wrapper, and the last one assigned wins.
-        if (_wrapper is null)
-        {
-            // set default startup device
-            _wrapper = new Ftdi2xxWrapper(timingProvider, pathOfExecutable, logger);
-        }
-
-        var ftdi = _wrapper;
+        // Each call builds its own wrapper so devices never share a handle. The static field has
+        // no lock and keeps only the last one assigned.
+        // set default startup device
+        var ftdi = (IFtdi2xxWrapper)new Ftdi2xxWrapper(timingProvider, pathOfExecutable, logger);
+        _wrapper = ftdi;
         var bytesAvailable = 0U;
         Ftdi2xxWrapper.FT_STATUS stats;
 
