@@ -32,6 +32,10 @@ public class NetworkUniverseBackgroundSender : RalbenorTimerBackgroundWorker, IN
         {
             valueTask.AsTask().GetAwaiter().GetResult();
         }
+        else
+        {
+            valueTask.GetAwaiter().GetResult();
+        }
     }
 
     public void UpdateSendingInterval(int intervalMilliseconds)
