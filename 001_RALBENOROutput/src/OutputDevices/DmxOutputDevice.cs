@@ -131,9 +131,11 @@ public class DmxOutputDevice : IOutputDevice
             .SendAsync(Endpoint, request, deviceLocker, cancellationToken)
             .ConfigureAwait(false);
 
-        // This polls every 37 ms until the handler reports a message, then returns that message.
+        // This polls every 37 ms until the handler reports a message or the token is cancelled,
+        // then returns that message.
         while (!messageHandler.MessageReady)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             await TimingProvider.DelayAsync(37).ConfigureAwait(false);
         }
         var message = messageHandler.Message;
@@ -156,6 +158,7 @@ public class DmxOutputDevice : IOutputDevice
 
         while (!messageHandler.MessageReady)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             await TimingProvider.DelayAsync(37).ConfigureAwait(false);
         }
         var message = messageHandler.Message;
