@@ -214,10 +214,13 @@ namespace RALBENOR.Output.OutputDevices
             
             await _outputHub_.SendAsync(_deviceEndpointDescription_, request, deviceLocker, cancellationToken).ConfigureAwait(false);
 
-            // Polls every 37 ms until a matching frame arrives; the token is not checked here and
-            // the wait has no timeout, so with no matching reply this never returns.
+            // Polls every 37 ms until a matching frame arrives; the wait has no timeout and ends
+            // early only when the token is cancelled.
             while (!handler.MessageReady)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
                 await _timingProvider_.DelayAsync(37).ConfigureAwait(false);
+            }
 
             var result = handler.Message;
             return result;
@@ -235,9 +238,12 @@ namespace RALBENOR.Output.OutputDevices
 
             await _outputHub_.SendAsync(_deviceEndpointDescription_, request, deviceLocker, cancellationToken).ConfigureAwait(false);
 
-            // Same unbounded 37 ms polling as above; cancellation only affects the send.
+            // Same 37 ms polling as above; the token also ends the wait.
             while (!handler.MessageReady)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
                 await _timingProvider_.DelayAsync(37).ConfigureAwait(false);
+            }
 
             var result = handler.Message;
             return result;
