@@ -229,7 +229,10 @@ public class DormerelDmxDeviceInterop(IOutputDeviceClassificator deviceClassific
     // Guards against a second dispose, for example Dispose followed by the finalizer.
     if (!_isDisposed)
     {
-      DeviceInterop.Dispose();
+      if (disposing)
+      {
+        DeviceInterop.Dispose();
+      }
 
       _isDisposed = true;
     }
@@ -240,7 +243,7 @@ public class DormerelDmxDeviceInterop(IOutputDeviceClassificator deviceClassific
   /// </summary>
   ~DormerelDmxDeviceInterop()
   {
-    // The finalizer path also disposes DeviceInterop.
+    // The finalizer path leaves DeviceInterop to its own owner.
     Dispose(disposing: false);
   }
 
