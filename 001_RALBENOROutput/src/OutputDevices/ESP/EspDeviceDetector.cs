@@ -113,10 +113,10 @@ public sealed class EspDeviceDetector : IEspDeviceDetector {
 			exception = ex;
 		}
 
-		// Removal uses the same token as the delay. If that token is already cancelled, removal
-		// may stop early and leave handlers registered.
+		// Removal does not use the delay's token, so every handler is removed even when
+		// listening was cancelled.
 		foreach (ISourceMessageHandler listener in listeners) {
-			await _udpHub1.RemoveListenerAsync(NetworkConstants.ESP_POLL_REPLY_PART1, listener, cancellationToken).ConfigureAwait(false);
+			await _udpHub1.RemoveListenerAsync(NetworkConstants.ESP_POLL_REPLY_PART1, listener, CancellationToken.None).ConfigureAwait(false);
 		}
 
 		// The registry is cleared before rethrowing, so late replies are never submitted to it
@@ -140,16 +140,17 @@ public sealed class EspDeviceDetector : IEspDeviceDetector {
 	/// </summary>
 	public void ProcessEspPollReply(IEspConfigCreator configCreator, IDeviceEndpointDescription source, byte[] data) {
 		OutputConfig config = configCreator.Create(source, data, _espCache);
-		// The registry is read once here and once at the submit call. It can be set to null
-		// between those reads when listening ends.
-		if (this._registry is not null) {
+		// The registry is read once into a local, so clearing the field when listening ends
+		// cannot affect the submit call.
+		IDeviceRegistry? registry = this._registry;
+		if (registry is not null) {
 #pragma warning disable IDE0046
 			// NET and SACN configs count as network discoveries. Every other device type,
 			// including Unknown, is reported as coming from the service.
 			DiscoverySource origin = config.Type is DeviceType.NET || config.Type is DeviceType.SACN ? DiscoverySource.Net : DiscoverySource.Service;
 #pragma warning restore IDE0046
 			DeviceEvidence evidence = EvidenceAdapters.FromOutputConfig(config, origin);
-			this._registry.SubmitEvidence(evidence);
+			registry.SubmitEvidence(evidence);
 		}
 	}
 
