@@ -43,14 +43,14 @@ namespace RALBENOR.Output.OutputDevices.MessageFilters
         }
 
         /// <summary>
-        /// This always returns false, because the result of the inner comparison is thrown away.
+        /// Returns whether the wrapped filter equals the given one; a null yields false.
         /// </summary>
         public bool Equals(IMessageFilter? other)
         {
             var isEqual = 0;
             if (other is not null)
             {
-                _ = MessageFilter.Equals(other);
+                isEqual = MessageFilter.Equals(other) ? 1 : 0;
             }
 
             return isEqual != 0;
