@@ -232,24 +232,21 @@ public sealed class OutputDeviceClassificator : IOutputDeviceClassificator
         else if (IsPixieDriver(config))
         {
             // Dinpixie does NOT allow concurrent access, we need to share.
-            if (!_pixieCache.TryGetValue(config.Address, out var pixieDriver))
+            lock (_pixieCache)
             {
-                var outputFabric = OutputFabric.Instance;
-                pixieDriver = new PixieDriver(this, config, outputHub, outputFabric);
-
-                // If another driver was cached meanwhile, that cached driver is used instead.
-                if (!_pixieCache.TryAdd(config.Address, pixieDriver))
+                if (!_pixieCache.TryGetValue(config.Address, out var pixieDriver))
                 {
-                    // TryAdd returned false, so an entry for this address already exists. The
-                    // cached driver is returned so that every caller for one address shares the
-                    // same instance.
-                    pixieDriver = _pixieCache[config.Address];
+                    var outputFabric = OutputFabric.Instance;
+                    pixieDriver = new PixieDriver(this, config, outputHub, outputFabric);
+                    // Under the lock no other driver can be cached meanwhile, so every caller for
+                    // one address shares this instance.
+                    _pixieCache.Add(config.Address, pixieDriver);
                 }
-            }
 
-            // The PixieDriver is cached per config.Address for the lifetime of the process, and
-            // ClearDeviceCache does not remove it.
-            return pixieDriver;
+                // The PixieDriver is cached per config.Address for the lifetime of the process, and
+                // ClearDeviceCache does not remove it.
+                return pixieDriver;
+            }
         }
         else if (IsRalbenorHwDevice(config))
         {
@@ -283,7 +280,7 @@ public sealed class OutputDeviceClassificator : IOutputDeviceClassificator
         if (!_ralbenorHwCache.TryGetValue(key, out var ralbenorHwDevice))
         {
             // Get new device, add (or update, 'race condition), and return.
-            _ralbenorHwCache.AddOrUpdate(key, (id) =>
+            ralbenorHwDevice = _ralbenorHwCache.AddOrUpdate(key, (id) =>
             {
                 ralbenorHwDevice = new RalbenorHwDevice(this, config, outputHub, OutputFabric.Instance, DORMEREL.Devices.DeviceFabric.Instance);
                 return ralbenorHwDevice;
