@@ -641,7 +641,7 @@ namespace RALBENOR.Output.OutputDevices
 
                     // While this lock is held, SendDmxAsync and SendArtNetAsync drop their frames
                     // so they cannot interleave with firmware pages. The lock is released by
-                    // DetachAllFirmwareDelegates or by Dispose.
+                    // DetachAllFirmwareDelegates, by the failure path below, or by Dispose.
                     _deviceLocker = Interop.Lock();
 
                     var startBoot = TimingProvider.GetNowUtc();
@@ -674,6 +674,8 @@ namespace RALBENOR.Output.OutputDevices
             catch (Exception ex)
             {
                 InvokeFirmwareUpdateFailed(ex);
+                ReleaseDeviceLock();
+                CloseFirmwareFile();
                 throw;
             }
         }
@@ -1047,7 +1049,7 @@ namespace RALBENOR.Output.OutputDevices
 
         /// <summary>
         /// Builds a throwaway instance only to read its default values. That instance registers its
-        /// own footswitch handler and interop, and it is never disposed here.
+        /// own footswitch handler and interop, and it is disposed once its values are copied.
         /// </summary>
         private Offset<SetConfig> CreateDefaultConfig(FlatBufferBuilder builder)
         {
@@ -1072,6 +1074,8 @@ namespace RALBENOR.Output.OutputDevices
             this._RDMEnabled = device._RDMEnabled;
             this.LedFadeSpeed = device.LedFadeSpeed;
             this.LedFadeType = device.LedFadeType;
+
+            device.Dispose();
 
             return CreateConfigRequest(builder);
         }
