@@ -11,6 +11,11 @@ namespace RALBENOR.Output.OutputDevices.Serializers
 
         public Func<byte[]> Function => function;
 
+        public FuncSerializer(Func<byte[]> function)
+        {
+            this.function = function;
+        }
+
 
         public byte[] Create()
         {
