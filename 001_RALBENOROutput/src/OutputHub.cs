@@ -357,9 +357,10 @@ public class OutputHub(
         // As with sending, the lock is taken only when the given locker does not already allow
         // work on this endpoint, and is released only if it was taken here.
         var mustLock = !Locks.CanWorkWithDevice(endpoint, locker);
+        IOutputDeviceLocker ownLocker = null;
         if (mustLock)
         {
-            await locker.LockAsync(cancellationToken).ConfigureAwait(false);
+            ownLocker = await Locks.LockAsync(endpoint, cancellationToken).ConfigureAwait(false);
         }
 
         try
@@ -370,7 +371,7 @@ public class OutputHub(
         {
             if (mustLock)
             {
-                locker.Unlock();
+                Unlock(endpoint, ownLocker);
             }
         }
     }
