@@ -582,8 +582,8 @@ public sealed class OutputService : ReactiveObject, IOutputService
     private Socket? AcquireArtNetSendSocket()
     {
         // This check is done without the lock as a fast path. Once a bind has failed, ArtNet
-        // adapters fall back to their own sockets until the port is changed again, and this flag
-        // is never cleared in this class.
+        // adapters fall back to their own sockets until the port is changed again, which clears
+        // this flag.
         if (artNetSendSocketBindFailed)
         {
             return null;
@@ -646,8 +646,8 @@ public sealed class OutputService : ReactiveObject, IOutputService
                 artNetSendSocketBindFailed = true;
                 ralbenorLogger.LogException(exception);
                 ralbenorLogger.LogDebug($"ArtNet output adapters failed to bind source port {artNetSendFromPort}; the port may already be in use.");
-                // Users are notified once, because the flag set above makes every later call
-                // return before it reaches this point.
+                // Users are notified once per port, because the flag set above makes every later
+                // call return before it reaches this point until the port changes.
                 notificationService.Notify(
                     new AppNotification(
                         Title: "ArtNet output could not start",
@@ -1244,6 +1244,7 @@ public sealed class OutputService : ReactiveObject, IOutputService
         }
 
         this.artNetSendFromPort = artNetSendFromPort;
+        artNetSendSocketBindFailed = false;
         ReopenArtNetOutputAdapters();
     }
 
