@@ -14,11 +14,11 @@ public sealed record DinPixieBackupRequest(
     /// current label.
     /// </summary>
     public static DinPixieBackupRequest FirmwareUpdate { get; } =
-        new(DinPixieBackupKind.CurrentLabel, Name: null, Reason: DinPixieBackupReason.FirmwareUpdate);
+        new(DinPixieBackupKind.Auto, Name: null, Reason: DinPixieBackupReason.FirmwareUpdate);
 
     /// <summary>
     /// Backup taken as part of the rename flow. Uses the device's current label.
     /// </summary>
     public static DinPixieBackupRequest BeforeRename { get; } =
-        new(DinPixieBackupKind.CurrentLabel, Name: null, Reason: DinPixieBackupReason.RenameFlow);
+        new(DinPixieBackupKind.Auto, Name: null, Reason: DinPixieBackupReason.RenameFlow);
 }

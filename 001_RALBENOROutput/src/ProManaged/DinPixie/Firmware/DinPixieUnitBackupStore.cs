@@ -243,8 +243,8 @@ public sealed partial class DinPixieUnitBackupStore
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
         using Lock.Scope _ = this.directoryLock.EnterScope();
         Envelope envelope = Deserialize(path);
-        // Renaming also changes Kind to Renamed, which takes the archive out of PruneAuto's reach.
-        Envelope withName = envelope with { Backup = envelope.Backup! with { Name = name.Trim(), Kind = DinPixieBackupKind.Renamed } };
+        // Renaming also changes Kind to Named, which takes the archive out of PruneAuto's reach.
+        Envelope withName = envelope with { Backup = envelope.Backup! with { Name = name.Trim(), Kind = DinPixieBackupKind.Named } };
         string tmp = $"{path}.{Guid.NewGuid():N}.tmp";
         try
         {

@@ -139,7 +139,7 @@ public sealed partial class DinPixieUnitBackups : IDinPixieUnitBackups
 
     // Only a successfully saved automatic backup updates the folder's latest marker; manual
     // backups and failed saves leave it as it was.
-    if (result.Succeeded && request.Kind == DinPixieBackupKind.Automatic)
+    if (result.Succeeded && request.Kind == DinPixieBackupKind.Auto)
     {
       WriteFolderLatest(DinPixieUnitBackupStore.FolderFor(usbSerial, snapshot.UniqueId));
     }
