@@ -58,8 +58,7 @@ public sealed class DinPixieFirmwareUpdate
         if (!Completion.IsCompletedSuccessfully)
             throw new InvalidOperationException("Data check results can only be attached to a finished update.");
 
-        var completed = Completion.Result.WithDataCheck();
-        completed.DataCheck = dataCheck;
+        var completed = Completion.Result with { DataCheck = dataCheck };
         Completion = Task.FromResult(completed);
     }
 
