@@ -231,6 +231,18 @@ public sealed class DinPixieFirmwareUpdates : IDinPixieFirmwareUpdates, IAsyncDi
 	)
 	{
 		ArgumentException.ThrowIfNullOrEmpty(usbSerial);
+		// Skipped while an update holds the drive open.
+		DinPixieFirmwareUpdate? update = Latest(usbSerial);
+		if (update is not null && update.IsRunning)
+		{
+			return Task.FromResult(
+				DinPixieRestoreResult.Failed(
+					"Update in progress",
+					"A firmware update is using the drive. Drive is unchanged from before."
+				)
+			);
+		}
+
 		return DoBackupOpAsync(
 			async stoppingToken =>
 			{
