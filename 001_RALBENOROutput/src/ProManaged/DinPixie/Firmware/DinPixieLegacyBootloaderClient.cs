@@ -178,6 +178,17 @@ public sealed partial class DinPixieLegacyBootloaderClient
                     // TargetDidNotReset rather than as an error.
                     if (dead == DinPixieBootloaderProtocol.MaximumAcknowledgements)
                     {
+                        // The pending read is cancelled and awaited so that it releases the
+                        // receive buffer before the attempt ends.
+                        local.Cancel();
+                        try
+                        {
+                            await response.ConfigureAwait(false);
+                        }
+                        catch
+                        {
+                            // The cancelled read has nothing further to report.
+                        }
                         return new DinPixieBootloaderWriteResult(
                             DinPixieBootloaderWriteStatus.TargetDidNotReset,
                             transmitted,
