@@ -27,10 +27,11 @@ public static class DinPixieUnitWatch
         var firstHit = new TaskCompletionSource<IDinPixieUnit>(TaskCreationOptions.RunContinuationsAsynchronously);
         await using var registration = token.Register(() => firstHit.TrySetCanceled(token));
 
-        void OnChanged(object? _, string serial)
+        void OnChanged(object? _, string address)
         {
-            if (!string.Equals(serial, usbSerial, StringComparison.Ordinal)) return;
-            var unit = registry.TryGetUnit(serial);
+            // The event names the address; the unit there counts only if it holds the serial.
+            if (!string.Equals(registry.TryGetSerial(address), usbSerial, StringComparison.Ordinal)) return;
+            var unit = registry.TryGetUnit(address);
             if (unit != null && predicate(unit))
                 firstHit.TrySetResult(unit);
         }
