@@ -793,9 +793,11 @@ public sealed class DinPixieSession : IAsyncDisposable
         frames.Clear();
         try
         {
+            var timestamp = time.GetTimestamp();
+            var frequency = time.TimestampFrequency;
             assembler.Feed(
                 datagram,
-                time.GetTimestamp() * TimeSpan.TicksPerSecond / time.TimestampFrequency,
+                timestamp / frequency * TimeSpan.TicksPerSecond + timestamp % frequency * TimeSpan.TicksPerSecond / frequency,
                 frames);
         }
         catch (Exception exception)
