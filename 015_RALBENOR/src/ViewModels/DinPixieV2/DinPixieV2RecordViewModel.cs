@@ -333,7 +333,7 @@ public sealed partial class DinPixieV2RecordViewModel : RalbenorBaseViewModel
         if (!ReferenceEquals(_observed, recording)) return;
 
         var progress = recording.Progress;
-        if (progress.State != DinPixieRecordState.Finished) ShowProgress(progress, recording.Settings);
+        if (progress.State != DinPixieRecordState.Stopped) ShowProgress(progress, recording.Settings);
     }
 
     private void Finish(DinPixieShowRecording recording)

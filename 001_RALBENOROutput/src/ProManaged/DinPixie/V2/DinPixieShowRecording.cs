@@ -258,9 +258,9 @@ public sealed partial class DinPixieShowRecordings : IDinPixieShowRecordings, Sy
    {
       DinPixieRecordProgress progress = session.Progress;
       // Every change before the finish, and every change after the claim is taken, only notifies
-      // the session; the exchange guarantees the fold below runs once even if Finished is reported
+      // the session; the exchange guarantees the fold below runs once even if Stopped is reported
       // twice or on two threads.
-      if(progress.State is not DinPixieRecordState.Finished || !session.TryClaimFinishing())
+      if(progress.State is not DinPixieRecordState.Stopped || !session.TryClaimFinishing())
       {
          session.Notify();
          return;
@@ -340,7 +340,7 @@ public sealed partial class DinPixieShowRecordings : IDinPixieShowRecordings, Sy
       }
       foreach(DinPixieShowRecording session in running)
       {
-         // Stopping lets each recorder reach Finished; the finishing fold then completes the
+         // Stopping lets each recorder reach Stopped; the finishing fold then completes the
          // session's Completion but, seeing the registry disposed, does not store its result.
          session.Stop(_time.GetUtcNow());
          // Disposed here as well, since a session whose finishing was already claimed or never
