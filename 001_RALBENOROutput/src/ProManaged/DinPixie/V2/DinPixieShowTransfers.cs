@@ -81,7 +81,7 @@ public sealed class DinPixieShowTransfers
             {
                 DinPixieShowResult result = await Client.UploadAsync(image, transfer.CooperativeMode, ct)
                     .ConfigureAwait(false);
-                return new DinPixieShowTransferResult(result, ReadResult: null);
+                return new DinPixieShowTransferResult(result, null);
             }
         );
     }
@@ -104,7 +104,7 @@ public sealed class DinPixieShowTransfers
                 if (read.Outcome == DinPixieShowReadOutcome.Found)
                     await store(read.Image!, ct).ConfigureAwait(false);
 
-                return new DinPixieShowTransferResult(Result: null, read);
+                return new DinPixieShowTransferResult(null, read);
             }
         );
     }
@@ -150,7 +150,7 @@ public sealed class DinPixieShowTransfers
             {
                 DinPixieShowResult result = await Client.EraseAsync(transfer.CooperativeMode, ct)
                     .ConfigureAwait(false);
-                return new DinPixieShowTransferResult(result, ReadResult: null);
+                return new DinPixieShowTransferResult(result, null);
             }
         );
     }
