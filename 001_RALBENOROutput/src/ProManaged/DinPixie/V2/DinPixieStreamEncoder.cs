@@ -71,7 +71,7 @@ public static class DinPixieStreamEncoder
         // Only the last universe in an output's list gets the end flag. An output with no
         // universes produces no frame at all.
         bool isLastChunkOfOutput = (ui == output.Universes.Count - 1);
-        payload[V2.FlagsAndAddr.UNIVERSE_COUNT] = (byte)(isLastChunkOfOutput ? 1 : 0);
+        payload[SeqOffset + sizeof(ushort)] = (byte)(isLastChunkOfOutput ? 1 : 0);
         universe.Slots.Span.CopyTo(payload.Slice(HeaderLength));
         DinPixieFrameCodec.Seal(wire);
         frames[k] = wire;
