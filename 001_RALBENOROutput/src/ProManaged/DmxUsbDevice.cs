@@ -394,6 +394,7 @@ namespace RALBENOR.Output.ProManaged
                 Config.CanBeEnabledByUser = true;
                 // Restores the enabled state saved when the first listener was added.
                 Config.IsEnabled = _wasDisabled;
+                _wasDisabled = false;
             }
         }
 
