@@ -172,7 +172,7 @@ namespace RALBENOR.Output.ProManaged
             // Ports are re-enabled whether or not the read succeeded, so a failed or cancelled
             // read never leaves both outputs switched off. The captured exception is rethrown only
             // after that, keeping its original stack trace.
-            await EnablePortsAsync(null, cancellationToken).ConfigureAwait(AppConstraints.NotOnMainThread);
+            await EnablePortsAsync(null, CancellationToken.None).ConfigureAwait(AppConstraints.NotOnMainThread);
             if(exception is not null) ExceptionDispatchInfo.Capture(exception).Throw();
 
             return showData;
