@@ -21,7 +21,7 @@ public sealed class DinPixieHeaderControlByteSerializer : IHeaderControlByteSeri
         var relayActive = RALBENOR.Utils.Utils.GetBit(controlByte, Invalid);
         var outputPortNumber = (byte) (controlByte >> 1);
 
-        outputPortNumber = (byte)(outputPortNumber & Invalid);
+        outputPortNumber = (byte)(outputPortNumber & 0b111);
 
         // A zero port with the relay bit set reads back as 1, so Serialize's mapping of both 0 and
         // 1 to zero can be undone.
@@ -31,7 +31,11 @@ public sealed class DinPixieHeaderControlByteSerializer : IHeaderControlByteSeri
         }
         else if (outputPortNumber == Dmx)
         {
-            outputPortNumber = Invalid;
+            outputPortNumber = 3;
+        }
+        else if (outputPortNumber == 4)
+        {
+            outputPortNumber = 2;
         }
 
         // Works on a clone, so the caller's parameters object is left unchanged.
