@@ -154,9 +154,9 @@ public sealed class PixieDriverFrameSerializer(ICrcCalculator? crcCalculator = n
         var time = (uint)frameTime.TotalMilliseconds;
 
         // The universe count is stored minus one in the upper bits and the time in the low 16
-        // bits; a time above 65535 ms spills into the count bits. For 2 universes at 500 ms the
+        // bits; only the low 16 bits of the time are kept. For 2 universes at 500 ms the
         // value is 0x000101F4, written in machine byte order.
-        return BitConverter.GetBytes((universesCount - 1) << 16 | time);
+        return BitConverter.GetBytes((universesCount - 1) << 16 | (time & 0xFFFF));
     }
 
     public (TimeSpan FrameTime, uint UniversesCount) DeserializeFrameHeader(byte[] data)
