@@ -960,14 +960,15 @@ namespace RALBENOR.Output
 
                 // From here on, the remaining pages are driven by FirmwareInProgressDelegate, not
                 // by this method.
-                this.IncrementPageIndex();
             }
             catch (Exception e)
             {
                 // The handlers may already be attached at this point. If so, raising the event
                 // also runs FirmwareFailureDelegate, which closes the stream and releases the
-                // lock. The exception is then rethrown to the caller.
+                // lock. Otherwise the lock is released here. The exception is then rethrown to
+                // the caller.
                 this.InvokeFirmwareUpdateFailed(e);
+                this.ReleaseDeviceLock();
                 throw;
             }
         }
@@ -1015,9 +1016,6 @@ namespace RALBENOR.Output
                 // and CancellationToken.None is used. Any exception is routed to
                 // FirmwareUpdateFailed instead of escaping.
                 await this.SendFirmwarePageAsync(pageData, this._deviceLocker, CancellationToken.None).ConfigureAwait(false);
-                // The index is incremented only after the send, so the page number carried in each
-                // request matches the page just read.
-                this.IncrementPageIndex();
             }
             catch (Exception exception)
             {
@@ -1187,6 +1185,9 @@ namespace RALBENOR.Output
             var flashCode = this._firmwareUpdatePass == 1;
 
             var offset = RalbenorDeviceUtils.CreateLoadFirmwarePageRequest(pageData, this._firmwarePageIndex, flashCode, builder);
+            // The index advances once the request is built and before it is sent, so a reply
+            // to this page always sees the next page number.
+            this.IncrementPageIndex();
 
             return this.SendFlatBufferMessageAsync(DeviceApi.RequestBody.LoadFirmwareRequest, offset.Value, builder, deviceLocker, cancellationToken);
         }
@@ -1404,15 +1405,35 @@ namespace RALBENOR.Output
                 // Bytes collect across reads until at least one complete frame can be parsed. A
                 // partial frame is kept for the next call.
                 var res = this.FindMessagesDeserializeAndProcessThem(this._dataBuffer.ToArray());
-                // When any message is handled, the whole buffer is cleared, including any bytes
-                // after the last complete frame.
+                // When any message is handled, the bytes of the complete frames are removed and
+                // any bytes after the last complete frame are kept.
                 if (res > 0)
-                    this._dataBuffer.Clear();
+                    this._dataBuffer.RemoveRange(0, this.GetConsumedByteCount(this._dataBuffer.ToArray()));
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                //ignored
+                Log.Error(e, $"Error on {nameof(OnDataReceived)}");
+                this._dataBuffer.Clear();
             }
+        }
+
+        /// <summary>
+        /// The GetConsumedByteCount
+        /// </summary>
+        /// <param name="data">The data<see cref="byte[]"/></param>
+        /// <returns>The <see cref="int"/></returns>
+        private int GetConsumedByteCount(byte[] data)
+        {
+            var consumed = 0;
+            while (consumed < data.Length)
+            {
+                var curMsg = this.GetCompletedMessage(data[consumed..], RalbenorDeviceUtils.START_AND_END_FRAME_BYTES.Item1,
+                    RalbenorDeviceUtils.START_AND_END_FRAME_BYTES.Item2, out var bytesConsumed);
+                if (curMsg is null || !curMsg.Any())
+                    break;
+                consumed += bytesConsumed + 1;
+            }
+            return Math.Min(consumed, data.Length);
         }
 
         /// <summary>

@@ -668,7 +668,6 @@ namespace RALBENOR.Output.OutputDevices
 
                     // Kick off the file transfer
                     await SendFirmwarePageAsync(pageData, _deviceLocker, cancellationToken).ConfigureAwait(false);
-                    IncrementPageIndex();
                 }
             }
             catch (Exception ex)
@@ -714,7 +713,6 @@ namespace RALBENOR.Output.OutputDevices
                 // Cancellation is not honoured here because the token from UpdateFirmwareAsync is
                 // not available in this handler.
                 await SendFirmwarePageAsync(pageData, _deviceLocker, CancellationToken.None).ConfigureAwait(false);
-                IncrementPageIndex();
             }
             catch (Exception e)
             {
@@ -869,6 +867,9 @@ namespace RALBENOR.Output.OutputDevices
                 _firmwarePageIndex,
                 secondPass,
                 fbb);
+            // The index advances before the send, so a reply to this page always sees the next
+            // page number.
+            IncrementPageIndex();
 
             return SendFlatBufferMessageAsync(RequestBody.LoadFirmwareRequest, loadFirmwareRequest.Value, fbb, deviceLocker, cancellationToken);
         }
