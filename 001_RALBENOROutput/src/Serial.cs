@@ -131,11 +131,12 @@ namespace RALBENOR.Output
 
             lock ( _openLock )
             {
-                // A port that is already closed is only disposed and left in the field. The next
-                // Connect then finds it non-null and reuses the disposed object.
+                // A port that is already closed is disposed and cleared from the field, so the
+                // next Connect builds a new one.
                 if ( _port == null || _port.IsOpen == false )
                 {
                     _port?.Dispose();
+                    _port = null;
                     return;
                 }
 
