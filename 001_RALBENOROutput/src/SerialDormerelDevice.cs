@@ -322,6 +322,7 @@ namespace RALBENOR.Output
             }
             finally
             {
+                _port.DataReceived -= OnSentDataReceived;
                 _waitingForReplay = false;
                 if ( deviceLocker == null )
                 {
