@@ -170,10 +170,10 @@ namespace RALBENOR.Output
 
         private void SendThroughPortLegacy(byte[] data, byte label, IOutputDeviceLocker deviceLocker = null)
         {
-            // Every packet goes through this throttle, probe requests included, so a request sent
-            // within 33 ms of the previous packet is silently dropped.
+            // Only data frames go through this throttle, so a data frame sent within 33 ms of the
+            // previous packet is silently dropped; probe requests are always sent.
             var currentTicks = Environment.TickCount64;
-            if (currentTicks - _lastFrameTime < s_requiredSendTime)
+            if (label == 0x06/*Send Data*/ && currentTicks - _lastFrameTime < s_requiredSendTime)
             {
                 return; // not enough time to send new frame
             }
