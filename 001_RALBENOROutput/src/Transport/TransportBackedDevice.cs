@@ -83,6 +83,11 @@ namespace RALBENOR.Output.Transport
         {
             ObjectDisposedException.ThrowIf(this._disposed, this);
 
+            if (this._readLoop is { IsCompleted: false })
+            {
+                return;
+            }
+
             // The loop stops when either the caller's token or the device's own source is
             // cancelled, so DisposeAsync can end it without the caller's token.
             CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(
@@ -91,8 +96,8 @@ namespace RALBENOR.Output.Transport
 
             CancellationToken token = linked.Token;
 
-            // Each call starts a new loop and overwrites the stored task; only the last one is
-            // awaited on dispose.
+            // A new loop starts only when no earlier loop is still running, so the stored task is
+            // the one awaited on dispose.
             this._readLoop = Task.Run(() => this.ReadLoop(token));
 
             await ValueTask.CompletedTask.ConfigureAwait(false);
