@@ -102,6 +102,10 @@ internal static class Native
     public static extern bool CFNumberGetValue(
         nint number, int theType, out short theValue);
 
+    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    public static extern bool CFNumberGetValue(
+        nint number, int theType, out int theValue);
+
     // -- kIOMainPortDefault --
 
     public static nint GetIOMainPort()
@@ -168,9 +172,9 @@ internal static class Native
             if (val == 0) return 0;
             try
             {
-                // The value is read as signed 16-bit and cast to ushort, so IDs above 0x7FFF keep
+                // The value is read as signed 32-bit and cast to ushort, so IDs above 0x7FFF keep
                 // their bit pattern. A missing property or failed read gives 0.
-                if (CFNumberGetValue(val, 2, out short v)) // kCFNumberSInt16Type
+                if (CFNumberGetValue(val, 3, out int v)) // kCFNumberSInt32Type
                     return (ushort)v;
                 return 0;
             }
