@@ -52,7 +52,7 @@ public sealed class MacOsUsbDeviceWatcher : IUsbDeviceWatcher
         // touches the notification iterators owned by the run-loop thread.
         _replay.Replay(static (appendSnapshot) =>
         {
-            var matching = MacNativeMethods.IOServiceMatching(MacNativeMethods.kIOUSBDeviceClassName);
+            var matching = MacNativeMethods.IOServiceMatching(MacNativeMethods.kIOUSBHostDeviceClassName);
             if (matching == IntPtr.Zero)
                 return;
             uint iter;
