@@ -70,7 +70,7 @@ public sealed class UsbWatcherBridge : IDisposable
             Subdevices: [],
             SerialNumber: evt.SerialNumber,
             RalbenorInputId: "",
-            IsRalbenorInput: deviceType != Data.DeviceType.RALBENOR_INPUT,
+            IsRalbenorInput: deviceType == Data.DeviceType.RALBENOR_INPUT,
             ManufacturerName: "",
             DevicePath: evt.DevicePath);
 
