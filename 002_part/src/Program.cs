@@ -44,6 +44,7 @@ internal class Program
         {
             var name = Path.GetFileName(file);
             var destFile = Path.Combine(target, name);
+            if (Directory.Exists(destFile)) Directory.Delete(destFile, recursive: true);
             File.Copy(file, destFile, overwrite: true);
         }
 
@@ -52,6 +53,7 @@ internal class Program
         {
             var name = Path.GetFileName(dir);
             var targetDir = Path.Combine(target, name);
+            if (File.Exists(targetDir)) File.Delete(targetDir);
             // Recursion mirrors each subfolder before deletion runs at this level.
             SyncDirectory(dir, targetDir);
         }
@@ -67,8 +69,8 @@ internal class Program
         }
 
         // Removal runs after copying, so every name checked here already came from the source. A
-        // name that is a file in one tree and a folder in the other is removed here and never
-        // re-created.
+        // name that is a file in one tree and a folder in the other was already cleared before
+        // copying.
         foreach (var dir in Directory.EnumerateDirectories(target))
         {
             var name = Path.GetFileName(dir);
