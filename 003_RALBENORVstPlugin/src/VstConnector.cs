@@ -160,6 +160,11 @@ public sealed class VstConnector : IVstConnector, IDisposable, IVstMessageSource
                 // Only a DAW-sourced value marks the fader automated; a later plugin or app value
                 // clears the flag. _automatedIn tags the flags with this program so another
                 // program's flags are dropped before use.
+                if (_automatedIn != prog.Id)
+                {
+                    Array.Clear(_automated);
+                    Array.Clear(_storedKnown);
+                }
                 _automated[id] = src == RalbenorVstIpc.SourceTag.Daw;
                 _automatedIn = prog.Id;
             }
