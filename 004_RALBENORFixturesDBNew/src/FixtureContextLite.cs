@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
@@ -51,12 +52,31 @@ namespace RALBENOR.Fixtures.DBNew
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex, "Can not create DB command");
+                _ralbenorDbConnection.Dispose();
                 throw;
             }
             Serilog.Log.Debug($"Db open");
             optionsBuilder.UseSqlite(_ralbenorDbConnection);
         }
         
+        /// <summary>
+        /// Disposes the context and the connection it opened.
+        /// </summary>
+        public override void Dispose()
+        {
+            base.Dispose();
+            _ralbenorDbConnection?.Dispose();
+        }
+
+        /// <summary>
+        /// Asynchronously disposes the context and the connection it opened.
+        /// </summary>
+        public override async ValueTask DisposeAsync()
+        {
+            await base.DisposeAsync();
+            _ralbenorDbConnection?.Dispose();
+        }
+
         private void SetDbEncryption(SqliteCommand command)
         {
             // SQLCipher key
