@@ -55,9 +55,9 @@ public unsafe class MidiService(
     /// </summary>
     private void MidiEventReceivedCallback(double timing, byte* messageNative, long length, IntPtr userData)
     {
-        // An empty message is treated as a clock tick and only feeds tempo tracking; nothing is
-        // converted or logged for it.
-        if (length == 0)
+        // A one-byte MIDI clock message is treated as a clock tick and only feeds tempo tracking;
+        // nothing is converted or logged for it.
+        if (length == 1 && messageNative[0] == MidiEvent.MidiClock)
         {
             CalculateClock();
             return;

@@ -342,7 +342,7 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
 
         // These event types drive the clock calculation and return early, so they never reach the
         // channel and program checks below.
-        if (midiEvent.Type is MidiEventType.SongPositionPointerMessage or MidiEventType.Start)
+        if (midiEvent.Type is MidiEventType.Clock or MidiEventType.SongPositionPointerMessage or MidiEventType.Start)
         {
             CalculateClock();
             return;
