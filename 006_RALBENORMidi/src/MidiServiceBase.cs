@@ -309,7 +309,8 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
             _stampBuffer.PushBack(elapsed);
 
             // Calculate BPM using rolling average of clock timings
-            _tempoBuffer.PushBack(Math.Round(60000.0 / _stampBuffer.Average()));
+            // Each sampled interval spans nine clock pulses; a quarter note spans 24.
+            _tempoBuffer.PushBack(Math.Round(60000.0 * 9 / (24 * _stampBuffer.Average())));
             double averageBpm = _tempoBuffer.Average();
 
             // The record is copied with new values; the tempo calculator always receives a ppq of
