@@ -73,23 +73,23 @@ public static class OscillatorMath
         OscillatorFunc func)
     {
         var fn              = OscillatorWaveforms.Get(func);
-        // A base within 0.5 of 0 or of 128 counts as being on a boundary. It is moved to 127 so
+        // A base within 0.5 of 0 or of 255 counts as being on a boundary. It is moved to 127 so
         // that the wave has room to swing.
-        bool   atBoundary   = Math.Abs(baseValue) < 0.5 || Math.Abs(baseValue - 128) < 0.5;
+        bool   atBoundary   = Math.Abs(baseValue) < 0.5 || Math.Abs(baseValue - 255) < 0.5;
         double effectiveBase = atBoundary ? 127.0 : baseValue;
         double maxAmp        = atBoundary ? 127.0
-                             : baseValue <= 127.0 ? baseValue : 128.0 - baseValue;
+                             : baseValue <= 127.0 ? baseValue : 255.0 - baseValue;
         double effectiveAmp = Math.Min(maxAmp, amount);
 
         // Both raw values are computed on every call. The waveform is evaluated twice, once for
         // each.
-        double rawInverted = 128.0 - effectiveBase + effectiveAmp * fn(phase, shapeNormalized);
+        double rawInverted = 255.0 - effectiveBase + effectiveAmp * fn(phase, shapeNormalized);
         double raw         = effectiveBase        + effectiveAmp * fn(phase, shapeNormalized);
         double v           = inverted ? rawInverted : raw;
         // Skip the NaN check and the cast would turn NaN into a real byte value.
         if (double.IsNaN(v)) return null;
-        // Values are truncated toward zero before the cast. The 0..128 clamp keeps them within
+        // Values are truncated toward zero before the cast. The 0..255 clamp keeps them within
         // byte range.
-        return (byte)Math.Clamp(v, 0.0, 128.0);
+        return (byte)Math.Clamp(v, 0.0, 255.0);
     }
 }
