@@ -842,6 +842,7 @@ public sealed class MergeService : IMergeService, IDisposable
 
     private void ProcessingLoop()
     {
+        CancellationToken token = _cts!.Token;
         _logger.LogDebug("Processing thread started");
         using IDisposable proAudio = BeginProAudioCritical();
         using IFrameTimer timer = FrameTimer.Create();
@@ -849,7 +850,7 @@ public sealed class MergeService : IMergeService, IDisposable
 
         // Frames keep running in every state, Stopped included, until cancellation, so the
         // transition guard is still evaluated.
-        while (!_cts!.Token.IsCancellationRequested)
+        while (!token.IsCancellationRequested)
         {
             timer.BeginFrame();
             var metrics = _metricsCollector;
