@@ -350,18 +350,24 @@ public sealed class UnifiedMergeEngine : IMergeEngine, IDisposable
             return;
         }
 
+        // A lower priority than the one already stored never changes the channel.
+        if (priority < _priorityBuffer[index])
+        {
+            return;
+        }
+
         // Clears a takeover value so the blend starts from zero instead of combining with it.
         if (_priorityBuffer[index] == ForceTakeoverPriority)
         {
             buffer[index] = 0;
         }
 
-        // Blending does not compare priorities, so a lower priority arriving later still
-        // overwrites LTP channels and lowers the stored priority.
+        // Lower priorities returned above, so only equal or higher priorities reach the blend.
         Blend(index, value, blendMode);
         _priorityBuffer[index] = priority;
         _sourceBuffer[index] = source;
         _sourceInstanceBuffer[index] = sourceInstance;
+        _blendModeBuffer[index] = blendMode;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -410,9 +416,8 @@ public sealed class UnifiedMergeEngine : IMergeEngine, IDisposable
         // Apply AVERAGE blend mode post-processing
         for (var i = 0; i < totalBytes; i++)
         {
-            // With a single contribution the channel keeps whatever value the buffer held, not the
-            // sum.
-            if (_blendModeBuffer[i] == BlendMode.Average && _channelContributionCount[i] > 1)
+            // Any channel with at least one contribution takes the average of its sum.
+            if (_blendModeBuffer[i] == BlendMode.Average && _channelContributionCount[i] > 0)
             {
                 // Integer division truncates: values 10 and 15 give 12.
                 buffer[i] = (byte)(_channelValueSum[i] / _channelContributionCount[i]);
