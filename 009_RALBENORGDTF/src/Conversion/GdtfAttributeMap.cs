@@ -224,10 +224,12 @@ internal static class GdtfAttributeMap
     {
         // ── Strobe ──
         if (suffix.Contains("StrobeRandomPulse", StringComparison.Ordinal)) return ChannelFunctionCategory.StrobeRandomPulse;
+        if (suffix.Contains("StrobeRandom", StringComparison.Ordinal) && channelType == ChannelType.Iris)
+            return ChannelFunctionCategory.IrisEffectsFrequencyRandom;
         if (suffix.Contains("StrobeRandom", StringComparison.Ordinal)) return ChannelFunctionCategory.StrobeRandom;
         if (suffix.Contains("StrobePulse", StringComparison.Ordinal)) return ChannelFunctionCategory.StrobePulse;
-        // Any suffix containing "Strobe" returns here, so the Iris StrobeRandom rule further down
-        // can never fire.
+        // Any suffix containing "Strobe" returns here, so the Iris StrobeRandom case is resolved
+        // above, before the generic strobe rules.
         if (suffix.Contains("Strobe", StringComparison.Ordinal)) return ChannelFunctionCategory.StrobeSlowToFast;
 
         // ── Wheel types (ChannelType determines which wheel sub-group) ──
