@@ -246,9 +246,10 @@ public static class GdtfToRalbenorConverter
                 category = ChannelFunctionCategory.AmbienceSize;
             }
 
-            // A gobo-rotation function whose name mentions "Rotation" is reclassified as prism
-            // rotation.
+            // A gobo-rotation function on a prism channel whose name mentions "Rotation" is
+            // reclassified as prism rotation.
             if (category == ChannelFunctionCategory.GoboWheelRotation
+                && channelType is ChannelType.Prism or ChannelType.PrismRot
                 && cf.Name.Contains("Rotation", StringComparison.OrdinalIgnoreCase))
             {
                 category = ChannelFunctionCategory.PrismWheelRotation;
