@@ -34,19 +34,23 @@ public sealed record LogicalChannel
     {
         // Functions are checked in list order and the first match wins, so order decides which
         // function is active.
+        ChannelFunction? defaultFunc = null;
         foreach (var func in ChannelFunctions)
         {
-            // A function without a mode dependency returns at once, so no mode-dependent function
-            // after it is ever checked.
+            // A function without a mode dependency is kept as the default, and mode-dependent
+            // functions after it are still checked.
             if (!func.HasModeDependency)
-                return func; // default function
+            {
+                defaultFunc ??= func; // default function
+                continue;
+            }
 
             // Both the master name and the value range must match; a function on another master is
             // skipped.
             if (func.ModeMaster == masterChannel && func.IsActiveForMasterValue(masterDmxValue))
                 return func;
         }
-        // With no match, the first function is the fallback; null comes only from an empty list.
-        return ChannelFunctions.Count > 0 ? ChannelFunctions[0] : null;
+        // With no match, the default function or else the first function is the fallback; null comes only from an empty list.
+        return defaultFunc ?? (ChannelFunctions.Count > 0 ? ChannelFunctions[0] : null);
     }
 }
