@@ -524,9 +524,11 @@ public static class GdtfParser
         if (string.IsNullOrWhiteSpace(value))
             return null;
 
-        // Date strings that DateOnly cannot parse in invariant culture become null rather than an
-        // error.
-        return DateOnly.TryParse(value, CultureInfo.InvariantCulture, out var result) ? result : null;
+        // Date strings that cannot be parsed in invariant culture become null rather than an
+        // error. A time part is accepted and only the date as written is kept.
+        return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var result)
+            ? DateOnly.FromDateTime(result.DateTime)
+            : null;
     }
 
     /// <summary>
