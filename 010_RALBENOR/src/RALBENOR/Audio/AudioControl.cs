@@ -325,13 +325,13 @@ public class AudioControl : ReactiveObject, IAudioLevelSource, IDisposable
 
     private void WireLevelsSubscription(NativeAudioEngine engine)
     {
-        // The 16 ms throttle caps UI updates at roughly 60 per second; only the latest tuple in
-        // each quiet window is applied.
+        // The 16 ms sample caps UI updates at roughly 60 per second; only the latest tuple in
+        // each 16 ms period is applied.
         _nativeAudioSub = engine
             .WhenAnyValue(
                 x => x.AudioSub, x => x.AudioLow, x => x.AudioMid, x => x.AudioHi,
                 (s, l, m, h) => (Sub: s, Low: l, Mid: m, Hi: h))
-            .Throttle(TimeSpan.FromMilliseconds(16))
+            .Sample(TimeSpan.FromMilliseconds(16))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(levels =>
             {
