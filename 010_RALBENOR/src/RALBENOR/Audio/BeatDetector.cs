@@ -534,7 +534,7 @@ public sealed partial class BeatDetector : IBeatDetectorOutput
     /// <summary>
     /// 3.1 ONSET PEAK EXTRACTION (Bello et al. 2005)
     /// Detects binary onsets per band using adaptive threshold on spectral flux:
-    /// threshold(n) = median(flux[n-3..n+3]) + multiplier × mean(flux[n-3..n+3])
+    /// threshold(n) = median(flux[n-6..n]) + multiplier × mean(flux[n-6..n])
     /// Also populates _onsetHistory for BTrack phase accumulator.
     /// </summary>
     private void DetectOnsets(int hPos)
@@ -542,7 +542,7 @@ public sealed partial class BeatDetector : IBeatDetectorOutput
         // _frameCount is incremented only after this call, so +1 counts the current frame.
         int validFrames = (int)Math.Min(_frameCount + 1, HistorySize);
         int windowSize = OnsetWindowHalf * 2 + 1;
-        Span<double> window = stackalloc double[windowSize]; // Bello: n-3..n+3
+        Span<double> window = stackalloc double[windowSize]; // causal: n-6..n
         for (int b = 0; b < BandCount; b++)
         {
             double currentFlux = _fluxHistory[b, hPos];
@@ -553,12 +553,12 @@ public sealed partial class BeatDetector : IBeatDetectorOutput
                 continue;
             }
 
-            // Collect window around current position with circular wrap
-            for (int i = -OnsetWindowHalf; i <= OnsetWindowHalf; i++)
+            // Collect window ending at current position with circular wrap
+            for (int i = -2 * OnsetWindowHalf; i <= 0; i++)
             {
                 // The double modulo keeps negative offsets inside [0, HistorySize).
                 int idx = ((hPos + i) % HistorySize + HistorySize) % HistorySize;
-                window[i + OnsetWindowHalf] = _fluxHistory[b, idx];
+                window[i + 2 * OnsetWindowHalf] = _fluxHistory[b, idx];
             }
 
             // Adaptive threshold = median + multiplier × mean
