@@ -92,7 +92,7 @@ internal sealed class FolderTransaction
                     undo.Push(() => File.Move(target + OldSuffix, target, true));
                 }
                 File.Move(source, target);
-                undo.Push(() => File.Delete(target));
+                undo.Push(() => File.Move(target, source));
             }
 
             if (backupPath is not null)
