@@ -472,7 +472,12 @@ public sealed class FreezeWatchdog : IDisposable
 	/// </summary>
 	public void Dispose()
 	{
-		_isRunning = false;
+		lock (_lock)
+		{
+			if (!_isRunning) return;
+			_isRunning = false;
+			if (_instance == this) _instance = null;
+		}
 		// Cancel plus clearing _isRunning ends the loop after its current sleep, at most one
 		// CheckIntervalMs later.
 		_cts!.Cancel();
