@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.ComponentModel;
 
 namespace RALBENOR.Utils;
 
@@ -30,6 +31,9 @@ public sealed class BulkObservableCollection<T> : ObservableCollection<T>
             // Reset below is then skipped and the list may be partly filled.
             _suppressCollectionChanged = false;
         }
+
+        OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
+        OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
 
         // 1x بازسازی
         OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
