@@ -236,7 +236,7 @@ public static class ChannelFunctionCategorizer
             return ChannelFunctionCategory.Discrete;
         }
 
-        string nominal = GetGoboName(lower);
+        string nominal = lower.Contains("open") ? string.Empty : GetGoboName(lower);
         if (!string.IsNullOrEmpty(nominal))
         {
             if (seenGoboNames != null)
