@@ -76,6 +76,7 @@ public static class ReactiveExtensions
     {
         int gate = 0;                     // 0 = free, 1 = busy
         object sync = new();               // protects observer.OnNext from races with OnCompleted
+        bool completed = false;
 
         return source.Subscribe(
             async item =>
@@ -97,11 +98,15 @@ public static class ReactiveExtensions
                 finally
                 {
                     // Frees the gate even after an error, so a later item can start new work.
-                    Interlocked.Exchange(ref gate, 0);
+                    lock (sync)
+                    {
+                        Interlocked.Exchange(ref gate, 0);
+                        if (completed) observer.OnCompleted();
+                    }
                 }
             },
             ex => { lock (sync) observer.OnError(ex); },
-            () => { lock (sync) observer.OnCompleted(); });
+            () => { lock (sync) { completed = true; if (Volatile.Read(ref gate) == 0) observer.OnCompleted(); } });
     });
 
     /// <summary>
@@ -117,6 +122,7 @@ public static class ReactiveExtensions
             bool busy = false;
             bool hasPending = false;
             TSource pending = default!;
+            bool completed = false;
 
             // Runs pending items one after another until none is left. Only the caller that set
             // busy to true runs it.
@@ -129,7 +135,7 @@ public static class ReactiveExtensions
                     {
                         // busy is cleared inside the same lock that checks hasPending, so an item
                         // arriving now either is seen here or starts a new drain.
-                        if (!hasPending) { busy = false; return; }   // queue empty → go idle
+                        if (!hasPending) { busy = false; if (completed) observer.OnCompleted(); return; }   // queue empty → go idle
                         item = pending;
                         hasPending = false;                          // consumed
                     }
@@ -162,6 +168,6 @@ public static class ReactiveExtensions
                 await Drain().ConfigureAwait(false);   // we're the worker: drain loop
             },
             ex => { lock (sync) observer.OnError(ex); },
-            () => { lock (sync) observer.OnCompleted(); });
+            () => { lock (sync) { completed = true; if (!busy) observer.OnCompleted(); } });
         });
 }
