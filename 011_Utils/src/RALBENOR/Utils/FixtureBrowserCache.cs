@@ -152,8 +152,9 @@ public sealed class FixtureBrowserCache : IFixtureBrowserCache
         if (string.IsNullOrWhiteSpace(manufacturer) || string.IsNullOrWhiteSpace(fixtureName) || channelCount <= 0)
             return null;
         // This synchronous path blocks on the same semaphore as the async load, so the library is
-        // still loaded at most once. Once a load has faulted it returns null without retrying and
-        // without asking the recovery service.
+        // still loaded at most once. Once a load has faulted it returns null without retrying; it
+        // never asks the recovery service, so with one wired its own failures leave that to the
+        // async path.
         if (!_loaded && !TryEnsureLoadedForLookup())
             return null;
 
@@ -366,7 +367,8 @@ public sealed class FixtureBrowserCache : IFixtureBrowserCache
         }
         catch (Exception ex)
         {
-            _faulted = true;
+            // With a recovery service wired, the flag is left for the async path, which asks it.
+            _faulted = _recovery is null;
             Log.Error(ex, "FixtureBrowserCache: the fixture library could not be loaded for a lookup");
             return false;
         }
