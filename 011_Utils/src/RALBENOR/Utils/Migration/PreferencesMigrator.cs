@@ -2,6 +2,7 @@ namespace RALBENOR.Utils.Migration;
 
 using RALBENOR.Data;
 using Serilog;
+using System.Globalization;
 
 /// <summary>
 /// One-time migration from the legacy XML preference files
@@ -201,12 +202,12 @@ public static class PreferencesMigrator
                     // Non-positive sizes are ignored so a collapsed window is not restored;
                     // positions below accept any int, including negatives from monitors left of or
                     // above the primary one.
-                    if (double.TryParse((string?)root.Element("Width"), out var w) && w > 0)
+                    if (double.TryParse((string?)root.Element("Width"), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var w) && w > 0)
                     {
                         prefs.WindowWidth = w;
                     }
 
-                    if (double.TryParse((string?)root.Element("Height"), out var h) && h > 0)
+                    if (double.TryParse((string?)root.Element("Height"), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var h) && h > 0)
                     {
                         prefs.WindowHeight = h;
                     }
@@ -579,9 +580,8 @@ public static class PreferencesMigrator
     private static double? ParseAttrDouble(System.Xml.Linq.XElement el, string name)
     {
         var str = GetAttr(el, name);
-        // Uses the current culture, so a "1.5" may fail or read differently under a comma-decimal
-        // locale and then keep the default.
-        if (str is null || !double.TryParse(str, out var val))
+        // Uses the invariant culture, matching how the legacy XML stored decimal values.
+        if (str is null || !double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val))
         {
             return null;
         }
