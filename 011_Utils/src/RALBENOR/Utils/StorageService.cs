@@ -2068,6 +2068,8 @@ namespace RALBENOR.Utils
             // The picked file keeps its name; the .ralbenor extension is appended only
             // when it is missing.
             var keepFile = path.EndsWith(".ralbenor") ? path : path + ".ralbenor";
+            if (File.Exists(keepFile))
+                File.Delete(keepFile);
             // The archive is built from the temp root, not the Show copy, so every entry sits
             // under the Show's folder name.
             System.IO.Compression.ZipFile.CreateFromDirectory(tempDir, keepFile);
