@@ -61,6 +61,12 @@ namespace RALBENOR.Avalonia
                 return;
 
             var theme = app.ActualThemeVariant;
+            if (app.TryFindResource("Text.Primary.Brush", theme, out var textBrush)
+                && textBrush is SolidColorBrush textSolidBrush)
+            {
+                TextPrimaryBrush = textSolidBrush;
+            }
+
             if (app.TryFindResource("MidiSelectedBrush", theme, out var brush)
                 && brush is SolidColorBrush solidBrush)
             {
