@@ -73,6 +73,10 @@ public sealed class FixturePresenter : ReactiveObject, IWeight, ISelectionDispla
         IsLedMapped = record.IsLedMapped;
         IsFavourite = record.IsFavourite;
         FixtureSize = $"{record.ChannelCount} Ch";
+        DeleteFixtureCommand = ReactiveCommand.Create<Guid>((guid) => { OnDelete?.Invoke(guid); });
+        RenameFixtureCommand = ReactiveCommand.Create<Guid>((guid) => { OnRename?.Invoke(guid); });
+        MapFixtureCommand = ReactiveCommand.Create<Guid>((guid) => { OnBindToVst?.Invoke(guid); });
+        SelectionCommand = ReactiveCommand.Create<FixtureClick>((click) => { OnSelect?.Invoke(click); });
 
         // Universes are one-based and each holds 512 channels: universe 2, start channel 5 gives
         // flat address 517, and 8 channels span 517 to 524. A result of 0 or below leaves the
@@ -311,8 +315,8 @@ public sealed class FixturePresenter : ReactiveObject, IWeight, ISelectionDispla
                 Dispatcher?.Dispatch(new EnsureFaderStates(newFaders));
             }
         }
-        // The commands are built once, on the first materialisation that reaches this point, and
-        // survive InvalidateFaders; they only forward to the events, which may have no handlers.
+        // The commands are built in the constructor, and rebuilt here only if they were cleared;
+        // they survive InvalidateFaders and only forward to the events, which may have no handlers.
         if (DeleteFixtureCommand == null)
         {
             DeleteFixtureCommand = ReactiveCommand.Create<Guid>((guid) => { OnDelete?.Invoke(guid); });
