@@ -218,16 +218,9 @@ public sealed partial class ProgramViewModel : ReactiveObject, IProgramViewModel
             return;
         }
 
-        var activeBank = ConfigStore.Current.ActiveBank;
-        if (activeBank is null)
-        {
-            return;
-        }
-
-        // Matches by Name within the active bank rather than by _programId, so a program in
-        // another bank or a duplicate name in the same bank resolves to the first match, or to
-        // none.
-        var programState = activeBank.Programs.FirstOrDefault(p => p.Name == Name);
+        // Matches by _programId across the whole state, the same lookup the store follower uses,
+        // so the bank and name of the program do not affect which node is read.
+        var programState = ShowSelectors.GetProgramById(ConfigStore.Current, _programId);
         if (programState is null)
         {
             return;
