@@ -27,8 +27,8 @@ public class RalbenorTrack : Track
     protected override Size ArrangeOverride ( Size finalSize )
     {
         var thumb = Thumb;
-        var increaseButton = IncreaseButton;
-        var decreaseButton = DecreaseButton;
+        var increaseButton = IsInverted ? DecreaseButton : IncreaseButton;
+        var decreaseButton = IsInverted ? IncreaseButton : DecreaseButton;
 
         var trackRange = Maximum - Minimum;
         // Distance of the thumb from the start in value units, measured from Maximum when
