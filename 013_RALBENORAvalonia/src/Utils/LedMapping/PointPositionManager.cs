@@ -219,12 +219,14 @@ public sealed class PointPositionManager : IPointPositionManager
         // Calculate the rotated corners
         var rotatedTopLeft = GetNewPosition(topLeft, center, -angleInDegrees, aspectRatio);
         var rotatedBottomRight = GetNewPosition(bottomRight, center, -angleInDegrees, aspectRatio);
+        var rotatedTopRight = GetNewPosition(ToPointRelativePosition(rect.TopRight), center, -angleInDegrees, aspectRatio);
+        var rotatedBottomLeft = GetNewPosition(ToPointRelativePosition(rect.BottomLeft), center, -angleInDegrees, aspectRatio);
 
         // Calculate the new rectangle
-        var x = System.Math.Min(rotatedTopLeft.Horizontal, rotatedBottomRight.Horizontal);
-        var y = System.Math.Min(rotatedTopLeft.Vertical, rotatedBottomRight.Vertical);
-        var width = System.Math.Abs(rotatedBottomRight.Horizontal - rotatedTopLeft.Horizontal);
-        var height = System.Math.Abs(rotatedBottomRight.Vertical - rotatedTopLeft.Vertical);
+        var x = System.Math.Min(System.Math.Min(rotatedTopLeft.Horizontal, rotatedBottomRight.Horizontal), System.Math.Min(rotatedTopRight.Horizontal, rotatedBottomLeft.Horizontal));
+        var y = System.Math.Min(System.Math.Min(rotatedTopLeft.Vertical, rotatedBottomRight.Vertical), System.Math.Min(rotatedTopRight.Vertical, rotatedBottomLeft.Vertical));
+        var width = System.Math.Max(System.Math.Max(rotatedTopLeft.Horizontal, rotatedBottomRight.Horizontal), System.Math.Max(rotatedTopRight.Horizontal, rotatedBottomLeft.Horizontal)) - x;
+        var height = System.Math.Max(System.Math.Max(rotatedTopLeft.Vertical, rotatedBottomRight.Vertical), System.Math.Max(rotatedTopRight.Vertical, rotatedBottomLeft.Vertical)) - y;
 
         return new Rect(x, y, width, height);
     }
