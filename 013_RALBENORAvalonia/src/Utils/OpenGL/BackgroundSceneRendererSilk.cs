@@ -64,6 +64,7 @@ public sealed class BackgroundSceneRendererSilk : IDisposable
         // called again.
         if (_thread != null) throw new InvalidOperationException("Background renderer already started.");
         _cts = new CancellationTokenSource();
+        _previousScene = null; _currentScene = null; _statefulScene = null;
         _running = true;
         // Background thread, so it never keeps the process alive on exit.
         _thread = new Thread(RenderThread) { IsBackground = true, Name = "SilkBackground-GL" };
