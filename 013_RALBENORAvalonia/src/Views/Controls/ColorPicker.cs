@@ -570,6 +570,24 @@ namespace RALBENOR.Avalonia.Views.Controls
             _subscriptionDisposables = this.WhenAnyValue(o => o.LowRed, o => o.HiRed, o => o.LowGreen, o => o.HiGreen, o => o.LowBlue, o => o.HiBlue)
                 .Subscribe(UpdateGradient);
 
+            // Slider handlers removed on detach are added again here, since the template is not
+            // reapplied when the control is attached again.
+            if (_rangeSliderRed is not null)
+            {
+                _rangeSliderRed.PropertyChanged -= OnRangeSliderRedPropertyChanged;
+                _rangeSliderRed.PropertyChanged += OnRangeSliderRedPropertyChanged;
+            }
+            if (_rangeSliderGreen is not null)
+            {
+                _rangeSliderGreen.PropertyChanged -= OnRangeSliderGreenPropertyChanged;
+                _rangeSliderGreen.PropertyChanged += OnRangeSliderGreenPropertyChanged;
+            }
+            if (_rangeSliderBlue is not null)
+            {
+                _rangeSliderBlue.PropertyChanged -= OnRangeSliderBluePropertyChanged;
+                _rangeSliderBlue.PropertyChanged += OnRangeSliderBluePropertyChanged;
+            }
+
             // Redraws right away with the current values. This is needed because template parts
             // may have been found after the last emission.
             UpdateGradient((LowRed, HiRed, LowGreen, HiGreen, LowBlue, HiBlue));
