@@ -633,8 +633,8 @@ namespace RALBENOR.Avalonia.Views.Controls
                 yValueOffset *= FineMovementScale;
             }
 
-            // All four candidates are computed and clamped before the branch. Each mode then uses
-            // only the pair it needs.
+            // All four candidates are computed and clamped before the branch. Each thumb mode then
+            // uses only the pair it needs.
             double newHiX = HiX + xValueOffset;
             newHiX = Math.Clamp(newHiX, MinimumX, MaximumX);
 
@@ -667,10 +667,12 @@ namespace RALBENOR.Avalonia.Views.Controls
             }
             else if (_movingType == MovingType.MiddlePart)
             {
-                HiX = newHiX;
-                HiY = newHiY; ;
-                LowX = newLowX;
-                LowY = newLowY;
+                double blockXOffset = Math.Min(Math.Max(xValueOffset, MinimumX - LowX), MaximumX - HiX);
+                double blockYOffset = Math.Min(Math.Max(yValueOffset, MinimumY - LowY), MaximumY - HiY);
+                HiX += blockXOffset;
+                HiY += blockYOffset;
+                LowX += blockXOffset;
+                LowY += blockYOffset;
             }
             else
             if (_movingType == MovingType.UpperThumb)
@@ -742,6 +744,18 @@ namespace RALBENOR.Avalonia.Views.Controls
             _disposables.Dispose();
             _disposables = new CompositeDisposable();
 
+            if (_rangeSliderX != null)
+            {
+                _rangeSliderX.PropertyChanged -= OnRangeSliderXPropertyChanged;
+                _rangeSliderX.PropertyChanged += OnRangeSliderXPropertyChanged;
+            }
+
+            if (_rangeSliderY != null)
+            {
+                _rangeSliderY.PropertyChanged -= OnRangeSliderYPropertyChanged;
+                _rangeSliderY.PropertyChanged += OnRangeSliderYPropertyChanged;
+            }
+
             // WhenAnyValue emits the current values on subscribe, so the plot is drawn once on
             // attach and again on every range or limit change.
             this.WhenAnyValue(o => o.LowX, o => o.LowY, o => o.HiX, o => o.HiY)
@@ -772,8 +786,8 @@ namespace RALBENOR.Avalonia.Views.Controls
         }
 
         /// <summary>
-        /// The slider handlers added in OnApplyTemplate are removed here. Re-attaching does not add
-        /// them back unless the template is applied again.
+        /// The slider handlers added in OnApplyTemplate are removed here. Re-attaching adds them
+        /// back.
         /// </summary>
         protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
         {
@@ -870,12 +884,12 @@ namespace RALBENOR.Avalonia.Views.Controls
             double xDimension = MaximumX - MinimumX;
             double yDimension = MaximumY - MinimumY;
 
-            // The value is divided by the full span without subtracting MinimumX. With MinimumX 0,
+            // The value's distance from MinimumX is divided by the full span. With MinimumX 0,
             // MaximumX 100, xValue 25 and width 212, adjWidth is 200 and the offset is 50 before
             // the radius shift.
-            double xPixelOffset = (xValue / xDimension) * adjWidth;
+            double xPixelOffset = ((xValue - MinimumX) / xDimension) * adjWidth;
 
-            double yPercentOfHeight = yValue / yDimension;
+            double yPercentOfHeight = (yValue - MinimumY) / yDimension;
             // Screen Y grows downward, so the fraction is flipped. With yValue 75 of a 100 span
             // and adjHeight 200, the offset is 200 - 150 = 50, which places higher values nearer
             // the top.
