@@ -750,8 +750,8 @@ public class RalbenorButton : TemplatedControl, ICompactable
             var point = e.GetCurrentPoint(this);
             // A release outside the bounds cancels the click, which lets the user back out by
             // dragging away. Position is relative to this control, while Bounds is in parent
-            // coordinates, so the test is offset by the control's own position within its parent.
-            if (Bounds.Contains(point.Position))
+            // coordinates, so the test uses the control's own size placed at the origin.
+            if (new Rect(Bounds.Size).Contains(point.Position))
             {
                 Activate();
                 e.Handled = true;
