@@ -196,9 +196,9 @@ namespace RALBENOR.Avalonia.Views.Controls
 				// nothing.
 				_pointerCaptured = e.GetCurrentPoint(_rootBorder).Properties.IsLeftButtonPressed;
 
-				if (_pointerCaptured)
+				if (_pointerCaptured && Command?.CanExecute(CommandParameter) == true)
 				{
-					Command?.Execute(CommandParameter);
+					Command.Execute(CommandParameter);
 				}
 				
 			} catch (Exception ex) {

@@ -145,7 +145,8 @@ namespace RALBENOR.Avalonia.Views.Controls
 					rect.Contains(e.GetCurrentPoint(_rootBorder).Position);
 					await _timingProvider.ExecuteInUIThreadAsync(() =>
 					{
-						Command?.Execute(CommandParameter);
+						if (Command?.CanExecute(CommandParameter) == true)
+							Command.Execute(CommandParameter);
 					}, CancellationToken.None).ConfigureAwait(true);
 					// A 100 ms pause between runs gives roughly ten runs per second; for example,
 					// a 1 s hold runs the command about ten times, plus the time the command
