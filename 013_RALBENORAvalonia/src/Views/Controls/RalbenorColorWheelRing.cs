@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
@@ -67,6 +68,7 @@ namespace RALBENOR.Avalonia.Views.Controls
 
         private bool _isDragging;
         private List<SegmentRenderData>? _cachedSegments;
+        private INotifyCollectionChanged? _observedSegments;
 
         #endregion
 
@@ -125,7 +127,11 @@ namespace RALBENOR.Avalonia.Views.Controls
 
             // Replacing the collection drops the cached render data; AffectsRender alone would
             // only redraw from the old cache.
-            SegmentsProperty.Changed.AddClassHandler<RalbenorColorWheelRing>((x, _) => x.InvalidateSegmentCache());
+            SegmentsProperty.Changed.AddClassHandler<RalbenorColorWheelRing>((x, _) =>
+            {
+                x.ObserveSegments(x.Segments as INotifyCollectionChanged);
+                x.InvalidateSegmentCache();
+            });
         }
 
         public RalbenorColorWheelRing()
@@ -139,9 +145,36 @@ namespace RALBENOR.Avalonia.Views.Controls
             InvalidateVisual();
         }
 
+        private void ObserveSegments(INotifyCollectionChanged? collection)
+        {
+            if (_observedSegments != null)
+                _observedSegments.CollectionChanged -= OnSegmentsCollectionChanged;
+            _observedSegments = collection;
+            if (_observedSegments != null)
+                _observedSegments.CollectionChanged += OnSegmentsCollectionChanged;
+        }
+
+        private void OnSegmentsCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
+        {
+            InvalidateSegmentCache();
+        }
+
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            ObserveSegments(Segments as INotifyCollectionChanged);
+            InvalidateSegmentCache();
+        }
+
+        protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnDetachedFromVisualTree(e);
+            ObserveSegments(null);
+        }
+
         /// <summary>
-        /// The cache is cleared only when the Segments property is replaced. Changing items inside
-        /// the same collection leaves the old render data in place.
+        /// The cache is cleared when the Segments property is replaced or when a collection that
+        /// raises change notifications adds, removes or replaces items.
         /// </summary>
         private List<SegmentRenderData> GetSegmentRenderData()
         {
