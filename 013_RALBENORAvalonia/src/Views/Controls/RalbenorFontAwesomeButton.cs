@@ -38,6 +38,7 @@ namespace RALBENOR.Avalonia.Views.Controls
 		private Border? _rootBorder;
 		private CompositeDisposable? _rootBorderTappedDisposable;
 		private bool _pointerCaptured;
+		private int _pressId;
 		/// <summary>
 		/// One timing provider is shared by every instance and is created once in the static
 		/// constructor.
@@ -134,10 +135,11 @@ namespace RALBENOR.Avalonia.Views.Controls
 		    try {	
 		    	
 				_pointerCaptured = e.GetCurrentPoint(_rootBorder).Properties.IsLeftButtonPressed;
+				var pressId = ++_pressId;
 				
-		    	// The loop ends only when a release or capture-loss handler clears the flag,
+		    	// The loop ends when a release or capture-loss handler clears the flag or a newer press starts,
 		    	// checked once per pass, so the command always runs at least once per left press.
-		    	while (_pointerCaptured)
+		    	while (_pointerCaptured && pressId == _pressId)
 		    	{
 					var rect = Bounds;
 					// The result is discarded, so leaving the bounds while holding does not stop
