@@ -724,13 +724,13 @@ public class RalbenorNumericUpDown : TemplatedControl
 
     internal void SetValueFromUser(double newValue)
     {
-        // The value is rounded to the displayed precision before comparing, so a step that changes
-        // only hidden digits counts as no change. For example, 1.004 becomes 1.00 at two places.
-        newValue = Math.Round(newValue, DecimalPlaces);
+        // Without a StringFormat the value is rounded to DecimalPlaces before comparing, so a step
+        // that changes only hidden digits counts as no change. For example, 1.004 becomes 1.00 at
+        // two places. A StringFormat decides its own precision, so no rounding is applied then.
+        newValue = StringFormat is null ? Math.Round(newValue, DecimalPlaces) : newValue;
 
         var oldValue = Value;
-        // Because both sides are already rounded, this amounts to an exact equality test. The
-        // epsilon guard does not widen the match.
+        // This amounts to an exact equality test. The epsilon guard does not widen the match.
         if (Math.Abs(oldValue - newValue) < double.Epsilon)
         {
             if (IsMixed || AutoText is not null)
