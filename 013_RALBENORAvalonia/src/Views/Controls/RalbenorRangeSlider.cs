@@ -384,6 +384,9 @@ public class RalbenorRangeSlider : TemplatedControl
         {
             _syncingSelectionProperties = false;
         }
+
+        // The other flags follow the zone once the guard is released.
+        SyncBooleanPropertiesFromZone();
     }
 
     public SliderRange SelectedRange
@@ -1099,6 +1102,11 @@ public class RalbenorRangeSlider : TemplatedControl
             // Single-value sliders collapse any lower/upper click into a
             // track drag, which moves both ends together.
             _dragZone = IsSingleValue ? MidiZone.Track : hitZone;
+            // Inverted layouts draw the upper value's thumb first along the axis.
+            if (Inverted && _dragZone != MidiZone.Track)
+            {
+                _dragZone = _dragZone == MidiZone.Lower ? MidiZone.Upper : MidiZone.Lower;
+            }
             // Start values are saved so the drag is computed from absolute travel and not from
             // accumulated increments.
             _dragStartPoint = point.Position;
