@@ -680,6 +680,8 @@ namespace RALBENOR.Avalonia.Views.Controls
             // Escape abandons an in-flight drag without proposing its run.
             if (e.Key == Key.Escape && IsDragging)
             {
+                // Clearing the press makes the later release a no-op instead of a click.
+                _pressed = false;
                 EndDrag();
                 e.Handled = true;
             }
