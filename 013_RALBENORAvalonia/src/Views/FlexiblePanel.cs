@@ -182,9 +182,8 @@ public class FlexiblePanel : Canvas, INavigableContainer
                 else
                 {
                     nextPosition.X = 0;
-                    // The new row starts below at this child's height, not the tallest height of
-                    // the previous row, so mixed heights can overlap.
-                    nextPosition.Y += (int)childDesiredSize.Height;
+                    // The new row starts below the tallest tile placed so far.
+                    nextPosition.Y = (int)finalHeight;
                     nextPosition.X += (int)childDesiredSize.Width;
                     finalWidth = Math.Max(finalWidth, nextPosition.X);
                     finalHeight = Math.Max(finalHeight, nextPosition.Y + (int)childDesiredSize.Height);
@@ -253,7 +252,7 @@ public class FlexiblePanel : Canvas, INavigableContainer
                         };
                         lostSpaces.Add(lostSpace);
                         nextPosition.X = 0;
-                        nextPosition.Y += (int)childDesiredSize.Height;
+                        nextPosition.Y = (int)Math.Max(finalHeight, nextPosition.Y + childDesiredSize.Height);
                         nextPosition.X += (int)childDesiredSize.Width;
                         finalWidth = Math.Max(finalWidth, nextPosition.X);
                         finalHeight = Math.Max(finalHeight, nextPosition.Y + (int)childDesiredSize.Height);
@@ -309,7 +308,7 @@ public class FlexiblePanel : Canvas, INavigableContainer
                 else
                 {
                     nextPosition.X = 0;
-                    nextPosition.Y += (int)childDesiredSize.Height;
+                    nextPosition.Y = (int)finalHeight;
                     Rect rcChild = new Rect(nextPosition.X, nextPosition.Y, childDesiredSize.Width, childDesiredSize.Height);
                     ArrangeChild(child, rcChild, finalSize);
                     nextPosition.X += (int)childDesiredSize.Width;
@@ -365,7 +364,7 @@ public class FlexiblePanel : Canvas, INavigableContainer
                         };
                         lostSpaces.Add(lostSpace);
                         nextPosition.X = 0;
-                        nextPosition.Y += (int)childDesiredSize.Height;
+                        nextPosition.Y = (int)Math.Max(finalHeight, nextPosition.Y + childDesiredSize.Height);
                         Rect rcChild = new Rect(nextPosition.X, nextPosition.Y, childDesiredSize.Width, childDesiredSize.Height);
                         ArrangeChild(child, rcChild, finalSize);
                         nextPosition.X += (int)childDesiredSize.Width;
