@@ -1450,7 +1450,7 @@ public partial class RalbenorInteractiveGroup : HeaderedContentControl, IHeaderB
                 Math.Min(availableHeight, contentHeight));
 
             // Update the content container height
-            if (Math.Abs(_contentContainer.Height - newHeight) > 1.0)
+            if (double.IsNaN(_contentContainer.Height) || Math.Abs(_contentContainer.Height - newHeight) > 1.0)
             {
                 // MaxHeight is lifted first so a MaxResizableHeight applied earlier cannot cap the
                 // height computed from content.
