@@ -93,9 +93,9 @@ namespace RALBENOR.Avalonia.Views
             {
                 var transformedRect = targetRect.TransformToAABB(transform.Value);
                 // Scrolls so the target's top aligns with the viewport top, keeping the current
-                // horizontal offset; the rectangle is in panel coordinates that already include
-                // the current offset.
-                var newOffset = CoerceOffset(new Vector(Offset.X, transformedRect.Top));
+                // horizontal offset; the rectangle is relative to the viewport, so the current
+                // offset is added.
+                var newOffset = CoerceOffset(new Vector(Offset.X, Offset.Y + transformedRect.Top));
                 Offset = newOffset;
                 return true;
             }
@@ -161,7 +161,7 @@ namespace RALBENOR.Avalonia.Views
             var targetMeasureCount = Math.Min(MaxItemsPerFrame, Children.Count);
             
             // One forward pass places every child: the first batch by measured size, the rest by
-            // the running estimate, so positions past the batch are approximations.
+            // cached size or the running estimate until they have been measured.
             for (int i = 0; i < Children.Count; i++)
             {
                 var child = Children[i];
@@ -198,8 +198,10 @@ namespace RALBENOR.Avalonia.Views
                 }
                 else
                 {
-                    // Use estimated size immediately for unmeasured items
-                    childSize = _estimatedItemSize;
+                    // Use cached size when measured, else the estimated size
+                    childSize = _itemSizeCache.TryGetValue(i, out var cachedSize) && cachedSize.Width > 0 && cachedSize.Height > 0
+                        ? cachedSize
+                        : _estimatedItemSize;
                 }
                 
                 // Handle forward wrapping
@@ -227,11 +229,10 @@ namespace RALBENOR.Avalonia.Views
             _extent = new Size(Math.Max(panelWidth, maxWidth), currentY);
 
             // Schedule a re-measure while unmeasured items remain
-            if (targetMeasureCount < Children.Count)
+            if (targetMeasureCount < Children.Count && Enumerable.Range(targetMeasureCount, Children.Count - targetMeasureCount).Any(idx => !_itemSizeCache.ContainsKey(idx)))
             {
-                // Runs at background priority after this pass; it only invalidates measure, and
-                // the next pass again measures the same first batch, so the estimated items stay
-                // estimated.
+                // Runs at background priority after this pass; it measures the remaining items in
+                // batches and caches their sizes, then invalidates measure once all are cached.
                 Dispatcher.UIThread.InvokeAsync(() => 
                 {
                     var remainingStart = targetMeasureCount;
@@ -240,8 +241,8 @@ namespace RALBENOR.Avalonia.Views
                     
                     if (nextBatchEnd > remainingStart)
                     {
-                        // Invalidate to trigger re-measurement with new batch
-                        InvalidateMeasure();
+                        // Measure remaining items progressively
+                        MeasureRemainingItemsProgressively(remainingStart, panelWidth, new Size(double.PositiveInfinity, double.PositiveInfinity));
                     }
                 }, DispatcherPriority.Background);
             }
