@@ -479,8 +479,8 @@ public static class ChannelTypeParser
         {
             case "GOBO ROTATION":
                 // GOBO ROTATION always returns true, so the later tiers never see this type. When
-                // the name names no mechanism, the result is default(ChannelType).
-                resolved = NameLedRotationRoot(name).GetValueOrDefault();
+                // the name names no mechanism, the result is GoboRotation.
+                resolved = NameLedRotationRoot(name).GetValueOrDefault(ChannelType.GoboRotation);
                 return true;
             case "FRAMING ROTATION":
                 resolved = ChannelType.BladeRotation;
