@@ -44,9 +44,9 @@ namespace RALBENOR.Data.Fixtures
         public string? Name
         {
             get => _name;
-            // A null is stored as given despite the non-null field, so the Name.ToLower calls in
-            // the filters would throw on it.
-            set => _name = value!;
+            // A null is stored as an empty string, keeping the field non-null for the Name.ToLower
+            // calls in the filters.
+            set => _name = value ?? string.Empty;
         }
 
         public string Tooltip
