@@ -161,7 +161,7 @@ public static class WheelRotation
 
 		return selector[at].Category switch
 		{
-			ChannelFunctionCategory.PrismIndexing => RotationMode.Angle,
+			ChannelFunctionCategory.GoboIndexing or ChannelFunctionCategory.PrismIndexing => RotationMode.Angle,
 			ChannelFunctionCategory.GoboRotating or ChannelFunctionCategory.GoboWheelSpin
 				or ChannelFunctionCategory.PrismRotation or ChannelFunctionCategory.PrismWheelSpin => RotationMode.Turn,
 			ChannelFunctionCategory.GoboStatic or ChannelFunctionCategory.GoboShake
