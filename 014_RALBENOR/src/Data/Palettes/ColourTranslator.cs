@@ -126,7 +126,7 @@ public sealed class ColourTranslator : IPaletteFamilyTranslator
             }
         }
 
-        if (hasRgb)
+        if (hasRgb && (colour != null || ColourSource(value) is { Count: > 0 }))
         {
             // A null colour here means the stored emitters carry the whole look. Red, green and
             // blue are then mixed toward black, and the emitters are written back below.
@@ -138,7 +138,7 @@ public sealed class ColourTranslator : IPaletteFamilyTranslator
                 if (IsRgbMix(c.Type))
                     output.Send(c, coverage[c.Type]);
                 else if (IsEmitter(c.Type))
-                    output.Send(c, value.Channels.GetValueOrDefault(c.Key));
+                    output.Send(c, value.Colour == null && colour != null ? 0 : value.Channels.GetValueOrDefault(c.Key));
                 else if (IsCmyMix(c.Type))
                     output.Send(c, 0);
             }
