@@ -88,7 +88,7 @@ public sealed record UpdateGroupFixturesMutation(
 			}
 		}
 
-		if (updated.Length != group.FixtureIds.Length)
+		if (!updated.SequenceEqual(group.FixtureIds))
 		{
 			FixtureStoreState next = state with
 			{
