@@ -587,7 +587,7 @@ public sealed class VstConnector : IVstConnector, IDisposable, IVstMessageSource
 
         ImmutableListWithValueSemantics<FaderState>? currentStates = current.ActiveProgram?.States;
         ImmutableListWithValueSemantics<FaderState>? committedStates =
-            mode == RalbenorMode.Live ? committed.ActiveProgram?.States : null;
+            mode == RalbenorMode.Live ? RALBENOR.Selectors.ShowSelectors.GetProgramById(committed, prog.Id)?.States : null;
 
         Int32 i = 0;
         foreach (FaderState fader in prog.States)

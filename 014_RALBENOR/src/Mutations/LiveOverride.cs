@@ -43,7 +43,11 @@ public static class LiveOverride
     public static bool FaderSwitchDiffers(ShowState live, ShowState saved, Guid faderId) =>
         FaderSwitchDiffers(
             FaderIndex.Find(live.ActiveProgram?.States, faderId),
-            FaderIndex.Find(saved.ActiveProgram?.States, faderId));
+            FaderIndex.Find(
+                live.ActiveProgram != null
+                    ? ShowSelectors.GetProgramById(saved, live.ActiveProgram.Id)?.States
+                    : null,
+                faderId));
 
     /// <summary>
     /// The live switch-pair (inverted, locked) differs from its saved design; false when either
