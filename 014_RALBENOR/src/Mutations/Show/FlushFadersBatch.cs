@@ -29,7 +29,7 @@ public sealed record FlushFadersBatch(
     /// attribute named by several flushes is listed once.
     /// </summary>
     public IEnumerable<AttributeKey> Touches => Flushes
-        .Where(flush => flush.Fields.HasFlag(FaderFields.Value))
+        .Where(flush => flush.Fields.HasFlag(FaderFields.Value) && flush.Key.HasValue)
         .SelectMany(flush => flush.Fields.TouchedKinds(flush.Key.Value.Kind)
             .Select(kind => new AttributeKey(flush.Key.Value.FixtureId, kind)))
         .Concat(VirtualDimmers.Select(dimmer => dimmer.Key))
