@@ -447,7 +447,7 @@ public class GroupReorderBehavior : Behavior<ListBox>
             }
             
             // Use a single translate with both X and Y to prevent the diagonal seam
-            control.RenderTransform = TransformOperations.Parse($"translate({offsetX}px, {offsetY}px)");
+            control.RenderTransform = TransformOperations.Parse(FormattableString.Invariant($"translate({offsetX}px, {offsetY}px)"));
         }
     }
     
@@ -633,6 +633,9 @@ public class GroupReorderBehavior : Behavior<ListBox>
             }
         }
         
+        // Slots after the dragged item shift down by one once it is removed from the list
+        if (bestIndex > _dragIndex) bestIndex--;
+
         // Clamp index to valid range
         // When dragging items down, we might calculate index = count, but valid is count-1
         if (bestIndex > itemCount - 1) bestIndex = itemCount - 1;

@@ -1072,7 +1072,7 @@ public partial class RalbenorDockHost : TemplatedControl {
                 if (Math.Abs(push) < 0.5)
                     child.RenderTransform = null;
                 else
-                    child.RenderTransform = TransformOperations.Parse($"translate(0px, {push}px)");
+                    child.RenderTransform = TransformOperations.Parse(FormattableString.Invariant($"translate(0px, {push}px)"));
             }
         }
     }
