@@ -99,7 +99,7 @@ namespace RALBENOR.Behaviors
                 bool isScrolling = IsScrolling(cachedScrollViewer);
 
                 // Only update if state has changed
-                if (currentScrollState != isScrolling)
+                if (currentScrollState != isScrolling || lastAppliedState != IsInFullscreenMode(grid))
                 {
                     ApplyWidthSettings(grid, ColumnIndex, isScrolling);
                     currentScrollState = isScrolling;
