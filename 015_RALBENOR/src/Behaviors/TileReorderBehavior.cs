@@ -424,6 +424,10 @@ public class TileReorderBehavior : Behavior<ListBox>
             }
         }
 
+        // Gaps after the dragged tile map one slot lower, since the tile leaves its own slot.
+        if (best > DraggedModelIndex)
+            best--;
+
         // Gap n is folded onto n-1, so dropping past the end places the tile last.
         if (best > n - 1)
             best = n - 1;
@@ -480,7 +484,7 @@ public class TileReorderBehavior : Behavior<ListBox>
             if (System.Math.Abs(dx) < 0.5 && System.Math.Abs(dy) < 0.5)
                 container.RenderTransform = null;
             else
-                container.RenderTransform = TransformOperations.Parse($"translate({dx}px, {dy}px)");
+                container.RenderTransform = TransformOperations.Parse(System.FormattableString.Invariant($"translate({dx}px, {dy}px)"));
         }
     }
 
