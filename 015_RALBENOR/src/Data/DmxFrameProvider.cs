@@ -57,7 +57,7 @@ namespace RALBENOR.Data
 
             var show = manager.SelectedShow;
 
-            List<IFaderViewModel> programs = show?.Faders ?? new List<IFaderViewModel>();
+            IReadOnlyList<IFaderViewModel> programs = show?.Faders ?? new List<IFaderViewModel>();
 
             var programCount = programs.Count;
             for (int programId = 0; programId < programCount; ++programId)
