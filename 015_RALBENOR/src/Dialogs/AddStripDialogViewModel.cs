@@ -59,8 +59,8 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
         IAddStripAssistant addStripAssistant,
         IAddStripDialogViewModel selfAssistant = null)
     {
-        // This must be non-zero before the first UpdatePixelCount runs, because a strip count of 0
-        // makes the nominal total width 0 and the division by it throws.
+        // This starts at one strip, so the first UpdatePixelCount computes the bounds for a single
+        // strip.
         LedStripCount = 1;
 
         Guard.IsNotNull(addStripPlaceholder, nameof(addStripPlaceholder));
@@ -276,7 +276,7 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
         var oneLedStripRes = CalculateNominalLedStripWidth();
         // Channels needed for one pixel on every strip. For example, RGBW at 16 bits gives 4 * 2 =
         // 8 channels, and 3 strips need 24.
-        var nominalTotalWidth = LedStripCount * oneLedStripRes;
+        var nominalTotalWidth = Math.Max(LedStripCount, 1u) * oneLedStripRes;
 
         // at least 1
         PixelCountMin = (uint)(nominalTotalWidth > (DmxChannels) ? 0 : 1);
