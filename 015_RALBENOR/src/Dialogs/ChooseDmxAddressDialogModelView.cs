@@ -52,7 +52,7 @@ namespace RALBENOR.Dialogs
             // IndexOf gives -1 when start is not in the list. The setter ignores negative values,
             // so the selection stays at 0.
             SelectedIndex = _indexes.IndexOf(start);
-            MapMessage = $"Fixture '{_fixtureName}' will be mapped to DMX{_indexes[0]}";
+            MapMessage = $"Fixture '{_fixtureName}' will be mapped to DMX{_indexes[SelectedIndex]}";
             OnDmxAddressChanged?.Invoke(new DmxAddress(){Start = indexes[0], End = Math.Min(512, indexes[0] + _fixtureSize)});
         }
 
