@@ -24,12 +24,25 @@ public partial class CustomFixtureDialog : Window
     }
 
     /// <summary>
-    /// Async void is the event-handler form; any exception thrown by ExportAsync is not caught
-    /// here.
+    /// Async void is the event-handler form; any exception thrown by ExportAsync is caught
+    /// here and its message is shown to the user.
     /// </summary>
     private async void OnExport(object? sender, RoutedEventArgs e)
     {
-        await ExportAsync();
+        try
+        {
+            await ExportAsync();
+        }
+        catch (Exception ex)
+        {
+            await new Window
+            {
+                Title = "Export Custom Fixture",
+                Content = new TextBlock { Text = ex.Message, Margin = new Thickness(16) },
+                SizeToContent = SizeToContent.WidthAndHeight,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner
+            }.ShowDialog(this);
+        }
     }
 
     private async Task ExportAsync()

@@ -365,7 +365,16 @@ public sealed partial class CustomFixtureDialogViewModel : ReactiveObject
         if (string.IsNullOrEmpty(path))
             return;
 
-        await File.WriteAllTextAsync(path, JsonSerializer.Serialize(family, new JsonSerializerOptions { WriteIndented = true }));
+        // A write that fails (read-only, locked or full location) is shown to the user instead of
+        // escaping the async void click handler.
+        try
+        {
+            await File.WriteAllTextAsync(path, JsonSerializer.Serialize(family, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await dialogManager.ShowNotificationAsync(title, ex.Message, CancellationToken.None);
+        }
     }
 
     /// <summary>
