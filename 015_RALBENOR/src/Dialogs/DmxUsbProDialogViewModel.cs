@@ -306,8 +306,8 @@ public partial class DmxUsbProDialogViewModel : ProManagerDialogViewModel<IDmxUs
     /// </summary>
     protected static bool CalculateCanSetParameters(DmxUsbProParamsType dmxParams, DmxUsbProParameters portUserParams)
     {
-        bool bbtNotChanged = dmxParams.BreakTime == portUserParams.BreakTime;
-        bool mabtNotChanged = dmxParams.MaBTime == portUserParams.MarkAfterBreak;
+        bool bbtNotChanged = dmxParams.BreakTime == (int)Math.Round(portUserParams.BreakTime / 10.67);
+        bool mabtNotChanged = dmxParams.MaBTime == (int)Math.Round(portUserParams.MarkAfterBreak / 10.67);
         bool rrNotChanged = dmxParams.RefreshRate == portUserParams.PacketRefreshRate;
         bool noChanges = bbtNotChanged && mabtNotChanged && rrNotChanged;
         return !noChanges;
@@ -388,9 +388,9 @@ public partial class DmxUsbProDialogViewModel : ProManagerDialogViewModel<IDmxUs
             // version, uppercased, contains the same tag. Any other firmware name leaves the list
             // unfiltered.
             if (firmware.Name.Contains("CVC4"))
-                rdmDevicesForFirmwareUpdate = rdmDevicesForFirmwareUpdate.Where(x => x.SoftwareVersion.ToUpper().Contains("CVC4"));
+                rdmDevicesForFirmwareUpdate = rdmDevicesForFirmwareUpdate.Where(x => x.SoftwareVersion?.ToUpper().Contains("CVC4") == true);
             else if (firmware.Name.Contains("CCC4"))
-                rdmDevicesForFirmwareUpdate = rdmDevicesForFirmwareUpdate.Where(x => x.SoftwareVersion.ToUpper().Contains("CCC4"));
+                rdmDevicesForFirmwareUpdate = rdmDevicesForFirmwareUpdate.Where(x => x.SoftwareVersion?.ToUpper().Contains("CCC4") == true);
         }
 
         LogRdmDevices(nameof(RdmDevicesForFirmwareUpdate), rdmDevicesForFirmwareUpdate);
