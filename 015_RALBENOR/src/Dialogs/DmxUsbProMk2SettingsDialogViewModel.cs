@@ -144,7 +144,7 @@ public sealed partial class DmxUsbProMk2SettingsDialogViewModel : DmxUsbProDialo
             Services.Dispatcher.Dispatch(new SetDeviceEnabled(Config.DeviceId, false));
 
             // The init key is sent before any port 2 parameters are read from the device.
-            CommandExecutor.ExecuteCommand(InitializeDmxUsbProMk2DeviceCommand);
+            await CommandExecutor.ExecuteCommandAsync(InitializeDmxUsbProMk2DeviceCommand).ConfigureAwait(false);
             
             var tmpDmxUsbProParams = await DeviceAsDmxUsbProMk2.GetParametersForPort2Async(cancellationToken)
                 .ConfigureAwait(false);
