@@ -225,7 +225,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
     public void UpdatePixelCount()
     {
         var pixelFullSize = GetPixelFullSize();
-        var ledFullSize = LedStripCount;
+        var ledFullSize = Math.Max(LedStripCount, 1u);
         var ledStripSize = pixelFullSize * ledFullSize;
         // A minimum of 0 lets PixelCount fall to 0 when even one pixel per strip does not fit, and
         // this keeps the clamp below valid.
@@ -238,7 +238,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         // Groups are limited to how many times the current pixel count fits into the maximum; with
         // a maximum of 340 and 100 pixels this is 3.
         GroupsNumberMax = PixelCount > 0 ? (uint)(dbPixelCountMax / PixelCount) : 0;
-        GroupsNumber = Math.Clamp(GroupsNumber, GroupsNumberMin, GroupsNumberMax);
+        GroupsNumber = Math.Clamp(GroupsNumber, Math.Min(GroupsNumberMin, GroupsNumberMax), GroupsNumberMax);
     }
     
     
@@ -281,7 +281,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         {
             var lastAbsoluteAddressInUniverse = assistant.GetLastAbsoluteAddressInUniverse(currentUniverse);
             //actual channels taken in the current universe
-            var fitCountInUniverse = (int)((lastAbsoluteAddressInUniverse - absoluteStartAddressInt) / pixelFullSize);
+            var fitCountInUniverse = (int)((lastAbsoluteAddressInUniverse - absoluteStartAddressInt + 1) / pixelFullSize);
 
             var existingChannelsInUniverse = Convert.ToInt32(channelsPerStrip - totalElements);
 
