@@ -55,9 +55,13 @@ namespace RALBENOR.Dialogs {
 		/// </summary>
 		private void Delete () {
 			IsEnabled = false;
-			// First throws if no show is marked Selected, while the other handlers read
-			// ShowManager.SelectedShow and tolerate null.
-			var showViewModel = ShowManager.Shows.First(static s => s.Selected);
+			// FirstOrDefault yields null if no show is marked Selected; like the other handlers,
+			// which read ShowManager.SelectedShow, this tolerates null.
+			var showViewModel = ShowManager.Shows.FirstOrDefault(static s => s.Selected);
+			if(showViewModel == null) {
+				IsEnabled = true;
+				return;
+			}
 			var title = FindLocalizedStringOrReturnTheKey("DeleteShow");
 			var message = string.Format(FindLocalizedStringOrReturnTheKey("AreYouSureYouWantToDelete"), showViewModel.Name);
 			DialogManager.ShowConfirmation(title, message, OnDeleteOkPressed, OnDeleteCancelPressed, _showWindow, "Ok", false);
