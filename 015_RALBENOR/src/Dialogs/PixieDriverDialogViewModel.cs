@@ -356,7 +356,7 @@ public sealed partial class PixieDriverDialogViewModel : ProManagerDialogViewMod
 		}
 		else
 		{
-			DmxStartAddressMax = isHwVersion2 ? DmxStartAddressMaxForRgbwDinPixie2 : DmxStartAddressMaxForRgb;
+			DmxStartAddressMax = isHwVersion2 ? DmxStartAddressMaxForRgbwDinPixie2 : DmxStartAddressMaxForRgbw;
 			DmxPixelCountMax = DmxPixelCountMaxForRgbwOrdering;
 		}
 	}
@@ -664,8 +664,8 @@ public sealed partial class PixieDriverDialogViewModel : ProManagerDialogViewMod
 
 	private DinPixie2SetParameters CreateFromDialog(IDinPixie2ParametersViewModel input)
 	{
-		// The device parameters object is edited in place instead of being copied. Fields whose
-		// selection is null keep the value read from the unit.
+		// DinPixie2SetParameters is a struct, so a copy is edited and the values read from the unit
+		// stay as they are. Fields whose selection is null keep the value read from the unit.
 		var parameters = ParametersDevice.Parameters;
 
 		var blackoutAllLedStripsOnLossOfDmx = input.BlackoutAllLedStripsOnLossOfDmx?.InitialValue;
