@@ -290,7 +290,7 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
         var customLabel = CreateLabel(12, null);
         customLabel.VerticalAlignment = VerticalAlignment.Center;
         BindTo(customLabel, Visual.IsVisibleProperty, "ParametersViewModel.CustomProtocolAvailable", BindingMode.OneWay);
-        BindTo(customLabel, TextBlock.TextProperty, "Localization.Strings[Custom]", BindingMode.OneWay);
+        BindTo(customLabel, TextBlock.TextProperty, "LocalizationStrings[Custom]", BindingMode.OneWay);
         protocolPanel.Children.Add(customLabel);
 
         grid.Children.Add(CreateTimingLabel(5, "Bit0HighTimeNs"));
