@@ -45,7 +45,7 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
         // The label column takes the remaining width, and the address control only gets the width
         // it needs.
         var ipGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        var ipLabel = CreateSecondaryLabel("Localization.Strings[IpAddress]");
+        var ipLabel = CreateSecondaryLabel("LocalizationStrings[IpAddress]");
         ipLabel.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(ipLabel, 0);
         ipGrid.Children.Add(ipLabel);
@@ -71,7 +71,7 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
             Foreground = Brushes.White
         };
         BindResource(heading, TextBlock.FontFamilyProperty, "UiFont");
-        heading.Bind(TextBlock.TextProperty, new Binding("Localization.Strings[OutputSettings]"));
+        heading.Bind(TextBlock.TextProperty, new Binding("LocalizationStrings[OutputSettings]"));
         settings.Children.Add(heading);
 
         // Row 0 holds the column headers, and rows 1 and 2 hold output 1 and output 2. The columns
