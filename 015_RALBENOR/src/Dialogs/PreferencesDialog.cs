@@ -148,10 +148,11 @@ namespace RALBENOR.Dialogs
         {
             _isResizing = true;
             _resizeEdge = edge;
-            // The start point is window-relative, and PerformResize measures deltas against it
+            // The start point is in screen coordinates, and PerformResize measures deltas against it
             // while Position and Width are being changed, so each move applies the total offset
             // from the press rather than adding up steps.
-            _resizeStartPoint = e.GetPosition(this);
+            var startScreen = this.PointToScreen(e.GetPosition(this));
+            _resizeStartPoint = new Point(startScreen.X, startScreen.Y);
             _startPosition = Position;
             _startWidth = Width;
             _startHeight = Height;
@@ -160,7 +161,7 @@ namespace RALBENOR.Dialogs
 
         private void PerformResize(PointerEventArgs e)
         {
-            var current = e.GetPosition(this);
+            var current = this.PointToScreen(e.GetPosition(this));
             var deltaX = current.X - _resizeStartPoint.X;
             var deltaY = current.Y - _resizeStartPoint.Y;
 
