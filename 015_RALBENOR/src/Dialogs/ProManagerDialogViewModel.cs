@@ -322,7 +322,15 @@ namespace RALBENOR.Dialogs
                 {
                     Services.Dispatcher.Dispatch(new SetDeviceEnabled(Config.DeviceId, false));
                     executionException = ex;
-                    await TimingProvider.DelayAsync(TimeSpan.FromMilliseconds(500), cancellationToken).ConfigureAwait(false);
+                    try
+                    {
+                        await TimingProvider.DelayAsync(TimeSpan.FromMilliseconds(500), cancellationToken).ConfigureAwait(false);
+                    }
+                    catch
+                    {
+                        Services.Dispatcher.Dispatch(new SetDeviceEnabled(Config.DeviceId, IsConfigEnabled));
+                        throw;
+                    }
                 }
             }
 
@@ -403,8 +411,10 @@ namespace RALBENOR.Dialogs
 
 		private ICommand CreateSetParametersToDeviceCommand(IObservable<bool> canExecuteSetParametersToDeviceCommand)
 		{
-			// The can-execute observable passed in is not handed to the command.
-			var command = ReactiveCommand.CreateFromTask(SetParametersToDeviceAsync);
+			// The can-execute observable passed in is handed to the command.
+			var command = ReactiveCommand.CreateFromTask(
+				SetParametersToDeviceAsync,
+				canExecute: canExecuteSetParametersToDeviceCommand);
 
 			command
 				.IsExecuting
@@ -485,10 +495,10 @@ namespace RALBENOR.Dialogs
 		private bool IsSameDevice(DeviceRuntimeState state) => state.DeviceId == this.Config.DeviceId;
 
 		/// <summary>
-		/// The second argument is ignored and CanSetParameters is read directly instead of the
-		/// first. The result is true only when IsWorkingWithDevice is false and CanSetParameters is
-		/// true.
+		/// The first argument is CanSetParameters and the second is the negated
+		/// IsWorkingWithDevice. The result is true only when IsWorkingWithDevice is false and
+		/// CanSetParameters is true.
 		/// </summary>
-		private bool CanBeExecuted(bool val1, bool val2) => val1 && CanSetParameters;
+		private bool CanBeExecuted(bool val1, bool val2) => val1 && val2;
 	}
 }
