@@ -16,9 +16,8 @@ namespace RALBENOR.Dialogs
         {
             get
             {
-                // Divides by 12.5 to express the 900 px height in the units the window-size
-                // workaround expects; 900/12.5 = 72.
-                return 900/12.5;
+                // The 900 px height, in the units the window-size workaround expects.
+                return 900;
             }
         }
 
@@ -26,8 +25,8 @@ namespace RALBENOR.Dialogs
         {
             get
             {
-                // Same scale as the height: 1000/12.5 = 80.
-                return 1000/12.5;
+                // Same units as the height: 1000 px.
+                return 1000;
             }
         }
 
