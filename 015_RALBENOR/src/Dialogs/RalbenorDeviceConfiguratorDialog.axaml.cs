@@ -37,7 +37,8 @@ public partial class RalbenorDeviceConfiguratorDialog : ReactiveWindow<RalbenorD
             Close();
             e.Handled = true;
         }
-        else if (e.Key == RalbenorDebugKeyConstants.DebugRelease[debugKeyIndex])
+        else if (debugKeyIndex < RalbenorDebugKeyConstants.DebugRelease.Length
+                 && e.Key == RalbenorDebugKeyConstants.DebugRelease[debugKeyIndex])
         {
             debugKeyIndex++;
 
