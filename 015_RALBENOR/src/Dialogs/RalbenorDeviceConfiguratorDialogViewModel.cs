@@ -104,6 +104,7 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
     private          bool                              m_isBusy;
     private          string                            m_ralbenorLedFadeTypeDefault;
     private          string                            m_ralbenorLedColorDefault;
+    private volatile bool                              m_firmwareUpdateFailed;
     private IOutputService OutputService
     {
         get { return m_outputService; }
@@ -234,11 +235,11 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
 
     private void SubscribeFirmwareEvents()
     {
-        // This handler has no ObserveOn, so it runs on whatever thread raises the event, unlike
-        // the progress and success handlers below.
+        // Like the progress and success handlers below, this handler runs on the UI thread.
         Observable.FromEventPattern<EventHandler<Exception>, Exception>(
                        handler => Device.FirmwareUpdateFailed += handler,
                        handler => Device.FirmwareUpdateFailed -= handler)
+                  .ObserveOn(RxApp.MainThreadScheduler)
                   .Subscribe(
                        a =>
                        {
@@ -255,6 +256,7 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
                            // 58 is the progress value the update loop treats as finished, so a
                            // failure also ends the wait in UpdateFirmwareAsync instead of leaving
                            // it to time out.
+                           m_firmwareUpdateFailed = true;
                            FirmwareSelectorViewModel.UpdatingFirmwareProgress = 58;
                        }
                    )
@@ -1534,6 +1536,7 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
         Task updateTask = null!;
         int lastPercentage;
 
+        m_firmwareUpdateFailed = false;
         FirmwareSelectorViewModel.UpdatingFirmwareProgress = 0;
 
         updateTask = Device.UpdateFirmwareAsync(firmwareFilePath, cancellationToken);
@@ -1572,7 +1575,7 @@ public sealed class RalbenorDeviceConfiguratorDialogViewModel : RalbenorBaseView
             lastPercentage = FirmwareSelectorViewModel.UpdatingFirmwareProgress;
         }
 
-        return true;
+        return !m_firmwareUpdateFailed;
     }
 
     /// <summary>
