@@ -179,7 +179,7 @@ public partial class MainWindow : Window
                 break;
         }
 
-        InputElement.KeyDownEvent.AddClassHandler<Window>(HandleGlobalKeyDown, handledEventsToo: false);
+        KeyDown += (_, args) => HandleGlobalKeyDown(this, args);
 
         HiddenLicenseyPushButton.PointerPressed += (_, args) =>
         {
@@ -456,12 +456,13 @@ public partial class MainWindow : Window
     private NavigationButton? GetSelectedTreeViewItem(
         StackPanel tabStackPanel, Func<NavigationButton, bool> predicate)
     {
+        int selectedCount = 0;
 
         foreach (Control control in tabStackPanel.Children)
         {
             if (control is not NavigationButton button) continue;
-            if (!button.IsSelected) continue;
             if (predicate(button)) return button;
+            if (!button.IsSelected || ++selectedCount != 2) continue;
             MessageBox.Show(LocalizationService.T("MessageBoxAutomationMultipleSelectionError"), LocalizationService.T("MessageBoxAutomationMultipleSelectionTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
 
         }
