@@ -143,6 +143,8 @@ namespace RALBENOR.Merge
                 return Array.Empty<OscillatorSnapshot>();
 
             var showState = _configurationStore.ActiveSnapshot;
+            if (!showState.IsOscillatorEnabled)
+                return Array.Empty<OscillatorSnapshot>();
 
             // A changed let-go version also forces a rebuild because fader base values come from
             // it.
