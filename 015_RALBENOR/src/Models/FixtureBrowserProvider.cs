@@ -74,6 +74,8 @@ public sealed partial class FixtureBrowserProvider : RalbenorBaseViewModel,
         {
             case FixturesControlDisplayMode.Manufactures:
                 SelectedManufactureNode = node;
+                SelectedLightNode = null;
+                SelectedModeNode = null;
                 CurrentDisplayMode = FixturesControlDisplayMode.Lights;
                 break;
             case FixturesControlDisplayMode.Lights:
@@ -227,8 +229,8 @@ public sealed partial class FixtureBrowserProvider : RalbenorBaseViewModel,
 
         SelectedNode = null;
 
-        // ConfigureAwait(false) means the code after this line can run off the UI thread.
-        var nodes = await GetNodesLoader().GetNodesAsync(token).ConfigureAwait(false);
+        // The await resumes on the captured context, so the code after this line stays on the UI thread.
+        var nodes = await GetNodesLoader().GetNodesAsync(token).ConfigureAwait(true);
 
         FixtureBrowser = new FixtureBrowserViewModel(
             DisplayModeTitle,
