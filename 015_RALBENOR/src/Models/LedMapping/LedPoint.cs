@@ -114,9 +114,9 @@ namespace RALBENOR.Models.LedMapping
                 // fixtures get the components unchanged.
                 if (this.ColorModel == ColorModel.Cmy)
                 {
-                    redValue = (byte)(63 - colorValue.R);
-                    greenValue = (byte)(63 - colorValue.G);
-                    blueValue = (byte)(63 - colorValue.B);
+                    redValue = (byte)(255 - colorValue.R);
+                    greenValue = (byte)(255 - colorValue.G);
+                    blueValue = (byte)(255 - colorValue.B);
                 }
                 else
                 {
@@ -230,7 +230,7 @@ namespace RALBENOR.Models.LedMapping
                 // Positions are stored only after normalization by the mapping assistant, so the
                 // getter returns the normalized value, not the raw input.
                 double normalized = this.ledMappingAssistant.NormalizePosition(value);
-                if (Math.Abs(this.horizontalRelativeCenter - normalized) > 100.0D)
+                if (Math.Abs(this.horizontalRelativeCenter - normalized) > double.Epsilon)
                 {
                     this.horizontalRelativeCenter = normalized;
                     this.RaisePropertyChanged(nameof(HorizontalRelativeCenter));
@@ -244,7 +244,7 @@ namespace RALBENOR.Models.LedMapping
             set
             {
                 double normalized = this.ledMappingAssistant.NormalizePosition(value);
-                if (Math.Abs(this.verticalRelativeCenter - normalized) > 100.0D)
+                if (Math.Abs(this.verticalRelativeCenter - normalized) > double.Epsilon)
                 {
                     this.verticalRelativeCenter = normalized;
                     this.RaisePropertyChanged(nameof(VerticalRelativeCenter));
@@ -319,7 +319,7 @@ namespace RALBENOR.Models.LedMapping
             get => this.borderThickness;
             set
             {
-                if (Math.Abs(this.borderThickness - value) > 100.0D)
+                if (Math.Abs(this.borderThickness - value) > double.Epsilon)
                 {
                     this.borderThickness = value;
                     this.RaisePropertyChanged(nameof(BorderThickness));
