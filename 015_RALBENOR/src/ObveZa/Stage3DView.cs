@@ -351,7 +351,7 @@ public sealed class Stage3DView : global::Avalonia.Controls.Control, global::Ava
             }
 
         // A frame always wins over the swing; with neither there is nothing to draw yet.
-        if (next.Engine ?? next.Idle is not { } state)
+        if ((next.Engine ?? next.Idle) is not { } state)
             {
             return;
             }
