@@ -72,9 +72,10 @@ namespace RALBENOR.PageIntros
       };
       if (host is Grid grid)
       {
-        // Spanning every row keeps the veil over the whole window; a grid with no rows still gets
-        // a span of 1.
+        // Spanning every row and column keeps the veil over the whole window; a grid with no rows
+        // or columns still gets a span of 1.
         Grid.SetRowSpan(overlay, Math.Max(1, grid.RowDefinitions.Count));
+        Grid.SetColumnSpan(overlay, Math.Max(1, grid.ColumnDefinitions.Count));
       }
       host.Children.Add(overlay);
       return overlay;
