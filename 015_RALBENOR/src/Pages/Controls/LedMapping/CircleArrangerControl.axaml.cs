@@ -1,3 +1,4 @@
+using System;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -9,6 +10,7 @@ public partial class CircleArrangerControl : UserControl
 {
     private readonly IFabric _commandExecutor;
     private CircleArrangerControlViewModel? _viewModel;
+    private IDisposable? _keySubscription;
 
     public CircleArrangerControl()
     {
@@ -17,9 +19,15 @@ public partial class CircleArrangerControl : UserControl
         // Any other DataContext type leaves _viewModel null, and keys are then ignored.
         DataContextChanged += (_, _) => _viewModel = DataContext as CircleArrangerControlViewModel;
         // Registers a tunnelling class handler on every TopLevel, so arrow keys reach this control
-        // before any focused child handles them; the handler is static-registered and outlives
-        // this instance.
-        KeyDownEvent.AddClassHandler<TopLevel>(HandleArrangerKey, RoutingStrategies.Tunnel);
+        // before any focused child handles them; the handler is registered while this control
+        // is in the visual tree and removed when it leaves.
+        AttachedToVisualTree += (_, _) =>
+            _keySubscription ??= KeyDownEvent.AddClassHandler<TopLevel>(HandleArrangerKey, RoutingStrategies.Tunnel);
+        DetachedFromVisualTree += (_, _) =>
+        {
+            _keySubscription?.Dispose();
+            _keySubscription = null;
+        };
     }
 
     private void HandleArrangerKey(object? _, KeyEventArgs e)

@@ -1,3 +1,4 @@
+using System;
 using RALBENOR.ViewModels.Controls.LedMapping;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -10,6 +11,7 @@ public partial class LineArrangerControl : UserControl
 {
     private LineArrangerControlViewModel _viewModel;
     private readonly IFabric _fabric=new Fabric();
+    private IDisposable? _keySubscription;
 
     public LineArrangerControl()
     {
@@ -22,8 +24,9 @@ public partial class LineArrangerControl : UserControl
         
         // Registered on every TopLevel with Tunnel routing, so arrow keys reach this handler
         // before the focused child (such as the number box) sees them. Setting Handled stops the
-        // child from also stepping its value.
-        KeyDownEvent.AddClassHandler<TopLevel>(
+        // child from also stepping its value. It is registered while this control is in the
+        // visual tree and removed when it leaves.
+        AttachedToVisualTree += (_, _) => _keySubscription ??= KeyDownEvent.AddClassHandler<TopLevel>(
             (sender, args) =>
             {
                 // Copied once so a DataContext change mid-handler cannot swap the view model
@@ -47,5 +50,10 @@ public partial class LineArrangerControl : UserControl
                 args.Handled = true;
             },
             RoutingStrategies.Tunnel);
+        DetachedFromVisualTree += (_, _) =>
+        {
+            _keySubscription?.Dispose();
+            _keySubscription = null;
+        };
     }
 }
