@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -19,6 +20,11 @@ public partial class GridArrangerControl : UserControl
     /// </summary>
     private GridArrangerControlViewModel? model;
 
+    /// <summary>
+    /// The registration of the key handler while this control is in the visual tree.
+    /// </summary>
+    private IDisposable? keyHandler;
+
     public GridArrangerControl()
     {
         fabric = new Fabric();
@@ -32,9 +38,9 @@ public partial class GridArrangerControl : UserControl
         };
         
         // Class handler on TopLevel, so arrow keys reach the grid whichever control in the window
-        // has focus; it stays registered after this control is gone, so it checks the current
-        // model.
-        KeyDownEvent.AddClassHandler<TopLevel>((_, fileArgs) =>
+        // has focus; it is registered only while this control is in the visual tree, and it
+        // checks the current model.
+        AttachedToVisualTree += (_, _) => keyHandler = KeyDownEvent.AddClassHandler<TopLevel>((_, fileArgs) =>
         {
             if (model is null)
             {
@@ -69,5 +75,11 @@ public partial class GridArrangerControl : UserControl
             // Only arrow keys are marked handled; any other key is left for other handlers.
             fileArgs.Handled = true;
         });
+
+        DetachedFromVisualTree += (_, _) =>
+        {
+            keyHandler?.Dispose();
+            keyHandler = null;
+        };
     }
 }
