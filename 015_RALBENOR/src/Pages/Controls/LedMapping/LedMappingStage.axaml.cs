@@ -70,6 +70,32 @@ public partial class LedMappingStage : UserControl
 		}
 	}
 
+	protected override void OnAttachedToVisualTree(global::Avalonia.VisualTreeAttachmentEventArgs e)
+	{
+		base.OnAttachedToVisualTree(e);
+
+		// Remove first so the handlers added in the constructor are not doubled.
+		_ledMappingControl.EmptyCanvasClicked -= OnEmptyCanvasClicked;
+		_ledMappingControl.EmptyCanvasClicked += OnEmptyCanvasClicked;
+		_ledMappingControl.LedPositionsDragCompleted -= OnLedPositionsDragCompleted;
+		_ledMappingControl.LedPositionsDragCompleted += OnLedPositionsDragCompleted;
+		_ledMappingControl.LedSelectionRequested -= OnLedSelectionRequested;
+		_ledMappingControl.LedSelectionRequested += OnLedSelectionRequested;
+		_ledMappingGrid.SizeChanged -= LedMapping_OnSizeChanged;
+		_ledMappingGrid.SizeChanged += LedMapping_OnSizeChanged;
+
+		if (_subscribedViewModel == null && ViewModel is System.ComponentModel.INotifyPropertyChanged inpcVm)
+		{
+			_showDataDirectionHandler = (_, args) =>
+			{
+				if (args.PropertyName == nameof(LedMappingPageViewModel.ShowDataDirection))
+					_ledMappingControl.InvalidateDataDirectionOverlay();
+			};
+			inpcVm.PropertyChanged += _showDataDirectionHandler;
+			_subscribedViewModel = inpcVm;
+		}
+	}
+
 	protected override void OnDetachedFromVisualTree(global::Avalonia.VisualTreeAttachmentEventArgs e)
 	{
 		base.OnDetachedFromVisualTree(e);
