@@ -694,10 +694,9 @@ public partial class FixturesUserControl : UserControl
         {
             var count = span.EndChannel - span.StartChannel + 1;
             var positionFixtureId = currentOffset + startIdx;
-            // Occupancy ignores the dragged fixture itself, or every selected fixture when there
-            // is a selection. A span can therefore overlap its own old cells. startIdx + count <=
-            // 512 keeps the span inside one universe.
-            var canPlace = startIdx + count <= 512 && !IsOccupied(positionFixtureId, count, selectedIds.Count > 0 ? selectedIds : [span.FixtureId]);
+            // Occupancy ignores only the dragged fixture itself, so a span can overlap its own old
+            // cells. startIdx + count <= 512 keeps the span inside one universe.
+            var canPlace = startIdx + count <= 512 && !IsOccupied(positionFixtureId, count, span.FixtureId);
             var isValid = canPlace;
 
             _channelSpanOverlay.ClearPreviewSpans();
@@ -788,7 +787,7 @@ public partial class FixturesUserControl : UserControl
             var positionFixtureId = positionFixtureIndex + startIdx;
 
             var canPlace = startIdx + count <= 512 &&
-                           !IsOccupied(positionFixtureId, count, selectedIds.Count > 0 ? selectedIds : [span.FixtureId]);
+                           !IsOccupied(positionFixtureId, count, span.FixtureId);
 
             if (!canPlace)
             {
