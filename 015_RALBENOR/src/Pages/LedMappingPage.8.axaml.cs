@@ -28,7 +28,7 @@ public partial class LedMappingPage : ReactiveUserControl<LedMappingPageViewMode
         var panel = new StackPanel();
         // Template priority lets a style or local value on the panel still override this
         // orientation and spacing.
-        panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
+        panel.SetValue(StackPanel.OrientationProperty, Orientation.Vertical, BindingPriority.Template);
         panel.SetValue(StackPanel.SpacingProperty, 8d, BindingPriority.Template);
         return panel;
     }
