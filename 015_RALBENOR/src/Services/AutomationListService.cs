@@ -514,12 +514,9 @@ public sealed class AutomationListService : IAutomationListService, IDisposable
     /// </remarks>
     private void OnLiveMidi(MidiEventRalbenor midi)
     {
-        // For control-change messages the address key is built from the message value, not its id.
-        // Other event types key on the id, and mapping addresses must be built the same way for
-        // rows to light.
-        byte key = midi.Type is MidiEventType.CONTROL_CHANGE
-            ? midi.Value
-            : midi.Id;
+        // Every event type keys on the id (for control-change messages, the controller id), and
+        // mapping addresses must be built the same way for rows to light.
+        byte key = midi.Id;
         if (MidiAddress.Of(midi.Type, midi.Channel, key) is not { } addr)
         {
             return;
