@@ -738,7 +738,7 @@ public sealed class DevicePatchStore : IDevicePatchStore, IDisposable
             universeRoutes.Select(l => new ImmutableListWithValueSemantics<RoutingEntry>(l)).ToList());
 
         // Build per-device route index (keyed by effective address).
-        var deviceRouteBuilder = new Dictionary<string, List<DeviceRouteEntry>>();
+        var deviceRouteBuilder = new Dictionary<string, List<DeviceRouteEntry>>(StringComparer.OrdinalIgnoreCase);
         // Routes are grouped by effective address, not DeviceId, so two devices sharing an address
         // merge into one list. Lookups on the dictionary ignore case.
         for (var uniIdx = 0; uniIdx < maxUniverses; uniIdx++)
