@@ -152,13 +152,14 @@ public sealed class DialogService : IDialogService
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Loaded);
 
         Breadcrumbs.Drop("UI", "DialogService.Show", dialog.GetType().Name);
+        var parent = _openDialogs.Count > 0 ? _openDialogs[^1] : owner;
         ApplyModalState(owner, true);
         _openDialogs.Add(dialog);
 
         TResult? result;
         try
         {
-            result = await dialog.ShowDialog<TResult?>(owner).ConfigureAwait(true);
+            result = await dialog.ShowDialog<TResult?>(parent).ConfigureAwait(true);
         }
         finally
         {
