@@ -375,11 +375,19 @@ public sealed class GlobalAutomationService : IGlobalAutomationService, IDisposa
         }
         if (existing.Midi != null)
         {
-            _midiIndex.Remove((existing.Midi.EventType, existing.Midi.Channel, existing.Midi.Id));
+            var midiKey = (existing.Midi.EventType, existing.Midi.Channel, existing.Midi.Id);
+            if (_midiIndex.TryGetValue(midiKey, out var midiOwner) && ReferenceEquals(midiOwner, existing))
+            {
+                _midiIndex.Remove(midiKey);
+            }
         }
         if (existing.Dmx != null)
         {
-            _dmxIndex.Remove((existing.Dmx.Universe, existing.Dmx.Channel));
+            var dmxKey = (existing.Dmx.Universe, existing.Dmx.Channel);
+            if (_dmxIndex.TryGetValue(dmxKey, out var dmxOwner) && ReferenceEquals(dmxOwner, existing))
+            {
+                _dmxIndex.Remove(dmxKey);
+            }
         }
         return true;
     }
