@@ -143,9 +143,13 @@ public sealed class CanvasFixtureProjection : IDisposable
    private void OnSourceChanged(ShowState? show, FixtureStoreState? fixtures)
    {
       currentShow = show;
+      if (show is null)
+      {
+         return;
+      }
 
       var chainChanged = false;
-      if (!ReferenceEquals(fixtures, currentFixtures))
+      if (fixtures is not null && !ReferenceEquals(fixtures, currentFixtures))
       {
          // Assumes every id in ColorFixtureIds has an entry in Fixtures; a missing key throws from
          // the indexer.
