@@ -77,13 +77,32 @@ public static class LegacyInstallerUninstaller
         if (info.UninstallString is not null)
         {
             Log.Information("[LegacyUninstall] No ProductCode found, running UninstallString directly: {Cmd}", info.UninstallString);
-            // With no product code, the recorded command is run as the executable with passive,
-            // no-restart switches, so a command that carries its own arguments is not split.
-            return await RunProcessAsync(info.UninstallString, "/passive /norestart").ConfigureAwait(false);
+            // With no product code, the recorded command is split into its executable and its own
+            // arguments, and run with passive, no-restart switches appended.
+            var (exe, args) = SplitCommand(info.UninstallString);
+            return await RunProcessAsync(exe, $"{args} /passive /norestart".Trim()).ConfigureAwait(false);
         }
 
         Log.Warning("[LegacyUninstall] No uninstall path available");
         return UninstallResult.NoUninstallPath;
+    }
+
+    private static (string FileName, string Arguments) SplitCommand(string command)
+    {
+        var cmd = command.Trim();
+        if (cmd.StartsWith('"'))
+        {
+            var end = cmd.IndexOf('"', 1);
+            if (end > 0)
+                return (cmd.Substring(1, end - 1), cmd.Substring(end + 1).Trim());
+        }
+        else
+        {
+            var exe = cmd.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase);
+            if (exe > 0)
+                return (cmd.Substring(0, exe + 4), cmd.Substring(exe + 5).Trim());
+        }
+        return (cmd, string.Empty);
     }
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
