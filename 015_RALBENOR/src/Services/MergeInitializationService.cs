@@ -500,13 +500,17 @@ public class MergeInitializationService : IMergeInitializationService, IDisposab
         var vstLearnService = _vstLearnService;
 
         _vstMappingReceivedSubscription?.Dispose();
-        // Defer re-reads the connector on each subscription, and Retry resubscribes after an
-        // error, so a connector that was missing or failed is picked up again. Concat applies
+        // Defer re-reads the connector on each subscription, Retry resubscribes after an
+        // error, and Repeat resubscribes after a short pause once the stream completes, so a
+        // connector that was missing or failed is picked up again. Concat applies
         // mapping requests one batch at a time in arrival order, so two batches never interleave.
         _vstMappingReceivedSubscription = Observable
             .Defer(() => vstConnectorProvider()?.VstMappingRequested
                 ?? Observable.Empty<IReadOnlyList<(ushort, ushort)>>())
             .Retry()
+            .Concat(Observable.Timer(TimeSpan.FromSeconds(1))
+                .SelectMany(_ => Observable.Empty<IReadOnlyList<(ushort, ushort)>>()))
+            .Repeat()
             .ObserveOn(RxApp.MainThreadScheduler)
             .Select(requests => Observable.FromAsync(() => ApplyVstMappingReceivedAsync(
                     requests,
