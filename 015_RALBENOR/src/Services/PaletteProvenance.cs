@@ -43,6 +43,9 @@ public sealed class PaletteProvenance : RALBENOR.Data.Services.IPaletteProvenanc
     /// <summary>The number of <see cref="Applying"/> scopes currently open
     /// (scopes can nest).</summary>
     private int _scopeDepth;
+    /// <summary>The number of <see cref="Applying"/> scopes open on each
+    /// thread, keyed by managed thread id.</summary>
+    private readonly Dictionary<int, int> _threadDepth = new Dictionary<int, int>();
     private readonly object _gate = new object();
     private readonly Dictionary<RALBENOR.Data.Models.State.Palettes.PaletteLinkKey, Guid> _association =
         new Dictionary<RALBENOR.Data.Models.State.Palettes.PaletteLinkKey, Guid>();
@@ -101,6 +104,7 @@ public sealed class PaletteProvenance : RALBENOR.Data.Services.IPaletteProvenanc
     {
         ArgumentNullException.ThrowIfNull(keys);
         bool changed = false;
+        int thread = Environment.CurrentManagedThreadId;
         lock (_gate)
         {
             foreach (RALBENOR.Data.Models.State.Palettes.PaletteLinkKey key in keys)
@@ -111,11 +115,12 @@ public sealed class PaletteProvenance : RALBENOR.Data.Services.IPaletteProvenanc
             }
             // Thread AND depth, NOT depth alone: only dispatches on the
             // thread that opened the scope are exempt from erasure.
-            _owningThread = Environment.CurrentManagedThreadId;
+            _owningThread = thread;
+            _threadDepth[thread] = _threadDepth.GetValueOrDefault(thread) + 1;
             _scopeDepth++;
         }
         if (changed) { _changed.OnNext(Unit.Default); }
-        return Disposable.Create(this.CloseScope);
+        return Disposable.Create(() => { this.LeaveThread(thread); this.CloseScope(); });
     }
 
     public IReadOnlyList<RALBENOR.Mutations.IShowMutation> CarriedWith(IReadOnlySet<Guid> channelIds, IReadOnlySet<Guid> dimmerFixtureIds)
@@ -167,7 +172,7 @@ public sealed class PaletteProvenance : RALBENOR.Data.Services.IPaletteProvenanc
             // A dispatch from the thread holding an Applying scope is the palette's own playback,
             // so its writes keep the association; other threads still erase while the scope is
             // open.
-            if (_scopeDepth > 0 && _owningThread == Environment.CurrentManagedThreadId) { return; }
+            if (_scopeDepth > 0 && _threadDepth.ContainsKey(Environment.CurrentManagedThreadId)) { return; }
             foreach (RALBENOR.Mutations.AttributeKey key in committed.Touches)
             {
                 // Touches are mapped from attribute kind to category; several touches of the same
@@ -208,6 +213,15 @@ public sealed class PaletteProvenance : RALBENOR.Data.Services.IPaletteProvenanc
     }
 
     private void OnCleared(RALBENOR.Data.Services.ClearScope clear) => this.DropFixtures(clear.FixtureIds);
+
+    private void LeaveThread(int thread)
+    {
+        lock (_gate)
+        {
+            if (_threadDepth.TryGetValue(thread, out int depth) && depth > 1) { _threadDepth[thread] = depth - 1; }
+            else { _threadDepth.Remove(thread); }
+        }
+    }
 
     /// <summary>
     /// Closes one <see cref="Applying"/> scope. When the last open scope
