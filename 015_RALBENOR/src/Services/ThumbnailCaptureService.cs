@@ -52,16 +52,18 @@ public sealed partial class ThumbnailCaptureService : IThumbnailCaptureService
         {
             this.gl = gl;
 
-            var initResult = this.InitializeFramebuffer(gl);
-            if (initResult.success)
+            this.InitializeFramebuffer(gl, 120, 90);
+            var version = gl.GetString(GL_VERSION);
+            var renderer = gl.GetString(GL_RENDERER);
+            if (this.fboInitialized)
             {
                 this.logger.LogInfo(
-                    $"Thumbnail capture initialized successfully. GL Version: {initResult.version}, Renderer: {initResult.renderer}");
+                    $"Thumbnail capture initialized successfully. GL Version: {version}, Renderer: {renderer}");
             }
             else
             {
                 this.logger.LogInfo(
-                    $"Thumbnail capture initialized in fallback mode. GL Version: {initResult.Item4}");
+                    $"Thumbnail capture initialized in fallback mode. GL Version: {version}");
             }
         }
         catch (Exception ex)
