@@ -177,7 +177,7 @@ public sealed class ThumbnailStorageService : IThumbnailStorageService
             var newFilePath = Path.Combine(_thumbnailsFolder, newFileName);
 
             // Destination should not exist (fresh thumbnail for new name), but if it does, overwrite it
-            if (File.Exists(newFilePath))
+            if (File.Exists(newFilePath) && !string.Equals(oldFilePath, newFilePath, StringComparison.OrdinalIgnoreCase))
             {
                 // Deleting first lets File.Move succeed, since File.Move without an overwrite flag
                 // throws when the destination exists.
