@@ -199,7 +199,7 @@ public sealed class AutomationManager : RalbenorBaseViewModel, IAutomationManage
     /// <param name="oscillationManager">Объект, у которого при назначении удаляется выделенное; может отсутствовать.</param>
     public void OnMidiEvent(bool learn, MidiEventRalbenor midiEventRalbenor, IOscillationManagerViewModel? oscillationManager)
     {
-        IEnumerable<IAutomationAction>? elements = _automationElements;
+        IEnumerable<IAutomationAction>? elements = _automationElements ?? Enumerable.Empty<IAutomationAction>();
 
         IAutomationEvent automationEvent = CreateAutomationEvent(midiEventRalbenor);
 
