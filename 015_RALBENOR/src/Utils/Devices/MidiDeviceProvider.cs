@@ -36,8 +36,8 @@ public sealed class MidiDeviceProvider : IMidiDeviceProvider, IDisposable
         this.deviceWatcher = deviceWatcher;
 
         // Throttling waits until the patch has been quiet for a second, so a burst of store
-        // changes raises one notification. That notification arrives on a scheduler thread, not
-        // the UI thread. The subscription is not stored, so Dispose does not end it.
+        // changes raises one notification. That notification arrives on a scheduler thread and
+        // is posted to the UI thread. The subscription is not stored, so Dispose does not end it.
         this.patchStore.StateChanged
             .Throttle(TimeSpan.FromSeconds(1))
             .Subscribe(OnMidiDevicesUpdated);
@@ -109,6 +109,6 @@ public sealed class MidiDeviceProvider : IMidiDeviceProvider, IDisposable
 
     private void OnMidiDevicesUpdated(DevicePatchState _)
     {
-        InputDeviceChanged?.Invoke(this, EventArgs.Empty);
+        Dispatcher.UIThread.Post(() => InputDeviceChanged?.Invoke(this, EventArgs.Empty));
     }
 }
