@@ -18,9 +18,9 @@ public abstract class CycledPattern : IDmxPattern
     public CycledPattern(int pixelSize)
     {
         this.pixelSize = pixelSize;
-        // One second per step times pixelSize steps; with pixelSize 4 this gives a 4000 ms cycle,
+        // One second per step times four steps gives a 4000 ms cycle, whatever the pixelSize,
         // matching the four colours.
-        cycleDurationMs = 1000 * pixelSize;
+        cycleDurationMs = 1000 * 4;
     }
 
     private int PixelSize => pixelSize;
@@ -31,11 +31,9 @@ public abstract class CycledPattern : IDmxPattern
     {
         int pixelsCount = frame.Length / PixelSize;
 
-        // With a 4000 ms cycle, 2500 ms gives 2500 / 1000 = 2 (integer division), so step 3. With
-        // pixelSize 3 the cycle is only 3000 ms and step 4 is never reached.
+        // With a 4000 ms cycle, 2500 ms gives 2500 / 1000 = 2 (integer division), so step 3.
         CycleCount = System.Convert.ToInt32(((elapsedMs % CycleDurationMs) / 1000)) + 1;
-        // Guards GetColor, which throws for anything outside 1 to 4, when a larger pixelSize makes
-        // the cycle longer than four seconds.
+        // Guards GetColor, which throws for anything outside 1 to 4.
         if (CycleCount > 4)
             CycleCount = 1;
 
