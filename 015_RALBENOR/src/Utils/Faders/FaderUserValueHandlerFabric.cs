@@ -64,12 +64,13 @@ namespace RALBENOR.Utils.Faders
 
                 if (is16BitCoarse && metadata != null && metadata.PairedChannelId.HasValue)
                 {
-                    // The pair is built only when the partner is fine. Otherwise the fader falls
-                    // through and gets an 8-bit handler.
+                    // The pair is built only when the partner is fine and not yet in a handler.
+                    // Otherwise the fader falls through and gets an 8-bit handler.
                     if (fadersByAttrib.TryGetValue(
                             metadata.PairedChannelId.Value,
                             out var pairedFader) &&
-                        pairedFader != null)
+                        pairedFader != null &&
+                        !processedFaders.Contains(pairedFader))
                     {
                         var pairedChannelType = pairedFader.Settings?.ChannelType ?? ChannelType.Level;
                         bool pairedIsFine = pairedFader.Settings?.Metadata?.Is16BitFine == true ||
