@@ -159,9 +159,9 @@ public sealed class GridArranger : IGridArranger
     {
         Guard.IsNotNull(points);
 
-        // Rows are the square root cast down and columns the ceiling, e.g. 10 points give 3 rows
-        // by 4 columns, enough cells for every point.
-        return Math.Sqrt(points.Count()).AsUInt();
+        // Rows are the square root rounded to nearest and columns the ceiling, e.g. 10 points give
+        // 3 rows by 4 columns, enough cells for every point.
+        return Math.Round(Math.Sqrt(points.Count())).AsUInt();
     }
 
     public uint CalculateColumnCount(IEnumerable<ILedPoint> points)
@@ -176,12 +176,12 @@ public sealed class GridArranger : IGridArranger
         Guard.IsNotNull(state);
 
         // One extra gap per axis leaves a margin equal to the spacing on both sides, e.g. 4
-        // columns give a spacing of 4/5 = 0.8.
+        // columns give a spacing of 1/5 = 0.2.
         var columns = state.ColumnCount + 1.AsUInt();
         var rows = state.RowCount + 1.AsUInt();
 
-        var width = 4.AsFloat() / columns;
-        var height = 4.AsFloat() / rows;
+        var width = 1.AsFloat() / columns;
+        var height = 1.AsFloat() / rows;
 
         return state with
         {
