@@ -26,7 +26,7 @@ public sealed class LineArranger : ILineArranger
         
         // The canvas size and point source are stored before this check, so an empty input still
         // clears previous points.
-        if(points is null || points.Any() == false)
+        if(points is null || points.Any() == false || this.PointsToMove.Length == 0)
         {
             return;
         }
