@@ -95,6 +95,7 @@ namespace RALBENOR.ViewModels
         [Reactive]private ObservableCollection<SelectableItem<NodeDescription>> _nodes = [];
 
         private List<IUniverse> _history;
+        private readonly object _historyLock = new();
         /// <summary>
         /// Number of received universes to store in history.
         /// </summary>
@@ -405,7 +406,7 @@ namespace RALBENOR.ViewModels
             // Nodes and history belong to the prior device, so they are reset here.
             NodeSelected = null!;
             Nodes = [];
-            _history.Clear();
+            lock (_historyLock) { _history.Clear(); }
 
             Track(AnalyticsEvents.InputDeviceChanged, "input_device", new Dictionary<string, object> { ["kind"] = kind });
         }
@@ -434,23 +435,26 @@ namespace RALBENOR.ViewModels
                     Nodes.FirstOrDefault(o => o.Value.Source.Equals(source, StringComparison.Ordinal) &&
                                               o.Value.UniverseId.Equals(universeId)) == null)
                 {
-                    var node = new SelectableItem<NodeDescription>(new NodeDescription(source, universeId));
-                    Nodes.Add(node);
-
-                    var orderedNodes = Nodes
-                        .Where(o => o?.Value != null)
-                        .OrderBy(o => o.Value.Source)
-                        .ThenBy(o => o.Value.UniverseId);
-                    // The collection is rebuilt in sorted order (source, then universe id) instead
-                    // of inserting in place. The constructor materialises the query before the
-                    // property is replaced.
-                    Nodes = new ObservableCollection<SelectableItem<NodeDescription>>(orderedNodes);
-
-                    // The first node that appears is auto-selected.
-                    if (NodeSelected == null)
+                    TimingProvider.ExecuteInUIThreadAsync(() =>
                     {
-                        NodeSelected = node;
-                    }
+                        var node = new SelectableItem<NodeDescription>(new NodeDescription(source, universeId));
+                        Nodes.Add(node);
+
+                        var orderedNodes = Nodes
+                            .Where(o => o?.Value != null)
+                            .OrderBy(o => o.Value.Source)
+                            .ThenBy(o => o.Value.UniverseId);
+                        // The collection is rebuilt in sorted order (source, then universe id) instead
+                        // of inserting in place. The constructor materialises the query before the
+                        // property is replaced.
+                        Nodes = new ObservableCollection<SelectableItem<NodeDescription>>(orderedNodes);
+
+                        // The first node that appears is auto-selected.
+                        if (NodeSelected == null)
+                        {
+                            NodeSelected = node;
+                        }
+                    }, CancellationToken.None).GetAwaiter().GetResult();
                 }
 
                 var selectedNode = NodeSelected?.Value;
@@ -465,13 +469,16 @@ namespace RALBENOR.ViewModels
                         ReceivedAtUtc = DateTimeOffset.UtcNow
                     };
                     snapshot.CopyTo(universe.Channels);
-                    _history.Add(universe);
-
-                    // Drops the oldest entries first. A smaller HistorySize takes effect on the
-                    // next append, when the buffer is trimmed all at once.
-                    while (_history.Count > HistorySize)
+                    lock (_historyLock)
                     {
-                        _history.RemoveAt(0);
+                        _history.Add(universe);
+
+                        // Drops the oldest entries first. A smaller HistorySize takes effect on the
+                        // next append, when the buffer is trimmed all at once.
+                        while (_history.Count > HistorySize)
+                        {
+                            _history.RemoveAt(0);
+                        }
                     }
                 }
             }
@@ -513,11 +520,14 @@ namespace RALBENOR.ViewModels
         public virtual IEnumerable<IUniverse> GetUniversesForPlotFromHistory()
         {
             _universesForPlotFromHistoryResult.Clear();
-            for (int index = 0; index < _history.Count; index++)
+            lock (_historyLock)
             {
-                // Return all values, then filter by TimeSpan in plot method used
-                var historyUniverse = _history[index];
-                _universesForPlotFromHistoryResult.Add(historyUniverse);
+                for (int index = 0; index < _history.Count; index++)
+                {
+                    // Return all values, then filter by TimeSpan in plot method used
+                    var historyUniverse = _history[index];
+                    _universesForPlotFromHistoryResult.Add(historyUniverse);
+                }
             }
 
             return _universesForPlotFromHistoryResult;
@@ -637,8 +647,8 @@ namespace RALBENOR.ViewModels
         /// </summary>
         private void CreateClearHistoryCommand()
         {
-            // Runs on the task pool, so it can overlap the tick that appends to _history.
-            var m = ReactiveCommand.CreateFromTask(ct => Task.Run(() => _history.Clear(), ct));
+            // Runs on the task pool; the lock keeps it from overlapping the tick that appends to _history.
+            var m = ReactiveCommand.CreateFromTask(ct => Task.Run(() => { lock (_historyLock) { _history.Clear(); } }, ct));
             LogExceptions(m);
             ClearHistoryCommand = m;
         }    
@@ -765,44 +775,49 @@ namespace RALBENOR.ViewModels
             }
 
             _updateChannelValuesIsBusy = true;
-            var utcNow = TimingProvider.GetNowUtc();
-            // The window ends at the current time. With a 33 s window, universes received in the
-            // last 33 s are plotted.
-            var beginDate = utcNow - HistoryPlotWindow;
+            try
+            {
+                var utcNow = TimingProvider.GetNowUtc();
+                // The window ends at the current time. With a 33 s window, universes received in the
+                // last 33 s are plotted.
+                var beginDate = utcNow - HistoryPlotWindow;
 
-            IEnumerable<IUniverse> usefulUniverses = GetUniversesForPlotFromHistory();
+                IEnumerable<IUniverse> usefulUniverses = GetUniversesForPlotFromHistory();
 
-            usefulUniverses = SelectUsefulUniversesFromHistory(usefulUniverses, beginDate, utcNow);
+                usefulUniverses = SelectUsefulUniversesFromHistory(usefulUniverses, beginDate, utcNow);
 
-            await FillUniverseFromLatestAsync(usefulUniverses).ConfigureAwait(false);
+                await FillUniverseFromLatestAsync(usefulUniverses).ConfigureAwait(false);
 
-            //Set globals for channel values
-            UpdateUniverseUpdateSpeedHz();
+                //Set globals for channel values
+                UpdateUniverseUpdateSpeedHz();
 
-            // Drops deselected channels from SelectedUniverseChannels before the selected ones are
-            // gathered for plotting.
-            CommandExecutor.ExecuteCommand(CleanSelectedUniverseChannelsCommand);
+                // Drops deselected channels from SelectedUniverseChannels before the selected ones are
+                // gathered for plotting.
+                CommandExecutor.ExecuteCommand(CleanSelectedUniverseChannelsCommand);
 
-            var selectChannelsCount = Convert.ToInt32(SelectChannelsCount);
-            IEnumerable<UniverseChannel> selectedUniverseChannels =
-                Universe.Channels!.Where(o => o.IsSelected).Take(selectChannelsCount);
+                var selectChannelsCount = Convert.ToInt32(SelectChannelsCount);
+                IEnumerable<UniverseChannel> selectedUniverseChannels =
+                    Universe.Channels!.Where(o => o.IsSelected).Take(selectChannelsCount);
 
-            // The result dictionary is reused across ticks, so it must be emptied first. The
-            // plotting method skips channels already present.
-            _universeChannelHistoryResult.Clear();
-            _channelPlottingMethod(usefulUniverses, selectedUniverseChannels, _universeChannelHistoryResult);
+                // The result dictionary is reused across ticks, so it must be emptied first. The
+                // plotting method skips channels already present.
+                _universeChannelHistoryResult.Clear();
+                _channelPlottingMethod(usefulUniverses, selectedUniverseChannels, _universeChannelHistoryResult);
 
-            _setValues(_universeChannelHistoryResult);
+                _setValues(_universeChannelHistoryResult);
 
-            // End is set from this thread while start is set on the UI thread; both come from the
-            // same utcNow.
-            ChannelValuesEnd = TimingProvider.ConvertToLocalTime(utcNow);
+                // End is set from this thread while start is set on the UI thread; both come from the
+                // same utcNow.
+                ChannelValuesEnd = TimingProvider.ConvertToLocalTime(utcNow);
 
-            await TimingProvider.ExecuteInUIThreadAsync(() => UpdateChannelValuesStart(beginDate), CancellationToken.None)
-                .ConfigureAwait(false);
-
-            // Left set if an earlier step throws, so later refreshes would keep returning early.
-            _updateChannelValuesIsBusy = false;
+                await TimingProvider.ExecuteInUIThreadAsync(() => UpdateChannelValuesStart(beginDate), CancellationToken.None)
+                    .ConfigureAwait(false);
+            }
+            finally
+            {
+                // Cleared even if an earlier step throws, so later refreshes still run.
+                _updateChannelValuesIsBusy = false;
+            }
         }
 
         private void UpdateChannelValuesStart(DateTimeOffset frozenDate)
