@@ -64,9 +64,9 @@ public sealed class AnimationWheelViewModel : WheelAttributeViewModelBase {
                     if (tileIndex < pos.Count) { speedFader.SetFaderValueByUserAction(pos[tileIndex].MidpointValue); } else if (pos.Count > 0) {
                         speedFader.SetFaderValueByUserAction(pos[0].MidpointValue);
                     }
-                    // This runs after the tile value is written; the speed fader it finds may be
-                    // the same fader, so its first speed preset can replace the value just set.
-                    RestoreStopValueIfAvailable(fixture);
+                    // This runs after the tile value is written; it is skipped when the speed fader it
+                    // finds is the same fader, so the value just set is kept.
+                    if (!ReferenceEquals(fixture.Faders.FirstOrDefault(IsSpeedFader), speedFader)) { RestoreStopValueIfAvailable(fixture); }
                     break;
                 }
             case ChannelFunctionCategory.ShakeFunction: {
