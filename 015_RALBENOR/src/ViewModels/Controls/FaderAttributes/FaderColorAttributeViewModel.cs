@@ -430,9 +430,10 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes
             get => selectedMode;
             set
             {
-                // RaiseAndSetIfChanged returns the value it was given. That value always equals
-                // selectedMode after the assignment, so this comparison is false in every case.
-                if (this.RaiseAndSetIfChanged(ref selectedMode, value) != selectedMode)
+                // The mode engine is only updated when the value actually changes.
+                var changed = !EqualityComparer<ColorMixMode>.Default.Equals(selectedMode, value);
+                this.RaiseAndSetIfChanged(ref selectedMode, value);
+                if (changed)
                     OnSelectedModeChanged();
             }
         }
@@ -502,6 +503,9 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes
         /// <param name="moveMode">The current move mode for applying color.</param>
         public void ChangeFadersClassified(FaderClassification classification, IReadOnlyList<FixturePresenter> fixtures, FaderMoveMode moveMode)
         {
+            // Programmatic range changes below must not be treated as user drags
+            Interlocked.Increment(ref applyingFromMaster);
+
             // Update all fader types with existing data first, before potentially disposing them
             ((FaderRangeAttributeViewModel)Red).ChangeFadersClassified(classification.GetSlices(ChannelType.Red), fixtures, moveMode);
             ((FaderRangeAttributeViewModel)Green).ChangeFadersClassified(classification.GetSlices(ChannelType.Green), fixtures, moveMode);
@@ -605,6 +609,13 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes
                 pixelSubscriptions = new CompositeDisposable();
                 pixelItems.Clear();
             }
+
+            // Reset the flag once the main thread scheduler has processed the resulting notifications
+            RxApp.MainThreadScheduler.Schedule(Unit.Default, (_, _) =>
+            {
+                Interlocked.Decrement(ref applyingFromMaster);
+                return Disposable.Empty;
+            });
         }
 
         public double TargetLowRed
