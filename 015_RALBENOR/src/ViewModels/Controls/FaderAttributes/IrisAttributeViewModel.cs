@@ -78,12 +78,17 @@ public sealed partial class IrisAttributeViewModel : ReactiveObject, IIrisAttrib
         get => irisPercent;
         set
         {
-            // Changes under 0.001 are ignored. This setter only stores the value and sends nothing
-            // to the fixtures.
+            // Changes under 0.001 are ignored. With no mode selected, the value is also sent to
+            // the fixtures.
             if (Math.Abs(irisPercent - value) < 0.001)
                 return;
 
             this.RaiseAndSetIfChanged(ref irisPercent, value);
+            if (SelectedMode is null)
+            {
+                RaisePropertyChanged(nameof(FaderPercentDisplay));
+                UpdateAllFaderValues(value);
+            }
         }
     }
 
