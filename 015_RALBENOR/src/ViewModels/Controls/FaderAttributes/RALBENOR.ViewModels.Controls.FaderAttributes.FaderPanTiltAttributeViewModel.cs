@@ -24,7 +24,7 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes
 
         private readonly double _percentMin = 0;
 
-        private readonly double _percentMax;
+        private readonly double _percentMax = 100;
 
         private double _panPercentLow = 0;
 
