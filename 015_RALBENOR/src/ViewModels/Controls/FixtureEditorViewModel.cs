@@ -478,7 +478,7 @@ public sealed partial class FixtureEditorViewModel : RalbenorBaseViewModel, IFix
                 // A new custom fixture is built from the current one, saved, and then loaded back
                 // from the provider so the editor shows the stored copy.
                 var newFixturePresenter = assistant.CreateFixture(fixture, Localization, Converter, true);
-                var customFixture = await AddFixtureAsync(newFixturePresenter, cancellationToken).ConfigureAwait(false);
+                var customFixture = await AddFixtureAsync(newFixturePresenter, cancellationToken).ConfigureAwait(true);
                 Fixture = CustomFixtureProvider.ConvertToFixture(customFixture, Localization);
             }
         }
@@ -486,7 +486,7 @@ public sealed partial class FixtureEditorViewModel : RalbenorBaseViewModel, IFix
 
     async Task<CustomFixture> AddFixtureAsync(FixturePresenter fixture, CancellationToken cancellationToken)
     {
-        var customFixture = await CustomFixtureProvider.AddOrReplaceAsync(fixture, cancellationToken).ConfigureAwait(false);
+        var customFixture = await CustomFixtureProvider.AddOrReplaceAsync(fixture, cancellationToken).ConfigureAwait(true);
         await FixturesViewModel.OpenCustomFixtureNodeAsync(customFixture, cancellationToken).ConfigureAwait(false);
         return customFixture;
     }
