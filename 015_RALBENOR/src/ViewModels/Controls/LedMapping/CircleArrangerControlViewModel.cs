@@ -158,7 +158,8 @@ public sealed partial class CircleArrangerControlViewModel : ArrangerControlView
     /// </summary>
     protected override void FillUiProperties()
     {
-        Rotation.Degrees = _arranger.LastState.RotateAngle;
-        RadiusPercent = _arranger.LastState.RelativeRadius.ToPercent();
+        var state = _arranger.LastState;
+        Rotation.Degrees = state.RotateAngle;
+        RadiusPercent = state.RelativeRadius.ToPercent();
     }
 }
