@@ -210,6 +210,7 @@ public sealed partial class SceneKnobViewModel : ReactiveObject, IDisposable
         {
             _internalValue = value;
             this.RaisePropertyChanged(nameof(ComputedValue));
+            this.RaisePropertyChanged(nameof(SliderValue));
         }
     }
 
