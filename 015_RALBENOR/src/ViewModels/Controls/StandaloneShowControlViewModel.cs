@@ -230,8 +230,8 @@ namespace RALBENOR.ViewModels.Controls
             }
 
             showRecordTypes = new ReadOnlyObservableCollection<string>(recordTypes);
-            // First throws when DMX input is off and no ArtNet devices are found.
-            ShowSelectedRecordType = recordTypes.First();
+            // The selection is empty when DMX input is off and no ArtNet devices are found.
+            ShowSelectedRecordType = recordTypes.FirstOrDefault() ?? string.Empty;
 
             channelValueMin = 0;
             channelValueMax = 255;
@@ -831,10 +831,9 @@ namespace RALBENOR.ViewModels.Controls
                 // cancellation source. Cancelling the import then also ends this wait.
                 currentTaskToken = ProManagerViewModel.CurrentTaskCancellationTokenSource.Token;
 
-                // This polls until the import command puts bytes in RecordedBytes. It ends only
-                // when bytes arrive or the token is cancelled. If the import fails without
-                // cancelling, it keeps waiting.
-                while (RecordedBytes is null)
+                // This polls until the import command puts bytes in RecordedBytes. It ends when
+                // bytes arrive, the token is cancelled, or the import is no longer running.
+                while (RecordedBytes is null && ShowImportFromDeviceCommandExecuting)
                 {
                     try
                     {
@@ -856,7 +855,8 @@ namespace RALBENOR.ViewModels.Controls
                     }
                 }
 
-                await FilesystemProvider.WriteAllDataAsync(filePath, RecordedBytes, currentTaskToken).ConfigureAwait(false);
+                var exportedBytes = RecordedBytes ?? throw new InvalidOperationException("The show could not be read from the device.");
+                await FilesystemProvider.WriteAllDataAsync(filePath, exportedBytes, currentTaskToken).ConfigureAwait(false);
             }
         }
 
@@ -1071,10 +1071,10 @@ namespace RALBENOR.ViewModels.Controls
                 lastException = ex;
             }
 
-            // These run with the task token. If it is already cancelled, they throw before the
-            // receiver is disposed.
-            await SetMessageAsync(string.Empty, currentTaskToken).ConfigureAwait(false);
-            await SetRecordingMessageAsync(string.Empty, currentTaskToken).ConfigureAwait(false);
+            // These run without the task token, so a cancelled task still clears the messages
+            // before the receiver is disposed.
+            await SetMessageAsync(string.Empty, CancellationToken.None).ConfigureAwait(false);
+            await SetRecordingMessageAsync(string.Empty, CancellationToken.None).ConfigureAwait(false);
 
             // Dispose of the receiver
             receiver.Dispose();
