@@ -105,7 +105,7 @@ public partial class UpdatesViewModel : ViewModelBase
         {
             // Picking the channel already selected returns early, so settings are not saved and no
             // duplicate value reaches the subject.
-            if (Equals(value.Value, _selectedUpdateChannel.Value)) return;
+            if (_selectedUpdateChannel != null && Equals(value.Value, _selectedUpdateChannel.Value)) return;
 
             // The choice is saved locally at once; the sync task is not awaited, so the setter
             // never waits on it and its failures are not seen here.
