@@ -40,8 +40,8 @@ public sealed class DevicesTests : IDisposable
         (IDmxUsbDevice)new OutputDeviceClassificator().CreateProManagedDevice(OutputFabric.Instance.OutputHub, WidgetConfig);
 
     /// <summary>
-    /// The FTDI wrapper is one handle shared by every FTDI device, so a device's read pump is
-    /// stopped before the next test opens another one.
+    /// A device's read pump is stopped and its FTDI handle closed before the next test opens
+    /// another one.
     /// </summary>
     private static ValueTask ReleaseAsync(OutputConfig config) =>
         DeviceContainer.Instance.GetConnectedDevice(
@@ -129,6 +129,59 @@ public sealed class DevicesTests : IDisposable
         var back = device.EshowSerializer.Deserialize(read);
         Assert.Equal(3, back.Frames.Count());
         await ReleaseAsync(config);
+    }
+
+    [Fact]
+    public async Task TwoWidgets_EachKeepsItsOwnHandle()
+    {
+        using var left = new WidgetStandIn(0x0A0A0A01, 1, 0x0144);
+        using var right = new WidgetStandIn(0x0A0A0A02, 1, 0x0144);
+        left.Start();
+        right.Start();
+        Environment.SetEnvironmentVariable("FTD2XX_STANDIN", $"EN066001@127.0.0.1:{left.Port};EN066002@127.0.0.1:{right.Port}");
+        var leftConfig = new OutputConfig { Address = "LUSB-04EN066001", Type = DeviceType.DMX_USB_PRO, DeviceName = "DMX USB PRO", Method = OutputMethod.Usb };
+        var rightConfig = new OutputConfig { Address = "LUSB-05EN066002", Type = DeviceType.DMX_USB_PRO, DeviceName = "DMX USB PRO", Method = OutputMethod.Usb };
+        var classificator = new OutputDeviceClassificator();
+        var leftDevice = (IProManagedDevice)classificator.CreateProManagedDevice(OutputFabric.Instance.OutputHub, leftConfig);
+        var rightDevice = (IProManagedDevice)classificator.CreateProManagedDevice(OutputFabric.Instance.OutputHub, rightConfig);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var dmx = new byte[512];
+
+        dmx[0] = 1;
+        await leftDevice.SendDmxAsync(dmx, timeout.Token);
+        await WaitUntil(() => left.DmxFrameCount == 1, timeout.Token);
+        dmx[0] = 2;
+        await rightDevice.SendDmxAsync(dmx, timeout.Token);
+        await WaitUntil(() => right.DmxFrameCount == 1, timeout.Token);
+        // The first widget still gets its own frames after the second one was opened.
+        dmx[0] = 3;
+        await leftDevice.SendDmxAsync(dmx, timeout.Token);
+        await WaitUntil(() => left.DmxFrameCount == 2, timeout.Token);
+
+        Assert.Equal((3, 1), (left.LastDmx[1], right.DmxFrameCount));
+        await ReleaseAsync(leftConfig);
+        await ReleaseAsync(rightConfig);
+    }
+
+    [Fact]
+    public void DinPixieShowHeader_OutputPortsTwoAndThreeReadBack()
+    {
+        var serializer = new RALBENOR.Output.ProManaged.StandaloneShow.DinPixieHeaderControlByteSerializer();
+        foreach (byte port in new byte[] { 2, 3 })
+        {
+            var parameters = new RALBENOR.Output.Models.EshowParameters { OutputPortNumber = port, StartOnPowerup = true };
+            var back = serializer.Deserialize(serializer.Serialize(parameters), parameters);
+            Assert.Equal((port, true), (back.OutputPortNumber, back.StartOnPowerup));
+        }
+    }
+
+    [Fact]
+    public void DeviceLogNames_DifferWithinASecondAndTwelveHoursApart()
+    {
+        using var logger = new FolderOutputDeviceLogger(new TimingProvider(), new RALBENOR.Utils.FilesystemProvider(), Path.GetTempPath());
+        var at = new DateTimeOffset(2024, 5, 1, 1, 2, 3, TimeSpan.Zero);
+        var names = new[] { at, at.AddMilliseconds(250), at.AddHours(12) }.Select(t => logger.CreateLogFilename("Port/1", t));
+        Assert.Equal(3, names.Distinct().Count());
     }
 
     private static async Task WaitUntil(Func<bool> done, CancellationToken token)
