@@ -35,6 +35,23 @@ public class InstallerToolTests : IDisposable
     }
 
     [Fact]
+    public void Main_ReplacesAFolderByAFileAndAFileByAFolderOfTheSameName()
+    {
+        var source = Path.Combine(_root, "src");
+        var target = Path.Combine(_root, "dst");
+        Directory.CreateDirectory(Path.Combine(source, "Resources"));
+        File.WriteAllText(Path.Combine(source, "Resources", "icon"), "png");
+        File.WriteAllText(Path.Combine(source, "plugin"), "binary");
+        Directory.CreateDirectory(Path.Combine(target, "plugin"));
+        File.WriteAllText(Path.Combine(target, "Resources"), "old");
+
+        Assert.Equal(0, RunMain(source, target));
+
+        Assert.Equal("binary", File.ReadAllText(Path.Combine(target, "plugin")));
+        Assert.Equal("png", File.ReadAllText(Path.Combine(target, "Resources", "icon")));
+    }
+
+    [Fact]
     public void Main_FailsOnMissingArgumentsOrSource()
     {
         Assert.Equal(1, RunMain(_root));
