@@ -44,6 +44,16 @@ public class MergeEngineTests
         public void OnTransitionEnd() { }
     }
 
+    private sealed class Oscillators(params OscillatorSnapshot[] oscillators) : IOscillatorDataSource
+    {
+        public double CurrentPpqPosition => 0.5;
+        public bool HasActiveOscillators => oscillators.Length > 0;
+        public void AdvanceTransport(long timestamp) { }
+        public IEnumerable<OscillatorSnapshot> GetOscillators() => oscillators;
+        public void OnTransitionBegin() { }
+        public void OnTransitionEnd() { }
+    }
+
     private sealed class RecordingPoisonStore : IPoisonStore
     {
         public List<PoisonSource> Latched { get; } = new();
@@ -150,6 +160,39 @@ public class MergeEngineTests
         Assert.Equal(8, snapshot.GetValue(0, 2));
         Assert.Equal(0, snapshot.GetValue(0, 3));
         Assert.Equal(SourceType.DmxInput, engine.GetSourceSnapshot().GetActiveSource(0, 2).Source);
+    }
+
+    [Fact]
+    public void Channels_KeepTheHigherPriority_AndAnAverageOfOneSourceIsItsValue()
+    {
+        using var engine = new UnifiedMergeEngine(1);
+        engine.BeginFrame();
+        engine.Contribute(new Contribution(0, 1, 200, 150, BlendMode.Ltp, 1, SourceType.Programmer));
+        engine.Contribute(Contribution.Create(0, 1, 50, SourceType.Scene));
+        engine.Contribute(new Contribution(0, 2, 80, 100, BlendMode.Average, 1, SourceType.Scene));
+        engine.Contribute(new Contribution(0, 3, 10, 100, BlendMode.Average, 1, SourceType.Scene));
+        engine.Contribute(new Contribution(0, 3, 30, 100, BlendMode.Average, 1, SourceType.Audio));
+        engine.EndFrame();
+
+        var snapshot = engine.GetSnapshot();
+        Assert.Equal(200, snapshot.GetValue(0, 1));
+        Assert.Equal(80, snapshot.GetValue(0, 2));
+        Assert.Equal(20, snapshot.GetValue(0, 3));
+    }
+
+    [Fact]
+    public void Oscillator_SwingsAFaderAboveHalfAroundItsBase()
+    {
+        using var engine = new UnifiedMergeEngine(1);
+        // At half a cycle the sine is at its peak: base 200 plus amount 40.
+        var oscillator = new OscillatorContributor(new Oscillators(new OscillatorSnapshot
+        {
+            IsRunning = true, Func = OscillatorFunc.Sine, Speed = 1, ShapeNormalized = 0.5, Amount = 40,
+            Faders = new[] { new FaderOscillatorData { DmxAddress = 5, BaseValue = 200 } }
+        }));
+        var faders = new FaderBaseContributor(new Faders(new FaderSnapshot { DmxAddress = 5, Value = 200 }));
+
+        Assert.Equal(240, RunFrame(engine, faders, oscillator).GetValue(0, 5));
     }
 
     [Fact]
