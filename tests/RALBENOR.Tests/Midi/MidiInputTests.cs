@@ -1,6 +1,9 @@
+using System.Reflection;
 using Melanchall.DryWetMidi.Multimedia;
 using RALBENOR.Data;
+using RALBENOR.Data.Logger;
 using RALBENOR.Midi;
+using RALBENOR.Utils;
 using Xunit;
 
 namespace RALBENOR.Tests.Midi;
@@ -55,6 +58,36 @@ public class MidiInputTests
         Assert.Equal((MidiEventType.NoteOn, (byte)0, (byte)60, (byte)127), (note.Type, note.Channel, note.Id, note.Value));
         Assert.Equal(MidiEventType.Clock, converter.ParseMidiData(new byte[] { 0xF8, 0, 0 }).Single().Type);
         Assert.Equal(MidiEventType.Unknown, converter.ParseMidiData(new byte[] { 0xE0, 0, 64 }).Single().Type);
+    }
+
+    /// <summary>Answers every call with its return type's default: the services the clock does not use.</summary>
+    public class Nothing : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            var type = method!.ReturnType;
+            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+        }
+    }
+
+    [Fact]
+    public void ClockSync_TakesTheTempoFromTwentyFourPulsesABeat()
+    {
+        var tempo = new TempoCalculator(TimeProvider.System);
+        var bpms = new List<double>();
+        using var updates = tempo.TimeUpdated.Subscribe(t => bpms.Add(t.bpm));
+        var midi = new DryWetMidiService(new MidiConfig { SyncMidiClock = true }, DispatchProxy.Create<IRalbenorLogger, Nothing>(),
+            DispatchProxy.Create<IFilesystemProvider, Nothing>(), DispatchProxy.Create<IAppSettings, Nothing>(),
+            DispatchProxy.Create<IMidiDeviceProvider, Nothing>(), tempo);
+
+        // A pulse every 20 ms or a little more: 24 pulses a beat make 125 BPM at most.
+        for (var pulse = 0; pulse < 27; pulse++)
+        {
+            Thread.Sleep(20);
+            midi.ProcessEvent(new MidiEventRalbenor { Type = MidiEventType.Clock });
+        }
+
+        Assert.InRange(bpms.LastOrDefault(double.NaN), 30, 150);
     }
 
     [Fact]
