@@ -25,8 +25,19 @@ public class PaletteCaptureTests
         };
     }
 
-    private static PaletteState Palette(PaletteFamilyValues values) =>
-        new() { Id = Guid.NewGuid(), Name = "P", Families = ImmutableDictionary<AttributeCategory, PaletteFamilyValues>.Empty.Add(AttributeCategory.Intensity, values) };
+    private static PaletteState Palette(PaletteFamilyValues values, AttributeCategory family = AttributeCategory.Intensity) =>
+        new() { Id = Guid.NewGuid(), Name = "P", Families = ImmutableDictionary<AttributeCategory, PaletteFamilyValues>.Empty.Add(family, values) };
+
+    private static FixtureRecord Lamp(string name, params ChannelType[] types) => new()
+    {
+        Id = Guid.NewGuid(),
+        Name = name,
+        Universe = 1,
+        StartChannel = 1,
+        ChannelCount = (ushort)types.Length,
+        Channels = [.. types.Select((type, offset) => new ChannelRecord(Guid.NewGuid(), (ushort)offset, new LedChannelMetadata { Name = type.ToString(), Function = type }))],
+        Source = FixtureSource.Manual,
+    };
 
     [Fact]
     public void CaptureIntensity_SharedWhenEqual_PerFixtureWhenNot_ResolvesBack()
@@ -44,5 +55,21 @@ public class PaletteCaptureTests
         Assert.Null(apart.Shared);
         Assert.Equal(2, apart.PerFixture.Count);
         Assert.Equal((byte)50, PaletteResolver.Resolve(Palette(apart), AttributeCategory.Intensity, a, all, out _)![ca]);
+    }
+
+    [Fact]
+    public void ColourPaletteOfOnlyATint_LeavesTheRgbOfAnRgbFixtureAlone()
+    {
+        var a = Lamp("Tint A", ChannelType.Tint);
+        var b = Lamp("Tint B", ChannelType.Tint);
+        var rgb = Lamp("RGB tint", ChannelType.Red, ChannelType.Green, ChannelType.Blue, ChannelType.Tint);
+        var all = new Dictionary<Guid, FixtureRecord> { [a.Id] = a, [b.Id] = b, [rgb.Id] = rgb };
+
+        var tinted = PaletteCapture.Capture([a, b], [AttributeCategory.Colour], id => 100)[AttributeCategory.Colour];
+        var sent = PaletteResolver.Resolve(Palette(tinted, AttributeCategory.Colour), AttributeCategory.Colour, rgb, all, out _)!;
+
+        // Only the tint is recalled; red, green and blue are not driven to black.
+        Assert.Equal((byte)100, sent[rgb.Channels[3].Id]);
+        Assert.Equal([rgb.Channels[3].Id], sent.Keys);
     }
 }
