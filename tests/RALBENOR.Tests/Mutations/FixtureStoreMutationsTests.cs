@@ -79,6 +79,18 @@ public class FixtureStoreMutationsTests
     }
 
     [Fact]
+    public void Groups_AnOrderOfFixturesAllInTheGroupReordersIt()
+    {
+        var par = Fixture("Par", 1);
+        var wash = Fixture("Wash", 10);
+        var front = Group("Front", false, par.Id, wash.Id);
+        var state = Apply(new FixtureStoreState(), new AddFixturesMutation([par, wash], [front]),
+            new UpdateGroupFixturesMutation(front.Id, [wash.Id], Remove: false, Order: [wash.Id, par.Id]));
+
+        Assert.Equal([wash.Id, par.Id], state.Groups[front.Id].FixtureIds.ToArray());
+    }
+
+    [Fact]
     public void ChangedSinceSaved_FollowsTheNetEffectOfEachEdit()
     {
         var saved = new FixtureStoreState();
