@@ -111,6 +111,10 @@ public sealed class ServicesTests : IDisposable
         byte[] rainbow = new PatternGenerator(30, 3, PatternGeneratorPatterns.RainbowScroll).GetNextDmxFrame(0);
         Assert.Equal(new byte[] { 255, 0, 0, 255, 128, 0 }, rainbow.Take(6));
         Assert.Throws<NotSupportedException>(() => new PatternGenerator(30, 5, PatternGeneratorPatterns.RainbowScroll));
+
+        // Four colours in four seconds on three-channel pixels too: the fourth second is white.
+        byte[] white = new PatternGenerator(6, 3, PatternGeneratorPatterns.RGBWCycle).GetNextDmxFrame(3500);
+        Assert.Equal(new byte[] { 255, 255, 255, 255, 255, 255 }, white);
     }
 
     [Fact]
@@ -167,6 +171,36 @@ public sealed class ServicesTests : IDisposable
         settings.Preferences.RemoteControl = settings.Preferences.RemoteControl with { DmxEnabled = false };
         remote.RestoreMappings();
         Assert.Null(automation.FindMappingByTargetName("MasterLevel"));
+    }
+
+    [Fact]
+    public void GlobalAutomation_TwoMappingsOnOneMidiControl_RemovingTheFirstKeepsTheSecondFound()
+    {
+        using var automation = new GlobalAutomationService(Path.Combine(dir, "GlobalAutomations.json"));
+        var control = new MidiMappingData(MidiEventType.ControlChange, 1, 7);
+        var first = new AutomationMapping { TargetId = Guid.NewGuid(), TargetName = "First", SourceType = AutomationSourceType.Midi, Midi = control };
+        var second = new AutomationMapping { TargetId = Guid.NewGuid(), TargetName = "Second", SourceType = AutomationSourceType.Midi, Midi = control };
+        automation.SetMapping(first);
+        automation.SetMapping(second);
+
+        automation.RemoveMapping(first.TargetId);
+
+        Assert.Same(second, automation.FindMappingByMidi(MidiEventType.ControlChange, 1, 7));
+    }
+
+    [Fact]
+    public async Task SceneThumbnail_RenamedToANameOfTheSameFile_IsKept()
+    {
+        var thumbnails = new ThumbnailStorageService();
+        string name = "Velvet Sun " + Guid.NewGuid().ToString("N");
+        string file = Path.Combine(AppConstraints.ThumbnailsFolder, name.Replace(' ', '_') + ".jpg");
+        File.WriteAllBytes(file, [1, 2, 3]);
+        RALBENOR.Data.Models.LedMapping.ISceneDescription Scene(string sceneName) =>
+            new RALBENOR.Avalonia.Models.LedMapping.SceneWithFragmentShaderDescription(default, sceneName, string.Empty);
+
+        // "Velvet Sun" and "Velvet.Sun" both keep their thumbnail in Velvet_Sun.jpg.
+        Assert.True(await thumbnails.RenameThumbnailAsync(Scene(name), Scene(name.Replace(' ', '.'))));
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(file));
     }
 
     /// <summary>A run without a licence: the Free tier, no update entitlement.</summary>
