@@ -75,4 +75,42 @@ public sealed class StorageServiceTests : IDisposable
         Assert.Throws<IOException>(() => ZipSafe.ExtractToDirectory(bad, Path.Combine(dir, "out2")));
         Assert.False(File.Exists(Path.Combine(dir, "escaped.xml")));
     }
+
+    [Fact]
+    public void Export_to_the_same_name_again_replaces_the_earlier_archive()
+    {
+        var show = "Export " + Guid.NewGuid().ToString("N");
+        var showPath = Path.Combine(AppConstraints.ShowsPath, show);
+        Directory.CreateDirectory(showPath);
+        File.WriteAllText(Path.Combine(showPath, "fixtures.xml"), "<Fixtures/>");
+        try
+        {
+            var storage = NewStorage();
+            var picked = Path.Combine(dir, "backup");
+
+            Assert.Equal(picked + ".ralbenor", storage.ExportShow(show, picked));
+            Assert.Equal(picked + ".ralbenor", storage.ExportShow(show, picked));
+            using var zip = ZipFile.OpenRead(picked + ".ralbenor");
+            Assert.NotNull(zip.GetEntry(show + "/fixtures.xml"));
+        }
+        finally
+        {
+            Directory.Delete(showPath, true);
+        }
+    }
+
+    [Fact]
+    public void A_save_step_that_fails_puts_the_files_already_moved_back_where_they_were()
+    {
+        var show = Directory.CreateDirectory(Path.Combine(dir, "Show")).FullName;
+        var staged = Path.Combine(dir, "staged.xml");
+        File.WriteAllText(staged, "<new/>");
+        var transaction = new FolderTransaction(show, Path.Combine(dir, "Trash"));
+        transaction.QueueFileMove(staged, Path.Combine(show, "fixtures.xml"));
+        transaction.QueueFileMove(Path.Combine(dir, "missing.xml"), Path.Combine(show, "groups.xml"));
+
+        Assert.ThrowsAny<IOException>(() => transaction.Commit());
+        Assert.Equal("<new/>", File.ReadAllText(staged));
+        Assert.False(File.Exists(Path.Combine(show, "fixtures.xml")));
+    }
 }
