@@ -1009,7 +1009,7 @@ namespace RALBENOR.ViewModels
                 // refreshed and a save still runs.
                 var hasBinding = bindings.Any(b => b.DeviceId == device.DeviceId && b.OutputUniverseNumber == SelectedDeviceOutputUniverseNumber);
 
-                if (!hasBinding)
+                if (!hasBinding && DeviceOutputUniverseNumbers.Contains(SelectedDeviceOutputUniverseNumber))
                 {
                     Services.Dispatcher.Dispatch(new AddBindings(device.DeviceId, [
                         (SelectedRalbenorUniverseNumber, SelectedDeviceOutputUniverseNumber)
