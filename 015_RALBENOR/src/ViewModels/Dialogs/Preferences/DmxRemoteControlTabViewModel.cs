@@ -125,6 +125,8 @@ public sealed partial class DmxRemoteControlTabViewModel : ReactiveObject, IDisp
                 OnRowChannelChanged(row);
             }));
         }
+        // Hydration skips the change handlers, so each row subscribes to its saved channel here.
+        foreach (var row in Rows) SubscribeRow(row);
         _disposables.Add(this.WhenAnyValue(vm => vm.Universe).Skip(1).Subscribe(_ =>
         {
             PersistUniverse();
