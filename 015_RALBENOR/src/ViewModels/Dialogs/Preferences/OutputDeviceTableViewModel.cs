@@ -533,8 +533,7 @@ public sealed partial class OutputDeviceTableViewModel : ReactiveObject, IDispos
 
                 // Digit runs are compared as numbers, so "Out 9" sorts before "Out 10". Equal
                 // values with different leading zeros compare equal and the scan moves on.
-                int byNumber = long.Parse(a.AsSpan(startA, indexA - startA), System.Globalization.NumberStyles.Integer, null)
-                                   .CompareTo(long.Parse(b.AsSpan(startB, indexB - startB), System.Globalization.NumberStyles.Integer, null));
+                int byNumber = CompareDigitRuns(a.AsSpan(startA, indexA - startA), b.AsSpan(startB, indexB - startB));
                 if (byNumber != 0)
                     return byNumber;
             }
@@ -550,6 +549,25 @@ public sealed partial class OutputDeviceTableViewModel : ReactiveObject, IDispos
 
         // When one string is a prefix of the other, the shorter one sorts first.
         return a.Length.CompareTo(b.Length);
+    }
+
+    // compares two runs of decimal digits by value, whatever their length or script
+    private static int CompareDigitRuns(ReadOnlySpan<char> a, ReadOnlySpan<char> b)
+    {
+        while (a.Length > 0 && char.GetNumericValue(a[0]) == 0)
+            a = a[1..];
+        while (b.Length > 0 && char.GetNumericValue(b[0]) == 0)
+            b = b[1..];
+        if (a.Length != b.Length)
+            return a.Length.CompareTo(b.Length);
+        for (int i = 0; i < a.Length; i++)
+        {
+            int byDigit = char.GetNumericValue(a[i]).CompareTo(char.GetNumericValue(b[i]));
+            if (byDigit != 0)
+                return byDigit;
+        }
+
+        return 0;
     }
 
     private void OnSearchTextChanged(string _)
