@@ -270,6 +270,15 @@ namespace RALBENOR.ViewModels.DinPixieV2
                     ? existing
                     : BuildRow(info, presentation);
 
+                if (existing is not null && !ReferenceEquals(row, existing))
+                {
+                    row.Outcome = existing.Outcome;
+                    row.OutcomeSummary = existing.OutcomeSummary;
+                    row.UndoPath = existing.UndoPath;
+                    row.UndoApply = existing.UndoApply;
+                    row.UndoPlaysShow = existing.UndoPlaysShow;
+                }
+
                 row.IsNew = justTaken.Contains(info.Path);
                 row.Strings = LocalizationStrings;
                 kept.Add(row);
