@@ -121,8 +121,18 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// </summary>
     public void LogInfo(string message)
     {
-        // Set status bar message
-        this.MainWindowViewModel.Status = message;
+        // Set status bar message on the UI thread
+        if (global::Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
+        {
+            this.MainWindowViewModel.Status = message;
+        }
+        else
+        {
+            global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            {
+                this.MainWindowViewModel.Status = message;
+            });
+        }
     }
 
     /// <summary>
