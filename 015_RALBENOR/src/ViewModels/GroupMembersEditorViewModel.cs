@@ -430,6 +430,7 @@ public sealed class GroupMembersEditorViewModel : ReactiveObject, IDisposable
             _stageOrder.RemoveAll(id =>
             {
                 if (selected.Contains(id)) return false;
+                if (members.Contains(id) && !_memberOrder.Contains(id)) _memberOrder.Add(id);
                 if (!_memberOrder.Contains(id)) _rows.Remove(id);
                 return true;
             });
