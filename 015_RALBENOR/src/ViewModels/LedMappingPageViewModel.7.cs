@@ -697,7 +697,6 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             var controlName = knob.Name?.InitialValue ?? "<unknown>";
             knob.WhenAnyValue(k => k.SliderValue)
                 .Skip(1) // Skip initial emit from WhenAnyValue
-                .Take(1) // Only hook the first value-change pipeline to reduce overhead
                 .Subscribe(value =>
                 {
                     // Breadcrumb so a post-GC "can't select" hang is diagnosable in manual testing.
