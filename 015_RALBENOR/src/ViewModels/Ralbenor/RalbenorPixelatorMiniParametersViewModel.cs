@@ -69,6 +69,18 @@ public sealed partial class RalbenorPixelatorMiniParametersViewModel : RalbenorD
     private void RemoveUniverseNumberForPort1() => RemoveUniverseNumberForPort(1, SelectedUniverseNumberForPort1);
     public ICommand RemoveUniverseNumberForPort2Command { get; }
     private void RemoveUniverseNumberForPort2() => RemoveUniverseNumberForPort(2, SelectedUniverseNumberForPort2);
+    public ICommand RemoveUniverseNumberForPort3Command { get; }
+    private void RemoveUniverseNumberForPort3() => RemoveUniverseNumberForPort(3, SelectedUniverseNumberForPort3);
+    public ICommand RemoveUniverseNumberForPort4Command { get; }
+    private void RemoveUniverseNumberForPort4() => RemoveUniverseNumberForPort(4, SelectedUniverseNumberForPort4);
+    public ICommand RemoveUniverseNumberForPort5Command { get; }
+    private void RemoveUniverseNumberForPort5() => RemoveUniverseNumberForPort(5, SelectedUniverseNumberForPort5);
+    public ICommand RemoveUniverseNumberForPort6Command { get; }
+    private void RemoveUniverseNumberForPort6() => RemoveUniverseNumberForPort(6, SelectedUniverseNumberForPort6);
+    public ICommand RemoveUniverseNumberForPort7Command { get; }
+    private void RemoveUniverseNumberForPort7() => RemoveUniverseNumberForPort(7, SelectedUniverseNumberForPort7);
+    public ICommand RemoveUniverseNumberForPort8Command { get; }
+    private void RemoveUniverseNumberForPort8() => RemoveUniverseNumberForPort(8, SelectedUniverseNumberForPort8);
     private void RemoveUniverseNumberForPort(byte port, int selectedIndex)
     {
         // A negative index, such as -1 when nothing is selected, is skipped. An index at or beyond
@@ -204,14 +216,38 @@ public sealed partial class RalbenorPixelatorMiniParametersViewModel : RalbenorD
         // the default before any description is loaded.
         PixelProtocolForPort1 = PixelProtocols.First();
 	    PixelProtocolForPort2 = PixelProtocols.First();
+	    PixelProtocolForPort3 = PixelProtocols.First();
+	    PixelProtocolForPort4 = PixelProtocols.First();
+	    PixelProtocolForPort5 = PixelProtocols.First();
+	    PixelProtocolForPort6 = PixelProtocols.First();
+	    PixelProtocolForPort7 = PixelProtocols.First();
+	    PixelProtocolForPort8 = PixelProtocols.First();
 	    PixelOrderForPort1 = PixelOrderings.First();
 	    PixelOrderForPort2 = PixelOrderings.First();
+	    PixelOrderForPort3 = PixelOrderings.First();
+	    PixelOrderForPort4 = PixelOrderings.First();
+	    PixelOrderForPort5 = PixelOrderings.First();
+	    PixelOrderForPort6 = PixelOrderings.First();
+	    PixelOrderForPort7 = PixelOrderings.First();
+	    PixelOrderForPort8 = PixelOrderings.First();
 
         // Each command delegates to a helper that already knows its fixed port number.
         AddUniverseNumberForPort1Command = BuildReactiveCommand(AddUniverseNumberForPort1);
         AddUniverseNumberForPort2Command = BuildReactiveCommand(AddUniverseNumberForPort2);
+        AddUniverseNumberForPort3Command = BuildReactiveCommand(AddUniverseNumberForPort3);
+        AddUniverseNumberForPort4Command = BuildReactiveCommand(AddUniverseNumberForPort4);
+        AddUniverseNumberForPort5Command = BuildReactiveCommand(AddUniverseNumberForPort5);
+        AddUniverseNumberForPort6Command = BuildReactiveCommand(AddUniverseNumberForPort6);
+        AddUniverseNumberForPort7Command = BuildReactiveCommand(AddUniverseNumberForPort7);
+        AddUniverseNumberForPort8Command = BuildReactiveCommand(AddUniverseNumberForPort8);
         RemoveUniverseNumberForPort1Command = BuildReactiveCommand(RemoveUniverseNumberForPort1);
         RemoveUniverseNumberForPort2Command = BuildReactiveCommand(RemoveUniverseNumberForPort2);
+        RemoveUniverseNumberForPort3Command = BuildReactiveCommand(RemoveUniverseNumberForPort3);
+        RemoveUniverseNumberForPort4Command = BuildReactiveCommand(RemoveUniverseNumberForPort4);
+        RemoveUniverseNumberForPort5Command = BuildReactiveCommand(RemoveUniverseNumberForPort5);
+        RemoveUniverseNumberForPort6Command = BuildReactiveCommand(RemoveUniverseNumberForPort6);
+        RemoveUniverseNumberForPort7Command = BuildReactiveCommand(RemoveUniverseNumberForPort7);
+        RemoveUniverseNumberForPort8Command = BuildReactiveCommand(RemoveUniverseNumberForPort8);
 
         // Slot i must hold the collection for port i + 1; the add and remove helpers rely on this
         // mapping.
