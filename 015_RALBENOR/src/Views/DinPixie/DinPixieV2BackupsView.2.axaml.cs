@@ -25,13 +25,13 @@ public partial class DinPixieV2BackupsView : UserControl
     {
         // A click that started inside a nested RalbenorRowButton belongs to that button's own handlers,
         // so the row must not also load its backup.
-        if (e.Source is Visual source && source.GetSelfAndVisualAncestors().Any(x => x is RalbenorRowButton))
+        if (e.Source is Visual source && source.GetVisualAncestors().Any(x => x is RalbenorRowButton))
         {
             return;
         }
 
         if (DataContext is DinPixieV2BackupsViewModel vm
-            && sender is Visual v
+            && e.Source is Visual v
             && v.DataContext is DinPixieBackup backup)
         {
             // Handled stops the click bubbling further once a backup row has run its load command.
@@ -43,7 +43,7 @@ public partial class DinPixieV2BackupsView : UserControl
     private void OnSwatchLeftClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is DinPixieV2BackupsViewModel vm
-            && sender is Visual v
+            && e.Source is Visual v
             && v.DataContext is DinPixieV2SaveResult result)
         {
             RalbenorButton.RunCommand(vm.LoadSaveResultCommand, result);
@@ -54,7 +54,7 @@ public partial class DinPixieV2BackupsView : UserControl
     private void OnSwatchRightClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is DinPixieV2BackupsViewModel vm
-            && sender is Visual v
+            && e.Source is Visual v
             && v.DataContext is DinPixieV2SaveResult result)
         {
             // Right click on a save result downloads it, where left click loads it.
