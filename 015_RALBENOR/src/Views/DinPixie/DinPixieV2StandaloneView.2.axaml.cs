@@ -64,14 +64,20 @@ namespace RALBENOR.Views.DinPixie
                         vm.OnDropText(RalbenorDragDrop.BuildText(p.EventArgs), p.EventArgs.KeyModifiers);
                         p.EventArgs.Handled = true;
                     }));
-                // These handlers are added with AddHandler and are not passed to d, so they stay
-                // attached after deactivation and a new pair is added on each activation.
-                OutputHost.AddHandler(DragDrop.DragOverEvent, (_, a) => RalbenorDragDrop.HandleDragOverGreen(OutputHost, a));
-                OutputHost.AddHandler(DragDrop.DropEvent, (_, a) =>
+                // These handlers are added with AddHandler and removed again on deactivation.
+                EventHandler<DragEventArgs> outputDragOver = (_, a) => RalbenorDragDrop.HandleDragOverGreen(OutputHost, a);
+                EventHandler<DragEventArgs> outputDrop = (_, a) =>
                 {
                     vm.OnDropText(RalbenorDragDrop.BuildText(a), a.KeyModifiers);
                     a.Handled = true;
-                });
+                };
+                OutputHost.AddHandler(DragDrop.DragOverEvent, outputDragOver);
+                OutputHost.AddHandler(DragDrop.DropEvent, outputDrop);
+                d(Disposable.Create(() =>
+                {
+                    OutputHost.RemoveHandler(DragDrop.DragOverEvent, outputDragOver);
+                    OutputHost.RemoveHandler(DragDrop.DropEvent, outputDrop);
+                }));
             });
         }
 
