@@ -68,10 +68,10 @@ public sealed class MainRightColumnLayout : IDisposable
     /// <summary>그룹 컨트롤이 존재하고 delta가 0이 아닌지 확인한 뒤 이동을 시도한다.</summary>
     public bool Move(string dockId, int delta) => CanMove(dockId, delta) && MoveTo(dockId, new List<string>(Order).IndexOf(dockId) + delta);
     /// <summary>
-    /// The target index is clamped to the column, so a drop past the end lands last. Indexes come
-    /// from all children, while Order counts only groups with a DockId.
+    /// The target index is clamped to the column, so a drop past the end lands last. Indexes are
+    /// positions in Order, which counts only groups with a DockId, and are mapped to column children.
     /// </summary>
-    public bool MoveTo(string dockId, int index) { var order=Order; var from=new List<string>(order).IndexOf(dockId); index=Math.Clamp(index,0,_column.Children.Count-1); if(from<0||from==index)return false; var control=_column.Children[from]; _column.Children.Move(from,index); Save(); _column.UpdateLayout(); control.BringIntoView(); return true; }
+    public bool MoveTo(string dockId, int index) { var order=Order; var from=new List<string>(order).IndexOf(dockId); if(from<0)return false; index=Math.Clamp(index,0,order.Count-1); if(from==index)return false; var groups=Groups().ToList(); var control=groups[from]; _column.Children.Move(_column.Children.IndexOf(control),_column.Children.IndexOf(groups[index])); Save(); _column.UpdateLayout(); control.BringIntoView(); return true; }
     /// <summary>정의 순서를 복원하고 기본 표시 상태를 다시 적용한다.</summary>
     public void Reset() { _suspended=true; try { Apply(_defaultOrder.Select(id=>new DockPanelState{PanelId=id}).ToList()); } finally { _suspended=false; } Save(); }
     /// <summary>알려진 ID 기준으로 저장 순서를 바로잡고 누락 ID를 정의 순서로 이어 붙인다.</summary>
