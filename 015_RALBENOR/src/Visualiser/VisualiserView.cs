@@ -56,11 +56,17 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             dirty = true;
         }
 
-        // A fresh array starts all false, so after a resize only selected fixtures pass the check
-        // below and get restyled.
+        // A fresh array starts all false, so after a resize every label is set to the unselected
+        // style here and only selected fixtures pass the check below and get restyled.
         if (gwp.Length != count)
         {
             gwp = new bool[count];
+            for (var i = 0; i < count; i++)
+            {
+                gwn[i].Background = gwk;
+                gwn[i].ZIndex = 0;
+            }
+
             dirty = true;
         }
 
