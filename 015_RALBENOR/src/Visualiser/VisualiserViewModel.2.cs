@@ -315,6 +315,7 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 			// Any earlier fixture drag or block drag is dropped before the new one starts.
 			CancelMove();
 			CancelBlockDrag();
+			if (extendToSelection && !IsBlockBound(index)) movable.Add(index);
 			int[] members = extendToSelection ? movable.ToArray() : [index];
 			var pose = scene.Fixtures[index].Pose;
 			var pivot = pose.Head.Translation;
