@@ -49,7 +49,7 @@ namespace RALBENOR.Visualiser
                     : placements[i].HangPoint + Vector3.TransformNormal(fixtureSpecs[fixture].MountPoint, Matrix4x4.CreateRotationY(placements[i].YawDegrees * MathF.PI / 180f)) - starts[i];
                 // A strip with no saved placement starts from its default placement; other
                 // fixtures without one get zero angles and no length or beam.
-                var placement = placements.PlacementOf(fixtureIds[fixture]) ?? (IsStrip(fixture) ? DefaultStripPlacement(fixture) : null);
+                var placement = layouts.Saved.PlacementOf(fixtureIds[fixture]) ?? (IsStrip(fixture) ? DefaultStripPlacement(fixture) : null);
                 yaws[i] = placement?.RotationDegrees ?? 0f;
                 tilts[i] = placement?.TiltDegrees ?? 0f;
                 turns[i] = placement?.TurnDegrees ?? 0f;
