@@ -97,7 +97,8 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
         var onStage = dx switch
         {
             Data.Enums.VisualiserViewpoint.Top => direction with { Y = 0 }, // floor plane
-            Data.Enums.VisualiserViewpoint.Front => direction with { X = 0 },
+            Data.Enums.VisualiserViewpoint.Front => direction with { Z = 0 },
+            Data.Enums.VisualiserViewpoint.Side => direction with { X = 0 },
             Data.Enums.VisualiserViewpoint.FirstPerson => dg(camera, right, up),
             _ => direction with { Z = 0 },
         };
