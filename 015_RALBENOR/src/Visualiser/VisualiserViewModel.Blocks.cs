@@ -84,14 +84,14 @@ public sealed partial class VisualiserViewModel
 		}
 		finally
 		{
-			// Finalises only when the store still holds the saved baseline layout, so a layout
-			// replaced while the dispatch was awaited is left alone.
+			// Finalises with the current layout after a dispatch; with nothing dispatched, only when
+			// the store still holds the saved baseline layout.
 			if (
 				!_isDisposed
 				&& _activeMove is not null
-				&& ReferenceEquals(_showStore.Current.VisualiserLayout, _moveBaseline.Saved)
+				&& (!mutations.IsEmpty || ReferenceEquals(_showStore.Current.VisualiserLayout, _moveBaseline.Saved))
 			)
-				FinaliseMove(_moveBaseline.Saved, null);
+				FinaliseMove(_showStore.Current.VisualiserLayout, null);
 		}
 	}
 
