@@ -465,7 +465,7 @@ internal sealed partial class BeamRenderer : IDisposable
         passConstants.k = 2u;
         _target.Resize(width, height, 2);
         RenderPass(_target, in passConstants, source, gobos, _beamPipeline, _stripPipeline,
-            0, _count, 0, _strips.Count);
+            0, _primaryCount, 0, _secondaryCount);
         if (soft)
         {
             // Heights below `MaxBeamInstances` (800) use factor 2, and taller ones use 4. At 1080
