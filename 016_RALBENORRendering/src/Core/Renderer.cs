@@ -134,16 +134,21 @@ namespace RALBENOR.Rendering.Core
                 return false;
             }
 
-            try
+            // The entry lock waits for any snapshot render of this scene to finish.
+            lock (entry)
             {
-                // Deinitialize outside the lock to avoid blocking other operations
-                entry.Scene.DeInitialize(m_rhi);
-            }
-            catch (Exception)
-            {
-                // A failed teardown still counts as removed, because the entry has already left
-                // the list.
-                m_stats.DeInitializeFailures++;
+                entry.removed = true;
+                try
+                {
+                    // Deinitialize outside the global lock to avoid blocking other operations
+                    entry.Scene.DeInitialize(m_rhi);
+                }
+                catch (Exception)
+                {
+                    // A failed teardown still counts as removed, because the entry has already left
+                    // the list.
+                    m_stats.DeInitializeFailures++;
+                }
             }
 
             return true;
@@ -263,7 +268,14 @@ namespace RALBENOR.Rendering.Core
 
             // Render each scene without holding global lock
             foreach (SceneEntry entry in scenesSnapshot)
+            lock (entry)
             {
+                // A scene removed after the snapshot was taken is not drawn or initialized again.
+                if (entry.removed)
+                {
+                    continue;
+                }
+
                 // A scene whose initialization failed is skipped for good, unlike the single-scene
                 // overload.
                 if (entry.initFailed)
@@ -385,6 +397,10 @@ namespace RALBENOR.Rendering.Core
             /// render path.
             /// </summary>
             public bool initFailed;
+            /// <summary>
+            /// Set under the entry lock when the scene is removed.
+            /// </summary>
+            public bool removed;
 
             public SceneEntry(IRhiScene scene)
             {
