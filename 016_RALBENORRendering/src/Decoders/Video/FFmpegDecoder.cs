@@ -302,7 +302,7 @@ public sealed partial class FFmpegDecoder : IVideoDecoder, IDisposable, IGpuFram
 
             // The device context takes its own reference to the shared device
             Marshal.AddRef(_sharedD3D11Device);
-            releaseDevice = true;
+            releaseDevice = false;
             d3d11DeviceContext->device = (ID3D11Device*)_sharedD3D11Device.ToPointer();
 
             if (av_hwdevice_ctx_init(deviceRef) < 0)
@@ -328,7 +328,7 @@ public sealed partial class FFmpegDecoder : IVideoDecoder, IDisposable, IGpuFram
             framesContext->initial_pool_size = 20;
 
             var d3d11FramesContext = (AVD3D11VAFramesContext*)framesContext->hwctx;
-            d3d11FramesContext->BindFlags = 8;
+            d3d11FramesContext->BindFlags = 0x200 | 8;
 
             if (av_hwframe_ctx_init(framesRef) < 0)
             {
@@ -485,7 +485,7 @@ public sealed partial class FFmpegDecoder : IVideoDecoder, IDisposable, IGpuFram
             }
 
         // Clamp time
-        timeSeconds = Math.Clamp(timeSeconds, 0, _info.DurationSeconds);
+        timeSeconds = _info.DurationSeconds > 0 ? Math.Clamp(timeSeconds, 0, _info.DurationSeconds) : Math.Max(timeSeconds, 0);
 
         // Seek when the requested time differs from the current position
         if (Math.Abs(timeSeconds - _currentTime) > 0.033) // Allow 33ms tolerance, but seek if significantly different
