@@ -146,6 +146,10 @@ public sealed class MetalDisplayOutput : IPlatformDisplayOutput
         {
             RalbenorRendererInterop.RalbenorBlitParams bp = ToBlitParams(_routing);
             RalbenorRendererInterop.SetWindowRouting(_nativeHandle, ref bp);
+            if (_routing is { RenderWidth: > 0, RenderHeight: > 0 })
+            {
+                RalbenorRendererInterop.SetWindowSize(_nativeHandle, _routing.RenderWidth, _routing.RenderHeight);
+            }
         }
 
         IsActive = true;
