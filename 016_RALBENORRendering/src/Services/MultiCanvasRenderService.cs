@@ -195,8 +195,8 @@ public sealed partial class MultiCanvasRenderService : IMultiCanvasRenderService
 
     public void Stop()
     {
-        // Safe to call after disposal; Dispose itself calls Stop after setting _disposed, so this
-        // return also means Dispose relies on _engine.Dispose to halt the loop.
+        // Safe to call after disposal; Dispose halts the engine loop directly after setting
+        // _disposed.
         if (_disposed) return;
         _logger.LogInformation("Stopping.");
         _engine.Stop();
@@ -374,9 +374,12 @@ public sealed partial class MultiCanvasRenderService : IMultiCanvasRenderService
 
                     lock (_pixelGate)
                     {
-                        // Drops the layout by show canvas id, which also cuts off any other
-                        // canvas's LED output that shares that id from further publications.
-                        RemovePixelLayout(renderState.ConfigStoreId);
+                        // Drops the layout by show canvas id only once no remaining canvas shares
+                        // that id, so their LED outputs keep receiving publications.
+                        if (!_canvases.Values.Any(s => s.ConfigStoreId == renderState.ConfigStoreId))
+                        {
+                            RemovePixelLayout(renderState.ConfigStoreId);
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -1053,7 +1056,7 @@ public sealed partial class MultiCanvasRenderService : IMultiCanvasRenderService
 
         _logger.LogInformation("Disposing.");
 
-        Stop();
+        _engine.Stop();
 
         if (_previewOutput is not null)
         {
