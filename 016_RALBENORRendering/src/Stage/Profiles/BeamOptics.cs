@@ -65,10 +65,10 @@ public readonly partial record struct BeamOptics(
             : FixtureKindClassifier.CharacterOf(kind);
         var beamDegrees = library?.BeamAngleDegrees;
         var fieldDegrees = library?.FieldAngleDegrees;
-        // Flux is scaled per watt and clamped to 44..123, a far larger range than the 0.3..1
+        // Flux is scaled per watt and clamped to 0.3..1, the same range as the
         // floors below; zero, negative or missing flux falls back to the kind's floor.
         var output = library?.LuminousFlux is > 0
-            ? Math.Clamp(library.LuminousFlux.Value / CoreIntensityLumensPerWatt, 44f, 123f)
+            ? Math.Clamp(library.LuminousFlux.Value / CoreIntensityLumensPerWatt, 0.3f, 1f)
             : OutputFloorOf(kind);
         // The measured ratio is used only when the field angle lies strictly between 1.6 and 2.3
         // times a positive beam angle. For example, beam 20 and field 40 give 2, while field 50
