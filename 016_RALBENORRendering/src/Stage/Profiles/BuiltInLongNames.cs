@@ -38,8 +38,7 @@ public static class BuiltInLongNames
     ];
 
     /// <summary>
-    /// A prefix match appends "Series" straight onto the full name with no separator, so any gap
-    /// has to come from the name itself, as with the trailing space in "BMFL ".
+    /// A prefix match appends "Series" to the full name, separated from it by a single space.
     /// </summary>
     private static readonly (string Manufacturer, string Prefix)[] Prefixes =
     [
@@ -74,7 +73,7 @@ public static class BuiltInLongNames
                 return longName;
         foreach (var (manufacturer, prefix) in Prefixes)
             if (string.Equals(fixture.Manufacturer, manufacturer, StringComparison.OrdinalIgnoreCase) && fixture.Name is { } name && name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                return $"{name}Series";
+                return $"{name} Series";
         foreach (var (manufacturer, prefix) in AmplifierPrefixes)
             if (string.Equals(fixture.Manufacturer, manufacturer, StringComparison.OrdinalIgnoreCase) && fixture.Name is { } name && name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 return name + " Loudspeaker Amplifier";
