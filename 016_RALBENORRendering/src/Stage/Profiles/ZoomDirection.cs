@@ -12,7 +12,7 @@ public static partial class ZoomDirection
 {
 	/// <summary>A preset's name naming its wide end first.</summary>
 	[GeneratedRegex(
-		@"\b(flood|wide)\s*(-|–|>)\s*(spot|narrow)\b",
+		@"\b(flood|wide)\s*(->|-|–|>)\s*(spot|narrow)\b",
 		RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
 	private static partial Regex FromWideArrow();
 
