@@ -42,22 +42,17 @@ public static class SteadinessMeter
 
         // Both per-fixture looks are made once before the loop and shared by every fixture; the
         // grid is off in both so only the haze differs.
-        var gridless = scene.Look.Clone();
-        gridless.Grid = false;
-        var hazeless = gridless.Clone();
-        hazeless.HazeDensity = 0;
+        var gridless = scene.Look with { Grid = false };
+        var hazeless = gridless with { HazeDensity = 0 };
         foreach (var fixture in scene.Fixtures)
         {
             if (!StageRenderer.DrawsBeam(in fixture, scene.Look))
                 continue;
             // Each beam is rendered alone so gaps in one beam are not filled by light from
             // another.
-            var single = scene.Clone();
-            single.Fixtures = [fixture];
-            single.Look = gridless;
+            var single = scene with { Fixtures = [fixture], Look = gridless };
             var hazed = Readback(rhi, renderer, single, camera, width, height);
-            var clearScene = single.Clone();
-            clearScene.Look = hazeless;
+            var clearScene = single with { Look = hazeless };
             var cleared = Readback(rhi, renderer, clearScene, camera, width, height);
             // Hits from every fixture are ORed into the same lit mask, so a pixel flagged by
             // several beams counts once.
