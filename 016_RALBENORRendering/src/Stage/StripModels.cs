@@ -154,7 +154,7 @@ public static class StripModels
             Vector3 across = StripAcross(points, led) * (ledSize * 0.5f);
             // The cell is led + 0.5, the middle of the LED's span, so each die's vertices carry
             // its own cell.
-            die.AddSegment(points[led] - across, points[led] + across, ledSize, LedDepth, 0f, led + 0.5f);
+            die.AddSegment(points[led] - across, points[led] + across, ledSize, 0f, LedDepth, led + 0.5f);
             if (shaped)
             {
                 ledParts.Add(new FixturePart(LedPart, die.ToMeshData(), FixtureJoint.Head, FixtureSurface.Emissive, LedColour, LedEmissiveScale));
