@@ -84,8 +84,7 @@ public static class LayoutBlocks
 
         // Length is copied after the switch, so every mount kind keeps it, including unresolved
         // ones.
-        var spot = ToSpotCore(placement, blocks);
-        spot.LengthMetres = placement.LengthMetres;
+        var spot = ToSpotCore(placement, blocks) with { LengthMetres = placement.LengthMetres };
         return spot;
     }
 
