@@ -23,7 +23,7 @@ public static class StagePicking
         StageHit? head = default;
         for (var index = 0; index < scene.Fixtures.Length; index++)
         {
-            Consider(ref best, StageHitKind.Head, index, StageGeometry.HeadHitDistance(scene.Fixtures[index], origin, direction));
+            Consider(ref best, StageHitKind.Fixture, index, StageGeometry.HeadHitDistance(scene.Fixtures[index], origin, direction));
         }
 
         // The nearest head is kept before structures are considered, so it can still win against a
@@ -48,7 +48,7 @@ public static class StagePicking
         }
 
         // a head within ContactMetres behind the surface hit first is the head the eye sees
-        if (head is { } h && best is { } s && s.Kind is not StageHitKind.Head && h.Distance - s.Distance <= ContactMetres)
+        if (head is { } h && best is { } s && s.Kind is not StageHitKind.Fixture && h.Distance - s.Distance <= ContactMetres)
         {
             best = h;
         }
