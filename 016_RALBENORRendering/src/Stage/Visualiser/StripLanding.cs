@@ -78,7 +78,10 @@ public readonly record struct StripLanding(BlockMount Mount, Vector3 Anchor, flo
         // horizontal across it.
         var across = Vector3.Normalize(cross.LengthSquared() > StripPlacement.PlaneEpsilon ? cross : Vector3.UnitZ);
         // of the four faces round the run, the strip takes the one turned most towards the eye
-        var reference = OrthogonalTowards(-direction, across, -across, Vector3.UnitY, -Vector3.UnitY);
+        // up is world up, save on a section that counts as vertical, where world up runs along it
+        // and the face at right angles to both the run and across is taken instead
+        var up = MathF.Abs(truss.Axis.Y) > StripPlacement.VerticalFace ? Vector3.Normalize(Vector3.Cross(across, truss.Axis)) : Vector3.UnitY;
+        var reference = OrthogonalTowards(-direction, across, -across, up, -up);
         // the run taken the way that points to the right of the screen
         var mountAxis = Vector3.Dot(truss.Axis, screenRight) >= 0 ? truss.Axis : -truss.Axis;
         // On a top or bottom face the yaw follows the run, so the strip lies along the truss; on a
