@@ -41,7 +41,7 @@ public static class StripPlacement
         var pitch = MathF.Asin(Math.Clamp(face.Y, -1f, 1f)) / DegreesToRadians;
         // Near vertical, atan2 of tiny X and Z would swing the yaw, so the given yaw is kept; for
         // example normal (0, 1, 0) gives pitch 90.
-        if (MathF.Abs(face.Y) > PlanAngle.Tolerance) return (PlanAngle.Wrap(yawWhenLevel), MathF.Round(pitch));
+        if (new Vector2(face.X, face.Z).Length() < PlanAngle.Tolerance) return (PlanAngle.Wrap(yawWhenLevel), MathF.Round(pitch));
 
         return (PlanAngle.Wrap(MathF.Atan2(face.X, face.Z) / DegreesToRadians), pitch);
     }
