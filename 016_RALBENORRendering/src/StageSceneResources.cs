@@ -117,22 +117,12 @@ internal sealed class StageGridRenderer
             viewProjection,
             new Vector4(extent, FadeDistance, LineWidth, 0.5f),
             new Vector4(origin, 0f),
-            new Vector4(
-                ToSrgb(look.GridColour.X),
-                ToSrgb(look.GridColour.Y),
-                ToSrgb(look.GridColour.Z),
-                1f));
+            new Vector4(look.GridColour, 1f));
 
         encoder.SetPipeline(this.pipeline);
         encoder.SetConstants(0, MemoryMarshal.AsBytes(new ReadOnlySpan<GridConstants>(in constants)));
         // Three vertices with no buffers draw one fullscreen triangle, made by the vertex shader.
         encoder.Draw(3, 1);
-    }
-
-    private static float ToSrgb(float channel)
-    {
-        float value = Math.Clamp(channel, 0f, 1f);
-        return value <= 0.0031308f ? value * 12.92f : 1.055f * MathF.Pow(value, 1f / 2.4f) - 0.055f;
     }
 
     internal readonly record struct GridConstants(Matrix4x4 Transform, Vector4 PlaneParams, Vector4 PlaneNormal, Vector4 Colour);
