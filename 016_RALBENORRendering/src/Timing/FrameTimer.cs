@@ -198,7 +198,7 @@ public sealed class LinuxFrameTimer : IFrameTimer
     {
         // The clock is read outside the lock, so waiting for the lock does not delay the
         // timestamp.
-        _lastFrameTimestamp = ReadMonotonicTimeNs();
+        var now = ReadMonotonicTimeNs();
 
         lock (_lock)
         {
@@ -206,21 +206,21 @@ public sealed class LinuxFrameTimer : IFrameTimer
             {
                 // The first frame only sets the deadline and records no sample, so ActualFps stays
                 // 0 until the second frame.
-                _nextFrameTime = AddNanoseconds(_lastFrameTimestamp, _frameIntervalNs);
+                _nextFrameTime = AddNanoseconds(now, _frameIntervalNs);
                 _isFirstFrame = false;
             }
             else
             {
-                // The start of the current frame slot is the deadline minus one interval. The
-                // sample measures how far past that slot start this frame actually began.
-                var deltaNs = SubtractTimespec(_lastFrameTimestamp, SubtractNanoseconds(
-                    _nextFrameTime, _frameIntervalNs));
+                // The sample measures the time since the previous frame began.
+                var deltaNs = SubtractTimespec(now, _lastFrameTimestamp);
                 var frameTimeMs = deltaNs / (double)NanosecondsPerMillisecond;
 
                 _frameTimeSamples[_sampleIndex] = frameTimeMs;
                 _sampleIndex = (_sampleIndex + 1) % SampleCapacity;
                 _sampleCount++;
             }
+
+            _lastFrameTimestamp = now;
         }
     }
 
@@ -264,9 +264,7 @@ public sealed class LinuxFrameTimer : IFrameTimer
         // advances and this frame simply returns early.
         clock_nanosleep(ClockMonotonic, TimerAbsTime, ref deadline, IntPtr.Zero);
 
-        // Advance the deadline by one frame interval so the next BeginFrame's
-        // SubtractNanoseconds(_nextFrameTime, _frameIntervalNs) measures the
-        // frame that just completed.
+        // Advance the deadline by one frame interval for the next frame.
         lock (_lock)
             _nextFrameTime = AddNanoseconds(_nextFrameTime, frameIntervalNs);
     }

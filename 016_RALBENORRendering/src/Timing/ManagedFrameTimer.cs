@@ -20,6 +20,7 @@ public class ManagedFrameTimer : IFrameTimer
     private int _sampleCount;
     private long _frameIntervalTicks = Stopwatch.Frequency / 60;
     private long _nextFrameTime;
+    private long _lastFrameTime;
     private bool _isFirstFrame = true;
 
     public double ActualFps
@@ -86,6 +87,8 @@ public class ManagedFrameTimer : IFrameTimer
         long now = Stopwatch.GetTimestamp();
         lock (_lock)
         {
+            long last = _lastFrameTime;
+            _lastFrameTime = now;
             if (_isFirstFrame)
             {
                 _nextFrameTime = now + _frameIntervalTicks;
@@ -93,9 +96,8 @@ public class ManagedFrameTimer : IFrameTimer
                 return;
             }
 
-            // How far past the start of its slot this frame began.
-            long slotStart = _nextFrameTime - _frameIntervalTicks;
-            _frameTimeSamples[_sampleIndex] = (now - slotStart) * 1000.0 / Stopwatch.Frequency;
+            // The time since the previous frame began.
+            _frameTimeSamples[_sampleIndex] = (now - last) * 1000.0 / Stopwatch.Frequency;
             _sampleIndex = (_sampleIndex + 1) % SampleCapacity;
             _sampleCount++;
         }
