@@ -70,7 +70,7 @@ public sealed class DormerelDmxDeviceMessageFilter : BorderMessageFilter
                 }
                 else
                 {
-                    endIndex = startIndex + borderEnd;
+                    endIndex = data.Length - tad.Length + borderEnd;
                 }
             }
             catch
