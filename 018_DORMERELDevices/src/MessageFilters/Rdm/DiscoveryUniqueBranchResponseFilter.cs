@@ -40,7 +40,7 @@ public sealed class DiscoveryUniqueBranchResponseFilter : IMessageFilter
     /// <inheritdoc />
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return typeof(DiscoveryUniqueBranchResponseFilter).GetHashCode();
     }
 
     /// <inheritdoc />
