@@ -20,10 +20,10 @@ public class DiscoveryUniqueBranchResponseHandler : MessageDeviceHandler<UniqueB
     /// <inheritdoc />
     public override void HandleMessage(byte[] message)
     {
-        // A reply counts as found when either index differs from the invalid pair.
+        // A reply counts as found only when both indices differ from the invalid pair.
         var (startLocation, endLocation) = Filter.FindMessage(message);
 
-        if (startLocation != DeviceConstants.InvalidIndexes.start || endLocation != DeviceConstants.InvalidIndexes.end)
+        if (startLocation != DeviceConstants.InvalidIndexes.start && endLocation != DeviceConstants.InvalidIndexes.end)
         {
             // Subtract the offset of the Preamble bytes to get the length of the remaining bytes.
             int rawLength = DiscoveryUniqueBranchResponseFilter.DiscoveryUniqueResponseLength - DiscoveryUniqueBranchResponseFilter.ResponsePreambleBytes.Length;

@@ -35,7 +35,7 @@ public sealed class DmxUsbProRdmMessageHandler<T> : MessageDeviceHandler<T>
         var rdmSearchMessage = message[rdmStartIndex..(rdmEndIndex + 1)];
         // This search runs over the whole message, not the slice found above.
         var (startIndex, endIndex) = this.rdmFilter.Filter.FindMessage(message);
-        if (startIndex != DeviceConstants.InvalidIndexes.start || endIndex != DeviceConstants.InvalidIndexes.end)
+        if (startIndex != DeviceConstants.InvalidIndexes.start && endIndex != DeviceConstants.InvalidIndexes.end)
         {
             var rdmMessage = message[startIndex..(endIndex + 1)];
             this.Reset();
