@@ -24,7 +24,7 @@ namespace DORMEREL.Devices.Ralbenor
 			RalbenorDormerelDeviceTypes.PixelatorMini;
 
 		private IPAddress _Ipv4Address =
-			IPAddress.Parse(nameof(_Ipv4Address));
+			IPAddress.Any;
 
 		private ImmutableArrayWithValueSemantics<ushort> _UniverseNumbersForPort1 =
 			new();
@@ -417,7 +417,7 @@ namespace DORMEREL.Devices.Ralbenor
 			// leaves defaults in the fields not yet reached.
 			_DeviceType = RalbenorDormerelDeviceTypes.PixelatorMini;
 			this._Ipv4Address =
-				IPAddress.Parse(nameof(_Ipv4Address));
+				IPAddress.Any;
 			this._UniverseNumbersForPort1 =
 				new ImmutableArrayWithValueSemantics<ushort>();
 			this._UniverseNumbersForPort2 =
