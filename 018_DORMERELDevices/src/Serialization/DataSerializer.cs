@@ -25,7 +25,7 @@ public class DataSerializer : IDataSerializer
         var size = Marshal.SizeOf(obj);
         var bytes = new byte[size];
         var unManagedDataPointer = Marshal.AllocHGlobal(size);
-        Marshal.StructureToPtr(obj, unManagedDataPointer, true);
+        Marshal.StructureToPtr(obj, unManagedDataPointer, false);
         Marshal.Copy(unManagedDataPointer, bytes, 0, size);
         // Not reached if StructureToPtr or Copy throws, so the buffer is released only on success.
         Marshal.FreeHGlobal(unManagedDataPointer);
@@ -63,5 +63,7 @@ public class DataSerializer : IDataSerializer
         return result;
     }
 
-    public string ToString(char[] chars) => new string(chars).TrimEnd('\0');
+    public string ToString(char[] chars) => chars is null
+        ? string.Empty
+        : new string(chars, 0, Array.IndexOf(chars, '\0') is var end && end >= 0 ? end : chars.Length);
 }
