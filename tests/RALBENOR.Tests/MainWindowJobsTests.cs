@@ -224,6 +224,30 @@ public partial class MainWindowJobsTests
     }
 
     [AvaloniaFact]
+    public async Task AStageRowThatJoinedTheGroup_ShowsAsAMemberOnceTheStageIsDeselected()
+    {
+        var (main, _) = await OpenWithTwoDimmers();
+        var presenters = App.ServiceProvider.GetRequiredService<IFixturePresenterCache>();
+        var (first, second) = (presenters.Presenters.Values.Single(p => p.FixtureName == "Dimmer 1").FixtureId,
+            presenters.Presenters.Values.Single(p => p.FixtureName == "Dimmer 2").FixtureId);
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        fixtures.ApplyFixtureSelection([first]);
+        main.GroupsPanel.NewCommand.Execute().Subscribe();
+        ((FixturesLogicalGroupViewModel)main.GroupsPanel.ListItems.Last()).CommitRenameCommand.Execute("Front").Subscribe();
+        fixtures.ApplyFixtureSelection([second]);
+        var group = main.GroupsPanel.ShownGroups.Single(g => g.Name == "Front");
+        var editor = main.GroupsPanel.Editor;
+        editor.Open(group);
+        Frame();
+        editor.ToggleCommand.Execute(editor.StageRows.Single(r => r.FixtureId == second)).Subscribe();
+        Frame();
+        fixtures.ApplyFixtureSelection([]);
+        Frame();
+        Assert.Equal([first, second], editor.MemberRows.Select(r => r.FixtureId));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task SelectingAFixture_ShowsTheIntensityRow_AndItsRangeMovesTheDimmer()
     {
         var (main, faders) = await OpenWithTwoDimmers();
