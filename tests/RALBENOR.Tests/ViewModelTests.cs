@@ -197,4 +197,13 @@ public class ViewModelTests
         Assert.Empty(table.Rows);
         Assert.True(table.HasNoMatches);
     }
+
+    [Fact]
+    public void Output_table_sorts_a_name_with_a_long_serial_number_after_a_short_one()
+    {
+        var outputs = new ObservableCollection<OutputConfig> { Output("usb-1", "Pro 12345678901234567890"), Output("usb-2", "Pro 2") };
+        using var table = new OutputDeviceTableViewModel(new ReadOnlyObservableCollection<OutputConfig>(outputs), new BehaviorSubject<bool>(false), key => key, new HistoricalScheduler());
+
+        Assert.Equal(["usb-2", "usb-1"], table.Rows.Select(r => r.Config.DeviceId));
+    }
 }
