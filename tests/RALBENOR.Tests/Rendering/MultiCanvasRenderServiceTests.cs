@@ -65,6 +65,26 @@ public sealed class MultiCanvasRenderServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Removing_one_of_two_canvases_of_a_show_canvas_keeps_the_other_fed()
+    {
+        await _service.InitializeAsync();
+        var showCanvas = Guid.NewGuid();
+        LedPixelStore leds = Leds(4);
+        _service.SetPixelIndex(leds);
+        await _service.CreateCanvasRenderingAsync("c1", "One", showCanvas, Config,
+            initialSource: new RhiSceneContentSource("scene", new PlasmaRhiScene()));
+        await _service.CreateCanvasRenderingAsync("c2", "Two", showCanvas, Config,
+            initialSource: new RhiSceneContentSource("scene", new PlasmaRhiScene()));
+        await _service.RemoveCanvasRenderingAsync("c1");
+        _service.PublishCanvasPixels(showCanvas, leds);
+        _service.Start();
+
+        Step(3);
+
+        Assert.All(_service.LedMergeEngine.GetOutputSnapshot().HasContributions.ToArray(), Assert.True);
+    }
+
+    [Fact]
     public async Task Canvas_without_published_leds_contributes_nothing()
     {
         await _service.InitializeAsync();
