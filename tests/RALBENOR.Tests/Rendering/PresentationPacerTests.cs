@@ -61,6 +61,25 @@ public sealed class PresentationPacerTests
         Assert.Equal(10.0, timer.TargetFrameTimeMs, 3);
     }
 
+    [Fact]
+    public void Frame_timer_measures_the_rate_it_paces()
+    {
+        foreach (IFrameTimer timer in new[] { FrameTimer.Create(), FrameTimer.CreateManaged() })
+        {
+            using (timer)
+            {
+                timer.SetTargetFps(100);
+                for (int i = 0; i < 6; i++)
+                {
+                    timer.BeginFrame();
+                    timer.WaitForNextFrame();
+                }
+
+                Assert.InRange(timer.ActualFps, 1, 200);
+            }
+        }
+    }
+
     private sealed class FailingDwm : INativeDwm
     {
         public int Flush() => unchecked((int)0x80263001);
