@@ -184,6 +184,22 @@ public sealed class DevicesTests : IDisposable
         Assert.Equal(3, names.Distinct().Count());
     }
 
+    [Fact]
+    public void UsbProFilter_FindsTheReplyAfterTwoFramesOfAWrongLength()
+    {
+        // Two frames whose declared length overruns the buffer, a stray byte, then the reply.
+        byte[] data = [0x7E, 1, 0xFF, 0, 0xE7, 0, 0x7E, 1, 0xFF, 0, 0xE7, 0x7E, 6, 1, 0, 0xAA, 0xE7];
+        Assert.Equal((11, 16), new DORMEREL.Devices.MessageFilters.DormerelDmxDeviceMessageFilter().FindMessage(data));
+    }
+
+    [Fact]
+    public void GatewayList_WithAPixelatorMini_IsRead()
+    {
+        var mini = new DORMEREL.Devices.Ralbenor.RalbenorPixelatorMiniDeviceDescription { Ipv4Address = System.Net.IPAddress.Parse("127.0.0.7") };
+        var read = new DORMEREL.Devices.Ralbenor.RalbenorDormerelDeviceDescriptionFabric().Create([1, .. mini.ToBytes()]).Single();
+        Assert.Equal(mini, read);
+    }
+
     private static async Task WaitUntil(Func<bool> done, CancellationToken token)
     {
         while (!done()) await Task.Delay(20, token);
