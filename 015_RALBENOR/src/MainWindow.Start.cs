@@ -26,12 +26,12 @@ using RalvoVo.Contracts.Analytics;
 namespace RALBENOR;
 
 /// <summary>
-/// The window's constructor and the members the current code-behind pieces (.axaml.cs, .2, .3)
-/// call, joined over this version's fields.
+/// The window's constructor and the members the current code-behind pieces (.axaml.cs,
+/// .InputAndShutdown, .StartupShowAndDialogs) call, joined over this version's fields.
 /// </summary>
 public partial class MainWindow : Window
 {
-    // The .2 and .3 pieces name this version's fields otherwise.
+    // The InputAndShutdown and StartupShowAndDialogs pieces name this version's fields otherwise.
     private MainWindowViewModel gmc => viewModel;
     private IAppSettings gmg => _settings;
     private IAppSettings _appSettings => _settings;
