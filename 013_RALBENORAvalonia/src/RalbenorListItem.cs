@@ -689,7 +689,7 @@ public partial class RalbenorListItem : UserControl
             // Mark handled so the event doesn't become a TopLevel accelerator the
             // moment this TextBox leaves the tree. CommitEdit may tear the editor
             // down, and an unhandled Enter then escapes to the window and fires a
-            // Play/Stop/default-bearing button anywhere on it (issue #126).
+            // Play/Stop/default-bearing button anywhere on it.
             e.Handled = true;
             CommitEdit();
         }

@@ -506,12 +506,12 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		}
 	}
 
-	// Per FR-012: Modified for point-based editing (no LED type filtering)
+	// Modified for point-based editing (no LED type filtering)
 	private void CompletePointerInteraction()
 	{
 		// Restore the cursor first.
 		RestoreCursor();
-		// Per FR-012: Any pixel can be selected (no type check needed)
+		// Any pixel can be selected (no type check needed)
 		// If no drag occurred, apply the replace-selection that was deferred at press time.
 		if (_pendingSelectionChange.HasValue)
 		{
@@ -521,7 +521,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			if (!_hasDraggedSincePress)
 			{
 				RequestFixtureSelection(pendingIndex, PixelSelectMode.Replace);
-				// Per FR-022: compute selection rectangle even for click-select
+				// Compute selection rectangle even for click-select
 				ComputeSelectionRectangleFromSelectedPixels();
 			}
 		}
@@ -531,7 +531,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		// movement still ends the handler's drag further down.
 		var pathHandleDragged = _hasDraggedSincePress && hasPathHandleActive;
 
-		// Per FR-011: Use fixture count instead of points
+		// Use fixture count instead of points
 		if (_hasDraggedSincePress && (_ledPointsToMoveCount > 0 || hasPathHandleActive))
 		{
 			// Finalize canvas-driven path transform
@@ -541,7 +541,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			ComputeSelectionRectangleFromSelectedPixels();
 		}
 
-		// Per FR-010 / Q3: marquee click-without-drag (empty-space) clears the selection
+		// Marquee click-without-drag (empty-space) clears the selection
 		// and fires EmptyCanvasClicked. If a modifier was held, keep the existing selection.
 		if (_isDrawingMarqueeSelection)
 		{
@@ -811,7 +811,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		_hasDraggedSincePress = false; // Reset drag tracking
 		_cumulativeDragDistance = 0;  // Reset accumulated drag distance
 		_pendingSelectionChange = null; // Reset deferred selection
-		// Per FR-016: Check if clicked on overlay (not individual LED elements since they're pointer-transparent)
+		// Check if clicked on overlay (not individual LED elements since they're pointer-transparent)
 		if (_ledPixelOverlay is not null)
 		{
 			// Check if clicking on an existing fixture origin handle
@@ -878,7 +878,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 					SetSelectionRectangle(null, 0);
 					_isDrawingMarqueeSelection = true;
 					// Initialize marquee rect at current pointer position to avoid
-					// inheriting stale geometry from previous selection (FR-109 Issue 6)
+					// inheriting stale geometry from previous selection
 					var pressedPoint = _pointPositionManager.ToAvaloniaPoint(relpoint);
 					var emptySize = new Size(0, 0);
 					var emptyRect = new Rect(pressedPoint, emptySize);
@@ -906,7 +906,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		return false;
 	}
 
-	// Per FR-012: Point-based chase editing - track points individually
+	// Point-based chase editing - track points individually
 	private void SetLedPointsToMove()
 	{
 		_selectedPointsInitialPositions.Clear();
@@ -957,7 +957,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 
 
 	/// <summary>
-	/// Per US-131: Detects if the pointer is over a path control point or the path centre handle.
+	/// Detects if the pointer is over a path control point or the path centre handle.
 	/// </summary>
 	/// <param name="absolutePosition">Pointer position in absolute canvas coordinates.</param>
 	/// <returns>Index of the control point (≥0), -2 for the centre handle, or -1 if not over any handle.</returns>
@@ -1114,12 +1114,12 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 
 		_isPonterOver = true;
 
-		// Per FR-016: Check if over overlay for hit testing
+		// Check if over overlay for hit testing
 		if (_ledPixelOverlay is not null)
 		{
 			CheckIsPointerOver(currentPosition);
 			var (canvasHeight, canvasWidth) = GetActualCanvasSize();
-			// Per FR-012/US-117.6: Use PointerPoint for accurate relative position
+			// Use PointerPoint for accurate relative position
 			var newX = currentPosition.X / canvasWidth;
 			var newY = currentPosition.Y / canvasHeight;
 			var previous = _previousPoint;
@@ -1202,7 +1202,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			else
 				{
 					SetCursor();
-					// Per US-117.22: Guard against null _trackPointerPressedRelativePosition (C-02)
+					// Guard against null _trackPointerPressedRelativePosition
 					if (IsResizing() && SelectionRectangleState?.BoundsRelative is { } && _trackPointerPressedRelativePosition.HasValue)
 					{
 						_cumulativeDragDistance += Math.Abs(moveDifferenceX) + Math.Abs(moveDifferenceY);
@@ -1246,7 +1246,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			}
 			else
 			{
-				// Per US-117.4/US-117.5: Cmd/Shift disable cursor handle feedback.
+				// Cmd/Shift disable cursor handle feedback.
 				if (!RALBENOR.Avalonia.Utils.KeyboardUtility.CommandKeyPressed(modifiers)
 					&& !RALBENOR.Avalonia.Utils.KeyboardUtility.ShiftKeyPressed(modifiers))
 				{
@@ -1382,7 +1382,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			// the current ones. Repeated moves therefore never accumulate rounding error.
 			TransformSelectedPoints(Matrix.CreateTranslation(moveX, moveY));
 
-			// FR-013: Re-check for snaps during drag
+			// Re-check for snaps during drag
 			if (_trackPointerPressedRelativePosition.HasValue)
 			{
 				var currentPos = GetRelativePoint(currentMousePosition);
@@ -1405,7 +1405,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	// delta = current pointer position - press position.
 	private Rect MoveSelectionRectangle()
 	{
-		// Guard against null state during drag-cancel or selection-clear (S-04, S-08)
+		// Guard against null state during drag-cancel or selection-clear
 		if (_selectionRectangleOnClickBounds is not { } initialBounds)
 		{
 			return SelectionRectangleState?.BoundsRelative ?? default;
@@ -1464,7 +1464,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	private bool IsSnapPointsEnabled => _keyboardProvider.AltKeyPressed ^ IsSnapPoints;
 
 	/// <summary>
-	/// Per FR-011.13 / US-117.19, FR-011.14: Resizes selected pixels based on selection rectangle changes.
+	/// Resizes selected pixels based on selection rectangle changes.
 	/// Calculates the scaling ratio between original and current rectangle, then transforms selected pixels.
 	/// A degenerate original side keeps a scale of 1 on that axis.
 	/// </summary>
@@ -1569,13 +1569,13 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		}
 		else
 		{
-			// Use Clear() to properly handle property change notifications (issue 9).
+			// Use Clear() to properly handle property change notifications.
 			state.Clear();
 		}
 	}
 
-	// Per US-117.11: May call SetSelectionRectangle with null to clear state
-	// (single path for both clear and set, per S-24).
+	// May call SetSelectionRectangle with null to clear state
+	// (single path for both clear and set).
 	private void TrackSelectionRectangle(PointRelativePosition relativeCurrentPoint)
 	{
 		var state = SelectionRectangleState;
@@ -1584,7 +1584,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			return;
 		}
 
-		// Per FR-020: Keep cursor as Cross while tracking the rectangle
+		// Keep cursor as Cross while tracking the rectangle
 		ChangeCursor(SelectionCursor);
 
 		// Compute the new relative rect. A marquee (ResizeMode.None) grows from its
@@ -1603,7 +1603,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 				break;
 			case ResizeMode.Rotate:
 			{
-				// Per FR-012: Rotate around rect center. Angle is CW positive.
+				// Rotate around rect center. Angle is CW positive.
 				newRect = currentRect;
 				if (_trackPointerPressedRelativePosition is { } rotPos)
 				{
@@ -1633,7 +1633,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		// Marquee, which GetResizeMode treats as having no handles.
 		SetSelectionRectangle(newRect, angle, _selectionRectangleResizeMode == ResizeMode.None ? SelectionRectangleKind.Marquee : SelectionRectangleKind.Selection);
 
-		// Per FR-010: Only a marquee drag selects the pixels inside the rectangle
+		// Only a marquee drag selects the pixels inside the rectangle
 		if (_isDrawingMarqueeSelection)
 		{
 			SelectPixelsInMarquee(newRect);
@@ -1894,7 +1894,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	}
 
 	/// <summary>
-	/// Per FR-111: Publishes a read-only selection request for a single pixel;
+	/// Publishes a read-only selection request for a single pixel;
 	/// the host applies the actual selection change.
 	/// </summary>
 	private void RequestFixtureSelection(int pixelIndex, PixelSelectMode mode)
@@ -1913,8 +1913,8 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	}
 
 	/// <summary>
-	/// Per FR-022: Compute selection rectangle from current selected pixels.
-	/// Per FR-024: Clear rectangle if fewer than 2 pixels selected.
+	/// Compute selection rectangle from current selected pixels.
+	/// Clear rectangle if fewer than 2 pixels selected.
 	/// </summary>
 	private void ComputeSelectionRectangleFromSelectedPixels()
 	{
@@ -1946,7 +1946,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			if (pixel.Y > maxY) maxY = pixel.Y;
 		}
 
-		// FR-024: Require ≥2 pixels for a selection rectangle
+		// Require ≥2 pixels for a selection rectangle
 		if (selectedCount <= 1)
 		{
 			// With zero or one selected pixel, the rectangle is cleared. A single point would give
@@ -1964,7 +1964,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		// Marquee drag sets the rect live; auto-fill must not fight it per move.
 		if (!_isDrawingMarqueeSelection)
 		{
-			// FR-022/FR-024: Drive the rect from the selection.
+			// Drive the rect from the selection.
 			ComputeSelectionRectangleFromSelectedPixels();
 		}
 		InvalidateDataDirectionOverlay();
@@ -1980,12 +1980,12 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		}
 		else if (change.Property == LedWidthProperty)
 		{
-			// Per FR-014 / T037: pick up LedWidth explicitly and redraw.
+			// Pick up LedWidth explicitly and redraw.
 			UpdateView();
 		}
 		else if (change.Property == SelectionRectangleStateProperty)
 		{
-			// Per FR-022: Subscribe to state-driven rect updates.
+			// Subscribe to state-driven rect updates.
 			// When a page transition changes Selected pixels (e.g., New page), the rect updates automatically.
 			var oldState = change.GetOldValue<SelectionRectangleState?>();
 			if (oldState is not null)
@@ -2002,7 +2002,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		}
 		else if (change.Property == PreviewOutputProperty)
 		{
-			// Per FR-028.3: Hand the AvaloniaPreviewOutput to the internal preview host
+			// Hand the AvaloniaPreviewOutput to the internal preview host
 			// so the bitmap is fed without any external Image binding.
 			if (_previewHost is not null)
 			{
@@ -2011,7 +2011,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		}
 		else if (change.Property == PreviewOpacityProperty)
 		{
-			// Per FR-110: Opacity drives the preview host directly.
+			// Opacity drives the preview host directly.
 			if (_previewHost is not null)
 			{
 				_previewHost.Opacity = change.GetNewValue<double>();
@@ -2019,7 +2019,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 		}
 		else if (change.Property == PreviewFrameVersionProperty)
 		{
-			// Per FR-110: No canvas-level subscription. The preview host drives
+			// No canvas-level subscription. The preview host drives
 			// its own frame pickup from PreviewOutput.
 		}
 		else if (change.Property == PixelStoreProperty)
@@ -2107,7 +2107,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 
 	/// <summary>
 	/// Returns the current actual canvas dimensions using Avalonia's Bounds.
-	/// Per issue 13.1fix: snapping/geometry uses the real pointer-space canvas size,
+	/// Snapping/geometry uses the real pointer-space canvas size,
 	/// not the internal grid-cell dimensions.
 	/// </summary>
 	private (double Width, double Height) GetActualCanvasSize()
@@ -2211,7 +2211,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	{
 		SetOpenGlAvailable();
 
-		// Per FR-109: Skip full rebuild during manual operations.
+		// Skip full rebuild during manual operations.
 		if (!IsManualOperationInProgress)
 		{
 			UpdateView();
@@ -2220,7 +2220,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 
 	protected override Size MeasureOverride(Size availableSize)
 	{
-		// Per FR-109: Skip view rebuild during manual operations (each rebuild
+		// Skip view rebuild during manual operations (each rebuild
 		// invalidates parts and triggers synchronous re-measure → recursion).
 		if (!IsManualOperationInProgress)
 		{
@@ -2231,7 +2231,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	}
 
 	/// <summary>
-	/// Per US-118.7: Holds the locked snap state decided at click/cycle time.
+	/// Holds the locked snap state decided at click/cycle time.
 	/// Subsequent drag movements reapply the same delta without re-running snap.
 	/// </summary>
 	private sealed record SnapState

@@ -100,9 +100,9 @@ public sealed partial class BankViewModel : ReactiveObject, INamed, IBankViewMod
     [Reactive] private Func<string, bool>? _validationFunc;
 
     /// <summary>
-    /// Per-bank writer surface. Phase 4 of the centralised-config-store
+    /// Per-bank writer surface. The centralised-config-store
     /// migration wired this from the orchestrating VM constructor;
-    /// Phase 8c tightened it to <see cref="IConfigurationStore"/>
+    /// it was then tightened to <see cref="IConfigurationStore"/>
     /// directly so this VM no longer holds the lifetime-scoped writer
     /// services.
     /// </summary>
@@ -285,7 +285,7 @@ public sealed partial class BankViewModel : ReactiveObject, INamed, IBankViewMod
                 .ExhaustMapLatest(v => this.SelectedProgramChangedAsync(v))
                 .Subscribe());
 
-        // Phase 15·Stage 2: per-frame observation of the show state with
+        // Per-frame observation of the show state with
         // value-equality short-circuit so sibling dispatches with
         // structurally-equal slices no-op. Replaces the per-mutation push-
         // style observer fan-out. The tick is optional: a host without one
