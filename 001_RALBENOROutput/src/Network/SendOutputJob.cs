@@ -129,7 +129,7 @@ public sealed class SendOutputJob : ISendOutputJob
         // through to normal resolution so there is a baseline to hold.
         if (merge.IsPublishPaused && prevAppliedRoot is not null)
         {
-            // H1 (2026-10-16): publish-paused -> hold the last scene; bypass the ProgramFade
+            // Publish-paused -> hold the last scene; bypass the ProgramFade
             // re-lerp so an in-flight fade isn't re-snapshotted as the held baseline.
             virtualDimmerValues = prevAppliedRoot;
         }

@@ -19,8 +19,8 @@ namespace RALBENOR.Data.Models;
 /// <para>
 /// The pre-0.72 shape held only <c>ChannelCount</c> + <c>Color</c>
 /// referencing a database row by <c>DatabaseId</c> — which meant
-/// local-source favourites either broke at resolve time (#558
-/// finding 9) or had to be silently filtered out at load.
+/// local-source favourites either broke at resolve time
+/// or had to be silently filtered out at load.
 /// </para>
 /// <para>
 /// Pairing every <c>Favourite</c> with its own snapshot of the

@@ -13,7 +13,7 @@ using RALBENOR.Merge;
 /// Envelope state keyed by fader ID, lives on the managed side. Stale entries
 /// are cleaned up periodically to prevent state accumulation.
 ///
-/// Spec B15.9 hot-path: <see cref="Contribute"/> is zero-allocation in steady state.
+/// Hot path: <see cref="Contribute"/> is zero-allocation in steady state.
 /// </summary>
 public sealed class AudioContributor : IContributor
 {

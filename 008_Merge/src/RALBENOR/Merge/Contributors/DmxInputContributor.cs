@@ -12,7 +12,7 @@ using RALBENOR.Merge;
 /// the external value passes through as-is.
 ///
 /// Stateless — no envelope state.
-/// Spec B15.9 hot-path: <see cref="Contribute"/> is zero-allocation in steady state.
+/// Hot path: <see cref="Contribute"/> is zero-allocation in steady state.
 /// </summary>
 public sealed class DmxInputContributor : IContributor
 {

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace RALBENOR.Utils.Analytics;
 
 /// <summary>
-/// Main entry point for Phase 3 crash detection and freeze watchdog system.
+/// Main entry point for crash detection and freeze watchdog system.
 /// Initialize this early in application startup to automatically capture
 /// crashes and freezes that Sentry might miss (frame loop freezes, native crashes).
 /// </summary>

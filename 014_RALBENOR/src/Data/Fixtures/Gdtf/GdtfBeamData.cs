@@ -3,7 +3,7 @@ namespace RALBENOR.Data.Fixtures.Gdtf;
 
 /// <summary>
 /// Beam optics exposed by a patched fixture in a GDTF file, surfaced on the
-/// output settings sheet of issue #411. The sheet only edits a fixture's beam
+/// output settings sheet. The sheet only edits a fixture's beam
 /// when one of these was captured, so a GDTF file that declares no optics
 /// leaves every beam property on its UI default and the generation behaves
 /// exactly as it did before the fields existed.

@@ -1,7 +1,7 @@
 namespace RALBENOR.Data.Fixtures.Wheels;
 
 /// <summary>
-/// Groups wheel presets by their wheel slot position (issue #406). The wheels
+/// Groups wheel presets by their wheel slot position. The wheels
 /// arrive as individual presets — one per gobo, colour, prism and animation —
 /// but position only means something against a slot. Slots are the unit of
 /// comparison on both ends: at import time when the GDTF model is chosen, and
