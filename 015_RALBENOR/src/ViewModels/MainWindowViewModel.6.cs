@@ -198,7 +198,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
         // Recordings + MIDI + session persistence are owned by injected services
         // (IRecordingClipperService / IMidiService / ISessionPersistenceService) and are
-        // disposed once by the outer container at app shutdown. See RALBENOR-#251 + RALBENOR-#252.
+        // disposed once by the outer container at app shutdown.
     }
     
     [MemberNotNull(nameof(MidiLearnCommand))]
@@ -489,7 +489,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
     private void FindSelectedMidiMapping_Executed()
     {
-        // RALBENOR-#252 lockstep: source from automation list service.
+        // Source from automation list service.
         var automationService = AutomationListService;
         if (automationService is null)
             return;
@@ -544,7 +544,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     }
     private void RemoveMidiMappings(object? parameter)
     {
-        // RALBENOR-#252 lockstep: route through automation list service (single mutation path).
+        // Route through automation list service (single mutation path).
         var automationService = AutomationListService;
         if (automationService is null)
             return;
@@ -569,7 +569,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     } 
     private void RemoveAudioMappings(object? parameter)
     {
-        // RALBENOR-#252 lockstep: removes from route + Selected.AudioMacros in one move.
+        // Removes from route + Selected.AudioMacros in one move.
         var automationService = AutomationListService;
         if (automationService is null)
             return;

@@ -16,8 +16,8 @@ namespace RALBENOR.Services.Cloud;
 public interface IRalvoVoService
 {
     /// <summary>
-    /// Submits a feedback bundle (A1/R19). <paramref name="screenshotPng"/> is the
-    /// already-encoded PNG (R19) ready for multipart upload.
+    /// Submits a feedback bundle. <paramref name="screenshotPng"/> is the
+    /// already-encoded PNG ready for multipart upload.
     /// <paramref name="showFileBytes"/>/<paramref name="showFileName"/> is the optional,
     /// consent-gated diagnostic show-file attachment — null for no attachment or pre-26,
     /// in which case the route stays the JSON-only behaviour.

@@ -68,7 +68,7 @@ public sealed partial class DinPixieV2BackupRowViewModel : ReactiveObject, IDisp
                     // because these are computed getters with no backing field of their own.
                     this.RaisePropertyChanged(nameof(CanApplyShow));
                     // Default's CanExecute also reads IsShowLocked
-                    // (#1168 H1) - re-evaluate it on the same tick.
+                    // - re-evaluate it on the same tick.
                     this.RaisePropertyChanged(nameof(CanApplyDefault));
                 }));
     }
@@ -108,7 +108,7 @@ public sealed partial class DinPixieV2BackupRowViewModel : ReactiveObject, IDisp
     /// <summary>Eligibility for the default action - single-button Apply
     /// on the row. A Settings-only target stays enabled even on a locked
     /// node; any default scope that touches the show is blocked while the
-    /// node's show is locked (#1168 H1). Re-evaluates on IsShowLocked
+    /// node's show is locked. Re-evaluates on IsShowLocked
     /// flips via the subscription in the constructor.</summary>
     public bool CanApplyDefault =>
         !IsShowLocked || DefaultScope == DinPixieBackupApplyScope.SettingsOnly;

@@ -291,7 +291,7 @@ public sealed partial class RhiDisplayOutput : IPlatformDisplayOutput
             long acquireStart = Environment.TickCount64;
             try
             {
-                // P0-A（架构-A / 2026-10-29）：strict per-canvas blit → swapchain backbuffer（raw COPY_SOURCE）。
+                // Strict per-canvas blit → swapchain backbuffer（raw COPY_SOURCE）。
                 p.PresentCanvas(srv, PresentMode.Immediate);
             }
             catch (ObjectDisposedException)
@@ -319,7 +319,7 @@ public sealed partial class RhiDisplayOutput : IPlatformDisplayOutput
                 _diag_rhiPresentMaxMs = presentMs;
             }
 
-            // PT/B1 / 2026-10-30：RHI present 转发节拍（每秒）打印 present 速率/平均/峰值，便于排查 FPS 异常
+            // RHI present 转发节拍（每秒）打印 present 速率/平均/峰值，便于排查 FPS 异常
             long nowMs = Environment.TickCount64;
             // A one-second window is measured from Show or from the last flush. The first present
             // after Show therefore compares against the start time Show set, not against zero.
