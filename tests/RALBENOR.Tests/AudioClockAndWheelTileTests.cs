@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RALBENOR.Tests;
 
-public class Vm015Tests
+public class AudioClockAndWheelTileTests
 {
     private sealed class FakeDetector : IBeatDetectorOutput
     {
