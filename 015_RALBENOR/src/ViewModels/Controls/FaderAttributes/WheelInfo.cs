@@ -1,11 +1,9 @@
-namespace RALBENOR.ViewModels.Controls.FaderAttributes;
+using RALBENOR.Data.Fixtures;
 
-/// <summary>
-/// Also used for animation wheels, where both channel types are Animation.
-/// </summary>
-internal sealed record PrismWheelInfo(string WheelName, string ChannelName, Data.Fixtures.ChannelType SelectionChannelType, Data.Fixtures.ChannelType RotationChannelType);
-
-/// <summary>
-/// SpeedChannelName is null when SpeedChannelType is Unmapped.
-/// </summary>
-internal sealed record GoboWheelInfo(string WheelName, string ChannelName, Data.Fixtures.ChannelType SelectionChannelType, Data.Fixtures.ChannelType SpeedChannelType, string? SpeedChannelName);
+namespace RALBENOR.ViewModels.Controls.FaderAttributes
+{
+    /// <summary>
+    /// A record, so two entries with the same name, channel and channel types compare equal.
+    /// </summary>
+    internal sealed record WheelInfo(string WheelName, string ChannelName, ChannelType SelectionChannelType, ChannelType SpeedChannelType);
+}
