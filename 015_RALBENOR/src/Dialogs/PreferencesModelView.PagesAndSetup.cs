@@ -174,7 +174,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
 
     private void SetupPageSelection()
     {
-        // The page/tab handlers are the guarded pairs of PreferencesModelView.6. The page-selection
+        // The page/tab handlers are the guarded pairs of PreferencesModelView.StateAndHandlers. The page-selection
         // notice and the remembered non-account page of another version have no handlers in any
         // piece and are not subscribed.
         this.WhenAnyValue(o => o.SelectedPage)
