@@ -212,7 +212,7 @@ public sealed partial class LedMappingPageViewModel
     private readonly ReplaySubject<Unit> _pixelsMappedReplaySubject = new(1);
     private readonly ReplaySubject<Unit> _pixelsUnmappedReplaySubject = new(1);
 
-    // Toolbar and sidebar state behind the page's properties (LedMappingPageViewModel.3.cs).
+    // Toolbar and sidebar state behind the page's properties (LedMappingPageViewModel.RenderingAndToolbar.cs).
     private bool _ledMappingContributorRegistered;
     // Analytics for LED size and preview opacity are sent on the first change only.
     private bool _ledSizeChangeReported;
@@ -235,7 +235,7 @@ public sealed partial class LedMappingPageViewModel
     private ICommand _snapToGridCommand;
     private ICommand _toggleFullscreenCommand;
 
-    // Fixture cards, group lookup and scene knobs (LedMappingPageViewModel.7.cs).
+    // Fixture cards, group lookup and scene knobs (LedMappingPageViewModel.Fixtures.cs).
     private readonly Dictionary<Guid, IFixturesLogicalGroupViewModel?> groupByFixtureId = new();
     private SelectableItem<SceneKnobViewModel>[] sceneParameterItems = [];
     private SceneKnobViewModel?[] sceneKnobs = [];
@@ -253,7 +253,7 @@ public sealed partial class LedMappingPageViewModel
     private bool allowWithoutCanvas;
     private bool isReloadingScene;
 
-    // Scene tiles, knob edits and the licence timer (LedMappingPageViewModel.8.cs, .19.cs, .Scenes.cs).
+    // Scene tiles, knob edits and the licence timer (LedMappingPageViewModel.SceneTiles.cs, .VariationsAndCanvasRemoval.cs, .Scenes.cs).
     private bool _ledMappingVisible;
     private ICommand _restartLicenseTimerCommand;
     private CancellationTokenSource _licenseTimerCts = new();
@@ -281,7 +281,7 @@ public sealed partial class LedMappingPageViewModel
         public void Dispose() => Subscription?.Dispose();
     }
 
-    // Scene and group commands (LedMappingPageViewModel.9.cs).
+    // Scene and group commands (LedMappingPageViewModel.GroupsAndDrag.cs).
     private ICommand _removeSelectedSceneCommand;
     private ICommand _addGroupCommand;
     private ICommand _ungroupSelectedFixturesCommand;
@@ -290,7 +290,7 @@ public sealed partial class LedMappingPageViewModel
     private ICommand _deleteFixtureCommand;
     private ICommand _deleteSelectedCommand;
 
-    // Mapping and selection commands (LedMappingPageViewModel.4.cs).
+    // Mapping and selection commands (LedMappingPageViewModel.MonitorsAndSelection.cs).
     private bool _isMapUnmapEnabled;
     private ICommand _mapUnmapSelectedPointsCommand;
     private ICommand _selectAllLedPointsCommand;

@@ -323,7 +323,7 @@ public sealed partial class LedMappingPageViewModel
 
     private void OnPixelBorderColorChanged(uint _) => PropagateCanvasToStore();
 
-    // Ungrouping removes the group and keeps its fixtures (from LedMappingPageViewModel.21.cs,
+    // Ungrouping removes the group and keeps its fixtures (from LedMappingPageViewModel.CrossfadeRouting.cs,
     // which stays out of the build).
     private void UngroupFixturesCommonInternal(IFixtureLogicalGroupWithPoints group)
     {

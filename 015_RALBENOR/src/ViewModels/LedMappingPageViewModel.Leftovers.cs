@@ -4,14 +4,14 @@
 // arrangement API and HydrationPlanner, ScenePresetType/SceneEffectInputModel scene generation,
 // Dev.Execute, Logging.LedMapping, the popup service and GroupContentPopup, scene projectors,
 // ConfigurationMutations, the engine's fixture deletion service), or they repeat what other pieces
-// do with the current API (the second canvas loader repeats LedMappingPageViewModel.10.cs's
+// do with the current API (the second canvas loader repeats LedMappingPageViewModel.Canvases.cs's
 // LoadCanvasesFromStateAsync/ApplyCanvasLoadAsync; RefreshAllThumbnailsAsync repeats
 // RefreshAllSceneThumbnailsAsync). Kept here as they were, each under the piece it came from.
 namespace RALBENOR.ViewModels;
 
 public sealed partial class LedMappingPageViewModel
 {
-    // From LedMappingPageViewModel.3.cs
+    // From LedMappingPageViewModel.RenderingAndToolbar.cs
     /// <summary>Executes lock/unlock depending on IsSelectedPointsLocked.</summary>
     private async void ExecuteLockSelected()
     {
@@ -39,7 +39,7 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.3.cs
+    // From LedMappingPageViewModel.RenderingAndToolbar.cs
     /// <summary>
     /// Per-floor save for the LED-page edit commands: dispatches
     /// <c>SetFloorDescription</c> (carrying the edited floor's rigs + groups), then a
@@ -68,7 +68,7 @@ public sealed partial class LedMappingPageViewModel
         await this.SaveGroupsWithinScopeAsync().ConfigureAwait(false);
     }
 
-    // From LedMappingPageViewModel.12.cs
+    // From LedMappingPageViewModel.CanvasSceneSwitch.cs
     private async Task LoadShowAndSceneAsync(IEnumerable<CanvasState> canvases)
     {
         // Canvases must be synced to displays before the scene reloads, otherwise the reload would
@@ -77,7 +77,7 @@ public sealed partial class LedMappingPageViewModel
         ReloadScene();
     }
 
-    // From LedMappingPageViewModel.11.cs
+    // From LedMappingPageViewModel.EventHandlers.cs
         /// <summary>
         /// Waits 100 ms before asking for the target content source. If there is still no source,
         /// the restore is dropped without retrying.
@@ -101,7 +101,7 @@ public sealed partial class LedMappingPageViewModel
             );
         }
 
-    // From LedMappingPageViewModel.11.cs
+    // From LedMappingPageViewModel.EventHandlers.cs
     /// <summary>
     /// Creates or removes render canvases to match the saved canvas states, then replays each
     /// state's parameter snapshot. The kr flag is held for the whole run, and the finally block
@@ -164,7 +164,7 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.8.cs
+    // From LedMappingPageViewModel.SceneTiles.cs
     private async void ChooseVideoFileForReplacement(SceneKnobViewModel parameter)
     {
         // This method is async void, so the exception is caught here. Otherwise it would escape to
@@ -173,7 +173,7 @@ public sealed partial class LedMappingPageViewModel
         catch (Exception ex) { UiLogger.LogException(ex); }
     }
 
-    // From LedMappingPageViewModel.9.cs
+    // From LedMappingPageViewModel.GroupsAndDrag.cs
     private async Task<bool> RegenerateVariationAsync(SceneVariation variation, string baseSceneName)
     {
         var created = false;
@@ -230,7 +230,7 @@ public sealed partial class LedMappingPageViewModel
         return created;
     }
 
-    // From LedMappingPageViewModel.9.cs
+    // From LedMappingPageViewModel.GroupsAndDrag.cs
     private async Task RegenerateTilePreviewAsync(ISceneTileViewModel tileViewModel, CancellationToken token)
     {
         await Dev.Execute(nameof(RegenerateTilePreviewAsync), async () =>
@@ -325,7 +325,7 @@ public sealed partial class LedMappingPageViewModel
         });
     }
 
-    // From LedMappingPageViewModel.9.cs
+    // From LedMappingPageViewModel.GroupsAndDrag.cs
     private async Task GenerateSelectedSceneAsync(CancellationToken token)
     {
         await Dev.Execute(nameof(GenerateSelectedSceneAsync), async () =>
@@ -338,7 +338,7 @@ public sealed partial class LedMappingPageViewModel
         });
     }
 
-    // From LedMappingPageViewModel.9.cs
+    // From LedMappingPageViewModel.GroupsAndDrag.cs
         await GenerateDefaultSceneAsync(d, token);
         });
     }
@@ -415,7 +415,7 @@ public sealed partial class LedMappingPageViewModel
         });
     }
 
-    // From LedMappingPageViewModel.9.cs
+    // From LedMappingPageViewModel.GroupsAndDrag.cs
     private async Task RenderVideoScenePreviewAsync(VideoSceneDescription scene, ISceneTileViewModel tileViewModel)
     {
         var dims = await Task.Run(async () =>
@@ -475,7 +475,7 @@ public sealed partial class LedMappingPageViewModel
         tileViewModel.ImageDataBytes = outputPixelImageData;
     }
 
-    // From LedMappingPageViewModel.9.cs
+    // From LedMappingPageViewModel.GroupsAndDrag.cs
     private async Task AddSceneToCanvasAsync(CanvasViewModel canvasViewModel, ISceneDescription sceneDescription)
     {
         if (sceneDescription == null || canvasViewModel == null)
@@ -513,7 +513,7 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.9.cs
+    // From LedMappingPageViewModel.GroupsAndDrag.cs
     private async Task ApplyFixturesLogicalGroupMutationAsync(IFixtureLogicalGroupWithPoints group, CancellationToken ct)
     {
         try
@@ -543,7 +543,7 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.9.cs
+    // From LedMappingPageViewModel.GroupsAndDrag.cs
     private async Task ApplyFixtureMutationAsync(object item, CancellationToken ct)
     {
         try
@@ -563,7 +563,7 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.9.cs
+    // From LedMappingPageViewModel.GroupsAndDrag.cs
     /// <summary>
     /// This is async void. Failures are caught and logged here because no caller awaits the task.
     /// </summary>
@@ -601,7 +601,7 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.19.cs
+    // From LedMappingPageViewModel.VariationsAndCanvasRemoval.cs
     private async Task EnsureDefaultSceneParameterSetAsync(CancellationToken cancellationToken)
     {
         // Only a default scene that has at least one parameter gets a parameter set.
@@ -613,7 +613,7 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.4.cs
+    // From LedMappingPageViewModel.MonitorsAndSelection.cs
     private async void RenameSceneAsync(ISceneTileViewModel? sceneTileViewModel)
     {
     	if (sceneTileViewModel is null) return;
@@ -637,7 +637,7 @@ public sealed partial class LedMappingPageViewModel
     	sceneTileViewModel.ValidateName(true);
     }
 
-    // From LedMappingPageViewModel.4.cs
+    // From LedMappingPageViewModel.MonitorsAndSelection.cs
     	// Render the thumbnail
     	await RenderSceneIfNotRendered(clonedScene, sceneTileViewModel, writeableBitmap);
 
@@ -657,7 +657,7 @@ public sealed partial class LedMappingPageViewModel
     	sceneTileViewModel.Dispose();
     }
 
-    // From LedMappingPageViewModel.4.cs
+    // From LedMappingPageViewModel.MonitorsAndSelection.cs
     public async Task RefreshAllThumbnailsAsync()
     {
     	if (SceneTileViewModels.Count == 0)
@@ -718,7 +718,7 @@ public sealed partial class LedMappingPageViewModel
     	}
     }
 
-    // From LedMappingPageViewModel.4.cs
+    // From LedMappingPageViewModel.MonitorsAndSelection.cs
     private void ApplySceneToConnectedPoints(ISceneDescription oldScene)
     {
     	// Undo entries that edit scene parameters are discarded because the projectors they refer
@@ -737,7 +737,7 @@ public sealed partial class LedMappingPageViewModel
     	}
     }
 
-    // From LedMappingPageViewModel.4.cs
+    // From LedMappingPageViewModel.MonitorsAndSelection.cs
     private async void EditFixtureLedGroupMappingAsync(IFixtureLogicalGroupWithPoints selectedFixtureGroup)
     {
     	if (!selectedFixtureGroup.AreFixtureDefinitionsInitialized)
@@ -773,7 +773,7 @@ public sealed partial class LedMappingPageViewModel
     	}, context);
     }
 
-    // From LedMappingPageViewModel.17.cs
+    // From LedMappingPageViewModel.PixelTogglesAndCanvasAdd.cs
     private async Task LoadCanvasesFromStateWithPropertyTrackingAsync(IEnumerable<CanvasState> canvasStates, bool fullyInitialize = true)
     {
         try
@@ -793,14 +793,14 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.17.cs
+    // From LedMappingPageViewModel.PixelTogglesAndCanvasAdd.cs
     private async void RefreshSelectionFromArranger()
     {
         await SyncSelectionFromArrangerAsync(ArrangerViewModel);
         SelectionRectangleState.RequestUpdate();
     }
 
-    // From LedMappingPageViewModel.17.cs
+    // From LedMappingPageViewModel.PixelTogglesAndCanvasAdd.cs
     private async Task LoadCanvasesFromStateAsync(IEnumerable<CanvasState> canvasStates, bool fullyInitialize = true)
     {
         using var __crashScope = CrashDetection.ThreadScope("LoadCanvasesFromState");
@@ -1049,7 +1049,7 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.16.cs
+    // From LedMappingPageViewModel.CanvasEdits.cs
     /// <summary>
     /// Keeps every fixture that a management group still lists or that is selected on the pixel
     /// grid, and deletes each engine presenter whose instance id is in neither set.
@@ -1110,7 +1110,7 @@ public sealed partial class LedMappingPageViewModel
         }
     }
 
-    // From LedMappingPageViewModel.15.cs
+    // From LedMappingPageViewModel.CommitsAndDeletes.cs
     private async Task ApplyToSelectionAsync(object value)
     {
         var selection = GetEditableSelection();
