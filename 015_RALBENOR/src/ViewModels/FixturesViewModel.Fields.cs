@@ -18,7 +18,7 @@ namespace RALBENOR.ViewModels;
 public partial class FixturesViewModel
 {
     // Browser preview cache (by fixture index) and the light node it was built for.
-    // Static: the static cache helpers of the second piece (GetFixtureFromCache, SetFixtureInCache) use it.
+    // Static: the static cache helpers of the MappingsAndCache piece (GetFixtureFromCache, SetFixtureInCache) use it.
     private static readonly Dictionary<int, FixturePresenter> fy = new();
     private int? gj;
 
