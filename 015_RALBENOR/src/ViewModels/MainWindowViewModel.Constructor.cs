@@ -110,7 +110,7 @@ public partial class MainWindowViewModel
     private long _lastRenderedPresenterListVersion = -1;
     private CompositeDisposable? _midiSubscriptions;
 
-    // Subscriptions the Dispose of the sixth piece releases.
+    // Subscriptions the Dispose of the AutomationListAndTabs piece releases.
     private IDisposable? _audioSubscriptions;
     private IDisposable? _audioOutputSubscription;
     private IDisposable? _panAndTiltSubscription;
