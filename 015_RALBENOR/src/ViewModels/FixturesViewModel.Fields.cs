@@ -27,9 +27,10 @@ public partial class FixturesViewModel
     private IDisposable gq = Disposable.Empty;
     private IDisposable? gk;
 
-    // Change signals: hk and hl are raised after patch changes, hr re-evaluates the duplicate command.
+    // Change signals: hk is raised after patch changes, fixtureFadersRefreshRequested after a fader
+    // change outside a program change, hr re-evaluates the duplicate command.
     private readonly Subject<Unit> hk = new();
-    private readonly Subject<Unit> hl = new();
+    private readonly Subject<Unit> fixtureFadersRefreshRequested = new();
     private readonly Subject<bool> hr = new();
     private Subject<Unit>? je;
 
@@ -48,7 +49,7 @@ public partial class FixturesViewModel
     private FixturePresenter hu;
     private FixtureInformationEventArgs? ii;
     private TimeSpan jg;
-    private bool jo;
+    private bool logDeviceInteropEnabled;
 
     // Selection effects: the presenter cache version last seen on a frame and the presenters selected then.
     private long lastSelectionVersion = -1;

@@ -156,7 +156,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// <summary>
     /// Gets or sets whether device interop logging is enabled globally.
     /// </summary>
-    public bool LogDeviceInteropEnabled { get => jo; set => jo = value; }
+    public bool LogDeviceInteropEnabled { get => logDeviceInteropEnabled; set => logDeviceInteropEnabled = value; }
 
     /// <summary>
     /// Implementation of IRalbenorLogger interface - logs a device interop message if enabled
@@ -665,7 +665,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         if (!GetSelectedProgramIsChanging())
         {
             // attempt to update fixtures faders to reflect current selection since they only exist in here.
-            hl.OnNext(Unit.Default);
+            fixtureFadersRefreshRequested.OnNext(Unit.Default);
         }
 
         faderUserValueChanged.OnNext(arg);
@@ -698,7 +698,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         if (!handled)
         {
             // attempt to update fixtures faders to reflect current selection since they only exist in here.
-            hl.OnNext(Unit.Default);
+            fixtureFadersRefreshRequested.OnNext(Unit.Default);
         }
     }
 
