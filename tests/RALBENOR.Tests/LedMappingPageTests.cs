@@ -167,7 +167,7 @@ public partial class LedMappingPageTests
         CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
         await Settle(() => main.IsInEditMode);
         var strip = new RALBENOR.Dialogs.LedStripDialogViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(), page) { PixelCount = 4 };
-        strip.AddStipeCommand.Execute(null);
+        strip.AddStripCommand.Execute(null);
         var pixels = page.LedPixelStore;
         await Settle(() => pixels.Count == 4);
         // The show places pixels in its shared rig layout, which every canvas shows.
@@ -206,7 +206,7 @@ public partial class LedMappingPageTests
         CommandExecutor.ExecuteCommand(main.EnterEditCommand!);
         await Settle(() => main.IsInEditMode);
         new RALBENOR.Dialogs.LedStripDialogViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(), page) { PixelCount = 4, GroupName = "Strip A" }
-            .AddStipeCommand.Execute(null);
+            .AddStripCommand.Execute(null);
         await Settle(() => main.FixtureManagerGroups.Count == 1);
         // The window activates the page when its tab shows; the strip's group is then listed.
         page.OnPageActivated();

@@ -132,7 +132,7 @@ public class AddStripDialogViewModel : RalbenorBaseViewModel, IAddStripDialogVie
         return canAdd;
     }
 
-    public ICommand AddStipeCommand => _addStripCommand;
+    public ICommand AddStripCommand => _addStripCommand;
 
     private async Task AddStripAsync(CancellationToken token)
     {

@@ -43,7 +43,7 @@ public partial class LedStripDialog : Window
 
         if (DataContext is LedStripDialogViewModel viewModel)
         {
-            Utils.CommandExecutor.ExecuteCommand(viewModel.AddStipeCommand);
+            Utils.CommandExecutor.ExecuteCommand(viewModel.AddStripCommand);
         }
         // Closes even when DataContext is not the expected view model, so the dialog never stays
         // open after an add.

@@ -181,7 +181,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         return result;
     }
 
-    public ICommand AddStipeCommand => _addStripCommand;
+    public ICommand AddStripCommand => _addStripCommand;
 
     private async Task AddStripAsync(CancellationToken ct)
     {
