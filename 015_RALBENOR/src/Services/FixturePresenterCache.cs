@@ -255,7 +255,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
     private void ApplyChange(ShowSelectionChange change)
     {
         ApplySelectionVisuals(change);
-        FirinOffFixtureSelectionChanged(change);
+        RaiseSelectionChanged(change);
     }
 
     /// <summary>
@@ -318,7 +318,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
     /// <summary>
     /// Notifies selection consumers of the added and removed ones, if the selection changed.
     /// </summary>
-    private void FirinOffFixtureSelectionChanged(ShowSelectionChange change)
+    private void RaiseSelectionChanged(ShowSelectionChange change)
     {
         if (!change.SelectionChanged) return;
 
@@ -533,7 +533,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
             $"presenters={presentersByFixtureId.Count} deselected={deselected.Count}");
 
         // Fires only if the cleared selection was non-empty.
-        FirinOffFixtureSelectionChanged(change);
+        RaiseSelectionChanged(change);
 
         if (presentersByFixtureId.Count > 0)
         {

@@ -50,7 +50,7 @@ public sealed class AudioClockSource : IAudioClockSource, IAudioTempoClock
     /// Hysteresis: locking needs 0.55, but once locked the clock holds down to 0.35, so confidence
     /// wavering between the two does not flap the state.
     /// </summary>
-    private const double locktConfidence = 0.55;
+    private const double lockConfidence = 0.55;
     private const double holdConfidence = 0.35;
     /// <summary>
     /// Inclusive range; a tempo outside 60 to 200 BPM counts as unusable regardless of confidence.
@@ -220,7 +220,7 @@ public sealed class AudioClockSource : IAudioClockSource, IAudioTempoClock
         switch (state)
         {
             case AudioClockLockState.Searching:
-                if (confidence >= locktConfidence && tempoConfident)
+                if (confidence >= lockConfidence && tempoConfident)
                 {
                     lastTempoBpm = tempoBpm;
                     lastBeatPhase = beatPhase;
@@ -243,7 +243,7 @@ public sealed class AudioClockSource : IAudioClockSource, IAudioTempoClock
 
                 // Between 0.35 and 0.55 the live tempo is still output, but not saved as the held
                 // value, so freewheel falls back to the last high-confidence reading.
-                if (confidence >= locktConfidence)
+                if (confidence >= lockConfidence)
                 {
                     lastTempoBpm = tempoBpm;
                     lastBeatPhase = beatPhase;
@@ -253,7 +253,7 @@ public sealed class AudioClockSource : IAudioClockSource, IAudioTempoClock
                 return true;
             case AudioClockLockState.Freewheeling:
             default:
-                if (confidence >= locktConfidence && tempoConfident)
+                if (confidence >= lockConfidence && tempoConfident)
                 {
                     lastTempoBpm = tempoBpm;
                     lastBeatPhase = beatPhase;

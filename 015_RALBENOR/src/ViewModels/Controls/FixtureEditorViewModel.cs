@@ -174,12 +174,12 @@ public sealed partial class FixtureEditorViewModel : RalbenorBaseViewModel, IFix
             var presenterFaders = new List<IFaderViewModel>();
             for (int i = 0; i < faders.Count; i++)
             {
-                var fief = faders[i];
+                var faderInFixture = faders[i];
                 // The zero-based list position is turned into the human-readable index;
                 // Convert.ToUInt16 throws OverflowException if that index exceeds 65535.
                 ushort faderIndex = Convert.ToUInt16(MidiUtils.ConvertOffsetToHumanReadableIndex(i));
-                fief.FaderIndex = faderIndex;
-                var presenter = fief.Fader;
+                faderInFixture.FaderIndex = faderIndex;
+                var presenter = faderInFixture.Fader;
                 presenterFaders.Add(presenter);
             }
             fixture.Faders = presenterFaders;
