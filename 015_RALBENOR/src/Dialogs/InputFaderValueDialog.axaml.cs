@@ -21,19 +21,19 @@ namespace RALBENOR.Dialogs;
 /// </summary>
 public partial class InputFaderValueDialog : ReactiveWindow<InputFaderValueDialogViewModel>
 {
-    private CompositeDisposable cc_ { get; } = new();
+    private CompositeDisposable _subscriptions { get; } = new();
 
     public InputFaderValueDialog()
     {
         InitializeComponent();
 
         // Subscriptions wait for a non-null ViewModel, since it is usually assigned after
-        // construction; they are added to cc_.
+        // construction; they are added to _subscriptions.
         this
             .WhenAnyValue(o => o.ViewModel)
             .Where(static vm => vm != null)
             .Subscribe(SubscribeCommands)
-            .AddToCompositeDisposable(cc_);
+            .AddToCompositeDisposable(_subscriptions);
     }
 
     private void InitializeComponent()
@@ -109,6 +109,6 @@ public partial class InputFaderValueDialog : ReactiveWindow<InputFaderValueDialo
                 // here.
                 CloseButtonClicked(this, null);
             })
-            .AddToCompositeDisposable(cc_);
+            .AddToCompositeDisposable(_subscriptions);
     }
 }

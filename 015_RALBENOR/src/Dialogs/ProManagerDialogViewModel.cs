@@ -499,6 +499,6 @@ namespace RALBENOR.Dialogs
 		/// IsWorkingWithDevice. The result is true only when IsWorkingWithDevice is false and
 		/// CanSetParameters is true.
 		/// </summary>
-		private bool CanBeExecuted(bool val1, bool val2) => val1 && val2;
+		private bool CanBeExecuted(bool canSetParameters, bool isNotWorkingWithDevice) => canSetParameters && isNotWorkingWithDevice;
 	}
 }

@@ -30,7 +30,7 @@ namespace RALBENOR.Models.Universe
         private readonly ushort _firstPausedUniverseId;
 
         private readonly byte _countOfUniverseInTheFrame;
-        private object _obj = new();
+        private object _frameLock = new();
 
         /// <summary>Initializes a new instance of the <see cref="FrameRecorder" /> class.</summary>
         /// <param name="maxFrames">The maximum frames.</param>
@@ -86,7 +86,7 @@ namespace RALBENOR.Models.Universe
         {
             Guard.IsNotNull(universe);
 
-            lock (_obj)
+            lock (_frameLock)
             {
                 // The lock keeps the range check, the change check, the frame append and the Done
                 // update atomic when several universes arrive at once. A universe that is

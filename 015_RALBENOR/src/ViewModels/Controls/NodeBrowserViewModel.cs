@@ -80,7 +80,7 @@ public sealed partial class NodeBrowserViewModel : RalbenorBaseViewModel, INodeB
 			this.RaiseAndSetIfChanged(ref _currentDisplayMode, value, "CurrentDisplayMode");
 			// The stored filter for the new mode is restored, or cleared when that mode has none;
 			// this also restarts the throttle below, so the list is refiltered for the new mode.
-			NameFilter = _persistNameFilter.TryGetValue(value, out var value2) ? value2 : string.Empty;
+			NameFilter = _persistNameFilter.TryGetValue(value, out var storedFilter) ? storedFilter : string.Empty;
 		}
 	}
 
