@@ -611,8 +611,7 @@ private string _tempDatabaseName => "ralbenor_db.tmp";
     {
         get
         {
-            var oscillatorsLibraryStore = _preferences.OscillatorsLibrary;
-            return _converter.ConvertToOscillatorsLibraryState(oscillatorsLibraryStore);
+            return _converter.ConvertToOscillatorsLibraryState(_preferences.OscillatorsLibrary);
         }
         set
         {

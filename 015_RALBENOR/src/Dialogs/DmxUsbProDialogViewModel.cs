@@ -115,8 +115,7 @@ public partial class DmxUsbProDialogViewModel : ProManagerDialogViewModel<IDmxUs
 
         _setHasRdmSupportCommand = BuildReactiveCommand(() =>
         {
-            var firmwareDescription = FirmwareDevice;
-            HasRdmSupport = Device.HasRdmSupport(firmwareDescription);
+            HasRdmSupport = Device.HasRdmSupport(FirmwareDevice);
         });
 
         var fullDiscoverRdmDevicesCommand = BuildReactiveCommand(FullDiscoverRdmDevicesAsync);

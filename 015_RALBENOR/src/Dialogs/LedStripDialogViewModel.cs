@@ -709,8 +709,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
 
     public void RestoreParametersFromSettings()
     {
-        var state = _appSettings.AddStripDialogParameters;
-        SetMemento(state);
+        SetMemento(_appSettings.AddStripDialogParameters);
     }
 
     public void SetStartDmxAddress(uint startDmxAddressInUniverse)

@@ -417,8 +417,7 @@ public sealed class AutomationListService : IAutomationListService, IDisposable
             ? []
             : [.. globalAutomation.Mappings.Select(m => m.TargetId).Where(ids.Contains)];
 
-        var faderState = store.Current;
-        HashSet<Guid> faderIds = [.. faderState.ActiveFaders.Select(f => f.Id)];
+        HashSet<Guid> faderIds = [.. store.Current.ActiveFaders.Select(f => f.Id)];
 
         List<Guid> legacyFaderIds = [.. ids.Where(faderIds.Contains)];
         List<Guid> otherIds = [.. ids.Where(id => !faderIds.Contains(id) && !globalIds.Contains(id))];

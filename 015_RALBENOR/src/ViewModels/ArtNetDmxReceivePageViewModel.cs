@@ -309,8 +309,7 @@ namespace RALBENOR.ViewModels
                 universeInputDevices.AddRange(serialInputDevicesCombinations);
             }
 
-            ObservableCollection<IUniverseInputDeviceDescription> o1 = new(universeInputDevices);
-            UniverseInputDeviceDescriptions = new ReadOnlyObservableCollection<IUniverseInputDeviceDescription>(o1);
+            UniverseInputDeviceDescriptions = new ReadOnlyObservableCollection<IUniverseInputDeviceDescription>(new(universeInputDevices));
 
             // With no input devices, nothing is selected and no listener or serial input is
             // started.

@@ -1267,8 +1267,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
     {
         var store = this.Services.ConfigurationStore;
         var bank = this.SelectedBank;
-        var sh = show;
-        if (bank is null || sh is null) return;
+        if (bank is null || show is null) return;
         if (bank.SelectedProgram is not { } selectedProg) return;
         // The store's active program is the one copied, and nothing is done when there is none.
         if (store?.Current.ActiveProgram is not {} current)

@@ -482,8 +482,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             var fixtureStore = this.Services!.FixtureStore;
             if (fixtureStore != null)
             {
-                FixtureRecord record = fixture.Record;
-                this.Services!.Dispatcher.Dispatch(new UpdateFixtureMutation(record));
+                this.Services!.Dispatcher.Dispatch(new UpdateFixtureMutation(fixture.Record));
                 this.Services.Dispatcher.Dispatch(
                     new RebuildActiveFaderStates(fixtureStore.GetAllFixtures()),
                     IntentSource.Remapping);

@@ -650,8 +650,7 @@ namespace RALBENOR.ViewModels
         {
             get
             {
-                IPreferencesModelView preferencesViewModel = _preferencesViewModelView;
-                return preferencesViewModel;
+                return _preferencesViewModelView;
             }
         }
         public ILedMappingPageViewModel LedMappingPageViewModel => _ledMappingPageViewModel;

@@ -1544,8 +1544,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 
 	private void RestoreCursor()
 	{
-		var previous = _previousCursor;
-		Cursor = previous;
+		Cursor = _previousCursor;
 	}
 
 	/// <summary>

@@ -841,8 +841,7 @@ public partial class RalbenorDockHost : TemplatedControl {
     private void UpdateDrag(PointerEventArgs e) {
         UpdateGhostPosition(e);
 
-        var host = this;
-        var pointerInHost = e.GetPosition(host);
+        var pointerInHost = e.GetPosition(this);
 
         var hoveredZone = HitTestZone(pointerInHost);
         _dragHoveredZone = hoveredZone;

@@ -179,8 +179,7 @@ public sealed partial class FixtureEditorViewModel : RalbenorBaseViewModel, IFix
                 // Convert.ToUInt16 throws OverflowException if that index exceeds 65535.
                 ushort faderIndex = Convert.ToUInt16(MidiUtils.ConvertOffsetToHumanReadableIndex(i));
                 faderInFixture.FaderIndex = faderIndex;
-                var presenter = faderInFixture.Fader;
-                presenterFaders.Add(presenter);
+                presenterFaders.Add(faderInFixture.Fader);
             }
             fixture.Faders = presenterFaders;
         }
@@ -330,8 +329,7 @@ public sealed partial class FixtureEditorViewModel : RalbenorBaseViewModel, IFix
     void SetCanEditCustomFixture()
     {
         bool custom = false;
-        var transcievedAllowCustomFixtureEdit = FixturesViewModel.AllowCustomFixturesEdit;
-        if (transcievedAllowCustomFixtureEdit)
+        if (FixturesViewModel.AllowCustomFixturesEdit)
         {
             var fixture = Fixture;
             custom = CustomFixtureProvider.IsCustomFixture(fixture);
