@@ -53,7 +53,7 @@ namespace RALBENOR.Dialogs
             // so the selection stays at 0.
             SelectedIndex = _indexes.IndexOf(start);
             MapMessage = $"Fixture '{_fixtureName}' will be mapped to DMX{_indexes[SelectedIndex]}";
-            OnDmxAddressChanged?.Invoke(new DmxAddress(){Start = indexes[0], End = Math.Min(512, indexes[0] + _fixtureSize)});
+            OnDmxAddressChanged?.Invoke(new DmxAddress(){Start = indexes[0], End = Math.Min(AppConstraints.UniverseSize, indexes[0] + _fixtureSize)});
         }
 
         public string Title
@@ -88,7 +88,7 @@ namespace RALBENOR.Dialogs
                     MapMessage = $"Fixture '{_fixtureName}' will be mapped to DMX{_indexes[value]}";
                     // End is start plus size, capped at 512. Start 1 with size 8 gives End 9, and
                     // start 510 with size 8 gives End 512.
-                    OnDmxAddressChanged?.Invoke(new DmxAddress(){Start = _indexes[value], End = Math.Min(512, _indexes[value] + _fixtureSize)});
+                    OnDmxAddressChanged?.Invoke(new DmxAddress(){Start = _indexes[value], End = Math.Min(AppConstraints.UniverseSize, _indexes[value] + _fixtureSize)});
                 }
             }
         }

@@ -30,7 +30,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         StartDmxAddressMax = 16384;
         // Looks for a free start address for a three-channel footprint.
         StartDmxAddress = addStripAssistant.FindFirstAvailableDmxAddressFromAllFixtures(3);
-        _maxUniverseChannels = 512;
+        _maxUniverseChannels = AppConstraints.UniverseSize;
         _addStripAssistant = addStripAssistant;
         _assistant = services.RalbenorAssistant;
 
@@ -521,7 +521,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         // The spinner keeps the full 1 to 512 range, and invalid values are handled by snapping
         // rather than by these limits.
         StartDmxAddressInUniverseMin = 1;
-        StartDmxAddressInUniverseMax = 512;
+        StartDmxAddressInUniverseMax = AppConstraints.UniverseSize;
     }
 
     /// <summary>
@@ -566,8 +566,8 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
     private List<(int Start, int Size)> CalculateUniverseGaps(uint universeNumber, uint minPixelFullSize)
     {
         var gaps = new List<(int Start, int Size)>();
-        var currentUniverseRangeStart = ((int)universeNumber - 1) * 512 + 1;
-        var currentUniverseRangeEnd = (int)universeNumber * 512;
+        var currentUniverseRangeStart = ((int)universeNumber - 1) * AppConstraints.UniverseSize + 1;
+        var currentUniverseRangeEnd = (int)universeNumber * AppConstraints.UniverseSize;
 
         var allFixtures = this.Services.FixtureStore?.GetAllFixtures()?
             .Where(f => f.StartChannel > 0)
@@ -578,7 +578,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
 
         if (occupiedChannels == null || !occupiedChannels.Any())
         {
-            gaps.Add((1, 512));
+            gaps.Add((1, AppConstraints.UniverseSize));
             return gaps;
         }
 
@@ -591,7 +591,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
 
         if (!usedAddresses.Any())
         {
-            gaps.Add((1, 512));
+            gaps.Add((1, AppConstraints.UniverseSize));
             return gaps;
         }
 
@@ -626,7 +626,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         // The channel number inside the universe where the last fixture ends; anything after it up
         // to 512 is the trailing gap.
         var remainingSpace = lastOccupiedEnd - currentUniverseRangeStart + 1;
-        var universeCapacity = 512;
+        var universeCapacity = AppConstraints.UniverseSize;
         var gapAfterLast = universeCapacity - remainingSpace;
 
         if (gapAfterLast >= minPixelFullSize)
@@ -642,8 +642,8 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
     /// <returns></returns>
     public int FindFirstAvailableChannelInUniverse(uint universeNumber)
     {
-        var currentUniverseRangeStart = ((int)universeNumber - 1) * 512 + 1;
-        var currentUniverseRangeEnd = (int)universeNumber * 512;
+        var currentUniverseRangeStart = ((int)universeNumber - 1) * AppConstraints.UniverseSize + 1;
+        var currentUniverseRangeEnd = (int)universeNumber * AppConstraints.UniverseSize;
 
         var allFixtures = this.Services.FixtureStore?.GetAllFixtures()?
             .Where(f => f.StartChannel > 0)
@@ -674,7 +674,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         var lastChannel = usedAddresses.Last().End - currentUniverseRangeStart + 1 + 1;
         // When the last fixture fills the universe up to its end, the result would be 513, and the
         // clamp brings it back to 512.
-        return Math.Clamp(lastChannel, 1, 512);
+        return Math.Clamp(lastChannel, 1, AppConstraints.UniverseSize);
     }
 
     /// <summary>

@@ -22,6 +22,7 @@ using RALBENOR.Avalonia.Views;
 using RALBENOR.Avalonia.Views.Controls;
 using RALBENOR.Commands.Core;
 using RALBENOR.Commands.Fixtures;
+using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Logger;
 using RALBENOR.Data.Models.Patch;
@@ -648,7 +649,7 @@ public partial class FixturesUserControl : UserControl
         var universeNumber = ViewModel?.SelectedUniverse?.UniverseNumber ?? 1;
         // Maps universe N to its first global channel index. Universe 3 gives (3 - 1) * 512 =
         // 1024. With no selected universe, universe 1 and offset 0 are assumed.
-        return (universeNumber - 1) * 512;
+        return (universeNumber - 1) * AppConstraints.UniverseSize;
     }
 
     private void OnSpanDragMoved(object? sender, ChannelSpanOverlay.SpanDragMoveEventArgs e)
@@ -696,7 +697,7 @@ public partial class FixturesUserControl : UserControl
             var positionFixtureId = currentOffset + startIdx;
             // Occupancy ignores only the dragged fixture itself, so a span can overlap its own old
             // cells. startIdx + count <= 512 keeps the span inside one universe.
-            var canPlace = startIdx + count <= 512 && !IsOccupied(positionFixtureId, count, span.FixtureId);
+            var canPlace = startIdx + count <= AppConstraints.UniverseSize && !IsOccupied(positionFixtureId, count, span.FixtureId);
             var isValid = canPlace;
 
             _channelSpanOverlay.ClearPreviewSpans();
@@ -786,7 +787,7 @@ public partial class FixturesUserControl : UserControl
             var count = span.EndChannel - span.StartChannel + 1;
             var positionFixtureId = positionFixtureIndex + startIdx;
 
-            var canPlace = startIdx + count <= 512 &&
+            var canPlace = startIdx + count <= AppConstraints.UniverseSize &&
                            !IsOccupied(positionFixtureId, count, span.FixtureId);
 
             if (!canPlace)
@@ -848,7 +849,7 @@ public partial class FixturesUserControl : UserControl
         var globalChannelIndexForDrag = currentOffsetForDrag + channelIndex;
         // Guid.Empty is passed as the exclude id, so any mapped cell blocks a new fixture dropped
         // from the library.
-        var canPlace = channelIndex + channelCount <= 512 &&
+        var canPlace = channelIndex + channelCount <= AppConstraints.UniverseSize &&
                        !IsOccupied(globalChannelIndexForDrag, channelCount, Guid.Empty);
 
         // One random colour is chosen per drag and kept until CleanupGhostOverlay. This stops the
@@ -897,7 +898,7 @@ public partial class FixturesUserControl : UserControl
         var channelCount = fixture.Record.ChannelCount;
         var currentOffset = GetCurrentUniverseOffset();
         var globalChannelIndex = currentOffset + channelIndex;
-        var canPlace = channelIndex + channelCount <= 512 &&
+        var canPlace = channelIndex + channelCount <= AppConstraints.UniverseSize &&
                        !IsOccupied(globalChannelIndex, channelCount, Guid.Empty);
 
         if (canPlace)
@@ -994,7 +995,7 @@ public partial class FixturesUserControl : UserControl
 
             // Each selected span must land fully inside channels 0..511 of this universe. If any
             // one span falls outside, the whole group move is rejected.
-            if (newStartChannel < 0 || newStartChannel + spanCount > 512)
+            if (newStartChannel < 0 || newStartChannel + spanCount > AppConstraints.UniverseSize)
                 return false;
 
             var globalChannelStart = currentOffset + newStartChannel;

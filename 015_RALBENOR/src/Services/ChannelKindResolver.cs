@@ -66,8 +66,8 @@ public sealed class ChannelKindResolver(IFixtureStore fixtures, IConfigurationSt
         // Splits an absolute address into universe and in-universe address, 512 channels per
         // universe, both 1-based. For example, 513 gives universe 2, address 1, and 1024 gives
         // universe 2, address 512.
-        ushort universe = (ushort)(((address - 1) / 512) + 1);
-        ushort addressInUniverse = (ushort)(((address - 1) % 512) + 1);
+        ushort universe = (ushort)(((address - 1) / AppConstraints.UniverseSize) + 1);
+        ushort addressInUniverse = (ushort)(((address - 1) % AppConstraints.UniverseSize) + 1);
         FixtureRecord? fixture = this._fixtures.GetFixtureAtAddress(universe, addressInUniverse);
         if (fixture is null)
         {

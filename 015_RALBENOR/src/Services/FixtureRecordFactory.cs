@@ -43,7 +43,7 @@ public static class FixtureRecordFactory
         for (var i = 0; i < config.PixelCount; i++)
         {
             // Handle universe boundary crossing
-            if (currentChannel + channelsPerPixel - 1 > 512)
+            if (currentChannel + channelsPerPixel - 1 > AppConstraints.UniverseSize)
             {
                 currentUniverse++;
                 currentChannel = 1; // DMX channels are 1-based
@@ -108,8 +108,8 @@ public static class FixtureRecordFactory
             // A flat 1-based address folds into 512-channel universes, e.g. Start 513 gives
             // universe 2 channel 1 and Start 1030 gives universe 3 channel 6. A missing address or
             // Start of 0 or less keeps 1:1.
-            universe = (ushort)(((addr.Start - 1) / 512) + 1);
-            startChannel = (ushort)(((addr.Start - 1) % 512) + 1);
+            universe = (ushort)(((addr.Start - 1) / AppConstraints.UniverseSize) + 1);
+            startChannel = (ushort)(((addr.Start - 1) % AppConstraints.UniverseSize) + 1);
         }
 
         // Build channel records from faders (exclude unaddressed faders)

@@ -469,8 +469,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // The universe and channel are 1-based, with 512 channels per universe. Offset 515 gives
         // universe 2, channel 4, and offset 0 gives universe 1, channel 1.
-        ushort universe = (ushort)((newOffset / 512) + 1);
-        ushort boundedChannel = (ushort)((newOffset % 512) + 1);
+        ushort universe = (ushort)((newOffset / AppConstraints.UniverseSize) + 1);
+        ushort boundedChannel = (ushort)((newOffset % AppConstraints.UniverseSize) + 1);
 
         fixture.UpdateRecordAddress(universe, boundedChannel);
 

@@ -196,14 +196,14 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // Universe numbers are 1-based here (1..32); the helper turns them into a 0-based offset
         // before scaling by the 512 channels of one DMX universe, so universe 1 skips 0 mappings
         // and universe 3 skips 1024.
-        int skip = MidiUtils.ConvertHumanReadableIndexToOffset(universeNumber) * 512;
+        int skip = MidiUtils.ConvertHumanReadableIndexToOffset(universeNumber) * AppConstraints.UniverseSize;
 
         // The slice is copied into a new collection, so each universe description holds its own
         // 512-entry snapshot rather than a lazy query over Mappings. A universe past the end of
         // Mappings yields an empty slice instead of throwing.
         return [.. Mappings
             .Skip(skip)
-            .Take(512)];
+            .Take(AppConstraints.UniverseSize)];
     }
 
     [Reactive] private string? _universeSendInfoText;

@@ -926,17 +926,17 @@ public sealed partial class BankViewModel : ReactiveObject, INamed, IBankViewMod
         {
             // Each universe is padded to exactly 512 channels. Missing source channels stay zero,
             // and anything past 512 is cut off.
-            var bytes = new byte[512];
+            var bytes = new byte[AppConstraints.UniverseSize];
             if (u < fromSnapshot.UniverseCount)
             {
                 var src = fromSnapshot.GetUniverse(u);
-                var copyCount = Math.Min(512, src.Length);
+                var copyCount = Math.Min(AppConstraints.UniverseSize, src.Length);
                 for (int ch = 0; ch < copyCount; ch++)
                     bytes[ch] = src[ch];
             }
             // Every channel of every captured universe is in the delta set,
             // unconditionally.
-            for (int ch = 0; ch < 512; ch++)
+            for (int ch = 0; ch < AppConstraints.UniverseSize; ch++)
                 deltaKeys.Add(ProgramFadeState.EncodeDeltaKey(u, ch));
             // The bytes are copied again before being wrapped without a copy, so no later write to
             // the scratch buffer can reach the immutable snapshot.
@@ -960,7 +960,7 @@ public sealed partial class BankViewModel : ReactiveObject, INamed, IBankViewMod
                     var m = f.Settings.Metadata;
                     // DMX addresses are 1-based and each universe holds 512 channels. Example:
                     // address 1 maps to universe 0, 512 to universe 0, and 513 to universe 1.
-                    var universeId = (f.DmxAddress - 1) / 512;
+                    var universeId = (f.DmxAddress - 1) / AppConstraints.UniverseSize;
                     return new FaderInfo(
                         f.DmxAddress,
                         universeId,

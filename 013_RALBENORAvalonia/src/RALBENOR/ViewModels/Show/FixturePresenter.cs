@@ -81,7 +81,7 @@ public sealed class FixturePresenter : ReactiveObject, IWeight, ISelectionDispla
         // Universes are one-based and each holds 512 channels: universe 2, start channel 5 gives
         // flat address 517, and 8 channels span 517 to 524. A result of 0 or below leaves the
         // fixture with no address.
-        var flatAddress = (record.Universe - 1) * 512 + record.StartChannel;
+        var flatAddress = (record.Universe - 1) * AppConstraints.UniverseSize + record.StartChannel;
         DmxAddress = flatAddress > 0
             ? new DmxAddress { Start = flatAddress, End = flatAddress + record.ChannelCount - 1 }
             : null;

@@ -361,7 +361,7 @@ public sealed partial class ShowViewModel : ReactiveObject, IShowViewModel, IMem
         // DMX universes are 1-based with 512 channels each, so universe 2 channel 10 gives
         // (2-1)*512+10 = 522. A universe or start channel of 0 can yield zero or a negative value,
         // which the DmxAddress check below treats as unassigned.
-        var startAddr = (record.Universe - 1) * 512 + record.StartChannel;
+        var startAddr = (record.Universe - 1) * AppConstraints.UniverseSize + record.StartChannel;
         var isNonDmx = !string.IsNullOrEmpty(record.Manufacturer)
                   && !string.Equals(record.Manufacturer, "DORMEREL", StringComparison.OrdinalIgnoreCase);
         // The `is ... or ...` pattern binds tighter than &&, so the check reads as (source is
