@@ -322,7 +322,7 @@ namespace RALBENOR.Behaviors
             }
 
             // Clear preview and error highlighting on all mappings.
-            var parentMappingVm = (this._managedControl as Control)?.DataContext as DmxAddressMappingViewModel;
+            var parentMappingVm = this._managedControl?.DataContext as DmxAddressMappingViewModel;
             if (parentMappingVm is not null)
             {
                 var parent = parentMappingVm.Parent as RALBENOR.ViewModels.IFixturesViewModel;

@@ -125,7 +125,7 @@ public class FixtureMouseBehavior : Behavior<Control>
         }
 
         // Gather all selectable nodes from the owning ListBox so the manager can compute range selections.
-        var allNodes = (AssociatedObject as Control)?.FindAncestorOfType<ListBox>()?.ItemsSource?.OfType<Data.Fixtures.Node>().ToArray()
+        var allNodes = AssociatedObject?.FindAncestorOfType<ListBox>()?.ItemsSource?.OfType<Data.Fixtures.Node>().ToArray()
             ?? Array.Empty<Data.Fixtures.Node>();
 
         // Map Avalonia KeyModifiers to the platform-independent KeyboardModifiers.
@@ -254,7 +254,7 @@ public class FixtureMouseBehavior : Behavior<Control>
         if (_lastClickedNode is null)
             return;
 
-        var listBox = (AssociatedObject as Control)?.FindAncestorOfType<ListBox>();
+        var listBox = AssociatedObject?.FindAncestorOfType<ListBox>();
         if (listBox is not null)
             listBox.SelectedItem = _lastClickedNode;
     }
@@ -294,7 +294,7 @@ public class FixtureMouseBehavior : Behavior<Control>
                     var parentListBox1 = control.FindAncestorOfType<ListBox>();
                     // Only selected nodes of the same output kind are carried; selected fixture
                     // nodes in the same list are skipped.
-                    var selected = (parentListBox1?.ItemsSource as System.Collections.IEnumerable)?
+                    var selected = parentListBox1?.ItemsSource?
                         .OfType<Data.Fixtures.Node>()
                         .Where(n => n.IsSelected && n.Value is Models.Universe.DevicesOutputUniverseDescription)
                         .Select(n => (Models.Universe.DevicesOutputUniverseDescription)n.Value!)

@@ -126,7 +126,7 @@ namespace RALBENOR.Behaviors
                                 IBankViewModel parentBank = program.ParentBank;
                                 if (parentBank != null && !program.Equals((object)parentBank.SelectedProgram))
                                 {
-                                    parentBank.SelectedProgram = (IProgramViewModel)program;
+                                    parentBank.SelectedProgram = program;
                                 }
                                 break;
                             case IFaderInFixtureViewModel fader:

@@ -237,7 +237,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         PixelCount = Math.Clamp(PixelCount, PixelCountMin, PixelCountMax);
         // Groups are limited to how many times the current pixel count fits into the maximum; with
         // a maximum of 340 and 100 pixels this is 3.
-        GroupsNumberMax = PixelCount > 0 ? (uint)(dbPixelCountMax / PixelCount) : 0;
+        GroupsNumberMax = PixelCount > 0 ? dbPixelCountMax / PixelCount : 0;
         GroupsNumber = Math.Clamp(GroupsNumber, Math.Min(GroupsNumberMin, GroupsNumberMax), GroupsNumberMax);
     }
     
@@ -392,7 +392,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
             // The flag stops the GroupsNumber subscription from running this check again while the
             // value is being set.
             _isUpdatingLedStripCount = true;
-            GroupsNumber = (uint)newMaxValue;
+            GroupsNumber = newMaxValue;
             _isUpdatingLedStripCount = false;
         }
     }

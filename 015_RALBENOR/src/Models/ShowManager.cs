@@ -614,7 +614,7 @@ namespace RALBENOR.Models
                     // A show with no fixture data keeps whatever memento it had.
                     if (state.Show != null)
                     {
-                        ((IMemento<RALBENOR.Data.Fixtures.Show>)show).SetMemento(state.Show);
+                        show.SetMemento(state.Show);
                     }
 
                     // `loadedShow` is set before the session opens, so participants attaching to

@@ -22,8 +22,8 @@ internal sealed class AvaloniaFixturePatcher : IFixturePatcher
         // Calls from other threads are marshalled to the UI thread; the returned task then
         // completes with the inner patch task's result.
         if (!Dispatcher.UIThread.CheckAccess())
-            return Dispatcher.UIThread.InvokeAsync(() => ((IFixturePatcher)vm.FixturesViewModel).PatchAsync(fixture));
-        return ((IFixturePatcher)vm.FixturesViewModel).PatchAsync(fixture);
+            return Dispatcher.UIThread.InvokeAsync(() => vm.FixturesViewModel.PatchAsync(fixture));
+        return vm.FixturesViewModel.PatchAsync(fixture);
     }
 
     public Task UnpatchAsync(Guid structuralGuid)
@@ -33,8 +33,8 @@ internal sealed class AvaloniaFixturePatcher : IFixturePatcher
                 "Cannot delete — MainWindowViewModel has not been created yet. Deleting is only available after the main window is up.");
         // Same marshalling as PatchAsync: off-UI-thread callers are routed through the dispatcher.
         if (!Dispatcher.UIThread.CheckAccess())
-            return Dispatcher.UIThread.InvokeAsync(() => ((IFixturePatcher)vm.FixturesViewModel).UnpatchAsync(structuralGuid));
-        return ((IFixturePatcher)vm.FixturesViewModel).UnpatchAsync(structuralGuid);
+            return Dispatcher.UIThread.InvokeAsync(() => vm.FixturesViewModel.UnpatchAsync(structuralGuid));
+        return vm.FixturesViewModel.UnpatchAsync(structuralGuid);
     }
 }
 

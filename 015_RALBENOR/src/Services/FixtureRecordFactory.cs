@@ -57,7 +57,7 @@ public static class FixtureRecordFactory
                 Id = fixtureId,
                 Name = $"{config.GroupName} #{i + 1}",
                 GroupId = config.GroupId,
-                Universe = (ushort)currentUniverse,
+                Universe = currentUniverse,
                 StartChannel = (ushort)currentChannel,
                 ChannelCount = (ushort)channelsPerPixel,
                 Channels = channels,

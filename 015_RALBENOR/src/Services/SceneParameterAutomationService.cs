@@ -219,7 +219,7 @@ public sealed class SceneParameterAutomationService(IConfigurationStore configSt
         // A single wrap is enough while the offset is at most 1, i.e. OscillatorPhase ≤ 100.
         if (oscillatedPhase > 1.0) oscillatedPhase -= 1.0;
 
-        var lfoSample = OscillatorWaveforms.Get((OscillatorFunc)oscillatorFunc)(oscillatedPhase, shape);
+        var lfoSample = OscillatorWaveforms.Get(oscillatorFunc)(oscillatedPhase, shape);
         // The sample swings around the static value, scaled by amount. For example, base 128,
         // amount 64 and sample -1 give 64. The result is clamped to a byte.
         var value = ConvertToByte(paramState.Value) + amount * lfoSample;

@@ -131,7 +131,7 @@ public sealed class ShowPersistenceService : IShowPersistenceService, IDisposabl
             // Output settings are appended to the show before the memento is taken, so the
             // snapshot includes the current patch.
             show.AppendOutputSettings(outputs, knownDeviceIds);
-            var memento = ((IMemento<Show>)show).CreateMemento();
+            var memento = show.CreateMemento();
             var committed = config.Committed;
 
             Breadcrumbs.Drop("Show", "PersistShow", $"banks={committed.Banks.Count}");

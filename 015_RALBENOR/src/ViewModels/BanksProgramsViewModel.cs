@@ -243,7 +243,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         previousShowCommand = BuildReactiveCommand(NavigatePrevShow);
         InitializeShowAndBankNavigation();
 
-        ((IShowSessionHost)ShowManager).Register(this).DisposeWith(Disposables);
+        ShowManager.Register(this).DisposeWith(Disposables);
     }
 
     /// <summary>
@@ -957,7 +957,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         if (sourceBankState is null)
         {
             // Fallback for a bank the configuration state can't resolve
-            sourceBankState = ((IMemento<BankState>)selectedBank).CreateMemento();
+            sourceBankState = selectedBank.CreateMemento();
         }
 
         // Fresh ids for the bank, each program and each canvas, so the copy shares no id with its
@@ -1449,7 +1449,7 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
         if (!CanCopy(targetShow, bank)) return;
         
         // Donor state from the parent Show root.
-        var sourceShowState = ((IMemento<RALBENOR.Data.Fixtures.Show>)bank.ParentShow).CreateMemento();
+        var sourceShowState = bank.ParentShow.CreateMemento();
 
         // Load the target show from disk
         ShowWithBanksState showWithBanks;
@@ -1496,12 +1496,12 @@ public partial class BanksProgramsViewModel : RalbenorBaseViewModel, IBanksProgr
             showWithBanks.RigLayout);
 
         // Apply merged show state to runtime so the content is visible on target switch.
-        ((IMemento<RALBENOR.Data.Fixtures.Show>)targetShow).SetMemento(updatedShow);
+        targetShow.SetMemento(updatedShow);
 
         // Create bank copy from the store, which holds the programs' current fader values (the bank's
         // memento keeps those its programs were loaded with), as the duplicate does
         var bankState = configurationStore?.Current.Banks.FirstOrDefault(b => b.Id == bank.Id)
-            ?? ((IMemento<BankState>)bank).CreateMemento();
+            ?? bank.CreateMemento();
 
         // Handle name conflicts in target show
         if (showWithBanks.Banks.Any(b => b.Name == bankState.Name))

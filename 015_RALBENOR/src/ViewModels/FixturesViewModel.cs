@@ -359,7 +359,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             HandleOpenCustomFixtureAsync, Services.FixtureStore, Services.Dispatcher);
         // The cast requires the custom fixture provider to also implement ICustomFixtureV2Lookup;
         // otherwise construction throws InvalidCastException.
-        services.ChannelMetadataEnricher.SetCustomFixtureV2Lookup((ICustomFixtureV2Lookup)CustomFixtureProvider);
+        services.ChannelMetadataEnricher.SetCustomFixtureV2Lookup(CustomFixtureProvider);
 
         RalbenorDataConverter = services.RalbenorDataConverter;
 

@@ -649,7 +649,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 						var ddx = Math.Abs(pixel.X - unsnappedPosition.Horizontal);
 						var ddy = Math.Abs(pixel.Y - unsnappedPosition.Vertical);
 						if (ddx > threshold || ddy > thresholdY) continue;
-						var pixelPos = new PointRelativePosition { Horizontal = (double)pixel.X, Vertical = (double)pixel.Y };
+						var pixelPos = new PointRelativePosition { Horizontal = pixel.X, Vertical = pixel.Y };
 						var snappedPosOpt = _snappingService.CalculatePointSnapPosition(unsnappedPosition, pixelPos, snapConfig, isCurrentlySnapped: false);
 						if (snappedPosOpt != null)
 						{
@@ -927,8 +927,8 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			{
 				_selectedPointsInitialPositions[i] = new PointRelativePosition
 				{
-					Horizontal = (double)pixels[i].X,
-					Vertical = (double)pixels[i].Y
+					Horizontal = pixels[i].X,
+					Vertical = pixels[i].Y
 				};
 				_ledPointsToMoveCount++;
 			}

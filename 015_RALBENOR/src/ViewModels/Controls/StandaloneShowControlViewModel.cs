@@ -1041,7 +1041,7 @@ namespace RALBENOR.ViewModels.Controls
                 // The frame limit comes from the max-frames value computed just above, so it must
                 // be set first.
                 var frameRecorder = await SetupOperationOnFramesAsync(cancellationToken).ConfigureAwait(false);
-                receiver.UniverseListener = (IUniverseListener)frameRecorder;
+                receiver.UniverseListener = frameRecorder;
                 await receiver.StartAsync(currentTaskToken).ConfigureAwait(false);
 
                 // Recording ends when the recorder has its maximum number of frames, when the user

@@ -14,7 +14,7 @@ namespace RALBENOR.ViewModels.DinPixieV2
         /// </summary>
         public static string FormatClock(uint duration)
         {
-            TimeSpan elapsed = TimeSpan.FromMilliseconds((long)duration);
+            TimeSpan elapsed = TimeSpan.FromMilliseconds(duration);
 
             // TotalMinutes is not wrapped at an hour, so 3,725,000 ms shows as 62:05.
             return $"{(int)elapsed.TotalMinutes}:{elapsed.Seconds:00}";

@@ -520,7 +520,7 @@ public sealed partial class BankViewModel : ReactiveObject, INamed, IBankViewMod
     {
         // Every program in the list must also implement IMemento<ProgramState>. Otherwise this
         // cast throws.
-        return ((IMemento<ProgramState>)program).CreateMemento();
+        return program.CreateMemento();
     }
 
     # region IBankViewModel

@@ -114,7 +114,7 @@ public static class DirectionalSpeedRange
         // index is used.
         if (!wheelSlotIndex.HasValue) return null;
         Data.Fixtures.ChannelPreset? p = presets.FirstOrDefault(x => x.Category == Data.Fixtures.ChannelFunctionCategory.WheelSlot && x.WheelSlotIndex == wheelSlotIndex);
-        return p != null ? ((int)p.MinValue, (int)p.MaxValue) : null;
+        return p != null ? (p.MinValue, p.MaxValue) : null;
     }
 
     private static bool Preset_EnclosesStop(Data.Fixtures.ChannelPreset presets)

@@ -122,11 +122,11 @@ public sealed class MoveArrangerControlViewModel : RalbenorBaseViewModel, IPoint
             {
                 if (flipX)
                 {
-                    pixels[idx].X = (float)System.Math.Clamp(2f * center - pixels[idx].X, 0f, 1f);
+                    pixels[idx].X = System.Math.Clamp(2f * center - pixels[idx].X, 0f, 1f);
                 }
                 else
                 {
-                    pixels[idx].Y = (float)System.Math.Clamp(2f * center - pixels[idx].Y, 0f, 1f);
+                    pixels[idx].Y = System.Math.Clamp(2f * center - pixels[idx].Y, 0f, 1f);
                 }
             }
         }
