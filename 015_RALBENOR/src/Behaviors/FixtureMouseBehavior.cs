@@ -291,10 +291,10 @@ public class FixtureMouseBehavior : Behavior<Control>
                 {
                     // Universe output node: collect the selected universe output descriptions,
                     // or this node's description when none are selected.
-                    var parentListBox1 = control.FindAncestorOfType<ListBox>();
+                    var parentListBox = control.FindAncestorOfType<ListBox>();
                     // Only selected nodes of the same output kind are carried; selected fixture
                     // nodes in the same list are skipped.
-                    var selected = parentListBox1?.ItemsSource?
+                    var selected = parentListBox?.ItemsSource?
                         .OfType<Data.Fixtures.Node>()
                         .Where(n => n.IsSelected && n.Value is Models.Universe.DevicesOutputUniverseDescription)
                         .Select(n => (Models.Universe.DevicesOutputUniverseDescription)n.Value!)

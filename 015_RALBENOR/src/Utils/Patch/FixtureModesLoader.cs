@@ -51,44 +51,44 @@ public sealed class FixtureModesLoader : INodesLoader
 	/// <inheritdoc />
 	public async Task<IEnumerable<Node>> GetNodesAsync(CancellationToken cancellationToken)
 	{
-		Node nodeV = _fixturesViewModel.NodeBrowserProvider.SelectedLightNode;
+		Node lightNode = _fixturesViewModel.NodeBrowserProvider.SelectedLightNode;
 		IEnumerable<Node> nodeModes = Enumerable.Empty<Node>();
 		// A single custom fixture yields exactly one mode node, cached before the shared marking
 		// pass below so that pass finds it.
-		if (_customFixtureProvider.IsCustomFixturesNode(nodeV) && nodeV.Value is CustomFixture customFixture)
+		if (_customFixtureProvider.IsCustomFixturesNode(lightNode) && lightNode.Value is CustomFixture customFixture)
 		{
 			Node nodeMode = _fixturesViewModel.CreateDmxModeNode(customFixture);
 			FixturePresenter fixtureMode = _customFixtureProvider.ConvertToFixture(customFixture, _fixturesViewModel.Localization);
 			_fixturesViewModel.UpdateFixturesCache(nodeMode, fixtureMode);
 			nodeModes = new Node[1] { nodeMode };
 		}
-		else if (_customFixtureProvider.IsCustomFixturesNode(nodeV) && nodeV.Value is List<CustomFixtureV2> customFixturesV2)
+		else if (_customFixtureProvider.IsCustomFixturesNode(lightNode) && lightNode.Value is List<CustomFixtureV2> customFixturesV2)
 		{
 			// Each V2 custom fixture becomes its own mode node with edit and delete commands bound
 			// to that fixture.
 			List<Node> source = new List<Node>();
 			List<(Node, FixturePresenter)> fixturesCache = new List<(Node, FixturePresenter)>();
-			foreach (CustomFixtureV2 customFixtureV in customFixturesV2)
+			foreach (CustomFixtureV2 customFixtureV2 in customFixturesV2)
 			{
-				Node nodeMode2 = _fixturesViewModel.CreateDmxModeV2Node(customFixtureV);
-				nodeMode2.EditCommand = ReactiveCommand.CreateFromTask((CancellationToken _) => _fixturesViewModel.EditCustomFixtureV2Async(customFixtureV, _), null, null);
-				nodeMode2.DeleteCommand = ReactiveCommand.CreateFromTask((CancellationToken _) => _fixturesViewModel.DeleteCustomFixtureV2Async(customFixtureV, _), null, null);
-				FixturePresenter fixtureMode2 = _customFixtureProvider.ConvertV2ToFixture(customFixtureV, _fixturesViewModel.Localization);
-				fixturesCache.Add((nodeMode2, fixtureMode2));
-				source.Add(nodeMode2);
+				Node nodeMode = _fixturesViewModel.CreateDmxModeV2Node(customFixtureV2);
+				nodeMode.EditCommand = ReactiveCommand.CreateFromTask((CancellationToken _) => _fixturesViewModel.EditCustomFixtureV2Async(customFixtureV2, _), null, null);
+				nodeMode.DeleteCommand = ReactiveCommand.CreateFromTask((CancellationToken _) => _fixturesViewModel.DeleteCustomFixtureV2Async(customFixtureV2, _), null, null);
+				FixturePresenter fixtureMode = _customFixtureProvider.ConvertV2ToFixture(customFixtureV2, _fixturesViewModel.Localization);
+				fixturesCache.Add((nodeMode, fixtureMode));
+				source.Add(nodeMode);
 			}
 			// The cache is filled in one batch before the marking loop, which skips nodes missing
 			// from the cache.
 			_fixturesViewModel.UpdateFixturesCache(fixturesCache);
 			nodeModes = source;
 		}
-		else if (nodeV != null)
+		else if (lightNode != null)
 		{
 			// Cancel before replacing so the earlier cache update stops; the new token is the one
 			// handed to this update.
 			_fixtureModesCancellationTokenSource.Cancel();
 			_fixtureModesCancellationTokenSource = new CancellationTokenSource();
-			nodeModes = await _fixtureService.BrowserCache.GetModeNodesAsync(nodeV.Id).ConfigureAwait(continueOnCapturedContext: true);
+			nodeModes = await _fixtureService.BrowserCache.GetModeNodesAsync(lightNode.Id).ConfigureAwait(continueOnCapturedContext: true);
 			await _fixturesViewModel.UpdateFixturesCacheAsync(nodeModes, _fixtureModesCancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: true);
 		}
 		// Modes take the active state of the selected manufacturer; with no manufacturer selected

@@ -45,34 +45,34 @@ public sealed class FixturesLoader : INodesLoader
 	/// <inheritdoc />
 	public async Task<IEnumerable<Node>> GetNodesAsync(CancellationToken cancellationToken)
 	{
-		Node nodeM = _fixturesViewModel.NodeBrowserProvider.SelectedManufactureNode;
-		IEnumerable<Node> nodesF = Enumerable.Empty<Node>();
-		if (nodeM != null)
+		Node manufacturerNode = _fixturesViewModel.NodeBrowserProvider.SelectedManufactureNode;
+		IEnumerable<Node> fixtureNodes = Enumerable.Empty<Node>();
+		if (manufacturerNode != null)
 		{
-			if (_customFixtureProvider.IsCustomFixturesNode(nodeM))
+			if (_customFixtureProvider.IsCustomFixturesNode(manufacturerNode))
 			{
 				// Resumes off the captured context, so the code after the awaits may run on a pool
 				// thread.
-				nodesF = await _fixturesViewModel.GetAllCustomFixturesAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				fixtureNodes = await _fixturesViewModel.GetAllCustomFixturesAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			}
-			else if (nodeM != null)
+			else if (manufacturerNode != null)
 			{
-				nodesF = await _fixtureService.BrowserCache.GetFixtureNodesAsync(nodeM.Id).ConfigureAwait(continueOnCapturedContext: false);
+				fixtureNodes = await _fixtureService.BrowserCache.GetFixtureNodesAsync(manufacturerNode.Id).ConfigureAwait(continueOnCapturedContext: false);
 			}
 			else
 			{
-				nodesF = Enumerable.Empty<Node>();
+				fixtureNodes = Enumerable.Empty<Node>();
 			}
 		}
 		else
 		{
-			nodesF = Enumerable.Empty<Node>();
+			fixtureNodes = Enumerable.Empty<Node>();
 		}
 		// Only the first matching node is marked selected, even if several match.
-		Node lSelected = _fixturesViewModel.NodeBrowserProvider.SelectedLightNode;
-		if (lSelected != null)
+		Node selectedLightNode = _fixturesViewModel.NodeBrowserProvider.SelectedLightNode;
+		if (selectedLightNode != null)
 		{
-			Node selected = nodesF.FirstOrDefault((Node f) => FixturesTheSame(lSelected, f));
+			Node selected = fixtureNodes.FirstOrDefault((Node f) => FixturesTheSame(selectedLightNode, f));
 			if (selected != null)
 			{
 				selected.IsSelected = true;
@@ -81,12 +81,12 @@ public sealed class FixturesLoader : INodesLoader
 		// Materialise the sorted nodes before activation so the Active flags land on the returned
 		// list.
 		List<Node> list = new List<Node>();
-		list.AddRange(nodesF.OrderBy((Node n) => n.Name));
-		nodesF = list;
+		list.AddRange(fixtureNodes.OrderBy((Node n) => n.Name));
+		fixtureNodes = list;
 		// Fixtures inherit the manufacturer's active state; with no manufacturer they become
 		// active.
-		nodesF.ActivateNodes(nodeM);
-		return nodesF;
+		fixtureNodes.ActivateNodes(manufacturerNode);
+		return fixtureNodes;
 	}
 
 	/// <summary>
