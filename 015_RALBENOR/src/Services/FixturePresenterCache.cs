@@ -50,7 +50,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
     private readonly ILocalizationViewModel? localization;
     private readonly SelectionViewModel selectionState = new();
     private long version;
-    private bool isFirstSessionAtttached = false;
+    private bool isFirstSessionAttached = false;
     private readonly IDisposable storeSubscription;
 
     /// <summary>Increases with each index rebuild. Views compare against their own field to detect changes.</summary>
@@ -346,7 +346,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
     {
         // Forced switch between two existing sessions - not the initial attach,
         // where the subscription's replay already produced the set.
-        if (isFirstSessionAtttached)
+        if (isFirstSessionAttached)
             Rebuild(store.GetAllFixtures());
 
         // Disposable.Create runs its action when sessionLifetime is disposed, so the flag turns
@@ -359,7 +359,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
             ApplyCarriedSelection(carried);
     }
 
-    private void OnShowSessionStarted() => isFirstSessionAtttached = true;
+    private void OnShowSessionStarted() => isFirstSessionAttached = true;
 
     private void ApplyCarriedSelection(ShowSelection carried)
     {
@@ -456,7 +456,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
 
         // Set once the previous session's lifetime has been disposed. Rebuild resets it, so only
         // the first diff after a session ends is handled wholesale.
-        if (isFirstSessionAtttached)
+        if (isFirstSessionAttached)
         {
             // The session was switched: rebuild the whole set.
             Rebuild(diff.Current.Fixtures.Values);
@@ -516,7 +516,7 @@ public sealed class FixturePresenterCache : IFixturePresenterCache, IShowSession
     {
         // Reset first, so a diff that arrives during or after this rebuild is applied
         // incrementally rather than triggering another full rebuild.
-        isFirstSessionAtttached = false;
+        isFirstSessionAttached = false;
 
         // Deselect before clearing the map, so views still resolving presenters get a chance to show them deselected.
         var change = selectionState.Clear();

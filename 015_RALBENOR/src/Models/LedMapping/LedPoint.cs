@@ -22,7 +22,7 @@ namespace RALBENOR.Models.LedMapping
     /// One mapped LED on the pixel map. It drives three fader handlers from a colour and holds the
     /// point's placement and selection styling for the view.
     /// </summary>
-    public sealed class LedPoint : NotifyProperyChangedBase, ILedPoint
+    public sealed class LedPoint : NotifyPropertyChangedBase, ILedPoint
     {
         private readonly IRalbenorLogger logger;
         private readonly ILedMappingAssistant ledMappingAssistant;

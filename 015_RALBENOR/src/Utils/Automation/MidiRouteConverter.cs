@@ -26,12 +26,12 @@ namespace RALBENOR.Utils.Automation
         {
             Guard.IsNotNull(automationEvent);
 
-            var routeDescription = GetRouteDesription(automationEvent, automationAction);
+            var routeDescription = GetRouteDescription(automationEvent, automationAction);
 
             return new AutomationRouteFullDescription(automationEvent, automationAction, routeDescription);
         }
 
-        private static IAutomationRouteDescription GetRouteDesription(IAutomationEvent automationEvent, IAutomationAction automationAction)
+        private static IAutomationRouteDescription GetRouteDescription(IAutomationEvent automationEvent, IAutomationAction automationAction)
         {
             Guard.IsOfType<MidiEvent>(automationEvent);
 
@@ -95,7 +95,7 @@ namespace RALBENOR.Utils.Automation
         {
             Guard.IsNotNull(route);
 
-            var description = GetRouteDesription(route.AutomationEvent, route.AutomationAction);
+            var description = GetRouteDescription(route.AutomationEvent, route.AutomationAction);
             return new AutomationRouteState
             {
                 ActionName = description.ActionName,

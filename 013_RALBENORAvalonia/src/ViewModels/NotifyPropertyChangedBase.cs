@@ -3,7 +3,7 @@ namespace RALBENOR.Avalonia.ViewModels;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
-public class NotifyProperyChangedBase : INotifyPropertyChanged
+public class NotifyPropertyChangedBase : INotifyPropertyChanged
 {
     public event PropertyChangedEventHandler? PropertyChanged;
 
