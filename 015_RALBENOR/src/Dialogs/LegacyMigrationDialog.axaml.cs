@@ -30,10 +30,10 @@ namespace RALBENOR.Dialogs
 
             var cancelButton = this.FindControl<RalbenorButton>("CloseButton");
             var removeButton = this.FindControl<RalbenorButton>("RemoveButton");
-            var refereshLaterButton = this.FindControl<RalbenorButton>("RemindLaterButton");
+            var remindLaterButton = this.FindControl<RalbenorButton>("RemindLaterButton");
 
             removeButton.Click += (_, __) => { Result = MigrationChoice.RemoveOldVersion; Close(); };
-            refereshLaterButton.Click += (_, __) => { Result = MigrationChoice.RemindLater; Close(); };
+            remindLaterButton.Click += (_, __) => { Result = MigrationChoice.RemindLater; Close(); };
             // The header close button counts as "later", never as removal.
             cancelButton.Click += (_, __) => { Result = MigrationChoice.RemindLater; Close(); };
         }

@@ -252,11 +252,11 @@ public static class SetupChangeDescriber
 
     /// Compares a fixture with its state before the edit: rename, readdressing and LED mapping each
     /// produce a line; anything else yields the generic line.
-    private static IEnumerable<SetupChangeText> Edited(FixtureRecord updated, FixtureStoreState? fb)
+    private static IEnumerable<SetupChangeText> Edited(FixtureRecord updated, FixtureStoreState? fixturesBefore)
     {
         // A fixture missing from the earlier store cannot be compared, so the generic line is
         // used.
-        if (fb?.Fixtures.GetValueOrDefault(updated.Id) is not { } before)
+        if (fixturesBefore?.Fixtures.GetValueOrDefault(updated.Id) is not { } before)
             return One(OtherText);
 
         var lines = new List<SetupChangeText>();

@@ -402,7 +402,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 
 	// Path drag state: snapshot of the path controls when the drag started.
 	private ArrangementPath? _initialArrangementPathOnDrag;
-	private bool _isPonterOver;
+	private bool _isPointerOver;
 	private bool _isDrawingMarqueeSelection;
 	/// <summary>
 	/// Modifiers held when the press landed on empty space; on a marquee release
@@ -775,16 +775,16 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	private bool IsManualOperationInProgress =>
 		_ledPointsToMoveCount > 0
 		|| _selectionRectangleResizeMode != ResizeMode.None
-		|| (_isPonterOver && _hasDraggedSincePress);
+		|| (_isPointerOver && _hasDraggedSincePress);
 
 	private void TrackPointerEntered(LedMapping sender, PointerEventArgs e)
 	{
-		_isPonterOver = true;
+		_isPointerOver = true;
 	}
 
 	private void TrackPointerExited(LedMapping sender, PointerEventArgs e)
 	{
-		_isPonterOver = false;
+		_isPointerOver = false;
 	}
 
 	private void TrackPointerPressed(LedMapping sender, PointerEventArgs e)
@@ -1112,7 +1112,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 			return; // Skip reentrant move events during processing
 		}
 
-		_isPonterOver = true;
+		_isPointerOver = true;
 
 		// Check if over overlay for hit testing
 		if (_ledPixelOverlay is not null)
@@ -1135,8 +1135,8 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 				moveDifferenceY -= previous.y;
 			}
 
-			var aktPoint = GetRelativePoint(currentPosition);
-			var difference = GetMoveDifference(aktPoint);
+			var currentPoint = GetRelativePoint(currentPosition);
+			var difference = GetMoveDifference(currentPoint);
 			// Once a press position exists, the offset from the press replaces the frame-to-frame
 			// delta. The drag threshold then accumulates press-relative offsets on every move, so
 			// it is passed quickly.
@@ -1210,7 +1210,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 						{
 							_hasDraggedSincePress = true;
 						}
-						TrackSelectionRectangle(aktPoint);
+						TrackSelectionRectangle(currentPoint);
 						// TrackSelectionRectangle does not change the resize mode, so this check
 						// repeats the outer condition. Pixels are scaled only after the rectangle
 						// has been updated.
@@ -1238,7 +1238,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 							_selectionRectangleResizeMode == ResizeMode.Move ||
 							_selectionRectangleResizeMode == ResizeMode.Rotate)
 						{
-							TrackSelectionRectangle(aktPoint);
+							TrackSelectionRectangle(currentPoint);
 						}
 					}
 				}
@@ -1277,7 +1277,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	private void CheckIsPointerOver(Point position)
 	{
 		var (width, height) = GetActualCanvasSize();
-		_isPonterOver = new Rect(0, 0, width, height).Contains(position);
+		_isPointerOver = new Rect(0, 0, width, height).Contains(position);
 	}
 
 	private void SetCursor()

@@ -253,7 +253,7 @@ public class FaderRangeAttributeViewModel
     /// Returns the first fader of the given channel type across all fixtures, or null when there is
     /// none.
     /// </summary>
-    private IFaderViewModel? FindDimmerFixtue(ChannelType channelType)
+    private IFaderViewModel? FindFaderOfChannelType(ChannelType channelType)
     {
         return _fixtures
             .SelectMany(x => x.Faders)
@@ -564,7 +564,7 @@ public class FaderRangeAttributeViewModel
 
     private void ApplyColorPresetRange()
     {
-        var colorPresetFader = FindDimmerFixtue(ChannelType.ColorPreset);
+        var colorPresetFader = FindFaderOfChannelType(ChannelType.ColorPreset);
         var presets = colorPresetFader?.Settings?.Metadata?.Presets;
 
         if (presets is null)
