@@ -1142,7 +1142,7 @@ public class RalbenorNumericUpDown : TemplatedControl
         // Minimum 0, Maximum 100 and CC 64, the value is 64 / 127 ≈ 0.504, which maps to ≈ 50.39
         // and rounds to 50 at zero decimal places. CC 0 always gives Minimum and CC 127 gives
         // Maximum.
-        var normalized = ccValue / 127.0;
+        var normalized = ccValue / AppConstraints.MaxMidiValue;
         var newValue = Minimum + (normalized * (Maximum - Minimum));
 
         // This goes through the user path, so a MIDI move raises UserValueChanged and runs Command

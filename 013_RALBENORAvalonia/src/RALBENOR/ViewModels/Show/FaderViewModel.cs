@@ -95,7 +95,7 @@ namespace RALBENOR.ViewModels.Show
         {
             // A virtual dimmer carries a single byte. The double value is clamped into 0..255
             // before the cast so that out-of-range values saturate instead of wrapping.
-            byte value = (byte)Math.Clamp(_cachedState.Value, 0.0, 255.0);
+            byte value = (byte)Math.Clamp(_cachedState.Value, AppConstraints.MinDmxValue, AppConstraints.MaxDmxValue);
             // Inside a batch, the write is collected and sent together with the others. Outside a
             // batch, it is sent directly.
             if (FaderBatchUpdateContext.TryCollectVirtualDimmer(dimmerFixtureId, value, faderWriter))
@@ -911,7 +911,7 @@ namespace RALBENOR.ViewModels.Show
     /// </summary>
     public void OnMidiEvent(byte midiValue)
     {
-        SetFaderValueByUserAction(Math.Round(Math.Min(midiValue, MidiUtils.MidiMaxValue) * 255d / MidiUtils.MidiMaxValue));
+        SetFaderValueByUserAction(Math.Round(Math.Min(midiValue, MidiUtils.MidiMaxValue) * AppConstraints.MaxDmxValue / MidiUtils.MidiMaxValue));
     }
 
     /// <summary>

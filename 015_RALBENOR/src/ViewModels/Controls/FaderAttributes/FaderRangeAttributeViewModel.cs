@@ -582,7 +582,7 @@ public class FaderRangeAttributeViewModel
         {
             // The floor starts one DMX step above that preset band; for example, a MaxValue of 127
             // gives (128 / 255) * 100 ≈ 50.2 percent.
-            var percentMin = (((maxNonStatic!.Value + 1) / 255d) * 100);
+            var percentMin = (((maxNonStatic!.Value + 1) / AppConstraints.MaxDmxValue) * 100);
             PercentMin = percentMin;
             // Both ends are raised to at least the floor, so neither end stays below PercentMin.
             SetPercentRange(Math.Max(PercentLow, percentMin), Math.Max(PercentHi, percentMin));
