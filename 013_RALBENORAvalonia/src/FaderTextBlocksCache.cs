@@ -83,11 +83,11 @@ namespace RALBENOR.Avalonia
             {
                 textBlock.Text = FaderValueText.ThumbText(text);
                 // Size is taken from the raw text, not from what ThumbText returns.
-                textBlock.FontSize = CalculatThumbFontSize(text);
+                textBlock.FontSize = CalculateThumbFontSize(text);
             }
         }
 
-        public static double CalculatThumbFontSize(string value)
+        public static double CalculateThumbFontSize(string value)
         {
             return value?.Length >= MaxBigSizeTextLengthForThumb
                 ? SmallFontSize

@@ -825,8 +825,8 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 				return true;
 			}
 
-			var relpoint= GetRelativePoint(currentPosition);
-			_trackPointerPressedRelativePosition = relpoint;
+			var relativePoint = GetRelativePoint(currentPosition);
+			_trackPointerPressedRelativePosition = relativePoint;
 			var pressedPixelIndex = GetPixelAtPosition(currentPosition);
 			var hasPointsUnderPointer = pressedPixelIndex >= 0;
 			_selectionRectangleResizeMode = GetResizeMode(currentPosition, hasPointsUnderPointer);
@@ -879,7 +879,7 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 					_isDrawingMarqueeSelection = true;
 					// Initialize marquee rect at current pointer position to avoid
 					// inheriting stale geometry from previous selection
-					var pressedPoint = _pointPositionManager.ToAvaloniaPoint(relpoint);
+					var pressedPoint = _pointPositionManager.ToAvaloniaPoint(relativePoint);
 					var emptySize = new Size(0, 0);
 					var emptyRect = new Rect(pressedPoint, emptySize);
 					SetSelectionRectangle(emptyRect, 0, SelectionRectangleKind.Marquee);

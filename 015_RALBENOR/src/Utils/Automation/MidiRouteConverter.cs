@@ -123,10 +123,10 @@ namespace RALBENOR.Utils.Automation
                 {
                     // Only the second part is read. "Fader_12" gives 12. A path without '_' or
                     // with a non-numeric second part yields no fader.
-                    var splitted = actionPath.Split('_', StringSplitOptions.None);
-                    if (splitted.Length > 1)
+                    var parts = actionPath.Split('_', StringSplitOptions.None);
+                    if (parts.Length > 1)
                     {
-                        var dmxAddressString = splitted[1];
+                        var dmxAddressString = parts[1];
                         if (int.TryParse(dmxAddressString, out var dmxAddress))
                         {
                             // SingleOrDefault throws if two faders share the DMX address, so
@@ -186,15 +186,15 @@ namespace RALBENOR.Utils.Automation
                 midiChannel = Convert.ToByte(MidiUtils.ConvertHumanReadableIndexToOffset(midiChannel));
 
                 var noteControl = route.NoteControl;
-                var splitted = noteControl.Split('_');
+                var parts = noteControl.Split('_');
                 // Exactly two parts are required, so "Note_5" is accepted while "Note" or "A_B_5"
                 // is rejected.
-                if (splitted.Length != NoteControlPartCount)
+                if (parts.Length != NoteControlPartCount)
                 {
                     throw new Exception($"Can't split NoteControl value {noteControl}");
                 }
-                var typeString = splitted[0];
-                var idString = splitted[1];
+                var typeString = parts[0];
+                var idString = parts[1];
                 // Enum.TryParse also accepts numeric strings and is case-sensitive here, so "5_3"
                 // can parse to an unnamed enum value.
                 if (!Enum.TryParse<MidiEventType>(typeString, out var type))
