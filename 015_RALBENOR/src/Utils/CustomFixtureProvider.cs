@@ -118,8 +118,7 @@ namespace RALBENOR.Utils
         }
         public async Task<IEnumerable<CustomFixture>> GetAllFixturesAsync(CancellationToken cancellationToken)
         {
-            var result = await Task.Run(() => this.GetAllFixtures(), cancellationToken).ConfigureAwait(false);
-            return result;
+            return await Task.Run(() => this.GetAllFixtures(), cancellationToken).ConfigureAwait(false);
         }
         private IEnumerable<CustomFixture> GetAllFixtures()
         {

@@ -90,8 +90,7 @@ public class Translator : ITranslator
         var resourceManager = CreateResourceManager();
         var culture = new CultureInfo(GetCultureName(language));
 
-        var subject = ReadResourceSet(resourceManager, culture);
-        return subject;
+        return ReadResourceSet(resourceManager, culture);
     }
 
     /// <summary>

@@ -307,8 +307,7 @@ public sealed partial class FirmwareSelectorViewModel : RalbenorBaseViewModel, I
         if (string.IsNullOrEmpty(filename))
             return null;
 
-        var newFile = new FileFirmwareDescription(_filesystemProvider.GetFilename(filename), filename);
-        return newFile;
+        return new FileFirmwareDescription(_filesystemProvider.GetFilename(filename), filename);
     }
 
     private void SendFirmwareToUpdate(string firmwareFilename)
@@ -326,8 +325,7 @@ public sealed partial class FirmwareSelectorViewModel : RalbenorBaseViewModel, I
         // command fires, and is disposed once the delegate returns so the link to the long-lived
         // internal source is released.
         using var source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _internalTokenSource.Token);
-        var newResult = await _updateFirmware.Invoke(filename, source.Token).ConfigureAwait(false);
-        return newResult;
+        return await _updateFirmware.Invoke(filename, source.Token).ConfigureAwait(false);
     }
 
     private void UpdateFirmwareCancel()

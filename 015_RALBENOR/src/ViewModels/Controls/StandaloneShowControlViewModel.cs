@@ -567,8 +567,7 @@ namespace RALBENOR.ViewModels.Controls
                 .Where(desc => ToArtNetDescriptionStringForLocalDestination(desc).Equals(ShowSelectedRecordType))
                 .Single();
             Guard.IsNotNull(desc);
-            var receiver = OutputService.CreateReceiver(desc);
-            return receiver;
+            return OutputService.CreateReceiver(desc);
         }
 
         public IEshowParameters GetEshowParameters(EshowParametersViewModel viewModel, IEnumerable<StandaloneShowFrame> frames)
