@@ -314,10 +314,10 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         }
 
         uint maxStrips = 0;
-        var tempMax = StartDmxAddress;
+        var stripStart = StartDmxAddress;
         // Upper end of the addressable space: 32 universes of 512 channels, the same limit as
         // StartDmxAddressMax.
-        const uint tempMin = 16384;
+        const uint lastAbsoluteAddress = 16384;
 
         // Build occupied address ranges once
         var occupiedRanges = this.Services.FixtureStore?.GetAllFixtures()?
@@ -330,34 +330,34 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         // totalChannelsNeeded channels fit one after another. A strip that would cross a universe
         // boundary moves to the next universe, and a strip that would overlap a fixture moves to
         // just past that fixture.
-        while (tempMax <= tempMin)
+        while (stripStart <= lastAbsoluteAddress)
         {
-            var currentUniverse = _assistant.GetUniverseNumber(Convert.ToInt32(tempMax));
+            var currentUniverse = _assistant.GetUniverseNumber(Convert.ToInt32(stripStart));
             if (currentUniverse > maxUniverseNumber)
                 break;
 
-            // The last address of a strip placed at tempMax; with 150 pixels of 3 channels
+            // The last address of a strip placed at stripStart; with 150 pixels of 3 channels
             // starting at 1 this is 450.
-            var tempValueMax = tempMax + totalChannelsNeeded - 1;
-            var lastUniverse = _assistant.GetUniverseNumber(Convert.ToInt32(tempValueMax));
+            var stripEnd = stripStart + totalChannelsNeeded - 1;
+            var lastUniverse = _assistant.GetUniverseNumber(Convert.ToInt32(stripEnd));
 
             if (currentUniverse == lastUniverse)
             {
                 // OverlapsAny - absolute addresses, no offset needed
-                if (!occupiedRanges.Any(range => tempMax <= range.Span.End && tempValueMax >= range.Span.Start))
+                if (!occupiedRanges.Any(range => stripStart <= range.Span.End && stripEnd >= range.Span.Start))
                 {
                     maxStrips++;
-                    tempMax = tempMax + totalChannelsNeeded;
+                    stripStart = stripStart + totalChannelsNeeded;
                 }
                 else
                 {
                     var overlapping = occupiedRanges.FirstOrDefault(range =>
-                        tempMax <= range.Span.End && tempValueMax >= range.Span.Start);
+                        stripStart <= range.Span.End && stripEnd >= range.Span.Start);
 
                     if (overlapping != null)
-                        tempMax = (uint)(overlapping.Span.End + 1);
+                        stripStart = (uint)(overlapping.Span.End + 1);
                     else
-                        tempMax++;
+                        stripStart++;
                 }
             }
             else
@@ -365,7 +365,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
                 // The strip would cross into the next universe, so the search moves to that
                 // universe's first address and leaves the rest of this one unused.
                 var nextValidAddress = _assistant.GetLastAbsoluteAddressInUniverse(currentUniverse) + 1;
-                tempMax = Convert.ToUInt32(nextValidAddress);
+                stripStart = Convert.ToUInt32(nextValidAddress);
             }
         }
 

@@ -68,10 +68,10 @@ public static class ColorWheelHelpers
         // Whole degrees 0 to 360 are scaled onto 0 to 359, so 180 becomes 179.5.
         HsvColor hsvValue = new HsvColor(hue * 359, (1 - saturation), 1);
         
-        Color temp = hsvValue.ToRgbColor();
-        bgraMaxPixelData.Add(temp.B);
-        bgraMaxPixelData.Add(temp.G);
-        bgraMaxPixelData.Add(temp.R);
+        Color rgbColor = hsvValue.ToRgbColor();
+        bgraMaxPixelData.Add(rgbColor.B);
+        bgraMaxPixelData.Add(rgbColor.G);
+        bgraMaxPixelData.Add(rgbColor.R);
         // Alpha is always fully opaque.
         bgraMaxPixelData.Add(255);
     }
