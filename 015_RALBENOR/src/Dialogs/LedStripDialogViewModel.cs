@@ -27,7 +27,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
 
         _appSettings = services.AppSettings;
         StartDmxAddressMin = 1;
-        StartDmxAddressMax = 16384;
+        StartDmxAddressMax = AppConstraints.UniversesSpaceSize;
         // Looks for a free start address for a three-channel footprint.
         StartDmxAddress = addStripAssistant.FindFirstAvailableDmxAddressFromAllFixtures(3);
         _maxUniverseChannels = AppConstraints.UniverseSize;
@@ -35,7 +35,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         _assistant = services.RalbenorAssistant;
 
         UniverseStartNumberMin = 1;
-        UniverseStartNumberMax = 32;
+        UniverseStartNumberMax = AppConstraints.UniverseCount;
         UniverseStartNumber = 1;
 
         var canAddStrip = this
@@ -303,7 +303,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
     /// </summary>
     public void UpdateLedStripCount()
     {
-        const int maxUniverseNumber = 32;
+        const int maxUniverseNumber = AppConstraints.UniverseCount;
         var totalChannelsNeeded = GetPixelFullSize() * PixelCount;
         if (totalChannelsNeeded == 0)
         {
@@ -317,7 +317,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         var stripStart = StartDmxAddress;
         // Upper end of the addressable space: 32 universes of 512 channels, the same limit as
         // StartDmxAddressMax.
-        const uint lastAbsoluteAddress = 16384;
+        const uint lastAbsoluteAddress = AppConstraints.UniversesSpaceSize;
 
         // Build occupied address ranges once
         var occupiedRanges = this.Services.FixtureStore?.GetAllFixtures()?
@@ -456,7 +456,7 @@ public partial class LedStripDialogViewModel : RalbenorBaseViewModel, ILedStripD
         {
             // no universes passed ? reset to full allowence
             UniverseStartNumberMin = 1;
-            UniverseStartNumberMax = 32;
+            UniverseStartNumberMax = AppConstraints.UniverseCount;
             // With an empty list every universe is allowed, so snapping stays possible.
             _allowedUniverseNumbers = Enumerable.Range(1, 32).ToList();
         }

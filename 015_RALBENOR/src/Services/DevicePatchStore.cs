@@ -657,7 +657,7 @@ public sealed class DevicePatchStore : IDevicePatchStore, IDisposable
         }
 
         // Universe numbers outside 1 to 32 are dropped from routing, including 0.
-        const int maxUniverses = 32;
+        const int maxUniverses = AppConstraints.UniverseCount;
 
         // Per-universe route lists (indexed by RALBENOR universe number 1-32 -> index 0-31)
         var universeRoutes = new List<List<RoutingEntry>>(maxUniverses);

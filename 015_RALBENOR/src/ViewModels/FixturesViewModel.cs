@@ -67,7 +67,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// 32 universes times 512 channels gives 16384 addressable mappings, matching the range
     /// produced by CreateUniverseDescriptions.
     /// </summary>
-    public int MappingsCount => 16384;
+    public int MappingsCount => AppConstraints.UniversesSpaceSize;
 
     public IReadOnlyDictionary<int, FixturePresenter> BrowserFixturesCache => fy;
 
