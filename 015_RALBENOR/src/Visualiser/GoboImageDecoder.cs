@@ -90,7 +90,7 @@ public static class GoboImageDecoder
         // Three box blur passes in each direction give a bell-shaped blur that is much smoother
         // than a single box.
         for (int pass = 0; pass < 3; pass++)
-        { sep(buf, mid, size, ar, true); sep(mid, buf, size, ar, false); }
+        { BoxBlurPass(buf, mid, size, ar, true); BoxBlurPass(mid, buf, size, ar, false); }
 
         // The threshold sits halfway between the dark and bright levels found above, so a blurred
         // edge pixel near the middle lands at the centre of the smooth step.
@@ -106,22 +106,22 @@ public static class GoboImageDecoder
         }
     }
 
-    private static void sep(float[] src, float[] dst, int c, int r, bool horizontal)
+    private static void BoxBlurPass(float[] src, float[] dst, int size, int radius, bool horizontal)
     {
-        int stride = horizontal ? 1 : c, step = horizontal ? c : 1, w = 2 * r + 1;
-        for (int i = 0; i < c; i++)
+        int stride = horizontal ? 1 : size, step = horizontal ? size : 1, w = 2 * radius + 1;
+        for (int i = 0; i < size; i++)
         {
             int origin = i * step;
             float acc = 0f;
             // The window is primed with edge samples clamped into the row, so pixels near the
             // border repeat the first value instead of reading past it.
-            for (int k = -r; k <= r; k++) acc += src[origin + Math.Clamp(k, 0, c - 1) * stride];
-            for (int l = 0; l < c; l++)
+            for (int k = -radius; k <= radius; k++) acc += src[origin + Math.Clamp(k, 0, size - 1) * stride];
+            for (int l = 0; l < size; l++)
             {
                 dst[origin + l * stride] = acc / w;
                 // The running sum adds the sample entering the window and drops the one leaving
                 // it, so each pixel costs the same whatever the radius.
-                acc += src[origin + Math.Min(l + r + 1, c - 1) * stride] - src[origin + Math.Max(l - r, 0) * stride];
+                acc += src[origin + Math.Min(l + radius + 1, size - 1) * stride] - src[origin + Math.Max(l - radius, 0) * stride];
             }
         }
     }
