@@ -305,9 +305,9 @@ public class FixtureMouseBehavior : Behavior<Control>
                     if (selected.Length == 0)
                         selected = new[] { (Models.Universe.DevicesOutputUniverseDescription)node.Value! };
 
-                    var uods = new Models.Universe.OutputUniverseDescriptions(selected);
+                    var outputDescriptions = new Models.Universe.OutputUniverseDescriptions(selected);
                     var universeData = new DataObject();
-                    universeData.Set("com.dormerel.ralbenor.universe-descriptions", uods);
+                    universeData.Set("com.dormerel.ralbenor.universe-descriptions", outputDescriptions);
                     return universeData;
                 }
             }

@@ -217,13 +217,13 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
 
     private void ApplyModeDirectional(RALBENOR.ViewModels.Show.FixturePresenter p, RALBENOR.Data.Fixtures.ChannelFunctionCategory modeCategory)
     {
-        var spd = GetSpeedFader(p);
+        var speedFader = GetSpeedFader(p);
         // Skipped when the speed fader is the selection fader itself, so the mode value written
         // above is not overwritten by a speed-channel preset.
-        if (spd is null || spd == GetSelectionFader(p)) return;
-        var presets = spd.Settings?.Metadata?.Presets;
+        if (speedFader is null || speedFader == GetSelectionFader(p)) return;
+        var presets = speedFader.Settings?.Metadata?.Presets;
         if (presets is null) return;
         var preset = presets.FirstOrDefault(pp => pp.Category == modeCategory);
-        if (preset is not null) spd.SetFaderValueByUserAction(preset.MidpointValue);
+        if (preset is not null) speedFader.SetFaderValueByUserAction(preset.MidpointValue);
     }
 }
