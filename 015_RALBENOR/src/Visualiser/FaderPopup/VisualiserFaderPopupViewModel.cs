@@ -24,7 +24,7 @@ public sealed partial class VisualiserFaderPopupViewModel : ReactiveObject, ISho
     private readonly IDisposable registration;
     private readonly IDisposable window;
     private readonly IDisposable mapping;
-    private readonly IVisualiserPicks vis;
+    private readonly IVisualiserPicks visualiserPicks;
 
     /// <summary>The Visualiser window is shown.</summary>
     private bool visualisingIsOpen;
@@ -59,7 +59,7 @@ public sealed partial class VisualiserFaderPopupViewModel : ReactiveObject, ISho
         // Subscribe, so they must be set before any subscription.
         this.presenters = presenters ?? throw new ArgumentNullException(nameof(presenters));
         this.tracker = tracker ?? throw new ArgumentNullException(nameof(tracker));
-        vis = picks ?? throw new ArgumentNullException(nameof(picks));
+        visualiserPicks = picks ?? throw new ArgumentNullException(nameof(picks));
 
         OpenCommand = ReactiveCommand.Create<IReadOnlyList<Guid>>(Open);
         CloseCommand = ReactiveCommand.Create(Close);
@@ -67,7 +67,7 @@ public sealed partial class VisualiserFaderPopupViewModel : ReactiveObject, ISho
         presenters.Changed += OnPresentersChanged;
         window = visualiserShown.Subscribe(OnVisualiserShownChanged);
         mapping = mappingOn.Subscribe(OnMappingOnChanged);
-        vis.Picked += OnPicked;
+        visualiserPicks.Picked += OnPicked;
         // Registration comes last, so that a session attached straight away finds every handler
         // already wired.
         registration = shows.Register(this);
@@ -179,7 +179,7 @@ public sealed partial class VisualiserFaderPopupViewModel : ReactiveObject, ISho
         // subscriptions are dropped.
         DismissCore();
         presenters.Changed -= OnPresentersChanged;
-        vis.Picked -= OnPicked;
+        visualiserPicks.Picked -= OnPicked;
         mapping.Dispose();
         window.Dispose();
         registration.Dispose();
@@ -236,7 +236,7 @@ public sealed partial class VisualiserFaderPopupViewModel : ReactiveObject, ISho
     /// <summary>Moves the card to the last picked pieces; when none of them is a patched fixture the card stays as it was.</summary>
     private void FollowSelection()
     {
-        if (!OpenResolved(vis.LastClickedPiece))
+        if (!OpenResolved(visualiserPicks.LastClickedPiece))
             RaiseState();
     }
 
