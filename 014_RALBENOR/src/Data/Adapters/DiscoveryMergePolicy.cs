@@ -18,32 +18,32 @@ public static class DiscoveryMergePolicy
 		IReadOnlyList<DeviceRuntimeState> discoveredRuntimes)
 	{
 		// ToDictionary throws on a duplicate DeviceId in the prior runtime states.
-		Dictionary<string, DeviceRuntimeState> dictionary = state.RuntimeStates.ToDictionary(_ => _.DeviceId);
+		Dictionary<string, DeviceRuntimeState> priorRuntimes = state.RuntimeStates.ToDictionary(_ => _.DeviceId);
 		List<DeviceConfigState> mergedDevices = discoveredDevices.ToList();
 		List<DeviceRuntimeState> mergedRuntimes = discoveredRuntimes.ToList();
 
 		for (int i = 0; i < mergedRuntimes.Count; i++)
 		{
-			DeviceRuntimeState value = mergedRuntimes[i];
-			if (dictionary.TryGetValue(value.DeviceId, out DeviceRuntimeState? existing))
+			DeviceRuntimeState runtime = mergedRuntimes[i];
+			if (priorRuntimes.TryGetValue(runtime.DeviceId, out DeviceRuntimeState? existing))
 			{
 				// Discovery reports the connection; the enabled bit is kept from the prior state.
-				mergedRuntimes[i] = value with { IsEnabled = existing.IsEnabled };
+				mergedRuntimes[i] = runtime with { IsEnabled = existing.IsEnabled };
 			}
 		}
 
-		PreservePersistedDevices(state, discoveredDevices, dictionary, mergedDevices, mergedRuntimes);
+		PreservePersistedDevices(state, discoveredDevices, priorRuntimes, mergedDevices, mergedRuntimes);
 
 		ImmutableListWithValueSemantics<DeviceConfigState> devices = new ImmutableListWithValueSemantics<DeviceConfigState>(mergedDevices);
-		ImmutableListWithValueSemantics<DeviceRuntimeState> immutableListWithValueSemantics = new ImmutableListWithValueSemantics<DeviceRuntimeState>(mergedRuntimes);
+		ImmutableListWithValueSemantics<DeviceRuntimeState> runtimes = new ImmutableListWithValueSemantics<DeviceRuntimeState>(mergedRuntimes);
 		// Returning the same instance when nothing changed lets callers detect a no-op merge by
 		// reference.
-		if (state.Devices.Equals(devices) && state.RuntimeStates.Equals(immutableListWithValueSemantics))
+		if (state.Devices.Equals(devices) && state.RuntimeStates.Equals(runtimes))
 		{
 			return state;
 		}
 
-		DevicePatchState result = state with { Devices = devices, RuntimeStates = immutableListWithValueSemantics };
+		DevicePatchState result = state with { Devices = devices, RuntimeStates = runtimes };
 		return result;
 	}
 

@@ -28,22 +28,22 @@ public static class OutputConfigXmlAdapter
 	public static OutputConfig[] ToXmlDtos(DevicePatchState state)
 	{
 		// ToDictionary throws if two runtime states share a DeviceId.
-		Dictionary<string, DeviceRuntimeState> dictionary = state.RuntimeStates.ToDictionary(_ => _.DeviceId);
-		ILookup<string, UniverseBindingState> lookup = state.Bindings.ToLookup(_ => _.DeviceId);
-		List<OutputConfig> list = new List<OutputConfig>();
+		Dictionary<string, DeviceRuntimeState> runtimeById = state.RuntimeStates.ToDictionary(_ => _.DeviceId);
+		ILookup<string, UniverseBindingState> bindingsByDevice = state.Bindings.ToLookup(_ => _.DeviceId);
+		List<OutputConfig> configs = new List<OutputConfig>();
 		foreach (DeviceConfigState device in state.Devices)
 		{
-			dictionary.TryGetValue(device.DeviceId, out DeviceRuntimeState? value);
-			IEnumerable<UniverseBindingState> source = lookup[device.DeviceId];
-			bool flag = value?.IsEnabled ?? false;
-			List<UniverseBindingState> list2 = source.ToList();
+			runtimeById.TryGetValue(device.DeviceId, out DeviceRuntimeState? runtime);
+			IEnumerable<UniverseBindingState> deviceBindings = bindingsByDevice[device.DeviceId];
+			bool isEnabled = runtime?.IsEnabled ?? false;
+			List<UniverseBindingState> bindings = deviceBindings.ToList();
 			// Devices neither enabled nor bound are dropped from the XML.
-			if (!flag && list2.Count == 0)
+			if (!isEnabled && bindings.Count == 0)
 			{
 				continue;
 			}
 
-			bool isConnected = value?.IsConnected ?? false;
+			bool isConnected = runtime?.IsConnected ?? false;
 			OutputConfig outputConfig = new OutputConfig
 			{
 				DeviceId = device.DeviceId,
@@ -56,49 +56,49 @@ public static class OutputConfigXmlAdapter
 				Type = device.Type,
 				Method = device.Method,
 				UniverseCount = device.UniverseCount,
-				IsEnabled = flag,
+				IsEnabled = isEnabled,
 				IsConnected = isConnected,
 				OutputUniverseNumbers = device.OutputUniverseNumbers.ToList()
 			};
-			foreach (UniverseBindingState binding in list2)
+			foreach (UniverseBindingState binding in bindings)
 			{
 				// The offset is the position of the bound universe in the device's list; when
 				// absent, the universe number itself is written instead, so FromXmlDtos can still
 				// read it back.
-				int num = device.OutputUniverseNumbers.IndexOf(binding.OutputUniverseNumber);
-				if (num < 0)
+				int offset = device.OutputUniverseNumbers.IndexOf(binding.OutputUniverseNumber);
+				if (offset < 0)
 				{
-					num = binding.OutputUniverseNumber;
+					offset = binding.OutputUniverseNumber;
 				}
 
 				outputConfig.UniverseBindings.Add(new UniverseBindingDescription
 				{
 					RalbenorUniverseNumber = binding.RalbenorUniverseNumber,
-					OutputUniverseOffset = Convert.ToUInt16(num),
+					OutputUniverseOffset = Convert.ToUInt16(offset),
 					OutputUniverseNumber = binding.OutputUniverseNumber
 				});
 			}
 
-			list.Add(outputConfig);
+			configs.Add(outputConfig);
 		}
 
-		return list.ToArray();
+		return configs.ToArray();
 	}
 
 	public static DevicePatchState FromXmlDtos(OutputConfig[] configs, DevicePatchState existingState)
 	{
-		List<DeviceConfigState> list = new List<DeviceConfigState>();
-		List<DeviceRuntimeState> list2 = new List<DeviceRuntimeState>();
-		List<UniverseBindingState> list3 = new List<UniverseBindingState>();
+		List<DeviceConfigState> devices = new List<DeviceConfigState>();
+		List<DeviceRuntimeState> runtimes = new List<DeviceRuntimeState>();
+		List<UniverseBindingState> bindings = new List<UniverseBindingState>();
 		foreach (OutputConfig outputConfig in configs)
 		{
-			string text = ResolveDeviceId(outputConfig);
+			string deviceId = ResolveDeviceId(outputConfig);
 			// A missing universe list becomes empty, so any offset falls back to the raw value in
 			// FromXmlDtos.
-			List<ushort> list4 = outputConfig.OutputUniverseNumbers ?? new List<ushort>();
-			list.Add(new DeviceConfigState
+			List<ushort> universeNumbers = outputConfig.OutputUniverseNumbers ?? new List<ushort>();
+			devices.Add(new DeviceConfigState
 			{
-				DeviceId = text,
+				DeviceId = deviceId,
 				DisplayName = outputConfig.Name ?? outputConfig.DeviceName ?? "",
 				Address = outputConfig.Address ?? "",
 				MacAddress = outputConfig.MacAddress ?? "",
@@ -107,37 +107,37 @@ public static class OutputConfigXmlAdapter
 				Type = outputConfig.Type,
 				Method = outputConfig.Method,
 				UniverseCount = outputConfig.UniverseCount,
-				OutputUniverseNumbers = new ImmutableListWithValueSemantics<ushort>(list4),
+				OutputUniverseNumbers = new ImmutableListWithValueSemantics<ushort>(universeNumbers),
 				IsConfigurable = false
 			});
-			list2.Add(new DeviceRuntimeState
+			runtimes.Add(new DeviceRuntimeState
 			{
-				DeviceId = text,
+				DeviceId = deviceId,
 				IsConnected = outputConfig.IsConnected,
 				IsEnabled = outputConfig.IsEnabled
 			});
 			foreach (UniverseBindingDescription universeBinding in outputConfig.UniverseBindings)
 			{
-				ushort num;
+				ushort outputUniverseNumber;
 				// The stored number wins; a negative value means the entry has only an offset to
 				// resolve.
 				if (universeBinding.OutputUniverseNumber >= 0)
 				{
-					num = Convert.ToUInt16(universeBinding.OutputUniverseNumber);
+					outputUniverseNumber = Convert.ToUInt16(universeBinding.OutputUniverseNumber);
 				}
 				else
 				{
 					// An offset past the list is taken as the universe number itself, matching the
 					// fallback in ToXmlDtos; e.g. offset 1 with list [7, 9] gives 9, offset 5
 					// gives 5.
-					num = ((universeBinding.OutputUniverseOffset >= list4.Count) ? universeBinding.OutputUniverseOffset : list4[universeBinding.OutputUniverseOffset]);
+					outputUniverseNumber = ((universeBinding.OutputUniverseOffset >= universeNumbers.Count) ? universeBinding.OutputUniverseOffset : universeNumbers[universeBinding.OutputUniverseOffset]);
 				}
 
-				list3.Add(new UniverseBindingState
+				bindings.Add(new UniverseBindingState
 				{
-					DeviceId = text,
+					DeviceId = deviceId,
 					RalbenorUniverseNumber = universeBinding.RalbenorUniverseNumber,
-					OutputUniverseNumber = num
+					OutputUniverseNumber = outputUniverseNumber
 				});
 			}
 		}
@@ -145,9 +145,9 @@ public static class OutputConfigXmlAdapter
 		// Only the three device lists are replaced; other fields of the existing state carry over.
 		DevicePatchState result = existingState with
 		{
-			Devices = new ImmutableListWithValueSemantics<DeviceConfigState>(list),
-			RuntimeStates = new ImmutableListWithValueSemantics<DeviceRuntimeState>(list2),
-			Bindings = new ImmutableListWithValueSemantics<UniverseBindingState>(list3)
+			Devices = new ImmutableListWithValueSemantics<DeviceConfigState>(devices),
+			RuntimeStates = new ImmutableListWithValueSemantics<DeviceRuntimeState>(runtimes),
+			Bindings = new ImmutableListWithValueSemantics<UniverseBindingState>(bindings)
 		};
 		return result;
 	}
