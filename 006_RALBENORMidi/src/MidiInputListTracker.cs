@@ -34,8 +34,7 @@ public sealed class MidiInputListTracker
         if (first.Count != second.Count) return false;
         // Record value equality compares Identifier and Name, so order is ignored and only content
         // matters.
-        var ha = first.ToHashSet();
-        return ha.SetEquals(second);
+        return first.ToHashSet().SetEquals(second);
     }
 
     /// <summary>

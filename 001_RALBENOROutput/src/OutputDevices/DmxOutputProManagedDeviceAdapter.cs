@@ -222,8 +222,7 @@ namespace RALBENOR.Output.OutputDevices
                 await _timingProvider_.DelayAsync(37).ConfigureAwait(false);
             }
 
-            var result = handler.Message;
-            return result;
+            return handler.Message;
         }
 
         /// <summary>
@@ -245,8 +244,7 @@ namespace RALBENOR.Output.OutputDevices
                 await _timingProvider_.DelayAsync(37).ConfigureAwait(false);
             }
 
-            var result = handler.Message;
-            return result;
+            return handler.Message;
         }
 
         private IConnectedDevice GetConnectedDevice() =>

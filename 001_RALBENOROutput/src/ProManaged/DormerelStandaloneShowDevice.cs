@@ -318,8 +318,7 @@ public sealed class DormerelStandaloneShowDevice : IStandaloneShowDevice {
         if (response.Length > 4) {
             response = response[4..];
         }
-        var result = ValueTuple.Create(responsePosition, response);
-        return result;
+        return ValueTuple.Create(responsePosition, response);
     }
 
     public async Task ShowStartAsync(CancellationToken cancellationToken) {

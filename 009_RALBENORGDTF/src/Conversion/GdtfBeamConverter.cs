@@ -33,7 +33,7 @@ public static class GdtfBeamConverter
         // Beams without flux are skipped. If none has a value the total stays null rather than 0.
         var fluxValues = beams.Where(b => b.LuminousFlux != null).Select(b => b.LuminousFlux!.Value).ToList();
 
-        var result = new GdtfBeamData
+        return new GdtfBeamData
         {
             BeamType = TypeOf(first.BeamType),
             BeamAngleDegrees = first.BeamAngle,
@@ -42,8 +42,6 @@ public static class GdtfBeamConverter
             LampType = first.LampType,
             BeamCount = beams.Count,
         };
-
-        return result;
     }
 
     private static void CollectBeams(Geometry geometry, IReadOnlyList<Geometry> topLevel, List<BeamProperties> beams, HashSet<Geometry> path)

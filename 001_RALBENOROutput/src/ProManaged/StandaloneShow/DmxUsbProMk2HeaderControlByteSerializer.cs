@@ -16,14 +16,12 @@ public class DmxUsbProMk2HeaderControlByteSerializer : IHeaderControlByteSeriali
 
 		(byte outputPortNumber, bool startOnPowerup, bool outputPortBackup) = Deserialize(controlByte);
 
-		EshowParameters result = new EshowParameters(parameters) with
+		return new EshowParameters(parameters) with
 		{
 			OutputPortBackup = outputPortBackup,
 			OutputPortNumber = outputPortNumber,
 			StartOnPowerup = startOnPowerup
 		};
-
-		return result;
 	}
 
 	private static (byte outputPortNumber, bool startOnPowerup, bool outputPortBackup) Deserialize(byte controlByte)

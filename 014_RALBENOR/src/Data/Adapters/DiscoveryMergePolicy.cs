@@ -43,8 +43,7 @@ public static class DiscoveryMergePolicy
 			return state;
 		}
 
-		DevicePatchState result = state with { Devices = devices, RuntimeStates = runtimes };
-		return result;
+		return state with { Devices = devices, RuntimeStates = runtimes };
 	}
 
 	/// <summary>

@@ -143,13 +143,12 @@ public static class OutputConfigXmlAdapter
 		}
 
 		// Only the three device lists are replaced; other fields of the existing state carry over.
-		DevicePatchState result = existingState with
+		return existingState with
 		{
 			Devices = new ImmutableListWithValueSemantics<DeviceConfigState>(devices),
 			RuntimeStates = new ImmutableListWithValueSemantics<DeviceRuntimeState>(runtimes),
 			Bindings = new ImmutableListWithValueSemantics<UniverseBindingState>(bindings)
 		};
-		return result;
 	}
 
 	public static string ResolveDeviceId(OutputConfig config)

@@ -54,16 +54,14 @@ public static class PaletteCapture
             Guid key;
             Models.State.Palettes.PaletteValue value;
             item.Deconstruct(out key, out value);
-            Guid item2 = key;
-            Models.State.Palettes.PaletteValue item3 = value;
             // Fixtures outside the new selection keep their values with the old shared value
             // folded in, since the shared value is recomputed below.
-            if (!first.Contains(item2))
+            if (!first.Contains(key))
             {
-                Models.State.Palettes.PaletteValue? paletteValue = Shared.Reaffirm(current.Shared, item3);
+                Models.State.Palettes.PaletteValue? paletteValue = Shared.Reaffirm(current.Shared, value);
                 if (paletteValue != null)
                 {
-                    list2.Add((item2, paletteValue));
+                    list2.Add((key, paletteValue));
                 }
             }
         }

@@ -21,7 +21,6 @@ public sealed record SetDisplayRoutings(
             return state;
         }
 
-        var newState = state with { DisplayRoutings = Routings };
-        return newState;
+        return state with { DisplayRoutings = Routings };
     }
 }

@@ -50,10 +50,8 @@ public sealed record SetPaletteFamilies(
         var palettes = PaletteListEdits.WithPalette(state, palette with { Families = Families });
 
         // The palette list handed over is the one from before the edit.
-        var state2 = PaletteLinks.WithLinkedValuesPlayed(
+        return PaletteLinks.WithLinkedValuesPlayed(
             PaletteLinks.SettleUnreachable(palettes, state.Palettes, Fixtures), Fixtures);
-
-        return state2;
     }
 
     /// <summary>

@@ -34,9 +34,7 @@ public sealed record SetShowName(
         // change, so "Main" to "main" still produces a new state.
         if (!string.Equals(state.ShowName, Name, StringComparison.Ordinal))
         {
-            var result = state with { ShowName = Name };
-
-            return result;
+            return state with { ShowName = Name };
         }
 
         // Returning the same instance lets callers detect the no-op by reference and skip

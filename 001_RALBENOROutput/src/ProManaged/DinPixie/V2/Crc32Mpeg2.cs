@@ -193,10 +193,8 @@ public static class Crc32Mpeg2
     {
         var value = Unsafe.ReadUnaligned<uint>(ref source);
 
-        var result = BitConverter.IsLittleEndian
+        return BitConverter.IsLittleEndian
             ? BinaryPrimitives.ReverseEndianness(value)
             : value;
-
-        return result;
     }
 }

@@ -93,19 +93,18 @@ public sealed class DinPixieConfigClient : IDinPixieConfigClient
                 throw new ArgumentException($"DinPixie config setting 0x{key.Id:X4} was not found in the schema.", "changes");
             }
 
-            DinPixieSetting dinPixieSetting2 = dinPixieSetting;
-            if (!dinPixieSetting2.IsWireWritable)
+            if (!dinPixieSetting.IsWireWritable)
             {
-                throw new ArgumentException($"DinPixie config setting 0x{key.Id:X4} category {dinPixieSetting2.Key} with {dinPixieSetting2.Size} bytes is read-only and cannot be written.", "changes");
+                throw new ArgumentException($"DinPixie config setting 0x{key.Id:X4} category {dinPixieSetting.Key} with {dinPixieSetting.Size} bytes is read-only and cannot be written.", "changes");
             }
 
-            int size = dinPixieSetting2.Size;
+            int size = dinPixieSetting.Size;
             // Fields of 4 bytes or more skip the width check, because shifting a uint by 32 or
             // more would wrap the shift count. For a 2-byte field, any value above 0xFFFF (65535)
             // is rejected, since value >> 16 is then nonzero.
             if (size < 4 && value >> 8 * size != 0)
             {
-                throw new ArgumentOutOfRangeException("changes", value, $"DinPixie config setting 0x{key.Id:X4} category {dinPixieSetting2.Key} {size}-byte value {value} exceeds the field width.");
+                throw new ArgumentOutOfRangeException("changes", value, $"DinPixie config setting 0x{key.Id:X4} category {dinPixieSetting.Key} {size}-byte value {value} exceeds the field width.");
             }
 
             dinPixieEntryWriter.PutConfigValue(key.Id, key.Output, value, size);
