@@ -19,17 +19,17 @@ public sealed class IntensityTranslator : IPaletteFamilyTranslator
         Func<Guid, byte> dmxOf
     )
     {
-        Models.State.Palettes.PaletteValue? paletteValue = LevelChannels.CaptureFamily(fixture, this.Family, (Fixtures.ChannelType a) => a is Fixtures.ChannelType.Dimmer or Fixtures.ChannelType.Blanking, dmxOf);
+        Models.State.Palettes.PaletteValue? levels = LevelChannels.CaptureFamily(fixture, this.Family, (Fixtures.ChannelType type) => type is Fixtures.ChannelType.Dimmer or Fixtures.ChannelType.Blanking, dmxOf);
         if (!fixture.HasVirtualDimmer)
         {
-            return paletteValue;
+            return levels;
         }
         // The fader level is scaled by the colour factor, so a fader at 255 with a factor of 0.5
         // stores 0.5.
-        double num = (double)(int)dmxOf(Models.State.VirtualDimmer.FaderId(fixture.Id)) / 255.0 * ColourTranslator.WheelLevel(fixture, dmxOf);
+        double dimmerLevel = (double)(int)dmxOf(Models.State.VirtualDimmer.FaderId(fixture.Id)) / 255.0 * ColourTranslator.WheelLevel(fixture, dmxOf);
         return new Models.State.Palettes.PaletteValue
         {
-            Channels = (paletteValue?.Channels ?? ImmutableDictionary<Models.State.Palettes.PaletteChannel, double>.Empty).SetItem(VirtualDimmerTag, num)
+            Channels = (levels?.Channels ?? ImmutableDictionary<Models.State.Palettes.PaletteChannel, double>.Empty).SetItem(VirtualDimmerTag, dimmerLevel)
         };
     }
 
@@ -46,20 +46,20 @@ public sealed class IntensityTranslator : IPaletteFamilyTranslator
     )
     {
         quality = ApplyQuality.Exact;
-        Dictionary<Guid, byte> dictionary = [];
-        LevelChannels.ApplyFamily(value, fixture, this.Family, (Fixtures.ChannelType a) => a is Fixtures.ChannelType.Dimmer or Fixtures.ChannelType.Blanking, dictionary);
-        double value2;
+        Dictionary<Guid, byte> levels = [];
+        LevelChannels.ApplyFamily(value, fixture, this.Family, (Fixtures.ChannelType type) => type is Fixtures.ChannelType.Dimmer or Fixtures.ChannelType.Blanking, levels);
+        double dimmerLevel;
         // The tagged level reaches the virtual fader only when the record has one, so other
         // fixtures apply it to a real dimmer channel alone.
-        if (fixture.HasVirtualDimmer && value.Channels.TryGetValue(VirtualDimmerTag, out value2))
+        if (fixture.HasVirtualDimmer && value.Channels.TryGetValue(VirtualDimmerTag, out dimmerLevel))
         {
-            dictionary[Models.State.VirtualDimmer.FaderId(fixture.Id)] = LevelChannels.ToByte(value2);
+            levels[Models.State.VirtualDimmer.FaderId(fixture.Id)] = LevelChannels.ToByte(dimmerLevel);
         }
         // Null tells callers that nothing in the value matched this fixture's channels.
-        if (dictionary.Count == 0)
+        if (levels.Count == 0)
         {
             return null;
         }
-        return dictionary;
+        return levels;
     }
 }

@@ -22,10 +22,10 @@ public static class PaletteCapture
         // out of the result.
         foreach (Fixtures.AttributeCategory family in families.Distinct())
         {
-            List<(Guid, Models.State.Palettes.PaletteValue)> list = PaletteCapture.CapturedValues(selection, family, dmxOf);
-            if (list.Count > 0)
+            List<(Guid, Models.State.Palettes.PaletteValue)> captured = PaletteCapture.CapturedValues(selection, family, dmxOf);
+            if (captured.Count > 0)
             {
-                builder[family] = PaletteCapture.FamilyValues(family, list);
+                builder[family] = PaletteCapture.FamilyValues(family, captured);
             }
         }
         return builder.ToImmutable();
@@ -41,34 +41,34 @@ public static class PaletteCapture
         Func<Guid, byte> dmxOf
     )
     {
-        List<(Guid, Models.State.Palettes.PaletteValue)> list = PaletteCapture.CapturedValues(selection, family, dmxOf);
+        List<(Guid, Models.State.Palettes.PaletteValue)> captured = PaletteCapture.CapturedValues(selection, family, dmxOf);
         // An empty recapture keeps the stored values as they are, rather than wiping them.
-        if (list.Count == 0)
+        if (captured.Count == 0)
         {
             return current;
         }
-        HashSet<Guid> first = list.Select(t => t.Item1).ToHashSet();
-        List<(Guid, Models.State.Palettes.PaletteValue)> list2 = [];
-        foreach (KeyValuePair<Guid, Models.State.Palettes.PaletteValue> item in current.PerFixture)
+        HashSet<Guid> capturedIds = captured.Select(t => t.Item1).ToHashSet();
+        List<(Guid, Models.State.Palettes.PaletteValue)> kept = [];
+        foreach (KeyValuePair<Guid, Models.State.Palettes.PaletteValue> entry in current.PerFixture)
         {
-            Guid key;
-            Models.State.Palettes.PaletteValue value;
-            item.Deconstruct(out key, out value);
+            Guid fixtureId;
+            Models.State.Palettes.PaletteValue storedValue;
+            entry.Deconstruct(out fixtureId, out storedValue);
             // Fixtures outside the new selection keep their values with the old shared value
             // folded in, since the shared value is recomputed below.
-            if (!first.Contains(key))
+            if (!capturedIds.Contains(fixtureId))
             {
-                Models.State.Palettes.PaletteValue? paletteValue = Shared.Reaffirm(current.Shared, value);
-                if (paletteValue != null)
+                Models.State.Palettes.PaletteValue? reaffirmed = Shared.Reaffirm(current.Shared, storedValue);
+                if (reaffirmed != null)
                 {
-                    list2.Add((key, paletteValue));
+                    kept.Add((fixtureId, reaffirmed));
                 }
             }
         }
         // New captures come last so the family values are rebuilt from the kept and fresh values
         // together.
-        list2.AddRange(list);
-        return PaletteCapture.FamilyValues(family, list2, current.Spot);
+        kept.AddRange(captured);
+        return PaletteCapture.FamilyValues(family, kept, current.Spot);
     }
 
     /// <summary>Captures a selection's position values around a spot, taking no shared value.</summary>
@@ -88,18 +88,18 @@ public static class PaletteCapture
         Func<Guid, byte> dmxOf
     )
     {
-        IPaletteFamilyTranslator iPaletteFamilyTranslator = PaletteTranslators.For(family);
-        List<(Guid, Models.State.Palettes.PaletteValue)> list = [];
+        IPaletteFamilyTranslator translator = PaletteTranslators.For(family);
+        List<(Guid, Models.State.Palettes.PaletteValue)> captured = [];
         // Duplicates of a fixture are captured once, the first occurrence kept.
-        foreach (Fixtures.FixtureRecord item in selection.DistinctBy(f => f.Id))
+        foreach (Fixtures.FixtureRecord fixture in selection.DistinctBy(f => f.Id))
         {
-            Models.State.Palettes.PaletteValue? paletteValue = iPaletteFamilyTranslator.Capture(item, dmxOf);
-            if (paletteValue != null)
+            Models.State.Palettes.PaletteValue? value = translator.Capture(fixture, dmxOf);
+            if (value != null)
             {
-                list.Add((item.Id, paletteValue));
+                captured.Add((fixture.Id, value));
             }
         }
-        return list;
+        return captured;
     }
 
     /// <summary>Builds a family's shared value off its captured values when the family shares, keeping each fixture's remaining deltas.</summary>
@@ -109,24 +109,24 @@ public static class PaletteCapture
         Vector3? spot = null
     )
     {
-        IPaletteFamilyTranslator iPaletteFamilyTranslator = PaletteTranslators.For(family);
+        IPaletteFamilyTranslator translator = PaletteTranslators.For(family);
         // Spot-aimed values and families that cannot share take no shared value, every channel
         // staying per fixture.
-        Models.State.Palettes.PaletteValue? paletteValue = (spot.HasValue || !iPaletteFamilyTranslator.CanShare) ? null : iPaletteFamilyTranslator.SharedOf((from t in captured select t.Value).ToList());
+        Models.State.Palettes.PaletteValue? shared = (spot.HasValue || !translator.CanShare) ? null : translator.SharedOf((from t in captured select t.Value).ToList());
         ImmutableDictionary<Guid, Models.State.Palettes.PaletteValue>.Builder builder = ImmutableDictionary.CreateBuilder<Guid, Models.State.Palettes.PaletteValue>();
-        foreach (var (guid3, paletteValue3) in captured)
+        foreach (var (fixtureId, value) in captured)
         {
             // A fixture whose whole value equals the shared one ends with no per-fixture entry and
             // inherits everything.
-            Models.State.Palettes.PaletteValue? paletteValue2 = ((paletteValue != null) ? paletteValue3.WithoutDeltasOf(paletteValue) : paletteValue3);
-            if (paletteValue2 != null)
+            Models.State.Palettes.PaletteValue? remaining = ((shared != null) ? value.WithoutDeltasOf(shared) : value);
+            if (remaining != null)
             {
-                builder[guid3] = paletteValue2;
+                builder[fixtureId] = remaining;
             }
         }
         return new Models.State.Palettes.PaletteFamilyValues
         {
-            Shared = paletteValue,
+            Shared = shared,
             Spot = spot,
             PerFixture = builder.ToImmutable()
         };

@@ -139,8 +139,8 @@ public static class PaletteSummary
         // No colour anywhere means no colour part at all, unlike a part left blank for differing
         // colours.
         if (distinct.Count == 0) return;
-        bool shared2 = distinct.All(v => SameColour(v, distinct[0]));
-        parts.Add(new PaletteSummaryPart(PaletteSummaryKind.Colour, null, null, null, null, shared2 ? distinct[0] : null));
+        bool allSame = distinct.All(v => SameColour(v, distinct[0]));
+        parts.Add(new PaletteSummaryPart(PaletteSummaryKind.Colour, null, null, null, null, allSame ? distinct[0] : null));
     }
 
     private static bool SameColour(RgbIntent a, RgbIntent b) =>
