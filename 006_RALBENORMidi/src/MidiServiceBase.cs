@@ -133,12 +133,12 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
     /// Each selection change is written into MidiConfig and the config is stored again in the app
     /// settings.
     /// </summary>
-    private void CreateConfigSaver(IAppSettings a)
+    private void CreateConfigSaver(IAppSettings settings)
     {
         this.WhenAnyValue(x => x.SelectedInput)
             .Where(x => x != null)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(t => SaveConfig(a, t!));
+            .Subscribe(t => SaveConfig(settings, t!));
 
         this.WhenAnyValue(x => x.SyncMidiClock)
             .ObserveOn(RxApp.MainThreadScheduler)
@@ -148,8 +148,8 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
                 if (config != null)
                 {
                     config.SyncMidiClock = t;
-                    if (a != null)
-                        a.MidiConfig = config;
+                    if (settings != null)
+                        settings.MidiConfig = config;
                 }
             });
         this.WhenAnyValue(x => x.SelectedTapTempoChannel)
@@ -160,8 +160,8 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
                 if (config != null)
                 {
                     config.SelectedTapTempoChannel = t;
-                    if (a != null)
-                        a.MidiConfig = config;
+                    if (settings != null)
+                        settings.MidiConfig = config;
                 }
             });
         this.WhenAnyValue(x => x.SelectedBankChangeChannel)
@@ -172,8 +172,8 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
                 if (config != null)
                 {
                     config.SelectedBankChangeChannel = t;
-                    if (a != null)
-                        a.MidiConfig = config;
+                    if (settings != null)
+                        settings.MidiConfig = config;
                 }
             });
         this.WhenAnyValue(x => x.SelectedProgramChangeChannel)
@@ -184,8 +184,8 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
                 if (config != null)
                 {
                     config.SelectedProgramChangeChannel = t;
-                    if (a != null)
-                        a.MidiConfig = config;
+                    if (settings != null)
+                        settings.MidiConfig = config;
                 }
             });
     }

@@ -95,7 +95,7 @@ internal sealed class FootswitchService : IFootswitchService
 		return footswitchChannelConverter;
 	}
 
-	private static int _t;
+	private static int _executeCount;
 
 
 	/// <summary>
@@ -106,7 +106,7 @@ internal sealed class FootswitchService : IFootswitchService
 	{
 		try
 		{
-			SerilogLogger.Instance.LogDeviceInterop($"{_t++} Execute");
+			SerilogLogger.Instance.LogDeviceInterop($"{_executeCount++} Execute");
 			await _singleClickActions[converter.ChannelIndex].ExecuteActionAsync(CancellationToken.None).ConfigureAwait(false);
 		}
 		catch (Exception ex)

@@ -252,15 +252,15 @@ public sealed class SessionChannel
 
     public readonly struct Responder(SessionChannel channel)
     {
-        readonly SessionChannel fw = channel;
+        readonly SessionChannel _channel = channel;
 
         /// <summary>Answers a hello with a <see cref="IpcPayload.WelcomeMsg"/> carrying a fresh session id.</summary>
-        public Task SendWelcomeAsync(String serverVersion, IEnumerable<String> capabilities) => fw.SendWelcomeInternalAsync(serverVersion, capabilities);
+        public Task SendWelcomeAsync(String serverVersion, IEnumerable<String> capabilities) => _channel.SendWelcomeInternalAsync(serverVersion, capabilities);
 
         /// <summary>
         /// Discards the returned task, so send failures from this call go unobserved.
         /// </summary>
-        public void SendWelcome(String v, IEnumerable<String> caps) => SendWelcomeAsync(v, caps);
+        public void SendWelcome(String serverVersion, IEnumerable<String> capabilities) => SendWelcomeAsync(serverVersion, capabilities);
     }
 
     async Task SendWelcomeInternalAsync(String serverVersion, IEnumerable<String> capabilities)

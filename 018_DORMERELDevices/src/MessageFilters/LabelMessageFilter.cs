@@ -81,7 +81,7 @@ public class LabelMessageFilter : IMessageFilter
         (int start, int end) = this.borderFinder.FindMessage(data);
 
         // Keeps walking framed packets until one carries the label at LabelOffset, or none remain.
-        while (Helpers(start, end))
+        while (BothFound(start, end))
         {
             // The label must lie inside the packet; a larger offset rejects the packet.
             if (start + this.LabelOffset <= end && data[start + this.LabelOffset] == this.Label)
@@ -94,7 +94,7 @@ public class LabelMessageFilter : IMessageFilter
             // The remaining search starts at the previous end byte, so both indices are shifted
             // back by end.
             var (nStart, nEnd) = this.borderFinder.FindMessage(subset);
-            if (!Helpers(nStart, nEnd))
+            if (!BothFound(nStart, nEnd))
             {
                 start = -1;
                 end = -1;
@@ -109,8 +109,8 @@ public class LabelMessageFilter : IMessageFilter
         return (start, end);
     }
 
-    private static bool Helpers(int a, int b)
+    private static bool BothFound(int start, int end)
     {
-        return a != -1 && b != -1;
+        return start != -1 && end != -1;
     }
 }

@@ -225,14 +225,14 @@ public sealed class FixtureBrowserCache : IFixtureBrowserCache
         var sw = Stopwatch.StartNew();
         // A single connection serves all four queries and is disposed when Load returns, whether
         // it succeeds or throws.
-        using var m = OpenConnection();
+        using var connection = OpenConnection();
 
         // Single scans of manufacturers, fixtures, channel counts and modes. No per-row queries here.
         var manufacturersById = new Dictionary<int, BrowserManufacturer>();
-        var fixturesByMfByMf = new Dictionary<int, List<BrowserFixture>>();
+        var fixturesByManufacturer = new Dictionary<int, List<BrowserFixture>>();
         var modesByFixture = new Dictionary<int, List<BrowserMode>>();
 
-        using (var cmd = m.CreateCommand())
+        using (var cmd = connection.CreateCommand())
         {
             cmd.CommandText = "SELECT Id, ShortName FROM FixtureManufactures";
             using var reader = cmd.ExecuteReader();
@@ -244,7 +244,7 @@ public sealed class FixtureBrowserCache : IFixtureBrowserCache
             }
         }
 
-        using (var cmd = m.CreateCommand())
+        using (var cmd = connection.CreateCommand())
         {
             cmd.CommandText = "SELECT Id, Name, ManufacturerId, GuidId FROM Fixtures";
             using var reader = cmd.ExecuteReader();
@@ -258,17 +258,17 @@ public sealed class FixtureBrowserCache : IFixtureBrowserCache
                 // Fixtures are grouped by whatever manufacturer id they carry, even if no such
                 // manufacturer row was read. Such a group can be reached only through an explicit
                 // id.
-                if (!fixturesByMfByMf.TryGetValue(mfId, out var list))
+                if (!fixturesByManufacturer.TryGetValue(mfId, out var list))
                 {
                     list = [];
-                    fixturesByMfByMf[mfId] = list;
+                    fixturesByManufacturer[mfId] = list;
                 }
                 list.Add(f);
             }
         }
 
         var channelCountByMode = new Dictionary<int, int>();
-        using (var cmd = m.CreateCommand())
+        using (var cmd = connection.CreateCommand())
         {
             // One row per mode that has channels; for example, three channel rows with DmxModeId 5
             // give the entry 5 → 3.
@@ -278,7 +278,7 @@ public sealed class FixtureBrowserCache : IFixtureBrowserCache
                 channelCountByMode[reader.GetInt32(0)] = reader.GetInt32(1);
         }
 
-        using (var cmd = m.CreateCommand())
+        using (var cmd = connection.CreateCommand())
         {
             cmd.CommandText = "SELECT Id, Name, FixtureId FROM DmxModes";
             using var reader = cmd.ExecuteReader();
@@ -302,12 +302,12 @@ public sealed class FixtureBrowserCache : IFixtureBrowserCache
         // The fields are assigned only after every query has succeeded, so a failing load leaves
         // the previous empty dictionaries in place rather than a partial library.
         _manufacturers = manufacturersById.ToFrozenDictionary();
-        _fixturesByManufacturer = fixturesByMfByMf.ToFrozenDictionary(kvp => kvp.Key, kvp => (IReadOnlyList<BrowserFixture>)kvp.Value);
+        _fixturesByManufacturer = fixturesByManufacturer.ToFrozenDictionary(kvp => kvp.Key, kvp => (IReadOnlyList<BrowserFixture>)kvp.Value);
         _modesByFixture = modesByFixture.ToFrozenDictionary(kvp => kvp.Key, kvp => (IReadOnlyList<BrowserMode>)kvp.Value);
 
         sw.Stop();
         Log.Information("FixtureBrowserCache loaded {Manufacturers} manufacturers, {Fixtures} fixtures, {Modes} modes in {ElapsedMs}ms",
-            manufacturersById.Count, fixturesByMfByMf.Values.Sum(f => f.Count), modesByFixture.Values.Sum(f => f.Count), sw.ElapsedMilliseconds);
+            manufacturersById.Count, fixturesByManufacturer.Values.Sum(f => f.Count), modesByFixture.Values.Sum(f => f.Count), sw.ElapsedMilliseconds);
     }
 
     private SqliteConnection OpenConnection()

@@ -44,19 +44,19 @@ public sealed record RestorePalettes(
             .ToList();
         // Compared by reference so an undo that changes nothing keeps the same state instance
         // instead of allocating a new list.
-        var state2 = palettes.SequenceEqual(state.Palettes, ReferenceEqualityComparer.Instance)
+        var restored = palettes.SequenceEqual(state.Palettes, ReferenceEqualityComparer.Instance)
             ? state
             : state with { Palettes = new ImmutableListWithValueSemantics<PaletteState>(palettes) };
 
         // <b>After</b> the palettes are back, so a program referencing one that has just returned is reading a state
         // in which the reference is valid.
-        var state3 = LinkedPaletteIds.Count == 0
-            ? state2
-            : RestoreOwnships(state2, before, LinkedPaletteIds.ToHashSet(), PaletteLinks.Fold(Fixtures));
+        var relinked = LinkedPaletteIds.Count == 0
+            ? restored
+            : RestoreOwnships(restored, before, LinkedPaletteIds.ToHashSet(), PaletteLinks.Fold(Fixtures));
 
         // Given the palette list from before this edit, so settling can compare what was reachable
         // then against what is now.
-        return PaletteLinks.SettleUnreachable(state3, state.Palettes, Fixtures);
+        return PaletteLinks.SettleUnreachable(relinked, state.Palettes, Fixtures);
     }
 
     /// <summary>

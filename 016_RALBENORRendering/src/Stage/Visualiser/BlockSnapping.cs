@@ -130,16 +130,16 @@ public static class BlockSnapping
         // past either end.
         float basis = float.IsFinite(length) ? length : 0f;
         // Offsets round to 2.5 cm: 1.2374 becomes 1.225, 1.2375 becomes 1.25.
-        float offset2 = Math.Clamp(RoundStep(bestOffset), 0f, basis);
+        float snappedOffset = Math.Clamp(RoundStep(bestOffset), 0f, basis);
         float rotation = TrussClamp.Aligned(under.HeadingDegrees, rotationDegrees);
         // The hang offset turns with the aligned facing, so the block hangs the same way relative
         // to the bar on every heading.
         Vector3 hang = RotateAbout(trussHang, rotation);
 
-        Vector3 position = under.PointAt(offset2) + hang;
+        Vector3 position = under.PointAt(snappedOffset) + hang;
 
         return new SnapResult(
-            new BlockMount(BlockMountKind.Truss, best, offset2),
+            new BlockMount(BlockMountKind.Truss, best, snappedOffset),
             position,
             rotation);
     }

@@ -1028,8 +1028,8 @@ public sealed class MergeService : IMergeService, IDisposable
     }
 
 
-    private static int GetContributorSortKey(IContributor a)
-        => a.DefaultPriority;
+    private static int GetContributorSortKey(IContributor contributor)
+        => contributor.DefaultPriority;
 
     private IContributor[] GetSortedContributors()
     {

@@ -110,8 +110,8 @@ public static class WheelRotation
 	{
 		// With no rotation, the selector's own stops are searched for an indexing stop in Either
 		// mode.
-		if (rotation is null) return any(selector, RotationMode.Either);
-		if (selector.Count == 0) return any(rotation, RotationMode.Either);
+		if (rotation is null) return AnyByteIndexes(selector, RotationMode.Either);
+		if (selector.Count == 0) return AnyByteIndexes(rotation, RotationMode.Either);
 
 		// Each mode the selector's stops ask for is tried once.
 		Span<bool> seen = stackalloc bool[3];
@@ -123,14 +123,14 @@ public static class WheelRotation
 
 			// Reading the rotation once per distinct mode limits this to at most three scans of
 			// 256 bytes each.
-			if (any(rotation, mode)) return true;
+			if (AnyByteIndexes(rotation, mode)) return true;
 		}
 
 		return false;
 	}
 
 	/// <summary>Whether some byte, read in <paramref name="mode"/>, lands in an indexing stop, over all 256 bytes.</summary>
-	private static bool any<T>(IReadOnlyList<T> rotation, RotationMode mode) where T : IDmxRange
+	private static bool AnyByteIndexes<T>(IReadOnlyList<T> rotation, RotationMode mode) where T : IDmxRange
 	{
 		// The counter is an int, because a byte counter would wrap from 255 to 0 and the loop
 		// would never end.
