@@ -32,7 +32,7 @@ public class MacrosEngine
             var f = _faders.FirstOrDefault(x => x.DmxAddress == ch);
             if (f is not null)
             {
-                f.SetFaderValueByUserAction((double)val);
+                f.SetFaderValueByUserAction(val);
                 return true;
             }
             return false;
@@ -53,9 +53,9 @@ public class MacrosEngine
             _faders.ForEach((f) => f.IsSelected = false);
             // Matching ignores case, and every channel with the mapping name is set, not just the
             // first.
-            _faders.Where(x => x.MappingName.ToLower() == "red").ForEach((x) => { x.SetFaderValueByUserAction((double)r); x.IsSelected = true; });
-            _faders.Where(x => x.MappingName.ToLower() == "green").ForEach((x) => { x.SetFaderValueByUserAction((double)g); x.IsSelected = true; });
-            _faders.Where(x => x.MappingName.ToLower() == "blue").ForEach((x) => { x.SetFaderValueByUserAction((double)b); x.IsSelected = true; });
+            _faders.Where(x => x.MappingName.ToLower() == "red").ForEach((x) => { x.SetFaderValueByUserAction(r); x.IsSelected = true; });
+            _faders.Where(x => x.MappingName.ToLower() == "green").ForEach((x) => { x.SetFaderValueByUserAction(g); x.IsSelected = true; });
+            _faders.Where(x => x.MappingName.ToLower() == "blue").ForEach((x) => { x.SetFaderValueByUserAction(b); x.IsSelected = true; });
             return true;
         });
         _scope.GetChName = new Func<int, string>((ch) =>

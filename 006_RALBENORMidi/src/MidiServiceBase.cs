@@ -374,7 +374,7 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
             _programChanged.OnNext(new ProgramChange
             {
                 ProgramChangeType = ProgramChangeType.BankSelect,
-                Value = (short)midiEvent.Id
+                Value = midiEvent.Id
             });
         }
 
@@ -382,7 +382,7 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
             SelectedProgramChangeChannel == humanReadableIndex)
         {
             _programChanged.OnNext(new ProgramChange()
-                { ProgramChangeType = ProgramChangeType.ProgramChange, Value = (short)midiEvent.Id });
+                { ProgramChangeType = ProgramChangeType.ProgramChange, Value = midiEvent.Id });
         }
 
         //Program change
@@ -392,7 +392,7 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
             _programChanged.OnNext(new ProgramChange
             {
                 ProgramChangeType = ProgramChangeType.BankSelect,
-                Value = (short)midiEvent.Value
+                Value = midiEvent.Value
             });
             return;
         }
@@ -415,7 +415,7 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
             _programChanged.OnNext(new ProgramChange
             {
                 ProgramChangeType = ProgramChangeType.ProgramChange,
-                Value = (short)midiEvent.Value
+                Value = midiEvent.Value
             });
         }
     }

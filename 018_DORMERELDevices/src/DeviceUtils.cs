@@ -44,7 +44,7 @@ public static class DeviceUtils
         {
             // Each part must parse as uint; values above 255 are not rejected and spill into
             // neighbouring bytes.
-            value += (uint) (uint.Parse(ipParts[3 - i]) << (i * 8));
+            value += uint.Parse(ipParts[3 - i]) << (i * 8);
         }
 
         return value;

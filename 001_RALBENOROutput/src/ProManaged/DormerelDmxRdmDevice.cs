@@ -88,7 +88,7 @@ namespace RALBENOR.Output.ProManaged
                 source,
                 _transactionNumber++,
                 RdmConstants.RESPONSE_TYPE_ACK,
-                (byte)0x10,
+                0x10,
                 parameterId
             );
 
@@ -348,9 +348,9 @@ namespace RALBENOR.Output.ProManaged
             var serializer = OutputFabric.CreateRdmSerializer(
                 RdmConstants.BroadcastUid,
                 branchServer,
-                (byte)this._transactionNumber++,
+                this._transactionNumber++,
                 0x01,
-                (byte)0x10,
+                0x10,
                 0x0001,
                 frameData
             );
@@ -495,7 +495,7 @@ namespace RALBENOR.Output.ProManaged
                 sourceDevice,
                 _transactionNumber++,
                 RdmConstants.RESPONSE_TYPE_ACK,
-                (byte)0x20,
+                0x20,
                 parameterId
             );
 

@@ -23,7 +23,7 @@ public sealed class DormerelStandaloneShowDevice : IStandaloneShowDevice {
         this.readWriteDelay = AppConstraints.UsbDeviceReadWriteTimeout;
         requestPort = 1;
         this.packetLength = 256;
-        this.maxPacketLength = (ushort)1024;
+        this.maxPacketLength = 1024;
         // Leaves room for the show CRC inside one 256-byte unit: 256 - 2 = 254.
         showHeaderSize = System.Convert.ToByte(256 - ShowCrcSize);
     }
@@ -208,7 +208,7 @@ public sealed class DormerelStandaloneShowDevice : IStandaloneShowDevice {
                     // When the header parses, the read is capped at (record length + CRC size) *
                     // frame count. This avoids fetching unused memory past the show. A failure
                     // here keeps the memory-size limit.
-                    var recordLength = EshowSerializer.GetFrameRecordLength(parameters.DmxChannelsCount, (byte)4, 4);
+                    var recordLength = EshowSerializer.GetFrameRecordLength(parameters.DmxChannelsCount, 4, 4);
                     var expectedFileLength = (uint)(recordLength + ShowCrcSize) * parameters.FramesCount;
                     remainingLength = (int)System.Math.Min(remainingLength, expectedFileLength);
                 }

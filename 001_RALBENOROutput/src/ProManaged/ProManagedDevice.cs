@@ -214,7 +214,7 @@ namespace RALBENOR.Output.ProManaged
             SerilogLogger.Instance.LogInfo("[ProManagedDevice] Sending ERFUSB_REQ_ENTER_FLASHER_MODE");
             // Label 1 is the enter-flasher-mode request. It goes through a dedicated serializer
             // with a filter that accepts any message, so any reply counts as the answer.
-            var serializer = OutputFabric.CreateDormerelDmxDeviceSerializer((byte)1);
+            var serializer = OutputFabric.CreateDormerelDmxDeviceSerializer(1);
             var messageFilter = new ReturnAllMessageFilter();
             var messageHandler = new DeviceMessageTypeHandler<byte[]>(messageFilter, answer => answer);
             // The loop has no early exit, so the request is always sent twice, even when the first

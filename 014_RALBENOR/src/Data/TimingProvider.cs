@@ -323,7 +323,7 @@ public class TimingProvider : ITimingProvider
 
                 // Midnight UTC on the encoded day; an invalid month or day throws and is logged
                 // below.
-                releaseDate = new DateTimeOffset(year, (int)version.Month, (int)version.Day, 0, 0, 0, TimeSpan.Zero);
+                releaseDate = new DateTimeOffset(year, version.Month, version.Day, 0, 0, 0, TimeSpan.Zero);
             }
         }
         catch (Exception exception)

@@ -78,7 +78,7 @@ public sealed class NoiseLavaRhiScene : IRhiScene, IDisposable
             Speed            = Speed,
             Complexity       = Complexity,
             Force            = Force,
-            Color            = new Vector3((float)Red, (float)Green, (float)Blue),
+            Color            = new Vector3(Red, Green, Blue),
             Zoom             = Zoom,
             TargetSize       = new Vector2(w, h),
             _pad0            = 0,

@@ -64,7 +64,7 @@ public sealed class EspDeviceDetector : IEspDeviceDetector {
 	/// </summary>
 	public void SendEspPoll() {
 		// For each ESP poll value in the Enum
-		for (byte i = 0; i < (byte)EspConstants.MaxPollReplyTypes; i = (byte)(i + 1)) {
+		for (byte i = 0; i < EspConstants.MaxPollReplyTypes; i = (byte)(i + 1)) {
 			EspConstants.EspPollType espPollData = _espFabric1.GetEspPoll(i);
 			byte[] data = _dataSerializer1.ToBytes(espPollData);
 			_udpHub1.Send(NetworkConstants.BroadcastAddress, NetworkConstants.ESP_POLL_REQUEST_PART1, data);
@@ -97,7 +97,7 @@ public sealed class EspDeviceDetector : IEspDeviceDetector {
 		List<ISourceMessageHandler> listeners = new List<ISourceMessageHandler>();
 		Exception exception = null!;
 		// Create and assign ESP config messages handlers
-		for (byte i = 0; i < (byte)EspConstants.MaxPollReplyTypes; i = (byte)(i + 1)) {
+		for (byte i = 0; i < EspConstants.MaxPollReplyTypes; i = (byte)(i + 1)) {
 			// The creator is created inside the loop, so each lambda captures its own instance
 			// rather than a shared loop variable.
 			IEspConfigCreator configCreator = _espFabric1.GetEspConfigCreator(i);

@@ -68,9 +68,9 @@ public sealed class DmxUsbProMk2FrameSerializer(ICrcCalculator? crcCalculator = 
 		Array.Copy(BitConverter.GetBytes((uint)frameTime.TotalMilliseconds), result, FrameHeaderSize);
 		// The universe must hold at least DmxChannelsCount values or Array.Copy throws; extra
 		// values are dropped.
-		Array.Copy(frame.Universes.First().ToArray(), 0, result, (int)FrameHeaderSize, parameters.DmxChannelsCount);
+		Array.Copy(frame.Universes.First().ToArray(), 0, result, FrameHeaderSize, parameters.DmxChannelsCount);
 		// The checksum covers every byte of the record except its own slot.
-		Array.Copy(CrcCalculator.Calculate(result[..^FrameCrcSize]), 0, result, FrameHeaderSize + (int)parameters.DmxChannelsCount, (int)FrameCrcSize);
+		Array.Copy(CrcCalculator.Calculate(result[..^FrameCrcSize]), 0, result, FrameHeaderSize + parameters.DmxChannelsCount, FrameCrcSize);
 		return result;
 	}
 

@@ -79,7 +79,7 @@ public sealed class EshowSerializer : IEshowSerializer
 	{
 		IEshowParameters header = HeaderSerializer.Deserialize(data);
 		// Frames start right after the header and its checksum: 254 + 2 = 256 bytes in.
-		byte[] frames = data[(int)HeaderSerializer.HeaderFullSize..];
+		byte[] frames = data[HeaderSerializer.HeaderFullSize..];
 		// The header checksum is not checked, and the size arguments of this overload are not
 		// used.
 		IEnumerable<StandaloneShowFrame> framesDeserialized = FrameSerializer.Deserialize(frames, header.DmxChannelsCount, header.FramesCount);
@@ -91,7 +91,7 @@ public sealed class EshowSerializer : IEshowSerializer
 	public IEshow Deserialize(byte[] data)
 	{
 		IEshowParameters header = HeaderSerializer.Deserialize(data);
-		byte[] frames = data[(int)HeaderSerializer.HeaderFullSize..];
+		byte[] frames = data[HeaderSerializer.HeaderFullSize..];
 		IEnumerable<StandaloneShowFrame> framesDeserialized = FrameSerializer.Deserialize(frames, header.DmxChannelsCount, header.FramesCount);
 
 		return new Eshow(header, framesDeserialized);

@@ -42,7 +42,7 @@ public sealed class HeaderSerializer : IHeaderSerializer
 		_headerControlByteSerializer = headerControlByteSerializer ?? new DmxUsbProMk2HeaderControlByteSerializer();
 
 		// Header is 254 bytes of fields and padding plus a 2-byte checksum: 256 bytes.
-		_headerFullSize = (ushort)EshowSerializer.CrcInHeaderOffset + sizeof(ushort);
+		_headerFullSize = EshowSerializer.CrcInHeaderOffset + sizeof(ushort);
 	}
 
 	private IHeaderControlByteSerializer HeaderControlByteSerializer => _headerControlByteSerializer;
@@ -107,7 +107,7 @@ public sealed class HeaderSerializer : IHeaderSerializer
 		byte delayBeforeLooping = header[offset];
 		offset = nextOffset;
 		nextOffset = offset + 2;
-		var loopCount = (ushort)DmxUsbDevice.ConvertBytesToUInt16(header[offset..nextOffset]);
+		var loopCount = DmxUsbDevice.ConvertBytesToUInt16(header[offset..nextOffset]);
 
 		IEshowParameters parameters = new EshowParameters
 		{
@@ -130,7 +130,7 @@ public sealed class HeaderSerializer : IHeaderSerializer
 	public StandaloneShowHeaderReadResult TryDeserialize(byte[] header)
 	{
 		// Only the 254 bytes before the checksum are required; the checksum itself is not checked.
-		var fullHeaderSize = (int)HeaderFullSize - 2;
+		var fullHeaderSize = HeaderFullSize - 2;
 		if (header is null || header.Length < fullHeaderSize)
 		{
 			return StandaloneShowHeaderReadResult.Malformed($"Invalid header buffer length: got {header?.Length ?? 0} bytes, expected at least {fullHeaderSize}");
@@ -154,7 +154,7 @@ public sealed class HeaderSerializer : IHeaderSerializer
 		// instead of an exception.
 		try
 		{
-			var parameters = DeserializeValidatedHeader(header, Convert.ToByte(fullHeaderSize), (byte)2, out _);
+			var parameters = DeserializeValidatedHeader(header, Convert.ToByte(fullHeaderSize), 2, out _);
 			return StandaloneShowHeaderReadResult.Valid(parameters);
 		}
 		catch (Exception ex)

@@ -169,7 +169,7 @@ public sealed class PixieDriverFrameSerializer(ICrcCalculator? crcCalculator = n
         const uint frameTimeBitMask = 0b00000000000000001111111111111111; //frame time up to 65535 ms
 
         // The top two bits are masked off, so at most 14 bits of count are read.
-        var universesCount = (uint)(value & universesCountBitMask);
+        var universesCount = value & universesCountBitMask;
 
         const byte shiftSizeInBits = 2 * sizeof(byte) * 8;
 
@@ -178,7 +178,7 @@ public sealed class PixieDriverFrameSerializer(ICrcCalculator? crcCalculator = n
         // Adds back the one removed on write, so a stored 0 means one universe.
         universesCount = universesCount + 1;
 
-        var milliseconds = (uint)(value & frameTimeBitMask);
+        var milliseconds = value & frameTimeBitMask;
 
         return (TimeSpan.FromMilliseconds(milliseconds), universesCount);
     }

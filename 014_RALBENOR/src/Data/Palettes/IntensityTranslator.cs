@@ -26,7 +26,7 @@ public sealed class IntensityTranslator : IPaletteFamilyTranslator
         }
         // The fader level is scaled by the colour factor, so a fader at 255 with a factor of 0.5
         // stores 0.5.
-        double dimmerLevel = (double)(int)dmxOf(Models.State.VirtualDimmer.FaderId(fixture.Id)) / 255.0 * ColourTranslator.WheelLevel(fixture, dmxOf);
+        double dimmerLevel = dmxOf(Models.State.VirtualDimmer.FaderId(fixture.Id)) / 255.0 * ColourTranslator.WheelLevel(fixture, dmxOf);
         return new Models.State.Palettes.PaletteValue
         {
             Channels = (levels?.Channels ?? ImmutableDictionary<Models.State.Palettes.PaletteChannel, double>.Empty).SetItem(VirtualDimmerTag, dimmerLevel)

@@ -59,7 +59,7 @@ internal static class LevelChannels
         Fixtures.ChannelRecord? fine = channel.Fine;
         if (fine == null)
         {
-            return (double)(int)dmxOf(channel.Coarse.Id) / 255.0;
+            return dmxOf(channel.Coarse.Id) / 255.0;
         }
         // A 16-bit pair spans 0 to 65535, so a coarse byte of 128 with fine 0 gives 32768 / 65535,
         // about 0.5.

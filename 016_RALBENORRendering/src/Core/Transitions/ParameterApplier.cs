@@ -69,7 +69,7 @@ public static class ParameterApplier
     {
         // Worked example: b = 128, Min = 0, Max = 10 gives c ≈ 0.502 and scaled ≈ 5.02. b = 0
         // always yields Min and b = 255 yields Max, even when Max is below Min.
-        var c = (double)b / 255.0;
+        var c = b / 255.0;
         var scaled = knob.Min + (c * (knob.Max - knob.Min));
         var t = knob.PropertyType;
         if (t == typeof(float))

@@ -121,7 +121,7 @@ public static class StripArrangement
             for (var index = 0; index < points.Length; index++) points[index] = new Vector2((layout[index].X - mid.X) / basePitch, (mid.Y - layout[index].Y) / basePitch);
 
             // A single point has no direction, so it gets an anchor but no shape.
-            placed[set] = new Placed(anchor, layout.Count >= 2 ? StripShape.Of((IReadOnlyList<Vector2>)points) : null, 0f);
+            placed[set] = new Placed(anchor, layout.Count >= 2 ? StripShape.Of(points) : null, 0f);
         }
 
         if (clearance > 0f) Space(placed, layouts, clearance);

@@ -60,7 +60,7 @@ public class DiscoveryUniqueBranchResponseHandler : MessageDeviceHandler<UniqueB
 public sealed class DmxUsbProDiscoveryUniqueBranchEmptyResponseHandler : MessageDeviceHandler<UniqueBranchDescription>
 {
     /// <inheritdoc />
-    public DmxUsbProDiscoveryUniqueBranchEmptyResponseHandler(IDeviceFabric deviceFabric) : base(deviceFabric.CreateDmxUsbProLabelFilter((byte)DmxUsbProConstants.UniqueBranch))
+    public DmxUsbProDiscoveryUniqueBranchEmptyResponseHandler(IDeviceFabric deviceFabric) : base(deviceFabric.CreateDmxUsbProLabelFilter(DmxUsbProConstants.UniqueBranch))
     {
     }
 
@@ -94,7 +94,7 @@ public sealed class DmxUsbProDiscoveryUniqueBranchResponseHandler : MessageDevic
     private readonly DiscoveryUniqueBranchResponseHandler delegateHandler;
 
     /// <inheritdoc />
-    public DmxUsbProDiscoveryUniqueBranchResponseHandler(IDeviceFabric deviceFabric) : base(deviceFabric.CreateDmxUsbProLabelFilter((byte)DmxUsbProConstants.UniqueBranch))
+    public DmxUsbProDiscoveryUniqueBranchResponseHandler(IDeviceFabric deviceFabric) : base(deviceFabric.CreateDmxUsbProLabelFilter(DmxUsbProConstants.UniqueBranch))
     {
         this.emptyHandler = new DmxUsbProDiscoveryUniqueBranchEmptyResponseHandler(deviceFabric);
         this.delegateHandler = new DiscoveryUniqueBranchResponseHandler();

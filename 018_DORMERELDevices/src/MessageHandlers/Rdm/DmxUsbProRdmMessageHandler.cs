@@ -21,7 +21,7 @@ public sealed class DmxUsbProRdmMessageHandler<T> : MessageDeviceHandler<T>
     {
         // This extractor is keyed on the RDM packet label, and it only pulls the data portion out
         // of a packet.
-        this.rdmFilter = deviceFabric.GetDmxUsbProRdmPayloadExtractor((ushort)DmxUsbProConstants.RdmPacket);
+        this.rdmFilter = deviceFabric.GetDmxUsbProRdmPayloadExtractor(DmxUsbProConstants.RdmPacket);
         this.rdmHandler = payloadHandler;
     }
 

@@ -188,7 +188,7 @@ public sealed class RalbenorArtNetDeviceDescription : IEquatable<RalbenorArtNetD
         }
         
         
-        writer.Write((byte[])buffer);
+        writer.Write(buffer);
 
         // The stream has to be flushed before ToArray, so the writer is closed first.
         writer.Close();

@@ -136,8 +136,8 @@ public sealed record ChannelPresetState
     public static ChannelPresetState FromDmxChannelPreset(DmxChannelPreset preset) => new()
     {
         Name = preset.Name,
-        MinValue = (byte)preset.MinValue,
-        MaxValue = (byte)preset.MaxValue,
+        MinValue = preset.MinValue,
+        MaxValue = preset.MaxValue,
         AttribId = preset.AttribId > 0 ? preset.AttribId : null,
         Category = preset.Category,
         ColorHex = preset.ColorHex,
