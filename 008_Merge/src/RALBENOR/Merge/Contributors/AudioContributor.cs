@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using RALBENOR.Merge;
+using RALBENOR.Merge.Service;
 
 /// <summary>
 /// Merge contributor for <see cref="SourceType.Audio"/> (priority 91).
@@ -122,8 +123,8 @@ public sealed class AudioContributor : IContributor
             // DmxAddress is universe × 512 + channel, so 1030 splits into universe 2, channel 6. A
             // negative address gives a negative universe and channel, because C# division
             // truncates toward zero.
-            int universe = fader.DmxAddress / 512;
-            int channel = fader.DmxAddress % 512;
+            int universe = fader.DmxAddress / ProgramFadeChannelPlan.ChannelsPerUniverse;
+            int channel = fader.DmxAddress % ProgramFadeChannelPlan.ChannelsPerUniverse;
 
             // Growth happens before the write, so count never indexes past the end of the array.
             EnsureCapacity(count + 1);

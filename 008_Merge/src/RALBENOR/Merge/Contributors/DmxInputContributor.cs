@@ -3,6 +3,7 @@ namespace RALBENOR.Merge.Contributors;
 using System;
 using System.Runtime.CompilerServices;
 using RALBENOR.Merge;
+using RALBENOR.Merge.Service;
 
 /// <summary>
 /// Merge contributor for <see cref="SourceType.Dmx"/> (priority 95).
@@ -77,8 +78,8 @@ public sealed class DmxInputContributor : IContributor
 
             // The same universe × 512 + channel split is used, so address 513 maps to universe 1,
             // channel 1.
-            int universe = fader.DmxAddress / 512;
-            int channel = fader.DmxAddress % 512;
+            int universe = fader.DmxAddress / ProgramFadeChannelPlan.ChannelsPerUniverse;
+            int channel = fader.DmxAddress % ProgramFadeChannelPlan.ChannelsPerUniverse;
 
             // Growing inline before the write keeps the index within bounds. The array at least
             // doubles, so steady-state frames do not allocate.

@@ -3,6 +3,7 @@ namespace RALBENOR.Merge.Contributors;
 using System;
 using System.Runtime.CompilerServices;
 using RALBENOR.Merge;
+using RALBENOR.Merge.Service;
 
 /// <summary>
 /// Merge contributor for <see cref="SourceType.FaderBase"/>.
@@ -76,7 +77,7 @@ public sealed partial class FaderBaseContributor : AlwaysReadyContributorBase
             var fader = faders[i];
             if (fader.DmxAddress < 0) continue;
             _buffer[count++] = new Contribution(
-                fader.DmxAddress / 512, fader.DmxAddress % 512, fader.Value, EffectivePriority, EffectiveBlendMode, timestamp, SourceType.FaderBase, _instanceId);
+                fader.DmxAddress / ProgramFadeChannelPlan.ChannelsPerUniverse, fader.DmxAddress % ProgramFadeChannelPlan.ChannelsPerUniverse, fader.Value, EffectivePriority, EffectiveBlendMode, timestamp, SourceType.FaderBase, _instanceId);
         }
 
         if (count > 0)

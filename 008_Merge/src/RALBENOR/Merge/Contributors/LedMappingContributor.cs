@@ -1,6 +1,7 @@
 using System;
 
 using RALBENOR.Merge.Security;
+using RALBENOR.Merge.Service;
 
 namespace RALBENOR.Merge.Contributors;
 
@@ -80,8 +81,8 @@ public sealed class LedMappingContributor : ContributorBase
         // A negative address means the channel is unmapped; the index is not advanced.
         if (dmxAddress < 0) return;
         // Example: address 1030 gives universe 2, channel 6.
-        int universe = dmxAddress / 512;
-        int channel = dmxAddress % 512;
+        int universe = dmxAddress / ProgramFadeChannelPlan.ChannelsPerUniverse;
+        int channel = dmxAddress % ProgramFadeChannelPlan.ChannelsPerUniverse;
         // The caller must call EnsureBuffer first, since the index is post-incremented without a
         // bounds check.
         contributionBuffer[index++] = new Contribution(

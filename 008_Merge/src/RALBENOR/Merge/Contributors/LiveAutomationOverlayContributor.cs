@@ -2,6 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 
 using RALBENOR.Merge.Security;
+using RALBENOR.Merge.Service;
 
 namespace RALBENOR.Merge.Contributors;
 
@@ -45,9 +46,9 @@ public sealed class LiveAutomationOverlayContributor : AlwaysReadyContributorBas
         foreach (var c in _dataSource.GetContributions(timestamp))
         {
             // DmxAddress is pre-calculated as (universe * 512) + channel
-            int universe = c.DmxAddress / 512;
+            int universe = c.DmxAddress / ProgramFadeChannelPlan.ChannelsPerUniverse;
             // Example: address 600 gives universe 1, channel 88.
-            int channel = c.DmxAddress % 512;
+            int channel = c.DmxAddress % ProgramFadeChannelPlan.ChannelsPerUniverse;
             // The buffer is reused across ticks, so entries past 'written' are stale and never
             // sent.
             EnsureBuffer(written + 1);

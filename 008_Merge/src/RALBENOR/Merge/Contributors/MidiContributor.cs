@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 
 using RALBENOR.Merge.Security;
+using RALBENOR.Merge.Service;
 
 namespace RALBENOR.Merge.Contributors;
 
@@ -64,9 +65,9 @@ public sealed class MidiContributor : IContributor
             byte dmxValue = CalculateOutputValue(fader);
 
             // DmxAddress is pre-calculated as (universe * 512) + channel
-            int universe = fader.DmxAddress / 512;
+            int universe = fader.DmxAddress / ProgramFadeChannelPlan.ChannelsPerUniverse;
             // Example: address 513 gives universe 1, channel 1.
-            int channel = fader.DmxAddress % 512;
+            int channel = fader.DmxAddress % ProgramFadeChannelPlan.ChannelsPerUniverse;
 
             EnsureBuffer(written + 1);
 

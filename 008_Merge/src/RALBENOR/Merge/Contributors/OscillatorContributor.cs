@@ -2,6 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 
 using RALBENOR.Merge.Security;
+using RALBENOR.Merge.Service;
 
 namespace RALBENOR.Merge.Contributors;
 
@@ -84,9 +85,9 @@ public sealed class OscillatorContributor : AlwaysReadyContributorBase
                 if (outputOpt is byte outputValue)
                 {
                     // DmxAddress is pre-calculated as (universe * 512) + channel
-                    int universe = fader.DmxAddress / 512;
+                    int universe = fader.DmxAddress / ProgramFadeChannelPlan.ChannelsPerUniverse;
                     // Example: address 1024 gives universe 2, channel 0.
-                    int channel = fader.DmxAddress % 512;
+                    int channel = fader.DmxAddress % ProgramFadeChannelPlan.ChannelsPerUniverse;
 
                     EnsureBuffer(written + 1);
                     contributionBuffer[written++] = new Contribution(

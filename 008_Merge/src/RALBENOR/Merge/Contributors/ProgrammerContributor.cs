@@ -1,5 +1,6 @@
 using System;
 using RALBENOR.Merge.Analytics;
+using RALBENOR.Merge.Service;
 
 namespace RALBENOR.Merge.Contributors;
 
@@ -82,7 +83,7 @@ public sealed class ProgrammerContributor : AlwaysReadyContributorBase
         {
             if (fader.DmxAddress < 0) continue;
             _contributionBuffer[written++] = new Contribution(
-                fader.DmxAddress / 512, fader.DmxAddress % 512, fader.Value, EffectivePriority, EffectiveBlendMode, timestamp, SourceType.Programmer, _instanceId);
+                fader.DmxAddress / ProgramFadeChannelPlan.ChannelsPerUniverse, fader.DmxAddress % ProgramFadeChannelPlan.ChannelsPerUniverse, fader.Value, EffectivePriority, EffectiveBlendMode, timestamp, SourceType.Programmer, _instanceId);
         }
 
         if (written > 0)

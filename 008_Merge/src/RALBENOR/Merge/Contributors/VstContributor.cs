@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Runtime.CompilerServices;
 using RALBENOR.Merge.Security;
+using RALBENOR.Merge.Service;
 
 namespace RALBENOR.Merge.Contributors;
 
@@ -105,8 +106,8 @@ public sealed class VstContributor : IContributor
             var dmxValue = MapToDmx(f);
 
             //   universe = address / width,  channel = address % width
-            int universe = f.DmxAddress / 512;
-            int channel  = f.DmxAddress % 512;
+            int universe = f.DmxAddress / ProgramFadeChannelPlan.ChannelsPerUniverse;
+            int channel  = f.DmxAddress % ProgramFadeChannelPlan.ChannelsPerUniverse;
 
             EnsureBufferCapacity(count + 1);
             // Every contribution gets the same priority and blend mode. Both are read again for

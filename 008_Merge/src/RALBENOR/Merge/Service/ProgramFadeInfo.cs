@@ -73,7 +73,7 @@ public sealed record class ProgramFadeInfo
     {
         // No range check is made, so an out-of-range channel aliases a slot of a neighbouring
         // universe; universe 1, channel 520 gives 1032, the same as universe 2, channel 8.
-        int salted = universeId * 512 + channelId;
+        int salted = universeId * ProgramFadeChannelPlan.ChannelsPerUniverse + channelId;
         return DeltaChannels.Contains(salted);
     }
 
@@ -86,7 +86,7 @@ public sealed record class ProgramFadeInfo
     {
         // Same salting as the plan, so results agree with the plan's canvas flag for in-range
         // channels.
-        int salted = universeId * 512 + channelId;
+        int salted = universeId * ProgramFadeChannelPlan.ChannelsPerUniverse + channelId;
         return CanvasDrivenChannels.Contains(salted);
     }
 
@@ -99,7 +99,7 @@ public sealed record class ProgramFadeInfo
     {
         // Same salting as the plan; the set is taken as given and may be stale relative to the
         // current source snapshot.
-        int salted = universeId * 512 + channelId;
+        int salted = universeId * ProgramFadeChannelPlan.ChannelsPerUniverse + channelId;
         return OscillatorDrivenChannels.Contains(salted);
     }
 
@@ -141,7 +141,7 @@ public sealed record class ProgramFadeInfo
          out SixteenBitPairInfo pair)
     {
         // On a miss, pair is the default value, with every field zero.
-        int salted = universeId * 512 + channelId;
+        int salted = universeId * ProgramFadeChannelPlan.ChannelsPerUniverse + channelId;
         return SixteenBitPairsByCoarse.TryGetValue(salted, out pair);
     }
 
@@ -155,7 +155,7 @@ public sealed record class ProgramFadeInfo
     {
         // Membership alone is tested; the set is not checked against the fine channels recorded in
         // the pairs.
-        int salted = universeId * 512 + channelId;
+        int salted = universeId * ProgramFadeChannelPlan.ChannelsPerUniverse + channelId;
         return SixteenBitFineChannels.Contains(salted);
     }
 }
