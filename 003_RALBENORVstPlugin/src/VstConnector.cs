@@ -603,8 +603,8 @@ public sealed class VstConnector : IVstConnector, IDisposable, IVstMessageSource
             // the stored value is shown.
             Int32 address = fader.DmxAddress - 1;
             faders[i] = new ShownInput(
-                Universe: address >= 0 ? address / 512 : -1,
-                Channel: address >= 0 ? address % 512 : -1,
+                Universe: address >= 0 ? address / AppConstraints.UniverseSize : -1,
+                Channel: address >= 0 ? address % AppConstraints.UniverseSize : -1,
                 StoredValue: (Byte)Math.Clamp(fader.Value, 0d, 255d),
                 IsLocked: fader.IsLocked,
                 IsLiveOverride: LiveOverride.IsFaderSwitch(mode, currentFader, FaderIndex.Find(committedStates, fader.Id)),

@@ -138,7 +138,7 @@ public sealed record FixtureRecord
     /// Absolute DMX/dense-array address where this fixture begins.
     /// Computed as: (universe - 1) * 512 + startChannel.
     /// </summary>
-    public int AbsoluteStartAddress => ((Universe - 1) * 512) + StartChannel;
+    public int AbsoluteStartAddress => ((Universe - 1) * AppConstraints.UniverseSize) + StartChannel;
 
     /// <summary>
     /// Absolute DMX/dense-array address where this fixture ends (inclusive).

@@ -90,10 +90,10 @@ public static class SixteenBitPairDiscovery
          var fine = bestFine.Value;
 
          // Convert 1-based DMX addresses to 0-based buffer indices.
-         int coarseBufferIdx = (fader.DmxAddress - 1) % 512;
+         int coarseBufferIdx = (fader.DmxAddress - 1) % AppConstraints.UniverseSize;
          // Addresses wrap per 512-slot universe: address 1 maps to index 0 and address 513 maps to
          // index 0 as well.
-         int fineBufferIdx = (fine.DmxAddress - 1) % 512;
+         int fineBufferIdx = (fine.DmxAddress - 1) % AppConstraints.UniverseSize;
 
          // Read values from the captured snapshot.
          byte coarseValue = capturedSnapshot.GetValue(fader.Universe, coarseBufferIdx);

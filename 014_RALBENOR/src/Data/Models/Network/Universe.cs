@@ -11,7 +11,7 @@ public sealed class Universe : IUniverse
 
     public Universe()
     {
-        _value = new byte[512];
+        _value = new byte[AppConstraints.UniverseSize];
     }
 
     public Universe(byte[] channels)

@@ -34,7 +34,7 @@ public static class OscillatorNaming
         {
             // Universes are 1-based with 512 channels each, so universe 2 start channel 10 gives
             // 522.
-            var baseAddr = (f.Universe - 1) * 512 + f.StartChannel;
+            var baseAddr = (f.Universe - 1) * AppConstraints.UniverseSize + f.StartChannel;
             foreach (var ch in f.Channels)
             {
                 var abs = baseAddr + ch.Offset;

@@ -133,7 +133,7 @@ public sealed record ProgramFadeState : IProgramFadeData
     {
         // This must match EncodeDeltaKey, or delta lookups will miss the keys stored in
         // DeltaChannels.
-        var key = (universeId * 512) + channelId;
+        var key = (universeId * AppConstraints.UniverseSize) + channelId;
         return DeltaChannels.Contains(key);
     }
 
@@ -163,7 +163,7 @@ public sealed record ProgramFadeState : IProgramFadeData
     /// </summary>
     public static int EncodeDeltaKey(int universeId, int channelId)
     {
-        return (universeId * 512) + channelId;
+        return (universeId * AppConstraints.UniverseSize) + channelId;
     }
 
     /// <summary>
@@ -175,8 +175,8 @@ public sealed record ProgramFadeState : IProgramFadeData
     {
         // This inverts EncodeDeltaKey only for a non-negative universe and a channel in 0..511.
         // For example, key 1029 decodes to universe 2, channel 5.
-        var universeId = key / 512;
-        var channelId = key % 512;
+        var universeId = key / AppConstraints.UniverseSize;
+        var channelId = key % AppConstraints.UniverseSize;
         return (universeId, channelId);
     }
 
@@ -186,7 +186,7 @@ public sealed record ProgramFadeState : IProgramFadeData
     /// </summary>
     public bool IsSixteenBitFineChannel(int universeId, int channelId)
     {
-        var key = (universeId * 512) + channelId;
+        var key = (universeId * AppConstraints.UniverseSize) + channelId;
         return SixteenBitFineChannels.Contains(key);
     }
 
@@ -198,7 +198,7 @@ public sealed record ProgramFadeState : IProgramFadeData
     /// </summary>
     public bool TryGetSixteenBitPair(int universeId, int channelId, out SixteenBitPair pair)
     {
-        var key = (universeId * 512) + channelId;
+        var key = (universeId * AppConstraints.UniverseSize) + channelId;
         return SixteenBitPairsByCoarse.TryGetValue(key, out pair);
     }
 
@@ -224,8 +224,8 @@ public sealed record ProgramFadeState : IProgramFadeData
         {
             // This uses the same (universe * 512) + channel formula as the lookup methods, so the
             // keys match what TryGetSixteenBitPair and IsSixteenBitFineChannel query.
-            var coarseKey = (pair.Universe * 512) + pair.CoarseChannel;
-            var fineKey = (pair.Universe * 512) + pair.FineChannel;
+            var coarseKey = (pair.Universe * AppConstraints.UniverseSize) + pair.CoarseChannel;
+            var fineKey = (pair.Universe * AppConstraints.UniverseSize) + pair.FineChannel;
             // The indexer overwrites, so when two pairs share a coarse key the last one wins. The
             // fine set ignores duplicate adds.
             coarseBuilder[coarseKey] = pair;
