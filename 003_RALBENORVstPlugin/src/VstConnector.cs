@@ -33,7 +33,7 @@ public sealed class VstConnector : IVstConnector, IDisposable, IVstMessageSource
     private IDisposable? _configSub;
     private IDisposable? _selectionSub;
     private IDisposable? _modeSub;
-    private readonly IScheduler _ui;
+    private readonly IScheduler _uiScheduler;
     private Int32 _rebuildQueued;
     private Boolean _disposed;
 
@@ -127,7 +127,7 @@ public sealed class VstConnector : IVstConnector, IDisposable, IVstMessageSource
         _programmer = programmerState;
         ArgumentNullException.ThrowIfNull(uiScheduler);
         ArgumentNullException.ThrowIfNull(backgroundWork);
-        _ui = uiScheduler;
+        _uiScheduler = uiScheduler;
         _merge = mergeService ?? throw new ArgumentNullException(nameof(mergeService));
         _mode = modeService ?? throw new ArgumentNullException(nameof(modeService));
         _configStore = configStore ?? throw new ArgumentNullException(nameof(configStore));
@@ -347,7 +347,7 @@ public sealed class VstConnector : IVstConnector, IDisposable, IVstMessageSource
         {
             return;
         }
-        _ = _ui.Schedule(() =>
+        _ = _uiScheduler.Schedule(() =>
         {
             // The flag is cleared before the rebuild reads state, so a change that lands during
             // the rebuild queues another one instead of being lost.

@@ -135,7 +135,7 @@ namespace RALBENOR.Output.Network
                 }
             }
 
-            var res = new OutputConfig
+            var merged = new OutputConfig
             {
                 Address = config0.Address,
                 AddressForOutput = addressForOutput,
@@ -155,9 +155,9 @@ namespace RALBENOR.Output.Network
                 UniverseCount = (ushort)outputUniverses.Count
             };
 
-            _logger.LogDebug($"Merged outputConfigs. Result: {res}");
+            _logger.LogDebug($"Merged outputConfigs. Result: {merged}");
 
-            return res;
+            return merged;
         }
     }
 }

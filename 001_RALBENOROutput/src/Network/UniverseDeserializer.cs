@@ -26,31 +26,31 @@ public class UniverseDeserializer : IUniverseDeserializer
             throw new ArgumentOutOfRangeException(nameof(data));
         }
 
-        Dictionary<ushort, byte> collection = new Dictionary<ushort, byte>();
+        Dictionary<ushort, byte> channels = new Dictionary<ushort, byte>();
         // The key is the zero-based channel index. For example, data [10, 20] gives {0:10, 1:20}.
-        for (ushort ches = 0; ches < length; ++ches)
+        for (ushort channel = 0; channel < length; ++channel)
         {
-            byte num = data[ches];
-            collection.Add(ches, num);
+            byte num = data[channel];
+            channels.Add(channel, num);
         }
 
-        return collection;
+        return channels;
     }
 
     /// <inheritdoc />
     public virtual IUniverse Deserialize(ushort universeId, byte[] data)
     {
-        IReadOnlyDictionary<ushort, byte> ushorts = Deserialize(data);
+        IReadOnlyDictionary<ushort, byte> channels = Deserialize(data);
 
         Universe universe = new Universe()
         {
             Id = universeId
         };
 
-        foreach (KeyValuePair<ushort, byte> keyValuePair in ushorts)
+        foreach (KeyValuePair<ushort, byte> channel in channels)
         {
             // Channels missing from the data keep the Universe's default value.
-            universe.Channels[keyValuePair.Key] = keyValuePair.Value;
+            universe.Channels[channel.Key] = channel.Value;
         }
 
         return universe;

@@ -517,12 +517,12 @@ public static class GdtfToRalbenorConverter
         if (channelType == ChannelType.Blade
             && gdtfAttribute != null && instanceNumber.HasValue)
         {
-            var num = instanceNumber.Value;
+            var instance = instanceNumber.Value;
             // The letters after the digits are kept: "Blade1B" becomes "Blade 1B". A suffix longer
             // than three characters is dropped, giving "Blade 1".
             var suffix = (gdtfAttribute.StartsWith("Blade", StringComparison.Ordinal) ? gdtfAttribute["Blade".Length..] : "")
                 .TrimStart('0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
-            return suffix.Length > 0 && suffix.Length <= 3 ? $"Blade {num}{suffix}" : $"Blade {num}";
+            return suffix.Length > 0 && suffix.Length <= 3 ? $"Blade {instance}{suffix}" : $"Blade {instance}";
         }
 
         var baseName = channelType switch

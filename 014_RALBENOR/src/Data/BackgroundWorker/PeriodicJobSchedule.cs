@@ -53,40 +53,40 @@ public sealed class PeriodicJobSchedule
 	/// </remarks>
 	public IReadOnlyList<Task> RunDue(DateTimeOffset now, CancellationToken cancellationToken)
 	{
-		List<ScheduledJob> list = null;
-		Task[] array;
+		List<ScheduledJob> due = null;
+		Task[] tasks;
 		using (Lock.Scope _ = _lock.EnterScope())
 		{
-			foreach (ScheduledJob item in _jobs)
+			foreach (ScheduledJob job in _jobs)
 			{
-				if (IsDue(item, now))
+				if (IsDue(job, now))
 				{
 					// LastRun is stamped with the launch time, not the finish time, so a step that
 					// takes 3 s on a 10 s interval still starts every 10 s.
-					item.LastRun = now;
-					(list ??= []).Add(item);
+					job.LastRun = now;
+					(due ??= []).Add(job);
 				}
 			}
 		}
 
 		// The common idle case allocates nothing.
-		if (list is null)
+		if (due is null)
 		{
 			return Array.Empty<Task>();
 		}
 
-		array = new Task[list.Count];
-		for (int i = 0; i < list.Count; i++)
+		tasks = new Task[due.Count];
+		for (int i = 0; i < due.Count; i++)
 		{
 			// Launched outside the lock so a step that runs synchronously cannot block or re-enter
 			// the schedule while it is held.
-			Task task = Launch(list[i].Job, cancellationToken);
+			Task task = Launch(due[i].Job, cancellationToken);
 			using Lock.Scope _ = _lock.EnterScope();
-			list[i].RunningTask = task;
-			array[i] = task;
+			due[i].RunningTask = task;
+			tasks[i] = task;
 		}
 
-		return array;
+		return tasks;
 	}
 
 	/// <summary>
