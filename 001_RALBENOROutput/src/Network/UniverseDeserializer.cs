@@ -30,8 +30,7 @@ public class UniverseDeserializer : IUniverseDeserializer
         // The key is the zero-based channel index. For example, data [10, 20] gives {0:10, 1:20}.
         for (ushort channel = 0; channel < length; ++channel)
         {
-            byte num = data[channel];
-            channels.Add(channel, num);
+            channels.Add(channel, data[channel]);
         }
 
         return channels;
