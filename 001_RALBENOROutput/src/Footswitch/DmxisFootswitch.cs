@@ -21,7 +21,7 @@ public sealed class DmxisFootswitch : IDmxisFootswitch, IFootswitch
     /// Static, so the message counter in the log is shared by every instance and counts all
     /// footswitch messages in the process.
     /// </summary>
-    private static int CurrentDmxIsFootswitchMsg;
+    private static int _receivedMessageCount;
 
     public event EventHandler<bool[]>? FootswitchStatusChanged;
 
@@ -46,7 +46,7 @@ public sealed class DmxisFootswitch : IDmxisFootswitch, IFootswitch
             throw new ArgumentOutOfRangeException(nameof(data));
 
         // ## Logging ## //
-        SerilogLogger.Instance.LogDeviceInterop($"({CurrentDmxIsFootswitchMsg++}) Received:\n  MessageLabels.DmxIsFootswitch:\n, [{BitConverter.ToString(data.ToArray()).Replace("-", ", ")}]");
+        SerilogLogger.Instance.LogDeviceInterop($"({_receivedMessageCount++}) Received:\n  MessageLabels.DmxIsFootswitch:\n, [{BitConverter.ToString(data.ToArray()).Replace("-", ", ")}]");
 
         // Convert incoming message to structure
         ushort buttonMsg = BitConverter.ToUInt16(data.ToArray(), 0);
@@ -80,7 +80,7 @@ public sealed class DmxisFootswitchAdapter : IDisposable
         this.handler = messageHandler ?? new DmxUsbProDeviceMessageStructHandler<DmxisFootswitchMessage>(filter);
         // The subscription is made before the handler is registered with the hub, so no message
         // can arrive with no listener attached.
-        this.handler.NewMessageArrived += this.OnDmxIsFootswitchMessageArrived;
+        this.handler.NewMessageArrived += this.OnDmxisFootswitchMessageArrived;
 
         this.endpoint = this.outputHub.CreateDeviceEndpointDescription(config);
 
@@ -89,7 +89,7 @@ public sealed class DmxisFootswitchAdapter : IDisposable
         this.outputHub.AddIncomedMessageHandler(this.endpoint, this.filter, this.handler);
     }
 
-    private void OnDmxIsFootswitchMessageArrived(object? sender, IMessageDeviceHandler<DmxisFootswitchMessage>.NewMessageEventArgs e)
+    private void OnDmxisFootswitchMessageArrived(object? sender, IMessageDeviceHandler<DmxisFootswitchMessage>.NewMessageEventArgs e)
     {
         DmxisFootswitchMessage msg = e.Message;
         // The two message bytes are padded with two zero bytes to meet the four-byte length that

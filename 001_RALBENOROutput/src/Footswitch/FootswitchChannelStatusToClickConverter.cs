@@ -31,7 +31,7 @@ public sealed class FootswitchChannelStatusToClickConverter : IFootswitchChannel
     private readonly IPressToEventConverter _pressToEventConverter;
     private CompositeDisposable _disposables = new();
     private IFootswitch? _footswitch;
-    private static int _indexer;
+    private static int _statusLogCount;
     private FootswitchType _type;
 
     /// <summary>
@@ -88,7 +88,7 @@ public sealed class FootswitchChannelStatusToClickConverter : IFootswitchChannel
     {
         // The shared counter numbers every status change across all instances; the increment is
         // not atomic, so numbers may repeat when several footswitches raise events concurrently.
-        SerilogLogger.Instance.LogDeviceInterop($"{_indexer++} {status} {type}");
+        SerilogLogger.Instance.LogDeviceInterop($"{_statusLogCount++} {status} {type}");
 
         // Bucket wiring reports pressed as false, so it is inverted here; Micromuse is passed
         // through unchanged. Any other type throws inside the Rx pipeline, which ends the
