@@ -18,7 +18,7 @@ public static class DiscoveryMergePolicy
 		IReadOnlyList<DeviceRuntimeState> discoveredRuntimes)
 	{
 		// ToDictionary throws on a duplicate DeviceId in the prior runtime states.
-		Dictionary<string, DeviceRuntimeState> priorRuntimes = state.RuntimeStates.ToDictionary(_ => _.DeviceId);
+		Dictionary<string, DeviceRuntimeState> priorRuntimes = state.RuntimeStates.ToDictionary(runtime => runtime.DeviceId);
 		List<DeviceConfigState> mergedDevices = discoveredDevices.ToList();
 		List<DeviceRuntimeState> mergedRuntimes = discoveredRuntimes.ToList();
 

@@ -28,8 +28,8 @@ public static class OutputConfigXmlAdapter
 	public static OutputConfig[] ToXmlDtos(DevicePatchState state)
 	{
 		// ToDictionary throws if two runtime states share a DeviceId.
-		Dictionary<string, DeviceRuntimeState> runtimeById = state.RuntimeStates.ToDictionary(_ => _.DeviceId);
-		ILookup<string, UniverseBindingState> bindingsByDevice = state.Bindings.ToLookup(_ => _.DeviceId);
+		Dictionary<string, DeviceRuntimeState> runtimeById = state.RuntimeStates.ToDictionary(runtime => runtime.DeviceId);
+		ILookup<string, UniverseBindingState> bindingsByDevice = state.Bindings.ToLookup(binding => binding.DeviceId);
 		List<OutputConfig> configs = new List<OutputConfig>();
 		foreach (DeviceConfigState device in state.Devices)
 		{

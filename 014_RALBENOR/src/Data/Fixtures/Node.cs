@@ -71,7 +71,7 @@ namespace RALBENOR.Data.Fixtures
                 this.RaiseAndSetIfChanged(ref _filter, value);
                 // Matching ignores case and looks for the text anywhere in a child's name; an
                 // empty filter shows every child.
-                NodesFiltered = string.IsNullOrEmpty(value) ? new ObservableCollection<Node>(Nodes) : [.. Nodes.Where(_ => _.Name.ToLower().Contains(Filter.ToLower()))];
+                NodesFiltered = string.IsNullOrEmpty(value) ? new ObservableCollection<Node>(Nodes) : [.. Nodes.Where(node => node.Name.ToLower().Contains(Filter.ToLower()))];
             }
         }
 
