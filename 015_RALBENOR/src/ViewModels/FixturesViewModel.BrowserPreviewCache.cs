@@ -22,9 +22,9 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     {
         Guard.IsNotNull(nodes, "nodes");
 
-        // Skips the rebuild when the cache already belongs to the selected light node; gj is only
+        // Skips the rebuild when the cache already belongs to the selected light node; cachedLightNodeId is only
         // written after a successful rebuild.
-        if (gj == NodeBrowserProvider.SelectedLightNode?.Id)
+        if (cachedLightNodeId == NodeBrowserProvider.SelectedLightNode?.Id)
         {
             return;
         }
@@ -38,7 +38,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
             // The cache is cleared before querying, so a throw further down leaves it empty rather
             // than stale.
-            fy.Clear();
+            browserFixturesCache.Clear();
             List<int> modeIds = nodes.Select(y => y.Id).ToList();
             List<Tuple<Fixture, DmxMode, int>> fixtures = FixtureService.GetFixtureAndDmxModeFromDbByModeId(modeIds);
 
@@ -77,14 +77,14 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
                 FixturePresenter presenter = CrateGdtfFixtureFromDb(fixture, presenterName);
                 // Keyed by the tuple's third item, so a duplicate key from the query makes Add
                 // throw and ends the rebuild through the catch.
-                fy.Add(fixture.Item3, presenter);
+                browserFixturesCache.Add(fixture.Item3, presenter);
             }
 
             Node? selectedLightNode = NodeBrowserProvider.SelectedLightNode;
 
             if (selectedLightNode is not null)
             {
-                gj = selectedLightNode.Id;
+                cachedLightNodeId = selectedLightNode.Id;
             }
         }
         catch (Exception ex)

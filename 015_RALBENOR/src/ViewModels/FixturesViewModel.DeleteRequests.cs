@@ -34,7 +34,7 @@ public partial class FixturesViewModel :
             }
 
             // A presenter without its per-fixture subscriptions gets them first.
-            if (!ja.ContainsKey(presenter))
+            if (!fixtureSubscriptions.ContainsKey(presenter))
             {
                 SubscribeFixtureChangesForUndo(presenter);
             }

@@ -74,7 +74,7 @@ namespace RALBENOR.ViewModels
         /// </summary>
         private void HandleOutputError()
 		{
-			if (gi) return;
+			if (outputErrorShown) return;
 
 			DialogManager.ShowNotification(
 				Localization.FindLocalizedStringOrReturnTheKey("OutputErrorTitle"),
@@ -83,7 +83,7 @@ namespace RALBENOR.ViewModels
 
 			// The flag is set only after the notice is requested, so the notice's cancel callback
 			// is what clears it and lets a new error show again.
-			gi = true;
+			outputErrorShown = true;
 
 			// Both USB and Art-Net output are switched off on any output error, not just the one
 			// that failed.
@@ -93,7 +93,7 @@ namespace RALBENOR.ViewModels
 
 		private void OnNodeOutputUnavailableCancelled()
 		{
-			gi = false;
+			outputErrorShown = false;
 		}
 
 		/// <summary>

@@ -233,8 +233,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         selectionEffectRegistration?.Dispose();
         selectionEffectRegistration = null;
         _fixtureStoreSubscription?.Dispose();
-        gq.Dispose();
-        gk?.Dispose();
+        bankProgramChangingSubscription.Dispose();
+        fpsSubscription?.Dispose();
         _networkOutputSender?.Dispose();
         GC.SuppressFinalize(this);
         // Dispose ViewModel and then any remaining disposables
@@ -243,11 +243,11 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // Each per-fixture subscription is disposed before the dictionary is cleared, so none
         // remains live.
-        foreach (var kvp in ja)
+        foreach (var kvp in fixtureSubscriptions)
         {
             kvp.Value.Dispose();
         }
-        ja.Clear();
+        fixtureSubscriptions.Clear();
     }
 
     /// <summary>

@@ -66,7 +66,7 @@ namespace RALBENOR.ViewModels {
             await UpdateFixturesCacheAsync(nodes);
 
             sw.Stop();
-            UiLogger.LogInfo($"Fixture cache rebuilt in {sw.ElapsedMilliseconds}ms with {fy.Count} fixtures.");
+            UiLogger.LogInfo($"Fixture cache rebuilt in {sw.ElapsedMilliseconds}ms with {browserFixturesCache.Count} fixtures.");
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace RALBENOR.ViewModels {
         public void UnsubscribeFromAllTheFaders() {
             // The keys are copied first, because UnsubscribeFromFader removes entries from this
             // dictionary while it is being walked.
-            foreach (IFaderViewModel fader in jf.Keys.ToArray()) {
+            foreach (IFaderViewModel fader in faderSubscriptions.Keys.ToArray()) {
                 UnsubscribeFromFader(fader);
             }
         }
@@ -162,7 +162,7 @@ namespace RALBENOR.ViewModels {
             fader.OnClick -= HandleFaderClick;
             fader.OnDoubleClick -= OnPointerPressedDataTemplate;
             fader.ValueMoveEvent -= OnFaderValueMove;
-            if (jf.Remove(fader, out var subscriptions)) {
+            if (faderSubscriptions.Remove(fader, out var subscriptions)) {
                 subscriptions.Dispose();
             }
         }
@@ -305,7 +305,7 @@ namespace RALBENOR.ViewModels {
         private void RemoveFixtureFromFavourites(Node node) {
             node.IsFavourite = false;
             // The indexer lookup needs the node's id to be in the presenter cache.
-            var fixture = fy[node.Id];
+            var fixture = browserFixturesCache[node.Id];
             OnRemoveFromFavourite(fixture);
         }
 

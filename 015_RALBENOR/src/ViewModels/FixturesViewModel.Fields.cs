@@ -19,36 +19,36 @@ public partial class FixturesViewModel
 {
     // Browser preview cache (by fixture index) and the light node it was built for.
     // Static: the static cache helpers of the MappingsAndCache piece (GetFixtureFromCache, SetFixtureInCache) use it.
-    private static readonly Dictionary<int, FixturePresenter> fy = new();
-    private int? gj;
+    private static readonly Dictionary<int, FixturePresenter> browserFixturesCache = new();
+    private int? cachedLightNodeId;
 
     // Output-error notice shown (HandleOutputError), and the bank's program-changing subscription.
-    private bool gi;
-    private IDisposable gq = Disposable.Empty;
-    private IDisposable? gk;
+    private bool outputErrorShown;
+    private IDisposable bankProgramChangingSubscription = Disposable.Empty;
+    private IDisposable? fpsSubscription;
 
-    // Change signals: hk is raised after patch changes, fixtureFadersRefreshRequested after a fader
-    // change outside a program change, hr re-evaluates the duplicate command.
-    private readonly Subject<Unit> hk = new();
+    // Change signals: patchChanged is raised after patch changes, fixtureFadersRefreshRequested after a fader
+    // change outside a program change, duplicateCanExecuteRefreshRequested re-evaluates the duplicate command.
+    private readonly Subject<Unit> patchChanged = new();
     private readonly Subject<Unit> fixtureFadersRefreshRequested = new();
-    private readonly Subject<bool> hr = new();
-    private Subject<Unit>? je;
+    private readonly Subject<bool> duplicateCanExecuteRefreshRequested = new();
+    private Subject<Unit>? faderChangeSubject;
 
     // DMX mapping selection changes and user fader value changes (throttled in SubscribeToPropertyChanged).
     private readonly Subject<Unit> dmxSelectionChanged = new();
     private readonly Subject<IFaderViewModel> faderUserValueChanged = new();
 
     // Per-fixture and per-fader subscriptions.
-    private readonly ConcurrentDictionary<FixturePresenter, CompositeDisposable> ja = new();
-    private readonly Dictionary<IFaderViewModel, CompositeDisposable> jf = new();
+    private readonly ConcurrentDictionary<FixturePresenter, CompositeDisposable> fixtureSubscriptions = new();
+    private readonly Dictionary<IFaderViewModel, CompositeDisposable> faderSubscriptions = new();
 
     // Output: the send job and the channel-type map of the patched fixtures.
     private ISendOutputJob? jb;
     private readonly ChannelTypeMap jc = new();
 
-    private FixturePresenter hu;
-    private FixtureInformationEventArgs? ii;
-    private TimeSpan jg;
+    private FixturePresenter selectedFixtureGroup;
+    private FixtureInformationEventArgs? fixtureInformation;
+    private TimeSpan faderUserValueThrottle;
     private bool logDeviceInteropEnabled;
 
     // Selection effects: the presenter cache version last seen on a frame and the presenters selected then.
@@ -58,26 +58,26 @@ public partial class FixturesViewModel
 
     // Backing fields of the command properties declared in the other pieces.
     private ICommand hm;
-    private ICommand hn;
-    private ICommand ho;
-    private ICommand hp;
-    private ICommand hq;
-    private ICommand hv;
-    private ICommand io;
-    private ICommand ip;
-    private ICommand iq;
-    private ICommand ir;
-    private ICommand @is;
-    private ICommand it;
-    private ICommand iu;
-    private ICommand iv;
-    private ICommand iw;
-    private ICommand ix;
+    private ICommand duplicateSelectedFixturesCommand;
+    private ICommand copyFixtureCommand;
+    private ICommand exportFixtureCommand;
+    private ICommand duplicateWithAmountCommand;
+    private ICommand setFixtureToFixtureEditorCommand;
+    private ICommand createNewFixtureFromSelectedMappingsCommand;
+    private ICommand setCanMakeNewFixtureFromSelectedDmxMappingsCommand;
+    private ICommand removeAllSliders;
+    private ICommand resetAllSlidersCommand;
+    private ICommand setFavouriteCommand;
+    private ICommand removeFromFavouritesCommand;
+    private ICommand deleteFixtureCommand;
+    private ICommand actionsFileClassShowIpc;
+    private ICommand saveBanksAndFixturesCommand;
+    private ICommand deleteFixturesInUniverseCommand;
     private ICommand iy;
-    private ICommand iz;
-    private ICommand jh;
-    private ICommand ji;
-    private ICommand jj;
+    private ICommand fixturesAddedCommand;
+    private ICommand setFaderValueCommand;
+    private ICommand selectTheSameFadersCommand;
+    private ICommand bindToVstFaderCommand;
     private ICommand jk;
     private ICommand jl;
 }

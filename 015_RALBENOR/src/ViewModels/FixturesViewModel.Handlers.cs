@@ -52,15 +52,15 @@ public partial class FixturesViewModel
     {
         InitializeCommands();
 
-        hn = CreateDuplicateSelectedFixturesCommand();
+        duplicateSelectedFixturesCommand = CreateDuplicateSelectedFixturesCommand();
         hm = BuildReactiveCommand(SetShowManufacturesLicenseTip);
         iy = BuildReactiveCommand(SetAllowCustomFixtureEdit);
-        hv = BuildReactiveCommand(() => SetFixtureToFixtureEditor());
-        ip = BuildReactiveCommand(() => SetCanMakeNewFixtureFromSelectedDmxMappings());
-        iz = BuildReactiveCommand(OnFixturesAdded);
-        jh = BuildReactiveCommand<IFaderViewModel?>(SetFaderValue);
-        ji = BuildReactiveCommand<IFaderViewModel?>(SelectTheSameFaders);
-        jj = BuildReactiveCommand<IFaderViewModel?>(BindToVstFader);
+        setFixtureToFixtureEditorCommand = BuildReactiveCommand(() => SetFixtureToFixtureEditor());
+        setCanMakeNewFixtureFromSelectedDmxMappingsCommand = BuildReactiveCommand(() => SetCanMakeNewFixtureFromSelectedDmxMappings());
+        fixturesAddedCommand = BuildReactiveCommand(OnFixturesAdded);
+        setFaderValueCommand = BuildReactiveCommand<IFaderViewModel?>(SetFaderValue);
+        selectTheSameFadersCommand = BuildReactiveCommand<IFaderViewModel?>(SelectTheSameFaders);
+        bindToVstFaderCommand = BuildReactiveCommand<IFaderViewModel?>(BindToVstFader);
 
         SubscribeToPropertyChanged(useUiUpdateDelays);
         SubscribePatchPageBindings();
@@ -75,7 +75,7 @@ public partial class FixturesViewModel
         RebuildChannelTypeMap();
         CreateOutputService();
 
-        hk.Subscribe(_ => HandlePatchChanged()).AddToCompositeDisposable(Disposables);
+        patchChanged.Subscribe(_ => HandlePatchChanged()).AddToCompositeDisposable(Disposables);
 
         CommandExecutor.ExecuteCommand(SetShowManufacturesLicenseTipCommand);
         CommandExecutor.ExecuteCommand(SetAllowCustomFixtureEditCommand);
@@ -89,7 +89,7 @@ public partial class FixturesViewModel
         RebuildChannelTypeMap();
         this.RaisePropertyChanged(nameof(UniverseFixtures));
         RaiseDuplicateSelectedFixturesCommandCanExecute();
-        hk.OnNext(Unit.Default);
+        patchChanged.OnNext(Unit.Default);
     }
 
     /// <summary>

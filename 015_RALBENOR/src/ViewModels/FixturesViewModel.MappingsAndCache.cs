@@ -57,18 +57,18 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // The previous bank's subscription is released before replacing it, so only one bank
         // drives `OnProgramIsChanging`. When `bank` is null, the field holds `Disposable.Empty`,
         // so the next call can still dispose it.
-        gq.Dispose();
-        gq = bank?.WhenAnyValue(o => o.SelectedProgramIsChanging)
+        bankProgramChangingSubscription.Dispose();
+        bankProgramChangingSubscription = bank?.WhenAnyValue(o => o.SelectedProgramIsChanging)
              .Subscribe(OnProgramIsChanging) ?? Disposable.Empty;
     }
 
-    public ICommand DuplicateSelectedFixturesCommand => hn;
+    public ICommand DuplicateSelectedFixturesCommand => duplicateSelectedFixturesCommand;
 
     private ICommand CreateDuplicateSelectedFixturesCommand()
     {
-        // Each `OnNext` on `hr` re-runs `cx`, so the duplicate command's can-execute state is
+        // Each `OnNext` on `duplicateCanExecuteRefreshRequested` re-runs `IsFaderSetFree`, so the duplicate command's can-execute state is
         // refreshed whenever selection changes.
-        var canExecute = hr.AsObservable().Select(_ => IsFaderSetFree());
+        var canExecute = duplicateCanExecuteRefreshRequested.AsObservable().Select(_ => IsFaderSetFree());
         return BuildReactiveCommand(DuplicateSelectedFixturesOnceAsync, canExecute);
     }
 
@@ -88,7 +88,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// </summary>
     public void RaiseDuplicateSelectedFixturesCommandCanExecute()
     {
-        hr.OnNext(true);
+        duplicateCanExecuteRefreshRequested.OnNext(true);
     }
 
     /// <summary>
@@ -275,25 +275,25 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         CommandExecutor.ExecuteCommand(SetCanMakeNewFixtureFromSelectedDmxMappingsCommand);
     }
 
-    public ICommand SetCanMakeNewFixtureFromSelectedDmxMappingsCommand => ip;
+    public ICommand SetCanMakeNewFixtureFromSelectedDmxMappingsCommand => setCanMakeNewFixtureFromSelectedDmxMappingsCommand;
 
-    public ICommand CreateNewFixtureFromSelectedMappingsCommand => io;
+    public ICommand CreateNewFixtureFromSelectedMappingsCommand => createNewFixtureFromSelectedMappingsCommand;
 
     public FixturePresenter SelectedFixtureGroup
     {
-        get => hu;
+        get => selectedFixtureGroup;
         set
         {
             // Property-changing is raised before the value is set, so listeners can still read the
             // old group.
             this.RaisePropertyChanging();
-            this.RaiseAndSetIfChanged(ref hu, value);
+            this.RaiseAndSetIfChanged(ref selectedFixtureGroup, value);
         }
     }
 
     public string DatabaseVersion => FixtureService.GetDatabaseVersion();
 
-    public ICommand SetFixtureToFixtureEditorCommand => hv;
+    public ICommand SetFixtureToFixtureEditorCommand => setFixtureToFixtureEditorCommand;
 
     private void SetFixtureToFixtureEditor()
     {
@@ -317,14 +317,14 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     public ICommand RemoveAllSliders
     {
-        get => iq;
-        protected set => iq = value;
+        get => removeAllSliders;
+        protected set => removeAllSliders = value;
     }
 
     public ICommand ResetAllSlidersCommand
     {
-        get => ir;
-        set => ir = value;
+        get => resetAllSlidersCommand;
+        set => resetAllSlidersCommand = value;
     }
 
     public double FaderHeight => FixturePanelMetrics.FaderHeightForScale(FaderScale);
@@ -339,10 +339,10 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     public FixtureInformationEventArgs? FixtureInformation
     {
-        get => ii;
+        get => fixtureInformation;
         set
         {
-            this.RaiseAndSetIfChanged(ref ii, value);
+            this.RaiseAndSetIfChanged(ref fixtureInformation, value);
             // The info panel is visible exactly when there is fixture information to show.
             IsFixturesInfoVisible = value != null;
         }
@@ -350,22 +350,22 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     public ICommand SetFavouriteCommand
     {
-        get => @is;
-        protected set => @is = value;
+        get => setFavouriteCommand;
+        protected set => setFavouriteCommand = value;
     }
 
     public ICommand RemoveFromFavouritesCommand
     {
-        get => it;
-        protected set => it = value;
+        get => removeFromFavouritesCommand;
+        protected set => removeFromFavouritesCommand = value;
     }
 
     public bool HasFavourites => Favourites.Count > 0;
 
     public ICommand DeleteFixtureCommand
     {
-        get => iu;
-        protected set => iu = value;
+        get => deleteFixtureCommand;
+        protected set => deleteFixtureCommand = value;
     }
 
     /// <summary>
@@ -463,38 +463,38 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     private ICommand ActionsFileClassShowIpc
     {
-        get => iv;
-        set => iv = value;
+        get => actionsFileClassShowIpc;
+        set => actionsFileClassShowIpc = value;
     }
 
     public ICommand CopyFixtureCommand
     {
-        get => ho;
-        private set => ho = value;
+        get => copyFixtureCommand;
+        private set => copyFixtureCommand = value;
     }
 
     public ICommand ExportFixtureCommand
     {
-        get => hp;
-        private set => hp = value;
+        get => exportFixtureCommand;
+        private set => exportFixtureCommand = value;
     }
 
     public ICommand DuplicateWithAmountCommand
     {
-        get => hq;
-        private set => hq = value;
+        get => duplicateWithAmountCommand;
+        private set => duplicateWithAmountCommand = value;
     }
 
     public ICommand SaveBanksAndFixturesCommand
     {
-        get => iw;
-        private set => iw = value;
+        get => saveBanksAndFixturesCommand;
+        private set => saveBanksAndFixturesCommand = value;
     }
 
     public ICommand DeleteFixturesInUniverseCommand
     {
-        get => ix;
-        private set => ix = value;
+        get => deleteFixturesInUniverseCommand;
+        private set => deleteFixturesInUniverseCommand = value;
     }
 
     #endregion
@@ -552,7 +552,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     public static FixturePresenter? GetFixtureFromCache(int id)
     {
-        if (fy.TryGetValue(id, out var presenter))
+        if (browserFixturesCache.TryGetValue(id, out var presenter))
         {
             return presenter;
         }
@@ -561,7 +561,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     public static void SetFixtureInCache(int id, FixturePresenter presenter)
     {
-        fy[id] = presenter;
+        browserFixturesCache[id] = presenter;
     }
 
     /// <summary>
@@ -580,7 +580,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // This is a linear scan over every cached presenter, and the first match wins if several
         // share the identity.
-        foreach (var presenter in fy.Values)
+        foreach (var presenter in browserFixturesCache.Values)
         {
             if (presenter.DatabaseId == databaseId &&
                 string.Equals(presenter.Mode, mode, StringComparison.OrdinalIgnoreCase))

@@ -103,12 +103,12 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         await InitFixtureAsync(presenter, CancellationToken.None);
 
         ApplyFixtureSelection([presenter.FixtureId]);
-        hk.OnNext(Unit.Default);
+        patchChanged.OnNext(Unit.Default);
     }
 
     #region FixturesAddedCommand
 
-    public ICommand FixturesAddedCommand => iz;
+    public ICommand FixturesAddedCommand => fixturesAddedCommand;
 
     private Task OnFixturesAdded(CancellationToken cancellationToken)
     {
@@ -190,7 +190,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // A fixture already subscribed is left as it is: each later init (a patch inits its
         // presenter twice, a fader rebuild inits them all) added the handlers again, so one
         // header click selected the fixture and the next handler cleared it again.
-        if (fixture is null || ja.ContainsKey(fixture))
+        if (fixture is null || fixtureSubscriptions.ContainsKey(fixture))
         {
             return;
         }
@@ -200,7 +200,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         fixture.OnRename += RenameFixture;
         fixture.OnBindToVst += MapMultipleFadersViaVst;
         fixture.DmxAddressChanged += SetDmxAddress;
-        ja[fixture] = new CompositeDisposable();
+        fixtureSubscriptions[fixture] = new CompositeDisposable();
     }
 
     private void UnsubscribeFixtureChangesForUndo(FixturePresenter? fixture)
@@ -216,7 +216,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         fixture.OnBindToVst -= MapMultipleFadersViaVst;
         fixture.DmxAddressChanged -= SetDmxAddress;
         // The per-fixture composite is disposed only when it was still registered.
-        if (ja.TryRemove(fixture, out var composite))
+        if (fixtureSubscriptions.TryRemove(fixture, out var composite))
         {
             composite?.Dispose();
         }
@@ -432,20 +432,20 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // The subject is created once and both it and its subscription belong to Disposables.
         // Later calls only push a signal, which is throttled to at most one per 100 ms on the time
         // scheduler.
-        if (je is null)
+        if (faderChangeSubject is null)
         {
-            je = new Subject<Unit>();
-            je
+            faderChangeSubject = new Subject<Unit>();
+            faderChangeSubject
                 .Throttle(TimeSpan.FromMilliseconds(100), Services.Schedulers.Time)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ =>
                 {
                 })
                 .AddToCompositeDisposable(Disposables);
-            je.AddToCompositeDisposable(Disposables);
+            faderChangeSubject.AddToCompositeDisposable(Disposables);
         }
 
-        je.OnNext(Unit.Default);
+        faderChangeSubject.OnNext(Unit.Default);
     }
 
     #region Send Output
@@ -457,7 +457,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     {
         // The previous fps subscription and sender are disposed first, so repeated calls never
         // leave two senders running.
-        gk?.Dispose();
+        fpsSubscription?.Dispose();
         _networkOutputSender?.Dispose();
 
         var outputService = MainWindowViewModel.OutputService;
@@ -494,7 +494,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
         // Subscribe to fps changes and update sender interval dynamically; the main view model
         // takes its preferences after this view model is made, so the chain follows them there.
-        gk = MainWindowViewModel
+        fpsSubscription = MainWindowViewModel
             .WhenAnyValue(m => m.Preferences.Fps)
             .Where(x => x >= 1)
             .Throttle(AppConstraints.UserInteractionThrottle, Services.Schedulers.Time)
@@ -541,8 +541,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     public TimeSpan FaderUserValueThrottle
     {
-        get => jg;
-        set => jg = value;
+        get => faderUserValueThrottle;
+        set => faderUserValueThrottle = value;
     }
 
     private void SubscribeFaderForUndo(IFaderViewModel? faderViewModel)
@@ -588,7 +588,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
             // Fader value edits are recorded by the mutation dispatcher as they are made; the
             // other version's choice-item undo recording and height reset (FixtureChoiceViewModel)
             // exist in no file. A finished drag only signals the change.
-            hk.OnNext(Unit.Default);
+            patchChanged.OnNext(Unit.Default);
         }
 
         faderViewModel.DragEnded += DragEndedHandler;
@@ -597,13 +597,13 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         disposables.Add(Disposable.Create(() => faderViewModel.DragEnded -= DragEndedHandler));
 
         // Keep the subscriptions per fader
-        if (jf.TryGetValue(faderViewModel, out var existingSubscriptions))
+        if (faderSubscriptions.TryGetValue(faderViewModel, out var existingSubscriptions))
         {
             existingSubscriptions.Add(disposables);
         }
         else
         {
-            jf.Add(faderViewModel, new CompositeDisposable((IEnumerable<IDisposable>)disposables));
+            faderSubscriptions.Add(faderViewModel, new CompositeDisposable((IEnumerable<IDisposable>)disposables));
         }
     }
 
@@ -611,7 +611,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     #region Edit Faders
 
-    public ICommand SetFaderValueCommand => jh;
+    public ICommand SetFaderValueCommand => setFaderValueCommand;
 
     private void SetFaderValue(IFaderViewModel? vm)
     {
@@ -623,7 +623,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         OnPointerPressedDataTemplate(vm);
     }
 
-    public ICommand SelectTheSameFadersCommand => ji;
+    public ICommand SelectTheSameFadersCommand => selectTheSameFadersCommand;
 
     private void SelectTheSameFaders(IFaderViewModel? vm)
     {
@@ -637,7 +637,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         OnFaderAction(vm);
     }
 
-    public ICommand BindToVstFaderCommand => jj;
+    public ICommand BindToVstFaderCommand => bindToVstFaderCommand;
 
     private void BindToVstFader(IFaderViewModel? vm)
     {
@@ -651,7 +651,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
 
     private void OnFaderSelectionChanged(bool isSelected)
     {
-        hk.OnNext(Unit.Default);
+        patchChanged.OnNext(Unit.Default);
     }
 
     // Import goes through the custom fixtures panel's import (the file utilities of the other

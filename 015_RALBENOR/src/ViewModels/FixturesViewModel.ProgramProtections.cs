@@ -66,8 +66,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         Guard.IsNotNull(fixture);
 
         // The cache is replaced, not merged, so afterwards it holds exactly this one node.
-        fy.Clear();
-        fy.Add(node.Id, fixture);
+        browserFixturesCache.Clear();
+        browserFixturesCache.Add(node.Id, fixture);
     }
 
     /// <summary>
@@ -75,12 +75,12 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// </summary>
     public void UpdateFixturesCache(IEnumerable<(Node Node, FixturePresenter Fixture)> entries)
     {
-        fy.Clear();
+        browserFixturesCache.Clear();
         foreach ((Node node, FixturePresenter presenter) in entries)
         {
             // With the indexer, a later entry for the same node id overwrites an earlier one
             // instead of throwing as Add would.
-            fy[node.Id] = presenter;
+            browserFixturesCache[node.Id] = presenter;
         }
     }
 

@@ -69,7 +69,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     /// </summary>
     public int MappingsCount => AppConstraints.UniversesSpaceSize;
 
-    public IReadOnlyDictionary<int, FixturePresenter> BrowserFixturesCache => fy;
+    public IReadOnlyDictionary<int, FixturePresenter> BrowserFixturesCache => browserFixturesCache;
 
     public IFixtureService FixtureService => _fixtureService;
 
