@@ -302,17 +302,17 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
     private void ResetAutomationButtonsStates()
     {
-        // sf is a reentrancy flag. Clearing IsSelected raises the selection handlers, which return
+        // _isResettingAutomationButtons is a reentrancy flag. Clearing IsSelected raises the selection handlers, which return
         // early while it is set so a reset does not run SelectAutomationRoutesCommand or restart
         // learning for every control.
-        if (sf)
+        if (_isResettingAutomationButtons)
         {
             return;
         }
 
         // The flag is cleared in finally so an exception during the reset cannot leave all
         // selection handling switched off.
-        sf = true;
+        _isResettingAutomationButtons = true;
         try
         {
             foreach (RalbenorKnob knob in _midiControls.Values)
@@ -333,7 +333,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
         }
         finally
         {
-            sf = false;
+            _isResettingAutomationButtons = false;
         }
     }
 
@@ -404,8 +404,8 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
     public string? AudioMapNote
     {
-        get => vx;
-        private set => this.RaiseAndSetIfChanged(ref vx, value);
+        get => _audioMapNote;
+        private set => this.RaiseAndSetIfChanged(ref _audioMapNote, value);
     }
 
     /// <summary>
@@ -435,14 +435,14 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
         {
             // Setting the serial disposable to null drops the handler attached to the previously
             // followed fader.
-            vy.Disposable = null;
+            _audioMapNoteFaderHook.Disposable = null;
             return;
         }
 
-        // Assigning the new disposable to vy disposes the previous one, so only one fader at a
+        // Assigning the new disposable to _audioMapNoteFaderHook disposes the previous one, so only one fader at a
         // time has RefreshAudioMapNote attached.
         fader.RenderStateApplied += RefreshAudioMapNote;
-        vy.Disposable = Disposable.Create(() => fader.RenderStateApplied -= RefreshAudioMapNote);
+        _audioMapNoteFaderHook.Disposable = Disposable.Create(() => fader.RenderStateApplied -= RefreshAudioMapNote);
     }
 
     /// <summary>Re-elaborate on the UI thread.</summary>
@@ -486,10 +486,10 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
             return;
         }
 
-        // tb marks that the sliders are being loaded from a fader, so writes to the Sound
+        // _isLoadingSoundFromFader marks that the sliders are being loaded from a fader, so writes to the Sound
         // properties during the load can be told apart from user edits. Finally resets it even on
         // failure.
-        tb = true;
+        _isLoadingSoundFromFader = true;
         try
         {
             // The level shown is the effective level, while attack, release and band are the
@@ -501,7 +501,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
         }
         finally
         {
-            tb = false;
+            _isLoadingSoundFromFader = false;
         }
     }
 
@@ -551,7 +551,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
     private void HandleAutomationControlIsSelectedChanged(string key, RalbenorButton button, bool value)
     {
-        if (sf)
+        if (_isResettingAutomationButtons)
         {
             return;
         }
@@ -566,7 +566,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
 
     private void HandleAutomationControlIsSelectedChanged(string key, RalbenorKnob knob, bool value)
     {
-        if (sf)
+        if (_isResettingAutomationButtons)
         {
             return;
         }
@@ -743,9 +743,9 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
             .Subscribe(SubscribeForFixtureSelection_OnSelectedFadersChanged)
             .DisposeWith(Disposables);
 
-        // vy is tied to the view model's lifetime so the last fader's RenderStateApplied handler
+        // _audioMapNoteFaderHook is tied to the view model's lifetime so the last fader's RenderStateApplied handler
         // is removed on disposal.
-        vy.DisposeWith(Disposables);
+        _audioMapNoteFaderHook.DisposeWith(Disposables);
 
         if (_configStore != null)
         {
@@ -794,7 +794,7 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
        CommandExecutor.ExecuteCommand(ChangeFadersForAttributesViewModelCommand);
     }
 
-    public ICommand ChangeMidiServiceCommand => vz;
+    public ICommand ChangeMidiServiceCommand => _changeMidiServiceCommand;
 
     #endregion
 }

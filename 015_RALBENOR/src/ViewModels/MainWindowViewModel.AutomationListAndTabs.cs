@@ -85,11 +85,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         Preferences.WhenAnyValue(o => o.OutputDebugActive).Skip(1).Subscribe(HandleLoggerConfigurationChanged).AddToCompositeDisposable(Disposables);
         Preferences.WhenAnyValue(o => o.OutputDebugFolder).Skip(1).Subscribe(HandleLoggerConfigurationWasRemoved).AddToCompositeDisposable(Disposables);
         // A band picked (the audio configuration's trigger) goes to the selected faders, unless it is a selected
-        // fader's band being shown (tb); the band shown comes back as the picked trigger, none when no trigger has it.
+        // fader's band being shown (_isLoadingSoundFromFader); the band shown comes back as the picked trigger, none when no trigger has it.
         this.WhenAnyValue(o => o.SelectedAudioTrigger).WhereNotNull().Where(t => t.Index != SoundBandIndex).Subscribe(t =>
         {
             SoundBandIndex = t.Index;
-            if (!tb) ApplyAudioToSelectedFaders(nameof(SoundBandIndex), t.Index);
+            if (!_isLoadingSoundFromFader) ApplyAudioToSelectedFaders(nameof(SoundBandIndex), t.Index);
         }).AddToCompositeDisposable(Disposables);
         this.WhenAnyValue(o => o.SoundBandIndex, o => o.Preferences.AudioConfig.Triggers).Where(s => s.Item2 is not null)
             .Subscribe(s => SelectedAudioTrigger = s.Item2.FirstOrDefault(t => t.Index == s.Item1)).AddToCompositeDisposable(Disposables);

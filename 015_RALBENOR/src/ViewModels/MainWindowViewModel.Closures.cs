@@ -87,9 +87,9 @@ namespace RALBENOR.ViewModels
                 if (this.jyx.SoundBandIndex != trigger.Index)
                 {
                     this.jyx.SoundBandIndex = trigger.Index;
-                    // While tb is set, the band index still changes but is not pushed to the
+                    // While _isLoadingSoundFromFader is set, the band index still changes but is not pushed to the
                     // selected faders.
-                    if (!this.jyx.tb)
+                    if (!this.jyx._isLoadingSoundFromFader)
                     {
                         this.jyx.ApplyAudioToSelectedFaders(nameof(MainWindowViewModel
                             .SoundBandIndex), trigger.Index);

@@ -66,8 +66,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         SaveCommand = saveCommand;
 
         DismissSaveFailedCommand = ReactiveCommand.Create(DismissSaveFailedPill);
-        // ub is tied to this view model's lifetime and disposed with the other subscriptions.
-        ub.AddToCompositeDisposable(Disposables);
+        // _savedPillRevert is tied to this view model's lifetime and disposed with the other subscriptions.
+        _savedPillRevert.AddToCompositeDisposable(Disposables);
         this.WhenAnyValue(x => x.LastSavedText)
             .Subscribe(OnSaveShortcutChanged)
             .AddToCompositeDisposable(Disposables);
@@ -156,8 +156,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         {
             _fixturePresenterCache.SelectionChanged += OnSelectionChanged;
             Disposable.Create(UnsubscribeFixturePresenterCache).AddToCompositeDisposable(Disposables);
-            un = new GroupSelectionProjection(_fixturePresenterCache, FixtureManagerGroupsCompat);
-            un.AddToCompositeDisposable(Disposables);
+            _groupProjection = new GroupSelectionProjection(_fixturePresenterCache, FixtureManagerGroupsCompat);
+            _groupProjection.AddToCompositeDisposable(Disposables);
         }
     }
     public ReactiveCommand<Tuple<Guid, int, string, string, string>, Unit> AddToFavouriteCommand { get => uo; private set => uo = value; }
@@ -175,7 +175,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ReactiveCommand<Unit, Unit> StopAllOscillation { get => va; private set => va = value; }
     public ICommand SelectBankFromBreadcrumbCommand { get => vb; private set => vb = value; }
     public ICommand SelectProgramFromBreadcrumbCommand { get => vc; private set => vc = value; }
-    public ICommand ReloadAutomationRoutesCommand => vd;
+    public ICommand ReloadAutomationRoutesCommand => _reloadAutomationRoutesCommand;
     public ICommand LogLicensePolicyCommand => ve;
     private void logLicensePolicyCommand_Impl()
     {
@@ -215,7 +215,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public PalettesPanelViewModel Palettes => _palettesPanelViewModel;
     public GroupsPanelViewModel GroupsPanel => _groupsPanelViewModel;
     // The 3-D visualiser is out of the build.
-    public ICommand MoveGroupCommand => vl;
+    public ICommand MoveGroupCommand => _moveGroupCommand;
     public async Task GroupNewAsync(string tip, System.Threading.CancellationToken cancellationToken)
     {
         await OnCreateGroupFromSelected(cancellationToken, tip);
@@ -244,7 +244,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     public ReactiveCommand<Unit, Unit> EscapeCommand { get => vp; private set => vp = value; }
     public ReactiveCommand<Unit, Unit> MoveFadersUpCommand { get => vq; private set => vq = value; }
     public ReactiveCommand<Unit, Unit> MoveFadersDownCommand { get => vr; private set => vr = value; }
-    public ICommand AddOneBeatCommand => vs;
+    public ICommand AddOneBeatCommand => _addOneBeatCommand;
     private void addOneBeatCommand_Impl()
     {
         TempoCalculator.AddOneBeat();
@@ -268,7 +268,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
         return fadersToMove;
     }
-    public ICommand AddToSelectedOscillationCommand => vu;
+    public ICommand AddToSelectedOscillationCommand => _addToSelectedOscillationCommand;
     private void addToSelectedOscillationCommand_Impl(IFaderViewModel a)
     {
         Guard.IsNotNull(a, "fader");
@@ -285,7 +285,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // If there is no manager or no selected oscillation, this is a silent no-op.
         OscillationManager?.Selected?.AddFaders(fadersToMove);
     }
-    public ICommand RemoveFromSelectedOscillationCommand => vv;
+    public ICommand RemoveFromSelectedOscillationCommand => _removeFromSelectedOscillationCommand;
     private void removeFromSelectedOscillationCommand_Impl(IFaderViewModel a)
     {
         Guard.IsNotNull(a, "fader");
@@ -299,7 +299,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             o.RemoveFaders(fadersToMove);
         }
     }
-    public ICommand AddOscillationToLibraryCommand => vw;
+    public ICommand AddOscillationToLibraryCommand => _addOscillationToLibraryCommand;
     private async Task addOscillationToLibraryCommand_Impl(CancellationToken a)
     {
         // The selected oscillation goes into the library under a name asked for in a dialog.

@@ -37,16 +37,16 @@ namespace RALBENOR.ViewModels;
 public partial class MainWindowViewModel
 {
     // Backing fields of the properties and commands declared in the other pieces.
-    private bool rb;
-    private bool rc;
+    private bool _showPercent;
+    private bool _hideLedMappedFixtures;
     private ICommand? tp;
     private ICommand? tq;
     private ICommand? tr;
     private ICommand? ts;
     private ICommand? tt;
     private ICommand? ua;
-    private ICommand? uh;
-    private ICommand? ui;
+    private ICommand? _dismissMidiTurnedOnNotice;
+    private ICommand? _holdMidiTurnedOnNotice;
     private ICommand uj;
     private ICommand uk;
     private ICommand ul;
@@ -66,12 +66,12 @@ public partial class MainWindowViewModel
     private ReactiveCommand<Unit, Unit> va;
     private ICommand vb;
     private ICommand vc;
-    private readonly ICommand vd;
+    private readonly ICommand _reloadAutomationRoutesCommand;
     private readonly ICommand ve;
     private ReactiveCommand<Unit, Unit> vf;
     private ReactiveCommand<Unit, Unit> vg;
     private ReactiveCommand<Unit, Unit> vh;
-    private readonly ICommand vl;
+    private readonly ICommand _moveGroupCommand;
     private ReactiveCommand<Unit, Unit> vm;
     private ReactiveCommand<Unit, Unit> vn;
     private ReactiveCommand<Unit, Unit> np;
@@ -80,29 +80,29 @@ public partial class MainWindowViewModel
     private ReactiveCommand<Unit, Unit> vp;
     private ReactiveCommand<Unit, Unit> vq;
     private ReactiveCommand<Unit, Unit> vr;
-    private readonly ICommand vs;
-    private readonly ICommand vu;
-    private readonly ICommand vv;
-    private readonly ICommand vw;
-    private string? vx;
-    private ICommand? vz;
+    private readonly ICommand _addOneBeatCommand;
+    private readonly ICommand _addToSelectedOscillationCommand;
+    private readonly ICommand _removeFromSelectedOscillationCommand;
+    private readonly ICommand _addOscillationToLibraryCommand;
+    private string? _audioMapNote;
+    private ICommand? _changeMidiServiceCommand;
 
     // Save pill, save-failed reason, and the self-dismissing "MIDI turned on" notice.
-    private string? ty;
-    private readonly SerialDisposable ub = new();
-    private readonly SerialDisposable ud = new();
+    private string? _saveFailedReason;
+    private readonly SerialDisposable _savedPillRevert = new();
+    private readonly SerialDisposable _midiNoticeCountdown = new();
     // Full showing time of the MIDI notice: the 8 s of the example in PauseOrResumeMidiNotice.
-    private static readonly TimeSpan uc = TimeSpan.FromSeconds(8);
-    private TimeSpan ue;
-    private DateTimeOffset uf;
+    private static readonly TimeSpan MidiNoticeDuration = TimeSpan.FromSeconds(8);
+    private TimeSpan _midiNoticeRemaining;
+    private DateTimeOffset _midiNoticeStartedAt;
 
-    // Re-entrancy flags: automation-button reset (sf) and sound sliders loading from a fader (tb).
-    private bool sf;
-    private bool tb;
+    // Re-entrancy flags: automation-button reset and sound sliders loading from a fader.
+    private bool _isResettingAutomationButtons;
+    private bool _isLoadingSoundFromFader;
 
-    private GroupSelectionProjection? un;
+    private GroupSelectionProjection? _groupProjection;
     // The RenderStateApplied hook of the fader whose audio-map note is shown.
-    private readonly SerialDisposable vy = new();
+    private readonly SerialDisposable _audioMapNoteFaderHook = new();
 
     // Automation-list syncing (flags and the last rendered presenter-list version).
     private bool _isSyncingSelectionFromList;
@@ -184,24 +184,24 @@ public partial class MainWindowViewModel
         _autoSaveSubscription = new SerialDisposable();
 
         // Commands whose actions are plain methods of the pieces.
-        vd = ReactiveCommand.Create(reloadAutomationRoutesCommand_Impl);
+        _reloadAutomationRoutesCommand = ReactiveCommand.Create(reloadAutomationRoutesCommand_Impl);
         ve = ReactiveCommand.Create(logLicensePolicyCommand_Impl);
         // A tile move reorders a logical group; other tile items are not reordered.
-        vl = ReactiveCommand.Create<TileMove>(move =>
+        _moveGroupCommand = ReactiveCommand.Create<TileMove>(move =>
         {
             if (move.Item is IFixturesLogicalGroupViewModel group)
             {
                 MoveGroup(group.Id, move.ToIndex);
             }
         });
-        vs = ReactiveCommand.Create(addOneBeatCommand_Impl);
+        _addOneBeatCommand = ReactiveCommand.Create(addOneBeatCommand_Impl);
         // A tempo from the taps or the MIDI clock becomes the show's master speed (eh).
         TempoCalculator.TimeUpdated.Subscribe(eh).AddToCompositeDisposable(Disposables);
-        vu = ReactiveCommand.Create<IFaderViewModel>(addToSelectedOscillationCommand_Impl);
-        vv = ReactiveCommand.Create<IFaderViewModel>(removeFromSelectedOscillationCommand_Impl);
-        vw = ReactiveCommand.CreateFromTask<CancellationToken>(addOscillationToLibraryCommand_Impl);
+        _addToSelectedOscillationCommand = ReactiveCommand.Create<IFaderViewModel>(addToSelectedOscillationCommand_Impl);
+        _removeFromSelectedOscillationCommand = ReactiveCommand.Create<IFaderViewModel>(removeFromSelectedOscillationCommand_Impl);
+        _addOscillationToLibraryCommand = ReactiveCommand.CreateFromTask<CancellationToken>(addOscillationToLibraryCommand_Impl);
         // The MIDI provider chosen in the preferences (re)creates the MIDI service.
-        vz = BuildReactiveCommand(SetMidiService);
+        _changeMidiServiceCommand = BuildReactiveCommand(SetMidiService);
         UpdateMidiSubscriptionsCommand = ReactiveCommand.Create(UnsubscribeFromMidi);
         UpdateAutomationRoutesStateCommand = ReactiveCommand.Create(UpdateRoutesLightColors);
         SetControlsForAutomationLearningCommand = ReactiveCommand.Create(SetControlsForAutomationLearning);
@@ -236,8 +236,8 @@ public partial class MainWindowViewModel
         _groupsPanelViewModel = new GroupsPanelViewModel(FixtureManagerGroups, _fixtureStore, services.Dispatcher,
             services.UndoableDispatch, _fixturePresenterCache, Localization, services.UiThreadScheduler.Scheduler,
             ef, dt, _fixtureLayoutService);
-        rc = _appSettings.HideLedMappedFixtures;
-        _fixtureLayoutService.UpdateHideLedMapped(rc);
+        _hideLedMappedFixtures = _appSettings.HideLedMappedFixtures;
+        _fixtureLayoutService.UpdateHideLedMapped(_hideLedMappedFixtures);
 
         Preferences = _appSettings.Preferences;
         LoadFavourites(Preferences);

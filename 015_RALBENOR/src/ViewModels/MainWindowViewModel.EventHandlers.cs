@@ -44,8 +44,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     // dropped. A later resume then restarts the timer with only the time that is left. Example: 8s
     // remaining, shown for 3s, pauses with 5s left.
     if (isPaused) {
-      ue -= Services.Schedulers.Time.Now - uf;
-      ud.Disposable = Disposable.Empty;
+      _midiNoticeRemaining -= Services.Schedulers.Time.Now - _midiNoticeStartedAt;
+      _midiNoticeCountdown.Disposable = Disposable.Empty;
       return;
     }
     StartNoticeCountdown();

@@ -27,10 +27,10 @@ namespace RALBENOR.ViewModels
 
 		public bool ShowPercent
 		{
-			get => rb;
+			get => _showPercent;
 			set
 			{
-				this.RaiseAndSetIfChanged(ref rb, value);
+				this.RaiseAndSetIfChanged(ref _showPercent, value);
 				// The setting is pushed to every fader of the loaded show; with no show loaded
 				// only this flag changes.
 				var fda = ShowManager?.LoadedShow?.Faders;
@@ -46,15 +46,15 @@ namespace RALBENOR.ViewModels
 
 		public bool HideLedMappedFixtures
 		{
-			get => rc;
+			get => _hideLedMappedFixtures;
 			set
 			{
 				// The guard keeps a rebind with the same value from rewriting app settings or the
 				// LED-mapped view.
-				if (rc != value)
+				if (_hideLedMappedFixtures != value)
 				{
 					this.RaiseAndSetIfChanged(
-						ref rc, value);
+						ref _hideLedMappedFixtures, value);
 
 					AppSettings.HideLedMappedFixtures = value;
 
@@ -335,7 +335,7 @@ namespace RALBENOR.ViewModels
 		public string SaveFailedTooltip =>
 			string.Format(CultureInfo.CurrentCulture,
 				Localization.FindLocalizedStringOrReturnTheKey("LiveEditSaveFailedTooltip"),
-				ty);
+				_saveFailedReason);
 
 		public ICommand? DismissSaveFailedCommand
 		{
@@ -374,12 +374,12 @@ namespace RALBENOR.ViewModels
 		}
 
 		public ICommand DismissMidiTurnedOnNotice =>
-			uh ??= ReactiveCommand.Create(
+			_dismissMidiTurnedOnNotice ??= ReactiveCommand.Create(
 				DismissNotice
 			);
 
 		public ICommand HoldMidiTurnedOnNotice =>
-			ui ??= ReactiveCommand.Create<bool>(
+			_holdMidiTurnedOnNotice ??= ReactiveCommand.Create<bool>(
 				PauseOrResumeMidiNotice
 			);
 
@@ -424,7 +424,7 @@ namespace RALBENOR.ViewModels
 			IsMidiTurnedOnNoticeShown = true;
 			// Each fresh showing resets the remaining time to the full duration, discarding time
 			// left over from an earlier hold.
-			ue = uc;
+			_midiNoticeRemaining = MidiNoticeDuration;
 			StartNoticeCountdown();
 		}
 
@@ -433,15 +433,15 @@ namespace RALBENOR.ViewModels
 		/// </summary>
 		private void StartNoticeCountdown()
 		{
-			var delay = ue > TimeSpan.Zero
-				? ue
+			var delay = _midiNoticeRemaining > TimeSpan.Zero
+				? _midiNoticeRemaining
 				: TimeSpan.Zero;
 			// The start time is recorded so a hold can work out how much of the countdown is left
 			// before restarting it.
-			uf = Services.Schedulers.Time.Now;
+			_midiNoticeStartedAt = Services.Schedulers.Time.Now;
 			// Assigning the serial slot disposes any countdown still pending, so a restart never
 			// leaves two timers racing to close the notice.
-			ud.Disposable = Observable
+			_midiNoticeCountdown.Disposable = Observable
 				.Timer(delay, Services.Schedulers.Time)
 				.ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
 				.Subscribe(OnMidiTurnedOnNoticeTimerElapsed);
@@ -451,7 +451,7 @@ namespace RALBENOR.ViewModels
 		{
 			// Cancelling the pending countdown first keeps a late timer tick from acting on a
 			// notice that has already been dismissed.
-			ud.Disposable = Disposable.Empty;
+			_midiNoticeCountdown.Disposable = Disposable.Empty;
 			IsMidiTurnedOnNoticeShown = false;
 		}
 
@@ -485,7 +485,7 @@ namespace RALBENOR.ViewModels
 			IsSavedPillVisible = true;
 			// Assigning the serial slot replaces any earlier revert timer, so saving twice in a
 			// row restarts the two-second window.
-			ub.Disposable = Observable.Timer(
+			_savedPillRevert.Disposable = Observable.Timer(
 					TimeSpan.FromSeconds(2), Services.Schedulers.Time)
 				.ObserveOn(ReactiveUI.RxApp.MainThreadScheduler)
 				.Subscribe(
@@ -497,9 +497,9 @@ namespace RALBENOR.ViewModels
 		{
 			// A pending revert from an earlier successful save is cancelled so it cannot act on
 			// the pills after the failure pill is shown.
-			ub.Disposable = Disposable.Empty;
+			_savedPillRevert.Disposable = Disposable.Empty;
 			IsSavedPillVisible = false;
-			ty = reason;
+			_saveFailedReason = reason;
 			// The tooltip is computed from the stored reason, so its change is raised by hand once
 			// the reason is set and before the pill appears.
 			this.RaisePropertyChanged(nameof(SaveFailedTooltip));

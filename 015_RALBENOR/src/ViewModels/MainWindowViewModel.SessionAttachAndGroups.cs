@@ -435,7 +435,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
             }
             ClaudeDebugLog.Write($"[AttachShow] FixtureManagerGroups.Count = {FixtureManagerGroups.Count}");
 
-            un?.RefreshAll();
+            _groupProjection?.RefreshAll();
             RebuildGroupLearnTargets();
 
             // Keep the group view models in sync with the store's group changes.
@@ -525,7 +525,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // Runs after adds and removes so that the order of the view models matches the store.
         ReorderGroupViewModels(fixtureGroups);
         RebuildGroupLearnTargets();
-        un?.RefreshAll();
+        _groupProjection?.RefreshAll();
     }
 
     /// <summary>
