@@ -160,21 +160,21 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             _groupProjection.AddToCompositeDisposable(Disposables);
         }
     }
-    public ReactiveCommand<Tuple<Guid, int, string, string, string>, Unit> AddToFavouriteCommand { get => uo; private set => uo = value; }
-    public ReactiveCommand<RALBENOR.Data.Preferences, Unit> ApplyPreferencesCommand { get => up; private set => up = value; }
-    public ReactiveCommand<string, Unit> RemoveFromFavouriteCommand { get => uq; private set => uq = value; }
-    public ReactiveCommand<Unit, Unit> InitializeFootswitchCommand { get => ur; private set => ur = value; }
-    public ReactiveCommand<bool, Unit> MidiLearnCommand { get => us; private set => us = value; }
-    public ReactiveCommand<Unit, Unit> ShowPatchCommand { get => ut; private set => ut = value; }
-    public ICommand SelectTabCommand { get => uu; private set => uu = value; }
-    public ReactiveCommand<Unit, Unit> OpenDevicesIfRequiredCommand { get => uv; private set => uv = value; }
-    public ReactiveCommand<int, Unit> OpenPreferences { get => uw; private set => uw = value; }
-    public ReactiveCommand<Unit, bool> DeleteOscillation { get => ux; private set => ux = value; }
-    public ReactiveCommand<Unit, bool> PlayOscillation { get => uy; private set => uy = value; }
-    public ReactiveCommand<Unit, bool> StopOscillation { get => uz; private set => uz = value; }
-    public ReactiveCommand<Unit, Unit> StopAllOscillation { get => va; private set => va = value; }
-    public ICommand SelectBankFromBreadcrumbCommand { get => vb; private set => vb = value; }
-    public ICommand SelectProgramFromBreadcrumbCommand { get => vc; private set => vc = value; }
+    public ReactiveCommand<Tuple<Guid, int, string, string, string>, Unit> AddToFavouriteCommand { get => _addToFavouriteCommand; private set => _addToFavouriteCommand = value; }
+    public ReactiveCommand<RALBENOR.Data.Preferences, Unit> ApplyPreferencesCommand { get => _preferencesApplyCommand; private set => _preferencesApplyCommand = value; }
+    public ReactiveCommand<string, Unit> RemoveFromFavouriteCommand { get => _removeFromFavouriteCommand; private set => _removeFromFavouriteCommand = value; }
+    public ReactiveCommand<Unit, Unit> InitializeFootswitchCommand { get => _initializeFootswitchCommand; private set => _initializeFootswitchCommand = value; }
+    public ReactiveCommand<bool, Unit> MidiLearnCommand { get => _midiLearnCommand; private set => _midiLearnCommand = value; }
+    public ReactiveCommand<Unit, Unit> ShowPatchCommand { get => _showPatchCommand; private set => _showPatchCommand = value; }
+    public ICommand SelectTabCommand { get => _selectTabByTypeCommand; private set => _selectTabByTypeCommand = value; }
+    public ReactiveCommand<Unit, Unit> OpenDevicesIfRequiredCommand { get => _openDevicesIfRequiredCommand; private set => _openDevicesIfRequiredCommand = value; }
+    public ReactiveCommand<int, Unit> OpenPreferences { get => _openPreferences; private set => _openPreferences = value; }
+    public ReactiveCommand<Unit, bool> DeleteOscillation { get => _deleteOscillation; private set => _deleteOscillation = value; }
+    public ReactiveCommand<Unit, bool> PlayOscillation { get => _playOscillation; private set => _playOscillation = value; }
+    public ReactiveCommand<Unit, bool> StopOscillation { get => _stopOscillation; private set => _stopOscillation = value; }
+    public ReactiveCommand<Unit, Unit> StopAllOscillation { get => _stopAllOscillation; private set => _stopAllOscillation = value; }
+    public ICommand SelectBankFromBreadcrumbCommand { get => _selectBankFromBreadcrumbCommand; private set => _selectBankFromBreadcrumbCommand = value; }
+    public ICommand SelectProgramFromBreadcrumbCommand { get => _selectProgramFromBreadcrumbCommand; private set => _selectProgramFromBreadcrumbCommand = value; }
     public ICommand ReloadAutomationRoutesCommand => _reloadAutomationRoutesCommand;
     public ICommand LogLicensePolicyCommand => ve;
     private void logLicensePolicyCommand_Impl()
@@ -209,9 +209,9 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
             }
         }
     }
-    public ReactiveCommand<Unit, Unit> SetOutputDeviceLoggerToOutputServiceCommand { get => vf; private set => vf = value; }
-    public ReactiveCommand<Unit, Unit> IncreaseSpeedCommand { get => vg; private set => vg = value; }
-    public ReactiveCommand<Unit, Unit> DecreaseSpeedCommand { get => vh; private set => vh = value; }
+    public ReactiveCommand<Unit, Unit> SetOutputDeviceLoggerToOutputServiceCommand { get => _setOutputDeviceLoggerToOutputServiceCommand; private set => _setOutputDeviceLoggerToOutputServiceCommand = value; }
+    public ReactiveCommand<Unit, Unit> IncreaseSpeedCommand { get => _increaseSpeedCommand; private set => _increaseSpeedCommand = value; }
+    public ReactiveCommand<Unit, Unit> DecreaseSpeedCommand { get => _decreaseSpeedCommand; private set => _decreaseSpeedCommand = value; }
     public PalettesPanelViewModel Palettes => _palettesPanelViewModel;
     public GroupsPanelViewModel GroupsPanel => _groupsPanelViewModel;
     // The 3-D visualiser is out of the build.
@@ -236,14 +236,14 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
         // the dispatcher applies it, so the group is not visible right away.
         Utils.Utils.FireAndForget(_commandManager.ExecuteAsync(new BundleUndoCommand(Services.Dispatcher, new MakeGroupBundle(group))));
     }
-    public ReactiveCommand<Unit, Unit> GroupDeleteCommand { get => vm; private set => vm = value; }
-    public ReactiveCommand<Unit, Unit> UnselectAllCommand { get => vn; private set => vn = value; }
-    public ReactiveCommand<Unit, Unit> UndoCommand { get => np; private set => np = value; }
-    public ReactiveCommand<Unit, Unit> RedoCommand { get => nq; private set => nq = value; }
-    public ReactiveCommand<Unit, Unit> SelectAllFixturesCommand { get => vo; private set => vo = value; }
-    public ReactiveCommand<Unit, Unit> EscapeCommand { get => vp; private set => vp = value; }
-    public ReactiveCommand<Unit, Unit> MoveFadersUpCommand { get => vq; private set => vq = value; }
-    public ReactiveCommand<Unit, Unit> MoveFadersDownCommand { get => vr; private set => vr = value; }
+    public ReactiveCommand<Unit, Unit> GroupDeleteCommand { get => _groupDeleteCommand; private set => _groupDeleteCommand = value; }
+    public ReactiveCommand<Unit, Unit> UnselectAllCommand { get => _unselectAllCommand; private set => _unselectAllCommand = value; }
+    public ReactiveCommand<Unit, Unit> UndoCommand { get => _undoEditCommand; private set => _undoEditCommand = value; }
+    public ReactiveCommand<Unit, Unit> RedoCommand { get => _redoEditCommand; private set => _redoEditCommand = value; }
+    public ReactiveCommand<Unit, Unit> SelectAllFixturesCommand { get => _selectAllFixturesCommand; private set => _selectAllFixturesCommand = value; }
+    public ReactiveCommand<Unit, Unit> EscapeCommand { get => _escapeCommand; private set => _escapeCommand = value; }
+    public ReactiveCommand<Unit, Unit> MoveFadersUpCommand { get => _moveFadersUpCommand; private set => _moveFadersUpCommand = value; }
+    public ReactiveCommand<Unit, Unit> MoveFadersDownCommand { get => _moveFadersDownCommand; private set => _moveFadersDownCommand = value; }
     public ICommand AddOneBeatCommand => _addOneBeatCommand;
     private void addOneBeatCommand_Impl()
     {

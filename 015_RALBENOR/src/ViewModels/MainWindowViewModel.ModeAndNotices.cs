@@ -286,32 +286,32 @@ namespace RALBENOR.ViewModels
 
 		public ICommand? ToggleModeCommand
 		{
-			get => tp;
-			private set => tp = value;
+			get => _toggleModeCommand;
+			private set => _toggleModeCommand = value;
 		}
 
 		public ICommand? SaveCommand
 		{
-			get => tq;
-			private set => tq = value;
+			get => _saveCommand;
+			private set => _saveCommand = value;
 		}
 
 		public ICommand? EnterEditCommand
 		{
-			get => tr;
-			private set => tr = value;
+			get => _enterEditCommand;
+			private set => _enterEditCommand = value;
 		}
 
 		public ICommand? EnterLiveCommand
 		{
-			get => ts;
-			private set => ts = value;
+			get => _enterLiveCommand;
+			private set => _enterLiveCommand = value;
 		}
 
 		public ICommand? ToggleBlindCommand
 		{
-			get => tt;
-			private set => tt = value;
+			get => _toggleBlindCommand;
+			private set => _toggleBlindCommand = value;
 		}
 
 		public string LiveTooltip =>
@@ -339,8 +339,8 @@ namespace RALBENOR.ViewModels
 
 		public ICommand? DismissSaveFailedCommand
 		{
-			get => ua;
-			private set => ua = value;
+			get => _dismissSaveFailedCommand;
+			private set => _dismissSaveFailedCommand = value;
 		}
 
 		public string? SavedPillTooltip
@@ -508,20 +508,20 @@ namespace RALBENOR.ViewModels
 
 		public ICommand DismissLiveJumpNoticeCommand
 		{
-			get => uj;
-			private set => uj = value;
+			get => _dismissLiveJumpNoticeCommand;
+			private set => _dismissLiveJumpNoticeCommand = value;
 		}
 
 		public ICommand DiscardAllCommand
 		{
-			get => uk;
-			private set => uk = value;
+			get => _discardAllCommand;
+			private set => _discardAllCommand = value;
 		}
 
 		public ICommand ReviewChangesCommand
 		{
-			get => ul;
-			private set => ul = value;
+			get => _reviewChangesCommand;
+			private set => _reviewChangesCommand = value;
 		}
 
 		/// <summary>
@@ -580,8 +580,8 @@ namespace RALBENOR.ViewModels
 
 		public ICommand ClearOrHomeCommand
 		{
-			get => um;
-			private set => um = value;
+			get => _clearOrHomeCommand;
+			private set => _clearOrHomeCommand = value;
 		}
 
 		/// <summary>
