@@ -112,18 +112,18 @@ namespace RALBENOR
                 // key press or release only touches its own flag.
                 if (PlatformShortcuts.IsCommandKey(key.Value))
                 {
-                    gmj.SetCommandKeyPressed(isPressed);
+                    _keyboardAssistant!.SetCommandKeyPressed(isPressed);
                     return;
                 }
                 switch (key.Value)
                 {
                     case Key.LeftShift:
                     case Key.RightShift:
-                        gmj.SetShiftKeyPressed(isPressed);
+                        _keyboardAssistant!.SetShiftKeyPressed(isPressed);
                         return;
                     case Key.LeftAlt:
                     case Key.RightAlt:
-                        gmj.SetAltKeyPressed(isPressed);
+                        _keyboardAssistant!.SetAltKeyPressed(isPressed);
                         return;
                 }
             }
@@ -131,15 +131,15 @@ namespace RALBENOR
             // happens on the modifier's own key-up.
             if (PlatformShortcuts.HasPrimary(modifiers))
             {
-                gmj.SetCommandKeyPressed(true);
+                _keyboardAssistant!.SetCommandKeyPressed(true);
             }
             if (modifiers.HasFlag(KeyModifiers.Shift))
             {
-                gmj.SetShiftKeyPressed(true);
+                _keyboardAssistant!.SetShiftKeyPressed(true);
             }
             if (modifiers.HasFlag(KeyModifiers.Alt))
             {
-                gmj.SetAltKeyPressed(true);
+                _keyboardAssistant!.SetAltKeyPressed(true);
             }
         }
 
@@ -188,21 +188,21 @@ namespace RALBENOR
 
         private void HandleGlobalShortcut(KeyEventArgs e)
         {
-            TabsType selectedTab = (TabsType)gmc.TabSelectedIndex;
+            TabsType selectedTab = (TabsType)viewModel.TabSelectedIndex;
             // Escape is consumed by the first active mode in this order: obveza, the gmq
             // overlay, aiming, returning to the step set, then the group members editor.
             // Reordering changes which one closes first.
             // The 3-D visualiser is out of the build.
             // Only unmodified Escape returns to the step set; ReturnToStepSet reports whether it
             // did anything.
-            if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && gmc.ReturnToStepSet())
+            if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && viewModel.ReturnToStepSet())
             {
                 e.Handled = true;
                 return;
             }
             if (e.Key == Key.Escape)
             {
-                GroupMembersEditorViewModel? editor = gmc.GroupsPanel?.Editor;
+                GroupMembersEditorViewModel? editor = viewModel.GroupsPanel?.Editor;
                 if (editor != null && editor.IsOpen)
                 {
                     e.Handled = true;
@@ -219,7 +219,7 @@ namespace RALBENOR
             if (e.Key == Key.V && PlatformShortcuts.HasPrimary(e.KeyModifiers) && e.KeyModifiers.HasFlag(KeyModifiers.Shift))
             {
                 e.Handled = true;
-                gmc.ToggleVisualiser();
+                viewModel.ToggleVisualiser();
                 return;
             }
             if (e.Key == Key.F && PlatformShortcuts.HasPrimary(e.KeyModifiers) && e.KeyModifiers.HasFlag(KeyModifiers.Shift))
@@ -228,7 +228,7 @@ namespace RALBENOR
                 _ = HandleFindShortcutAsync();
                 return;
             }
-            IKeyboardProvider keys = gmj;
+            IKeyboardProvider keys = _keyboardAssistant!;
             // The shortcut table receives the tracked flags rather than e.KeyModifiers, so the
             // state kept by UpdateModifierState decides the match.
             var keyboardState = new TrackedKeyboardState
@@ -237,7 +237,7 @@ namespace RALBENOR
                 ShiftPressed = keys.ShiftKeyPressed,
                 AltPressed = keys.AltKeyPressed
             };
-            if (gml?.TryExecuteShortcut(e, selectedTab, keyboardState) ?? false)
+            if (_shortcutService?.TryExecuteShortcut(e, selectedTab, keyboardState) ?? false)
             {
                 e.Handled = true;
             }
@@ -260,18 +260,18 @@ namespace RALBENOR
             {
                 if (e.Key == Key.E)
                 {
-                    // Consecutive E and L presses outside text input are counted in gmt and gmu;
+                    // Consecutive E and L presses outside text input are counted in the two press counters;
                     // any other key resets both counts.
-                    gmt++;
+                    _consecutiveEPresses++;
                     return;
                 }
                 if (e.Key == Key.L)
                 {
-                    gmu++;
+                    _consecutiveLPresses++;
                     return;
                 }
-                gmt = 0;
-                gmu = 0;
+                _consecutiveEPresses = 0;
+                _consecutiveLPresses = 0;
             }
         }
 
@@ -279,7 +279,7 @@ namespace RALBENOR
 
         private void NudgeSelectedFaders(int delta)
         {
-            IReadOnlyList<IFaderViewModel> faders = gmc.FixturesViewModel.SelectedFaders;
+            IReadOnlyList<IFaderViewModel> faders = viewModel.FixturesViewModel.SelectedFaders;
             for (int i = 0; i < faders.Count; i++)
             {
                 IFaderViewModel fader = faders[i];
@@ -292,9 +292,9 @@ namespace RALBENOR
 
         internal void CloseWithoutPrompt()
         {
-            // Setting gmv before Close makes OnWindowClosing return at once, skipping the dirty
+            // Setting _quitConfirmed before Close makes OnWindowClosing return at once, skipping the dirty
             // and firmware prompts.
-            gmv = true;
+            _quitConfirmed = true;
             Close();
         }
 
@@ -302,8 +302,8 @@ namespace RALBENOR
         {
             // The dirty state is read before the early returns, but it only matters for the prompt
             // at the end.
-            bool isDirty = gmc.IsAnyDirty;
-            if (gmv)
+            bool isDirty = viewModel.IsAnyDirty;
+            if (_quitConfirmed)
             {
                 return;
             }
@@ -316,8 +316,8 @@ namespace RALBENOR
                 return;
             }
             // While a DinPixie firmware update runs, closing is cancelled and confirmation is
-            // asked on the UI thread; gmw bypasses this check.
-            if (!gmw && gmc.IsDinPixieFirmwareUpdateRunning)
+            // asked on the UI thread; _skipFirmwareUpdateCheck bypasses this check.
+            if (!_skipFirmwareUpdateCheck && viewModel.IsDinPixieFirmwareUpdateRunning)
             {
                 e.Cancel = true;
                 timing.ExecuteInUIThreadAsync(() => _ = ConfirmCloseDuringFirmwareUpdateAsync(timing), CancellationToken.None);
@@ -340,19 +340,19 @@ namespace RALBENOR
 
         private void ForceClose()
         {
-            // gmx guards against re-entry so state is saved and services shut down only once.
-            if (gmx)
+            // _isClosing guards against re-entry so state is saved and services shut down only once.
+            if (_isClosing)
             {
                 ClaudeDebugLog.Write("[ForceClose] re-entered — bailing out (already closing)");
                 return;
             }
-            gmx = true;
+            _isClosing = true;
             ClaudeDebugLog.Write("[ForceClose] entered, about to call SaveState");
             // State is saved first, while the window size, position and loaded show are still
             // readable.
             SaveState();
             ClaudeDebugLog.Write("[ForceClose] SaveState returned");
-            gmc.ShowManager.OnAppClosing();
+            viewModel.ShowManager.OnAppClosing();
             // Each flush is isolated so one failing service does not stop the rest or the shutdown
             // call.
             try
@@ -382,8 +382,8 @@ namespace RALBENOR
 
         private void SaveState()
         {
-            Preferences prefs = gmg.Preferences;
-            string? selectedShow = gmc.ShowManager.LoadedShow?.Name;
+            Preferences prefs = _settings.Preferences;
+            string? selectedShow = viewModel.ShowManager.LoadedShow?.Name;
             string previousLastShow = prefs.LastShow;
             ClaudeDebugLog.Write($"[SaveState] enter selectedShow='{selectedShow ?? "<null>"}' prevLastShow='{previousLastShow}' thread={Thread.CurrentThread.ManagedThreadId}");
             prefs.WindowWidth = Width;
@@ -401,7 +401,7 @@ namespace RALBENOR
             {
                 ClaudeDebugLog.Write("[SaveState] SelectedShow was null — keeping prefs.LastShow as '" + previousLastShow + "' (NOT overwriting with empty)");
             }
-            gmg.Save();
+            _settings.Save();
             ClaudeDebugLog.Write("[SaveState] _appSettings.Save() returned, prefs.LastShow now='" + prefs.LastShow + "'");
         }
 
@@ -488,14 +488,14 @@ namespace RALBENOR
             }
             try
             {
-                gmc.LedMappingPageViewModel.StopRendering();
+                viewModel.LedMappingPageViewModel.StopRendering();
             }
             catch (Exception)
             {
             }
             try
             {
-                gmc.Dispose();
+                viewModel.Dispose();
             }
             catch (Exception)
             {

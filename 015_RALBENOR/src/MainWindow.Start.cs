@@ -32,19 +32,13 @@ namespace RALBENOR;
 public partial class MainWindow : Window
 {
     // The InputAndShutdown and StartupShowAndDialogs pieces name this version's fields otherwise.
-    private MainWindowViewModel gmc => viewModel;
-    private IAppSettings gmg => _settings;
     private IAppSettings _appSettings => _settings;
-    private IKeyboardAssistant gmj => _keyboardAssistant!;
-    private ShortcutService? gml => _shortcutService;
     // The 3-D visualiser is out of the build.
-    private int gmt;
-    private int gmu;
+    private int _consecutiveEPresses;
+    private int _consecutiveLPresses;
     // Set once closing is confirmed (quit during a firmware update, or a close without prompts).
-    private bool gmv;
-    private bool _quitConfirmed { get => gmv; set => gmv = value; }
-    private bool gmw;
-    private bool gmx { get => _isClosing; set => _isClosing = value; }
+    private bool _quitConfirmed;
+    private bool _skipFirmwareUpdateCheck;
     private Task<ShowWithBanksState>? _pendingShowLoad;
     private readonly ViewModelServices _localizationSource;
     private bool _sliderGestureOpen;
@@ -172,7 +166,7 @@ public partial class MainWindow : Window
     /// </summary>
     private bool TryHandleBackspace(KeyEventArgs e)
     {
-        if (!PlatformShortcuts.IsMac || gml is null)
+        if (!PlatformShortcuts.IsMac || _shortcutService is null)
             return false;
         var asDelete = new KeyEventArgs
         {
@@ -181,7 +175,7 @@ public partial class MainWindow : Window
             Key = Key.Delete,
             KeyModifiers = e.KeyModifiers,
         };
-        if (!gml.TryExecuteShortcut(asDelete, (TabsType)gmc.TabSelectedIndex))
+        if (!_shortcutService.TryExecuteShortcut(asDelete, (TabsType)viewModel.TabSelectedIndex))
             return false;
         e.Handled = true;
         return true;
@@ -193,10 +187,10 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task HandleFindShortcutAsync()
     {
-        if (gmc.TabSelectedIndex != (int)TabsType.Faders)
-            await gmc.SelectTabAsync((int)TabsType.Faders, CancellationToken.None).ConfigureAwait(true);
-        if (gmc.FindSelectedMidiMappingCommand.CanExecute(null))
-            gmc.FindSelectedMidiMappingCommand.Execute(null);
+        if (viewModel.TabSelectedIndex != (int)TabsType.Faders)
+            await viewModel.SelectTabAsync((int)TabsType.Faders, CancellationToken.None).ConfigureAwait(true);
+        if (viewModel.FindSelectedMidiMappingCommand.CanExecute(null))
+            viewModel.FindSelectedMidiMappingCommand.Execute(null);
     }
 
     /// <summary>
@@ -213,7 +207,7 @@ public partial class MainWindow : Window
             true).ConfigureAwait(true);
         if (result is DialogResult.Yes)
         {
-            await gmc.SaveForCloseAsync().ConfigureAwait(true);
+            await viewModel.SaveForCloseAsync().ConfigureAwait(true);
             Close();
         }
         else if (result is DialogResult.No)
