@@ -8,9 +8,9 @@ namespace RALBENOR
 {
     public partial class MainWindow
     {
-        private partial class elo
+        private partial class TranslationTextBuilder
         {
-            public static object @as(IServiceProvider serviceProvider)
+            public static object BuildTranslationText(IServiceProvider serviceProvider)
             {
                 var obj = new A.TextBlock();
                 ((ISupportInitialize)obj).BeginInit();
