@@ -12,7 +12,7 @@ namespace RALBENOR.Views.DinPixie;
 
 public partial class DinPixieV2PageView : UserControl
 {
-    private partial class eph
+    private partial class StatusCardTemplates
     {
         public static object BuildTranslationText(IServiceProvider serviceProvider)
         {
