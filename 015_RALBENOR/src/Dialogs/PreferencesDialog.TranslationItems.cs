@@ -6,7 +6,7 @@ using RALBENOR.Utils;
 
 namespace RALBENOR.Dialogs {
     public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkaround {
-        private partial class XamlClosure_5 {
+        private partial class ListItemTemplates {
             /// <summary>
             /// Each call builds a fresh TextBlock, so every list entry gets its own control;
             /// nothing is shared between entries or between the six factories.

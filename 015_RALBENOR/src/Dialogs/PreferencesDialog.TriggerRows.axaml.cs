@@ -16,13 +16,13 @@ namespace RALBENOR.Dialogs;
 
 public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkaround
 {
-    private partial class XamlClosure_5
+    private partial class ListItemTemplates
     {
         /// <summary>
         /// Builds one trigger row; every binding resolves against the row's DataContext (the
         /// trigger item) except the beat label and the remove command, which reach outside the row.
         /// </summary>
-        public static object am(IServiceProvider serviceProvider)
+        public static object BuildTriggerRow(IServiceProvider serviceProvider)
         {
             // A fully transparent background rather than none keeps the whole row hit-testable,
             // including the gaps between cells.
@@ -111,7 +111,7 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
             modeComboBox.Items.Add(TriggerMode.Beat);
             // Each mode entry is rendered by the sibling template factory rather than by the
             // enum's string.
-            modeComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)an(serviceProvider));
+            modeComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildTriggerModeItem(serviceProvider));
             grid.Children.Add(modeComboBox);
 
             var beatText = new TextBlock();
@@ -152,7 +152,7 @@ public partial class PreferencesDialog : Window, IAvaloniaDialogWindowSizeWorkar
         }
 
         /// <summary>One mode entry of a trigger row's mode choice: the mode's name.</summary>
-        public static object an(IServiceProvider serviceProvider)
+        public static object BuildTriggerModeItem(IServiceProvider serviceProvider)
         {
             var modeText = new TextBlock { FontSize = 12 };
             modeText.Bind(TextBlock.TextProperty, new Binding("."));

@@ -45,12 +45,12 @@ namespace RALBENOR.Dialogs
         public PreferencesDialog()
         {
             InitializeComponent();
-            // The device rows and trigger rows are the code-built ones (DeviceRowTemplate, XamlClosure_5).
+            // The device rows and trigger rows are the code-built ones (DeviceRowTemplate, ListItemTemplates).
             IDataTemplate deviceRow = new FuncDataTemplate<OutputDeviceRow>((_, _) => (Control)DeviceRowTemplate.Build(null!));
             this.FindControl<ItemsControl>("OutputRowsList")!.ItemTemplate = deviceRow;
             this.FindControl<ItemsControl>("BuiltInRowsList")!.ItemTemplate = deviceRow;
             var triggers = this.FindControl<ListBox>("TriggersList")!;
-            triggers.ItemTemplate = new FuncDataTemplate<RALBENOR.Audio.AudioTrigger>((_, _) => (Control)XamlClosure_5.am(null!));
+            triggers.ItemTemplate = new FuncDataTemplate<RALBENOR.Audio.AudioTrigger>((_, _) => (Control)ListItemTemplates.BuildTriggerRow(null!));
             // The selected row is the view model's selected trigger (by the trigger's Index).
             triggers.SelectionChanged += (_, _) => { if (DataContext is PreferencesModelView preferences) preferences.SelectedTriggerIndex = (triggers.SelectedItem as RALBENOR.Audio.AudioTrigger)?.Index ?? -1; };
             this.FixWindowPositionWorkaround();
