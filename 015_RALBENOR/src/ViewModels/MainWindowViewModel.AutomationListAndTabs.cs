@@ -218,7 +218,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     [MemberNotNull(nameof(SetOutputDeviceLoggerToOutputServiceCommand))]
     private void InitializeSetOutputDeviceLoggerToOutputServiceCommand()
     {
-        SetOutputDeviceLoggerToOutputServiceCommand = ReactiveCommand.Create(cy);
+        SetOutputDeviceLoggerToOutputServiceCommand = ReactiveCommand.Create(SetOutputDeviceLoggerToOutputService);
         LogExceptions(SetOutputDeviceLoggerToOutputServiceCommand);
     }
     
@@ -702,8 +702,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     #region OutputConfig
 
     // SaveOutputConfigsImplementationAsync (another version: its persistence objects, option
-    // sets and HasProfessionalFeatures exist nowhere) is left out; SaveOutputConfigsCommand runs cv,
-    // which writes the device patch into the loaded show.
+    // sets and HasProfessionalFeatures exist nowhere) is left out; SaveOutputConfigsCommand
+    // runs SaveOutputConfigs, which writes the device patch into the loaded show.
 
     private void EnableMidiLearnOption(bool isEnabled)
     {

@@ -44,7 +44,7 @@ namespace RALBENOR.ViewModels
 {
     public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowViewModel, INotifyPropertyChanged, IPageNavigator, IShowSessionParticipant
     {
-		private void cv()
+		private void SaveOutputConfigs()
 		{
 			DevicePatchState devicePatchState = Services.DevicePatchStore.Current;
 			OutputConfig[] outputConfigs = RALBENOR.Data.Adapters.OutputConfigXmlAdapter.ToXmlDtos(devicePatchState);
@@ -53,14 +53,14 @@ namespace RALBENOR.ViewModels
 			loadedShow?.AppendOutputSettings(outputConfigs, RALBENOR.Data.Adapters.OutputConfigXmlAdapter.KnownDeviceIds(devicePatchState));
 		}
 
-		private void cw(OutputConfig a)
+		private void OpenDeviceDetailInPreferences(OutputConfig a)
 		{
 			// Opens preferences on tab 0 after asking for navigation to the device detail.
 			_preferencesViewModelView?.NavigateToDeviceDetailCommand.Execute(a).Subscribe();
-			cx(0);
+			OpenPreferencesOnTab(0);
 		}
 
-		private void cx(int a)
+		private void OpenPreferencesOnTab(int a)
 		{
 			// Sets the tab when the dialog is already open; a newly opened dialog is given the tab
 			// through its view-model constructor (which the dialog's close also needs).
@@ -80,7 +80,7 @@ namespace RALBENOR.ViewModels
 				() => new PreferencesDialog(PreferencesViewModel, a));
 		}
 
-		private void cy()
+		private void SetOutputDeviceLoggerToOutputService()
 		{
 			IOutputDeviceLogger outputDeviceLogger = null;
 			Preferences preferences = Preferences;
@@ -110,7 +110,7 @@ namespace RALBENOR.ViewModels
 		/// footswitches are configured. A and B share one action container, so an action set here
 		/// applies to both pedals.
 		/// </summary>
-		private void cz()
+		private void InitializeFootswitch()
 		{
 			IFootswitchService footswitchService = OutputService?.FootswitchService;
 
@@ -122,8 +122,8 @@ namespace RALBENOR.ViewModels
 				IFootswitchActionsContainer footswitchActionsContainer = Services.FootswitchActionsContainer;
 				// Does nothing when ProgramViewModel is null, so bank and program actions stay
 				// unbound until the view model exists.
-				db(footswitchActionsContainer);
-				da(footswitchActionsContainer);
+				SetBankFootswitchActions(footswitchActionsContainer);
+				SetProgramFootswitchActions(footswitchActionsContainer);
 
 				// ActionType has no Menu, Step or Pref entry (nor the menu placeholder they used), so
 				// those footswitch actions are not set.
@@ -133,7 +133,7 @@ namespace RALBENOR.ViewModels
 			}
 		}
 
-		private void da(IFootswitchActionsContainer footswitchActionsContainer)
+		private void SetProgramFootswitchActions(IFootswitchActionsContainer footswitchActionsContainer)
 		{
 			IBanksProgramsViewModel banksProgramsViewModel = ProgramViewModel;
 			if (banksProgramsViewModel != null)
@@ -151,7 +151,7 @@ namespace RALBENOR.ViewModels
 			}
 		}
 
-		private void db(IFootswitchActionsContainer footswitchActionsContainer)
+		private void SetBankFootswitchActions(IFootswitchActionsContainer footswitchActionsContainer)
 		{
 			IBanksProgramsViewModel banksProgramsViewModel = ProgramViewModel;
 			if (banksProgramsViewModel != null)
@@ -169,19 +169,19 @@ namespace RALBENOR.ViewModels
 			}
 		}
 
-		private void dc()
+		private void InitializeTogglesAndDefaults()
 		{
-			// The handlers are attached here, and dc calls no detach. Calling dc twice subscribes
-			// dd and de twice.
-			Toggles[ToggleInstance.IsLocked].Changed += dd;
-			Toggles[ToggleInstance.Invert].Changed += de;
+			// The handlers are attached here, and this method calls no detach. Calling it twice
+			// subscribes OnLockToggleChanged and OnInvertToggleChanged twice.
+			Toggles[ToggleInstance.IsLocked].Changed += OnLockToggleChanged;
+			Toggles[ToggleInstance.Invert].Changed += OnInvertToggleChanged;
 			FlexiblePanelOrder = FlexiblePanelOrder.ByFillingSpace;
 			// Sets the default speed slot. OscillationSpeeds must have more than 7 entries for
 			// this index to be valid.
 			OscillationSpeedIndex = 7;
 		}
 
-		private void dd(bool flag)
+		private void OnLockToggleChanged(bool flag)
 		{
 			RALBENOR.ViewModels.Show.IShowViewModel loadedShow = ShowManager?.LoadedShow;
 			if (loadedShow != null)
@@ -211,7 +211,7 @@ namespace RALBENOR.ViewModels
 			}
 		}
 
-		private void de(bool invert)
+		private void OnInvertToggleChanged(bool invert)
 		{
 			RALBENOR.ViewModels.Show.IShowViewModel loadedShow = ShowManager?.LoadedShow;
 			if (loadedShow != null)
@@ -257,39 +257,39 @@ namespace RALBENOR.ViewModels
 		}
 
 		[MemberNotNull(new string[] { "IncreaseSpeedCommand", "DecreaseSpeedCommand", "AddToFavouriteCommand", "RemoveFromFavouriteCommand", "OpenPreferences", "PlayOscillation", "StopOscillation", "DeleteOscillation", "StopAllOscillation", "ShowPatchCommand", "GroupDeleteCommand", "UnselectAllCommand", "ApplyPreferencesCommand", "InitializeFootswitchCommand", "MidiLearnCommand", "OpenDevicesIfRequiredCommand", "SelectTabCommand", "SetOutputDeviceLoggerToOutputServiceCommand" })]
-		private void df()
+		private void InitializeCommands()
 		{
-			IncreaseSpeedCommand = BuildReactiveCommand(dg);
-			DecreaseSpeedCommand = BuildReactiveCommand(dh);
-			AddToFavouriteCommand = this.BuildReactiveCommand<Tuple<Guid, int, string, string, string>>(di);
-			RemoveFromFavouriteCommand = this.BuildReactiveCommand<string>(dl);
-			SelectBankFromBreadcrumbCommand = this.BuildReactiveCommand<IBankViewModel>(dj);
-			SelectProgramFromBreadcrumbCommand = this.BuildReactiveCommand<IProgramViewModel>(dk);
-			OpenPreferences = this.BuildReactiveCommand<int>(cx);
-			PlayOscillation = this.BuildReactiveCommand<Unit, bool>(dn);
-			StopOscillation = this.BuildReactiveCommand<Unit, bool>(dm);
-			DeleteOscillation = this.BuildReactiveCommand<Unit, bool>(dp);
-			StopAllOscillation = BuildReactiveCommand(dq);
-			ShowPatchCommand = BuildReactiveCommand(dr);
-			GroupDeleteCommand = BuildReactiveCommand(ds);
-			UnselectAllCommand = BuildReactiveCommand(dw);
+			IncreaseSpeedCommand = BuildReactiveCommand(IncreaseSpeed);
+			DecreaseSpeedCommand = BuildReactiveCommand(DecreaseSpeed);
+			AddToFavouriteCommand = this.BuildReactiveCommand<Tuple<Guid, int, string, string, string>>(AddToFavourite);
+			RemoveFromFavouriteCommand = this.BuildReactiveCommand<string>(RemoveFromFavourite);
+			SelectBankFromBreadcrumbCommand = this.BuildReactiveCommand<IBankViewModel>(SelectBankFromBreadcrumb);
+			SelectProgramFromBreadcrumbCommand = this.BuildReactiveCommand<IProgramViewModel>(SelectProgramFromBreadcrumb);
+			OpenPreferences = this.BuildReactiveCommand<int>(OpenPreferencesOnTab);
+			PlayOscillation = this.BuildReactiveCommand<Unit, bool>(PlaySelectedOscillation);
+			StopOscillation = this.BuildReactiveCommand<Unit, bool>(StopSelectedOscillation);
+			DeleteOscillation = this.BuildReactiveCommand<Unit, bool>(DeleteSelectedOscillation);
+			StopAllOscillation = BuildReactiveCommand(StopAllOscillations);
+			ShowPatchCommand = BuildReactiveCommand(ToggleShowPatch);
+			GroupDeleteCommand = BuildReactiveCommand(DeleteSelectedGroups);
+			UnselectAllCommand = BuildReactiveCommand(UnselectAll);
 			// Undo and redo are only enabled while the structure is editable and the history
 			// reports that a step is available.
 			UndoCommand = ReactiveCommand.CreateFromTask(Undo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanUndo)));
 			RedoCommand = ReactiveCommand.CreateFromTask(Redo, WhileStructureEditable(_commandManager.WhenAnyValue(x => x.CanRedo)));
-			SelectAllFixturesCommand = BuildReactiveCommand(dx);
-			EscapeCommand = BuildReactiveCommand(dy);
-			MoveFadersUpCommand = BuildReactiveCommand(ea);
-			MoveFadersDownCommand = BuildReactiveCommand(eb);
+			SelectAllFixturesCommand = BuildReactiveCommand(SelectAllFixtures);
+			EscapeCommand = BuildReactiveCommand(HandleEscape);
+			MoveFadersUpCommand = BuildReactiveCommand(MoveFadersUp);
+			MoveFadersDownCommand = BuildReactiveCommand(MoveFadersDown);
 			ApplyPreferencesCommand = this.BuildReactiveCommand<Preferences>(_ => ApplyPreferences());
-			InitializeFootswitchCommand = BuildReactiveCommand(cz);
+			InitializeFootswitchCommand = BuildReactiveCommand(InitializeFootswitch);
 			InitializeMidiLearnCommand();
 			InitializeOpenDevicesIfRequiredCommand();
 			InitializeSelectTabCommand();
 			InitializeSetOutputDeviceLoggerToOutputServiceCommand();
 		}
 
-		private void dg()
+		private void IncreaseSpeed()
 		{
 			// Wraps to index 0 once the last speed in AppConstraints.OscillationSpeeds is reached;
 			// with 10 speeds, index 9 goes to 0 and any other index n goes to n + 1. The same
@@ -304,7 +304,7 @@ namespace RALBENOR.ViewModels
 			}
 		}
 
-		private void dh()
+		private void DecreaseSpeed()
 		{
 			// Wraps the other way: index 0 (or anything below) goes to the last entry, Count - 1,
 			// so with 10 speeds 0 becomes 9.
@@ -317,12 +317,12 @@ namespace RALBENOR.ViewModels
 			}
 		}
 
-		private void di(Tuple<Guid, int, string, string, string> fvm)
+		private void AddToFavourite(Tuple<Guid, int, string, string, string> fvm)
 		{
 			Log.Debug("AddToFavouriteCommand");
 		}
 
-		private void dj(IBankViewModel a)
+		private void SelectBankFromBreadcrumb(IBankViewModel a)
 		{
 			if (ProgramViewModel == null)
 			{
@@ -331,7 +331,7 @@ namespace RALBENOR.ViewModels
 			ProgramViewModel.SelectedBank = a;
 		}
 
-		private void dk(IProgramViewModel a)
+		private void SelectProgramFromBreadcrumb(IProgramViewModel a)
 		{
 			if (ProgramViewModel?.SelectedBank == null)
 			{
@@ -346,7 +346,7 @@ namespace RALBENOR.ViewModels
 		/// everything in between. A name may contain underscores, but a presenter name may not.
 		/// With fewer than three underscores the Substring or Parse calls throw.
 		/// </summary>
-		private void dl(string fvm)
+		private void RemoveFromFavourite(string fvm)
 		{
 			int num = fvm.IndexOf("_");
 			int num2 = fvm.IndexOf("_", num + 1);
@@ -359,13 +359,13 @@ namespace RALBENOR.ViewModels
 			Log.Debug("RemoveFromFavouriteCommand");
 		}
 
-		private bool dm(Unit a)
+		private bool StopSelectedOscillation(Unit a)
 		{
 			bool? num = ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.StopSelected();
 			return num == true;
 		}
 
-		private bool dn(Unit a)
+		private bool PlaySelectedOscillation(Unit a)
 		{
 			bool? num = ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.PlaySelected();
 			return num == true;
@@ -374,13 +374,13 @@ namespace RALBENOR.ViewModels
 		/// <summary>
 		/// Always reports success, even when no program is selected and nothing was deleted.
 		/// </summary>
-		private bool dp(Unit a)
+		private bool DeleteSelectedOscillation(Unit a)
 		{
 			ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.DeleteSelected();
 			return true;
 		}
 
-		private void dq()
+		private void StopAllOscillations()
 		{
 			ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.RunAll(isRunning: false);
 		}
@@ -389,7 +389,7 @@ namespace RALBENOR.ViewModels
 		/// Toggles between tab 2 and tab 0. Entering tab 2 clears the node filter and selection, so
 		/// the patch view opens unfiltered.
 		/// </summary>
-		private void dr()
+		private void ToggleShowPatch()
 		{
 			if (TabSelectedIndex != 2)
 			{
@@ -403,7 +403,7 @@ namespace RALBENOR.ViewModels
 			}
 		}
 
-		private void ds()
+		private void DeleteSelectedGroups()
 		{
 			GroupsPanel.DeleteSelectedGroups();
 		}
@@ -412,7 +412,7 @@ namespace RALBENOR.ViewModels
 		/// An empty list opens no dialog. The confirmation lists the group names, joined with
 		/// commas.
 		/// </summary>
-		private void dt(IReadOnlyList<IFixturesLogicalGroupViewModel> a)
+		private void ConfirmGroupDelete(IReadOnlyList<IFixturesLogicalGroupViewModel> a)
 		{
 			if (a.Count == 0)
 			{
@@ -439,9 +439,9 @@ namespace RALBENOR.ViewModels
 			}
 		}
 
-        private void du()
+        private void ClearHighlightsAndMidiSelection()
         {
-            dv();
+            ClearFaderHighlights();
             // A group's IsSelected is read-only: it follows the fixture selection (GroupSelectionProjection).
 
             // Revert all buttons
@@ -462,7 +462,7 @@ namespace RALBENOR.ViewModels
             }
         }
 
-		private void dv()
+		private void ClearFaderHighlights()
         {
             IReadOnlyList<IFaderViewModel> faders = ShowManager?.LoadedShow?.Faders;
             if (faders != null)
@@ -475,13 +475,13 @@ namespace RALBENOR.ViewModels
         }
 
         /// <summary>
-        /// Unlike du, this also clears the fixture selection itself, not just highlights, groups
-        /// and knob or button states.
+        /// Unlike ClearHighlightsAndMidiSelection, this also clears the fixture selection itself,
+        /// not just highlights, groups and knob or button states.
         /// </summary>
-        private void dw()
+        private void UnselectAll()
         {
             _fixturePresenterCache?.ClearSelection();
-            dv();
+            ClearFaderHighlights();
             // A group's IsSelected is read-only: it follows the fixture selection (GroupSelectionProjection).
 
             // Revert all buttons
@@ -502,7 +502,7 @@ namespace RALBENOR.ViewModels
             }
         }
 
-        private void dx()
+        private void SelectAllFixtures()
         {
             if (_fixturePresenterCache == null)
             {
@@ -534,13 +534,13 @@ namespace RALBENOR.ViewModels
         /// The first escape only turns off active display routings. A second escape clears the
         /// selection, and on tab 4 also clears the LED mapping selection.
         /// </summary>
-        private void dy()
+        private void HandleEscape()
         {
-            if (dz())
+            if (TryDisableDisplayRoutings())
             {
                 return;
             }
-            dw();
+            UnselectAll();
             if (TabSelectedIndex == 4)
             {
                 LedMappingPageViewModel?.ClearAllSelection();
@@ -552,7 +552,7 @@ namespace RALBENOR.ViewModels
 		/// Escape then stops there and leaves the selection as it is. Returns false when there is
 		/// no config store or nothing was enabled, so escape goes on to clear the selection.
 		/// </summary>
-		private bool dz()
+		private bool TryDisableDisplayRoutings()
 		{
 			IConfigurationStore rawConfigStore = _configStore;
 			if (rawConfigStore == null)
@@ -587,21 +587,21 @@ namespace RALBENOR.ViewModels
 			return true;
 		}
 
-		private void ea()
+		private void MoveFadersUp()
 		{
-			ec(1);
+			MoveSelectedFaders(1);
 		}
 
-		private void eb()
+		private void MoveFadersDown()
 		{
-			ec(-1);
+			MoveSelectedFaders(-1);
 		}
 
 		/// <summary>
 		/// Moves each selected fader by one user unit. Any limit on the resulting value is left to
 		/// SetFaderValueByUserAction.
 		/// </summary>
-		private void ec(int delta)
+		private void MoveSelectedFaders(int delta)
 		{
 			IEnumerable<IFaderViewModel> enumerable = FixturesViewModel?.SelectedFaders;
 			if (enumerable != null)
@@ -622,7 +622,7 @@ namespace RALBENOR.ViewModels
         /// The group is set as the range start before toggling, so a later range select begins from
         /// this group. The LED mapping is then synced from the fixture selection.
         /// </summary>
-        private void ed(IFixturesLogicalGroupViewModel a)
+        private void ToggleGroupSelection(IFixturesLogicalGroupViewModel a)
         {
             if (_fixturePresenterCache == null)
             {
@@ -640,7 +640,7 @@ namespace RALBENOR.ViewModels
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
 
-        private void ee(Guid a, string b)
+        private void RenameGroup(Guid a, string b)
         {
             Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Fixture.UpdateGroupMetadataMutation(a, b, null));
         }
@@ -649,7 +649,7 @@ namespace RALBENOR.ViewModels
         /// Replaces the selection with exactly the given groups. An empty collection just clears
         /// it.
         /// </summary>
-        private void ef(IReadOnlyCollection<IFixturesLogicalGroupViewModel> a)
+        private void SelectGroups(IReadOnlyCollection<IFixturesLogicalGroupViewModel> a)
         {
             if (_fixturePresenterCache == null)
             {
@@ -663,7 +663,7 @@ namespace RALBENOR.ViewModels
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
 
-        private void eg(IFixturesLogicalGroupViewModel a)
+        private void SelectOnlyGroup(IFixturesLogicalGroupViewModel a)
         {
             _fixturePresenterCache?.SelectOnlyGroup(a.Id);
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
@@ -682,7 +682,7 @@ namespace RALBENOR.ViewModels
 		/// A tempo of zero or below from the host is ignored, so a stopped or missing transport
 		/// leaves the master speed unchanged.
 		/// </summary>
-		private void eh(TimeInfo a)
+		private void OnTempoTimeUpdated(TimeInfo a)
 		{
 			if (a.bpm > 0.0)
 			{

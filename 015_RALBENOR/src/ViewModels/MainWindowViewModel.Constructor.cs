@@ -195,8 +195,8 @@ public partial class MainWindowViewModel
             }
         });
         _addOneBeatCommand = ReactiveCommand.Create(addOneBeatCommand_Impl);
-        // A tempo from the taps or the MIDI clock becomes the show's master speed (eh).
-        TempoCalculator.TimeUpdated.Subscribe(eh).AddToCompositeDisposable(Disposables);
+        // A tempo from the taps or the MIDI clock becomes the show's master speed (OnTempoTimeUpdated).
+        TempoCalculator.TimeUpdated.Subscribe(OnTempoTimeUpdated).AddToCompositeDisposable(Disposables);
         _addToSelectedOscillationCommand = ReactiveCommand.Create<IFaderViewModel>(addToSelectedOscillationCommand_Impl);
         _removeFromSelectedOscillationCommand = ReactiveCommand.Create<IFaderViewModel>(removeFromSelectedOscillationCommand_Impl);
         _addOscillationToLibraryCommand = ReactiveCommand.CreateFromTask<CancellationToken>(addOscillationToLibraryCommand_Impl);
@@ -218,7 +218,7 @@ public partial class MainWindowViewModel
         _navigateToAutomationTargetCommand = ReactiveCommand.Create<RALBENOR.Data.Services.IAutomationEntry?>(NavigateToAutomationTargetImpl);
         _syncFadersFromListCommand = ReactiveCommand.Create<object?>(SyncFadersFromListImpl);
         _findSelectedMidiMappingCommand = ReactiveCommand.Create(FindSelectedMidiMapping_Executed);
-        _saveOutputConfigsCommand = ReactiveCommand.Create<RALBENOR.Data.Preferences>(_ => cv());
+        _saveOutputConfigsCommand = ReactiveCommand.Create<RALBENOR.Data.Preferences>(_ => SaveOutputConfigs());
 
         // Child view models; each receives this view model as its main window.
         _fixtureLayoutService = new FixtureLayoutService(_fixturePresenterCache, services.UiThreadScheduler.Scheduler);
@@ -235,14 +235,14 @@ public partial class MainWindowViewModel
             Localization, services.UiThreadScheduler.Scheduler);
         _groupsPanelViewModel = new GroupsPanelViewModel(FixtureManagerGroups, _fixtureStore, services.Dispatcher,
             services.UndoableDispatch, _fixturePresenterCache, Localization, services.UiThreadScheduler.Scheduler,
-            ef, dt, _fixtureLayoutService);
+            SelectGroups, ConfirmGroupDelete, _fixtureLayoutService);
         _hideLedMappedFixtures = _appSettings.HideLedMappedFixtures;
         _fixtureLayoutService.UpdateHideLedMapped(_hideLedMappedFixtures);
 
         Preferences = _appSettings.Preferences;
         LoadFavourites(Preferences);
         SetupAudioControl();
-        df();
+        InitializeCommands();
         InitializeModeCommands();
         InitializeAutomationMappings();
         SubscribeForPropertiesEarly();
@@ -263,7 +263,7 @@ public partial class MainWindowViewModel
             () => services.MergeInitializationService.LedMergeEngineProvider?.Invoke(), _visibleFaderTracker, services.LedPixelStore)
             .AddToCompositeDisposable(Disposables);
         // The lock and invert toggles, and the default speed slot.
-        dc();
+        InitializeTogglesAndDefaults();
         _isInitialised = true;
     }
 

@@ -248,7 +248,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   /// </summary>
   private void HandleDeviceEditRequested(DeviceConfigState configState, DeviceRuntimeState runtimeState, IOutputService? outputService)
   {
-    cw(new OutputConfig {
+    OpenDeviceDetailInPreferences(new OutputConfig {
       DeviceId = configState.DeviceId,
       DeviceName = configState.DisplayName,
       Address = configState.Address,
@@ -264,7 +264,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
 
   private void HandleDeviceEditRequested(ResolvedDevice device)
   {
-    cw(new OutputConfig {
+    OpenDeviceDetailInPreferences(new OutputConfig {
       DeviceId = device.DeviceId,
       DeviceName = device.DisplayName,
       Address = device.Address,

@@ -570,23 +570,23 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
 
     private void AttachGroupEvents(IFixturesLogicalGroupViewModel group)
     {
-        group.OnClick += ed;
-        group.OnDoubleClick += eg;
+        group.OnClick += ToggleGroupSelection;
+        group.OnDoubleClick += SelectOnlyGroup;
         group.OnDelete += RemoveFixturesGroup;
-        group.OnRenameCommitted += ee;
+        group.OnRenameCommitted += RenameGroup;
     }
 
     private void DetachGroupEvents(IFixturesLogicalGroupViewModel group)
     {
-        group.OnClick -= ed;
-        group.OnDoubleClick -= eg;
+        group.OnClick -= ToggleGroupSelection;
+        group.OnDoubleClick -= SelectOnlyGroup;
         group.OnDelete -= RemoveFixturesGroup;
-        group.OnRenameCommitted -= ee;
+        group.OnRenameCommitted -= RenameGroup;
     }
 
     private void RemoveFixturesGroup(IFixturesLogicalGroupViewModel settingElem)
     {
-        dt([settingElem]);
+        ConfirmGroupDelete([settingElem]);
     }
 
     private void RebuildGroupLearnTargets()
@@ -598,7 +598,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         {
             // A local copy is captured, so each registered callback refers to its own group.
             IFixturesLogicalGroupViewModel capturedGroup = group;
-            wiring.RegisterGroup(group.LearnTargetId, () => ed(capturedGroup));
+            wiring.RegisterGroup(group.LearnTargetId, () => ToggleGroupSelection(capturedGroup));
         }
     }
 
