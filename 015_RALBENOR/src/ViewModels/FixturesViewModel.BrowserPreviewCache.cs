@@ -101,7 +101,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     {
         try
         {
-            // Only updates the info line when ci() returns exactly 1 and this fader is selected.
+            // Only updates the info line when GetSelectedFadersCount() returns exactly 1 and this fader is selected.
             if (GetSelectedFadersCount() != 1 || !fader.IsSelected)
             {
                 return;
