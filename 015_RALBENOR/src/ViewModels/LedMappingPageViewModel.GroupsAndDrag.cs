@@ -402,14 +402,13 @@ namespace RALBENOR.ViewModels
         return selected.ToArray();
     }
     
-    // Fixture drag state: ke is true while a drag runs, kd holds the dragged pixel indices, kc
-    // their positions and flags from before the drag, and kf/kg the canvas size the relative
-    // coordinates are scaled by.
-    private bool ke;
-    private int[]? kd;
-    private (int PixelIndex, float X, float Y, LedPixelFlags Flags)[]? kc;
-    private double kf = 1;
-    private double kg = 1;
+    // Fixture drag state: whether a drag runs, the dragged pixel indices, their positions and
+    // flags from before the drag, and the canvas size the relative coordinates are scaled by.
+    private bool _isFixtureDragActive;
+    private int[]? _dragPixelIndices;
+    private (int PixelIndex, float X, float Y, LedPixelFlags Flags)[]? _dragOrigins;
+    private double _dragCanvasWidth = 1;
+    private double _dragCanvasHeight = 1;
 
     /// <summary>
     /// Starts dragging the pixels of the given fixtures: their positions and flags are saved so a
@@ -430,15 +429,15 @@ namespace RALBENOR.ViewModels
         }
         if (indices.Count == 0) return;
 
-        kd = indices.ToArray();
-        kc = kd.Select(i => (i, progs[i].X, progs[i].Y, progs[i].Flags)).ToArray();
-        kf = Math.Max(canvasWidth, 1);
-        kg = Math.Max(canvasHeight, 1);
-        ke = true;
+        _dragPixelIndices = indices.ToArray();
+        _dragOrigins = _dragPixelIndices.Select(i => (i, progs[i].X, progs[i].Y, progs[i].Flags)).ToArray();
+        _dragCanvasWidth = Math.Max(canvasWidth, 1);
+        _dragCanvasHeight = Math.Max(canvasHeight, 1);
+        _isFixtureDragActive = true;
         // The commit reads the same drag through its own fields.
         _hasPendingFixtureDrag = true;
-        _pendingDragIndices = kd;
-        _pendingDragOrigins = kc;
+        _pendingDragIndices = _dragPixelIndices;
+        _pendingDragOrigins = _dragOrigins;
 
         ArrangeDraggedFixtures(relativeX, relativeY);
     }
@@ -448,7 +447,7 @@ namespace RALBENOR.ViewModels
     /// </summary>
     public void UpdateFixtureDragPosition(double relativeX, double relativeY)
     {
-        if (!ke || kd == null) return;
+        if (!_isFixtureDragActive || _dragPixelIndices == null) return;
         ArrangeDraggedFixtures(relativeX, relativeY);
     }
 
@@ -457,16 +456,17 @@ namespace RALBENOR.ViewModels
     /// </summary>
     public void CancelFixtureDrag()
     {
-        // Cancelling needs the saved originals in kc, whereas committing and dragging need kd.
-        if (!ke || kc == null) return;
+        // Cancelling needs the saved originals in _dragOrigins, whereas committing and dragging
+        // need _dragPixelIndices.
+        if (!_isFixtureDragActive || _dragOrigins == null) return;
         
-        ke = false;
+        _isFixtureDragActive = false;
         
         var ledStore = this.Services.LedPixelStore;
         var progs = ledStore.Pixels;
         
         // Restore original positions and flags
-        foreach (var (pixelIndex, x, y, flags) in kc)
+        foreach (var (pixelIndex, x, y, flags) in _dragOrigins)
         {
             // The same bounds rule as in ArrangeDraggedFixtures applies. Saved entries whose index
             // is no longer in the store are dropped rather than restored.
@@ -478,8 +478,8 @@ namespace RALBENOR.ViewModels
             }
         }
         
-        kc = null;
-        kd = null;
+        _dragOrigins = null;
+        _dragPixelIndices = null;
     }
     
     /// <summary>
@@ -488,26 +488,26 @@ namespace RALBENOR.ViewModels
     /// </summary>
     private void ArrangeDraggedFixtures(double relativeX, double relativeY)
     {
-        if (kd == null || kd.Length == 0) return;
+        if (_dragPixelIndices == null || _dragPixelIndices.Length == 0) return;
         
         // The dragged set is laid out as a near-square grid. With 5 fixtures, columns =
         // ceil(sqrt(5)) = 3 and rows = ceil(5 / 3) = 2, so the last row holds 2.
         var ledStore = this.Services.LedPixelStore;
         var progs = ledStore.Pixels;
         
-        var selectedState = kd.Length;
+        var selectedState = _dragPixelIndices.Length;
         
         // Calculate grid dimensions for tessellation
         var columns = (int)Math.Ceiling(Math.Sqrt(selectedState));
         var rows = (int)Math.Ceiling((double)selectedState / columns);
         
         // Spacing of one LED square in normalized units
-        var stepX = LedSquareSize / kf;
-        var stepY = LedSquareSize / kg;
+        var stepX = LedSquareSize / _dragCanvasWidth;
+        var stepY = LedSquareSize / _dragCanvasHeight;
         
         // Calculate tessellation area with boundaries
-        var marginX = 4.0 * LedSquareSize / kf;
-        var marginY = 4.0 * LedSquareSize / kg;
+        var marginX = 4.0 * LedSquareSize / _dragCanvasWidth;
+        var marginY = 4.0 * LedSquareSize / _dragCanvasHeight;
         var usableWidth = 1.0 - 2.0 * marginX;
         var usableHeight = 1.0 - 2.0 * marginY;
         // The grid spans (count - 1) steps because the first fixture sits at startX. A single
@@ -542,13 +542,13 @@ namespace RALBENOR.ViewModels
         // Arrange fixtures in grid pattern
         for (var index = 0; index < selectedState; index++)
         {
-            var pixelIndex = kd[index];
+            var pixelIndex = _dragPixelIndices[index];
             // Indices beyond the current store count are skipped, so a store that shrank during
             // the drag cannot be written past its end.
             if (pixelIndex >= ledStore.Count) continue;
             
-            // Fixtures fill the grid row by row in the order of kd. Index 4 of 5 lands in column 1
-            // of row 1.
+            // Fixtures fill the grid row by row in the order of _dragPixelIndices. Index 4 of 5 lands
+            // in column 1 of row 1.
             var column = index % columns;
             var row = index / columns;
             var x = startX + column * stepX;

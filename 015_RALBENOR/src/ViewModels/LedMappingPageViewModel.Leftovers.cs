@@ -351,8 +351,8 @@ public sealed partial class LedMappingPageViewModel
             var processingSceneState = new ProcessingSceneState(
                 scene,
                 NewUuidState(),
-                (int)kf,
-                (int)kg
+                (int)_dragCanvasWidth,
+                (int)_dragCanvasHeight
             );
 
             // Send priority runs this ahead of queued UI work, so the loading thumbnail appears
