@@ -53,14 +53,14 @@ namespace RALBENOR.ViewModels
 			loadedShow?.AppendOutputSettings(outputConfigs, RALBENOR.Data.Adapters.OutputConfigXmlAdapter.KnownDeviceIds(devicePatchState));
 		}
 
-		private void OpenDeviceDetailInPreferences(OutputConfig a)
+		private void OpenDeviceDetailInPreferences(OutputConfig config)
 		{
 			// Opens preferences on tab 0 after asking for navigation to the device detail.
-			_preferencesViewModelView?.NavigateToDeviceDetailCommand.Execute(a).Subscribe();
+			_preferencesViewModelView?.NavigateToDeviceDetailCommand.Execute(config).Subscribe();
 			OpenPreferencesOnTab(0);
 		}
 
-		private void OpenPreferencesOnTab(int a)
+		private void OpenPreferencesOnTab(int tabIndex)
 		{
 			// Sets the tab when the dialog is already open; a newly opened dialog is given the tab
 			// through its view-model constructor (which the dialog's close also needs).
@@ -68,16 +68,16 @@ namespace RALBENOR.ViewModels
 
 			if (dialogService.IsSingletonOpen("preferences"))
 			{
-				IPreferencesModelView sw = PreferencesViewModel;
-				if (sw != null)
+				IPreferencesModelView preferencesView = PreferencesViewModel;
+				if (preferencesView != null)
 				{
-					sw.TabSelectedIndex = a;
+					preferencesView.TabSelectedIndex = tabIndex;
 				}
 			}
 
 			dialogService.ShowSingletonAsync<object>(
 				"preferences",
-				() => new PreferencesDialog(PreferencesViewModel, a));
+				() => new PreferencesDialog(PreferencesViewModel, tabIndex));
 		}
 
 		private void SetOutputDeviceLoggerToOutputService()
@@ -181,7 +181,7 @@ namespace RALBENOR.ViewModels
 			OscillationSpeedIndex = 7;
 		}
 
-		private void OnLockToggleChanged(bool flag)
+		private void OnLockToggleChanged(bool isLocked)
 		{
 			RALBENOR.ViewModels.Show.IShowViewModel loadedShow = ShowManager?.LoadedShow;
 			if (loadedShow != null)
@@ -194,7 +194,7 @@ namespace RALBENOR.ViewModels
 					// not just the selected fader.
 					loadedShow.Faders.Where((IFaderViewModel x) => x == SelectedFader || (owners.GetValueOrDefault(SelectedFader) is { } group && owners.GetValueOrDefault(x) == group)).ForEach(delegate (IFaderViewModel x)
 					{
-						x.IsLocked = flag;
+						x.IsLocked = isLocked;
 					});
 				}
 				// Fixture presenters are only touched when the selection anchor is a fixture and
@@ -205,7 +205,7 @@ namespace RALBENOR.ViewModels
 				{
 					_fixturePresenterCache?.SelectedFixtures.ForEach(delegate (FixturePresenter fp)
 					{
-						fp.DisplayFaders.ForEach(f => f.IsLocked = flag);
+						fp.DisplayFaders.ForEach(f => f.IsLocked = isLocked);
 					});
 				}
 			}
@@ -295,12 +295,12 @@ namespace RALBENOR.ViewModels
 			// with 10 speeds, index 9 goes to 0 and any other index n goes to n + 1. The same
 			// index then looks up OscillationSpeedCalculated, so both tables must have at least as
 			// many entries as OscillationSpeeds.
-			int num = ((OscillationSpeedIndex >= AppConstraints.OscillationSpeeds.Count - 1) ? (OscillationSpeedIndex = 0) : (OscillationSpeedIndex + 1));
-			OscillationSpeedIndex = num;
+			int index = ((OscillationSpeedIndex >= AppConstraints.OscillationSpeeds.Count - 1) ? (OscillationSpeedIndex = 0) : (OscillationSpeedIndex + 1));
+			OscillationSpeedIndex = index;
 			IOscillatorViewModel oscillatorViewModel = OscillationManager?.Selected;
 			if (oscillatorViewModel != null)
 			{
-				oscillatorViewModel.Speed = AppConstraints.OscillationSpeedCalculated[num];
+				oscillatorViewModel.Speed = AppConstraints.OscillationSpeedCalculated[index];
 			}
 		}
 
@@ -308,12 +308,12 @@ namespace RALBENOR.ViewModels
 		{
 			// Wraps the other way: index 0 (or anything below) goes to the last entry, Count - 1,
 			// so with 10 speeds 0 becomes 9.
-			int num = ((OscillationSpeedIndex <= 0) ? (AppConstraints.OscillationSpeeds.Count - 1) : (OscillationSpeedIndex - 1));
-			OscillationSpeedIndex = num;
+			int index = ((OscillationSpeedIndex <= 0) ? (AppConstraints.OscillationSpeeds.Count - 1) : (OscillationSpeedIndex - 1));
+			OscillationSpeedIndex = index;
 			IOscillatorViewModel oscillatorViewModel = OscillationManager?.Selected;
 			if (oscillatorViewModel != null)
 			{
-				oscillatorViewModel.Speed = AppConstraints.OscillationSpeedCalculated[num];
+				oscillatorViewModel.Speed = AppConstraints.OscillationSpeedCalculated[index];
 			}
 		}
 
@@ -322,22 +322,22 @@ namespace RALBENOR.ViewModels
 			Log.Debug("AddToFavouriteCommand");
 		}
 
-		private void SelectBankFromBreadcrumb(IBankViewModel a)
+		private void SelectBankFromBreadcrumb(IBankViewModel bank)
 		{
 			if (ProgramViewModel == null)
 			{
 				return;
 			}
-			ProgramViewModel.SelectedBank = a;
+			ProgramViewModel.SelectedBank = bank;
 		}
 
-		private void SelectProgramFromBreadcrumb(IProgramViewModel a)
+		private void SelectProgramFromBreadcrumb(IProgramViewModel program)
 		{
 			if (ProgramViewModel?.SelectedBank == null)
 			{
 				return;
 			}
-			ProgramViewModel.SelectedBank.SelectedProgram = a;
+			ProgramViewModel.SelectedBank.SelectedProgram = program;
 		}
 
 		/// <summary>
@@ -346,15 +346,15 @@ namespace RALBENOR.ViewModels
 		/// everything in between. A name may contain underscores, but a presenter name may not.
 		/// With fewer than three underscores the Substring or Parse calls throw.
 		/// </summary>
-		private void RemoveFromFavourite(string fvm)
+		private void RemoveFromFavourite(string favouriteKey)
 		{
-			int num = fvm.IndexOf("_");
-			int num2 = fvm.IndexOf("_", num + 1);
-			int num3 = fvm.LastIndexOf("_");
-			Guid groupId = Guid.Parse(fvm.AsSpan(0, num));
-			int id = int.Parse(fvm.Substring(num + 1, num2 - num - 1));
-			string name = fvm.Substring(num2 + 1, num3 - num2 - 1);
-			string presenterName = fvm.Substring(num3 + 1);
+			int firstUnderscore = favouriteKey.IndexOf("_");
+			int secondUnderscore = favouriteKey.IndexOf("_", firstUnderscore + 1);
+			int lastUnderscore = favouriteKey.LastIndexOf("_");
+			Guid groupId = Guid.Parse(favouriteKey.AsSpan(0, firstUnderscore));
+			int id = int.Parse(favouriteKey.Substring(firstUnderscore + 1, secondUnderscore - firstUnderscore - 1));
+			string name = favouriteKey.Substring(secondUnderscore + 1, lastUnderscore - secondUnderscore - 1);
+			string presenterName = favouriteKey.Substring(lastUnderscore + 1);
 			FixturesViewModel.OnRemoveFromFavourite(groupId, id, name, presenterName);
 			Log.Debug("RemoveFromFavouriteCommand");
 		}
@@ -412,17 +412,17 @@ namespace RALBENOR.ViewModels
 		/// An empty list opens no dialog. The confirmation lists the group names, joined with
 		/// commas.
 		/// </summary>
-		private void ConfirmGroupDelete(IReadOnlyList<IFixturesLogicalGroupViewModel> a)
+		private void ConfirmGroupDelete(IReadOnlyList<IFixturesLogicalGroupViewModel> groups)
 		{
-			if (a.Count == 0)
+			if (groups.Count == 0)
 			{
 				return;
 			}
 			string okBtnText = Localization.FindLocalizedStringOrReturnTheKey("DeleteGroups");
-			string content = Localization.FindLocalizedStringOrReturnTheKey("AreYouSureYouWantToDeleteSelectedGroup") + Environment.NewLine + string.Join(", ", a.Select((IFixturesLogicalGroupViewModel x) => x.Name));
+			string content = Localization.FindLocalizedStringOrReturnTheKey("AreYouSureYouWantToDeleteSelectedGroup") + Environment.NewLine + string.Join(", ", groups.Select((IFixturesLogicalGroupViewModel x) => x.Name));
 			DialogManager.ShowConfirmation(okBtnText, content, delegate
 			{
-				GroupDelete(a);
+				GroupDelete(groups);
 			}, delegate
 			{
 			}, null, "Delete");
@@ -432,10 +432,10 @@ namespace RALBENOR.ViewModels
 		{
 			// The removal is only dispatched when there is at least one id, so an empty set adds
 			// no undo step.
-			List<Guid> list = groups.Select((IFixturesLogicalGroupViewModel x) => x.Id).ToList();
-			if (list.Count != 0)
+			List<Guid> ids = groups.Select((IFixturesLogicalGroupViewModel x) => x.Id).ToList();
+			if (ids.Count != 0)
 			{
-				new RALBENOR.Mutations.Fixture.RemoveGroupsBundle(list).SendAsUndoable(Services.UndoableDispatch, Services.Dispatcher);
+				new RALBENOR.Mutations.Fixture.RemoveGroupsBundle(ids).SendAsUndoable(Services.UndoableDispatch, Services.Dispatcher);
 			}
 		}
 
@@ -603,10 +603,10 @@ namespace RALBENOR.ViewModels
 		/// </summary>
 		private void MoveSelectedFaders(int delta)
 		{
-			IEnumerable<IFaderViewModel> enumerable = FixturesViewModel?.SelectedFaders;
-			if (enumerable != null)
+			IEnumerable<IFaderViewModel> faders = FixturesViewModel?.SelectedFaders;
+			if (faders != null)
 			{
-				foreach (IFaderViewModel item in enumerable)
+				foreach (IFaderViewModel item in faders)
 				{
 					item.SetFaderValueByUserAction(item.UserValue + delta);
 				}
@@ -622,50 +622,50 @@ namespace RALBENOR.ViewModels
         /// The group is set as the range start before toggling, so a later range select begins from
         /// this group. The LED mapping is then synced from the fixture selection.
         /// </summary>
-        private void ToggleGroupSelection(IFixturesLogicalGroupViewModel a)
+        private void ToggleGroupSelection(IFixturesLogicalGroupViewModel group)
         {
             if (_fixturePresenterCache == null)
             {
                 return;
             }
-            GroupsPanel?.SetRangeStart(a);
-            if (a.IsSelected)
+            GroupsPanel?.SetRangeStart(group);
+            if (group.IsSelected)
             {
-                _fixturePresenterCache.DeselectGroup(a.Id);
+                _fixturePresenterCache.DeselectGroup(group.Id);
             }
             else
             {
-                _fixturePresenterCache.SelectGroup(a.Id);
+                _fixturePresenterCache.SelectGroup(group.Id);
             }
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
 
-        private void RenameGroup(Guid a, string b)
+        private void RenameGroup(Guid groupId, string name)
         {
-            Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Fixture.UpdateGroupMetadataMutation(a, b, null));
+            Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Fixture.UpdateGroupMetadataMutation(groupId, name, null));
         }
 
         /// <summary>
         /// Replaces the selection with exactly the given groups. An empty collection just clears
         /// it.
         /// </summary>
-        private void SelectGroups(IReadOnlyCollection<IFixturesLogicalGroupViewModel> a)
+        private void SelectGroups(IReadOnlyCollection<IFixturesLogicalGroupViewModel> groups)
         {
             if (_fixturePresenterCache == null)
             {
                 return;
             }
             _fixturePresenterCache.ClearSelection();
-            foreach (IFixturesLogicalGroupViewModel a2 in a)
+            foreach (IFixturesLogicalGroupViewModel group in groups)
             {
-                _fixturePresenterCache.SelectGroup(a2.Id);
+                _fixturePresenterCache.SelectGroup(group.Id);
             }
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
 
-        private void SelectOnlyGroup(IFixturesLogicalGroupViewModel a)
+        private void SelectOnlyGroup(IFixturesLogicalGroupViewModel group)
         {
-            _fixturePresenterCache?.SelectOnlyGroup(a.Id);
+            _fixturePresenterCache?.SelectOnlyGroup(group.Id);
             CommandExecutor.ExecuteCommand(LedMappingPageViewModel.SelectFromFixturesCommand);
         }
 
@@ -682,11 +682,11 @@ namespace RALBENOR.ViewModels
 		/// A tempo of zero or below from the host is ignored, so a stopped or missing transport
 		/// leaves the master speed unchanged.
 		/// </summary>
-		private void OnTempoTimeUpdated(TimeInfo a)
+		private void OnTempoTimeUpdated(TimeInfo time)
 		{
-			if (a.bpm > 0.0)
+			if (time.bpm > 0.0)
 			{
-				Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.SetMasterSpeed(a.bpm));
+				Services.Dispatcher.Dispatch(new RALBENOR.Mutations.Show.SetMasterSpeed(time.bpm));
 			}
 		}
 
