@@ -138,16 +138,11 @@ namespace RALBENOR.ViewModels
 			IBanksProgramsViewModel banksProgramsViewModel = ProgramViewModel;
 			if (banksProgramsViewModel != null)
 			{
-				FootswitchReactiveCommandAction value = new FootswitchReactiveCommandAction(banksProgramsViewModel.NextProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadNextPreset, value);
-				FootswitchReactiveCommandAction value2 = new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadPreviousPreset, value2);
-				FootswitchReactiveCommandAction value3 = new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadFirstPreset, value3);
-				FootswitchReactiveCommandAction value4 = new FootswitchReactiveCommandAction(banksProgramsViewModel.LastProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadLastPreset, value4);
-				FootswitchReactiveCommandAction value5 = new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomProgramCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadRandomPreset, value5);
+				footswitchActionsContainer.SetAction(ActionType.LoadNextPreset, new FootswitchReactiveCommandAction(banksProgramsViewModel.NextProgramCommand));
+				footswitchActionsContainer.SetAction(ActionType.LoadPreviousPreset, new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevProgramCommand));
+				footswitchActionsContainer.SetAction(ActionType.LoadFirstPreset, new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstProgramCommand));
+				footswitchActionsContainer.SetAction(ActionType.LoadLastPreset, new FootswitchReactiveCommandAction(banksProgramsViewModel.LastProgramCommand));
+				footswitchActionsContainer.SetAction(ActionType.LoadRandomPreset, new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomProgramCommand));
 			}
 		}
 
@@ -156,16 +151,11 @@ namespace RALBENOR.ViewModels
 			IBanksProgramsViewModel banksProgramsViewModel = ProgramViewModel;
 			if (banksProgramsViewModel != null)
 			{
-				FootswitchReactiveCommandAction value = new FootswitchReactiveCommandAction(banksProgramsViewModel.NextBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadNextBank, value);
-				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadPreviousBank, value);
-				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadFirstBank, value);
-				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.LastBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadLastBank, value);
-				value = new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomBankCommand);
-				footswitchActionsContainer.SetAction(ActionType.LoadRandomBank, value);
+				footswitchActionsContainer.SetAction(ActionType.LoadNextBank, new FootswitchReactiveCommandAction(banksProgramsViewModel.NextBankCommand));
+				footswitchActionsContainer.SetAction(ActionType.LoadPreviousBank, new FootswitchReactiveCommandAction(banksProgramsViewModel.PrevBankCommand));
+				footswitchActionsContainer.SetAction(ActionType.LoadFirstBank, new FootswitchReactiveCommandAction(banksProgramsViewModel.FirstBankCommand));
+				footswitchActionsContainer.SetAction(ActionType.LoadLastBank, new FootswitchReactiveCommandAction(banksProgramsViewModel.LastBankCommand));
+				footswitchActionsContainer.SetAction(ActionType.LoadRandomBank, new FootswitchReactiveCommandAction(banksProgramsViewModel.RandomBankCommand));
 			}
 		}
 
@@ -361,14 +351,12 @@ namespace RALBENOR.ViewModels
 
 		private bool StopSelectedOscillation(Unit a)
 		{
-			bool? num = ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.StopSelected();
-			return num == true;
+			return ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.StopSelected() == true;
 		}
 
 		private bool PlaySelectedOscillation(Unit a)
 		{
-			bool? num = ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.PlaySelected();
-			return num == true;
+			return ProgramViewModel?.SelectedBank?.SelectedProgram?.GroupManager.PlaySelected() == true;
 		}
 
 		/// <summary>

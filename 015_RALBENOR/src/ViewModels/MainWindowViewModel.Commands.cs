@@ -254,13 +254,11 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     {
         Guard.IsNotNull(fader, nameof(fader));
 
-        var list = new List<IFaderViewModel>();
-        list.AddRange(GetFadersForOscillation());
+        var fadersToMove = new List<IFaderViewModel>();
+        fadersToMove.AddRange(GetFadersForOscillation());
 
         // Fader ids that are already present are not added again. A new fader is appended only if
         // it is eligible for oscillation.
-        var fadersToMove = (IList<IFaderViewModel>)list;
-
         if (!fadersToMove.Contains(fader) && CanBeAddedToOscillation(fader))
         {
             fadersToMove.Add(fader);
@@ -273,10 +271,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
     {
         Guard.IsNotNull(a, "fader");
 
-        var list = new List<IFaderViewModel>();
-        list.AddRange(GetFadersForAddOrRemoveToOscillation(a));
-
-        var fadersToMove = (IList<IFaderViewModel>)list;
+        var fadersToMove = new List<IFaderViewModel>();
+        fadersToMove.AddRange(GetFadersForAddOrRemoveToOscillation(a));
 
         // A fader driven by a palette is never added itself, although the other faders gathered
         // with it still are.
