@@ -22,7 +22,7 @@ namespace RALBENOR
         private static Control BuildModeButtonsPanel()
         {
             var btns = new global::Avalonia.Controls.Primitives.UniformGrid();
-            ((System.ComponentModel.ISupportInitialize)(btns)).BeginInit();
+            btns.BeginInit();
             btns.Bind(
                 global::Avalonia.Controls.Primitives.UniformGrid.ColumnsProperty,
                 new global::Avalonia.Data.Binding("AvailableModes.Count")
@@ -31,14 +31,14 @@ namespace RALBENOR
                     // that count to columns, so an empty mode list also goes through it.
                     Converter = global::RALBENOR.Avalonia.Converters.ModeButtonColumns.FromCount
                 });
-            ((System.ComponentModel.ISupportInitialize)(btns)).EndInit();
+            btns.EndInit();
             return btns;
         }
 
         private static Control BuildModeButton()
         {
             var btn = new global::RALBENOR.Avalonia.Views.Controls.RalbenorButton();
-            ((System.ComponentModel.ISupportInitialize)(btn)).BeginInit();
+            btn.BeginInit();
             // Automation ids are shared by every button this template builds, so UI tests find
             // them as a group rather than one by one.
             global::Avalonia.Automation.AutomationProperties.SetAutomationId(btn, "Attributes.Wheel.Mode");
@@ -64,7 +64,7 @@ namespace RALBENOR
             btn.Bind(
                 global::RALBENOR.Avalonia.Views.Controls.RalbenorButton.TextProperty,
                 new global::Avalonia.Data.Binding("Name"));
-            ((System.ComponentModel.ISupportInitialize)(btn)).EndInit();
+            btn.EndInit();
             return btn;
         }
 
@@ -74,15 +74,15 @@ namespace RALBENOR
         private static Control BuildGelSwatchesPanel()
         {
             var btns = new global::Avalonia.Controls.WrapPanel();
-            ((System.ComponentModel.ISupportInitialize)(btns)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(btns)).EndInit();
+            btns.BeginInit();
+            btns.EndInit();
             return btns;
         }
 
         private static Control BuildGelSwatch()
         {
             var btn = new global::Avalonia.Controls.Button();
-            ((System.ComponentModel.ISupportInitialize)(btn)).BeginInit();
+            btn.BeginInit();
             global::Avalonia.Automation.AutomationProperties.SetAutomationId(btn, "Attributes.GelSwatch");
             btn.Width = 28D;
             btn.Height = 28D;
@@ -110,7 +110,7 @@ namespace RALBENOR
             // The swatch shows only colour, so the name is offered as a tooltip.
             btn.Bind(ToolTip.TipProperty, new global::Avalonia.Data.Binding("Name"));
             var border = new global::Avalonia.Controls.Border();
-            ((System.ComponentModel.ISupportInitialize)(border)).BeginInit();
+            border.BeginInit();
             // The border sits inside the button as its content; 24 inside 28 with zero padding
             // leaves a 2-pixel ring on each side for the selection style to show.
             btn.Content = border;
@@ -120,8 +120,8 @@ namespace RALBENOR
                 global::Avalonia.Controls.Border.BackgroundProperty,
                 new global::Avalonia.Data.Binding("ColorHex"));
             border.CornerRadius = new global::Avalonia.CornerRadius(3D, 3D, 3D, 3D);
-            ((System.ComponentModel.ISupportInitialize)(border)).EndInit();
-            ((System.ComponentModel.ISupportInitialize)(btn)).EndInit();
+            border.EndInit();
+            btn.EndInit();
             return btn;
         }
 
@@ -132,15 +132,15 @@ namespace RALBENOR
         private static Control BuildMulticolourPanel()
         {
             var btns = new global::Avalonia.Controls.WrapPanel();
-            ((System.ComponentModel.ISupportInitialize)(btns)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(btns)).EndInit();
+            btns.BeginInit();
+            btns.EndInit();
             return btns;
         }
 
         private static Control BuildMulticolourButton()
         {
             var btn = new global::RALBENOR.Avalonia.Views.Controls.RalbenorButton();
-            ((System.ComponentModel.ISupportInitialize)(btn)).BeginInit();
+            btn.BeginInit();
             global::Avalonia.Automation.AutomationProperties.SetAutomationId(btn, "Attributes.Multicolour");
             btn.Width = 36D;
             btn.Margin = new global::Avalonia.Thickness(2D, 2D, 2D, 2D);
@@ -166,22 +166,22 @@ namespace RALBENOR
             btn.Bind(
                 global::RALBENOR.Avalonia.Views.Controls.RalbenorButton.TextProperty,
                 new global::Avalonia.Data.Binding("Number"));
-            ((System.ComponentModel.ISupportInitialize)(btn)).EndInit();
+            btn.EndInit();
             return btn;
         }
 
         private static Control BuildUserColourPanel()
         {
             var btns = new global::Avalonia.Controls.WrapPanel();
-            ((System.ComponentModel.ISupportInitialize)(btns)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(btns)).EndInit();
+            btns.BeginInit();
+            btns.EndInit();
             return btns;
         }
 
         private static Control BuildUserColourButton()
         {
             var btn = new global::RALBENOR.Avalonia.Views.Controls.RalbenorButton();
-            ((System.ComponentModel.ISupportInitialize)(btn)).BeginInit();
+            btn.BeginInit();
             global::Avalonia.Automation.AutomationProperties.SetAutomationId(btn, "Attributes.UserColour");
             btn.Width = 36D;
             btn.Margin = new global::Avalonia.Thickness(2D, 2D, 2D, 2D);
@@ -205,7 +205,7 @@ namespace RALBENOR
             btn.Bind(
                 global::RALBENOR.Avalonia.Views.Controls.RalbenorButton.TextProperty,
                 new global::Avalonia.Data.Binding("Number"));
-            ((System.ComponentModel.ISupportInitialize)(btn)).EndInit();
+            btn.EndInit();
             return btn;
         }
     }

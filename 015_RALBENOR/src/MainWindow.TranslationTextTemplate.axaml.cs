@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media.Immutable;
 using A = Avalonia.Controls;
@@ -12,17 +11,16 @@ namespace RALBENOR
         {
             public static object BuildTranslationText(IServiceProvider serviceProvider)
             {
-                var obj = new A.TextBlock();
-                ((ISupportInitialize)obj).BeginInit();
-                var tb = (A.TextBlock)obj;
+                var textBlock = new A.TextBlock();
+                textBlock.BeginInit();
                 // The ARGB value has alpha zero, so the block shows nothing yet still has a
                 // background, which makes its whole area hit-testable rather than only the glyphs.
-                tb.Background = new ImmutableSolidColorBrush(0x00FFFFFF);
+                textBlock.Background = new ImmutableSolidColorBrush(0x00FFFFFF);
                 // A reflection binding on "Translation" resolves against the inherited
                 // DataContext, so the text updates when the interface language changes.
-                tb.Bind(A.TextBlock.TextProperty, new ReflectionBindingExtension("Translation").ProvideValue(serviceProvider));
-                ((ISupportInitialize)obj).EndInit();
-                return obj;
+                textBlock.Bind(A.TextBlock.TextProperty, new ReflectionBindingExtension("Translation").ProvideValue(serviceProvider));
+                textBlock.EndInit();
+                return textBlock;
             }
         }
     }
