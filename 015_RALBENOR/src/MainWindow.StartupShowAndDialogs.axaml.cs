@@ -94,16 +94,16 @@ public partial class MainWindow : Window
     }
     string name = _appSettings.Preferences.StartupShowName;
     string lastShow = _appSettings.Preferences.LastShow;
-    var list = (from x in viewModel.ShowManager.Shows
+    var showNames = (from x in viewModel.ShowManager.Shows
     select x.Name).ToList();
     // A null result means no startup show is chosen, so nothing is selected.
-    string text = StartupShowResolver.Resolve(list, name, lastShow);
-    if (text != null)
+    string startupShow = StartupShowResolver.Resolve(showNames, name, lastShow);
+    if (startupShow != null)
     {
       try
       {
         // preloadedState may be null when no preload existed or it failed.
-        viewModel.ShowManager.Select(text, preloadedState);
+        viewModel.ShowManager.Select(startupShow, preloadedState);
       }
       catch (ShowLoadFailedException)
       {
