@@ -17,16 +17,16 @@ namespace RALBENOR.ViewModels;
 using System.Reactive.Disposables.Fluent;
 
 /// <summary>
-/// LED mapping page _sceneTiles the application
+/// LED mapping page of the application
 /// </summary>
 public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILedMappingPageViewModel, Utils.LedMapping.IAddStripAssistant, Show.IGroupMultiSelectActions, Data.Services.IShowSessionParticipant
 {
     /// <summary>
-    /// Builds an array _sceneTiles SceneKnobViewModels from a list _sceneTiles LedMappingSceneParameterState.
+    /// Builds an array of SceneKnobViewModels from a list of LedMappingSceneParameterState.
     /// Passing null gives default-valued knobs; passing the scene's saved states restores stored settings.
     /// <paramref name="defaultValueOverrides"/> — optional per-name slider default
     /// overrides supplied by a Scene Variation. When a scene knob name is
-    /// present, its value is used as the default value _sceneTiles the new knob.
+    /// present, its value is used as the default value of the new knob.
     /// </summary>
     private SceneKnobViewModel[] BuildSceneParams(
         IReadOnlyList<Data.Models.State.LedMappingSceneParameterState>? savedParams,
@@ -227,7 +227,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             {
                 if (!_pendingKnobEdits.TryGetValue(parameter, out var state))
                 {
-                    // The baseline is taken only when the first change _sceneTiles a burst arrives: the
+                    // The baseline is taken only when the first change of a burst arrives: the
                     // last stored value if one exists, else the new value. Later changes in the
                     // same burst keep this first baseline.
                     state = new(_sceneParameterOldValues.TryGetValue(parameter, out var oldValue) ? oldValue : newValue);
@@ -304,7 +304,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     }
 
     /// <summary>
-    /// Maps the video scenes _sceneTiles the show to UI scene descriptions.
+    /// Maps the video scenes of the show to UI scene descriptions.
     /// </summary>
     private static IEnumerable<Data.Models.LedMapping.ISceneDescription> GetVideoScenes(Show.IShowViewModel showViewModel)
         => showViewModel.VideoScenes.Select(ep => new Avalonia.Models.LedMapping.VideoSceneDescription(ep)).ToList();
@@ -335,7 +335,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// </summary>
     private void DetachTileEvents(ISceneTileViewModel tile)
     {
-        // This must stay the exact mirror _sceneTiles AttachTileEvents. A handler left attached keeps the
+        // This must stay the exact mirror of AttachTileEvents. A handler left attached keeps the
         // tile and this view model linked.
         tile.OnDeleteRequested -= DeleteScene;
         tile.OnRenameRequested -= RenameRequestHandler;

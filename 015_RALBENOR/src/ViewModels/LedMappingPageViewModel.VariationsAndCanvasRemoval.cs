@@ -42,7 +42,7 @@ namespace RALBENOR.ViewModels
                 return true;
 
             var existingScene = _scenes.FirstOrDefault(s => s.Name == newName);
-            // A name held by another variation _sceneTiles the same base scene does not block the rename;
+            // A name held by another variation of the same base scene does not block the rename;
             // any other scene with that name does.
             if (existingScene != null && !(existingScene is RALBENOR.Avalonia.Models.LedMapping.SceneVariation existingVariation &&
                 existingVariation.BaseScene == variation.BaseScene))
@@ -82,7 +82,7 @@ namespace RALBENOR.ViewModels
             var tileIndex = sceneTileViewModel != null ? _sceneTiles.IndexOf(sceneTileViewModel) : -1;
             var sceneIndex = _scenes.IndexOf(variation);
 
-            // The old description is removed rather than edited in place, so observers _sceneTiles the
+            // The old description is removed rather than edited in place, so observers of the
             // collection see a remove and an insert.
             _scenes.Remove(variation);
             if (sceneTileViewModel != null)
@@ -91,7 +91,7 @@ namespace RALBENOR.ViewModels
                 DetachTileEvents(sceneTileViewModel);
                 sceneTileViewModel.Dispose();
             }
-            // A variation missing from the list (index -1) is appended instead _sceneTiles inserted.
+            // A variation missing from the list (index -1) is appended instead of inserted.
             if (sceneIndex >= 0)
             {
                 _scenes.Insert(sceneIndex, renamedDescription);
@@ -146,7 +146,7 @@ namespace RALBENOR.ViewModels
         }
         /// <summary>
         /// Thumbnails load one at a time, first for the scene list and then for the tiles. An
-        /// exception stops the rest _sceneTiles the refresh and is only logged.
+        /// exception stops the rest of the refresh and is only logged.
         /// </summary>
         private async Task RefreshAllSceneThumbnailsAsync()
         {
