@@ -33,12 +33,12 @@ namespace RALBENOR.ViewModels
 				this.RaiseAndSetIfChanged(ref _showPercent, value);
 				// The setting is pushed to every fader of the loaded show; with no show loaded
 				// only this flag changes.
-				var fda = ShowManager?.LoadedShow?.Faders;
-				if (fda != null)
+				var faders = ShowManager?.LoadedShow?.Faders;
+				if (faders != null)
 				{
-					foreach (var fd in fda)
+					foreach (var fader in faders)
 					{
-						fd.ShowPercent = value;
+						fader.ShowPercent = value;
 					}
 				}
 			}
