@@ -374,20 +374,20 @@ namespace RALBENOR.ViewModels
 		}
 
 		/// <summary>
-		/// Toggles between tab 2 and tab 0. Entering tab 2 clears the node filter and selection, so
-		/// the patch view opens unfiltered.
+		/// Toggles between the fixtures tab and the faders tab. Entering the fixtures tab clears the
+		/// node filter and selection, so the patch view opens unfiltered.
 		/// </summary>
 		private void ToggleShowPatch()
 		{
-			if (TabSelectedIndex != 2)
+			if (TabSelectedIndex != (int)TabsType.Fixtures)
 			{
-				TabSelectedIndex = 2;
+				TabSelectedIndex = (int)TabsType.Fixtures;
 				FixturesViewModel.NodeBrowserProvider.NameFilter = string.Empty;
 				FixturesViewModel.NodeBrowserProvider.SelectedNode = null;
 			}
 			else
 			{
-				TabSelectedIndex = 0;
+				TabSelectedIndex = (int)TabsType.Faders;
 			}
 		}
 
@@ -496,11 +496,11 @@ namespace RALBENOR.ViewModels
             {
                 return;
             }
-            // On tab 2, with a real universe selected, select-all is limited to presenters live in
-            // that universe. int.MaxValue marks a universe entry that does not filter, so in that
+            // On the fixtures tab, with a real universe selected, select-all is limited to presenters
+            // live in that universe. int.MaxValue marks a universe entry that does not filter, so in that
             // case every address is kept in address order.
             IReadOnlyList<Guid> readOnlyAddressOrder = _fixtureSelection.AddressOrder;
-            if (TabSelectedIndex == 2 && _fixturesViewModel is FixturesViewModel fixturesViewModel)
+            if (TabSelectedIndex == (int)TabsType.Fixtures && _fixturesViewModel is FixturesViewModel fixturesViewModel)
             {
                 RALBENOR.Models.Universe.FixturesUniverseDescription selectedUniverse = fixturesViewModel.SelectedUniverse;
                 if (selectedUniverse != null && selectedUniverse.UniverseNumber != int.MaxValue)
@@ -520,7 +520,7 @@ namespace RALBENOR.ViewModels
 
         /// <summary>
         /// The first escape only turns off active display routings. A second escape clears the
-        /// selection, and on tab 4 also clears the LED mapping selection.
+        /// selection, and on the LED mapping tab also clears the LED mapping selection.
         /// </summary>
         private void HandleEscape()
         {
@@ -529,7 +529,7 @@ namespace RALBENOR.ViewModels
                 return;
             }
             UnselectAll();
-            if (TabSelectedIndex == 4)
+            if (TabSelectedIndex == (int)TabsType.LedMapping)
             {
                 LedMappingPageViewModel?.ClearAllSelection();
             }

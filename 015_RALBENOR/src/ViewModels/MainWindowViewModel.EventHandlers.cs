@@ -297,7 +297,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel, IMainWindowVie
   /// </summary>
   private bool CanChangeFadersForAttributes(ShowState _)
   {
-    if (TabSelectedIndex != 0)
+    if (TabSelectedIndex != (int)TabsType.Faders)
     {
       return false;
     }

@@ -119,8 +119,8 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
     private void ChangeFadersForAttributesViewModel()
     {
         {
-            // Faders are only refreshed while the fader tab (index zero) is selected.
-            if (TabSelectedIndex == 0)
+            // Faders are only refreshed while the fader tab is selected.
+            if (TabSelectedIndex == (int)TabsType.Faders)
             {
                 IEnumerable<FixturePresenter> selectedFP = FixturesViewModel.SelectedFixtures;
                 // Reuses the selection when it already is a list, so it is enumerated only once
@@ -283,7 +283,7 @@ public partial class MainWindowViewModel : RalbenorBaseViewModel,
         // Which main-area panels are shown is decided in one place from the tab, fixture presence,
         // learning state and the visualiser switch.
         RALBENOR.Visualiser.MainAreaVisibility d = RALBENOR.Visualiser.MainAreaVisibility.Decide(
-          onMain: TabSelectedIndex == 0,
+          onMain: TabSelectedIndex == (int)TabsType.Faders,
           hasFixtures: (_fixturePresenterCache?.Count ?? 0) > 0,
           automationLearning: AutomationLearning,
           visualiserWanted: AppSettings.ShowVisualiser);
