@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Avalonia.Media;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Commands.Mutations;
+using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Logger;
 using RALBENOR.Data.Models;
@@ -168,8 +169,8 @@ namespace RALBENOR.ViewModels
 
                     // Absolute addresses are 1-based across 512-channel universes: absolute 513
                     // maps to universe 2, channel 1, and absolute 512 to universe 1, channel 512.
-                    ushort newUniverse = (ushort)((newAbsoluteStart - 1) / 512 + 1);
-                    ushort newStartChannel = (ushort)((newAbsoluteStart - 1) % 512 + 1);
+                    ushort newUniverse = (ushort)((newAbsoluteStart - 1) / AppConstraints.UniverseSize + 1);
+                    ushort newStartChannel = (ushort)((newAbsoluteStart - 1) % AppConstraints.UniverseSize + 1);
 
                     var color = ConstColors.Instance.GetRandomColor();
                     var recordWithNewIds = source.Record.CloneWithNewIds() with

@@ -54,7 +54,7 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
     {
         // Universe is 1-based and each universe holds 512 channels, so universe 2 with start
         // channel 10 gives 512 + 10 = 522. Universe 0 would give a negative index.
-        var startIndex = ((record.Universe - 1) * 512) + record.StartChannel;
+        var startIndex = ((record.Universe - 1) * AppConstraints.UniverseSize) + record.StartChannel;
         var color = Color.FromUInt32(record.Color);
         return AddFinalFixtureAsync(record, startIndex, color);
     }
@@ -69,8 +69,8 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         // the undoable fixture bundle; the presenter cache then holds its presenter.
         var placed = record with
         {
-            Universe = (ushort)((startIndex - 1) / 512 + 1),
-            StartChannel = (ushort)((startIndex - 1) % 512 + 1),
+            Universe = (ushort)((startIndex - 1) / AppConstraints.UniverseSize + 1),
+            StartChannel = (ushort)((startIndex - 1) % AppConstraints.UniverseSize + 1),
             Color = color.ToUInt32()
         };
 

@@ -12,6 +12,7 @@ using Avalonia.Threading;
 using CommunityToolkit.Diagnostics;
 using RALBENOR.Avalonia.Models.LedMapping;
 using RALBENOR.Avalonia.Views.Controls;
+using RALBENOR.Data;
 using RALBENOR.Data.Enums;
 using RALBENOR.Data.ViewModels;
 using RALBENOR.Data.Fixtures;
@@ -182,8 +183,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         // The universe number is 1-based. Universe 3 spans absolute addresses 1025 to 1536.
         Guard.IsInRange(universeNumber, 1, 33, nameof(universeNumber));
 
-        int universeStart = (universeNumber - 1) * 512 + 1;
-        int universeEnd = universeNumber * 512;
+        int universeStart = (universeNumber - 1) * AppConstraints.UniverseSize + 1;
+        int universeEnd = universeNumber * AppConstraints.UniverseSize;
 
         var used = fixturePresenterCache?.Presenters.Values
             .Where(p => p.Record.IsColorFixture)
@@ -205,7 +206,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
                 return current + usedChannels;
             }) ?? 0;
 
-        return 512u - used;
+        return AppConstraints.UniverseSize - used;
     }
 
     /// <summary>

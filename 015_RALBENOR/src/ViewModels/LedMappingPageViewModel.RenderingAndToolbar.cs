@@ -47,8 +47,8 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             sfirstadr = f; slastadr = l;
 
             // Display 1-based universe:slot coordinates.
-            var fu = ((sfirstadr - 1) / 512) + 1; var fc = ((sfirstadr - 1) % 512) + 1;
-            var lu = ((slastadr - 1) / 512) + 1; var lc = ((slastadr - 1) % 512) + 1;
+            var fu = ((sfirstadr - 1) / AppConstraints.UniverseSize) + 1; var fc = ((sfirstadr - 1) % AppConstraints.UniverseSize) + 1;
+            var lu = ((slastadr - 1) / AppConstraints.UniverseSize) + 1; var lc = ((slastadr - 1) % AppConstraints.UniverseSize) + 1;
             // A single selected address, or a range whose ends are equal, shows one coordinate
             // instead of a "first - last" pair.
             SelectedPixelAddressRange = sfirstadr == slastadr
