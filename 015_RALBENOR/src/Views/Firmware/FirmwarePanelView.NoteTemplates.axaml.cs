@@ -11,9 +11,9 @@ namespace RALBENOR.Views.Firmware
 {
     public partial class FirmwarePanelView : UserControl
     {
-        private partial class eox
+        private partial class NoteTemplates
         {
-            public static object k(IServiceProvider serviceProvider)
+            public static object BuildNoteEntry(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock
                 {
@@ -27,7 +27,7 @@ namespace RALBENOR.Views.Firmware
                 return textBlock;
             }
 
-            public static object l(IServiceProvider serviceProvider)
+            public static object BuildNoteListPanel(IServiceProvider serviceProvider)
             {
                 var stackPanel = new StackPanel();
                 // Template priority lets a style or local value on the generated panel override
@@ -36,7 +36,7 @@ namespace RALBENOR.Views.Firmware
                 return stackPanel;
             }
 
-            public static object m(IServiceProvider serviceProvider)
+            public static object BuildNoteGroup(IServiceProvider serviceProvider)
             {
                 var stackPanel = new StackPanel
                 {
