@@ -11,13 +11,13 @@ namespace RALBENOR.Pages;
 
 public partial class LedMappingPage : ReactiveUserControl<RALBENOR.ViewModels.LedMappingPageViewModel>
 {
-    private partial class XamlClosure_37
+    private partial class PageTemplates
     {
         /// <summary>
         /// Builds one scene tile for the grid view, bound to the current item's data context. The
         /// grid tile differs from the list tile only in its fixed 88 height and IsListView false.
         /// </summary>
-        public static object Build_30(IServiceProvider serviceProvider)
+        public static object BuildSceneGridTile(IServiceProvider serviceProvider)
         {
             var item = new SceneSelectionItem();
             // Grid and list tiles share this automation id, so UI tests find scene tiles the same
@@ -47,7 +47,7 @@ public partial class LedMappingPage : ReactiveUserControl<RALBENOR.ViewModels.Le
         /// Builds the items panel for the list view, stacking tiles top to bottom with 8 units
         /// between them.
         /// </summary>
-        public static object Build_31(IServiceProvider serviceProvider)
+        public static object BuildSceneListItemsPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             // Template priority lets a style or local value set on the panel override these
@@ -60,7 +60,7 @@ public partial class LedMappingPage : ReactiveUserControl<RALBENOR.ViewModels.Le
         /// <summary>
         /// Builds one list-view tile. It sets no Height, so the tile takes its own height.
         /// </summary>
-        public static object Build_32(IServiceProvider serviceProvider)
+        public static object BuildSceneListTile(IServiceProvider serviceProvider)
         {
             var item = new SceneSelectionItem();
             AutomationProperties.SetAutomationId(item, "Led.Scene.Tile");

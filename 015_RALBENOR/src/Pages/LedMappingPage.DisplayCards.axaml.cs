@@ -29,9 +29,9 @@ namespace RALBENOR.Pages
 {
     public partial class LedMappingPage : global::Avalonia.ReactiveUI.ReactiveUserControl<RALBENOR.ViewModels.LedMappingPageViewModel>
     {
-        private partial class XamlClosure_37
+        private partial class PageTemplates
         {
-            public static object Build_21(IServiceProvider serviceProvider)
+            public static object BuildDisplayCard(IServiceProvider serviceProvider)
             {
                 // Bindings and handlers below need the page instance, so it is taken from the root
                 // object provider rather than from the data context, which here is the display
@@ -118,7 +118,7 @@ namespace RALBENOR.Pages
                     VerticalAlignment = VerticalAlignment.Center,
                     Classes = { "xs" },
                     Style = global::RALBENOR.Avalonia.Views.Controls.RalbenorComboBoxStyle.SettingInputBlock,
-                    ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_22(serviceProvider)),
+                    ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildResolutionOptionText(serviceProvider)),
                 };
                 // Automation ids are shared by every card, so UI tests must scope lookups to one
                 // card.
@@ -188,7 +188,7 @@ namespace RALBENOR.Pages
             /// Builds the text for one resolution option; its data context is the option, which
             /// supplies Label.
             /// </summary>
-            public static object Build_22(IServiceProvider serviceProvider)
+            public static object BuildResolutionOptionText(IServiceProvider serviceProvider)
             {
                 var textBlock = new TextBlock();
 
