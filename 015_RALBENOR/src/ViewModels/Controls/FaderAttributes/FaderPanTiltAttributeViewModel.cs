@@ -42,11 +42,11 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes
 
         private bool _isFineMovement;
 
-        private readonly ICommand _changeResetPanCommand;
+        private readonly ICommand _resetPanCommand;
 
-        private readonly ICommand _changeResetTiltCommand;
+        private readonly ICommand _resetTiltCommand;
 
-        private readonly ICommand _changeResetHomeCommand;
+        private readonly ICommand _resetHomeCommand;
 
         private bool _isAvailable;
 
@@ -56,22 +56,22 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes
         /// </summary>
         public FaderPanTiltAttributeViewModel(ViewModelServices services)
         {
-            FaderSelectorFabric validator = new FaderSelectorFabric(new FaderClassificatorFabric());
+            FaderSelectorFabric selectorFabric = new FaderSelectorFabric(new FaderClassificatorFabric());
 
-            IFaderSelector panFaders = validator.GetFaderByChannelTypeSelector(ChannelType.Pan);
+            IFaderSelector panFaders = selectorFabric.GetFaderByChannelTypeSelector(ChannelType.Pan);
             _panViewModel = new FaderRangeAttributeViewModel(services, panFaders, "Pan", ChannelType.Pan);
 
-            IFaderSelector tiltFaders = validator.GetFaderByChannelTypeSelector(ChannelType.Tilt);
+            IFaderSelector tiltFaders = selectorFabric.GetFaderByChannelTypeSelector(ChannelType.Tilt);
             _tiltViewModel = new FaderRangeAttributeViewModel(services, tiltFaders, "Tilt", ChannelType.Tilt);
 
-            IFaderSelector speedFaders = validator.GetFaderByChannelTypeSelector(ChannelType.PanTiltSpeed);
+            IFaderSelector speedFaders = selectorFabric.GetFaderByChannelTypeSelector(ChannelType.PanTiltSpeed);
             _speedViewModel = new FaderRangeAttributeViewModel(services, speedFaders, "P/T Speed", ChannelType.PanTiltSpeed);
 
-            _changeResetPanCommand = ReactiveCommand.Create(ResetPan);
+            _resetPanCommand = ReactiveCommand.Create(ResetPan);
 
-            _changeResetTiltCommand = ReactiveCommand.Create(ResetTilt);
+            _resetTiltCommand = ReactiveCommand.Create(ResetTilt);
 
-            _changeResetHomeCommand = ReactiveCommand.Create(ResetHome);
+            _resetHomeCommand = ReactiveCommand.Create(ResetHome);
         }
 
         public double PercentMin => _percentMin;
@@ -140,11 +140,11 @@ namespace RALBENOR.ViewModels.Controls.FaderAttributes
             set => this.RaiseAndSetIfChanged(ref _isFineMovement, value);
         }
 
-        public ICommand ResetPanCommand => _changeResetPanCommand;
+        public ICommand ResetPanCommand => _resetPanCommand;
 
-        public ICommand ResetTiltCommand => _changeResetTiltCommand;
+        public ICommand ResetTiltCommand => _resetTiltCommand;
 
-        public ICommand ResetHomeCommand => _changeResetHomeCommand;
+        public ICommand ResetHomeCommand => _resetHomeCommand;
 
         private void ResetPan()
         {
