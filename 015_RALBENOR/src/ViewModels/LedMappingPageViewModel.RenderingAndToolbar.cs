@@ -37,23 +37,23 @@ namespace RALBENOR.ViewModels;
 using System.Reactive.Disposables.Fluent;
 public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILedMappingPageViewModel, RALBENOR.Utils.LedMapping.IAddStripAssistant, Show.IGroupMultiSelectActions, RALBENOR.Data.Services.IShowSessionParticipant
 {
-    private void ApplyMappingReadout(RALBENOR.Services.LedMapping.MappingReadout a)
+    private void ApplyMappingReadout(RALBENOR.Services.LedMapping.MappingReadout readout)
     {
-        SelectedPixelCount = a.SelectedCount;
+        SelectedPixelCount = readout.SelectedCount;
         int sfirstadr, slastadr;
         (float x, float y)? sposition;
-        if (a is { FirstAddress: { } f, LastAddress: { } l })
+        if (readout is { FirstAddress: { } f, LastAddress: { } l })
         {
             sfirstadr = f; slastadr = l;
 
             // Display 1-based universe:slot coordinates.
-            var fu = ((sfirstadr - 1) / AppConstraints.UniverseSize) + 1; var fc = ((sfirstadr - 1) % AppConstraints.UniverseSize) + 1;
-            var lu = ((slastadr - 1) / AppConstraints.UniverseSize) + 1; var lc = ((slastadr - 1) % AppConstraints.UniverseSize) + 1;
+            var firstUniverse = ((sfirstadr - 1) / AppConstraints.UniverseSize) + 1; var firstSlot = ((sfirstadr - 1) % AppConstraints.UniverseSize) + 1;
+            var lastUniverse = ((slastadr - 1) / AppConstraints.UniverseSize) + 1; var lastSlot = ((slastadr - 1) % AppConstraints.UniverseSize) + 1;
             // A single selected address, or a range whose ends are equal, shows one coordinate
             // instead of a "first - last" pair.
             SelectedPixelAddressRange = sfirstadr == slastadr
-                ? $"U{fu}:{fc}"
-                : $"U{fu}:{fc} - U{lu}:{lc}";
+                ? $"U{firstUniverse}:{firstSlot}"
+                : $"U{firstUniverse}:{firstSlot} - U{lastUniverse}:{lastSlot}";
         }
         else
         {
@@ -62,7 +62,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             SelectedPixelAddressRange = string.Empty;
         }
 
-        sposition = a.Position;
+        sposition = readout.Position;
         SelectedPixelPosition = sposition is (float px, float py)
             ? $"X: {px:F2}  Y: {py:F2}"
             : string.Empty;
