@@ -40,18 +40,14 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     private void ApplyMappingReadout(RALBENOR.Services.LedMapping.MappingReadout readout)
     {
         SelectedPixelCount = readout.SelectedCount;
-        int sfirstadr, slastadr;
-        (float x, float y)? sposition;
-        if (readout is { FirstAddress: { } f, LastAddress: { } l })
+        if (readout is { FirstAddress: { } firstAddress, LastAddress: { } lastAddress })
         {
-            sfirstadr = f; slastadr = l;
-
             // Display 1-based universe:slot coordinates.
-            var firstUniverse = ((sfirstadr - 1) / AppConstraints.UniverseSize) + 1; var firstSlot = ((sfirstadr - 1) % AppConstraints.UniverseSize) + 1;
-            var lastUniverse = ((slastadr - 1) / AppConstraints.UniverseSize) + 1; var lastSlot = ((slastadr - 1) % AppConstraints.UniverseSize) + 1;
+            var firstUniverse = ((firstAddress - 1) / AppConstraints.UniverseSize) + 1; var firstSlot = ((firstAddress - 1) % AppConstraints.UniverseSize) + 1;
+            var lastUniverse = ((lastAddress - 1) / AppConstraints.UniverseSize) + 1; var lastSlot = ((lastAddress - 1) % AppConstraints.UniverseSize) + 1;
             // A single selected address, or a range whose ends are equal, shows one coordinate
             // instead of a "first - last" pair.
-            SelectedPixelAddressRange = sfirstadr == slastadr
+            SelectedPixelAddressRange = firstAddress == lastAddress
                 ? $"U{firstUniverse}:{firstSlot}"
                 : $"U{firstUniverse}:{firstSlot} - U{lastUniverse}:{lastSlot}";
         }
@@ -62,8 +58,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
             SelectedPixelAddressRange = string.Empty;
         }
 
-        sposition = readout.Position;
-        SelectedPixelPosition = sposition is (float px, float py)
+        SelectedPixelPosition = readout.Position is (float px, float py)
             ? $"X: {px:F2}  Y: {py:F2}"
             : string.Empty;
         // HasSelectedPixels is derived from SelectedPixelCount and has no setter of its own, so
