@@ -495,11 +495,11 @@ namespace RALBENOR.ViewModels
         var ledStore = this.Services.LedPixelStore;
         var progs = ledStore.Pixels;
         
-        var selectedState = _dragPixelIndices.Length;
+        var draggedCount = _dragPixelIndices.Length;
         
         // Calculate grid dimensions for tessellation
-        var columns = (int)Math.Ceiling(Math.Sqrt(selectedState));
-        var rows = (int)Math.Ceiling((double)selectedState / columns);
+        var columns = (int)Math.Ceiling(Math.Sqrt(draggedCount));
+        var rows = (int)Math.Ceiling((double)draggedCount / columns);
         
         // Spacing of one LED square in normalized units
         var stepX = LedSquareSize / _dragCanvasWidth;
@@ -540,7 +540,7 @@ namespace RALBENOR.ViewModels
         startY = Math.Clamp(startY, marginY, Math.Max(marginY, 1.0 - marginY - gridHeight));
         
         // Arrange fixtures in grid pattern
-        for (var index = 0; index < selectedState; index++)
+        for (var index = 0; index < draggedCount; index++)
         {
             var pixelIndex = _dragPixelIndices[index];
             // Indices beyond the current store count are skipped, so a store that shrank during
