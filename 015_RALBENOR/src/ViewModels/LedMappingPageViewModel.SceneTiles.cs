@@ -299,7 +299,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
         List<Data.Models.LedMapping.ISceneDescription> result = [];
         // Every scene type is a shader scene.
         result.AddRange(LocalizeAllValues<RALBENOR.Data.Models.LedMapping.SceneTypeEnum>(true)
-            .Select(nr => new Avalonia.Models.LedMapping.DefaultSceneDescription(nr)));
+            .Select(sceneType => new Avalonia.Models.LedMapping.DefaultSceneDescription(sceneType)));
         return result;
     }
 
@@ -307,7 +307,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel, ILe
     /// Maps the video scenes of the show to UI scene descriptions.
     /// </summary>
     private static IEnumerable<Data.Models.LedMapping.ISceneDescription> GetVideoScenes(Show.IShowViewModel showViewModel)
-        => showViewModel.VideoScenes.Select(ep => new Avalonia.Models.LedMapping.VideoSceneDescription(ep)).ToList();
+        => showViewModel.VideoScenes.Select(videoScene => new Avalonia.Models.LedMapping.VideoSceneDescription(videoScene)).ToList();
 
     /// <summary>
     /// Maps every saved scene variation to its own catalog entry.
