@@ -21,7 +21,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 {
     internal Vector3? FixtureEmission(int i)
     {
-        var d = gvj?.Drawn;
+        var d = _viewModel?.Drawn;
         if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
         {
             var f = s.Fixtures[i];
@@ -33,7 +33,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     internal IReadOnlyList<Vector3>? CellEmissions(int i)
     {
-        var d = gvj?.Drawn;
+        var d = _viewModel?.Drawn;
         if (!(d is ({ } s, _)) || i < 0 || i >= s.Fixtures.Length) return null;
 
         var f = s.Fixtures[i];
@@ -52,7 +52,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     internal IReadOnlyList<Vector3>? CellLenses(int i)
     {
-        var d = gvj?.Drawn;
+        var d = _viewModel?.Drawn;
         if (!(d is ({ } s, _)) || i < 0 || i >= s.Fixtures.Length) return null;
 
         var f = s.Fixtures[i];
@@ -69,7 +69,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     internal Vector3? BeamDirection(int i)
     {
-        var d = gvj?.Drawn;
+        var d = _viewModel?.Drawn;
         if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
             return s.Fixtures[i].Pose.BeamDirection;
 
@@ -78,7 +78,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     internal float? FixtureModelLength(int i)
     {
-        var vm = gvj;
+        var vm = _viewModel;
         // vm.g(i) gates the lookup before the index is checked against the drawn scene.
         if (vm is not null && vm.g(i) && vm.Drawn is ({ } scene, _) && i >= 0 && i < scene.Fixtures.Length)
             return scene.Fixtures[i].Rig.Model.Length;
@@ -88,7 +88,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     internal BeamLook? BeamLookOf(int i)
     {
-        var d = gvj?.Drawn;
+        var d = _viewModel?.Drawn;
         if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
         {
             var f = s.Fixtures[i];
@@ -107,7 +107,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
         // The split colour is scaled by the sent intensity. It is null unless the beam is drawn
         // and split.
-        return beam is { IsSplit: true } b && gvj?.Drawn is { } d
+        return beam is { IsSplit: true } b && _viewModel?.Drawn is { } d
             ? b.SplitColour * d.SentState(i).Intensity
             : null;
     }
@@ -136,7 +136,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     internal bool IsFixtureSelected(int i)
     {
-        var d = gvj?.Drawn;
+        var d = _viewModel?.Drawn;
         if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
         {
             return s.Fixtures[i].Selected;
@@ -147,7 +147,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     internal bool IsFixtureInStepSet(int i)
     {
-        var d = gvj?.Drawn;
+        var d = _viewModel?.Drawn;
         if (d is ({ } s, _) && i >= 0 && i < s.Fixtures.Length)
         {
             return s.Fixtures[i].InStepSet;
@@ -158,7 +158,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     protected override AutomationPeer OnCreateAutomationPeer() => new p(this);
 
-    internal void ClickFixture(int i, KeyModifiers k) => gvj?.ClickFixture(i, Gesture(k));
+    internal void ClickFixture(int i, KeyModifiers k) => _viewModel?.ClickFixture(i, Gesture(k));
 
     private static SelectGesture Gesture(KeyModifiers k) => PlatformShortcuts.HasPrimary(k) ? SelectGesture.Toggle :
         k.HasFlag(KeyModifiers.Shift) ? SelectGesture.Range : SelectGesture.Plain;
@@ -166,21 +166,21 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     private void OnDown(object? _, PointerPressedEventArgs e)
     {
         var button = e.GetCurrentPoint(this).Properties;
-        if (button.IsMiddleButtonPressed && !button.IsLeftButtonPressed && gvj is not null)
+        if (button.IsMiddleButtonPressed && !button.IsLeftButtonPressed && _viewModel is not null)
         {
-            gvx = e.Pointer;
+            _panPointer = e.Pointer;
             e.Pointer.Capture(this);
-            gvj.BeginPan(this.al(e.GetPosition(this)));
+            _viewModel.BeginPan(this.al(e.GetPosition(this)));
             e.Handled = true;
             return;
         }
 
-        var orbitGesture = button.IsLeftButtonPressed && e.KeyModifiers.HasFlag(KeyModifiers.Alt) && gvj is { IsOrbitView: true };
-        if (gvj is not null && (orbitGesture || button.IsRightButtonPressed && !button.IsLeftButtonPressed))
+        var orbitGesture = button.IsLeftButtonPressed && e.KeyModifiers.HasFlag(KeyModifiers.Alt) && _viewModel is { IsOrbitView: true };
+        if (_viewModel is not null && (orbitGesture || button.IsRightButtonPressed && !button.IsLeftButtonPressed))
         {
-            gvy = e.Pointer;
-            gvz = e.GetPosition(this);
-            gwa = false;
+            _orbitPointer = e.Pointer;
+            _orbitPressPoint = e.GetPosition(this);
+            _orbitMoved = false;
             // Only the Alt+left orbit is marked handled on press. A right press is left to bubble,
             // because it may still end as a context click if the pointer never moves past the
             // threshold.
@@ -196,36 +196,36 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         base.OnPointerMoved(e);
 
-        if (gvx is not null && e.Pointer == gvx)
+        if (_panPointer is not null && e.Pointer == _panPointer)
         {
-            gvj?.PanTo(this.al(e.GetPosition(this)));
+            _viewModel?.PanTo(this.al(e.GetPosition(this)));
             e.Handled = true;
             return;
         }
 
-        if (gvy is not null && e.Pointer == gvy)
+        if (_orbitPointer is not null && e.Pointer == _orbitPointer)
         {
             var at = e.GetPosition(this);
-            if (!gwa)
+            if (!_orbitMoved)
             {
                 // The pointer must move at least 4 pixels on an axis before a right or Alt-left
                 // press becomes an orbit. Below that it stays a click.
-                if (Math.Abs(at.X - gvz.X) < 4 && Math.Abs(at.Y - gvz.Y) < 4) return;
+                if (Math.Abs(at.X - _orbitPressPoint.X) < 4 && Math.Abs(at.Y - _orbitPressPoint.Y) < 4) return;
                 // If the view model refuses to orbit, the pending gesture is dropped so that later
                 // moves fall through to grab tracking.
-                if (gvj?.BeginOrbit(this.al(gvz)) != true)
+                if (_viewModel?.BeginOrbit(this.al(_orbitPressPoint)) != true)
                 {
-                    gvy = null;
+                    _orbitPointer = null;
                     return;
                 }
 
-                gwa = true;
+                _orbitMoved = true;
                 // The pointer is captured only once orbiting has really begun, so an unmoved press
                 // never takes capture.
                 e.Pointer.Capture(this);
             }
 
-            gvj?.OrbitTo(this.al(at));
+            _viewModel?.OrbitTo(this.al(at));
             e.Handled = true;
             return;
         }
@@ -238,18 +238,18 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         base.OnPointerReleased(e);
 
-        if (e.InitialPressMouseButton == MouseButton.Middle && gvx is not null)
+        if (e.InitialPressMouseButton == MouseButton.Middle && _panPointer is not null)
         {
             ReleasePan();
             e.Handled = true;
             return;
         }
 
-        if (gvy is not null && e.Pointer == gvy && (e.InitialPressMouseButton == MouseButton.Left || e.InitialPressMouseButton == MouseButton.Right))
+        if (_orbitPointer is not null && e.Pointer == _orbitPointer && (e.InitialPressMouseButton == MouseButton.Left || e.InitialPressMouseButton == MouseButton.Right))
         {
-            // gwa is read before ReleaseOrbit clears it, because it decides whether the release is
-            // swallowed.
-            var moved = gwa; ReleaseOrbit();
+            // _orbitMoved is read before ReleaseOrbit clears it, because it decides whether the
+            // release is swallowed.
+            var moved = _orbitMoved; ReleaseOrbit();
             // An unmoved right press is left unhandled so that it can still act as a plain right
             // click. A left press that began an Alt-orbit is always handled.
             e.Handled = moved || e.InitialPressMouseButton == MouseButton.Left;
@@ -262,17 +262,17 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     private bool BeginGrab(Point p, KeyModifiers k, IPointer? pointer, int clickCount = 1)
     {
-        if (gvj is null) return false;
+        if (_viewModel is null) return false;
         // Any state left from an earlier grab is cleared before a new one is set up.
         de();
 
         // When this.f takes the press, no stage hit test is run.
         if (this.f(p, pointer)) return true;
 
-        var hit = gvj.HitAt(this.al(p), e_);
-        if (hit is { Kind: StageHitKind.Fixture, Index: var index } && index >= 0 && index < gvj.FixtureIds.Length)
+        var hit = _viewModel.HitAt(this.al(p), e_);
+        if (hit is { Kind: StageHitKind.Fixture, Index: var index } && index >= 0 && index < _viewModel.FixtureIds.Length)
         {
-            gvq = gvj.FixtureIds[index];
+            gvq = _viewModel.FixtureIds[index];
             gvu = k;
             gvv = p;
         }
@@ -331,13 +331,13 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             gvw = true;
             // Alt blocks the move, leaving a plain click. The Shift state at press time is passed
             // to BeginMove, and later moves use the live Shift state.
-            gwb = !gvu.HasFlag(KeyModifiers.Alt) && gvj?.IndexOf(fixture) is { } index &&
-                  gvj.BeginMove(index, this.al(gvv), gvu.HasFlag(KeyModifiers.Shift));
+            gwb = !gvu.HasFlag(KeyModifiers.Alt) && _viewModel?.IndexOf(fixture) is { } index &&
+                  _viewModel.BeginMove(index, this.al(gvv), gvu.HasFlag(KeyModifiers.Shift));
         }
 
         if (gwb)
         {
-            gvj?.MoveTo(this.al(p), shift);
+            _viewModel?.MoveTo(this.al(p), shift);
             FollowPrompt(p);
         }
 
@@ -353,13 +353,13 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             gvw = true;
             // Block drags follow the same rules as fixture drags: no Alt, and the hit must still
             // resolve to a block in the current list.
-            gvt = !gvu.HasFlag(KeyModifiers.Alt) && gvj is { } vm && aw(vm.Blocks, kind, index) is { } block &&
+            gvt = !gvu.HasFlag(KeyModifiers.Alt) && _viewModel is { } vm && aw(vm.Blocks, kind, index) is { } block &&
                   vm.BeginBlockDrag(new BlockSelection(BlockKindOf(kind), block), this.al(gvv));
         }
 
         if (gvt)
         {
-            gvj?.DragBlockTo(this.al(p), shift);
+            _viewModel?.DragBlockTo(this.al(p), shift);
             FollowPrompt(p);
         }
 
@@ -383,7 +383,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     private void FollowPrompt(Point p)
     {
-        var label = gvj?.ShiftLabel;
+        var label = _viewModel?.ShiftLabel;
         if (label is null)
         {
             HidePrompt();
@@ -422,7 +422,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         // When this.h takes the release, the normal grab handling is skipped.
         if (this.h()) return true;
 
-        if (gvr is { } block && gvj is { } vm)
+        if (gvr is { } block && _viewModel is { } vm)
         {
             // Grab state is copied before de() resets it, because the branches below still need
             // it.
@@ -446,7 +446,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             return true;
         }
 
-        if (gvq is { } fixture && gvj is { } viewModel)
+        if (gvq is { } fixture && _viewModel is { } viewModel)
         {
             var fixtureMoved = gvw;
             var moving = gwb;
@@ -460,18 +460,18 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             return true;
         }
 
-        if (gvm is not { } from || gvj is null) return false;
+        if (gvm is not { } from || _viewModel is null) return false;
 
         var boxSelecting = gvp;
         var primed = gvs;
         var boxModifiers = gvu;
         de();
 
-        if (boxSelecting) gvj.BoxSelect(this.al(from), this.al(p), e_);
+        if (boxSelecting) _viewModel.BoxSelect(this.al(from), this.al(p), e_);
         else if (!this.i(p))
         {
             if (primed is { } surface) bn(surface.Item1, surface.Item2, boxModifiers);
-            else gvj.ClickEmpty();
+            else _viewModel.ClickEmpty();
         }
 
         return true;
@@ -481,14 +481,14 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         base.OnPointerCaptureLost(e);
 
-        if (gvx is not null && e.Pointer == gvx)
+        if (_panPointer is not null && e.Pointer == _panPointer)
         {
-            gvx = null;
-            gvj?.EndPan();
+            _panPointer = null;
+            _viewModel?.EndPan();
             return;
         }
 
-        if (gvy is not null && e.Pointer == gvy)
+        if (_orbitPointer is not null && e.Pointer == _orbitPointer)
         {
             ReleaseOrbit();
             return;
@@ -500,12 +500,12 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     private void ReleaseOrbit()
     {
-        var op = gvy;
-        var wasMoved = gwa;
-        gvy = null;
-        gwa = false;
+        var op = _orbitPointer;
+        var wasMoved = _orbitMoved;
+        _orbitPointer = null;
+        _orbitMoved = false;
 
-        gvj?.EndOrbit();
+        _viewModel?.EndOrbit();
         // Capture is released only when it was taken, which happens only after the orbit actually
         // moved.
         if (wasMoved && op is not null)
@@ -516,29 +516,29 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     private void ReleasePan()
     {
-        var p = gvx;
-        gvx = null;
-        gvj?.EndPan();
+        var p = _panPointer;
+        _panPointer = null;
+        _viewModel?.EndPan();
         p?.Capture(null);
     }
 
     protected override void OnPointerWheelChanged(PointerWheelEventArgs e)
     {
         base.OnPointerWheelChanged(e);
-        if (gvj is null || e.Delta.X == 0 && e.Delta.Y == 0) return;
+        if (_viewModel is null || e.Delta.X == 0 && e.Delta.Y == 0) return;
 
         switch (VisualiserScroll.Of(e.KeyModifiers, PlatformShortcuts.IsMac))
         {
             case VisualiserScrollAction.Pan:
-                gvj.PanBy(VisualiserScroll.Shift(e.Delta, Bounds.Width, Bounds.Height));
+                _viewModel.PanBy(VisualiserScroll.Shift(e.Delta, Bounds.Width, Bounds.Height));
                 break;
             case VisualiserScrollAction.Turn:
-                gvj.TurnBy(VisualiserScroll.Shift(e.Delta, Bounds.Width, Bounds.Height));
+                _viewModel.TurnBy(VisualiserScroll.Shift(e.Delta, Bounds.Width, Bounds.Height));
                 break;
             default:
                 // A purely horizontal delta does not zoom.
                 if (e.Delta.Y == 0) return;
-                gvj.Zoom((float)e.Delta.Y, this.al(e.GetPosition(this)), e_);
+                _viewModel.Zoom((float)e.Delta.Y, this.al(e.GetPosition(this)), e_);
                 break;
         }
         e.Handled = true;
@@ -548,13 +548,13 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         var d = e.Delta.X;
         // A zero delta is ignored so that no zero-step zoom is sent.
-        if (gvj is null || d <= -1 || d == 0) return;
+        if (_viewModel is null || d <= -1 || d == 0) return;
         // Pinch deltas are converted to wheel-style steps: each wheel step scales by 0.85, so a
         // pinch factor of 1 + d maps to log(1 + d) / -log(0.85) steps. For example, d = 0.15 gives
         // about -0.86 steps (a zoom-in), and d = -0.15 gives 1 step. Deltas at or below -1 would
         // make the logarithm undefined and are dropped.
         var steps = (float)(Math.Log(1 + d) / -Math.Log(0.85f));
-        gvj.Zoom(steps, this.al(e.GetPosition(this)), e_);
+        _viewModel.Zoom(steps, this.al(e.GetPosition(this)), e_);
         e.Handled = true;
     }
 
@@ -564,7 +564,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         get
         {
-            var vm = gvj;
+            var vm = _viewModel;
             if (vm is null) return null;
             var area = new Rect(Bounds.Size);
             foreach (Guid g in vm.SelectedFixtureIds)

@@ -20,7 +20,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         get
         {
-            var vm = gvj;
+            var vm = _viewModel;
             if (vm is null)
                 return null;
             var viewport = new Rect(Bounds.Size);
@@ -62,7 +62,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         if (gvc)
         {
             gvc = false;
-            gvj?.EndBallDrag();
+            _viewModel?.EndBallDrag();
         }
 
         gvm = null;
@@ -74,13 +74,13 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         if (gvt)
         {
             gvt = false;
-            gvj?.CancelBlockDrag();
+            _viewModel?.CancelBlockDrag();
         }
 
         if (gwb)
         {
             gwb = false;
-            gvj?.CancelMove();
+            _viewModel?.CancelMove();
         }
 
         // The pointer is released only while it still has this control captured, so a capture
@@ -105,7 +105,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// camera is below the floor or does not look down onto it.</summary>
     internal (float X, float Z)? GroundUnderViewCentre()
     {
-        if (gvj?.Drawn is not (_, { } camera))
+        if (_viewModel?.Drawn is not (_, { } camera))
             return null;
         var (origin, direction) = StageGeometry.ScreenRay(camera, ScreenSize, Vector2.Zero);
         // Both tests are negated comparisons, so a NaN ray component also yields null. A camera on
@@ -121,7 +121,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// <summary>The camera's heading and elevation, in degrees. Null off scene.</summary>
     internal (float Heading, float Elevation)? CameraAngles()
     {
-        if (gvj?.Drawn is not (_, { } camera))
+        if (_viewModel?.Drawn is not (_, { } camera))
             return null;
         var toEye = -StageGeometry.ViewDirection(camera);
         var view = camera.View;
@@ -141,13 +141,13 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// <summary>Plan yaw of the drawn fixture at a draw-order index. Null off scene.</summary>
     internal float? YawOf(int index)
     {
-        if (gvj?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
             return null;
         return PlanAngle.Wrap(scene.Fixtures[index].Rig.YawDegrees);
     }
 
     /// <summary>Whether the visualiser currently draws its grid. Null off scene.</summary>
-    internal bool? GridVisible() => gvj?.Drawn is ({ } scene, _) ? scene.Look.Grid : null;
+    internal bool? GridVisible() => _viewModel?.Drawn is ({ } scene, _) ? scene.Look.Grid : null;
 
     /// <summary>The visible orientation label's text, null when the label is hidden or has none.</summary>
     internal string? OrientationLabel() => gvf.IsVisible ? (gvf.Child as TextBlock)?.Text : null;
@@ -159,7 +159,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// does not draw in cells, or for a vertex-celled model that follows no path.</summary>
     internal IReadOnlyList<(float From, float To)>? CellSliceIntervalsOf(int index)
     {
-        if (gvj?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
             return null;
         var fixture = scene.Fixtures[index];
         if (!StageRenderer.DrawsCells(scene, ref fixture))
@@ -242,7 +242,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// or where the beam has no direction.</summary>
     internal float? MountDepthAlongBeamOf(int index)
     {
-        if (TryGetRing(index) is not { } ring || gvj?.Drawn is not ({ } scene, _))
+        if (TryGetRing(index) is not { } ring || _viewModel?.Drawn is not ({ } scene, _))
             return null;
         var (mount, _, set) = ring;
         var fixture = scene.Fixtures[index];
@@ -271,7 +271,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// scene, for a vertex-celled model, or where no base part closes either end.</summary>
     internal (float Rear, float Front)? MeasureGizmoOf(int index)
     {
-        if (gvj?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
             return null;
         var model = scene.Fixtures[index].Rig.Model;
         if (model.CellsByVertex)
@@ -314,7 +314,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     /// <summary>Whether the block is drawn selected. False off scene or while the selection tint is off.</summary>
     internal bool IsTruckFaceSelected(StageHitKind kind, int index) =>
-        gvj?.Drawn is ({ } scene, _)
+        _viewModel?.Drawn is ({ } scene, _)
         && scene.Look.SelectionTint > 0f
         && scene.Set.IsBlockSelected(kind, index);
 
@@ -324,7 +324,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// </summary>
     internal DeckPerimeter? DeckPerimeterOf(int index)
     {
-        if (gvj?.Drawn is not ({ } scene, _) || (uint)index >= scene.Set.Decks.Length)
+        if (_viewModel?.Drawn is not ({ } scene, _) || (uint)index >= scene.Set.Decks.Length)
             return null;
         var set = scene.Set;
         var decks = set.Decks.AsSpan();
@@ -431,7 +431,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// <summary>The set's mount a fixture hangs from, with its rig and the set — null off scene or where it has none.</summary>
     private (StageMount Mount, MovingHeadRig Rig, StageSet Set)? TryGetRing(int index)
     {
-        var vm = gvj;
+        var vm = _viewModel;
         if (vm?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length
             || scene.Fixtures[index].Rig is not { } rig
             || vm.MountOf(index) is not { } fixtureMount
@@ -460,7 +460,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// <summary>The beam's tilt within its yoke, in degrees. Null off scene or where the yoke has no inverse.</summary>
     internal float? BeamTiltOf(int index)
     {
-        if (gvj?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
             return null;
         var pose = scene.Fixtures[index].Pose;
         if (!Matrix4x4.Invert(pose.Yoke, out var toYoke))
@@ -474,7 +474,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// <summary>Whether the fixture's bracket is tilted. False off scene.</summary>
     internal bool HasBracketTilt(int index)
     {
-        if (gvj?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not ({ } scene, _) || (uint)index >= scene.Fixtures.Length)
             return false;
         return scene.Fixtures[index].Rig.BracketTiltDegrees != 0f;
     }
@@ -483,7 +483,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// shown. Null where the fixture has no landing.</summary>
     internal (Vector3 Position, BlockMountKind Mount, VisualiserBlockHandle? Handle)? LandingAt(int index)
     {
-        var vm = gvj;
+        var vm = _viewModel;
         if (vm is null || (uint)index >= (uint)vm.FixtureIds.Length || vm.LandingOf(vm.FixtureIds[index]) is not { } landing)
             return null;
         VisualiserBlockHandle? handle = null;

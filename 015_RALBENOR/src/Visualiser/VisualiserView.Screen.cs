@@ -53,7 +53,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
   /// <summary>The height at which the fixture at <paramref name="index"/> hangs, or <see langword="null"/> when there is no such fixture or mount.</summary>
   internal float? ScreenFloor(int index)
   {
-    var scene = gvj?.Drawn?.Scene;
+    var scene = _viewModel?.Drawn?.Scene;
     // The unsigned cast rejects negative indices and ones past the end in a single comparison.
     if (scene is null || (uint)index >= (uint)scene.Fixtures.Length)
     {
@@ -69,7 +69,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     }
 
     // Only whether a screen position exists matters here; its value is not used.
-    var hit = gvj!.FixtureScreenPosition(index);
+    var hit = _viewModel!.FixtureScreenPosition(index);
     if (hit.HasValue)
     {
       return VisualiserViewModel.RigHangHeight(scene.Fixtures[index]);
@@ -88,7 +88,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
   internal Point? ScreenSurface(int index, double lengthOrWidth, double depth)
   {
-    var positions = gvj?.Drawn;
+    var positions = _viewModel?.Drawn;
     var scene = positions?.Scene;
     var camera = positions?.Camera;
     if (scene is null || camera is null || (uint)index >= (uint)scene.Set.Truss.Length)
@@ -137,7 +137,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
   Task<UiSteadiness> IMeasuresSteadiness.MeasureSteadinessAsync(bool includeFixtures)
   {
     var host = gvk;
-    if (host is null || gvj?.Drawn is not { Scene: { } scene, Camera: { } camera })
+    if (host is null || _viewModel?.Drawn is not { Scene: { } scene, Camera: { } camera })
     {
       throw new UiAutomationException("The visualiser has drawn no frame yet: show it, then read how steadily it draws.");
     }
@@ -179,7 +179,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
   /// <summary>Carries a tile of the given kind to a point of the visualiser, or ends the carry when the point lies outside it.</summary>
   internal void TapAt(BlockKind kind, Point screen)
   {
-    var viewModel = gvj;
+    var viewModel = _viewModel;
     if (viewModel?.ShownCamera is not { } camera)
     {
       return;
@@ -201,12 +201,12 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
   }
 
   /// <summary>Ends the tile carry.</summary>
-  internal void Finish() => gvj?.EndTileCarry();
+  internal void Finish() => _viewModel?.EndTileCarry();
 
   /// <summary>Carries a tile of the given kind to a point of the visualiser, then drops it there.</summary>
   internal void DropTile(BlockKind kind, Point screen)
   {
-    if (gvj is not { } viewModel)
+    if (_viewModel is not { } viewModel)
     {
       return;
     }
@@ -221,7 +221,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
   /// <summary>The kind and drawn form of the set's ghost block, or <see langword="null"/> when there is none.</summary>
   internal (StageHitKind Kind, DrawnBlock Block)? DrawnGhostBlock()
   {
-    if (gvj?.Drawn is not { Scene.Set.Ghost: { } ghost })
+    if (_viewModel?.Drawn is not { Scene.Set.Ghost: { } ghost })
     {
       return null;
     }
@@ -232,7 +232,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
   /// <summary>The screen rectangle the set's ghost block covers, or an empty one when there is none.</summary>
   internal Rect GhostScreenRect()
   {
-    if (gvj?.Drawn is not { Scene.Set: { Ghost: { } ghost } set, Camera: { } camera })
+    if (_viewModel?.Drawn is not { Scene.Set: { Ghost: { } ghost } set, Camera: { } camera })
     {
       return default;
     }
@@ -243,7 +243,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
   /// <summary>Where a point of the scene lands on the screen, or <see langword="null"/> when it does not.</summary>
   internal Point? ScreenPoint(Vector3 point)
   {
-    if (gvj?.Drawn is not { Camera: { } camera } || !StageGeometry.TryProject(camera, ViewSize, point, out var screen))
+    if (_viewModel?.Drawn is not { Camera: { } camera } || !StageGeometry.TryProject(camera, ViewSize, point, out var screen))
     {
       return null;
     }
@@ -257,7 +257,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
   private double DisplayScale() => _renderScale;
 
-  private void NotifyScreenChanged() => gvj?.ScreenChanged();
+  private void NotifyScreenChanged() => _viewModel?.ScreenChanged();
 
   /// <summary>Fills the next pooled block handle and names it for automation.</summary>
   private void PlaceHandle(StageHitKind kind, BlockKind block, int index, Guid id, string automationId, ref HandleCursor cursor)
@@ -269,7 +269,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     handle.Index = index;
     AutomationProperties.SetAutomationId(handle, automationId);
     // With no view model the handle gets an empty name rather than keeping a stale one.
-    AutomationProperties.SetName(handle, gvj?.BlockEditor.NameOf(block, id) ?? string.Empty);
+    AutomationProperties.SetName(handle, _viewModel?.BlockEditor.NameOf(block, id) ?? string.Empty);
     ShowHandle(handle);
   }
 

@@ -29,7 +29,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     {
         // Reading the field once lets the null check and the uses that follow work on the same
         // view model.
-        VisualiserViewModel? model = gvj;
+        VisualiserViewModel? model = _viewModel;
         return model != null
             && BlockIdOf(model.Blocks, kind, index) is { } id
             && model.BlockEditor.IsSelected(new BlockSelection(KindOf(kind), id));
@@ -58,7 +58,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// </summary>
     internal Rect BlockBoundsOf(StageHitKind kind, int index)
     {
-        if (gvj?.Drawn is not (StageScene scene, OrbitCamera camera))
+        if (_viewModel?.Drawn is not (StageScene scene, OrbitCamera camera))
         {
             return default;
         }
@@ -193,7 +193,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// </summary>
     internal Point? GhostScreenOf(StageHitKind kind, int index)
     {
-        if (gvj?.Drawn is not (StageScene scene, OrbitCamera camera))
+        if (_viewModel?.Drawn is not (StageScene scene, OrbitCamera camera))
         {
             return null;
         }
@@ -255,7 +255,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// width.</param>
     internal Point? TrussGripScreenOf(StageHitKind kind, int index, double along, double across = 0.5)
     {
-        if (gvj?.Drawn is not (StageScene scene, OrbitCamera camera))
+        if (_viewModel?.Drawn is not (StageScene scene, OrbitCamera camera))
         {
             return null;
         }
@@ -307,7 +307,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// drawn scene: its mount (null off a block) and the standing variant's.</summary>
     internal EndDetails? FixtureEndDetails(int endIndex)
     {
-        VisualiserViewModel? model = gvj;
+        VisualiserViewModel? model = _viewModel;
         if (model?.Drawn is not (StageScene scene, _) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
         {
             return null;
@@ -378,7 +378,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// selects it alone, with the primary modifier or Shift it toggles.
     /// </summary>
     internal void ClickBlock(StageHitKind kind, int index, KeyModifiers modifiers = KeyModifiers.None)
-        => gvj?.BlockEditor.Click(kind, index, IsToggleGesture(modifiers) ? SelectGesture.Toggle : SelectGesture.Single);
+        => _viewModel?.BlockEditor.Click(kind, index, IsToggleGesture(modifiers) ? SelectGesture.Toggle : SelectGesture.Single);
 
     /// <summary>
     /// Either the platform's primary modifier or Shift makes a click toggle the selection instead
@@ -391,7 +391,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// refine box, projected like an object's body (DrawnScreenBounds).</summary>
     internal Rect FramePointScreenBoundsOf(int fixture)
     {
-        if (gvj?.Drawn is not (StageScene scene, OrbitCamera camera) || fixture < 0 || fixture >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not (StageScene scene, OrbitCamera camera) || fixture < 0 || fixture >= scene.Fixtures.Length)
         {
             return default;
         }
@@ -407,7 +407,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// <summary>The fixture head's origin on screen.</summary>
     internal Point? FrameDonorOrigin(int fixture)
     {
-        if (gvj?.Drawn is not (StageScene scene, OrbitCamera camera) || fixture < 0 || fixture >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not (StageScene scene, OrbitCamera camera) || fixture < 0 || fixture >= scene.Fixtures.Length)
         {
             return null;
         }
@@ -423,7 +423,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// index.</summary>
     internal (float X, float Z, bool Standing)? FrameMountOf(int endIndex)
     {
-        if (gvj?.Drawn is not (StageScene scene, _) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not (StageScene scene, _) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
         {
             return null;
         }
@@ -439,28 +439,28 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// off a drawn scene or a bad index.</summary>
     internal (Vector3, BlockMount?, Vector3)? HangFrameOf(int endIndex)
     {
-        if (gvj?.Drawn is not (StageScene scene, _) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not (StageScene scene, _) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
         {
             return null;
         }
-        return gvj.HangFrameOf(endIndex);
+        return _viewModel.HangFrameOf(endIndex);
     }
 
     /// <summary>The fixture's aim as the view model reads it. Null off a
     /// drawn scene or a bad index.</summary>
     internal Vector3? AimOf(int endIndex)
     {
-        if (gvj?.Drawn is not (StageScene scene, _) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not (StageScene scene, _) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
         {
             return null;
         }
-        return gvj.AimOf(endIndex);
+        return _viewModel.AimOf(endIndex);
     }
 
     /// <summary>The fixture's lens on screen, in control pixels.</summary>
     internal Point? LensScreenOf(int endIndex)
     {
-        if (gvj?.Drawn is not (StageScene scene, OrbitCamera camera) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not (StageScene scene, OrbitCamera camera) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
         {
             return null;
         }
@@ -473,7 +473,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// </summary>
     internal Rect? FloorScreenBounds()
     {
-        if (gvj?.Drawn is not (StageScene scene, OrbitCamera camera)
+        if (_viewModel?.Drawn is not (StageScene scene, OrbitCamera camera)
             || !StageGeometry.TryFloorScreenBounds(scene.Set.FloorHalfSize, camera, Fov, out (Vector2 Min, Vector2 Max) box))
         {
             return null;
@@ -488,7 +488,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     {
         // A floor that does not project counts as not front on, before the camera's angle is
         // checked.
-        if (gvj?.Drawn is not (StageScene _, OrbitCamera camera) || !FloorScreenBounds().HasValue)
+        if (_viewModel?.Drawn is not (StageScene _, OrbitCamera camera) || !FloorScreenBounds().HasValue)
         {
             return false;
         }
@@ -510,11 +510,11 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
 
     /// <summary>The kind of the fixture's model, if a view model is attached.</summary>
     internal FixtureKind? ModelKindOf(int endIndex)
-        => gvj?.ModelKindOf(endIndex);
+        => _viewModel?.ModelKindOf(endIndex);
 
     /// <summary>Whether the fixture is drawn as its standing variant.</summary>
     internal bool IsDrawnStandingVariant(int endIndex)
-        => gvj?.IsDrawnStandingVariant(endIndex) ?? false;
+        => _viewModel?.IsDrawnStandingVariant(endIndex) ?? false;
 
     /// <summary>
     /// The beam's width across its axis at the gauge distance, in control
@@ -522,7 +522,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// </summary>
     internal double? BeamScreenWidthOf(int endIndex)
     {
-        if (gvj?.Drawn is not (StageScene scene, OrbitCamera camera) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
+        if (_viewModel?.Drawn is not (StageScene scene, OrbitCamera camera) || endIndex < 0 || endIndex >= scene.Fixtures.Length)
         {
             return null;
         }

@@ -262,14 +262,14 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     }
 
     /// <summary>Whether the fixture's rig in the last drawn scene is standing; <c>false</c> before anything is drawn.</summary>
-    internal bool IsStanding(int fixture) => gvj?.Drawn is ({ } scene, _)
+    internal bool IsStanding(int fixture) => _viewModel?.Drawn is ({ } scene, _)
         && (uint)fixture < (uint)scene.Fixtures.Length
         && scene.Fixtures[fixture].Rig.Standing;
 
     /// <summary>Whether what is drawn at a design point's screen position is a fixture, a truss or a deck standing above it; <c>true</c> while there is no drawn scene or the point does not project.</summary>
     internal bool IsCoveredAt(Vector3 plan)
     {
-        if (gvj is not { } screen
+        if (_viewModel is not { } screen
             || screen.Drawn is not ({ } scene, { } orbit)
             || !StageGeometry.TryProject(orbit, e_, plan, out var at))
         {
@@ -287,7 +287,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         var top = 0f;
         // A default deck array is skipped rather than enumerated, so an empty set gives 0.
-        if (gvj?.Drawn is ({ } scene, _) && !scene.Set.Decks.IsDefault)
+        if (_viewModel?.Drawn is ({ } scene, _) && !scene.Set.Decks.IsDefault)
         {
             foreach (var deck in scene.Set.Decks)
             {
@@ -327,8 +327,8 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         // With no view model both arrays are default, and size falls to 0, which removes every
         // head.
-        var heads = gvj?.FixtureIds ?? default;
-        var names = gvj?.FixtureNames ?? default;
+        var heads = _viewModel?.FixtureIds ?? default;
+        var names = _viewModel?.FixtureNames ?? default;
         var size = heads.IsDefault ? 0 : heads.Length;
         while (gvh.Count > size)
         {
@@ -358,7 +358,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             AutomationProperties.SetName(gvh[i], names[i]);
             // A head's data context is its piece when it has a non-empty one, otherwise a one-item
             // array of its own id.
-            gvh[i].DataContext = gvj?.PieceOf(i) is { IsEmpty: false } piece ? piece : ImmutableArray.Create(heads[i]);
+            gvh[i].DataContext = _viewModel?.PieceOf(i) is { IsEmpty: false } piece ? piece : ImmutableArray.Create(heads[i]);
             gvh[i].ContextMenu = this.FixtureMenu;
         }
 
@@ -392,7 +392,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     private void RebuildHandles()
     {
-        var set = gvj?.Blocks ?? BlockSet.Empty;
+        var set = _viewModel?.Blocks ?? BlockSet.Empty;
         var size = set.TrussIds.Length + set.DeckIds.Length + set.FloorIds.Length;
         while (gvi.Count > size)
         {
@@ -451,7 +451,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// <remarks>Cached against the point, the drawn version and the size.</remarks>
     private StageHit? HitUnder(Point at)
     {
-        if (gvj?.Drawn is not { } drawn)
+        if (_viewModel?.Drawn is not { } drawn)
         {
             return null;
         }
@@ -464,7 +464,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             gwd = at;
             gwe = drawn.Version;
             gwf = size;
-            gwg = gvj.HitAt(this.ToNormalized(at), e_);
+            gwg = _viewModel.HitAt(this.ToNormalized(at), e_);
         }
 
         return gwg;
@@ -473,7 +473,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// <summary>A block's drawn size, height, rotation and centre in the last drawn scene; <c>null</c> for an index the scene does not hold.</summary>
     internal enc? BoundsOf(StageHitKind kind, int index)
     {
-        if (gvj?.Drawn is not ({ } scene, _))
+        if (_viewModel?.Drawn is not ({ } scene, _))
         {
             return null;
         }
