@@ -272,9 +272,9 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         var hit = _viewModel.HitAt(this.al(p), e_);
         if (hit is { Kind: StageHitKind.Fixture, Index: var index } && index >= 0 && index < _viewModel.FixtureIds.Length)
         {
-            gvq = _viewModel.FixtureIds[index];
-            gvu = k;
-            gvv = p;
+            _grabbedFixture = _viewModel.FixtureIds[index];
+            _grabModifiers = k;
+            _grabPoint = p;
         }
         else if (hit is { Kind: StageHitKind.Floor } floor && cu(floor) && !this.av(floor.Kind, floor.Index) && clickCount >= 2)
         {
@@ -283,39 +283,39 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         }
         else if (hit is { Kind: StageHitKind.Floor } edge && cu(edge) && !this.av(edge.Kind, edge.Index) && bo(k))
         {
-            gvm = p;
-            gvs = (edge.Kind, edge.Index);
-            gvu = k;
+            _boxStart = p;
+            _primedSurface = (edge.Kind, edge.Index);
+            _grabModifiers = k;
         }
         else if (hit is { } grabbed && cu(grabbed) && (grabbed.Kind != StageHitKind.Floor || this.av(grabbed.Kind, grabbed.Index)))
         {
-            gvr = (grabbed.Kind, grabbed.Index);
-            gvu = k;
-            gvv = p;
+            _grabbedBlock = (grabbed.Kind, grabbed.Index);
+            _grabModifiers = k;
+            _grabPoint = p;
         }
-        else gvm = p;
+        else _boxStart = p;
 
-        gvn = pointer;
+        _grabPointer = pointer;
         pointer?.Capture(this);
         return true;
     }
 
     private bool TrackGrab(Point p, KeyModifiers k)
     {
-        gvo = p;
+        _lastGrabPoint = p;
         var shift = k.HasFlag(KeyModifiers.Shift);
 
         if (this.g(p, k)) { FollowPrompt(p); return true; }
-        if (gvq is { } grabbed) return TrackFixtureGrab(grabbed, p, shift);
-        if (gvr is { } surface) return TrackBlockGrab(surface.Item1, surface.Item2, p, shift);
-        if (gvm is not { } from) return false;
-        // The same 4-pixel dead zone applies here. After a box selection has started (gvp), small
-        // moves still update the rectangle.
-        if (!gvp && Math.Abs(p.X - from.X) < 4 && Math.Abs(p.Y - from.Y) < 4) return false;
+        if (_grabbedFixture is { } grabbed) return TrackFixtureGrab(grabbed, p, shift);
+        if (_grabbedBlock is { } surface) return TrackBlockGrab(surface.Item1, surface.Item2, p, shift);
+        if (_boxStart is not { } from) return false;
+        // The same 4-pixel dead zone applies here. After a box selection has started
+        // (_isBoxSelecting), small moves still update the rectangle.
+        if (!_isBoxSelecting && Math.Abs(p.X - from.X) < 4 && Math.Abs(p.Y - from.Y) < 4) return false;
 
-        gvp = true;
-        gwc = new Rect(from, p).Normalize();
-        gve.IsVisible = true;
+        _isBoxSelecting = true;
+        _selectionRect = new Rect(from, p).Normalize();
+        _selectionBox.IsVisible = true;
         InvalidateArrange();
         return true;
     }
@@ -324,18 +324,18 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         // A fixture drag starts only after 4 pixels of travel. Until then the press can still end
         // as a click.
-        if (!gvw && Math.Abs(p.X - gvv.X) < 4 && Math.Abs(p.Y - gvv.Y) < 4) return false;
+        if (!_grabMoved && Math.Abs(p.X - _grabPoint.X) < 4 && Math.Abs(p.Y - _grabPoint.Y) < 4) return false;
 
-        if (!gvw)
+        if (!_grabMoved)
         {
-            gvw = true;
+            _grabMoved = true;
             // Alt blocks the move, leaving a plain click. The Shift state at press time is passed
             // to BeginMove, and later moves use the live Shift state.
-            gwb = !gvu.HasFlag(KeyModifiers.Alt) && _viewModel?.IndexOf(fixture) is { } index &&
-                  _viewModel.BeginMove(index, this.al(gvv), gvu.HasFlag(KeyModifiers.Shift));
+            _isMovingFixture = !_grabModifiers.HasFlag(KeyModifiers.Alt) && _viewModel?.IndexOf(fixture) is { } index &&
+                  _viewModel.BeginMove(index, this.al(_grabPoint), _grabModifiers.HasFlag(KeyModifiers.Shift));
         }
 
-        if (gwb)
+        if (_isMovingFixture)
         {
             _viewModel?.MoveTo(this.al(p), shift);
             FollowPrompt(p);
@@ -346,18 +346,18 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     private bool TrackBlockGrab(StageHitKind kind, int index, Point p, bool shift)
     {
-        if (!gvw && Math.Abs(p.X - gvv.X) < 4 && Math.Abs(p.Y - gvv.Y) < 4) return false;
+        if (!_grabMoved && Math.Abs(p.X - _grabPoint.X) < 4 && Math.Abs(p.Y - _grabPoint.Y) < 4) return false;
 
-        if (!gvw)
+        if (!_grabMoved)
         {
-            gvw = true;
+            _grabMoved = true;
             // Block drags follow the same rules as fixture drags: no Alt, and the hit must still
             // resolve to a block in the current list.
-            gvt = !gvu.HasFlag(KeyModifiers.Alt) && _viewModel is { } vm && aw(vm.Blocks, kind, index) is { } block &&
-                  vm.BeginBlockDrag(new BlockSelection(BlockKindOf(kind), block), this.al(gvv));
+            _isDraggingBlock = !_grabModifiers.HasFlag(KeyModifiers.Alt) && _viewModel is { } vm && aw(vm.Blocks, kind, index) is { } block &&
+                  vm.BeginBlockDrag(new BlockSelection(BlockKindOf(kind), block), this.al(_grabPoint));
         }
 
-        if (gvt)
+        if (_isDraggingBlock)
         {
             _viewModel?.DragBlockTo(this.al(p), shift);
             FollowPrompt(p);
@@ -370,7 +370,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         // This only applies while a grab holds the pointer and a last pointer position exists to
         // replay it from.
-        if (e.Key is not (Key.LeftShift or Key.RightShift) || gvn is null || gvo is not { } at) return;
+        if (e.Key is not (Key.LeftShift or Key.RightShift) || _grabPointer is null || _lastGrabPoint is not { } at) return;
 
         // The Shift key itself is not yet counted in the event's modifiers when it goes down, or
         // is still counted when it comes up. The flag is forced to match the key so that a held
@@ -422,14 +422,14 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         // When this.h takes the release, the normal grab handling is skipped.
         if (this.h()) return true;
 
-        if (gvr is { } block && _viewModel is { } vm)
+        if (_grabbedBlock is { } block && _viewModel is { } vm)
         {
             // Grab state is copied before de() resets it, because the branches below still need
             // it.
-            var blockMoved = gvw;
-            var dragging = gvt;
-            var blockModifiers = gvu;
-            gvt = false;
+            var blockMoved = _grabMoved;
+            var dragging = _isDraggingBlock;
+            var blockModifiers = _grabModifiers;
+            _isDraggingBlock = false;
             de();
 
             // The drag end is fired without awaiting it, so the pointer handler returns without
@@ -446,12 +446,12 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             return true;
         }
 
-        if (gvq is { } fixture && _viewModel is { } viewModel)
+        if (_grabbedFixture is { } fixture && _viewModel is { } viewModel)
         {
-            var fixtureMoved = gvw;
-            var moving = gwb;
-            var fixtureModifiers = gvu;
-            gwb = false;
+            var fixtureMoved = _grabMoved;
+            var moving = _isMovingFixture;
+            var fixtureModifiers = _grabModifiers;
+            _isMovingFixture = false;
             de();
 
             if (moving) RALBENOR.Utils.Utils.FireAndForget(viewModel.EndMoveAsync());
@@ -460,11 +460,11 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             return true;
         }
 
-        if (gvm is not { } from || _viewModel is null) return false;
+        if (_boxStart is not { } from || _viewModel is null) return false;
 
-        var boxSelecting = gvp;
-        var primed = gvs;
-        var boxModifiers = gvu;
+        var boxSelecting = _isBoxSelecting;
+        var primed = _primedSurface;
+        var boxModifiers = _grabModifiers;
         de();
 
         if (boxSelecting) _viewModel.BoxSelect(this.al(from), this.al(p), e_);

@@ -65,36 +65,36 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             _viewModel?.EndBallDrag();
         }
 
-        gvm = null;
-        gvo = null;
-        gvq = null;
-        gvr = null;
-        gvs = null;
-        gvw = false;
-        if (gvt)
+        _boxStart = null;
+        _lastGrabPoint = null;
+        _grabbedFixture = null;
+        _grabbedBlock = null;
+        _primedSurface = null;
+        _grabMoved = false;
+        if (_isDraggingBlock)
         {
-            gvt = false;
+            _isDraggingBlock = false;
             _viewModel?.CancelBlockDrag();
         }
 
-        if (gwb)
+        if (_isMovingFixture)
         {
-            gwb = false;
+            _isMovingFixture = false;
             _viewModel?.CancelMove();
         }
 
         // The pointer is released only while it still has this control captured, so a capture
         // taken by another control is left in place.
-        var captured = gvn;
-        gvn = null;
+        var captured = _grabPointer;
+        _grabPointer = null;
         if (captured is not null && ReferenceEquals(captured.Captured, this))
             captured.Capture(null);
 
-        if (gvp)
+        if (_isBoxSelecting)
         {
-            gvp = false;
+            _isBoxSelecting = false;
             // Hiding the overlay changes the layout, so arrange has to run again.
-            gve.IsVisible = false;
+            _selectionBox.IsVisible = false;
             InvalidateArrange();
         }
 

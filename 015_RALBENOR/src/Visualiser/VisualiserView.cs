@@ -49,9 +49,9 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             };
             gwn.Add(label);
             gwo.Add(null);
-            // Labels go in just below gve in the visual order, so gve is always drawn over every
-            // label.
-            VisualChildren.Insert(VisualChildren.IndexOf(gve), label);
+            // Labels go in just below _selectionBox in the visual order, so _selectionBox is always
+            // drawn over every label.
+            VisualChildren.Insert(VisualChildren.IndexOf(_selectionBox), label);
             LogicalChildren.Add(label);
             dirty = true;
         }
@@ -346,8 +346,8 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         {
             var head = new VisualiserFixtureHead { c = this, d = gvh.Count };
             gvh.Add(head);
-            // Heads go in just below gve, like the labels.
-            this.VisualChildren.Insert(this.VisualChildren.IndexOf(gve), head);
+            // Heads go in just below _selectionBox, like the labels.
+            this.VisualChildren.Insert(this.VisualChildren.IndexOf(_selectionBox), head);
             this.LogicalChildren.Add(head);
         }
 
