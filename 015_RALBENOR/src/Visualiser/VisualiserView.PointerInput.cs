@@ -390,10 +390,10 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             return;
         }
 
-        ((TextBlock)gvf.Child!).Text = label;
-        gvf.IsVisible = true;
-        gvf.Measure(Size.Infinity);
-        var size = gvf.DesiredSize;
+        ((TextBlock)_prompt.Child!).Text = label;
+        _prompt.IsVisible = true;
+        _prompt.Measure(Size.Infinity);
+        var size = _prompt.DesiredSize;
         // The prompt sits offset from the pointer and is clamped to the control bounds. It is
         // pinned at 0 when it is larger than the control.
         var corner = p + gww;
@@ -405,8 +405,8 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     private void HidePrompt()
     {
-        if (!gvf.IsVisible) return;
-        gvf.IsVisible = false;
+        if (!_prompt.IsVisible) return;
+        _prompt.IsVisible = false;
         InvalidateArrange();
     }
 

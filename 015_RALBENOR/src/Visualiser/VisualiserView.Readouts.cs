@@ -59,9 +59,9 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         // Each active gesture is ended on the view model before its flag clears, so a later cancel
         // will not end it a second time.
-        if (gvc)
+        if (_isDraggingBall)
         {
-            gvc = false;
+            _isDraggingBall = false;
             _viewModel?.EndBallDrag();
         }
 
@@ -150,7 +150,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     internal bool? GridVisible() => _viewModel?.Drawn is ({ } scene, _) ? scene.Look.Grid : null;
 
     /// <summary>The visible orientation label's text, null when the label is hidden or has none.</summary>
-    internal string? OrientationLabel() => gvf.IsVisible ? (gvf.Child as TextBlock)?.Text : null;
+    internal string? OrientationLabel() => _prompt.IsVisible ? (_prompt.Child as TextBlock)?.Text : null;
 
     /// <summary>Opacity of the selected fixture's ground highlight, null off scene or while the grid is hidden.</summary>
     internal float? SelectionGroundOpacity() => GridVisible() == true ? 0.5f : null;
@@ -487,7 +487,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         if (vm is null || (uint)index >= (uint)vm.FixtureIds.Length || vm.LandingOf(vm.FixtureIds[index]) is not { } landing)
             return null;
         VisualiserBlockHandle? handle = null;
-        foreach (var candidate in gvi)
+        foreach (var candidate in _blockHandles)
             if (landing.Block is { } block && BlockIdAt(vm.Blocks, candidate.Kind, candidate.Index) == block)
             {
                 handle = candidate;

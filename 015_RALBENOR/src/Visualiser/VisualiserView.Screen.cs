@@ -253,7 +253,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
   #endregion
 
-  private Rect DrawHostBounds() => new Rect(gvd.Bounds.Size);
+  private Rect DrawHostBounds() => new Rect(_drawHost.Bounds.Size);
 
   private double DisplayScale() => _renderScale;
 
@@ -264,7 +264,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
   {
     // The cursor advances past this handle, so the caller must bring it back to the start before
     // placing a new set of handles.
-    var handle = gvi[cursor.Next++];
+    var handle = _blockHandles[cursor.Next++];
     handle.Kind = kind;
     handle.Index = index;
     AutomationProperties.SetAutomationId(handle, automationId);

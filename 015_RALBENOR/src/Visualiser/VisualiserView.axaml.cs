@@ -363,7 +363,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, RALBENOR.V
     /// </summary>
     internal VisualiserBlockHandle? HandleOf(StageHitKind kind, int index)
     {
-        foreach (VisualiserBlockHandle handle in gvi)
+        foreach (VisualiserBlockHandle handle in _blockHandles)
         {
             if (handle.Kind == kind && handle.Index == index)
             {

@@ -372,7 +372,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         if (b.PropertyName == "SelectedBlocks")
         {
-            foreach (var handle in gvi)
+            foreach (var handle in _blockHandles)
             {
                 this.UpdateHandleCursor(handle);
             }
@@ -394,21 +394,21 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         var set = _viewModel?.Blocks ?? BlockSet.Empty;
         var size = set.TrussIds.Length + set.DeckIds.Length + set.FloorIds.Length;
-        while (gvi.Count > size)
+        while (_blockHandles.Count > size)
         {
-            var last = gvi[^1];
-            gvi.RemoveAt(gvi.Count - 1);
+            var last = _blockHandles[^1];
+            _blockHandles.RemoveAt(_blockHandles.Count - 1);
             this.VisualChildren.Remove(last);
             this.LogicalChildren.Remove(last);
             last.d = null;
         }
 
-        while (gvi.Count < size)
+        while (_blockHandles.Count < size)
         {
             var handle = new VisualiserBlockHandle { d = this };
-            gvi.Add(handle);
-            // Handles go in just above gvd.
-            this.VisualChildren.Insert(this.VisualChildren.IndexOf(gvd) + 1, handle);
+            _blockHandles.Add(handle);
+            // Handles go in just above _drawHost.
+            this.VisualChildren.Insert(this.VisualChildren.IndexOf(_drawHost) + 1, handle);
             this.LogicalChildren.Add(handle);
         }
 
