@@ -396,10 +396,10 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         var size = _prompt.DesiredSize;
         // The prompt sits offset from the pointer and is clamped to the control bounds. It is
         // pinned at 0 when it is larger than the control.
-        var corner = p + gww;
+        var corner = p + _promptOffset;
         var x = Math.Max(0, Math.Min(corner.X, Bounds.Width - size.Width));
         var y = Math.Max(0, Math.Min(corner.Y, Bounds.Height - size.Height));
-        gvg = new Rect(x, y, size.Width, size.Height);
+        _promptRect = new Rect(x, y, size.Width, size.Height);
         InvalidateArrange();
     }
 

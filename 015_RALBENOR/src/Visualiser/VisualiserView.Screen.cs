@@ -136,7 +136,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
   Task<UiSteadiness> IMeasuresSteadiness.MeasureSteadinessAsync(bool includeFixtures)
   {
-    var host = gvk;
+    var host = _stageHost;
     if (host is null || _viewModel?.Drawn is not { Scene: { } scene, Camera: { } camera })
     {
       throw new UiAutomationException("The visualiser has drawn no frame yet: show it, then read how steadily it draws.");

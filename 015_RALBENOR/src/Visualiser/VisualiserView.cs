@@ -25,17 +25,17 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     private bool LayoutLabels(VisualiserViewModel screen, long version, StageScene scene, OrbitCamera orbit, int count)
     {
         var dirty = false;
-        while (gwn.Count > count)
+        while (_labels.Count > count)
         {
-            var last = gwn[^1];
-            gwn.RemoveAt(gwn.Count - 1);
-            gwo.RemoveAt(gwo.Count - 1);
+            var last = _labels[^1];
+            _labels.RemoveAt(_labels.Count - 1);
+            _labelRects.RemoveAt(_labelRects.Count - 1);
             VisualChildren.Remove(last);
             LogicalChildren.Remove(last);
             dirty = true;
         }
 
-        while (gwn.Count < count)
+        while (_labels.Count < count)
         {
             // New labels ignore hit testing, so they never take pointer input meant for the heads
             // beneath them.
@@ -44,11 +44,11 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                 IsHitTestVisible = false,
                 CornerRadius = new CornerRadius(3),
                 Padding = new Thickness(5, 1),
-                Background = gwk,
-                Child = new TextBlock { FontSize = 10, Foreground = gwm },
+                Background = _labelBrush,
+                Child = new TextBlock { FontSize = 10, Foreground = _labelTextBrush },
             };
-            gwn.Add(label);
-            gwo.Add(null);
+            _labels.Add(label);
+            _labelRects.Add(null);
             // Labels go in just below _selectionBox in the visual order, so _selectionBox is always
             // drawn over every label.
             VisualChildren.Insert(VisualChildren.IndexOf(_selectionBox), label);
@@ -58,13 +58,13 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
         // A fresh array starts all false, so after a resize every label is set to the unselected
         // style here and only selected fixtures pass the check below and get restyled.
-        if (gwp.Length != count)
+        if (_labelSelected.Length != count)
         {
-            gwp = new bool[count];
+            _labelSelected = new bool[count];
             for (var i = 0; i < count; i++)
             {
-                gwn[i].Background = gwk;
-                gwn[i].ZIndex = 0;
+                _labels[i].Background = _labelBrush;
+                _labels[i].ZIndex = 0;
             }
 
             dirty = true;
@@ -73,17 +73,17 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         // The layout pass runs again only when the drawn version, camera, control size or label
         // visibility changes, or when the lists above were resized.
         var key = (version, orbit, this.Bounds.Size, screen.IsLabelsShown);
-        if (dirty || key != gwq)
+        if (dirty || key != _labelLayoutKey)
         {
-            gwq = key;
+            _labelLayoutKey = key;
             for (var i = 0; i < count; i++)
             {
                 var text = i < screen.FixtureAddresses.Length && i < screen.FixtureNames.Length
                     ? screen.FixtureAddresses[i] + " · " + screen.FixtureNames[i]
                     : string.Empty;
-                ((TextBlock)gwn[i].Child!).Text = text;
-                gwn[i].IsVisible = true;
-                gwn[i].Measure(Size.Infinity);
+                ((TextBlock)_labels[i].Child!).Text = text;
+                _labels[i].IsVisible = true;
+                _labels[i].Measure(Size.Infinity);
 
                 var raised = scene.Fixtures[i];
                 var rig = raised.Rig;
@@ -100,7 +100,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                     // The anchor is the horizontal middle of the head's screen bounds at its top
                     // edge. Normalized Y grows upward, so Max.Y is the top.
                     var at = this.ToCanvas(new Vector2((bounds.Min.X + bounds.Max.X) / 2, bounds.Max.Y));
-                    var desired = gwn[i].DesiredSize;
+                    var desired = _labels[i].DesiredSize;
                     // The label's bottom edge sits 4 points above the head. For example, an anchor
                     // at (100, 50) with a 60×14 label gives the rect (70, 32, 60, 14).
                     var bounding = new Rect(at.X - desired.Width / 2d, at.Y - 4d - desired.Height, desired.Width, desired.Height);
@@ -111,8 +111,8 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                         : null;
                 }
 
-                gwo[i] = frame;
-                gwn[i].IsVisible = frame.HasValue;
+                _labelRects[i] = frame;
+                _labels[i].IsVisible = frame.HasValue;
             }
 
             dirty = true;
@@ -124,15 +124,15 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         {
             var head = scene.Fixtures[i];
             var lit = head.Selected;
-            if (gwp[i] == lit)
+            if (_labelSelected[i] == lit)
             {
                 continue;
             }
 
-            gwp[i] = lit;
-            gwn[i].Background = lit ? gwl : gwk;
+            _labelSelected[i] = lit;
+            _labels[i].Background = lit ? _selectedLabelBrush : _labelBrush;
             // Selected labels sit above unselected ones. IsObscured relies on this ordering.
-            gwn[i].ZIndex = lit == false ? 0 : 1;
+            _labels[i].ZIndex = lit == false ? 0 : 1;
         }
 
         return dirty;
@@ -141,15 +141,15 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     /// <summary>Positions a mark over every selected fixture the model marks and every locked selected block; <c>true</c> when any moved.</summary>
     private bool LayoutMarkers(VisualiserViewModel screen, StageScene scene, int fixtures)
     {
-        gwt.Clear();
+        _markerFrames.Clear();
         for (var i = 0; i < fixtures; i++)
         {
             if (scene.Fixtures[i].Selected && screen.bk(i))
             {
                 // The label's rect is used when there is one, otherwise bx(i).
-                if (((i < gwo.Count ? gwo[i] : null) ?? bx(i)) is { } own)
+                if (((i < _labelRects.Count ? _labelRects[i] : null) ?? bx(i)) is { } own)
                 {
-                    gwt.Add(this.MarkerFrame(own));
+                    _markerFrames.Add(this.MarkerFrame(own));
                 }
             }
         }
@@ -162,18 +162,18 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                 && HitOf(screen, selected) is { } hit
                 && this.ax(hit.Kind, hit.Index) is { Width: > 0, Height: > 0 } frame)
             {
-                gwt.Add(this.MarkerFrame(frame));
+                _markerFrames.Add(this.MarkerFrame(frame));
             }
         }
 
         // When the frames match the last laid set, the marks are left exactly as they are.
-        if (SameRects(gwt, gws))
+        if (SameRects(_markerFrames, _laidMarkerFrames))
         {
             return false;
         }
 
         // Marks are only ever added, never removed. Spare ones are hidden below.
-        while (gwr.Count < gwt.Count)
+        while (_markers.Count < _markerFrames.Count)
         {
             var mark = new Border
             {
@@ -187,7 +187,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                 ZIndex = 2,
                 Child = new Path
                 {
-                    Data = gwj,
+                    Data = _markerGeometry,
                     Stroke = Brushes.White,
                     StrokeThickness = 1.4,
                     Width = 14,
@@ -197,19 +197,19 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                 },
             };
 
-            gwr.Add(mark);
+            _markers.Add(mark);
             VisualChildren.Add(mark);
             LogicalChildren.Add(mark);
         }
 
-        for (var i = 0; i < gwr.Count; i++)
+        for (var i = 0; i < _markers.Count; i++)
         {
-            gwr[i].IsVisible = i < gwt.Count;
+            _markers[i].IsVisible = i < _markerFrames.Count;
         }
 
-        // gws is copied rather than swapped, so gwt can be cleared and refilled next frame.
-        gws.Clear();
-        gws.AddRange(gwt);
+        // _laidMarkerFrames is copied rather than swapped, so _markerFrames can be cleared and refilled next frame.
+        _laidMarkerFrames.Clear();
+        _laidMarkerFrames.AddRange(_markerFrames);
         return true;
     }
 
@@ -232,27 +232,27 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     }
 
     /// <summary>What was laid on the plate for each fixture this frame, in canvas points; <c>null</c> for a label that is hidden or off the plate.</summary>
-    internal IReadOnlyList<Rect?> ScreenRects => gwo;
+    internal IReadOnlyList<Rect?> ScreenRects => _labelRects;
 
     /// <summary>The text laid on a label.</summary>
-    internal string? LabelText(int fixture) => fixture >= 0 && fixture < gwn.Count
-        ? ((TextBlock)gwn[fixture].Child!).Text
+    internal string? LabelText(int fixture) => fixture >= 0 && fixture < _labels.Count
+        ? ((TextBlock)_labels[fixture].Child!).Text
         : null;
 
     /// <summary>True when another label lies on this one.</summary>
     internal bool IsObscured(int fixture)
     {
-        if (fixture < 0 || fixture >= gwo.Count || gwo[fixture] is not { } own)
+        if (fixture < 0 || fixture >= _labelRects.Count || _labelRects[fixture] is not { } own)
         {
             return false;
         }
 
-        for (var i = 0; i < gwo.Count; i++)
+        for (var i = 0; i < _labelRects.Count; i++)
         {
             // A label counts as covered by one with a higher ZIndex, or by one with the same
             // ZIndex that comes later in the list.
-            if (i != fixture && gwo[i] is { } over && over.Intersects(own) && (gwn[i].ZIndex > gwn[fixture].ZIndex
-                || gwn[i].ZIndex == gwn[fixture].ZIndex && i > fixture))
+            if (i != fixture && _labelRects[i] is { } over && over.Intersects(own) && (_labels[i].ZIndex > _labels[fixture].ZIndex
+                || _labels[i].ZIndex == _labels[fixture].ZIndex && i > fixture))
             {
                 return true;
             }
@@ -301,10 +301,10 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         return top;
     }
 
-    internal bool IsHighlighted(int fixture) => fixture >= 0 && fixture < gwp.Length && gwp[fixture];
+    internal bool IsHighlighted(int fixture) => fixture >= 0 && fixture < _labelSelected.Length && _labelSelected[fixture];
 
     /// <summary>The marker frames laid this frame, in canvas points.</summary>
-    internal IReadOnlyList<Rect> ActiveFrames => gws;
+    internal IReadOnlyList<Rect> ActiveFrames => _laidMarkerFrames;
 
     /// <summary>A marker's twenty-point frame, centred above a rect and kept inside the control.</summary>
     private Rect MarkerFrame(Rect head) =>
@@ -330,10 +330,10 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         var heads = _viewModel?.FixtureIds ?? default;
         var names = _viewModel?.FixtureNames ?? default;
         var size = heads.IsDefault ? 0 : heads.Length;
-        while (gvh.Count > size)
+        while (_heads.Count > size)
         {
-            var last = gvh[^1];
-            gvh.RemoveAt(gvh.Count - 1);
+            var last = _heads[^1];
+            _heads.RemoveAt(_heads.Count - 1);
             this.VisualChildren.Remove(last);
             this.LogicalChildren.Remove(last);
             // Removed heads are cut off from this view and its menu so they hold no reference back
@@ -342,10 +342,10 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             last.ContextMenu = null;
         }
 
-        while (gvh.Count < size)
+        while (_heads.Count < size)
         {
-            var head = new VisualiserFixtureHead { c = this, d = gvh.Count };
-            gvh.Add(head);
+            var head = new VisualiserFixtureHead { c = this, d = _heads.Count };
+            _heads.Add(head);
             // Heads go in just below _selectionBox, like the labels.
             this.VisualChildren.Insert(this.VisualChildren.IndexOf(_selectionBox), head);
             this.LogicalChildren.Add(head);
@@ -354,17 +354,17 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         for (var i = 0; i < size; i++)
         {
             // names is indexed by the same positions as heads, so it must be at least as long.
-            AutomationProperties.SetAutomationId(gvh[i], AutomationIds.VisualiserFixture(heads[i]));
-            AutomationProperties.SetName(gvh[i], names[i]);
+            AutomationProperties.SetAutomationId(_heads[i], AutomationIds.VisualiserFixture(heads[i]));
+            AutomationProperties.SetName(_heads[i], names[i]);
             // A head's data context is its piece when it has a non-empty one, otherwise a one-item
             // array of its own id.
-            gvh[i].DataContext = _viewModel?.PieceOf(i) is { IsEmpty: false } piece ? piece : ImmutableArray.Create(heads[i]);
-            gvh[i].ContextMenu = this.FixtureMenu;
+            _heads[i].DataContext = _viewModel?.PieceOf(i) is { IsEmpty: false } piece ? piece : ImmutableArray.Create(heads[i]);
+            _heads[i].ContextMenu = this.FixtureMenu;
         }
 
         this.RebuildHandles();
         // Setting the cached version to -1 forces the next HitUnder call to hit test again.
-        gwe = -1;
+        _hitVersion = -1;
         this.InvalidateMeasure();
     }
 
@@ -388,7 +388,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             : null;
     }
 
-    private Cursor MoveCursor => gwu ??= new Cursor(StandardCursorType.SizeAll);
+    private Cursor MoveCursor => _moveCursor ??= new Cursor(StandardCursorType.SizeAll);
 
     private void RebuildHandles()
     {
@@ -459,15 +459,15 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         var size = this.Bounds.Size;
         // The hit is recomputed only when the point, drawn version or size differs from the cached
         // one.
-        if (at != gwd || drawn.Version != gwe || size != gwf)
+        if (at != _hitPoint || drawn.Version != _hitVersion || size != _hitSize)
         {
-            gwd = at;
-            gwe = drawn.Version;
-            gwf = size;
-            gwg = _viewModel.HitAt(this.ToNormalized(at), e_);
+            _hitPoint = at;
+            _hitVersion = drawn.Version;
+            _hitSize = size;
+            _hit = _viewModel.HitAt(this.ToNormalized(at), e_);
         }
 
-        return gwg;
+        return _hit;
     }
 
     /// <summary>A block's drawn size, height, rotation and centre in the last drawn scene; <c>null</c> for an index the scene does not hold.</summary>
