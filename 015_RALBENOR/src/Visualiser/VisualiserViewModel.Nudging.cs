@@ -31,14 +31,14 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
             // The rig is built at the position minus the mount so that the mount point, not the
             // model origin, lands on the position.
             var rig = new MovingHeadRig(position - mount, model, 0f, false, 0f, null);
-            if (!StageGeometry.TryDrawnScreenBounds(new StageFixture(rig, state, rig.Pose(state), false, false, 0, 0, false), camera, hbk, ref bounds))
+            if (!StageGeometry.TryDrawnScreenBounds(new StageFixture(rig, state, rig.Pose(state), false, false, 0, 0, false), camera, screenAspect, ref bounds))
                 break;
             // The drawn body's vertical screen centre; zero means the body is already centred on
             // the view's horizontal axis.
             var offset = (bounds.Item1.Y + bounds.Item2.Y) / 2f;
             // Screen-space shift per world unit of height at this position, used to turn the
             // screen offset back into a world distance.
-            var perUnit = StageGeometry.Project(camera, hbk, position + Vector3.UnitY).Y - StageGeometry.Project(camera, hbk, position).Y;
+            var perUnit = StageGeometry.Project(camera, screenAspect, position + Vector3.UnitY).Y - StageGeometry.Project(camera, screenAspect, position).Y;
             // Stops refining when the projection is degenerate (near-zero slope would divide by
             // almost nothing), the bounds are not finite, or the body is already centred.
             if (!float.IsFinite(offset) || !(MathF.Abs(perUnit) > 1e-6f) || MathF.Abs(offset) < 1e-5f)
@@ -64,24 +64,24 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
         VisualiserBlockEditor.ab(layout, selection);
 
     public bool CanStep =>
-        gzf is not null && hau is null && hav is null && ((ISelectionView)gxv).SelectedFixtureIds.Count > 0;
+        currentScene is not null && activeFixtureMove is null && activeBlockMove is null && ((ISelectionView)fixtureSelection).SelectedFixtureIds.Count > 0;
 
     /// <summary>Steps the fixture selection forwards or backwards.</summary>
     public void Step(int direction)
     {
         if (!CanStep)
             return;
-        gxw.Step(direction, df);
-        if (gxw.StepSet.Count == 0)
+        fixtureSelector.Step(direction, df);
+        if (fixtureSelector.StepSet.Count == 0)
             return;
-        if (gxw.Anchor is { } anchor && gzr.TryGetValue(anchor, out var at))
+        if (fixtureSelector.Anchor is { } anchor && slotById.TryGetValue(anchor, out var at))
         {
-            dn = PieceOf(at);
+            lastClickedPiece = PieceOf(at);
             dm?.Invoke(VisualiserPick.Fixture);
         }
     }
 
-    public bool CanNudge => gzf is not null && hau is null && hav is null && (BlockEditor.HasSelection || ((ISelectionView)gxv).SelectedFixtureIds.Count > 0);
+    public bool CanNudge => currentScene is not null && activeFixtureMove is null && activeBlockMove is null && (BlockEditor.HasSelection || ((ISelectionView)fixtureSelection).SelectedFixtureIds.Count > 0);
 
     /// <summary>Nudges the selected blocks and fixtures one camera-right / camera-up step (a coarse
     /// step when <paramref name="big"/>), the direction flattened according to the viewpoint.</summary>
@@ -109,7 +109,7 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
         // An all-zero delta dispatches nothing.
         if (delta == Vector3.Zero)
             return Task.CompletedTask;
-        var layout = haq;
+        var layout = currentLayout;
 
         var moves = ImmutableArray.CreateBuilder<IShowMutation>();
         var movedSlots = new HashSet<int>();
@@ -123,7 +123,7 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
             var carried = move is Mutations.Show.ChangeVisualiserTruss replaced ? replaced.Carried :
                 move is Mutations.Show.ChangeVisualiserDeck swapped ? swapped.Carried : ImmutableArray<FixturePlacement>.Empty;
             foreach (var onDeck in carried)
-                if (gzr.TryGetValue(onDeck.FixtureId, out var slot))
+                if (slotById.TryGetValue(onDeck.FixtureId, out var slot))
                     movedSlots.Add(slot);
         }
 
@@ -137,11 +137,11 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
         var fixtureMoves = ImmutableArray.CreateBuilder<FixturePlacement>(withHeld.Count);
         foreach (var slot in withHeld)
         {
-            var id = gzt[slot];
+            var id = slotIds[slot];
             var current = layout.PlacementOf(id);
             // A fixture with no placement yet gets one: from k when ac holds for the slot,
             // otherwise a rig mount at its current position.
-            current ??= ac(slot) ? k(slot) : new FixturePlacement(id, han[slot], 0f, FixtureMount.Rig, 0f, null, null, false, 0f, null, null);
+            current ??= ac(slot) ? k(slot) : new FixturePlacement(id, slotPositions[slot], 0f, FixtureMount.Rig, 0f, null, null, false, 0f, null, null);
             var replacement = Rehomed(layout, current, delta, GroundHeightBelow(slot), ac(slot));
             // A move is dropped when it changes nothing or would collide; the other fixtures still
             // move.
@@ -154,13 +154,13 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
         if (moves.Count == 0)
         {
             if (fixtureMoves.Count > 0)
-                return gyi.DispatchAsync(new Mutations.Show.PlaceVisualiserFixturesBundle(fixtureMoves.ToImmutable(), []));
+                return mutationDispatch.DispatchAsync(new Mutations.Show.PlaceVisualiserFixturesBundle(fixtureMoves.ToImmutable(), []));
             return Task.CompletedTask;
         }
 
         if (fixtureMoves.Count > 0)
             moves.Add(new Mutations.Show.PlaceVisualiserFixtures(fixtureMoves.ToImmutable(), []));
-        return gyi.DispatchAsync(new Mutations.Show.VisualiserBlockBundle(moves.ToImmutable()));
+        return mutationDispatch.DispatchAsync(new Mutations.Show.VisualiserBlockBundle(moves.ToImmutable()));
     }
 
     /// <summary>The block's new definition under a move, or <see langword="null"/> when the id is not
@@ -210,10 +210,10 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
     {
         // Reuses the caller's set when it already is one, avoiding a copy per call.
         var skip = excluded as ISet<int> ?? new HashSet<int>(excluded);
-        var bodies = new List<Body>(gzg.Length);
-        for (var i = 0; i < gzg.Length; i++)
+        var bodies = new List<Body>(builtRigs.Length);
+        for (var i = 0; i < builtRigs.Length; i++)
             if (!skip.Contains(i))
-                bodies.Add(BodyBoxes.Of(gzg[i]));
+                bodies.Add(BodyBoxes.Of(builtRigs[i]));
         return bodies.ToArray();
     }
 
@@ -222,8 +222,8 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
     private bool WouldCollide(int slot, FixturePlacement placement, IReadOnlyCollection<int> checkAgainst)
     {
         var pose = ac(slot)
-            ? ah(slot, placement, hat)
-            : VisualiserStage.Resolve(LayoutBlocks.ToSpot(placement, hat), hat, hai.Truss, haa[slot]);
+            ? ah(slot, placement, currentBlocks)
+            : VisualiserStage.Resolve(LayoutBlocks.ToSpot(placement, currentBlocks), currentBlocks, blockModelSet.Truss, slotHangings[slot]);
         return z(BodyBoxes.Of(af(slot, pose)), OtherBodies(checkAgainst), new List<Body>());
     }
 
@@ -306,16 +306,16 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
     /// <summary>Whether the fixture in <paramref name="slot"/> is locked in the current layout.</summary>
     internal bool IsLocked(int slot)
     {
-        if ((uint)slot >= (uint)gzt.Length)
+        if ((uint)slot >= (uint)slotIds.Length)
             return false;
-        return haq.PlacementOf(gzt[slot]) is { } placement && placement.Locked;
+        return currentLayout.PlacementOf(slotIds[slot]) is { } placement && placement.Locked;
     }
 
     private float CentreBetween()
     {
         var left = float.PositiveInfinity;
         var right = float.NegativeInfinity;
-        foreach (var place in hap)
+        foreach (var place in placesBySlot)
         {
             if (!float.IsFinite(place.Point.X))
                 continue;
@@ -338,12 +338,12 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
     public void Dispose()
     {
         // Set first so a refresh already scheduled sees the disposed flag and returns.
-        hbu = true;
+        isDisposed = true;
         IsActive = false;
         FrameSource.Unbind();
         gyn?.Dispose();
         // Unsubscribing stops new refreshes from being scheduled after disposal.
-        gxv.SelectionChanged -= OnSelectionChanged;
+        fixtureSelection.SelectionChanged -= OnSelectionChanged;
         gyc.Dispose();
         BlockEditor.Dispose();
     }
@@ -353,7 +353,7 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
     {
         // Only the first change while a refresh is pending schedules one; later changes are
         // absorbed by that refresh.
-        if (Interlocked.Exchange(ref gzc, 1) != 0)
+        if (Interlocked.Exchange(ref refreshPending, 1) != 0)
             return;
         Scheduler.Schedule(gyb, gzd);
     }
@@ -364,8 +364,8 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
     {
         // The flag is cleared before refreshing, so a change arriving during the refresh schedules
         // another.
-        Volatile.Write(ref gzc, 0);
-        if (!gyr || hbu)
+        Volatile.Write(ref refreshPending, 0);
+        if (!isBound || isDisposed)
             return;
         if (cx())
             cd(false);

@@ -29,36 +29,36 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 
 	private VisualiserViewpoint ViewpointNow => LatestFrame?.Viewpoint ?? hay;
 
-	public IVisualiserScreen StartingScreen { get => gyo; set => gyo = value; }
+	public IVisualiserScreen StartingScreen { get => startingScreen; set => startingScreen = value; }
 
 	public void CanvasStartFailed() { FrameSource.Unbind(); DetachScreen(); }
 
 	/// Whether the canvas is still catching up with the show; false before the first layout.
-	public bool IsCatchingUp => gyr && gzf != null && (gyo is { IsOnScreen: true } || (gys is { CanDraw: true } && (gym || gyt > gyw || FrameSource.HasRefusedFrame)));
+	public bool IsCatchingUp => isBound && currentScene != null && (startingScreen is { IsOnScreen: true } || (drawingScreen is { CanDraw: true } && (gym || gyt > gyw || FrameSource.HasRefusedFrame)));
 
 	/// Raised after the scene changes.
-	public event Action SceneRebuilt { add => hby += value; remove => hby -= value; }
+	public event Action SceneRebuilt { add => sceneRebuilt += value; remove => sceneRebuilt -= value; }
 
 	/// Raised after a drawn frame is shown.
-	public event Action FrameShown { add => hbz += value; remove => hbz -= value; }
+	public event Action FrameShown { add => frameShown += value; remove => frameShown -= value; }
 
 	public void Attach(ShowSession session, CompositeDisposable sessionLifetime)
 	{
 		// A move dragged across the change of show is broken off rather than completed.
 		CancelMove();
-		hav = null;
+		activeBlockMove = null;
 		haw = null;
 		ApplyBlockEdit(null);
 		hbg = null; EndOrbit(); hbd = true; gze = null; hao = new Dictionary<Guid, ShownPlace>(); BlockEditor.ClearSelection();
-		dn = ImmutableArray<Guid>.Empty;
+		lastClickedPiece = ImmutableArray<Guid>.Empty;
 		has.Reset();
-		if (gyr) Rebuild(gxu.Current);
+		if (isBound) Rebuild(gxu.Current);
 	}
 
 	/// <summary>
-	/// A frame drawn from inputs older than gyu is held back as null.
+	/// A frame drawn from inputs older than minInputsVersion is held back as null.
 	/// </summary>
-	public VisualiserDrawn Drawn => LatestFrame is { } snapshot && snapshot.InputsVersion >= gyu ? snapshot : null;
+	public VisualiserDrawn Drawn => LatestFrame is { } snapshot && snapshot.InputsVersion >= minInputsVersion ? snapshot : null;
 
 	/// The frame taken from the frame source once per pass posted to the drawing screen; null without a screen.
 	private VisualiserDrawn LatestFrame
@@ -66,36 +66,36 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 		get
 		{
 			// Without a drawing screen no frame is read, and the result is null.
-			if (gys is not { } screen) return null;
-			// The frame source is read once, then the result is reused until gza is cleared. The
+			if (drawingScreen is not { } screen) return null;
+			// The frame source is read once, then the result is reused until frameTaken is cleared. The
 			// post to the screen follows each new read.
-			if (!gza)
+			if (!frameTaken)
 			{
-				gyz = FrameSource.Latest();
-				gza = true;
+				takenFrame = FrameSource.Latest();
+				frameTaken = true;
 				screen.Post(gzb);
 			}
-			return gyz;
+			return takenFrame;
 		}
 	}
 
-	private void ClearFrameTaken() => gza = false;
+	private void ClearFrameTaken() => frameTaken = false;
 
-	public IReadOnlyList<Guid> SelectedFixtureIds => ((ISelectionView)gxv).SelectedFixtureIds;
+	public IReadOnlyList<Guid> SelectedFixtureIds => ((ISelectionView)fixtureSelection).SelectedFixtureIds;
 
 	/// A fixture's placed index in the drawn stage; null when it isn't placed.
-	public int? IndexOf(Guid fixtureId) => gzr.TryGetValue(fixtureId, out int index) ? index : (int?)null;
+	public int? IndexOf(Guid fixtureId) => slotById.TryGetValue(fixtureId, out int index) ? index : (int?)null;
 
 	/// A drawn fixture's kind, null off the drawn set.
-	public FixtureKind? ModelKindOf(int index) => Drawn is { Scene: { } scene } && (uint)index < (uint)scene.Fixtures.Length ? gxy.KindOf(scene.Fixtures[index].Rig.Model) : (FixtureKind?)null;
+	public FixtureKind? ModelKindOf(int index) => Drawn is { Scene: { } scene } && (uint)index < (uint)scene.Fixtures.Length ? modelLibrary.KindOf(scene.Fixtures[index].Rig.Model) : (FixtureKind?)null;
 
 	/// Whether the drawn fixture's model is a standing variant.
-	public bool IsDrawnStandingVariant(int index) => Drawn is { Scene: { } scene } && (uint)index < (uint)scene.Fixtures.Length && gxy.IsStandingVariant(scene.Fixtures[index].Rig.Model);
+	public bool IsDrawnStandingVariant(int index) => Drawn is { Scene: { } scene } && (uint)index < (uint)scene.Fixtures.Length && modelLibrary.IsStandingVariant(scene.Fixtures[index].Rig.Model);
 
 	/// An empty hit clears the block selection alongside the fixtures'.
 	public void ClickEmpty() {
 		BlockEditor.ClearSelection();
-		gxw.ClickEmpty();
+		fixtureSelector.ClickEmpty();
 		Picked?.Invoke(VisualiserPick.Empty);
 	}
 
@@ -103,7 +103,7 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 	public StageHit? HitAt(Vector2 ndc, float aspect) => Drawn is ({ } scene, { } camera) ? StagePicking.Pick(scene, camera, aspect, ndc) : null;
 
 	internal StageMount? MountOf(int index) => (uint)index < (uint)haj.Length ? haj[index].Mount : null;
-	internal BlockMount? BlockMountOf(int index) => (uint)index < (uint)hal.Length ? hal[index] : null;
+	internal BlockMount? BlockMountOf(int index) => (uint)index < (uint)slotBlockMounts.Length ? slotBlockMounts[index] : null;
 
 	/// Each anchor's current hang; null where it has none.
 	internal (Vector3 at, BlockMount? mount, Vector3 dir)? HangOf(int i) => IsAnchored(i) && (uint)i < (uint)haj.Length ? (haj[i].HangPoint, BlockMountOf(i), Vector3.Transform(-Vector3.UnitY, haj[i].Orientation ?? Quaternion.Identity)) : null;
@@ -112,10 +112,10 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 
 	float IVisualiserAnchorPlacing.RailCrossHalfSize => TrussCrossHalfSize;
 
-	private float TrussCrossHalfSize => hai.Truss.CrossHalfSize;
+	private float TrussCrossHalfSize => blockModelSet.Truss.CrossHalfSize;
 
 	/// The persisted state itself.
-	VisualiserLayout IVisualiserLayoutEditing.Layout => gyh.Current.VisualiserLayout;
+	VisualiserLayout IVisualiserLayoutEditing.Layout => showStore.Current.VisualiserLayout;
 
 	bool IVisualiserLayoutEditing.HasBlocks => BlockEditor.HasSelection;
 
@@ -123,7 +123,7 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 	private IReadOnlyList<Vector2> TiePointsFor(RALBENOR.Data.Models.State.ShowState state, int index)
 	{
 		// The unsigned comparison rejects negative indices as well as ones past the end.
-		if ((uint)index >= (uint)gzy.Length) return null;
+		if ((uint)index >= (uint)slotPieces.Length) return null;
 		// Canvases are tried in program order, and the first one that maps every piece wins. A
 		// canvas where any piece has no mapping or no points is skipped.
 		foreach (RALBENOR.Data.Models.State.CanvasState canvas in state.ActiveProgram?.CanvasStates ?? new ImmutableListWithValueSemantics<RALBENOR.Data.Models.State.CanvasState>())
@@ -131,11 +131,11 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 			var mappings = state.ResolveCanvasMappings(canvas);
 			var points = new List<Vector2>();
 			bool all = true;
-			foreach (Guid id in gzy[index])
+			foreach (Guid id in slotPieces[index])
 			{
 				RALBENOR.Data.Models.State.FixtureLedMappingState m = mappings.FirstOrDefault(x => x.FixtureId == id);
 				if (m is null || m.LedPoints.Count is 0) { all = false; break; }
-				// Points are taken piece by piece in the order of gzy, and within a piece by
+				// Points are taken piece by piece in the order of slotPieces, and within a piece by
 				// SortOrder. The horizontal value is scaled by StageAspect, so a relative centre
 				// of 0.5 becomes about 0.889 while the vertical value stays as it is.
 				foreach (RALBENOR.Data.Models.State.LedPointState p in m.LedPoints.OrderBy(x => x.SortOrder)) points.Add(new((float)(p.HorizontalRelativeCenter * StageAspect), (float)p.VerticalRelativeCenter));
@@ -148,19 +148,19 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 	/// The one stand pass across every strip fixture; null at each slot that isn't one.
 	private StripArrangement.Placed?[] StandLineupFor(RALBENOR.Data.Models.State.ShowState state)
 	{
-		// There is one slot per entry of hac. Slots that are not strip fixtures stay null, so
+		// There is one slot per entry of stripFlags. Slots that are not strip fixtures stay null, so
 		// results line up with fixture indices.
-		var slots = new StripArrangement.Placed?[hac.Length];
+		var slots = new StripArrangement.Placed?[stripFlags.Length];
 		var members = new List<int>();
 		var anchoring = new List<IReadOnlyList<Vector2>>();
 		var widths = new List<float>();
-		for (int i = 0; i < hac.Length; i++)
+		for (int i = 0; i < stripFlags.Length; i++)
 		{
-			if (!hac[i]) continue;
+			if (!stripFlags[i]) continue;
 			members.Add(i);
 			anchoring.Add(TiePointsFor(state, i));
-			// A fixture with no entry in haa, or no default length, is given a width of 0.
-			widths.Add(i < haa.Length ? haa[i].DefaultLength ?? 0 : 0);
+			// A fixture with no entry in slotHangings, or no default length, is given a width of 0.
+			widths.Add(i < slotHangings.Length ? slotHangings[i].DefaultLength ?? 0 : 0);
 		}
 		// The anchoring and width lists are passed in member order, and placed[p] belongs to
 		// members[p].
@@ -172,42 +172,42 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 	/// Re-runs the stand pass and re-applies the saved layout when it came back different.
 	private void RefreshStandSetup()
 	{
-		if (gzf is null || hbu) return;
-		StripArrangement.Placed?[] pieces = StandLineupFor(gyh.Current);
+		if (currentScene is null || isDisposed) return;
+		StripArrangement.Placed?[] pieces = StandLineupFor(showStore.Current);
 		// An unchanged stand pass leaves the layout alone, so equal results cause no re-apply.
-		if (pieces.SequenceEqual(hae)) return;
-		hae = pieces;
+		if (pieces.SequenceEqual(standLineup)) return;
+		standLineup = pieces;
 		// The saved layout is re-applied only while no fixture move and no block move is under
 		// way, so a drag in progress is not overwritten.
-		if (hau is null && hav is null) ApplyLayout(har.Saved, null);
+		if (activeFixtureMove is null && activeBlockMove is null) ApplyLayout(har.Saved, null);
 	}
 
 	/// The plan for a drawn fixture, carrying the stand pass's anchor, turn and shape when it has one.
 	private FixturePlacement PlacementOf(int index)
 	{
-		Guid fixture = gzt[index];
-		// Without a stand-pass result at this slot, the anchor falls back to han.
-		Vector3 along = (uint)index < (uint)hae.Length && hae[index] is { } confirmed ? confirmed.Anchor : han[index];
+		Guid fixture = slotIds[index];
+		// Without a stand-pass result at this slot, the anchor falls back to slotPositions.
+		Vector3 along = (uint)index < (uint)standLineup.Length && standLineup[index] is { } confirmed ? confirmed.Anchor : slotPositions[index];
 		float turn1 = 0, crossOffset = 0;
 		var mode = IsFreeStanding(index) ? FixtureMount.Free : FixtureMount.Rig;
-		float turn = (uint)index < (uint)hae.Length && hae[index] is { } confirmedTurn ? confirmedTurn.TurnDegrees : 0.0f;
-		StripShape strip = (uint)index < (uint)hae.Length && hae[index] is { } confirmedShape ? confirmedShape.Shape : null;
+		float turn = (uint)index < (uint)standLineup.Length && standLineup[index] is { } confirmedTurn ? confirmedTurn.TurnDegrees : 0.0f;
+		StripShape strip = (uint)index < (uint)standLineup.Length && standLineup[index] is { } confirmedShape ? confirmedShape.Shape : null;
 		return new(fixture, along, turn1, mode, crossOffset, null, null, false, turn, strip, null);
 	}
 
 	/// The shown plan's strip at a slot — the persisted plan's own when there is one, the arrangement's otherwise.
 	private StripShape LastStrip(int index)
 	{
-		FixturePlacement placed = haq.PlacementOf(gzt[index]);
+		FixturePlacement placed = currentLayout.PlacementOf(slotIds[index]);
 		// Without a persisted plan, this falls back to the stand pass's shape, or null when that
 		// slot has none either.
-		if (placed is null) return (uint)index < (uint)hae.Length && hae[index] is { } confirmed ? confirmed.Shape : null;
+		if (placed is null) return (uint)index < (uint)standLineup.Length && standLineup[index] is { } confirmed ? confirmed.Shape : null;
 		return placed.Shape;
 	}
 
 	void IVisualiserLayoutEditing.ResyncBlocks()
 	{
-		if (gyr && !hbu) { gze = null;
+		if (isBound && !isDisposed) { gze = null;
 			Rebuild(gxu.Current);
 		}
 	}
@@ -217,16 +217,16 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 	{
 		get
 		{
-			IReadOnlyList<Guid> selected = ((ISelectionView)gxv).SelectedFixtureIds;
+			IReadOnlyList<Guid> selected = ((ISelectionView)fixtureSelection).SelectedFixtureIds;
 			var placements = new List<FixturePlacingInfo>(selected.Count);
 			// Several selected pieces can map to the same drawn index, and the set keeps one entry
 			// per fixture.
 			var seen = new HashSet<int>();
 			foreach (Guid id in selected)
 			{
-				// Indices beyond haa are skipped, so the lookups into haa below stay in range.
-				if (gzr.TryGetValue(id, out int index) && index < haa.Length && seen.Add(index))
-					placements.Add(new FixturePlacingInfo(gzt[index], gzu[index], haa[index].HasBracket, han[index], haa[index].TurnsInQuarterTurns, index < ham.Length ? ham[index] : null, haa[index].DefaultLength, gzw[index], gzx[index], IsAnchored(index), IsAnchored(index) ? PlacementOf(index) : null, index < hag.Length ? hag[index] : null, BlockLinkOf(index)));
+				// Indices beyond slotHangings are skipped, so the lookups into slotHangings below stay in range.
+				if (slotById.TryGetValue(id, out int index) && index < slotHangings.Length && seen.Add(index))
+					placements.Add(new FixturePlacingInfo(slotIds[index], gzu[index], slotHangings[index].HasBracket, slotPositions[index], slotHangings[index].TurnsInQuarterTurns, index < ham.Length ? ham[index] : null, slotHangings[index].DefaultLength, gzw[index], gzx[index], IsAnchored(index), IsAnchored(index) ? PlacementOf(index) : null, index < hag.Length ? hag[index] : null, BlockLinkOf(index)));
 			}
 			return placements;
 		}
@@ -235,11 +235,11 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 	void IVisualiserAnchorPlacing.BlockSelectionChanged()
 	{
 		FixtureEditor?.RefreshSelection();
-		if (gzf is not { } scene) return;
+		if (currentScene is not { } scene) return;
 		ImmutableArray<SelectedStageBlock> selected = SelectedStageBlocks();
 		// An unchanged block selection returns before the scene is copied and republished.
 		if (selected.SequenceEqual(scene.Set.SelectedBlocks)) return;
-		gzf = scene with { Set = scene.Set with { SelectedBlocks = selected } };
+		currentScene = scene with { Set = scene.Set with { SelectedBlocks = selected } };
 		PublishScene(false);
 	}
 
@@ -259,26 +259,26 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 
 	private (StageHitKind kind, int index) HitOf(BlockSelection block) => block.Kind switch
 	{
-		BlockKind.Truss => (StageHitKind.Truss, hat.TrussIndexOf(block.Id)),
-		BlockKind.Deck => (StageHitKind.Deck, hat.DeckIndexOf(block.Id)),
-		_ => (StageHitKind.Floor, hat.FloorIndexOf(block.Id)),
+		BlockKind.Truss => (StageHitKind.Truss, currentBlocks.TrussIndexOf(block.Id)),
+		BlockKind.Deck => (StageHitKind.Deck, currentBlocks.DeckIndexOf(block.Id)),
+		_ => (StageHitKind.Floor, currentBlocks.FloorIndexOf(block.Id)),
 	};
 
 	/// A click on a drawn fixture selects all of its pieces.
 	public void ClickFixture(int index, SelectGesture gesture)
 	{
-		if ((uint)index >= (uint)gzt.Length) return;
+		if ((uint)index >= (uint)slotIds.Length) return;
 		// A fixture made of several pieces passes every piece id to the click, so they are
 		// selected together.
-		if (gzy[index].Length > 1) gxw.Click((IReadOnlyList<Guid>)gzy[index], gesture);
-		else gxw.Click(gzt[index], gesture);
+		if (slotPieces[index].Length > 1) fixtureSelector.Click((IReadOnlyList<Guid>)slotPieces[index], gesture);
+		else fixtureSelector.Click(slotIds[index], gesture);
 		// This is recorded for LastClickedPiece.
-		dn = PieceOf(index);
+		lastClickedPiece = PieceOf(index);
 		Picked?.Invoke(VisualiserPick.Fixture);
 	}
 
 	/// The pieces of the fixture the last click picked.
-	public IReadOnlyList<Guid> LastClickedPiece => dn;
+	public IReadOnlyList<Guid> LastClickedPiece => lastClickedPiece;
 	public event Action<VisualiserPick> Picked;
 
 	public void BoxSelect(Vector2 ndcFrom, Vector2 ndcTo, float aspect)
@@ -289,12 +289,12 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 			if (fixtures.IsEmpty) return;
 			var drawn = new List<ReadingOrder.Drawn<int>>(fixtures.Length);
 			foreach (int fixture in fixtures)
-				if (StageGeometry.TryDrawnScreenBounds(stage.Fixtures[fixture], camera, aspect, ref bounds)) drawn.Add(new(fixture, bounds.min.X, -bounds.max.Y, bounds.max.X, -bounds.min.Y, gxv.Presenters.TryGetValue(gzt[fixture], out FixturePresenter presenter) && presenter.DmxAddress is { } address ? address.Start : int.MaxValue));
+				if (StageGeometry.TryDrawnScreenBounds(stage.Fixtures[fixture], camera, aspect, ref bounds)) drawn.Add(new(fixture, bounds.min.X, -bounds.max.Y, bounds.max.X, -bounds.min.Y, fixtureSelection.Presenters.TryGetValue(slotIds[fixture], out FixturePresenter presenter) && presenter.DmxAddress is { } address ? address.Start : int.MaxValue));
 			var inRect = new List<Guid>(fixtures.Length);
 			// Each fixture adds all of its pieces, in reading order with a tolerance of 0.001.
 			foreach (int fixture in ReadingOrder.Of<int>(drawn, 0.001))
-				inRect.AddRange(gzy[fixture]);
-			gxw.BoxSelect(inRect);
+				inRect.AddRange(slotPieces[fixture]);
+			fixtureSelector.BoxSelect(inRect);
 			Picked?.Invoke(VisualiserPick.Box);
 		}
 
@@ -302,10 +302,10 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 	public bool BeginMove(int index, Vector2? grabNdc = null, bool shiftPress = false)
 		{
 			var viz = Drawn;
-			// The index must be valid for both hap and the drawn scene's fixtures.
-			if (viz is null || (uint)index >= (uint)hap.Length || (uint)index >= (uint)viz.Scene.Fixtures.Length) return false;
+			// The index must be valid for both placesBySlot and the drawn scene's fixtures.
+			if (viz is null || (uint)index >= (uint)placesBySlot.Length || (uint)index >= (uint)viz.Scene.Fixtures.Length) return false;
 			(StageScene scene, OrbitCamera camera) = viz;
-			IReadOnlyList<Guid> selected = ((ISelectionView)gxv).SelectedFixtureIds;
+			IReadOnlyList<Guid> selected = ((ISelectionView)fixtureSelection).SelectedFixtureIds;
 			bool alsoSelected = IsInSelection(index, selected);
 			SortedSet<int> movable = SelectedMovableIndices();
 			bool extendToSelection = alsoSelected || (shiftPress && movable.Count > 0);
@@ -323,23 +323,23 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 			var grab = grabNdc ?? DefaultGrabPoint(scene, camera, index);
 			// The pivot is the grabbed fixture's head position. When no screen point is given, a
 			// default grab point for that fixture is used.
-			var at = ScreenPlaneDrag.Point(camera, hbk, viewpoint, pivot, grab, pivot);
+			var at = ScreenPlaneDrag.Point(camera, screenAspect, viewpoint, pivot, grab, pivot);
 			BlockMove block = null;
 			if (extendToSelection)
 			{
-				var bothered = MovableBlocks(haq, BlockEditor.SelectedBlocks);
+				var bothered = MovableBlocks(currentLayout, BlockEditor.SelectedBlocks);
 				if (!bothered.IsEmpty)
 				{
-					block = StartBlockMove(bothered, haq, pivot, camera, viewpoint, at, grab, false);
+					block = StartBlockMove(bothered, currentLayout, pivot, camera, viewpoint, at, grab, false);
 					int[] riding = block.Indices;
 					// Fixtures carried by the block move are taken out of the fixture move, so
 					// nothing moves twice.
 					members = members.Where(m => !riding.Contains(m)).ToArray();
 				}
 			}
-			hau = StartFixtureMove(scene, camera, viewpoint, members, Array.IndexOf(members, index), pivot, at, grab, block?.Indices ?? []);
-			// hau and hav together mark a move in progress. RefreshStandSetup checks both.
-			hav = block;
+			activeFixtureMove = StartFixtureMove(scene, camera, viewpoint, members, Array.IndexOf(members, index), pivot, at, grab, block?.Indices ?? []);
+			// activeFixtureMove and activeBlockMove together mark a move in progress. RefreshStandSetup checks both.
+			activeBlockMove = block;
 			OnMoveStarted();
 			return true;
 		}
@@ -348,8 +348,8 @@ public sealed partial class VisualiserViewModel : ReactiveObject, IVisualiserAim
 	private SortedSet<int> SelectedMovableIndices()
 	{
 		var indices = new SortedSet<int>();
-		foreach (Guid id in ((ISelectionView)gxv).SelectedFixtureIds)
-			if (gzr.TryGetValue(id, out int index) && !IsBlockBound(index)) indices.Add(index);
+		foreach (Guid id in ((ISelectionView)fixtureSelection).SelectedFixtureIds)
+			if (slotById.TryGetValue(id, out int index) && !IsBlockBound(index)) indices.Add(index);
 		return indices;
 	}
 
