@@ -170,7 +170,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         {
             _panPointer = e.Pointer;
             e.Pointer.Capture(this);
-            _viewModel.BeginPan(this.al(e.GetPosition(this)));
+            _viewModel.BeginPan(this.ToNdc(e.GetPosition(this)));
             e.Handled = true;
             return;
         }
@@ -198,7 +198,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
         if (_panPointer is not null && e.Pointer == _panPointer)
         {
-            _viewModel?.PanTo(this.al(e.GetPosition(this)));
+            _viewModel?.PanTo(this.ToNdc(e.GetPosition(this)));
             e.Handled = true;
             return;
         }
@@ -213,7 +213,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                 if (Math.Abs(at.X - _orbitPressPoint.X) < 4 && Math.Abs(at.Y - _orbitPressPoint.Y) < 4) return;
                 // If the view model refuses to orbit, the pending gesture is dropped so that later
                 // moves fall through to grab tracking.
-                if (_viewModel?.BeginOrbit(this.al(_orbitPressPoint)) != true)
+                if (_viewModel?.BeginOrbit(this.ToNdc(_orbitPressPoint)) != true)
                 {
                     _orbitPointer = null;
                     return;
@@ -225,7 +225,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                 e.Pointer.Capture(this);
             }
 
-            _viewModel?.OrbitTo(this.al(at));
+            _viewModel?.OrbitTo(this.ToNdc(at));
             e.Handled = true;
             return;
         }
@@ -264,30 +264,30 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         if (_viewModel is null) return false;
         // Any state left from an earlier grab is cleared before a new one is set up.
-        de();
+        ResetGrab();
 
         // When this.f takes the press, no stage hit test is run.
         if (this.f(p, pointer)) return true;
 
-        var hit = _viewModel.HitAt(this.al(p), e_);
+        var hit = _viewModel.HitAt(this.ToNdc(p), Aspect);
         if (hit is { Kind: StageHitKind.Fixture, Index: var index } && index >= 0 && index < _viewModel.FixtureIds.Length)
         {
             _grabbedFixture = _viewModel.FixtureIds[index];
             _grabModifiers = k;
             _grabPoint = p;
         }
-        else if (hit is { Kind: StageHitKind.Floor } floor && cu(floor) && !this.av(floor.Kind, floor.Index) && clickCount >= 2)
+        else if (hit is { Kind: StageHitKind.Floor } floor && cu(floor) && !this.IsSelectedBlock(floor.Kind, floor.Index) && clickCount >= 2)
         {
-            bn(floor.Kind, floor.Index, KeyModifiers.None);
+            SelectBlock(floor.Kind, floor.Index, KeyModifiers.None);
             return true;
         }
-        else if (hit is { Kind: StageHitKind.Floor } edge && cu(edge) && !this.av(edge.Kind, edge.Index) && bo(k))
+        else if (hit is { Kind: StageHitKind.Floor } edge && cu(edge) && !this.IsSelectedBlock(edge.Kind, edge.Index) && bo(k))
         {
             _boxStart = p;
             _primedSurface = (edge.Kind, edge.Index);
             _grabModifiers = k;
         }
-        else if (hit is { } grabbed && cu(grabbed) && (grabbed.Kind != StageHitKind.Floor || this.av(grabbed.Kind, grabbed.Index)))
+        else if (hit is { } grabbed && cu(grabbed) && (grabbed.Kind != StageHitKind.Floor || this.IsSelectedBlock(grabbed.Kind, grabbed.Index)))
         {
             _grabbedBlock = (grabbed.Kind, grabbed.Index);
             _grabModifiers = k;
@@ -332,12 +332,12 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             // Alt blocks the move, leaving a plain click. The Shift state at press time is passed
             // to BeginMove, and later moves use the live Shift state.
             _isMovingFixture = !_grabModifiers.HasFlag(KeyModifiers.Alt) && _viewModel?.IndexOf(fixture) is { } index &&
-                  _viewModel.BeginMove(index, this.al(_grabPoint), _grabModifiers.HasFlag(KeyModifiers.Shift));
+                  _viewModel.BeginMove(index, this.ToNdc(_grabPoint), _grabModifiers.HasFlag(KeyModifiers.Shift));
         }
 
         if (_isMovingFixture)
         {
-            _viewModel?.MoveTo(this.al(p), shift);
+            _viewModel?.MoveTo(this.ToNdc(p), shift);
             FollowPrompt(p);
         }
 
@@ -353,13 +353,13 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             _grabMoved = true;
             // Block drags follow the same rules as fixture drags: no Alt, and the hit must still
             // resolve to a block in the current list.
-            _isDraggingBlock = !_grabModifiers.HasFlag(KeyModifiers.Alt) && _viewModel is { } vm && aw(vm.Blocks, kind, index) is { } block &&
-                  vm.BeginBlockDrag(new BlockSelection(BlockKindOf(kind), block), this.al(_grabPoint));
+            _isDraggingBlock = !_grabModifiers.HasFlag(KeyModifiers.Alt) && _viewModel is { } vm && BlockIdAt(vm.Blocks, kind, index) is { } block &&
+                  vm.BeginBlockDrag(new BlockSelection(BlockKindOf(kind), block), this.ToNdc(_grabPoint));
         }
 
         if (_isDraggingBlock)
         {
-            _viewModel?.DragBlockTo(this.al(p), shift);
+            _viewModel?.DragBlockTo(this.ToNdc(p), shift);
             FollowPrompt(p);
         }
 
@@ -424,13 +424,13 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
         if (_grabbedBlock is { } block && _viewModel is { } vm)
         {
-            // Grab state is copied before de() resets it, because the branches below still need
+            // Grab state is copied before ResetGrab() resets it, because the branches below still need
             // it.
             var blockMoved = _grabMoved;
             var dragging = _isDraggingBlock;
             var blockModifiers = _grabModifiers;
             _isDraggingBlock = false;
-            de();
+            ResetGrab();
 
             // The drag end is fired without awaiting it, so the pointer handler returns without
             // waiting for the async end to finish.
@@ -440,7 +440,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                 // An unmoved click on a floor without a qualifying modifier clears the selection
                 // instead of selecting the floor.
                 if (!blockMoved && block.Item1 == StageHitKind.Floor && !bo(blockModifiers)) vm.ClickEmpty();
-                else if (!blockMoved) bn(block.Item1, block.Item2, blockModifiers);
+                else if (!blockMoved) SelectBlock(block.Item1, block.Item2, blockModifiers);
             }
 
             return true;
@@ -452,7 +452,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             var moving = _isMovingFixture;
             var fixtureModifiers = _grabModifiers;
             _isMovingFixture = false;
-            de();
+            ResetGrab();
 
             if (moving) RALBENOR.Utils.Utils.FireAndForget(viewModel.EndMoveAsync());
             else if (!fixtureMoved && viewModel.IndexOf(fixture) is { } index) ClickFixture(index, fixtureModifiers);
@@ -465,12 +465,12 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         var boxSelecting = _isBoxSelecting;
         var primed = _primedSurface;
         var boxModifiers = _grabModifiers;
-        de();
+        ResetGrab();
 
-        if (boxSelecting) _viewModel.BoxSelect(this.al(from), this.al(p), e_);
+        if (boxSelecting) _viewModel.BoxSelect(this.ToNdc(from), this.ToNdc(p), Aspect);
         else if (!this.i(p))
         {
-            if (primed is { } surface) bn(surface.Item1, surface.Item2, boxModifiers);
+            if (primed is { } surface) SelectBlock(surface.Item1, surface.Item2, boxModifiers);
             else _viewModel.ClickEmpty();
         }
 
@@ -495,7 +495,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         }
 
         // Any other capture loss cancels the grab in progress without committing it.
-        de();
+        ResetGrab();
     }
 
     private void ReleaseOrbit()
@@ -538,7 +538,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             default:
                 // A purely horizontal delta does not zoom.
                 if (e.Delta.Y == 0) return;
-                _viewModel.Zoom((float)e.Delta.Y, this.al(e.GetPosition(this)), e_);
+                _viewModel.Zoom((float)e.Delta.Y, this.ToNdc(e.GetPosition(this)), Aspect);
                 break;
         }
         e.Handled = true;
@@ -554,7 +554,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
         // about -0.86 steps (a zoom-in), and d = -0.15 gives 1 step. Deltas at or below -1 would
         // make the logarithm undefined and are dropped.
         var steps = (float)(Math.Log(1 + d) / -Math.Log(0.85f));
-        _viewModel.Zoom(steps, this.al(e.GetPosition(this)), e_);
+        _viewModel.Zoom(steps, this.ToNdc(e.GetPosition(this)), Aspect);
         e.Handled = true;
     }
 

@@ -95,7 +95,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
                 raised.Pose = rig.Pose(state);
 
                 Rect? frame = null;
-                if (StageGeometry.TryHeadScreenBounds(raised, orbit, e_, out (Vector2 Min, Vector2 Max) bounds))
+                if (StageGeometry.TryHeadScreenBounds(raised, orbit, Aspect, out (Vector2 Min, Vector2 Max) bounds))
                 {
                     // The anchor is the horizontal middle of the head's screen bounds at its top
                     // edge. Normalized Y grows upward, so Max.Y is the top.
@@ -160,7 +160,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             // mark.
             if (screen.BlockEditor.IsLocked(selected)
                 && HitOf(screen, selected) is { } hit
-                && this.ax(hit.Kind, hit.Index) is { Width: > 0, Height: > 0 } frame)
+                && this.BlockFrameOf(hit.Kind, hit.Index) is { Width: > 0, Height: > 0 } frame)
             {
                 _markerFrames.Add(this.MarkerFrame(frame));
             }
@@ -271,13 +271,13 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
     {
         if (_viewModel is not { } screen
             || screen.Drawn is not ({ } scene, { } orbit)
-            || !StageGeometry.TryProject(orbit, e_, plan, out var at))
+            || !StageGeometry.TryProject(orbit, Aspect, plan, out var at))
         {
             return true;
         }
 
         var decks = scene.Set.Decks;
-        return screen.HitAt(at, e_) is { } h
+        return screen.HitAt(at, Aspect) is { } h
             && (h.Kind is StageHitKind.Fixture or StageHitKind.Truss
                 || h.Kind == StageHitKind.Deck && (uint)h.Index < (uint)decks.Length && decks[h.Index].DrawnHeight > plan.Y + 0.01f);
     }
@@ -381,9 +381,9 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
 
     private void UpdateHandleCursor(VisualiserBlockHandle handle)
     {
-        // Truss and deck handles always show the move cursor. Floor handles show it only when av
+        // Truss and deck handles always show the move cursor. Floor handles show it only when IsSelectedBlock
         // holds.
-        handle.Cursor = handle.e != StageHitKind.Floor || this.av(handle.e, handle.f)
+        handle.Cursor = handle.e != StageHitKind.Floor || this.IsSelectedBlock(handle.e, handle.f)
             ? this.MoveCursor
             : null;
     }
@@ -464,7 +464,7 @@ public sealed partial class VisualiserView : Control, ICustomHitTest, IVisualise
             _hitPoint = at;
             _hitVersion = drawn.Version;
             _hitSize = size;
-            _hit = _viewModel.HitAt(this.ToNormalized(at), e_);
+            _hit = _viewModel.HitAt(this.ToNormalized(at), Aspect);
         }
 
         return _hit;
