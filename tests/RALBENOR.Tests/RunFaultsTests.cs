@@ -5,6 +5,7 @@ using System.Reflection;
 using DORMEREL.Devices.MessageHandlers;
 using RALBENOR.Data.Logger;
 using RALBENOR.Output;
+using RALBENOR.Output.Network;
 using Xunit;
 
 namespace RALBENOR.Tests;
@@ -34,6 +35,31 @@ public class RunFaultsTests
         await fabric.UdpHub.RemoveListenerAsync(port, handler, CancellationToken.None);
 
         Assert.DoesNotContain(nameof(IRalbenorLogger.LogException), ((Recording)(object)logger).Calls);
+    }
+
+    /// <summary>
+    /// Disposing the hub closes the clients of the ports it listens on; the receive loop of each
+    /// such port must then end rather than retry the closed client.
+    /// </summary>
+    [Fact]
+    public async Task Disposing_the_hub_ends_the_receive_loop_of_a_listened_port()
+    {
+        var hub = (UdpHub)new OutputFabric().UdpHub;
+        hub.Logger = DispatchProxy.Create<IRalbenorLogger, Recording>();
+        var handler = DispatchProxy.Create<ISourceMessageHandler, Recording>();
+        ushort port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            port = (ushort)((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        }
+
+        hub.AddListener(port, handler);
+        var receiveTasks = (ConcurrentDictionary<ushort, Task>)typeof(UdpHub)
+            .GetField("_receiveTasks", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(hub)!;
+        var receive = receiveTasks[port];
+        hub.Dispose();
+
+        Assert.Same(receive, await Task.WhenAny(receive, Task.Delay(TimeSpan.FromSeconds(10))));
     }
 
     public class Recording : DispatchProxy

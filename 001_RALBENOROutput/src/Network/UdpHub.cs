@@ -397,8 +397,8 @@ public sealed class UdpHub : IUdpHub
     /// <param name="disposing">Do the actual cleanup</param>
     private void Dispose(bool disposing)
     {
-        // Repeated calls do nothing. Sender clients are closed once, but the dictionaries keep
-        // their entries.
+        // Repeated calls do nothing. Sender clients are unregistered and closed once, which ends
+        // their receive loops; the other dictionaries keep their entries.
         if (_disposed)
         {
             return;
@@ -408,6 +408,7 @@ public sealed class UdpHub : IUdpHub
         {
             foreach (var entry in SenderClients)
             {
+                SenderClients.TryRemove(entry);
                 DisposeSenderEntry(entry);
             }
         }
