@@ -49,9 +49,11 @@ public sealed class MacOsSerialTransport : IDeviceTransport, IAsyncDisposable
         int openedDescriptor;
         do
         {
-            // The port is opened without becoming the controlling terminal. Interrupted opens are
-            // retried; any other error reverts the state to Closed before throwing.
-            openedDescriptor = UnixNativeMethods.Open(devicePath, UnixNativeMethods.ReadWriteNoControllingTerminalFlags);
+            // The port is opened non-blocking, so a read or write with nothing ready reports
+            // would-block and waits on a dispatch source, and without becoming the controlling
+            // terminal. Interrupted opens are retried; any other error reverts the state to Closed
+            // before throwing.
+            openedDescriptor = UnixNativeMethods.Open(devicePath, UnixNativeMethods.ReadWriteNoControllingTerminalFlags | UnixNativeMethods.NonBlockingFlag);
             if (openedDescriptor != UnixNativeMethods.InvalidDescriptor)
             {
                 break;
@@ -155,9 +157,9 @@ public sealed class MacOsSerialTransport : IDeviceTransport, IAsyncDisposable
             }
         }
 
-        // Raw mode with VMIN 1 and VTIME 0 makes a blocking read return as soon as one byte is
-        // available, with no inter-byte timer. The control-flag mask clears bits that raw mode
-        // would otherwise leave set.
+        // Raw mode with VMIN 1 and VTIME 0 makes a read return as soon as one byte is available,
+        // with no inter-byte timer. The control-flag mask clears bits that raw mode would
+        // otherwise leave set.
         UnixNativeMethods.MakeRaw(ref terminalSettings);
         terminalSettings.c_cflag &= UnixNativeMethods.ControlFlagsMask;
         terminalSettings.SetControlCharacter(UnixNativeMethods.MinimumReadIndex, 1);
