@@ -110,14 +110,14 @@ public sealed class RalbenorSync
 	public async Task OnAppStateChangedAsync(Action<RalbenorDocument> rebuild)
 	{
 		byte[] oldHash;
-		// The rebuild runs under the lock so a concurrent snapshot never reads a half-built
-		// structure; hashing happens after release.
+		// The rebuild and its hash run under the lock so a concurrent snapshot never reads a
+		// half-built structure or a hash that does not match it.
 		lock (_doc.Lock)
 		{
 			oldHash = (byte[])_doc.Structural.ContentHash.Clone();
 			rebuild(_doc);
+			_doc.RecomputeContentHash();
 		}
-		_doc.RecomputeContentHash();
 		// Version only advances when content actually changed, so repeated identical rebuilds send
 		// nothing.
 		if (!oldHash.AsSpan().SequenceEqual(_doc.Structural.ContentHash))
@@ -145,86 +145,86 @@ public sealed class RalbenorSync
 		var fbb = new FlatBufferBuilder(4096);
 
 		string showName; byte[] hash; RalbenorDocument.StructuralTier s;
-		byte bank, prog; ulong version;
+		byte bank, prog; ulong version; Offset<RalbenorVstIpc.SnapshotMsg> snapOff;
 		lock (_doc.Lock)
 		{
 			showName = _doc.Structural.ShowName;
 			hash = (byte[])_doc.Structural.ContentHash.Clone();
-			// s is a reference, not a copy: the lists below are read outside the lock and can see
-			// a concurrent rebuild.
+			// s is a reference, not a copy: the lists below are read inside the lock, so a concurrent
+			// rebuild cannot change them while the snapshot is built.
 			s = _doc.Structural;
 			bank = _doc.Session.ActiveBank;
 			prog = _doc.Session.ActiveProgram;
 			version = _doc.Structural.Version;
+			Log.Information("RalbenorSync: sending Snapshot show={Show} version={Ver}", showName, version);
+
+			var showOff = fbb.CreateString(showName);
+			var hashOff = RalbenorVstIpc.SnapshotMsg.CreateContentHashVector(fbb, hash);
+
+			var bankOffsets = s.Banks.Select(b =>
+				RalbenorVstIpc.BankDef.CreateBankDef(fbb, b.Index, fbb.CreateString(b.Name))).ToArray();
+			// Empty lists leave the field unset (default offset) instead of writing a zero-length
+			// vector.
+			var banksVec = bankOffsets.Length == 0 ? default(VectorOffset) :
+				RalbenorVstIpc.SnapshotMsg.CreateBanksVector(fbb, bankOffsets);
+
+			var progOffsets = s.Programs.Select(p =>
+				RalbenorVstIpc.ProgramDef.CreateProgramDef(fbb, p.Index, fbb.CreateString(p.Name))).ToArray();
+			var progsVec = progOffsets.Length == 0 ? default(VectorOffset) :
+				RalbenorVstIpc.SnapshotMsg.CreateProgramsVector(fbb, progOffsets);
+
+			var fixOffsets = s.Fixtures.Select(f =>
+			{
+				var n = fbb.CreateString(f.Name);
+				var m = fbb.CreateString(f.Manufacturer);
+				var fis = RalbenorVstIpc.FixtureDef.CreateFaderIndicesVector(fbb, f.FaderIndices.ToArray());
+				return RalbenorVstIpc.FixtureDef.CreateFixtureDef(fbb,
+					f.Index, n, m, f.DmxStart, f.DmxEnd, fis);
+			}).ToArray();
+			var fixVec = fixOffsets.Length == 0 ? default(VectorOffset) :
+				RalbenorVstIpc.SnapshotMsg.CreateFixturesVector(fbb, fixOffsets);
+
+			var faderOffsets = s.FaderDefs.Select(fd =>
+			{
+				var n = fbb.CreateString(fd.Name);
+				return RalbenorVstIpc.FaderDef.CreateFaderDef(fbb,
+					fd.Index, n, fd.VstId, fd.DmxAddress, fd.FixtureIndex);
+			}).ToArray();
+			var faderDefsVec = faderOffsets.Length == 0 ? default(VectorOffset) :
+				RalbenorVstIpc.SnapshotMsg.CreateFaderDefsVector(fbb, faderOffsets);
+
+			var mapOffsets = s.Mappings.Select(m =>
+				RalbenorVstIpc.MappingDef.CreateMappingDef(fbb, m.FaderIndex, m.VstParamId, m.Revision)).ToArray();
+			var mapsVec = mapOffsets.Length == 0 ? default(VectorOffset) :
+				RalbenorVstIpc.SnapshotMsg.CreateMappingsVector(fbb, mapOffsets);
+
+			// Fader look-state palette (order = FaderLookPalette.All; look byte =
+			// index into it). Always sent so the plugin's palette index never
+			// goes stale.
+			var palColors = FaderLookPalette.All;
+			// FlatBuffers vectors of structs are built back to front, so iterating from the last
+			// element yields the palette in forward order.
+			RalbenorVstIpc.SnapshotMsg.StartPaletteVector(fbb, palColors.Length);
+			for (int i = palColors.Length - 1; i >= 0; i--)
+				RalbenorVstIpc.LookColors.CreateLookColors(fbb, palColors[i].Selected, palColors[i].Unselected, palColors[i].Text);
+			var paletteVec = fbb.EndVector();
+
+			// All strings and vectors must be created before StartSnapshotMsg; FlatBuffers forbids
+			// nesting object creation inside a table.
+			RalbenorVstIpc.SnapshotMsg.StartSnapshotMsg(fbb);
+			RalbenorVstIpc.SnapshotMsg.AddShowName(fbb, showOff);
+			RalbenorVstIpc.SnapshotMsg.AddBanks(fbb, banksVec);
+			RalbenorVstIpc.SnapshotMsg.AddPrograms(fbb, progsVec);
+			RalbenorVstIpc.SnapshotMsg.AddFixtures(fbb, fixVec);
+			RalbenorVstIpc.SnapshotMsg.AddFaderDefs(fbb, faderDefsVec);
+			RalbenorVstIpc.SnapshotMsg.AddMappings(fbb, mapsVec);
+			RalbenorVstIpc.SnapshotMsg.AddActiveBank(fbb, bank);
+			RalbenorVstIpc.SnapshotMsg.AddActiveProgram(fbb, prog);
+			RalbenorVstIpc.SnapshotMsg.AddStructuralVersion(fbb, version);
+			RalbenorVstIpc.SnapshotMsg.AddContentHash(fbb, hashOff);
+			RalbenorVstIpc.SnapshotMsg.AddPalette(fbb, paletteVec);
+			snapOff = RalbenorVstIpc.SnapshotMsg.EndSnapshotMsg(fbb);
 		}
-		Log.Information("RalbenorSync: sending Snapshot show={Show} version={Ver}", showName, version);
-
-		var showOff = fbb.CreateString(showName);
-		var hashOff = RalbenorVstIpc.SnapshotMsg.CreateContentHashVector(fbb, hash);
-
-		var bankOffsets = s.Banks.Select(b =>
-			RalbenorVstIpc.BankDef.CreateBankDef(fbb, b.Index, fbb.CreateString(b.Name))).ToArray();
-		// Empty lists leave the field unset (default offset) instead of writing a zero-length
-		// vector.
-		var banksVec = bankOffsets.Length == 0 ? default(VectorOffset) :
-			RalbenorVstIpc.SnapshotMsg.CreateBanksVector(fbb, bankOffsets);
-
-		var progOffsets = s.Programs.Select(p =>
-			RalbenorVstIpc.ProgramDef.CreateProgramDef(fbb, p.Index, fbb.CreateString(p.Name))).ToArray();
-		var progsVec = progOffsets.Length == 0 ? default(VectorOffset) :
-			RalbenorVstIpc.SnapshotMsg.CreateProgramsVector(fbb, progOffsets);
-
-		var fixOffsets = s.Fixtures.Select(f =>
-		{
-			var n = fbb.CreateString(f.Name);
-			var m = fbb.CreateString(f.Manufacturer);
-			var fis = RalbenorVstIpc.FixtureDef.CreateFaderIndicesVector(fbb, f.FaderIndices.ToArray());
-			return RalbenorVstIpc.FixtureDef.CreateFixtureDef(fbb,
-				f.Index, n, m, f.DmxStart, f.DmxEnd, fis);
-		}).ToArray();
-		var fixVec = fixOffsets.Length == 0 ? default(VectorOffset) :
-			RalbenorVstIpc.SnapshotMsg.CreateFixturesVector(fbb, fixOffsets);
-
-		var faderOffsets = s.FaderDefs.Select(fd =>
-		{
-			var n = fbb.CreateString(fd.Name);
-			return RalbenorVstIpc.FaderDef.CreateFaderDef(fbb,
-				fd.Index, n, fd.VstId, fd.DmxAddress, fd.FixtureIndex);
-		}).ToArray();
-		var faderDefsVec = faderOffsets.Length == 0 ? default(VectorOffset) :
-			RalbenorVstIpc.SnapshotMsg.CreateFaderDefsVector(fbb, faderOffsets);
-
-		var mapOffsets = s.Mappings.Select(m =>
-			RalbenorVstIpc.MappingDef.CreateMappingDef(fbb, m.FaderIndex, m.VstParamId, m.Revision)).ToArray();
-		var mapsVec = mapOffsets.Length == 0 ? default(VectorOffset) :
-			RalbenorVstIpc.SnapshotMsg.CreateMappingsVector(fbb, mapOffsets);
-
-		// Fader look-state palette (order = FaderLookPalette.All; look byte =
-		// index into it). Always sent so the plugin's palette index never
-		// goes stale.
-		var palColors = FaderLookPalette.All;
-		// FlatBuffers vectors of structs are built back to front, so iterating from the last
-		// element yields the palette in forward order.
-		RalbenorVstIpc.SnapshotMsg.StartPaletteVector(fbb, palColors.Length);
-		for (int i = palColors.Length - 1; i >= 0; i--)
-			RalbenorVstIpc.LookColors.CreateLookColors(fbb, palColors[i].Selected, palColors[i].Unselected, palColors[i].Text);
-		var paletteVec = fbb.EndVector();
-
-		// All strings and vectors must be created before StartSnapshotMsg; FlatBuffers forbids
-		// nesting object creation inside a table.
-		RalbenorVstIpc.SnapshotMsg.StartSnapshotMsg(fbb);
-		RalbenorVstIpc.SnapshotMsg.AddShowName(fbb, showOff);
-		RalbenorVstIpc.SnapshotMsg.AddBanks(fbb, banksVec);
-		RalbenorVstIpc.SnapshotMsg.AddPrograms(fbb, progsVec);
-		RalbenorVstIpc.SnapshotMsg.AddFixtures(fbb, fixVec);
-		RalbenorVstIpc.SnapshotMsg.AddFaderDefs(fbb, faderDefsVec);
-		RalbenorVstIpc.SnapshotMsg.AddMappings(fbb, mapsVec);
-		RalbenorVstIpc.SnapshotMsg.AddActiveBank(fbb, bank);
-		RalbenorVstIpc.SnapshotMsg.AddActiveProgram(fbb, prog);
-		RalbenorVstIpc.SnapshotMsg.AddStructuralVersion(fbb, version);
-		RalbenorVstIpc.SnapshotMsg.AddContentHash(fbb, hashOff);
-		RalbenorVstIpc.SnapshotMsg.AddPalette(fbb, paletteVec);
-		var snapOff = RalbenorVstIpc.SnapshotMsg.EndSnapshotMsg(fbb);
 
 		await _session.SendSnapshotAsync(fbb, snapOff.Value).ConfigureAwait(false);
 		OnSnapshotSent?.Invoke();

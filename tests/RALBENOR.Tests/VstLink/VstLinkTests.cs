@@ -127,6 +127,24 @@ public sealed class VstLinkTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Snapshots_SentWhileTheAppRebuildsTheShow_ReadTheStructureWhole()
+    {
+        // Snapshots as a plugin's hello sends them, on another thread, while the app rebuilds the
+        // banks again and again.
+        var snapshots = Task.Run(async () => { for (int i = 0; i < 300; i++) await _sync.SendSnapshotAsync(); });
+        for (int round = 0; !snapshots.IsCompleted; round++)
+        {
+            await _sync.OnAppStateChangedAsync(doc =>
+            {
+                doc.Structural.Banks.Clear();
+                for (int b = 0; b < 200; b++)
+                    doc.Structural.Banks.Add(new RalbenorDocument.BankInfo { Index = (byte)b, Name = $"Bank {b} of round {round}" });
+            });
+        }
+        await snapshots;
+    }
+
+    [Fact]
     public async Task SecondPlugin_IsRejected_WhileTheFirstHoldsTheLink()
     {
         await using var first = new PluginPeer();
