@@ -54,10 +54,11 @@ namespace RALBENOR.Midi {
                     return;
                 }
 
-                _started = true;
                 // The snapshot is taken before subscribing, so CurrentInputs is filled even if the
-                // device watcher below cannot be obtained.
+                // device watcher below cannot be obtained; an enumeration that throws leaves the
+                // watcher unstarted, so a later Start tries again.
                 _tracker.Reset(_readInputs());
+                _started = true;
 
                 try {
                     _deviceWatcher = DevicesWatcher.Instance;

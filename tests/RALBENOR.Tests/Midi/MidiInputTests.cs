@@ -48,6 +48,22 @@ public class MidiInputTests
     }
 
     [Fact]
+    public void Watcher_StartedAgainAfterAFailedEnumeration_FollowsHotPlug()
+    {
+        bool fail = true;
+        using var watcher = new DryWetMidiDeviceWatcher(() => fail ? throw new InvalidOperationException() : MidiInputList.ReadFromSystem());
+        var changes = new List<IReadOnlyList<MidiInputDeviceInfo>>();
+        watcher.InputsChanged += changes.Add;
+
+        Assert.Throws<InvalidOperationException>(watcher.Start);
+        fail = false;
+        watcher.Start();
+
+        using var drums = StandInInputDevices.Plug("Drums");
+        Assert.Contains(changes, list => list.Contains(new MidiInputDeviceInfo("Drums", "Drums")));
+    }
+
+    [Fact]
     public void Converter_MapsRawBytesToEvents()
     {
         var converter = new MidiConverter();
