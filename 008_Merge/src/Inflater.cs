@@ -377,8 +377,8 @@ internal sealed class Inflater
 
         internal void ReadInto(byte[] buffer, int offset, int count)
         {
-            int read = stream.Read(buffer, offset, count);
-            position += read << 3;
+            stream.ReadExactly(buffer, offset, count);
+            position += count << 3;
         }
     }
 
