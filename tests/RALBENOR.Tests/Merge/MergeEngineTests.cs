@@ -196,6 +196,20 @@ public class MergeEngineTests
     }
 
     [Fact]
+    public void MidiFaderWithDefaultBounds_ReachesFullDmxAtFullTravel()
+    {
+        using var engine = new UnifiedMergeEngine(1);
+        var midi = new MidiContributor(new Midi(null,
+            new MidiFaderSnapshot { DmxAddress = 3, HasMidiValue = true, MidiValue = MidiValueMath.Scale(127), UpperBound = 255, Maximum = 255 },
+            new MidiFaderSnapshot { DmxAddress = 4, HasMidiValue = true, MidiValue = MidiValueMath.Scale(64), UpperBound = 255, Maximum = 255 }));
+
+        var snapshot = RunFrame(engine, midi);
+
+        Assert.Equal(255, snapshot.GetValue(0, 3));
+        Assert.Equal(129, snapshot.GetValue(0, 4));
+    }
+
+    [Fact]
     public void MidiWithoutEntitlement_LatchesPoisonOnEveryThirdFrame()
     {
         var store = new RecordingPoisonStore();

@@ -32,7 +32,7 @@ public interface IMidiDataSource : ITransitionAware
 
 /// <summary>
 /// Snapshot of a single MIDI-controlled fader's state.
-/// MidiValue is the raw base100 input [0,100]; MidiValueMath.Calculate must be applied internally by the contributor.
+/// MidiValue is the scaled 8-bit input [0,255]; MidiValueMath.Calculate must be applied internally by the contributor.
 /// </summary>
 public readonly struct MidiFaderSnapshot
 {
@@ -51,12 +51,12 @@ public readonly struct MidiFaderSnapshot
     public bool HasMidiValue { get; init; }
     public bool Inverted { get; init; }
     /// <summary>
-    /// Minimum and Maximum are the clamp limits for the output percent in MidiValueMath.Calculate.
+    /// Minimum and Maximum are the clamp limits for the output value in MidiValueMath.Calculate.
     /// </summary>
     public double Minimum { get; init; }
     public double Maximum { get; init; }
     /// <summary>
-    /// LowerBound and UpperBound set the interpolation range that MidiValue 0..100 maps onto.
+    /// LowerBound and UpperBound set the interpolation range that MidiValue 0..255 maps onto.
     /// </summary>
     public byte LowerBound { get; init; }
     public byte UpperBound { get; init; }

@@ -120,22 +120,22 @@ public static class MidiValueMath
     }
 
     /// <summary>
-    /// Raw full-range value [0,100] -> output byte, applying inversion, scaling, and clamping.
+    /// Scaled full-range value [0,255] -> output byte, applying inversion, scaling, and clamping.
     /// Per-fader ranges use 'minimum' and 'maximum' as clamp limits.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static byte Calculate(byte scaledMidiValue, double lowerBound, double upperBound, double minimum, double maximum, bool inverted)
     {
-        // The input is treated as a percent 0..100, not as a 7-bit MIDI value.
-        double normMidi = scaledMidiValue / 100.0;
+        // The input is the 8-bit value from Scale, not a 7-bit MIDI value.
+        double normMidi = scaledMidiValue / 255.0;
         double range = upperBound - lowerBound;
-        // Example: input 50 with bounds 20..80 gives 20 + 0.5 * 60 = 50.
+        // Example: input 51 with bounds 20..80 gives 20 + 0.2 * 60 = 32.
         double interpolated = lowerBound + normMidi * range;
         // When inverted the value is mirrored against maximum; for example maximum 100 and 30
         // gives 70, then it is clamped to minimum..maximum.
         double outputPercent = Math.Clamp(inverted ? (maximum - interpolated) : interpolated, minimum, maximum);
-        // Clamped to 0..100 and truncated, so 49.9 becomes 49.
-        byte dmxValue = (byte)Math.Clamp(outputPercent, 0.0, 100.0);
+        // Clamped to 0..255 and truncated, so 49.9 becomes 49.
+        byte dmxValue = (byte)Math.Clamp(outputPercent, 0.0, 255.0);
 
         return dmxValue;
     }
