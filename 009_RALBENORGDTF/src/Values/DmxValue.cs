@@ -6,31 +6,31 @@ namespace RALBENOR.GDTF.Values;
 /// </summary>
 /// <param name="Value">The DMX value.</param>
 /// <param name="Resolution">The resolution in bytes (1 to 4).</param>
-public readonly record struct DmxValue(int Value, int Resolution = 1)
+public readonly record struct DmxValue(long Value, int Resolution = 1)
 {
     /// <summary>
     /// Gets the 8-bit value (for 16-bit DMX, this is the high byte).
     /// </summary>
-    public int To8Bit => Resolution switch
+    public int To8Bit => (int)(Resolution switch
     {
         1 => Value,
         2 => Value / 256,
         3 => Value / 65536,
         4 => Value / 16777216,
         _ => Value,
-    };
+    });
 
     /// <summary>
     /// Gets the 16-bit value (for 8-bit DMX, this is the value scaled up).
     /// </summary>
-    public int To16Bit => Resolution switch
+    public int To16Bit => (int)(Resolution switch
     {
         1 => Value * 256,
         2 => Value,
         3 => Value / 256,
         4 => Value / 65536,
         _ => Value,
-    };
+    });
 
     /// <summary>
     /// Gets the normalized value (0.0 to 1.0).
@@ -61,7 +61,7 @@ public readonly record struct DmxValue(int Value, int Resolution = 1)
         if (slashIndex < 0)
         {
             // No resolution specified, assume 1 byte
-            return new DmxValue(int.Parse(value));
+            return new DmxValue(long.Parse(value));
         }
 
         var valueSpan = value.AsSpan(0, slashIndex);
@@ -70,7 +70,7 @@ public readonly record struct DmxValue(int Value, int Resolution = 1)
         var resolutionSpan = value.AsSpan(slashIndex + 1);
 
         return new DmxValue(
-            int.Parse(valueSpan),
+            long.Parse(valueSpan),
             int.Parse(resolutionSpan)
         );
     }
@@ -93,7 +93,7 @@ public readonly record struct DmxValue(int Value, int Resolution = 1)
         var slashIndex = value.IndexOf('/');
         if (slashIndex < 0)
         {
-            if (int.TryParse(value, out var simpleValue))
+            if (long.TryParse(value, out var simpleValue))
             {
                 result = new DmxValue(simpleValue);
                 return true;
@@ -104,7 +104,7 @@ public readonly record struct DmxValue(int Value, int Resolution = 1)
         var valueSpan = value.AsSpan(0, slashIndex);
         var resolutionSpan = value.AsSpan(slashIndex + 1);
 
-        if (int.TryParse(valueSpan, out var val) &&
+        if (long.TryParse(valueSpan, out var val) &&
             int.TryParse(resolutionSpan, out var res))
         {
             // This follows the same split rule as Parse. On failure, result is default, which has

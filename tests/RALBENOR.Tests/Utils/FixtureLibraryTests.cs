@@ -159,6 +159,15 @@ public class FixtureLibraryTests : IDisposable
     }
 
     [Fact]
+    public void GdtfImport_ReadsAFourByteValueAtTheTopOfItsRange()
+    {
+        using var gdtf = GdtfFile.Load(MakeGdtf(Description.Replace("DMXFrom=\"0/1\"", "DMXFrom=\"4294967295/4\"")));
+
+        var from = gdtf.FixtureType.GetMode("Standard")!.GetChannelByOffset(3)!.LogicalChannels[0].ChannelFunctions[0].DmxFrom;
+        Assert.Equal((4, 255), (from.Resolution, from.To8Bit));
+    }
+
+    [Fact]
     public void GdtfImport_RejectsArchivesWithoutOrWithBrokenDescription()
     {
         Assert.Throws<GdtfParseException>(() => GdtfFile.Load(MakeGdtf(null)));
