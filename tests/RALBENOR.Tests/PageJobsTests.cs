@@ -179,6 +179,20 @@ public class PageJobsTests
     }
 
     [AvaloniaFact]
+    public void CustomFixtures_AStoredFirstVersionFixture_KeepsEachChannelsFunctionWhenConverted()
+    {
+        var dir = Directory.CreateTempSubdirectory("ralbenor-custom-").FullName;
+        var provider = new CustomFixtureProvider(new FilesystemProvider(), dir, new RalbenorDataConverter(), null!);
+        CustomFader Fader(string name) => new() { ChannelConfig = new CustomDmxChannelConfig { Name = name, Type = "", Mappings = [] } };
+        var stored = new CustomFixture { Id = Guid.NewGuid(), Name = "Old par", DmxMode = new CustomDmxMode { Faders = [Fader("Dimmer"), Fader("Red")] } };
+
+        var record = provider.ConvertToFixture(stored, new KeyLocalization()).Record;
+
+        Directory.Delete(dir, recursive: true);
+        Assert.Equal(new[] { ChannelType.Dimmer, ChannelType.Red }, record.Channels.Select(c => c.Metadata.Function));
+    }
+
+    [AvaloniaFact]
     public void CustomFixtures_ImportClickedBesideTheLongCountText_ListsTheFileFixtures_AFileThatIsNotJsonChangesNothing()
     {
         var picked = new PickedFile { Path = System.IO.Path.GetTempFileName() };

@@ -279,7 +279,7 @@ namespace RALBENOR.Utils
                 Metadata: new LedChannelMetadata
                 {
                     Name = f.MappingName,
-                    Function = ChannelType.Red,
+                    Function = f.Settings.ChannelType,
                 },
                 MappingName: f.MappingName,
                 EnrichedMetadata: null,
