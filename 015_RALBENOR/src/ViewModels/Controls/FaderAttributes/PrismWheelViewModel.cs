@@ -111,13 +111,12 @@ public sealed class PrismWheelViewModel : WheelAttributeViewModelBase
                            .GroupBy(p => p.WheelSlotIndex?.ToString() ?? p.Name, StringComparer.OrdinalIgnoreCase)
                            .Select(g => g.First())
                            .ToList();
-        // Wheel tiles count from 0 too, so the first wheel tile shares switch index 0 with the
-        // open tile.
+        // Wheel tiles follow the open tile, so each one's switch index is its position in the list.
         for (int i = 0; i < gobos.Count; i++)
         {
             var preset = gobos[i];
             var (thumb, ball) = ResolveWheelSlotVisuals(preset);
-            _tiles.Add(new WheelTileViewModel(preset.Name, index: i, dmxValue: preset.MidpointValue,
+            _tiles.Add(new WheelTileViewModel(preset.Name, index: i + 1, dmxValue: preset.MidpointValue,
                 selectAction: OnTileSelected, imageData: thumb, facetCount: ball,
                 isOpen: false, wheelSlotIndex: preset.WheelSlotIndex));
         }
