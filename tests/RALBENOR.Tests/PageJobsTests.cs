@@ -304,6 +304,29 @@ public class PageJobsTests
     }
 
     [AvaloniaFact]
+    public async Task FixtureInformation_DuplicateOfAThreeChannelFixture_SkipsAGapTooShortForIt()
+    {
+        var main = OpenShow();
+        var fixtures = (FixturesViewModel)main.FixturesViewModel;
+        var store = App.ServiceProvider.GetRequiredService<IFixtureStore>();
+        FixtureRecord Fixture(string name, int count) => new() { Id = Guid.NewGuid(), Name = name, Universe = 1, StartChannel = 1, ChannelCount = (ushort)count, Source = FixtureSource.Manual,
+            Channels = [.. Enumerable.Range(0, count).Select(i => new ChannelRecord(Guid.NewGuid(), (ushort)i, new LedChannelMetadata { Name = "Dimmer", Function = ChannelType.Dimmer }))] };
+        // A three-channel fixture at 1-3, then a two-channel gap before a dimmer at 6.
+        var spot = Fixture("Spot", 3);
+        await fixtures.AddFinalFixtureAsync(spot, 1, global::Avalonia.Media.Colors.White);
+        await fixtures.AddFinalFixtureAsync(Fixture("Dimmer", 1), 6, global::Avalonia.Media.Colors.White);
+        fixtures.ApplyFixtureSelection([spot.Id]);
+        var panel = new FixtureInformationPanel { DataContext = fixtures };
+        window.Content = panel;
+        Until(() => fixtures.FixtureAddressDisplay == "U1:1");
+        Press(panel, "FixtureInfo.Duplicate");
+        Until(() => store.GetFixtureAtAddress(1, 7)?.Name == "Spot");
+        Assert.Null(store.GetFixtureAtAddress(1, 4));
+        Assert.Equal("Dimmer", store.GetFixtureAtAddress(1, 6)?.Name);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task PalettesPanel_NewPaletteFromTheSelection_IsSavedThroughItsPrompt_AndApplyingItRestoresTheValue()
     {
         var main = OpenShow();

@@ -136,15 +136,15 @@ namespace RALBENOR.ViewModels
             amount = Math.Clamp(amount, 1, 99);
 
             var minAddress = sourceUnsorted.Min(f => f.Record.AbsoluteStartAddress);
-            var maxAddress = sourceUnsorted.Max(f => f.Record.AbsoluteStartAddress);
-            // Footprint spans only the start addresses of the selection, e.g. starts 10 and 40
-            // give 31 channels; the last fixture's own channel width is not added.
+            var maxAddress = sourceUnsorted.Max(f => f.Record.AbsoluteEndAddress);
+            // Footprint spans the selection from its first start to its last end address, e.g. a
+            // fixture at 10 and a 4-channel one at 40 give 34 channels.
             var groupFootprint = maxAddress - minAddress + 1;
 
             var newRecords = new List<FixtureRecord>();
             var newFixtureIds = new List<Guid>();
             var clonePairs = new List<(FixtureRecord source, FixtureRecord clone)>();
-            // Each copy searches onward from the highest start of the previous block, so copies
+            // Each copy searches onward from the highest end of the previous block, so copies
             // are placed after the originals and after one another rather than reusing earlier
             // gaps.
             int searchFrom = maxAddress;
@@ -207,7 +207,7 @@ namespace RALBENOR.ViewModels
 
                 newRecords.AddRange(copyRecords);
                 newFixtureIds.AddRange(copyRecords.Select(r => r.Id));
-                searchFrom = copyRecords.Max(r => r.AbsoluteStartAddress);
+                searchFrom = copyRecords.Max(r => r.AbsoluteEndAddress);
             }
 
             // Nothing was placed, not even one copy, so no undo entry is recorded.

@@ -101,11 +101,11 @@ public partial class FixturesViewModel : RalbenorBaseViewModel, IFixturesViewMod
         if (selectedFixtures.Length == 0)
             return false;
 
-        // Offsets are zero-based: one less than the fixture's absolute start address.
+        // Offsets are zero-based: one less than the fixture's absolute start or end address.
         var minOffset = selectedFixtures.Min(x => x.Record.AbsoluteStartAddress - 1);
-        var maxOffset = selectedFixtures.Max(x => x.Record.AbsoluteStartAddress - 1);
-        // The block spans the lowest to the highest selected offset, including any gaps. For
-        // example, offsets 10 and 14 give size 5.
+        var maxOffset = selectedFixtures.Max(x => x.Record.AbsoluteEndAddress - 1);
+        // The block spans the lowest start to the highest end offset, including any gaps. For
+        // example, a fixture at offset 10 and a 2-channel one at offset 14 give size 6.
         var size = maxOffset - minOffset + 1;
 
         return FindFreeSpaceOffset(size, maxOffset) != -1;
