@@ -827,6 +827,9 @@ public sealed partial class LedMappingPageViewModel
             _isLoadingCanvases = true;
             _isFullyInitialized = false;
 
+            // Capture runtime playback state before clearing canvases so we can restore after re-registration
+            var runtimeStateSnapshot = BuildRuntimeStateSnapshot();
+
             // Clear bindings before removing canvases to stop BindLatest subscriptions
             ClearBindings();
 
@@ -863,9 +866,6 @@ public sealed partial class LedMappingPageViewModel
                 try { oldCanvas.Dispose(); }
                 catch (Exception ex) { UiLogger.LogException(ex); }
             }
-
-            // Capture runtime playback state before clearing canvases so we can restore after re-registration
-            var runtimeStateSnapshot = BuildRuntimeStateSnapshot();
 
             var initTasks = new List<Task>();
             foreach (var canvasState in statesList.OrderBy(s => s.Order))
