@@ -441,10 +441,12 @@ public sealed partial class LedMappingPageViewModel
         var effectType = scene.GetEffectType();
         var vals = scene.SceneEffectInput?.Extract() ?? new Dictionary<string, double> { { "Parameter", scene.Voltage } };
         var parameters = EffectParameterConstants.Instance.BuildParametersFromDict(vals);
+        // The DMX output goes to a sibling file, so the scene's own content is never overwritten.
+        var tempDmxPath = Path.ChangeExtension(scene.ContentFilePath, null) + "_output.dmx";
 
         await RALBENOR.Rendering.Utils.ivIsm.WithSceneEffectInput.GenerateDmxFromItmAsync(
             scene.ContentFilePath,
-            scene.ContentFilePath,
+            tempDmxPath,
             effectType,
             parameters,
             ledCouncil: _ledCouncil,
@@ -456,7 +458,7 @@ public sealed partial class LedMappingPageViewModel
 
         var res = await Services.PixelSamplingService.SamplePixelsAsync(
             "pixel_sampler",
-            scene.ContentFilePath,
+            tempDmxPath,
             timestamp: 0.0);
 
         var pixelDataStruct = res.Pixels;
