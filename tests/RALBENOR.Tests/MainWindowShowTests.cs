@@ -269,6 +269,41 @@ public class MainWindowShowTests
     }
 
     [AvaloniaFact]
+    public async Task BankDroppedOnAnotherShowsRow_IsHandledThere_SoTheListAroundTheRowDoesNotTakeItToo()
+    {
+        var (main, _, _) = OpenMain();
+        await main.ShowManager!.AddAsync("Bank drop target");
+        var target = main.ShowManager.LoadedShow!;
+        await main.ShowManager.AddAsync("Bank drop source");
+        Settled();
+        try
+        {
+            // The show's row inside a list that takes the drops its rows leave unhandled.
+            var row = new Panel { DataContext = target, Background = Brushes.Transparent };
+            DragDrop.SetAllowDrop(row, true);
+            Interaction.GetBehaviors(row).Add(new ShowListItemDropBehavior { ViewModel = main.ProgramViewModel });
+            var list = new Panel { Children = { row } };
+            var reachedList = 0;
+            list.AddHandler(DragDrop.DropEvent, (_, _) => reachedList++);
+            window.Content = list;
+            Frame();
+            var data = new DataObject();
+            data.Set("Bank", main.ProgramViewModel.SelectedBank!);
+            foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
+                window.DragDrop(new(200, 150), step, data, DragDropEffects.Copy);
+            await ProgramServices.Until(() => main.ShowManager.LoadedShow == target ? target : null);
+            Settled();
+            Assert.Equal(0, reachedList);
+        }
+        finally
+        {
+            window.Close();
+            foreach (var show in new[] { "Bank drop target", "Bank drop source" })
+                Directory.Delete(Path.Combine(AppConstraints.ShowsPath, show), true);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task BankDroppedThreeTimesOnAnotherShow_AddsItsFixturesOnce_AndComesUnderAFreeNameEachTime()
     {
         var (main, banks, store) = OpenMain();

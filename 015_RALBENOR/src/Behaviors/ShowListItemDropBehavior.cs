@@ -122,11 +122,11 @@ namespace RALBENOR.Behaviors
         {
             try
             {
+                // Set before the copy is awaited, while the event is still routing on the UI thread,
+                // so parent controls do not also take the drop.
+                eventArgs.Handled = true;
                 // Copy bank to show
                 await viewModel.CopyBankAsync(showViewModel, bankViewModel, CancellationToken.None).ConfigureAwait(false);
-                // Runs after an await with ConfigureAwait(false), so it is set once the copy has
-                // completed, possibly on another thread, after routing of the event has ended.
-                eventArgs.Handled = true;
             }
             catch ( Exception exception )
             {
