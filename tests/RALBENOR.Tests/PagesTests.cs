@@ -16,6 +16,7 @@ using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
 using RALBENOR.Data.Models.State.LedMapping;
 using RALBENOR.Data.Models.Store.DockLayout;
+using RALBENOR.Models.Universe;
 using RALBENOR.DependencyInjection;
 using RALBENOR.Pages;
 using RALBENOR.Pages.Controls;
@@ -158,6 +159,29 @@ public class FixturesPageTests
         Dispatcher.UIThread.RunJobs();
         Assert.False(devices.IsEffectivelyVisible);
         Assert.True(page.FindControl<RalbenorDockHost>("ChannelViewDockHost")!.IsEffectivelyVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void RebindCardDraggedOverAUniverseCell_PreviewsThatUniverse()
+    {
+        var main = ProgramServices.OpenMain();
+        var page = new FixturesUserControl { DataContext = main.FixturesViewModel };
+        var window = new Window { Width = 1400, Height = 900, Content = page };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var devices = page.GetLogicalDescendants().OfType<DevicesPage>().Single();
+        var universes = Assert.IsType<DevicesPageViewModel>(devices.DataContext).Universes;
+        var cell = devices.FindControl<ListBox>("UniverseCellsList")!.ContainerFromIndex(2)!;
+        var middle = cell.TranslatePoint(new Point(cell.Bounds.Width / 2, cell.Bounds.Height / 2), window)!.Value;
+
+        // A binding's card, which moves that one binding to the universe it is let go on, held
+        // over universe 3's cell.
+        var data = new global::Avalonia.Input.DataObject();
+        data.Set(nameof(DeviceUniverseRebindDescription), new DeviceUniverseRebindDescription(null!, null!));
+        foreach (var step in new[] { global::Avalonia.Input.Raw.RawDragEventType.DragEnter, global::Avalonia.Input.Raw.RawDragEventType.DragOver })
+            global::Avalonia.Headless.HeadlessWindowExtensions.DragDrop(window, middle, step, data, global::Avalonia.Input.DragDropEffects.Move);
+        Assert.Equal(new[] { universes[2] }, universes.Where(u => u.Preview));
         window.Close();
     }
 

@@ -72,8 +72,8 @@ public sealed class UniversesBindingBehavior: Behavior<ItemsControl>
       default:
         switch (e.Data.Get(nameof(DeviceUniverseRebindDescription)))
         {
-          // A rebind card passes 0 rather than the card itself to find candidates.
-          case DeviceUniverseRebindDescription _: candidates = devicesPageViewModel.GetBindingUniverseCandidates(universe, 0);
+          // A rebind card moves its one binding, so the universe under it is the one candidate.
+          case DeviceUniverseRebindDescription _: candidates = devicesPageViewModel.GetBindingUniverseCandidates(universe, 1);
             break;
 
           default:
