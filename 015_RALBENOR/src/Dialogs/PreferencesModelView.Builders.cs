@@ -405,7 +405,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
     {
         ReplaceRalbenorDatabaseCommand = ReactiveCommand.CreateFromObservable<DeviceDatabaseUpdateDescription, DeviceDatabaseUpdateDescription>(ReplaceRalbenorDatabase);
         // Both database commands write IsDeviceDatabaseUpdating through the same backing field;
-        // the property follows whichever binding was made last.
+        // the binding made last, below, follows both commands.
         ReplaceRalbenorDatabaseCommand
             .IsExecuting
             .ToProperty(this, x => x.IsDeviceDatabaseUpdating, out _isDeviceDatabaseUpdatingLoader2);
@@ -424,6 +424,7 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
                 DownloadAndReplaceDeviceDatabaseVersion);
         DownloadDeviceDatabaseVersionCommand
             .IsExecuting
+            .CombineLatest(ReplaceRalbenorDatabaseCommand.IsExecuting, (downloading, replacing) => downloading || replacing)
             .ToProperty(this, x => x.IsDeviceDatabaseUpdating, out _isDeviceDatabaseUpdatingLoader2);
         DownloadDeviceDatabaseVersionCommand.ThrownExceptions
             .Subscribe(ex => { UiLogger.LogInfo($"Error on {nameof(DownloadDeviceDatabaseVersionCommand)}"); UiLogger.LogException(ex); })

@@ -19,6 +19,7 @@ using Avalonia.VisualTree;
 using RALBENOR.Audio;
 using RALBENOR.Output.ArtNetReceive;
 using RALBENOR.ViewModels.Dialogs.Preferences;
+using ReactiveUI;
 using Xunit;
 
 namespace RALBENOR.Tests.Dialogs;
@@ -97,6 +98,31 @@ public class PreferencesDialogTests
         owner.Close();
         // The output sender stops sending to the device switched on (127.0.0.1:6454), as on exit.
         main.FixturesViewModel.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task A_database_replace_shows_the_database_as_updating_while_it_runs()
+    {
+        var main = ProgramServices.OpenMain();
+        var (owner, dialogs) = ProgramServices.ShowDialogOwner(main);
+        CommandExecutor.ExecuteCommand(main.OpenPreferences, PreferencesModelView.AccountTabIndex);
+        var dialog = await ProgramServices.Until(() => dialogs.ForegroundWindow as PreferencesDialog);
+        var preferences = (PreferencesModelView)dialog.DataContext!;
+        var updating = new List<bool>();
+        using var watch = preferences.WhenAnyValue(p => p.IsDeviceDatabaseUpdating).Subscribe(updating.Add);
+        var replace = preferences.ReplaceRalbenorDatabaseCommand;
+        var ran = new List<bool>();
+        using var executing = replace.IsExecuting.Subscribe(ran.Add);
+
+        // The replace a download hands its file to, run on its own (the download command idle);
+        // with no downloaded file in the test run's home it ends in the log.
+        CommandExecutor.ExecuteCommand(replace, new RALBENOR.Utils.Models.DeviceDatabaseUpdateDescription());
+        await ProgramServices.Until(() => ran.Contains(true) && !ran[^1] ? ran : null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(true, updating);
+        Assert.False(preferences.IsDeviceDatabaseUpdating);
+        dialog.Close();
+        owner.Close();
     }
 
     private static T Find<T>(Control root, string automationId, Func<object?, bool> row) where T : Control
