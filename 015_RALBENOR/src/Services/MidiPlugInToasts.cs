@@ -77,15 +77,17 @@ public sealed class MidiPlugInToasts : IDisposable
         return isNew;
     }
 
-    private void OnInputsChanged(object? sender, NotifyCollectionChangedEventArgs _)
+    private async void OnInputsChanged(object? sender, NotifyCollectionChangedEventArgs _)
     {
-        // IMidiService.RefreshPorts removes then re-adds every entry on each hot-plug; only additions matter.
+        // IMidiService.RefreshPorts removes then re-adds every entry on each hot-plug, within one UI
+        // job; the list is read once that job is done, so only the additions it leaves matter.
+        await Task.Yield();
         var current = RealInputs().Select(static input => input.Name).ToHashSet(StringComparer.Ordinal);
         foreach (var device in physicalInputs.ToList())
         {
             var (key, names) = device;
             // Names no longer listed are dropped first and empty devices forgotten, so a device
-            // removed and re-added by a refresh is treated as new again.
+            // unplugged and plugged in again is treated as new again.
             names.IntersectWith(current);
             if (names.Count == 0)
             {

@@ -1,8 +1,12 @@
 using System.Reflection;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Melanchall.DryWetMidi.Multimedia;
 using RALBENOR.Data;
 using RALBENOR.Data.Logger;
+using RALBENOR.Data.Services;
 using RALBENOR.Midi;
+using RALBENOR.Services;
 using RALBENOR.Utils;
 using Xunit;
 
@@ -104,6 +108,30 @@ public class MidiInputTests
         }
 
         Assert.InRange(bpms.LastOrDefault(double.NaN), 30, 150);
+    }
+
+    [AvaloniaFact]
+    public void PlugInToasts_OfferOnlyTheNewDevice_WhenTheRefreshTakesEveryPortOutAndInAgain()
+    {
+        var midi = new DryWetMidiService(new MidiConfig(), DispatchProxy.Create<IRalbenorLogger, Nothing>(),
+            DispatchProxy.Create<IFilesystemProvider, Nothing>(), DispatchProxy.Create<IAppSettings, Nothing>(),
+            DispatchProxy.Create<IMidiDeviceProvider, Nothing>(), new TempoCalculator(TimeProvider.System));
+        midi.Inputs.Add(new MidiPortItem { Id = "0", Name = "Keyboard" });
+        midi.Inputs.Add(new MidiPortItem { Id = "1", Name = "Pads" });
+        using var notifications = new NotificationService();
+        var offers = new List<AppNotification>();
+        using var posted = notifications.Notifications.Subscribe(offers.Add);
+        using var toasts = new MidiPlugInToasts(midi, notifications, () => { });
+
+        // A hot-plug as the RtMidi service's scan lists it, in one UI job: every listed port
+        // out, in again with the scan's id, then the new one.
+        var listed = midi.Inputs.Where(i => i != MidiServiceBase.NO_INPUT).ToList();
+        listed.ForEach(port => midi.Inputs.Remove(port));
+        listed.ForEach(port => midi.Inputs.Add(port with { }));
+        midi.Inputs.Add(new MidiPortItem { Id = "2", Name = "Drums" });
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(new[] { "Drums" }, offers.Select(o => (string)o.MessageArgs![0]));
     }
 
     [Fact]
