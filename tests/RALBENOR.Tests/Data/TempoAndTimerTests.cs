@@ -1,6 +1,9 @@
 using System.Diagnostics;
+using System.Reflection;
 using HiResolutionTimer;
 using RALBENOR.Data;
+using RALBENOR.Data.BackgroundWorker;
+using RALBENOR.Data.Logger;
 using RALBENOR.Data.Timers;
 using Xunit;
 
@@ -85,5 +88,38 @@ public class TempoAndTimerTests
         sw.Restart();
         timer.WaitForTrigger();
         Assert.True(sw.Elapsed.TotalMilliseconds < 500);
+    }
+
+    [Fact]
+    public void PoolWorker_WhoseStepKeepsFailing_StillWaitsOutTheIntervalBetweenSteps()
+    {
+        var clock = DispatchProxy.Create<ITimingProvider, CountingWaits>();
+        using var worker = new FailingPoolWorker(clock);
+
+        Assert.True(SpinWait.SpinUntil(() => ((CountingWaits)(object)clock).Waits > 0, TimeSpan.FromSeconds(10)));
+    }
+
+    /// <summary>A worker whose every step throws.</summary>
+    private sealed class FailingPoolWorker(ITimingProvider clock)
+        : ThreadPoolBackgroundWorker(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5)
+    {
+        public override void WorkStep() => throw new InvalidOperationException("resource unavailable");
+    }
+
+    /// <summary>A timing provider that counts the waits between steps and sleeps through each.</summary>
+    public class CountingWaits : DispatchProxy
+    {
+        private int _waits;
+        public int Waits => Volatile.Read(ref _waits);
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            if (targetMethod!.Name == nameof(ITimingProvider.WaitExactly))
+            {
+                Interlocked.Increment(ref _waits);
+                Thread.Sleep((int)args![1]!);
+            }
+            return null;
+        }
     }
 }

@@ -36,6 +36,7 @@ public abstract class ThreadPoolBackgroundWorker : BackgroundWorkerBase
 			{
 				// Caught inside the loop, so one failed step is logged and the loop keeps running.
 				Logger.LogException(exception);
+				TimingProvider.WaitExactly(_stopwatch, WorkingIntervalMilliseconds);
 			}
 		}
 		while (DoWork);
