@@ -91,17 +91,27 @@ public class TempoAndTimerTests
     }
 
     [Fact]
-    public void PoolWorker_WhoseStepKeepsFailing_StillWaitsOutTheIntervalBetweenSteps()
+    public void Workers_WhoseStepKeepsFailing_StillWaitOutTheIntervalBetweenSteps()
     {
-        var clock = DispatchProxy.Create<ITimingProvider, CountingWaits>();
-        using var worker = new FailingPoolWorker(clock);
+        var poolClock = DispatchProxy.Create<ITimingProvider, CountingWaits>();
+        var threadClock = DispatchProxy.Create<ITimingProvider, CountingWaits>();
+        using var poolWorker = new FailingPoolWorker(poolClock);
+        using var threadWorker = new FailingThreadWorker(threadClock);
 
-        Assert.True(SpinWait.SpinUntil(() => ((CountingWaits)(object)clock).Waits > 0, TimeSpan.FromSeconds(10)));
+        Assert.True(SpinWait.SpinUntil(() => ((CountingWaits)(object)poolClock).Waits > 0, TimeSpan.FromSeconds(10)));
+        Assert.True(SpinWait.SpinUntil(() => ((CountingWaits)(object)threadClock).Waits > 0, TimeSpan.FromSeconds(10)));
     }
 
     /// <summary>A worker whose every step throws.</summary>
     private sealed class FailingPoolWorker(ITimingProvider clock)
         : ThreadPoolBackgroundWorker(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5)
+    {
+        public override void WorkStep() => throw new InvalidOperationException("resource unavailable");
+    }
+
+    /// <summary>A thread worker whose every step throws.</summary>
+    private sealed class FailingThreadWorker(ITimingProvider clock)
+        : SystemThreadBackgroundWorker(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5)
     {
         public override void WorkStep() => throw new InvalidOperationException("resource unavailable");
     }

@@ -122,6 +122,7 @@ namespace RALBENOR.Data.BackgroundWorker
                     // Errors are logged and the loop goes on, so a failing step repeats on every
                     // pass without stopping the thread.
                     Logger.LogException(e);
+                    TimingProvider.WaitExactly(workerStopwarch, WorkingIntervalMilliseconds);
                 }
             }
             while (DoWork);
