@@ -1,5 +1,7 @@
+using System.Xml.Serialization;
 using RALBENOR.Data;
 using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models.State;
 using Xunit;
 
 namespace RALBENOR.Tests.DataTests;
@@ -48,5 +50,28 @@ public class FaderDmxValueTests
         {
             System.Globalization.CultureInfo.CurrentCulture = previous;
         }
+    }
+
+    [Fact]
+    public void ChannelPresets_KeepTheirWheelColourAndModeFields_ThroughASavedFader()
+    {
+        var preset = new ChannelPreset
+        {
+            Name = "Red", MinValue = 10, MaxValue = 19, AttribId = 7, Category = ChannelFunctionCategory.ColorStatic,
+            ColorHex = "#FF0000", SecondaryColorHex = "#00FF00", WheelName = "Colour 1", WheelSlotIndex = 2,
+            PhysicalFrom = 0.5f, PhysicalTo = 1f, ModeMasterChannelId = "Mode", ModeFromDmx = 0, ModeToDmx = 127,
+        };
+        var state = new DmxChannelConfigState
+        {
+            Name = "Colour",
+            Metadata = new ChannelMetadata { Name = "Colour", ChannelType = ChannelType.ColorWheel, Presets = [preset] },
+        };
+        var serializer = new XmlSerializer(typeof(RALBENOR.Data.Models.Fader));
+        var saved = new StringWriter();
+        serializer.Serialize(saved, new RALBENOR.Data.Models.Fader { Settings = DmxChannelConfigState.ConvertToModel(state) });
+
+        var loaded = (RALBENOR.Data.Models.Fader)serializer.Deserialize(new StringReader(saved.ToString()))!;
+
+        Assert.Equal(preset, Assert.Single(loaded.Settings.Presets).ToPreset());
     }
 }

@@ -98,7 +98,16 @@ public sealed record DmxChannelConfig
                                            MinValue = p.MinValue,
                                            MaxValue = p.MaxValue,
                                            AttribId = p.AttribId ?? 0,
-                                           Category = p.Category
+                                           Category = p.Category,
+                                           ColorHex = p.ColorHex,
+                                           SecondaryColorHex = p.SecondaryColorHex,
+                                           WheelName = p.WheelName,
+                                           WheelSlotIndex = p.WheelSlotIndex ?? 0,
+                                           PhysicalFrom = p.PhysicalFrom ?? 0f,
+                                           PhysicalTo = p.PhysicalTo ?? 0f,
+                                           ModeMasterChannelId = p.ModeMasterChannelId,
+                                           ModeFromDmx = p.ModeFromDmx ?? 0,
+                                           ModeToDmx = p.ModeToDmx ?? 0
                                        }) ?? []],
             Metadata = metadata
         };
