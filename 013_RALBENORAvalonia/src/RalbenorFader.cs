@@ -208,12 +208,16 @@ namespace RALBENOR.Avalonia
         {
             base.OnAttachedToVisualTree(e);
             _faderVisibleOnScreen = true;
+            // Handle clicks outside of the control, on the top level it now sits in
+            NonClientListener = TopLevel.GetTopLevel(this)!.AddDisposableHandler(PointerPressedEvent, ListenForNonClientClick,
+                RoutingStrategies.Tunnel | RoutingStrategies.Bubble);
         }
 
         protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
         {
             base.OnDetachedFromVisualTree(e);
             _faderVisibleOnScreen = false;
+            NonClientListener?.Dispose();
         }
 
         public static readonly StyledProperty<bool> IsInvertedProperty = 
@@ -381,10 +385,6 @@ namespace RALBENOR.Avalonia
 
         public void Initialize()
         {
-            // Handle clicks outside of the control
-            TopLevel.GetTopLevel(null)!.AddHandler(PointerPressedEvent, ListenForNonClientClick,
-                RoutingStrategies.Tunnel | RoutingStrategies.Bubble);
-
             MenuSetCommand = 
                 ReactiveCommand.Create(() => { SetCommand?.Execute(null); });
             MenuSelectSameCommand =

@@ -154,6 +154,23 @@ public class ControlsTests
     }
 
     [AvaloniaFact]
+    public void Fader_ASelectedFaderFollowsPressesOutsideIt()
+    {
+        // Shown without its template, whose value font is not among the program's assets.
+        var fader = new RalbenorFader { Template = null, Height = 150, ThumbPositionMax = 255, ThumbPosition = 100, IsSelected = true, Enabled = true };
+        var window = Show(fader);
+        fader.FixturesRegion = new Rect(0, 0, 400, 100);
+
+        // Two presses on the window beside the fader, the second 4 pixels higher: the first takes the start.
+        window.MouseDown(new Point(20, 50), MouseButton.Left);
+        window.MouseUp(new Point(20, 50), MouseButton.Left);
+        window.MouseDown(new Point(20, 46), MouseButton.Left);
+
+        Assert.True(fader.IsMoved);
+        Assert.True(fader.ThumbPosition > 100);
+    }
+
+    [AvaloniaFact]
     public void Toggle_ClickSwitchesEnabledAndReportsIt()
     {
         var toggle = new RalbenorToggle();
