@@ -494,4 +494,31 @@ public partial class LedMappingPageTests
         Assert.False(row.IsHeaderEditing);
         shown!.Close();
     }
+
+    [AvaloniaFact]
+    public async Task TheEditorsRefresh_LeavesAsideEveryRefreshAskedWhileItRuns()
+    {
+        var (_, _, view, _) = await ShowPage();
+        var editor = view.GetVisualDescendants().OfType<RALBENOR.Avalonia.Views.Controls.LedMapping>().Single();
+        var overlay = editor.GetVisualDescendants().OfType<RALBENOR.Avalonia.Views.Controls.LedPixelOverlay>().Single();
+        var handed = new List<double>();
+        // While the refresh hands the LED width to the pixels, the editor's width changes twice more.
+        overlay.PropertyChanged += (_, e) =>
+        {
+            if (e.Property != RALBENOR.Avalonia.Views.Controls.LedPixelOverlay.LedWidthProperty)
+                return;
+            handed.Add(overlay.LedWidth);
+            if (handed.Count == 1)
+            {
+                editor.LedWidth += 1;
+                editor.LedWidth += 1;
+            }
+        };
+        var width = editor.LedWidth + 5;
+
+        editor.LedWidth = width;
+
+        Assert.Equal(new[] { width }, handed);
+        shown!.Close();
+    }
 }

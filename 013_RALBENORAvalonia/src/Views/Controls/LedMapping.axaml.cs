@@ -2135,17 +2135,16 @@ public partial class LedMapping : TemplatedControl, IDragSurface
 	/// </summary>
 	public void UpdateView()
 	{
+		// The guard stops recursion when SetPixels triggers layout that calls back into
+		// UpdateView.
+		if (_isUpdatingView)
+		{
+			return;
+		}
+
+		_isUpdatingView = true;
 		try
 		{
-			// The guard stops recursion when SetPixels triggers layout that calls back into
-			// UpdateView.
-			if (_isUpdatingView)
-			{
-				return;
-			}
-
-			_isUpdatingView = true;
-
 			var ledPixelOverlay = _ledPixelOverlay;
 			if (ledPixelOverlay is not null)
 			{
