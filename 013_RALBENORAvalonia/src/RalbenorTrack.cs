@@ -16,6 +16,13 @@ public class RalbenorTrack : Track
 {
     private bool _isInverted;
 
+    public RalbenorTrack()
+    {
+        // The track applies thumb drags itself, so that they follow IsInverted.
+        IgnoreThumbDrag = true;
+        AddHandler(Thumb.DragDeltaEvent, ThumbDragged);
+    }
+
     public bool IsInverted
     {
         get => _isInverted;

@@ -2,6 +2,7 @@ using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -168,6 +169,25 @@ public class ControlsTests
 
         Assert.True(fader.IsMoved);
         Assert.True(fader.ThumbPosition > 100);
+    }
+
+    [AvaloniaFact]
+    public void Track_AnInvertedTracksThumbFollowsTheDrag()
+    {
+        var track = new RalbenorTrack
+        {
+            Width = 200, Height = 20, Minimum = 0, Maximum = 100, Value = 50, IsInverted = true, Orientation = global::Avalonia.Layout.Orientation.Horizontal,
+            Thumb = new Thumb { Width = 20, Template = new FuncControlTemplate<Thumb>((_, _) => new Border { Background = global::Avalonia.Media.Brushes.Gray }) },
+        };
+        var window = Show(track);
+        var start = CentreOf(track.Thumb, window);
+
+        // Maximum is at the left, so 18 pixels to the right (a tenth of the travel) lowers the value by 10.
+        window.MouseDown(start, MouseButton.Left);
+        window.MouseMove(start + new Point(18, 0), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(start + new Point(18, 0), MouseButton.Left);
+
+        Assert.Equal(40, track.Value, 6);
     }
 
     [AvaloniaFact]
