@@ -267,9 +267,9 @@ namespace RALBENOR.Avalonia
             }
             else
             {
+                _valueAtPress = Value;
                 OnPressed(currentPoint);
                 _mousePressed = true;
-                _valueAtPress = Value;
             }
         }
         

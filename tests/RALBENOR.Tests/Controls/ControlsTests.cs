@@ -297,6 +297,20 @@ public class ControlsTests
     }
 
     [AvaloniaFact]
+    public void Knob_AClickOnTheArcThatMovesTheValueRunsNoCommand()
+    {
+        var command = new Cmd();
+        var knob = new RalbenorKnob { Width = 60, Height = 60, Maximum = 100, Value = 0, Command = command };
+        var window = Show(knob);
+
+        // The top of the arc is the middle of the range.
+        Click(window, knob.TranslatePoint(new Point(30, 4), window)!.Value);
+
+        Assert.Equal(50, knob.Value);
+        Assert.Empty(command.Runs);
+    }
+
+    [AvaloniaFact]
     public void Knob_InMidiLearnAClickOnlySelectsAndKeysAreIgnored()
     {
         var knob = new RalbenorKnob { Width = 60, Height = 60, Maximum = 100, Value = 20, CanMidiLearn = true, MidiLearn = true };
