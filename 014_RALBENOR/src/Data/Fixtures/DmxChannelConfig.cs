@@ -92,23 +92,7 @@ public sealed record DmxChannelConfig
             TalvoliaChannelId = metadata.TalvoliaChannelId ?? 0,
             DefaultValue  = metadata.DefaultValue,
             Presets       = [.. metadata.Presets
-                                       ?.Select(p => new DmxChannelPreset
-                                       {
-                                           Name     = p.Name,
-                                           MinValue = p.MinValue,
-                                           MaxValue = p.MaxValue,
-                                           AttribId = p.AttribId ?? 0,
-                                           Category = p.Category,
-                                           ColorHex = p.ColorHex,
-                                           SecondaryColorHex = p.SecondaryColorHex,
-                                           WheelName = p.WheelName,
-                                           WheelSlotIndex = p.WheelSlotIndex ?? 0,
-                                           PhysicalFrom = p.PhysicalFrom ?? 0f,
-                                           PhysicalTo = p.PhysicalTo ?? 0f,
-                                           ModeMasterChannelId = p.ModeMasterChannelId,
-                                           ModeFromDmx = p.ModeFromDmx ?? 0,
-                                           ModeToDmx = p.ModeToDmx ?? 0
-                                       }) ?? []],
+                                       ?.Select(DmxChannelPreset.FromPreset) ?? []],
             Metadata = metadata
         };
     }
