@@ -386,10 +386,12 @@ public class StartedServicesTests
     public async Task FrameRate_SetOnThePreferencesOutputPage_ChangesTheNodesPacketRateAtOnce_StaysWithin1To60_AndIsSaved()
     {
         using var node = Node();
-        var (main, services, _, _) = await OpenWithFixturePatched();
+        var (main, services, faders, _) = await OpenWithFixturePatched();
         // Disposed however the test ends: its sender, left sending to 127.0.0.1:6454, would reach the next tests' node.
         using var fixtures = main.FixturesViewModel;
         await BindNode(node, main, services);
+        // A value no other test sets marks this sender's frames: a show another test saved with the node bound sends there too.
+        services.ProgrammerState.UpdateValue(new ChannelTarget(faders[0].Id), 91, ProgrammerEntryOrigin.Live);
         int ArtDmxIn(double seconds)
         {
             var buffer = new byte[1500];
@@ -402,8 +404,8 @@ public class StartedServicesTests
                 {
                     EndPoint from = new IPEndPoint(IPAddress.Any, 0);
                     var n = node.ReceiveFrom(buffer, ref from);
-                    // U1's frames only: a binding a show kept from an earlier test may add the node's other universes.
-                    count += ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx && packet.Universe == 0 ? 1 : 0;
+                    count += ArtNetPacketRef.TryParse(buffer.AsSpan(0, n), (IPEndPoint)from, out var packet) && packet.OpCode == ArtNetOpCodeFlags.Dmx
+                        && packet.Universe == 0 && packet.DmxData[0] == 91 ? 1 : 0;
                 }
             return count;
         }
