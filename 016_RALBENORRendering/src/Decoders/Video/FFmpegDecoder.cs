@@ -62,8 +62,8 @@ public sealed partial class FFmpegDecoder : IVideoDecoder, IDisposable, IGpuFram
     private readonly ArrayPool<byte> _arrayPool = ArrayPool<byte>.Shared;
 
     /// <summary>
-    /// Starts away from zero so the first DecodeFrame near the start (more than 33 ms from 30 s)
-    /// takes the seek path and flushes the codec.
+    /// Starts away from zero so the first DecodeFrame near the start (more than one and a half
+    /// frames from 30 s) takes the seek path and flushes the codec.
     /// </summary>
     private double _currentTime = 30.0;
 
@@ -487,8 +487,10 @@ public sealed partial class FFmpegDecoder : IVideoDecoder, IDisposable, IGpuFram
         // Clamp time
         timeSeconds = _info.DurationSeconds > 0 ? Math.Clamp(timeSeconds, 0, _info.DurationSeconds) : Math.Max(timeSeconds, 0);
 
-        // Seek when the requested time differs from the current position
-        if (Math.Abs(timeSeconds - _currentTime) > 0.033) // Allow 33ms tolerance, but seek if significantly different
+        // Seek when the requested time differs from the current position by more than one and a
+        // half frames, so the next frame of sequential playback is decoded without a seek
+        double frameSeconds = _info.FramesPerSecond > 0 ? 1.0 / _info.FramesPerSecond : 0.033;
+        if (Math.Abs(timeSeconds - _currentTime) > 1.5 * frameSeconds)
         {
             // Seek and decode to the requested frame
             SeekInternal(timeSeconds);
