@@ -118,7 +118,7 @@ internal static unsafe partial class NativeRhi
 
     /// <summary>Create a swap chain.</summary>
     [LibraryImport(LibraryName, EntryPoint = "ralbenor_rhi_create_swap_chain")]
-    public static partial ulong RalbenorRhiCreateSwapChain(int vsync);
+    public static partial ulong RalbenorRhiCreateSwapChain(nint windowHandle);
 
     /// <summary>
     /// Swap chain handles are released here, not through the texture destroy call.

@@ -506,7 +506,7 @@ public sealed class MetalBackend : IRhi, IDisposable
     public SwapChainHandle CreateSwapChain(in SwapChainDesc desc)
     {
         GuardAlive();
-        return new SwapChainHandle(NativeRhi.RalbenorRhiCreateSwapChain((int)desc.WindowHandle.ToInt64()));
+        return new SwapChainHandle(NativeRhi.RalbenorRhiCreateSwapChain(desc.WindowHandle));
     }
     public TextureHandle GetBackBuffer(SwapChainHandle swapChain)
     {
