@@ -102,7 +102,7 @@ public sealed class CirclesRhiScene : IRhiScene, IDisposable
                             vert,
                             frag,
                             TextureFormat.B8G8R8A8_UNORM,
-                            TextureFormat.R8G8B8A8_UNORM,
+                            TextureFormat.Unknown,
                             BlendMode.Alpha,
                             default,
                             CullMode.Back,

@@ -94,7 +94,7 @@ public sealed class ColorfulVoronoiRhiScene : IRhiScene, IDisposable
                             vert,
                             frag,
                             TextureFormat.B8G8R8A8_UNORM,
-                            TextureFormat.R8G8B8A8_UNORM,
+                            TextureFormat.Unknown,
                             BlendMode.Alpha,
                             default,
                             CullMode.Back,
