@@ -49,8 +49,8 @@ public sealed class DeckModel
     static readonly Lazy<DeckModel> s_builtIn = new(() => new DeckModel(
         "Default 4m module",
         new Vector2(2f, 1f),
-        thickness: 400f,
-        legInset: 420f,
+        thickness: 0.4f,
+        legInset: 0.42f,
         ImmutableArray.Create(new FixturePart("deck/surface", StageMeshes.DeckModule())),
         ImmutableArray.Create(new FixturePart("deck/legs", StageMeshes.DeckLeg())),
         [],
