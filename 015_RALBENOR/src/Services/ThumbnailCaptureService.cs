@@ -78,20 +78,18 @@ public sealed partial class ThumbnailCaptureService : IThumbnailCaptureService
     /// <summary>
     /// Captures a thumbnail of a scene using GPU-accelerated off-screen rendering.
     /// </summary>
-    public async Task<Bitmap?> CaptureSceneThumbnailAsync(
+    public Task<Bitmap?> CaptureSceneThumbnailAsync(
         ISceneDescription sceneDescription,
         int width = 120,
         int height = 90)
     {
-        return await Task.Run(() =>
+        // Captures are serialized because they share one framebuffer, viewport and GL binding
+        // state. The capture runs on the caller's thread, where the shared context is current; a
+        // pool thread has no current context.
+        lock (this.captureLock)
         {
-            // Captures are serialized because they share one framebuffer, viewport and GL binding
-            // state. Task.Run keeps the rendering off the caller's thread.
-            lock (this.captureLock)
-            {
-                return this.CaptureSceneThumbnail(sceneDescription, width, height);
-            }
-        });
+            return Task.FromResult(this.CaptureSceneThumbnail(sceneDescription, width, height));
+        }
     }
 
     /// <summary>
