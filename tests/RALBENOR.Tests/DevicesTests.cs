@@ -200,6 +200,26 @@ public sealed class DevicesTests : IDisposable
         Assert.Equal(mini, read);
     }
 
+    [Fact]
+    public void UniqueBranchHandler_AReplyThenAFrameWithoutOne_GivesTheEmptyBranch()
+    {
+        // A widget frame carrying a unique branch reply: preamble, then each UID byte as the
+        // pair (b | 0xAA, b | 0x55), then the four checksum bytes.
+        byte[] uid = [0x45, 0x4E, 0x12, 0x34, 0x56, 0x78];
+        byte[] reply = [.. DORMEREL.Devices.MessageFilters.Rdm.DiscoveryUniqueBranchResponseFilter.ResponsePreambleBytes,
+            .. uid.SelectMany(b => new[] { (byte)(b | 0xAA), (byte)(b | 0x55) }), 0xAA, 0x55, 0xAA, 0x55];
+        byte[] withReply = [0x7E, 0x0B, (byte)reply.Length, 0, .. reply, 0xE7];
+        byte[] withoutReply = [0x7E, 0x0B, 0, 0, 0xE7];
+        var handler = new DORMEREL.Devices.MessageHandlers.Rdm.DmxUsbProDiscoveryUniqueBranchResponseHandler(DORMEREL.Devices.DeviceFabric.Instance);
+        var raised = new List<DORMEREL.Devices.Data.Rdm.UniqueBranchDescription>();
+        handler.NewMessageArrived += (_, e) => raised.Add(e.Message);
+
+        handler.HandleMessage(withReply);
+        handler.HandleMessage(withoutReply);
+
+        Assert.Equal([new DORMEREL.Devices.Data.Rdm.UniqueBranchDescription(uid), DORMEREL.Devices.DeviceConstants.EmptyBranch], raised);
+    }
+
     private static async Task WaitUntil(Func<bool> done, CancellationToken token)
     {
         while (!done()) await Task.Delay(20, token);

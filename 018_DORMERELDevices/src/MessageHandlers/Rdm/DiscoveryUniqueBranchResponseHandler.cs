@@ -104,7 +104,9 @@ public sealed class DmxUsbProDiscoveryUniqueBranchResponseHandler : MessageDevic
     public override void HandleMessage(byte[] message)
     {
         // The full unique branch decoder runs first; the empty-branch check runs only when it
-        // yields nothing.
+        // yields nothing. Each inner handler is reset first, so a result of an earlier message is
+        // not forwarded again.
+        this.delegateHandler.Reset();
         this.delegateHandler.HandleMessage(message);
         if (this.delegateHandler.MessageReady)
         {
@@ -112,6 +114,7 @@ public sealed class DmxUsbProDiscoveryUniqueBranchResponseHandler : MessageDevic
         }
         else
         {
+            this.emptyHandler.Reset();
             this.emptyHandler.HandleMessage(message);
             if (this.emptyHandler.MessageReady)
             {
