@@ -39,15 +39,14 @@ namespace RALBENOR.Output.OutputDevices
         }
 
         /// <summary>
-        /// Stops the re-arm loop and detaches only when a listener is set; with none set the loop
-        /// keeps running.
+        /// Stops the re-arm loop, and detaches the listener when one is set.
         /// </summary>
         public void Dispose()
         {
+            _cancellationTokenSource.Cancel();
             // ReSharper disable once InvertIf
             if (UniverseListener is not null)
             {
-                _cancellationTokenSource.Cancel();
                 _dmxDevice.RemoveListener(UniverseListener);
             }
         }

@@ -89,6 +89,37 @@ public sealed class ArtNetInputTests : IDisposable
     }
 
     [Fact]
+    public async Task SerialInputRemoved_CancelsTheWidgetsChangeReportRequests()
+    {
+        using var input = new DmxInputService(_receiver);
+        var widget = System.Reflection.DispatchProxy.Create<RALBENOR.Output.ProManaged.IDmxUsbDevice, ChangeRequestRecorder>();
+        var recorder = (ChangeRequestRecorder)(object)widget;
+        input.AddSerialInput(new RALBENOR.Output.OutputDevices.DmxUniverseReceiver(widget));
+        Assert.True(await Eventually(() => recorder.LastToken is not null));
+
+        // Removing the input clears the receiver's listener and then disposes it.
+        input.RemoveSerialInput();
+
+        Assert.True(recorder.LastToken!.Value.IsCancellationRequested);
+    }
+
+    /// <summary>A USB widget that keeps the token of its last receive-on-change request.</summary>
+    public class ChangeRequestRecorder : System.Reflection.DispatchProxy
+    {
+        public CancellationToken? LastToken { get; private set; }
+
+        protected override object? Invoke(System.Reflection.MethodInfo? targetMethod, object?[]? args)
+        {
+            if (targetMethod!.Name == nameof(RALBENOR.Output.ProManaged.IDmxUsbDevice.SetReceiveDmxOnChangeAsync))
+                LastToken = (CancellationToken)args![1]!;
+            if (targetMethod.ReturnType == typeof(Task)) return Task.CompletedTask;
+            return targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void)
+                ? Activator.CreateInstance(targetMethod.ReturnType)
+                : null;
+        }
+    }
+
+    [Fact]
     public async Task DisposedSubscription_GetsNoMorePackets()
     {
         var count = 0;
