@@ -120,14 +120,15 @@ namespace RALBENOR.Output.DeviceProviders
         }
 
         /// <summary>
-        /// A null config or an unknown Address is ignored.
+        /// A null config, or one whose Address and Method no device has, is ignored. The Method
+        /// keeps the removal of an ArtNet entry from taking the Dormerel device at the same Address.
         /// </summary>
         public void RemoveDevice(OutputConfig config)
         {
             if (config != null)
             {
                 var deviceProxy = Devices
-                    .FirstOrDefault(device => device.Device.Address == config.Address);
+                    .FirstOrDefault(device => device.Device.Address == config.Address && device.Device.Method == config.Method);
 
                 if (deviceProxy != null)
                 {

@@ -40,6 +40,49 @@ public sealed class DeviceRegistryTests
     }
 
     [Fact]
+    public void GatewayProvider_AUnitSeenOverUsbAndArtNetAtOneAddress_KeepsItsUsbDeviceOnLaterArtNetReports()
+    {
+        var gateway = System.Reflection.DispatchProxy.Create<RALBENOR.Output.OutputDevices.Usb.Ralbenor.IRalbenorHwDevice, Gateway>();
+        var events = (Gateway)(object)gateway;
+        var host = new OutputConfig { Address = "LUSB-06EN011001", DeviceName = "Gateway" };
+        var node = new RALBENOR.Output.OutputDevices.Usb.Ralbenor.RalbenorArtNetDeviceDescription(new ushort[] { 1 }) { Ipv4Address = System.Net.IPAddress.Parse("127.0.0.9"), ShortName = "ODE" };
+        // The same unit reported through the gateway's USB side, at the address its Art-Net report gives.
+        events.UsbConfig = new OutputConfig { Address = $"127.0.0.9 ({host.Address}: {host.DeviceName})", Name = "ODE", Type = DeviceType.Ode, Method = OutputMethod.DMX };
+        var devices = new RALBENOR.Output.DeviceProviders.OutputDeviceProvider(
+            System.Reflection.DispatchProxy.Create<RALBENOR.Output.IOutputHub, RunFaultsTests.Recording>(),
+            System.Reflection.DispatchProxy.Create<RALBENOR.Data.Logger.IRalbenorLogger, RunFaultsTests.Recording>(),
+            System.Reflection.DispatchProxy.Create<RALBENOR.Output.OutputDevices.IOutputDeviceClassificator, RunFaultsTests.Recording>(),
+            DORMEREL.Devices.DeviceFabric.Instance,
+            new FixedClock(new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero)));
+        using var provider = new RALBENOR.Output.DeviceProviders.RalbenorHwDeviceProvider(host, devices, gateway, new FixedClock(new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero)));
+
+        events.Dormerel!(gateway, [new DORMEREL.Devices.Ralbenor.RalbenorOdeDeviceDescription()]);
+        var artNetReport = new RALBENOR.Output.OutputDevices.Usb.Ralbenor.RalbenorArtNetDeviceDescriptions([1, .. node.ToBytes()]);
+        events.ArtNet!(gateway, artNetReport);
+        events.ArtNet!(gateway, artNetReport);
+
+        var kept = Assert.Single(devices.Devices);
+        Assert.Equal((events.UsbConfig.Address, OutputMethod.DMX), (kept.Device.Address, kept.Device.Method));
+    }
+
+    /// <summary>A gateway whose change events the test raises; it reports no device until then.</summary>
+    public class Gateway : System.Reflection.DispatchProxy
+    {
+        public EventHandler<IEnumerable<DORMEREL.Devices.Ralbenor.IRalbenorDormerelDeviceDescription>>? Dormerel;
+        public EventHandler<RALBENOR.Output.OutputDevices.Usb.Ralbenor.RalbenorArtNetDeviceDescriptions>? ArtNet;
+        public OutputConfig? UsbConfig;
+
+        protected override object? Invoke(System.Reflection.MethodInfo? targetMethod, object?[]? args) => targetMethod!.Name switch
+        {
+            "add_DormerelDevicesChanged" => Dormerel = (EventHandler<IEnumerable<DORMEREL.Devices.Ralbenor.IRalbenorDormerelDeviceDescription>>)args![0]!,
+            "add_RalbenorArtNetDeviceDescriptionsChanged" => ArtNet = (EventHandler<RALBENOR.Output.OutputDevices.Usb.Ralbenor.RalbenorArtNetDeviceDescriptions>)args![0]!,
+            "get_DormerelDevices" => Array.Empty<DORMEREL.Devices.Ralbenor.IRalbenorDormerelDeviceDescription>(),
+            "GetOutputConfigForRemoteDevice" => UsbConfig,
+            _ => null,
+        };
+    }
+
+    [Fact]
     public void SavedDevice_KeepsItsEnabledFlag_AndAnOverridePinsTheUniverseCount()
     {
         var registry = new DeviceRegistry(new FixedClock(new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero)));
