@@ -691,7 +691,7 @@ namespace RALBENOR.Output
 
             this._vBusReading = messagePayload.VbusMv;
 
-            this._vUsbReading = messagePayload.Vusb3v3Mv;
+            this._vUsbReading = messagePayload.VusbMv;
 
             this._vUsb3v3Reading = messagePayload.Vusb3v3Mv;
 

@@ -495,7 +495,7 @@ namespace RALBENOR.Output.OutputDevices
 
             this._eth3V3Reading = replyValue.Eth3v3Mv;
             this._vBusReading = replyValue.VbusMv;
-            this._vUsbReading = replyValue.Vusb3v3Mv;
+            this._vUsbReading = replyValue.VusbMv;
             this._vUsb3v3Reading = replyValue.Vusb3v3Mv;
             this._rxMsgFramingErrors = replyValue.RxMsgFramingErrors;
 
