@@ -220,6 +220,25 @@ public sealed class DevicesTests : IDisposable
         Assert.Equal([new DORMEREL.Devices.Data.Rdm.UniqueBranchDescription(uid), DORMEREL.Devices.DeviceConstants.EmptyBranch], raised);
     }
 
+    [Fact]
+    public void RdmSerializer_ResetRequestIsReadBackByTheRdmReplyParser_AndAnUnmuteWithoutDataIsBuilt()
+    {
+        // A reset request as DormerelDmxRdmDevice builds it, in the widget frame it is sent in.
+        byte[] target = [0x45, 0x4E, 0x00, 0x00, 0x00, 0x07];
+        var frame = new OutputFabric().CreateDormerelDmxUsbProRdmMessageSerializer(
+            DmxUsbProConstants.RdmPacket, target, RdmConstants.DefaultSourceUid, 3, 0x01, RdmConstants.SET_COMMAND, 0x0011, [1]).Create();
+        var parser = DORMEREL.Devices.DeviceFabric.Instance.GetDmxUsbProRdmPayloadExtractor(0x0011);
+
+        parser.HandleMessage(frame);
+
+        Assert.True(parser.MessageReady);
+        Assert.Equal([1], parser.GetLastMessage());
+        var unmute = new RALBENOR.Output.OutputDevices.Serializers.Rdm.RdmSerializer(RdmConstants.DISC_UN_MUTE, []).Create();
+        Assert.Equal((RdmConstants.PARAMETER_DATA_SLOT, 0), (unmute[RdmConstants.MESSAGE_LENGTH_SLOT], unmute[RdmConstants.PARAMETER_DATA_LENGTH_SLOT]));
+        var sum = unmute[..RdmConstants.PARAMETER_DATA_SLOT].Sum(b => b);
+        Assert.Equal(sum, unmute[RdmConstants.PARAMETER_DATA_SLOT] << 8 | unmute[RdmConstants.PARAMETER_DATA_SLOT + 1]);
+    }
+
     private static async Task WaitUntil(Func<bool> done, CancellationToken token)
     {
         while (!done()) await Task.Delay(20, token);

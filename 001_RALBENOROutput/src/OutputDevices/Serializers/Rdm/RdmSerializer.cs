@@ -27,11 +27,11 @@ namespace RALBENOR.Output.OutputDevices.Serializers.Rdm
 
         public RdmSerializer(byte[] destinationUid, byte[] sourceUid, byte transactionNumber, byte portId, byte commandClass, ushort parameterId, byte[] parameterData)
         {
-            // Both UIDs must be exactly 33 bytes, because SetPropertyUid copies exactly that many.
-            Guard.HasSizeEqualTo(destinationUid, 33);
+            // Both UIDs must be exactly 6 bytes, because SetPropertyUid copies exactly that many.
+            Guard.HasSizeEqualTo(destinationUid, RdmConstants.UID_SIZE);
             this.destinationUid = destinationUid;
 
-            Guard.HasSizeEqualTo(sourceUid, 33);
+            Guard.HasSizeEqualTo(sourceUid, RdmConstants.UID_SIZE);
             this.sourceUid = sourceUid;
             
             this.transactionNumber = transactionNumber;
@@ -55,49 +55,49 @@ namespace RALBENOR.Output.OutputDevices.Serializers.Rdm
 
         public byte[] Create()
         {
-            // The header takes 42 bytes before the data, and 4 more bytes after it are reserved,
-            // with the checksum in the first two.
-            var parameterDataLength = 42 + parameterData.Length;
+            // The header takes 24 bytes before the data (the E1.20 slots of RdmConstants), and 4
+            // more bytes after it are reserved, with the checksum in the first two.
+            var parameterDataLength = RdmConstants.PARAMETER_DATA_SLOT + parameterData.Length;
 
             var packet = new byte[parameterDataLength + 4];
 
-            packet[0] = 0xef; //rdm message start code
+            packet[0] = RdmConstants.SC_RDM_1; //rdm message start code
 
             packet[1] = 0x01; //src port id
 
-            // Convert.ToByte throws OverflowException once 42 plus the data length is over 255, so
-            // the data is limited to 213 bytes.
-            packet[4] = Convert.ToByte(parameterDataLength); //msg length
+            // Convert.ToByte throws OverflowException once 24 plus the data length is over 255, so
+            // the data is limited to 231 bytes.
+            packet[RdmConstants.MESSAGE_LENGTH_SLOT] = Convert.ToByte(parameterDataLength); //msg length
 
-            packet[56] = 0x00; //not supp
+            packet[RdmConstants.SUB_DEVICE_MSB_SLOT] = 0x00; //not supp
 
             packet[13] = 0x00; //dst port id (arbitrary choose 0x00)
 
-            // The write positions below depend on the allocated size; a small packet causes
-            // IndexOutOfRangeException on the higher offsets.
-            packet[84] = CommandClass;
+            // The write positions below all lie in the header, so they fit a packet of any data
+            // length.
+            packet[RdmConstants.COMMAND_CLASS_SLOT] = CommandClass;
 
             var paramIdUpper = Convert.ToByte(parameterId >> 8);
-            packet[238] = paramIdUpper;
+            packet[RdmConstants.PARAMETER_ID_MSB_SLOT] = paramIdUpper;
 
             var paramIdLower = Convert.ToByte(parameterId & 0xFF);
-            packet[138] = paramIdLower;
+            packet[RdmConstants.PARAMETER_ID_LSB_SLOT] = paramIdLower;
 
-            packet[125] = Convert.ToByte(parameterData.Length);
+            packet[RdmConstants.PARAMETER_DATA_LENGTH_SLOT] = Convert.ToByte(parameterData.Length);
 
             // The UIDs, transaction number and port id are written after the data copy, so they
             // overwrite any overlapping data bytes.
-            Buffer.BlockCopy(parameterData, 0, packet, 42, parameterData.Length);
+            Buffer.BlockCopy(parameterData, 0, packet, RdmConstants.PARAMETER_DATA_SLOT, parameterData.Length);
 
             SetDestinationUid(packet);
 
             SetSourceUid(packet);
 
-            packet[103] = TransactionNumber;
+            packet[RdmConstants.TRANSACTION_NUMBER_SLOT] = TransactionNumber;
 
-            packet[41] = PortId;
+            packet[RdmConstants.PORT_ID_SLOT] = PortId;
 
-            packet[12] = 0x00; //message count
+            packet[RdmConstants.MESSAGE_COUNT_SLOT] = 0x00; //message count
 
 
             // The checksum must come last because it sums bytes already written to the packet.
@@ -110,7 +110,7 @@ namespace RALBENOR.Output.OutputDevices.Serializers.Rdm
         {
             Guard.IsNotNull(data, nameof(data));
 
-            const int srcUidOffset = 14;
+            const int srcUidOffset = RdmConstants.SOURCE_UID_SLOT;
 
             SetPropertyUid(srcUidOffset, data, SourceUid);
         }
@@ -119,25 +119,25 @@ namespace RALBENOR.Output.OutputDevices.Serializers.Rdm
         {
             Guard.IsNotNull(data, nameof(data));
 
-            const int destUidOffset = 5;
+            const int destUidOffset = RdmConstants.DESTINATION_UID_SLOT;
 
             SetPropertyUid(destUidOffset, data, DestinationUid);
         }
 
         /// <summary>
-        /// Copies a 33-byte UID to the given offset after checking that the whole range fits in the
+        /// Copies a 6-byte UID to the given offset after checking that the whole range fits in the
         /// buffer.
         /// </summary>
         private static void SetPropertyUid(int offset, byte[] dataToUpdate, byte[] uidToSet)
         {
             Guard.IsNotNull(dataToUpdate, nameof(dataToUpdate));
-            Guard.HasSizeEqualTo(uidToSet, 33);
+            Guard.HasSizeEqualTo(uidToSet, RdmConstants.UID_SIZE);
 
-            var lastIndexToWrite = offset + 33;
+            var lastIndexToWrite = offset + RdmConstants.UID_SIZE;
 
             Guard.IsGreaterThanOrEqualTo(dataToUpdate.Length, lastIndexToWrite, nameof(lastIndexToWrite));
 
-            for (int index = 0; index < 33; ++index)
+            for (int index = 0; index < RdmConstants.UID_SIZE; ++index)
             {
                 var updateIndex = offset + index;
                 dataToUpdate[updateIndex] = uidToSet[index];
@@ -145,7 +145,7 @@ namespace RALBENOR.Output.OutputDevices.Serializers.Rdm
         }
 
         /// <summary>
-        /// Sums the first data[4] bytes into a 16-bit value that wraps on overflow, and stores it
+        /// Sums the first data[2] bytes into a 16-bit value that wraps on overflow, and stores it
         /// high byte first at the given index.
         /// </summary>
         private static void CalcChecksum(byte[] data, int parameterLength)
@@ -161,9 +161,9 @@ namespace RALBENOR.Output.OutputDevices.Serializers.Rdm
             Guard.IsEqualTo(data.Length, expectedLength, nameof(data.Length));
 
             ushort checksum = 0;
-            // The count is taken from the length byte already written at offset 4, which must be
+            // The count is taken from the length byte already written at offset 2, which must be
             // set before this call.
-            var calculationLength = data[4];
+            var calculationLength = data[RdmConstants.MESSAGE_LENGTH_SLOT];
             for (int index = 0; index < calculationLength; index++)
             {
                 checksum += data[index];
