@@ -200,6 +200,45 @@ public sealed class DevicesTests : IDisposable
         Assert.Equal(mini, read);
     }
 
+    [Fact]
+    public void UniqueBranchHandler_AReplyThenAFrameWithoutOne_GivesTheEmptyBranch()
+    {
+        // A widget frame carrying a unique branch reply: preamble, then each UID byte as the
+        // pair (b | 0xAA, b | 0x55), then the four checksum bytes.
+        byte[] uid = [0x45, 0x4E, 0x12, 0x34, 0x56, 0x78];
+        byte[] reply = [.. DORMEREL.Devices.MessageFilters.Rdm.DiscoveryUniqueBranchResponseFilter.ResponsePreambleBytes,
+            .. uid.SelectMany(b => new[] { (byte)(b | 0xAA), (byte)(b | 0x55) }), 0xAA, 0x55, 0xAA, 0x55];
+        byte[] withReply = [0x7E, 0x0B, (byte)reply.Length, 0, .. reply, 0xE7];
+        byte[] withoutReply = [0x7E, 0x0B, 0, 0, 0xE7];
+        var handler = new DORMEREL.Devices.MessageHandlers.Rdm.DmxUsbProDiscoveryUniqueBranchResponseHandler(DORMEREL.Devices.DeviceFabric.Instance);
+        var raised = new List<DORMEREL.Devices.Data.Rdm.UniqueBranchDescription>();
+        handler.NewMessageArrived += (_, e) => raised.Add(e.Message);
+
+        handler.HandleMessage(withReply);
+        handler.HandleMessage(withoutReply);
+
+        Assert.Equal([new DORMEREL.Devices.Data.Rdm.UniqueBranchDescription(uid), DORMEREL.Devices.DeviceConstants.EmptyBranch], raised);
+    }
+
+    [Fact]
+    public void RdmSerializer_ResetRequestIsReadBackByTheRdmReplyParser_AndAnUnmuteWithoutDataIsBuilt()
+    {
+        // A reset request as DormerelDmxRdmDevice builds it, in the widget frame it is sent in.
+        byte[] target = [0x45, 0x4E, 0x00, 0x00, 0x00, 0x07];
+        var frame = new OutputFabric().CreateDormerelDmxUsbProRdmMessageSerializer(
+            DmxUsbProConstants.RdmPacket, target, RdmConstants.DefaultSourceUid, 3, 0x01, RdmConstants.SET_COMMAND, 0x0011, [1]).Create();
+        var parser = DORMEREL.Devices.DeviceFabric.Instance.GetDmxUsbProRdmPayloadExtractor(0x0011);
+
+        parser.HandleMessage(frame);
+
+        Assert.True(parser.MessageReady);
+        Assert.Equal([1], parser.GetLastMessage());
+        var unmute = new RALBENOR.Output.OutputDevices.Serializers.Rdm.RdmSerializer(RdmConstants.DISC_UN_MUTE, []).Create();
+        Assert.Equal((RdmConstants.PARAMETER_DATA_SLOT, 0), (unmute[RdmConstants.MESSAGE_LENGTH_SLOT], unmute[RdmConstants.PARAMETER_DATA_LENGTH_SLOT]));
+        var sum = unmute[..RdmConstants.PARAMETER_DATA_SLOT].Sum(b => b);
+        Assert.Equal(sum, unmute[RdmConstants.PARAMETER_DATA_SLOT] << 8 | unmute[RdmConstants.PARAMETER_DATA_SLOT + 1]);
+    }
+
     private static async Task WaitUntil(Func<bool> done, CancellationToken token)
     {
         while (!done()) await Task.Delay(20, token);
