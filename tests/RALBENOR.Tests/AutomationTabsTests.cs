@@ -111,6 +111,21 @@ public partial class MainWindowJobsTests
     }
 
     [AvaloniaFact]
+    public async Task TheLevelKnobTurnedWithTwoFadersSelected_SetsBoth_AndNotesNoneSkipped()
+    {
+        var (main, faders, mainWindow) = await ShowWithTheFirstFaderSelected();
+        // Both dimmers' faders selected; neither has an audio map blocked.
+        App.ServiceProvider.GetRequiredService<IFixturePresenterCache>().SelectFaders([faders[0].Id, faders[1].Id], false);
+        Frame();
+        Assert.Equal(2, main.FixturesViewModel.SelectedFaders.Count);
+        main.AssignedDawMaster(40);
+        Frame();
+        Assert.Equal((40, 40), (StoredLevel(faders[0].Id), StoredLevel(faders[1].Id)));
+        Assert.Null(main.AudioMapNote);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task ABandPickedOnTheAudioTab_ReachesTheSelectedFadersBinding()
     {
         var (main, faders, mainWindow) = await ShowWithTheFirstFaderSelected();

@@ -70,12 +70,13 @@ public partial class MainWindowViewModel: RalbenorBaseViewModel, IMainWindowView
             return;
         }
 
-        // Counts selected faders without a virtual dimmer fixture. Only a positive SoundLevel
-        // counts them, because those are the faders the block check below can skip; setting the
-        // level to zero never skips. Example: 3 selected, 2 without a dimmer, value 40 gives 2.
+        // Counts selected faders without a virtual dimmer fixture whose audio mapping is blocked.
+        // Only a positive SoundLevel counts them, because those are the faders the block check
+        // below skips; setting the level to zero never skips. Example: 3 selected, 2 without a
+        // dimmer of which 1 is blocked, value 40 gives 1.
         int skippedForOtherSelected =
             property == nameof(SoundLevel) && value > 0
-                ? selected.Count(f => !f.VirtualDimmerFixtureId.HasValue)
+                ? selected.Count(f => !f.VirtualDimmerFixtureId.HasValue && f.MapBlockedBy(LiveAutomationKind.Audio).IsBlocked)
                 : 0;
 
         if (property == nameof(SoundLevel))
