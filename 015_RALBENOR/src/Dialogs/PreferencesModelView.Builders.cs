@@ -325,8 +325,9 @@ public sealed partial class PreferencesModelView : RalbenorBaseViewModel, IPrefe
         BuildValidateArtNetConfigsCommand();
 
         // Remote versions are loaded once as soon as the commands exist; the result flows into
-        // DeviceDatabaseUpdateDescriptions through the ToProperty binding.
-        ReloadDevicesDatabaseRemoteVersionsCommand.Execute().Subscribe()
+        // DeviceDatabaseUpdateDescriptions through the ToProperty binding, and a failure is
+        // logged through the command's ThrownExceptions.
+        ReloadDevicesDatabaseRemoteVersionsCommand.Execute().Subscribe(_ => { }, _ => { })
             .AddToCompositeDisposable(Disposables);
     }
 
