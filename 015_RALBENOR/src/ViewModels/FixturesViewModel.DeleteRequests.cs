@@ -130,73 +130,87 @@ public partial class FixturesViewModel :
 
     private async void OnDeleteSelectedFixturesUniverseRequested()
     {
-        var universe = SelectedUniverse;
-        if (universe == null)
-            return;
-
-        var universeFixtures = UniverseFixtures.ToList();
-        if (universeFixtures.Count == 0)
-            return;
-
-        var title = FindLocalizedStringOrReturnTheKey("DeleteConfirmation");
-        var message = string.Format(
-            FindLocalizedStringOrReturnTheKey("DeleteFixturesInUniverseConfirmation"),
-            universe.UniverseNumber);
-
-        // When the structure is not editable, no dialog is shown and the delete goes ahead as if
-        // confirmed.
-        var confirmed = !Services.ModeService.IsStructureEditable ||
-                        await Services.DialogManager.ShowConfirmationAsync(
-                            title,
-                            message,
-                            TimingProvider,
-                            CancellationToken.None,
-                            null,
-                            true,
-                            "Delete").ConfigureAwait(false);
-
-        if (confirmed)
+        try
         {
-            // Capture the values for tracking before the fixtures are removed.
-            var count = universeFixtures.Count;
-            var universeNum = universe.UniverseNumber;
-            await DeleteFixturesAsync(universeFixtures);
+            var universe = SelectedUniverse;
+            if (universe == null)
+                return;
 
-            TrackFaderGroupEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixturesInUniverseDeleted,
-                "patch", new Dictionary<string, object>
-                {
-                    ["count"] = count,
-                    ["universe_number"] = universeNum
-                });
+            var universeFixtures = UniverseFixtures.ToList();
+            if (universeFixtures.Count == 0)
+                return;
+
+            var title = FindLocalizedStringOrReturnTheKey("DeleteConfirmation");
+            var message = string.Format(
+                FindLocalizedStringOrReturnTheKey("DeleteFixturesInUniverseConfirmation"),
+                universe.UniverseNumber);
+
+            // When the structure is not editable, no dialog is shown and the delete goes ahead as if
+            // confirmed.
+            var confirmed = !Services.ModeService.IsStructureEditable ||
+                            await Services.DialogManager.ShowConfirmationAsync(
+                                title,
+                                message,
+                                TimingProvider,
+                                CancellationToken.None,
+                                null,
+                                true,
+                                "Delete").ConfigureAwait(false);
+
+            if (confirmed)
+            {
+                // Capture the values for tracking before the fixtures are removed.
+                var count = universeFixtures.Count;
+                var universeNum = universe.UniverseNumber;
+                await DeleteFixturesAsync(universeFixtures);
+
+                TrackFaderGroupEvent(RalvoVo.Contracts.Analytics.AnalyticsEvents.FixturesInUniverseDeleted,
+                    "patch", new Dictionary<string, object>
+                    {
+                        ["count"] = count,
+                        ["universe_number"] = universeNum
+                    });
+            }
+        }
+        catch (Exception ex)
+        {
+            UiLogger.LogException(ex);
         }
     }
 
     private async void OnDeleteAllFixturesRequested()
     {
-        var hasPresenters = _fixturePresenterCache?.Presenters.Values.Any() ?? false;
-        if (!hasPresenters)
-            return;
-
-        var title = FindLocalizedStringOrReturnTheKey("DeleteConfirmation");
-        var message = FindLocalizedStringOrReturnTheKey("DeleteAllFixturesConfirmation");
-
-        // Same rule as for a universe: the dialog is shown only when the structure is editable.
-        var confirmed = !Services.ModeService.IsStructureEditable ||
-                        await Services.DialogManager.ShowConfirmationAsync(
-                            title,
-                            message,
-                            TimingProvider,
-                            CancellationToken.None,
-                            null,
-                            true,
-                            "Delete").ConfigureAwait(false);
-
-        if (confirmed)
+        try
         {
-            // Read the presenters again after the dialog, so the delete uses the cache as it
-            // stands now.
-            var presenters = _fixturePresenterCache?.Presenters.Values.ToList();
-            await DeleteFixturesAsync(presenters);
+            var hasPresenters = _fixturePresenterCache?.Presenters.Values.Any() ?? false;
+            if (!hasPresenters)
+                return;
+
+            var title = FindLocalizedStringOrReturnTheKey("DeleteConfirmation");
+            var message = FindLocalizedStringOrReturnTheKey("DeleteAllFixturesConfirmation");
+
+            // Same rule as for a universe: the dialog is shown only when the structure is editable.
+            var confirmed = !Services.ModeService.IsStructureEditable ||
+                            await Services.DialogManager.ShowConfirmationAsync(
+                                title,
+                                message,
+                                TimingProvider,
+                                CancellationToken.None,
+                                null,
+                                true,
+                                "Delete").ConfigureAwait(false);
+
+            if (confirmed)
+            {
+                // Read the presenters again after the dialog, so the delete uses the cache as it
+                // stands now.
+                var presenters = _fixturePresenterCache?.Presenters.Values.ToList();
+                await DeleteFixturesAsync(presenters);
+            }
+        }
+        catch (Exception ex)
+        {
+            UiLogger.LogException(ex);
         }
     }
 
