@@ -42,10 +42,9 @@ namespace RALBENOR.ViewModels
                 return true;
 
             var existingScene = _scenes.FirstOrDefault(s => s.Name == newName);
-            // A name held by another variation of the same base scene does not block the rename;
-            // any other scene with that name does.
-            if (existingScene != null && !(existingScene is RALBENOR.Avalonia.Models.LedMapping.SceneVariation existingVariation &&
-                existingVariation.BaseScene == variation.BaseScene))
+            // Any other scene with that name blocks the rename, a sibling variation too: the stored
+            // variation and the thumbnail under that name would be overwritten.
+            if (existingScene != null)
             {
                 await _dialogManager.ShowNotificationAsync(
                     FindLocalizedStringOrReturnTheKey("LedRenameFailedTitle"),
