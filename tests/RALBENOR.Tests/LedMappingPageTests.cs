@@ -472,6 +472,26 @@ public partial class LedMappingPageTests
     }
 
     [AvaloniaFact]
+    public async Task Ungroup_TakesTheGroupOfTheSelectedFixtures_NotTheFirstGroupListed()
+    {
+        var (main, page, _, _) = await ShowPage();
+        await AddStripInEdit(main, page);
+        new RALBENOR.Dialogs.LedStripDialogViewModel(App.ServiceProvider.GetRequiredService<ViewModelServices>(), page) { PixelCount = 4, GroupName = "Strip B" }
+            .AddStripCommand.Execute(null);
+        await Settle(() => main.FixtureManagerGroups.Count == 2);
+        page.OnPageActivated();
+        await Settle(() => page.FixtureLogicalGroupsWithPoints.Count == 2);
+
+        // The second strip's group picked: ungroup takes that group and leaves the first.
+        page.SelectGroupCommand.Execute(page.FixtureLogicalGroupsWithPoints.Single(g => g.Group.Name == "Strip B"));
+        await Settle(() => page.SelectedPixelCount == 4 && page.CanUngroupSelectedFixtures);
+        page.UngroupSelectedFixturesCommand.Execute(null);
+        await Settle(() => main.FixtureManagerGroups.Count == 1);
+        Assert.Equal("Strip A", Assert.Single(main.FixtureManagerGroups).Name);
+        shown!.Close();
+    }
+
+    [AvaloniaFact]
     public async Task AGroupRowsRename_NamesTheGroupAsTyped()
     {
         var (main, page, view, _) = await ShowPage();

@@ -583,7 +583,7 @@ namespace RALBENOR.ViewModels
         if (GetSelectedLedMappedFixtures().ToArray().Length == 0)
             return null;
 
-        var selectedFixtureIds = new HashSet<Guid>();
+        var selectedFixtureIds = new HashSet<Guid>(GetSelectedLedMappedFixtures().OfType<FixturePresenter>().Select(p => p.FixtureId));
         foreach (var group in MainWindowViewModel.FixtureManagerGroups)
         {
             var groupFixtureIds = new HashSet<Guid>();
