@@ -414,7 +414,7 @@ internal sealed class Inflater
             totalWritten += count;
             if (count >= windowSize)
             {
-                Array.Copy(source, offset, buffer, 0, windowSize);
+                Array.Copy(source, offset + count - windowSize, buffer, 0, windowSize);
                 index = 0;
             }
             else if (index + count > windowSize)
