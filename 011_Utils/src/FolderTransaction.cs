@@ -169,10 +169,11 @@ internal sealed class FolderTransaction
 
     /// <summary>
     ///   Recovers every folder in <paramref name="parentFolder"/> from an
-    ///   interrupted save, then removes the backup root.
+    ///   interrupted save, then removes the backup root unless one failed.
     /// </summary>
     public static void RecoverInterrupted(string parentFolder, string backupRoot)
     {
+        bool failed = false;
         // A failure in one folder is logged and the others are still recovered.
         foreach (var folder in Directory.Exists(parentFolder) ? Directory.GetDirectories(parentFolder) : [])
         {
@@ -182,15 +183,16 @@ internal sealed class FolderTransaction
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
+                failed = true;
                 Serilog.Log.Warning("ShowFolderTransaction: could not check '" + folder +
                                     "' for an interrupted save: " + e.Message);
             }
         }
-        // Run after every folder is recovered, so a backup not moved back is removed with the
-        // root.
+        // Run only when every folder was recovered, so a backup not moved back because its
+        // folder is already in place is removed with the root, and one a failure left is kept.
         TryCleanup(() =>
         {
-            if (Directory.Exists(backupRoot))
+            if (!failed && Directory.Exists(backupRoot))
                 Directory.Delete(backupRoot, true);
         });
     }
@@ -219,6 +221,7 @@ internal sealed class FolderTransaction
         // With no marker the name stays empty, so no backup folder is restored.
         var backupName = interrupted ? File.ReadAllText(markerPath).Trim() : string.Empty;
         var backupPath = Path.Combine(backupRoot, backupName);
+        Exception? moveFailure = null;
         // Only a bare name is used, so the marker cannot point outside the backup root.
         if (backupName.Length > 0 && Path.GetFileName(backupName) == backupName &&
             Directory.Exists(backupPath))
@@ -229,10 +232,23 @@ internal sealed class FolderTransaction
                 // A folder already present at the destination is kept, and its backup stays
                 // behind.
                 if (!Directory.Exists(destination))
-                    TryCleanup(() => Directory.Move(saved, destination));
+                {
+                    try
+                    {
+                        Directory.Move(saved, destination);
+                    }
+                    catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                    {
+                        moveFailure = e;
+                    }
+                }
             }
         }
 
+        // A failed move is reported once the others are tried, and keeps the marker and the
+        // backup, so the next start recovers it again.
+        if (moveFailure is not null)
+            throw moveFailure;
         // The marker is removed last, so a crash during recovery leaves it to be recovered again.
         if (interrupted)
             TryCleanup(() => File.Delete(markerPath));

@@ -113,4 +113,23 @@ public sealed class StorageServiceTests : IDisposable
         Assert.Equal("<new/>", File.ReadAllText(staged));
         Assert.False(File.Exists(Path.Combine(show, "fixtures.xml")));
     }
+
+    [Fact]
+    public void Recovery_keeps_the_backup_root_when_a_backed_up_folder_cannot_be_moved_back()
+    {
+        var shows = Path.Combine(dir, "Shows");
+        var show = Directory.CreateDirectory(Path.Combine(shows, "Show")).FullName;
+        var trash = Path.Combine(dir, "Trash");
+        var saved = Directory.CreateDirectory(Path.Combine(trash, "Show 1", "Bank A")).FullName;
+        File.WriteAllText(Path.Combine(saved, "bank.xml"), "<bank/>");
+        Directory.CreateDirectory(Path.Combine(trash, "Show 1", "Bank B"));
+        File.WriteAllText(Path.Combine(show, FolderTransaction.SavingSuffix), "Show 1");
+        // A file where the bank folder goes back makes the move fail.
+        File.WriteAllText(Path.Combine(show, "Bank A"), "");
+
+        FolderTransaction.RecoverInterrupted(shows, trash);
+
+        Assert.Equal("<bank/>", File.ReadAllText(Path.Combine(saved, "bank.xml")));
+        Assert.True(Directory.Exists(Path.Combine(show, "Bank B")));
+    }
 }
