@@ -257,10 +257,8 @@ namespace RALBENOR.Avalonia
             get => _fixturesRegion;
             set
             {
-                // The incoming Y is stored doubled, so the region's origin sits at twice the given
-                // Y while its width and height stay unchanged. Hit tests in ProcessClick use this
-                // stored value.
-                var newFixturesRegion = new Rect(value.X, value.Y * 2,
+                // The region is stored as given. Hit tests in ProcessClick use this stored value.
+                var newFixturesRegion = new Rect(value.X, value.Y,
                     value.Width, value.Height);
                 SetAndRaise(FixturesRegionProperty, ref _fixturesRegion, newFixturesRegion);
             }

@@ -172,6 +172,23 @@ public class ControlsTests
     }
 
     [AvaloniaFact]
+    public void Fader_ARightPressInsideARegionBelowTheTopKeepsTheDrag()
+    {
+        var fader = new RalbenorFader { Template = null, Height = 150, ThumbPositionMax = 255, ThumbPosition = 100, IsSelected = true, Enabled = true };
+        var window = Show(fader);
+        fader.FixturesRegion = new Rect(0, 50, 400, 100);
+
+        // The right press at Y 80 lies inside the region, so it keeps the start, and the next left press, 4 pixels higher, moves the value.
+        window.MouseDown(new Point(20, 80), MouseButton.Left);
+        window.MouseUp(new Point(20, 80), MouseButton.Left);
+        window.MouseDown(new Point(20, 80), MouseButton.Right);
+        window.MouseUp(new Point(20, 80), MouseButton.Right);
+        window.MouseDown(new Point(20, 76), MouseButton.Left);
+
+        Assert.True(fader.ThumbPosition > 100);
+    }
+
+    [AvaloniaFact]
     public void Track_AnInvertedTracksThumbFollowsTheDrag()
     {
         var track = new RalbenorTrack
