@@ -103,17 +103,104 @@ public class TempoAndTimerTests
     }
 
     /// <summary>A worker whose every step throws.</summary>
-    private sealed class FailingPoolWorker(ITimingProvider clock)
-        : ThreadPoolBackgroundWorker(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5)
+    private sealed class FailingPoolWorker : ThreadPoolBackgroundWorker
     {
+        public FailingPoolWorker(ITimingProvider clock)
+            : base(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5) => StartWorkingThread();
+
         public override void WorkStep() => throw new InvalidOperationException("resource unavailable");
     }
 
     /// <summary>A thread worker whose every step throws.</summary>
-    private sealed class FailingThreadWorker(ITimingProvider clock)
-        : SystemThreadBackgroundWorker(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5)
+    private sealed class FailingThreadWorker : SystemThreadBackgroundWorker
     {
+        public FailingThreadWorker(ITimingProvider clock)
+            : base(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5) => StartWorkingThread();
+
         public override void WorkStep() => throw new InvalidOperationException("resource unavailable");
+    }
+
+    [Fact]
+    public void Workers_RunNoStepBeforeTheDerivedConstructorHasSetWhatTheStepUses()
+    {
+        using var poolWorker = new ReadyPoolWorker(DispatchProxy.Create<ITimingProvider, CountingWaits>());
+        using var threadWorker = new ReadyThreadWorker(DispatchProxy.Create<ITimingProvider, CountingWaits>());
+        using var taskWorker = new ReadyTaskWorker(DispatchProxy.Create<ITimingProvider, CountingWaits>());
+
+        Assert.Equal("ready", poolWorker.Probe.FirstSeen());
+        Assert.Equal("ready", threadWorker.Probe.FirstSeen());
+        Assert.Equal("ready", taskWorker.Probe.FirstSeen());
+    }
+
+    /// <summary>
+    /// What a step of a worker sees of a field its constructor sets. The constructor gives an early step
+    /// half a second to run before it sets the field.
+    /// </summary>
+    private sealed class StepProbe
+    {
+        private readonly ManualResetEventSlim _stepped = new();
+        private volatile string? _name;
+        private string? _seen;
+
+        public void Construct()
+        {
+            _stepped.Wait(TimeSpan.FromMilliseconds(500));
+            _name = "ready";
+        }
+
+        public void Step()
+        {
+            _seen ??= _name ?? "unset";
+            _stepped.Set();
+        }
+
+        public string? FirstSeen()
+        {
+            _stepped.Wait(TimeSpan.FromSeconds(10));
+            return _seen;
+        }
+    }
+
+    private sealed class ReadyPoolWorker : ThreadPoolBackgroundWorker
+    {
+        public readonly StepProbe Probe = new();
+
+        public ReadyPoolWorker(ITimingProvider clock)
+            : base(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5)
+        {
+            Probe.Construct();
+            StartWorkingThread();
+        }
+
+        public override void WorkStep() => Probe.Step();
+    }
+
+    private sealed class ReadyThreadWorker : SystemThreadBackgroundWorker
+    {
+        public readonly StepProbe Probe = new();
+
+        public ReadyThreadWorker(ITimingProvider clock)
+            : base(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5)
+        {
+            Probe.Construct();
+            StartWorkingThread();
+        }
+
+        public override void WorkStep() => Probe.Step();
+    }
+
+    private sealed class ReadyTaskWorker : TaskBackgroundWorker
+    {
+        public readonly StepProbe Probe = new();
+
+        public ReadyTaskWorker(ITimingProvider clock)
+            : base(clock, DispatchProxy.Create<IRalbenorLogger, RunFaultsTests.Recording>(), 5)
+        {
+            Probe.Construct();
+            StartWorkingThread();
+        }
+
+        public override void WorkStep() => Probe.Step();
     }
 
     /// <summary>A timing provider that counts the waits between steps and sleeps through each.</summary>

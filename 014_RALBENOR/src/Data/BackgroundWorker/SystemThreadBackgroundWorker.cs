@@ -39,8 +39,8 @@ namespace RALBENOR.Data.BackgroundWorker
         {
             this.appSettings = appSettings;
 
-            // The thread is created and started inside the constructor, so WorkStep can run before
-            // a derived constructor finishes.
+            // The thread is created here but started only by StartWorkingThread, so WorkStep does
+            // not run before a derived constructor finishes.
             backgroundWorkingThread = new Thread(this.WorkerThread)
             {
                 IsBackground = isBackground,
@@ -48,8 +48,13 @@ namespace RALBENOR.Data.BackgroundWorker
             };
 
             this.usePreciseCpuConsumingWait = usePreciseCpuConsumingWait;
-            BackgroundWorkingThread.Start();
         }
+
+        /// <summary>
+        /// Starts the background thread; a derived constructor calls it once the fields its
+        /// WorkStep uses are set.
+        /// </summary>
+        protected void StartWorkingThread() => BackgroundWorkingThread.Start();
 
         /// <summary>
         /// Loops until DoWork is false. Each pass runs one WorkStep and then waits out the rest of

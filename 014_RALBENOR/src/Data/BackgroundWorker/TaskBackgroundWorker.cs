@@ -13,6 +13,12 @@ public abstract class TaskBackgroundWorker : BackgroundWorkerBase
 		: base(timingProvider, logger, workingIntervalMilliseconds, startWork)
 	{
 		_cancellation = new CancellationTokenSource();
+	}
+
+	// Runs the loop; a derived constructor calls it once the fields its WorkStep uses are set,
+	// so no step runs before that constructor finishes.
+	protected void StartWorkingThread()
+	{
 		CancellationToken token = _cancellation.Token;
 		_task = Task.Run(RunLoop, token);
 	}
@@ -46,7 +52,7 @@ public abstract class TaskBackgroundWorker : BackgroundWorkerBase
 
 	private readonly CancellationTokenSource _cancellation;
 
-	private readonly Task _task;
+	private Task? _task;
 
 	private readonly Stopwatch _stopwatch = new Stopwatch();
 }

@@ -12,6 +12,12 @@ public abstract class ThreadPoolBackgroundWorker : BackgroundWorkerBase
 		bool startWork = true)
 		: base(timingProvider, logger, workingIntervalMilliseconds, startWork)
 	{
+	}
+
+	// Queues the loop; a derived constructor calls it once the fields its WorkStep uses are set,
+	// so no step runs before that constructor finishes.
+	protected void StartWorkingThread()
+	{
 		ThreadPool.QueueUserWorkItem(OnQueued);
 	}
 
