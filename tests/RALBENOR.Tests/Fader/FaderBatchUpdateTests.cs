@@ -2,6 +2,11 @@ using System.Reflection;
 using RALBENOR.Avalonia.Utils.Faders;
 using RALBENOR.Mutations;
 using RALBENOR.Mutations.Show;
+using RALBENOR.Data.FaderClassificators;
+using RALBENOR.Data.FaderSelectors;
+using RALBENOR.Data.Fixtures;
+using RALBENOR.Data.Models.State;
+using RALBENOR.ViewModels.Show;
 using Xunit;
 
 namespace RALBENOR.Tests.Fader;
@@ -43,5 +48,19 @@ public class FaderBatchUpdateTests
         Assert.Equal(new[] { new VirtualDimmerFlush(first, 30), new VirtualDimmerFlush(second, 20) }, batch.VirtualDimmers);
         Assert.Equal(1, completed);
         Assert.False(FaderBatchUpdateContext.IsBatchUpdating);
+    }
+
+    [Fact]
+    public void A_fader_named_only_by_its_mapping_is_picked_by_the_coarse_colour_selector_as_by_its_family()
+    {
+        var fader = new FaderViewModel(new FixtureFaderState { Id = Guid.NewGuid(), DmxAddress = 1, MappingName = "Red", Maximum = 255 }, null!, null!)
+        {
+            Settings = new DmxChannelConfigViewModel { Name = "Ch 1" },
+        };
+        var selectors = new FaderSelectorFabric(new FaderClassificatorFabric());
+
+        Assert.True(new FaderClassificatorFabric().GetChannelTypeClassificator(ChannelType.Red).BelongsToThisClass(fader));
+        Assert.Equal([fader], selectors.GetRedCoarseSelector().Select([fader]));
+        Assert.Empty(selectors.GetRedFineSelector().Select([fader]));
     }
 }

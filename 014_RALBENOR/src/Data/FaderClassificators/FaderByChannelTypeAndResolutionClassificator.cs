@@ -106,17 +106,19 @@ public sealed class FaderByChannelTypeAndResolutionClassificator : IFaderClassif
             return fromMetadata;
         }
 
-        // ---------- Priority 3: parser on name ----------
+        // ---------- Priority 3: parser on name, then on the mapping name ----------
         // The parser result is accepted as is, structural types included;
         // structural exclusion applies only to priorities 1 and 2.
-        string? channelName = config.Name ?? fader?.MappingName;
-        if (!string.IsNullOrEmpty(channelName))
+        foreach (string? channelName in new[] { config.Name, fader?.MappingName })
         {
-            // No fixture name is passed, so the parser sees only the channel name.
-            ChannelType fromParser = ChannelTypeParser.Parse(typeName: null, channelName!);
-            if (fromParser != ChannelType.Unknown)
+            if (!string.IsNullOrEmpty(channelName))
             {
-                return fromParser;
+                // No fixture name is passed, so the parser sees only the channel name.
+                ChannelType fromParser = ChannelTypeParser.Parse(typeName: null, channelName!);
+                if (fromParser != ChannelType.Unknown)
+                {
+                    return fromParser;
+                }
             }
         }
 
