@@ -146,7 +146,7 @@ public partial class FixturesViewModel :
                 universe.UniverseNumber);
 
             // When the structure is not editable, no dialog is shown and the delete goes ahead as if
-            // confirmed.
+            // confirmed. The delete resumes on the UI thread, where the store's dispatch runs.
             var confirmed = !Services.ModeService.IsStructureEditable ||
                             await Services.DialogManager.ShowConfirmationAsync(
                                 title,
@@ -155,7 +155,7 @@ public partial class FixturesViewModel :
                                 CancellationToken.None,
                                 null,
                                 true,
-                                "Delete").ConfigureAwait(false);
+                                "Delete").ConfigureAwait(true);
 
             if (confirmed)
             {
@@ -198,7 +198,7 @@ public partial class FixturesViewModel :
                                 CancellationToken.None,
                                 null,
                                 true,
-                                "Delete").ConfigureAwait(false);
+                                "Delete").ConfigureAwait(true);
 
             if (confirmed)
             {
