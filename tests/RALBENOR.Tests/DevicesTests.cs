@@ -176,6 +176,14 @@ public sealed class DevicesTests : IDisposable
     }
 
     [Fact]
+    public void DinPixieShowHeader_OutputPortOneReadsBackAsOne()
+    {
+        var serializer = new RALBENOR.Output.ProManaged.StandaloneShow.DinPixieHeaderControlByteSerializer();
+        var parameters = new RALBENOR.Output.Models.EshowParameters { OutputPortNumber = 1 };
+        Assert.Equal(1, serializer.Deserialize(serializer.Serialize(parameters), parameters).OutputPortNumber);
+    }
+
+    [Fact]
     public void DeviceLogNames_DifferWithinASecondAndTwelveHoursApart()
     {
         using var logger = new FolderOutputDeviceLogger(new TimingProvider(), new RALBENOR.Utils.FilesystemProvider(), Path.GetTempPath());

@@ -14,11 +14,11 @@ public sealed class DinPixieHeaderControlByteSerializer : IHeaderControlByteSeri
 
         const byte Pixie = 0;
         const byte Dmx = 1;
-        const byte Invalid = 19;
+        const byte RelayBit = 4;
 
         // Bit 0 holds the start-on-powerup flag, matching Serialize.
         var startOnPowerup = RALBENOR.Utils.Utils.GetBit(controlByte, 0);
-        var relayActive = RALBENOR.Utils.Utils.GetBit(controlByte, Invalid);
+        var relayActive = RALBENOR.Utils.Utils.GetBit(controlByte, RelayBit);
         var outputPortNumber = (byte) (controlByte >> 1);
 
         outputPortNumber = (byte)(outputPortNumber & 0b111);
@@ -84,7 +84,7 @@ public sealed class DinPixieHeaderControlByteSerializer : IHeaderControlByteSeri
 
         if (parameters.OutputPortNumber == 1)
         {
-            result = RALBENOR.Utils.Utils.SetBit(result, 19, true);
+            result = RALBENOR.Utils.Utils.SetBit(result, 4, true);
         }
 
         result = RALBENOR.Utils.Utils.SetBit(result, 0, parameters.StartOnPowerup);
