@@ -158,6 +158,16 @@ public sealed class RenderingTests : IDisposable
         File.Delete(path);
     }
 
+    [Fact]
+    public void Decoded_frame_in_a_three_byte_format_copies_three_bytes_a_pixel()
+    {
+        byte[] rgb = [1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12];
+
+        using var frame = DecodedFrame.Create(rgb, 2, 2, PixelFormat.RGB, 0, 0);
+
+        Assert.Equal(rgb, frame.Pixels[..frame.TotalBytes]);
+    }
+
     private static byte[] U32(uint value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
 
     private static byte[] Box(string type, params byte[][] content) =>

@@ -34,9 +34,7 @@ public sealed class DecodedFrame : IDisposable
     public int SeekGeneration { get; }
 
     /// <summary>Total bytes in the source pixel data.</summary>
-    public int TotalBytes => Format == PixelFormat.NV12
-        ? Width * Height * 3 / 2
-        : Width * Height * 4;
+    public int TotalBytes => PixelFrame.GetTotalBytes(Format, Width, Height);
 
     private DecodedFrame(byte[] pixels, int width, int height,
         PixelFormat format, double presentationTime, int seekGeneration)
@@ -81,10 +79,9 @@ public sealed class DecodedFrame : IDisposable
         PixelFormat format, double presentationTime, int seekGeneration)
     {
         // NV12 holds a full-resolution luma plane plus a half-size chroma plane, so 1920x1080
-        // needs 3,110,400 bytes; four-byte formats need 8,294,400.
-        int totalBytes = format == PixelFormat.NV12
-            ? width * height * 3 / 2
-            : width * height * 4;
+        // needs 3,110,400 bytes; three-byte formats need 6,220,800, four-byte formats 8,294,400
+        // and 16-bit RGBA 16,588,800.
+        int totalBytes = PixelFrame.GetTotalBytes(format, width, height);
         byte[] buf = s_pool.Rent(totalBytes);
         // sourcePixels must hold at least totalBytes bytes, otherwise BlockCopy throws and the
         // rented buffer is not returned to the pool.
