@@ -239,6 +239,20 @@ public sealed class DevicesTests : IDisposable
         Assert.Equal(sum, unmute[RdmConstants.PARAMETER_DATA_SLOT] << 8 | unmute[RdmConstants.PARAMETER_DATA_SLOT + 1]);
     }
 
+    [Fact]
+    public void RdmByteHandler_AOneByteReply_IsAnnouncedToSubscribers()
+    {
+        var frame = new OutputFabric().CreateDormerelDmxUsbProRdmMessageSerializer(
+            DmxUsbProConstants.RdmPacket, [0x45, 0x4E, 0, 0, 0, 7], RdmConstants.DefaultSourceUid, 3, 0x01, RdmConstants.SET_COMMAND, 0x0E03, [5]).Create();
+        var handler = DORMEREL.Devices.DeviceFabric.Instance.GetDmxUsbProRdmByteHandler(0x0E03);
+        var raised = new List<byte>();
+        handler.NewMessageArrived += (_, e) => raised.Add(e.Message);
+
+        handler.HandleMessage(frame);
+
+        Assert.Equal([5], raised);
+    }
+
     private static async Task WaitUntil(Func<bool> done, CancellationToken token)
     {
         while (!done()) await Task.Delay(20, token);

@@ -63,9 +63,8 @@ public sealed class ByteHandler : IMessageDeviceHandler<byte>
         }
 
         _lastMessage = lastMessage[0];
-        // NewMessageArrived is never raised here, so subscribers get no notification from this
-        // handler.
         MessageReady = true;
+        NewMessageArrived?.Invoke(this, new IMessageDeviceHandler<byte>.NewMessageEventArgs { Message = lastMessage[0] });
     }
 
     /// <summary>
