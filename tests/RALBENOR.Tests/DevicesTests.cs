@@ -253,6 +253,20 @@ public sealed class DevicesTests : IDisposable
         Assert.Equal([5], raised);
     }
 
+    [Fact]
+    public void DiscoveryMuteHandler_AMuteReply_IsAnnouncedToSubscribers()
+    {
+        var frame = new OutputFabric().CreateDormerelDmxUsbProRdmMessageSerializer(
+            DmxUsbProConstants.RdmPacket, [0x45, 0x4E, 0, 0, 0, 7], RdmConstants.DefaultSourceUid, 3, 0x01, 0x11, RdmConstants.DISC_MUTE, [0x01, 0x02]).Create();
+        var handler = DORMEREL.Devices.DeviceFabric.Instance.GetDiscoveryMuteUnMuteResponseHandler(DORMEREL.Devices.MessageHandlers.Rdm.DiscoveryMuteUnMuteType.Mute);
+        var raised = new List<ushort>();
+        handler.NewMessageArrived += (_, e) => raised.Add(e.Message.ControlField);
+
+        handler.HandleMessage(frame);
+
+        Assert.Equal([(ushort)0x0102], raised);
+    }
+
     private static async Task WaitUntil(Func<bool> done, CancellationToken token)
     {
         while (!done()) await Task.Delay(20, token);

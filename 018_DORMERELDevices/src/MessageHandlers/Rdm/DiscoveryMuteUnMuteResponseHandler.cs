@@ -104,6 +104,7 @@ public class DiscoveryMuteUnMuteResponseHandler : IMessageDeviceHandler<Discover
             this.lastReceivedMessage = new DiscoveryMuteUnMuteResponse(pdl, ubd);
 
             MessageReady = true;
+            this.NewMessageArrived?.Invoke(this, new IMessageDeviceHandler<DiscoveryMuteUnMuteResponse>.NewMessageEventArgs { Message = this.lastReceivedMessage });
         }
     }
 
