@@ -387,7 +387,8 @@ public abstract partial class MidiServiceBase : ReactiveObject, IMidiService, IM
 
         //Program change
         if (midiEvent.Type == MidiEventType.ControlChange
-            && midiEvent.Id == 0)
+            && midiEvent.Id == 0
+            && (SelectedBankChangeChannel is 0 || SelectedBankChangeChannel == humanReadableIndex))
         {
             _programChanged.OnNext(new ProgramChange
             {

@@ -275,6 +275,16 @@ public class PreferencesDialogTests
             midi.ProcessEvent(new MidiEventRalbenor { Type = MidiEventType.ProgramChange, Channel = 1, Value = 4 });
         }
         Assert.Equal(4, Assert.Single(changes).Value);
+        // A bank select (CC 0) counts on the chosen bank channel, 2, only.
+        Find<ComboBox>(dialog, "Settings.Midi.BankChannel", _ => true).SelectedIndex = 2;
+        changes.Clear();
+        using (midi.ProgramChanged.Subscribe(changes.Add))
+        {
+            midi.ProcessEvent(new MidiEventRalbenor { Type = MidiEventType.ControlChange, Channel = 0, Id = 0, Value = 5 });
+            midi.ProcessEvent(new MidiEventRalbenor { Type = MidiEventType.ControlChange, Channel = 1, Id = 0, Value = 6 });
+        }
+        Assert.Equal(6, Assert.Single(changes).Value);
+        Find<ComboBox>(dialog, "Settings.Midi.BankChannel", _ => true).SelectedIndex = 0;
         Find<ComboBox>(dialog, "Settings.Midi.ProgramChannel", _ => true).SelectedIndex = 0;
         dialog.Close();
         owner.Close();
