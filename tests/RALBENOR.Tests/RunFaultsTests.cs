@@ -62,6 +62,39 @@ public class RunFaultsTests
         Assert.Same(receive, await Task.WhenAny(receive, Task.Delay(TimeSpan.FromSeconds(10))));
     }
 
+    /// <summary>
+    /// A device that registers on a port while the port's last old listener is being removed gets
+    /// the datagrams sent to that port afterwards, and the removal ends.
+    /// </summary>
+    [Fact]
+    public async Task A_listener_added_while_the_last_old_one_is_removed_receives()
+    {
+        var hub = new OutputFabric().UdpHub;
+        hub.Logger = DispatchProxy.Create<IRalbenorLogger, Recording>();
+        var old = DispatchProxy.Create<ISourceMessageHandler, Recording>();
+        var added = DispatchProxy.Create<ISourceMessageHandler, Recording>();
+        using var node = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        ushort port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        {
+            port = (ushort)((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+        }
+
+        hub.AddListener(port, old);
+        var removal = hub.RemoveListenerAsync(port, old, CancellationToken.None);
+        hub.AddListener(port, added);
+
+        Assert.Same(removal, await Task.WhenAny(removal, Task.Delay(TimeSpan.FromSeconds(10))));
+        var calls = ((Recording)(object)added).Calls;
+        for (var i = 0; i < 100 && calls.IsEmpty; i++)
+        {
+            node.Send([1, 2, 3], 3, new IPEndPoint(IPAddress.Loopback, port));
+            await Task.Delay(20);
+        }
+
+        Assert.Contains(nameof(ISourceMessageHandler.Handle), calls);
+    }
+
     public class Recording : DispatchProxy
     {
         public ConcurrentQueue<string> Calls { get; } = new();

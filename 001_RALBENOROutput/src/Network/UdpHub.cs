@@ -72,38 +72,45 @@ public sealed class UdpHub : IUdpHub
     {
         Guard.IsNotNull(handler);
 
-        if (!PortListeners.TryGetValue(port, out List<ISourceMessageHandler>? value))
+        Task? task;
+
+        // AddListener takes the same lock, so a handler added meanwhile either goes to a list that
+        // stays, or finds the port's list, client and task all gone and gets new ones.
+        lock (PortListeners)
         {
-            return;
+            if (!PortListeners.TryGetValue(port, out List<ISourceMessageHandler>? value))
+            {
+                return;
+            }
+
+            // List<T> is not thread-safe. Adding and removing handlers hold the lock, but a receive
+            // iterating the list at the same time is not guarded here.
+            value.Remove(handler);
+
+            if (value.Any())
+            {
+                return;
+            }
+
+            // The client is closed before the receive task is awaited. Awaiting first would block
+            // forever on a receive that never completes.
+            if (!SenderClients.TryRemove(port, out UdpClient? udpClient))
+            {
+                return;
+            }
+
+            udpClient.Close();
+            udpClient.Dispose();
+
+            ReceiveTasks.TryRemove(port, out task);
+
+            PortListeners.TryRemove(port, out _);
         }
 
-        // List<T> is not thread-safe. Adding and removing handlers at the same time as a receive
-        // iterates the list is not guarded here.
-        value.Remove(handler);
-
-        if (value.Any())
-        {
-            return;
-        }
-
-        // The client is closed before the receive task is awaited. Awaiting first would block
-        // forever on a receive that never completes.
-        if (!SenderClients.TryRemove(port, out UdpClient? udpClient))
-        {
-            return;
-        }
-
-        udpClient.Close();
-        udpClient.Dispose();
-
-        if (ReceiveTasks.TryRemove(port, out Task? task))
+        if (task != null)
         {
             await task.ConfigureAwait(false);
         }
-
-        // The listener list is removed only after the socket and task are gone. Without this, an
-        // AddListener racing in between could add a handler to a list that is about to be dropped.
-        PortListeners.TryRemove(port, out _);
     }
 
     /// <inheritdoc />
@@ -111,28 +118,33 @@ public sealed class UdpHub : IUdpHub
     {
         Guard.IsNotNull(handler);
 
-        try
+        // The same lock as RemoveListenerAsync: the endpoint, list and task of a port are added
+        // together, never between the removal's steps.
+        lock (PortListeners)
         {
-            UdpClient _ = GetOrCreateLocalEndpoint(port);
+            try
+            {
+                UdpClient _ = GetOrCreateLocalEndpoint(port);
+            }
+            catch (SocketException e)
+            {
+                Logger.LogInfo($"Port {port} is probably in use by another program (error {e.SocketErrorCode})");
+
+                return;
+            }
+
+            // The endpoint is created before the handler is registered. If binding fails, the
+            // handler is never stored and no receive task is started.
+            PortListeners.AddOrUpdate(port, _ => [handler], (_, handlers) =>
+            {
+                handlers.Add(handler);
+                return handlers;
+            });
+
+            // At most one receive task runs per port. An existing task is kept, so adding a second
+            // handler does not start a second loop.
+            ReceiveTasks.AddOrUpdate(port, CreateReceiveTask, (_, task) => task);
         }
-        catch (SocketException e)
-        {
-            Logger.LogInfo($"Port {port} is probably in use by another program (error {e.SocketErrorCode})");
-
-            return;
-        }
-
-        // The endpoint is created before the handler is registered. If binding fails, the handler
-        // is never stored and no receive task is started.
-        PortListeners.AddOrUpdate(port, _ => [handler], (_, handlers) =>
-        {
-            handlers.Add(handler);
-            return handlers;
-        });
-
-        // At most one receive task runs per port. An existing task is kept, so adding a second
-        // handler does not start a second loop.
-        ReceiveTasks.AddOrUpdate(port, CreateReceiveTask, (_, task) => task);
     }
 
     private UdpClient GetOrCreateLocalEndpoint(ushort port)
@@ -186,11 +198,12 @@ public sealed class UdpHub : IUdpHub
     /// <returns></returns>
     private async Task CreateReceiveTask(ushort port)
     {
-        // The loop runs only while the port's client is still registered. RemoveListenerAsync and
-        // Dispose close the client, which ends the pending ReceiveAsync with
-        // ObjectDisposedException (on Linux, a SocketException with OperationAborted), so the next
-        // check exits the loop.
-        while (SenderClients.TryGetValue(port, out var receiveClient))
+        // The loop runs only while the client it started on is still the port's registered one.
+        // RemoveListenerAsync and Dispose close the client, which ends the pending ReceiveAsync
+        // with ObjectDisposedException (on Linux, a SocketException with OperationAborted), so the
+        // next check exits the loop, also when a new client is registered for the port meanwhile.
+        SenderClients.TryGetValue(port, out var ownClient);
+        while (SenderClients.TryGetValue(port, out var receiveClient) && receiveClient == ownClient)
         {
             try
             {
