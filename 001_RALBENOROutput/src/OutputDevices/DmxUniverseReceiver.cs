@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using RALBENOR.Output.Network;
 using RALBENOR.Output.ProManaged;
 using DORMEREL.Devices.Data;
+using RALBENOR.Data.Logger;
 
 namespace RALBENOR.Output.OutputDevices
 {
@@ -64,8 +65,17 @@ namespace RALBENOR.Output.OutputDevices
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                // Re-arms change reporting for universe one every 191 ms while running.
-                await _dmxDevice.SetReceiveDmxOnChangeAsync(ReceiveDmxOnChangeOptions.SendOnChangeOnly, cancellationToken).ConfigureAwait(false);
+                // Re-arms change reporting for universe one every 191 ms while running. A failed
+                // request is logged and made again on the next tick, so only disposal ends the loop.
+                try
+                {
+                    await _dmxDevice.SetReceiveDmxOnChangeAsync(ReceiveDmxOnChangeOptions.SendOnChangeOnly, cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception e) when (!cancellationToken.IsCancellationRequested)
+                {
+                    SerilogLogger.Instance.LogException(e);
+                }
+
                 await Task.Delay(191, cancellationToken).ConfigureAwait(false);
             }
         }

@@ -103,15 +103,32 @@ public sealed class ArtNetInputTests : IDisposable
         Assert.True(recorder.LastToken!.Value.IsCancellationRequested);
     }
 
+    [Fact]
+    public async Task SerialInput_KeepsRequestingChangeReports_AfterARequestFails()
+    {
+        using var input = new DmxInputService(_receiver);
+        var widget = System.Reflection.DispatchProxy.Create<RALBENOR.Output.ProManaged.IDmxUsbDevice, ChangeRequestRecorder>();
+        var recorder = (ChangeRequestRecorder)(object)widget;
+        recorder.FailFirst = true;
+        input.AddSerialInput(new RALBENOR.Output.OutputDevices.DmxUniverseReceiver(widget));
+
+        Assert.True(await Eventually(() => recorder.Requests >= 2));
+    }
+
     /// <summary>A USB widget that keeps the token of its last receive-on-change request.</summary>
     public class ChangeRequestRecorder : System.Reflection.DispatchProxy
     {
         public CancellationToken? LastToken { get; private set; }
+        public int Requests { get; private set; }
+        public bool FailFirst { get; set; }
 
         protected override object? Invoke(System.Reflection.MethodInfo? targetMethod, object?[]? args)
         {
             if (targetMethod!.Name == nameof(RALBENOR.Output.ProManaged.IDmxUsbDevice.SetReceiveDmxOnChangeAsync))
+            {
                 LastToken = (CancellationToken)args![1]!;
+                if (Requests++ == 0 && FailFirst) return Task.FromException(new IOException("widget busy"));
+            }
             if (targetMethod.ReturnType == typeof(Task)) return Task.CompletedTask;
             return targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void)
                 ? Activator.CreateInstance(targetMethod.ReturnType)
