@@ -466,10 +466,9 @@ namespace RALBENOR.Avalonia
             var heightDelta = availableHeight - thumbHeight - desiredMargin;
             // Maps the value linearly onto the free height. Example: Height 200, name 20, thumb 30
             // gives heightDelta 200-20-30-4 = 146; with range 0..255 and value 127.5 the offset is
-            // 73. The value is multiplied directly, not offset by thumbValueMin, so the mapping
-            // assumes a minimum of zero. Equal min and max divide by zero and yield an infinite or
-            // NaN offset.
-            var currentThumbValuePositionInHeight = heightDelta / thumbValueDeltaMax * thumbValue;
+            // 73. The value is taken from thumbValueMin, so the minimum maps to 0 whatever it is.
+            // Equal min and max divide by zero and yield an infinite or NaN offset.
+            var currentThumbValuePositionInHeight = heightDelta / thumbValueDeltaMax * (thumbValue - thumbValueMin);
 
             if (isInverted)
                 return currentThumbValuePositionInHeight;

@@ -189,6 +189,17 @@ public class ControlsTests
     }
 
     [AvaloniaFact]
+    public void Fader_TheThumbSpansItsTrackFromAMinimumAboveZero()
+    {
+        // Height 200, name 20, a thumb not yet measured: the thumb travels 200 - 20 - 4 = 176 units.
+        var name = new TextBlock { Height = 20 };
+        var atMinimum = RalbenorFader.GetThumbOffsetY(new Border(), name, 200, 100, 200, 100, false);
+        var atMaximum = RalbenorFader.GetThumbOffsetY(new Border(), name, 200, 100, 200, 200, false);
+
+        Assert.Equal((176d, 0d), (atMinimum, atMaximum));
+    }
+
+    [AvaloniaFact]
     public void Track_AnInvertedTracksThumbFollowsTheDrag()
     {
         var track = new RalbenorTrack
