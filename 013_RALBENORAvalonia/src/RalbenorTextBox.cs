@@ -481,6 +481,11 @@ namespace RALBENOR.Avalonia.Views.Controls
                 var isMidiLearn = change.GetNewValue<bool>();
                 SetMidiLearnPseudoClasses(isMidiLearn);
             }
+            else if (change.Property == TextProperty)
+            {
+                // Deletes, pastes and text set from code are validated as typed text is.
+                HandleError();
+            }
         }
 
         private void SetMidiLearnPseudoClasses(bool isMidiLearn)

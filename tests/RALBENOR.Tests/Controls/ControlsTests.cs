@@ -384,6 +384,22 @@ public class ControlsTests
     }
 
     [AvaloniaFact]
+    public void TextBox_BackspaceAndTextSetFromCodeAreValidatedToo()
+    {
+        var box = new RalbenorTextBox { Width = 120, ValidationFunc = s => !s.Contains(' '), ValidationMessage = "no spaces" };
+        var window = Show(box);
+        box.Focus();
+
+        window.KeyTextInput("a ");
+        Assert.True(box.IsValidationErrorVisible);
+        window.KeyPressQwerty(PhysicalKey.Backspace, RawInputModifiers.None);
+        Assert.Equal("a", box.Text);
+        Assert.False(box.IsValidationErrorVisible);
+        box.Text = "b c";
+        Assert.Equal("no spaces", box.ValidationError);
+    }
+
+    [AvaloniaFact]
     public void TextBox_ReadOnlyShowsPlainTextAndDoubleClickRunsItsCommand()
     {
         var doubleClick = new Cmd();
