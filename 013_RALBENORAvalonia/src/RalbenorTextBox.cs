@@ -257,9 +257,11 @@ namespace RALBENOR.Avalonia.Views.Controls
         
         public RalbenorTextBox()
         {
-            // Runs once with the default style, because OnPropertyChanged does not fire for a
-            // default value and :dark would otherwise be missing until Style changed.
+            // Runs once with the default style and focus, because OnPropertyChanged does not fire
+            // for a default value and :dark and :unfocus would otherwise be missing until Style or
+            // focus changed.
             UpdatePseudoClasses(Style);
+            PseudoClasses.Set(":unfocus", !IsFocused);
         }
 
         private void UpdatePseudoClasses(RalbenorTextBoxStyle style)

@@ -400,6 +400,15 @@ public class ControlsTests
     }
 
     [AvaloniaFact]
+    public void TextBox_ABoxThatNeverHadFocusIsUnfocused()
+    {
+        var box = new RalbenorTextBox { Width = 120 };
+        Show(box);
+
+        Assert.Contains(":unfocus", box.Classes);
+    }
+
+    [AvaloniaFact]
     public void TextBox_ReadOnlyShowsPlainTextAndDoubleClickRunsItsCommand()
     {
         var doubleClick = new Cmd();
