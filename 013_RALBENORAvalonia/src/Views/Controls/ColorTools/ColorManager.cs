@@ -15,14 +15,20 @@ namespace RALBENOR.Avalonia.Views.Controls.ColorTools {
 
         public Color LowCurrentColor {
             get => _currentLowColor;
-            // Setting a colour directly does not update the normalized values; those change only
-            // through the HSL setters.
-            set => _currentLowColor = value;
+            // Setting a colour directly also sets its normalized values, so clients never get a
+            // colour paired with the normalized values of an earlier one.
+            set {
+                _currentLowColor = value;
+                _lowRgbNormalized = (value.R / 255d, value.G / 255d, value.B / 255d);
+            }
         }
         
         public Color HiCurrentColor {
             get => _currentHiColor;
-            set => _currentHiColor = value;
+            set {
+                _currentHiColor = value;
+                _hiRgbNormalized = (value.R / 255d, value.G / 255d, value.B / 255d);
+            }
         }
         
         /// <summary>
