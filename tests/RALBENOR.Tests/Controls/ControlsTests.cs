@@ -559,4 +559,18 @@ public class ControlsTests
         Assert.InRange(picker.LowRed, low.R - 1, low.R + 1);
         Assert.True(picker.LowRed > picker.LowGreen);
     }
+
+    [AvaloniaFact]
+    public void ColorPicker_PickingTheWheelsCentrePicksWhite()
+    {
+        var picker = new RALBENOR.Avalonia.Views.Controls.ColorPicker { Width = 200, MaximumRed = 255, MaximumGreen = 255, MaximumBlue = 255 };
+        var window = Show(picker);
+        var wheel = picker.GetVisualDescendants().OfType<RALBENOR.Avalonia.Views.Controls.ColorTools.ColorWheel>().Single();
+
+        Click(window, wheel.TranslatePoint(new Point(wheel.Bounds.Width / 2, wheel.Bounds.Height / 2), window)!.Value);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(System.Drawing.Color.White.ToArgb(), wheel.PickedColors.Low.ToArgb());
+        Assert.Equal((255d, 255d, 255d), (picker.LowRed, picker.LowGreen, picker.LowBlue));
+    }
 }

@@ -167,9 +167,9 @@ namespace RALBENOR.Avalonia.Views.Controls.ColorTools {
             var margin = (Bounds.Height - cursorEllipse.Height) / 2;
             var hiY = Math.Abs(mousePosition.X - centerPoint.X);
             var hiX = Math.Abs(mousePosition.Y - centerPoint.Y);
-            // Atan over absolute offsets gives 0..90 degrees; the quadrant fixes below map it to
-            // 0..360, with screen Y pointing down.
-            angle = Math.Atan(hiX / hiY) / Math.PI * 180;
+            // Atan2 over absolute offsets gives 0..90 degrees, and 0 at the centre itself; the
+            // quadrant fixes below map it to 0..360, with screen Y pointing down.
+            angle = Math.Atan2(hiX, hiY) / Math.PI * 180;
             var value = Math.Pow(Math.Pow(hiY, 2) + Math.Pow(hiX, 2), 0.5);
             // Saturation grows linearly from 0 at the centre to 1 at the margin and can exceed 1
             // outside it.
