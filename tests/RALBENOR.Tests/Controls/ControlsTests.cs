@@ -189,6 +189,17 @@ public class ControlsTests
     }
 
     [AvaloniaFact]
+    public void Fader_TheThumbSpansItsTrackFromAMinimumAboveZero()
+    {
+        // Height 200, name 20, a thumb not yet measured: the thumb travels 200 - 20 - 4 = 176 units.
+        var name = new TextBlock { Height = 20 };
+        var atMinimum = RalbenorFader.GetThumbOffsetY(new Border(), name, 200, 100, 200, 100, false);
+        var atMaximum = RalbenorFader.GetThumbOffsetY(new Border(), name, 200, 100, 200, 200, false);
+
+        Assert.Equal((176d, 0d), (atMinimum, atMaximum));
+    }
+
+    [AvaloniaFact]
     public void Track_AnInvertedTracksThumbFollowsTheDrag()
     {
         var track = new RalbenorTrack
@@ -373,6 +384,31 @@ public class ControlsTests
     }
 
     [AvaloniaFact]
+    public void TextBox_BackspaceAndTextSetFromCodeAreValidatedToo()
+    {
+        var box = new RalbenorTextBox { Width = 120, ValidationFunc = s => !s.Contains(' '), ValidationMessage = "no spaces" };
+        var window = Show(box);
+        box.Focus();
+
+        window.KeyTextInput("a ");
+        Assert.True(box.IsValidationErrorVisible);
+        window.KeyPressQwerty(PhysicalKey.Backspace, RawInputModifiers.None);
+        Assert.Equal("a", box.Text);
+        Assert.False(box.IsValidationErrorVisible);
+        box.Text = "b c";
+        Assert.Equal("no spaces", box.ValidationError);
+    }
+
+    [AvaloniaFact]
+    public void TextBox_ABoxThatNeverHadFocusIsUnfocused()
+    {
+        var box = new RalbenorTextBox { Width = 120 };
+        Show(box);
+
+        Assert.Contains(":unfocus", box.Classes);
+    }
+
+    [AvaloniaFact]
     public void TextBox_ReadOnlyShowsPlainTextAndDoubleClickRunsItsCommand()
     {
         var doubleClick = new Cmd();
@@ -522,5 +558,19 @@ public class ControlsTests
         Assert.NotEqual(before, (picker.LowRed, picker.LowGreen, picker.LowBlue));
         Assert.InRange(picker.LowRed, low.R - 1, low.R + 1);
         Assert.True(picker.LowRed > picker.LowGreen);
+    }
+
+    [AvaloniaFact]
+    public void ColorPicker_PickingTheWheelsCentrePicksWhite()
+    {
+        var picker = new RALBENOR.Avalonia.Views.Controls.ColorPicker { Width = 200, MaximumRed = 255, MaximumGreen = 255, MaximumBlue = 255 };
+        var window = Show(picker);
+        var wheel = picker.GetVisualDescendants().OfType<RALBENOR.Avalonia.Views.Controls.ColorTools.ColorWheel>().Single();
+
+        Click(window, wheel.TranslatePoint(new Point(wheel.Bounds.Width / 2, wheel.Bounds.Height / 2), window)!.Value);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(System.Drawing.Color.White.ToArgb(), wheel.PickedColors.Low.ToArgb());
+        Assert.Equal((255d, 255d, 255d), (picker.LowRed, picker.LowGreen, picker.LowBlue));
     }
 }
