@@ -91,11 +91,11 @@ public sealed class GridArranger : IGridArranger
 
         while(i < newState.RowCount)
         {
-            // Row 0 always runs left to right. A later row is reversed only when NextRowsDirection
-            // is Right and the previous row was not, giving a serpentine that alternates rows.
-            isEscendingColumn = i == 0.AsUInt() && newState.FirstRowDirection == LinearDirection.Right
-                ? false
-                : i != 0.AsUInt() && newState.NextRowsDirection == LinearDirection.Right && !isEscendingColumn;
+            // Row 0 runs as FirstRowDirection says. A later row runs opposite to the previous row
+            // when NextRowsDirection is Opposite, giving a serpentine, else the same way.
+            isEscendingColumn = i == 0.AsUInt()
+                ? newState.FirstRowDirection == RALBENOR.Models.LedMapping.FirstRowDirection.RightToLeft
+                : newState.NextRowsDirection == RALBENOR.Models.LedMapping.NextRowsDirection.Opposite ? !isEscendingColumn : isEscendingColumn;
 
             var j = 0.AsUInt();
 
