@@ -436,6 +436,23 @@ public partial class LedMappingPageTests
         shown!.Close();
     }
 
+    [AvaloniaFact]
+    public async Task ThePageTakenOffAndShownAgain_StillTellsItsViewModelWhetherItIsVisible()
+    {
+        var (_, page, view, _) = await ShowPage();
+        // A tab switch takes the page out of the window and back.
+        shown!.Content = null;
+        await Settle(() => view.GetVisualRoot() is null);
+        shown.Content = view;
+        await Settle(() => view.GetVisualRoot() is not null);
+
+        view.IsVisible = false;
+        Assert.False(page.LedMappingVisible);
+        view.IsVisible = true;
+        Assert.True(page.LedMappingVisible);
+        shown.Close();
+    }
+
     /// <summary>Opens the control's menu, as a right click does, and runs its item of that automation id.</summary>
     private static async Task RunMenuItem(Control control, string automationId)
     {

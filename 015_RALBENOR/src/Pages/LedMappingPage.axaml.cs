@@ -181,6 +181,16 @@ namespace RALBENOR.Pages
         protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
         {
             base.OnAttachedToVisualTree(e);
+            // What a detach (a switch to another tab) released is taken up again, once each, when
+            // the page comes back, and the colour mode radios show the view model's mode again.
+            _visibilitySubscription ??= this.GetObservable(IsVisibleProperty)
+                .Subscribe(isVisible => SetLedMappingVisible(isVisible));
+            _leftPanelScrollViewer.GotFocus -= OnSidebarGotFocus;
+            _leftPanelScrollViewer.GotFocus += OnSidebarGotFocus;
+            _leftPanelScrollViewer.LostFocus -= OnSidebarLostFocus;
+            _leftPanelScrollViewer.LostFocus += OnSidebarLostFocus;
+            SubscribeToColorModeChanges();
+            UpdateRadioButtonStates();
         }
 
         protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
@@ -202,8 +212,7 @@ namespace RALBENOR.Pages
             }
             
             UnsubscribeFromColorModeChanges();
-            // Visibility is no longer tracked after detach, and nothing subscribes again on a
-            // later attach.
+            // Visibility is no longer tracked after detach; a later attach subscribes again.
             _visibilitySubscription?.Dispose();
             _visibilitySubscription = null;
         }
