@@ -109,6 +109,23 @@ public partial class LedMappingPageTests
     }
 
     [AvaloniaFact]
+    public async Task LoadedCanvases_TakeTheDisplayRoutingsThatFollowTheActiveCanvas()
+    {
+        var (_, page, store) = await OpenPage();
+        // An external display that follows the active canvas, pointing at a canvas no longer shown.
+        var routing = new RALBENOR.Data.Models.State.DisplayRouting { CanvasId = Guid.NewGuid(), MonitorIndex = 7, Enabled = false, Mode = RALBENOR.Data.Models.State.RoutingMode.Active };
+        App.ServiceProvider.GetRequiredService<RALBENOR.Mutations.IMutationDispatcher>().Dispatch(
+            new RALBENOR.Mutations.Show.SetDisplayRoutings(new RALBENOR.Data.ImmutableListWithValueSemantics<RALBENOR.Data.Models.State.DisplayRouting>(new[] { routing })));
+
+        // The show's canvases (a scene of an ordinary name) loaded on the page.
+        var canvases = store.Current.ActiveCanvases;
+        Assert.False(Guid.TryParse(canvases[0].SelectedContentName, out _));
+        await page.LoadCanvasesFromStateAsync(canvases);
+
+        Assert.Equal(canvases[0].Id, Assert.Single(store.Current.DisplayRoutings).CanvasId);
+    }
+
+    [AvaloniaFact]
     public async Task ProgramSwitchAndBack_KeepsThePagesCanvasesInStepWithTheShow()
     {
         var (main, page, store) = await OpenPage();

@@ -95,8 +95,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
     {
         if (_sessionStore is null) return;
         if (string.IsNullOrEmpty(sceneName)) return;
-        // A scene name that is not a GUID is ignored, so plain scene names never retarget any
-        // routing.
+        // The loader hands the first loaded canvas's id; a string that is not a GUID is ignored.
         if (!Guid.TryParse(sceneName, out var sceneId)) return;
 
         var routings = _sessionStore.Current.DisplayRoutings;
@@ -556,7 +555,7 @@ public sealed partial class LedMappingPageViewModel : RalbenorBaseViewModel,
 
         // Apply per-row in incoming order: update existing canvases in place, or dispatch an
         // add for new canvases.
-        RetargetDisplayRoutingsByName(states[0].SelectedContentName);
+        RetargetDisplayRoutingsByName(states[0].Id.ToString());
         uint nextCanvasNumber = 1;
 
         foreach (var state in states)
