@@ -819,14 +819,16 @@ public sealed partial class LedMappingPageViewModel
         // Materialize states once to prevent multiple enumeration
         var statesList = canvasStates.ToList();
 
-        // With full initialization, an in-place update is tried first; when it succeeds, the whole
-        // teardown and rebuild below is skipped. This happens before the loading flag is set.
-        if (fullyInitialize && await TryUpdateCanvasesInPlaceAsync(statesList).ConfigureAwait(true))
-            return;
-
         try
         {
             _isLoadingCanvases = true;
+
+            // With full initialization, an in-place update is tried first; when it succeeds, the
+            // whole teardown and rebuild below is skipped. The loading flag is already set, so a
+            // second load arriving while it is awaited is skipped.
+            if (fullyInitialize && await TryUpdateCanvasesInPlaceAsync(statesList).ConfigureAwait(true))
+                return;
+
             _isFullyInitialized = false;
 
             // Capture runtime playback state before clearing canvases so we can restore after re-registration
