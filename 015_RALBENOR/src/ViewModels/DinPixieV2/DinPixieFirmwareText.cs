@@ -19,10 +19,10 @@ public static class DinPixieFirmwareText
         refusal switch
         {
             DinPixieFirmwareImageRefusal.None => null,
-            DinPixieFirmwareImageRefusal.Length => Text(strings, "DinPixieFw_RefusedLength"),
-            DinPixieFirmwareImageRefusal.NotDinPixie => Text(strings, "DinPixieFw_RefusedLabel"),
-            DinPixieFirmwareImageRefusal.Corrupt => Text(strings, "DinPixieFw_RefusedCrc"),
-            DinPixieFirmwareImageRefusal.VersionNotReadable =>
+            DinPixieFirmwareImageRefusal.WrongLength => Text(strings, "DinPixieFw_RefusedLength"),
+            DinPixieFirmwareImageRefusal.NoLabel => Text(strings, "DinPixieFw_RefusedLabel"),
+            DinPixieFirmwareImageRefusal.CrcMismatch => Text(strings, "DinPixieFw_RefusedCrc"),
+            DinPixieFirmwareImageRefusal.NoVersion =>
                 Text(strings, "DinPixieFw_RefusedVersion"),
             _ => Text(strings, "DinPixieFw_RefusedDecode"),
         };

@@ -79,7 +79,7 @@ public sealed partial class DinPixieFirmwareImage
         if (raw is null || raw.Length != ImageBytes)
         {
             // A null input is reported as 0 bytes rather than throwing.
-            return Fail(DinPixieFirmwareImageRefusal.WrongSize, $"{(raw?.Length ?? 0)} bytes, not the expected {ImageBytes}");
+            return Fail(DinPixieFirmwareImageRefusal.WrongLength, $"{(raw?.Length ?? 0)} bytes, not the expected {ImageBytes}");
         }
 
         // 2. This generation's label, in place at 786400.
@@ -87,7 +87,7 @@ public sealed partial class DinPixieFirmwareImage
         {
             // The label check precedes the checksum so an image of another generation is refused
             // as such rather than as a checksum failure.
-            return Fail(DinPixieFirmwareImageRefusal.MissingLabel, "no generation-1 flash label at image offset 786400");
+            return Fail(DinPixieFirmwareImageRefusal.NoLabel, "no generation-1 flash label at image offset 786400");
         }
 
         // 3. The footer checksum, read big-endian at 786428. This catches a partly written
@@ -96,13 +96,13 @@ public sealed partial class DinPixieFirmwareImage
         var computed = Crc32Mpeg2.Compute(raw.AsSpan(0, CrcRegionBytes));
         if (stored != computed)
         {
-            return Fail(DinPixieFirmwareImageRefusal.ChecksumMismatch, $"footer checksum mismatch: computed 0x{computed:X8}, stored 0x{stored:X8}");
+            return Fail(DinPixieFirmwareImageRefusal.CrcMismatch, $"footer checksum mismatch: computed 0x{computed:X8}, stored 0x{stored:X8}");
         }
 
         // 4. The version footer's invariant positions.
         if (!DinPixieFirmwareVersion.TryParseFooter(raw.AsSpan(FooterOffset, FooterMaxBytes), out var version))
         {
-            return Fail(DinPixieFirmwareImageRefusal.IncompleteOrUnrecognised, "footer markers absent -- not a published firmware image");
+            return Fail(DinPixieFirmwareImageRefusal.NoVersion, "footer markers absent -- not a published firmware image");
         }
 
         // The bytes are copied, so later changes to the caller's array do not alter the checked
