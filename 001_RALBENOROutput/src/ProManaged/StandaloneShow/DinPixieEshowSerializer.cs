@@ -66,8 +66,8 @@ public sealed class DinPixieEshowSerializer : IEshowSerializer
 
         // Scene start times are rebuilt from the previous scene's end, so the first frame reads
         // back at the Unix epoch, not the recorded time.
-        var codecVerdict = DinPixieShowCodec.Decode (data, DinPixieShowFormat.Pixel, out var codecShow, 134);
-        if (codecVerdict != DinPixieShowVerdict.Valid)
+        var codecVerdict = DinPixieShowCodec.Decode (data, DinPixieShowFormat.Psa2, out var codecShow, 134);
+        if (codecVerdict != DinPixieShowVerdict.Ok)
             throw new System.IO.InvalidDataException ($"Could not read the $ON5 show: {codecVerdict}.");
 
         var frames = new StandaloneShowFrame[codecShow.Scenes.Count];
@@ -94,8 +94,8 @@ public sealed class DinPixieEshowSerializer : IEshowSerializer
     public IEshowParameters DeserializeHeader (byte[] data, byte showHeaderSize, byte showCrcSize)
     {
         Guard.IsNotNull (data);
-        var verdict = DinPixieShowCodec.DecodeHeader (data, DinPixieShowFormat.Pixel, out var header);
-        if (verdict != DinPixieShowVerdict.Valid)
+        var verdict = DinPixieShowCodec.DecodeHeader (data, DinPixieShowFormat.Psa2, out var header);
+        if (verdict != DinPixieShowVerdict.Ok)
             throw new System.IO.InvalidDataException ($"Could not read the $ON5 header: {verdict}.");
 
         return FromCodecHeader (header);
@@ -110,8 +110,8 @@ public sealed class DinPixieEshowSerializer : IEshowSerializer
         if (!data.AsSpan (0, HeaderSize).ContainsAnyExcept ((byte)0x70))
             return StandaloneShowHeaderReadResult.Empty ();
 
-        var verdict = DinPixieShowCodec.DecodeHeader (data, DinPixieShowFormat.Pixel, out var header);
-        if (verdict != DinPixieShowVerdict.Valid)
+        var verdict = DinPixieShowCodec.DecodeHeader (data, DinPixieShowFormat.Psa2, out var header);
+        if (verdict != DinPixieShowVerdict.Ok)
             return StandaloneShowHeaderReadResult.Malformed ($"Could not read the $ON5 header: {verdict}");
 
         return StandaloneShowHeaderReadResult.Valid (FromCodecHeader (header));
