@@ -97,7 +97,7 @@ public sealed class MigrationBackupService : IMigrationBackupService
                     progress?.Report(new MigrationBackupProgress(i, files.Count, relative));
 
                     var fi = new FileInfo(absolute);
-                    // ZippedBytes adds up the uncompressed source lengths taken before each copy,
+                    // TotalSizeBytes adds up the uncompressed source lengths taken before each copy,
                     // not the size of the archive.
                     totalBytes += fi.Length;
 
