@@ -94,7 +94,7 @@ public readonly record struct UniverseRun : IEquatable<UniverseRun>
     /// <summary>Drags one edge to <paramref name="universe"/>, the other held fast.</summary>
     public UniverseRun DragEnd(UniverseRunEnd end, int universe)
     {
-        // The dragged edge cannot cross the held one; dragging Start past Last leaves a
+        // The dragged edge cannot cross the held one; dragging First past Last leaves a
         // one-universe run.
         var u = Math.Clamp(universe, 1, Universes);
         return end == UniverseRunEnd.First
